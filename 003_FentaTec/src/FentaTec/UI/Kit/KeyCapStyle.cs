@@ -1,0 +1,16 @@
+using FentaTec.Core.Graphics;
+using FentaTec.UI.Layout;
+using FentaTec.UI.Text;
+using FentaTec.UI.Widgets;
+
+namespace FentaTec.UI.Kit;
+
+/// <summary>
+/// Picks the look of a key cap by where it sits: header, footer or on an accent fill.
+/// </summary>
+public enum KeyCapStyle
+{
+    Header,
+    Footer,
+    OnAccent
+}

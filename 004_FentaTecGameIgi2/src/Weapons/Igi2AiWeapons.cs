@@ -1,0 +1,1 @@
+namespace FentaTec.Game.Igi2.Weapons;

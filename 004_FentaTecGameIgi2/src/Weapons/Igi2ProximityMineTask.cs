@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using FentaTec.Engine.Events;
+using FentaTec.Engine.Tasks;
+
+namespace FentaTec.Game.Igi2.Weapons;
+
+/// <summary>
+/// The IGI-2 <c>ProximityMine</c> task from <c>ProximityMineTask.igc</c>.
+/// </summary>
+/// <remarks>
+/// The five positional reals bind in script order to <see cref="EffectiveRangeMeters"/>,
+/// <see cref="TimeBeforeArmingSeconds"/>, <see cref="CountdownTimeSeconds"/>,
+/// <see cref="ActivateRadiusMeters"/>, and <see cref="ExplosionRadiusMeters"/>.
+/// Animation and sound fields default to empty strings.
+/// </remarks>
+[SuppressMessage(
+    "Maintainability",
+    "CA1506:Avoid excessive class coupling",
+    Justification = "Generated IGI-2 task keeps explicit script parameters adjacent to bind/get/set methods.")]
+public sealed class Igi2ProximityMineTask : Igi2Task, IIgi2FireTypeAmmo
+{
+    /// <summary>
+    /// Name this task type is registered under; it matches the ProximityMine task named in the
+    /// class summary.
+    /// </summary>
+    public const string TypeName = "ProximityMine";
+
+    /// <summary>
+    /// Every proximity mine fires a single round of the ammo row that AmmoType selects; the
+    /// countdown and radius settings do not change the count.
+    /// </summary>
+    public Igi2FireTypeAmmo AmmoInfo(Igi2WeaponTables tables)
+    {
+        ArgumentNullException.ThrowIfNull(tables);
+        // AmmoType is passed to the weapon tables unchecked; a value the tables do not know is
+        // handled there, not here.
+        return Igi2FireTypeAmmo.OneRound(tables.Ammo(AmmoType));
+    }
+
+    [ScriptParam(ScriptParamType.Attribute32, "AmmoType")]
+    public int AmmoType { get; set; }
+
+    [ScriptParam(ScriptParamType.Int, "Rounds Per Minute")]
+    public int RoundsPerMinute { get; set; }
+
+    [ScriptParam(ScriptParamType.Real32, "Effective Range (meters)")]
+    public float EffectiveRangeMeters { get; set; }
+
+    [ScriptParam(ScriptParamType.Real32, "Time before arming (seconds)")]
+    public float TimeBeforeArmingSeconds { get; set; }
+
+    [ScriptParam(ScriptParamType.Real32, "Countdown time (seconds)")]
+    public float CountdownTimeSeconds { get; set; }
+
+    [ScriptParam(ScriptParamType.Real32, "Activate radius (meters)")]
+    public float ActivateRadiusMeters { get; set; }
+
+    [ScriptParam(ScriptParamType.Real32, "Explosion radius (meters)")]
+    public float ExplosionRadiusMeters { get; set; }
+
+    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    public string FirstFireAnim { get; set; } = string.Empty;
+
+    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    public string ThirdFireAnim { get; set; } = string.Empty;
+
+    [ScriptParam(ScriptParamType.String, "Fire Sound")]
+    public string FireSound { get; set; } = string.Empty;
+
+    /// <summary>
+    /// This order is the positional order of the script. It puts the countdown and activation
+    /// radius between the arming time and the explosion radius, which is where this task differs
+    /// from C4Bomb's layout.
+    /// </summary>
+    private static readonly TaskParameter[] GeneratedScriptParameters =
+    [
+        new("AmmoType", ScriptParamType.Attribute32),
+        new("Rounds Per Minute", ScriptParamType.Int),
+        new("Effective Range (meters)", ScriptParamType.Real32),
+        new("Time before arming (seconds)", ScriptParamType.Real32),
+        new("Countdown time (seconds)", ScriptParamType.Real32),
+        new("Activate radius (meters)", ScriptParamType.Real32),
+        new("Explosion radius (meters)", ScriptParamType.Real32),
+        new("1st Fire Anim", ScriptParamType.String),
+        new("3rd Fire Anim", ScriptParamType.String),
+        new("Fire Sound", ScriptParamType.String),
+    ];
+
+    protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
+
+    /// <summary>
+    /// Reads must follow GeneratedScriptParameters one for one: two ints, five reals, then three
+    /// strings. Reading one value too few or too many shifts every field after it.
+    /// </summary>
+    protected override void BindScriptParameters(ScriptArgumentReader reader)
+    {
+        ArgumentNullException.ThrowIfNull(reader);
+        AmmoType = reader.ReadInt32();
+        RoundsPerMinute = reader.ReadInt32();
+        EffectiveRangeMeters = reader.ReadReal32();
+        TimeBeforeArmingSeconds = reader.ReadReal32();
+        // The countdown and activation radius sit between the arming time and the explosion
+        // radius; with a C4Bomb-style order of reads, the explosion radius would get the countdown
+        // value.
+        CountdownTimeSeconds = reader.ReadReal32();
+        ActivateRadiusMeters = reader.ReadReal32();
+        ExplosionRadiusMeters = reader.ReadReal32();
+        FirstFireAnim = reader.ReadString();
+        ThirdFireAnim = reader.ReadString();
+        FireSound = reader.ReadString();
+    }
+
+    public override bool TryGetScriptValue(string name, out object? value)
+    {
+        // Names match exactly and case-sensitively, including the unit suffix; unknown names go to
+        // the base task.
+        switch (name)
+        {
+            case "AmmoType":
+                value = AmmoType;
+                return true;
+            case "Rounds Per Minute":
+                value = RoundsPerMinute;
+                return true;
+            case "Effective Range (meters)":
+                value = EffectiveRangeMeters;
+                return true;
+            case "Time before arming (seconds)":
+                value = TimeBeforeArmingSeconds;
+                return true;
+            case "Countdown time (seconds)":
+                value = CountdownTimeSeconds;
+                return true;
+            case "Activate radius (meters)":
+                value = ActivateRadiusMeters;
+                return true;
+            case "Explosion radius (meters)":
+                value = ExplosionRadiusMeters;
+                return true;
+            case "1st Fire Anim":
+                value = FirstFireAnim;
+                return true;
+            case "3rd Fire Anim":
+                value = ThirdFireAnim;
+                return true;
+            case "Fire Sound":
+                value = FireSound;
+                return true;
+            default:
+                return base.TryGetScriptValue(name, out value);
+        }
+    }
+
+    /// <summary>
+    /// A name that matches but carries the wrong boxed type returns false and writes nothing.
+    /// Neither a double nor an int is widened to float, and null is always rejected.
+    /// </summary>
+    public override bool TrySetScriptValue(string name, object? value)
+    {
+        switch (name)
+        {
+            case "AmmoType":
+                // Only a boxed int is accepted, even though the script type is Attribute32.
+                if (value is int ammoType)
+                {
+                    AmmoType = ammoType;
+                    return true;
+                }
+
+                return false;
+            case "Rounds Per Minute":
+                if (value is int rpm)
+                {
+                    RoundsPerMinute = rpm;
+                    return true;
+                }
+
+                return false;
+            case "Effective Range (meters)":
+                if (value is float effectiveRange)
+                {
+                    EffectiveRangeMeters = effectiveRange;
+                    return true;
+                }
+
+                return false;
+            case "Time before arming (seconds)":
+                if (value is float arming)
+                {
+                    TimeBeforeArmingSeconds = arming;
+                    return true;
+                }
+
+                return false;
+            // As with the other reals, the countdown accepts only a float; a value that arrives as
+            // a double, such as 3.0, is refused.
+            case "Countdown time (seconds)":
+                if (value is float countdown)
+                {
+                    CountdownTimeSeconds = countdown;
+                    return true;
+                }
+
+                return false;
+            case "Activate radius (meters)":
+                if (value is float activateRadius)
+                {
+                    ActivateRadiusMeters = activateRadius;
+                    return true;
+                }
+
+                return false;
+            case "Explosion radius (meters)":
+                if (value is float explosionRadius)
+                {
+                    ExplosionRadiusMeters = explosionRadius;
+                    return true;
+                }
+
+                return false;
+            case "1st Fire Anim":
+                if (value is string firstAnim)
+                {
+                    FirstFireAnim = firstAnim;
+                    return true;
+                }
+
+                return false;
+            case "3rd Fire Anim":
+                if (value is string thirdAnim)
+                {
+                    ThirdFireAnim = thirdAnim;
+                    return true;
+                }
+
+                return false;
+            case "Fire Sound":
+                if (value is string sound)
+                {
+                    FireSound = sound;
+                    return true;
+                }
+
+                return false;
+            default:
+                // Settings this task does not own are read and set by the base task.
+                return base.TrySetScriptValue(name, value);
+        }
+    }
+}

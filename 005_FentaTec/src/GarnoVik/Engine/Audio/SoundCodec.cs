@@ -1,0 +1,11 @@
+namespace GarnoVik.Engine.Audio;
+
+/// <summary>
+/// Compression formats a sound may be stored in.
+/// </summary>
+public enum SoundCodec
+{
+    Ilsf,
+
+    Mpeg
+}

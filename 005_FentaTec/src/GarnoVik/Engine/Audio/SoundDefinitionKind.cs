@@ -1,0 +1,15 @@
+namespace GarnoVik.Engine.Audio;
+
+/// <summary>
+/// The kinds of sound definition.
+/// </summary>
+public enum SoundDefinitionKind
+{
+    Sound,
+
+    Group,
+
+    Graph,
+
+    TriggerOnce
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace FentaTec.Core.Configuration;
+
+/// <summary>
+/// Marks a class that declares config variables.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class, Inherited = false)]
+public sealed class CVarContainerAttribute : Attribute;

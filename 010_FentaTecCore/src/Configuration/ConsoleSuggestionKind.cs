@@ -1,0 +1,10 @@
+namespace FentaTec.Core.Configuration;
+
+public enum ConsoleSuggestionKind
+{
+    Command,
+    Variable,
+    Alias,
+    Value,
+    History,
+}

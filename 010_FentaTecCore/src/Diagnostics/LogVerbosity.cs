@@ -1,0 +1,8 @@
+namespace FentaTec.Core.Diagnostics;
+
+public enum LogVerbosity
+{
+    Off,
+    Minimal,
+    Verbose,
+}

@@ -1,0 +1,7 @@
+namespace FentaTec.Core.Titles;
+
+public enum GameAvailability
+{
+    Available,
+    Unavailable,
+}

@@ -1,0 +1,122 @@
+using FentaTec.Game.Ai;
+using FentaTec.Game.Player;
+using static FentaTec.Game.Ai.AiType;
+using static FentaTec.Game.Player.PlayerInputSlot;
+
+namespace FentaTec.Game.Igi1.Ai;
+
+/// <summary>
+/// The live input slot and stance state of every creature class.
+/// </summary>
+public static class AiCombatChannels
+{
+    /// <summary>
+    /// Marks an input or stance the class never wires; tables and callers compare against it.
+    /// </summary>
+    public const int None = -1;
+    public const int InputChannelCount = 10;
+    public const int StanceChannelCount = 5;
+
+    /// <summary>
+    /// The live input slot a channel reads, or <see cref="None"/> when the
+    /// class never wires that motion off its input.
+    /// </summary>
+    public static int SlotOf(FentaTec.Game.Ai.AiType type, AiCombatChannel channel)
+    {
+        int index = (int)channel;
+        ArgumentOutOfRangeException.ThrowIfNegative(index);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, InputChannelCount);
+        // Range checks above keep channel indices inside the ten-column rows; class indices are
+        // checked in RowOf.
+        return InputRows[RowOf(type)][index];
+    }
+
+    /// <summary>
+    /// The live slot, or <see langword="false"/> when the class never wires it.
+    /// </summary>
+    public static bool TrySlotOf(FentaTec.Game.Ai.AiType type, AiCombatChannel channel, out PlayerInputSlot slot)
+    {
+        int value = SlotOf(type, channel);
+        // The cast happens even when the value is None, so callers must check the return before
+        // using the slot.
+        slot = (PlayerInputSlot)value;
+        return value != None;
+    }
+
+    /// <summary>
+    /// The locomotion state a stance aims the marker at, or
+    /// <see cref="None"/> when that class never enters the stance.
+    /// </summary>
+    public static int StateOf(FentaTec.Game.Ai.AiType type, AiStanceChannel channel)
+    {
+        int index = (int)channel;
+        ArgumentOutOfRangeException.ThrowIfNegative(index);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, StanceChannelCount);
+        return StanceRows[RowOf(type)][index];
+    }
+
+    /// <summary>
+    /// Whether the creature is in the state the stance aims at.
+    /// </summary>
+    public static bool IsInStance(FentaTec.Game.Ai.AiType type, AiStanceChannel channel, int locomotionState)
+    {
+        int target = StateOf(type, channel);
+        // An unwired stance never matches, even if the locomotion state happens to equal -1.
+        return target != None && target == locomotionState;
+    }
+
+    private static int RowOf(FentaTec.Game.Ai.AiType type)
+    {
+        int index = (int)type;
+        ArgumentOutOfRangeException.ThrowIfNegative(index);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, RowOfType.Length);
+        return RowOfType[index];
+    }
+
+    /// <summary>
+    /// One row of ten input slots per row index from RowOfType; each column is an AiCombatChannel
+    /// value, so column order must follow that enum.
+    /// </summary>
+    private static readonly int[][] InputRows =
+    [
+        [(int)GunElevationUp, (int)GunElevationDown, None, (int)StrafeLeft, None, None, (int)AimUp, None, None, None],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, (int)GunElevationDown, None, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, (int)GunElevationDown, None, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, None, None, (int)GunElevationDown, (int)StrafeLeft, None, (int)AimUp, (int)AimDown, None, None],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, None],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+    ];
+
+    /// <summary>
+    /// One row of five locomotion states per row index; columns follow AiStanceChannel, and rows
+    /// line up with InputRows by index.
+    /// </summary>
+    private static readonly int[][] StanceRows =
+    [
+        [(int)Stand, (int)Kneel, None, (int)Crouch, None],
+        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
+        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
+        [(int)Stand, (int)Sprint, None, (int)WeaponBurst, (int)Snuggle],
+        [(int)Stand, (int)Sprint, None, (int)WeaponBurst, None],
+        [(int)Stand, None, None, (int)Walk, None],
+        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
+        [(int)Stand, None, None, (int)WeaponBurst, None],
+        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, (int)Snuggle],
+        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
+    ];
+
+    /// <summary>
+    /// Indexed by AiType value, giving the shared row for each class; its length bounds the valid
+    /// types, so adding a type needs an entry here.
+    /// </summary>
+    private static readonly int[] RowOfType =
+    [
+        0, 3, 4, 5, 5, 6, 7, 8, 8, 8,
+        1, 9, 9, 9, 2, 8, 8, 8, 8, 8,
+        9, 9, 9, 8, 8, 8, 9, 9, 9,
+    ];
+}

@@ -1,0 +1,116 @@
+using FentaTec.Core;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine;
+using FentaTec.Engine.Audio;
+using FentaTec.Engine.Characters;
+using FentaTec.Engine.Scene;
+using FentaTec.Engine.World;
+using FentaTec.Net;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Client = FentaTec.Net.FentaTecClient;
+using Server = FentaTec.Net.FentaTecServer;
+
+namespace FentaTec.Game.Multiplayer.Modes;
+
+/// <summary>The mode's round state as the server broadcasts it: how the round last ended, where the bomb stands and who carries it,
+/// the fuse, buy and freeze times, the work going on at each site and each peer's risk share.</summary>
+public sealed record ModeReport
+{
+    /// <summary>Nothing judged yet: no body of a team and no work.</summary>
+    public static ModeReport None { get; } = new() { Attackers = -1, Carrier = -1, Planted = string.Empty, Working = Array.Empty<ModeWork>(), Risks = Array.Empty<ModeRisk>() };
+
+    public int Target { get; init; }
+
+    public int Attackers { get; init; } = -1;
+
+    public RoundEnd Reason { get; init; }
+
+    public string Planted { get; init; } = string.Empty;
+
+    public Vector3d? BombAt { get; init; }
+
+    public float BombYaw { get; init; }
+
+    public int Carrier { get; init; } = -1;
+
+    public Vector3d? DroppedAt { get; init; }
+
+    public bool BombFlies { get; init; }
+
+    public double FuseLeft { get; init; }
+
+    public double FuseSeconds { get; init; }
+
+    public double BuyLeft { get; init; }
+
+    public double FreezeLeft { get; init; }
+
+    public IReadOnlyList<ModeWork> Working { get; init; } = Array.Empty<ModeWork>();
+
+    public IReadOnlyList<ModeRisk> Risks { get; init; } = Array.Empty<ModeRisk>();
+
+    /// <summary>
+    /// Clamps to 1.275 so the scaled value never exceeds 255 and fits the byte Read expects.
+    /// </summary>
+    private static int RiskByte(float share) => (int)Math.Round(Math.Clamp(share, 0f, 1.275f) * 200);
+
+    private static int RiskStep(float share) => (int)Math.Round(Math.Clamp(share, 0f, 1.05f) * 20f);
+
+    /// <summary>Reads one report off the wire.</summary>
+    public static ModeReport Read(ref BitReader reader)
+    {
+        // Fields are read in the order the server writes them; moving or adding a read shifts
+        // every field after it.
+        var target = reader.ReadRanged(0, 255);
+        var attackers = reader.ReadRanged(-1, 6);
+        var reason = (RoundEnd)(byte)reader.ReadBits(4);
+        var planted = reader.ReadString(8);
+        var bombAt = reader.ReadBool() ? new Vector3d(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()) : (Vector3d?)null;
+        // Yaw comes as one byte of a full turn: 64 reads as 64/256 × 2π, about 1.571 radians.
+        var bombYaw = (float)(reader.ReadBits(8) / 256.0 * 2 * Math.PI);
+        var carrier = reader.ReadRanged(-1, 65535);
+        var droppedAt = reader.ReadBool() ? new Vector3d(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble()) : (Vector3d?)null;
+        // The flying flag is on the wire only when a drop position was sent, so no bit is read for
+        // it otherwise.
+        var bombFlies = droppedAt is not null && reader.ReadBool();
+        // Times travel in tenths of a second, so 4095 caps at 409.5 seconds and 125 reads as 12.5.
+        var fuseLeft = reader.ReadRanged(0, 4095) / 10.0;
+        var fuseSeconds = reader.ReadRanged(0, 4095) / 10.0;
+        var buyLeft = reader.ReadRanged(0, 4095) / 10.0;
+        // Freeze time has a narrower range, topping out at 102.3 seconds.
+        var freezeLeft = reader.ReadRanged(0, 1023) / 10.0;
+        // Four bits allow at most 15 sites at work in one report.
+        var workCount = (int)reader.ReadBits(4);
+        var working = new ModeWork[workCount];
+        for (var i = 0; i < workCount; i++)
+        {
+            var site = reader.ReadRanged(0, 65535);
+            // Progress arrives as a byte, so 255 reads as a full share of 1.0.
+            var share = reader.ReadRanged(0, 255) / 255f;
+            var contested = reader.ReadBool();
+            var plantLeft = reader.ReadRanged(0, 1023) / 10f;
+            working[i] = new ModeWork(site, share, contested, plantLeft);
+        }
+        // Five bits allow at most 31 risk entries per report.
+        var riskCount = (int)reader.ReadBits(5);
+        var risks = new ModeRisk[riskCount];
+        for (var i = 0; i < riskCount; i++)
+        {
+            var peer = reader.ReadRanged(0, 65535);
+            // Risk shares are scaled by 200, so a byte of 255 reads as 1.275, the same ceiling
+            // RiskByte clamps to.
+            risks[i] = new ModeRisk(peer, reader.ReadRanged(0, 255) / 200f);
+        }
+        return new ModeReport
+        {
+            Target = target, Attackers = attackers, Reason = reason, Planted = planted,
+            BombAt = bombAt, BombYaw = bombYaw, Carrier = carrier, DroppedAt = droppedAt, BombFlies = bombFlies,
+            FuseLeft = fuseLeft, FuseSeconds = fuseSeconds, BuyLeft = buyLeft, FreezeLeft = freezeLeft,
+            Working = working, Risks = risks,
+        };
+    }
+
+}

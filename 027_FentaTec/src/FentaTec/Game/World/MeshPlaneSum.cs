@@ -1,0 +1,11 @@
+namespace FentaTec.Game.World;
+
+/// <summary>
+/// Member names give the axis order of a plane sum.
+/// </summary>
+public enum MeshPlaneSum
+{
+    YXZ,
+    ZYX,
+    XZY
+}

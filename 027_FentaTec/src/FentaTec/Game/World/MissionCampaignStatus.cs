@@ -1,0 +1,11 @@
+namespace FentaTec.Game.World;
+
+/// <summary>
+/// Default value is Locked.
+/// </summary>
+public enum MissionCampaignStatus
+{
+    Locked,
+    Available,
+    Completed
+}

@@ -1,0 +1,192 @@
+using GarnoVik.Core.Diagnostics;
+using GarnoVik.Core.Graphics;
+using GarnoVik.Core.Numerics;
+using GarnoVik.Game.Config;
+using GarnoVik.Game.Physics;
+using GarnoVik.Game.Weapons;
+using GarnoVik.Game.Weapons.Ballistics;
+using GarnoVik.Game.World;
+using GarnoVik.Formats.World;
+using GarnoVik.Input;
+
+namespace GarnoVik.Game.Player;
+
+public enum BinocularMarkerColor
+{
+    Hostile,
+    Team,
+    Disabled
+}
+
+/// <summary>
+/// Bits 6 and 7 are unused. Bit 30 is the highest bit that stays positive in an int.
+/// </summary>
+public enum PlayerAction
+{
+    MoveLeft = 1 << 0,
+    MoveRight = 1 << 1,
+    MoveUp = 1 << 2,
+    MoveDown = 1 << 3,
+    Flashlight = 1 << 4,
+    WeaponWheel = 1 << 5,
+    Fire = 1 << 8,
+    Reload = 1 << 9,
+    Activate = 1 << 10,
+    Crouch = 1 << 11,
+    Jump = 1 << 12,
+    NextWeapon = 1 << 13,
+    AlternateFire = 1 << 14,
+    Peek = 1 << 15,
+    Binoculars = 1 << 16,
+    MapComputer = 1 << 17,
+    ToggleWalkRun = 1 << 18,
+    PreviousWeapon = 1 << 19,
+    ZoomIn = 1 << 20,
+    ZoomOut = 1 << 21,
+    WeaponCategory1 = 1 << 22,
+    WeaponCategory2 = 1 << 23,
+    WeaponCategory3 = 1 << 24,
+    WeaponCategory4 = 1 << 25,
+    WeaponCategory5 = 1 << 26,
+    WeaponCategory6 = 1 << 27,
+    WeaponCategory7 = 1 << 28,
+    WeaponCategory8 = 1 << 29,
+    WeaponCategory9 = 1 << 30,
+}
+
+/// <summary>
+/// Slot numbers index the input array. Slots 37 to 39 keep the layout at 40 entries.
+/// </summary>
+public enum PlayerInputSlot
+{
+    LookX = 0,
+    LookY = 1,
+    MoveLeft = 2,
+    MoveRight = 3,
+    MoveUp = 4,
+    MoveDown = 5,
+    Fire = 6,
+    AlternateFire = 7,
+    Reload = 8,
+    Activate = 9,
+    Crouch = 10,
+    Jump = 11,
+    Peek = 12,
+    SelectedWeaponScratch = 13,
+    ZoomIn = 14,
+    ZoomOut = 15,
+    DebugNumpadPlusHeld = 16,
+    DebugNumpadMinusHeld = 17,
+    DebugNumpadEnterPressed = 18,
+    DebugNumpadStarPressed = 19,
+    ToggleWalkRun = 20,
+    NextWeapon = 21,
+    PreviousWeapon = 22,
+    WeaponCategory1 = 23,
+    WeaponCategory2 = 24,
+    WeaponCategory3 = 25,
+    WeaponCategory4 = 26,
+    WeaponCategory5 = 27,
+    WeaponCategory6 = 28,
+    WeaponCategory7 = 29,
+    WeaponCategory8 = 30,
+    WeaponCategory9 = 31,
+    MapComputer = 32,
+    DebugFlyPressed = 33,
+    Binoculars = 34,
+    Flashlight = 35,
+    WeaponWheel = 36,
+    Unused37 = 37,
+    Unused38 = 38,
+    Unused39 = 39
+}
+
+public interface IHostedPlayer
+{
+    PlayerBody Body { get; }
+
+    MissileSimulation Missiles { get; }
+
+    Vector3d Position { get; }
+
+    HumanView View { get; }
+
+    PlayerWeapons Weapons { get; }
+
+    Camera3D Camera { get; }
+
+    Vector3d EyeUnits { get; }
+
+    PlayerProfile InputProfile { get; set; }
+
+    MouseLookSettings LookSettings { get; set; }
+
+    bool IsCapturingMouse { get; }
+
+    bool IsOnLadder { get; }
+
+    bool IsInWorldInteraction { get; }
+
+    bool IsMountedStationaryGun { get; }
+
+    bool IsBinocularsOpen { get; }
+
+    /// <summary>
+    /// True only during a tick where the binocular zoom is changing.
+    /// </summary>
+    bool BinocularZoomSteppingThisTick { get; }
+
+    bool IsChargingThrow { get; }
+
+    GrenadeSimulation Grenades { get; }
+
+    BallisticSimulation Ballistics { get; }
+
+    BulletMarks Marks { get; }
+
+    WorldRayCast MarkProbe { get; }
+
+    /// <summary>
+    /// Settable and null when grenades have no wall probe.
+    /// </summary>
+    WorldRayCast? GrenadeWalls { get; set; }
+
+    void Look(InputState input, float seconds);
+
+    void HoldStill();
+
+    void ReleaseLook();
+
+    /// <summary>
+    /// Pressed, not held: true only on the press edge.
+    /// </summary>
+    bool WasActionPressed(InputState input, PlayerAction action);
+
+    void SetMapComputerOpen(bool open);
+
+    /// <summary>
+    /// Returns false when the player cannot be placed at that point.
+    /// </summary>
+    bool Place(IGroundHeightField? terrain, Vector3d at, float yaw);
+
+    /// <summary>
+    /// Alpha blends the previous and current tick; 0 is the previous tick, 1 the current.
+    /// </summary>
+    Vector3d SmoothedEyeMetres(float alpha);
+
+    Matrix3f SmoothedLookRotation(float alpha);
+}
+
+public enum CrosshairShape
+{
+    None = 0,
+    Pistol = 1,
+    Rifle = 2,
+    Smg = 3,
+    MachineGun = 4,
+    Shotgun = 5,
+    Sniper = 6,
+    Launcher = 7,
+    Grenade = 8,
+    Melee = 9
+}

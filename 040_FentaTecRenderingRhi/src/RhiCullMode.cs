@@ -1,0 +1,11 @@
+namespace FentaTec.Rendering.Rhi;
+
+/// <summary>
+/// Which triangle faces are dropped before rasterization.
+/// </summary>
+public enum RhiCullMode
+{
+    None,
+    Front,
+    Back
+}

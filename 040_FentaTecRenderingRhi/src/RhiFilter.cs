@@ -1,0 +1,10 @@
+namespace FentaTec.Rendering.Rhi;
+
+/// <summary>
+/// Filter used when sampling between texels.
+/// </summary>
+public enum RhiFilter
+{
+    Nearest,
+    Linear
+}

@@ -1,0 +1,10 @@
+namespace FentaTec.Rendering.Rhi;
+
+/// <summary>
+/// Width of each value in an index buffer.
+/// </summary>
+public enum RhiIndexFormat
+{
+    Uint16,
+    Uint32
+}

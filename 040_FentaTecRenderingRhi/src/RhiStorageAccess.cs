@@ -1,0 +1,11 @@
+namespace FentaTec.Rendering.Rhi;
+
+/// <summary>
+/// Allowed access to a storage texture.
+/// </summary>
+public enum RhiStorageAccess
+{
+    WriteOnly,
+    ReadOnly,
+    ReadWrite
+}
