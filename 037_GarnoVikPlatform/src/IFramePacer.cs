@@ -1,4 +1,4 @@
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Cooperative frame-retarder. The legacy <c>OS_limitFPS(int fps)</c>

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using GarnoVik.Input;
+using FentaTec.Input;
 
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Raised when the window changes size. Carries the new client-area dimensions.

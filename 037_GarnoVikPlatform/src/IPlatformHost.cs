@@ -1,4 +1,4 @@
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Platform-services entry point. Replaces the legacy <c>OSx_</c> interface

@@ -1,4 +1,4 @@
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// <see cref="IFramePacer"/> implementation that reports the requested rate

@@ -1,6 +1,6 @@
 using System;
 
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Thrown when window/pacer/SDL operations fail ungracefully. Replaces the

@@ -1,4 +1,4 @@
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Window mode mirroring the legacy <c>OS_WndMode</c> enum

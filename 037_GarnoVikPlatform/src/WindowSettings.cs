@@ -1,4 +1,4 @@
-namespace GarnoVik.Platform;
+namespace FentaTec.Platform;
 
 /// <summary>
 /// Initial window configuration. Used to construct an <see cref="IGameWindow"/>
