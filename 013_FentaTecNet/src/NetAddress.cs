@@ -1,4 +1,7 @@
+using System.Buffers.Binary;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 
 namespace FentaTec.Net;
 
@@ -17,6 +20,23 @@ public readonly record struct NetAddress(NetAddressKind Kind, UInt128 Host, int 
 
     public static NetAddress IPv4(byte a, byte b, byte c, byte d, int port) =>
         new(NetAddressKind.Ip, 0x0000_FFFF_0000_0000UL | ((ulong)a << 24) | ((ulong)b << 16) | ((ulong)c << 8) | d, port);
+
+    /// <summary>
+    /// Reads an IP literal — dotted IPv4 or IPv6 — with the port beside it; no name is looked up.
+    /// An IPv4 address comes out in the mapped form <see cref="IPv4"/> makes.
+    /// </summary>
+    public static bool TryParseIp(string? host, int port, out NetAddress address)
+    {
+        address = default;
+        if (host is null || !IPAddress.TryParse(host, out IPAddress? ip))
+            return false;
+        if (ip.AddressFamily == AddressFamily.InterNetwork)
+            ip = ip.MapToIPv6();
+        Span<byte> bytes = stackalloc byte[16];
+        ip.TryWriteBytes(bytes, out _);
+        address = new NetAddress(NetAddressKind.Ip, BinaryPrimitives.ReadUInt128BigEndian(bytes), port);
+        return true;
+    }
 
     /// <summary>
     /// Only the mapped prefix counts as IPv4. Everything else is treated as IPv6.

@@ -14,9 +14,10 @@ public enum NetEventKind : byte
 }
 
 /// <summary>Something that happened to a connection or an attempt at one; the <see cref="Kind"/> tells it apart.</summary>
+/// <remarks>Payload accompanies connect and disconnect events, Message only packets.</remarks>
 public readonly record struct NetEvent(
     NetEventKind Kind,
-    int Slot,
+    int Peer,
     NetMessage Message,
     string Reason,
     byte[]? Payload);

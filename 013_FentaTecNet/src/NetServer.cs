@@ -280,7 +280,7 @@ public sealed class NetServer : IDisposable
                 // valid only until the next pump.
                 peer.Connection.ReceivePayload(packet, now, _messages);
                 foreach (var received in _messages)
-                    _events.Enqueue(new NetEvent(NetEventKind.Message, slot, received));
+                    _events.Enqueue(new NetEvent(NetEventKind.Message, slot, received, string.Empty, null));
                 // A faulted connection is dropped after its good messages are queued, so the
                 // Disconnected event follows them.
                 if (peer.Connection.IsFaulted)

@@ -16,11 +16,11 @@ namespace FentaTec.Net.Browsing;
 public sealed record BrowserServer(
     string Key,
     NetAddress? Address,
-    string Room,
+    string? Room,
     BrowserInfo Info,
     string Region,
     BrowserSource Sources,
-    double? Ping)
+    double? Ping = null)
 {
     /// <summary>A server that has answered at least once.</summary>
     public bool Answered => !Info.IsEmpty;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net.Http;
 using System.Net.WebSockets;
 using System.Text;
@@ -252,7 +253,7 @@ public sealed partial class RoomTransport : INetTransport, IDisposable
 
             // A joiner is Pending until its host peer opens. A host becomes Open through the
             // master's "hosting" message instead.
-            if (!_hosting && _status == RoomStatus.Pending && peer.State == RtcPeerState.Open)
+            if (!_hosting && _status == RoomStatus.Connecting && peer.State == RtcPeerState.Open)
             {
                 _status = RoomStatus.Open; // the host's data channel is up - the game can talk to it
                 _logger.Information(LogCategory, $"Connected to room {_code}'s host.");
@@ -304,14 +305,14 @@ public sealed partial class RoomTransport : INetTransport, IDisposable
             case "welcome" when !_hosting:
                 _ice = ReadIce(message["ice"] as JsonArray);
                 // Id 0 matches HostAddress, so the game's sends to the host reach this peer.
-                Add(0, _factory.Create(_ice, initiator: true)); // joiners open the one channel the host expects
+                Add(0, _factory.Create(_ice, offerer: true)); // joiners open the one channel the host expects
                 _logger.Information(LogCategory, $"In room {_code} as player {(int?)message["peer"]}; reaching its host.");
                 break;
 
             case "join" when _hosting:
                 // Uses the ICE servers sent with the join, or the transport's own when none came.
                 Add(peer, _factory.Create((message["ice"] as JsonArray) is { } now ? ReadIce(now) : _ice,
-                    initiator: false));
+                    offerer: false));
                 break;
 
             // The guard sends a "leave" for an open peer to no case, so that player stays until
@@ -422,6 +423,115 @@ public sealed partial class RoomTransport : INetTransport, IDisposable
         }
 
         return message;
+    }
+
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
+
+    /// <summary>
+    /// Registers the room and holds its host socket. A connection that drops goes back to the same
+    /// code while the master still keeps the room for its host; a room the master closed ends the
+    /// transport, or is registered afresh, with the game's last reported state, when this host reopens.
+    /// </summary>
+    async Task HostAsync(RoomRequest request)
+    {
+        var wait = ReopenFirst;
+        var reopening = false;
+        while (true)
+        {
+            try
+            {
+                await RegisterAsync(request).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (reopening && ex is HttpRequestException or InvalidOperationException)
+            {
+                // Only the first registration fails the transport; a reopening host keeps asking,
+                // waiting twice as long each time up to ReopenMost.
+                _logger.Warning(LogCategory, $"Could not reopen the room: {Reason(ex)}; trying again in {wait.TotalSeconds:0} s.");
+                await Task.Delay(wait, _stop.Token).ConfigureAwait(false);
+                wait = wait * 2 > ReopenMost ? ReopenMost : wait * 2;
+                continue;
+            }
+
+            wait = ReopenFirst;
+            // A fresh room knows nothing of the game, so what it last reported is told again.
+            if (_reportedPlayers >= 0)
+            {
+                Post(StateMessage(_reportedPlayers, _reportedMap));
+            }
+
+            var socket = new Uri(_master, $"/v1/rooms/{Uri.EscapeDataString(_code!)}/ws?role=host");
+            var roomClosed = await ConnectAsync(socket).ConfigureAwait(false);
+            var dropped = Stopwatch.GetTimestamp();
+            while (!roomClosed)
+            {
+                if (Stopwatch.GetElapsedTime(dropped) > HostReturn)
+                {
+                    if (!_reopens)
+                    {
+                        throw new InvalidOperationException("lost the master server");
+                    }
+
+                    _closedBecause = "the host was away too long";
+                    break;
+                }
+
+                await Task.Delay(ReopenFirst, _stop.Token).ConfigureAwait(false);
+                try
+                {
+                    roomClosed = await ConnectAsync(socket).ConfigureAwait(false);
+                    dropped = Stopwatch.GetTimestamp();
+                }
+                catch (InvalidOperationException)
+                {
+                    // Refused or unreachable: tried again while the room is still held.
+                }
+            }
+
+            // Without reopening, the connection has already queued the room's close.
+            if (!_reopens)
+            {
+                return;
+            }
+
+            _logger.Information(LogCategory, $"Room {_code} closed ({_closedBecause}); reopening.");
+            _inbox.Enqueue(new JsonObject { ["type"] = ReopeningMessage }.ToJsonString());
+            reopening = true;
+        }
+    }
+
+    /// <summary>
+    /// Asks the master for a room described by <paramref name="request"/>; its answer gives the code and the
+    /// STUN and TURN servers the host's peers use.
+    /// </summary>
+    async Task RegisterAsync(RoomRequest request)
+    {
+        var body = new JsonObject
+        {
+            ["title"] = request.Title,
+            ["protocol"] = request.Protocol,
+            ["name"] = request.Name,
+            ["map"] = _reportedMap ?? request.Map,
+            ["mode"] = request.Mode,
+            ["version"] = request.Version,
+            ["maxPlayers"] = request.MaxPlayers,
+            ["public"] = request.Public,
+            ["passworded"] = request.Passworded,
+        };
+        using var content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+        using var response = await Http.PostAsync(new Uri(_master, "/v1/rooms"), content, _stop.Token).ConfigureAwait(false);
+        var text = await response.Content.ReadAsStringAsync(_stop.Token).ConfigureAwait(false);
+        JsonObject? answer = null;
+        // A body that is not JSON reads as no answer, which refuses the room below.
+        try { answer = JsonNode.Parse(text) as JsonObject; } catch (JsonException) { }
+        if (!response.IsSuccessStatusCode || (string?)answer?["code"] is not { Length: > 0 } code)
+        {
+            throw new InvalidOperationException((string?)answer?["error"] is { Length: > 0 } error
+                ? error
+                : "the master server would not open the room");
+        }
+
+        _code = code.ToUpperInvariant();
+        _ice = ReadIce(answer["ice"] as JsonArray);
     }
 
     /// <summary>
