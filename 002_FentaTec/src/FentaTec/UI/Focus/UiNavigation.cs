@@ -72,8 +72,8 @@ public sealed class UiNavigation {
         var gamepad = input.Gamepad;
         Accept = queuedAccept
             || keyboard.WasPressed(KeyCode.Enter) || keyboard.WasPressed(KeyCode.NumPadEnter) || keyboard.WasPressed(KeyCode.Space)
-            || gamepad.WasPressed(GamepadButton.A);
-        Back = keyboard.WasPressed(KeyCode.Escape) || gamepad.WasPressed(GamepadButton.B);
+            || gamepad.WasPressed(GamepadButton.South);
+        Back = keyboard.WasPressed(KeyCode.Escape) || gamepad.WasPressed(GamepadButton.East);
     }
 
     /// <summary>

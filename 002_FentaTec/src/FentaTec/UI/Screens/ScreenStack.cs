@@ -121,7 +121,7 @@ public sealed class ScreenStack
         _navigation.Update(
             input,
             elapsedSeconds,
-            consumeQueued: topDefersQueuedKeys);
+            consumeQueuedNavigation: topDefersQueuedKeys);
 
         _pointer = new UiVec2(input.Mouse.X, input.Mouse.Y);
         if (input.Mouse.DeltaX != 0 || input.Mouse.DeltaY != 0)

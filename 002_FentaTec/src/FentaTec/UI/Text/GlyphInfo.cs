@@ -57,8 +57,8 @@ public readonly record struct GlyphInfo(
     /// <see cref="FontAtlasData.Height"/>.
     /// </summary>
     public UiRect SourceRect(int atlasWidth, int atlasHeight) => new(
-        x: (float)AtlasX / atlasWidth,
-        y: (float)AtlasY / atlasHeight,
-        width: (float)Width / atlasWidth,
-        height: (float)Height / atlasHeight);
+        X: (float)AtlasX / atlasWidth,
+        Y: (float)AtlasY / atlasHeight,
+        Width: (float)Width / atlasWidth,
+        Height: (float)Height / atlasHeight);
 }

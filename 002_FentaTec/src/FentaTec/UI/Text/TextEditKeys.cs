@@ -55,7 +55,7 @@ public static class TextEditKeys
         if (control && !edit.HasSelection)
         {
           // Delete the word before the caret.
-          edit.MoveByWord(-1, extendSelection: true);
+          edit.MoveByWord(-1, extend: true);
           changed = edit.DeleteSelection();
           return true;
         }
@@ -65,7 +65,7 @@ public static class TextEditKeys
       case KeyCode.Delete:
         if (control && !edit.HasSelection)
         {
-          edit.MoveByWord(1, extendSelection: true);
+          edit.MoveByWord(1, extend: true);
           changed = edit.DeleteSelection();
           return true;
         }

@@ -155,10 +155,10 @@ public class Dropdown : Control
         if (LargeRow)
         {
             float box = context.Px(44f);
-            float valueWidth = MathF.Min(context.Px(Theme.BodyTextSize < 18f ? 196f : 248f), contentRect.Width * 0.55f);
+            float largeValueWidth = MathF.Min(context.Px(Theme.BodyTextSize < 18f ? 196f : 248f), contentRect.Width * 0.55f);
             float right = contentRect.Right - context.Px(Theme.RowInset) + context.Px(8f);
             float y = contentRect.Center.Y - box * 0.5f;
-            _previousRect = new(right - valueWidth, y, box, box);
+            _previousRect = new(right - largeValueWidth, y, box, box);
             _nextRect = new(right - box, y, box, box);
             // Clamped at zero so a narrow row that overlaps the two boxes never gives a negative
             // width.

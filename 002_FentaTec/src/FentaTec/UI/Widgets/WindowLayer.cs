@@ -169,6 +169,9 @@ public partial class WindowLayer : UiElement
         }
     }
 
+    /// <summary>Whether any open window lies under <paramref name="point"/>.</summary>
+    private bool IsOverAnyWindow(UiVec2 point) => WindowAt(point) is not null;
+
     private void UpdateHover(UiVec2 point)
     {
         // During a drag the dragged window keeps its region even when the pointer leaves it, so
