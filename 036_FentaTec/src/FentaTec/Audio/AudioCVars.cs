@@ -17,60 +17,60 @@ public static class AudioCVars
         CVar.Choice(
             "snd_preset",
             AudioProfile.Enhanced,
-            CVarOptions.AutoExecuted,
+            CVarOptions.Archive,
             "Audio profile: vanilla reproduces the original's 32-voice, 22 kHz, flat-pan mix.");
 
     /// <summary>
     /// Open the device at startup. Off runs the game silently.
     /// </summary>
     public static readonly BoolCVar Enabled =
-        CVar.Bool("snd_enabled", true, CVarOptions.AutoExecuted, "Open an audio device at startup. Off runs the game silently.");
+        CVar.Bool("snd_enabled", true, CVarOptions.Archive, "Open an audio device at startup. Off runs the game silently.");
 
     /// <summary>
     /// The top of the mix; each bus volume below is heard relative to it. Range 0 to 1.
     /// </summary>
     public static readonly NumericCVar<float> MasterVolume =
-        CVar.Float("snd_volume", 1f, 0f, 1f, CVarOptions.AutoExecuted, "Master volume.");
+        CVar.Float("snd_volume", 1f, 0f, 1f, CVarOptions.Archive, "Master volume.");
 
     /// <summary>
     /// Range 0 to 1, like the other bus volumes.
     /// </summary>
     public static readonly NumericCVar<float> EffectsVolume =
-        CVar.Float("snd_effects_volume", 1f, 0f, 1f, CVarOptions.AutoExecuted, "Volume of weapons, footsteps, doors and impacts.");
+        CVar.Float("snd_effects_volume", 1f, 0f, 1f, CVarOptions.Archive, "Volume of weapons, footsteps, doors and impacts.");
 
     /// <summary>
     /// Starts below the other buses at 0.7, so the score sits under effects and speech by default.
     /// </summary>
     public static readonly NumericCVar<float> MusicVolume =
-        CVar.Float("snd_music_volume", 0.7f, 0f, 1f, CVarOptions.AutoExecuted, "Volume of the mission score and the menu theme.");
+        CVar.Float("snd_music_volume", 0.7f, 0f, 1f, CVarOptions.Archive, "Volume of the mission score and the menu theme.");
 
     public static readonly NumericCVar<float> SpeechVolume =
-        CVar.Float("snd_speech_volume", 1f, 0f, 1f, CVarOptions.AutoExecuted, "Volume of voice lines.");
+        CVar.Float("snd_speech_volume", 1f, 0f, 1f, CVarOptions.Archive, "Volume of voice lines.");
 
     /// <summary>
     /// Range 0 to 1; the rain is mixed within this bus.
     /// </summary>
     public static readonly NumericCVar<float> AmbienceVolume =
-        CVar.Float("snd_ambience_volume", 1f, 0f, 1f, CVarOptions.AutoExecuted, "Volume of the level's continuous background beds.");
+        CVar.Float("snd_ambience_volume", 1f, 0f, 1f, CVarOptions.Archive, "Volume of the level's continuous background beds.");
 
     /// <summary>
     /// How many sounds may play at once. The original's limit is 32.
     /// </summary>
     public static readonly NumericCVar<int> Voices =
-        CVar.Int("snd_voices", 64, 8, 255, CVarOptions.AutoExecuted, "How many sounds may play at once. The original's limit is 32.");
+        CVar.Int("snd_voices", 64, 8, 255, CVarOptions.Archive, "How many sounds may play at once. The original's limit is 32.");
 
     /// <summary>
     /// Off silences the rain regardless of snd_rain_volume.
     /// </summary>
     public static readonly BoolCVar Rain =
-        CVar.Bool("snd_rain", true, CVarOptions.AutoExecuted, "Hear the weather: rain placed around the listener and reshaped by the building they are in.");
+        CVar.Bool("snd_rain", true, CVarOptions.Archive, "Hear the weather: rain placed around the listener and reshaped by the building they are in.");
 
     /// <summary>
     /// Scales the rain inside the ambience bus, so the heard level is ambience volume times this.
     /// At the defaults that is 1 × 0.35.
     /// </summary>
     public static readonly NumericCVar<float> RainVolume =
-        CVar.Float("snd_rain_volume", 0.35f, 0f, 1f, CVarOptions.AutoExecuted, "Volume of the rain, within the ambience bus.");
+        CVar.Float("snd_rain_volume", 0.35f, 0f, 1f, CVarOptions.Archive, "Volume of the rain, within the ambience bus.");
 
     /// <summary>
     /// An amplitude between 0 and 1, not a level in millibels.
@@ -101,20 +101,20 @@ public static class AudioCVars
     /// Applied when the device is created, through AudioDeviceOptions.
     /// </summary>
     public static readonly BoolCVar ReverseStereo =
-        CVar.Bool("snd_reverse_stereo", false, CVarOptions.AutoExecuted, "Swap the left and right output channels.");
+        CVar.Bool("snd_reverse_stereo", false, CVarOptions.Archive, "Swap the left and right output channels.");
 
     /// <summary>
     /// Position sounds in 3D. Off reproduces the original's flat pan, for
     /// anyone wanting the recognisable mix.
     /// </summary>
     public static readonly BoolCVar Spatial =
-        CVar.Bool("snd_3d", true, CVarOptions.AutoExecuted, "Position sounds in 3D. Off reproduces the original's flat pan.");
+        CVar.Bool("snd_3d", true, CVarOptions.Archive, "Position sounds in 3D. Off reproduces the original's flat pan.");
 
     /// <summary>
     /// The mix rate in hertz. The original mixes at 22050.
     /// </summary>
     public static readonly NumericCVar<int> SampleRate =
-        CVar.Int("snd_rate", 48000, 11025, 192000, CVarOptions.AutoExecuted, "Output sample rate. The original mixes at 22050.");
+        CVar.Int("snd_rate", 48000, 11025, 192000, CVarOptions.Archive, "Output sample rate. The original mixes at 22050.");
 
     /// <summary>
     /// Subscribing here means every change to snd_preset, including one from an auto-executed

@@ -57,7 +57,7 @@ public sealed class NullAudioDevice : IAudioDevice
     {
         // An invalid format throws here as it would on a real backend, so format errors surface
         // under headless runs too.
-        format.Validate();
+        format.Validate(nameof(format));
         return new(_nextHandle++);
     }
 
