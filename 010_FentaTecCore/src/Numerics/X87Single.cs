@@ -32,6 +32,15 @@ public readonly struct X87Single : IX87<X87Single>
     public static implicit operator X87Single(float value) => new(value);
     public static implicit operator X87Single(double value) => new(value);
 
+    /// <summary>The register value stored back to a float, as <see cref="F"/>.</summary>
+    public static explicit operator float(X87Single value) => value.F;
+
+    /// <summary>The register value, unrounded.</summary>
+    public static explicit operator double(X87Single value) => value.Value;
+
+    /// <summary>Truncation toward zero, as <see cref="ToInt32"/>.</summary>
+    public static explicit operator int(X87Single value) => ToInt32(value);
+
     /// <summary>
     /// Each operator truncates twice, first to double and then to 24 bits, so every result is a
     /// value a float can hold unless it lies outside float range.
