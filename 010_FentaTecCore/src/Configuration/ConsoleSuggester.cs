@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FentaTec.Core.Configuration.Internal;
 
 namespace FentaTec.Core.Configuration;
 

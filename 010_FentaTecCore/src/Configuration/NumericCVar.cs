@@ -7,6 +7,14 @@ namespace FentaTec.Core.Configuration;
 public sealed partial class NumericCVar<T> : CVar<T>
     where T : struct, INumber<T>
 {
+    public NumericCVar(string name, T defaultValue, T? minimum = null, T? maximum = null,
+        CVarOptions flags = CVarOptions.None, string help = "")
+        : base(name, defaultValue, flags, help)
+    {
+        Minimum = minimum;
+        Maximum = maximum;
+    }
+
     public T? Minimum { get; }
     public T? Maximum { get; }
 
@@ -25,6 +33,15 @@ public sealed partial class NumericCVar<T> : CVar<T>
         }
     }
 
+    /// <summary>
+    /// Reads invariant-culture numbers, so "1.5" means one and a half under any locale; the range
+    /// is not applied here but in <see cref="Coerce"/>.
+    /// </summary>
+    protected override bool TryParse(string text, out T value)
+    {
+        return T.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+    }
+
     protected override string Format(T value)
     {
         return Render(value);
@@ -37,6 +54,13 @@ public sealed partial class NumericCVar<T> : CVar<T>
     protected override T Coerce(T value)
     {
         return Constrain(value, Minimum, Maximum);
+    }
+
+    private static T Constrain(T value, T? minimum, T? maximum)
+    {
+        if (minimum is { } min && value < min) return min;
+        if (maximum is { } max && value > max) return max;
+        return value;
     }
 
     private static string Render(T value)
