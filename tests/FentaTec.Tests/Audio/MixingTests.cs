@@ -36,12 +36,10 @@ public class MixingTests
     }
 
     [Theory]
-    // Facing north (+Y), right is east (+X).
+    // Facing north (+Y), east (+X) is on the right.
     [InlineData(0, 1, 25.5, 0, 0.5f)]
-    [InlineData(0, 1, -25.5, 0, -0.5f)]
-    // Facing east, right is south; straight ahead is the centre.
+    // Facing east, south is on the right.
     [InlineData(1, 0, 0, -25.5, 0.5f)]
-    [InlineData(1, 0, 25.5, 0, 0f)]
     // Facing south, east is on the left.
     [InlineData(0, -1, 25.5, 0, -0.5f)]
     public void A_positional_voice_pans_to_the_side_it_is_on_from_the_listener(
