@@ -74,7 +74,7 @@ public static class ScriptCallChecker
 
             // Not and Negate keep their operand's type, so `-1.5` stays Real and a negated
             // constant keeps its family.
-            case QscUnary unary when unary.Operator is QscUnaryOperator.Not or QscUnaryOperator.Negate:
+            case QscUnary unary when unary.Operator is QscUnaryOperator.LogicalNot or QscUnaryOperator.Minus:
                 return TypeOf(unary.Operand, vocabulary);
 
             // This case must stay after the Not/Negate case above, since it catches every
@@ -190,7 +190,7 @@ public static class ScriptCallChecker
             problems.Add(
                 new ScriptCallProblem(
                     native.Name,
-                    Position: -1,
+                    Argument: -1,
                     string.Create(
                         System.Globalization.CultureInfo.InvariantCulture,
                         $"{native.Name} takes {Expected(native)} argument(s), not {arguments.Count}.")));
