@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+
 namespace FentaTec.Core.Audio;
 
 /// <summary>
@@ -23,5 +25,43 @@ public static partial class WaveWriter
         ArgumentNullException.ThrowIfNull(path);
         using var output = File.Create(path);
         Write(output, pcm, sampleRate, channels, bitsPerSample);
+    }
+
+    /// <summary>
+    /// Writes the 44-byte PCM header and then <paramref name="pcm"/>, padded to an even length as
+    /// RIFF chunks are.
+    /// </summary>
+    private static void Write(Stream output, ReadOnlySpan<byte> pcm, int sampleRate, int channels, int bitsPerSample)
+    {
+        ArgumentNullException.ThrowIfNull(output);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(channels);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(bitsPerSample);
+
+        int blockAlign = channels * ((bitsPerSample + 7) / 8);
+        int padding = pcm.Length & 1;
+        Span<byte> header = stackalloc byte[HeaderSize];
+        "RIFF"u8.CopyTo(header);
+        // The RIFF size counts everything after its own eight bytes: the rest of the header, the
+        // samples and the pad byte.
+        BinaryPrimitives.WriteInt32LittleEndian(header[4..], HeaderSize - 8 + pcm.Length + padding);
+        "WAVE"u8.CopyTo(header[8..]);
+        "fmt "u8.CopyTo(header[12..]);
+        BinaryPrimitives.WriteInt32LittleEndian(header[16..], FormatChunkSize);
+        BinaryPrimitives.WriteInt16LittleEndian(header[20..], PcmFormatTag);
+        BinaryPrimitives.WriteInt16LittleEndian(header[22..], (short)channels);
+        BinaryPrimitives.WriteInt32LittleEndian(header[24..], sampleRate);
+        BinaryPrimitives.WriteInt32LittleEndian(header[28..], sampleRate * blockAlign);
+        BinaryPrimitives.WriteInt16LittleEndian(header[32..], (short)blockAlign);
+        BinaryPrimitives.WriteInt16LittleEndian(header[34..], (short)bitsPerSample);
+        "data"u8.CopyTo(header[36..]);
+        BinaryPrimitives.WriteInt32LittleEndian(header[40..], pcm.Length);
+
+        output.Write(header);
+        output.Write(pcm);
+        if (padding != 0)
+        {
+            output.WriteByte(0);
+        }
     }
 }

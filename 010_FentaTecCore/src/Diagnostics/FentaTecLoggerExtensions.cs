@@ -122,4 +122,20 @@ public static partial class FentaTecLoggerExtensions
         [InterpolatedStringHandlerArgument("logger", "category")] ref LogMessageHandler<LogLevelTags.FatalTag> message,
         Exception? exception = null) =>
         Write(logger, category, ref message, exception);
+
+    /// <summary>
+    /// Emits the rendered message at the handler's level; a disabled handler was never rendered
+    /// and writes nothing.
+    /// </summary>
+    private static void Write<TLevel>(
+        IFentaTecLogger logger,
+        string category,
+        ref LogMessageHandler<TLevel> message,
+        Exception? exception)
+        where TLevel : ILogLevelTag
+    {
+        ArgumentNullException.ThrowIfNull(logger);
+        if (!message.IsEnabled) return;
+        logger.Log(LogRecord.Now(TLevel.Level, category, message.ToStringAndClear(), exception));
+    }
 }

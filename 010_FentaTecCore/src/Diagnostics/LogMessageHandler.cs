@@ -17,6 +17,21 @@ public ref struct LogMessageHandler<TLevel> where TLevel : ILogLevelTag
     /// </summary>
     private DefaultInterpolatedStringHandler _builder;
 
+    /// <summary>
+    /// Asks <paramref name="logger"/> whether <typeparamref name="TLevel"/> is on for
+    /// <paramref name="category"/>; only then is a builder sized for the message.
+    /// </summary>
+    public LogMessageHandler(int literalLength, int formattedCount, IFentaTecLogger logger, string category, out bool isEnabled)
+    {
+        ArgumentNullException.ThrowIfNull(logger);
+        isEnabled = logger.IsEnabled(TLevel.Level, category);
+        IsEnabled = isEnabled;
+        if (isEnabled)
+        {
+            _builder = new DefaultInterpolatedStringHandler(literalLength, formattedCount);
+        }
+    }
+
     public bool IsEnabled { get; }
 
     public void AppendLiteral(string value) => _builder.AppendLiteral(value);

@@ -30,7 +30,7 @@ public sealed class GameProfile
     /// Available only when the title's support level is the default one and its data is installed.
     /// </summary>
     public GameAvailability Availability =>
-        Title.Support != default(GameSupport) || !IsInstalled ? GameAvailability.Unavailable : GameAvailability.Available;
+        Title.Support != default(GameAvailability) || !IsInstalled ? GameAvailability.Unavailable : GameAvailability.Available;
 
     /// <summary>Whether the title can actually be played end to end; <see cref="Availability"/>.</summary>
     public bool IsPlayable => Availability == GameAvailability.Available;
