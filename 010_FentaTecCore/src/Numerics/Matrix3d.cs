@@ -43,7 +43,7 @@ public readonly struct Matrix3d
         (float)M21, (float)M22, (float)M23,
         (float)M31, (float)M32, (float)M33);
 
-    public double Determinant =>
+    private double Determinant =>
         (M11 * ((M22 * M33) - (M23 * M32)))
         - (M12 * ((M21 * M33) - (M23 * M31)))
         + (M13 * ((M21 * M32) - (M22 * M31)));

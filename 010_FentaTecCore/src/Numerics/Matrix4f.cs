@@ -129,12 +129,6 @@ public readonly struct Matrix4f : IEquatable<Matrix4f>
         destination[12] = M14; destination[13] = M24; destination[14] = M34; destination[15] = M44;
     }
 
-    public Matrix4f Transposed() => new(
-        M11, M21, M31, M41,
-        M12, M22, M32, M42,
-        M13, M23, M33, M43,
-        M14, M24, M34, M44);
-
     public static Matrix4f operator *(Matrix4f a, Matrix4f b) => new(
         (a.M11 * b.M11) + (a.M12 * b.M21) + (a.M13 * b.M31) + (a.M14 * b.M41),
         (a.M11 * b.M12) + (a.M12 * b.M22) + (a.M13 * b.M32) + (a.M14 * b.M42),

@@ -35,7 +35,7 @@ public readonly struct Quaternion32 : IEquatable<Quaternion32>
         return new Quaternion32(axis.X * sin, axis.Y * sin, axis.Z * sin, MathF.Cos(half));
     }
 
-    public float Length => MathF.Sqrt((X * X) + (Y * Y) + (Z * Z) + (W * W));
+    private float Length => MathF.Sqrt((X * X) + (Y * Y) + (Z * Z) + (W * W));
 
     /// <summary>The quaternion scaled to unit length; a zero quaternion gives the identity.</summary>
     public Quaternion32 Normalized()
