@@ -105,6 +105,57 @@ public sealed partial class UiPainter
 	}
 
 	/// <summary>
+	/// Fills <paramref name="rect"/> with an elliptical gradient through <paramref name="stops"/>, given
+	/// in ascending offset from <paramref name="center"/> (0) out to <paramref name="radius"/> (1).
+	/// Inside the first stop and beyond the last the end colours continue to the rect's edges.
+	/// </summary>
+	public void FillRadialGradient(UiRect rect, UiVec2 center, UiVec2 radius, ReadOnlySpan<UiGradientStop> stops, UiBlend blend = UiBlend.AlphaBlend)
+	{
+		if (stops.Length == 0 || rect.IsEmpty)
+			return;
+		if (stops.Length == 1 || radius.X <= 0f || radius.Y <= 0f)
+		{
+			FillRect(rect, stops[^1].Color, blend);
+			return;
+		}
+
+		// The rings use the same 48 segments as the fill outside the ellipse, so the last ring's
+		// rim meets the outside fill edge to edge.
+		const int segments = 48;
+		PushClip(rect);
+		var previousAt = 0f;
+		var previousColor = stops[0].Color;
+		Span<UiVertex> piece = stackalloc UiVertex[4];
+		for (var i = 0; i <= stops.Length; i++)
+		{
+			var at = i < stops.Length ? Math.Clamp(stops[i].Offset, 0f, 1f) : 1f;
+			var color = i < stops.Length ? stops[i].Color : stops[^1].Color;
+			if (at > previousAt)
+			{
+				var inner = Fade(previousColor);
+				var outer = Fade(color);
+				for (var s = 0; s < segments; s++)
+				{
+					var a0 = s * MathF.Tau / segments;
+					var a1 = (s + 1) * MathF.Tau / segments;
+					piece[0] = Vertex(OnEllipse(a0, previousAt), inner);
+					piece[1] = Vertex(OnEllipse(a0, at), outer);
+					piece[2] = Vertex(OnEllipse(a1, at), outer);
+					piece[3] = Vertex(OnEllipse(a1, previousAt), inner);
+					EmitPolygon(piece, UiImage.None, blend);
+				}
+			}
+			previousAt = MathF.Max(previousAt, at);
+			previousColor = color;
+		}
+		FillOutsideEllipse(rect, center, radius, stops[^1].Color, blend);
+		PopClip();
+
+		UiVec2 OnEllipse(float angle, float at)
+			=> new(center.X + MathF.Cos(angle) * radius.X * at, center.Y + MathF.Sin(angle) * radius.Y * at);
+	}
+
+	/// <summary>
 	/// Shows what is behind the convex <paramref name="path"/> blurred by <paramref name="blurSigma"/>
 	/// and zoomed by <paramref name="zoom"/>, with <paramref name="tint"/> over it — a frosted pane.
 	/// The pane is trimmed to the clip and fades with the current opacity.
