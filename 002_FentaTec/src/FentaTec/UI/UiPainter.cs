@@ -339,13 +339,13 @@ public sealed partial class UiPainter
 		StrokeLine(base_, apex, thickness, color);
 	}
 
-	public UiVec2 DrawLabel(UiFont font, ReadOnlySpan<char> text, UiVec2 topLeft, float sizePx, Bgra32 color, float trackingEm)
-		=> DrawTextTracked(font, text, topLeft, sizePx, color, sizePx * trackingEm);
+	public UiVec2 DrawLabel(UiFont font, ReadOnlySpan<char> text, UiVec2 topLeft, float sizePx, Bgra32 color, float letterSpacing)
+		=> DrawTextTracked(font, text, topLeft, sizePx, color, sizePx * letterSpacing);
 
-	public static float MeasureLabel(UiFont font, ReadOnlySpan<char> text, float sizePx, float trackingEm)
+	public static float MeasureLabel(UiFont font, ReadOnlySpan<char> text, float sizePx, float letterSpacing)
 	{
 		ArgumentNullException.ThrowIfNull(font);
-		var tracking = sizePx * trackingEm;
+		var tracking = sizePx * letterSpacing;
 		var glyphWidth = font.MeasureWidth(text, sizePx);
 		// Tracking is counted between characters only, so n characters add n - 1 gaps, and empty
 		// text adds none.
