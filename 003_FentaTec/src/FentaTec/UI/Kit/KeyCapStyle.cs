@@ -12,5 +12,9 @@ public enum KeyCapStyle
 {
     Header,
     Footer,
-    OnAccent
+    OnAccent,
+    /// <summary>Beside a tab strip in a screen's header; drawn with the header look.</summary>
+    Compact,
+    /// <summary>Inline with small running text, such as a HUD's key hints; drawn with the header look.</summary>
+    Small
 }

@@ -210,18 +210,62 @@ public static class KitDraw
         return rect;
     }
 
-    /// <summary>Draws the theme's glass backdrop panel in a rect; the tint, blur and border default to the theme.</summary>
-    public static void Glass(UiPainter painter, UiTheme theme, UiRect rect, Bgra32? tint = null, float? blur = null, Bgra32? border = null)
+    /// <summary>
+    /// Draws the theme's glass backdrop panel in a rect; the tint, blur and border default to the theme.
+    /// A <paramref name="radius"/> above zero, in interface units, rounds its corners.
+    /// </summary>
+    public static void Glass(UiPainter painter, UiTheme theme, UiRect rect, Bgra32? tint = null, float? blur = null, Bgra32? border = null, float radius = 0f)
     {
         ArgumentNullException.ThrowIfNull(painter);
         ArgumentNullException.ThrowIfNull(theme);
+        var edge = border ?? theme.Border;
+        if (radius > 0f)
+        {
+            Span<UiVec2> outline = stackalloc UiVec2[RoundedCornerPoints * 4];
+            RoundedOutline(rect, painter.Context.Px(radius), outline);
+            painter.DrawBackdrop(outline, painter.Context.Px(blur ?? theme.GlassBlur), tint ?? theme.Panel);
+            if (edge.A > 0)
+                painter.StrokePolygon(outline, painter.Context.Px(1f), edge);
+            return;
+        }
         // The blur is given in interface units and scaled, so the glass reads the same in every
         // mode.
         painter.DrawBackdrop(rect, painter.Context.Px(blur ?? theme.GlassBlur), tint ?? theme.Panel);
-        var edge = border ?? theme.Border;
         // A border with zero alpha skips the stroke entirely.
         if (edge.A > 0)
             painter.StrokeRect(rect, painter.Context.Px(1f), edge);
+    }
+
+    /// <summary>Points on each quarter-circle corner of a rounded glass outline.</summary>
+    private const int RoundedCornerPoints = 6;
+
+    /// <summary>
+    /// Fills <paramref name="points"/> with the convex outline of <paramref name="rect"/> with its
+    /// corners rounded by <paramref name="radius"/> (at most half the shorter side), clockwise from
+    /// the top-left corner.
+    /// </summary>
+    private static void RoundedOutline(UiRect rect, float radius, Span<UiVec2> points)
+    {
+        var r = MathF.Min(radius, MathF.Min(rect.Width, rect.Height) * 0.5f);
+        ReadOnlySpan<UiVec2> centres =
+        [
+            new(rect.X + r, rect.Y + r),
+            new(rect.Right - r, rect.Y + r),
+            new(rect.Right - r, rect.Bottom - r),
+            new(rect.X + r, rect.Bottom - r),
+        ];
+        var n = 0;
+        for (var corner = 0; corner < 4; corner++)
+        {
+            // Each corner sweeps a quarter turn, starting where the previous side ends: the
+            // top-left from π (its left side) to 3π/2 (its top side), and so on clockwise.
+            var start = MathF.PI + (corner * MathF.PI * 0.5f);
+            for (var i = 0; i < RoundedCornerPoints; i++)
+            {
+                var angle = start + (i * MathF.PI * 0.5f / (RoundedCornerPoints - 1));
+                points[n++] = new UiVec2(centres[corner].X + (MathF.Cos(angle) * r), centres[corner].Y + (MathF.Sin(angle) * r));
+            }
+        }
     }
 
     /// <summary>

@@ -134,6 +134,10 @@ public static class KitIcons
                     painter.DrawChevron(center, size, UiDirection.Right, stroke, color);
                     break;
 
+                case KitIcon.ChevronLeft:
+                    painter.DrawChevron(center, size, UiDirection.Left, stroke, color);
+                    break;
+
                 case KitIcon.Microphone:
                     // A rounded mic head, a U-cradle and a stand, in a 24×24 design box.
                     u = size / 24.0f;                 // design units → pixels
@@ -498,6 +502,199 @@ public static class KitIcons
                 Line(11, 10, 13, 10);
                 Line(16, 10, 18, 10);
                 Line(7, 14, 17, 14);
+                break;
+
+            // A lightning stroke, drawn as its closed outline.
+            case KitIcon.Bolt:
+                Line(14, 2, 5, 13.5f);
+                Line(5, 13.5f, 11.5f, 13.5f);
+                Line(11.5f, 13.5f, 10, 22);
+                Line(10, 22, 19, 10.5f);
+                Line(19, 10.5f, 12.5f, 10.5f);
+                Line(12.5f, 10.5f, 14, 2);
+                break;
+
+            case KitIcon.Bookmark:
+                Line(6, 3, 18, 3);
+                Line(18, 3, 18, 21);
+                Line(18, 21, 12, 16);
+                Line(12, 16, 6, 21);
+                Line(6, 21, 6, 3);
+                break;
+
+            // A flag on its pole.
+            case KitIcon.Campaign:
+                Line(6, 2.5f, 6, 21.5f);
+                Line(6, 4, 19, 4);
+                Line(19, 4, 15.5f, 8.5f);
+                Line(15.5f, 8.5f, 19, 13);
+                Line(19, 13, 6, 13);
+                break;
+
+            // A bound book: the spine line runs down its left side.
+            case KitIcon.Catalogue:
+                Box(5, 3, 19, 21);
+                Line(8.5f, 3, 8.5f, 21);
+                Line(11.5f, 8, 16, 8);
+                Line(11.5f, 12, 16, 12);
+                break;
+
+            // A check inside a ring.
+            case KitIcon.Confirmations:
+                Arc(12, 12, 9, 0, 2 * MathF.PI);
+                Line(7.5f, 12.5f, 10.5f, 15.5f);
+                Line(10.5f, 15.5f, 16.5f, 9);
+                break;
+
+            // Two arrows out to opposite corners.
+            case KitIcon.Expand:
+                Line(13.5f, 10.5f, 20, 4);
+                Line(14, 4, 20, 4);
+                Line(20, 4, 20, 10);
+                Line(10.5f, 13.5f, 4, 20);
+                Line(4, 14, 4, 20);
+                Line(4, 20, 10, 20);
+                break;
+
+            case KitIcon.Extras:
+                Box(4, 4, 10.5f, 10.5f);
+                Box(13.5f, 4, 20, 10.5f);
+                Box(4, 13.5f, 10.5f, 20);
+                Box(13.5f, 13.5f, 20, 20);
+                break;
+
+            // A funnel.
+            case KitIcon.Filter:
+                Line(3, 5, 21, 5);
+                Line(21, 5, 14, 13);
+                Line(14, 13, 14, 20);
+                Line(14, 20, 10, 18);
+                Line(10, 18, 10, 13);
+                Line(10, 13, 3, 5);
+                break;
+
+            // Four corner brackets round an empty middle.
+            case KitIcon.Frame:
+                Line(3, 9, 3, 3);
+                Line(3, 3, 9, 3);
+                Line(15, 3, 21, 3);
+                Line(21, 3, 21, 9);
+                Line(21, 15, 21, 21);
+                Line(21, 21, 15, 21);
+                Line(9, 21, 3, 21);
+                Line(3, 21, 3, 15);
+                break;
+
+            case KitIcon.Home:
+                Line(3, 11.5f, 12, 3.5f);
+                Line(12, 3.5f, 21, 11.5f);
+                Line(5.5f, 9.5f, 5.5f, 20);
+                Line(18.5f, 9.5f, 18.5f, 20);
+                Line(5.5f, 20, 18.5f, 20);
+                Box(10, 14, 14, 20);
+                break;
+
+            // An envelope.
+            case KitIcon.Invite:
+                Box(3, 6, 21, 18);
+                Line(3, 6, 12, 13);
+                Line(12, 13, 21, 6);
+                break;
+
+            // A hash: the sign a code is typed after.
+            case KitIcon.InviteCode:
+                Line(10, 4, 8, 20);
+                Line(16, 4, 14, 20);
+                Line(4.5f, 9, 19.5f, 9);
+                Line(4.5f, 15, 19.5f, 15);
+                break;
+
+            case KitIcon.List:
+                Arc(5, 6, 1.2f, 0, 2 * MathF.PI);
+                Arc(5, 12, 1.2f, 0, 2 * MathF.PI);
+                Arc(5, 18, 1.2f, 0, 2 * MathF.PI);
+                Line(9, 6, 20, 6);
+                Line(9, 12, 20, 12);
+                Line(9, 18, 20, 18);
+                break;
+
+            // A clipboard of lines.
+            case KitIcon.MissionList:
+                Box(5, 4, 19, 21);
+                Fill(9, 2.5f, 15, 5.5f);
+                Line(8, 10, 16, 10);
+                Line(8, 14, 16, 14);
+                Line(8, 18, 13, 18);
+                break;
+
+            // The speaker of Sound with a cross where its waves would be.
+            case KitIcon.Mute:
+                Fill(4, 9, 8, 15);
+                painter.FillTriangle(At(8, 9), At(13, 4), At(13, 20), color);
+                painter.FillTriangle(At(8, 9), At(13, 20), At(8, 15), color);
+                Line(15.5f, 9, 21, 15);
+                Line(21, 9, 15.5f, 15);
+                break;
+
+            // An open folder, its front flap tipped forward.
+            case KitIcon.OpenFile:
+                Line(3, 6, 3, 19);
+                Line(3, 6, 9, 6);
+                Line(9, 6, 11, 8);
+                Line(11, 8, 19, 8);
+                Line(19, 8, 19, 11);
+                Line(3, 19, 6, 11);
+                Line(6, 11, 22, 11);
+                Line(22, 11, 18.5f, 19);
+                Line(18.5f, 19, 3, 19);
+                break;
+
+            // Person, set left, with a plus beside it.
+            case KitIcon.ProfilePlus:
+                Arc(9, 7, 3.5f, 0, 2 * MathF.PI);
+                Arc(9, 21, 7.5f, -MathF.PI / 2, MathF.PI / 2);
+                Line(19, 5, 19, 13);
+                Line(15, 9, 23, 9);
+                break;
+
+            // A handheld radio with its aerial.
+            case KitIcon.Radio:
+                Box(7, 8, 17, 21);
+                Line(9.5f, 8, 9.5f, 2.5f);
+                Line(9.5f, 12, 14.5f, 12);
+                Line(9.5f, 15, 14.5f, 15);
+                Line(9.5f, 18, 14.5f, 18);
+                break;
+
+            // A path winding between two end points.
+            case KitIcon.Route:
+                Arc(5.5f, 18, 2.5f, 0, 2 * MathF.PI);
+                Arc(18.5f, 6, 2.5f, 0, 2 * MathF.PI);
+                Line(8, 18, 16, 18);
+                Line(16, 18, 16, 12);
+                Line(16, 12, 8, 12);
+                Line(8, 12, 8, 6);
+                Line(8, 6, 16, 6);
+                break;
+
+            case KitIcon.TriangleRight:
+                painter.FillTriangle(At(8, 5), At(18, 12), At(8, 19), color);
+                break;
+
+            // An arrow rising out of a tray.
+            case KitIcon.Upload:
+                Line(12, 16, 12, 4.5f);
+                painter.DrawChevron(At(12, 7), size * 0.4f, UiDirection.Up, stroke, color);
+                Line(4, 14, 4, 20);
+                Line(4, 20, 20, 20);
+                Line(20, 20, 20, 14);
+                break;
+
+            // A screen on its stand.
+            case KitIcon.Viewport:
+                Box(3, 4, 21, 17);
+                Line(12, 17, 12, 20.5f);
+                Line(8, 20.5f, 16, 20.5f);
                 break;
         }
     }

@@ -6,5 +6,7 @@ namespace FentaTec.UI.Kit;
 public enum VignetteStyle
 {
     Menu,
-    Launcher
+    Launcher,
+    /// <summary>Over the blurred still behind the shell's screens; drawn with the menu's stops.</summary>
+    Backdrop
 }

@@ -363,7 +363,7 @@ public static class GraphicsMenu
                 "Rounds off the flat facets and spikes of the ground near you in I.G.I. Smooth " +
                 "refines it to a two-metre grid, Smoother to one metre. What you stand on is " +
                 "unchanged.",
-                Values: new Dictionary<string, string>
+                Choices: new Dictionary<string, string>
                 {
                     ["0"] = "Off",
                     ["1"] = "Smooth",
@@ -376,7 +376,7 @@ public static class GraphicsMenu
                 "versions. 1 is the original's own distances, which swap small props only a " +
                 "few metres away; each step keeps detail that many times as far, for a little " +
                 "more work per frame.",
-                Minimum: 0.5f),
+                Step: 0.5f),
         ]),
 
         new("NVIDIA",
@@ -390,7 +390,7 @@ public static class GraphicsMenu
                 "Ultra Performance render fewer pixels and rebuild the rest, for more frame " +
                 "rate. Takes the place of Upscaling while on. Needs an NVIDIA RTX GPU and the " +
                 "NVIDIA DLSS download from the launcher.",
-                Values: new Dictionary<string, string>
+                Choices: new Dictionary<string, string>
                 {
                     ["off"] = "Off",
                     ["dlaa"] = "DLAA",
@@ -474,7 +474,7 @@ public static class GraphicsMenu
             "How big the original HUD is drawn. Automatic enlarges it to suit your screen; " +
             "Original draws it at its own size, as the original game does, small and in the " +
             "corners of a large screen.",
-            Values: new Dictionary<string, string>
+            Choices: new Dictionary<string, string>
             {
                 ["0"] = "Automatic",
                 ["1"] = "Original",
@@ -591,7 +591,7 @@ public static class GraphicsMenu
             "How search and destroy's bomb goes off. Original is the original's rocket " +
             "explosion; Enhanced adds its light, shockwave, shake, and the props and walls it " +
             "shatters; Full adds the fireball and the smoke column.",
-            Values: new Dictionary<string, string>
+            Choices: new Dictionary<string, string>
             {
                 ["0"] = "Original",
                 ["1"] = "Enhanced",
@@ -631,7 +631,7 @@ public static class GraphicsMenu
             "that have neither of the first two, and has no ray tracing or DLSS. Changing it " +
             "rebuilds the renderer and puts you back where you were, which takes a few " +
             "seconds.",
-            Values: new Dictionary<string, string>(StringComparer.Ordinal)
+            Choices: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["auto"]   = "Automatic",
                 ["d3d12"]  = "Direct3D 12",
@@ -645,7 +645,7 @@ public static class GraphicsMenu
             "Borderless covers the screen at the desktop's resolution and switches away " +
             "instantly. Fullscreen takes the monitor over at the resolution below. Windowed " +
             "runs in a window that size.",
-            Values: new Dictionary<string, string>(StringComparer.Ordinal)
+            Choices: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["windowed"]   = "Windowed",
                 ["borderless"] = "Borderless",
@@ -692,7 +692,7 @@ public static class GraphicsMenu
             "Language",
             "The language of the game's own text -- mission names and briefings, objectives, " +
             "messages and the mission computer -- read from the game's language folders.",
-            Values: new Dictionary<string, string>(StringComparer.Ordinal)
+            Choices: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["english"] = "English",
                 ["usa"]     = "English (US)",

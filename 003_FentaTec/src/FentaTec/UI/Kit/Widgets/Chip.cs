@@ -63,7 +63,7 @@ public class Chip : UiElement
         var context = painter.Context;
 
         // The glass tile is drawn first so both text runs land on top of it.
-        KitDraw.Glass(painter, Theme, Bounds, UiPalette.Ink.WithAlpha(140), corner: 14f);
+        KitDraw.Glass(painter, Theme, Bounds, UiPalette.Ink.WithAlpha(140), radius: 14f);
 
         var at = new UiVec2(Bounds.X + context.Px(16f), Bounds.Y + context.Px(10f));
         painter.DrawLabel(Theme.Mono, Key.AsSpan(), at, context.Px(KeySize), Theme.TextMuted, 0.24f);

@@ -57,7 +57,7 @@ public class IconButton : Control
 
       case IconButtonStyle.Tile:
         KitDraw.Glass(painter, this.Theme, this.Bounds, UiPalette.Ink.WithAlpha(0x8C), radius: 14,
-          frame: Interpolate.Lerp(UiPalette.White(0.12f), this.Theme.Accent, lit));
+          border: Interpolate.Lerp(UiPalette.White(0.12f), this.Theme.Accent, lit));
         tint = Interpolate.Lerp(this.Theme.Text, this.Theme.Accent, lit);
         break;
 

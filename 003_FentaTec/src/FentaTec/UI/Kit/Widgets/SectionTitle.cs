@@ -32,6 +32,9 @@ public class SectionTitle : UiElement {
         _title = (title ?? string.Empty).ToUpperInvariant();
     }
 
+    /// <summary>A title with no eyebrow; the large style then gives the eyebrow no space.</summary>
+    public SectionTitle(UiTheme theme, string title) : this(theme, string.Empty, title) { }
+
     public string Eyebrow { get => _eyebrow; set => _eyebrow = (value ?? string.Empty).ToUpperInvariant(); }
     public string Title { get => _title; set => _title = (value ?? string.Empty).ToUpperInvariant(); }
 
