@@ -90,7 +90,7 @@ public sealed partial class SoundSystem : IDisposable
 	/// <summary>Plays the named sound as a 3-D voice at a world position in world units.</summary>
 	public AudioVoiceHandle PlayAt(string name, Vector3d positionInUnits,
 		float minimumDistanceInMetres, float maximumDistanceInMetres,
-		SoundCategory category = SoundCategory.Default, float gain = 1f, int priority = 0)
+		SoundCategory category = SoundCategory.Effects, float gain = 1f, int priority = 0)
 	{
 		var parameters = (VoiceParameters.Default with { Category = category, Gain = gain, Priority = priority })
 			.At(ToMetres(positionInUnits), minimumDistanceInMetres, maximumDistanceInMetres);

@@ -76,6 +76,10 @@ public static class TaskEvents
         /// A ref field: every task visited writes into the same caller-owned context.
         /// </summary>
         private readonly ref TEvent _context;
+
+        public EventVisitor(ref TEvent context) => _context = ref context;
+
+        public void Visit(GameTask task) => task.Trigger(ref _context);
     }
 
     private ref partial struct TypedEventVisitor<TEvent> : ITaskVisitor
@@ -83,5 +87,18 @@ public static class TaskEvents
     {
         private readonly TaskType _type;
         private readonly ref TEvent _context;
+
+        public TypedEventVisitor(TaskType type, ref TEvent context)
+        {
+            _type = type;
+            _context = ref context;
+        }
+
+        public void Visit(GameTask task)
+        {
+            // Tasks not placed from a catalog entry have no type, so they are of none.
+            if (task.HasType && task.Type.IsSubtypeOf(_type))
+                task.Trigger(ref _context);
+        }
     }
 }

@@ -1,8 +1,8 @@
-namespace GarnoVik.Engine.Titles;
+namespace FentaTec.Engine.Titles;
 
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Engine.Tasks;
-using GarnoVik.Scripting.Runtime;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Engine.Tasks;
+using FentaTec.Scripting.Runtime;
 
 /// <summary>Where the family's content registers its parts: its girder task types, its native
 /// functions, its script-visible variables, its service singletons, its logger.</summary>
@@ -11,4 +11,4 @@ public sealed record ContentRegistrationContext(
     NativeRegistry Natives,
     ScriptVarRegistry Variables,
     IServiceCollector Services,
-    IGarnoVikLogger Logger);
+    IFentaTecLogger Logger);

@@ -1,10 +1,10 @@
-namespace GarnoVik.Engine.Vfs;
+namespace FentaTec.Engine.Vfs;
 
 using System.Diagnostics.CodeAnalysis;
-using GarnoVik.Core;
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Core.Resources;
-using GarnoVik.Formats.Ilff;
+using FentaTec.Core;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Resources;
+using FentaTec.Formats.Ilff;
 
 /// <summary>The game's virtual file system: every asset is named through it.</summary>
 /// <remarks>
@@ -42,7 +42,7 @@ public sealed class VirtualFileSystem
 
     private const string LogCategory = "Vfs";
 
-    private readonly IGarnoVikLogger _logger;
+    private readonly IFentaTecLogger _logger;
     private readonly Dictionary<string, IFileDevice> _devices =
         new(StringComparer.OrdinalIgnoreCase);
 
@@ -50,7 +50,7 @@ public sealed class VirtualFileSystem
 
     /// <summary>Creates an empty file system.</summary>
     /// <param name="logger">Where mount diagnostics go.</param>
-    public VirtualFileSystem(IGarnoVikLogger? logger = null)
+    public VirtualFileSystem(IFentaTecLogger? logger = null)
     {
         _logger = logger ?? NullLogger.Instance;
     }
