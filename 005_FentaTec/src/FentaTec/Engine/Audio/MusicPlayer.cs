@@ -16,7 +16,7 @@ namespace FentaTec.Engine.Audio;
 /// </para>
 /// <para>
 /// Everything here goes through <see cref="SoundSystem.Play"/>. Music is classed
-/// <see cref="SoundCategory.Background"/>.
+/// <see cref="SoundCategory.Music"/>.
 /// </para>
 /// </remarks>
 public sealed class MusicPlayer
@@ -274,14 +274,16 @@ public sealed class MusicPlayer
     /// </summary>
     private static VoiceParameters Parameters(float gain)
     {
-        VoiceParameters parameters = VoiceParameters.Default;
-        parameters.Category = SoundCategory.Background;
-        // Clamped so a product of fade gain and volume that drifts out of range never reaches the
-        // voice.
-        parameters.Gain = Math.Clamp(gain, 0f, 1f);
-        parameters.Looping = true;
-        // Nothing else should take over from the music.
-        parameters.Priority = int.MaxValue;
+        VoiceParameters parameters = VoiceParameters.Default with
+        {
+            Category = SoundCategory.Music,
+            // Clamped so a product of fade gain and volume that drifts out of range never reaches the
+            // voice.
+            Gain = Math.Clamp(gain, 0f, 1f),
+            Looping = true,
+            // Nothing else should take over from the music.
+            Priority = int.MaxValue,
+        };
         return parameters;
     }
 }

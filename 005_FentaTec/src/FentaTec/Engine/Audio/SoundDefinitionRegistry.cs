@@ -62,7 +62,7 @@ public sealed class SoundDefinitionRegistry : ISoundDefinitionLookup
             DefineSoundNative,
             call => Define(call, SoundDefinitionKind.Sound),
             argumentCount: 0,
-            returnKind: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
 
         natives.RegisterFunction(
             DefineGroupNative,
@@ -74,17 +74,17 @@ public sealed class SoundDefinitionRegistry : ISoundDefinitionLookup
                 return QvmValue.FromInt32(1);
             },
             argumentCount: 0,
-            returnKind: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
         natives.RegisterFunction(
             DefineGraphNative,
             call => Define(call, SoundDefinitionKind.Graph),
             argumentCount: 0,
-            returnKind: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
         natives.RegisterFunction(
             DefineTriggerOnceNative,
             call => Define(call, SoundDefinitionKind.TriggerOnce),
             argumentCount: 0,
-            returnKind: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
     }
 
     /// <summary>Discards every definition and open group</summary>

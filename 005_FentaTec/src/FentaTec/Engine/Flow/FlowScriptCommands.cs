@@ -24,7 +24,7 @@ public sealed class FlowScriptCommands
 
         // Declared with one argument and no return value; the handler returns zero anyway to
         // satisfy the callback signature.
-        symbols.RegisterFunction(RequestEvent, OnRequestEvent, 1, QvmValueKind.Nothing);
+        symbols.RegisterFunction(RequestEvent, OnRequestEvent, 1, QvmValueKind.None);
 
         foreach ((string name, FlowEvent value) in Constants)
         {

@@ -134,7 +134,7 @@ public sealed class FlowTask : GameTask
 
         // A cutscene frame reports Quiet because nothing was rendered here; pause and load report
         // Suspended because they still rendered.
-        LastOutcome = renders ? FrameOutcome.Suspended : FrameOutcome.Quiet;
+        LastOutcome = renders ? FrameOutcome.Suspended : FrameOutcome.SuspendedWithoutRender;
     }
 
     private void RunScheduledFrame(int now)

@@ -94,7 +94,7 @@ public sealed class LevelLoader
         _commands.BeginLoad(false);
         QvmInterpreter vm = new(program, _natives);
         QvmError result = vm.Run();
-        if (result != QvmError.Nothing)
+        if (result != QvmError.None)
         {
             throw new EngineFatalException($"Level_Load(): {scriptPath} faulted with {result}: {vm.ErrorMessage}");
         }

@@ -716,7 +716,7 @@ public sealed class ResourceOverrides : IFileOverlay
         foreach (var entry in contents)
         {
             // Only data entries become overrides. Other kinds of entry are not served as files.
-            if (entry.Kind != IresEntryKind.Data)
+            if (entry.Kind != IresEntryKind.Body)
             {
                 continue;
             }

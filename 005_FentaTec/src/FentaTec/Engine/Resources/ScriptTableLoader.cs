@@ -59,7 +59,7 @@ public static class ScriptTableLoader
 
             QvmInterpreter vm = new(program, natives);
             QvmError result = vm.Run();
-            if (result != QvmError.Nothing)
+            if (result != QvmError.None)
             {
                 throw new EngineFatalException($"{resourceName} faulted with {result}: {vm.ErrorMessage}");
             }

@@ -95,7 +95,7 @@ public static class TaskFieldCatalog
             {
                 QvmIntegerVariable { Size: 1 } => ScriptType.Bool,
                 { ValueType: QvmValueKind.Integer } => ScriptType.Int,
-                { ValueType: QvmValueKind.Real } => ScriptType.Real,
+                { ValueType: QvmValueKind.Float } => ScriptType.Real,
                 { ValueType: QvmValueKind.String } => ScriptType.Text,
                 _ => ScriptType.Any,
             }

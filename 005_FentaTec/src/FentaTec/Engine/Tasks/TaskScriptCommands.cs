@@ -74,7 +74,7 @@ public sealed class TaskScriptCommands
         _taskNewSymbol = symbols.RegisterFunction(
             TaskNew,
             OnTaskNew,
-            argCount: 0,
+            argumentCount: 0,
             returnType: default(QvmValueKind),
             context: parent ?? _tree.Root
         );
@@ -82,7 +82,7 @@ public sealed class TaskScriptCommands
         symbols.RegisterFunction(
             TaskDeclareParameters,
             OnDeclareParameters,
-            argCount: 0,
+            argumentCount: 0,
             returnType: default(QvmValueKind)
         );
     }
@@ -187,7 +187,7 @@ public sealed class TaskScriptCommands
         }
 
         // Parameters begin after id, type name and label.
-        ScriptArgumentReader arguments = new(call, firstArgument: 3);
+        ScriptArgumentReader arguments = new(call, position: 3);
 
         // The type's adapter applies a declared type's parameters; the rest
         // bind their own.

@@ -63,7 +63,7 @@ public sealed class TaskTypeRegistry {
             id = existing.Id;
         }
 
-        var type = new TaskType(id, name, parent, factory);
+        var type = new TaskType(id, name, parent, factory, isDeclarationOnly: false);
         // Read the script parameters off a scratch instance rather than asking for them on the
         // class.
         type.Parameters = ReadCompiledParameters(type);

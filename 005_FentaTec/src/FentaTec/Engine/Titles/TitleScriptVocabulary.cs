@@ -72,8 +72,8 @@ public static class TitleScriptVocabulary
 
             switch (symbol.Kind)
             {
-                case QvmSymbolKind.Native:
-                    vocabulary.AddNative(name, symbol.ParameterCount);
+                case QvmSymbolKind.Function:
+                    vocabulary.AddNative(name, symbol.ArgumentCount);
                     vocabulary.MarkFentaTecOnly(name);
                     break;
                 // Only integer variables become constants. Other variable types, and symbol kinds
@@ -98,6 +98,26 @@ public static class TitleScriptVocabulary
         }
 
         return vocabulary;
+    }
+
+    /// <summary>
+    /// Declares a native a module registers, known only by its name and argument count: its
+    /// parameters and result are <see cref="ScriptType.Any"/>, and a count of 0 (a native that
+    /// reads however many arguments the call carries) accepts any number.
+    /// </summary>
+    private static ScriptVocabulary AddNative(this ScriptVocabulary vocabulary, string name, int argumentCount)
+    {
+        var parameters = new NativeParameter[argumentCount];
+        for (var index = 0; index < parameters.Length; index++)
+        {
+            parameters[index] = new NativeParameter("arg" + (index + 1), ScriptType.Any);
+        }
+
+        return vocabulary.Add([new NativeSignature(name, parameters, ScriptType.Any, NativeEffect.Pure, ScriptContexts.Mission)
+        {
+            Runtime = ScriptRuntime.FentaTec,
+            IsVariadic = argumentCount == 0,
+        }]);
     }
 
     private static (NativeRegistry Natives, TaskTypeRegistry Types) Register(

@@ -100,7 +100,7 @@ public sealed class VirtualFileSystem
         if (name[^1] != ':')
         {
             throw new ArgumentException(
-                $"An alias name ends with '{ResourcePath.DeviceSeparator}', for example 'MISSION:'; got '{alias}'.",
+                $"An alias name ends with '{ResourcePath.NamespaceSeparator}', for example 'MISSION:'; got '{alias}'.",
                 nameof(alias));
         }
 
@@ -313,7 +313,7 @@ public sealed class VirtualFileSystem
             var first = results.Count;
             foreach (var found in device.EnumerateFiles(devicePath, searchPattern))
             {
-                results.Add(device.Name + ResourcePath.DeviceSeparator + found);
+                results.Add(device.Name + ResourcePath.NamespaceSeparator + found);
             }
 
             // Overlay entries are prefixed with this device's name, and only those the device did
@@ -334,7 +334,7 @@ public sealed class VirtualFileSystem
             var first = results.Count;
             foreach (var found in device.EnumerateDirectories(devicePath))
             {
-                results.Add(device.Name + ResourcePath.DeviceSeparator + found);
+                results.Add(device.Name + ResourcePath.NamespaceSeparator + found);
             }
 
             AddLayerEntries(results, first, device, Overlay?.EnumerateDirectories(devicePath));
@@ -345,7 +345,7 @@ public sealed class VirtualFileSystem
 
     private static string DeviceNameOf(string path)
     {
-        var separator = path.IndexOf(ResourcePath.DeviceSeparator, StringComparison.Ordinal);
+        var separator = path.IndexOf(ResourcePath.NamespaceSeparator, StringComparison.Ordinal);
         // Zero is rejected as well as missing, so a path starting with a colon has no device and
         // is fatal.
         if (separator <= 0)
@@ -393,7 +393,7 @@ public sealed class VirtualFileSystem
 
         foreach (var entry in layered)
         {
-            var full = device.Name + ResourcePath.DeviceSeparator + entry;
+            var full = device.Name + ResourcePath.NamespaceSeparator + entry;
             if (present.Add(full))
             {
                 results.Add(full);
