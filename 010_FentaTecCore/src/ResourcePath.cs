@@ -11,6 +11,9 @@ public static class ResourcePath
 
     public const char NamespaceSeparator = ':';
 
+    /// <summary>Separates the variant paths of one alias target, tried in order.</summary>
+    public const char VariantSeparator = ';';
+
     /// <summary>Rewrites backslashes as slashes.</summary>
     public static string Normalize(string name)
     {
