@@ -11,6 +11,11 @@ using NLayer;
 public sealed class MpegAudioStreamReader : IDisposable
 {
     /// <summary>
+    /// The sample width <see cref="ReadFrames"/> returns.
+    /// </summary>
+    public const int OutputBitsPerSample = 16;
+
+    /// <summary>
     /// The stream is kept only so that Dispose can close it when it is owned.
     /// </summary>
     private readonly Stream _stream;
