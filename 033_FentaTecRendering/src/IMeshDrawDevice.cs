@@ -20,8 +20,8 @@ public interface IMeshDrawDevice
         int indexOffset,
         int indexCount,
         in FentaTec.Core.Numerics.Matrix4f modelView,
-        TextureHandle? diffuse,
-        TextureHandle? lightmap,
+        TextureHandle diffuse,
+        TextureHandle lightmap,
         BlendMode blend);
 
     /// <summary>
@@ -32,8 +32,8 @@ public interface IMeshDrawDevice
         MeshHandle mesh,
         ReadOnlySpan<MeshDrawRange> ranges,
         in FentaTec.Core.Numerics.Matrix4f modelView,
-        TextureHandle? diffuse,
-        TextureHandle? lightmap,
+        TextureHandle diffuse,
+        TextureHandle lightmap,
         BlendMode blend);
 
     /// <summary>

@@ -11,14 +11,14 @@ public interface IOcclusionQueryDevice
     /// Allocates one query. Returns null when the backend's query pool is exhausted; the caller
     /// must then draw that conditional record conservatively (drawn) rather than fail.
     /// </summary>
-    OcclusionQueryHandle? CreateOcclusionQuery();
+    OcclusionQueryHandle CreateOcclusionQuery();
 
     /// <summary>
     /// One-frame-old visibility result. Unresolved queries (or a null handle) return true so the
     /// conditional draw is unconditional - never more culled than the game's mask said. Cleared at
     /// each frame's query-reset point.
     /// </summary>
-    bool OcclusionVisible(OcclusionQueryHandle? query);
+    bool OcclusionVisible(OcclusionQueryHandle query);
 
     /// <summary>
     /// Tests one conditional record's triangle-strip bounds into its query, writing depth and
@@ -34,5 +34,5 @@ public interface IOcclusionQueryDevice
         in OcclusionBounds bounds);
 
     /// <summary>Releases a query. Deferred until any frame that issued it has ended, like mesh resources.</summary>
-    void DestroyOcclusionQuery(OcclusionQueryHandle? query);
+    void DestroyOcclusionQuery(OcclusionQueryHandle query);
 }

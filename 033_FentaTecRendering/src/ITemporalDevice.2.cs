@@ -5,7 +5,7 @@ namespace FentaTec.Rendering;
 /// <summary>
 /// Temporal anti-aliasing, history and reconstruction control.
 /// </summary>
-public interface ITemporalDevice
+public partial interface ITemporalDevice
 {
     /// <summary>
     /// Updates lightweight temporal AA settings. Full passes are inert when disabled or when history

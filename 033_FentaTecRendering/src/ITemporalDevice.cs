@@ -5,7 +5,7 @@ using FentaTec.Core.Numerics;
 namespace FentaTec.Rendering;
 
 /// <summary>Capability consumed by the optional temporal user interface.</summary>
-public interface ITemporalDevice
+public partial interface ITemporalDevice
 {
     /// <summary>True when this backend participates in the shared motion-vector/history contract.</summary>
     bool TemporalInterfaceEnabled => false;

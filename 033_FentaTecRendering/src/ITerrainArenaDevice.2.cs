@@ -16,7 +16,7 @@ namespace FentaTec.Rendering;
 /// <see cref="IMapRenderDevice"/>: the software backend implements
 /// none of it.
 /// </summary>
-public interface ITerrainArenaDevice
+public partial interface ITerrainArenaDevice
 {
     /// <summary>
     /// True when <see cref="BeginTerrainArena"/> can accept placements: the mesh and volume
@@ -67,5 +67,5 @@ public interface ITerrainArenaDevice
     /// proved arena keeps its timing. Arena culling costs one list-entry read per band, so
     /// hiding is never a substitute for it.
     /// </remarks>
-    void DrawTerrainBucket(int bucket, TextureHandle? diffuse, BlendMode blend);
+    void DrawTerrainBucket(int bucket, TextureHandle diffuse, BlendMode blend);
 }

@@ -1,7 +1,7 @@
 namespace FentaTec.Rendering;
 
 /// <summary>Optional first-class open-world terrain arena.</summary>
-public interface ITerrainArenaDevice
+public partial interface ITerrainArenaDevice
 {
     /// <summary>Warm opaque draw-list key for a context-owned view.</summary>
     ulong TerrainArenaSetupKey => 0UL;
@@ -11,7 +11,4 @@ public interface ITerrainArenaDevice
 
     /// <summary>Releases a context-owned bucket; future cross-map or far-site use needs no shader recompilation.</summary>
     void ReleaseTerrainBucket(int bucket) { }
-
-    /// <summary>Whether an immutable context snapshot is currently present.</summary>
-    bool TerrainArenaReady(ulong generation) => false;
 }

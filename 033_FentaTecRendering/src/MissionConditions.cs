@@ -1,29 +1,5 @@
 namespace FentaTec.Rendering;
 
-/// <summary>The time of day a mission overrides the level file's hour with.</summary>
-public enum MissionTimeOfDay
-{
-    /// <summary>The level file's hour, whatever it is.</summary>
-    Default,
-    /// <summary>Day.</summary>
-    Day,
-    /// <summary>Night.</summary>
-    Night,
-}
-
-/// <summary>The weather a mission overrides the level file's preference with.</summary>
-public enum MissionWeather
-{
-    /// <summary>The level file's preference, whatever it is.</summary>
-    Default,
-    /// <summary>Clear sky, forced.</summary>
-    Clear,
-    /// <summary>Rain, forced.</summary>
-    Rain,
-    /// <summary>Snow, forced.</summary>
-    Snow,
-}
-
 /// <summary>
 /// Conditions a mission asks for: the time of day, the weather.
 /// </summary>

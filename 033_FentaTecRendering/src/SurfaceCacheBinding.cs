@@ -1,6 +1,5 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Voxels;
 
 namespace FentaTec.Rendering;
 
