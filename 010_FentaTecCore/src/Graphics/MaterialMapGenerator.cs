@@ -31,6 +31,38 @@ namespace FentaTec.Core.Graphics
         public readonly record struct SourceMap(ReadOnlyMemory<Bgra32> Pixels, int Width);
 
         /// <summary>
+        /// Derives the maps of a diffuse texture: its luminance, recentred on 0.5 with a spread of
+        /// <see cref="Options.Relief"/>, is read as the elevation field the normals, roughness and
+        /// occlusion are derived from.
+        /// </summary>
+        public static Maps Generate(ReadOnlySpan<Bgra32> pixels, int width, int height)
+        {
+            ArgumentOutOfRangeException.ThrowIfNegativeOrZero(width);
+            ArgumentOutOfRangeException.ThrowIfNegativeOrZero(height);
+            int count = width * height;
+            if (pixels.Length < count)
+                throw new ArgumentException($"A {width}x{height} map needs {count} pixels, got {pixels.Length}.", nameof(pixels));
+
+            Options options = Options.Default;
+            var elevation = new float[count];
+            for (int i = 0; i < count; i++)
+            {
+                Bgra32 pixel = pixels[i];
+                elevation[i] = (0.2126f * pixel.R + 0.7152f * pixel.G + 0.0722f * pixel.B) / 255f;
+            }
+
+            // A flat image has no spread to scale; it stays flat at 0.5.
+            float mean = ElevationFilters.Sum(elevation) / count;
+            float deviation = MathF.Sqrt(ElevationFilters.SumOfSquaredDeviations(elevation, mean) / count);
+            ElevationFilters.Recentre(elevation, mean, deviation > 1e-6f ? options.Relief / deviation : 0f);
+
+            var (normalX, normalY) = NormalDerivation.DeriveNormal(elevation, width, height, options);
+            float[] roughness = DeriveRoughness(elevation, width, height, options);
+            float[] occlusion = OcclusionDerivation.DeriveOcclusion(elevation, width, height, options);
+            return new Maps(width, height, elevation, normalX, normalY, roughness, occlusion);
+        }
+
+        /// <summary>
         /// Pack derived detail maps into the destination texture.
         /// </summary>
         public static void PackDetail(Maps maps, Span<Bgra32> destination) =>
