@@ -19,34 +19,34 @@ public static class CombatEffectCVars
     /// The muzzle flash's brightness: 1 is the original's.
     /// </summary>
     public static readonly NumericCVar<float> MuzzleFlash = Presets.Define(
-        CVar.Float("r_muzzle_flash", 1.0f, 0.0f, 1.0f, CVarOptions.Client,
+        CVar.Float("r_muzzle_flash", 1.0f, 0.0f, 1.0f, CVarOptions.Archive,
             "Muzzle flash brightness. 1 is the original's, 0 removes it."),
-        low: "1", medium: "0.45", high: "0.45", ultra: "0.45");
+        "1", "0.45", "0.45", "0.45");
 
     /// <summary>
     /// Whether the original's impact dust, surface chips and blood are drawn.
     /// </summary>
     public static readonly BoolCVar ImpactEffects = Presets.Define(
-        CVar.Bool("r_impact_effects", true, CVarOptions.Client,
+        CVar.Bool("r_impact_effects", true, CVarOptions.Archive,
             "Draw the original's impact dust, surface chips and blood."),
-        low: "1", medium: "1", high: "1", ultra: "1");
+        "1", "1", "1", "1");
 
     /// <summary>
     /// The particle bursts at each impact: sparks, dust and debris,
     /// picked by the surface the round struck. 0 turns them off.
     /// </summary>
     public static readonly NumericCVar<float> ImpactParticles = Presets.Define(
-        CVar.Float("r_impact_particles", 1.0f, 0.0f, 2.0f, CVarOptions.Client,
+        CVar.Float("r_impact_particles", 1.0f, 0.0f, 2.0f, CVarOptions.Archive,
             "Particle bursts where rounds land: sparks, dust and debris by surface. 0 turns them off."),
-        low: "0", medium: "1", high: "1", ultra: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Whether rounds leave marks on surfaces.
     /// </summary>
     public static readonly BoolCVar BulletMarks = Presets.Define(
-        CVar.Bool("r_bulletmarks", true, CVarOptions.Client,
+        CVar.Bool("r_bulletmarks", true, CVarOptions.Archive,
             "Draw the marks rounds leave on surfaces."),
-        low: "1", medium: "1", high: "1", ultra: "1");
+        "1", "1", "1", "1");
 
     /// <summary>
     /// How the search and destroy bomb explodes: 0 the original's rocket
@@ -54,15 +54,15 @@ public static class CombatEffectCVars
     /// volumetric fireball.
     /// </summary>
     public static readonly NumericCVar<int> BlastQuality = Presets.Define(
-        CVar.Int("r_blast_quality", 2, 0, 2, CVarOptions.Client,
+        CVar.Int("r_blast_quality", 2, 0, 2, CVarOptions.Archive,
             "The search and destroy bomb's blast: 0 the original's rocket fire, 1 adds light, shockwave, shake and debris, 2 the volumetric fireball."),
-        low: "0", medium: "1", high: "2", ultra: "2");
+        "0", "1", "2", "2");
 
     /// <summary>
     /// How hard the blast shakes the view, 0 to 1.
     /// </summary>
     public static readonly NumericCVar<float> BlastShake = Presets.Define(
-        CVar.Float("r_blast_shake", 1.0f, 0.0f, 1.0f, CVarOptions.Client,
+        CVar.Float("r_blast_shake", 1.0f, 0.0f, 1.0f, CVarOptions.Archive,
             "How hard the bomb's blast shakes the view, 0 to 1. The original's own explosion shake is unaffected."),
-        low: "0", medium: "1", high: "1", ultra: "1");
+        "0", "1", "1", "1");
 }

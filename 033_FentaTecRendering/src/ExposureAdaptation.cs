@@ -38,66 +38,66 @@ public static class ExposureCVars
     /// <summary>The tone map operator.</summary>
     public static readonly EnumCVar<ToneMapOperator> ToneMap =
         Presets.Define<EnumCVar<ToneMapOperator>>(
-            CVar.Choice<ToneMapOperator>("r_tonemap", ToneMapOperator.Neutral, CVarOptions.Archived, "Tone map: none reproduces the original exactly, neutral stays out of the way, aces and agx are filmic."),
-            off: "none", low: "aces", medium: "aces", high: "aces");
+            CVar.Choice<ToneMapOperator>("r_tonemap", ToneMapOperator.Neutral, CVarOptions.Archive, "Tone map: none reproduces the original exactly, neutral stays out of the way, aces and agx are filmic."),
+            "none", "aces", "aces", "aces");
 
     /// <summary>Linear value that maps to display white.</summary>
     public static readonly NumericCVar<float> WhitePoint =
         Presets.Define<NumericCVar<float>>(
-            CVar.Float("r_white_point", 1.1f, 1f, 8f, CVarOptions.Archived, "Linear value that maps to display white. Lower is more contrast; 1 disables the roll-off."),
-            off: "1.1", low: "3", medium: "3", high: "3");
+            CVar.Float("r_white_point", 1.1f, 1f, 8f, CVarOptions.Archive, "Linear value that maps to display white. Lower is more contrast; 1 disables the roll-off."),
+            "1.1", "3", "3", "3");
 
     /// <summary>Scene brightness before tone mapping.</summary>
     public static readonly NumericCVar<float> Exposure =
         Presets.Define<NumericCVar<float>>(
-            CVar.Float("r_exposure", 1.414f, 0.05f, 16f, CVarOptions.Archived, "Scene brightness before tone mapping. Half a stop over the level's own lighting."),
-            off: "1", low: "1.414", medium: "1.414", high: "1.414");
+            CVar.Float("r_exposure", 1.414f, 0.05f, 16f, CVarOptions.Archive, "Scene brightness before tone mapping. Half a stop over the level's own lighting."),
+            "1", "1.414", "1.414", "1.414");
 
     /// <summary>How many stops further auto-exposure may open at night than by day.</summary>
     public static readonly NumericCVar<float> NightAdaptation =
         Presets.Define<NumericCVar<float>>(
-            CVar.Float("r_night_adaptation", 0.4f, 0f, 8f, CVarOptions.Archived, "How many stops further auto-exposure may open at night than by day. Higher reads a night more easily."),
-            off: "0.4", low: "1", medium: "1", high: "1");
+            CVar.Float("r_night_adaptation", 0.4f, 0f, 8f, CVarOptions.Archive, "How many stops further auto-exposure may open at night than by day. Higher reads a night more easily."),
+            "0.4", "1", "1", "1");
 
     /// <summary>
     /// How far into night the scene is, 0 at noon and 1 at midnight - a value, not a setting.
     /// </summary>
     public static readonly NumericCVar<float> Nightfall =
-        CVar.Float("r_nightfall", 0f, 0f, 1f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "How far into night the sun has gone, 0 to 1. Dims the picture; not a setting.");
+        CVar.Float("r_nightfall", 0f, 0f, 1f, CVarOptions.ReadOnly | CVarOptions.None, "How far into night the sun has gone, 0 to 1. Dims the picture; not a setting.");
 
     /// <summary>Lets the time of day run while a mission is played.</summary>
     public static readonly BoolCVar DayNightCycle =
-        CVar.Bool("r_day_night_cycle", false, CVarOptions.Archived, "Let the time of day run while a mission is played; r_day_length says how long a day takes.");
+        CVar.Bool("r_day_night_cycle", false, CVarOptions.Archive, "Let the time of day run while a mission is played; r_day_length says how long a day takes.");
 
     /// <summary>Real minutes the whole day takes while the cycle runs.</summary>
     public static readonly NumericCVar<float> DayLength =
-        CVar.Float("r_day_length", 40f, 0.5f, 720f, CVarOptions.Archived, "How long a whole day takes when the day/night cycle is on, in real minutes.");
+        CVar.Float("r_day_length", 40f, 0.5f, 720f, CVarOptions.Archive, "How long a whole day takes when the day/night cycle is on, in real minutes.");
 
     /// <summary>Which lamps go off by day and come on at dusk - off, outdoors only, or everywhere.</summary>
     public static readonly EnumCVar<LampDaylight> LampDaylight =
-        CVar.Choice<LampDaylight>("r_lamp_daylight", FentaTec.Rendering.LampDaylight.Outdoors, CVarOptions.Archived, "Which lamps go off by day and come on at dusk: off, outdoors or everywhere. Not in the original.");
+        CVar.Choice<LampDaylight>("r_lamp_daylight", FentaTec.Rendering.LampDaylight.Outdoors, CVarOptions.Archive, "Which lamps go off by day and come on at dusk: off, outdoors or everywhere. Not in the original.");
 
     /// <summary>How many stops the running mission's own look moves the exposure at full night.</summary>
     public static readonly NumericCVar<float> MissionNightExposureStops =
-        CVar.Float("r_mission_night_exposure", 0f, -4f, 4f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "How many stops the running mission's own look moves the exposure at full night; not a setting.");
+        CVar.Float("r_mission_night_exposure", 0f, -4f, 4f, CVarOptions.ReadOnly | CVarOptions.None, "How many stops the running mission's own look moves the exposure at full night; not a setting.");
 
     /// <summary>The running mission's own multiple of <c>r_night_adaptation</c>.</summary>
     public static readonly NumericCVar<float> MissionNightAdaptation =
-        CVar.Float("r_mission_night_adaptation", 1f, 0f, 8f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "The running mission's own multiple of r_night_adaptation; not a setting.");
+        CVar.Float("r_mission_night_adaptation", 1f, 0f, 8f, CVarOptions.ReadOnly | CVarOptions.None, "The running mission's own multiple of r_night_adaptation; not a setting.");
 
     /// <summary>How many stops the running mission's own look moves the exposure.</summary>
     public static readonly NumericCVar<float> MissionExposureStops =
-        CVar.Float("r_mission_exposure", 0f, -4f, 4f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "How many stops the running mission's own look moves the exposure; not a setting.");
+        CVar.Float("r_mission_exposure", 0f, -4f, 4f, CVarOptions.ReadOnly | CVarOptions.None, "How many stops the running mission's own look moves the exposure; not a setting.");
 
     /// <summary>
     /// The world's own night cut, ~0.632 unless a file overrides it.
     /// </summary>
     public static readonly NumericCVar<float> AuthoredNightDropFor =
-        CVar.Float("r_authored_night_drop", 0.632f, 0f, 2f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "How much exposure the level's own night takes off at full night; not a setting.");
+        CVar.Float("r_authored_night_drop", 0.632f, 0f, 2f, CVarOptions.ReadOnly | CVarOptions.None, "How much exposure the level's own night takes off at full night; not a setting.");
 
     /// <summary>How dark the level itself says it is, 0 at noon and 1 at midnight - a value, not a setting.</summary>
     public static readonly NumericCVar<float> AuthoredNightfall =
-        CVar.Float("r_authored_nightfall", 0f, 0f, 1f, CVarOptions.ReadOnly | CVarOptions.NonArchived, "How dark the level itself says it is, 0 to 1. Dims the picture; not a setting.");
+        CVar.Float("r_authored_nightfall", 0f, 0f, 1f, CVarOptions.ReadOnly | CVarOptions.None, "How dark the level itself says it is, 0 to 1. Dims the picture; not a setting.");
 
     /// <summary>Hour of day the sun starts a level at, 0-24; -1 follows the level's own authored time.</summary>
     public static readonly NumericCVar<float> TimeOfDay =
@@ -106,8 +106,8 @@ public static class ExposureCVars
     /// <summary>Adapt exposure to the scene's average brightness.</summary>
     public static readonly BoolCVar AutoExposure =
         Presets.Define<BoolCVar>(
-            CVar.Bool("r_autoexposure", false, CVarOptions.Archived, "Adapt exposure to the scene's average brightness over time. Only where a tone map is on."),
-            off: "0", low: "1", medium: "1", high: "1");
+            CVar.Bool("r_autoexposure", false, CVarOptions.Archive, "Adapt exposure to the scene's average brightness over time. Only where a tone map is on."),
+            "0", "1", "1", "1");
 }
 
 /// <summary>

@@ -15,76 +15,76 @@ public static class FlashlightCVars
     /// Presets switch the flashlight off only on low; the other presets keep the default of on.
     /// </summary>
     public static readonly BoolCVar Flashlight = Presets.Define(
-        CVar.Bool("r_flashlight", true, CVarOptions.Saved,
+        CVar.Bool("r_flashlight", true, CVarOptions.Archive,
             "Let the Flashlight key (F) switch on the player's flashlight. Not in the original."),
-        low: "0", medium: "1", high: "1", ultra: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Ranged 0 to 1, so this works as an on/off switch with presets matching the bool above.
     /// </summary>
     public static readonly NumericCVar<int> FlashlightShadows = Presets.Define(
-        CVar.Int("r_flashlight_shadows", 1, 0, 1, CVarOptions.Saved, "Let the flashlight cast shadows."),
-        low: "0", medium: "1", high: "1", ultra: "1");
+        CVar.Int("r_flashlight_shadows", 1, 0, 1, CVarOptions.Archive, "Let the flashlight cast shadows."),
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Low hides the beam in the air; the other presets keep the 0.35 default.
     /// </summary>
     public static readonly NumericCVar<float> FlashlightFog = Presets.Define(
-        CVar.Float("r_flashlight_fog", 0.35f, 0f, 4f, CVarOptions.Saved,
+        CVar.Float("r_flashlight_fog", 0.35f, 0f, 4f, CVarOptions.Archive,
             "How strongly the flashlight's beam shows in the air. 0 hides it."),
-        low: "0", medium: "0.35", high: "0.35", ultra: "0.35");
+        "0", "0.35", "0.35", "0.35");
 
     // These shape the cone itself, not how it is drawn: the same beam in every preset.
-    public static readonly NumericCVar<float> FlashlightIntensity = CVar.Float("r_flashlight_intensity", 18f, 0f, 1000f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightIntensity = CVar.Float("r_flashlight_intensity", 18f, 0f, 1000f, CVarOptions.None,
         "Flashlight strength on its axis at one metre, in the lamps' units.");
 
     /// <summary>
     /// The minimum of 1 m keeps the range positive, which FlashlightLight.IsOn requires.
     /// </summary>
-    public static readonly NumericCVar<float> FlashlightRange = CVar.Float("r_flashlight_range", 300f, 1f, 400f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightRange = CVar.Float("r_flashlight_range", 300f, 1f, 400f, CVarOptions.None,
         "How far the flashlight reaches, in metres.");
 
     /// <summary>
     /// Clamped to 0 to 2, the three named falloffs at its whole-number points.
     /// </summary>
-    public static readonly NumericCVar<float> FlashlightThrow = CVar.Float("r_flashlight_throw", 2f, 0f, 2f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightThrow = CVar.Float("r_flashlight_throw", 2f, 0f, 2f, CVarOptions.None,
         "How well the flashlight carries to its range past 5 m: 0 the inverse square, 1 one over the distance, 2 level to the range.");
 
     // These shape the cone itself, not how it is drawn: the same beam in every preset.
-    public static readonly NumericCVar<float> FlashlightInner = CVar.Float("r_flashlight_inner", 6f, 0.5f, 60f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightInner = CVar.Float("r_flashlight_inner", 6f, 0.5f, 60f, CVarOptions.None,
         "Half-angle of the flashlight's hot core, in degrees.");
 
-    public static readonly NumericCVar<float> FlashlightOuter = CVar.Float("r_flashlight_outer", 16f, 1f, 75f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightOuter = CVar.Float("r_flashlight_outer", 16f, 1f, 75f, CVarOptions.None,
         "Half-angle of the flashlight's main beam, in degrees.");
 
-    public static readonly NumericCVar<float> FlashlightSpill = CVar.Float("r_flashlight_spill", 32f, 1f, 85f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightSpill = CVar.Float("r_flashlight_spill", 32f, 1f, 85f, CVarOptions.None,
         "Half-angle of the flashlight's dim spill, in degrees.");
 
-    public static readonly NumericCVar<float> FlashlightSpillLevel = CVar.Float("r_flashlight_spill_level", 0.05f, 0f, 1f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightSpillLevel = CVar.Float("r_flashlight_spill_level", 0.05f, 0f, 1f, CVarOptions.None,
         "Brightness of the flashlight's spill against its core.");
 
-    public static readonly NumericCVar<float> FlashlightKelvin = CVar.Float("r_flashlight_kelvin", 5800f, 2000f, 10000f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightKelvin = CVar.Float("r_flashlight_kelvin", 5800f, 2000f, 10000f, CVarOptions.None,
         "Flashlight colour temperature in kelvin: 6000 a white LED, 3000 an old bulb.");
 
-    public static readonly NumericCVar<float> FlashlightLens = CVar.Float("r_flashlight_lens", 0.018f, 0f, 0.2f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightLens = CVar.Float("r_flashlight_lens", 0.018f, 0f, 0.2f, CVarOptions.None,
         "Radius of the flashlight's lens in metres; larger softens its shadows.");
 
-    public static readonly NumericCVar<float> FlashlightLag = CVar.Float("r_flashlight_lag", 0.06f, 0f, 0.5f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightLag = CVar.Float("r_flashlight_lag", 0.06f, 0f, 0.5f, CVarOptions.None,
         "How far the flashlight's aim trails the view, as a half-life in seconds. 0 locks it to the view.");
 
-    public static readonly NumericCVar<float> FlashlightSway = CVar.Float("r_flashlight_sway", 1f, 0f, 4f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightSway = CVar.Float("r_flashlight_sway", 1f, 0f, 4f, CVarOptions.None,
         "How much the flashlight sways as the player moves. 0 holds it still.");
 
-    public static readonly NumericCVar<float> FlashlightDust = CVar.Float("r_flashlight_dust", 0.015f, 0f, 0.5f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightDust = CVar.Float("r_flashlight_dust", 0.015f, 0f, 0.5f, CVarOptions.None,
         "Dust density only the flashlight's beam lights, per metre.");
 
     /// <summary>
     /// Unlike its neighbours this is Saved, so the player's choice persists.
     /// </summary>
-    public static readonly NumericCVar<float> FlashlightWear = CVar.Float("r_flashlight_wear", 0.3f, 0f, 1f, CVarOptions.Saved,
+    public static readonly NumericCVar<float> FlashlightWear = CVar.Float("r_flashlight_wear", 0.3f, 0f, 1f, CVarOptions.Archive,
         "How often the flashlight's worn switch chatters before it catches: 0 never, 1 every time.");
 
-    public static readonly NumericCVar<float> FlashlightRig = CVar.Float("r_flashlight_rig", 1f, 0f, 4f, CVarOptions.Default,
+    public static readonly NumericCVar<float> FlashlightRig = CVar.Float("r_flashlight_rig", 1f, 0f, 4f, CVarOptions.None,
         "How much of the flashlight lights the player's hands and gun.");
 }
 

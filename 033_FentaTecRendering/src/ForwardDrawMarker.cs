@@ -31,7 +31,7 @@ public static class ForwardDrawMarker
         if (!firstPerson) return World;
         // Every lighting model except Unlit goes to the studio rig; only Unlit takes the unlit
         // first-person path.
-        return lighting != LightingModel.Unlit ? LitFirstPerson : UnlitFirstPerson;
+        return lighting != LightingModel.Baked ? LitFirstPerson : UnlitFirstPerson;
     }
 
     /// <summary>Whether a marker means this is a studio-lit first-person draw, and should take the rig rather than a world light.</summary>

@@ -17,13 +17,13 @@ public static class GeometryCVars
     public static readonly NumericCVar<int> WorldCull = Presets.Define(
         CVar.Int("r_world_cull", 1, 0, 1, CVarOptions.None,
             "Cull back faces of normal-bearing world meshes, as the original does; interior sectors remain two-sided."),
-        low: "1", balanced: "1", quality: "1", high: "1");
+        "1", "1", "1", "1");
 
     // Terrain detail level: 0 derives it the way retail does, any other value
     // overrides it, and a higher value resolves ground further away.
     public static readonly NumericCVar<int> TerrainDetail = Presets.Define(
         CVar.Int("r_terrain_detail", 0, 0, 600, CVarOptions.Archive, "How far terrain keeps subdividing; 0 derives it as retail does. Higher resolves ground further out."),
-        low: "0", balanced: "220", quality: "320", high: "450");
+        "0", "220", "320", "450");
 
     // Default and minimum: 4096 cached chunks.
     private const int TerrainCacheDefault = 4096;
@@ -34,7 +34,7 @@ public static class GeometryCVars
     /// </summary>
     public static readonly NumericCVar<int> TerrainCache = Presets.Define(
         CVar.Int("r_terrain_cache", TerrainCacheDefault, TerrainCacheDefault, 65536, CVarOptions.Archive, "How many terrain chunks stay uploaded. Sized to a whole turn, so turning back rebuilds nothing."),
-        low: "4096", balanced: "8192", quality: "12288", high: "24576");
+        "4096", "8192", "12288", "24576");
 
     /// <summary>
     /// Smooth the nearest ground: 0 draws it exactly as the map stores it,
@@ -42,7 +42,7 @@ public static class GeometryCVars
     /// </summary>
     public static readonly NumericCVar<int> TerrainSmooth = Presets.Define(
         CVar.Int("r_terrain_smooth", 2, 0, 2, CVarOptions.Archive, "Smooth the nearest ground: 0 draws it as stored, 1 a two-metre grid, 2 a one-metre grid. Visual only."),
-        low: "2", balanced: "2", quality: "2", high: "2");
+        "2", "2", "2", "2");
 
     /// <summary>
     /// How much the smoothed ground rounds off the spikes in it, from 0 to 1:
@@ -51,7 +51,7 @@ public static class GeometryCVars
     /// </summary>
     public static readonly NumericCVar<float> TerrainSmoothRelax = Presets.Define(
         CVar.Float("r_terrain_smooth_relax", 0f, 0, 1, CVarOptions.Archive, "How much the smoothed ground rounds off spikes: 0 passes through every ground height, 1 rounds them off."),
-        low: "0", balanced: "0", quality: "0", high: "0");
+        "0", "0", "0", "0");
 
     /// <summary>
     /// How far, in metres, the smoothed ground may move from the ground the
@@ -59,7 +59,7 @@ public static class GeometryCVars
     /// </summary>
     public static readonly NumericCVar<float> TerrainSmoothLimit = Presets.Define(
         CVar.Float("r_terrain_smooth_limit", 0.3f, 0, 2, CVarOptions.Archive, "The furthest the smoothed ground may move from the ground the player stands on, in metres."),
-        low: "0.3", balanced: "0.3", quality: "0.3", high: "0.3");
+        "0.3", "0.3", "0.3", "0.3");
 
     /// <summary>
     /// GPU visibility queries over terrain batch pages (r_terrain_occlusion).
@@ -67,7 +67,7 @@ public static class GeometryCVars
     /// </summary>
     public static readonly BoolCVar TerrainOcclusion = Presets.Define(
         CVar.Bool("r_terrain_occlusion", false, CVarOptions.Archive, "Cull fully hidden terrain batch pages with asynchronous GPU visibility queries. Opt-in because sparse scenes can cost more to query than they save."),
-        low: "0", balanced: "0", quality: "0", high: "1");
+        "0", "0", "0", "1");
 
     /// <summary>
     /// Draw the original's ground a texture and a pass at a time, as the
@@ -78,6 +78,6 @@ public static class GeometryCVars
     /// <summary>GPU visibility queries over placed objects (r_world_occlusion); off restores draw-everything.</summary>
     public static readonly BoolCVar WorldOcclusion = Presets.Define(
         CVar.Bool("r_world_occlusion", true, CVarOptions.Archive, "Cull placed objects hidden behind walls and hills with asynchronous GPU visibility queries."),
-        low: "1", balanced: "1", quality: "1", high: "1");
+        "1", "1", "1", "1");
 
 }

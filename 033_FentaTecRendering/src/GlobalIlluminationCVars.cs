@@ -18,19 +18,19 @@ public static class GlobalIlluminationCVars
     /// </summary>
     public static readonly BoolCVar GlobalIllumination = Presets.Define(
         CVar.Bool("r_gi", false, CVarOptions.Archive, "Light surfaces from the level's baked probe field instead of a flat ambient term."),
-        low: "0", balanced: "0", quality: "0", high: "0");
+        "0", "0", "0", "0");
 
     // Which object lightmaps the level lights with: 0 the shipped ones, 1 a
     // path-traced bake blended over the shipped ones, 2 the bake alone.
     public static readonly NumericCVar<int> BakedLightmaps = Presets.Define(
         CVar.Int("r_lightmap", 0, 0, 2, CVarOptions.Archive, "Object lightmaps: 0 shipped, 1 path-traced bake over the shipped ones, 2 path-traced bake only."),
-        low: "0", balanced: "0", quality: "0", high: "0");
+        "0", "0", "0", "0");
 
     // How much of the shipped lightmaps the dynamic lighting adds in a level
     // with no outdoors; 0 adds none.
     public static readonly NumericCVar<float> SunlessLightmapShare = Presets.Define(
         CVar.Float("r_lightmap_sunless_share", 0.1f, 0, 1, CVarOptions.Archive, "Share of the shipped object lightmaps the dynamic lighting adds in a level with no outdoors. 0 is none."),
-        low: "0.1", balanced: "0.1", quality: "0.1", high: "0.1");
+        "0.1", "0.1", "0.1", "0.1");
 
     // How much of the shipped lightmaps the dynamic lighting adds at full
     // night; -1 keeps the mission's own look.
@@ -39,7 +39,7 @@ public static class GlobalIlluminationCVars
     // Probe spacing and a scale on the computed irradiance.
     public static readonly NumericCVar<float> GlobalIlluminationSpacing = Presets.Define(
         CVar.Float("r_gi_probe_spacing", 6, 1, 32, CVarOptions.Archive, "Metres between irradiance probes. Finer resolves smaller rooms and takes longer to bake."),
-        low: "6", balanced: "3", quality: "3", high: "3");
+        "6", "3", "3", "3");
 
     /// <summary>
     /// Balanced and above use the maximum of 4, four times what the bake computed. Low keeps 1, but
@@ -47,5 +47,5 @@ public static class GlobalIlluminationCVars
     /// </summary>
     public static readonly NumericCVar<float> GlobalIlluminationIntensity = Presets.Define(
         CVar.Float("r_gi_intensity", 1, 0, 4, CVarOptions.Archive, "How strongly the probe field lights surfaces; 1 is the amount the bake computed."),
-        low: "1", balanced: "4", quality: "4", high: "4");
+        "1", "4", "4", "4");
 }

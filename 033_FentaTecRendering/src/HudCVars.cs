@@ -43,8 +43,8 @@ public static class HudCVars
         CVar.Bool(
             "r_remastered_hud",
             defaultValue: true,
-            description: "Draw the remaster HUD. Off uses IGI1's original health, weapon, action and timer display."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+            help: "Draw the remaster HUD. Off uses IGI1's original health, weapon, action and timer display."),
+        "0", "1", "1", "1");
 
     /// <summary>
     /// The original HUD's magnification: 0 fits it to the screen's height, 1 draws it at its
@@ -53,9 +53,9 @@ public static class HudCVars
     public static readonly NumericCVar<int> RetailHudScale = CVar.Int(
         "hud_retail_scale",
         defaultValue: 0,
-        minValue: 0,
-        maxValue: 8,
-        description:
+        minimum: 0,
+        maximum: 8,
+        help:
             "Magnify the original HUD: 0 fits it to the screen's height, 1 draws it at its own size as the original does.");
 
     /// <summary>
@@ -66,27 +66,27 @@ public static class HudCVars
         CVar.Bool(
             "r_hud_fx",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, project it as on a visor: curvature, fringe, scanlines, glow and hit effects."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>How strong the visor effects are, 0 to 1.</summary>
     public static readonly NumericCVar<float> HudFxIntensity = Presets.Define(
         CVar.Float(
             "r_hud_fx_intensity",
             defaultValue: 1.0f,
-            minValue: 0.0f,
-            maxValue: 1.0f,
-            description: "Strength of the remaster HUD's visor effects, 0 to 1."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+            minimum: 0.0f,
+            maximum: 1.0f,
+            help: "Strength of the remaster HUD's visor effects, 0 to 1."),
+        "0", "1", "1", "1");
 
     /// <summary>How much of the remaster HUD stays up: full, contextual or minimal.</summary>
     public static readonly EnumCVar<HudDensity> HudDensity = Presets.Define(
         CVar.Choice(
             "r_hud_density",
             FentaTec.Rendering.HudDensity.Contextual,
-            description: "How much of the remaster HUD stays up: full, contextual or minimal."),
-        v0: "full", v1: "contextual", v2: "contextual", v3: "contextual");
+            help: "How much of the remaster HUD stays up: full, contextual or minimal."),
+        "full", "contextual", "contextual", "contextual");
 
     /// <summary>
     /// The remaster HUD trails the view a few pixels as it turns, then settles.
@@ -95,9 +95,9 @@ public static class HudCVars
         CVar.Bool(
             "r_hud_sway",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, let it trail the view a few pixels as it turns, then settle."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Say at the top of the screen how far the soldiers are onto the player.
@@ -106,9 +106,9 @@ public static class HudCVars
         CVar.Bool(
             "r_hud_threat",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, say at the top of the screen how far the soldiers are onto you: searching, suspicious, alarm, detected."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// The remaster HUD's crosshair: a clean mark shaped to each kind of weapon, which opens as
@@ -118,9 +118,9 @@ public static class HudCVars
         CVar.Bool(
             "r_crosshair",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, a clean crosshair shaped to each kind of weapon that opens as you fire and turns red over an enemy."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Mark on the crosshair when a round hits and when it kills. Shown in a session whatever
@@ -130,9 +130,9 @@ public static class HudCVars
         CVar.Bool(
             "r_hit_markers",
             defaultValue: true,
-            description:
+            help:
                 "On the crosshair, either display's, a mark when a round hits and a red cross when it kills: soldiers and other players."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Play a tick when a round hits and a deeper one when it kills. Played in a session
@@ -142,18 +142,18 @@ public static class HudCVars
         CVar.Bool(
             "r_hit_sounds",
             defaultValue: true,
-            description:
+            help:
                 "A short tick when a round hits and a deeper one when it kills, in either display: soldiers and other players."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>Show the glint of a hostile sniper's scope on you in the remaster HUD.</summary>
     public static readonly BoolCVar ScopeGlint = Presets.Define(
         CVar.Bool(
             "r_scope_glint",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, a sniper who has you in his sights shows the glint of his scope."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Mark the current objective's place in the level.
@@ -162,9 +162,9 @@ public static class HudCVars
         CVar.Bool(
             "r_world_objective",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, project the current objective onto its place in the level."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Mark usable objects in the world instead of the centred text prompt.
@@ -173,9 +173,9 @@ public static class HudCVars
         CVar.Bool(
             "r_interaction_prompt",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, mark usable objects in the world. Off is the centred text prompt."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// The map computer's layout: the full-screen tactical interface, or off for the retail
@@ -185,9 +185,9 @@ public static class HudCVars
         CVar.Bool(
             "r_computer_tactical",
             defaultValue: true,
-            description:
+            help:
                 "Draw the map computer as the full-screen tactical interface. Off is the retail handheld panel."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// The binocular's lens: on applies the remastered glass-lens transform - tint, bloom and
@@ -197,9 +197,9 @@ public static class HudCVars
         CVar.Bool(
             "r_binocular_lens",
             defaultValue: true,
-            description:
+            help:
                 "Apply the remastered binocular's glass-lens transform (tint, bloom, bezel vignette)."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Glow binocular-detected enemies through walls while the remastered optics are up.
@@ -208,9 +208,9 @@ public static class HudCVars
         CVar.Bool(
             "r_binocular_outline",
             defaultValue: true,
-            description:
+            help:
                 "Glow binocular-detected enemies through walls while the remastered optics are up."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// Draw the binoculars' highlight as a soft outline over a faint fill rather than as a glow.
@@ -219,9 +219,9 @@ public static class HudCVars
         CVar.Bool(
             "r_binocular_silhouette",
             defaultValue: true,
-            description:
+            help:
                 "Draw the binoculars' highlight as a soft outline over a faint fill, rather than as a glow."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// How far, in metres, the remastered binocular detector marks a contact at the default zoom.
@@ -230,11 +230,11 @@ public static class HudCVars
         CVar.Float(
             "r_binocular_range",
             defaultValue: 150.0f,
-            minValue: 50.0f,
-            maxValue: 4000.0f,
-            description:
+            minimum: 50.0f,
+            maximum: 4000.0f,
+            help:
                 "Range, in metres, the remastered binocular detector marks a contact at, at the default zoom."),
-        v0: "150", v1: "150", v2: "150", v3: "150");
+        "150", "150", "150", "150");
 
     /// <summary>
     /// How far, in metres, the remastered binocular detector marks a contact at the tightest zoom.
@@ -243,11 +243,11 @@ public static class HudCVars
         CVar.Float(
             "r_binocular_range_zoomed",
             defaultValue: 250.0f,
-            minValue: 50.0f,
-            maxValue: 4000.0f,
-            description:
+            minimum: 50.0f,
+            maximum: 4000.0f,
+            help:
                 "Range, in metres, the remastered binocular detector marks a contact at, at the tightest zoom."),
-        v0: "250", v1: "250", v2: "250", v3: "250");
+        "250", "250", "250", "250");
 
     /// <summary>
     /// Draw mission messages as tactical cards, off for the retail message block.
@@ -256,9 +256,9 @@ public static class HudCVars
         CVar.Bool(
             "r_messages_tactical",
             defaultValue: true,
-            description:
+            help:
                 "With the remaster HUD, draw mission messages as tactical cards. Off is the retail message block."),
-        v0: "0", v1: "1", v2: "1", v3: "1");
+        "0", "1", "1", "1");
 
     /// <summary>
     /// How red the screen goes when the player is hit, 0 to 1; 1 is the original's strength and
@@ -268,9 +268,9 @@ public static class HudCVars
         CVar.Float(
             "r_damage_flash",
             defaultValue: 0.55f,
-            minValue: 0.0f,
-            maxValue: 1.0f,
-            description:
+            minimum: 0.0f,
+            maximum: 1.0f,
+            help:
                 "How red the screen goes when you are hit. 1 is the original's strength, 0 removes it."),
-        v0: "1", v1: "0.55", v2: "0.55", v3: "0.55");
+        "1", "0.55", "0.55", "0.55");
 }

@@ -96,7 +96,7 @@ public interface IGraphicsDevice : IDisplayDevice, ITextureDevice, IDraw2DDevice
     /// <summary>Draws tracer geometry through the plain mesh path, untextured, blended by style.</summary>
     void DrawTracers(MeshHandle mesh, int indexOffset, int indexCount, in Matrix4f modelView, TracerStyle style, float radiance)
         => DrawMesh(mesh, indexOffset, indexCount, in modelView, TextureHandle.None, TextureHandle.None,
-            style == TracerStyle.Solid ? BlendMode.Alpha : BlendMode.Additive);
+            style == TracerStyle.Retail ? BlendMode.AlphaBlend : BlendMode.Additive);
 
     /// <summary>
     /// The default bodies here and below draw nothing, so a backend that lacks these looks simply

@@ -26,7 +26,7 @@ public static class LocalLightCVars
     /// off.
     /// </summary>
     public static readonly NumericCVar<float> LocalLightScale =
-        Presets.Define(CVar.Float("r_local_light_scale", 0f, 0f, 64f, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Float("r_local_light_scale", 0f, 0f, 64f, CVarOptions.Archive,
             "Strength of the level's detected lamp fixtures as real lights. 0 is off."),
             "0", "6", "6", "6");
 
@@ -35,7 +35,7 @@ public static class LocalLightCVars
     /// walls.
     /// </summary>
     public static readonly NumericCVar<int> LocalLightShadows =
-        Presets.Define(CVar.Int("r_local_light_shadows", 1, 0, 1, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Int("r_local_light_shadows", 1, 0, 1, CVarOptions.Archive,
             "Trace the level's lamps against the world so they cannot light through walls."),
             "0", "1", "1", "1");
 
@@ -54,7 +54,7 @@ public static class LocalLightCVars
     public static readonly NumericCVar<float> LocalLightSource =
         Presets.Define(CVar.Float("r_local_light_source", 0.25f,
             0.02f, 2f,
-            CVarOptions.VisualQuality,
+            CVarOptions.Archive,
             "Largest a fixture is treated as when sampling its shadow. Wider is softer and noisier."),
             "0.25", "0.25", "0.25", "0.25");
 
@@ -62,7 +62,7 @@ public static class LocalLightCVars
     /// further, and leaks.</summary>
     public static readonly NumericCVar<float> LocalLightRange =
         Presets.Define(CVar.Float("r_local_light_range", 3f,
-            0.25f, 8f, CVarOptions.VisualQuality,
+            0.25f, 8f, CVarOptions.Archive,
             "How far a detected lamp reaches, against its derived reach. Higher lights further, and leaks."),
             "3", "3", "3", "3");
 
@@ -71,7 +71,7 @@ public static class LocalLightCVars
     /// their bounce.
     /// </summary>
     public static readonly NumericCVar<int> GlobalIlluminationLamps =
-        Presets.Define(CVar.Int("r_gi_lamps", 1, 0, 1, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Int("r_gi_lamps", 1, 0, 1, CVarOptions.Archive,
             "Detect the level's lamps: emissive fixtures, real lights at each, and their bounce."),
             "1", "1", "1", "1");
 
@@ -81,7 +81,7 @@ public static class LocalLightCVars
     /// </summary>
     public static readonly NumericCVar<float> LampEmissiveScale =
         Presets.Define(CVar.Float("r_lamp_emissive", 1f,
-            0f, 4f, CVarOptions.VisualQuality,
+            0f, 4f, CVarOptions.Archive,
             "How brightly detected lamp geometry glows, against the detected strength. 0 stops it glowing."),
             "1", "1", "1", "1");
 }

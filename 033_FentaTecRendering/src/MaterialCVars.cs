@@ -25,7 +25,7 @@ public static class MaterialCVars
     /// How strongly derived normal and roughness maps are applied; 0 ignores them, 1 is the map.
     /// </summary>
     public static readonly NumericCVar<float> MaterialDetail =
-        Presets.Define(CVar.Float("r_material_detail", 0f, 0f, 2f, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Float("r_material_detail", 0f, 0f, 2f, CVarOptions.Archive,
             "How strongly derived normal and roughness maps are applied; 0 ignores them, 1 is the map."),
             "0", "0", "0.25", "0");
 
@@ -34,7 +34,7 @@ public static class MaterialCVars
     /// below 1 lifts the gloss, above 1 pushes the floor matte.
     /// </summary>
     public static readonly NumericCVar<float> FloorGloss =
-        Presets.Define(CVar.Float("r_floor_gloss", 1f, 0.05f, 2f, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Float("r_floor_gloss", 1f, 0.05f, 2f, CVarOptions.Archive,
             "Roughness multiplier for up-facing surfaces: below 1 floors gloss, above 1 they go matte. 1 is off."),
             "1", "1.25", "1.25", "1.25");
 
@@ -62,7 +62,7 @@ public static class MaterialCVars
     /// the temporal resolve average them.
     /// </summary>
     public static readonly BoolCVar HashedAlpha =
-        Presets.Define(CVar.Bool("r_alpha_hash", false, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Bool("r_alpha_hash", false, CVarOptions.Archive,
             "Dither cut-out edges and let the temporal resolve average them, instead of a hard alpha test."),
             "0", "0", "0", "0");
 
@@ -73,7 +73,7 @@ public static class MaterialCVars
     /// This is the knob that decides how sharp floors hold their grain into the distance.
     /// </remarks>
     public static readonly NumericCVar<int> Anisotropy =
-        Presets.Define(CVar.Int("r_anisotropy", 8, 1, 16, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Int("r_anisotropy", 8, 1, 16, CVarOptions.Archive,
             "Anisotropic filtering ratio; 1 is off. Mostly decides how sharp the ground stays into the distance."),
             "1", "4", "8", "16");
 
@@ -84,7 +84,7 @@ public static class MaterialCVars
     /// Applies to textures loaded afterwards.
     /// </remarks>
     public static readonly BoolCVar PointMips =
-        Presets.Define(CVar.Bool("r_mip_point", false, CVarOptions.VisualQuality,
+        Presets.Define(CVar.Bool("r_mip_point", false, CVarOptions.Archive,
             "Take each texture's nearest mip level instead of blending two, as the original does. Applies to textures loaded afterwards."),
             "1", "0", "0", "0");
 }

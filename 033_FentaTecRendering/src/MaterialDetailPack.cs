@@ -264,7 +264,7 @@ public sealed partial class MaterialDetailPack : IDisposable
                     width, height, mipLevels,
                     TextureFilter.Linear, TextureAddressMode.Repeat)
                 { HoldsData = true },
-                format, chain);
+                format, chain, default, 0, 0);
             // Same order as in AttachPacked: the old owned map is destroyed only after the new one
             // exists.
             Release(diffuse);
@@ -295,6 +295,55 @@ public sealed partial class MaterialDetailPack : IDisposable
     /// resident; a next scene reads anew.
     /// </summary>
     public void ReleaseUnclaimed() => _read.Clear();
+
+    /// <summary>
+    /// Applies up to <paramref name="budget"/> finished background derivations on the
+    /// <b>current</b> thread: each derived map is uploaded, remembered under its name and given
+    /// to every diffuse waiting for it; a failed one is remembered as a miss, so its diffuses keep
+    /// drawing without detail.
+    /// </summary>
+    /// <returns>How many derivations were applied.</returns>
+    public int PumpDerived(int budget)
+    {
+        var applied = 0;
+        while (applied < budget && !_disposed && _derived.TryDequeue(out var result))
+        {
+            applied++;
+            _awaiting.Remove(result.Name, out var waiting);
+            var map = TextureHandle.None;
+            if (result.Error != null)
+            {
+                _logger.Warning(LogCategory, $"Could not derive a detail map for '{result.Name}': {result.Error}");
+            }
+            else
+            {
+                try
+                {
+                    // Same layout as a map loaded from the cache.
+                    var (chain, mipLevels) = LinearMipChain.Build(result.Pixels, result.Width, result.Height);
+                    map = _device.CreateTexture(
+                        new TextureDescription(result.Width, result.Height, mipLevels,
+                            TextureFilter.Linear, TextureAddressMode.Repeat) { HoldsData = true },
+                        chain);
+                }
+                catch (GraphicsDeviceException ex)
+                {
+                    _logger.Warning(LogCategory, $"Derived detail map for '{result.Name}' did not load: {ex.Message}");
+                }
+            }
+            Remember(result.Name, map);
+            if (map.IsValid && waiting != null)
+            {
+                foreach (var diffuse in waiting)
+                {
+                    _device.SetTextureDetail(diffuse, map);
+                }
+            }
+        }
+        // Finished derivations need no more waiting for.
+        _running.RemoveAll(task => task.IsCompleted);
+        return applied;
+    }
 
     /// <summary>
     /// Waits (bounded) for background derivations, then applies the

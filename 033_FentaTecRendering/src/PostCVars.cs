@@ -25,7 +25,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How much a night's dim surfaces lose their colour to a cool night-vision blue. 0 is off."),
         "0", "1", "1", "1");
 
@@ -37,7 +37,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How much of a frame's movement smears; a real shutter is open for part of a frame."),
         "0", "0", "0", "0.5");
 
@@ -48,7 +48,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Edge anti-aliasing strength; 0 turns it off. Spatial, so it never ghosts."),
         "0", "0", "0", "0");
 
@@ -60,7 +60,7 @@ public static class PostCVars
         0.05f,
         0.005f,
         0.5f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Luminance contrast below which a pixel is not treated as an edge."),
         "0.05", "0.33", "0.33", "0.33");
 
@@ -72,7 +72,7 @@ public static class PostCVars
         0f,
         0f,
         2f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How much light spills out of the bright parts of the frame; 0 turns it off."),
         "0", "0.25", "0.35", "0.2");
 
@@ -85,7 +85,7 @@ public static class PostCVars
         1f,
         0f,
         8f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "The brightness a pixel has to pass before it spills; 0 spills everything."),
         "1", "0", "0", "0");
 
@@ -98,7 +98,7 @@ public static class PostCVars
         1f,
         0.25f,
         2f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Contrast, where 1 leaves the picture alone."),
         "1", "1.04", "1.06", "1");
 
@@ -109,7 +109,7 @@ public static class PostCVars
         1f,
         0f,
         2f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Colour saturation, where 1 leaves the picture alone and 0 is greyscale."),
         "1", "1.05", "1.08", "1");
 
@@ -118,7 +118,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How much the corners darken. Every lens does this; its absence reads as rendered."),
         "0", "0.25", "0.3", "0.4");
 
@@ -130,7 +130,7 @@ public static class PostCVars
         0f,
         0f,
         0.2f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Film grain, an artistic effect. Banding is handled by the resolve's own one-step dither."),
         "0", "0", "0", "0");
 
@@ -143,7 +143,7 @@ public static class PostCVars
         0f,
         0f,
         8f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Lens colour fringing at the corners, in pixels. Zero in the middle however high it is."),
         "0", "0", "0.8", "0");
 
@@ -155,7 +155,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How much of the mission's authored colour grade to apply; 0 turns it off."),
         "0", "0.5", "0.75", "0");
 
@@ -174,7 +174,7 @@ public static class PostCVars
         0f,
         0f,
         1f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "Restores local contrast lost to temporal accumulation and upsampling."),
         "0", "0.1", "0.15", "0");
 
@@ -187,7 +187,7 @@ public static class PostCVars
         1f,
         0f,
         2f,
-        CVarOptions.Persist,
+        CVarOptions.Archive,
         "How strongly light shafts radiate from the sun when it is on screen; 0 is off."),
         "0", "0.5", "0.8", "1");
 }

@@ -6,6 +6,12 @@ namespace FentaTec.Rendering;
 /// </summary>
 public static class QuadIndices
 {
+    /// <summary>The vertices one quad takes in the vertex stream.</summary>
+    public const int VerticesPerQuad = 4;
+
+    /// <summary>The indices one quad takes: two triangles.</summary>
+    public const int IndicesPerQuad = 6;
+
     /// <summary>
     /// Returns six indices per quad, two triangles over its four vertices; zero quads gives an
     /// empty array. A quad count of 1 yields 0,1,2, 0,2,3.

@@ -22,14 +22,14 @@ public static class RayTracingCVars
     /// </summary>
     public static readonly BoolCVar HardwareRayTracing = Presets.Define(CVar.Bool(
         "r_rt", true,
-        description:
+        help:
         "Trace with the hardware ray query (1) or the software distance field (0). Toggle live to compare."),
         "1", "1", "1", "1");
 
     /// <summary>Which shadows take the traced value rather than the cascaded map.</summary>
     public static readonly BoolCVar TracedSunShadows = Presets.Define(CVar.Bool(
         "r_rt_shadows", true,
-        description:
+        help:
         "Trace the sun's shadow rather than reading the cascaded map. Needs r_rt; toggle live to compare."),
         "1", "1", "1", "1");
 
@@ -39,13 +39,13 @@ public static class RayTracingCVars
     /// </summary>
     public static readonly BoolCVar TracedLampShadows = Presets.Define(CVar.Bool(
         "r_rt_lights", true,
-        description:
+        help:
         "Trace the lamps' shadow so they cannot light through off-screen walls. Needs r_rt; toggle live."),
         "1", "1", "1", "1");
 
     public static readonly BoolCVar TracedReflections = Presets.Define(CVar.Bool(
         "r_rt_reflections", true,
-        description:
+        help:
         "Trace reflections against the world for what the screen cannot show. Needs r_rt; toggle live."),
         "1", "1", "1", "1");
 
@@ -64,7 +64,7 @@ public static class RayTracingCVars
     /// axis.
     /// </summary>
     public static readonly NumericCVar<int> DistanceFieldResolution = Presets.Define(CVar.Int(
-        "r_sdf_resolution", 32, min: 8, max: 128,
+        "r_sdf_resolution", 32, minimum: 8, maximum: 128,
         CVarOptions.Archive,
         "Voxels along the longest axis of each model's distance field."),
         "32", "32", "40", "46");
@@ -84,7 +84,7 @@ public static class RayTracingCVars
     /// traced world there. Allowed range is 0 to 4000.
     /// </summary>
     public static readonly NumericCVar<float> TracedWorldRadius = Presets.Define(CVar.Float(
-        "r_rt_world_radius", 300f, min: 0f, max: 4000f,
+        "r_rt_world_radius", 300f, minimum: 0f, maximum: 4000f,
         CVarOptions.Archive,
         "How far behind or beside the camera geometry still enters the traced world, in metres."),
         "0", "150", "300", "300");
@@ -93,7 +93,7 @@ public static class RayTracingCVars
     /// crude one. Higher sends more models to the crude distance fields: cheaper to march, a
     /// blobbier silhouette. Lower keeps more triangles, and with them the shape.</summary>
     public static readonly NumericCVar<float> TracedWorldAngle = Presets.Define(CVar.Float(
-        "r_rt_world_angle", 1f, min: 0.01f, max: 45f,
+        "r_rt_world_angle", 1f, minimum: 0.01f, maximum: 45f,
         CVarOptions.Archive,
         "Projected angle, in degrees, under which distant geometry is left out of the traced world."),
         "1", "1", "1", "1");

@@ -19,7 +19,7 @@ public static class ReconstructionCVars
     public static readonly NumericCVar<float> RenderScale = Presets.Define(CVar.Float(
         "r_scale", 1f, 0.5f, 2f,
         CVarOptions.Archive,
-        description:
+        help:
         "Render resolution as a fraction of the window: below 1 is faster, above 1 is supersampled."),
         "1", "0.7", "0.85", "1");
 
@@ -30,12 +30,12 @@ public static class ReconstructionCVars
     public static readonly NumericCVar<float> ThinGeometry = Presets.Define(CVar.Float(
         "r_thin_geometry", 0.75f, 0f, 1f,
         CVarOptions.Archive,
-        description: "How strongly the temporal pass holds on to sub-pixel geometry such as fence wire."),
+        help: "How strongly the temporal pass holds on to sub-pixel geometry such as fence wire."),
         "0", "0.75", "0.75", "0.75");
 
     public static readonly NumericCVar<float> TemporalHistorySamples = Presets.Define(CVar.Float(
         "r_upscale_samples", 32f, 1f, 256f,
-        description: "How many frames' worth of samples each temporal history texel may accumulate."),
+        help: "How many frames' worth of samples each temporal history texel may accumulate."),
         "32", "32", "32", "32");
 
     /// <summary>
@@ -43,7 +43,7 @@ public static class ReconstructionCVars
     /// auto.
     /// </summary>
     public static readonly NumericCVar<int> UpscaleHistory = Presets.Define(CVar.Int(
-        "r_upscale_history", 0, min: 0, max: 2,
+        "r_upscale_history", 0, minimum: 0, maximum: 2,
         CVarOptions.Archive,
         "Temporal upscaler history per rendered pixel: 0 = auto (1 at native, 2 when upscaling), 1 or 2 to force."),
         "0", "0", "0", "0");
@@ -55,7 +55,7 @@ public static class ReconstructionCVars
     public static readonly NumericCVar<float> TemporalFeedback = Presets.Define(CVar.Float(
         "r_taa", 1f, 0.02f, 1f,
         CVarOptions.Archive,
-        description: "Temporal anti-aliasing: share of the pixel taken from this frame. 1 turns it off."),
+        help: "Temporal anti-aliasing: share of the pixel taken from this frame. 1 turns it off."),
         "1", "0.1", "0.1", "0.1");
 
     /// <summary>
@@ -65,7 +65,7 @@ public static class ReconstructionCVars
     public static readonly NumericCVar<float> TemporalSharpening = Presets.Define(CVar.Float(
         "r_taa_sharpen", 0.25f, 0f, 1f,
         CVarOptions.Archive,
-        description: "How much of the temporal history's resampling blur is sharpened back out."),
+        help: "How much of the temporal history's resampling blur is sharpened back out."),
         "0.25", "0.7", "0.7", "0.7");
 
     /// <summary>

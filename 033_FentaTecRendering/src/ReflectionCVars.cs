@@ -22,9 +22,9 @@ public static class ReflectionCVars
     /// default and the lowest preset.
     /// </summary>
     public static readonly NumericCVar<int> Reflections = Presets.Define(CVar.Int(
-        "r_ssr", 0, min: 0, max: 256,
+        "r_ssr", 0, minimum: 0, maximum: 256,
         CVarOptions.Archive,
-        description:
+        help:
         "Screen-space reflection: steps per marched ray, and 0 not to march. Unused on a frame that traces."),
         "0", "32", "48", "64");
 
@@ -34,7 +34,7 @@ public static class ReflectionCVars
     public static readonly NumericCVar<float> ReflectionIntensity = Presets.Define(CVar.Float(
         "r_ssr_intensity", 1f, 0f, 2f,
         CVarOptions.Archive,
-        description: "How strongly surfaces reflect; 1 is the physical amount."),
+        help: "How strongly surfaces reflect; 1 is the physical amount."),
         "1", "1.7", "1.7", "1.7");
 
     // The screen march's own cut-off, kept apart from r_rt_reflection_roughness so one pipeline's
@@ -52,7 +52,7 @@ public static class ReflectionCVars
     public static readonly NumericCVar<float> TracedReflectionMaxRoughness = Presets.Define(CVar.Float(
         "r_rt_reflection_roughness", 0.6f, 0f, 1f,
         CVarOptions.Archive,
-        description:
+        help:
         "Roughest surface a traced reflection ray is fired for. Separate from r_ssr_max_roughness."),
         "0.6", "0.6", "0.6", "0.6");
 
@@ -62,7 +62,7 @@ public static class ReflectionCVars
     public static readonly NumericCVar<float> TracedReflectionClamp = Presets.Define(CVar.Float(
         "r_rt_reflection_clamp", 50f, 0f, 1000f,
         CVarOptions.Archive,
-        description: "Ceiling on one traced reflection ray's radiance; stops a bright hit reading as a firefly."),
+        help: "Ceiling on one traced reflection ray's radiance; stops a bright hit reading as a firefly."),
         "50", "50", "50", "50");
 
     /// <summary>
@@ -70,9 +70,9 @@ public static class ReflectionCVars
     ///     array.
     /// </summary>
     public static readonly NumericCVar<int> ReflectionTexture = Presets.Define(CVar.Int(
-        "r_reflection_texture", 128, min: 64, max: 256,
+        "r_reflection_texture", 128, minimum: 64, maximum: 256,
         CVarOptions.Archive,
-        description: "Texels square per texture in the traced reflection's albedo array (67 MB at 128, 268 MB at 256)."),
+        help: "Texels square per texture in the traced reflection's albedo array (67 MB at 128, 268 MB at 256)."),
         "64", "128", "128", "256");
 
     /// <summary>
@@ -82,6 +82,6 @@ public static class ReflectionCVars
     public static readonly NumericCVar<float> GlassReflection = Presets.Define(CVar.Float(
         "r_glass_reflection", 1f, 0f, 8f,
         CVarOptions.Archive,
-        description: "How much of a window pane's reflection reaches the picture; multiplies the Fresnel share."),
+        help: "How much of a window pane's reflection reaches the picture; multiplies the Fresnel share."),
         "1", "1", "1", "1");
 }

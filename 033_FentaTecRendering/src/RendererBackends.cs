@@ -15,7 +15,7 @@ public static class RendererBackends
     {
         // Default is resolved before the platform check, so its result is checked the same way as
         // an explicit choice.
-        var resolved = choice == RendererBackend.Default ? Default : choice;
+        var resolved = choice == RendererBackend.Auto ? Default : choice;
         // Choosing D3D12 off Windows gives Vulkan.
         return resolved == RendererBackend.D3D12 && !OperatingSystem.IsWindows() ? Default : resolved;
     }

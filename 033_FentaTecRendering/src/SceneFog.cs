@@ -39,7 +39,7 @@ public readonly record struct SceneFog(Vector3f Colour, float DensityPerMetre)
     new(new(Math.Clamp(colour.X, 0f, 1f), Math.Clamp(colour.Y, 0f, 1f), Math.Clamp(colour.Z, 0f, 1f)), DensityFor(amount, unitsPerMetre));
 
   /// <summary>Returns the fog target colour for the blend mode; additive blends fade towards black.</summary>
-  public Vector3f ColourFor(BlendMode blend) => blend is BlendMode.Additive or BlendMode.AdditiveAlpha or BlendMode.AdditiveAdd ? default : Colour;
+  public Vector3f ColourFor(BlendMode blend) => blend is BlendMode.Additive or BlendMode.AddColour ? default : Colour;
 
   /// <summary>Returns a blend-independent or half-scene target colour.</summary>
   public Vector3f ColourFor(BlendMode blend, FogTarget target) => target switch

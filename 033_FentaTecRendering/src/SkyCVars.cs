@@ -20,87 +20,87 @@ public static class SkyCVars
     public static readonly NumericCVar<float> PaintedSky = CVar.Float(
         name: "r_painted_sky",
         defaultValue: -1f,
-        min: -1f,
-        max: 1f,
-        options: CVarOptions.None,
-        description: "Share of the level's painted sky kept over the atmosphere, 0 " +
+        minimum: -1f,
+        maximum: 1f,
+        flags: CVarOptions.None,
+        help: "Share of the level's painted sky kept over the atmosphere, 0 " +
                      "to 1; -1 (the default) is the mission's own look.");
 
     /// <summary>Skylight brightness the GI fill sees; 1 is the level's own ambient. Lifts outdoor and window-lit surfaces.</summary>
     public static readonly NumericCVar<float> SkyLight = Presets.Define(
-        CVar.Float("r_sky_light", 3.0f, min: 0.0f, max: 16.0f,
-            options: CVarOptions.Graphics,
-            description: "Skylight brightness the GI fill sees; 1 is the level's own ambient. Lifts outdoor and window-lit surfaces."),
-        minimal: "3", low: "1", medium: "1", high: "1");
+        CVar.Float("r_sky_light", 3.0f, minimum: 0.0f, maximum: 16.0f,
+            flags: CVarOptions.Archive,
+            help: "Skylight brightness the GI fill sees; 1 is the level's own ambient. Lifts outdoor and window-lit surfaces."),
+        "3", "1", "1", "1");
 
     /// <summary>Sun source intensity used to generate the atmospheric sky and its diffuse irradiance.</summary>
     public static readonly NumericCVar<float> AtmosphereSunScale = Presets.Define(
-        CVar.Float("r_atmosphere_sun_scale", 1.0f, min: 0.0f, max: 16.0f,
-            options: CVarOptions.Graphics,
-            description: "Sun source intensity used to generate the atmospheric sky and its diffuse irradiance."),
-        minimal: "1", low: "7", medium: "7", high: "7");
+        CVar.Float("r_atmosphere_sun_scale", 1.0f, minimum: 0.0f, maximum: 16.0f,
+            flags: CVarOptions.Archive,
+            help: "Sun source intensity used to generate the atmospheric sky and its diffuse irradiance."),
+        "1", "7", "7", "7");
 
     /// <summary>How much of the moon's light the night sky scatters, which is what fills a night's shadows.</summary>
     public static readonly NumericCVar<float> NightSkyScale = Presets.Define(
-        CVar.Float("r_night_sky", 0.02f, min: 0.0f, max: 1.0f,
-            options: CVarOptions.Graphics,
-            description: "How much of the moon's light the night sky scatters, which is what fills a night's shadows."),
-        minimal: "0.02", low: "1", medium: "1", high: "1");
+        CVar.Float("r_night_sky", 0.02f, minimum: 0.0f, maximum: 1.0f,
+            flags: CVarOptions.Archive,
+            help: "How much of the moon's light the night sky scatters, which is what fills a night's shadows."),
+        "0.02", "1", "1", "1");
 
     /// <summary>A mission's own multiple of <see cref="Moonlight"/>; not a setting.</summary>
     public static readonly NumericCVar<float> MissionMoonlight = CVar.Float(
         name: "r_mission_moonlight",
         defaultValue: 1f,
-        min: 0f,
-        max: 8f,
-        options: CVarOptions.Rule,
-        description: "The running mission's own multiple of r_moonlight; not a setting.");
+        minimum: 0f,
+        maximum: 8f,
+        flags: CVarOptions.None,
+        help: "The running mission's own multiple of r_moonlight; not a setting.");
 
     /// <summary>A mission's own multiple of <see cref="NightSkyScale"/>; not a setting.</summary>
     public static readonly NumericCVar<float> MissionNightSky = CVar.Float(
         name: "r_mission_night_sky",
         defaultValue: 1f,
-        min: 0f,
-        max: 8f,
-        options: CVarOptions.Rule,
-        description: "The running mission's own multiple of r_night_sky; not a setting.");
+        minimum: 0f,
+        maximum: 8f,
+        flags: CVarOptions.None,
+        help: "The running mission's own multiple of r_night_sky; not a setting.");
 
     /// <summary>The night sky's own faint glow, which lights a moonless night. 0 is off.</summary>
     public static readonly NumericCVar<float> NightAirglow = Presets.Define(
-        CVar.Float("r_night_airglow", 0.0005f, min: 0.0f, max: 1.0f,
-            options: CVarOptions.Graphics,
-            description: "The night sky's own faint glow, which lights a moonless night. 0 is off."),
-        minimal: "0.0005", low: "0.0005", medium: "0.0005", high: "0.0005");
+        CVar.Float("r_night_airglow", 0.0005f, minimum: 0.0f, maximum: 1.0f,
+            flags: CVarOptions.Archive,
+            help: "The night sky's own faint glow, which lights a moonless night. 0 is off."),
+        "0.0005", "0.0005", "0.0005", "0.0005");
 
     /// <summary>A mission's own multiple of <see cref="NightAirglow"/> at full night; not a setting.</summary>
     public static readonly NumericCVar<float> MissionNightGlow = CVar.Float(
         name: "r_mission_night_glow",
         defaultValue: 1f,
-        min: 0f,
-        max: 32f,
-        options: CVarOptions.Rule,
-        description: "The running mission's own multiple of r_night_airglow at full night; not a setting.");
+        minimum: 0f,
+        maximum: 32f,
+        flags: CVarOptions.None,
+        help: "The running mission's own multiple of r_night_airglow at full night; not a setting.");
 
     /// <summary>Draw the stars, the Milky Way and the moon's disc in a night sky.</summary>
     public static readonly BoolCVar Stars = Presets.Define(
         CVar.Bool("r_stars", false,
-            options: CVarOptions.Graphics,
-            description: "Draw the stars, the Milky Way and the moon's disc in a night sky."),
-        minimal: "0", low: "1", medium: "1", high: "1");
+            flags: CVarOptions.Archive,
+            help: "Draw the stars, the Milky Way and the moon's disc in a night sky."),
+        "0", "1", "1", "1");
 
     /// <summary>How strongly the moon lights the world; 0 leaves only the night sky's fill. A mission's look may scale it.</summary>
     public static readonly NumericCVar<float> Moonlight = Presets.Define(
-        CVar.Float("r_moonlight", 0.1f, min: 0.0f, max: 8.0f,
-            options: CVarOptions.Graphics,
-            description: "How strongly the moon lights the world; 0 leaves only the night sky's fill. A mission's look may scale it."),
-        minimal: "0.1", low: "4", medium: "4", high: "4");
+        CVar.Float("r_moonlight", 0.1f, minimum: 0.0f, maximum: 8.0f,
+            flags: CVarOptions.Archive,
+            help: "How strongly the moon lights the world; 0 leaves only the night sky's fill. A mission's look may scale it."),
+        "0.1", "4", "4", "4");
 
     /// <summary>How bright the moon's disc and halo are drawn; 0 hides it. Does not change the moonlight.</summary>
     public static readonly NumericCVar<float> MoonBrightness = Presets.Define(
-        CVar.Float("r_moon_brightness", 1f, min: 0.0f, max: 4.0f,
-            options: CVarOptions.Graphics,
-            description: "How bright the moon's disc and halo are drawn; 0 hides it. Does not change the moonlight."),
-        minimal: "1", low: "1", medium: "1", high: "1");
+        CVar.Float("r_moon_brightness", 1f, minimum: 0.0f, maximum: 4.0f,
+            flags: CVarOptions.Archive,
+            help: "How bright the moon's disc and halo are drawn; 0 hides it. Does not change the moonlight."),
+        "1", "1", "1", "1");
 
     /// <summary>
     /// This product is not clamped to r_night_sky's maximum of 1. The preset value 1 times a

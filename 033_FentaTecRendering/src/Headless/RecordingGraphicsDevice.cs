@@ -352,10 +352,10 @@ public sealed class RecordingGraphicsDevice : IGraphicsDevice
     public bool IsRecording { get; set; } = true;
 
     public GraphicsCapabilities Capabilities { get; } = new(
-        MajorVersion: 2,
+        TextureUnits: 2,
         MaxTextureSize: 4096,
-        SupportsLighting: true,
-        RendererName: "recording")
+        SupportsNonPowerOfTwoTextures: true,
+        Renderer: "recording")
     {
         SupportsSceneCapture = true,
         SupportsFloatRenderTargets = true,
