@@ -70,12 +70,12 @@ public readonly struct IlsfHeader : IEquatable<IlsfHeader>
     /// <summary>
     /// Gets a value indicating whether the payload is IMA ADPCM.
     /// </summary>
-    public bool IsAdpcm => Format is IlsfFormat.Adpcm or IlsfFormat.StreamedAdpcm;
+    public bool IsAdpcm => Format is IlsfFormat.ResidentAdpcm or IlsfFormat.StreamedAdpcm;
 
     /// <summary>
     /// Gets a value indicating whether the sound is played back streaming its payload in blocks.
     /// </summary>
-    public bool IsStreamed => Format is IlsfFormat.Streamed or IlsfFormat.StreamedAdpcm;
+    public bool IsStreamed => Format is IlsfFormat.StreamedPcm or IlsfFormat.StreamedAdpcm;
 
     /// <summary>
     /// Gets the byte width of one decoded sample frame: one sample per channel.
@@ -190,7 +190,7 @@ public readonly struct IlsfHeader : IEquatable<IlsfHeader>
         var format = (IlsfFormat)rawFormat;
         // ADPCM always decodes to 16-bit samples, so BlockAlign and DecodedByteCount are correct
         // only when the header says 16.
-        if (format is IlsfFormat.Adpcm or IlsfFormat.StreamedAdpcm && bitsPerSample != 16)
+        if (format is IlsfFormat.ResidentAdpcm or IlsfFormat.StreamedAdpcm && bitsPerSample != 16)
         {
             throw new IlsfFormatException(
                 $"An ADPCM ILSF sound must declare 16-bit samples, found {bitsPerSample}.");

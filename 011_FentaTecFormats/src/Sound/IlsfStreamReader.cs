@@ -5,6 +5,11 @@ namespace FentaTec.Formats.Sound;
 /// </summary>
 public sealed class IlsfStreamReader : IDisposable
 {
+    /// <summary>
+    /// The sample width <see cref="ReadFrames"/> returns, whatever the storage format.
+    /// </summary>
+    public const int OutputBitsPerSample = 16;
+
     private readonly Stream _stream;
     private readonly bool _leaveOpen;
     private readonly long _payloadStart;

@@ -1,7 +1,6 @@
 namespace FentaTec.Formats.World;
 
 using System.Buffers.Binary;
-using FentaTec.Core.Formats;
 
 /// <summary>
 /// Rewrites a terrain octree: edited command blocks are appended to the
