@@ -75,8 +75,8 @@ public sealed record AssetFormatProfile
         Collision = new CollisionLayout(8, 16, 12, 24, 4, 8),
         MeshVertexLayouts = [
             new MeshVertexLayout(0, 32, 12, 24),
-            new MeshVertexLayout(1, 40, 12, 24, UvOffset: 32),
-            new MeshVertexLayout(3, 40, 12, 24, UvOffset: 32),
+            new MeshVertexLayout(1, 40, 12, 24, LightmapUvOffset: 32),
+            new MeshVertexLayout(3, 40, 12, 24, LightmapUvOffset: 32),
         ],
         MeshHeaderCountsBaseVertices = false,
         DrawRecordStorage = MeshDrawRecordStorage.InlineIndices, AttachmentStride = 68, AttachmentBoneOffset = 64, ObjectLightmapDescriptorStride = 44,
@@ -132,8 +132,8 @@ public sealed record AssetFormatProfile
         Collision = new CollisionLayout(8, 16, 12, 24, 4, 8),
         MeshVertexLayouts = [
             new MeshVertexLayout(0, 32, 12, 24),
-            new MeshVertexLayout(1, 40, 12, 24, UvOffset: 32),
-            new MeshVertexLayout(3, 40, 12, 24, UvOffset: 32),
+            new MeshVertexLayout(1, 40, 12, 24, LightmapUvOffset: 32),
+            new MeshVertexLayout(3, 40, 12, 24, LightmapUvOffset: 32),
         ],
         MeshHeaderCountsBaseVertices = null,
         DrawRecordStorage = MeshDrawRecordStorage.InlineIndices, AttachmentStride = 68, AttachmentBoneOffset = 64, ObjectLightmapDescriptorStride = 44,

@@ -6,7 +6,7 @@ namespace FentaTec.Formats;
 /// </summary>
 public readonly record struct MeshVertexLayout(
     uint Format, int Stride, int NormalOffset,
-    int DiffuseUvOffset, int LightmapUvOffset)
+    int DiffuseUvOffset, int LightmapUvOffset = -1)
 {
     /// <summary>
     /// These hand-written properties replace the generated ones; each initializer copies its

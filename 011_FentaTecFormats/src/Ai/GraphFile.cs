@@ -43,7 +43,7 @@ public sealed class GraphFile
     /// Built once when the type is first used. A hash collision throws here, so it surfaces as a
     /// TypeInitializationException on first use of GraphFile rather than as a wrong field later.
     /// </summary>
-    private static readonly Dictionary<uint, (string, GraphValueType)> FieldsByHash = BuildFieldTable();
+    private static readonly Dictionary<uint, (string Name, GraphValueType Type)> FieldsByHash = BuildFieldTable();
 
     private static Dictionary<uint, (string, GraphValueType)> BuildFieldTable()
     {

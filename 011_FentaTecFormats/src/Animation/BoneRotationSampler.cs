@@ -27,6 +27,62 @@ public static class BoneRotationSampler
     /// </summary>
     public const float BlendUpperCutoff = 0.999f;
 
+    /// <summary>The rotation a bone's track gives at a time on the track's clock.</summary>
+    /// <remarks>
+    /// An empty track is a bone that does not move and gives the identity. A cyclic track takes
+    /// the time round by <paramref name="duration"/> first; before the first key the first key
+    /// holds and after the last the last. Between two keys it is a <see cref="Slerp"/>, or, with
+    /// <paramref name="spline"/>, that slerp drawn towards a slerp of the outgoing handle of the
+    /// first key and the incoming handle of the second, by <c>2s(1 - s)</c>, so both ends still
+    /// meet the keys.
+    /// </remarks>
+    /// <param name="keys"> The track, in ascending time.</param>
+    /// <param name="time"> The time on the track's clock.</param>
+    /// <param name="duration"> The animation's length on the same clock.</param>
+    /// <param name="cyclic"> Whether the animation loops.</param>
+    /// <param name="spline"> Whether to follow the keys' spline handles between keys.</param>
+    public static Quaternion32 Sample(ReadOnlySpan<BoneRotationKey> keys, float time, float duration, bool cyclic, bool spline = true)
+    {
+        if (keys.Length == 0)
+        {
+            return Quaternion32.Identity;
+        }
+        if (cyclic && duration > 0)
+        {
+            // The remainder keeps the sign of the time, so a negative time is carried up once more.
+            time %= duration;
+            if (time < 0)
+            {
+                time += duration;
+            }
+        }
+        // The last key not later than the time; -1 when the time is before every key.
+        int index = -1;
+        while (index + 1 < keys.Length && keys[index + 1].Time <= time)
+        {
+            index++;
+        }
+        if (index < 0)
+        {
+            return keys[0].Rotation;
+        }
+        if (index + 1 >= keys.Length)
+        {
+            return keys[index].Rotation;
+        }
+        BoneRotationKey from = keys[index];
+        BoneRotationKey to = keys[index + 1];
+        float span = to.Time - from.Time;
+        float s = span > 0 ? (time - from.Time) / span : 0;
+        Quaternion32 rotation = Slerp(from.Rotation, to.Rotation, s);
+        if (!spline)
+        {
+            return rotation;
+        }
+        Quaternion32 handles = Slerp(from.OutTangent, to.InTangent, s);
+        return Slerp(rotation, handles, 2 * s * (1 - s));
+    }
+
     /// <summary>The rotation a <paramref name="s"/> of the way along the shortest arc from one to another.</summary>
     /// <remarks>
     /// When the angle between the two is below <see cref="MinimumSlerpAngle"/>, the linear weights

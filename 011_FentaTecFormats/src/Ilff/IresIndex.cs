@@ -60,7 +60,7 @@ public static class IresIndex
         // The walk always starts at byte zero, whatever position the caller left the stream at.
         stream.Position = 0;
 
-        Span<byte> header = stackalloc byte[IlffFile.FormHeaderSize];
+        Span<byte> header = stackalloc byte[IlffContainer.HeaderSize];
         stream.ReadExactly(header);
 
         if (FourCc.FromBytes(header) != IlffTags.Ilff)
@@ -86,7 +86,7 @@ public static class IresIndex
         }
 
         var entries = new List<Located>();
-        Span<byte> chunkHeader = stackalloc byte[IlffFile.ChunkHeaderSize];
+        Span<byte> chunkHeader = stackalloc byte[IlffChunk.HeaderSize];
         // One buffer serves every NAME chunk, so a long archive does not allocate a fresh array
         // per entry.
         byte[] nameBuffer = new byte[MaxNameBytes];
@@ -96,11 +96,11 @@ public static class IresIndex
 
         // The first chunk sits after the form header, rounded up to the container alignment; with
         // a header of 20 bytes and alignment 16 it starts at 32.
-        int offset = IgiMath.AlignUp(IlffFile.FormHeaderSize, containerAlignment);
+        int offset = IgiMath.AlignUp(IlffContainer.HeaderSize, containerAlignment);
 
         // A tail shorter than a chunk header cannot hold a chunk, so the walk ends there without
         // an error.
-        while (offset + IlffFile.ChunkHeaderSize <= containerSize)
+        while (offset + IlffChunk.HeaderSize <= containerSize)
         {
             stream.Position = offset;
             stream.ReadExactly(chunkHeader);
@@ -124,7 +124,7 @@ public static class IresIndex
 
             // The data starts after the chunk header, padded to the chunk's own alignment rather
             // than the container's.
-            int dataOffset = IgiMath.AlignUp(offset + IlffFile.ChunkHeaderSize, alignment);
+            int dataOffset = IgiMath.AlignUp(offset + IlffChunk.HeaderSize, alignment);
 
             // The size is compared against the room left, not added to the offset, so a huge size
             // cannot overflow the sum.
@@ -156,7 +156,7 @@ public static class IresIndex
 
             // Any step shorter than a header would land back inside this chunk, and a step of zero
             // is already handled above, so this guard also keeps the loop moving forward.
-            if (next < IlffFile.ChunkHeaderSize)
+            if (next < IlffChunk.HeaderSize)
             {
                 throw new IlffFormatException($"Chunk '{id}' at offset {offset} advances by only {next} bytes, which cannot hold a chunk header.");
             }

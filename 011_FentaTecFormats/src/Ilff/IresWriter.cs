@@ -78,7 +78,7 @@ public static class IresWriter
         var dataOffsets = new int[chunks.Count];
         // The layout pass works in long with checked casts, so a size past int.MaxValue throws
         // instead of wrapping.
-        long cursor = IgiMath.AlignUp(IlffFile.FormHeaderSize, alignment);
+        long cursor = IgiMath.AlignUp(IlffContainer.HeaderSize, alignment);
 
         for (int i = 0; i < chunks.Count; i++)
         {
@@ -86,7 +86,7 @@ public static class IresWriter
             long at = cursor;
             // This must match the data offset IresIndex computes: the header end, rounded up to
             // the chunk's alignment.
-            long dataAt = IgiMath.AlignUp(checked((int)(at + IlffFile.ChunkHeaderSize)), chunkAlignment);
+            long dataAt = IgiMath.AlignUp(checked((int)(at + IlffChunk.HeaderSize)), chunkAlignment);
 
             offsets[i] = checked((int)at);
             dataOffsets[i] = checked((int)dataAt);

@@ -24,7 +24,7 @@ public sealed class SpriteAsset
         uint flags,
         Bgra32[]? palette,
         byte[]? characterMap,
-        SpriteTileLayout tileLayout)
+        SpriteTileLayout? tileLayout = null)
     {
         Name = name;
         Kind = kind;

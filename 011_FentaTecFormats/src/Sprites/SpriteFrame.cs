@@ -11,11 +11,11 @@ public readonly record struct SpriteFrame(
     int OffsetX,
     int OffsetY,
     int Advance,
-    uint Flags,
-    float U0,
-    float V0,
-    float U1,
-    float V1)
+    uint Flags = 0,
+    float U0 = 0f,
+    float V0 = 0f,
+    float U1 = 0f,
+    float V1 = 0f)
 {
     /// <summary>True when the frame has no width or no height.</summary>
     public bool IsEmpty => Width <= 0 || Height <= 0;

@@ -71,7 +71,7 @@ public static class BlockCodec
     /// </summary>
     private static CompressionFormat Compression(BlockFormat format) => format switch
     {
-        BlockFormat.Dxt1 => CompressionFormat.Bc1,
+        BlockFormat.Bc1 => CompressionFormat.Bc1,
         BlockFormat.Bc7 => CompressionFormat.Bc7,
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Not a block format."),
     };

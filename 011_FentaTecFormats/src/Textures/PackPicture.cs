@@ -345,7 +345,7 @@ public static class PackPicture
         }
 
         BlockFormat format = (BlockFormat)(int)BinaryPrimitives.ReadUInt32LittleEndian(span[4..]);
-        if (format is not (BlockFormat.Bc1 or BlockFormat.Bc3))
+        if (format is not (BlockFormat.Bc1 or BlockFormat.Bc7))
         {
             throw new TextureFormatException($"Frame {frame}'s {what} names unknown block format {(int)format}.");
         }

@@ -41,7 +41,7 @@ public static class SurfaceAssetReader
     {
         if (PackPicture.Is(data))
         {
-            PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, decodeMips: true);
+            PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, buildMips: true);
             // A compressed diffuse is decoded and the detail block decoded with it, if there is
             // one.
             return frame.Compressed is { } diffuseBlock
@@ -83,7 +83,7 @@ public static class SurfaceAssetReader
         // multi-layer continuation in one file: keep both kinds of block compressed, so the
         // filter's border and mip regeneration cannot reach a replacement file's blocks either
         // (SRM.bme boot geometry). A block-free version 12 file decodes exactly as Read would.
-        PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, decodeMips: true);
+        PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, buildMips: true);
         // A compressed frame keeps its blocks while also passing the frame's image as the diffuse,
         // and the plain surface detail is not kept.
         return frame.Compressed is { } diffuseBlock

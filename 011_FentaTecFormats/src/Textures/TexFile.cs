@@ -113,7 +113,7 @@ public static class TexFile
         if (PackPicture.Is(data))
         {
             // The pack test must come before ReadHeader, which throws on version 12.
-            PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, decodeMips: true);
+            PackPicture.Frame frame = PackPicture.ReadFirstFrame(data, buildMips: true);
             // A block-compressed frame is decoded to colour here, so Load always hands back plain
             // pixels.
             if (frame.Compressed is { } blockFrame)
@@ -148,6 +148,6 @@ public static class TexFile
         // A pack carries a chain per frame, so this caller asks for no chain at all: a consumer
         // that wants one rebuilds it with TextureImage.WithMipChain before the mip filter
         // (games/igi/mip-chain.md §3.3).
-        return PackPicture.ReadFirstFrame(data, decodeMips: false).Image;
+        return PackPicture.ReadFirstFrame(data, buildMips: false).Image;
     }
 }

@@ -73,11 +73,11 @@ public static class TexWriter
         ushort secondaryFormat = 0)
     {
         ArgumentNullException.ThrowIfNull(tiles);
-        if (version is not TexFile.AtlasVersion7 and not TexFile.AtlasVersion9)
+        if (version is not TexAtlasFile.Version7 and not TexAtlasFile.Version9)
         {
             throw new TextureFormatException(
                 $"Texture atlas version {version} is not a multi-image container; it accepts only " +
-                $"{TexFile.AtlasVersion7} and {TexFile.AtlasVersion9}.");
+                $"{TexAtlasFile.Version7} and {TexAtlasFile.Version9}.");
         }
 
         if (tiles.Count == 0)
@@ -87,7 +87,7 @@ public static class TexWriter
 
         // Version 7 layer records take 40 bytes, version 9 ones 32; the 52-byte file header comes
         // before them.
-        int layerSize = version == TexFile.AtlasVersion7 ? 40 : 32;
+        int layerSize = version == TexAtlasFile.Version7 ? 40 : 32;
         // Pixel data starts after the header and every layer record, e.g. three version 9 layers
         // start at 52 + 3 * 32 = 148.
         int dataStart = 52 + layerSize * tiles.Count;
@@ -130,7 +130,7 @@ public static class TexWriter
 
             // Each layer record starts with its absolute byte offset from the start of the file.
             BinaryPrimitives.WriteUInt32LittleEndian(layer, (uint)offset);
-            if (version == TexFile.AtlasVersion7)
+            if (version == TexAtlasFile.Version7)
             {
                 // Version 7 holds the byte pitch, then the layer's width and height, as 32-bit words.
                 BinaryPrimitives.WriteUInt32LittleEndian(layer[4..], (uint)pitch);

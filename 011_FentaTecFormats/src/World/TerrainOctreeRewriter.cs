@@ -91,7 +91,7 @@ public static class TerrainOctreeRewriter
             Span<int> child = stackalloc int[8], rot = stackalloc int[8];
             child.Fill(-1);
             rot.Fill(-1);
-            var mask = node.ChildMask;
+            var mask = (int)node.ChildMask;
             var linkChanged = false;
             // Past exponent 30 the half size 0x40000000 >> exponent would reach zero, so the walk
             // stops descending there.
