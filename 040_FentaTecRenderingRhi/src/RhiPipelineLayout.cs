@@ -11,7 +11,7 @@ namespace FentaTec.Rendering.Rhi;
 /// 
 /// <para>In WebGPU this maps to <c>WGPUPipelineLayout</c>.</para>
 /// </summary>
-public interface IRhiPipelineLayout
+public interface IRhiPipelineLayout : IRhiResource
 {
 }
 
