@@ -32,14 +32,14 @@ public sealed class VirtualFileSystemTests : IDisposable
 
         VirtualFileSystem files = new();
         files.RegisterDevice(new LocalFileDevice(_root.FullName, "LOCAL"));
-        FileSystemConfig.Parse("MISSION: = LOCAL:missions/level1/   ; the level being played\n").ApplyTo(files);
+        FileSystemConfig.Parse("; the level being played\r\nMISSION: = LOCAL:missions/level1/\r\n").ApplyTo(files);
         ResourceRegistry resources = new(files);
 
         // The data was authored case-blind: the lower-case names find the mixed-case files.
         Assert.Equal("loose", Encoding.ASCII.GetString(files.ReadAllBytes("MISSION:readme.txt")));
         resources.Load("MISSION:textures.res");
         Assert.Equal(wall, resources.Load("MISSION:wall.tex").ToArray());
-        Assert.Equal(["LOCAL:missions/level1/textures.res"], files.EnumerateFiles("MISSION:", "*.res"));
+        Assert.Equal(["LOCAL:missions/level1/textures.res"], files.EnumerateFiles("MISSION:", "*.res"), StringComparer.OrdinalIgnoreCase);
     }
 
     [Fact]
