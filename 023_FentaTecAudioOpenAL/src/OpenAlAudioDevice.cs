@@ -155,7 +155,7 @@ public sealed partial class OpenAlAudioDevice : IAudioDevice
     {
         // The format is validated even when no context exists, so a bad format fails the same way
         // with or without audio.
-        format.Validate();
+        format.Validate(nameof(format));
         var al = _al;
         if (al is null)
         {
