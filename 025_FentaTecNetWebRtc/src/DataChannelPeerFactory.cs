@@ -26,6 +26,27 @@ public sealed class DataChannelPeerFactory : IRtcPeerFactory
         return NativeLibrary.TryLoad("datachannel", typeof(Native).Assembly, null, out _);
     }
 
+    /// <summary>A factory whose peers pass the native library's warnings to <paramref name="logger"/>.</summary>
+    public DataChannelPeerFactory(FentaTec.Core.Diagnostics.IFentaTecLogger? logger = null)
+    {
+        if (logger is not null)
+            s_logger = logger;
+    }
+
+    /// <summary>
+    /// Hands the native library its log callback and SCTP settings, once per process, before the
+    /// first peer connection.
+    /// </summary>
+    internal static unsafe void Initialise()
+    {
+        if (Interlocked.Exchange(ref s_loggerSet, 1) != 0)
+            return;
+        Native.InitLogger(Native.LogWarning, &OnLog);
+        // A small send buffer keeps stale game datagrams from piling up behind a slow link.
+        var settings = new Native.SctpSettings { SendBufferSize = SctpSendBuffer };
+        Native.SetSctpSettings(&settings);
+    }
+
     /// <summary>
     /// Connect through a relay only: the other player may see this machine's
     /// TURN server address, but never its real one.
@@ -104,7 +125,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
         {
             // Once computed, the answer is cached. Before the link is connected this reports
             // false, and nothing is cached, so the check runs again after connecting.
-            if (_relayed != null || _state != RtcPeerState.Connected)
+            if (_relayed != null || _state != RtcPeerState.Open)
                 return _relayed ?? false;
             unsafe
             {
@@ -131,7 +152,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
             var channel = _dc;
             // Reports 0 when there is no channel or the peer is not connected. A negative native
             // result is clamped to 0.
-            return channel < 0 || _state != RtcPeerState.Connected
+            return channel < 0 || _state != RtcPeerState.Open
                 ? 0
                 : Math.Max(0, Native.GetBufferedAmount(channel));
         }
@@ -150,7 +171,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
         var channel = _dc;
         // Sends only while the native buffer holds at most 32 KiB. Beyond that the datagram is
         // dropped, which keeps latency bounded instead of queueing stale game data.
-        if (_state == RtcPeerState.Connected && channel >= 0
+        if (_state == RtcPeerState.Open && channel >= 0
             && Native.GetBufferedAmount(channel) <= 32 * 1024)
         {
             fixed (byte* data = datagram)
@@ -162,7 +183,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
         }
         // Only drops that happen while connected are counted. Sends made before the channel opens,
         // or after it closes, are discarded silently.
-        if (_state == RtcPeerState.Connected)
+        if (_state == RtcPeerState.Open)
             _dropped++;
     }
 
@@ -175,7 +196,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
         {
             // The route is cached on the first read after connecting. Until then this returns "not
             // open", or "unknown" if the native lookup fails.
-            if (_route == null && _state == RtcPeerState.Connected)
+            if (_route == null && _state == RtcPeerState.Open)
             {
                 var local = stackalloc byte[256];
                 var remote = stackalloc byte[256];
@@ -330,7 +351,7 @@ internal sealed partial class DataChannelPeer : IRtcPeer
             // Only the move from Connecting to Connected is made here. A peer that has already
             // been closed by Fail or Dispose stays closed.
             if (peer._state == RtcPeerState.Connecting)
-                peer._state = RtcPeerState.Connected;
+                peer._state = RtcPeerState.Open;
         });
     }
 
