@@ -531,7 +531,7 @@ public sealed class DockSpace : EditorElement
         float x = rect.X + Theme.Px(10);
         if (panel.Icon != KitIcon.None)
         {
-            EditorDraw.Icon(painter, Theme, panel.Icon, new UiRect(x, rect.Y, Theme.IconSize, rect.Height), active ? Theme.Icon : Theme.TextDisabled);
+            EditorDraw.Icon(painter, Theme, panel.Icon ?? KitIcon.None, new UiRect(x, rect.Y, Theme.IconSize, rect.Height), active ? Theme.Icon : Theme.TextDisabled);
             x += Theme.IconSize + Theme.Px(6);
         }
 

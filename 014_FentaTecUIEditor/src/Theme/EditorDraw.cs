@@ -18,7 +18,7 @@ public static class EditorDraw
         ArgumentNullException.ThrowIfNull(painter);
         ArgumentNullException.ThrowIfNull(theme);
         if (theme.Surfaces is { } surfaces)
-            painter.FillRoundedRect(rect, in surfaces.Rounded, color, radius ?? theme.Radius);
+            painter.FillRoundedRect(rect, surfaces.Rounded, color, radius ?? theme.Radius);
         else
             painter.FillRect(rect, color);
     }
@@ -54,21 +54,22 @@ public static class EditorDraw
         ArgumentNullException.ThrowIfNull(painter);
         ArgumentNullException.ThrowIfNull(theme);
         if (theme.Surfaces is { } surfaces)
-            painter.DrawShadow(rect, in surfaces.Shadow, theme.Shadow, theme.Px(10f), new UiVec2(0f, theme.Px(3f)));
+            painter.DrawShadow(rect, surfaces.Shadow, theme.Shadow, theme.Px(10f), new UiVec2(0f, theme.Px(3f)));
     }
 
     /// <summary>
     /// Draws a single-line label elided with an ellipsis to fit <paramref name="box"/> and vertically centred on its baseline; returns the
     /// width actually used (the label's left ink origin is its left edge). Both the baseline and the left edge are pixel-aligned.
     /// </summary>
-    public static float Label(UiPainter painter, EditorTheme theme, string text, UiRect box, Bgra32 color, bool strong = false)
+    /// <param name="fit"><c>false</c> draws the whole label even past the box, for a box already measured to the text.</param>
+    public static float Label(UiPainter painter, EditorTheme theme, string text, UiRect box, Bgra32 color, bool strong = false, bool fit = true)
     {
         ArgumentNullException.ThrowIfNull(painter);
         ArgumentNullException.ThrowIfNull(theme);
         ArgumentNullException.ThrowIfNull(text);
         var font = strong ? theme.StrongFont : theme.Font;
         float size = theme.TextSize;
-        string shown = Fit(font, text, size, box.Width);
+        string shown = fit ? Fit(font, text, size, box.Width) : text;
         // Rounding the vertical offset keeps glyphs on whole pixels so text isn't blurred between
         // rows.
         float baseline = MathF.Round(box.Y + (box.Height - font.LineHeight(size)) * 0.5f);

@@ -59,7 +59,7 @@ public sealed class CommandPalette : Popup
         _query = new QueryField(theme, this) { Placeholder = placeholder, SelectAllOnFocus = false };
         _query.TextChanged += _ => Refresh();
         AddChild(_query);
-        Placement = PopupPlacement.BelowCenter;
+        Placement = PopupPlacement.Below;
         Refresh();
     }
 
@@ -195,7 +195,7 @@ public sealed class CommandPalette : Popup
     protected internal override bool OnPointerDown(in PointerEvent e)
     {
         var index = EntryAt(e.Position);
-        if (e.Button is ButtonCode.Left && index >= 0)
+        if (e.Button is PointerButton.Left && index >= 0)
         {
             _selected = index;
             RunSelected();

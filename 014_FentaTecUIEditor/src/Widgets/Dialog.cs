@@ -46,10 +46,10 @@ public sealed class Dialog : Popup
         var size = new UiVec2(MathF.Min(theme.Px(width), root.Bounds.Width - theme.Px(40)), MathF.Min(theme.Px(height), root.Bounds.Height - theme.Px(40)));
 
         var dialog = new Dialog(theme, title, content, size);
-        // The anchor's top-left is the dialog's top-left, centred for the clamped size; BelowStart
+        // The anchor's top-left is the dialog's top-left, centred for the clamped size; Below
         // then places it from there.
         dialog.Anchor = new UiRect(MathF.Round(root.Bounds.Center.X - size.X * 0.5f), MathF.Round(root.Bounds.Center.Y - size.Y * 0.5f), size.X, 0);
-        dialog.Placement = PopupPlacement.BelowStart;
+        dialog.Placement = PopupPlacement.Below;
 
         /* Dismiss anything else that might be open first. */
         root.CloseAllPopups();
@@ -78,7 +78,7 @@ public sealed class Dialog : Popup
         base.OnDraw(painter);
 
         var titleRect = new UiRect(Bounds.X + Theme.Px(12), Bounds.Y, Bounds.Width - Theme.Px(48), TitleHeight);
-        EditorDraw.Label(painter, Theme, _title, titleRect, Theme.Text, italic: true);
+        EditorDraw.Label(painter, Theme, _title, titleRect, Theme.Text, strong: true);
         painter.FillRect(new UiRect(Bounds.X, Bounds.Y + TitleHeight - Theme.Hairline, Bounds.Width, Theme.Hairline), Theme.Border);
     }
 
@@ -113,7 +113,7 @@ public sealed class Dialog : Popup
             {
                 var button = new Button(theme, answer.Label, KitIcon.None)
                 {
-                    Style = index == answers.Length - 1 ? ButtonStyle.Primary : ButtonStyle.Normal
+                    Style = index == answers.Length - 1 ? ButtonStyle.Primary : ButtonStyle.Standard
                 };
                 // Closing first means an action that opens another dialog isn't closed along with
                 // this one.

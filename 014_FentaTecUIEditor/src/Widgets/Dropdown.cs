@@ -51,7 +51,7 @@ public sealed class Dropdown : Pressable
 
         // Other popups close first so only this menu is showing.
         root.CloseAllPopups();
-        root.ShowPopup(new MenuPopup(Theme, items) { Anchor = Bounds, Placement = PopupPlacement.BelowStart });
+        root.ShowPopup(new MenuPopup(Theme, items) { Anchor = Bounds, Placement = PopupPlacement.Below });
     }
 
     protected override UiVec2 MeasureContent(LayoutContext context, UiVec2 available) =>

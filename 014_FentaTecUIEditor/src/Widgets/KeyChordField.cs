@@ -32,7 +32,7 @@ public sealed class KeyChordField : EditorElement
 
     protected internal override bool OnPointerDown(in PointerEvent e)
     {
-        if (e.Button is not ButtonCode.Left)
+        if (e.Button is not PointerButton.Left)
             return false;
 
         // Listening starts on a left press only; focus is what later delivers the key presses.
@@ -94,6 +94,6 @@ public sealed class KeyChordField : EditorElement
             ? "Press keys…  (Esc keeps, Backspace clears)"
             : Chord?.ToString() ?? "—";
         EditorDraw.Label(painter, Theme, text, Bounds.Deflate(new Thickness(Theme.Px(8), 0)),
-            _listening ? Theme.Accent : Chord.HasValue ? (IsModified ? Theme.Text : Theme.TextMuted) : Theme.TextDisabled, italic: IsModified && !_listening);
+            _listening ? Theme.Accent : Chord.HasValue ? (IsModified ? Theme.Text : Theme.TextMuted) : Theme.TextDisabled, strong: IsModified && !_listening);
     }
 }

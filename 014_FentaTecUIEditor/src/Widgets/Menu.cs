@@ -143,7 +143,7 @@ public sealed class MenuPopup : Popup
         var popup = new MenuPopup(root.Theme, items)
         {
             Anchor = new UiRect(at.X, at.Y, 0, 0),
-            Placement = PopupPlacement.AnchorCorner,
+            Placement = PopupPlacement.At,
         };
         // Any open menu or context menu closes first, so only one chain of popups is shown at a
         // time.
@@ -436,7 +436,7 @@ public sealed class MenuPopup : Popup
         {
             Owner = this,
             Anchor = RowRect(index),
-            Placement = PopupPlacement.AnchorTrailingEdge,
+            Placement = PopupPlacement.Right,
         };
         root.ShowPopup(_submenu);
         return _submenu;

@@ -185,7 +185,7 @@ public sealed class OptionCards : EditorElement
 
             var textX = lead.X + Theme.Px(16f);
             var titleRect = new UiRect(textX, rect.Y + pad - Theme.Px(2f), rect.Right - textX - pad, Theme.ControlHeight);
-            var titleWidth = EditorDraw.Label(painter, Theme, card.Title, titleRect, card.IsEnabled ? Theme.Text : Theme.TextDisabled, emphasise: true);
+            var titleWidth = EditorDraw.Label(painter, Theme, card.Title, titleRect, card.IsEnabled ? Theme.Text : Theme.TextDisabled, strong: true);
             if (card.Note.Length > 0)
             {
                 EditorDraw.Label(painter, Theme, card.Note,

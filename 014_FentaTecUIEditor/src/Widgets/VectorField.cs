@@ -1,3 +1,4 @@
+using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
 using FentaTec.UI.Layout;
 
@@ -45,7 +46,7 @@ public sealed class VectorField : EditorElement
     /// <summary>Every component's value, in order. Writing sets as many fields as both sides have</summary>
     public IReadOnlyList<double> Values
     {
-        get => [.. _fields.Select(field => field.Value)];
+        get => [.. _fields.Select(@field => @field.Value)];
         set
         {
             ArgumentNullException.ThrowIfNull(value);

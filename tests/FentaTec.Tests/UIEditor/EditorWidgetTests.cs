@@ -1,0 +1,65 @@
+using FentaTec.UI.Editor.Actions;
+using FentaTec.UI.Editor.Widgets;
+using FentaTec.UI.Kit;
+using FentaTec.UI.Layout;
+
+namespace FentaTec.Tests.UIEditor;
+
+public class EditorWidgetTests
+{
+    [Fact]
+    public void AClickOnAGridCheckBoxWritesTheFlippedValueBack()
+    {
+        var snap = false;
+        var grid = new PropertyGrid(EditorTestRoot.Theme);
+        var box = grid.Bool("Snap to Grid", () => snap, value => snap = value);
+        var host = new EditorTestRoot(grid);
+
+        host.Click(box.Bounds.Center);
+        Assert.True(snap);
+        Assert.True(box.IsChecked);
+
+        // A release away from the box backs out of the click.
+        host.Frame(box.Bounds.Center, down: true);
+        host.Frame(new(5, 590), down: false);
+        Assert.True(snap);
+    }
+
+    [Fact]
+    public void PickingASuggestionFromTheComboListCommitsIt()
+    {
+        var criteria = "CRITERIA_HUMAN0";
+        var grid = new PropertyGrid(EditorTestRoot.Theme);
+        var combo = grid.Combo("Criteria", () => criteria, value => criteria = value,
+            () => [new ComboItem("CRITERIA_HUMAN0", "the player"), new ComboItem("CRITERIA_HUMAN1", "any human")]);
+        var host = new EditorTestRoot(grid);
+
+        // The arrow at the field's right end opens the list; the second row is then clicked.
+        host.Click(new(combo.Bounds.Right - 4, combo.Bounds.Center.Y));
+        var list = Assert.Single(host.Root.Popups);
+        Assert.Equal(2, combo.Shown.Count);
+        var theme = EditorTestRoot.Theme;
+        host.Click(new(list.Bounds.Center.X, list.Bounds.Y + theme.Px(3f) + theme.RowHeight * 1.5f));
+
+        Assert.Equal("CRITERIA_HUMAN1", criteria);
+        Assert.Empty(host.Root.Popups);
+    }
+
+    [Fact]
+    public void AToolbarButtonRunsItsActionOnlyWhileTheActionCanRun()
+    {
+        var runs = 0;
+        var enabled = true;
+        var toolbar = new Toolbar(EditorTestRoot.Theme);
+        var button = toolbar.Add(new EditorAction("view.frame", "Frame All", () => runs++) { CanExecute = () => enabled }, KitIcon.Expand);
+        var host = new EditorTestRoot(toolbar);
+
+        host.Click(button.Bounds.Center);
+        enabled = false;
+        host.Click(button.Bounds.Center);
+
+        Assert.Equal(1, runs);
+        Assert.False(button.IsEnabled);
+        Assert.Equal("Frame All", button.Tooltip);
+    }
+}
