@@ -176,22 +176,6 @@ internal struct SlFloat3
 }
 
 [StructLayout(LayoutKind.Sequential)]
-internal unsafe struct SlFloat4x4
-{
-    // Row-major element access mirrors struct sl::float4x4 so managed composition code reads like the
-    // upstream C++ reference matrices.
-    public readonly float Get(int row, int column)
-    {
-        fixed (float* e = M)
-        {
-            return e[(row * 4) + column];
-        }
-    }
-
-    public fixed float M[16];
-}
-
-[StructLayout(LayoutKind.Sequential)]
 internal struct SlVersion
 {
     public uint Major;

@@ -261,13 +261,13 @@ internal sealed partial class StreamlineRuntime : IDisposable
 
             DlssdGetOptimalSettings = (delegate* unmanaged[Cdecl]
                 <SlDlssDOptions*, SlDlssDOptimalSettings*, SlResult>)
-                Function(SlFeature.DlssD, "slDLSSDGetOptimalSettings"),
+                Function(SlFeature.DlssRr, "slDLSSDGetOptimalSettings"),
             DlssdSetOptions = (delegate* unmanaged[Cdecl]
                 <SlViewportHandle*, SlDlssDOptions*, SlResult>)
-                Function(SlFeature.DlssD, "slDLSSDSetOptions"),
+                Function(SlFeature.DlssRr, "slDLSSDSetOptions"),
             DlssdGetState = (delegate* unmanaged[Cdecl]
                 <SlViewportHandle*, SlDlssDState*, SlResult>)
-                Function(SlFeature.DlssD, "slDLSSDGetState"),
+                Function(SlFeature.DlssRr, "slDLSSDGetState"),
 
             DlssgSetOptions = (delegate* unmanaged[Cdecl]
                 <SlViewportHandle*, SlDlssGOptions*, SlResult>)
@@ -344,7 +344,7 @@ internal sealed partial class StreamlineRuntime : IDisposable
             SlFeature.Reflex => "Reflex",
             SlFeature.Pcl => "PC latency markers",
             SlFeature.DlssG => "DLSS frame generation",
-            SlFeature.DlssD => "DLSS ray reconstruction",
+            SlFeature.DlssRr => "DLSS ray reconstruction",
             _ => $"feature {feature}",
         };
 

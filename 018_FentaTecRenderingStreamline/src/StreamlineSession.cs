@@ -45,9 +45,10 @@ internal sealed partial class StreamlineSession : IRhiStreamline, IDisposable
         // Support is checked once per runtime feature on this adapter; a feature that fails or is
         // unknown counts as unsupported.
         Dictionary<uint, bool> supported = [];
+        SlAdapterInfo adapterInfo = adapter.Adapter;
         foreach (uint feature in runtime.Features)
         {
-            supported[feature] = runtime.IsFeatureSupported(feature, adapter.Adapter) == SlResult.Ok;
+            supported[feature] = runtime.IsFeatureSupported(feature, ref adapterInfo) == SlResult.Ok;
         }
 
         // Only features the adapter supports get their functions bound, so calls for other
@@ -207,10 +208,10 @@ internal sealed partial class StreamlineSession : IRhiStreamline, IDisposable
     private static uint Feature(RhiStreamlineFeature feature) =>
         feature switch
         {
-            RhiStreamlineFeature.Dlss => SlFeature.Dlss,
-            RhiStreamlineFeature.Reflex => SlFeature.Reflex,
+            RhiStreamlineFeature.SuperResolution => SlFeature.Dlss,
+            RhiStreamlineFeature.LowLatency => SlFeature.Reflex,
             RhiStreamlineFeature.FrameGeneration => SlFeature.DlssG,
-            RhiStreamlineFeature.PcLatency => SlFeature.Pcl,
+            RhiStreamlineFeature.LatencyMarkers => SlFeature.Pcl,
             RhiStreamlineFeature.RayReconstruction => SlFeature.DlssRr,
             _ => throw new ArgumentOutOfRangeException(nameof(feature), feature, null),
         };
@@ -221,13 +222,13 @@ internal sealed partial class StreamlineSession : IRhiStreamline, IDisposable
             RhiStreamlineBuffer.Depth => SlBufferType.Depth,
             RhiStreamlineBuffer.LinearDepth => SlBufferType.LinearDepth,
             RhiStreamlineBuffer.MotionVectors => SlBufferType.MotionVectors,
-            RhiStreamlineBuffer.HudlessColor => SlBufferType.HudLessColor,
+            RhiStreamlineBuffer.HudLessColor => SlBufferType.HudLessColor,
             RhiStreamlineBuffer.NormalRoughness => SlBufferType.NormalRoughness,
-            RhiStreamlineBuffer.Albedo => SlBufferType.Albedo,
+            RhiStreamlineBuffer.DiffuseAlbedo => SlBufferType.Albedo,
             RhiStreamlineBuffer.SpecularAlbedo => SlBufferType.SpecularAlbedo,
             RhiStreamlineBuffer.ScalingInputColor => SlBufferType.ScalingInputColor,
             RhiStreamlineBuffer.ScalingOutputColor => SlBufferType.ScalingOutputColor,
-            RhiStreamlineBuffer.BiasCurrentColor => SlBufferType.BiasCurrentColorHint,
+            RhiStreamlineBuffer.BiasCurrentColorHint => SlBufferType.BiasCurrentColorHint,
             RhiStreamlineBuffer.UiColorAndAlpha => SlBufferType.UiColorAndAlpha,
             RhiStreamlineBuffer.Exposure => SlBufferType.Exposure,
             RhiStreamlineBuffer.ColorBeforeTransparency => SlBufferType.ColorBeforeTransparency,
@@ -254,9 +255,9 @@ internal sealed partial class StreamlineSession : IRhiStreamline, IDisposable
         mode switch
         {
             RhiDlssMode.Dlaa => SlDlssMode.Dlaa,
-            RhiDlssMode.MaxQuality => SlDlssMode.MaxQuality,
+            RhiDlssMode.Quality => SlDlssMode.MaxQuality,
             RhiDlssMode.Balanced => SlDlssMode.Balanced,
-            RhiDlssMode.MaxPerformance => SlDlssMode.MaxPerformance,
+            RhiDlssMode.Performance => SlDlssMode.MaxPerformance,
             RhiDlssMode.UltraPerformance => SlDlssMode.UltraPerformance,
             _ => SlDlssMode.Off,
         };

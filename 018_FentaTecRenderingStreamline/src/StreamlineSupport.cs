@@ -2,17 +2,6 @@ using System.Runtime.CompilerServices;
 
 namespace FentaTec.Rendering.Streamline;
 
-internal struct SlAdapterInfo
-{
-    /// <summary>
-    /// Unmanaged byte pointers, so this struct can only be filled and read in unsafe code.
-    /// </summary>
-    public unsafe byte* VendorId;
-    public unsafe byte* Architecture;
-    public uint Revision;
-    public uint Type;
-}
-
 /// <summary>
 /// Sixteen floats stored inline with no array allocation; element index is row * 4 + column, so (1,
 /// 2) is element 6.

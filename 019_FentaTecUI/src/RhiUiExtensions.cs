@@ -32,8 +32,8 @@ public static class RhiUiExtensions
 	public static BlendMode ToBlendMode(this UiBlend blend) => blend switch
 	{
 		UiBlend.Additive => BlendMode.Additive,
-		UiBlend.Multiply => BlendMode.Multiplicative,
-		_ => BlendMode.Normal
+		UiBlend.Multiply => BlendMode.Modulate,
+		_ => BlendMode.AlphaBlend
 	};
 
 	/// <summary>
@@ -43,7 +43,7 @@ public static class RhiUiExtensions
 	public static UiBlend ToUiBlend(this BlendMode blend) => blend switch
 	{
 		BlendMode.Additive => UiBlend.Additive,
-		BlendMode.Multiplicative => UiBlend.Multiply,
+		BlendMode.Modulate => UiBlend.Multiply,
 		_ => UiBlend.Normal
 	};
 
@@ -111,7 +111,7 @@ public static class RhiUiExtensions
 		UiRect destination,
 		RectF source,
 		Bgra32 color,
-		BlendMode blend = BlendMode.Normal)
+		BlendMode blend = BlendMode.AlphaBlend)
 	{
 		ArgumentNullException.ThrowIfNull(painter);
 		painter.DrawSprite(texture.ToUiImage(), destination, source.ToUiRect(), color, blend.ToUiBlend());
@@ -138,7 +138,7 @@ public static class RhiUiExtensions
 		float sizePx,
 		Bgra32 color,
 		in SdfTextParams effects,
-		BlendMode blend = BlendMode.Normal)
+		BlendMode blend = BlendMode.AlphaBlend)
 	{
 		ArgumentNullException.ThrowIfNull(painter);
 		// Converted into a local so it can be passed by reference without copying the struct again

@@ -72,13 +72,13 @@ public sealed class RhiUiRenderer : IUiRenderer
 			var alpha = (byte)(Math.Clamp(opacity * focus, 0f, 1f) * 255);
 			if (alpha > 0)
 			{
-				Fan(polygon, lower.Texture, backdrop, zoom, Bgra32.White.WithAlpha(alpha), BlendMode.Normal);
+				Fan(polygon, lower.Texture, backdrop, zoom, Bgra32.White.WithAlpha(alpha), BlendMode.AlphaBlend);
 				// The upper rung goes over the lower one, weighted by how far the requested radius lies towards it.
 				if (blend > 0.004f && upper.Texture != lower.Texture)
 				{
 					// The upper alpha scales the already faded alpha, so at blend 1 the upper rung
 					// covers the lower at full weight.
-					Fan(polygon, upper.Texture, backdrop, zoom, Bgra32.White.WithAlpha((byte)(blend * alpha)), BlendMode.Normal);
+					Fan(polygon, upper.Texture, backdrop, zoom, Bgra32.White.WithAlpha((byte)(blend * alpha)), BlendMode.AlphaBlend);
 				}
 			}
 		}
@@ -87,7 +87,7 @@ public sealed class RhiUiRenderer : IUiRenderer
 		if (tint.A > 0)
 		{
 			// No texture and no backdrop mapping, so the tint is a flat colour over the blur.
-			Fan(polygon, TextureHandle.None, null, 1f, tint, BlendMode.Normal);
+			Fan(polygon, TextureHandle.None, null, 1f, tint, BlendMode.AlphaBlend);
 		}
 	}
 
