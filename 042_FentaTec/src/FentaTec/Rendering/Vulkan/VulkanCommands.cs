@@ -6,7 +6,7 @@ using Silk.NET.Vulkan;
 
 namespace FentaTec.Rendering.Vulkan;
 
-internal sealed class VulkanCommands : IDisposable
+internal sealed unsafe class VulkanCommands : IDisposable
 {
     // Command pool for one-off submissions (host transfers/blits).
     private readonly Vk _vk;
@@ -43,6 +43,27 @@ internal sealed class VulkanCommands : IDisposable
     /// Fires at the top of every SubmitOneOff, so the caller can settle its staged writes first.
     /// </summary>
     public Action? BeforeOneOffSubmit { get; set; }
+
+    /// <summary>
+    /// Allocates <paramref name="count"/> primary command buffers from the resettable pool, for
+    /// recording the caller submits itself; they go back through <see cref="Free"/>.
+    /// </summary>
+    public unsafe CommandBuffer[] AllocatePrimary(int count)
+    {
+        var buffers = new CommandBuffer[count];
+        var alloc = new CommandBufferAllocateInfo
+        {
+            SType = StructureType.CommandBufferAllocateInfo,
+            CommandPool = _pool,
+            Level = CommandBufferLevel.Primary,
+            CommandBufferCount = (uint)count,
+        };
+        fixed (CommandBuffer* buffersPtr = buffers)
+        {
+            VkCheck.Ok(_vk.AllocateCommandBuffers(_device.Device, &alloc, buffersPtr), "vkAllocateCommandBuffers");
+        }
+        return buffers;
+    }
 
     /// <summary>Frees a batch of command buffers back to the pool in one driver call.</summary>
     public void Free(IReadOnlyList<CommandBuffer> buffers)
@@ -206,7 +227,7 @@ internal sealed class VulkanCommands : IDisposable
             Flags = CommandBufferUsageFlags.OneTimeSubmitBit,
         };
         VkCheck.Ok(_vk.BeginCommandBuffer(cb, in begin), "vkBeginCommandBuffer");
-        _device.Checkpoint(cb, VulkanToolsBreadcrumbs.Marker.OneOffBegin);
+        _device.Checkpoint(cb, VulkanCheckpointMarkers.OneOffBatch);
         return cb;
     }
 

@@ -10,8 +10,8 @@ using FentaTec.Rendering.Vulkan.Capabilities;
 using FentaTec.Rendering.Vulkan.Interop;
 using FentaTec.Rendering.Vulkan.Pipelines;
 using FentaTec.Rendering.Vulkan.Queues;
-using FentaTec.Rendering.Vulkan.Recording;
 using Debug = System.Diagnostics.Debug;
+using Queue = Silk.NET.Vulkan.Queue;
 
 namespace FentaTec.Rendering.Vulkan;
 

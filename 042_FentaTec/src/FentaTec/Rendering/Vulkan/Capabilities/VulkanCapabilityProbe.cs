@@ -49,7 +49,7 @@ internal static class VulkanCapabilityProbe
         {
             presentIdFeaturesPtr = chain.Add(new PhysicalDevicePresentIdFeaturesKHR
             {
-                SType = StructureType.PhysicalDevicePresentIdFeaturesKhr,
+                SType = (StructureType)VulkanExtensionNames.PresentIdFeaturesStructureType,
             });
         }
 
@@ -524,7 +524,7 @@ internal static class VulkanCapabilityProbe
         {
             chain.Add(new PhysicalDevicePresentIdFeaturesKHR
             {
-                SType = StructureType.PhysicalDevicePresentIdFeaturesKhr,
+                SType = (StructureType)VulkanExtensionNames.PresentIdFeaturesStructureType,
                 PresentId = true,
             });
         }

@@ -46,7 +46,7 @@ internal sealed class VulkanRhiBuffer : IRhiBuffer
         // When the device still has this buffer queued, the device disposes it later and this call
         // returns. Otherwise it is destroyed at once. The flag is set first so a repeated Dispose
         // does nothing either way.
-        if (Owner?.DeferWhileQueued(Buffer.Handle.Handle, owned: false, Buffer) == true)
+        if (Owner?.DeferWhileQueued(Buffer.Handle.Handle, isImage: false, Buffer) == true)
         {
             return;
         }
@@ -122,7 +122,7 @@ internal sealed class VulkanRhiTexture : IRhiTexture
     public RhiTextureViewDimension Dimension { get; }
 
     /// <summary>Array layer count for per-layer views; 3D textures count as one view.</summary>
-    public int Layers => Dimension == RhiTextureViewDimension.ThreeD ? 1 : DepthOrArrayLayers;
+    public int Layers => Dimension == RhiTextureViewDimension.Texture3D ? 1 : DepthOrArrayLayers;
 
     /// <summary>The whole-texture view, created on first access.</summary>
     public IRhiTextureView View => _whole ??=
@@ -176,7 +176,7 @@ internal sealed class VulkanRhiTexture : IRhiTexture
         _disposed = true;
         // Only owned images are deferred. A borrowed image still has its views destroyed here at
         // once, because the image itself is never freed by this wrapper.
-        if (_owned && Owner?.DeferWhileQueued(Image.Handle, owned: true, new Deferred(Destroy)) == true)
+        if (_owned && Owner?.DeferWhileQueued(Image.Handle, isImage: true, new Deferred(Destroy)) == true)
         {
             return;
         }

@@ -1,3 +1,4 @@
+using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.Vulkan.Interop;
 using Silk.NET.Vulkan;
 
@@ -34,6 +35,115 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 	/// between this class's own work.
 	/// </summary>
 	internal CommandBuffer Command => _command;
+
+	/// <summary>
+	/// Opens dynamic rendering over the descriptor's attachments, each moved into its attachment
+	/// layout first, with the viewport and scissor covering the whole target.
+	/// </summary>
+	public unsafe IRhiRenderPassEncoder BeginRenderPass(RhiRenderPassDescriptor descriptor)
+	{
+		ArgumentNullException.ThrowIfNull(descriptor);
+		ThrowIfFinished();
+		_device.RequireDynamicRendering();
+		Barrier();
+		_device.Device.Checkpoint(_command, VulkanCheckpointMarkers.Label(descriptor.Label));
+		VulkanPassLabels.Begin(_device.PassLabels, _command, descriptor.Label);
+		VulkanRhiTimestamps.Begin(_vk, _command, descriptor.Timestamps);
+
+		// Queries are reset outside rendering, before the pass that begins them.
+		VulkanRhiQuerySet? occlusion = (VulkanRhiQuerySet?)descriptor.OcclusionQuerySet;
+		if (occlusion is { NeedsReset: true })
+		{
+			_vk.CmdResetQueryPool(_command, occlusion.Handle, 0, (uint)occlusion.Count);
+			occlusion.NeedsReset = false;
+		}
+
+		List<VulkanRhiTexture> attachments = [];
+		RenderingAttachmentInfo[] colors = new RenderingAttachmentInfo[descriptor.ColorAttachments.Count];
+		int width = int.MaxValue;
+		int height = int.MaxValue;
+		for (int i = 0; i < colors.Length; i++)
+		{
+			RhiColorAttachment color = descriptor.ColorAttachments[i];
+			VulkanRhiTextureView view = (VulkanRhiTextureView)color.View;
+			_device.Transition(_command, view.Owner, ImageLayout.ColorAttachmentOptimal);
+			attachments.Add(view.Owner);
+			width = Math.Min(width, view.Owner.Width);
+			height = Math.Min(height, view.Owner.Height);
+			colors[i] = new RenderingAttachmentInfo
+			{
+				SType = StructureType.RenderingAttachmentInfo,
+				ImageView = view.Handle,
+				ImageLayout = ImageLayout.ColorAttachmentOptimal,
+				LoadOp = VulkanRhiTranslation.LoadOp(color.Load),
+				StoreOp = VulkanRhiTranslation.StoreOp(color.Store),
+				ClearValue = new ClearValue(new ClearColorValue(color.ClearValue.R, color.ClearValue.G,
+					color.ClearValue.B, color.ClearValue.A)),
+			};
+			if (color.ResolveTarget is VulkanRhiTextureView resolve)
+			{
+				_device.Transition(_command, resolve.Owner, ImageLayout.ColorAttachmentOptimal);
+				attachments.Add(resolve.Owner);
+				colors[i].ResolveMode = ResolveModeFlags.AverageBit;
+				colors[i].ResolveImageView = resolve.Handle;
+				colors[i].ResolveImageLayout = ImageLayout.ColorAttachmentOptimal;
+			}
+		}
+
+		RenderingAttachmentInfo depth = default;
+		bool hasDepth = descriptor.DepthAttachment is not null;
+		bool hasStencil = false;
+		if (descriptor.DepthAttachment is { } depthAttachment)
+		{
+			VulkanRhiTextureView view = (VulkanRhiTextureView)depthAttachment.View;
+			hasStencil = view.Owner.Format.HasStencil();
+			// A read-only depth attachment is bound in the read-only layout, so it can also be
+			// sampled in the same pass.
+			ImageLayout layout = depthAttachment.DepthReadOnly
+				? ImageLayout.DepthStencilReadOnlyOptimal
+				: ImageLayout.DepthStencilAttachmentOptimal;
+			_device.Transition(_command, view.Owner, layout);
+			attachments.Add(view.Owner);
+			width = Math.Min(width, view.Owner.Width);
+			height = Math.Min(height, view.Owner.Height);
+			depth = new RenderingAttachmentInfo
+			{
+				SType = StructureType.RenderingAttachmentInfo,
+				ImageView = view.Handle,
+				ImageLayout = layout,
+				LoadOp = VulkanRhiTranslation.LoadOp(depthAttachment.DepthLoad),
+				StoreOp = VulkanRhiTranslation.StoreOp(depthAttachment.DepthStore),
+				ClearValue = new ClearValue(depthStencil: new ClearDepthStencilValue(depthAttachment.DepthClearValue, 0)),
+			};
+		}
+
+		// A pass with no attachment at all has no area to render.
+		if (width == int.MaxValue)
+		{
+			width = 0;
+			height = 0;
+		}
+
+		fixed (RenderingAttachmentInfo* colorsPtr = colors)
+		{
+			RenderingInfo rendering = new()
+			{
+				SType = StructureType.RenderingInfo,
+				RenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)width, (uint)height)),
+				LayerCount = 1,
+				ColorAttachmentCount = (uint)colors.Length,
+				PColorAttachments = colorsPtr,
+				PDepthAttachment = hasDepth ? &depth : null,
+				PStencilAttachment = hasStencil ? &depth : null,
+			};
+			_vk.CmdBeginRendering(_command, &rendering);
+		}
+
+		VulkanRhiRenderPassEncoder pass = new(_device, _vk, _command, attachments, occlusion, descriptor.Timestamps);
+		pass.SetViewport(0, 0, width, height);
+		pass.SetScissor(0, 0, width, height);
+		return pass;
+	}
 
 	public IRhiComputePassEncoder BeginComputePass(in RhiComputePassDescriptor descriptor = default)
 	{
@@ -227,7 +337,7 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 			ImageSubresource = Layers(texture, in region),
 			ImageOffset = new Offset3D(region.Origin.X, region.Origin.Y, 0),
 			ImageExtent = new Extent3D((uint)size.Width, (uint)size.Height,
-				(uint)(texture.Dimension == RhiTextureViewDimension.ThreeDimensional
+				(uint)(texture.Dimension == RhiTextureViewDimension.Texture3D
 					? size.DepthOrArrayLayers
 					: 1)),
 		};
@@ -237,7 +347,7 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 	{
 		AspectMask = texture.Aspects,
 		MipLevel = (uint)region.MipLevel,
-		BaseArrayLayer = texture.Dimension == RhiTextureViewDimension.ThreeDimensional
+		BaseArrayLayer = texture.Dimension == RhiTextureViewDimension.Texture3D
 			? 0 // a 3D texture's depth is its extent, not a layer
 			: (uint)region.Origin.Z,
 		LayerCount = 1,

@@ -1,3 +1,4 @@
+using FentaTec.Rendering.Rhi;
 using Silk.NET.Vulkan;
 
 namespace FentaTec.Rendering.Vulkan.Rhi;
@@ -36,6 +37,28 @@ internal sealed class VulkanRhiComputePassEncoder : IRhiComputePassEncoder
 		VulkanRhiComputePipeline p = (VulkanRhiComputePipeline)pipeline;
 		_layout = (VulkanRhiPipelineLayout)p.Layout;
 		_vk.CmdBindPipeline(_command, PipelineBindPoint.Compute, p.Handle);
+	}
+
+	/// <summary>
+	/// Binds a group's set at <paramref name="index"/>. Its textures are moved to the general layout
+	/// first, the layout its descriptors name, which a compute pass can still record.
+	/// </summary>
+	public unsafe void SetBindGroup(int index, IRhiBindGroup group, ReadOnlySpan<uint> dynamicOffsets = default)
+	{
+		ArgumentNullException.ThrowIfNull(group);
+		ThrowIfEnded();
+		VulkanRhiPipelineLayout layout = Layout();
+		VulkanRhiBindGroup bound = (VulkanRhiBindGroup)group;
+		foreach ((VulkanRhiTexture texture, _) in bound.Textures)
+		{
+			_device.Transition(_command, texture, ImageLayout.General);
+		}
+		DescriptorSet set = bound.Set;
+		fixed (uint* offsets = dynamicOffsets)
+		{
+			_vk.CmdBindDescriptorSets(_command, PipelineBindPoint.Compute, layout.Handle, (uint)index, 1, &set,
+				(uint)dynamicOffsets.Length, offsets);
+		}
 	}
 
 	public unsafe void SetPushData(ReadOnlySpan<byte> data, int offset = 0)

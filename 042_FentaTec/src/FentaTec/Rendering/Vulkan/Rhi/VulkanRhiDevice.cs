@@ -134,7 +134,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
                 {
                     // Only write-only storage views are flagged here. The flag travels with the
                     // texture reference into the bind group.
-                    var storage = slot.Type == RhiBindingType.StorageTextureWriteOnly;
+                    var storage = slot is { Type: RhiBindingType.StorageTexture, StorageAccess: RhiStorageAccess.WriteOnly };
                     textures.Add((view.Owner, storage));
                     imageInfos[i] = new DescriptorImageInfo
                     {
@@ -534,11 +534,13 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
     private static RhiFeatures ReadFeatures(VulkanDevice device) => new(
         RayQuery: device.Capabilities.RayQuery,
         TimestampQuery: device.Selection.Properties.Limits.TimestampComputeAndGraphics,
-        Compute: true,
-        IndirectDispatch: true,
-        NonUniformArrayIndexing: true,
+        // Linear filtering of 32-bit float textures is a format property; depth clamp and a first
+        // instance in indirect draws are features this device is not created with.
+        Float32Filterable: device.Vk.GetPhysicalDeviceFormatProperties(device.PhysicalDevice, Format.R32Sfloat)
+            .OptimalTilingFeatures.HasFlag(FormatFeatureFlags.SampledImageFilterLinearBit),
+        DepthClamp: false,
+        IndirectFirstInstance: false,
         TextureCompressionBc: device.Capabilities.TextureCompressionBc,
-        TextureCompressionAstcLdr: false,   // ASTC is not offered on this path
         MultiDrawIndirect: device.Capabilities.MultiDrawIndirect);
 
     /// <summary>The highest sample count among <paramref name="flags"/>, up to eight.</summary>
@@ -665,7 +667,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         // buffer requesting it is still created there.
         var usage = _device.Capabilities.AccelerationStructure
                                  ? descriptor.Usage
-                                 : descriptor.Usage & ~RhiBufferUsage.AccelerationStructure;
+                                 : descriptor.Usage & ~RhiBufferUsage.RayTracingInput;
         // Memory type: device-local when no host access is needed; the allocator's upload memory
         // for vertex-only buffers; host-visible coherent memory otherwise.
         var properties = !VulkanRhiTranslation.NeedsHostVisibleMemory(usage)
@@ -673,13 +675,16 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
                              : usage.HasFlag(RhiBufferUsage.Vertex) && !usage.HasFlag(RhiBufferUsage.Storage)
                                  ? _allocator.UploadMemoryProperties()
                                  : MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit;
+        // A storage buffer's shader handle is its device address, so it is created addressable
+        // where the device offers buffer device addresses.
+        var addressed = usage.HasFlag(RhiBufferUsage.Storage) && _device.Capabilities.BufferDeviceAddress;
         var buffer = new VulkanBuffer(_vk, _device, _allocator, descriptor.SizeInBytes,
-            VulkanRhiTranslation.BufferUsage(usage), properties,
+            VulkanRhiTranslation.BufferUsage(usage) | (addressed ? BufferUsageFlags.ShaderDeviceAddressBit : 0), properties,
             VulkanRhiTranslation.NeedsHostVisibleMemory(descriptor.Usage));
         return new VulkanRhiBuffer(buffer, in descriptor)
         {
             Owner = this,
-            ShaderHandle = usage.HasFlag(RhiBufferUsage.Storage) ? buffer.DeviceAddress : 0,
+            ShaderHandle = addressed ? buffer.DeviceAddress : 0,
         };
     }
 
@@ -689,7 +694,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         var depth = descriptor.Format.IsDepth();
         // A 3D texture puts DepthOrArrayLayers into the extent depth with one layer; any other
         // dimension uses it as the layer count with depth 1. Every size is clamped to at least 1.
-        var volume = descriptor.Dimension == RhiTextureViewDimension.ThreeDimensional;
+        var volume = descriptor.Dimension == RhiTextureViewDimension.Texture3D;
         var create = new ImageCreateInfo
         {
             SType = StructureType.ImageCreateInfo,
@@ -717,7 +722,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         VkCheck.Ok(_vk.BindImageMemory(_device.Device, image, allocation.Memory, allocation.Offset),
             "vkBindImageMemory");
 
-        var texture = new VulkanRhiTexture(_vk, _device.Device, _allocator, image, allocation, in descriptor, ownsImage: true)
+        var texture = new VulkanRhiTexture(_vk, _device.Device, _allocator, image, allocation, in descriptor, owned: true)
         {
             Owner = this,
         };
@@ -839,7 +844,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
             },
             ImageOffset = new Offset3D(region.Origin.X, region.Origin.Y, 0),
             ImageExtent = new Extent3D((uint)size.Width, (uint)size.Height,
-                (uint)(vulkan.Dimension == RhiTextureViewDimension.ThreeDimensional ? size.DepthOrArrayLayers : 1)),
+                (uint)(vulkan.Dimension == RhiTextureViewDimension.Texture3D ? size.DepthOrArrayLayers : 1)),
         };
 
         QueueTextureUpload(vulkan, MemoryMarshal.AsBytes(data), copy, bytesPerRow);
@@ -987,7 +992,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         {
             _offscreen[i] = (VulkanRhiTexture)CreateTexture(new RhiTextureDescriptor(
                 width, height, format,
-                RhiTextureUsage.RenderAttachment | RhiTextureUsage.TextureBinding | RhiTextureUsage.CopySrc,
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled | RhiTextureUsage.CopySource,
                 Label: $"offscreen-{i}"));
         }
     }
@@ -1117,9 +1122,9 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         var descriptor = new RhiTextureDescriptor(
             (int)swapchain.Extent.Width, (int)swapchain.Extent.Height,
             VulkanRhiTranslation.TextureFormat(swapchain.Format),
-            RhiTextureUsage.RenderAttachment | RhiTextureUsage.CopyDst | RhiTextureUsage.CopySrc, Label: "swapchain");
+            RhiTextureUsage.RenderTarget | RhiTextureUsage.CopyDestination | RhiTextureUsage.CopySource, Label: "swapchain");
         return new VulkanRhiTexture(_vk, _device.Device, _allocator, swapchain.ImageAt(index),
-            default, in descriptor, ownsImage: false);
+            default, in descriptor, owned: false);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.Vulkan.Interop;
 using Silk.NET.Vulkan;
 
@@ -62,6 +63,33 @@ internal sealed class VulkanRhiRenderPassEncoder : IRhiRenderPassEncoder
 		}
 		_boundPipeline = p.Handle;
 		_vk.CmdBindPipeline(_command, PipelineBindPoint.Graphics, p.Handle);
+	}
+
+	/// <summary>
+	/// Binds a group's set at <paramref name="index"/>; a set already bound there is not bound
+	/// again unless dynamic offsets come with it.
+	/// </summary>
+	public unsafe void SetBindGroup(int index, IRhiBindGroup group, ReadOnlySpan<uint> dynamicOffsets = default)
+	{
+		ArgumentNullException.ThrowIfNull(group);
+		ThrowIfEnded();
+		VulkanRhiPipelineLayout layout = Layout();
+		DescriptorSet set = ((VulkanRhiBindGroup)group).Set;
+		bool remembered = (uint)index < (uint)_boundSets.Length;
+		if (remembered && dynamicOffsets.IsEmpty && _boundSets[index].Handle == set.Handle)
+		{
+			return;
+		}
+		if (remembered)
+		{
+			// A set bound with dynamic offsets is not remembered, so the next bind always goes out.
+			_boundSets[index] = dynamicOffsets.IsEmpty ? set : default;
+		}
+		fixed (uint* offsets = dynamicOffsets)
+		{
+			_vk.CmdBindDescriptorSets(_command, PipelineBindPoint.Graphics, layout.Handle, (uint)index, 1, &set,
+				(uint)dynamicOffsets.Length, offsets);
+		}
 	}
 
 	public unsafe void SetPushData(ReadOnlySpan<byte> data, int offset = 0)

@@ -1,3 +1,4 @@
+using FentaTec.Rendering.Rhi;
 using Silk.NET.Vulkan;
 
 namespace FentaTec.Rendering.Vulkan.Rhi;

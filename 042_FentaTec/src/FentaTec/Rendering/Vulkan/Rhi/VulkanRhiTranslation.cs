@@ -32,10 +32,10 @@ public static class VulkanRhiTranslation
         RhiTextureFormat.Rg32Float        => Format.R32G32Sfloat,
         RhiTextureFormat.Rgba32Float      => Format.R32G32B32A32Sfloat,
         RhiTextureFormat.R32Uint          => Format.R32Uint,
-        RhiTextureFormat.Bgr10A2Unorm     => Format.A2B10G10R10UnormPack32,
-        RhiTextureFormat.Rg11B10Float     => Format.B10G11R11UfloatPack32,
+        RhiTextureFormat.Rgb10A2Unorm     => Format.A2B10G10R10UnormPack32,
+        RhiTextureFormat.Rg11B10Ufloat     => Format.B10G11R11UfloatPack32,
         RhiTextureFormat.Depth32Float     => Format.D32Sfloat,
-        RhiTextureFormat.Depth24Stencil8  => Format.D24UnormS8Uint,
+        RhiTextureFormat.Depth24PlusStencil8  => Format.D24UnormS8Uint,
         RhiTextureFormat.Depth16Unorm     => Format.D16Unorm,
         RhiTextureFormat.Bc1RgbaUnorm     => Format.BC1RgbaUnormBlock,
         RhiTextureFormat.Bc1RgbaUnormSrgb => Format.BC1RgbaSrgbBlock,
@@ -62,10 +62,10 @@ public static class VulkanRhiTranslation
         Format.R32G32Sfloat           => RhiTextureFormat.Rg32Float,
         Format.R32G32B32A32Sfloat     => RhiTextureFormat.Rgba32Float,
         Format.R32Uint                => RhiTextureFormat.R32Uint,
-        Format.A2B10G10R10UnormPack32 => RhiTextureFormat.Bgr10A2Unorm,
-        Format.B10G11R11UfloatPack32  => RhiTextureFormat.Rg11B10Float,
+        Format.A2B10G10R10UnormPack32 => RhiTextureFormat.Rgb10A2Unorm,
+        Format.B10G11R11UfloatPack32  => RhiTextureFormat.Rg11B10Ufloat,
         Format.D32Sfloat              => RhiTextureFormat.Depth32Float,
-        Format.D24UnormS8Uint         => RhiTextureFormat.Depth24Stencil8,
+        Format.D24UnormS8Uint         => RhiTextureFormat.Depth24PlusStencil8,
         Format.D16Unorm               => RhiTextureFormat.Depth16Unorm,
         Format.BC1RgbaUnormBlock      => RhiTextureFormat.Bc1RgbaUnorm,
         Format.BC1RgbaSrgbBlock       => RhiTextureFormat.Bc1RgbaUnormSrgb,
@@ -95,7 +95,7 @@ public static class VulkanRhiTranslation
     public static IndexType IndexFormat(RhiIndexFormat format) =>
         format == RhiIndexFormat.Uint16 ? IndexType.Uint16 : IndexType.Uint32;
 
-    /// <summary>Maps buffer usage. <see cref="RhiBufferUsage.Readback"/> has no Vulkan bit -- a
+    /// <summary>Maps buffer usage. <see cref="RhiBufferUsage.MapRead"/> has no Vulkan bit -- a
     /// destination is a destination -- but it demands host-visible memory, which
     /// <see cref="NeedsHostVisibleMemory"/> reports instead.</summary>
     /// <param name="usage">The IGI usage.</param>
@@ -121,7 +121,7 @@ public static class VulkanRhiTranslation
         if (usage.HasFlag(RhiBufferUsage.Storage))     flags |= BufferUsageFlags.StorageBufferBit;
         if (usage.HasFlag(RhiBufferUsage.Indirect))    flags |= BufferUsageFlags.IndirectBufferBit;
         // An acceleration-structure input: device-addressable, like the build scratch.
-        if (usage.HasFlag(RhiBufferUsage.AccelerationStructure))
+        if (usage.HasFlag(RhiBufferUsage.RayTracingInput))
             flags |= BufferUsageFlags.StorageBufferBit
                    | BufferUsageFlags.ShaderDeviceAddressBit
                    | BufferUsageFlags.AccelerationStructureBuildInputReadOnlyBitKhr;
@@ -138,7 +138,7 @@ public static class VulkanRhiTranslation
     /// <param name="usage">The usage.</param>
     /// <returns>Whether the buffer's memory must be host-visible.</returns>
     public static bool NeedsHostVisibleMemory(RhiBufferUsage usage) =>
-        usage.HasFlag(RhiBufferUsage.MapWrite) || usage.HasFlag(RhiBufferUsage.Readback);
+        usage.HasFlag(RhiBufferUsage.MapWrite) || usage.HasFlag(RhiBufferUsage.MapRead);
 
     /// <summary>Maps texture usage.</summary>
     /// <param name="usage">The IGI usage.</param>
@@ -180,8 +180,8 @@ public static class VulkanRhiTranslation
     public static DescriptorType BindingType(RhiBindingType type) => type switch
     {
         RhiBindingType.UniformBuffer              => DescriptorType.UniformBuffer,
-        RhiBindingType.Storage or
-        RhiBindingType.ReadOnlyStorage            => DescriptorType.StorageBuffer,
+        RhiBindingType.StorageBuffer or
+        RhiBindingType.ReadOnlyStorageBuffer            => DescriptorType.StorageBuffer,
         RhiBindingType.SampledTexture             => DescriptorType.SampledImage,
         RhiBindingType.StorageTexture             => DescriptorType.StorageImage,
         RhiBindingType.Sampler or
@@ -205,8 +205,8 @@ public static class VulkanRhiTranslation
         return type switch
         {
             RhiBindingType.UniformBuffer => DescriptorType.UniformBufferDynamic,
-            RhiBindingType.Storage or
-            RhiBindingType.ReadOnlyStorage => DescriptorType.StorageBufferDynamic,
+            RhiBindingType.StorageBuffer or
+            RhiBindingType.ReadOnlyStorageBuffer => DescriptorType.StorageBufferDynamic,
             _ => throw new ArgumentOutOfRangeException(nameof(type), type,
                      "Only a buffer binding may have a dynamic offset."),
         };
@@ -220,10 +220,10 @@ public static class VulkanRhiTranslation
         RhiCompare.Never          => CompareOp.Never,
         RhiCompare.Less           => CompareOp.Less,
         RhiCompare.Equal          => CompareOp.Equal,
-        RhiCompare.LessOrEqual    => CompareOp.LessOrEqual,
+        RhiCompare.LessEqual    => CompareOp.LessOrEqual,
         RhiCompare.Greater        => CompareOp.Greater,
         RhiCompare.NotEqual       => CompareOp.NotEqual,
-        RhiCompare.GreaterOrEqual => CompareOp.GreaterOrEqual,
+        RhiCompare.GreaterEqual => CompareOp.GreaterOrEqual,
         RhiCompare.Always         => CompareOp.Always,
         _ => throw new ArgumentOutOfRangeException(nameof(compare), compare, "Not a comparison."),
     };
@@ -235,14 +235,14 @@ public static class VulkanRhiTranslation
     {
         RhiBlendFactor.Zero             => Silk.NET.Vulkan.BlendFactor.Zero,
         RhiBlendFactor.One              => Silk.NET.Vulkan.BlendFactor.One,
-        RhiBlendFactor.Src              => Silk.NET.Vulkan.BlendFactor.SrcColor,
-        RhiBlendFactor.OneMinusSrc      => Silk.NET.Vulkan.BlendFactor.OneMinusSrcColor,
-        RhiBlendFactor.SrcAlpha         => Silk.NET.Vulkan.BlendFactor.SrcAlpha,
-        RhiBlendFactor.OneMinusSrcAlpha => Silk.NET.Vulkan.BlendFactor.OneMinusSrcAlpha,
-        RhiBlendFactor.Dst              => Silk.NET.Vulkan.BlendFactor.DstColor,
-        RhiBlendFactor.OneMinusDst      => Silk.NET.Vulkan.BlendFactor.OneMinusDstColor,
-        RhiBlendFactor.DstAlpha         => Silk.NET.Vulkan.BlendFactor.DstAlpha,
-        RhiBlendFactor.OneMinusDstAlpha => Silk.NET.Vulkan.BlendFactor.OneMinusDstAlpha,
+        RhiBlendFactor.Source              => Silk.NET.Vulkan.BlendFactor.SrcColor,
+        RhiBlendFactor.OneMinusSource      => Silk.NET.Vulkan.BlendFactor.OneMinusSrcColor,
+        RhiBlendFactor.SourceAlpha         => Silk.NET.Vulkan.BlendFactor.SrcAlpha,
+        RhiBlendFactor.OneMinusSourceAlpha => Silk.NET.Vulkan.BlendFactor.OneMinusSrcAlpha,
+        RhiBlendFactor.Destination              => Silk.NET.Vulkan.BlendFactor.DstColor,
+        RhiBlendFactor.OneMinusDestination      => Silk.NET.Vulkan.BlendFactor.OneMinusDstColor,
+        RhiBlendFactor.DestinationAlpha         => Silk.NET.Vulkan.BlendFactor.DstAlpha,
+        RhiBlendFactor.OneMinusDestinationAlpha => Silk.NET.Vulkan.BlendFactor.OneMinusDstAlpha,
         _ => throw new ArgumentOutOfRangeException(nameof(factor), factor, "Not a blend factor."),
     };
 
@@ -340,10 +340,10 @@ public static class VulkanRhiTranslation
     /// <returns>The Vulkan dimension.</returns>
     public static ImageViewType ViewDimension(RhiTextureViewDimension dimension) => dimension switch
     {
-        RhiTextureViewDimension.Flat      => ImageViewType.Type2D,
-        RhiTextureViewDimension.Array     => ImageViewType.Type2DArray,
+        RhiTextureViewDimension.Texture2D      => ImageViewType.Type2D,
+        RhiTextureViewDimension.Texture2DArray     => ImageViewType.Type2DArray,
         RhiTextureViewDimension.Cube      => ImageViewType.TypeCube,
-        RhiTextureViewDimension.Volume    => ImageViewType.Type3D,
+        RhiTextureViewDimension.Texture3D    => ImageViewType.Type3D,
         _ => throw new ArgumentOutOfRangeException(nameof(dimension), dimension, "Not a view dimension."),
     };
 
@@ -351,7 +351,7 @@ public static class VulkanRhiTranslation
     /// <param name="dimension">The IGI dimension.</param>
     /// <returns>The Vulkan image type.</returns>
     public static ImageType TextureDimension(RhiTextureViewDimension dimension) =>
-        dimension == RhiTextureViewDimension.Volume ? ImageType.Type3D : ImageType.Type2D;
+        dimension == RhiTextureViewDimension.Texture3D ? ImageType.Type3D : ImageType.Type2D;
 
     /// <summary>Maps a load operation.</summary>
     /// <param name="op">The IGI operation.</param>

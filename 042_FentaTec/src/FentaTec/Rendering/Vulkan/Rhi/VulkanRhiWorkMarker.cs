@@ -1,3 +1,5 @@
+using FentaTec.Rendering.Rhi;
+
 namespace FentaTec.Rendering.Vulkan.Rhi;
 
 /// <summary>

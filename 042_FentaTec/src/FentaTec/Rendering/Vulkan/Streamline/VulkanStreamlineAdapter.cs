@@ -66,11 +66,11 @@ internal sealed class VulkanStreamlineAdapter : IStreamlineGraphicsAdapter
         SlResource resource = SlResource.Image2D(
             (nint)texture.Image.Handle,
             (nint)((VulkanRhiTextureView)texture.View).Handle.Handle,
-            structureVersion: 1,
-            nativeFormat: (uint)VulkanRhiTranslation.TextureFormat(texture.Format),
+            layout: (uint)ImageLayout.General,
+            format: (uint)VulkanRhiTranslation.TextureFormat(texture.Format),
             width: (uint)texture.Width,
             height: (uint)texture.Height,
-            nativeUsage: (uint)VulkanRhiTranslation.TextureUsage(texture.Usage, texture.Format.IsDepth()));
+            usage: (uint)VulkanRhiTranslation.TextureUsage(texture.Usage, texture.Format.IsDepth()));
 
         resource.MipLevels = (uint)texture.MipLevelCount;
         resource.ArrayLayers = (uint)texture.Layers;
