@@ -1,0 +1,278 @@
+#!/usr/bin/env python3
+"""Builds the embedded shader library from the GLSL sources in glsl/.
+
+Called by ShaderLibrary.targets before compile:  ShaderLibrary.py <glsl dir> <output dir>
+
+glsl/ShaderModules.json lists every module, the base name of its stage sources (<source>.vertex.glsl,
+<source>.fragment.glsl, <source>.compute.glsl, Vulkan GLSL 4.50) and its variants with their defines.
+For each module and variant this writes, into the output directory:
+  <id>.<variant>.spv                all stages compiled by glslangValidator and joined by spirv-link (Vulkan)
+  <id>.<variant>.<stage>.glsl       each stage as OpenGL GLSL 4.50, written back from its SPIR-V by spirv-cross
+  <id>.<variant>.reflection.json    what the passes bind, read from the SPIR-V by spirv-cross --reflect
+and ShaderModules.json itself. The OpenGL form of each program is compiled and linked again by
+glslangValidator, so a stage that would not build on OpenGL fails the build too.
+"""
+import json
+import os
+import shutil
+import struct
+import subprocess
+import sys
+import tempfile
+from concurrent.futures import ThreadPoolExecutor
+
+STAGES = [("vertex", "vert", "Vertex"), ("fragment", "frag", "Fragment"), ("compute", "comp", "Compute")]
+
+# The storage formats ShaderStorageFormat names, by their GLSL layout qualifier.
+STORAGE_FORMATS = {
+    "rgba8": "Rgba8Unorm", "rgba8_snorm": "Rgba8Snorm", "rgba8ui": "Rgba8Uint", "rgba8i": "Rgba8Sint",
+    "rgba16f": "Rgba16Float", "rgba16ui": "Rgba16Uint", "rgba16i": "Rgba16Sint", "rgba32f": "Rgba32Float",
+    "rgba32ui": "Rgba32Uint", "r16f": "R16Float", "r32f": "R32Float", "r32ui": "R32Uint", "r32i": "R32Sint",
+    "rg32f": "Rg32Float", "r11f_g11f_b10f": "R11G11B10Float",
+}
+
+SCALAR_BYTES = {"float": 4, "int": 4, "uint": 4, "bool": 4, "double": 8}
+
+
+def tool(name, package):
+    path = shutil.which(name)
+    if path is None:
+        sys.exit(f"ShaderLibrary: {name} is not installed (Debian: apt-get install {package}).")
+    return path
+
+
+GLSLANG = tool("glslangValidator", "glslang-tools")
+SPIRV_LINK = tool("spirv-link", "spirv-tools")
+SPIRV_VAL = tool("spirv-val", "spirv-tools")
+SPIRV_CROSS = tool("spirv-cross", "spirv-cross")
+
+
+def run(args, what):
+    done = subprocess.run(args, capture_output=True, text=True)
+    if done.returncode != 0:
+        raise RuntimeError(f"{what} failed:\n{done.stdout}{done.stderr}")
+    return done.stdout
+
+
+def type_bytes(types, name, member):
+    """Bytes one member takes, by the offsets and strides the compiler gave it."""
+    if "array" in member:
+        count = 1
+        for n in member["array"]:
+            count *= max(n, 1)
+        return member["array_stride"] * count
+    kind = member["type"]
+    if kind in types:
+        return block_bytes(types, kind)
+    if kind.startswith("mat") or kind.startswith("dmat"):
+        columns = int(kind.split("mat")[1][0])
+        return member["matrix_stride"] * columns
+    base = {"v": "float", "i": "int", "u": "uint", "b": "bool", "d": "double"}
+    if kind.endswith(("vec2", "vec3", "vec4")):
+        scalar = SCALAR_BYTES[base[kind[0]] if kind[0] != "v" else "float"]
+        return scalar * int(kind[-1])
+    return SCALAR_BYTES[kind]
+
+
+def block_bytes(types, name):
+    members = types[name]["members"]
+    return max((m["offset"] + type_bytes(types, name, m) for m in members), default=0)
+
+
+def texture_binding(entry, kind):
+    t = entry["type"]
+    binding = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": kind}
+    dims = 3 if "3D" in t else 1 if "1D" in t else 2
+    binding["dimensions"] = dims
+    if "Array" in t:
+        binding["arrayed"] = True
+    return binding
+
+
+def spec_default(constant):
+    value = constant["default_value"]
+    if constant["type"] == "bool":
+        return 1 if value else 0
+    if constant["type"] == "float":
+        return struct.unpack("<I", struct.pack("<f", float(value)))[0]
+    return int(value) & 0xFFFFFFFF
+
+
+def combined_samplers(glsl, images, samplers):
+    """The texture units spirv-cross gave each texture and sampler pair: (texture, sampler or None, unit, shadow)."""
+    pairs = []
+    for line in glsl.splitlines():
+        line = line.strip()
+        if "SPIRV_Cross_Combined" not in line or not line.startswith("layout(binding"):
+            continue
+        unit = int(line.split("binding = ")[1].split(")")[0].split(",")[0])
+        declared = line.rstrip(";").split()
+        gl_type, combined = declared[-2], declared[-1][len("SPIRV_Cross_Combined"):]
+        for texture in images:
+            if not combined.startswith(texture):
+                continue
+            rest = combined[len(texture):]
+            if rest == "SPIRV_Cross_DummySampler":
+                pairs.append((texture, None, unit, "Shadow" in gl_type))
+                break
+            if rest in samplers:
+                pairs.append((texture, rest, unit, "Shadow" in gl_type))
+                break
+        else:
+            raise RuntimeError(f"cannot tell the texture and sampler of {combined}")
+    return pairs
+
+
+def build_variant(glsl_dir, out_dir, work, module, variant):
+    ident, source, name = module["id"], module.get("source") or module["id"], variant["name"]
+    defines = [f"-D{k}={v}" if v != "" else f"-D{k}" for k, v in variant.get("defines", {}).items()]
+    label = f"{ident}.{name}"
+    stage_spv, reflections, entry_points, gl_sources = [], [], [], {}
+    for stage, short, stage_name in STAGES:
+        path = os.path.join(glsl_dir, f"{source}.{stage}.glsl")
+        if not os.path.exists(path):
+            continue
+        spv = os.path.join(work, f"{label}.{stage}.spv")
+        run([GLSLANG, "-V", "--target-env", "vulkan1.1", "-S", short, "-I" + glsl_dir, *defines, "-o", spv, path],
+            f"{label} {stage} (glslangValidator)")
+        gl = run([SPIRV_CROSS, spv, "--version", "450", "--no-es", "--combined-samplers-inherit-bindings",
+                  "--glsl-emit-push-constant-as-ubo"], f"{label} {stage} (spirv-cross)")
+        reflection = json.loads(run([SPIRV_CROSS, spv, "--reflect"], f"{label} {stage} (spirv-cross --reflect)"))
+        stage_spv.append(spv)
+        reflections.append(reflection)
+        gl_sources[(stage, short)] = gl
+        for entry in reflection["entryPoints"]:
+            size = entry.get("workgroup_size", []) if stage == "compute" else []
+            entry_points.append({"name": entry["name"], "stage": stage_name, "workgroupSize": size})
+    if not stage_spv:
+        raise RuntimeError(f"{label}: no stage source {source}.<vertex|fragment|compute>.glsl in {glsl_dir}")
+
+    # Vulkan: one module holding every stage's entry point.
+    linked = os.path.join(out_dir, f"{label}.spv")
+    if len(stage_spv) == 1:
+        shutil.copyfile(stage_spv[0], linked)
+    else:
+        run([SPIRV_LINK, "--target-env", "vulkan1.1", *stage_spv, "-o", linked], f"{label} (spirv-link)")
+    run([SPIRV_VAL, "--target-env", "vulkan1.1", linked], f"{label} (spirv-val)")
+
+    # OpenGL: each stage, and the program they link into, checked by glslang's OpenGL front end.
+    checked = []
+    for (stage, short), gl in gl_sources.items():
+        with open(os.path.join(out_dir, f"{label}.{stage}.glsl"), "w", encoding="utf-8") as f:
+            f.write(gl)
+        check = os.path.join(work, f"{label}.{short}")
+        with open(check, "w", encoding="utf-8") as f:
+            f.write(gl)
+        checked.append(check)
+    run([GLSLANG, "-l", *checked], f"{label} OpenGL program (glslangValidator)")
+
+    bindings, push, specs, gl_samplers = {}, None, {}, {}
+    for reflection, gl in zip(reflections, gl_sources.values()):
+        types = reflection.get("types", {})
+        images = [i["name"] for i in reflection.get("separate_images", [])]
+        samplers = [s["name"] for s in reflection.get("separate_samplers", [])]
+        pairs = combined_samplers(gl, images, samplers)
+        shadow_textures = {t for t, _, _, shadow in pairs if shadow}
+        shadow_samplers = {s for _, s, _, shadow in pairs if shadow and s}
+        for entry in reflection.get("separate_images", []):
+            b = texture_binding(entry, "Texture")
+            if entry["type"].startswith("u"):
+                b["sampleType"] = "UnsignedInt"
+            elif entry["type"].startswith("i"):
+                b["sampleType"] = "SignedInt"
+            elif entry["name"] in shadow_textures:
+                b["sampleType"] = "Depth"
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("separate_samplers", []):
+            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Sampler"}
+            if entry["name"] in shadow_samplers:
+                b["comparison"] = True
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("images", []):
+            b = texture_binding(entry, "Image")
+            b["storageFormat"] = STORAGE_FORMATS[entry["format"]]
+            b["storageAccess"] = "ReadOnly" if entry.get("readonly") else "None" if entry.get("writeonly") else "ReadWrite"
+            b["glslUnit"] = entry["binding"]
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("ssbos", []):
+            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Buffer",
+                 "storageAccess": "ReadOnly" if entry.get("readonly") else "ReadWrite", "glslUnit": entry["binding"]}
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("ubos", []):
+            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Block",
+                 "glslUnit": entry["binding"]}
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("acceleration_structures", []):
+            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"],
+                 "kind": "AccelerationStructure"}
+            bindings[(b["group"], b["binding"])] = b
+        for entry in reflection.get("push_constants", []):
+            size = (block_bytes(types, entry["type"]) + 15) // 16 * 16
+            # Vulkan pushes it; OpenGL reads it as the uniform block at unit 0, which spirv-cross leaves unnumbered.
+            if push is None or size > push["size"]:
+                push = {"name": types[entry["type"]]["name"], "size": size, "group": 3, "binding": 0, "glslUnit": 0}
+        for entry in reflection.get("specialization_constants", []):
+            specs[entry["id"]] = {"name": entry["name"], "id": entry["id"], "default": spec_default(entry)}
+        for texture, sampler, unit, _ in pairs:
+            gl_samplers[(texture, sampler)] = {"texture": texture, "sampler": sampler, "unit": unit}
+
+    # One unit per kind of GL binding point: a clash would bind two resources to one unit.
+    units = {}
+    if push is not None:
+        units[("Block", 0)] = push["name"]
+    for b in bindings.values():
+        if "glslUnit" in b:
+            key = (b["kind"], b["glslUnit"])
+            if units.setdefault(key, b["name"]) != b["name"]:
+                raise RuntimeError(f"{label}: {b['name']} and {units[key]} share OpenGL {b['kind']} unit {key[1]}")
+    texture_units = {}
+    for pair in gl_samplers.values():
+        owner = texture_units.setdefault(pair["unit"], pair["texture"])
+        if owner != pair["texture"] or sum(1 for p in gl_samplers.values() if p["unit"] == pair["unit"]) > 1:
+            raise RuntimeError(f"{label}: texture unit {pair['unit']} is given to more than one texture and sampler pair")
+
+    reflection = {
+        "module": ident,
+        "variant": name,
+        "entryPoints": entry_points,
+        "bindings": [bindings[k] for k in sorted(bindings)],
+        "pushBlock": push,
+        "specializationConstants": [specs[k] for k in sorted(specs)],
+        "glslSamplers": [{k: v for k, v in p.items() if v is not None} for p in gl_samplers.values()],
+    }
+    with open(os.path.join(out_dir, f"{label}.reflection.json"), "w", encoding="utf-8") as f:
+        json.dump(reflection, f, indent=2)
+
+
+def main():
+    glsl_dir, out_dir = sys.argv[1], sys.argv[2]
+    if os.path.isdir(out_dir):
+        shutil.rmtree(out_dir)
+    os.makedirs(out_dir)
+    with open(os.path.join(glsl_dir, "ShaderModules.json"), encoding="utf-8") as f:
+        manifest = json.load(f)
+    shutil.copyfile(os.path.join(glsl_dir, "ShaderModules.json"), os.path.join(out_dir, "ShaderModules.json"))
+    jobs = [(m, v) for m in manifest["modules"] for v in (m.get("variants") or [{"name": "default"}])]
+    failures = []
+    with tempfile.TemporaryDirectory() as work, ThreadPoolExecutor(max_workers=os.cpu_count() or 4) as pool:
+        for (module, variant), outcome in zip(jobs, pool.map(
+                lambda job: _try(build_variant, glsl_dir, out_dir, work, *job), jobs)):
+            if outcome is not None:
+                failures.append(outcome)
+    if failures:
+        shutil.rmtree(out_dir)
+        for failure in failures:
+            print(f"error: {failure}", file=sys.stderr)
+        sys.exit(1)
+
+
+def _try(build, *args):
+    try:
+        build(*args)
+        return None
+    except RuntimeError as error:
+        return str(error)
+
+
+if __name__ == "__main__":
+    main()
