@@ -30,6 +30,14 @@ public enum RhiTextureFormat
     Rgb10A2Unorm,
     Rg11B10Ufloat,
 
+    Rgba8Snorm,
+    Rgba8Uint,
+    Rgba8Sint,
+    Rgba16Uint,
+    Rgba16Sint,
+    Rg32Uint,
+    Rgba32Uint,
+
     Depth32Float,
     Depth24PlusStencil8,
     Depth16Unorm,

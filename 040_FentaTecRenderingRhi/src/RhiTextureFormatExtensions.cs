@@ -33,8 +33,10 @@ public static class RhiTextureFormatExtensions
             RhiTextureFormat.Bgra8Unorm or RhiTextureFormat.Bgra8UnormSrgb => 4,
             RhiTextureFormat.R32Float or RhiTextureFormat.R32Uint => 4,
             RhiTextureFormat.Rgb10A2Unorm or RhiTextureFormat.Rg11B10Ufloat => 4,
+            RhiTextureFormat.Rgba8Snorm or RhiTextureFormat.Rgba8Uint or RhiTextureFormat.Rgba8Sint => 4,
             RhiTextureFormat.Rgba16Float or RhiTextureFormat.Rg32Float => 8,
-            RhiTextureFormat.Rgba32Float => 16,
+            RhiTextureFormat.Rgba16Uint or RhiTextureFormat.Rgba16Sint or RhiTextureFormat.Rg32Uint => 8,
+            RhiTextureFormat.Rgba32Float or RhiTextureFormat.Rgba32Uint => 16,
             RhiTextureFormat.Depth16Unorm => 2,
             RhiTextureFormat.Depth32Float or RhiTextureFormat.Depth24PlusStencil8 => 4,
             _ => 0
