@@ -42,15 +42,6 @@ public readonly record struct WGPUDevice(nint Handle)
 }
 
 /// <summary>
-/// No Null or IsValid here; callers compare Handle with nint.Zero themselves or use default.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPUQueue(nint Handle);
-
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPUSurface(nint Handle);
-
-/// <summary>
 /// Record equality compares Handle only, so two wrappers of the same native pointer are equal and
 /// hash alike.
 /// </summary>
@@ -60,18 +51,6 @@ public readonly record struct WGPUBuffer(nint Handle)
     public static WGPUBuffer Null => default;
     public bool IsValid => Handle != nint.Zero;
 }
-
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPUTexture(nint Handle);
-
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPUTextureView(nint Handle);
-
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPUShaderModule(nint Handle);
-
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPURenderPipeline(nint Handle);
 
 [StructLayout(LayoutKind.Sequential)]
 public readonly record struct WGPUComputePipeline(nint Handle)
@@ -107,12 +86,6 @@ public readonly record struct WGPUCommandEncoder(nint Handle)
     public static WGPUCommandEncoder Null => default;
     public bool IsValid => Handle != nint.Zero;
 }
-
-/// <summary>
-/// Like the other members without helpers, its default value still holds a zero Handle.
-/// </summary>
-[StructLayout(LayoutKind.Sequential)]
-public readonly record struct WGPURenderPassEncoder(nint Handle);
 
 [StructLayout(LayoutKind.Sequential)]
 public readonly record struct WGPUComputePassEncoder(nint Handle)

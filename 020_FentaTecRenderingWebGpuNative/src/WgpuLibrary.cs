@@ -25,7 +25,10 @@ public static class WgpuLibrary
       if (_registered)
          return;
 
-      NativeLibrary.SetDllImportResolver(typeof(WgpuLibrary).Assembly, Resolve);
+      // Built into one assembly with its callers, this assembly may already have come through
+      // Register(Assembly); the set keeps it to one resolver either way.
+      if (Registered.Add(typeof(WgpuLibrary).Assembly))
+         NativeLibrary.SetDllImportResolver(typeof(WgpuLibrary).Assembly, Resolve);
       _registered = true;
    }
 

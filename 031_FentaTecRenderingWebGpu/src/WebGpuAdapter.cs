@@ -24,12 +24,103 @@ public static class WebGpuAdapter
     /// </summary>
     public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(30);
 
+    /// <summary>
+    /// Asks the instance for an adapter, the battery-saving one when <paramref name="lowPower"/>
+    /// is set, able to present into <paramref name="surface"/> when one is given.
+    /// </summary>
+    public static unsafe WGPUAdapter Request(WGPUInstance instance, WGPUSurface surface, bool lowPower)
+    {
+        var answer = new Answer();
+        var handle = GCHandle.Alloc(answer);
+        try
+        {
+            var options = new WGPURequestAdapterOptions
+            {
+                powerPreference = lowPower ? WGPUPowerPreference.LowPower : WGPUPowerPreference.HighPerformance,
+                compatibleSurface = surface,
+            };
+            var callback = new WGPURequestAdapterCallbackInfo
+            {
+                mode = WGPUCallbackMode.AllowProcessEvents,
+                callback = &OnAdapter,
+                userdata1 = (void*)GCHandle.ToIntPtr(handle),
+            };
+            Native.WebGpu.wgpuInstanceRequestAdapter(instance, &options, callback);
+            Pump(instance, answer, "adapter");
+        }
+        finally
+        {
+            // An answer that never came may still arrive later, and its callback would then look
+            // the handle up, so only an answered request lets go of it.
+            if (answer.Completed)
+            {
+                handle.Free();
+            }
+        }
+
+        if (answer.Status != (int)WGPURequestAdapterStatus.Success || answer.Handle == 0)
+        {
+            throw new InvalidOperationException(
+                $"No WebGPU adapter is available ({(WGPURequestAdapterStatus)answer.Status}). {answer.Message}".TrimEnd());
+        }
+
+        return new WGPUAdapter(answer.Handle);
+    }
+
+    /// <summary>
+    /// Asks the adapter for a device with <paramref name="features"/>, under the default limits.
+    /// </summary>
+    public static unsafe WGPUDevice RequestDevice(WGPUInstance instance, WGPUAdapter adapter,
+        WGPUFeatureName[] features, string label)
+    {
+        ArgumentNullException.ThrowIfNull(features);
+        using var labelView = new WebGpuString(label);
+        var answer = new Answer();
+        var handle = GCHandle.Alloc(answer);
+        try
+        {
+            fixed (WGPUFeatureName* pFeatures = features)
+            {
+                var descriptor = new WGPUDeviceDescriptor
+                {
+                    label = labelView.View,
+                    requiredFeatureCount = (nuint)features.Length,
+                    requiredFeatures = pFeatures,
+                };
+                var callback = new WGPURequestDeviceCallbackInfo
+                {
+                    mode = WGPUCallbackMode.AllowProcessEvents,
+                    callback = &OnDevice,
+                    userdata1 = (void*)GCHandle.ToIntPtr(handle),
+                };
+                Native.WebGpu.wgpuAdapterRequestDevice(adapter, &descriptor, callback);
+            }
+
+            Pump(instance, answer, "device");
+        }
+        finally
+        {
+            if (answer.Completed)
+            {
+                handle.Free();
+            }
+        }
+
+        if (answer.Status != (int)WGPURequestDeviceStatus.Success || answer.Handle == 0)
+        {
+            throw new InvalidOperationException(
+                $"The WebGPU adapter gave no device ({(WGPURequestDeviceStatus)answer.Status}). {answer.Message}".TrimEnd());
+        }
+
+        return new WGPUDevice(answer.Handle);
+    }
+
     public static unsafe WebGpuAdapterReport Describe(WGPUAdapter adapter)
     {
         var info = new WGPUAdapterInfo();
         var name = "WebGPU";
         var backend = WGPUBackendType.Undefined;
-        if (WebGpu.wgpuAdapterGetInfo(adapter, &info) == WGPUStatus.Success)
+        if (Native.WebGpu.wgpuAdapterGetInfo(adapter, &info) == WGPUStatus.Success)
         {
             var device = WebGpuString.Read(info.device);
             var vendor = WebGpuString.Read(info.vendor);
@@ -45,16 +136,16 @@ public static class WebGpuAdapter
             name = string.IsNullOrEmpty(name) ? "WebGPU" : name;
             // The members are freed only after both strings have been read, and only when the
             // query succeeded.
-            WebGpu.wgpuAdapterInfoFreeMembers(info);
+            Native.WebGpu.wgpuAdapterInfoFreeMembers(info);
         }
 
         var supported = new WGPUSupportedFeatures();
-        WebGpu.wgpuAdapterGetFeatures(adapter, &supported);
+        Native.WebGpu.wgpuAdapterGetFeatures(adapter, &supported);
         // This span points into native memory owned by the supported list. The report must be
         // built before the list is freed below.
         var names = new ReadOnlySpan<WGPUFeatureName>(supported.features, (int)supported.featureCount);
         // Ray query is checked with a direct query rather than looked up in the feature list.
-        var rayQuery = WebGpu.wgpuAdapterHasFeature(adapter, WGPUFeatureName.StandardizedExtRayQuery) != 0;
+        var rayQuery = Native.WebGpu.wgpuAdapterHasFeature(adapter, WGPUFeatureName.StandardizedExtRayQuery) != 0;
         var report = new WebGpuAdapterReport(
             name,
             backend,
@@ -62,7 +153,7 @@ public static class WebGpuAdapter
             ReadLimits(adapter),
             WebGpuCapabilities.HasExtendedStorageFormats(names));
         // Nothing may read the names span after this call.
-        WebGpu.wgpuSupportedFeaturesFreeMembers(supported);
+        Native.WebGpu.wgpuSupportedFeaturesFreeMembers(supported);
         return report;
     }
 
@@ -85,7 +176,7 @@ public static class WebGpuAdapter
         var granted = new List<WGPUFeatureName>();
         foreach (var feature in wanted)
         {
-            if (WebGpu.wgpuAdapterHasFeature(adapter, feature) != 0)
+            if (Native.WebGpu.wgpuAdapterHasFeature(adapter, feature) != 0)
             {
                 granted.Add(feature);
             }
@@ -98,7 +189,7 @@ public static class WebGpuAdapter
     {
         var limits = new WGPULimits();
         // If the limits query fails, the RHI defaults are reported instead.
-        return WebGpu.wgpuAdapterGetLimits(adapter, &limits) == WGPUStatus.Success
+        return Native.WebGpu.wgpuAdapterGetLimits(adapter, &limits) == WGPUStatus.Success
             ? WebGpuCapabilities.Limits(limits)
             : RhiLimits.WebGpuDefaults;
     }
@@ -111,7 +202,7 @@ public static class WebGpuAdapter
         var deadline = Environment.TickCount64 + (long)RequestTimeout.TotalMilliseconds;
         while (!answer.Completed)
         {
-            WebGpu.wgpuInstanceProcessEvents(instance);
+            Native.WebGpu.wgpuInstanceProcessEvents(instance);
             // An answer that arrives during this call returns at once, even if the deadline has
             // just passed.
             if (answer.Completed)

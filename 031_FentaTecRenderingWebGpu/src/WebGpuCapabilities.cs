@@ -18,32 +18,28 @@ public static class WebGpuCapabilities
     public static RhiFeatures Features(ReadOnlySpan<WGPUFeatureName> supported, bool rayQuery)
     {
         var float32Filterable = false;
-        var depth32FloatStencil8 = false;
-        var shaderF16 = false;
-        var dualSourceBlending = false;
         var bcCompression = false;
         foreach (var feature in supported)
         {
             switch (feature)
             {
                 case WGPUFeatureName.Float32Filterable: float32Filterable = true; break;
-                case WGPUFeatureName.Depth32FloatStencil8: depth32FloatStencil8 = true; break;
-                case WGPUFeatureName.ShaderF16: shaderF16 = true; break;
-                case WGPUFeatureName.DualSourceBlending: dualSourceBlending = true; break;
                 case WGPUFeatureName.TextureCompressionBC: bcCompression = true; break;
             }
         }
 
-        // The last two flags are always true and false, whatever the adapter reports.
+        // The last two flags are always true and false, whatever the adapter reports. Timestamp
+        // queries, depth clamping and indirect first instances are not asked of the device, so they
+        // are reported absent.
         return new RhiFeatures(
-            rayQuery,
-            float32Filterable,
-            depth32FloatStencil8,
-            shaderF16,
-            dualSourceBlending,
-            bcCompression,
-            true,
-            false);
+            RayQuery: rayQuery,
+            TimestampQuery: false,
+            Float32Filterable: float32Filterable,
+            DepthClamp: false,
+            IndirectFirstInstance: false,
+            TextureCompressionBc: bcCompression,
+            StrictTextureSampleTypes: true,
+            MultiDrawIndirect: false);
     }
 
     /// <summary>
@@ -72,14 +68,14 @@ public static class WebGpuCapabilities
             MaxTextureDimension3D: (int)limits.maxTextureDimension3D,
             MaxTextureArrayLayers: (int)limits.maxTextureArrayLayers,
             MaxBindGroups: (int)limits.maxBindGroups,
-            MaxSamplersPerShaderStage: (int)limits.maxSamplersPerShaderStage,
-            MaxSampledTexturesPerShaderStage: (int)limits.maxSampledTexturesPerShaderStage,
-            MaxStorageBuffersPerShaderStage: (int)limits.maxStorageBuffersPerShaderStage,
-            MaxStorageTexturesPerShaderStage: (int)limits.maxStorageTexturesPerShaderStage,
+            MaxSamplersPerStage: (int)limits.maxSamplersPerShaderStage,
+            MaxSampledTexturesPerStage: (int)limits.maxSampledTexturesPerShaderStage,
+            MaxStorageBuffersPerStage: (int)limits.maxStorageBuffersPerShaderStage,
+            MaxStorageTexturesPerStage: (int)limits.maxStorageTexturesPerShaderStage,
             MaxUniformBufferBindingSize: limits.maxUniformBufferBindingSize,
             MaxStorageBufferBindingSize: limits.maxStorageBufferBindingSize,
-            MaxPushConstantSize: PushDataBytes,
-            MaxComputeWorkgroupStorageSize: (int)limits.maxComputeWorkgroupStorageSize,
+            MaxPushDataBytes: PushDataBytes,
+            MaxComputeWorkgroupStorageBytes: (int)limits.maxComputeWorkgroupStorageSize,
             MaxComputeInvocationsPerWorkgroup: (int)limits.maxComputeInvocationsPerWorkgroup,
             MaxComputeWorkgroupsPerDimension: (int)limits.maxComputeWorkgroupsPerDimension,
             MaxColorAttachments: (int)limits.maxColorAttachments,

@@ -62,7 +62,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
             native.timestampWrites = &timestampWrites;
         }
 
-        WGPUComputePassEncoder pass = WebGpu.wgpuCommandEncoderBeginComputePass(_handle, &native);
+        WGPUComputePassEncoder pass = Native.WebGpu.wgpuCommandEncoderBeginComputePass(_handle, &native);
 
         if (!pass.IsValid)
         {
@@ -70,6 +70,109 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         }
 
         return new WebGpuComputePassEncoder(pass, _device.PushRing, WebGpuPushBlocks.Group, _device);
+    }
+
+    /// <summary>
+    /// Throws when the native call returns no pass; like a compute pass, the returned encoder has
+    /// to be ended or disposed before this encoder is finished.
+    /// </summary>
+    public unsafe IRhiRenderPassEncoder BeginRenderPass (RhiRenderPassDescriptor descriptor)
+    {
+        ArgumentNullException.ThrowIfNull(descriptor);
+
+        ThrowIfFinished();
+
+        using WebGpuString label = new(descriptor.Label);
+
+        var colors = new WGPURenderPassColorAttachment[descriptor.ColorAttachments.Count];
+
+        for (int i = 0; i < colors.Length; i++)
+        {
+            RhiColorAttachment attachment = descriptor.ColorAttachments[i];
+
+            colors[i] = new WGPURenderPassColorAttachment
+            {
+                view = ((WebGpuTextureView) attachment.View).Handle,
+                // Not a 3D target: the slice stays the undefined index.
+                depthSlice = uint.MaxValue,
+                resolveTarget = attachment.ResolveTarget is WebGpuTextureView resolve ? resolve.Handle : default,
+                loadOp = WebGpuTranslation.LoadOp(attachment.Load),
+                storeOp = WebGpuTranslation.StoreOp(attachment.Store),
+                clearValue = new WGPUColor
+                {
+                    r = attachment.ClearValue.R,
+                    g = attachment.ClearValue.G,
+                    b = attachment.ClearValue.B,
+                    a = attachment.ClearValue.A
+                }
+            };
+        }
+
+        // Both live on this stack frame because the native descriptor only points at them.
+        WGPURenderPassDepthStencilAttachment depth = default;
+        WGPUPassTimestampWrites timestampWrites = default;
+
+        WGPURenderPassEncoder pass;
+
+        fixed (WGPURenderPassColorAttachment* pColors = colors)
+        {
+            var native = new WGPURenderPassDescriptor
+            {
+                label = label.View,
+                colorAttachmentCount = (nuint) colors.Length,
+                colorAttachments = pColors,
+                occlusionQuerySet = descriptor.OcclusionQuerySet is WebGpuQuerySet occlusion ? occlusion.Handle : default
+            };
+
+            if (descriptor.DepthAttachment is { } attachment)
+            {
+                var view = (WebGpuTextureView) attachment.View;
+
+                // A read-only aspect takes no load or store operation at all.
+                WGPULoadOp load = attachment.DepthReadOnly ? WGPULoadOp.Undefined : WebGpuTranslation.LoadOp(attachment.DepthLoad);
+                WGPUStoreOp store = attachment.DepthReadOnly ? WGPUStoreOp.Undefined : WebGpuTranslation.StoreOp(attachment.DepthStore);
+
+                depth = new WGPURenderPassDepthStencilAttachment
+                {
+                    view = view.Handle,
+                    depthLoadOp = load,
+                    depthStoreOp = store,
+                    depthClearValue = attachment.DepthClearValue,
+                    depthReadOnly = attachment.DepthReadOnly ? 1u : 0u
+                };
+
+                // The stencil of a combined format is treated as the depth is.
+                if (view.Format.HasStencil())
+                {
+                    depth.stencilLoadOp = load;
+                    depth.stencilStoreOp = store;
+                    depth.stencilReadOnly = depth.depthReadOnly;
+                }
+
+                native.depthStencilAttachment = &depth;
+            }
+
+            if (descriptor.Timestamps is { } writes)
+            {
+                timestampWrites = new WGPUPassTimestampWrites
+                {
+                    querySet = ((WebGpuQuerySet) writes.QuerySet).Handle,
+                    beginningOfPassWriteIndex = writes.BeginIndex < 0 ? uint.MaxValue : (uint) writes.BeginIndex,
+                    endOfPassWriteIndex = writes.EndIndex < 0 ? uint.MaxValue : (uint) writes.EndIndex
+                };
+
+                native.timestampWrites = &timestampWrites;
+            }
+
+            pass = Native.WebGpu.wgpuCommandEncoderBeginRenderPass(_handle, &native);
+        }
+
+        if (!pass.IsValid)
+        {
+            throw new InvalidOperationException($"The render pass '{descriptor.Label}' could not begin.");
+        }
+
+        return new WebGpuRenderPassEncoder(pass, _device.PushRing, WebGpuPushBlocks.Group, _device);
     }
 
     public void CopyBufferToBuffer (IRhiBuffer source, ulong sourceOffset,
@@ -80,7 +183,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
 
         ThrowIfFinished();
 
-        WebGpu.wgpuCommandEncoderCopyBufferToBuffer(_handle,
+        Native.WebGpu.wgpuCommandEncoderCopyBufferToBuffer(_handle,
             ((WebGpuBuffer) source).Handle, sourceOffset,
             ((WebGpuBuffer) destination).Handle, destinationOffset, sizeInBytes);
     }
@@ -94,7 +197,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         WGPUTexelCopyTextureInfo texture = TextureSide(destination);
         WGPUExtent3D extent = Extent(size);
 
-        WebGpu.wgpuCommandEncoderCopyBufferToTexture(_handle, &buffer, &texture, &extent);
+        Native.WebGpu.wgpuCommandEncoderCopyBufferToTexture(_handle, &buffer, &texture, &extent);
     }
 
     public unsafe void CopyTextureToBuffer (in RhiTextureRegion source,
@@ -106,7 +209,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         WGPUTexelCopyBufferInfo buffer = BufferSide(destination);
         WGPUExtent3D extent = Extent(size);
 
-        WebGpu.wgpuCommandEncoderCopyTextureToBuffer(_handle, &texture, &buffer, &extent);
+        Native.WebGpu.wgpuCommandEncoderCopyTextureToBuffer(_handle, &texture, &buffer, &extent);
     }
 
     public unsafe void CopyTextureToTexture (in RhiTextureRegion source,
@@ -118,7 +221,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         WGPUTexelCopyTextureInfo to = TextureSide(destination);
         WGPUExtent3D extent = Extent(size);
 
-        WebGpu.wgpuCommandEncoderCopyTextureToTexture(_handle, &from, &to, &extent);
+        Native.WebGpu.wgpuCommandEncoderCopyTextureToTexture(_handle, &from, &to, &extent);
     }
 
     /// <summary>Zeroes a buffer range; <paramref name="sizeInBytes"/> of zero clears to the end.</summary>
@@ -132,7 +235,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         // offset 64, 192 bytes are cleared.
         ulong size = sizeInBytes > 0 ? sizeInBytes : buffer.SizeInBytes - offset;
 
-        WebGpu.wgpuCommandEncoderClearBuffer(_handle, ((WebGpuBuffer) buffer).Handle, offset, size);
+        Native.WebGpu.wgpuCommandEncoderClearBuffer(_handle, ((WebGpuBuffer) buffer).Handle, offset, size);
     }
 
     /// <summary>Copies resolved timestamps from <paramref name="querySet"/> into a buffer.</summary>
@@ -145,7 +248,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         ThrowIfFinished();
 
         // Negative counts or indices wrap to very large unsigned values in the cast.
-        WebGpu.wgpuCommandEncoderResolveQuerySet(_handle, ((WebGpuQuerySet) querySet).Handle,
+        Native.WebGpu.wgpuCommandEncoderResolveQuerySet(_handle, ((WebGpuQuerySet) querySet).Handle,
             (uint) firstQuery, (uint) queryCount, ((WebGpuBuffer) destination).Handle, destinationOffset);
     }
 
@@ -194,11 +297,11 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
 
             var native = new WGPUCommandBufferDescriptor { label = name.View };
 
-            return WebGpu.wgpuCommandEncoderFinish(encoder, &native);
+            return Native.WebGpu.wgpuCommandEncoderFinish(encoder, &native);
         }
         finally
         {
-            WebGpu.wgpuCommandEncoderRelease(encoder);
+            Native.WebGpu.wgpuCommandEncoderRelease(encoder);
         }
     }
 
@@ -214,7 +317,7 @@ public sealed class WebGpuCommandEncoder : IRhiCommandEncoder
         // After Finish the handle is default, so disposing a finished encoder releases nothing.
         if (_handle.IsValid)
         {
-            WebGpu.wgpuCommandEncoderRelease(_handle);
+            Native.WebGpu.wgpuCommandEncoderRelease(_handle);
             _handle = default;
         }
     }

@@ -104,7 +104,7 @@ public sealed class WebGpuComputePassEncoder : IRhiComputePassEncoder
 
         ThrowIfEnded();
 
-        WebGpu.wgpuComputePassEncoderDispatchWorkgroupsIndirect(_handle,
+        Native.WebGpu.wgpuComputePassEncoderDispatchWorkgroupsIndirect(_handle,
             ((WebGpuBuffer) arguments).Handle, offset);
     }
 
@@ -114,21 +114,21 @@ public sealed class WebGpuComputePassEncoder : IRhiComputePassEncoder
 
         using WebGpuString name = new(label);
 
-        WebGpu.wgpuComputePassEncoderPushDebugGroup(_handle, name.View);
+        Native.WebGpu.wgpuComputePassEncoderPushDebugGroup(_handle, name.View);
     }
 
     public void PopDebugGroup()
     {
         ThrowIfEnded();
 
-        WebGpu.wgpuComputePassEncoderPopDebugGroup(_handle);
+        Native.WebGpu.wgpuComputePassEncoderPopDebugGroup(_handle);
     }
 
     public void EndPass()
     {
         ThrowIfEnded();
 
-        WebGpu.wgpuComputePassEncoderEnd(_handle);
+        Native.WebGpu.wgpuComputePassEncoderEnd(_handle);
 
         _ended = true;
     }
@@ -146,13 +146,13 @@ public sealed class WebGpuComputePassEncoder : IRhiComputePassEncoder
         // finished.
         if (!_ended && _handle.IsValid)
         {
-            WebGpu.wgpuComputePassEncoderEnd(_handle);
+            Native.WebGpu.wgpuComputePassEncoderEnd(_handle);
             _ended = true;
         }
 
         if (_handle.IsValid)
         {
-            WebGpu.wgpuComputePassEncoderRelease(_handle);
+            Native.WebGpu.wgpuComputePassEncoderRelease(_handle);
             _handle = default;
         }
     }

@@ -44,7 +44,7 @@ public sealed class WebGpuContext : IDisposable
         {
             WgpuLibrary.Register();
 
-            return WebGpu.wgpuGetVersion();
+            return Native.WebGpu.wgpuGetVersion();
         }
     }
 
@@ -63,7 +63,7 @@ public sealed class WebGpuContext : IDisposable
     {
         WgpuLibrary.Register();
 
-        WGPUInstance instance = WebGpu.wgpuCreateInstance(null);
+        WGPUInstance instance = Native.WebGpu.wgpuCreateInstance(null);
 
         if (!instance.IsValid)
         {
@@ -109,7 +109,7 @@ public sealed class WebGpuContext : IDisposable
             device = WebGpuAdapter.RequestDevice(instance, adapter,
                 WebGpuAdapter.FeaturesToRequest(adapter), label);
 
-            WGPUQueue queue = WebGpu.wgpuDeviceGetQueue(device);
+            WGPUQueue queue = Native.WebGpu.wgpuDeviceGetQueue(device);
 
             if (!queue.IsValid)
             {
@@ -128,15 +128,15 @@ public sealed class WebGpuContext : IDisposable
         {
             if (device.IsValid)
             {
-                WebGpu.wgpuDeviceRelease(device);
+                Native.WebGpu.wgpuDeviceRelease(device);
             }
 
             if (adapter.IsValid)
             {
-                WebGpu.wgpuAdapterRelease(adapter);
+                Native.WebGpu.wgpuAdapterRelease(adapter);
             }
 
-            WebGpu.wgpuInstanceRelease(instance);
+            Native.WebGpu.wgpuInstanceRelease(instance);
 
             throw;
         }
@@ -147,7 +147,7 @@ public sealed class WebGpuContext : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
-        WebGpu.wgpuInstanceProcessEvents(_instance);
+        Native.WebGpu.wgpuInstanceProcessEvents(_instance);
     }
 
     /// <summary>Waits (or not) for the device to finish its queued work.</summary>
@@ -157,7 +157,7 @@ public sealed class WebGpuContext : IDisposable
 
         // Returns what the native poll reports as nonzero, which is not necessarily whether the
         // work finished.
-        return WebGpu.wgpuDevicePoll(_device, wait ? 1u : 0u, null) != 0;
+        return Native.WebGpu.wgpuDevicePoll(_device, wait ? 1u : 0u, null) != 0;
     }
 
     /// <summary>
@@ -175,25 +175,25 @@ public sealed class WebGpuContext : IDisposable
 
         if (_queue.IsValid)
         {
-            WebGpu.wgpuQueueRelease(_queue);
+            Native.WebGpu.wgpuQueueRelease(_queue);
             _queue = default;
         }
 
         if (_device.IsValid)
         {
-            WebGpu.wgpuDeviceRelease(_device);
+            Native.WebGpu.wgpuDeviceRelease(_device);
             _device = default;
         }
 
         if (_adapter.IsValid)
         {
-            WebGpu.wgpuAdapterRelease(_adapter);
+            Native.WebGpu.wgpuAdapterRelease(_adapter);
             _adapter = default;
         }
 
         if (_instance.IsValid)
         {
-            WebGpu.wgpuInstanceRelease(_instance);
+            Native.WebGpu.wgpuInstanceRelease(_instance);
             _instance = default;
         }
     }
@@ -207,7 +207,7 @@ public sealed class WebGpuContext : IDisposable
         WGPULimits limits = default;
 
         // The adapter's limits stand in when the device will not report its own.
-        if (WebGpu.wgpuDeviceGetLimits(device, &limits) != WGPUStatus.Success)
+        if (Native.WebGpu.wgpuDeviceGetLimits(device, &limits) != WGPUStatus.Success)
         {
             return fallback;
         }

@@ -165,7 +165,7 @@ public sealed class WebGpuInstancePushRing : IDisposable
   {
     var device = _device;
     var size = _stride * Slots;
-    var usage = RhiBufferUsage.Storage | RhiBufferUsage.CopyDst;
+    var usage = RhiBufferUsage.Storage | RhiBufferUsage.CopyDestination;
     var label = index == 0 ? "push.instances" : $"push.instances.{index}";
     var descriptor = new RhiBufferDescriptor((ulong)size, usage, label);
     var buffer = device.CreateBuffer(descriptor);

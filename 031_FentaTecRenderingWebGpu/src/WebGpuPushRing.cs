@@ -171,7 +171,7 @@ public sealed class WebGpuPushRing : IDisposable
     var device = _device;
     var size = _slice * Slices;
     // One buffer carries shader reads plus host writes.
-    var usage = RhiBufferUsage.Uniform | RhiBufferUsage.CopyDst;
+    var usage = RhiBufferUsage.Uniform | RhiBufferUsage.CopyDestination;
     var label = index == 0 ? "push.ring" : $"push.ring.{index}";
     var descriptor = new RhiBufferDescriptor((ulong)size, usage, label);
     var buffer = device.CreateBuffer(descriptor);

@@ -22,6 +22,34 @@ public sealed class WebGpuReadback : IRhiReadback
     private bool _disposed;
     private unsafe void* _range;
 
+    /// <summary>
+    /// Asks for <paramref name="sizeInBytes"/> bytes of <paramref name="buffer"/> from
+    /// <paramref name="offset"/> to be mapped for reading; the buffer must allow map reads.
+    /// </summary>
+    public unsafe WebGpuReadback(WebGpuContext context, WebGpuBuffer buffer, ulong offset, ulong sizeInBytes)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(buffer);
+
+        _context = context;
+        _buffer = buffer.Handle;
+        _offset = (nuint)offset;
+        SizeInBytes = sizeInBytes;
+        _state = new State();
+        // The callback finds the state through this handle, and frees it itself when the readback
+        // was disposed before the map completed.
+        _handle = GCHandle.Alloc(_state);
+        _state.Handle = _handle;
+
+        var callback = new WGPUBufferMapCallbackInfo
+        {
+            mode = WGPUCallbackMode.AllowProcessEvents,
+            callback = &OnMapped,
+            userdata1 = (void*)GCHandle.ToIntPtr(_handle),
+        };
+        Native.WebGpu.wgpuBufferMapAsync(_buffer, WGPUMapMode.Read, _offset, (nuint)sizeInBytes, callback);
+    }
+
     public bool IsComplete => _state.Completed;
     public ulong SizeInBytes { get; }
     public string Message => _state.Message;

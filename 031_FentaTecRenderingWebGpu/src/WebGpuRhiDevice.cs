@@ -86,7 +86,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
         WgpuLibrary.Register();
 
         // The surface and the device are both created on this one instance.
-        WGPUInstance instance = WebGpu.wgpuCreateInstance(null);
+        WGPUInstance instance = Native.WebGpu.wgpuCreateInstance(null);
         if (!instance.IsValid)
         {
             throw new InvalidOperationException("wgpu-native would not create an instance.");
@@ -107,7 +107,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             // If the context or the first configuration fails, the surface and the instance made
             // here are released before the exception goes on, so nothing is left behind.
             surface.Dispose();
-            WebGpu.wgpuInstanceRelease(instance);
+            Native.WebGpu.wgpuInstanceRelease(instance);
             throw;
         }
     }
@@ -190,7 +190,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
     /// Where a draw's per-instance data sits: a storage buffer visible to the vertex and fragment stages.
     /// </summary>
     private IRhiBindGroupLayout InstancePushGroupLayout() => CreateBindGroupLayout(new RhiBindGroupLayoutDescriptor(
-        new[] { new RhiBindGroupLayoutEntry(WebGpuPushBlocks.Binding, RhiBindingType.StorageBuffer, RhiShaderStages.Vertex | RhiShaderStages.Fragment) },
+        new[] { new RhiBindGroupLayoutEntry(WebGpuPushBlocks.Binding, RhiBindingType.ReadOnlyStorageBuffer, RhiShaderStages.Vertex | RhiShaderStages.Fragment) },
         "push.instances"));
 
     private WGPUBindGroupLayoutEntry Translate(in RhiBindGroupLayoutEntry entry)
@@ -209,13 +209,13 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
                 // layout sets so one bind group serves every slice of the ring.
                 native.buffer.hasDynamicOffset = entry.HasDynamicOffset ? 1u : 0u;
                 break;
-            case RhiBindingType.StorageBuffer:
+            case RhiBindingType.ReadOnlyStorageBuffer:
                 // A storage buffer binding is read-only to shaders; only the read-write type maps
                 // to writable storage.
                 native.buffer.type = WGPUBufferBindingType.ReadOnlyStorage;
                 native.buffer.hasDynamicOffset = entry.HasDynamicOffset ? 1u : 0u;
                 break;
-            case RhiBindingType.ReadWriteStorageBuffer:
+            case RhiBindingType.StorageBuffer:
                 native.buffer.type = WGPUBufferBindingType.Storage;
                 native.buffer.hasDynamicOffset = entry.HasDynamicOffset ? 1u : 0u;
                 break;
@@ -229,7 +229,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
                 // A storage texture is declared in the format the storage policy chooses, which
                 // matches the widened format CreateTexture gives such a texture.
                 native.storageTexture.format = WebGpuTranslation.Format(WebGpuFormatPolicy.ForStorage(
-                    entry.StorageFormat, RhiTextureUsage.StorageBinding, _context.Report.ExtendedStorageFormats).Format);
+                    entry.StorageFormat, RhiTextureUsage.Storage, _context.Report.ExtendedStorageFormats).Format);
                 native.storageTexture.viewDimension = WebGpuTranslation.ViewDimension(entry.ViewDimension);
                 break;
             case RhiBindingType.Sampler:
@@ -300,7 +300,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
 
         fixed (WGPUCommandBuffer* pBuffers = handles)
         {
-            WebGpu.wgpuQueueSubmit(_context.Queue, (nuint)handles.Length, pBuffers);
+            Native.WebGpu.wgpuQueueSubmit(_context.Queue, (nuint)handles.Length, pBuffers);
         }
     }
 
@@ -312,7 +312,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
         ThrowIfDisposed();
         using var labelView = new WebGpuString(label);
         var descriptor = new WGPUCommandEncoderDescriptor { label = labelView.View };
-        WGPUCommandEncoder encoder = WebGpu.wgpuDeviceCreateCommandEncoder(_context.Device, &descriptor);
+        WGPUCommandEncoder encoder = Native.WebGpu.wgpuDeviceCreateCommandEncoder(_context.Device, &descriptor);
         if (!encoder.IsValid)
         {
             throw new InvalidOperationException($"The command encoder '{label}' could not be created.");
@@ -402,7 +402,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             // so nothing is acquired from the surface until then.
             _drawnFrame ??= (WebGpuTexture)CreateTexture(new RhiTextureDescriptor(
                 surface.Width, surface.Height, surface.Format,
-                RhiTextureUsage.CopySource | RhiTextureUsage.RenderTarget | RhiTextureUsage.TextureBinding,
+                RhiTextureUsage.CopySource | RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
                 Label: "frame"));
             _frameDrawnInto = _drawnFrame;
             frame = new RhiFrame(_drawnFrame.View, _frameIndex, _frameIndex % FramesInFlight);
@@ -570,7 +570,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
         {
             _offscreen.Add((WebGpuTexture)CreateTexture(new RhiTextureDescriptor(
                 width, height, format,
-                RhiTextureUsage.RenderTarget | RhiTextureUsage.TextureBinding | RhiTextureUsage.CopySource,
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled | RhiTextureUsage.CopySource,
                 Label: $"offscreen-{i}")));
         }
     }
@@ -613,7 +613,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             size = descriptor.SizeInBytes,
         };
 
-        WGPUBuffer handle = WebGpu.wgpuDeviceCreateBuffer(_context.Device, &native);
+        WGPUBuffer handle = Native.WebGpu.wgpuDeviceCreateBuffer(_context.Device, &native);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The buffer '{descriptor.Label}' could not be created.");
@@ -654,7 +654,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             sampleCount = (uint)Math.Max(1, widened.SampleCount),
         };
 
-        WGPUTexture handle = WebGpu.wgpuDeviceCreateTexture(_context.Device, &native);
+        WGPUTexture handle = Native.WebGpu.wgpuDeviceCreateTexture(_context.Device, &native);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The texture '{descriptor.Label}' could not be created.");
@@ -684,7 +684,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             maxAnisotropy = (ushort)Math.Clamp(descriptor.MaxAnisotropy, 1, 16),
         };
 
-        WGPUSampler handle = WebGpu.wgpuDeviceCreateSampler(_context.Device, &native);
+        WGPUSampler handle = Native.WebGpu.wgpuDeviceCreateSampler(_context.Device, &native);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The sampler '{descriptor.Label}' could not be created.");
@@ -734,8 +734,8 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
         // In a browser the standard shader-module call is used; elsewhere the module is created
         // with runtime checks turned off.
         WGPUShaderModule handle = OperatingSystem.IsBrowser()
-            ? WebGpu.wgpuDeviceCreateShaderModule(_context.Device, &native)
-            : WebGpu.wgpuDeviceCreateShaderModuleTrusted(_context.Device, &native, WGPUShaderRuntimeChecks.None);
+            ? Native.WebGpu.wgpuDeviceCreateShaderModule(_context.Device, &native)
+            : Native.WebGpu.wgpuDeviceCreateShaderModuleTrusted(_context.Device, &native, WGPUShaderRuntimeChecks.None);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The module {descriptor.Module} did not compile.");
@@ -766,7 +766,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             },
         };
 
-        WGPUComputePipeline handle = WebGpu.wgpuDeviceCreateComputePipeline(_context.Device, &native);
+        WGPUComputePipeline handle = Native.WebGpu.wgpuDeviceCreateComputePipeline(_context.Device, &native);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The compute pipeline '{descriptor.Label}' did not build.");
@@ -791,7 +791,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
             count = (uint)descriptor.Count,
         };
 
-        WGPUQuerySet handle = WebGpu.wgpuDeviceCreateQuerySet(_context.Device, &native);
+        WGPUQuerySet handle = Native.WebGpu.wgpuDeviceCreateQuerySet(_context.Device, &native);
         if (!handle.IsValid)
         {
             throw new InvalidOperationException($"The query set '{descriptor.Label}' could not be created.");
@@ -868,7 +868,7 @@ public sealed partial class WebGpuRhiDevice : IRhiDevice
         {
             // The byte count is the span's element count times the element size, so a span of 16
             // four-byte texels passes 64 bytes whatever T is.
-            WebGpu.wgpuQueueWriteTexture(_context.Queue, &destinationInfo, pData, (nuint)(data.Length * sizeof(T)), &layout, &extent);
+            Native.WebGpu.wgpuQueueWriteTexture(_context.Queue, &destinationInfo, pData, (nuint)(data.Length * sizeof(T)), &layout, &extent);
         }
     }
 }

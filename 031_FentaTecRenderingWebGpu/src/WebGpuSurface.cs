@@ -118,6 +118,52 @@ public sealed class WebGpuSurface : IDisposable
     }
 
     /// <summary>
+    /// Reads what the adapter can present into this surface. Formats the RHI has no name for are
+    /// left out; the alpha mode is Opaque where offered, else the first the surface names
+    /// (Auto when it names none).
+    /// </summary>
+    public unsafe WebGpuSurfaceSupport Describe(WGPUAdapter adapter)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+
+        var capabilities = default(WGPUSurfaceCapabilities);
+
+        if (Native.WebGpu.wgpuSurfaceGetCapabilities(_handle, adapter, &capabilities) != WGPUStatus.Success)
+        {
+            throw new InvalidOperationException("The adapter reports nothing it can present into this surface.");
+        }
+
+        try
+        {
+            var formats = new List<RhiTextureFormat>();
+
+            foreach (var native in new ReadOnlySpan<WGPUTextureFormat>(capabilities.formats, (int)capabilities.formatCount))
+            {
+                var format = WebGpuTranslation.Format(native);
+
+                if (format != RhiTextureFormat.Undefined)
+                {
+                    formats.Add(format);
+                }
+            }
+
+            var presentModes = new ReadOnlySpan<WGPUPresentMode>(capabilities.presentModes, (int)capabilities.presentModeCount).ToArray();
+            var alphaModes = new ReadOnlySpan<WGPUCompositeAlphaMode>(capabilities.alphaModes, (int)capabilities.alphaModeCount);
+
+            var alphaMode = alphaModes.Contains(WGPUCompositeAlphaMode.Opaque) ? WGPUCompositeAlphaMode.Opaque
+                : alphaModes.IsEmpty ? WGPUCompositeAlphaMode.Auto
+                : alphaModes[0];
+
+            return new WebGpuSurfaceSupport(formats, presentModes, alphaMode, capabilities.usages);
+        }
+        finally
+        {
+            // The lists above are copies, so the native arrays can go.
+            Native.WebGpu.wgpuSurfaceCapabilitiesFreeMembers(capabilities);
+        }
+    }
+
+    /// <summary>
     /// (Re)configures the surface for the given size and present mode.
     /// </summary>
     public unsafe void Configure(WGPUDevice device, in WebGpuSurfaceSupport support, int width, int height, bool vsync)
@@ -134,14 +180,14 @@ public sealed class WebGpuSurface : IDisposable
         // copy the surface cannot do.
         var copySrc = ((ulong)support.Usages & (ulong)WGPUTextureUsage.CopySrc) != 0;
 
-        _usage = copySrc ? RhiTextureUsage.RenderTarget | RhiTextureUsage.TransferSrc : RhiTextureUsage.RenderTarget;
+        _usage = copySrc ? RhiTextureUsage.RenderTarget | RhiTextureUsage.CopySource : RhiTextureUsage.RenderTarget;
 
         var nativeUsage = copySrc ? WGPUTextureUsage.RenderAttachment | WGPUTextureUsage.CopySrc : WGPUTextureUsage.RenderAttachment;
 
         // Canvas surfaces also ask for CopyDst, and the RHI usage records TransferDst to match.
         if (TexturesLastOneTask)
         {
-            _usage |= RhiTextureUsage.TransferDst;
+            _usage |= RhiTextureUsage.CopyDestination;
             nativeUsage |= WGPUTextureUsage.CopyDst;
         }
 

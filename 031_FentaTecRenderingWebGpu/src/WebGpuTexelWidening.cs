@@ -74,9 +74,9 @@ public static class WebGpuTexelWidening
     {
         return format switch
         {
-            RhiTextureFormat.R8Unorm or RhiTextureFormat.R32Float or RhiTextureFormat.RUint32 => 1,
-            RhiTextureFormat.RG8Unorm or RhiTextureFormat.RG32Float or RhiTextureFormat.RGUint32 => 2,
-            RhiTextureFormat.RGBA32Float or RhiTextureFormat.RGBA8Unorm or RhiTextureFormat.RGBA8Unorm_SRGB => 4,
+            RhiTextureFormat.R8Unorm or RhiTextureFormat.R32Float or RhiTextureFormat.R32Uint => 1,
+            RhiTextureFormat.Rg8Unorm or RhiTextureFormat.Rg32Float or RhiTextureFormat.Rg32Uint => 2,
+            RhiTextureFormat.Rgba32Float or RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb => 4,
             _ => 0
         };
     }

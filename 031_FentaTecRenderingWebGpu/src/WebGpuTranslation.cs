@@ -25,8 +25,15 @@ public static class WebGpuTranslation
         RhiTextureFormat.Rg32Float => WGPUTextureFormat.RG32Float,
         RhiTextureFormat.Rgba32Float => WGPUTextureFormat.RGBA32Float,
         RhiTextureFormat.R32Uint => WGPUTextureFormat.R32Uint,
-        RhiTextureFormat.Rgb10a2Unorm => WGPUTextureFormat.RGB10A2Unorm,
-        RhiTextureFormat.Rg11b10Ufloat => WGPUTextureFormat.RG11B10Ufloat,
+        RhiTextureFormat.Rgb10A2Unorm => WGPUTextureFormat.RGB10A2Unorm,
+        RhiTextureFormat.Rg11B10Ufloat => WGPUTextureFormat.RG11B10Ufloat,
+        RhiTextureFormat.Rgba8Snorm => WGPUTextureFormat.RGBA8Snorm,
+        RhiTextureFormat.Rgba8Uint => WGPUTextureFormat.RGBA8Uint,
+        RhiTextureFormat.Rgba8Sint => WGPUTextureFormat.RGBA8Sint,
+        RhiTextureFormat.Rgba16Uint => WGPUTextureFormat.RGBA16Uint,
+        RhiTextureFormat.Rgba16Sint => WGPUTextureFormat.RGBA16Sint,
+        RhiTextureFormat.Rg32Uint => WGPUTextureFormat.RG32Uint,
+        RhiTextureFormat.Rgba32Uint => WGPUTextureFormat.RGBA32Uint,
         RhiTextureFormat.Depth32Float => WGPUTextureFormat.Depth32Float,
         RhiTextureFormat.Depth24PlusStencil8 => WGPUTextureFormat.Depth24PlusStencil8,
         RhiTextureFormat.Depth16Unorm => WGPUTextureFormat.Depth16Unorm,
@@ -57,8 +64,15 @@ public static class WebGpuTranslation
         if (format == WGPUTextureFormat.RG32Float) return RhiTextureFormat.Rg32Float;
         if (format == WGPUTextureFormat.RGBA32Float) return RhiTextureFormat.Rgba32Float;
         if (format == WGPUTextureFormat.R32Uint) return RhiTextureFormat.R32Uint;
-        if (format == WGPUTextureFormat.RGB10A2Unorm) return RhiTextureFormat.Rgb10a2Unorm;
-        if (format == WGPUTextureFormat.RG11B10Ufloat) return RhiTextureFormat.Rg11b10Ufloat;
+        if (format == WGPUTextureFormat.RGB10A2Unorm) return RhiTextureFormat.Rgb10A2Unorm;
+        if (format == WGPUTextureFormat.RG11B10Ufloat) return RhiTextureFormat.Rg11B10Ufloat;
+        if (format == WGPUTextureFormat.RGBA8Snorm) return RhiTextureFormat.Rgba8Snorm;
+        if (format == WGPUTextureFormat.RGBA8Uint) return RhiTextureFormat.Rgba8Uint;
+        if (format == WGPUTextureFormat.RGBA8Sint) return RhiTextureFormat.Rgba8Sint;
+        if (format == WGPUTextureFormat.RGBA16Uint) return RhiTextureFormat.Rgba16Uint;
+        if (format == WGPUTextureFormat.RGBA16Sint) return RhiTextureFormat.Rgba16Sint;
+        if (format == WGPUTextureFormat.RG32Uint) return RhiTextureFormat.Rg32Uint;
+        if (format == WGPUTextureFormat.RGBA32Uint) return RhiTextureFormat.Rgba32Uint;
         if (format == WGPUTextureFormat.Depth32Float) return RhiTextureFormat.Depth32Float;
         if (format == WGPUTextureFormat.Depth24PlusStencil8) return RhiTextureFormat.Depth24PlusStencil8;
         if (format == WGPUTextureFormat.Depth16Unorm) return RhiTextureFormat.Depth16Unorm;
@@ -71,12 +85,12 @@ public static class WebGpuTranslation
 
     public static WGPUVertexFormat VertexFormat(RhiVertexFormat format) => format switch
     {
-        RhiVertexFormat.Float => WGPUVertexFormat.Float32,
-        RhiVertexFormat.Float2 => WGPUVertexFormat.Float32x2,
-        RhiVertexFormat.Float3 => WGPUVertexFormat.Float32x3,
-        RhiVertexFormat.Float4 => WGPUVertexFormat.Float32x4,
+        RhiVertexFormat.Float32 => WGPUVertexFormat.Float32,
+        RhiVertexFormat.Float32x2 => WGPUVertexFormat.Float32x2,
+        RhiVertexFormat.Float32x3 => WGPUVertexFormat.Float32x3,
+        RhiVertexFormat.Float32x4 => WGPUVertexFormat.Float32x4,
         RhiVertexFormat.Uint8x4 => WGPUVertexFormat.Uint8x4,
-        RhiVertexFormat.Uint => WGPUVertexFormat.Uint32,
+        RhiVertexFormat.Uint32 => WGPUVertexFormat.Uint32,
         RhiVertexFormat.Unorm8x4 => WGPUVertexFormat.Unorm8x4,
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Not a vertex format.")
     };
@@ -95,8 +109,8 @@ public static class WebGpuTranslation
     public static WGPUBufferUsage BufferUsage(RhiBufferUsage usage)
     {
         var u = WGPUBufferUsage.None;
-        if (usage.HasFlag(RhiBufferUsage.CopySrc)) u |= WGPUBufferUsage.CopySrc;
-        if (usage.HasFlag(RhiBufferUsage.CopyDst)) u |= WGPUBufferUsage.CopyDst;
+        if (usage.HasFlag(RhiBufferUsage.CopySource)) u |= WGPUBufferUsage.CopySrc;
+        if (usage.HasFlag(RhiBufferUsage.CopyDestination)) u |= WGPUBufferUsage.CopyDst;
         if (usage.HasFlag(RhiBufferUsage.Index)) u |= WGPUBufferUsage.Index;
         if (usage.HasFlag(RhiBufferUsage.Vertex)) u |= WGPUBufferUsage.Vertex;
         if (usage.HasFlag(RhiBufferUsage.Uniform)) u |= WGPUBufferUsage.Uniform;
@@ -114,11 +128,11 @@ public static class WebGpuTranslation
     public static WGPUTextureUsage TextureUsage(RhiTextureUsage usage)
     {
         var u = WGPUTextureUsage.None;
-        if (usage.HasFlag(RhiTextureUsage.CopySrc)) u |= WGPUTextureUsage.CopySrc;
-        if (usage.HasFlag(RhiTextureUsage.CopyDst)) u |= WGPUTextureUsage.CopyDst;
-        if (usage.HasFlag(RhiTextureUsage.TextureBinding)) u |= WGPUTextureUsage.TextureBinding;
-        if (usage.HasFlag(RhiTextureUsage.StorageBinding)) u |= WGPUTextureUsage.StorageBinding;
-        if (usage.HasFlag(RhiTextureUsage.RenderAttachment)) u |= WGPUTextureUsage.RenderAttachment;
+        if (usage.HasFlag(RhiTextureUsage.CopySource)) u |= WGPUTextureUsage.CopySrc;
+        if (usage.HasFlag(RhiTextureUsage.CopyDestination)) u |= WGPUTextureUsage.CopyDst;
+        if (usage.HasFlag(RhiTextureUsage.Sampled)) u |= WGPUTextureUsage.TextureBinding;
+        if (usage.HasFlag(RhiTextureUsage.Storage)) u |= WGPUTextureUsage.StorageBinding;
+        if (usage.HasFlag(RhiTextureUsage.RenderTarget)) u |= WGPUTextureUsage.RenderAttachment;
         return u;
     }
 
@@ -155,14 +169,14 @@ public static class WebGpuTranslation
     {
         RhiBlendFactor.Zero => WGPUBlendFactor.Zero,
         RhiBlendFactor.One => WGPUBlendFactor.One,
-        RhiBlendFactor.SrcColor => WGPUBlendFactor.Src,
-        RhiBlendFactor.OneMinusSrcColor => WGPUBlendFactor.OneMinusSrc,
-        RhiBlendFactor.DstColor => WGPUBlendFactor.Dst,
-        RhiBlendFactor.OneMinusDstColor => WGPUBlendFactor.OneMinusDst,
-        RhiBlendFactor.SrcAlpha => WGPUBlendFactor.SrcAlpha,
-        RhiBlendFactor.OneMinusSrcAlpha => WGPUBlendFactor.OneMinusSrcAlpha,
-        RhiBlendFactor.DstAlpha => WGPUBlendFactor.DstAlpha,
-        RhiBlendFactor.OneMinusDstAlpha => WGPUBlendFactor.OneMinusDstAlpha,
+        RhiBlendFactor.Source => WGPUBlendFactor.Src,
+        RhiBlendFactor.OneMinusSource => WGPUBlendFactor.OneMinusSrc,
+        RhiBlendFactor.Destination => WGPUBlendFactor.Dst,
+        RhiBlendFactor.OneMinusDestination => WGPUBlendFactor.OneMinusDst,
+        RhiBlendFactor.SourceAlpha => WGPUBlendFactor.SrcAlpha,
+        RhiBlendFactor.OneMinusSourceAlpha => WGPUBlendFactor.OneMinusSrcAlpha,
+        RhiBlendFactor.DestinationAlpha => WGPUBlendFactor.DstAlpha,
+        RhiBlendFactor.OneMinusDestinationAlpha => WGPUBlendFactor.OneMinusDstAlpha,
         _ => throw new ArgumentOutOfRangeException(nameof(factor), factor, "Not a blend factor.")
     };
 
@@ -213,7 +227,7 @@ public static class WebGpuTranslation
     /// winding.
     /// </summary>
     public static WGPUFrontFace FrontFace(RhiFrontFace face) =>
-        face == RhiFrontFace.Clockwise ? WGPUFrontFace.Clockwise : WGPUFrontFace.CounterClockwise;
+        face == RhiFrontFace.Clockwise ? WGPUFrontFace.CW : WGPUFrontFace.CCW;
 
     /// <summary>
     /// Anything other than Instance steps per vertex.
@@ -244,7 +258,7 @@ public static class WebGpuTranslation
     {
         RhiTextureViewDimension.Texture2D => WGPUTextureViewDimension.D2,
         RhiTextureViewDimension.Texture2DArray => WGPUTextureViewDimension.D2Array,
-        RhiTextureViewDimension.TextureCube => WGPUTextureViewDimension.Cube,
+        RhiTextureViewDimension.Cube => WGPUTextureViewDimension.Cube,
         RhiTextureViewDimension.Texture3D => WGPUTextureViewDimension.D3,
         _ => throw new ArgumentOutOfRangeException(nameof(dimension), dimension, "Not a view dimension.")
     };

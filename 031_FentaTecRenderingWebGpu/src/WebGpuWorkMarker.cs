@@ -15,6 +15,26 @@ public sealed class WebGpuWorkMarker : IRhiWorkMarker
     private readonly WebGpuContext _context;
     private readonly State _state;
 
+    /// <summary>
+    /// Asks the queue to report when the work submitted so far is done.
+    /// </summary>
+    public unsafe WebGpuWorkMarker(WebGpuContext context)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        _context = context;
+        _state = new State();
+
+        // Freed by the callback, which the queue calls once.
+        var handle = GCHandle.Alloc(_state);
+        var callback = new WGPUQueueWorkDoneCallbackInfo
+        {
+            mode = WGPUCallbackMode.AllowProcessEvents,
+            callback = &OnWorkDone,
+            userdata1 = (void*)GCHandle.ToIntPtr(handle),
+        };
+        Native.WebGpu.wgpuQueueOnSubmittedWorkDone(context.Queue, callback);
+    }
+
     public bool IsComplete
     {
         get
