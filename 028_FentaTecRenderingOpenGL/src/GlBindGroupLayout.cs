@@ -7,6 +7,9 @@ namespace FentaTec.Rendering.OpenGL;
 /// </summary>
 internal sealed partial class GlBindGroupLayout : GlObject, IRhiBindGroupLayout
 {
+    public GlBindGroupLayout(GlRhiDevice device, RhiBindGroupLayoutDescriptor descriptor) : base(device, descriptor.Label) =>
+        Entries = descriptor.Entries;
+
     public IReadOnlyList<RhiBindGroupLayoutEntry> Entries { get; }
 
     /// <summary>

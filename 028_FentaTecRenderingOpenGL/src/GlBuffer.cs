@@ -25,9 +25,9 @@ internal sealed class GlBuffer : GlObject, IRhiBuffer
         SizeInBytes = descriptor.SizeInBytes;
         Usage = descriptor.Usage;
 
-        // Host-written buffers get StreamRead and all others DynamicDraw; this is only a hint, and
-        // usage is not restricted by it.
-        var hint = (descriptor.Usage & RhiBufferUsage.HostWrite) != 0 ? GLEnum.StreamRead : GLEnum.DynamicDraw;
+        // Buffers mapped for reading get StreamRead and all others DynamicDraw; this is only a hint,
+        // and usage is not restricted by it.
+        var hint = (descriptor.Usage & RhiBufferUsage.MapRead) != 0 ? GLEnum.StreamRead : GLEnum.DynamicDraw;
         // Zero-sized descriptors still get a four-byte store, while SizeInBytes stays the
         // descriptor's value.
         var size = Math.Max(4ul, descriptor.SizeInBytes);

@@ -108,7 +108,7 @@ internal sealed record GlCapabilities(
         var maxAniso = 1f;
         if (anisotropy)
         {
-            gl.GetFloat(GetPName.MaxTextureMaxAnisotropy, ref maxAniso);
+            gl.GetFloat(GLEnum.MaxTextureMaxAnisotropy, out maxAniso);
         }
 
         gl.GetInteger(GetPName.UniformBufferOffsetAlignment, out var uniformOffsetAlignment);

@@ -76,6 +76,15 @@ internal sealed class GlExecutor : IDisposable
         _indexSize = 4;
     }
 
+    /// <summary>Replays one finished command list, its commands in the order they were recorded.</summary>
+    public void Execute(GlCommandList list)
+    {
+        foreach (ref readonly GlCommand c in list.Items)
+        {
+            Execute(in c);
+        }
+    }
+
     void Execute(in GlCommand c)
     {
         switch (c.Op)
@@ -230,7 +239,7 @@ internal sealed class GlExecutor : IDisposable
     {
         RhiClearColor c = attachment.ClearValue;
         // An integer target clears through the uint overload or it clears nothing, silently.
-        if (attachment.View.Format == RhiTextureFormat.Rgba32Uint)
+        if (attachment.View.Format == RhiTextureFormat.R32Uint)
         {
             ReadOnlySpan<uint> value = [(uint)c.R, (uint)c.G, (uint)c.B, (uint)c.A];
             _gl.ClearBuffer(GLEnum.Color, index, value);
@@ -466,19 +475,19 @@ internal sealed class GlExecutor : IDisposable
                 }
                 // A dynamic offset is added to the entry's static offset. For example, offset 256
                 // plus dynamic value 512 binds at 768.
-                long offset = entry.Offset + (entry.DynamicIndex >= 0 ? offsets[entry.DynamicIndex] : 0);
+                long offset = (long)entry.Offset + (entry.DynamicIndex >= 0 ? offsets[entry.DynamicIndex] : 0);
                 switch (unit.Kind)
                 {
                     case GlUnitKind.UniformBuffer:
                         if (entry.Buffer is { } ub)
                         {
-                            _state.BindUniform(unit.Unit, ub.Name, offset, entry.Size);
+                            _state.BindUniform(unit.Unit, ub.Name, offset, (long)entry.Size);
                         }
                         break;
                     case GlUnitKind.StorageBuffer:
                         if (entry.Buffer is { } sb)
                         {
-                            _state.BindStorage(unit.Unit, sb.Name, offset, entry.Size);
+                            _state.BindStorage(unit.Unit, sb.Name, offset, (long)entry.Size);
                         }
                         break;
                     case GlUnitKind.Image:
@@ -682,7 +691,7 @@ internal sealed class GlExecutor : IDisposable
             {
                 continue;
             }
-            long offset = entry.Offset + slot * stride;
+            long offset = (long)entry.Offset + slot * stride;
             // Storage offsets must be a multiple of the device's alignment. For example, a 12-byte
             // stride at slot 3 gives offset 36, which a 16-byte alignment rejects.
             if (offset % _device.Caps.StorageOffsetAlignment == 0)
@@ -856,7 +865,7 @@ internal sealed class GlExecutor : IDisposable
             _gl.ReadBuffer(texture.Format.IsDepth() ? GLEnum.None : GLEnum.ColorAttachment0);
             // Slices are laid out at rowsPerImage * BytesPerRow apart. For example, 256-byte rows
             // and 64 rows place slice 2 at offset + 32768.
-            long offset = destination.Offset + (long)slice * rowsPerImage * destination.BytesPerRow;
+            long offset = (long)destination.Offset + (long)slice * rowsPerImage * destination.BytesPerRow;
             _gl.ReadPixels(source.Origin.X, source.Origin.Y, (uint)copy.Size.Width, (uint)copy.Size.Height,
                 format.Format, format.Type, (void*)(nuint)offset);
         }

@@ -31,7 +31,7 @@ internal class GlFence : Rhi.IRhiWorkMarker
         // Inserted in queue order so the fence covers every command submitted before it.
         device.Thread.Run(() =>
         {
-            _sync = device.Gl.FenceSync(GLEnum.SyncGpuCommandsComplete, 0);
+            _sync = device.Gl.FenceSync(GLEnum.SyncGpuCommandsComplete, 0u);
             device.Track(this);
         });
     }

@@ -4,6 +4,13 @@ namespace FentaTec.Rendering.OpenGL;
 
 internal sealed partial class GlPipelineLayout : GlObject, IRhiPipelineLayout
 {
+    public GlPipelineLayout(GlRhiDevice device, RhiPipelineLayoutDescriptor descriptor) : base(device, descriptor.Label)
+    {
+        PushDataBytes = descriptor.PushDataBytes;
+        PushDataPerInstance = descriptor.PushDataPerInstance;
+        Groups = descriptor.BindGroupLayouts;
+    }
+
     /// <summary>
     /// Metadata only; a pipeline layout allocates no GL object.
     /// </summary>

@@ -125,7 +125,7 @@ internal sealed class GlBindingPlan
         var writes = reflection.Bindings.Any(binding => binding.Kind switch
         {
             ShaderBindingKind.StorageImage => EntryFor(layout, binding)?.StorageAccess != RhiStorageAccess.ReadOnly,
-            ShaderBindingKind.StorageBuffer => EntryFor(layout, binding)?.Type != RhiBindingType.BufferRead,
+            ShaderBindingKind.StorageBuffer => EntryFor(layout, binding)?.Type != RhiBindingType.ReadOnlyStorageBuffer,
             _ => false,
         });
         // Units of textures paired with no sampler are kept apart so they can be given a sampler

@@ -144,7 +144,7 @@ internal static class GlProgram
         {
             // For an unsigned default, an unsigned constant is written as its number and any other
             // kind as its raw bits, with the u suffix added.
-            return (value.Kind == RhiConstantKind.Unsigned ? (uint)value.Number : value.Bits).ToString(System.Globalization.CultureInfo.InvariantCulture) + "u";
+            return (value.Kind == RhiConstantKind.UInt ? (uint)value.Number : value.Bits).ToString(System.Globalization.CultureInfo.InvariantCulture) + "u";
         }
         // A decimal point or exponent in the default marks a float; a hex default with an e would
         // match here too.
@@ -152,7 +152,7 @@ internal static class GlProgram
         {
             // An unsigned constant's bits are read as a float; other kinds are converted from
             // their number.
-            var real = value.Kind == RhiConstantKind.Unsigned ? BitConverter.UInt32BitsToSingle(value.Bits) : (float)value.Number;
+            var real = value.Kind == RhiConstantKind.UInt ? BitConverter.UInt32BitsToSingle(value.Bits) : (float)value.Number;
             var text = real.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             // Round-trip formatting can drop the point, 2 for 2.0f, and GLSL would read that as an
             // int, so ".0" is appended.
@@ -160,7 +160,7 @@ internal static class GlProgram
         }
         // Anything else is an int: an unsigned constant's number is cast with unchecked wrap, and
         // any other kind gives its bits.
-        var integer = value.Kind == RhiConstantKind.Unsigned ? (int)value.Number : (int)value.Bits;
+        var integer = value.Kind == RhiConstantKind.UInt ? (int)value.Number : (int)value.Bits;
         return integer.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 

@@ -45,17 +45,17 @@ internal sealed class GlRenderPipeline : GlObject, IRhiRenderPipeline
         // the vertex array below.
         Slots = [.. descriptor.VertexBuffers.Select(b => new GlVertexSlot(b.Stride, b.StepMode == RhiVertexStepMode.Instance))];
         State = new GlRasterState(
-            GlTranslation.PrimitiveTopology(descriptor.Raster.Topology),
-            descriptor.Raster.Cull,
-            descriptor.Raster.FrontFace,
-            descriptor.Raster.PrimitiveRestart,
-            descriptor.Depth != null,
-            descriptor.Depth is var depth && depth != null && depth.WriteEnabled,
-            depth?.Compare is { } compare ? GlTranslation.Compare(compare) : GLEnum.Less,
-            depth?.DepthBias ?? 0,
+            GlTranslation.Topology(descriptor.Primitive.Topology),
+            descriptor.Primitive.CullMode,
+            descriptor.Primitive.FrontFace,
+            descriptor.Primitive.StripIndexFormat != null,
+            descriptor.DepthStencil != null,
+            descriptor.DepthStencil is var depth && depth != null && depth.Value.DepthWrite,
+            depth?.DepthCompare is { } compare ? GlTranslation.Compare(compare) : GLEnum.Less,
+            depth?.DepthBiasConstant ?? 0,
             depth?.DepthBiasSlopeScale ?? 0,
             [.. (descriptor.ColorTargets ?? [])],
-            descriptor.Raster.SampleCount);
+            descriptor.SampleCount);
 
         // The vertex stage is always built; a fragment stage is added only when the descriptor has
         // one, and both get the constants given for their own stage.

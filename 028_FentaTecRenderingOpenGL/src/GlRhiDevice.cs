@@ -67,7 +67,7 @@ public sealed class GlRhiDevice : IRhiDevice
         return device;
     }
 
-    GlRhiDevice(IGlSurface surface, GL gl, GlCapabilities caps, IFentaTecLogger logger, bool validate)
+    unsafe GlRhiDevice(IGlSurface surface, GL gl, GlCapabilities caps, IFentaTecLogger logger, bool validate)
     {
         _surface = surface;
         _logger = logger;
@@ -243,7 +243,7 @@ public sealed class GlRhiDevice : IRhiDevice
     private void PollFences()
     {
         int retired = 0;
-        while (retired < _fences.Count && _fences[retired].Poll())
+        while (retired < _fences.Count && _fences[retired].Poll(0))
         {
             retired++;
         }
@@ -273,12 +273,12 @@ public sealed class GlRhiDevice : IRhiDevice
 
     // A uniform buffer bound at a dynamic offset: the group every push block runs through, its layout created once.
     IRhiBindGroup CreatePushGroup(IRhiBuffer buffer, int sliceBytes) => CreateBindGroup(new(
-        _pushLayout ??= new(this, new([new RhiBindGroupLayoutEntry(0, RhiBindingType.UniformBuffer, RhiShaderStages.Vertex | RhiShaderStages.Fragment | RhiShaderStages.Compute, Dynamic: true)], "push")), [
+        _pushLayout ??= new(this, new([new RhiBindGroupLayoutEntry(0, RhiBindingType.UniformBuffer, RhiShaderStages.Vertex | RhiShaderStages.Fragment | RhiShaderStages.Compute, HasDynamicOffset: true)], "push")), [
             RhiBindGroupEntry.Of(0, buffer, 0, (ulong)sliceBytes)], "push"));
 
     // Instanced push data is read as a storage buffer over the whole ring; its layout too is created once.
     IRhiBindGroup CreateInstancePushGroup(IRhiBuffer buffer) => CreateBindGroup(new(
-        _instancePushLayout ??= new(this, new([new RhiBindGroupLayoutEntry(0, RhiBindingType.StorageBufferReadOnly, RhiShaderStages.Vertex | RhiShaderStages.Fragment, Dynamic: false)],
+        _instancePushLayout ??= new(this, new([new RhiBindGroupLayoutEntry(0, RhiBindingType.ReadOnlyStorageBuffer, RhiShaderStages.Vertex | RhiShaderStages.Fragment, HasDynamicOffset: false)],
                                     "push.instances")), [
             RhiBindGroupEntry.Of(0, buffer, 0, buffer.SizeInBytes)], "push.instances"));
 
@@ -514,7 +514,7 @@ public sealed class GlRhiDevice : IRhiDevice
 
     GlTexture CreateFrame(int width, int height, RhiTextureFormat format, string label)
     {
-        RhiTextureDescriptor descriptor = new(width, height, format, RhiTextureUsage.RenderTarget | RhiTextureUsage.CopySrc | RhiTextureUsage.TextureBinding, Label: label);
+        RhiTextureDescriptor descriptor = new(width, height, format, RhiTextureUsage.RenderTarget | RhiTextureUsage.CopySource | RhiTextureUsage.Sampled, Label: label);
         return new(this, in descriptor);
     }
 

@@ -344,10 +344,10 @@ internal sealed class GlState
 
             _gl.ColorMask(
                 buffer,
-                (target.Write & RhiColorComponents.R) != 0,
-                (target.Write & RhiColorComponents.G) != 0,
-                (target.Write & RhiColorComponents.B) != 0,
-                (target.Write & RhiColorComponents.A) != 0);
+                (target.Write & RhiColorWrite.Red) != 0,
+                (target.Write & RhiColorWrite.Green) != 0,
+                (target.Write & RhiColorWrite.Blue) != 0,
+                (target.Write & RhiColorWrite.Alpha) != 0);
         }
     }
 

@@ -28,9 +28,9 @@ internal sealed class GlTexture : GlObject, IRhiTexture
         // becomes an array even with several layers.
         Target = descriptor.Dimension switch
         {
-            RhiTextureViewDimension.Dimension3D => GLEnum.Texture3D,
+            RhiTextureViewDimension.Texture3D => GLEnum.Texture3D,
             _ when SampleCount > 1 => GLEnum.Texture2DMultisample,
-            RhiTextureViewDimension.Dimension2DArray or RhiTextureViewDimension.CubeMap => GLEnum.Texture2DArray,
+            RhiTextureViewDimension.Texture2DArray or RhiTextureViewDimension.Cube => GLEnum.Texture2DArray,
             _ when DepthOrArrayLayers > 1 => GLEnum.Texture2DArray,
             _ => GLEnum.Texture2D
         };
@@ -89,7 +89,7 @@ internal sealed class GlTexture : GlObject, IRhiTexture
 
     public IRhiTextureView CreateView(in RhiTextureViewDescriptor descriptor)
     {
-        GlTextureView view = new(Device, this, descriptor);
+        GlTextureView view = new(Device, this, in descriptor);
         _views.Add(view);
         return view;
     }

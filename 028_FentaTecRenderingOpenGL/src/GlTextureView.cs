@@ -8,6 +8,58 @@ internal sealed partial class GlTextureView : GlObject, IRhiTextureView
     readonly GlTexture _texture;
     bool _released;
 
+    /// <summary>
+    /// Zero mip and layer counts mean the rest of the texture, and an undefined format the texture's own. A view that
+    /// covers the whole texture as it was made shares the texture's name; any other gets a name of its own through
+    /// <c>glTextureView</c>.
+    /// </summary>
+    public GlTextureView(GlRhiDevice device, GlTexture texture, in RhiTextureViewDescriptor descriptor)
+        : base(device, string.IsNullOrEmpty(descriptor.Label) ? texture.Label : descriptor.Label)
+    {
+        _texture = texture;
+        Format = descriptor.Format == RhiTextureFormat.Undefined ? texture.Format : descriptor.Format;
+        Gl = Format == texture.Format ? texture.Gl : GlTranslation.Format(Format);
+        BaseMip = descriptor.BaseMipLevel;
+        Levels = descriptor.MipLevelCount > 0 ? descriptor.MipLevelCount : texture.MipLevelCount - BaseMip;
+        BaseLayer = descriptor.BaseArrayLayer;
+        Layers = descriptor.ArrayLayerCount > 0 ? descriptor.ArrayLayerCount : texture.DepthOrArrayLayers - BaseLayer;
+        // The same order of arms as the texture's own target, so a whole-texture view lands on the texture's target.
+        Target = descriptor.Dimension switch
+        {
+            RhiTextureViewDimension.Texture3D => GLEnum.Texture3D,
+            _ when texture.SampleCount > 1 => GLEnum.Texture2DMultisample,
+            RhiTextureViewDimension.Cube => GLEnum.TextureCubeMap,
+            RhiTextureViewDimension.Texture2DArray => GLEnum.Texture2DArray,
+            _ when Layers > 1 => GLEnum.Texture2DArray,
+            _ => GLEnum.Texture2D
+        };
+        Layered = Target is GLEnum.Texture2DArray or GLEnum.Texture3D or GLEnum.TextureCubeMap;
+        Owned = Target != texture.Target || Format != texture.Format || BaseMip != 0 ||
+                Levels != texture.MipLevelCount || BaseLayer != 0 || Layers != texture.DepthOrArrayLayers;
+        device.Thread.Run(() =>
+        {
+            GL gl = device.Gl;
+            if (!Owned)
+            {
+                Name = texture.Name;
+                return;
+            }
+
+            // A view's name must never have been bound before glTextureView gives it its storage.
+            Name = gl.GenTexture();
+            // A 3D texture has no layers to choose from: its view takes the one "layer" GL counts it as.
+            gl.TextureView(Name, Target, texture.Name, Gl.Internal, (uint)BaseMip, (uint)Levels,
+                Target == GLEnum.Texture3D ? 0u : (uint)BaseLayer, Target == GLEnum.Texture3D ? 1u : (uint)Layers);
+            if (Target != GLEnum.Texture2DMultisample)
+            {
+                device.BindForEdit(Target, Name);
+                NearestByDefault(gl, Target);
+            }
+
+            device.Label(GLEnum.Texture, Name, Label);
+        });
+    }
+
     /// <summary>Sets nearest filtering in place of the default NEAREST_MIPMAP_LINEAR.</summary>
     internal static void NearestByDefault(GL gl, GLEnum target)
     {

@@ -14,31 +14,31 @@ internal static class GlTranslation
     public static GlFormat Format(RhiTextureFormat format) => format switch
     {
         RhiTextureFormat.R8Unorm => new GlFormat(GLEnum.R8, GLEnum.Red, GLEnum.UnsignedByte),
-        RhiTextureFormat.RG8Unorm => new GlFormat(GLEnum.RG8, GLEnum.RG, GLEnum.UnsignedByte),
-        RhiTextureFormat.RGBA8Unorm => new GlFormat(GLEnum.Rgba8, GLEnum.Rgba, GLEnum.UnsignedByte),
-        RhiTextureFormat.RGBA8Srgb => new GlFormat(GLEnum.Srgb8Alpha8, GLEnum.Rgba, GLEnum.UnsignedByte),
-        RhiTextureFormat.BGRA8Unorm => new GlFormat(GLEnum.Rgba8, GLEnum.Bgra, GLEnum.UnsignedByte),
-        RhiTextureFormat.BGRA8Srgb => new GlFormat(GLEnum.Srgb8Alpha8, GLEnum.Bgra, GLEnum.UnsignedByte),
+        RhiTextureFormat.Rg8Unorm => new GlFormat(GLEnum.RG8, GLEnum.RG, GLEnum.UnsignedByte),
+        RhiTextureFormat.Rgba8Unorm => new GlFormat(GLEnum.Rgba8, GLEnum.Rgba, GLEnum.UnsignedByte),
+        RhiTextureFormat.Rgba8UnormSrgb => new GlFormat(GLEnum.Srgb8Alpha8, GLEnum.Rgba, GLEnum.UnsignedByte),
+        RhiTextureFormat.Bgra8Unorm => new GlFormat(GLEnum.Rgba8, GLEnum.Bgra, GLEnum.UnsignedByte),
+        RhiTextureFormat.Bgra8UnormSrgb => new GlFormat(GLEnum.Srgb8Alpha8, GLEnum.Bgra, GLEnum.UnsignedByte),
 
         RhiTextureFormat.R16Float => new GlFormat(GLEnum.R16f, GLEnum.Red, GLEnum.HalfFloat),
-        RhiTextureFormat.RG16Float => new GlFormat(GLEnum.RG16f, GLEnum.RG, GLEnum.HalfFloat),
-        RhiTextureFormat.RGBA16Float => new GlFormat(GLEnum.Rgba16f, GLEnum.Rgba, GLEnum.HalfFloat),
+        RhiTextureFormat.Rg16Float => new GlFormat(GLEnum.RG16f, GLEnum.RG, GLEnum.HalfFloat),
+        RhiTextureFormat.Rgba16Float => new GlFormat(GLEnum.Rgba16f, GLEnum.Rgba, GLEnum.HalfFloat),
 
         RhiTextureFormat.R32Float => new GlFormat(GLEnum.R32f, GLEnum.Red, GLEnum.Float),
-        RhiTextureFormat.RG32Float => new GlFormat(GLEnum.RG32f, GLEnum.RG, GLEnum.Float),
-        RhiTextureFormat.RGBA32Float => new GlFormat(GLEnum.Rgba32f, GLEnum.Rgba, GLEnum.Float),
+        RhiTextureFormat.Rg32Float => new GlFormat(GLEnum.RG32f, GLEnum.RG, GLEnum.Float),
+        RhiTextureFormat.Rgba32Float => new GlFormat(GLEnum.Rgba32f, GLEnum.Rgba, GLEnum.Float),
         RhiTextureFormat.R32Uint => new GlFormat(GLEnum.R32ui, GLEnum.RedInteger, GLEnum.UnsignedInt),
-        RhiTextureFormat.RGB10A2Unorm => new GlFormat(GLEnum.Rgb10A2, GLEnum.Rgba, GLEnum.UnsignedInt2101010Rev),
-        RhiTextureFormat.RG11B10Float => new GlFormat(GLEnum.R11fG11fB10f, GLEnum.Rgb, GLEnum.UnsignedInt10f11f11fRev),
+        RhiTextureFormat.Rgb10A2Unorm => new GlFormat(GLEnum.Rgb10A2, GLEnum.Rgba, GLEnum.UnsignedInt2101010Rev),
+        RhiTextureFormat.Rg11B10Ufloat => new GlFormat(GLEnum.R11fG11fB10f, GLEnum.Rgb, GLEnum.UnsignedInt10f11f11fRev),
 
         RhiTextureFormat.Depth32Float => new GlFormat(GLEnum.DepthComponent32f, GLEnum.DepthComponent, GLEnum.Float),
         RhiTextureFormat.Depth24PlusStencil8 => new GlFormat(GLEnum.Depth24Stencil8, GLEnum.DepthStencil, GLEnum.UnsignedInt248),
         RhiTextureFormat.Depth16Unorm => new GlFormat(GLEnum.DepthComponent16, GLEnum.DepthComponent, GLEnum.UnsignedShort),
 
-        RhiTextureFormat.BC1Unorm => new GlFormat(GLEnum.CompressedRgbaS3TCDxt1Ext, default, default, Compressed: true),
-        RhiTextureFormat.BC1Srgb => new GlFormat(GLEnum.CompressedSrgbAlphaS3TCDxt1Ext, default, default, Compressed: true),
-        RhiTextureFormat.BC7Unorm => new GlFormat(GLEnum.CompressedRgbaBptcUnorm, default, default, Compressed: true),
-        RhiTextureFormat.BC7Srgb => new GlFormat(GLEnum.CompressedSrgbAlphaBptcUnorm, default, default, Compressed: true),
+        RhiTextureFormat.Bc1RgbaUnorm => new GlFormat((GLEnum)InternalFormat.CompressedRgbaS3TCDxt1Ext, default, default, Compressed: true),
+        RhiTextureFormat.Bc1RgbaUnormSrgb => new GlFormat((GLEnum)InternalFormat.CompressedSrgbAlphaS3TCDxt1Ext, default, default, Compressed: true),
+        RhiTextureFormat.Bc7RgbaUnorm => new GlFormat(GLEnum.CompressedRgbaBptcUnorm, default, default, Compressed: true),
+        RhiTextureFormat.Bc7RgbaUnormSrgb => new GlFormat(GLEnum.CompressedSrgbAlphaBptcUnorm, default, default, Compressed: true),
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Not a texture format."),
     };
 
@@ -79,13 +79,13 @@ internal static class GlTranslation
     {
         RhiBlendFactor.Zero => GLEnum.Zero,
         RhiBlendFactor.One => GLEnum.One,
-        RhiBlendFactor.Src => GLEnum.SrcColor,
-        RhiBlendFactor.OneMinusSrc => GLEnum.OneMinusSrcColor,
-        RhiBlendFactor.SrcAlpha => GLEnum.SrcAlpha,
-        RhiBlendFactor.OneMinusSrcAlpha => GLEnum.OneMinusSrcAlpha,
-        RhiBlendFactor.Dst => GLEnum.DstColor,
-        RhiBlendFactor.OneMinusDst => GLEnum.OneMinusDstColor,
-        RhiBlendFactor.DstAlpha => GLEnum.DstAlpha,
+        RhiBlendFactor.Source => GLEnum.SrcColor,
+        RhiBlendFactor.OneMinusSource => GLEnum.OneMinusSrcColor,
+        RhiBlendFactor.SourceAlpha => GLEnum.SrcAlpha,
+        RhiBlendFactor.OneMinusSourceAlpha => GLEnum.OneMinusSrcAlpha,
+        RhiBlendFactor.Destination => GLEnum.DstColor,
+        RhiBlendFactor.OneMinusDestination => GLEnum.OneMinusDstColor,
+        RhiBlendFactor.DestinationAlpha => GLEnum.DstAlpha,
         _ => GLEnum.OneMinusDstAlpha,
     };
 
@@ -154,8 +154,8 @@ internal static class GlTranslation
     /// </summary>
     public static GLEnum ImageAccess(RhiStorageAccess access) => access switch
     {
-        RhiStorageAccess.Write => GLEnum.WriteOnly,
-        RhiStorageAccess.Read => GLEnum.ReadOnly,
+        RhiStorageAccess.WriteOnly => GLEnum.WriteOnly,
+        RhiStorageAccess.ReadOnly => GLEnum.ReadOnly,
         _ => GLEnum.ReadWrite,
     };
 }

@@ -34,7 +34,7 @@ internal static class GlUpload
         gl.PixelStore(PixelStoreParameter.UnpackImageHeight, rowsPerImage);
 
         var format = texture.Gl;
-        if (texture.Target == TextureTarget.Texture2D)
+        if (texture.Target == GLEnum.Texture2D)
         {
             gl.TexSubImage2D(texture.Target, region.MipLevel, region.Origin.X, region.Origin.Y,
                 (uint)size.Width, (uint)size.Height, format.Format, format.Type, data);
@@ -95,7 +95,7 @@ internal static class GlUpload
     private static unsafe void Write(GL gl, GlTexture texture, in RhiTextureRegion region, int y,
         int width, int height, int layer, int bytes, byte* data)
     {
-        if (texture.Target == TextureTarget.Texture2D)
+        if (texture.Target == GLEnum.Texture2D)
         {
             gl.CompressedTexSubImage2D(texture.Target, region.MipLevel, region.Origin.X, y,
                 (uint)width, (uint)height, texture.Gl.Internal, (uint)bytes, data);
