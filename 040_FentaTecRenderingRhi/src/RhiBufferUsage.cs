@@ -28,5 +28,11 @@ public enum RhiBufferUsage
 
     RayTracingInput = 1 << 10,
 
-    AccelerationStructureScratch = 1 << 11
+    AccelerationStructureScratch = 1 << 11,
+
+    /// <summary>Shaders reach the buffer through a handle (<see cref="IRhiBuffer.ShaderHandle"/>) rather than a binding.</summary>
+    ShaderDeviceAddress = 1 << 12,
+
+    /// <summary>The buffer holds built acceleration structures.</summary>
+    AccelerationStructureStorage = 1 << 13
 }
