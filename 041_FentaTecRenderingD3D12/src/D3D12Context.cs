@@ -54,7 +54,7 @@ internal sealed unsafe partial class D3D12Context : IDisposable
                     D3D12DeviceRemoved.Report(this._device, this._logger, this._device->GetDeviceRemovedReason());
                 }
             };
-            if (validation != D3D12Validation.Off)
+            if (validation != D3D12Validation.None)
             {
                 this.AttachInfoQueue();
             }

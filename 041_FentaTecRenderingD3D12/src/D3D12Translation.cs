@@ -25,28 +25,28 @@ internal static class D3D12Translation
     {
         return format switch
         {
-            RhiTextureFormat.R8UNorm => Format.FormatR8Unorm,
-            RhiTextureFormat.Rg8UNorm => Format.FormatR8G8Unorm,
-            RhiTextureFormat.Rgba8UNorm => Format.FormatR8G8B8A8Unorm,
-            RhiTextureFormat.Rgba8UNormSrgb => Format.FormatR8G8B8A8UnormSrgb,
-            RhiTextureFormat.Bgra8UNorm => Format.FormatB8G8R8A8Unorm,
-            RhiTextureFormat.Bgra8UNormSrgb => Format.FormatB8G8R8A8UnormSrgb,
+            RhiTextureFormat.R8Unorm => Format.FormatR8Unorm,
+            RhiTextureFormat.Rg8Unorm => Format.FormatR8G8Unorm,
+            RhiTextureFormat.Rgba8Unorm => Format.FormatR8G8B8A8Unorm,
+            RhiTextureFormat.Rgba8UnormSrgb => Format.FormatR8G8B8A8UnormSrgb,
+            RhiTextureFormat.Bgra8Unorm => Format.FormatB8G8R8A8Unorm,
+            RhiTextureFormat.Bgra8UnormSrgb => Format.FormatB8G8R8A8UnormSrgb,
             RhiTextureFormat.R16Float => Format.FormatR16Float,
             RhiTextureFormat.Rg16Float => Format.FormatR16G16Float,
             RhiTextureFormat.Rgba16Float => Format.FormatR16G16B16A16Float,
             RhiTextureFormat.R32Float => Format.FormatR32Float,
             RhiTextureFormat.Rg32Float => Format.FormatR32G32Float,
             RhiTextureFormat.Rgba32Float => Format.FormatR32G32B32A32Float,
-            RhiTextureFormat.R32UInt => Format.FormatR32Uint,
-            RhiTextureFormat.Rgb10A2UNorm => Format.FormatR10G10B10A2Unorm,
-            RhiTextureFormat.Rg11B10Float => Format.FormatR11G11B10Float,
+            RhiTextureFormat.R32Uint => Format.FormatR32Uint,
+            RhiTextureFormat.Rgb10A2Unorm => Format.FormatR10G10B10A2Unorm,
+            RhiTextureFormat.Rg11B10Ufloat => Format.FormatR11G11B10Float,
             RhiTextureFormat.Depth32Float => Format.FormatD32Float,
-            RhiTextureFormat.Depth24UNormStencil8 => Format.FormatD24UnormS8Uint,
-            RhiTextureFormat.Depth16UNorm => Format.FormatD16Unorm,
-            RhiTextureFormat.Bc1Unorm => Format.FormatBC1Unorm,
-            RhiTextureFormat.Bc1UnormSrgb => Format.FormatBC1UnormSrgb,
-            RhiTextureFormat.Bc7Unorm => Format.FormatBC7Unorm,
-            RhiTextureFormat.Bc7UnormSrgb => Format.FormatBC7UnormSrgb,
+            RhiTextureFormat.Depth24PlusStencil8 => Format.FormatD24UnormS8Uint,
+            RhiTextureFormat.Depth16Unorm => Format.FormatD16Unorm,
+            RhiTextureFormat.Bc1RgbaUnorm => Format.FormatBC1Unorm,
+            RhiTextureFormat.Bc1RgbaUnormSrgb => Format.FormatBC1UnormSrgb,
+            RhiTextureFormat.Bc7RgbaUnorm => Format.FormatBC7Unorm,
+            RhiTextureFormat.Bc7RgbaUnormSrgb => Format.FormatBC7UnormSrgb,
             _ => throw new ArgumentOutOfRangeException(nameof(format), format, "No Direct3D 12 format stands for it."),
         };
     }
@@ -60,13 +60,13 @@ internal static class D3D12Translation
     {
         return format switch
         {
-            RhiTextureFormat.Rgba8UNorm or RhiTextureFormat.Rgba8UNormSrgb => Format.FormatR8G8B8A8Typeless,
-            RhiTextureFormat.Bgra8UNorm or RhiTextureFormat.Bgra8UNormSrgb => Format.FormatB8G8R8A8Typeless,
+            RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb => Format.FormatR8G8B8A8Typeless,
+            RhiTextureFormat.Bgra8Unorm or RhiTextureFormat.Bgra8UnormSrgb => Format.FormatB8G8R8A8Typeless,
             RhiTextureFormat.Depth32Float => Format.FormatR32Typeless,
-            RhiTextureFormat.Depth24UNormStencil8 => Format.FormatR24G8Typeless,
-            RhiTextureFormat.Depth16UNorm => Format.FormatR16Typeless,
-            RhiTextureFormat.Bc1Unorm or RhiTextureFormat.Bc1UnormSrgb => Format.FormatBC1Typeless,
-            RhiTextureFormat.Bc7Unorm or RhiTextureFormat.Bc7UnormSrgb => Format.FormatBC7Typeless,
+            RhiTextureFormat.Depth24PlusStencil8 => Format.FormatR24G8Typeless,
+            RhiTextureFormat.Depth16Unorm => Format.FormatR16Typeless,
+            RhiTextureFormat.Bc1RgbaUnorm or RhiTextureFormat.Bc1RgbaUnormSrgb => Format.FormatBC1Typeless,
+            RhiTextureFormat.Bc7RgbaUnorm or RhiTextureFormat.Bc7RgbaUnormSrgb => Format.FormatBC7Typeless,
             _ => ViewFormat(format),
         };
     }
@@ -81,8 +81,8 @@ internal static class D3D12Translation
         return format switch
         {
             RhiTextureFormat.Depth32Float => Format.FormatR32Float,
-            RhiTextureFormat.Depth24UNormStencil8 => Format.FormatR24UnormX8Typeless,
-            RhiTextureFormat.Depth16UNorm => Format.FormatR16Unorm,
+            RhiTextureFormat.Depth24PlusStencil8 => Format.FormatR24UnormX8Typeless,
+            RhiTextureFormat.Depth16Unorm => Format.FormatR16Unorm,
             _ => ViewFormat(format),
         };
     }
@@ -95,10 +95,10 @@ internal static class D3D12Translation
     {
         return format switch
         {
-            RhiTextureFormat.Bgra8UNorm or RhiTextureFormat.Bgra8UNormSrgb => Format.FormatB8G8R8A8Unorm,
-            RhiTextureFormat.Rgba8UNorm or RhiTextureFormat.Rgba8UNormSrgb => Format.FormatR8G8B8A8Unorm,
+            RhiTextureFormat.Bgra8Unorm or RhiTextureFormat.Bgra8UnormSrgb => Format.FormatB8G8R8A8Unorm,
+            RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb => Format.FormatR8G8B8A8Unorm,
             RhiTextureFormat.Rgba16Float => Format.FormatR16G16B16A16Float,
-            RhiTextureFormat.Rgb10A2UNorm => Format.FormatR10G10B10A2Unorm,
+            RhiTextureFormat.Rgb10A2Unorm => Format.FormatR10G10B10A2Unorm,
             _ => throw new ArgumentOutOfRangeException(nameof(format), format, "A swapchain cannot be created in it."),
         };
     }
@@ -111,9 +111,9 @@ internal static class D3D12Translation
             RhiVertexFormat.Float32x2 => Format.FormatR32G32Float,
             RhiVertexFormat.Float32x3 => Format.FormatR32G32B32Float,
             RhiVertexFormat.Float32x4 => Format.FormatR32G32B32A32Float,
-            RhiVertexFormat.UNorm8x4 => Format.FormatR8G8B8A8Unorm,
-            RhiVertexFormat.UInt8x4 => Format.FormatR8G8B8A8Uint,
-            RhiVertexFormat.UInt32 => Format.FormatR32Uint,
+            RhiVertexFormat.Unorm8x4 => Format.FormatR8G8B8A8Unorm,
+            RhiVertexFormat.Uint8x4 => Format.FormatR8G8B8A8Uint,
+            RhiVertexFormat.Uint32 => Format.FormatR32Uint,
             _ => throw new ArgumentOutOfRangeException(nameof(format), format, "No Direct3D 12 format stands for it."),
         };
     }
@@ -122,7 +122,7 @@ internal static class D3D12Translation
     {
         // Every value other than UInt32 maps to 16-bit indices, so an unknown value never throws
         // here.
-        return format == RhiIndexFormat.UInt32 ? Format.FormatR32Uint : Format.FormatR16Uint;
+        return format == RhiIndexFormat.Uint32 ? Format.FormatR32Uint : Format.FormatR16Uint;
     }
 
     public static ComparisonFunc Compare(RhiCompare compare)
@@ -153,13 +153,13 @@ internal static class D3D12Translation
             RhiBlendFactor.Zero => Blend.Zero,
             RhiBlendFactor.One => Blend.One,
             RhiBlendFactor.Source => alpha ? Blend.SrcAlpha : Blend.SrcColor,
-            RhiBlendFactor.InverseSource => alpha ? Blend.InvSrcAlpha : Blend.InvSrcColor,
+            RhiBlendFactor.OneMinusSource => alpha ? Blend.InvSrcAlpha : Blend.InvSrcColor,
             RhiBlendFactor.SourceAlpha => Blend.SrcAlpha,
-            RhiBlendFactor.InverseSourceAlpha => Blend.InvSrcAlpha,
+            RhiBlendFactor.OneMinusSourceAlpha => Blend.InvSrcAlpha,
             RhiBlendFactor.Destination => alpha ? Blend.DestAlpha : Blend.DestColor,
-            RhiBlendFactor.InverseDestination => alpha ? Blend.InvDestAlpha : Blend.InvDestColor,
+            RhiBlendFactor.OneMinusDestination => alpha ? Blend.InvDestAlpha : Blend.InvDestColor,
             RhiBlendFactor.DestinationAlpha => Blend.DestAlpha,
-            RhiBlendFactor.InverseDestinationAlpha => Blend.InvDestAlpha,
+            RhiBlendFactor.OneMinusDestinationAlpha => Blend.InvDestAlpha,
             _ => throw new ArgumentOutOfRangeException(nameof(factor), factor, null),
         };
     }
@@ -171,8 +171,8 @@ internal static class D3D12Translation
             RhiBlendOperation.Add => BlendOp.Add,
             RhiBlendOperation.Subtract => BlendOp.Subtract,
             RhiBlendOperation.ReverseSubtract => BlendOp.RevSubtract,
-            RhiBlendOperation.Minimum => BlendOp.Min,
-            RhiBlendOperation.Maximum => BlendOp.Max,
+            RhiBlendOperation.Min => BlendOp.Min,
+            RhiBlendOperation.Max => BlendOp.Max,
             _ => throw new ArgumentOutOfRangeException(nameof(operation), operation, null),
         };
     }
@@ -227,13 +227,26 @@ internal static class D3D12Translation
     }
 
     /// <summary>
+    /// The filter of a sampler, composed as the headers encode it: minification, magnification and
+    /// mip filter in two bits each, anisotropy above them, and the comparison reduction at bit 7.
+    /// </summary>
+    public static Filter SamplerFilter(in RhiSamplerDescriptor descriptor)
+    {
+        int Bits(RhiFilter filter) => filter == RhiFilter.Linear ? 1 : 0;
+        var filter = descriptor.MaxAnisotropy > 1
+            ? 0x55
+            : (Bits(descriptor.MinFilter) << 4) | (Bits(descriptor.MagFilter) << 2) | Bits(descriptor.MipFilter);
+        return (Filter)(descriptor.Compare is null ? filter : filter | 0x80);
+    }
+
+    /// <summary>
     /// The depth flag decides whether an attachment allows depth stencil or render target use; a
     /// texture with neither usage flag gets no flags.
     /// </summary>
     public static ResourceFlags TextureFlags(RhiTextureUsage usage, bool depth)
     {
         var flags = ResourceFlags.None;
-        if (usage.HasFlag(RhiTextureUsage.Attachment))
+        if (usage.HasFlag(RhiTextureUsage.RenderTarget))
         {
             flags |= depth ? ResourceFlags.AllowDepthStencil : ResourceFlags.AllowRenderTarget;
         }

@@ -57,4 +57,16 @@ internal static class D3D12Check
             ? $"{call} failed: the Direct3D 12 device was removed (0x{result:X8})."
             : $"{call} failed: 0x{result:X8}.");
     }
+
+    /// <summary>Releases a COM reference and nulls the pointer; a null pointer is left as it is.</summary>
+    public static unsafe void Release<T>(ref T* pointer) where T : unmanaged
+    {
+        if (pointer == null)
+        {
+            return;
+        }
+
+        ((Silk.NET.Core.Native.IUnknown*)pointer)->Release();
+        pointer = null;
+    }
 }

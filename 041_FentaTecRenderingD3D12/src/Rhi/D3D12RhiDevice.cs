@@ -89,7 +89,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         ArgumentNullException.ThrowIfNull(logger);
 
         Context = context;
-        Api = D3D12.GetApi();
+        Api = Silk.NET.Direct3D12.D3D12.GetApi();
         _defaultPool = new D3D12BufferPool(Native, HeapType.Default, "device buffers");
         _uploadPool = new D3D12BufferPool(Native, HeapType.Upload, "upload buffers");
         _gpuUploadPool = context.Capabilities.GpuUploadHeap
@@ -133,7 +133,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
 
     public D3D12Context Context { get; }
 
-    public D3D12 Api { get; }
+    public Silk.NET.Direct3D12.D3D12 Api { get; }
 
     public ID3D12Device10* Native => Context.Device;
 
@@ -263,7 +263,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
             &heap, HeapFlags.None, &desc, BarrierLayout.Undefined, null,
             null, 0, null, &iid, (void**)&resource), "CreateCommittedResource3 (zeroes)");
         D3D12Names.Set((ID3D12Object*)resource, "zeroes");
-        return new D3D12RhiBuffer(this, resource, new RhiBufferDescriptor(StagingChunkBytes, RhiBufferUsage.CopySrc, "zeroes"),
+        return new D3D12RhiBuffer(this, resource, new RhiBufferDescriptor(StagingChunkBytes, RhiBufferUsage.CopySource, "zeroes"),
             HeapType.Default, StagingChunkBytes);
     }
 
@@ -427,7 +427,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         {
             _offscreen[i] = (D3D12RhiTexture)CreateTexture(new RhiTextureDescriptor(
                 width, height, format,
-                RhiTextureUsage.ColorAttachment | RhiTextureUsage.CopySrc | RhiTextureUsage.Sampled,
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.CopySource | RhiTextureUsage.Sampled,
                 Label: "offscreen-" + i));
         }
     }
@@ -468,7 +468,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         {
             // Offscreen targets are indexed by frame slot, so the frame's index and slot are
             // always the same here.
-            frame = new RhiFrame(_offscreen[_frameSlot].View, index: _frameSlot, frameSlot: _frameSlot);
+            frame = new RhiFrame(_offscreen[_frameSlot].View, Index: _frameSlot, FrameInFlight: _frameSlot);
             return true;
         }
 
@@ -493,7 +493,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
             }
         }
 
-        frame = new RhiFrame(_backBuffers[backBuffer].View, index: backBuffer, frameSlot: _frameSlot);
+        frame = new RhiFrame(_backBuffers[backBuffer].View, Index: backBuffer, FrameInFlight: _frameSlot);
         return true;
     }
 
@@ -597,7 +597,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
             D3D12Names.Set((ID3D12Object*)resource, $"swapchain-{i}");
             var mutableDescriptor = new RhiTextureDescriptor(
                 (int)desc.Width, (int)desc.Height, _surfaceFormat,
-                RhiTextureUsage.ColorAttachment | RhiTextureUsage.CopyDst | RhiTextureUsage.CopySrc, Label: "swapchain");
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.CopyDestination | RhiTextureUsage.CopySource, Label: "swapchain");
             // Wrapped in the Present layout, matching the state a buffer is in after Present hands
             // it back.
             _backBuffers[i] = new D3D12RhiTexture(this, resource, mutableDescriptor, BarrierLayout.Present, false);
@@ -645,9 +645,9 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         // Readback buffers live in the readback heap and host-written ones in an upload
         // heap, in VRAM where the device offers a GPU upload heap and shaders address the
         // buffer; the rest live on the device.
-        var heap = usage.HasFlag(RhiBufferUsage.Readback)
+        var heap = usage.HasFlag(RhiBufferUsage.MapRead)
             ? HeapType.Readback
-            : !usage.HasFlag(RhiBufferUsage.Upload)
+            : !usage.HasFlag(RhiBufferUsage.MapWrite)
                 ? HeapType.Default
                 : Context.Capabilities.GpuUploadHeap
                   && usage.HasFlag(RhiBufferUsage.ShaderDeviceAddress)
@@ -659,11 +659,11 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
 
         // Constant buffers start on a 256-byte boundary, so a pool offset that is 256
         // aligned is a valid constant-buffer offset as well.
-        size = usage.HasFlag(RhiBufferUsage.Constant) ? (size + 255) & ~255ul : (size + 3) & ~3ul;
+        size = usage.HasFlag(RhiBufferUsage.Uniform) ? (size + 255) & ~255ul : (size + 3) & ~3ul;
         // Only buffers of up to 16 MiB are suballocated; larger ones become committed resources.
         if (pooled && size <= 16ul * 1024 * 1024
             // Readback, storage and acceleration-structure buffers get a resource of their own.
-            && (usage & (RhiBufferUsage.Readback | RhiBufferUsage.Storage
+            && (usage & (RhiBufferUsage.MapRead | RhiBufferUsage.Storage
                 | RhiBufferUsage.AccelerationStructureStorage)) == 0
             && PoolFor(heap) is { } pool)
         {
@@ -762,15 +762,15 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
                     samplers[slot.Table] = (D3D12RhiSampler?)entry.Sampler
                         ?? throw new GraphicsDeviceException($"'{descriptor.Label}' binding {entry.Binding} wants a sampler.");
                     break;
-                case RhiBindingType.Buffer or RhiBindingType.DynamicBuffer or RhiBindingType.StorageBuffer:
+                case RhiBindingType.UniformBuffer or RhiBindingType.ReadOnlyStorageBuffer or RhiBindingType.StorageBuffer:
                     var buffer = (D3D12RhiBuffer?)entry.Buffer
                         ?? throw new GraphicsDeviceException($"'{descriptor.Label}' binding {entry.Binding} wants a buffer.");
                     // A size of 0 binds from the offset to the end of the buffer.
                     var size = entry.Size == 0 ? buffer.SizeInBytes - entry.Offset : entry.Size;
                     references.Add((buffer, slot.Entry.Type switch
                     {
-                        RhiBindingType.Buffer => D3D12Use.Constant,
-                        RhiBindingType.DynamicBuffer => D3D12Use.Sampled,
+                        RhiBindingType.UniformBuffer => D3D12Use.Constant,
+                        RhiBindingType.ReadOnlyStorageBuffer => D3D12Use.Sampled,
                         _ => D3D12Use.StorageWrite,
                     }));
                     if (slot.Dynamic >= 0)
@@ -784,7 +784,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
                             ShaderHeap.Cpu(start + slot.Table));
                     }
                     break;
-                case RhiBindingType.Texture:
+                case RhiBindingType.SampledTexture:
                     var srv = (D3D12RhiTextureView?)entry.TextureView
                         ?? throw new GraphicsDeviceException($"'{descriptor.Label}' binding {entry.Binding} wants a texture.");
                     srv.WriteShaderResource(ShaderHeap.Cpu(start + slot.Table), slot.Entry.ViewDimension);
@@ -794,7 +794,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
                     var uav = (D3D12RhiTextureView?)entry.TextureView
                         ?? throw new GraphicsDeviceException($"'{descriptor.Label}' binding {entry.Binding} wants a texture.");
                     uav.WriteUnorderedAccess(ShaderHeap.Cpu(start + slot.Table), slot.Entry.ViewDimension, slot.Entry.StorageFormat);
-                    references.Add((uav.Owner, slot.Entry.StorageAccess == RhiStorageAccess.Read ? D3D12Use.StorageRead : D3D12Use.StorageWrite));
+                    references.Add((uav.Owner, slot.Entry.StorageAccess == RhiStorageAccess.ReadOnly ? D3D12Use.StorageRead : D3D12Use.StorageWrite));
                     break;
                 case RhiBindingType.AccelerationStructure:
                     var accelerationStructure = entry.AccelerationStructure
@@ -1172,7 +1172,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
             _freeStaging.RemoveAt(_freeStaging.Count - 1);
         }
         chunk ??= CreateBufferCore(
-            new RhiBufferDescriptor(Math.Max(size, StagingChunkBytes), RhiBufferUsage.CopySrc | RhiBufferUsage.Upload, "staging"),
+            new RhiBufferDescriptor(Math.Max(size, StagingChunkBytes), RhiBufferUsage.CopySource | RhiBufferUsage.MapWrite, "staging"),
             pooled: false);
         _uploadChunks.Add(chunk);
         // A fresh chunk is always filled from offset 0, so the alignment asked for holds

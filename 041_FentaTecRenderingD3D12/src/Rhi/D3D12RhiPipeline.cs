@@ -74,7 +74,7 @@ internal abstract class D3D12RhiPipeline : IDisposable
 		// a highest offset of 20 gives 24, which becomes 256.
 		var bytes = ((values.Keys.Max() + 4) + 255) & ~255;
 		var buffer = (D3D12RhiBuffer)device.CreateBuffer(new RhiBufferDescriptor((ulong)bytes,
-			RhiBufferUsage.Constant | RhiBufferUsage.CopyDestination, $"{label} constants"));
+			RhiBufferUsage.Uniform | RhiBufferUsage.CopyDestination | RhiBufferUsage.MapWrite, $"{label} constants"));
 		foreach (var (offset, bits) in values)
 		{
 			*(uint*)(buffer.Mapped + offset) = bits;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using Silk.NET.Direct3D12;
 using FentaTec.Rendering.Rhi;
 
@@ -173,6 +174,59 @@ internal sealed class D3D12BarrierTracker
                 _handOffs.Add(new D3D12LayoutHandOff(state.Resource, key, state.First, state.FirstSync,
                     state.FirstAccess, state.Layout));
         return _handOffs.ToList();
+    }
+
+    /// <summary>
+    /// Records the queued barriers on <paramref name="list"/> in one call: a global barrier first
+    /// where one is required (or every flush, under <see cref="Full"/>), then the texture and buffer
+    /// barriers.
+    /// </summary>
+    public unsafe void Flush(ID3D12GraphicsCommandList7* list)
+    {
+        var global = _flushAll || Full;
+        if (!global && _textures.Count == 0 && _buffers.Count == 0)
+        {
+            return;
+        }
+
+        var all = new GlobalBarrier
+        {
+            SyncBefore = BarrierSync.All, AccessBefore = WriteAccesses,
+            SyncAfter = BarrierSync.All, AccessAfter = AllAccesses,
+        };
+        var groups = stackalloc BarrierGroup[3];
+        uint count = 0;
+        fixed (TextureBarrier* textures = CollectionsMarshal.AsSpan(_textures))
+        fixed (BufferBarrier* buffers = CollectionsMarshal.AsSpan(_buffers))
+        {
+            if (global)
+            {
+                groups[count++] = new BarrierGroup { Type = BarrierType.Global, NumBarriers = 1, PGlobalBarriers = &all };
+            }
+            if (_textures.Count > 0)
+            {
+                groups[count++] = new BarrierGroup
+                {
+                    Type = BarrierType.Texture, NumBarriers = (uint)_textures.Count, PTextureBarriers = textures,
+                };
+            }
+            if (_buffers.Count > 0)
+            {
+                groups[count++] = new BarrierGroup
+                {
+                    Type = BarrierType.Buffer, NumBarriers = (uint)_buffers.Count, PBufferBarriers = buffers,
+                };
+            }
+            list->Barrier(count, groups);
+        }
+
+        _textures.Clear();
+        _buffers.Clear();
+        if (global)
+        {
+            _flushAll = false;
+            Covered();
+        }
     }
 
     public static bool Allows(BarrierLayout layout, BarrierAccess access)
