@@ -33,7 +33,7 @@ internal sealed unsafe partial class D3D12Context
     /// <exception cref="D3D12UnavailableException">Direct3D 12 or DXGI cannot be loaded.</exception>
     private void CreateFactory(D3D12Validation validation)
     {
-        D3D12 d3d12 = D3D12.GetApi();
+        Silk.NET.Direct3D12.D3D12 d3d12 = Silk.NET.Direct3D12.D3D12.GetApi();
         ID3D12SDKConfiguration1* configuration = null;
         Guid clsid = D3D12Classes.SdkConfiguration;
         Guid iid = ID3D12SDKConfiguration1.Guid;

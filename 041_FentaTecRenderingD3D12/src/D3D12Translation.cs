@@ -177,7 +177,7 @@ internal static class D3D12Translation
         };
     }
 
-    public static CullMode CullMode(RhiCullMode mode)
+    public static Silk.NET.Direct3D12.CullMode CullMode(RhiCullMode mode)
     {
         return mode switch
         {
@@ -215,13 +215,13 @@ internal static class D3D12Translation
         };
     }
 
-    public static TextureAddressMode AddressMode(RhiAddressMode mode)
+    public static Silk.NET.Direct3D12.TextureAddressMode AddressMode(RhiAddressMode mode)
     {
         return mode switch
         {
-            RhiAddressMode.Repeat => TextureAddressMode.Wrap,
-            RhiAddressMode.MirrorRepeat => TextureAddressMode.Mirror,
-            RhiAddressMode.ClampToEdge => TextureAddressMode.Clamp,
+            RhiAddressMode.Repeat => Silk.NET.Direct3D12.TextureAddressMode.Wrap,
+            RhiAddressMode.MirrorRepeat => Silk.NET.Direct3D12.TextureAddressMode.Mirror,
+            RhiAddressMode.ClampToEdge => Silk.NET.Direct3D12.TextureAddressMode.Clamp,
             _ => throw new ArgumentOutOfRangeException(nameof(mode), mode, null),
         };
     }

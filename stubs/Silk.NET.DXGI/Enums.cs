@@ -43,26 +43,15 @@ public enum Format : uint
     FormatBC7UnormSrgb = 99,
 }
 
-/// <summary>DXGI_FEATURE.</summary>
-public enum Feature
-{
-    PresentAllowTearing = 0,
-}
-
 /// <summary>DXGI_GPU_PREFERENCE.</summary>
 public enum GpuPreference
 {
-    Unspecified = 0,
-    MinimumPower = 1,
     HighPerformance = 2,
 }
 
 /// <summary>DXGI_SWAP_EFFECT.</summary>
 public enum SwapEffect
 {
-    Discard = 0,
-    Sequential = 1,
-    FlipSequential = 3,
     FlipDiscard = 4,
 }
 
@@ -70,13 +59,10 @@ public enum SwapEffect
 public enum Scaling
 {
     Stretch = 0,
-    None = 1,
-    AspectRatioStretch = 2,
 }
 
 /// <summary>DXGI_MEMORY_SEGMENT_GROUP.</summary>
 public enum MemorySegmentGroup
 {
     Local = 0,
-    NonLocal = 1,
 }

@@ -16,7 +16,7 @@ public unsafe struct IDXGIFactory6
     public int EnumAdapterByGpuPreference(uint adapter, GpuPreference preference, Guid* riid, void** ppvAdapter)
         => throw Unavailable.Interface(nameof(IDXGIFactory6));
 
-    public int CheckFeatureSupport(Feature feature, void* pFeatureSupportData, uint featureSupportDataSize)
+    public int CheckFeatureSupport(uint feature, void* pFeatureSupportData, uint featureSupportDataSize)
         => throw Unavailable.Interface(nameof(IDXGIFactory6));
 
     public int CreateSwapChainForHwnd(IUnknown* pDevice, nint hWnd, SwapChainDesc1* pDesc,
@@ -53,8 +53,6 @@ public unsafe struct IDXGIAdapter3
 /// <summary>IDXGISwapChain1.</summary>
 public unsafe struct IDXGISwapChain1
 {
-    public static readonly Guid Guid = new("790a45f7-0d42-4876-983a-0a55cfe6f4aa");
-
     public void** LpVtbl;
 
     public int QueryInterface(Guid* riid, void** ppvObject) => throw Unavailable.Interface(nameof(IDXGISwapChain1));

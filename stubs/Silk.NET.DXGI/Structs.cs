@@ -24,33 +24,23 @@ public struct SwapChainDesc1
     public uint Width;
     public uint Height;
     public Format Format;
-    public int Stereo;
     public SampleDesc SampleDesc;
     public uint BufferUsage;
     public uint BufferCount;
     public Scaling Scaling;
     public SwapEffect SwapEffect;
-    public uint AlphaMode;
     public uint Flags;
 }
 
 /// <summary>DXGI_SWAP_CHAIN_FULLSCREEN_DESC; the backend passes none.</summary>
 public struct SwapChainFullscreenDesc
 {
-    public int Windowed;
 }
 
 /// <summary>DXGI_ADAPTER_DESC1.</summary>
 public unsafe struct AdapterDesc1
 {
     public fixed char Description[128];
-    public uint VendorId;
-    public uint DeviceId;
-    public uint SubSysId;
-    public uint Revision;
-    public nuint DedicatedVideoMemory;
-    public nuint DedicatedSystemMemory;
-    public nuint SharedSystemMemory;
     public Luid AdapterLuid;
     public uint Flags;
 }
@@ -60,6 +50,4 @@ public struct QueryVideoMemoryInfo
 {
     public ulong Budget;
     public ulong CurrentUsage;
-    public ulong AvailableForReservation;
-    public ulong CurrentReservation;
 }

@@ -67,8 +67,6 @@ public enum MessageSeverity
     Corruption = 0,
     Error = 1,
     Warning = 2,
-    Info = 3,
-    Message = 4,
 }
 
 /// <summary>D3D12_MESSAGE_ID.</summary>
@@ -319,7 +317,6 @@ public enum DescriptorRangeType
 [Flags]
 public enum DescriptorRangeFlags
 {
-    None = 0,
     DescriptorsVolatile = 0x1,
     DataVolatile = 0x2,
     DataStaticWhileSetAtExecute = 0x4,
@@ -329,7 +326,6 @@ public enum DescriptorRangeFlags
 [Flags]
 public enum RootDescriptorFlags
 {
-    None = 0,
     DataVolatile = 0x2,
     DataStaticWhileSetAtExecute = 0x4,
 }
@@ -354,7 +350,6 @@ public enum D3DRootSignatureVersion
 [Flags]
 public enum PipelineStateFlags
 {
-    None = 0,
 }
 
 /// <summary>D3D12_SRV_DIMENSION.</summary>
@@ -373,7 +368,6 @@ public enum SrvDimension
 [Flags]
 public enum BufferSrvFlags
 {
-    None = 0,
     Raw = 0x1,
 }
 
@@ -390,7 +384,6 @@ public enum UavDimension
 [Flags]
 public enum BufferUavFlags
 {
-    None = 0,
     Raw = 0x1,
 }
 

@@ -213,7 +213,6 @@ public struct BufferSrv
 {
     public ulong FirstElement;
     public uint NumElements;
-    public uint StructureByteStride;
     public BufferSrvFlags Flags;
 }
 
@@ -599,7 +598,6 @@ public struct GpuVirtualAddressAndStride
 /// <summary>D3D12_RAYTRACING_GEOMETRY_TRIANGLES_DESC.</summary>
 public struct RaytracingGeometryTrianglesDesc
 {
-    public ulong Transform3x4;
     public Format IndexFormat;
     public Format VertexFormat;
     public uint IndexCount;

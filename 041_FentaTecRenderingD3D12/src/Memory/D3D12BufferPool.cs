@@ -129,7 +129,7 @@ internal sealed unsafe class D3D12BufferPool : IDisposable
         {
             void* data = null;
             // An empty read range tells the driver the CPU will not read through this mapping.
-            Range read = default;
+            Silk.NET.Direct3D12.Range read = default;
             D3D12Check.Ok(resource->Map(0, &read, &data), "ID3D12Resource::Map (buffer pool)");
             // The block is never unmapped; the mapping is dropped when the resource is released.
             mapped = (byte*)data;

@@ -26,10 +26,10 @@ public sealed class D3D12Rhi : IDisposable
     private static readonly uint[] StreamlineFeatures =
     [
         (uint)SlFeature.Dlss,
-        (uint)SlFeature.DlssRR,
+        (uint)SlFeature.DlssRr,
         (uint)SlFeature.DlssG,
         (uint)SlFeature.Reflex,
-        (uint)SlFeature.PCL,
+        (uint)SlFeature.Pcl,
     ];
 
     private readonly D3D12RhiDevice _rhi;

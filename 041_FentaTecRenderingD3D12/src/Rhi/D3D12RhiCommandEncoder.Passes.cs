@@ -35,12 +35,12 @@ internal sealed partial class D3D12RhiCommandEncoder
         FlushBarriers();
         _list->OMSetRenderTargets((uint)count, targets, false, depthView is null ? null : &depth);
 
+        float* color = stackalloc float[4];
         for (int i = 0; i < count; i++)
         {
             RhiColorAttachment attachment = descriptor.ColorAttachments[i];
             if (attachment.Load == RhiLoadOp.Clear)
             {
-                float* color = stackalloc float[4];
                 color[0] = attachment.ClearValue.R;
                 color[1] = attachment.ClearValue.G;
                 color[2] = attachment.ClearValue.B;

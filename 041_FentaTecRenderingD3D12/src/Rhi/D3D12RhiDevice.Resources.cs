@@ -108,7 +108,7 @@ internal sealed unsafe partial class D3D12RhiDevice
     }
 
     /// <summary>The view a bind group's buffer entry reads or writes through.</summary>
-    private void WriteBufferView(in RhiBindGroupLayoutEntry entry, D3D12RhiBuffer buffer, ulong offset, ulong size,
+    private void WriteBufferView(RhiBindGroupLayoutEntry entry, D3D12RhiBuffer buffer, ulong offset, ulong size,
         CpuDescriptorHandle destination)
     {
         switch (entry.Type)

@@ -10,6 +10,9 @@ internal sealed unsafe partial class D3D12RhiDevice
     /// <summary>DXGI_USAGE_RENDER_TARGET_OUTPUT.</summary>
     private const uint RenderTargetOutput = 0x20;
 
+    /// <summary>DXGI_FEATURE_PRESENT_ALLOW_TEARING.</summary>
+    private const uint FeaturePresentAllowTearing = 0;
+
     /// <summary>DXGI_MWA_NO_ALT_ENTER: the program, not DXGI, decides on full screen.</summary>
     private const uint NoAltEnter = 0x2;
 
@@ -29,7 +32,7 @@ internal sealed unsafe partial class D3D12RhiDevice
         _window = window;
         _vsync = vsync;
         var allowTearing = 0;
-        _tearing = Context.Dxgi->CheckFeatureSupport(Feature.PresentAllowTearing, &allowTearing, sizeof(int)) >= 0
+        _tearing = Context.Dxgi->CheckFeatureSupport(FeaturePresentAllowTearing, &allowTearing, sizeof(int)) >= 0
             && allowTearing != 0;
 
         var desc = new SwapChainDesc1

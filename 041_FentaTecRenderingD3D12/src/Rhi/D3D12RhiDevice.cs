@@ -292,7 +292,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
             var descriptor = sampler.Descriptor;
             // The descriptor is a copy, so clearing the label changes only the key; two samplers
             // differing only by label share one table.
-            descriptor.Label = string.Empty;
+            descriptor = descriptor with { Label = string.Empty };
             return descriptor.ToString();
         }));
         if (!_samplerTables.TryGetValue(key, out var table))
@@ -780,7 +780,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
                     }
                     else
                     {
-                        WriteBufferView(in slot.Entry, buffer, entry.Offset, size,
+                        WriteBufferView(slot.Entry, buffer, entry.Offset, size,
                             ShaderHeap.Cpu(start + slot.Table));
                     }
                     break;
@@ -934,7 +934,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         ThrowIfDisposed();
         TakeList(out var allocator, out var list);
         EncoderOpened();
-        return new D3D12RhiCommandEncoder(this, allocator, list, label, writable: true);
+        return new D3D12RhiCommandEncoder(this, allocator, list, label, counted: true);
     }
 
     public void Submit(ReadOnlySpan<IRhiCommandBuffer> commands)
@@ -1107,7 +1107,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         if (_upload is null)
         {
             TakeList(out var allocator, out var list);
-            _upload = new D3D12RhiCommandEncoder(this, allocator, list, "uploads", writable: false);
+            _upload = new D3D12RhiCommandEncoder(this, allocator, list, "uploads", counted: false);
             _upload.BeginEvent("uploads");
         }
         return _upload;
