@@ -1,6 +1,5 @@
 using FentaTec.Rendering.D3D12.Sync;
 using FentaTec.Rendering.Rhi;
-using Silk.NET.Core;
 using Silk.NET.Direct3D12;
 using Silk.NET.Maths;
 

@@ -1,7 +1,6 @@
 using FentaTec.Rendering.D3D12.Interop;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
-using Silk.NET.Core;
 using Silk.NET.Core.Native;
 using Silk.NET.Direct3D12;
 using Silk.NET.DXGI;

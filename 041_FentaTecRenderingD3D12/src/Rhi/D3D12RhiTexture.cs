@@ -1,7 +1,6 @@
 using FentaTec.Rendering.D3D12.Interop;
 using FentaTec.Rendering.Rhi;
 using Silk.NET.Direct3D12;
-using Silk.NET.DXGI;
 
 namespace FentaTec.Rendering.D3D12.Rhi;
 
