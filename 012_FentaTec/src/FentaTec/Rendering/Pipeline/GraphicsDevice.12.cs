@@ -1,20 +1,11 @@
 namespace FentaTec.Rendering.Pipeline;
 
 using System.Runtime.InteropServices;
-using FentaTec.Abstractions.Rhi;
 using FentaTec.Core.Numerics;
-using FentaTec.Rendering.Assets;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Pipeline.Mesh3D;
-using FentaTec.Rendering.Pipeline.PostPasses;
 using FentaTec.Rendering.Pipeline.Reconstruction;
 using FentaTec.Rendering.Pipeline.Targets;
-using FentaTec.Rendering.Pipeline.Terrain;
-using FentaTec.Rendering.Pipeline.Text;
-using FentaTec.Rendering.Scene;
-using FentaTec.Rendering.Scene.Gpu;
-using FentaTec.Rendering.Scene.Lighting;
-using FentaTec.Rendering.Scene.Terrain;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
 

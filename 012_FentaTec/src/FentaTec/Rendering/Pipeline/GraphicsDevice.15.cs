@@ -2,17 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using FentaTec.Rendering.Pipeline.Bsp;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Pipeline.Deferred;
 using FentaTec.Rendering.Pipeline.Diagnostics;
 using FentaTec.Rendering.Pipeline.Mesh3D;
-using FentaTec.Rendering.Pipeline.Presentation;
-using FentaTec.Rendering.Pipeline.Shadows;
 using FentaTec.Rendering.Pipeline.Targets;
-using FentaTec.Rendering.Pipeline.Temporal;
-using FentaTec.Rendering.Pipeline.Tonemap;
-using FentaTec.Rendering.Pipeline.Volumetrics;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
 using Bgra32 = FentaTec.Core.Graphics.Bgra32;
@@ -33,49 +27,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     IFrameGenerationDevice, IShadowDevice, IPostPassDevice, ITerrainArenaDevice, IDisposable,
     ISdfTextDevice
 {
-    private readonly IRhiDevice _device;
-    private readonly Mesh3DPass _meshes;
-    private readonly IRhiBindGroupLayout _materialLayout;
-    private readonly IRhiBindGroupLayout _cubeLayout;
-    private readonly StageProfiler _profiler;
-    private ulong _frameCounter;
-    private SceneTargetSet _scene;
-    private DeferredLighting _shading;
-    private IRhiRenderPassEncoder _scenePass;
-    private TracerPipelineCache _tracerDirect;
-    private TracerPipelineCache _tracerForward;
-    private WaterPipelineCache _waterPipelines;
-    private WaterPipelineCache _litWaterPipelines;
-    // Passes and pools can still hold a discarded pipeline after a stage's
-    // cache disposes it.
-    private readonly RetiredResources _retired;
-    private readonly Dictionary<uint, EnvironmentCube> _cubes = new();
-    /// <summary>
-    /// This starts at 1 so the first offscreen water draws before any exposure is set use a scale
-    /// of 1.
-    /// </summary>
-    private float _sceneExposure = 1f;
-    private Matrix4f _projection = Matrix4f.Identity;
-    private SceneFog _fog = SceneFog.None;
-
-    // The shelter map that darkens enclosed thunderstorm rain.
-    private TextureHandle _shelterMap;
-    private ShelterMapTransform _shelterTransform = ShelterMapTransform.None;
-    private WetnessSettings _wetness = WetnessSettings.None;
-
-    private bool CapturingCards { get; }
-
-    /// <summary>The colour format of the presented image.</summary>
-    public RhiTextureFormat PresentFormat { get; }
-
-    /// <summary>The depth format of the device's targets.</summary>
-    public static RhiTextureFormat DepthFormat { get; } = RhiTextureFormat.Depth32Float;
-
-    // True while composing offscreen.
-    private bool Capturing { get; }
-
-    private bool DrawingShadow { get; }
-
     /// <summary>
     /// Each cache is cleared after it is disposed so the next draw rebuilds it lazily. Passes that
     /// still hold its pipelines rely on the retired list.
@@ -485,10 +436,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
     }
 
-    // ---- environment cubes -----------------------------------------------
-
-    private readonly record struct EnvironmentCube(IRhiTexture Texture, IRhiBindGroup Group, int Edge);
-
     /// <summary>A work marker that is incomplete until it is armed with a
     /// submitted one.</summary>
     private sealed class RecordedWorkMarker : IGpuWorkMarker
@@ -509,7 +456,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     /// distance texture, the grid's origin and spacing, and its per-axis
     /// sample count.
     /// </summary>
-    private readonly record struct ProbeField(TextureHandle Red, TextureHandle Green,
+    private readonly partial record struct ProbeField(TextureHandle Red, TextureHandle Green,
         TextureHandle Blue, TextureHandle Distance, Vector3f Origin, float Spacing,
         int CountX, int CountY, int CountZ);
 }

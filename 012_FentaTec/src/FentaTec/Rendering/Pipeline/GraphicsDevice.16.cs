@@ -1,29 +1,13 @@
 using System.Runtime.CompilerServices;
 
 using FentaTec.Shaders;
-using FentaTec.Core.Logging;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Sdf;
 using FentaTec.Rendering.Rhi;
-using FentaTec.Rendering.Sdf;
 using FentaTec.Rendering.Pipeline.Compute;
-using FentaTec.Rendering.Pipeline.Cards;
-using FentaTec.Rendering.Pipeline.Culling;
 using FentaTec.Rendering.Pipeline.Draw2D;
-using FentaTec.Rendering.Pipeline.Environment;
-using FentaTec.Rendering.Pipeline.Lighting;
 using FentaTec.Rendering.Pipeline.Mesh3D;
-using FentaTec.Rendering.Pipeline.Profiling;
-using FentaTec.Rendering.Pipeline.Text;
-using FentaTec.Rendering.Pipeline.Scene;
-using FentaTec.Rendering.Pipeline.Terrain;
-using FentaTec.Rendering.Pipeline.Assets;
 using FentaTec.Rendering.Pipeline.Reconstruction;
-using FentaTec.Rendering.Pipeline.Resources;
-using FentaTec.Rendering.Pipeline.Shadows;
 using FentaTec.Rendering.Pipeline.Targets;
-using FentaTec.Rendering.Pipeline.Transparent;
-using FentaTec.Rendering.Pipeline.Velocity;
 
 namespace FentaTec.Rendering.Pipeline;
 

@@ -2,13 +2,10 @@ using System;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Rendering.Pipeline.Deferred;
-using FentaTec.Rendering.Pipeline.Resources;
 using FentaTec.Rendering.Pipeline.Targets;
-using FentaTec.Rendering.Pipeline.Text;
 using FentaTec.Rendering.Pipeline.Textures;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
-using FentaTec.Rendering.Shadows;
 using FentaTec.Rendering.Sky;
 
 namespace FentaTec.Rendering.Pipeline;

@@ -13,7 +13,6 @@ using FentaTec.Rendering.Pipeline.Meshes;
 using FentaTec.Rendering.Pipeline.Passes;
 using FentaTec.Rendering.Pipeline.RayTracing;
 using FentaTec.Rendering.Pipeline.Sky;
-using FentaTec.Rendering.Pipeline.SurfaceCache;
 using FentaTec.Rendering.Pipeline.Targets;
 using FentaTec.Rendering.Pipeline.Textures;
 using FentaTec.Rendering.Rhi;

@@ -1,12 +1,9 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Rendering.Detail;
 using FentaTec.Rendering.Mesh3D;
-using FentaTec.Rendering.Pipeline.Gpu;
 using FentaTec.Rendering.Pipeline.Targets;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.Sky;
-using FentaTec.Rendering.Sprites;
 
 namespace FentaTec.Rendering.Pipeline;
 
