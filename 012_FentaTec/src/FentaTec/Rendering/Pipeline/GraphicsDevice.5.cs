@@ -160,7 +160,6 @@ public sealed partial class GraphicsDevice : IDisposable
                 ExposureCVars.EffectiveExposure * (_autoExposure?.Adapted ?? 1f), 0.001f);
         }
     }
-    private string? _computeTimingLabel;
 
     /// <inheritdoc />
     public void SetTextureQuality(int maxAnisotropy) => _textures.MaxAnisotropy = maxAnisotropy;

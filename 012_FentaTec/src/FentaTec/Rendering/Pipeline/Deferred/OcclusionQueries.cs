@@ -9,21 +9,6 @@ using FentaTec.Shaders;
 
 namespace FentaTec.Rendering.Pipeline.Deferred;
 
-/// <summary>A visibility estimate for one previous-frame placement.</summary>
-[Experimental(DiagnosticCodes.ExperimentalApi)]
-public readonly record struct OcclusionQueryHandle(uint Id)
-{
-    /// <summary>A handle that names no query.</summary>
-    public static OcclusionQueryHandle None { get; } = new(0);
-
-    /// <summary>Whether this names a query.</summary>
-    public bool IsValid => Id != 0;
-}
-
-/// <summary>Object-space bounds drawn by the conservative probe.</summary>
-[Experimental(DiagnosticCodes.ExperimentalApi)]
-public readonly record struct OcclusionBounds(Point3f Minimum, Point3f Maximum);
-
 /// <summary>
 /// Conservative occlusion queries. A query is visibility evidence, not the destination:
 /// a placement whose bounds passed no samples in two consecutive answered frames is hidden

@@ -15,7 +15,7 @@ public readonly record struct MeshDrawCall(
     TextureHandle Lightmap,
     TextureHandle Detail,
     BlendMode Blend = BlendMode.Opaque,
-    DepthState Depth = DepthState.ReadWrite,
-    CullMode Cull = CullMode.Back,
+    DepthState Depth = DepthState.TestAndWrite,
+    CullMode Cull = CullMode.Clockwise,
     byte AlphaReference = 0x80,
     bool Reflective = false);
