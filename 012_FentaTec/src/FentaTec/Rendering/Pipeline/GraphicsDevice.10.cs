@@ -45,7 +45,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
                 ShaderBindingLayout.EntriesFor(ShaderCatalog.GetReflection(
                     ShaderModuleId.Compose), RhiShaderStages.Fragment), "compose")),
             PresentFormat,
-            constants: new Dictionary<int, RhiConstant>
+            fragmentConstants: new Dictionary<int, RhiConstant>
             {
                 [65] = RhiConstant.Of(PresentFormat.IsSrgb() ? 1 : 0),
             });
@@ -63,7 +63,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         };
         IRhiRenderPassEncoder composePass = encoder.BeginRenderPass(
             new RhiRenderPassDescriptor(colour,
-                TimestampWrites: _profiler.Time(RenderStage.Compose, "compose"),
+                Timestamps: _profiler.Time(RenderStage.UserInterface, "compose"),
                 Label: "compose"));
         try
         {
@@ -146,7 +146,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             new(FrameDrawTarget, RhiLoadOp.Load, RhiStoreOp.Store, RhiClearColor.Transparent),
         };
         using IRhiRenderPassEncoder pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(colour,
-            TimestampWrites: _profiler.Time(RenderStage.Compose, "map.feed"), Label: "map.feed"));
+            Timestamps: _profiler.Time(RenderStage.UserInterface, "map.feed"), Label: "map.feed"));
         pass.SetViewport(0, 0, width, height, 0, 1);
         pass.SetScissor(0, 0, width, height);
         _mapFeed!.Draw(pass, _mapFeedBindings.GroupFor(0), MemoryMarshal.AsBytes(
@@ -178,7 +178,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _mapFeedSampler = _device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
-            label: "map.feed"));
+            Label: "map.feed"));
     }
 
     private void DisposeMapFeed()
@@ -216,7 +216,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         {
             // While capturing, marker points are drawn only in the opaque pass. Any other pass, or
             // a missing scene, drops them.
-            if (CurrentPass != ScenePass.Opaque || _scene is not { } scene)
+            if (CurrentPass != ScenePass.Geometry || _scene is not { } scene)
             {
                 return;
             }
@@ -300,7 +300,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     }
 
     /// <summary>The other debug views bypass post passes, the way motion blur does.</summary>
-    private bool ModPassesShow => _debugView is DebugView.None or DebugView.Exposure or DebugView.Glow;
+    private bool ModPassesShow => _debugView is DebugView.None or DebugView.Lighting or DebugView.LampLight;
 
     /// <summary>
     /// The post stack: runs the <c>BeforeTonemap</c> passes over the lit buffer and returns
@@ -317,7 +317,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // The pass is disposed in finally, so an exception while recording still releases the
         // encoder.
         IRhiComputePassEncoder pass = Encoder().BeginComputePass(
-            new RhiComputePassDescriptor(_profiler.Time(RenderStage.Blur, "mods"), Label: "mods"));
+            new RhiComputePassDescriptor(_profiler.Time(RenderStage.CameraEffects, "mods"), Label: "mods"));
         try
         {
             (int width, int height) = PostSize(scene);
@@ -355,8 +355,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
                 _retired.Retire(_modDisplaySource);
             }
             _modDisplaySource = _device.CreateTexture(new RhiTextureDescriptor(width, height,
-                RhiTextureFormat.Rgba16Float, RhiTextureUsage.TextureBinding
-                | RhiTextureUsage.RenderAttachment, Label: "mods.display.source"));
+                RhiTextureFormat.Rgba16Float, RhiTextureUsage.Sampled
+                | RhiTextureUsage.RenderTarget, Label: "mods.display.source"));
         }
         // The resolve is created once and uses the same Rgba16Float format as the display source.
         _displayResolve ??= new DeferredResolve(_device, RhiTextureFormat.Rgba16Float);
@@ -379,7 +379,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         int width = Math.Max(1, CurrentMode.Width), height = Math.Max(1, CurrentMode.Height);
         IRhiCommandEncoder encoder = Encoder();
         IRhiTextureView? result;
-        var desc = new RhiComputePassDescriptor(_profiler.Time(RenderStage.Tonemap, "mods.display"),
+        var desc = new RhiComputePassDescriptor(_profiler.Time(RenderStage.ToneMapGrade, "mods.display"),
             "mods.display");
         using (IRhiComputePassEncoder computePass = encoder.BeginComputePass(desc))
         {
@@ -396,7 +396,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         {
             copy = new FullscreenPipeline(_device, ShaderModuleId.DisplayCopy,
                 _modDisplayLayout, format,
-                constants: new Dictionary<int, RhiConstant>
+                fragmentConstants: new Dictionary<int, RhiConstant>
                 {
                     [65] = RhiConstant.Of(format.IsSrgb() ? 1 : 0),
                 });
@@ -413,7 +413,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             new(target, RhiLoadOp.Clear, RhiStoreOp.Store, _clearColour),
         };
         using IRhiRenderPassEncoder pass = copyEncoder.BeginRenderPass(new RhiRenderPassDescriptor(
-            colour, TimestampWrites: _profiler.Time(RenderStage.Tonemap, "mods.display.copy"),
+            colour, Timestamps: _profiler.Time(RenderStage.ToneMapGrade, "mods.display.copy"),
             Label: "mods.display"));
         pass.SetViewport(0, 0, width, height, 0, 1);
         pass.SetScissor(0, 0, width, height);
@@ -440,13 +440,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Blur strengths of 0.001 or less count as off. Debug views outside this set skip motion
         // blur, the same set that ModPassesShow allows.
         if (post.MotionBlur <= 0.001f || _debugView is not
-            (DebugView.None or DebugView.Exposure or DebugView.Glow))
+            (DebugView.None or DebugView.Lighting or DebugView.LampLight))
         {
             return null;
         }
         _motionBlur ??= new MotionBlur(_device, 2, _retired);
         IRhiComputePassEncoder pass = Encoder().BeginComputePass(
-            new RhiComputePassDescriptor(_profiler.Time(RenderStage.Blur, "motion-blur"), Label: "motionblur"));
+            new RhiComputePassDescriptor(_profiler.Time(RenderStage.CameraEffects, "motion-blur"), Label: "motionblur"));
         try
         {
             (int width, int height) = PostSize(scene);

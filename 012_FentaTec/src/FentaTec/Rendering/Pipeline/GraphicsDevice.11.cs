@@ -23,11 +23,11 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     {
         // Only depth-writing draws are tracked. Others neither record motion nor take an
         // occurrence number.
-        if (_depthState != DepthState.ReadWrite) return;
+        if (_depthState != DepthState.TestAndWrite) return;
         // A first-person draw counts only in the depth prepass and when unblended.
-        bool firstPerson = CurrentPass == ScenePass.DepthPrepass && _firstPerson && blend == BlendMode.None;
+        bool firstPerson = CurrentPass == ScenePass.Geometry && _firstPerson && blend == BlendMode.Opaque;
         // A deforming draw counts only in the opaque pass.
-        bool deforms = CurrentPass == ScenePass.Opaque && (resource.Animated || _objectMotion);
+        bool deforms = CurrentPass == ScenePass.Geometry && (resource.Animated || _objectMotion);
         if (!firstPerson && !deforms) return;
         // The arms are not depth-tested, so their own draw does not rewrite the depth.
         bool arms = firstPerson && RigJittered;
@@ -102,7 +102,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // With no velocity draws the pass is never created.
         if (_objectVelocityDraws.Count == 0) return;
         _objectVelocity ??= new FentaTec.Rendering.Pipeline.Deferred.ObjectVelocityPass(_device);
-        _objectVelocity.Record(Encoder(), scene, _objectVelocityDraws, _profiler.Time(RenderStage.Post, "object-velocity"));
+        _objectVelocity.Record(Encoder(), scene, _objectVelocityDraws, _profiler.Time(RenderStage.TemporalResolve, "object-velocity"));
     }
 
     private void RollObjectMotion()
@@ -147,7 +147,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
                 ? RhiLoadOp.Clear : RhiLoadOp.Load, RhiStoreOp.Store,
                 clear ? RhiClearColor.Transparent : _clearColour),
         }, new RhiDepthAttachment(Depth().View, _clearDepthPending ? RhiLoadOp.Clear : RhiLoadOp.Load,
-            RhiStoreOp.Store), _profiler.Time(_stageBracket ?? RenderStage.Present, null), Label: "present"));
+            RhiStoreOp.Store), _profiler.Time(_stageBracket ?? RenderStage.UserInterface, null), Label: "present"));
         // The pending clears are consumed by the first pass that opens, so later passes in the
         // frame load what it left.
         _clearPending = false;
@@ -179,7 +179,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (_depth is not null) _retired.Retire(_depth);
         return _depth = _device.CreateTexture(new RhiTextureDescriptor(
             Math.Max(1, CurrentMode.Width), Math.Max(1, CurrentMode.Height),
-            DepthFormat, RhiTextureUsage.RenderAttachment | RhiTextureUsage.TextureBinding,
+            DepthFormat, RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             Label: "present.depth"));
     }
 
@@ -287,39 +287,39 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             _reconstructionOutputWidth, _reconstructionOutputHeight, ref modelView, ref camera);
         Span<RhiStreamlineTag> tags =
         [
-            new(RhiStreamlineBuffer.HdrColor, scene[Targets.SceneTargetId.Lit],
-                RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.Output, scene[Targets.SceneTargetId.ResolveOutput],
-                RhiStreamlineLifecycle.ValidForEvaluate),
+            new(RhiStreamlineBuffer.ScalingInputColor, scene[Targets.SceneTargetId.Lit],
+                RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.ScalingOutputColor, scene[Targets.SceneTargetId.ResolveOutput],
+                RhiStreamlineLifecycle.UntilEvaluate),
             new(RhiStreamlineBuffer.Depth, scene[Targets.SceneTargetId.Depth],
-                RhiStreamlineLifecycle.ValidForNextStep),
-            new(RhiStreamlineBuffer.MotionVector, scene[Targets.SceneTargetId.Velocity],
-                RhiStreamlineLifecycle.ValidForNextStep),
-            new(RhiStreamlineBuffer.DiffuseAlbedo, _diffuseAlbedo!, RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.SpecularAlbedo, _specularAlbedo!, RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.NormalRoughness, _normalRoughness!, RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.Transparency, _colourBeforeTransparency!,
-                RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.ExposureTexture, scene[Targets.SceneTargetId.Exposure],
-                RhiStreamlineLifecycle.ValidForEvaluate),
-            new(RhiStreamlineBuffer.BiasCurrentColorMask, scene[Targets.SceneTargetId.ReactiveMask],
-                RhiStreamlineLifecycle.ValidForEvaluate),
+                RhiStreamlineLifecycle.UntilPresent),
+            new(RhiStreamlineBuffer.MotionVectors, scene[Targets.SceneTargetId.Velocity],
+                RhiStreamlineLifecycle.UntilPresent),
+            new(RhiStreamlineBuffer.DiffuseAlbedo, _diffuseAlbedo!, RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.SpecularAlbedo, _specularAlbedo!, RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.NormalRoughness, _normalRoughness!, RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.ColorBeforeTransparency, _colourBeforeTransparency!,
+                RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.Exposure, scene[Targets.SceneTargetId.Exposure],
+                RhiStreamlineLifecycle.UntilEvaluate),
+            new(RhiStreamlineBuffer.BiasCurrentColorHint, scene[Targets.SceneTargetId.ReactiveMask],
+                RhiStreamlineLifecycle.UntilEvaluate),
             // The reflection hit distance, written by the tracer, which separates a surface's
             // reflection from its parallax so a tall surface reflects the things around it rather
             // than what is behind it.
             new(RhiStreamlineBuffer.SpecularHitDistance, scene[Targets.SceneTargetId.SpecularHitDistance],
-                RhiStreamlineLifecycle.ValidForEvaluate),
+                RhiStreamlineLifecycle.UntilEvaluate),
         ];
         // The reflection hit distance must stay the last tag, because dropping it is done by
         // slicing off the final element.
         streamline.Tag(0, _specularHitDistanceWritten ? tags : tags[..^1], encoder);
         if (!EvaluateTimed(streamline, RhiStreamlineFeature.RayReconstruction, encoder,
-                RenderStage.Post, "dlss-rr", out string fault))
+                RenderStage.TemporalResolve, "dlss-rr", out string fault))
         {
             // A non-empty fault is never cleared here, so every later frame returns early above
             // and RawLighting stays false.
             _rayReconstructionFault = "ray reconstruction did not run (" + fault + ")";
-            ResetHistory(HistoryResetReason.RayReconstruction);
+            ResetHistory(HistoryResetReason.ReconstructionChanged);
             ReportOnChange("Reconstruction evaluate", _rayReconstructionFault + "; the engine resolves from now on");
             return false;
         }
@@ -380,7 +380,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         parameters[22] = 1f / scene.Width;
         parameters[23] = 1f / scene.Height;
         using (var pass = encoder.BeginComputePass(new RhiComputePassDescriptor(
-                   Timestamps: _profiler.Time(RenderStage.Post, "reconstruction-guides"),
+                   Timestamps: _profiler.Time(RenderStage.TemporalResolve, "reconstruction-guides"),
                    Label: "reconstruction-guides")))
         {
             _guides.Bind("uDepth", scene.View(Targets.SceneTargetId.Depth));
@@ -409,9 +409,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // stands for all of them.
         if (_diffuseAlbedo is { } existing && existing.Width == width && existing.Height == height) return;
         ReleaseGuides();
-        const RhiTextureUsage usage = RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding
-            | RhiTextureUsage.CopySrc;
-        const RhiTextureUsage colour = usage | RhiTextureUsage.CopyDst | RhiTextureUsage.RenderAttachment;
+        const RhiTextureUsage usage = RhiTextureUsage.Storage | RhiTextureUsage.Sampled
+            | RhiTextureUsage.CopySource;
+        const RhiTextureUsage colour = usage | RhiTextureUsage.CopyDestination | RhiTextureUsage.RenderTarget;
         _diffuseAlbedo = _device.CreateTexture(new RhiTextureDescriptor(width, height,
             RhiTextureFormat.Rgba16Float, usage, Label: "rr.diffuse-albedo"));
         _specularAlbedo = _device.CreateTexture(new RhiTextureDescriptor(width, height,
@@ -419,10 +419,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _normalRoughness = _device.CreateTexture(new RhiTextureDescriptor(width, height,
             RhiTextureFormat.Rgba16Float, usage, Label: "rr.normal-roughness"));
         _rigBaseColour = _device.CreateTexture(new RhiTextureDescriptor(width, height,
-            RhiTextureFormat.Rgba16Float, RhiTextureUsage.RenderAttachment | RhiTextureUsage.TextureBinding,
+            RhiTextureFormat.Rgba16Float, RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             Label: "rr.rig-base-colour"));
         _rigNormal = _device.CreateTexture(new RhiTextureDescriptor(width, height,
-            RhiTextureFormat.Rgba16Float, RhiTextureUsage.RenderAttachment | RhiTextureUsage.TextureBinding,
+            RhiTextureFormat.Rgba16Float, RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             Label: "rr.rig-normal"));
         _colourBeforeTransparency = _device.CreateTexture(new RhiTextureDescriptor(width, height,
             Targets.SceneTargetSet.FormatOf(Targets.SceneTargetId.Lit), colour,

@@ -53,7 +53,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Only lit, opaque, first-person draws that read and write depth are noted; the guide
         // planes hold just the rig's own opaque surfaces.
         if (!RawLighting || !_firstPerson || call.Blend != BlendMode.Opaque
-            || _depthState != DepthState.ReadWrite)
+            || _depthState != DepthState.TestAndWrite)
         {
             return;
         }
@@ -140,7 +140,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             ],
             new RhiDepthAttachment(scene.View(SceneTargetId.Depth), RhiLoadOp.Load,
                 RhiStoreOp.Store, 0f, false),
-            _profiler.Time(RenderStage.ResolveToUI, "rig-guides"),
+            _profiler.Time(RenderStage.TemporalResolve, "rig-guides"),
             null,
             "rig-guides")))
         {
@@ -193,9 +193,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         IReadOnlyDictionary<int, RhiConstant> constants = ShaderConstants.Declared(reflection,
             Mesh3DConstants.Describe(
-                alphaReference: alphaReference, cameraRelative: false, anchor: default,
-                lampHalfAngle: 0f, lampAxis: default, lampColor: default,
-                highlightGlass: false, rigGuides: true));
+                alphaReference: alphaReference, reflective: false, fogColour: default, fogDensity: 0f,
+                sunAmbient: default, sunColour: default, targetEncodes: false));
         // This relies on _forwardPipelines being set; RecordRigGuides only reaches here when it is
         // non-null.
         IRhiRenderPipeline created = _device.CreateRenderPipeline(new RhiRenderPipelineDescriptor(
@@ -207,10 +206,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
                 new RhiColorTargetState(RhiTextureFormat.Rgba16Float),
                 new RhiColorTargetState(RhiTextureFormat.Rgba16Float),
             ],
-            Mesh3DPipelineCache.DepthStateFor(DepthState.ReadNoWrite,
+            Mesh3DPipelineCache.DepthStateFor(DepthState.TestOnly,
                 FentaTec.Rendering.Pipeline.Targets.SceneTargetSet.FormatOf(SceneTargetId.Depth)),
             new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList, Mesh3DPipelineCache.CullFor(cull)),
-            label: $"RigGuides-{cull}-{alphaReference}"));
+            Label: $"RigGuides-{cull}-{alphaReference}"));
         // Entries stay until reconstruction is disposed, so each (cull, alpha reference) pair is
         // built once.
         _rigGuidePipelines[(cull, alphaReference)] = created;
@@ -251,7 +250,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (plan.Active != _reconstructionPlan.Active || plan.RenderWidth != _reconstructionPlan.RenderWidth
             || plan.RenderHeight != _reconstructionPlan.RenderHeight || mode != _reconstructionMode)
         {
-            ResetHistory(HistoryResetReason.ReconstructionConfiguration);
+            ResetHistory(HistoryResetReason.ReconstructionChanged);
             // A change of the active feature releases the resources of the one that ran.
             IRhiStreamline? streamline = _device.Streamline;
             // Resources are freed only when the active kind changes; a change of size or mode
@@ -259,13 +258,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // no feature ran.
             if (streamline is not null && _reconstructionPlan.Active != plan.Active)
             {
-                if (_reconstructionPlan.Active == ReconstructionKind.Upscale)
+                if (_reconstructionPlan.Active == ReconstructionKind.Dlss)
                 {
-                    streamline.FreeResources(RhiStreamlineFeature.DlssSuperResolution, 0);
+                    streamline.FreeResources(RhiStreamlineFeature.SuperResolution, 0);
                 }
                 else if (_reconstructionPlan.Active == ReconstructionKind.RayReconstruction)
                 {
-                    streamline.FreeResources(RhiStreamlineFeature.DlssRayReconstruction, 0);
+                    streamline.FreeResources(RhiStreamlineFeature.RayReconstruction, 0);
                 }
             }
         }
@@ -278,8 +277,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _reconstructionOutputHeight = request.OutputHeight;
         // An Off plan is reported three ways: "engine" when temporal is on and no kind was asked
         // for, "off" when temporal is off, or the refused kind with its reason.
-        string value = plan.Active == ReconstructionKind.Off
-            ? (request.Kind == ReconstructionKind.Off || !request.Temporal
+        string value = plan.Active == ReconstructionKind.Engine
+            ? (request.Kind == ReconstructionKind.Engine || !request.Temporal
                 ? (request.Temporal ? "engine" : "off (no temporal reconstruction)")
                 : $"engine ({request.Kind} was asked for: {plan.Reason})")
             : $"{plan.Active} {mode}, rendering {plan.RenderWidth}x{plan.RenderHeight} to " +
@@ -321,7 +320,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // The evaluate runs only when the scene targets already match the planned render size. A
         // frame rendered before a resize took effect falls back to the engine resolve instead of
         // feeding mismatched inputs.
-        if (_reconstructionPlan.Active == ReconstructionKind.Off
+        if (_reconstructionPlan.Active == ReconstructionKind.Engine
             || _device.Streamline is not IRhiStreamline streamline
             || scene.Width != _reconstructionPlan.RenderWidth
             || scene.Height != _reconstructionPlan.RenderHeight)
@@ -341,29 +340,29 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         RecordReconstructionInputs(scene, encoder);
         EnsureFrameConstants(streamline);
         streamline.SetSuperResolutionOptions(viewport: 0, mode: _reconstructionMode,
-            targetWidth: _reconstructionOutputWidth, targetHeight: _reconstructionOutputHeight);
+            outputWidth: _reconstructionOutputWidth, outputHeight: _reconstructionOutputHeight);
         // Depth and motion vectors are tagged valid until present, so the runtime may read them
         // after this call. The others are only valid now and may be overwritten after the
         // evaluate.
         ReadOnlySpan<RhiStreamlineTag> tags =
         [
-            new RhiStreamlineTag(RhiStreamlineBuffer.ColorIn, scene[SceneTargetId.Lit],
-                RhiStreamlineLifecycle.OnlyValidNow),
-            new RhiStreamlineTag(RhiStreamlineBuffer.UpscaleOutput, scene[SceneTargetId.ResolveOutput],
-                RhiStreamlineLifecycle.OnlyValidNow),
+            new RhiStreamlineTag(RhiStreamlineBuffer.ScalingInputColor, scene[SceneTargetId.Lit],
+                RhiStreamlineLifecycle.OnlyNow),
+            new RhiStreamlineTag(RhiStreamlineBuffer.ScalingOutputColor, scene[SceneTargetId.ResolveOutput],
+                RhiStreamlineLifecycle.OnlyNow),
             new RhiStreamlineTag(RhiStreamlineBuffer.Depth, scene[SceneTargetId.Depth],
-                RhiStreamlineLifecycle.ValidUntilPresent),
+                RhiStreamlineLifecycle.UntilPresent),
             new RhiStreamlineTag(RhiStreamlineBuffer.MotionVectors, scene[SceneTargetId.Velocity],
-                RhiStreamlineLifecycle.ValidUntilPresent),
+                RhiStreamlineLifecycle.UntilPresent),
             new RhiStreamlineTag(RhiStreamlineBuffer.Exposure, scene[SceneTargetId.Exposure],
-                RhiStreamlineLifecycle.OnlyValidNow),
-            new RhiStreamlineTag(RhiStreamlineBuffer.ReactiveMask, scene[SceneTargetId.ReactiveMask],
-                RhiStreamlineLifecycle.OnlyValidNow),
+                RhiStreamlineLifecycle.OnlyNow),
+            new RhiStreamlineTag(RhiStreamlineBuffer.BiasCurrentColorHint, scene[SceneTargetId.ReactiveMask],
+                RhiStreamlineLifecycle.OnlyNow),
         ];
         streamline.Tag(0, tags, encoder);
         // The evaluate is timed like any other GPU pass.
-        if (!EvaluateTimed(streamline, RhiStreamlineFeature.DlssSuperResolution, encoder,
-            RenderStage.ResolveToUI, "dlss", out string failure))
+        if (!EvaluateTimed(streamline, RhiStreamlineFeature.SuperResolution, encoder,
+            RenderStage.TemporalResolve, "dlss", out string failure))
         {
             ReportOnChange("Reconstruction evaluate",
                 $"DLSS did not run ({failure}); the engine resolved the frame");
@@ -420,7 +419,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _reactiveMask ??= new ComputePass(_device, ShaderModuleId.ReactiveMaskWgsl,
             "reactive-mask");
         RhiComputePassDescriptor descriptor = new(
-            _profiler.Time(RenderStage.ResolveToUI, "reactive-mask"), "reactive-mask");
+            _profiler.Time(RenderStage.TemporalResolve, "reactive-mask"), "reactive-mask");
         using IRhiComputePassEncoder pass = encoder.BeginComputePass(ref descriptor);
         _reactiveMask.Bind("uLit", scene.View(SceneTargetId.Lit));
         _reactiveMask.Bind("uMask", scene.View(SceneTargetId.ReactiveMask));
@@ -450,12 +449,12 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // the mode unset.
         mode = request.Quality switch
         {
-            DlssQuality.DlaaPerfQuality => RhiDlssMode.DlaaPerfQuality,
+            DlssQuality.Dlaa => RhiDlssMode.Dlaa,
             DlssQuality.Quality => RhiDlssMode.Quality,
             DlssQuality.Balanced => RhiDlssMode.Balanced,
             DlssQuality.Performance => RhiDlssMode.Performance,
             DlssQuality.UltraPerformance => RhiDlssMode.UltraPerformance,
-            _ => RhiDlssMode.DlaaPerfQuality,
+            _ => RhiDlssMode.Dlaa,
         };
 
         // Asking for any other kind, including Off, clears a remembered ray-reconstruction fault,
@@ -467,7 +466,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         // Off, or a request without temporal, returns an Engine plan with an empty reason; the
         // reported text then explains it without a reason.
-        if (request.Kind == ReconstructionKind.Off || !request.Temporal)
+        if (request.Kind == ReconstructionKind.Engine || !request.Temporal)
         {
             return ReconstructionPlan.Engine(string.Empty);
         }
@@ -486,7 +485,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         // The render size is the runtime's answer for this output size, not a nominal scale factor.
         RhiStreamlineFeature feature = request.Kind == ReconstructionKind.RayReconstruction
-            ? RhiStreamlineFeature.DlssRayReconstruction : RhiStreamlineFeature.DlssSuperResolution;
+            ? RhiStreamlineFeature.RayReconstruction : RhiStreamlineFeature.SuperResolution;
         // The cache key holds the feature, mode and exact output size. For example, Quality at
         // 3840x2160 and at 2560x1440 are separate entries, each asked of the runtime once.
         var key = (feature, mode, request.OutputWidth, request.OutputHeight);
@@ -515,18 +514,18 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     {
         // Off is always supported. Every other kind gets an entry, so a lookup for Upscale or
         // RayReconstruction never misses.
-        var support = new Dictionary<ReconstructionKind, string> { [ReconstructionKind.Off] = string.Empty };
+        var support = new Dictionary<ReconstructionKind, string> { [ReconstructionKind.Engine] = string.Empty };
         if (_device.Streamline is not IRhiStreamline streamline)
         {
             string reason = _device.StreamlineUnavailableReason;
-            support[ReconstructionKind.Upscale] = reason;
+            support[ReconstructionKind.Dlss] = reason;
             support[ReconstructionKind.RayReconstruction] = reason;
             return support;
         }
 
-        RhiStreamlineSupport dlss = streamline.Support(RhiStreamlineFeature.DlssSuperResolution);
-        support[ReconstructionKind.Upscale] = dlss.Supported ? string.Empty : dlss.Reason;
-        RhiStreamlineSupport rayRecon = streamline.Support(RhiStreamlineFeature.DlssRayReconstruction);
+        RhiStreamlineSupport dlss = streamline.Support(RhiStreamlineFeature.SuperResolution);
+        support[ReconstructionKind.Dlss] = dlss.Supported ? string.Empty : dlss.Reason;
+        RhiStreamlineSupport rayRecon = streamline.Support(RhiStreamlineFeature.RayReconstruction);
         // Ray reconstruction needs both runtime support and a traced world. The runtime's reason
         // comes first when both are missing.
         support[ReconstructionKind.RayReconstruction] = !rayRecon.Supported ? rayRecon.Reason

@@ -19,11 +19,11 @@ public sealed partial class GraphicsDevice
 {
     private void RecordSceneReflection()
     {
-        bool DrawMode = _debugView == DebugView.ReflectionsOnly;
+        bool DrawMode = _debugView == DebugView.Ssr;
 
         // Reflections are skipped for every debug view except none and the reflections-only view,
         // and when either the scene targets or the sky are absent.
-        if (_scene is not { } reflectScene || _sky is not { } reflectSky || (_debugView is not (DebugView.None or DebugView.ReflectionsOnly)))
+        if (_scene is not { } reflectScene || _sky is not { } reflectSky || (_debugView is not (DebugView.None or DebugView.Ssr)))
         {
             return;
         }
@@ -106,7 +106,7 @@ public sealed partial class GraphicsDevice
 
         IRhiCommandEncoder encoder = Encoder();
         using (IRhiComputePassEncoder pass = encoder.BeginComputePass(
-            new RhiComputePassDescriptor(_profiler.Time(RenderStage.PostProcess, "scene-reflection"), "reflect")))
+            new RhiComputePassDescriptor(_profiler.Time(RenderStage.Reflections, "scene-reflection"), "reflect")))
         {
             sweep.Dispatch(pass, reflectScene.Width, reflectScene.Height);
         }
@@ -133,7 +133,7 @@ public sealed partial class GraphicsDevice
         // frame: enabled, a permitted debug view, a surface cache, and either tracing or a
         // distance field.
         bool reshaping = _reflectionSettings.Enabled
-            && _debugView is DebugView.None or DebugView.ReflectionsOnly
+            && _debugView is DebugView.None or DebugView.Ssr
             && _surfaceCacheBinding.IsPresent
             && (WillTraceReflections() || _distanceFieldBinding.IsPresent);
 
@@ -172,7 +172,7 @@ public sealed partial class GraphicsDevice
         IRhiCommandEncoder encoder = Encoder();
         var colour = new[] { new RhiColorAttachment(FrameDrawTarget, first ? RhiLoadOp.Clear : RhiLoadOp.Load, RhiStoreOp.Store, RhiClearColor.Transparent) };
         using (IRhiRenderPassEncoder pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(
-                   colour, label: "scope.glint", timestampWrites: _profiler.Time(RenderStage.Advection, "scope.glint"))))
+                   colour, Label: "scope.glint", Timestamps: _profiler.Time(RenderStage.UserInterface, "scope.glint"))))
         {
             pass.SetViewport(0, 0, width, height);
             pass.SetScissor(0, 0, width, height);
@@ -285,7 +285,7 @@ public sealed partial class GraphicsDevice
         // as zero.
         var lit = new[] { new RhiColorAttachment(scene.View(SceneTargetId.Lit), RhiLoadOp.Clear, RhiStoreOp.Store, RhiClearColor.Transparent) };
         using IRhiRenderPassEncoder pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(
-            lit, label: "shading", timestampWrites: _profiler.Time(RenderStage.Lighting, "lighting")));
+            lit, Label: "shading", Timestamps: _profiler.Time(RenderStage.Lighting, "lighting")));
         pass.SetViewport(0, 0, scene.Width, scene.Height);
         pass.SetScissor(0, 0, scene.Width, scene.Height);
         shading.Draw(pass, MemoryMarshal.AsBytes<float>(light));
@@ -375,8 +375,8 @@ public sealed partial class GraphicsDevice
     private void OpenShadowLayer(IRhiTextureView layer, int size, string label, Matrix3f rotation, bool resume)
     {
         RhiRenderPassDescriptor descriptor = new([], new RhiDepthAttachment(
-                layer, resume ? RhiLoadOp.Load : RhiLoadOp.Clear, RhiStoreOp.Store, 1f), _profiler.Time(RenderStage.ShadowMaps, "shadow-maps"),
-            label: label);
+                layer, resume ? RhiLoadOp.Load : RhiLoadOp.Clear, RhiStoreOp.Store, 1f), _profiler.Time(RenderStage.Shadows, "shadow-maps"),
+            Label: label);
         _shadowPass = Encoder().BeginRenderPass(descriptor);
         _shadowPass.SetViewport(0, 0, size, size);
         _shadowPass.SetScissor(0, 0, size, size);
@@ -471,31 +471,31 @@ public sealed partial class GraphicsDevice
             resolution,
             resolution,
             RhiTextureFormat.Depth32Float,
-            RhiTextureUsage.RenderAttachment | RhiTextureUsage.TextureBinding,
+            RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             4,
             1,
             1,
             RhiTextureViewDimension.Texture2D,
             "shadow-map"));
         _shadowArray = _shadowMap.CreateView(new RhiTextureViewDescriptor(
-            format: RhiTextureFormat.Undefined,
-            baseMipLevel: 0,
-            mipLevelCount: 0,
-            baseArrayLayer: 0,
-            arrayLayerCount: 4,
-            dimension: RhiTextureViewDimension.Texture2DArray,
-            label: "shadow-map.array"));
+            Format: RhiTextureFormat.Undefined,
+            BaseMipLevel: 0,
+            MipLevelCount: 0,
+            BaseArrayLayer: 0,
+            ArrayLayerCount: 4,
+            Dimension: RhiTextureViewDimension.Texture2DArray,
+            Label: "shadow-map.array"));
         _shadowLayers = new IRhiTextureView[4];
         for (int layer = 0; layer < _shadowLayers.Length; layer++)
         {
             _shadowLayers[layer] = _shadowMap.CreateView(new RhiTextureViewDescriptor(
-                format: RhiTextureFormat.Undefined,
-                baseMipLevel: 0,
-                mipLevelCount: 0,
-                baseArrayLayer: layer,
-                arrayLayerCount: 1,
-                dimension: RhiTextureViewDimension.Texture2D,
-                label: $"shadow-map.{layer}"));
+                Format: RhiTextureFormat.Undefined,
+                BaseMipLevel: 0,
+                MipLevelCount: 0,
+                BaseArrayLayer: layer,
+                ArrayLayerCount: 1,
+                Dimension: RhiTextureViewDimension.Texture2D,
+                Label: $"shadow-map.{layer}"));
         }
 
         _shadowPipelines ??= new ShadowPipelineCache(_device, _materialLayout, RhiTextureFormat.Depth32Float);

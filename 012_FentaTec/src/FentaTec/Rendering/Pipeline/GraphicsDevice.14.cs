@@ -36,7 +36,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // The size is clamped to the smaller of the target texture and the current display mode,
         // so the pass never covers more than either of them.
         _silhouette.Record(Encoder(), target, Math.Min(target.Texture.Width, CurrentMode.Width),
-            Math.Min(target.Texture.Height, CurrentMode.Height), _silhouetteDraws, _profiler.Time(RenderStage.Silhouette, "silhouette"));
+            Math.Min(target.Texture.Height, CurrentMode.Height), _silhouetteDraws, _profiler.Time(RenderStage.UserInterface, "silhouette"));
         // The draw list is consumed by one record; draws queued afterwards wait for the next call.
         _silhouetteDraws.Clear();
     }
@@ -144,7 +144,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         ThrowIfDisposed();
         // Shadow casters are taken only from the opaque pass of a capture, and only while tracing
         // is not paused.
-        if (TracedWorld is not { } world || _tracePaused || !_capturing || CurrentPass != ScenePass.Opaque)
+        if (TracedWorld is not { } world || _tracePaused || !_capturing || CurrentPass != ScenePass.Geometry)
         {
             return;
         }
@@ -178,7 +178,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // A first-person mesh is no part of the opaque shading path, so it reaches the world here;
         // glowing meshes stay out unless they cast occlusion.
         if (TracedWorld is not { } world || _tracePaused || !_capturing
-            || (CurrentPass != ScenePass.Opaque && !firstPerson) || (material.Emissive > 0f && !material.CastsOcclusion))
+            || (CurrentPass != ScenePass.Geometry && !firstPerson) || (material.Emissive > 0f && !material.CastsOcclusion))
         {
             return;
         }
@@ -210,7 +210,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // straight onto the encoder.
         ClosePass();
         CloseScenePass();
-        world.RecordSceneUpdate(Encoder(), _profiler.Time(RenderStage.SceneUpdate, "scene-update"));
+        world.RecordSceneUpdate(Encoder(), _profiler.Time(RenderStage.AccelerationStructure, "scene-update"));
     }
 
     /// <summary>
@@ -247,7 +247,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _tracedSun.Ensure(scene.Width, scene.Height);
         _tracedSun.ClearNew(Encoder());
         var frame = TemporalState(scene);
-        using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.SunShadow, "sun.shadow"), "sunshadow"));
+        using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.Shadows, "sun.shadow"), "sunshadow"));
         _tracedSun.Record(pass, FrameSlot, scene.View(SceneTargetId.Depth),
             scene.View(SceneTargetId.Normal), new TracedSunShadowFrame(
                 sceneStructure, world.CutoutMasks, world.HitRecordHandle, _cameraPosition, _lighting.WorldSunDirection(in _viewToWorld),
@@ -305,7 +305,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         {
             return;
         }
-        using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.AmbientOcclusion, "ambient-occlusion"), "occlusion"));
+        using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.AmbientOcclusionSearch, "ambient-occlusion"), "occlusion"));
         var frame = TemporalState(scene);
         screenPasses.RecordOcclusion(pass, scene, in frame, in _occlusionSettings, (long)_frameCounter, FrameSlot, _hasPreviousFrame, _velocityRecorded);
         _occlusionRan = true;
@@ -325,7 +325,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // is still recorded, and its draw list is cleared.
         if (!_velocityRecorded)
         {
-            using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.Velocity, "velocity"), "velocity"));
+            using var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.TemporalResolve, "velocity"), "velocity"));
             var frame = TemporalState(scene);
             screenPasses.RecordVelocity(pass, scene, in frame, FrameSlot);
         }
@@ -373,7 +373,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         CloseScenePass();
         if (!_velocityRecorded)
         {
-            using (var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.Velocity, "velocity"), "velocity")))
+            using (var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.TemporalResolve, "velocity"), "velocity")))
             {
                 screenPasses.RecordVelocity(pass, scene, in frame, FrameSlot);
             }
@@ -394,10 +394,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // stale history is not blended into the first frame after the reset.
             var stepSettings = HistoryResetThisFrame ? temporal with { Enabled = false, } : temporal;
             resolve.Record(Encoder(), scene, in frame, in stepSettings, FrameSlot,
-                null, _profiler.Enabled ? (_timeUpscaleStep ??= label => _profiler.Time(RenderStage.Velocity, label)) : null);
+                null, _profiler.Enabled ? (_timeUpscaleStep ??= label => _profiler.Time(RenderStage.TemporalResolve, label)) : null);
             _temporalResolved = true;
         }
-        using (var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.Velocity, "copy-depth"), "copy-depth")))
+        using (var pass = Encoder().BeginComputePass(new RhiComputePassDescriptor(_profiler.Time(RenderStage.TemporalResolve, "copy-depth"), "copy-depth")))
         {
             copyDepth.Bind("uDepth", scene.View(SceneTargetId.Depth));
             copyDepth.Bind("uPreviousDepth", scene.View(SceneTargetId.PreviousDepth));
@@ -515,7 +515,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         pass.SetVertexBuffer(0, arena.VertexBuffer);
         pass.SetVertexBuffer(1, arena.VertexBuffer);
         pass.SetVertexBuffer(2, arena.ChunkBuffer);
-        pass.SetIndexBuffer(indexBuffer, RhiIndexFormat.UInt16);
+        pass.SetIndexBuffer(indexBuffer, RhiIndexFormat.Uint16);
         pass.DrawIndexed(firstIndex, 1);
     }
 
@@ -560,13 +560,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         Span<float> parameters = stackalloc float[20];
         (_projection * modelView).CopyColumnMajorTo(parameters);
         // [16]: flat (0) or radial (1); [17]: sheet radiance.
-        parameters[16] = style == TracerStyle.Flat ? 0f : 1f;
+        parameters[16] = style == TracerStyle.Retail ? 0f : 1f;
         parameters[17] = radiance;
         if (Capturing)
         {
             // While capturing, tracers are drawn only in the transparent pass and only when scene
             // targets exist.
-            if (CurrentPass != ScenePass.Transparent || _scene is not { } sceneTargets)
+            if (CurrentPass != ScenePass.Forward || _scene is not { } sceneTargets)
             {
                 return;
             }

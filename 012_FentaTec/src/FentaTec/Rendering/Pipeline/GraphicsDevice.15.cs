@@ -47,7 +47,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (indexCount <= 0 || DrawingShadow || CapturingCards
             || !cube.IsValid || !_cubes.TryGetValue(cube.Id, out var group)) return;
         var call = Call(mesh, indexOffset, indexCount, TextureHandle.None,
-            TextureHandle.None, BlendMode.Alpha);
+            TextureHandle.None, BlendMode.AlphaBlend);
 
         // The lit and unlit water shaders read the same 32-float block: a 4x4 clip matrix, eye and
         // facing floor, diffuse and colour scale, specular and fog density, fog colour and the
@@ -56,17 +56,17 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (Capturing)
         {
             // Offscreen — into the lit scene target, scaled by the exposure.
-            if (CurrentPass != ScenePass.Direct || _scene is not { } target) return;
+            if (CurrentPass != ScenePass.Forward || _scene is not { } target) return;
             // The colour behind the water has to be copied out before the water draws over it, and
             // that copy can end the open pass, so the pass is fetched again only after it.
-            TakeColourBeforeTransparency(target, full: true);
+            TakeColourBeforeTransparency(target, transparent: true);
             if (_scenePass is not { } pass) return;
 
             // Built on the first offscreen draw using the lit scene target's formats, which can
             // differ from the present and depth formats used below.
             _litWaterPipelines ??= new WaterPipelineCache(_device, _materialLayout,
                 _cubeLayout, SceneTargetSet.FormatOf(SceneTargetId.Lit),
-                SceneTargetSet.FormatOf(SceneTargetId.Depth), lit: true,
+                SceneTargetSet.FormatOf(SceneTargetId.Depth), linearScene: true,
                 _retired);
             // The lit target holds colour before exposure, so the water is divided by it up front;
             // an exposure of 0.5 gives a scale of 2. The 0.001 floor keeps a zero or negative
@@ -81,7 +81,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // This cache uses the presented image's formats. Its pipelines must not be used to
             // draw into the lit scene target.
             _waterPipelines ??= new WaterPipelineCache(_device, _materialLayout,
-                _cubeLayout, PresentFormat, DepthFormat, lit: false, _retired);
+                _cubeLayout, PresentFormat, DepthFormat, linearScene: false, _retired);
             WriteWater(pushConstants, in modelView, in shading, 1f);
             _meshes.Draw(Pass(), _waterPipelines.For(in shading), call,
                 MemoryMarshal.AsBytes(pushConstants), _frameCounter, group.Group);
@@ -327,7 +327,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     // ---- compute ---------------------------------------------------------
 
     private RhiTimestampWrites? TimeCompute(string label)
-        => _profiler.Time(RenderStage.Compute, label);
+        => _profiler.Time(RenderStage.GlobalIllumination, label);
 
     /// <summary>One compute pipeline and its per-frame globals buffers.</summary>
     private sealed class ComputeKernel : IDisposable

@@ -132,8 +132,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
             retained = _device.CreateTexture(new RhiTextureDescriptor(
                 width, height, _frame.Target.Texture.Format,
-                RhiTextureUsage.TransferSource | RhiTextureUsage.TransferDestination,
-                1, 1, 1, RhiTextureViewDimension.Dimension2D, "capture.retained"));
+                RhiTextureUsage.CopySource | RhiTextureUsage.CopyDestination,
+                1, 1, 1, RhiTextureViewDimension.Texture2D, "capture.retained"));
             _retainedFrame = retained;
         }
 
@@ -164,7 +164,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         int row = RhiBufferTextureCopy.AlignRow(frameWidth * 4);
         IRhiBuffer buffer = _device.CreateBuffer(new RhiBufferDescriptor(
-            (ulong)(row * frameHeight), RhiBufferUsage.TransferDestination | RhiBufferUsage.MapRead, "capture.now"));
+            (ulong)(row * frameHeight), RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead, "capture.now"));
         try
         {
             // FlushFrame submits the frame's work with the copy appended. Read then waits on the
@@ -244,7 +244,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
 
         held = _device.CreateBuffer(new RhiBufferDescriptor(
-            size, RhiBufferUsage.TransferDestination | RhiBufferUsage.MapRead, label));
+            size, RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead, label));
         return held;
     }
 
@@ -387,7 +387,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
 
         int row = RhiBufferTextureCopy.AlignRow(atlas.Width * 4);
-        IRhiBuffer readback = _device.CreateBuffer(new RhiBufferDescriptor((ulong)(row * atlas.Height), RhiBufferUsage.TransferDestination | RhiBufferUsage.MapRead, "cards.readback"));
+        IRhiBuffer readback = _device.CreateBuffer(new RhiBufferDescriptor((ulong)(row * atlas.Height), RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead, "cards.readback"));
         try
         {
             using (IRhiCommandEncoder encoder = _device.CreateCommandEncoder("cards.read"))
@@ -466,7 +466,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _cardAtlas = new CardAtlas(_device, width, height);
         // The pipeline is rebuilt together with the atlas, with the atlas formats and a
         // Depth24Stencil8 depth target.
-        _cardPipeline = new CardPipeline(_device, _materialLayout, CardAtlas.Formats, RhiTextureFormat.Depth24Stencil8);
+        _cardPipeline = new CardPipeline(_device, _materialLayout, CardAtlas.Formats, RhiTextureFormat.Depth24PlusStencil8);
     }
 
     /// <summary>
@@ -538,7 +538,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         IRhiBuffer buffer = _device.CreateBuffer(new RhiBufferDescriptor(
             (ulong)sizeInBytes,
-            RhiBufferUsage.Storage | RhiBufferUsage.Indirect | RhiBufferUsage.TransferSource | RhiBufferUsage.TransferDestination,
+            RhiBufferUsage.Storage | RhiBufferUsage.Indirect | RhiBufferUsage.CopySource | RhiBufferUsage.CopyDestination,
             name));
 
         // A zero-filled array the size of the buffer is uploaded once at creation.
@@ -814,7 +814,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
 
         // Storage textures are always shader-written and have a depth of 1.
-        return CreateImage(width, height, 1, format, RhiTextureViewDimension.Dimension2D, name, shaderWritten: true);
+        return CreateImage(width, height, 1, format, RhiTextureViewDimension.Texture2D, name, shaderWritten: true);
     }
 
     /// <summary>
@@ -830,6 +830,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
 
         return CreateImage(
-            width, height, depth, format, RhiTextureViewDimension.Dimension3D, name, shaderWritten);
+            width, height, depth, format, RhiTextureViewDimension.Texture3D, name, shaderWritten);
     }
 }

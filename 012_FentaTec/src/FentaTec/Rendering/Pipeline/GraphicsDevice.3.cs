@@ -83,7 +83,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             // copies come ahead of the dispatch that reads them.
             BindKernel(kernel, slot, RecordHistories(kernel, encoder));
             using var pass = encoder.BeginComputePass(new RhiComputePassDescriptor(
-                _profiler.Time(RenderStage.Compute, _computeTimingLabel ?? kernel.Label), kernel.Label));
+                _profiler.Time(RenderStage.GlobalIllumination, _computeTimingLabel ?? kernel.Label), kernel.Label));
             dispatch(pass);
         }
         else
@@ -125,7 +125,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                 recorded ??= new Dictionary<string, IRhiTextureView>(StringComparer.Ordinal);
                 recorded[binding.Name] = _histories.Record(
                     encoder, BoundImage(kernel, image),
-                    image.Dimensions == 3 ? RhiTextureViewDimension.Dimension3D : RhiTextureViewDimension.Dimension2D);
+                    image.Dimensions == 3 ? RhiTextureViewDimension.Texture3D : RhiTextureViewDimension.Texture2D);
             }
         }
 
@@ -290,8 +290,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             Format: RhiTextureFormat.Rgba8Unorm,
             Usage: RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
             DepthOrArrayLayers: 2,
-            MipLevels: 1,
-            DimensionHint: RhiTextureViewDimension.Dimension3D,
+            MipLevelCount: 1,
+            Dimension: RhiTextureViewDimension.Texture3D,
             Label: "compute.volume"));
         // Both slices start as zeros.
         _device.WriteTexture(
@@ -326,9 +326,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             width,
             height,
             FormatOf(format),
-            shaderWritten ? usage | RhiTextureUsage.StorageBinding : usage,
+            shaderWritten ? usage | RhiTextureUsage.Storage : usage,
             depth,
-            DimensionHint: dimension,
+            Dimension: dimension,
             Label: name));
         var handle = _textures.Adopt(image, new TextureDescription(width, height));
         _storageTextures[handle.Id] = image;
@@ -342,7 +342,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     {
         VolumeFormat.R8 => RhiTextureFormat.R8Unorm,
         VolumeFormat.Rgba8 => RhiTextureFormat.Rgba8Unorm,
-        VolumeFormat.Rgba32Float => RhiTextureFormat.Rgba32Float,
+        VolumeFormat.Rgba16F => RhiTextureFormat.Rgba16Float,
         _ => throw new GraphicsDeviceException($"No texture format stands for {format}."),
     };
 
@@ -381,7 +381,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     private byte[] ReadBack(int bytes, Action<IRhiCommandEncoder, IRhiBuffer> copy)
     {
         using var staging = _device.CreateBuffer(new RhiBufferDescriptor(
-            (ulong)bytes, RhiBufferUsage.CopyDestination | RhiBufferUsage.Readback, "compute.readback"));
+            (ulong)bytes, RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead, "compute.readback"));
         // Inside a frame the copy must follow the frame's own recorded work, so it goes through
         // the frame flush.
         if (_inFrame)

@@ -44,7 +44,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
 
 
     private readonly List<RecordedWorkMarker> _unarmedMarkers = new();
-    private readonly RetiredResources _retired = new(frameResources: 2);
+    private readonly RetiredResources _retired = new(framesInFlight: 2);
     private readonly List<IRhiCommandBuffer> _sealed = new();
 
     private bool VSync = true;
@@ -277,10 +277,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
         PresentFormat = device.SurfaceFormat;
         _captureAlways = captureFrames;
         Capabilities = new GraphicsCapabilities(
-            MaxColorAttachments: 8,
+            TextureUnits: 8,
             MaxTextureSize: device.Limits.MaxTextureDimension2D,
-            SupportsVerticalSync: true,
-            GraphicsApi: $"RHI over {device.ApiName} — {device.AdapterName}")
+            SupportsNonPowerOfTwoTextures: true,
+            Renderer: $"RHI over {device.ApiName} — {device.AdapterName}")
         {
             SupportsSceneCapture = true,
             SupportsFloatRenderTargets = true,
@@ -513,15 +513,15 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     {
         var texture = device.CreateTexture(new RhiTextureDescriptor(1, 1,
             RhiTextureFormat.Rgba8UnormSrgb, RhiTextureUsage.CopyDestination | RhiTextureUsage.Sampled,
-            6, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, DebugLabel: "environment"));
+            6, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, Label: "environment"));
         for (var face = 0; face < 6; face++)
         {
             // Each face takes one texel of four bytes; the row pitch is 4.
             device.WriteTexture<byte>(new RhiTextureRegion(texture, 0, new RhiOrigin3D(0, 0, face)), [255, 255, 255, 255], 4, new RhiExtent3D(1, 1, 1));
         }
-        _cubeSampler = device.CreateSampler(new RhiSamplerDescriptor(DebugLabel: "environment"));
+        _cubeSampler = device.CreateSampler(new RhiSamplerDescriptor(Label: "environment"));
         var view = texture.CreateView(new RhiTextureViewDescriptor(
-            Format: RhiTextureFormat.Undefined, BaseMip: 0, MipCount: 0, BaseLayer: 0, LayerCount: 6,
+            Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: 6,
             RhiTextureViewDimension.Cube, DebugLabel: "environment"));
         var group = device.CreateBindGroup(new RhiBindGroupDescriptor(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], "environment"));

@@ -43,7 +43,7 @@ public sealed partial class GraphicsDevice : IDisposable
         IRhiDevice device = _device;
         IRhiTexture texture = device.CreateTexture(new(
             edge, edge, RhiTextureFormat.Bgra8Unorm, RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
-            6, 1, 1, RhiTextureViewDimension.TextureCube, name));
+            6, 1, 1, RhiTextureViewDimension.Cube, name));
 
         // Every face starts cleared to zero.
         Bgra32[] flat = new Bgra32[edge * edge];
@@ -53,7 +53,7 @@ public sealed partial class GraphicsDevice : IDisposable
         }
 
         IRhiTextureView view = texture.CreateView(new(
-            default, 0, 0, 0, 6, RhiTextureViewDimension.TextureCube, name));
+            default, 0, 0, 0, 6, RhiTextureViewDimension.Cube, name));
         IRhiBindGroup group = _device.CreateBindGroup(new(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], name));
 
@@ -396,17 +396,17 @@ public sealed partial class GraphicsDevice : IDisposable
         // Each scene pass owns its render pass, in the order the frame records them.
         switch (pass)
         {
-            case ScenePass.Gbuffer:
+            case ScenePass.Geometry:
             {
                 BeginGeometryPass(scene);
                 return;
             }
-            case ScenePass.GlassLayers:
+            case ScenePass.GlassLayer:
 
                 BeginGlassLayerPass(scene);
                 return;
 
-            case ScenePass.Shading:
+            case ScenePass.Forward:
 
                 // Shading has to be recorded and sealed before the forward pass opens, because the
                 // forward pass loads the lit target that shading writes.
@@ -685,7 +685,7 @@ public sealed partial class GraphicsDevice : IDisposable
             // created.
             existing.Resize(width, height, outputWidth, outputHeight, scale);
             // The views the accumulation reads changed identity, so the history is rebuilt.
-            ResetHistory(HistoryResetReason.Display);
+            ResetHistory(HistoryResetReason.Resize);
             return;
         }
 

@@ -271,7 +271,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     }
 
     private bool RigJittered =>
-        Capturing && _taa.Accumulates && _reconstructionPlan.Active != ReconstructionKind.None && _scene != null;
+        Capturing && _taa.Accumulates && _reconstructionPlan.Active != ReconstructionKind.Engine && _scene != null;
 
     /// <summary>A translation after the projection that carries the temporal jitter onto first-person geometry.</summary>
     private Matrix4f RigJitter()
@@ -522,7 +522,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private float MeterExposure(SceneTargetSet scene, in PostProcessSettings post)
     {
-        var meteredView = _debugView is DebugView.None or DebugView.Lighting or DebugView.Luminance;
+        var meteredView = _debugView is DebugView.None or DebugView.Lighting or DebugView.LampLight;
         // Exposure stays at 1 unless auto exposure is on, the debug view is one that shows metered
         // light, and the device can run it.
         if (!post.AutoExposure || !meteredView || !Deferred.AutoExposure.RunsOn(_device))
@@ -568,7 +568,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Reset every frame, so shading binds no mask unless Record succeeded this frame.
         _flashlightShadowed = false;
         if (!_flashlight.IsOn || !_flashlight.Shadows
-            || _debugView is not (DebugView.None or DebugView.FlashlightShadow or DebugView.FlashlightMask))
+            || _debugView is not (DebugView.None or DebugView.FlashlightShadow or DebugView.FlashlightLight))
         {
             return;
         }
@@ -731,7 +731,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             FogCVars.FogNoise.Value);
         // Cascades are bound only when shadows were actually drawn this frame.
         var shadowed = _cascadeCount > 0 && _shadowsDrawn;
-        var descriptor = new RhiComputePassDescriptor(_profiler.Time(RenderStage.Fog, "fog"), "fog");
+        var descriptor = new RhiComputePassDescriptor(_profiler.Time(RenderStage.FogIntegrate, "fog"), "fog");
         using (var pass = Encoder().BeginComputePass(ref descriptor))
         {
             var camera = new VolumetricFogCamera(temporal.ViewToWorld, temporal.PreviousViewToWorld, temporal.CameraDelta,

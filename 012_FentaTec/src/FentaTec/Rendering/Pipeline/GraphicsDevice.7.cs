@@ -57,7 +57,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             IRhiStreamline streamline = this._device.Streamline;
             if (streamline == null)
                 return NvidiaUnavailable;
-            RhiStreamlineSupport streamlineSupport = streamline.Support(RhiStreamlineFeature.Dlssg);
+            RhiStreamlineSupport streamlineSupport = streamline.Support(RhiStreamlineFeature.FrameGeneration);
             // An empty string means frame generation is available; callers test Length rather than
             // null.
             return streamlineSupport.Supported ? string.Empty : streamlineSupport.Reason;
@@ -231,7 +231,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Resume keeps panes already drawn into the layer; a fresh pass clears colour to
         // transparent and depth to 0.
         RhiLoadOp load = resume ? RhiLoadOp.Load : RhiLoadOp.Clear;
-        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor((IReadOnlyList<RhiColorAttachment>)new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment?(new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f)), debugLabel: "glazing.layer"));
+        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor((IReadOnlyList<RhiColorAttachment>)new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment?(new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f)), Label: "glazing.layer"));
         this.ApplySceneViewport(this._scenePass);
     }
 
@@ -247,7 +247,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (glassParameters == null)
             return (IRhiBindGroup)null;
         // Four floats: fog colour for alpha blending in xyz and fog density per metre in w.
-        Vector3f vector3f = this._fog.ColourFor(BlendMode.Alpha);
+        Vector3f vector3f = this._fog.ColourFor(BlendMode.AlphaBlend);
         Span<float> span =
         [
             vector3f.X,
@@ -469,7 +469,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private TextureHandle BakedVolume(IrradianceVolume volume, ReadOnlySpan<Half> texels, string name)
     {
-        TextureHandle handle = this.CreateVolumeTexture(volume.CountX, volume.CountY, volume.CountZ, VolumeFormat.Rgba16Float, name, false);
+        TextureHandle handle = this.CreateVolumeTexture(volume.CountX, volume.CountY, volume.CountZ, VolumeFormat.Rgba16F, name, false);
         this.UpdateVolumeTexture<Half>(handle, texels);
         return handle;
     }

@@ -51,7 +51,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
         _colourLut = _device.CreateTexture(new RhiTextureDescriptor(
             size, size, RhiTextureFormat.Rgba16Float, RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
-            Depth: size, MipLevelCount: 1, SampleCount: 1, Dimension: RhiTextureViewDimension.View3d,
+            DepthOrArrayLayers: size, MipLevelCount: 1, SampleCount: 1, Dimension: RhiTextureViewDimension.Texture3D,
             Label: $"grade.{table.Name}"));
         _device.WriteTexture(
             new RhiTextureRegion(_colourLut, 0, default),
@@ -134,7 +134,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         // jump. Comparing squared lengths avoids a square root.
         if ((dx * dx) + (dy * dy) + (dz * dz) > 625d)
         {
-            result |= HistoryResetReason.Surfaces;
+            result |= HistoryResetReason.Discontinuity;
         }
 
         // Dot of the current and previous forward vectors, read off the rotations.
@@ -145,7 +145,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         // The value is the cosine of the turn angle, so a smaller value means a sharper turn.
         if (c < DiscontinuityTurnCosine)
         {
-            result |= HistoryResetReason.Surfaces;
+            result |= HistoryResetReason.Discontinuity;
         }
 
         // The 1e-06 floor keeps a zero previous scale from dividing by zero. The ratio above
@@ -154,7 +154,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
         if (ratio > DiscontinuityZoom || ratio < RainSkyGather)
         {
-            result |= HistoryResetReason.CloudHistory;
+            result |= HistoryResetReason.ProjectionChanged;
         }
 
         return result;
@@ -281,13 +281,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         {
             new RhiColorAttachment(
                 FrameDrawTarget,
-                LoadOp: loadDip ? RhiLoadOp.Clear : RhiLoadOp.Load,
-                StoreOp: RhiStoreOp.Store,
-                ClearColor: RhiClearColor.Transparent),
+                Load: loadDip ? RhiLoadOp.Clear : RhiLoadOp.Load,
+                Store: RhiStoreOp.Store,
+                ClearValue: RhiClearColor.Transparent),
         };
 
         using (var pass = frame.BeginRenderPass(new RhiRenderPassDescriptor(
-            attachments, DepthAttachment: null, TimestampWrites: _profiler.Time(RenderStage.PostProcess, "hud.fx"),
+            attachments, DepthAttachment: null, Timestamps: _profiler.Time(RenderStage.UserInterface, "hud.fx"),
             Label: "hud.fx")))
         {
             pass.SetViewport(0f, 0f, width, height);
@@ -339,7 +339,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _hudFxSampler = _device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
-            AnisotropyClamp: 1, Label: "hud.fx"));
+            MaxAnisotropy: 1, Label: "hud.fx"));
     }
 
     private void DisposeHudLayer()
@@ -540,7 +540,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             MipLevelCount: 0,
             BaseArrayLayer: 0,
             ArrayLayerCount: LampBounceLayers,
-            Dimension: RhiTextureViewDimension.Array,
+            Dimension: RhiTextureViewDimension.Texture2DArray,
             Label: "lamp-bounce-maps.array"));
 
         _lampBounceMapLayers = new IRhiTextureView[LampBounceLayers];
@@ -552,7 +552,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                 MipLevelCount: 0,
                 BaseArrayLayer: i,
                 ArrayLayerCount: 1,
-                Dimension: RhiTextureViewDimension.View2d,
+                Dimension: RhiTextureViewDimension.Texture2D,
                 Label: $"lamp-bounce-maps.{i}"));
         }
     }

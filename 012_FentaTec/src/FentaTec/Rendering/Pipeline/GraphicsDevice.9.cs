@@ -76,7 +76,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     {
         if (_lampMaps != null) return;
         RhiTextureDescriptor maps = new(256, 256, RhiTextureFormat.Depth32Float,
-            RhiTextureUsage.RenderTarget | RhiTextureUsage.ShaderRead | RhiTextureUsage.CopyDestination,
+            RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
             LampMapSlotCount, 1, 1, RhiTextureViewDimension.Texture2D, "lamp-maps");
         _lampMaps = _device.CreateTexture(ref maps);
         RhiTextureDescriptor statics = new(256, 256, RhiTextureFormat.Depth32Float,
@@ -171,7 +171,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         DeferredLampState state = LampState();
         DeferredLampBlock.Write(_lampBlock.AsSpan(), ref state, LocalLights);
         IRhiCommandEncoder encoder = Encoder();
-        RhiComputePassDescriptor timed = new(_profiler.Time(RenderStage.GpuLampGrid, "lamp.grid"), "lamp.grid");
+        RhiComputePassDescriptor timed = new(_profiler.Time(RenderStage.Lighting, "lamp.grid"), "lamp.grid");
         using IRhiComputePassEncoder pass = encoder.BeginComputePass(ref timed);
         _lampGrid.Record(pass, scene.Width, scene.Height, LightingState().Unprojection, _lampBlock,
             FrameSlot);
@@ -340,7 +340,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _lampFieldBlock[21] = BitConverter.Int32BitsToSingle(field.Resolution);
         _lampFieldBlock[22] = BitConverter.Int32BitsToSingle(_debugView switch
         {
-            DebugView.Character => 1, DebugView.Scene => 2, _ => 0,
+            DebugView.LampMarch => 1, DebugView.LampMaps => 2, _ => 0,
         });
         _lampFieldBlock[23] = 0f;
         // The lamp map data follows the field uniforms in the same block, starting at float 24.
@@ -390,8 +390,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         {
             LatencyMarker.SimulationStart => RhiLatencyMarker.SimulationStart,
             LatencyMarker.RenderSubmitStart => RhiLatencyMarker.RenderSubmitStart,
-            LatencyMarker.PresentStart => RhiLatencyMarker.PresentStart,
-            LatencyMarker.PresentEnd => RhiLatencyMarker.PresentEnd,
+            LatencyMarker.SimulationEnd => RhiLatencyMarker.SimulationEnd,
+            LatencyMarker.RenderSubmitEnd => RhiLatencyMarker.RenderSubmitEnd,
             _ => throw new ArgumentOutOfRangeException(nameof(marker), marker, null),
         });
     }
@@ -408,8 +408,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         int inverse = frameLimitFramesPerSecond > 0 ? 1_000_000 / frameLimitFramesPerSecond : 0;
         sl.SetLatencyOptions(mode switch
         {
-            LowLatencyMode.LowLatency => RhiLowLatencyMode.LowLatency,
-            LowLatencyMode.LowLatencyBoost => RhiLowLatencyMode.LowLatencyBoost,
+            LowLatencyMode.On => RhiLowLatencyMode.On,
+            LowLatencyMode.Boost => RhiLowLatencyMode.Boost,
             _ => RhiLowLatencyMode.Off,
         }, inverse);
     }
@@ -463,7 +463,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             if (_display != null) _retired.Retire(_display);
             descriptor = new RhiTextureDescriptor(width, height,
                 RhiTextureFormat.Rgba16Float,
-                RhiTextureUsage.RenderTarget | RhiTextureUsage.ShaderRead | RhiTextureUsage.CopySource,
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled | RhiTextureUsage.CopySource,
                 1, 1, 1, RhiTextureViewDimension.Texture2D, "frame.display");
             _display = _device.CreateTexture(ref descriptor);
         }
@@ -471,7 +471,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         {
             if (_interfaceLayer != null) _retired.Retire(_interfaceLayer);
             descriptor = new RhiTextureDescriptor(width, height, PresentFormat,
-                RhiTextureUsage.RenderTarget | RhiTextureUsage.ShaderRead,
+                RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
                 1, 1, 1, RhiTextureViewDimension.Texture2D, "frame.interface");
             _interfaceLayer = _device.CreateTexture(ref descriptor);
         }

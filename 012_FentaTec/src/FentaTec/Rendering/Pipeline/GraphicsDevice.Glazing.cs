@@ -181,7 +181,7 @@ public sealed partial class GraphicsDevice
     // draw throws.
     IRhiRenderPassEncoder pass = Encoder().BeginRenderPass(new RhiRenderPassDescriptor(
       new[] { new RhiColorAttachment(target ?? scene.View(SceneTargetId.Lit)) },
-      label: "glazing.composite"));
+      Label: "glazing.composite"));
     try
     {
       pass.SetViewport(0, 0, scene.Width, scene.Height);
@@ -209,11 +209,11 @@ public sealed partial class GraphicsDevice
       new ShaderVariant("software"));
     // A 448-byte block holds 112 floats, which covers the highest slot WriteReflectBlock writes,
     // 109.
-    _glassReflectBlock = new ComputeParameters(_device, block: 448, buffered: 2, "glazing.reflect");
+    _glassReflectBlock = new ComputeParameters(_device, sizeInBytes: 448, framesInFlight: 2, "glazing.reflect");
     _reflectStandIns = new StandInTextures(_device, "glazing.standin");
     _standInRecords = _device.CreateBuffer(new RhiBufferDescriptor(
       SurfaceBlockBytes, RhiBufferUsage.Storage, "glazing.records"));
-    _reflectSampler = _device.CreateSampler(new RhiSamplerDescriptor(label: "glazing.linear"));
+    _reflectSampler = _device.CreateSampler(new RhiSamplerDescriptor(Label: "glazing.linear"));
 
     ShaderReflection composite = ShaderCatalog.GetReflection(ShaderModuleId.GlazingComposite);
     _compositeLayout = _device.CreateBindGroupLayout(new RhiBindGroupLayoutDescriptor(

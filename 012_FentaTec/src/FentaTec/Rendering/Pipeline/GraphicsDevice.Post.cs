@@ -32,7 +32,7 @@ public sealed partial class GraphicsDevice
     IRhiRenderPassEncoder? pass = _scenePass;
     // Queries are issued only while capturing the opaque scene pass; everywhere else the call is
     // ignored.
-    if (!_capturing || CurrentPass != ScenePass.Opaque || pass is null)
+    if (!_capturing || CurrentPass != ScenePass.Geometry || pass is null)
     {
       return;
     }

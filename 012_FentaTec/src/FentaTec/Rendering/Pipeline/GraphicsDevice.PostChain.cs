@@ -63,7 +63,7 @@ public sealed partial class GraphicsDevice
     if (layered.HasValue)
     {
       (target, resolve) = layered.Value;
-      format = RhiTextureFormat.Bgr10A2;
+      format = RhiTextureFormat.Rgb10A2Unorm;
     }
     IRhiTextureView display = target;
     bool modDisplay = false;
@@ -79,9 +79,9 @@ public sealed partial class GraphicsDevice
     resolve.BindFrame(colour, bloom);
 
     IRhiRenderPassEncoder pass = Encoder().BeginRenderPass(new RhiRenderPassDescriptor(
-      new[] { new RhiColorAttachment(target, RhiLoadOp.Clear, color: _clearColour) },
-      timestampWrites: _profiler.Time(RenderStage.Tonemap, "tonemap"),
-      label: "resolve"));
+      new[] { new RhiColorAttachment(target, RhiLoadOp.Clear, ClearValue: _clearColour) },
+      Timestamps: _profiler.Time(RenderStage.ToneMapGrade, "tonemap"),
+      Label: "resolve"));
     try
     {
       pass.SetViewport(0, 0, CurrentMode.Width, CurrentMode.Height);
@@ -243,7 +243,7 @@ public sealed partial class GraphicsDevice
   /// The format the frame colour copies into for it to keep its own precision.
   /// </summary>
   internal static RhiTextureFormat FrameCopyFormat(RhiTextureFormat frame)
-    => frame is RhiTextureFormat.Bgr10A2 or RhiTextureFormat.Float16
-      ? RhiTextureFormat.Float16
-      : RhiTextureFormat.Rgba8;
+    => frame is RhiTextureFormat.Rgb10A2Unorm or RhiTextureFormat.Rgba16Float
+      ? RhiTextureFormat.Rgba16Float
+      : RhiTextureFormat.Rgba8Unorm;
 }

@@ -355,8 +355,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             if (_backdropSource is not null)
                 _retired.Retire(_backdropSource);
             var descriptor = new RhiTextureDescriptor(width, height, format,
-                RhiTextureUsage.CopyDestination | RhiTextureUsage.TextureBinding,
-                1, 1, 1, RhiTextureViewDimension.D2, "backdrop.source");
+                RhiTextureUsage.CopyDestination | RhiTextureUsage.Sampled,
+                1, 1, 1, RhiTextureViewDimension.Texture2D, "backdrop.source");
             _backdropSource = _device.CreateTexture(ref descriptor);
         }
 
@@ -487,7 +487,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         Row(parameters, ref at, look.ColumnHeightMetres, look.SmokeDensity, look.ShockRadiusMetres, look.ShockStrength);
         Row(parameters, ref at, look.FireLight.X, look.FireLight.Y, look.FireLight.Z, look.FireGlow);
         // Airburst is the only kind passed as a flag. Every other kind gives 0.
-        Row(parameters, ref at, look.Kind == BlastVolumeKind.Airburst ? 1f : 0f, 0f, 0f, 0f);
+        Row(parameters, ref at, look.Kind == BlastVolumeKind.Fireball ? 1f : 0f, 0f, 0f, 0f);
         // The whole 108 floats are copied, so block must hold at least 108 floats or CopyTo
         // throws.
         parameters.AsSpan().CopyTo(block);

@@ -32,9 +32,9 @@ public static class ShaderBindingLayout
         {
             case ShaderBindingKind.SampledTexture:
                 return new RhiBindGroupLayoutEntry(
-                    binding.Binding, RhiBindingType.Texture, stages,
+                    binding.Binding, RhiBindingType.SampledTexture, stages,
                     StorageAccess: default, StorageFormat: default,
-                    TextureDimension: Dimension(binding), MultisampledTexture: false,
+                    ViewDimension: Dimension(binding), MultisampledTexture: false,
                     DepthTexture: false, SampleType: SampleType(binding));
 
             case ShaderBindingKind.Sampler:
@@ -110,9 +110,9 @@ public static class ShaderBindingLayout
     private static RhiTextureSampleType SampleType(ShaderBinding binding) => binding.SampleType switch
     {
         ShaderSampleType.Float => RhiTextureSampleType.Float,
-        ShaderSampleType.UnsignedInt => RhiTextureSampleType.UnsignedInt,
-        ShaderSampleType.SignedInt => RhiTextureSampleType.SignedInt,
-        _ => RhiTextureSampleType.Opaque
+        ShaderSampleType.UnsignedInt => RhiTextureSampleType.Uint,
+        ShaderSampleType.SignedInt => RhiTextureSampleType.Sint,
+        _ => RhiTextureSampleType.Float
     };
 
     private static RhiStorageAccess Access(ShaderBinding binding)
@@ -127,10 +127,10 @@ public static class ShaderBindingLayout
 
     private static RhiTextureViewDimension Dimension(ShaderBinding binding) => (binding.Dimensions, binding.Arrayed) switch
     {
-        (2, true) => RhiTextureViewDimension.Array2D,
-        (2, _) => RhiTextureViewDimension.Dim2D,
-        (3, _) => RhiTextureViewDimension.Dim3D,
-        _ => RhiTextureViewDimension.Dim2D
+        (2, true) => RhiTextureViewDimension.Texture2DArray,
+        (2, _) => RhiTextureViewDimension.Texture2D,
+        (3, _) => RhiTextureViewDimension.Texture3D,
+        _ => RhiTextureViewDimension.Texture2D
     };
 
     private static RhiTextureFormat StorageFormat(ShaderBinding binding) => binding.StorageFormat switch
@@ -139,7 +139,7 @@ public static class ShaderBindingLayout
         ShaderStorageFormat.Rgba32Float => RhiTextureFormat.Rgba32Float,
         ShaderStorageFormat.R16Float => RhiTextureFormat.R16Float,
         ShaderStorageFormat.R32Float => RhiTextureFormat.R32Float,
-        ShaderStorageFormat.R11G11B10Float => RhiTextureFormat.Rg11B10Float,
+        ShaderStorageFormat.R11G11B10Float => RhiTextureFormat.Rg11B10Ufloat,
         ShaderStorageFormat.Rgba16Float => RhiTextureFormat.Rgba16Float,
         ShaderStorageFormat.Rgba8Snorm => RhiTextureFormat.Rgba8Snorm,
         _ => throw new NotSupportedException(

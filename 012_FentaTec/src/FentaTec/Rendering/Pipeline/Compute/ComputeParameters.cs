@@ -26,7 +26,7 @@ public sealed class ComputeParameters : IDisposable
         _buffers = new IRhiBuffer[framesInFlight];
         for (var i = 0; i < framesInFlight; i++)
             _buffers[i] = device.CreateBuffer(new RhiBufferDescriptor(
-                (ulong)sizeInBytes, RhiBufferUsage.UniformBuffer | RhiBufferUsage.CopyDst, $"{label}.params{i}"));
+                (ulong)sizeInBytes, RhiBufferUsage.Uniform | RhiBufferUsage.CopyDestination, $"{label}.params{i}"));
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ internal sealed class ObjectVelocityPass : IDisposable
             [new RhiColorTargetState(velocity, null, RhiColorWrite.Red | RhiColorWrite.Green)],
             new RhiDepthStencilState(SceneTargetSet.FormatOf(SceneTargetId.Depth), false, RhiCompare.LessEqual, DepthBias, 0f),
             new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList, RhiCullMode.Back, RhiFrontFace.CounterClockwise),
-            debugLabel: $"ObjectVelocity-{velocity}"));
+            Label: $"ObjectVelocity-{velocity}"));
         _pipelines[velocity] = pipeline;
         return pipeline;
     }
@@ -88,9 +88,9 @@ internal sealed class ObjectVelocityPass : IDisposable
         // is read-only and only used for testing.
         using var pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(
             [new RhiColorAttachment(scene.View(SceneTargetId.Velocity), RhiLoadOp.Load, RhiStoreOp.Store)],
-            new RhiDepthAttachment(scene.View(SceneTargetId.Depth), RhiLoadOp.Load, RhiStoreOp.Store, DepthValue: 0f, ReadOnly: true),
+            new RhiDepthAttachment(scene.View(SceneTargetId.Depth), RhiLoadOp.Load, RhiStoreOp.Store, DepthClearValue: 0f, DepthReadOnly: true),
             timestamps,
-            DebugLabel: "object-velocity"));
+            Label: "object-velocity"));
         pass.SetPipeline(PipelineFor(scene.View(SceneTargetId.Velocity).Texture.Format));
         pass.SetScissor(0, 0, scene.Width, scene.Height);
         // Push data is 32 floats, exactly PushDataBytes (128): floats 0..15 hold the current

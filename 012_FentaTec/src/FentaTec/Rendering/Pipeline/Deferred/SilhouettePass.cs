@@ -92,8 +92,8 @@ internal sealed class SilhouettePass : IDisposable
             new RhiShaderStage(_maskModule, maskReflection.EntryPointFor(ShaderStage.Fragment).Name),
             OutlinePipelineCache.VertexLayouts(),
             new[] { new RhiColorTargetState(MaskFormat, new RhiBlendState(maxAll, maxAll), RhiColorWrite.All) },
-            new RhiPrimitiveState(topology: RhiPrimitiveTopology.TriangleList, cull: RhiCullMode.None),
-            label: "silhouette.mask"));
+            new RhiPrimitiveState(Topology: RhiPrimitiveTopology.TriangleList, CullMode: RhiCullMode.None),
+            Label: "silhouette.mask"));
 
         // Composite (module 70): one bind arrangement feeding the per-format pipelines.
         ShaderReflection compositeReflection = ShaderCatalog.GetReflection(ShaderModuleId.SilhouetteComposite);
@@ -190,7 +190,7 @@ internal sealed class SilhouettePass : IDisposable
         }
 
         // The source factor is One, so the composite writes premultiplied colour over the scene.
-        RhiBlendComponent over = new(RhiBlendFactor.One, RhiBlendFactor.OneMinusSrcAlpha, RhiBlendOperation.Add);
+        RhiBlendComponent over = new(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add);
         // The alpha component keeps the destination alpha exactly as it was.
         RhiBlendComponent alpha = new(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add);
         composite = new FullscreenPipeline(
@@ -219,7 +219,7 @@ internal sealed class SilhouettePass : IDisposable
         }
 
         _mask = _device.CreateTexture(new RhiTextureDescriptor(
-            width, height, MaskFormat, RhiTextureUsage.TextureBinding | RhiTextureUsage.RenderAttachment, "silhouette.mask"));
+            width, height, MaskFormat, RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget, "silhouette.mask"));
         return _mask;
     }
 }

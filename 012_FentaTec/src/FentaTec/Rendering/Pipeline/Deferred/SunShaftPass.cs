@@ -206,5 +206,5 @@ public sealed class SunShaftPass : IDisposable
 
     private IRhiTexture Create(string label) => _device.CreateTexture(new RhiTextureDescriptor(
         Math.Max(_width, 1), Math.Max(_height, 1), Format,
-        RhiTextureUsage.StorageBinding | RhiTextureUsage.Sampled, label: label));
+        RhiTextureUsage.Storage | RhiTextureUsage.Sampled, Label: label));
 }

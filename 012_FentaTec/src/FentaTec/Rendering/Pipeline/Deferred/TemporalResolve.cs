@@ -252,7 +252,7 @@ public sealed class TemporalResolve : IDisposable
     {
         Span<float> p = stackalloc float[12];
         // Both relaxed-rejection flags are always true here.
-        TemporalParameters.WriteThinGeometry(p, state, settings, thinGeometryRelaxedRejection: true, relaxedRejection: true);
+        TemporalParameters.WriteThinGeometry(p, state, settings, hasRejection: true, hasVelocity: true);
         _thinGeometry.Bind("uDepth", targets.View(SceneTargetId.Depth));
         _thinGeometry.Bind("uRejection", targets.View(SceneTargetId.HistoryRejection));
         _thinGeometry.Bind("uRelaxed", targets.View(SceneTargetId.ThinRelaxedRejection));
@@ -265,7 +265,7 @@ public sealed class TemporalResolve : IDisposable
     void RejectShading(IRhiComputePassEncoder pass, SceneTargetSet targets, in TemporalFrameState state, in TemporalResolveSettings settings, int frame, int width, int height)
     {
         Span<float> p = stackalloc float[8];
-        TemporalParameters.WriteRejectShading(p, state, settings, relaxedRejection: true);
+        TemporalParameters.WriteRejectShading(p, state, settings, hasParallax: true);
         _rejectShading.Bind("uCurrent", targets.View(SceneTargetId.Lit));
         _rejectShading.Bind("uDilatedVelocity", targets.View(SceneTargetId.DilatedVelocity));
         _rejectShading.Bind("uPrevGuide", targets.PreviousView(SceneTargetId.Guide));
@@ -293,7 +293,7 @@ public sealed class TemporalResolve : IDisposable
     void SpatialAntiAliasing(IRhiComputePassEncoder pass, SceneTargetSet targets, in TemporalFrameState state, in TemporalResolveSettings settings, int frame, int width, int height)
     {
         Span<float> p = stackalloc float[8];
-        TemporalParameters.WriteSpatialAntiAliasing(p, state, settings, spatialAntiAliasing: true);
+        TemporalParameters.WriteSpatialAntiAliasing(p, state, settings, hasRejection: true);
         _spatialAntiAliasing.Bind("uInput", targets.View(SceneTargetId.Lit));
         _spatialAntiAliasing.Bind("uRejection", targets.View(SceneTargetId.ShadingRejection));
         _spatialAntiAliasing.Bind("uOffset", targets.View(SceneTargetId.SpatialAntiAliasing));

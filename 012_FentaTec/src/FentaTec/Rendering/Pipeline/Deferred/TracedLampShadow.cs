@@ -52,7 +52,7 @@ public sealed class TracedLampShadow : IDisposable
 
         // One sampler serves both filters; clamped addressing because UVs land at the boundary.
         _sampler = device.CreateSampler(new RhiSamplerDescriptor(
-            RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear, RhiAddressMode.Clamp, RhiAddressMode.Clamp, RhiAddressMode.Clamp, Label: "lampshadow"));
+            RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, Label: "lampshadow"));
     }
 
     /// <summary>The current filtered (or raw) view, for the renderer to bind;
@@ -85,7 +85,7 @@ public sealed class TracedLampShadow : IDisposable
         Release();
         _width = width;
         _height = height;
-        var usage = RhiTextureUsage.Sampled | RhiTextureUsage.Storage | RhiTextureUsage.ColorAttachment;
+        var usage = RhiTextureUsage.Sampled | RhiTextureUsage.Storage | RhiTextureUsage.RenderTarget;
         _raw = Create(RhiTextureFormat.Rgba16Float, usage, "lampshadow.raw");
         _filtered = Create(RhiTextureFormat.Rgba16Float, usage, "lampshadow.filtered");
         for (int i = 0; i < _accumulated.Length; i++)

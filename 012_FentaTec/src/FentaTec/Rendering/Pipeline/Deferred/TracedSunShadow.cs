@@ -64,17 +64,17 @@ public sealed class TracedSunShadow : IDisposable
         _trace = new ComputePass(device, ShaderModuleId.SunShadowTrace, "sunshadow.trace");
         _denoise = new ComputePass(device, ShaderModuleId.SunShadowDenoise, "sunshadow.denoise");
         _accumulate = new ComputePass(device, ShaderModuleId.SunShadowAccumulate, "sunshadow.accumulate");
-        _traceParameters = new ComputeParameters(device, SunShadowParameters.SizeInBytes, framesInFlight,
+        _traceParameters = new ComputeParameters(device, SunShadowParameters.TraceFloats * sizeof(float), framesInFlight,
             "sunshadow.trace");
-        _denoiseParameters = new ComputeParameters(device, SunShadowParameters.DenoiseSizeInBytes, framesInFlight,
+        _denoiseParameters = new ComputeParameters(device, SunShadowParameters.DenoiseFloats * sizeof(float), framesInFlight,
             "sunshadow.denoise");
         _accumulateParameters = new ComputeParameters(device,
-            SunShadowParameters.AccumulateSizeInBytes, framesInFlight, "sunshadow.accumulate");
+            SunShadowParameters.AccumulateFloats * sizeof(float), framesInFlight, "sunshadow.accumulate");
 
         _sampler = device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
-            LodMinClamp: 0f, LodMaxClamp: 1000f, Label: "sunshadow"));
+            LodMin: 0f, LodMax: 1000f, Label: "sunshadow"));
     }
 
     /// <summary>The mask, or <see langword="null"/> before the textures have been created.</summary>
@@ -101,14 +101,14 @@ public sealed class TracedSunShadow : IDisposable
         _height = height;
 
         _raw = Create(RhiTextureFormat.R16Float,
-            RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding, "sunshadow.raw");
+            RhiTextureUsage.Storage | RhiTextureUsage.Sampled, "sunshadow.raw");
         _mask = Create(RhiTextureFormat.R8Unorm,
-            RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding, "sunshadow.mask");
+            RhiTextureUsage.Storage | RhiTextureUsage.Sampled, "sunshadow.mask");
         // Histories also carry RenderAttachment because ClearNew clears them through a render pass
         // load op.
         for (var i = 0; i < _histories.Length; i++)
             _histories[i] = Create(RhiTextureFormat.Rgba16Float,
-                RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding | RhiTextureUsage.RenderAttachment,
+                RhiTextureUsage.Storage | RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget,
                 $"sunshadow.history.{i}");
 
         // New textures hold undefined contents until ClearNew runs on the next encoder.

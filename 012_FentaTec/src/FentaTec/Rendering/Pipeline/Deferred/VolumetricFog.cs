@@ -13,6 +13,12 @@ namespace FentaTec.Rendering.Pipeline.Deferred;
 /// </remarks>
 public sealed class VolumetricFog : IDisposable
 {
+    /// <summary>
+    /// The lamp-map block's length in floats: the field uniforms, then the lamp maps' matrices,
+    /// depths and slots, as the device writes them.
+    /// </summary>
+    public const int LampMapBlockFloats = 4504;
+
     private readonly IRhiDevice _device;
     private readonly RetiredResources _retired;
     private readonly ComputePass _scatter;
@@ -24,7 +30,7 @@ public sealed class VolumetricFog : IDisposable
     private readonly ComputePass _integrate;
     private readonly ComputeParameters _parameters;
     private readonly ComputeParameters _lampMapParameters;
-    private readonly float[] _noLampMaps;
+    private readonly float[] _noLampMaps = new float[LampMapBlockFloats];
     private readonly IRhiSampler _sampler;
     private readonly StandInTextures _standIns;
     private readonly IRhiTexture?[] _scattering = new IRhiTexture?[2];
@@ -49,13 +55,13 @@ public sealed class VolumetricFog : IDisposable
         _retired = retired;
         _scatter = new ComputePass(device, ShaderModuleId.FogScatter, "fog.scatter");
         _integrate = new ComputePass(device, ShaderModuleId.FogIntegrate, "fog.integrate");
-        _parameters = new ComputeParameters(device, VolumetricFogParameters.SizeInBytes, framesInFlight, "fog");
-        _lampMapParameters = new ComputeParameters(device, VolumetricFogParameters.LampMapBlockSizeInBytes,
+        _parameters = new ComputeParameters(device, VolumetricFogParameters.Floats * sizeof(float), framesInFlight, "fog");
+        _lampMapParameters = new ComputeParameters(device, LampMapBlockFloats * sizeof(float),
             framesInFlight, "fog.lampmaps");
         _sampler = device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
-            LodMinClamp: 0f, LodMaxClamp: 1000f, Label: "fog"));
+            LodMin: 0f, LodMax: 1000f, Label: "fog"));
         _standIns = new StandInTextures(device, "fog.standin");
     }
 
@@ -115,7 +121,7 @@ public sealed class VolumetricFog : IDisposable
         // The other half of the pair holds last frame's scattering, read as history through the
         // sampler.
         var history = _scattering[_current ^ 1]!;
-        Span<float> block = stackalloc float[VolumetricFogParameters.SizeInFloats];
+        Span<float> block = stackalloc float[VolumetricFogParameters.Floats];
         Slices = VolumetricFogParameters.Write(block, in fog, in camera, _grid, cascadeMatrices, cascadeSplits,
             cascadeCount, in shelter, _frameIndex, _hasHistory);
         // The same constant buffer feeds both scatter and integrate, so it is staged once per
@@ -145,7 +151,7 @@ public sealed class VolumetricFog : IDisposable
         else
         {
             var lampMapped = lampMaps is not null
-                && lampMapBlock.Length == VolumetricFogParameters.LampMapBlockSizeInFloats;
+                && lampMapBlock.Length == LampMapBlockFloats;
             scatter.Bind("uFogLampMaps", lampMapped ? lampMaps! : StandIn(scatter, "uFogLampMaps"));
             scatter.Bind("uFogLampMapParams", _lampMapParameters.Write<float>(frameInFlight,
                 lampMapped ? lampMapBlock.Span : (ReadOnlySpan<float>)_noLampMaps));
@@ -190,8 +196,8 @@ public sealed class VolumetricFog : IDisposable
 
     private IRhiTexture CreateVolume(string label) => _device.CreateTexture(new RhiTextureDescriptor(
         _grid.X, _grid.Y, RhiTextureFormat.Rgba16Float,
-        RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding,
-        DepthOrArrayLayers: _grid.Z, ViewDimension: RhiTextureViewDimension.Dim3D, Label: label));
+        RhiTextureUsage.Storage | RhiTextureUsage.Sampled,
+        DepthOrArrayLayers: _grid.Z, Dimension: RhiTextureViewDimension.Texture3D, Label: label));
 
     private void Release()
     {

@@ -192,7 +192,7 @@ public sealed class BackdropBlurPass : IDisposable
         width,
         height,
         Format,
-        RhiTextureUsage.StorageBinding | RhiTextureUsage.TextureBinding,
+        RhiTextureUsage.Storage | RhiTextureUsage.Sampled,
         Label: label));
 
     private void ReleasePyramid(bool retire)

@@ -118,7 +118,7 @@ public sealed partial class Sprite2DPass : IDisposable
         {
             set = _text ??= new SpritePipelineSet(
                 _device, ShaderModuleId.Sdf, TextureLayout, _targetFormat,
-                [BlendMode.None, BlendMode.Alpha, BlendMode.Additive],
+                [BlendMode.Opaque, BlendMode.AlphaBlend, BlendMode.Additive],
                 _depthFormat, intoLayer: false);
         }
         else if (_layerText is { } composing)
@@ -129,7 +129,7 @@ public sealed partial class Sprite2DPass : IDisposable
         {
             // Built on the first text draw into the layer and reused after that; it uses the same
             // three blend modes as the backbuffer set.
-            set = _layerText = new SpritePipelineSet(_device, ShaderModuleId.Sdf, TextureLayout, _targetFormat, [BlendMode.None, BlendMode.Alpha, BlendMode.Additive], _depthFormat, true);
+            set = _layerText = new SpritePipelineSet(_device, ShaderModuleId.Sdf, TextureLayout, _targetFormat, [BlendMode.Opaque, BlendMode.AlphaBlend, BlendMode.Additive], _depthFormat, true);
         }
 
         pass.SetPipeline(set.ForBlend(blend));
@@ -231,7 +231,7 @@ public sealed partial class Sprite2DPass : IDisposable
         // Buffers are bound again for every draw because another pass may have changed the
         // encoder's bindings in between.
         pass.SetVertexBuffer(0, _geometry.VertexBuffer(_frame));
-        pass.SetIndexBuffer(_geometry.IndexBuffer(_frame), RhiIndexFormat.UInt16);
+        pass.SetIndexBuffer(_geometry.IndexBuffer(_frame), RhiIndexFormat.Uint16);
         pass.DrawIndexed(
             indexCount: indices.Length, instanceCount: 1, firstIndex: firstIndex, baseVertex: baseVertex);
     }

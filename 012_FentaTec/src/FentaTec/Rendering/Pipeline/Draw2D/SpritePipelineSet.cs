@@ -42,7 +42,7 @@ public sealed class SpritePipelineSet : IDisposable
         // empty slice.
         PushDataBytes = reflection.PushBlock?.Size ?? 0;
 
-        Module = device.CreateShaderModule(new RhiShaderModuleDescriptor(module, label: module.ToString()));
+        Module = device.CreateShaderModule(new RhiShaderModuleDescriptor(module, Label: module.ToString()));
         Layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor(
             BindGroupLayouts: [textureLayout],
             PushDataBytes: PushDataBytes,
@@ -67,7 +67,7 @@ public sealed class SpritePipelineSet : IDisposable
                 Layout: Layout,
                 Vertex: vertex,
                 Fragment: fragment,
-                VertexLayouts: [SpriteVertexLayout.Layout()],
+                VertexBuffers: [SpriteVertexLayout.Layout()],
                 ColorTargets:
                 [
                     new RhiColorTargetState(
@@ -78,7 +78,7 @@ public sealed class SpritePipelineSet : IDisposable
                 // be told not to test or write depth.
                 DepthStencil: depthFormat == RhiTextureFormat.Undefined
                     ? null
-                    : new RhiDepthStencilState(depthFormat, DepthWriteEnabled: false, RhiCompare.Always),
+                    : new RhiDepthStencilState(depthFormat, DepthWrite: false, RhiCompare.Always),
                 Primitive: new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList, RhiCullMode.None),
                 Label: $"{module}-{blends[i]}"));
         }
@@ -116,8 +116,8 @@ public sealed class SpritePipelineSet : IDisposable
     public static RhiBlendState? BlendFor(BlendMode blend) => blend switch
     {
         // No blending: the fragment replaces what is underneath.
-        BlendMode.None => null,
-        BlendMode.Alpha => new RhiBlendState(
+        BlendMode.Opaque => null,
+        BlendMode.AlphaBlend => new RhiBlendState(
             RhiBlendComponent.AlphaBlend,
             new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add)),
         // Colour is added weighted by the source's alpha; alpha is added outright.
@@ -129,7 +129,7 @@ public sealed class SpritePipelineSet : IDisposable
             new RhiBlendComponent(RhiBlendFactor.Destination, RhiBlendFactor.Source, RhiBlendOperation.Add),
             new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add)),
         // dst = src * dst; the target's alpha is kept.
-        BlendMode.Multiply => new RhiBlendState(
+        BlendMode.Modulate => new RhiBlendState(
             new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.Source, RhiBlendOperation.Add),
             new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add)),
         _ => throw new ArgumentOutOfRangeException(nameof(blend), blend,
@@ -177,10 +177,10 @@ public static class SpriteVertexLayout
     public static RhiVertexBufferLayout Layout() => new(
         Stride: Vertex2D.Size,
         StepMode: RhiVertexStepMode.Vertex,
-        Elements:
+        Attributes:
         [
-            new RhiVertexElement(AttributeLocation: 0, RhiVertexFormat.Float32x2, Offset: 0),
-            new RhiVertexElement(AttributeLocation: 1, RhiVertexFormat.Float32x2, Offset: 8),
-            new RhiVertexElement(AttributeLocation: 2, RhiVertexFormat.UnormR8G8B8A8, Offset: 16),
+            new RhiVertexElement(Location: 0, RhiVertexFormat.Float32x2, Offset: 0),
+            new RhiVertexElement(Location: 1, RhiVertexFormat.Float32x2, Offset: 8),
+            new RhiVertexElement(Location: 2, RhiVertexFormat.Unorm8x4, Offset: 16),
         ]);
 }

@@ -92,7 +92,7 @@ public sealed class TextureBindGroupCache : IDisposable
         return device.CreateBindGroupLayout(new RhiBindGroupLayoutDescriptor(
             new[]
             {
-                new RhiBindGroupLayoutEntry(0, RhiBindingType.Texture, RhiShaderStages.Fragment),
+                new RhiBindGroupLayoutEntry(0, RhiBindingType.SampledTexture, RhiShaderStages.Fragment),
                 new RhiBindGroupLayoutEntry(1, RhiBindingType.Sampler, RhiShaderStages.Fragment),
             },
             label));

@@ -78,7 +78,7 @@ public sealed class BlastVolumePipelineCache : IDisposable
             GlassPipelineCache.VertexLayouts(),
             new[] { new RhiColorTargetState(targetFormat, blend) },
             new RhiDepthStencilState(depthFormat, false, RhiCompare.Always),
-            label: "BlastVolume"));
+            Label: "BlastVolume"));
     }
 
     public ShaderReflection Reflection { get; }

@@ -66,8 +66,8 @@ public sealed class CardPipeline : IDisposable
                     })),
             CardPipeline.VertexLayouts(),
             targetFormats.Select(format => new RhiColorTargetState(format)).ToList(),
-            new RhiDepthStencilState(depthFormat, depthWriteEnabled: true, RhiCompare.LessEqual),
-            label: "Card"));
+            new RhiDepthStencilState(depthFormat, DepthWrite: true, RhiCompare.LessEqual),
+            Label: "Card"));
     }
 
     public IRhiShaderModule Module { get; }

@@ -76,8 +76,8 @@ public sealed class GBufferPipelineCache : IDisposable
 
         Layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor(
             [materialLayout, surfaceLayout],
-            PushConstantBytes: PushDataBytes,
-            PushConstantVisibility: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
+            PushDataBytes: PushDataBytes,
+            PushDataVisibility: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
             Label: "GBuffer"));
     }
 
@@ -147,8 +147,8 @@ public sealed class GBufferPipelineCache : IDisposable
         // destination), and alpha is also masked off the write.
         var blendState = new RhiBlendState(
             new RhiBlendComponent(
-                modulate ? RhiBlendFactor.Dst : RhiBlendFactor.One,
-                modulate ? RhiBlendFactor.Src : RhiBlendFactor.One,
+                modulate ? RhiBlendFactor.Destination : RhiBlendFactor.One,
+                modulate ? RhiBlendFactor.Source : RhiBlendFactor.One,
                 RhiBlendOperation.Add),
             new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add));
 

@@ -134,7 +134,7 @@ public sealed class GlassPipelineCache : IDisposable
         RhiBlendState? blend = _frontLayer
             ? null
             : new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSrcAlpha, RhiBlendOperation.Add),
+                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add));
 
         // The front layer tests Greater and writes depth, so it keeps only the nearest glass

@@ -88,8 +88,8 @@ internal sealed class IndirectDrawRing : IDisposable
             // grows it to 40000; the first grow is never below 8192.
             slot.Capacity = Math.Max(Math.Max(InitialRecords, slot.Capacity * 2), draws.Length);
             slot.Buffer = _device.CreateBuffer(new RhiBufferDescriptor(
-                (ulong)slot.Capacity * RhiDrawIndexedArguments.SizeInBytes,
-                RhiBufferUsage.Indirect | RhiBufferUsage.CopyDst,
+                (ulong)slot.Capacity * RhiDrawIndexedArguments.Size,
+                RhiBufferUsage.Indirect | RhiBufferUsage.CopyDestination,
                 "indirect draw arguments"));
             // Writing restarts at offset zero in the new buffer; records already written to the
             // old one stay there for the draws that reference it.
@@ -97,7 +97,7 @@ internal sealed class IndirectDrawRing : IDisposable
         }
 
         // Offsets are in bytes: the 100th record starts at 100 times the record size.
-        var offset = (ulong)slot.Used * RhiDrawIndexedArguments.SizeInBytes;
+        var offset = (ulong)slot.Used * RhiDrawIndexedArguments.Size;
 
         _device.WriteBuffer(slot.Buffer, offset, MemoryMarshal.AsBytes(draws));
         slot.Used += draws.Length;

@@ -214,7 +214,7 @@ public int DrawRanges(IRhiRenderPassEncoder pass, IRhiRenderPipeline pipeline,
         pass.SetVertexBuffer(0, call.Mesh.VertexBuffer);
         // Slot 1 carries the previous vertex buffer alongside the current one in slot 0.
         pass.SetVertexBuffer(1, call.Mesh.PreviousVertexBuffer);
-        pass.SetIndexBuffer(call.Mesh.IndexBuffer, RhiIndexFormat.U32);
+        pass.SetIndexBuffer(call.Mesh.IndexBuffer, RhiIndexFormat.Uint32);
         // Called only after every bind succeeds, so a dropped draw never marks the pose slots for
         // this frame.
         call.Mesh.MarkPoseSlotsBound(frameCounter);

@@ -99,7 +99,7 @@ public sealed class Mesh3DPipelineCache : IDisposable
             new Dictionary<int, RhiConstant> { [5] = RhiConstant.Of(0f) }).Count > 0;
         _vertexEntryPoint = _reflection.EntryPointFor(ShaderStage.Vertex).Name;
         _fragmentEntryPoint = _reflection.EntryPointFor(ShaderStage.Fragment).Name;
-        RhiShaderModuleDescriptor moduleDescriptor = new(module, label: _label);
+        RhiShaderModuleDescriptor moduleDescriptor = new(module, Label: _label);
         _module = device.CreateShaderModule(ref moduleDescriptor);
         MaterialLayout = materialLayout;
         CubeLayout = cubeLayout;
@@ -259,7 +259,7 @@ public sealed class Mesh3DPipelineCache : IDisposable
             // giving three texture-sampler pairs.
             entries.Add(new RhiBindGroupLayoutEntry(
                 binding,
-                binding % 2 == 0 ? RhiBindingType.Texture : RhiBindingType.Sampler,
+                binding % 2 == 0 ? RhiBindingType.SampledTexture : RhiBindingType.Sampler,
                 RhiShaderStages.Fragment));
         }
 
@@ -277,8 +277,8 @@ public sealed class Mesh3DPipelineCache : IDisposable
             new RhiBindGroupLayoutDescriptor(
                 new RhiBindGroupLayoutEntry[]
                 {
-                    new(0, RhiBindingType.Texture, RhiShaderStages.Fragment,
-                        viewDimension: RhiTextureViewDimension.Cube),
+                    new(0, RhiBindingType.SampledTexture, RhiShaderStages.Fragment,
+                        ViewDimension: RhiTextureViewDimension.Cube),
                     new(1, RhiBindingType.Sampler, RhiShaderStages.Fragment),
                 },
                 "mesh3d-cube"));
@@ -288,8 +288,8 @@ public sealed class Mesh3DPipelineCache : IDisposable
     public static RhiDepthStencilState? DepthStateFor(DepthState state, RhiTextureFormat format)
     {
         // Depth testing uses GreaterEqual, so nearer fragments carry larger depth values;
-        // DepthState.None still returns a state, with Always and no write, rather than null.
-        return state == DepthState.None
+        // DepthState.Disabled still returns a state, with Always and no write, rather than null.
+        return state == DepthState.Disabled
             ? new RhiDepthStencilState(format, false, RhiCompare.Always)
             : new RhiDepthStencilState(format, state == DepthState.TestAndWrite, RhiCompare.GreaterEqual);
     }
@@ -301,26 +301,26 @@ public sealed class Mesh3DPipelineCache : IDisposable
     {
         return blend switch
         {
-            BlendMode.Replace => null,
-            BlendMode.Alpha => new RhiBlendState(
+            BlendMode.Opaque => null,
+            BlendMode.AlphaBlend => new RhiBlendState(
                 RhiBlendComponent.AlphaBlend,
-                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSrcAlpha, RhiBlendOperation.Add)),
-            BlendMode.Add => new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.SrcAlpha, RhiBlendFactor.One, RhiBlendOperation.Add),
+                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add)),
+            BlendMode.Additive => new RhiBlendState(
+                new RhiBlendComponent(RhiBlendFactor.SourceAlpha, RhiBlendFactor.One, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add)),
-            BlendMode.Modulate => new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.Dst, RhiBlendFactor.Src, RhiBlendOperation.Add),
+            BlendMode.Modulate2X => new RhiBlendState(
+                new RhiBlendComponent(RhiBlendFactor.Destination, RhiBlendFactor.Source, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add)),
             BlendMode.Darken => new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.SrcAlpha, RhiBlendOperation.Add),
-                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.SrcAlpha, RhiBlendOperation.Add)),
-            BlendMode.Decal => new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.Src, RhiBlendOperation.Add),
+                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.SourceAlpha, RhiBlendOperation.Add),
+                new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.SourceAlpha, RhiBlendOperation.Add)),
+            BlendMode.Modulate => new RhiBlendState(
+                new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.Source, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add)),
-            BlendMode.Prelit => new RhiBlendState(
-                new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.OneMinusSrc, RhiBlendOperation.Add),
+            BlendMode.SourcePlusAttenuatedDestination => new RhiBlendState(
+                new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.OneMinusSource, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.Zero, RhiBlendFactor.One, RhiBlendOperation.Add)),
-            BlendMode.Accumulate => new RhiBlendState(
+            BlendMode.AddColour => new RhiBlendState(
                 new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add),
                 new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add)),
             _ => throw new ArgumentOutOfRangeException(
@@ -333,8 +333,8 @@ public sealed class Mesh3DPipelineCache : IDisposable
     {
         return mode switch
         {
-            CullMode.Back => RhiCullMode.Back,
-            CullMode.Front => RhiCullMode.Front,
+            CullMode.Clockwise => RhiCullMode.Back,
+            CullMode.CounterClockwise => RhiCullMode.Front,
             _ => RhiCullMode.None
         };
     }
@@ -390,7 +390,7 @@ public sealed class Mesh3DPipelineCache : IDisposable
                     RhiPrimitiveTopology.TriangleList,
                     CullFor(key.Cull),
                     RhiFrontFace.CounterClockwise),
-                label: _label +
+                Label: _label +
                        "-" + key.Depth +
                        "-" + key.Cull +
                        "-" + key.Blend +

@@ -34,10 +34,10 @@ public sealed class ModePointPipelineCache : IDisposable
         // 28 floats of push data give 28 * 4 = 112 bytes, visible to both the vertex and the
         // fragment stage.
         Layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor(
-            bindGroupLayouts: [materialLayout],
-            pushDataBytes: PushDataFloats * sizeof(float),
-            pushDataStages: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
-            label: "ModePoint"));
+            BindGroupLayouts: [materialLayout],
+            PushDataBytes: PushDataFloats * sizeof(float),
+            PushDataVisibility: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
+            Label: "ModePoint"));
 
         IReadOnlyDictionary<int, RhiConstant> vertexConstants = ShaderConstants.Declared(
             reflection,
@@ -57,7 +57,7 @@ public sealed class ModePointPipelineCache : IDisposable
         var blend = new RhiBlendState(
             new RhiBlendComponent(
                 RhiBlendFactor.One,
-                RhiBlendFactor.OneMinusSrcAlpha,
+                RhiBlendFactor.OneMinusSourceAlpha,
                 RhiBlendOperation.Add),
             new RhiBlendComponent(
                 RhiBlendFactor.One,

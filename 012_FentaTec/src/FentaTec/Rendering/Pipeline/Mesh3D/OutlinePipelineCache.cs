@@ -39,10 +39,10 @@ public sealed class OutlinePipelineCache : IDisposable
             "Outline"));
 
         _layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor(
-            bindGroupLayouts: Array.Empty<IRhiBindGroupLayout>(),
-            pushDataBytes: PushDataBytes,
-            pushDataStages: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
-            label: "Outline"));
+            BindGroupLayouts: Array.Empty<IRhiBindGroupLayout>(),
+            PushDataBytes: PushDataBytes,
+            PushDataVisibility: RhiShaderStages.Vertex | RhiShaderStages.Fragment,
+            Label: "Outline"));
     }
 
     public IRhiRenderPipeline For(
@@ -72,7 +72,7 @@ public sealed class OutlinePipelineCache : IDisposable
         return
         [
             new RhiVertexBufferLayout(
-                ArrayStride: 48,
+                Stride: 48,
                 StepMode: RhiVertexStepMode.Vertex,
                 Attributes:
                 [
@@ -80,7 +80,7 @@ public sealed class OutlinePipelineCache : IDisposable
                     new RhiVertexElement(1, RhiVertexFormat.Float32x3, 12),
                 ]),
             new RhiVertexBufferLayout(
-                ArrayStride: 48,
+                Stride: 48,
                 StepMode: RhiVertexStepMode.Vertex,
                 Attributes:
                 [
@@ -130,15 +130,15 @@ public sealed class OutlinePipelineCache : IDisposable
         // constants.
         return _device.CreateRenderPipeline(new RhiRenderPipelineDescriptor(
             Layout: _layout,
-            VertexShader: new RhiShaderStage(
+            Vertex: new RhiShaderStage(
                 _module,
                 _reflection.EntryPointFor(ShaderStage.Vertex).Name,
                 ShaderConstants.Declared(_reflection, Mesh3DConstants.TargetConstants)),
-            FragmentShader: new RhiShaderStage(
+            Fragment: new RhiShaderStage(
                 _module,
                 _reflection.EntryPointFor(ShaderStage.Fragment).Name,
                 null),
-            VertexLayouts: VertexLayouts(),
+            VertexBuffers: VertexLayouts(),
             ColorTargets:
             [
                 new RhiColorTargetState(
@@ -148,11 +148,11 @@ public sealed class OutlinePipelineCache : IDisposable
             ],
             DepthStencil: new RhiDepthStencilState(
                 depth,
-                DepthWriteEnabled: mask,
+                DepthWrite: mask,
                 DepthCompare: mask ? RhiCompare.Always : RhiCompare.LessEqual),
             Primitive: new RhiPrimitiveState(
                 RhiPrimitiveTopology.TriangleList,
-                Cull: pass switch
+                CullMode: pass switch
                 {
                     OutlinePass.ShellCullBack => RhiCullMode.Back,
                     OutlinePass.ShellCullFront => RhiCullMode.Front,

@@ -108,8 +108,8 @@ public sealed class RainPipelineCache : IDisposable
         // The depth test still runs against the depth buffer, but with depth writes disabled
         // overlapping rain surfaces never hide each other.
         var depthStencil = new RhiDepthStencilState(
-            DepthFormat: _depthFormat,
-            DepthWriteEnabled: false,
+            Format: _depthFormat,
+            DepthWrite: false,
             DepthCompare: RhiCompare.GreaterEqual);
 
         // The vertex layouts come from the glass cache, so any change to that layout also changes

@@ -139,7 +139,7 @@ public sealed class ShadowPipelineCache : IDisposable
         // and LessEqual keeps the nearest occluder.
         var depthStencil = new RhiDepthStencilState(
             _depthFormat,
-            DepthWriteEnabled: true,
+            DepthWrite: true,
             DepthCompare: RhiCompare.LessEqual,
             DepthBiasConstant: DepthBiasConstant,
             DepthBiasSlopeScale: DepthBiasSlopeScale);

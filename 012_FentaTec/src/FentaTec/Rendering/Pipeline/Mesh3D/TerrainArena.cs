@@ -62,8 +62,8 @@ internal sealed class TerrainArena : IDisposable
     public static IRhiBindGroupLayout CreateLayout(IRhiDevice device) => device.CreateBindGroupLayout(
         new RhiBindGroupLayoutDescriptor(
         [
-            new RhiBindGroupLayoutEntry(0, RhiBindingType.StorageRead, RhiShaderStages.Vertex),
-            new RhiBindGroupLayoutEntry(1, RhiBindingType.StorageRead, RhiShaderStages.Vertex),
+            new RhiBindGroupLayoutEntry(0, RhiBindingType.ReadOnlyStorageBuffer, RhiShaderStages.Vertex),
+            new RhiBindGroupLayoutEntry(1, RhiBindingType.ReadOnlyStorageBuffer, RhiShaderStages.Vertex),
         ], "terrain-arena"));
 
     public int Add(ReadOnlySpan<Vertex3D> vertices, ReadOnlySpan<ushort> indices, ReadOnlySpan<TerrainArenaPart> parts)
@@ -207,9 +207,9 @@ internal sealed class TerrainArena : IDisposable
             Retire(_vertexBuffer);
             Retire(_chunkBuffer);
             _vertexBuffer = _device.CreateBuffer(new RhiBufferDescriptor(
-                vertexBytes, RhiBufferUsage.Vertex | RhiBufferUsage.CopyDst, "terrain-arena.vertices"));
+                vertexBytes, RhiBufferUsage.Vertex | RhiBufferUsage.CopyDestination, "terrain-arena.vertices"));
             _chunkBuffer = _device.CreateBuffer(new RhiBufferDescriptor(
-                (ulong)_chunkOf.Length * sizeof(uint), RhiBufferUsage.Vertex | RhiBufferUsage.CopyDst,
+                (ulong)_chunkOf.Length * sizeof(uint), RhiBufferUsage.Vertex | RhiBufferUsage.CopyDestination,
                 "terrain-arena.chunks"));
             // A new buffer starts empty, so every used vertex up to _vertexTop must be written
             // again, not just the dirty range.
@@ -232,7 +232,7 @@ internal sealed class TerrainArena : IDisposable
         {
             Retire(_recordOfBuffer);
             _recordOfBuffer = _device.CreateBuffer(new RhiBufferDescriptor(
-                recordOfBytes, RhiBufferUsage.Storage | RhiBufferUsage.CopyDst, "terrain-arena.record-of"));
+                recordOfBytes, RhiBufferUsage.Storage | RhiBufferUsage.CopyDestination, "terrain-arena.record-of"));
             groupDirty = true;
         }
         ulong recordBytes = (ulong)_records.Length * sizeof(float);
@@ -240,7 +240,7 @@ internal sealed class TerrainArena : IDisposable
         {
             Retire(_recordBuffer);
             _recordBuffer = _device.CreateBuffer(new RhiBufferDescriptor(
-                recordBytes, RhiBufferUsage.Storage | RhiBufferUsage.CopyDst, "terrain-arena.records"));
+                recordBytes, RhiBufferUsage.Storage | RhiBufferUsage.CopyDestination, "terrain-arena.records"));
             groupDirty = true;
         }
         // The whole slot range is written every frame, because Begin resets entries without
@@ -424,7 +424,7 @@ internal sealed class TerrainArena : IDisposable
                     else Buffer.Dispose();
                 }
                 Buffer = device.CreateBuffer(new RhiBufferDescriptor(
-                    bytes, RhiBufferUsage.Index | RhiBufferUsage.CopyDst, $"terrain-arena.bucket-{Key}"));
+                    bytes, RhiBufferUsage.Index | RhiBufferUsage.CopyDestination, $"terrain-arena.bucket-{Key}"));
                 _dirtyStart = 0;
                 _dirtyEnd = Count;
             }

@@ -30,7 +30,7 @@ public sealed class TracerPipelineCache : IDisposable
         _targetFormat = targetFormat;
         _depthFormat = depthFormat;
         Reflection = ShaderCatalog.GetReflection(ShaderModuleId.Tracer);
-        _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(ShaderModuleId.Tracer, label: "Tracer"));
+        _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(ShaderModuleId.Tracer, Label: "Tracer"));
         Layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor([materialLayout], PushDataBytes, RhiShaderStages.Vertex | RhiShaderStages.Fragment, "Tracer"));
     }
 
@@ -75,14 +75,14 @@ public sealed class TracerPipelineCache : IDisposable
 
         // FloorReference blends by source alpha over the target. Every other style adds its
         // colour, so overlapping tracers brighten.
-        RhiBlendComponent color = style == TracerStyle.FloorReference
+        RhiBlendComponent color = style == TracerStyle.Retail
             ? new RhiBlendComponent(RhiBlendFactor.SourceAlpha, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add)
             : new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add);
         // Alpha is always blended additively, whatever the style.
         RhiBlendState blend = new(color, new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add));
         // Depth is tested but never written, so tracers do not hide one another or geometry drawn
         // after them.
-        RhiDepthStencilState depth = new(_depthFormat, depthWriteEnabled: false, RhiCompare.GreaterEqual);
+        RhiDepthStencilState depth = new(_depthFormat, DepthWrite: false, RhiCompare.GreaterEqual);
         RhiRenderPipelineDescriptor descriptor = new(
             Layout,
             new RhiShaderStage(_module, Reflection.EntryPointFor(ShaderStage.Vertex).Name, vertex),

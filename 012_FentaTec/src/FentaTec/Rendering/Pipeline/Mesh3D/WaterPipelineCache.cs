@@ -39,7 +39,7 @@ public sealed class WaterPipelineCache : IDisposable
         _linearScene = linearScene;
         _retired = retired;
         _reflection = ShaderCatalog.GetReflection(ShaderModuleId.Water);
-        _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(ShaderModuleId.Water, label: "Water"));
+        _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(ShaderModuleId.Water, Label: "Water"));
         Layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor([materialLayout, cubeLayout], PushDataBytes, RhiShaderStages.Vertex | RhiShaderStages.Fragment, "Water"));
     }
 
@@ -116,14 +116,14 @@ public sealed class WaterPipelineCache : IDisposable
 
         // Above water culls back faces and below water culls front faces, so the surface viewed
         // from underneath draws its underside.
-        CullMode cull = key.IsAboveWater ? CullMode.Back : CullMode.Front;
+        CullMode cull = key.IsAboveWater ? CullMode.Clockwise : CullMode.CounterClockwise;
         RhiRenderPipelineDescriptor descriptor = new(
             Layout,
             new RhiShaderStage(_module, _reflection.EntryPointFor(ShaderStage.Vertex).Name, fragment),
             new RhiShaderStage(_module, _reflection.EntryPointFor(ShaderStage.Fragment).Name, fragment),
             Mesh3DPipelineCache.VertexLayouts(),
-            [new RhiColorTargetState(_targetFormat, Mesh3DPipelineCache.BlendFor(BlendMode.AlphaBlended))],
-            Mesh3DPipelineCache.DepthStateFor(DepthState.ReadWrite, _depthFormat),
+            [new RhiColorTargetState(_targetFormat, Mesh3DPipelineCache.BlendFor(BlendMode.AlphaBlend))],
+            Mesh3DPipelineCache.DepthStateFor(DepthState.TestAndWrite, _depthFormat),
             new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList, Mesh3DPipelineCache.CullFor(cull)),
             Label: "Water-" + (key.IsAboveWater ? "above" : "below"));
         return _device.CreateRenderPipeline(descriptor);

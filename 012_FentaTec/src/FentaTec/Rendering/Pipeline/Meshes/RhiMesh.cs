@@ -58,7 +58,7 @@ public sealed class RhiMesh : IDisposable
         _vertices = CreateVertexBuffer(device, vertexCapacity, label);
         _indexes = device.CreateBuffer(new RhiBufferDescriptor(
             (ulong)indexCount * sizeof(ushort),
-            RhiBufferUsage.Index | RhiBufferUsage.CopyDst,
+            RhiBufferUsage.Index | RhiBufferUsage.CopyDestination,
             label + ".indices"));
         if (!animated)
         {
@@ -287,7 +287,7 @@ public sealed class RhiMesh : IDisposable
     private static IRhiBuffer CreateVertexBuffer(IRhiDevice device, int capacity, string label)
         => device.CreateBuffer(new RhiBufferDescriptor(
             (ulong)capacity * 48,
-            RhiBufferUsage.Vertex | RhiBufferUsage.CopyDst,
+            RhiBufferUsage.Vertex | RhiBufferUsage.CopyDestination,
             label));
 
     // `CopyBufferToBuffer` moves whole 4-byte units, so an index buffer is padded to an even

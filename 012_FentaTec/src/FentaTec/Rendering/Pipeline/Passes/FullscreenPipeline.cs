@@ -56,7 +56,7 @@ public sealed class FullscreenPipeline : IDisposable
             new[] { new RhiColorTargetState(targetFormat, blend) },
             depthFormat == RhiTextureFormat.Undefined
                 ? null
-                : new RhiDepthStencilState(depthFormat, DepthWriteEnabled: false, RhiCompare.Always),
+                : new RhiDepthStencilState(depthFormat, DepthWrite: false, RhiCompare.Always),
             new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList),
             1,
             module.ToString()));

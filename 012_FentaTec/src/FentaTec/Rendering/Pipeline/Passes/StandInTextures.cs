@@ -29,18 +29,18 @@ public sealed class StandInTextures : IDisposable
         ArgumentNullException.ThrowIfNull(device);
 
         _flat = device.CreateTexture(new RhiTextureDescriptor(1, 1, RhiTextureFormat.Rgba8Unorm,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDst, Label: label + ".flat"));
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination, Label: label + ".flat"));
         _volume = device.CreateTexture(new RhiTextureDescriptor(1, 1, RhiTextureFormat.Rgba8Unorm,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDst,
-            ViewDimension: RhiTextureViewDimension.Dim3D, Label: label + ".volume"));
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            Dimension: RhiTextureViewDimension.Texture3D, Label: label + ".volume"));
         _slices = device.CreateTexture(new RhiTextureDescriptor(1, 1, RhiTextureFormat.Rgba8Unorm,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDst,
-            ViewDimension: RhiTextureViewDimension.Dim2DArray, Label: label + ".slices"));
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            Dimension: RhiTextureViewDimension.Texture2DArray, Label: label + ".slices"));
         _depth = device.CreateTexture(new RhiTextureDescriptor(1, 1, RhiTextureFormat.Depth32Float,
             RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget, Label: label + ".depth"));
         _depthSlices = device.CreateTexture(new RhiTextureDescriptor(1, 1, RhiTextureFormat.Depth32Float,
             RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget,
-            ViewDimension: RhiTextureViewDimension.Dim2DArray, Label: label + ".depthslices"));
+            Dimension: RhiTextureViewDimension.Texture2DArray, Label: label + ".depthslices"));
 
         var opaque = new[] { new Bgra32(byte.MaxValue, byte.MaxValue, byte.MaxValue, byte.MaxValue) };
         foreach (var texture in new[] { _flat, _volume, _slices })

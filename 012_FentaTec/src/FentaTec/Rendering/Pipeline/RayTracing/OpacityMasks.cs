@@ -34,8 +34,8 @@ internal sealed partial class OpacityMasks : IDisposable
         Texture = device.CreateTexture(new RhiTextureDescriptor(
             Resolution, Resolution,
             RhiTextureFormat.R8Unorm,
-            RhiTextureUsage.TextureBinding | RhiTextureUsage.CopyDestination,
-            MaxLayers, label: "cutout masks"));
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            MaxLayers, Label: "cutout masks"));
     }
 
     public IRhiTexture Texture { get; }

@@ -29,8 +29,8 @@ internal sealed class PlaceholderScene : IDisposable
         // triangle collapses to a single point.
         _vertices = device.CreateBuffer(new RhiBufferDescriptor(
             9 * sizeof(float),
-            RhiBufferUsage.AccelerationStructureBuildInput
-            | RhiBufferUsage.StorageRead,
+            RhiBufferUsage.RayTracingInput
+            | RhiBufferUsage.Storage,
             "placeholder vertices"));
         RhiDeviceWrites.WriteBuffer<float>(
             device,
@@ -42,8 +42,8 @@ internal sealed class PlaceholderScene : IDisposable
 
         _indices = device.CreateBuffer(new RhiBufferDescriptor(
             12,
-            RhiBufferUsage.AccelerationStructureBuildInput
-            | RhiBufferUsage.StorageRead,
+            RhiBufferUsage.RayTracingInput
+            | RhiBufferUsage.Storage,
             "placeholder indices"));
         // The three indices are 2 bytes each and name the only three vertices.
         RhiDeviceWrites.WriteBuffer<ushort>(device, _indices, 0, [0, 1, 2]);
@@ -51,12 +51,12 @@ internal sealed class PlaceholderScene : IDisposable
         _scene = new RayTracingScene(device, structures, instanceCapacity: 1);
         var geometry = _scene.AddGeometry([new RhiTriangleGeometry(
             _vertices,
-            vertexStride: 3 * sizeof(float),
-            vertexCount: 3,
+            VertexStride: 3 * sizeof(float),
+            VertexCount: 3,
             _indices,
-            indexOffsetElements: 0,
-            primitiveCount: 1,
-            opaque: true)]);
+            FirstIndex: 0,
+            PrimitiveCount: 1,
+            Opaque: true)]);
 
         // The identity transform leaves the triangle at Away. Mask 0xff makes the instance visible
         // under every ray mask, so traversal runs over a real instance that is never hit.
@@ -64,7 +64,7 @@ internal sealed class PlaceholderScene : IDisposable
             Matrix4f.Identity,
             instanceCustomIndex: 0,
             mask: 0xff,
-            RhiAccelerationInstanceOptions.DisableOpacityCulling,
+            RhiAccelerationInstanceOptions.TriangleCullDisable,
             geometry.InstanceReference);
         // This single instance is what makes InstanceCount nonzero and IsReady true once the build
         // below has run.

@@ -85,7 +85,7 @@ internal sealed class ScratchBuffer : IDisposable
         var capacity = Math.Max(requiredBytes, Math.Max(64UL * 1024, largest * 2));
         var created = _device.CreateBuffer(new RhiBufferDescriptor(
             Align(capacity, _alignment),
-            RhiBufferUsage.AccelerationStructureStorage,
+            RhiBufferUsage.AccelerationStructureScratch,
             "traced world scratch"));
 
         // Buffers stay in the pool until Dispose, so the pool only grows.

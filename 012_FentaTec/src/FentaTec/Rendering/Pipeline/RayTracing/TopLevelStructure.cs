@@ -53,7 +53,7 @@ internal sealed class TopLevelStructure : IDisposable
 
     public int Capacity => _capacity;
 
-    private static RhiAccelerationBuildOptions Flags => RhiAccelerationBuildOptions.FastTrace;
+    private static RhiAccelerationBuildOptions Flags => RhiAccelerationBuildOptions.PreferFastTrace;
 
     /// <summary>
     /// Copies the instance list into the upload staging, which the next build consumes.
@@ -132,7 +132,7 @@ internal sealed class TopLevelStructure : IDisposable
         // Sized for the full capacity; e.g. a capacity of 1000 allocates 1000 instance records
         // whatever the count.
         RhiBufferDescriptor descriptor = new((ulong)_capacity * (ulong)RhiAccelerationInstance.Size,
-            RhiBufferUsage.AccelerationInput | RhiBufferUsage.Storage, "traced world instances");
+            RhiBufferUsage.RayTracingInput | RhiBufferUsage.Storage, "traced world instances");
 
         IRhiBuffer created = _device.CreateBuffer(descriptor);
         _instancePool.Add((created, frame));

@@ -76,9 +76,9 @@ internal sealed class TracedAlbedo : IDisposable
         // LayersFor.
         _capacity = Math.Min(LayersFor(Resolution), device.Limits.MaxTextureArrayLayers);
         Texture = device.CreateTexture(new RhiTextureDescriptor(
-            Resolution, Resolution, RhiTextureFormat.Bgra8SrgbUnorm,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyTarget,
-            ArrayLayers: _capacity, Label: "traced albedo"));
+            Resolution, Resolution, RhiTextureFormat.Bgra8UnormSrgb,
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            DepthOrArrayLayers: _capacity, Label: "traced albedo"));
     }
 
     /// <summary>The face edge, in texels.</summary>

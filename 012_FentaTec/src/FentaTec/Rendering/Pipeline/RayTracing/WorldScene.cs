@@ -313,7 +313,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 			if (indexCount < 3 || indexCount > mesh.IndexCapacity)
 				return;
 			var synthetic = new RayTracedSurface(0, indexCount, Opaque: true,
-					TextureIndex: -1, NormalTextureIndex: -1);
+					MaskLayer: -1, AlbedoLayer: -1);
 			bool existed = _geometries.TryGetValue(meshId, out var record);
 			if (!existed || !_casterVersions.TryGetValue(meshId, out int known)
 					|| known != mesh.ContentVersion

@@ -63,10 +63,10 @@ public sealed class SkyAtmosphere : IDisposable
         ArgumentNullException.ThrowIfNull(device);
         ArgumentOutOfRangeException.ThrowIfLessThan(framesInFlight, 1);
         _device = device;
-        _transmittance = Table(TransmittanceWidth, TransmittanceHeight, RhiTextureFormat.RGBA16Float, "sky.transmittance");
-        _multiScatter = Table(MultiScatterSize, MultiScatterSize, RhiTextureFormat.RGBA16Float, "sky.multiscatter");
-        _skyView = Table(SkyViewWidth, SkyViewHeight, RhiTextureFormat.RGBA16Float, "sky.view");
-        _irradiance = Table(IrradianceWidth, 1, RhiTextureFormat.RGBA32Float, "sky.irradiance");
+        _transmittance = Table(TransmittanceWidth, TransmittanceHeight, RhiTextureFormat.Rgba16Float, "sky.transmittance");
+        _multiScatter = Table(MultiScatterSize, MultiScatterSize, RhiTextureFormat.Rgba16Float, "sky.multiscatter");
+        _skyView = Table(SkyViewWidth, SkyViewHeight, RhiTextureFormat.Rgba16Float, "sky.view");
+        _irradiance = Table(IrradianceWidth, 1, RhiTextureFormat.Rgba32Float, "sky.irradiance");
         _sampler = device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
@@ -326,7 +326,7 @@ public sealed class SkyAtmosphere : IDisposable
 
     private IRhiTexture Table(int width, int height, RhiTextureFormat format, string label)
         => _device.CreateTexture(new RhiTextureDescriptor(
-            width, height, format, RhiTextureUsage.RW | RhiTextureUsage.Sampled, label: label));
+            width, height, format, RhiTextureUsage.Storage | RhiTextureUsage.Sampled, Label: label));
 
     /// <summary>
     /// Each pass reads what the ones behind it wrote — the transmittance table

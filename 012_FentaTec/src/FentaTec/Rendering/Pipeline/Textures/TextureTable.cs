@@ -138,8 +138,8 @@ public sealed class TextureTable : ITextureBindingSource, IDisposable
             : RhiTextureFormat.Bgra8UnormSrgb;
         var texture = _device.CreateTexture(new RhiTextureDescriptor(
             Math.Max(1, description.Width), Math.Max(1, description.Height), format,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDst,
-            MipLevels: Math.Max(1, description.MipLevels),
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            MipLevelCount: Math.Max(1, description.MipLevels),
             Label: label.Length > 0 ? label : $"texture-{id}"));
         // The entry is made live before the upload, so the id resolves even when the pixel span is
         // short and some levels stay unwritten.
@@ -165,12 +165,12 @@ public sealed class TextureTable : ITextureBindingSource, IDisposable
             throw new ArgumentOutOfRangeException(nameof(format), format,
                 "Not a block format.");
         var rhiFormat = format == BlockFormat.Bc1
-            ? (description.HoldsData ? RhiTextureFormat.Bc1Unorm : RhiTextureFormat.Bc1UnormSrgb)
-            : (description.HoldsData ? RhiTextureFormat.Bc7Unorm : RhiTextureFormat.Bc7UnormSrgb);
+            ? (description.HoldsData ? RhiTextureFormat.Bc1RgbaUnorm : RhiTextureFormat.Bc1RgbaUnormSrgb)
+            : (description.HoldsData ? RhiTextureFormat.Bc7RgbaUnorm : RhiTextureFormat.Bc7RgbaUnormSrgb);
         var texture = _device.CreateTexture(new RhiTextureDescriptor(
             Math.Max(1, description.Width), Math.Max(1, description.Height), rhiFormat,
-            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDst,
-            MipLevels: Math.Max(1, description.MipLevels),
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
+            MipLevelCount: Math.Max(1, description.MipLevels),
             Label: label.Length > 0 ? label : $"texture-{id}"));
         _textures[id] = new Entry(texture, SamplerFor(description), description);
         int levels = Math.Max(1, description.MipLevels), offset = 0;
@@ -263,7 +263,7 @@ public sealed class TextureTable : ITextureBindingSource, IDisposable
         // format differs.
         var replacement = _device.CreateTexture(new RhiTextureDescriptor(
             old.Width, old.Height, format, old.Usage,
-            MipLevels: old.MipLevelCount, Label: old.Label));
+            MipLevelCount: old.MipLevelCount, Label: old.Label));
         _textures[handle.Id] = entry with { Texture = replacement };
         // The new texture is installed before the old one is retired, so no lookup can return a
         // texture that is already queued for freeing.
