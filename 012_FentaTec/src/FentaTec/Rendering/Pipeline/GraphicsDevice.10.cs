@@ -174,7 +174,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _mapFeed = new FullscreenPipeline(_device, ShaderModuleId.MapFeed, _mapFeedLayout,
             PresentFormat);
         _mapFeedBindings = new ShaderBindings(_device, reflection, [_mapFeedLayout],
-            RhiShaderStages.Fragment);
+            RhiShaderStages.Fragment, "map.feed");
         _mapFeedSampler = _device.CreateSampler(new RhiSamplerDescriptor(
             RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
             RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge, RhiAddressMode.ClampToEdge,
@@ -272,9 +272,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         ThrowIfDisposed();
         // Passes at any other stage are left out of both lists.
         PostPassModule[] before = [.. passes.Where(
-            p => p.Stage is FentaTec.Core.Graphics.PostPassStage.BeforeTonemap)];
+            p => p.Stage is FentaTec.Core.Graphics.PostPassStage.Scene)];
         PostPassModule[] after = [.. passes.Where(
-            p => p.Stage is FentaTec.Core.Graphics.PostPassStage.BeforeDisplay)];
+            p => p.Stage is FentaTec.Core.Graphics.PostPassStage.Display)];
         // The chain is created only when there is something to run. Once it exists it is always
         // Set, so an empty list clears the passes given earlier.
         if (before.Length > 0 || _modPasses is not null)

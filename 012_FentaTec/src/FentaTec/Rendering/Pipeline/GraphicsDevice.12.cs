@@ -495,7 +495,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // nothing, so the query is tried again on a later frame.
             if (_device.Streamline is not IRhiStreamline streamline
                 || !streamline.TryGetRenderSize(feature, mode, request.OutputWidth,
-                    request.OutputHeight, ref size))
+                    request.OutputHeight, out size))
             {
                 return ReconstructionPlan.Engine(
                     $"the runtime gave no render size for {mode} at " +

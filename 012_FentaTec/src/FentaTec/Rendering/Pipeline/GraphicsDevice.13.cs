@@ -140,9 +140,9 @@ public sealed partial class GraphicsDevice
         DeferredLightingState withCoverage = state;
         // Clamped to 0..1 because the setting is read unchecked; zero means no roughness range is
         // handed over to the reflections.
-        withCoverage.ReflectionCeiling = reshaping
+        withCoverage = withCoverage with { ReflectionCeiling = reshaping
             ? Math.Clamp(ReflectionCVars.TracedReflectionMaxRoughness.Value, 0f, 1f)
-            : 0f;
+            : 0f };
         return withCoverage;
     }
 
@@ -511,14 +511,14 @@ public sealed partial class GraphicsDevice
     private DeferredLightingState WithShadows(in DeferredLightingState state)
     {
         DeferredLightingState shaded = state;
-        shaded.CascadeCount = _cascadeCount;
-        shaded.ShadowsReady = _cascadeCount > 0 && _shadowsDrawn;
-        shaded.DepthBias = _shadowSettings.DepthBias;
-        shaded.NormalBias = _shadowSettings.NormalBias;
+        shaded = shaded with { CascadeCount = _cascadeCount };
+        shaded = shaded with { ShadowsReady = _cascadeCount > 0 && _shadowsDrawn };
+        shaded = shaded with { DepthBias = _shadowSettings.DepthBias };
+        shaded = shaded with { NormalBias = _shadowSettings.NormalBias };
         // A 2048-texel map gives a texel size of 1/2048; with no map the size is zero.
-        shaded.ShadowTexelSize = _shadowMap is { } map ? 1f / map.Width : 0f;
-        shaded.ShadowFilterRadius = _shadowSettings.FilterRadius;
-        shaded.ContactShadowReach = _shadowSettings.ContactReach;
+        shaded = shaded with { ShadowTexelSize = _shadowMap is { } map ? 1f / map.Width : 0f };
+        shaded = shaded with { ShadowFilterRadius = _shadowSettings.FilterRadius };
+        shaded = shaded with { ContactShadowReach = _shadowSettings.ContactReach };
         return shaded;
     }
 

@@ -264,7 +264,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private DeferredLightingState WithTracedSun(in DeferredLightingState state)
     {
         var result = state;
-        result.SunShadowTraced = _sunTraced;
+        result = result with { SunShadowTraced = _sunTraced };
         return result;
     }
 

@@ -217,7 +217,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             IRhiCommandBuffer commands = encoder.Finish("capture.retained");
             // A separate encoder is used because no frame is open here. The submit goes straight
             // to the device.
-            _device.Submit(commands);
+            _device.Submit([commands]);
         }
 
         Read(buffer, retained.Width, retained.Height, target, width, height);
@@ -352,7 +352,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // or Submit throws.
         _cardPass = null;
         IRhiCommandBuffer buffer = _cardEncoder!.Finish("cards");
-        _device.Submit(buffer);
+        _device.Submit([buffer]);
         _cardEncoder.Dispose();
         _cardEncoder = null;
         // Waiting for the device to go idle makes the atlas contents complete before ReadCardAtlas
@@ -397,7 +397,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
                     new RhiBufferTextureCopy(readback, 0UL, row, atlas.Height),
                     new RhiExtent3D(atlas.Width, atlas.Height, 1));
                 IRhiCommandBuffer buffer = encoder.Finish("");
-                _device.Submit(buffer);
+                _device.Submit([buffer]);
             }
 
             using IRhiReadback read = _device.ReadBuffer(readback, 0UL, 0UL);

@@ -96,7 +96,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                     dispatch(pass);
                 }
 
-                _device.Submit(encoder.Finish(kernel.Label));
+                _device.Submit([encoder.Finish(kernel.Label)]);
             }
 
             // The kernel's slot is reset only after the device is idle, so the submitted work no
@@ -363,12 +363,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         }
 
         var packed = ReadBack(paddedRow * image.Height * slices, (encoder, staging) => encoder.CopyTextureToBuffer(
-            new RhiTextureToBuffer(
                 new RhiTextureRegion(image, 0, default),
-                staging,
-                0,
-                ExtentOf(image, image.Width, image.Height, slices),
-                paddedRow)));
+                new RhiBufferTextureCopy(staging, 0, paddedRow, image.Height),
+                new RhiExtent3D(image.Width, image.Height, slices)));
         // The aligned rows unpack into the caller's tight layout.
         for (var row = 0; row < image.Height * slices; row++)
         {
@@ -392,7 +389,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         {
             using var encoder = _device.CreateCommandEncoder("compute.readback");
             copy(encoder, staging);
-            _device.Submit(encoder.Finish("compute.readback"));
+            _device.Submit([encoder.Finish("compute.readback")]);
         }
 
         // The wait is bounded at ten seconds. A device that never returns the data throws instead

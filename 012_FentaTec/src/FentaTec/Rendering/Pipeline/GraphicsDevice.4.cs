@@ -522,7 +522,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
         _cubeSampler = device.CreateSampler(new RhiSamplerDescriptor(Label: "environment"));
         var view = texture.CreateView(new RhiTextureViewDescriptor(
             Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: 6,
-            RhiTextureViewDimension.Cube, DebugLabel: "environment"));
+            RhiTextureViewDimension.Cube, Label: "environment"));
         var group = device.CreateBindGroup(new RhiBindGroupDescriptor(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], "environment"));
         return (texture, group);

@@ -428,7 +428,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (ForwardDrawMarker.IsStudioRig(ForwardDrawMarker.For(blend, _firstPerson, _lighting.Model)))
         {
             var rigState = _forwardState;
-            rigState.LampLight = LampFill.AtEye(LocalLights) + (_flashlight.IsOn ? _flashlight.RigFill : Vector3f.Zero);
+            rigState = rigState with { LampLight = LampFill.AtEye(LocalLights) + (_flashlight.IsOn ? _flashlight.RigFill : Vector3f.Zero) };
             ForwardPushBlock.Write(push, in rigState, in modelView, blend, hasLightmap);
             return;
         }
@@ -600,9 +600,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private DeferredLightingState WithFlashlight(in DeferredLightingState state)
     {
         var lit = state;
-        lit.Flashlight = _flashlight;
-        lit.FlashlightShadowed = _flashlightShadowed;
-        lit.FrameIndex = (long)(_frameCounter % 65536ul);
+        lit = lit with { Flashlight = _flashlight };
+        lit = lit with { FlashlightShadowed = _flashlightShadowed };
+        lit = lit with { FrameIndex = (long)(_frameCounter % 65536ul) };
         return lit;
     }
 
@@ -679,10 +679,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         for (var i = 0; i < _fogVolumeCount; i++)
         {
             var volume = volumes[i];
-            volume.Centre = new Vector3f(
+            volume = volume with { Centre = new Vector3f(
                 volume.Centre.X - cameraPosition.X,
                 volume.Centre.Y - cameraPosition.Y,
-                volume.Centre.Z - cameraPosition.Z);
+                volume.Centre.Z - cameraPosition.Z) };
             _fogVolumes[i] = volume;
         }
 

@@ -33,7 +33,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             FogSliceDistribution none = FogSliceDistribution.None;
             fogSliceDistribution = none;
         }
-        state1.Fog = fogSliceDistribution;
+        state1 = state1 with { Fog = fogSliceDistribution };
         return state1;
     }
 
@@ -502,7 +502,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // strength is sent as 0.
         bool flag = (double)this._screenIndirectStrength > 0.0 && this._screenIndirect.IsValid;
         DeferredLightingState state1 = state;
-        state1.ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue;
+        state1 = state1 with { ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue };
         Vector3f vector3f1;
         Vector3f vector3f2;
         if (!activeProbeField.HasValue)
@@ -512,7 +512,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
         else
             vector3f2 = activeProbeField.GetValueOrDefault().Origin;
-        state1.ProbeOrigin = vector3f2;
+        state1 = state1 with { ProbeOrigin = vector3f2 };
         Vector3f vector3f4;
         if (activeProbeField.HasValue)
         {
@@ -526,14 +526,14 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             Vector3f vector3f5 = new Vector3f();
             vector3f4 = vector3f1 = vector3f5;
         }
-        state1.ProbeInverseCount = vector3f4;
-        state1.ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f;
-        state1.ProbeBlend = this._volumeSettings.Blend;
-        state1.SkyColour = this._volumeSettings.SkyColour;
+        state1 = state1 with { ProbeInverseCount = vector3f4 };
+        state1 = state1 with { ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f };
+        state1 = state1 with { ProbeBlend = this._volumeSettings.Blend };
+        state1 = state1 with { SkyColour = this._volumeSettings.SkyColour };
         // Negative intensity is clamped to 0 so the sky never subtracts light.
-        state1.SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f);
-        state1.ScreenGiStrength = flag ? this._screenIndirectStrength : 0.0f;
-        state1.ScreenGiFullResolution = this._screenIndirectFullResolution;
+        state1 = state1 with { SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f) };
+        state1 = state1 with { ScreenGiStrength = flag ? this._screenIndirectStrength : 0.0f };
+        state1 = state1 with { ScreenGiFullResolution = this._screenIndirectFullResolution };
         return state1;
     }
 

@@ -200,7 +200,7 @@ public sealed partial class GraphicsDevice
         new(x + width, y + height, 1, 1, white),
         new(x, y + height, 0, 1, white),
       };
-      _sprites.DrawTriangles(Pass(), vertices, stackalloc ushort[] { 0, 1, 2, 0, 2, 3 }, staged);
+      _sprites.DrawTriangles(Pass(), vertices, stackalloc ushort[] { 0, 1, 2, 0, 2, 3 }, staged, BlendMode.Opaque);
     }
     finally
     {

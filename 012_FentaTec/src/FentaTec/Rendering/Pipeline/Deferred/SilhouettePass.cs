@@ -92,6 +92,7 @@ internal sealed class SilhouettePass : IDisposable
             new RhiShaderStage(_maskModule, maskReflection.EntryPointFor(ShaderStage.Fragment).Name),
             OutlinePipelineCache.VertexLayouts(),
             new[] { new RhiColorTargetState(MaskFormat, new RhiBlendState(maxAll, maxAll), RhiColorWrite.All) },
+            null,
             new RhiPrimitiveState(Topology: RhiPrimitiveTopology.TriangleList, CullMode: RhiCullMode.None),
             Label: "silhouette.mask"));
 
@@ -219,7 +220,7 @@ internal sealed class SilhouettePass : IDisposable
         }
 
         _mask = _device.CreateTexture(new RhiTextureDescriptor(
-            width, height, MaskFormat, RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget, "silhouette.mask"));
+            width, height, MaskFormat, RhiTextureUsage.Sampled | RhiTextureUsage.RenderTarget, Label: "silhouette.mask"));
         return _mask;
     }
 }

@@ -29,7 +29,7 @@ public sealed class ModePointPipelineCache : IDisposable
 
         _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(
             ShaderModuleId.ModePoint,
-            "ModePoint"));
+            Label: "ModePoint"));
 
         // 28 floats of push data give 28 * 4 = 112 bytes, visible to both the vertex and the
         // fragment stage.

@@ -36,7 +36,7 @@ public sealed class OutlinePipelineCache : IDisposable
 
         _module = device.CreateShaderModule(new RhiShaderModuleDescriptor(
             ShaderModuleId.Outline,
-            "Outline"));
+            Label: "Outline"));
 
         _layout = device.CreatePipelineLayout(new RhiPipelineLayoutDescriptor(
             BindGroupLayouts: Array.Empty<IRhiBindGroupLayout>(),

@@ -103,8 +103,8 @@ public sealed class RainPipelineCache : IDisposable
 
         // Alpha blending, depth write disabled.
         var blend = new RhiBlendState(
-            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha),
-            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One));
+            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add),
+            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add));
         // The depth test still runs against the depth buffer, but with depth writes disabled
         // overlapping rain surfaces never hide each other.
         var depthStencil = new RhiDepthStencilState(

@@ -72,7 +72,7 @@ public sealed class FullscreenPipeline : IDisposable
     public int PushDataBytes { get; }
 
     /// <summary>Draw the triangle. <paramref name="push"/> must be exactly <see cref="PushDataBytes"/>.</summary>
-    public void Draw(IRhiRenderPassEncoder pass, IRhiBindGroup group, ReadOnlySpan<byte> push)
+    public void Draw(IRhiRenderPassEncoder pass, IRhiBindGroup group, ReadOnlySpan<byte> push = default)
     {
         ArgumentNullException.ThrowIfNull(pass);
         ArgumentNullException.ThrowIfNull(group);

@@ -82,9 +82,9 @@ internal sealed class TracedWorld : ITracedWorld, IDisposable
         _scene.PlacementCount,
         _albedo.Count,
         _albedo.Overflowed,
-        _scene.Memory.BottomLevelBytes,
-        _scene.Memory.TopLevelBytes,
-        _scene.Memory.ScratchBytes);
+        _scene.Memory.Accelerations,
+        _scene.Memory.Builds,
+        _scene.Memory.Scratch);
 
     /// <summary>
     /// The shader-binding-table record the world scene's hit shader is addressed by.

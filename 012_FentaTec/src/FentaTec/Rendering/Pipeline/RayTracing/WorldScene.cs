@@ -284,7 +284,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 				// traversal geometry, so rewriting its record's flag in
 				// place serves with no rebuild.
 				var candidate = list[i];
-				candidate.Emissive = incoming.Emissive;
+				candidate = candidate with { Emissive = incoming.Emissive };
 				if (candidate == incoming) {
 					// The flag is rewritten only when the geometry already holds a record at this
 					// index. Otherwise the new flag reaches the records at the next build.
