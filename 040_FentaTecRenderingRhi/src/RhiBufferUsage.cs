@@ -28,5 +28,8 @@ public enum RhiBufferUsage
 
     RayTracingInput = 1 << 10,
 
-    AccelerationStructureScratch = 1 << 11
+    AccelerationStructureScratch = 1 << 11,
+
+    /// <summary>Shaders read the buffer through its GPU address (<see cref="IRhiBuffer.ShaderHandle"/>).</summary>
+    ShaderDeviceAddress = 1 << 12
 }

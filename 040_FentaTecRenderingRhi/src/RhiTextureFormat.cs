@@ -13,6 +13,7 @@ public enum RhiTextureFormat
 
     Rgba8Unorm,
     Rgba8UnormSrgb,
+    Rgba8Snorm,
 
     Bgra8Unorm,
     Bgra8UnormSrgb,

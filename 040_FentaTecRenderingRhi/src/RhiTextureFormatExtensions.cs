@@ -29,7 +29,7 @@ public static class RhiTextureFormatExtensions
             RhiTextureFormat.Rg8Unorm => 2,
             RhiTextureFormat.R16Float => 2,
             RhiTextureFormat.Rg16Float => 4,
-            RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb => 4,
+            RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb or RhiTextureFormat.Rgba8Snorm => 4,
             RhiTextureFormat.Bgra8Unorm or RhiTextureFormat.Bgra8UnormSrgb => 4,
             RhiTextureFormat.R32Float or RhiTextureFormat.R32Uint => 4,
             RhiTextureFormat.Rgb10A2Unorm or RhiTextureFormat.Rg11B10Ufloat => 4,
