@@ -233,6 +233,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     {
         // The group is dropped first, because it refers to the layout and sampler disposed below.
         _rainGroup = null;
+        _rainBackdrop?.Dispose();
+        _rainBackdrop = null;
         _rainSampler?.Dispose();
         _rainSampler = null;
         _rainParameters?.Dispose();

@@ -294,7 +294,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                     label =>
                     {
                         open?.Dispose();
-                        RhiComputePassDescriptor timed = new(_profiler.Time(RenderStage.GpuLampShadow, label), label);
+                        RhiComputePassDescriptor timed = new(_profiler.Time(RenderStage.Shadows, label), label);
                         return open = Encoder().BeginComputePass(ref timed);
                     });
             }

@@ -84,6 +84,44 @@ public sealed class AutoExposure : IDisposable
     }
 
     /// <summary>
+    /// Records this frame's measurement: the histogram of <paramref name="metered"/> over
+    /// <paramref name="width"/> by <paramref name="height"/> pixels, then its copy into the frame
+    /// slot's readback buffer, which <see cref="RequestReadback"/> maps once it is submitted.
+    /// </summary>
+    public void Record(IRhiCommandEncoder encoder, int frameInFlight, IRhiTextureView metered,
+        IRhiTextureView lit, int width, int height, RhiTimestampWrites? timestamps)
+    {
+        ArgumentNullException.ThrowIfNull(encoder);
+        ArgumentNullException.ThrowIfNull(metered);
+        ArgumentNullException.ThrowIfNull(lit);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        int slot = frameInFlight % _readback.Length;
+        // A slot whose last histogram is still being read keeps it; this frame goes unmeasured.
+        if (_pending[slot] is not null)
+        {
+            return;
+        }
+
+        // The bins accumulate with atomics, so every measurement starts from zero.
+        encoder.ClearBuffer(_bins);
+        Span<float> parameters = stackalloc float[ExposureAdaptation.ParameterFloats];
+        ExposureAdaptation.WriteHistogramParameters(parameters, Math.Max(1, width), Math.Max(1, height));
+        using (IRhiComputePassEncoder pass = encoder.BeginComputePass(new RhiComputePassDescriptor(timestamps, "exposure")))
+        {
+            _histogram.Bind("uScene", metered, _sampler);
+            // The lit target tells the measurement which pixels the sky fills.
+            if (_histogram.Declares("uLit")) _histogram.Bind("uLit", lit, _sampler);
+            _histogram.Bind("uBins", _bins);
+            _histogram.Bind("p", _parameters.Write<float>(frameInFlight, parameters));
+            _histogram.BindRemainingSamplers(_sampler);
+            _histogram.Dispatch(pass, Math.Max(1, width), Math.Max(1, height));
+        }
+
+        encoder.CopyBufferToBuffer(_bins, 0, _readback[slot], 0, HistogramBytes);
+        _written[slot] = true;
+    }
+
+    /// <summary>
     /// Requests the frame slot's readback once its measurement dispatches are recorded — the copy
     /// rides the queue behind them, so the completion is exactly this frame's histogram.
     /// </summary>

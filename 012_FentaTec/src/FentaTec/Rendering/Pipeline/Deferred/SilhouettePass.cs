@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using FentaTec.Core.Numerics;
 using FentaTec.Rendering.Pipeline.Mesh3D;
 using FentaTec.Rendering.Pipeline.Passes;
@@ -66,6 +67,7 @@ internal sealed class SilhouettePass : IDisposable
     private readonly Dictionary<RhiTextureFormat, FullscreenPipeline> _composites = new();
 
     private IRhiTexture? _mask;
+    private IRhiSampler? _sampler;
     private bool _disposed;
 
     public SilhouettePass(IRhiDevice device, RetiredResources retired)
@@ -133,6 +135,75 @@ internal sealed class SilhouettePass : IDisposable
         }
     }
 
+    /// <summary>
+    /// Draws every queued member into the mask, each group into its own channel, then tints the
+    /// groups over <paramref name="target"/> from that mask. Nothing is recorded for an empty list.
+    /// </summary>
+    public void Record(IRhiCommandEncoder encoder, IRhiTextureView target, int width, int height,
+        IReadOnlyList<SilhouetteDraw> draws, RhiTimestampWrites? timestamps)
+    {
+        ArgumentNullException.ThrowIfNull(encoder);
+        ArgumentNullException.ThrowIfNull(target);
+        ArgumentNullException.ThrowIfNull(draws);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (draws.Count == 0 || width <= 0 || height <= 0)
+        {
+            return;
+        }
+
+        IRhiTexture mask = Ensure(width, height);
+        using (IRhiRenderPassEncoder pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(
+                   [new RhiColorAttachment(mask.View, RhiLoadOp.Clear, RhiStoreOp.Store, RhiClearColor.Transparent)],
+                   Timestamps: timestamps, Label: "silhouette.mask")))
+        {
+            pass.SetViewport(0, 0, width, height);
+            pass.SetScissor(0, 0, width, height);
+            pass.SetPipeline(_maskPipeline);
+            // 28 floats: the member's clip transform, its pose blend, its group's channel, and
+            // the mask size with its reciprocal.
+            Span<float> push = stackalloc float[28];
+            foreach (SilhouetteDraw draw in draws)
+            {
+                push.Clear();
+                draw.Transform.CopyColumnMajorTo(push[..16]);
+                push[16] = draw.PoseBlend;
+                push[17] = (int)draw.Group;
+                push[20] = width;
+                push[21] = height;
+                push[22] = 1f / width;
+                push[23] = 1f / height;
+                pass.SetPushData(MemoryMarshal.AsBytes(push));
+                pass.SetVertexBuffer(0, draw.Vertices);
+                pass.SetVertexBuffer(1, draw.PreviousVertices);
+                pass.SetIndexBuffer(draw.Indices, RhiIndexFormat.Uint16);
+                foreach (MeshDrawRange range in draw.Ranges)
+                {
+                    if (range.IndexCount > 0)
+                    {
+                        pass.DrawIndexed(range.IndexCount, 1, range.IndexOffset);
+                    }
+                }
+            }
+
+            pass.EndPass();
+        }
+
+        // The composite reads the mask's texels and loads the scene under it.
+        Span<float> block = stackalloc float[32];
+        Write(block, width, height, target.Format.IsSrgb());
+        _compositeBindings.Bind("uMask", mask.View);
+        _compositeBindings.BindRemainingSamplers(_sampler ??= _device.CreateSampler(new RhiSamplerDescriptor(
+            RhiFilter.Nearest, RhiFilter.Nearest, RhiFilter.Nearest, Label: "silhouette")));
+        using (IRhiRenderPassEncoder pass = encoder.BeginRenderPass(new RhiRenderPassDescriptor(
+                   [new RhiColorAttachment(target, RhiLoadOp.Load, RhiStoreOp.Store)], Label: "silhouette.composite")))
+        {
+            pass.SetViewport(0, 0, width, height);
+            pass.SetScissor(0, 0, width, height);
+            CompositeFor(target.Format).Draw(pass, _compositeBindings.GroupFor(0), MemoryMarshal.AsBytes(block));
+            pass.EndPass();
+        }
+    }
+
     public void Dispose()
     {
         // Dispose may be called more than once; only the first call releases anything.
@@ -157,6 +228,7 @@ internal sealed class SilhouettePass : IDisposable
         _maskModule.Dispose();
         // The mask is null when no frame has requested one yet.
         _mask?.Dispose();
+        _sampler?.Dispose();
     }
 
     private static void Colour(Span<float> into, (float R, float G, float B, float A) colour, bool targetEncodes)

@@ -1,6 +1,7 @@
 using System;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Rhi;
+using FentaTec.Rendering.Temporal;
 using FentaTec.Shaders;
 
 namespace FentaTec.Rendering.Pipeline.Deferred;
@@ -122,6 +123,105 @@ public sealed class TracedLampShadow : IDisposable
     /// values.
     /// </summary>
     private static readonly RhiClearColor Unshadowed = new(1f, 0f, 0f, 0f);
+
+    /// <summary>
+    /// Records one frame's lamp shadows: a trace against the world where the frame names one,
+    /// otherwise a march through the occlusion field and the lamp maps, then the temporal
+    /// accumulation and the spatial filter. A raw frame, or one that asks for no filtering, stops
+    /// after the trace and exposes the raw result.
+    /// </summary>
+    /// <param name="pass">The pass every stage records into, or null when <paramref name="stage"/>
+    /// opens one per stage.</param>
+    /// <param name="stage">Opens a pass for the stage of the given label, for timing each on its own.</param>
+    public void Record(IRhiComputePassEncoder? pass, int frameInFlight, IRhiTextureView depth, IRhiTextureView normal,
+        in TracedLampFrame frame, in TemporalFrameState temporal, IRhiTextureView? velocity,
+        Func<string, IRhiComputePassEncoder>? stage)
+    {
+        ArgumentNullException.ThrowIfNull(depth);
+        ArgumentNullException.ThrowIfNull(normal);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (pass is null && stage is null)
+            throw new ArgumentException("Either a pass or a way to open one is needed.", nameof(stage));
+        if (_raw is null || _filtered is null || _accumulated[0] is null || _accumulated[1] is null)
+            return;
+        IRhiComputePassEncoder Open(string label) => stage?.Invoke(label) ?? pass!;
+
+        bool traced = frame.World is not null;
+        ComputePass trace = traced
+            ? _trace ??= new ComputePass(_device, ShaderModuleId.LampShadowTrace, "lampshadow.trace", new ShaderVariant("rayquery"))
+            : _march ??= new ComputePass(_device, ShaderModuleId.LampShadowTrace, "lampshadow.march", new ShaderVariant("march"));
+        Span<float> block = stackalloc float[LampShadowParameters.TraceFloats];
+        LampShadowParameters.WriteTrace(block, _width, _height, temporal.ViewToWorld, frame.CameraPosition,
+            temporal.Unprojection, frame.FrameIndex, frame.Lamps.Span, frame.RecordAddress, frame.MinimumVisible,
+            frame.SunDirection, frame.SunLuminance, frame.Raw);
+        if (traced)
+        {
+            trace.Bind("uScene", frame.World!);
+            if (frame.CutoutMasks is { } masks && trace.Declares("uCutoutMasks"))
+                trace.Bind("uCutoutMasks", masks, _sampler);
+        }
+        else
+        {
+            // The march reads the occlusion field and the lamps' own depth maps.
+            _fieldParameters ??= new ComputeParameters(_device, FieldFloats * sizeof(float), _framesInFlight, "lampshadow.field");
+            _coarseParameters ??= new ComputeParameters(_device, CoarseFloats * sizeof(float), _framesInFlight, "lampshadow.coarse");
+            if (frame.FieldClipmaps is { } clipmaps && trace.Declares("uClipmaps"))
+                trace.Bind("uClipmaps", clipmaps, _sampler);
+            if (trace.Declares("uField") && frame.Field.Length == FieldFloats)
+                trace.Bind("uField", _fieldParameters.Write(frameInFlight, frame.Field.Span));
+            if (frame.LampMaps is { } maps && trace.Declares("uLampMaps"))
+                trace.Bind("uLampMaps", maps, frame.LampMapSampler ?? _sampler);
+            if (frame.CoarseMaps is { } coarse && trace.Declares("uCoarseMaps"))
+                trace.Bind("uCoarseMaps", coarse, _sampler);
+            if (trace.Declares("uCoarse"))
+                trace.Bind("uCoarse", _coarseParameters.Write(frameInFlight,
+                    frame.Coarse.Length == CoarseFloats ? frame.Coarse.Span : _noCoarse));
+        }
+        if (frame.SunVisibility is { } sun && trace.Declares("uSunVisibility"))
+            trace.Bind("uSunVisibility", sun, _sampler);
+        if (frame.LampGrid is { } grid && trace.Declares("uLampGrid"))
+            trace.Bind("uLampGrid", grid);
+        trace.Bind("uDepth", depth);
+        trace.Bind("uNormal", normal);
+        trace.Bind("uTarget", _raw.View);
+        trace.Bind("p", _traceParameters.Write<float>(frameInFlight, block));
+        trace.BindRemainingSamplers(_sampler);
+        trace.Dispatch(Open(traced ? "lampshadow.trace" : "lampshadow.march"), _width, _height);
+
+        _rawLast = frame.Raw || !frame.Filter;
+        if (_rawLast)
+            return;
+
+        // The accumulation reads the other history and writes this frame's.
+        IRhiTexture previous = _accumulated[1 - _current]!, current = _accumulated[_current]!;
+        Span<float> accumulate = stackalloc float[LampShadowParameters.TemporalFloats];
+        LampShadowParameters.WriteTemporal(accumulate, in temporal, _hasHistory, accumulate: true,
+            velocityValid: velocity is not null, lightingChanged: frame.LightingChanged);
+        _temporal.Bind("uCurrent", _raw.View, _sampler);
+        _temporal.Bind("uHistory", previous.View, _sampler);
+        _temporal.Bind("uDepth", depth);
+        // Without motion the depth stands in; the block says the slot carries none.
+        if (_temporal.Declares("uVelocity"))
+            _temporal.Bind("uVelocity", velocity ?? depth);
+        _temporal.Bind("uTarget", current.View);
+        _temporal.Bind("p", _temporalParameters.Write<float>(frameInFlight, accumulate));
+        _temporal.BindRemainingSamplers(_sampler);
+        _temporal.Dispatch(Open("lampshadow.temporal"), _width, _height);
+
+        Span<float> spatial = stackalloc float[LampShadowParameters.SpatialFloats];
+        LampShadowParameters.WriteSpatial(spatial, _width, _height, temporal.ViewToWorld, temporal.Unprojection,
+            temporal.JitterX, temporal.JitterY, frame.FrameIndex, frame.Filter);
+        _spatial.Bind("uSource", current.View, _sampler);
+        _spatial.Bind("uDepth", depth);
+        _spatial.Bind("uNormal", normal);
+        _spatial.Bind("uTarget", _filtered.View);
+        _spatial.Bind("p", _spatialParameters.Write<float>(frameInFlight, spatial));
+        _spatial.BindRemainingSamplers(_sampler);
+        _spatial.Dispatch(Open("lampshadow.spatial"), _width, _height);
+
+        _hasHistory = true;
+        _current = 1 - _current;
+    }
 
     public void Dispose()
     {

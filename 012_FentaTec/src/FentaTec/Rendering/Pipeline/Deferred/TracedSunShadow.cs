@@ -1,6 +1,7 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Rhi;
+using FentaTec.Rendering.Temporal;
 using FentaTec.Shaders;
 
 namespace FentaTec.Rendering.Pipeline.Deferred;
@@ -141,6 +142,72 @@ public sealed class TracedSunShadow : IDisposable
         }
 
         _clearPending = false;
+    }
+
+    /// <summary>
+    /// Records one frame's sun shadow: the trace into the raw mask, its accumulation against the
+    /// previous frame's history, and the denoise into the mask shading samples. A raw frame stops
+    /// after the trace and exposes the raw mask.
+    /// </summary>
+    /// <param name="velocity">This frame's motion, or null when none was published; the
+    /// accumulation then reprojects from the camera alone.</param>
+    public void Record(IRhiComputePassEncoder pass, int frameInFlight, IRhiTextureView depth, IRhiTextureView normal,
+        TracedSunShadowFrame frame, in TemporalFrameState state, IRhiTextureView? velocity)
+    {
+        ArgumentNullException.ThrowIfNull(pass);
+        ArgumentNullException.ThrowIfNull(depth);
+        ArgumentNullException.ThrowIfNull(normal);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        if (_raw is null || _mask is null || _histories[0] is null || _histories[1] is null)
+            return;
+
+        Span<float> trace = stackalloc float[SunShadowParameters.TraceFloats];
+        SunShadowParameters.WriteTrace(trace, _width, _height, state.ViewToWorld, frame.CameraPosition,
+            frame.SunDirection, state.Unprojection, frame.SunAngleDegrees, frame.FrameIndex, frame.RecordAddress,
+            state.JitterX, state.JitterY, frame.Raw);
+        if (frame.World is { } world && _trace.Declares("uScene"))
+            _trace.Bind("uScene", world);
+        if (frame.CutoutMasks is { } masks && _trace.Declares("uCutoutMasks"))
+            _trace.Bind("uCutoutMasks", masks, _sampler);
+        _trace.Bind("uDepth", depth);
+        _trace.Bind("uNormal", normal);
+        _trace.Bind("uTarget", _raw.View);
+        _trace.Bind("p", _traceParameters.Write<float>(frameInFlight, trace));
+        _trace.BindRemainingSamplers(_sampler);
+        _trace.Dispatch(pass, _width, _height);
+
+        _rawLast = frame.Raw;
+        if (frame.Raw)
+            return;
+
+        // The accumulation reads the other history and writes this frame's.
+        IRhiTexture previous = _histories[1 - _current]!, current = _histories[_current]!;
+        Span<float> accumulate = stackalloc float[SunShadowParameters.AccumulateFloats];
+        SunShadowParameters.WriteAccumulate(accumulate, in state, frame.AccumulationFrames, _hasHistory, velocity is not null);
+        _accumulate.Bind("uCurrent", _raw.View, _sampler);
+        _accumulate.Bind("uHistory", previous.View, _sampler);
+        _accumulate.Bind("uDepth", depth);
+        // Without motion the depth stands in; the block says the slot carries none.
+        if (_accumulate.Declares("uVelocity"))
+            _accumulate.Bind("uVelocity", velocity ?? depth);
+        _accumulate.Bind("uTarget", current.View);
+        _accumulate.Bind("p", _accumulateParameters.Write<float>(frameInFlight, accumulate));
+        _accumulate.BindRemainingSamplers(_sampler);
+        _accumulate.Dispatch(pass, _width, _height);
+
+        Span<float> denoise = stackalloc float[SunShadowParameters.DenoiseFloats];
+        SunShadowParameters.WriteDenoise(denoise, _width, _height, state.Unprojection, frame.SunAngleDegrees,
+            frame.AccumulationFrames);
+        _denoise.Bind("uSource", current.View, _sampler);
+        _denoise.Bind("uDepth", depth);
+        _denoise.Bind("uNormal", normal);
+        _denoise.Bind("uTarget", _mask.View);
+        _denoise.Bind("p", _denoiseParameters.Write<float>(frameInFlight, denoise));
+        _denoise.BindRemainingSamplers(_sampler);
+        _denoise.Dispatch(pass, _width, _height);
+
+        _hasHistory = true;
+        _current = 1 - _current;
     }
 
     public void Dispose()

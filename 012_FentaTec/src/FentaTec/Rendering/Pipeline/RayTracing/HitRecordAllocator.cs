@@ -52,6 +52,47 @@ internal sealed class HitRecordAllocator : IDisposable
 	}
 
 	/// <summary>
+	/// Claims one record per surface and writes them: the mesh's vertex and index buffer
+	/// addresses, the surface's first index, its mask and colour layers, and its flag word.
+	/// </summary>
+	/// <returns>The first record of the run, or -1 when the record array is spent.</returns>
+	public int Write(IRayTracedMesh mesh, List<RayTracedSurface> surfaces)
+	{
+		ArgumentNullException.ThrowIfNull(mesh);
+		ArgumentNullException.ThrowIfNull(surfaces);
+		int start = Allocate(surfaces.Count);
+		if (start < 0)
+		{
+			// Reported once; later refusals are the same condition.
+			if (!_recordOverflow)
+				_logger?.Warning("Rendering", $"The traced world's {MaxRecords} hit records are spent; further geometry is not traced.");
+			_recordOverflow = true;
+			return -1;
+		}
+
+		// Eight words a record: two 64-bit addresses, then the first index, the mask layer, the
+		// colour layer and the flag word, which RewriteFlag finds in the last four bytes.
+		uint[] words = new uint[surfaces.Count * (RecordSize / sizeof(uint))];
+		ulong vertices = mesh.Vertices.ShaderHandle, indices = mesh.Indices.ShaderHandle;
+		for (int i = 0; i < surfaces.Count; i++)
+		{
+			RayTracedSurface surface = surfaces[i];
+			int at = i * (RecordSize / sizeof(uint));
+			words[at] = (uint)vertices;
+			words[at + 1] = (uint)(vertices >> 32);
+			words[at + 2] = (uint)indices;
+			words[at + 3] = (uint)(indices >> 32);
+			words[at + 4] = (uint)surface.IndexOffset;
+			words[at + 5] = unchecked((uint)surface.MaskLayer);
+			words[at + 6] = unchecked((uint)surface.AlbedoLayer);
+			words[at + 7] = surface.FlagWord;
+		}
+
+		RhiDeviceWrites.WriteBuffer(_device, _records, (ulong)(start * RecordSize), words);
+		return start;
+	}
+
+	/// <summary>
 	/// Claims a contiguous run, or reports that the record array is spent.
 	/// </summary>
 	private int Allocate(int count)
