@@ -210,7 +210,8 @@ public sealed partial class GraphicsDevice
     /// <summary>
     /// Marches one blast volume in the forward pass: the mesh is the box bounding it, and the
     /// volume reads the colour behind it as its backdrop. Up to
-    /// <see cref="BlastVolumePipelineCache.BlastSlots"/> volumes share a frame's block.
+    /// <see cref="BlastVolumePipelineCache.BlastSlots"/> volumes share a frame's block; more are
+    /// left out of the frame.
     /// </summary>
     public void DrawBlastVolume(MeshHandle mesh, int indexOffset, int indexCount, in Matrix4f modelView,
         in BlastVolumeLook look)
@@ -232,9 +233,19 @@ public sealed partial class GraphicsDevice
             return;
         }
 
+        // The slots restart each frame; volumes past the last slot wait for the next frame.
+        if (_blastSlotFrame != _frameCounter)
+        {
+            _blastSlotFrame = _frameCounter;
+            _blastSlot = 0;
+        }
+        if (_blastSlot >= BlastVolumePipelineCache.BlastSlots)
+        {
+            return;
+        }
+
         EnsureBlastVolume();
-        int slot = _blastSlot;
-        _blastSlot = (_blastSlot + 1) % BlastVolumePipelineCache.BlastSlots;
+        int slot = _blastSlot++;
         Span<float> block = stackalloc float[BlastVolumePipelineCache.ParameterFloats];
         WriteBlastParameters(block, scene, slot, in look);
         ShaderBindings bindings = _blastBindings!;
