@@ -2,17 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using FentaTec.Rendering.Pipeline.Bsp;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Pipeline.Deferred;
 using FentaTec.Rendering.Pipeline.Diagnostics;
 using FentaTec.Rendering.Pipeline.Mesh3D;
-using FentaTec.Rendering.Pipeline.Presentation;
-using FentaTec.Rendering.Pipeline.Shadows;
 using FentaTec.Rendering.Pipeline.Targets;
-using FentaTec.Rendering.Pipeline.Temporal;
-using FentaTec.Rendering.Pipeline.Tonemap;
-using FentaTec.Rendering.Pipeline.Volumetrics;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
 using Bgra32 = FentaTec.Core.Graphics.Bgra32;
@@ -33,49 +27,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     IFrameGenerationDevice, IShadowDevice, IPostPassDevice, ITerrainArenaDevice, IDisposable,
     ISdfTextDevice
 {
-    private readonly IRhiDevice _device;
-    private readonly Mesh3DPass _meshes;
-    private readonly IRhiBindGroupLayout _materialLayout;
-    private readonly IRhiBindGroupLayout _cubeLayout;
-    private readonly StageProfiler _profiler;
-    private ulong _frameCounter;
-    private SceneTargetSet _scene;
-    private DeferredLighting _shading;
-    private IRhiRenderPassEncoder _scenePass;
-    private TracerPipelineCache _tracerDirect;
-    private TracerPipelineCache _tracerForward;
-    private WaterPipelineCache _waterPipelines;
-    private WaterPipelineCache _litWaterPipelines;
-    // Passes and pools can still hold a discarded pipeline after a stage's
-    // cache disposes it.
-    private readonly RetiredResources _retired;
-    private readonly Dictionary<uint, EnvironmentCube> _cubes = new();
-    /// <summary>
-    /// This starts at 1 so the first offscreen water draws before any exposure is set use a scale
-    /// of 1.
-    /// </summary>
-    private float _sceneExposure = 1f;
-    private Matrix4f _projection = Matrix4f.Identity;
-    private SceneFog _fog = SceneFog.None;
-
-    // The shelter map that darkens enclosed thunderstorm rain.
-    private TextureHandle _shelterMap;
-    private ShelterMapTransform _shelterTransform = ShelterMapTransform.None;
-    private WetnessSettings _wetness = WetnessSettings.None;
-
-    private bool CapturingCards { get; }
-
-    /// <summary>The colour format of the presented image.</summary>
-    public RhiTextureFormat PresentFormat { get; }
-
-    /// <summary>The depth format of the device's targets.</summary>
-    public static RhiTextureFormat DepthFormat { get; } = RhiTextureFormat.Depth32Float;
-
-    // True while composing offscreen.
-    private bool Capturing { get; }
-
-    private bool DrawingShadow { get; }
-
     /// <summary>
     /// Each cache is cleared after it is disposed so the next draw rebuilds it lazily. Passes that
     /// still hold its pipelines rely on the retired list.
@@ -96,7 +47,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (indexCount <= 0 || DrawingShadow || CapturingCards
             || !cube.IsValid || !_cubes.TryGetValue(cube.Id, out var group)) return;
         var call = Call(mesh, indexOffset, indexCount, TextureHandle.None,
-            TextureHandle.None, BlendMode.Alpha);
+            TextureHandle.None, BlendMode.AlphaBlend);
 
         // The lit and unlit water shaders read the same 32-float block: a 4x4 clip matrix, eye and
         // facing floor, diffuse and colour scale, specular and fog density, fog colour and the
@@ -105,17 +56,17 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (Capturing)
         {
             // Offscreen — into the lit scene target, scaled by the exposure.
-            if (CurrentPass != ScenePass.Direct || _scene is not { } target) return;
+            if (CurrentPass != ScenePass.Forward || _scene is not { } target) return;
             // The colour behind the water has to be copied out before the water draws over it, and
             // that copy can end the open pass, so the pass is fetched again only after it.
-            TakeColourBeforeTransparency(target, full: true);
+            TakeColourBeforeTransparency(target, transparent: true);
             if (_scenePass is not { } pass) return;
 
             // Built on the first offscreen draw using the lit scene target's formats, which can
             // differ from the present and depth formats used below.
             _litWaterPipelines ??= new WaterPipelineCache(_device, _materialLayout,
                 _cubeLayout, SceneTargetSet.FormatOf(SceneTargetId.Lit),
-                SceneTargetSet.FormatOf(SceneTargetId.Depth), lit: true,
+                SceneTargetSet.FormatOf(SceneTargetId.Depth), linearScene: true,
                 _retired);
             // The lit target holds colour before exposure, so the water is divided by it up front;
             // an exposure of 0.5 gives a scale of 2. The 0.001 floor keeps a zero or negative
@@ -130,7 +81,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // This cache uses the presented image's formats. Its pipelines must not be used to
             // draw into the lit scene target.
             _waterPipelines ??= new WaterPipelineCache(_device, _materialLayout,
-                _cubeLayout, PresentFormat, DepthFormat, lit: false, _retired);
+                _cubeLayout, PresentFormat, DepthFormat, linearScene: false, _retired);
             WriteWater(pushConstants, in modelView, in shading, 1f);
             _meshes.Draw(Pass(), _waterPipelines.For(in shading), call,
                 MemoryMarshal.AsBytes(pushConstants), _frameCounter, group.Group);
@@ -376,7 +327,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     // ---- compute ---------------------------------------------------------
 
     private RhiTimestampWrites? TimeCompute(string label)
-        => _profiler.Time(RenderStage.Compute, label);
+        => _profiler.Time(RenderStage.GlobalIllumination, label);
 
     /// <summary>One compute pipeline and its per-frame globals buffers.</summary>
     private sealed class ComputeKernel : IDisposable
@@ -485,10 +436,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
     }
 
-    // ---- environment cubes -----------------------------------------------
-
-    private readonly record struct EnvironmentCube(IRhiTexture Texture, IRhiBindGroup Group, int Edge);
-
     /// <summary>A work marker that is incomplete until it is armed with a
     /// submitted one.</summary>
     private sealed class RecordedWorkMarker : IGpuWorkMarker
@@ -509,7 +456,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     /// distance texture, the grid's origin and spacing, and its per-axis
     /// sample count.
     /// </summary>
-    private readonly record struct ProbeField(TextureHandle Red, TextureHandle Green,
+    private readonly partial record struct ProbeField(TextureHandle Red, TextureHandle Green,
         TextureHandle Blue, TextureHandle Distance, Vector3f Origin, float Spacing,
         int CountX, int CountY, int CountZ);
 }

@@ -2,12 +2,10 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Graphics;
-using FentaTec.Core.Logging;
 using FentaTec.Core.Numerics;
 using FentaTec.Rendering;
 using FentaTec.Rendering.Mesh3D;
 using FentaTec.Rendering.Pipeline.Deferred;
-using FentaTec.Rendering.Pipeline.Gpu;
 using FentaTec.Rendering.Pipeline.Meshes;
 using FentaTec.Rendering.Pipeline.Targets;
 using FentaTec.Rendering.Rhi;
@@ -273,7 +271,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     }
 
     private bool RigJittered =>
-        Capturing && _taa.Accumulates && _reconstructionPlan.Active != ReconstructionKind.None && _scene != null;
+        Capturing && _taa.Accumulates && _reconstructionPlan.Active != ReconstructionKind.Engine && _scene != null;
 
     /// <summary>A translation after the projection that carries the temporal jitter onto first-person geometry.</summary>
     private Matrix4f RigJitter()
@@ -430,7 +428,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (ForwardDrawMarker.IsStudioRig(ForwardDrawMarker.For(blend, _firstPerson, _lighting.Model)))
         {
             var rigState = _forwardState;
-            rigState.LampLight = LampFill.AtEye(LocalLights) + (_flashlight.IsOn ? _flashlight.RigFill : Vector3f.Zero);
+            rigState = rigState with { LampLight = LampFill.AtEye(LocalLights) + (_flashlight.IsOn ? _flashlight.RigFill : Vector3f.Zero) };
             ForwardPushBlock.Write(push, in rigState, in modelView, blend, hasLightmap);
             return;
         }
@@ -524,7 +522,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private float MeterExposure(SceneTargetSet scene, in PostProcessSettings post)
     {
-        var meteredView = _debugView is DebugView.None or DebugView.Lighting or DebugView.Luminance;
+        var meteredView = _debugView is DebugView.None or DebugView.Lighting or DebugView.LampLight;
         // Exposure stays at 1 unless auto exposure is on, the debug view is one that shows metered
         // light, and the device can run it.
         if (!post.AutoExposure || !meteredView || !Deferred.AutoExposure.RunsOn(_device))
@@ -570,7 +568,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Reset every frame, so shading binds no mask unless Record succeeded this frame.
         _flashlightShadowed = false;
         if (!_flashlight.IsOn || !_flashlight.Shadows
-            || _debugView is not (DebugView.None or DebugView.FlashlightShadow or DebugView.FlashlightMask))
+            || _debugView is not (DebugView.None or DebugView.FlashlightShadow or DebugView.FlashlightLight))
         {
             return;
         }
@@ -602,9 +600,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private DeferredLightingState WithFlashlight(in DeferredLightingState state)
     {
         var lit = state;
-        lit.Flashlight = _flashlight;
-        lit.FlashlightShadowed = _flashlightShadowed;
-        lit.FrameIndex = (long)(_frameCounter % 65536ul);
+        lit = lit with { Flashlight = _flashlight };
+        lit = lit with { FlashlightShadowed = _flashlightShadowed };
+        lit = lit with { FrameIndex = (long)(_frameCounter % 65536ul) };
         return lit;
     }
 
@@ -681,10 +679,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         for (var i = 0; i < _fogVolumeCount; i++)
         {
             var volume = volumes[i];
-            volume.Centre = new Vector3f(
+            volume = volume with { Centre = new Vector3f(
                 volume.Centre.X - cameraPosition.X,
                 volume.Centre.Y - cameraPosition.Y,
-                volume.Centre.Z - cameraPosition.Z);
+                volume.Centre.Z - cameraPosition.Z) };
             _fogVolumes[i] = volume;
         }
 
@@ -733,7 +731,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             FogCVars.FogNoise.Value);
         // Cascades are bound only when shadows were actually drawn this frame.
         var shadowed = _cascadeCount > 0 && _shadowsDrawn;
-        var descriptor = new RhiComputePassDescriptor(_profiler.Time(RenderStage.Fog, "fog"), "fog");
+        var descriptor = new RhiComputePassDescriptor(_profiler.Time(RenderStage.FogIntegrate, "fog"), "fog");
         using (var pass = Encoder().BeginComputePass(ref descriptor))
         {
             var camera = new VolumetricFogCamera(temporal.ViewToWorld, temporal.PreviousViewToWorld, temporal.CameraDelta,

@@ -284,7 +284,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 				// traversal geometry, so rewriting its record's flag in
 				// place serves with no rebuild.
 				var candidate = list[i];
-				candidate.Emissive = incoming.Emissive;
+				candidate = candidate with { Emissive = incoming.Emissive };
 				if (candidate == incoming) {
 					// The flag is rewritten only when the geometry already holds a record at this
 					// index. Otherwise the new flag reaches the records at the next build.
@@ -313,7 +313,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 			if (indexCount < 3 || indexCount > mesh.IndexCapacity)
 				return;
 			var synthetic = new RayTracedSurface(0, indexCount, Opaque: true,
-					TextureIndex: -1, NormalTextureIndex: -1);
+					MaskLayer: -1, AlbedoLayer: -1);
 			bool existed = _geometries.TryGetValue(meshId, out var record);
 			if (!existed || !_casterVersions.TryGetValue(meshId, out int known)
 					|| known != mesh.ContentVersion
