@@ -13,6 +13,7 @@ public enum RhiTextureFormat
 
     Rgba8Unorm,
     Rgba8UnormSrgb,
+    Rgba8Snorm,
 
     Bgra8Unorm,
     Bgra8UnormSrgb,
@@ -30,7 +31,6 @@ public enum RhiTextureFormat
     Rgb10A2Unorm,
     Rg11B10Ufloat,
 
-    Rgba8Snorm,
     Rgba8Uint,
     Rgba8Sint,
     Rgba16Uint,

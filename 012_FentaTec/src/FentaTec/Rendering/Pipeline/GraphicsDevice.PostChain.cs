@@ -6,12 +6,10 @@ using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Platform;
 using FentaTec.Rendering.Pipeline.Compute;
 using FentaTec.Rendering.Pipeline.Deferred;
 using FentaTec.Rendering.Pipeline.Passes;
 using FentaTec.Rendering.Pipeline.RayTracing;
-using FentaTec.Rendering.Pipeline.Resources;
 using FentaTec.Rendering.Pipeline.Targets;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Shaders;
@@ -65,7 +63,7 @@ public sealed partial class GraphicsDevice
     if (layered.HasValue)
     {
       (target, resolve) = layered.Value;
-      format = RhiTextureFormat.Bgr10A2;
+      format = RhiTextureFormat.Rgb10A2Unorm;
     }
     IRhiTextureView display = target;
     bool modDisplay = false;
@@ -81,9 +79,9 @@ public sealed partial class GraphicsDevice
     resolve.BindFrame(colour, bloom);
 
     IRhiRenderPassEncoder pass = Encoder().BeginRenderPass(new RhiRenderPassDescriptor(
-      new[] { new RhiColorAttachment(target, RhiLoadOp.Clear, color: _clearColour) },
-      timestampWrites: _profiler.Time(RenderStage.Tonemap, "tonemap"),
-      label: "resolve"));
+      new[] { new RhiColorAttachment(target, RhiLoadOp.Clear, ClearValue: _clearColour) },
+      Timestamps: _profiler.Time(RenderStage.ToneMapGrade, "tonemap"),
+      Label: "resolve"));
     try
     {
       pass.SetViewport(0, 0, CurrentMode.Width, CurrentMode.Height);
@@ -202,7 +200,7 @@ public sealed partial class GraphicsDevice
         new(x + width, y + height, 1, 1, white),
         new(x, y + height, 0, 1, white),
       };
-      _sprites.DrawTriangles(Pass(), vertices, stackalloc ushort[] { 0, 1, 2, 0, 2, 3 }, staged);
+      _sprites.DrawTriangles(Pass(), vertices, stackalloc ushort[] { 0, 1, 2, 0, 2, 3 }, staged, BlendMode.Opaque);
     }
     finally
     {
@@ -245,7 +243,7 @@ public sealed partial class GraphicsDevice
   /// The format the frame colour copies into for it to keep its own precision.
   /// </summary>
   internal static RhiTextureFormat FrameCopyFormat(RhiTextureFormat frame)
-    => frame is RhiTextureFormat.Bgr10A2 or RhiTextureFormat.Float16
-      ? RhiTextureFormat.Float16
-      : RhiTextureFormat.Rgba8;
+    => frame is RhiTextureFormat.Rgb10A2Unorm or RhiTextureFormat.Rgba16Float
+      ? RhiTextureFormat.Rgba16Float
+      : RhiTextureFormat.Rgba8Unorm;
 }
