@@ -103,13 +103,13 @@ public sealed class RainPipelineCache : IDisposable
 
         // Alpha blending, depth write disabled.
         var blend = new RhiBlendState(
-            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha),
-            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One));
+            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.OneMinusSourceAlpha, RhiBlendOperation.Add),
+            new RhiBlendComponent(RhiBlendFactor.One, RhiBlendFactor.One, RhiBlendOperation.Add));
         // The depth test still runs against the depth buffer, but with depth writes disabled
         // overlapping rain surfaces never hide each other.
         var depthStencil = new RhiDepthStencilState(
-            DepthFormat: _depthFormat,
-            DepthWriteEnabled: false,
+            Format: _depthFormat,
+            DepthWrite: false,
             DepthCompare: RhiCompare.GreaterEqual);
 
         // The vertex layouts come from the glass cache, so any change to that layout also changes

@@ -56,7 +56,7 @@ public sealed class FullscreenPipeline : IDisposable
             new[] { new RhiColorTargetState(targetFormat, blend) },
             depthFormat == RhiTextureFormat.Undefined
                 ? null
-                : new RhiDepthStencilState(depthFormat, DepthWriteEnabled: false, RhiCompare.Always),
+                : new RhiDepthStencilState(depthFormat, DepthWrite: false, RhiCompare.Always),
             new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList),
             1,
             module.ToString()));
@@ -72,7 +72,7 @@ public sealed class FullscreenPipeline : IDisposable
     public int PushDataBytes { get; }
 
     /// <summary>Draw the triangle. <paramref name="push"/> must be exactly <see cref="PushDataBytes"/>.</summary>
-    public void Draw(IRhiRenderPassEncoder pass, IRhiBindGroup group, ReadOnlySpan<byte> push)
+    public void Draw(IRhiRenderPassEncoder pass, IRhiBindGroup group, ReadOnlySpan<byte> push = default)
     {
         ArgumentNullException.ThrowIfNull(pass);
         ArgumentNullException.ThrowIfNull(group);
