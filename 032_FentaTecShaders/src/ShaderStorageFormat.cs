@@ -19,4 +19,5 @@ public enum ShaderStorageFormat
     R32Sint,
     Rg32Float,
     R11G11B10Float,
+    R8Unorm,
 }

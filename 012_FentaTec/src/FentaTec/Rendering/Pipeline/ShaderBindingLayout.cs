@@ -140,6 +140,7 @@ public static class ShaderBindingLayout
         ShaderStorageFormat.R16Float => RhiTextureFormat.R16Float,
         ShaderStorageFormat.R32Float => RhiTextureFormat.R32Float,
         ShaderStorageFormat.R11G11B10Float => RhiTextureFormat.Rg11B10Ufloat,
+        ShaderStorageFormat.R8Unorm => RhiTextureFormat.R8Unorm,
         ShaderStorageFormat.Rgba16Float => RhiTextureFormat.Rgba16Float,
         ShaderStorageFormat.Rgba8Snorm => RhiTextureFormat.Rgba8Snorm,
         _ => throw new NotSupportedException(
