@@ -28,7 +28,7 @@ STORAGE_FORMATS = {
     "rgba8": "Rgba8Unorm", "rgba8_snorm": "Rgba8Snorm", "rgba8ui": "Rgba8Uint", "rgba8i": "Rgba8Sint",
     "rgba16f": "Rgba16Float", "rgba16ui": "Rgba16Uint", "rgba16i": "Rgba16Sint", "rgba32f": "Rgba32Float",
     "rgba32ui": "Rgba32Uint", "r16f": "R16Float", "r32f": "R32Float", "r32ui": "R32Uint", "r32i": "R32Sint",
-    "rg32f": "Rg32Float", "r11f_g11f_b10f": "R11G11B10Float",
+    "rg32f": "Rg32Float", "r11f_g11f_b10f": "R11G11B10Float", "r8": "R8Unorm",
 }
 
 SCALAR_BYTES = {"float": 4, "int": 4, "uint": 4, "bool": 4, "double": 8}

@@ -18,3 +18,11 @@ vec4 ForTarget(vec4 display)
 {
     return TargetEncodes ? vec4(DisplayToLinear(display.rgb), display.a) : display;
 }
+
+// Textures of sRGB formats come back from the sampler already linear.
+layout(constant_id = 66) const bool SamplerDecodes = false;
+
+vec4 SampledToDisplay(vec4 sampled)
+{
+    return SamplerDecodes ? vec4(LinearToDisplay(sampled.rgb), sampled.a) : sampled;
+}
