@@ -123,6 +123,60 @@ def combined_samplers(glsl, images, samplers):
     return pairs
 
 
+def gl_declarations(gl):
+    """The resources an OpenGL stage declares: (kind, name, the text of its layout qualifier)."""
+    found = []
+    for line in gl.splitlines():
+        if not line.startswith("layout(") or (" uniform " not in line and " buffer " not in line):
+            continue
+        qualifier = line[:line.index(")") + 1]
+        words = line[len(qualifier):].replace(";", " ").split()
+        if "buffer" in words:
+            found.append(("buffer", words[words.index("buffer") + 1], qualifier))
+        elif words[-1:] and words[-2:-1] and words[-2].startswith(("sampler", "isampler", "usampler")):
+            found.append(("texture", words[-1], qualifier))
+        elif words[-2:-1] and "image" in words[-2]:
+            found.append(("image", words[-1], qualifier))
+        elif "uniform" in words and words.index("uniform") + 1 < len(words):
+            found.append(("uniform", words[words.index("uniform") + 1], qualifier))
+    return found
+
+
+def assign_units(gl_stages):
+    """One unit per resource and kind, in the order of their Vulkan set and binding."""
+    declared = {}
+    for gl in gl_stages:
+        for kind, name, qualifier in gl_declarations(gl):
+            binding = int(qualifier.split("binding = ")[1].split(",")[0].split(")")[0]) if "binding = " in qualifier else -1
+            declared[(kind, name)] = min(binding, declared.get((kind, name), binding))
+    units, next_unit = {}, {}
+    for (kind, name), binding in sorted(declared.items(), key=lambda item: (item[1], item[0][1])):
+        # The push block (unnumbered uniform block, or the PushRecords storage block) takes unit 0.
+        if (kind == "uniform" and binding < 0) or (kind == "buffer" and name == "PushRecords"):
+            units[(kind, name)] = 0
+            continue
+        first = 1 if kind in ("uniform", "buffer") else 0
+        units[(kind, name)] = next_unit.setdefault(kind, first)
+        next_unit[kind] += 1
+    return units
+
+
+def renumber(gl, units):
+    lines = gl.splitlines(keepends=True)
+    declarations = {(kind, name): qualifier for kind, name, qualifier in gl_declarations(gl)}
+    for i, line in enumerate(lines):
+        for (kind, name), qualifier in declarations.items():
+            if not line.startswith(qualifier) or name not in line.split():
+                if not (line.startswith(qualifier) and (name + ";") in line):
+                    continue
+            inner = qualifier[len("layout("):-1].split(", ")
+            inner = [part for part in inner if not part.startswith("binding = ")]
+            inner.insert(0, f"binding = {units[(kind, name)]}")
+            lines[i] = "layout(" + ", ".join(inner) + ")" + line[len(qualifier):]
+            break
+    return "".join(lines)
+
+
 def build_variant(glsl_dir, out_dir, work, module, variant):
     ident, source, name = module["id"], module.get("source") or module["id"], variant["name"]
     defines = [f"-D{k}={v}" if v != "" else f"-D{k}" for k, v in variant.get("defines", {}).items()]
@@ -135,7 +189,12 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
         spv = os.path.join(work, f"{label}.{stage}.spv")
         run([GLSLANG, "-V", "--target-env", "vulkan1.1", "-S", short, "-I" + glsl_dir, *defines, "-o", spv, path],
             f"{label} {stage} (glslangValidator)")
-        gl = run([SPIRV_CROSS, spv, "--version", "450", "--no-es", "--combined-samplers-inherit-bindings",
+        # The OpenGL form is compiled once more with OPENGL defined, for the sources that read their
+        # push block differently there (GeomLit's, read per instance).
+        gl_spv = os.path.join(work, f"{label}.{stage}.opengl.spv")
+        run([GLSLANG, "-V", "--target-env", "vulkan1.1", "-S", short, "-I" + glsl_dir, *defines, "-DOPENGL=1",
+             "-o", gl_spv, path], f"{label} {stage} OpenGL form (glslangValidator)")
+        gl = run([SPIRV_CROSS, gl_spv, "--version", "450", "--no-es", "--combined-samplers-inherit-bindings",
                   "--glsl-emit-push-constant-as-ubo"], f"{label} {stage} (spirv-cross)")
         reflection = json.loads(run([SPIRV_CROSS, spv, "--reflect"], f"{label} {stage} (spirv-cross --reflect)"))
         stage_spv.append(spv)
@@ -154,6 +213,12 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
     else:
         run([SPIRV_LINK, "--target-env", "vulkan1.1", *stage_spv, "-o", linked], f"{label} (spirv-link)")
     run([SPIRV_VAL, "--target-env", "vulkan1.1", linked], f"{label} (spirv-val)")
+
+    # OpenGL has one set of units per kind of resource, where Vulkan has sets: every texture and
+    # sampler pair, uniform block, storage block and image of the program gets its own unit, the
+    # same in every stage, and the push block the first uniform (or, read per instance, storage) unit.
+    units = assign_units(gl_sources.values())
+    gl_sources = {key: renumber(gl, units) for key, gl in gl_sources.items()}
 
     # OpenGL: each stage, and the program they link into, checked by glslang's OpenGL front end.
     checked = []
@@ -192,15 +257,16 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
             b = texture_binding(entry, "Image")
             b["storageFormat"] = STORAGE_FORMATS[entry["format"]]
             b["storageAccess"] = "ReadOnly" if entry.get("readonly") else "None" if entry.get("writeonly") else "ReadWrite"
-            b["glslUnit"] = entry["binding"]
+            b["glslUnit"] = units[("image", entry["name"])]
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("ssbos", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Buffer",
-                 "storageAccess": "ReadOnly" if entry.get("readonly") else "ReadWrite", "glslUnit": entry["binding"]}
+                 "storageAccess": "ReadOnly" if entry.get("readonly") else "ReadWrite",
+                 "glslUnit": units[("buffer", entry["name"])]}
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("ubos", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Block",
-                 "glslUnit": entry["binding"]}
+                 "glslUnit": units[("uniform", entry["name"])]}
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("acceleration_structures", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"],
@@ -215,21 +281,6 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
             specs[entry["id"]] = {"name": entry["name"], "id": entry["id"], "default": spec_default(entry)}
         for texture, sampler, unit, _ in pairs:
             gl_samplers[(texture, sampler)] = {"texture": texture, "sampler": sampler, "unit": unit}
-
-    # One unit per kind of GL binding point: a clash would bind two resources to one unit.
-    units = {}
-    if push is not None:
-        units[("Block", 0)] = push["name"]
-    for b in bindings.values():
-        if "glslUnit" in b:
-            key = (b["kind"], b["glslUnit"])
-            if units.setdefault(key, b["name"]) != b["name"]:
-                raise RuntimeError(f"{label}: {b['name']} and {units[key]} share OpenGL {b['kind']} unit {key[1]}")
-    texture_units = {}
-    for pair in gl_samplers.values():
-        owner = texture_units.setdefault(pair["unit"], pair["texture"])
-        if owner != pair["texture"] or sum(1 for p in gl_samplers.values() if p["unit"] == pair["unit"]) > 1:
-            raise RuntimeError(f"{label}: texture unit {pair['unit']} is given to more than one texture and sampler pair")
 
     reflection = {
         "module": ident,
