@@ -127,7 +127,9 @@ public sealed class BloomPass : IDisposable
         data[8] = sourceWidth;
         data[9] = sourceHeight;
         stage.Bind("uSource", source, _sampler);
-        if (baseLevel is not null) stage.Bind("uBase", baseLevel, _sampler);
+        // The kernel declares uBase for every mode, so the steps that add no level below bind their
+        // source there; only the upsample reads it.
+        stage.Bind("uBase", baseLevel ?? source, _sampler);
         stage.Bind("uTarget", target.View);
         stage.Bind("p", Block(block).Write<float>(frameInFlight, data));
         stage.Dispatch(pass, target.Width, target.Height);
