@@ -181,14 +181,27 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
     ident, source, name = module["id"], module.get("source") or module["id"], variant["name"]
     defines = [f"-D{k}={v}" if v != "" else f"-D{k}" for k, v in variant.get("defines", {}).items()]
     label = f"{ident}.{name}"
+    # A variant built for Vulkan alone (a ray-query kernel, which OpenGL has no form of) is
+    # compiled for Vulkan 1.2, the first with ray queries.
+    opengl = "Glsl" in (variant.get("targets") or ["Glsl"])
+    env = "vulkan1.1" if opengl else "vulkan1.2"
     stage_spv, reflections, entry_points, gl_sources = [], [], [], {}
     for stage, short, stage_name in STAGES:
         path = os.path.join(glsl_dir, f"{source}.{stage}.glsl")
         if not os.path.exists(path):
             continue
         spv = os.path.join(work, f"{label}.{stage}.spv")
-        run([GLSLANG, "-V", "--target-env", "vulkan1.1", "-S", short, "-I" + glsl_dir, *defines, "-o", spv, path],
+        run([GLSLANG, "-V", "--target-env", env, "-S", short, "-I" + glsl_dir, *defines, "-o", spv, path],
             f"{label} {stage} (glslangValidator)")
+        reflection = json.loads(run([SPIRV_CROSS, spv, "--reflect"], f"{label} {stage} (spirv-cross --reflect)"))
+        stage_spv.append(spv)
+        reflections.append(reflection)
+        for entry in reflection["entryPoints"]:
+            size = entry.get("workgroup_size", []) if stage == "compute" else []
+            entry_points.append({"name": entry["name"], "stage": stage_name, "workgroupSize": size})
+        if not opengl:
+            gl_sources[(stage, short)] = ""
+            continue
         # The OpenGL form is compiled once more with OPENGL defined, for the sources that read their
         # push block differently there (GeomLit's, read per instance).
         gl_spv = os.path.join(work, f"{label}.{stage}.opengl.spv")
@@ -196,13 +209,7 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
              "-o", gl_spv, path], f"{label} {stage} OpenGL form (glslangValidator)")
         gl = run([SPIRV_CROSS, gl_spv, "--version", "450", "--no-es", "--combined-samplers-inherit-bindings",
                   "--glsl-emit-push-constant-as-ubo"], f"{label} {stage} (spirv-cross)")
-        reflection = json.loads(run([SPIRV_CROSS, spv, "--reflect"], f"{label} {stage} (spirv-cross --reflect)"))
-        stage_spv.append(spv)
-        reflections.append(reflection)
         gl_sources[(stage, short)] = gl
-        for entry in reflection["entryPoints"]:
-            size = entry.get("workgroup_size", []) if stage == "compute" else []
-            entry_points.append({"name": entry["name"], "stage": stage_name, "workgroupSize": size})
     if not stage_spv:
         raise RuntimeError(f"{label}: no stage source {source}.<vertex|fragment|compute>.glsl in {glsl_dir}")
 
@@ -211,8 +218,8 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
     if len(stage_spv) == 1:
         shutil.copyfile(stage_spv[0], linked)
     else:
-        run([SPIRV_LINK, "--target-env", "vulkan1.1", *stage_spv, "-o", linked], f"{label} (spirv-link)")
-    run([SPIRV_VAL, "--target-env", "vulkan1.1", linked], f"{label} (spirv-val)")
+        run([SPIRV_LINK, "--target-env", env, *stage_spv, "-o", linked], f"{label} (spirv-link)")
+    run([SPIRV_VAL, "--target-env", env, linked], f"{label} (spirv-val)")
 
     # OpenGL has one set of units per kind of resource, where Vulkan has sets: every texture and
     # sampler pair, uniform block, storage block and image of the program gets its own unit, the
@@ -222,14 +229,15 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
 
     # OpenGL: each stage, and the program they link into, checked by glslang's OpenGL front end.
     checked = []
-    for (stage, short), gl in gl_sources.items():
+    for (stage, short), gl in gl_sources.items() if opengl else []:
         with open(os.path.join(out_dir, f"{label}.{stage}.glsl"), "w", encoding="utf-8") as f:
             f.write(gl)
         check = os.path.join(work, f"{label}.{short}")
         with open(check, "w", encoding="utf-8") as f:
             f.write(gl)
         checked.append(check)
-    run([GLSLANG, "-l", *checked], f"{label} OpenGL program (glslangValidator)")
+    if opengl:
+        run([GLSLANG, "-l", *checked], f"{label} OpenGL program (glslangValidator)")
 
     bindings, push, specs, gl_samplers = {}, None, {}, {}
     for reflection, gl in zip(reflections, gl_sources.values()):
@@ -257,16 +265,19 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
             b = texture_binding(entry, "Image")
             b["storageFormat"] = STORAGE_FORMATS[entry["format"]]
             b["storageAccess"] = "ReadOnly" if entry.get("readonly") else "None" if entry.get("writeonly") else "ReadWrite"
-            b["glslUnit"] = units[("image", entry["name"])]
+            if opengl:
+                b["glslUnit"] = units[("image", entry["name"])]
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("ssbos", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Buffer",
-                 "storageAccess": "ReadOnly" if entry.get("readonly") else "ReadWrite",
-                 "glslUnit": units[("buffer", entry["name"])]}
+                 "storageAccess": "ReadOnly" if entry.get("readonly") else "ReadWrite"}
+            if opengl:
+                b["glslUnit"] = units[("buffer", entry["name"])]
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("ubos", []):
-            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Block",
-                 "glslUnit": units[("uniform", entry["name"])]}
+            b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": "Block"}
+            if opengl:
+                b["glslUnit"] = units[("uniform", entry["name"])]
             bindings[(b["group"], b["binding"])] = b
         for entry in reflection.get("acceleration_structures", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"],

@@ -1,0 +1,28 @@
+#version 450
+#extension GL_GOOGLE_include_directive : require
+#extension GL_EXT_samplerless_texture_functions : require
+// LampShadowSpatial: the accumulated lamp visibility smoothed within surfaces.
+layout(local_size_x = 8, local_size_y = 8) in;
+#include "include/Compute.glsl"
+
+layout(set = 0, binding = 0, std140) uniform p
+{
+    vec4 Size;
+    vec4 Rest[6];
+} params;
+layout(set = 0, binding = 1) uniform texture2D uSource;
+layout(set = 0, binding = 2) uniform sampler uSourceSampler;
+layout(set = 0, binding = 3) uniform texture2D uDepth;
+layout(set = 0, binding = 4) uniform texture2D uNormal;
+layout(set = 0, binding = 5, rgba16f) uniform writeonly image2D uTarget;
+
+#define SOURCE(tap) texelFetch(sampler2D(uSource, uSourceSampler), tap, 0)
+#include "include/DepthAwareBlur.glsl"
+
+void main()
+{
+    ivec2 texel = Texel();
+    ivec2 size = imageSize(uTarget);
+    if (Outside(texel, vec2(size))) return;
+    imageStore(uTarget, texel, DepthAwareBlur(texel, size));
+}
