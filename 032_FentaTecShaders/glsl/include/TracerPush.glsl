@@ -1,0 +1,5 @@
+layout(push_constant) uniform TracerPush
+{
+    mat4 Clip;
+    vec4 Look;       // colour, radiance
+} push;
