@@ -1,3 +1,4 @@
+using FentaTec.Core.Diagnostics;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.Vulkan;
 using FentaTec.Rendering.Vulkan.Rhi;
@@ -16,6 +17,50 @@ public class VulkanShaderLibraryTests
     private const int Width = 16;
     private const int Height = 8;
     private const int RowBytes = 256;
+
+    [Fact]
+    public void Every_Vulkan_module_makes_a_pipeline_the_validation_layer_accepts()
+    {
+        // With the validation layer (Debian's vulkan-validationlayers) a layout that disagrees with
+        // the SPIR-V it serves is reported; without it, the driver's own compile still runs.
+        var validation = new ValidationErrors();
+        using VulkanRhi rhi = VulkanRhi.CreateOffscreen(Width, Height, RhiTextureFormat.Rgba8Unorm, validation, enableValidation: true);
+        var failures = new List<string>();
+        foreach (var module in ShaderCatalog.Manifest.Modules)
+            foreach (var variant in module.Variants)
+            {
+                // The ray-query builds (Vulkan alone) need a device that traces rays.
+                if (module.Id == ShaderModuleId.External || !variant.Compiles(ShaderTarget.OpenGlGlsl450))
+                    continue;
+                try
+                {
+                    LibraryPipeline.Create(rhi.Device, module.Id, new ShaderVariant(variant.Name));
+                }
+                catch (Exception error)
+                {
+                    failures.Add($"{module.Id}.{variant.Name}: {error.Message}");
+                }
+            }
+        rhi.Device.WaitIdle();
+        Assert.Empty(failures);
+        Assert.True(validation.Errors.Count == 0, string.Join("\n", validation.Errors.Distinct().Take(40)));
+    }
+
+    private sealed class ValidationErrors : IFentaTecLogger
+    {
+        public List<string> Errors { get; } = [];
+
+        public bool IsEnabled(LogLevel level, string category) => level >= LogLevel.Error;
+
+        public void Log(in LogRecord record)
+        {
+            // The pipelines are made without the passes' vertex buffers, which the layer notes.
+            if (record.Level >= LogLevel.Error && record.Category == "Vulkan.Validation"
+                && !record.Message.Contains("consumes input at location", StringComparison.Ordinal))
+                lock (Errors)
+                    Errors.Add(record.Message);
+        }
+    }
 
     [Fact]
     public void DisplayCopy_draws_its_picture_onto_the_frame_target()

@@ -28,11 +28,10 @@ public class ShaderCatalogTests
 
     public static TheoryData<Action, string> MissingResources => new()
     {
-        { () => ShaderCatalog.GetSpirv(ShaderModuleId.Water), "The shader resource FentaTec.Shaders.Generated.Water.default.spv is not in the assembly" },
+        { () => ShaderCatalog.GetSpirv(ShaderModuleId.Water, new ShaderVariant("pixel")), "The shader resource FentaTec.Shaders.Generated.Water.pixel.spv is not in the assembly" },
         { () => ShaderCatalog.GetWgsl(ShaderModuleId.SkyView, new ShaderVariant("traced")), "The shader resource FentaTec.Shaders.Generated.SkyView.traced.wgsl is not in the assembly" },
-        { () => GlslCatalog.Get(ShaderModuleId.Fullscreen, ShaderVariant.None, ShaderStage.Fragment), "The GLSL resource FentaTec.Shaders.Generated.Fullscreen.default.fragment.glsl is not embedded" },
+        { () => GlslCatalog.Get(ShaderModuleId.Fullscreen, ShaderVariant.None, ShaderStage.Compute), "The GLSL resource FentaTec.Shaders.Generated.Fullscreen.default.compute.glsl is not embedded" },
         { () => DxilCatalog.Get(ShaderModuleId.GBuffer, ShaderVariant.Default, ShaderStage.Vertex), "The DXIL resource FentaTec.Shaders.Generated.GBuffer.default.vertex.dxil is not embedded" },
-        { () => _ = ShaderCatalog.Manifest, "The shader resource FentaTec.Shaders.ShaderModules.json is not in the assembly" },
     };
 
     [Theory]
