@@ -5,4 +5,5 @@
 #extension GL_EXT_ray_query : require
 #endif
 // GlassReflect5: the reflections of the lit scene that glazing shows, as the scene reflections.
+#define GLAZING 1
 #include "include/ScreenReflection.glsl"

@@ -36,7 +36,10 @@ layout(set = 0, binding = 14) uniform texture2D uFinal;
 layout(set = 0, binding = 15) uniform accelerationStructureEXT uScene;
 layout(set = 0, binding = 16) uniform texture2D uCutoutMasks;
 layout(set = 0, binding = 17) uniform sampler uCutoutMasksSampler;
+#ifndef GLAZING
+// The scene's traced reflections keep how far each ray went, for the reconstruction.
 layout(set = 0, binding = 18, r32f) uniform writeonly image2D uHitDistance;
+#endif
 #endif
 
 vec2 SkyUv(vec3 direction)
@@ -91,7 +94,7 @@ void main()
             break;
         }
     }
-#ifdef RAY_QUERY
+#if defined(RAY_QUERY) && !defined(GLAZING)
     imageStore(uHitDistance, texel, vec4(hitDistance));
 #endif
     float metal = material.r;
