@@ -264,8 +264,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         ReadOnlySpan<byte> data = read.GetData();
         int row = RhiBufferTextureCopy.AlignRow(frameWidth * 4);
-        // For BGRA present formats, bytes 0 and 2 are swapped while filling Bgra32.
-        bool swap = PresentFormat is RhiTextureFormat.Bgra8Unorm or RhiTextureFormat.Bgra8UnormSrgb;
+        // For RGBA present formats, bytes 0 and 2 are swapped while filling Bgra32.
+        bool swap = PresentFormat is RhiTextureFormat.Rgba8Unorm or RhiTextureFormat.Rgba8UnormSrgb;
         // Only the overlap of the two sizes is copied. A 200x100 frame read into 150x120 copies
         // 150x100 pixels.
         int rows = Math.Min(height, frameHeight);
