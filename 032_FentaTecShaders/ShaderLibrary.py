@@ -239,7 +239,7 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
     if opengl:
         run([GLSLANG, "-l", *checked], f"{label} OpenGL program (glslangValidator)")
 
-    bindings, push, specs, gl_samplers = {}, None, {}, {}
+    bindings, push, specs, gl_samplers, globals_ = {}, None, {}, {}, None
     for reflection, gl in zip(reflections, gl_sources.values()):
         types = reflection.get("types", {})
         images = [i["name"] for i in reflection.get("separate_images", [])]
@@ -279,6 +279,14 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
             if opengl:
                 b["glslUnit"] = units[("uniform", entry["name"])]
             bindings[(b["group"], b["binding"])] = b
+            # The compute kernels' "globals" block (ComputeBindingSpace.GlobalsBinding): its fields by
+            # name, which the compute device sets one by one.
+            if entry["binding"] == 49:
+                members = types[entry["type"]]["members"]
+                globals_ = {"name": entry["name"], "group": b["group"], "binding": 49,
+                            "size": (entry["block_size"] + 15) // 16 * 16,
+                            "fields": [{"name": m["name"], "offset": m["offset"],
+                                        "size": type_bytes(types, entry["type"], m)} for m in members]}
         for entry in reflection.get("acceleration_structures", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"],
                  "kind": "AccelerationStructure"}
@@ -300,6 +308,7 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
         "bindings": [bindings[k] for k in sorted(bindings)],
         "pushBlock": push,
         "specializationConstants": [specs[k] for k in sorted(specs)],
+        "globals": globals_,
         "glslSamplers": [{k: v for k, v in p.items() if v is not None} for p in gl_samplers.values()],
     }
     with open(os.path.join(out_dir, f"{label}.reflection.json"), "w", encoding="utf-8") as f:

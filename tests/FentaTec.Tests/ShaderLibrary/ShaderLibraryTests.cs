@@ -11,20 +11,20 @@ namespace FentaTec.Tests.ShaderLibrary;
 public class ShaderLibraryTests
 {
     /// <summary>
-    /// The global-illumination kernels (surface cache, radiance cache, probes, distance field), which
-    /// the lighting of 001 drives through the compute device and which the library does not hold
-    /// yet: without them the device reports global illumination unsupported. The list only shrinks.
+    /// The global-illumination kernels of the surface cache, the radiance cache and the distance
+    /// field, which the lighting of 001 (not yet in the build) drives through the compute device,
+    /// and the ones nothing calls; the library does not hold them yet. The list only shrinks.
     /// </summary>
     private static readonly ShaderModuleId[] NotYetInTheLibrary =
     [
-        ShaderModuleId.CacheGiUpdate, ShaderModuleId.CacheSpatialFilter, ShaderModuleId.DistanceFieldClipmapBuild,
+        ShaderModuleId.CacheGiUpdate, ShaderModuleId.DistanceFieldClipmapBuild,
         ShaderModuleId.DistanceFieldValidation, ShaderModuleId.GiProbeFilter, ShaderModuleId.GiProbeRelight,
         ShaderModuleId.GiProbeTrace, ShaderModuleId.GiRadianceCacheTrace, ShaderModuleId.GiScreenTrace,
-        ShaderModuleId.GiSurfaceCacheLight, ShaderModuleId.GiSurfaceCacheUpdate, ShaderModuleId.ProbeDistance,
-        ShaderModuleId.ProbeEvaluation, ShaderModuleId.ProbePrior, ShaderModuleId.RadianceEvaluation,
-        ShaderModuleId.ScreenTrace, ShaderModuleId.SurfaceCacheLightGlsl, ShaderModuleId.SurfaceCacheRelightComposition,
+        ShaderModuleId.GiSurfaceCacheLight, ShaderModuleId.GiSurfaceCacheUpdate,
+       
+        ShaderModuleId.SurfaceCacheLightGlsl, ShaderModuleId.SurfaceCacheRelightComposition,
         ShaderModuleId.SurfaceCacheScreen, ShaderModuleId.SurfaceCacheScreenFilter, ShaderModuleId.SurfaceCacheScreenResolve,
-        ShaderModuleId.SurfaceCacheScreenTemporal, ShaderModuleId.SurfelEvaluation,
+        ShaderModuleId.SurfaceCacheScreenTemporal,
     ];
 
     public static TheoryData<ShaderModuleId> Modules()
