@@ -4,13 +4,20 @@
 Called by ShaderLibrary.targets before compile:  ShaderLibrary.py <glsl dir> <output dir>
 
 glsl/ShaderModules.json lists every module, the base name of its stage sources (<source>.vertex.glsl,
-<source>.fragment.glsl, <source>.compute.glsl, Vulkan GLSL 4.50) and its variants with their defines.
-For each module and variant this writes, into the output directory:
+<source>.fragment.glsl, <source>.compute.glsl, Vulkan GLSL with includes from glsl/include) and its
+variants with their defines and targets. For each module and variant this writes, into the output
+directory:
   <id>.<variant>.spv                all stages compiled by glslangValidator and joined by spirv-link (Vulkan)
-  <id>.<variant>.<stage>.glsl       each stage as OpenGL GLSL 4.50, written back from its SPIR-V by spirv-cross
+  <id>.<variant>.<stage>.glsl       each stage as OpenGL GLSL 4.50, written back from SPIR-V by spirv-cross
   <id>.<variant>.reflection.json    what the passes bind, read from the SPIR-V by spirv-cross --reflect
-and ShaderModules.json itself. The OpenGL form of each program is compiled and linked again by
-glslangValidator, so a stage that would not build on OpenGL fails the build too.
+and ShaderModules.json itself.
+
+OpenGL: each stage is compiled once more with OPENGL defined (a source that reads its push block per
+instance there says so); spirv-cross pairs every texture with its sampler and turns the push block into
+a uniform block; each kind of resource is then numbered from 0 (the push block takes uniform or, read
+per instance, storage unit 0), and the reflection records the units. The OpenGL program is compiled
+and linked again by glslangValidator, so a stage that would not build on OpenGL fails the build too.
+A variant whose targets leave out Glsl (a ray-query kernel) is built for Vulkan 1.2 alone.
 """
 import json
 import os
