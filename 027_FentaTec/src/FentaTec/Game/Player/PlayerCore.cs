@@ -1,15 +1,15 @@
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Core.Graphics;
-using GarnoVik.Core.Numerics;
-using GarnoVik.Game.Config;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.Weapons.Ballistics;
-using GarnoVik.Game.World;
-using GarnoVik.Formats.World;
-using GarnoVik.Input;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
+using FentaTec.Game.Config;
+using FentaTec.Game.Physics;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.Weapons.Ballistics;
+using FentaTec.Game.World;
+using FentaTec.Formats.World;
+using FentaTec.Input;
 
-namespace GarnoVik.Game.Player;
+namespace FentaTec.Game.Player;
 
 public enum BinocularMarkerColor
 {
@@ -99,82 +99,6 @@ public enum PlayerInputSlot
     Unused37 = 37,
     Unused38 = 38,
     Unused39 = 39
-}
-
-public interface IHostedPlayer
-{
-    PlayerBody Body { get; }
-
-    MissileSimulation Missiles { get; }
-
-    Vector3d Position { get; }
-
-    HumanView View { get; }
-
-    PlayerWeapons Weapons { get; }
-
-    Camera3D Camera { get; }
-
-    Vector3d EyeUnits { get; }
-
-    PlayerProfile InputProfile { get; set; }
-
-    MouseLookSettings LookSettings { get; set; }
-
-    bool IsCapturingMouse { get; }
-
-    bool IsOnLadder { get; }
-
-    bool IsInWorldInteraction { get; }
-
-    bool IsMountedStationaryGun { get; }
-
-    bool IsBinocularsOpen { get; }
-
-    /// <summary>
-    /// True only during a tick where the binocular zoom is changing.
-    /// </summary>
-    bool BinocularZoomSteppingThisTick { get; }
-
-    bool IsChargingThrow { get; }
-
-    GrenadeSimulation Grenades { get; }
-
-    BallisticSimulation Ballistics { get; }
-
-    BulletMarks Marks { get; }
-
-    WorldRayCast MarkProbe { get; }
-
-    /// <summary>
-    /// Settable and null when grenades have no wall probe.
-    /// </summary>
-    WorldRayCast? GrenadeWalls { get; set; }
-
-    void Look(InputState input, float seconds);
-
-    void HoldStill();
-
-    void ReleaseLook();
-
-    /// <summary>
-    /// Pressed, not held: true only on the press edge.
-    /// </summary>
-    bool WasActionPressed(InputState input, PlayerAction action);
-
-    void SetMapComputerOpen(bool open);
-
-    /// <summary>
-    /// Returns false when the player cannot be placed at that point.
-    /// </summary>
-    bool Place(IGroundHeightField? terrain, Vector3d at, float yaw);
-
-    /// <summary>
-    /// Alpha blends the previous and current tick; 0 is the previous tick, 1 the current.
-    /// </summary>
-    Vector3d SmoothedEyeMetres(float alpha);
-
-    Matrix3f SmoothedLookRotation(float alpha);
 }
 
 public enum CrosshairShape

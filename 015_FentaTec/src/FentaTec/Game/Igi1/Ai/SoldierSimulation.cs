@@ -1,32 +1,32 @@
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Core.Graphics;
-using GarnoVik.Core.Numerics;
-using GarnoVik.Engine.Profiling;
-using GarnoVik.Engine.Resources;
-using GarnoVik.Engine.Tasks;
-using GarnoVik.Formats.Ai;
-using GarnoVik.Formats.Animation;
-using GarnoVik.Formats.Font;
-using GarnoVik.Formats.World;
-using GarnoVik.Game.Ai;
-using GarnoVik.Game.Igi1.Physics;
-using GarnoVik.Game.Igi1.Player;
-using GarnoVik.Game.Igi1.Weapons;
-using GarnoVik.Game.Igi1.World;
-using GarnoVik.Game.Level;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.Player;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.World;
-using GarnoVik.Scripting.Expressions;
-using GarnoVik.Scripting.Runtime;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine.Profiling;
+using FentaTec.Engine.Resources;
+using FentaTec.Engine.Tasks;
+using FentaTec.Formats.Ai;
+using FentaTec.Formats.Animation;
+using FentaTec.Formats.Font;
+using FentaTec.Formats.World;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Igi1.Physics;
+using FentaTec.Game.Igi1.Player;
+using FentaTec.Game.Igi1.Weapons;
+using FentaTec.Game.Igi1.World;
+using FentaTec.Game.Level;
+using FentaTec.Game.Physics;
+using FentaTec.Game.Player;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.World;
+using FentaTec.Scripting.Expressions;
+using FentaTec.Scripting.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-namespace GarnoVik.Game.Igi1.Ai
+namespace FentaTec.Game.Igi1.Ai
 {
     // Coordinator only: construction, lifecycle and cross-collaborator
     // wiring.  All mechanics live in the collaborators, which share
@@ -37,7 +37,7 @@ namespace GarnoVik.Game.Igi1.Ai
         private const string LogCategory = "Soldier";
 
         private readonly SoldierPlayerBody _playerBody = new SoldierPlayerBody();
-        private readonly IGarnoVikLogger _logger;
+        private readonly IFentaTecLogger _logger;
         private bool _disposed;
         private bool _alarmWasOn;
         private GameTask _levelRoot;
@@ -111,7 +111,7 @@ namespace GarnoVik.Game.Igi1.Ai
         private readonly List<(Vector3d Origin, float Urgency)> _glints =
             new List<(Vector3d, float)>();
 
-        public SoldierSimulation(IGarnoVikLogger logger)
+        public SoldierSimulation(IFentaTecLogger logger)
         {
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _context = new SoldierContext(_logger);

@@ -1,8 +1,8 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.World;
-using GarnoVik.Game.World;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.World;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Ai;
+namespace FentaTec.Game.Ai;
 
 /// <summary>
 /// Flags, so a query can ask for both kinds at once.

@@ -1,12 +1,12 @@
-using GarnoVik.Core.Graphics;
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Animation;
-using GarnoVik.Formats.Environment;
-using GarnoVik.Formats.Weapons;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.World;
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Animation;
+using FentaTec.Formats.Environment;
+using FentaTec.Formats.Weapons;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Player;
+namespace FentaTec.Game.Player;
 
 /// <summary>
 /// Bits 3, 4 and 18 are skipped. Move, crouch and death bits match HumanMotionState positions.

@@ -1,8 +1,8 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Weapons;
-using GarnoVik.Game.Weapons.Ballistics;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Weapons;
+using FentaTec.Game.Weapons.Ballistics;
 
-namespace GarnoVik.Game.Weapons;
+namespace FentaTec.Game.Weapons;
 
 /// <summary>
 /// Per-step flight constants for impact rounds.

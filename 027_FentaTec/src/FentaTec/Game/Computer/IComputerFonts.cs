@@ -1,4 +1,4 @@
-namespace GarnoVik.Game.Computer;
+namespace FentaTec.Game.Computer;
 
 /// <summary>
 /// Measures computer text in pixels by font name.

@@ -1,9 +1,9 @@
-using GarnoVik.Engine.Tasks;
-using GarnoVik.Game.Config;
-using GarnoVik.Scripting.Expressions;
-using GarnoVik.Scripting.Runtime;
+using FentaTec.Engine.Tasks;
+using FentaTec.Game.Config;
+using FentaTec.Scripting.Expressions;
+using FentaTec.Scripting.Runtime;
 
-namespace GarnoVik.Game.Menus;
+namespace FentaTec.Game.Menus;
 
 /// <summary>
 /// Script-callable menu configuration on the current target window.
@@ -48,21 +48,6 @@ public interface IMenuManager
 }
 
 /// <summary>
-/// Eight border pieces run clockwise from the top-left corner.
-/// </summary>
-public enum MenuBorderPiece
-{
-    TopLeft = 0,
-    Top = 1,
-    TopRight = 2,
-    Right = 3,
-    BottomRight = 4,
-    Bottom = 5,
-    BottomLeft = 6,
-    Left = 7
-}
-
-/// <summary>
 /// Negative values, so these events cannot collide with positive character codes in the same
 /// channel.
 /// </summary>
@@ -82,22 +67,6 @@ public enum MenuInputEvent
     Escape = -8,
     Home = -9,
     End = -10
-}
-
-/// <summary>
-/// Zero means no line-up; the rest are fixed stored codes.
-/// </summary>
-public enum MenuLineUpMode
-{
-    None = 0,
-    VerticalTop = 1,
-    VerticalCentre = 2,
-    VerticalBottom = 3,
-    HorizontalLeft = 4,
-    HorizontalCentre = 5,
-    HorizontalRight = 6,
-    VerticalFillOut = 7,
-    HorizontalFillOut = 8
 }
 
 /// <summary>

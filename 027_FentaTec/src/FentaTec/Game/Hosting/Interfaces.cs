@@ -1,28 +1,28 @@
-using GarnoVik.Core.Configuration;
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Core.Graphics;
-using GarnoVik.Core.Numerics;
-using GarnoVik.Engine.Audio;
-using GarnoVik.Engine.Flow;
-using GarnoVik.Engine.Resources;
-using GarnoVik.Engine.Tasks;
-using GarnoVik.Engine.Vfs;
-using GarnoVik.Formats.Animation;
-using GarnoVik.Formats.Ai;
-using GarnoVik.Game.Ai;
-using GarnoVik.Game.Computer;
-using GarnoVik.Game.Config;
-using GarnoVik.Game.Level;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.Player;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.Weapons.Ballistics;
-using GarnoVik.Game.World;
-using GarnoVik.Input;
-using GarnoVik.Scripting.Expressions;
-using GarnoVik.Scripting.Runtime;
+using FentaTec.Core.Configuration;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine.Audio;
+using FentaTec.Engine.Flow;
+using FentaTec.Engine.Resources;
+using FentaTec.Engine.Tasks;
+using FentaTec.Engine.Vfs;
+using FentaTec.Formats.Animation;
+using FentaTec.Formats.Ai;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Computer;
+using FentaTec.Game.Config;
+using FentaTec.Game.Level;
+using FentaTec.Game.Physics;
+using FentaTec.Game.Player;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.Weapons.Ballistics;
+using FentaTec.Game.World;
+using FentaTec.Input;
+using FentaTec.Scripting.Expressions;
+using FentaTec.Scripting.Runtime;
 
-namespace GarnoVik.Game.Hosting;
+namespace FentaTec.Game.Hosting;
 
 /// <summary>
 /// Keys under which mission systems register with the level build; each value equals its constant's
@@ -74,84 +74,6 @@ public interface IMissionTick
     }
 
 /// <summary>
-/// Services the tick borrows from its host; it reads state and calls back, never owning the host.
-/// </summary>
-public interface IMissionTickHost
-    {
-        bool PlayerMode { get; }
-
-        void StopCutsceneSounds();
-
-        /// <summary>
-        /// Null when no free camera is in use.
-        /// </summary>
-        Vector3d? FreeCameraPosition { get; }
-
-        WorldScene Scene { get; }
-
-        void StepWeather();
-
-        void SoundVehicles(CutsceneRuntime cutscenes);
-
-        IGarnoVikLogger Logger { get; }
-
-        InputState ViewInput { get; }
-
-        bool FailedMenu { get; }
-
-        bool ComputerOpen { get; }
-
-        bool MissionComputer { get; }
-
-        bool MapComputerEnabled { get; }
-
-        (int Width, int Height) ComputerDisplay { get; }
-
-        /// <summary>
-        /// Takes the pending pointer input, so a second call in the same frame can see none.
-        /// </summary>
-        ComputerPointerInput TakeComputerInput();
-
-        void ComputerChanged(bool open);
-
-        bool TickTitlePlayer();
-
-        bool BodyFollowAllowed { get; }
-
-        void CheatWeaponsGranted();
-
-        void PlayMineTrigger(Vector3d origin);
-
-        void PresentPlayerImpacts();
-
-        void StepWorldEffects();
-
-        void StepScreen();
-
-        void ApplyTestWrites();
-
-        void FollowCorpse(Vector3d centre);
-
-        InputState Input { get; }
-
-        PlayerProfile InputProfile { get; }
-
-        IGroundHeightField Ground { get; }
-
-        bool IsInteractionViewActive { get; }
-
-        void BeginInteractionView(Vector3d feet, float facing, WorldRayCast walls);
-
-        void FollowInteractionView(Vector3d feet);
-
-        void TickInteractionView();
-
-        void ResetInteractionView();
-
-        void CloseTick();
-    }
-
-/// <summary>
 /// Builds mission systems in stages; later stages take the outputs of earlier ones, so call order
 /// matters.
 /// </summary>
@@ -190,46 +112,11 @@ public interface IMissionSetup
         void BuildVehicles(LoadedMission loaded, LevelTask levelRoot, int id, WorldScene scene, ObjectCollisionIndex solids);
     }
 
-/// <summary>
-/// Inherits the impact burst callback so setup can hand the host to guard rounds.
-/// </summary>
-public interface IMissionSetupHost : IGuardRoundHost
-    {
-        IGarnoVikLogger Logger { get; }
-
-        GameLoop Game { get; }
-
-        ResourceRegistry Resources { get; }
-
-        int ScriptDifficulty { get; }
-
-        AiDifficulty Difficulty { get; }
-
-        string DifficultySource { get; }
-
-        string GamePath { get; }
-
-        bool PlayCutscenes { get; }
-
-        /// <summary>
-        /// Resolves a host-provided script function; null means the name is not handled here.
-        /// </summary>
-        QvmValue? HostNative(string name, ScriptArguments arguments);
-
-        void CutsceneSound(CutsceneSoundEvent sound);
-
-        void EndStage(string what);
-
-        void StopCutsceneSounds();
-
-        bool IsKeyDown(KeyCode key);
-    }
-
 public interface IMissionSoundHost
     {
         GameLoop Game { get; }
 
-        IGarnoVikLogger Logger { get; }
+        IFentaTecLogger Logger { get; }
 
         bool IsRaining { get; }
 
@@ -275,30 +162,7 @@ public interface IMissionImpacts
 
         void SpawnPlayerImpacts();
 
-        void Register(ConsoleSystem console, Func<Camera3D> eye, IGarnoVikLogger logger);
-    }
-
-public interface IPlayerSetupHost
-    {
-        IGarnoVikLogger Logger { get; }
-
-        GameLoop Game { get; }
-
-        VirtualFileSystem FileSystem { get; }
-
-        ResourceRegistry Resources { get; }
-
-        TerrainData? Terrain { get; }
-
-        WorldScene Scene { get; }
-
-        BoneAnimationSet ReadSharedAnimations();
-
-        void EndStage(string what);
-
-        void WeaponDropped(LoadedMission loaded, GunPickup pickup);
-
-        void TerrainRowRead(int? row);
+        void Register(ConsoleSystem console, Func<Camera3D> eye, IFentaTecLogger logger);
     }
 
 /// <summary>
@@ -338,60 +202,9 @@ public interface IGuardRoundHost
         void SpawnImpactBurst(in WorldRayHit hit);
     }
 
-public interface IBlastEffectsHost
-    {
-        IGarnoVikLogger Logger { get; }
-
-        GameLoop Game { get; }
-
-        /// <summary>
-        /// Position is in world units, not metres.
-        /// </summary>
-        void PlayDefinition(string name, Vector3d positionInUnits, int priority);
-
-        void GlassShatter(WorldPlacement placement, Vector3d atUnits);
-    }
-
 public interface IImpactEffectsHost
     {
         bool ImpactEffectsWanted { get; }
 
         bool BloodWanted { get; }
-    }
-
-public interface IPlayerHarmHost
-    {
-        IGarnoVikLogger Logger { get; }
-
-        GameLoop Game { get; }
-
-        /// <summary>
-        /// A null position plays the definition without a location.
-        /// </summary>
-        void PlayDefinition(string name, Vector3d? positionInUnits = null, int priority = 0);
-
-        void BeginDeathCamera(Vector3d position, float facing, WorldRayCast walls);
-    }
-
-public interface IHostedMission
-    : IMissionGameplay
-    {
-        MissionState World { get; }
-
-        IMissionTick Tick { get; }
-
-        IMissionSetup Setup { get; }
-
-        IMissionAudio Audio { get; }
-
-        IMissionCries Sounds { get; }
-
-        IMissionImpacts Impacts { get; }
-
-        /// <summary>
-        /// Returns a new setup object on each call rather than a shared one.
-        /// </summary>
-        IPlayerBringUp NewPlayerSetup();
-
-        void AddMissionSystems(LevelSystems<MissionLevelBuild> systems);
     }

@@ -1,9 +1,9 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Ai;
-using GarnoVik.Game.Player;
-using GarnoVik.Game.World;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Ai;
+using FentaTec.Game.Player;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Ai;
+namespace FentaTec.Game.Ai;
 
 /// <summary>
 /// Event codes are numbered; keep existing values when adding events.

@@ -1,9 +1,9 @@
-using GarnoVik.Game.Config;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.World;
-using GarnoVik.Input;
+using FentaTec.Game.Config;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.World;
+using FentaTec.Input;
 
-namespace GarnoVik.Game.Player;
+namespace FentaTec.Game.Player;
 
 public interface IWeaponWheelPlayer
 {

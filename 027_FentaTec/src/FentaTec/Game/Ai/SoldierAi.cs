@@ -1,9 +1,9 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Ai;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.World;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Ai;
+using FentaTec.Game.Physics;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Ai;
+namespace FentaTec.Game.Ai;
 
 /// <summary>
 /// None means no spawn this time; FirstSpawn and Respawn tell an initial spawn from a later one.

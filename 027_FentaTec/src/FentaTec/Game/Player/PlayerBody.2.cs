@@ -1,7 +1,7 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Ai;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Ai;
 
-namespace GarnoVik.Game.Player;
+namespace FentaTec.Game.Player;
 
 /// <summary>
 /// Fixed indices into the player's body resources.

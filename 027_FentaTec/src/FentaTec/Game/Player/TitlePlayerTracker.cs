@@ -1,14 +1,14 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Engine.Audio;
-using GarnoVik.Engine.Vfs;
-using GarnoVik.Game.Ai;
-using GarnoVik.Game.Config;
-using GarnoVik.Game.Menus;
-using GarnoVik.Game.Weapons;
-using GarnoVik.Game.World;
-using GarnoVik.Input;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine.Audio;
+using FentaTec.Engine.Vfs;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Config;
+using FentaTec.Game.Menus;
+using FentaTec.Game.Weapons;
+using FentaTec.Game.World;
+using FentaTec.Input;
 
-namespace GarnoVik.Game.Player;
+namespace FentaTec.Game.Player;
 
 /// <summary>
 /// Raw key bits for the title player, combined with bitwise OR.
@@ -74,23 +74,6 @@ public interface ITitlePlayerComputer
     bool ComputerMapAvailable { get; }
 
     IComputerObjectives ComputerObjectives { get; }
-}
-
-public interface ITitleSaveGames
-{
-    IReadOnlyList<TitleSaveSlot> Slots { get; }
-
-    /// <summary>
-    /// Count of saves still allowed.
-    /// </summary>
-    int SavesLeft { get; }
-
-    /// <summary>
-    /// Returns false when the save did not happen.
-    /// </summary>
-    bool Save(int slot);
-
-    bool Load(int slot);
 }
 
 public interface ITitleSoundSet

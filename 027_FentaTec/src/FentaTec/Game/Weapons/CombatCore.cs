@@ -1,16 +1,16 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Formats.Ai;
-using GarnoVik.Formats.Weapons;
-using GarnoVik.Game.Ai;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.Player;
-using GarnoVik.Game.World;
+using FentaTec.Core.Numerics;
+using FentaTec.Formats.Ai;
+using FentaTec.Formats.Weapons;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Physics;
+using FentaTec.Game.Player;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Weapons;
+namespace FentaTec.Game.Weapons;
 
 public interface IShootableBody
 {
-    GarnoVik.Engine.Tasks.GameTask Task { get; }
+    FentaTec.Engine.Tasks.GameTask Task { get; }
 
     /// <summary>
     /// Returns whether the segment from origin to target hits the body; hit is meaningful only on

@@ -1,7 +1,7 @@
-using GarnoVik.Formats.Ai;
-using GarnoVik.Game.World;
+using FentaTec.Formats.Ai;
+using FentaTec.Game.World;
 
-namespace GarnoVik.Game.Ai;
+namespace FentaTec.Game.Ai;
 
 /// <summary>
 /// A bit field; combine values with bitwise OR.
@@ -41,30 +41,6 @@ public enum AiDifficulty
     Easy = 0,
     Normal = 1,
     Hard = 2
-}
-
-public enum AiNativeReturn
-{
-    Void = 0,
-    Int = 1,
-    Real = 2
-}
-
-/// <summary>
-/// None is -1 so zero stays a real command, Animation.
-/// </summary>
-public enum AiPatrolCommandKind
-{
-    None = -1,
-    Animation = 0,
-    Delay = 1,
-    WalkTo = 2,
-    RunTo = 3,
-    Crouch = 4,
-    LookAtNode = 5,
-    End = 6,
-    Quit = 7,
-    SetSpeed = 8
 }
 
 /// <summary>

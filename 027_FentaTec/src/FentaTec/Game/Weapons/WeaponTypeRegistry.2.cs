@@ -1,6 +1,6 @@
-using GarnoVik.Formats.Weapons;
+using FentaTec.Formats.Weapons;
 
-namespace GarnoVik.Game.Weapons;
+namespace FentaTec.Game.Weapons;
 
 public enum AmmoDisplayType
 {

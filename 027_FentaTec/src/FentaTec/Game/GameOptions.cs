@@ -1,4 +1,4 @@
-namespace GarnoVik.Game;
+namespace FentaTec.Game;
 
 /// <summary>
 /// Values are stored numbers; keep them fixed.
