@@ -16,49 +16,6 @@ public readonly record struct WorldRayHit(
     bool IsExit = false,
     bool OnTerrain = false);
 
-/// <summary>
-/// Members combine as bits; callers test individual flags against the mask.
-/// </summary>
-[Flags]
-public enum WorldTraceMask
-{
-    None = 0,
-    /// <summary>
-    /// <c>UNIT_DEFAULT</c>, matching <c>ws_GetLastGroundPosY2</c> and most
-    /// conventional queries (<c>MPCheck.java:260-300</c>).
-    /// </summary>
-    Unit = 1 << 0,
-    /// <summary>
-    /// <c>ITEM_DEFAULT</c>; used by fire particles and editor terrain adjustment
-    /// (<c>SSManager.Line.java:112-114</c>, <c>SSManager.TerrainSystem.java:258-265</c>).
-    /// </summary>
-    Item = 1 << 1,
-    /// <summary>
-    /// <c>ITEM_OBJECTS | ITEM_STATIC_OBJECTS</c>; ownerless renderer mesh faces are
-    /// never part of either explicit object condition (<c>ws_GetLastGroundPosY.c:143-161</c>).
-    /// </summary>
-    ObjectTask = 1 << 2,
-    Terrain = 1 << 3,
-    /// <summary>
-    /// STBSP/static-building members. The retail engine frequently accumulates
-    /// these into the ground result, but replay-object owners are not exercised
-    /// here (<c>ws_GetLastGroundPosY.c:143-299</c>).
-    /// </summary>
-    Static = 1 << 4,
-    /// <summary>
-    /// Every individual flag; a trace built with default arguments uses this.
-    /// </summary>
-    World = Unit | Item | ObjectTask | Terrain | Static
-}
-
-public enum WorldTraceHitKind
-{
-    Terrain,
-    Static,
-    Mesh,
-    PolygonObject
-}
-
 /// <summary>One ray intersection plus task/resource identity and precise hit fraction.</summary>
 public readonly record struct WorldTraceHit(
     Vector3d Position,

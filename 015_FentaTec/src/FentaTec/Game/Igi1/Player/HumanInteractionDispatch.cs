@@ -2,18 +2,6 @@ using FentaTec.Game.World;
 
 namespace FentaTec.Game.Igi1.Player;
 
-public enum InteractionAction
-{
-    None,
-    OpenDoor,
-    PickLock,
-    ClimbLadder,
-    ClimbFence,
-    MountWire,
-    PressSwitch,
-    EnterState
-}
-
 public readonly record struct InteractionDispatchResult(InteractionAction Action,
     int LocomotionState);
 
