@@ -1,8 +1,6 @@
-using FentaTec.Core.Base;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Level;
-using FentaTec.Game.Tasks;
 
 namespace FentaTec.Game.World;
 

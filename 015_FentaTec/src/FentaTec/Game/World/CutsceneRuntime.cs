@@ -2,18 +2,14 @@ using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Flow;
-using FentaTec.Game.AssetSources;
 using FentaTec.Formats.Sound;
-using FentaTec.Audio.Sound;
 using FentaTec.Game.Hosting;
 using FentaTec.Game.Level;
-using FentaTec.Game.Resources;
 using FentaTec.Game.Saves;
 using FentaTec.Net;
 using FentaTec.Scripting.Expressions;
 using FentaTec.Scripting.Runtime;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Simulation;
 
 namespace FentaTec.Game.World;
 

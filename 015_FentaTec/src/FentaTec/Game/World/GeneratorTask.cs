@@ -1,8 +1,6 @@
 using FentaTec.Engine.Audio;
-using FentaTec.Game.Elf;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Engine.World;
 using FentaTec.Game.Level;
 
 namespace FentaTec.Game.World;

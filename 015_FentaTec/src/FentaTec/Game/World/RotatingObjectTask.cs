@@ -1,8 +1,6 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Audio;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Elf;
-using FentaTec.Game.Igi1.Source;
 using FentaTec.Game.Level;
 
 namespace FentaTec.Game.World;

@@ -1,6 +1,5 @@
 using System.Linq;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.World.Spawnables;
 
 namespace FentaTec.Game.World;
 

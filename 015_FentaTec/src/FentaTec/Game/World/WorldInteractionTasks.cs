@@ -1,7 +1,6 @@
 using System;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Ingame;
 using FentaTec.Game.Level;
 
 namespace FentaTec.Game.World;

@@ -1,4 +1,3 @@
-using FentaTec.Engine.Logic;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.World;
 using FentaTec.Core.Numerics;

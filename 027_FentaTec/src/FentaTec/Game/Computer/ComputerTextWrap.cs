@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FontTables = FentaTec.Engine.Resources.X87FontTables;
 
 namespace FentaTec.Game.Computer;
 

@@ -16,7 +16,6 @@ using FentaTec.Game.Level;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;
-using FentaTec.Game.Weapons.Ballistics;
 using FentaTec.Game.World;
 using FentaTec.Input;
 using FentaTec.Scripting.Expressions;

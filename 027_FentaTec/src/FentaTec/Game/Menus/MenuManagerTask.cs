@@ -1,7 +1,5 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Scripts;
-using FentaTec.Scripting.Commands;
 using FentaTec.Scripting.Expressions;
 using FentaTec.Scripting.Runtime;
 

@@ -1,4 +1,3 @@
-using FentaTec.Engine.Services;
 using FentaTec.Engine.Tasks;
 using FentaTec.Scripting.Runtime;
 

@@ -1,7 +1,5 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Physics;
 using FentaTec.Game.Saves;
-using FentaTec.Scripting.Commands;
 
 namespace FentaTec.Game.Player;
 

@@ -1,4 +1,3 @@
-using FentaTec.Core.Gameplay;
 
 namespace FentaTec.Game.Player;
 

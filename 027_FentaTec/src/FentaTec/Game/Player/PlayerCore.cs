@@ -4,7 +4,6 @@ using FentaTec.Core.Numerics;
 using FentaTec.Game.Config;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Weapons;
-using FentaTec.Game.Weapons.Ballistics;
 using FentaTec.Game.World;
 using FentaTec.Formats.World;
 using FentaTec.Input;

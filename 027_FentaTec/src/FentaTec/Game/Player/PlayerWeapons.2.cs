@@ -1,8 +1,6 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Formats.Animation;
-using FentaTec.Formats.Environment;
-using FentaTec.Formats.Weapons;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 

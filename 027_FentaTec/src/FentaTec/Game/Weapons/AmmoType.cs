@@ -1,4 +1,3 @@
-using FentaTec.Formats.Keyvalues;
 
 namespace FentaTec.Game.Weapons;
 

@@ -1,6 +1,5 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Formats.Ai;
-using FentaTec.Formats.Weapons;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Player;

@@ -1,6 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Formats.Weapons;
-using FentaTec.Game.Weapons.Ballistics;
 
 namespace FentaTec.Game.Weapons;
 

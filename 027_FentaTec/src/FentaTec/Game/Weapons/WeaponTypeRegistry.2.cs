@@ -1,4 +1,3 @@
-using FentaTec.Formats.Weapons;
 
 namespace FentaTec.Game.Weapons;
 

@@ -1,7 +1,6 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Player;
-using FentaTec.Game.Vehicles;
 
 namespace FentaTec.Game.World;
 

@@ -1,7 +1,6 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Formats.World;
-using FentaTec.Game.Parts;
 using FentaTec.Game.Physics;
 
 namespace FentaTec.Game.World;

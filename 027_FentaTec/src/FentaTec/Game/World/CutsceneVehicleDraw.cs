@@ -1,5 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.World;
 
 namespace FentaTec.Game.World;
 

@@ -1,6 +1,5 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Engine.World;
 using FentaTec.Formats.World;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Weapons;

@@ -1,4 +1,3 @@
-using FentaTec.Formats.Sdf;
 
 namespace FentaTec.Game.World;
 

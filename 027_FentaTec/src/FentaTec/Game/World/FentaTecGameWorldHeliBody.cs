@@ -1,5 +1,4 @@
 using FentaTec.Core.Numerics;
-using static FentaTec.Game.Physics.PhysicsMath;
 
 namespace FentaTec.Game.World;
 

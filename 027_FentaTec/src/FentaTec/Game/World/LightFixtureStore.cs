@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Caching;
 
 namespace FentaTec.Game.World;
 

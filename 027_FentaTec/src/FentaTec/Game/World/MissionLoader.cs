@@ -1,6 +1,5 @@
 using FentaTec.Engine.Audio;
 using FentaTec.Engine.Level;
-using FentaTec.Engine.Rendering;
 using FentaTec.Engine.Resources;
 using FentaTec.Engine.Titles;
 using FentaTec.Engine.Vfs;

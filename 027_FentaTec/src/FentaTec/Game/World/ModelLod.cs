@@ -1,5 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Graphics;
 using FentaTec.Formats.World;
 
 namespace FentaTec.Game.World;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Sim;
 using FentaTec.Engine.Tasks;
 
 namespace FentaTec.Game.World;

@@ -1,6 +1,4 @@
-using FentaTec.Core.Collision;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Runtime;
 using FentaTec.Game.Physics;
 
 namespace FentaTec.Game.World;

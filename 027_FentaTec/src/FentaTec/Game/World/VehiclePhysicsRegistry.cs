@@ -2,7 +2,6 @@ using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Resources;
 using FentaTec.Game.Physics;
-using FentaTec.Game.Tasks.Helicopters;
 using FentaTec.Scripting.Runtime;
 using PhysObject = FentaTec.Game.Physics.PhysicsObjectType;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Formats.Map;
 using FentaTec.Formats.World;
 
 namespace FentaTec.Game.World;

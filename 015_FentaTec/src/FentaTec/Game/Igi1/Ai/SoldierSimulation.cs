@@ -1,12 +1,10 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Profiling;
 using FentaTec.Engine.Resources;
 using FentaTec.Engine.Tasks;
 using FentaTec.Formats.Ai;
 using FentaTec.Formats.Animation;
-using FentaTec.Formats.Font;
 using FentaTec.Formats.World;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi1.Physics;

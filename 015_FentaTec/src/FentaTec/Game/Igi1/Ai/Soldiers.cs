@@ -1,8 +1,6 @@
 using System.Numerics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Formats.Traffic;
-using FentaTec.Game.Entities;
 using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;

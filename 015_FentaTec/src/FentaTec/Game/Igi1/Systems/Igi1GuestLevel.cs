@@ -10,7 +10,6 @@ using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Level;
 using FentaTec.Game.Player;
-using FentaTec.Game.Scripting;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 

@@ -1,5 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Game.Audio;
 using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;

@@ -1,5 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Sound;
 using FentaTec.Engine.Events;
 using FentaTec.Game.World;
 using FentaTec.Game.World.Particles;

@@ -1,14 +1,9 @@
 using System.Globalization;
 using FentaTec.Audio;
-using FentaTec.Audio.Audible;
-using FentaTec.Audio.Listening;
-using FentaTec.Audio.Player;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Combat;
-using FentaTec.Game.Health;
 using FentaTec.Game.Hosting;
 using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.Computer;

@@ -1,10 +1,6 @@
 using FentaTec.Audio;
-using FentaTec.Audio.Audible;
-using FentaTec.Audio.Player;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Numerics;
-using FentaTec.Game.Combat;
-using FentaTec.Game.Health;
 using FentaTec.Game.Hosting;
 using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Igi1.Weapons;

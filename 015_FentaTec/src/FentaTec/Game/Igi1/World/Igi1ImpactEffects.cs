@@ -2,7 +2,6 @@ using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Game.Content.Igi1;
 using FentaTec.Game.Hosting;
 using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.Multiplayer;

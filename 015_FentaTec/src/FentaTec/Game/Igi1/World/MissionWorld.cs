@@ -10,7 +10,6 @@ using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
-using FentaTec.Scripting.Igi1;
 
 namespace FentaTec.Game.Igi1.World;
 

@@ -1,7 +1,6 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;
-using FentaTec.Game.World.Motion;
 
 namespace FentaTec.Game.Igi1.World;
 

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Objects;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Levels;
-using FentaTec.Game.Locations;
 using FentaTec.Game.Player;
 
 namespace FentaTec.Game.Multiplayer.Modes;

@@ -2,16 +2,11 @@ using FentaTec.Core;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine;
 using FentaTec.Engine.Audio;
-using FentaTec.Engine.Characters;
-using FentaTec.Engine.Scene;
-using FentaTec.Engine.World;
 using FentaTec.Net;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Client = FentaTec.Net.FentaTecClient;
-using Server = FentaTec.Net.FentaTecServer;
 
 namespace FentaTec.Game.Multiplayer.Modes;
 

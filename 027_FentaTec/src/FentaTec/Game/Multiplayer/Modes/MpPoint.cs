@@ -2,13 +2,8 @@ using FentaTec.Core;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine;
 using FentaTec.Engine.Audio;
-using FentaTec.Engine.Characters;
-using FentaTec.Engine.Scene;
-using FentaTec.Engine.World;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using Client = FentaTec.Net.FentaTecClient;
-using Server = FentaTec.Net.FentaTecServer;
 
 namespace FentaTec.Game.Multiplayer.Modes;
 

@@ -2,15 +2,10 @@ using FentaTec.Core;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine;
 using FentaTec.Engine.Audio;
-using FentaTec.Engine.Characters;
-using FentaTec.Engine.Scene;
-using FentaTec.Engine.World;
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Client = FentaTec.Net.FentaTecClient;
-using Server = FentaTec.Net.FentaTecServer;
 
 namespace FentaTec.Game.Multiplayer.Modes;
 
