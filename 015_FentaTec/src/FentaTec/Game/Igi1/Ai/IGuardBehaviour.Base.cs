@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Igi1.Ai;
+
+public interface IGuardBehaviour { }

@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Igi1.Player;
+
+public sealed class Igi1PlayerSenses { }

@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Ai;
+
+public interface ISecurityCameraMark { }

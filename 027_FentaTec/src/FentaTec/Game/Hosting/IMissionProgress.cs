@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Hosting;
+
+public interface IMissionProgress { }

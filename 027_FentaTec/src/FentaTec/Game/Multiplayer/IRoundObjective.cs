@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Multiplayer;
+
+public interface IRoundObjective { }

@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Multiplayer.Modes;
+
+public sealed record CombatHud();

@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Physics;
+
+public readonly record struct DroppedGunState();

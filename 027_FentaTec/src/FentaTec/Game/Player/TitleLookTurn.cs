@@ -1,0 +1,3 @@
+namespace FentaTec.Game.Player;
+
+public delegate void TitleLookTurn();

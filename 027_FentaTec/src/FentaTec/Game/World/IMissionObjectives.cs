@@ -1,0 +1,3 @@
+namespace FentaTec.Game.World;
+
+public interface IMissionObjectives { }

@@ -1,0 +1,3 @@
+namespace FentaTec.Game.World.Sectors;
+
+public readonly record struct SectorScreenRect();
