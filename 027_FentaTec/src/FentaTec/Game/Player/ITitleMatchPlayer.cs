@@ -1,3 +1,8 @@
 namespace FentaTec.Game.Player;
 
-public interface ITitleMatchPlayer { }
+/// <summary>A title player that takes part in a match, which the host can hold still.</summary>
+public interface ITitleMatchPlayer
+{
+    /// <summary>Stops the player's movement and look where it stands.</summary>
+    void HoldStill();
+}

@@ -7,6 +7,8 @@ namespace FentaTec.Game.Weapons;
 /// </summary>
 public enum WeaponCategory
 {
+    /// <summary>No weapon: a fall, a fence, a blow with nothing in the hand behind it.</summary>
+    None = -1,
     Gun = 0,
     Pistol = 1,
     Shotgun = 2,

@@ -1,3 +1,9 @@
 namespace FentaTec.Game.World;
 
-public interface IMissionGameplay { }
+/// <summary>
+/// A running mission's gameplay as the presentation is handed it; each title's presenters take it
+/// as that title's own gameplay.
+/// </summary>
+public interface IMissionGameplay
+{
+}

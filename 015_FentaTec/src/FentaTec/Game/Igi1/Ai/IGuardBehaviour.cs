@@ -3,6 +3,15 @@ using FentaTec.Game.Ai;
 
 namespace FentaTec.Game.Igi1.Ai;
 
+/// <summary>
+/// Something a contributor attaches to a guard to take part in its life; a behaviour answers at
+/// the call sites of whichever of <see cref="IGuardLife"/>, <see cref="IGuardSenses"/>,
+/// <see cref="IGuardMovement"/> and <see cref="IGuardCombat"/> it implements.
+/// </summary>
+public interface IGuardBehaviour
+{
+}
+
 /// <summary>Internal state, boring-death and the life timeout. The original runs this,
 /// and 0x597c0 aborts at its head once 0x0d03ca0c is zero — so dead guards keep it
 /// in every mode.</summary>

@@ -1,3 +1,0 @@
-namespace FentaTec.Game.Igi1.Ai;
-
-public interface IGuardBehaviour { }
