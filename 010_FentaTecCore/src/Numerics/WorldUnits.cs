@@ -7,6 +7,9 @@ public static class WorldUnits
 {
     private const double UnitsPerMetre = 4096.0;
 
+    /// <summary>One metre in world units.</summary>
+    public const double MetreSize = UnitsPerMetre;
+
     /// <summary>A length in metres as world units.</summary>
     public static double FromMetres(double metres) => metres * UnitsPerMetre;
 
