@@ -21,13 +21,11 @@ public readonly record struct AiNative(
 /// <summary>What a native's return value is read as.</summary>
 public enum AiNativeReturn
 {
-    /// <summary>
-    /// Each value equals its vocabulary type handle, so a handle casts straight to this enum.
-    /// </summary>
-    Nothing = VocabularyTypeHandles.Void,
-    Integer = VocabularyTypeHandles.Int,
-    Real = VocabularyTypeHandles.Real,
+    /// <summary>The native pushes nothing back.</summary>
+    Void,
+    Int,
+    Real,
 
     /// <summary>An actor, for the natives that answer who bumped or who shot.</summary>
-    Actor = VocabularyTypeHandles.AiActor,
+    Actor,
 }

@@ -81,17 +81,6 @@ public interface IMissionSetup
         bool HasSoldiers { get; }
 
         /// <summary>
-        /// Objectives are passed as a factory because cutscenes are built before objectives exist;
-        /// the factory can return null until then.
-        /// </summary>
-        MissionStringResolver BuildCutscenes(LoadedMission loaded, LevelTask levelRoot, LevelUpdateWalker walker, Func<MissionObjectiveRuntime?> objectives);
-
-        /// <summary>
-        /// The callback hands out the new objectives while construction is still running.
-        /// </summary>
-        MissionObjectiveRuntime BuildObjectives(LevelTask levelRoot, MissionStringResolver missionText, Func<AreaPlayer> areaPlayer, Action<MissionObjectiveRuntime> made);
-
-        /// <summary>
         /// Placements may be null; the parameter defaults to null.
         /// </summary>
         void BuildInteractions(LoadedMission loaded, LevelTask levelRoot, ObjectCollisionIndex solids, IReadOnlyList<WorldPlacement>? placements = null);
@@ -172,15 +161,11 @@ public interface IPlayerBringUp
     {
         WeaponTypeRegistry Weapons { get; }
 
-        IHostedPlayer? Player { get; }
-
         void Begin(LoadedMission loaded, LevelTask levelRoot, ObjectCollisionIndex solids, MissionStringResolver missionText);
 
         void ArmVehicles(LoadedMission loaded, LevelTask levelRoot);
 
         void Configure();
-
-        void UseViewRig(BoneAnimationSet? animations);
 
         /// <summary>
         /// The return value and the out flag are separate results, so callers must check both.

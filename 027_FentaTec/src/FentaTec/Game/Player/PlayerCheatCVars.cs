@@ -9,7 +9,7 @@ namespace FentaTec.Game.Player;
 [CVarContainer]
 public static class PlayerCheatCVars
 {
-    private const CVarOptions CheatFlags = CVarOptions.ServerOnly;
+    private const CVarOptions CheatFlags = CVarOptions.Cheat;
 
     /// <summary>
     /// NoSave means this resets to false on each run.

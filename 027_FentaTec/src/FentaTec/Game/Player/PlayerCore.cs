@@ -22,6 +22,7 @@ public enum BinocularMarkerColor
 /// </summary>
 public enum PlayerAction
 {
+    None = 0,
     MoveLeft = 1 << 0,
     MoveRight = 1 << 1,
     MoveUp = 1 << 2,

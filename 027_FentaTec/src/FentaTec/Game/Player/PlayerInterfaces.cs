@@ -9,7 +9,7 @@ public interface IWeaponWheelPlayer
 {
     WeaponWheel Wheel { get; }
 
-    (IReadOnlyList<string> Choices, int Focus) WheelChoices();
+    (IReadOnlyList<string> Choices, int Current) WheelChoices();
 
     void ChooseFromWheel(string choice);
 }

@@ -55,7 +55,7 @@ public readonly record struct BulletMark(
 /// </summary>
 /// <param name="capacity">Ownerless (environment-only) marks kept. Per-holder
 /// marks have their own authored bound.</param>
-public sealed class BulletMarks(int capacity = DefaultCapacity)
+public sealed class BulletMarks(int capacity = BulletMarks.DefaultCapacity)
 {
     public const int DefaultCapacity = 512;
 

@@ -9,7 +9,7 @@ internal interface IObjectCollisionEntryTest
 {
     bool Test(
         ObjectCollisionEntry entry,
-        Vector3d origin,
-        Vector3d direction,
+        in Vector3d origin,
+        in Vector3d direction,
         ref double nearest);
 }

@@ -9,8 +9,8 @@ public interface ITerrainHeightGrid
     int Width { get; }
     int Height { get; }
     bool IsChanged { get; }
-    (double, double) SampleMetres(int x, int y);
-    (double, double) ToGrid(double xMetres, double yMetres);
+    (double X, double Y) SampleMetres(int x, int y);
+    (double X, double Y) ToGrid(double xMetres, double yMetres);
     double GetHeight(int x, int y);
     /// <summary>
     /// SetHeight takes metres. IsChanged reports whether the grid has changed.

@@ -6,7 +6,7 @@ using FentaTec.Core.Numerics;
 
 namespace FentaTec.Game.World;
 
-public static class LightFixtureStore
+public static partial class LightFixtureStore
 {
     private const string LogCategory = "Emissive";
 

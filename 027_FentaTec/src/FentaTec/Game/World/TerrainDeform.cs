@@ -15,7 +15,7 @@ public interface IEditableTerrain
     void Refresh(ITerrainHeightGrid grid, int left, int top, int right, int bottom);
 
     /// <summary>所有改过的文件的路径与它的内容</summary>
-    IReadOnlyList<(string Path, byte[] Content)> ChangedFiles(Func<string, ReadOnlyMemory<byte>?> read);
+    IReadOnlyList<(string Path, byte[] Data)> ChangedFiles(Func<string, ReadOnlyMemory<byte>?> read);
 
     /// <summary>存盘过就不再算改过</summary>
     void MarkSaved();

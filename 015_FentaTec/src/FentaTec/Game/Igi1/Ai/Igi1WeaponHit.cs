@@ -105,7 +105,7 @@ public sealed record Igi1ExplosionHit(
     float RadiusUnits,
     float FalloffUnits,
     float DamageFactor,
-    WeaponCategory KilledBy = WeaponCategory.ExplosiveSquibs,
+    WeaponCategory KilledBy = WeaponCategory.Grenade,
     bool SparesPlayers = false)
 {
     /// <summary>
@@ -121,5 +121,5 @@ public sealed record Igi1ExplosionHit(
     /// </summary>
     public static Igi1ExplosionHit FromShared(in ExplosionHit hit) => new(
         hit.Position, hit.FullRange, hit.FalloffRange, hit.Damage,
-        WeaponCategory.ExplosiveSquibs, false);
+        WeaponCategory.Grenade, false);
 }

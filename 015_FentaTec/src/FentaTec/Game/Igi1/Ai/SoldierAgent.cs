@@ -76,7 +76,7 @@ public sealed class SoldierAgent
     public bool HasCutsceneGameplayMovement { get; set; }
 
     /// <summary>The class-selected fire-body weapon (<c>wUsedWeapon</c>), or <see langword="null"/>.</summary>
-    public Weapons.WeaponType? CarriedWeaponType { get; set; }
+    public Game.Weapons.WeaponType? CarriedWeaponType { get; set; }
 
     /// <summary>Whether the fire update swung the fire body-state this tick.</summary>
     public bool FiredThisTick { get; set; }
@@ -87,7 +87,7 @@ public sealed class SoldierAgent
     /// <summary>
     /// The weapon currently in hand, or <see langword="null"/>.
     /// </summary>
-    public Weapons.WeaponType? WeaponType { get; set; }
+    public Game.Weapons.WeaponType? WeaponType { get; set; }
 
     /// <summary>Rounds left in the loaded clip.</summary>
     public int AmmoInClip { get; set; }

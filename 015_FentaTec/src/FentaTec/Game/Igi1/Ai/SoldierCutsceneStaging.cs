@@ -21,7 +21,7 @@ internal sealed class SoldierCutsceneStaging(SoldierContext context)
         SoldierView view,
         Vector3d probePosition,
         Vector3d? attachmentPosition = null,
-        WorldTraceMask mask = WorldTraceMask.Solid,
+        WorldTraceMask mask = WorldTraceMask.World,
         bool includeInactiveOwners = false)
     {
         ObjectCollisionIndex? solids = _context.Solids;

@@ -323,7 +323,7 @@ namespace FentaTec.Game.Igi1.Ai
             NativeRegistry natives = null,
             GameTask levelRoot = null,
             HumanAiConfigRegistry config = null,
-            AiDifficulty difficulty = AiDifficulty.Medium,
+            AiDifficulty difficulty = AiDifficulty.Normal,
             ScriptVarRegistry variables = null)
         {
             ArgumentNullException.ThrowIfNull(graphs);

@@ -45,7 +45,7 @@ public interface IIgi1ComputerWorld
 
     IComputerFonts Fonts { get; }
 
-    (int, int) SpriteSize(string sprite);
+    (int Width, int Height) SpriteSize(string sprite);
 
     void PlaySound(string name);
 

@@ -175,7 +175,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
 
     public void MarkLevelStart() => _game.MarkLevelStart();
 
-    public void ArmOwn(IReadOnlyList<(string Script, int Rounds)> kit, bool fresh)
+    public void ArmOwn(IReadOnlyList<(string WeaponId, int Rounds)> kit, bool fresh)
     {
         if (_game.World.Player is { } player && _game.PlayerSetup is { } setup)
             setup.Arm(player, kit, fresh);

@@ -15,7 +15,7 @@ public static class Igi1Command
     /// Appended channels start right after the frame's own slots, so view angles sit at
     /// PlayerInputFrame.Count and Count + 1.
     /// </summary>
-    private const int Look = PlayerInputFrame.Count;
+    private const int Look = PlayerInputFrame.SlotCount;
     /// <summary>
     /// Aim takes six slots after the two angles: three for the point, then three for the direction.
     /// </summary>

@@ -51,7 +51,7 @@ public interface IIgi1PlayerSurroundings
 
     void PlayBulletImpact(Vector3d position);
 
-    void PlayLanding((string, Vector3d) landing);
+    void PlayLanding((string Definition, Vector3d Position) landing);
 
     void SilenceForDeath();
 

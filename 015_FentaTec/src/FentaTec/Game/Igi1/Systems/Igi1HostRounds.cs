@@ -2,6 +2,7 @@ using FentaTec.Core.Numerics;
 using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Igi1.Weapons;
+using FentaTec.Game.Weapons;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;
@@ -35,6 +36,51 @@ internal sealed class Igi1HostRounds : IGunShotWorld
     public Action<string, Vector3d>? Sound { get; set; }
 
     public Action<GunShotRound, GunShotRecord>? Impact { get; set; }
+
+    /// <summary>
+    /// The nearest stop along a round's cast from <paramref name="start"/> to <paramref name="limit"/>:
+    /// the level's scenery, leaving out the soldiers' own colliders, or a soldier's body, whichever
+    /// is nearer.
+    /// </summary>
+    public bool Cast(GunShotRound round, Vector3d start, Vector3d limit, out GunShotContact contact)
+    {
+        contact = default;
+        bool found = false;
+        double nearest = double.PositiveInfinity;
+
+        _trace.Count = 1;
+        _trace.Starts[0] = start;
+        _trace.Ends[0] = limit;
+        // The soldiers are cast against below, through their bodies rather than their colliders.
+        _trace.Includes = owner => !_isSoldier(owner);
+        WorldIntersection scenery = _trace.Intersections[0];
+        scenery.Clear();
+        _world.TraceLines(_trace);
+        if (scenery.IsHit)
+        {
+            contact = new GunShotContact(scenery.Position, scenery.Normal, scenery.Distance,
+                Material(scenery.EnterMaterial), Material(scenery.LeaveMaterial), scenery.HitObject is not null, false,
+                new LevelContact(scenery.HitObject, scenery.Position, scenery.Normal));
+            nearest = scenery.Distance;
+            found = true;
+        }
+
+        // A shooter that is not a soldier counts as team 1.
+        SoldierView? shooter = round.Shooter as SoldierView;
+        int team = shooter?.Soldier.Team ?? 1;
+        if (_soldiers.TryCastRoundAtSoldiers(start, limit, shooter, team, out SoldierView struck, out HumanHit body)
+            && struck is not null && body.Distance < nearest)
+        {
+            // A body's unknown material reads as flesh; an exit carries it on the exit side.
+            GameMaterial? flesh = body.Material >= 0 && _arsenal.Materials.TryGet(body.Material, out GameMaterial? worn) ? worn
+                : _arsenal.Materials.TryGetByName("Flesh", out GameMaterial? named) ? named : null;
+            contact = new GunShotContact(body.Position, body.Normal, body.Distance,
+                body.IsExit ? null : flesh, body.IsExit ? flesh : null, true, true, new SoldierContact(struck, body));
+            found = true;
+        }
+
+        return found;
+    }
 
     public void Strike(GunShotRound round, in GunShotContact contact, Vector3f travel)
     {

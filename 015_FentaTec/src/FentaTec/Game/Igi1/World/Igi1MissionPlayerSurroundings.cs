@@ -28,7 +28,7 @@ public sealed class Igi1MissionPlayerSurroundings(MissionWorld mission, Igi1Huma
         => host.PlayDefinition(name, priority: priority);
     public void PlayBulletImpact(Vector3d position)
         => sounds.PlayBulletImpact(position);
-    public void PlayLanding((string Effect, Vector3d Position) landing)
+    public void PlayLanding((string Definition, Vector3d Position) landing)
         => audio.PlayLandingSound(landing);
     /// <summary>
     /// Stops binocular, ladder-slide and timed-action loops and resets weapon sounds, so nothing
@@ -41,15 +41,15 @@ public sealed class Igi1MissionPlayerSurroundings(MissionWorld mission, Igi1Huma
         audio.StopTimedActionSound();
         audio.ResetWeaponSounds();
     }
-    public void KillBody(int fall, in Vector3d feet, float facing, int bone, in Vector3d travel, WeaponCategory category, in Vector3d velocity)
+    public void KillBody(int fall, Vector3d feet, float facing, int bone, Vector3d travel, WeaponCategory category, Vector3d velocity)
         => mission.SoldierPresenter?.KillPlayerBody(fall, feet, facing, bone, travel, category, velocity);
-    public void BeginDeathCamera(in Vector3d feet, float facing)
+    public void BeginDeathCamera(Vector3d feet, float facing)
     {
         // The death camera starts only when the mission has solids; without them the call is
         // skipped entirely.
         if (mission.Solids != null) host.BeginDeathCamera(feet, facing, mission.Solids.Caster());
     }
-    public void HearLanding(in Vector3d feet, double radiusUnits)
+    public void HearLanding(Vector3d feet, double radiusUnits)
         => mission.Soldiers?.NotifyGroundImpact(feet, feet, radiusUnits);
     /// <summary>
     /// Does nothing when the mission has no soldier presenter.

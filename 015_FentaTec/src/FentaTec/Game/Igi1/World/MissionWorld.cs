@@ -7,6 +7,7 @@ using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.Computer;
 using FentaTec.Game.Igi1.Multiplayer;
 using FentaTec.Game.Igi1.Player;
+using FentaTec.Game.Igi1.Rendering;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;

@@ -57,6 +57,18 @@ public sealed class RetailCarWorld : IRetailCarWorld, ILevelReset
     }
 
     /// <summary>
+    /// Casts straight up from each of <paramref name="points"/> by <paramref name="length"/> units,
+    /// through the same props and terrain as <see cref="CastRays"/>.
+    /// </summary>
+    public void ProbeUp(RetailRigidBody car, ReadOnlySpan<Vector3d> points, double length, Span<RetailRayResult> results)
+    {
+        Span<Vector3d> ends = points.Length <= 64 ? stackalloc Vector3d[points.Length] : new Vector3d[points.Length];
+        for (var i = 0; i < points.Length; i++)
+            ends[i] = new Vector3d(points[i].X, points[i].Y, points[i].Z + length);
+        CastRays(car, points, ends, results);
+    }
+
+    /// <summary>
     /// Only an intact pane can veto a contact. With no touchGlass callback the contact always
     /// stands. The test uses the car's position, or the hit point when there is no car.
     /// </summary>
