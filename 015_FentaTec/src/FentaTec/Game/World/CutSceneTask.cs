@@ -12,10 +12,10 @@ public class CutSceneTask : GameTask, ILevelTicked, ICutsceneScene
 {
     public const string TypeName = "CutScene";
 
-    [ScriptParam(ScriptParamType.Vector3D, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector3F, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     [ScriptParam(ScriptParamType.Real32, "Start time (seconds)")]
@@ -39,19 +39,19 @@ public class CutSceneTask : GameTask, ILevelTicked, ICutsceneScene
     [ScriptParam(ScriptParamType.Real32, "Time of day")]
     public float TimeOfDay { get; set; }
 
-    [ScriptParam(ScriptParamType.String8, "Run")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Run")]
     public string Run { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String8, "Reset")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Reset")]
     public string Reset { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String8, "Time delta (seconds)")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Time delta (seconds)")]
     public string TimeDelta { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String8, "Start expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Start expression")]
     public string StartExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String8, "Stop expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Stop expression")]
     public string StopExpression { get; set; } = string.Empty;
 
     public bool IsRun { get; set; }
@@ -97,11 +97,11 @@ public class CutSceneTask : GameTask, ILevelTicked, ICutsceneScene
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Vector3D),
-        new("Orientation", ScriptParamType.Vector3F),
-        new("Run", ScriptParamType.String8),
-        new("Reset", ScriptParamType.String8),
-        new("Time delta (seconds)", ScriptParamType.String8),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Run", ScriptParamType.LevelExpression),
+        new("Reset", ScriptParamType.LevelExpression),
+        new("Time delta (seconds)", ScriptParamType.LevelExpression),
         new("Start time (seconds)", ScriptParamType.Real32),
         new("Initial run", ScriptParamType.Bool8),
         new("Time scale", ScriptParamType.Real32),
@@ -109,8 +109,8 @@ public class CutSceneTask : GameTask, ILevelTicked, ICutsceneScene
         new("Viewport height factor fade in time", ScriptParamType.Real32),
         new("Viewport height factor fade out time", ScriptParamType.Real32),
         new("Time of day", ScriptParamType.Real32),
-        new("Start expression", ScriptParamType.String8),
-        new("Stop expression", ScriptParamType.String8)
+        new("Start expression", ScriptParamType.LevelExpression),
+        new("Stop expression", ScriptParamType.LevelExpression)
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -21,47 +21,47 @@ public sealed class Igi1StatusMessageTask : TickedTask
 
     /// <summary>The printer's authored position.</summary>
 
-    [ScriptParam(ScriptParamType.Position, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>The printer's authored orientation angles.</summary>
 
-    [ScriptParam(ScriptParamType.Orientation, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>The script sent when the message ends.</summary>
 
-    [ScriptParam(ScriptParamType.String, "Send")]
+    [ScriptParam(ScriptParamType.VarString, "Send")]
     public string SendScript { get; set; } = string.Empty;
 
     /// <summary>The message body.</summary>
 
-    [ScriptParam(ScriptParamType.String, "Text")]
+    [ScriptParam(ScriptParamType.VarString, "Text")]
     public string Text { get; set; } = string.Empty;
 
     /// <summary>The printer's sprite string; empty is still an authored string, not null.</summary>
 
-    [ScriptParam(ScriptParamType.Sprite, "Sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Sprite")]
     public string Sprite { get; set; } = string.Empty;
 
     /// <summary>The sound played with the message.</summary>
 
-    [ScriptParam(ScriptParamType.Sound, "Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Sound")]
     public string Sound { get; set; } = string.Empty;
 
     /// <summary>Whether the message is sent only once.</summary>
 
-    [ScriptParam(ScriptParamType.Bool, "Is send once")]
+    [ScriptParam(ScriptParamType.Bool8, "Is send once")]
     public bool IsSendOnce { get; set; }
 
     /// <summary>Whether the message is a cutscene message.</summary>
 
-    [ScriptParam(ScriptParamType.Bool, "Cutscene message")]
+    [ScriptParam(ScriptParamType.Bool8, "Cutscene message")]
     public bool IsCutsceneMessage { get; set; }
 
     /// <summary>How long the message is displayed; <c>2.0f</c> by default.</summary>
 
-    [ScriptParam(ScriptParamType.Number, "Duration")]
+    [ScriptParam(ScriptParamType.Real32, "Duration")]
     public float Duration { get; set; } = 2.0f;
 
     /// <summary>The message this printer shows, made from its authored parameters on first use.</summary>
@@ -104,15 +104,15 @@ public sealed class Igi1StatusMessageTask : TickedTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Position),
-        new("Orientation", ScriptParamType.Orientation),
-        new("Send", ScriptParamType.String),
-        new("Text", ScriptParamType.String),
-        new("Sprite", ScriptParamType.Sprite),
-        new("Sound", ScriptParamType.Sound),
-        new("Is send once", ScriptParamType.Bool),
-        new("Cutscene message", ScriptParamType.Bool),
-        new("Duration", ScriptParamType.Number),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x9),
+        new("Send", ScriptParamType.VarString),
+        new("Text", ScriptParamType.VarString),
+        new("Sprite", ScriptParamType.VarString),
+        new("Sound", ScriptParamType.VarString),
+        new("Is send once", ScriptParamType.Bool8),
+        new("Cutscene message", ScriptParamType.Bool8),
+        new("Duration", ScriptParamType.Real32),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

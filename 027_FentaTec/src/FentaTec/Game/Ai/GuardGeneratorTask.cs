@@ -26,11 +26,11 @@ public partial class GuardGeneratorTask : ContainerTask, ILevelTicked, IExchange
     }
 
     /// <summary>The "Generate guards" script parameter.</summary>
-    [ScriptParam(ScriptParamType.String, "Generate guards")]
+    [ScriptParam(ScriptParamType.VarString, "Generate guards")]
     public string GenerateGuards { get; set; } = string.Empty;
 
     /// <summary>The generator's spawn ceiling.</summary>
-    [ScriptParam(ScriptParamType.Int, "Max spawns")]
+    [ScriptParam(ScriptParamType.Int32, "Max spawns")]
     public int MaxSpawns { get; set; }
 
     /// <summary>Latched while the trigger is up.</summary>

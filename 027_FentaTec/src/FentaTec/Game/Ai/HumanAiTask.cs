@@ -12,8 +12,8 @@ public class HumanAiTask : GameTask, ILevelTicked
 {
     private static readonly TaskParameter[] ParameterTable =
     [
-        new TaskParameter("AI Type", ScriptParamType.String),
-        new TaskParameter("Graph ID", ScriptParamType.Int),
+        new TaskParameter("AI Type", ScriptParamType.VarString),
+        new TaskParameter("Graph ID", ScriptParamType.Int32),
     ];
 
     /// <inheritdoc />
@@ -39,13 +39,13 @@ public class HumanAiTask : GameTask, ILevelTicked
     /// <summary>
     /// Gets or sets the name of the AI type constant the task was placed with.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "AI Type")]
+    [ScriptParam(ScriptParamType.VarString, "AI Type")]
     public string AiTypeName { get; set; } = string.Empty;
 
     /// <summary>
     /// Gets or sets the navigation graph the character belongs to.
     /// </summary>
-    [ScriptParam(ScriptParamType.Int, "Graph ID")]
+    [ScriptParam(ScriptParamType.Int32, "Graph ID")]
     public int GraphId { get; set; }
 
     /// <summary>

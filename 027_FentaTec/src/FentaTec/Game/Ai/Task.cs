@@ -17,20 +17,20 @@ public class PatrolPathCommandTask : GameTask
 {
     private static readonly TaskParameter[] ParameterTable =
     [
-        new TaskParameter("Command", ScriptParamType.Int),
-        new TaskParameter("Command Parameter", ScriptParamType.Int),
+        new TaskParameter("Command", ScriptParamType.Int32),
+        new TaskParameter("Command Parameter", ScriptParamType.Int32),
     ];
 
     /// <summary>
     /// The command the actor carries out, one of <see cref="AiPatrolCommandKind"/>.
     /// </summary>
-    [ScriptParam(ScriptParamType.Int, "Command")]
+    [ScriptParam(ScriptParamType.Int32, "Command")]
     public int Command { get; set; }
 
     /// <summary>
     /// The command's payload (<see cref="AiPatrolCommand"/>).
     /// </summary>
-    [ScriptParam(ScriptParamType.Int, "Command Parameter")]
+    [ScriptParam(ScriptParamType.Int32, "Command Parameter")]
     public int CommandParameter { get; set; }
 
     /// <summary>

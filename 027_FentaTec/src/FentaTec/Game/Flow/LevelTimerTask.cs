@@ -26,8 +26,8 @@ public sealed class LevelTimerTask : TickedTask, IExchangedState, ISavedState
     [
         new("Position", ScriptParamType.Real64x3),
         new("Orientation", ScriptParamType.Real32x9),
-        new("On", ScriptParamType.Ilevel),
-        new("Reset", ScriptParamType.Ilevel),
+        new("On", ScriptParamType.LevelExpression),
+        new("Reset", ScriptParamType.LevelExpression),
         new("Initial run", ScriptParamType.Bool8),
     ];
 
@@ -37,10 +37,10 @@ public sealed class LevelTimerTask : TickedTask, IExchangedState, ISavedState
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Ilevel, "On")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On")]
     public string OnScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Ilevel, "Reset")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Reset")]
     public string ResetScript { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Bool8, "Initial run")]

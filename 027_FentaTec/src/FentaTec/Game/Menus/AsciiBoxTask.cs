@@ -45,26 +45,26 @@ public class AsciiBoxTask : MenuWindowTask
         base.OnUpdate();
     }
 
-    [ScriptParam(ScriptParamType.Integer, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get => LayoutWidth; set => LayoutWidth = value; }
 
-    [ScriptParam(ScriptParamType.Integer, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height { get => LayoutHeight; set => LayoutHeight = value; }
 
     #region Script Binding
 
-    [ScriptParam(ScriptParamType.Resource, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string FontResource { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Resource, "Text File")]
+    [ScriptParam(ScriptParamType.VarString, "Text File")]
     public string TextFile { get; set; } = string.Empty;
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Font Resource", ScriptParamType.Resource),
-        new TaskParameter("Text File", ScriptParamType.Resource),
-        new TaskParameter("Width", ScriptParamType.Integer),
-        new TaskParameter("Height", ScriptParamType.Integer),
+        new TaskParameter("Font Resource", ScriptParamType.VarString),
+        new TaskParameter("Text File", ScriptParamType.VarString),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Height", ScriptParamType.Int32),
     };
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -19,7 +19,7 @@ public class DialogWindowTask : MenuWindowTask
 	/// <summary>
 	/// Read as one byte from script arguments; any further meaning is left to code elsewhere.
 	/// </summary>
-	[ScriptParam(ScriptParamType.Bool, "SwapKeys")]
+	[ScriptParam(ScriptParamType.Bool8, "SwapKeys")]
 	public bool SwapKeys { get; set; }
 
 	private static readonly TaskParameter[] GeneratedScriptParameters =
@@ -28,7 +28,7 @@ public class DialogWindowTask : MenuWindowTask
 		new TaskParameter("Y-Pos", ScriptParamType.Int32),
 		new TaskParameter("Width", ScriptParamType.Int32),
 		new TaskParameter("Height", ScriptParamType.Int32),
-		new TaskParameter("SwapKeys", ScriptParamType.Bool),
+		new TaskParameter("SwapKeys", ScriptParamType.Bool8),
 	];
 
 	protected override IReadOnlyList<TaskParameter> ScriptParameters =>

@@ -47,29 +47,29 @@ public class InputBoxTask : MenuWindowTask
     public const int DataCapacity = 40;
 
     /// <summary>Gets or sets the get-data script.</summary>
-    [ScriptParam(ScriptParamType.Text, "Get Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Get Data Script")]
     public string GetDataScript { get; set; } = string.Empty;
 
     /// <summary>Gets or sets the set-data script.</summary>
-    [ScriptParam(ScriptParamType.Text, "Set Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Set Data Script")]
     public string SetDataScript { get; set; } = string.Empty;
 
     /// <summary>Gets or sets the script that runs when an edit is accepted.</summary>
-    [ScriptParam(ScriptParamType.Text, "On Modify Script")]
+    [ScriptParam(ScriptParamType.VarString, "On Modify Script")]
     public string OnModifyScript { get; set; } = string.Empty;
 
     /// <summary>Gets or sets the character cap; the editor allows one below it.</summary>
     public int MaxLength { get; set; }
 
     /// <summary>Gets or sets the string length script parameter.</summary>
-    [ScriptParam(ScriptParamType.Int, "String Length")]
+    [ScriptParam(ScriptParamType.Int32, "String Length")]
     public int StringLength { get; set; }
 
     /// <summary>
     /// Gets or sets a value indicating whether the displayed text is masked. Only the displayed
     /// characters are replaced; the stored text is unchanged.
     /// </summary>
-    [ScriptParam(ScriptParamType.Boolean, "Hide Input")]
+    [ScriptParam(ScriptParamType.Bool8, "Hide Input")]
     public bool HideInput { get; set; }
 
     /// <summary>Gets or sets the caret position in characters.</summary>
@@ -231,7 +231,7 @@ public class InputBoxTask : MenuWindowTask
     protected override void OnSaveData() => Run(SetDataScript);
 
     /// <summary>Gets or sets the width.</summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width
     {
         get => LayoutWidth;
@@ -255,12 +255,12 @@ public class InputBoxTask : MenuWindowTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Width", ScriptParamType.Int),
-        new TaskParameter("String Length", ScriptParamType.Int),
-        new TaskParameter("Get Data Script", ScriptParamType.Text),
-        new TaskParameter("Set Data Script", ScriptParamType.Text),
-        new TaskParameter("On Modify Script", ScriptParamType.Text),
-        new TaskParameter("Hide Input", ScriptParamType.Boolean)
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("String Length", ScriptParamType.Int32),
+        new TaskParameter("Get Data Script", ScriptParamType.VarString),
+        new TaskParameter("Set Data Script", ScriptParamType.VarString),
+        new TaskParameter("On Modify Script", ScriptParamType.VarString),
+        new TaskParameter("Hide Input", ScriptParamType.Bool8)
     ];
 
     /// <inheritdoc />

@@ -47,7 +47,7 @@ public class ListBoxTask : MenuWindowTask
     public int Index { get; set; }
 
     /// <summary>Inner width of the label portion, in pixels.</summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get; set; }
 
     /// <summary>
@@ -58,26 +58,26 @@ public class ListBoxTask : MenuWindowTask
 
     public override bool IsInteractive => true;
 
-    [ScriptParam(ScriptParamType.Resource, "Sprite Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Sprite Resource")]
     public string SpriteResource { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Resource, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string FontResource { get; set; } = string.Empty;
 
     /// <summary>Called from <c>OnLoadData</c> to fill <see cref="Items"/>.</summary>
-    [ScriptParam(ScriptParamType.Script, "Collect Items Script")]
+    [ScriptParam(ScriptParamType.VarString, "Collect Items Script")]
     public string CollectItemsScript { get; set; } = string.Empty;
 
     /// <summary>Yields the active Id from the saved value. Empty = keep the current one.</summary>
-    [ScriptParam(ScriptParamType.Script, "Get Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Get Data Script")]
     public string GetDataScript { get; set; } = string.Empty;
 
     /// <summary>Saves <c>nActiveID</c> back to the globals.</summary>
-    [ScriptParam(ScriptParamType.Script, "Set Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Set Data Script")]
     public string SetDataScript { get; set; } = string.Empty;
 
     /// <summary>Runs after the user steps to another item.</summary>
-    [ScriptParam(ScriptParamType.Script, "Modify Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Modify Data Script")]
     public string ModifyDataScript { get; set; } = string.Empty;
 
     /// <summary>
@@ -201,13 +201,13 @@ public class ListBoxTask : MenuWindowTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Sprite Resource", ScriptParamType.Resource),
-        new("Font Resource", ScriptParamType.Resource),
-        new("Width", ScriptParamType.Int),
-        new("Collect Items Script", ScriptParamType.Script),
-        new("Get Data Script", ScriptParamType.Script),
-        new("Set Data Script", ScriptParamType.Script),
-        new("Modify Data Script", ScriptParamType.Script),
+        new("Sprite Resource", ScriptParamType.VarString),
+        new("Font Resource", ScriptParamType.VarString),
+        new("Width", ScriptParamType.Int32),
+        new("Collect Items Script", ScriptParamType.VarString),
+        new("Get Data Script", ScriptParamType.VarString),
+        new("Set Data Script", ScriptParamType.VarString),
+        new("Modify Data Script", ScriptParamType.VarString),
     };
 
     /// <summary>

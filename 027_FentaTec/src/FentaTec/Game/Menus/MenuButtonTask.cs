@@ -13,7 +13,7 @@ public class MenuButtonTask : MenuWindowTask
 
 	private static readonly TaskParameter[] GeneratedScriptParameters =
 	[
-		new TaskParameter("Sprite Resource", ScriptParamType.Resource),
+		new TaskParameter("Sprite Resource", ScriptParamType.VarString),
 	];
 
 	protected override IReadOnlyList<TaskParameter> ScriptParameters =>
@@ -45,6 +45,6 @@ public class MenuButtonTask : MenuWindowTask
 		return base.TrySetScriptValue(name, value);
 	}
 	// Game data
-	[ScriptParam(ScriptParamType.Resource, "Sprite Resource")]
+	[ScriptParam(ScriptParamType.VarString, "Sprite Resource")]
 	public string SpriteResource { get; set; } = string.Empty;
 }

@@ -12,15 +12,15 @@ public class MenuFrameTask : MenuWindowTask
 {
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Sprite Resource", ScriptParamType.Resource),
-        new TaskParameter("X-Pos", ScriptParamType.Integer),
-        new TaskParameter("Y-Pos", ScriptParamType.Integer),
-        new TaskParameter("Width", ScriptParamType.Integer),
-        new TaskParameter("Height", ScriptParamType.Integer),
-        new TaskParameter("LineUpMode", ScriptParamType.Integer),
-        new TaskParameter("X-Spacing", ScriptParamType.Byte),
-        new TaskParameter("Y-Spacing", ScriptParamType.Byte),
-        new TaskParameter("Is Selectable", ScriptParamType.Bool),
+        new TaskParameter("Sprite Resource", ScriptParamType.VarString),
+        new TaskParameter("X-Pos", ScriptParamType.Int32),
+        new TaskParameter("Y-Pos", ScriptParamType.Int32),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Height", ScriptParamType.Int32),
+        new TaskParameter("LineUpMode", ScriptParamType.Int32),
+        new TaskParameter("X-Spacing", ScriptParamType.Int16),
+        new TaskParameter("Y-Spacing", ScriptParamType.Int16),
+        new TaskParameter("Is Selectable", ScriptParamType.Bool8),
     };
 
     /// <summary> When selectable, passes the pending command and highlight to the child windows.</summary>
@@ -46,39 +46,39 @@ public class MenuFrameTask : MenuWindowTask
     }
 
     /// <summary> Frame sprite (the script's <c>SpriteRes</c>; empty draws none).</summary>
-    [ScriptParam(ScriptParamType.Resource, "Sprite Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Sprite Resource")]
     public string SpriteResource { get; set; } = string.Empty;
 
     /// <summary>Position and size in virtual pixels — the script's raw layout.</summary>
-    [ScriptParam(ScriptParamType.Integer, "X-Pos")]
+    [ScriptParam(ScriptParamType.Int32, "X-Pos")]
     public int X { get => LayoutX; set => LayoutX = value; }
 
     /// <summary>Vertical position.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Y-Pos")]
+    [ScriptParam(ScriptParamType.Int32, "Y-Pos")]
     public int Y { get => LayoutY; set => LayoutY = value; }
 
     /// <summary>Width.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get => LayoutWidth; set => LayoutWidth = value; }
 
     /// <summary>Height.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height { get => LayoutHeight; set => LayoutHeight = value; }
 
     /// <summary>How the layout pass flows the children (script <c>LineUpMode</c>).</summary>
-    [ScriptParam(ScriptParamType.Integer, "LineUpMode")]
+    [ScriptParam(ScriptParamType.Int32, "LineUpMode")]
     public int LineUpMode { get => (int)LineUp; set => LineUp = (MenuLineUpMode)value; }
 
     /// <summary>Horizontal gap between flowed children (a <c>uint8</c> in the script).</summary>
-    [ScriptParam(ScriptParamType.Byte, "X-Spacing")]
+    [ScriptParam(ScriptParamType.Int16, "X-Spacing")]
     public short SpacingX { get => (short)LayoutSpacingX; set => LayoutSpacingX = value; }
 
     /// <summary>Vertical gap between flowed children (a <c>uint8</c> in the script).</summary>
-    [ScriptParam(ScriptParamType.Byte, "Y-Spacing")]
+    [ScriptParam(ScriptParamType.Int16, "Y-Spacing")]
     public short SpacingY { get => (short)LayoutSpacingY; set => LayoutSpacingY = value; }
 
     /// <summary>Whether children can be switched between (script <c>b_Selectable</c>).</summary>
-    [ScriptParam(ScriptParamType.Bool, "Is Selectable")]
+    [ScriptParam(ScriptParamType.Bool8, "Is Selectable")]
     public bool IsSelectable { get; set; }
 
     /// <summary>Only selectable frames take part in inter-widget focus.</summary>

@@ -23,7 +23,7 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
     public const string MoveSoundName = "menu_high";
     public const string ChooseSoundName = "menu_sel";
 
-    [ScriptParam(ScriptParamType.Kind, "Current menuscreen")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Current menuscreen")]
     public int CurrentMenuScreen { get; set; }
 
     public MenuNavigator Navigator { get; } = new();
@@ -59,10 +59,10 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
         {
         }
     }
-    [ScriptParam(ScriptParamType.String, "Resource path")]
+    [ScriptParam(ScriptParamType.VarString, "Resource path")]
     public string ResourcePath { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Boolean, "isOwnDisplay")]
+    [ScriptParam(ScriptParamType.Bool8, "isOwnDisplay")]
     public bool IsOwnDisplay { get; set; }
 
     private MenuWindowTask? Shown => _popup ?? (MenuWindowTask?)_current;

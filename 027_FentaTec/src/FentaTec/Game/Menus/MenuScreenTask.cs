@@ -22,28 +22,28 @@ public class MenuScreenTask : MenuWindowTask
         [
             new TaskParameter(
                 "Background",
-                ScriptParamType.File),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "Frame x0",
-                ScriptParamType.Integer),
+                ScriptParamType.Int32),
             new TaskParameter(
                 "Frame y0",
-                ScriptParamType.Integer),
+                ScriptParamType.Int32),
             new TaskParameter(
                 "Frame x1",
-                ScriptParamType.Integer),
+                ScriptParamType.Int32),
             new TaskParameter(
                 "Frame y1",
-                ScriptParamType.Integer),
+                ScriptParamType.Int32),
             new TaskParameter(
                 "On Press Escape",
-                ScriptParamType.Script),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "On Init Data",
-                ScriptParamType.Script),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "On Change Data",
-                ScriptParamType.Script),
+                ScriptParamType.VarString),
         ];
 
     /// <summary>The frame picture the screen logo loads.</summary>
@@ -64,35 +64,35 @@ public class MenuScreenTask : MenuWindowTask
     /// The script's <c>Background</c> resource: a full-screen picture drawn
     /// before the children, or an empty string for no backdrop.
     /// </summary>
-    [ScriptParam(ScriptParamType.File, "Background")]
+    [ScriptParam(ScriptParamType.VarString, "Background")]
     public string Background { get; set; } = string.Empty;
 
     /// <summary>The script's frame rectangle – left edge.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Frame x0")]
+    [ScriptParam(ScriptParamType.Int32, "Frame x0")]
     public int FrameX0 { get; set; }
 
     /// <summary>The script's frame rectangle – top edge.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Frame y0")]
+    [ScriptParam(ScriptParamType.Int32, "Frame y0")]
     public int FrameY0 { get; set; }
 
     /// <summary>The script's frame rectangle – right edge.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Frame x1")]
+    [ScriptParam(ScriptParamType.Int32, "Frame x1")]
     public int FrameX1 { get; set; }
 
     /// <summary>The script's frame rectangle – bottom edge.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Frame y1")]
+    [ScriptParam(ScriptParamType.Int32, "Frame y1")]
     public int FrameY1 { get; set; }
 
     /// <summary>The script's <c>On Press Escape</c> handler source.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Press Escape")]
+    [ScriptParam(ScriptParamType.VarString, "On Press Escape")]
     public string OnPressEscape { get; set; } = string.Empty;
 
     /// <summary>The script's <c>On Init Data</c> handler source.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Init Data")]
+    [ScriptParam(ScriptParamType.VarString, "On Init Data")]
     public string OnInitData { get; set; } = string.Empty;
 
     /// <summary>The script's <c>On Change Data</c> handler source.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Change Data")]
+    [ScriptParam(ScriptParamType.VarString, "On Change Data")]
     public string OnChangeData { get; set; } = string.Empty;
 
     /// <summary>

@@ -20,44 +20,44 @@ public class MenuTextTask : MenuWindowTask
         [
             new TaskParameter(
                 "Text Resource",
-                ScriptParamType.File),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "Font Resource",
-                ScriptParamType.File),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "ColourIndex",
-                ScriptParamType.Integer),
+                ScriptParamType.Int32),
             new TaskParameter(
                 "On Click Script",
-                ScriptParamType.Script),
+                ScriptParamType.VarString),
             new TaskParameter(
                 "Click Sound Resource",
-                ScriptParamType.File),
+                ScriptParamType.VarString),
         ];
 
     /// <summary>
     /// The localised string the script's <c>Text Resource</c> names.
     /// </summary>
-    [ScriptParam(ScriptParamType.File, "Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Text Resource")]
     public string TextResource { get; set; } = string.Empty;
 
     /// <summary>The font script the text is drawn in.</summary>
-    [ScriptParam(ScriptParamType.File, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string FontResource { get; set; } = string.Empty;
 
     /// <summary>The authored colour-table index used when enabled.</summary>
-    [ScriptParam(ScriptParamType.Integer, "ColourIndex")]
+    [ScriptParam(ScriptParamType.Int32, "ColourIndex")]
     public int ColourIndex { get; set; }
 
     /// <summary>The eventlist that runs when the text is clicked.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Click Script")]
+    [ScriptParam(ScriptParamType.VarString, "On Click Script")]
     public string OnClickScript { get; set; } = string.Empty;
 
     /// <summary>
     /// The script's <c>Click Sound Resource</c> – the sound played when the
     /// item is chosen. Empty falls back to <c>menu_sel</c>.
     /// </summary>
-    [ScriptParam(ScriptParamType.File, "Click Sound Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Click Sound Resource")]
     public string ClickSoundResource { get; set; } = string.Empty;
 
     /// <summary>Initialises a new instance of the <see cref="MenuTextTask"/> class.</summary>

@@ -20,11 +20,11 @@ public class PictureBoxTask : MenuWindowTask
     /// Collects the <see cref="Entries"/>. Runs from load-data, after which
     /// the active value is asked for and the picture selected.
     /// </summary>
-    [ScriptParam(ScriptParamType.Script, "Collect Items")]
+    [ScriptParam(ScriptParamType.VarString, "Collect Items")]
     public string CollectItems { get; set; } = string.Empty;
 
     /// <summary>The script that answers which value is active.</summary>
-    [ScriptParam(ScriptParamType.Script, "Get Active Picture")]
+    [ScriptParam(ScriptParamType.VarString, "Get Active Picture")]
     public string GetActivePicture { get; set; } = string.Empty;
 
     /// <summary>
@@ -78,7 +78,7 @@ public class PictureBoxTask : MenuWindowTask
     /// <summary>
     /// Script <c>Width</c> (int): the window's layout width.
     /// </summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width
     {
         // Width is the layout width itself, so scripts and layout always agree.
@@ -87,7 +87,7 @@ public class PictureBoxTask : MenuWindowTask
     }
 
     /// <summary>Script <c>Height</c> (int): the window's layout height.</summary>
-    [ScriptParam(ScriptParamType.Int, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height
     {
         get => LayoutHeight;
@@ -162,9 +162,9 @@ public class PictureBoxTask : MenuWindowTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Width", ScriptParamType.Int),
-        new("Height", ScriptParamType.Int),
-        new("Collect Items", ScriptParamType.Script),
-        new("Get Active Picture", ScriptParamType.Script),
+        new("Width", ScriptParamType.Int32),
+        new("Height", ScriptParamType.Int32),
+        new("Collect Items", ScriptParamType.VarString),
+        new("Get Active Picture", ScriptParamType.VarString),
     };
 }

@@ -59,10 +59,10 @@ public class ScrollListBoxTask : MenuWindowTask
         base.OnUpdate();
     }
 
-    [ScriptParam(ScriptParamType.Integer, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get => LayoutWidth; set => LayoutWidth = value; }
 
-    [ScriptParam(ScriptParamType.Integer, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height { get => LayoutHeight; set => LayoutHeight = value; }
 
     /// <summary>The active menu entry's identifier (the script's <c>nActiveID</c>).</summary>
@@ -223,13 +223,13 @@ public class ScrollListBoxTask : MenuWindowTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Font Resource", ScriptParamType.Resource),
-        new TaskParameter("Collect Items Script", ScriptParamType.TaskBlock),
-        new TaskParameter("Get Data Script", ScriptParamType.TaskBlock),
-        new TaskParameter("Set Data Script", ScriptParamType.TaskBlock),
-        new TaskParameter("Width", ScriptParamType.Integer),
-        new TaskParameter("Height", ScriptParamType.Integer),
-        new TaskParameter("On Select Item", ScriptParamType.TaskBlock),
+        new TaskParameter("Font Resource", ScriptParamType.VarString),
+        new TaskParameter("Collect Items Script", ScriptParamType.VarString),
+        new TaskParameter("Get Data Script", ScriptParamType.VarString),
+        new TaskParameter("Set Data Script", ScriptParamType.VarString),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Height", ScriptParamType.Int32),
+        new TaskParameter("On Select Item", ScriptParamType.VarString),
     };
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -250,19 +250,19 @@ public class ScrollListBoxTask : MenuWindowTask
         OnSelectItem = reader.ReadString();
     }
 
-    [ScriptParam(ScriptParamType.Resource, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string FontResource { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.TaskBlock, "Collect Items Script")]
+    [ScriptParam(ScriptParamType.VarString, "Collect Items Script")]
     public string CollectItemsScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.TaskBlock, "Get Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Get Data Script")]
     public string GetDataScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.TaskBlock, "Set Data Script")]
+    [ScriptParam(ScriptParamType.VarString, "Set Data Script")]
     public string SetDataScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.TaskBlock, "On Select Item")]
+    [ScriptParam(ScriptParamType.VarString, "On Select Item")]
     public string OnSelectItem { get; set; } = string.Empty;
 
     public override bool TryGetScriptValue(string name, out object value)

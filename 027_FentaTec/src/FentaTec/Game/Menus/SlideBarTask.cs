@@ -21,7 +21,7 @@ public class SlideBarTask : MenuWindowTask
 	/// </summary>
 	public const float DefaultStep = 1.0f / 20.0f;
 	public const int DefaultSize = 50; // length of the slide bar
-	[ScriptParam(ScriptParamType.Bool, "Horizontal")]
+	[ScriptParam(ScriptParamType.Bool8, "Horizontal")]
 	public bool Horizontal { get; set; }
 	[ScriptParam(ScriptParamType.Int32, "Size")]
 	public int Size { get; set; }
@@ -40,19 +40,19 @@ public class SlideBarTask : MenuWindowTask
 	}
 
 	// Game data
-	[ScriptParam(ScriptParamType.Resource, "Sprite Resource")]
+	[ScriptParam(ScriptParamType.VarString, "Sprite Resource")]
 	public string SpriteResource { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.String, "Get Data Script")]
+	[ScriptParam(ScriptParamType.VarString, "Get Data Script")]
 	public string GetDataScript { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.String, "Set Data Script")]
+	[ScriptParam(ScriptParamType.VarString, "Set Data Script")]
 	public string SetDataScript { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.String, "Modify Data Script")]
+	[ScriptParam(ScriptParamType.VarString, "Modify Data Script")]
 	public string ModifyDataScript { get; set; } = string.Empty;
 
 	// Render data
-	[ScriptParam(ScriptParamType.String, "Carret Speed")]
+	[ScriptParam(ScriptParamType.VarString, "Carret Speed")]
 	public string CarretSpeed { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.String, "Set Num Options")]
+	[ScriptParam(ScriptParamType.VarString, "Set Num Options")]
 	public string SetNumOptions { get; set; } = string.Empty;
 
 
@@ -294,14 +294,14 @@ public class SlideBarTask : MenuWindowTask
 
 	private static readonly TaskParameter[] GeneratedScriptParameters =
 	[
-		new TaskParameter("Sprite Resource", ScriptParamType.Resource),
-		new TaskParameter("Horizontal", ScriptParamType.Bool),
+		new TaskParameter("Sprite Resource", ScriptParamType.VarString),
+		new TaskParameter("Horizontal", ScriptParamType.Bool8),
 		new TaskParameter("Size", ScriptParamType.Int32),
-		new TaskParameter("Get Data Script", ScriptParamType.String),
-		new TaskParameter("Set Data Script", ScriptParamType.String),
-		new TaskParameter("Modify Data Script", ScriptParamType.String),
-		new TaskParameter("Carret Speed", ScriptParamType.String),
-		new TaskParameter("Set Num Options", ScriptParamType.String),
+		new TaskParameter("Get Data Script", ScriptParamType.VarString),
+		new TaskParameter("Set Data Script", ScriptParamType.VarString),
+		new TaskParameter("Modify Data Script", ScriptParamType.VarString),
+		new TaskParameter("Carret Speed", ScriptParamType.VarString),
+		new TaskParameter("Set Num Options", ScriptParamType.VarString),
 	];
 
 	protected override IReadOnlyList<TaskParameter> ScriptParameters =>

@@ -18,18 +18,18 @@ public class TextBoxTask : MenuWindowTask
     /// <summary>
     /// Script <c>Font Resource</c>: the font the text is drawn in.
     /// </summary>
-    [ScriptParam(ScriptParamType.Resource, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string FontResource { get; set; } = string.Empty;
 
     /// <summary>
     /// Collects the <see cref="Entries"/>. Runs on every enter, which also forgets the value
     /// last shown so the lines are rebuilt.
     /// </summary>
-    [ScriptParam(ScriptParamType.Script, "Collect Items")]
+    [ScriptParam(ScriptParamType.VarString, "Collect Items")]
     public string CollectItems { get; set; } = string.Empty;
 
     /// <summary>The script that answers which value is active.</summary>
-    [ScriptParam(ScriptParamType.Script, "Get Active Picture")]
+    [ScriptParam(ScriptParamType.VarString, "Get Active Picture")]
     public string GetActivePicture { get; set; } = string.Empty;
 
     /// <summary>The active value last resolved, so the lines are set only when it moves.</summary>
@@ -96,7 +96,7 @@ public class TextBoxTask : MenuWindowTask
     }
 
     /// <summary>Script <c>Width</c> (int): the window's extent.</summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width
     {
         // Width and Height alias the layout size, so script values size the window directly.
@@ -105,7 +105,7 @@ public class TextBoxTask : MenuWindowTask
     }
 
     /// <summary>Script <c>Height</c> (int).</summary>
-    [ScriptParam(ScriptParamType.Int, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height
     {
         get => LayoutHeight;
@@ -191,10 +191,10 @@ public class TextBoxTask : MenuWindowTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Font Resource", ScriptParamType.Resource),
-        new("Width", ScriptParamType.Int),
-        new("Height", ScriptParamType.Int),
-        new("Collect Items", ScriptParamType.Script),
-        new("Get Active Picture", ScriptParamType.Script),
+        new("Font Resource", ScriptParamType.VarString),
+        new("Width", ScriptParamType.Int32),
+        new("Height", ScriptParamType.Int32),
+        new("Collect Items", ScriptParamType.VarString),
+        new("Get Active Picture", ScriptParamType.VarString),
     };
 }

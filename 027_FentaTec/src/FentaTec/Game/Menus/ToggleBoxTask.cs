@@ -28,9 +28,9 @@ public class ToggleBoxTask : MenuWindowTask
 	}
 
 	// Game data
-	[ScriptParam(ScriptParamType.String, "Get Data Script")]
+	[ScriptParam(ScriptParamType.VarString, "Get Data Script")]
 	public string GetDataScript { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.String, "Set Data Script")]
+	[ScriptParam(ScriptParamType.VarString, "Set Data Script")]
 	public string SetDataScript { get; set; } = string.Empty;
 
 	public MenuButtonTask OnHalf { get; } = new();
@@ -109,8 +109,8 @@ public class ToggleBoxTask : MenuWindowTask
 
 	private static readonly TaskParameter[] GeneratedScriptParameters =
 	[
-		new TaskParameter("Get Data Script", ScriptParamType.String),
-		new TaskParameter("Set Data Script", ScriptParamType.String),
+		new TaskParameter("Get Data Script", ScriptParamType.VarString),
+		new TaskParameter("Set Data Script", ScriptParamType.VarString),
 	];
 
 	protected override IReadOnlyList<TaskParameter> ScriptParameters =>

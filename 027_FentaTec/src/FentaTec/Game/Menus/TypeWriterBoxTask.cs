@@ -60,18 +60,18 @@ public class TypeWriterBoxTask : MenuWindowTask
         }
     }
 
-    [ScriptParam(ScriptParamType.Integer, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get => LayoutWidth; set => LayoutWidth = value; }
 
-    [ScriptParam(ScriptParamType.Integer, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height { get => LayoutHeight; set => LayoutHeight = value; }
 
     #region Script Binding
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Width", ScriptParamType.Integer),
-        new TaskParameter("Height", ScriptParamType.Integer),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Height", ScriptParamType.Int32),
     };
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -24,16 +24,16 @@ public class HumanPlayerInputTask : GameTask, ILevelTicked
         level.RunWithoutHandler(this);
     }
 
-    [ScriptParam(ScriptParamType.Flag, "Record")]
+    [ScriptParam(ScriptParamType.Bool8, "Record")]
     public bool Record { get; set; }
 
-    [ScriptParam(ScriptParamType.Flag, "Playback")]
+    [ScriptParam(ScriptParamType.Bool8, "Playback")]
     public bool Playback { get; set; }
 
-    [ScriptParam(ScriptParamType.Filename, "File")]
+    [ScriptParam(ScriptParamType.VarString, "File")]
     public string File { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.ExprBool, "Mapcomputer on expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Mapcomputer on expression")]
     public string MapComputerOnExpression { get; set; } = string.Empty;
 
     /// <summary>
@@ -93,9 +93,9 @@ public class HumanPlayerInputTask : GameTask, ILevelTicked
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Record", ScriptParamType.Flag),
-        new("Playback", ScriptParamType.Flag),
-        new("File", ScriptParamType.Filename),
-        new("Mapcomputer on expression", ScriptParamType.ExprBool),
+        new("Record", ScriptParamType.Bool8),
+        new("Playback", ScriptParamType.Bool8),
+        new("File", ScriptParamType.VarString),
+        new("Mapcomputer on expression", ScriptParamType.LevelExpression),
     ];
 }

@@ -133,16 +133,16 @@ public class HumanPlayerTask : HumanTask, IAiPlayer
     /// </summary>
     public void NoteDetected() => TimesSpotted++;
 
-    [ScriptParam(ScriptParamType.Coordinates, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d SpawnPosition { get => Position; set => Position = value; }
 
     [ScriptParam(ScriptParamType.Angle, "Gamma")]
     public float SpawnGamma { get => Gamma; set => Gamma = value; }
 
-    [ScriptParam(ScriptParamType.Model, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string PlayerModel { get => Model; set => Model = value; }
 
-    [ScriptParam(ScriptParamType.Decimal, "Team")]
+    [ScriptParam(ScriptParamType.Int32, "Team")]
     public int PlayerTeam { get => Team; set => Team = value; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -196,10 +196,10 @@ public class HumanPlayerTask : HumanTask, IAiPlayer
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Coordinates),
+        new("Position", ScriptParamType.Real64x3),
         new("Gamma", ScriptParamType.Angle),
-        new("Model", ScriptParamType.Model),
-        new("Team", ScriptParamType.Decimal),
+        new("Model", ScriptParamType.VarString),
+        new("Team", ScriptParamType.Int32),
     ];
 }
 
@@ -226,26 +226,26 @@ public class HumanSoldierTask : HumanTask
 
     public HumanSoldierClass Class { get; }
 
-    [ScriptParam(ScriptParamType.Coordinates, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d SpawnPosition { get => Position; set => Position = value; }
 
     [ScriptParam(ScriptParamType.Angle, "Gamma")]
     public float SpawnGamma { get => Gamma; set => Gamma = value; }
 
-    [ScriptParam(ScriptParamType.Model, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string SoldierModel { get => Model; set => Model = value; }
 
-    [ScriptParam(ScriptParamType.Decimal, "Team")]
+    [ScriptParam(ScriptParamType.Int32, "Team")]
     public int SoldierTeam { get => Team; set => Team = value; }
 
     /// <summary>
     /// The parameter name keeps its authored spelling; it must match the string used by the script
     /// value switches and the parameter table.
     /// </summary>
-    [ScriptParam(ScriptParamType.Decimal, "Bone Heirachy")]
+    [ScriptParam(ScriptParamType.Int32, "Bone Heirachy")]
     public int BoneHierarchy { get; set; }
 
-    [ScriptParam(ScriptParamType.Decimal, "Stand Animation")]
+    [ScriptParam(ScriptParamType.Int32, "Stand Animation")]
     public int StandAnimation { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -307,12 +307,12 @@ public class HumanSoldierTask : HumanTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Coordinates),
+        new("Position", ScriptParamType.Real64x3),
         new("Gamma", ScriptParamType.Angle),
-        new("Model", ScriptParamType.Model),
-        new("Team", ScriptParamType.Decimal),
-        new("Bone Heirachy", ScriptParamType.Decimal),
-        new("Stand Animation", ScriptParamType.Decimal),
+        new("Model", ScriptParamType.VarString),
+        new("Team", ScriptParamType.Int32),
+        new("Bone Heirachy", ScriptParamType.Int32),
+        new("Stand Animation", ScriptParamType.Int32),
     ];
 }
 

@@ -12,25 +12,25 @@ public class WeaponConfigTask : GameTask
     [ScriptParam(ScriptParamType.Int32, "Weapon ID")]
     public int WeaponId { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Script ID")]
+    [ScriptParam(ScriptParamType.VarString, "Script ID")]
     public string ScriptId { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Name")]
+    [ScriptParam(ScriptParamType.VarString, "Name")]
     public string DisplayName { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Manufacturer")]
+    [ScriptParam(ScriptParamType.VarString, "Manufacturer")]
     public string Manufacturer { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Description")]
+    [ScriptParam(ScriptParamType.VarString, "Description")]
     public string Description { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Enum, "Weapon Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Weapon Type")]
     public int WeaponType { get; set; }
 
-    [ScriptParam(ScriptParamType.Enum, "Sight Display Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Sight Display Type")]
     public int SightDisplayType { get; set; }
 
-    [ScriptParam(ScriptParamType.Enum, "Ammo Display Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Ammo Display Type")]
     public int AmmoDisplayType { get; set; }
 
     /// <summary>
@@ -42,16 +42,16 @@ public class WeaponConfigTask : GameTask
     [ScriptParam(ScriptParamType.Int32, "Calibre ID")]
     public int CalibreId { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Damage Factor")]
+    [ScriptParam(ScriptParamType.Real32, "Damage Factor")]
     public float DamageFactor { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Penetration Power")]
+    [ScriptParam(ScriptParamType.Real32, "Penetration Power")]
     public float PenetrationPower { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Reload Time")]
+    [ScriptParam(ScriptParamType.Real32, "Reload Time")]
     public float ReloadTimeSeconds { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Muzzle Velocity")]
+    [ScriptParam(ScriptParamType.Real32, "Muzzle Velocity")]
     public float MuzzleVelocity { get; set; }
 
     /// <summary>
@@ -74,35 +74,35 @@ public class WeaponConfigTask : GameTask
     /// Both spread bounds are stored exactly as read. Nothing here enforces that the minimum does
     /// not exceed the maximum.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float, "Minimum random spread")]
+    [ScriptParam(ScriptParamType.Real32, "Minimum random spread")]
     public float MinimumSpread { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Maximum random spread")]
+    [ScriptParam(ScriptParamType.Real32, "Maximum random spread")]
     public float MaximumSpread { get; set; }
 
     /// <summary>
     /// The four view-change values are in degrees according to their labels, split into a fixed
     /// part and a random part for each of the X and Z axes.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float, "Fixed view change around X axis (degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Fixed view change around X axis (degrees)")]
     public float FixedRecoilX { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Fixed view change around Z axis (degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Fixed view change around Z axis (degrees)")]
     public float FixedRecoilZ { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Random view change around X axis (degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Random view change around X axis (degrees)")]
     public float RandomRecoilX { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Random view change around Z axis (degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Random view change around Z axis (degrees)")]
     public float RandomRecoilZ { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Type of weapon")]
+    [ScriptParam(ScriptParamType.VarString, "Type of weapon")]
     public string TypeOfWeapon { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Float, "Effective Range of Weapon")]
+    [ScriptParam(ScriptParamType.Real32, "Effective Range of Weapon")]
     public float EffectiveRange { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Weapon Users")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon Users")]
     public string WeaponUsers { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Int32, "Weapon Length")]
@@ -111,10 +111,10 @@ public class WeaponConfigTask : GameTask
     [ScriptParam(ScriptParamType.Int32, "Barrel Length")]
     public int BarrelLength { get; set; }
 
-    [ScriptParam(ScriptParamType.FileName, "Gun Model")]
+    [ScriptParam(ScriptParamType.VarString, "Gun Model")]
     public string GunModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "Casing Model")]
+    [ScriptParam(ScriptParamType.VarString, "Casing Model")]
     public string CasingModel { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Int32, "StandAnim")]
@@ -160,22 +160,22 @@ public class WeaponConfigTask : GameTask
     /// This one sample serves as either the loop or the single shot. The next label holds the
     /// sample played when a loop ends.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound Loop/Single Sample")]
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound Loop/Single Sample")]
     public string FireSound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound Loop End Sample")]
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound Loop End Sample")]
     public string FireLoopEndSound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Distance, "AI Detection Event Range")]
+    [ScriptParam(ScriptParamType.Real32, "AI Detection Event Range")]
     public float AiDetectionRange { get; set; }
 
-    [ScriptParam(ScriptParamType.Enum, "Projectile Task Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Projectile Task Type")]
     public int ProjectileTaskType { get; set; }
 
-    [ScriptParam(ScriptParamType.Enum, "Weapon Task Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Weapon Task Type")]
     public int WeaponTaskType { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Is weapon selectable when empty")]
+    [ScriptParam(ScriptParamType.Bool8, "Is weapon selectable when empty")]
     public bool SelectableWhenEmpty { get; set; }
 
     /// <summary>
@@ -618,36 +618,36 @@ public class WeaponConfigTask : GameTask
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Weapon ID", ScriptParamType.Int32),
-        new("Script ID", ScriptParamType.String),
-        new("Name", ScriptParamType.String),
-        new("Manufacturer", ScriptParamType.String),
-        new("Description", ScriptParamType.String),
-        new("Weapon Type", ScriptParamType.Enum),
-        new("Sight Display Type", ScriptParamType.Enum),
-        new("Ammo Display Type", ScriptParamType.Enum),
+        new("Script ID", ScriptParamType.VarString),
+        new("Name", ScriptParamType.VarString),
+        new("Manufacturer", ScriptParamType.VarString),
+        new("Description", ScriptParamType.VarString),
+        new("Weapon Type", ScriptParamType.EnumInt32),
+        new("Sight Display Type", ScriptParamType.EnumInt32),
+        new("Ammo Display Type", ScriptParamType.EnumInt32),
         new("Mass of Weapon (grams)", ScriptParamType.Int32),
         new("Calibre ID", ScriptParamType.Int32),
-        new("Damage Factor", ScriptParamType.Float),
-        new("Penetration Power", ScriptParamType.Float),
-        new("Reload Time", ScriptParamType.Float),
-        new("Muzzle Velocity", ScriptParamType.Float),
+        new("Damage Factor", ScriptParamType.Real32),
+        new("Penetration Power", ScriptParamType.Real32),
+        new("Reload Time", ScriptParamType.Real32),
+        new("Muzzle Velocity", ScriptParamType.Real32),
         new("Bullets/Round", ScriptParamType.Int32),
         new("Rounds/Minute", ScriptParamType.Int32),
         new("Rounds/Clip", ScriptParamType.Int32),
         new("Maximum Rounds/Burst", ScriptParamType.Int32),
-        new("Minimum random spread", ScriptParamType.Float),
-        new("Maximum random spread", ScriptParamType.Float),
-        new("Fixed view change around X axis (degrees)", ScriptParamType.Float),
-        new("Fixed view change around Z axis (degrees)", ScriptParamType.Float),
-        new("Random view change around X axis (degrees)", ScriptParamType.Float),
-        new("Random view change around Z axis (degrees)", ScriptParamType.Float),
-        new("Type of weapon", ScriptParamType.String),
-        new("Effective Range of Weapon", ScriptParamType.Float),
-        new("Weapon Users", ScriptParamType.String),
+        new("Minimum random spread", ScriptParamType.Real32),
+        new("Maximum random spread", ScriptParamType.Real32),
+        new("Fixed view change around X axis (degrees)", ScriptParamType.Real32),
+        new("Fixed view change around Z axis (degrees)", ScriptParamType.Real32),
+        new("Random view change around X axis (degrees)", ScriptParamType.Real32),
+        new("Random view change around Z axis (degrees)", ScriptParamType.Real32),
+        new("Type of weapon", ScriptParamType.VarString),
+        new("Effective Range of Weapon", ScriptParamType.Real32),
+        new("Weapon Users", ScriptParamType.VarString),
         new("Weapon Length", ScriptParamType.Int32),
         new("Barrel Length", ScriptParamType.Int32),
-        new("Gun Model", ScriptParamType.FileName),
-        new("Casing Model", ScriptParamType.FileName),
+        new("Gun Model", ScriptParamType.VarString),
+        new("Casing Model", ScriptParamType.VarString),
         new("StandAnim", ScriptParamType.Int32),
         new("MoveAnim", ScriptParamType.Int32),
         new("FireAnim1", ScriptParamType.Int32),
@@ -661,11 +661,11 @@ public class WeaponConfigTask : GameTask
         new("UpperBodyRunAnim", ScriptParamType.Int32),
         new("UpperBodyFireAnim", ScriptParamType.Int32),
         new("UpperBodyReloadAnim", ScriptParamType.Int32),
-        new("Fire Sound Loop/Single Sample", ScriptParamType.FileName),
-        new("Fire Sound Loop End Sample", ScriptParamType.FileName),
-        new("AI Detection Event Range", ScriptParamType.Distance),
-        new("Projectile Task Type", ScriptParamType.Enum),
-        new("Weapon Task Type", ScriptParamType.Enum),
-        new("Is weapon selectable when empty", ScriptParamType.Bool)
+        new("Fire Sound Loop/Single Sample", ScriptParamType.VarString),
+        new("Fire Sound Loop End Sample", ScriptParamType.VarString),
+        new("AI Detection Event Range", ScriptParamType.Real32),
+        new("Projectile Task Type", ScriptParamType.EnumInt32),
+        new("Weapon Task Type", ScriptParamType.EnumInt32),
+        new("Is weapon selectable when empty", ScriptParamType.Bool8)
     ];
 }

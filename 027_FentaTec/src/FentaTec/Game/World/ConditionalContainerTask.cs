@@ -179,21 +179,21 @@ public class ConditionalContainerTask : TickedTask, IExchangedState, ISavedState
     }
 
     /// <summary>The level condition that opens this container.</summary>
-    [ScriptParam(ScriptParamType.ACE, "Condition")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Condition")]
     public string Condition { get; set; } = string.Empty;
 
     /// <summary>The script run once when the flag goes false → true.</summary>
-    [ScriptParam(ScriptParamType.ACE, "Run at start")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Run at start")]
     public string RunAtStart { get; set; } = string.Empty;
 
     /// <summary>The script run once when the flag goes true → false.</summary>
-    [ScriptParam(ScriptParamType.ACE, "Run at stop")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Run at stop")]
     public string RunAtStop { get; set; } = string.Empty;
 
     /// <summary>The three string parameters.</summary>
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
 
-    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Condition", ScriptParamType.ACE), new("Run at start", ScriptParamType.ACE), new("Run at stop", ScriptParamType.ACE)];
+    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Condition", ScriptParamType.LevelExpression), new("Run at start", ScriptParamType.LevelExpression), new("Run at stop", ScriptParamType.LevelExpression)];
 
     /// <summary>Reads the condition and the two scripts, in that order.</summary>
     protected override void BindScriptParameters(ScriptArgumentReader reader)

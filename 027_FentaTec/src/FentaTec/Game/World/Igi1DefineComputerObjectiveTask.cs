@@ -17,7 +17,7 @@ public sealed class Igi1DefineComputerObjectiveTask : DefineComputerObjectiveTas
     /// <summary>
     /// Re-declared only to attach the script parameter metadata; the value is stored here.
     /// </summary>
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objectives Valid")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objectives Valid")]
     public override string ValidExpression { get; set; } = string.Empty;
 
     /// <summary>
@@ -29,168 +29,168 @@ public sealed class Igi1DefineComputerObjectiveTask : DefineComputerObjectiveTas
     /// <summary>
     /// Each objective property forwards to its Objectives slot and has no storage of its own.
     /// </summary>
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 1 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 1 Text Resource")]
     public string Text1
     {
         get => Objectives[0].TextResource;
         set => Objectives[0].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 1 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 1 Link To Position")]
     public int Link1
     {
         get => Objectives[0].LinkToPosition;
         set => Objectives[0].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 1 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 1 Complete Expression")]
     public string Complete1
     {
         get => Objectives[0].CompleteExpression;
         set => Objectives[0].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 1 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 1 Failed Expression")]
     public string Failed1
     {
         get => Objectives[0].FailedExpression;
         set => Objectives[0].FailedExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 2 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 2 Text Resource")]
     public string Text2
     {
         get => Objectives[1].TextResource;
         set => Objectives[1].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 2 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 2 Link To Position")]
     public int Link2
     {
         get => Objectives[1].LinkToPosition;
         set => Objectives[1].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 2 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 2 Complete Expression")]
     public string Complete2
     {
         get => Objectives[1].CompleteExpression;
         set => Objectives[1].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 2 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 2 Failed Expression")]
     public string Failed2
     {
         get => Objectives[1].FailedExpression;
         set => Objectives[1].FailedExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 3 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 3 Text Resource")]
     public string Text3
     {
         get => Objectives[2].TextResource;
         set => Objectives[2].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 3 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 3 Link To Position")]
     public int Link3
     {
         get => Objectives[2].LinkToPosition;
         set => Objectives[2].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 3 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 3 Complete Expression")]
     public string Complete3
     {
         get => Objectives[2].CompleteExpression;
         set => Objectives[2].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 3 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 3 Failed Expression")]
     public string Failed3
     {
         get => Objectives[2].FailedExpression;
         set => Objectives[2].FailedExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 4 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 4 Text Resource")]
     public string Text4
     {
         get => Objectives[3].TextResource;
         set => Objectives[3].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 4 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 4 Link To Position")]
     public int Link4
     {
         get => Objectives[3].LinkToPosition;
         set => Objectives[3].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 4 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 4 Complete Expression")]
     public string Complete4
     {
         get => Objectives[3].CompleteExpression;
         set => Objectives[3].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 4 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 4 Failed Expression")]
     public string Failed4
     {
         get => Objectives[3].FailedExpression;
         set => Objectives[3].FailedExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 5 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 5 Text Resource")]
     public string Text5
     {
         get => Objectives[4].TextResource;
         set => Objectives[4].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 5 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 5 Link To Position")]
     public int Link5
     {
         get => Objectives[4].LinkToPosition;
         set => Objectives[4].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 5 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 5 Complete Expression")]
     public string Complete5
     {
         get => Objectives[4].CompleteExpression;
         set => Objectives[4].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 5 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 5 Failed Expression")]
     public string Failed5
     {
         get => Objectives[4].FailedExpression;
         set => Objectives[4].FailedExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.LittleFreeText, "Objective 6 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 6 Text Resource")]
     public string Text6
     {
         get => Objectives[5].TextResource;
         set => Objectives[5].TextResource = value;
     }
 
-    [ScriptParam(ScriptParamType.Link, "Objective 6 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 6 Link To Position")]
     public int Link6
     {
         get => Objectives[5].LinkToPosition;
         set => Objectives[5].LinkToPosition = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 6 Complete Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 6 Complete Expression")]
     public string Complete6
     {
         get => Objectives[5].CompleteExpression;
         set => Objectives[5].CompleteExpression = value;
     }
 
-    [ScriptParam(ScriptParamType.StatementBlockExpression, "Objective 6 Failed Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Objective 6 Failed Expression")]
     public string Failed6
     {
         get => Objectives[5].FailedExpression;
@@ -204,31 +204,31 @@ public sealed class Igi1DefineComputerObjectiveTask : DefineComputerObjectiveTas
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Objectives Valid", ScriptParamType.StatementBlockExpression),
-        new("Objective 1 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 1 Link To Position", ScriptParamType.Link),
-        new("Objective 1 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 1 Failed Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 2 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 2 Link To Position", ScriptParamType.Link),
-        new("Objective 2 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 2 Failed Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 3 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 3 Link To Position", ScriptParamType.Link),
-        new("Objective 3 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 3 Failed Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 4 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 4 Link To Position", ScriptParamType.Link),
-        new("Objective 4 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 4 Failed Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 5 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 5 Link To Position", ScriptParamType.Link),
-        new("Objective 5 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 5 Failed Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 6 Text Resource", ScriptParamType.LittleFreeText),
-        new("Objective 6 Link To Position", ScriptParamType.Link),
-        new("Objective 6 Complete Expression", ScriptParamType.StatementBlockExpression),
-        new("Objective 6 Failed Expression", ScriptParamType.StatementBlockExpression)
+        new("Objectives Valid", ScriptParamType.LevelExpression),
+        new("Objective 1 Text Resource", ScriptParamType.VarString),
+        new("Objective 1 Link To Position", ScriptParamType.Int32),
+        new("Objective 1 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 1 Failed Expression", ScriptParamType.LevelExpression),
+        new("Objective 2 Text Resource", ScriptParamType.VarString),
+        new("Objective 2 Link To Position", ScriptParamType.Int32),
+        new("Objective 2 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 2 Failed Expression", ScriptParamType.LevelExpression),
+        new("Objective 3 Text Resource", ScriptParamType.VarString),
+        new("Objective 3 Link To Position", ScriptParamType.Int32),
+        new("Objective 3 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 3 Failed Expression", ScriptParamType.LevelExpression),
+        new("Objective 4 Text Resource", ScriptParamType.VarString),
+        new("Objective 4 Link To Position", ScriptParamType.Int32),
+        new("Objective 4 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 4 Failed Expression", ScriptParamType.LevelExpression),
+        new("Objective 5 Text Resource", ScriptParamType.VarString),
+        new("Objective 5 Link To Position", ScriptParamType.Int32),
+        new("Objective 5 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 5 Failed Expression", ScriptParamType.LevelExpression),
+        new("Objective 6 Text Resource", ScriptParamType.VarString),
+        new("Objective 6 Link To Position", ScriptParamType.Int32),
+        new("Objective 6 Complete Expression", ScriptParamType.LevelExpression),
+        new("Objective 6 Failed Expression", ScriptParamType.LevelExpression)
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

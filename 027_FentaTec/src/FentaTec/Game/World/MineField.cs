@@ -49,7 +49,7 @@ public abstract class MineFieldTask : TickedTask, IExchangedState
 
     // Level expression evaluated against the level environment each update; an
     // empty expression never fires.
-    [ScriptParam(ScriptParamType.Expression, "Explode")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Explode")]
     public string ExplodeExpression { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Explosion radius (meter)")]
@@ -61,16 +61,16 @@ public abstract class MineFieldTask : TickedTask, IExchangedState
     [ScriptParam(ScriptParamType.Real32, "Explosion damage scale")]
     public float DamageScale { get; set; } = 3.0f;
 
-    [ScriptParam(ScriptParamType.Integer4, "Explosion fragments")]
+    [ScriptParam(ScriptParamType.Int32, "Explosion fragments")]
     public int Fragments { get; set; } = 3;
 
-    [ScriptParam(ScriptParamType.Integer4, "Explosion fireballs")]
+    [ScriptParam(ScriptParamType.Int32, "Explosion fireballs")]
     public int Fireballs { get; set; } = 3;
 
-    [ScriptParam(ScriptParamType.String, "Explosion sound")]
+    [ScriptParam(ScriptParamType.VarString, "Explosion sound")]
     public string Sound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Integer4, "Explode close to task ID")]
+    [ScriptParam(ScriptParamType.Int32, "Explode close to task ID")]
     public int TargetId { get; set; } = 0;
 
     [ScriptParam(ScriptParamType.Real32, "Explosion delay (seconds)")]
@@ -138,15 +138,15 @@ public abstract class MineFieldTask : TickedTask, IExchangedState
     private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters =
     [
         new("Position", ScriptParamType.Real64x3),
-        new("Explode", ScriptParamType.Expression),
+        new("Explode", ScriptParamType.LevelExpression),
         new("Explosion radius (meter)", ScriptParamType.Real32),
         new("Explosion falloff radius (meter)", ScriptParamType.Real32),
         new("Explosion damage scale", ScriptParamType.Real32),
         new("Explosion delay (seconds)", ScriptParamType.Real32),
-        new("Explosion fragments", ScriptParamType.Integer4),
-        new("Explosion fireballs", ScriptParamType.Integer4),
-        new("Explosion sound", ScriptParamType.String),
-        new("Explode close to task ID", ScriptParamType.Integer4),
+        new("Explosion fragments", ScriptParamType.Int32),
+        new("Explosion fireballs", ScriptParamType.Int32),
+        new("Explosion sound", ScriptParamType.VarString),
+        new("Explode close to task ID", ScriptParamType.Int32),
         new("Explosion delay between explosions (seconds) -1: explode once", ScriptParamType.Real32),
         new("Snap explosion to ground", ScriptParamType.Bool8),
     ];

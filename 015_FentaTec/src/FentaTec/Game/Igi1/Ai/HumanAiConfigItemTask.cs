@@ -15,176 +15,176 @@ public class HumanAiConfigItemTask : GameTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("AI Type", ScriptParamType.Enum),
-        new TaskParameter("Difficulty", ScriptParamType.Enum),
-        new TaskParameter("Damage scale", ScriptParamType.Real),
-        new TaskParameter("Recoil threshold", ScriptParamType.Real),
-        new TaskParameter("Combat initial movement delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat movement delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat targeting timeout (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat tracking distance (in meters)", ScriptParamType.Real),
-        new TaskParameter("Combat liedown mim distance (in meters)", ScriptParamType.Real),
-        new TaskParameter("Combat evasive action probability", ScriptParamType.Real),
-        new TaskParameter("Combat evasive stand roll / liedown probability", ScriptParamType.Real),
-        new TaskParameter("Combat evasive kneel roll / liedown probability", ScriptParamType.Real),
-        new TaskParameter("Combat evasive stand roll side probability", ScriptParamType.Real),
-        new TaskParameter("Combat evasive kneel roll side probability", ScriptParamType.Real),
-        new TaskParameter("Combat firing hit probability at minimum range", ScriptParamType.Real),
-        new TaskParameter("Combat firing hit probability at maximum range", ScriptParamType.Real),
-        new TaskParameter("Combat Firing Max Number Of Rounds per sequence", ScriptParamType.Integer),
-        new TaskParameter("Combat firing Aim precision", ScriptParamType.Real),
-        new TaskParameter("Combat firing minimum clip percentage", ScriptParamType.Real),
-        new TaskParameter("Combat firing random clip percentage", ScriptParamType.Real),
-        new TaskParameter("Combat firing minimum delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat firing random delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat firing minimum shot delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat firing random shot delay (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade throw probability", ScriptParamType.Real),
-        new TaskParameter("Combat grenade throw when reload probability", ScriptParamType.Real),
-        new TaskParameter("Combat grenade minimum distance (in meters)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade maximum distance (in meters)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade minimum fly time (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade random fly time (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade minimum explode time (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Combat grenade random explode time (in seconds)", ScriptParamType.Real),
-        new TaskParameter("Close Combat hit probability", ScriptParamType.Real),
-        new TaskParameter("Close Combat damage", ScriptParamType.Real),
+        new TaskParameter("AI Type", ScriptParamType.EnumInt32),
+        new TaskParameter("Difficulty", ScriptParamType.EnumInt32),
+        new TaskParameter("Damage scale", ScriptParamType.Real32),
+        new TaskParameter("Recoil threshold", ScriptParamType.Real32),
+        new TaskParameter("Combat initial movement delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat movement delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat targeting timeout (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat tracking distance (in meters)", ScriptParamType.Real32),
+        new TaskParameter("Combat liedown mim distance (in meters)", ScriptParamType.Real32),
+        new TaskParameter("Combat evasive action probability", ScriptParamType.Real32),
+        new TaskParameter("Combat evasive stand roll / liedown probability", ScriptParamType.Real32),
+        new TaskParameter("Combat evasive kneel roll / liedown probability", ScriptParamType.Real32),
+        new TaskParameter("Combat evasive stand roll side probability", ScriptParamType.Real32),
+        new TaskParameter("Combat evasive kneel roll side probability", ScriptParamType.Real32),
+        new TaskParameter("Combat firing hit probability at minimum range", ScriptParamType.Real32),
+        new TaskParameter("Combat firing hit probability at maximum range", ScriptParamType.Real32),
+        new TaskParameter("Combat Firing Max Number Of Rounds per sequence", ScriptParamType.Int32),
+        new TaskParameter("Combat firing Aim precision", ScriptParamType.Real32),
+        new TaskParameter("Combat firing minimum clip percentage", ScriptParamType.Real32),
+        new TaskParameter("Combat firing random clip percentage", ScriptParamType.Real32),
+        new TaskParameter("Combat firing minimum delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat firing random delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat firing minimum shot delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat firing random shot delay (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade throw probability", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade throw when reload probability", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade minimum distance (in meters)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade maximum distance (in meters)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade minimum fly time (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade random fly time (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade minimum explode time (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Combat grenade random explode time (in seconds)", ScriptParamType.Real32),
+        new TaskParameter("Close Combat hit probability", ScriptParamType.Real32),
+        new TaskParameter("Close Combat damage", ScriptParamType.Real32),
     };
 
     /// <summary>"AI Type" script param (Enum)</summary>
-    [ScriptParam(ScriptParamType.Enum, "AI Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "AI Type")]
     public string AiTypeName { get; set; } = string.Empty;
 
     /// <summary>"Difficulty" script param (Enum)</summary>
-    [ScriptParam(ScriptParamType.Enum, "Difficulty")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Difficulty")]
     public string DifficultyName { get; set; } = string.Empty;
 
     /// <summary>"Damage scale" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Damage scale")]
+    [ScriptParam(ScriptParamType.Real32, "Damage scale")]
     public float DamageScale { get; set; } = 1.0f;
 
     /// <summary>"Recoil threshold" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Recoil threshold")]
+    [ScriptParam(ScriptParamType.Real32, "Recoil threshold")]
     public float RecoilThreshold { get; set; } = 0.33f;
 
     /// <summary>"Combat initial movement delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat initial movement delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat initial movement delay (in seconds)")]
     public float InitialMovementDelaySeconds { get; set; } = 0.33f;
 
     /// <summary>"Combat movement delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat movement delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat movement delay (in seconds)")]
     public float MovementDelaySeconds { get; set; } = 1.0f;
 
     /// <summary>"Combat targeting timeout (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat targeting timeout (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat targeting timeout (in seconds)")]
     public float TargetingTimeoutSeconds { get; set; } = 10.0f;
 
     /// <summary>"Combat tracking distance (in meters)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat tracking distance (in meters)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat tracking distance (in meters)")]
     public float TrackingDistanceMetres { get; set; } = 15.0f;
 
     /// <summary>"Combat liedown mim distance (in meters)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat liedown mim distance (in meters)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat liedown mim distance (in meters)")]
     public float LieDownMinimumDistanceMetres { get; set; } = 15.0f;
 
     /// <summary>"Combat evasive action probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat evasive action probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat evasive action probability")]
     public float EvasiveActionProbability { get; set; } = 0.3f;
 
     /// <summary>"Combat evasive stand roll / liedown probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat evasive stand roll / liedown probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat evasive stand roll / liedown probability")]
     public float EvasiveStandRollOrLieDownProbability { get; set; } = 0.5f;
 
     /// <summary>"Combat evasive kneel roll / liedown probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat evasive kneel roll / liedown probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat evasive kneel roll / liedown probability")]
     public float EvasiveKneelRollOrLieDownProbability { get; set; } = 0.5f;
 
     /// <summary>"Combat evasive stand roll side probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat evasive stand roll side probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat evasive stand roll side probability")]
     public float EvasiveStandRollSideProbability { get; set; } = 0.5f;
 
     /// <summary>"Combat evasive kneel roll side probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat evasive kneel roll side probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat evasive kneel roll side probability")]
     public float EvasiveKneelRollSideProbability { get; set; } = 0.5f;
 
     /// <summary>"Combat firing hit probability at minimum range" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing hit probability at minimum range")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing hit probability at minimum range")]
     public float HitProbabilityAtMinimumRange { get; set; } = 1.0f;
 
     /// <summary>"Combat firing hit probability at maximum range" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing hit probability at maximum range")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing hit probability at maximum range")]
     public float HitProbabilityAtMaximumRange { get; set; } = 0.25f;
 
     /// <summary>"Combat Firing Max Number Of Rounds per sequence" script param (Integer)</summary>
-    [ScriptParam(ScriptParamType.Integer, "Combat Firing Max Number Of Rounds per sequence")]
+    [ScriptParam(ScriptParamType.Int32, "Combat Firing Max Number Of Rounds per sequence")]
     public int MaximumRoundsPerSequence { get; set; } = 30;
 
     /// <summary>"Combat firing Aim precision" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing Aim precision")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing Aim precision")]
     public float AimPrecision { get; set; } = 0.2f;
 
     /// <summary>"Combat firing minimum clip percentage" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing minimum clip percentage")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing minimum clip percentage")]
     public float MinimumClipFraction { get; set; } = 0.1f;
 
     /// <summary>"Combat firing random clip percentage" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing random clip percentage")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing random clip percentage")]
     public float RandomClipFraction { get; set; } = 0.2f;
 
     /// <summary>"Combat firing minimum delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing minimum delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing minimum delay (in seconds)")]
     public float MinimumFiringDelaySeconds { get; set; } = 1.5f;
 
     /// <summary>"Combat firing random delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing random delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing random delay (in seconds)")]
     public float RandomFiringDelaySeconds { get; set; } = 1.0f;
 
     /// <summary>"Combat firing minimum shot delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing minimum shot delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing minimum shot delay (in seconds)")]
     public float MinimumShotDelaySeconds { get; set; } = 0.1f;
 
     /// <summary>"Combat firing random shot delay (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat firing random shot delay (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat firing random shot delay (in seconds)")]
     public float RandomShotDelaySeconds { get; set; }
 
     /// <summary>"Combat grenade throw probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade throw probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade throw probability")]
     public float GrenadeThrowProbability { get; set; } = 0.33f;
 
     /// <summary>"Combat grenade throw when reload probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade throw when reload probability")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade throw when reload probability")]
     public float GrenadeThrowWhenReloadingProbability { get; set; } = 0.1f;
 
     /// <summary>"Combat grenade minimum distance (in meters)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade minimum distance (in meters)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade minimum distance (in meters)")]
     public float GrenadeMinimumDistanceMetres { get; set; } = 10.0f;
 
     /// <summary>"Combat grenade maximum distance (in meters)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade maximum distance (in meters)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade maximum distance (in meters)")]
     public float GrenadeMaximumDistanceMetres { get; set; } = 60.0f;
 
     /// <summary>"Combat grenade minimum fly time (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade minimum fly time (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade minimum fly time (in seconds)")]
     public float GrenadeMinimumFlyTimeSeconds { get; set; } = 0.5f;
 
     /// <summary>"Combat grenade random fly time (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade random fly time (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade random fly time (in seconds)")]
     public float GrenadeRandomFlyTimeSeconds { get; set; } = 0.5f;
 
     /// <summary>"Combat grenade minimum explode time (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade minimum explode time (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade minimum explode time (in seconds)")]
     public float GrenadeMinimumExplodeTimeSeconds { get; set; } = 0.3f;
 
     /// <summary>"Combat grenade random explode time (in seconds)" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Combat grenade random explode time (in seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Combat grenade random explode time (in seconds)")]
     public float GrenadeRandomExplodeTimeSeconds { get; set; } = 0.7f;
 
     /// <summary>"Close Combat hit probability" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Close Combat hit probability")]
+    [ScriptParam(ScriptParamType.Real32, "Close Combat hit probability")]
     public float CloseCombatHitProbability { get; set; } = 0.4f;
 
     /// <summary>"Close Combat damage" script param (Real)</summary>
-    [ScriptParam(ScriptParamType.Real, "Close Combat damage")]
+    [ScriptParam(ScriptParamType.Real32, "Close Combat damage")]
     public float CloseCombatDamage { get; set; } = 0.5f;
 
     /// <summary>The AI type named by the script constant, if it is a defined type.</summary>

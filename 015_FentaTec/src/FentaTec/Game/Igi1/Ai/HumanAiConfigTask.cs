@@ -11,10 +11,10 @@ public class HumanAiConfigTask : GameTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Save all settings", ScriptParamType.Bool)
+        new("Save all settings", ScriptParamType.Bool8)
     ];
 
-    [ScriptParam(ScriptParamType.Bool, "Save all settings")]
+    [ScriptParam(ScriptParamType.Bool8, "Save all settings")]
     public bool SaveAllSettings { get; set; }
 
     /// <summary>

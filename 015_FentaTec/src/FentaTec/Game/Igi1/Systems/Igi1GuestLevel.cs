@@ -198,7 +198,7 @@ public sealed class Igi1GuestLevel
             ? existing
             : _loop.Types.Declare(GunType,
             [
-                new TaskParameter("ID", ScriptParamType.String),
+                new TaskParameter("ID", ScriptParamType.VarString),
                 new TaskParameter("Slot", ScriptParamType.Int32),
             ]);
     }

@@ -21,15 +21,15 @@ public sealed class Igi1AmbientAreaTask : TickedTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters = new[]
     {
-        new TaskParameter("Position", ScriptParamType.Position),
+        new TaskParameter("Position", ScriptParamType.Real64x3),
         new TaskParameter("Orientation", ScriptParamType.Real32x9),
         new TaskParameter("Size", ScriptParamType.Real64x3),
         new TaskParameter("Min Delay", ScriptParamType.Real64),
         new TaskParameter("Random wait", ScriptParamType.Real64),
-        new TaskParameter("SoundDef", ScriptParamType.StringIndex),
+        new TaskParameter("SoundDef", ScriptParamType.VarString),
     };
 
-    [ScriptParam(ScriptParamType.Position, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
@@ -44,7 +44,7 @@ public sealed class Igi1AmbientAreaTask : TickedTask
     [ScriptParam(ScriptParamType.Real64, "Random wait")]
     public double RandomWait { get; set; }
 
-    [ScriptParam(ScriptParamType.StringIndex, "SoundDef")]
+    [ScriptParam(ScriptParamType.VarString, "SoundDef")]
     public string SoundDef { get; set; } = string.Empty;
 
     internal PlacedAmbientArea? Area { get; set; }
