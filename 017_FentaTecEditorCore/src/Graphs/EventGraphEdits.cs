@@ -191,7 +191,7 @@ public static class EventGraphEdits
   {
     ArgumentNullException.ThrowIfNull(graph);
     ArgumentNullException.ThrowIfNull(scope);
-    if (kind is not (EventStatementKind.Branch or EventStatementKind.While))
+    if (kind is not (EventStatementKind.Branch or EventStatementKind.Loop))
       throw new ArgumentOutOfRangeException(nameof(kind), kind, "Only a branch or a loop is flow.");
 
     var key = NewKey(graph, scope);

@@ -337,14 +337,14 @@ public static class EventGraphView
                 // Any unary operator not listed reads as unary plus.
                 var (t1, s1) = node.Unary switch
                 {
-                    QscUnaryOperator.Not => ("NOT", "!"),
-                    QscUnaryOperator.Negate => ("Negate", "-"),
-                    QscUnaryOperator.BitNot => ("Bitwise NOT", "~"),
+                    QscUnaryOperator.LogicalNot => ("NOT", "!"),
+                    QscUnaryOperator.Minus => ("Negate", "-"),
+                    QscUnaryOperator.BitwiseNot => ("Bitwise NOT", "~"),
                     _ => ("Plus", "+"),
                 };
                 return new EventNodeView(node.Key, t1, s1 + " value", false, true,
                     new[] { Input(graph, node.Key, "0", "Value", ScriptType.Any) },
-                    new[] { Out(node.Unary == QscUnaryOperator.Not ? ScriptType.Bool : ScriptType.Any) },
+                    new[] { Out(node.Unary == QscUnaryOperator.LogicalNot ? ScriptType.Bool : ScriptType.Any) },
                     t1 + " of the value.");
             case EventValueKind.Binary:
                 var (t2, s2, rel) = Binary(node.Binary);
@@ -415,15 +415,15 @@ public static class EventGraphView
         QscBinaryOperator.Divide => ("Divide", "/", false),
         QscBinaryOperator.ShiftLeft => ("Shift Left", "<<", false),
         QscBinaryOperator.ShiftRight => ("Shift Right", ">>", false),
-        QscBinaryOperator.BitAnd => ("Bitwise AND", "&", false),
-        QscBinaryOperator.BitOr => ("Bitwise OR", "|", false),
-        QscBinaryOperator.BitXor => ("Bitwise XOR", "^", false),
-        QscBinaryOperator.And => ("AND", "&&", true),
-        QscBinaryOperator.Or => ("OR", "||", true),
+        QscBinaryOperator.BitwiseAnd => ("Bitwise AND", "&", false),
+        QscBinaryOperator.BitwiseOr => ("Bitwise OR", "|", false),
+        QscBinaryOperator.BitwiseXor => ("Bitwise XOR", "^", false),
+        QscBinaryOperator.LogicalAnd => ("AND", "&&", true),
+        QscBinaryOperator.LogicalOr => ("OR", "||", true),
         QscBinaryOperator.Equal => ("Equal", "==", true),
         QscBinaryOperator.NotEqual => ("Not Equal", "!=", true),
         QscBinaryOperator.Less => ("Less", "<", true),
-        QscBinaryOperator.LessEqual => ("Less or Equal", "<=", true),
+        QscBinaryOperator.LessOrEqual => ("Less or Equal", "<=", true),
         QscBinaryOperator.Greater => ("Greater", ">", true),
         _ => ("Greater or Equal", ">=", true),
     };

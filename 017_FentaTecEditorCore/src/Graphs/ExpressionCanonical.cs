@@ -67,7 +67,7 @@ public static class ExpressionCanonical
                 // text.
                 return "s:" + expression.Text;
 
-            case ScriptExpressionKind.Name:
+            case ScriptExpressionKind.Identifier:
                 if (expression.IsCall)
                 {
                     return expression.Text + "(" + string.Join(',', expression.Arguments.Select(Of)) + ")";

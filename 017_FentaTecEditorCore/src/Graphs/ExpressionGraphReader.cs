@@ -113,10 +113,10 @@ public sealed class ExpressionGraphReader(ScriptVocabulary vocabulary, LevelExpr
                 // so the writer can tell whether the text still matches.
                 return Add(path, ExpressionNodeKind.Number, expression.ToString(), ScriptType.Real, [], number: expression.Number);
 
-            case ScriptExpressionKind.Text:
+            case ScriptExpressionKind.String:
                 return Add(path, ExpressionNodeKind.Text, expression.Text, ScriptType.Text, []);
 
-            case ScriptExpressionKind.Integer:
+            case ScriptExpressionKind.Constant:
                 return Add(path, ExpressionNodeKind.Constant, expression.ToString(), ScriptType.Int, []);
 
             case ScriptExpressionKind.Conditional:
@@ -136,7 +136,7 @@ public sealed class ExpressionGraphReader(ScriptVocabulary vocabulary, LevelExpr
                     return Operands(path, ExpressionNodeKind.Operator, ScriptOperatorInfo.GetSymbol(op), type, operands, op);
                 }
 
-            case ScriptExpressionKind.Name:
+            case ScriptExpressionKind.Identifier:
                 return expression.IsCall
                     ? Call(path, expression.Text, expression.Arguments!, bare: false)
                     : Name(path, expression.Text);

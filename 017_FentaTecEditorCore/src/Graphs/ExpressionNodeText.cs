@@ -25,9 +25,9 @@ public static class ExpressionNodeText
             ExpressionNodeKind.Conditional => new ExpressionNodeLabel(
                 Title: "Select",
                 Subtitle: "condition ? a : b",
-                InputCaptions: ["Condition", "If True", "If False"],
-                OutputCaption: "Result",
-                Text: "The second input while the condition holds, the third otherwise."),
+                Inputs: ["Condition", "If True", "If False"],
+                Output: "Result",
+                Doc: "The second input while the condition holds, the third otherwise."),
             ExpressionNodeKind.Number => new ExpressionNodeLabel("Number", "Literal", [], node.Text, $"The number {node.Text}."),
             ExpressionNodeKind.Text => new ExpressionNodeLabel("Text", "Literal", [], node.Text, "A piece of text."),
             ExpressionNodeKind.Constant => Constant(node, vocabulary),
@@ -114,7 +114,7 @@ public static class ExpressionNodeText
             ScriptOperator.UnaryPlus => ("Plus", "The value, unchanged."),
 
             ScriptOperator.BitwiseOr => ("Bitwise OR", "The bits set in A or B."),
-            ScriptOperator.BitwiseExclusiveOr => ("Bitwise XOR", "The bits set in A or B but not both."),
+            ScriptOperator.BitwiseXor => ("Bitwise XOR", "The bits set in A or B but not both."),
             ScriptOperator.BitwiseAnd => ("Bitwise AND", "The bits set in both A and B."),
             ScriptOperator.ShiftLeft => ("Shift Left", "A's bits moved B places up."),
             ScriptOperator.ShiftRight => ("Shift Right", "A's bits moved B places down."),
@@ -124,22 +124,22 @@ public static class ExpressionNodeText
             ScriptOperator.NotEqual => ("Not Equal", "True when A differs from B."),
             ScriptOperator.Less => ("Less", "True when A is below B."),
             ScriptOperator.Greater => ("Greater", "True when A is above B."),
-            ScriptOperator.LessEqual => ("Less or Equal", "True when A is at most B."),
-            ScriptOperator.GreaterEqual => ("Greater or Equal", "True when A is at least B."),
+            ScriptOperator.LessOrEqual => ("Less or Equal", "True when A is at most B."),
+            ScriptOperator.GreaterOrEqual => ("Greater or Equal", "True when A is at least B."),
 
-            ScriptOperator.LogicalNot => ("NOT", "True when the value is false."),
+            ScriptOperator.Not => ("NOT", "True when the value is false."),
             ScriptOperator.LogicalOr => ("OR", "True when either input is; the second is not read when the first holds."),
             ScriptOperator.LogicalAnd => ("AND", "True when both inputs are; the second is not read when the first fails."),
 
             ScriptOperator.Assign => ("Set", "Writes the value into the target, then gives it."),
-            ScriptOperator.ExpressionList => ("Then", "Does the first, then the second, and gives the second."),
+            ScriptOperator.Comma => ("Then", "Does the first, then the second, and gives the second."),
 
             _ => (symbol, "An operator.")
         };
 
         // Set and Then name their inputs by role; other operators go by input count, so one input
         // reads "Value" and any other count reads "A", "B".
-        var captions = node.Operator == ScriptOperator.ExpressionList ? (IReadOnlyList<string>)["First", "Then"]
+        var captions = node.Operator == ScriptOperator.Comma ? (IReadOnlyList<string>)["First", "Then"]
             : node.Operator == ScriptOperator.Assign ? (IReadOnlyList<string>)["Target", "Value"]
             : node.Inputs.Count == 1 ? ["Value"]
             : ["A", "B"];

@@ -42,4 +42,10 @@ public enum ExpressionNodeKind
     /// Text kept as written.
     /// </summary>
     Raw,
+    /// <summary>
+    /// Conditions: held on the one input they feed rather than drawn as nodes of their own.
+    /// </summary>
+    Flag,
+    Comparison,
+    Count,
 }

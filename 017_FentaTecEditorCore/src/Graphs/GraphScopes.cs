@@ -366,6 +366,6 @@ public static class GraphScopes
         op = node is ExpressionGraphNode { Kind: ExpressionNodeKind.Operator, Inputs.Count: 2 } expression
             ? expression.Operator
             : default;
-        return op is ScriptOperator.And or ScriptOperator.Or or ScriptOperator.Add or ScriptOperator.Multiply;
+        return op is ScriptOperator.LogicalAnd or ScriptOperator.LogicalOr or ScriptOperator.Add or ScriptOperator.Multiply;
     }
 }

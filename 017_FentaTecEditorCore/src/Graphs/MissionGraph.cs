@@ -173,7 +173,7 @@ public sealed class MissionGraph
                 continue;
             }
 
-            if (pin.Type.Kind == ScriptTypeKind.TaskHandle && parameter.TryGetNumbers(out double[]? ids))
+            if (pin.Type.Kind == ScriptTypeKind.TaskRef && parameter.TryGetNumbers(out double[]? ids))
             {
                 // Handles are stored as numbers; zero and negatives name no task, and a fraction
                 // is truncated, so 4.9 refers to task 4.
@@ -221,11 +221,11 @@ public sealed class MissionGraph
             // Only `EditVariable_N.nValue = 0 && ...` latches; what follows `&&` is the condition.
             bool latchable = written is
             {
-                Kind: ScriptExpressionKind.Binary,
-                Operator: ScriptOperator.And,
+                Kind: ScriptExpressionKind.Operator,
+                Operator: ScriptOperator.LogicalAnd,
                 Left:
                 {
-                    Kind: ScriptExpressionKind.Binary,
+                    Kind: ScriptExpressionKind.Operator,
                     Operator: ScriptOperator.Equal,
                     Left.Text: { } named,
                     Right: { Kind: ScriptExpressionKind.Number, Number: 0 },

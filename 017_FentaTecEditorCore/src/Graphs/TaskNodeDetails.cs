@@ -71,14 +71,14 @@ public static class TaskNodeDetails {
 	/// </summary>
 	private static int? Rank(ScriptParamType type) {
 		return type switch {
-			ScriptParamType.Friendly or ScriptParamType.Target or ScriptParamType.Msg
-				or ScriptParamType.Formation or ScriptParamType.Waypoint => 1,
-			ScriptParamType.Maneuver or ScriptParamType.Throttle or ScriptParamType.Speed
-				or ScriptParamType.Distance
-				or ScriptParamType.Xaxis or ScriptParamType.Yaxis or ScriptParamType.Zaxis => 2,
-			ScriptParamType.Boolean or ScriptParamType.Condition or ScriptParamType.Acm
-				or ScriptParamType.Heading or ScriptParamType.Pitch or ScriptParamType.Roll
-				or ScriptParamType.Angle or ScriptParamType.Frequency or ScriptParamType.Int => 3,
+			ScriptParamType.VarString or ScriptParamType.String16 or ScriptParamType.String32
+				or ScriptParamType.String256 or ScriptParamType.DropDownCombo => 1,
+			ScriptParamType.EnumString16 or ScriptParamType.EnumString32 or ScriptParamType.EnumString256
+				or ScriptParamType.Real32 or ScriptParamType.Real64
+				or ScriptParamType.RangeReal32 or ScriptParamType.EnumReal32 => 2,
+			ScriptParamType.Bool8 or ScriptParamType.LevelExpression or ScriptParamType.PushButton
+				or ScriptParamType.Degrees or ScriptParamType.WaterLevel or ScriptParamType.EnumInt32
+				or ScriptParamType.Angle or ScriptParamType.Int16 or ScriptParamType.Int32 => 3,
 			_ => null,
 		};
 	}

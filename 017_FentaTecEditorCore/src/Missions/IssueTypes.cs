@@ -51,8 +51,8 @@ public interface IMissionFacts
     /// </summary>
     public ScriptVocabulary? Vocabulary => null;
 
-    /// <summary>The limits a level expression is held to; the game's own (<see cref="LevelExpressionDialect.Igi"/>) unless told otherwise.</summary>
-    public LevelExpressionDialect Dialect => LevelExpressionDialect.Igi;
+    /// <summary>The limits a level expression is held to; the game's own (<see cref="LevelExpressionDialect.Igi2"/>) unless told otherwise.</summary>
+    public LevelExpressionDialect Dialect => LevelExpressionDialect.Igi2;
 }
 
 /// <summary>A check the validator runs, with its name and explanation.</summary>

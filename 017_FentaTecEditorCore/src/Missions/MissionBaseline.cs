@@ -99,7 +99,7 @@ public sealed class SetParameterCommand : Commands.IEditorCommand
 
     /// <summary>Sets a parameter to a list of numbers, keeping what names the ones it already has.</summary>
     public static SetParameterCommand Numbers(MissionDocument document, MissionTask task, string parameter,
-        ReadOnlySpan<double> values)
+        params ReadOnlySpan<double> values)
     {
         ArgumentNullException.ThrowIfNull(task);
 
@@ -201,7 +201,7 @@ public sealed class RemoveTaskCommand : Commands.IEditorCommand
     /// <inheritdoc />
     public void Apply() => _location = _document.Remove(_task);
     /// <inheritdoc />
-    public void Undo() => _document.Insert(_task, _location!);
+    public void Undo() => _document.Insert(_task, _location!.Value);
 }
 
 /// <summary>Moves a task to another place in the mission.</summary>

@@ -538,7 +538,7 @@ public sealed class MissionDocument
 
         // Only String-typed parameters are searched for names, and empty text is returned
         // unchanged.
-        if (parameter.Declaration.Type.GetValueOrDefault() != ScriptParamType.String
+        if (parameter.Declaration.Type.GetValueOrDefault() != ScriptParamType.LevelExpression
             || !ScriptValues.TryGetString(argument, out string? text)
             || text.Length == 0)
             return argument;

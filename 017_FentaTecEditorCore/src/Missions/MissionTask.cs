@@ -69,8 +69,8 @@ public sealed class MissionParameter
         for (int i = 0; i < result.Length; i++)
             result[i] = type switch
             {
-                ScriptParamType.Integer or ScriptParamType.Integer2 => ScriptValues.KeepOrInteger(Arguments[i], values[i]),
-                ScriptParamType.Bool =>
+                ScriptParamType.Int32 or ScriptParamType.Int16 => ScriptValues.KeepOrInteger(Arguments[i], values[i]),
+                ScriptParamType.Bool8 =>
                     ScriptValues.TryGetBool(Arguments[i], out bool was) && was == (values[i] != 0)
                         ? Arguments[i]
                         : ScriptValues.Bool(values[i] != 0),
@@ -81,7 +81,7 @@ public sealed class MissionParameter
     }
 
     /// <summary>Replaces the arguments with numbers, keeping their shape.</summary>
-    public void SetNumbers(ReadOnlySpan<double> values)
+    public void SetNumbers(params ReadOnlySpan<double> values)
     {
         // Build the replacements before clearing. A count mismatch then throws while the old
         // arguments are still in place.

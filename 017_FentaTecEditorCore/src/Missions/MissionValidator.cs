@@ -4,6 +4,7 @@ using FentaTec.Core.Numerics;
 using FentaTec.Editor.Core;
 using FentaTec.Editor.Core.Commands;
 using FentaTec.Editor.Core.Graphs;
+using FentaTec.Editor.Core.Projects;
 using FentaTec.Scripting.Expressions;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Vocabulary;
@@ -247,7 +248,7 @@ public static class MissionValidator
 		// unknown and be reported.
 		bool known = vocabulary.Natives.Count > 0;
 		var catalogue = TaskCatalogue.Build(document.Declarations.Values, vocabulary);
-		var graph = MissionGraph.Build(document, catalogue, vocabulary, facts?.Dialect ?? LevelExpressionDialect.Indexed);
+		var graph = MissionGraph.Build(document, catalogue, vocabulary, facts?.Dialect ?? LevelExpressionDialect.Igi2);
 		foreach (var expression in graph.Nodes.Values.OfType<ExpressionGraphNode>())
 		{
 			// Every expression node is taken to belong to a task node; the cast throws if its
@@ -288,7 +289,7 @@ public static class MissionValidator
 			CheckTaskReferences(document, node, issues);
 		}
 
-		if (facts?.Target == MissionTarget.Original)
+		if (facts?.Target == MissionTarget.Retail)
 		{
 			CheckRuntime(graph, vocabulary, facts, issues);
 		}
@@ -300,7 +301,7 @@ public static class MissionValidator
 	/// </summary>
 	private static void CheckRuntime(MissionGraph graph, ScriptVocabulary vocabulary, IMissionFacts facts, List<MissionIssue> issues)
 	{
-		foreach (var node in graph.TaskNodes.Where(n => vocabulary.RuntimeOf(n.Task.TypeName) == ScriptRuntime.Targeted))
+		foreach (var node in graph.TaskNodes.Where(n => vocabulary.RuntimeOf(n.Task.TypeName) == ScriptRuntime.FentaTec))
 		{
 			issues.Add(Open(node.Task, $"It is a {node.Task.TypeName}, which only FentaTec has, but the mission is made for the original game."));
 		}
@@ -308,7 +309,7 @@ public static class MissionValidator
 		var offered = new HashSet<(GraphNodeKey Owner, string Text)>();
 		foreach (var expression in graph.Nodes.Values.OfType<ExpressionGraphNode>()
 			.Where(n => n.Kind is ExpressionNodeKind.Constant or ExpressionNodeKind.Call
-				&& vocabulary.RuntimeOf(FieldName(n)) == ScriptRuntime.Targeted))
+				&& vocabulary.RuntimeOf(FieldName(n)) == ScriptRuntime.FentaTec))
 		{
 			// Reports each FentaTec-only name once for each owning task, even if that task uses the
 			// name in several expressions.
@@ -374,7 +375,7 @@ public static class MissionValidator
 	private static void CheckTaskReferences(MissionDocument document, TaskGraphNode node, List<MissionIssue> issues)
 	{
 		var byId = new Dictionary<int, MissionTask>();
-		foreach (var input in node.Definition.Inputs.Where(p => p.Type.Kind == ScriptTypeKind.TaskReference))
+		foreach (var input in node.Definition.Inputs.Where(p => p.Type.Kind == ScriptTypeKind.TaskRef))
 		{
 			if (node.Task.FindParameter(input.Name) is not { } parameter || !parameter.TryGetNumbers(out var arguments))
 			{

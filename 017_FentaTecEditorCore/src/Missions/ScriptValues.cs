@@ -28,7 +28,7 @@ public static class ScriptValues
                 return TryGetNumber(plus.Operand, out value);
             // A negation whose operand is not numeric falls to default and reports no number
             // rather than a negated zero.
-            case QscUnary { Operator: QscUnaryOperator.Negate } negation when TryGetNumber(negation.Operand, out double magnitude):
+            case QscUnary { Operator: QscUnaryOperator.Minus } negation when TryGetNumber(negation.Operand, out double magnitude):
                 value = -magnitude;
                 return true;
             default:
@@ -61,11 +61,11 @@ public static class ScriptValues
     /// <summary>An integer argument - a non-negative "QscIntLiteral" in the grammar's vocabulary, negated when it is not.</summary>
     public static QscExpression Integer(int value) => value >= 0 || value == int.MinValue
         ? new QscIntLiteral(value)
-        : new QscUnary(QscUnaryOperator.Negate, new QscIntLiteral(-value));
+        : new QscUnary(QscUnaryOperator.Minus, new QscIntLiteral(-value));
 
     /// <summary>A real argument - a non-negative "QscRealLiteral" in the grammar's vocabulary, negated when it is not.</summary>
     public static QscExpression Real(double value) => (float)value < 0f
-        ? new QscUnary(QscUnaryOperator.Negate, new QscRealLiteral(-(float)value))
+        ? new QscUnary(QscUnaryOperator.Minus, new QscRealLiteral(-(float)value))
         : new QscRealLiteral((float)value);
 
     /// <summary>A script's truth value - the symbol the engine tests truth by, or a number that is not zero.</summary>

@@ -83,7 +83,7 @@ public sealed class TaskCatalogue
         ScriptParamType baseType = ScriptParamTypeInfo.GetBaseType(type);
 
         // An expression parameter: its pin type follows the role of its text.
-        if (type == ScriptParamType.ExecParam)
+        if (type == ScriptParamType.LevelExpression)
         {
             // Roles are looked up by task class and parameter name, so a parameter missing from
             // the exceptions table counts as a condition and gets a Bool pin.
@@ -125,25 +125,21 @@ public sealed class TaskCatalogue
     private static ScriptType ValueTypeOf(ScriptParamType baseType) =>
         baseType switch
         {
-            ScriptParamType.BoolParam => ScriptType.Bool,
+            ScriptParamType.Bool8 => ScriptType.Bool,
 
-            ScriptParamType.IntParam or ScriptParamType.UIntParam or ScriptParamType.EnumParam
+            ScriptParamType.Int32 or ScriptParamType.Int16
                 => ScriptType.Int,
 
-            ScriptParamType.FloatParam or ScriptParamType.DoubleParam
-                or ScriptParamType.AngleInDegreesParam or ScriptParamType.TimeIntervalParam
+            ScriptParamType.Real32 or ScriptParamType.Real64
                     => ScriptType.Real,
 
-            ScriptParamType.Vec3Param or ScriptParamType.RGBColourParam
-                or ScriptParamType.AngleInDegreesVec3Param
+            ScriptParamType.Real32x3 or ScriptParamType.Real64x3
                     => ScriptType.Vector3,
 
-            ScriptParamType.QuatParam => ScriptType.Orientation,
+            ScriptParamType.Quat32 => ScriptType.Orientation,
 
-            ScriptParamType.StringParam or ScriptParamType.SafeStringParam
-                or ScriptParamType.FileNameParam => ScriptType.Text,
-
-            ScriptParamType.FlagParam => ScriptType.Bool,
+            ScriptParamType.VarString or ScriptParamType.String16
+                or ScriptParamType.String32 or ScriptParamType.String256 => ScriptType.Text,
 
             _ => ScriptType.Any,
         };

@@ -62,10 +62,10 @@ public static class ExecLayerCompiler
             all.Add(new RemoveTaskCommand(document, existing));
         }
 
-        MissionTask container = new("Container", ContainerLabel, generatedId: -1);
+        MissionTask container = new("Container", ContainerLabel, id: -1);
         foreach (MissionTask task in lowered.Tasks)
         {
-            container.AddChild(task, generatedId: -1);
+            container.AddChild(task, index: -1);
         }
         all.Add(new InsertTaskCommand(document, container, at));
 

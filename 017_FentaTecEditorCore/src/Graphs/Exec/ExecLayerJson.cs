@@ -88,24 +88,24 @@ public static class ExecLayerJson
             if (!Enum.TryParse<ExecNodeKind>(kind, out var parsed))
                 throw new InvalidDataException($"Unknown action kind '{kind}'.");
 
+            var scope = Text(raw, "scope");
             var node = new ExecNode(raw.GetProperty("id").GetString() ?? string.Empty, parsed)
             {
                 Condition = Text(raw, "condition"),
                 Call = Text(raw, "call"),
                 TargetPin = Text(raw, "pin"),
-                Macro = Text(raw, "macro")
+                Macro = Text(raw, "macro"),
+                Scope = scope.Length > 0 ? scope : null,
+                Arguments = raw.TryGetProperty("arguments", out var arguments)
+                    ? arguments.EnumerateObject().ToDictionary(
+                        a => a.Name,
+                        a => a.Value.GetString() ?? string.Empty,
+                        StringComparer.Ordinal)
+                    : ExecNode.NoArguments,
+                // A "target" property is read back as a key even when its value is empty.
+                Target = raw.TryGetProperty("target", out var target) ? new GraphNodeKey(target.GetString() ?? string.Empty) : null,
+                Seconds = raw.TryGetProperty("seconds", out var seconds) ? seconds.GetDouble() : 0,
             };
-            var scope = Text(raw, "scope");
-            node.Scope = scope.Length > 0 ? scope : null;
-            node.Arguments = raw.TryGetProperty("arguments", out var arguments)
-                ? arguments.EnumerateObject().ToDictionary(
-                    a => a.Name,
-                    a => a.Value.GetString() ?? string.Empty,
-                    StringComparer.Ordinal)
-                : ExecNode.NoArguments;
-            // A "target" property is read back as a key even when its value is empty.
-            node.Target = raw.TryGetProperty("target", out var target) ? new GraphNodeKey(target.GetString() ?? string.Empty) : null;
-            node.Seconds = raw.TryGetProperty("seconds", out var seconds) ? seconds.GetDouble() : 0;
             layer.Nodes.Add(node);
         }
 

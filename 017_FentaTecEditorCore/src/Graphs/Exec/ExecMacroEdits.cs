@@ -27,7 +27,7 @@ public static partial class ExecMacroEdits
 
         // Start nodes and markers never move — a macro carries its own markers.
         var inside = layer.Nodes
-            .Where(n => ids.Contains(n.Id) && n.Kind is not (ExecNodeKind.Start or ExecNodeKind.MacroEntry or ExecNodeKind.MacroExit))
+            .Where(n => ids.Contains(n.Id) && n.Kind is not (ExecNodeKind.OnBecomesTrue or ExecNodeKind.MacroEntry or ExecNodeKind.MacroExit))
             .Select(n => n.Id)
             .ToHashSet();
 
