@@ -48,7 +48,7 @@ public readonly record struct DesktopDisplay(
 
         // Desktop mode ignores the configured size; otherwise a size is used only when both sides
         // are positive, so 1280x0 falls back to the desktop size.
-        var requestedSize = settings.Mode == WindowMode.Desktop
+        var requestedSize = settings.Mode == WindowMode.BorderlessFullscreen
             ? desktopSize
             : settings.Width > 0 && settings.Height > 0
                 ? new Vector2D<int>(settings.Width, settings.Height)
@@ -58,7 +58,7 @@ public readonly record struct DesktopDisplay(
 
         // The order is desktop rate in desktop mode, then a positive configured rate, then the
         // fastest mode at the requested size, then the desktop rate, which may itself be 0.
-        var refreshRate = settings.Mode == WindowMode.Desktop
+        var refreshRate = settings.Mode == WindowMode.BorderlessFullscreen
             ? desktopRefreshRate
             : settings.RefreshRate > 0
                 ? settings.RefreshRate
@@ -73,7 +73,7 @@ public readonly record struct DesktopDisplay(
             desktopRefreshRate,
             requestedSize,
             refreshRate,
-            settings.Mode == WindowMode.Desktop
+            settings.Mode == WindowMode.BorderlessFullscreen
                 ? HighestRefreshRateAt(monitor, desktopSize)
                 : maxRefreshRate);
     }
