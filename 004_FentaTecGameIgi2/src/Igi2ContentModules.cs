@@ -1,7 +1,6 @@
 using FentaTec.Engine.Titles;
 using FentaTec.Game.Igi2.Ai;
 using FentaTec.Game.Igi2.Animation;
-using FentaTec.Game.Igi2.Environment;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Physics;
 using FentaTec.Game.Igi2.Player;

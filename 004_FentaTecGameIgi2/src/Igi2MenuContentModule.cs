@@ -1,4 +1,3 @@
-using FentaTec.Core.Utilities;
 using FentaTec.Engine.Tasks;
 using FentaTec.Engine.Titles;
 using FentaTec.Game.Igi2.Config;

@@ -3,8 +3,6 @@ using FentaTec.Engine.Titles;
 using FentaTec.Formats;
 using FentaTec.Game.Igi2.Ai;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.Images;
-using FentaTec.Game.Igi2.Typography;
 using FentaTec.Game.World;
 using FentaTec.Scripting.Vocabulary;
 

@@ -1,4 +1,3 @@
-using FentaTec.Core.Text;
 using FentaTec.Engine.Titles;
 using FentaTec.Game.Igi2.Ai;
 using FentaTec.Game.Igi2.Config;

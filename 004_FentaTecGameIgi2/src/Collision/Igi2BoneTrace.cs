@@ -5,6 +5,7 @@ using Formats.Animation;
 using Core.Numerics;
 using Game.Physics;
 using World;
+using Game.World;
 
 /// <summary>
 /// Runtime trace helpers shared by IGI-2 collider types.

@@ -1,6 +1,7 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Flow;
+using FentaTec.Game.Igi2.Tasks;
 using FentaTec.Scripting.Runtime;
 
 namespace FentaTec.Game.Igi2.Computer;

@@ -4,6 +4,7 @@ using System.Numerics;
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Computer;
 using FentaTec.Game.Igi2.Flow;
+using FentaTec.Game.Igi2.Tasks;
 
 namespace FentaTec.Game.Igi2.Computer;
 

@@ -1,11 +1,8 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Interaction;
-using FentaTec.Engine.Runtime.Sound;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi2.Ai;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.Fx;
 using FentaTec.Game.Igi2.Tasks;
 using FentaTec.Game.Igi2.Vehicles;
 using FentaTec.Game.Igi2.Weapons;

@@ -8,7 +8,6 @@ using FentaTec.Game.Igi2.Saves;
 using FentaTec.Game.Igi2.Weapons;
 using FentaTec.Game.Saves;
 using FentaTec.Scripting.Expressions;
-using FentaTec.Scripting.Natives;
 
 namespace FentaTec.Game.Igi2.Interaction;
 

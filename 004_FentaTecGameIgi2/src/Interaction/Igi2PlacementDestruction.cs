@@ -1,5 +1,4 @@
 using FentaTec.Game.Igi2.Interaction;
-using FentaTec.Game.Igi2.Timeline;
 using FentaTec.Game.World;
 
 namespace FentaTec.Game.Igi2.Interaction;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.Task;
 using FentaTec.Game.Igi2.Weapons;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Saves;

@@ -1,9 +1,7 @@
 using System.Globalization;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Igi2.DataSource;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.UI;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Scripting.Expressions;
 

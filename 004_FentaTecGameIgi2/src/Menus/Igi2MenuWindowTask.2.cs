@@ -1,4 +1,3 @@
-using FentaTec.Game.Igi2.DataSource;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Menus;

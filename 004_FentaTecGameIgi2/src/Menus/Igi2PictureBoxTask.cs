@@ -1,8 +1,6 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Igi2.DataSource;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.UI;
 using FentaTec.Game.Menus;
 using FentaTec.Scripting.Expressions;
 

@@ -1,26 +1,10 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
-using FentaTec.Game.Igi2.DataSource;
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.UI;
 using FentaTec.Game.Menus;
 using FentaTec.Scripting.Expressions;
 
 namespace FentaTec.Game.Igi2.Menus;
-
-/// <summary>
-/// One selectable row in a scroll list: identity, display name, script
-/// arguments and tint.
-/// </summary>
-/// <param name="Id">The row's identity; the list selects one row by it.</param>
-/// <param name="Name">The text drawn on the row.</param>
-/// <param name="Args">The script arguments a row carries.</param>
-/// <param name="Colour">The row's tint.</param>
-public sealed record Igi2MenuItem(
-    int Id,
-    string Name,
-    string[] Args,
-    (float A, float B, float G, float R) Colour);
 
 /// <summary>
 /// A menu whose children an <c>Igi2_CollectItems</c> call may add rows to.

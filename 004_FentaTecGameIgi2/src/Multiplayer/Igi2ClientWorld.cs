@@ -1,4 +1,3 @@
-using FentaTec.Core.Geometry;
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Igi2.Player;
 using FentaTec.Game.Multiplayer;

@@ -8,7 +8,6 @@ using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Saves;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Saves;
-using FentaTec.Game.Tasks;
 
 namespace FentaTec.Game.Igi2.Pickups;
 

@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
-using FentaTec.Core.Content.Igi2;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Gameplay;
-using FentaTec.Engine.Services;
 using FentaTec.Engine.Tasks;
-using FentaTec.Formats.Igi2.Language;
-using FentaTec.Formats.Igi2.Level;
-using FentaTec.Formats.Igi2.Mission.Tasks;
-using FentaTec.Formats.Igi2.Package;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi2.Ai;
 using FentaTec.Game.Igi2.Animation;

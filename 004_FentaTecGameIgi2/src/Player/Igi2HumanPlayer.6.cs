@@ -5,7 +5,6 @@ using System.Linq;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Collision;
 using FentaTec.Game.Igi2.Animation;
 using FentaTec.Game.Igi2.Soldiers;
 using FentaTec.Game.Igi2.Humans;
@@ -13,10 +12,8 @@ using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Pickups;
 using FentaTec.Game.Igi2.Weapons;
 using FentaTec.Game.Igi2.World;
-using FentaTec.Scripting.Interpreter;
 using FentaTec.Game.Saves;
 using FentaTec.Game.Weapons;
-using FentaTec.Game.Weapons.Ammo;
 
 namespace FentaTec.Game.Igi2.Player;
 

@@ -1,4 +1,3 @@
-using FentaTec.Game.Igi2.Data;
 using FentaTec.Core.Numerics;
 
 namespace FentaTec.Game.Igi2.Player;

@@ -1,5 +1,3 @@
-using FentaTec.Engine.Engine;
-using FentaTec.Engine.Scripting;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Humans;

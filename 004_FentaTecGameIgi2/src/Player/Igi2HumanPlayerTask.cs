@@ -1,6 +1,4 @@
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Engine;
-using FentaTec.Engine.Scripting;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Player;

@@ -2,7 +2,6 @@ using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi2.Animation;
-using FentaTec.Game.Igi2.Combat;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Pickups;

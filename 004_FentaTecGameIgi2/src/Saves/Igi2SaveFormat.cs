@@ -1,13 +1,9 @@
-using FentaTec.Game.Igi2.Descriptions;
 using FentaTec.Game.Igi2.Interaction;
-using FentaTec.Game.Igi2.Missiles;
-using FentaTec.Game.Igi2.Movement;
 using FentaTec.Game.Igi2.Pickups;
 using FentaTec.Game.Igi2.Player;
 using FentaTec.Game.Igi2.Scripting;
 using FentaTec.Game.Igi2.Soldiers;
 using FentaTec.Game.Saves;
-using FentaTec.Net.Replication;
 
 namespace FentaTec.Game.Igi2.Saves;
 

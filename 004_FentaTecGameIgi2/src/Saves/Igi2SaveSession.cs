@@ -1,7 +1,5 @@
 using FentaTec.Game.Igi2.Flow;
-using FentaTec.Game.Igi2.Mode;
 using FentaTec.Game.Igi2.Player;
-using FentaTec.Game.Igi2.Shell;
 using FentaTec.Game.Saves;
 
 namespace FentaTec.Game.Igi2.Saves;

@@ -14,7 +14,6 @@ using FentaTec.Game.Igi2.Animation;
 using FentaTec.Game.Level;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;
-using FentaTec.Engine.Data.Content;
 using FentaTec.Engine.Titles;
 using FentaTec.Core.Diagnostics;
 using System.Text;

@@ -6,7 +6,6 @@ using FentaTec.Formats.Ai;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi2.Collision;
 using FentaTec.Game.Igi2.Detection;
-using FentaTec.Game.Igi2.Missions;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;

@@ -10,7 +10,6 @@ using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Igi2.Physics;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Physics;
-using FentaTec.Game.Physics.World;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 

@@ -10,7 +10,7 @@ namespace FentaTec.Game.Igi2.Weapons;
 /// The weapon and ammo inventory of one soldier (humanArmoury.c), every weapon a
 /// <see cref="Igi2WeaponItem"/> and every ammo type an <see cref="Igi2AmmoItem"/>.
 /// </summary>
-public sealed class Igi2Inventory
+public sealed partial class Igi2Inventory
 {
     private readonly Igi2WeaponTables _tables;
     private readonly Igi2WeaponItem[] _weapons;

@@ -3,7 +3,6 @@ using FentaTec.Game.Igi2.Collision;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Weapons;
-using FentaTec.Game.Igi2.Data;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Player;

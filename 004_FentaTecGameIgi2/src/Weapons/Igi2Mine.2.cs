@@ -15,7 +15,7 @@ namespace FentaTec.Game.Igi2.Weapons;
 /// detonates when a sensed human reaches its detection radius — or when the remote trigger or
 /// the map sets it off — after its countdown.
 /// </summary>
-public sealed class Igi2Mine : IDynamicTask, IIgi2ExplosiveParameters, IIgi2WeaponHitTarget, IWeaponHitTarget,
+public sealed partial class Igi2Mine : IDynamicTask, IIgi2ExplosiveParameters, IIgi2WeaponHitTarget, IWeaponHitTarget,
     IIgi2ExplosionTarget, IExplosionHitTarget, IIgi2Notified
 {
     /// <summary>The editor task type (sceneMine.cc: taskCreate).</summary>
@@ -173,39 +173,6 @@ public sealed class Igi2Mine : IDynamicTask, IIgi2ExplosiveParameters, IIgi2Weap
 
     /// <summary>The mine's solid, <see langword="null"/> when its model has no collision.</summary>
     public Igi2RigidObject? Solid => _solid;
-
-    /// <summary>
-    /// One loop iteration (sceneMine_loop): the explosive tick, the arming and proximity
-    /// logic, and the removal once exploded. Returns false to drop the task.
-    /// </summary>
-    public bool Run()
-    {
-        // The explosive ticks before the fuse, so a trigger from this tick's fuse is first acted
-        // on in the explosive's next Run.
-        _explosive.Run(null);
-
-        var fuse = _fuse.Run();
-        if (fuse.ArmedNow)
-        {
-            _world.PlaySoundAt(ArmSound, Position);
-        }
-
-        // Trigger is called on each tick the fuse reports Explode, so it may be called more than
-        // once.
-        if (fuse.Explode)
-        {
-            _explosive.Trigger();
-        }
-
-        // Once the explosive has exploded, the mine removes itself from the world and returns
-        // false, which ends its task.
-        if (_explosive.IsExploded)
-        {
-            _world.Remove(this);
-            return false;
-        }
-        return true;
-    }
 
     /// <summary>
     /// The proximity notify: the sensed position and radius feed the fuse, with the frame's

@@ -2,19 +2,14 @@ using System;
 using System.Collections.Generic;
 using FentaTec.Core;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Weapons;
-using FentaTec.Formats.Igi2;
 using FentaTec.Game;
 using FentaTec.Game.Igi2.Collision;
-using FentaTec.Game.Igi2.Devices;
-using FentaTec.Game.Igi2.Entities;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Physics;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.Igi2.Weapons;
-using FentaTec.Scripting.Igi2;
 
 namespace FentaTec.Game.Igi2.Weapons;
 

@@ -1,4 +1,3 @@
-using FentaTec.Game.Igi2.Effects;
 
 namespace FentaTec.Game.Igi2.Weapons;
 

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using FentaTec.Formats.Ilff;
 using FentaTec.Formats.World;
-using FentaTec.Game.Display.World.Geometry;
 
 namespace FentaTec.Game.Igi2.World;
 

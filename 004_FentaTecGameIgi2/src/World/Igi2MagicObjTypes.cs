@@ -1,4 +1,3 @@
-using FentaTec.Core.Data;
 using FentaTec.Engine.Resources;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi2.Scripting;

@@ -1,4 +1,3 @@
-using FentaTec.Core.Data;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Resources;

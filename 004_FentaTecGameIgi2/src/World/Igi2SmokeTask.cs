@@ -4,12 +4,10 @@ using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Player;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Player;
-using FentaTec.Game.State;
 using FentaTec.Game.World;
 using FentaTec.Game.World.Particles;
 using FentaTec.Engine.Tasks;
 using FentaTec.Scripting.Expressions;
-using FentaTec.Scripting.State;
 using FentaTec.Game.Igi2;
 
 namespace FentaTec.Game.Igi2.World;

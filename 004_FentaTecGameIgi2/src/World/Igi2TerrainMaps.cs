@@ -1,7 +1,6 @@
 using System.Globalization;
 
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.IO;
 using FentaTec.Engine.Tasks;
 using FentaTec.Formats.World;
 

@@ -4,20 +4,6 @@ using FentaTec.Core.Numerics;
 namespace FentaTec.Game.Igi2.World;
 
 /// <summary>
-/// The kinds of entry the visibility sweep decides.
-/// </summary>
-public enum Igi2VisibilityKind
-{
-    StaticObject,
-    StaticLight,
-    Terrain,
-    SurfacedPatch,
-    Effect,
-    MovingObject,
-    Creature,
-}
-
-/// <summary>
 /// What one entry of the visibility sweep needs in order to be decided, and the two
 /// switches that decide whether it is registered where it is drawn.
 /// Each key is its own: two keys are equal only when they are the same instance.

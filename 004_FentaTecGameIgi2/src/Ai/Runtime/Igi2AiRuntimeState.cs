@@ -1,8 +1,6 @@
 using System;
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Entities;
-using FentaTec.Game.Igi2.Ai.Models;
 
 namespace FentaTec.Game.Igi2.Ai.Runtime;
 
