@@ -1,12 +1,12 @@
-namespace GarnoVik.Engine.Titles;
+namespace FentaTec.Engine.Titles;
 
 using System.Diagnostics.CodeAnalysis;
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Engine.Configuration;
-using GarnoVik.Engine.Flow;
-using GarnoVik.Engine.Resources;
-using GarnoVik.Engine.Time;
-using GarnoVik.Engine.Vfs;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Engine.Configuration;
+using FentaTec.Engine.Flow;
+using FentaTec.Engine.Resources;
+using FentaTec.Engine.Time;
+using FentaTec.Engine.Vfs;
 
 /// <summary>
 /// One guest title running in-process: the verbs that connect a host to a <see cref="IGameTitleRuntime"/>
@@ -56,7 +56,7 @@ public sealed class GuestTitle
     public static GuestTitle Start(
         IGameTitleRuntime runtime,
         string dataRoot,
-        IGarnoVikLogger? logger = null,
+        IFentaTecLogger? logger = null,
         string language = "english")
     {
         ArgumentNullException.ThrowIfNull(runtime);
