@@ -45,9 +45,12 @@ public abstract class DefineComputerObjectiveTask : TickedTask
         _valid ??= level.Compile(ValidExpression, this);
         if (!_valid.IsEmpty && !LevelExpression.Flag(level.Evaluate(_valid)))
         {
+            OnNotValid();
             return;
         }
 
+        // The definition is handed on before its flags are refreshed in this same run.
+        OnValid();
         foreach (ComputerObjective objective in _objectives)
         {
             objective.Complete ??= level.Compile(objective.CompleteExpression, this);
@@ -58,5 +61,15 @@ public abstract class DefineComputerObjectiveTask : TickedTask
         }
 
         level.CurrentObjectives = this;
+    }
+
+    /// <summary>Called on a run whose <see cref="ValidExpression"/> holds, before the slots are refreshed.</summary>
+    protected virtual void OnValid()
+    {
+    }
+
+    /// <summary>Called on a run whose <see cref="ValidExpression"/> does not hold.</summary>
+    protected virtual void OnNotValid()
+    {
     }
 }
