@@ -7,6 +7,20 @@ namespace FentaTec.Game.Igi2.Collision;
 /// </summary>
 public sealed class Igi2BoneCollider : IWorldCollider
   {
+    /// <summary>Creates the collision of a boned body.</summary>
+    /// <param name="owner">What a hit on the collider reports as struck.</param>
+    /// <param name="body">The body whose posed bones the traces run through.</param>
+    public Igi2BoneCollider(object owner, IIgi2BonedBody body) {
+      Owner = owner ?? throw new ArgumentNullException(nameof(owner));
+      Body = body ?? throw new ArgumentNullException(nameof(body));
+    }
+
+    /// <inheritdoc/>
+    public object Owner { get; }
+
+    /// <summary>The body whose posed bones the traces run through.</summary>
+    public IIgi2BonedBody Body { get; }
+
     /// <inheritdoc/>
     public void NextZ(WorldLineTrace trace) {
     }

@@ -45,6 +45,9 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       _scratch = new WorldLineTrace(FoliageMaterial);
     }
 
+    /// <inheritdoc/>
+    public object Owner { get; }
+
     /// <summary>One tree's bounding radius.</summary>
     public float TreeRadius => _treeRadius;
 

@@ -17,6 +17,9 @@ public sealed partial class Igi2TerrainCollider : IWorldGroundCollider
         Owner = owner ?? throw new ArgumentNullException(nameof(owner));
     }
 
+    /// <inheritdoc/>
+    public object Owner { get; }
+
     public void NextZ(WorldLineTrace trace)
     {
         ArgumentNullException.ThrowIfNull(trace);

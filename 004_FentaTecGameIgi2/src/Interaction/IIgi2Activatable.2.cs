@@ -157,7 +157,7 @@ public interface IIgi2Wire : IIgi2Activatable
     Vector3f LocalMagicVertex(int index);
 
     /// <summary>A world point onto the wire's own axes.</summary>
-    (double F, double R, double Dist) Local(Vector3d point);
+    (double X, double Y, double Z) Local(Vector3d point);
 
     /// <summary>A wire-local point back to the world.</summary>
     Vector3d World(Vector3d local);

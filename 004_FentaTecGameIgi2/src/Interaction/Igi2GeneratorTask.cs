@@ -38,7 +38,7 @@ public sealed class Igi2GeneratorTask : Igi2ExplodeObjectTask
     [LevelService]
     public Audio.Igi2Sounds? Sounds { get; set; }
 
-    private Scripting.Expressions.LevelExpression? _on;
+    private LevelExpression? _on;
     private Audio.Igi2Sound? _run;
 
     /// <summary>Whether the generator is on.</summary>

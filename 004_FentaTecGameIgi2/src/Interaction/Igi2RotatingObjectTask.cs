@@ -12,7 +12,7 @@ using FentaTec.Game.Objects;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 using FentaTec.Scripting.Expressions;
-using static EngineEuler;
+using static FentaTec.Game.EngineEuler;
 
 namespace FentaTec.Game.Igi2.Interaction;
 

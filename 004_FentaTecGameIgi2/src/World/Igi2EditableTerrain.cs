@@ -49,7 +49,7 @@ public sealed class Igi2EditableTerrain : IEditableTerrain
             Changed?.Invoke(tile.Index, left, top, right, bottom);
     }
 
-    public IReadOnlyList<(string File, byte[] Data)> ChangedFiles(
+    public IReadOnlyList<(string Path, byte[] Content)> ChangedFiles(
         Func<string, ReadOnlyMemory<byte>?> read)
     {
         ArgumentNullException.ThrowIfNull(read);
@@ -233,10 +233,10 @@ public sealed class Igi2EditableTerrain : IEditableTerrain
         /// <summary>the materials this session loaded (baseline for Shift-paint)</summary>
         public byte[] LoadedMaterials => _loadedMaterials;
 
-        public (double XMetres, double YMetres) SampleMetres(int x, int y) =>
+        public (double, double) SampleMetres(int x, int y) =>
             (Tile.SampleX(x) / 4096.0, Tile.SampleY(y) / 4096.0);
 
-        public (double X, double Y) ToGrid(double xMetres, double yMetres) =>
+        public (double, double) ToGrid(double xMetres, double yMetres) =>
             ((xMetres * 4096 - Tile.SampleX(0)) / Tile.TexelWidth, (yMetres * 4096 - Tile.SampleY(0)) / Tile.TexelHeight);
 
         public double GetHeight(int x, int y) => Tile.HeightAt(x, y) / 4096.0;
