@@ -20,43 +20,43 @@ public sealed class Igi2AiGraphTask : Igi2Task
     public static string ResourceNameFor(int taskId) =>
         string.Create(CultureInfo.InvariantCulture, $"MISSION:graphs/graph{taskId}.dat");
 
-    [ScriptParam(ScriptParamType.Vector3d, "Graph position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Graph position")]
     public Vector3d GraphPosition { get; set; }
 
-    [ScriptParam(ScriptParamType.Boolean, "Relative")]
+    [ScriptParam(ScriptParamType.Bool8, "Relative")]
     public bool IsRelative { get; set; }
 
-    [ScriptParam(ScriptParamType.Toggle, "Update")]
+    [ScriptParam(ScriptParamType.PushButton, "Update")]
     public bool IsUpdate { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Node cover midoffset")]
+    [ScriptParam(ScriptParamType.Real64, "Node cover midoffset")]
     public double MidCoverOffset { get => _midCoverOffset; set => _midCoverOffset = value > 100 ? value * (1.0 / 4096.0) : value; }
 
-    [ScriptParam(ScriptParamType.Real, "Node cover topoffset")]
+    [ScriptParam(ScriptParamType.Real64, "Node cover topoffset")]
     public double TopCoverOffset { get => _topCoverOffset; set => _topCoverOffset = value > 100 ? value * (1.0 / 4096.0) : value; }
 
     private double _midCoverOffset;
     private double _topCoverOffset;
 
-    [ScriptParam(ScriptParamType.Real, "Max height difference between linked nodes")]
+    [ScriptParam(ScriptParamType.Real64, "Max height difference between linked nodes")]
     public double MaxHeightDifference { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Width of node links")]
+    [ScriptParam(ScriptParamType.Real64, "Width of node links")]
     public double LinkWidth { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Link maximum distance to ground")]
+    [ScriptParam(ScriptParamType.Real64, "Link maximum distance to ground")]
     public double LinkMaxGroundDistance { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Max Link-length")]
+    [ScriptParam(ScriptParamType.Real64, "Max Link-length")]
     public double MaxLinkLength { get; set; }
 
-    [ScriptParam(ScriptParamType.Boolean, "Use precise link method (SLOW!)")]
+    [ScriptParam(ScriptParamType.Bool8, "Use precise link method (SLOW!)")]
     public bool IsPreciseLink { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Precise link method step value")]
+    [ScriptParam(ScriptParamType.Real64, "Precise link method step value")]
     public double PreciseLinkStep { get; set; }
 
-    [ScriptParam(ScriptParamType.Boolean, "Update & Display CoverInfo")]
+    [ScriptParam(ScriptParamType.Bool8, "Update & Display CoverInfo")]
     public bool IsUpdateCover { get; set; }
 
     /// <summary>Данные графа из скрипта; второй элемент идёт в <c>MaxNodes</c> посадки.</summary>
@@ -72,19 +72,19 @@ public sealed class Igi2AiGraphTask : Igi2Task
     /// The order of this list matches the read order in BindScriptParameters; keep both in step.
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters = [
-        new("Graph position", ScriptParamType.Vector3d),
-        new("Relative", ScriptParamType.Boolean),
-        new("Update", ScriptParamType.Toggle),
+        new("Graph position", ScriptParamType.Real64x3),
+        new("Relative", ScriptParamType.Bool8),
+        new("Update", ScriptParamType.PushButton),
         new("Graphdata", ScriptParamType.Graph),
-        new("Node cover midoffset", ScriptParamType.Real),
-        new("Node cover topoffset", ScriptParamType.Real),
-        new("Max height difference between linked nodes", ScriptParamType.Real),
-        new("Width of node links", ScriptParamType.Real),
-        new("Link maximum distance to ground", ScriptParamType.Real),
-        new("Max Link-length", ScriptParamType.Real),
-        new("Use precise link method (SLOW!)", ScriptParamType.Boolean),
-        new("Precise link method step value", ScriptParamType.Real),
-        new("Update & Display CoverInfo", ScriptParamType.Boolean),
+        new("Node cover midoffset", ScriptParamType.Real64),
+        new("Node cover topoffset", ScriptParamType.Real64),
+        new("Max height difference between linked nodes", ScriptParamType.Real64),
+        new("Width of node links", ScriptParamType.Real64),
+        new("Link maximum distance to ground", ScriptParamType.Real64),
+        new("Max Link-length", ScriptParamType.Real64),
+        new("Use precise link method (SLOW!)", ScriptParamType.Bool8),
+        new("Precise link method step value", ScriptParamType.Real64),
+        new("Update & Display CoverInfo", ScriptParamType.Bool8),
     ];
 
     /// <summary>

@@ -11,40 +11,40 @@ public sealed class Igi2AiSquadTask : Igi2Task, ISavedState
 {
     public const string TypeName = "AISquad";
 
-    [ScriptParam(ScriptParamType.Float, "Formation Distance")]
+    [ScriptParam(ScriptParamType.Real32, "Formation Distance")]
     public float FormationDistance { get; set; } = 2f;
 
-    [ScriptParam(ScriptParamType.SquadType, "SquadType")]
+    [ScriptParam(ScriptParamType.Int32, "SquadType")]
     public int SquadType { get; set; } = 1;
 
-    [ScriptParam(ScriptParamType.Int, "AlarmTriggerID")]
+    [ScriptParam(ScriptParamType.Int32, "AlarmTriggerID")]
     public int AlarmTriggerId { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.Int, "AlarmControlID")]
+    [ScriptParam(ScriptParamType.Int32, "AlarmControlID")]
     public int AlarmControlId { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.Int, "StationaryGunID")]
+    [ScriptParam(ScriptParamType.Int32, "StationaryGunID")]
     public int StationaryGunId { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.Float, "Max Run Distance Alarm/Gun (m)")]
+    [ScriptParam(ScriptParamType.Real32, "Max Run Distance Alarm/Gun (m)")]
     public float MaxRunDistance { get; set; } = 30f;
 
-    [ScriptParam(ScriptParamType.Int, "TargetTimeout (sec)")]
+    [ScriptParam(ScriptParamType.Int32, "TargetTimeout (sec)")]
     public int TargetTimeout { get; set; } = 5;
 
-    [ScriptParam(ScriptParamType.Int, "TenseTimeout (sec)")]
+    [ScriptParam(ScriptParamType.Int32, "TenseTimeout (sec)")]
     public int TenseTimeout { get; set; } = 60;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
 [
-        new("Formation Distance", ScriptParamType.Float),
-        new("SquadType", ScriptParamType.SquadType),
-        new("AlarmTriggerID", ScriptParamType.Int),
-        new("AlarmControlID", ScriptParamType.Int),
-        new("StationaryGunID", ScriptParamType.Int),
-        new("Max Run Distance Alarm/Gun (m)", ScriptParamType.Float),
-        new("TargetTimeout (sec)", ScriptParamType.Int),
-        new("TenseTimeout (sec)", ScriptParamType.Int)
+        new("Formation Distance", ScriptParamType.Real32),
+        new("SquadType", ScriptParamType.Int32),
+        new("AlarmTriggerID", ScriptParamType.Int32),
+        new("AlarmControlID", ScriptParamType.Int32),
+        new("StationaryGunID", ScriptParamType.Int32),
+        new("Max Run Distance Alarm/Gun (m)", ScriptParamType.Real32),
+        new("TargetTimeout (sec)", ScriptParamType.Int32),
+        new("TenseTimeout (sec)", ScriptParamType.Int32)
     ];
     public float OverrideFormationDistance { get; set; }
 

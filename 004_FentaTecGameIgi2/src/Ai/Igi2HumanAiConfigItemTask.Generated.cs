@@ -9,7 +9,7 @@ namespace FentaTec.Game.Igi2.Ai;
 public sealed partial class Igi2HumanAiConfigItemTask
 {
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[] {
-        new TaskParameter("AI Type", ScriptParamType.String),
+        new TaskParameter("AI Type", ScriptParamType.VarString),
         new TaskParameter("isBaseData", ScriptParamType.Bool8),
         new TaskParameter("DangerTimeout[0..100]", ScriptParamType.Real32),
         new TaskParameter("InquireTimeout[0..100]", ScriptParamType.Real32),

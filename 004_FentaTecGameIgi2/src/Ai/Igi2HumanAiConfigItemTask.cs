@@ -26,7 +26,7 @@ public sealed partial class Igi2HumanAiConfigItemTask : Igi2Task
     private readonly float[] _damage = Enumerable.Repeat(1f, DamageParts).ToArray();
 
     /// <summary>The AI class, as a script expression.</summary>
-    [ScriptParam(ScriptParamType.String, "AI Type")]
+    [ScriptParam(ScriptParamType.VarString, "AI Type")]
     public string AiTypeName { get; set; } = string.Empty;
 
     /// <summary>Resolved AI class; 0 when left as a script expression.</summary>

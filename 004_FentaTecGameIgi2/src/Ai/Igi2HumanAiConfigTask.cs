@@ -9,7 +9,7 @@ namespace FentaTec.Game.Igi2.Ai;
 public sealed class Igi2HumanAiConfigTask : Igi2Task
 {
     public const string TypeName = "HumanAIConfig";
-    [ScriptParam(ScriptParamType.BOOL_8, "Save all settings")]
+    [ScriptParam(ScriptParamType.Bool8, "Save all settings")]
     public bool SaveAllSettings { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -24,7 +24,7 @@ public sealed class Igi2HumanAiConfigTask : Igi2Task
     }
 
     private static readonly TaskParameter[] GeneratedScriptParameters = [
-        new("Save all settings", ScriptParamType.BOOL_8),
+        new("Save all settings", ScriptParamType.Bool8),
     ];
 
     public override bool TryGetScriptValue(string name, out object? value)

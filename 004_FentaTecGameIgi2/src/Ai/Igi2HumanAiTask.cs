@@ -13,13 +13,13 @@ public sealed class Igi2HumanAiTask : Igi2Task, ISavedState
 {
     public const string TypeName = "HumanAI";
 
-    [ScriptParam(ScriptParamType.String, "AI Type")]
+    [ScriptParam(ScriptParamType.VarString, "AI Type")]
     public string AiTypeName { get; set; } = Igi2AiConstants.AiTypes[0];
 
-    [ScriptParam(ScriptParamType.String, "Anim Type")]
+    [ScriptParam(ScriptParamType.VarString, "Anim Type")]
     public string AnimTypeName { get; set; } = Igi2AiConstants.AnimTypes[2];
 
-    [ScriptParam(ScriptParamType.Int, "Graph ID")]
+    [ScriptParam(ScriptParamType.Int32, "Graph ID")]
     public int GraphId { get; set; } = -1;
     /// <summary>
     /// AnimType starts at 2 to match the default AnimTypeName entry at index 2, until ResolveTypes
@@ -29,9 +29,9 @@ public sealed class Igi2HumanAiTask : Igi2Task, ISavedState
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
 [
-        new("AI Type", ScriptParamType.String),
-        new("Anim Type", ScriptParamType.String),
-        new("Graph ID", ScriptParamType.Int)
+        new("AI Type", ScriptParamType.VarString),
+        new("Anim Type", ScriptParamType.VarString),
+        new("Graph ID", ScriptParamType.Int32)
     ];
     public int AiType { get; private set; }
 

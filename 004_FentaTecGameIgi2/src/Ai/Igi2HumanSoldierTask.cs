@@ -20,36 +20,36 @@ public sealed class Igi2HumanSoldierTask : Igi2Task, IIgi2PlacedTask, IWeaponCol
 {
     public const string TypeName = "HumanSoldier";
 
-    [ScriptParam(ScriptParamType.Position, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     [ScriptParam(ScriptParamType.Angle, "Gamma")]
     public float Gamma { get; set; }
 
-    [ScriptParam(ScriptParamType.Model, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Int, "Team")]
+    [ScriptParam(ScriptParamType.Int32, "Team")]
     public int Team { get; set; }
 
-    [ScriptParam(ScriptParamType.Weapon, "Weapon")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon")]
     public string WeaponScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Int, "Bone Heirachy")]
+    [ScriptParam(ScriptParamType.Int32, "Bone Heirachy")]
     public int BoneHierarchy { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Stand Animation")]
+    [ScriptParam(ScriptParamType.Int32, "Stand Animation")]
     public int StandAnimation { get; set; }
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
 [
-        new("Position", ScriptParamType.Position),
+        new("Position", ScriptParamType.Real64x3),
         new("Gamma", ScriptParamType.Angle),
-        new("Model", ScriptParamType.Model),
-        new("Team", ScriptParamType.Int),
-        new("Weapon", ScriptParamType.Weapon),
-        new("Bone Heirachy", ScriptParamType.Int),
-        new("Stand Animation", ScriptParamType.Int)
+        new("Model", ScriptParamType.VarString),
+        new("Team", ScriptParamType.Int32),
+        new("Weapon", ScriptParamType.VarString),
+        new("Bone Heirachy", ScriptParamType.Int32),
+        new("Stand Animation", ScriptParamType.Int32)
     ];
     public bool EvaluateWeaponCollision(in WeaponCollisionQuery query)
         => Body?.EvaluateWeaponCollision(in query) ?? false;

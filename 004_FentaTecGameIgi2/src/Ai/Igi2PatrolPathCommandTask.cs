@@ -9,19 +9,19 @@ namespace FentaTec.Game.Igi2.Ai;
 public sealed class Igi2PatrolPathCommandTask : Igi2Task
 {
     public const string TypeName = "PatrolPathCommand";
-    [ScriptParam(ScriptParamType.INTEGER, "Command")]
+    [ScriptParam(ScriptParamType.Int32, "Command")]
     public int CommandValue { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.INTEGER, "Command Parameter")]
+    [ScriptParam(ScriptParamType.Int32, "Command Parameter")]
     public int Parameter { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.INTEGER, "eNodeId")]
+    [ScriptParam(ScriptParamType.Int32, "eNodeId")]
     public int NodeId { get; set; } = -1;
 
-    [ScriptParam(ScriptParamType.COLLECTION_ITEM_1, "Command Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Command Expression")]
     public string Expression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.COLLECTION_ITEM_3, "Command Text")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Command Text")]
     public string Text { get; set; } = string.Empty;
 
     /// <summary>
@@ -90,11 +90,11 @@ public sealed class Igi2PatrolPathCommandTask : Igi2Task
     /// BindScriptParameters.
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters = [
-        new("Command", ScriptParamType.INTEGER),
-        new("Command Parameter", ScriptParamType.INTEGER),
-        new("eNodeId", ScriptParamType.INTEGER),
-        new("Command Expression", ScriptParamType.COLLECTION_ITEM_1),
-        new("Command Text", ScriptParamType.COLLECTION_ITEM_3),
+        new("Command", ScriptParamType.Int32),
+        new("Command Parameter", ScriptParamType.Int32),
+        new("eNodeId", ScriptParamType.Int32),
+        new("Command Expression", ScriptParamType.LevelExpression),
+        new("Command Text", ScriptParamType.LevelExpression),
     ];
 
     public override bool TryGetScriptValue(string name, out object? value)

@@ -9,12 +9,12 @@ public sealed class Igi2PatrolPathTask : Igi2Task
     public const string TypeName = "PatrolPath";
     public const int AnimationPauseTicks = 60;
 
-    [ScriptParam(ScriptParamType.Int, "Graph ID")]
+    [ScriptParam(ScriptParamType.Int32, "Graph ID")]
     public int GraphId { get; set; }
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
 [
-        new("Graph ID", ScriptParamType.Int)
+        new("Graph ID", ScriptParamType.Int32)
     ];
     public IReadOnlyList<Igi2PatrolPathCommandTask> Commands
     {

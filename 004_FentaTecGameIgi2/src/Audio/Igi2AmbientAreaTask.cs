@@ -17,7 +17,7 @@ public sealed class Igi2AmbientAreaTask : Igi2Task, IIgi2WorldMember
     public const int MaxSounds = 8;
 
     /// <summary>The centre of the box the listener is measured against.</summary>
-    [ScriptParam(ScriptParamType.Position, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>The orientation, whose matrix fills the inverse transform.</summary>
@@ -53,7 +53,7 @@ public sealed class Igi2AmbientAreaTask : Igi2Task, IIgi2WorldMember
     public bool OutsideBuildings { get; set; } = true;
 
     /// <summary>The expression that gates the room.</summary>
-    [ScriptParam(ScriptParamType.Expression, "On expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On expression")]
     public string OnExpression { get; set; } = string.Empty;
 
     /// <summary>The seconds the fade spends at one step a tick.</summary>
@@ -361,7 +361,7 @@ public sealed class Igi2AmbientAreaTask : Igi2Task, IIgi2WorldMember
     /// </summary>
     private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", FentaTec.Engine.Tasks.ScriptParamType.Position),
+        new("Position", FentaTec.Engine.Tasks.ScriptParamType.Real64x3),
         new("Orientation", FentaTec.Engine.Tasks.ScriptParamType.Real32x9),
         new("Size", FentaTec.Engine.Tasks.ScriptParamType.Real64x3),
         new("Falloff", FentaTec.Engine.Tasks.ScriptParamType.Real64),
@@ -370,7 +370,7 @@ public sealed class Igi2AmbientAreaTask : Igi2Task, IIgi2WorldMember
         new("SoundDef", FentaTec.Engine.Tasks.ScriptParamType.String32),
         new("Inside Buildings", FentaTec.Engine.Tasks.ScriptParamType.Bool8),
         new("Outside Buildings", FentaTec.Engine.Tasks.ScriptParamType.Bool8),
-        new("On expression", FentaTec.Engine.Tasks.ScriptParamType.Expression),
+        new("On expression", FentaTec.Engine.Tasks.ScriptParamType.LevelExpression),
         new("Fade time", FentaTec.Engine.Tasks.ScriptParamType.Real64),
         new("Controlled By Music Volume Setting", FentaTec.Engine.Tasks.ScriptParamType.Bool8),
         new("Noise level", FentaTec.Engine.Tasks.ScriptParamType.Real32),

@@ -19,24 +19,24 @@ public sealed class Igi2ComputerHilightTask : Igi2Task
 
     [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
-    [ScriptParam(ScriptParamType.ge_string, "Hilight")]
+    [ScriptParam(ScriptParamType.VarString, "Hilight")]
     public string HilightExpression { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "TaskID")]
+    [ScriptParam(ScriptParamType.VarString, "TaskID")]
     public string TaskIdText { get; set; } = string.Empty;
     public bool IsOn { get; private set; }
-    [ScriptParam(ScriptParamType.BitmapNoArgs, "Click to select sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Click to select sprite")]
     public string Sprite { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Resource, "Marker mesh")]
+    [ScriptParam(ScriptParamType.VarString, "Marker mesh")]
     public string MarkerMesh { get; set; } = "MARKER_NONE";
-    [ScriptParam(ScriptParamType.Resource, "Marker color")]
+    [ScriptParam(ScriptParamType.VarString, "Marker color")]
     public string MarkerColour { get; set; } = "MARKER_COLOR_NONE";
     public int MarkerMeshValue { get; private set; } = -1;
     public int MarkerColourValue { get; private set; } = -1;
-    [ScriptParam(ScriptParamType.String, "Title text resource")]
+    [ScriptParam(ScriptParamType.VarString, "Title text resource")]
     public string TitleText { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Info text resource")]
+    [ScriptParam(ScriptParamType.VarString, "Info text resource")]
     public string InfoText { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Int, "Objective")]
+    [ScriptParam(ScriptParamType.Int32, "Objective")]
     public int Objective { get; set; } = -1;
 
     /// <summary>
@@ -183,13 +183,13 @@ public sealed class Igi2ComputerHilightTask : Igi2Task
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Position", ScriptParamType.Real64x3),
-        new("Hilight", ScriptParamType.ge_string),
-        new("TaskID", ScriptParamType.String),
-        new("Click to select sprite", ScriptParamType.BitmapNoArgs),
-        new("Marker mesh", ScriptParamType.Resource),
-        new("Marker color", ScriptParamType.Resource),
-        new("Title text resource", ScriptParamType.String),
-        new("Info text resource", ScriptParamType.String),
-        new("Objective", ScriptParamType.Int),
+        new("Hilight", ScriptParamType.VarString),
+        new("TaskID", ScriptParamType.VarString),
+        new("Click to select sprite", ScriptParamType.VarString),
+        new("Marker mesh", ScriptParamType.VarString),
+        new("Marker color", ScriptParamType.VarString),
+        new("Title text resource", ScriptParamType.VarString),
+        new("Info text resource", ScriptParamType.VarString),
+        new("Objective", ScriptParamType.Int32),
     ];
 }

@@ -33,106 +33,106 @@ public sealed class Igi2DefineComputerObjectiveTask : DefineComputerObjectiveTas
     /// </summary>
     public Igi2Computer? Computer { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Objectives Valid")]
+    [ScriptParam(ScriptParamType.VarString, "Objectives Valid")]
     public override string ValidExpression { get; set; } = string.Empty;
 
     /// <summary>
     /// Objective n uses slot n - 1, so objective 1 maps to index 0 and objective 8 to index 7.
     /// </summary>
-    [ScriptParam(ScriptParamType.Resource, "Objective 1 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 1 Text Resource")]
     public string Text1 { get => Objectives[0].TextResource; set => Objectives[0].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 1 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 1 Link To Position")]
     public int Link1 { get => Objectives[0].LinkToPosition; set => Objectives[0].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 1 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 1 Complete Expression")]
     public string Complete1 { get => Objectives[0].CompleteExpression; set => Objectives[0].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 1 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 1 Failed Expression")]
     public string Failed1 { get => Objectives[0].FailedExpression; set => Objectives[0].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 2 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 2 Text Resource")]
     public string Text2 { get => Objectives[1].TextResource; set => Objectives[1].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 2 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 2 Link To Position")]
     public int Link2 { get => Objectives[1].LinkToPosition; set => Objectives[1].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 2 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 2 Complete Expression")]
     public string Complete2 { get => Objectives[1].CompleteExpression; set => Objectives[1].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 2 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 2 Failed Expression")]
     public string Failed2 { get => Objectives[1].FailedExpression; set => Objectives[1].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 3 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 3 Text Resource")]
     public string Text3 { get => Objectives[2].TextResource; set => Objectives[2].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 3 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 3 Link To Position")]
     public int Link3 { get => Objectives[2].LinkToPosition; set => Objectives[2].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 3 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 3 Complete Expression")]
     public string Complete3 { get => Objectives[2].CompleteExpression; set => Objectives[2].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 3 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 3 Failed Expression")]
     public string Failed3 { get => Objectives[2].FailedExpression; set => Objectives[2].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 4 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 4 Text Resource")]
     public string Text4 { get => Objectives[3].TextResource; set => Objectives[3].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 4 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 4 Link To Position")]
     public int Link4 { get => Objectives[3].LinkToPosition; set => Objectives[3].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 4 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 4 Complete Expression")]
     public string Complete4 { get => Objectives[3].CompleteExpression; set => Objectives[3].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 4 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 4 Failed Expression")]
     public string Failed4 { get => Objectives[3].FailedExpression; set => Objectives[3].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 5 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 5 Text Resource")]
     public string Text5 { get => Objectives[4].TextResource; set => Objectives[4].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 5 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 5 Link To Position")]
     public int Link5 { get => Objectives[4].LinkToPosition; set => Objectives[4].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 5 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 5 Complete Expression")]
     public string Complete5 { get => Objectives[4].CompleteExpression; set => Objectives[4].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 5 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 5 Failed Expression")]
     public string Failed5 { get => Objectives[4].FailedExpression; set => Objectives[4].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 6 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 6 Text Resource")]
     public string Text6 { get => Objectives[5].TextResource; set => Objectives[5].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 6 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 6 Link To Position")]
     public int Link6 { get => Objectives[5].LinkToPosition; set => Objectives[5].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 6 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 6 Complete Expression")]
     public string Complete6 { get => Objectives[5].CompleteExpression; set => Objectives[5].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 6 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 6 Failed Expression")]
     public string Failed6 { get => Objectives[5].FailedExpression; set => Objectives[5].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 7 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 7 Text Resource")]
     public string Text7 { get => Objectives[6].TextResource; set => Objectives[6].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 7 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 7 Link To Position")]
     public int Link7 { get => Objectives[6].LinkToPosition; set => Objectives[6].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 7 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 7 Complete Expression")]
     public string Complete7 { get => Objectives[6].CompleteExpression; set => Objectives[6].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 7 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 7 Failed Expression")]
     public string Failed7 { get => Objectives[6].FailedExpression; set => Objectives[6].FailedExpression = value; }
 
-    [ScriptParam(ScriptParamType.Resource, "Objective 8 Text Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 8 Text Resource")]
     public string Text8 { get => Objectives[7].TextResource; set => Objectives[7].TextResource = value; }
 
-    [ScriptParam(ScriptParamType.Int, "Objective 8 Link To Position")]
+    [ScriptParam(ScriptParamType.Int32, "Objective 8 Link To Position")]
     public int Link8 { get => Objectives[7].LinkToPosition; set => Objectives[7].LinkToPosition = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 8 Complete Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 8 Complete Expression")]
     public string Complete8 { get => Objectives[7].CompleteExpression; set => Objectives[7].CompleteExpression = value; }
 
-    [ScriptParam(ScriptParamType.String, "Objective 8 Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective 8 Failed Expression")]
     public string Failed8 { get => Objectives[7].FailedExpression; set => Objectives[7].FailedExpression = value; }
 
     protected override void OnValid()
@@ -611,38 +611,38 @@ public sealed class Igi2DefineComputerObjectiveTask : DefineComputerObjectiveTas
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Objectives Valid", ScriptParamType.String),
-        new("Objective 1 Text Resource", ScriptParamType.Resource),
-        new("Objective 1 Link To Position", ScriptParamType.Int),
-        new("Objective 1 Complete Expression", ScriptParamType.String),
-        new("Objective 1 Failed Expression", ScriptParamType.String),
-        new("Objective 2 Text Resource", ScriptParamType.Resource),
-        new("Objective 2 Link To Position", ScriptParamType.Int),
-        new("Objective 2 Complete Expression", ScriptParamType.String),
-        new("Objective 2 Failed Expression", ScriptParamType.String),
-        new("Objective 3 Text Resource", ScriptParamType.Resource),
-        new("Objective 3 Link To Position", ScriptParamType.Int),
-        new("Objective 3 Complete Expression", ScriptParamType.String),
-        new("Objective 3 Failed Expression", ScriptParamType.String),
-        new("Objective 4 Text Resource", ScriptParamType.Resource),
-        new("Objective 4 Link To Position", ScriptParamType.Int),
-        new("Objective 4 Complete Expression", ScriptParamType.String),
-        new("Objective 4 Failed Expression", ScriptParamType.String),
-        new("Objective 5 Text Resource", ScriptParamType.Resource),
-        new("Objective 5 Link To Position", ScriptParamType.Int),
-        new("Objective 5 Complete Expression", ScriptParamType.String),
-        new("Objective 5 Failed Expression", ScriptParamType.String),
-        new("Objective 6 Text Resource", ScriptParamType.Resource),
-        new("Objective 6 Link To Position", ScriptParamType.Int),
-        new("Objective 6 Complete Expression", ScriptParamType.String),
-        new("Objective 6 Failed Expression", ScriptParamType.String),
-        new("Objective 7 Text Resource", ScriptParamType.Resource),
-        new("Objective 7 Link To Position", ScriptParamType.Int),
-        new("Objective 7 Complete Expression", ScriptParamType.String),
-        new("Objective 7 Failed Expression", ScriptParamType.String),
-        new("Objective 8 Text Resource", ScriptParamType.Resource),
-        new("Objective 8 Link To Position", ScriptParamType.Int),
-        new("Objective 8 Complete Expression", ScriptParamType.String),
-        new("Objective 8 Failed Expression", ScriptParamType.String)
+        new("Objectives Valid", ScriptParamType.VarString),
+        new("Objective 1 Text Resource", ScriptParamType.VarString),
+        new("Objective 1 Link To Position", ScriptParamType.Int32),
+        new("Objective 1 Complete Expression", ScriptParamType.VarString),
+        new("Objective 1 Failed Expression", ScriptParamType.VarString),
+        new("Objective 2 Text Resource", ScriptParamType.VarString),
+        new("Objective 2 Link To Position", ScriptParamType.Int32),
+        new("Objective 2 Complete Expression", ScriptParamType.VarString),
+        new("Objective 2 Failed Expression", ScriptParamType.VarString),
+        new("Objective 3 Text Resource", ScriptParamType.VarString),
+        new("Objective 3 Link To Position", ScriptParamType.Int32),
+        new("Objective 3 Complete Expression", ScriptParamType.VarString),
+        new("Objective 3 Failed Expression", ScriptParamType.VarString),
+        new("Objective 4 Text Resource", ScriptParamType.VarString),
+        new("Objective 4 Link To Position", ScriptParamType.Int32),
+        new("Objective 4 Complete Expression", ScriptParamType.VarString),
+        new("Objective 4 Failed Expression", ScriptParamType.VarString),
+        new("Objective 5 Text Resource", ScriptParamType.VarString),
+        new("Objective 5 Link To Position", ScriptParamType.Int32),
+        new("Objective 5 Complete Expression", ScriptParamType.VarString),
+        new("Objective 5 Failed Expression", ScriptParamType.VarString),
+        new("Objective 6 Text Resource", ScriptParamType.VarString),
+        new("Objective 6 Link To Position", ScriptParamType.Int32),
+        new("Objective 6 Complete Expression", ScriptParamType.VarString),
+        new("Objective 6 Failed Expression", ScriptParamType.VarString),
+        new("Objective 7 Text Resource", ScriptParamType.VarString),
+        new("Objective 7 Link To Position", ScriptParamType.Int32),
+        new("Objective 7 Complete Expression", ScriptParamType.VarString),
+        new("Objective 7 Failed Expression", ScriptParamType.VarString),
+        new("Objective 8 Text Resource", ScriptParamType.VarString),
+        new("Objective 8 Link To Position", ScriptParamType.Int32),
+        new("Objective 8 Complete Expression", ScriptParamType.VarString),
+        new("Objective 8 Failed Expression", ScriptParamType.VarString)
     };
 }

@@ -18,7 +18,7 @@ public sealed class Igi2AnimTask : Igi2Task, ISavedState
         new("Position", ScriptParamType.Real64x3),
         new("Orientation", ScriptParamType.Real32x9),
         new("TargetID", ScriptParamType.Int32),
-        new("Run", ScriptParamType.String),
+        new("Run", ScriptParamType.VarString),
         new("Initial run", ScriptParamType.Bool8),
         new("AnimData", ScriptParamType.AnimData),
     ];
@@ -42,7 +42,7 @@ public sealed class Igi2AnimTask : Igi2Task, ISavedState
     public int TargetId { get; set; } = -1;
 
     /// <summary>Gets the condition re-evaluated each tick.</summary>
-    [ScriptParam(ScriptParamType.String, "Run")]
+    [ScriptParam(ScriptParamType.VarString, "Run")]
     public string RunExpression { get; set; } = string.Empty;
 
     /// <summary>Gets the initial run flag.</summary>

@@ -20,19 +20,19 @@ public sealed class Igi2CutSceneTask : Igi2Task, ISavedState
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Vector3d),
-        new("Orientation", ScriptParamType.Rotation3f),
-        new("Run", ScriptParamType.CExpr),
-        new("Reset", ScriptParamType.CExpr),
-        new("Time delta (seconds)", ScriptParamType.CExpr),
-        new("Start time (seconds)", ScriptParamType.Float),
-        new("Time scale", ScriptParamType.Float),
-        new("Viewport height factor", ScriptParamType.Float),
-        new("Viewport height factor fade in time", ScriptParamType.Float),
-        new("Viewport height factor fade out time", ScriptParamType.Float),
-        new("Time of day", ScriptParamType.Float),
-        new("Start expression", ScriptParamType.CExpr),
-        new("Stop expression", ScriptParamType.CExpr),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Run", ScriptParamType.LevelExpression),
+        new("Reset", ScriptParamType.LevelExpression),
+        new("Time delta (seconds)", ScriptParamType.LevelExpression),
+        new("Start time (seconds)", ScriptParamType.Real32),
+        new("Time scale", ScriptParamType.Real32),
+        new("Viewport height factor", ScriptParamType.Real32),
+        new("Viewport height factor fade in time", ScriptParamType.Real32),
+        new("Viewport height factor fade out time", ScriptParamType.Real32),
+        new("Time of day", ScriptParamType.Real32),
+        new("Start expression", ScriptParamType.LevelExpression),
+        new("Stop expression", ScriptParamType.LevelExpression),
     ];
 
     private LevelExpression _run;
@@ -50,43 +50,43 @@ public sealed class Igi2CutSceneTask : Igi2Task, ISavedState
     private Vector3d _previousPosition;
     private bool _isBandFilter;
 
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Rotation3f, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.CExpr, "Run")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Run")]
     public string RunScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.CExpr, "Reset")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Reset")]
     public string ResetScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.CExpr, "Time delta (seconds)")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Time delta (seconds)")]
     public string TimeDeltaScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Float, "Start time (seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Start time (seconds)")]
     public float StartTime { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Time scale")]
+    [ScriptParam(ScriptParamType.Real32, "Time scale")]
     public float TimeScale { get; set; } = 1f;
 
-    [ScriptParam(ScriptParamType.Float, "Viewport height factor")]
+    [ScriptParam(ScriptParamType.Real32, "Viewport height factor")]
     public float ViewportHeightFactor { get; set; } = 1f;
 
-    [ScriptParam(ScriptParamType.Float, "Viewport height factor fade in time")]
+    [ScriptParam(ScriptParamType.Real32, "Viewport height factor fade in time")]
     public float ViewportFadeInTime { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Viewport height factor fade out time")]
+    [ScriptParam(ScriptParamType.Real32, "Viewport height factor fade out time")]
     public float ViewportFadeOutTime { get; set; }
 
-    [ScriptParam(ScriptParamType.Float, "Time of day")]
+    [ScriptParam(ScriptParamType.Real32, "Time of day")]
     public float TimeOfDay { get; set; }
 
-    [ScriptParam(ScriptParamType.CExpr, "Start expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Start expression")]
     public string StartScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.CExpr, "Stop expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Stop expression")]
     public string StopScript { get; set; } = string.Empty;
 
     public bool IsRun => _isRun != 0;

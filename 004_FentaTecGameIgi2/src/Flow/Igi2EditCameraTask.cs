@@ -19,9 +19,9 @@ public sealed class Igi2EditCameraTask : Igi2Task
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Position", ScriptParamType.Real64x3),
-        new("Alpha", ScriptParamType.Angle32),
-        new("Beta", ScriptParamType.Angle32),
-        new("Gamma", ScriptParamType.Angle32),
+        new("Alpha", ScriptParamType.Angle),
+        new("Beta", ScriptParamType.Angle),
+        new("Gamma", ScriptParamType.Angle),
         new("FOV", ScriptParamType.Real32),
         new("Duration", ScriptParamType.Real32),
         new("Link task ID", ScriptParamType.Int32),
@@ -30,7 +30,7 @@ public sealed class Igi2EditCameraTask : Igi2Task
         new("Update target continously", ScriptParamType.Bool8),
         new("Smooth to next", ScriptParamType.Bool8),
         new("Time of day (-1 means use default)", ScriptParamType.Real32),
-        new("FILTER", ScriptParamType.EnumString),
+        new("FILTER", ScriptParamType.EnumString256),
         new("Noise", ScriptParamType.Real32),
         new("Filter color", ScriptParamType.Real32x3),
         new("Camera shake", ScriptParamType.Real32),
@@ -39,13 +39,13 @@ public sealed class Igi2EditCameraTask : Igi2Task
     [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Angle32, "Alpha")]
+    [ScriptParam(ScriptParamType.Angle, "Alpha")]
     public float Alpha { get; set; }
 
-    [ScriptParam(ScriptParamType.Angle32, "Beta")]
+    [ScriptParam(ScriptParamType.Angle, "Beta")]
     public float Beta { get; set; }
 
-    [ScriptParam(ScriptParamType.Angle32, "Gamma")]
+    [ScriptParam(ScriptParamType.Angle, "Gamma")]
     public float Gamma { get; set; }
 
     [ScriptParam(ScriptParamType.Real32, "FOV")]
@@ -72,7 +72,7 @@ public sealed class Igi2EditCameraTask : Igi2Task
     [ScriptParam(ScriptParamType.Real32, "Time of day (-1 means use default)")]
     public float TimeOfDay { get; set; } = -1f;
 
-    [ScriptParam(ScriptParamType.EnumString, "FILTER")]
+    [ScriptParam(ScriptParamType.EnumString256, "FILTER")]
     public string Filter { get; set; } = "CAMERAFILTER_TYPE_NONE";
 
     [ScriptParam(ScriptParamType.Real32, "Noise")]

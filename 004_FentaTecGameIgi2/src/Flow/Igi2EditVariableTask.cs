@@ -23,22 +23,22 @@ public sealed class Igi2EditVariableTask : Igi2Task, IIgi2Serialized
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Position", ScriptParamType.Position3),
-        new TaskParameter("Initial value", ScriptParamType.Int),
-        new TaskParameter("Add", ScriptParamType.Expression),
-        new TaskParameter("Sub", ScriptParamType.Expression),
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Initial value", ScriptParamType.Int32),
+        new TaskParameter("Add", ScriptParamType.LevelExpression),
+        new TaskParameter("Sub", ScriptParamType.LevelExpression),
     };
 
-    [ScriptParam(ScriptParamType.Position3, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Initial value")]
+    [ScriptParam(ScriptParamType.Int32, "Initial value")]
     public int Value { get; set; }
 
-    [ScriptParam(ScriptParamType.Expression, "Add")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Add")]
     public string Add { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Sub")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Sub")]
     public string Sub { get; set; } = string.Empty;
 
     /// <summary>

@@ -22,26 +22,26 @@ public sealed class Igi2LevelTimerTask : Igi2Task, IIgi2Serialized
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Position", ScriptParamType.Position3),
-        new TaskParameter("Orientation", ScriptParamType.Orientation3),
-        new TaskParameter("On", ScriptParamType.Expression),
-        new TaskParameter("Reset", ScriptParamType.Expression),
-        new TaskParameter("Initial run", ScriptParamType.Bool),
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Orientation", ScriptParamType.Real32x3),
+        new TaskParameter("On", ScriptParamType.LevelExpression),
+        new TaskParameter("Reset", ScriptParamType.LevelExpression),
+        new TaskParameter("Initial run", ScriptParamType.Bool8),
     };
 
-    [ScriptParam(ScriptParamType.Position3, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Orientation3, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Expression, "On")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On")]
     public string OnScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Reset")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Reset")]
     public string ResetScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Initial run")]
+    [ScriptParam(ScriptParamType.Bool8, "Initial run")]
     public bool InitialRun
     {
         // Initial run shares storage with the live run flag, so setting it mid-level also starts

@@ -27,8 +27,8 @@ public sealed class Igi2MissionTimerTask : Igi2Task, ISavedState
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Start Timer Expression", ScriptParamType.String),
-        new("Pause Timer Expression", ScriptParamType.String),
+        new("Start Timer Expression", ScriptParamType.VarString),
+        new("Pause Timer Expression", ScriptParamType.VarString),
         new("Time In Seconds", ScriptParamType.Real32),
     ];
 
@@ -38,10 +38,10 @@ public sealed class Igi2MissionTimerTask : Igi2Task, ISavedState
     [ScriptParam(ScriptParamType.Real32, "Time In Seconds")]
     public float TimeInSeconds { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Start Timer Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Start Timer Expression")]
     public string StartExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Pause Timer Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Pause Timer Expression")]
     public string PauseExpression { get; set; } = string.Empty;
 
     public Igi2MissionTimerStatus Status { get; private set; }

@@ -15,16 +15,16 @@ public sealed class Igi2OverlayHolderTask : Igi2Task
     // Whether this holder has put its overlay up.
     private bool _isUp;
 
-    [ScriptParam(ScriptParamType.Expression, "Visible expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Visible expression")]
     public string VisibleExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Infrared expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Infrared expression")]
     public string InfraredExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.OverlayTypename, "Overlay type")]
+    [ScriptParam(ScriptParamType.Int32, "Overlay type")]
     public int OverlayType { get; set; }
 
-    [ScriptParam(ScriptParamType.Boolean, "Show Distance")]
+    [ScriptParam(ScriptParamType.Bool8, "Show Distance")]
     public bool ShowDistance { get; set; } = true;
 
     /// <summary>Whether the holder's <see cref="VisibleExpression"/> was true on the frame just stepped.</summary>

@@ -27,16 +27,16 @@ public sealed class Igi2SequenceCommandTask : Igi2Task, ISavedState
     private LevelExpression _isNext;
     private LevelExpression _next;
 
-    [ScriptParam(ScriptParamType.Expression, "IsRun Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "IsRun Expression")]
     public string IsRunScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Run Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Run Expression")]
     public string RunScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "IsNext Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "IsNext Expression")]
     public string IsNextScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Next Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Next Expression")]
     public string NextScript { get; set; } = string.Empty;
 
     /// <summary>Registers the native a level script moves a sequence to another command through.</summary>

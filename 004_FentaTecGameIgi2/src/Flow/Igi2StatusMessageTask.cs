@@ -226,33 +226,33 @@ public sealed class Igi2StatusMessageTask : Igi2Task, ISavedState
     /// <summary>
     /// The send script: a boolean expression; the message is sent when it is true.
     /// </summary>
-    [ScriptParam(ScriptParamType.Text, "Send")]
+    [ScriptParam(ScriptParamType.VarString, "Send")]
     public string SendScript { get; set; } = string.Empty;
 
     /// <summary>The text, as string-table keys when <see cref="IsLocalized"/>.</summary>
-    [ScriptParam(ScriptParamType.Text, "Text")]
+    [ScriptParam(ScriptParamType.VarString, "Text")]
     public string Text { get; set; } = string.Empty;
 
     /// <summary>The sprite.</summary>
-    [ScriptParam(ScriptParamType.String, "Sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Sprite")]
     public string Sprite { get; set; } = string.Empty;
 
     /// <summary>The sound.</summary>
-    [ScriptParam(ScriptParamType.String, "Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Sound")]
     public string Sound { get; set; } = string.Empty;
 
     /// <summary>Whether the message is sent only once.</summary>
-    [ScriptParam(ScriptParamType.Boolean, "Is send once")]
+    [ScriptParam(ScriptParamType.Bool8, "Is send once")]
     public bool IsSendOnce { get; set; }
 
     /// <summary>Whether the message belongs to a cutscene.</summary>
-    [ScriptParam(ScriptParamType.Boolean, "Cutscene message")]
+    [ScriptParam(ScriptParamType.Bool8, "Cutscene message")]
     public bool IsCutsceneMessage { get; set; }
 
     /// <summary>
     /// Hold time in seconds; the sound's length once a sound plays.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float, "Duration")]
+    [ScriptParam(ScriptParamType.Real32, "Duration")]
     public float Duration { get; set; } = 5.0f;
 
     /// <summary>
@@ -260,7 +260,7 @@ public sealed class Igi2StatusMessageTask : Igi2Task, ISavedState
     /// digits are the ID of a morph task driven by the sound, see
     /// <see cref="UpdateMorph"/>.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Morph QTask IDs")]
+    [ScriptParam(ScriptParamType.VarString, "Morph QTask IDs")]
     public string MorphTaskIds { get; set; } = string.Empty;
 
     /// <summary>
@@ -664,13 +664,13 @@ public sealed class Igi2StatusMessageTask : Igi2Task, ISavedState
     [
         new("Position", ScriptParamType.Real64x3),
         new("Orientation", ScriptParamType.Real32x9),
-        new("Send", ScriptParamType.Text),
-        new("Text", ScriptParamType.Text),
-        new("Sprite", ScriptParamType.String),
-        new("Sound", ScriptParamType.String),
-        new("Is send once", ScriptParamType.Boolean),
-        new("Cutscene message", ScriptParamType.Boolean),
-        new("Duration", ScriptParamType.Float),
-        new("Morph QTask IDs", ScriptParamType.String),
+        new("Send", ScriptParamType.VarString),
+        new("Text", ScriptParamType.VarString),
+        new("Sprite", ScriptParamType.VarString),
+        new("Sound", ScriptParamType.VarString),
+        new("Is send once", ScriptParamType.Bool8),
+        new("Cutscene message", ScriptParamType.Bool8),
+        new("Duration", ScriptParamType.Real32),
+        new("Morph QTask IDs", ScriptParamType.VarString),
     ];
 }

@@ -44,11 +44,11 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     private LevelExpression? _alarmExpression;
 
     /// <summary>Source model name.</summary>
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>Optional replacement model when exploded.</summary>
-    [ScriptParam(ScriptParamType.String, "Destroyed model")]
+    [ScriptParam(ScriptParamType.VarString, "Destroyed model")]
     public string DestroyedModel { get; set; } = string.Empty;
 
     /// <summary>Native damage input scale.</summary>
@@ -76,15 +76,15 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     public int ExplosionFireballs { get; set; } = 4;
 
     /// <summary>Optional explosion expression.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Explosion expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Explosion expression")]
     public string ExplosionScript { get; set; } = string.Empty;
 
     /// <summary>Native explosion sound.</summary>
-    [ScriptParam(ScriptParamType.String, "Explosion sound")]
+    [ScriptParam(ScriptParamType.VarString, "Explosion sound")]
     public string ExplosionSound { get; set; } = "explo_02_m";
 
     /// <summary>Optional active expression.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Active")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Active")]
     public string ActiveScript { get; set; } = string.Empty;
 
     /// <summary>Client-worked activation duration.</summary>
@@ -92,15 +92,15 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     public float HackTime { get; set; } = 4;
 
     /// <summary>Work sound.</summary>
-    [ScriptParam(ScriptParamType.Asset, "Activate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Sound")]
     public string ActivateSound { get; set; } = "tba_hackcomp";
 
     /// <summary>Optional trigger expression.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Trigger Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Trigger Expression")]
     public string TriggerScript { get; set; } = string.Empty;
 
     /// <summary>Optional alarm expression.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Alarm Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Alarm Expression")]
     public string AlarmScript { get; set; } = string.Empty;
 
     /// <summary>Creates an alarm-control task.</summary>
@@ -125,11 +125,11 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     public Action<Igi2AiEvent>? AiEvents { get; set; }
 
     /// <summary>Native spawn position.</summary>
-    [ScriptParam(ScriptParamType.Vector3, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>Native spawn orientation.</summary>
-    [ScriptParam(ScriptParamType.Map42x2, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>Native pending explosion delay in seconds.</summary>
@@ -363,10 +363,10 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Position", ScriptParamType.Vector3),
-        new TaskParameter("Orientation", ScriptParamType.Map42x2),
-        new TaskParameter("Model", ScriptParamType.String),
-        new TaskParameter("Destroyed model", ScriptParamType.String),
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Orientation", ScriptParamType.Real32x9),
+        new TaskParameter("Model", ScriptParamType.VarString),
+        new TaskParameter("Destroyed model", ScriptParamType.VarString),
         new TaskParameter("Damage scale", ScriptParamType.Real32),
         new TaskParameter("Explosion radius", ScriptParamType.Real32),
         new TaskParameter("Explosion falloff radius", ScriptParamType.Real32),
@@ -374,13 +374,13 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
         new TaskParameter("Explosion delay", ScriptParamType.Real32),
         new TaskParameter("Explosion fragments", ScriptParamType.Int32),
         new TaskParameter("Explosion fireballs", ScriptParamType.Int32),
-        new TaskParameter("Explosion expression", ScriptParamType.Expression),
-        new TaskParameter("Explosion sound", ScriptParamType.String),
-        new TaskParameter("Active", ScriptParamType.Expression),
+        new TaskParameter("Explosion expression", ScriptParamType.LevelExpression),
+        new TaskParameter("Explosion sound", ScriptParamType.VarString),
+        new TaskParameter("Active", ScriptParamType.LevelExpression),
         new TaskParameter("Hack Time (s)", ScriptParamType.Real32),
-        new TaskParameter("Activate Sound", ScriptParamType.Asset),
-        new TaskParameter("Trigger Expression", ScriptParamType.Expression),
-        new TaskParameter("Alarm Expression", ScriptParamType.Expression)
+        new TaskParameter("Activate Sound", ScriptParamType.VarString),
+        new TaskParameter("Trigger Expression", ScriptParamType.LevelExpression),
+        new TaskParameter("Alarm Expression", ScriptParamType.LevelExpression)
     ];
 
     /// <inheritdoc />

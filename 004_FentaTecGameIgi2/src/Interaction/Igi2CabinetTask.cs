@@ -18,11 +18,11 @@ public sealed class Igi2CabinetTask : Igi2Task, IIgi2PlacedTask, IIgi2Cabinet, I
    public const float DrawerTravel = 819.2f;
    public const float DrawerSpeed = 671088.6f;
 
-   [ScriptParam(ScriptParamType.Position3dMetres, "Position")] public Vector3d Position { get; set; }
+   [ScriptParam(ScriptParamType.Real64x3, "Position")] public Vector3d Position { get; set; }
    [ScriptParam(ScriptParamType.Angle, "Orientation")] public float Gamma { get; set; }
-   [ScriptParam(ScriptParamType.Filename, "Model")] public string Model { get; set; } = string.Empty;
+   [ScriptParam(ScriptParamType.String256, "Model")] public string Model { get; set; } = string.Empty;
    [ScriptParam(ScriptParamType.Real32, "Search Time (s)")] public float SearchTime { get; set; } = 3f;
-   [ScriptParam(ScriptParamType.String, "Activate Sound")] public string ActivateSound { get; set; } = "tba_searchcab";
+   [ScriptParam(ScriptParamType.VarString, "Activate Sound")] public string ActivateSound { get; set; } = "tba_searchcab";
 
    public bool IsInUse => _isInUse != 0;
    public bool IsSearched => _isSearched != 0;
@@ -50,11 +50,11 @@ public sealed class Igi2CabinetTask : Igi2Task, IIgi2PlacedTask, IIgi2Cabinet, I
    private Igi2LevelFlowTask? _flow;
    private static readonly TaskParameter[] GeneratedScriptParameters =
    {
-      new("Position", ScriptParamType.Position3dMetres),
+      new("Position", ScriptParamType.Real64x3),
       new("Orientation", ScriptParamType.Angle),
-      new("Model", ScriptParamType.Filename),
+      new("Model", ScriptParamType.String256),
       new("Search Time (s)", ScriptParamType.Real32),
-      new("Activate Sound", ScriptParamType.String),
+      new("Activate Sound", ScriptParamType.VarString),
    };
 
    /// <summary>Builds the frame from the orientation angle and, when magic object types are given,

@@ -20,12 +20,12 @@ public sealed class Igi2ConveyorBeltTask : Igi2Task, IIgi2PlacedTask, ISavedStat
    private const float UnitsPerTick = 136.53334f;
    public const double MaxSpeed = 20d;
 
-   [ScriptParam(ScriptParamType.Position3dMetres, "Position")] public Vector3d Position { get; set; }
-   [ScriptParam(ScriptParamType.Euler, "Orientation")] public Vector3f Orientation { get; set; }
-   [ScriptParam(ScriptParamType.Filename, "Model")] public string Model { get; set; } = string.Empty;
-   [ScriptParam(ScriptParamType.Integer, "RenderGroup")] public int RenderGroup { get; set; }
-   [ScriptParam(ScriptParamType.BooleanInt, "Protect from shadows")] public bool ProtectFromShadows { get; set; }
-   [ScriptParam(ScriptParamType.BooleanInt, "Excluded from clipping against portals")] public bool ExcludedFromPortalClipping { get; set; }
+   [ScriptParam(ScriptParamType.Real64x3, "Position")] public Vector3d Position { get; set; }
+   [ScriptParam(ScriptParamType.Real32x3, "Orientation")] public Vector3f Orientation { get; set; }
+   [ScriptParam(ScriptParamType.String256, "Model")] public string Model { get; set; } = string.Empty;
+   [ScriptParam(ScriptParamType.Int32, "RenderGroup")] public int RenderGroup { get; set; }
+   [ScriptParam(ScriptParamType.Bool8, "Protect from shadows")] public bool ProtectFromShadows { get; set; }
+   [ScriptParam(ScriptParamType.Bool8, "Excluded from clipping against portals")] public bool ExcludedFromPortalClipping { get; set; }
    [ScriptParam(ScriptParamType.Real32, "X Speed")] public float XSpeed { get; set; }
    [ScriptParam(ScriptParamType.Real32, "Y Speed")] public float YSpeed { get; set; }
 
@@ -114,12 +114,12 @@ public sealed class Igi2ConveyorBeltTask : Igi2Task, IIgi2PlacedTask, ISavedStat
 
    private static readonly TaskParameter[] GeneratedScriptParameters =
    {
-      new("Position", ScriptParamType.Position3dMetres),
-      new("Orientation", ScriptParamType.Euler),
-      new("Model", ScriptParamType.Filename),
-      new("RenderGroup", ScriptParamType.Integer),
-      new("Protect from shadows", ScriptParamType.BooleanInt),
-      new("Excluded from clipping against portals", ScriptParamType.BooleanInt),
+      new("Position", ScriptParamType.Real64x3),
+      new("Orientation", ScriptParamType.Real32x3),
+      new("Model", ScriptParamType.String256),
+      new("RenderGroup", ScriptParamType.Int32),
+      new("Protect from shadows", ScriptParamType.Bool8),
+      new("Excluded from clipping against portals", ScriptParamType.Bool8),
       new("X Speed", ScriptParamType.Real32),
       new("Y Speed", ScriptParamType.Real32),
    };

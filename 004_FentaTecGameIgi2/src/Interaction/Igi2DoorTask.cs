@@ -84,105 +84,105 @@ public sealed class Igi2DoorTask : Igi2Task, IIgi2Door, IIgi2Activatable, IIgi2P
     private readonly Igi2Attachment _attachment = new();
 
     /// <summary>Where the door sits shut: "Position start".</summary>
-    [ScriptParam(ScriptParamType.Position, "Position start")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position start")]
     public Vector3d Position { get; set; }
 
     /// <summary>How far its slider slides along X: "Position stop X".</summary>
-    [ScriptParam(ScriptParamType.Real, "Position stop X")]
+    [ScriptParam(ScriptParamType.Real32, "Position stop X")]
     public float StopX { get; set; }
 
     /// <summary>How far its slider slides along Y: "Position stop Y".</summary>
-    [ScriptParam(ScriptParamType.Real, "Position stop Y")]
+    [ScriptParam(ScriptParamType.Real32, "Position stop Y")]
     public float StopY { get; set; }
 
     /// <summary>The slide fraction; 1 is fully open: "Position slider".</summary>
-    [ScriptParam(ScriptParamType.Real, "Position slider")]
+    [ScriptParam(ScriptParamType.Real32, "Position slider")]
     public float Slider { get; set; }
 
     /// <summary>The door's base rotation, in degrees: "Orientation".</summary>
-    [ScriptParam(ScriptParamType.Orientation, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>The model the door moves.</summary>
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>The angle the door turns through when fully open, in degrees (default 90).</summary>
-    [ScriptParam(ScriptParamType.Real, "Max angle")]
+    [ScriptParam(ScriptParamType.Real32, "Max angle")]
     public float MaxAngle { get; set; } = 90f;
 
     /// <summary>Seconds the door takes to open or close.</summary>
-    [ScriptParam(ScriptParamType.Real, "Open time")]
+    [ScriptParam(ScriptParamType.Real32, "Open time")]
     public float OpenTime { get; set; } = 0.5f;
 
     /// <summary>Whether the lock can be picked at the door: "Pickable".</summary>
-    [ScriptParam(ScriptParamType.Bool, "Pickable")]
+    [ScriptParam(ScriptParamType.Bool8, "Pickable")]
     public bool Pickable { get; set; }
 
     /// <summary>
     /// Whether the door swings away from whoever opens it: "Open Both Ways".
     /// </summary>
-    [ScriptParam(ScriptParamType.Bool, "Open Both Ways")]
+    [ScriptParam(ScriptParamType.Bool8, "Open Both Ways")]
     public bool OpenBothWays { get; set; }
 
     /// <summary>Seconds per lock stage when picking: "Pick lock time (s)".</summary>
-    [ScriptParam(ScriptParamType.Real, "Pick lock time (s)")]
+    [ScriptParam(ScriptParamType.Real32, "Pick lock time (s)")]
     public float PickLockTime { get; set; }
 
     /// <summary>The locked expression.</summary>
-    [ScriptParam(ScriptParamType.Script, "Locked expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Locked expression")]
     public string LockedScript { get; set; } = string.Empty;
 
     /// <summary>The open-door expression.</summary>
-    [ScriptParam(ScriptParamType.Script, "Open door expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Open door expression")]
     public string OpenScript { get; set; } = string.Empty;
 
     /// <summary>The close-door expression.</summary>
-    [ScriptParam(ScriptParamType.Script, "Close door expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Close door expression")]
     public string CloseScript { get; set; } = string.Empty;
 
     /// <summary>Whether a soldier walking into its model stops it there: "StopOnCollision".</summary>
-    [ScriptParam(ScriptParamType.Bool, "StopOnCollision")]
+    [ScriptParam(ScriptParamType.Bool8, "StopOnCollision")]
     public bool StopOnCollision { get; set; } = true;
 
     /// <summary>
     /// Whether the door links up to the portals it sits between, opening and closing with them:
     /// "Link up to a portal".
     /// </summary>
-    [ScriptParam(ScriptParamType.Bool, "Link up to a portal")]
+    [ScriptParam(ScriptParamType.Bool8, "Link up to a portal")]
     public bool LinkUpToPortal { get; set; } = true;
 
     /// <summary>
     /// The scale placed on the offset from the model's centre to its portal position;
     /// "Delta scale factor", default 1.0.
     /// </summary>
-    [ScriptParam(ScriptParamType.Real, "Delta scale factor")]
+    [ScriptParam(ScriptParamType.Real32, "Delta scale factor")]
     public float DeltaScaleFactor { get; set; } = 1f;
 
     /// <summary>The sound played on opening: "Open sound".</summary>
-    [ScriptParam(ScriptParamType.String, "Open sound")]
+    [ScriptParam(ScriptParamType.VarString, "Open sound")]
     public string OpenSound { get; set; } = string.Empty;
 
     /// <summary>The sound played on closing: "Close sound".</summary>
-    [ScriptParam(ScriptParamType.String, "Close sound")]
+    [ScriptParam(ScriptParamType.VarString, "Close sound")]
     public string CloseSound { get; set; } = string.Empty;
 
     /// <summary>The sound played while it moves: "Move sound".</summary>
-    [ScriptParam(ScriptParamType.String, "Move sound")]
+    [ScriptParam(ScriptParamType.VarString, "Move sound")]
     public string MoveSound { get; set; } = string.Empty;
 
     /// <summary>The sound as it begins opening: "Begin open sound".</summary>
-    [ScriptParam(ScriptParamType.String, "Begin open sound")]
+    [ScriptParam(ScriptParamType.VarString, "Begin open sound")]
     public string BeginOpenSound { get; set; } = string.Empty;
 
     /// <summary>The sound as it begins closing: "Begin close sound".</summary>
-    [ScriptParam(ScriptParamType.String, "Begin close sound")]
+    [ScriptParam(ScriptParamType.VarString, "Begin close sound")]
     public string BeginCloseSound { get; set; } = string.Empty;
 
     /// <summary>
     /// The sound played while work is done at it: "Activate Sound"; defaults to "tba_picklock".
     /// </summary>
-    [ScriptParam(ScriptParamType.StringId, "Activate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Sound")]
     public string ActivateSound { get; set; } = "tba_picklock";
 
     /// <summary>Whether the door is locked: "isLocked".</summary>
@@ -1308,29 +1308,29 @@ public sealed class Igi2DoorTask : Igi2Task, IIgi2Door, IIgi2Activatable, IIgi2P
     }
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[] {
-        new("Position start", ScriptParamType.Position),
-        new("Position stop X", ScriptParamType.Real),
-        new("Position stop Y", ScriptParamType.Real),
-        new("Position slider", ScriptParamType.Real),
-        new("Orientation", ScriptParamType.Orientation),
-        new("Model", ScriptParamType.String),
-        new("Max angle", ScriptParamType.Real),
-        new("Open time", ScriptParamType.Real),
-        new("Pickable", ScriptParamType.Bool),
-        new("Open Both Ways", ScriptParamType.Bool),
-        new("Pick lock time (s)", ScriptParamType.Real),
-        new("Locked expression", ScriptParamType.Script),
-        new("Open door expression", ScriptParamType.Script),
-        new("Close door expression", ScriptParamType.Script),
-        new("StopOnCollision", ScriptParamType.Bool),
-        new("Link up to a portal", ScriptParamType.Bool),
-        new("Delta scale factor", ScriptParamType.Real),
-        new("Open sound", ScriptParamType.String),
-        new("Close sound", ScriptParamType.String),
-        new("Move sound", ScriptParamType.String),
-        new("Begin open sound", ScriptParamType.String),
-        new("Begin close sound", ScriptParamType.String),
-        new("Activate Sound", ScriptParamType.StringId),
+        new("Position start", ScriptParamType.Real64x3),
+        new("Position stop X", ScriptParamType.Real32),
+        new("Position stop Y", ScriptParamType.Real32),
+        new("Position slider", ScriptParamType.Real32),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Model", ScriptParamType.VarString),
+        new("Max angle", ScriptParamType.Real32),
+        new("Open time", ScriptParamType.Real32),
+        new("Pickable", ScriptParamType.Bool8),
+        new("Open Both Ways", ScriptParamType.Bool8),
+        new("Pick lock time (s)", ScriptParamType.Real32),
+        new("Locked expression", ScriptParamType.LevelExpression),
+        new("Open door expression", ScriptParamType.LevelExpression),
+        new("Close door expression", ScriptParamType.LevelExpression),
+        new("StopOnCollision", ScriptParamType.Bool8),
+        new("Link up to a portal", ScriptParamType.Bool8),
+        new("Delta scale factor", ScriptParamType.Real32),
+        new("Open sound", ScriptParamType.VarString),
+        new("Close sound", ScriptParamType.VarString),
+        new("Move sound", ScriptParamType.VarString),
+        new("Begin open sound", ScriptParamType.VarString),
+        new("Begin close sound", ScriptParamType.VarString),
+        new("Activate Sound", ScriptParamType.VarString),
     };
     /// <summary>
     /// The explicit implementation exposes the base task Id through the mover interface.

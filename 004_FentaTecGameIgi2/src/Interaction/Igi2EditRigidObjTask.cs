@@ -41,7 +41,7 @@ public sealed class Igi2EditRigidObjTask : Igi2Task, FentaTec.Game.Igi2.World.II
     public Vector3d Position { get; set; }
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
     [ScriptParam(ScriptParamType.Int32, "RenderGroup")]
     public int RenderGroup { get; set; }
@@ -220,7 +220,7 @@ public sealed class Igi2EditRigidObjTask : Igi2Task, FentaTec.Game.Igi2.World.II
 
 
     protected override IReadOnlyList<FentaTec.Engine.Tasks.TaskParameter> ScriptParameters => GeneratedScriptParameters;
-    private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters = new FentaTec.Engine.Tasks.TaskParameter[] { new FentaTec.Engine.Tasks.TaskParameter("Position", FentaTec.Engine.Tasks.ScriptParamType.Real64x3), new FentaTec.Engine.Tasks.TaskParameter("Orientation", FentaTec.Engine.Tasks.ScriptParamType.Real32x9), new FentaTec.Engine.Tasks.TaskParameter("Model", FentaTec.Engine.Tasks.ScriptParamType.String), new FentaTec.Engine.Tasks.TaskParameter("RenderGroup", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Protect from shadows", FentaTec.Engine.Tasks.ScriptParamType.Bool8), new FentaTec.Engine.Tasks.TaskParameter("Excluded from clipping against portals", FentaTec.Engine.Tasks.ScriptParamType.Bool8) };
+    private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters = new FentaTec.Engine.Tasks.TaskParameter[] { new FentaTec.Engine.Tasks.TaskParameter("Position", FentaTec.Engine.Tasks.ScriptParamType.Real64x3), new FentaTec.Engine.Tasks.TaskParameter("Orientation", FentaTec.Engine.Tasks.ScriptParamType.Real32x9), new FentaTec.Engine.Tasks.TaskParameter("Model", FentaTec.Engine.Tasks.ScriptParamType.VarString), new FentaTec.Engine.Tasks.TaskParameter("RenderGroup", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Protect from shadows", FentaTec.Engine.Tasks.ScriptParamType.Bool8), new FentaTec.Engine.Tasks.TaskParameter("Excluded from clipping against portals", FentaTec.Engine.Tasks.ScriptParamType.Bool8) };
     /// <summary>
     /// Reads in the same order as GeneratedScriptParameters; changing one order without the other
     /// misreads every later field.

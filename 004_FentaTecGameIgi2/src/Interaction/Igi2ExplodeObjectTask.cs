@@ -26,9 +26,9 @@ public class Igi2ExplodeObjectTask : Igi2Task, FentaTec.Game.Igi2.World.IIgi2Pla
     public Vector3d Position { get; set; }
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Destroyed model")]
+    [ScriptParam(ScriptParamType.VarString, "Destroyed model")]
     public string DestroyedModel { get; set; } = string.Empty;
     [ScriptParam(ScriptParamType.Real32, "Damage scale")]
     public float DamageScale { get; set; } = 1f;
@@ -44,9 +44,9 @@ public class Igi2ExplodeObjectTask : Igi2Task, FentaTec.Game.Igi2.World.IIgi2Pla
     public int ExplosionFragments { get; set; } = 3;
     [ScriptParam(ScriptParamType.Int32, "Explosion fireballs")]
     public int ExplosionFireballs { get; set; } = 3;
-    [ScriptParam(ScriptParamType.Expression, "Explosion expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Explosion expression")]
     public string ExplosionScript { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Explosion sound")]
+    [ScriptParam(ScriptParamType.VarString, "Explosion sound")]
     public string ExplosionSound { get; set; } = string.Empty;
 
     /// <summary>
@@ -119,7 +119,7 @@ public class Igi2ExplodeObjectTask : Igi2Task, FentaTec.Game.Igi2.World.IIgi2Pla
 
 
     protected override IReadOnlyList<FentaTec.Engine.Tasks.TaskParameter> ScriptParameters => GeneratedScriptParameters;
-    private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters = new FentaTec.Engine.Tasks.TaskParameter[] { new FentaTec.Engine.Tasks.TaskParameter("Position", FentaTec.Engine.Tasks.ScriptParamType.Real64x3), new FentaTec.Engine.Tasks.TaskParameter("Orientation", FentaTec.Engine.Tasks.ScriptParamType.Real32x9), new FentaTec.Engine.Tasks.TaskParameter("Model", FentaTec.Engine.Tasks.ScriptParamType.String), new FentaTec.Engine.Tasks.TaskParameter("Destroyed model", FentaTec.Engine.Tasks.ScriptParamType.String), new FentaTec.Engine.Tasks.TaskParameter("Damage scale", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion radius", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion falloff radius", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion damage scale", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion delay", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion fragments", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Explosion fireballs", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Explosion expression", FentaTec.Engine.Tasks.ScriptParamType.Expression), new FentaTec.Engine.Tasks.TaskParameter("Explosion sound", FentaTec.Engine.Tasks.ScriptParamType.String) };
+    private static readonly FentaTec.Engine.Tasks.TaskParameter[] GeneratedScriptParameters = new FentaTec.Engine.Tasks.TaskParameter[] { new FentaTec.Engine.Tasks.TaskParameter("Position", FentaTec.Engine.Tasks.ScriptParamType.Real64x3), new FentaTec.Engine.Tasks.TaskParameter("Orientation", FentaTec.Engine.Tasks.ScriptParamType.Real32x9), new FentaTec.Engine.Tasks.TaskParameter("Model", FentaTec.Engine.Tasks.ScriptParamType.VarString), new FentaTec.Engine.Tasks.TaskParameter("Destroyed model", FentaTec.Engine.Tasks.ScriptParamType.VarString), new FentaTec.Engine.Tasks.TaskParameter("Damage scale", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion radius", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion falloff radius", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion damage scale", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion delay", FentaTec.Engine.Tasks.ScriptParamType.Real32), new FentaTec.Engine.Tasks.TaskParameter("Explosion fragments", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Explosion fireballs", FentaTec.Engine.Tasks.ScriptParamType.Int32), new FentaTec.Engine.Tasks.TaskParameter("Explosion expression", FentaTec.Engine.Tasks.ScriptParamType.LevelExpression), new FentaTec.Engine.Tasks.TaskParameter("Explosion sound", FentaTec.Engine.Tasks.ScriptParamType.VarString) };
     /// <summary>
     /// Field order must match GeneratedScriptParameters, since each read consumes the next argument
     /// in turn.

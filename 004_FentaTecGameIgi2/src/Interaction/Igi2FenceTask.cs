@@ -26,13 +26,13 @@ public sealed class Igi2FenceTask : Igi2Task, IIgi2PlacedTask, IIgi2Fence, IIgi2
     [ScriptParam(ScriptParamType.Real32, "Gamma")]
     public float Gamma { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Climbable")]
+    [ScriptParam(ScriptParamType.Bool8, "Climbable")]
     public bool IsClimbable { get; set; } = true;
 
-    [ScriptParam(ScriptParamType.Expression, "Electric Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Electric Expression")]
     public string ElectricExpression { get; set; } = string.Empty;
 
     private float[] _frame = EngineEuler.Rotation(0.0F, 0.0F, 0.0F);
@@ -173,7 +173,7 @@ public sealed class Igi2FenceTask : Igi2Task, IIgi2PlacedTask, IIgi2Fence, IIgi2
         return hum;
     }
 
-    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Position", ScriptParamType.Real64x3), new("Gamma", ScriptParamType.Real32), new("Model", ScriptParamType.String), new("Climbable", ScriptParamType.Bool), new("Electric Expression", ScriptParamType.Expression)];
+    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Position", ScriptParamType.Real64x3), new("Gamma", ScriptParamType.Real32), new("Model", ScriptParamType.VarString), new("Climbable", ScriptParamType.Bool8), new("Electric Expression", ScriptParamType.LevelExpression)];
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
     protected override void BindLevelServices(IServiceCatalog services)
     {

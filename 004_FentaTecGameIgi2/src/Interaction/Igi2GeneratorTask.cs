@@ -20,19 +20,19 @@ public sealed class Igi2GeneratorTask : Igi2ExplodeObjectTask
 
     private readonly GeneratorPower _power = new();
 
-    [ScriptParam(ScriptParamType.String, "Run sound")]
+    [ScriptParam(ScriptParamType.VarString, "Run sound")]
     public string RunSound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Shutdown sound")]
+    [ScriptParam(ScriptParamType.VarString, "Shutdown sound")]
     public string ShutdownSound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Script, "On expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On expression")]
     public string OnScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Use backup timer")]
+    [ScriptParam(ScriptParamType.Bool8, "Use backup timer")]
     public bool UseBackupTimer { get; set; } = true;
 
-    [ScriptParam(ScriptParamType.Real, "Seconds until power backup")]
+    [ScriptParam(ScriptParamType.Real32, "Seconds until power backup")]
     public float BackupSeconds { get; set; } = 10f;
 
     [LevelService]
@@ -114,11 +114,11 @@ public sealed class Igi2GeneratorTask : Igi2ExplodeObjectTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Run sound", ScriptParamType.String),
-        new("Shutdown sound", ScriptParamType.String),
-        new("On expression", ScriptParamType.Script),
-        new("Use backup timer", ScriptParamType.Bool),
-        new("Seconds until power backup", ScriptParamType.Real)];
+        new("Run sound", ScriptParamType.VarString),
+        new("Shutdown sound", ScriptParamType.VarString),
+        new("On expression", ScriptParamType.LevelExpression),
+        new("Use backup timer", ScriptParamType.Bool8),
+        new("Seconds until power backup", ScriptParamType.Real32)];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
 

@@ -78,39 +78,39 @@ public sealed class Igi2GenericTbaTask : Igi2Task, ISavedState, IIgi2PlacedTask,
     byte _isActive = 1;
 
     /// <summary>The intact 3D model.</summary>
-    [ScriptParam(ScriptParamType.Object, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>The destroyed 3D model.</summary>
-    [ScriptParam(ScriptParamType.Object, "Destroyed model")]
+    [ScriptParam(ScriptParamType.VarString, "Destroyed model")]
     public string DestroyedModel { get; set; } = string.Empty;
 
     /// <summary>Damage scale.</summary>
-    [ScriptParam(ScriptParamType.Real, "Damage scale")]
+    [ScriptParam(ScriptParamType.Real32, "Damage scale")]
     public float DamageScale { get; set; } = 1f;
 
     /// <summary>Explosion radius.</summary>
-    [ScriptParam(ScriptParamType.Real, "Explosion radius")]
+    [ScriptParam(ScriptParamType.Real32, "Explosion radius")]
     public float ExplosionRadius { get; set; } = 0.5f;
 
     /// <summary>Explosion falloff radius.</summary>
-    [ScriptParam(ScriptParamType.Real, "Explosion falloff radius")]
+    [ScriptParam(ScriptParamType.Real32, "Explosion falloff radius")]
     public float ExplosionFalloffRadius { get; set; } = 0.5f;
 
     /// <summary>Explosion damage scale.</summary>
-    [ScriptParam(ScriptParamType.Real, "Explosion damage scale")]
+    [ScriptParam(ScriptParamType.Real32, "Explosion damage scale")]
     public float ExplosionDamageScale { get; set; } = 1f;
 
     /// <summary>Number of explosion fragments.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Explosion fragments")]
+    [ScriptParam(ScriptParamType.Int32, "Explosion fragments")]
     public int ExplosionFragments { get; set; } = 5;
 
     /// <summary>Explosion expression.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Explosion expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Explosion expression")]
     public string ExplosionScript { get; set; } = string.Empty;
 
     /// <summary>Explosion sound.</summary>
-    [ScriptParam(ScriptParamType.Object, "Explosion sound")]
+    [ScriptParam(ScriptParamType.VarString, "Explosion sound")]
     public string ExplosionSound { get; set; } = string.Empty;
 
     /// <summary>Activate Offset X.</summary>
@@ -126,23 +126,23 @@ public sealed class Igi2GenericTbaTask : Igi2Task, ISavedState, IIgi2PlacedTask,
     public double ActivateOffsetZ { get; set; }
 
     /// <summary>Expression that decides whether the device can currently be activated.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Active")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Active")]
     public string ActiveScript { get; set; } = string.Empty;
 
     /// <summary>Activate animation clip.</summary>
-    [ScriptParam(ScriptParamType.Animation, "Activate Anim")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Anim")]
     public string ActivateAnimation { get; set; } = string.Empty;
 
     /// <summary>Activate time in seconds.</summary>
-    [ScriptParam(ScriptParamType.Real, "Activate Time (s)")]
+    [ScriptParam(ScriptParamType.Real32, "Activate Time (s)")]
     public float ActivateTime { get; set; } = 4f;
 
     /// <summary>The sprite selected for the device's face.</summary>
-    [ScriptParam(ScriptParamType.Sprite, "Click to select sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Click to select sprite")]
     public string Sprite { get; set; } = string.Empty;
 
     /// <summary>Activate sound.</summary>
-    [ScriptParam(ScriptParamType.Animation, "Activate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Sound")]
     public string ActivateSound { get; set; } = "tba_codepad";
 
     /// <summary>
@@ -157,20 +157,20 @@ public sealed class Igi2GenericTbaTask : Igi2Task, ISavedState, IIgi2PlacedTask,
     public Igi2GenericTbaTask() => Explosive = new Igi2Explosive(this, this);
 
     // Authored position; the script-facing centre and the magic-vertex fallback.
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector3, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Explosion delay")]
+    [ScriptParam(ScriptParamType.Real32, "Explosion delay")]
     public float ExplosionDelay { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Explosion fireballs")]
+    [ScriptParam(ScriptParamType.Int32, "Explosion fireballs")]
     public int ExplosionFireballs { get; set; }
 
     /// <summary>False for devices that switch to the destroyed state once finished instead of running the explosive.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Explodable")]
+    [ScriptParam(ScriptParamType.Bool8, "Explodable")]
     public bool IsExplodable { get; set; }
 
     /// <summary>True while somebody is operating the device.</summary>
@@ -531,28 +531,28 @@ public sealed class Igi2GenericTbaTask : Igi2Task, ISavedState, IIgi2PlacedTask,
     /// </summary>
     static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Position", ScriptParamType.Vector3d),
-        new("Orientation", ScriptParamType.Vector3),
-        new("Model", ScriptParamType.Object),
-        new("Destroyed model", ScriptParamType.Object),
-        new("Damage scale", ScriptParamType.Real),
-        new("Explosion radius", ScriptParamType.Real),
-        new("Explosion falloff radius", ScriptParamType.Real),
-        new("Explosion damage scale", ScriptParamType.Real),
-        new("Explosion delay", ScriptParamType.Real),
-        new("Explosion fragments", ScriptParamType.Integer),
-        new("Explosion fireballs", ScriptParamType.Integer),
-        new("Explosion expression", ScriptParamType.Expression),
-        new("Explosion sound", ScriptParamType.Object),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Model", ScriptParamType.VarString),
+        new("Destroyed model", ScriptParamType.VarString),
+        new("Damage scale", ScriptParamType.Real32),
+        new("Explosion radius", ScriptParamType.Real32),
+        new("Explosion falloff radius", ScriptParamType.Real32),
+        new("Explosion damage scale", ScriptParamType.Real32),
+        new("Explosion delay", ScriptParamType.Real32),
+        new("Explosion fragments", ScriptParamType.Int32),
+        new("Explosion fireballs", ScriptParamType.Int32),
+        new("Explosion expression", ScriptParamType.LevelExpression),
+        new("Explosion sound", ScriptParamType.VarString),
         new("Activate Offset X", ScriptParamType.Angle),
         new("Activate Offset Y", ScriptParamType.Angle),
         new("Activate Offset Z", ScriptParamType.Angle),
-        new("Explodable", ScriptParamType.Bool),
-        new("Active", ScriptParamType.Expression),
-        new("Activate Anim", ScriptParamType.Animation),
-        new("Activate Time (s)", ScriptParamType.Real),
-        new("Click to select sprite", ScriptParamType.Sprite),
-        new("Activate Sound", ScriptParamType.Animation),
+        new("Explodable", ScriptParamType.Bool8),
+        new("Active", ScriptParamType.LevelExpression),
+        new("Activate Anim", ScriptParamType.VarString),
+        new("Activate Time (s)", ScriptParamType.Real32),
+        new("Click to select sprite", ScriptParamType.VarString),
+        new("Activate Sound", ScriptParamType.VarString),
     };
     void IIgi2WeaponHitTarget.WeaponHit(in Igi2WeaponHit hit) => WeaponHit(in hit);
     int IIgi2Destructible.Id => Id;

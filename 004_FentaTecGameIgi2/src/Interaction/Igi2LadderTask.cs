@@ -25,7 +25,7 @@ namespace FentaTec.Game.Igi2.Interaction
         /// <summary>The sight groups the clearance probe is tested against.</summary>
         public const uint SightGroups = (1u << 1) | (1u << 27);
 
-        [ScriptParam(ScriptParamType.String, "Model")]
+        [ScriptParam(ScriptParamType.VarString, "Model")]
         public string Model { get; set; } = string.Empty;
 
         [ScriptParam(ScriptParamType.Real64x3, "Position")]
@@ -277,7 +277,7 @@ namespace FentaTec.Game.Igi2.Interaction
                 Models = models;
             }
         }
-        private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[] { new TaskParameter("Model", ScriptParamType.String), new TaskParameter("Position", ScriptParamType.Real64x3), new TaskParameter("Orientation", ScriptParamType.Real32x9), };
+        private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[] { new TaskParameter("Model", ScriptParamType.VarString), new TaskParameter("Position", ScriptParamType.Real64x3), new TaskParameter("Orientation", ScriptParamType.Real32x9), };
         protected override IReadOnlyList<TaskParameter> ScriptParameters { get { return GeneratedScriptParameters; } }
         protected override void BindScriptParameters(ScriptArgumentReader reader)
         {

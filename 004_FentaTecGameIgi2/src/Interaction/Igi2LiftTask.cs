@@ -59,51 +59,51 @@ public sealed class Igi2LiftTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IAttac
     private IReadOnlyList<Igi2RigidObject> _solids = Array.Empty<Igi2RigidObject>();
 
     /// <summary>The <c>Tlift</c> component's model name.</summary>
-    [ScriptParam(ScriptParamType.Model, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's start floor task id.</summary>
-    [ScriptParam(ScriptParamType.Int, "Start floor task ID")]
+    [ScriptParam(ScriptParamType.Int32, "Start floor task ID")]
     public int FirstFloorId { get; set; }
 
     /// <summary>The <c>Tlift</c> component's maximum speed.</summary>
-    [ScriptParam(ScriptParamType.Real, "Max speed")]
+    [ScriptParam(ScriptParamType.Real32, "Max speed")]
     public float MaxSpeed { get; set; } = 5f;
 
     /// <summary>The <c>Tlift</c> component's speed inertia.</summary>
-    [ScriptParam(ScriptParamType.Real, "Speed inertia")]
+    [ScriptParam(ScriptParamType.Real32, "Speed inertia")]
     public float SpeedInertia { get; set; } = 0.99f;
 
     /// <summary>The <c>Tlift</c> component's floor-down expression, source text.</summary>
-    [ScriptParam(ScriptParamType.Script, "Floor down")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Floor down")]
     public string FloorDownScript { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's floor-up expression, source text.</summary>
-    [ScriptParam(ScriptParamType.Script, "Floor up")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Floor up")]
     public string FloorUpScript { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's can-start expression, source text.</summary>
-    [ScriptParam(ScriptParamType.Script, "Can start")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Can start")]
     public string CanStartScript { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's start sound.</summary>
-    [ScriptParam(ScriptParamType.Sound, "Start sound")]
+    [ScriptParam(ScriptParamType.VarString, "Start sound")]
     public string StartSound { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's stop sound.</summary>
-    [ScriptParam(ScriptParamType.Sound, "Stop sound")]
+    [ScriptParam(ScriptParamType.VarString, "Stop sound")]
     public string StopSound { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's move sound.</summary>
-    [ScriptParam(ScriptParamType.Sound, "Move sound")]
+    [ScriptParam(ScriptParamType.VarString, "Move sound")]
     public string MoveSound { get; set; } = string.Empty;
 
     /// <summary>The <c>Tlift</c> component's start position.</summary>
-    [ScriptParam(ScriptParamType.Position, "Start Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Start Position")]
     public Vector3d StartPosition { get; set; }
 
     /// <summary>The <c>Tlift</c> component's start orientation.</summary>
-    [ScriptParam(ScriptParamType.Euler, "Start Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Start Orientation")]
     public Vector3f StartOrientation { get; set; }
 
     /// <summary>The floor the platform is at or travelling towards; <c>null</c> when there is none —
@@ -741,18 +741,18 @@ public sealed class Igi2LiftTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IAttac
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Model", ScriptParamType.Model),
-        new TaskParameter("Start floor task ID", ScriptParamType.Int),
-        new TaskParameter("Max speed", ScriptParamType.Real),
-        new TaskParameter("Speed inertia", ScriptParamType.Real),
-        new TaskParameter("Floor down", ScriptParamType.Script),
-        new TaskParameter("Floor up", ScriptParamType.Script),
-        new TaskParameter("Can start", ScriptParamType.Script),
-        new TaskParameter("Start sound", ScriptParamType.Sound),
-        new TaskParameter("Stop sound", ScriptParamType.Sound),
-        new TaskParameter("Move sound", ScriptParamType.Sound),
-        new TaskParameter("Start Position", ScriptParamType.Position),
-        new TaskParameter("Start Orientation", ScriptParamType.Euler),
+        new TaskParameter("Model", ScriptParamType.VarString),
+        new TaskParameter("Start floor task ID", ScriptParamType.Int32),
+        new TaskParameter("Max speed", ScriptParamType.Real32),
+        new TaskParameter("Speed inertia", ScriptParamType.Real32),
+        new TaskParameter("Floor down", ScriptParamType.LevelExpression),
+        new TaskParameter("Floor up", ScriptParamType.LevelExpression),
+        new TaskParameter("Can start", ScriptParamType.LevelExpression),
+        new TaskParameter("Start sound", ScriptParamType.VarString),
+        new TaskParameter("Stop sound", ScriptParamType.VarString),
+        new TaskParameter("Move sound", ScriptParamType.VarString),
+        new TaskParameter("Start Position", ScriptParamType.Real64x3),
+        new TaskParameter("Start Orientation", ScriptParamType.Real32x3),
     ];
 
     /// <summary>The <c>Tlift</c> script parameter list.</summary>

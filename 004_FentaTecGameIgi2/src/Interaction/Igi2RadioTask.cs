@@ -17,12 +17,12 @@ public sealed class Igi2RadioTask : Igi2ExplodeObjectTask
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Radio sound 0", ScriptParamType.Text),
-        new("Radio sound 1", ScriptParamType.Text),
-        new("Radio sound 2", ScriptParamType.Text),
-        new("Radio sound 3", ScriptParamType.Text),
-        new("Shutdown sound", ScriptParamType.Text),
-        new("On expression", ScriptParamType.Script),
+        new("Radio sound 0", ScriptParamType.VarString),
+        new("Radio sound 1", ScriptParamType.VarString),
+        new("Radio sound 2", ScriptParamType.VarString),
+        new("Radio sound 3", ScriptParamType.VarString),
+        new("Shutdown sound", ScriptParamType.VarString),
+        new("On expression", ScriptParamType.LevelExpression),
     ];
 
     private readonly RadioChatter _chatter = new();
@@ -30,27 +30,27 @@ public sealed class Igi2RadioTask : Igi2ExplodeObjectTask
     private Igi2Sound? _voice;
 
     /// <summary>The four shortwave file names the held clip cycles.</summary>
-    [ScriptParam(ScriptParamType.Text, "Radio sound 0")]
+    [ScriptParam(ScriptParamType.VarString, "Radio sound 0")]
     public string Sound0 { get; set; } = string.Empty;
 
     /// <inheritdoc cref="Sound0" />
-    [ScriptParam(ScriptParamType.Text, "Radio sound 1")]
+    [ScriptParam(ScriptParamType.VarString, "Radio sound 1")]
     public string Sound1 { get; set; } = string.Empty;
 
     /// <inheritdoc cref="Sound0" />
-    [ScriptParam(ScriptParamType.Text, "Radio sound 2")]
+    [ScriptParam(ScriptParamType.VarString, "Radio sound 2")]
     public string Sound2 { get; set; } = string.Empty;
 
     /// <inheritdoc cref="Sound0" />
-    [ScriptParam(ScriptParamType.Text, "Radio sound 3")]
+    [ScriptParam(ScriptParamType.VarString, "Radio sound 3")]
     public string Sound3 { get; set; } = string.Empty;
 
     /// <summary>The shutdown click played whole at the instant the radio goes down.</summary>
-    [ScriptParam(ScriptParamType.Text, "Shutdown sound")]
+    [ScriptParam(ScriptParamType.VarString, "Shutdown sound")]
     public string ShutdownSound { get; set; } = string.Empty;
 
     /// <summary>The script expression that switches the radio on.</summary>
-    [ScriptParam(ScriptParamType.Script, "On expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On expression")]
     public string OnScript { get; set; } = string.Empty;
 
     /// <summary>The clip picker, seeded deterministically by default.</summary>

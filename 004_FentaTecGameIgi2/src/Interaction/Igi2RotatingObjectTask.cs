@@ -31,21 +31,21 @@ public sealed class Igi2RotatingObjectTask : Igi2Task, IIgi2PlacedTask, IIgi2Mov
     private IReadOnlyList<Igi2RigidObject> _solids = Array.Empty<Igi2RigidObject>();
     private float _targetX, _targetY, _targetZ;
 
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector3f, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>The level-sound entry played while it turns.</summary>
-    [ScriptParam(ScriptParamType.String, "Rotate sound")]
+    [ScriptParam(ScriptParamType.VarString, "Rotate sound")]
     public string RotateSound { get; set; } = string.Empty;
 
     /// <summary>The on expression; an empty one leaves it always on.</summary>
-    [ScriptParam(ScriptParamType.Expression, "On expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On expression")]
     public string OnScript { get; set; } = string.Empty;
 
     /// <summary>Target speed on the X pivot axis, degrees a second.</summary>
@@ -228,10 +228,10 @@ public sealed class Igi2RotatingObjectTask : Igi2Task, IIgi2PlacedTask, IIgi2Mov
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Vector3d),
-        new("Orientation", ScriptParamType.Vector3f),
-        new("Model", ScriptParamType.String),
-        new("Rotate sound", ScriptParamType.String),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Model", ScriptParamType.VarString),
+        new("Rotate sound", ScriptParamType.VarString),
         new("Degrees per second X-axis", ScriptParamType.Real32),
         new("Degrees per second Y-axis", ScriptParamType.Real32),
         new("Degrees per second Z-axis", ScriptParamType.Real32),
@@ -239,7 +239,7 @@ public sealed class Igi2RotatingObjectTask : Igi2Task, IIgi2PlacedTask, IIgi2Mov
         new("Acceleration, degrees per second Y-axis", ScriptParamType.Real32),
         new("Acceleration, degrees per second Z-axis", ScriptParamType.Real32),
         new("Destructable", ScriptParamType.Bool8),
-        new("On expression", ScriptParamType.Expression),
+        new("On expression", ScriptParamType.LevelExpression),
     ];
 
     /// <inheritdoc />

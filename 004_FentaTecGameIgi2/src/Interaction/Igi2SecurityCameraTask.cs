@@ -109,7 +109,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
     }
 
     /// <summary>The holder's placement.</summary>
-    [ScriptParam(ScriptParamType.Point3d, "Holder Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Holder Position")]
     public Vector3d HolderPosition { get; set; }
 
     /// <summary>The holder's yaw, radians.</summary>
@@ -117,11 +117,11 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
     public float HolderGamma { get; set; }
 
     /// <summary>The holder model key.</summary>
-    [ScriptParam(ScriptParamType.String, "Holder Model")]
+    [ScriptParam(ScriptParamType.VarString, "Holder Model")]
     public string HolderModel { get; set; } = "335_01_1";
 
     /// <summary>Whether the camera shows on the computer map.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Camera Visible on Computer")]
+    [ScriptParam(ScriptParamType.Bool8, "Camera Visible on Computer")]
     public bool IsVisibleOnComputer { get; set; } = true;
 
     /// <summary>The lens pitch, radians.</summary>
@@ -133,47 +133,47 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
     public float CameraGamma { get; set; }
 
     /// <summary>The lens model key.</summary>
-    [ScriptParam(ScriptParamType.String, "Camera Model")]
+    [ScriptParam(ScriptParamType.VarString, "Camera Model")]
     public string CameraModel { get; set; } = "335_02_1";
 
     /// <summary>The destroyed lens model key.</summary>
-    [ScriptParam(ScriptParamType.String, "Camera Destroyed Model")]
+    [ScriptParam(ScriptParamType.VarString, "Camera Destroyed Model")]
     public string CameraDestroyedModel { get; set; } = "335_03_1";
 
     /// <summary>Left rotate extent, degrees.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Rotate Gamma Left(d)")]
+    [ScriptParam(ScriptParamType.Int16, "Rotate Gamma Left(d)")]
     public short RotateLeft { get; set; } = 45;
 
     /// <summary>Right rotate extent, degrees.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Rotate Gamma Right(d)")]
+    [ScriptParam(ScriptParamType.Int16, "Rotate Gamma Right(d)")]
     public short RotateRight { get; set; } = 45;
 
     /// <summary>Sweep speed, degrees per second.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Rotate Gamma Speed (d/s)")]
+    [ScriptParam(ScriptParamType.Int16, "Rotate Gamma Speed (d/s)")]
     public short RotateSpeed { get; set; } = 45;
 
     /// <summary>Pause between sweep reversals, seconds.</summary>
-    [ScriptParam(ScriptParamType.Float, "Gamma Delay (s)")]
+    [ScriptParam(ScriptParamType.Real32, "Gamma Delay (s)")]
     public float GammaDelay { get; set; } = 1f;
 
     /// <summary>Viewcone full pitch angle, degrees.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Viewcone Alpha (d)")]
+    [ScriptParam(ScriptParamType.Int16, "Viewcone Alpha (d)")]
     public short ViewconeAlpha { get; set; } = 90;
 
     /// <summary>Viewcone full yaw angle, degrees.</summary>
-    [ScriptParam(ScriptParamType.Integer, "Viewcone Gamma (d)")]
+    [ScriptParam(ScriptParamType.Int16, "Viewcone Gamma (d)")]
     public short ViewconeGamma { get; set; } = 90;
 
     /// <summary>Viewcone length, metres.</summary>
-    [ScriptParam(ScriptParamType.Float, "Viewcone length (m)")]
+    [ScriptParam(ScriptParamType.Real32, "Viewcone length (m)")]
     public float ViewconeLength { get; set; } = 10f;
 
     /// <summary>The on/off expression; blank means it keeps its current state.</summary>
-    [ScriptParam(ScriptParamType.Expression, "On Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Expression")]
     public string OnScript { get; set; } = string.Empty;
 
     /// <summary>Damage at which the lens is destroyed.</summary>
-    [ScriptParam(ScriptParamType.Float, "Max damage factor")]
+    [ScriptParam(ScriptParamType.Real32, "Max damage factor")]
     public float MaxDamageFactor { get; set; } = 0.5f;
 
     /// <summary>The difficulty that picks the <see cref="DetectionShare"/> entry.</summary>
@@ -751,23 +751,23 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Holder Position", ScriptParamType.Point3d),
+        new("Holder Position", ScriptParamType.Real64x3),
         new("Holder Gamma", ScriptParamType.Angle),
-        new("Holder Model", ScriptParamType.String),
-        new("Camera Visible on Computer", ScriptParamType.Bool),
+        new("Holder Model", ScriptParamType.VarString),
+        new("Camera Visible on Computer", ScriptParamType.Bool8),
         new("Camera Alpha", ScriptParamType.Angle),
         new("Camera Gamma", ScriptParamType.Angle),
-        new("Camera Model", ScriptParamType.String),
-        new("Camera Destroyed Model", ScriptParamType.String),
-        new("Rotate Gamma Left(d)", ScriptParamType.Integer),
-        new("Rotate Gamma Right(d)", ScriptParamType.Integer),
-        new("Rotate Gamma Speed (d/s)", ScriptParamType.Integer),
-        new("Gamma Delay (s)", ScriptParamType.Float),
-        new("Viewcone Alpha (d)", ScriptParamType.Integer),
-        new("Viewcone Gamma (d)", ScriptParamType.Integer),
-        new("Viewcone length (m)", ScriptParamType.Float),
-        new("On Expression", ScriptParamType.Expression),
-        new("Max damage factor", ScriptParamType.Float),
+        new("Camera Model", ScriptParamType.VarString),
+        new("Camera Destroyed Model", ScriptParamType.VarString),
+        new("Rotate Gamma Left(d)", ScriptParamType.Int16),
+        new("Rotate Gamma Right(d)", ScriptParamType.Int16),
+        new("Rotate Gamma Speed (d/s)", ScriptParamType.Int16),
+        new("Gamma Delay (s)", ScriptParamType.Real32),
+        new("Viewcone Alpha (d)", ScriptParamType.Int16),
+        new("Viewcone Gamma (d)", ScriptParamType.Int16),
+        new("Viewcone length (m)", ScriptParamType.Real32),
+        new("On Expression", ScriptParamType.LevelExpression),
+        new("Max damage factor", ScriptParamType.Real32),
     ];
 
     /// <summary>

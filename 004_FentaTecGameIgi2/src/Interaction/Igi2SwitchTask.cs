@@ -72,40 +72,40 @@ public sealed class Igi2SwitchTask : Igi2Task, ISavedState, IIgi2Pressable, IIgi
         _isActive = reader.Bool() ? (byte)1 : (byte)0;
     }
 
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector3, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Script, "Active")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Active")]
     public string ActiveScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Initial on")]
+    [ScriptParam(ScriptParamType.Bool8, "Initial on")]
     public bool InitialOn { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Sound")]
     public string Sound { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "On model")]
+    [ScriptParam(ScriptParamType.VarString, "On model")]
     public string OnModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "On pressed model")]
+    [ScriptParam(ScriptParamType.VarString, "On pressed model")]
     public string OnPressedModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Off model")]
+    [ScriptParam(ScriptParamType.VarString, "Off model")]
     public string OffModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Off pressed model")]
+    [ScriptParam(ScriptParamType.VarString, "Off pressed model")]
     public string OffPressedModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Destroyed model")]
+    [ScriptParam(ScriptParamType.VarString, "Destroyed model")]
     public string DestroyedModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Destructable")]
+    [ScriptParam(ScriptParamType.Bool8, "Destructable")]
     public bool Destructable { get; set; }
 
-    [ScriptParam(ScriptParamType.Sprite, "Click to select sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Click to select sprite")]
     public string ActionSprite { get; set; } = string.Empty;
 
     /// <summary>The tick of the last press (the baseline the press hold is measured from).</summary>
@@ -528,7 +528,7 @@ public sealed class Igi2SwitchTask : Igi2Task, ISavedState, IIgi2Pressable, IIgi
         }
     }
 
-    private static readonly IReadOnlyList<TaskParameter> GeneratedScriptParameters = [new("Position", ScriptParamType.Vector3d), new("Orientation", ScriptParamType.Vector3), new("Active", ScriptParamType.Script), new("Initial on", ScriptParamType.Bool), new("Sound", ScriptParamType.String), new("On model", ScriptParamType.String), new("On pressed model", ScriptParamType.String), new("Off model", ScriptParamType.String), new("Off pressed model", ScriptParamType.String), new("Destroyed model", ScriptParamType.String), new("Destructable", ScriptParamType.Bool), new("Click to select sprite", ScriptParamType.Sprite),];
+    private static readonly IReadOnlyList<TaskParameter> GeneratedScriptParameters = [new("Position", ScriptParamType.Real64x3), new("Orientation", ScriptParamType.Real32x3), new("Active", ScriptParamType.LevelExpression), new("Initial on", ScriptParamType.Bool8), new("Sound", ScriptParamType.VarString), new("On model", ScriptParamType.VarString), new("On pressed model", ScriptParamType.VarString), new("Off model", ScriptParamType.VarString), new("Off pressed model", ScriptParamType.VarString), new("Destroyed model", ScriptParamType.VarString), new("Destructable", ScriptParamType.Bool8), new("Click to select sprite", ScriptParamType.VarString),];
 
     void IWeaponHitTarget.WeaponHit(in WeaponHit hit)
     {

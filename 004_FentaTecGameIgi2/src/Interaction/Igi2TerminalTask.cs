@@ -29,10 +29,10 @@ public sealed partial class Igi2TerminalTask : Igi2Task, ISavedState, IIgi2Place
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Text, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Text, "Destroyed model")]
+    [ScriptParam(ScriptParamType.VarString, "Destroyed model")]
     public string DestroyedModel { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Damage scale")]
@@ -56,13 +56,13 @@ public sealed partial class Igi2TerminalTask : Igi2Task, ISavedState, IIgi2Place
     [ScriptParam(ScriptParamType.Int32, "Explosion fireballs")]
     public int ExplosionFireballs { get; set; } = 4;
 
-    [ScriptParam(ScriptParamType.Script, "Explosion expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Explosion expression")]
     public string ExplosionScript { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Text, "Explosion sound")]
+    [ScriptParam(ScriptParamType.VarString, "Explosion sound")]
     public string ExplosionSound { get; set; } = "explo_02_m";
 
-    [ScriptParam(ScriptParamType.Script, "Active")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Active")]
     public string ActiveScript { get; set; } = string.Empty;
 
     /// <summary>
@@ -71,7 +71,7 @@ public sealed partial class Igi2TerminalTask : Igi2Task, ISavedState, IIgi2Place
     [ScriptParam(ScriptParamType.Real32, "Hack Time (s)")]
     public float HackTime { get; set; } = 4.0f;
 
-    [ScriptParam(ScriptParamType.Sound, "Activate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Sound")]
     public string ActivateSound { get; set; } = "tba_hackcomp";
 
     /// <summary>

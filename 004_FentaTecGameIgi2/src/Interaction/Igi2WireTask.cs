@@ -25,8 +25,8 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
     [
         new("Start position", ScriptParamType.Real64x3),
         new("Stop position", ScriptParamType.Real64x3),
-        new("Model", ScriptParamType.Text),
-        new("Useable expression", ScriptParamType.Script),
+        new("Model", ScriptParamType.VarString),
+        new("Useable expression", ScriptParamType.LevelExpression),
     ];
 
     private LevelExpression? _useable;
@@ -82,11 +82,11 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
     public Vector3d Stop { get; set; }
 
     /// <summary>The wire model file name; its magic vertices give the endpoints.</summary>
-    [ScriptParam(ScriptParamType.Text, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>The script expression gating grabbing the wire.</summary>
-    [ScriptParam(ScriptParamType.Script, "Useable expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Useable expression")]
     public string UseableExpression { get; set; } = string.Empty;
 
     /// <summary>Whether an agent is coasting down the wire.</summary>

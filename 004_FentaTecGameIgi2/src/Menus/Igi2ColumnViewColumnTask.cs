@@ -19,16 +19,16 @@ public sealed class Igi2ColumnViewColumnTask : Igi2MenuWindowTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Width", ScriptParamType.Int),
-        new TaskParameter("Column data type", ScriptParamType.EnumColumnViewDataType),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Column data type", ScriptParamType.EnumInt32),
     };
 
     /// <summary>The drawn width in pixels.</summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get; set; }
 
     /// <summary>The data type feeding the sort compare.</summary>
-    [ScriptParam(ScriptParamType.EnumColumnViewDataType, "Column data type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Column data type")]
     public int DataType { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters { get; } =

@@ -21,16 +21,16 @@ public sealed class Igi2ColumnViewTask : Igi2MenuWindowTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Font Resource", ScriptParamType.Resource),
-        new TaskParameter("Collect Items Script", ScriptParamType.Script),
-        new TaskParameter("Get Data Script", ScriptParamType.Script),
-        new TaskParameter("Set Data Script", ScriptParamType.Script),
-        new TaskParameter("Width", ScriptParamType.Int),
-        new TaskParameter("Height", ScriptParamType.Int),
-        new TaskParameter("On Select Item", ScriptParamType.Script),
-        new TaskParameter("On Run", ScriptParamType.Script),
-        new TaskParameter("On Focus", ScriptParamType.Script),
-        new TaskParameter("Is Enabled", ScriptParamType.Script),
+        new TaskParameter("Font Resource", ScriptParamType.VarString),
+        new TaskParameter("Collect Items Script", ScriptParamType.LevelExpression),
+        new TaskParameter("Get Data Script", ScriptParamType.LevelExpression),
+        new TaskParameter("Set Data Script", ScriptParamType.LevelExpression),
+        new TaskParameter("Width", ScriptParamType.Int32),
+        new TaskParameter("Height", ScriptParamType.Int32),
+        new TaskParameter("On Select Item", ScriptParamType.LevelExpression),
+        new TaskParameter("On Run", ScriptParamType.LevelExpression),
+        new TaskParameter("On Focus", ScriptParamType.LevelExpression),
+        new TaskParameter("Is Enabled", ScriptParamType.LevelExpression),
     };
 
     /// <summary>
@@ -47,43 +47,43 @@ public sealed class Igi2ColumnViewTask : Igi2MenuWindowTask
     private int _isUpdate;
 
     /// <summary>The font resource the column drawing reads.</summary>
-    [ScriptParam(ScriptParamType.Resource, "Font Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Font Resource")]
     public string Font { get; set; } = string.Empty;
 
     /// <summary>The script collecting the rows.</summary>
-    [ScriptParam(ScriptParamType.Script, "Collect Items Script")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Collect Items Script")]
     public string CollectScript { get; set; } = string.Empty;
 
     /// <summary>The script giving back the active row's id.</summary>
-    [ScriptParam(ScriptParamType.Script, "Get Data Script")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Get Data Script")]
     public string GetDataScript { get; set; } = string.Empty;
 
     /// <summary>The script run when the data changes.</summary>
-    [ScriptParam(ScriptParamType.Script, "Set Data Script")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Set Data Script")]
     public string SetDataScript { get; set; } = string.Empty;
 
     /// <summary>The drawn width of the view.</summary>
-    [ScriptParam(ScriptParamType.Int, "Width")]
+    [ScriptParam(ScriptParamType.Int32, "Width")]
     public int Width { get; set; }
 
     /// <summary>The drawn height of the view.</summary>
-    [ScriptParam(ScriptParamType.Int, "Height")]
+    [ScriptParam(ScriptParamType.Int32, "Height")]
     public int Height { get; set; }
 
     /// <summary>The script slot for picking a row.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Select Item")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Select Item")]
     public string OnSelectItem { get; set; } = string.Empty;
 
     /// <summary>The script slot for running a row.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Run")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Run")]
     public string OnRun { get; set; } = string.Empty;
 
     /// <summary>The script slot for a focus move.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Focus")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Focus")]
     public string OnFocus { get; set; } = string.Empty;
 
     /// <summary>The enabled-property script.</summary>
-    [ScriptParam(ScriptParamType.Script, "Is Enabled")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Is Enabled")]
     public string EnabledExpression { get; set; } = string.Empty;
 
     /// <summary>Gets the rows, mirroring <c>Igi2_ColumnView_VarExport</c>.</summary>

@@ -20,7 +20,7 @@ using FentaTec.Scripting.Expressions;
     private LevelExpression? _setData;
 
     // Version 8 appended one byte: `numeric input`.
-    [ScriptParam(ScriptParamType.None3, "Numeric Input")]
+    [ScriptParam(ScriptParamType.Bool8, "Numeric Input")]
     public bool NumericInput { get; set; }
 
     /// <summary>The owning in-game menu; the host walk harvests collected text from it.</summary>
@@ -114,6 +114,6 @@ using FentaTec.Scripting.Expressions;
     }
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Numeric Input", ScriptParamType.None3),
+        new("Numeric Input", ScriptParamType.Bool8),
     ];
 }

@@ -122,7 +122,7 @@ using FentaTec.Scripting.Expressions;
                 return base.TrySetScriptValue(name, value);
         }
     }
-    [ScriptParam(ScriptParamType.Expression, "isEnabled Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "isEnabled Expression")]
     public string EnabledExpression { get; set; } = string.Empty;
     /// <summary>
     /// Filled only through Add, capped at Capacity, unique by Id.
@@ -131,7 +131,7 @@ using FentaTec.Scripting.Expressions;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("isEnabled Expression", ScriptParamType.Expression),
+        new("isEnabled Expression", ScriptParamType.LevelExpression),
     ];
 
  }

@@ -25,7 +25,7 @@ public sealed class Igi2MenuFrameTask : MenuFrameTask, IIgi2MenuData
     /// <summary>`AlignmentMode` 0/1 (<c>MenuFrameTask::OnReadData</c>):
     /// 0 = top-left (default), 1 = centred horizontally.
     /// </summary>
-    [ScriptParam(ScriptParamType.None0, "AlignmentMode")]
+    [ScriptParam(ScriptParamType.Int32, "AlignmentMode")]
     public int AlignmentMode
     {
         get => _alignmentMode;
@@ -89,6 +89,6 @@ public sealed class Igi2MenuFrameTask : MenuFrameTask, IIgi2MenuData
     }
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("AlignmentMode", ScriptParamType.None0),
+        new("AlignmentMode", ScriptParamType.Int32),
     ];
 }

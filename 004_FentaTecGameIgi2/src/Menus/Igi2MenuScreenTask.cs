@@ -19,15 +19,15 @@ using FentaTec.Scripting.Expressions;
     public const string TypeName = "MenuScreen";
 
     /// <summary>Logo picture centre x (pixels).</summary>
-    [ScriptParam(ScriptParamType.None0, "Center Logo X")]
+    [ScriptParam(ScriptParamType.Int32, "Center Logo X")]
     public int LogoCentreX { get; set; }
 
     /// <summary>Logo picture centre y (pixels).</summary>
-    [ScriptParam(ScriptParamType.None0, "Center Logo Y")]
+    [ScriptParam(ScriptParamType.Int32, "Center Logo Y")]
     public int LogoCentreY { get; set; }
 
     /// <summary>Whether to right justify the text.</summary>
-    [ScriptParam(ScriptParamType.None3, "Right Justify?")]
+    [ScriptParam(ScriptParamType.Bool8, "Right Justify?")]
     public bool RightJustify { get; set; }
 
     /// <summary>
@@ -185,13 +185,13 @@ using FentaTec.Scripting.Expressions;
                 return base.TrySetScriptValue(name, value);
         }
     }
-    [ScriptParam(ScriptParamType.String, "Logo")]
+    [ScriptParam(ScriptParamType.VarString, "Logo")]
     public string LogoPicture { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.None3, "Use Frame?")]
+    [ScriptParam(ScriptParamType.Bool8, "Use Frame?")]
     public bool UseFrame { get; set; } = true;
-    [ScriptParam(ScriptParamType.None0, "Ticks to Timeout")]
+    [ScriptParam(ScriptParamType.Int32, "Ticks to Timeout")]
     public int TicksToTimeout { get; set; } = -1;
-    [ScriptParam(ScriptParamType.None0, "Timeout Screen")]
+    [ScriptParam(ScriptParamType.Int32, "Timeout Screen")]
     public int TimeoutScreen { get; set; } = -1;
 
     /// <summary>
@@ -200,13 +200,13 @@ using FentaTec.Scripting.Expressions;
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Logo", ScriptParamType.String),
-        new("Center Logo X", ScriptParamType.None0),
-        new("Center Logo Y", ScriptParamType.None0),
-        new("Use Frame?", ScriptParamType.None3),
-        new("Ticks to Timeout", ScriptParamType.None0),
-        new("Timeout Screen", ScriptParamType.None0),
-        new("Right Justify?", ScriptParamType.None3),
+        new("Logo", ScriptParamType.VarString),
+        new("Center Logo X", ScriptParamType.Int32),
+        new("Center Logo Y", ScriptParamType.Int32),
+        new("Use Frame?", ScriptParamType.Bool8),
+        new("Ticks to Timeout", ScriptParamType.Int32),
+        new("Timeout Screen", ScriptParamType.Int32),
+        new("Right Justify?", ScriptParamType.Bool8),
     ];
 
 }

@@ -26,29 +26,29 @@ using FentaTec.Scripting.Expressions;
     /// 0 = inline (wraps pixel offsets), 1 = line terminator (wraps Y alone),
     /// 2 = no X adjustment, then newline (offsets lost after this one).
     /// </summary>
-    [ScriptParam(ScriptParamType.None0, "AlignmentMode")]
+    [ScriptParam(ScriptParamType.Int32, "AlignmentMode")]
     public int AlignmentMode { get; set; } = 1;
 
     /// <summary>
     /// Enabled-state expression; a menu entry is enabled when its value is
     /// nonzero (<c>MenuTextTask::isEnabled</c>).
     /// </summary>
-    [ScriptParam(ScriptParamType.Expression, "isEnabled Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "isEnabled Expression")]
     public string EnabledExpression { get; set; } = string.Empty;
 
     /// <summary>Visibility expression (<c>MenuTextTask::isVisible</c>).</summary>
-    [ScriptParam(ScriptParamType.Expression, "isVisible Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "isVisible Expression")]
     public string VisibleExpression { get; set; } = string.Empty;
 
     /// <summary>Whether a disabled item is drawn dimmed.</summary>
-    [ScriptParam(ScriptParamType.None3, "Is Item Dimmed When Disabled")]
+    [ScriptParam(ScriptParamType.Bool8, "Is Item Dimmed When Disabled")]
     public bool IsDimmedWhenDisabled { get; set; }
 
     /// <summary>
     /// Run-and-pull collect expression; the value is the text id to show
     /// (<c>MenuTextTask::collecTextFromExpression</c>).
     /// </summary>
-    [ScriptParam(ScriptParamType.Expression, "Collect text Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Collect text Expression")]
     public string CollectTextExpression { get; set; } = string.Empty;
 
     /// <summary>
@@ -201,11 +201,11 @@ using FentaTec.Scripting.Expressions;
     }
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("AlignmentMode", ScriptParamType.None0),
-        new("isEnabled Expression", ScriptParamType.Expression),
-        new("isVisible Expression", ScriptParamType.Expression),
-        new("Is Item Dimmed When Disabled", ScriptParamType.None3),
-        new("Collect text Expression", ScriptParamType.Expression),
+        new("AlignmentMode", ScriptParamType.Int32),
+        new("isEnabled Expression", ScriptParamType.LevelExpression),
+        new("isVisible Expression", ScriptParamType.LevelExpression),
+        new("Is Item Dimmed When Disabled", ScriptParamType.Bool8),
+        new("Collect text Expression", ScriptParamType.LevelExpression),
     ];
 
  }

@@ -26,11 +26,11 @@ public sealed class Igi2MenuManagerTask : Igi2MenuWindowTask, IMenuManager
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Default menuscreen expression", ScriptParamType.String),
-        new TaskParameter("Current menuscreen", ScriptParamType.Int),
-        new TaskParameter("Resource path", ScriptParamType.TextData),
-        new TaskParameter("isOwnDisplay", ScriptParamType.TrueFalse8),
-        new TaskParameter("Enable demo expression", ScriptParamType.String),
+        new TaskParameter("Default menuscreen expression", ScriptParamType.VarString),
+        new TaskParameter("Current menuscreen", ScriptParamType.Int32),
+        new TaskParameter("Resource path", ScriptParamType.VarString),
+        new TaskParameter("isOwnDisplay", ScriptParamType.Bool8),
+        new TaskParameter("Enable demo expression", ScriptParamType.VarString),
     ];
 
     /// <summary>
@@ -45,23 +45,23 @@ public sealed class Igi2MenuManagerTask : Igi2MenuWindowTask, IMenuManager
     }
 
     /// <summary>Default screen; quoted expression.</summary>
-    [ScriptParam(ScriptParamType.String, "Default menuscreen expression")]
+    [ScriptParam(ScriptParamType.VarString, "Default menuscreen expression")]
     public string DefaultScreenExpression { get; set; } = string.Empty;
 
     /// <summary>Current screen; -1 = select from mission.</summary>
-    [ScriptParam(ScriptParamType.Int, "Current menuscreen")]
+    [ScriptParam(ScriptParamType.Int32, "Current menuscreen")]
     public int CurrentScreen { get; set; } = -1;
 
     /// <summary>Path to data (remapper).</summary>
-    [ScriptParam(ScriptParamType.TextData, "Resource path")]
+    [ScriptParam(ScriptParamType.VarString, "Resource path")]
     public string ResourcePath { get; set; } = string.Empty;
 
     /// <summary>Whether the manager owns the display.</summary>
-    [ScriptParam(ScriptParamType.TrueFalse8, "isOwnDisplay")]
+    [ScriptParam(ScriptParamType.Bool8, "isOwnDisplay")]
     public bool IsOwnDisplay { get; set; }
 
     /// <summary>Expression when demo executing; quoted expression.</summary>
-    [ScriptParam(ScriptParamType.String, "Enable demo expression")]
+    [ScriptParam(ScriptParamType.VarString, "Enable demo expression")]
     public string EnableDemoExpression { get; set; } = string.Empty;
 
     /// <summary>The pointer the host moves.</summary>

@@ -19,9 +19,9 @@ public sealed class Igi2PictureBoxTask : PictureBoxTask, IIgi2MenuData, IIgi2Men
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Get RGBA", ScriptParamType.Script),
-        new TaskParameter("On Click Script", ScriptParamType.Script),
-        new TaskParameter("Click Sound Resource", ScriptParamType.Resource),
+        new TaskParameter("Get RGBA", ScriptParamType.LevelExpression),
+        new TaskParameter("On Click Script", ScriptParamType.LevelExpression),
+        new TaskParameter("Click Sound Resource", ScriptParamType.VarString),
     };
 
     /// <summary>
@@ -37,15 +37,15 @@ public sealed class Igi2PictureBoxTask : PictureBoxTask, IIgi2MenuData, IIgi2Men
     private LevelExpression? _rgba;
 
     /// <summary>The tint script; its value is not stored.</summary>
-    [ScriptParam(ScriptParamType.Script, "Get RGBA")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Get RGBA")]
     public string RgbaScript { get; set; } = string.Empty;
 
     /// <summary>The expression a picture click runs.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Click Script")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Click Script")]
     public string OnClickScript { get; set; } = string.Empty;
 
     /// <summary>The press sound resource.</summary>
-    [ScriptParam(ScriptParamType.Resource, "Click Sound Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Click Sound Resource")]
     public string ClickSoundResource { get; set; } = string.Empty;
 
     /// <summary>Gets or sets the box's tint; it opens white.</summary>

@@ -47,11 +47,11 @@ public sealed class Igi2ScrollListBoxTask : ScrollListBoxTask, IIgi2MenuData, II
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("On Focus Item", ScriptParamType.Script),
+        new TaskParameter("On Focus Item", ScriptParamType.LevelExpression),
     };
 
     /// <summary>The script slot run when an item takes the focus.</summary>
-    [ScriptParam(ScriptParamType.Script, "On Focus Item")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On Focus Item")]
     public string OnFocusItem { get; set; } = string.Empty;
 
     /// <summary>

@@ -26,7 +26,7 @@ using FentaTec.Scripting.Expressions;
     /// Item enabled expression; while zero the owner <c>ScreenGO</c> skips
     /// the item without running any of its scripts (<c>ScreenGO::Manage</c>).
     /// </summary>
-    [ScriptParam(ScriptParamType.Expression, "isEnabled Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "isEnabled Expression")]
     public string EnabledExpression { get; set; } = string.Empty;
 
     /// <summary>
@@ -146,6 +146,6 @@ using FentaTec.Scripting.Expressions;
     }
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("isEnabled Expression", ScriptParamType.Expression),
+        new("isEnabled Expression", ScriptParamType.LevelExpression),
     ];
 }

@@ -106,18 +106,18 @@ using FentaTec.Scripting.Expressions;
                 return base.TrySetScriptValue(name, value);
         }
     }
-    [ScriptParam(ScriptParamType.Expression, "Modify Data Script")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Modify Data Script")]
     public string ModifyDataScript { get; set; } = string.Empty;
     /// <summary>Per-item enabled expression read by owner
     /// <c>ScreenGO::Manage</c>'s single isEnabled site: a zero value makes
     /// the manage walk skip the item without running any of its scripts.</summary>
-    [ScriptParam(ScriptParamType.Expression, "isEnabled Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "isEnabled Expression")]
     public string EnabledExpression { get; set; } = string.Empty;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Modify Data Script", ScriptParamType.Expression),
-        new("isEnabled Expression", ScriptParamType.Expression),
+        new("Modify Data Script", ScriptParamType.LevelExpression),
+        new("isEnabled Expression", ScriptParamType.LevelExpression),
     ];
 
  }

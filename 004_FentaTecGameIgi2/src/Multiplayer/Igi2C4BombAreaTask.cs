@@ -15,16 +15,16 @@ public sealed class Igi2C4BombAreaTask : Igi2Task
     public const string TypeName = "C4BombArea";
 
     private Igi2OrientedBox _box;
-    [ScriptParam(ScriptParamType.StringInline, "Active Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Active Expression")]
     public string ActiveExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Tuple3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Tuple3x3, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Tuple3f, "Dimensions")]
+    [ScriptParam(ScriptParamType.Real32x3, "Dimensions")]
     public Vector3f Dimensions { get; set; }
 
     /// <summary>
@@ -119,9 +119,9 @@ public sealed class Igi2C4BombAreaTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Tuple3d),
-        new("Orientation", ScriptParamType.Tuple3x3),
-        new("Dimensions", ScriptParamType.Tuple3f),
-        new("Active Expression", ScriptParamType.StringInline),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x9),
+        new("Dimensions", ScriptParamType.Real32x3),
+        new("Active Expression", ScriptParamType.VarString),
     ];
 }

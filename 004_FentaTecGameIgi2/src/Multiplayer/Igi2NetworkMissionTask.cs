@@ -27,7 +27,7 @@ public sealed class Igi2NetworkMissionTask : Igi2Task
     private static readonly TaskParameter[] GeneratedScriptParameters = [
         new("Start Camera Position", ScriptParamType.Real64x3),
         new("Start Camera Orientation", ScriptParamType.Real32x9),
-        new("Mission Violated Expression", ScriptParamType.String),
+        new("Mission Violated Expression", ScriptParamType.VarString),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters; protected override void BindScriptParameters(ScriptArgumentReader reader)
@@ -40,7 +40,7 @@ public sealed class Igi2NetworkMissionTask : Igi2Task
     }
 
     /// <summary>The mission violated expression.</summary>
-    [ScriptParam(ScriptParamType.String, "Mission Violated Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Mission Violated Expression")]
     public string MissionViolatedExpression { get; set; } = string.Empty;
     /// <inheritdoc/>
     public override bool TryGetScriptValue(string name, out object? value)

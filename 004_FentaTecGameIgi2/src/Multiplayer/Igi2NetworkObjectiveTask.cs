@@ -13,22 +13,22 @@ public sealed class Igi2NetworkObjectiveTask : Igi2Task
 {
     public const string TypeName = "Network_Objective";
 
-    [ScriptParam(ScriptParamType.StringInline, "Objective Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective Expression")]
     public string ObjectiveExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.StringInline, "Objective Failed Expression")]
+    [ScriptParam(ScriptParamType.VarString, "Objective Failed Expression")]
     public string FailedExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Integer, "Order number for objective")]
+    [ScriptParam(ScriptParamType.Int32, "Order number for objective")]
     public int Order { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Team this objective is for")]
+    [ScriptParam(ScriptParamType.Int32, "Team this objective is for")]
     public int Team { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Time for objective")]
+    [ScriptParam(ScriptParamType.Int32, "Time for objective")]
     public int Time { get; set; }
 
-    [ScriptParam(ScriptParamType.BooleanInteger, "Is the c4 bomb required for this objective")]
+    [ScriptParam(ScriptParamType.Bool8, "Is the c4 bomb required for this objective")]
     public bool NeedsC4 { get; set; }
 
     protected override System.Collections.Generic.IReadOnlyList<TaskParameter> ScriptParameters
@@ -143,11 +143,11 @@ public sealed class Igi2NetworkObjectiveTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Objective Expression", ScriptParamType.StringInline),
-        new("Objective Failed Expression", ScriptParamType.StringInline),
-        new("Order number for objective", ScriptParamType.Integer),
-        new("Team this objective is for", ScriptParamType.Integer),
-        new("Time for objective", ScriptParamType.Integer),
-        new("Is the c4 bomb required for this objective", ScriptParamType.BooleanInteger),
+        new("Objective Expression", ScriptParamType.VarString),
+        new("Objective Failed Expression", ScriptParamType.VarString),
+        new("Order number for objective", ScriptParamType.Int32),
+        new("Team this objective is for", ScriptParamType.Int32),
+        new("Time for objective", ScriptParamType.Int32),
+        new("Is the c4 bomb required for this objective", ScriptParamType.Bool8),
     ];
 }

@@ -17,26 +17,26 @@ public sealed class Igi2SpawnAreaTask : Igi2Task
 
     private Igi2OrientedBox _box;
 
-    [ScriptParam(ScriptParamType.Tuple3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Tuple3x3, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>
     /// "Dimentions" is the key the script uses. The getter, setter and parameter table must keep
     /// this spelling.
     /// </summary>
-    [ScriptParam(ScriptParamType.Tuple3f, "Dimentions")]
+    [ScriptParam(ScriptParamType.Real32x3, "Dimentions")]
     public Vector3f Dimensions { get; set; }
 
-    [ScriptParam(ScriptParamType.Tuple3d, "Camera Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Camera Position")]
     public Vector3d CameraPosition { get; set; }
 
-    [ScriptParam(ScriptParamType.Tuple3x3, "Camera Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Camera Orientation")]
     public Vector3f CameraOrientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Team")]
+    [ScriptParam(ScriptParamType.Int32, "Team")]
     public int Team { get; set; }
 
     /// <summary>
@@ -166,11 +166,11 @@ public sealed class Igi2SpawnAreaTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Tuple3d),
-        new("Orientation", ScriptParamType.Tuple3x3),
-        new("Dimentions", ScriptParamType.Tuple3f),
-        new("Camera Position", ScriptParamType.Tuple3d),
-        new("Camera Orientation", ScriptParamType.Tuple3x3),
-        new("Team", ScriptParamType.Integer),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x9),
+        new("Dimentions", ScriptParamType.Real32x3),
+        new("Camera Position", ScriptParamType.Real64x3),
+        new("Camera Orientation", ScriptParamType.Real32x9),
+        new("Team", ScriptParamType.Int32),
     ];
 }

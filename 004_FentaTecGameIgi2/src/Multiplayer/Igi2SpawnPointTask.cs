@@ -13,13 +13,13 @@ public sealed class Igi2SpawnPointTask : Igi2Task
 {
     public const string TypeName = "SpawnPoint";
 
-    [ScriptParam(ScriptParamType.Tuple3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>
     /// Gamma is read as one 32-bit float after the three 64-bit position values.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float, "Gamma")]
+    [ScriptParam(ScriptParamType.Real32, "Gamma")]
     public float Gamma { get; set; }
 
     protected override System.Collections.Generic.IReadOnlyList<TaskParameter> ScriptParameters
@@ -77,7 +77,7 @@ public sealed class Igi2SpawnPointTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Tuple3d),
-        new("Gamma", ScriptParamType.Float),
+        new("Position", ScriptParamType.Real64x3),
+        new("Gamma", ScriptParamType.Real32),
     ];
 }

@@ -33,28 +33,28 @@ public sealed class Igi2SplinePathGuideTask : Igi2Task, ISavedState
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Path ID", ScriptParamType.Integer),
-        new TaskParameter("RigidObject ID", ScriptParamType.Integer),
-        new TaskParameter("Looping", ScriptParamType.Bool),
-        new TaskParameter("RunFromStart", ScriptParamType.Bool),
-        new TaskParameter("Startposition", ScriptParamType.Real),
+        new TaskParameter("Path ID", ScriptParamType.Int32),
+        new TaskParameter("RigidObject ID", ScriptParamType.Int32),
+        new TaskParameter("Looping", ScriptParamType.Bool8),
+        new TaskParameter("RunFromStart", ScriptParamType.Bool8),
+        new TaskParameter("Startposition", ScriptParamType.Real32),
     ];
 
     /// <summary>Scripted loop flag (<c>Looping</c>).</summary>
-    [ScriptParam(ScriptParamType.Bool, "Looping")]
+    [ScriptParam(ScriptParamType.Bool8, "Looping")]
     public bool IsLooping { get; set; }
     /// <summary>Script-parameter <c>RunFromStart</c>.</summary>
-    [ScriptParam(ScriptParamType.Bool, "RunFromStart")]
+    [ScriptParam(ScriptParamType.Bool8, "RunFromStart")]
     public bool IsRunFromStart { get; set; }
     /// <summary>Script <c>Startposition</c>, a normalized distance along the path.</summary>
-    [ScriptParam(ScriptParamType.Real, "Startposition")]
+    [ScriptParam(ScriptParamType.Real32, "Startposition")]
     public float StartPosition { get; set; }
     /// <summary>
     /// -1 marks an unset id; Run and PlaceAtStart reject negative ids, so an unbound guide does
     /// nothing.
     /// </summary>
-    [ScriptParam(ScriptParamType.Integer, "Path ID")] public int PathId { get; set; } = -1;
-    [ScriptParam(ScriptParamType.Integer, "RigidObject ID")] public int ModelId { get; set; } = -1;
+    [ScriptParam(ScriptParamType.Int32, "Path ID")] public int PathId { get; set; } = -1;
+    [ScriptParam(ScriptParamType.Int32, "RigidObject ID")] public int ModelId { get; set; } = -1;
     /// <summary>Configured path speed.</summary>
     public double Speed { get; set; } = 1.0;
     /// <summary>

@@ -35,7 +35,7 @@ public sealed class Igi2SplinePathNodeTask : Igi2Task, IIgi2CameraTarget
 
     /// <summary>When set, the frame is kept as authored instead of following the tangent.
     /// "Use Free Orientation".</summary>
-    [ScriptParam(ScriptParamType.Boolean, "Use Free Orientation")]
+    [ScriptParam(ScriptParamType.Bool8, "Use Free Orientation")]
     public bool IsFreeOrientation { get; set; }
 
     /// <summary>Speed (KMH).</summary>
@@ -47,7 +47,7 @@ public sealed class Igi2SplinePathNodeTask : Igi2Task, IIgi2CameraTarget
     public float TimeFromStart { get; set; }
 
     /// <summary>The author's tangent, kept for when the tangent is not computed.</summary>
-    [ScriptParam(ScriptParamType.Vector64x3, "Tangent")]
+    [ScriptParam(ScriptParamType.Real64x3, "Tangent")]
     public Vector3d AuthoredTangent { get; set; }
 
     /// <summary>The node's orientation frame, nine floats.</summary>
@@ -68,7 +68,7 @@ public sealed class Igi2SplinePathNodeTask : Igi2Task, IIgi2CameraTarget
     /// <summary>
     /// True while the author has left the tangent to the engine.
     /// </summary>
-    [ScriptParam(ScriptParamType.Boolean, "UseComputedTangent")]
+    [ScriptParam(ScriptParamType.Bool8, "UseComputedTangent")]
     public bool IsUseComputedTangent { get; set; } = true;
 
     /// <summary>The distance to the next node.</summary>
@@ -241,11 +241,11 @@ public sealed class Igi2SplinePathNodeTask : Igi2Task, IIgi2CameraTarget
     private static readonly TaskParameter[] GeneratedScriptParameters = [
         new("Position", ScriptParamType.Real64x3),
         new("Orientation", ScriptParamType.Real32x9),
-        new("Use Free Orientation", ScriptParamType.Boolean),
+        new("Use Free Orientation", ScriptParamType.Bool8),
         new("Speed (KMH)", ScriptParamType.Real32),
         new("Time from start (Sec)", ScriptParamType.Real32),
-        new("Tangent", ScriptParamType.Vector64x3),
-        new("UseComputedTangent", ScriptParamType.Boolean),
+        new("Tangent", ScriptParamType.Real64x3),
+        new("UseComputedTangent", ScriptParamType.Bool8),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters; protected override void BindScriptParameters(ScriptArgumentReader reader)

@@ -222,11 +222,11 @@ public sealed class Igi2SplinePathTask : Igi2Task
 
     private readonly List<Igi2SplinePathNodeTask> _nodes = [];
 
-    [ScriptParam(ScriptParamType.Boolean, "Show in editor")]
+    [ScriptParam(ScriptParamType.Bool8, "Show in editor")]
     public bool IsShowInEditor { get; set; } = true;
 
     private static readonly TaskParameter[] GeneratedScriptParameters = [
-        new("Show in editor", ScriptParamType.Boolean),
+        new("Show in editor", ScriptParamType.Bool8),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters; protected override void BindScriptParameters(ScriptArgumentReader reader)

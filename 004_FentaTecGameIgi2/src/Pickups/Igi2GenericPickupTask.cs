@@ -26,13 +26,13 @@ public sealed class Igi2GenericPickupTask
     byte _isPickedUp;
 
     /// <summary>Pickup model asset.</summary>
-    [ScriptParam(ScriptParamType.Text, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Real64_3, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Real32_9, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>Whether the player has collected the pickup.</summary>
@@ -172,8 +172,8 @@ public sealed class Igi2GenericPickupTask
     /// </summary>
     static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Real64_3),
-        new("Orientation", ScriptParamType.Real32_9), new("Model", ScriptParamType.Text),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x9), new("Model", ScriptParamType.VarString),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -29,10 +29,10 @@ public sealed class Igi2GunPickupTask : Igi2Task, ISavedState
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "ID")]
+    [ScriptParam(ScriptParamType.VarString, "ID")]
     public string WeaponId { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.IntegerRandom, "Respawn Time")]
+    [ScriptParam(ScriptParamType.VarString, "Respawn Time")]
     public string RespawnTime { get; set; } = string.Empty;
 
     /// <summary>The live pickup this node mounts, if built.</summary>
@@ -140,7 +140,7 @@ public sealed class Igi2GunPickupTask : Igi2Task, ISavedState
     [
         new TaskParameter("Position", ScriptParamType.Real64x3),
         new TaskParameter("Orientation", ScriptParamType.Real32x9),
-        new TaskParameter("ID", ScriptParamType.String),
-        new TaskParameter("Respawn Time", ScriptParamType.IntegerRandom),
+        new TaskParameter("ID", ScriptParamType.VarString),
+        new TaskParameter("Respawn Time", ScriptParamType.VarString),
     ];
 }

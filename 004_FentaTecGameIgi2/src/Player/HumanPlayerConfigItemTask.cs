@@ -16,83 +16,83 @@ public sealed class HumanPlayerConfigItemTask : Igi2Task
     /// </summary>
     public const string TypeName = "HumanPlayerConfigItem";
 
-    [ScriptParam(ScriptParamType.Float32, "Movement speed scale")]
+    [ScriptParam(ScriptParamType.Real32, "Movement speed scale")]
     public float MovementSpeedScale { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Forward jump speed (km/h)")]
+    [ScriptParam(ScriptParamType.Real32, "Forward jump speed (km/h)")]
     public float ForwardJumpSpeed { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Upward jump speed (km/h)")]
+    [ScriptParam(ScriptParamType.Real32, "Upward jump speed (km/h)")]
     public float UpwardJumpSpeed { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "In air control speed (km/h)")]
+    [ScriptParam(ScriptParamType.Real32, "In air control speed (km/h)")]
     public float InAirControlSpeed { get; set; }
 
     /// <summary>
     /// 15 km/h is the value until BindScriptParameters runs. Every other float starts at 0 until it
     /// is bound.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float32, "Throwing base velocity (km/h)")]
+    [ScriptParam(ScriptParamType.Real32, "Throwing base velocity (km/h)")]
     public float ThrowingBaseVelocity { get; set; } = 15f;
 
-    [ScriptParam(ScriptParamType.Float32, "Peek length right/left (m)")]
+    [ScriptParam(ScriptParamType.Real32, "Peek length right/left (m)")]
     public float PeekLengthSideways { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Peek length up from crouch (m)")]
+    [ScriptParam(ScriptParamType.Real32, "Peek length up from crouch (m)")]
     public float PeekLengthUp { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Time to reach peek length (s)")]
+    [ScriptParam(ScriptParamType.Real32, "Time to reach peek length (s)")]
     public float PeekTime { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Max damage scale")]
+    [ScriptParam(ScriptParamType.Real32, "Max damage scale")]
     public float MaxDamageScale { get; set; }
 
-    [ScriptParam(ScriptParamType.Float32, "Electric fence damage scale")]
+    [ScriptParam(ScriptParamType.Real32, "Electric fence damage scale")]
     public float ElectricFenceDamageScale { get; set; }
 
     /// <summary>
     /// The attribute labels from here to the Head entry are the single-player names used for lookup
     /// by name. The ALL-CAPS mode suffix is part of the key and must be matched exactly.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float32, "Right foot damage multiplier SINGLEPLAYER")] public float RightFootDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right lower leg damage multiplier SINGLEPLAYER")] public float RightLowerLegDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right upper leg damage multiplier SINGLEPLAYER")] public float RightUpperLegDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right hand damage multiplier SINGLEPLAYER")] public float RightHandDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right lower arm damage multiplier SINGLEPLAYER")] public float RightLowerArmDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right upper arm damage multiplier SINGLEPLAYER")] public float RightUpperArmDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left foot damage multiplier SINGLEPLAYER")] public float LeftFootDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left lower leg damage multiplier SINGLEPLAYER")] public float LeftLowerLegDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left upper leg damage multiplier SINGLEPLAYER")] public float LeftUpperLegDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left hand damage multiplier SINGLEPLAYER")] public float LeftHandDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left lower arm damage multiplier SINGLEPLAYER")] public float LeftLowerArmDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left upper arm damage multiplier SINGLEPLAYER")] public float LeftUpperArmDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Upperbody damage multiplier SINGLEPLAYER")] public float UpperBodyDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Chest damage multiplier SINGLEPLAYER")] public float ChestDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Back damage multiplier SINGLEPLAYER")] public float BackDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Groin damage multiplier SINGLEPLAYER")] public float GroinDamageMultiplier { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Head damage multiplier SINGLEPLAYER")] public float HeadDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right foot damage multiplier SINGLEPLAYER")] public float RightFootDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right lower leg damage multiplier SINGLEPLAYER")] public float RightLowerLegDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right upper leg damage multiplier SINGLEPLAYER")] public float RightUpperLegDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right hand damage multiplier SINGLEPLAYER")] public float RightHandDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right lower arm damage multiplier SINGLEPLAYER")] public float RightLowerArmDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right upper arm damage multiplier SINGLEPLAYER")] public float RightUpperArmDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left foot damage multiplier SINGLEPLAYER")] public float LeftFootDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left lower leg damage multiplier SINGLEPLAYER")] public float LeftLowerLegDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left upper leg damage multiplier SINGLEPLAYER")] public float LeftUpperLegDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left hand damage multiplier SINGLEPLAYER")] public float LeftHandDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left lower arm damage multiplier SINGLEPLAYER")] public float LeftLowerArmDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left upper arm damage multiplier SINGLEPLAYER")] public float LeftUpperArmDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Upperbody damage multiplier SINGLEPLAYER")] public float UpperBodyDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Chest damage multiplier SINGLEPLAYER")] public float ChestDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Back damage multiplier SINGLEPLAYER")] public float BackDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Groin damage multiplier SINGLEPLAYER")] public float GroinDamageMultiplier { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Head damage multiplier SINGLEPLAYER")] public float HeadDamageMultiplier { get; set; }
 
     /// <summary>
     /// The multiplayer set repeats the single-player parts in the same order, with the suffix
     /// MULTIPLAYER in place of SINGLEPLAYER.
     /// </summary>
-    [ScriptParam(ScriptParamType.Float32, "Right foot damage multiplier MULTIPLAYER")] public float RightFootDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right lower leg damage multiplier MULTIPLAYER")] public float RightLowerLegDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right upper leg damage multiplier MULTIPLAYER")] public float RightUpperLegDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right hand damage multiplier MULTIPLAYER")] public float RightHandDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right lower arm damage multiplier MULTIPLAYER")] public float RightLowerArmDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Right upper arm damage multiplier MULTIPLAYER")] public float RightUpperArmDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left foot damage multiplier MULTIPLAYER")] public float LeftFootDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left lower leg damage multiplier MULTIPLAYER")] public float LeftLowerLegDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left upper leg damage multiplier MULTIPLAYER")] public float LeftUpperLegDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left hand damage multiplier MULTIPLAYER")] public float LeftHandDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left lower arm damage multiplier MULTIPLAYER")] public float LeftLowerArmDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Left upper arm damage multiplier MULTIPLAYER")] public float LeftUpperArmDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Upperbody damage multiplier MULTIPLAYER")] public float UpperBodyDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Chest damage multiplier MULTIPLAYER")] public float ChestDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Back damage multiplier MULTIPLAYER")] public float BackDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Groin damage multiplier MULTIPLAYER")] public float GroinDamageMultiplierMultiplayer { get; set; }
-    [ScriptParam(ScriptParamType.Float32, "Head damage multiplier MULTIPLAYER")] public float HeadDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right foot damage multiplier MULTIPLAYER")] public float RightFootDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right lower leg damage multiplier MULTIPLAYER")] public float RightLowerLegDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right upper leg damage multiplier MULTIPLAYER")] public float RightUpperLegDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right hand damage multiplier MULTIPLAYER")] public float RightHandDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right lower arm damage multiplier MULTIPLAYER")] public float RightLowerArmDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Right upper arm damage multiplier MULTIPLAYER")] public float RightUpperArmDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left foot damage multiplier MULTIPLAYER")] public float LeftFootDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left lower leg damage multiplier MULTIPLAYER")] public float LeftLowerLegDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left upper leg damage multiplier MULTIPLAYER")] public float LeftUpperLegDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left hand damage multiplier MULTIPLAYER")] public float LeftHandDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left lower arm damage multiplier MULTIPLAYER")] public float LeftLowerArmDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Left upper arm damage multiplier MULTIPLAYER")] public float LeftUpperArmDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Upperbody damage multiplier MULTIPLAYER")] public float UpperBodyDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Chest damage multiplier MULTIPLAYER")] public float ChestDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Back damage multiplier MULTIPLAYER")] public float BackDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Groin damage multiplier MULTIPLAYER")] public float GroinDamageMultiplierMultiplayer { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Head damage multiplier MULTIPLAYER")] public float HeadDamageMultiplierMultiplayer { get; set; }
 
     /// <summary>
     /// Returns a fresh array on each call, so changing an element does not change the properties,
@@ -127,8 +127,8 @@ public sealed class HumanPlayerConfigItemTask : Igi2Task
     /// Both strings start empty rather than null, so an unbound instance still returns a non-null
     /// string from TryGetScriptValue.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Define weapon cycle script")] public string WeaponCycleScript { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Define ammo limit script")] public string AmmoLimitScript { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.VarString, "Define weapon cycle script")] public string WeaponCycleScript { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.VarString, "Define ammo limit script")] public string AmmoLimitScript { get; set; } = string.Empty;
 
     /// <summary>
     /// The base type reads the parameter list through this property. It returns the shared static
@@ -346,51 +346,51 @@ public sealed class HumanPlayerConfigItemTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Movement speed scale", ScriptParamType.Float32),
-        new("Forward jump speed (km/h)", ScriptParamType.Float32),
-        new("Upward jump speed (km/h)", ScriptParamType.Float32),
-        new("In air control speed (km/h)", ScriptParamType.Float32),
-        new("Throwing base velocity (km/h)", ScriptParamType.Float32),
-        new("Peek length right/left (m)", ScriptParamType.Float32),
-        new("Peek length up from crouch (m)", ScriptParamType.Float32),
-        new("Time to reach peek length (s)", ScriptParamType.Float32),
-        new("Max damage scale", ScriptParamType.Float32),
-        new("Electric fence damage scale", ScriptParamType.Float32),
-        new("Right foot damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right lower leg damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right upper leg damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right hand damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right lower arm damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right upper arm damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left foot damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left lower leg damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left upper leg damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left hand damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left lower arm damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Left upper arm damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Upperbody damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Chest damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Back damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Groin damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Head damage multiplier SINGLEPLAYER", ScriptParamType.Float32),
-        new("Right foot damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Right lower leg damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Right upper leg damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Right hand damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Right lower arm damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Right upper arm damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left foot damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left lower leg damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left upper leg damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left hand damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left lower arm damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Left upper arm damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Upperbody damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Chest damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Back damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Groin damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Head damage multiplier MULTIPLAYER", ScriptParamType.Float32),
-        new("Define weapon cycle script", ScriptParamType.String),
-        new("Define ammo limit script", ScriptParamType.String)
+        new("Movement speed scale", ScriptParamType.Real32),
+        new("Forward jump speed (km/h)", ScriptParamType.Real32),
+        new("Upward jump speed (km/h)", ScriptParamType.Real32),
+        new("In air control speed (km/h)", ScriptParamType.Real32),
+        new("Throwing base velocity (km/h)", ScriptParamType.Real32),
+        new("Peek length right/left (m)", ScriptParamType.Real32),
+        new("Peek length up from crouch (m)", ScriptParamType.Real32),
+        new("Time to reach peek length (s)", ScriptParamType.Real32),
+        new("Max damage scale", ScriptParamType.Real32),
+        new("Electric fence damage scale", ScriptParamType.Real32),
+        new("Right foot damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right lower leg damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right upper leg damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right hand damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right lower arm damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right upper arm damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left foot damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left lower leg damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left upper leg damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left hand damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left lower arm damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Left upper arm damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Upperbody damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Chest damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Back damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Groin damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Head damage multiplier SINGLEPLAYER", ScriptParamType.Real32),
+        new("Right foot damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Right lower leg damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Right upper leg damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Right hand damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Right lower arm damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Right upper arm damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left foot damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left lower leg damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left upper leg damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left hand damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left lower arm damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Left upper arm damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Upperbody damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Chest damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Back damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Groin damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Head damage multiplier MULTIPLAYER", ScriptParamType.Real32),
+        new("Define weapon cycle script", ScriptParamType.VarString),
+        new("Define ammo limit script", ScriptParamType.VarString)
     };
 }

@@ -20,17 +20,17 @@ public sealed class Igi2HumanPlayerInputTask : Igi2Task
 
         private static readonly TaskParameter[] GeneratedScriptParameters =
         [
-                new("Mapcomputer on expression", ScriptParamType.Expression),
-                new("Mapcomputer unavailable expression", ScriptParamType.Expression),
+                new("Mapcomputer on expression", ScriptParamType.LevelExpression),
+                new("Mapcomputer unavailable expression", ScriptParamType.LevelExpression),
         ];
 
         LevelExpression? _on;
         LevelExpression? _unavailable;
 
-        [ScriptParam(ScriptParamType.Expression, "Mapcomputer on expression")]
+        [ScriptParam(ScriptParamType.LevelExpression, "Mapcomputer on expression")]
         public string OnExpression { get; set; } = string.Empty;
 
-        [ScriptParam(ScriptParamType.Expression,
+        [ScriptParam(ScriptParamType.LevelExpression,
                 "Mapcomputer unavailable expression")]
         public string UnavailableExpression { get; set; } = string.Empty;
 

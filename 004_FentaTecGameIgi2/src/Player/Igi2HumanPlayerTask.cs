@@ -18,50 +18,50 @@ public sealed class Igi2HumanPlayerTask : HumanPlayerTask, ISavedState
         /// </summary>
         private static readonly TaskParameter[] GeneratedScriptParameters =
         [
-                new("Position", ScriptParamType.PositionPolar),
-                new("Gamma", ScriptParamType.ExpressionReal),
-                new("Model", ScriptParamType.Script),
-                new("Team", ScriptParamType.Integer),
-                new("Weapon", ScriptParamType.Expression),
-                new("1st Person Model", ScriptParamType.Script),
-                new("Visibility Gamma", ScriptParamType.Real),
-                new("Visibility Minimum", ScriptParamType.Real),
-                new("Visibility Maximum", ScriptParamType.Real),
-                new("Carry over weapons from previous mission", ScriptParamType.Bool),
+                new("Position", ScriptParamType.Real64x3),
+                new("Gamma", ScriptParamType.Real32),
+                new("Model", ScriptParamType.LevelExpression),
+                new("Team", ScriptParamType.Int32),
+                new("Weapon", ScriptParamType.LevelExpression),
+                new("1st Person Model", ScriptParamType.LevelExpression),
+                new("Visibility Gamma", ScriptParamType.Real32),
+                new("Visibility Minimum", ScriptParamType.Real32),
+                new("Visibility Maximum", ScriptParamType.Real32),
+                new("Carry over weapons from previous mission", ScriptParamType.Bool8),
         ];
 
         /// <summary>
         /// The first four parameters pass through to the base spawn fields, so script and base
         /// class share a single value.
         /// </summary>
-        [ScriptParam(ScriptParamType.PositionPolar, "Position")]
+        [ScriptParam(ScriptParamType.Real64x3, "Position")]
         public Vector3d LevelPosition { get => SpawnPosition; set => SpawnPosition = value; }
 
-        [ScriptParam(ScriptParamType.ExpressionReal, "Gamma")]
+        [ScriptParam(ScriptParamType.Real32, "Gamma")]
         public float LevelGamma { get => SpawnGamma; set => SpawnGamma = value; }
 
-        [ScriptParam(ScriptParamType.Script, "Model")]
+        [ScriptParam(ScriptParamType.LevelExpression, "Model")]
         public string LevelModel { get => PlayerModel; set => PlayerModel = value; }
 
-        [ScriptParam(ScriptParamType.Integer, "Team")]
+        [ScriptParam(ScriptParamType.Int32, "Team")]
         public int LevelTeam { get => PlayerTeam; set => PlayerTeam = value; }
 
-        [ScriptParam(ScriptParamType.Expression, "Weapon")]
+        [ScriptParam(ScriptParamType.LevelExpression, "Weapon")]
         public string WeaponScript { get; set; } = string.Empty;
 
-        [ScriptParam(ScriptParamType.Script, "1st Person Model")]
+        [ScriptParam(ScriptParamType.LevelExpression, "1st Person Model")]
         public string FirstPersonModel { get; set; } = string.Empty;
 
-        [ScriptParam(ScriptParamType.Real, "Visibility Gamma")]
+        [ScriptParam(ScriptParamType.Real32, "Visibility Gamma")]
         public float VisibilityGamma { get; set; }
 
-        [ScriptParam(ScriptParamType.Real, "Visibility Minimum")]
+        [ScriptParam(ScriptParamType.Real32, "Visibility Minimum")]
         public float VisibilityMinimum { get; set; }
 
-        [ScriptParam(ScriptParamType.Real, "Visibility Maximum")]
+        [ScriptParam(ScriptParamType.Real32, "Visibility Maximum")]
         public float VisibilityMaximum { get; set; }
 
-        [ScriptParam(ScriptParamType.Bool, "Carry over weapons from previous mission")]
+        [ScriptParam(ScriptParamType.Bool8, "Carry over weapons from previous mission")]
         public bool CarryOverWeapons { get; set; }
 
         public Igi2HumanPlayer? Human { get; set; }

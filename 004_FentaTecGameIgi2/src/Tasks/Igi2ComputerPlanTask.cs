@@ -25,7 +25,7 @@ public sealed class Igi2ComputerPlanTask : Igi2Task
     /// The parameter name must match the literal used in TryGetScriptValue, TrySetScriptValue and
     /// GeneratedScriptParameters.
     /// </summary>
-    [FentaTec.Engine.Tasks.ScriptParam(ScriptParamType.TextInput, "Picture filename")]
+    [FentaTec.Engine.Tasks.ScriptParam(ScriptParamType.VarString, "Picture filename")]
     public string PictureFile { get; set; } = string.Empty;
 
     /// <inheritdoc />
@@ -62,6 +62,6 @@ public sealed class Igi2ComputerPlanTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
         [
-        new TaskParameter("Picture filename", ScriptParamType.TextInput),
+        new TaskParameter("Picture filename", ScriptParamType.VarString),
         ];
 }

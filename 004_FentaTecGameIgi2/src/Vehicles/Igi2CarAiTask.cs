@@ -39,16 +39,16 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 
 	private static readonly TaskParameter[] GeneratedScriptParameters =
 	[
-		new("Position", ScriptParamType.Vector3d),
-		new("Orientation", ScriptParamType.Vector3f),
-		new("Driver Model", ScriptParamType.ModelString),
-		new("Driving animation", ScriptParamType.String),
-		new("Idle animation", ScriptParamType.String),
-		new("Death animation", ScriptParamType.String),
+		new("Position", ScriptParamType.Real64x3),
+		new("Orientation", ScriptParamType.Real32x3),
+		new("Driver Model", ScriptParamType.VarString),
+		new("Driving animation", ScriptParamType.VarString),
+		new("Idle animation", ScriptParamType.VarString),
+		new("Death animation", ScriptParamType.VarString),
 		new("Driving expression", ScriptParamType.LevelExpression),
-		new("AI Type", ScriptParamType.String),
-		new("Graph ID", ScriptParamType.Int),
-		new("Route ID", ScriptParamType.Int),
+		new("AI Type", ScriptParamType.VarString),
+		new("Graph ID", ScriptParamType.Int32),
+		new("Route ID", ScriptParamType.Int32),
 	];
 
 	private readonly Igi2PatrolControl _patrol = new();
@@ -75,37 +75,37 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 	/// <summary>
 	/// Gets or sets the world position.
 	/// </summary>
-	[ScriptParam(ScriptParamType.Vector3d, "Position")]
+	[ScriptParam(ScriptParamType.Real64x3, "Position")]
 	public Vector3d Position { get; set; }
 
 	/// <summary>
 	/// Gets or sets the orientation.
 	/// </summary>
-	[ScriptParam(ScriptParamType.Vector3f, "Orientation")]
+	[ScriptParam(ScriptParamType.Real32x3, "Orientation")]
 	public Vector3f Orientation { get; set; }
 
 	/// <summary>
 	/// Gets or sets the model of the driver.
 	/// </summary>
-	[ScriptParam(ScriptParamType.ModelString, "Driver Model")]
+	[ScriptParam(ScriptParamType.VarString, "Driver Model")]
 	public string DriverModel { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the animation played while driving.
 	/// </summary>
-	[ScriptParam(ScriptParamType.String, "Driving animation")]
+	[ScriptParam(ScriptParamType.VarString, "Driving animation")]
 	public string DrivingAnimation { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the animation played while the vehicle is empty.
 	/// </summary>
-	[ScriptParam(ScriptParamType.String, "Idle animation")]
+	[ScriptParam(ScriptParamType.VarString, "Idle animation")]
 	public string IdleAnimation { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the animation played when the vehicle is destroyed.
 	/// </summary>
-	[ScriptParam(ScriptParamType.String, "Death animation")]
+	[ScriptParam(ScriptParamType.VarString, "Death animation")]
 	public string DeathAnimation { get; set; } = string.Empty;
 
 	/// <summary>
@@ -117,19 +117,19 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 	/// <summary>
 	/// Gets or sets the driving behaviour.
 	/// </summary>
-	[ScriptParam(ScriptParamType.String, "AI Type")]
+	[ScriptParam(ScriptParamType.VarString, "AI Type")]
 	public string AiType { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the id of the AI graph the vehicle drives on.
 	/// </summary>
-	[ScriptParam(ScriptParamType.Int, "Graph ID")]
+	[ScriptParam(ScriptParamType.Int32, "Graph ID")]
 	public int GraphId { get; set; } = -1;
 
 	/// <summary>
 	/// Gets or sets the id of the patrol path it follows while not in combat.
 	/// </summary>
-	[ScriptParam(ScriptParamType.Int, "Route ID")]
+	[ScriptParam(ScriptParamType.Int32, "Route ID")]
 	public int RouteId { get; set; } = -1;
 
 	/// <summary>

@@ -90,21 +90,21 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     /// <summary>The script-parameter schema, in documented binary field order.</summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Vector3d),
-        new("Orientation", ScriptParamType.Matrix3f),
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x9),
         new("Original Thrust", ScriptParamType.Real32),
-        new("Speed", ScriptParamType.Vector3f),
-        new("Model", ScriptParamType.MacLayer),
-        new("Collision detection", ScriptParamType.Bool),
-        new("Force Z", ScriptParamType.Bool),
-        new("Open door", ScriptParamType.Expression),
-        new("Can fire", ScriptParamType.Expression),
-        new("Play sound", ScriptParamType.Expression),
+        new("Speed", ScriptParamType.Real32x3),
+        new("Model", ScriptParamType.VarString),
+        new("Collision detection", ScriptParamType.Bool8),
+        new("Force Z", ScriptParamType.Bool8),
+        new("Open door", ScriptParamType.LevelExpression),
+        new("Can fire", ScriptParamType.LevelExpression),
+        new("Play sound", ScriptParamType.LevelExpression),
         new("ViewCone Alpha (degrees)", ScriptParamType.Angle),
         new("ViewCone Gamma (degrees)", ScriptParamType.Angle),
         new("ViewCone Length (meter)", ScriptParamType.Real32),
-        new("Barrel model", ScriptParamType.MacLayer),
-        new("Rotationsound", ScriptParamType.MacLayer),
+        new("Barrel model", ScriptParamType.VarString),
+        new("Rotationsound", ScriptParamType.VarString),
         new("Min Alpha (deg)", ScriptParamType.Real32),
         new("Max Alpha (deg)", ScriptParamType.Real32),
         new("Max Gamma (deg)", ScriptParamType.Real32),
@@ -113,7 +113,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
         new("Gamma speed (deg/sec)", ScriptParamType.Real32),
         new("Beta speed (deg/sec)", ScriptParamType.Real32),
         new("Accuracy", ScriptParamType.Real32),
-        new("WeaponID", ScriptParamType.String),
+        new("WeaponID", ScriptParamType.VarString),
     ];
 
     private readonly Igi2CarWheel[] _wheels = new Igi2CarWheel[16];
@@ -156,23 +156,23 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     }
 
     /// <summary><c>+0x5c</c> model name (nul-terminated 0x4c bytes).</summary>
-    [ScriptParam(ScriptParamType.MacLayer, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary><c>+0xe4</c> collision detection ON/OFF.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Collision detection")]
+    [ScriptParam(ScriptParamType.Bool8, "Collision detection")]
     public bool CollisionDetection { get; set; } = true;
 
     /// <summary><c>+0x100</c> Open door (nul-terminated 0x40 bytes).</summary>
-    [ScriptParam(ScriptParamType.Expression, "Open door")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Open door")]
     public string OpenDoorExpression { get; set; } = string.Empty;
 
     /// <summary><c>+0x140</c> Can fire.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Can fire")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Can fire")]
     public string CanFireExpression { get; set; } = string.Empty;
 
     /// <summary><c>+0x180</c> Play sound.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Play sound")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Play sound")]
     public string PlaySoundExpression { get; set; } = string.Empty;
 
     /// <summary><c>+0x1c0</c> ViewCone ALPHA.</summary>
@@ -188,11 +188,11 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     public float ViewconeLength { get; set; } = 50f;
 
     /// <summary><c>+0x1cc</c> Barrel model, a bounded 0x4c-byte string.</summary>
-    [ScriptParam(ScriptParamType.MacLayer, "Barrel model")]
+    [ScriptParam(ScriptParamType.VarString, "Barrel model")]
     public string BarrelModel { get; set; } = "661_04_1";
 
     /// <summary><c>+0x208</c> Rotationsound, a bounded 0x4c-byte string.</summary>
-    [ScriptParam(ScriptParamType.MacLayer, "Rotationsound")]
+    [ScriptParam(ScriptParamType.VarString, "Rotationsound")]
     public string RotationSound { get; set; } = string.Empty;
 
     /// <summary><c>+0x244</c> Min ALPHA in degrees.</summary>
@@ -228,7 +228,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     public float Accuracy { get; set; } = 0.3f;
 
     /// <summary><c>+0x264</c> WeaponID.</summary>
-    [ScriptParam(ScriptParamType.String, "WeaponID")]
+    [ScriptParam(ScriptParamType.VarString, "WeaponID")]
     public string WeaponId { get; set; } = "WEAPON_ID_M2HB";
 
     /// <summary>The detection view, re-aimed every run while the car may fire.</summary>
@@ -245,11 +245,11 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     public IReadOnlyList<Igi2Human> Humans { get; set; } = Array.Empty<Igi2Human>();
 
     /// <summary>The authored origin.</summary>
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>The authored orientation.</summary>
-    [ScriptParam(ScriptParamType.Matrix3f, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
     /// <summary>The thrust the car starts and resets with.</summary>
@@ -257,11 +257,11 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
     public float OriginalThrust { get; set; }
 
     /// <summary>The car script <c>Speed</c> triple: X, Y, Z.</summary>
-    [ScriptParam(ScriptParamType.Vector3f, "Speed")]
+    [ScriptParam(ScriptParamType.Real32x3, "Speed")]
     public Vector3f Speed { get; set; }
 
     /// <summary><c>+0x24e</c> force Z.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Force Z")]
+    [ScriptParam(ScriptParamType.Bool8, "Force Z")]
     public bool ForceZ { get; set; }
 
     /// <summary>The workshop's <c>CarType</c> file.</summary>

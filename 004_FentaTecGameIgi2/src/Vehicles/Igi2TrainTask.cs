@@ -48,13 +48,13 @@ public sealed class Igi2TrainTask : Igi2Task, IIgi2Mover, IIgi2AnimTarget, IAtta
     /// The game's RailroadQTaskID script parameter: the level scripts reference the train by this
     /// integer rather than by name.
     /// </summary>
-    [ScriptParam(ScriptParamType.Integer32, "RailroadQTaskID")]
+    [ScriptParam(ScriptParamType.Int32, "RailroadQTaskID")]
     public int RailroadId { get; set; } = -1;
 
     /// <summary>
     /// The train's model name ("Model").
     /// </summary>
-    [ScriptParam(ScriptParamType.Text, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>
@@ -84,7 +84,7 @@ public sealed class Igi2TrainTask : Igi2Task, IIgi2Mover, IIgi2AnimTarget, IAtta
     /// <summary>
     /// Whether the train runs backwards along the path ("Flip Direction").
     /// </summary>
-    [ScriptParam(ScriptParamType.Boolean, "Flip Direction")]
+    [ScriptParam(ScriptParamType.Bool8, "Flip Direction")]
     public bool FlipDirection { get; set; }
 
     /// <summary>
@@ -104,7 +104,7 @@ public sealed class Igi2TrainTask : Igi2Task, IIgi2Mover, IIgi2AnimTarget, IAtta
     /// sustains the train sound at the train's position, ending it as soon as the expression
     /// goes inactive.
     /// </summary>
-    [ScriptParam(ScriptParamType.Expression, "Play Sound")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Play Sound")]
     public string PlaySound { get; set; } = string.Empty;
 
     /// <summary>
@@ -518,14 +518,14 @@ public sealed class Igi2TrainTask : Igi2Task, IIgi2Mover, IIgi2AnimTarget, IAtta
     [
         new TaskParameter("Position", ScriptParamType.Real32),
         new TaskParameter("Original thrust", ScriptParamType.Real32),
-        new TaskParameter("RailroadQTaskID", ScriptParamType.Integer32),
-        new TaskParameter("Model", ScriptParamType.Text),
+        new TaskParameter("RailroadQTaskID", ScriptParamType.Int32),
+        new TaskParameter("Model", ScriptParamType.VarString),
         new TaskParameter("Acceleration", ScriptParamType.Real32),
         new TaskParameter("MaxSpeed", ScriptParamType.Real32),
-        new TaskParameter("Flip Direction", ScriptParamType.Boolean),
+        new TaskParameter("Flip Direction", ScriptParamType.Bool8),
         new TaskParameter("Displacement X", ScriptParamType.Real32),
         new TaskParameter("Displacement Z", ScriptParamType.Real32),
-        new TaskParameter("Play Sound", ScriptParamType.Expression),
+        new TaskParameter("Play Sound", ScriptParamType.LevelExpression),
     ];
 
     /// <inheritdoc />

@@ -30,28 +30,28 @@ public sealed class Igi2AiStationaryGunHolderTask : Igi2Task, IIgi2PlacedTask, I
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Holder model")]
+    [ScriptParam(ScriptParamType.VarString, "Holder model")]
     public string HolderModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Angle32, "Viewcone Alpha")]
+    [ScriptParam(ScriptParamType.Angle, "Viewcone Alpha")]
     public float ViewconeAlpha { get; set; } = 30f;
 
-    [ScriptParam(ScriptParamType.Angle32, "Viewcone Gamma")]
+    [ScriptParam(ScriptParamType.Angle, "Viewcone Gamma")]
     public float ViewconeGamma { get; set; } = 30f;
 
     [ScriptParam(ScriptParamType.Real32, "Viewcone Length")]
     public float ViewconeLength { get; set; } = 10f;
 
-    [ScriptParam(ScriptParamType.Expression, "On expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "On expression")]
     public string OnExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Expression, "Team expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Team expression")]
     public string TeamExpression { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Barrel model")]
+    [ScriptParam(ScriptParamType.VarString, "Barrel model")]
     public string BarrelModel { get; set; } = "700_02_1";
 
-    [ScriptParam(ScriptParamType.String, "Rotationsound")]
+    [ScriptParam(ScriptParamType.VarString, "Rotationsound")]
     public string RotationSound { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Min Alpha (deg)")]
@@ -78,7 +78,7 @@ public sealed class Igi2AiStationaryGunHolderTask : Igi2Task, IIgi2PlacedTask, I
     [ScriptParam(ScriptParamType.Real32, "Accuracy (0..1)")]
     public float Accuracy { get; set; } = 0.3f;
 
-    [ScriptParam(ScriptParamType.String, "WeaponID")]
+    [ScriptParam(ScriptParamType.VarString, "WeaponID")]
     public string WeaponId { get; set; } = "WEAPON_ID_M2HB";
 
     public Igi2DetectionView View { get; } = new();
@@ -249,7 +249,7 @@ public sealed class Igi2AiStationaryGunHolderTask : Igi2Task, IIgi2PlacedTask, I
     /// The order of this list must match the read order in BindScriptParameters and the script's
     /// argument layout.
     /// </summary>
-    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Position", ScriptParamType.Real64x3), new("Orientation", ScriptParamType.Real32x9), new("Holder model", ScriptParamType.String), new("Viewcone Alpha", ScriptParamType.Angle32), new("Viewcone Gamma", ScriptParamType.Angle32), new("Viewcone Length", ScriptParamType.Real32), new("On expression", ScriptParamType.Expression), new("Team expression", ScriptParamType.Expression), new("Barrel model", ScriptParamType.String), new("Rotationsound", ScriptParamType.String), new("Min Alpha (deg)", ScriptParamType.Real32), new("Max Alpha (deg)", ScriptParamType.Real32), new("Max Gamma (deg)", ScriptParamType.Real32), new("Ammo", ScriptParamType.Int32), new("Alpha speed (deg/sec)", ScriptParamType.Real32), new("Gamma speed (deg/sec)", ScriptParamType.Real32), new("Beta speed (deg/sec)", ScriptParamType.Real32), new("Accuracy (0..1)", ScriptParamType.Real32), new("WeaponID", ScriptParamType.String)];
+    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Position", ScriptParamType.Real64x3), new("Orientation", ScriptParamType.Real32x9), new("Holder model", ScriptParamType.VarString), new("Viewcone Alpha", ScriptParamType.Angle), new("Viewcone Gamma", ScriptParamType.Angle), new("Viewcone Length", ScriptParamType.Real32), new("On expression", ScriptParamType.LevelExpression), new("Team expression", ScriptParamType.LevelExpression), new("Barrel model", ScriptParamType.VarString), new("Rotationsound", ScriptParamType.VarString), new("Min Alpha (deg)", ScriptParamType.Real32), new("Max Alpha (deg)", ScriptParamType.Real32), new("Max Gamma (deg)", ScriptParamType.Real32), new("Ammo", ScriptParamType.Int32), new("Alpha speed (deg/sec)", ScriptParamType.Real32), new("Gamma speed (deg/sec)", ScriptParamType.Real32), new("Beta speed (deg/sec)", ScriptParamType.Real32), new("Accuracy (0..1)", ScriptParamType.Real32), new("WeaponID", ScriptParamType.VarString)];
 
     /// <summary>
     /// Arguments are read in sequence with no names, so reordering these reads shifts every later

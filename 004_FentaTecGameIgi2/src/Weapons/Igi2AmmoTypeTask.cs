@@ -7,19 +7,19 @@ public sealed class Igi2AmmoTypeTask : Igi2Task
 {
     public const string TypeName = "AmmoType";
 
-    [ScriptParam(ScriptParamType.String, "Ammo ID")]
+    [ScriptParam(ScriptParamType.VarString, "Ammo ID")]
     public string AmmoId { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Casing Model")]
+    [ScriptParam(ScriptParamType.VarString, "Casing Model")]
     public string CasingModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Model (Used for ammopickup)")]
+    [ScriptParam(ScriptParamType.VarString, "Model (Used for ammopickup)")]
     public string ModelForPickup { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Bool, "Enable Tracer")]
+    [ScriptParam(ScriptParamType.Bool8, "Enable Tracer")]
     public bool EnableTracer { get; set; } = false;
 
-    [ScriptParam(ScriptParamType.Bool, "Used for Accuracy-Score")]
+    [ScriptParam(ScriptParamType.Bool8, "Used for Accuracy-Score")]
     public bool UsedForAccuracyScore { get; set; } = false;
 
     [ScriptParam(ScriptParamType.Int32, "Tracer Start R")]
@@ -46,14 +46,14 @@ public sealed class Igi2AmmoTypeTask : Igi2Task
     [ScriptParam(ScriptParamType.Int32, "Shop amount")]
     public int ShopAmount { get; set; } = 0;
 
-    [ScriptParam(ScriptParamType.String, "Shop Name Resource")]
+    [ScriptParam(ScriptParamType.VarString, "Shop Name Resource")]
     public string ShopNameResource { get; set; } = string.Empty;
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
     /// <summary>
     /// The order of this list must match the read order in BindScriptParameters.
     /// </summary>
-    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Ammo ID", ScriptParamType.String), new("Casing Model", ScriptParamType.String), new("Model (Used for ammopickup)", ScriptParamType.String), new("Enable Tracer", ScriptParamType.Bool), new("Used for Accuracy-Score", ScriptParamType.Bool), new("Tracer Start R", ScriptParamType.Int32), new("Tracer Start G", ScriptParamType.Int32), new("Tracer Start B", ScriptParamType.Int32), new("Tracer End R", ScriptParamType.Int32), new("Tracer End G", ScriptParamType.Int32), new("Tracer End B", ScriptParamType.Int32), new("Shop price", ScriptParamType.Int32), new("Shop amount", ScriptParamType.Int32), new("Shop Name Resource", ScriptParamType.String)];
+    private static readonly TaskParameter[] GeneratedScriptParameters = [new("Ammo ID", ScriptParamType.VarString), new("Casing Model", ScriptParamType.VarString), new("Model (Used for ammopickup)", ScriptParamType.VarString), new("Enable Tracer", ScriptParamType.Bool8), new("Used for Accuracy-Score", ScriptParamType.Bool8), new("Tracer Start R", ScriptParamType.Int32), new("Tracer Start G", ScriptParamType.Int32), new("Tracer Start B", ScriptParamType.Int32), new("Tracer End R", ScriptParamType.Int32), new("Tracer End G", ScriptParamType.Int32), new("Tracer End B", ScriptParamType.Int32), new("Shop price", ScriptParamType.Int32), new("Shop amount", ScriptParamType.Int32), new("Shop Name Resource", ScriptParamType.VarString)];
 
     /// <summary>
     /// Values are read positionally in the declared order; both flags are read as single-byte

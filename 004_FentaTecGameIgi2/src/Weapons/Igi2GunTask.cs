@@ -55,131 +55,131 @@ public sealed class Igi2GunTask : Igi2Task, IIgi2FireTypeAmmo
     /// TypeId fields hold numeric type identifiers, which are resolved elsewhere. AmmoTypeId is the
     /// key passed to tables.Ammo in AmmoInfo.
     /// </summary>
-    [ScriptParam(ScriptParamType.TypeId, "AmmoType ID")]
+    [ScriptParam(ScriptParamType.Int32, "AmmoType ID")]
     public int AmmoTypeId { get; set; }
 
-    [ScriptParam(ScriptParamType.TypeId, "Ammo Display Type")]
+    [ScriptParam(ScriptParamType.Int32, "Ammo Display Type")]
     public int AmmoDisplayType { get; set; }
 
     /// <summary>
     /// Passed to AmmoInfo as the bullets per round, together with RoundsPerClip.
     /// </summary>
-    [ScriptParam(ScriptParamType.Int, "Bullets Per Round")]
+    [ScriptParam(ScriptParamType.Int32, "Bullets Per Round")]
     public int BulletsPerRound { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Rounds Per Clip")]
+    [ScriptParam(ScriptParamType.Int32, "Rounds Per Clip")]
     public int RoundsPerClip { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Rounds Per Minute")]
+    [ScriptParam(ScriptParamType.Int32, "Rounds Per Minute")]
     public int RoundsPerMinute { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Effective Range (Meters)")]
+    [ScriptParam(ScriptParamType.Real32, "Effective Range (Meters)")]
     public float EffectiveRangeMeters { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Reload Time (In Seconds)")]
+    [ScriptParam(ScriptParamType.Real32, "Reload Time (In Seconds)")]
     public float ReloadTimeSeconds { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Muzzle Velocity (m/s)")]
+    [ScriptParam(ScriptParamType.Real32, "Muzzle Velocity (m/s)")]
     public float MuzzleVelocityMps { get; set; }
 
     /// <summary>
     /// File name fields start as empty strings rather than null, so readers of an unbound task get
     /// an empty string. BindScriptParameters and TrySetScriptValue replace them.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Muzzle flash front sprite")]
+    [ScriptParam(ScriptParamType.String256, "Muzzle flash front sprite")]
     public string MuzzleFlashFrontSprite { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "Muzzle flash side sprite")]
+    [ScriptParam(ScriptParamType.String256, "Muzzle flash side sprite")]
     public string MuzzleFlashSideSprite { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Real, "Muzzle flash size")]
+    [ScriptParam(ScriptParamType.Real32, "Muzzle flash size")]
     public float MuzzleFlashSize { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Min Alpha Kickback (In Degress)")]
+    [ScriptParam(ScriptParamType.Real32, "Min Alpha Kickback (In Degress)")]
     public float MinAlphaKickbackDegrees { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Max Alpha Kickback (In Degress)")]
+    [ScriptParam(ScriptParamType.Real32, "Max Alpha Kickback (In Degress)")]
     public float MaxAlphaKickbackDegrees { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Min Gamma Kickback (In Degress)")]
+    [ScriptParam(ScriptParamType.Real32, "Min Gamma Kickback (In Degress)")]
     public float MinGammaKickbackDegrees { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Max Gamma Kickback (In Degress)")]
+    [ScriptParam(ScriptParamType.Real32, "Max Gamma Kickback (In Degress)")]
     public float MaxGammaKickbackDegrees { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Kickback factor floor")]
+    [ScriptParam(ScriptParamType.Real32, "Kickback factor floor")]
     public float KickbackFactorFloor { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Kickback factor attack time")]
+    [ScriptParam(ScriptParamType.Real32, "Kickback factor attack time")]
     public float KickbackFactorAttackTime { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Kickback factor acceleration")]
+    [ScriptParam(ScriptParamType.Real32, "Kickback factor acceleration")]
     public float KickbackFactorAcceleration { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Kickback damping factor")]
+    [ScriptParam(ScriptParamType.Real32, "Kickback damping factor")]
     public float KickbackDampingFactor { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Crosshair damping factor")]
+    [ScriptParam(ScriptParamType.Real32, "Crosshair damping factor")]
     public float CrosshairDampingFactor { get; set; }
 
-    [ScriptParam(ScriptParamType.TypeId, "Projectile TaskType")]
+    [ScriptParam(ScriptParamType.Int32, "Projectile TaskType")]
     public int ProjectileTaskType { get; set; }
 
-    [ScriptParam(ScriptParamType.FileName, "Bullet casing model")]
+    [ScriptParam(ScriptParamType.String256, "Bullet casing model")]
     public string BulletCasingModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Fire Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Fire Anim")]
     public string FirstPersonFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Fire Hold Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Fire Hold Anim")]
     public string FirstPersonFireHoldAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Fire Release Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Fire Release Anim")]
     public string FirstPersonFireReleaseAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Reload Start Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Reload Start Anim")]
     public string FirstPersonReloadStartAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Reload Hold Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Reload Hold Anim")]
     public string FirstPersonReloadHoldAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "1st Person Reload End Anim")]
+    [ScriptParam(ScriptParamType.String256, "1st Person Reload End Anim")]
     public string FirstPersonReloadEndAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Fire Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Fire Anim")]
     public string ThirdPersonFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Fire Hold Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Fire Hold Anim")]
     public string ThirdPersonFireHoldAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Fire Release Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Fire Release Anim")]
     public string ThirdPersonFireReleaseAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Reload Start Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Reload Start Anim")]
     public string ThirdPersonReloadStartAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Reload Hold Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Reload Hold Anim")]
     public string ThirdPersonReloadHoldAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.FileName, "3rd Person Reload End Anim")]
+    [ScriptParam(ScriptParamType.String256, "3rd Person Reload End Anim")]
     public string ThirdPersonReloadEndAnim { get; set; } = string.Empty;
 
     /// <summary>
     /// Fire sound for mode 0 in FireSound.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound 1")]
+    [ScriptParam(ScriptParamType.String256, "Fire Sound 1")]
     public string FireSound1 { get; set; } = string.Empty;
 
     /// <summary>
     /// Fire sound for mode 1 in FireSound.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound 11")]
+    [ScriptParam(ScriptParamType.String256, "Fire Sound 11")]
     public string FireSound11 { get; set; } = string.Empty;
 
     /// <summary>
     /// Fire sound for every mode other than 0 and 1 in FireSound.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound 12")]
+    [ScriptParam(ScriptParamType.String256, "Fire Sound 12")]
     public string FireSound12 { get; set; } = string.Empty;
 
     /// <summary>
@@ -203,10 +203,10 @@ public sealed class Igi2GunTask : Igi2Task, IIgi2FireTypeAmmo
     /// <summary>
     /// Not chosen by FireSound for any mode. It is only read and written through its script label.
     /// </summary>
-    [ScriptParam(ScriptParamType.FileName, "Fire Sound 2")]
+    [ScriptParam(ScriptParamType.String256, "Fire Sound 2")]
     public string FireSound2 { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.AIDetectionRange, "AI Detection Range")]
+    [ScriptParam(ScriptParamType.Real32, "AI Detection Range")]
     public float AIdetectionRange { get; set; }
 
     /// <summary>
@@ -215,7 +215,7 @@ public sealed class Igi2GunTask : Igi2Task, IIgi2FireTypeAmmo
     [ScriptParam(ScriptParamType.Bool8, "Count bullets per round as rounds")]
     public bool CountBulletsPerRoundAsRounds { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Bullets per round Spread (In Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Bullets per round Spread (In Degrees)")]
     public float BulletsPerRoundSpreadDegrees { get; set; }
 
     /// <summary>
@@ -591,49 +591,49 @@ public sealed class Igi2GunTask : Igi2Task, IIgi2FireTypeAmmo
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("AmmoType ID", ScriptParamType.TypeId),
-        new("Ammo Display Type", ScriptParamType.TypeId),
-        new("Bullets Per Round", ScriptParamType.Int),
-        new("Rounds Per Clip", ScriptParamType.Int),
-        new("Rounds Per Minute", ScriptParamType.Int),
-        new("Effective Range (Meters)", ScriptParamType.Real),
-        new("Reload Time (In Seconds)", ScriptParamType.Real),
-        new("Muzzle Velocity (m/s)", ScriptParamType.Real),
-        new("Muzzle flash front sprite", ScriptParamType.FileName),
-        new("Muzzle flash side sprite", ScriptParamType.FileName),
-        new("Muzzle flash size", ScriptParamType.Real),
-        new("Min Alpha Kickback (In Degress)", ScriptParamType.Real),
-        new("Max Alpha Kickback (In Degress)", ScriptParamType.Real),
-        new("Min Gamma Kickback (In Degress)", ScriptParamType.Real),
-        new("Max Gamma Kickback (In Degress)", ScriptParamType.Real),
-        new("Kickback factor floor", ScriptParamType.Real),
-        new("Kickback factor attack time", ScriptParamType.Real),
-        new("Kickback factor acceleration", ScriptParamType.Real),
-        new("Kickback damping factor", ScriptParamType.Real),
-        new("Crosshair damping factor", ScriptParamType.Real),
-        new("Projectile TaskType", ScriptParamType.TypeId),
-        new("Bullet casing model", ScriptParamType.FileName),
-        new("1st Person Fire Anim", ScriptParamType.FileName),
-        new("1st Person Fire Hold Anim", ScriptParamType.FileName),
-        new("1st Person Fire Release Anim", ScriptParamType.FileName),
-        new("1st Person Reload Start Anim", ScriptParamType.FileName),
-        new("1st Person Reload Hold Anim", ScriptParamType.FileName),
-        new("1st Person Reload End Anim", ScriptParamType.FileName),
-        new("3rd Person Fire Anim", ScriptParamType.FileName),
-        new("3rd Person Fire Hold Anim", ScriptParamType.FileName),
-        new("3rd Person Fire Release Anim", ScriptParamType.FileName),
-        new("3rd Person Reload Start Anim", ScriptParamType.FileName),
-        new("3rd Person Reload Hold Anim", ScriptParamType.FileName),
-        new("3rd Person Reload End Anim", ScriptParamType.FileName),
-        new("Fire Sound 1", ScriptParamType.FileName),
-        new("Fire Sound 11", ScriptParamType.FileName),
-        new("Fire Sound 12", ScriptParamType.FileName),
+        new("AmmoType ID", ScriptParamType.Int32),
+        new("Ammo Display Type", ScriptParamType.Int32),
+        new("Bullets Per Round", ScriptParamType.Int32),
+        new("Rounds Per Clip", ScriptParamType.Int32),
+        new("Rounds Per Minute", ScriptParamType.Int32),
+        new("Effective Range (Meters)", ScriptParamType.Real32),
+        new("Reload Time (In Seconds)", ScriptParamType.Real32),
+        new("Muzzle Velocity (m/s)", ScriptParamType.Real32),
+        new("Muzzle flash front sprite", ScriptParamType.String256),
+        new("Muzzle flash side sprite", ScriptParamType.String256),
+        new("Muzzle flash size", ScriptParamType.Real32),
+        new("Min Alpha Kickback (In Degress)", ScriptParamType.Real32),
+        new("Max Alpha Kickback (In Degress)", ScriptParamType.Real32),
+        new("Min Gamma Kickback (In Degress)", ScriptParamType.Real32),
+        new("Max Gamma Kickback (In Degress)", ScriptParamType.Real32),
+        new("Kickback factor floor", ScriptParamType.Real32),
+        new("Kickback factor attack time", ScriptParamType.Real32),
+        new("Kickback factor acceleration", ScriptParamType.Real32),
+        new("Kickback damping factor", ScriptParamType.Real32),
+        new("Crosshair damping factor", ScriptParamType.Real32),
+        new("Projectile TaskType", ScriptParamType.Int32),
+        new("Bullet casing model", ScriptParamType.String256),
+        new("1st Person Fire Anim", ScriptParamType.String256),
+        new("1st Person Fire Hold Anim", ScriptParamType.String256),
+        new("1st Person Fire Release Anim", ScriptParamType.String256),
+        new("1st Person Reload Start Anim", ScriptParamType.String256),
+        new("1st Person Reload Hold Anim", ScriptParamType.String256),
+        new("1st Person Reload End Anim", ScriptParamType.String256),
+        new("3rd Person Fire Anim", ScriptParamType.String256),
+        new("3rd Person Fire Hold Anim", ScriptParamType.String256),
+        new("3rd Person Fire Release Anim", ScriptParamType.String256),
+        new("3rd Person Reload Start Anim", ScriptParamType.String256),
+        new("3rd Person Reload Hold Anim", ScriptParamType.String256),
+        new("3rd Person Reload End Anim", ScriptParamType.String256),
+        new("Fire Sound 1", ScriptParamType.String256),
+        new("Fire Sound 11", ScriptParamType.String256),
+        new("Fire Sound 12", ScriptParamType.String256),
         new("Play Fire Sound Looped", ScriptParamType.Bool8),
         new("Play Fire Sound Looped1", ScriptParamType.Bool8),
         new("Play Fire Sound Looped2", ScriptParamType.Bool8),
-        new("Fire Sound 2", ScriptParamType.FileName),
-        new("AI Detection Range", ScriptParamType.AIDetectionRange),
+        new("Fire Sound 2", ScriptParamType.String256),
+        new("AI Detection Range", ScriptParamType.Real32),
         new("Count bullets per round as rounds", ScriptParamType.Bool8),
-        new("Bullets per round Spread (In Degrees)", ScriptParamType.Real)
+        new("Bullets per round Spread (In Degrees)", ScriptParamType.Real32)
     ];
 }

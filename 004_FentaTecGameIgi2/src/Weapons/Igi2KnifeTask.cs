@@ -13,28 +13,28 @@ public sealed class Igi2KnifeTask : Igi2Task
     [ScriptParam(ScriptParamType.Int32, "Traces")]
     public int Traces { get; set; }
 
-    [ScriptParam(ScriptParamType.Real32Alt, "Trace FOV")]
+    [ScriptParam(ScriptParamType.Real32, "Trace FOV")]
     public float TraceFOV { get; set; }
 
     [ScriptParam(ScriptParamType.Real32, "Delay (seconds)")]
     public float DelaySeconds { get; set; }
 
-    [ScriptParam(ScriptParamType.Real32Alt, "Damage Factor")]
+    [ScriptParam(ScriptParamType.Real32, "Damage Factor")]
     public float DamageFactor { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim")]
     public string FirstFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim1")]
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim1")]
     public string FirstFireAnim1 { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim2")]
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim2")]
     public string FirstFireAnim2 { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Anim")]
     public string ThirdFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Fire Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound")]
     public string FireSound { get; set; } = string.Empty;
 
     /// <summary>
@@ -44,14 +44,14 @@ public sealed class Igi2KnifeTask : Igi2Task
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Traces", ScriptParamType.Int32),
-        new("Trace FOV", ScriptParamType.Real32Alt),
+        new("Trace FOV", ScriptParamType.Real32),
         new("Delay (seconds)", ScriptParamType.Real32),
-        new("Damage Factor", ScriptParamType.Real32Alt),
-        new("1st Fire Anim", ScriptParamType.String),
-        new("1st Fire Anim1", ScriptParamType.String),
-        new("1st Fire Anim2", ScriptParamType.String),
-        new("3rd Fire Anim", ScriptParamType.String),
-        new("Fire Sound", ScriptParamType.String)
+        new("Damage Factor", ScriptParamType.Real32),
+        new("1st Fire Anim", ScriptParamType.VarString),
+        new("1st Fire Anim1", ScriptParamType.VarString),
+        new("1st Fire Anim2", ScriptParamType.VarString),
+        new("3rd Fire Anim", ScriptParamType.VarString),
+        new("Fire Sound", ScriptParamType.VarString)
     ];
 
     protected override System.Collections.Generic.IReadOnlyList<TaskParameter> ScriptParameters

@@ -13,13 +13,13 @@ public sealed class Igi2LaserDesignatorTask : Igi2Task
     [ScriptParam(ScriptParamType.Real32, "Range")]
     public float Range { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "1st person fire anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st person fire anim")]
     public string FirstPersonFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "1st person fire hold anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st person fire hold anim")]
     public string FirstPersonFireHoldAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "1st person fire release anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st person fire release anim")]
     public string FirstPersonFireReleaseAnim { get; set; } = string.Empty;
 
     /// <summary>
@@ -28,9 +28,9 @@ public sealed class Igi2LaserDesignatorTask : Igi2Task
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Range", ScriptParamType.Real32),
-        new("1st person fire anim", ScriptParamType.String),
-        new("1st person fire hold anim", ScriptParamType.String),
-        new("1st person fire release anim", ScriptParamType.String)
+        new("1st person fire anim", ScriptParamType.VarString),
+        new("1st person fire hold anim", ScriptParamType.VarString),
+        new("1st person fire release anim", ScriptParamType.VarString)
     ];
 
     protected override System.Collections.Generic.IReadOnlyList<TaskParameter> ScriptParameters

@@ -33,44 +33,44 @@ public sealed class Igi2MedipackTask : Igi2Task, IIgi2FireTypeAmmo
     [ScriptParam(ScriptParamType.Int32, "Rounds Per minute")]
     public int RoundsPerMinute { get; set; }
 
-    /// <summary>Script parameter <c>AmmoType</c> (<see cref="ScriptParamType.QTaskIndex"/>).</summary>
-    [ScriptParam(ScriptParamType.QTaskIndex, "AmmoType")]
+    /// <summary>Script parameter <c>AmmoType</c> (<see cref="ScriptParamType.Int32"/>).</summary>
+    [ScriptParam(ScriptParamType.Int32, "AmmoType")]
     public int AmmoType { get; set; }
 
-    /// <summary>Script parameter <c>1st Fire Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    /// <summary>Script parameter <c>1st Fire Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim")]
     public string FirstFireAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>1st Fire Hold Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "1st Fire Hold Anim")]
+    /// <summary>Script parameter <c>1st Fire Hold Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Hold Anim")]
     public string FirstFireHoldAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>1st Fire Release Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "1st Fire Release Anim")]
+    /// <summary>Script parameter <c>1st Fire Release Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Release Anim")]
     public string FirstFireReleaseAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>3rd Fire Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    /// <summary>Script parameter <c>3rd Fire Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Anim")]
     public string ThirdFireAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>3rd Fire Hold Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "3rd Fire Hold Anim")]
+    /// <summary>Script parameter <c>3rd Fire Hold Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Hold Anim")]
     public string ThirdFireHoldAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>3rd Fire Release Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "3rd Fire Release Anim")]
+    /// <summary>Script parameter <c>3rd Fire Release Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Release Anim")]
     public string ThirdFireReleaseAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Fire Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Fire Sound")]
+    /// <summary>Script parameter <c>Fire Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound")]
     public string FireSound { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Hold Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Hold Sound")]
+    /// <summary>Script parameter <c>Hold Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Hold Sound")]
     public string HoldSound { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Release Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Release Sound")]
+    /// <summary>Script parameter <c>Release Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Release Sound")]
     public string ReleaseSound { get; set; } = string.Empty;
 
     /// <inheritdoc/>
@@ -282,15 +282,15 @@ public sealed class Igi2MedipackTask : Igi2Task, IIgi2FireTypeAmmo
     [
         new("Factor of human max damage to add for each round", ScriptParamType.Real32),
         new("Rounds Per minute", ScriptParamType.Int32),
-        new("AmmoType", ScriptParamType.QTaskIndex),
-        new("1st Fire Anim", ScriptParamType.String),
-        new("1st Fire Hold Anim", ScriptParamType.String),
-        new("1st Fire Release Anim", ScriptParamType.String),
-        new("3rd Fire Anim", ScriptParamType.String),
-        new("3rd Fire Hold Anim", ScriptParamType.String),
-        new("3rd Fire Release Anim", ScriptParamType.String),
-        new("Fire Sound", ScriptParamType.String),
-        new("Hold Sound", ScriptParamType.String),
-        new("Release Sound", ScriptParamType.String)
+        new("AmmoType", ScriptParamType.Int32),
+        new("1st Fire Anim", ScriptParamType.VarString),
+        new("1st Fire Hold Anim", ScriptParamType.VarString),
+        new("1st Fire Release Anim", ScriptParamType.VarString),
+        new("3rd Fire Anim", ScriptParamType.VarString),
+        new("3rd Fire Hold Anim", ScriptParamType.VarString),
+        new("3rd Fire Release Anim", ScriptParamType.VarString),
+        new("Fire Sound", ScriptParamType.VarString),
+        new("Hold Sound", ScriptParamType.VarString),
+        new("Release Sound", ScriptParamType.VarString)
     ];
 }

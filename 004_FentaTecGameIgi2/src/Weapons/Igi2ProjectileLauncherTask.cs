@@ -28,8 +28,8 @@ public sealed class Igi2ProjectileLauncherTask : Igi2Task, IIgi2FireTypeAmmo
     [ScriptParam(ScriptParamType.Bool8, "Create On Release")]
     public bool CreateOnRelease { get; set; }
 
-    /// <summary>Script parameter <c>Ammo Type</c> (<see cref="ScriptParamType.QTaskIndex"/>).</summary>
-    [ScriptParam(ScriptParamType.QTaskIndex, "Ammo Type")]
+    /// <summary>Script parameter <c>Ammo Type</c> (<see cref="ScriptParamType.Int32"/>).</summary>
+    [ScriptParam(ScriptParamType.Int32, "Ammo Type")]
     public int AmmoType { get; set; }
 
     /// <summary>Script parameter <c>Rounds Per Minute</c> (<see cref="ScriptParamType.Int32"/>).</summary>
@@ -52,36 +52,36 @@ public sealed class Igi2ProjectileLauncherTask : Igi2Task, IIgi2FireTypeAmmo
     [ScriptParam(ScriptParamType.Real32, "Explode Time (seconds)")]
     public float ExplodeTimeSeconds { get; set; }
 
-    /// <summary>Script parameter <c>1st Fire Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    /// <summary>Script parameter <c>1st Fire Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim")]
     public string FirstFireAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>1st Fire Last Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "1st Fire Last Anim")]
+    /// <summary>Script parameter <c>1st Fire Last Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Last Anim")]
     public string FirstFireLastAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>3rd Fire Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    /// <summary>Script parameter <c>3rd Fire Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Anim")]
     public string ThirdFireAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>3rd Fire Last Anim</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "3rd Fire Last Anim")]
+    /// <summary>Script parameter <c>3rd Fire Last Anim</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Last Anim")]
     public string ThirdFireLastAnim { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Fire Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Fire Sound")]
+    /// <summary>Script parameter <c>Fire Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound")]
     public string FireSound { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Fire Hold Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Fire Hold Sound")]
+    /// <summary>Script parameter <c>Fire Hold Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Fire Hold Sound")]
     public string FireHoldSound { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Fire Release Sound</c> (<see cref="ScriptParamType.String"/>).</summary>
-    [ScriptParam(ScriptParamType.String, "Fire Release Sound")]
+    /// <summary>Script parameter <c>Fire Release Sound</c> (<see cref="ScriptParamType.VarString"/>).</summary>
+    [ScriptParam(ScriptParamType.VarString, "Fire Release Sound")]
     public string FireReleaseSound { get; set; } = string.Empty;
 
-    /// <summary>Script parameter <c>Projectile QTaskType</c> (<see cref="ScriptParamType.QTaskIndex"/>).</summary>
-    [ScriptParam(ScriptParamType.QTaskIndex, "Projectile QTaskType")]
+    /// <summary>Script parameter <c>Projectile QTaskType</c> (<see cref="ScriptParamType.Int32"/>).</summary>
+    [ScriptParam(ScriptParamType.Int32, "Projectile QTaskType")]
     public int ProjectileQTaskType { get; set; }
 
     /// <inheritdoc/>
@@ -324,19 +324,19 @@ public sealed class Igi2ProjectileLauncherTask : Igi2Task, IIgi2FireTypeAmmo
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
         new("Create On Release", ScriptParamType.Bool8),
-        new("Ammo Type", ScriptParamType.QTaskIndex),
+        new("Ammo Type", ScriptParamType.Int32),
         new("Rounds Per Minute", ScriptParamType.Int32),
         new("Speed (m/s)", ScriptParamType.Real32),
         new("Effective Range (meters)", ScriptParamType.Real32),
         new("Max Hold Time (seconds)", ScriptParamType.Real32),
         new("Explode Time (seconds)", ScriptParamType.Real32),
-        new("1st Fire Anim", ScriptParamType.String),
-        new("1st Fire Last Anim", ScriptParamType.String),
-        new("3rd Fire Anim", ScriptParamType.String),
-        new("3rd Fire Last Anim", ScriptParamType.String),
-        new("Fire Sound", ScriptParamType.String),
-        new("Fire Hold Sound", ScriptParamType.String),
-        new("Fire Release Sound", ScriptParamType.String),
-        new("Projectile QTaskType", ScriptParamType.QTaskIndex)
+        new("1st Fire Anim", ScriptParamType.VarString),
+        new("1st Fire Last Anim", ScriptParamType.VarString),
+        new("3rd Fire Anim", ScriptParamType.VarString),
+        new("3rd Fire Last Anim", ScriptParamType.VarString),
+        new("Fire Sound", ScriptParamType.VarString),
+        new("Fire Hold Sound", ScriptParamType.VarString),
+        new("Fire Release Sound", ScriptParamType.VarString),
+        new("Projectile QTaskType", ScriptParamType.Int32)
     ];
 }

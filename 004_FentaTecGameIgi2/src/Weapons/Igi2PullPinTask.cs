@@ -10,10 +10,10 @@ public sealed class Igi2PullPinTask : Igi2Task
 {
     public const string TypeName = "PullPin";
 
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim")]
     public string FirstFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Anim")]
     public string ThirdFireAnim { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Explode Time (seconds)")]
@@ -24,8 +24,8 @@ public sealed class Igi2PullPinTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("1st Fire Anim", ScriptParamType.String),
-        new("3rd Fire Anim", ScriptParamType.String),
+        new("1st Fire Anim", ScriptParamType.VarString),
+        new("3rd Fire Anim", ScriptParamType.VarString),
         new("Explode Time (seconds)", ScriptParamType.Real32)
     ];
 

@@ -33,10 +33,10 @@ public sealed class Igi2RemoteMineTask : Igi2Task, IIgi2FireTypeAmmo
         return Igi2FireTypeAmmo.OneRound(tables.Ammo(AmmoType));
     }
 
-    [ScriptParam(ScriptParamType.Attribute32, "AmmoType")]
+    [ScriptParam(ScriptParamType.Int32, "AmmoType")]
     public int AmmoType { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Rounds Per Minute")]
+    [ScriptParam(ScriptParamType.Int32, "Rounds Per Minute")]
     public int RoundsPerMinute { get; set; }
 
     [ScriptParam(ScriptParamType.Real32, "Effective Range (meters)")]
@@ -54,13 +54,13 @@ public sealed class Igi2RemoteMineTask : Igi2Task, IIgi2FireTypeAmmo
     [ScriptParam(ScriptParamType.Real32, "Explosion radius (meters)")]
     public float ExplosionRadiusMeters { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "1st Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Fire Anim")]
     public string FirstFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "3rd Fire Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Fire Anim")]
     public string ThirdFireAnim { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, "Fire Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Fire Sound")]
     public string FireSound { get; set; } = string.Empty;
 
     /// <summary>
@@ -69,16 +69,16 @@ public sealed class Igi2RemoteMineTask : Igi2Task, IIgi2FireTypeAmmo
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("AmmoType", ScriptParamType.Attribute32),
-        new("Rounds Per Minute", ScriptParamType.Int),
+        new("AmmoType", ScriptParamType.Int32),
+        new("Rounds Per Minute", ScriptParamType.Int32),
         new("Effective Range (meters)", ScriptParamType.Real32),
         new("Time before arming (seconds)", ScriptParamType.Real32),
         new("Countdown time (seconds)", ScriptParamType.Real32),
         new("Activate radius (meters)", ScriptParamType.Real32),
         new("Explosion radius (meters)", ScriptParamType.Real32),
-        new("1st Fire Anim", ScriptParamType.String),
-        new("3rd Fire Anim", ScriptParamType.String),
-        new("Fire Sound", ScriptParamType.String),
+        new("1st Fire Anim", ScriptParamType.VarString),
+        new("3rd Fire Anim", ScriptParamType.VarString),
+        new("Fire Sound", ScriptParamType.VarString),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

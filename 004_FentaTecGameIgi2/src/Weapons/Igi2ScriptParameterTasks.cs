@@ -23,7 +23,7 @@ public sealed class Igi2TagItemInt32Task : Igi2Task
     /// <summary>
     /// Gets or sets the tag name.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Name")]
+    [ScriptParam(ScriptParamType.VarString, "Name")]
     public string TagName { get; set; } = string.Empty;
 
     /// <summary>
@@ -90,7 +90,7 @@ public sealed class Igi2TagItemInt32Task : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Name", ScriptParamType.String),
+        new TaskParameter("Name", ScriptParamType.VarString),
         new TaskParameter("Value", ScriptParamType.Int32),
     };
 }
@@ -114,7 +114,7 @@ public sealed class Igi2TagItemReal32Task : Igi2Task
     /// <summary>
     /// Gets or sets the tag name.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Name")]
+    [ScriptParam(ScriptParamType.VarString, "Name")]
     public string TagName { get; set; } = string.Empty;
 
     /// <summary>
@@ -175,7 +175,7 @@ public sealed class Igi2TagItemReal32Task : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Name", ScriptParamType.String),
+        new TaskParameter("Name", ScriptParamType.VarString),
         new TaskParameter("Value", ScriptParamType.Real32),
     };
 }
@@ -199,7 +199,7 @@ public sealed class Igi2TagItemString16Task : Igi2Task
     /// <summary>
     /// Gets or sets the tag name.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Name")]
+    [ScriptParam(ScriptParamType.VarString, "Name")]
     public string TagName { get; set; } = string.Empty;
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -256,7 +256,7 @@ public sealed class Igi2TagItemString16Task : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Name", ScriptParamType.String),
+        new TaskParameter("Name", ScriptParamType.VarString),
         new TaskParameter("Value", ScriptParamType.String16),
     };
 }
@@ -280,7 +280,7 @@ public sealed class Igi2TagItemBool8Task : Igi2Task
     /// <summary>
     /// Gets or sets the tag name.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Name")]
+    [ScriptParam(ScriptParamType.VarString, "Name")]
     public string TagName { get; set; } = string.Empty;
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -336,7 +336,7 @@ public sealed class Igi2TagItemBool8Task : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Name", ScriptParamType.String),
+        new TaskParameter("Name", ScriptParamType.VarString),
         new TaskParameter("Value", ScriptParamType.Bool8),
     };
 }

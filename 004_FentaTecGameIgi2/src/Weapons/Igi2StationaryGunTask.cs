@@ -56,28 +56,28 @@ namespace FentaTec.Game.Igi2.Weapons
         private int _team = -1;
         private IReadOnlyList<Igi2RigidObject> _solids = Array.Empty<Igi2RigidObject>();
 
-        [ScriptParam(ScriptParamType.Vector3d, "Position")]
+        [ScriptParam(ScriptParamType.Real64x3, "Position")]
         public Vector3d Position { get; set; }
 
-        [ScriptParam(ScriptParamType.Euler3f, "Orientation")]
+        [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
         public Vector3f Orientation { get; set; }
 
-        [ScriptParam(ScriptParamType.String, "Holder model")]
+        [ScriptParam(ScriptParamType.VarString, "Holder model")]
         public string HolderModel { get; set; } = string.Empty;
 
-        [ScriptParam(ScriptParamType.String, "Weapon ID")]
+        [ScriptParam(ScriptParamType.VarString, "Weapon ID")]
         public string WeaponId { get; set; } = "WEAPON_ID_M2HB";
 
-        [ScriptParam(ScriptParamType.Float, "Max up angle")]
+        [ScriptParam(ScriptParamType.Real32, "Max up angle")]
         public float MaxUpAngle { get; set; } = 25f;
 
-        [ScriptParam(ScriptParamType.Float, "Max down angle")]
+        [ScriptParam(ScriptParamType.Real32, "Max down angle")]
         public float MaxDownAngle { get; set; } = -25f;
 
-        [ScriptParam(ScriptParamType.Float, "Max sideways angle")]
+        [ScriptParam(ScriptParamType.Real32, "Max sideways angle")]
         public float MaxSidewaysAngle { get; set; } = 90f;
 
-        [ScriptParam(ScriptParamType.Integer, "Ammo")]
+        [ScriptParam(ScriptParamType.Int32, "Ammo")]
         public int Ammo { get; set; } = -1;
 
         /// <summary>The randomness source.</summary>
@@ -771,14 +771,14 @@ namespace FentaTec.Game.Igi2.Weapons
 
         private static readonly TaskParameter[] GeneratedScriptParameters =
         {
-            new("Position", ScriptParamType.Vector3d),
-            new("Orientation", ScriptParamType.Euler3f),
-            new("Holder model", ScriptParamType.String),
-            new("Weapon ID", ScriptParamType.String),
-            new("Max up angle", ScriptParamType.Float),
-            new("Max down angle", ScriptParamType.Float),
-            new("Max sideways angle", ScriptParamType.Float),
-            new("Ammo", ScriptParamType.Integer),
+            new("Position", ScriptParamType.Real64x3),
+            new("Orientation", ScriptParamType.Real32x3),
+            new("Holder model", ScriptParamType.VarString),
+            new("Weapon ID", ScriptParamType.VarString),
+            new("Max up angle", ScriptParamType.Real32),
+            new("Max down angle", ScriptParamType.Real32),
+            new("Max sideways angle", ScriptParamType.Real32),
+            new("Ammo", ScriptParamType.Int32),
         };
 
         /// <inheritdoc />

@@ -101,21 +101,21 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
     /// </summary>
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
 
-    [ScriptParam(ScriptParamType.ByteArray, "Weapon ID")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon ID")]
     public string WeaponId { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Weapon Name")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon Name")]
     public string WeaponName { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Weapon Animation Name")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon Animation Name")]
     public string WeaponAnimationName { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.String, "Weapon Sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Weapon Sprite")]
     public string WeaponSprite { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Enum, "Weapon Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Weapon Type")]
     public int WeaponType { get; set; }
-    [ScriptParam(ScriptParamType.Enum, "Weapon Category")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Weapon Category")]
     public int WeaponCategory { get; set; }
-    [ScriptParam(ScriptParamType.Enum, "Sight Display Type")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Sight Display Type")]
     public int SightDisplayType { get; set; }
-    [ScriptParam(ScriptParamType.ByteArray, "Fixed Model (Used by GunPickup)")]
+    [ScriptParam(ScriptParamType.VarString, "Fixed Model (Used by GunPickup)")]
     public string FixedModel { get; set; } = string.Empty;
     [ScriptParam(ScriptParamType.Int32, "Available FireModes")]
     public int AvailableFireModes { get; set; }
@@ -125,77 +125,77 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
     public int FiremodeRoundsInSuccession1 { get; set; }
     [ScriptParam(ScriptParamType.Int32, "Firemode Rounds In Succession2")]
     public int FiremodeRoundsInSuccession2 { get; set; }
-    [ScriptParam(ScriptParamType.ByteArray, "Firemode Name")]
+    [ScriptParam(ScriptParamType.VarString, "Firemode Name")]
     public string FiremodeName { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "Firemode Name1")]
+    [ScriptParam(ScriptParamType.VarString, "Firemode Name1")]
     public string FiremodeName1 { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "Firemode Name2")]
+    [ScriptParam(ScriptParamType.VarString, "Firemode Name2")]
     public string FiremodeName2 { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Real, "Firemode Firesound Stop Time")]
+    [ScriptParam(ScriptParamType.Real32, "Firemode Firesound Stop Time")]
     public float FiremodeFiresoundStopTime { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Firemode Firesound Stop Time1")]
+    [ScriptParam(ScriptParamType.Real32, "Firemode Firesound Stop Time1")]
     public float FiremodeFiresoundStopTime1 { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Firemode Firesound Stop Time2")]
+    [ScriptParam(ScriptParamType.Real32, "Firemode Firesound Stop Time2")]
     public float FiremodeFiresoundStopTime2 { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Standing Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Standing Precision (Degrees)")]
     public float StandingPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Running Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Running Precision (Degrees)")]
     public float RunningPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Walking Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Walking Precision (Degrees)")]
     public float WalkingPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Crouching Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Crouching Precision (Degrees)")]
     public float CrouchingPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Crouch Walking Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Crouch Walking Precision (Degrees)")]
     public float CrouchWalkingPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Lying Flat Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Lying Flat Precision (Degrees)")]
     public float LyingFlatPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Color, "Crawling Precision (Degrees)")]
+    [ScriptParam(ScriptParamType.Real32, "Crawling Precision (Degrees)")]
     public float CrawlingPrecisionDegrees { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Jumping Precision Modifier")]
+    [ScriptParam(ScriptParamType.Real32, "Jumping Precision Modifier")]
     public float JumpingPrecisionModifier { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Turning Precision Modifier")]
+    [ScriptParam(ScriptParamType.Real32, "Turning Precision Modifier")]
     public float TurningPrecisionModifier { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Movement Speed Modifier")]
+    [ScriptParam(ScriptParamType.Real32, "Movement Speed Modifier")]
     public float MovementSpeedModifier { get; set; }
-    [ScriptParam(ScriptParamType.Real, "(De)Activate Time")]
+    [ScriptParam(ScriptParamType.Real32, "(De)Activate Time")]
     public float DeActivateTime { get; set; }
-    [ScriptParam(ScriptParamType.ByteArray, "1st Person Stand Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Person Stand Anim")]
     public string FirstPersonStandAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "1st Person Move Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Person Move Anim")]
     public string FirstPersonMoveAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "1st Person Activate Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Person Activate Anim")]
     public string FirstPersonActivateAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "1st Person DeActivate Anim")]
+    [ScriptParam(ScriptParamType.VarString, "1st Person DeActivate Anim")]
     public string FirstPersonDeActivateAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Stand Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Stand Anim")]
     public string ThirdPersonStandAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Walk Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Walk Anim")]
     public string ThirdPersonWalkAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Run Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Run Anim")]
     public string ThirdPersonRunAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Crouch Stand Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Crouch Stand Anim")]
     public string ThirdPersonCrouchStandAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Crouch Walk Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Crouch Walk Anim")]
     public string ThirdPersonCrouchWalkAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person Activate Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person Activate Anim")]
     public string ThirdPersonActivateAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "3rd Person DeActivate Anim")]
+    [ScriptParam(ScriptParamType.VarString, "3rd Person DeActivate Anim")]
     public string ThirdPersonDeActivateAnim { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "Activate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Activate Sound")]
     public string ActivateSound { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.ByteArray, "DeActivate Sound")]
+    [ScriptParam(ScriptParamType.VarString, "DeActivate Sound")]
     public string DeActivateSound { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Texture, "TracerTexture")]
+    [ScriptParam(ScriptParamType.String256, "TracerTexture")]
     public string TracerTexture { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Real, "TracerVelocity(m/s)")]
+    [ScriptParam(ScriptParamType.Real32, "TracerVelocity(m/s)")]
     public float TracerVelocityMps { get; set; }
-    [ScriptParam(ScriptParamType.Enum, "Primary Fire TaskType")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Primary Fire TaskType")]
     public int PrimaryFireTaskType { get; set; }
     [ScriptParam(ScriptParamType.Bool8, "Primary Force Reload")]
     public bool PrimaryForceReload { get; set; }
     [ScriptParam(ScriptParamType.Bool8, "Primary Reload rounds individiually")]
     public bool PrimaryReloadRoundsIndividually { get; set; }
-    [ScriptParam(ScriptParamType.Enum, "Secondary Fire TaskType")]
+    [ScriptParam(ScriptParamType.EnumInt32, "Secondary Fire TaskType")]
     public int SecondaryFireTaskType { get; set; }
     [ScriptParam(ScriptParamType.Bool8, "Secondary Force Reload")]
     public bool SecondaryForceReload { get; set; }
@@ -203,7 +203,7 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
     public bool SecondaryReloadRoundsIndividually { get; set; }
     [ScriptParam(ScriptParamType.Bool8, "Selectable When Empty")]
     public bool SelectableWhenEmpty { get; set; }
-    [ScriptParam(ScriptParamType.String, "Pickup sprite")]
+    [ScriptParam(ScriptParamType.VarString, "Pickup sprite")]
     public string PickupSprite { get; set; } = string.Empty;
     [ScriptParam(ScriptParamType.Bool8, "Laser Dot")]
     public bool LaserDot { get; set; }
@@ -219,7 +219,7 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
     public int NetshopCategory { get; set; }
     [ScriptParam(ScriptParamType.Int32, "Netshop slot position")]
     public int NetshopSlotPosition { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Smoke Particle Size")]
+    [ScriptParam(ScriptParamType.Real32, "Smoke Particle Size")]
     public float SmokeParticleSize { get; set; }
     [ScriptParam(ScriptParamType.Bool8, "Can weapon be dropped in 1P game")]
     public bool CanWeaponBeDroppedInSinglePlayerGame { get; set; }
@@ -474,58 +474,58 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new TaskParameter("Weapon ID", ScriptParamType.ByteArray),
-        new TaskParameter("Weapon Name", ScriptParamType.String),
-        new TaskParameter("Weapon Animation Name", ScriptParamType.String),
-        new TaskParameter("Weapon Sprite", ScriptParamType.String),
-        new TaskParameter("Weapon Type", ScriptParamType.Enum),
-        new TaskParameter("Weapon Category", ScriptParamType.Enum),
-        new TaskParameter("Sight Display Type", ScriptParamType.Enum),
-        new TaskParameter("Fixed Model (Used by GunPickup)", ScriptParamType.ByteArray),
+        new TaskParameter("Weapon ID", ScriptParamType.VarString),
+        new TaskParameter("Weapon Name", ScriptParamType.VarString),
+        new TaskParameter("Weapon Animation Name", ScriptParamType.VarString),
+        new TaskParameter("Weapon Sprite", ScriptParamType.VarString),
+        new TaskParameter("Weapon Type", ScriptParamType.EnumInt32),
+        new TaskParameter("Weapon Category", ScriptParamType.EnumInt32),
+        new TaskParameter("Sight Display Type", ScriptParamType.EnumInt32),
+        new TaskParameter("Fixed Model (Used by GunPickup)", ScriptParamType.VarString),
         new TaskParameter("Available FireModes", ScriptParamType.Int32),
         new TaskParameter("Firemode Rounds In Succession", ScriptParamType.Int32),
         new TaskParameter("Firemode Rounds In Succession1", ScriptParamType.Int32),
         new TaskParameter("Firemode Rounds In Succession2", ScriptParamType.Int32),
-        new TaskParameter("Firemode Name", ScriptParamType.ByteArray),
-        new TaskParameter("Firemode Name1", ScriptParamType.ByteArray),
-        new TaskParameter("Firemode Name2", ScriptParamType.ByteArray),
-        new TaskParameter("Firemode Firesound Stop Time", ScriptParamType.Real),
-        new TaskParameter("Firemode Firesound Stop Time1", ScriptParamType.Real),
-        new TaskParameter("Firemode Firesound Stop Time2", ScriptParamType.Real),
-        new TaskParameter("Standing Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Running Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Walking Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Crouching Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Crouch Walking Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Lying Flat Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Crawling Precision (Degrees)", ScriptParamType.Color),
-        new TaskParameter("Jumping Precision Modifier", ScriptParamType.Real),
-        new TaskParameter("Turning Precision Modifier", ScriptParamType.Real),
-        new TaskParameter("Movement Speed Modifier", ScriptParamType.Real),
-        new TaskParameter("(De)Activate Time", ScriptParamType.Real),
-        new TaskParameter("1st Person Stand Anim", ScriptParamType.ByteArray),
-        new TaskParameter("1st Person Move Anim", ScriptParamType.ByteArray),
-        new TaskParameter("1st Person Activate Anim", ScriptParamType.ByteArray),
-        new TaskParameter("1st Person DeActivate Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Stand Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Walk Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Run Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Crouch Stand Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Crouch Walk Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person Activate Anim", ScriptParamType.ByteArray),
-        new TaskParameter("3rd Person DeActivate Anim", ScriptParamType.ByteArray),
-        new TaskParameter("Activate Sound", ScriptParamType.ByteArray),
-        new TaskParameter("DeActivate Sound", ScriptParamType.ByteArray),
-        new TaskParameter("TracerTexture", ScriptParamType.Texture),
-        new TaskParameter("TracerVelocity(m/s)", ScriptParamType.Real),
-        new TaskParameter("Primary Fire TaskType", ScriptParamType.Enum),
+        new TaskParameter("Firemode Name", ScriptParamType.VarString),
+        new TaskParameter("Firemode Name1", ScriptParamType.VarString),
+        new TaskParameter("Firemode Name2", ScriptParamType.VarString),
+        new TaskParameter("Firemode Firesound Stop Time", ScriptParamType.Real32),
+        new TaskParameter("Firemode Firesound Stop Time1", ScriptParamType.Real32),
+        new TaskParameter("Firemode Firesound Stop Time2", ScriptParamType.Real32),
+        new TaskParameter("Standing Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Running Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Walking Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Crouching Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Crouch Walking Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Lying Flat Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Crawling Precision (Degrees)", ScriptParamType.Real32),
+        new TaskParameter("Jumping Precision Modifier", ScriptParamType.Real32),
+        new TaskParameter("Turning Precision Modifier", ScriptParamType.Real32),
+        new TaskParameter("Movement Speed Modifier", ScriptParamType.Real32),
+        new TaskParameter("(De)Activate Time", ScriptParamType.Real32),
+        new TaskParameter("1st Person Stand Anim", ScriptParamType.VarString),
+        new TaskParameter("1st Person Move Anim", ScriptParamType.VarString),
+        new TaskParameter("1st Person Activate Anim", ScriptParamType.VarString),
+        new TaskParameter("1st Person DeActivate Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Stand Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Walk Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Run Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Crouch Stand Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Crouch Walk Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person Activate Anim", ScriptParamType.VarString),
+        new TaskParameter("3rd Person DeActivate Anim", ScriptParamType.VarString),
+        new TaskParameter("Activate Sound", ScriptParamType.VarString),
+        new TaskParameter("DeActivate Sound", ScriptParamType.VarString),
+        new TaskParameter("TracerTexture", ScriptParamType.String256),
+        new TaskParameter("TracerVelocity(m/s)", ScriptParamType.Real32),
+        new TaskParameter("Primary Fire TaskType", ScriptParamType.EnumInt32),
         new TaskParameter("Primary Force Reload", ScriptParamType.Bool8),
         new TaskParameter("Primary Reload rounds individiually", ScriptParamType.Bool8),
-        new TaskParameter("Secondary Fire TaskType", ScriptParamType.Enum),
+        new TaskParameter("Secondary Fire TaskType", ScriptParamType.EnumInt32),
         new TaskParameter("Secondary Force Reload", ScriptParamType.Bool8),
         new TaskParameter("Secondary Reload rounds individiually", ScriptParamType.Bool8),
         new TaskParameter("Selectable When Empty", ScriptParamType.Bool8),
-        new TaskParameter("Pickup sprite", ScriptParamType.String),
+        new TaskParameter("Pickup sprite", ScriptParamType.VarString),
         new TaskParameter("Laser Dot", ScriptParamType.Bool8),
         new TaskParameter("Laser Dot Always On", ScriptParamType.Bool8),
         new TaskParameter("Netshop price", ScriptParamType.Int32),
@@ -533,7 +533,7 @@ public sealed class Igi2WeaponTypeTask : Igi2Task
         new TaskParameter("Good Guys can buy", ScriptParamType.Bool8),
         new TaskParameter("Netshop category", ScriptParamType.Int32),
         new TaskParameter("Netshop slot position", ScriptParamType.Int32),
-        new TaskParameter("Smoke Particle Size", ScriptParamType.Real),
+        new TaskParameter("Smoke Particle Size", ScriptParamType.Real32),
         new TaskParameter("Can weapon be dropped in 1P game", ScriptParamType.Bool8),
     };
 }

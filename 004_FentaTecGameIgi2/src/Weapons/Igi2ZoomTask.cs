@@ -32,22 +32,22 @@ public sealed class Igi2ZoomTask : Igi2Task
         return tangent.F;
     }
 
-    [ScriptParam(ScriptParamType.Real32Alt, "Minimum FOV")]
+    [ScriptParam(ScriptParamType.Real32, "Minimum FOV")]
     public float MinimumFOV { get; set; }
 
-    [ScriptParam(ScriptParamType.Real32Alt, "Maximum FOV")]
+    [ScriptParam(ScriptParamType.Real32, "Maximum FOV")]
     public float MaximumFOV { get; set; }
 
     [ScriptParam(ScriptParamType.Real32, "Zoom Step Factor")]
     public float ZoomStepFactor { get; set; }
 
-    [ScriptParam(ScriptParamType.QTaskType, "Overlay QTaskType")]
+    [ScriptParam(ScriptParamType.Int32, "Overlay QTaskType")]
     public int OverlayQTaskType { get; set; }
 
     [ScriptParam(ScriptParamType.Bool8, "Loop Sound")]
     public bool LoopSound { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Sound")]
+    [ScriptParam(ScriptParamType.VarString, "Sound")]
     public string Sound { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Stand Breath Offset (degrees)")]
@@ -65,12 +65,12 @@ public sealed class Igi2ZoomTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Minimum FOV", ScriptParamType.Real32Alt),
-        new("Maximum FOV", ScriptParamType.Real32Alt),
+        new("Minimum FOV", ScriptParamType.Real32),
+        new("Maximum FOV", ScriptParamType.Real32),
         new("Zoom Step Factor", ScriptParamType.Real32),
-        new("Overlay QTaskType", ScriptParamType.QTaskType),
+        new("Overlay QTaskType", ScriptParamType.Int32),
         new("Loop Sound", ScriptParamType.Bool8),
-        new("Sound", ScriptParamType.String),
+        new("Sound", ScriptParamType.VarString),
         new("Stand Breath Offset (degrees)", ScriptParamType.Real32),
         new("Crouch Breath Offset (degrees)", ScriptParamType.Real32),
         new("Flat Breath Offset (degrees)", ScriptParamType.Real32)

@@ -17,13 +17,13 @@ public sealed class DiscardTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Position", ScriptParamType.Point3d),
+        new("Position", ScriptParamType.Real64x3),
         new("Width", ScriptParamType.Real32),
         new("Height", ScriptParamType.Real32),
     ];
 
     /// <summary>The window centre: X, Y, Z.</summary>
-    [ScriptParam(ScriptParamType.Point3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>Half-width of the window; scaled by 2048 around the centre X.</summary>

@@ -19,52 +19,52 @@ public sealed class ForestTask : Igi2Task
     /// Each ScriptParam label must match its entry in GeneratedScriptParameters and its case in the
     /// get and set switches character for character. Renaming one side alone breaks lookup by name.
     /// </summary>
-    [ScriptParam(ScriptParamType.Vec3, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     /// <summary>The model name the foliage is generated from.</summary>
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Real, "Area size")]
+    [ScriptParam(ScriptParamType.Real32, "Area size")]
     public float AreaSize { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Randomize area")]
+    [ScriptParam(ScriptParamType.Bool8, "Randomize area")]
     public bool RandomizeArea { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Update")]
+    [ScriptParam(ScriptParamType.Bool8, "Update")]
     public bool Update { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Calculate light")]
+    [ScriptParam(ScriptParamType.Bool8, "Calculate light")]
     public bool CalculateLight { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Density of trees [1/m^2]")]
+    [ScriptParam(ScriptParamType.Real32, "Density of trees [1/m^2]")]
     public float Density { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Random rotation range")]
+    [ScriptParam(ScriptParamType.Real32, "Random rotation range")]
     public float RandomRotationRange { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Random X-scale range")]
+    [ScriptParam(ScriptParamType.Real32, "Random X-scale range")]
     public float RandomScaleRangeX { get; set; }
     /// <summary>
     /// The trailing space is part of the key. The attribute, the parameter table and both switches
     /// all use it, and script lookups compare exact strings.
     /// </summary>
-    [ScriptParam(ScriptParamType.Real, "Random Y-scale range ")]
+    [ScriptParam(ScriptParamType.Real32, "Random Y-scale range ")]
     public float RandomScaleRangeY { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Random Z-scale range")]
+    [ScriptParam(ScriptParamType.Real32, "Random Z-scale range")]
     public float RandomScaleRangeZ { get; set; }
     /// <summary>
     /// Flag and Bool parameters both map to bool. Only the declared script type tells them apart.
     /// </summary>
-    [ScriptParam(ScriptParamType.Flag, "Isotropic scaling")]
+    [ScriptParam(ScriptParamType.Bool8, "Isotropic scaling")]
     public bool IsotropicScaling { get; set; }
-    [ScriptParam(ScriptParamType.Int, "Number of trees")]
+    [ScriptParam(ScriptParamType.Int32, "Number of trees")]
     public int TreeCount { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Brush size (m)")]
+    [ScriptParam(ScriptParamType.Real32, "Brush size (m)")]
     public float BrushSize { get; set; }
-    [ScriptParam(ScriptParamType.Flag, "Brush draw/delete")]
+    [ScriptParam(ScriptParamType.Bool8, "Brush draw/delete")]
     public bool BrushDeletes { get; set; }
-    [ScriptParam(ScriptParamType.Real, "View cutoff (m) (limited by object lod settings)")]
+    [ScriptParam(ScriptParamType.Real32, "View cutoff (m) (limited by object lod settings)")]
     public float ViewCutoff { get; set; }
-    [ScriptParam(ScriptParamType.Flag, "Normalize objects to ground")]
+    [ScriptParam(ScriptParamType.Bool8, "Normalize objects to ground")]
     public bool NormalizeToGround { get; set; }
-    [ScriptParam(ScriptParamType.Int, "Number of LODs affected by the wind")]
+    [ScriptParam(ScriptParamType.Int32, "Number of LODs affected by the wind")]
     public int WindAffectedLods { get; set; }
 
     public ForestTask()
@@ -99,24 +99,24 @@ public sealed class ForestTask : Igi2Task
     /// so a reordered or missing entry shifts every later field.
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters = [
-    new TaskParameter("Position", ScriptParamType.Vec3),
-    new TaskParameter("Model", ScriptParamType.String),
-    new TaskParameter("Area size", ScriptParamType.Real),
-    new TaskParameter("Randomize area", ScriptParamType.Bool),
-    new TaskParameter("Update", ScriptParamType.Bool),
-    new TaskParameter("Calculate light", ScriptParamType.Bool),
-    new TaskParameter("Density of trees [1/m^2]", ScriptParamType.Real),
-    new TaskParameter("Random rotation range", ScriptParamType.Real),
-    new TaskParameter("Random X-scale range", ScriptParamType.Real),
-    new TaskParameter("Random Y-scale range ", ScriptParamType.Real),
-    new TaskParameter("Random Z-scale range", ScriptParamType.Real),
-    new TaskParameter("Isotropic scaling", ScriptParamType.Flag),
-    new TaskParameter("Number of trees", ScriptParamType.Int),
-    new TaskParameter("Brush size (m)", ScriptParamType.Real),
-    new TaskParameter("Brush draw/delete", ScriptParamType.Flag),
-    new TaskParameter("View cutoff (m) (limited by object lod settings)", ScriptParamType.Real),
-    new TaskParameter("Normalize objects to ground", ScriptParamType.Flag),
-    new TaskParameter("Number of LODs affected by the wind", ScriptParamType.Int),
+    new TaskParameter("Position", ScriptParamType.Real64x3),
+    new TaskParameter("Model", ScriptParamType.VarString),
+    new TaskParameter("Area size", ScriptParamType.Real32),
+    new TaskParameter("Randomize area", ScriptParamType.Bool8),
+    new TaskParameter("Update", ScriptParamType.Bool8),
+    new TaskParameter("Calculate light", ScriptParamType.Bool8),
+    new TaskParameter("Density of trees [1/m^2]", ScriptParamType.Real32),
+    new TaskParameter("Random rotation range", ScriptParamType.Real32),
+    new TaskParameter("Random X-scale range", ScriptParamType.Real32),
+    new TaskParameter("Random Y-scale range ", ScriptParamType.Real32),
+    new TaskParameter("Random Z-scale range", ScriptParamType.Real32),
+    new TaskParameter("Isotropic scaling", ScriptParamType.Bool8),
+    new TaskParameter("Number of trees", ScriptParamType.Int32),
+    new TaskParameter("Brush size (m)", ScriptParamType.Real32),
+    new TaskParameter("Brush draw/delete", ScriptParamType.Bool8),
+    new TaskParameter("View cutoff (m) (limited by object lod settings)", ScriptParamType.Real32),
+    new TaskParameter("Normalize objects to ground", ScriptParamType.Bool8),
+    new TaskParameter("Number of LODs affected by the wind", ScriptParamType.Int32),
     ];
     /// <inheritdoc />
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -22,26 +22,26 @@ public sealed class Igi2BirdFlockTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Position", ScriptParamType.Vector3D),
-        new TaskParameter("Radius (meter)", ScriptParamType.Real),
-        new TaskParameter("Cutoff Distance (meter)", ScriptParamType.Real),
-        new TaskParameter("Individuals (max 100)", ScriptParamType.Integer)
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Radius (meter)", ScriptParamType.Real32),
+        new TaskParameter("Cutoff Distance (meter)", ScriptParamType.Real32),
+        new TaskParameter("Individuals (max 100)", ScriptParamType.Int32)
     ];
 
     private Igi2Bird[] _birds = [];
 
     private bool _isSeen = true;
 
-    [ScriptParam(ScriptParamType.Real, "Radius (meter)")]
+    [ScriptParam(ScriptParamType.Real32, "Radius (meter)")]
     public float Radius { get; set; } = 100f;
 
-    [ScriptParam(ScriptParamType.Real, "Cutoff Distance (meter)")]
+    [ScriptParam(ScriptParamType.Real32, "Cutoff Distance (meter)")]
     public float CutoffDistance { get; set; } = 1000f;
 
-    [ScriptParam(ScriptParamType.Integer, "Individuals (max 100)")]
+    [ScriptParam(ScriptParamType.Int32, "Individuals (max 100)")]
     public int Individuals { get; set; } = 10;
 
-    [ScriptParam(ScriptParamType.Vector3D, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
     public IReadOnlyList<Igi2Bird> Birds => _birds;

@@ -20,25 +20,25 @@ public sealed class Igi2BuildingTask : Igi2Task, IIgi2PlacedTask
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Position", ScriptParamType.Vector3D),
-        new TaskParameter("Orientation", ScriptParamType.Matrix3F),
-        new TaskParameter("Model", ScriptParamType.String),
-        new TaskParameter("Inside ambient", ScriptParamType.Vector3F)
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Orientation", ScriptParamType.Real32x9),
+        new TaskParameter("Model", ScriptParamType.VarString),
+        new TaskParameter("Inside ambient", ScriptParamType.Real32x3)
     ];
 
     /// <summary>
     /// The model defaults to an empty string, never null, so readers need no null check.
     /// </summary>
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Vector3D, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Matrix3F, "Orientation")]
+    [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
     public Vector3f Orientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector3F, "Inside ambient")]
+    [ScriptParam(ScriptParamType.Real32x3, "Inside ambient")]
     public Vector3f InsideAmbient { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -18,28 +18,28 @@ public sealed class Igi2DirlightKeyframeTask : Igi2Task
     public const float FullTurn = MathF.PI * 2f;
 
     /// <summary>Gets or sets <see cref="Igi2DirlightKeyframeTask"/>'s beta.</summary>
-    [ScriptParam(ScriptParamType.RealAngle, "Beta")]
+    [ScriptParam(ScriptParamType.Angle, "Beta")]
     public float Beta { get; set; }
 
     /// <summary>Gets or sets <see cref="Igi2DirlightKeyframeTask"/>'s gamma.</summary>
-    [ScriptParam(ScriptParamType.RealAngle, "Gamma")]
+    [ScriptParam(ScriptParamType.Angle, "Gamma")]
     public float Gamma { get; set; }
 
     /// <summary>Gets or sets <see cref="Igi2DirlightKeyframeTask"/>'s front colour.</summary>
-    [ScriptParam(ScriptParamType.Vector3f, "Front Color")]
+    [ScriptParam(ScriptParamType.Real32x3, "Front Color")]
     public Vector3f FrontColour { get; set; } = new(1f, 1f, 1f);
 
     /// <summary>Gets or sets <see cref="Igi2DirlightKeyframeTask"/>'s back colour.</summary>
-    [ScriptParam(ScriptParamType.Vector3f, "Back Color")]
+    [ScriptParam(ScriptParamType.Real32x3, "Back Color")]
     public Vector3f BackColour { get; set; }
 
     /// <summary>The script parameters, in file order — angles, colours and the time.</summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Beta", ScriptParamType.RealAngle),
-        new("Gamma", ScriptParamType.RealAngle),
-        new("Front Color", ScriptParamType.Vector3f),
-        new("Back Color", ScriptParamType.Vector3f),
+        new("Beta", ScriptParamType.Angle),
+        new("Gamma", ScriptParamType.Angle),
+        new("Front Color", ScriptParamType.Real32x3),
+        new("Back Color", ScriptParamType.Real32x3),
         new("Time", ScriptParamType.Real32),
     ];
 

@@ -20,15 +20,15 @@ public sealed class Igi2DirlightTask : Igi2Task
     private float _maxTime = float.MinValue;
 
     /// <summary>Gets or sets whether <see cref="Igi2DirlightTask"/> affects terrain.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Affects terrain")]
+    [ScriptParam(ScriptParamType.Bool8, "Affects terrain")]
     public bool AffectsTerrain { get; set; } = true;
 
     /// <summary>Gets or sets whether <see cref="Igi2DirlightTask"/> affects objects.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Affects objects")]
+    [ScriptParam(ScriptParamType.Bool8, "Affects objects")]
     public bool AffectsObjects { get; set; } = true;
 
     /// <summary>Gets or sets whether <see cref="Igi2DirlightTask"/> casts hard shadows.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Hard shadows")]
+    [ScriptParam(ScriptParamType.Bool8, "Hard shadows")]
     public bool HardShadows { get; set; } = true;
 
     /// <summary>Gets or sets <see cref="Igi2DirlightTask"/>'s radiosity intensity.</summary>
@@ -40,7 +40,7 @@ public sealed class Igi2DirlightTask : Igi2Task
     public float ShadowIntensity { get; set; } = 0.25f;
 
     /// <summary>Gets or sets <see cref="Igi2DirlightTask"/>'s sun/moon texture.</summary>
-    [ScriptParam(ScriptParamType.String, "Sun/Moon Texture")]
+    [ScriptParam(ScriptParamType.VarString, "Sun/Moon Texture")]
     public string Texture { get; set; } = "sun.tex";
 
     /// <summary>Gets or sets <see cref="Igi2DirlightTask"/>'s sun/moon size.</summary>
@@ -48,7 +48,7 @@ public sealed class Igi2DirlightTask : Igi2Task
     public float Size { get; set; } = 32f;
 
     /// <summary>Gets or sets <see cref="Igi2DirlightTask"/>'s is coloured.</summary>
-    [ScriptParam(ScriptParamType.Bool, "Sun/Moon Colored")]
+    [ScriptParam(ScriptParamType.Bool8, "Sun/Moon Colored")]
     public bool IsColoured { get; set; }
 
     /// <summary>Gets the light's colour blended from its two keyframes.</summary>
@@ -65,14 +65,14 @@ public sealed class Igi2DirlightTask : Igi2Task
     /// <summary>The script parameters, in file order.</summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Affects terrain", ScriptParamType.Bool),
-        new("Affects objects", ScriptParamType.Bool),
-        new("Hard shadows", ScriptParamType.Bool),
+        new("Affects terrain", ScriptParamType.Bool8),
+        new("Affects objects", ScriptParamType.Bool8),
+        new("Hard shadows", ScriptParamType.Bool8),
         new("Radiosity intensity", ScriptParamType.Real32),
         new("Shadow intensity", ScriptParamType.Real32),
-        new("Sun/Moon Texture", ScriptParamType.String),
+        new("Sun/Moon Texture", ScriptParamType.VarString),
         new("Sun/Moon Size", ScriptParamType.Real32),
-        new("Sun/Moon Colored", ScriptParamType.Bool),
+        new("Sun/Moon Colored", ScriptParamType.Bool8),
     ];
 
     /// <summary>Gets the time of day the light was last laid out for.</summary>

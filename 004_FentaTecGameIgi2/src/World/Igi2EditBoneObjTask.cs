@@ -292,11 +292,11 @@ public sealed class Igi2EditBoneObjTask : Igi2Task, IIgi2PlacedTask, IIgi2MorphT
         new TaskParameter("Orientation", ScriptParamType.Real32x9),
         new TaskParameter("Loop animation list", ScriptParamType.Bool8),
         new TaskParameter("Use spline interpolation", ScriptParamType.Bool8),
-        new TaskParameter("Model", ScriptParamType.String),
+        new TaskParameter("Model", ScriptParamType.VarString),
         new TaskParameter("Blinking", ScriptParamType.Bool8),
-        new TaskParameter("WeaponModel", ScriptParamType.String),
-        new TaskParameter("WeaponModel Expression", ScriptParamType.Expression),
-        new TaskParameter("Animation list", ScriptParamType.Expression),
+        new TaskParameter("WeaponModel", ScriptParamType.VarString),
+        new TaskParameter("WeaponModel Expression", ScriptParamType.LevelExpression),
+        new TaskParameter("Animation list", ScriptParamType.LevelExpression),
         new TaskParameter("Time factor", ScriptParamType.Real32),
         new TaskParameter("Transition time", ScriptParamType.Real32),
     ];
@@ -426,11 +426,11 @@ public sealed class Igi2EditBoneObjTask : Igi2Task, IIgi2PlacedTask, IIgi2MorphT
     public bool SplineInterpolation { get; set; } = true;
 
     /// <summary>The node's model name.</summary>
-    [ScriptParam(ScriptParamType.String, "Model")]
+    [ScriptParam(ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     /// <summary>The clip names, separated by commas, spaces, tabs or newlines.</summary>
-    [ScriptParam(ScriptParamType.Expression, "Animation list")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Animation list")]
     public string AnimationList { get; set; } = string.Empty;
 
     /// <summary>Playback speed: the controllers step <c>TimeFactor * 160</c> units per tick.</summary>
@@ -467,11 +467,11 @@ public sealed class Igi2EditBoneObjTask : Igi2Task, IIgi2PlacedTask, IIgi2MorphT
     public static readonly float[] BlinkFrames = [0.2f, 1f, 0.6f, 0.2f];
 
     /// <summary>The weapon model name passed to the clip's attached parts; also set from <see cref="WeaponExpression"/>.</summary>
-    [ScriptParam(ScriptParamType.String, "WeaponModel")]
+    [ScriptParam(ScriptParamType.VarString, "WeaponModel")]
     public string WeaponModel { get; set; } = string.Empty;
 
     /// <summary>The scripted expression <see cref="AfterLoad"/> evaluates into <see cref="WeaponModel"/>.</summary>
-    [ScriptParam(ScriptParamType.Expression, "WeaponModel Expression")]
+    [ScriptParam(ScriptParamType.LevelExpression, "WeaponModel Expression")]
     public string WeaponExpression { get; set; } = string.Empty;
 
     /// <summary>The model this task renders.</summary>

@@ -16,7 +16,7 @@ public sealed class Igi2GlobalLightKeyframeTask : Igi2Task
     /// When set, Prepare overwrites all five link settings once and then clears this flag, so later
     /// Prepare calls keep whatever links it produced.
     /// </summary>
-    [ScriptParam(ScriptParamType.Boolean8, "Link All Sliders")]
+    [ScriptParam(ScriptParamType.Bool8, "Link All Sliders")]
     public bool LinkAllSliders { get; set; }
 
     [ScriptParam(ScriptParamType.Real32x3, "Ambient color terrain")]
@@ -155,7 +155,7 @@ public sealed class Igi2GlobalLightKeyframeTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Link All Sliders", ScriptParamType.Boolean8),
+        new("Link All Sliders", ScriptParamType.Bool8),
         new("Ambient color terrain", ScriptParamType.Real32x3),
         new("Fog color terrain", ScriptParamType.Real32x3),
         new("Fog density terrain", ScriptParamType.Real32),

@@ -15,11 +15,11 @@ public sealed class Igi2LensflareItemTask : Igi2Task
     public const string TypeName = "LensflareItem";
     public const int Sprites = 10;
     public const string SpritePrefix = "LOCAL:common/textures/lens0";
-    [ScriptParam(ScriptParamType.ColorRgb, "Color")] public Vector3f Colour { get; set; } = new(1, 1, 1);
-    [ScriptParam(ScriptParamType.Real32Ratio, "Position")] public float Position { get; set; }
+    [ScriptParam(ScriptParamType.Rgb, "Color")] public Vector3f Colour { get; set; } = new(1, 1, 1);
+    [ScriptParam(ScriptParamType.Real32, "Position")] public float Position { get; set; }
     [ScriptParam(ScriptParamType.Real32, "Size")] public float Size { get; set; } = 64;
-    [ScriptParam(ScriptParamType.Integer, "SpriteIndex")] public int SpriteIndex { get; set; }
-    [ScriptParam(ScriptParamType.Logical, "Mirror?")] public bool Mirror { get; set; } = true;
+    [ScriptParam(ScriptParamType.Int32, "SpriteIndex")] public int SpriteIndex { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Mirror?")] public bool Mirror { get; set; } = true;
     /// <summary>
     /// Out-of-range indices are clamped, so -3 draws sprite 0 and 12 draws sprite 9.
     /// </summary>
@@ -95,10 +95,10 @@ public sealed class Igi2LensflareItemTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Color", ScriptParamType.ColorRgb),
-        new("Position", ScriptParamType.Real32Ratio),
+        new("Color", ScriptParamType.Rgb),
+        new("Position", ScriptParamType.Real32),
         new("Size", ScriptParamType.Real32),
-        new("SpriteIndex", ScriptParamType.Integer),
-        new("Mirror?", ScriptParamType.Logical),
+        new("SpriteIndex", ScriptParamType.Int32),
+        new("Mirror?", ScriptParamType.Bool8),
     };
 }

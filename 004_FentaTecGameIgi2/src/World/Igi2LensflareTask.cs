@@ -21,9 +21,9 @@ public sealed class Igi2LensflareTask : Igi2Task
     public const float LeastDrawn = 0.01f;
 
     public static bool IsEnabled { get; set; } = true;
-    [ScriptParam(ScriptParamType.Vector3, "Direction")] public Vector3f Direction { get; set; }
-    [ScriptParam(ScriptParamType.ColorRgb, "Color")] public Vector3f Colour { get; set; } = new(1, 1, 1);
-    [ScriptParam(ScriptParamType.Integer, "Dirlight QTask ID")] public int DirlightId { get; set; } = -1;
+    [ScriptParam(ScriptParamType.Real32x3, "Direction")] public Vector3f Direction { get; set; }
+    [ScriptParam(ScriptParamType.Rgb, "Color")] public Vector3f Colour { get; set; } = new(1, 1, 1);
+    [ScriptParam(ScriptParamType.Int32, "Dirlight QTask ID")] public int DirlightId { get; set; } = -1;
     public float Intensity { get; private set; }
 
     private const int LevelIds = 4096;
@@ -124,8 +124,8 @@ public sealed class Igi2LensflareTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Direction", ScriptParamType.Vector3),
-        new("Color", ScriptParamType.ColorRgb),
-        new("Dirlight QTask ID", ScriptParamType.Integer),
+        new("Direction", ScriptParamType.Real32x3),
+        new("Color", ScriptParamType.Rgb),
+        new("Dirlight QTask ID", ScriptParamType.Int32),
     };
 }

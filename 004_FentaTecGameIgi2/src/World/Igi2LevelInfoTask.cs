@@ -15,12 +15,12 @@ public sealed class Igi2LevelInfoTask : Igi2Task
     /// <summary>
     /// Both button flags are stored as plain booleans; nothing in this class acts on them.
     /// </summary>
-    [ScriptParam(ScriptParamType.LogicalButton, "Update info")] public bool UpdateInfo { get; set; }
-    [ScriptParam(ScriptParamType.LogicalButton, "Save mission models")] public bool SaveMissionModels { get; set; }
+    [ScriptParam(ScriptParamType.PushButton, "Update info")] public bool UpdateInfo { get; set; }
+    [ScriptParam(ScriptParamType.PushButton, "Save mission models")] public bool SaveMissionModels { get; set; }
     /// <summary>
     /// The path starts empty rather than null, so readers can use it without a null check.
     /// </summary>
-    [ScriptParam(ScriptParamType.StringFile, "Model path")] public string ModelPath { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.String256, "Model path")] public string ModelPath { get; set; } = string.Empty;
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
 
@@ -60,8 +60,8 @@ public sealed class Igi2LevelInfoTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Update info", ScriptParamType.LogicalButton),
-        new("Save mission models", ScriptParamType.LogicalButton),
-        new("Model path", ScriptParamType.StringFile),
+        new("Update info", ScriptParamType.PushButton),
+        new("Save mission models", ScriptParamType.PushButton),
+        new("Model path", ScriptParamType.String256),
     };
 }

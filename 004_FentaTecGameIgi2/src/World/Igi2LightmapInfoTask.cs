@@ -17,9 +17,9 @@ public sealed class Igi2LightmapInfoTask : Igi2Task
     /// <summary>
     /// 150 is the default when the script supplies no value through the setter path.
     /// </summary>
-    [ScriptParam(ScriptParamType.Integer, "Hemicube resolution")] public int HemicubeResolution { get; set; } = 150;
-    [ScriptParam(ScriptParamType.ColorRgb, "Indoors ambient light")] public Vector3f IndoorsAmbient { get; set; }
-    [ScriptParam(ScriptParamType.String, "Filename")] public string Filename { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.Int32, "Hemicube resolution")] public int HemicubeResolution { get; set; } = 150;
+    [ScriptParam(ScriptParamType.Rgb, "Indoors ambient light")] public Vector3f IndoorsAmbient { get; set; }
+    [ScriptParam(ScriptParamType.VarString, "Filename")] public string Filename { get; set; } = string.Empty;
 
     /// <summary>
     /// Runs after parsing, so the ambient colour is already bound when it is copied.
@@ -70,8 +70,8 @@ public sealed class Igi2LightmapInfoTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Hemicube resolution", ScriptParamType.Integer),
-        new("Indoors ambient light", ScriptParamType.ColorRgb),
-        new("Filename", ScriptParamType.String),
+        new("Hemicube resolution", ScriptParamType.Int32),
+        new("Indoors ambient light", ScriptParamType.Rgb),
+        new("Filename", ScriptParamType.VarString),
     };
 }

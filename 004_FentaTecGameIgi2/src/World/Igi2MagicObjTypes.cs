@@ -23,7 +23,7 @@ public sealed class Igi2MagicObjConfigTask : Igi2Task
 {
     public const string TypeName = "MagicObjConfig";
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Integer, "TaskType")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Int32, "TaskType")]
     public int TaskType { get; set; }
 
     /// <summary>
@@ -43,17 +43,17 @@ public sealed class Igi2MagicObjConfigTask : Igi2Task
         return new Igi2MagicObjType(TypeNameValue, Model, taskType, [.. Children]);
     }
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.String, "Name")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.VarString, "Name")]
     public string TypeNameValue { get; set; } = string.Empty;
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.String, "Model")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Name", Engine.Tasks.ScriptParamType.String),
-        new("Model", Engine.Tasks.ScriptParamType.String),
-        new("TaskType", Engine.Tasks.ScriptParamType.Integer)
+        new("Name", Engine.Tasks.ScriptParamType.VarString),
+        new("Model", Engine.Tasks.ScriptParamType.VarString),
+        new("TaskType", Engine.Tasks.ScriptParamType.Int32)
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

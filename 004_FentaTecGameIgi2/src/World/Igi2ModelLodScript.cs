@@ -82,12 +82,12 @@ public sealed class Igi2LocalModelLodSettingsContainerTask : Igi2Task
     public const string TypeName = "LocalModelLODSettingsContainer";
 
     /// <summary>The level's LOD script, spelled <c>.qsc</c> in the scripts; loaded as <c>.qvm</c>.</summary>
-    [ScriptParam(Engine.Tasks.ScriptParamType.FilePath, "Path")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.String256, "Path")]
     public string Path { get; set; } = string.Empty;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Path", Engine.Tasks.ScriptParamType.FilePath)
+        new("Path", Engine.Tasks.ScriptParamType.String256)
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -128,22 +128,22 @@ public sealed class Igi2ModelLodSettingsTask : Igi2Task
 
     /// <summary>The model's own file name, as the mission script names it — trailing spaces
     /// trimmed when applied.</summary>
-    [ScriptParam(Engine.Tasks.ScriptParamType.String, "Model")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.VarString, "Model")]
     public string Model { get; set; } = string.Empty;
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Real, "Distance to LOD 2")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Real32, "Distance to LOD 2")]
     public float ToLod2 { get; set; }
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Real, "Distance to LOD 3")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Real32, "Distance to LOD 3")]
     public float ToLod3 { get; set; }
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Real, "Distance to LOD 4")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Real32, "Distance to LOD 4")]
     public float ToLod4 { get; set; }
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Real, "Distance to LOD 5")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Real32, "Distance to LOD 5")]
     public float ToLod5 { get; set; }
 
-    [ScriptParam(Engine.Tasks.ScriptParamType.Real, "Distance to cutoff")]
+    [ScriptParam(Engine.Tasks.ScriptParamType.Real32, "Distance to cutoff")]
     public float ToCutoff { get; set; }
 
     /// <summary>
@@ -187,12 +187,12 @@ public sealed class Igi2ModelLodSettingsTask : Igi2Task
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("Model", Engine.Tasks.ScriptParamType.String),
-        new("Distance to LOD 2", Engine.Tasks.ScriptParamType.Real),
-        new("Distance to LOD 3", Engine.Tasks.ScriptParamType.Real),
-        new("Distance to LOD 4", Engine.Tasks.ScriptParamType.Real),
-        new("Distance to LOD 5", Engine.Tasks.ScriptParamType.Real),
-        new("Distance to cutoff", Engine.Tasks.ScriptParamType.Real)
+        new("Model", Engine.Tasks.ScriptParamType.VarString),
+        new("Distance to LOD 2", Engine.Tasks.ScriptParamType.Real32),
+        new("Distance to LOD 3", Engine.Tasks.ScriptParamType.Real32),
+        new("Distance to LOD 4", Engine.Tasks.ScriptParamType.Real32),
+        new("Distance to LOD 5", Engine.Tasks.ScriptParamType.Real32),
+        new("Distance to cutoff", Engine.Tasks.ScriptParamType.Real32)
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

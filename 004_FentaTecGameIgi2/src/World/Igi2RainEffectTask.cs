@@ -25,25 +25,25 @@ public sealed class Igi2RainEffectTask : Igi2Task
     /// <summary>
     /// Chooses the texture: rain uses drop.tga, snow uses snow.tex.
     /// </summary>
-    [ScriptParam(ScriptParamType.Bool, "Is Rain")]
+    [ScriptParam(ScriptParamType.Bool8, "Is Rain")]
     public bool IsRain { get; set; } = true;
 
-    [ScriptParam(ScriptParamType.Real, "Traceline start")]
+    [ScriptParam(ScriptParamType.Real32, "Traceline start")]
     public float TracelineStart { get; set; } = 50f;
 
-    [ScriptParam(ScriptParamType.Real, "Traceline end")]
+    [ScriptParam(ScriptParamType.Real32, "Traceline end")]
     public float TracelineEnd { get; set; } = 20f;
 
-    [ScriptParam(ScriptParamType.Vec3, "Rain Colour")]
+    [ScriptParam(ScriptParamType.Real32x3, "Rain Colour")]
     public Vector3f Colour { get; set; } = new(1f, 1f, 1f);
 
-    [ScriptParam(ScriptParamType.Real, "Rain Alpha")]
+    [ScriptParam(ScriptParamType.Real32, "Rain Alpha")]
     public float Alpha { get; set; } = 0.3f;
 
-    [ScriptParam(ScriptParamType.Int, "Density")]
+    [ScriptParam(ScriptParamType.Int32, "Density")]
     public int Density { get; set; } = 1;
 
-    [ScriptParam(ScriptParamType.Expr, "Is Active")]
+    [ScriptParam(ScriptParamType.LevelExpression, "Is Active")]
     public string ActiveExpression { get; set; } = string.Empty;
 
     public bool IsActive { get; private set; } = true;
@@ -73,13 +73,13 @@ public sealed class Igi2RainEffectTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("Is Rain", ScriptParamType.Bool),
-        new("Traceline start", ScriptParamType.Real),
-        new("Traceline end", ScriptParamType.Real),
-        new("Rain Colour", ScriptParamType.Vec3),
-        new("Rain Alpha", ScriptParamType.Real),
-        new("Density", ScriptParamType.Int),
-        new("Is Active", ScriptParamType.Expr),
+        new("Is Rain", ScriptParamType.Bool8),
+        new("Traceline start", ScriptParamType.Real32),
+        new("Traceline end", ScriptParamType.Real32),
+        new("Rain Colour", ScriptParamType.Real32x3),
+        new("Rain Alpha", ScriptParamType.Real32),
+        new("Density", ScriptParamType.Int32),
+        new("Is Active", ScriptParamType.LevelExpression),
     };
 
     protected override void BindScriptParameters(ScriptArgumentReader reader)

@@ -23,21 +23,21 @@ public sealed class Igi2RotateAttachmentTask : Igi2Task
         level.RunChildren(this);
     }
 
-    [ScriptParam(ScriptParamType.Real, "AlphaRotationSpeed")] public float AlphaSpeed { get; set; }
-    [ScriptParam(ScriptParamType.Real, "BetaRotationSpeed")] public float BetaSpeed { get; set; }
-    [ScriptParam(ScriptParamType.Real, "GammaRotationSpeed")] public float GammaSpeed { get; set; }
-    [ScriptParam(ScriptParamType.String, "Attachment model")] public string AttachmentModel { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.Int, "Attachment model instance")] public int AttachmentInstance { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "AlphaRotationSpeed")] public float AlphaSpeed { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "BetaRotationSpeed")] public float BetaSpeed { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "GammaRotationSpeed")] public float GammaSpeed { get; set; }
+    [ScriptParam(ScriptParamType.VarString, "Attachment model")] public string AttachmentModel { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.Int32, "Attachment model instance")] public int AttachmentInstance { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
 
     private static readonly TaskParameter[] GeneratedScriptParameters =
     {
-        new("AlphaRotationSpeed", ScriptParamType.Real),
-        new("BetaRotationSpeed", ScriptParamType.Real),
-        new("GammaRotationSpeed", ScriptParamType.Real),
-        new("Attachment model", ScriptParamType.String),
-        new("Attachment model instance", ScriptParamType.Int),
+        new("AlphaRotationSpeed", ScriptParamType.Real32),
+        new("BetaRotationSpeed", ScriptParamType.Real32),
+        new("GammaRotationSpeed", ScriptParamType.Real32),
+        new("Attachment model", ScriptParamType.VarString),
+        new("Attachment model instance", ScriptParamType.Int32),
     };
 
     protected override void BindScriptParameters(ScriptArgumentReader reader)

@@ -25,57 +25,57 @@ public sealed class Igi2SmokeTask : Igi2Task, IIgi2Carried, IIgi2Attached
 	private int _damageTimer;
 	private Vector3f _direction;
 
-	[ScriptParam(ScriptParamType.Coord3D, "Position")]
+	[ScriptParam(ScriptParamType.Real64x3, "Position")]
 	public Vector3d Position { get; set; }
-	[ScriptParam(ScriptParamType.Double, "Alpha")]
+	[ScriptParam(ScriptParamType.Real32, "Alpha")]
 	public float Alpha { get; set; }
-	[ScriptParam(ScriptParamType.Double, "Gamma")]
+	[ScriptParam(ScriptParamType.Real32, "Gamma")]
 	public float Gamma { get; set; }
-	[ScriptParam(ScriptParamType.Int, "Number of Particles")]
+	[ScriptParam(ScriptParamType.Int32, "Number of Particles")]
 	public int MaxParticles { get; set; } = 100;
-	[ScriptParam(ScriptParamType.Single, "Radius")]
+	[ScriptParam(ScriptParamType.Real32, "Radius")]
 	public float Radius { get; set; }
-	[ScriptParam(ScriptParamType.Double, "Maximum Random Angle")]
+	[ScriptParam(ScriptParamType.Real32, "Maximum Random Angle")]
 	public float MaxRandomAngle { get; set; } = MathF.PI / 4f;
-	[ScriptParam(ScriptParamType.Single, "Minimum Velocity")]
+	[ScriptParam(ScriptParamType.Real32, "Minimum Velocity")]
 	public float MinVelocity { get; set; } = 4.5f;
-	[ScriptParam(ScriptParamType.Single, "Maximum Velocity")]
+	[ScriptParam(ScriptParamType.Real32, "Maximum Velocity")]
 	public float MaxVelocity { get; set; } = 6f;
-	[ScriptParam(ScriptParamType.Vector, "Colour")]
+	[ScriptParam(ScriptParamType.Real32x3, "Colour")]
 	public Vector3f Colour { get; set; } = new(2f, 2f, 2f);
-	[ScriptParam(ScriptParamType.Single, "Life Time")]
+	[ScriptParam(ScriptParamType.Real32, "Life Time")]
 	public float LifeTime { get; set; } = .5f;
-	[ScriptParam(ScriptParamType.Single, "Fade Time")]
+	[ScriptParam(ScriptParamType.Real32, "Fade Time")]
 	public float FadeTime { get; set; } = 1f;
-	[ScriptParam(ScriptParamType.Int, "Fade Mode")]
+	[ScriptParam(ScriptParamType.Int32, "Fade Mode")]
 	public int FadeMode { get; set; }
-	[ScriptParam(ScriptParamType.Int, "Sprite index")]
+	[ScriptParam(ScriptParamType.Int32, "Sprite index")]
 	public int Sprite { get; set; } = 3;
-	[ScriptParam(ScriptParamType.Single, "Particle Size")]
+	[ScriptParam(ScriptParamType.Real32, "Particle Size")]
 	public float Size { get; set; } = .5f;
-	[ScriptParam(ScriptParamType.Single, "Particle Size Delta")]
+	[ScriptParam(ScriptParamType.Real32, "Particle Size Delta")]
 	public float SizeDelta { get; set; } = 8f / 3f;
-	[ScriptParam(ScriptParamType.Double, "Minimum Rotation Speed")]
+	[ScriptParam(ScriptParamType.Real32, "Minimum Rotation Speed")]
 	public float MinRotation { get; set; }
-	[ScriptParam(ScriptParamType.Double, "Maximum Rotation Speed")]
+	[ScriptParam(ScriptParamType.Real32, "Maximum Rotation Speed")]
 	public float MaxRotation { get; set; }
-	[ScriptParam(ScriptParamType.Single, "Intensity")]
+	[ScriptParam(ScriptParamType.Real32, "Intensity")]
 	public float Intensity { get; set; } = 1f;
-	[ScriptParam(ScriptParamType.Single, "Gravity factor")]
+	[ScriptParam(ScriptParamType.Real32, "Gravity factor")]
 	public float Gravity { get; set; }
-	[ScriptParam(ScriptParamType.Real, "Initial generate factor value")]
+	[ScriptParam(ScriptParamType.Real64, "Initial generate factor value")]
 	public double GenerateFactor { get; set; } = 30d;
-	[ScriptParam(ScriptParamType.Text, "Generate factor")]
+	[ScriptParam(ScriptParamType.VarString, "Generate factor")]
 	public string GenerateExpression { get; set; } = string.Empty;
-	[ScriptParam(ScriptParamType.Bool, "Move Particles")]
+	[ScriptParam(ScriptParamType.Bool8, "Move Particles")]
 	public bool MoveParticles { get; set; }
-	[ScriptParam(ScriptParamType.Single, "View cutoff")]
+	[ScriptParam(ScriptParamType.Real32, "View cutoff")]
 	public float ViewCutoff { get; set; } = 100f;
-	[ScriptParam(ScriptParamType.Bool, "Do Damage")]
+	[ScriptParam(ScriptParamType.Bool8, "Do Damage")]
 	public bool DoDamage { get; set; }
-	[ScriptParam(ScriptParamType.Single, "Damage Per Sec")]
+	[ScriptParam(ScriptParamType.Real32, "Damage Per Sec")]
 	public float DamagePerSecond { get; set; }
-	[ScriptParam(ScriptParamType.Single, "Damage Radius (m)")]
+	[ScriptParam(ScriptParamType.Real32, "Damage Radius (m)")]
 	public float DamageRadius { get; set; }
 	public PlayerRoster<Igi2HumanPlayer> Players { get; } = new();
 

@@ -270,32 +270,32 @@ public sealed class Igi2SplineObjTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Linear Segments", ScriptParamType.Bool),
-        new TaskParameter("Display waypoints", ScriptParamType.Bool),
-        new TaskParameter("Snap Length", ScriptParamType.Bool),
-        new TaskParameter("Automatic Orientation", ScriptParamType.Bool),
-        new TaskParameter("Number of Matrices / Segment", ScriptParamType.Int),
-        new TaskParameter("Collision LOD", ScriptParamType.Int),
+        new TaskParameter("Linear Segments", ScriptParamType.Bool8),
+        new TaskParameter("Display waypoints", ScriptParamType.Bool8),
+        new TaskParameter("Snap Length", ScriptParamType.Bool8),
+        new TaskParameter("Automatic Orientation", ScriptParamType.Bool8),
+        new TaskParameter("Number of Matrices / Segment", ScriptParamType.Int32),
+        new TaskParameter("Collision LOD", ScriptParamType.Int32),
         new TaskParameter("Position", ScriptParamType.Real32x3),
         new TaskParameter("Gamma Orientation", ScriptParamType.Real32),
     ];
 
-    [ScriptParam(ScriptParamType.Bool, "Linear Segments")]
+    [ScriptParam(ScriptParamType.Bool8, "Linear Segments")]
     public bool LinearSegments { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Display waypoints")]
+    [ScriptParam(ScriptParamType.Bool8, "Display waypoints")]
     public bool DisplayWaypoints { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Snap Length")]
+    [ScriptParam(ScriptParamType.Bool8, "Snap Length")]
     public bool SnapLength { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Automatic Orientation")]
+    [ScriptParam(ScriptParamType.Bool8, "Automatic Orientation")]
     public bool AutomaticOrientation { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Number of Matrices / Segment")]
+    [ScriptParam(ScriptParamType.Int32, "Number of Matrices / Segment")]
     public int MatricesPerSegment { get; set; } = 20;
 
-    [ScriptParam(ScriptParamType.Int, "Collision LOD")]
+    [ScriptParam(ScriptParamType.Int32, "Collision LOD")]
     public int CollisionLod { get; set; }
 
     [ScriptParam(ScriptParamType.Real32x3, "Position")]
@@ -407,12 +407,12 @@ public sealed class Igi2SplineObjWaypointTask : Igi2Task, IIgi2PlacedTask
     [
         new TaskParameter("Orientation", ScriptParamType.Real32x9),
         new TaskParameter("Position", ScriptParamType.Real64x3),
-        new TaskParameter("Waypoint Model", ScriptParamType.String),
-        new TaskParameter(Igi2SplineObject.SegmentModelParameter, ScriptParamType.String),
-        new TaskParameter("NumAreas", ScriptParamType.Int),
-        new TaskParameter("Align", ScriptParamType.Bool),
-        new TaskParameter("Flip", ScriptParamType.Bool),
-        new TaskParameter("Automatic Orientation", ScriptParamType.Bool),
+        new TaskParameter("Waypoint Model", ScriptParamType.VarString),
+        new TaskParameter(Igi2SplineObject.SegmentModelParameter, ScriptParamType.VarString),
+        new TaskParameter("NumAreas", ScriptParamType.Int32),
+        new TaskParameter("Align", ScriptParamType.Bool8),
+        new TaskParameter("Flip", ScriptParamType.Bool8),
+        new TaskParameter("Automatic Orientation", ScriptParamType.Bool8),
     ];
 
     [ScriptParam(ScriptParamType.Real32x9, "Orientation")]
@@ -421,22 +421,22 @@ public sealed class Igi2SplineObjWaypointTask : Igi2Task, IIgi2PlacedTask
     [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Waypoint Model")]
+    [ScriptParam(ScriptParamType.VarString, "Waypoint Model")]
     public string WaypointModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.String, Igi2SplineObject.SegmentModelParameter)]
+    [ScriptParam(ScriptParamType.VarString, Igi2SplineObject.SegmentModelParameter)]
     public string SegmentModel { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Int, "NumAreas")]
+    [ScriptParam(ScriptParamType.Int32, "NumAreas")]
     public int Areas { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Align")]
+    [ScriptParam(ScriptParamType.Bool8, "Align")]
     public bool Align { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Flip")]
+    [ScriptParam(ScriptParamType.Bool8, "Flip")]
     public bool Flip { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Automatic Orientation")]
+    [ScriptParam(ScriptParamType.Bool8, "Automatic Orientation")]
     public bool AutomaticOrientation { get; set; }
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

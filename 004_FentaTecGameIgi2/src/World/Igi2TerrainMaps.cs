@@ -23,28 +23,28 @@ public sealed class TerrainMapTask : Igi2Task
     /// </summary>
     public const int MaximumId = 1000;
 
-    [ScriptParam(ScriptParamType.Integer, "ID")]
+    [ScriptParam(ScriptParamType.Int32, "ID")]
     public int MapId { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Map width")]
+    [ScriptParam(ScriptParamType.Int32, "Map width")]
     public int MapWidth { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Map height")]
+    [ScriptParam(ScriptParamType.Int32, "Map height")]
     public int MapHeight { get; set; }
 
-    [ScriptParam(ScriptParamType.Position, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "World width")]
+    [ScriptParam(ScriptParamType.Real32, "World width")]
     public float WorldWidth { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "World height")]
+    [ScriptParam(ScriptParamType.Real32, "World height")]
     public float WorldHeight { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Soften edge size")]
+    [ScriptParam(ScriptParamType.Real32, "Soften edge size")]
     public float SoftenEdgeSize { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "DEM File name")]
+    [ScriptParam(ScriptParamType.VarString, "DEM File name")]
     public string DemFileName { get; set; } = "";
 
     /// <summary>
@@ -94,14 +94,14 @@ public sealed class TerrainMapTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("ID", ScriptParamType.Integer),
-        new("Map width", ScriptParamType.Integer),
-        new("Map height", ScriptParamType.Integer),
-        new("Position", ScriptParamType.Position),
-        new("World width", ScriptParamType.Real),
-        new("World height", ScriptParamType.Real),
-        new("Soften edge size", ScriptParamType.Real),
-        new("DEM File name", ScriptParamType.String),
+        new("ID", ScriptParamType.Int32),
+        new("Map width", ScriptParamType.Int32),
+        new("Map height", ScriptParamType.Int32),
+        new("Position", ScriptParamType.Real64x3),
+        new("World width", ScriptParamType.Real32),
+        new("World height", ScriptParamType.Real32),
+        new("Soften edge size", ScriptParamType.Real32),
+        new("DEM File name", ScriptParamType.VarString),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
@@ -169,25 +169,25 @@ public sealed class TerrainMaterialTask : Igi2Task
 {
     public const string TypeName = "TerrainMaterial";
 
-    [ScriptParam(ScriptParamType.Integer, "ID")]
+    [ScriptParam(ScriptParamType.Int32, "ID")]
     public int MaterialId { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Game material")]
+    [ScriptParam(ScriptParamType.Int32, "Game material")]
     public int GameMaterial { get; set; }
 
-    [ScriptParam(ScriptParamType.String, "Texture")]
+    [ScriptParam(ScriptParamType.VarString, "Texture")]
     public string Texture { get; set; } = "";
 
-    [ScriptParam(ScriptParamType.String, "Detail texture")]
+    [ScriptParam(ScriptParamType.VarString, "Detail texture")]
     public string DetailTexture { get; set; } = "";
 
-    [ScriptParam(ScriptParamType.Real, "Texture scale")]
+    [ScriptParam(ScriptParamType.Real32, "Texture scale")]
     public float TextureScale { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Detail texture scale")]
+    [ScriptParam(ScriptParamType.Real32, "Detail texture scale")]
     public float DetailTextureScale { get; set; }
 
-    [ScriptParam(ScriptParamType.Integer, "Mapping style")]
+    [ScriptParam(ScriptParamType.Int32, "Mapping style")]
     public int MappingStyle { get; set; }
 
     /// <summary>
@@ -196,13 +196,13 @@ public sealed class TerrainMaterialTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new("ID", ScriptParamType.Integer),
-        new("Game material", ScriptParamType.Integer),
-        new("Texture", ScriptParamType.String),
-        new("Detail texture", ScriptParamType.String),
-        new("Texture scale", ScriptParamType.Real),
-        new("Detail texture scale", ScriptParamType.Real),
-        new("Mapping style", ScriptParamType.Integer),
+        new("ID", ScriptParamType.Int32),
+        new("Game material", ScriptParamType.Int32),
+        new("Texture", ScriptParamType.VarString),
+        new("Detail texture", ScriptParamType.VarString),
+        new("Texture scale", ScriptParamType.Real32),
+        new("Detail texture scale", ScriptParamType.Real32),
+        new("Mapping style", ScriptParamType.Int32),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -17,100 +17,100 @@ public sealed class TerrainTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new(nameof(Position), ScriptParamType.Vector3d),
-        new("World width", ScriptParamType.Float32),
-        new("World height", ScriptParamType.Float32),
-        new(nameof(Detail), ScriptParamType.Float32),
-        new(nameof(Adaption), ScriptParamType.Float32),
-        new("Brush size", ScriptParamType.Float32),
-        new("Brush power", ScriptParamType.Float32),
-        new("Shadow samples", ScriptParamType.UInt32),
-        new("Shadow spread", ScriptParamType.Float32),
-        new("Minimum brush size", ScriptParamType.Float32),
-        new("Maximum brush size", ScriptParamType.Float32),
-        new("Minimum brush power", ScriptParamType.Float32),
-        new("Maximum brush power", ScriptParamType.Float32),
-        new("Number of brushes", ScriptParamType.UInt32)
+        new(nameof(Position), ScriptParamType.Real64x3),
+        new("World width", ScriptParamType.Real32),
+        new("World height", ScriptParamType.Real32),
+        new(nameof(Detail), ScriptParamType.Real32),
+        new(nameof(Adaption), ScriptParamType.Real32),
+        new("Brush size", ScriptParamType.Real32),
+        new("Brush power", ScriptParamType.Real32),
+        new("Shadow samples", ScriptParamType.Int32),
+        new("Shadow spread", ScriptParamType.Real32),
+        new("Minimum brush size", ScriptParamType.Real32),
+        new("Maximum brush size", ScriptParamType.Real32),
+        new("Minimum brush power", ScriptParamType.Real32),
+        new("Maximum brush power", ScriptParamType.Real32),
+        new("Number of brushes", ScriptParamType.Int32)
     ];
-    [ScriptParam(ScriptParamType.Vector3d, "Position")]
+    [ScriptParam(ScriptParamType.Real64x3, "Position")]
     public Vector3d Position
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "World width")]
+    [ScriptParam(ScriptParamType.Real32, "World width")]
     public float WorldWidth
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "World height")]
+    [ScriptParam(ScriptParamType.Real32, "World height")]
     public float WorldHeight
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Detail")]
+    [ScriptParam(ScriptParamType.Real32, "Detail")]
     public float Detail
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Adaption")]
+    [ScriptParam(ScriptParamType.Real32, "Adaption")]
     public float Adaption
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Brush size")]
+    [ScriptParam(ScriptParamType.Real32, "Brush size")]
     public float BrushSize
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Brush power")]
+    [ScriptParam(ScriptParamType.Real32, "Brush power")]
     public float BrushPower
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.UInt32, "Shadow samples")]
+    [ScriptParam(ScriptParamType.Int32, "Shadow samples")]
     public int ShadowSamples
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Shadow spread")]
+    [ScriptParam(ScriptParamType.Real32, "Shadow spread")]
     public float ShadowSpread
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Minimum brush size")]
+    [ScriptParam(ScriptParamType.Real32, "Minimum brush size")]
     public float MinimumBrushSize
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Maximum brush size")]
+    [ScriptParam(ScriptParamType.Real32, "Maximum brush size")]
     public float MaximumBrushSize
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Minimum brush power")]
+    [ScriptParam(ScriptParamType.Real32, "Minimum brush power")]
     public float MinimumBrushPower
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Maximum brush power")]
+    [ScriptParam(ScriptParamType.Real32, "Maximum brush power")]
     public float MaximumBrushPower
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.UInt32, "Number of brushes")]
+    [ScriptParam(ScriptParamType.Int32, "Number of brushes")]
     public int BrushCount
     {
         get;

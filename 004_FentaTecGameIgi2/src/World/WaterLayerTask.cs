@@ -14,30 +14,30 @@ public sealed class WaterLayerTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new(nameof(Frequency), ScriptParamType.Float32),
-        new(nameof(Amplitude), ScriptParamType.Float32),
-        new(nameof(Speed), ScriptParamType.Float32),
-        new(nameof(Angle), ScriptParamType.Float32)
+        new(nameof(Frequency), ScriptParamType.Real32),
+        new(nameof(Amplitude), ScriptParamType.Real32),
+        new(nameof(Speed), ScriptParamType.Real32),
+        new(nameof(Angle), ScriptParamType.Real32)
     ];
-    [ScriptParam(ScriptParamType.Float32, "Frequency")]
+    [ScriptParam(ScriptParamType.Real32, "Frequency")]
     public float Frequency
     {
         get;
         set;
     } = 100.0f;
-    [ScriptParam(ScriptParamType.Float32, "Amplitude")]
+    [ScriptParam(ScriptParamType.Real32, "Amplitude")]
     public float Amplitude
     {
         get;
         set;
     }
-    [ScriptParam(ScriptParamType.Float32, "Speed")]
+    [ScriptParam(ScriptParamType.Real32, "Speed")]
     public float Speed
     {
         get;
         set;
     } = 1.0f;
-    [ScriptParam(ScriptParamType.Float32, "Angle")]
+    [ScriptParam(ScriptParamType.Real32, "Angle")]
     public float Angle
     {
         get;

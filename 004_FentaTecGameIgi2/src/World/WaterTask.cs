@@ -11,47 +11,47 @@ public sealed class WaterTask : Igi2Task
 {
     public const string TypeName = "Water";
 
-    [ScriptParam(ScriptParamType.Vector, "Position")] public Vector3d Position { get; set; }
-    [ScriptParam(ScriptParamType.Real, "Size")] public float Size { get; set; } = 10.0f;
-    [ScriptParam(ScriptParamType.Real, "Detail")] public float Detail { get; set; } = 0.2f;
-    [ScriptParam(ScriptParamType.Real, "Alpha")] public float Alpha { get; set; } = 1.0f;
-    [ScriptParam(ScriptParamType.Real, "UV Scale")] public float UvScale { get; set; } = 1.0f;
-    [ScriptParam(ScriptParamType.Real, "Env Scale")] public float EnvScale { get; set; } = 0.5f;
-    [ScriptParam(ScriptParamType.Real, "Fadeout")] public float FadeOut { get; set; } = 0.005f;
+    [ScriptParam(ScriptParamType.Real64x3, "Position")] public Vector3d Position { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "Size")] public float Size { get; set; } = 10.0f;
+    [ScriptParam(ScriptParamType.Real32, "Detail")] public float Detail { get; set; } = 0.2f;
+    [ScriptParam(ScriptParamType.Real32, "Alpha")] public float Alpha { get; set; } = 1.0f;
+    [ScriptParam(ScriptParamType.Real32, "UV Scale")] public float UvScale { get; set; } = 1.0f;
+    [ScriptParam(ScriptParamType.Real32, "Env Scale")] public float EnvScale { get; set; } = 0.5f;
+    [ScriptParam(ScriptParamType.Real32, "Fadeout")] public float FadeOut { get; set; } = 0.005f;
 
-    [ScriptParam(ScriptParamType.Texture, "Texture")] public string Texture { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.String256, "Texture")] public string Texture { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Texture, "Envmap")] public string Envmap { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.String256, "Envmap")] public string Envmap { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Color, "Diffuse Color")] public Vector3f DiffuseColour { get; set; } = new Vector3f(0.1f, 0.1f, 0f);
-    [ScriptParam(ScriptParamType.Color, "Specular Color")] public Vector3f SpecularColour { get; set; } = new Vector3f(0.1f, 0.1f, 0f);
-    [ScriptParam(ScriptParamType.Real, "Absorption length (depth) (m)")] public float AbsorptionLength { get; set; } = 3.5f;
-    [ScriptParam(ScriptParamType.Real, "Max Reflection Angle (cos)")] public float MaxReflectionAngle { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Cubemap")] public bool Cubemap { get; set; }
+    [ScriptParam(ScriptParamType.Rgb, "Diffuse Color")] public Vector3f DiffuseColour { get; set; } = new Vector3f(0.1f, 0.1f, 0f);
+    [ScriptParam(ScriptParamType.Rgb, "Specular Color")] public Vector3f SpecularColour { get; set; } = new Vector3f(0.1f, 0.1f, 0f);
+    [ScriptParam(ScriptParamType.Real32, "Absorption length (depth) (m)")] public float AbsorptionLength { get; set; } = 3.5f;
+    [ScriptParam(ScriptParamType.Real32, "Max Reflection Angle (cos)")] public float MaxReflectionAngle { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Cubemap")] public bool Cubemap { get; set; }
 
-    [ScriptParam(ScriptParamType.Str, "Plain env. map file")] public string PlainEnvmapFile { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.VarString, "Plain env. map file")] public string PlainEnvmapFile { get; set; } = string.Empty;
 
-    [ScriptParam(ScriptParamType.Int, "Resolution of the environmental map")] public int EnvmapResolution { get; set; }
+    [ScriptParam(ScriptParamType.Int32, "Resolution of the environmental map")] public int EnvmapResolution { get; set; }
 
-    [ScriptParam(ScriptParamType.Vector, "Camera position")] public Vector3d CameraPosition { get; set; }
-    [ScriptParam(ScriptParamType.Matrix, "Camera orientation")] public Vector3f CameraOrientation { get; set; }
-    [ScriptParam(ScriptParamType.Real, "FOV")] public float FieldOfView { get; set; }
+    [ScriptParam(ScriptParamType.Real64x3, "Camera position")] public Vector3d CameraPosition { get; set; }
+    [ScriptParam(ScriptParamType.Real32x9, "Camera orientation")] public Vector3f CameraOrientation { get; set; }
+    [ScriptParam(ScriptParamType.Real32, "FOV")] public float FieldOfView { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Sky")] public bool BakeSky { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Terrain")] public bool BakeTerrain { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Rigid objects")] public bool BakeRigidObjects { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Forests")] public bool BakeForests { get; set; }
-    [ScriptParam(ScriptParamType.Bool, "Spline objects")] public bool BakeSplineObjects { get; set; }
-    [ScriptParam(ScriptParamType.TriggerBool, "Rebuild env. map")] public bool RebuildEnvmap { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Sky")] public bool BakeSky { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Terrain")] public bool BakeTerrain { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Rigid objects")] public bool BakeRigidObjects { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Forests")] public bool BakeForests { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Spline objects")] public bool BakeSplineObjects { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Rebuild env. map")] public bool RebuildEnvmap { get; set; }
 
-    [ScriptParam(ScriptParamType.Int, "Environmental map number")] public int EnvmapNumber { get; set; }
-    [ScriptParam(ScriptParamType.TriggerBool, "Save env. map")] public bool SaveEnvmap { get; set; }
+    [ScriptParam(ScriptParamType.Int32, "Environmental map number")] public int EnvmapNumber { get; set; }
+    [ScriptParam(ScriptParamType.Bool8, "Save env. map")] public bool SaveEnvmap { get; set; }
 
     // "Index1 Index2 ..." e.g. "1 2 3 4"
-    [ScriptParam(ScriptParamType.Str, "Resource list")] public string ResourceList { get; set; } = string.Empty;
-    [ScriptParam(ScriptParamType.TriggerBool, "Make resource file")] public bool MakeResourceFile { get; set; }
+    [ScriptParam(ScriptParamType.VarString, "Resource list")] public string ResourceList { get; set; } = string.Empty;
+    [ScriptParam(ScriptParamType.Bool8, "Make resource file")] public bool MakeResourceFile { get; set; }
 
-    [ScriptParam(ScriptParamType.Number, "Environmental map index")]
+    [ScriptParam(ScriptParamType.VarString, "Environmental map index")]
     public string EnvmapIndexExpression { get; set; } = string.Empty;
 
     private LevelExpression? _envmapIndex;
@@ -150,36 +150,36 @@ public sealed class WaterTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Position", ScriptParamType.Vector),
-        new TaskParameter("Size", ScriptParamType.Real),
-        new TaskParameter("Detail", ScriptParamType.Real),
-        new TaskParameter("Alpha", ScriptParamType.Real),
-        new TaskParameter("UV Scale", ScriptParamType.Real),
-        new TaskParameter("Env Scale", ScriptParamType.Real),
-        new TaskParameter("Fadeout", ScriptParamType.Real),
-        new TaskParameter("Texture", ScriptParamType.Texture),
-        new TaskParameter("Envmap", ScriptParamType.Texture),
-        new TaskParameter("Diffuse Color", ScriptParamType.Color),
-        new TaskParameter("Specular Color", ScriptParamType.Color),
-        new TaskParameter("Absorption length (depth) (m)", ScriptParamType.Real),
-        new TaskParameter("Max Reflection Angle (cos)", ScriptParamType.Real),
-        new TaskParameter("Cubemap", ScriptParamType.Bool),
-        new TaskParameter("Plain env. map file", ScriptParamType.Str),
-        new TaskParameter("Resolution of the environmental map", ScriptParamType.Int),
-        new TaskParameter("Camera position", ScriptParamType.Vector),
-        new TaskParameter("Camera orientation", ScriptParamType.Matrix),
-        new TaskParameter("FOV", ScriptParamType.Real),
-        new TaskParameter("Sky", ScriptParamType.Bool),
-        new TaskParameter("Terrain", ScriptParamType.Bool),
-        new TaskParameter("Rigid objects", ScriptParamType.Bool),
-        new TaskParameter("Forests", ScriptParamType.Bool),
-        new TaskParameter("Spline objects", ScriptParamType.Bool),
-        new TaskParameter("Rebuild env. map", ScriptParamType.TriggerBool),
-        new TaskParameter("Environmental map number", ScriptParamType.Int),
-        new TaskParameter("Save env. map", ScriptParamType.TriggerBool),
-        new TaskParameter("Resource list", ScriptParamType.Str),
-        new TaskParameter("Make resource file", ScriptParamType.TriggerBool),
-        new TaskParameter("Environmental map index", ScriptParamType.Number),
+        new TaskParameter("Position", ScriptParamType.Real64x3),
+        new TaskParameter("Size", ScriptParamType.Real32),
+        new TaskParameter("Detail", ScriptParamType.Real32),
+        new TaskParameter("Alpha", ScriptParamType.Real32),
+        new TaskParameter("UV Scale", ScriptParamType.Real32),
+        new TaskParameter("Env Scale", ScriptParamType.Real32),
+        new TaskParameter("Fadeout", ScriptParamType.Real32),
+        new TaskParameter("Texture", ScriptParamType.String256),
+        new TaskParameter("Envmap", ScriptParamType.String256),
+        new TaskParameter("Diffuse Color", ScriptParamType.Rgb),
+        new TaskParameter("Specular Color", ScriptParamType.Rgb),
+        new TaskParameter("Absorption length (depth) (m)", ScriptParamType.Real32),
+        new TaskParameter("Max Reflection Angle (cos)", ScriptParamType.Real32),
+        new TaskParameter("Cubemap", ScriptParamType.Bool8),
+        new TaskParameter("Plain env. map file", ScriptParamType.VarString),
+        new TaskParameter("Resolution of the environmental map", ScriptParamType.Int32),
+        new TaskParameter("Camera position", ScriptParamType.Real64x3),
+        new TaskParameter("Camera orientation", ScriptParamType.Real32x9),
+        new TaskParameter("FOV", ScriptParamType.Real32),
+        new TaskParameter("Sky", ScriptParamType.Bool8),
+        new TaskParameter("Terrain", ScriptParamType.Bool8),
+        new TaskParameter("Rigid objects", ScriptParamType.Bool8),
+        new TaskParameter("Forests", ScriptParamType.Bool8),
+        new TaskParameter("Spline objects", ScriptParamType.Bool8),
+        new TaskParameter("Rebuild env. map", ScriptParamType.Bool8),
+        new TaskParameter("Environmental map number", ScriptParamType.Int32),
+        new TaskParameter("Save env. map", ScriptParamType.Bool8),
+        new TaskParameter("Resource list", ScriptParamType.VarString),
+        new TaskParameter("Make resource file", ScriptParamType.Bool8),
+        new TaskParameter("Environmental map index", ScriptParamType.VarString),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

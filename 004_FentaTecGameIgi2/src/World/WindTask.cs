@@ -10,34 +10,34 @@ public sealed class WindTask : Igi2Task
 {
     public const string TypeName = "Wind";
 
-    [ScriptParam(ScriptParamType.Real, "Main Frequency")]
+    [ScriptParam(ScriptParamType.Real32, "Main Frequency")]
     public float MainFrequency { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Gust Frequency")]
+    [ScriptParam(ScriptParamType.Real32, "Gust Frequency")]
     public float GustFrequency { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Main Amplitude")]
+    [ScriptParam(ScriptParamType.Real32, "Main Amplitude")]
     public float MainAmplitude { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Gust Amplitude")]
+    [ScriptParam(ScriptParamType.Real32, "Gust Amplitude")]
     public float GustAmplitude { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Constant Strength")]
+    [ScriptParam(ScriptParamType.Real32, "Constant Strength")]
     public float ConstantStrength { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Gust Lower Clamp")]
+    [ScriptParam(ScriptParamType.Real32, "Gust Lower Clamp")]
     public float GustLowerClamp { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Gust Upper Clamp")]
+    [ScriptParam(ScriptParamType.Real32, "Gust Upper Clamp")]
     public float GustUpperClamp { get; set; }
 
-    [ScriptParam(ScriptParamType.Real, "Phase shift between morph channels")]
+    [ScriptParam(ScriptParamType.Real32, "Phase shift between morph channels")]
     public float MorphChannelPhaseShift { get; set; }
 
     [ScriptParam(ScriptParamType.Angle, "Wind direction")]
     public float Direction { get; set; }
 
-    [ScriptParam(ScriptParamType.Bool, "Preview")]
+    [ScriptParam(ScriptParamType.Bool8, "Preview")]
     public bool Preview { get; set; }
 
     /// <summary>
@@ -46,16 +46,16 @@ public sealed class WindTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters =
     [
-        new TaskParameter("Main Frequency", ScriptParamType.Real),
-        new TaskParameter("Gust Frequency", ScriptParamType.Real),
-        new TaskParameter("Main Amplitude", ScriptParamType.Real),
-        new TaskParameter("Gust Amplitude", ScriptParamType.Real),
-        new TaskParameter("Constant Strength", ScriptParamType.Real),
-        new TaskParameter("Gust Lower Clamp", ScriptParamType.Real),
-        new TaskParameter("Gust Upper Clamp", ScriptParamType.Real),
-        new TaskParameter("Phase shift between morph channels", ScriptParamType.Real),
+        new TaskParameter("Main Frequency", ScriptParamType.Real32),
+        new TaskParameter("Gust Frequency", ScriptParamType.Real32),
+        new TaskParameter("Main Amplitude", ScriptParamType.Real32),
+        new TaskParameter("Gust Amplitude", ScriptParamType.Real32),
+        new TaskParameter("Constant Strength", ScriptParamType.Real32),
+        new TaskParameter("Gust Lower Clamp", ScriptParamType.Real32),
+        new TaskParameter("Gust Upper Clamp", ScriptParamType.Real32),
+        new TaskParameter("Phase shift between morph channels", ScriptParamType.Real32),
         new TaskParameter("Wind direction", ScriptParamType.Angle),
-        new TaskParameter("Preview", ScriptParamType.Bool),
+        new TaskParameter("Preview", ScriptParamType.Bool8),
     ];
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;

@@ -204,7 +204,7 @@ public sealed class FlatSkyLayerTask : Igi2Task
     /// <summary>Resource directory the script's texture name is resolved against.</summary>
     public const string TextureDirectory = "MISSION:textures/";
 
-    [ScriptParam(ScriptParamType.String, "Texture File Name")]
+    [ScriptParam(ScriptParamType.VarString, "Texture File Name")]
     public string TextureFileName { get; set; } = string.Empty;
 
     [ScriptParam(ScriptParamType.Real32, "Scale")]
@@ -321,7 +321,7 @@ public sealed class FlatSkyLayerTask : Igi2Task
     /// </summary>
     private static readonly TaskParameter[] GeneratedScriptParameters = new TaskParameter[]
     {
-        new TaskParameter("Texture File Name", ScriptParamType.String),
+        new TaskParameter("Texture File Name", ScriptParamType.VarString),
         new TaskParameter("Scale", ScriptParamType.Real32),
         new TaskParameter("X Speed", ScriptParamType.Real32),
         new TaskParameter("Y Speed", ScriptParamType.Real32),
