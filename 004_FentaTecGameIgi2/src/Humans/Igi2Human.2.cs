@@ -27,4 +27,7 @@ public abstract partial class Igi2Human : IIgi2AreaOccupant, IIgi2BonedBody, IAi
 
         public void ReadState(StateReader reader) => _view.ReadState(reader);
     }
+
+    /// <summary>The body's collision, traced through its posed bones; null until the level builds it.</summary>
+    public Igi2BoneCollider? Collider { get; set; }
 }

@@ -17,6 +17,9 @@ public interface IIgi2PlayerWeaponControl : IIgi2HumanWeapon
 
     bool IsHolding { get; }
 
+    /// <summary>The weapons and ammunition carried, null for a body with none.</summary>
+    Igi2Inventory? Inventory { get; }
+
     Igi2WeaponAnim? GetAnim(Igi2WeaponAnimRequest request, Igi2BoneHierarchy rig, int fireType);
 
     bool ActiveIsZoom { get; }

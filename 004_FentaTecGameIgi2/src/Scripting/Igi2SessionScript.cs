@@ -40,8 +40,8 @@ public static class Igi2SessionScript
 
         var interpreter = new QvmInterpreter(program, natives);
         QvmError result = interpreter.Run();
-        // Any result other than Ok is fatal, and the interpreter's own message goes with it.
-        if (result != QvmError.Ok)
+        // Any result other than None is fatal, and the interpreter's own message goes with it.
+        if (result != QvmError.None)
         {
             throw new EngineFatalException($"{script} faulted with {result}: {interpreter.ErrorMessage}");
         }
