@@ -89,7 +89,7 @@ public sealed class GuestTitle
         var loop = new GameLoop(
             new ManualTimeSource(),
             logger: logger,
-            structuralTaskTypes: layout.StructuralTaskTypes);
+            structuralTypes: layout.StructuralTaskTypes);
 
         // The session starts last, once the file system, resources and loop it is handed are
         // complete.
