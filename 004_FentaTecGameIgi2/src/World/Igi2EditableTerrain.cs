@@ -49,7 +49,7 @@ public sealed class Igi2EditableTerrain : IEditableTerrain
             Changed?.Invoke(tile.Index, left, top, right, bottom);
     }
 
-    public IReadOnlyList<(string Path, byte[] Content)> ChangedFiles(
+    public IReadOnlyList<(string Path, byte[] Data)> ChangedFiles(
         Func<string, ReadOnlyMemory<byte>?> read)
     {
         ArgumentNullException.ThrowIfNull(read);
