@@ -2,6 +2,7 @@ using FentaTec.Engine.Tasks;
 using FentaTec.Engine.Titles;
 using FentaTec.Game.Flow;
 using FentaTec.Game.Igi2.Computer;
+using FentaTec.Game.Igi2.Tasks;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Multiplayer;

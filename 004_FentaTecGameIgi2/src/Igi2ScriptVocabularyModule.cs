@@ -21,7 +21,7 @@ public sealed class Igi2ScriptVocabularyModule : IContentModule {
 		// Each squad type's constant value is its position in SquadTypes, starting at 0, so
 		// reordering that list changes the numbers scripts see.
 		int index = 0;
-		foreach (FourCC squad in Igi2AiConstants.SquadTypes) {
+		foreach (string squad in Igi2AiConstants.SquadTypes) {
 			context.Natives.RegisterConstant(squad, index++);
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
+using FentaTec.Formats.World;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Saves;
 using FentaTec.Game.World;

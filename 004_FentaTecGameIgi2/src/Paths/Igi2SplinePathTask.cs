@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
+using FentaTec.Game.Igi2.World;
 
 namespace FentaTec.Game.Igi2.Paths;
 

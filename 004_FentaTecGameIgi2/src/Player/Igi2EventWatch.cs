@@ -136,10 +136,10 @@ internal sealed class Igi2EventWatch
             return;
         }
 
-        IReadOnlyList<Flow.ComputerObjective> items = objectives.Objectives;
+        IReadOnlyList<FentaTec.Game.Flow.ComputerObjective> items = objectives.Objectives;
         for (int i = 0; i < items.Count; i++)
         {
-            Flow.ComputerObjective objective = items[i];
+            FentaTec.Game.Flow.ComputerObjective objective = items[i];
             var state = objective.IsFailed
                 ? MissionObjectiveState.Failed
                 : objective.IsComplete

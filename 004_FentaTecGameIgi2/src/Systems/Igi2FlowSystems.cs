@@ -2,6 +2,7 @@ using FentaTec.Formats.World;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi2.Audio;
 using FentaTec.Game.Igi2.Computer;
+using FentaTec.Game.Igi2.Tasks;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Igi2.Menus;
@@ -16,6 +17,7 @@ using FentaTec.Game.Player;
 using FentaTec.Game.World;
 using FentaTec.Engine.Titles;
 using FentaTec.Core.Diagnostics;
+using FentaTec.Formats;
 using System.Text;
 
 namespace FentaTec.Game.Igi2.Systems;

@@ -162,7 +162,7 @@ internal static class Igi2WorldSystems
     /// </summary>
     public static void ModelLod(Igi2LevelBuild b)
     {
-        if (!b.Services.TryGet(out ModelLodTable modelLods)) { return; }
+        if (!b.Services.TryGet(out FentaTec.Game.World.ModelLodTable modelLods)) { return; }
         // Begun before any load, so a table reused from an earlier map starts empty even when this
         // level has no LOD container.
         modelLods.BeginLevel();

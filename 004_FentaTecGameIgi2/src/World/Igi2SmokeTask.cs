@@ -115,14 +115,14 @@ public sealed class Igi2SmokeTask : Igi2Task, IIgi2Carried, IIgi2Attached
         // Sizes, the view cutoff and the damage radius use 4096 world units per metre, so a size
         // of 0.5 becomes 2048.
         float size = Size * 4096f;
-	    _system = particles.New(SmokePlume.SpriteFor(Sprite), true, default(BlendMode),
+	    _system = particles.New(SmokePlume.SpriteFor(Sprite), true, 0,
 			new Vector3f(0f, 0f, Gravity * -204.80000305175781f),
 			new Vector3f(Colour.X * 63f, Colour.Y * 63f, Colour.Z * 63f),
             size,
             size,
             409600f,
 	        SmokePlume.TransparencyFor(FadeMode),
-			default(Particle2DLifetimeMode),
+			0,
             SizeDelta * .033333335f,
 			0f,
 			MaxParticles);
