@@ -102,7 +102,7 @@ public sealed partial class Igi2Mine : IDynamicTask, IIgi2ExplosiveParameters, I
             };
             // The solid gets its own copy of the frame.
             _frame.CopyTo(_solid.Orientation, 0);
-            _explosive.Bind(new aa<Igi2RigidObject>(_solid));
+            _explosive.Bind([_solid]);
             _solid.Handler = this;
         }
     }
