@@ -3,11 +3,10 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Caching;
 
 namespace FentaTec.Game.World;
 
-public static class LightFixtureStore
+public static partial class LightFixtureStore
 {
     private const string LogCategory = "Emissive";
 

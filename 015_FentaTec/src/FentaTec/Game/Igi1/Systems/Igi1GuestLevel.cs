@@ -10,7 +10,6 @@ using FentaTec.Game.Igi1.Player;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Level;
 using FentaTec.Game.Player;
-using FentaTec.Game.Scripting;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 
@@ -199,7 +198,7 @@ public sealed class Igi1GuestLevel
             ? existing
             : _loop.Types.Declare(GunType,
             [
-                new TaskParameter("ID", ScriptParamType.String),
+                new TaskParameter("ID", ScriptParamType.VarString),
                 new TaskParameter("Slot", ScriptParamType.Int32),
             ]);
     }
