@@ -39,35 +39,35 @@ public sealed partial class GameHost : IDisposable
     {
         public void SoundVehicles(IEnumerable<VehicleSoundSource> engines, IEnumerable<VehicleGunSound> guns)
         {
-            var output = xs._audioOut.Sounds;
+            var output = host._audioOut.Sounds;
             if (output is null) return;
             // The sound player is created once, when an output first exists. Its fixed seed makes
             // vehicle sound variation repeat the same way across runs.
-            xs._vehicleSounds ??= new VehicleSoundPlayer(output, new Random(1229408561));
+            host._vehicleSounds ??= new VehicleSoundPlayer(output, new Random(1229408561));
             // The listener position is converted to title units, the same units the sound sources
             // use.
-            xs._vehicleSounds.Tick(engines, guns, xs._audioOut.Device.Listener.Position * TitleUnitsPerMetre);
+            host._vehicleSounds.Tick(engines, guns, host._audioOut.Device.Listener.Position * TitleUnitsPerMetre);
         }
 
-        public IFentaTecLogger Logger => xs._logger;
-        public FentaTec.Input.InputState ViewInput => xs.ViewInput;
-        public bool FailedMenu => xs._session.FailedMenu;
-        public bool ComputerOpen => xs._computerOpen;
-        public bool MissionComputer => xs.UsesMissionComputer;
-        public bool MapComputerEnabled => xs.MapComputerAvailable();
-        public (int Width, int Height) ComputerDisplay => xs.ComputerDisplaySize;
-        public ComputerPointerInput TakeComputerInput() => xs.TakeComputerInput();
-        public void ComputerChanged(bool open) => xs.MissionComputerChanged(open);
-        public IComputerSaves? ComputerSaves => xs.ComputerSaves;
-        public bool TickTitlePlayer() => xs.TickTitlePlayer();
+        public IFentaTecLogger Logger => host._logger;
+        public FentaTec.Input.InputState ViewInput => host.ViewInput;
+        public bool FailedMenu => host._session.FailedMenu;
+        public bool ComputerOpen => host._computerOpen;
+        public bool MissionComputer => host.UsesMissionComputer;
+        public bool MapComputerEnabled => host.MapComputerAvailable();
+        public (int Width, int Height) ComputerDisplay => host.ComputerDisplaySize;
+        public ComputerPointerInput TakeComputerInput() => host.TakeComputerInput();
+        public void ComputerChanged(bool open) => host.MissionComputerChanged(open);
+        public IComputerSaves? ComputerSaves => host.ComputerSaves;
+        public bool TickTitlePlayer() => host.TickTitlePlayer();
 
-        public void CheatWeaponsGranted() => xs.ShowCheatWeapons();
+        public void CheatWeaponsGranted() => host.ShowCheatWeapons();
 
-        public void PresentPlayerImpacts() => xs.PresentPlayerImpacts();
+        public void PresentPlayerImpacts() => host.PresentPlayerImpacts();
 
-        public void StepWorldEffects() => xs.StepWorldEffects();
+        public void StepWorldEffects() => host.StepWorldEffects();
 
-        public void StepScreen() => xs._hud?.Tick();
+        public void StepScreen() => host._hud?.Tick();
 
         /// <summary>
         /// Writes the test's outro variables into the loop's mission state every tick.
@@ -76,82 +76,82 @@ public sealed partial class GameHost : IDisposable
         {
             // Values are parsed as invariant-culture doubles and truncated toward zero into int,
             // so "2.9" writes 2. A value that is not numeric throws out of the tick.
-            foreach (var (name, value) in xs._testOutroTickWrites)
-                xs._loop.Variables.TryWrite(name, QvmValue.FromInt32((int)double.Parse(value, CultureInfo.InvariantCulture)));
+            foreach (var (name, value) in host._testOutroTickWrites)
+                host._loop.Variables.TryWrite(name, QvmValue.FromInt32((int)double.Parse(value, CultureInfo.InvariantCulture)));
         }
 
         /// <summary>
         /// Keeps the death view on the spectated player, or on the given centre when nobody is spectated.
         /// </summary>
-        public void FollowCorpse(Vector3d centre) => xs.Viewpoint?.FollowDeathView(xs.Spectated()?.Position ?? centre);
+        public void FollowCorpse(Vector3d centre) => host.Viewpoint?.FollowDeathView(host.Spectated()?.Position ?? centre);
 
         /// <summary>
         /// The camera rides its teammate's eye and gaze.
         /// </summary>
-        public void FollowTeammate(Vector3d eye, float yaw, float pitch) => xs.Viewpoint?.FollowTeammateView(eye, yaw, pitch);
+        public void FollowTeammate(Vector3d eye, float yaw, float pitch) => host.Viewpoint?.FollowTeammateView(eye, yaw, pitch);
 
-        public FentaTec.Input.InputState Input => xs._window.Input;
+        public FentaTec.Input.InputState Input => host._window.Input;
 
-        public PlayerProfile InputProfile => xs._configuration.Active;
+        public PlayerProfile InputProfile => host._configuration.Active;
 
-        public IGroundHeightField Ground => xs._mission.Ground;
+        public IGroundHeightField Ground => host._mission.Ground;
 
-        public bool IsInteractionViewActive => xs.Viewpoint?.IsInteractionViewActive ?? false;
+        public bool IsInteractionViewActive => host.Viewpoint?.IsInteractionViewActive ?? false;
 
-        public void BeginInteractionView(Vector3d origin, float facing, WorldRayCast walls) => xs.Viewpoint?.BeginInteractionView(origin, facing, walls);
+        public void BeginInteractionView(Vector3d origin, float facing, WorldRayCast walls) => host.Viewpoint?.BeginInteractionView(origin, facing, walls);
 
-        public void FollowInteractionView(Vector3d origin) => xs.Viewpoint?.FollowInteractionView(origin);
+        public void FollowInteractionView(Vector3d origin) => host.Viewpoint?.FollowInteractionView(origin);
 
-        public void TickInteractionView() => xs.Viewpoint?.TickInteractionView();
+        public void TickInteractionView() => host.Viewpoint?.TickInteractionView();
 
-        public void ResetInteractionView() => xs.Viewpoint?.ResetInteractionView();
+        public void ResetInteractionView() => host.Viewpoint?.ResetInteractionView();
 
         /// <summary>
         /// Body follow is allowed only in player mode, and only while no failure menu, computer,
         /// entry camera or showcase is on screen.
         /// </summary>
-        public bool BodyFollowAllowed => xs._playerMode && !xs._session.FailedMenu && !xs._computerOpen
-            && !xs._entry.IsCameraActive && !xs._menuFlow.OverShowcase;
+        public bool BodyFollowAllowed => host._playerMode && !host._session.FailedMenu && !host._computerOpen
+            && !host._entry.IsCameraActive && !host._menuFlow.OverShowcase;
 
         /// <summary>
         /// Settles a latched mission outcome at frame close.
         /// </summary>
-        public void CloseTick() => xs._outcome.Settle(State);
+        public void CloseTick() => host._outcome.Settle(State);
 
-        public FentaTec.Engine.Flow.GameLoop Game => xs._loop;
-        public FentaTec.Engine.Vfs.VirtualFileSystem FileSystem => xs._fileSystem;
-        public FentaTec.Engine.Resources.ResourceRegistry Resources => xs._resources;
-        public TerrainData Terrain => xs._mission.Terrain;
-        public void EndStage(string what) => xs.EndStage(what);
-        public void WeaponDropped(FentaTec.Game.World.LoadedMission loaded, GunPickup pickup) => xs.WorldView?.WeaponDropped(loaded, pickup);
-        public void WeaponRemoved(GunPickup pickup) => xs.WorldView?.WeaponRemoved(pickup);
+        public FentaTec.Engine.Flow.GameLoop Game => host._loop;
+        public FentaTec.Engine.Vfs.VirtualFileSystem FileSystem => host._fileSystem;
+        public FentaTec.Engine.Resources.ResourceRegistry Resources => host._resources;
+        public TerrainData Terrain => host._mission.Terrain;
+        public void EndStage(string what) => host.EndStage(what);
+        public void WeaponDropped(FentaTec.Game.World.LoadedMission loaded, GunPickup pickup) => host.WorldView?.WeaponDropped(loaded, pickup);
+        public void WeaponRemoved(GunPickup pickup) => host.WorldView?.WeaponRemoved(pickup);
         /// <summary>
         /// Clears world effects when the level is reset, so effects from before the reset do not
         /// carry over.
         /// </summary>
-        public void LevelWasReset() => xs._effects.Clear();
-        public void TerrainRowRead(int? row) => xs._mission.TerrainMaterialRow = row;
-        public SoundSystem? SoundOutput => xs._audioOut.Sounds;
+        public void LevelWasReset() => host._effects.Clear();
+        public void TerrainRowRead(int? row) => host._mission.TerrainMaterialRow = row;
+        public SoundSystem? SoundOutput => host._audioOut.Sounds;
 
         public void PlayDefinition(string name, Vector3d? positionInUnits = null, int priority = 0)
-            => xs._audioOut.Sounds?.PlayDefinition(name, positionInUnits, priority: priority);
-        public void BeginDeathCamera(Vector3d position, float facing, WorldRayCast walls) => xs.Viewpoint?.BeginDeathView(position, facing, walls);
-        public void EndDeathCamera() => xs.Viewpoint?.ResetDeathView();
+            => host._audioOut.Sounds?.PlayDefinition(name, positionInUnits, priority: priority);
+        public void BeginDeathCamera(Vector3d position, float facing, WorldRayCast walls) => host.Viewpoint?.BeginDeathView(position, facing, walls);
+        public void EndDeathCamera() => host.Viewpoint?.ResetDeathView();
         /// <summary>
         /// A command-line difficulty takes precedence over the active profile's setting. With
         /// neither available, the value is 1.
         /// </summary>
-        public int ScriptDifficulty => xs._options.Difficulty is { } command ? (int)command : xs._configuration.Active?.Difficulty ?? 1;
-        public FentaTec.Game.Ai.AiDifficulty Difficulty => xs.EffectiveDifficulty();
-        public string DifficultySource => xs.DifficultySource;
-        public string GamePath => xs._gamePath;
-        public IWorkScheduler Work => xs._work;
-        public bool PlayCutscenes => xs._options.PlayCutscenes;
-        public int ActiveProfileIndex => xs._configuration.ActiveIndex;
-        public IReadOnlyList<FentaTec.Core.Content.ModReference> PlayedMods => xs._titleRuntime.Mods;
-        public void RestartMission() => xs._restartMission?.Invoke();
+        public int ScriptDifficulty => host._options.Difficulty is { } command ? (int)command : host._configuration.Active?.Difficulty ?? 1;
+        public FentaTec.Game.Ai.AiDifficulty Difficulty => host.EffectiveDifficulty();
+        public string DifficultySource => host.DifficultySource;
+        public string GamePath => host._gamePath;
+        public IWorkScheduler Work => host._work;
+        public bool PlayCutscenes => host._options.PlayCutscenes;
+        public int ActiveProfileIndex => host._configuration.ActiveIndex;
+        public IReadOnlyList<FentaTec.Core.Content.ModReference> PlayedMods => host._titleRuntime.Mods;
+        public void RestartMission() => host._restartMission?.Invoke();
 
-        public void SaveReadOntoLevel() => xs.SaveReadOntoLevel();
+        public void SaveReadOntoLevel() => host.SaveReadOntoLevel();
 
         /// <summary>
         /// Handles only the two music natives. A null result tells the caller this name is not
@@ -161,39 +161,39 @@ public sealed partial class GameHost : IDisposable
         {
             if (name == "Game_EnableMusic")
             {
-                if (xs._audioOut.Music is not null) xs._audioOut.Music.Enabled = true;
+                if (host._audioOut.Music is not null) host._audioOut.Music.Enabled = true;
                 return QvmValue.FromInt32(1);
             }
             if (name == "Game_DisableMusic")
             {
-                if (xs._audioOut.Music is not null) xs._audioOut.Music.Enabled = false;
+                if (host._audioOut.Music is not null) host._audioOut.Music.Enabled = false;
                 return QvmValue.FromInt32(1);
             }
             return null;
         }
 
-        public void CutsceneSound(CutsceneSoundEvent sound) => xs._cutsceneSounds.Set(sound);
-        public void StopCutsceneSounds() => xs._cutsceneSounds.StopAll();
+        public void CutsceneSound(CutsceneSoundEvent sound) => host._cutsceneSounds.Set(sound);
+        public void StopCutsceneSounds() => host._cutsceneSounds.StopAll();
 
-        public bool IsRaining => xs._rain?.IsWeatherEnabled ?? false;
+        public bool IsRaining => host._rain?.IsWeatherEnabled ?? false;
 
         public bool ImpactEffectsWanted => CombatEffectCVars.ImpactEffects.Value;
 
-        public bool BloodWanted => xs._configuration.Active?.BloodEnabled ?? true;
+        public bool BloodWanted => host._configuration.Active?.BloodEnabled ?? true;
 
-        public bool IsKeyDown(FentaTec.Input.KeyCode key) => xs._window.Input.Keyboard.IsDown(key);
+        public bool IsKeyDown(FentaTec.Input.KeyCode key) => host._window.Input.Keyboard.IsDown(key);
 
         public void PlayDefinition(string name, Vector3d positionInUnits, int priority)
-            => xs._audioOut.Sounds?.PlayDefinition(name, positionInUnits, priority: priority);
+            => host._audioOut.Sounds?.PlayDefinition(name, positionInUnits, priority: priority);
 
-        public void GlassShatter(WorldPlacement placement, Vector3d atUnits) => xs._effects.Particles?.SpawnGlassShatter(placement, atUnits);
+        public void GlassShatter(WorldPlacement placement, Vector3d atUnits) => host._effects.Particles?.SpawnGlassShatter(placement, atUnits);
 
         /// <summary>
         /// The blast uses the ear camera's position when there is one. A world that cannot shatter
         /// is passed on as null.
         /// </summary>
         public bool BombBlast(Vector3d atUnits, float radiusUnits, RagdollWorld? debrisWorld)
-            => xs._effects.StartBomb(atUnits, radiusUnits, xs._earCamera?.Position, xs._scene, xs._world as IShatterableWorld, debrisWorld);
+            => host._effects.StartBomb(atUnits, radiusUnits, host._earCamera?.Position, host._scene, host._world as IShatterableWorld, debrisWorld);
 
         void IGuardRoundHost.SpawnImpactBurst(in WorldRayHit hit) => SpawnImpactBurst(in hit);
     }

@@ -10,18 +10,12 @@ using FentaTec.Game.World;
 using FentaTec.Host.DevTools;
 using FentaTec.Host.Services;
 using FentaTec.Presentation;
-using FentaTec.Presentation.Data;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
 using FentaTec.UI;
-using FentaTec.UI.Components;
-using FentaTec.UI.ModelViewer;
-using FentaTec.UI.Graphics;
 using FentaTec.UI.Layout;
-using FentaTec.UI.Rendering;
 using FentaTec.UI.Screens;
-using FentaTec.UI.Themes;
 using SysMatrix4x4 = System.Numerics.Matrix4x4;
 
 namespace FentaTec.Host;

@@ -2,7 +2,6 @@ using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine;
-using FentaTec.Game.Kit;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Game.Player;
@@ -11,7 +10,6 @@ using FentaTec.Presentation;
 using FentaTec.Rendering;
 using FentaTec.Scripting;
 using FentaTec.UI;
-using FentaTec.UI.Runtime;
 
 namespace FentaTec.Host;
 

@@ -1,7 +1,6 @@
 using FentaTec.Core.Configuration;
 using FentaTec.Input;
 using FentaTec.UI;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Text;
 using FentaTec.UI.Widgets;

@@ -1,10 +1,5 @@
 using FentaTec.Core.Configuration;
-using FentaTec.Core.Strings;
-using FentaTec.Formats.Objects;
-using FentaTec.Formats.Scripting;
-using FentaTec.Game.Editing;
 using FentaTec.Game.World;
-using FentaTec.Host.Editor.Workspace;
 
 namespace FentaTec.Host.Editor;
 

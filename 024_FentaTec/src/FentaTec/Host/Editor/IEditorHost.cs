@@ -5,8 +5,6 @@ using FentaTec.Core.Titles;
 using FentaTec.Engine.Tasks;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Strings;
-using FentaTec.Formats.Archives;
 using FentaTec.Formats.Textures;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;

@@ -6,7 +6,7 @@ using FentaTec.Presentation;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
+using static FentaTec.Rendering.FrustumCulling;
 
 namespace FentaTec.Host.Lighting;
 

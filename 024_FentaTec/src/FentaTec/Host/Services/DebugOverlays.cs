@@ -5,7 +5,6 @@ using FentaTec.Core.Configuration.Presets;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Resources.ResourceOverrides;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;

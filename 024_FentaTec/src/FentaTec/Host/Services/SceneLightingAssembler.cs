@@ -1,13 +1,11 @@
 using System;
 using System.Diagnostics;
 using FentaTec.Core.Configuration;
-using FentaTec.Core.Debug;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Game.World;
 using FentaTec.Host.Lighting;
-using FentaTec.Host.Rendering;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Rendering;
 

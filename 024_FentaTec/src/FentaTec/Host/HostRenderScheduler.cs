@@ -1,9 +1,9 @@
 using System.Diagnostics;
-using GarnoVik.Core.Graphics;
-using GarnoVik.Engine.Flow;
-using GarnoVik.Host.Diagnostics;
-using GarnoVik.Rendering;
-namespace GarnoVik.Host;
+using FentaTec.Core.Graphics;
+using FentaTec.Engine.Flow;
+using FentaTec.Host.Diagnostics;
+using FentaTec.Rendering;
+namespace FentaTec.Host;
 
 //<summary>
 // The render scheduler backed by the display the host opened. Flush
