@@ -93,7 +93,7 @@ public sealed partial class GameHost : IDisposable
         _baked.StartChaseClock(_loop.TimeSource.Milliseconds);
         state.CaptureMode = _options.Lockstep;
 
-        state.LastOutcome = FrameOutcome.Nothing;
+        state.LastOutcome = FrameOutcome.Idle;
         state.TicksSinceStep = 0;
     }
 

@@ -369,13 +369,13 @@ public sealed partial class GameHost
 
         // An advancing tick of a replicated title is bracketed by the observer, and the demo is
         // followed after it.
-        bool replicated = outcome == FentaTec.Engine.Flow.FrameOutcome.Advance
+        bool replicated = outcome == FentaTec.Engine.Flow.FrameOutcome.Tick
             && _hosted is IReplicatedTitle && TickObserver is not null;
 
         if (replicated)
             TickObserver!.BeforeTitleTick(_hosted);
 
-        _hosted.Tick.Run(outcome == FentaTec.Engine.Flow.FrameOutcome.Advance);
+        _hosted.Tick.Run(outcome == FentaTec.Engine.Flow.FrameOutcome.Tick);
 
         if (replicated)
         {

@@ -336,7 +336,7 @@ public sealed partial class GameHost : IDisposable
         state.ShowDebug = false;
     }
 
-    private void WireMainMenu(FrameLoopState state, GameMusicNatives musicNatives) =>
+    private void WireMainMenu(FrameLoopState state, GameMusicNatives? musicNatives) =>
         _flowHost.LoadMainMenu = () =>
         {
             state.ShowDebug = false;

@@ -1,0 +1,101 @@
+namespace FentaTec.Host;
+
+using FentaTec.Engine.Flow;
+using FentaTec.Game.World;
+using FentaTec.Host.Configuration;
+using FentaTec.Host.DevTools;
+using FentaTec.Rendering;
+
+public sealed partial class GameHost
+{
+    /// <summary>
+    /// The frame loop as a sequence: everything up to the first yield sets the run up, then each
+    /// step of the enumerator runs one frame pass, until the loop stops running or a stop is asked
+    /// for; the exit reports run last.
+    /// </summary>
+    private IEnumerable<bool> Frames()
+    {
+        var state = new FrameLoopState { Running = true, Console = new HostConsole(_device, _logger) };
+        state.Batch = _batch = new SpriteBatch(_device);
+        _configuration = HostConfiguration.Load(_fileSystem, _logger);
+        // The title's resources come first: the console reports their overrides once it has
+        // started.
+        LoadTitleResources();
+        SetUpConsole(state);
+        BindDeviceVariables();
+        CreateClocksAndLighting(state);
+        // The device opens before the session, whose music natives need the opened music.
+        OpenAudioDevice();
+        LoadTitleSession();
+        ResetPlayerAndCaptures(state);
+        LoadSharedRenderData();
+        ForgetLevel(state);
+        WireMainMenu(state, _audioOut.Music is { } music ? new GameMusicNatives(music) : null);
+        ResetFrontEndState(state);
+        BuildFrontEnd(state);
+        ShowWindow(state);
+        RunOneShotTools(state, _menuStrings!);
+        PrimeLoop(state);
+
+        while (state.Running && !_stopRequested)
+        {
+            StepFrame(state);
+            yield return true;
+        }
+
+        LogStageTimingsAtExit();
+        WriteBenchmarkSnapshot(state);
+    }
+
+    /// <summary>
+    /// One frame pass: the top of the pass, what was asked for between frames, the keys, the
+    /// views and clocks, one frame of the game loop and the mission on it, then the presentation
+    /// when the loop rendered, and the frame's captures and checks.
+    /// </summary>
+    private void StepFrame(FrameLoopState state)
+    {
+        BeginFramePass(state);
+        int leftAt = _loop.TimeSource.Milliseconds;
+        if (SwitchTitleIfDue())
+        {
+            ReopenFrontEndForTitle(state);
+            ReopenEditorAfterSwitch();
+        }
+        ApplyLanguageIfDue(state);
+        RunSessionCycles(state);
+        ApplyMissionAsked(state);
+        RunCommandLineMissionIfDue();
+        RunPendingLoadIfDue();
+        // A switch or a load that held the frame does not count as time the game played.
+        ForgetTimeAway(leftAt);
+        ApplyEditorRequests(state);
+        if (!UpdateEditor(state))
+        {
+            DrainPressQueue(state, executeBinds: true);
+            HandleEscape(state);
+            HandleDeveloperKeys(state);
+            HandleSaveKeys();
+        }
+        UpdateEntryShot(state);
+        UpdatePlayerDevices(state);
+        UpdateFlyingView(state);
+        AdvanceWorldClocks();
+
+        FrameOutcome outcome = _loop.RunFrame();
+        state.LastOutcome = outcome;
+        TickMission(state, outcome);
+        if (_session.Mission is not null && !IsWarmingUp)
+            ResumePose();
+        AdvanceAudio();
+        RunDeferredCommands(state);
+        // The loop presents what was drawn at its next flush.
+        if (outcome is FrameOutcome.Render or FrameOutcome.Suspended)
+        {
+            DrawPresentation(state);
+            state.LastPassRendered = true;
+        }
+        NoteFramePass(state.PassStartedAt);
+        FlushWatchedFramePasses();
+        FinishFrame(state);
+    }
+}
