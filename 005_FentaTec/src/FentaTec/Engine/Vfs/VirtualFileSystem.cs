@@ -62,6 +62,27 @@ public sealed class VirtualFileSystem
     /// </remarks>
     public IFileOverlay? Overlay { get; set; }
 
+    /// <summary>
+    /// Files served in place of the LOCAL device's own while a session shares its files: a
+    /// game-relative path, lower case with forward slashes, to the file on disk read instead.
+    /// <see langword="null"/> serves every file from its device.
+    /// </summary>
+    public IReadOnlyDictionary<string, string>? Pins { get; set; }
+
+    /// <summary>The file pinned in place of a LOCAL candidate, when there is one on disk.</summary>
+    private bool TryPinned(string candidate, [NotNullWhen(true)] out string? pinned)
+    {
+        pinned = null;
+        const string local = "LOCAL:";
+        if (Pins is not { Count: > 0 } pins || !candidate.StartsWith(local, StringComparison.OrdinalIgnoreCase))
+        {
+            return false;
+        }
+
+        string key = candidate[local.Length..].Replace('\\', '/').TrimStart('/').ToLowerInvariant();
+        return pins.TryGetValue(key, out pinned) && File.Exists(pinned);
+    }
+
     /// <summary>Tries to obtain a device by its label, with or without the trailing colon.</summary>
     public bool TryGetDevice(string name, [NotNullWhen(true)] out IFileDevice? device)
     {
@@ -180,7 +201,7 @@ public sealed class VirtualFileSystem
             // An unknown device is fatal rather than a miss, so a bad name aborts the search
             // instead of falling through to later variants.
             var device = RequireDevice(candidate, out var devicePath);
-            if (!OverlaySupplies(candidate) && !device.Exists(devicePath))
+            if (!TryPinned(candidate, out _) && !OverlaySupplies(candidate) && !device.Exists(devicePath))
             {
                 // No override, and the device itself has nothing.
                 if (Overlay?.HasFile(OverridePath.For(candidate)) != true)
@@ -209,6 +230,13 @@ public sealed class VirtualFileSystem
         foreach (var candidate in ResolveCandidates(name))
         {
             var device = RequireDevice(candidate, out var devicePath);
+
+            // A session's pinned file stands in for the game's own.
+            if (TryPinned(candidate, out var pinned))
+            {
+                stream = File.OpenRead(pinned);
+                return true;
+            }
 
             // A loose file shadows the bytes the device would serve for the path (§20.3); an archive
             // itself is never overridden whole.
