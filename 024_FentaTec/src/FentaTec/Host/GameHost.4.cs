@@ -598,7 +598,7 @@ public sealed partial class GameHost : IDisposable
             return false;
         }
 
-        DrainPressQueue(state, resolveInput: false);
+        DrainPressQueue(state, executeBinds: false);
         // With the console open, input is left for the console.
         if (!state.Console.IsOpen)
         {

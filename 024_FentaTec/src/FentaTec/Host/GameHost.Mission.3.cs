@@ -1,3 +1,4 @@
+using FentaTec.Core.Diagnostics;
 using FentaTec.Game.World;
 using FentaTec.Presentation;
 using FentaTec.UI.Layout;
@@ -137,7 +138,7 @@ public sealed partial class GameHost
             if (!held)
             {
                 var phase = _loadSequence.Phase;
-                held = phase is Menu.MissionLoadPhase.Sweeping or Menu.MissionLoadPhase.Revealing;
+                held = phase is Menu.MissionLoadPhase.Hold or Menu.MissionLoadPhase.Reveal;
             }
             return held || _entry.IsCameraActive;
         }

@@ -1,3 +1,4 @@
+using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Core.Threading;

@@ -77,7 +77,7 @@ public sealed partial class GameHost : IDisposable
         {
             // A client playing back a recording gets no file sync; a live client reuses its sync
             // or makes one that pulls session tables into the shared cache.
-            _sessionFiles = client.Playback is null ? client.Files ??= new SessionFileSync(new HostSessionFiles(_fileSystem, titleId, sessionTables: true), SessionFileCache, _logger) : null;
+            _sessionFiles = client.Playback is null ? client.Files ??= new SessionFileSync(new HostSessionFiles(_fileSystem, titleId, withoutPins: true), SessionFileCache, _logger) : null;
 
             // Pins follow the sync, so a playback client reads from disk with no pins.
             _fileSystem.Pins = _sessionFiles?.Pins;
@@ -301,7 +301,7 @@ public sealed partial class GameHost : IDisposable
         _hosted.Prefetch();
         // A colour-table change rebuilds the preview context so mission previews pick up the new
         // grade.
-        WhenChanged(ColourLookupTable, RebuildPreviewContext);
+        WhenChanged(PostCVars.ColourLookupTable, RebuildPreviewContext);
     }
 
     private void ForgetLevel(FrameLoopState state)

@@ -1,3 +1,4 @@
+using FentaTec.Core.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using FentaTec.Core.Configuration;

@@ -61,7 +61,7 @@ public sealed partial class GameHost : IDisposable
     private readonly MenuBackdrop _menuBackdrop;
     private readonly MenuFlow _menuFlow;
     private readonly ContentLayerCommands _contentLayers;
-    private readonly WorldInspector _inspector = new();
+    private readonly WorldInspector _inspector;
     private GameMissionState _missionState;
     private MissionState? _mission;
     private GameTitle _pendingTitle;
@@ -201,7 +201,7 @@ public sealed partial class GameHost : IDisposable
     private MissionPreviewContext? _previewContext;
     private GameConfig? _configuration;
     private HostRenderScheduler? _scheduler;
-    private readonly PresentationPacingProbe _pacing = new();
+    private readonly PresentationPacingProbe _pacing;
     private long _benchmarkAllocStart;
     private (int Gen0, int Gen1, int Gen2) _benchmarkGcStart;
     private ITimeSource? _timeSource;
@@ -315,8 +315,8 @@ public sealed partial class GameHost : IDisposable
     private Vector3f _dumpWorldSun;
     private VolumetricFogSettings _dumpFog;
     private int _stormLampCount;
-    private readonly LampShadowMaps _lampMaps = new();
-    private readonly PlayerFlashlight _flashlight = new();
+    private readonly LampShadowMaps _lampMaps;
+    private readonly PlayerFlashlight _flashlight;
     private Func<WorldWalls.Blocked>? _flashlightWalls;
     private bool _mapVoteUp;
     public const string MemoryLogCategory = "Memory";

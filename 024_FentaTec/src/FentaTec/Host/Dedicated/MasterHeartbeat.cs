@@ -118,15 +118,15 @@ public sealed class MasterHeartbeat : IDisposable
         return new HeartbeatBody(
             Port: config.Port,
             Title: titleId,
-            Namespace: MultiplayerProtocol.IdFor(titleId).ToString("x16", CultureInfo.InvariantCulture),
+            Protocol: MultiplayerProtocol.IdFor(titleId).ToString("x16", CultureInfo.InvariantCulture),
             Name: config.Name,
             Map: info.Map,
             Mode: info.Mode,
             Version: version,
             Players: info.Players,
             MaxPlayers: config.MaxPlayers,
-            Protected: config.Password.Length > 0,
+            Passworded: config.Password.Length > 0,
             Region: config.Region,
-            RoomCode: roomCode ?? string.Empty);
+            Room: roomCode ?? string.Empty);
     }
 }

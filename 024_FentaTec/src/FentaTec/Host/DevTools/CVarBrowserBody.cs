@@ -430,7 +430,7 @@ public sealed class CVarBrowserBody : UiElement
         float cell = _theme.Cell;
         float y = MathF.Round(Bounds.Y + _theme.Unit * 3f + _theme.ControlHeight);
         float x0 = MathF.Round(Bounds.X + _theme.Gutter);
-        UiColor heading = _theme.Ui.TextDisabled;
+        var heading = _theme.Ui.TextDisabled;
         painter.DrawText(_theme.SmallFont, "NAME", new UiVec2(x0, y), _theme.SmallSize, heading);
         painter.DrawText(_theme.SmallFont, "VALUE", new UiVec2(MathF.Round(x0 + cell * NameColumns), y), _theme.SmallSize, heading);
         painter.DrawText(_theme.SmallFont, "DEFAULT", new UiVec2(MathF.Round(x0 + cell * (NameColumns + ValueColumns)), y), _theme.SmallSize, heading);

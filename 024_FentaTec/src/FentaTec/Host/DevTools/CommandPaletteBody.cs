@@ -116,7 +116,7 @@ public sealed class CommandPaletteBody : UiElement
 			SelectedIndex++;
 
 		// Any edit to the query rebuilds the rows and puts the selection back on the first row.
-		if (editor.EditText(Query, keyboard, elapsed, control))
+		if (editor.EditText(Query, keyboard, elapsed, control, keyboard.IsDown(KeyCode.LeftShift) || keyboard.IsDown(KeyCode.RightShift)))
 		{
 			Refresh();
 			SelectedIndex = 0;

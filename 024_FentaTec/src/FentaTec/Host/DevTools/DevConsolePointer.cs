@@ -84,7 +84,7 @@ internal sealed class DevConsolePointer
         layer.UpdatePointer(mouse, viewport);
 
         // Dragging or resizing are not the same as editing: the watch panel grows to fit what it holds until the user says otherwise.
-        if (layer.Active == _panels.WatchWindow && ((UiRegion)layer.ActiveRegion & (UiRegion.ResizeCorner | UiRegion.ResizeEdge)) != 0)
+        if (layer.Active == _panels.WatchWindow && (layer.ActiveRegion & WindowRegion.AnyEdge) != 0)
         {
             _panels.WatchAutoHeight = false;
         }
@@ -186,10 +186,10 @@ internal sealed class DevConsolePointer
 
         _menu.Open(point,
         [
-            new ContextMenuItem("Copy", () => _editor.WriteClipboard?.Invoke(body.SelectedText()), enabled: hasSelection && canCopy),
-            new ContextMenuItem("Copy all", () => _editor.WriteClipboard?.Invoke(body.AllVisibleText()), enabled: canCopy),
+            new ContextMenuItem("Copy", () => _editor.WriteClipboard?.Invoke(body.SelectedText()), IsEnabled: hasSelection && canCopy),
+            new ContextMenuItem("Copy all", () => _editor.WriteClipboard?.Invoke(body.AllVisibleText()), IsEnabled: canCopy),
             new ContextMenuItem("Select all", body.SelectAllLines),
-            new ContextMenuItem("Paste", () => _editor.PasteFromClipboard(model), enabled: _editor.ReadClipboard is not null),
+            new ContextMenuItem("Paste", () => _editor.PasteFromClipboard(model), IsEnabled: _editor.ReadClipboard is not null),
             new ContextMenuItem("Clear", () => { body.ClearSelection(); model.ClearScrollback(); }),
         ]);
     }

@@ -30,7 +30,7 @@ internal static class SurfaceCacheDebugDumps
             // Rounds up to whole 8-pixel work groups, e.g. a width of 1921 gives 241 probes.
             int w = (width + ScreenWorkGroup - 1) / ScreenWorkGroup;
             int h = (height + ScreenWorkGroup - 1) / ScreenWorkGroup;
-            TextureHandle indirect = device.CreateStorageTexture(w, h, VolumeFormat.Rgba8Unorm,
+            TextureHandle indirect = device.CreateStorageTexture(w, h, VolumeFormat.Rgba8,
                 "cards.screen.indirect");
             // Taken relative to the cache origin in doubles before narrowing to float, so
             // precision is kept far from the origin.
@@ -69,6 +69,70 @@ internal static class SurfaceCacheDebugDumps
         {
             logger.Warning("SurfaceCache",
                 $"The screen gather dump failed: {exception.Message}");
+        }
+    }
+
+    /// <summary>The card atlas attachments a capture writes, in the order the device reads them.</summary>
+    private static readonly string[] CardAttachments = ["albedo", "normal", "material", "depth"];
+
+    /// <summary>
+    /// Writes the pages' direct light as a PNG. With a probe chosen the pages hold that
+    /// diagnostic instead of light, and the file says which.
+    /// </summary>
+    public static void CardLighting(IGraphicsDevice device, SurfaceCacheLighting? lighting, string into,
+        IFentaTecLogger logger, int probe = 0, string fileName = "cards-direct.png")
+    {
+        if (lighting is null)
+        {
+            return;
+        }
+
+        try
+        {
+            Bgra32[] pixels = new Bgra32[lighting.Width * lighting.Height];
+            device.ReadStorageTexture(lighting.DirectLighting, pixels);
+            string name = probe == 0
+                ? fileName
+                : $"{Path.GetFileNameWithoutExtension(fileName)}-probe{probe}{Path.GetExtension(fileName)}";
+            Directory.CreateDirectory(into);
+            string path = Path.Combine(into, name);
+            PngWriter.Write(path, pixels, lighting.Width, lighting.Height);
+            logger.Information("SurfaceCache", $"Wrote {path}: {lighting.Width}x{lighting.Height}.");
+        }
+        catch (GraphicsDeviceException exception)
+        {
+            logger.Warning("SurfaceCache", $"The card lighting dump failed: {exception.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Writes each attachment of a capture's card atlas as a PNG, on a device that captures cards
+    /// off screen; other devices have no atlas to read.
+    /// </summary>
+    public static void CardAtlas(IGraphicsDevice device, SurfaceCacheCapture.Result captured, string into, IFentaTecLogger logger)
+    {
+        if (device is not ICardCaptureDevice cards)
+        {
+            return;
+        }
+
+        try
+        {
+            int width = captured.Layout.Width;
+            int height = captured.Layout.Height;
+            Bgra32[] pixels = new Bgra32[width * height];
+            Directory.CreateDirectory(into);
+            for (int attachment = 0; attachment < CardAttachments.Length; attachment++)
+            {
+                cards.ReadCardAtlas(attachment, pixels);
+                PngWriter.Write(Path.Combine(into, $"cards-{CardAttachments[attachment]}.png"), pixels, width, height);
+            }
+
+            logger.Information("SurfaceCache", $"Wrote the {width}x{height} card atlas, {captured.Cards.Length} card(s), to {into}.");
+        }
+        catch (GraphicsDeviceException exception)
+        {
+            logger.Warning("SurfaceCache", $"The card atlas dump failed: {exception.Message}");
         }
     }
 }

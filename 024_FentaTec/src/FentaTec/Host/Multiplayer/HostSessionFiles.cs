@@ -14,7 +14,7 @@ internal sealed class HostSessionFiles : ISessionFileSource
     private readonly bool _withoutPins;
     private const string Device = "LOCAL:";
 
-    public HostSessionFiles(VirtualFileSystem files, string titleId, bool withoutPins)
+    public HostSessionFiles(VirtualFileSystem files, string titleId, bool withoutPins = false)
     {
         _files = files;
         _withoutPins = withoutPins;

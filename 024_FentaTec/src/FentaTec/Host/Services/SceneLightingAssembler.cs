@@ -95,7 +95,7 @@ internal sealed class SceneLightingAssembler
                 if (state.ScreenGi.PixelsWidth != sceneTarget.Width || state.ScreenGi.PixelsHeight != sceneTarget.Height)
                 {
                     if (state.ScreenGi.Pixels.IsValid) { _device.DestroyTexture(state.ScreenGi.Pixels); }
-                    state.ScreenGi.Pixels = _device.CreateStorageTexture(sceneTarget.Width, sceneTarget.Height, VolumeFormat.R16G16B16A16Float, "cards.pixel");
+                    state.ScreenGi.Pixels = _device.CreateStorageTexture(sceneTarget.Width, sceneTarget.Height, VolumeFormat.Rgba16F, "cards.pixel");
                     state.ScreenGi.PixelsWidth = sceneTarget.Width;
                     state.ScreenGi.PixelsHeight = sceneTarget.Height;
                 }
@@ -135,13 +135,13 @@ internal sealed class SceneLightingAssembler
                     {
                         if (state.ScreenGi.Accum[i].IsValid) { _device.DestroyTexture(state.ScreenGi.Accum[i]); }
                         if (state.ScreenGi.Position[i].IsValid) { _device.DestroyTexture(state.ScreenGi.Position[i]); }
-                        state.ScreenGi.Accum[i] = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.R16G16B16A16Float, "cards.screen.accum");
-                        state.ScreenGi.Position[i] = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.R16G16B16A16Float, "cards.screen.accum.pos");
+                        state.ScreenGi.Accum[i] = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.Rgba16F, "cards.screen.accum");
+                        state.ScreenGi.Position[i] = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.Rgba16F, "cards.screen.accum.pos");
                     }
                     if (state.ScreenGi.Filtered.IsValid) { _device.DestroyTexture(state.ScreenGi.Filtered); }
-                    state.ScreenGi.Filtered = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.R16G16B16A16Float, "cards.screen.filtered");
+                    state.ScreenGi.Filtered = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.Rgba16F, "cards.screen.filtered");
                     if (state.ScreenGi.Raw.IsValid) { _device.DestroyTexture(state.ScreenGi.Raw); }
-                    state.ScreenGi.Raw = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.R16G16B16A16Float, "cards.screen.raw");
+                    state.ScreenGi.Raw = _device.CreateStorageTexture(cellWidth, cellHeight, VolumeFormat.Rgba16F, "cards.screen.raw");
                     state.ScreenGi.IndirectWidth = cellWidth;
                     state.ScreenGi.IndirectHeight = cellHeight;
                     // New textures hold no valid data, so the cell history must be dropped after a
@@ -202,8 +202,8 @@ internal sealed class SceneLightingAssembler
                     {
                         if (state.ScreenGi.Resolve[i].IsValid) { _device.DestroyTexture(state.ScreenGi.Resolve[i]); }
                         if (state.ScreenGi.ResolvePosition[i].IsValid) { _device.DestroyTexture(state.ScreenGi.ResolvePosition[i]); }
-                        state.ScreenGi.Resolve[i] = _device.CreateStorageTexture(resWidth, resHeight, VolumeFormat.R16G16B16A16Float, "gi.resolve");
-                        state.ScreenGi.ResolvePosition[i] = _device.CreateStorageTexture(resWidth, resHeight, VolumeFormat.R16G16B16A16Float, "gi.resolve.pos");
+                        state.ScreenGi.Resolve[i] = _device.CreateStorageTexture(resWidth, resHeight, VolumeFormat.Rgba16F, "gi.resolve");
+                        state.ScreenGi.ResolvePosition[i] = _device.CreateStorageTexture(resWidth, resHeight, VolumeFormat.Rgba16F, "gi.resolve.pos");
                     }
                     state.ScreenGi.ResolveWidth = resWidth;
                     state.ScreenGi.ResolveHeight = resHeight;
