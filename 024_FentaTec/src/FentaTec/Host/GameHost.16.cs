@@ -62,7 +62,7 @@ public sealed partial class GameHost : IDisposable
         /// Answers for one slot at a time. A call for slot 0 also refreshes the cached list, so
         /// each pass that starts at slot 0 sees saves made since the last pass.
         /// </summary>
-        public (bool IsUsed, string Description, string When) Slot(int slot)
+        public (bool Saved, string Info, string When) Slot(int slot)
         {
             // Cached because the computer asks for every slot on every frame it is open.
             if (slot == 0 || _listed is null)
@@ -310,7 +310,7 @@ public sealed partial class GameHost : IDisposable
 
         public IEditableTerrain Terrain => host._terrain?.Editable;
 
-        public Editor.EditorView View => host._editorView;
+        public Editor.EditorView View => host._editorView ?? default;
 
         public IWorldInspector Inspector => host._inspector;
 
@@ -361,7 +361,7 @@ public sealed partial class GameHost : IDisposable
         {
             // Remembered is set, so the layer is kept as one to mount again, and the override
             // stack is reapplied at once.
-            host._overrides.Mount(new OverrideLayer(id, $"{name} (editor)", root, Remembered: true));
+            host._overrides.Mount(new OverrideLayer(id, $"{name} (editor)", root));
             host.ApplyOverrideChange(out _);
         }
 
@@ -550,6 +550,9 @@ public sealed partial class GameHost : IDisposable
         public Engine.Audio.SoundSystem Sounds => host._audioOut.Sounds;
 
         public bool HasScene => host._scene is not null;
+
+        /// <summary>A sun direction given at launch pins the sun, and the lamps then keep off daylight.</summary>
+        public bool SunPinned => host._options.SunDirection is not null;
     }
 
     /// <summary>What a mission cut's strategy layer needs of the host beneath it: the loop it runs on and whether the

@@ -553,7 +553,7 @@ public sealed class CVarBrowserBody : UiElement
             letters[n++] = 'A';
         }
 
-        if ((flags & CVarOptions.New) != 0)
+        if ((flags & CVarOptions.RequiresRestart) != 0)
         {
             letters[n++] = 'C';
         }
@@ -568,7 +568,7 @@ public sealed class CVarBrowserBody : UiElement
             letters[n++] = '!';
         }
 
-        if ((flags & CVarOptions.Developers) != 0)
+        if ((flags & CVarOptions.Developer) != 0)
         {
             letters[n++] = 'D';
         }

@@ -13,57 +13,57 @@ public static class DevConsoleCVars
     public static readonly NumericCVar<float> Scale = CVar.Float(
         "con_scale", 1f,
         minimum: 0.5f, maximum: 3f,
-        summary: "How large the developer console draws, as a multiple of its normal pixel size.");
+        help: "How large the developer console draws, as a multiple of its normal pixel size.");
 
     /// <summary>The console's text size in pixels, before con_scale is applied.</summary>
     public static readonly NumericCVar<float> FontSize = CVar.Float(
         "con_font_size", 17f, 9f, 40f,
-        summary: "The developer console's text size in pixels, before con_scale.");
+        help: "The developer console's text size in pixels, before con_scale.");
 
     /// <summary>How opaque the console's panels are: 0.3 sees the world through them, 1 is solid.</summary>
     public static readonly NumericCVar<float> Opacity = CVar.Float(
         "con_opacity", 0.94f, minimum: 0.3f, maximum: 1f,
-        summary: "How opaque the developer console's panels are, 0.3 transparent to 1 solid.");
+        help: "How opaque the developer console's panels are, 0.3 transparent to 1 solid.");
 
     /// <summary>Where the panels sit and which are open, written by the console itself. Text, because that is how the value travels anyway: hand-editing it is possible and also how to get a panel back when one ends up somewhere unreachable.</summary>
     public static readonly StringCVar Layout = CVar.Text(
         "con_layout", string.Empty,
-        summary: "Where the developer console's panels sit. Written by the console; edit with care.");
+        help: "Where the developer console's panels sit. Written by the console; edit with care.");
 
     /// <summary>The names pinned to the watch panel as a space-separated list. The panel's open state travels as its own CVar, below.</summary>
     public static readonly StringCVar Watch = CVar.Text(
         "con_watch", string.Empty,
-        summary: "Space-separated names pinned to the developer console's watch panel.");
+        help: "Space-separated names pinned to the developer console's watch panel.");
 
     /// <summary>Prefix every logged line with its wall-clock time. Off by default: the clock earns its space only when you are chasing a sequence of things.</summary>
     public static readonly BoolCVar Timestamps = CVar.Bool(
         "con_timestamps", false,
-        summary: "Show the time each console line was written.");
+        help: "Show the time each console line was written.");
 
     /// <summary>Label every logged line with the subsystem that wrote it.</summary>
     public static readonly BoolCVar Categories = CVar.Bool(
         "con_categories", true,
-        summary: "Show which subsystem wrote each console line.");
+        help: "Show which subsystem wrote each console line.");
 
     /// <summary>How close a panel settles to a screen edge before snapping to it, in pixels. Zero turns it off.</summary>
     public static readonly NumericCVar<float> Snap = CVar.Float(
         "con_snap", 12f, 0f, 48f,
-        summary: "How near a screen edge a console panel snaps to it, in pixels. Zero disables snapping.");
+        help: "How near a screen edge a console panel snaps to it, in pixels. Zero disables snapping.");
 
     /// <summary>How many completions the suggestion list offers at once: the rest are reachable by typing more.</summary>
     public static readonly NumericCVar<int> MaxSuggestions = CVar.Int(
         "con_max_suggestions", 12, 1, 30,
-        summary: "How many completions the developer console offers at once.");
+        help: "How many completions the developer console offers at once.");
 
     /// <summary>The console's palette.</summary>
     public static readonly EnumCVar<ConsolePalette> Palette = CVar.Choice(
         "con_theme", ConsolePalette.Dark,
-        summary: "The developer console's palette: dark, dim or amber.");
+        help: "The developer console's palette: dark, dim or amber.");
 
     /// <summary>Whether the watch panel is on screen, independently of its items.</summary>
     public static readonly BoolCVar WatchVisible = CVar.Bool(
         "con_watch_visible", false,
-        summary: "Keep the watch panel on screen while the console is closed.");
+        help: "Keep the watch panel on screen while the console is closed.");
 }
 
 /// <summary>Panel placement in the form con_layout stores it: six values per panel, named and joined with commas, the panels themselves joined with `|`. Text because a bug report that says `palette:483,64,540,460,0,1` reproduces on another machine where a picture of a window does not.</summary>

@@ -146,58 +146,58 @@ public static class EditorCVars
     /// 0 is a value of its own rather than a scale, since it picks a size from the screen; any
     /// other value up to 4 multiplies the normal size.
     /// </summary>
-    public static readonly NumericCVar<float> UiScale = CVar.Float("ed_ui_scale", 0f, min: 0, max: 4, description:
+    public static readonly NumericCVar<float> UiScale = CVar.Float("ed_ui_scale", 0f, minimum: 0, maximum: 4, help:
         "How large the editor draws: 0 picks a size from the screen, otherwise a multiple of its normal size.");
-    public static readonly BoolCVar LightTheme = CVar.Bool("ed_light_theme", false, description:
+    public static readonly BoolCVar LightTheme = CVar.Bool("ed_light_theme", false, help:
         "Whether the editor uses its light theme rather than its dark one.");
     /// <summary>
     /// An empty string means no shortcut differs from its default; within an entry, an empty keys
     /// part leaves that action with no shortcut.
     /// </summary>
-    public static readonly StringCVar KeyBindings = CVar.Text("ed_keybinds", string.Empty, description:
+    public static readonly StringCVar KeyBindings = CVar.Text("ed_keybinds", string.Empty, help:
         "Editor shortcuts changed from their defaults, as action=keys separated by semicolons (keys empty for none).");
     /// <summary>
     /// Empty when nothing has been exported yet.
     /// </summary>
-    public static readonly StringCVar ExportFolder = CVar.Text("ed_export_folder", string.Empty, description:
+    public static readonly StringCVar ExportFolder = CVar.Text("ed_export_folder", string.Empty, help:
         "The folder the last export for the retail game went to; the next export asks starting there.");
     /// <summary>
     /// A trailing / is what marks a favourite as a folder rather than a file, so it has to be kept
     /// when entries are written back.
     /// </summary>
-    public static readonly StringCVar ContentFavourites = CVar.Text("ed_content_favourites", string.Empty, description:
+    public static readonly StringCVar ContentFavourites = CVar.Text("ed_content_favourites", string.Empty, help:
         "The content browser's favourite files and folders, as game paths separated by semicolons (folders end in /).");
-    public static readonly NumericCVar<float> MouseSensitivity = CVar.Float("ed_mouse_sensitivity", 1, min: 0.1f, max: 5, description:
+    public static readonly NumericCVar<float> MouseSensitivity = CVar.Float("ed_mouse_sensitivity", 1, minimum: 0.1f, maximum: 5, help:
         "How fast the mouse turns the viewport camera, as a multiple of the normal rate.");
     /// <summary>
     /// 0 moves the camera at once; the ceiling of 0.5 keeps the catch-up under half a second.
     /// </summary>
-    public static readonly NumericCVar<float> CameraSmoothing = CVar.Float("ed_camera_smoothing", 0.06f, min: 0, max: 0.5f, description:
+    public static readonly NumericCVar<float> CameraSmoothing = CVar.Float("ed_camera_smoothing", 0.06f, minimum: 0, maximum: 0.5f, help:
         "How long the viewport camera takes to catch up when flying, in seconds; 0 moves it at once.");
-    public static readonly BoolCVar InvertPan = CVar.Bool("ed_invert_pan", false, description:
+    public static readonly BoolCVar InvertPan = CVar.Bool("ed_invert_pan", false, help:
         "Whether panning with the middle button moves the view the way the mouse goes, rather than dragging the world.");
-    public static readonly NumericCVar<float> GizmoScale = CVar.Float("ed_gizmo_size", 1, min: 0.5f, max: 3, description:
+    public static readonly NumericCVar<float> GizmoScale = CVar.Float("ed_gizmo_size", 1, minimum: 0.5f, maximum: 3, help:
         "How large the viewport's gizmos are drawn, as a multiple of their normal size.");
-    public static readonly BoolCVar GridSnap = CVar.Bool("ed_grid_snap", false, description:
+    public static readonly BoolCVar GridSnap = CVar.Bool("ed_grid_snap", false, help:
         "Whether the move gizmo snaps to the grid; Ctrl while dragging does the opposite.");
     /// <summary>The grid step the move gizmo snaps to and the viewport grid is drawn at, in metres.</summary>
-    public static readonly NumericCVar<float> GridStep = CVar.Float("ed_grid_step", 0.5f, min: 0.0625f, max: 64, description:
+    public static readonly NumericCVar<float> GridStep = CVar.Float("ed_grid_step", 0.5f, minimum: 0.0625f, maximum: 64, help:
         "The grid step the move gizmo snaps to and the viewport grid is drawn at, in metres.");
-    public static readonly BoolCVar AngleSnap = CVar.Bool("ed_angle_snap", true, description:
+    public static readonly BoolCVar AngleSnap = CVar.Bool("ed_angle_snap", true, help:
         "Whether the rotate gizmo turns in steps.");
     /// <summary>
     /// In degrees; the default of 15 gives 24 steps in a full turn, and 90 gives four.
     /// </summary>
-    public static readonly NumericCVar<float> AngleStep = CVar.Float("ed_angle_step", 15, min: 1, max: 90, description:
+    public static readonly NumericCVar<float> AngleStep = CVar.Float("ed_angle_step", 15, minimum: 1, maximum: 90, help:
         "The step the rotate gizmo turns in, in degrees.");
-    public static readonly BoolCVar LocalSpace = CVar.Bool("ed_local_space", false, description:
+    public static readonly BoolCVar LocalSpace = CVar.Bool("ed_local_space", false, help:
         "Whether the move and rotate gizmos use the object's own axes rather than the world's.");
-    public static readonly BoolCVar ShowGrid = CVar.Bool("ed_show_grid", true, description:
+    public static readonly BoolCVar ShowGrid = CVar.Bool("ed_show_grid", true, help:
         "Whether the viewport draws a grid at the height of the selection, or of what is in front of the camera.");
-    public static readonly BoolCVar ShowGizmos = CVar.Bool("ed_show_gizmos", true, description:
+    public static readonly BoolCVar ShowGizmos = CVar.Bool("ed_show_gizmos", true, help:
         "Whether the viewport draws gizmos, outlines and graph overlays.");
-    public static readonly BoolCVar MoveContents = CVar.Bool("ed_move_contents", true, description:
+    public static readonly BoolCVar MoveContents = CVar.Bool("ed_move_contents", true, help:
         "Whether moving or turning an object also moves its children and the loose objects inside it or standing on it.");
-    public static readonly BoolCVar PlayProject = CVar.Bool("ed_play_project", true, description:
+    public static readonly BoolCVar PlayProject = CVar.Bool("ed_play_project", true, help:
         "Whether the game plays the editor's project (its edited levels and new missions) outside the editor too.");
 }

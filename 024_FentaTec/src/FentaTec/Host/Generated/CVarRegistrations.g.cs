@@ -12,7 +12,9 @@ public static class CVarRegistrations
     {
         if (_done) return;
         _done = true;
+        global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.ControlsHelpCVars).TypeHandle);
         global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.CoopVoiceCVars).TypeHandle);
+        global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.TeamMenuCVars).TypeHandle);
         global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.DevTools.DevConsoleCVars).TypeHandle);
         global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.Editor.EditorCVars).TypeHandle);
         global::System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(global::FentaTec.Host.Infrastructure.LoggingCVars).TypeHandle);

@@ -12,6 +12,6 @@ public static class LoggingCVars
     public static readonly EnumCVar<LogVerbosity> Verbosity = CVar.Choice(
         "con_log_verbosity",
         LogVerbosity.Minimal,
-        CVarOptions.Saveable,
+        CVarOptions.Archive,
         "Runtime log output: off, minimal (warnings/errors), or verbose (normal diagnostics).");
 }

@@ -56,7 +56,7 @@ internal interface IGlobalIlluminationHost
     void UpdateTerrainRaster();
 
     /// <summary>The mission's solid geometry as a GPU distance field, or null.</summary>
-    DistanceFieldBinding? DescribeDistanceField(Vector3d eye);
+    DistanceFieldBinding DescribeDistanceField(Vector3d eye);
 
     /// <summary>The probe field the renderer keeps; null before a bake lands.</summary>
     IrradianceVolume? ProbeField { get; }

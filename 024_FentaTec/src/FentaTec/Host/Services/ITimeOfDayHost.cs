@@ -7,9 +7,6 @@ namespace FentaTec.Host.Services;
 /// </summary>
 internal interface ITimeOfDayHost
 {
-    /// <summary>Whether the running title's flow owns the ambient colour.</summary>
-    bool TitleAuthorsAmbient { get; }
-
     /// <summary>Whether weather is falling right now.</summary>
     bool WeatherFalls { get; }
 

@@ -62,6 +62,18 @@ internal sealed class TimeOfDayLighting : IHostService, IDisposable
     public DirectionalLightSettings? EffectiveSun { get; set; }
 
     /// <summary>
+    /// The sun the frame is lit by: the level's own, or the fallback, carried round by the
+    /// day/night cycle. A sun direction given at launch pins it instead, in the level's colours.
+    /// </summary>
+    public DirectionalLightSettings CycleSun()
+    {
+        DirectionalLightSettings authored = Sun ?? FallbackSun;
+        return _options.SunDirection is { } pinned
+            ? authored with { Direction = new Vector3f(pinned.X, pinned.Y, pinned.Z).NormalizedOr(authored.Direction) }
+            : DayNight.Apply(authored);
+    }
+
+    /// <summary>
     /// The horizon floor seeded into the 3D surface cache's boot-convergence
     /// bounce iterations. This is the world's readable starting point, never
     /// a night-black surface at day zero.
