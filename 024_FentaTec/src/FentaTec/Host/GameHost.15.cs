@@ -256,7 +256,7 @@ public sealed partial class GameHost : IDisposable
     }
 
     /// <summary>Adds a controls line for an action, when the action has a key.</summary>
-    internal static void AddControlsLine(List<ControlsLine> lines, string? key, string action)
+    internal static void AddControl(List<ControlsLine> lines, string? key, string action)
     {
         if (key is not null)
         {

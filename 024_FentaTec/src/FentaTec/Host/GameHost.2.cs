@@ -361,6 +361,35 @@ public sealed partial class GameHost : IDisposable
         return place;
     }
 
+    /// <summary>
+    /// The key the controls help shows for a player action: the profile's first binding for it,
+    /// else the key the host itself gives the action, when it gives one.
+    /// </summary>
+    private static string? ActionKey(PlayerAction action, string? hostKey, IReadOnlyDictionary<string, string> binds, PlayerProfile? profile)
+    {
+        string? bound = PlayerProfileInputBindings.BoundKeyName(profile, PlayerInputBindings.ConfigName(action));
+        // The profile names a key it has taken away as unbound; the host's own key shows then.
+        return bound is null || bound.Equals("Unbound", StringComparison.OrdinalIgnoreCase) ? hostKey : KeyLabel(bound);
+    }
+
+    /// <summary>
+    /// The key the controls help shows for a console statement: the key it is bound to, else the
+    /// profile's binding for the action the statement is listed under.
+    /// </summary>
+    private static string? CommandKey(string statement, IReadOnlyDictionary<string, string> binds, PlayerProfile? profile)
+    {
+        if (DefaultBinds.KeyOf(binds, statement) is { } key)
+            return KeyLabel(key);
+        foreach ((string listed, string action) in DefaultBinds.Listed)
+        {
+            if (string.Equals(listed, statement, StringComparison.OrdinalIgnoreCase)
+                && PlayerProfileInputBindings.BoundKeyName(profile, action) is { } bound
+                && !bound.Equals("Unbound", StringComparison.OrdinalIgnoreCase))
+                return KeyLabel(bound);
+        }
+        return null;
+    }
+
     /// <summary>A short label for a bound key name, as the controls help shows it.</summary>
     internal static string KeyLabel(string name)
     {

@@ -30,6 +30,13 @@ namespace FentaTec.Host;
 
 public sealed partial class GameHost : IDisposable
 {
+    /// <summary>
+    /// Whether a panel over the view holds the pointer: the match's buy, team or vote panel, the
+    /// scoreboard once clicked into, or the touch layout editor.
+    /// </summary>
+    private bool OverlayHasPointer =>
+        _buyMenuUp || _teamMenuUp || _mapVoteUp || _scoreboardPointer || _touchEditor.IsOpen;
+
     void UpdateFlyingView(FrameLoopState state)
     {
         // The sun gizmo can be toggled only outside player mode, and it is hidden on every frame

@@ -251,6 +251,14 @@ public sealed partial class GameHost
     /// Pasted or platform-entered lines are cut to 120 characters.
     /// </summary>
     private static string Cut(string line) => line.Length <= 120 ? line : line[..120];
+
+    /// <summary>Puts <paramref name="text"/> in at the caret and moves the caret past it; the line stays within its length.</summary>
+    private static string Insert(string entry, ref int caret, string text)
+    {
+        string joined = Cut(entry[..caret] + text + entry[caret..]);
+        caret = System.Math.Min(caret + text.Length, joined.Length);
+        return joined;
+    }
     /// <summary>
     /// This skips the spaces left of the caret, then the word before them. With "ab cd" and the
     /// caret at 5 it returns 3. With "ab " and the caret at 3 it returns 0.

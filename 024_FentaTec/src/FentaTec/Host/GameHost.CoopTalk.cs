@@ -197,6 +197,20 @@ public partial class GameHost
     }
 
     /// <summary>
+    /// A mark's label: the first three letters of the name the scoreboard gives the entity that
+    /// set it, or its number where the board names no one.
+    /// </summary>
+    private string Abbreviate(int entity)
+    {
+        string? name = TickObserver is ISessionScoreboard board
+            ? board.CurrentScoreboard?.Lines.FirstOrDefault(line => line.Entity == entity).Name
+            : null;
+        return name is { Length: > 0 }
+            ? name[..System.Math.Min(3, name.Length)].ToUpperInvariant()
+            : entity.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
     /// What the HUD shows of the room's talk: the chat lines, the line being typed, and the marks
     /// as they fade out.
     /// </summary>

@@ -67,6 +67,9 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
     /// <summary>The address the connection was opened to.</summary>
     public NetAddress Server => _server;
 
+    /// <summary>The room or the server being played, as the log names it.</summary>
+    private string Where => RoomCode is { } code ? "room " + code : _server.ToString();
+
     /// <summary>The level the server has told this connection to play. Empty until
     /// that has come.</summary>
     public string Place => _session?.Map is { Length: > 0 } map ? HostedSession.MapName(map) : string.Empty;

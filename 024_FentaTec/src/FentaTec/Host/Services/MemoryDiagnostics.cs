@@ -101,6 +101,20 @@ internal sealed partial class MemoryDiagnostics : IHostService
     }
 
     /// <summary>
+    /// One line each for the managed heap, the process and the graphics device; the device's
+    /// line is left out when it has nothing to report.
+    /// </summary>
+    private string Describe()
+    {
+        GCMemoryInfo heap = GC.GetGCMemoryInfo();
+        string text =
+            $"managed heap {Mib(GC.GetTotalMemory(false))} in use of {Mib(heap.HeapSizeBytes)}, {Mib(GC.GetTotalAllocatedBytes())} allocated in all\n" +
+            $"process {Mib(Environment.WorkingSet)} resident";
+        string device = _device.DescribeMemory();
+        return device.Length == 0 ? text : text + "\n" + device;
+    }
+
+    /// <summary>
     /// Bytes to whole mebibytes with the invariant culture, e.g. 3,670,016 bytes reads "4 MiB" (3.5
     /// rounded).
     /// </summary>
