@@ -136,7 +136,7 @@ public sealed class DeveloperConsole : IDisposable
         }
         catch (Exception exception) when (exception is IOException or InvalidOperationException)
         {
-            _logger.Warning(LogCategories.Console,
+            _logger.Warning("Console",
                 $"The developer console could not load its font: {exception.Message}");
             return false;
         }

@@ -77,6 +77,108 @@ public sealed partial class DistanceFieldCache
     private static string FileName(int missionId) => $"mission-{missionId}.sdf";
 
     /// <summary>
+    /// Files the mission's field, built at <paramref name="resolution"/>, in the user-data folder,
+    /// replacing an earlier one. A write that fails is logged and the field is built again next time.
+    /// </summary>
+    public void Save(int missionId, int resolution, SceneDistanceField field)
+    {
+        ArgumentNullException.ThrowIfNull(field);
+        string path = Path.Combine(_writeDirectory, FileName(missionId));
+        try
+        {
+            Directory.CreateDirectory(_writeDirectory);
+            WriteFile(path, resolution, field);
+            _logger.Information(LogCategory, $"Saved the distance field for mission {missionId} to {path}.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.Warning(LogCategory, $"The distance field for mission {missionId} could not be saved to {path}: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Reads one file in the order <see cref="WriteFile"/> writes it. A foreign or older file, or one
+    /// built at another resolution, is a quiet miss; one that cannot be read is logged and missed.
+    /// </summary>
+    private bool TryReadFile(string path, int resolution, out SceneDistanceField? field)
+    {
+        field = null;
+        try
+        {
+            using FileStream file = File.OpenRead(path);
+            using GZipStream compressed = new GZipStream(file, CompressionMode.Decompress);
+            using BinaryReader reader = new BinaryReader(compressed);
+
+            if (reader.ReadUInt32() != Magic || reader.ReadByte() != FormatVersion || reader.ReadInt32() != resolution)
+            {
+                return false;
+            }
+
+            int tableCount = reader.ReadInt32();
+            if (tableCount < 0)
+            {
+                return false;
+            }
+
+            MeshDistanceField[] tables = new MeshDistanceField[tableCount];
+            for (int i = 0; i < tableCount; i++)
+            {
+                var origin = new FentaTec.Core.Numerics.Vector3f(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                var voxelSize = new FentaTec.Core.Numerics.Vector3f(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                int sizeX = reader.ReadInt32();
+                int sizeY = reader.ReadInt32();
+                int sizeZ = reader.ReadInt32();
+                float range = reader.ReadSingle();
+                if (sizeX < 1 || sizeY < 1 || sizeZ < 1)
+                {
+                    return false;
+                }
+
+                int length = sizeX * sizeY * sizeZ;
+                byte[] distances = reader.ReadBytes(length);
+                if (distances.Length != length)
+                {
+                    throw new EndOfStreamException("the file ends inside a field's distances");
+                }
+
+                tables[i] = new MeshDistanceField(origin, voxelSize, sizeX, sizeY, sizeZ, range, distances);
+            }
+
+            int placementCount = reader.ReadInt32();
+            if (placementCount < 0)
+            {
+                return false;
+            }
+
+            var placements = new (int Index, FentaTec.Core.Numerics.Vector3d Position, FentaTec.Core.Numerics.Matrix3f Orientation)[placementCount];
+            for (int i = 0; i < placementCount; i++)
+            {
+                int index = reader.ReadInt32();
+                var position = new FentaTec.Core.Numerics.Vector3d(reader.ReadDouble(), reader.ReadDouble(), reader.ReadDouble());
+                var orientation = new FentaTec.Core.Numerics.Matrix3f(
+                    reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(),
+                    reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(),
+                    reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                // A placement naming a field the file does not hold makes the file useless.
+                if (index < 0 || index >= tableCount)
+                {
+                    return false;
+                }
+
+                placements[i] = (index, position, orientation);
+            }
+
+            field = SceneDistanceField.FromInstances(tables, placements);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException)
+        {
+            _logger.Warning(LogCategory, $"A baked distance field at {path} could not be read; it will be built again: {ex.Message}");
+            return false;
+        }
+    }
+
+    /// <summary>
     /// The field order written here is the file format. The reader must read the same values in the
     /// same order, and a layout change needs FormatVersion to change too.
     /// </summary>

@@ -74,6 +74,55 @@ public sealed class GiBakeCache
 
     private static string FileName(int missionId) => $"mission-{missionId}.giv";
 
+    /// <summary>
+    /// Files <paramref name="volume"/> as the bake of <paramref name="missionId"/> in the folder this
+    /// cache writes to, replacing an earlier one. A write that fails is logged and the bake is
+    /// simply made again next time.
+    /// </summary>
+    public void Save(int missionId, float spacing, Vector3f sunDirection, IrradianceVolume volume)
+    {
+        ArgumentNullException.ThrowIfNull(volume);
+        string path = Path.Combine(_writeDirectory, FileName(missionId));
+        try
+        {
+            Directory.CreateDirectory(_writeDirectory);
+            WriteFile(path, spacing, sunDirection, volume);
+            _logger.Information("Light", $"Saved the baked probe field for mission {missionId} to {path}.");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _logger.Warning("Light", $"The baked probe field for mission {missionId} could not be saved to {path}: {ex.Message}");
+        }
+    }
+
+    /// <summary>
+    /// Deletes every bake this cache has written, so each mission is baked afresh; the shipped
+    /// copies are never touched. Returns how many files went.
+    /// </summary>
+    public int DeleteAll()
+    {
+        if (!Directory.Exists(_writeDirectory))
+        {
+            return 0;
+        }
+
+        int removed = 0;
+        foreach (string path in Directory.EnumerateFiles(_writeDirectory, "mission-*.giv"))
+        {
+            try
+            {
+                File.Delete(path);
+                removed++;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                _logger.Warning("Light", $"The baked probe field {path} could not be deleted: {ex.Message}");
+            }
+        }
+
+        return removed;
+    }
+
     private bool TryReadFile(string path, float spacing, Vector3f sunDirection, out IrradianceVolume? volume)
     {
         volume = null;

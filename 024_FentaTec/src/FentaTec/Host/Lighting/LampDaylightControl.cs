@@ -67,8 +67,8 @@ internal sealed class LampDaylightControl
             _lampWalls = walls;
             for (int i = 0; i < fixtures.Count; i++)
             {
-                photocells.SetFollows(i, desired == LampDaylight.All
-                                              || (desired == LampDaylight.Outdoor && !IsIndoors(fixtures[i], shelter, walls)));
+                photocells.SetFollows(i, desired == LampDaylight.Everywhere
+                                              || (desired == LampDaylight.Outdoors && !IsIndoors(fixtures[i], shelter, walls)));
             }
 
             // Only a change of area unsettles the photocells; a change of mode alone just updates

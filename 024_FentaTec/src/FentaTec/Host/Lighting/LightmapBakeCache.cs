@@ -133,6 +133,39 @@ public sealed class LightmapBakeCache
         }
     }
 
+    /// <summary>
+    /// Files <paramref name="baked"/> as the bake of <paramref name="missionId"/> under the sun and
+    /// sky it was made for, in the folder this cache writes to. A write that fails is logged and the
+    /// bake is simply made again next time.
+    /// </summary>
+    public void Save(int missionId, Vector3f sunDirection, Vector3f sunColour, Vector3f skyColour, BakedLightmaps baked)
+    {
+        ArgumentNullException.ThrowIfNull(baked);
+        string path = Path.Combine(_writeDirectory, FileName(missionId));
+        try
+        {
+            Directory.CreateDirectory(_writeDirectory);
+            using (FileStream file = File.Create(path))
+            using (GZipStream gzip = new(file, CompressionLevel.Optimal))
+            using (BinaryWriter writer = new(gzip))
+            {
+                // The order TryReadFile reads: magic, version, the three vectors, then the bake.
+                writer.Write(Magic);
+                writer.Write(FormatVersion);
+                WriteVector(writer, sunDirection);
+                WriteVector(writer, sunColour);
+                WriteVector(writer, skyColour);
+                baked.Write(writer);
+            }
+
+            _logger.Information("Lightmap", $"Saved the lightmap bake for mission {missionId} to {path}.");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            _logger.Warning("Lightmap", $"The lightmap bake for mission {missionId} could not be saved to {path}: {exception.Message}");
+        }
+    }
+
     private static void WriteVector(BinaryWriter writer, Vector3f value)
     {
         writer.Write(value.X);

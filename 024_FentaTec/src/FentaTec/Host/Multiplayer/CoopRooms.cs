@@ -116,7 +116,7 @@ internal sealed class CoopRooms : ICoopRooms, IDisposable
             null when client.Room is null => new(CoopPhase.Hosting, null, false),
             null => client.Room is { } room ? room.Status switch
             {
-                RoomStatus.Error => new(CoopPhase.Failed, room.Code, false, room.Error),
+                RoomStatus.Closed => new(CoopPhase.Failed, room.Code, false, room.Error),
                 RoomStatus.Open => new(CoopPhase.Hosting, room.Code, false),
                 _ => new(CoopPhase.Connecting, room.Code, false),
             } : new(CoopPhase.Hosting, null, false),
@@ -189,7 +189,7 @@ internal sealed class CoopRooms : ICoopRooms, IDisposable
         var request = new JoinRequest(_playerName(), _version, string.Empty, _content(), PlayerSkins.Of(PlayerSkins.Chosen.Value).Id);
         // The transport factory is passed in as well as a first transport, so the client can open
         // a fresh one, for example when rejoining.
-        Begin(new SessionClient(open(0), address, request, _titleId(), _logger, peers: null, newTransport: () => open(0)) { Mode = line.Info.Mode });
+        Begin(new SessionClient(open(0), address, request, _titleId(), _logger, reopen: () => open(0)) { Mode = line.Info.Mode });
         _logger.Information(LogCategory, $"Joining {line.Info.Name} at {address} on mission {mission} ({line.Info.Mode}).");
         _startWhenReady = (mission, _difficulty(), IsCustom: false);
     }
@@ -344,8 +344,8 @@ internal sealed class CoopRooms : ICoopRooms, IDisposable
                 // The ping is turned from seconds to whole milliseconds; for example, 0.0426
                 // seconds becomes 43 ms. A map that does not parse is shown as 0.
                 return new CoopRoomInfo(s.Key, s.Info.Name, map, s.Info.Players, s.Info.MaxPlayers, s.Info.Passworded) { Mode = s.Info.Mode, PingMs = s.Ping is { } seconds ? (int)Math.Round(seconds * 1000) : null,
-                    Region = s.Region, Dedicated = s.Address is not null && s.Sources.HasFlag(BrowserSource.Published), Lan = s.Sources.HasFlag(BrowserSource.Lan),
-                    Favourite = s.Sources.HasFlag(BrowserSource.Favourite), Recent = s.Sources.HasFlag(BrowserSource.Recent),
+                    Region = s.Region, Dedicated = s.Address is not null && s.Sources.HasFlag(BrowserSource.Internet), Lan = s.Sources.HasFlag(BrowserSource.Lan),
+                    Favourite = s.Sources.HasFlag(BrowserSource.Favourite), Recent = s.Sources.HasFlag(BrowserSource.History),
                     Compatible = s.Info.Compatible, Reachable = Reachable(s, now) };
             }).ToArray();
     }

@@ -261,7 +261,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
             room.Poll();
             // A room timing out is checked for rejoin before it ends the join. _ended is set only
             // once, so the warning is logged once.
-            if (room.Status == RoomStatus.TimedOut && _ended is null && !Rejoin("timed out", now))
+            if (room.Status == RoomStatus.Closed && _ended is null && !Rejoin("timed out", now))
             {
                 _ended = room.Error ?? "the room closed";
                 _logger.Warning(LogCategory, $"Could not join {room}: {_ended}.");
@@ -893,7 +893,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
         if (_transport is RoomTransport room && room.Status != RoomStatus.Connecting)
         {
             room.Poll();
-            if (room.Status == RoomStatus.TimedOut)
+            if (room.Status == RoomStatus.Closed)
             {
                 _ended = room.Error ?? "the room closed";
                 _logger.Warning(LogCategory, $"Could not reach {Where} for its files: {_ended}.");
