@@ -119,6 +119,48 @@ public interface IGameWindow : IDisposable
     InputState Input { get; }
 
     /// <summary>
+    /// How many physical pixels make one layout pixel: 1 on a desktop display, more on a dense
+    /// screen. Layout that must stay readable scales by it.
+    /// </summary>
+    float PixelDensity => 1f;
+
+    /// <summary>
+    /// The margins, in pixels, the system keeps for itself around the client area (a notch, a
+    /// rounded corner, a gesture bar); none on a desktop window.
+    /// </summary>
+    (float Left, float Top, float Right, float Bottom) SafeInsets => default;
+
+    /// <summary>
+    /// How far, in pixels, an on-screen keyboard covers the bottom of the client area while text is
+    /// being entered; none where typing comes from a real keyboard.
+    /// </summary>
+    float TextEntryInset => 0f;
+
+    /// <summary>
+    /// Holds the platform's text input while a field takes typing: an on-screen keyboard where
+    /// there is one. A desktop window takes typed characters anyway, so it does nothing here.
+    /// </summary>
+    void SetTextEntry(bool active) { }
+
+    /// <summary>
+    /// Offers a line of text input seeded with <paramref name="seed"/>, or takes it away with
+    /// null. A desktop window, whose keyboard types into the game, does nothing here.
+    /// </summary>
+    void SetTextLine(string? seed) { }
+
+    /// <summary>
+    /// The area of the client area whose touch opens the text line, or none. Only a touch screen
+    /// has a use for it.
+    /// </summary>
+    void SetTextTrigger((float X, float Y, float Width, float Height)? area) { }
+
+    /// <summary>
+    /// Turns the device's motion sensors on for aiming by tilting it, or off. A desktop window has
+    /// none, so it does nothing here.
+    /// </summary>
+    void SetMotionSensors(bool enabled) { }
+
+    /// <summary>
     /// Open the window and become visible. Replaces
     /// <c>OSWin_Window::open (WIN/OSWindow.cpp:255)</c>.
     /// </summary>
