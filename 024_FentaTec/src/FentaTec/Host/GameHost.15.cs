@@ -307,7 +307,7 @@ public sealed partial class GameHost : IDisposable
 
     /// <summary>The platform's display modes, narrowed to their width and height.</summary>
     private IEnumerable<(int Width, int Height)> GetDisplayModes() =>
-        this._window.GetDisplayModes().Select(mode => (mode.Width, mode.Height));
+        this._window.GetDisplayModes().Select(mode => (mode.width, mode.height));
 
     /// <summary>
     /// Resizes the window to the chosen resolution. A borderless fullscreen window is sized to the

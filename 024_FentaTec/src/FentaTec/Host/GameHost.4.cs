@@ -195,13 +195,13 @@ public sealed partial class GameHost : IDisposable
         WindowMode mode = ((CVar<DisplayWindowMode>)DisplayCVars.Window).Value switch
         {
             DisplayWindowMode.Windowed => WindowMode.Windowed,
-            DisplayWindowMode.Fullscreen => WindowMode.Fullscreen,
-            _ => WindowMode.Borderless,
+            DisplayWindowMode.Fullscreen => WindowMode.ExclusiveFullscreen,
+            _ => WindowMode.BorderlessFullscreen,
         };
 
         // Mode before size.
         _window.Mode = mode;
-        if (mode == WindowMode.Borderless)
+        if (mode == WindowMode.BorderlessFullscreen)
         {
             return;
         }
@@ -212,7 +212,7 @@ public sealed partial class GameHost : IDisposable
         {
             _window.Resize(width, height);
         }
-        else if (mode == WindowMode.Fullscreen
+        else if (mode == WindowMode.ExclusiveFullscreen
             && DisplayResolutions() is { Count: >= 1 } resolutions
             && resolutions[0] is var (first_width, first_height))
         {
@@ -225,7 +225,7 @@ public sealed partial class GameHost : IDisposable
     /// </summary>
     private IReadOnlyList<(int Width, int Height)> DisplayResolutions() =>
         _window.GetDisplayModes()
-            .Select(mode => (mode.Width, mode.Height))
+            .Select(mode => (mode.width, mode.height))
             .Distinct()
             .OrderByDescending(size => (long)size.Width * size.Height)
             .ThenByDescending(size => size.Width)

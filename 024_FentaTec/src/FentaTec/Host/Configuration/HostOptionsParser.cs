@@ -111,7 +111,7 @@ internal static class HostOptionsParser
 
             if (name.Equals("window", StringComparison.OrdinalIgnoreCase))
             {
-                windowMode = WindowMode.Window;
+                windowMode = WindowMode.Windowed;
             }
             else if (name.Equals("borderless", StringComparison.OrdinalIgnoreCase))
             {
@@ -421,10 +421,10 @@ internal static class HostOptionsParser
         // Without an explicit mode, a -size asks for a window and anything else
         // runs borderless.
         var windowModeResolved = windowMode ?? (windowWidth > 0
-            ? WindowMode.Window
+            ? WindowMode.Windowed
             : WindowMode.BorderlessFullscreen);
         // A window with no -size falls back to 640x480.
-        if (windowModeResolved == WindowMode.Window && windowWidth <= 0)
+        if (windowModeResolved == WindowMode.Windowed && windowWidth <= 0)
         {
             windowWidth = 640;
             windowHeight = 480;
