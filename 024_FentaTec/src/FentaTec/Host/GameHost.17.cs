@@ -352,7 +352,7 @@ public sealed partial class GameHost : IDisposable
 
         public PartyPanel(GameHost host) => _host = host;
 
-        public PartyView? Current => _host.PartyShown();
+        public PartyView? Party => _host.PartyShown();
 
         public string? Failure => _host._partyFailure;
 
