@@ -406,7 +406,7 @@ public sealed partial class GameHost : IDisposable
                 // While the console is open the shell ignores the pointer, so clicks reach only
                 // the console.
                 state.Shell.Stack.PointerSuppressed = state.Console.IsOpen;
-                _device.BeginStageTiming(RenderStage.Ui);
+                _device.BeginStageTiming(RenderStage.UserInterface);
                 _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);   // the shell lays out in window pixels, not the render target
                 var painter = state.Batch.Create(ShellLayout());
                 state.Batch.Begin();
@@ -463,7 +463,7 @@ public sealed partial class GameHost : IDisposable
         // The developer console — over the view and the menus. WantsDraw covers the sliding close.
         if (state.Console.WantsDraw)
         {
-            _device.BeginStageTiming(RenderStage.Ui);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
             state.Batch.Begin();
             state.Console.Draw(state.Batch, _window.Width, _window.Height, UiScale.Resolve(_options.UiScale, _window.Width, _window.Height));

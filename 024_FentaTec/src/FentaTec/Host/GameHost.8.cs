@@ -150,7 +150,7 @@ public sealed partial class GameHost : IDisposable
         if (!captured)
         {
             _device.EndStageTiming();
-            _device.BeginStageTiming(RenderStage.Ui);
+            _device.BeginStageTiming(RenderStage.UserInterface);
         }
     }
 

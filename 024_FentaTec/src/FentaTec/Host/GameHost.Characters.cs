@@ -162,7 +162,7 @@ public sealed partial class GameHost
             _device.SetMaterialOverride(SurfaceMaterial.Default);
             // After the painted layers, the depth state is left at Always for the world passes
             // that follow.
-            _device.SetDepthState(DepthState.Always);
+            _device.SetDepthState(DepthState.Disabled);
         }
         _world.Draw(_scene, eye, projection, new WorldDrawOptions(
             0f, false, true, false, true));

@@ -409,7 +409,7 @@ public partial class GameHost
     /// <summary>A voice, on the voice bus, at where it is heard from.</summary>
     private static VoiceParameters Placed(Vector3d mouth, float gain) => VoiceParameters.Default with
     {
-        Category = SoundCategory.Voice,
+        Category = SoundCategory.Speech,
         Priority = VoicePriority,
         IsPositional = true,
         Position = mouth,

@@ -67,7 +67,7 @@ public sealed partial class GameHost : IDisposable
             EndStageIfSlow("the resolve (tone map, bloom, depth of field, temporal)");
         }
 
-        _device.BeginStageTiming(RenderStage.Hud);
+        _device.BeginStageTiming(RenderStage.UserInterface);
         ITitlePlayer? hudTitlePlayer = TitlePlayer;
         // The title HUD is hidden while the computer is open, the entry camera runs, a scene plays
         // or the viewpoint hides the view model, so it never draws over those screens.
@@ -124,7 +124,7 @@ public sealed partial class GameHost : IDisposable
                         mapDevice.DrawHeld(ref walkEye, ref projection, _world?.Shading.Sun);
                         // Depth is turned back on after the held draw, before the 2D pass that
                         // follows.
-                        _device.SetDepthState(DepthState.Enabled);
+                        _device.SetDepthState(DepthState.TestAndWrite);
                     }
                 }
             }

@@ -243,7 +243,7 @@ internal sealed class RainAmbience : IDisposable
     {
         return new VoiceParameters
         {
-            Category = SoundCategory.Ambient,
+            Category = SoundCategory.Ambience,
             Gain = Math.Clamp(_gains[axis], 0f, 1f),
             Pitch = 1f,
             Looping = true,

@@ -90,7 +90,7 @@ internal sealed class ContentLayerCommands
 
                 Rescan(context);
             },
-            arguments: "[list]");
+            usage: "[list]");
 
         console.Commands.Add(
             "content",
@@ -128,7 +128,7 @@ internal sealed class ContentLayerCommands
                         break;
                 }
             },
-            arguments: "[list | conflicts [filter] | on <#|id> | off <#|id> | toggle <#|id> | rescan]");
+            usage: "[list | conflicts [filter] | on <#|id> | off <#|id> | toggle <#|id> | rescan]");
     }
 
     private void ListLayers(ConsoleCommandContext context)

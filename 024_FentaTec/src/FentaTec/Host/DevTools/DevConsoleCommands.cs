@@ -243,7 +243,7 @@ internal sealed class DevConsoleCommands
 
                 context.Print(world.TryMoveCameraTo(id) ? $"Camera moved to {id}." : $"Could not reach {id}.");
             },
-            "<id>", CommandOptions.Dev);
+            "<id>", CommandOptions.Developer);
 
         console.Commands.Add("ent_teleport", "Moves the player to an entity.",
             context =>
@@ -257,7 +257,7 @@ internal sealed class DevConsoleCommands
 
                 context.Print(world.TryTeleportPlayerTo(id) ? $"Teleported to {id}." : $"Could not reach {id}.");
             },
-            "<id>", CommandOptions.Dev);
+            "<id>", CommandOptions.Developer);
 
         console.Commands.Add("con_copy", "Copies the visible scrollback to the clipboard.",
             context =>

@@ -161,7 +161,7 @@ public sealed class HostConsole : IDisposable
         // typed.
         foreach (var command in startupCommands ?? [])
         {
-            System.Execute(command, addToHistory: false);
+            System.Execute(command);
         }
 
         _logger.Information(
@@ -302,22 +302,22 @@ public sealed class HostConsole : IDisposable
         // less than one. With 20 visible lines it is 18. With 2 or fewer it is 1.
         var pageLines = Math.Max(1, _view.VisibleLines - 2);
 
-        if (gamepad.WasPressed(GamepadButton.DPadDown))
+        if (gamepad.WasPressed(GamepadButton.DpadDown))
         {
             Model.Scroll(1, _view.VisibleLines);
         }
 
-        if (gamepad.WasPressed(GamepadButton.DPadUp))
+        if (gamepad.WasPressed(GamepadButton.DpadUp))
         {
             Model.Scroll(-1, _view.VisibleLines);
         }
 
-        if (gamepad.WasPressed(GamepadButton.DPadRight))
+        if (gamepad.WasPressed(GamepadButton.DpadRight))
         {
             Model.Scroll(pageLines, _view.VisibleLines);
         }
 
-        if (gamepad.WasPressed(GamepadButton.DPadLeft))
+        if (gamepad.WasPressed(GamepadButton.DpadLeft))
         {
             Model.Scroll(-pageLines, _view.VisibleLines);
         }
@@ -332,18 +332,18 @@ public sealed class HostConsole : IDisposable
             Model.HistoryNext();
         }
 
-        if (gamepad.WasPressed(GamepadButton.X))
+        if (gamepad.WasPressed(GamepadButton.West))
         {
             Model.Complete();
         }
 
         // Pressing A or Start together with B or Back in one frame submits first and then closes.
-        if (gamepad.WasPressed(GamepadButton.A) || gamepad.WasPressed(GamepadButton.Start))
+        if (gamepad.WasPressed(GamepadButton.South) || gamepad.WasPressed(GamepadButton.Start))
         {
             Model.Submit();
         }
 
-        if (gamepad.WasPressed(GamepadButton.B) || gamepad.WasPressed(GamepadButton.Back))
+        if (gamepad.WasPressed(GamepadButton.East) || gamepad.WasPressed(GamepadButton.Back))
         {
             Model.IsOpen = false;
         }

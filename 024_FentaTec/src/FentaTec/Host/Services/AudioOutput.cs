@@ -121,7 +121,7 @@ internal sealed class AudioOutput(
         this.Device.SetCategoryGain(SoundCategory.Effects, world * AudioCVars.EffectsVolume.Value);
         this.Device.SetCategoryGain(SoundCategory.Music, world * AudioCVars.MusicVolume.Value);
         this.Device.SetCategoryGain(SoundCategory.Speech, world * AudioCVars.SpeechVolume.Value);
-        this.Device.SetCategoryGain(SoundCategory.Ambient, world * AudioCVars.AmbienceVolume.Value);
+        this.Device.SetCategoryGain(SoundCategory.Ambience, world * AudioCVars.AmbienceVolume.Value);
 
         // The interface is never silenced with the game.
         this.Device.SetCategoryGain(SoundCategory.Interface, volume * AudioCVars.EffectsVolume.Value);

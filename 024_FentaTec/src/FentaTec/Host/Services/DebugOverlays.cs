@@ -142,7 +142,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
         // Bone marks (the ragdoll CVAR): segments and labelled marks of the nearby bodies.
         if (GameplayCVars.RagdollDebug.Value > 0 && soldiers != null && _host.Overlay is { IsReady: true } boneOverlay)
         {
-            _device.BeginStageTiming(RenderStage.Hud);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             DrawBoneMarks(state, eye, horizontalTangent, soldiers, boneOverlay);
             _device.EndStageTiming();
         }
@@ -150,7 +150,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
         // The sun gizmo, while it is active.
         if (_host.SunGizmo.Active)
         {
-            _device.BeginStageTiming(RenderStage.Hud);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             state.Batch.Begin();
             _host.SunGizmo.Draw(state.Batch);
             state.Batch.End();
@@ -159,7 +159,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
 
         if (state.ShowDebug && _host.Overlay is { IsReady: true } debugOverlay)
         {
-            _device.BeginStageTiming(RenderStage.Hud);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             // The eye position is in metres; the collision index and soldier picks work in world
             // units, so it is scaled by 4096 here.
             Vector3d units = eye.Position * UnitsPerMetre;
@@ -291,7 +291,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
         // The perf panel is skipped in benchmark runs, even when the CVAR is on.
         if (FrameCVars.PerformanceLog.Value && !_options.IsBenchmark && _host.Overlay is { IsReady: true } perfOverlay)
         {
-            _device.BeginStageTiming(RenderStage.Hud);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             IReadOnlyList<RenderStageTiming> stages = _device.StageTimings();
             GpuFrameTiming gpu = _device.GpuTiming();
             FramePerformanceStatistics frame = state.FramePerformance.Statistics();
@@ -400,7 +400,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
             Vertex2D topRight = new Vertex2D(x1, y0, 1, 0, White());
             Vertex2D bottomRight = new Vertex2D(x1, y1, 1, 1, White());
             Vertex2D bottomLeft = new Vertex2D(x0, y1, 0, 1, White());
-            state.Batch.DrawQuad(TextureHandle.None, ref topLeft, ref topRight, ref bottomRight, ref bottomLeft, BlendMode.Alpha);
+            state.Batch.DrawQuad(TextureHandle.None, ref topLeft, ref topRight, ref bottomRight, ref bottomLeft, BlendMode.AlphaBlend);
         }
     }
 

@@ -180,7 +180,7 @@ internal sealed class MenuFlow : IHostService, IDisposable
             new UiRect(0f, 0f, width, height),
             RectF.Unit,
             Bgra32.White.WithAlpha((byte)(255f * Math.Clamp(alpha, 0f, 1f))),
-            BlendMode.Alpha);
+            BlendMode.AlphaBlend);
     }
 
     /// <summary>Takes back the held frame if one was taken.</summary>
