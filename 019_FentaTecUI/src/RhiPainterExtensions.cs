@@ -10,7 +10,7 @@ public static class RhiPainterExtensions
 	/// <summary>
 	/// A null backdrop is allowed; frosted panels then draw only their tint.
 	/// </summary>
-	public static UiPainter Create(SpriteBatch batch, LayoutContext context, RhiBackdrop backdrop = null)
+	public static UiPainter Create(this SpriteBatch batch, LayoutContext context, RhiBackdrop backdrop = null)
 	{
 		IUiRenderer renderer = new RhiUiRenderer(batch) { Backdrop = backdrop };
 		return new UiPainter(renderer, context);
