@@ -137,9 +137,9 @@ public sealed partial class GameHost : IDisposable
     private IReadOnlyList<GameProfile> TitleCatalogue() => GameProfileResolver.BuildCatalogue(
         ActiveTitle,
         _gamePath,
-        retailRoot: null,
-        dataRoot: null,
-        dataRootOf: title => _titles.TryResolve(title, out TitleBinding? binding) ? binding.DataRoot : null);
+        environmentPath: null,
+        fallbackPath: null,
+        pathFor: title => _titles.TryResolve(title, out TitleBinding? binding) ? binding.DataRoot : null);
 
     /// <summary>Applies the freshly scanned overrides; the report the frontend shows.</summary>
     private int ApplyOverrideChange(out string report)

@@ -166,7 +166,7 @@ public sealed partial class GameHost
         _pendingLoadMission = missionId;
         // Clearing the last reason means the first wait of this load is always logged.
         _loadGateWaitingFor = null;
-        _loadSequence.Begin(forward: true);
+        _loadSequence.Begin(capturePicture: true);
     }
 
     // Holds a window-sized frame for the loading sequence when it asks for
@@ -307,7 +307,7 @@ public sealed partial class GameHost
         // cinematic load already underway keeps its own sequence.
         if (!_loadSequence.IsActive && !_entry.IsRunning && ShowsLoadingPanel)
         {
-            _loadSequence.Begin(forward: false);
+            _loadSequence.Begin(capturePicture: false);
         }
 
         _logger.Information(
@@ -420,7 +420,7 @@ public sealed partial class GameHost
         _lastWarmUpMilliseconds = now;
         _lastLoadingPresentMilliseconds = now;
 
-        _loadSequence.Update(elapsed, live: false);
+        _loadSequence.Update(elapsed, ready: false);
         // The screen is cleared first so that no stale menu frame shows where the backdrop does
         // not cover it.
         _device.Clear(FentaTec.Core.Graphics.Bgra32.FromRgb(8, 10, 13));

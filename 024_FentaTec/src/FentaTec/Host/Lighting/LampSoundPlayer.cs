@@ -36,9 +36,9 @@ internal sealed class LampSoundPlayer
             if (lampEvent.Sound == LampSound.ToggleClick)
             {
                 sounds.PlayExternal(
-                    "remaster.lamp.switch", null, volume: .55f, max: 60,
+                    "remaster.lamp.switch", null, gain: .55f, priority: 60,
                     pitch: LampPitch(lampEvent.Index, .06f),
-                    referenceDistance: 2f, maxDistance: 60f);
+                    minimumDistanceInMetres: 2f, maximumDistanceInMetres: 60f);
                 continue;
             }
             var (name, volume, range, spread) = LampVoice(lampEvent, board.CharacterOf(lampEvent.Index));
@@ -51,7 +51,7 @@ internal sealed class LampSoundPlayer
             // Positions are scaled by 4096 here, while the range check above works in unscaled
             // units.
             sounds.PlayExternal(name, position * 4096d, volume, 30, LampPitch(lampEvent.Index, spread),
-                referenceDistance: 1.5f, maxDistance: range);
+                minimumDistanceInMetres: 1.5f, maximumDistanceInMetres: range);
         }
     }
 

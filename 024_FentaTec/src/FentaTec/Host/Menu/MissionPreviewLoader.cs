@@ -146,7 +146,7 @@ public sealed class MissionPreviewLoader(
         ResourceRegistry resources = new(files, logger) { Overrides = context.Overrides };
         GameLoop gameLoop = new(context.TimeSource, context.Host, null, context.Scheduler, logger, context.StructuralTaskTypes);
         foreach (KeyValuePair<string, byte[]> archive in context.SessionArchives)
-            resources.Register(archive.Key, archive.Value, shared: false);
+            resources.Register(archive.Key, archive.Value);
         TitleSession.Start(context.TitleModules, gameLoop, files, resources, logger, services: context.TitleServices);
         missions.Register(gameLoop.Natives);
         context.MissionState.Register(gameLoop.Natives);
