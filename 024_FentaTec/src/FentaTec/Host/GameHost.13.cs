@@ -1,25 +1,12 @@
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Configuration.Presets;
-using FentaTec.Core.Configuration.Schema;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Core.Distribution;
-using FentaTec.Core.Games;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Recording;
 using FentaTec.Core.Titles;
-using FentaTec.Engine.EngineTests;
-using FentaTec.Engine.Field;
-using FentaTec.Engine.Lighting;
-using FentaTec.Engine.Radar;
-using FentaTec.Engine.Sky;
 using FentaTec.Engine.Titles;
-using FentaTec.Formats.Localization;
-using FentaTec.Formats.Mish;
 using FentaTec.Formats.Textures;
 using FentaTec.Frontend;
-using FentaTec.Frontend.Briefing;
-using FentaTec.Frontend.Escape;
 using FentaTec.Frontend.Saves;
 using FentaTec.Game.Config;
 using FentaTec.Game.Multiplayer;
@@ -29,34 +16,16 @@ using FentaTec.Game.World;
 using FentaTec.Host.Titles;
 using FentaTec.Input;
 using FentaTec.Net;
-using FentaTec.Platform.Windowing;
-using FentaTec.Platform.Windowing.Desktop;
 using FentaTec.Presentation;
-using FentaTec.Presentation.Animation;
 using FentaTec.Presentation.Cameras;
 using FentaTec.Presentation.Hud.Remastered;
-using FentaTec.Presentation.Hud.Remastered.Radar;
 using FentaTec.Presentation.Hud.Remastered.Touch;
 using FentaTec.Presentation.Rendering;
-using FentaTec.Presentation.Retail;
-using FentaTec.Presentation.Sky;
-using FentaTec.Presentation.World;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Backend;
-using FentaTec.Rendering.Effects;
-using FentaTec.Rendering.Geometry;
-using FentaTec.Rendering.Particles;
-using FentaTec.Rendering.Textures;
-using FentaTec.Rendering.Textures.Atlas;
-using FentaTec.Rendering.Texts;
-using FentaTec.Scripting.MissionScript;
-using FentaTec.Scripting.Sandbox;
 using FentaTec.UI;
 using FentaTec.UI.Kit;
 using FentaTec.UI.Rhi;
-using FentaTec.UI.Scenes;
 using FentaTec.UI.Screens;
-using FentaTec.UI.Style;
 using FentaTec.UI.Widgets;
 using System;
 using System.Buffers;
@@ -168,9 +137,9 @@ public sealed partial class GameHost : IDisposable
     private IReadOnlyList<GameProfile> TitleCatalogue() => GameProfileResolver.BuildCatalogue(
         ActiveTitle,
         _gamePath,
-        retailRoot: null,
-        dataRoot: null,
-        dataRootOf: title => _titles.TryResolve(title, out TitleBinding? binding) ? binding.DataRoot : null);
+        environmentPath: null,
+        fallbackPath: null,
+        pathFor: title => _titles.TryResolve(title, out TitleBinding? binding) ? binding.DataRoot : null);
 
     /// <summary>Applies the freshly scanned overrides; the report the frontend shows.</summary>
     private int ApplyOverrideChange(out string report)

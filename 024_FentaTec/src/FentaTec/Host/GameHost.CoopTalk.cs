@@ -197,6 +197,20 @@ public partial class GameHost
     }
 
     /// <summary>
+    /// A mark's label: the first three letters of the name the scoreboard gives the entity that
+    /// set it, or its number where the board names no one.
+    /// </summary>
+    private string Abbreviate(int entity)
+    {
+        string? name = TickObserver is ISessionScoreboard board
+            ? board.CurrentScoreboard?.Lines.FirstOrDefault(line => line.Entity == entity).Name
+            : null;
+        return name is { Length: > 0 }
+            ? name[..System.Math.Min(3, name.Length)].ToUpperInvariant()
+            : entity.ToString(System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
     /// What the HUD shows of the room's talk: the chat lines, the line being typed, and the marks
     /// as they fade out.
     /// </summary>
@@ -395,7 +409,7 @@ public partial class GameHost
     /// <summary>A voice, on the voice bus, at where it is heard from.</summary>
     private static VoiceParameters Placed(Vector3d mouth, float gain) => VoiceParameters.Default with
     {
-        Category = SoundCategory.Voice,
+        Category = SoundCategory.Speech,
         Priority = VoicePriority,
         IsPositional = true,
         Position = mouth,
