@@ -86,6 +86,20 @@ def block_bytes(types, name):
     return max((m["offset"] + type_bytes(types, name, m) for m in members), default=0)
 
 
+def globals_fields(types, name):
+    """The globals block's fields by name; an array's elements also each by their own name
+    ("uSkySh[3]"), as the kernels' callers set them one element at a time."""
+    fields = []
+    for m in types[name]["members"]:
+        fields.append({"name": m["name"], "offset": m["offset"], "size": type_bytes(types, name, m)})
+        if "array" in m and len(m["array"]) == 1:
+            element = {k: v for k, v in m.items() if k not in ("array", "array_size_is_literal", "array_stride")}
+            size = type_bytes(types, name, element)
+            for i in range(m["array"][0]):
+                fields.append({"name": f"{m['name']}[{i}]", "offset": m["offset"] + i * m["array_stride"], "size": size})
+    return fields
+
+
 def texture_binding(entry, kind):
     t = entry["type"]
     binding = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"], "kind": kind}
@@ -289,11 +303,9 @@ def build_variant(glsl_dir, out_dir, work, module, variant):
             # The compute kernels' "globals" block (ComputeBindingSpace.GlobalsBinding): its fields by
             # name, which the compute device sets one by one.
             if entry["binding"] == 49:
-                members = types[entry["type"]]["members"]
                 globals_ = {"name": entry["name"], "group": b["group"], "binding": 49,
                             "size": (entry["block_size"] + 15) // 16 * 16,
-                            "fields": [{"name": m["name"], "offset": m["offset"],
-                                        "size": type_bytes(types, entry["type"], m)} for m in members]}
+                            "fields": globals_fields(types, entry["type"])}
         for entry in reflection.get("acceleration_structures", []):
             b = {"name": entry["name"], "group": entry.get("set", 0), "binding": entry["binding"],
                  "kind": "AccelerationStructure"}
