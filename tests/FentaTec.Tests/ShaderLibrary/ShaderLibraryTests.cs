@@ -10,23 +10,6 @@ namespace FentaTec.Tests.ShaderLibrary;
 /// </summary>
 public class ShaderLibraryTests
 {
-    /// <summary>
-    /// The global-illumination kernels of the surface cache, the radiance cache and the distance
-    /// field, which the lighting of 001 (not yet in the build) drives through the compute device,
-    /// and the ones nothing calls; the library does not hold them yet. The list only shrinks.
-    /// </summary>
-    private static readonly ShaderModuleId[] NotYetInTheLibrary =
-    [
-        ShaderModuleId.CacheGiUpdate, ShaderModuleId.DistanceFieldClipmapBuild,
-        ShaderModuleId.DistanceFieldValidation, ShaderModuleId.GiProbeFilter, ShaderModuleId.GiProbeRelight,
-        ShaderModuleId.GiProbeTrace, ShaderModuleId.GiRadianceCacheTrace, ShaderModuleId.GiScreenTrace,
-        ShaderModuleId.GiSurfaceCacheLight, ShaderModuleId.GiSurfaceCacheUpdate,
-       
-        ShaderModuleId.SurfaceCacheLightGlsl, ShaderModuleId.SurfaceCacheRelightComposition,
-        ShaderModuleId.SurfaceCacheScreen, ShaderModuleId.SurfaceCacheScreenFilter, ShaderModuleId.SurfaceCacheScreenResolve,
-        ShaderModuleId.SurfaceCacheScreenTemporal,
-    ];
-
     public static TheoryData<ShaderModuleId> Modules()
     {
         var modules = new TheoryData<ShaderModuleId>();
@@ -40,13 +23,6 @@ public class ShaderLibraryTests
     [MemberData(nameof(Modules))]
     public void Every_module_is_in_the_library_for_Vulkan_and_OpenGL(ShaderModuleId id)
     {
-        if (NotYetInTheLibrary.Contains(id))
-        {
-            // Listed here until it is written; once it is, it leaves the list.
-            Assert.DoesNotContain(ShaderCatalog.Manifest.Modules, m => m.Id == id);
-            return;
-        }
-
         var entry = ShaderCatalog.Manifest.Module(id);
         foreach (var variantEntry in entry.Variants)
         {
