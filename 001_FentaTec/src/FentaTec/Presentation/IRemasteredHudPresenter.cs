@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using FentaTec.Core.Graphics;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Vehicles;
 using FentaTec.Game.World;
 using FentaTec.Presentation.Hud;
 using FentaTec.Rendering;

@@ -3,19 +3,6 @@ using FentaTec.Core.Numerics;
 
 namespace FentaTec.Presentation;
 
-/// <summary>One tick's camera-facing context for the weather fields the loaded level activated</summary>
-public readonly struct WeatherFrame
-{
-    /// <summary>The level's pinned milepostTime00</summary>
-    public required float MilepostTime00 { get; init; }
-
-    /// <summary>The player camera world position, metres</summary>
-    public required Vector3d CameraPosition { get; init; }
-
-    /// <summary>The environment scroll displacement</summary>
-    public required Vector3d Scroll { get; init; }
-}
-
 /// <summary>
 /// Presenter for the weather fields the loaded level activated.
 /// </summary>

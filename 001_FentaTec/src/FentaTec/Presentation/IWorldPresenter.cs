@@ -45,7 +45,7 @@ public interface IWorldPresenter : IDisposable
     /// <summary>
     /// Per-object shading the rig applies; null where none is wired.
     /// </summary>
-    ObjectShading? Shading { get; set; }
+    ObjectShading Shading { get; set; }
 
     /// <summary>
     /// Level-of-detail policy for placement meshes; unlike the title world's, this one is never
@@ -67,7 +67,7 @@ public interface IWorldPresenter : IDisposable
     /// <summary>
     /// Detected lamp set; null where the level has no lamps.
     /// </summary>
-    LampDetector.Lamps? Lamps { get; set; }
+    LampDetector.Lamps Lamps { get; set; }
 
     /// <summary>§15.1 live-lamp control; null where no lamps are wired.</summary>
     FentaTec.Game.World.LampSwitchboard? Switchboard { get; set; }

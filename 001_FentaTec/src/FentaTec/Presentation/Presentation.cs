@@ -2,20 +2,12 @@ namespace FentaTec.Presentation;
 
 using System.Collections.Generic;
 using System.Numerics;
-using FentaTec.Game.Animation;
-using FentaTec.Game.Assetdb;
-using FentaTec.Game.Equipment;
-using FentaTec.Formats.Presets;
-using FentaTec.Game.Levels;
 using FentaTec.Game.Objects;
 using FentaTec.Game.Player;
-using FentaTec.Game.Scene;
-using FentaTec.Game.Weapon;
 using FentaTec.Game.World;
 using FentaTec.Core.Numerics;
 using FentaTec.Input;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Backends.Software;
 using FentaTec.UI.Kit;
 using RHI = FentaTec.UI.Rhi;
 

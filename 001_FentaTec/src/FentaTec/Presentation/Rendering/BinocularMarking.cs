@@ -1,5 +1,6 @@
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
 using FentaTec.Game.Player;
 using FentaTec.Rendering;
 

@@ -81,7 +81,7 @@ public sealed class BitmapTextRenderer
         Bgra32 color,
         float scaleX = 1f,
         float scaleY = 1f,
-        BlendMode blend = BlendMode.AlphaOne)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
         float pen = x;
@@ -116,7 +116,7 @@ public sealed class BitmapTextRenderer
         Bgra32 color,
         float scaleX = 1f,
         float scaleY = 1f,
-        BlendMode blend = BlendMode.AlphaOne)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         (float width, _) = Measure(text, scaleX, scaleY);
         // Centres on the widest line; shorter lines in multi-line text begin at the same left edge

@@ -9,11 +9,11 @@ public interface IShatterableWorld
     /// <summary>
     /// Each result pairs a placement with a double value.
     /// </summary>
-    List<(WorldPlacement, double)> PlacementsNear(WorldScene scene, Vector3d centreMetres, double reachMetres);
+    List<(WorldPlacement Placement, double DistanceMetres)> PlacementsNear(WorldScene scene, Vector3d centreMetres, double reachMetres);
 
     ShatterSource ShatterSourceOf(WorldPlacement placement);
 
-    List<(WorldPlacement, Vector3d, bool)> RidersOf(WorldScene scene, WorldPlacement holder, double reachMetres);
+    List<(WorldPlacement Rider, Vector3d Centre, bool Attached)> RidersOf(WorldScene scene, WorldPlacement holder, double reachMetres);
 
     void Shatter(WorldPlacement placement);
 

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Assets;
 using FentaTec.Engine.Vfs;
 using FentaTec.Game.World.Particles;
 using FentaTec.Rendering;

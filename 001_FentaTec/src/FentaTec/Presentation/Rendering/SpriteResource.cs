@@ -46,7 +46,7 @@ public sealed class SpriteResource : IDisposable
     public static SpriteResource Upload(
         FentaTec.Rendering.IGraphicsDevice device,
         SpriteAsset asset,
-        TextureFilter filter = TextureFilter.Nearest)
+        TextureFilter filter = TextureFilter.Point)
     {
         ArgumentNullException.ThrowIfNull(device);
         ArgumentNullException.ThrowIfNull(asset);
@@ -88,7 +88,7 @@ public sealed class SpriteResource : IDisposable
         float x,
         float y,
         Bgra32 color,
-        BlendMode blend = BlendMode.Alpha)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
         ArgumentOutOfRangeException.ThrowIfNegative(frameIndex);
@@ -105,7 +105,7 @@ public sealed class SpriteResource : IDisposable
         int frameIndex,
         in RectF destination,
         Bgra32 color,
-        BlendMode blend = BlendMode.Alpha)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
         ArgumentOutOfRangeException.ThrowIfNegative(frameIndex);
@@ -173,7 +173,7 @@ public sealed class SpriteResource : IDisposable
         float scaleX,
         float scaleY,
         Bgra32 color,
-        BlendMode blend = BlendMode.Alpha)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
         ThrowIfDisposed();

@@ -26,7 +26,7 @@ public sealed class TexTextureCache : IDisposable
 		ResourceRegistry resources,
 		IFentaTecLogger logger,
 		string logCategory,
-		TextureAddressMode addressMode = TextureAddressMode.Wrap,
+		TextureAddressMode addressMode = TextureAddressMode.Repeat,
 		Func<string, IEnumerable<string>>? resourceNames = null)
 	{
 		ArgumentNullException.ThrowIfNull(device);

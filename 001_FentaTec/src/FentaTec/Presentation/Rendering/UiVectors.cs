@@ -1,5 +1,6 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
+using FentaTec.Rendering;
 using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Layout;
@@ -115,7 +116,7 @@ public static class ViewModelDepth
 		// Cleared first so the viewmodel is tested only against itself and is never clipped by
 		// nearer world geometry.
 		device.ClearDepth();
-		device.SetDepthState(DepthState.ReadWrite);
+		device.SetDepthState(DepthState.TestAndWrite);
 	}
 }
 

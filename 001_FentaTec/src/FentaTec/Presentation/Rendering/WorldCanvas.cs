@@ -95,7 +95,7 @@ public readonly partial struct WorldCanvas
         float height,
         in RectF source,
         Bgra32 colour,
-        BlendMode blend = BlendMode.Compositor)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
 
@@ -123,7 +123,7 @@ public readonly partial struct WorldCanvas
         in RectF source,
         Bgra32 colour,
         in SdfTextParams shading,
-        BlendMode blend = BlendMode.Compositor)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
 
@@ -172,7 +172,7 @@ public readonly partial struct WorldCanvas
             new Vertex2D(pbx, pby, 1, 0, colour),
             new Vertex2D(pcx, pcy, 1, 1, colour),
             new Vertex2D(pdx, pdy, 0, 1, colour),
-            BlendMode.Compositor);
+            BlendMode.AlphaBlend);
     }
 
     /// <summary>
@@ -246,7 +246,7 @@ public readonly partial struct WorldCanvas
         float halfWidth,
         float radius,
         Bgra32 colour,
-        BlendMode blend = BlendMode.Compositor)
+        BlendMode blend = BlendMode.AlphaBlend)
     {
         ArgumentNullException.ThrowIfNull(batch);
 

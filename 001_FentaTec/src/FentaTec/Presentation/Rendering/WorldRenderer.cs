@@ -9,15 +9,11 @@ using FentaTec.Core.Numerics;
 using FentaTec.Engine.Resources;
 using FentaTec.Engine.Tasks;
 using FentaTec.Formats;
-using FentaTec.Formats.Mgf;
-using FentaTec.Formats.Model;
-using FentaTec.Formats.Shd;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
-using FentaTec.Rendering.VertexFormats;
+using static FentaTec.Rendering.FrustumCulling;
 
 namespace FentaTec.Presentation.Rendering;
 

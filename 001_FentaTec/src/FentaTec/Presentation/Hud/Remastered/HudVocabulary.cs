@@ -1,4 +1,3 @@
-using FentaTec.Core.Assets;
 using FentaTec.Core.Graphics;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;

@@ -196,7 +196,7 @@ public static class TouchLayoutEditorRenderer
     /// </summary>
     private static void DrawEmptyName(UiPainter painter, in TouchEditorItem item, UiFont? font, float u)
     {
-        if (!item.Empty || font is null)
+        if (!item.Unshown || font is null)
         {
             return;
         }
@@ -414,7 +414,7 @@ public static class TouchLayoutEditorRenderer
 
         // Show is never lit. Its state is shown by the eye's colour and its strike-through
         // instead.
-        var lit = control.Active && control.Enabled && control.Widget != TouchEditorWidget.Show;
+        var lit = control.Lit && control.Enabled && control.Widget != TouchEditorWidget.Show;
 
         // A disabled control is drawn with faint ink rather than hidden.
         painter.FillRect(box, lit ? accent : Button);
@@ -474,10 +474,10 @@ public static class TouchLayoutEditorRenderer
             case TouchEditorWidget.Show:
 
                 // An eye, struck through while hidden, and faint while disabled.
-                var mark = control.Enabled ? (control.Active ? accent : Ink) : InkFaint;
+                var mark = control.Enabled ? (control.Lit ? accent : Ink) : InkFaint;
                 painter.FillArc(at, arm * 1.3f - (stroke * 0.5f), arm * 1.3f + (stroke * 0.5f), 0f, MathF.PI * 2f, mark);
                 painter.FillDot(at, arm * 0.5f, mark);
-                if (!control.Active)
+                if (!control.Lit)
                 {
                     // A diagonal from lower left to upper right, reaching a little past the eye's
                     // ring.
