@@ -83,7 +83,7 @@ public sealed class BombRenderer : IDisposable
 
         ((IDrawStateDevice)_device).SetProjection(in projection);
         ((IDrawStateDevice)_device).SetCullMode(CullMode.None);
-        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestWrite);
+        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
 
         // No tint — a bomb takes its chassis's own colours
         ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
@@ -150,7 +150,7 @@ public sealed class BombRenderer : IDisposable
 
         ((IDrawStateDevice)_device).SetProjection(in projection);
         ((IDrawStateDevice)_device).SetCullMode(CullMode.None);
-        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestWrite);
+        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
         ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
         DrawDetail(drawn, metres, at.Rotation, camera);
         _device.SetVertexSun(Vector3f.Zero);
@@ -259,7 +259,7 @@ public sealed class BombRenderer : IDisposable
                 var image = TexFile.Load(file);
                 handle = ((ITextureDevice)_device).CreateTexture(
                     new TextureDescription(image.Width, image.Height,
-                        image.MipLevels, TextureFilter.Linear, TextureAddressMode.Wrap), image.Pixels);
+                        image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat), image.Pixels);
             }
         }
         catch (Exception x) when (x is TextureFormatException or ArgumentException

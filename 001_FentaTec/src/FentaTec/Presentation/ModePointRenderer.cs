@@ -76,7 +76,7 @@ public sealed class ModePointRenderer : IDisposable
         catch (Exception ex) when (ex is ArgumentException or GraphicsDeviceException)
         {
         }
-        finally { _device.SetDepthState(DepthState.LessEqual); }
+        finally { _device.SetDepthState(DepthState.TestAndWrite); }
     }
 
     /// <summary>Beacons actually drawn last frame.</summary>

@@ -43,16 +43,16 @@ public static class BinocularMarking
     /// <summary>The body-outline colour for a team's marking.</summary>
     public static Bgra32 Glow(BinocularMarkerColor marker) => marker switch
     {
-        BinocularMarkerColor.Green => Bgra32.FromRgba(96, 220, 120, 200),
-        BinocularMarkerColor.Blue => Bgra32.FromRgba(96, 150, 255, 200),
+        BinocularMarkerColor.Team => Bgra32.FromRgba(96, 220, 120, 200),
+        BinocularMarkerColor.Disabled => Bgra32.FromRgba(96, 150, 255, 200),
         _ => Bgra32.FromRgba(255, 72, 72, 210),
     };
 
     /// <summary>The silhouette-blend group for each team.</summary>
     public static SilhouetteGroup Group(BinocularMarkerColor marker) => marker switch
     {
-        BinocularMarkerColor.Green => SilhouetteGroup.Green,
-        BinocularMarkerColor.Blue => SilhouetteGroup.Blue,
-        _ => SilhouetteGroup.Red,
+        BinocularMarkerColor.Team => SilhouetteGroup.Team,
+        BinocularMarkerColor.Disabled => SilhouetteGroup.Disabled,
+        _ => SilhouetteGroup.Hostile,
     };
 }

@@ -144,7 +144,7 @@ internal sealed class ComputerText(UiFont fallback)
 
         if (_font is { } font && Covers(text))
         {
-            font.Draw(_batch, text.AsSpan(), xr, yr, tinted, _scale, _scale, BlendMode.Alpha);
+            font.Draw(_batch, text.AsSpan(), xr, yr, tinted, _scale, _scale, BlendMode.AlphaBlend);
             return font.Measure(text.AsSpan(), _scale, _scale).width;
         }
 

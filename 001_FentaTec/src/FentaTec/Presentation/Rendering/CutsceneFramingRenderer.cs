@@ -123,7 +123,7 @@ public static class CutsceneFramingRenderer
     }
 
     internal static void DrawQuad(SpriteBatch target, float left, float top, float right, float bottom, Bgra32 colour)
-        => target.DrawQuad(TextureHandle.None, new Vertex2D(left, top, 0f, 0f, colour), new Vertex2D(right, top, 1f, 0f, colour), new Vertex2D(right, bottom, 1f, 1f, colour), new Vertex2D(left, bottom, 0f, 1f, colour), BlendMode.Alpha);
+        => target.DrawQuad(TextureHandle.None, new Vertex2D(left, top, 0f, 0f, colour), new Vertex2D(right, top, 1f, 0f, colour), new Vertex2D(right, bottom, 1f, 1f, colour), new Vertex2D(left, bottom, 0f, 1f, colour), BlendMode.AlphaBlend);
 
     /// <summary>
     /// Keeps the low 24 bits, divided by 2^24, giving a value in [0,1) with every step exact in

@@ -35,7 +35,7 @@ public sealed class GroundDecalDrawer : IDisposable {
         _device.SetProjection(projection);
         _device.SetCullMode(CullMode.None);
         // Depth test without writes, so overlapping translucent decals do not hide one another.
-        _device.SetDepthState(DepthState.ReadOnly);
+        _device.SetDepthState(DepthState.TestOnly);
         _device.SetVertexSun(Vector3f.Zero);
         _device.SetModelAmbient(Vector3f.One);
         _device.ClearPoseInterpolation();
@@ -68,11 +68,11 @@ public sealed class GroundDecalDrawer : IDisposable {
             // through the model-view with no rotation.
             Matrix4f modelView = camera.CreateModelView(WorldScene.ToMetres(decal.Position), Matrix3f.Identity);
             _device.DrawMesh(mesh, 0, Indices.Length, in modelView, source, TextureHandle.None,
-                BlendMode.Alpha);
+                BlendMode.AlphaBlend);
         }
 
         _device.SetModelAmbient(ambient);
-        _device.SetDepthState(DepthState.ReadWrite);
+        _device.SetDepthState(DepthState.TestAndWrite);
     }
 
     public void Dispose() {

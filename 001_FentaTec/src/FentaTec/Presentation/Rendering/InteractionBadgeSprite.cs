@@ -117,20 +117,20 @@ public sealed class InteractionBadgeSprite : IDisposable
         // Top-left, and its horizontal mirror for top-right.
         canvas.Draw(batch, _texture,
             centreX - straight - outer, centreY - outer, outer, outer,
-            Corner(upper: true, mirrored: false), colour, BlendMode.Alpha);
+            Corner(upper: true, mirrored: false), colour, BlendMode.AlphaBlend);
         // Both right corners start at centreX + straight and flip their source rectangle instead
         // of using separate texels.
         canvas.Draw(batch, _texture,
             centreX + straight,        centreY - outer, outer, outer,
-            Corner(upper: true, mirrored: true),  colour, BlendMode.Alpha);
+            Corner(upper: true, mirrored: true),  colour, BlendMode.AlphaBlend);
 
         // Bottom-left, and its horizontal mirror for bottom-right.
         canvas.Draw(batch, _texture,
             centreX - straight - outer, centreY,         outer, outer,
-            Corner(upper: false, mirrored: false), colour, BlendMode.Alpha);
+            Corner(upper: false, mirrored: false), colour, BlendMode.AlphaBlend);
         canvas.Draw(batch, _texture,
             centreX + straight,        centreY,         outer, outer,
-            Corner(upper: false, mirrored: true),  colour, BlendMode.Alpha);
+            Corner(upper: false, mirrored: true),  colour, BlendMode.AlphaBlend);
 
         // With no straight run, the four corners already meet at the centre.
         if (straight <= 0f)
@@ -145,11 +145,11 @@ public sealed class InteractionBadgeSprite : IDisposable
         // Top row
         canvas.Draw(batch, _texture,
             centreX - straight, centreY - outer, straight * 2f, outer,
-            InnerColumn(upper: true), colour, BlendMode.Alpha);
+            InnerColumn(upper: true), colour, BlendMode.AlphaBlend);
         // Bottom row
         canvas.Draw(batch, _texture,
             centreX - straight, centreY,         straight * 2f, outer,
-            InnerColumn(upper: false), colour, BlendMode.Alpha);
+            InnerColumn(upper: false), colour, BlendMode.AlphaBlend);
     }
 
     public void Dispose()

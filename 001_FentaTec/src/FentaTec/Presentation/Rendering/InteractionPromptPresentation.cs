@@ -39,8 +39,8 @@ public static class InteractionPromptPresentation
         return target.Type switch
         {
             InteractionActivateType.Door       => target.Locked ? InteractionPromptMethod.Hold : InteractionPromptMethod.Press,
-            InteractionActivateType.Search or InteractionActivateType.Computer
-                or InteractionActivateType.Hold or InteractionActivateType.Explosive => InteractionPromptMethod.Hold,
+            InteractionActivateType.Cabinet or InteractionActivateType.Terminal
+                or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive => InteractionPromptMethod.Hold,
             _ => InteractionPromptMethod.Press,
         };
     }
@@ -173,14 +173,14 @@ public static class InteractionPromptPresentation
     private static string TitleForType(InteractionActivateType type)
         => type switch
         {
-            InteractionActivateType.Trigger      => "Use Switch",
-            InteractionActivateType.Search       => "Search Cabinet",
-            InteractionActivateType.Computer     => "Use Computer",
-            InteractionActivateType.MachineGun or InteractionActivateType.SentryGun => "Mount Gun",
-            InteractionActivateType.Zipline      => "Ride Zipline",
+            InteractionActivateType.Switch      => "Use Switch",
+            InteractionActivateType.Cabinet       => "Search Cabinet",
+            InteractionActivateType.Terminal     => "Use Computer",
+            InteractionActivateType.StationaryGun or InteractionActivateType.MountedGunTransition => "Mount Gun",
+            InteractionActivateType.Wire      => "Ride Zipline",
             InteractionActivateType.Ladder       => "Climb Ladder",
             InteractionActivateType.Fence        => "Climb Fence",
-            InteractionActivateType.Explosive    => "Plant Explosive",
+            InteractionActivateType.PlaceExplosive    => "Plant Explosive",
             _                                    => "Interact",
         };
 }

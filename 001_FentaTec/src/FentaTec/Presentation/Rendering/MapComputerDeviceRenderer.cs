@@ -135,7 +135,7 @@ public sealed class MapComputerDeviceRenderer : IDisposable
         _device.SetProjection(in projection);
         // Culling is off, so the model draws regardless of its triangle winding.
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.ReadWrite);
+        _device.SetDepthState(DepthState.TestAndWrite);
 
         Matrix4f modelView = camera.CreateModelView(eye, inverseRoll);
         foreach (MeshSubset subset in _geometry.Subsets)
@@ -154,7 +154,7 @@ public sealed class MapComputerDeviceRenderer : IDisposable
             // Set for each subset before its draw, and reset again after the loop so later draws
             // do not inherit it.
             _device.SetMaterialOverride(SurfaceMaterial.Default);
-            _device.DrawMesh(_mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture, TextureHandle.None, BlendMode.None);
+            _device.DrawMesh(_mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture, TextureHandle.None, BlendMode.Opaque);
         }
         _device.SetMaterialOverride(SurfaceMaterial.Default);
         // Clears the sun so that other meshes are not lit with this model's direction.
@@ -189,7 +189,7 @@ public sealed class MapComputerDeviceRenderer : IDisposable
     /// <summary>
     /// Created on first use, with missing textures reported and UVs wrapped.
     /// </summary>
-    private TexTextureCache Textures => _textureCache ??= new TexTextureCache(_device, _resources, _logger, LogCategory, TextureAddressMode.Wrap)
+    private TexTextureCache Textures => _textureCache ??= new TexTextureCache(_device, _resources, _logger, LogCategory, TextureAddressMode.Repeat)
     {
         ReportMissing = true,
     };

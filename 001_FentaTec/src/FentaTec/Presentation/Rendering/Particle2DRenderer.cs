@@ -113,7 +113,7 @@ public sealed class Particle2DRenderer : IDisposable
         _lastUsed = _used;
         _device.SetProjection(projection);
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.TestNoWrite);
+        _device.SetDepthState(DepthState.TestOnly);
         _device.SetMaterialOverride(GlowMaterial);
         // The camera position serves as the origin because quad vertices are already stored
         // relative to the eye.
@@ -136,7 +136,7 @@ public sealed class Particle2DRenderer : IDisposable
         {
             // Runs even after a caught failure, so later draws get the normal depth state and
             // material.
-            _device.SetDepthState(DepthState.Opaque);
+            _device.SetDepthState(DepthState.TestAndWrite);
             _device.SetMaterialOverride(SurfaceMaterial.Default);
         }
     }
@@ -160,8 +160,8 @@ public sealed class Particle2DRenderer : IDisposable
     /// translucent.
     /// </summary>
     private static BlendMode BlendOf(int flags) => (flags & 0x8) != 0
-        ? BlendMode.Add
-        : (flags & 0x10) != 0 ? BlendMode.Multiply : flags < 0 ? BlendMode.Translucent : BlendMode.Opaque;
+        ? BlendMode.Additive
+        : (flags & 0x10) != 0 ? BlendMode.Modulate : flags < 0 ? BlendMode.AlphaBlend : BlendMode.Opaque;
 
     private void AddQuad(Particle2DSystem system, in SpriteStrip strip, Particle2D particle, Vector3d eye, float blend)
     {

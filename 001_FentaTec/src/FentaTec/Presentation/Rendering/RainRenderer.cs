@@ -293,7 +293,7 @@ public sealed class RainRenderer : IDisposable
         // writing depth; the box tiling makes recycled streaks enter from the opposite side.
         _device.SetProjection(projection);
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.ReadOnly);
+        _device.SetDepthState(DepthState.TestOnly);
         _device.SetMaterialOverride(RainMaterial);
         var modelView = camera.CreateModelView(camera.Position);
         if (!_mesh.IsValid)
@@ -306,14 +306,14 @@ public sealed class RainRenderer : IDisposable
         _device.ClearPoseInterpolation();
         try
         {
-            _device.DrawMesh(_mesh, 0, _indices.Length, modelView, TextureHandle.None, TextureHandle.None, BlendMode.Alpha);
+            _device.DrawMesh(_mesh, 0, _indices.Length, modelView, TextureHandle.None, TextureHandle.None, BlendMode.AlphaBlend);
         }
         finally
         {
             // The default material and writable depth are restored even if drawing throws, so
             // later passes are not left read-only.
             _device.SetMaterialOverride(SurfaceMaterial.Default);
-            _device.SetDepthState(DepthState.ReadWrite);
+            _device.SetDepthState(DepthState.TestAndWrite);
         }
     }
 

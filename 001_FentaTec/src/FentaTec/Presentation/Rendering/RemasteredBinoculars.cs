@@ -140,8 +140,8 @@ public sealed class RemasteredBinoculars
 
     private static Bgra32 MarkerColour(BinocularMarkerColor marker) => marker switch
     {
-        BinocularMarkerColor.Green => Bgra32.FromRgb(120, 235, 140),
-        BinocularMarkerColor.Blue => Bgra32.FromRgb(120, 170, 255),
+        BinocularMarkerColor.Team => Bgra32.FromRgb(120, 235, 140),
+        BinocularMarkerColor.Disabled => Bgra32.FromRgb(120, 170, 255),
         _ => Bgra32.FromRgb(255, 72, 72)
     };
 

@@ -90,7 +90,7 @@ public static class RemasteredHudPresentation
         ArgumentNullException.ThrowIfNull(objectives);
         // Returns the first objective marked Current, or null when there is none.
         return objectives.FirstOrDefault(
-            objective => objective.State == FentaTec.Game.World.MissionObjectiveState.Current);
+            objective => objective.State == FentaTec.Game.World.MissionObjectiveState.Incomplete);
     }
 
     /// <summary>
@@ -118,8 +118,8 @@ public static class RemasteredHudPresentation
     public static string WeaponStateLabel(HumanWeaponState state) => state switch
     {
         HumanWeaponState.Reloading => "RELOADING",
-        HumanWeaponState.Switching => "SWITCHING",
-        HumanWeaponState.Empty => "EMPTY",
+        HumanWeaponState.ChangingWeapon => "SWITCHING",
+        HumanWeaponState.DryFire => "EMPTY",
         _ => string.Empty
     };
 
@@ -132,11 +132,11 @@ public static class RemasteredHudPresentation
         // Weapons without an ammunition display show no columns; medical items
         // still show their reserve count.
         if (weapon.AmmoDisplay == AmmoDisplayType.None
-            && weapon.Category != WeaponCategory.Medical)
+            && weapon.Category != WeaponCategory.Medipack)
             return ("--", "--");
         // A clip of -2 is the no-ammo sentinel and renders as dashes, as does
         // the clip column of a medical item.
-        return (weapon.Category != WeaponCategory.Medical && roundsInClip != -2
+        return (weapon.Category != WeaponCategory.Medipack && roundsInClip != -2
                 ? roundsInClip.ToString("00", CultureInfo.InvariantCulture)
                 : "--",
             reserve.ToString("000", CultureInfo.InvariantCulture));
@@ -148,13 +148,13 @@ public static class RemasteredHudPresentation
         return weapon.Category switch
         {
             WeaponCategory.Pistol => "SIDEARM",
-            WeaponCategory.Rifle => "RIFLE",
+            WeaponCategory.Gun => "RIFLE",
             WeaponCategory.Shotgun => "SHOTGUN",
             WeaponCategory.Grenade => "GRENADE",
-            WeaponCategory.Melee => "MELEE",
-            WeaponCategory.Optics => "OPTICS",
-            WeaponCategory.Medical => "MEDICAL",
-            WeaponCategory.Mine => "MINE",
+            WeaponCategory.Knife => "MELEE",
+            WeaponCategory.Binocular => "OPTICS",
+            WeaponCategory.Medipack => "MEDICAL",
+            WeaponCategory.ProximityMine => "MINE",
             _ => "WEAPON"
         };
     }

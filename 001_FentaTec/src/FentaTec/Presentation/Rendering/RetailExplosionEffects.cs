@@ -132,5 +132,5 @@ public sealed partial class RetailExplosionEffects
         return frames.ToArray();
     }
     public static BlendMode BlendOf(MefModel model)
-    { if (model.DrawRecords.Any(record => record.IsAdditive)) return BlendMode.Additive; return model.DrawRecords.Any(record => record.IsTransparent) ? BlendMode.Alpha : BlendMode.Opaque; }
+    { if (model.DrawRecords.Any(record => record.IsAdditive)) return BlendMode.Additive; return model.DrawRecords.Any(record => record.IsTransparent) ? BlendMode.AlphaBlend : BlendMode.Opaque; }
 }

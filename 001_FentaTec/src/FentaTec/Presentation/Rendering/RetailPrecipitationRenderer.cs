@@ -192,12 +192,12 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
         {
             var texture = (int)_style is 0 && !weather.IsSnow ? TextureHandle.None : Texture;
             ((IMeshDrawDevice)_device).DrawMesh(_mesh, 0, quads * 6, camera.CreateModelView(camera.Position), texture,
-                TextureHandle.None, BlendMode.Alpha);
+                TextureHandle.None, BlendMode.AlphaBlend);
         }
         finally
         {
             ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
-            ((IDrawStateDevice)_device).SetDepthState(DepthState.ReadWrite);
+            ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
         }
     }
 

@@ -100,7 +100,7 @@ public sealed class RetailWeather : IWeatherPresenter, IDisposable
                 image.Height,
                 image.MipLevels,
                 TextureFilter.Linear,
-                TextureAddressMode.Wrap), image.Pixels);
+                TextureAddressMode.Repeat), image.Pixels);
         }
 
         // When no candidate qualifies, including an empty list, the caller receives an invalid

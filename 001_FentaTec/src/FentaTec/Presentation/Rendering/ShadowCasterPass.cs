@@ -58,7 +58,7 @@ public sealed class ShadowCasterPass
                         false,
                         false,
                         false,
-                        staticCasters ? WorldCasterMobility.StaticOnly : WorldCasterMobility.AllDynamics));
+                        staticCasters ? WorldCasterMobility.StaticOnly : WorldCasterMobility.MovableOnly));
             }
 
             // Characters count as dynamic, so the static-only layer leaves them out.

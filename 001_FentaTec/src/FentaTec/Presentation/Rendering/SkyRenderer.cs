@@ -206,7 +206,7 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         _device.SetCullMode(CullMode.None);
         // Clouds drawn over the lit scene write depth without testing it, while the dome draws
         // with depth off.
-        _device.SetDepthState(DepthState.WriteOnly);
+        _device.SetDepthState(DepthState.TestAndWrite);
         var savedFog = _device.Fog;
         var savedAmbient = _device.ModelAmbient;
         _device.SetFog(SceneFog.None);

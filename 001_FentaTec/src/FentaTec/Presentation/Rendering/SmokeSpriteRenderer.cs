@@ -184,7 +184,7 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
                 modelView: camera.CreateModelView(camera.Position),
                 baseTexture: _sprite.Textures[_frame.TextureIndex],
                 detailTexture: TextureHandle.None,
-                blendMode: BlendMode.Alpha);
+                blendMode: BlendMode.AlphaBlend);
         }
         catch (Exception ex) when (ex is GraphicsDeviceException or ArgumentException)
         {
@@ -193,7 +193,7 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
 
         // Reached on success and on the caught exceptions alike; other exception types skip this
         // restore.
-        _device.SetDepthState(DepthState.Enabled);
+        _device.SetDepthState(DepthState.TestAndWrite);
         _device.SetMaterialOverride(SurfaceMaterial.Default);
     }
 

@@ -217,12 +217,12 @@ public sealed class SnowRenderer : IDisposable
                 modelView: camera.CreateModelView(camera.Position),
                 baseTexture: TextureHandle.None,
                 detailTexture: TextureHandle.None,
-                blendMode: BlendMode.Alpha);
+                blendMode: BlendMode.AlphaBlend);
         }
         finally
         {
             _device.SetMaterialOverride(SurfaceMaterial.Default);
-            _device.SetDepthState(DepthState.Enabled);
+            _device.SetDepthState(DepthState.TestAndWrite);
         }
     }
 

@@ -366,7 +366,7 @@ public sealed class SunGizmo
             new Vertex2D(x1 + nx, y1 + ny, 1, 0, colour),
             new Vertex2D(x1 - nx, y1 - ny, 1, 1, colour),
             new Vertex2D(x0 - nx, y0 - ny, 0, 1, colour),
-            BlendMode.Alpha);
+            BlendMode.AlphaBlend);
     }
 
     /// <summary>
@@ -380,7 +380,7 @@ public sealed class SunGizmo
             new Vertex2D(x1, y0, 1, 0, colour),
             new Vertex2D(x1, y1, 1, 1, colour),
             new Vertex2D(x0, y1, 0, 1, colour),
-            BlendMode.Alpha);
+            BlendMode.AlphaBlend);
     }
 
     /// <summary>One projected point. <see cref="Visible"/> is false when the point is behind the

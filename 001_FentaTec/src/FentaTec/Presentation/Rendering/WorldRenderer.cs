@@ -396,8 +396,8 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
             foreach (var subset in subsets)
             {
                 if (glassOnly && !subset.Material.Glass) continue;
-                var subsetBlend = subset.Blend is SubsetBlend.FaceGroupFade
-                    or SubsetBlend.FaceGroupAdditive;
+                var subsetBlend = subset.Blend is SubsetBlend.Translucent
+                    or SubsetBlend.Additive;
                 // With fading on, a pass draws only the subsets whose blend kind matches it, so
                 // faded subsets appear only in the blended pass. With fading off, the blended pass
                 // draws nothing.
@@ -409,7 +409,7 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
                     var wanted = subset.Blend switch
                     {
                         SubsetBlend.Opaque => (byte)0,
-                        SubsetBlend.AlphaTest => (byte)65,
+                        SubsetBlend.AlphaTested => (byte)65,
                         _ => (byte)2,
                     };
                     if (wanted != alphaRef)
@@ -456,9 +456,9 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
                         sunAnchor = vertexSun;
                     }
                     var blend = blendedOnly
-                        ? subset.Blend == SubsetBlend.FaceGroupAdditive
-                            ? _additiveFaceGroups : BlendMode.AlphaTest
-                        : rotorsOnly || glassOnly ? BlendMode.AlphaTest : BlendMode.Opaque;
+                        ? subset.Blend == SubsetBlend.Additive
+                            ? _additiveFaceGroups : BlendMode.Opaque
+                        : rotorsOnly || glassOnly ? BlendMode.Opaque : BlendMode.Opaque;
                     DrawSubset(model.Mesh, in subset, poseView, blend, applied);
                     drawn++;
                     triangles += subset.TriangleCount;

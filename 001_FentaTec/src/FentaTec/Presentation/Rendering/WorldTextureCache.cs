@@ -54,7 +54,7 @@ internal sealed class WorldTextureCache(IGraphicsDevice device, ResourceRegistry
     private TextureHandle CreateFromCompressed(string name, CompressedTextureImage image, CompressedTextureImage? detail)
     {
         TextureImage? proxy = image.Proxy;
-        var description = new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Wrap);
+        var description = new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat);
         TextureHandle texture = _device.CreateCompressedTexture(
             ref description,
             image.Format, image.Levels.Span, proxy is not null ? proxy.GetLevel(0) : default,
@@ -73,7 +73,7 @@ internal sealed class WorldTextureCache(IGraphicsDevice device, ResourceRegistry
     /// <summary>Uploads a decoded image at its own mip levels.</summary>
     private TextureHandle CreateFromDecoded(string name, TextureImage image, TextureImage? detail = null)
     {
-        var description = new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Wrap);
+        var description = new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat);
         TextureHandle texture = _device.CreateTexture(
             ref description, image.Pixels);
         if (detail is not null) DetailMaps?.AttachPacked(texture, detail.GetLevel(0), detail.Width, detail.Height);

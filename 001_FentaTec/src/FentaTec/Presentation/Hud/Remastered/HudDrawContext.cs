@@ -177,7 +177,7 @@ public sealed class HudDrawContext
                 scale,
                 scale,
                 Fade(colour, PartOpacity * Behind * _elementOpacity),
-                BlendMode.Alpha);
+                BlendMode.AlphaBlend);
         }
         else
         {

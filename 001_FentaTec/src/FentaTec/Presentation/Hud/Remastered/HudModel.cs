@@ -133,7 +133,7 @@ public sealed class HudModel
         this.PitchRadians = null;
         this._threats.Clear();
         this._glints.Clear();
-        this.AlertStatus = PlayerAlertStatus.Unalerted;
+        this.AlertStatus = PlayerAlertStatus.None;
         this.Wheel.Reset();
     }
 

@@ -98,12 +98,12 @@ public sealed class HudReactiveState
 
     /// <summary>Popup opacity: eases in on a rung change, holds at full for
     /// the whole alert, then fades once the old rung has cleared.</summary>
-    public float BannerOpacity => this._alert == PlayerAlertStatus.Unalerted
+    public float BannerOpacity => this._alert == PlayerAlertStatus.None
         ? this.Remaining(this._bannerGoneAt, BannerOutSeconds)
         : 1f - this.Remaining(this._bannerAt, BannerInSeconds);
 
     /// <summary>White flash leading each fade-in, so the colours change.</summary>
-    public float BannerFlash => this._alert == PlayerAlertStatus.Unalerted
+    public float BannerFlash => this._alert == PlayerAlertStatus.None
         ? 0f
         : this.Remaining(this._bannerAt, BannerInSeconds * 3f);
 
@@ -152,13 +152,13 @@ public sealed class HudReactiveState
                 this._statusAt,
                 model.Health < 0.5f || model.Visibility is { } v && v >= model.VisibilityAlert
                     || model.ThreatLevel > 0.2f,
-                density == HudDensity.Compact ? 0f : 0.55f),
+                density == HudDensity.Minimal ? 0f : 0.55f),
             HudParts.Weapon => (
                 this._weaponAt,
                 model.Weapon is { } w
                     && (w.State == HudWeaponState.Reloading || w.State == HudWeaponState.Empty)
                     || LowRounds(model.Weapon),
-                density == HudDensity.Compact ? 0f : 0.4f),
+                density == HudDensity.Minimal ? 0f : 0.4f),
             _ => (this.Seconds, true, 1f),
         };
         if (insign)
@@ -259,20 +259,20 @@ public sealed class HudReactiveState
         // A magazine or state change announces itself: reload, chamber cycle
         // or depletion deserves a glance.
         if (model.Weapon?.Magazine != this._lastMagazine
-            || (model.Weapon?.State ?? HudWeaponState.Idle) != this._lastState)
+            || (model.Weapon?.State ?? HudWeaponState.Ready) != this._lastState)
         {
             this._weaponAt = seconds;
         }
 
         this._lastMagazine = model.Weapon?.Magazine;
-        this._lastState = model.Weapon?.State ?? HudWeaponState.Idle;
+        this._lastState = model.Weapon?.State ?? HudWeaponState.Ready;
 
         this._threat.Target = model.ThreatLevel;
 
         // Only rung changes act; a repeated rung neither restarts the banner nor the fade.
         if (model.AlertStatus != this._alert)
         {
-            if (model.AlertStatus != PlayerAlertStatus.Unalerted)
+            if (model.AlertStatus != PlayerAlertStatus.None)
             {
                 // A new rung announces itself; dropping to clear stays quiet.
                 this._banner = model.AlertStatus;

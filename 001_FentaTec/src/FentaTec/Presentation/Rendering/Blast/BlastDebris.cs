@@ -959,7 +959,7 @@ public sealed class BlastDebris : IDisposable
             }
         }
 
-        TextureDescription description = new(Size, Size, 1, TextureFilter.Linear, TextureAddressMode.Wrap);
+        TextureDescription description = new(Size, Size, 1, TextureFilter.Linear, TextureAddressMode.Repeat);
         return _device.CreateTexture(in description, pixels);
     }
 

@@ -362,7 +362,7 @@ public static class BlastShatterPlanner
     /// </summary>
     private static bool IsBreakable(MeshSubset subset) =>
         subset.IndexCount > 0 &&
-        subset.Blend is SubsetBlend.Opaque or SubsetBlend.Billboard;
+        subset.Blend is SubsetBlend.Opaque or SubsetBlend.AlphaTested;
 
     private static (Vector3f Position, float Distance) Nearest(MeshGeometry mesh, Vector3f point)
     {

@@ -128,7 +128,7 @@ public sealed class BlastVolumeRenderer : IDisposable
             // or light colour.
             var look = new BlastVolumeLook(worldToRender.Transform(centre), cloud.RadiusMetres(age), age,
                 cloud.Seed, cloud.RadiusMetres(age), 0, cloud.HeightMetres(age), density, 0, 0,
-                default, 0, DustSteps, BlastVolumeKind.Dust);
+                default, 0, DustSteps, BlastVolumeKind.CollapseDust);
             var size = look.BoxHalfSize;
             var transform = Matrix3f.FromRows(
                 new Vector3f(size, 0, 0), new Vector3f(0, size, 0), new Vector3f(0, 0, size));

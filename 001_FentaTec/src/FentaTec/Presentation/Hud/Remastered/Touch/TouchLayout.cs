@@ -73,7 +73,7 @@ public sealed class TouchLayout
     {
         // A None kind or a full list adds nothing. Callers must check for -1 before indexing
         // Extras.
-        if (kind == TouchControlId.None || Extras.Count >= MaxExtras)
+        if (kind == TouchControlId.Stick || Extras.Count >= MaxExtras)
         {
             return -1;
         }

@@ -51,7 +51,7 @@ public static class HudPanel
         float cut = motifs.CornerSize * scale;
         // The square style cuts only two opposite corners (top-left and bottom-right). Every other
         // style cuts all four.
-        var cornered = motifs.Corner == HudCorner.Square
+        var cornered = motifs.Corner == HudCorner.Cut
             ? UiCorners.TopLeft | UiCorners.BottomRight
             : UiCorners.All;
 

@@ -41,7 +41,7 @@ public static class HudStatus
         float meterW = context.Px(6f);
         // The stance column exists only when the icon set can measure the sprite. An unknown
         // stance or a missing sprite removes the column and its spacing.
-        bool stance = model.Stance != HudStance.Unknown &&
+        bool stance = model.Stance != HudStance.None &&
             context.Icons.TryMeasure(StanceIcon(model.Stance), out _, out _);
         float stanceW = stance ? context.Px(34f) : 0f;
 
