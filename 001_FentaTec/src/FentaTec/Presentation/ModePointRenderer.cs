@@ -102,8 +102,8 @@ public sealed class ModePointRenderer : IDisposable
             int letter = point.Id.Length > 0
                 ? Math.Clamp(char.ToUpperInvariant(point.Id[0]) - 'A' + 1, 0, 3) : 0;
             var look = armed
-                ? new ModePointLook(1f, 0.16f, 0.08f, 2.4f, letter, seconds, Strength: 1.0f)
-                : new ModePointLook(1f, 0.62f, 0.14f, 1.8f, letter, seconds, Strength: 0.0f);
+                ? new ModePointLook(1f, 0.16f, 0.08f, 2.4f, letter, seconds, Alarm: 1.0f)
+                : new ModePointLook(1f, 0.62f, 0.14f, 1.8f, letter, seconds, Alarm: 0.0f);
             beacons.Add(new ModePointMark(new Vector3d(point.Position[0], point.Position[1], point.Position[2]),
                 point.Radius / 4096.0, letter, look));
         }

@@ -289,7 +289,7 @@ public sealed class MenuShowcaseCamera
         WorldRayHit hit = default;
         // The hit distance comes back in map units and is converted to metres. For example, 8192
         // units becomes 2 m.
-        return walls(originUnits, end, ref hit) ? hit.Distance / unitsPerMetre : null;
+        return walls(originUnits, end, out hit) ? hit.Distance / unitsPerMetre : null;
     }
 
     /// <summary>

@@ -181,7 +181,7 @@ public static class MissionShowcasePoints
     private static IReadOnlyList<ShowcasePoint> SpawnOnly(GameTask? levelRoot, MenuCameraSpec fallback)
     {
         PlayerSpawnPoint spawn = default;
-        if (levelRoot is null || !PlayerSpawn.TryFind(levelRoot, ref spawn))
+        if (levelRoot is null || !PlayerSpawn.TryFind(levelRoot, out spawn))
         {
             return [];
         }

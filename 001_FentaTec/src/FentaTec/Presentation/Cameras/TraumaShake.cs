@@ -184,7 +184,7 @@ public sealed class TraumaShake
 
         // The eye offset comes from three separate noise channels, scaled to at most 0.09 m at
         // full amount.
-        Vector3f offset = new(
+        Vector3f offset = new Vector3f(
             _noise.Channel(time, 13.6f, 13f),
             _noise.Channel(time, 11.9f, 19f),
             _noise.Channel(time, 15.3f, 29f))

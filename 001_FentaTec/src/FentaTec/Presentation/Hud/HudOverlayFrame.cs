@@ -30,7 +30,7 @@ public readonly record struct HudOverlayFrame(
     /// <paramref name="world"/> on the current screen, in virtual units with Y rising; <c>null</c> behind the eye.
     /// </summary>
     public UiVec2? ToScreen(Vector3d world)
-        => HudProjection.ToScreen(in Eye, in Projection, world, Width, Height);
+        => HudProjection.ToScreen(Eye, Projection, world, Width, Height);
 }
 
 /// <summary>Where a world point lands on a screen given a camera and its projection.</summary>

@@ -37,7 +37,7 @@ public static class BinocularMarking
         }
 
         // Only the outline uses radiusPixels; the silhouette path ignores it.
-        device.DrawOutline(mesh, ranges, in modelView, Glow(marker), radiusPixels);
+        device.DrawOutline(mesh, ranges, in modelView, Glow(marker), radiusPixels, false);
     }
 
     /// <summary>The body-outline colour for a team's marking.</summary>

@@ -125,7 +125,7 @@ internal sealed class ComputerText(UiFont fallback)
         // as it is drawn in it.
         return _font is not { } font || !Covers(text)
             ? fallback.MeasureWidth(text.AsSpan(), FallbackSize)
-            : font.Measure(text.AsSpan(), _scale, _scale).width;
+            : font.Measure(text.AsSpan(), _scale, _scale).Width;
     }
 
     /// <summary>Draw a line with its top-left corner at (<paramref name="x"/>, <paramref name="y"/>).
@@ -145,7 +145,7 @@ internal sealed class ComputerText(UiFont fallback)
         if (_font is { } font && Covers(text))
         {
             font.Draw(_batch, text.AsSpan(), xr, yr, tinted, _scale, _scale, BlendMode.AlphaBlend);
-            return font.Measure(text.AsSpan(), _scale, _scale).width;
+            return font.Measure(text.AsSpan(), _scale, _scale).Width;
         }
 
         // What the terminal does not cover goes to the proportional font, centred on the line.

@@ -53,13 +53,14 @@ public static class HudCompassStrip
         painter.FillDiamond(new UiVec2(centerX, lineY), context.Px(7), Accent);
         var readout = $"{headingInt:000}";
         float readoutFont = context.Px(14);
-        float readoutWidth = UiPainter.MeasureLabel(type.Mono, readout.AsSpan(), readoutFont);
+        float readoutWidth = UiPainter.MeasureLabel(type.Mono, readout.AsSpan(), readoutFont, 0f);
         painter.DrawLabel(
             type.Mono,
             readout.AsSpan(),
             new UiVec2(centerX - readoutWidth * 0.5f, top + context.Px(4)),
             readoutFont,
-            Text);
+            Text,
+            0f);
 
         for (int cardinal = 0; cardinal < 360; cardinal += 45)
         {
@@ -83,14 +84,15 @@ public static class HudCompassStrip
             string label = CompassCardinal(cardinal);
             bool major = cardinal % 90 == 0;
             float fontSize = context.Px(major ? 16 : 13);
-            float labelWidth = UiPainter.MeasureLabel(type.Heading, label.AsSpan(), fontSize);
+            float labelWidth = UiPainter.MeasureLabel(type.Heading, label.AsSpan(), fontSize, 0f);
             float alpha = Math.Clamp((1f - MathF.Abs(delta) / 50f) * 2f, 0f, 1f);
             painter.DrawLabel(
                 type.Heading,
                 label.AsSpan(),
                 new UiVec2(centerX + delta / 100f * width - labelWidth * 0.5f, lineY + context.Px(12)),
                 fontSize,
-                UiPalette.Fade(major ? Text : Muted, alpha));
+                UiPalette.Fade(major ? Text : Muted, alpha),
+                0f);
         }
     }
 

@@ -87,7 +87,7 @@ public sealed class RemasteredBinoculars
         // Zero or negative screen sizes are raised to one so the layout never divides by or sizes
         // from zero.
         var layout = new LayoutContext(Math.Max(1, screenWidth), Math.Max(1, screenHeight));
-        UiPainter painter = batch.Create(layout);
+        UiPainter painter = RhiPainterExtensions.Create(batch, layout);
         float inset = layout.Px(30f);
         var frame = new UiRect(
             inset,
@@ -115,7 +115,7 @@ public sealed class RemasteredBinoculars
         {
             // Clipping uses the raw screen size, not the clamped layout size, so a zero-sized
             // screen clips every contact away.
-            if (!rawTarget.TryClipToViewport(screenWidth, screenHeight, ref target))
+            if (!rawTarget.TryClipToViewport(screenWidth, screenHeight, out target))
                 continue;
             DrawContactMarker(painter, layout, target, view.Seconds);
         }

@@ -250,7 +250,7 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
                 var start = new Vector3d(x, y, eye.Z + HeightUnits);
                 var end = new Vector3d(x, y, start.Z - FallUnits);
                 cell = new Cell(x, y,
-                    ground is not null && ground(start, end, ref hit) ? hit.Position.Z : end.Z, true);
+                    ground is not null && ground(start, end, out hit) ? hit.Position.Z : end.Z, true);
             }
         }
 

@@ -89,7 +89,7 @@ public sealed class RetailWeather : IWeatherPresenter, IDisposable
             ReadOnlyMemory<byte> data = default;
             // A name that fails to load or is not a loop asset is skipped in favour of the next
             // candidate.
-            if (!resources.TryLoad(name, ref data) || !TexFile.IsLoopAsset(data.Span))
+            if (!resources.TryLoad(name, out data) || !TexFile.IsLoopAsset(data.Span))
             {
                 continue;
             }

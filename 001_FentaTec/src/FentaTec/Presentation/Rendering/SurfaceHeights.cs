@@ -109,7 +109,7 @@ internal sealed class SurfaceHeights
 
             // A miss stores fallbackMetres, not negative infinity, so only never-sampled cells
             // read as unknown.
-            _heights[index] = cast(new Vector3d(x, y, above), new Vector3d(x, y, below), ref hit)
+            _heights[index] = cast(new Vector3d(x, y, above), new Vector3d(x, y, below), out hit)
                 ? hit.Position.Z / unitsPerMetre
                 : fallbackMetres;
         }

@@ -63,7 +63,7 @@ public sealed class TexTextureCache : IDisposable
 		foreach (string candidate in _resourceNames(name))
 		{
 			ReadOnlyMemory<byte> data = default;
-			if (!_resources.TryLoad(candidate, ref data))
+			if (!_resources.TryLoad(candidate, out data))
 			{
 				continue;
 			}

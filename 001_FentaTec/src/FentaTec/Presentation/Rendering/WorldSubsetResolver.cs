@@ -303,7 +303,7 @@ internal sealed class WorldSubsetResolver(IGraphicsDevice device, IFentaTecLogge
                 material = _materials.For(textureName);
                 // Whether a subset is a lamp is the load's vocabulary (LampDetector); a lamp with
                 // no emissive of its own glows at the detected strength.
-                if (material.Emissive <= 0 && Lamps.TryGetStrength(displayed.Instance.Name, subset.MaterialSlot, ref glow))
+                if (material.Emissive <= 0 && Lamps.TryGetStrength(displayed.Instance.Name, subset.MaterialSlot, out glow))
                 { material.Emissive = glow; carriesLamp = true; dimSource = true; }
             }
             // A page index with no baked page draws with no lightmap instead of going out of

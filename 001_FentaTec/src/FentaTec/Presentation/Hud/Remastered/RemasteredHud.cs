@@ -100,7 +100,7 @@ public sealed partial class RemasteredHud : IDisposable
 
         var scale = theme.ScaleFor(frame.RequestedScale, frame.Width, frame.Height);
         HudCrosshair.DrawMarks(
-            batch.Create(new LayoutContext(frame.Width, frame.Height)),
+            RhiPainterExtensions.Create(batch, new LayoutContext(frame.Width, frame.Height)),
             frame.Width,
             frame.Height,
             scale * theme.AuthoredHeight / 720f,
@@ -138,7 +138,7 @@ public sealed partial class RemasteredHud : IDisposable
         batch.Begin();
         var scale = theme.ScaleFor(frame.RequestedScale, frame.Width, frame.Height);
         var layout = new LayoutContext(frame.Width, frame.Height);
-        var painter = batch.Create(layout, glass);
+        var painter = RhiPainterExtensions.Create(batch, layout, glass);
         _smooth ??= new HudSmoothSprites(_device);
 
         // Everything but the wheel fades out as the wheel opens.

@@ -167,7 +167,7 @@ public sealed class BlastVolumeRenderer : IDisposable
                 (i & 4) != 0 ? 1 : -1);
             // The position is also passed as the normal. No other vertex data is used by the
             // march.
-            vertices[i] = new Vertex3D(corner, corner, 0, 0, 0, 0, null, default);
+            vertices[i] = new Vertex3D(corner, corner, 0, 0, 0, 0, default, default);
         }
         return vertices;
     }

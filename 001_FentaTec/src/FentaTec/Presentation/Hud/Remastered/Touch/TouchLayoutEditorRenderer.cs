@@ -36,7 +36,7 @@ public static class TouchLayoutEditorRenderer
         ArgumentNullException.ThrowIfNull(batch);
         ArgumentNullException.ThrowIfNull(context);
 
-        var painter = batch.Create(context);
+        var painter = RhiPainterExtensions.Create(batch, context);
 
         painter.FillRect(new UiRect(0, 0, context.Viewport.X, context.Viewport.Y), Scrim);
 
@@ -79,7 +79,7 @@ public static class TouchLayoutEditorRenderer
             return;
         }
 
-        var painter = batch.Create(context);
+        var painter = RhiPainterExtensions.Create(batch, context);
         // Without a theme the editor falls back to its own amber accent.
         var accent = theme?.Palette.Accent ?? DefaultAccent;
         var u = context.Px(1f);

@@ -50,7 +50,7 @@ public static class HudActions
                 // This pulse moves between 0.1 and 1.0, at about 0.9 cycles per second.
                 float pulse = 0.55f + (0.45f * MathF.Sin(context.Seconds * 5.5f));
                 var panel = new UiRect(right - context.Px(34f), bottom.Y - context.Px(4f), context.Px(68f), height + context.Px(8f));
-                context.Painter.FillRect(panel, HudDrawContext.Fade(palette.Primary, 0.14f * pulse * opacity), transferFunction: UiBlend.Alpha);
+                context.Painter.FillRect(panel, HudDrawContext.Fade(palette.Primary, 0.14f * pulse * opacity), blend: UiBlend.Alpha);
                 // The brackets begin 10 design pixels farther out at opacity 0 and close in as the
                 // glyph fades in.
                 float pop = context.Px(10f) * (1f - opacity);

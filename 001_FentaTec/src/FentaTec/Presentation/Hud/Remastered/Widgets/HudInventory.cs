@@ -87,7 +87,7 @@ public static class HudInventory
                 context.Painter.FillRect(
                     new UiRect(x, y + context.Px(2f), Math.Max(1f, context.Px(2f)), row - context.Px(4f)),
                     HudDrawContext.Fade(palette.Highlight, opacity),
-                    transferFunction: UiBlend.Alpha);
+                    blend: UiBlend.Alpha);
             }
 
             float size = context.Px(15f);
@@ -97,7 +97,7 @@ public static class HudInventory
                 new UiVec2(x + context.Px(7f), y + context.Px(1f)),
                 size,
                 HudDrawContext.Fade(color, (slot.Selected ? 1f : 0.75f) * opacity),
-                tracking: 0.04f);
+                letterSpacing: 0.04f);
 
             y += row;
         }
@@ -110,21 +110,21 @@ public static class HudInventory
         {
             // Selection washes the tile and brackets it, so a key press reads at a
             // glance rather than as a colour nobody can place.
-            context.Painter.FillRect(rect, HudDrawContext.Fade(palette.Primary, 0.12f * opacity), transferFunction: UiBlend.Alpha);
+            context.Painter.FillRect(rect, HudDrawContext.Fade(palette.Primary, 0.12f * opacity), blend: UiBlend.Alpha);
             HudPanel.Brackets(context, rect, context.Px(6f), HudDrawContext.Fade(palette.Highlight, opacity));
         }
 
         if (slot.KeyLabel.Length > 0)
         {
             var box = new UiRect(rect.X + context.Px(3f), rect.Y + context.Px(3f), context.Px(15f), context.Px(15f));
-            context.Painter.FillRect(box, HudDrawContext.Fade(slot.Selected ? palette.Highlight : palette.Dim, opacity), transferFunction: UiBlend.Alpha);
+            context.Painter.FillRect(box, HudDrawContext.Fade(slot.Selected ? palette.Highlight : palette.Dim, opacity), blend: UiBlend.Alpha);
             context.Painter.DrawLabel(
                 context.Fonts.Value,
                 slot.KeyLabel.AsSpan(),
                 new UiVec2(box.X + context.Px(4f), box.Y + context.Px(0.5f)),
                 context.Px(14f),
                 HudDrawContext.Fade(palette.Glass.WithAlpha(255), opacity),
-                tracking: 0f);
+                letterSpacing: 0f);
         }
 
         if (slot.Icon.IsSome && context.Icons.TryMeasure(slot.Icon, out float iw, out float ih))
@@ -149,7 +149,7 @@ public static class HudInventory
                 new UiVec2(rect.Right - measured - context.Px(3f), rect.Bottom - size - context.Px(1f)),
                 size,
                 HudDrawContext.Fade(palette.Primary, opacity),
-                tracking: 0.02f);
+                letterSpacing: 0.02f);
         }
     }
 }

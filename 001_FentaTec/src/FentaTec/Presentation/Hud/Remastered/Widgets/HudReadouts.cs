@@ -89,7 +89,7 @@ public static class HudReadouts
         float size = context.Px(22f);
         // The width is measured from the text actually drawn, so the panel follows whatever the
         // font gives the blank and the colon.
-        float width = UiPainter.MeasureLabel(context.Fonts.Value, text.AsSpan(), size, tracking: 0.06f);
+        float width = UiPainter.MeasureLabel(context.Fonts.Value, text.AsSpan(), size, letterSpacing: 0.06f);
         var rect = new UiRect(origin.X - width * 0.5f - context.Px(12f), origin.Y,
             width + context.Px(24f), size + context.Px(10f));
 
@@ -99,7 +99,7 @@ public static class HudReadouts
         // The last 30 seconds, 30 included, turn the digits to the danger colour.
         Bgra32 colour = total <= 30 ? palette.Danger : palette.Accent;
         context.Painter.DrawLabel(context.Fonts.Value, text.AsSpan(),
-            new UiVec2(rect.X + context.Px(12f), rect.Y + context.Px(4f)), size, colour, tracking: 0.06f);
+            new UiVec2(rect.X + context.Px(12f), rect.Y + context.Px(4f)), size, colour, letterSpacing: 0.06f);
     }
 
     /// <summary>
@@ -135,7 +135,7 @@ public static class HudReadouts
                 continue;
             }
 
-            float width = UiPainter.MeasureLabel(context.Fonts.Body, message.Text.AsSpan(), size, tracking: 0.01f) +
+            float width = UiPainter.MeasureLabel(context.Fonts.Body, message.Text.AsSpan(), size, letterSpacing: 0.01f) +
                 context.Px(28f);
             // Each panel is sized to its own text plus 28 design px of padding: 14 on the left,
             // where the accent strip and text inset sit, and 14 on the right.
@@ -148,7 +148,7 @@ public static class HudReadouts
                 HudDrawContext.Fade(palette.Primary, message.Opacity));
             context.Painter.DrawLabel(context.Fonts.Body, message.Text.AsSpan(),
                 new UiVec2(rect.X + context.Px(14f), rect.Y + context.Px(5f)), size,
-                HudDrawContext.Fade(palette.Highlight, message.Opacity), tracking: 0.01f);
+                HudDrawContext.Fade(palette.Highlight, message.Opacity), letterSpacing: 0.01f);
 
             // Rows stack downward from the origin with a 6 px gap. The list order decides which
             // entry lands at the bottom.

@@ -67,7 +67,7 @@ public static class HudStatus
         float y = rect.Y + padY;
 
         context.Painter.DrawLabel(context.Fonts.Value, "HP".AsSpan(), new UiVec2(x, y - context.Px(2f)),
-            context.Px(14f), palette.Primary, tracking: 0.10f);
+            context.Px(14f), palette.Primary, letterSpacing: 0.10f);
         float barTop = y + caption;
 
         DrawHealth(context, new UiRect(x, barTop, barW, barH));
@@ -77,7 +77,7 @@ public static class HudStatus
             .ToString(CultureInfo.InvariantCulture);
         context.Painter.DrawLabel(context.Fonts.Value, figure.AsSpan(),
             new UiVec2(x - context.Px(1f), barTop + barH + context.Px(2f)), context.Px(19f),
-            palette.Health(context.Reactive.Health), tracking: 0.02f);
+            palette.Health(context.Reactive.Health), letterSpacing: 0.02f);
 
         x += barW + context.Px(8f);
 
@@ -144,7 +144,7 @@ public static class HudStatus
             // segEnd is actually the segment's midpoint. The risk span applies only when it is
             // non-empty, and takes priority over health, then the trail, then the empty colour.
             float segEnd = t + 0.5f / Segments;
-            var colour = risk.Last > risk.First && segEnd >= risk.First && t < risk.Last
+            var colour = risk.To > risk.From && segEnd >= risk.From && t < risk.To
                 ? HudDrawContext.Fade(palette.Danger, pulse)
                 : t < health
                     ? HudDrawContext.Fade(fill, breathe)
@@ -201,7 +201,7 @@ public static class HudStatus
 
         context.Painter.DrawLabel(context.Fonts.Value, "VIS".AsSpan(),
             new UiVec2(rect.X - context.Px(4f), rect.Y - context.Px(17f)), context.Px(12f), palette.Primary,
-            tracking: 0.08f);
+            letterSpacing: 0.08f);
 
         // This compares the clamped level with the threshold, and an equal value counts as seen.
         if (level >= alert)
@@ -213,7 +213,7 @@ public static class HudStatus
             DrawEye(context, centre, context.Px(9f), HudDrawContext.Fade(palette.Danger, strength));
             context.Painter.DrawLabel(context.Fonts.Value, "SEEN".AsSpan(),
                 new UiVec2(centre.X + context.Px(12f), centre.Y - context.Px(8f)), context.Px(14f),
-                HudDrawContext.Fade(palette.Danger, strength), tracking: 0.08f);
+                HudDrawContext.Fade(palette.Danger, strength), letterSpacing: 0.08f);
         }
     }
 

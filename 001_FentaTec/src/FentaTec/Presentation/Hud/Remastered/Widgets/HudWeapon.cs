@@ -37,7 +37,7 @@ public static class HudWeapon
             context.Painter.DrawLabel(context.Fonts.Value, reserveText, new UiVec2(cursor, y + size - small - context.Px(4)),
                 small, HudDrawContext.Fade(palette.Primary, 0.8f * opacity), 0.02f);
             context.Painter.DrawLabel(context.Fonts.Label, "/", new UiVec2(cursor - context.Px(10), y + size - small - context.Px(2)),
-                small * 0.8f, HudDrawContext.Fade(palette.Dim, opacity));
+                small * 0.8f, HudDrawContext.Fade(palette.Dim, opacity), 0f);
             cursor -= context.Px(16);
         }
 

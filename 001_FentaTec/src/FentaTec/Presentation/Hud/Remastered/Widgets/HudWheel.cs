@@ -236,7 +236,7 @@ public static partial class HudWheel
         var corner = Point(sectorCentre, outer - 16f * unit, from + 16f * unit / outer);
         context.Painter.DrawLabel(context.Fonts.Value, number,
             new UiVec2(corner.X - numberSize * 0.3f, corner.Y - numberSize * 0.5f), numberSize,
-            HudDrawContext.Fade(hovered ? palette.Highlight : palette.Dim, fade));
+            HudDrawContext.Fade(hovered ? palette.Highlight : palette.Dim, fade), 0f);
 
         // Width given to the entry is the sector's arc length at mid-radius, so icons fit narrower
         // slots when there are more weapons.
