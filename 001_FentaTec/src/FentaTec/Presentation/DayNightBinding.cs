@@ -32,7 +32,7 @@ public static class DayNightBinding
             // The copy is a struct value, so setting Ambient leaves the caller's authored settings
             // unchanged.
             var outdoors = authored;
-            outdoors.Ambient = l.Ambient;
+            outdoors = outdoors with { Ambient = l.Ambient };
             return outdoors;
         }
         // Direction is reversed, so a light authored pointing down (0,-1,0) becomes (0,1,0) under

@@ -6,19 +6,19 @@ namespace FentaTec.Presentation.Cameras;
 /// rest of the renderer works in), <b>not</b> raw world units.
 /// Only <see cref="WallAware"/> has a default; the other values are supplied through the constructor.
 /// </summary>
-public readonly record struct MenuCameraSpec(double Radius, double Height, double SpeedRadiansPerSecond, double StartAngleRadians, float PitchBiasRadians, bool WallAware = false)
+public record struct MenuCameraSpec(double Radius, double Height, double SpeedRadiansPerSecond, double StartAngleRadians, float PitchBiasRadians, bool WallAware = false)
 {
     /// <summary>Horizontal distance from the map centre to the orbit. Mesh units.</summary>
-    public double Radius { get; init; } = Radius;
+    public double Radius { get; set; } = Radius;
 
     /// <summary>Fixed eye height above the orbit centre. Mesh units.</summary>
-    public double Height { get; init; } = Height;
+    public double Height { get; set; } = Height;
 
     /// <summary>Orbit speed in radians per second; <c>0.12</c> gives roughly a 52s revolution.</summary>
     public double SpeedRadiansPerSecond { get; init; } = SpeedRadiansPerSecond;
 
     /// <summary>Starting azimuth in radians.</summary>
-    public double StartAngleRadians { get; init; } = StartAngleRadians;
+    public double StartAngleRadians { get; set; } = StartAngleRadians;
 
     /// <summary>Radians of pitch offset added to tilt the shot.</summary>
     public float PitchBiasRadians { get; init; } = PitchBiasRadians;

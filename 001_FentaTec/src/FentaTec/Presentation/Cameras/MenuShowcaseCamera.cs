@@ -298,7 +298,7 @@ public sealed class MenuShowcaseCamera
     private ShowcasePoint Current => _points[Math.Clamp(_index, 0, _points.Count - 1)];
 }
 
-public readonly record struct ShowcasePoint(
+public record struct ShowcasePoint(
     Vector3d Centre,
     MenuCameraSpec Orbit,
     CameraRail? Rail = null);

@@ -29,8 +29,7 @@ public sealed class Particle2DRenderer : IDisposable
     /// </summary>
     private const float UnitsPerMetre = 4096f;
     private const int MaximumVertices = MaximumQuads * 4;
-    private static readonly SurfaceMaterial GlowMaterial = new(BrightnessScale: 1f, AmbientLift: 0f,
-        ColorGain: 1f, CastsShadow: false, Glow: true, FrontLit: false, AddFog: false, LinearFilter: false);
+    private static readonly SurfaceMaterial GlowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 
     private readonly IGraphicsDevice _device;
     private readonly VirtualFileSystem? _fileSystem;

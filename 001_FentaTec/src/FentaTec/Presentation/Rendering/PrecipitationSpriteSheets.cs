@@ -236,7 +236,7 @@ internal static class PrecipitationSpriteSheets
         }
 
         var description = SheetTexture(width, height);
-        description.MipLevels = mipCount;
+        description = description with { MipLevels = mipCount };
         return device.CreateTexture(description, levels.AsSpan(0, total));
     }
 

@@ -228,9 +228,9 @@ public sealed class RemasteredBinoculars
             // Text is centred on centreX by measuring it at the same size it is drawn.
             float width = display.MeasureWidth(text.AsSpan(), size);
             var origin = new UiVec2(centreX - width * 0.5f, topY);
-            var glow = SdfTextParams.Plain()
+            var glow = SdfTextParams.Plain(display.Atlas.SdfPadding)
                 .WithOutline(Bgra32.FromRgba(0, 0, 0, (byte)(190f * alpha)), 0.18f)
-                .WithGlow(Signal, spread: 0.5f, alpha: 0.5f * alpha);
+                .WithGlow(Signal, width: 0.5f, intensity: 0.5f * alpha);
             painter.DrawText(
                 display, text.AsSpan(), origin, size,
                 fill, ref glow);

@@ -170,7 +170,7 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         // The view is built about the camera's own position, so the dome and clouds move with the
         // eye and never draw nearer or farther.
         var modelView = camera.CreateModelView(camera.Position);
-        _device.DrawMesh(_dome, 0, DomeIndexCount, modelView, TextureHandle.None);
+        _device.DrawMesh(_dome, 0, DomeIndexCount, modelView, TextureHandle.None, TextureHandle.None, BlendMode.Opaque);
 
         // The clouds draw here only when they are not left to DrawLayers and the grid can be
         // placed this frame.

@@ -43,10 +43,7 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
     private readonly Vertex3D[] _vertices = new Vertex3D[MaximumVertices];
 
     /// <summary>One translucent unlit polygon, billboarded towards the camera.</summary>
-    private static readonly SurfaceMaterial GlowMaterial = new(
-        DiffuseScale: 1f, AmbientScale: 0f, OpacityScale: 1f,
-        DoubleSided: false, Unlighted: true, NoFaceLighting: false, GlassLighting: false,
-        AlwaysVisible: false);
+    private static readonly SurfaceMaterial GlowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 
     private FentaTec.Rendering.MeshHandle _mesh = MeshHandle.None;
     private SpriteResource? _sprite;
@@ -179,12 +176,12 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
             // indices.
             _device.DrawMesh(
                 _mesh,
-                indexStart: 0,
+                indexOffset: 0,
                 indexCount: used / 4 * 6,
                 modelView: camera.CreateModelView(camera.Position),
-                baseTexture: _sprite.Textures[_frame.TextureIndex],
-                detailTexture: TextureHandle.None,
-                blendMode: BlendMode.AlphaBlend);
+                diffuse: _sprite.Textures[_frame.TextureIndex],
+                lightmap: TextureHandle.None,
+                blend: BlendMode.AlphaBlend);
         }
         catch (Exception ex) when (ex is GraphicsDeviceException or ArgumentException)
         {

@@ -212,12 +212,12 @@ public sealed class SnowRenderer : IDisposable
         {
             _device.DrawMesh(
                 _mesh,
-                indexStart: 0,
+                indexOffset: 0,
                 indexCount: _indices.Length,
                 modelView: camera.CreateModelView(camera.Position),
-                baseTexture: TextureHandle.None,
-                detailTexture: TextureHandle.None,
-                blendMode: BlendMode.AlphaBlend);
+                diffuse: TextureHandle.None,
+                lightmap: TextureHandle.None,
+                blend: BlendMode.AlphaBlend);
         }
         finally
         {
@@ -254,13 +254,5 @@ public sealed class SnowRenderer : IDisposable
         return remainder < 0f ? remainder + modulus : remainder;
     }
 
-    private static readonly SurfaceMaterial SnowMaterial = new(
-        DiffuseScale: 1f,
-        AmbientScale: 0f,
-        OpacityScale: 1f,
-        DoubleSided: false,
-        Unlighted: true,
-        NoFaceLighting: false,
-        GlassLighting: false,
-        AlwaysVisible: false);
+    private static readonly SurfaceMaterial SnowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 }

@@ -372,7 +372,7 @@ public sealed class StormRenderer : IDisposable
 
         _dropSprite = PrecipitationSpriteSheets.UploadSheet(
             _device, cells, width, height,
-            columns: width / SheetCells);
+            cellWidth: width / SheetCells);
         return _dropSprite;
     }
 
@@ -385,7 +385,7 @@ public sealed class StormRenderer : IDisposable
 
         var (cells, width, height) = PrecipitationSpriteSheets.BuildSplashSheet(_logger);
         _splashSprite = PrecipitationSpriteSheets.UploadSheet(
-            _device, cells, width, height, columns: width / SplashColumns);
+            _device, cells, width, height, cellWidth: width / SplashColumns);
         return _splashSprite;
     }
 
@@ -399,7 +399,7 @@ public sealed class StormRenderer : IDisposable
         var (cells, width, height) = PrecipitationSpriteSheets.BuildCurtainSheet(_logger);
 
         // The curtain sheet is uploaded with one column per pixel of width.
-        _curtainSprite = PrecipitationSpriteSheets.UploadSheet(_device, cells, width, height, columns: width);
+        _curtainSprite = PrecipitationSpriteSheets.UploadSheet(_device, cells, width, height, cellWidth: width);
         return _curtainSprite;
     }
 }

@@ -268,7 +268,7 @@ internal sealed class WorldSubsetResolver(IGraphicsDevice device, IFentaTecLogge
         SurfaceMaterial dimmed = material;
         // Values below 0.3 snap to zero, so a dim lamp reads as off rather than faintly lit. For
         // example, emissive 1 with glow 0.25 gives 0, and with glow 0.5 gives 0.5.
-        dimmed.Emissive = lit < 0.3f ? 0f : lit;
+        dimmed = dimmed with { Emissive = lit < 0.3f ? 0f : lit };
         return dimmed;
     }
 
@@ -304,7 +304,7 @@ internal sealed class WorldSubsetResolver(IGraphicsDevice device, IFentaTecLogge
                 // Whether a subset is a lamp is the load's vocabulary (LampDetector); a lamp with
                 // no emissive of its own glows at the detected strength.
                 if (material.Emissive <= 0 && Lamps.TryGetStrength(displayed.Instance.Name, subset.MaterialSlot, out glow))
-                { material.Emissive = glow; carriesLamp = true; dimSource = true; }
+                { material = material with { Emissive = glow }; carriesLamp = true; dimSource = true; }
             }
             // A page index with no baked page draws with no lightmap instead of going out of
             // range.
