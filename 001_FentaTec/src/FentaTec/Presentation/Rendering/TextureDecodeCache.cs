@@ -145,7 +145,7 @@ public sealed class TextureDecodeCache
 	}
 
 	// A `.tex` that won't decode yields null rather than throwing, so the lazy holds a null, not an exception.
-	private static DecodedSurface? Decode(ReadOnlyMemory<byte> bytes, float cutoff, bool keepBlocks)
+	internal static DecodedSurface? Decode(ReadOnlyMemory<byte> bytes, float cutoff, bool keepBlocks)
 	{
 		try
 		{

@@ -50,6 +50,45 @@ internal sealed class WorldTextureCache(IGraphicsDevice device, ResourceRegistry
         _textures.Clear();
     }
 
+    /// <summary>
+    /// The texture a material name binds, created on first use: handed over by the session's
+    /// <see cref="Decoded"/> surfaces when they hold it, otherwise read from the registry and decoded
+    /// here. A name that is not registered or does not decode is logged once and binds
+    /// <see cref="TextureHandle.None"/> until the next <see cref="Reload"/>.
+    /// </summary>
+    internal TextureHandle GetTexture(string name)
+    {
+        if (_textures.TryGetValue(name, out TextureHandle cached)) return cached;
+        if (_missingTextures.Contains(name)) return TextureHandle.None;
+
+        DecodedSurface? surface = null;
+        if (Decoded?.TryTakeSurface(name, out surface) != true)
+        {
+            if (!_resources.TryLoad(LoadedPack.TextureResourceName(name), out ReadOnlyMemory<byte> data))
+            {
+                _missingTextures.Add(name);
+                _logger.Warning(LogCategory, $"Texture '{name}' is not registered.");
+                return TextureHandle.None;
+            }
+            surface = TextureDecodeCache.Decode(data, TextureDecodeCache.AlphaTestCutoff, keepBlocks: false);
+        }
+
+        TextureHandle texture = surface switch
+        {
+            { Compressed: { } compressed } => CreateFromCompressed(name, compressed, surface.CompressedDetail),
+            { Image: { } image } => CreateFromDecoded(name, image, surface.Detail),
+            _ => TextureHandle.None,
+        };
+        if (!texture.IsValid)
+        {
+            _missingTextures.Add(name);
+            _logger.Warning(LogCategory, $"Texture '{name}' did not decode.");
+            return TextureHandle.None;
+        }
+        _textures[name] = texture;
+        return texture;
+    }
+
     /// <summary>Uploads an MTP texture — 4×4 blocks, mip chain included — at its own format.</summary>
     private TextureHandle CreateFromCompressed(string name, CompressedTextureImage image, CompressedTextureImage? detail)
     {

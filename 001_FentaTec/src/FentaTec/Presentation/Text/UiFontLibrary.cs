@@ -110,7 +110,7 @@ public static class UiFontLibrary
             CacheDirectory, fontBytes, pixelHeight, kind,
             codepoints ?? FontAtlasBuilder.Extended, 512, 4, 128);
 
-        UiFont font = device.Upload(data);
+        UiFont font = RhiFontExtensions.Upload(device, data);
         // Only rectangle atlases get the smaller copies; other kinds come back with the full-size
         // face alone.
         if (kind == FontAtlasKind.Rectangle)
@@ -123,7 +123,7 @@ public static class UiFontLibrary
                     CacheDirectory, fontBytes, size, kind,
                     codepoints ?? FontAtlasBuilder.Extended, 512, 4, 128);
                 // Reductions are attached in order from largest to smallest.
-                font.AddReduction(device.Upload(reduced));
+                font.AddReduction(RhiFontExtensions.Upload(device, reduced));
             }
         }
         return font;
