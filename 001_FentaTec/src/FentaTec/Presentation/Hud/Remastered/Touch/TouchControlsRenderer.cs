@@ -84,7 +84,52 @@ public static partial class TouchControlsRenderer
         painter.FillArc(centre, radius - thickness, radius, 0f, MathF.PI * 2f, edge);
     }
 
+    /// <summary>The thumb-stick: its glass well, centred where the thumb came down (at its rest
+    /// while no thumb holds it), and the knob pushed across the well as far as the stick is
+    /// deflected, lit while held.</summary>
+    private static void DrawStick(UiPainter painter, TouchControls controls, float stroke, float rim)
+    {
+        float reach = controls.StickReachPixels;
+        // Before the first arrangement there is no well to draw.
+        if (reach <= 0f)
+            return;
+        bool held = controls.StickOrigin is not null;
+        UiVec2 centre = controls.StickOrigin ?? controls.StickRest;
+        Disc(painter, centre, reach, Glass, Rim, stroke);
+        // Full deflection puts the knob's centre on the well's edge.
+        var knob = centre + (controls.Stick * reach);
+        Disc(painter, knob, reach * 0.42f, held ? GlassHeld : Glass, held ? Ink : Rim, held ? rim : stroke);
+    }
+
     // ---- A button's screen face --------------------------------------------------------------
+
+    /// <summary>One button's screen face: the weapon card for a card, otherwise a glass disc
+    /// ringed in the accent while held (and, for Use, while there is something to act on) with
+    /// the action's picture or the button's painted glyph on it. <paramref name="opacity"/> is the
+    /// painter's pushed opacity, carried by the pictures the batch draws past the painter.</summary>
+    private static void DrawSpot(UiPainter painter, SpriteBatch batch, LayoutContext context,
+        TouchButtonSpot spot, bool held, bool hasActions, Bgra32 accent, IHudIconSource? icons,
+        HudModel? model, UiFont? font, float stroke, float rim, float opacity)
+    {
+        var pictureInk = HudDrawContext.Fade(Ink, opacity);
+        if (spot.Card)
+        {
+            DrawWeaponCard(painter, batch, context, spot, held, icons, model, font, stroke, rim, pictureInk);
+            return;
+        }
+        bool contextual = spot.Button == TouchButton.Use && hasActions;
+        bool lit = held || contextual;
+        Disc(painter, spot.Centre, spot.Radius, held ? GlassHeld : Glass, lit ? accent : Rim, lit ? stroke * 1.6f : stroke);
+        // Use shows the first action's picture; a missing picture falls back to the glyph.
+        var icon = spot.Button == TouchButton.Use && model is { Actions.Count: >= 1 } ? model.Actions[0].Icon : HudIcon.None;
+        if (icon.IsSome && icons is not null
+            && DrawPicture(batch, icons, icon, spot.Centre, spot.Radius * 1.25f, spot.Radius * 1.05f, pictureInk))
+            return;
+        float size = spot.Radius * (spot.Button == TouchButton.Peek ? 0.5f : 0.46f);
+        // An idle Use with nothing to act on reads dim, as unavailable.
+        var ink = spot.Button == TouchButton.Use && !lit ? InkFaint : Ink;
+        DrawGlyph(painter, spot.Button, spot.Centre, size, spot.Radius > context.Px(80f) ? rim * 1.3f : rim, ink);
+    }
 
     /// <summary>The weapon-named button's screen face, in the shape of the HUD's corner card (M12.6):
     /// the weapon's picture above its mag/reserve ("mag / reserve") at the card's foot. The face

@@ -121,6 +121,9 @@ public sealed partial class TouchLayoutEditor
         }
     }
 
+    /// <summary>Whether a finger is carrying an item across the screen now, past the slop and not pinching.</summary>
+    public bool Dragging => _drag is { Moved: true, Pinched: false } && _pinch is null;
+
     /// <summary>Whether Undo has anything to restore.</summary>
     public bool CanUndo => _undo.Count > 0;
 
@@ -616,6 +619,64 @@ public sealed partial class TouchLayoutEditor
         {
             _drag = null;
             GuideY = GuideX = null;
+        }
+    }
+
+    private void Move(in TouchPoint point, LayoutContext context)
+    {
+        // A slider follows the finger that pressed it along its track.
+        if (_slider is { } slider && slider.Finger == point.Id)
+        {
+            Slide(slider.Widget, point.X);
+            return;
+        }
+
+        if (_drag is not Drag drag)
+            return;
+
+        // The second finger of a pinch resizes the held item by how far it has spread from where
+        // the holding finger came down; the holding finger itself moves nothing meanwhile.
+        if (_pinch is { } pinch)
+        {
+            if (pinch.Finger == point.Id)
+            {
+                float spread = UiVec2.Distance(new UiVec2(point.X, point.Y), drag.At);
+                float scale = Math.Clamp(pinch.StartScale * spread / pinch.StartSpread, 0.5f, 2f);
+                // The same 0.05 steps as the size slider.
+                SetScale(drag.Item, MathF.Round(scale * 20f) / 20f);
+            }
+
+            return;
+        }
+
+        // Once a pinch has ended the item stays where it is until its finger lifts.
+        if (drag.Finger != point.Id || drag.Pinched)
+            return;
+
+        float dx = point.X - drag.At.X;
+        float dy = point.Y - drag.At.Y;
+        // Until the finger has travelled past the slop the touch is a tap that selects.
+        float slop = DragSlopUnits * context.Px(1f);
+        if (!drag.Moved && dx * dx + dy * dy < slop * slop)
+            return;
+
+        PushUndoOnce(ref drag);
+        UiRect box = Settle(new UiRect(drag.StartBox.X + dx, drag.StartBox.Y + dy, drag.StartBox.Width, drag.StartBox.Height), drag.Item, context);
+        _drag = drag with { Box = box, Moved = true };
+
+        if (drag.Item.IsReadout)
+        {
+            // A readout keeps its nudge in 1080p units off its anchored home.
+            float unit = MathF.Max(HudLayoutOverrides.Unit(context.Viewport.Y), 0.0001f);
+            Working.Set(drag.Item.Readout, Working.Resolve(drag.Item.Readout) with
+            {
+                Dx = drag.StartReadout.Dx + (box.X - drag.StartBox.X) / unit,
+                Dy = drag.StartReadout.Dy + (box.Y - drag.StartBox.Y) / unit,
+            });
+        }
+        else
+        {
+            Place(drag.Item, TouchLayout.MovedTo(PlacementOf(drag.Item), box.Center, context));
         }
     }
 
