@@ -58,6 +58,12 @@ public readonly partial struct WorldCanvas
         var toEye = new Vector3d(_eyePosition.X - anchorMetres.X, _eyePosition.Y - anchorMetres.Y, 0);
         // Only the ground-plane part of the offset is measured, so the eye's height never tilts
         // the canvas.
+        // Right is the ground-plane perpendicular of the look towards the anchor; an eye straight
+        // above the anchor keeps its own right.
+        var ground = Math.Sqrt((toEye.X * toEye.X) + (toEye.Y * toEye.Y));
+        _right = ground > 1e-6
+            ? new Vector3d(-toEye.Y / ground, toEye.X / ground, 0)
+            : eye.Orientation.Row1;
         double length = Math.Sqrt((toEye.X * toEye.X) + (toEye.Y * toEye.Y));
 
         // The threshold is the same one that the second check below applies to the eye's forward
@@ -409,6 +415,30 @@ public readonly partial struct WorldCanvas
         }
 
         corners = new Corners(ax, ay, bx, by, cx, cy, dx, dy);
+        return true;
+    }
+
+    /// <summary>
+    /// Where canvas point (<paramref name="x"/>, <paramref name="y"/>) lands on the screen, in the
+    /// output's pixels with Y down. The canvas origin is the anchor, X runs along the canvas's right
+    /// and Y down its face, <see cref="_metres"/> metres a unit. False for a point at or behind the
+    /// eye, which has no place on the screen.
+    /// </summary>
+    private bool TryProject(float x, float y, out float screenX, out float screenY)
+    {
+        Vector3d world = _anchor + (_right * (x * _metres)) + (_up * (-y * _metres));
+        Vector3f view = _worldToView.Transform((Vector3f)(world - _eyePosition));
+        // View space looks along +Z, +X right and +Y up.
+        if (!(view.Z > 1e-4f))
+        {
+            screenX = screenY = 0f;
+            return false;
+        }
+
+        double ndcX = view.X / (view.Z * _tangentH);
+        double ndcY = view.Y / (view.Z * _tangentV);
+        screenX = (float)((ndcX * 0.5 + 0.5) * _width);
+        screenY = (float)((0.5 - (ndcY * 0.5)) * _height);
         return true;
     }
 

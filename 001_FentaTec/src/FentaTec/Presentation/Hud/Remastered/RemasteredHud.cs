@@ -332,6 +332,38 @@ public sealed partial class RemasteredHud : IDisposable
         };
     }
 
+    /// <summary>
+    /// Hands the device the glints of the scopes trained on the player that stand in front of the
+    /// eye, at their screen positions, while the glint is switched on and the frame has a
+    /// projector; the device draws them over the frame.
+    /// </summary>
+    private void DrawGlints(HudModel model, in HudFrame frame)
+    {
+        if (model.Glints.Count == 0 || !HudCVars.ScopeGlint.Value || frame.Projector is not { } projector)
+        {
+            return;
+        }
+
+        // The glint's size follows the screen, not the distance: a far scope still has to read.
+        float radius = frame.Height * GlintRadiusShare;
+        var glints = new List<ScopeGlint>(model.Glints.Count);
+        foreach ((var at, float strength) in model.Glints)
+        {
+            if (strength > 0f && projector.TryProject(at, out var screen))
+            {
+                glints.Add(new ScopeGlint(screen.X, screen.Y, radius, Math.Clamp(strength, 0f, 1f)));
+            }
+        }
+
+        if (glints.Count > 0)
+        {
+            _device.DrawScopeGlints(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(glints), frame.Seconds);
+        }
+    }
+
+    /// <summary>A scope glint's radius as a share of the screen's height.</summary>
+    private const float GlintRadiusShare = 0.035f;
+
     /// <summary>The backdrop over the device's blurred frame, rebuilt when the blur changes.</summary>
     private RhiBackdrop? Glass(int width, int height)
     {

@@ -19,6 +19,68 @@ public static class HudWeapon
     public const int MaximumPips = 40;
 
     /// <summary>
+    /// Draws the dock at its anchor, which is the dock's bottom-right corner: the weapon's name and
+    /// fire mode across the top, its picture, then the rounds and the magazine's pips along the
+    /// foot. Nothing while the part is hidden or no weapon is held.
+    /// </summary>
+    public static void Draw(HudDrawContext context, HudModel model)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(model);
+
+        if ((model.Show & HudParts.Weapon) == 0 || model.Weapon is not { } weapon
+            || context.Place(HudElement.Weapon) is not { } origin)
+        {
+            return;
+        }
+
+        HudPalette palette = context.Palette;
+        float opacity = context.Reactive.Appear;
+        float pad = context.Px(10f);
+        // 232 by 146 design pixels, the box the layout editor shows for the dock.
+        float width = context.Px(232f);
+        float height = context.Px(146f);
+        var rect = new UiRect(origin.X - width, origin.Y - height, width, height);
+        context.Report(HudElement.Weapon, rect);
+        HudPanel.Draw(context, rect, opacity);
+
+        float label = context.Px(15f);
+        context.Painter.DrawLabel(context.Fonts.Name, weapon.Name, new UiVec2(rect.X + pad, rect.Y + pad),
+            label, HudDrawContext.Fade(palette.Primary, opacity), 0.04f);
+        if (weapon.FireMode.Length > 0)
+        {
+            float mode = context.Px(12f);
+            float modeWidth = UiPainter.MeasureLabel(context.Fonts.Label, weapon.FireMode, mode, 0.1f);
+            context.Painter.DrawLabel(context.Fonts.Label, weapon.FireMode,
+                new UiVec2(rect.Right - pad - modeWidth, rect.Y + pad + context.Px(2f)), mode,
+                HudDrawContext.Fade(palette.Dim, opacity), 0.1f);
+        }
+
+        // The foot: the pip row on the bottom edge with the rounds above it.
+        float pipHeight = context.Px(6f);
+        var pips = new UiRect(rect.X + pad, rect.Bottom - pad - pipHeight, rect.Width - pad * 2f, pipHeight);
+        float roundsY = pips.Y - context.Px(6f) - context.Px(38f);
+
+        // The picture, fitted whole into the band between the name and the rounds.
+        float top = rect.Y + pad + label + context.Px(6f);
+        float band = roundsY - top - context.Px(4f);
+        if (weapon.Icon.IsSome && band > 0f
+            && context.Icons.TryMeasure(weapon.Icon, out float iconWidth, out float iconHeight)
+            && iconWidth > 0f && iconHeight > 0f)
+        {
+            float fit = MathF.Min((rect.Width - pad * 2f) / iconWidth, band / iconHeight);
+            context.DrawIcon(weapon.Icon, rect.X + (rect.Width - iconWidth * fit) * 0.5f,
+                top + (band - iconHeight * fit) * 0.5f, fit, palette.Primary);
+        }
+
+        DrawRounds(context, weapon, rect.Right - pad, roundsY, opacity);
+        if (weapon.Gauge != HudGauge.None)
+        {
+            DrawPips(context, weapon, pips, opacity);
+        }
+    }
+
+    /// <summary>
     /// Lays out right to left from the dock's right edge: reserve, then the magazine odometer, then
     /// the call to action and secondary count, each placed off the cursor the previous item left.
     /// </summary>

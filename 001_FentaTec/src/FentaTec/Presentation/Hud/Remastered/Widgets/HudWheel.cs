@@ -347,6 +347,29 @@ public static partial class HudWheel
     }
 
     /// <summary>
+    /// The pointer on the hub's rim: a small wedge at <paramref name="radius"/> aimed along the
+    /// stick's angle, measured like the sectors from the top clockwise. Nothing while no pointer
+    /// angle is set.
+    /// </summary>
+    private static void Pointer(HudDrawContext context, HudWheelView wheel, UiVec2 centre, float radius, float unit, float open)
+    {
+        if (wheel.PointerAngle is not { } angle)
+        {
+            return;
+        }
+
+        // The wedge's base sits 10 units inside the rim and its tip on the rim; the base spans
+        // 7 units either side, turned into an angle at its own radius.
+        float depth = 10f * unit;
+        float spread = 7f * unit / MathF.Max(1f, radius - depth);
+        Span<UiVec2> wedge = stackalloc UiVec2[3];
+        wedge[0] = Point(centre, radius, angle);
+        wedge[1] = Point(centre, radius - depth, angle + spread);
+        wedge[2] = Point(centre, radius - depth, angle - spread);
+        context.Painter.FillPolygon(wedge, HudDrawContext.Fade(context.Palette.Highlight, open));
+    }
+
+    /// <summary>
     /// Unsigned angle between <paramref name="a"/> and <paramref name="b"/>, wrapped into <c>[0, pi]</c>.
     /// </summary>
     private static float Difference(float a, float b)
