@@ -80,6 +80,71 @@ public sealed partial class RetailExplosionEffects
     public void Draw(IExplosionScene scene, in Core3D.Camera3D camera, in Matrix4f projection, float alpha)
     { ArgumentNullException.ThrowIfNull(scene); DrawRetailFireballs(scene, in camera, in projection); }
     public void Release() => ReleaseRetailFireballModel();
+
+    /// <summary>
+    /// Draws every burning fireball as the retail fireball model turned to face the eye, scaled by
+    /// its size, on the animation frame its age has reached and dimmed over its fade-out. Nothing
+    /// while no model is loaded; a fireball still in its delay is not drawn yet.
+    /// </summary>
+    private void DrawRetailFireballs(IExplosionScene scene, in Core3D.Camera3D camera, in Matrix4f projection)
+    {
+        if (!UsesRetailFireballModel || scene.FireBalls.Count == 0 || _retailFireballGeometry is not { } geometry)
+        {
+            return;
+        }
+
+        if (!_retailFireballMesh.IsValid)
+        {
+            _retailFireballMesh = _device.CreateMesh(geometry.Vertices, geometry.Indices);
+        }
+
+        _device.SetProjection(in projection);
+        _device.SetCullMode(CullMode.None);
+        // Tested against the scene but never written, so bursts do not hide one another.
+        _device.SetDepthState(DepthState.TestOnly);
+        var savedAmbient = _device.ModelAmbient;
+        try
+        {
+            foreach (var fireball in scene.FireBalls)
+            {
+                if (fireball.Delay > 0 || fireball.TotalLifetime <= 0)
+                {
+                    continue;
+                }
+
+                // The frames play once over the animation's duration (or the whole life), then
+                // hold on the last.
+                int age = fireball.TotalLifetime - fireball.Lifetime;
+                int duration = fireball.AnimationDuration > 0 ? fireball.AnimationDuration : fireball.TotalLifetime;
+                int frames = _retailFireballFrameTextures.Length;
+                var frame = _retailFireballFrameTextures[Math.Clamp(age * frames / Math.Max(1, duration), 0, frames - 1)];
+                // The last Fadeout ticks dim the burst towards nothing.
+                float fade = fireball.Fadeout > 0 && fireball.Lifetime < fireball.Fadeout
+                    ? (float)fireball.Lifetime / fireball.Fadeout
+                    : 1f;
+                _device.SetModelAmbient(new Vector3f(fade, fade, fade));
+
+                var position = fireball.Position / UnitsPerMetre;
+                // The model is authored in game units; the size scales it and the units become metres.
+                float scale = MathF.Max(fireball.Size / RetailFireballSizeDivisor / UnitsPerMetre, RetailFireballDepthFloor);
+                var facing = FacingEye(position, camera.Position, scale, scale);
+                var modelView = camera.CreateModelView(position, facing);
+                foreach (var subset in geometry.Subsets)
+                {
+                    if (subset.IndexCount > 0)
+                    {
+                        _device.DrawMesh(_retailFireballMesh, subset.IndexOffset, subset.IndexCount, in modelView,
+                            frame, TextureHandle.None, _retailFireballBlend);
+                    }
+                }
+            }
+        }
+        finally
+        {
+            _device.SetModelAmbient(savedAmbient);
+            _device.SetDepthState(DepthState.TestAndWrite);
+        }
+    }
     internal static Matrix3f FacingEye(Vector3d positionMetres, Vector3d eyeMetres, float across, float depth)
     {
         var eye = new Vector3f((float)(eyeMetres.X - positionMetres.X), (float)(eyeMetres.Y - positionMetres.Y), (float)(eyeMetres.Z - positionMetres.Z));

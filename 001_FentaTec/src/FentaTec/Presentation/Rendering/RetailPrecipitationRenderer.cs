@@ -291,6 +291,35 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sorts the placed drops into their four groups, each highest first, and records the heights
+    /// in the same order, so <see cref="Showing"/> can count a group's drops down to its ground.
+    /// </summary>
+    private void BuildGroups(ReadOnlySpan<WeatherDrop> drops)
+    {
+        for (var group = 0; group < _groups.Length; group++)
+        {
+            _groups[group].Clear();
+            _groupHeights[group].Clear();
+        }
+
+        for (var slot = 0; slot < drops.Length; slot++)
+        {
+            _groups[drops[slot].Group & 3].Add(slot);
+        }
+
+        // The placed drops live in _placed, which the span covers from its start.
+        var placed = _placed;
+        for (var group = 0; group < _groups.Length; group++)
+        {
+            _groups[group].Sort((a, b) => placed[b].Z.CompareTo(placed[a].Z));
+            foreach (var slot in _groups[group])
+            {
+                _groupHeights[group].Add(placed[slot].Z);
+            }
+        }
+    }
+
     /// <summary>How many of a cell's sorted drops stand above its in-tunnel floor, so are drawn.</summary>
     private int Showing(int group, double ground)
     {

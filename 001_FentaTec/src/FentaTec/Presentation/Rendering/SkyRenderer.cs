@@ -269,6 +269,47 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         _layers.Clear();
     }
 
+    /// <summary>
+    /// Loads a cloud layer's texture through the file system: the name as the task gives it, or
+    /// else its bare file name under the mission's textures. The layer draws untextured
+    /// (<see cref="TextureHandle.None"/>) when the name is empty or the file is missing or does
+    /// not decode; the texture wraps, since the layers scroll.
+    /// </summary>
+    private TextureHandle LoadLayerTexture(VirtualFileSystem fileSystem, string name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return TextureHandle.None;
+        }
+
+        int separator = name.LastIndexOfAny(['/', '\\']);
+        string bare = separator >= 0 ? name[(separator + 1)..] : name;
+        foreach (var candidate in (ReadOnlySpan<string>)[name, VirtualFileSystem.MissionAlias + "textures/" + bare])
+        {
+            if (!fileSystem.Exists(candidate))
+            {
+                continue;
+            }
+
+            try
+            {
+                var image = FentaTec.Formats.Textures.TexFile.Load(fileSystem.ReadAllBytes(candidate));
+                return _device.CreateTexture(
+                    new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat),
+                    image.Pixels);
+            }
+            catch (Exception ex) when (ex is IOException or FentaTec.Formats.Textures.TextureFormatException
+                or ArgumentException or GraphicsDeviceException)
+            {
+                _logger.Warning(LogCategory, $"Cloud layer texture '{name}' did not load: {ex.Message}");
+                return TextureHandle.None;
+            }
+        }
+
+        _logger.Warning(LogCategory, $"Cloud layer texture '{name}' was not found.");
+        return TextureHandle.None;
+    }
+
     // The cap's 60 indices, then fourteen ring bands and the skirt band of 120 each.
     private static int DomeIndexCount => 1860;
 

@@ -214,6 +214,57 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
         _sprite = null;
     }
 
+    /// <summary>
+    /// Reads <see cref="SpriteName"/> out of the sprite archive and uploads it the first time it is
+    /// asked for, keeping its first drawable frame for the cards. A load that fails is logged and
+    /// not tried again; false until a load has succeeded.
+    /// </summary>
+    private bool EnsureLoaded()
+    {
+        if (_sprite is not null)
+            return true;
+        if (_loadTried)
+            return false;
+
+        _loadTried = true;
+        try
+        {
+            var entry = _fileSystem.Exists(_spriteArchive)
+                ? _fileSystem.ReadArchive(_spriteArchive).FindBody(SpriteName)
+                : null;
+            if (entry is null)
+            {
+                _logger.Warning("Smoke", $"{SpriteName} is not in {_spriteArchive}; smoke is not drawn.");
+                return false;
+            }
+
+            var asset = FentaTec.Formats.Sprites.SpriteLoader.Load(entry.Data, SpriteName);
+            foreach (var frame in asset.Frames)
+            {
+                if (!frame.IsEmpty && (uint)frame.TextureIndex < (uint)asset.Textures.Count)
+                {
+                    _frame = frame;
+                    break;
+                }
+            }
+
+            if (_frame.IsEmpty)
+            {
+                _logger.Warning("Smoke", $"{SpriteName} has no drawable frame; smoke is not drawn.");
+                return false;
+            }
+
+            _sprite = SpriteResource.Upload(_device, asset, TextureFilter.Linear);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException
+            or FentaTec.Formats.World.PackFormatException or GraphicsDeviceException)
+        {
+            _logger.Warning("Smoke", $"{SpriteName} did not load: {ex.Message}");
+            return false;
+        }
+    }
+
     private int AddCard(ref Puff p, in Vector3d eye, float alpha, int used)
     {
         // A full vertex buffer drops the rest of the puffs for this frame instead of overflowing.
