@@ -44,7 +44,7 @@ public static class DistanceFieldValidation
             device.Dispatch(shader, g, g, g);
             // The barrier must come between the dispatch and the read, or the read may see the
             // buffer before the shader has written it.
-            device.MemoryBarrier(MemoryBarrierScope.ShaderStorage);
+            device.MemoryBarrier(MemoryBarrierScope.StorageBuffer);
 
             uint[] raw = new uint[v];
             device.ReadStorageBuffer<uint>(buffer, raw);

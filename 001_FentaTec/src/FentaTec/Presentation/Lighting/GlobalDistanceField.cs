@@ -142,7 +142,7 @@ public sealed partial class GlobalDistanceField : IDisposable
                 atlas.Width,
                 atlas.Height,
                 atlas.Depth,
-                VolumeFormat.R8Unorm,
+                VolumeFormat.R8,
                 "sdf.atlas");
 
             // Upload straight after creation, because the build pass samples the atlas and needs
@@ -155,9 +155,9 @@ public sealed partial class GlobalDistanceField : IDisposable
                 settings.Resolution,
                 settings.Resolution,
                 settings.Resolution * settings.Levels,
-                VolumeFormat.R8Unorm,
+                VolumeFormat.R8,
                 "sdf.clipmaps",
-                generateMips: true);
+                shaderWritten: true);
 
             build = device.CreateComputeShader(ShaderModuleId.DistanceFieldClipmapBuild, ShaderVariant.Default, "sdf.clipmap.build");
 
@@ -251,6 +251,66 @@ public sealed partial class GlobalDistanceField : IDisposable
         _device.DestroyComputeShader(_build);
         _device.DestroyTexture(_clipmaps);
         _device.DestroyTexture(_atlasTexture);
+    }
+
+    /// <summary>
+    /// Writes every placed field into the instance buffer the build shader reads, in the scene's
+    /// placement order, <see cref="FloatsPerInstance"/> floats each: the world-to-field transform as
+    /// three rows (its rotation, then the translation from <see cref="LevelOrigin"/>), then the
+    /// field's atlas slot: the slot's corner and the field's reach, the slot's size, the field
+    /// grid's local origin and its voxel size.
+    /// </summary>
+    private void UploadInstances(DistanceFieldAtlas atlas)
+    {
+        var placed = _scene.Describe();
+        int count = Math.Max(placed.Length, 1);
+        float[] floats = ArrayPool<float>.Shared.Rent(count * FloatsPerInstance);
+        try
+        {
+            Array.Clear(floats, 0, count * FloatsPerInstance);
+            for (int index = 0; index < placed.Length; index++)
+            {
+                var instance = placed[index];
+                // A field with no slot in the atlas is written as all zeros, which reaches nothing.
+                if ((uint)instance.FieldIndex >= (uint)atlas.Slots.Length)
+                {
+                    continue;
+                }
+
+                var slot = atlas.Slots[instance.FieldIndex];
+                int at = index * FloatsPerInstance;
+                // World to field: the offset from the field's position, rotated into its axes
+                // (the orientation's columns), so row i gives local axis i.
+                var offset = new Vector3d(
+                    instance.Position.X - _levelOrigin.X,
+                    instance.Position.Y - _levelOrigin.Y,
+                    instance.Position.Z - _levelOrigin.Z);
+                WriteRow(floats, at, instance.Orientation.Column1, offset);
+                WriteRow(floats, at + 4, instance.Orientation.Column2, offset);
+                WriteRow(floats, at + 8, instance.Orientation.Column3, offset);
+                Write(floats, at + 12, slot.Corner, slot.Range);
+                Write(floats, at + 16, slot.Size, 0f);
+                Write(floats, at + 20, slot.Origin, 0f);
+                Write(floats, at + 24, slot.VoxelSize, 0f);
+            }
+
+            _device.UpdateStorageBuffer<float>(_instances, floats.AsSpan(0, count * FloatsPerInstance));
+        }
+        finally
+        {
+            ArrayPool<float>.Shared.Return(floats);
+        }
+
+        static void WriteRow(float[] into, int at, Vector3f axis, Vector3d offset)
+            => Write(into, at, axis, (float)-((axis.X * offset.X) + (axis.Y * offset.Y) + (axis.Z * offset.Z)));
+
+        static void Write(float[] into, int at, Vector3f xyz, float w)
+        {
+            into[at] = xyz.X;
+            into[at + 1] = xyz.Y;
+            into[at + 2] = xyz.Z;
+            into[at + 3] = w;
+        }
     }
 
     /// <summary>Levels rebuilt per frame at most, so the cost stays flat while moving.</summary>

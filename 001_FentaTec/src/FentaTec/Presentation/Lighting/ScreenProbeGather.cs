@@ -73,7 +73,7 @@ internal sealed class ScreenProbeGather
         _device.BindStorageBuffer(0, _pages);
         _device.BindStorageBuffer(3, _bindings.Lookup.Cells);
         _device.BindStorageBuffer(4, _bindings.Lookup.Pages);
-        _device.BindImage(0, output, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, output, ImageAccess.Write, 0);
         _device.SetTexture(1, _device.CardAlbedo);
         _device.SetTexture(4, _device.CardDepth);
         _device.SetTexture(6, _final);
@@ -117,7 +117,7 @@ internal sealed class ScreenProbeGather
         _device.Dispatch(_screenGather, (probeWidth + 7) / 8, (probeHeight + 7) / 8, 1);
         // Later passes read the output as a texture, so image and storage writes are made visible
         // before returning.
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ internal sealed class ScreenProbeGather
         _device.BindStorageBuffer(0, _pages);
         _device.BindStorageBuffer(3, _bindings.Lookup.Cells);
         _device.BindStorageBuffer(4, _bindings.Lookup.Pages);
-        _device.BindImage(0, output, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, output, ImageAccess.Write, 0);
         _device.SetTexture(1, _device.CardAlbedo);
         _device.SetTexture(4, _device.CardDepth);
         _device.SetTexture(6, _final);
@@ -195,7 +195,7 @@ internal sealed class ScreenProbeGather
         _device.Dispatch(_pixelGather, (screenWidth + 7) / 8, (screenHeight + 7) / 8, 1);
         _device.SetComputeTimingLabel(null);
 
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
         return true;
     }
 
@@ -252,8 +252,8 @@ internal sealed class ScreenProbeGather
         _device.BindStorageBuffer(0, _pages);
         _device.BindStorageBuffer(3, _bindings.Lookup.Cells);
         _device.BindStorageBuffer(4, _bindings.Lookup.Pages);
-        _device.BindImage(0, accumulated, ImageAccess.WriteOnly, 0);
-        _device.BindImage(1, positions, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, accumulated, ImageAccess.Write, 0);
+        _device.BindImage(1, positions, ImageAccess.Write, 0);
         _device.SetTexture(1, _device.CardAlbedo);
         _device.SetTexture(4, _device.CardDepth);
         _device.SetTexture(6, _final);
@@ -316,7 +316,7 @@ internal sealed class ScreenProbeGather
         var probeHeight = (screenHeight + step - 1) / step;
 
         // Dispatch the trace pass first: it writes `raw`, which the pool pass below then reads back.
-        _device.BindImage(0, raw, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, raw, ImageAccess.Write, 0);
         _device.SetComputeTimingLabel("cards.screen.trace");
         // The trace pass runs 4x4 thread groups over the probe grid. A 240x135 grid gives 60x34
         // groups.
@@ -325,9 +325,9 @@ internal sealed class ScreenProbeGather
 
         // The barrier makes the trace writes to raw visible before the pool pass samples it
         // through texture slot 12.
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
 
-        _device.BindImage(0, accumulated, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, accumulated, ImageAccess.Write, 0);
         _device.SetTexture(12, raw);
         // uGatherPass is set only on the pool shader, so it selects the pool path of the shared
         // module.
@@ -336,7 +336,7 @@ internal sealed class ScreenProbeGather
         _device.Dispatch(_screenGatherTemporal, (probeWidth + 7) / 8, (probeHeight + 7) / 8, 1);
         _device.SetComputeTimingLabel(null);
 
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
     }
 
     /// <summary>
@@ -380,8 +380,8 @@ internal sealed class ScreenProbeGather
             _screenResolve = _device.CreateComputeShader(ShaderModuleId.SurfaceCacheScreenResolve, ShaderVariant.Default, "cards.screen.resolve");
         }
 
-        _device.BindImage(0, accum, ImageAccess.WriteOnly, 0);
-        _device.BindImage(1, accumPosition, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, accum, ImageAccess.Write, 0);
+        _device.BindImage(1, accumPosition, ImageAccess.Write, 0);
         _device.SetTexture(1, probe);
         _device.SetTexture(2, sceneDepth);
         _device.SetTexture(3, sceneNormal);
@@ -425,7 +425,7 @@ internal sealed class ScreenProbeGather
         // Clamped to at least one frame of history.
         _device.SetComputeUniform(_screenResolve, "uMaxFrames", Math.Max(maxFrames, 1));
         _device.Dispatch(_screenResolve, (screenWidth + 7) / 8, (screenHeight + 7) / 8, 1);
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ internal sealed class ScreenProbeGather
             _screenGatherFilter = _device.CreateComputeShader(ShaderModuleId.SurfaceCacheScreenFilter, ShaderVariant.Default, "cards.screen.filter");
         }
 
-        _device.BindImage(0, filtered, ImageAccess.WriteOnly, 0);
+        _device.BindImage(0, filtered, ImageAccess.Write, 0);
         _device.SetTexture(1, accumulated);
         _device.SetTexture(2, positions);
         _device.SetTexture(3, normals);
@@ -466,7 +466,7 @@ internal sealed class ScreenProbeGather
         // The dispatch is sized by the probe grid, not the screen. A 240x135 grid gives 30x17
         // groups.
         _device.Dispatch(_screenGatherFilter, (gridWidth + 7) / 8, (gridHeight + 7) / 8, 1);
-        _device.MemoryBarrier(MemoryBarrierScope.ShaderStorage | MemoryBarrierScope.ShaderImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.Image);
     }
 
     /// <summary>

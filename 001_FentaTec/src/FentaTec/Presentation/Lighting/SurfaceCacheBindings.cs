@@ -15,6 +15,7 @@ internal sealed class SurfaceCacheBindings
 {
     private const int TerrainHeightsUnit = 14;
     private const int ShelterRoofUnit = 15;
+    private const int ShadowFieldUnit = 5;
     private const int SkyShUniformCount = 28;
     private const int SkyShCoefficients = 7;
 
@@ -112,6 +113,29 @@ internal sealed class SurfaceCacheBindings
             transform.Width, transform.Height, transform.LowestZ, transform.HeightScale);
         _device.SetComputeUniform(shader, "uShelterMap2", transform.HeadroomMetres, transform.ReachMetres,
             0.0f, 0.0f);
+    }
+
+    /// <summary>
+    /// Binds the distance-field clipmaps a gather marches its shadow rays through, with where each
+    /// level sits from the bindings' origin and how coarse its voxels are.
+    /// </summary>
+    internal void BindShadows(ComputeShaderHandle shader, GlobalDistanceField field)
+    {
+        ArgumentNullException.ThrowIfNull(field);
+        GlobalDistanceFieldSettings settings = field.Settings;
+        int levels = Math.Min(settings.Levels, field.Origins.Count);
+        _device.SetTexture(ShadowFieldUnit, field.Clipmaps);
+        _device.SetComputeUniform(shader, "uFieldLevels", levels);
+        _device.SetComputeUniform(shader, "uFieldResolution", settings.Resolution);
+        for (int level = 0; level < levels; level++)
+        {
+            // Each level's minimum corner, brought to the bindings' origin in floats, with its
+            // voxel size in the fourth word.
+            Vector3d corner = field.Origins[level];
+            _device.SetComputeUniform(shader, string.Create(CultureInfo.InvariantCulture, $"uFieldCorner[{level}]"),
+                (float)(corner.X - _origin.X), (float)(corner.Y - _origin.Y), (float)(corner.Z - _origin.Z),
+                settings.VoxelSizeOf(level));
+        }
     }
 
     /// <summary>

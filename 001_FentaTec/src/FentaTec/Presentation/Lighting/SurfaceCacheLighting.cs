@@ -288,12 +288,12 @@ public sealed class SurfaceCacheLighting : IDisposable
             // Half-float storage for the light: bright lamps and
             // explosions go well past 1.0.
             TextureHandle direct = device.CreateStorageTexture(layout.Width, layout.Height,
-                VolumeFormat.Rgba16Float, "cards.direct");
+                VolumeFormat.Rgba16F, "cards.direct");
             // Scratch between the bounce's two filter passes.
             TextureHandle indirect = device.CreateStorageTexture(layout.Width, layout.Height,
-                VolumeFormat.Rgba16Float, "cards.indirect");
+                VolumeFormat.Rgba16F, "cards.indirect");
             TextureHandle final = device.CreateStorageTexture(layout.Width, layout.Height,
-                VolumeFormat.Rgba16Float, "cards.final");
+                VolumeFormat.Rgba16F, "cards.final");
             // The variant is chosen from the same test EnsureTraceMode uses, so the shader built
             // here agrees with the bindings' initial TracesRays value.
             ComputeShaderHandle shader = device.CreateComputeShader(

@@ -30,6 +30,49 @@ internal sealed class SurfaceCacheLocalLights(IGraphicsDevice device, IFentaTecL
     private float[]? packed;
     private int lampMapVersion = -1;
 
+    /// <summary>
+    /// Packs <paramref name="lamps"/> for the card compute, twelve words a light: its position from
+    /// the cache's origin and its radius, its colour and its intensity (capped at 1.5, the level
+    /// <see cref="SetLocalLightLevels"/> scales), its emit direction (zero for a plain point), and
+    /// the lamp map record it reads, none until <see cref="SetLampMapEntries"/> says.
+    /// </summary>
+    internal void SetLocalLights(IReadOnlyList<LightFixture> lamps)
+    {
+        ArgumentNullException.ThrowIfNull(lamps);
+        fixtures = lamps;
+        var floats = new float[Math.Max(lamps.Count, 1) * FloatsPerLight];
+        for (var index = 0; index < lamps.Count; index++)
+        {
+            var light = lamps[index];
+            var at = index * FloatsPerLight;
+            floats[at] = (float)(light.Position.X - origin.X);
+            floats[at + 1] = (float)(light.Position.Y - origin.Y);
+            floats[at + 2] = (float)(light.Position.Z - origin.Z);
+            floats[at + 3] = light.Radius;
+            floats[at + 4] = light.Colour.X;
+            floats[at + 5] = light.Colour.Y;
+            floats[at + 6] = light.Colour.Z;
+            floats[at + 7] = MathF.Min(light.Intensity, 1.5f);
+            var direction = light.IsDirectional ? light.Direction : Vector3f.Zero;
+            floats[at + 8] = direction.X;
+            floats[at + 9] = direction.Y;
+            floats[at + 10] = direction.Z;
+            floats[at + 11] = BitConverter.Int32BitsToSingle(-1);
+        }
+
+        // The buffer is replaced only when the lights no longer fit it.
+        if (!lights.IsValid || packed is null || packed.Length < floats.Length)
+        {
+            if (lights.IsValid) device.DestroyStorageBuffer(lights);
+            lights = device.CreateStorageBuffer(floats.Length * sizeof(float), "cards.lights");
+        }
+
+        packed = floats;
+        lightCount = lamps.Count;
+        device.UpdateStorageBuffer<float>(lights, floats);
+        logger.Information(LogCategory, $"{lightCount} local light(s) lit the cards.");
+    }
+
     /// <summary>Stores, in word 11 of each light, which lamp map record it reads; lights past the end of the given entries read none (-1).</summary>
     internal void SetLampMapEntries(ReadOnlySpan<int> entryPerFixture)
     {

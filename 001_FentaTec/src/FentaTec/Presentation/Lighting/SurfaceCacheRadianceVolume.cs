@@ -169,7 +169,7 @@ internal sealed class SurfaceCacheRadianceVolume
             (_cacheCountY + 3) / 4,
             (end - begin + 3) / 4);
         // Makes the image writes visible to later sampling and image reads of the cache.
-        _device.MemoryBarrier(MemoryBarrierScope.TextureFetch | MemoryBarrierScope.ImageAccess);
+        _device.MemoryBarrier(MemoryBarrierScope.TextureFetch | MemoryBarrierScope.Image);
 
         if (end >= _cacheCountZ)
         {
@@ -182,6 +182,50 @@ internal sealed class SurfaceCacheRadianceVolume
         {
             _cacheSlab = end;
         }
+    }
+
+    /// <summary>
+    /// Places the probe volume: <paramref name="countX"/> by <paramref name="countY"/> by
+    /// <paramref name="countZ"/> probes <paramref name="spacing"/> metres apart from
+    /// <paramref name="worldOrigin"/>. A placement that has not changed keeps what the sweeps have
+    /// gathered; a new one releases the old volume and starts afresh.
+    /// </summary>
+    internal void ConfigureRadianceCache(Vector3d worldOrigin, float spacing, int countX, int countY, int countZ)
+    {
+        int x = Math.Max(countX, 1), y = Math.Max(countY, 1), z = Math.Max(countZ, 1);
+        float step = MathF.Max(spacing, 0.01f);
+        if (_cacheConfigured && x == _cacheCountX && y == _cacheCountY && z == _cacheCountZ
+            && step == _cacheSpacing && worldOrigin == _cacheOriginWorld)
+        {
+            return;
+        }
+
+        ReleaseRadianceCache();
+        try
+        {
+            // Half floats, as the card light they gather goes well past 1.0.
+            _cacheRed = _device.CreateVolumeTexture(x, y, z, VolumeFormat.Rgba16F, "cache.gi.red");
+            _cacheGreen = _device.CreateVolumeTexture(x, y, z, VolumeFormat.Rgba16F, "cache.gi.green");
+            _cacheBlue = _device.CreateVolumeTexture(x, y, z, VolumeFormat.Rgba16F, "cache.gi.blue");
+            _cacheDistance = _device.CreateVolumeTexture(x, y, z, VolumeFormat.Rgba16F, "cache.gi.distance");
+        }
+        catch (GraphicsDeviceException exception)
+        {
+            _logger.Error(LogCategory, $"The radiance cache could not be created: {exception.Message}");
+            ReleaseRadianceCache();
+            return;
+        }
+
+        _cacheCountX = x;
+        _cacheCountY = y;
+        _cacheCountZ = z;
+        _cacheSpacing = step;
+        _cacheOriginWorld = worldOrigin;
+        // The shaders measure from the cache's own origin, in floats.
+        _cacheOriginRelative = new Vector3f(
+            (float)(worldOrigin.X - _origin.X), (float)(worldOrigin.Y - _origin.Y), (float)(worldOrigin.Z - _origin.Z));
+        _cacheConfigured = true;
+        _logger.Information(LogCategory, $"Radiance cache: {x}x{y}x{z} probes, {step:0.##} m apart.");
     }
 
     internal void ReleaseRadianceCache()

@@ -164,7 +164,7 @@ internal sealed class SurfaceCacheRelight(
         device.BindStorageBuffer(1, tiles);
         device.BindStorageBuffer(2, localLights.Buffer);
         localLights.BindLampMaps();
-        device.BindImage(0, direct, ImageAccess.WriteOnly, 0);
+        device.BindImage(0, direct, ImageAccess.Write, 0);
         device.SetTexture(1, device.CardAlbedo);
         device.SetTexture(2, device.CardNormal);
         device.SetTexture(3, device.CardMaterial);
@@ -189,16 +189,16 @@ internal sealed class SurfaceCacheRelight(
         device.BindStorageBuffer(3, bindings.Lookup?.Cells ?? pages);
         device.BindStorageBuffer(4, bindings.Lookup?.Pages ?? tiles);
         device.BindStorageBuffer(5, probePositions);
-        device.SetComputeUniform(shader, "uLookupBuckets", bindings.Lookup == null ? 0 : SurfaceCacheLookup.BucketCount);
+        device.SetComputeUniform(shader, "uLookupBuckets", bindings.Lookup == null ? 0 : SurfaceCacheLookup.Buckets);
         if (bindings.Lookup is { } lookup) {
             device.SetComputeUniform(shader, "uLookupMin", lookup.Minimum);
-            device.SetComputeUniform(shader, "uLookupCell", SurfaceCacheLookup.CellSize);
+            device.SetComputeUniform(shader, "uLookupCell", SurfaceCacheLookup.CellMetres);
         }
         bindings.BindShadows(shader, shadows);
         DispatchTiles(lightOffset, lightTiles);
         // This barrier makes the direct image writes visible before a following bounce pass
         // samples them.
-        device.MemoryBarrier(MemoryBarrierScope.ImageAccess | MemoryBarrierScope.StorageBuffer);
+        device.MemoryBarrier(MemoryBarrierScope.Image | MemoryBarrierScope.StorageBuffer);
     }
 
     private void DispatchTiles(int offset, int count) => DispatchTiles(shader, offset, count);
@@ -303,17 +303,17 @@ internal sealed class SurfaceCacheRelight(
         device.SetComputeUniform(program, "uProbe", 0);
         device.SetComputeUniform(program, "uAtlasSize", new Vector3f(width, height, 0));
         device.SetComputeUniform(program, "uLightCount", 0);
-        device.SetComputeUniform(program, "uLookupBuckets", bindings.Lookup == null ? 0 : SurfaceCacheLookup.BucketCount);
+        device.SetComputeUniform(program, "uLookupBuckets", bindings.Lookup == null ? 0 : SurfaceCacheLookup.Buckets);
         if (bindings.Lookup is { } lookup) {
             device.SetComputeUniform(program, "uLookupMin", lookup.Minimum);
-            device.SetComputeUniform(program, "uLookupCell", SurfaceCacheLookup.CellSize);
+            device.SetComputeUniform(program, "uLookupCell", SurfaceCacheLookup.CellMetres);
         }
         bindings.BindShadows(program, shadows);
         DispatchTiles(program, tileOffset, dispatchTiles < 0 ? tileCount : Math.Max(dispatchTiles, 0));
         // TextureSample is included here because the next pass samples this target as its previous
         // texture.
-        device.MemoryBarrier(MemoryBarrierScope.ImageAccess
-            | MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.TextureSample);
+        device.MemoryBarrier(MemoryBarrierScope.Image
+            | MemoryBarrierScope.StorageBuffer | MemoryBarrierScope.TextureFetch);
     }
 
     /// <summary>
