@@ -109,6 +109,121 @@ public sealed partial class DebrisBody
         (float)_ex.Y, (float)_ey.Y, (float)_ez.Y,
         (float)_ex.Z, (float)_ey.Z, (float)_ez.Z);
 
+    /// <summary>
+    /// Advances the panel one tick in <paramref name="substeps"/> equal parts: gravity, flight and
+    /// turn, then up to <see cref="Passes"/> rounds of pushing its deepest corner back out of the
+    /// ground beneath it with a bounce, or a dead landing below <see cref="BounceThreshold"/>, and
+    /// <see cref="Friction"/> across the surface. Held panels stay put while their hold runs down;
+    /// a panel that stays slow for <see cref="SleepTicks"/> ticks comes to rest.
+    /// </summary>
+    internal void Step(DebrisCollision collision, int substeps)
+    {
+        ArgumentNullException.ThrowIfNull(collision);
+        PreviousPosition = Position;
+        PreviousOrientation = Orientation;
+        LandingSpeed = 0.0;
+        if (IsAtRest)
+            return;
+
+        if (HeldTicks != 0)
+        {
+            // A positive hold runs down; a negative one holds until released.
+            if (HeldTicks > 0)
+                HeldTicks--;
+            return;
+        }
+
+        int steps = Math.Max(substeps, 1);
+        double dt = 1.0 / steps;
+        bool touched = false;
+        for (int step = 0; step < steps; step++)
+        {
+            Velocity += new FentaTec.Core.Numerics.Vector3d(0.0, 0.0, -Gravity * dt);
+            Position += Velocity * dt;
+            Turn(Spin * dt);
+            touched |= Collide(collision, dt);
+        }
+
+        // Slow, barely turning and on the ground for long enough: the panel settles for good.
+        bool quiet = touched && Velocity.Length < SleepSpeed && Spin.Length < SleepSpin;
+        _quietTicks = quiet ? _quietTicks + 1 : 0;
+        if (_quietTicks >= SleepTicks)
+        {
+            IsAtRest = true;
+            Velocity = default;
+            Spin = default;
+        }
+    }
+
+    /// <summary>Resolves the corners against the ground under the panel; true when any touched it.</summary>
+    private bool Collide(DebrisCollision collision, double dt)
+    {
+        // The ground is read once under the panel and kept as a plane until the panel has moved
+        // further than its own radius from where it was read.
+        var flat = new FentaTec.Core.Numerics.Vector3d(Position.X - _groundReadAt.X, Position.Y - _groundReadAt.Y, 0.0);
+        if (!_groundRead || flat.Length > _radius)
+        {
+            _groundRead = true;
+            _groundReadAt = Position;
+            // Where nothing stands beneath, the collision's floor serves as the ground.
+            collision.TryGround(Position, out _groundPoint, out _groundNormal);
+            _hasGround = true;
+        }
+
+        if (!_hasGround)
+            return false;
+
+        bool touched = false;
+        for (int pass = 0; pass < Passes; pass++)
+        {
+            // The deepest corner below the plane is resolved first.
+            double deepest = 0.0;
+            FentaTec.Core.Numerics.Vector3d arm = default;
+            foreach (var corner in _corners)
+            {
+                var world = ToWorld(corner);
+                double depth = FentaTec.Core.Numerics.Vector3d.Dot(_groundPoint - (Position + world), _groundNormal);
+                if (depth > deepest)
+                {
+                    deepest = depth;
+                    arm = world;
+                }
+            }
+
+            if (deepest <= 0.0)
+                break;
+
+            touched = true;
+            Position += _groundNormal * deepest;
+            var contact = Velocity + FentaTec.Core.Numerics.Vector3d.Cross(Spin, arm);
+            double normalSpeed = FentaTec.Core.Numerics.Vector3d.Dot(contact, _groundNormal);
+            if (normalSpeed >= 0.0)
+                continue;
+
+            LandingSpeed = Math.Max(LandingSpeed, -normalSpeed);
+            // A slow landing does not bounce again; a fast one keeps Restitution of its speed.
+            double bounce = -normalSpeed > BounceThreshold * dt ? Restitution : 0.0;
+            var angular = FentaTec.Core.Numerics.Vector3d.Cross(ApplyInverseInertia(FentaTec.Core.Numerics.Vector3d.Cross(arm, _groundNormal)), arm);
+            double effective = 1.0 + FentaTec.Core.Numerics.Vector3d.Dot(angular, _groundNormal);
+            double push = -(1.0 + bounce) * normalSpeed / effective;
+            Apply(arm, _groundNormal * push);
+
+            // The slide along the surface loses Friction of itself at the landing.
+            var slide = contact - (_groundNormal * normalSpeed);
+            Apply(arm, slide * (-Friction / effective));
+        }
+
+        return touched;
+    }
+
+    /// <summary>A world-space torque turned into the change of spin it makes, through the panel's inertia.</summary>
+    private FentaTec.Core.Numerics.Vector3d ApplyInverseInertia(FentaTec.Core.Numerics.Vector3d torque)
+    {
+        var local = ToLocal(torque);
+        return ToWorld(new FentaTec.Core.Numerics.Vector3d(
+            local.X * _inverseInertia.X, local.Y * _inverseInertia.Y, local.Z * _inverseInertia.Z));
+    }
+
     private FentaTec.Core.Numerics.Vector3d ToWorld(FentaTec.Core.Numerics.Vector3d local)
         => _ex * local.X + _ey * local.Y + _ez * local.Z;
 
