@@ -1,11 +1,11 @@
-using GarnoVik.Core.Diagnostics;
+using FentaTec.Core.Diagnostics;
 using System.Text.Json;
 using System.Linq;
 using System.Text.Json.Serialization;
 
-namespace GarnoVik.Presentation.Cameras;
+namespace FentaTec.Presentation.Cameras;
 
-public sealed class MenuCameraLibrary
+public sealed partial class MenuCameraLibrary
 {
     public const string DefaultTitle = "igi1";
 
@@ -24,7 +24,7 @@ public sealed class MenuCameraLibrary
         new(new Dictionary<(string, int), MenuCameraSpec>(),
             new Dictionary<(string, int), IReadOnlyList<ShowcasePoint>>());
 
-    public static MenuCameraLibrary Load(string path, IGarnoVikLogger? logger = null)
+    public static MenuCameraLibrary Load(string path, IFentaTecLogger? logger = null)
     {
         // A missing file returns Empty without logging a warning.
         if (!File.Exists(path))
