@@ -192,12 +192,12 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
         {
             var texture = (int)_style is 0 && !weather.IsSnow ? TextureHandle.None : Texture;
             ((IMeshDrawDevice)_device).DrawMesh(_mesh, 0, quads * 6, camera.CreateModelView(camera.Position), texture,
-                TextureHandle.None, BlendMode.Alpha);
+                TextureHandle.None, BlendMode.AlphaBlend);
         }
         finally
         {
             ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
-            ((IDrawStateDevice)_device).SetDepthState(DepthState.ReadWrite);
+            ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
         }
     }
 
@@ -250,7 +250,7 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
                 var start = new Vector3d(x, y, eye.Z + HeightUnits);
                 var end = new Vector3d(x, y, start.Z - FallUnits);
                 cell = new Cell(x, y,
-                    ground is not null && ground(start, end, ref hit) ? hit.Position.Z : end.Z, true);
+                    ground is not null && ground(start, end, out hit) ? hit.Position.Z : end.Z, true);
             }
         }
 
@@ -288,6 +288,35 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
                 if (snow) { drop.X -= drop.DriftX * backward; drop.Y -= drop.DriftY * backward; }
             }
             into[slot] = drop;
+        }
+    }
+
+    /// <summary>
+    /// Sorts the placed drops into their four groups, each highest first, and records the heights
+    /// in the same order, so <see cref="Showing"/> can count a group's drops down to its ground.
+    /// </summary>
+    private void BuildGroups(ReadOnlySpan<WeatherDrop> drops)
+    {
+        for (var group = 0; group < _groups.Length; group++)
+        {
+            _groups[group].Clear();
+            _groupHeights[group].Clear();
+        }
+
+        for (var slot = 0; slot < drops.Length; slot++)
+        {
+            _groups[drops[slot].Group & 3].Add(slot);
+        }
+
+        // The placed drops live in _placed, which the span covers from its start.
+        var placed = _placed;
+        for (var group = 0; group < _groups.Length; group++)
+        {
+            _groups[group].Sort((a, b) => placed[b].Z.CompareTo(placed[a].Z));
+            foreach (var slot in _groups[group])
+            {
+                _groupHeights[group].Add(placed[slot].Z);
+            }
         }
     }
 

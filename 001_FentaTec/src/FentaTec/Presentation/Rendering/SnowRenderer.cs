@@ -212,17 +212,17 @@ public sealed class SnowRenderer : IDisposable
         {
             _device.DrawMesh(
                 _mesh,
-                indexStart: 0,
+                indexOffset: 0,
                 indexCount: _indices.Length,
                 modelView: camera.CreateModelView(camera.Position),
-                baseTexture: TextureHandle.None,
-                detailTexture: TextureHandle.None,
-                blendMode: BlendMode.Alpha);
+                diffuse: TextureHandle.None,
+                lightmap: TextureHandle.None,
+                blend: BlendMode.AlphaBlend);
         }
         finally
         {
             _device.SetMaterialOverride(SurfaceMaterial.Default);
-            _device.SetDepthState(DepthState.Enabled);
+            _device.SetDepthState(DepthState.TestAndWrite);
         }
     }
 
@@ -254,13 +254,5 @@ public sealed class SnowRenderer : IDisposable
         return remainder < 0f ? remainder + modulus : remainder;
     }
 
-    private static readonly SurfaceMaterial SnowMaterial = new(
-        DiffuseScale: 1f,
-        AmbientScale: 0f,
-        OpacityScale: 1f,
-        DoubleSided: false,
-        Unlighted: true,
-        NoFaceLighting: false,
-        GlassLighting: false,
-        AlwaysVisible: false);
+    private static readonly SurfaceMaterial SnowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 }
