@@ -1,33 +1,5 @@
 namespace FentaTec.Frontend;
 
-/// <summary>
-/// Where the multiplayer flow stands, as the screen reads it. A phase rather than a
-/// set of flags, because the states are mutually exclusive.
-/// </summary>
-public enum CoopPhase
-{
-    /// <summary>No match is running and none is being set up.</summary>
-    Idle,
-    /// <summary>Joining a room; no answer yet.</summary>
-    Joining,
-    /// <summary>The guest is in a room and ready.</summary>
-    GuestReady,
-    /// <summary>The host's room is up and guests may come in.</summary>
-    Hosting,
-    /// <summary>The host left the room.</summary>
-    HostEnded,
-    /// <summary>The host's room was lost; <see cref="CoopStatus.Error"/> says why.</summary>
-    RoomLost,
-    /// <summary>The connection came up.</summary>
-    Connected,
-    /// <summary>The connection was lost; <see cref="CoopStatus.Error"/> says why.</summary>
-    ConnectionLost,
-    /// <summary>The attempt failed; <see cref="CoopStatus.Error"/> says why.</summary>
-    Failed,
-    /// <summary>Peers are linked but the room is not ready to launch yet.</summary>
-    Cooking,
-}
-
 /// <summary>Where the last attempt stands - see <see cref="ICoopRooms.Status"/>.</summary>
 /// <param name="Phase">Where the flow stands right now.</param>
 /// <param name="Code">The room code. Null while unknown.</param>

@@ -94,6 +94,15 @@ public interface IShellHost
 	/// <summary>Opens the touch button editor; only called when <see cref="TouchScreen"/> is true.</summary>
 	void EditTouchLayout() { }
 
+	/// <summary>Gets or sets the on-screen touch-control opacity (0.0 to 1.0).</summary>
+	float TouchOpacity
+	{
+		// Default for hosts without touch controls: the setter discards writes, so reading back
+		// after a set still returns 0.75.
+		get => 0.75f;
+		set { }
+	}
+
 	/// <summary>True when this platform's mission editor is usable - surfaces the Editor entry.</summary>
 	bool CanOpenEditor => false;
 

@@ -261,17 +261,15 @@ public sealed class CampaignScreen : ShellScreen
         var timeCycler = new OptionCycler(theme, "Time of day", TimesOfDay, (int)Context.Conditions.TimeOfDay);
         timeCycler.SelectionChanged += index =>
         {
-            MissionConditions conditions = Context.Conditions;
             // The cycler's index is cast directly to the enum, so the option order must match the
             // enum values; the same holds for weather below and for the cyclers' starting indices.
-            conditions.TimeOfDay = (MissionTimeOfDay)index;
+            MissionConditions conditions = Context.Conditions with { TimeOfDay = (MissionTimeOfDay)index };
             ChooseConditions(conditions);
         };
         var weatherCycler = new OptionCycler(theme, "Weather", Weathers, (int)Context.Conditions.Weather);
         weatherCycler.SelectionChanged += index =>
         {
-            MissionConditions conditions = Context.Conditions;
-            conditions.Weather = (MissionWeather)index;
+            MissionConditions conditions = Context.Conditions with { Weather = (MissionWeather)index };
             ChooseConditions(conditions);
         };
         OptionCycler[] conditionControls = [_difficulty, timeCycler, weatherCycler];

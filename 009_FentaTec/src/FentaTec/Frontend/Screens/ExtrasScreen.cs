@@ -139,7 +139,7 @@ public sealed class ExtrasScreen : ShellScreen
             developer.AddChild(shortcuts);
         }
 
-        Panel layout;
+        UiElement layout;
         // Compact stacks credits above developer; wide puts them side by side at 1.25 to 1.
         if (compact)
         {

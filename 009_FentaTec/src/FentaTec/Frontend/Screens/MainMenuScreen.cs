@@ -128,7 +128,7 @@ public sealed class MainMenuScreen : ShellScreen {
         // The preview mission is only started outside a game, so a game already in progress is not
         // replaced behind the menu.
         if (!Context.InGame) {
-            Context.Host.PreviewMission();
+            Context.Host.PreviewMission(null);
         }
     }
 

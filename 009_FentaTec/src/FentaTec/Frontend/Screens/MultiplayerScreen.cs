@@ -226,7 +226,7 @@ public sealed class MultiplayerScreen : ShellScreen
         _sinceListed += elapsedSeconds;
         // The timer keeps counting while a game is joined or hosted, but the ask waits until the
         // phase is Idle again. The first idle frame after 5 s or more has passed asks at once.
-        if (coop.Status.Phase == CoopPhase.Idle && _sinceListed >= RelistSeconds)
+        if (coop.Status.Phase == CoopPhase.None && _sinceListed >= RelistSeconds)
         {
             _sinceListed = 0f;
             coop.RefreshListing();
@@ -242,7 +242,7 @@ public sealed class MultiplayerScreen : ShellScreen
 
     private Grid BuildHeader(UiTheme theme, ICoopRooms coop)
     {
-        var header = new Grid { ColumnSpacing = Size == ShellSize.Normal ? 32f : PanelGap, Margin = new Thickness(0f, 0f, 0f, Size == ShellSize.Normal ? PanelGap : 21f) };
+        var header = new Grid { ColumnSpacing = Size == ShellSize.Wide ? 32f : PanelGap, Margin = new Thickness(0f, 0f, 0f, Size == ShellSize.Wide ? PanelGap : 21f) };
         header.RowDefinitions.Add(GridLength.Auto);
         header.ColumnDefinitions.Add(GridLength.Auto);
         header.ColumnDefinitions.Add(GridLength.Auto);
@@ -396,7 +396,7 @@ public sealed class MultiplayerScreen : ShellScreen
     /// </summary>
     private StackPanel? BuildStatus(UiTheme theme, CoopStatus status)
     {
-        if (status.Phase == CoopPhase.Idle)
+        if (status.Phase == CoopPhase.None)
         {
             return null;
         }
@@ -1269,7 +1269,7 @@ public sealed class MultiplayerScreen : ShellScreen
     };
 
     /// <summary>How wide the column beside the list is.</summary>
-    private float SideWidth => Size == ShellSize.Normal ? 520f : 470f;
+    private float SideWidth => Size == ShellSize.Wide ? 520f : 470f;
 
     /// <summary>
     /// Whether the screen opens onto hosting rather than browsing. Set before the screen is built.
@@ -1304,7 +1304,7 @@ public sealed class MultiplayerScreen : ShellScreen
             mission is not null ? mission.Number.ToString("00", CultureInfo.InvariantCulture) : string.Empty,
             room is not null ? "Map" : searching ? "Searching" : "Nothing picked",
             room is not null ? map : searching ? "Finding games" : "Pick a game",
-            Size == ShellSize.Normal ? 200f : 176f)
+            Size == ShellSize.Wide ? 200f : 176f)
         {
             Mode = room?.Mode is { Length: > 0 } mode ? mode : null,
             Picture = room is not null ? Context.Host.MissionPicture(room.MissionId) : null,
@@ -2047,7 +2047,7 @@ public sealed class MultiplayerScreen : ShellScreen
 
         // The normal size shows all 8 places. Wide shows members plus one free circle, capped at
         // 8; for example 3 members show 4 circles.
-        var places = Size == ShellSize.Normal ? PartyPlaces : Math.Min(members.Count + 1, PartyPlaces);
+        var places = Size == ShellSize.Wide ? PartyPlaces : Math.Min(members.Count + 1, PartyPlaces);
         // Free circles start after the members, so nothing is drawn when members already fill the
         // places.
         for (var free = members.Count; free < places; free++)

@@ -82,7 +82,7 @@ internal static class MissionActions
     public static UiElement Build(
         UiTheme theme, string eyebrow, string title, Bgra32 eyebrowColor,
         (string Title, Action Activated) primary,
-        IReadOnlyList<(string Title, ButtonAccent Accent, Action Activated)> secondary)
+        params IReadOnlyList<(string Title, ButtonAccent Accent, Action Activated)> secondary)
     {
         ArgumentNullException.ThrowIfNull(theme);
         ArgumentNullException.ThrowIfNull(secondary);

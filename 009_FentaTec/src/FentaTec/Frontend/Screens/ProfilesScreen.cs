@@ -1,6 +1,7 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Config;
+using FentaTec.Input;
 using FentaTec.UI;
 using FentaTec.UI.Focus;
 using FentaTec.UI.Kit;

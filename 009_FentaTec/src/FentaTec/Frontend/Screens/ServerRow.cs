@@ -231,7 +231,7 @@ internal sealed class ServerRow(UiTheme theme, ServerLine line) : Control(theme)
         new UiVec2(left + context.Px(8f), markRect.Center.Y), context.Px(14f), warn);
       painter.DrawLabel(Theme.Heading, Fit(Reason, Theme.Heading, mark, markRect.Width - context.Px(22f)),
         new UiVec2(left + context.Px(22f), UiRowStyle.CapsCenterY(Theme.Heading, mark, markRect)), mark, warn,
-        tracking: 0.08f);
+        letterSpacing: 0.08f);
     }
     else
     {
@@ -254,7 +254,7 @@ internal sealed class ServerRow(UiTheme theme, ServerLine line) : Control(theme)
     painter.FillRect(badge, Bgra32.FromRgba(10, 12, 13, (byte)(89f * Visual.Appear)), UiBlend.Alpha);
     painter.StrokeRect(badge, context.Px(1f), colour);
     painter.DrawLabel(Theme.Heading, code, new UiVec2(badge.X + context.Px(8f), UiRowStyle.CapsCenterY(Theme.Heading, size, badge)),
-      size, colour, tracking: 0.08f);
+      size, colour, letterSpacing: 0.08f);
   }
 
   private void DrawName(UiPainter painter, float x, float room, Func<Bgra32, Bgra32> ink)
@@ -299,7 +299,7 @@ internal sealed class ServerRow(UiTheme theme, ServerLine line) : Control(theme)
     KitIcons.Draw(painter, ReasonIsFailure ? KitIcon.Close : _line.Full ? KitIcon.Stop : KitIcon.AlertTriangle,
       new UiVec2(x + context.Px(8f), notice.Center.Y), context.Px(14f), warning);
     painter.DrawLabel(Theme.Heading, Fit(Reason, Theme.Heading, caption, notice.Width - context.Px(22f)), new UiVec2(
-      x + context.Px(22f), UiRowStyle.CapsCenterY(Theme.Heading, caption, notice)), caption, warning, tracking: 0.08f);
+      x + context.Px(22f), UiRowStyle.CapsCenterY(Theme.Heading, caption, notice)), caption, warning, letterSpacing: 0.08f);
   }
 
   private void DrawPlayers(UiPainter painter, float x, float mid, Func<Bgra32, Bgra32> ink)

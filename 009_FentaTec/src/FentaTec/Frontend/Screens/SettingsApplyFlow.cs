@@ -112,7 +112,7 @@ internal sealed class SettingsApplyFlow
             return true;
         }
         if (_draft is not { HasChanges: true }) return false;
-        ShowPrompt(new SettingsPrompt(SettingsPromptKind.Departure, "Unapplied changes", "Apply your changes?",
+        ShowPrompt(new SettingsPrompt(SettingsPromptKind.Leave, "Unapplied changes", "Apply your changes?",
             _ => "Graphics or display settings were changed and not applied.", "Cancel",
             [
                 new SettingsPromptChoice("Apply", ButtonAccent.Affirm, () => Apply(leave)),
@@ -259,7 +259,7 @@ internal sealed class SettingsApplyFlow
                 ShowPrompt(null);
                 // The values are put back one at a time from the text they held before the commit,
                 // then saved.
-                foreach (var (variable, value) in previous) variable.TrySetText(value);
+                foreach (var (variable, value) in previous) variable.TrySetText(value, out _);
                 _context.Host.SaveSettings();
             })
         ],

@@ -10,7 +10,7 @@ internal sealed record SettingsGroup(string Title, List<Control> Rows)
     // An optional element shown with the group's rows.
     public UiElement? Banner { get; init; }
 
-    public static SettingsGroup Of(string title, IEnumerable<Control> rows) =>
+    public static SettingsGroup Of(string title, params IEnumerable<Control> rows) =>
         new(title, rows.ToList());
 }
 

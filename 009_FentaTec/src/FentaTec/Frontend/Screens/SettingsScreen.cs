@@ -72,7 +72,7 @@ public sealed class SettingsScreen : ShellScreen
         SettingsDraft draft = _flow.EnsureDraft();
         UiTheme theme = Context.Theme;
         bool compact = Size == ShellSize.Compact;
-        float aside = Size == ShellSize.Full ? 440f : 0f;
+        float aside = Size == ShellSize.Wide ? 440f : 0f;
         UiVec2 canvas = ShellSizes.Canvas(context);
         float contentWidth = canvas.X - SideMargin * 2 - (compact ? 80f : 0f);
         float columnsWidth = contentWidth - (aside > 0f ? aside + AsideGap : 0f);
@@ -291,7 +291,7 @@ public sealed class SettingsScreen : ShellScreen
             // lowest-numbered pressed button is offered.
             if (listening.IsListening)
             {
-                for (int index = 0; index < (int)MouseButton.Count; index++)
+                for (int index = 0; index < MouseState.ButtonCount; index++)
                 {
                     MouseButton button = (MouseButton)index;
                     if (!input.Mouse.WasPressed(button))
@@ -466,7 +466,7 @@ public sealed class SettingsScreen : ShellScreen
         // live.
         if (!control.IsEnabled)
             tags.Add(("UNAVAILABLE", theme.Warning));
-        else if (variable != null && variable.Flags.HasFlag(CVarOptions.NextLevel))
+        else if (variable != null && variable.Flags.HasFlag(CVarOptions.RequiresRestart))
             tags.Add(("FROM THE NEXT LEVEL", theme.Warning));
         else if (IsStagedTab)
             tags.Add(("NEEDS APPLY", theme.Accent));

@@ -209,8 +209,8 @@ public abstract class ShellScreen : Screen
         // HoldDeparture gets the same reset as a closure; when it returns true the screen has
         // taken the departure and must run it later, so the reset must not also run here or two
         // screens would be pushed.
-        if (!HoldDeparture(() => Context.Stack.Reset(CreateScreen(tab, Context), keepCurrent: true)))
-            Context.Stack.Reset(CreateScreen(tab, Context), keepCurrent: true);
+        if (!HoldDeparture(() => Context.Stack.Reset(CreateScreen(tab, Context), animate: true)))
+            Context.Stack.Reset(CreateScreen(tab, Context), animate: true);
     }
 
     private void StepTab(int direction)
@@ -270,13 +270,13 @@ public abstract class ShellScreen : Screen
             // The loop variable is copied so each handler keeps its own tab.
             var target = tab;
             header_.Activated += _ => GoTo(target);
-            tabs.AddTab(header_, selected: tab == Tab);
+            tabs.AddTab(header_, current: tab == Tab);
         }
         if (roomy)
             tabs.Add(new KeyCapLabel(theme, "E") { VerticalAlignment = VerticalAlignment.Center });
         row.Add(tabs);
 
-        row.Add(new Panel(), flex: 1f);
+        row.Add(new Panel(), grow: 1f);
 
         var utilities = new FlexPanel { Orientation = Orientation.Horizontal, Gap = roomy ? 28f : 16f};
 

@@ -40,7 +40,7 @@ internal sealed class SortHeading(UiTheme theme, string text) : Control(theme)
     // end at the right bound.
     float left = AlignRight ? Bounds.Right - width : Bounds.X;
     UiVec2 end = painter.DrawLabel(Theme.Heading, _text,
-      new UiVec2(left, UiRowStyle.CapsCenterY(Theme.Heading, size, Bounds)), size, ink, tracking: Tracking);
+      new UiVec2(left, UiRowStyle.CapsCenterY(Theme.Heading, size, Bounds)), size, ink, letterSpacing: Tracking);
 
     if (Order == 0)
     {

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using GarnoVik.Input;
-using GarnoVik.Game.Config;
-using GarnoVik.Game.Player;
-using GarnoVik.UI.Layout;
-using GarnoVik.UI.Widgets;
+using FentaTec.Input;
+using FentaTec.Game.Config;
+using FentaTec.Game.Player;
+using FentaTec.UI.Layout;
+using FentaTec.UI.Widgets;
 
-namespace GarnoVik.Frontend.Screens;
+namespace FentaTec.Frontend.Screens;
 
 /// <summary>Mouse look, binding rebind, mobile controls opacity, and reset defaults.</summary>
 internal static class ControlsSettingsTab
@@ -15,7 +15,7 @@ internal static class ControlsSettingsTab
     /// Returns no groups and leaves resetBindings null when there is no active profile, so callers
     /// must handle a null reset action.
     /// </summary>
-    public static List<SettingsGroup> Build(ShellContext context, UiTheme theme, out Action? resetBindings)
+    public static List<SettingsGroup> Build(ShellContext context, SettingsRowBuilder rowBuilder, UiTheme theme, out Action? resetBindings)
     {
         resetBindings = null;
 
@@ -28,7 +28,7 @@ internal static class ControlsSettingsTab
         var sensitivity = new Slider(theme, "Mouse sensitivity", 0f, 1f, profile.MouseSensitivity, 0.05f)
         {
             Format = v => FormattableString.Invariant(
-                $"{MouseLookSettings.FromSensitivity(v).TurnDistanceCentimetres():0} cm/360°"),
+                $"{MouseLookSettings.FromSensitivity(v, profile.InvertMouse).TurnDistanceCentimetres():0} cm/360°"),
             Tooltip = "How far the mouse turns the view.\n\n" +
                       "The readout is how much desk a full turn takes on an 800 DPI mouse — halve it for 1600 DPI. " +
                       "Lower is slower and more precise."
@@ -132,7 +132,7 @@ internal static class ControlsSettingsTab
             Padding = new Thickness(18f, 10f), HorizontalAlignment = HorizontalAlignment.Start,
             Tooltip = "Interactive drag-and-drop layout editor for mobile touch buttons and joystick."
         };
-        customizeControls.Activated += _ => context.Host.CustomizeTouchControls();
+        customizeControls.Activated += _ => context.Host.EditTouchLayout();
 
         return
         [

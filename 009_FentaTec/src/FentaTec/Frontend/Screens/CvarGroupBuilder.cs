@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarnoVik.Core.Configuration;
-using GarnoVik.Frontend.Settings;
-using GarnoVik.UI.Widgets;
+using FentaTec.Core.Configuration;
+using FentaTec.Frontend.Settings;
+using FentaTec.UI.Widgets;
 
-namespace GarnoVik.Frontend.Screens;
+namespace FentaTec.Frontend.Screens;
 
 /// <summary>
 /// Builds settings rows from console variable names and sorts them into headed sections; a name
@@ -83,7 +83,7 @@ internal static class CvarGroupBuilder
             }
 
             var description = cvar.Help;
-            if (cvar.Flags.HasFlag(CVarOptions.Latched))
+            if (cvar.Flags.HasFlag(CVarOptions.RequiresRestart))
             {
                 // A latched setting applies the next time the game starts.
                 description += "\n\nTakes effect after a restart.";
