@@ -13,4 +13,6 @@ public enum CVarOptions
     RequiresRestart = 1 << 3,
     Hidden   = 1 << 4,
     Developer = 1 << 5,
+    /// <summary>Another name for a variable listed under its own name; settings screens give only the target a row.</summary>
+    Alias    = 1 << 6,
 }
