@@ -13,6 +13,7 @@ public enum RhiTextureFormat
 
     Rgba8Unorm,
     Rgba8UnormSrgb,
+    Rgba8Snorm,
 
     Bgra8Unorm,
     Bgra8UnormSrgb,
@@ -29,6 +30,13 @@ public enum RhiTextureFormat
 
     Rgb10A2Unorm,
     Rg11B10Ufloat,
+
+    Rgba8Uint,
+    Rgba8Sint,
+    Rgba16Uint,
+    Rgba16Sint,
+    Rg32Uint,
+    Rgba32Uint,
 
     Depth32Float,
     Depth24PlusStencil8,

@@ -83,7 +83,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             // copies come ahead of the dispatch that reads them.
             BindKernel(kernel, slot, RecordHistories(kernel, encoder));
             using var pass = encoder.BeginComputePass(new RhiComputePassDescriptor(
-                _profiler.Time(RenderStage.Compute, _computeTimingLabel ?? kernel.Label), kernel.Label));
+                _profiler.Time(RenderStage.GlobalIllumination, _computeTimingLabel ?? kernel.Label), kernel.Label));
             dispatch(pass);
         }
         else
@@ -96,7 +96,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                     dispatch(pass);
                 }
 
-                _device.Submit(encoder.Finish(kernel.Label));
+                _device.Submit([encoder.Finish(kernel.Label)]);
             }
 
             // The kernel's slot is reset only after the device is idle, so the submitted work no
@@ -125,7 +125,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                 recorded ??= new Dictionary<string, IRhiTextureView>(StringComparer.Ordinal);
                 recorded[binding.Name] = _histories.Record(
                     encoder, BoundImage(kernel, image),
-                    image.Dimensions == 3 ? RhiTextureViewDimension.Dimension3D : RhiTextureViewDimension.Dimension2D);
+                    image.Dimensions == 3 ? RhiTextureViewDimension.Texture3D : RhiTextureViewDimension.Texture2D);
             }
         }
 
@@ -290,8 +290,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             Format: RhiTextureFormat.Rgba8Unorm,
             Usage: RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
             DepthOrArrayLayers: 2,
-            MipLevels: 1,
-            DimensionHint: RhiTextureViewDimension.Dimension3D,
+            MipLevelCount: 1,
+            Dimension: RhiTextureViewDimension.Texture3D,
             Label: "compute.volume"));
         // Both slices start as zeros.
         _device.WriteTexture(
@@ -326,9 +326,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             width,
             height,
             FormatOf(format),
-            shaderWritten ? usage | RhiTextureUsage.StorageBinding : usage,
+            shaderWritten ? usage | RhiTextureUsage.Storage : usage,
             depth,
-            DimensionHint: dimension,
+            Dimension: dimension,
             Label: name));
         var handle = _textures.Adopt(image, new TextureDescription(width, height));
         _storageTextures[handle.Id] = image;
@@ -342,7 +342,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     {
         VolumeFormat.R8 => RhiTextureFormat.R8Unorm,
         VolumeFormat.Rgba8 => RhiTextureFormat.Rgba8Unorm,
-        VolumeFormat.Rgba32Float => RhiTextureFormat.Rgba32Float,
+        VolumeFormat.Rgba16F => RhiTextureFormat.Rgba16Float,
         _ => throw new GraphicsDeviceException($"No texture format stands for {format}."),
     };
 
@@ -363,12 +363,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         }
 
         var packed = ReadBack(paddedRow * image.Height * slices, (encoder, staging) => encoder.CopyTextureToBuffer(
-            new RhiTextureToBuffer(
                 new RhiTextureRegion(image, 0, default),
-                staging,
-                0,
-                ExtentOf(image, image.Width, image.Height, slices),
-                paddedRow)));
+                new RhiBufferTextureCopy(staging, 0, paddedRow, image.Height),
+                new RhiExtent3D(image.Width, image.Height, slices)));
         // The aligned rows unpack into the caller's tight layout.
         for (var row = 0; row < image.Height * slices; row++)
         {
@@ -381,7 +378,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     private byte[] ReadBack(int bytes, Action<IRhiCommandEncoder, IRhiBuffer> copy)
     {
         using var staging = _device.CreateBuffer(new RhiBufferDescriptor(
-            (ulong)bytes, RhiBufferUsage.CopyDestination | RhiBufferUsage.Readback, "compute.readback"));
+            (ulong)bytes, RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead, "compute.readback"));
         // Inside a frame the copy must follow the frame's own recorded work, so it goes through
         // the frame flush.
         if (_inFrame)
@@ -392,7 +389,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         {
             using var encoder = _device.CreateCommandEncoder("compute.readback");
             copy(encoder, staging);
-            _device.Submit(encoder.Finish("compute.readback"));
+            _device.Submit([encoder.Finish("compute.readback")]);
         }
 
         // The wait is bounded at ten seconds. A device that never returns the data throws instead

@@ -33,7 +33,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             FogSliceDistribution none = FogSliceDistribution.None;
             fogSliceDistribution = none;
         }
-        state1.Fog = fogSliceDistribution;
+        state1 = state1 with { Fog = fogSliceDistribution };
         return state1;
     }
 
@@ -57,7 +57,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             IRhiStreamline streamline = this._device.Streamline;
             if (streamline == null)
                 return NvidiaUnavailable;
-            RhiStreamlineSupport streamlineSupport = streamline.Support(RhiStreamlineFeature.Dlssg);
+            RhiStreamlineSupport streamlineSupport = streamline.Support(RhiStreamlineFeature.FrameGeneration);
             // An empty string means frame generation is available; callers test Length rather than
             // null.
             return streamlineSupport.Supported ? string.Empty : streamlineSupport.Reason;
@@ -231,7 +231,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Resume keeps panes already drawn into the layer; a fresh pass clears colour to
         // transparent and depth to 0.
         RhiLoadOp load = resume ? RhiLoadOp.Load : RhiLoadOp.Clear;
-        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor((IReadOnlyList<RhiColorAttachment>)new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment?(new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f)), debugLabel: "glazing.layer"));
+        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor((IReadOnlyList<RhiColorAttachment>)new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment?(new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f)), Label: "glazing.layer"));
         this.ApplySceneViewport(this._scenePass);
     }
 
@@ -247,7 +247,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (glassParameters == null)
             return (IRhiBindGroup)null;
         // Four floats: fog colour for alpha blending in xyz and fog density per metre in w.
-        Vector3f vector3f = this._fog.ColourFor(BlendMode.Alpha);
+        Vector3f vector3f = this._fog.ColourFor(BlendMode.AlphaBlend);
         Span<float> span =
         [
             vector3f.X,
@@ -469,7 +469,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private TextureHandle BakedVolume(IrradianceVolume volume, ReadOnlySpan<Half> texels, string name)
     {
-        TextureHandle handle = this.CreateVolumeTexture(volume.CountX, volume.CountY, volume.CountZ, VolumeFormat.Rgba16Float, name, false);
+        TextureHandle handle = this.CreateVolumeTexture(volume.CountX, volume.CountY, volume.CountZ, VolumeFormat.Rgba16F, name, false);
         this.UpdateVolumeTexture<Half>(handle, texels);
         return handle;
     }
@@ -502,7 +502,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // strength is sent as 0.
         bool flag = (double)this._screenIndirectStrength > 0.0 && this._screenIndirect.IsValid;
         DeferredLightingState state1 = state;
-        state1.ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue;
+        state1 = state1 with { ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue };
         Vector3f vector3f1;
         Vector3f vector3f2;
         if (!activeProbeField.HasValue)
@@ -512,7 +512,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
         else
             vector3f2 = activeProbeField.GetValueOrDefault().Origin;
-        state1.ProbeOrigin = vector3f2;
+        state1 = state1 with { ProbeOrigin = vector3f2 };
         Vector3f vector3f4;
         if (activeProbeField.HasValue)
         {
@@ -526,14 +526,14 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             Vector3f vector3f5 = new Vector3f();
             vector3f4 = vector3f1 = vector3f5;
         }
-        state1.ProbeInverseCount = vector3f4;
-        state1.ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f;
-        state1.ProbeBlend = this._volumeSettings.Blend;
-        state1.SkyColour = this._volumeSettings.SkyColour;
+        state1 = state1 with { ProbeInverseCount = vector3f4 };
+        state1 = state1 with { ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f };
+        state1 = state1 with { ProbeBlend = this._volumeSettings.Blend };
+        state1 = state1 with { SkyColour = this._volumeSettings.SkyColour };
         // Negative intensity is clamped to 0 so the sky never subtracts light.
-        state1.SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f);
-        state1.ScreenGiStrength = flag ? this._screenIndirectStrength : 0.0f;
-        state1.ScreenGiFullResolution = this._screenIndirectFullResolution;
+        state1 = state1 with { SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f) };
+        state1 = state1 with { ScreenGiStrength = flag ? this._screenIndirectStrength : 0.0f };
+        state1 = state1 with { ScreenGiFullResolution = this._screenIndirectFullResolution };
         return state1;
     }
 
