@@ -7,10 +7,10 @@ using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.Computer;
 using FentaTec.Game.Igi1.Multiplayer;
 using FentaTec.Game.Igi1.Player;
+using FentaTec.Game.Igi1.Rendering;
 using FentaTec.Game.Player;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
-using FentaTec.Scripting.Igi1;
 
 namespace FentaTec.Game.Igi1.World;
 
