@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Assets;
 using FentaTec.Engine.Vfs;
 using FentaTec.Game.World.Particles;
 using FentaTec.Rendering;
@@ -30,8 +29,7 @@ public sealed class Particle2DRenderer : IDisposable
     /// </summary>
     private const float UnitsPerMetre = 4096f;
     private const int MaximumVertices = MaximumQuads * 4;
-    private static readonly SurfaceMaterial GlowMaterial = new(BrightnessScale: 1f, AmbientLift: 0f,
-        ColorGain: 1f, CastsShadow: false, Glow: true, FrontLit: false, AddFog: false, LinearFilter: false);
+    private static readonly SurfaceMaterial GlowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 
     private readonly IGraphicsDevice _device;
     private readonly VirtualFileSystem? _fileSystem;
@@ -114,7 +112,7 @@ public sealed class Particle2DRenderer : IDisposable
         _lastUsed = _used;
         _device.SetProjection(projection);
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.TestNoWrite);
+        _device.SetDepthState(DepthState.TestOnly);
         _device.SetMaterialOverride(GlowMaterial);
         // The camera position serves as the origin because quad vertices are already stored
         // relative to the eye.
@@ -137,7 +135,7 @@ public sealed class Particle2DRenderer : IDisposable
         {
             // Runs even after a caught failure, so later draws get the normal depth state and
             // material.
-            _device.SetDepthState(DepthState.Opaque);
+            _device.SetDepthState(DepthState.TestAndWrite);
             _device.SetMaterialOverride(SurfaceMaterial.Default);
         }
     }
@@ -161,8 +159,8 @@ public sealed class Particle2DRenderer : IDisposable
     /// translucent.
     /// </summary>
     private static BlendMode BlendOf(int flags) => (flags & 0x8) != 0
-        ? BlendMode.Add
-        : (flags & 0x10) != 0 ? BlendMode.Multiply : flags < 0 ? BlendMode.Translucent : BlendMode.Opaque;
+        ? BlendMode.Additive
+        : (flags & 0x10) != 0 ? BlendMode.Modulate : flags < 0 ? BlendMode.AlphaBlend : BlendMode.Opaque;
 
     private void AddQuad(Particle2DSystem system, in SpriteStrip strip, Particle2D particle, Vector3d eye, float blend)
     {
