@@ -30,17 +30,17 @@ public static class GameplayCVars
     public static readonly BoolCVar RealisticDrops = GraphicsPresetRegistry.Default.Define(CVar.Bool(
         "g_realistic_drops", true, CVarOptions.Archive,
         "Dropped weapons fall as real rigid bodies. Off drops them the way the original does."),
-        low: "0", high: "1", ultra: "1", custom: "1");
+        vanilla: "0", enhanced: "1", high: "1", ultra: "1");
 
     public static readonly BoolCVar SteadyTurns = GraphicsPresetRegistry.Default.Define(CVar.Bool(
         "g_steady_turns", true, CVarOptions.Archive,
         "I.G.I. 2's player keeps moving the way he faces as he turns. Off drifts sideways after a turn, as the original does."),
-        low: "0", high: "1", ultra: "1", custom: "1");
+        vanilla: "0", enhanced: "1", high: "1", ultra: "1");
 
     public static readonly BoolCVar BodiesStay = GraphicsPresetRegistry.Default.Define(CVar.Bool(
         "g_bodies_stay", true, CVarOptions.Archive,
         "Dead soldiers stay where they fell. Off takes a body away once it is out of sight, as the original does."),
-        low: "0", high: "1", ultra: "1", custom: "1");
+        vanilla: "0", enhanced: "1", high: "1", ultra: "1");
 
     /// <summary>
     /// Accepts 0 to 8; 1 is the default.

@@ -215,7 +215,7 @@ public static class AiGuardScript
                     registry.RegisterFunction(name,
                         call => Record(name, call),
                         0,
-                        returns == AiNativeReturn.Real ? QvmValueKind.Real : QvmValueKind.Integer);
+                        returns == AiNativeReturn.Real ? QvmValueKind.Float : QvmValueKind.Integer);
                 }
                 else
                 {

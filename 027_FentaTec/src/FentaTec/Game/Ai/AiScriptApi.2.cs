@@ -268,8 +268,8 @@ public static class AiScriptApi
     {
         var dictionary = new Dictionary<string, int>(StringComparer.Ordinal)
         {
-            ["AIACTIONFLAG_NONE"] = (int)AiActionFlag.None,
-            ["AIACTIONFLAG_PUSHABLE"] = (int)AiActionFlag.Pushable,
+            ["AIACTIONFLAG_NONE"] = (int)AiActionFlagWord.None,
+            ["AIACTIONFLAG_PUSHABLE"] = (int)AiActionFlagWord.Pushable,
             ["AIALARMACCESS_BEFORECOMBAT"] = (int)AiAlarmAccess.BeforeCombat,
             ["AIALARMACCESS_AFTERCOMBAT"] = (int)AiAlarmAccess.AfterCombat,
             ["HUMANAI_DETECTIONEVENT_GUNSHOT_RANGE"] = GunshotRange,

@@ -64,7 +64,7 @@ public static class AiScriptVocabulary
     private static NativeEffect EffectOf(AiNative native) =>
         native.Return == AiNativeReturn.Void
         || native.Name is "AIFunction_GetRandomValue" or "AIFunction_GetAnimationToPlay"
-        ? NativeEffect.Mutating
+        ? NativeEffect.Action
         : NativeEffect.Pure;
 
     /// <summary>

@@ -30,6 +30,18 @@ public readonly record struct AiViewCone(
     public const float DegreesToRadians = MathF.PI / 180.0f;
 
     /// <summary>
+    /// The primary cone an actor starts with, before its script sets one: no range, so it sees
+    /// nothing until the script's SetViewCone calls give it angles and lengths.
+    /// </summary>
+    public static AiViewCone DefaultPrimary { get; } = new(0.0, 0.0, 0.0, 0.0);
+
+    /// <summary>
+    /// The secondary cone an actor starts with: like <see cref="DefaultPrimary"/>, no range until
+    /// the script sets one.
+    /// </summary>
+    public static AiViewCone DefaultSecondary { get; } = new(0.0, 0.0, 0.0, 0.0);
+
+    /// <summary>
     /// Gets the range in force for one alarm state.
     /// </summary>
     public double RangeAt(bool alerted) => alerted ? AlarmLength : Length;

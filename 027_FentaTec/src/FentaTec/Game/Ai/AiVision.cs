@@ -39,11 +39,11 @@ public sealed class AiVision
             primary: new AiSnapshotCone(
                 Alpha: Primary.Alpha,
                 Gamma: Primary.Gamma,
-                Range: Primary.RangeAt(alerted)),
+                Length: Primary.RangeAt(alerted)),
             secondary: new AiSnapshotCone(
                 Alpha: Secondary.Alpha,
                 Gamma: Secondary.Gamma,
-                Range: Secondary.RangeAt(alerted)),
+                Length: Secondary.RangeAt(alerted)),
             SecondaryEnabled);
     }
 

@@ -266,9 +266,9 @@ public sealed class SecurityCamera : IExchangedState, ISavedState
         Beep = flags switch
         {
             _ when !flags.HasFlag(ReplicatedCameraCondition.Seeing) => SecurityCameraBeep.None,
-            _ when !IsDetection => SecurityCameraBeep.Search,
-            _ when IsBodyTarget => SecurityCameraBeep.DetectBody,
-            _ => SecurityCameraBeep.Detect,
+            _ when !IsDetection => SecurityCameraBeep.Suspicious,
+            _ when IsBodyTarget => SecurityCameraBeep.BodyDetected,
+            _ => SecurityCameraBeep.Detected,
         };
         CurrentAlpha = Quantize.AngleFromBits(state.Alpha);
         CurrentGamma = Quantize.AngleFromBits(state.Gamma);
@@ -337,8 +337,8 @@ public sealed class SecurityCamera : IExchangedState, ISavedState
             // the start of every tick.
             if (DetectionTime == 0) IsDetection = true;
             IsBodyTarget = targetIsBody;
-            Beep = !IsDetection ? SecurityCameraBeep.Search :
-                targetIsBody ? SecurityCameraBeep.DetectBody : SecurityCameraBeep.Detect;
+            Beep = !IsDetection ? SecurityCameraBeep.Suspicious :
+                targetIsBody ? SecurityCameraBeep.BodyDetected : SecurityCameraBeep.Detected;
             Track(current.Mark, eye, orientation);
         }
         else

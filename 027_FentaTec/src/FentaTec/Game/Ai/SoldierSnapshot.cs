@@ -118,8 +118,8 @@ public sealed class VehicleGunTurret
         var yaw = 0f;
         var range = 0d;
 
-        var hasTarget = targetInVehicleFrame is Vector3d offset;
-        if (hasTarget)
+        var hasTarget = targetInVehicleFrame.HasValue;
+        if (targetInVehicleFrame is Vector3d offset)
         {
             yaw = Heading(offset);
             pitch = Elevation(offset);

@@ -22,7 +22,7 @@ public sealed class VehicleVision
     public VehicleVision(int phase)
     {
         // Masking with 3 keeps any phase, including a negative one, in 0-3.
-        _schedule = new AiDetectionSchedule(phase & 3, sweepCount: 1, rearmBonus: 2);
+        _schedule = new AiDetectionSchedule(phase & 3, coneInterval: 1, rayInterval: 2);
     }
 
     /// <summary>Which of the four staggered ticks this vehicle's sweep lands on, 0-3.</summary>
@@ -65,7 +65,7 @@ public sealed class VehicleVision
             if (_canFire)
             {
                 _slot.Unregister();
-                _schedule = new AiDetectionSchedule(nextPhase() & 3, sweepCount: 1, rearmBonus: 2);
+                _schedule = new AiDetectionSchedule(nextPhase() & 3, coneInterval: 1, rayInterval: 2);
             }
 
             _canFire = false;
@@ -97,8 +97,8 @@ public sealed class VehicleVision
         var snapshot = eye;
         _schedule.Sweep(
             _slot,
-            isVisible: () => snapshot.IsVisible(point),
-            hasLineOfSight: () => lineOfSight(point),
-            rangeMetres: (point - snapshot.Position).Length);
+            coneTest: () => snapshot.IsVisible(point),
+            rayTest: () => lineOfSight(point),
+            distance: (point - snapshot.Position).Length);
     }
 }

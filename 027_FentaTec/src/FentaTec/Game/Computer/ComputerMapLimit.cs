@@ -45,4 +45,12 @@ public readonly partial record struct ComputerMapLimit(Vector3d Position, float 
         // contained.
         return dx >= -side && dx <= side && dy >= -side && dy <= side;
     }
+
+    /// <summary>
+    ///   <para>Half the square's side, in game units: the quadrant size is given in metres, one quadrant
+    ///   being the square's quarter from the centre to a corner, so its side is the half side.</para>
+    /// </summary>
+    /// <typeparam name="TFpu">Precision the shared core math runs at, see <see cref="IX87{TSelf}" />.</typeparam>
+    private double HalfSide<TFpu>() where TFpu : struct, IX87<TFpu>
+        => ((TFpu)Size * (TFpu)4096f).Value;
 }

@@ -47,7 +47,7 @@ public sealed class ConfigScript
         // A fault is logged rather than thrown, so the calls that ran before the fault still fill
         // the config and loading carries on.
         QvmError status = vm.Run();
-        if (status != QvmError.Ok)
+        if (status != QvmError.None)
         {
             log.Warning(LogCategory, $"{source ?? RetailPath} faulted with {status} at offset {vm.ErrorOffset}: {vm.ErrorMessage}");
         }
@@ -132,9 +132,9 @@ public sealed class ConfigScript
 
         public void Register(NativeRegistry natives)
         {
-            natives.RegisterFunction("GOStart", c => Set(() => _pendingActive = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOContentControlPW", c => Set(() => config.ContentControlPassword = c.GetString(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOControlsVersion", c => Set(() => config.ControlsVersion = c.GetInt32(0)), 1, QvmValueKind.Int32);
+            natives.RegisterFunction("GOStart", c => Set(() => _pendingActive = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOContentControlPW", c => Set(() => config.ContentControlPassword = c.GetString(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOControlsVersion", c => Set(() => config.ControlsVersion = c.GetInt32(0)), 1, QvmValueKind.Integer);
             natives.RegisterFunction("GOPlayer", c => Set(() =>
             {
                 // Names are cut to 31 characters, the same limit CreateProfile and RenameProfile
@@ -143,22 +143,22 @@ public sealed class ConfigScript
                 // Duplicate names are not rejected here, so a file repeating a name yields two
                 // profiles.
                 config.Add(_current);
-            }), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOActiveMission", c => OnProfile(p => p.ActiveMission = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOInMouInv", c => OnProfile(p => p.InvertMouse = c.GetInt32(0) != 0), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOInMouSens", c => OnProfile(p => p.MouseSensitivity = c.GetSingle(0)), 1, QvmValueKind.Int32);
+            }), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOActiveMission", c => OnProfile(p => p.ActiveMission = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOInMouInv", c => OnProfile(p => p.InvertMouse = c.GetInt32(0) != 0), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOInMouSens", c => OnProfile(p => p.MouseSensitivity = c.GetSingle(0)), 1, QvmValueKind.Integer);
             natives.RegisterFunction("GOInRemap", c => OnProfile(p =>
-                p.Bindings.Add(new InputBinding(NameOf(c.GetInt32(0)), NameOf(c.GetInt32(1)), NameOf(c.GetInt32(2))))), 3, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGfxDisp", c => OnProfile(p => p.DisplayMode = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGfxDevice", c => OnProfile(p => p.DeviceGuid = c.GetString(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGfxGamma", c => OnProfile(p => p.Gamma = c.GetSingle(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGfxPerformance", c => OnProfile(p => p.PerformanceFlags = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGameLang", c => OnProfile(p => p.Language = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOGameDiff", c => OnProfile(p => p.Difficulty = c.GetInt32(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOIsBlood", c => OnProfile(p => p.BloodEnabled = c.GetInt32(0) != 0), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOSoundSpeech", c => OnProfile(p => p.SpeechVolume = c.GetSingle(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOSoundMusic", c => OnProfile(p => p.MusicVolume = c.GetSingle(0)), 1, QvmValueKind.Int32);
-            natives.RegisterFunction("GOSoundFX", c => OnProfile(p => p.SoundEffectsVolume = c.GetSingle(0)), 1, QvmValueKind.Int32);
+                p.Bindings.Add(new InputBinding(NameOf(c.GetInt32(0)), NameOf(c.GetInt32(1)), NameOf(c.GetInt32(2))))), 3, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGfxDisp", c => OnProfile(p => p.DisplayMode = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGfxDevice", c => OnProfile(p => p.DeviceGuid = c.GetString(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGfxGamma", c => OnProfile(p => p.Gamma = c.GetSingle(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGfxPerformance", c => OnProfile(p => p.PerformanceFlags = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGameLang", c => OnProfile(p => p.Language = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOGameDiff", c => OnProfile(p => p.Difficulty = c.GetInt32(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOIsBlood", c => OnProfile(p => p.BloodEnabled = c.GetInt32(0) != 0), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOSoundSpeech", c => OnProfile(p => p.SpeechVolume = c.GetSingle(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOSoundMusic", c => OnProfile(p => p.MusicVolume = c.GetSingle(0)), 1, QvmValueKind.Integer);
+            natives.RegisterFunction("GOSoundFX", c => OnProfile(p => p.SoundEffectsVolume = c.GetSingle(0)), 1, QvmValueKind.Integer);
         }
 
         /// <summary>

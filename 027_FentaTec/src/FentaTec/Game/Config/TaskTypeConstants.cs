@@ -44,7 +44,7 @@ public sealed class TaskTypeConstants
 
             // A value placed by the host is kept as it is and pushes the counter past it; for
             // example, an explicit 7 makes the next free id 8.
-            if (natives.TryResolve(name, ref symbol) && symbol.IsReadable)
+            if (natives.TryResolve(name, out symbol) && symbol.IsReadable)
             {
                 int id = symbol.Read().ToInt32();
                 _names[id] = name;

@@ -98,7 +98,7 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
     /// <inheritdoc/>
     protected override void OnUpdate()
     {
-        _ = BackgroundFx.Receive(TaskMessage.Update);
+        BackgroundFx.Receive(TaskMessage.Update);
         if (_host is null || _system is null)
         {
             base.OnUpdate();
@@ -150,7 +150,7 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
                     _host.PrepareWindow(popup);
                     popup.Arrange();
                     Selection.Rebuild(popup);
-                    popup.HitTestSubtree(_pointer, forceAll: true);
+                    popup.HitTestSubtree(_pointer, opening: true);
                 }
 
                 break;
@@ -159,7 +159,7 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
             case var step when step == MenuStep.Leave:
                 var left = Navigator.Left;
                 Navigator.CompleteLeave();
-                _ = _host.LeaveMenus(left);
+                _host.LeaveMenus(left);
                 return;
         }
 
@@ -354,7 +354,7 @@ public partial class MenuManagerTask : MenuWindowTask, IMenuManager
         _host?.PrepareWindow(screen);
         screen.Arrange();
         Selection.Rebuild(screen);
-        screen.HitTestSubtree(_pointer, forceAll: true);
+        screen.HitTestSubtree(_pointer, opening: true);
         // Returning to a screen keeps its current data; only a fresh entry runs the init-data
         // action and reloads.
         if (!takeData)

@@ -266,7 +266,7 @@ public sealed class MenuNavigator
             case MenuManagerState.EnterScreen or MenuManagerState.ReturnToScreen:
                 // Both entry states restart the fade from 0. Only the reported step tells the two
                 // apart.
-                MenuStep step = State == MenuManagerState.EnterScreen ? MenuStep.EnterScreen : MenuStep.ReturnToScreen;
+                MenuStep step = State == MenuManagerState.EnterScreen ? MenuStep.ActivateScreen : MenuStep.ReturnToScreen;
                 Alpha = 0;
                 State = MenuManagerState.FadingIn;
                 return step;

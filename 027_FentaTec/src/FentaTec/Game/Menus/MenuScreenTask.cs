@@ -118,8 +118,7 @@ public class MenuScreenTask : MenuWindowTask
             this,
             "nUserData",
             () => this.UserData,
-            value => this.UserData = value,
-            ScriptVarAccess.ReadWrite);
+            value => this.UserData = value);
     }
 
     /// <summary>The centred X a logo texture of <paramref name="logoWidth"/> gets.</summary>

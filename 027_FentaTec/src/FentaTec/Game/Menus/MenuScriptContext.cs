@@ -105,11 +105,11 @@ public sealed class MenuScriptContext : IScriptExpressionContext
     {
         if (Variables is null)
         {
-            return QvmValueKind.Empty;
+            return QvmValueKind.None;
         }
 
         string? path = ResolveMemberPath(name);
-        return path is null ? QvmValueKind.Empty : Variables.GetValueKind(path);
+        return path is null ? QvmValueKind.None : Variables.GetValueKind(path);
     }
 
     /// <inheritdoc />

@@ -180,7 +180,7 @@ public sealed class MenuSystem
             // Only the manager's descendants are searched, and nested screens are included in
             // pre-order.
             found.AddRange(Descend(this.Manager).OfType<MenuScreenTask>());
-            return new ReadOnlyList<MenuScreenTask>(found);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<MenuScreenTask>(found);
         }
     }
 
@@ -193,7 +193,7 @@ public sealed class MenuSystem
         {
             List<DialogWindowTask> found = new List<DialogWindowTask>();
             found.AddRange(Descend(this.Manager).OfType<DialogWindowTask>());
-            return new ReadOnlyList<DialogWindowTask>(found);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<DialogWindowTask>(found);
         }
     }
 

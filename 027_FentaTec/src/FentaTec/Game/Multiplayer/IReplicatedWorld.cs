@@ -11,20 +11,20 @@ public static class CoopCVars
     /// <summary>
     /// Replicated, so clients follow the host's value instead of their own.
     /// </summary>
-    public static readonly BoolCVar FriendlyFire = CVar.Bool("coop_friendlyfire", false, CVarOptions.Replicated,
+    public static readonly BoolCVar FriendlyFire = CVar.Bool("coop_friendlyfire", false, CVarOptions.None,
         "Whether co-op players' rounds hurt one another. The host's setting is the room's.");
 
     /// <summary>
     /// Range 0 to 200 percent per extra player; with 50 and three players, soldiers get 100 percent
     /// more health.
     /// </summary>
-    public static readonly NumericCVar<int> EnemyHealthPerPlayer = CVar.Int("coop_enemy_health", 0, 0, 200, CVarOptions.Replicated,
+    public static readonly NumericCVar<int> EnemyHealthPerPlayer = CVar.Int("coop_enemy_health", 0, 0, 200, CVarOptions.None,
         "Percent more health the soldiers have for each co-op player past the first. The host's setting is the room's.");
 
     /// <summary>
     /// Limited to 1 to 30 seconds.
     /// </summary>
-    public static readonly NumericCVar<int> ReviveSeconds = CVar.Int("coop_revive_seconds", 5, 1, 30, CVarOptions.Replicated,
+    public static readonly NumericCVar<int> ReviveSeconds = CVar.Int("coop_revive_seconds", 5, 1, 30, CVarOptions.None,
         "Seconds a teammate stands beside a downed co-op player to bring it back. The host's setting is the room's.");
 }
 

@@ -16,7 +16,7 @@ public static class NetCVars
     public static readonly BoolCVar NetGraph = CVar.Bool(
         "net_graph",
         false,
-        CVarOptions.ClientOnly,
+        CVarOptions.None,
         "Shows the connection in a multiplayer session: round trip, jitter, loss, rates, snapshots, interpolation, corrections.");
 
     /// <summary>Whether the host's shot log is kept - every round fired, what it struck, and whose body was cast for it (sv_shotlog).</summary>
@@ -30,7 +30,7 @@ public static class NetCVars
     public static readonly BoolCVar HostRecord = CVar.Bool(
         "sv_recorddemo",
         true,
-        CVarOptions.ClientOnly,
+        CVarOptions.None,
         "Keeps a recording of every session this game hosts, from its start (up to 128 MB), so demo_save can save it. Off for a server short of memory.");
 
     /// <summary>How long a match's round runs, in minutes (mp_timelimit): zero for the mode's own ten.</summary>
@@ -198,6 +198,6 @@ public static class NetCVars
     public static readonly BoolCVar AutoRecord = CVar.Bool(
         "cl_autorecord",
         false,
-        CVarOptions.ClientOnly,
+        CVarOptions.None,
         "Saves every session joined or hosted as a demo when it is left, in the demos folder beside the settings. demo_save saves one at any time.");
 }

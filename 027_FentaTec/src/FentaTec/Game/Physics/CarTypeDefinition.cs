@@ -50,4 +50,40 @@ public sealed partial record CarTypeDefinition(
         // index is discarded.
         return Parse<TFpu>(arguments, ref index);
     }
+
+    /// <summary>
+    /// Reads a car type from <paramref name="arguments"/> at <paramref name="index"/> and advances
+    /// past it: the vehicle, the wheel count and each wheel (steering, engine, maximum angle,
+    /// contact point, spring travel, stiffness), the contact lowering, the attach and crawler
+    /// flags, the engine sound, the debris vertex count and vertices, then the wreck model.
+    /// Distances come in metres and are held in world units.
+    /// </summary>
+    public static CarTypeDefinition Parse<TFpu>(IReadOnlyList<QvmValue> arguments, ref int index)
+        where TFpu : struct, IX87<TFpu> {
+        ArgumentNullException.ThrowIfNull(arguments);
+        VehicleTypeDefinition vehicle = VehicleTypeDefinition.Parse<TFpu>(arguments, ref index);
+        // Counts past the limits read only the first MaxWheels wheels and MaxExplodeVertices vertices.
+        var wheels = new CarWheelTypeDefinition[Math.Clamp(VehicleTypeDefinition.Int(arguments, ref index), 0, MaxWheels)];
+        for (int i = 0; i < wheels.Length; i++) {
+            bool steering = VehicleTypeDefinition.Int(arguments, ref index) != 0;
+            bool engine = VehicleTypeDefinition.Int(arguments, ref index) != 0;
+            float maxAngle = VehicleTypeDefinition.Single(arguments, ref index);
+            int contactPoint = VehicleTypeDefinition.Int(arguments, ref index);
+            float spring = VehicleTypeDefinition.Units<TFpu>(VehicleTypeDefinition.Single(arguments, ref index));
+            float stiffness = VehicleTypeDefinition.Single(arguments, ref index);
+            wheels[i] = new CarWheelTypeDefinition(steering, engine, maxAngle, contactPoint, spring, stiffness);
+        }
+
+        float lowering = VehicleTypeDefinition.Units<TFpu>(VehicleTypeDefinition.Single(arguments, ref index));
+        bool attach = VehicleTypeDefinition.Int(arguments, ref index) != 0;
+        bool crawler = VehicleTypeDefinition.Int(arguments, ref index) != 0;
+        string engineSound = VehicleTypeDefinition.Text(arguments, ref index);
+        var explode = new int[Math.Clamp(VehicleTypeDefinition.Int(arguments, ref index), 0, MaxExplodeVertices)];
+        for (int i = 0; i < explode.Length; i++) {
+            explode[i] = VehicleTypeDefinition.Int(arguments, ref index);
+        }
+
+        string destroyedModel = VehicleTypeDefinition.Text(arguments, ref index);
+        return new CarTypeDefinition(vehicle, wheels, lowering, attach, crawler, engineSound, explode, destroyedModel);
+    }
 }

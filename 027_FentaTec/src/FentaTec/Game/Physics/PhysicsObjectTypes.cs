@@ -72,7 +72,7 @@ public sealed class PhysicsObjectTypes
             {
                 id = (types.TryGet(typeName, out TaskType? type)
                         ? type
-                        : types.Declare(typeName)
+                        : types.Declare(typeName, [])
                     ).Id;
             }
 

@@ -60,7 +60,7 @@ public static class RagdollSolver
         var twist = new Quaternion32(axis.X * projection, axis.Y * projection, axis.Z * projection, rotation.W);
         // A zero twist means a rotation of π about an axis perpendicular to this one. The twist is
         // then undefined, so the whole rotation is counted as swing.
-        if (twist.Length < ParallelEpsilon)
+        if (MathF.Sqrt(twist.X * twist.X + twist.Y * twist.Y + twist.Z * twist.Z + twist.W * twist.W) < ParallelEpsilon)
         {
             return (rotation, Quaternion32.Identity);
         }

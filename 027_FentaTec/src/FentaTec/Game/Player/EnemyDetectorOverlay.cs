@@ -106,8 +106,8 @@ public sealed class EnemyDetectorOverlay
             BinocularMarkerColor color = (slot.ExtraParam2 != 0, slot.ExtraParam1 != 0) switch
             {
                 (true, _) => BinocularMarkerColor.Hostile,
-                (false, true) => BinocularMarkerColor.Dead,
-                _ => BinocularMarkerColor.Friendly
+                (false, true) => BinocularMarkerColor.Disabled,
+                _ => BinocularMarkerColor.Team
             };
             boxes.Add(new EnemyOverlayBox(slot.TargetId, slot.ScreenX - w / 2f, slot.ScreenY - h / 2f,
                 slot.ScreenX + w / 2f, slot.ScreenY + h / 2f, slot.Distance, 1f,

@@ -397,7 +397,7 @@ public static class HumanHitTest
                 origin.Y + (direction.Y * parameter),
                 origin.Z + (direction.Z * parameter));
             result[index] = new HumanBodyCrossing(
-                IsEntry: normal > 0.0 == firstIsEntry,
+                Entering: normal > 0.0 == firstIsEntry,
                 Material: material,
                 Hit: Score(contact, parameter * length, bone, direction, facing, pose, root));
         }

@@ -70,8 +70,8 @@ public abstract class HumanTask : ContainerTask, ILevelTicked, IWeaponCollisionT
             AiDetectableKind.Human,
             OriginalViewPosition,
             Team,
-            alive: !IsDead,
-            active: Body?.IsActive ?? true);
+            isAlive: !IsDead,
+            isActive: Body?.IsActive ?? true);
 
     public IHumanEvents? Events { get; set; }
 

@@ -133,13 +133,12 @@ public sealed class HumanView
     /// <summary>Starts an animation on the weapon track.</summary>
     public BoneClip PlayWeaponAnimation(int animationId, bool loops, float blendSeconds = 0.0f)
     {
-        // restart: false lets a request for the clip already playing continue rather than jump
-        // back to its start.
+        // The weapon track plays its clips forwards.
         BoneClip clip = _bones.Play(
             0,
             animationId,
             loops,
-            restart: false,
+            backwards: false,
             blendSeconds);
         // The pose is dropped because the clip it was sampled from may have changed.
         _pose = null;

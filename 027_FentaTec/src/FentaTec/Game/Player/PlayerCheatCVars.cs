@@ -15,7 +15,7 @@ public static class PlayerCheatCVars
     /// NoSave means this resets to false on each run.
     /// </summary>
     public static readonly BoolCVar DeveloperMode = CVar.Bool(
-        "g_developer_mode", false, CVarOptions.User | CVarOptions.NoSave,
+        "g_developer_mode", false, CVarOptions.None,
         "Shows the developer controls in Extras. Not saved.");
 
     /// <summary>
@@ -23,7 +23,7 @@ public static class PlayerCheatCVars
     /// this is true and the lock is not held.
     /// </summary>
     public static readonly BoolCVar CheatsEnabled = CVar.Bool(
-        "g_cheats_enabled", false, CVarOptions.User | CVarOptions.NoSave,
+        "g_cheats_enabled", false, CVarOptions.None,
         "Puts the g_cheat_* variables in force. Not saved.");
 
     /// <summary>

@@ -18,7 +18,8 @@ public enum BinocularMarkerColor
 }
 
 /// <summary>
-/// Bits 6 and 7 are unused. Bit 30 is the highest bit that stays positive in an int.
+/// Bits 6, 7 and 31 hold the multiplayer actions, which the retail layout leaves free. Bit 30 is
+/// the highest bit that stays positive in an int, so DropWeapon reads negative.
 /// </summary>
 public enum PlayerAction
 {
@@ -29,6 +30,8 @@ public enum PlayerAction
     MoveDown = 1 << 3,
     Flashlight = 1 << 4,
     WeaponWheel = 1 << 5,
+    Scoreboard = 1 << 6,
+    BuyMenu = 1 << 7,
     Fire = 1 << 8,
     Reload = 1 << 9,
     Activate = 1 << 10,
@@ -52,10 +55,12 @@ public enum PlayerAction
     WeaponCategory7 = 1 << 28,
     WeaponCategory8 = 1 << 29,
     WeaponCategory9 = 1 << 30,
+    DropWeapon = 1 << 31,
 }
 
 /// <summary>
-/// Slot numbers index the input array. Slots 37 to 39 keep the layout at 40 entries.
+/// Slot numbers index the input array. Slots 37 to 39, past the retail 37, hold the multiplayer
+/// actions and keep the layout at 40 entries.
 /// </summary>
 public enum PlayerInputSlot
 {
@@ -96,9 +101,9 @@ public enum PlayerInputSlot
     Binoculars = 34,
     Flashlight = 35,
     WeaponWheel = 36,
-    Unused37 = 37,
-    Unused38 = 38,
-    Unused39 = 39
+    Scoreboard = 37,
+    BuyMenu = 38,
+    DropWeapon = 39
 }
 
 public enum CrosshairShape

@@ -208,7 +208,7 @@ internal sealed class PlayerWeaponSelector
         // Nine category keys are scanned. If several rise in the same tick, the highest one wins.
         for (int i = 0; i < 9; i++)
         {
-            PlayerInputSlot slot = PlayerInputSlot.SelectCategory1 + i;
+            PlayerInputSlot slot = PlayerInputSlot.WeaponCategory1 + i;
             if (input.IsRisingEdge(slot))
             {
                 index = i;

@@ -74,7 +74,7 @@ internal sealed class PlayerWeaponStateMachine
         // Without a callback no animation event is ever reported as crossed, so a throw never
         // starts cooking and never releases on its own.
         _crossedEvent = crossedEvent ?? (_ => false);
-        HumanWeaponFlagWord flags = HumanWeaponFlagBuilder.Build(Flags, input.Current, clipEnded);
+        HumanWeaponFlagWord flags = HumanWeaponFlagBuilder.Build(Flags, input.Current, clipEnded, blending: false);
         Flags = onGround ? flags | HumanWeaponFlagWord.OnGround : flags & ~HumanWeaponFlagWord.OnGround;
         RequestedAction = null;
         RequestedFireVariant = 0;
@@ -382,7 +382,7 @@ internal sealed class PlayerWeaponStateMachine
         if (!fire)
         {
             // A released trigger goes on to a reload when one is asked for or the clip is empty.
-            if (gun.Weapon.Category is not (WeaponCategory.Rifle or WeaponCategory.Machinegun) &&
+            if (gun.Weapon.Category is not WeaponCategory.Gun &&
                 (input.IsSet(PlayerInputSlot.Reload) || inClip == 0) &&
                 reserve != 0 && inClip < gun.Weapon.RoundsPerClip)
             {

@@ -149,7 +149,7 @@ public sealed class PlayerWeapons
     /// False while swapping, reloading or at the map computer.
     /// </summary>
     public bool IsWeaponReady =>
-        State is not (HumanWeaponState.Swapping or HumanWeaponState.Reloading or HumanWeaponState.MapComputer);
+        State is not (HumanWeaponState.ChangingWeapon or HumanWeaponState.Reloading or HumanWeaponState.MapComputer);
 
     /// <summary>
     /// Returns and clears the machine's pending view reset.
@@ -532,7 +532,7 @@ public sealed class PlayerWeapons
 
         // The slot value is 1-indexed, and zero means no press. For example, 3.0 becomes Pick(2),
         // with the result used as a weapon id.
-        float slot = input.Current[(int)PlayerInputSlot.SelectWeaponSlot];
+        float slot = input.Current[(int)PlayerInputSlot.SelectedWeaponScratch];
         if (slot >= 1f) {
             _selector.Pick((int)MathF.Round(slot) - 1);
         }
@@ -863,10 +863,8 @@ public sealed class PlayerWeapons
         // BLOCK_EMPTY press flinches and renders as held, too.
         TriggerHeldThisTick =
             _machine.WantFire
-            && result.Block
-                is not GunFireBlock.Reload
-                    and not GunFireBlock.Switch
-                    and not GunFireBlock.Empty;
+            && State is not (HumanWeaponState.Reloading or HumanWeaponState.ChangingWeapon)
+            && result.Block is not GunFireBlock.Empty;
         if (result.Fired)
         {
             _shotSequence++;

@@ -36,7 +36,7 @@ public sealed class ExchangedSection : ISaveSection
     /// The same exchange delegate serves writing and reading, so fields must be visited in the same
     /// order both ways.
     /// </summary>
-    public void Read(ISaveArguments arguments) => _exchange(StateExchange.Reading(new StateReader(arguments)));
+    public void Read(ISaveArguments arguments) => _exchange(StateExchange.Reading(new StateReader(arguments, 0)));
 
     public void LoadDone() => _done?.Invoke();
 }

@@ -106,6 +106,27 @@ public sealed partial class StateWriter
         Array(bytes);
     }
 
+    /// <summary>
+    /// A byte array as a count of words and a count of bytes, then the words high byte first and
+    /// the remaining bytes, the layout <see cref="StateReader.Array"/> reads.
+    /// </summary>
+    public void Array(ReadOnlySpan<byte> bytes)
+    {
+        int words = bytes.Length / 4;
+        int rest = bytes.Length - words * 4;
+        Int(words);
+        Int(rest);
+        for (int i = 0; i < words; i++)
+        {
+            // Bytes 1, 2, 3, 4 give the word 0x01020304.
+            Int((bytes[i * 4] << 24) | (bytes[i * 4 + 1] << 16) | (bytes[i * 4 + 2] << 8) | bytes[i * 4 + 3]);
+        }
+        for (int i = 0; i < rest; i++)
+        {
+            Int(bytes[words * 4 + i]);
+        }
+    }
+
     /// <summary>A task by its index in the saved tree, -1 for none.</summary>
     public void TaskReference(GameTask? task) =>
         Add(task is not null && _taskReference is not null ? _taskReference(task) : "-1");

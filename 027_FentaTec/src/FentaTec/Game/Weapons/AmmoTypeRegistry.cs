@@ -52,7 +52,7 @@ public sealed class AmmoTypeRegistry(IFentaTecLogger? logger = null)
 	public void Register(NativeRegistry natives)
 	{
 		ArgumentNullException.ThrowIfNull(natives);
-		natives.RegisterFunction(DefineNative, Define, parameterCount: 0, returns: default);
+		natives.RegisterFunction(DefineNative, Define, argumentCount: 0, returnType: default);
 	}
 
 	/// <summary>

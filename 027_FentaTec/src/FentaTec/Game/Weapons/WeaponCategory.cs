@@ -17,4 +17,10 @@ public enum WeaponCategory
     Binocular = 5,
     Medipack = 6,
     ProximityMine = 7,
+
+    /// <summary>
+    /// The multiplayer C4 bomb, which no weapon script names: carried and planted, never fired
+    /// or thrown. Numbered past the <c>WEAPONTYPE_*</c> constants.
+    /// </summary>
+    Bomb = 8,
 }

@@ -262,7 +262,7 @@ public sealed class ConditionalContainerGate
         }
 
         public QvmValueKind GetValueKind(string name) =>
-            AreasOpen && IsAreaCount(name) ? QvmValueKind.Int : _variables.GetValueKind(name);
+            AreasOpen && IsAreaCount(name) ? QvmValueKind.Integer : _variables.GetValueKind(name);
 
         private const string AreaPrefix = "AreaActivate_";
         private const string AreaCount = ".nActive";

@@ -62,18 +62,18 @@ public sealed class GameMaterialRegistry
             SetActiveNative,
             SetActive,
             argumentCount: 0,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
         natives.RegisterFunction(
             DefineNative,
             Define,
             argumentCount: 0,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
 
         natives.RegisterFunction(
             DefineQNative,
             _ => QvmValue.FromInt32(0),
             argumentCount: 0,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
 
         // Registered only where absent, so a value the scripts already supply is kept.
         if (!natives.Contains(EffectTaskType))

@@ -50,7 +50,7 @@ public sealed class GameMissionState
                 return QvmValue.FromInt32(1);
             },
             argumentCount: 1,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
     }
 
     /// <inheritdoc />

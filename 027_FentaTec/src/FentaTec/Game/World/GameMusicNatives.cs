@@ -68,7 +68,7 @@ public sealed class GameMusicNatives
                 return QvmValue.FromInt32(1);
             },
             argumentCount: 0,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
         natives.RegisterFunction(
             DisableNative,
             _ =>
@@ -77,7 +77,7 @@ public sealed class GameMusicNatives
                 return QvmValue.FromInt32(1);
             },
             argumentCount: 0,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
         natives.RegisterFunction(
             SetVolumeNative,
             call =>
@@ -86,6 +86,6 @@ public sealed class GameMusicNatives
                 return QvmValue.FromInt32(1);
             },
             argumentCount: 1,
-            defaultResult: QvmValueKind.Integer);
+            returnType: QvmValueKind.Integer);
     }
 }

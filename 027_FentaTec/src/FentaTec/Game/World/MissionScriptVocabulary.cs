@@ -18,7 +18,7 @@ public static class MissionScriptVocabulary
 
 	/// <summary>A call that does something.</summary>
 	public static NativeSignature Action(string name, NativeParameter[] parameters, string doc) => new(
-		name, parameters, returns: null, NativeEffect.Mutating, ScriptContexts.Runtime)
+		name, parameters, null, NativeEffect.Action, ScriptContexts.Mission)
 	{
 		Category = Category,
 		Doc = doc
@@ -29,7 +29,7 @@ public static class MissionScriptVocabulary
 	/// </summary>
 	public static NativeSignature Pure(string name, ScriptType returns, string doc,
 		params NativeParameter[] parameters) => new(
-		name, parameters, returns, NativeEffect.Pure, ScriptContexts.Runtime)
+		name, parameters, returns, NativeEffect.Pure, ScriptContexts.Mission)
 	{
 		Category = Category,
 		Doc = doc
