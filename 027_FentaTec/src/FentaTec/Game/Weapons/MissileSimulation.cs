@@ -184,7 +184,8 @@ public sealed class MissileSimulation
         missile.Velocity = new(body.Velocity[0], body.Velocity[1], body.Velocity[2]);
         // Swept from the previous position, so the person test must run before Position is
         // overwritten.
-        bool humanHit = humans?.Invoke(missile.Position, position, out Game.Player.HumanHit hit) == true;
+        Game.Player.HumanHit hit = default;
+        bool humanHit = humans?.Invoke(missile.Position, position, out hit) == true;
         missile.Position = position;
         if (body.IsStruck || humanHit)
         {

@@ -97,6 +97,51 @@ public sealed class ProximityMineFuse<TFpu> where TFpu : struct, IX87<TFpu>
         CountdownTicks = MapDetonationTicks;
     }
 
+    /// <summary>
+    /// The scan's report of one body of <paramref name="radius"/> standing at
+    /// <paramref name="origin"/>, for a mine at <paramref name="position"/> whose face points along
+    /// <paramref name="axis"/> (the unit normal of the surface it was laid on). The reach is the
+    /// trip distance across that axis - how high the body stands over the mine does not count - plus
+    /// the body's radius where the rules add it. A body within reach marks the tick as near, which
+    /// holds off arming under <see cref="ProximityMineRules.ArmsWhenClear"/>; an armed mine it
+    /// reaches is set off, its countdown starting on the next <see cref="Run"/>.
+    /// </summary>
+    /// <returns>Whether this report set the mine off.</returns>
+    public bool Sense(Vector3d position, Vector3f axis, Vector3d origin, float radius)
+    {
+        // A remote charge has no trip distance.
+        if (IsRemote)
+        {
+            return false;
+        }
+
+        TFpu reach = (TFpu)ActivateRadiusMetres * (TFpu)4096f;
+        if (_rules.ReachAddsHumanRadius)
+        {
+            reach += (TFpu)radius;
+        }
+
+        TFpu dx = (TFpu)(origin.X - position.X);
+        TFpu dy = (TFpu)(origin.Y - position.Y);
+        TFpu dz = (TFpu)(origin.Z - position.Z);
+        TFpu along = dx * (TFpu)axis.X + dy * (TFpu)axis.Y + dz * (TFpu)axis.Z;
+        TFpu across = dx * dx + dy * dy + dz * dz - along * along;
+        if (across.Value > (reach * reach).Value)
+        {
+            return false;
+        }
+
+        _near = true;
+        // A mine already going off is not set off again, so its countdown is not restarted.
+        if (!IsArmed || IsTriggered)
+        {
+            return false;
+        }
+
+        IsTriggered = true;
+        return true;
+    }
+
     /// <summary>One tick: the fuse's own countdown, then the arming and trigger checks the scan tells it about.</summary>
     public ProximityMineStep Run()
     {

@@ -101,7 +101,7 @@ public sealed class WeaponConfigRegistry
         ReadOnlyMemory<byte> bytes = default;
         // An absent resource returns -1, not 0, so callers can tell "no script" from "script
         // emitted no records".
-        if (!resources.TryLoad(ScriptResource, ref bytes))
+        if (!resources.TryLoad(ScriptResource, out bytes))
         {
             return NoScript;
         }

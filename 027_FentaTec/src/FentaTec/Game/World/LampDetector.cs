@@ -278,7 +278,7 @@ public static class LampDetector
         try
         {
             // At least four bytes are needed before the texture header is checked.
-            if (resources.TryLoad(LoadedPack.TextureResourceName(texture), ref bytes) && bytes.Length >= 4 && TexFile.IsTexture(bytes.Span))
+            if (resources.TryLoad(LoadedPack.TextureResourceName(texture), out bytes) && bytes.Length >= 4 && TexFile.IsTexture(bytes.Span))
                 look = Measure(TexFile.LoadLevelZero(bytes.Span));
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException)

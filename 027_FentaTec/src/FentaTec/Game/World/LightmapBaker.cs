@@ -338,7 +338,7 @@ public static class LightmapBaker
         try
         {
             var path = LoadedPack.TextureResourceName(name);
-            if (resources.TryLoad(path, ref bytes) && bytes.Length >= 4 && TexFile.IsTexture(bytes.Span))
+            if (resources.TryLoad(path, out bytes) && bytes.Length >= 4 && TexFile.IsTexture(bytes.Span))
             {
                 colour = MeanColour(TexFile.LoadLevelZero(bytes.Span));
             }

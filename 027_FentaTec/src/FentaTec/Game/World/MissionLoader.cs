@@ -203,7 +203,7 @@ public sealed class MissionLoader
         {
             // A missing archive is both logged and added to pending, and the loop carries on to
             // the next archive.
-            if (!_resources.TryLoad(archive, ref bytes))
+            if (!_resources.TryLoad(archive, out bytes))
             {
                 _logger.Warning(LogCategory, $"Shared archive '{archive}' is absent.");
                 pending.Add(archive);
