@@ -43,11 +43,11 @@ public static class ClientReplication
         var given = session.TakeGiven();
         // Decided before the kits are armed: an item is forged only if the local player
         // did not already carry it.
-        bool[] forge = given.Select(g => !world.CarriesOwn(g.Internal)).ToArray();
+        bool[] forge = given.Select(g => !world.CarriesOwn(g.Name)).ToArray();
         foreach (var (attached, kit) in session.TakeKits())
             world.ArmOwn(kit, attached);
         for (int i = 0; i < given.Count; i++)
-            world.GiveOwn(given[i].Internal, given[i].Held, forge[i]);
+            world.GiveOwn(given[i].Name, given[i].Amount, forge[i]);
 
         var set = session.TakeLatest();
         if (set != null)

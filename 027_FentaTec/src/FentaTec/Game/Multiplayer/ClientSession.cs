@@ -322,7 +322,7 @@ public sealed class ClientSession
         _net.Update(now);
         while (_net.TryReceive(out NetEvent e))
         {
-            if (e.Kind is NetEventKind.Disconnected or NetEventKind.TimedOut)
+            if (e.Kind is NetEventKind.Disconnected)
             {
                 EndReason = e.Reason;
                 EntityId = null;
@@ -409,7 +409,7 @@ public sealed class ClientSession
         _writer.WriteBits((uint)_newestReceived, 32);
         _writer.WriteBits((uint)(_newestReceived >> 32), 32);
         _codec.Write(_writer, _sent.ToArray().AsSpan(from), _newestReceived);
-        _net.Send(NetChannel.UnreliableSequenced, _writer.AsSpan());
+        _net.Send(NetChannel.Sequenced, _writer.AsSpan());
         // This is set only when a packet really goes out, so commands held back by the backlog
         // count as overdue next time.
         _lastSentTick = tick;

@@ -9,6 +9,21 @@ namespace FentaTec.Game.Multiplayer;
 /// </summary>
 public sealed class LagCompensation
 {
+    /// <summary>
+    /// Traces against <paramref name="history"/> at <paramref name="tickRate"/> ticks a second,
+    /// a tenth of a second behind (the clients' own interpolation delay) and never more than a
+    /// second back.
+    /// </summary>
+    public LagCompensation(SnapshotInterpolator history, int tickRate)
+    {
+        ArgumentNullException.ThrowIfNull(history);
+        ArgumentOutOfRangeException.ThrowIfLessThan(tickRate, 1);
+        History = history;
+        TickRate = tickRate;
+        InterpolationDelay = 0.1;
+        MaxUnlag = 1.0;
+    }
+
     public SnapshotInterpolator History { get; }
 
     public int TickRate { get; }

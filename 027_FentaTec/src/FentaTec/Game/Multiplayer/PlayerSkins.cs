@@ -48,5 +48,5 @@ public static class PlayerSkins
     /// The default must stay an id present in All.
     /// </summary>
     public static readonly StringCVar Chosen = CVar.Text("coop_skin", Default.Id, CVarOptions.Archive,
-        description: "The look worn in co-op: " + string.Join(", ", All.Select(s => s.Id)) + ".");
+        help: "The look worn in co-op: " + string.Join(", ", All.Select(s => s.Id)) + ".");
 }

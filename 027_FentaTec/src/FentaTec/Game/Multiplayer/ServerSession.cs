@@ -770,7 +770,7 @@ public sealed class ServerSession : IModeHost
     /// <summary>Where the current mode's match stands.</summary>
     public MatchState CurrentMatch(long tick)
     {
-        ModeFlow flow = Mode.Flow;
+        MatchFlow flow = Mode.Flow;
         return new MatchState(Mode.Id, flow.Phase, flow.Round, flow.Winner,
             flow.SecondsLeft(tick), WinnerName(flow.Winner), Mode.Report(tick));
     }
@@ -990,7 +990,7 @@ public sealed class ServerSession : IModeHost
         }
 
         NetEvent netEvent = default;
-        while (_net.TryReceive(ref netEvent))
+        while (_net.TryReceive(out netEvent))
         {
             switch (netEvent.Kind)
             {

@@ -117,7 +117,7 @@ public static partial class GameplayFiles
             return true;
         }
         // Any level's files, except those in its textures, lightmaps and sounds folders.
-        Match level = LevelFolder().Match(normalised);
+        System.Text.RegularExpressions.Match level = LevelFolder().Match(normalised);
         // The excluded folders are matched after the level prefix, so
         // "missions/location0/level3/sounds/a.wav" is out but "missions/location0/level3/a.dat" is
         // in.
@@ -179,7 +179,7 @@ public static partial class GameplayFiles
     /// </summary>
     private static bool BelongsTo(string path, int mission)
     {
-        Match level = LevelFolder().Match(path);
+        System.Text.RegularExpressions.Match level = LevelFolder().Match(path);
         // A path outside every level folder belongs to all missions.
         return level is null || !level.Success
             || level.Groups[1].Value == mission.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -138,6 +138,75 @@ public sealed class UserCommandCodec
         return true;
     }
 
+    /// <summary>
+    /// Writes one packet of commands, oldest first, in the form <see cref="Read"/> takes: the count
+    /// and the newest command's tick, then each command's view offset from
+    /// <paramref name="viewBase"/> and its channels, each flagged only where it differs from the
+    /// command before it (from zeros for the first).
+    /// </summary>
+    /// <param name="writer">The writer positioned at the start of the command block.</param>
+    /// <param name="commands">One to <see cref="MaxCommandsPerPacket"/> commands on consecutive ticks.</param>
+    /// <param name="viewBase">The tick the reader adds a command's view offset to.</param>
+    public void Write(BitWriter writer, ReadOnlySpan<UserCommand> commands, long viewBase = 0L)
+    {
+        ArgumentNullException.ThrowIfNull(writer);
+        ArgumentOutOfRangeException.ThrowIfLessThan(commands.Length, 1);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(commands.Length, MaxCommandsPerPacket);
+
+        writer.WriteRanged(commands.Length, 1, MaxCommandsPerPacket);
+        long baseTick = commands[^1].Tick;
+        writer.WriteBits((uint)baseTick, 32);
+        writer.WriteBits((uint)(baseTick >> 32), 32);
+
+        float[]? previous = null;
+        foreach (UserCommand command in commands)
+        {
+            // A view too far from the base for the reader to accept goes out as no view at all.
+            long age = command.ViewTick == long.MinValue ? long.MaxValue : command.ViewTick - viewBase;
+            bool hasView = age is >= -MaxViewReach and <= MaxViewReach;
+            writer.WriteBool(hasView);
+            if (hasView)
+            {
+                writer.WriteVarInt((int)age);
+                writer.WriteBits((uint)Math.Clamp((int)(command.ViewFraction * FractionSteps), 0, FractionSteps - 1), 8);
+            }
+
+            for (int c = 0; c < ChannelCount; c++)
+            {
+                float value = c < command.Channels.Length ? command.Channels[c] : 0.0f;
+                uint bits = BitConverter.SingleToUInt32Bits(value);
+                // Compared bit for bit, so a change of sign on zero still goes out.
+                uint before = previous is null ? 0u : BitConverter.SingleToUInt32Bits(previous[c]);
+                bool changed = bits != before;
+                writer.WriteBool(changed);
+                if (!changed)
+                {
+                    continue;
+                }
+
+                if (bits == 0u)
+                {
+                    writer.WriteBits(TagZero, 2);
+                }
+                else if (value == 1.0f)
+                {
+                    writer.WriteBits(TagOne, 2);
+                }
+                else
+                {
+                    writer.WriteBits(TagExact, 2);
+                    writer.WriteSingle(value);
+                }
+            }
+
+            previous = new float[ChannelCount];
+            for (int c = 0; c < ChannelCount && c < command.Channels.Length; c++)
+            {
+                previous[c] = command.Channels[c];
+            }
+        }
+    }
+
     // Channel tags: most channels rest at 0 or 1, and most frames change few channels, so
     // the common case is present-bool-plus-tag and never a float.
     private const uint TagZero = 0;

@@ -45,6 +45,22 @@ public sealed partial class DeathmatchMode : IGameMode
     /// </summary>
     private readonly Dictionary<int, long> _spawnedAt;
 
+    /// <summary>
+    /// Deathmatch at <paramref name="tickRate"/> ticks a second, by teams or free-for-all, under
+    /// the given knobs (the defaults where null).
+    /// </summary>
+    public DeathmatchMode(int tickRate, bool teams, DeathmatchSettings? settings = null)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(tickRate, 1);
+        _tickRate = tickRate;
+        _teams = teams;
+        Settings = settings ?? new DeathmatchSettings();
+        Flow = new MatchFlow(tickRate);
+        Bounds = new OutOfBounds();
+        _loadouts = [];
+        _spawnedAt = [];
+    }
+
     /// <inheritdoc/>
     public string Id => _teams ? GameModes.TeamDeathmatch : GameModes.FreeForAll;
 

@@ -363,6 +363,66 @@ public sealed record MatchHud
             : null;
     }
 
+    /// <summary>
+    /// The bar of the plant or defuse the local player is doing, and the note naming a teammate
+    /// who is doing one. The server's report is the truth, carried on by the seconds since it
+    /// came; until the report shows the local player's own work, a use key held where the hint
+    /// says it plants or defuses starts the bar from the seconds it has been held.
+    /// </summary>
+    private static MatchHud Work(
+        MatchHud hud,
+        ModeReport report,
+        ScoreboardLine[] lines,
+        ScoreboardLine? own,
+        double secondsSince,
+        LocalUse? use,
+        bool keyed)
+    {
+        var bomb = new BombSettings();
+        ModeWork? mine = null;
+        foreach (var work in report.Working)
+        {
+            if (own is { } player && work.Slot == player.Slot)
+            {
+                mine = work;
+            }
+            else if (own is { } watcher && Array.FindIndex(lines, l => l.Slot == work.Slot) is var at and >= 0
+                && lines[at].Team == watcher.Team)
+            {
+                hud = hud with
+                {
+                    TeamNote = lines[at].Name.ToUpperInvariant() + (work.Defusing ? " IS DEFUSING THE BOMB" : " IS PLANTING THE BOMB"),
+                };
+            }
+        }
+
+        float? progress = null;
+        bool defusing;
+        if (mine is { } ownWork)
+        {
+            defusing = ownWork.Defusing;
+            var total = defusing ? bomb.DefuseSeconds : bomb.PlantSeconds;
+            progress = (float)Math.Clamp(ownWork.Progress + secondsSince / total, 0, 1);
+        }
+        else
+        {
+            defusing = report.Planted.Length > 0;
+            if (keyed && use is { Held: true } held)
+            {
+                progress = (float)Math.Clamp(held.Seconds / (defusing ? bomb.DefuseSeconds : bomb.PlantSeconds), 0, 1);
+            }
+        }
+
+        return progress is null
+            ? hud
+            : hud with
+            {
+                Progress = progress,
+                ProgressLabel = defusing ? "DEFUSING THE BOMB" : "PLANTING THE BOMB",
+                Hint = new ModeHint("HOLD", defusing ? "TO DEFUSE THE BOMB" : "TO PLANT THE BOMB", true),
+            };
+    }
+
     private static ResultCard? ResultOf(MatchState state, ModeReport report, ScoreboardLine? own, MatchHud hud, double? clock)
     {
         var team = own?.Team ?? -1;

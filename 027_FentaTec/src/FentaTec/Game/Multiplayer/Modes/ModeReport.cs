@@ -54,6 +54,93 @@ public sealed record ModeReport
 
     private static int RiskStep(float share) => (int)Math.Round(Math.Clamp(share, 0f, 1.05f) * 20f);
 
+    /// <summary>
+    /// What a client sees of the report, as text: two reports with the same key draw the same,
+    /// so the server tells a report again only when its key changes. Times left are not in it
+    /// (the client counts them down), work shows in tenths and each risk in twentieths.
+    /// </summary>
+    public string Key
+    {
+        get
+        {
+            var key = new System.Text.StringBuilder();
+            key.Append(System.Globalization.CultureInfo.InvariantCulture,
+                $"{Target}|{Attackers}|{(int)Reason}|{Planted}|{BombAt}|{Carrier}|{DroppedAt}|{BombFlies}|{FuseSeconds}");
+            foreach (var work in Working)
+            {
+                key.Append(System.Globalization.CultureInfo.InvariantCulture,
+                    $"|w{work.Slot}:{(int)Math.Round(Math.Clamp(work.Progress, 0f, 1f) * 10)}:{work.Defusing}");
+            }
+
+            foreach (var risk in Risks)
+            {
+                key.Append(System.Globalization.CultureInfo.InvariantCulture, $"|r{risk.Slot}:{RiskStep(risk.Share)}");
+            }
+
+            return key.ToString();
+        }
+    }
+
+    /// <summary>Writes the report in the order <see cref="Read"/> takes it, each field clamped to its range.</summary>
+    public void Write(BitWriter writer)
+    {
+        ArgumentNullException.ThrowIfNull(writer);
+        writer.WriteRanged(Math.Clamp(Target, 0, 255), 0, 255);
+        writer.WriteRanged(Math.Clamp(Attackers, -1, 6), -1, 6);
+        writer.WriteBits((uint)Reason & 0xF, 4);
+        writer.WriteString(Planted ?? string.Empty, 8);
+        writer.WriteBool(BombAt.HasValue);
+        if (BombAt is { } bomb)
+        {
+            writer.WriteDouble(bomb.X);
+            writer.WriteDouble(bomb.Y);
+            writer.WriteDouble(bomb.Z);
+        }
+
+        // A full turn is one byte: 1.571 radians goes out as 64.
+        double turn = BombYaw / (2 * Math.PI);
+        writer.WriteBits((uint)((int)Math.Round((turn - Math.Floor(turn)) * 256) & 0xFF), 8);
+        writer.WriteRanged(Math.Clamp(Carrier, -1, 65535), -1, 65535);
+        writer.WriteBool(DroppedAt.HasValue);
+        if (DroppedAt is { } dropped)
+        {
+            writer.WriteDouble(dropped.X);
+            writer.WriteDouble(dropped.Y);
+            writer.WriteDouble(dropped.Z);
+            writer.WriteBool(BombFlies);
+        }
+
+        // Times left are rounded up to the tenth, so a fuse with any time left never reads zero.
+        writer.WriteRanged(Tenths(FuseLeft, 4095, true), 0, 4095);
+        writer.WriteRanged(Tenths(FuseSeconds, 4095, false), 0, 4095);
+        writer.WriteRanged(Tenths(BuyLeft, 4095, true), 0, 4095);
+        writer.WriteRanged(Tenths(FreezeLeft, 1023, true), 0, 1023);
+        int workCount = Math.Min(Working.Count, 15);
+        writer.WriteBits((uint)workCount, 4);
+        for (var i = 0; i < workCount; i++)
+        {
+            ModeWork work = Working[i];
+            writer.WriteRanged(Math.Clamp(work.Slot, 0, 65535), 0, 65535);
+            writer.WriteRanged((int)Math.Round(Math.Clamp(work.Progress, 0f, 1f) * 255), 0, 255);
+            writer.WriteBool(work.Defusing);
+            writer.WriteRanged(Tenths(work.Seconds, 1023, false), 0, 1023);
+        }
+
+        int riskCount = Math.Min(Risks.Count, 31);
+        writer.WriteBits((uint)riskCount, 5);
+        for (var i = 0; i < riskCount; i++)
+        {
+            writer.WriteRanged(Math.Clamp(Risks[i].Slot, 0, 65535), 0, 65535);
+            writer.WriteRanged(RiskByte(Risks[i].Share), 0, 255);
+        }
+    }
+
+    private static int Tenths(double seconds, int maximum, bool up)
+    {
+        double tenths = Math.Max(0, seconds) * 10;
+        return (int)Math.Min(up ? Math.Ceiling(tenths) : Math.Round(tenths), maximum);
+    }
+
     /// <summary>Reads one report off the wire.</summary>
     public static ModeReport Read(ref BitReader reader)
     {

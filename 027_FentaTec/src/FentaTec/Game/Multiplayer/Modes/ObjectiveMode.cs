@@ -35,7 +35,7 @@ public sealed class ObjectiveMode(int tickRate, double respawnDelay = 3.0) : IGa
     /// <inheritdoc/>
     public void Start(IModeHost host, long tick)
         // No intermission: the first round runs at once.
-        => Flow.Enter(MatchPhase.Live, tick);
+        => Flow.Enter(MatchPhase.Live, tick, 0);
 
     /// <inheritdoc/>
     public void Tick(IModeHost host, long tick, IReadOnlyList<WorldDeath> deaths)

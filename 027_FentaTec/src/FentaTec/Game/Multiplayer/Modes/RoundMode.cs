@@ -14,7 +14,19 @@ public abstract partial class RoundMode : IGameMode
     protected abstract int TimeoutWinner(IModeHost host);
     public bool IsTeamMode => true;
 
-    public MatchFlow Flow { get; } = new();
+    public MatchFlow Flow { get; }
+
+    /// <summary>
+    /// Rounds at <paramref name="tickRate"/> ticks a second, under the given rules (the defaults
+    /// where null).
+    /// </summary>
+    protected RoundMode(int tickRate, RoundSettings? settings = null)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(tickRate, 1);
+        _tickRate = tickRate;
+        Settings = settings ?? new RoundSettings();
+        Flow = new MatchFlow(tickRate);
+    }
 
     public RoundSettings Settings { get; private set; }
 

@@ -48,6 +48,16 @@ public sealed class SearchAndDestroyMode : RoundMode
     /// </summary>
     public BombSettings Bomb { get; }
 
+    /// <summary>
+    /// A round of search and destroy at <paramref name="tickRate"/> ticks a second, with the given
+    /// round rules and bomb (the defaults where null).
+    /// </summary>
+    public SearchAndDestroyMode(int tickRate, RoundSettings? settings = null, BombSettings? bomb = null)
+        : base(tickRate, settings)
+    {
+        Bomb = bomb ?? new BombSettings();
+    }
+
     /// <summary>The attackers are team zero.</summary>
     public static int Attackers => 0;
 
@@ -107,8 +117,8 @@ public sealed class SearchAndDestroyMode : RoundMode
             DroppedAt = DroppedAt,
             BombFlies = DroppedAt is not null && BombFlies,
             FuseSeconds = Bomb.FuseSeconds,
-            Risks = new(_risks.ToArray()),
-            Working = new(new List<ModeWork>(_holding.Select(h => new ModeWork(h.Key, h.Value, 0, 0))))
+            Risks = _risks.ToArray(),
+            Working = _holding.Select(h => new ModeWork(h.Key, ProgressOf(h.Key) ?? 0f, PlantedAt is not null)).ToArray()
         };
 
     /// <summary>How far a player's plant or defuse has got, from zero to one.</summary>
