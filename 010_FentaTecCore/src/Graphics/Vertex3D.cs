@@ -20,6 +20,23 @@ public readonly struct Vertex3D
     public const int SurfaceNormalOffset = 44;
 
     /// <summary>
+    /// A vertex from its position, normal and diffuse coordinate; the lightmap coordinate, the
+    /// colour and the packed surface normal are zero unless given.
+    /// </summary>
+    public Vertex3D(Vector3f position, Vector3f normal, float u, float v, float u2 = 0f, float v2 = 0f,
+        Bgra32 color = default, Bgra32 surfaceNormal = default)
+    {
+        Position = position;
+        Normal = normal;
+        DiffuseU = u;
+        DiffuseV = v;
+        LightmapU = u2;
+        LightmapV = v2;
+        Colour = color;
+        SurfaceNormal = surfaceNormal;
+    }
+
+    /// <summary>
     /// Size and the offsets above are fixed by hand. Reordering or resizing these properties moves
     /// the real layout without changing those constants.
     /// </summary>
