@@ -15,6 +15,12 @@ public enum AiPatrolCommandKind
     /// End marks where a path stops and is not itself something a human carries out.
     /// </summary>
     End,
+    /// <summary>Runs to the node the operand names: Walk at the run gait.</summary>
+    Run,
+    /// <summary>Goes down to the crouch for the commands after it; done at once.</summary>
+    Crouch,
+    /// <summary>Plays the body animation the operand names, done when the body stands again.</summary>
+    Animation,
 }
 
 /// <summary>One step of a patrol path as the engine reads it.</summary>
