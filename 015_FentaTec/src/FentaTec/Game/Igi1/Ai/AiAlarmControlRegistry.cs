@@ -122,7 +122,7 @@ public sealed class AiAlarmControlRegistry
             // Script writes to these variables are discarded; they only mirror the typed state.
             variables.BindBool(task, "isTrigger", () => state.IsTriggered, _ => { });
             variables.BindBool(task, "isAlarm", () => state.IsOn, _ => { });
-            variables.BindInt(task, "nTriggerLastTick", () => state.LastTriggeredTick, _ => { }, ScriptVarType.Integer);
+            variables.BindInt(task, "nTriggerLastTick", () => state.LastTriggeredTick, _ => { }, 4);
         }
 
         foreach (var child in task.Children)

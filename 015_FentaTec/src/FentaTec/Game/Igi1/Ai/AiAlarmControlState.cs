@@ -27,7 +27,7 @@ public sealed class AiAlarmControlState : IExchangedState, ISavedState
 
             // A falling edge, on last tick and off now, yields LookFor for one update; otherwise
             // no event.
-            return WasOn ? AiEvent.LookFor : null;
+            return WasOn ? AiEvent.AlarmOff : null;
         }
     }
 

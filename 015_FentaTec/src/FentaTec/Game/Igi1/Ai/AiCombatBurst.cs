@@ -29,7 +29,7 @@ public readonly record struct AiCombatBurst(
         ArgumentNullException.ThrowIfNull(parameters);
 
         float clipFraction = (float)(random * parameters.RandomClipFraction + parameters.MinimumClipFraction);
-        if (category is WeaponCategory.Projectile)
+        if (category is WeaponCategory.Shotgun)
         {
             return new AiCombatBurst(1, 1);
         }
@@ -88,6 +88,6 @@ public readonly record struct AiCombatBurst(
     /// </summary>
     public static bool FiresInBursts(WeaponCategory category)
     {
-        return category is WeaponCategory.Pistol or WeaponCategory.Rifle or WeaponCategory.MachineGun;
+        return category is WeaponCategory.Pistol or WeaponCategory.Gun;
     }
 }

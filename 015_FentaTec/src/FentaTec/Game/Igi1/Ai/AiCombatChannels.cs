@@ -65,6 +65,17 @@ public static class AiCombatChannels
         return target != None && target == locomotionState;
     }
 
+    // The creature input slots the rows below name: the class bodies read 21 and up (the soldier's
+    // kneel 21, lie-down 22, scripted animation 23, use-object 24, tense run 26, fire pose 27,
+    // grenade 29, close combat 30; the female's scripted animation 21, use-object 22, weapon-drawn 23).
+    private const int GunElevationUp = 20, GunElevationDown = 21, StrafeLeft = 22, AimUp = 23, AimDown = 24;
+    private const int WeaponAimUpBurst = 26, BodyTurnLeft = 27, BodyTurnRight = 28, StrafeBackward = 29, StrafeForward = 30;
+
+    // The body-state ids the stance rows name, from the class state tables: stand 0, the rocket
+    // man's aim 7 and scripted animation 14, the female's scripted animation 11, the soldier's
+    // kneeling 19, prone 26, scripted animation 35 and use-object 36.
+    private const int Stand = 0, Kneel = 7, Walk = 11, Crouch = 14, Sprint = 19, Roll = 26, WeaponBurst = 35, Snuggle = 36;
+
     private static int RowOf(FentaTec.Game.Ai.AiType type)
     {
         int index = (int)type;

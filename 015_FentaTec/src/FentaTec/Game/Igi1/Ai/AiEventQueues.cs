@@ -139,7 +139,7 @@ public sealed class AiEventQueues
     public bool Post(
         AiEventRecord record,
         int owner,
-        System.Func<AiEventFilter, bool>? worldTests)
+        System.Func<AiEventFilter, bool>? worldTests = null)
     {
         if (IsDead)
         {

@@ -125,8 +125,8 @@ public sealed class AiScriptHost
             // A return kind outside the two known ones is registered as Integer.
             var returns = native.Return switch
             {
-                AiNativeReturn.Integer => QvmValueKind.Integer,
-                AiNativeReturn.Single => QvmValueKind.Single,
+                AiNativeReturn.Int => QvmValueKind.Integer,
+                AiNativeReturn.Real => QvmValueKind.Float,
                 _ => QvmValueKind.Integer,
             };
 
@@ -369,7 +369,7 @@ public sealed class AiScriptHost
         // Idle values: a Single-returning native gives 0. An integer native whose name ends in
         // "ID" (ordinal, so "Id" does not match) gives -1, matching "no id". Any other integer
         // native gives 0.
-        return native.Return == AiNativeReturn.Single
+        return native.Return == AiNativeReturn.Real
             ? QvmValue.FromSingle(0f)
             : QvmValue.FromInt32(native.Name.EndsWith("ID", StringComparison.Ordinal) ? -1 : 0);
     }

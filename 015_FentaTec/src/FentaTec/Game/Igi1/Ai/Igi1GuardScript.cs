@@ -23,7 +23,7 @@ public static class Igi1GuardScript
         // Order matters when more than one pass sets the same field, because the later pass
         // overwrites it. Patrol paths stay separate, since each is recorded only under its own
         // event.
-        foreach (AiEvent aiEvent in new[] { AiEvent.Alert, AiEvent.NormalPatrol, AiEvent.AlarmPatrol })
+        foreach (AiEvent aiEvent in new[] { AiEvent.Alert, AiEvent.Idle, AiEvent.AlarmOn })
         {
             recorder.Event = (int)aiEvent;
             // Each pass builds a new interpreter from the same natives, so script state is not
@@ -79,7 +79,7 @@ public static class Igi1GuardScript
                     // return is declared as a float.
                     AiNativeReturn returns = AiScriptApi.TryGetNative(name, out AiNative signature) ? signature.Return : AiNativeReturn.Void;
                     natives.RegisterFunction(name, call => Record(name, call),
-                        returns: returns == AiNativeReturn.Integer ? QvmValueKind.Integer : QvmValueKind.Float);
+                        returns: returns == AiNativeReturn.Int ? QvmValueKind.Integer : QvmValueKind.Float);
                 }
                 else
                 {
@@ -98,10 +98,10 @@ public static class Igi1GuardScript
                     return QvmValue.FromInt32(Event);
                 // A patrol call made under the Alert event matches neither guard, so it records
                 // nothing.
-                case "AIAction_Patrol" when Event == (int)AiEvent.AlarmPatrol:
+                case "AIAction_Patrol" when Event == (int)AiEvent.AlarmOn:
                     Orders = Orders with { AlarmPatrolPathId = call.GetInt32(0), AlarmPatrolStart = call.GetInt32(1) };
                     break;
-                case "AIAction_Patrol" when Event == (int)AiEvent.NormalPatrol:
+                case "AIAction_Patrol" when Event == (int)AiEvent.Idle:
                     Orders = Orders with { PatrolPathId = call.GetInt32(0), PatrolStart = call.GetInt32(1) };
                     break;
                 case "AIFunction_SetAlarmControlID":

@@ -138,7 +138,7 @@ public sealed partial class Igi1HumanAi
         // The new batch supersedes whatever the last batch left running.
         _pendingActions.PopToPushable(action => EndAction(action.Name));
         // Every action in the batch shares the run-first flag of the last action in the list.
-        var immediate = (FlagsOf(actions[^1]) & AiActionFlagWord.RunFirst) != 0;
+        var immediate = (FlagsOf(actions[^1]) & AiActionFlagWord.Pushable) != 0;
         // The batch is pushed from last to first, so the first action of the list ends on top of
         // the stack.
         for (int i = actions.Count - 1; i >= 0; i--)
@@ -318,8 +318,8 @@ public sealed partial class Igi1HumanAi
             if (TargetSlot.IsVisible
                 || Events.PendingCount(AiEvent.Combat) > 0
                 || Events.PendingCount(AiEvent.Gunshot) > 0
-                || Events.PendingCount(AiEvent.BulletMiss) > 0
-                || Events.PendingCount(AiEvent.Alerted) > 0)
+                || Events.PendingCount(AiEvent.GunshotMiss) > 0
+                || Events.PendingCount(AiEvent.Alert) > 0)
             {
                 if (!_combatInstalled)
                 {
@@ -430,6 +430,30 @@ public sealed partial class Igi1HumanAi
                 break;
         }
     }
+
+    /// <summary>
+    /// Whether the named action still has the state its start set up, the state its end clears.
+    /// An action that sets nothing up (a sound, a posted event, a death) is never active.
+    /// </summary>
+    internal bool IsActionActive(string name) => name switch
+    {
+        ActionPatrol => Route is not null,
+        ActionCombat => _combatInstalled,
+        ActionActivate => _activate is not null,
+        "AIAction_FallFlat" => _fallFlatDeadline != -1,
+        "AIAction_WalkToNode" or "AIAction_MoveToEvent" or "AIAction_RunToNode" => _goToNode >= 0,
+        "AIAction_FireAtNode" or "AIAction_FireAtTask" => _scriptedFire is not null,
+        "AIAction_PlayAnimation" => _scriptedAnimation,
+        "AIAction_LookAtEvent" => LookingAt is not null,
+        "AIAction_Stunned" => _stunnedDurationTicks >= 0,
+        "AIAction_RunPanicking" => _panicDestination >= 0,
+        "AIAction_KickGrenade" => _hasKickableGrenade,
+        "AIAction_Idle" => true,
+        _ => false,
+    };
+
+    /// <summary>Whether a walk the patrol fight installed (a follow, a reposition, a look) is under way.</summary>
+    internal bool PatrolMoveUnderWay => IsPatrolMovementInstalled;
 
     /// <summary>Drains waiting events whose type nothing consumes, so the queues cannot grow.</summary>
     private void Drain()

@@ -343,7 +343,7 @@ public sealed partial class Igi1HumanAi : IExchangedState
 
         switch (command.Kind)
         {
-            case AiPatrolCommandKind.WaitInSeconds:
+            case AiPatrolCommandKind.Animation:
                 Activity = AiSoldierActivity.Idle;
                 RequestedAnimation = -1;
                 if (route.AnimationRequested)
@@ -360,17 +360,17 @@ public sealed partial class Igi1HumanAi : IExchangedState
                         CombatState);
 
                 break;
-            case AiPatrolCommandKind.WaitForever:
+            case AiPatrolCommandKind.Wait:
                 Activity = AiSoldierActivity.Idle;
                 RequestedAnimation = -1;
                 break;
-            case AiPatrolCommandKind.GoToNode or AiPatrolCommandKind.WalkToNode:
+            case AiPatrolCommandKind.Walk or AiPatrolCommandKind.Run:
                 RequestedAnimation = -1;
                 finished = StepTowardsNode(command.Operand);
                 break;
-            case AiPatrolCommandKind.Posture:
+            case AiPatrolCommandKind.Crouch:
                 break;
-            case AiPatrolCommandKind.FaceNode:
+            case AiPatrolCommandKind.LookAtObject:
                 Activity = AiSoldierActivity.Idle;
                 RequestedAnimation = -1;
                 finished = FaceNode(command.Operand);
@@ -401,7 +401,7 @@ public sealed partial class Igi1HumanAi : IExchangedState
     {
         // A hold-cover node keeps the guard standing.
         if (_graph?.NodeAt(CurrentNode) is { } currentNode &&
-            (currentNode.Criteria & AiNodeCriteria.HoldCover) != 0)
+            (currentNode.Criteria & GraphNodeCriteria.View) != 0)
             return;
         if (_currentEventSubject != 0
             && ResolveCurrentEventSubjectOrigin() is { } subject

@@ -1,4 +1,5 @@
 using FentaTec.Core.Numerics;
+using FentaTec.Formats.Ai;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Player;
 
@@ -364,13 +365,13 @@ public sealed partial class Igi1HumanAi
         // Evasion is only chosen by a standing patrol arm that is not moving.
         if (_patrolProne || Arm != AiCombatArm.Patrol || IsPatrolMovementInstalled)
             return;
-        var underFire = Events.DrainedCount(AiEvent.Damage) > 0
+        var underFire = Events.DrainedCount(AiEvent.TakingDamage) > 0
                         || Events.DrainedCount(AiEvent.Gunshot) > 0
-                        || Events.DrainedCount(AiEvent.BulletMiss) > 0;
+                        || Events.DrainedCount(AiEvent.GunshotMiss) > 0;
         var holdCover = _graph?.NodeAt(CurrentNode) is { } node
-                        && (node.Criteria & AiNodeCriteria.HoldCover) != 0;
+                        && (node.Criteria & GraphNodeCriteria.View) != 0;
         var evasion = _patrol!.ChooseEvasion(tick, CombatDistance(enemy), AvailableRollSpace(), underFire, holdCover);
-        if (evasion == AiEvasiveAction.GoProne)
+        if (evasion == AiEvasiveAction.LieDown)
         {
             _patrolProne = true;
             _patrolRollChild = null;
@@ -428,7 +429,7 @@ public sealed partial class Igi1HumanAi
         }
 
         // A burst in progress runs to its end before anything new is chosen.
-        if (_combat!.Phase != AiCombatPhase.Idle)
+        if (_combat!.Phase != AiCombatPhase.Stand)
         {
             _channelWrites.Clear();
             HoldPosture();

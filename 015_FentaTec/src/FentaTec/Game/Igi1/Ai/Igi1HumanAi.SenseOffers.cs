@@ -201,7 +201,7 @@ public sealed partial class Igi1HumanAi
     internal int NearestNode(Vector3d from)
     {
         if (_graph is not null &&
-            GraphNearestNode.Find(_graph, from, out var node, out _) != GraphNearestNodeResult.NotFound)
+            GraphNearestNode.Find(_graph, from, out var node, out _) != GraphNearestNodeResult.None)
             return node.Id;
         return -1;
     }

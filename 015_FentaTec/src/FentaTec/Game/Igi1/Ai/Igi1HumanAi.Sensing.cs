@@ -23,10 +23,10 @@ public sealed partial class Igi1HumanAi
         crouching ? HumanOriginCrouchedInUnits : HumanOriginStandingInUnits;
 
     /// <summary>The standing detection mark's lift over the standing origin.</summary>
-    public static readonly double DetectionRaiseStandingInUnits = 0.055 * AiEntityConfig.HumanScale;
+    public static readonly double DetectionRaiseStandingInUnits = 0.055 * WorldUnits.MetreSize;
 
     /// <summary>The crouched detection mark's lift over the crouched origin.</summary>
-    public static readonly double DetectionRaiseCrouchedInUnits = 0.1 * AiEntityConfig.HumanScale;
+    public static readonly double DetectionRaiseCrouchedInUnits = 0.1 * WorldUnits.MetreSize;
 
     /// <summary>How far the detection mark sits above the feet.</summary>
     public static double DetectionMarkAboveFeet(bool crouching) =>

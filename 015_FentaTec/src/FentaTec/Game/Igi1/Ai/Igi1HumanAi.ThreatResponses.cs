@@ -107,10 +107,10 @@ public sealed partial class Igi1HumanAi
         if (distance >= GunshotMissRadiusInUnits)
             return false;
         if (Sensed(GuardStimulusKind.RoundMissed, ref closest, source, GunshotMissRadiusInUnits,
-                AiEvent.BulletMiss, false, shooterPosition) is { } handled)
+                AiEvent.GunshotMiss, false, shooterPosition) is { } handled)
             return handled;
         if (!Events.Post(
-                new AiEventRecord(AiEvent.BulletMiss, -1, AiEventFilter.None, 0f, closest, source, source),
+                new AiEventRecord(AiEvent.GunshotMiss, -1, AiEventFilter.None, 0f, closest, source, source),
                 RuntimeId))
             return false;
         LastEventDistance = distance;
@@ -126,10 +126,10 @@ public sealed partial class Igi1HumanAi
         if (distance > GunshotMissRadiusInUnits)
             return false;
         if (Sensed(GuardStimulusKind.RoundPassed, ref point, source, GunshotMissRadiusInUnits,
-                AiEvent.BulletMiss, false, shooterPosition) is { } handled)
+                AiEvent.GunshotMiss, false, shooterPosition) is { } handled)
             return handled;
         if (!Events.Post(
-                new AiEventRecord(AiEvent.BulletMiss, -1, AiEventFilter.None, 0f, point, source, source),
+                new AiEventRecord(AiEvent.GunshotMiss, -1, AiEventFilter.None, 0f, point, source, source),
                 RuntimeId))
             return false;
         LastEventDistance = distance;
@@ -219,7 +219,7 @@ public sealed partial class Igi1HumanAi
         if (Sensed(GuardStimulusKind.Damage, ref attackerPosition, attacker) is { } handled)
             return handled;
         if (!Events.Post(
-                new AiEventRecord(AiEvent.Damage, -1, AiEventFilter.None, 0f, attackerPosition, attacker, attacker),
+                new AiEventRecord(AiEvent.TakingDamage, -1, AiEventFilter.None, 0f, attackerPosition, attacker, attacker),
                 RuntimeId))
             return false;
         LastEventDistance = Vector3d.Distance(Position, attackerPosition);
@@ -238,10 +238,10 @@ public sealed partial class Igi1HumanAi
         var distance = Vector3d.Distance(Position, alerterPosition);
         if (distance > radiusInUnits)
             return false;
-        if (Sensed(GuardStimulusKind.Alert, ref alerterPosition, source, radiusInUnits, AiEvent.Alerted) is { } handled)
+        if (Sensed(GuardStimulusKind.Alert, ref alerterPosition, source, radiusInUnits, AiEvent.Alert) is { } handled)
             return handled;
         if (!Events.Post(
-                new AiEventRecord(AiEvent.Alerted, -1, AiEventFilter.None, (float)radiusInUnits, alerterPosition, source, target),
+                new AiEventRecord(AiEvent.Alert, -1, AiEventFilter.None, (float)radiusInUnits, alerterPosition, source, target),
                 0))
             return false;
         LastEventDistance = distance;

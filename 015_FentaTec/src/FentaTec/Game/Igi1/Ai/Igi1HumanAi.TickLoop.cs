@@ -154,7 +154,7 @@ public sealed partial class Igi1HumanAi
         foreach (var human in _enemies)
         {
             if (human.Slot.IsVisible && human.Candidate.Alive)
-                PostDetection(AiEvent.TargetSightedInCone, human);
+                PostDetection(AiEvent.EnemyDetection, human);
         }
 
         foreach (var friend in _fallenFriends)
@@ -164,12 +164,12 @@ public sealed partial class Igi1HumanAi
             var feet = friend.Candidate.Feet;
             // A fallen friend is posted only when no behaviour senses it.
             if (Sensed(GuardStimulusKind.FriendSighted, ref feet, friend.Candidate.Id) is null)
-                PostDetection(AiEvent.BodySighted, friend);
+                PostDetection(AiEvent.FriendlyDetection, friend);
         }
 
         if (alarmOn)
         {
-            Events.Post(AiEventRecord.Simple(AiEvent.Alarm), 0);
+            Events.Post(AiEventRecord.Simple(AiEvent.AlarmOn), 0);
         }
         else if (alarmWasOn)
         {
@@ -183,7 +183,7 @@ public sealed partial class Igi1HumanAi
         // The restocking event is posted only while no action is pending.
         bool restocked = !_pendingActions.HasPending;
         if (restocked)
-            Events.Post(AiEventRecord.Simple(AiEvent.Unknown), 0);
+            Events.Post(AiEventRecord.Simple(AiEvent.Idle), 0);
         RunScript();
         if (_pendingActions.Tick() is null)
             RunWithoutAction();

@@ -354,7 +354,7 @@ public sealed partial class Igi1HumanAi
         // Counts down to 0, posts the idle event, and redraws the countdown.
         if (_animationCountdown == 0)
         {
-            Events.Post(AiEventRecord.Simple(AiEvent.IdleAnimation), 0);
+            Events.Post(AiEventRecord.Simple(AiEvent.Animation), 0);
             _animationCountdown = NextBounded(_animationRandomTicks) + _animationMinTicks;
             return;
         }

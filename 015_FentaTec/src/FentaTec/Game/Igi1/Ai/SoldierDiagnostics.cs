@@ -192,15 +192,15 @@ internal sealed class SoldierDiagnostics
         }
 
         // Log only when something was actually consumed this tick.
-        int shot = brain.Events.DrainedCount(AiEvent.BulletImpact);
-        int miss = brain.Events.DrainedCount(AiEvent.WeaponMiss);
-        int impact = brain.Events.DrainedCount(AiEvent.TakeDamage);
+        int shot = brain.Events.DrainedCount(AiEvent.Gunshot);
+        int miss = brain.Events.DrainedCount(AiEvent.GunshotMiss);
+        int impact = brain.Events.DrainedCount(AiEvent.GroundImpact);
         int explosion = brain.Events.DrainedCount(AiEvent.Explosion);
         int grenade = brain.Events.DrainedCount(AiEvent.GrenadeThrown);
-        int landing = brain.Events.DrainedCount(AiEvent.GrenadeLanding);
-        int flash = brain.Events.DrainedCount(AiEvent.FlashBang);
-        int walk = brain.Events.DrainedCount(AiEvent.CheckWalking);
-        int health = brain.Events.DrainedCount(AiEvent.ChangeHealth);
+        int landing = brain.Events.DrainedCount(AiEvent.GrenadeLand);
+        int flash = brain.Events.DrainedCount(AiEvent.Flashbang);
+        int walk = brain.Events.DrainedCount(AiEvent.Walk);
+        int health = brain.Events.DrainedCount(AiEvent.TakingDamage);
         if (shot + miss + impact + explosion + grenade + landing + flash + walk + health == 0)
         {
             return;

@@ -85,14 +85,14 @@ internal sealed class SoldierNoiseBroadcaster
     {
         var noise = new Igi1Noise((view, brain) => ConditionalContainerGate.IsTaskActive(view.Soldier)
             && brain.ReceiveGroundImpact(impact, shooterPosition, radiusInUnits));
-        Broadcast(noise, AiEvent.Impact, _context.PlayerTeam,
+        Broadcast(noise, AiEvent.GroundImpact, _context.PlayerTeam,
             AiEventFilter.InRange | AiEventFilter.SubjectIsHuman | AiEventFilter.OtherSide,
             radiusInUnits, impact, _context.PlayerTask, flight);
         ReportNoise("impact", noise.Heard, radiusInUnits);
     }
 
     public void NotifyWalk(Vector3d step, Vector3d walkerPosition, double radiusUnits) =>
-        NotifyHumanNoise(AiEvent.NoiseWalk, step, walkerPosition, radiusUnits);
+        NotifyHumanNoise(AiEvent.Walk, step, walkerPosition, radiusUnits);
 
     // The one broadcast every move noise shares.
     public void NotifyHumanNoise(AiEvent type, Vector3d position, Vector3d source,
@@ -113,7 +113,7 @@ internal sealed class SoldierNoiseBroadcaster
             && brain.ReceiveGrenadeThrown(origin));
         // Radius -1 with InView makes reach depend on sight, not distance; the logged 20480 (5 m)
         // is only a reported figure.
-        Broadcast(noise, AiEvent.GrenadeInFlight, -1,
+        Broadcast(noise, AiEvent.GrenadeThrown, -1,
             AiEventFilter.InView, -1,
             origin, null);
         ReportNoise("grenade-thrown", noise.Heard, 20480d);
@@ -137,7 +137,7 @@ internal sealed class SoldierNoiseBroadcaster
     {
         var noise = new Igi1Noise((view, brain) => ConditionalContainerGate.IsTaskActive(view.Soldier)
             && brain.ReceiveFlashbang(origin, radiusUnits));
-        Broadcast(noise, AiEvent.FlashBang, -1,
+        Broadcast(noise, AiEvent.Flashbang, -1,
             AiEventFilter.InView | AiEventFilter.InRange, radiusUnits,
             origin, null);
         ReportNoise("flashbang", noise.Heard, radiusUnits);
@@ -266,20 +266,20 @@ internal sealed class SoldierNoiseBroadcaster
             case AiEvent.Explosion:
                 brain.ReceiveExplosion(origin, aiEvent.Radius);
                 break;
-            case AiEvent.GrenadeInFlight:
+            case AiEvent.GrenadeThrown:
                 brain.ReceiveGrenadeThrown(origin);
                 break;
             case AiEvent.GrenadeLand:
                 brain.ReceiveGrenadeLand(origin, aiEvent.Radius);
                 break;
-            case AiEvent.FlashBang:
+            case AiEvent.Flashbang:
                 brain.ReceiveFlashbang(origin, aiEvent.Radius);
                 break;
-            case AiEvent.NoiseWalk:
-            case AiEvent.Impact:
-            case AiEvent.NoiseJump:
-            case AiEvent.NoiseCrouchWalk:
-            case AiEvent.NoiseCrouch:
+            case AiEvent.Walk:
+            case AiEvent.GroundImpact:
+            case AiEvent.Door:
+            case AiEvent.Fence:
+            case AiEvent.Ladder:
                 brain.ReceiveHumanNoise((AiEvent)aiEvent.Type, origin, source, aiEvent.Radius);
                 break;
         }

@@ -47,7 +47,7 @@ internal sealed class SoldierWeaponFire(SoldierContext context, SoldierGunShotRo
         // With no held weapon, clip size and burst report zero and the category falls back to
         // rifle.
         return new AiCombatWeaponState(held.AmmoInClip, held.WeaponType?.RoundsPerClip ?? 0,
-            held.WeaponType?.MaximumRoundsPerBurst ?? 0, held.WeaponType?.Category ?? WeaponCategory.Rifle);
+            held.WeaponType?.MaximumRoundsPerBurst ?? 0, held.WeaponType?.Category ?? WeaponCategory.Gun);
     }
 
     /// <summary>Advances the held gun, casts the shot and sparks noise on firing.</summary>
@@ -284,7 +284,7 @@ internal sealed class SoldierWeaponFire(SoldierContext context, SoldierGunShotRo
         // The grenade starts part-way through a 120-tick clock, so a fuse of 90 gives 30 ticks
         // already elapsed; fuses past 120 start at zero.
         int requestedElapsed = Math.Max(0, 120 - fuse);
-        grenades.SpawnWithVelocity(hand, velocity, GrenadeExplosionType.Frag, requestedElapsed, null,
+        grenades.SpawnWithVelocity(hand, velocity, GrenadeExplosionType.Normal, requestedElapsed, null,
             null, null, AimThrowFrame(orientation, target - hand));
     }
 

@@ -53,10 +53,10 @@ public sealed class HumanPlayerConfig
     public void Register(NativeRegistry natives)
     {
         ArgumentNullException.ThrowIfNull(natives);
-        natives.RegisterFunction(DefineGeneralNative, DefineGeneral, 0, QvmValueKind.Int32);
-        natives.RegisterFunction(DefineWeaponCycleNative, DefineWeaponCycle, 0, QvmValueKind.Int32);
-        natives.RegisterFunction(DefineWeaponCategoryNative, DefineWeaponCategory, 0, QvmValueKind.Int32);
-        natives.RegisterFunction(DefineAmmoLimitNative, DefineAmmoLimit, 0, QvmValueKind.Int32);
+        natives.RegisterFunction(DefineGeneralNative, DefineGeneral, 0, QvmValueKind.Integer);
+        natives.RegisterFunction(DefineWeaponCycleNative, DefineWeaponCycle, 0, QvmValueKind.Integer);
+        natives.RegisterFunction(DefineWeaponCategoryNative, DefineWeaponCategory, 0, QvmValueKind.Integer);
+        natives.RegisterFunction(DefineAmmoLimitNative, DefineAmmoLimit, 0, QvmValueKind.Integer);
     }
 
     /// <summary>

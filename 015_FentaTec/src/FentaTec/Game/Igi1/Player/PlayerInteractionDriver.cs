@@ -397,7 +397,7 @@ internal sealed class PlayerInteractionDriver
                 break;
             case InteractionAction.OpenDoor:
                 interaction.Door?.Toggle();
-                _host.OnAiNoise(AiEvent.DoorSlammed);
+                _host.OnAiNoise(AiEvent.Door);
                 _host.OnTaskActivated(interaction.Task.Id);
                 break;
             case InteractionAction.MountWire:
@@ -578,7 +578,7 @@ internal sealed class PlayerInteractionDriver
         // first.
         if (!_fenceClipEnded && _interactionTick < fence.DurationTicks)
         {
-            _host.OnAiNoise(AiEvent.FenceClimb);
+            _host.OnAiNoise(AiEvent.Fence);
             return;
         }
         // The fall starts with the last applied fence delta as its carried motion.
@@ -648,7 +648,7 @@ internal sealed class PlayerInteractionDriver
             interaction.CompleteUse();
             if (interaction.Door is not null)
             {
-                _host.OnAiNoise(AiEvent.DoorSlammed);
+                _host.OnAiNoise(AiEvent.Door);
             }
             _host.OnTaskActivated(interaction.Task.Id);
         }

@@ -147,7 +147,7 @@ internal sealed class PlayerLadderController
     /// <summary>Reports a ladder-step noise and takes the climb's next step sound.</summary>
     internal string? TakeStep(System.Action<AiEvent>? noise)
     {
-        noise?.Invoke(AiEvent.LadderStep);
+        noise?.Invoke(AiEvent.Ladder);
         return _climb.NextStepSound();
     }
 
