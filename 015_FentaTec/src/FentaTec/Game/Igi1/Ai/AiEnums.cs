@@ -112,6 +112,10 @@ public enum AiSoldierActivity
     FallenFlat = 5,
     Stunned = 6,
     Dead = 7,
+    /// <summary>Climbing a ladder: the body owns its state for the climb.</summary>
+    Ascending = 8,
+    /// <summary>Getting off a ladder or a mount: the body owns its state until it stands.</summary>
+    Dismounting = 9,
 }
 
 public enum AiStanceChannel

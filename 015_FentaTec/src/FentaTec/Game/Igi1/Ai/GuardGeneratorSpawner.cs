@@ -86,7 +86,7 @@ internal sealed class GuardGeneratorSpawner
             if (template is null)
             {
                 _context.Logger.Warning(
-                  LogEvents.Soldier,
+                  "Soldier",
                   $"{generator.Name} has no resolved HumanSoldier child; its authored spawn cannot run.");
                 continue;
             }
@@ -99,7 +99,7 @@ internal sealed class GuardGeneratorSpawner
         if (GuardGenerators.Count > 0)
         {
             _context.Logger.Information(
-              LogEvents.Soldier,
+              "Soldier",
               $"{GuardGenerators.Count} GuardGenerator(s) own bounded authored soldier templates.");
         }
     }
@@ -120,7 +120,7 @@ internal sealed class GuardGeneratorSpawner
         if (generator.DrivenLives is { } driven)
         {
             GuardSpawnDecision drivenDecision = generator.Advance(active, driven.IsDead);
-            if (drivenDecision is GuardSpawnDecision.FirstLife or GuardSpawnDecision.Respawn)
+            if (drivenDecision is GuardSpawnDecision.FirstSpawn or GuardSpawnDecision.Respawn)
             {
                 driven.Spawn();
             }
@@ -135,12 +135,12 @@ internal sealed class GuardGeneratorSpawner
         // Passing false for death here means this call only reports first life; a respawn is
         // recorded by the second Advance once a clone has actually been made.
         GuardSpawnDecision decision = generator.Advance(active, false);
-        if (decision == GuardSpawnDecision.FirstLife)
+        if (decision == GuardSpawnDecision.FirstSpawn)
             _firstLife?.Invoke(view);
 
         // Cloning waits for a dead view whose body has been recorded as gone, and never runs on
         // the tick that reports first life.
-        if (decision is not GuardSpawnDecision.FirstLife && view.IsDead && view.GoneBody is { } deadBody)
+        if (decision is not GuardSpawnDecision.FirstSpawn && view.IsDead && view.GoneBody is { } deadBody)
         {
             SoldierAgent deadAgent = deadBody.Agent;
             SoldierModelGroup group = deadBody.Group;
@@ -221,7 +221,7 @@ internal sealed class GuardGeneratorSpawner
     {
         if (!_context.Brains.TryGetValue(deadView, out Igi1HumanAi? deadBrain))
         {
-            _context.Logger.Warning(LogEvents.Soldier, $"{generator.Name} could not clone its missing rendered Human subtree.");
+            _context.Logger.Warning("Soldier", $"{generator.Name} could not clone its missing rendered Human subtree.");
             return null;
         }
 
@@ -250,7 +250,7 @@ internal sealed class GuardGeneratorSpawner
         deadView.Combat = null;
         deadView.DetectorMarkerScaleMetres = 0f;
         _context.Logger.Information(
-          LogEvents.Soldier,
+          "Soldier",
           $"{generator.Name} spawned {generator.SpawnCount}/{generator.MaxSpawns}: {spawned.Soldier.Name} cloned at its authored position.");
         return spawned;
     }
@@ -278,7 +278,7 @@ internal sealed class GuardGeneratorSpawner
             if (view.GoneBody is not { } carriedBody)
             {
                 _context.Logger.Warning(
-                  LogEvents.Soldier,
+                  "Soldier",
                   $"{view.Soldier.Name} has no body to be made afresh from.");
                 continue;
             }
@@ -302,7 +302,7 @@ internal sealed class GuardGeneratorSpawner
             if (made is null)
             {
                 _context.Logger.Warning(
-                  LogEvents.Soldier,
+                  "Soldier",
                   $"{view.Soldier.Name} could not be made afresh, and is gone from the level.");
             }
 

@@ -153,7 +153,7 @@ public sealed class GuardRounds
                                             from.Z + ( at.Z - from.Z ) *ShotRange);
 
                 _mission.Bodies.Shoot(
-                                      from, end, shooter?.Soldier, met => new Igi1WeaponHit(met, from, end, weapon.DamageFactor, weapon.Category, shooter)
+                                      from, end, shooter?.Soldier, met => new Igi1WeaponHit(met, from, end, weapon.DamageFactor, weapon.Category, shooter, false)
                                        .ToShared(), out _);
             }
 
@@ -235,7 +235,7 @@ public sealed class GuardRounds
             // The trace reports distance from `travelled`, so the cast already covered is added to
             // make it a distance from `from`. With 30 covered and a hit at 12, the stored distance
             // is 42. `CrackPassed` and the blocker comparisons rely on this common origin.
-            surface.Distance = cast + surface.Distance;
+            surface = surface with { Distance = cast + surface.Distance };
 
             GameMaterialRegistry? materials = _mission.Materials;
             // With no registry, or a material the registry lacks, the surface is treated as
@@ -244,7 +244,7 @@ public sealed class GuardRounds
                                         ? GunShotBallistics.ResolveEntry(
                                                                          weapon.PenetrationPower, material, surface.Owner is not null, GunShotBallistics.IncidenceRadians(unit, surface.Normal),
                                                                          false, () => (float)random.NextDouble())
-                                        : GunShotImpact.Blocked;
+                                        : GunShotImpact.Stopped;
 
             if ( outcome != GunShotImpact.Penetrated )
             {
@@ -491,7 +491,7 @@ public sealed class GuardRounds
         // player has no task, so the round reaches his events.
         Igi1WeaponHit wound =
             new Igi1WeaponHit(
-                              struck, from, to, damageFactor, weapon.Category, shooter);
+                              struck, from, to, damageFactor, weapon.Category, shooter, false);
 
         // The player's task takes priority. The events receive the round only when there is no
         // task, and nothing is done when both are absent.
@@ -642,10 +642,9 @@ public sealed class GuardRounds
                      mission.SoundRandom.NextDouble() <= round.Probability &&
                      mission.SoundRandom.NextDouble() <= round.Probability )
                 {
-                    playerHit.Material = crossings[0].Material;
                     // The crossing's material and side are copied into the hit so `BodyContact`
                     // can choose entry or exit material.
-                    playerHit.IsExit = !crossings[0].Entering;
+                    playerHit = playerHit with { Material = crossings[0].Material, IsExit = !crossings[0].Entering };
 
                     contact = BodyContact(in playerHit, new PlayerContact(playerHit));
 
@@ -681,8 +680,7 @@ public sealed class GuardRounds
                     continue;
                 }
 
-                partnerHit.Material = partnerBodies[0].Material;
-                partnerHit.IsExit = !partnerBodies[0].Entering;
+                partnerHit = partnerHit with { Material = partnerBodies[0].Material, IsExit = !partnerBodies[0].Entering };
 
                 contact = BodyContact(in partnerHit, new PartnerContact(partner, partnerHit));
 
@@ -800,7 +798,7 @@ public sealed class GuardRounds
                     }
 
                     events.TakeRound(
-                                     partner, new Igi1WeaponHit(hit, round.Origin, world, round.DamageFactor, round.Weapon.Category, round.Shooter as SoldierView));
+                                     partner, new Igi1WeaponHit(hit, round.Origin, world, round.DamageFactor, round.Weapon.Category, round.Shooter as SoldierView, false));
 
                     break;
                 }

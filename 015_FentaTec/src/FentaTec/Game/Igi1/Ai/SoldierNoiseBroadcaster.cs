@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using FentaTec.Core.Diagnostics;
 using FentaTec.Game.Ai;
 using FentaTec.Game.World;
 using FentaTec.Game.Igi1.Player;
@@ -61,7 +62,7 @@ internal sealed class SoldierNoiseBroadcaster
         // The team passed is the shooter's, so OtherSide keeps the event to the opposing side.
         Broadcast(noise, AiEvent.Gunshot, except?.Soldier.Team ?? _context.PlayerTeam,
             AiEventFilter.InRange | AiEventFilter.SubjectIsHuman | AiEventFilter.OtherSide, range,
-            origin, except?.Soldier ?? _context.PlayerTask, line);
+            origin, except?.Soldier ?? (HumanTask)_context.PlayerTask, line);
         ReportNoise("gunshot", noise.Heard, range);
     }
 

@@ -71,7 +71,7 @@ internal sealed class SoldierSightQueries
                     hit = default;
                     return false;
                 }
-                hit = WorldTraceHit.FromRayHit(request, ray, WorldTraceHitKind.Static);
+                hit = WorldTraceHit.FromRayHit(request, ray, WorldTraceHitKind.StaticObject);
                 return true;
             },
             from, to, double.Epsilon);
@@ -93,7 +93,7 @@ internal sealed class SoldierSightQueries
         // skipped, so there are at most SightSkipLimit + 1 traces before the last verdict.
         for (int skipped = 0; skipped <= SightSkipLimit; skipped++)
         {
-            var request = new WorldTraceRequest(start, to, WorldTraceMask.Line, ignoredOwner, null);
+            var request = new WorldTraceRequest(start, to, WorldTraceMask.World, ignoredOwner, null);
             if (!trace(request, out WorldTraceHit hit))
             {
                 return Seen(visibility, minimumVisibility);
@@ -102,7 +102,7 @@ internal sealed class SoldierSightQueries
             {
                 // An entity always blocks, and so does the surface met on the final allowed pass,
                 // so a line crossing more than SightSkipLimit thin surfaces never counts as seen.
-                double resistance = hit.Kind == WorldTraceHitKind.Entity || skipped == SightSkipLimit
+                double resistance = hit.Kind == WorldTraceHitKind.DynamicObject || skipped == SightSkipLimit
                     ? 0 : GameMaterial.SightVisibility(hit.Material);
                 // A zero-length line with any counted hit is blocked, which also keeps the later
                 // division by length from dividing by zero.
@@ -448,7 +448,7 @@ internal sealed class SoldierSightQueries
         bool clear = HasLineOfSight(trace, from, to, 0.79f);
         // This diagnostic trace turns off portal tracing and reports only the first contact, so it
         // can differ from the skipping test above.
-        var request = new WorldTraceRequest(from, to, WorldTraceMask.Line, null, null)
+        var request = new WorldTraceRequest(from, to, WorldTraceMask.World, null, null)
         {
             TracePortals = false,
         };

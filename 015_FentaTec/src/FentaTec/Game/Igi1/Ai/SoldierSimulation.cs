@@ -334,9 +334,7 @@ namespace FentaTec.Game.Igi1.Ai
                 ? null
                 : WorldTrace.AsRayCast(
                     sight,
-                    WorldTraceMask.Solids |
-                    WorldTraceMask.RawTerrain |
-                    WorldTraceMask.TerrainObjects,
+                    WorldTraceMask.World,
                     includeTriggers: false);
             _context.SightTrace = sight;
             _sight.SightTraceForTesting = sight;
@@ -345,7 +343,7 @@ namespace FentaTec.Game.Igi1.Ai
             // below.
             Brains.Clear();
             _rounds.Clear();
-            _damage.ClearPendingDeaths();
+            _damage.ClearForLevel();
             BrainsByRuntimeId.Clear();
             _generators.GuardGenerators.Clear();
             _generators.GuardExpressions = variables == null
@@ -354,8 +352,8 @@ namespace FentaTec.Game.Igi1.Ai
             ScriptVariables = variables;
             // -1 means no shout yet, so the first detection of the level can shout at once.
             LastDetectionShoutTick = -1;
-            _context.Combat.Clear();
-            Health.Clear();
+            _context.ForgetCombat();
+            _context.ForgetHealth();
             _brains.ClearActivations();
             _context.PlayerTarget =
                 new AiCombatTarget("HumanPlayer");
@@ -364,7 +362,7 @@ namespace FentaTec.Game.Igi1.Ai
             // With no level root, the phase map is empty and nothing gets a vision phase.
             IReadOnlyDictionary<GameTask, int> phases = levelRoot == null
                 ? new Dictionary<GameTask, int>()
-                : AiVisionPhases.Assign(levelRoot).Assignments;
+                : AiVisionPhases.Assign(levelRoot).Phases;
             _context.PlayerTeam = levelRoot != null &&
                 PlayerSpawn.TryFindGameplay(levelRoot, out PlayerSpawnPoint playerSpawn)
                 ? playerSpawn.Team : 0;
@@ -434,25 +432,25 @@ namespace FentaTec.Game.Igi1.Ai
             _walker = walker;
             // Several brains can share one soldier task. Distinct binds each task once, and
             // TickSoldierTask then runs every brain on it.
-            foreach (GameTask task in Brains.Keys
+            foreach (HumanTask task in Brains.Keys
                 .Select(view => view.Soldier)
                 .Distinct(ReferenceEqualityComparer.Instance)
-                .Cast<GameTask>())
+                .Cast<HumanTask>())
             {
-                walker.Bind(task, soldierTask =>
+                task.Runner = new WalkedTask<HumanTask>((soldierTask, level) =>
                 {
                     // The soldier ticks before its children, so a task nested under a soldier sees
                     // him already moved for this frame.
                     TickSoldierTask(soldierTask);
-                    walker.RunChildren(soldierTask);
+                    level.RunChildren(soldierTask);
                 });
             }
             /*  A placed generator ticks where the walk reaches it.  */
             foreach (GuardGeneratorTask generator in _generators.AllGenerators)
-                walker.Bind(generator, task =>
+                generator.Runner = new WalkedTask<GuardGeneratorTask>((task, level) =>
                 {
-                    _generators.TickGuardGenerator((GuardGeneratorTask)task);
-                    walker.RunChildren(task);
+                    _generators.TickGuardGenerator(task);
+                    level.RunChildren(task);
                 });
             Doors?.AttachTo(walker, DoorTicked);
             AlarmControls?.AttachTo(walker, () => TickCount,
@@ -748,7 +746,8 @@ namespace FentaTec.Game.Igi1.Ai
                 _fire.ThrowAiGrenade(
                     brain,
                     origin + offset,
-                    grenades);
+                    grenades,
+                    view.Orientation);
             }
             else if (key == 9 &&
                 clip.CrossedEvent(CloseCombatHitEvent))
@@ -840,7 +839,7 @@ namespace FentaTec.Game.Igi1.Ai
                     view,
                     brain.Position,
                     member.Position * WorldUnits.MetreSize,
-                    WorldTraceMask.TerrainObjects,
+                    WorldTraceMask.World,
                     false);
                 Vector3f carried = view.RootMotion();
                 // When the cutscene drives the attached actor, its pivot (in metres, scaled to
@@ -1100,11 +1099,11 @@ namespace FentaTec.Game.Igi1.Ai
                 // The first hostile that sees the player returns Seen at once. Otherwise the alarm
                 // comes before a merely alerted hostile.
                 if (view.IsDead || !brain.PlayerIsEnemy) continue;
-                if (brain.SeesPlayer) return PlayerAlertStatus.Seen;
+                if (brain.SeesPlayer) return PlayerAlertStatus.Detected;
                 alerted |= brain.Alerted;
             }
             if (AnyAlarmOn) return PlayerAlertStatus.Alarm;
-            return alerted ? PlayerAlertStatus.Alerted : PlayerAlertStatus.Quiet;
+            return alerted ? PlayerAlertStatus.Suspicious : PlayerAlertStatus.None;
         }
 
         /// <summary>
@@ -1208,11 +1207,6 @@ namespace FentaTec.Game.Igi1.Ai
         public bool IsPlayerBodyFollowing => _playerBody.Following;
         internal List<SoldierModelGroup> Roster => _context.Roster;
 
-        internal Dictionary<SoldierView, HumanHealth> Health => _context.Health;
-
-        internal Dictionary<SoldierView, float> DetectorMarkerScaleMetres =>
-            _context.DetectorMarkerScaleMetres;
-
         internal Dictionary<SoldierView, Igi1HumanAi> Brains => _context.Brains;
 
         internal Dictionary<int, Igi1HumanAi> BrainsByRuntimeId =>
@@ -1256,11 +1250,11 @@ namespace FentaTec.Game.Igi1.Ai
         }
 
         internal Func<
-            GuardGeneratorTask,
+            string,
             SoldierModelGroup,
             SoldierAgent,
             SoldierAgent,
-            bool> SpawnedBody
+            bool>? SpawnedBody
         {
             get => _generators.SpawnedBody;
             set => _generators.SpawnedBody = value;
@@ -1292,7 +1286,7 @@ namespace FentaTec.Game.Igi1.Ai
             set => _binoculars.VisibilityTick = value;
         }
 
-        internal Dictionary<BoneAnimationSet, RagdollSkeleton> RagdollRigs =>
+        internal Dictionary<(BoneAnimationSet Set, MefModel Model), RagdollSkeleton?> RagdollRigs =>
             _ragdolls.RagdollRigs;
 
         internal RagdollWorld RagdollWorld
@@ -1334,11 +1328,6 @@ namespace FentaTec.Game.Igi1.Ai
         {
             get => _playerBody.SuppressRootHeight;
             set => _playerBody.SuppressRootHeight = value;
-        }
-        internal double PlayerBodyVisualLift
-        {
-            get => _playerBody.VisualLift;
-            set => _playerBody.VisualLift = value;
         }
         internal double PlayerBodyRootHeightAtStart
         {
@@ -1863,16 +1852,14 @@ namespace FentaTec.Game.Igi1.Ai
             bool loops,
             bool backwards,
             bool paused,
-            bool suppressRootHeight,
-            double visualLift) =>
+            bool suppressRootHeight) =>
             _playerBody.StartTraversalAnimation(
                 view,
                 animation,
                 loops,
                 backwards,
                 paused,
-                suppressRootHeight,
-                visualLift);
+                suppressRootHeight);
 
         /// <summary>Marks every soldier of the roster as in view.</summary>
         internal void ObserveAllForTesting()
@@ -1888,7 +1875,7 @@ namespace FentaTec.Game.Igi1.Ai
 
         /// <summary>The damage the soldier has taken.</summary>
         internal float DamageForTesting(SoldierView soldier) =>
-            Health.TryGetValue(soldier, out HumanHealth health) ? health.Damage : 0f;
+            soldier.Health?.Damage ?? 0f;
 
         /// <summary>Describes the sight line between two points.</summary>
         internal string DescribeSightForTesting(Vector3d from, Vector3d to) =>
@@ -1903,5 +1890,12 @@ namespace FentaTec.Game.Igi1.Ai
             float hitProbability,
             WeaponType weapon,
             SoldierView shooter);
+
+        /// <summary>Runs a task the level walk reaches through the soldiers' own step for it.</summary>
+        private sealed class WalkedTask<T>(Action<T, LevelRun> run) : ITaskRun<T>
+            where T : GameTask
+        {
+            public void Run(T task, LevelRun level) => run(task, level);
+        }
     }
 }

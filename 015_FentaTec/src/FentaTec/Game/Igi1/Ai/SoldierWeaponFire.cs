@@ -21,7 +21,7 @@ internal sealed class SoldierWeaponFire(SoldierContext context, SoldierGunShotRo
     /// <summary>
     /// Recoil sampled on the last round fired from a held gun; mounted fires leave it as it was.
     /// </summary>
-    public (float, float) KickThisTick { get; set; }
+    public (float Pitch, float Yaw) KickThisTick { get; set; }
 
     /// <summary>
     /// Counts every round fired through this instance, mounted or held.

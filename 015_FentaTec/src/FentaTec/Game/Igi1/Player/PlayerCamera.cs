@@ -277,7 +277,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
         get => _shots.TerrainTrace;
         // The body gets the same trace, narrowed to the line-of-sight mask, as its terrain wall
         // query. Clearing the trace clears that query too.
-        set { _shots.TerrainTrace = value; _body.TerrainWalls = value is null ? null : WorldTrace.AsRayCast(value, WorldTraceMask.Los); }
+        set { _shots.TerrainTrace = value; _body.TerrainWalls = value is null ? null : WorldTrace.AsRayCast(value, WorldTraceMask.World); }
     }
 
     public HumanShot? Humans

@@ -107,7 +107,7 @@ internal sealed class PlayerShotResolver
     // The grenade trace is preferred; without it the grenade ray cast is wrapped as a trace whose
     // hits count as ground impacts.
     WorldTraceCast? cast = GrenadeTrace ?? (GrenadeWalls is { } ahead
-      ? WorldTrace.FromRayCast(ahead, WorldTraceHitKind.GroundImpact)
+      ? WorldTrace.FromRayCast(ahead, WorldTraceHitKind.Terrain)
       : null);
     if (cast is null) return false;
     // EffectiveRange is scaled by 4096 to give units, the same factor the turbo missile aim uses.

@@ -39,7 +39,7 @@ public static class AimConvergence
 
         // The world trace uses the broad mask and the terrain trace the world mask; either may be
         // absent.
-        Consider(world, WorldTraceMask.WorldAndTerrainAndCollision, originUnits, end, ref point, ref nearest);
+        Consider(world, WorldTraceMask.All, originUnits, end, ref point, ref nearest);
         Consider(terrain, WorldTraceMask.World, originUnits, end, ref point, ref nearest);
 
         // A human only wins when strictly nearer than any surface hit; non-finite or negative
