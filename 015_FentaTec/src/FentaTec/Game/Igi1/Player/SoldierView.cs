@@ -54,7 +54,7 @@ public sealed class SoldierView : IExchangedState, ISavedState
     /// <summary>
     /// The body a gone soldier left behind, recorded at removal.
     /// </summary>
-    internal (SoldierAgent, SoldierModelGroup)? GoneBody { get; set; }
+    internal (SoldierAgent Agent, SoldierModelGroup Group)? GoneBody { get; set; }
     public BoneObject Bones => _bones;
     /// <summary>The declared or fallback standing animation.</summary>
     public int StandAnimation { get; }
