@@ -21,6 +21,8 @@ public enum AiPatrolCommandKind
     Crouch,
     /// <summary>Plays the body animation the operand names, done when the body stands again.</summary>
     Animation,
+    /// <summary>Sets the speed, in km/h, a car driving the path keeps; done at once.</summary>
+    SetSpeed,
 }
 
 /// <summary>One step of a patrol path as the engine reads it.</summary>
