@@ -24,7 +24,7 @@ public static class DeclaredTaskValues
         => task.TryGetValue(name, out object? v) && v is string t ? t.TrimEnd('\r', '\n') : string.Empty;
 
     /// <summary>A task's text, or <paramref name="fallback"/> when it is missing or empty.</summary>
-    public static string TextOrFallback(DeclaredTask task, string name, string fallback)
+    public static string TextOrFallback(this DeclaredTask task, string name, string fallback = "")
         => task.TryGetValue(name, out object? v) && v is string t && t.Length > 0 ? t : fallback;
 
     /// <summary>
@@ -79,7 +79,7 @@ public static class DeclaredTaskValues
 
 
     /// <summary>The task's <see cref="bool"/> for <paramref name="name"/>, or <see langword="false"/> when it is missing or not a <see cref="bool"/>.</summary>
-    public static bool BoolStrict(DeclaredTask task, string name)
+    public static bool BoolStrict(this DeclaredTask task, string name)
         => task.TryGetValue(name, out object? v) && v is true;
 
     /// <summary>
@@ -122,7 +122,7 @@ public static class DeclaredTaskValues
     /// or <see cref="double"/> truncated to <see cref="int"/> — the truncating reads,
     /// which take the integer part of a real payload as well as an integer one.
     /// </summary>
-    public static int IntTruncating(DeclaredTask task, string name, int fallback)
+    public static int IntTruncating(this DeclaredTask task, string name, int fallback)
         => task.TryGetValue(name, out object? v) ? v switch
         {
             int i => i,
@@ -182,7 +182,7 @@ public static class DeclaredTaskValues
     /// where <see langword="double"/> and any <see cref="int"/> count too — the approximating
     /// reads, which take whatever number the task stored.
     /// </summary>
-    public static float RealFromNumber(DeclaredTask task, string name, float fallback)
+    public static float RealFromNumber(this DeclaredTask task, string name, float fallback)
         => task.TryGetValue(name, out object? v) ? v switch
         {
             float f => f,
