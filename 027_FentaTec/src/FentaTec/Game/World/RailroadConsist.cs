@@ -34,5 +34,39 @@ public sealed class RailroadConsist
         return _cars.Count - 1;
     }
 
+    /// <summary>
+    /// Places car <paramref name="index"/> with the consist's front at <paramref name="trackPosition"/>:
+    /// the rail is walked from there one coupling step per car, so each car spans the two rail points
+    /// its own step joins, and is set between them at its pivot and displacements. False when the
+    /// index names no car or the position cannot be placed on the rail.
+    /// </summary>
+    public bool TryPlace(float trackPosition, int index, out Vector3d position, out Matrix3f orientation)
+    {
+        position = default;
+        orientation = Matrix3f.Identity;
+        if ((uint)index >= (uint)_cars.Count)
+        {
+            return false;
+        }
+
+        // Every car ahead of this one steps the walk on, so car i lies between points i and i + 1.
+        Span<float> steps = index < 64 ? stackalloc float[index + 1] : new float[index + 1];
+        for (int car = 0; car <= index; car++)
+        {
+            steps[car] = _cars[car].Step;
+        }
+
+        Span<Vector3d> points = index < 64 ? stackalloc Vector3d[index + 2] : new Vector3d[index + 2];
+        if (!Railroad.TryWalk(trackPosition, steps, points))
+        {
+            return false;
+        }
+
+        Car placed = _cars[index];
+        RailroadPath.PlaceCar(points[index], points[index + 1], placed.Pivot, placed.DisplacementX,
+            placed.DisplacementY, out position, out orientation);
+        return true;
+    }
+
     readonly record struct Car(float Step, float Pivot, float DisplacementX, float DisplacementY);
 }
