@@ -160,6 +160,16 @@ public sealed partial class GunPickup {
         }
     }
 
+    /// <summary>Hands over the landing the last tick recorded, once: true with where and how fast the drop struck,
+    /// after which the impact is cleared; false, leaving both untouched, when none is waiting.</summary>
+    public bool TryTakeImpact(ref Vector3d position, ref double speed) {
+        if (_impact is not { } impact) return false;
+        _impact = null;
+        position = impact.Position;
+        speed = impact.Speed;
+        return true;
+    }
+
     /// <summary>Sets the drawn pose between the previous and the current physics state; call once per render frame
     /// after every tick for this frame has run.</summary>
     public void Present(float tickFraction, bool smooth) {
