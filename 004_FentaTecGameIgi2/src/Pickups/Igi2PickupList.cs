@@ -10,6 +10,8 @@ namespace FentaTec.Game.Igi2.Pickups;
 
 public sealed partial class Igi2PickupList
 {
+    private readonly List<Igi2GunPickup> _items;
+
     public Igi2PickupList(IEnumerable<Igi2GunPickup> items, IIgi2SightQuery sight, Igi2GameMaterials materials)
     {
         ArgumentNullException.ThrowIfNull(items);

@@ -147,7 +147,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
     }
 
     /// <summary>
-    /// Counterpart and KeepPhaseFrom are indices into Gaits. Direction picks the animation state
+    /// Counterpart and KeepPhaseFrom are state numbers. Direction picks the animation state
     /// from the current input.
     /// </summary>
     private sealed record Gait(
@@ -163,16 +163,37 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         bool CutAfterJump,
         Func<Igi2HumanPlayer, int> Direction);
 
+    /// <summary>
+    /// The run, walk and crouched-walk gaits by their state numbers (<see cref="Igi2PlayerState"/>): forward,
+    /// forward-right, forward-left, backward, backward-right, backward-left, right and left. A side
+    /// speed is positive to the right.
+    /// </summary>
     private static readonly Gait[] Gaits =
     [
-        new(GaitFamily.Run, 64, 80, 0, 40.8f, 0, null, 4, [1], false, p => p.RunBackward ? 78 + (p.TurnAgainstStrafe ? 2 : 1) : 64),
-        new(GaitFamily.Walk, 66, 28.625f, 0.12680323f, 28.625f, 0.02496758f, null, 13, [3], false, p => p.RunBackward ? 74 + (p.TurnAgainstStrafe ? 2 : 1) : 66),
-        new(GaitFamily.Run, 65, 71.4f, 0, 27.2f, 0, null, 1, [], false, p => p.RunBackward ? 77 + (p.TurnAgainstStrafe ? 2 : 1) : 65),
-        new(GaitFamily.Walk, 67, 23.8f, 0.15317483f, 23.8f, 0.04661357f, null, 2, [3], false, p => p.RunBackward ? 75 + (p.TurnAgainstStrafe ? 2 : 1) : 67),
-        new(GaitFamily.CrouchWalk, 124, 20.4f, 0.08296403f, 0, 0, 0.8f, 16, [], true, p => p.RunBackward ? 78 + (p.TurnAgainstStrafe ? 2 : 1) : 64),
-        new(GaitFamily.CrouchWalk, 125, 17, 0.10658909f, 0, 0, 0.8f, 17, [], true, p => p.RunBackward ? 77 + (p.TurnAgainstStrafe ? 2 : 1) : 65),
-        new(GaitFamily.Run, 135, 0, 0, 40.8f, 0, null, 7, [], false, p => p.Side > 0.0 ? 79 : 80),
-        new(GaitFamily.Run, 132, 0, 0, 27.2f, 0, null, 6, [], false, p => p.Side > 0.0 ? 80 : 79),
+        new(GaitFamily.Run, 3, RunForwardSpeed, GroundAcceleration, 0, SideStep, null, 11, [4, 5, 11, 12, 13], false, Straight(Igi2PlayerSignal.Forward, 4, 5, 0)),
+        new(GaitFamily.Run, 4, RunForwardSpeed, GroundAcceleration, SideSpeed, SideStep, null, 12, [3, 5, 11, 12, 13], false, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Right, 3, 9)),
+        new(GaitFamily.Run, 5, RunForwardSpeed, GroundAcceleration, -SideSpeed, SideStep, null, 13, [3, 4, 11, 12, 13], false, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Left, 3, 10)),
+        new(GaitFamily.Run, 6, RunBackwardSpeed, RunBackwardStep, 0, SideStep, null, 14, [7, 8, 14, 15, 16], false, Straight(Igi2PlayerSignal.Backward, 7, 8, 0)),
+        new(GaitFamily.Run, 7, RunBackwardSpeed, RunBackwardStep, SideSpeed, SideStep, null, 15, [6, 8, 14, 15, 16], false, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Right, 6, 9)),
+        new(GaitFamily.Run, 8, RunBackwardSpeed, RunBackwardStep, -SideSpeed, SideStep, null, 16, [6, 7, 14, 15, 16], false, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Left, 6, 10)),
+        new(GaitFamily.Run, 9, 0, GroundAcceleration, SideSpeed, SideStep, null, 17, [10, 17, 18], false, Side(Igi2PlayerSignal.Right, 4, 7, 0)),
+        new(GaitFamily.Run, 10, 0, GroundAcceleration, -SideSpeed, SideStep, null, 18, [9, 17, 18], false, Side(Igi2PlayerSignal.Left, 5, 8, 0)),
+        new(GaitFamily.Walk, 11, WalkSpeed, WalkStep, 0, WalkStep, null, 3, [12, 13, 3, 4, 5], false, Straight(Igi2PlayerSignal.Forward, 12, 13, 0)),
+        new(GaitFamily.Walk, 12, WalkSpeed, WalkStep, WalkSpeed, WalkStep, null, 4, [11, 13, 3, 4, 5], false, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Right, 11, 17)),
+        new(GaitFamily.Walk, 13, WalkSpeed, WalkStep, -WalkSpeed, WalkStep, null, 5, [11, 12, 3, 4, 5], false, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Left, 11, 18)),
+        new(GaitFamily.Walk, 14, -WalkSpeed, WalkStep, 0, WalkStep, null, 6, [15, 16, 6, 7, 8], false, Straight(Igi2PlayerSignal.Backward, 15, 16, 0)),
+        new(GaitFamily.Walk, 15, -WalkSpeed, WalkStep, WalkSpeed, WalkStep, null, 7, [14, 16, 6, 7, 8], false, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Right, 14, 17)),
+        new(GaitFamily.Walk, 16, -WalkSpeed, WalkStep, -WalkSpeed, WalkStep, null, 8, [14, 15, 6, 7, 8], false, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Left, 14, 18)),
+        new(GaitFamily.Walk, 17, 0, WalkStep, WalkSpeed, WalkStep, null, 9, [18, 9, 10], false, Side(Igi2PlayerSignal.Right, 12, 15, 0)),
+        new(GaitFamily.Walk, 18, 0, WalkStep, -WalkSpeed, WalkStep, null, 10, [17, 9, 10], false, Side(Igi2PlayerSignal.Left, 13, 16, 0)),
+        new(GaitFamily.CrouchWalk, 26, CrouchWalkSpeed, CrouchWalkStep, 0, CrouchWalkStep, 0.8f, 26, [27, 28], true, Straight(Igi2PlayerSignal.Forward, 27, 28, 23)),
+        new(GaitFamily.CrouchWalk, 27, CrouchWalkSpeed, CrouchWalkStep, CrouchWalkSpeed, CrouchWalkStep, 0.8f, 27, [26, 28], true, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Right, 26, 32)),
+        new(GaitFamily.CrouchWalk, 28, CrouchWalkSpeed, CrouchWalkStep, -CrouchWalkSpeed, CrouchWalkStep, 0.8f, 28, [26, 27], true, Diagonal(Igi2PlayerSignal.Forward, Igi2PlayerSignal.Left, 26, 33)),
+        new(GaitFamily.CrouchWalk, 29, -CrouchWalkSpeed, CrouchWalkStep, 0, CrouchWalkStep, 0.8f, 29, [30, 31], true, Straight(Igi2PlayerSignal.Backward, 30, 31, 23)),
+        new(GaitFamily.CrouchWalk, 30, -CrouchWalkSpeed, CrouchWalkStep, CrouchWalkSpeed, CrouchWalkStep, 0.8f, 30, [29, 31], true, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Right, 29, 32)),
+        new(GaitFamily.CrouchWalk, 31, -CrouchWalkSpeed, CrouchWalkStep, -CrouchWalkSpeed, CrouchWalkStep, 0.8f, 31, [29, 30], true, Diagonal(Igi2PlayerSignal.Backward, Igi2PlayerSignal.Left, 29, 33)),
+        new(GaitFamily.CrouchWalk, 32, 0, CrouchWalkStep, CrouchWalkSpeed, CrouchWalkStep, 0.8f, 32, [33], true, Side(Igi2PlayerSignal.Right, 27, 30, 23)),
+        new(GaitFamily.CrouchWalk, 33, 0, CrouchWalkStep, -CrouchWalkSpeed, CrouchWalkStep, 0.8f, 33, [32], true, Side(Igi2PlayerSignal.Left, 28, 31, 23)),
     ];
 
     private static readonly (float Forward, float Side)[] CrawlSpeeds =

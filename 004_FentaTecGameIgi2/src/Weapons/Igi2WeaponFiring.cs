@@ -40,6 +40,7 @@ public sealed partial class Igi2WeaponFiring
     /// has been let go.
     /// </summary>
     private readonly bool[] _completingBurst = [false, false];
+    private readonly Igi2Inventory _inventory;
     private readonly Igi2WeaponTables _tables;
     private readonly Igi2FireTaskTypes _taskTypes;
     /// <summary>
