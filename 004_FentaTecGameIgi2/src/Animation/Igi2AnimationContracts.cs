@@ -42,4 +42,6 @@ public enum Igi2AnimControllerBits
     NoClip = 1 << 4,
     SuppressTriggers = 1 << 5,
     NoRootTranslation = 1 << 6,
+    /// <summary>The clip is held at a set frame instead of stepping; setting an animation clears it.</summary>
+    UseFrame = 1 << 7,
 }

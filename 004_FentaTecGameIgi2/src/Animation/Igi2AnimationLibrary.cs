@@ -36,14 +36,14 @@ public sealed class Igi2AnimationLibrary
             // Rigs are registered before a pack's clips, because Register drops any clip whose rig
             // has no table yet.
             foreach (var name in pack.Pack.ModelNames)
-                if (pack.TryGetArchiveModel(name, ref model))
+                if (pack.TryGetArchiveModel(name, out model))
                     if (model?.BoneHierarchy is { } bones)
                         library.RegisterRig(bones);
             foreach (var clip in pack.Pack.AnimationSetNames)
             {
                 // The same buffer is passed by ref and reused for every clip; a clip with no
                 // resource is skipped.
-                if (resources.TryLoad(ClipResourceName(clip), ref data))
+                if (resources.TryLoad(ClipResourceName(clip), out data))
                     library.Register(Igi2AnimationClip.Read(data));
             }
         }

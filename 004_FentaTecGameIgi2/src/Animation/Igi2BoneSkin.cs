@@ -184,7 +184,7 @@ public sealed partial class Igi2BoneSkin
             destination[vertex] = new Vertex3D(
                 new Vector3f(x.F * scale, y.F * scale, z.F * scale),
                 new Vector3f(nx, ny, nz),
-                source.DiffuseU, source.DiffuseV, 0f, 0f, null, default);
+                source.DiffuseU, source.DiffuseV, 0f, 0f, default, default);
         }
         return count;
     }

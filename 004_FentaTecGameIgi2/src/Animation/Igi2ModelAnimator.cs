@@ -100,7 +100,7 @@ public sealed class Igi2ModelAnimator : IModelAnimator
     {
         // The time is truncated to whole ticks of 1/4800 s and always loops; for example, 1.5 s
         // gives 7200.
-        Vector3f translation = Igi2ClipSampler.Sample(_clips[clip], (int)(seconds * TimePerSecond), looping: true, _rotations);
+        Vector3f translation = Igi2ClipSampler.Sample(_clips[clip], (int)(seconds * TimePerSecond), true, _rotations);
         // Only the Z part of the sampled translation is kept, while X and Y are pinned to zero.
         BonePose pose = BonePose.Evaluate(_skeleton, _rotations, new Vector3f(0, 0, translation.Z));
         return _skin.Skin(pose, 1, destination);

@@ -247,7 +247,7 @@ public sealed class Igi2ComputerDisplay
         if (input.MouseLeft) Items.SetInput(0, 0, Igi2ComputerButtons.None);
 
         // The movement keys do not drive the menu while the player is holding Control.
-        Igi2ComputerButtons driving = input.Control ? pressed & ~Igi2ComputerButtons.Any : pressed;
+        Igi2ComputerButtons driving = input.Control ? pressed & ~Igi2ComputerButtons.Arrows : pressed;
         Items.SetInput((int)PointerX, (int)PointerY, driving);
 
         // Releases and presses are found against the previous frame's set. They must be worked out
@@ -626,10 +626,10 @@ public sealed class Igi2ComputerDisplay
             // Failed takes precedence over complete when both flags are set.
             string status = Text(objective.IsFailed ? "FAILED" : objective.IsComplete ? "COMPLETE" : "INCOMPLETE");
             Igi2ComputerColour colour = objective.IsFailed
-                ? Igi2ComputerColour.Red
+                ? Igi2ComputerColour.DarkRed
                 : objective.IsComplete
                     ? Igi2ComputerColour.LightGreen
-                    : Igi2ComputerColour.Yellow;
+                    : Igi2ComputerColour.Green;
 
             Print(x, y, number, LabelFont, Igi2ComputerColour.White);
             // The status follows the label on the same line. The objective text then starts at the
@@ -937,12 +937,12 @@ public sealed class Igi2ComputerDisplay
         // Choices not listed make no sound.
         switch (_save.Choose(item.Id - 10))
         {
-            case ComputerSaveChoice.Uploaded:
-            case ComputerSaveChoice.Saved:
-            case ComputerSaveChoice.Downloaded:
+            case ComputerSaveChoice.Upload:
+            case ComputerSaveChoice.Overwrite:
+            case ComputerSaveChoice.Download:
                 PlaySound?.Invoke("mapcomp_01");
                 break;
-            case ComputerSaveChoice.Failed:
+            case ComputerSaveChoice.Empty:
                 PlaySound?.Invoke("mapcomp_06");
                 break;
         }

@@ -89,7 +89,7 @@ public sealed class Igi2ComputerMenuItems
 
         // Holding Fire runs the hit-test even without mouse movement, so a click with a still
         // cursor still reaches the item under it.
-        if (!_isForced && (deltaX != 0 || deltaY != 0 || (_buttons & Igi2ComputerButtons.Fire) != 0))
+        if (!_isForced && (deltaX != 0 || deltaY != 0 || (_buttons & Igi2ComputerButtons.Select) != 0))
         {
             var active = Active;
 
