@@ -89,7 +89,7 @@ public sealed class RetailWeather : IWeatherPresenter, IDisposable
             ReadOnlyMemory<byte> data = default;
             // A name that fails to load or is not a loop asset is skipped in favour of the next
             // candidate.
-            if (!resources.TryLoad(name, ref data) || !TexFile.IsLoopAsset(data.Span))
+            if (!resources.TryLoad(name, out data) || !TexFile.IsLoopAsset(data.Span))
             {
                 continue;
             }
@@ -100,7 +100,7 @@ public sealed class RetailWeather : IWeatherPresenter, IDisposable
                 image.Height,
                 image.MipLevels,
                 TextureFilter.Linear,
-                TextureAddressMode.Wrap), image.Pixels);
+                TextureAddressMode.Repeat), image.Pixels);
         }
 
         // When no candidate qualifies, including an empty list, the caller receives an invalid

@@ -26,7 +26,7 @@ public sealed class TexTextureCache : IDisposable
 		ResourceRegistry resources,
 		IFentaTecLogger logger,
 		string logCategory,
-		TextureAddressMode addressMode = TextureAddressMode.Wrap,
+		TextureAddressMode addressMode = TextureAddressMode.Repeat,
 		Func<string, IEnumerable<string>>? resourceNames = null)
 	{
 		ArgumentNullException.ThrowIfNull(device);
@@ -63,7 +63,7 @@ public sealed class TexTextureCache : IDisposable
 		foreach (string candidate in _resourceNames(name))
 		{
 			ReadOnlyMemory<byte> data = default;
-			if (!_resources.TryLoad(candidate, ref data))
+			if (!_resources.TryLoad(candidate, out data))
 			{
 				continue;
 			}

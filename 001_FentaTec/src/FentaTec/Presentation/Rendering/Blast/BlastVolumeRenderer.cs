@@ -128,7 +128,7 @@ public sealed class BlastVolumeRenderer : IDisposable
             // or light colour.
             var look = new BlastVolumeLook(worldToRender.Transform(centre), cloud.RadiusMetres(age), age,
                 cloud.Seed, cloud.RadiusMetres(age), 0, cloud.HeightMetres(age), density, 0, 0,
-                default, 0, DustSteps, BlastVolumeKind.Dust);
+                default, 0, DustSteps, BlastVolumeKind.CollapseDust);
             var size = look.BoxHalfSize;
             var transform = Matrix3f.FromRows(
                 new Vector3f(size, 0, 0), new Vector3f(0, size, 0), new Vector3f(0, 0, size));
@@ -167,7 +167,7 @@ public sealed class BlastVolumeRenderer : IDisposable
                 (i & 4) != 0 ? 1 : -1);
             // The position is also passed as the normal. No other vertex data is used by the
             // march.
-            vertices[i] = new Vertex3D(corner, corner, 0, 0, 0, 0, null, default);
+            vertices[i] = new Vertex3D(corner, corner, 0, 0, 0, 0, default, default);
         }
         return vertices;
     }
