@@ -147,7 +147,7 @@ public sealed class BulletMarks(int capacity = BulletMarks.DefaultCapacity)
     /// surface is looked at at all.
     /// </summary>
     public static object? SurfaceOf(in WorldTraceHit hit)
-        => hit.Kind is WorldTraceHitKind.None or WorldTraceHitKind.World or WorldTraceHitKind.Human
+        => hit.Kind is WorldTraceHitKind.None or WorldTraceHitKind.Terrain or WorldTraceHitKind.Human
             ? null
             : SurfaceOf(hit.Owner, hit.Placement);
 

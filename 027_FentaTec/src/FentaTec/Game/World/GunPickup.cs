@@ -77,6 +77,12 @@ public sealed partial class GunPickup {
     public DeclaredTask Task { get; }
     public Vector3d Position => _motion?.Position ?? _position;
     public Matrix3f Orientation => _motion?.Orientation ?? _orientation;
+    /// <summary>
+    /// Whether the item was spawned in play - dropped, thrown or left by the dead - rather than
+    /// declared by the level: such an item falls, so it is drawn where <see cref="Present"/> puts it
+    /// between ticks and gets a collider of its own.
+    /// </summary>
+    public bool IsDynamic => Task is null;
     /// <summary>Where to put the model this frame.</summary>
     public Vector3d DrawPosition => IsDynamic ? _drawPosition : Position;
     public Matrix3f DrawOrientation => IsDynamic ? _drawOrientation : Orientation;

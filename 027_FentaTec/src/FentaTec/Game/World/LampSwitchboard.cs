@@ -147,7 +147,7 @@ public sealed class LampSwitchboard
         if (lamp.Mode != LampMode.Off)
         {
             if (on)
-                LampPhysics.BeginWarming(ref lamp, registerMotion: true);
+                LampPhysics.BeginWarming(ref lamp, cold: true);
             else
             {
                 // A filament going out makes no sound whatsoever; any other lamp goes
@@ -236,7 +236,7 @@ public sealed class LampSwitchboard
             // come back healthy after being switched.
             lamp.Mode = lamp.WasBroken ? LampMode.Broken : LampMode.On;
             if (lamp.Supplied)
-                LampPhysics.BeginWarming(ref lamp, registerMotion: false);
+                LampPhysics.BeginWarming(ref lamp, cold: false);
         }
         else
         {
@@ -283,7 +283,7 @@ public sealed class LampSwitchboard
             // as On.
             lamp.WasBroken = false;
             if (lamp.Supplied)
-                LampPhysics.BeginWarming(ref lamp, registerMotion: false);
+                LampPhysics.BeginWarming(ref lamp, cold: false);
         }
         else
         {
@@ -491,8 +491,8 @@ public sealed class LampSwitchboard
             // AUTHORED: OBJECT_MAP.md states only that the three character modes
             // exist. The assignment is ours, made once and applied to every level.
             lamp.Character = sodiumHint
-                ? roll < 0.55f ? LampCharacter.Sodium : roll < 0.85f ? LampCharacter.Candle : LampCharacter.Filament
-                : roll < 0.60f ? LampCharacter.Filament : roll < 0.82f ? LampCharacter.Candle : LampCharacter.Sodium;
+                ? roll < 0.55f ? LampCharacter.Discharge : roll < 0.85f ? LampCharacter.Tube : LampCharacter.Filament
+                : roll < 0.60f ? LampCharacter.Filament : roll < 0.82f ? LampCharacter.Tube : LampCharacter.Discharge;
 
         }
     }

@@ -79,8 +79,7 @@ public sealed class LevelCollision : ICollisionWorld
                     return false;
                 }
                 var ray = found.RayHit;
-                ray.OnTerrain = true;
-                hit = ray;
+                hit = ray with { OnTerrain = true };
                 return true;
             }
             : null;
@@ -191,12 +190,11 @@ public sealed class LevelCollision : ICollisionWorld
             var ray = found.RayHit;
             // Copied out of found so that OnTerrain and Material can be set without touching the
             // trace result.
-            ray.OnTerrain = found.Kind == WorldTraceHitKind.Terrain;
-            hit = ray;
+            hit = ray with { OnTerrain = found.Kind == WorldTraceHitKind.Terrain };
             // 打中地形却没有材质时用地形的材质号
             if (found.Kind == WorldTraceHitKind.Terrain && hit.Material == 0 && terrainRow is { } row)
             {
-                hit.Material = row;
+                hit = hit with { Material = row };
             }
             return true;
         };

@@ -77,7 +77,7 @@ public sealed partial class LevelExpressionRuntime
     {
         ArgumentNullException.ThrowIfNull(source);
         // A fresh expression is built each call and not cached, because a line is run once.
-        return new LevelExpression(source, null, LevelExpressionRuntime.Constant, LevelExpressionDialect.ActionLine, null).Evaluate(_context);
+        return new LevelExpression(source, null, LevelExpressionRuntime.Constant, LevelExpressionDialect.Igi1, null).Evaluate(_context);
     }
 
     public int Execute(string? source, GameTask? owner = null)
@@ -96,6 +96,14 @@ public sealed partial class LevelExpressionRuntime
 
         return expression;
     }
+
+    /// <summary>
+    /// Compiles a level script expression in the title's own dialect, its "this." naming the
+    /// variables <paramref name="owner"/> exports (a task's variables are its name, a dot and the
+    /// field).
+    /// </summary>
+    public static LevelExpression Create(string source, GameTask? owner)
+        => new(source, owner?.Name, Constant, LevelExpressionDialect.Igi1, null);
 
     /// <summary>
     /// Resolves script-language constants that are not ordinary IGI variables.

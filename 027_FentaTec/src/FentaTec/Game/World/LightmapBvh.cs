@@ -183,6 +183,39 @@ public sealed partial class LightmapBvh
         return triangle >= 0;
     }
 
+    /// <summary>
+    /// The ray against one triangle (Möller–Trumbore), from either side: the distance
+    /// <paramref name="t"/> along the direction and the barycentric <paramref name="u"/> (toward
+    /// B) and <paramref name="v"/> (toward C) of the crossing. A ray in the triangle's plane
+    /// misses.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    private static bool Intersect(in Vector3d origin, in Vector3d direction, in Edges edges, out double t, out double u, out double v)
+    {
+        t = u = v = 0d;
+        // p = direction × edge2
+        double px = direction.Y * edges.Edge2.Z - direction.Z * edges.Edge2.Y;
+        double py = direction.Z * edges.Edge2.X - direction.X * edges.Edge2.Z;
+        double pz = direction.X * edges.Edge2.Y - direction.Y * edges.Edge2.X;
+        double determinant = edges.Edge1.X * px + edges.Edge1.Y * py + edges.Edge1.Z * pz;
+        if (Math.Abs(determinant) < 1e-12) return false;
+
+        double inverse = 1d / determinant;
+        double sx = origin.X - edges.A.X, sy = origin.Y - edges.A.Y, sz = origin.Z - edges.A.Z;
+        u = (sx * px + sy * py + sz * pz) * inverse;
+        if (u < 0d || u > 1d) return false;
+
+        // q = s × edge1
+        double qx = sy * edges.Edge1.Z - sz * edges.Edge1.Y;
+        double qy = sz * edges.Edge1.X - sx * edges.Edge1.Z;
+        double qz = sx * edges.Edge1.Y - sy * edges.Edge1.X;
+        v = (direction.X * qx + direction.Y * qy + direction.Z * qz) * inverse;
+        if (v < 0d || u + v > 1d) return false;
+
+        t = (edges.Edge2.X * qx + edges.Edge2.Y * qy + edges.Edge2.Z * qz) * inverse;
+        return true;
+    }
+
     private static double Axis(Vector3d value, int axis) => axis == 0 ? value.X : axis == 1 ? value.Y : value.Z;
     private static Vector3d MinVec(Vector3d a, Vector3d b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
     private static Vector3d MaxVec(Vector3d a, Vector3d b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));

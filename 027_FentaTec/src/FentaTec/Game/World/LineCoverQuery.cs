@@ -44,7 +44,7 @@ public static class LineCoverQuery
 
             // Only opaque level or common statics block sight; transparent statics are stepped
             // past like any other hit.
-            if (hit.Kind is WorldTraceHitKind.LevelStatic or WorldTraceHitKind.CommonStatic
+            if (hit.Kind is WorldTraceHitKind.StaticObject
                 && !GameMaterial.IsSightTransparent(hit.Material))
             {
                 return LineCover.Solid;

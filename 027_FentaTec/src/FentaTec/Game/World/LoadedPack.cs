@@ -245,7 +245,7 @@ public sealed class LoadedPack
       pack,
       models,
       new ReadOnlyCollection<string>(missing),
-      new ReadOnlyCollection<BoneAnimationSet>((profile ?? AssetFormatProfile.Igi1).Apply(sets)));
+      new ReadOnlyCollection<BoneAnimationSet>(sets));
   }
 
   /// <summary>

@@ -43,8 +43,8 @@ public static class MefMeshBuilder
             foreach (var i in span) indices[cursor++] = (ushort)r.ToVertexIndex(i);
             // Additive is checked first, then transparent, then alpha-test, so a record that sets
             // several flags gets the first one that matches.
-            var blend = r.IsAdditive ? SubsetBlend.Additive : r.IsTransparent ? SubsetBlend.AlphaBlend : r.IsAlphaTested ? SubsetBlend.AlphaTest : SubsetBlend.Opaque;
-            subsets.Add(new MeshSubset(start, span.Length, r.MaterialSlot, r.LightmapPage, BlendState: blend));
+            var blend = r.IsAdditive ? SubsetBlend.Additive : r.IsTransparent ? SubsetBlend.Translucent : r.IsAlphaTested ? SubsetBlend.AlphaTested : SubsetBlend.Opaque;
+            subsets.Add(new MeshSubset(start, span.Length, r.MaterialSlot, r.LightmapPage, Blend: blend));
         }
 
         var hasMaterialNormals = HasNormals(vertices);

@@ -27,6 +27,91 @@ public static partial class MeshCardBaker
         return Bake(geometry.Vertices, geometry.Indices, texelsPerUnit, minimumAreaShare);
     }
 
+    /// <summary>
+    /// Bakes the cards of a vertex and triangle list: each triangle goes to the one of the six
+    /// axes its face normal leans furthest along, and each axis holding at least
+    /// <paramref name="minimumAreaShare"/> of the whole surface area gets a card over the box of
+    /// its triangles, in <see cref="MeshCardAxis"/> order. Degenerate triangles count for nothing.
+    /// </summary>
+    public static IReadOnlyList<MeshCard> Bake(
+        ReadOnlySpan<FentaTec.Core.Graphics.Vertex3D> vertices,
+        ReadOnlySpan<ushort> indices,
+        float texelsPerUnit = DefaultTexelsPerUnit,
+        float minimumAreaShare = DefaultMinimumAreaShare)
+    {
+        Span<float> area = stackalloc float[DirectionCount];
+        var min = new FentaTec.Core.Numerics.Vector3f[DirectionCount];
+        var max = new FentaTec.Core.Numerics.Vector3f[DirectionCount];
+        float total = 0f;
+        for (int i = 0; i + 2 < indices.Length; i += 3)
+        {
+            if (indices[i] >= vertices.Length || indices[i + 1] >= vertices.Length || indices[i + 2] >= vertices.Length)
+            {
+                continue;
+            }
+
+            var a = vertices[indices[i]].Position;
+            var b = vertices[indices[i + 1]].Position;
+            var c = vertices[indices[i + 2]].Position;
+            var normal = FentaTec.Core.Numerics.Vector3f.Cross(b - a, c - a);
+            // The cross product's length is twice the triangle's area.
+            float twice = normal.Length;
+            if (!(twice > 1e-12f) || !float.IsFinite(twice))
+            {
+                continue;
+            }
+
+            float ax = MathF.Abs(normal.X), ay = MathF.Abs(normal.Y), az = MathF.Abs(normal.Z);
+            var axis = ax >= ay && ax >= az
+                ? normal.X >= 0f ? MeshCardAxis.PositiveX : MeshCardAxis.NegativeX
+                : ay >= az
+                    ? normal.Y >= 0f ? MeshCardAxis.PositiveY : MeshCardAxis.NegativeY
+                    : normal.Z >= 0f ? MeshCardAxis.PositiveZ : MeshCardAxis.NegativeZ;
+            int slot = (int)axis;
+            var low = Min(Min(a, b), c);
+            var high = Max(Max(a, b), c);
+            if (area[slot] == 0f)
+            {
+                min[slot] = low;
+                max[slot] = high;
+            }
+            else
+            {
+                min[slot] = Min(min[slot], low);
+                max[slot] = Max(max[slot], high);
+            }
+
+            area[slot] += twice * 0.5f;
+            total += twice * 0.5f;
+        }
+
+        var cards = new List<MeshCard>(DirectionCount);
+        if (total <= 0f)
+        {
+            return cards;
+        }
+
+        for (int slot = 0; slot < DirectionCount; slot++)
+        {
+            float share = area[slot] / total;
+            if (area[slot] <= 0f || share < minimumAreaShare)
+            {
+                continue;
+            }
+
+            var centre = (min[slot] + max[slot]) * 0.5f;
+            cards.Add(Card((MeshCardAxis)slot, centre, max[slot] - min[slot], share, texelsPerUnit));
+        }
+
+        return cards;
+    }
+
+    private static FentaTec.Core.Numerics.Vector3f Min(FentaTec.Core.Numerics.Vector3f a, FentaTec.Core.Numerics.Vector3f b)
+        => new(MathF.Min(a.X, b.X), MathF.Min(a.Y, b.Y), MathF.Min(a.Z, b.Z));
+
+    private static FentaTec.Core.Numerics.Vector3f Max(FentaTec.Core.Numerics.Vector3f a, FentaTec.Core.Numerics.Vector3f b)
+        => new(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y), MathF.Max(a.Z, b.Z));
+
     /// <summary>Builds a card from independent spans measured along its own right/up/outward basis.</summary>
     private static MeshCard Card(
         MeshCardAxis axis,

@@ -42,8 +42,8 @@ internal struct ObjectCollisionTraceTest : IObjectCollisionEntryTest
         // Static entries report as level solids and dynamic ones as dynamic solids, so the request
         // mask can exclude either class.
         var (kind, mask) = entry.IsDynamic
-            ? (WorldTraceHitKind.DynamicSolid, WorldTraceMask.DynamicSolids)
-            : (WorldTraceHitKind.LevelSolid, WorldTraceMask.LevelSolids);
+            ? (WorldTraceHitKind.DynamicObject, WorldTraceMask.DynamicObjects)
+            : (WorldTraceHitKind.StaticObject, WorldTraceMask.StaticObjects);
         bool tracePortals = request.TracePortals;
         // A mask miss or a ray that misses the bounding sphere rejects the entry before any mesh
         // work.
@@ -67,7 +67,7 @@ internal struct ObjectCollisionTraceTest : IObjectCollisionEntryTest
             origin,
             direction,
             ref nearest,
-            allowBackFaces: false,
+            useClosedTransform: false,
             tracePortals,
             tracePortals ? index.PortalIsSightOpening : null,
             out hit))

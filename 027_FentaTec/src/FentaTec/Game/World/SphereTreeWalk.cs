@@ -54,7 +54,7 @@ public static class SphereTreeWalk
 
                 sphere = neighbour;
                 stack[depth] = sphere;
-                if (!visitor.Sphere(sphere, first: true))
+                if (!visitor.Sphere(sphere, sibling: true))
                 {
                     // A rejected sibling is neither descended into nor has its faces read; the
                     // walk moves on to its own sibling.
@@ -78,7 +78,7 @@ public static class SphereTreeWalk
                 }
 
                 stack[depth] = sphere;
-                if (!visitor.Sphere(sphere, first: false))
+                if (!visitor.Sphere(sphere, sibling: false))
                 {
                     // A rejected child is not descended further, but the faces below are still
                     // read from it.

@@ -253,7 +253,7 @@ public static class PanelFracture
                     vertex.DiffuseU, vertex.DiffuseV, 0, 0, vertex.Colour
                 ));
             }
-            solid.Add(new FracturePolygon(vertices));
+            solid.Add(new FracturePolygon(vertices, face.Subset));
             for (int i = 0; i < face.Vertices.Count; i++)
             {
                 (int X, int Y, int Z) a = Key(face.Vertices[i].Position);
@@ -303,7 +303,7 @@ public static class PanelFracture
                     new(a + toBack, outward, 0, depth, 0, 0),
                     new(b + toBack, outward, halfThickness, depth, 0, 0),
                     new(b, outward, halfThickness, 0, 0, 0)
-                ]));
+                ], FracturePolygon.Interior));
             }
         }
         return solid;
