@@ -236,7 +236,7 @@ internal sealed class CutsceneGroundSupport
             origin,
             end,
             WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects,
-            Owner: ignoredOwner);
+            IgnoredOwner: ignoredOwner);
         if (!_context.CollisionIndex.TryTrace(request, out WorldTraceHit trace))
         {
             return false;

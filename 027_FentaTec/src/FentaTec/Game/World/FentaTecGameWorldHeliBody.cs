@@ -150,7 +150,7 @@ public sealed class RetailHeliBody : RetailRigidBody
 
             // Linear velocity is not damped here; only angular motion decays, by AngularRetention
             // per step.
-            Step(world, Gravity, linearRetention: 1f, angularRetention: AngularRetention);
+            Step(world, Gravity, kv: 1f, kL: AngularRetention);
         }
 
         // Skid world positions are refreshed after the step, so the next tick's rays start from

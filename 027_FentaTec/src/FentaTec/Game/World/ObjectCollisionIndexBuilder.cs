@@ -120,7 +120,7 @@ internal static class ObjectCollisionIndexBuilder
             // translation and orientation.
             if (placement.DestroyedReplacement is not null && !IsCharacterPlacement(placement))
             {
-                DestroyedObjectCollisionModel destroyed = placement.DestroyedReplacement;
+                WorldModelBinding destroyed = placement.DestroyedReplacement;
                 if (!parsedModels.TryGetValue(destroyed.Model, out (MefCollisionMesh? Blocking, MefCollisionMesh? DamageOnly) destroyedMeshes))
                 {
                     destroyedMeshes = (

@@ -47,6 +47,26 @@ public static partial class RenderSurfaceProbe
         return true;
     }
 
+    /// <summary>
+    /// One triangle corner in ray units: the strip's stored index resolved to a model vertex, turned
+    /// by the placement's orientation (applied transposed, as the collision mesh is) and moved to
+    /// <paramref name="cell"/>. An index past the model's vertices gives no corner.
+    /// </summary>
+    static bool TryCorner(ReadOnlySpan<MefVertex> vertices, MefDrawRecord batch, ushort index,
+        WorldPlacement placement, Vector3d cell, out Vector3d corner)
+    {
+        int vertex = batch.ToVertexIndex(index);
+        if ((uint)vertex >= (uint)vertices.Length)
+        {
+            corner = default;
+            return false;
+        }
+
+        Vector3f turned = placement.Orientation.Transposed().Transform(vertices[vertex].Position);
+        corner = new Vector3d(cell.X + turned.X, cell.Y + turned.Y, cell.Z + turned.Z);
+        return true;
+    }
+
     static bool TryHit(Vector3d origin, Vector3d direction, Vector3d a, Vector3d b, Vector3d c, out double distance)
     {
         distance = 0.0;

@@ -90,7 +90,7 @@ public static class RetailCarSpawn {
             point.FrictionY = F(n + 5);
             point.Compression = 0;
             // A point whose marker vertex is missing keeps its existing position.
-            if (model.TryGetMagicVertex(I(n), ref v)) {
+            if (model.TryGetMagicVertex(I(n), out v)) {
                 point.Position[0] = ((X87)car.Dimensions[0] * (X87)v.X).F;
                 point.Position[1] = ((X87)car.Dimensions[1] * (X87)v.Y).F;
                 point.Position[2] = ((X87)car.Dimensions[2] * (X87)v.Z).F;

@@ -84,7 +84,7 @@ public class RetailPhysicsObjectBody : RetailRigidBody
             p.Compression = 0f;
             // Without a model or its marker vertex, the point keeps whatever position it already
             // had.
-            if (model is not null && model.TryGetMagicVertex(c.MagicVertex, ref v))
+            if (model is not null && model.TryGetMagicVertex(c.MagicVertex, out v))
             {
                 p.Position[0] = ((X87)b.Dimensions[0] * (X87)v.X).F;
                 p.Position[1] = ((X87)b.Dimensions[1] * (X87)v.Y).F;

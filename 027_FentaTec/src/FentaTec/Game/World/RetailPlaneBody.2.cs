@@ -168,7 +168,7 @@ public static class RetailPlaneSpawn
                 var contact = new FentaTec.Core.Numerics.Vector3f();
                 // A gear is added only when its model loads and has magic vertex 0 as a contact
                 // point. Otherwise the attachment is skipped without any error.
-                if (matrix is not null && matrix.TryGetMagicVertex(0, ref contact))
+                if (matrix is not null && matrix.TryGetMagicVertex(0, out contact))
                     plane.Gears.Add(new RetailPlaneGear(new FentaTec.Core.Numerics.Vector3d(
                         child.Position.X, child.Position.Y, child.Position.Z),
                         basis, gear, contact) { Mirrored = child.Orientation.Determinant < 0.0F });

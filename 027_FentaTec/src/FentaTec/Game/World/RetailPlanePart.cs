@@ -10,6 +10,14 @@ public abstract class RetailPlanePart
     /// </summary>
     private protected static readonly float DegreesToRadians = (float)(Math.PI / 180.0);
 
+    /// <summary>
+    /// The share of its angle a part keeps each tick so that, easing toward a fixed target, it
+    /// has closed all but a hundredth of the gap after <paramref name="seconds"/> at 30 ticks a
+    /// second: 4 seconds gives about 0.9624.
+    /// </summary>
+    private protected static float SmoothStep(float seconds)
+        => seconds <= 0f ? 0f : (float)Math.Pow(0.01, 1.0 / (seconds * 30.0));
+
     private protected RetailPlanePart(Vector3d local, float[] baseOrientation)
     {
         ArgumentNullException.ThrowIfNull(baseOrientation);

@@ -272,6 +272,89 @@ public sealed partial class RetailCarBody : RetailRigidBody
         }
     }
 
+    /// <summary>
+    /// The drive and grip of grounded wheel <paramref name="wheel"/> at contact point
+    /// <paramref name="point"/>. The wheel faces the body's forward (+Y) axis, turned by its
+    /// maximum angle times the steering for a steering wheel, laid into the contact plane. A driven
+    /// wheel pushes along that heading with its share of the engine force
+    /// (<c>throttle · g · engine force / driven wheels</c>, scaled by the skid-steer factor of a
+    /// crawler). Every grounded wheel grips against the slip of its contact point along the ground:
+    /// across the wheel by the point's X friction, along it by its Y friction (the X friction
+    /// while the handbrake is on), up to 0.24 of the load the contact carries and never more than
+    /// stops the slip in one tick.
+    /// </summary>
+    void WheelDrive(int wheel, int point)
+    {
+        RetailCarDefinition d = Definition;
+        FentaTec.Game.Physics.CarWheelTypeDefinition type = d.Wheels[wheel];
+        RetailCarWheel output = Wheels[wheel];
+        RetailCarPoint contact = Points[point];
+        float[] m = M;
+        float[] n = output.Normal;
+        float[] at = output.Point;
+
+        // The contact normal in the body's frame (m turns body axes into the world's).
+        X87 nx = (X87)m[0] * (X87)n[0] + (X87)m[3] * (X87)n[1] + (X87)m[6] * (X87)n[2];
+        X87 ny = (X87)m[1] * (X87)n[0] + (X87)m[4] * (X87)n[1] + (X87)m[7] * (X87)n[2];
+        X87 nz = (X87)m[2] * (X87)n[0] + (X87)m[5] * (X87)n[1] + (X87)m[8] * (X87)n[2];
+
+        // The heading: +Y turned toward +X by the steering angle, with the normal's part removed.
+        X87 gamma = type.IsSteering ? (X87)type.MaxAngleRadians * (X87)Steering : (X87)0f;
+        X87 hx = (X87)Math.Sin(gamma.Value), hy = (X87)Math.Cos(gamma.Value), hz = (X87)0f;
+        X87 onto = hx * nx + hy * ny + hz * nz;
+        hx -= nx * onto;
+        hy -= ny * onto;
+        hz -= nz * onto;
+        X87 length = X87.Sqrt(hx * hx + hy * hy + hz * hz);
+        if (length.Value <= 1e-6)
+        {
+            return;
+        }
+
+        hx /= length;
+        hy /= length;
+        hz /= length;
+        // Across the wheel: the heading crossed with the normal.
+        X87 sx = hy * nz - hz * ny, sy = hz * nx - hx * nz, sz = hx * ny - hy * nx;
+
+        X87 fx = (X87)0f, fy = (X87)0f, fz = (X87)0f;
+        if (type.IsEngine && DrivenWheels > 0 && Throttle != 0f)
+        {
+            X87 thrust = (X87)Throttle * (X87)Gravity * (X87)d.EngineForce / (X87)(float)DrivenWheels;
+            if (d.SkidSteer) thrust *= SkidSteerFactor(point);
+            fx += hx * thrust;
+            fy += hy * thrust;
+            fz += hz * thrust;
+        }
+
+        // The contact point's velocity along the ground, in the body's frame.
+        PointVelocity(at[0], at[1], at[2], out float vx, out float vy, out float vz);
+        X87 bx = (X87)m[0] * (X87)vx + (X87)m[3] * (X87)vy + (X87)m[6] * (X87)vz;
+        X87 by = (X87)m[1] * (X87)vx + (X87)m[4] * (X87)vy + (X87)m[7] * (X87)vz;
+        X87 bz = (X87)m[2] * (X87)vx + (X87)m[5] * (X87)vy + (X87)m[8] * (X87)vz;
+        X87 across = bx * sx + by * sy + bz * sz;
+        X87 along = bx * hx + by * hy + bz * hz;
+        X87 slip = X87.Sqrt(across * across + along * along);
+        X87 load = (X87)TypeMass * (X87)Gravity * X87.Abs((X87)n[2]);
+        if (slip.Value > 0 && load.Value > 0)
+        {
+            X87 acrossGrip = across * (X87)contact.FrictionX;
+            X87 alongGrip = along * (X87)(Handbrake ? contact.FrictionX : contact.FrictionY);
+            X87 grip = X87.Sqrt(acrossGrip * acrossGrip + alongGrip * alongGrip);
+            if (grip.Value > 0)
+            {
+                X87 most = (X87)0.24f * load;
+                X87 stop = slip * (X87)TypeMass;
+                X87 scale = (most.Value < stop.Value ? most : stop) / grip;
+                fx -= (sx * acrossGrip + hx * alongGrip) * scale;
+                fy -= (sy * acrossGrip + hy * alongGrip) * scale;
+                fz -= (sz * acrossGrip + hz * alongGrip) * scale;
+            }
+        }
+
+        Push(Force(fx.F, fy.F, fz.F, at[0], at[1], at[2]));
+    }
+
     X87 SkidSteerFactor(int i)
     {
         float steering = Steering;

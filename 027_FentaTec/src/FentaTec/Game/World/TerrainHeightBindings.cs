@@ -183,7 +183,7 @@ public sealed class TerrainHeightBindings
             TerrainHeightGrid grid = default;
             // On a miss the entry is returned unchanged, so a stale grid survives a heightmap that
             // dropped its bitmap.
-            if (!heightmap.TryGetGrid(e.BitmapId, ref grid))
+            if (!heightmap.TryGetGrid(e.BitmapId, out grid))
             {
                 return e;
             }
@@ -290,7 +290,7 @@ public sealed class TerrainHeightBindings
         TerrainHeightGrid grid = default;
         // The grid's own size must match the declared size, so a mismatched bitmap is skipped
         // instead of stretched.
-        if (size is < 8 or > 256 || bitmapId < 0 || !heightmap.TryGetGrid(bitmapId, ref grid) || grid.Size != size)
+        if (size is < 8 or > 256 || bitmapId < 0 || !heightmap.TryGetGrid(bitmapId, out grid) || grid.Size != size)
         {
             return false;
         }

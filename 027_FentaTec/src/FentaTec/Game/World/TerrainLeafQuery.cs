@@ -42,7 +42,7 @@ public static class TerrainLeafQuery
 
         var node = terrain.Octree[cursor.NodeIndex];
         var block = default(TerrainCommandBlock);
-        if (!terrain.Commands.TryGetBlock(node.CommandOffset, ref block) || block.IsEmpty)
+        if (!terrain.Commands.TryGetBlock(node.CommandOffset, out block) || block.IsEmpty)
         {
             return false;
         }

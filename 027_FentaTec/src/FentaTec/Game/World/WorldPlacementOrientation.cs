@@ -124,7 +124,7 @@ internal static class WorldPlacementOrientation
             ? authoredName
             : WorldScene.SecurityCameraModels[0];
         if (!byName.TryGetValue(modelName, out var model) ||
-            !model.Mef.TryGetMagicVertex(0, ref magicVertex))
+            !model.Mef.TryGetMagicVertex(0, out magicVertex))
         {
             return holderPosition;
         }

@@ -78,7 +78,7 @@ public static class WorldTrace
                 origin,
                 end,
                 mask,
-                tracePortals: tracePortals);
+                TracePortals: tracePortals);
             var found = cast(in request, out var traceHit);
             hit = found ? traceHit.RayHit : default;
             return found;

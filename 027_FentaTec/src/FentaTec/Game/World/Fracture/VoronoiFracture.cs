@@ -148,10 +148,10 @@ public static class VoronoiFracture
         var reach = shape.Size * 2f;
         var corners = new List<Vertex3D>(4)
         {
-            new Vertex3D(centre - across * reach - up * reach, normal, 0f, 0f, 0f, 0f, null, default),
-            new Vertex3D(centre + across * reach - up * reach, normal, 0f, 0f, 0f, 0f, null, default),
-            new Vertex3D(centre + across * reach + up * reach, normal, 0f, 0f, 0f, 0f, null, default),
-            new Vertex3D(centre - across * reach + up * reach, normal, 0f, 0f, 0f, 0f, null, default),
+            new Vertex3D(centre - across * reach - up * reach, normal, 0f, 0f, 0f, 0f, default, default),
+            new Vertex3D(centre + across * reach - up * reach, normal, 0f, 0f, 0f, 0f, default, default),
+            new Vertex3D(centre + across * reach + up * reach, normal, 0f, 0f, 0f, 0f, default, default),
+            new Vertex3D(centre - across * reach + up * reach, normal, 0f, 0f, 0f, 0f, default, default),
         };
         FracturePolygon? wall = new FracturePolygon(corners, -1);
         for (var other = 0; other < planes.Count && wall != null; other++)
@@ -258,7 +258,7 @@ public static class VoronoiFracture
         {
             // Texture coordinates come from the plane coordinates scaled by InteriorTextureScale,
             // so cut faces tile at half a unit per unit.
-            vertices.Add(new Vertex3D(origin + across * s + up * t, normal, s * InteriorTextureScale, t * InteriorTextureScale, 0f, 0f, null, default));
+            vertices.Add(new Vertex3D(origin + across * s + up * t, normal, s * InteriorTextureScale, t * InteriorTextureScale, 0f, 0f, default, default));
         }
         var cap = new FracturePolygon(vertices, -1);
         return cap.Area() >= minimumArea ? cap : null;
