@@ -91,7 +91,7 @@ public sealed class TerrainHeightBindings
                 Vector3d origin = new(position.X * 4096.0, position.Y * 4096.0, position.Z * 4096.0);
                 // A missing Level, Size or Bitmap ID reads as -1, and TryCreate rejects -1, so the
                 // cube is counted as skipped.
-                if (TryBind(terrain, origin, declared.IntStrict("Level", -1), declared.IntStrict("Size", -1), declared.IntStrict("Bitmap ID", -1), out Entry? entry))
+                if (TryBind(terrain, origin, DeclaredTaskValues.IntStrict(declared, "Level", -1), DeclaredTaskValues.IntStrict(declared, "Size", -1), DeclaredTaskValues.IntStrict(declared, "Bitmap ID", -1), out Entry? entry))
                 {
                     list.Add(entry);
                 }
@@ -188,8 +188,7 @@ public sealed class TerrainHeightBindings
                 return e;
             }
 
-            TerrainHeightBinding binding = e.Binding;
-            binding.Grid = grid;
+            TerrainHeightBinding binding = e.Binding with { Grid = grid };
             return e with { Binding = binding };
         }).ToArray();
     }

@@ -46,7 +46,7 @@ public static class TerrainHeightQuery
                 // exactly at the limit is included.
                 double localZ = limit - leaf.Origin.Z + (upward ? 0.1 : -0.1);
                 if (TerrainSurfaceTest.TryFindSurface(in leaf, x - leaf.Origin.X,
-                        y - leaf.Origin.Y, localZ, below: !upward,
+                        y - leaf.Origin.Y, localZ, downward: !upward,
                         out TerrainSurfaceHit hit))
                 {
                     double h = hit.Height + leaf.Origin.Z;

@@ -126,6 +126,29 @@ public sealed partial class TerrainLoader
     /// The ground tiles. <c>null</c> when the file is absent or does not decode; the terrain then
     /// draws untextured.
     /// </summary>
+    /// <summary>
+    /// Adds the geometry's own problems to the tree's: every leaf of the tree (record 1 onward)
+    /// must name a command block the geometry holds whole. Like the tree's, only the total is
+    /// reported, in one line, and only when some leaf fails.
+    /// </summary>
+    private static void AddBlockDefects(TerrainOctree octree, TerrainCommands commands, List<string> defects)
+    {
+        int unreadable = 0;
+        ReadOnlySpan<TerrainNode> nodes = octree.Nodes;
+        for (int i = TerrainOctree.RootIndex; i < nodes.Length; i++)
+        {
+            if (nodes[i].IsLeaf && !commands.TryGetBlock(nodes[i].CommandOffset, out _))
+            {
+                unreadable++;
+            }
+        }
+
+        if (unreadable > 0)
+        {
+            defects.Add($"{unreadable} leaf block(s) lie outside the geometry or are malformed");
+        }
+    }
+
     private TexAtlasFile? ReadTiles(string path)
     {
         if (!_resources.TryLoad(path, out ReadOnlyMemory<byte> bytes))
@@ -211,13 +234,13 @@ public sealed partial class TerrainLoader
             int at = 2 + (band * 7);
 
             bands[band] = new TerrainMaterialBand(
-                DetailTexture: call.GetInt32(at),
-                DetailScale: call.GetSingle(at + 1),
-                BumpHeight: call.GetSingle(at + 2),
-                DistanceLimit: call.GetSingle(at + 3) * 0.5f,
-                ColourCondition: call.GetInt32(at + 4),
-                ShininessLimit: call.GetSingle(at + 5) * 0.5f,
-                BumpCondition: call.GetInt32(at + 6));
+                Enabled: call.GetInt32(at),
+                Unknown1: call.GetSingle(at + 1),
+                Unknown2: call.GetSingle(at + 2),
+                Scale0: call.GetSingle(at + 3) * 0.5f,
+                TileMap0: call.GetInt32(at + 4),
+                Scale1: call.GetSingle(at + 5) * 0.5f,
+                TileMap1: call.GetInt32(at + 6));
         }
 
         // A later call with the same material number replaces the earlier entry.

@@ -184,9 +184,7 @@ public static class TerrainRayTrace
                 new Vector3d(origin.X + direction.X * fraction, origin.Y + direction.Y * fraction, origin.Z + direction.Z * fraction),
                 new Vector3f((float)normal.X, (float)normal.Y, (float)normal.Z),
                 length * fraction,
-                Material: 0,
-                Impassable: false,
-                BlocksLineOfSight: false);
+                Material: 0);
         }
     }
 

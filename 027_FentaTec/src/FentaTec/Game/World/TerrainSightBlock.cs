@@ -50,9 +50,7 @@ public static class TerrainSightBlock
                     new Vector3d(x, y, ground.Height),
                     new Vector3f((float)ground.NormalX, (float)ground.NormalY, (float)ground.NormalZ),
                     length * fraction,
-                    Material: 0,
-                    Impassable: false,
-                    BlocksLineOfSight: false);
+                    Material: 0);
                 return true;
             }
         }

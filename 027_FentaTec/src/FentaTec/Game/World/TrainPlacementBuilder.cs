@@ -98,6 +98,28 @@ internal sealed class TrainPlacementBuilder
     }
 
     /// <summary>
+    /// A wheel model's roll radius, in the model's own coordinates as the coupling distance is:
+    /// half the height its vertices span, so a wheel whose tyre runs from -0.4 to 0.4 rolls on 0.4.
+    /// A model without vertices rolls on nothing.
+    /// </summary>
+    internal static float WheelRadius(MefModel model)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        ReadOnlySpan<MefVertex> vertices = model.Vertices;
+        if (vertices.IsEmpty)
+        {
+            return 0f;
+        }
+        float low = float.MaxValue, high = float.MinValue;
+        foreach (MefVertex vertex in vertices)
+        {
+            low = float.Min(low, vertex.Position.Z);
+            high = float.Max(high, vertex.Position.Z);
+        }
+        return (high - low) * 0.5f;
+    }
+
+    /// <summary>
     /// Scans every SplineObj under the level root and adds one bent segment placement per
     /// consecutive pair of positioned waypoints. Returns how many were added.
     /// </summary>

@@ -114,7 +114,7 @@ namespace FentaTec.Game.World
             // The slot is taken from the counter before any child is built, so a parent's slots
             // always precede its descendants'.
             var built = new WorldObject(modelName, chain, position, orientation,
-                chain.Highest.Format == MefMeshFormat.Mesh ? next : -1);
+                chain.Highest.Format == MefMeshFormat.Lightmapped ? next : -1);
             if (built.LightmapIndex >= 0)
                 next += chain.Count;
 
@@ -125,10 +125,10 @@ namespace FentaTec.Game.World
             {
                 // Attachments not registered as magic objects are skipped, not built as plain
                 // models.
-                if (!magic.TryGet(placed.Name, out MagicObjectDefinition? definition))
+                if (!magic.TryGet(placed.Name, out MagicObjectDefinition definition))
                     continue;
                 // An attachment whose model and fallback both fail to resolve is dropped.
-                if (!TryResolveChild(definition!.Model, resolve, out string model, out MefModel? childHead)
+                if (!TryResolveChild(definition.Model, resolve, out string model, out MefModel? childHead)
                     || childHead == null)
                     continue;
                 (childHead.IsSector ? sectors : meshes).Add((placed, model));

@@ -645,7 +645,7 @@ public sealed class WorldScene
                 if (worldObject.DestroyedReplacement is null &&
                     string.Equals(declared.Type.Name, "Car", StringComparison.Ordinal) &&
                     vehiclePhysics is not null &&
-                    vehiclePhysics.TryGetCar(worldObject.Instance.Name, out CarPhysicsDefinition? carPhysics) &&
+                    vehiclePhysics.TryGetCar(worldObject.Instance.Name, out CarPhysicsDefinition carPhysics) &&
                     carPhysics.DestroyedModel.Length > 0 &&
                     TryResolveDestroyedBinding(carPhysics.DestroyedModel, worldObject, mission, byName,
                         destroyedModelArchiveName, out WorldModelBinding? carDestroyedBinding))
