@@ -1,64 +1,42 @@
 using FentaTec.Core.Diagnostics;
-using FentaTec.Core.Formats.Models;
 using FentaTec.Core.Graphics;
-using FentaTec.Engine.Shell;
 using FentaTec.Engine.Titles;
 using FentaTec.Host.Configuration;
-using FentaTec.Host.Faults;
 using FentaTec.Host.Services;
 using FentaTec.Presentation;
-using FentaTec.Host.Screenshots;
-using FentaTec.Core.Engine;
-using FentaTec.Core.Formats.World;
-using FentaTec.Presentation.Rendering.Diagnostics;
 using FentaTec.UI;
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Command;
 using FentaTec.Game.Config;
-using FentaTec.Game.Graphics;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;
 using FentaTec.Engine.Flow;
 using FentaTec.Input;
-using FentaTec.Audio.Voice;
 using FentaTec.Platform;
 using FentaTec.Presentation.Cameras;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Effects;
-using FentaTec.UI.Renderer;
 using FentaTec.UI.Rhi;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
-using FentaTec.Host.Artifacts;
-using FentaTec.Core.Approval;
-using FentaTec.Game.Missions;
 using FentaTec.Frontend;
-using FentaTec.Core.Configuration.Capabilities;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Configuration.Presets;
 using FentaTec.Core.Threading;
-using FentaTec.Core.Cinematics;
-using FentaTec.Core.Voice;
-using FentaTec.Core.Network;
-using fs = FentaTec.Core.Io.FileSystem;
-using FentaTec.Core.Io;
-using FentaTec.Core.Io.PackageSources;
-using FentaTec.Presentation.Environment;
-using FentaTec.Rendering.Capability;
 using FentaTec.Audio;
-using FentaTec.Game.Effects;
-using FentaTec.Net.Debug;
-using FentaTec.Net.Replay;
 using FentaTec.UI.Kit;
-using FentaTec.Presentation.Characters;
-using FentaTec.Game.Scripting;
 
 namespace FentaTec.Host;
 
 public sealed partial class GameHost : IDisposable
 {
+    /// <summary>
+    /// Whether a panel over the view holds the pointer: the match's buy, team or vote panel, the
+    /// scoreboard once clicked into, or the touch layout editor.
+    /// </summary>
+    private bool OverlayHasPointer =>
+        _buyMenuUp || _teamMenuUp || _mapVoteUp || _scoreboardPointer || _touchEditor.IsOpen;
+
     void UpdateFlyingView(FrameLoopState state)
     {
         // The sun gizmo can be toggled only outside player mode, and it is hidden on every frame

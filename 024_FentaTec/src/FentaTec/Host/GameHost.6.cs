@@ -5,7 +5,6 @@ using System.Linq;
 using FentaTec.Audio;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Core.FileSystem;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Core.Threading;
@@ -28,7 +27,6 @@ using FentaTec.UI;
 using FentaTec.Frontend;
 using FentaTec.UI.Kit;
 using FentaTec.UI.Widgets;
-using FentaTec.UI.Dom;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Text;
@@ -408,7 +406,7 @@ public sealed partial class GameHost : IDisposable
                 // While the console is open the shell ignores the pointer, so clicks reach only
                 // the console.
                 state.Shell.Stack.PointerSuppressed = state.Console.IsOpen;
-                _device.BeginStageTiming(RenderStage.Ui);
+                _device.BeginStageTiming(RenderStage.UserInterface);
                 _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);   // the shell lays out in window pixels, not the render target
                 var painter = state.Batch.Create(ShellLayout());
                 state.Batch.Begin();
@@ -465,7 +463,7 @@ public sealed partial class GameHost : IDisposable
         // The developer console — over the view and the menus. WantsDraw covers the sliding close.
         if (state.Console.WantsDraw)
         {
-            _device.BeginStageTiming(RenderStage.Ui);
+            _device.BeginStageTiming(RenderStage.UserInterface);
             _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
             state.Batch.Begin();
             state.Console.Draw(state.Batch, _window.Width, _window.Height, UiScale.Resolve(_options.UiScale, _window.Width, _window.Height));

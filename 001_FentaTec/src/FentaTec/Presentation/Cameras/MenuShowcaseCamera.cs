@@ -289,7 +289,7 @@ public sealed class MenuShowcaseCamera
         WorldRayHit hit = default;
         // The hit distance comes back in map units and is converted to metres. For example, 8192
         // units becomes 2 m.
-        return walls(originUnits, end, ref hit) ? hit.Distance / unitsPerMetre : null;
+        return walls(originUnits, end, out hit) ? hit.Distance / unitsPerMetre : null;
     }
 
     /// <summary>
@@ -298,7 +298,7 @@ public sealed class MenuShowcaseCamera
     private ShowcasePoint Current => _points[Math.Clamp(_index, 0, _points.Count - 1)];
 }
 
-public readonly record struct ShowcasePoint(
+public record struct ShowcasePoint(
     Vector3d Centre,
     MenuCameraSpec Orbit,
     CameraRail? Rail = null);

@@ -170,7 +170,7 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         // The view is built about the camera's own position, so the dome and clouds move with the
         // eye and never draw nearer or farther.
         var modelView = camera.CreateModelView(camera.Position);
-        _device.DrawMesh(_dome, 0, DomeIndexCount, modelView, TextureHandle.None);
+        _device.DrawMesh(_dome, 0, DomeIndexCount, modelView, TextureHandle.None, TextureHandle.None, BlendMode.Opaque);
 
         // The clouds draw here only when they are not left to DrawLayers and the grid can be
         // placed this frame.
@@ -206,7 +206,7 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         _device.SetCullMode(CullMode.None);
         // Clouds drawn over the lit scene write depth without testing it, while the dome draws
         // with depth off.
-        _device.SetDepthState(DepthState.WriteOnly);
+        _device.SetDepthState(DepthState.TestAndWrite);
         var savedFog = _device.Fog;
         var savedAmbient = _device.ModelAmbient;
         _device.SetFog(SceneFog.None);
@@ -267,6 +267,47 @@ public sealed partial class SkyRenderer : ISkyPresenter, IDisposable
         // Each layer's texture is owned here and released with the sky.
         foreach (var layer in _layers) if (layer.Texture.IsValid) _device.DestroyTexture(layer.Texture);
         _layers.Clear();
+    }
+
+    /// <summary>
+    /// Loads a cloud layer's texture through the file system: the name as the task gives it, or
+    /// else its bare file name under the mission's textures. The layer draws untextured
+    /// (<see cref="TextureHandle.None"/>) when the name is empty or the file is missing or does
+    /// not decode; the texture wraps, since the layers scroll.
+    /// </summary>
+    private TextureHandle LoadLayerTexture(VirtualFileSystem fileSystem, string name)
+    {
+        if (string.IsNullOrWhiteSpace(name))
+        {
+            return TextureHandle.None;
+        }
+
+        int separator = name.LastIndexOfAny(['/', '\\']);
+        string bare = separator >= 0 ? name[(separator + 1)..] : name;
+        foreach (var candidate in (ReadOnlySpan<string>)[name, VirtualFileSystem.MissionAlias + "textures/" + bare])
+        {
+            if (!fileSystem.Exists(candidate))
+            {
+                continue;
+            }
+
+            try
+            {
+                var image = FentaTec.Formats.Textures.TexFile.Load(fileSystem.ReadAllBytes(candidate));
+                return _device.CreateTexture(
+                    new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat),
+                    image.Pixels);
+            }
+            catch (Exception ex) when (ex is IOException or FentaTec.Formats.Textures.TextureFormatException
+                or ArgumentException or GraphicsDeviceException)
+            {
+                _logger.Warning(LogCategory, $"Cloud layer texture '{name}' did not load: {ex.Message}");
+                return TextureHandle.None;
+            }
+        }
+
+        _logger.Warning(LogCategory, $"Cloud layer texture '{name}' was not found.");
+        return TextureHandle.None;
     }
 
     // The cap's 60 indices, then fourteen ring bands and the skirt band of 120 each.

@@ -1,7 +1,6 @@
 using FentaTec.Core.Configuration;
 using FentaTec.Input;
 using FentaTec.UI;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Text;
 using FentaTec.UI.Widgets;
@@ -431,7 +430,7 @@ public sealed class CVarBrowserBody : UiElement
         float cell = _theme.Cell;
         float y = MathF.Round(Bounds.Y + _theme.Unit * 3f + _theme.ControlHeight);
         float x0 = MathF.Round(Bounds.X + _theme.Gutter);
-        UiColor heading = _theme.Ui.TextDisabled;
+        var heading = _theme.Ui.TextDisabled;
         painter.DrawText(_theme.SmallFont, "NAME", new UiVec2(x0, y), _theme.SmallSize, heading);
         painter.DrawText(_theme.SmallFont, "VALUE", new UiVec2(MathF.Round(x0 + cell * NameColumns), y), _theme.SmallSize, heading);
         painter.DrawText(_theme.SmallFont, "DEFAULT", new UiVec2(MathF.Round(x0 + cell * (NameColumns + ValueColumns)), y), _theme.SmallSize, heading);
@@ -554,7 +553,7 @@ public sealed class CVarBrowserBody : UiElement
             letters[n++] = 'A';
         }
 
-        if ((flags & CVarOptions.New) != 0)
+        if ((flags & CVarOptions.RequiresRestart) != 0)
         {
             letters[n++] = 'C';
         }
@@ -569,7 +568,7 @@ public sealed class CVarBrowserBody : UiElement
             letters[n++] = '!';
         }
 
-        if ((flags & CVarOptions.Developers) != 0)
+        if ((flags & CVarOptions.Developer) != 0)
         {
             letters[n++] = 'D';
         }
