@@ -10,6 +10,125 @@ public static class MeshDistanceFieldBaker
     public const int DefaultResolution = 32;
 
     /// <summary>
+    /// Bakes the field of one mesh: a box around the triangles the indices name, padded by two
+    /// voxels each way and cut into <paramref name="resolution"/> voxels along each axis. Voxels
+    /// near a triangle take their exact distance to it; the rest are reached by the chamfer passes.
+    /// A voxel the grid's faces cannot reach without crossing the surface is inside and reads
+    /// negative; the band runs to half the box's largest side.
+    /// </summary>
+    public static MeshDistanceField Bake(ReadOnlySpan<FentaTec.Core.Graphics.Vertex3D> vertices, ReadOnlySpan<ushort> indices,
+        int resolution = DefaultResolution)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(resolution, 2);
+        var min = new FentaTec.Core.Numerics.Vector3f(float.MaxValue, float.MaxValue, float.MaxValue);
+        var max = new FentaTec.Core.Numerics.Vector3f(float.MinValue, float.MinValue, float.MinValue);
+        int triangles = 0;
+        for (int i = 0; i + 2 < indices.Length; i += 3)
+        {
+            if (indices[i] >= vertices.Length || indices[i + 1] >= vertices.Length || indices[i + 2] >= vertices.Length) continue;
+            for (int k = 0; k < 3; k++)
+            {
+                var p = vertices[indices[i + k]].Position;
+                min = new(MathF.Min(min.X, p.X), MathF.Min(min.Y, p.Y), MathF.Min(min.Z, p.Z));
+                max = new(MathF.Max(max.X, p.X), MathF.Max(max.Y, p.Y), MathF.Max(max.Z, p.Z));
+            }
+
+            triangles++;
+        }
+
+        if (triangles == 0)
+        {
+            min = max = default;
+        }
+
+        // Two voxels of the largest side pad every axis, so a flat mesh still spans a box and its
+        // surface never lies on the grid's faces.
+        float largest = MathF.Max(max.X - min.X, MathF.Max(max.Y - min.Y, max.Z - min.Z));
+        float pad = MathF.Max(largest, 1e-3f) * 2f / resolution;
+        var origin = Subtract(min, new(pad, pad, pad));
+        var voxel = new FentaTec.Core.Numerics.Vector3f(
+            (max.X - min.X + 2f * pad) / resolution,
+            (max.Y - min.Y + 2f * pad) / resolution,
+            (max.Z - min.Z + 2f * pad) / resolution);
+        int size = resolution;
+        var distance = new float[size * size * size];
+        Array.Fill(distance, float.MaxValue);
+
+        // The exact band: every voxel within a voxel of a triangle's box measures that triangle.
+        for (int i = 0; i + 2 < indices.Length; i += 3)
+        {
+            if (indices[i] >= vertices.Length || indices[i + 1] >= vertices.Length || indices[i + 2] >= vertices.Length) continue;
+            var a = vertices[indices[i]].Position;
+            var b = vertices[indices[i + 1]].Position;
+            var c = vertices[indices[i + 2]].Position;
+            int x0 = Cell(MathF.Min(a.X, MathF.Min(b.X, c.X)), origin.X, voxel.X, size) - 1;
+            int x1 = Cell(MathF.Max(a.X, MathF.Max(b.X, c.X)), origin.X, voxel.X, size) + 1;
+            int y0 = Cell(MathF.Min(a.Y, MathF.Min(b.Y, c.Y)), origin.Y, voxel.Y, size) - 1;
+            int y1 = Cell(MathF.Max(a.Y, MathF.Max(b.Y, c.Y)), origin.Y, voxel.Y, size) + 1;
+            int z0 = Cell(MathF.Min(a.Z, MathF.Min(b.Z, c.Z)), origin.Z, voxel.Z, size) - 1;
+            int z1 = Cell(MathF.Max(a.Z, MathF.Max(b.Z, c.Z)), origin.Z, voxel.Z, size) + 1;
+            for (int z = Math.Max(z0, 0); z <= Math.Min(z1, size - 1); z++)
+            for (int y = Math.Max(y0, 0); y <= Math.Min(y1, size - 1); y++)
+            for (int x = Math.Max(x0, 0); x <= Math.Min(x1, size - 1); x++)
+            {
+                var centre = new FentaTec.Core.Numerics.Vector3f(
+                    origin.X + (x + 0.5f) * voxel.X, origin.Y + (y + 0.5f) * voxel.Y, origin.Z + (z + 0.5f) * voxel.Z);
+                float d = DistanceToTriangle(centre, a, b, c);
+                int index = (z * size + y) * size + x;
+                if (float.IsFinite(d) && d < distance[index]) distance[index] = d;
+            }
+        }
+
+        Propagate(distance, size, size, size, voxel);
+
+        // Outside is what the grid's faces reach through voxels clear of the surface; a voxel
+        // within half a voxel diagonal of a triangle is the surface and stops the fill.
+        float surface = 0.5f * MathF.Sqrt(voxel.X * voxel.X + voxel.Y * voxel.Y + voxel.Z * voxel.Z);
+        var outside = new bool[distance.Length];
+        var queue = new Queue<int>();
+        for (int z = 0; z < size; z++)
+        for (int y = 0; y < size; y++)
+        for (int x = 0; x < size; x++)
+        {
+            bool face = x == 0 || y == 0 || z == 0 || x == size - 1 || y == size - 1 || z == size - 1;
+            int index = (z * size + y) * size + x;
+            if (face && distance[index] > surface)
+            {
+                outside[index] = true;
+                queue.Enqueue(index);
+            }
+        }
+
+        while (queue.Count > 0)
+        {
+            int index = queue.Dequeue();
+            int x = index % size, y = index / size % size, z = index / (size * size);
+            foreach (var (dx, dy, dz) in (ReadOnlySpan<(int, int, int)>)[(1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1)])
+            {
+                int nx = x + dx, ny = y + dy, nz = z + dz;
+                if (nx < 0 || ny < 0 || nz < 0 || nx >= size || ny >= size || nz >= size) continue;
+                int next = (nz * size + ny) * size + nx;
+                if (outside[next] || distance[next] <= surface) continue;
+                outside[next] = true;
+                queue.Enqueue(next);
+            }
+        }
+
+        float range = MathF.Max(largest * 0.5f + pad, pad);
+        var bytes = new byte[distance.Length];
+        for (int i = 0; i < distance.Length; i++)
+        {
+            float signed = !outside[i] && distance[i] > surface ? -distance[i] : distance[i];
+            bytes[i] = MeshDistanceField.Encode(signed, range);
+        }
+
+        return new MeshDistanceField(origin, voxel, size, size, size, range, bytes);
+    }
+
+    private static int Cell(float value, float origin, float size, int count)
+        => Math.Clamp((int)MathF.Floor((value - origin) / size), 0, count - 1);
+
+    /// <summary>
     /// Chamfer forward/backward pass propagation through all eight scan-order variants, over
     /// general 3x3x3 neighbours. Cells still unreached afterwards get a large finite distance.
     /// </summary>
