@@ -722,7 +722,7 @@ public sealed class GuardRounds
             if ( record.Contact.Payload is not WorldTraceHit surface )
             {
                 rounds._impacts.RunGunShotEffect(
-                                                 record.Contact.Position, record.Contact.Normal, record.Vector, record.Effect, true);
+                                                 record.Contact.Position, record.Contact.Normal, record.Vector, record.Effect ?? default, true);
 
                 return;
             }
@@ -736,7 +736,7 @@ public sealed class GuardRounds
                                                                           ref surface), materials, record.IsEntry, record.ExitCrossing, player.MarkProbe, surface.Placement);
             }
 
-            rounds._impacts.RunGunShotEffect(surface.Position, surface.Normal, record.Vector, record.Effect, false);
+            rounds._impacts.RunGunShotEffect(surface.Position, surface.Normal, record.Vector, record.Effect ?? default, false);
 
             // An exit crossing gets no impact burst, only the mark and effect above.
             if ( !record.ExitCrossing )

@@ -79,7 +79,7 @@ public static class Igi1GuardScript
                     // return is declared as a float.
                     AiNativeReturn returns = AiScriptApi.TryGetNative(name, out AiNative signature) ? signature.Return : AiNativeReturn.Void;
                     natives.RegisterFunction(name, call => Record(name, call),
-                        returns: returns == AiNativeReturn.Int ? QvmValueKind.Integer : QvmValueKind.Float);
+                        returnType: returns == AiNativeReturn.Int ? QvmValueKind.Integer : QvmValueKind.Float);
                 }
                 else
                 {

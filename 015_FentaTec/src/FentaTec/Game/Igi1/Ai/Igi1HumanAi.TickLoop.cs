@@ -163,7 +163,7 @@ public sealed partial class Igi1HumanAi
                 continue;
             var feet = friend.Candidate.Feet;
             // A fallen friend is posted only when no behaviour senses it.
-            if (Sensed(GuardStimulusKind.FriendSighted, ref feet, friend.Candidate.Id) is null)
+            if (Sensed(GuardStimulusKind.FallenFriend, ref feet, friend.Candidate.Id) is null)
                 PostDetection(AiEvent.FriendlyDetection, friend);
         }
 

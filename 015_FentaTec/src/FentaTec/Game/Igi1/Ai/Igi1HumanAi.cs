@@ -156,7 +156,7 @@ public sealed partial class Igi1HumanAi
                 out var frame);
             LastSteeringForward = frame.Forward;
             LastSteeringOutcome = outcome;
-            if (outcome == AiMovementOutcome.ReachedGoal)
+            if (outcome == AiMovementOutcome.WaypointReached)
             {
                 CurrentNode = waypoint.Node;
                 _route.RemoveAt(0);

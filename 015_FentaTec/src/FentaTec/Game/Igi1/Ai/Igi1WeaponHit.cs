@@ -82,7 +82,7 @@ public sealed record Igi1WeaponHit(
             // (0,0,7372.8).
             Vector3d end = hit.Position + shot / n * 7372.8;
             if (HumanHitTest.TryCast(hit.Position - shot, end,
-                    feet, facing, null, ref retrace, 0d))
+                    feet, facing, null, out retrace, 0d))
                 return retrace;
         }
 

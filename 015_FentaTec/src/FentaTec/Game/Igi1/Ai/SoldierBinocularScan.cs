@@ -150,7 +150,7 @@ internal sealed class SoldierBinocularScan
                     brain.EyePosition(),
                     double.Epsilon,
                     null,
-                    (GameTask owner) => _context.GunStandsAside(owner, observedClip: -1, seen));
+                    (GameTask owner) => _context.GunStandsAside(owner, -1, seen));
                 if (simulationTick != int.MinValue)
                 {
                     Visibility[soldier] = hasSight;
@@ -163,10 +163,10 @@ internal sealed class SoldierBinocularScan
             float renderedHeight = (float)(markerScale * screenHeight / (Math.Max(0.001, viewSpace.Z) * verticalTangent));
             // Occluded soldiers are still placed, drawn as occluded, but only sighted ones go into
             // Detected.
-            Overlay.Upsert(brain.RuntimeId, depth, 1, screenX, screenY, !hasSight, soldier.Soldier.Team != DetectorTeam.Blue, 0, tick, renderedWidth, renderedHeight);
+            Overlay.Upsert(brain.RuntimeId, depth, 1, screenX, screenY, !hasSight ? 1 : 0, soldier.Soldier.Team != _context.PlayerTeam ? 1 : 0, 0, tick, renderedWidth, renderedHeight);
             if (hasSight)
             {
-                Detected[soldier] = soldier.Soldier.Team == DetectorTeam.Blue ? BinocularMarkerColor.Blue : BinocularMarkerColor.Red;
+                Detected[soldier] = soldier.Soldier.Team == _context.PlayerTeam ? BinocularMarkerColor.Team : BinocularMarkerColor.Hostile;
             }
         }
 
@@ -241,8 +241,8 @@ internal sealed class SoldierBinocularScan
                 double markerMetres = bodyHalfHeight / 4096d;
                 float rw = (float)(markerMetres * screenWidth / (Math.Max(0.001, viewSpace.Z) * horizontalTangent));
                 float rh = (float)(markerMetres * screenHeight / (Math.Max(0.001, viewSpace.Z) * verticalTangent));
-                Overlay.Upsert(objectId, (float)viewSpace.Z, 1, screenX, screenY, false, info.Team != DetectorTeam.Blue, 0, tick, rw, rh);
-                JoinedDetected[joined] = info.Team == DetectorTeam.Blue ? BinocularMarkerColor.Blue : BinocularMarkerColor.Red;
+                Overlay.Upsert(objectId, (float)viewSpace.Z, 1, screenX, screenY, 0, info.Team != _context.PlayerTeam ? 1 : 0, 0, tick, rw, rh);
+                JoinedDetected[joined] = info.Team == _context.PlayerTeam ? BinocularMarkerColor.Team : BinocularMarkerColor.Hostile;
             }
         }
 

@@ -68,7 +68,7 @@ internal sealed class SoldierBodyQueries
         var humans = new List<(GameTask, int, Vector3d, float, bool)>(_context.Brains.Count);
         foreach ((SoldierView v, Igi1HumanAi brain) in _context.Brains)
         {
-            bool live = v.Soldier.IsTaskActive() && !v.IsDead && v.Health is not { IsDead: true };
+            bool live = ConditionalContainerGate.IsTaskActive(v.Soldier) && !v.IsDead && v.Health is not { IsDead: true };
             humans.Add((v.Soldier, v.Soldier.Team, brain.Position, brain.Facing, live));
         }
         return humans;
@@ -80,7 +80,7 @@ internal sealed class SoldierBodyQueries
         var felt = new List<Vector3d>();
         foreach ((SoldierView v, Igi1HumanAi brain) in _context.Brains)
         {
-            if (v.Soldier.IsTaskActive() && !v.IsDead && v.Health is not { IsDead: true })
+            if (ConditionalContainerGate.IsTaskActive(v.Soldier) && !v.IsDead && v.Health is not { IsDead: true })
             {
                 felt.Add(brain.Position);
             }
@@ -94,7 +94,7 @@ internal sealed class SoldierBodyQueries
         foreach ((SoldierView v, Igi1HumanAi brain) in _context.Brains)
         {
             // Inactive soldiers are left out of the camera roster.
-            if (!v.Soldier.IsTaskActive())
+            if (!ConditionalContainerGate.IsTaskActive(v.Soldier))
             {
                 continue;
             }
@@ -131,7 +131,7 @@ internal sealed class SoldierBodyQueries
         double bestTravel = double.MaxValue;
         foreach ((SoldierView v, Igi1HumanAi brain) in _context.Brains)
         {
-            if (!v.Soldier.IsTaskActive())
+            if (!ConditionalContainerGate.IsTaskActive(v.Soldier))
             {
                 continue;
             }
@@ -218,7 +218,7 @@ internal sealed class SoldierBodyQueries
         int live = 0;
         foreach (SoldierView view in _context.Brains.Keys)
         {
-            if (!view.IsDead && view.Soldier.IsTaskActive())
+            if (!view.IsDead && ConditionalContainerGate.IsTaskActive(view.Soldier))
             {
                 live++;
             }
@@ -234,7 +234,7 @@ internal sealed class SoldierBodyQueries
         int i = 0;
         foreach (SoldierView view in _context.Brains.Keys)
         {
-            if (view.IsDead || !view.Soldier.IsTaskActive())
+            if (view.IsDead || !ConditionalContainerGate.IsTaskActive(view.Soldier))
             {
                 continue;
             }
@@ -286,7 +286,7 @@ internal sealed class SoldierBodyQueries
             foreach (SoldierAgent agent in group.Agents)
             {
                 SoldierView soldier = agent.View;
-                if (!soldier.Soldier.IsTaskActive() || soldier.IsDead || soldier.Health is { IsDead: true })
+                if (!ConditionalContainerGate.IsTaskActive(soldier.Soldier) || soldier.IsDead || soldier.Health is { IsDead: true })
                 {
                     continue;
                 }
@@ -317,7 +317,7 @@ internal sealed class SoldierBodyQueries
             foreach (SoldierAgent agent in group.Agents)
             {
                 SoldierView soldier = agent.View;
-                if (!soldier.Soldier.IsTaskActive()
+                if (!ConditionalContainerGate.IsTaskActive(soldier.Soldier)
                     || _context.Brains.TryGetValue(soldier, out Igi1HumanAi? brain) && brain.HasLeftWorld)
                 {
                     continue;
@@ -344,7 +344,7 @@ internal sealed class SoldierBodyQueries
             foreach (SoldierAgent agent in group.Agents)
             {
                 SoldierView candidate = agent.View;
-                if (!candidate.Soldier.IsTaskActive() || candidate.IsDead || candidate.Health is { IsDead: true })
+                if (!ConditionalContainerGate.IsTaskActive(candidate.Soldier) || candidate.IsDead || candidate.Health is { IsDead: true })
                 {
                     continue;
                 }
@@ -412,7 +412,7 @@ internal sealed class SoldierBodyQueries
             Vector3d position = _view.Position;
             Vector3d point = new(position.X, position.Y, _context.SnapToGround(position.X, position.Y, position.Z));
             return new Vector3d(point.X, point.Y,
-                point.Z + Igi1HumanAi.DetectionMarkAboveFeet(driving: false));
+                point.Z + Igi1HumanAi.DetectionMarkAboveFeet(crouching: false));
         }
     }
 }

@@ -261,7 +261,7 @@ internal sealed partial class SoldierBrainBinder
                         scripts,
                         compiled,
                         AiScriptApi.ScriptPath(
-                            shippedMind?.Archetype ?? AiArchetype.Default));
+                            shippedMind?.Archetype ?? AiArchetype.Guard));
                     // With a mission script, it runs on ready and the archetype script runs on
                     // reset; without one, the archetype script runs on ready and there is no reset
                     // script.
@@ -321,6 +321,27 @@ internal sealed partial class SoldierBrainBinder
                 ", ",
                 soldiersPerGraph.OrderBy(static p => p.Key).Select(static p => $"graph{p.Key}:{p.Value}"))
             + (missingGraph > 0 ? $"; {missingGraph} soldier(s) name a graph the level does not ship (they fight, but cannot patrol)" : string.Empty));
+    }
+
+    /// <summary>
+    /// The compiled script stored at a path, read once per bind: a later soldier naming the same
+    /// path gets the cached program, and a path with no script, or a malformed one, caches null.
+    /// </summary>
+    private QvmProgram? LoadScript(ResourceRegistry scripts, Dictionary<string, QvmProgram?> compiled, string path)
+    {
+        if (compiled.TryGetValue(path, out QvmProgram? program))
+            return program;
+        program = null;
+        if (scripts.TryLoad(path, out ReadOnlyMemory<byte> bytes))
+        {
+            try { program = QvmProgram.Read(bytes); }
+            catch (QvmFormatException fault)
+            {
+                _context.Logger.Warning("Soldier", $"{path} is not a compiled script: {fault.Message}");
+            }
+        }
+        compiled[path] = program;
+        return program;
     }
 
     private static float GammaOf(SoldierView view) => view.Soldier.Gamma;
@@ -423,7 +444,7 @@ internal sealed partial class SoldierBrainBinder
             string row = HumanAiConfigRegistry.NameOf(difficulty);
             _context.Logger.Information(
                 "Soldier",
-                FormattableString.Invariant(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"AI accuracy [{type}] x{soldiers} @ {row}: hit@0m={p.HitProbabilityAtMinimumRange:F3} "
                     + $"hit@far={p.HitProbabilityAtMaximumRange:F3} clip%={p.MinimumClipFraction:F2}+{p.RandomClipFraction:F2} "
                     + $"aimPrec={p.AimPrecision:F2}"));

@@ -55,7 +55,7 @@ internal static class SoldierClipSelection
         {
             // A one-shot request plays without a loop; whether the clip exists is not checked
             // here, so a missing clip does not mark the view.
-            view.PlayStateAnimation(brain.RequestedAnimation, loop: false);
+            view.PlayStateAnimation(brain.RequestedAnimation, loops: false);
             return;
         }
         if (AiCombatChannels.IsInStance(
@@ -65,7 +65,7 @@ internal static class SoldierClipSelection
             && brain.Body.CurrentAnimation >= 0)
         {
             // A brain-owned play-to-end clip keeps the body playing it.
-            view.PlayStateAnimation(brain.Body.CurrentAnimation, loop: false);
+            view.PlayStateAnimation(brain.Body.CurrentAnimation, loops: false);
             return;
         }
         bool inCombatMovement = brain.IsMovingInCombat
@@ -84,8 +84,8 @@ internal static class SoldierClipSelection
                     : runAnimation;
             // A missing or unplayable gait falls back to the walk clip with no stride kept, so the
             // body still moves.
-            if (gait < 0 || !view.SetMoving(moving: true, gait, step))
-                view.SetMoving(moving: true, walkAnimation, step: false);
+            if (gait < 0 || !view.SetMoving(walking: true, gait, step))
+                view.SetMoving(walking: true, walkAnimation, keepPhase: false);
             return;
         }
         if (brain.IsMounted)
@@ -93,7 +93,7 @@ internal static class SoldierClipSelection
             int state = AiCombatChannels.StateOf(brain.Type, AiStanceChannel.Mounted);
             int mounted = brain.Body.StateTable.AnimationOf(state);
             if (mounted < 0 || !view.PlayStateAnimation(mounted, soldierClass.States.Loops(state)))
-                view.SetMoving(moving: false, walkAnimation, step: false);
+                view.SetMoving(walking: false, walkAnimation, keepPhase: false);
             return;
         }
         // Reached only when no earlier branch returned, so a combat state never overrides flinch,
@@ -110,7 +110,7 @@ internal static class SoldierClipSelection
             }
             // The actuator asked for this clip, but the class has none, so the body
             // idles. Remember the view, a class' clip set never changes during a run.
-            view.SetMoving(moving: false, walkAnimation, step: false);
+            view.SetMoving(walking: false, walkAnimation, keepPhase: false);
             combatClipMissing.Add(view);
             return;
         }
@@ -119,7 +119,7 @@ internal static class SoldierClipSelection
             int state = AiCombatChannels.StateOf(brain.Type, AiStanceChannel.Prone);
             int prone = brain.Body.StateTable.AnimationOf(state);
             if (prone < 0 || !view.PlayStateAnimation(prone, soldierClass.States.Loops(state)))
-                view.SetMoving(moving: false, walkAnimation, step: false);
+                view.SetMoving(walking: false, walkAnimation, keepPhase: false);
         }
         else if (brain.IsCrouching)
         {
@@ -128,25 +128,25 @@ internal static class SoldierClipSelection
             // Looping follows the body's state table at the combat state, not the class state list
             // the other branches use.
             if (clip < 0 || !view.PlayStateAnimation(clip, brain.Body.StateTable.Loops(combatCrouch)))
-                view.SetMoving(moving: false, walkAnimation, step: false);
+                view.SetMoving(walking: false, walkAnimation, keepPhase: false);
         }
         else if (machineBody
             && brain.CombatState is StrafingState or RunningState or WalkingState)
         {
             int walkClip = brain.Body.CurrentAnimation;
-            if (walkClip < 0 || !view.SetMoving(moving: true, walkClip, step))
-                view.SetMoving(moving: true, walkAnimation, step: false);
+            if (walkClip < 0 || !view.SetMoving(walking: true, walkClip, step))
+                view.SetMoving(walking: true, walkAnimation, keepPhase: false);
         }
         else if (!machineBody && brain.WalksForward && !brain.WalkGait)
         {
-            if (sprintAnimation < 0 || !view.SetMoving(moving: true, sprintAnimation, step))
-                view.SetMoving(moving: true, walkAnimation, step: false);
+            if (sprintAnimation < 0 || !view.SetMoving(walking: true, sprintAnimation, step))
+                view.SetMoving(walking: true, walkAnimation, keepPhase: false);
         }
         else
         {
             // A machine body never walks in this fallback; other bodies walk only when the brain
             // walks forward.
-            view.SetMoving(moving: !machineBody && brain.WalksForward, walkAnimation, step: false);
+            view.SetMoving(walking: !machineBody && brain.WalksForward, walkAnimation, keepPhase: false);
         }
     }
 
@@ -161,7 +161,7 @@ internal static class SoldierClipSelection
         double travel,
         double lateral)
     {
-        BoneClip? currentClip = view.Bones.SourceOf(characterNumber: 0);
+        BoneClip? currentClip = view.Bones.SourceOf(bone: 0);
         double clampedTravel = travel;
         double clampedLateral = lateral;
         // The clip reference changes on a clip switch; an unchanged clip keeps the caller's

@@ -1,6 +1,7 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi1.Player;
+using FentaTec.Game.Player;
 using FentaTec.Game.World;
 
 namespace FentaTec.Game.Igi1.Ai;
@@ -54,11 +55,11 @@ internal sealed class SoldierCutsceneStaging(SoldierContext context)
             new Vector3d(probePosition.X, probePosition.Y, downwardOrigin - HumanGroundProbeDownInUnits),
             mask,
             view.Soldier,
-            StartClearNode: null,
+            IgnoredSubject: null,
             includeInactiveOwners,
-            TraceTransientOwners: false,
-            BeamPlacement: null,
-            RequireTransientOwners: false);
+            TracePortals: false,
+            IgnoredPlacement: null,
+            RetailArithmetic: false);
         // Only a moving platform is attached; a hit on static ground leaves the actor free.
         if (solids.TryTrace(ref request, out WorldTraceHit trace)
             && trace.Owner is { } movingGround

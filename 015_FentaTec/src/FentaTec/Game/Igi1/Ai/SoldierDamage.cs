@@ -206,9 +206,9 @@ internal sealed class SoldierDamage
             lowered = SoldierDeathFall.Solve(drawn, _context.FindAgent(view)?.OriginBeforeTick ?? SoldierContext.OccupantOrigin(view), heading,
                 (from, to) =>
                 {
-                    WorldRayHit ray = default;
+                    WorldRayHit ray;
                     // A ray that misses gives a default SoldierDeathRay, which means no hit.
-                    return cast(from, to, ref ray) ? new SoldierDeathRay(true, ray.Position, Vector3d.Distance(from, ray.Position)) : default;
+                    return cast(from, to, out ray) ? new SoldierDeathRay(true, ray.Position, Vector3d.Distance(from, ray.Position)) : default;
                 });
         }
 
@@ -365,7 +365,7 @@ internal sealed class SoldierDamage
         _context.Brains.TryGetValue(struckView, out Igi1HumanAi? brain);
         bool noDamage = brain?.IsInvulnerable ?? false;
         // A knife on a body with no combat record kills outright.
-        float factor = round.Category == WeaponCategory.KnifeShot && brain is { HasCombatRecord: false }
+        float factor = round.Category == WeaponCategory.Knife && brain is { HasCombatRecord: false }
             ? 1000f : round.DamageFactor;
         if (!noDamage)
         {
@@ -379,12 +379,12 @@ internal sealed class SoldierDamage
             if (_context.PuppetsOnly)
             {
                 // Zone 16 is what the credit counts as a head hit.
-                round.Credit?.Hit(isHead: hit.Zone == 16);
+                round.Credit?.Hit(head: hit.Zone == 16);
                 // Puppets credit the hit but take no damage.
                 return;
             }
             float dealt = body.Apply(hit.Zone, factor, brain?.IsInstantDeathDisabled ?? false);
-            round.Credit?.Hit(isHead: hit.Zone == 16);
+            round.Credit?.Hit(head: hit.Zone == 16);
             if (Struck.Count > 0)
             {
                 TellStruck(new SoldierStrike(struckView, hit, round.Origin, round.End, round.Category,
@@ -394,7 +394,7 @@ internal sealed class SoldierDamage
             {
                 // The brain records the killing round before the death.
                 brain?.ReceiveDamage(round.Origin, round.Shooter?.Soldier.Id ?? -1);
-                round.Credit?.Killed(isHead: hit.Zone == 16);
+                round.Credit?.Killed(head: hit.Zone == 16);
                 Die(struckView, hit, round.Origin, round.End, round.Category,
                     SoldierDeath.ModeFor(round.Category));
             }
@@ -403,7 +403,7 @@ internal sealed class SoldierDamage
                 ReactToHit(struckView, brain, hit.Zone, dealt, explosionHit: false);
                 // A knife that does not kill sounds the script's stab at the
                 // victim's own spot, for a class that sounds it.
-                if (round.Category == WeaponCategory.KnifeShot && struckView.Soldier.Class.SoundsKnifeStab)
+                if (round.Category == WeaponCategory.Knife && struckView.Soldier.Class.SoundsKnifeStab)
                 {
                     _scriptSound(KnifeStabSound, struckView.Position, () => struckView.Position);
                 }
@@ -442,7 +442,7 @@ internal sealed class SoldierDamage
                 // A punch death uses the knife category and a wounded mode, with the shot running
                 // from the attacker to the victim.
                 Die(struckView, new HumanHit(struckView.Position, 0, spot, 0f, 0f, -1, -1, false, default),
-                    attacker.Position, struckView.Position, WeaponCategory.KnifeShot, SoldierDeathMode.Wounded);
+                    attacker.Position, struckView.Position, WeaponCategory.Knife, SoldierDeathMode.Crumple);
                 return;
             }
             else
@@ -477,7 +477,7 @@ internal sealed class SoldierDamage
     public void ApplyExplosion(Vector3d position, float radiusUnits, float falloffUnits, float damageFactor)
     {
         SharedExplosionHit shared = new Igi1ExplosionHit(position, radiusUnits, falloffUnits, damageFactor,
-            WeaponCategory.Radius, Destructive: false).ToShared();
+            WeaponCategory.Grenade).ToShared();
         foreach (SoldierModelGroup group in _context.Roster)
         {
             foreach (SoldierAgent agent in group.Agents)
@@ -523,7 +523,7 @@ internal sealed class SoldierDamage
             var strike = new HumanHit(at, miss, 13, 0f, 0f, -1, -1, false, default);
             // A blast death is silent in mode. The death sound still plays unless the body is in
             // SilentDeaths.
-            Die(soldier, strike, position, at, WeaponCategory.Radius, SoldierDeathMode.Silent);
+            Die(soldier, strike, position, at, WeaponCategory.Grenade, SoldierDeathMode.Thrown);
         }
         else
         {

@@ -172,7 +172,7 @@ internal sealed class SoldierDiagnostics
         {
             // Reads "missing" both when no registry is passed and when the variable cannot be
             // read.
-            string timer1608 = scriptVariables?.TryRead("LevelTimer_1608.nTick", ref value) == true
+            string timer1608 = scriptVariables?.TryRead("LevelTimer_1608.nTick", out value) == true
                 ? value.ToString()
                 : "missing";
             string lastEventText = brain.LastDispatchedEvent?.ToString() ?? "-";

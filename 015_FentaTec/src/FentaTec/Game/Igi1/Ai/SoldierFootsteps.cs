@@ -100,10 +100,10 @@ internal sealed class SoldierFootsteps
         // and the next step plays the following clip.
         if (name.Length == 0) return; // no sound for this clip, but the cursor still moves on
         footstep(new Footstep(
-            Name: name,
-            Position: worldHitPosition,
-            HearingRadius: FootstepSounds.HearingRadiusInUnits(ground),
-            Intensity: intensity,
-            VolumeFactor: crouched ? 0.66f : 1f));
+            Sound: name,
+            PositionInUnits: worldHitPosition,
+            HearingRadiusInUnits: FootstepSounds.HearingRadiusInUnits(ground),
+            CycleSlot: intensity,
+            VolumeScale: crouched ? 0.66f : 1f));
     }
 }

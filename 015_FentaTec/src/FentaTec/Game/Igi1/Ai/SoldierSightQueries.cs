@@ -306,13 +306,13 @@ internal sealed class SoldierSightQueries
         // The player is always the first row, with sight target -1 so it never matches a soldier's
         // id.
         candidates.Add(new AiDetectionCandidate(
-            SightTarget: -1,
+            Id: -1,
             OtherSide: brain.PlayerIsEnemy,
             Alive: playerAlive,
-            EyePosition: playerMark,
-            FeetPosition: playerFeet,
-            PlayerCrouching: playerCrouching,
-            Target: _context.PlayerTarget));
+            Mark: playerMark,
+            Feet: playerFeet,
+            Crouching: playerCrouching,
+            Record: _context.PlayerTarget));
         foreach ((SoldierView npc, Igi1HumanAi npcBrain) in _context.Brains)
         {
             if (ReferenceEquals(npc, self) || !ConditionalContainerGate.IsTaskActive(npc.Soldier))
@@ -326,16 +326,16 @@ internal sealed class SoldierSightQueries
             // stays stable across calls.
             AiCombatTarget target = _npcTargets.GetOrAdd(npc, NewTarget);
             candidates.Add(new AiDetectionCandidate(
-                SightTarget: npc.Soldier.Id,
+                Id: npc.Soldier.Id,
                 OtherSide: npc.Soldier.Team != self.Soldier.Team,
                 Alive: !npc.IsDead && npcBrain.Activity != AiSoldierActivity.Dead
                        && !_context.HealthOf(npc).IsDead,
-                EyePosition: eye,
-                FeetPosition: feet,
-                PlayerCrouching: npcBrain.Body.CrouchByte,
-                Target: target,
+                Mark: eye,
+                Feet: feet,
+                Crouching: npcBrain.Body.CrouchByte,
+                Record: target,
                 // The collision pillar's base: the instance row stays the aim point.
-                TraceFrom: SoldierContext.OccupantOrigin(npc)));
+                Origin: SoldierContext.OccupantOrigin(npc)));
         }
         return candidates;
     }
@@ -349,13 +349,13 @@ internal sealed class SoldierSightQueries
         List<AiHumanReference> humans = _references;
         humans.Clear();
         humans.Add(new AiHumanReference(new AiDetectionCandidate(
-            SightTarget: -1,
+            Id: -1,
             OtherSide: brain.PlayerIsEnemy,
             Alive: playerAlive,
-            EyePosition: playerMark,
-            FeetPosition: playerFeet,
-            PlayerCrouching: playerCrouching,
-            Target: _context.PlayerTarget)));
+            Mark: playerMark,
+            Feet: playerFeet,
+            Crouching: playerCrouching,
+            Record: _context.PlayerTarget)));
         foreach ((SoldierView npc, Igi1HumanAi npcBrain) in _context.Brains)
         {
             if (ReferenceEquals(npc, self) || !ConditionalContainerGate.IsTaskActive(npc.Soldier))
@@ -398,14 +398,14 @@ internal sealed class SoldierSightQueries
         Vector3d eye = SoldierContext.ViewPosition(view, npcBrain);
         AiCombatTarget target = _npcTargets.GetOrAdd(view, NewTarget);
         return new AiDetectionCandidate(
-            SightTarget: view.Soldier.Id,
+            Id: view.Soldier.Id,
             OtherSide: otherSide,
             Alive: IsAlive(source),
-            EyePosition: eye,
-            FeetPosition: feet,
-            PlayerCrouching: npcBrain.Body.CrouchByte,
-            Target: target,
-            TraceFrom: SoldierContext.OccupantOrigin(view));
+            Mark: eye,
+            Feet: feet,
+            Crouching: npcBrain.Body.CrouchByte,
+            Record: target,
+            Origin: SoldierContext.OccupantOrigin(view));
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ internal sealed class SoldierSightQueries
                 view.Soldier.Team,
                 Alive: !view.IsDead && brain.Activity != AiSoldierActivity.Dead
                        && !_context.HealthOf(view).IsDead,
-                TraceOwner: view.Soldier));
+                Task: view.Soldier));
         }
     }
     public bool ClearSightForTesting(Vector3d from, Vector3d to)

@@ -334,8 +334,7 @@ namespace FentaTec.Game.Igi1.Ai
                 ? null
                 : WorldTrace.AsRayCast(
                     sight,
-                    WorldTraceMask.World,
-                    includeTriggers: false);
+                    WorldTraceMask.World);
             _context.SightTrace = sight;
             _sight.SightTraceForTesting = sight;
             // Every per-level table is cleared before BindBrains runs, so nothing from the
