@@ -232,6 +232,12 @@ public sealed class MissionWorld : MissionState, IInspectableMission
     public HumanPlayerTask? PlayerTask { get; set; }
 
     /// <summary>
+    /// The player's own events: the rounds and harm that reach him, which a standing-in player
+    /// with no task takes here. Set by the gameplay once the harm is made.
+    /// </summary>
+    public Igi1PlayerEvents? PlayerEvents { get; set; }
+
+    /// <summary>
     /// Who's running the confrontation's randoms. A named stream per player is how every watcher
     /// reruns the same shots on their own tick.
     /// </summary>
