@@ -116,4 +116,20 @@ internal sealed class SoldierPlayerBody
             mesh, view.Pose(), CastRootHeight(view));
         return true;
     }
+
+    // A partner's body is the same soldier model in the stand-in's current pose, cast where the
+    // partner stands and turned to his yaw; the stand-in view itself is not moved.
+    public bool TryCastPartnerBody(Vector3d origin, Vector3d end, Vector3d partnerFeetUnits,
+        float partnerYaw, out System.Collections.Generic.IReadOnlyList<HumanBodyCrossing> crossings)
+    {
+        crossings = System.Array.Empty<HumanBodyCrossing>();
+        if (View is not { } view || Model?.CollisionMesh is not { } mesh)
+            return false;
+
+        var facing = BodyFacing(partnerYaw);
+        var forward = new Vector3f(facing.M12, facing.M22, facing.M32);
+        crossings = HumanHitTest.CastMeshCrossings(origin, end, partnerFeetUnits, forward,
+            mesh, view.Pose(), view.RootSample.Z);
+        return true;
+    }
 }

@@ -1758,6 +1758,27 @@ namespace FentaTec.Game.Igi1.Ai
                 playerYaw,
                 out crossings);
 
+        /// <summary>
+        /// Every body volume of a partner the segment crosses: the soldier body that stands in
+        /// for the player, cast at the partner's feet and yaw. False when there is no body to cast.
+        /// </summary>
+        public bool TryCastPartnerBody(
+            object partner,
+            Vector3d origin,
+            Vector3d end,
+            Vector3d partnerFeetUnits,
+            float partnerYaw,
+            out IReadOnlyList<HumanBodyCrossing> crossings)
+        {
+            ArgumentNullException.ThrowIfNull(partner);
+            return _playerBody.TryCastPartnerBody(
+                origin,
+                end,
+                partnerFeetUnits,
+                partnerYaw,
+                out crossings);
+        }
+
         internal static bool HasLineOfSight(WorldRayCast cast, Vector3d from,
             Vector3d to) => SoldierSightQueries.HasLineOfSight(cast, from, to);
 
