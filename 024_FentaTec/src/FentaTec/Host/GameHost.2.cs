@@ -7,55 +7,33 @@ using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Core.Resources;
-using FentaTec.Engine.Timing;
 using FentaTec.Engine.Titles;
 using FentaTec.Frontend;
-using FentaTec.Frontend.Cinematics;
-using FentaTec.Frontend.Menu;
 using FentaTec.Game.Ai;
-using FentaTec.Game.Artillery;
-using FentaTec.Game.Burning;
 using FentaTec.Game.Computer;
 using FentaTec.Game.Config;
-using FentaTec.Game.Data.Title;
-using FentaTec.Game.Munitions;
-using FentaTec.Game.Mines;
-using FentaTec.Game.Missions;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
-using FentaTec.Game.Placement;
 using FentaTec.Game.Player;
-using FentaTec.Game.Render;
 using FentaTec.Game.Saves;
-using FentaTec.Game.Soldiers;
-using FentaTec.Game.Structures;
-using FentaTec.Game.Systems;
-using FentaTec.Game.Vehicles;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 using FentaTec.Host.Configuration;
 using FentaTec.Host.DevTools;
 using FentaTec.Host.Menu;
 using FentaTec.Host.Multiplayer;
-using FentaTec.Host.Workbench;
 using FentaTec.Net.Rooms;
 using System.Linq;
 using FentaTec.Host.Services;
 using FentaTec.Engine.Flow;
 using FentaTec.Game.Hosting;
-using FentaTec.Game.Loading;
 using FentaTec.Input;
 using FentaTec.Net;
 using FentaTec.Platform;
 using FentaTec.Presentation;
 using FentaTec.Presentation.Hud;
-using FentaTec.Presentation.Menu;
-using FentaTec.Presentation.Vfx;
 using FentaTec.Rendering;
-using LoadProgress = FentaTec.Game.Loading.LoadProgress;
 using static System.Math;
-using FentaTec.Formats.Missions;
-using FentaTec.Formats.Missions.Mobiles;
 
 namespace FentaTec.Host;
 
@@ -381,6 +359,35 @@ public sealed partial class GameHost : IDisposable
             && mission is { Name: { Length: > 0 } name })
             return name;
         return place;
+    }
+
+    /// <summary>
+    /// The key the controls help shows for a player action: the profile's first binding for it,
+    /// else the key the host itself gives the action, when it gives one.
+    /// </summary>
+    private static string? ActionKey(PlayerAction action, string? hostKey, IReadOnlyDictionary<string, string> binds, PlayerProfile? profile)
+    {
+        string? bound = PlayerProfileInputBindings.BoundKeyName(profile, PlayerInputBindings.ConfigName(action));
+        // The profile names a key it has taken away as unbound; the host's own key shows then.
+        return bound is null || bound.Equals("Unbound", StringComparison.OrdinalIgnoreCase) ? hostKey : KeyLabel(bound);
+    }
+
+    /// <summary>
+    /// The key the controls help shows for a console statement: the key it is bound to, else the
+    /// profile's binding for the action the statement is listed under.
+    /// </summary>
+    private static string? CommandKey(string statement, IReadOnlyDictionary<string, string> binds, PlayerProfile? profile)
+    {
+        if (DefaultBinds.KeyOf(binds, statement) is { } key)
+            return KeyLabel(key);
+        foreach ((string listed, string action) in DefaultBinds.Listed)
+        {
+            if (string.Equals(listed, statement, StringComparison.OrdinalIgnoreCase)
+                && PlayerProfileInputBindings.BoundKeyName(profile, action) is { } bound
+                && !bound.Equals("Unbound", StringComparison.OrdinalIgnoreCase))
+                return KeyLabel(bound);
+        }
+        return null;
     }
 
     /// <summary>A short label for a bound key name, as the controls help shows it.</summary>

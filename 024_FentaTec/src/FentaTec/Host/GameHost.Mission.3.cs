@@ -1,3 +1,4 @@
+using FentaTec.Core.Diagnostics;
 using FentaTec.Game.World;
 using FentaTec.Presentation;
 using FentaTec.UI.Layout;
@@ -137,7 +138,7 @@ public sealed partial class GameHost
             if (!held)
             {
                 var phase = _loadSequence.Phase;
-                held = phase is Menu.MissionLoadPhase.Sweeping or Menu.MissionLoadPhase.Revealing;
+                held = phase is Menu.MissionLoadPhase.Hold or Menu.MissionLoadPhase.Reveal;
             }
             return held || _entry.IsCameraActive;
         }
@@ -165,7 +166,7 @@ public sealed partial class GameHost
         _pendingLoadMission = missionId;
         // Clearing the last reason means the first wait of this load is always logged.
         _loadGateWaitingFor = null;
-        _loadSequence.Begin(forward: true);
+        _loadSequence.Begin(capturePicture: true);
     }
 
     // Holds a window-sized frame for the loading sequence when it asks for
@@ -306,7 +307,7 @@ public sealed partial class GameHost
         // cinematic load already underway keeps its own sequence.
         if (!_loadSequence.IsActive && !_entry.IsRunning && ShowsLoadingPanel)
         {
-            _loadSequence.Begin(forward: false);
+            _loadSequence.Begin(capturePicture: false);
         }
 
         _logger.Information(
@@ -419,7 +420,7 @@ public sealed partial class GameHost
         _lastWarmUpMilliseconds = now;
         _lastLoadingPresentMilliseconds = now;
 
-        _loadSequence.Update(elapsed, live: false);
+        _loadSequence.Update(elapsed, ready: false);
         // The screen is cleared first so that no stale menu frame shows where the backdrop does
         // not cover it.
         _device.Clear(FentaTec.Core.Graphics.Bgra32.FromRgb(8, 10, 13));
