@@ -1493,10 +1493,10 @@ namespace FentaTec.Game.Igi1.Ai
                 standsAside);
         }
 
-        /// <summary>The humans for the map, as (task, team, feet, facing,
-        /// aligned).</summary>
-        public IReadOnlyList<(GameTask Task, int Team, Vector3d Feet, float Facing,
-            bool Aligned)> MapHumans() => _bodies.MapHumans();
+        /// <summary>The humans for the map, as (task, team, position, yaw,
+        /// live).</summary>
+        public IReadOnlyList<(GameTask Task, int Team, Vector3d Position, float Yaw,
+            bool Live)> MapHumans() => _bodies.MapHumans();
 
         /// <summary>The contacts shown on the map.</summary>
         public IReadOnlyList<Vector3d> MapContacts() =>

@@ -187,7 +187,7 @@ public sealed class ComputerSavePage : ComputerPage
                 }
 
                 break;
-            case ComputerSaveState.Choose:
+            case ComputerSaveState.Overwrite:
                 // ChosenSlot indexes SlotLabels directly, so in this state it must lie within the
                 // list.
                 var chosen = _flow.SlotLabels[_flow.ChosenSlot];
@@ -198,14 +198,14 @@ public sealed class ComputerSavePage : ComputerPage
                 Word( _slashX, SlotY( chosen.Slot ), "/", Igi1Computer.TextFont, 1 );
                 break;
             case ComputerSaveState.Uploading:
-            case ComputerSaveState.Uploaded:
+            case ComputerSaveState.Complete:
                 var progress = _flow.UploadProgress;
 
                 // The bar grows from 15.6% of the width by at most 65.6% of it, so a progress of
                 // 0.5 on a 640-wide screen gives a 210-pixel bar.
                 UploadBar = (width * 0.15625f, height * 0.7916667f, progress * 0.65625f * width, height * 0.016666668f);
 
-                var value = _flow.State == ComputerSaveState.Uploaded
+                var value = _flow.State == ComputerSaveState.Complete
                     ? Computer.Text( "COMPLETE" )
                     : string.Create( System.Globalization.CultureInfo.InvariantCulture,
                         $"{RoundInt( progress * 100d )}%" );
@@ -251,7 +251,7 @@ public sealed class ComputerSavePage : ComputerPage
     {
         // While uploading, every item is cleared, tabs included, so the player cannot leave or act
         // until the flow moves on.
-        var busy = _flow.State is ComputerSaveState.Uploading or ComputerSaveState.Uploaded;
+        var busy = _flow.State is ComputerSaveState.Uploading or ComputerSaveState.Complete;
 
         // Ids from UploadId upward belong to this page and are replaced. Lower ids are the tabs,
         // which survive.
@@ -264,7 +264,7 @@ public sealed class ComputerSavePage : ComputerPage
 
         switch (_flow.State)
         {
-            case ComputerSaveState.Idle:
+            case ComputerSaveState.Main:
                 Computer.AddLink( DownloadId, left, height * 0.1875f,
                     Computer.Text( "DOWNLOAD MISSION DATA FROM IGI HQ" ), Igi1Computer.TabFont, OnItem );
 
@@ -282,7 +282,7 @@ public sealed class ComputerSavePage : ComputerPage
                 Computer.AddLink( CancelId, left, height * 0.6145833f, Computer.Text( "CANCEL" ), Igi1Computer.TabFont,
                     OnItem );
                 break;
-            case ComputerSaveState.Choose:
+            case ComputerSaveState.Overwrite:
                 const string font = Igi1Computer.TextFont;
                 var no = Computer.Text( "NO" );
                 var yes = Computer.Text( "YES" );

@@ -49,7 +49,7 @@ public sealed class Igi1ComputerWorld : IIgi1ComputerWorld
     public bool TryLine(Vector3d start, Vector3d finish, out Vector3d hit, out GameTask? struck)
     {
         var request = new WorldTraceRequest(start, finish,
-            WorldTraceMask.World | WorldTraceMask.Objects | WorldTraceMask.Actors);
+            WorldTraceMask.All);
         if (_mission.Collision.Trace?.Invoke(in request, out var result) == true)
         {
             hit = result.Position;
@@ -294,7 +294,7 @@ public sealed class Igi1ComputerWorld : IIgi1ComputerWorld
                 if (_mission.Collision.Trace is null)
                     break;
                 var request = new WorldTraceRequest(displayed, finish,
-                    WorldTraceMask.World | WorldTraceMask.Objects | WorldTraceMask.Actors, camera.Task);
+                    WorldTraceMask.All, camera.Task);
                 if (_mission.Collision.Trace(in request, out var hit) is false)
                     break;
                 if (!GameMaterial.IsSightTransparent(hit.Material))

@@ -73,14 +73,16 @@ public static class HumanRagdollProfile
         // A ball at the hip with its own side swing. Its flex range follows the bend of the coupled knee.
         static RagdollJointSpec Hip(int shin)
         {
-            var spec = Ball(65f, 25f);
-            spec.SwingSide = Radians(20f);
-            spec.Tone = 0.35f;
-            // Links the hip to its own side's shin so the flex limit can move between FlexStraight
-            // (75°) and FlexBent (115°) as that knee bends.
-            spec.CoupledKnee = shin;
-            spec.FlexStraight = Radians(75f);
-            spec.FlexBent = Radians(115f);
+            var spec = Ball(65f, 25f) with
+            {
+                SwingSide = Radians(20f),
+                Tone = 0.35f,
+                // Links the hip to its own side's shin so the flex limit can move between FlexStraight
+                // (75°) and FlexBent (115°) as that knee bends.
+                CoupledKnee = shin,
+                FlexStraight = Radians(75f),
+                FlexBent = Radians(115f),
+            };
             return spec;
         }
 

@@ -227,7 +227,7 @@ public sealed partial class RagdollBody
             int ahead = body * WallProbes;
             // Each probe writes its own slot by reference, so a miss may leave the previous tick's
             // point and normal behind; only the flag says whether they apply.
-            _walled[ahead] = world.TrySurface(_position[body], velocity, reach, ref _wallPoint[ahead], ref _wallNormal[ahead]);
+            _walled[ahead] = world.TrySurface(_position[body], velocity, reach, out _wallPoint[ahead], out _wallNormal[ahead]);
 
             // The second cast goes outward from the figure's centre; when it points the same way as
             // the velocity it would repeat the first, so the first cast's answer is copied instead.
@@ -242,7 +242,7 @@ public sealed partial class RagdollBody
             }
             else
             {
-                _walled[radial] = world.TrySurface(_position[body], outward, reach, ref _wallPoint[radial], ref _wallNormal[radial]);
+                _walled[radial] = world.TrySurface(_position[body], outward, reach, out _wallPoint[radial], out _wallNormal[radial]);
             }
 
             // A round body stands on one sample; a long one, where spinning about its middle would
@@ -253,7 +253,7 @@ public sealed partial class RagdollBody
             if (_halfLength[body] <= _radius[body])
             {
                 int slot = body * 3;
-                _grounded[slot] = world.TryGround(_position[body], ref _surface[slot]);
+                _grounded[slot] = world.TryGround(_position[body], out _surface[slot]);
                 _grounded[slot + 1] = _grounded[slot];
                 _grounded[slot + 2] = _grounded[slot];
                 // TryGround may leave height unset on a miss; clone the shared answer so all three
@@ -269,7 +269,7 @@ public sealed partial class RagdollBody
                 for (int span = -1; span <= 1; span++)
                 {
                     int slot = body * 3 + span + 1;
-                    _grounded[slot] = world.TryGround(_position[body] + forward * span, ref _surface[slot]);
+                    _grounded[slot] = world.TryGround(_position[body] + forward * span, out _surface[slot]);
                 }
             }
         }
@@ -1396,6 +1396,26 @@ public sealed partial class RagdollBody
             new Vector3f((float)origin.X, (float)origin.Y, (float)origin.Z));
     }
 
+    /// <summary>Where a body's bone sits: the body's position less its turned centre.</summary>
+    private Vector3d PositionOf(int body) => _position[body] - Turned(body, _centre[body]);
+
+    /// <summary>
+    /// Aims the drive at the behaviour's frame: each rig joint's target is its child bone's local
+    /// rotation in that pose, as the held pose holds the default one (spec 22 §6.1).
+    /// </summary>
+    private void Aim(BonePose muscle)
+    {
+        ReadOnlySpan<Matrix3f> rotations = muscle.Rotations;
+        ReadOnlySpan<int> parents = muscle.Parents;
+        for (int link = 0; link < _held.Length; link++)
+        {
+            int bone = _rig.BoneOf(_links[link].Child);
+            int parent = parents[bone];
+            Matrix3f local = parent < 0 ? rotations[bone] : rotations[parent].Transposed() * rotations[bone];
+            _driveTarget[link] = RagdollPose.QuaternionOf(local).Normalized();
+        }
+    }
+
     /// <summary>A bone's orientation in world space: its own body's if it is a body, otherwise its parent's carried down through the joint's default pose.</summary>
     private Quaternion32 WorldOf(int bone)
     {
@@ -1501,7 +1521,7 @@ public sealed partial class RagdollBody
 
             CollisionTriangle triangle = _nearby[hit];
             Vector3d contact, normal;
-            bool degenerateCapsule = triangle.NearestToSegment(arm0, arm1, ref onSegment, ref onTriangle);
+            bool degenerateCapsule = triangle.NearestToSegment(arm0, arm1, out onSegment, out onTriangle);
             if (degenerateCapsule)
             {
                 contact = onSegment;

@@ -37,11 +37,10 @@ public static class RagdollImpulse
     public static double NewtonSecondsOf(WeaponCategory category) => category switch
     {
         WeaponCategory.Pistol => 2.9,
-        WeaponCategory.Rifle => 6.8,
-        WeaponCategory.Sniper => 12.8,
-        WeaponCategory.Melee => 0.5,
-        WeaponCategory.Explosive => 40,
-        WeaponCategory.Vehicle => 40,
+        WeaponCategory.Gun => 6.8,
+        WeaponCategory.Knife => 0.5,
+        WeaponCategory.Grenade => 40,
+        WeaponCategory.ProximityMine => 40,
         _ => 3,
     };
 

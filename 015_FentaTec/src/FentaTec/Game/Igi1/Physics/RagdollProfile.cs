@@ -111,5 +111,31 @@ namespace FentaTec.Game.Igi1.Physics
                 HumanRagdollProfile.Create() :
                 Generic( skeleton );
         }
+
+        /// <summary>
+        /// The profile read off a skeleton that is not the human one: a body on every bone, each
+        /// shaped along its bone with its mass from its volume, and a ball joint to its parent with
+        /// the default swing and twist (a measured range replaces them where the model has one).
+        /// </summary>
+        private static RagdollProfile Generic( BoneSkeleton skeleton )
+        {
+            ArgumentNullException.ThrowIfNull( skeleton );
+            var bodies = new RagdollBodySpec[ skeleton.BoneCount ];
+            var joints = new RagdollJointSpec[ skeleton.BoneCount ];
+            var names = new string[ skeleton.BoneCount ];
+            for ( int bone = 0; bone < skeleton.BoneCount; bone++ )
+            {
+                names[ bone ] = bone.ToString( System.Globalization.CultureInfo.InvariantCulture );
+                // A NaN fraction hands the masses to the bodies' volumes.
+                bodies[ bone ] = new RagdollBodySpec( bone, names[ bone ], double.NaN, RagdollShapeAxis.AlongBone );
+                // The root's joint only fills the slot that pairs with the root body.
+                joints[ bone ] = skeleton.Parents[ bone ] == BoneSkeleton.NoParent ?
+                    new RagdollJointSpec( RagdollJointKind.Ball, 0f, 0f, 0f ) :
+                    new RagdollJointSpec( RagdollJointKind.Ball, RagdollSkeleton.DefaultSwingLimit,
+                        -RagdollSkeleton.DefaultTwistLimit, RagdollSkeleton.DefaultTwistLimit );
+            }
+
+            return new RagdollProfile( bodies, joints, names, isHuman: false );
+        }
     }
 }

@@ -353,6 +353,107 @@ public sealed partial class RagdollSkeleton
         return restAt;
     }
 
+    /// <summary>
+    /// Each body's capsule, its centre measured from the body's own bone. The capsule is fitted
+    /// (<see cref="Fit"/>) along the axis the profile names to the points riding on the body's
+    /// bones: the model's collision vertices at rest. A body with fewer than
+    /// <see cref="MinimumMeasuredVertices"/> of them is sized off its bone instead, from the bone
+    /// to the mean of its children (read from <paramref name="measured"/> where given), its radius
+    /// a share of that length. The masses follow from the capsules (<see cref="Masses"/>).
+    /// </summary>
+    private static RagdollBone[] Shapes(
+        BoneSkeleton skeleton, RagdollProfile profile, int[] bodyBone, int[] bodyOf, Vector3f[] restAt,
+        MefModel? model, IReadOnlyList<(int Bone, Vector3f Position)>? measured)
+    {
+        int boneCount = skeleton.BoneCount;
+        int bodyCount = bodyBone.Length;
+        var clouds = new List<Vector3f>[bodyCount];
+        for (int body = 0; body < bodyCount; body++)
+        {
+            clouds[body] = [];
+        }
+
+        // The collision vertices are held in their bone's frame, which at rest is the rig's turned
+        // to nothing, so a vertex sits at its bone's rest position plus its own offset.
+        if (model is not null && MefCollisionMesh.TryRead(model.Container, out MefCollisionMesh mesh))
+        {
+            for (int index = 0; index < mesh.Vertices.Count; index++)
+            {
+                int bone = mesh.VertexBones[index];
+                if ((uint)bone >= (uint)boneCount)
+                {
+                    continue;
+                }
+
+                int body = bodyOf[bone];
+                clouds[body].Add(restAt[bone] + mesh.Vertices[index] - restAt[bodyBone[body]]);
+            }
+        }
+
+        // The pose's readings, where given, stand in for the rest positions the reach is read from.
+        var at = (Vector3f[])restAt.Clone();
+        if (measured is not null)
+        {
+            foreach ((int bone, Vector3f position) in measured)
+            {
+                if ((uint)bone < (uint)boneCount)
+                {
+                    at[bone] = position;
+                }
+            }
+        }
+
+        var centre = new Vector3f[bodyCount];
+        var aim = new Vector3f[bodyCount];
+        var halfLength = new float[bodyCount];
+        var radius = new float[bodyCount];
+        var volume = new double[bodyCount];
+        for (int body = 0; body < bodyCount; body++)
+        {
+            int bone = bodyBone[body];
+            RagdollShapeAxis kind = profile.Bodies[body].Axis;
+            aim[body] = AxisFor(skeleton, kind, bone);
+            if (clouds[body].Count >= MinimumMeasuredVertices)
+            {
+                // A body laid across or upright is as deep as it is thick front to back.
+                Vector3f? depth = kind == RagdollShapeAxis.AlongBone ? null : Vector3f.UnitY;
+                (centre[body], halfLength[body], radius[body]) = Fit(clouds[body], aim[body], depth);
+            }
+            else
+            {
+                Vector3f sum = Vector3f.Zero;
+                int children = 0;
+                for (int child = bone + 1; child < boneCount; child++)
+                {
+                    if (skeleton.Parents[child] == bone)
+                    {
+                        sum += at[child] - at[bone];
+                        children++;
+                    }
+                }
+
+                Vector3f reach = children > 0 ? sum / children : Vector3f.Zero;
+                float length = reach.Length;
+                radius[body] = Math.Clamp(length * RadiusOfLength, MinimumRadiusInUnits, MaximumRadiusInUnits);
+                halfLength[body] = MathF.Max(0f, length * 0.5f - radius[body]);
+                centre[body] = reach * 0.5f;
+            }
+
+            // A cylinder between the caps and a sphere of the two caps.
+            double r = radius[body];
+            volume[body] = Math.PI * r * r * 2.0 * halfLength[body] + 4.0 / 3.0 * Math.PI * r * r * r;
+        }
+
+        double[] mass = Masses(skeleton, profile, bodyBone, volume);
+        var shapes = new RagdollBone[bodyCount];
+        for (int body = 0; body < bodyCount; body++)
+        {
+            shapes[body] = MakeBone(centre[body], aim[body], halfLength[body], radius[body], mass[body]);
+        }
+
+        return shapes;
+    }
+
     private static Vector3f AxisFor(BoneSkeleton skeleton, RagdollShapeAxis kind, int bone)
     {
         return kind switch
