@@ -334,8 +334,7 @@ namespace FentaTec.Game.Igi1.Ai
                 ? null
                 : WorldTrace.AsRayCast(
                     sight,
-                    WorldTraceMask.World,
-                    includeTriggers: false);
+                    WorldTraceMask.World);
             _context.SightTrace = sight;
             _sight.SightTraceForTesting = sight;
             // Every per-level table is cleared before BindBrains runs, so nothing from the
@@ -1494,10 +1493,10 @@ namespace FentaTec.Game.Igi1.Ai
                 standsAside);
         }
 
-        /// <summary>The humans for the map, as (task, team, feet, facing,
-        /// aligned).</summary>
-        public IReadOnlyList<(GameTask Task, int Team, Vector3d Feet, float Facing,
-            bool Aligned)> MapHumans() => _bodies.MapHumans();
+        /// <summary>The humans for the map, as (task, team, position, yaw,
+        /// live).</summary>
+        public IReadOnlyList<(GameTask Task, int Team, Vector3d Position, float Yaw,
+            bool Live)> MapHumans() => _bodies.MapHumans();
 
         /// <summary>The contacts shown on the map.</summary>
         public IReadOnlyList<Vector3d> MapContacts() =>
@@ -1758,6 +1757,27 @@ namespace FentaTec.Game.Igi1.Ai
                 playerFeetUnits,
                 playerYaw,
                 out crossings);
+
+        /// <summary>
+        /// Every body volume of a partner the segment crosses: the soldier body that stands in
+        /// for the player, cast at the partner's feet and yaw. False when there is no body to cast.
+        /// </summary>
+        public bool TryCastPartnerBody(
+            object partner,
+            Vector3d origin,
+            Vector3d end,
+            Vector3d partnerFeetUnits,
+            float partnerYaw,
+            out IReadOnlyList<HumanBodyCrossing> crossings)
+        {
+            ArgumentNullException.ThrowIfNull(partner);
+            return _playerBody.TryCastPartnerBody(
+                origin,
+                end,
+                partnerFeetUnits,
+                partnerYaw,
+                out crossings);
+        }
 
         internal static bool HasLineOfSight(WorldRayCast cast, Vector3d from,
             Vector3d to) => SoldierSightQueries.HasLineOfSight(cast, from, to);
