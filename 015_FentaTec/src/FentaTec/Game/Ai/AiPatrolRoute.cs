@@ -64,7 +64,7 @@ public sealed class AiPatrolRoute
             {
                 route.LastMoveIndex = index;
             }
-            else if (kind == AiPatrolCommandKind.Loop)
+            else if (kind == AiPatrolCommandKind.End)
             {
                 route.EndIndex = index;
             }
@@ -78,7 +78,7 @@ public sealed class AiPatrolRoute
 
         route.CurrentIndex = index;
         // A path can start on the splice; resolve it immediately.
-        if (path.Commands[index].Kind == AiPatrolCommandKind.Loop)
+        if (path.Commands[index].Kind == AiPatrolCommandKind.End)
         {
             int next = route.Peek();
             if (next == NoCommand)
@@ -104,7 +104,7 @@ public sealed class AiPatrolRoute
         AiPatrolCommandKind kind = Path.Commands[next].Kind;
         // Reaching a new Loop makes it the wrap target; the command after it is taken in the same
         // call.
-        if (kind == AiPatrolCommandKind.Loop)
+        if (kind == AiPatrolCommandKind.End)
         {
             if (next == EndIndex)
             {
@@ -124,7 +124,7 @@ public sealed class AiPatrolRoute
                 return false;
             }
             kind = Path.Commands[next].Kind;
-            if (kind == AiPatrolCommandKind.Loop)
+            if (kind == AiPatrolCommandKind.End)
             {
                 HasStopped = true;
                 return false;
@@ -183,7 +183,7 @@ public sealed class AiPatrolRoute
             case AiPatrolCommandKind.Crouch:
                 IsCrouching = true;
                 return true;
-            case AiPatrolCommandKind.Delay:
+            case AiPatrolCommandKind.Wait:
                 if (Deadline == NoDeadline)
                 {
                     // The deadline is set once, on the first tick. With an operand of 30 at tick
@@ -191,7 +191,7 @@ public sealed class AiPatrolRoute
                     Deadline = command.Operand + tick;
                 }
                 return tick > Deadline;
-            case AiPatrolCommandKind.State:
+            case AiPatrolCommandKind.Animation:
                 // The animation is requested only on the first call; setting Deadline to 0 stops
                 // it from being requested again.
                 AnimationRequested = Deadline == NoDeadline;

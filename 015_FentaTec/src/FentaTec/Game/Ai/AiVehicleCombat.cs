@@ -4,7 +4,7 @@ using FentaTec.Game.Weapons;
 
 namespace FentaTec.Game.Ai;
 
-public readonly record struct VehicleCombatShot(
+public record struct VehicleCombatShot(
     Vector3d Origin,
     Vector3d Target,
     Vector3f Direction,
@@ -12,8 +12,8 @@ public readonly record struct VehicleCombatShot(
     float MuzzleVelocityMetresPerSecond,
     string ModelName)
 {
-    public FentaTec.Engine.Tasks.GameTask? Owner { get; init; }
-    public string WeaponScriptId { get; init; } = string.Empty;
+    public FentaTec.Engine.Tasks.GameTask? Owner { get; set; }
+    public string WeaponScriptId { get; set; } = string.Empty;
     public bool IsHitscan { get; init; }
 }
 
@@ -64,7 +64,7 @@ public sealed class AiVehicleCombat
             (float)(_lastTarget.Y - origin.Y),
             (float)(_lastTarget.Z - origin.Z)), up);
         return new VehicleCombatShot(
-            origin, _lastTarget, direction, MissileType.GpBomb,
+            origin, _lastTarget, direction, MissileType.Bomb,
             input.MuzzleVelocityMetresPerSecond >= 100 ? input.MuzzleVelocityMetresPerSecond : 40,
             "110_02_1");
     }

@@ -275,7 +275,7 @@ public sealed class SecurityCameraRegistry : ILevelReset, ISavedStateSource
         var state = states[order];
         // Raised only on the first tick that reports the destruction, because IsExploded then
         // stays set.
-        if ((state.Flags & ReplicatedCamera.Destroyed) != 0 && !camera.IsExploded)
+        if ((state.Flags & ReplicatedCameraCondition.Exploded) != 0 && !camera.IsExploded)
             MirroredDestruction?.Invoke(camera);
 
         camera.TickMirrored(ref state);
@@ -321,7 +321,7 @@ public sealed class SecurityCameraRegistry : ILevelReset, ISavedStateSource
         {
             // Every camera is listed as a subject, so cameras can see one another; one that has
             // exploded stays present but is no longer tangible.
-            _subjects.Add(new SecurityCameraSubject(camera, camera.HolderPositionUnits, present: true, tangible: !camera.IsExploded, camera.Task));
+            _subjects.Add(new SecurityCameraSubject(camera, camera.HolderPositionUnits, CamerasSide: true, Alive: !camera.IsExploded, camera.Task));
         }
 
         return _subjects;
@@ -392,8 +392,7 @@ public sealed class SecurityCameraRegistry : ILevelReset, ISavedStateSource
             var explodedSymbol = control.Name + ".isExploded";
             var state = new ControlState(control, control.DetectionExpression, () =>
             {
-                VarValue value = default;
-                return variables.TryRead(explodedSymbol, ref value) && value.ToInt32() != 0;
+                return variables.TryRead(explodedSymbol, out VarValue value) && value.ToInt32() != 0;
             });
             _controls.Add(state);
             variables.BindBool(task, "isDetection", () => state.IsDetection, v => state.IsDetection = v);

@@ -139,8 +139,8 @@ internal sealed class CarAiDrivers
         {
             switch (command.Kind)
             {
-                case AiPatrolCommandKind.Travel:
-                case AiPatrolCommandKind.Return:
+                case AiPatrolCommandKind.Walk:
+                case AiPatrolCommandKind.Run:
                     {
                         var node = state.Graph.NodeAt(command.Operand);
                         if (node is null || CarAiArrived(state, node))
@@ -170,9 +170,9 @@ internal sealed class CarAiDrivers
                     }
                     break;
 
-                case AiPatrolCommandKind.Stop:
+                case AiPatrolCommandKind.End:
                 // Stop and Complete never advance, so the car stays parked on them.
-                case AiPatrolCommandKind.Complete:
+                case AiPatrolCommandKind.Quit:
                     state.CommandSpeedKmh = 0f;
                     state.Halt = 1f;
                     state.Brake = 1f;
@@ -180,7 +180,7 @@ internal sealed class CarAiDrivers
                     state.Steering = 0f;
                     break;
 
-                case AiPatrolCommandKind.Speed:
+                case AiPatrolCommandKind.SetSpeed:
                     // Speed only sets the route speed and advances at once; it moves nothing on
                     // its own.
                     state.RouteSpeedKmh = command.Operand;
@@ -487,7 +487,7 @@ internal sealed class CarAiDrivers
                 return command;
             }
 
-            if (following.Kind is AiPatrolCommandKind.Travel or AiPatrolCommandKind.Return)
+            if (following.Kind is AiPatrolCommandKind.Walk or AiPatrolCommandKind.Run)
             {
                 if (state.Graph.NodeAt(following.Operand) is not { } followingNode)
                 {
@@ -496,7 +496,7 @@ internal sealed class CarAiDrivers
                 turn = CarAiAngleBetween(dx, dy, dz,
                     CarAiResolveToward(state, followingNode.Position, followingNode.Id), targetPosition);
             }
-            else if (following.Kind is AiPatrolCommandKind.Stop or AiPatrolCommandKind.Complete)
+            else if (following.Kind is AiPatrolCommandKind.End or AiPatrolCommandKind.Quit)
             {
                 // The next command halts, so speed falls with the squared distance to the final
                 // node.

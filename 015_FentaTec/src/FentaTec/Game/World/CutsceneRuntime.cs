@@ -639,7 +639,7 @@ public sealed class CutsceneRuntime : IMissionCutscenes, ISavedStateSource
         {
             // The retained outro container's expression is not evaluated.
             if (RetainsLevelFourOutro(container)) continue;
-            var changed = container.Refresh(ref shouldRun);
+            var changed = container.Refresh(out shouldRun);
             container.IsActive = container.IsRun;
             if (changed && executeTransitions)
             {

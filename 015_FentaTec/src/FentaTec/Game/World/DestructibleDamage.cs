@@ -29,7 +29,7 @@ internal static class DestructibleDamage
             (item.PositionUnits - originUnits).Length > maxDistance + MathF.Max(0f, item.ExplosionContactRadiusUnits)) return null;
         // Stackable objects react only to weapon id 12 and only once, while they are not already
         // dying.
-        if (item.Kind == DestructibleObjectKind.Stackable && (item.IsDying || sourceWeaponId != 12))
+        if (item.Kind == DestructibleObjectKind.Vehicle && (item.IsDying || sourceWeaponId != 12))
             return null;
         if (canContact is not null && !canContact(item)) return null;
         float distanceUnits = (float)(item.PositionUnits - originUnits).Length;
@@ -61,7 +61,7 @@ internal static class DestructibleDamage
             return null;
         }
         if (item.IsDestroyed || damage <= 0f) return null;
-        if (item.Kind == DestructibleObjectKind.Stackable)
+        if (item.Kind == DestructibleObjectKind.Vehicle)
         {
             // Stackables take no accumulated damage; an explosion only marks them dying.
             if (explosion) item.IsDying = true;
@@ -73,7 +73,7 @@ internal static class DestructibleDamage
             ? item.ExplosionDamageThreshold : 1f;
         // Emplacements are destroyed by any explosion dose above zero, whatever their accumulated
         // damage.
-        bool destroyed = item.Kind == DestructibleObjectKind.Emplacement
+        bool destroyed = item.Kind == DestructibleObjectKind.Glass
             ? explosion || item.ExplosionDamageAccumulated >= threshold
             : item.ExplosionDamageAccumulated >= threshold;
         if (!destroyed) return null;

@@ -131,7 +131,7 @@ public sealed class DestructibleObjectRegistry : ILevelReset, FentaTec.Game.Save
                 && modelValue is string value ? value : string.Empty;
             var physics = new CarPhysicsDefinition();
             var hasPhysics = model.Length > 0
-                && (vehiclePhysics?.TryGetCar(model, ref physics) ?? false);
+                && (vehiclePhysics?.TryGetCar(model, out physics) ?? false);
             var definitionPlacements = all
                 .Where(candidate => IsOwnedBy(candidate.Owner, task))
                 .ToArray();

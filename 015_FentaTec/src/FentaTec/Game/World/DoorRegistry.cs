@@ -114,11 +114,11 @@ public sealed class DoorRegistry : ILevelReset, ISavedStateSource
             RetailOrientation.ToMatrix(axes),
             stopX, stopY, slider,
             new DoorState(
-                declaredMaxAngle: declared.MaxAngle,
-                declaredOpenTime: openTime <= 0f ? 1f : openTime,
-                hasSlideSupport: isSwingDoor,
-                positionSlider: slider,
-                swingAxisMagnitude: swingMagnitude),
+                maxAngleDegrees: declared.MaxAngle,
+                openTimeSeconds: openTime <= 0f ? 1f : openTime,
+                slides: isSwingDoor,
+                initialSlide: slider,
+                slideLength: swingMagnitude),
             declared.OpenSound,
             declared.CloseSound,
             declared.MoveSound);

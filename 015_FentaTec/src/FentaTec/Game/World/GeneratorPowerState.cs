@@ -160,14 +160,14 @@ internal sealed class GeneratorPowerState : IExchangedState, ISavedState
 
         // A task with no Vector3d Position plays its sounds at the default origin.
         Vector3d origin = _task.TryGetValue("Position", out object? position) && position is Vector3d value ? value : default;
-        if (sounds.HasFlag(GeneratorSounds.Run))
-            _sounds(new InteractionSoundEvent(_task, InteractionSound.Run, _runSound, origin, Matrix3f.Identity, default));
-        if (sounds.HasFlag(GeneratorSounds.Loop))
-            _sounds(new InteractionSoundEvent(_task, InteractionSound.Loop, string.Empty, origin, Matrix3f.Identity, default));
+        if (sounds.HasFlag(GeneratorSounds.StartRun))
+            _sounds(new InteractionSoundEvent(_task, InteractionSound.LoopStarted, _runSound, origin, Matrix3f.Identity, default));
+        if (sounds.HasFlag(GeneratorSounds.StopRun))
+            _sounds(new InteractionSoundEvent(_task, InteractionSound.LoopStopped, string.Empty, origin, Matrix3f.Identity, default));
         // The loop event always carries an empty name, and the shutdown event is dropped when no
         // shutdown sound is set.
         if (sounds.HasFlag(GeneratorSounds.Shutdown) && _shutdownSound.Length > 0)
-            _sounds(new InteractionSoundEvent(_task, InteractionSound.Shutdown, _shutdownSound, origin, Matrix3f.Identity, default));
+            _sounds(new InteractionSoundEvent(_task, InteractionSound.Played, _shutdownSound, origin, Matrix3f.Identity, default));
     }
 
     /// <summary>Updates the power state from the mirror or the local computation.</summary>

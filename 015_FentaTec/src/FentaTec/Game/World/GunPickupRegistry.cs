@@ -532,7 +532,7 @@ public sealed class GunPickupRegistry : ILevelReset
         // them is skipped silently, though its children are still searched.
         if (task is DeclaredTask declared
             && string.Equals(declared.Type.Name, "GunPickup", StringComparison.Ordinal)
-            && declared.TryGet("Position", ref position)
+            && declared.TryGet("Position", out position)
             && declared.TryGetValue("ID", out object? id)
             && id is string scriptId
             && weapons.TryGetByScriptId(scriptId, out WeaponType? weapon))

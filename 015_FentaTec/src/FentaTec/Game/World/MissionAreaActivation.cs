@@ -24,7 +24,7 @@ internal sealed class MissionAreaActivation
     private Vector3d? _stateExtraPlayer;
     private System.Func<IEnumerable<VehicleOccupant>?>? _vehicleSource;
     private System.Func<IEnumerable<HumanOccupant>?>? _soldierSource;
-    private System.Func<AreaPlayer>? _playerSource;
+    private System.Func<AreaPlayer?>? _playerSource;
 private readonly List<AreaActivateTask> _areas = [];
     private readonly Dictionary<int, HumanOccupant> _soldierOccupants = [];
     private readonly Dictionary<int, VehicleOccupant> _vehicleOccupants = [];
@@ -104,7 +104,7 @@ internal void MarkLevelStart() => _start =
     // Live sources of the area subjects; while a source is absent the seeded
     // occupants and the level-state player inputs answer instead.
     public void SetSources(Func<IEnumerable<VehicleOccupant>?> vehicles,
-        Func<IEnumerable<HumanOccupant>?> soldiers, Func<AreaPlayer> player)
+        Func<IEnumerable<HumanOccupant>?> soldiers, Func<AreaPlayer?> player)
     {
         _vehicleSource = vehicles;
         _soldierSource = soldiers;

@@ -547,7 +547,7 @@ public sealed class MissionObjectiveRuntime : IComputerObjectives, ILevelReset, 
                 // Failed takes precedence over Completed when an objective has both flags set.
                 MissionObjectiveState state = objective.IsFailed
                     ? MissionObjectiveState.Failed
-                    : objective.IsComplete ? MissionObjectiveState.Completed : MissionObjectiveState.Pending;
+                    : objective.IsComplete ? MissionObjectiveState.Complete : MissionObjectiveState.Incomplete;
                 // A negative link means no linked task, and then the position is null.
                 GameTask? linked = objective.LinkToPosition >= 0 ? _levelRoot.Tree.FromId(objective.LinkToPosition) : null;
                 Vector3d? position = linked is null ? null : FindPosition(linked);

@@ -235,12 +235,12 @@ internal sealed class MissionStatusMessages
   public bool ShowTransient(string text, float durationSeconds, string portrait = "")
   {
     StatusMessage message = new(
-      null,
+      null!,
       string.Empty,
       string.Empty,
-      alwaysAppearsInLog: true,
       sendOnce: false,
-      minimumDisplaySeconds: durationSeconds)
+      cutscene: false,
+      duration: durationSeconds)
     {
       IsSent = true,
       SentTick = _tick(),
@@ -396,7 +396,7 @@ internal sealed class MissionStatusMessages
       return;
     }
 
-    if (_expressions.EvaluateCondition(message.SendExpression, defaultValue: false, message.Task))
+    if (_expressions.EvaluateCondition(message.SendExpression, emptyValue: false, message.Task))
     {
       Send(message);
     }

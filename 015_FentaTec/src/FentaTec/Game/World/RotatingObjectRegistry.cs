@@ -59,12 +59,12 @@ namespace FentaTec.Game.World
             {
                 // An empty sound name means the set piece is silent and yields no source.
                 if (obj.Sound.Length == 0) continue;
-                if (!Game.Level.ConditionalContainerGate.IsTaskActive(obj.Placement.Owner)) continue;
+                if (!ConditionalContainerGate.IsTaskActive(obj.Placement.Owner)) continue;
                 // Position is scaled by 4096 to match the world units used elsewhere, e.g. 1.5
                 // becomes 6144.
                 yield return new VehicleSoundSource(obj.Placement.Owner, obj.Sound,
                     obj.Placement.Position * 4096d, obj.SoundLevel,
-                    RefDist: 0f, MaxDist: 0f, Loop: true, Anchor: obj);
+                    0f, 0f, true, obj);
             }
         }
 

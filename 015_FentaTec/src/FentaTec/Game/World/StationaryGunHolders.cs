@@ -43,7 +43,7 @@ internal sealed class StationaryGunHolders
         // Vision is sampled every 4 ticks, offset by phase so holders spread their checks across
         // ticks.
         _holders[holder] = new HolderState(new AiDetectionRecord(
-            searchInterval: 4, phase, detectionThreshold: 4, navigableDistanceShape: 8));
+            flags: 4, phase, coneTicks: 4, rayTicks: 8));
     }
 
     /// <summary>TEAM/ON of a holder for the main-display readout.</summary>
@@ -78,7 +78,7 @@ internal sealed class StationaryGunHolders
             var snapshot = new AiEyeSnapshot(transform.Position, transform.Orientation,
                 new AiSnapshotCone(definition.ViewconeAlpha * DegreesToRadians,
                     definition.ViewconeGamma * DegreesToRadians,
-                    definition.ViewconeLength * 4096d), default);
+                    definition.ViewconeLength * 4096d), default, false);
             Vector3d from = snapshot.Position;
             // Uses the previous tick number, and line of sight is tested from the eye position to
             // each human's mark.

@@ -190,7 +190,7 @@ internal sealed partial class VehicleArmaments
             && vehicle is MotorVehicleTask vehicleCar)
         {
             // With no condition result available, the carrier is treated as unable to fire.
-            bool canFire = _context.Expressions.EvaluateCondition(vehicleCar.CanFire, defaultResult: false, vehicle);
+            bool canFire = _context.Expressions.EvaluateCondition(vehicleCar.CanFire, emptyValue: false, vehicle);
 
             CarAiState? carAi = _carAis.Find(state => ReferenceEquals(state.Car, vehicle));
             // A carrier driven by a car AI also needs that AI's task active.
@@ -439,7 +439,7 @@ internal sealed partial class VehicleArmaments
         }
 
         bool heli = vehicleCar.IsHelicopter;
-        bool seeder = _context.Expressions.EvaluateCondition(vehicleCar.CanFire, defaultResult: false, vehicle);
+        bool seeder = _context.Expressions.EvaluateCondition(vehicleCar.CanFire, emptyValue: false, vehicle);
 
         Vector3d eyePosition = heli
             ? transform.Position
@@ -588,6 +588,46 @@ internal sealed partial class VehicleArmaments
 
         (position, orientation) = PoseVehicleGunMount(armament.Guns[index], parentPosition, parentOrientation);
         return true;
+    }
+
+    // One gun's aiming step: its turret servos toward the aim in the carrier's frame, and
+    // while the turret is on target a cooled, loaded gun lets off one round from its muzzle
+    // along the barrel at the world aim. Negative ammunition never runs out.
+    private static VehicleCombatShot? FireVehicleGun(GameTask vehicle, VehicleGunState gun, Vector3d? localAim, Vector3d? aim)
+    {
+        gun.Hold = gun.Turret.Tick(localAim);
+        if (!gun.Hold)
+        {
+            gun.RoundsThisPull = 0;
+        }
+
+        if (!gun.Hold || aim is not { } target || gun.Cooldown > 0 || gun.Ammunition == 0)
+        {
+            return null;
+        }
+
+        if (gun.Ammunition > 0)
+        {
+            gun.Ammunition--;
+        }
+
+        WeaponType weapon = gun.Gun.Weapon;
+        gun.Cooldown = GunTiming.TicksPerRound(weapon.RoundsPerMinute);
+        gun.RoundsThisPull++;
+        Matrix3f toWorld = gun.WeaponOrientation.Transposed();
+        Vector3f muzzle = toWorld.Transform(gun.Gun.MuzzleVertex);
+        return new VehicleCombatShot(
+            gun.WeaponPosition + new Vector3d(muzzle.X, muzzle.Y, muzzle.Z),
+            target,
+            toWorld.Transform(Vector3f.UnitY),
+            MissileFlight.TypeForLauncher(weapon),
+            MissileFlight.LaunchSpeedMetresPerSecond(weapon),
+            weapon.Projectile.Text)
+        {
+            Owner = vehicle,
+            WeaponScriptId = weapon.ScriptId,
+            IsHitscan = gun.Gun.IsHitscan
+        };
     }
 
     private static void SeatVehicleGuns(VehicleArmament armament, TaskTransformState transform)

@@ -151,7 +151,7 @@ internal sealed class VehicleBodies
             state.Position,
             volume,
             thrust > 0.001f ? 1f : 0f,
-            driveFactor: 0f,
+            0f,
             enginePlaying);
     }
 
@@ -365,7 +365,7 @@ internal sealed class VehicleBodies
                     0.0),
                 0.95f,
                 0.05f,
-                wheelRadius: 0f);
+                RadiusUnits: 0f);
         }
 
         return synthesised;
@@ -650,8 +650,8 @@ internal sealed class VehicleBodies
             at => _ground.TryFindSupportHeight(at, target, false, out var support, out _) ? support : double.NaN);
         // Heading accumulates the yaw delta, and orientation is rebuilt from Euler angles with the
         // new heading, not rotated incrementally.
-        var displacement = step.Displacement;
-        var yawDelta = step.YawDelta;
+        var displacement = step.Position;
+        var yawDelta = step.YawRate;
         transform.Heading += (float)yawDelta;
         transform.Orientation = Matrix3f.FromEngineEulerAngles(transform.Euler.X, transform.Euler.Y, transform.Heading);
         transform.Speed = (float)transform.CarMotion.Velocity.Length;

@@ -71,7 +71,7 @@ internal sealed class VehicleGroundSupport
         var terrainGround = default(TerrainGround);
         if (terrain is { IsUsable: true }
             && TerrainHeightQuery.TryGetGround(
-                terrain, position.X, position.Y, position.Z, 65536d, ref terrainGround))
+                terrain, position.X, position.Y, position.Z, 65536d, out terrainGround))
         {
             best = terrainGround.Height;
             hasSupport = true;
@@ -110,7 +110,7 @@ internal sealed class VehicleGroundSupport
                      probeHeight -= 16384d)
                 {
                     if (TerrainHeightQuery.TryGetGround(
-                            groundTerrain, position.X, position.Y, probeHeight, ref deepTerrain)
+                            groundTerrain, position.X, position.Y, probeHeight, out deepTerrain)
                         && deepTerrain.Height > best)
                     {
                         best = deepTerrain.Height;
@@ -152,9 +152,9 @@ internal sealed class VehicleGroundSupport
             return false;
         }
 
-        var request = new WorldTraceRequest(origin, end, WorldTraceMask.Object, ignoredOwner);
+        var request = new WorldTraceRequest(origin, end, WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects, ignoredOwner);
         var traceHit = default(WorldTraceHit);
-        if (!_context.CollisionIndex.TryTrace(ref request, ref traceHit))
+        if (!_context.CollisionIndex.TryTrace(request, out traceHit))
         {
             return false;
         }

@@ -253,7 +253,7 @@ internal sealed class VehicleParts
 						launch.Origin,
 						launch.Target,
 						launch.Orientation.Transposed().Transform(Vector3f.UnitY),
-						MissileType.Rocket,
+						MissileType.HindHelicopter,
 						launch.SpeedMetresPerSecond,
 						RocketModel)
 					{

@@ -21,7 +21,7 @@ internal static partial class WorldInteractionCollector
             var stopPosition = (declared as WireTask)?.StopPosition ?? taskPosition;
             float facing = FacingOf(declared);
             var orientation = OrientationOf(declared);
-            bool wired = type is InteractionActivateType.Terminal or InteractionActivateType.TimedTarget or InteractionActivateType.PlaceExplosive;
+            bool wired = type is InteractionActivateType.Terminal or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive;
             // Wired kinds (terminal, timed target, place-explosive) read magic vertex 1, and every
             // other kind reads vertex 0.
             int magic = wired ? 1 : 0;
@@ -86,9 +86,9 @@ internal static partial class WorldInteractionCollector
             // TaskPosition to the raw authored position. Both values are carried.
             var item = new WorldInteraction(declared, type, taskPosition, stopPosition, orientation, facing, DurationOf(declared), SpriteOf(declared, type), door,
                 (declared as DoorTask)?.IsPickable == true, stationary, bounds.ModelBoundsMinimum, bounds.ModelBoundsMaximum,
-                bounds.ModelBounds, FlamePoint: flamePoint, MetersCenter: metersCenter,
-                PlaceTaskId: (declared as PlaceExplosiveTbaTask)?.TaskIdToPlace ?? -1,
-                ActivationAnimation: (declared as TimedActionTask)?.ActivateAnimation ?? -1)
+                bounds.ModelBounds, markerPoint: flamePoint, markerLocal: metersCenter,
+                placedTaskId: (declared as PlaceExplosiveTbaTask)?.TaskIdToPlace ?? -1,
+                activateAnimation: (declared as TimedActionTask)?.ActivateAnimation ?? -1)
             {
                 IsDestructable = (declared as SwitchTask)?.IsDestructable == true,
                 // `isExplodable` is a normal Boolean row; 0 or absent are both false.
@@ -98,12 +98,12 @@ internal static partial class WorldInteractionCollector
                 // otherwise center on the midpoint between the two task points.
                 WireOriginAuthored = wireTransform?.PositionUnits ?? Vector3d.Lerp(taskPosition, stopPosition, 0.5),
                 WireStartLocalY = wireTransform?.CableStartLocalY ?? -(stopPosition - taskPosition).Length * 0.5,
-                WireEndLocalY = wireTransform?.CableEndLocalY ?? (stopPosition - taskPosition).Length * 0.5
+                WireEndLocalY = wireTransform?.CableEndLocalY ?? (stopPosition - taskPosition).Length * 0.5,
+                // Fences span from the X of magic vertex 0 to the X of magic vertex 1;
+                // fences without both points draw nothing.
+                FenceSpan = type == InteractionActivateType.Fence && models.TryGetValue(modelName, out var fenceMarkers) &&
+                    fenceMarkers.TryGetMagicVertex(0, out var start) && fenceMarkers.TryGetMagicVertex(1, out var end) ? (start.X, end.X) : null
             };
-            // Fences span from the X of magic vertex 0 to the X of magic vertex 1;
-            // fences without both points draw nothing.
-            item.FenceSpan = type == InteractionActivateType.Fence && models.TryGetValue(modelName, out var fenceMarkers) &&
-                fenceMarkers.TryGetMagicVertex(0, out var start) && fenceMarkers.TryGetMagicVertex(1, out var end) ? (start.X, end.X) : null;
             // registry.Sounds is read at each call rather than captured now, so a handler assigned
             // after collection is still used.
             item.Sounds = sound => registry.Sounds?.Invoke(sound);
@@ -116,7 +116,7 @@ internal static partial class WorldInteractionCollector
                 // becomes 8192. When none is available, the current unit displacement is used
                 // unscaled.
                 item.SetPresentedOffset(blend => elevators.TryGetDisplacement(
-                    item.Task, blend, asInteger: true, out var units)
+                    item.Task, blend, smooth: true, out var units)
                     ? units * 4096d
                     : elevators.GetCurrentDisplacementInUnits(item.Task));
                 // A switch only gets an elevator press handler when an elevator registry is
@@ -222,7 +222,7 @@ internal static partial class WorldInteractionCollector
         "StationaryGun" => InteractionActivateType.StationaryGun,
         "Wire" => InteractionActivateType.Wire,
         "Fence" => InteractionActivateType.Fence,
-        "GenericTBA" => InteractionActivateType.TimedTarget,
+        "GenericTBA" => InteractionActivateType.Generic,
         "PlaceExplosiveTBA" => InteractionActivateType.PlaceExplosive,
         _ => null,
     };
@@ -278,7 +278,7 @@ internal static partial class WorldInteractionCollector
                 variables.BindBool(item.Task, "isPicked", () => item.IsPicked, _ => { });
                 variables.BindInt(item.Task, "nDoorOpenTicks", () => door.TicksOpen, _ => { });
                 break;
-            case InteractionActivateType.PlaceExplosive or InteractionActivateType.TimedTarget:
+            case InteractionActivateType.PlaceExplosive or InteractionActivateType.Generic:
                 variables.BindFlag(item.Task, "isInUse", item.InUse);
                 variables.BindBool(item.Task, "isOn", () => item.IsOn, value => item.IsOn = value);
                 variables.BindBool(item.Task, "isFinished", () => item.IsCompleted, _ => { });
@@ -320,12 +320,29 @@ internal static partial class WorldInteractionCollector
             InteractionActivateType.StationaryGun => "stationary.spr",
             InteractionActivateType.Wire => "a_wire.spr",
             InteractionActivateType.Fence => "a_fence.spr",
-            InteractionActivateType.TimedTarget or InteractionActivateType.PlaceExplosive => (task as TimedActionTask)?.ActionSprite ?? "a_c4.spr",
+            InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive => (task as TimedActionTask)?.ActionSprite ?? "a_c4.spr",
             _ => string.Empty,
         };
         // Authored action sprites may carry a "STATUSSCREEN:" prefix, which is stripped.
         return sprite.Replace("STATUSSCREEN:", string.Empty,
             StringComparison.OrdinalIgnoreCase);
+    }
+
+    // The model's local box over every vertex; a model without vertices has no bounds.
+    private static (Vector3d Minimum, Vector3d Maximum, bool Valid) BoundsOf(MefModel model)
+    {
+        if (model.IsEmpty)
+            return (default, default, false);
+        var minimum = new Vector3d(double.MaxValue, double.MaxValue, double.MaxValue);
+        var maximum = new Vector3d(double.MinValue, double.MinValue, double.MinValue);
+        foreach (var vertex in model.Vertices)
+        {
+            minimum = new Vector3d(Math.Min(minimum.X, vertex.Position.X),
+                Math.Min(minimum.Y, vertex.Position.Y), Math.Min(minimum.Z, vertex.Position.Z));
+            maximum = new Vector3d(Math.Max(maximum.X, vertex.Position.X),
+                Math.Max(maximum.Y, vertex.Position.Y), Math.Max(maximum.Z, vertex.Position.Z));
+        }
+        return (minimum, maximum, true);
     }
 
     // The marker sits at the centre of the model's bounds, rotated into the

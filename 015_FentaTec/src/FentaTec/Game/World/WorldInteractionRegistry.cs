@@ -175,7 +175,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         {
             // Openable doors are never adopted into the walked level, so their tasks keep running
             // through this registry.
-            if (item.Type != InteractionActivateType.OpenableDoor)
+            if (item.Type != InteractionActivateType.Door)
             {
                 Adopt(item.Task, walker, item, null);
             }
@@ -268,10 +268,10 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         }
         switch (item.Type)
         {
-            case InteractionActivateType.Press:
+            case InteractionActivateType.Switch:
                 item.Press();
                 break;
-            case InteractionActivateType.OpenableDoor:
+            case InteractionActivateType.Door:
                 item.Door?.Toggle();
                 break;
             case InteractionActivateType.StationaryGun:
@@ -308,7 +308,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         ArgumentNullException.ThrowIfNull(placement);
         // Only Press items with placement variants pick a model slot. Any other case returns -1.
         return placement.Variants != null && placement.Owner is { } task
-            && TryGet(task, out var item) && item.Type == InteractionActivateType.Press ? item.ModelSlot : -1;
+            && TryGet(task, out var item) && item.Type == InteractionActivateType.Switch ? item.ModelSlot : -1;
     }
 
     // IGI-1.exe 0x004D5A50 LAB_004d5b37 poses the matched World-script actor from the placed-task
@@ -408,7 +408,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
             // A door overlaps its own door-frame object, camera to that frame is not blocked, and
             // FUN_00552980 selects the door-ID context before FUN_00551790 centers the gadget on
             // the movable frame at LAB_004cb155.
-            if (item.Type == InteractionActivateType.OpenableDoor)
+            if (item.Type == InteractionActivateType.Door)
             {
                 // A door is tested a second time at its anchor. Either point can win it with the
                 // smaller angle.
@@ -501,14 +501,14 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
                 return;
             }
             item.MirroredOn = on;
-            if (item.Type == InteractionActivateType.FenceElectric)
+            if (item.Type == InteractionActivateType.Fence)
             {
                 item.MirroredElectrified = electrified;
             }
             // a press rises exactly once across one datagram: an item pressed on both server ticks
             // between two sends replays its toggle here in order
             if (pressed && !_serverPressed[i] && !item.Pressed.Value
-                && item.Type == InteractionActivateType.Press && !item.PressedHereWithin(OwnPressEchoTicks))
+                && item.Type == InteractionActivateType.Switch && !item.PressedHereWithin(OwnPressEchoTicks))
             {
                 item.PressAsServerDid();
                 MirroredChanges++;
@@ -518,9 +518,9 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
             // local finish.
             var newlyComplete = item.Type switch
             {
-                InteractionActivateType.Terminal or InteractionActivateType.GenericTba or InteractionActivateType.PlaceExplosive => completed && !item.IsCompleted,
+                InteractionActivateType.Terminal or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive => completed && !item.IsCompleted,
                 InteractionActivateType.Cabinet => searched && !item.IsSearched,
-                InteractionActivateType.OpenableDoor => picked && !item.IsPicked,
+                InteractionActivateType.Door => picked && !item.IsPicked,
                 _ => false
             };
             if (newlyComplete)

@@ -164,7 +164,7 @@ public sealed class Igi1Blasts(
         {
             DestructibleObject item = destructibles.Objects[i];
             // Panes whose owning task is inactive are skipped, as are panes already broken.
-            if (item.Kind is not DestructibleObjectKind.Window || item.IsDestroyed
+            if (item.Kind is not DestructibleObjectKind.Glass || item.IsDestroyed
                 || !ConditionalContainerGate.IsTaskActive(item.Owner))
             {
                 continue;
@@ -193,7 +193,7 @@ public sealed class Igi1Blasts(
         }
 
         DestructibleObject item = destructibles.Objects[id];
-        if (item.Kind is DestructibleObjectKind.Window && !item.IsDestroyed
+        if (item.Kind is DestructibleObjectKind.Glass && !item.IsDestroyed
             && DestructibleObjectRegistry.Strike(item) is { } destroyed)
         {
             HandleDestructibleImpact(destroyed, from);
@@ -504,7 +504,7 @@ public sealed class Igi1Blasts(
     /// </summary>
     public void HandleDestructibleImpact(DestructibleObject item, Vector3d? impactUnits = null)
     {
-        if (item.Kind is DestructibleObjectKind.Window)
+        if (item.Kind is DestructibleObjectKind.Glass)
         {
             // NextBounded(3) yields 0 to 2, so the +1 picks glass_crush_1 through glass_crush_3.
             int crushSound = (int)(mission.SoundRandom.NextBounded(3u) + 1u);
@@ -631,7 +631,7 @@ public sealed class Igi1Blasts(
         double bestDistanceSquared = 4096d;
         foreach (DestructibleObject candidate in registry.Objects)
         {
-            if (candidate.Kind is not DestructibleObjectKind.Window || candidate.IsDestroyed)
+            if (candidate.Kind is not DestructibleObjectKind.Glass || candidate.IsDestroyed)
             {
                 continue;
             }

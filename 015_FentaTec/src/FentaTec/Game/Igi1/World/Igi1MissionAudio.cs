@@ -704,7 +704,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
     {
         switch (sound.What)
         {
-            case InteractionSound.StartAmbience:
+            case InteractionSound.AreaStarted:
                 if (mission.Ambience is { } ambience)
                 {
                     // Ambience is handled before the output check, so areas are added and retired
@@ -713,7 +713,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
                 }
 
                 return;
-            case InteractionSound.StopAmbience:
+            case InteractionSound.AreaStopped:
                 if (_taskAreas.Remove(sound.Task, out PlacedAmbientArea? area))
                 {
                     AmbientAreaRegistry.Retire(area);
@@ -730,10 +730,10 @@ public sealed class Igi1MissionAudio : IMissionAudio
 
         switch (sound.What)
         {
-            case InteractionSound.Play:
+            case InteractionSound.Played:
                 sounds.PlayDefinition(sound.Sound, sound.Position, 1f, 120);
                 break;
-            case InteractionSound.StartLoop:
+            case InteractionSound.LoopStarted:
                 AudioVoiceHandle loop = sounds.PlayDefinition(sound.Sound, sound.Position, 1f, 120);
                 // Only a valid loop is held; a loop that failed to start leaves no entry for
                 // StopLoop to find.
@@ -743,7 +743,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
                 }
 
                 break;
-            case InteractionSound.StopLoop:
+            case InteractionSound.LoopStopped:
                 if (_taskLoops.Remove(sound.Task, out AudioVoiceHandle stopped))
                 {
                     sounds.Stop(stopped);

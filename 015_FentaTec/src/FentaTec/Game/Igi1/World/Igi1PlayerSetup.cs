@@ -560,7 +560,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         // A placement counts as moving only when it is the same instance as a moving
         // destructible's. Equal but separate placements do not match.
         foreach (var moving in destructibles.Objects)
-            if (moving.Kind == DestructibleObjectKind.Moving && ReferenceEquals(moving.Placement, placement))
+            if (moving.Kind == DestructibleObjectKind.Vehicle && ReferenceEquals(moving.Placement, placement))
                 return true;
         return false;
     }
