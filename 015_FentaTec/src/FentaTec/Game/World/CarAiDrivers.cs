@@ -217,11 +217,11 @@ internal sealed class CarAiDrivers
         _bodies.DriveCar(
             state.Car,
             state.Transform,
-            walkType: 0,
-            steering: state.Steering,
-            throttle: state.Throttle,
+            simulationOrder: 0,
+            channel0: state.Steering,
+            channel1: state.Throttle,
             // A clear brake mask is sent as -1.
-            brake: state.Brake == 0 ? -1f : state.Brake);
+            channel3: state.Brake == 0 ? -1f : state.Brake);
         // The collision index takes the position divided by 4096, while destructibles take the raw
         // fixed-point position.
         _context.CollisionIndex?.UpdateTransform(

@@ -245,7 +245,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		TerrainGround probe = default;
 		// Without ground at the landing point, the unsnapped height is kept.
 		if (_game.World.Ground is { } field
-			&& field.TryGetGround(landing.X, landing.Y, landing.Z, ref probe))
+			&& field.TryGetGround(landing.X, landing.Y, landing.Z, out probe))
 			landing = new Vector3d(landing.X, landing.Y, probe.Height);
 		mover.Body.Position = landing;
 		// Face back toward the one they were sent to.
@@ -1072,7 +1072,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 			ReplicatedHuman sample = default;
 			// A body missing from the history keeps its live place and is not recorded for
 			// restoring.
-			if (!lag.History.Sample(moment, entity, ref sample)) return;
+			if (!lag.History.Sample(moment, entity, out sample)) return;
 			_rewoundPlayers.Add((rig, rig.Body.Position, rig.Body.Yaw));
 			rig.Body.Position = sample.Position.ToVector();
 			rig.Body.Yaw = Quantize.AngleFromBits(sample.Yaw);

@@ -734,7 +734,7 @@ public sealed class Igi1Blasts(
         foreach (double drop in drops)
         {
             WorldTraceRequest downHit = new(at, at + new Vector3d(0.0, 0.0, drop), WorldTraceMask.Static | WorldTraceMask.Dynamic | WorldTraceMask.Actors, target);
-            if (trace(ref downHit, ref hit))
+            if (trace(ref downHit, out hit))
             {
                 return new Vector3d(at.X, at.Y, hit.Position.Z);
             }

@@ -100,7 +100,7 @@ public sealed partial class Igi1EditableTerrain
                     // The drop starts 16 m above where the corner was edited to, over 64 m.
                     var ground = (grid.BaseAt(x, y) + moving + DropLeadMetres) * (1 << 12);
                     if (!bakedTerrain.TryDrop(
-                            column, row, ground, DropRangeMetres * (1 << 12), false, ref hit))
+                            column, row, ground, DropRangeMetres * (1 << 12), false, out hit))
                         continue;
 
                     // The baked ground's height above the base; the stored offset is the edit

@@ -327,7 +327,7 @@ public sealed partial class Igi1EditableTerrain : IEditableTerrain
         z = 0;
         var hit = default(TerrainGround);
         if (!_surface.Terrain.IsUsable ||
-            !_surface.Terrain.TryDrop(x, y, top, depth, false, ref hit))
+            !_surface.Terrain.TryDrop(x, y, top, depth, false, out hit))
             return false;
 
         z = hit.Height;

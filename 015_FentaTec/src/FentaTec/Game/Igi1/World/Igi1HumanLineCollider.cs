@@ -60,11 +60,11 @@ public sealed class Igi1HumanLineCollider : IWorldLineCollider
             bool fromInside = Inside(from, feet);
             // A start outside the body casts forward as usual; a start inside casts backward, and
             // only if the end has left the body, so a path wholly inside never hits.
-            if (!fromInside && HumanHitTest.TryCast(from, to, feet, Facing, null, ref hit, 0d))
+            if (!fromInside && HumanHitTest.TryCast(from, to, feet, Facing, null, out hit, 0d))
             {
                 recordHit();
             }
-            else if (fromInside && !Inside(to, feet) && HumanHitTest.TryCast(to, from, feet, Facing, null, ref hit, 0d))
+            else if (fromInside && !Inside(to, feet) && HumanHitTest.TryCast(to, from, feet, Facing, null, out hit, 0d))
             {
                 // Cast from the far end: the hit is measured from the start again.
                 hit.Distance = pathLength - hit.Distance;
@@ -117,7 +117,7 @@ public sealed class Igi1HumanLineCollider : IWorldLineCollider
         }
 
         HumanHit hit = default;
-        if (HumanHitTest.TryCast(sight.Start, sight.End, feet, Facing, null, ref hit, 0d))
+        if (HumanHitTest.TryCast(sight.Start, sight.End, feet, Facing, null, out hit, 0d))
         {
             sight.IsHit = true;
             sight.Transparency = 0f;

@@ -105,7 +105,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
         // no scorch is drawn.
         var to = new Vector3d(positionUnits.X, positionUnits.Y, positionUnits.Z - dropUnits);
         WorldRayHit wall = default;
-        if (rays.Invoke(positionUnits, to, ref wall))
+        if (rays.Invoke(positionUnits, to, out wall))
             Scorch(wall.Position, wall.Normal, halfWidthInUnits);
     }
 
@@ -172,7 +172,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
                     position.X + direction.X * 96d,
                     position.Y + direction.Y * 96d,
                     position.Z + direction.Z * 96d),
-                ref hit))
+                out hit))
         {
             return;
         }
@@ -627,7 +627,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
         var far = origin + new Vector3d(forward.X, forward.Y, forward.Z) * 245760d;
 
         // When the cast misses, hit stays default and look still holds the eye's facing.
-        return walls.Invoke(origin, far, ref hit);
+        return walls.Invoke(origin, far, out hit);
     }
 
     /// <summary>
@@ -656,7 +656,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
         // prop.
         var request = new WorldTraceRequest(from, to, WorldTraceMask.Geometry | WorldTraceMask.Props | WorldTraceMask.Soldiers);
         WorldTraceHit surface = default;
-        if (!trace.Invoke(ref request, ref surface))
+        if (!trace.Invoke(ref request, out surface))
         {
             return null;
         }

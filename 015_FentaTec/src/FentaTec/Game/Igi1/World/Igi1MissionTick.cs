@@ -1368,7 +1368,7 @@ public sealed class Igi1MissionTick :
         var start = feet + new Vector3d(0, 0, 6703.44);
         var end = start + direction * PartnerShotReach;
         WorldRayHit hit = default;
-        if (_mission.Player?.GrenadeWalls is { } walls && walls(start, end, ref hit))
+        if (_mission.Player?.GrenadeWalls is { } walls && walls(start, end, out hit))
             end = hit.Position;
         var length = (float)(end - start).Length;
         // A shot whose wall hit sits at the muzzle files no tracer.

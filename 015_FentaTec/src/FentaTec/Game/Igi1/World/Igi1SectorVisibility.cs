@@ -683,7 +683,7 @@ public sealed class Igi1SectorVisibility : IPlacementVisibility
             // box. A hit on target 0 is the shell, and a hit on target n is room n-1, matching the
             // order of TraceTargets.
             return !solids.TryCastPlacements(eye, new Vector3d(eye.X, eye.Y, eye.Z - limit),
-                TraceTargets, ref room, ref hit)
+                TraceTargets, out room, out hit)
                 ? null
                 : room == 0 ? Shell : Rooms[room - 1];
         }

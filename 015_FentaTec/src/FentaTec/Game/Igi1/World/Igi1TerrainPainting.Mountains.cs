@@ -75,7 +75,7 @@ public sealed partial class Igi1EditableTerrain
                     double xUnits = MinX + x * _spacing;
                     double yUnits = MinY + y * _spacing;
                     _heights[y * Width + x] =
-                        _owner._surface.Terrain.TryDrop(xUnits, yUnits, near + reach, 2 * reach, false, ref hit)
+                        _owner._surface.Terrain.TryDrop(xUnits, yUnits, near + reach, 2 * reach, false, out hit)
                             ? hit.Height / unitsPerMetre
                             : near / unitsPerMetre;
                 }

@@ -316,7 +316,7 @@ public sealed class ImpactEffectRuntime
                 position.Y + (line.Y * 12288f),
                 position.Z + (line.Z * 12288f));
         WorldRayHit hit = default;
-        if (!walls(position, to, ref hit))
+        if (!walls(position, to, out hit))
         {
             return new BloodReport(false, false, -1, false, 0d);
         }
@@ -393,7 +393,7 @@ public sealed class ImpactEffectRuntime
             WorldRayHit hit = default;
             for (int slot = 0; slot < starts.Length; slot++)
             {
-                if (!walls(starts[slot], ends[slot], ref hit))
+                if (!walls(starts[slot], ends[slot], out hit))
                 {
                     continue;
                 }

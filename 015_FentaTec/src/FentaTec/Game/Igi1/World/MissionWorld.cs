@@ -389,7 +389,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
                 }
                 // Facing from yaw: yaw 0 faces +Y, and a quarter turn faces -X.
                 var facing = new Vector3f(-MathF.Sin(player.Body.Yaw), MathF.Cos(player.Body.Yaw), 0f);
-                return HumanHitTest.TryCast(from, to, player.Body.Position, facing, null, ref hit, 0d);
+                return HumanHitTest.TryCast(from, to, player.Body.Position, facing, null, out hit, 0d);
             });
     }
 

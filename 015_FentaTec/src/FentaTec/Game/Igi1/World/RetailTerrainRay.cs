@@ -394,7 +394,7 @@ public sealed class RetailTerrainRay
         front = false;
         var node = Tree[entry.Node];
 
-        if (!Commands.TryGetBlock(node.CommandOffset, ref block)
+        if (!Commands.TryGetBlock(node.CommandOffset, out block)
             || block.TriangleCount <= 0)
         {
             return false;
