@@ -1,58 +1,23 @@
 using System.Diagnostics;
 using System.Globalization;
-using FentaTec.Audio.Dsp;
-using FentaTec.Audio.Mixer;
-using FentaTec.Audio.Music;
-using FentaTec.Audio.Spatial;
-using FentaTec.Audio.Voice;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Configuration.Presets;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Core.Events;
-using FentaTec.Core.Fixed;
-using FentaTec.Core.History;
 using FentaTec.Core.IO;
-using FentaTec.Core.Localization;
 using FentaTec.Core.Numerics;
-using FentaTec.Core.Sensing;
-using FentaTec.Core.Timing;
-using FentaTec.Core.Vfs;
-using FentaTec.Formats.Fxl;
-using FentaTec.Formats.Imt;
-using FentaTec.Formats.Iss;
-using FentaTec.Formats.Lev;
-using FentaTec.Formats.Rbm;
-using FentaTec.Formats.Vec;
 using FentaTec.Game;
-using FentaTec.Game.Ai.Bots;
-using FentaTec.Game.Configuration;
 using FentaTec.Game.Player;
-using FentaTec.Game.Session;
-using FentaTec.Game.Training;
 using FentaTec.Game.World;
-using FentaTec.Game.YouMove;
 using FentaTec.Host.Editor;
 using FentaTec.Host.Multiplayer;
 using FentaTec.Input;
-using FentaTec.Input.Bindings;
 using FentaTec.Platform;
-using FentaTec.Platform.Detection;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Geometry;
-using FentaTec.Rendering.Lighting;
 using FentaTec.Rendering.OpenGL;
-using FentaTec.Rendering.OpenGL.Capture;
-using FentaTec.Rendering.Resources;
 using FentaTec.UI;
-using FentaTec.UI.Behaviors;
-using FentaTec.UI.Data;
 using FentaTec.UI.Drawing;
-using FentaTec.UI.Input;
-using FentaTec.UI.Input.Platform;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Rhi;
-using RhiRenderer = FentaTec.UI.Rhi.RhiRenderer;
-using RhiTexture = FentaTec.UI.Rhi.RhiTexture;
 using UiVector2 = System.Numerics.Vector2;
 
 namespace FentaTec.Host;
@@ -230,13 +195,13 @@ public sealed partial class GameHost : IDisposable
         WindowMode mode = ((CVar<DisplayWindowMode>)DisplayCVars.Window).Value switch
         {
             DisplayWindowMode.Windowed => WindowMode.Windowed,
-            DisplayWindowMode.Fullscreen => WindowMode.Fullscreen,
-            _ => WindowMode.Borderless,
+            DisplayWindowMode.Fullscreen => WindowMode.ExclusiveFullscreen,
+            _ => WindowMode.BorderlessFullscreen,
         };
 
         // Mode before size.
         _window.Mode = mode;
-        if (mode == WindowMode.Borderless)
+        if (mode == WindowMode.BorderlessFullscreen)
         {
             return;
         }
@@ -247,7 +212,7 @@ public sealed partial class GameHost : IDisposable
         {
             _window.Resize(width, height);
         }
-        else if (mode == WindowMode.Fullscreen
+        else if (mode == WindowMode.ExclusiveFullscreen
             && DisplayResolutions() is { Count: >= 1 } resolutions
             && resolutions[0] is var (first_width, first_height))
         {
@@ -260,7 +225,7 @@ public sealed partial class GameHost : IDisposable
     /// </summary>
     private IReadOnlyList<(int Width, int Height)> DisplayResolutions() =>
         _window.GetDisplayModes()
-            .Select(mode => (mode.Width, mode.Height))
+            .Select(mode => (mode.width, mode.height))
             .Distinct()
             .OrderByDescending(size => (long)size.Width * size.Height)
             .ThenByDescending(size => size.Width)
@@ -633,7 +598,7 @@ public sealed partial class GameHost : IDisposable
             return false;
         }
 
-        DrainPressQueue(state, resolveInput: false);
+        DrainPressQueue(state, executeBinds: false);
         // With the console open, input is left for the console.
         if (!state.Console.IsOpen)
         {

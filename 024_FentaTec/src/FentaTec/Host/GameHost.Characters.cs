@@ -10,18 +10,12 @@ using FentaTec.Game.World;
 using FentaTec.Host.DevTools;
 using FentaTec.Host.Services;
 using FentaTec.Presentation;
-using FentaTec.Presentation.Data;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
 using FentaTec.UI;
-using FentaTec.UI.Components;
-using FentaTec.UI.ModelViewer;
-using FentaTec.UI.Graphics;
 using FentaTec.UI.Layout;
-using FentaTec.UI.Rendering;
 using FentaTec.UI.Screens;
-using FentaTec.UI.Themes;
 using SysMatrix4x4 = System.Numerics.Matrix4x4;
 
 namespace FentaTec.Host;
@@ -168,7 +162,7 @@ public sealed partial class GameHost
             _device.SetMaterialOverride(SurfaceMaterial.Default);
             // After the painted layers, the depth state is left at Always for the world passes
             // that follow.
-            _device.SetDepthState(DepthState.Always);
+            _device.SetDepthState(DepthState.Disabled);
         }
         _world.Draw(_scene, eye, projection, new WorldDrawOptions(
             0f, false, true, false, true));

@@ -87,7 +87,7 @@ public sealed class RemasteredBinoculars
         // Zero or negative screen sizes are raised to one so the layout never divides by or sizes
         // from zero.
         var layout = new LayoutContext(Math.Max(1, screenWidth), Math.Max(1, screenHeight));
-        UiPainter painter = batch.Create(layout);
+        UiPainter painter = RhiPainterExtensions.Create(batch, layout);
         float inset = layout.Px(30f);
         var frame = new UiRect(
             inset,
@@ -115,7 +115,7 @@ public sealed class RemasteredBinoculars
         {
             // Clipping uses the raw screen size, not the clamped layout size, so a zero-sized
             // screen clips every contact away.
-            if (!rawTarget.TryClipToViewport(screenWidth, screenHeight, ref target))
+            if (!rawTarget.TryClipToViewport(screenWidth, screenHeight, out target))
                 continue;
             DrawContactMarker(painter, layout, target, view.Seconds);
         }
@@ -140,8 +140,8 @@ public sealed class RemasteredBinoculars
 
     private static Bgra32 MarkerColour(BinocularMarkerColor marker) => marker switch
     {
-        BinocularMarkerColor.Green => Bgra32.FromRgb(120, 235, 140),
-        BinocularMarkerColor.Blue => Bgra32.FromRgb(120, 170, 255),
+        BinocularMarkerColor.Team => Bgra32.FromRgb(120, 235, 140),
+        BinocularMarkerColor.Disabled => Bgra32.FromRgb(120, 170, 255),
         _ => Bgra32.FromRgb(255, 72, 72)
     };
 
@@ -228,9 +228,9 @@ public sealed class RemasteredBinoculars
             // Text is centred on centreX by measuring it at the same size it is drawn.
             float width = display.MeasureWidth(text.AsSpan(), size);
             var origin = new UiVec2(centreX - width * 0.5f, topY);
-            var glow = SdfTextParams.Plain()
+            var glow = SdfTextParams.Plain(display.Atlas.SdfPadding)
                 .WithOutline(Bgra32.FromRgba(0, 0, 0, (byte)(190f * alpha)), 0.18f)
-                .WithGlow(Signal, spread: 0.5f, alpha: 0.5f * alpha);
+                .WithGlow(Signal, width: 0.5f, intensity: 0.5f * alpha);
             painter.DrawText(
                 display, text.AsSpan(), origin, size,
                 fill, ref glow);

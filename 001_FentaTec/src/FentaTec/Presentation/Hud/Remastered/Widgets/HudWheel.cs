@@ -236,7 +236,7 @@ public static partial class HudWheel
         var corner = Point(sectorCentre, outer - 16f * unit, from + 16f * unit / outer);
         context.Painter.DrawLabel(context.Fonts.Value, number,
             new UiVec2(corner.X - numberSize * 0.3f, corner.Y - numberSize * 0.5f), numberSize,
-            HudDrawContext.Fade(hovered ? palette.Highlight : palette.Dim, fade));
+            HudDrawContext.Fade(hovered ? palette.Highlight : palette.Dim, fade), 0f);
 
         // Width given to the entry is the sector's arc length at mid-radius, so icons fit narrower
         // slots when there are more weapons.
@@ -344,6 +344,29 @@ public static partial class HudWheel
             context.Painter.DrawLabel(context.Fonts.Value, hovered.Count, new UiVec2(centre.X - countWidth * 0.5f, centre.Y + size + 8f * unit),
                 tick2, HudDrawContext.Fade(palette.Primary, open), 0.04f);
         }
+    }
+
+    /// <summary>
+    /// The pointer on the hub's rim: a small wedge at <paramref name="radius"/> aimed along the
+    /// stick's angle, measured like the sectors from the top clockwise. Nothing while no pointer
+    /// angle is set.
+    /// </summary>
+    private static void Pointer(HudDrawContext context, HudWheelView wheel, UiVec2 centre, float radius, float unit, float open)
+    {
+        if (wheel.PointerAngle is not { } angle)
+        {
+            return;
+        }
+
+        // The wedge's base sits 10 units inside the rim and its tip on the rim; the base spans
+        // 7 units either side, turned into an angle at its own radius.
+        float depth = 10f * unit;
+        float spread = 7f * unit / MathF.Max(1f, radius - depth);
+        Span<UiVec2> wedge = stackalloc UiVec2[3];
+        wedge[0] = Point(centre, radius, angle);
+        wedge[1] = Point(centre, radius - depth, angle + spread);
+        wedge[2] = Point(centre, radius - depth, angle - spread);
+        context.Painter.FillPolygon(wedge, HudDrawContext.Fade(context.Palette.Highlight, open));
     }
 
     /// <summary>
