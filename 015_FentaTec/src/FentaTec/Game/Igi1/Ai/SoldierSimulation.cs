@@ -1881,6 +1881,145 @@ namespace FentaTec.Game.Igi1.Ai
                 paused,
                 suppressRootHeight);
 
+        /// <summary>Every soldier body paired with a brain.</summary>
+        public IEnumerable<SoldierView> SoldierViews => Brains.Keys;
+
+        /// <summary>The engine task id of a soldier's brain, or -1 for a body without one.</summary>
+        public int RuntimeIdOf(SoldierView view) =>
+            Brains.TryGetValue(view, out Igi1HumanAi brain) ? brain.RuntimeId : -1;
+
+        /// <summary>The body whose brain carries <paramref name="runtimeId"/>, or
+        /// <see langword="null"/>.</summary>
+        public SoldierView SoldierByRuntimeId(int runtimeId)
+        {
+            if (!BrainsByRuntimeId.TryGetValue(runtimeId, out Igi1HumanAi brain)) return null;
+            foreach (var (view, paired) in Brains)
+                if (ReferenceEquals(paired, brain))
+                    return view;
+            return null;
+        }
+
+        /// <summary>The roster agent that draws a soldier, or <see langword="null"/>.</summary>
+        public SoldierAgent AgentOf(SoldierView view) => _context.FindAgent(view);
+
+        /// <summary>The id of the guard generator whose life the soldier is, or
+        /// <see langword="null"/> for an authored soldier.</summary>
+        public int? GeneratorIdOf(SoldierView view)
+        {
+            foreach (var (generator, life) in _generators.GuardGenerators)
+                if (ReferenceEquals(life, view))
+                    return generator.Id;
+            return null;
+        }
+
+        /// <summary>Makes one generator's soldier afresh with the runtime id the server gave it.</summary>
+        public SoldierView ReplaceAsServerDid(int generatorId, int runtimeId) =>
+            _generators.ReplaceAsServerDid(generatorId, runtimeId);
+
+        /// <summary>Makes every guard afresh from its own body, as a loaded save puts them back.</summary>
+        public void RemakeForLoad() => _generators.RemakeAll();
+
+        /// <summary>The scale on every soldier's maximum health.</summary>
+        public float HealthScale
+        {
+            get => _context.HealthScale;
+            set => _context.HealthScale = value;
+        }
+
+        /// <summary>While set the soldiers only show what a server sends (see <see cref="Puppet"/>)
+        /// and take no harm of their own.</summary>
+        public bool PuppetsOnly
+        {
+            get => _context.PuppetsOnly;
+            set => _context.PuppetsOnly = value;
+        }
+
+        /// <summary>Set while the lag compensation holds the living soldiers where a shooter saw
+        /// them, until it puts them back.</summary>
+        public bool Rewound { get; set; }
+
+        private readonly Dictionary<SoldierView, byte> _puppetShotsSeen = new();
+        private readonly List<(SoldierView View, WeaponType Held, float Yaw, float Pitch)> _puppetShots = new();
+
+        /// <summary>Shows a soldier as the server has him: place, heading, the whole-body and upper-body
+        /// animations, look pitch and life. A change in his shot count from the last one shown files a
+        /// shot for <see cref="TakePuppetShots"/>.</summary>
+        public void Puppet(SoldierView view, SoldierPuppet puppet)
+        {
+            if (puppet.Alive && view.IsDead) view.Respawn();
+            view.PlaceAt(puppet.Position, Matrix3f.RotationZ(puppet.Facing));
+            if (!puppet.Alive)
+            {
+                view.Kill(puppet.Animation);
+            }
+            else
+            {
+                if (puppet.Animation >= 0) view.PlayStateAnimation(puppet.Animation, true);
+                if (puppet.UpperBody >= 0) view.PlayUpperBodyAnimation(puppet.UpperBody, true);
+                else view.StopUpperBodyAnimation();
+                view.LookAlong(puppet.LookPitch);
+            }
+
+            // The first sight of a soldier only learns his count.
+            if (_puppetShotsSeen.TryGetValue(view, out byte seen) && seen != puppet.Shots && puppet.Alive)
+            {
+                SoldierAgent agent = _context.FindAgent(view);
+                _puppetShots.Add((view, agent?.WeaponType ?? agent?.CarriedWeaponType, puppet.Facing, puppet.LookPitch));
+            }
+            _puppetShotsSeen[view] = puppet.Shots;
+        }
+
+        /// <summary>The shots the shown soldiers fired since the last call: who, with what, his heading
+        /// and look pitch.</summary>
+        public IReadOnlyList<(SoldierView View, WeaponType Held, float Yaw, float Pitch)> TakePuppetShots()
+        {
+            var shots = _puppetShots.ToArray();
+            _puppetShots.Clear();
+            return shots;
+        }
+
+        /// <summary>Where the soldier now ticking stands, or the origin between soldier ticks.</summary>
+        public Vector3d TickingSoldierPosition
+        {
+            get
+            {
+                foreach (SoldierView view in Brains.Keys)
+                    if (view.Soldier.Id == TickingSoldierId)
+                        return view.Position;
+                return default;
+            }
+        }
+
+        /// <summary>Adds the sight subjects the soldiers offer (see <see cref="SoldierSightQueries.AddDetectables"/>).</summary>
+        public void AddDetectables(List<AiDetectable> into) => _sight.AddDetectables(into);
+
+        /// <summary>Adds every active soldier still in the world, with his model's radius.</summary>
+        public void AddHumanPlaces(List<HumanPlace> into) => _bodies.AddPlaces(into);
+
+        /// <summary>The radius others keep from the player's body: its model's, or the default.</summary>
+        public float PlayerHumanRadius => PlayerBodyModel?.HumanRadius ?? 2252.8f;
+
+        /// <summary>The time into the player's body clip (the ladder clip while climbing), or
+        /// <see langword="null"/> with no player body.</summary>
+        public float? PlayerLadderClipTime => PlayerBodyView?.LadderClipTime;
+
+        /// <summary>Files a tracer report drawn for its life.</summary>
+        public void FileTracer(GunShotTracer tracer) => _rounds.FileTracer(tracer);
+
+        /// <summary>Marches the rounds anchored under a dynamic child whose walk order lies from
+        /// <paramref name="from"/> up to, not including, <paramref name="before"/>.</summary>
+        public void MarchRoundsMadeUnder(GameTask anchor, int from, int before) =>
+            _rounds.MarchUnder(anchor, from, before);
+
+        /// <summary>The soldiers' dynamic tail: the rounds under no anchor march in firing order, each
+        /// after the dropped weapons made before it have fallen.</summary>
+        public void RunDynamicTail() =>
+            _rounds.MarchTail(made =>
+            {
+                if (DroppedWeaponPickups is { } pickups)
+                    pickups.RunMadeBefore(RagdollWorldForCorpses(), made);
+            });
+
         /// <summary>Marks every soldier of the roster as in view.</summary>
         internal void ObserveAllForTesting()
         {
