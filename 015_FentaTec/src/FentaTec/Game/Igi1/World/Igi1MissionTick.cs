@@ -1018,7 +1018,7 @@ public sealed class Igi1MissionTick :
         _playerAnchor = player is null ? null : DynamicChildOver(player);
         // An order of 0 means the player is not indexed under an anchor.
         _playerOrder = player is { } && _playerAnchor is { }
-            ? SoldierSimulation.OrderUnder(_playerAnchor, player) : 0;
+            ? SoldierGunShotRounds.OrderUnder(_playerAnchor, player) : 0;
         if (_mission.Elevators is { } elevators)
             foreach (var platform in elevators.Elevators)
                 if (platform.Task.TryAs<ElevatorTask>(walker, out var elevatorTask))
