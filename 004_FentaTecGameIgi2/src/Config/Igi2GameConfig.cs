@@ -222,9 +222,9 @@ public sealed class Igi2GameConfig
         R("Config_SoundOptionsGetMusicVolume", _ => QvmValue.FromSingle(Active?.Music.Volume ?? 0), 0);
         // Music is rebuilt the same way: change the copy's volume, then store it back on the
         // profile.
-        R("Config_SoundOptionsSetMusicVolume", c => Set(p => { var music = p.Music; music.Volume = c.GetSingle(0); p.Music = music; }), 1);
+        R("Config_SoundOptionsSetMusicVolume", c => Set(p => { var music = p.Music with { Volume = c.GetSingle(0) }; p.Music = music; }), 1);
         R("Config_SoundOptionsGetSoundsEffectsVolume", _ => QvmValue.FromSingle(Active?.SoundEffects.Volume ?? 0), 0);
-        R("Config_SoundOptionsSetSoundsEffectsVolume", c => Set(p => { var effects = p.SoundEffects; effects.Volume = c.GetSingle(0); p.SoundEffects = effects; }), 1);
+        R("Config_SoundOptionsSetSoundsEffectsVolume", c => Set(p => { var effects = p.SoundEffects with { Volume = c.GetSingle(0) }; p.SoundEffects = effects; }), 1);
         R("Config_GetActiveSpeakerSetup", _ => QvmValue.FromInt32(Active?.SpeakerSetup ?? 0), 0);
         R("Config_SetActiveSpeakerSetup", c => Set(p => p.SpeakerSetup = c.GetInt32(0)), 1);
         R("Config_GetActive3DProvider", _ => QvmValue.FromInt32(Active?.Sound3DProvider ?? 0), 0);

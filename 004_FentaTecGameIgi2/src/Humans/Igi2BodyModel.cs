@@ -111,7 +111,7 @@ public sealed class Igi2BodyModel
         var point = default(Vector3f);
         // The groin is kept only when both the magic vertex and its bone are found. Otherwise
         // Groin is null and GroinBone stays at 0.
-        if (model.TryGetMagicVertex(GroinMagicVertex, ref point) &&
+        if (model.TryGetMagicVertex(GroinMagicVertex, out point) &&
             model.TryGetMagicVertexBone(GroinMagicVertex, out var groinNode) &&
             groinNode <= parts.Length)
         {

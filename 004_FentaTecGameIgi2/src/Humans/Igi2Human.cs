@@ -1152,7 +1152,7 @@ public abstract partial class Igi2Human :
             (((X87Single)observe.Y + (X87Single)target.Y) * (X87Single)0.5).Value,
             (((X87Single)observe.Z + (X87Single)target.Z) * (X87Single)0.5).Value);
         return new FentaTec.Game.Ai.AiDetectionInfo(
-            FentaTec.Game.Ai.AiDetectableKind.Soldier, observe, shoot, target, Team,
+            FentaTec.Game.Ai.AiDetectableKind.Human, observe, shoot, target, Team,
             !IsDead, IsDetectionActive);
     }
 
@@ -1799,7 +1799,7 @@ public abstract partial class Igi2Human :
         {
             var clip = body.AttachClip;
             if (clip is not null
-                && FentaTec.Formats.Animation.Igi2AttachedParts.TryFind(clip, body.AttachTime, "weapon", ref bone, ref offset, ref frame)
+                && FentaTec.Formats.Animation.Igi2AttachedParts.TryFind(clip, body.AttachTime, "weapon", out bone, out offset, out frame)
                 && (uint)bone < (uint)body.Pose.BoneCount)
             {
                 return FentaTec.Formats.Animation.Igi2AttachedParts.Place(

@@ -415,17 +415,17 @@ public abstract partial class Igi2Human
             // For a body lying flat: under 6144 it may neither stand, crouch nor crawl; under
             // 7372.8 it may not stand or crawl; otherwise it may not crawl.
             AllowedStance = AllowedStance
-                & (height < 6144d ? ~(Igi2AllowedStance.StandUp | Igi2AllowedStance.Crouch | Igi2AllowedStance.Crawl)
-                : height < 7372.7998046875 ? ~(Igi2AllowedStance.StandUp | Igi2AllowedStance.Crawl)
-                : ~Igi2AllowedStance.Crawl);
+                & (height < 6144d ? ~(Igi2AllowedStance.Stand | Igi2AllowedStance.Crouch | Igi2AllowedStance.Lie)
+                : height < 7372.7998046875 ? ~(Igi2AllowedStance.Stand | Igi2AllowedStance.Lie)
+                : ~Igi2AllowedStance.Lie);
             return;
         }
 
         // Otherwise standing needs 7372.8, and crawling is ruled out under 9420.8.
         if (height < 7372.7998046875)
-            AllowedStance &= ~Igi2AllowedStance.StandUp;
+            AllowedStance &= ~Igi2AllowedStance.Stand;
         if (height < 9420.7998046875)
-            AllowedStance &= ~Igi2AllowedStance.Crawl;
+            AllowedStance &= ~Igi2AllowedStance.Lie;
     }
 
     /// <summary>

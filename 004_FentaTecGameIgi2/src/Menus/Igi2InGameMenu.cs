@@ -325,22 +325,22 @@ public sealed class Igi2InGameMenu
         MenuStep step = Navigator.Tick();
         switch (step)
         {
-            case MenuStep.SetScreen:
+            case MenuStep.ActivateScreen:
             // Start only re-binds the screen; SetScreen also reloads that screen's data.
-            case MenuStep.Start:
+            case MenuStep.ReturnToScreen:
                 CurrentScreen = Screen(Navigator.CurrentScreen);
-                if (step == MenuStep.SetScreen)
+                if (step == MenuStep.ActivateScreen)
                 {
                     CurrentScreen?.InitData(level);
                 }
                 break;
 
-            case MenuStep.Popup:
+            case MenuStep.ActivatePopup:
                 PopupScreen = Window(Navigator.PopupScreen);
                 (PopupScreen as IIgi2MenuData)?.InitData(level);
                 break;
 
-            case MenuStep.Ended:
+            case MenuStep.FadedOut:
                 PopupScreen = null;
                 // The game is unpaused only once the navigator is idle again; closing a popup
                 // alone keeps the pause.
@@ -351,7 +351,7 @@ public sealed class Igi2InGameMenu
                 }
                 break;
 
-            case MenuStep.Finished:
+            case MenuStep.Leave:
                 // Any leave state not listed here becomes JoinGame.
                 Request = Navigator.Left switch
                 {

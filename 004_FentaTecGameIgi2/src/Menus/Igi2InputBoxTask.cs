@@ -71,10 +71,10 @@ using FentaTec.Scripting.Expressions;
         ArgumentNullException.ThrowIfNull(variables);
         // Version 8 truncates setVar at StringLength + 1 writable bytes;
         // Set Data reads this global text during kick-off and may clear it.
-        variables.BindText(this, scriptName: "zData",
-            read: () => Data,
-            write: SetText,
-            bufferSize: Math.Max(StringLength, 1) + 1);
+        variables.BindText(this, field: "zData",
+            getter: () => Data,
+            setter: SetText,
+            capacity: Math.Max(StringLength, 1) + 1);
     }
 
     /// <summary>Param after the shared Escape-handling pair (SCHEMA.md).</summary>

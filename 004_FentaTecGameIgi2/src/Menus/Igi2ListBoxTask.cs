@@ -82,9 +82,9 @@ using FentaTec.Scripting.Expressions;
     protected override void OnExportVars(ScriptVarRegistry variables)
     {
         ArgumentNullException.ThrowIfNull(variables);
-        variables.BindInt(this, scriptName: "nActiveID",
-            read: () => ActiveId,
-            write: value => ActiveId = value);
+        variables.BindInt(this, field: "nActiveID",
+            getter: () => ActiveId,
+            setter: value => ActiveId = value);
     }
 
     /// <summary>Param after the shared Escape-handling pair (SCHEMA.md).</summary>

@@ -99,10 +99,9 @@ public static class Igi2MenuNatives
                 return QvmValue.FromInt32(0);
             }
 
-            FentaTec.Game.Saves.SaveOwner owner = saves.Owner;
+            FentaTec.Game.Saves.SaveOwner owner = saves.Owner with { Mission = c.GetInt32(0) };
             // The owner is a copy taken from the session, so setting its mission here scopes the
             // count to the script's argument without changing the session's own owner.
-            owner.Mission = c.GetInt32(0);
             return QvmValue.FromInt32(slots.CountValid(owner));
         }, 1);
         Column("Game_FillSaveGameScrollListBox", _ => Done(() =>

@@ -72,9 +72,9 @@ using FentaTec.Scripting.Expressions;
         ArgumentNullException.ThrowIfNull(variables);
         // Exposes UserData to scripts as nUserData; writes from script go straight to the
         // property.
-        variables.BindInt(this, scriptName: "nUserData",
-            read: () => UserData,
-            write: value => UserData = value);
+        variables.BindInt(this, field: "nUserData",
+            getter: () => UserData,
+            setter: value => UserData = value);
     }
 
     /// <summary>Ordered params after the shared Escape-handling pair (SCHEMA.md).</summary>

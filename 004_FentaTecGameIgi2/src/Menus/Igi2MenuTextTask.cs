@@ -110,9 +110,9 @@ using FentaTec.Scripting.Expressions;
         ArgumentNullException.ThrowIfNull(variables);
         // nID is only reachable through the variable bank; BindScriptParameters never reads it, so
         // TextId stays 0 until a script writes nID.
-        variables.BindInt(this, scriptName: "nID",
-            read: () => _id,
-            write: value => _id = value);
+        variables.BindInt(this, field: "nID",
+            getter: () => _id,
+            setter: value => _id = value);
     }
 
     /// <summary>Params after `Is Top Level Task?` (SCHEMA.md).</summary>

@@ -96,12 +96,12 @@ using FentaTec.Scripting.Expressions;
         ArgumentNullException.ThrowIfNull(variables);
         // vValue is the fraction and nValue the step index; script writes to either do not update
         // the other.
-        variables.BindReal(this, scriptName: "vValue",
-            read: () => Value,
-            write: value => Value = value);
-        variables.BindInt(this, scriptName: "nValue",
-            read: () => _intValue,
-            write: value => _intValue = value);
+        variables.BindReal(this, field: "vValue",
+            getter: () => Value,
+            setter: value => Value = value);
+        variables.BindInt(this, field: "nValue",
+            getter: () => _intValue,
+            setter: value => _intValue = value);
     }
 
     /// <summary>Param after the shared Escape-handling pair (SCHEMA.md).</summary>

@@ -51,9 +51,9 @@ using FentaTec.Scripting.Expressions;
     {
         ArgumentNullException.ThrowIfNull(variables);
         // Scripts see isOn as 1 or 0; any nonzero write turns it on.
-        variables.BindInt(this, scriptName: "isOn",
-            read: () => IsOn ? 1 : 0,
-            write: value => IsOn = value != 0);
+        variables.BindInt(this, field: "isOn",
+            getter: () => IsOn ? 1 : 0,
+            setter: value => IsOn = value != 0);
     }
 
     /// <summary>Param after the shared Escape-handling pair (SCHEMA.md).</summary>

@@ -84,6 +84,6 @@ public sealed class Igi2NetworkHuman
         this.Human.IdealGamma = this.Human.Gamma;
         this.Human.View.Pitch = Quantize.AngleFromBits(target.Pitch);
         this.Human.UpdateBody();
-        this.Human.UpdateViewBody(first: false);
+        this.Human.UpdateViewBody(updateAnimation: false);
     }
 }

@@ -264,7 +264,7 @@ public sealed class Igi2ReplicatedWorld : IReplicatedWorld
             // The shooter stays where it is, dead humans are never moved, and a human with no
             // history sample at the aimed time keeps its present pose.
             if (human == shooter.Human || human.IsDead
-                || !lag.History.Sample(aimed, id, ref then))
+                || !lag.History.Sample(aimed, id, out then))
             {
                 return;
             }

@@ -149,7 +149,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
       Channels[Igi2HumanChannel.MoveBackwards] = 0.0f;
     }
     if (Weapon.ActiveIsMissileLauncher) {
-      AllowedStance &= ~Igi2AllowedStance.Prone;
+      AllowedStance &= ~Igi2AllowedStance.Lie;
     }
     // Fire is zeroed while any computer screen key is held, so using the screens does not also
     // shoot.
@@ -256,10 +256,10 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
     // Stance limits are cleared bit by bit each frame: at depth 819.2 prone is removed, and from
     // 3276.8 crouch goes too, so deep water leaves only standing stances.
     if (WaterDepth >= 819.2f) {
-      AllowedStance &= ~Igi2AllowedStance.Prone;
+      AllowedStance &= ~Igi2AllowedStance.Lie;
     }
     if (WaterDepth >= 3276.8f) {
-      AllowedStance &= ~(Igi2AllowedStance.Crouch | Igi2AllowedStance.Prone);
+      AllowedStance &= ~(Igi2AllowedStance.Crouch | Igi2AllowedStance.Lie);
     }
     // Underwater is set exactly when the water depth reaches SwimDepth; LeaveWater uses the same
     // comparison to decide when the player is out.

@@ -110,8 +110,7 @@ public sealed class Igi2MissionSaves : MissionSaves
 
         // The copy is retargeted at the next mission so the carried file lands where that
         // mission's LoadCarryOver will look.
-        SaveOwner owner = Owner;
-        owner.Mission = nextMission;
+        SaveOwner owner = Owner with { Mission = nextMission };
         return _slots.SaveCarryOver(owner, task);
     }
 

@@ -27,7 +27,7 @@ public static class Igi2SaveFormat
         };
 
     /// <summary>The information record a slot carries, always multiplayer-capable as I.G.I. 2's files have been.</summary>
-    public static SaveInfo Info(int missionId, int ticks) => new(Version, missionId, ticks, SupportsMultiplayer: true);
+    public static SaveInfo Info(int missionId, int ticks) => new(Version, missionId, ticks, IsValid: true);
 
     /// <summary>
     /// The glass container's one record: the saved panes, verbatim, applied to the container the

@@ -84,6 +84,21 @@ public sealed partial class Igi2StateWriter(Func<GameTask, string>? taskReferenc
     Array((ReadOnlySpan<byte>)bytes);
   }
 
+  /// <summary>
+  /// A count of words and a count of trailing bytes, then each word high byte first and each
+  /// trailing byte, the layout <see cref="Igi2StateReader.Array"/> reads back.
+  /// </summary>
+  public void Array(ReadOnlySpan<byte> bytes) {
+    var words = bytes.Length / 4;
+    var rest = bytes.Length - words * 4;
+    Int(words);
+    Int(rest);
+    for (var index = 0; index < words; index++)
+      Int((bytes[index * 4] << 24) | (bytes[index * 4 + 1] << 16) | (bytes[index * 4 + 2] << 8) | bytes[index * 4 + 3]);
+    for (var index = 0; index < rest; index++)
+      Int(bytes[words * 4 + index]);
+  }
+
   public void Array(ReadOnlySpan<int> values) {
     var bytes = new byte[values.Length * sizeof(int)];
     for (var index = 0; index < values.Length; index++)

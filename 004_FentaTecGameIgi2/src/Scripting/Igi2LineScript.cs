@@ -135,7 +135,7 @@ public static class Igi2LineScript
     {
         // Only readable Int32 data folds to a constant; functions and other types must be resolved
         // later through the context.
-        if (!natives.TryResolve(name, out QvmSymbol symbol) || symbol.Kind != QvmSymbolKind.Data || symbol.ValueType != QvmValueKind.Int32)
+        if (!natives.TryResolve(name, out QvmSymbol symbol) || symbol.Kind != QvmSymbolKind.Constant || symbol.ValueType != QvmValueKind.Integer)
         {
             return null;
         }
@@ -167,7 +167,7 @@ internal sealed class Igi2ScriptContext : IScriptExpressionContext
         return false;
     }
 
-    public QvmValueKind GetValueKind(string name) => _natives.TryResolve(name, out QvmSymbol symbol) && symbol.IsReadable ? symbol.ValueType : QvmValueKind.Void;
+    public QvmValueKind GetValueKind(string name) => _natives.TryResolve(name, out QvmSymbol symbol) && symbol.IsReadable ? symbol.ValueType : QvmValueKind.None;
 
     // The line scripts this layer evaluates are read-only.
     public bool TrySetValue(string name, QvmValue value) => false;

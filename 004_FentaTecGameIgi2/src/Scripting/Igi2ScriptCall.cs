@@ -95,7 +95,7 @@ public sealed class Igi2ScriptCall
 
         // Every script function is declared as returning Void to the machine, whatever its body
         // hands back.
-        natives.RegisterFunction(name, call => function(new(call)), argumentCount, QvmValueKind.Void);
+        natives.RegisterFunction(name, call => function(new(call)), argumentCount, QvmValueKind.None);
     }
 }
 
@@ -127,7 +127,7 @@ public sealed class Igi2ScriptFunctions
         // A repeat name replaces the earlier body here, while the registry is asked to register it
         // again.
         _functions[name] = function;
-        natives.RegisterFunction(name, call => function(new(call)), argumentCount, QvmValueKind.Void);
+        natives.RegisterFunction(name, call => function(new(call)), argumentCount, QvmValueKind.None);
     }
 
     /// <summary>The body the named page backs, on an exact name match.</summary>

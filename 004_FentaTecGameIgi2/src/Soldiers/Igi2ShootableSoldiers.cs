@@ -117,12 +117,11 @@ public sealed class Igi2ShootableSoldiers : IShootableBodies
             // along the line can be chosen.
             hit = new HumanHit(
                 meeting.Position,
-                distance: Vector3d.Distance(origin, meeting.Position),
-                type: 12,                       // an NPC body
-                parameter: 0f,
-                gammaAttenuation: 0f,
-                sector: meeting.Sector,
-                box: -1);
+                Distance: Vector3d.Distance(origin, meeting.Position),
+                Zone: 12,                       // an NPC body
+                LocalForward: 0f,
+                LocalSide: 0f,
+                Bone: -1);
             return true;
         }
     }

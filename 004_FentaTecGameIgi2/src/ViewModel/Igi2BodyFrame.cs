@@ -62,9 +62,9 @@ public static class Igi2BodyFrame
 
             // Only the carried weapon's own barrels flash; the ordinal counts the weapon's
             // mounts in clip order.
-            attached.MuzzleFlashes = Igi2BodyFrame.IsWeaponObject(part, heldModel)
+            attached = attached with { MuzzleFlashes = Igi2BodyFrame.IsWeaponObject(part, heldModel)
                 ? flashes?.Present(weaponPart++)
-                : null;
+                : null };
             parts.Add(attached);
         }
 

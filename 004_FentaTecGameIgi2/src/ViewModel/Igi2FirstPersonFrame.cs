@@ -83,7 +83,7 @@ public sealed class Igi2FirstPersonFrame
 
             // The flash ordinal advances before expansion. Each weapon mount takes one slot,
             // however many parts it expands into.
-            attached.MuzzleFlashes = Igi2BodyFrame.IsWeaponObject(part, heldModel) ? flashes?.Present(weaponPart++) : null;
+            attached = attached with { MuzzleFlashes = Igi2BodyFrame.IsWeaponObject(part, heldModel) ? flashes?.Present(weaponPart++) : null };
             if (attachments is null)
             {
                 parts.Add(attached);

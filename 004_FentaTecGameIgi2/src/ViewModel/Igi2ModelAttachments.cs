@@ -79,7 +79,7 @@ public sealed class Igi2ModelAttachments
 				var pose = parent.Attach(attachment);
 				var carried = new TitleViewModelPart(
 					mesh,
-					pose: null,
+					Pose: null!,
 					new((float)pose.Position.X, (float)pose.Position.Y, (float)pose.Position.Z),
 					pose.ToMatrix());
 				foreach (var item in Walk(carried, ancestors))

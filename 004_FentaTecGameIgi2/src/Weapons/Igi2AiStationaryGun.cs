@@ -110,7 +110,7 @@ public sealed class Igi2AiStationaryGun : IIgi2WeaponOwner
         _gammaSpeed = ((X87Single)parameters.GammaSpeed * (X87Single)DegreesToRadians * (X87Single)TickSeconds).F;
         _betaSpeed = ((X87Single)parameters.BetaSpeed * (X87Single)DegreesToRadians * (X87Single)TickSeconds).F;
 
-        Igi2Inventory inventory = weapons.CreateInventory();
+        Igi2Inventory inventory = weapons.CreateInventory(Array.Empty<Igi2AmmoLimit>());
         _firing = new Igi2WeaponFiring(
             inventory, inventory.Tables, weapons.FireTaskTypes, Igi2FireHandlers.Create(inventory.Tables))
         {

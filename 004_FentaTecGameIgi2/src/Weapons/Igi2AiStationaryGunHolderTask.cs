@@ -242,7 +242,7 @@ public sealed class Igi2AiStationaryGunHolderTask : Igi2Task, IIgi2PlacedTask, I
     /// covering AI targets only.
     /// </summary>
     private static Igi2AiDetection NewDetection(Igi2DetectionWorld world) =>
-        new(world, 1, 4, AiDetectableKind.AiOnly, 4, 8);
+        new(world, 1, 4, AiDetectableKind.Human, 4, 8);
 
     protected override IReadOnlyList<TaskParameter> ScriptParameters => GeneratedScriptParameters;
     /// <summary>

@@ -18,8 +18,8 @@ public static class Igi2FireHandlers
         var launcher = new Igi2ProjectileLauncherFire(tables);
         var designator = new Igi2LaserDesignatorFire();
         // Proximity and remote mines share one handler type and differ only by the isRemote flag.
-        var proximityMine = new Igi2ProximityMineFire(isRemote: false);
-        var remoteMine = new Igi2ProximityMineFire(isRemote: true);
+        var proximityMine = new Igi2ProximityMineFire(remote: false);
+        var remoteMine = new Igi2ProximityMineFire(remote: true);
         var laserDotSwitch = new Igi2LaserDotSwitchFire();
         var medipack = new Igi2MedipackFire();
         return parameters => parameters switch
@@ -51,7 +51,7 @@ public sealed class Igi2FireModeFire : IIgi2FireHandler
     {
         // The mode only changes while the weapon is loaded with a current item; otherwise the
         // press does nothing.
-        if (request.Weapon.Inventory.Status == Igi2InventoryStatus.Loaded)
+        if (request.Weapon.Inventory.Status == Igi2WeaponStatus.Ready)
         {
             var current = request.Weapon.Inventory.Current;
             if (current is not null)
