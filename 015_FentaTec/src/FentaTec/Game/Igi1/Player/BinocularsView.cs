@@ -86,11 +86,11 @@ public sealed class BinocularsView
             // Opening jumps straight to the authored default; the change flag reports whether the
             // caller's view actually moved.
             ZoomChangedThisTick = tanX != authoredDefault;
-            return new SightZoomFrame(authoredDefault, SightZoomFrame.HipTanX);
+            return new SightZoomFrame(authoredDefault, HumanView.DefaultViewModelTanX);
         }
         // While closed the caller's view passes through untouched, so another sight can keep
         // control of the zoom.
-        if (!IsOpen) return new SightZoomFrame(tanX, SightZoomFrame.HipTanX);
+        if (!IsOpen) return new SightZoomFrame(tanX, HumanView.DefaultViewModelTanX);
         float before = tanX;
         // The latch flips on the release edge of the alternate hold, not on the press.
         if (!alternateHeld && alternateHeldLastTick)
@@ -117,7 +117,7 @@ public sealed class BinocularsView
         // Compares against the value on entry, so a default restore that lands on the same tangent
         // reports no change.
         ZoomChangedThisTick = tanX != before;
-        return new SightZoomFrame(tanX, SightZoomFrame.HipTanX);
+        return new SightZoomFrame(tanX, HumanView.DefaultViewModelTanX);
     }
 
     /// <summary>
@@ -143,8 +143,8 @@ public sealed class BinocularsView
     {
         // Reports a change whenever the incoming view differs from the inactive one, so closing an
         // already closed view reports nothing.
-        ZoomChangedThisTick = tanX != SightZoomFrame.InactiveTanX;
-        return new SightZoomFrame(SightZoomFrame.InactiveTanX, SightZoomFrame.HipTanX);
+        ZoomChangedThisTick = tanX != HumanView.DefaultTanX;
+        return new SightZoomFrame(HumanView.DefaultTanX, HumanView.DefaultViewModelTanX);
     }
 
     private static bool TryGetBounds(WeaponType? weapon, out float minimum, out float maximum,

@@ -33,11 +33,11 @@ public sealed class DragunovScope
             // A weapon switch unscopes and drops the caller's tangents so the new weapon starts at
             // the inactive view.
             _weapon = weapon; IsScoped = false;
-            tanX = SightZoomFrame.InactiveTanX; viewModelTanX = SightZoomFrame.HipTanX;
+            tanX = HumanView.DefaultTanX; viewModelTanX = HumanView.DefaultViewModelTanX;
         }
         if (!TryGetMinimum(weapon, out float minimumTanX))
         {
-            IsScoped = false; return new SightZoomFrame(SightZoomFrame.InactiveTanX, SightZoomFrame.HipTanX);
+            IsScoped = false; return new SightZoomFrame(HumanView.DefaultTanX, HumanView.DefaultViewModelTanX);
         }
         // While the weapon is not ready, the whole scoped/zoom state machine is
         // blocked, including new alternate press edges.
@@ -51,7 +51,7 @@ public sealed class DragunovScope
             if (toggle)
             {
                 IsScoped = false;
-                return new SightZoomFrame(SightZoomFrame.InactiveTanX, SightZoomFrame.HipTanX);
+                return new SightZoomFrame(HumanView.DefaultTanX, HumanView.DefaultViewModelTanX);
             }
             // The last-tick hold routes to zoom in, so a held alternate keeps zooming in from the
             // tick after the press.
@@ -59,15 +59,15 @@ public sealed class DragunovScope
             {
                 if (zoomOutHeld)
                 {
-                    if (SightZoomFrame.InactiveTanX > tanX)
+                    if (HumanView.DefaultTanX > tanX)
                     {
                         tanX *= ZoomOutFactor;
                         viewModelTanX *= ZoomOutFactor;
                     }
                     // The step can overshoot the inactive view, so it is clamped back and the
                     // view-model tangent reset with it.
-                    if (SightZoomFrame.InactiveTanX < tanX)
-                    { tanX = SightZoomFrame.InactiveTanX; viewModelTanX = SightZoomFrame.HipTanX; }
+                    if (HumanView.DefaultTanX < tanX)
+                    { tanX = HumanView.DefaultTanX; viewModelTanX = HumanView.DefaultViewModelTanX; }
                 }
             }
             else if (tanX > minimumTanX)

@@ -16,18 +16,18 @@ public static class HumanIdleTransitions
     public static int Next(HumanMotionState flags, bool jumpEdge)
     {
         // A clear airborne bit means falling; every other check assumes it is set.
-        if ((flags & HumanMotionState.Airborne) == 0) return Falling;
-        if ((flags & HumanMotionState.Animating) != 0) return 46;
-        if ((flags & HumanMotionState.WallBacked) != 0) return 47;
+        if ((flags & HumanMotionState.OnGround) == 0) return Falling;
+        if ((flags & HumanMotionState.Death46) != 0) return 46;
+        if ((flags & HumanMotionState.Death47) != 0) return 47;
         bool walking = (flags & HumanMotionState.Walking) != 0;
         // Direction order sets priority: forward beats backward, then right, then left.
-        if ((flags & HumanMotionState.Forward) != 0) return walking ? 9 : 1;
-        if ((flags & HumanMotionState.BackwardCombined) != 0) return walking ? 12 : 4;
-        if ((flags & HumanMotionState.Right) != 0) return walking ? 15 : 7;
-        if ((flags & HumanMotionState.Left) != 0) return walking ? 16 : 8;
+        if ((flags & HumanMotionState.MoveForward) != 0) return walking ? 9 : 1;
+        if ((flags & HumanMotionState.MoveBackward) != 0) return walking ? 12 : 4;
+        if ((flags & HumanMotionState.MoveRight) != 0) return walking ? 15 : 7;
+        if ((flags & HumanMotionState.MoveLeft) != 0) return walking ? 16 : 8;
         // The jump edge is checked only after every movement bit, so moving never jumps from here.
         if (jumpEdge) return Jump;
-        if ((flags & HumanMotionState.Crouching) != 0) return CrouchingIdle;
+        if ((flags & HumanMotionState.Crouch) != 0) return CrouchingIdle;
         return Stay;
     }
 
@@ -36,10 +36,10 @@ public static class HumanIdleTransitions
     /// </summary>
     public static int ForDirection(HumanMotionState direction, bool walking) => direction switch
     {
-        HumanMotionState.Forward => walking ? 9 : 1,
-        HumanMotionState.BackwardCombined => walking ? 12 : 4,
-        HumanMotionState.Right => walking ? 15 : 7,
-        HumanMotionState.Left => walking ? 16 : 8,
+        HumanMotionState.MoveForward => walking ? 9 : 1,
+        HumanMotionState.MoveBackward => walking ? 12 : 4,
+        HumanMotionState.MoveRight => walking ? 15 : 7,
+        HumanMotionState.MoveLeft => walking ? 16 : 8,
         _ => throw new ArgumentOutOfRangeException(nameof(direction), direction,
             "Not a movement bit.")
     };

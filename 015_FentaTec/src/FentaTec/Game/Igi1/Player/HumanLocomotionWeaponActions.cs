@@ -18,16 +18,16 @@ public static class HumanLocomotionWeaponActions
     private static Dictionary<int, WeaponAction> Build()
     {
         // States 17, 18 and 28..44 have no entry, and TryGet returns false for them.
-        Dictionary<int, WeaponAction> table = new() { [0] = WeaponAction.Stage0 };
+        Dictionary<int, WeaponAction> table = new() { [0] = WeaponAction.Stand };
         for (int state = 1; state <= 8; state++)
         {
-            table[state] = WeaponAction.Stage2;
-            // State n (1..8) maps to Stage2 and state n + 8 (9..16) to Stage1.
-            table[state + 8] = WeaponAction.Stage1;
+            table[state] = WeaponAction.Run;
+            // State n (1..8) maps to Run and state n + 8 (9..16) to Walk.
+            table[state + 8] = WeaponAction.Walk;
         }
-        table[19] = WeaponAction.Stage3;
-        for (int state = 20; state <= 27; state++) table[state] = WeaponAction.InAir;
-        table[45] = WeaponAction.Stage3;
+        table[19] = WeaponAction.Crouch;
+        for (int state = 20; state <= 27; state++) table[state] = WeaponAction.CrouchRun;
+        table[45] = WeaponAction.Crouch;
         return table;
     }
 }

@@ -71,7 +71,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
     /// <summary>The body animation for a ladder traversal, decided from the phase the player is in; -1 off a ladder.</summary>
     public int LadderAnimation => IsOnLadder ? (LadderPhase switch
     {
-        LadderTraversalPhase.AtTop or LadderTraversalPhase.ClimbingToTop => LadderTopAnimation,
+        LadderTraversalPhase.GettingOffTop or LadderTraversalPhase.GettingOnTop => LadderTopAnimation,
         LadderTraversalPhase.SlidingDown => LadderSlideAnimation,
         _ => LadderClimbAnimation,
     }) : -1;
@@ -135,7 +135,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
         {
             // Out of planting: the hands go back to the held weapon's idle.
             _armsPlanting = false;
-            if (_weapons.InHand?.Weapon is { } held) _weaponActions.Play(fp, held, WeaponAction.Idle);
+            if (_weapons.InHand?.Weapon is { } held) _weaponActions.Play(fp, held, WeaponAction.Stand);
             PoseChanged = true;
         }
     }
@@ -468,7 +468,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
 
         // Locomotion state 45 is entered while the map is open, and state 0 once it closes.
         _locomotion.Animator?.Enter(open ? 45 : 0);
-        if (open && _weapons?.InHand is { } inHand) PlayWeaponAction(inHand.Weapon, WeaponAction.Holster);
+        if (open && _weapons?.InHand is { } inHand) PlayWeaponAction(inHand.Weapon, WeaponAction.None);
         PoseChanged = true;
     }
 

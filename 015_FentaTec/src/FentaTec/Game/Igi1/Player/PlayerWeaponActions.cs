@@ -138,11 +138,11 @@ internal sealed class PlayerWeaponActions
             body.IsGrounded,
             HumanLocomotionWeaponActions.TryGet(locomotionState, out WeaponAction locomotionAction)
                 ? locomotionAction
-                : WeaponAction.Move,
+                : WeaponAction.Walk,
             view is null ? null : view.CrossedEvent);
 
         // While a medipack is in use, its heal is tried against the clip's progress.
-        if (weapons.State == HumanWeaponState.UsingMedipack)
+        if (weapons.State == HumanWeaponState.Medipack)
         {
             // With no view, progress reads as zero, so the heal is tried at the start of the clip.
             float clipProgress = view?.ClipProgress ?? 0;

@@ -103,6 +103,19 @@ public static partial class SoldierDeathFall
         // spread over the clip's ticks, pointing opposite the direction.
         return Scale(Scale(direction, needed), -(1 / duration));
     }
+    /// The death clip's root travel from its first key to its last, turned to the body's facing;
+    /// the extension is that travel's reach across the ground. A clip with fewer than two root
+    /// keys travels nowhere.
+    public static Vector3d Direction(BoneAnimation clip, float facing, out double extensionInUnits)
+    {
+        ReadOnlySpan<BoneTranslationKey> keys = clip.Translation;
+        extensionInUnits = 0;
+        if (keys.Length < 2) return default;
+        var travel = keys[^1].Position - keys[0].Position;
+        var direction = RotateAboutZ(new Vector3d(travel.X, travel.Y, travel.Z), facing);
+        extensionInUnits = Math.Sqrt(direction.X * direction.X + direction.Y * direction.Y);
+        return direction;
+    }
     /// Turns a direction about +Z.
     public static Vector3d RotateAboutZ(Vector3d v, float radians)
     {
