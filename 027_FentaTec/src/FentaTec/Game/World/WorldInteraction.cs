@@ -304,6 +304,21 @@ public sealed class WorldInteraction : IExchangedState, ISavedState
         return true;
     }
 
+    /// <summary>
+    /// Where the use prompt is drawn, seen from <paramref name="eye"/> at a moment between ticks: on
+    /// a door, fence or wire the point of it nearest the eye, elsewhere the centre of the model's
+    /// bounds; either carried by the offset presented for that moment, or the tick's own offset
+    /// where nothing presents one.
+    /// </summary>
+    public Vector3d MarkerPoint(Vector3d eye, float tickBlend)
+    {
+        Vector3d presented = _presentedOffset?.Invoke(tickBlend) ?? _offset;
+        Vector3d point = Type is InteractionActivateType.Door or InteractionActivateType.Fence or InteractionActivateType.Wire
+            ? CandidatePoint(eye) - _offset
+            : _authoredMarker;
+        return point + presented;
+    }
+
     public Vector3d CandidatePoint(Vector3d from)
     {
         if (Type == InteractionActivateType.Door)
