@@ -38,15 +38,15 @@ public static class Igi1Crosshair
         // as a launcher or gun.
         return weapon.Category switch
         {
-            WeaponCategory.Knives => CrosshairShape.Thrown,
-            WeaponCategory.Shotguns => CrosshairShape.Shotgun,
-            WeaponCategory.Grenades => CrosshairShape.Grenade,
-            WeaponCategory.Mines => CrosshairShape.Mine,
-            WeaponCategory.Rifles when ScopedWeapons.IsScoped(weapon.ScriptId) => CrosshairShape.ScopeDot,
-            WeaponCategory.Rifles when Launchers.Contains(weapon.ScriptId) => CrosshairShape.Launcher,
-            WeaponCategory.Rifles when MachineGuns.Contains(weapon.ScriptId) => CrosshairShape.QuadrupedCircle,
-            WeaponCategory.Rifles when SubmachineGuns.Contains(weapon.ScriptId) => CrosshairShape.Quadruped,
-            WeaponCategory.Rifles => CrosshairShape.Cross,
+            WeaponCategory.Knife => CrosshairShape.Melee,
+            WeaponCategory.Shotgun => CrosshairShape.Shotgun,
+            WeaponCategory.Grenade => CrosshairShape.Grenade,
+            WeaponCategory.ProximityMine => CrosshairShape.Grenade,
+            WeaponCategory.Gun or WeaponCategory.Pistol when ScopedWeapons.IsScoped(weapon.ScriptId) => CrosshairShape.Sniper,
+            WeaponCategory.Gun or WeaponCategory.Pistol when Launchers.Contains(weapon.ScriptId) => CrosshairShape.Launcher,
+            WeaponCategory.Gun or WeaponCategory.Pistol when MachineGuns.Contains(weapon.ScriptId) => CrosshairShape.MachineGun,
+            WeaponCategory.Gun or WeaponCategory.Pistol when SubmachineGuns.Contains(weapon.ScriptId) => CrosshairShape.Smg,
+            WeaponCategory.Gun or WeaponCategory.Pistol => CrosshairShape.Rifle,
             _ => CrosshairShape.None,
         };
     }
@@ -67,7 +67,7 @@ public static class Igi1Crosshair
         CrosshairShape shape = ShapeOf(hand.Weapon);
         // Grenades and mines draw a crosshair but have no cone; the cone takes the current burst's
         // round count into account.
-        float cone = shape is CrosshairShape.None or CrosshairShape.Mine or CrosshairShape.Grenade
+        float cone = shape is CrosshairShape.None or CrosshairShape.Grenade
             ? 0f
             : GunFiring.ConeAngle(hand.Weapon, hand.Gun.State.RoundsThisBurst);
         bool onTarget = false;

@@ -19,4 +19,22 @@ public sealed partial record Igi1PlayerAnimations(BoneAnimationSet Body, BoneAni
 		return new(ReadSet(gameRoot, BodySetName, "the player cannot walk", logger),
 			ReadSet(gameRoot, ViewRigSetName, "no weapon can be held", logger));
 	}
+
+	/// <summary>
+	/// One set from the game's common animations; a set that is missing or does not parse is
+	/// logged with what its absence costs, and stops the read.
+	/// </summary>
+	private static BoneAnimationSet ReadSet(string gameRoot, string name, string consequence, IFentaTecLogger logger)
+	{
+		string path = Path.Combine(gameRoot, "common", "anims", name);
+		try
+		{
+			return BoneAnimationSet.Read(File.ReadAllBytes(path));
+		}
+		catch (Exception e) when (e is IOException or UnauthorizedAccessException or FentaTec.Formats.Iff.IffFormatException)
+		{
+			logger.Error("Player", $"{path} could not be read, so {consequence}.", e);
+			throw;
+		}
+	}
 }

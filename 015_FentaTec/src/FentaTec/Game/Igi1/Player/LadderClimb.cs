@@ -40,7 +40,7 @@ public sealed class LadderClimb
             _pendingEvent = null;
             if (player.LadderPhase == LadderTraversalPhase.GettingOnTop)
             {
-                body?.StartLadderClip(PlayerCamera.LadderTopAnimation, loop: false, constrainToBodyRig: true);
+                body?.StartLadderClip(PlayerCamera.LadderTopAnimation, loops: false);
                 // The top clip is advanced once at once so its first root position applies on the
                 // entry frame.
                 Advance(player, body, LadderStepResult.Idle, ground);
@@ -99,10 +99,10 @@ public sealed class LadderClimb
                 body?.SetLadderPlaybackDirection(player.LadderDirection);
                 break;
             case LadderStepResult.ReachedTop:
-                body?.StartLadderClip(PlayerCamera.LadderTopAnimation, loop: false, constrainToBodyRig: false);
+                body?.StartLadderClip(PlayerCamera.LadderTopAnimation, loops: false);
                 break;
             case LadderStepResult.Sliding:
-                body?.StartLadderClip(PlayerCamera.LadderSlideAnimation, loop: true, constrainToBodyRig: false);
+                body?.StartLadderClip(PlayerCamera.LadderSlideAnimation, loops: true);
                 break;
         }
 
@@ -169,7 +169,7 @@ public sealed class LadderClimb
             return;
         }
 
-        body.StartLadderClip(PlayerCamera.LadderClimbAnimation, loop: true, constrainToBodyRig: false);
+        body.StartLadderClip(PlayerCamera.LadderClimbAnimation, loops: true);
         body.AdvanceLadderClip(player.LadderFacing, out FentaTec.Core.Numerics.Vector3d root, out float? animationEvent, out _);
         player.MoveLadderEntryFrame(root);
         _pendingEvent = animationEvent;

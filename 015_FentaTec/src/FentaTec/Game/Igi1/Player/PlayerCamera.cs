@@ -814,7 +814,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
     }
 
     public static bool IsDroppable(WeaponType? weapon)
-        => weapon?.Category is WeaponCategory.Pistol or WeaponCategory.SubMachineGun or WeaponCategory.Rifle;
+        => weapon?.Category is WeaponCategory.Pistol or WeaponCategory.Gun;
 
     private void TickDrop()
     {
@@ -870,6 +870,18 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
         TickFrame(in frame, terrain);
     }
 
+    /// <summary>
+    /// The frame a held-still player ticks from, as in a round's buy window: he may look about and
+    /// open the buy menu and the scoreboard, but every move, shot and use is dropped.
+    /// </summary>
+    private static PlayerInputFrame Held(in PlayerInputFrame frame)
+    {
+        var held = default(PlayerInputFrame);
+        foreach (PlayerInputSlot slot in (ReadOnlySpan<PlayerInputSlot>)[PlayerInputSlot.LookX, PlayerInputSlot.LookY, PlayerInputSlot.Scoreboard, PlayerInputSlot.BuyMenu])
+            held[(int)slot] = frame[(int)slot];
+        return held;
+    }
+
     /// <summary>One fixed simulation tick of the player from a sampled input frame.</summary>
     public void TickFrame(in PlayerInputFrame frame, IGroundHeightField? terrain)
     {
@@ -891,7 +903,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
         {
             // A queued wheel choice is consumed exactly once. It is written into the weapon-select
             // slot as the chosen id plus one, overriding whatever the sampled frame held there.
-            sampled[(int)PlayerInputSlot.WeaponSelect] = _wheelChoice + 1;
+            sampled[(int)PlayerInputSlot.SelectedWeaponScratch] = _wheelChoice + 1;
             _wheelChoice = -1;
         }
 
@@ -922,7 +934,7 @@ public sealed partial class PlayerCamera : IPlayerInteractionHost, IWeaponWheelP
             // An active interaction owns the tick. The only exception is a jump or vault that
             // finished this tick, which falls through so normal movement carries on in the same
             // tick without a stalled frame.
-            if (_interaction.Active is not null || (type != InteractionActivateType.Jump && type != InteractionActivateType.Vault)) return;
+            if (_interaction.Active is not null || (type != InteractionActivateType.Wire && type != InteractionActivateType.Fence)) return;
             interactionEnded = true;
         }
 

@@ -34,7 +34,7 @@ internal sealed class PlayerFootsteps
     {
         // The cheaper checks come before CrossedEvent; the event check stays last so it is only
         // consulted for a grounded body with materials.
-        if (animator is null || Materials is null || !_body.IsGrounded || !animator.CrossedEvent(HumanLocomotionAnimator.FootstepEvent))
+        if (animator is null || Materials is null || !_body.IsGrounded || !animator.CrossedEvent(FootstepSounds.EventId))
         {
             return null;
         }
@@ -54,7 +54,7 @@ internal sealed class PlayerFootsteps
         var crouched = _body.IsCrouched;
         // A crouched step has a hearing radius of zero, so it is played quieter and nothing hears
         // it.
-        return new Footstep(sound, where, crouched ? 0 : FootstepSounds.HearingRadiusInUnits(material), variants, crouched ? PlayerBody.CrouchedStepVolume : 1f);
+        return new Footstep(sound, where, crouched ? 0 : FootstepSounds.HearingRadiusInUnits(material), variants, crouched ? FootstepSounds.CrouchedVolumeScale : 1f);
     }
 
     /// <summary>The landing's sound for the ground's material, and where it is heard.</summary>
@@ -99,6 +99,6 @@ internal sealed class PlayerFootsteps
             return true;
         }
 
-        return materials.TryGetByName(FootstepSounds.SurfaceCategory, out material);
+        return materials.TryGetByName(FootstepSounds.TerrainMaterialName, out material);
     }
 }

@@ -42,14 +42,14 @@ internal static class PlayerInputSampler
         {
             // The slot holds the action's flag value as a float, not 1; a slot without an action
             // mapping stays zero.
-            frame[slot] = (float)action;
+            frame[(int)slot] = (float)action;
         }
     }
 
     /// <summary>The travel intent from the latest held-input snapshot.</summary>
     internal static PlayerCommand Command(PlayerInputState input, bool running, Func<bool>? canJump) => new(
-        Axis(input, PlayerInputSlot.MoveForward, PlayerInputSlot.MoveBackward),
-        Axis(input, PlayerInputSlot.StrafeRight, PlayerInputSlot.StrafeLeft),
+        Axis(input, PlayerInputSlot.MoveUp, PlayerInputSlot.MoveDown),
+        Axis(input, PlayerInputSlot.MoveRight, PlayerInputSlot.MoveLeft),
         0f,
         0f,
         running,

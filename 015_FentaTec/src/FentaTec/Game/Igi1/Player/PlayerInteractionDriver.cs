@@ -183,8 +183,8 @@ internal sealed class PlayerInteractionDriver
             InteractionActivateType? type = _activeInteraction?.Type;
             // Only these timed types report progress; a zero or negative duration yields null,
             // which also hides the prompt while they run.
-            return type is InteractionActivateType.Door or InteractionActivateType.Switch or InteractionActivateType.Body
-                    or InteractionActivateType.ChargeGrid or InteractionActivateType.PlantCharge
+            return type is InteractionActivateType.Door or InteractionActivateType.Switch or InteractionActivateType.Cabinet
+                    or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive
                 && _activeInteraction!.DurationTicks > 0
                 ? Math.Clamp((float)_interactionTick / _activeInteraction.DurationTicks, 0.0f, 1.0f)
                 : null;
@@ -200,13 +200,13 @@ internal sealed class PlayerInteractionDriver
             {
                 InteractionActivateType.Door => 89,
                 InteractionActivateType.Switch => 84,
-                InteractionActivateType.Body => 90,
-                InteractionActivateType.StaticGun => 198,
+                InteractionActivateType.Cabinet => 90,
+                InteractionActivateType.StationaryGun => 198,
                 InteractionActivateType.Fence => HumanLocomotionStates.For(41).AnimationId,
                 InteractionActivateType.Wire => IsSloped(_activeInteraction.End - _activeInteraction.Anchor)
                     ? HumanLocomotionStates.For(ZiplineState).AnimationId
                     : HumanLocomotionStates.For(WireDragState).AnimationId,
-                InteractionActivateType.ChargeGrid or InteractionActivateType.PlantCharge =>
+                InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive =>
                     _activeInteraction.ActivateAnimation,
                 _ => -1,
             };
@@ -300,13 +300,13 @@ internal sealed class PlayerInteractionDriver
             // and mount the ladder.
             ladders.ForgetNear();
         }
-        if (_input.IsRisingEdge(PlayerInputSlot.Use) && Near is { } interaction)
+        if (_input.IsRisingEdge(PlayerInputSlot.Activate) && Near is { } interaction)
         {
             Activate(interaction, terrain);
             return true;
         }
         // Reached only when no interaction was taken, so one press never does both.
-        if (ladders.Near is not null && _input.IsRisingEdge(PlayerInputSlot.Use))
+        if (ladders.Near is not null && _input.IsRisingEdge(PlayerInputSlot.Activate))
         {
             ladders.Mount();
             _host.MarkPoseChanged();
@@ -331,12 +331,12 @@ internal sealed class PlayerInteractionDriver
         {
             return;
         }
-        if (_input.IsSet(PlayerInputSlot.Backward))
+        if (_input.IsSet(PlayerInputSlot.MoveDown))
         {
             _wireDragDirection = 1;
         }
         // Forward is checked after backward, so holding both picks -1.
-        if (_input.IsSet(PlayerInputSlot.Forward))
+        if (_input.IsSet(PlayerInputSlot.MoveUp))
         {
             _wireDragDirection = -1;
         }
@@ -408,7 +408,7 @@ internal sealed class PlayerInteractionDriver
             case InteractionAction.EnterState:
                 // A stationary gun that refuses BeginUse is not entered; Near is cleared so the
                 // prompt drops this tick.
-                if (interaction.Type == InteractionActivateType.StaticGun && !interaction.BeginUse())
+                if (interaction.Type == InteractionActivateType.StationaryGun && !interaction.BeginUse())
                 {
                     Near = null;
                     return;
@@ -420,7 +420,7 @@ internal sealed class PlayerInteractionDriver
                 // can snap to ground from where the player stood.
                 double standingHeight = _body.Position.Z;
                 (Vector3d bodyPosition, float bodyFacing) = interaction.BodyPose(_body.Position);
-                if (interaction.Type == InteractionActivateType.PlantCharge)
+                if (interaction.Type == InteractionActivateType.PlaceExplosive)
                 {
                     // A charge plant overrides the generic pose with one traced from the eye, and
                     // places the task at the traced contact.
@@ -436,7 +436,7 @@ internal sealed class PlayerInteractionDriver
                 _fenceRootDelta = default;
                 _fenceAppliedDelta = default;
                 _fenceClipEnded = false;
-                if (interaction.Type != InteractionActivateType.StaticGun)
+                if (interaction.Type != InteractionActivateType.StationaryGun)
                 {
                     // A stationary gun began its use in the guard above; calling BeginUse again is
                     // skipped for it.
@@ -472,8 +472,8 @@ internal sealed class PlayerInteractionDriver
     /// <summary>Snaps the body to the ground for the interactions played standing in place (doors, switches, bodies, charge grids and charge plants), starting from the given standing height when one is supplied. Other interactions need no change.</summary>
     internal static void SnapBodyForInteraction(PlayerBody body, InteractionActivateType type, IGroundHeightField terrain, double? standingHeight = null)
     {
-        if (type is InteractionActivateType.Door or InteractionActivateType.Switch or InteractionActivateType.Body
-            or InteractionActivateType.ChargeGrid or InteractionActivateType.PlantCharge)
+        if (type is InteractionActivateType.Door or InteractionActivateType.Switch or InteractionActivateType.Cabinet
+            or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive)
         {
             if (standingHeight is double previousHeight)
             {
@@ -495,8 +495,8 @@ internal sealed class PlayerInteractionDriver
     internal void Tick(IGroundHeightField terrain)
     {
         WorldInteraction interaction = _activeInteraction!;
-        _ = interaction.Use();
-        bool useHeld = _input.IsSet(PlayerInputSlot.Use);
+        interaction.Use();
+        bool useHeld = _input.IsSet(PlayerInputSlot.Activate);
         if (!useHeld)
         {
             // Arming happens on the first tick the key is up, so the press that started the
@@ -504,7 +504,7 @@ internal sealed class PlayerInteractionDriver
             _interactionUseArmed = true;
         }
 
-        if (interaction.Type == InteractionActivateType.StaticGun)
+        if (interaction.Type == InteractionActivateType.StationaryGun)
         {
             if (useHeld && _interactionUseArmed)
             {
@@ -560,7 +560,7 @@ internal sealed class PlayerInteractionDriver
         }
         // The end check uses the position before this tick's move, so the body can travel one step
         // past the end before the ride stops.
-        if (_input.IsRisingEdge(PlayerInputSlot.Use) || wire.IsPastWireEnd(wire.WireCoordinate(_body.Position)))
+        if (_input.IsRisingEdge(PlayerInputSlot.Activate) || wire.IsPastWireEnd(wire.WireCoordinate(_body.Position)))
         {
             End(completed: false, terrain);
             return;
@@ -599,7 +599,7 @@ internal sealed class PlayerInteractionDriver
         gun.TickOccupied();
         FaceAlongGun(gun);
         // A negative Ammunition means the gun has no ammunition limit.
-        bool fire = _input.IsSet(PlayerInputSlot.Attack) && (gun.Ammunition < 0 || gun.RemainingAmmunition > 0);
+        bool fire = _input.IsSet(PlayerInputSlot.Fire) && (gun.Ammunition < 0 || gun.RemainingAmmunition > 0);
         _mountedGun.Tick(fire);
         Matrix3f orientation = gun.GunOrientation;
         // The orientation's columns are taken as the gun's right, up and forward axes.

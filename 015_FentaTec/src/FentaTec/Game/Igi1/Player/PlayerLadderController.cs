@@ -224,7 +224,7 @@ internal sealed class PlayerLadderController
         // climb position.
         _body.Position = fallbackPosition;
         // Fall detection is off on the entry tick so the slide's first frame cannot end it.
-        _slideLanded = _body.TickLadderSlide(terrain, rootDelta, detectFall: !entering);
+        _slideLanded = _body.TickLadderSlide(terrain, rootDelta) && !entering;
         Vector3d landing = _body.Position;
         _climb.UpdateSlidePosition(new Vector3d(landing.X, landing.Y, landing.Z + 3877.2));
         _body.Position = _climb.Position;

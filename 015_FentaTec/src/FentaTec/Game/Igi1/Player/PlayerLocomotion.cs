@@ -57,7 +57,7 @@ internal sealed class PlayerLocomotion
     internal void TakeToggle(PlayerInputState input)
     {
         // Acts only on the rising edge, so holding the key flips running once, not every frame.
-        if (input.IsRisingEdge(PlayerInputSlot.RunToggle))
+        if (input.IsRisingEdge(PlayerInputSlot.ToggleWalkRun))
             _running = !_running;
     }
 

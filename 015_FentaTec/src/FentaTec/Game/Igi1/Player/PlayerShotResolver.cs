@@ -179,7 +179,7 @@ internal sealed class PlayerShotResolver
     // frame stands in. It is then updated for the next call.
     Matrix3f heldFrame = _heldWeaponFrame ?? view.HeldWeapon.Rotation;
     _heldWeaponFrame = view.HeldWeapon.Rotation;
-    if (weapons.InHand?.Weapon.Category == WeaponCategory.Binoculars) return;
+    if (weapons.InHand?.Weapon.Category == WeaponCategory.Binocular) return;
 
     Matrix3f aim = view.EyeOrientation;
     Vector3f forward = new(aim.M12, aim.M22, aim.M32);
@@ -217,7 +217,7 @@ internal sealed class PlayerShotResolver
     {
       // Model 137_01_1 is the cluster grenade; every other model is a frag.
       GrenadeExplosionType type = string.Equals(projectileWeapon.GunModel, "137_01_1",
-        StringComparison.OrdinalIgnoreCase) ? GrenadeExplosionType.Cluster : GrenadeExplosionType.Frag;
+        StringComparison.OrdinalIgnoreCase) ? GrenadeExplosionType.Flashbang : GrenadeExplosionType.Normal;
       // Every thrown grenade in this shot gets the same velocity, scaled along the aimed forward
       // axis by the throw speed the charge ticks produce.
       double speed = PlayerWeapons.ThrowSpeedUnitsPerTick(projectileWeapon.MuzzleVelocity,
@@ -256,7 +256,7 @@ internal sealed class PlayerShotResolver
         MissileType missile = MissileFlight.TypeForLauncher(missileType);
         // Turbo and multi-angle missiles aim at a fixed point 4096 units ahead; other missiles aim
         // at the end of the shot's full range.
-        Vector3d to = missile == MissileType.Turbo || missile == MissileType.MultiAngle
+        Vector3d to = missile == MissileType.MissileAntiTank || missile == MissileType.MissileBallistic
           ? shot.Origin + new Vector3d(shot.Direction.X * 4096f,
               shot.Direction.Y * 4096f,
               shot.Direction.Z * 4096f)
@@ -275,7 +275,7 @@ internal sealed class PlayerShotResolver
     WeaponType? weaponType = weapons.InHand?.Weapon;
     foreach (GunProjectile shot in weapons.Shots)
     {
-      if (category == WeaponCategory.Sword)
+      if (category == WeaponCategory.Knife)
         ResolveStab(shot, right, damageFactor, category);
       else
         MarchOrDefer(shot, damageFactor, category, weaponType?.PenetrationPower ?? 0f,
@@ -498,7 +498,7 @@ internal sealed class PlayerShotResolver
             continue;
           }
 
-          if (impact == GunShotImpact.Blocked)
+          if (impact == GunShotImpact.Stopped)
           {
             RegisterBulletMark(in hit, in trace_hit, false);
             return;
@@ -539,7 +539,7 @@ internal sealed class PlayerShotResolver
       GunShotImpact impact = GunShotBallistics.ResolveEntry(penetrationPower, material, true,
         GunShotBallistics.IncidenceRadians(direction, human.Normal), deflected,
         _random.NextSingle);
-      if (impact == GunShotImpact.Blocked) return false;
+      if (impact == GunShotImpact.Stopped) return false;
       if (impact == GunShotImpact.Deflected)
       {
         deflected = true;

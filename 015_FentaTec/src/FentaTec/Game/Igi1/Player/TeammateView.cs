@@ -54,7 +54,7 @@ public sealed class TeammateView
         var position = point;
         var where = default(WorldRayHit);
         // The cast runs in map units, from the eye to the spot.
-        if (walls is not null && walls(at, WorldScene.ToUnits(point), ref where))
+        if (walls is not null && walls(at, WorldScene.ToUnits(point), out where))
         {
             var distance = Vector3d.Distance(metres, point);
             // For example, a hit 4096 units off is 1 m, which leaves 0.8 m after the clearance.

@@ -105,7 +105,7 @@ public sealed class ThirdPersonCamera
             var far = Add(eye, anchor, 1);
             // For example, a hit 0.5 m off with a 0.6 m offset gives (0.5 - 0.35) / 0.6, a
             // fraction of 0.25.
-            if (walls(ToUnits(eye), ToUnits(far), ref hit))
+            if (walls(ToUnits(eye), ToUnits(far), out hit))
                 fraction = Math.Clamp((Subtract(FromUnits(hit), eye).Length
                     - CollisionMarginInMetres) / (double)anchor.Length, 0, 1);
         }
@@ -116,7 +116,7 @@ public sealed class ThirdPersonCamera
         {
             // The point behind the shoulder origin at the full distance.
             var up2 = Add(origin, forward, -DistanceInMetres);
-            if (walls(ToUnits(origin), ToUnits(up2), ref blocked))
+            if (walls(ToUnits(origin), ToUnits(up2), out blocked))
                 raised = Math.Clamp(Subtract(FromUnits(blocked), origin).Length
                     - CollisionMarginInMetres, 0, DistanceInMetres);
         }
