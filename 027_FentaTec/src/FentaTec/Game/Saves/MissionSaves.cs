@@ -9,6 +9,17 @@ public class MissionSaves : ITitleSaveGames
     private readonly Func<SaveOwner> _owner;
     private readonly IMissionSaveSource _source;
 
+    /// <summary>
+    /// The saves a mission keeps in <paramref name="slots"/>, each under the player and difficulty
+    /// <paramref name="owner"/> names when asked, of the state <paramref name="source"/> holds.
+    /// </summary>
+    public MissionSaves(SaveSlots slots, Func<SaveOwner> owner, IMissionSaveSource source)
+    {
+        _slots = slots ?? throw new ArgumentNullException(nameof(slots));
+        _owner = owner ?? throw new ArgumentNullException(nameof(owner));
+        _source = source ?? throw new ArgumentNullException(nameof(source));
+    }
+
     public SaveSlots SlotStore => _slots;
     public SaveOwner Owner => _owner();
     protected IMissionSaveSource Source => _source;
