@@ -47,6 +47,19 @@ public struct PlayerInputFrame : IEquatable<PlayerInputFrame>
     /// </summary>
     public readonly bool IsSet(PlayerInputSlot slot) => _slots[(int)slot] != 0f;
 
+    /// <summary>
+    /// Blanks the developers' slots of a frame's <paramref name="slots"/> (the numpad debug keys and the
+    /// fly toggle), so a frame that came from elsewhere cannot work them.
+    /// </summary>
+    public static void ClearDeveloperSlots(Span<float> slots)
+    {
+        slots[(int)PlayerInputSlot.DebugNumpadPlusHeld] = 0f;
+        slots[(int)PlayerInputSlot.DebugNumpadMinusHeld] = 0f;
+        slots[(int)PlayerInputSlot.DebugNumpadEnterPressed] = 0f;
+        slots[(int)PlayerInputSlot.DebugNumpadStarPressed] = 0f;
+        slots[(int)PlayerInputSlot.DebugFlyPressed] = 0f;
+    }
+
     public static PlayerInputFrame FromSlots(params float[] slots)
     {
         ArgumentNullException.ThrowIfNull(slots);
