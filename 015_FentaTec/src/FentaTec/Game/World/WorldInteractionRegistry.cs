@@ -460,6 +460,44 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
     private bool[] _serverPressed = [];
     private const int OwnPressEchoTicks = 30;
 
+    // The server's side of ApplyState, in the order it reads: the item count, per item its on,
+    // electrified, completed, searched, picked and pressed flags and its moved placement, then the
+    // generators' powered flags and the radios' on flags, each list after its count.
+    public byte[] CaptureState()
+    {
+        _state.Reset();
+        _state.WriteVarUInt((uint)_items.Count);
+        foreach (var item in _items)
+        {
+            _state.WriteBool(item.IsOn);
+            _state.WriteBool(item.IsElectrified);
+            _state.WriteBool(item.IsCompleted);
+            _state.WriteBool(item.IsSearched);
+            _state.WriteBool(item.IsPicked);
+            _state.WriteBool(item.Pressed.Value);
+            _state.WriteBool(item.PlacedPosition is not null);
+            if (item.PlacedPosition is { } placed)
+            {
+                var at = FentaTec.Game.Multiplayer.Int3.From(placed);
+                _state.WriteVarInt(at.X);
+                _state.WriteVarInt(at.Y);
+                _state.WriteVarInt(at.Z);
+                _state.WriteBits(Quantize.AngleToBits(item.PlacedFacing), 16);
+            }
+        }
+        _state.WriteVarUInt((uint)_generators.Count);
+        foreach (var generator in _generators)
+        {
+            _state.WriteBool(generator.IsOn);
+        }
+        _state.WriteVarUInt((uint)_radios.Count);
+        foreach (var radio in _radios)
+        {
+            _state.WriteBool(radio.IsOn);
+        }
+        return _state.ToArray();
+    }
+
     // per item its flags and placement, then every generator's powered flag and every radio's
     // on/off flag: everything a level script waits on through ObjectIsActive, across regions and levels
     public void ApplyState(byte[]? state)

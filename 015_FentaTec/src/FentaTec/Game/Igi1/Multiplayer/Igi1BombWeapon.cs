@@ -28,8 +28,8 @@ public static class Igi1BombWeapon
     {
         WeaponId = Id, ScriptId = ScriptId, DisplayName = "C4 BOMB",
         Description = "Plant it at a bomb site: hold fire or use there with it in hand.",
-        Category = WeaponCategory.Special,
-        AmmoDisplay = AmmoDisplayType.Unlimited,
+        Category = WeaponCategory.Bomb,
+        AmmoDisplay = AmmoDisplayType.None,
         // 10100-10104 are all zero: an Igi2WeaponAmmoConfig inflates to no record, so the shared pool
         // hands out nothing for it and both magazine dot grids draw empty.
         CalibreId = -1,

@@ -83,7 +83,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
         var bodies = new List<PartnerBody>();
         foreach (var human in _shown.Values)
         {
-            var dead = (human.Flags & 1) != 0;
+            var dead = (human.Flags & ReplicatedHumanCondition.Alive) != 0;
             // A shot counts as fresh only when the count differs from the one last drawn. A
             // fighter seen for the first time never shows a fresh shot.
             var shot = _shotsDrawn.TryGetValue(human.Id, out var drawn) && drawn != human.Shots;
@@ -100,22 +100,22 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
                 human.Position.ToVector(),
                 -Quantize.AngleFromBits(human.Yaw),
                 human.State - 1,
-                crouching: true,
-                pose: new PlayerBodyPose(
+                Loops: true,
+                Pose: new PlayerBodyPose(
                     human.Action - 1,
-                    (human.Flags & 128) == 0,
+                    (human.Flags & ReplicatedHumanCondition.UpperOneShot) == 0,
                     0,
                     human.ActionSequence,
                     Quantize.AngleFromBits(human.Pitch)),
-                weapon: weapon,
-                shots: human.Shots,
-                shotFresh: shot,
-                clipFraction: (human.Flags & 32) == 0 ? null : Igi1ReplicatedWorld.UnpackClipTime(human.ClipTime),
-                name: PlayerSides.ShowsName(_mode, _ownTeam, _teamOf(human.Id)) ? _names.GetValueOrDefault(human.Id) : null,
-                dying: !dead,
-                healthFraction: !dead && PlayerSides.Revivable(_mode) ? human.Health / 255f : null,
-                model: PlayerSkins.Of(_skins.GetValueOrDefault(human.Id)).Model,
-                spotlit: (human.Flags & 64) != 0));
+                Weapon: weapon,
+                ShotSequence: human.Shots,
+                Fired: shot,
+                ClipTime: (human.Flags & ReplicatedHumanCondition.BodyClip) == 0 ? null : Igi1ReplicatedWorld.UnpackClipTime(human.ClipTime),
+                Name: PlayerSides.ShowsName(_mode, _ownTeam, _teamOf(human.Id)) ? _names.GetValueOrDefault(human.Id) : null,
+                Dead: !dead,
+                Revive: !dead && PlayerSides.Revivable(_mode) ? human.Health / 255f : null,
+                Model: PlayerSkins.Of(_skins.GetValueOrDefault(human.Id)).Model,
+                CarriesBomb: (human.Flags & ReplicatedHumanCondition.Bomb) != 0));
         }
         return bodies;
     }
@@ -210,7 +210,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
     {
         _ownEntity = self.Id;
         if (_game.World.Player is { } canDrop) canDrop.CanDropWeapons = true;
-        var alive = (self.Flags & 1) != 0;
+        var alive = (self.Flags & ReplicatedHumanCondition.Alive) != 0;
         // A death or a revive returns before the rest of the sample. Weapons, clips, ladder and
         // health wait for the next one.
         if (!alive && !_game.World.IsPlayerDead && _game.World.Player is { } dying)
@@ -225,16 +225,16 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
         }
         // A dead fighter whose death has already begun takes nothing further from the sample.
         if (!alive) return;
-        var crouching = (self.Flags & 32) != 0;
+        var crouching = (self.Flags & ReplicatedHumanCondition.BodyClip) != 0;
         if (_game.World.Player is { } player)
         {
-            Igi1BombWeapon.Keep(player, (self.Flags & 64) != 0);
+            Igi1BombWeapon.Keep(player, (self.Flags & ReplicatedHumanCondition.Bomb) != 0);
             var animation = self.State - 1;
             // The unsigned compare accepts only animations 900 and 901, because anything below 900
             // wraps to a large value. Those clips play only while flag 32 is set.
             if (crouching && (uint)(animation - 900) <= 1)
                 player.PlayModeClip(animation, Igi1ReplicatedWorld.UnpackClipTime(self.ClipTime));
-            else if (player.ModeAnimation >= 0) player.PlayModeClip(-1);
+            else if (player.ModeAnimation >= 0) player.PlayModeClip(-1, 0f);
         }
         // This counts consecutive samples where this body is on a ladder but the server's flag 32
         // is clear. After more than LadderPatience such samples the ladder is let go.
@@ -277,7 +277,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
         // the pickups.
         var reader = new BitReader(state);
         // Only the first level state read is marked first.
-        _game.World.Objectives?.ReadState(ref reader, first: !_levelTaken);
+        _game.World.Objectives?.ReadState(ref reader, catchingUp: !_levelTaken);
         _levelTaken = true;
 
         if (reader.ReadBool()) _game.World.Cutscenes?.ReadRuns(ref reader);
@@ -458,7 +458,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
                 // A missing soldier is only made when it is alive and has a source slot, sent as
                 // slot + 1.
                 var found = soldiers.SoldierByRuntimeId(soldierId) ??
-                    (human.Source > 0 && (human.Flags & 1) != 0
+                    (human.Source > 0 && (human.Flags & ReplicatedHumanCondition.Alive) != 0
                         ? soldiers.ReplaceAsServerDid(human.Source - 1, soldierId)
                         : null);
                 if (found is not null)
@@ -466,7 +466,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
                     soldiers.PuppetsOnly = true;
                     soldiers.Puppet(found, new SoldierPuppet(human.Position.ToVector(),
                         Quantize.AngleFromBits(human.Yaw), human.State - 1, human.Action - 1,
-                        Quantize.AngleFromBits(human.Pitch), (human.Flags & 1) != 0, human.Shots));
+                        Quantize.AngleFromBits(human.Pitch), (human.Flags & ReplicatedHumanCondition.Alive) != 0, human.Shots));
                 }
             }
             return;
@@ -481,7 +481,7 @@ public sealed class Igi1ClientWorld : IReplicatedClientWorld
             _game.World.ShownPartners.Add(player);
         }
         _shown[human.Id] = human;
-        player.IsDead = (human.Flags & 1) == 0;
+        player.IsDead = (human.Flags & ReplicatedHumanCondition.Alive) == 0;
         player.Player.Body.Position = human.Position.ToVector();
         player.Player.Body.Yaw = Quantize.AngleFromBits(human.Yaw);
         player.Player.Body.Pitch = Quantize.AngleFromBits(human.Pitch);

@@ -23,6 +23,17 @@ public sealed class Igi1NetworkPlayer : IHarmedPlayer
     private bool _down;
     private RemotePlayerSenses? _remote;
 
+    /// <summary>A remote player driving <paramref name="player"/>, its vitality kept in
+    /// <paramref name="health"/>; its commands are buffered one channel set a command.</summary>
+    public Igi1NetworkPlayer(PlayerCamera player, HumanHealth health)
+    {
+        ArgumentNullException.ThrowIfNull(player);
+        ArgumentNullException.ThrowIfNull(health);
+        Player = player;
+        Health = health;
+        Commands = new UserCommandBuffer(Igi1Command.ChannelCount);
+    }
+
     /// <summary>The avatar the owner drives — motion, weapons, aiming, vitality.</summary>
     public PlayerCamera Player { get; }
 
@@ -36,7 +47,7 @@ public sealed class Igi1NetworkPlayer : IHarmedPlayer
     public int Entity { get; set; }
 
     /// <summary>Vitality — the shared quantity every per-title body tracks for itself.</summary>
-    public HumanHealth Health { get; } = new();
+    public HumanHealth Health { get; }
 
     /// <summary>The owner's buffered commands — the sole way an avatar changes.</summary>
     public UserCommandBuffer Commands { get; }

@@ -633,7 +633,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 			bool dead = _dead.Contains(HostEntity);
 			// Only in Versus is a body that was dead disarmed. A live respawn keeps its weapons.
 			if (dead && IsVersus && _game.World.Player is { } downed) Igi1PlayerSetup.Disarm(downed);
-			_game.Harm.RevivePlayer();
+			_game.Harm.RevivePlayer(null, _game.World.Player?.Body.Yaw ?? 0f);
 			_game.World.Player?.Body.Health.Reset();
 			if (_game.World.Player is { } rig && _game.PlayerSetup?.LevelSpawn() is { } set)
 			{
@@ -670,7 +670,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		if (player.Weapons?.FiredThisTick == true) condition |= ReplicatedHumanCondition.Fired;
 		if (!player.UpperBodyAnimationLoops) condition |= ReplicatedHumanCondition.UpperOneShot;
 		// A body on a ladder clip is never flagged as grounded.
-		if (mark is null && player.Body.IsGrounded) condition |= ReplicatedHumanCondition.Grounded;
+		if (mark is null && player.Body.IsGrounded) condition |= ReplicatedHumanCondition.OnGround;
 		return new(id,
 			Int3.From(mark?.Feet ?? player.Body.Position),
 			default,
@@ -760,6 +760,41 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		writer.WriteVarInt(fixedAt.Z);
 		ReadOnlySpan<float> axes = [o.M11, o.M12, o.M13, o.M21, o.M22, o.M23, o.M31, o.M32, o.M33];
 		foreach (float axis in axes) writer.WriteSingle(axis);
+	}
+
+	/// <summary>The two pickup registries as they stand here, in the order the level parsed
+	/// them, the way a client reads them back: for each gun who holds it, and for a loose one its
+	/// weapon, its rounds (sent + 1, 0 for none), its flight while it flies and its place once it
+	/// rests; for each other pickup who holds it.</summary>
+	private void WritePickups(BitWriter writer)
+	{
+		IReadOnlyList<GunPickup> guns = _game.World.GunPickups?.Items ?? [];
+		writer.WriteVarUInt((uint)guns.Count);
+		foreach (GunPickup pickup in guns)
+		{
+			writer.WriteBits(TakenBy(pickup, pickup.IsCollected), 8);
+			bool loose = !pickup.IsCollected;
+			writer.WriteBool(loose);
+			if (!loose) continue;
+			writer.WriteVarUInt((uint)pickup.Weapon.WeaponId);
+			writer.WriteVarUInt(pickup.Rounds is int rounds && rounds >= 0 ? (uint)rounds + 1 : 0u);
+			bool flying = pickup.IsMoving && pickup.Launch is not null;
+			writer.WriteBool(flying);
+			if (flying && pickup.Launch is var (from, basis, velocity))
+			{
+				WritePlace(writer, from, basis);
+				writer.WriteSingle((float)velocity.X);
+				writer.WriteSingle((float)velocity.Y);
+				writer.WriteSingle((float)velocity.Z);
+			}
+			writer.WriteBool(!pickup.IsMoving);
+			if (!pickup.IsMoving) WritePlace(writer, pickup.Position, pickup.Orientation);
+		}
+		var others = _game.World.GenericPickups?.Items;
+		writer.WriteVarUInt((uint)(others?.Count ?? 0));
+		if (others is null) return;
+		foreach (var item in others)
+			writer.WriteBits(TakenBy(item, item.IsCollected), 8);
 	}
 
 	private byte TakenBy(object pickup, bool collected)
@@ -932,7 +967,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 				if (soldier.IsDead) continue;
 				ReplicatedHuman sample = default;
 				// Soldiers missing from the history at that moment stay where they are.
-				if (!lag.History.Sample(moment, SoldierEntityBase + soldiers.RuntimeIdOf(soldier), ref sample)) continue;
+				if (!lag.History.Sample(moment, SoldierEntityBase + soldiers.RuntimeIdOf(soldier), out sample)) continue;
 				// The live place is saved before the move so RestoreSoldiers can put it back.
 				_rewound.Add((soldier, soldier.Position, soldier.Orientation));
 				soldier.PlaceAt(sample.Position.ToVector(), Matrix3f.RotationZ(Quantize.AngleFromBits(sample.Yaw)));
@@ -1119,12 +1154,12 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		if (rig is null) return;
 		switch (work)
 		{
-			case ModeWorkKind.CarryBomb:
+			case ModeWorkKind.Planting:
 				// The carry clip is scrubbed by the share of time held, clamped to 0-1. A zero
 				// total counts as 1 to avoid dividing by zero.
 				rig.PlayModeClip(900, Igi1BombAnimations.Duration(900) * Math.Clamp((float)heldTicks / Math.Max(1, totalTicks), 0f, 1f));
 				return;
-			case ModeWorkKind.PlantBomb:
+			case ModeWorkKind.Defusing:
 				// The plant clip plays at 160 per held tick.
 				rig.PlayModeClip(901, heldTicks * 160f);
 				return;
@@ -1178,7 +1213,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 	}
 
 	public bool IsPlanting(int slot) =>
-		LivingRig(slot) is { } rig && Igi1BombWeapon.Holds(rig) && (rig.LastFrame.IsSet(PlayerInputSlot.Use) || rig.LastFrame.IsSet(PlayerInputSlot.Fire));
+		LivingRig(slot) is { } rig && Igi1BombWeapon.Holds(rig) && (rig.LastFrame.IsSet(PlayerInputSlot.Activate) || rig.LastFrame.IsSet(PlayerInputSlot.Fire));
 
 	/// <summary>Marks the bomb carrier's body with the bomb flag.</summary>
 	private ReplicatedHuman Carrying(ReplicatedHuman human, int slot)
@@ -1208,10 +1243,10 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		body.Senses.FlashCorners();
 		// Death follows only when this blast was the one that emptied the body's health.
 		if (body.Health.IsDead)
-			_game.Harm.BeginPlayerDeath(body, from, 13, -1, WeaponCategory.SimpleTrigger);
+			_game.Harm.BeginPlayerDeath(body, from, 13, -1, WeaponCategory.Bomb);
 	}
 
-	public bool IsUsing(int slot) => LivingRig(slot) is { } player && player.LastFrame.IsSet(PlayerInputSlot.Use);
+	public bool IsUsing(int slot) => LivingRig(slot) is { } player && player.LastFrame.IsSet(PlayerInputSlot.Activate);
 	public void HoldStill(bool held)
 	{
 		foreach (Igi1NetworkPlayer remote in _bySlot.Values) remote.Player.HeldStill = held;

@@ -96,7 +96,7 @@ public sealed class Igi1Blasts(
         {
             Vector3d at = mine.BlastPoint;
             float radius = mine.ExplosionRadiusUnits;
-            ShowMine(at, radius, () => Explode(at, radius, 0f, 1f, WeaponCategory.Mine));
+            ShowMine(at, radius, () => Explode(at, radius, 0f, 1f, WeaponCategory.ProximityMine));
             Record(ReplicatedBlastKind.Mine, at, default, radius, 0f);
         }
     }
@@ -417,7 +417,7 @@ public sealed class Igi1Blasts(
                 round.RadiusUnits,
                 round.FalloffUnits,
                 round.DamageFactor,
-                WeaponCategory.Rifle));
+                WeaponCategory.Gun));
 
             Record(ReplicatedBlastKind.M203, blast.Position, blast.Normal, blast.RadiusUnits, blast.FalloffUnits);
         }
@@ -688,7 +688,7 @@ public sealed class Igi1Blasts(
             field.Fragments,
             field.Fireballs,
             field.Sound,
-            () => Explode(at, radius, falloff, damage, WeaponCategory.Mine)));
+            () => Explode(at, radius, falloff, damage, WeaponCategory.ProximityMine)));
     }
 
     /// <summary>
@@ -733,7 +733,7 @@ public sealed class Igi1Blasts(
         ReadOnlySpan<double> drops = [-1638400d, 1638400d];
         foreach (double drop in drops)
         {
-            WorldTraceRequest downHit = new(at, at + new Vector3d(0.0, 0.0, drop), WorldTraceMask.Static | WorldTraceMask.Dynamic | WorldTraceMask.Actors, target);
+            WorldTraceRequest downHit = new(at, at + new Vector3d(0.0, 0.0, drop), WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects | WorldTraceMask.Humans, target);
             if (trace(ref downHit, out hit))
             {
                 return new Vector3d(at.X, at.Y, hit.Position.Z);

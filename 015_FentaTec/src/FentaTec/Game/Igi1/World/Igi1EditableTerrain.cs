@@ -199,7 +199,7 @@ public sealed partial class Igi1EditableTerrain : IEditableTerrain
             var end = origin + step * reachMetres;
             var request = new WorldTraceRequest(
                 start * unitsPerMetre, end * unitsPerMetre,
-                WorldTraceMask.TerrainOctree, null, null, false, false, null, false);
+                WorldTraceMask.Terrain, null, null, false, false, null, false);
             if (!TerrainRayTrace.TryTrace(_surface.Terrain, ref request, out var found))
                 return false;
 

@@ -50,7 +50,7 @@ public sealed class Igi1Gameplay : IHostedMission, IMissionGameplay, ITitleGamep
         Harm = new Igi1PlayerHarm(World, PlayerSurroundings);
         // Killing one's own player through an impact starts the player's death with zero and minus
         // one as its fixed arguments and an unknown weapon category.
-        Impacts.KillOwnPlayer = from => Harm.BeginPlayerDeath(from, 0, -1, WeaponCategory.Unknown);
+        Impacts.KillOwnPlayer = from => Harm.BeginPlayerDeath(from, 0, -1, WeaponCategory.None);
         Blasts = new Igi1Blasts(World, Harm, Audio, Impacts, host);
         // The world reaches glass and round contact through these delegates, so they must be set
         // before anything touches the world.

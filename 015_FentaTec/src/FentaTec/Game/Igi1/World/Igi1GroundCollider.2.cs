@@ -70,7 +70,7 @@ public sealed class Igi1GroundCollider : IWorldGroundCollider
         for (var i = 0; i < trace.Count; i++)
         {
             var request = new WorldTraceRequest(
-                trace.Starts[i], trace.Ends[i], WorldTraceMask.NotNone);
+                trace.Starts[i], trace.Ends[i], WorldTraceMask.All);
             if (!TerrainRayTrace.TryTrace(_terrain, ref request, out var hit))
             {
                 continue;

@@ -37,7 +37,7 @@ public sealed class Igi1HumanSounds : IMissionCries
         }
 
         // The loud preset picks from the player's set.
-        bool playerSet = AudioCVars.Preset.Value == AudioProfile.Loud;
+        bool playerSet = AudioCVars.Preset.Value == AudioProfile.Enhanced;
         string name = HumanVariantSound.Choose(prefix, variants, _stage.SoundRandom, playerSet);
 
         _stage.Play(name, positionInUnits, 1f, 300, 1f);

@@ -654,7 +654,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
 
         // Soldiers are in the mask, so a mark can cling to a body as well as to geometry or a
         // prop.
-        var request = new WorldTraceRequest(from, to, WorldTraceMask.Geometry | WorldTraceMask.Props | WorldTraceMask.Soldiers);
+        var request = new WorldTraceRequest(from, to, WorldTraceMask.Terrain | WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects | WorldTraceMask.Humans);
         WorldTraceHit surface = default;
         if (!trace.Invoke(ref request, out surface))
         {

@@ -660,9 +660,9 @@ public sealed class Igi1MissionAudio : IMissionAudio
 
         string sound = camera.Beep switch
         {
-            SecurityCameraBeep.Slow => "camera_beep_s",
-            SecurityCameraBeep.Fast => "camera_beep_l",
-            SecurityCameraBeep.Emergency => "camera_beep_al",
+            SecurityCameraBeep.Suspicious => "camera_beep_s",
+            SecurityCameraBeep.Detected => "camera_beep_l",
+            SecurityCameraBeep.BodyDetected => "camera_beep_al",
             _ => string.Empty,
         };
         // A silenced, changed, or finished beep is stopped before a new one starts.
@@ -920,7 +920,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
         SoundTimedAction(player);
         // Thrown weapons are passed as no weapon, so the fire sampler never plays for grenades;
         // their fuse tick is played separately.
-        WeaponType? weapon = player.HeldWeaponType?.Category == WeaponCategory.Thrown ? null : player.HeldWeaponType;
+        WeaponType? weapon = player.HeldWeaponType?.Category == WeaponCategory.Grenade ? null : player.HeldWeaponType;
         bool launched = player.M203LaunchedThisTick;
         // A mounted gun passes null rather than false, leaving the trigger state to the sampler.
         bool? triggerHeld = player.IsMountedStationaryGun

@@ -487,7 +487,7 @@ public sealed class Igi1MissionTick :
         // and the same counter may then pick someone else.
         var living = _mission.Partners.Where(p => !p.IsDead).ToList();
         if (living.Count == 0) return null;
-        var pressed = fallen.IsActionDown(_host.Input, PlayerAction.Use);
+        var pressed = fallen.IsActionDown(_host.Input, PlayerAction.Activate);
         // Only a press that was up last tick advances the watch; holding the key down keeps the
         // same partner instead of cycling every frame.
         if (pressed && !_watchStepHeld) _watching++;
@@ -776,7 +776,7 @@ public sealed class Igi1MissionTick :
                 var blast = cutsceneVehicles.TryGetDrawTransform(vehicle, out var translation, out _)
                     ? translation * 4096.0
                     : point;
-                _harm.BeginPlayerDeath(player, blast, RunOverHitEvent, -1, WeaponCategory.Collision);
+                _harm.BeginPlayerDeath(player, blast, RunOverHitEvent, -1, WeaponCategory.None);
             }
         }
     }
@@ -864,7 +864,7 @@ public sealed class Igi1MissionTick :
         if (computer.IsOpen && !_host.ComputerOpen) computer.Close();
 
         // The hand gate: only an unarmed player opens the computer.
-        if (player.Weapons?.State != HumanWeaponState.Unarmed || player.IsMapComputerOpen) return;
+        if (player.Weapons?.State != HumanWeaponState.Ready || player.IsMapComputerOpen) return;
         computer.MapEnabled = _host.MapComputerEnabled;
         computer.Saves = _host.ComputerSaves;
         player.SetMapComputerOpen(true);
@@ -1344,7 +1344,7 @@ public sealed class Igi1MissionTick :
     private void ShowShot(object shooter, WeaponType? held, Vector3d feet, double yaw, double pitch)
     {
         if (held is null
-            || held.Category is WeaponCategory.Collision or WeaponCategory.Thrown
+            || held.Category is WeaponCategory.None or WeaponCategory.Grenade
             || _mission.Soldiers is not { } soldiers
             || _mission.AmmoTypes is not { } ammoTypes
             || !ammoTypes.TryGetByCalibre(held.CalibreId, out var ammunition)
@@ -1493,8 +1493,8 @@ public sealed class Igi1MissionTick :
     {
         // Acts only on the use key's rising edge against the last frame, so a held key activates
         // once.
-        if (frame.IsSet(PlayerInputSlot.UseOrDrop)
-            && !player.LastFrame.IsSet(PlayerInputSlot.UseOrDrop))
+        if (frame.IsSet(PlayerInputSlot.Activate)
+            && !player.LastFrame.IsSet(PlayerInputSlot.Activate))
             Contained.Run(logger, ModLogCategory, "A mod's prompt", offer, taken => taken.Activate());
     }
 

@@ -463,7 +463,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         var roster = setup.Weapons;
         if (roster is not null
             && roster.TryGetByScriptId(scriptId, out var weapon)
-            && CarrySlots.Of(weapon) <= CarrySlot.Grenade)
+            && CarrySlots.Of(weapon) <= CarrySlot.Counted)
         {
             rig.ChooseFromWheel(weapon.WeaponId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }

@@ -363,7 +363,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
                     var request = new WorldTraceRequest(
                         from, to, WorldTraceMask.All, null, null, false, false, null, false);
                     // Effect walls carry no owner or name, so the hit is reported as a plain wall.
-                    hit = WorldTraceHit.FromRayHit(ref request, ref rayHit, WorldTraceHitKind.Wall, null, "", null);
+                    hit = WorldTraceHit.FromRayHit(ref request, ref rayHit, WorldTraceHitKind.StaticObject, null, "", null);
                 }
                 else
                 {

@@ -172,7 +172,7 @@ public sealed class WeaponSoundPlayer
 
         var voice = VoiceParameters.Default with
         {
-            Category = SoundCategory.Player,
+            Category = SoundCategory.Effects,
             Gain = gain,
             Looping = looping,
             Priority = 200,
