@@ -141,8 +141,9 @@ internal sealed class Igi2LevelImpactEffects(Igi2Sounds sounds, Igi2AiWorld? ai 
     public void Fragments(in Igi2ImpactFragments fragments) =>
         Explosions?.Start(new Igi2ExplosionRequest(
             fragments.Position, 1, 0, 0f, 2048f, 0f, 0f, fragments.Fragments, 0, null,
-            fragments.Model, string.Empty, Igi2WeaponObjectType.Generic,
-            (int)Igi2ObjectFlag.ForceExp | (int)Igi2ObjectFlag.NoSound, 49152f,
+            // The burst raises AIEVENT_BULLETIMPACT (42) with the explosions' event flags.
+            fragments.Model, string.Empty, 42,
+            1026, 49152f,
             fragments.Direction, 0.5235988f, 340f, 680f, null, null, Igi2ExplosionFalloff.Linear),
            fragments.Spin);
 
@@ -150,7 +151,9 @@ internal sealed class Igi2LevelImpactEffects(Igi2Sounds sounds, Igi2AiWorld? ai 
     {
         // the water surface reacts where a bullet dips through it
         if (splash.Intersection.HitObject is Igi2WaterBody wave)
-            wave.Module.BulletEffect(wave, splash.Intersection.Position, splash.Penetration);
+            // The water's own shot effect names the splash it throws up.
+            wave.Module.BulletEffect(wave, splash.Intersection.Position, splash.Penetration,
+                splash.Parameters.PenetratingBulletHole);
     }
 
     public void BulletHole(in Igi2BulletHoleMark hole)
@@ -179,7 +182,7 @@ internal sealed class Igi2LevelExplosionEffects(Igi2Sounds sounds, Igi2AiWorld? 
     public void Sound(string sound, Vector3d position) => sounds.New(sound, position);
 
     public void AiEvent(int aiEvent, int flags, Vector3d position, float range, int team = 1) =>
-        ai?.SendEvent(new Igi2AiEvent(aiEvent, team, flags, range, position));
+        ai?.SendEvent(new Igi2AiEvent(aiEvent, team, flags, range, position, default, null));
 }
 
 /// <summary>

@@ -19,4 +19,10 @@ public interface IIgi2MineWorld
 	Igi2NotifyList Notified { get; }
 
 	void PlaySoundAt(string sound, Vector3d position);
+
+	/// <summary>Places a newly laid mine in the level, where it runs until it is removed.</summary>
+	void Lay(Igi2Mine mine);
+
+	/// <summary>Takes a mine out of the level once it has gone off or been deleted.</summary>
+	void Remove(Igi2Mine mine);
 }

@@ -100,7 +100,7 @@ public sealed class Igi2GunCasings(Func<string, MefModel?> models)
     {
         var modelVertex = default(Vector3f);
         // With no model, or no magic vertex 3, the casing starts at the object's origin.
-        var vertex = models(objectModel)?.TryGetMagicVertex(EjectionMagicVertex, ref modelVertex) == true
+        var vertex = models(objectModel)?.TryGetMagicVertex(EjectionMagicVertex, out modelVertex) == true
             ? modelVertex
             : new Vector3f();
 
@@ -144,5 +144,5 @@ public sealed class Igi2GunCasings(Func<string, MefModel?> models)
 
     /// <summary>The visual set: one static model per flying casing at its tracked pose.</summary>
     public IEnumerable<TitleWorldModel> Models() => _casings.Select(c => new TitleWorldModel(
-        c.Model, c.Position, c.Orientation, Bones: null, Animator: null, AnimationStartOffset: 0));
+        c.Model, c.Position, c.Orientation, Pose: null, Instance: null, Tick: 0));
 }

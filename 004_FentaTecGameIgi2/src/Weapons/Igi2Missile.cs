@@ -456,7 +456,7 @@ public sealed partial class Igi2Missile : IDynamicTask
         // With a single vertex it is mirrored in Y, matching the mirrored wing pair.
         bool wing = vertices == 1;
         Vector3f vertex = default;
-        if (!_model.TryGetMagicVertex(wing ? 0 : 1, ref vertex))
+        if (!_model.TryGetMagicVertex(wing ? 0 : 1, out vertex))
         {
             return position;
         }

@@ -131,7 +131,7 @@ public static class Igi2WeaponConstants
         {
             // TryGet runs first so an already-declared type keeps its id; calling Declare for it
             // could hand out a second id under the same name.
-            var type = types.TryGet(taskType, out var known) ? known : types.Declare(taskType);
+            var type = types.TryGet(taskType, out var known) ? known : types.Declare(taskType, []);
             // The constant holds the id as it stood at registration, so a type later replaced in
             // the registry would no longer match it.
             natives.RegisterConstant(name, type.Id);

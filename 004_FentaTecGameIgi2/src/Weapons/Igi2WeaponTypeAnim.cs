@@ -111,7 +111,7 @@ public static class Igi2WeaponTypeAnim
         };
         // A clip the weapon type owns wins outright. With no fire type (-1) or a melee fire type,
         // there is no fire task to read, so the owned result, possibly null, is final.
-        if (owned is not null || fireType == -1 || weaponType.FireTaskType(fireType) == Igi2WeaponChildType.Melee)
+        if (owned is not null || fireType == -1 || weaponType.FireType(fireType) is Igi2KnifeTask)
             return owned;
 
         // The fire and the reload read the weapon's fire task.
