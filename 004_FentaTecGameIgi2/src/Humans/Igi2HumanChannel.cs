@@ -4,8 +4,8 @@ namespace FentaTec.Game.Igi2.Humans;
 public enum Igi2HumanChannel
 {
     /// <summary>
-    /// The values index the channel arrays and have gaps: 22, 27 to 33, 36, 41 and 42 have no name
-    /// here. Renumbering shifts every array slot.
+    /// The values index the channel arrays and have gaps: 22, 36, 41 and 42 have no name here.
+    /// Renumbering shifts every array slot.
     /// </summary>
     LookX = 0,
     LookY = 1,
@@ -33,6 +33,13 @@ public enum Igi2HumanChannel
     NextWeapon = 24,
     PrevWeapon = 25,
     WeaponCategory1 = 26,
+    WeaponCategory2 = 27,
+    WeaponCategory3 = 28,
+    WeaponCategory4 = 29,
+    WeaponCategory5 = 30,
+    WeaponCategory6 = 31,
+    WeaponCategory7 = 32,
+    WeaponCategory8 = 33,
     WeaponCategory9 = 34,
     ComputerMap = 35,
     Binoculars = 37,

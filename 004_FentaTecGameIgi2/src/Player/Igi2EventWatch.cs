@@ -144,7 +144,7 @@ internal sealed class Igi2EventWatch
                 ? MissionObjectiveState.Failed
                 : objective.IsComplete
                     ? MissionObjectiveState.Complete
-                    : MissionObjectiveState.Active;
+                    : MissionObjectiveState.Incomplete;
 
             // Objectives first seen are recorded without an event; only later state changes are
             // reported.

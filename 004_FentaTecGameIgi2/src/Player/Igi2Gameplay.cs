@@ -96,7 +96,7 @@ public sealed class Igi2Gameplay : ITitleGameplay
         new(0x400UL, new InputBinding("Title_igi2_CrouchAlt", "INPUTPORT_DEVICE_KEYBOARD", "KEY_RIGHT_CTRL"),
             "Crouch (alternate)", default),
         new(0x4000UL, new InputBinding("Title_igi2_ToggleWalkRun", "INPUTPORT_DEVICE_KEYBOARD", "KEY_CAPITAL"),
-            "Toggle walk/run", PlayerAction.Walk),
+            "Toggle walk/run", PlayerAction.ToggleWalkRun),
         new(0x4000UL, new InputBinding("Title_igi2_ToggleWalkRunAlt", "INPUTPORT_DEVICE_KEYBOARD", "KEY_END"),
             "Toggle walk/run (alternate)", default),
     ];
@@ -119,7 +119,7 @@ public sealed class Igi2Gameplay : ITitleGameplay
         PlayerSpawnPoint spawn = default;
         // The level's own player spawn is tried first. The multiplayer team spawn is tried only
         // when the level has none, and only a failure of both returns no player.
-        if (!PlayerSpawn.TryFindGameplay(request.World.LevelRoot, ref spawn) &&
+        if (!PlayerSpawn.TryFindGameplay(request.World.LevelRoot, out spawn) &&
             !TryFindMultiplayerSpawn(request.World.LevelRoot, models, out spawn))
         {
             return null;
@@ -185,8 +185,9 @@ public sealed class Igi2Gameplay : ITitleGameplay
         {
             collision.AddBody(player.Human.Collider);
         }
+        // The panes are given the level's explosions below, once those are built.
         player.Glass = Igi2GlassContainer.Build(
-            collision, models, player.Human.Random);
+            collision, models, player.Human.Random, null);
 
         if (weapons != null)
         {
@@ -859,8 +860,8 @@ public sealed class Igi2Gameplay : ITitleGameplay
     {
         ArgumentNullException.ThrowIfNull(world.Mission);
         return Igi2DrawableScene.Models(Igi2ModelTable.Create(
-            [.. world.Mission.PacksInLoadOrder.Select(pack => pack.Pack)],
-            world.Mission.PacksInLoadOrder));
+            [.. world.Mission.PacksInLoadOrder.Select(pack => pack.Pack)]),
+            world.Mission.PacksInLoadOrder);
     }
 
     /// <summary>

@@ -673,7 +673,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         // When several computer keys are down, the pages take priority in this order: IgiHq, then
         // Objectives, then Log, then Map.
         var desiredMode =
-            Channels[Igi2HumanChannel.ComputerIgiHq] != 0 ? Igi2ComputerMenu.IgiHq
+            Channels[Igi2HumanChannel.ComputerIgiHq] != 0 ? Igi2ComputerMenu.Save
             : Channels[Igi2HumanChannel.ComputerObjectives] != 0 ? Igi2ComputerMenu.Objectives
             : Channels[Igi2HumanChannel.ComputerLog] != 0 ? Igi2ComputerMenu.Log
             : Igi2ComputerMenu.Map;
@@ -739,8 +739,8 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
             || Channels[Igi2HumanChannel.Thermal] != 0 || Channels[Igi2HumanChannel.NextWeapon] != 0
             || Channels[Igi2HumanChannel.PrevWeapon] != 0 || IsQuitComputer
             || (signal & (Igi2PlayerSignal.Hit | Igi2PlayerSignal.Dead)) != 0;
-        // Any weapon selection key from WeaponCategory1 through FireMode also closes the computer.
-        for (var channel = Igi2HumanChannel.WeaponCategory1; !quit && channel <= Igi2HumanChannel.FireMode; channel++)
+        // Any weapon selection key from WeaponCategory1 through WeaponCategory9 also closes the computer.
+        for (var channel = Igi2HumanChannel.WeaponCategory1; !quit && channel <= Igi2HumanChannel.WeaponCategory9; channel++)
         {
             quit = Channels[channel] != 0;
         }

@@ -155,8 +155,8 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         // keep the full scale.
         Damage.MaxDamage = difficulty switch
         {
-            AiDifficulty.Medium => ((X87Single)maxDamageScale * (X87Single)0.7f).F,
-            AiDifficulty.Highest => ((X87Single)maxDamageScale * (X87Single)0.4f).F,
+            AiDifficulty.Normal => ((X87Single)maxDamageScale * (X87Single)0.7f).F,
+            AiDifficulty.Hard => ((X87Single)maxDamageScale * (X87Single)0.4f).F,
             _ => maxDamageScale,
         };
         // The damage state is cleared only after MaxDamage is set, using the level's per-part
@@ -355,7 +355,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         }
 
         var requested = Channels[Igi2HumanChannel.ComputerLog] != 0f ? Igi2ComputerMenu.Log
-            : Channels[Igi2HumanChannel.ComputerIgiHq] != 0f ? Igi2ComputerMenu.IgiHq
+            : Channels[Igi2HumanChannel.ComputerIgiHq] != 0f ? Igi2ComputerMenu.Save
             : Channels[Igi2HumanChannel.ComputerObjectives] != 0f ? Igi2ComputerMenu.Objectives
             : Igi2ComputerMenu.None;
         if (requested == Igi2ComputerMenu.None || requested == active)
@@ -454,15 +454,15 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
     {
         // The player is both source and recipient of this event.
         Surroundings.SendAiEvent(new Igi2AiEvent(
-            type: 9,
-            team: Team,
-            message: 1090,
-            distance: 12288f,
-            location: View.Position,
-            velocity: default,
-            source: this,
-            recipient: this,
-            backward: null));
+            Event: 9,
+            Team: Team,
+            Flags: 1090,
+            Radius: 12288f,
+            Position: View.Position,
+            Direction: default,
+            Originator: this,
+            Reference: this,
+            Specific: null));
     }
 
     private void TryDropWeapon()
@@ -480,9 +480,9 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         if (inventory.NextInCategory(type.WeaponCategory, type) is { } next)
         {
             ChangeWeaponId = next.Number;
-            SelectWeapon(cycle: false);
+            SelectWeapon(forceCycle: false);
         }
-        else SelectWeapon(cycle: true);
+        else SelectWeapon(forceCycle: true);
     }
 
     /// <summary>
@@ -560,8 +560,8 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
             // on Highest.
             hitResult = Difficulty switch
             {
-                AiDifficulty.Lowest => hitResult * (X87Single)0.75f,
-                AiDifficulty.Highest => hitResult * (X87Single)1.25f,
+                AiDifficulty.Easy => hitResult * (X87Single)0.75f,
+                AiDifficulty.Hard => hitResult * (X87Single)1.25f,
                 _ => hitResult,
             };
             Damage.Add(Igi2DamagePart.Chest, hitResult.F);
@@ -651,7 +651,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         // The candidate target is offered to the menu before its Update, and only while activation
         // is not locked.
         if (!IsActivateLocked && EvaluateTarget is { } interactable)
-            ActionMenu.Register(interactable);
+            ActionMenu.Register(interactable, null);
 
         ActionMenu.Update();
         Weapon.RunDelayed();

@@ -485,7 +485,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         Igi2WeaponTypeTask type = grant.WeaponType;
         // EnableWeaponType returning true means the weapon was new to the inventory; only then
         // does the grant set its clip and stock.
-        if (inventory.EnableWeaponType(type.WeaponId, changeWeapon: false))
+        if (inventory.EnableWeaponType(type.WeaponId, addAmmo: false))
         {
             Surroundings.ShowStatusMessage(PickedUpMessagePrefix + type.WeaponName);
             Igi2WeaponItem? slot = inventory.FindWeapon(type.WeaponId);
@@ -546,7 +546,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
             bool take = false;
             Igi2Inventory? inventory = Weapon.Inventory;
             int category = pickup.WeaponType.WeaponCategory;
-            Igi2WeaponItem? swap = inventory?.NextInCategory(category);
+            Igi2WeaponItem? swap = inventory?.NextInCategory(category, null);
 
             if (Channels.WasPressed(Igi2HumanChannel.Activate))
             {
@@ -627,7 +627,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         bool shareAmmo = ReferenceEquals(pickup.WeaponType.AmmoInfo(0, inventory.Tables).AmmoType,
             give.AmmoInfo(0, inventory.Tables).AmmoType);
         bool heldGiven = ReferenceEquals(HeldItem?.WeaponType, give);
-        ThrowWeapon(give, strip: !shareAmmo);
+        ThrowWeapon(give, removeCarriedAmmo: !shareAmmo);
 
         if (heldGiven)
             ChangeWeaponId = inventory.FindWeapon(pickup.WeaponType.WeaponId)?.Number ?? ChangeWeaponId;

@@ -410,7 +410,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human,
 
         foreach (Igi2WeaponItem weapon in inventory.Weapons)
         {
-            inventory.Disable(weapon);
+            inventory.Disable(weapon, removeCarriedAmmo: true);
         }
 
         // After every weapon is disabled, the knife is re-enabled and activated when present, so

@@ -261,9 +261,9 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
     if (WaterDepth >= 3276.8f) {
       AllowedStance &= ~(Igi2AllowedStance.Crouch | Igi2AllowedStance.Lie);
     }
-    // Underwater is set exactly when the water depth reaches SwimDepth; LeaveWater uses the same
+    // Swimming is set exactly when the water depth reaches SwimDepth; LeaveWater uses the same
     // comparison to decide when the player is out.
-    Signal = WaterDepth < SwimDepth ? (Signal & ~Igi2PlayerSignal.Underwater) : (Signal | Igi2PlayerSignal.Underwater);
+    Signal = WaterDepth < SwimDepth ? (Signal & ~Igi2PlayerSignal.Swimming) : (Signal | Igi2PlayerSignal.Swimming);
   }
   private void MoveBody() {
     // Dead states from Drowned through LyingDead do no movement at all.

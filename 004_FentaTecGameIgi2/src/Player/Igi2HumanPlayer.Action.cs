@@ -49,7 +49,7 @@ public sealed partial class Igi2HumanPlayer
                     6 => 7,
                     _ => 4,
                 };
-                if (inventory.NextInCategory(target) is not null)
+                if (inventory.NextInCategory(target, null) is not null)
                 {
                     category = target;
                     break;
@@ -61,7 +61,7 @@ public sealed partial class Igi2HumanPlayer
         // category. If that call yields nothing, the plain first weapon of the category is used.
         if (display?.WeaponCategory != category) display = null;
         if ((inventory.NextInCategory(category, display) ??
-            inventory.NextInCategory(category)) is { } next)
+            inventory.NextInCategory(category, null)) is { } next)
             Channels[Igi2HumanChannel.SelectWeapon] = next.Number;
     }
 
@@ -193,7 +193,8 @@ public sealed partial class Igi2HumanPlayer
                     orientation.M11, orientation.M12, orientation.M13,
                     orientation.M21, orientation.M22, orientation.M23,
                     orientation.M31, orientation.M32, orientation.M33,
-                ])
+                ],
+                true)
             {
                 Activator = this,
             };
@@ -226,7 +227,7 @@ public sealed partial class Igi2HumanPlayer
     {
         if (EvaluateTarget is not { } target ||
             Channels[Igi2HumanChannel.Activate] == 0f ||
-            !ActionMenu.IsFirst(target)) return;
+            !ActionMenu.IsFirst(target, null)) return;
         View.DisableZoomMode();
         InitActivate(target);
     }
@@ -327,7 +328,7 @@ public sealed partial class Igi2HumanPlayer
         Pose = Igi2HumanPose.Standing;
         CurrentUpperBody = RequestedUpperBody = 0;
         Animation.ClearUpperBody(0.4f);
-        Animation.PlayState(PickLockAnimation, 0);
+        Animation.PlayState(PickLockAnimation, 0, StateBlendSeconds);
         Animation.StepMain();
         TouchPose();
         var orientation = door.CurrentOrientation.ToArray();
@@ -395,14 +396,14 @@ public sealed partial class Igi2HumanPlayer
     private void EnterActivateGenericTba()
     {
         if (ActivatingTarget is not IIgi2TimedAction action) return;
-        BeginWork(action, 3481.6, () => Animation.PlayNamed(action.ActivateAnimation, 0), null);
+        BeginWork(action, 3481.6, () => Animation.PlayNamed(action.ActivateAnimation, 0, StateBlendSeconds), null);
     }
 
     /// <summary>Starts the terminal-hack activation.</summary>
     private void EnterActivateTerminal()
     {
         if (ActivatingTarget is not IIgi2WorkedActivatable terminal) return;
-        BeginWork(terminal, HackReach, () => Animation.PlayState(HackAnimation, 0), HackedSound);
+        BeginWork(terminal, HackReach, () => Animation.PlayState(HackAnimation, 0, StateBlendSeconds), HackedSound);
     }
 
     /// <summary>Starts a timed-action activation: center on the magic vertex, snap to the ground, then run the TBA.</summary>
@@ -710,7 +711,7 @@ public sealed partial class Igi2HumanPlayer
                 Igi2HumanPose.LyingFlat => 75,
                 _ => (int?)null,
             } is { } falling)
-            Animation.PlayState(falling, 0);
+            Animation.PlayState(falling, 0, StateBlendSeconds);
         Speed = AccumulatedSpeed;
         AimPrecision(Igi2PrecisionType.Running);
         Locomotion.Current = new TaskStateFunction((_, _) => RunFall());

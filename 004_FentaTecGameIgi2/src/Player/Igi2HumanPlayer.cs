@@ -935,7 +935,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         }
         // Leaves only after the activation has succeeded or been refused. Both outcomes then reset
         // the request, the status and the pending id before the draw animation plays.
-        if (WeaponStatus is not (Igi2PlayerWeaponStatus.Activated or Igi2PlayerWeaponStatus.Refused))
+        if (WeaponStatus is not (Igi2PlayerWeaponStatus.Activated or Igi2PlayerWeaponStatus.Denied))
         {
             return;
         }

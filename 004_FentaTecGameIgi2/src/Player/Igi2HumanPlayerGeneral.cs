@@ -30,11 +30,10 @@ public sealed partial record Igi2HumanPlayerGeneral(
         private const float MetresPerKilometreInUnits = UnitsPerMetre * 1000f;
 
         /// <summary>
-        /// A profile decoded from an all-zero buffer of the binary profile size, used where no
-        /// script item has been bound.
+        /// A profile with every value zero, as a config item no script has filled gives, used
+        /// where no script item has been bound.
         /// </summary>
-        public static Igi2HumanPlayerGeneral Unset { get; } = new(
-                FromBytes(stackalloc byte[BinaryAssetReader.HumanPlayerGeneralSize]));
+        public static Igi2HumanPlayerGeneral Unset { get; } = From(new HumanPlayerConfigItemTask());
 
         /// <summary>
         /// Converts a typed script item to the binary general profile.

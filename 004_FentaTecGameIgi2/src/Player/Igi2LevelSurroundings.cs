@@ -134,9 +134,9 @@ internal sealed class Igi2LevelSurroundings(Igi2CollisionWorld world, Igi2Sounds
     /// </summary>
     public float? SoundFalloffEnd(string name)
     {
-        // An unknown name and a non-binary definition are treated alike: both yield no falloff.
+        // An unknown name and a definition other than a single sound are treated alike: both yield no falloff.
         if (!sounds.Definitions.TryResolve(name, out var definition) ||
-            definition.Kind != SoundDefinitionKind.Binary)
+            definition.Kind != SoundDefinitionKind.Sound)
             return null;
         return definition.MaximumDistanceMetres;
     }
@@ -263,7 +263,7 @@ internal sealed class Igi2LevelSurroundings(Igi2CollisionWorld world, Igi2Sounds
     public IIgi2SoundInstance PlaySoundAt(string name, Vector3d position)
         => Owner is Igi2HumanPlayer && !IsRemote
             ? StartSound(name)
-            : sounds.New(name, position) ?? new SilentSound();
+            : (IIgi2SoundInstance?)sounds.New(name, position) ?? new SilentSound();
 
     // A remote body's sounds stay where it stands rather than following the camera.
     public bool IsRemote { get; private init; }
@@ -289,7 +289,7 @@ internal sealed class Igi2LevelSurroundings(Igi2CollisionWorld world, Igi2Sounds
     /// sound that cannot be made plays nothing.
     /// </summary>
     public IIgi2SoundInstance StartSound(string name)
-        => sounds.New(name, View(), View) ?? new SilentSound();
+        => (IIgi2SoundInstance?)sounds.New(name, View(), View) ?? new SilentSound();
 
     /// <summary>
     /// With no owner the sound starts at the origin; the same delegate is passed as the follow

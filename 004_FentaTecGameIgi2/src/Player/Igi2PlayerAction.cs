@@ -8,8 +8,8 @@ namespace FentaTec.Game.Igi2.Player;
 public enum Igi2PlayerAction : ulong
 {
     /// <summary>
-    /// The flags reach bit 54, hence ulong. Bits 4 to 7, 29 to 31, 39, 41, 43, 47 to 49 and 51 to
-    /// 53 are unused here.
+    /// The flags reach bit 54, hence ulong. Bits 4 to 7, 29, 41, 43, 47, 48 and 51 to 53 are
+    /// unused here; the buttons without an action of their own are named by their bit.
     /// </summary>
     None = 0,
     MoveLeft = 1L << 0,
@@ -37,6 +37,8 @@ public enum Igi2PlayerAction : ulong
     ZoomOut = 1L << 26,
     Thermal = 1L << 27,
     ComputerMap = 1L << 28,
+    Button30 = 1L << 30,
+    Button31 = 1L << 31,
     WeaponCategory1 = 1L << 32,
     WeaponCategory2 = 1L << 33,
     WeaponCategory3 = 1L << 34,
@@ -44,11 +46,13 @@ public enum Igi2PlayerAction : ulong
     WeaponCategory5 = 1L << 36,
     WeaponCategory6 = 1L << 37,
     WeaponCategory7 = 1L << 38,
+    WeaponCategory8 = 1L << 39,
     WeaponCategory9 = 1L << 40,
     QuickLoad = 1L << 42,
     ComputerLog = 1L << 44,
     ComputerObjectives = 1L << 45,
     ComputerIgiHq = 1L << 46,
+    Button49 = 1L << 49,
     Inventory = 1L << 50,
     ToggleStandLie = 1L << 54,
 }

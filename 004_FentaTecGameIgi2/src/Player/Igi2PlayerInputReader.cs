@@ -98,10 +98,10 @@ public sealed class Igi2PlayerInputReader
             turn = ((X87Single)turn + (X87Single)TurnKeyStep).F;
         }
 
-        frame[(int)Igi2HumanChannel.MouseX] = turn;
+        frame[(int)Igi2HumanChannel.LookX] = turn;
         // Inversion flips the raw stick before scaling, so the vertical channel keeps the same
         // clamped sensitivity as the horizontal one.
-        frame[(int)Igi2HumanChannel.MouseY] = ((X87Single)sensitivity * (X87Single)(InvertMouse ? -input.MouseY : input.MouseY)).F;
+        frame[(int)Igi2HumanChannel.LookY] = ((X87Single)sensitivity * (X87Single)(InvertMouse ? -input.MouseY : input.MouseY)).F;
 
         // Held buttons are level-triggered: each bound channel is 1 for every frame the button
         // stays down.
@@ -111,7 +111,7 @@ public sealed class Igi2PlayerInputReader
         }
 
         // This channel is set to -1 each frame.
-        frame[(int)Igi2HumanChannel.WeaponCategory] = -1f;
+        frame[(int)Igi2HumanChannel.SelectWeapon] = -1f;
 
         // Category buttons are edge-triggered from Pressed, so a held category key reports 1 on
         // its first frame only; channel 26 takes category 1 and channel 34 takes category 9.
@@ -121,7 +121,7 @@ public sealed class Igi2PlayerInputReader
         }
 
         // Immediately is driven by the Inventory button's press edge, not its held state.
-        frame[(int)Igi2HumanChannel.Immediately] = (input.Pressed & Igi2PlayerAction.Inventory) != 0 ? 1f : 0f;
+        frame[(int)Igi2HumanChannel.Inventory] = (input.Pressed & Igi2PlayerAction.Inventory) != 0 ? 1f : 0f;
 
         // Set_Throw_Left_Right_Here freezes the fire trigger low while it changes grenade
         // type (humanplayer.qvm:23876). The freeze ends on the first frame the trigger

@@ -5,11 +5,13 @@ namespace FentaTec.Game.Igi2.Player;
 public enum Igi2PlayerSignal : uint
 {
     /// <summary>
-    /// The flags are bits of a uint. Bits 2 to 4, 30 and 31 have no name.
+    /// The flags are bits of a uint. Bits 3, 4, 30 and 31 have no name.
     /// </summary>
     None = 0,
     AnimationEnded = 1u << 0,
     Grounded = 1u << 1,
+    /// <summary>Holds for one frame of the locomotion, action and climb handlers; cleared after them.</summary>
+    Lock = 1u << 2,
     Left = 1u << 5,
     Right = 1u << 6,
     Forward = 1u << 7,
@@ -36,8 +38,8 @@ public enum Igi2PlayerSignal : uint
     StandUp = 1u << 28,
     LieDown = 1u << 29,
     /// <summary>
-    /// Carried is 0xC0F7001E: Grounded, Hit, Dead, Walking, StopAnimation, OpenDrawer, CloseDrawer,
-    /// Swimming and the unnamed bits 2 to 4, 30 and 31. NextWeapon (bit 19) is not in it.
+    /// Carried is 0xC0F7001E: Grounded, Lock, Hit, Dead, Walking, StopAnimation, OpenDrawer,
+    /// CloseDrawer, Swimming and the unnamed bits 3, 4, 30 and 31. NextWeapon (bit 19) is not in it.
     /// </summary>
     Carried = 0xC0F7001Eu,
 }

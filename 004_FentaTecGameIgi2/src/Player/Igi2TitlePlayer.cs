@@ -2033,7 +2033,7 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
                         continue;
                     MissionObjectiveState state = objective.IsFailed ? MissionObjectiveState.Failed
                         : objective.IsComplete ? MissionObjectiveState.Complete
-                        : MissionObjectiveState.Active;
+                        : MissionObjectiveState.Incomplete;
                     _objectives.Add(new MissionObjective(objective.TextResource, objective.LinkToPosition,
                         player.ObjectivePlace(objective), state)
                     {

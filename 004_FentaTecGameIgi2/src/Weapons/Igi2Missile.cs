@@ -197,6 +197,18 @@ public sealed partial class Igi2Missile : IDynamicTask
         return new WorldIntersection { HitObject = hit.HitObject, Position = hit.Position, Normal = hit.Normal, IsHit = hit.IsHit, Distance = hit.Distance, EnterMaterial = hit.EnterMaterial, LeaveMaterial = hit.LeaveMaterial, Face = hit.Face };
     }
 
+    /// <summary>
+    /// Sets this frame's ideal turn toward the launch target: a ballistic missile (guidance 2)
+    /// lobs toward it, any other flies straight at it.
+    /// </summary>
+    private void Steer()
+    {
+        if (Type.Guidance == 2)
+            Lob(_target);
+        else
+            TowardTarget(_target);
+    }
+
     // MISSILE.CPP MissileMove2, the ballistic aim: an eighth of the range added to the target's height.
     private void Lob(Vector3d target)
     {
