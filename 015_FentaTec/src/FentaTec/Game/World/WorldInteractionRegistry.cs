@@ -175,7 +175,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         {
             // Openable doors are never adopted into the walked level, so their tasks keep running
             // through this registry.
-            if (item.Type != InteractionActivateType.OpenableDoor)
+            if (item.Type != InteractionActivateType.Door)
             {
                 Adopt(item.Task, walker, item, null);
             }
@@ -268,10 +268,10 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         }
         switch (item.Type)
         {
-            case InteractionActivateType.Press:
+            case InteractionActivateType.Switch:
                 item.Press();
                 break;
-            case InteractionActivateType.OpenableDoor:
+            case InteractionActivateType.Door:
                 item.Door?.Toggle();
                 break;
             case InteractionActivateType.StationaryGun:
@@ -308,7 +308,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
         ArgumentNullException.ThrowIfNull(placement);
         // Only Press items with placement variants pick a model slot. Any other case returns -1.
         return placement.Variants != null && placement.Owner is { } task
-            && TryGet(task, out var item) && item.Type == InteractionActivateType.Press ? item.ModelSlot : -1;
+            && TryGet(task, out var item) && item.Type == InteractionActivateType.Switch ? item.ModelSlot : -1;
     }
 
     // IGI-1.exe 0x004D5A50 LAB_004d5b37 poses the matched World-script actor from the placed-task
@@ -408,7 +408,7 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
             // A door overlaps its own door-frame object, camera to that frame is not blocked, and
             // FUN_00552980 selects the door-ID context before FUN_00551790 centers the gadget on
             // the movable frame at LAB_004cb155.
-            if (item.Type == InteractionActivateType.OpenableDoor)
+            if (item.Type == InteractionActivateType.Door)
             {
                 // A door is tested a second time at its anchor. Either point can win it with the
                 // smaller angle.
@@ -460,6 +460,44 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
     private bool[] _serverPressed = [];
     private const int OwnPressEchoTicks = 30;
 
+    // The server's side of ApplyState, in the order it reads: the item count, per item its on,
+    // electrified, completed, searched, picked and pressed flags and its moved placement, then the
+    // generators' powered flags and the radios' on flags, each list after its count.
+    public byte[] CaptureState()
+    {
+        _state.Reset();
+        _state.WriteVarUInt((uint)_items.Count);
+        foreach (var item in _items)
+        {
+            _state.WriteBool(item.IsOn);
+            _state.WriteBool(item.IsElectrified);
+            _state.WriteBool(item.IsCompleted);
+            _state.WriteBool(item.IsSearched);
+            _state.WriteBool(item.IsPicked);
+            _state.WriteBool(item.Pressed.Value);
+            _state.WriteBool(item.PlacedPosition is not null);
+            if (item.PlacedPosition is { } placed)
+            {
+                var at = FentaTec.Game.Multiplayer.Int3.From(placed);
+                _state.WriteVarInt(at.X);
+                _state.WriteVarInt(at.Y);
+                _state.WriteVarInt(at.Z);
+                _state.WriteBits(Quantize.AngleToBits(item.PlacedFacing), 16);
+            }
+        }
+        _state.WriteVarUInt((uint)_generators.Count);
+        foreach (var generator in _generators)
+        {
+            _state.WriteBool(generator.IsOn);
+        }
+        _state.WriteVarUInt((uint)_radios.Count);
+        foreach (var radio in _radios)
+        {
+            _state.WriteBool(radio.IsOn);
+        }
+        return _state.ToArray();
+    }
+
     // per item its flags and placement, then every generator's powered flag and every radio's
     // on/off flag: everything a level script waits on through ObjectIsActive, across regions and levels
     public void ApplyState(byte[]? state)
@@ -501,14 +539,14 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
                 return;
             }
             item.MirroredOn = on;
-            if (item.Type == InteractionActivateType.FenceElectric)
+            if (item.Type == InteractionActivateType.Fence)
             {
                 item.MirroredElectrified = electrified;
             }
             // a press rises exactly once across one datagram: an item pressed on both server ticks
             // between two sends replays its toggle here in order
             if (pressed && !_serverPressed[i] && !item.Pressed.Value
-                && item.Type == InteractionActivateType.Press && !item.PressedHereWithin(OwnPressEchoTicks))
+                && item.Type == InteractionActivateType.Switch && !item.PressedHereWithin(OwnPressEchoTicks))
             {
                 item.PressAsServerDid();
                 MirroredChanges++;
@@ -518,9 +556,9 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
             // local finish.
             var newlyComplete = item.Type switch
             {
-                InteractionActivateType.Terminal or InteractionActivateType.GenericTba or InteractionActivateType.PlaceExplosive => completed && !item.IsCompleted,
+                InteractionActivateType.Terminal or InteractionActivateType.Generic or InteractionActivateType.PlaceExplosive => completed && !item.IsCompleted,
                 InteractionActivateType.Cabinet => searched && !item.IsSearched,
-                InteractionActivateType.OpenableDoor => picked && !item.IsPicked,
+                InteractionActivateType.Door => picked && !item.IsPicked,
                 _ => false
             };
             if (newlyComplete)

@@ -77,6 +77,12 @@ public sealed partial class GunPickup {
     public DeclaredTask Task { get; }
     public Vector3d Position => _motion?.Position ?? _position;
     public Matrix3f Orientation => _motion?.Orientation ?? _orientation;
+    /// <summary>
+    /// Whether the item was spawned in play - dropped, thrown or left by the dead - rather than
+    /// declared by the level: such an item falls, so it is drawn where <see cref="Present"/> puts it
+    /// between ticks and gets a collider of its own.
+    /// </summary>
+    public bool IsDynamic => Task is null;
     /// <summary>Where to put the model this frame.</summary>
     public Vector3d DrawPosition => IsDynamic ? _drawPosition : Position;
     public Matrix3f DrawOrientation => IsDynamic ? _drawOrientation : Orientation;
@@ -158,6 +164,16 @@ public sealed partial class GunPickup {
                 _motion = DroppedGunPhysics.Advance(moving, world, _collider);
             }
         }
+    }
+
+    /// <summary>Hands over the landing the last tick recorded, once: true with where and how fast the drop struck,
+    /// after which the impact is cleared; false, leaving both untouched, when none is waiting.</summary>
+    public bool TryTakeImpact(ref Vector3d position, ref double speed) {
+        if (_impact is not { } impact) return false;
+        _impact = null;
+        position = impact.Position;
+        speed = impact.Speed;
+        return true;
     }
 
     /// <summary>Sets the drawn pose between the previous and the current physics state; call once per render frame

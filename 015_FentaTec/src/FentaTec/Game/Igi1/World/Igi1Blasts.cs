@@ -96,7 +96,7 @@ public sealed class Igi1Blasts(
         {
             Vector3d at = mine.BlastPoint;
             float radius = mine.ExplosionRadiusUnits;
-            ShowMine(at, radius, () => Explode(at, radius, 0f, 1f, WeaponCategory.Mine));
+            ShowMine(at, radius, () => Explode(at, radius, 0f, 1f, WeaponCategory.ProximityMine));
             Record(ReplicatedBlastKind.Mine, at, default, radius, 0f);
         }
     }
@@ -164,7 +164,7 @@ public sealed class Igi1Blasts(
         {
             DestructibleObject item = destructibles.Objects[i];
             // Panes whose owning task is inactive are skipped, as are panes already broken.
-            if (item.Kind is not DestructibleObjectKind.Window || item.IsDestroyed
+            if (item.Kind is not DestructibleObjectKind.Glass || item.IsDestroyed
                 || !ConditionalContainerGate.IsTaskActive(item.Owner))
             {
                 continue;
@@ -193,7 +193,7 @@ public sealed class Igi1Blasts(
         }
 
         DestructibleObject item = destructibles.Objects[id];
-        if (item.Kind is DestructibleObjectKind.Window && !item.IsDestroyed
+        if (item.Kind is DestructibleObjectKind.Glass && !item.IsDestroyed
             && DestructibleObjectRegistry.Strike(item) is { } destroyed)
         {
             HandleDestructibleImpact(destroyed, from);
@@ -417,7 +417,7 @@ public sealed class Igi1Blasts(
                 round.RadiusUnits,
                 round.FalloffUnits,
                 round.DamageFactor,
-                WeaponCategory.Rifle));
+                WeaponCategory.Gun));
 
             Record(ReplicatedBlastKind.M203, blast.Position, blast.Normal, blast.RadiusUnits, blast.FalloffUnits);
         }
@@ -504,7 +504,7 @@ public sealed class Igi1Blasts(
     /// </summary>
     public void HandleDestructibleImpact(DestructibleObject item, Vector3d? impactUnits = null)
     {
-        if (item.Kind is DestructibleObjectKind.Window)
+        if (item.Kind is DestructibleObjectKind.Glass)
         {
             // NextBounded(3) yields 0 to 2, so the +1 picks glass_crush_1 through glass_crush_3.
             int crushSound = (int)(mission.SoundRandom.NextBounded(3u) + 1u);
@@ -631,7 +631,7 @@ public sealed class Igi1Blasts(
         double bestDistanceSquared = 4096d;
         foreach (DestructibleObject candidate in registry.Objects)
         {
-            if (candidate.Kind is not DestructibleObjectKind.Window || candidate.IsDestroyed)
+            if (candidate.Kind is not DestructibleObjectKind.Glass || candidate.IsDestroyed)
             {
                 continue;
             }
@@ -688,7 +688,7 @@ public sealed class Igi1Blasts(
             field.Fragments,
             field.Fireballs,
             field.Sound,
-            () => Explode(at, radius, falloff, damage, WeaponCategory.Mine)));
+            () => Explode(at, radius, falloff, damage, WeaponCategory.ProximityMine)));
     }
 
     /// <summary>
@@ -733,8 +733,8 @@ public sealed class Igi1Blasts(
         ReadOnlySpan<double> drops = [-1638400d, 1638400d];
         foreach (double drop in drops)
         {
-            WorldTraceRequest downHit = new(at, at + new Vector3d(0.0, 0.0, drop), WorldTraceMask.Static | WorldTraceMask.Dynamic | WorldTraceMask.Actors, target);
-            if (trace(ref downHit, ref hit))
+            WorldTraceRequest downHit = new(at, at + new Vector3d(0.0, 0.0, drop), WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects | WorldTraceMask.Humans, target);
+            if (trace(ref downHit, out hit))
             {
                 return new Vector3d(at.X, at.Y, hit.Position.Z);
             }

@@ -199,7 +199,7 @@ public sealed partial class Igi1EditableTerrain : IEditableTerrain
             var end = origin + step * reachMetres;
             var request = new WorldTraceRequest(
                 start * unitsPerMetre, end * unitsPerMetre,
-                WorldTraceMask.TerrainOctree, null, null, false, false, null, false);
+                WorldTraceMask.Terrain, null, null, false, false, null, false);
             if (!TerrainRayTrace.TryTrace(_surface.Terrain, ref request, out var found))
                 return false;
 
@@ -327,7 +327,7 @@ public sealed partial class Igi1EditableTerrain : IEditableTerrain
         z = 0;
         var hit = default(TerrainGround);
         if (!_surface.Terrain.IsUsable ||
-            !_surface.Terrain.TryDrop(x, y, top, depth, false, ref hit))
+            !_surface.Terrain.TryDrop(x, y, top, depth, false, out hit))
             return false;
 
         z = hit.Height;

@@ -660,9 +660,9 @@ public sealed class Igi1MissionAudio : IMissionAudio
 
         string sound = camera.Beep switch
         {
-            SecurityCameraBeep.Slow => "camera_beep_s",
-            SecurityCameraBeep.Fast => "camera_beep_l",
-            SecurityCameraBeep.Emergency => "camera_beep_al",
+            SecurityCameraBeep.Suspicious => "camera_beep_s",
+            SecurityCameraBeep.Detected => "camera_beep_l",
+            SecurityCameraBeep.BodyDetected => "camera_beep_al",
             _ => string.Empty,
         };
         // A silenced, changed, or finished beep is stopped before a new one starts.
@@ -704,7 +704,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
     {
         switch (sound.What)
         {
-            case InteractionSound.StartAmbience:
+            case InteractionSound.AreaStarted:
                 if (mission.Ambience is { } ambience)
                 {
                     // Ambience is handled before the output check, so areas are added and retired
@@ -713,7 +713,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
                 }
 
                 return;
-            case InteractionSound.StopAmbience:
+            case InteractionSound.AreaStopped:
                 if (_taskAreas.Remove(sound.Task, out PlacedAmbientArea? area))
                 {
                     AmbientAreaRegistry.Retire(area);
@@ -730,10 +730,10 @@ public sealed class Igi1MissionAudio : IMissionAudio
 
         switch (sound.What)
         {
-            case InteractionSound.Play:
+            case InteractionSound.Played:
                 sounds.PlayDefinition(sound.Sound, sound.Position, 1f, 120);
                 break;
-            case InteractionSound.StartLoop:
+            case InteractionSound.LoopStarted:
                 AudioVoiceHandle loop = sounds.PlayDefinition(sound.Sound, sound.Position, 1f, 120);
                 // Only a valid loop is held; a loop that failed to start leaves no entry for
                 // StopLoop to find.
@@ -743,7 +743,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
                 }
 
                 break;
-            case InteractionSound.StopLoop:
+            case InteractionSound.LoopStopped:
                 if (_taskLoops.Remove(sound.Task, out AudioVoiceHandle stopped))
                 {
                     sounds.Stop(stopped);
@@ -920,7 +920,7 @@ public sealed class Igi1MissionAudio : IMissionAudio
         SoundTimedAction(player);
         // Thrown weapons are passed as no weapon, so the fire sampler never plays for grenades;
         // their fuse tick is played separately.
-        WeaponType? weapon = player.HeldWeaponType?.Category == WeaponCategory.Thrown ? null : player.HeldWeaponType;
+        WeaponType? weapon = player.HeldWeaponType?.Category == WeaponCategory.Grenade ? null : player.HeldWeaponType;
         bool launched = player.M203LaunchedThisTick;
         // A mounted gun passes null rather than false, leaving the trigger state to the sampler.
         bool? triggerHeld = player.IsMountedStationaryGun
