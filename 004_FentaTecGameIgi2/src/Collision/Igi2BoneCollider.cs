@@ -21,6 +21,9 @@ public sealed class Igi2BoneCollider : IWorldCollider
     /// <summary>The body whose posed bones the traces run through.</summary>
     public IIgi2BonedBody Body { get; }
 
+    /// <summary>The collision group of characters.</summary>
+    public uint Group => Igi2CollisionWorld.HumanGroup;
+
     /// <inheritdoc/>
     public void NextZ(WorldLineTrace trace) {
     }

@@ -152,6 +152,52 @@ public static class Igi2BoneTrace
     }
 
     /// <summary>
+    /// Searches one line against the posed faces, which sit in world axes around the body's
+    /// position, and records the nearest face crossed when it is nearer than the line's earlier
+    /// hit. The bind-pose sphere tree does not bound the posed faces, so every face is visited.
+    /// </summary>
+    private static void Line(Igi2BoneCollider collider, Igi2BoneMesh mesh, float[] posed, Vector3d start, Vector3d end, WorldIntersection hit)
+    {
+        if (mesh.Arrays.SphereCount == 0)
+        {
+            return;
+        }
+        Vector3d position = collider.Body.Position;
+        var s = new Vector3f(((X87Single)start.X - (X87Single)position.X).F, ((X87Single)start.Y - (X87Single)position.Y).F, ((X87Single)start.Z - (X87Single)position.Z).F);
+        var e = new Vector3f(((X87Single)end.X - (X87Single)position.X).F, ((X87Single)end.Y - (X87Single)position.Y).F, ((X87Single)end.Z - (X87Single)position.Z).F);
+        var d = new Vector3f(((X87Single)e.X - (X87Single)s.X).F, ((X87Single)e.Y - (X87Single)s.Y).F, ((X87Single)e.Z - (X87Single)s.Z).F);
+        X87Single lengthSquared = (X87Single)d.X * d.X + (X87Single)d.Y * d.Y + (X87Single)d.Z * d.Z;
+        float lineLength = X87Single.Sqrt(lengthSquared).F;
+        var search = new MeshRaySearch<X87Single>(MeshRayDialect.Igi2);
+        search.TightBox(s, e);
+        var faces = new Faces(mesh.Arrays.Faces, posed, s, d, lineLength, search);
+        search.Walk(mesh.Arrays.Links, mesh.Arrays.Spheres, s, d, (X87Single)1.0 / lengthSquared, default(MeshSphereSums), false, ref faces);
+        if (search.HitThisObject && (!hit.IsHit || search.Closest < hit.Distance))
+        {
+            Record(collider, mesh, posed, search, hit);
+        }
+    }
+
+    /// <summary>Each visited face crossed by the line offers its crossing to the search.</summary>
+    private readonly struct Faces(int[] faces, float[] posed, Vector3f s, Vector3f d, float lineLength, MeshRaySearch<X87Single> search) : IMeshFaceVisitor
+    {
+        public void Visit(int face)
+        {
+            if (!search.Cross(posed, 3 * faces[4 * face], 3 * faces[4 * face + 1], 3 * faces[4 * face + 2], s, d, false, default(MeshPlaneSum), out var crossing))
+            {
+                return;
+            }
+            // The crossing parameter times the line's length is the distance along the line.
+            X87Single distance = (X87Single)crossing.T * (X87Single)lineLength;
+            bool front = crossing.Dot.Value < 0;
+            if (search.Accept(distance, front))
+            {
+                search.Take(distance, front, crossing.Point, face, s);
+            }
+        }
+    }
+
+    /// <summary>
     /// Stores the hit of a bone-mesh face search: world and local position, face normal and its
     /// local counterpart, enter/leave material, distance, face and the bone sector of the face.
     /// </summary>

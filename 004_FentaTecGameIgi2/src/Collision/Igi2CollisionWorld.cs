@@ -34,6 +34,10 @@ public sealed partial class Igi2CollisionWorld: IIgi2CollisionQuery, IIgi2SightQ
     const string LensType = "SCamera";
     public const string GlassType = "Glass";
     private readonly List<Igi2RigidObject> _objects;
+    private readonly List<Igi2BoneCollider> _bodies;
+    private readonly List<Igi2WaterBody> _waters;
+    private readonly Igi2SplineSegment[] _segments;
+    private readonly Igi2ForestCollider[] _forests;
     private readonly List<IWorldLineCollider> _others = new();
     private readonly IWorldGroundCollider _terrain;
     const int TraceSkipLimit = 16;
@@ -208,7 +212,7 @@ public sealed partial class Igi2CollisionWorld: IIgi2CollisionQuery, IIgi2SightQ
                     // it is added. Without that vertex, the lens sits at the placement position.
                     var sceneFrame = WorldScene.ToOrientation(placement.Orientation);
                     Vector3d lensPosition = placement.Position;
-                    if (models(placement.Model)?.TryGetMagicVertex(0, ref lensOffset) ?? false)
+                    if (models(placement.Model)?.TryGetMagicVertex(0, out lensOffset) ?? false)
                     {
                         var delta = sceneFrame.Transposed().Transform(lensOffset);
                         lensPosition = new Vector3d(lensPosition.X + delta.X,
@@ -572,12 +576,52 @@ public sealed partial class Igi2CollisionWorld: IIgi2CollisionQuery, IIgi2SightQ
     WorldTraceHitKind KindOf(IWorldCollider collider) =>
         collider switch
         {
-            null => WorldTraceHitKind.Unknown,
-            _ when ReferenceEquals(collider, _terrain) => WorldTraceHitKind.Ground,
-            Igi2BoneCollider => WorldTraceHitKind.Model,
-            IWorldLineCollider line when (line.Group & HumanGroup) != 0 => WorldTraceHitKind.Model,
-            _ => WorldTraceHitKind.Debris
+            null => WorldTraceHitKind.None,
+            _ when ReferenceEquals(collider, _terrain) => WorldTraceHitKind.Terrain,
+            Igi2BoneCollider => WorldTraceHitKind.Human,
+            IWorldLineCollider line when (line.Group & HumanGroup) != 0 => WorldTraceHitKind.Human,
+            _ => WorldTraceHitKind.StaticObject
         };
+
+    /// <summary>The lane water bodies answer line traces in.</summary>
+    const uint WaterGroup = 0x40000000u;
+
+    /// <summary>
+    /// One segment traced against the colliders the request's mask names: terrain, the placed
+    /// objects (rigid objects, splines, forests, water), the other colliders, and the characters.
+    /// The nearest hit is returned with its kind and, when a task owns the struck collider, that
+    /// task.
+    /// </summary>
+    public bool Trace(in WorldTraceRequest request, out WorldTraceHit hit)
+    {
+        const uint placed = Igi2RigidObject.RigidGroup | SplineGroup | ForestGroup | WaterGroup;
+        uint groups = 0;
+        if ((request.Mask & WorldTraceMask.Terrain) != 0)
+            groups |= TerrainGroup;
+        if ((request.Mask & WorldTraceMask.StaticObjects) != 0)
+            groups |= placed;
+        if ((request.Mask & WorldTraceMask.DynamicObjects) != 0)
+            groups |= ~(TerrainGroup | EveryTypeGroup | HumanGroup | placed);
+        if ((request.Mask & WorldTraceMask.Humans) != 0)
+            groups |= HumanGroup;
+        var trace = new WorldLineTrace(1) { TracePortals = request.TracePortals };
+        trace.Starts[0] = request.Origin;
+        trace.Ends[0] = request.End;
+        if (request.IgnoredOwner is { } ignored)
+            trace.Includes = owner => !ReferenceEquals(owner, ignored);
+        TraceLines(trace, groups);
+        var met = trace.Intersections[0];
+        if (!met.IsHit)
+        {
+            hit = default;
+            return false;
+        }
+        var ray = new WorldRayHit(met.Position, met.Normal, met.Distance, met.EnterMaterial ?? 0, false,
+            ReferenceEquals(met.HitObject, _terrain));
+        hit = WorldTraceHit.FromRayHit(in request, in ray, KindOf(met.HitObject),
+            met.HitObject?.Owner as FentaTec.Engine.Tasks.GameTask);
+        return true;
+    }
     bool IHostCollisionWorld.Trace(in WorldTraceRequest request, out WorldTraceHit hit) => Trace(in request, out hit);
 
     private readonly record struct WalkStep(MefModel Model, string ModelName, Igi2Pose Pose, int Depth,

@@ -45,6 +45,66 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       _scratch = new WorldLineTrace(FoliageMaterial);
     }
 
+    /// <summary>
+    /// The material the scratch trace leaves out: the air material, the one every other trace of
+    /// the world leaves out as well.
+    /// </summary>
+    const int FoliageMaterial = WorldLineTrace.AirMaterial;
+
+    readonly Igi2ForestBsp _index;
+    readonly Vector3f[] _scales;
+    readonly float[][] _orientations;
+    readonly Igi2RigidObject _tree;
+    readonly float _treeRadius;
+    readonly float _marginX;
+    readonly float _marginY;
+    readonly float _halfExtent;
+    WorldLineTrace _scratch;
+
+    /// <summary>
+    /// The collision of one stand: its trees indexed over the stand's square, each tree the shared
+    /// model's collision placed, turned and scaled as the tree is. Null when the model has no
+    /// collision mesh.
+    /// </summary>
+    /// <param name="stand">The stand.</param>
+    /// <param name="model">The model every tree of the stand shares.</param>
+    public static Igi2ForestCollider? Build(in Igi2ForestStand stand, FentaTec.Formats.World.MefModel model) {
+      ArgumentNullException.ThrowIfNull(model);
+      var meshes = Igi2CollisionWorld.Meshes(model);
+      if (meshes == null) {
+        return null;
+      }
+      var owner = new Igi2CollisionOwner("Forest", stand.TaskId, stand.Model, 0);
+      float radius = model.NativeMarkerBound;
+      var index = Igi2ForestBsp.Build(stand.Trees, stand.Centre, stand.HalfExtent, radius);
+      // The index keeps its own order of the trees inside the square; the scales and orientations
+      // are laid out in that order, found through each node's record.
+      var scales = new Vector3f[index.Count];
+      var orientations = new float[index.Count][];
+      for (int node = 0; node < index.Count; node++) {
+        int kept = index.Nodes[node].Tree;
+        var tree = stand.Trees[index.TreeOf(node)];
+        scales[kept] = tree.Scale;
+        orientations[kept] = EngineEuler.Rotation(tree.Angles.X, tree.Angles.Y, tree.Angles.Z);
+      }
+      var shared = new Igi2RigidObject(owner, meshes, radius, false);
+      // A tree reaches past its centre by its radius grown by half the stand's scale range on
+      // each axis.
+      float marginX = Igi2ForestBsp.MarginOf(radius, stand.RandomScaleRangeX, stand.RandomScaleRangeX);
+      float marginY = Igi2ForestBsp.MarginOf(radius, stand.RandomScaleRangeY, stand.RandomScaleRangeY);
+      return new Igi2ForestCollider(owner, stand.Centre, stand.AreaSize, index, scales, orientations,
+        shared, radius, marginX, marginY);
+    }
+
+    /// <summary>The collision group this tile belongs to.</summary>
+    public uint Group { get; }
+
+    /// <summary>The tile centre.</summary>
+    public Vector3d Position { get; }
+
+    /// <summary>The radius that covers the tile's square.</summary>
+    public float BoundingRadius { get; }
+
     /// <inheritdoc/>
     public object Owner { get; }
 

@@ -27,7 +27,7 @@ internal static class Igi2MeshSearch
             var ambientY = ambient.Y;
             X87Single ambientZ = ambient.Z;
             Vector3f sunDirection = default, sunColor = default;
-            if (lighting is not null && lighting.TryGetSun(ref sunDirection, ref sunColor))
+            if (lighting is not null && lighting.TryGetSun(out sunDirection, out sunColor))
             {
                 // The dot product, componentwise then summed.
                 X87Single dot = (X87Single)sunDirection.Z * normal.Z + (X87Single)sunDirection.Y * normal.Y +

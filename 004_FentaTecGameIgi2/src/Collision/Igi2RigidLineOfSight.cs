@@ -103,7 +103,7 @@ public static class Igi2RigidLineOfSight
         var direction = new Vector3f(direction0, direction1, direction2);
         var faces = new Faces(mesh, sight, start, direction, search);
         search.Walk(mesh.Arrays.Links, mesh.Arrays.Spheres, start, direction, inverseLength,
-            MeshSphereSums.OwnerBodyWithDepth, true, ref faces);
+            MeshSphereSums.ZxyChildXyzSibling, true, ref faces);
     }
 
     /// <summary>Face rows: each crossed face marks the hit, multiplies its material's transparency into
@@ -130,9 +130,8 @@ public static class Igi2RigidLineOfSight
             int ia = raw[4 * face + 0] * 3;
             int ib = raw[4 * face + 1] * 3;
             int ic = raw[4 * face + 2] * 3;
-            var crossing = default(MeshFaceCrossing<X87Single>);
             if (!search.Cross(mesh.Arrays.Vertices, ia, ib, ic, start, direction,
-                    false, MeshPlaneSum.Plane1, ref crossing))
+                    false, MeshPlaneSum.ZYX, out var crossing))
             {
                 return;
             }

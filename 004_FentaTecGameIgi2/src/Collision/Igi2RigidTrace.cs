@@ -48,6 +48,42 @@ public static partial class Igi2RigidTrace
     }
 
     /// <summary>
+    /// Searches one line against the object's mesh in the object's local, unscaled frame and
+    /// records the nearest face it crosses.
+    /// </summary>
+    private static void Line(Igi2RigidObject model, Igi2CollisionMesh mesh, WorldLineTrace trace, Vector3d from, Vector3d to, WorldIntersection hit)
+    {
+        // The mesh holds no sphere tree to walk, so no face can be reached.
+        if (mesh.Arrays.SphereCount == 0)
+        {
+            return;
+        }
+
+        var scale = model.Scale;
+        var inverseX = ((X87Single)1f / (X87Single)scale.X).F;
+        var inverseY = ((X87Single)1f / (X87Single)scale.Y).F;
+        var inverseZ = ((X87Single)1f / (X87Single)scale.Z).F;
+        var start = ToLocal(from, model.Position, model.Orientation, inverseX, inverseY, inverseZ);
+        var end = ToLocal(to, model.Position, model.Orientation, inverseX, inverseY, inverseZ);
+        var delta = new Vector3f(
+            ((X87Single)end.X - (X87Single)start.X).F,
+            ((X87Single)end.Y - (X87Single)start.Y).F,
+            ((X87Single)end.Z - (X87Single)start.Z).F);
+        var lengthSquared = (X87Single)delta.X * delta.X + (X87Single)delta.Y * delta.Y + (X87Single)delta.Z * delta.Z;
+        var lineLength = X87Single.Sqrt(lengthSquared).F;
+        var search = new MeshRaySearch<X87Single>(MeshRayDialect.Igi2);
+        search.TightBox(start, end);
+        var faces = new Faces(mesh, trace, start, delta, lineLength, search);
+        // The walk is handed the reciprocal of the squared length for its sphere tests.
+        search.Walk(mesh.Arrays.Links, mesh.Arrays.Spheres, start, delta, (X87Single)1.0 / lengthSquared,
+            default(MeshSphereSums), true, ref faces);
+        if (search.HitThisObject)
+        {
+            Record(model, mesh, trace, start, search, hit);
+        }
+    }
+
+    /// <summary>
     /// Brings a world point into the object's local frame: the offset from the object's position
     /// is rotated by the transpose of the orientation and then scaled by the inverse scales.
     /// </summary>
@@ -185,8 +221,7 @@ public static partial class Igi2RigidTrace
             var a = 3 * faces[4 * face];
             var b = 3 * faces[4 * face + 1];
             var c = 3 * faces[4 * face + 2];
-            var crossing = default(MeshFaceCrossing<X87Single>);
-            if (!search.Cross(mesh.Arrays.Vertices, a, b, c, start, delta, false, default(MeshPlaneSum), ref crossing))
+            if (!search.Cross(mesh.Arrays.Vertices, a, b, c, start, delta, false, default(MeshPlaneSum), out var crossing))
             {
                 return;
             }

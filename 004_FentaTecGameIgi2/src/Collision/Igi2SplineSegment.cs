@@ -39,6 +39,36 @@ public sealed partial class Igi2SplineSegment : IWorldCollider
         IsFlipped = isFlipped;
     }
 
+    /// <summary>The collision group of spline pieces.</summary>
+    public uint Group { get; }
+
+    /// <summary>The piece's middle, between its two endpoints.</summary>
+    public Vector3d Position { get; }
+
+    /// <summary>The row-major 3x3 taking the mesh's frame (centred on <see cref="Middle"/>) to the world.</summary>
+    public float[] Orientation { get; }
+
+    /// <summary>The row-major 3x3 taking world offsets from <see cref="Position"/> back into the mesh's frame.</summary>
+    public float[] ToMesh { get; }
+
+    /// <summary>The centre of the model's X range, the mesh X that lands on <see cref="Position"/>.</summary>
+    public float Middle { get; }
+
+    /// <summary>The radius around <see cref="Position"/> that holds the whole piece.</summary>
+    public float Radius { get; }
+
+    /// <summary>Whether the piece runs the model backwards.</summary>
+    public bool IsFlipped { get; }
+
+    /// <summary>Whether the meshes are warped along the spline frames rather than stretched.</summary>
+    public bool IsBent { get; private init; }
+
+    /// <summary>Spline pieces are never a building's mesh, so their faces take no lightmap light.</summary>
+    public bool IsBuildingMesh => false;
+
+    /// <summary>Whether the piece is lightmapped.</summary>
+    public bool IsLightmapped { get; set; }
+
     /// <summary>
     /// Out-of-range levels return null rather than throwing, so callers can probe levels freely.
     /// </summary>

@@ -44,6 +44,106 @@ public static partial class Igi2SplineSegmentTrace
         }
     }
 
+    /// <summary>
+    /// Searches one line against a straight piece: the line is taken into the mesh's frame, the
+    /// nearest face it crosses there is found, and the hit is recorded back in the world. Every
+    /// line of the trace is tried, so this returns true.
+    /// </summary>
+    private static bool Line(Igi2SplineSegment segment, Igi2CollisionMesh mesh, WorldLineTrace trace,
+        Vector3d from, Vector3d to, WorldIntersection hit)
+    {
+        var m = segment.ToMesh;
+        var position = segment.Position;
+        Vector3f ToMesh(Vector3d world)
+        {
+            var dx = (X87Single)world.X - (X87Single)position.X;
+            var dy = (X87Single)world.Y - (X87Single)position.Y;
+            var dz = (X87Single)world.Z - (X87Single)position.Z;
+            // The mesh frame is centred on Middle along X.
+            return new Vector3f(
+                (dx * (X87Single)m[0] + dy * (X87Single)m[1] + dz * (X87Single)m[2] + (X87Single)segment.Middle).F,
+                (dx * (X87Single)m[3] + dy * (X87Single)m[4] + dz * (X87Single)m[5]).F,
+                (dx * (X87Single)m[6] + dy * (X87Single)m[7] + dz * (X87Single)m[8]).F);
+        }
+
+        var s = ToMesh(from);
+        var e = ToMesh(to);
+        Search(mesh, s, e, out var search, out var d, out var lineLength, out var inverse);
+        if (search is null)
+        {
+            return true;
+        }
+
+        var faces = new Faces(mesh.Arrays, s, d, lineLength, search);
+        search.Walk(mesh.Arrays.Links, mesh.Arrays.Spheres, s, d, inverse, default(MeshSphereSums), true, ref faces);
+        if (search.HitThisObject)
+        {
+            // Record measures the hit again in the world and keeps a closer earlier hit.
+            Record(segment, mesh, trace, from, hit.IsHit, search, hit);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Searches one line against a bent piece, whose warped vertices already sit in world axes
+    /// around the piece's middle, and records the nearest face it crosses when it is nearer than
+    /// the line's earlier hit. Every line of the trace is tried, so this returns true.
+    /// </summary>
+    private static bool BentLine(Igi2SplineSegment segment, Igi2CollisionMesh mesh, WorldLineTrace trace,
+        Vector3d from, Vector3d to, WorldIntersection hit)
+    {
+        var position = segment.Position;
+        var s = new Vector3f(
+            ((X87Single)from.X - (X87Single)position.X).F,
+            ((X87Single)from.Y - (X87Single)position.Y).F,
+            ((X87Single)from.Z - (X87Single)position.Z).F);
+        var e = new Vector3f(
+            ((X87Single)to.X - (X87Single)position.X).F,
+            ((X87Single)to.Y - (X87Single)position.Y).F,
+            ((X87Single)to.Z - (X87Single)position.Z).F);
+        Search(mesh, s, e, out var search, out var d, out var lineLength, out var inverse);
+        if (search is null)
+        {
+            return true;
+        }
+
+        var faces = new BentFaces(mesh.Arrays, s, d, lineLength, search, segment.IsFlipped);
+        search.Walk(mesh.Arrays.Links, mesh.Arrays.Spheres, s, d, inverse, default(MeshSphereSums), true, ref faces);
+        // The bent search runs in world units, so its distance is compared as it stands.
+        if (search.HitThisObject && (!hit.IsHit || search.Closest < hit.Distance))
+        {
+            RecordBent(segment, mesh, trace, search, hit);
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// The search over one line from <paramref name="s"/> to <paramref name="e"/> in the mesh's
+    /// frame: its direction, length and the reciprocal of its squared length; no search when the
+    /// mesh has no sphere tree to walk.
+    /// </summary>
+    private static void Search(Igi2CollisionMesh mesh, Vector3f s, Vector3f e, out MeshRaySearch<X87Single>? search,
+        out Vector3f d, out float lineLength, out X87Single inverse)
+    {
+        d = new Vector3f(
+            ((X87Single)e.X - (X87Single)s.X).F,
+            ((X87Single)e.Y - (X87Single)s.Y).F,
+            ((X87Single)e.Z - (X87Single)s.Z).F);
+        var lengthSquared = (X87Single)d.X * d.X + (X87Single)d.Y * d.Y + (X87Single)d.Z * d.Z;
+        lineLength = X87Single.Sqrt(lengthSquared).F;
+        inverse = (X87Single)1.0 / lengthSquared;
+        search = null;
+        if (mesh.Arrays.SphereCount == 0)
+        {
+            return;
+        }
+
+        search = new MeshRaySearch<X87Single>(MeshRayDialect.Igi2);
+        search.TightBox(s, e);
+    }
+
     private readonly struct Faces(RetailRayMesh mesh, Vector3f s, Vector3f d, float lineLength,
         MeshRaySearch<X87Single> search) : IMeshFaceVisitor
     {
@@ -56,9 +156,8 @@ public static partial class Igi2SplineSegmentTrace
             var faceIndex = 3 * faces[4 * face];
             var edge1Index = 3 * faces[4 * face + 1];
             var edge2Index = 3 * faces[4 * face + 2];
-            var crossing = default(MeshFaceCrossing<X87Single>);
             if (!search.Cross(mesh.Vertices, faceIndex, edge1Index, edge2Index, s, d, false,
-                MeshPlaneSum.AccumulateDot, ref crossing))
+                default(MeshPlaneSum), out var crossing))
             {
                 return;
             }
@@ -85,11 +184,10 @@ public static partial class Igi2SplineSegmentTrace
             var faceIndex = 3 * faces[4 * face];
             var edge1Index = 3 * faces[4 * face + 1];
             var edge2Index = 3 * faces[4 * face + 2];
-            var crossing = default(MeshFaceCrossing<X87Single>);
             // Unlike the straight visitor, which always passes false, this one forwards the flip
             // flag into the crossing test.
             if (!search.Cross(mesh.Vertices, faceIndex, edge1Index, edge2Index, s, d, flip,
-                MeshPlaneSum.AccumulateDot, ref crossing))
+                default(MeshPlaneSum), out var crossing))
             {
                 return;
             }

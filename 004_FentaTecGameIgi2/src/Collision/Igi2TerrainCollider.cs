@@ -11,6 +11,10 @@ namespace FentaTec.Game.Igi2.Collision;
 public sealed partial class Igi2TerrainCollider : IWorldGroundCollider
 {
     private readonly Igi2TerrainSurface _surface;
+
+    /// <summary>The game material slots a terrain material may name.</summary>
+    private const int MaterialSlots = Igi2GameMaterials.Rows;
+
     public Igi2TerrainCollider(Igi2TerrainSurface surface, object owner)
     {
         _surface = surface ?? throw new ArgumentNullException(nameof(surface));

@@ -244,10 +244,10 @@ internal static partial class Igi2TerrainLineTrace
             float imageStartY = ToRow(lineStart.Y);
             // Heights are sampled relative to the tile's base height, so the line's Z is moved
             // into the same frame.
-            float imageStartZ = (float)lineStart.Z - Source.BaseHeight;
+            float imageStartZ = (float)(lineStart.Z - Source.BaseHeight);
             float imageEndX = ToColumn(lineEnd.X);
             float imageEndY = ToRow(lineEnd.Y);
-            float imageEndZ = (float)lineEnd.Z - Source.BaseHeight;
+            float imageEndZ = (float)(lineEnd.Z - Source.BaseHeight);
             float lastX = Source.Width - 1;
             float lastY = Source.Height - 1;
             // Each end is clipped in turn against the column range then the row range, using the
@@ -405,6 +405,58 @@ internal static partial class Igi2TerrainLineTrace
 
         public bool IsHit { get; private set; }
         public Vector3f Hit { get; private set; }
+
+        /// <summary>
+        /// Steps column by column from the start towards the end, testing in each column the rows
+        /// the line covers there. A column holding a crossing ends the walk: every later column
+        /// lies further along the line.
+        /// </summary>
+        public void AlongColumns(float dx, float dy)
+            => Walk(_start.X, _start.Y, _end.X, dx, dy, columns: true);
+
+        /// <summary>
+        /// Steps row by row from the start towards the end, testing in each row the columns the
+        /// line covers there; a row holding a crossing ends the walk.
+        /// </summary>
+        public void AlongRows(float dx, float dy)
+            => Walk(_start.Y, _start.X, _end.Y, dy, dx, columns: false);
+
+        private void Walk(float major, float minor, float majorEnd, float along, float across, bool columns)
+        {
+            int first = (int)MathF.Floor(major);
+            int last = (int)MathF.Floor(majorEnd);
+            // A line that keeps to one cell on its major axis (a vertical line among them) tests
+            // the cells its minor span covers in that one band.
+            float slope = along == 0f ? 0f : across / along;
+            float low = MathF.Min(major, majorEnd);
+            float high = MathF.Max(major, majorEnd);
+            int step = last >= first ? 1 : -1;
+            for (int band = first; ; band += step)
+            {
+                // The part of the line inside this band, measured on the major axis.
+                float from = Math.Clamp(band, low, high);
+                float to = Math.Clamp(band + 1f, low, high);
+                float minorFrom = along == 0f ? minor : minor + (from - major) * slope;
+                float minorTo = along == 0f ? minor + across : minor + (to - major) * slope;
+                int cellFrom = (int)MathF.Floor(MathF.Min(minorFrom, minorTo));
+                int cellTo = (int)MathF.Floor(MathF.Max(minorFrom, minorTo));
+                for (int cell = cellFrom; cell <= cellTo; cell++)
+                {
+                    if (columns)
+                    {
+                        Test(band, cell);
+                    }
+                    else
+                    {
+                        Test(cell, band);
+                    }
+                }
+                if (IsHit || band == last)
+                {
+                    return;
+                }
+            }
+        }
 
         private void Test(int column, int row)
         {
