@@ -170,6 +170,7 @@ public sealed partial class Igi2AiGraph
 
     private readonly Dictionary<int, Igi2AiGraphNode> _nodes = new();
     private readonly List<Igi2AiGraphLink> _links = new();
+    private IWorldCollider? _ground;
 
     private Igi2AiGraph(int maxNodes)
     {

@@ -59,7 +59,7 @@ public sealed class Igi2AiGraphs
         {
             string name = Igi2AiGraphTask.ResourceNameFor(id);
             ReadOnlyMemory<byte> bytes = default;
-            if (!resources.TryLoad(name, ref bytes))
+            if (!resources.TryLoad(name, out bytes))
             {
                 logger.Warning(LogCategory, $"AIGraph {id} has no '{name}'.");
                 continue;
@@ -118,7 +118,7 @@ public sealed class Igi2AiGraphs
                 continue; // -1 — у задачи нет id
             string name = Igi2AiGraphTask.ResourceNameFor(task.Id);
             ReadOnlyMemory<byte> bytes = default;
-            if (!resources.TryLoad(name, ref bytes))
+            if (!resources.TryLoad(name, out bytes))
             {
                 logger.Warning(LogCategory, $"AIGraph {task.Id} has no '{name}'.");
                 continue;
@@ -131,7 +131,7 @@ public sealed class Igi2AiGraphs
             // The id comes from the task, not from the resource data.
             graph.Id = task.Id;
             // Укрытия нод — из отдельного ресурса, если он есть
-            if (resources.TryLoad(Igi2AiGraph.CoverResourceNameFor(task.Id), ref bytes))
+            if (resources.TryLoad(Igi2AiGraph.CoverResourceNameFor(task.Id), out bytes))
                 graph.LoadCover(bytes);
             // A later task with the same id replaces the earlier graph; Of throws on that case
             // instead.

@@ -170,14 +170,14 @@ public static class Igi2AiScriptApi
         string name, string category, params NativeParameter[] parameters)
     {
         return new NativeSignature(
-            name, parameters, null, NativeEffect.Action, ScriptContexts.Method) with
+            name, parameters, null, NativeEffect.Action, ScriptContexts.Ai) with
         { Category = category };
     }
 
     private static NativeSignature Pure(string name, ScriptType returns)
     {
         return new NativeSignature(
-            name, [], returns, NativeEffect.Pure, ScriptContexts.Method) with
+            name, [], returns, NativeEffect.Pure, ScriptContexts.Ai) with
         { Category = FunctionsCategory };
     }
 

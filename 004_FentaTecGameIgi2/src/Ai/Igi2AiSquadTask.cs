@@ -64,7 +64,7 @@ public sealed class Igi2AiSquadTask : Igi2Task, ISavedState
         variables.BindInt(this, "isDead",
             () => Squad is { IsDead: true } ? 1 : 0,
             value => { if (Squad is not null) Squad.IsDead = value != 0; },
-            defaultValue: 1);
+            size: 1);
     }
 
     public override void Run(Igi2LevelRun level)

@@ -67,7 +67,7 @@ public sealed class Igi2HumanAiConfig {
             natives.RegisterConstant("DIFF_SCALE_" + Difficulties[i], i);
         }
 
-        _ = Igi2SessionScript.Run(resources, natives, Script);
+        Igi2SessionScript.Run(resources, natives, Script);
         foreach (var row in Rows(tree.Root)) {
             row.ResolveType(natives, functions);
             var table = row.IsBaseData ? _base : _scale;

@@ -53,7 +53,7 @@ public sealed class Igi2HumanAiTask : Igi2Task, ISavedState
         variables.BindInt(this, "isDetection",
             () => Mind is { IsDetection: true } ? 1 : 0,
             value => { if (Mind is not null) Mind.IsDetection = value != 0; },
-            defaultValue: 1);
+            size: 1);
     }public void ResolveTypes(NativeRegistry natives, Igi2ScriptFunctions functions)
     {
         // The type names are line-script expressions and are evaluated against natives and

@@ -84,7 +84,7 @@ public sealed class Igi2HumanSoldierTask : Igi2Task, IIgi2PlacedTask, IWeaponCol
         variables.BindInt(this, "isDead",
             () => Body is { IsDead: true } ? 1 : 0,
             value => Body?.SetDeadLatch(value != 0),
-            defaultValue: 1);
+            size: 1);
 
         variables.BindInt(this, "eTeam",
             () => Body?.Team ?? Team,
@@ -96,7 +96,7 @@ public sealed class Igi2HumanSoldierTask : Igi2Task, IIgi2PlacedTask, IWeaponCol
                 if (Body is not null)
                     Body.Team = value;
             },
-            defaultValue: 4);
+            size: 4);
 
         variables.BindInt(this, "nSpotted",
             () => Body?.TimesSpotted ?? 0,
@@ -107,7 +107,7 @@ public sealed class Igi2HumanSoldierTask : Igi2Task, IIgi2PlacedTask, IWeaponCol
                 if (Body is not null)
                     Body.TimesSpotted = value;
             },
-            defaultValue: 4);
+            size: 4);
     }public Igi2HumanSoldier? Body { get; set; }
     public GameTitle? Driver { get; set; }
     public IAiHuman? StandIn { get; set; }

@@ -34,16 +34,39 @@ public sealed class Igi2PatrolPathTask : Igi2Task
         {
             switch (child.Command)
             {
-                // PauseAndListen ignores the command parameter and always pauses for
+                // An animation ignores the command parameter and always pauses for
                 // AnimationPauseTicks.
-                case Igi2PatrolCommand.PauseAndListen:
-                    yield return new AiPatrolCommand(AiPatrolCommandKind.PauseAndListen, AnimationPauseTicks);
+                case Igi2PatrolCommand.Animation:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Pause, AnimationPauseTicks);
                     break;
-                // Commands in this range are cast straight to the shared kind through
-                // CommandValue, so the numbering of the two enums must line up. Commands outside
-                // the range yield nothing.
-                case >= Igi2PatrolCommand.LookAt and <= Igi2PatrolCommand.StopSendingParam:
-                    yield return new AiPatrolCommand((AiPatrolCommandKind)child.CommandValue, child.Parameter);
+                // The commands the shared kinds know are handed on with their parameter under the
+                // shared kind of the same meaning. Commands without one yield nothing.
+                case Igi2PatrolCommand.Delay:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Pause, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.WalkTo:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Walk, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.RunTo:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Run, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.Crouch:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Crouch, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.LookAtNode:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.LookAtObject, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.End:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.End, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.Quit:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Quit, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.SetSpeed:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.SetSpeed, child.Parameter);
+                    break;
+                case Igi2PatrolCommand.WaitForPerson:
+                    yield return new AiPatrolCommand(AiPatrolCommandKind.Wait, child.Parameter);
                     break;
             }
         }

@@ -369,7 +369,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
         ArgumentNullException.ThrowIfNull(world);
         _solids = solids ?? throw new ArgumentNullException(nameof(solids));
         // The lens sensor detects on behalf of CameraTeam.
-        _lens.Detection = new Igi2AiDetection(world, CameraTeam, 6, AiDetectableKind.ScriptObject, 4, 8)
+        _lens.Detection = new Igi2AiDetection(world, CameraTeam, 6, AiDetectableKind.Human, 4, 8)
         {
             Flags = 0x01,
         };
@@ -439,7 +439,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
     }
 
     public AiDetectionInfo DetectionInfo()
-        => new(AiDetectableKind.Object, _position, _position, _position, 1, _isDestroyed == 0, true);
+        => new(AiDetectableKind.SecurityCamera, _position, _position, _position, 1, _isDestroyed == 0, true);
 
     /// <summary>Toggles the indicator light every eight ticks, raises the alarm event on a new detection, then tilts, rotates and runs detection, and handles a pending explosion.</summary>
     private void RunLens()

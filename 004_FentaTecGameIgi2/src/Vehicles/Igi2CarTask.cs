@@ -777,7 +777,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
 
     /// <summary>A detection view with the car's ordinary reaction mask and this ObjCar's fixed self mask.</summary>
     private static Igi2AiDetection NewDetection(Igi2DetectionWorld world)
-        => new(world, reactMask: 1, selfMask: 4, AiDetectableKind.AIThing, 4, 8);
+        => new(world, 1, 4, AiDetectableKind.Human, 4, 8);
 
     // ------------------------------------------------------------------ internals
 

@@ -290,6 +290,35 @@ public sealed partial class Igi2Pose
     private static readonly float SlerpAcos2;
     private static readonly float SlerpAcos3;
 
+    static Igi2Pose()
+    {
+        // Dots above this are blended linearly: the arc is too short for the sine weights.
+        SlerpStraight = 0.999f;
+        // The cubic of the acos approximation acos(x) ~ sqrt(1 - x) (a0 + a1 x + a2 x^2 + a3 x^3)
+        // on 0..1, whose error stays under 7e-5 radians.
+        SlerpAcos0 = -0.0187293f;
+        SlerpAcos1 = 0.0742610f;
+        SlerpAcos2 = 0.2121144f;
+        SlerpAcos3 = 1.5707288f;
+    }
+
+    /// <summary>
+    /// The angle, 0 to pi, whose cosine is <paramref name="cosine"/>; a cosine rounded past 1 or
+    /// -1 gives 0 or pi, and NaN gives pi.
+    /// </summary>
+    public static float Acos(float cosine)
+    {
+        if (cosine >= 1f)
+        {
+            return 0f;
+        }
+        if (!(cosine > -1f))
+        {
+            return 3.1415927f;
+        }
+        return (float)Math.Acos(cosine);
+    }
+
     /// <summary>Spherical interpolation between two quaternions, with linear early-outs for nearly
     /// equal and nearly opposite inputs.</summary>
     public static Quaternion32 Slerp(Quaternion32 from, Quaternion32 to, float t)

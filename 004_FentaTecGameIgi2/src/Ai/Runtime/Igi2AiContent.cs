@@ -96,7 +96,7 @@ public static class Igi2AiContent
         var context = item.ContextAs<DelayedPassContext>();
         // The pass ends early once a target is acquired, so the delayed event is never forwarded
         // after the soldier is already engaged with something.
-        if (context.Ticks == 0 || ai.GetTarget() is not null)
+        if (context.Ticks == 0 || ai.GetTarget(true) is not null)
         {
             Done(ai, item);
             return;
@@ -220,7 +220,7 @@ public static class Igi2AiContent
         // The looking channel is set every tick so the head keeps tracking while the soldier is
         // turning.
         ai.SetChannel(ChannelLookingDir, 1f);
-        if (ai.GetTarget() is { } target)
+        if (ai.GetTarget(true) is { } target)
         {
             context.Position = target.DetectablePosition;
             var entry = ai.Detection.Find(target);
@@ -262,7 +262,7 @@ public static class Igi2AiContent
         }
         else if (modified is null)
         {
-            ai.Receive(new Igi2AiEvent(EventExpireFacingAlertLevel));
+            ai.Receive(new Igi2AiEvent(EventExpireFacingAlertLevel, 0, 0, 0f, null, default, null));
         }
         Done(ai, item);
     }
@@ -567,7 +567,7 @@ public static class Igi2AiContent
             return;
         }
         IAiDetectable? modified = null;
-        if (ai.GetTarget() is { } target)
+        if (ai.GetTarget(true) is { } target)
         {
             context.Position = target.DetectablePosition;
             var entry = ai.Detection.Find(target);
@@ -643,7 +643,7 @@ public static class Igi2AiContent
         }
         // The sweep ends after seven swings, or at once if a target appears. The look point is
         // still written on this tick.
-        if (context.Stage > 6 || ai.GetTarget() is not null)
+        if (context.Stage > 6 || ai.GetTarget(true) is not null)
         {
             Done(ai, item);
         }
@@ -829,7 +829,7 @@ public static class Igi2AiContent
         var context = item.ContextAs<CombatIdleContext>();
         // Only the first eligible member traces at once (Trace 0), and it marks the whole squad as
         // tracing. Everyone else starts with a delayed trace, 1 or 3 depending on parity.
-        if ((ai.Flags & AiFlagCombatTrace) != 0 || ai.GetTarget() is null || ai.IsRpgSoldier())
+        if ((ai.Flags & AiFlagCombatTrace) != 0 || ai.GetTarget(true) is null || ai.IsRpgSoldier())
         {
             context.Trace = ai.SoldierParity != 0 ? 1 : 3;
         }
@@ -862,7 +862,7 @@ public static class Igi2AiContent
         {
             squad?.SetMemberFlags(AiFlagCombatTrace);
         }
-        var enemy = ai.GetTarget() ?? ai.NearestLiveEnemyListed();
+        var enemy = ai.GetTarget(true) ?? ai.NearestLiveEnemyListed();
         if (enemy is IAiHuman enemyHuman)
         {
             var enemyPosition = enemyHuman.Position;
@@ -922,13 +922,13 @@ public static class Igi2AiContent
                 // A gunner who is not aiming the turret and has no target keeps tracking the last
                 // known enemy position.
                 if (soldier.Locomotion.CurrentState != StateAimTurret
-                    && ai.GetTarget() is null
+                    && ai.GetTarget(true) is null
                     && enemy is not null)
                 {
                     ai.LastTargetPosition = enemy.DetectablePosition;
                 }
             }
-            else if (ai.GetTarget() is null)
+            else if (ai.GetTarget(true) is null)
             {
                 ai.FaceTarget();
             }
@@ -946,7 +946,7 @@ public static class Igi2AiContent
     private static void HandleCombatIdleStance(Igi2HumanAi ai, Igi2AiActionItem item)
     {
         var context = item.ContextAs<CombatIdleContext>();
-        var enemy = ai.GetTarget();
+        var enemy = ai.GetTarget(true);
         var graph = ai.Graph;
         // Cover nodes flagged as allowing fire keep the current stance, and no trace is made from
         // them.
@@ -1047,7 +1047,7 @@ public static class Igi2AiContent
             }
             return;
         }
-        if (ai.GetTarget() is not null)
+        if (ai.GetTarget(true) is not null)
         {
             // With a visible target, any advance is cancelled so that the node is chosen again
             // once the target is lost.
@@ -1059,7 +1059,7 @@ public static class Igi2AiContent
         {
             // The node is picked once, on the graph node nearest the nearest listed enemy, and the
             // soldier charges it. With no enemy the offensive ends.
-            var listed = ai.GetTarget() ?? ai.NearestLiveEnemyListed();
+            var listed = ai.GetTarget(true) ?? ai.NearestLiveEnemyListed();
             if (listed is not null && ai.Graph?.Nearest(listed.DetectablePosition, false) is { } node)
             {
                 context.Node = node.Id;
@@ -1091,7 +1091,7 @@ public static class Igi2AiContent
             }
             return;
         }
-        if (ai.GetTarget() is not null || ai.NearestLiveEnemyListed() is not null)
+        if (ai.GetTarget(true) is not null || ai.NearestLiveEnemyListed() is not null)
         {
             ai.FaceTarget();
         }
@@ -1206,7 +1206,7 @@ public static class Igi2AiContent
             Done(ai, item);
             return;
         }
-        context.Timer = ai.GetTarget() is not null ? 0 : context.Timer + 1;
+        context.Timer = ai.GetTarget(true) is not null ? 0 : context.Timer + 1;
         if (item.ChildRun is { } childRun)
         {
             if (childRun(ai, item))
@@ -1512,7 +1512,7 @@ public static class Igi2AiContent
         float accuracy = Igi2HumanAiConfig.CalculateAccuracy(
             ai.Tweak(5), ai.Tweak(6), ai.Tweak(8), ai.Tweak(9), ai.Tweak(10), ai.Tweak(11), distance);
         double hitProbability = accuracy;
-        if (ai.GetTarget() is { } target
+        if (ai.GetTarget(true) is { } target
             && ai.Detection.Find(target) is { } entry)
         {
             // Accuracy grows with the time the target has been visible, capped at 240 ticks (8 s).
@@ -1570,7 +1570,7 @@ public static class Igi2AiContent
             return false;
         }
         ai.SetChannel(ChannelLookingDir, 1f);
-        if (ai.GetTarget() is null || ai.ActiveWeaponType is null)
+        if (ai.GetTarget(true) is null || ai.ActiveWeaponType is null)
         {
             return true;
         }
@@ -2007,7 +2007,7 @@ public static class Igi2AiContent
     {
         control.StepForward();
         control.UserModify = -1;
-        ai.Receive(new Igi2AiEvent(EventPointReached));
+        ai.Receive(new Igi2AiEvent(EventPointReached, 0, 0, 0f, null, default, null));
     }
 
     /// <summary>Human::PatrolDelete.</summary>
@@ -2150,11 +2150,11 @@ public static class Igi2AiContent
             return;
         }
         int remaining = context.TimeLeft;
-        if (remaining <= 0 || ai.GetTarget() is not null)
+        if (remaining <= 0 || ai.GetTarget(true) is not null)
         {
-            if (ai.GetTarget() is null)
+            if (ai.GetTarget(true) is null)
             {
-                ai.Receive(new Igi2AiEvent(EventExpireFacingAlertLevel));
+                ai.Receive(new Igi2AiEvent(EventExpireFacingAlertLevel, 0, 0, 0f, null, default, null));
             }
             Done(ai, item);
             return;
@@ -2173,7 +2173,7 @@ public static class Igi2AiContent
     /// <summary>Human::LookInApproxDirectionDelete: zero the modifiers when nothing is to be seen.</summary>
     public static void LookInApproxDirectionDelete(Igi2HumanAi ai, Igi2AiActionItem item)
     {
-        if (ai.GetTarget() is null)
+        if (ai.GetTarget(true) is null)
         {
             ai.Channels[ChannelLookingModX] = 0f;
             ai.Channels[ChannelLookingModY] = 0f;

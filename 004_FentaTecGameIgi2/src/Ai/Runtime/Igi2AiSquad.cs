@@ -510,7 +510,7 @@ public sealed class Igi2AiSquad
         World.VoiceLastPlayed[sample] = tick;
         string prefix = Igi2AiSquadVoices.Take(sample, (int)World.Random.NextBounded(4u));
         string script = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{prefix}_{member.VoiceIndex:00}");
-        IIgi2SoundInstance? sound = member.Say(member.Soldier, script, graphic: true);
+        IIgi2SoundInstance? sound = member.Say(member.Soldier, script, queueable: true);
         // A sound that cannot be tracked, because five are already playing, is deleted and counts
         // as not played.
         if (sound is not null && !AddSoundToPlayingList(sound, member))

@@ -861,7 +861,7 @@ public sealed class Igi2HumanAi : IIgi2SoldierMind, IIgi2GraphFooting
         if (World.Detection is { } detection)
         {
             _detection = new Igi2AiDetection(detection, Soldier.Team, 6,
-                AiDetectableKind.SightTarget, 4, 8);
+                AiDetectableKind.Human, 4, 8);
         }
     }
 
@@ -3672,7 +3672,7 @@ public sealed class Igi2HumanAi : IIgi2SoldierMind, IIgi2GraphFooting
         }
 
         return weapon.FireType(0) is Igi2GunTask { ProjectileTaskType: var projectile } gun
-            && projectile == World.FireTaskTypes.GunShot
+            && projectile == World.FireTaskTypes?.GunShot
             && World.Detection is { } detection
             && Igi2GunShotParameters.Of(gun).PenetrationPower >= (detection.Materials[material]?.PenetrationPower ?? 0f);
     }

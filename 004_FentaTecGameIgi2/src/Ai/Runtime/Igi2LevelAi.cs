@@ -236,7 +236,7 @@ public static class Igi2LevelAi
         {
             var value = task switch
             {
-                Igi2HumanSoldierTask soldier => (object?)soldier.Body ?? soldier.StandIn ?? task,
+                Igi2HumanSoldierTask soldier => (object?)soldier.Body ?? (object?)soldier.StandIn ?? task,
                 Igi2HumanPlayerTask => player,
                 _ => task,
             };
