@@ -9,6 +9,14 @@ public class MissionSaves : ITitleSaveGames
     private readonly Func<SaveOwner> _owner;
     private readonly IMissionSaveSource _source;
 
+    /// <summary>The saves of one mission run: its slot files, whose they are, and what a save takes from the run.</summary>
+    public MissionSaves(SaveSlots slots, Func<SaveOwner> owner, IMissionSaveSource source)
+    {
+        _slots = slots ?? throw new ArgumentNullException(nameof(slots));
+        _owner = owner ?? throw new ArgumentNullException(nameof(owner));
+        _source = source ?? throw new ArgumentNullException(nameof(source));
+    }
+
     public SaveSlots SlotStore => _slots;
     public SaveOwner Owner => _owner();
     protected IMissionSaveSource Source => _source;
