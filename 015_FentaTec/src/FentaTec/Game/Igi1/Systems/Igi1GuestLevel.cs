@@ -100,7 +100,7 @@ public sealed class Igi1GuestLevel
         // Only soldiers with orders get a guard script; the others follow their behavior tree
         // alone.
         if (!soldier.Orders.IsEmpty)
-            _content.Scripts.SoldierScripts[behavior.Id] = AiGuardScript.Build(soldier.Orders);
+            _content.Scripts.SoldierScripts[behavior.Id] = AiGuardScript.Build(soldier.Orders, squads: false);
 
         return human;
     }
@@ -183,7 +183,7 @@ public sealed class Igi1GuestLevel
             // only.
             if (rig.TakeFootstep() is { } step)
             {
-                Igi1HumanSounds.PlayFootstep(steps, step);
+                Igi1HumanSounds.PlayFootstep(steps, step, raining: false);
                 Igi1PlayerHearing.Step(rig, step, soldiers);
             }
             heard?.Sounds.PlayPlayerImpacts();

@@ -41,10 +41,10 @@ public sealed class Igi1GuestPlayerSurroundings : IIgi1PlayerSurroundings
     public IFentaTecLogger Logger => _logger;
 
     public void PlayHit(string prefix, int variants)
-        => Sounds.PlayHit(prefix, variants);
+        => Sounds.PlayHit(prefix, variants, null);
 
     public void PlayDeath(string prefix, int variants)
-        => Sounds.PlayDeath(prefix, variants);
+        => Sounds.PlayDeath(prefix, variants, null);
 
     /// <summary>
     /// No position is given, so the stage plays the definition at the listener; the priority is
@@ -54,7 +54,7 @@ public sealed class Igi1GuestPlayerSurroundings : IIgi1PlayerSurroundings
         => _stage.Play(name, null, 1f, priority);
 
     public void PlayBulletImpact(FentaTec.Core.Numerics.Vector3d position)
-        => Sounds.PlayBulletImpact(position);
+        => Sounds.PlayBulletImpact(position, true, 0);
 
     /// <summary>
     /// Landings always play at full pitch with priority 60, at the landing's own position.

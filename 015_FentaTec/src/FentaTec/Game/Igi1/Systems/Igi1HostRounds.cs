@@ -103,7 +103,7 @@ internal sealed class Igi1HostRounds : IGunShotWorld
                 Vector3f flight = length > 0f ? new Vector3f(travel.X / length, travel.Y / length, travel.Z / length) : default;
                 // Scenery damage is the round's factor times DamageScale; with the default 1 it is
                 // the factor alone, so 0.5 and 2 give 1.
-                target.WeaponHit(new WeaponHit(level.Position, level.Normal, round.DamageFactor * DamageScale, flight, (round.Shooter as SoldierView)?.Soldier, Category: round.Weapon.Category));
+                target.WeaponHit(new WeaponHit(level.Position, level.Normal, round.DamageFactor * DamageScale, flight, (round.Shooter as SoldierView)?.Soldier, Context: null, Category: round.Weapon.Category));
                 return;
         }
     }

@@ -116,8 +116,8 @@ public sealed class Igi1HostedLevel
         // snapshot.
         Soldiers.BeginTick(Enemy);
         _walker.Tick();
-        Soldiers.EndTick();
-        // Bodies are published after the walker and EndTick, so host traces in this tick see where
+        Soldiers.FinishTick();
+        // Bodies are published after the walker and FinishTick, so host traces in this tick see where
         // the soldiers ended up.
         Soldiers.PublishCollisionBodies();
         Ticks++;

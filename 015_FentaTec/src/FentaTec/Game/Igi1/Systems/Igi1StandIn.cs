@@ -28,13 +28,13 @@ public sealed class Igi1StandIn(HumanSoldierTask soldier, float damageScale) : I
 
     public Vector3d OriginalViewPosition => Soldier.OriginalViewPosition;
 
-    public Vector3d DetectablePosition => Soldier.DetectablePosition;
+    public Vector3d DetectablePosition => ((IAiDetectable)Soldier).DetectablePosition;
 
-    public float DetectableRadius => Soldier.DetectableRadius;
+    public float DetectableRadius => ((IAiDetectable)Soldier).DetectableRadius;
 
     public float? VisibilityFactor => Soldier.VisibilityFactor;
 
-    public bool IsGone => Soldier.IsGone;
+    public bool IsGone => ((IAiDetectable)Soldier).IsGone;
 
     public AiDetectionInfo DetectionInfo() => Soldier.DetectionInfo();
 
@@ -42,16 +42,14 @@ public sealed class Igi1StandIn(HumanSoldierTask soldier, float damageScale) : I
     {
         // Works on a copy because the hit comes in read-only; a scale of 0.5 turns 40 damage into
         // 20.
-        WeaponHit strike = hit;
-        strike.Damage = hit.Damage * _damageScale;
+        WeaponHit strike = hit with { Damage = hit.Damage * _damageScale };
         Soldier.WeaponHit(ref strike);
     }
 
     public void ExplosionHit(in ExplosionHit hit)
     {
-        ExplosionHit strike = hit;
         // Explosions are scaled by the same factor as weapon hits.
-        strike.Damage = hit.Damage * _damageScale;
+        ExplosionHit strike = hit with { Damage = hit.Damage * _damageScale };
         Soldier.ExplosionHit(ref strike);
     }
 

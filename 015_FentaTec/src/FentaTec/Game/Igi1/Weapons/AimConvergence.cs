@@ -70,7 +70,7 @@ public static class AimConvergence
 
         var request = new WorldTraceRequest(origin, end, mask);
 
-        if (!cast(ref request, ref hit))
+        if (!cast(in request, out hit))
             return;
 
         // Ties keep the earlier hit, so the world trace beats terrain at equal distance.
