@@ -1202,6 +1202,9 @@ namespace FentaTec.Game.Igi1.Ai
 
         public int Killed => _bodies.Killed;
 
+        /// <summary>Whether the clip the player's stand-in body plays crossed the event this tick.</summary>
+        public bool PlayerBodyCrossedEvent(int eventId) => _playerBody.View?.CrossedEvent(eventId) == true;
+
         public bool IsPlayerBodyClimbing => _playerBody.Climbing;
         public bool IsPlayerBodyFollowing => _playerBody.Following;
         internal List<SoldierModelGroup> Roster => _context.Roster;

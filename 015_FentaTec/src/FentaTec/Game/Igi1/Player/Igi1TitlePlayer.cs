@@ -22,6 +22,9 @@ public sealed partial class Igi1TitlePlayer : ITitlePlayer, ITitleFirstPerson, I
         _death = new Igi1HumanCamera();
     }
 
+    /// <summary>The human the player plays: his rig, body and life.</summary>
+    public Igi1HumanPlayer Human { get; }
+
     public Func<Action<PlayerCamera>, bool>? Step { get; init; }
 
     public bool CanPreviewLook => !Human.Life.IsDead && Human.Rig.MountedStationaryGun is null;
@@ -78,7 +81,7 @@ public sealed partial class Igi1TitlePlayer : ITitlePlayer, ITitleFirstPerson, I
     public void BeginDeathView(Vector3d feet, float facing, WorldRayCast? walls)
     {
         _deathFeet = feet;
-        _death.Begin(EyeOver(feet), feet, facing, walls, deferPitch: true);
+        _death.Begin(EyeOver(feet), feet, facing, walls, death: true);
     }
 
     /// <summary>
@@ -216,7 +219,7 @@ public sealed class PresentedLadderBody : ILadderBody
     }
 
     public void StartLadderClip(int animation, bool loops, bool backwards = false) =>
-        _soldiers.StartPlayerLadderAnimation(animation, loops, backwards, interruptCrossfade: false);
+        _soldiers.StartPlayerLadderAnimation(animation, loops, backwards);
 
     public void StartInteractionClip(int animation, bool loops) =>
         _soldiers.StartPlayerInteractionAnimation(animation, loops);
@@ -253,10 +256,10 @@ public sealed class SimulatedLadderBody : ILadderBody
     public int Animation => _view.CurrentAnimation;
     public float ClipTime => _view.LadderClipTime;
     public void StartLadderClip(int animation, bool loops, bool backwards = false) =>
-        _view.StartLadderAnimation(animation, loops, backwards, interruptCrossfade: false);
+        _view.StartLadderAnimation(animation, loops, backwards);
 
     public void StartInteractionClip(int animation, bool loops) =>
-        _view.StartLadderAnimation(animation, loops, backwards: false, interruptCrossfade: false);
+        _view.StartLadderAnimation(animation, loops, backwards: false);
 
     public void SetLadderPlaybackDirection(int direction) => _view.SetLadderPlaybackDirection(direction);
 
