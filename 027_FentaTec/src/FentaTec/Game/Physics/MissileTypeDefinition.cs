@@ -1,3 +1,6 @@
+using FentaTec.Core.Numerics;
+using FentaTec.Scripting.Runtime;
+
 namespace FentaTec.Game.Physics;
 
 /// <summary>
@@ -59,6 +62,38 @@ public sealed class MissileTypeDefinition {
     /// built without it still holds a string.
     /// </summary>
     public string Sound { get; private init; } = string.Empty;
+
+    /// <summary>The task type name a missile's physics obj model is registered under.</summary>
+    public const string TaskTypeName = "Missile";
+
+    /// <summary>
+    /// The missile type a physics obj model defines, read from its parameters in the order of the
+    /// properties above after the vehicle base, or <see langword="null"/> for a model of another
+    /// task type.
+    /// </summary>
+    public static MissileTypeDefinition? Of<TFpu>(PhysicsObjectType type)
+        where TFpu : struct, IX87<TFpu> {
+        ArgumentNullException.ThrowIfNull(type);
+        if (!string.Equals(type.TaskTypeName, TaskTypeName, StringComparison.Ordinal)) {
+            return null;
+        }
+
+        IReadOnlyList<QvmValue> arguments = type.Parameters;
+        int index = 0;
+        VehicleTypeDefinition vehicle = VehicleTypeDefinition.Parse<TFpu>(arguments, ref index);
+        return new MissileTypeDefinition(vehicle) {
+            Smoke = VehicleTypeDefinition.Int(arguments, ref index),
+            Guidance = VehicleTypeDefinition.Int(arguments, ref index),
+            Fuel = VehicleTypeDefinition.Single(arguments, ref index),
+            Burn = VehicleTypeDefinition.Single(arguments, ref index),
+            SmokeSize = VehicleTypeDefinition.Single(arguments, ref index),
+            SmokeEndSize = VehicleTypeDefinition.Single(arguments, ref index),
+            SmokeDensity = VehicleTypeDefinition.Single(arguments, ref index),
+            SmokeLifeTime = VehicleTypeDefinition.Single(arguments, ref index),
+            SmokeSprite = VehicleTypeDefinition.Text(arguments, ref index),
+            Sound = VehicleTypeDefinition.Text(arguments, ref index),
+        };
+    }
 
     /// <summary>
     /// The constructor is private, so only code inside this type can create instances; the vehicle
