@@ -324,7 +324,8 @@ namespace FentaTec.Game.Igi1.Ai
             GameTask levelRoot = null,
             HumanAiConfigRegistry config = null,
             AiDifficulty difficulty = AiDifficulty.Normal,
-            ScriptVarRegistry variables = null)
+            ScriptVarRegistry variables = null,
+            LevelExpressionRuntime expressions = null)
         {
             ArgumentNullException.ThrowIfNull(graphs);
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -345,9 +346,9 @@ namespace FentaTec.Game.Igi1.Ai
             _damage.ClearForLevel();
             BrainsByRuntimeId.Clear();
             _generators.GuardGenerators.Clear();
-            _generators.GuardExpressions = variables == null
+            _generators.GuardExpressions = expressions ?? (variables == null
                 ? null
-                : new LevelExpressionRuntime(variables);
+                : new LevelExpressionRuntime(variables));
             ScriptVariables = variables;
             // -1 means no shout yet, so the first detection of the level can shout at once.
             LastDetectionShoutTick = -1;
