@@ -197,7 +197,7 @@ public sealed class Igi1ExplosionRuntime : IExplosionScene
         var system = Particles?.New(new Particle2DLook(
             FlashSprite, false, Particles.FramesOf(FlashSprite), 0, new Vector3f(FlashColour, FlashColour, FlashColour),
             FlashSize, FlashSize, SmokeDepth, 17039368, 0f),
-            Vector3f.Zero, FlashGrowth, FlashCapacity);
+            Vector3f.Zero, FlashGrowth, FlashCapacity, null);
         for (var i = 0; i < 3; i++)
         {
             // Rise speed falls between 1.5 and 3 times FlashRise.
@@ -217,7 +217,7 @@ public sealed class Igi1ExplosionRuntime : IExplosionScene
         if (Particles is not { } particles) return null;
         var look = new Particle2DLook(SmokeSprite, false, particles.FramesOf(SmokeSprite), 0,
             new Vector3f(SmokeColour, SmokeColour, SmokeColour), puff.Size, puff.Size, SmokeDepth, puff.Flags | 1 << 18, 0);
-        var system = particles.New(look, new Vector3f(0, 0, SmokeRise), puff.SizeDelta, 1);
+        var system = particles.New(look, new Vector3f(0, 0, SmokeRise), puff.SizeDelta, 1, null);
         system.AddParticle(puff.Position, new Vector3f(0, 0, 1), puff.Intensity,
             puff.RotationDelta, puff.Rotation, 1, puff.Lifetime, puff.Fadetime);
         return system;

@@ -28,12 +28,12 @@ internal sealed class LocalPlayerSenses(
     {
         // The grunt is skipped while the cooldown still runs; only a played grunt starts a new
         // cooldown, so hits landing during it do not extend it.
-        if (_host.Game.Clock.TickCount < _mission.PlayerHitQuietUntil)
+        if (_host.Game.Clock.TickCount < _mission.PlayerLife.HitQuietUntil)
         {
             return;
         }
 
-        _mission.PlayerHitQuietUntil = _host.Game.Clock.TickCount
+        _mission.PlayerLife.HitQuietUntil = _host.Game.Clock.TickCount
             + HumanVariantSound.HitCooldownTicks(_mission.SoundRandom);
         _sounds.PlayHit("player_hit_", 4, null);
     }
@@ -83,7 +83,7 @@ internal sealed class LocalPlayerSenses(
         if (_mission.Player is { } player)
         {
             var orientation = player.Camera.Orientation;
-            _mission.DamageFlash.Hit(
+            _mission.PlayerLife.DamageFlash.Hit(
                 orientation.Transposed().Transform(travel),
                 _mission.SoundRandom.NextSingle());
         }
@@ -95,7 +95,7 @@ internal sealed class LocalPlayerSenses(
     public void FlashCorners()
     {
         // Draws four variates in order, one for each corner.
-        _mission.DamageFlash.HitEveryCorner(
+        _mission.PlayerLife.DamageFlash.HitEveryCorner(
             _mission.SoundRandom.NextSingle(),
             _mission.SoundRandom.NextSingle(),
             _mission.SoundRandom.NextSingle(),
@@ -108,7 +108,7 @@ internal sealed class LocalPlayerSenses(
     public void FlashCentre()
     {
         // A zero direction gives the flash no side to favour.
-        _mission.DamageFlash.Hit(Vector3f.Zero, _mission.SoundRandom.NextSingle());
+        _mission.PlayerLife.DamageFlash.Hit(Vector3f.Zero, _mission.SoundRandom.NextSingle());
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ internal sealed class LocalPlayerSenses(
     {
         // The flash is transient screen damage: the survivor's HUD
         // starts clean.
-        _mission.DamageFlash = new HumanDamageFlash();
+        _mission.PlayerLife.ClearDamageFlash();
         _mission.SoldierPresenter?.RevivePlayerBody();
         _host.EndDeathCamera();
     }

@@ -262,7 +262,7 @@ public sealed class Igi1Gameplay : IHostedMission, IMissionGameplay, ITitleGamep
         if (_animations is not (var cachedRoot, var cached) ||
             !string.Equals(cachedRoot, root, StringComparison.OrdinalIgnoreCase))
         {
-            IFentaTecLogger logger = _host.Logger;
+            IFentaTecLogger logger = ((IMissionSetupHost)_host).Logger;
             // The logger is captured before the read is queued so the worker never reads the
             // host's Logger property.
             cached = _host.Work.Run(() => Igi1PlayerAnimations.Read(root, logger));

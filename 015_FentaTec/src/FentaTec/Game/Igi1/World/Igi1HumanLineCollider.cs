@@ -67,7 +67,7 @@ public sealed class Igi1HumanLineCollider : IWorldLineCollider
             else if (fromInside && !Inside(to, feet) && HumanHitTest.TryCast(to, from, feet, Facing, null, out hit, 0d))
             {
                 // Cast from the far end: the hit is measured from the start again.
-                hit.Distance = pathLength - hit.Distance;
+                hit = hit with { Distance = pathLength - hit.Distance };
                 recordHit();
             }
 

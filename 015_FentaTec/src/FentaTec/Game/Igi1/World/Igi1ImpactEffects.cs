@@ -452,7 +452,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
 
         // The strike is made with a value of 100 through the simulation's normal path, so the
         // death and its ragdoll are real rather than staged.
-        simulation.StrikeWithRound(struck, raycast, from2, to2, weapon, 100);
+        simulation.StrikeWithRound(struck, raycast, from2, to2, weapon, 100, null);
         string message = $"ragdoll_test: {category} round into soldier {struck.Soldier.Id}, zone {raycast.Zone}, bone {raycast.Bone}.";
         context.Print(message);
         logger.Warning("Impact", message);

@@ -21,13 +21,13 @@ public sealed class Igi1MissionPlayerSurroundings(MissionWorld mission, Igi1Huma
     public IFentaTecLogger Logger => host.Logger;
 
     public void PlayHit(string prefix, int variants)
-        => sounds.PlayHit(prefix, variants);
+        => sounds.PlayHit(prefix, variants, null);
     public void PlayDeath(string prefix, int variants)
-        => sounds.PlayDeath(prefix, variants);
+        => sounds.PlayDeath(prefix, variants, null);
     public void PlayDefinition(string name, int priority)
         => host.PlayDefinition(name, priority: priority);
     public void PlayBulletImpact(Vector3d position)
-        => sounds.PlayBulletImpact(position);
+        => sounds.PlayBulletImpact(position, true, 0);
     public void PlayLanding((string Definition, Vector3d Position) landing)
         => audio.PlayLandingSound(landing);
     /// <summary>

@@ -168,7 +168,7 @@ public sealed class Igi1MissionSetup : IMissionSetup
             soldiers.SetHitSound((prefix, variants, position) => sounds.PlayHit(prefix, variants, position));
             soldiers.SetHitCooldown(() => HumanVariantSound.HitCooldownTicks(Scene.SoundRandom));
             // A melee strike with no struck player given falls on our own player.
-            soldiers.SetMeleeStrikeSink((struck, attacker, damage) => harm.StrikePlayer(struck ?? harm.Own, attacker, damage));
+            soldiers.SetMeleeStrikeSink((attacker, damage) => harm.StrikePlayer(attacker, damage));
             soldiers.SetPlayerDeltaTranslationScale(() => Scene.PlayerLife.DeltaTranslationScale);
             soldiers.SetScriptSound(audio.PlayScriptSound);
             soldiers.SetWeaponSound(audio.TickSoldierWeaponSound);

@@ -1021,7 +1021,7 @@ public sealed class Igi1MissionTick :
             ? SoldierGunShotRounds.OrderUnder(_playerAnchor, player) : 0;
         if (_mission.Elevators is { } elevators)
             foreach (var platform in elevators.Elevators)
-                if (platform.Task.TryAs<ElevatorTask>(walker, out var elevatorTask))
+                if (LevelTaskClass.TryAs<ElevatorTask>(platform.Task, walker, out var elevatorTask))
                 {
                     // An elevator's steps pass through the tick.
                     elevatorTask.Runner = this;
@@ -1061,7 +1061,7 @@ public sealed class Igi1MissionTick :
         if (_mission.Soldiers is { } platformSoldiers) platformSoldiers.AttachTo(walker);
 
         if (player is not null
-            && player.TryAs<HumanTask>(walker, out var playerTask))
+            && LevelTaskClass.TryAs<HumanTask>(player, walker, out var playerTask))
         {
             // With a player input child, that child runs the step and the
             // player task only runs its children; else the player task

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
+using FentaTec.Formats;
 using FentaTec.Formats.Ilff;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;

@@ -236,7 +236,7 @@ public sealed class ImpactEffectRuntime
     /// <summary>Two particles in a fresh system.</summary>
     private void Puff(Vector3d first, Vector3d second, float rise, float alpha, float firstSpin, float secondSpin)
     {
-        Particle2DSystem system = Particles.New(GunShotImpactEffects.PuffLook, Vector3f.Zero, 0.08888889f, 2);
+        Particle2DSystem system = Particles.New(GunShotImpactEffects.PuffLook, Vector3f.Zero, 0.08888889f, 2, null);
         system.AddParticle(first, new Vector3f(0f, 0f, rise), alpha, firstSpin, 0f, 1f, 15, 30);
         // The second particle rises at 1.25 times the first's speed, so the pair spreads apart as
         // it climbs.

@@ -155,7 +155,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
     public override bool IsPlayerDead { get => PlayerLife.IsDead; set => PlayerLife.IsDead = value; }
 
     /// <summary>The soldier the player's aim snaps to, supplied by the host.</summary>
-    public Func<SoldierEnemy?>? CurrentEnemy { get; set; }
+    public Func<SoldierEnemy>? CurrentEnemy { get; set; }
 
     /// <summary>The level's posted guards' shared rounds, supplied by the host that ticks them.</summary>
     public GuardRounds? GuardRounds { get; set; }
