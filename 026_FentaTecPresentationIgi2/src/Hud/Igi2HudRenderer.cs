@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using FentaTec.Core.Configuration;
 using FentaTec.Core.Configuration.Presets;
 using FentaTec.Core.Graphics;
-using FentaTec.Core.Graphics.Games;
 using FentaTec.Core.Numerics;
 using FentaTec.Formats.Sprites;
 using FentaTec.Game.Computer;

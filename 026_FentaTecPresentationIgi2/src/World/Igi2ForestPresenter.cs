@@ -1,7 +1,6 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.World;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;
 using FentaTec.Game.Igi2.World;

@@ -1,7 +1,6 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Game.Igi2.Data;
 using FentaTec.Game.Igi2.Systems;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Player;
