@@ -76,7 +76,7 @@ public sealed partial class Igi2PresentationProvider : ITitlePresentationProvide
             request.Resources,
             AssetFormatProfile.Igi2,
             request.Logger,
-            BlendMode.Igi2Lighting);
+            BlendMode.AddColour);
 
     /// <summary>Builds the level's rain or snow from its rain-effect task: a pool of
     /// scattered layer offsets, the streak texture and the task's colour.</summary>
@@ -142,7 +142,7 @@ public sealed partial class Igi2PresentationProvider : ITitlePresentationProvide
 
         return new RetailWeather(
             request.Device,
-            PrecipitationStyle.Igi2ClipSpace,
+            PrecipitationStyle.Igi2,
             settings,
             streak,
             random,

@@ -29,7 +29,7 @@ internal sealed class Igi2HudIcons(Func<Igi2SpriteResources?> assets) : IHudIcon
         if (unit?.Asset?.Frames is { Count: > 0 })
         {
             var frame = unit.Asset.Frames[0];
-            unit.DrawFrame(batch, ref frame, x, y, scale, scale, colour, FentaTec.Rendering.BlendMode.Blend);
+            unit.DrawFrame(batch, ref frame, x, y, scale, scale, colour, FentaTec.Rendering.BlendMode.AlphaBlend);
         }
     }
 

@@ -63,9 +63,9 @@ public sealed partial class Igi2HudRenderer : IComputerFonts, ITitleHudPresenter
     private IReadOnlyList<StatusMessageDisplay> _missionMessages = [];
 private static readonly (float X, float Y)[] MarkBox = [(-1, -1), (1, -1), (1, 1), (-1, 1), (-1, -1)];
 private static readonly string[] CompassLetters = ["W", "N", "E", "S"];
-private static readonly Bgra32 CompassGreen = Bgra32.FromRgba(0, 128, 0);
-private static readonly Bgra32 FriendlyMark = Bgra32.FromRgba(0, 255, 0);
-private static readonly Bgra32 EnemyMark = Bgra32.FromRgba(128, 0, 0);
+private static readonly Bgra32 CompassGreen = Bgra32.FromRgb(0, 128, 0);
+private static readonly Bgra32 FriendlyMark = Bgra32.FromRgb(0, 255, 0);
+private static readonly Bgra32 EnemyMark = Bgra32.FromRgb(128, 0, 0);
 
     public int StringWidth(string font, string text)
     {
@@ -86,10 +86,10 @@ private static (float X, float Y) Rotate((float X, float Y) point, float sx, flo
     float x = point.X * sx, y = point.Y * sy;
     return (x * cos - y * sin, x * sin + y * cos);
 }
-    private static readonly Bgra32 Black = Bgra32.FromRgba(0, 0, 0);
-    private static readonly Bgra32 DesignatorGreen = Bgra32.FromRgba(0x4D, 0xCC, 0x4D);
+    private static readonly Bgra32 Black = Bgra32.FromRgb(0, 0, 0);
+    private static readonly Bgra32 DesignatorGreen = Bgra32.FromRgb(0x4D, 0xCC, 0x4D);
     // The light blue of the weapon label, the ammunition figures and the timer.
-    private static readonly Bgra32 Blue = Bgra32.FromRgba(102, 153, 255);
+    private static readonly Bgra32 Blue = Bgra32.FromRgb(102, 153, 255);
     private string _weaponName = string.Empty, _fireMode = string.Empty, _weaponLabel = string.Empty;
     private int _loadedRounds = -1, _availableRounds = -1;
     private string _ammunition = string.Empty;
@@ -161,11 +161,11 @@ private static (float X, float Y) Rotate((float X, float Y) point, float sx, flo
         model.Reset();
         Igi2HumanPlayer human = title.Human;
         bool interactive = !title.IsCutscenePlaying && !human.IsDead;
-        model.Show = interactive ? HudParts.Vitals | HudParts.Weapon | HudParts.Stance | HudParts.Heading | HudParts.Visibility | HudParts.AlertMessages : HudParts.AlertMessages;
+        model.Show = interactive ? HudParts.Status | HudParts.Weapon | HudParts.Compass | HudParts.Messages : HudParts.Messages;
         // A zero maximum shows an empty bar, so there is no division by zero.
         model.Health = human.Damage.MaxDamage > 0f ? Math.Clamp(1f - human.Damage.Damage / human.Damage.MaxDamage, 0f, 1f) : 0f;
 
-        model.Stance = human.Pose switch { Igi2HumanPose.Crouching => HudStance.Crouching, Igi2HumanPose.Lying => HudStance.Lying, _ => human.IsRunning ? HudStance.Running : HudStance.Standing };
+        model.Stance = human.Pose switch { Igi2HumanPose.Crouching => HudStance.Crouching, Igi2HumanPose.LyingFlat => HudStance.Prone, _ => human.IsRunning ? HudStance.Running : HudStance.Standing };
         model.Visibility = Math.Clamp(human.VisibilityFactor, 0f, 1f);
         IReadOnlyList<float> flash = human.DamageFlash;
         // The flash indices follow the same four corners that DrawEffects uses for the legacy
@@ -198,7 +198,7 @@ private static (float X, float Y) Rotate((float X, float Y) point, float sx, flo
 
         if (SightShown(title))
         {
-            model.Show |= HudParts.Sight;
+            model.Show |= HudParts.Crosshair;
             model.Aim = title.AimFeedback();
         }
 
@@ -268,9 +268,9 @@ private static (float X, float Y) Rotate((float X, float Y) point, float sx, flo
         int? reserve = type.WeaponId == "WEAPON_ID_M16A2" ? inventory.FireTypeRounds(item, 1).Available : null;
         // Action state 6 shows as entering and 5 as reloading. Otherwise, a counted weapon with an
         // empty magazine shows as empty.
-        HudWeaponState state = title.Human.ActionState switch { 6 => HudWeaponState.Entering, 5 => HudWeaponState.Reloading, _ => measured && loaded.Loaded == 0 ? HudWeaponState.Empty : HudWeaponState.Ready };
+        HudWeaponState state = title.Human.ActionState switch { 6 => HudWeaponState.Switching, 5 => HudWeaponState.Reloading, _ => measured && loaded.Loaded == 0 ? HudWeaponState.Empty : HudWeaponState.Ready };
         // A weapon with no ammunition type reports no rounds and uses the alert gauge.
-        model.Weapon = new HudWeaponView(type.WeaponId, type.WeaponName, mode, new HudIcon(type.WeaponSprite), measured ? loaded.Loaded : null, measured ? loaded.RoundsPerClip : 0, measured ? loaded.Available : null, reserve, measured ? HudGauge.Blue : HudGauge.Alert, state);
+        model.Weapon = new HudWeaponView(type.WeaponId, type.WeaponName, mode, new HudIcon(type.WeaponSprite), measured ? loaded.Loaded : null, measured ? loaded.RoundsPerClip : 0, measured ? loaded.Available : null, reserve, measured ? HudGauge.Clip : HudGauge.None, state);
     }
 
     /// <summary>Fills the quick-switch wheel with each choice's icon, short name and rounds.</summary>
@@ -562,7 +562,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
         // The half sizes are the body radius projected at its depth, scaled by the closing factor.
         float halfX = (float)(cx * radius / right) * size, halfY = (float)(cy * radius / right) * size;
         float cos = MathF.Cos(turn), sin = MathF.Sin(turn);
-        Bgra32 colour = mark.Body.IsDead ? Bgra32.FromRgba(0, 0, 255) : mark.IsFriendly ? FriendlyMark : EnemyMark;
+        Bgra32 colour = mark.Body.IsDead ? Bgra32.FromRgb(0, 0, 255) : mark.IsFriendly ? FriendlyMark : EnemyMark;
         // MarkBox repeats its first corner at the end, so four segments close the box.
         for (int corner = 0; corner + 1 < MarkBox.Length; corner++)
         {
@@ -638,16 +638,16 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
         if (!display.IsMapShown)
         {
             // Outside the map, the screen is cleared to black before the page is drawn.
-            batch.FillRect(new RectF(0f, 0f, screenWidth, screenHeight), Bgra32.FromRgba(0, 0, 0));
+            batch.FillRect(new RectF(0f, 0f, screenWidth, screenHeight), Bgra32.FromRgb(0, 0, 0));
         }
 
         if (display.PlanPicture is { Length: > 0 } archive && _assets?.GetTexture(archive) is { } plan && plan != TextureHandle.None)
         {
-            batch.Draw(plan, new RectF(0f, 0f, screenWidth, screenHeight), RectF.Unit, Bgra32.FromRgba(255, 255, 255));
+            batch.Draw(plan, new RectF(0f, 0f, screenWidth, screenHeight), RectF.Unit, Bgra32.FromRgb(255, 255, 255));
         }
 
         DrawComputerFilter(batch, display, screenWidth, screenHeight);
-        ComputerRect(batch, width * 0.14375f, height * 0.675f, width * 0.15625f, height * 0.125f, Bgra32.FromRgba(80, 80, 80), BlendMode.Multiply);
+        ComputerRect(batch, width * 0.14375f, height * 0.675f, width * 0.15625f, height * 0.125f, Bgra32.FromRgb(80, 80, 80), BlendMode.Modulate);
         if (display.IsMapShown)
         {
             DrawComputerMarks(batch, title, display, width, height);
@@ -684,7 +684,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
         }
 
         float glow = (twelve * (1 / 75f) + 0.3f) * 128f;
-        ComputerStretch(batch, "COMPUTER:glowsprite.spr", width * 0.21875f, height * 0.8f, width * 0.31875f, height * 0.93333334f, Colour128(glow, glow, glow), BlendMode.Add);
+        ComputerStretch(batch, "COMPUTER:glowsprite.spr", width * 0.21875f, height * 0.8f, width * 0.31875f, height * 0.93333334f, Colour128(glow, glow, glow), BlendMode.Additive);
     }
 
     /// <summary>The scan-line filter over the computer screen: a broken display glitches for five frames two times in a hundred, alternating its broken sounds, and the filter texture flips every frame.</summary>
@@ -731,7 +731,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
         {
             for (int column = 0; column < FilterColumns; column++)
             {
-                batch.Draw(texture, new RectF(column * length, row * height, length, height), RectF.Unit, colour, BlendMode.Multiply);
+                batch.Draw(texture, new RectF(column * length, row * height, length, height), RectF.Unit, colour, BlendMode.Modulate);
             }
         }
     }
@@ -773,7 +773,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
             float y = (float)(-(mark.Position.Y - map.Position.Y) * perUnit + h * 0.5);
             switch (mark.Kind)
             {
-                case Igi2ComputerMarkKind.Objective:
+                case Igi2ComputerMarkKind.Sprite:
                     // Objective pictures and labels stay inside the middle of the map area,
                     // 15%–85% across and 10%–80% down.
                     float clampedX = Math.Clamp(x, w * 0.15f, w * 0.85f);
@@ -787,11 +787,11 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
                     }
 
                     break;
-                case Igi2ComputerMarkKind.ObjectiveLabel:
+                case Igi2ComputerMarkKind.Text:
                     float labelX = Math.Clamp(x, w * 0.15f, w * 0.85f);
                     y = Math.Clamp(y, h * 0.1f, h * 0.8f);
                     x = labelX;
-                    display.Wrap((int)x + 10, (int)y, mark.Name, "font4.fnt", 128, Igi2ComputerColour.Red, _markWords);
+                    display.Wrap((int)x + 10, (int)y, mark.Name, "font4.fnt", 128, Igi2ComputerColour.DarkRed, _markWords);
                     break;
                 default:
                     DrawMarker(batch, mark, x, y, (float)(w * 0.5 / lens / (depth > 1d ? depth : 1d)), ticks);
@@ -807,7 +807,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
 
     private void DrawMarker(SpriteBatch batch, Igi2ComputerMapMark mark, float x, float y, float perUnit, int ticks)
     {
-        if (mark.Marker == Igi2ComputerMarker.None || mark.Colour == Igi2ComputerColour.NoColour)
+        if (mark.Marker == Igi2ComputerMarker.None || mark.Colour == Igi2ComputerMarkerColour.None)
         {
             return;
         }
@@ -817,13 +817,13 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
         float across = perUnit * size, down = perUnit * size;
         (float r, float g, float b) colour = Igi2ComputerMapMark.Colours[(int)mark.Colour];
         float sine = MathF.Sin(mark.Gamma), cosine = MathF.Cos(mark.Gamma);
-        if (mark.Marker is Igi2ComputerMarker.Player or Igi2ComputerMarker.Enemy or Igi2ComputerMarker.Object)
+        if (mark.Marker is Igi2ComputerMarker.LargeTriangle or Igi2ComputerMarker.Triangle or Igi2ComputerMarker.Diamond)
         {
             // The size is pulled 10% toward 128 around that value. For example, 1128 becomes 1028.
             // The player's marker is then half as large again.
             float pictureAcross = (across - 128f) * 0.9f + 128f;
             float pictureDown = (down - 128f) * 0.9f + 128f;
-            if (mark.Marker == Igi2ComputerMarker.Player)
+            if (mark.Marker == Igi2ComputerMarker.LargeTriangle)
             {
                 pictureAcross *= 1.5f;
                 pictureDown *= 1.5f;
@@ -837,7 +837,7 @@ private void DrawCompass(SpriteBatch batch, Igi2TitlePlayer title, float left, f
             // The marker's alpha swings between 0.3 and 0.7 with the level tick, about once every
             // 63 ticks.
             float pulse = (float)(Math.Sin(ticks * 0.1) * 0.2 + 0.5);
-            string picture = mark.Marker == Igi2ComputerMarker.Object ? "diamond.spr" : "triangle.spr";
+            string picture = mark.Marker == Igi2ComputerMarker.Diamond ? "diamond.spr" : "triangle.spr";
             if (_assets?.Get(picture) is not { } sprite)
             {
                 return;
@@ -942,11 +942,11 @@ private void DrawSave(SpriteBatch batch, Igi2ComputerDisplay display, float w, f
     // Only an exactly empty battery shows the low label in red.
     bool low = display.Battery == 0f;
     string label = display.Text(low ? "computer/BATTERY LOW" : "computer/Battery Level");
-    ComputerText(batch, Body, label, (int)(w * 0.78125f - StringWidth(Body, label)), (int)(h * 0.6458333f + 64f - LineHeight(Body)), Colour(low ? Igi2ComputerColour.Red : Igi2ComputerColour.DarkBlue));
+    ComputerText(batch, Body, label, (int)(w * 0.78125f - StringWidth(Body, label)), (int)(h * 0.6458333f + 64f - LineHeight(Body)), Colour(low ? Igi2ComputerColour.DarkRed : Igi2ComputerColour.Green));
     if (display.SaveState == ComputerSaveState.Overwrite)
     {
-        ComputerText(batch, Body, display.Text("computer/Overwrite?"), display.OverwriteX, display.OverwriteY, Colour(Igi2ComputerColour.Red));
-        ComputerText(batch, Body, " / ", display.SlashX, display.OverwriteY, Colour(Igi2ComputerColour.DarkBlue));
+        ComputerText(batch, Body, display.Text("computer/Overwrite?"), display.OverwriteX, display.OverwriteY, Colour(Igi2ComputerColour.DarkRed));
+        ComputerText(batch, Body, " / ", display.SlashX, display.OverwriteY, Colour(Igi2ComputerColour.Green));
     }
 
     float charge = display.Battery;
@@ -957,9 +957,9 @@ private void DrawSave(SpriteBatch batch, Igi2ComputerDisplay display, float w, f
     // empty.
     Bgra32 yellow = Colour128(128, 128, 0), orange = Colour128(128, 128 * charge, 0);
     ComputerGradient(batch, barLeft, barTop, 64, bar, yellow, yellow, orange, orange);
-    ComputerStretch(batch, "COMPUTER:battery.spr", barLeft, h * 0.6458333f, barLeft + 64f, h * 0.6458333f + 64f, Colour(Igi2ComputerColour.DarkBlue), BlendMode.AlphaBlend);
+    ComputerStretch(batch, "COMPUTER:battery.spr", barLeft, h * 0.6458333f, barLeft + 64f, h * 0.6458333f + 64f, Colour(Igi2ComputerColour.Green), BlendMode.AlphaBlend);
 
-    if (display.SaveState is ComputerSaveState.Uploading or ComputerSaveState.UploadFinished)
+    if (display.SaveState is ComputerSaveState.Uploading or ComputerSaveState.Complete)
     {
         float progress = display.UploadProgress;
         Bgra32 bright = Colour128(0, progress * 128f, 128), edges = Colour128(0, 128, 128);
@@ -968,9 +968,9 @@ private void DrawSave(SpriteBatch batch, Igi2ComputerDisplay display, float w, f
         const string uploading = "computer/Uploading";
         string message = display.Text(uploading) + ":";
         float rowY = (int)(h * 0.7916667f - LineHeight(Body) - 2f), messageX = (int)(w * 0.15625f);
-        ComputerText(batch, Body, message, messageX, rowY, Colour(Igi2ComputerColour.DarkBlue));
+        ComputerText(batch, Body, message, messageX, rowY, Colour(Igi2ComputerColour.Green));
         // The progress shows as a whole percent, truncated, until the upload is finished.
-        string code = display.SaveState == ComputerSaveState.UploadFinished ? display.Text("computer/Complete") : ((int)(progress * 100f)).ToString(CultureInfo.InvariantCulture) + "%";
+        string code = display.SaveState == ComputerSaveState.Complete ? display.Text("computer/Complete") : ((int)(progress * 100f)).ToString(CultureInfo.InvariantCulture) + "%";
         ComputerText(batch, Body, code, (int)(StringWidth(Body, message) + messageX), rowY, Colour(Igi2ComputerColour.White));
     }
 }
@@ -985,9 +985,9 @@ private void ComputerGradient(SpriteBatch batch, float x, float y, float width, 
 /// <summary>The computer's colour names as tints, each channel out of 128.</summary>
 private static Bgra32 Colour(Igi2ComputerColour colour) => colour switch
 {
-    Igi2ComputerColour.Red => Colour128(128, 16, 16),
-    Igi2ComputerColour.DarkBlue => Colour128(51.2f, 76.8f, 128),
-    Igi2ComputerColour.Grey => Colour128(115.2f, 115.2f, 128),
+    Igi2ComputerColour.DarkRed => Colour128(128, 16, 16),
+    Igi2ComputerColour.Green => Colour128(51.2f, 76.8f, 128),
+    Igi2ComputerColour.LightGreen => Colour128(115.2f, 115.2f, 128),
     Igi2ComputerColour.White => Colour128(128, 128, 128),
     _ => Colour128(89.6f, 89.6f, 89.6f),
 };
@@ -995,7 +995,7 @@ private static Bgra32 Colour(Igi2ComputerColour colour) => colour switch
 /// <summary>
 /// Each channel is out of 128. For example, 64 gives 0.5, which becomes byte 127.
 /// </summary>
-private static Bgra32 Colour128(float r, float g, float b) => Bgra32.FromRgba(Channel(r / 128), Channel(g / 128), Channel(b / 128));
+private static Bgra32 Colour128(float r, float g, float b) => Bgra32.FromRgb(Channel(r / 128), Channel(g / 128), Channel(b / 128));
 
 /// <summary>Scales the computer's 480-line layout to the screen height and lays its width out against the screen's shape.</summary>
 private void MeasureComputer(Igi2TitlePlayer title, int screenWidth, int screenHeight)
@@ -1209,7 +1209,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
         if (view.FilterNoise == 0f)
         {
             Vector3f light = view.FilterColor;
-            batch.FillRect(new RectF(0f, 0f, width, height), Bgra32.FromRgba(Half(light.X), Half(light.Y), Half(light.Z)), BlendMode.Multiply);
+            batch.FillRect(new RectF(0f, 0f, width, height), Bgra32.FromRgb(Half(light.X), Half(light.Y), Half(light.Z)), BlendMode.Modulate);
             return;
         }
 
@@ -1218,8 +1218,8 @@ private uint FilterRandom() => _filterRandom.NextRaw();
         if (_bandStripes == TextureHandle.None)
         {
             // nearest filtering keeps the stripes and specks sharp
-            _bandStripes = _device.CreateTexture(new TextureDescription(BandTexture, BandTexture, filter: TextureFilter.Nearest, addressMode: TextureAddressMode.Repeat), _bandTexels);
-            _bandPlain = _device.CreateTexture(new TextureDescription(BandTexture, BandTexture, filter: TextureFilter.Nearest, addressMode: TextureAddressMode.Repeat), _bandTexels);
+            _bandStripes = _device.CreateTexture(new TextureDescription(BandTexture, BandTexture, 1, TextureFilter.Point, TextureAddressMode.Repeat), _bandTexels);
+            _bandPlain = _device.CreateTexture(new TextureDescription(BandTexture, BandTexture, 1, TextureFilter.Point, TextureAddressMode.Repeat), _bandTexels);
         }
 
         Vector3f stripe = view.FilterColor;
@@ -1278,11 +1278,11 @@ private uint FilterRandom() => _filterRandom.NextRaw();
     private static byte Half(float share) => (byte)Math.Clamp((int)(Math.Clamp(share, 0f, 1f) * 127.5f), 0, 255);
 
     /// <summary>A band texel: each channel raised halfway toward white.</summary>
-    private static Bgra32 Texel(float r, float g, float b) => Bgra32.FromRgba((byte)((255 + (int)r) / 2), (byte)((255 + (int)g) / 2), (byte)((255 + (int)b) / 2));
+    private static Bgra32 Texel(float r, float g, float b) => Bgra32.FromRgb((byte)((255 + (int)r) / 2), (byte)((255 + (int)g) / 2), (byte)((255 + (int)b) / 2));
 
     private static void Tile(SpriteBatch batch, TextureHandle texture, float top, float bottom, int width)
     {
-        Bgra32 opaque = Bgra32.FromRgba(255, 255, 255);
+        Bgra32 opaque = Bgra32.FromRgb(255, 255, 255);
         for (float y = top; y < bottom; y += BandTexture)
         {
             // The last tile in a band or row is cut short. Its UV is cropped by the same fraction
@@ -1293,7 +1293,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             {
                 float to = Math.Min(width, x + BandTexture);
                 float factor = (to - x) / BandTexture;
-                batch.Draw(texture, new RectF(x, y, to - x, depth - y), new RectF(0f, 0f, factor, fraction), opaque, BlendMode.Multiply);
+                batch.Draw(texture, new RectF(x, y, to - x, depth - y), new RectF(0f, 0f, factor, fraction), opaque, BlendMode.Modulate);
             }
         }
     }
@@ -1308,7 +1308,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             int texel = (int)(_filterRandom.NextDouble() * 256);
             double keep = _filterRandom.NextDouble();
             Bgra32 dark = _bandTexels[texel];
-            _bandTexels[texel] = Bgra32.FromRgba(Dim(dark.R, keep), Dim(dark.G, keep), Dim(dark.B, keep));
+            _bandTexels[texel] = Bgra32.FromRgb(Dim(dark.R, keep), Dim(dark.G, keep), Dim(dark.B, keep));
         }
     }
 
@@ -1479,7 +1479,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             string weaponText = title.Strings?.WeaponShortName(one.WeaponType.WeaponName) ?? one.WeaponType.WeaponName;
             Fill(batch, new RectF(cursor, baseline, slot.Width, row), Bgra32.FromRgba(0, 0, 0, 128));
             // The held weapon is picked out by reference, not by type.
-            Bgra32 colour = ReferenceEquals(one, held) ? Bgra32.FromRgba(230, 230, 255) : Blue;
+            Bgra32 colour = ReferenceEquals(one, held) ? Bgra32.FromRgb(230, 230, 255) : Blue;
             Text(batch, weaponText, cursor + 1f, baseline + 1f, colour);
             baseline += row + 1f;
         }
@@ -1491,7 +1491,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
         // This local copy shadows the class's Channel with the same clamp.
         static byte Channel(float value) => (byte)Math.Clamp((int)(value * 255), 0, 255);
         // lensflares draw only under the original graphics preset, and only when enabled
-        if (GraphicsPresetRegistry.Default.Current != GraphicsPreset.Original || title.GameConfig?.Gfx.LensFlares == false)
+        if (GraphicsPresetRegistry.Default.Current != GraphicsPreset.Vanilla || title.GameConfig?.Gfx.LensFlares == false)
         {
             return;
         }
@@ -1507,10 +1507,10 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             {
                 continue;
             }
-            Bgra32 colour = Bgra32.FromRgba(Channel(flare.Colour.X), Channel(flare.Colour.Y), Channel(flare.Colour.Z));
+            Bgra32 colour = Bgra32.FromRgb(Channel(flare.Colour.X), Channel(flare.Colour.Y), Channel(flare.Colour.Z));
             // The UVs run only from 0.01 to 0.99, so the flare samples the inner part of its
             // texture.
-            batch.DrawQuad(texture, new Vertex2D(flare.X0, flare.Y0, 0.01f, 0.01f, colour), new Vertex2D(flare.X1, flare.Y0, 0.99f, 0.01f, colour), new Vertex2D(flare.X1, flare.Y1, 0.99f, 0.99f, colour), new Vertex2D(flare.X0, flare.Y1, 0.01f, 0.99f, colour), BlendMode.Add);
+            batch.DrawQuad(texture, new Vertex2D(flare.X0, flare.Y0, 0.01f, 0.01f, colour), new Vertex2D(flare.X1, flare.Y0, 0.99f, 0.01f, colour), new Vertex2D(flare.X1, flare.Y1, 0.99f, 0.99f, colour), new Vertex2D(flare.X0, flare.Y1, 0.01f, 0.99f, colour), BlendMode.Additive);
         }
     }
 
@@ -1792,7 +1792,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
     private void DrawStatus(SpriteBatch batch, Igi2TitlePlayer title, float width, float height)
     {
         Igi2HumanPlayer human = title.Human;
-        string stance = human.Pose == Igi2HumanPose.Crouching ? "stance_crouching.spr" : human.Pose == Igi2HumanPose.Lying ? "stance_lying.spr" : human.IsRunning ? "stance_running.spr" : "stance_standing.spr";
+        string stance = human.Pose == Igi2HumanPose.Crouching ? "stance_crouching.spr" : human.Pose == Igi2HumanPose.LyingFlat ? "stance_lying.spr" : human.IsRunning ? "stance_running.spr" : "stance_standing.spr";
         float max = human.Damage.MaxDamage;
         float health = max > 0 ? Math.Clamp(1f - human.Damage.Damage / max, 0f, 1f) : 0f;
         if (_assets?.Get("powerbarbackground.spr") is { } meterPlate && _assets.Get("powerbar.spr") is { } meterFill)
@@ -1802,7 +1802,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             Sprite(batch, "powerbarbackground.spr", plateX, plateY, Blue);
             SpriteFrame fillFrame = meterFill.Asset.Frames[0];
             // Full health gives about (0.28, 0.42, 0.9), and empty gives (0.8, 0.2, 0.2).
-            Bgra32 healthColour = Bgra32.FromRgba(Channel(0.8f - health * 0.52f), Channel(health * 0.22f + 0.2f), Channel(health * 0.7f + 0.2f));
+            Bgra32 healthColour = Bgra32.FromRgb(Channel(0.8f - health * 0.52f), Channel(health * 0.22f + 0.2f), Channel(health * 0.7f + 0.2f));
             Bar(batch, "powerbar.spr", 38f - fillFrame.Width * 0.5f, height - 52f - fillFrame.Height * 0.5f, health, healthColour, true);
             float eyeX = plateX + plateFrame.Width + 5f, eyeY = plateY + 10f;
             Sprite(batch, "visibilitymeter.spr", eyeX, eyeY, Blue);
@@ -1810,7 +1810,7 @@ private uint FilterRandom() => _filterRandom.NextRaw();
             float visibility = Math.Clamp(human.VisibilityFactor, 0f, 1f);
             // The alert share is 0 up to half visibility, then rises to 1 at full visibility.
             float alert = Math.Clamp(visibility - 0.5f, 0f, 0.5f) * 2f;
-            Bgra32 visibilityColour = Bgra32.FromRgba(Channel((alert + 1f) * 0.4f), Channel(0.6f - alert * 0.4f), Channel(1f - alert * 0.8f));
+            Bgra32 visibilityColour = Bgra32.FromRgb(Channel((alert + 1f) * 0.4f), Channel(0.6f - alert * 0.4f), Channel(1f - alert * 0.8f));
             Bar(batch, "visibilitybar.spr", eyeX + 7f, eyeY, visibility, visibilityColour, true);
             if (_assets.Get(stance) is { } pose)
             {
@@ -1983,13 +1983,13 @@ private uint FilterRandom() => _filterRandom.NextRaw();
         {
             Igi2ActivateKind.Door => "a_door.spr",
             Igi2ActivateKind.Cabinet => "action_searchcab.spr",
-            Igi2ActivateKind.Computer => "action_comput.spr",
-            Igi2ActivateKind.Button => "action_pressbutton.spr",
-            Igi2ActivateKind.Codepad => "a_codepad.spr",
+            Igi2ActivateKind.Terminal => "action_comput.spr",
+            Igi2ActivateKind.Switch => "action_pressbutton.spr",
+            Igi2ActivateKind.GenericTba => "a_codepad.spr",
             Igi2ActivateKind.Ladder => "a_ladder.spr",
             Igi2ActivateKind.Wire => "a_wire.spr",
             Igi2ActivateKind.Fence => "a_fence.spr",
-            Igi2ActivateKind.Gun => "a_gun.spr",
+            Igi2ActivateKind.StationaryGun => "a_gun.spr",
             Igi2ActivateKind.SilentKill => "a_silent.spr",
             _ => null,
         };

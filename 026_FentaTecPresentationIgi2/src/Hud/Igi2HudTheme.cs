@@ -14,9 +14,9 @@ public static class Igi2HudTheme
 
     /// <summary>Gets the active I.G.I.-2 theme.</summary>
     public static HudTheme Theme { get; } = new(
-        Tag: "I.G.I. 2",
-        ReferenceWidth: 1280,
-        ReferenceHeight: 720,
+        Name: "I.G.I. 2",
+        AuthoredWidth: 1280,
+        AuthoredHeight: 720,
         Palette: new HudPalette(
             Blue,
             Bgra32.FromRgba(0x3A, 0x5C, 0xA8, 0xD2),
@@ -26,7 +26,7 @@ public static class Igi2HudTheme
             Bgra32.FromRgba(0x0A, 0x16, 0x30, 0x46),
             Health,
             Visibility),
-        Motifs: new HudMotifs(HudCorner.TopRight, 5F, 1F, 7F),
+        Motifs: new HudMotifs(HudCorner.Chamfer, 5F, 1F, 7F, false, false),
         Fx: new HudFxSettings
         {
             Intensity = 1F,
@@ -39,13 +39,13 @@ public static class Igi2HudTheme
         },
         Anchors: new Dictionary<HudElement, HudAnchor>
         {
-            [HudElement.WeatherGradeIndicator] = new(HudEdgeX.Left, 5F, HudEdgeY.Top, 5F),
-            [HudElement.HealthTag] = new(HudEdgeX.Left, 16F, HudEdgeY.Bottom, 16F),
-            [HudElement.ObjectivesTag] = new(HudEdgeX.Right, 16F, HudEdgeY.Bottom, 16F),
-            [HudElement.DrugMeter] = new(HudEdgeX.Left, 175F, HudEdgeY.Bottom, 90F),
-            [HudElement.WeaponTag] = new(HudEdgeX.Center, 0F, HudEdgeY.Bottom, 117F),
-            [HudElement.LevelTag] = new(HudEdgeX.Center, 0F, HudEdgeY.Top, 14F),
-            [HudElement.RespawnsTag] = new(HudEdgeX.Center, 0F, HudEdgeY.Top, 36F)
+            [HudElement.Messages] = new(HudEdgeX.Left, 5F, HudEdgeY.Top, 5F),
+            [HudElement.Vitals] = new(HudEdgeX.Left, 16F, HudEdgeY.Bottom, 16F),
+            [HudElement.Objective] = new(HudEdgeX.Right, 16F, HudEdgeY.Bottom, 16F),
+            [HudElement.Visibility] = new(HudEdgeX.Left, 175F, HudEdgeY.Bottom, 90F),
+            [HudElement.Weapon] = new(HudEdgeX.Centre, 0F, HudEdgeY.Bottom, 117F),
+            [HudElement.Timer] = new(HudEdgeX.Centre, 0F, HudEdgeY.Top, 14F),
+            [HudElement.Inventory] = new(HudEdgeX.Centre, 0F, HudEdgeY.Top, 36F)
         });
 
     /// <summary>Matches the Stage.dba PDA health segment colour formula.</summary>

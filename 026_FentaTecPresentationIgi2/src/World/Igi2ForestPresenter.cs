@@ -248,7 +248,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
             // Without the high-quality path the foliage is drawn unsorted.
             if (HighQualityForests?.Invoke() != true)
             {
-                Issue(in camera, s => s.Foliage, BlendMode.None, doubled: true);
+                Issue(in camera, s => s.Foliage, BlendMode.Opaque, doubled: true);
                 // The alpha reference is returned to 0x80 once the foliage is drawn.
                 _device.SetAlphaReference(0x80);
 
@@ -258,19 +258,19 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
             // Sorted by depth, the farthest drawn first.
             _visible.Sort((a, b) => b.Depth.CompareTo(a.Depth));
             _device.SetAlphaReference(RetailBlendedAlphaReference);
-            Issue(in camera, s => s.Foliage, BlendMode.Add, doubled: true);
+            Issue(in camera, s => s.Foliage, BlendMode.Additive, doubled: true);
             _device.SetAlphaReference(0x80);
 
             return;
         }
 
         // Without the retail look the lightmaps modulate the trunks and the foliage alike.
-        Issue(in camera, s => s.Trunk, BlendMode.None, doubled: false);
+        Issue(in camera, s => s.Trunk, BlendMode.Opaque, doubled: false);
 
         if (!SortedFoliage)
         {
             _device.SetAlphaReference(FoliageAlphaReference);
-            Issue(in camera, s => s.Foliage, BlendMode.None, doubled: true);
+            Issue(in camera, s => s.Foliage, BlendMode.Opaque, doubled: true);
             _device.SetAlphaReference(0x80);
 
             return;
@@ -278,7 +278,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
 
         // This is the same far-to-near order as the retail sorted pass, for the additive foliage.
         _visible.Sort((a, b) => b.Depth.CompareTo(a.Depth));
-        Issue(in camera, s => s.Foliage, BlendMode.Add, doubled: true);
+        Issue(in camera, s => s.Foliage, BlendMode.Additive, doubled: true);
     }
 
     /// <summary>
@@ -437,7 +437,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
 
             foreach (var part in stand.Trunk)
             {
-                _device.DrawMesh(stand.Mesh, part.Subset.IndexOffset, part.Subset.IndexCount, in modelView, part.Texture);
+                _device.DrawMesh(stand.Mesh, part.Subset.IndexOffset, part.Subset.IndexCount, in modelView, part.Texture, TextureHandle.None, BlendMode.Opaque);
             }
         }
 

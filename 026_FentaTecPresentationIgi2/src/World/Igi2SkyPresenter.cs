@@ -55,7 +55,7 @@ public sealed class Igi2SkyPresenter : ISkyPresenter, IDisposable
                 normal: Vector3f.Zero,
                 u: 0, v: 0,
                 u2: 0, v2: 0,
-                diffuse: colours[i]);
+                color: colours[i]);
         }
 
         var indices = SkyDomeGeometry.BuildIndices();
@@ -196,7 +196,7 @@ public sealed class Igi2SkyPresenter : ISkyPresenter, IDisposable
         var domeModelView = TowardsSun is { } sun && GraphicsPresetRegistry.Default.Current == GraphicsPreset.High
             ? camera.CreateModelView(camera.Position, DomeOrientation(sun()))
             : modelView;
-        _device.DrawMesh(_dome, 0, _domeIndexCount, domeModelView);
+        _device.DrawMesh(_dome, 0, _domeIndexCount, domeModelView, TextureHandle.None, TextureHandle.None, BlendMode.Opaque);
 
         // The clouds are laid out along the camera's forward row and not the dome's rotation, so
         // they do not turn with the sun.
@@ -234,12 +234,12 @@ public sealed class Igi2SkyPresenter : ISkyPresenter, IDisposable
 
         _device.DrawMesh(
             layer.Mesh,
-            firstIndex: 0,
+            indexOffset: 0,
             _gridIndices.Length,
             modelView,
             layer.Texture,
             TextureHandle.None,
-            BlendMode.Translucent);
+            BlendMode.AlphaBlend);
     }
 
     public void Dispose()

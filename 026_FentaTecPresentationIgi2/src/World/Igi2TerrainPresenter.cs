@@ -205,8 +205,8 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
         }
         finally
         {
-            // FogTarget.All is restored because each pass changes it.
-            _device.SetFogTarget(FogTarget.All);
+            // FogTarget.Scene is restored because each pass changes it.
+            _device.SetFogTarget(FogTarget.Scene);
             _device.SetLightmapModulates(false);
             _device.SetAlphaReference(128);
         }
@@ -214,10 +214,11 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
 
     /// <summary>
     /// The lightmap is added on top, so fog treats it as additive. The other passes are treated as
-    /// alpha.
+    /// alpha. The scene target does both by the pass's blend: additive draws fade to black, the
+    /// others to the fog colour.
     /// </summary>
     private static FogTarget FogTargetOf(ChunkPass pass) =>
-        pass is ChunkPass.Lightmap ? FogTarget.TreatAsAdditive : FogTarget.TreatAsAlpha;
+        pass is ChunkPass.Lightmap ? FogTarget.Scene : FogTarget.Scene;
 
     private void DrawGround(in TerrainFrame frame)
     {
@@ -230,7 +231,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
                 // they land only where the base geometry already is. They must therefore produce
                 // exactly the same positions as the base pass.
                 _device.SetDepthState(
-                    which is ChunkPass.Base ? DepthState.ReadWrite : DepthState.ReadEqual);
+                    which is ChunkPass.Base ? DepthState.TestAndWrite : DepthState.TestOnly);
                 _device.SetFogTarget(FogTargetOf(which));
 
                 foreach (var chunk in _chunks)
@@ -249,7 +250,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
                     var blend = which switch
                     {
                         ChunkPass.Base => BlendMode.Opaque,
-                        ChunkPass.Overlay => BlendMode.Alpha,
+                        ChunkPass.Overlay => BlendMode.AlphaBlend,
                         _ => BlendMode.Additive,
                     };
 
@@ -260,7 +261,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
             }
 
             // Depth is left read-write for whatever draws after the terrain.
-            _device.SetDepthState(DepthState.ReadWrite);
+            _device.SetDepthState(DepthState.TestAndWrite);
             return;
         }
 
@@ -302,7 +303,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
         {
             var which = (ChunkPass)pass;
             _device.SetDepthState(
-                which is ChunkPass.Base ? DepthState.ReadWrite : DepthState.ReadEqual);
+                which is ChunkPass.Base ? DepthState.TestAndWrite : DepthState.TestOnly);
             _device.SetFogTarget(FogTargetOf(which));
 
             foreach (var (tile, output, modelView) in _ready)
@@ -331,14 +332,14 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
                     // Within one layer, the base indices are drawn opaque in the first pass and
                     // the overlay indices are blended in the second.
                     var indices = opaque ? layer.BaseIndices : layer.OverlayIndices;
-                    var blend = opaque ? BlendMode.Opaque : BlendMode.Alpha;
+                    var blend = opaque ? BlendMode.Opaque : BlendMode.AlphaBlend;
                     triangles += Stream(output.Mesh, layer, indices, blend,
                         tile.Centre, texture, in modelView);
                 }
             }
         }
 
-        _device.SetDepthState(DepthState.ReadWrite);
+        _device.SetDepthState(DepthState.TestAndWrite);
 
         _ready.Clear();
         TriangleCount = triangles;
