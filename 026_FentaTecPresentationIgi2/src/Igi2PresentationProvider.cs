@@ -5,6 +5,8 @@ using FentaTec.Engine.Resources;
 using FentaTec.Engine.Tasks;
 using FentaTec.Engine.Titles;
 using FentaTec.Formats;
+using FentaTec.Formats.Ilff;
+using FentaTec.Formats.Textures;
 using FentaTec.Game.Igi2.Config;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Game.World;
@@ -251,6 +253,44 @@ public sealed partial class Igi2PresentationProvider : ITitlePresentationProvide
             {
                 yield return nested;
             }
+        }
+    }
+
+    /// <summary>
+    /// The environment cubes of a sheet's water task, on the device in the order of the task's
+    /// envmap slots, read from the mission's <c>envmaps/water_&lt;id&gt;.res</c>. A sheet whose
+    /// task is unknown or names no maps has none; so does one whose archive is missing or whose
+    /// maps will not load or upload, which is logged.
+    /// </summary>
+    private static IReadOnlyList<TextureHandle> LoadCubes(
+        IGraphicsDevice device,
+        ResourceRegistry resources,
+        IReadOnlyDictionary<int, WaterTask> tasks,
+        Igi2WaterSheet sheet,
+        IFentaTecLogger? logger)
+    {
+        if (!tasks.TryGetValue(sheet.TaskId, out WaterTask? task) || task.EnvmapIndices.Count == 0)
+        {
+            return [];
+        }
+
+        string name = $"MISSION:{Igi2EnvironmentMap.ArchiveDirectory}/{Igi2EnvironmentMap.ArchiveName(task.Id)}";
+        if (!resources.TryLoad(name, out ReadOnlyMemory<byte> data))
+        {
+            logger?.Warning(Igi2EnvironmentMap.LogCategory, $"Water {task.Id} has no environment maps: '{name}' is missing.");
+            return [];
+        }
+
+        try
+        {
+            IReadOnlyList<Igi2EnvironmentMap> maps = Igi2EnvironmentMap.LoadAll(task, IresArchive.Read(data), logger);
+            return maps.Select(map => map.Upload(device)).ToArray();
+        }
+        catch (Exception exception) when (exception is IlffFormatException or BitmapFormatException
+            or InvalidOperationException or GraphicsDeviceException)
+        {
+            logger?.Warning(Igi2EnvironmentMap.LogCategory, $"Water {task.Id}'s environment maps did not load: {exception.Message}");
+            return [];
         }
     }
 

@@ -8,6 +8,7 @@ using FentaTec.Core.Numerics;
 using FentaTec.Formats.Sprites;
 using FentaTec.Game.Computer;
 using FentaTec.Game.Igi2.Computer;
+using FentaTec.Game.Igi2.Config;
 using FentaTec.Game.Igi2.Flow;
 using FentaTec.Game.Igi2.Humans;
 using FentaTec.Game.Igi2.Interaction;
@@ -1113,6 +1114,33 @@ private uint FilterRandom() => _filterRandom.NextRaw();
         }
 
         return !title.Weapons.IsZoomFireModeActive;
+    }
+
+    /// <summary>
+    /// The legacy sight around the screen's centre: the held weapon's sight lines, spread by the
+    /// player's precision over the field of view, in the active profile's crosshair colour and
+    /// alpha, thicker when the profile asks for the thick crosshair.
+    /// </summary>
+    private void DrawSight(SpriteBatch batch, Igi2TitlePlayer title, int screenWidth, int screenHeight)
+    {
+        if (!SightShown(title) || title.Human.Weapon.Inventory?.Current is not { } item)
+        {
+            return;
+        }
+
+        Igi2PlayerProfile? profile = title.GameConfig?.Active;
+        bool thick = profile?.ThickCrossHair ?? false;
+        // The spread is the weapon's precision and the modifiers on it, in degrees.
+        float precision = title.Human.ActualWeaponPrecision + title.Human.ActualModifiedPrecision;
+        Span<Igi2SightLine> lines = stackalloc Igi2SightLine[Igi2WeaponSight.MaximumLines];
+        int count = Igi2WeaponSight.Write(lines, item.WeaponType.SightDisplayType, precision, title.Human.View.FieldOfView, screenWidth, screenHeight, thick);
+        (float red, float green, float blue) = profile?.CrossHairColour ?? (1f, 0.25f, 0f);
+        float alpha = profile?.CrossHairAlpha ?? 1f;
+        for (int i = 0; i < count; i++)
+        {
+            Igi2SightLine line = lines[i];
+            Stroke(batch, line, thick ? 3f : 2f, Bgra32.FromRgba(Channel(red), Channel(green), Channel(blue), Channel(line.Alpha * alpha)));
+        }
     }
 
     /// <summary>

@@ -182,7 +182,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
         // direct call to that overload uses the last frame's values.
         _retailLook = frame.RetailLook;
         _towardsSun = frame.TowardsSun;
-        Draw(in frame.Camera, frame.HorizontalHalfTangent, frame.VerticalHalfTangent);
+        Draw(frame.Camera, frame.HorizontalHalfTangent, frame.VerticalHalfTangent);
     }
 
     /// <inheritdoc />
@@ -297,6 +297,36 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
     /// The index, among a model's groups, of the first one flagged as foliage — -1 when none is
     /// flagged.
     /// </summary>
+    /// <summary>
+    /// The model's bounds as the forest culls and measures its trees: the centre of the box its
+    /// vertices span, the furthest a vertex reaches from the model's origin along either
+    /// horizontal axis, and the height its highest vertex stands above that origin, all in the
+    /// model's own units. A model without vertices has zero bounds.
+    /// </summary>
+    private static (Vector3f Centre, float Radius, float Height) BoundsOf(MefModel model)
+    {
+        var vertices = model.Vertices;
+        if (vertices.IsEmpty)
+        {
+            return (Vector3f.Zero, 0f, 0f);
+        }
+
+        var min = vertices[0].Position;
+        var max = min;
+        foreach (var vertex in vertices)
+        {
+            var p = vertex.Position;
+            min = new Vector3f(MathF.Min(min.X, p.X), MathF.Min(min.Y, p.Y), MathF.Min(min.Z, p.Z));
+            max = new Vector3f(MathF.Max(max.X, p.X), MathF.Max(max.Y, p.Y), MathF.Max(max.Z, p.Z));
+        }
+
+        var radius = MathF.Max(
+            MathF.Max(MathF.Abs(min.X), MathF.Abs(max.X)),
+            MathF.Max(MathF.Abs(min.Y), MathF.Abs(max.Y)));
+        // The trees stand upward from their positions, so the height is measured from the origin.
+        return ((min + max) * 0.5f, radius, MathF.Max(max.Z, 0f));
+    }
+
     public static int FoliageFaceGroupOf(MefModel model)
     {
         ArgumentNullException.ThrowIfNull(model);
@@ -308,7 +338,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
         }
 
         // Records are 28 bytes in the deferred format and 32 otherwise.
-        var stride = model.Format == MefMeshFormat.Deferred ? 28 : 32;
+        var stride = model.Format == MefMeshFormat.Lightmapped ? 28 : 32;
         var bytes = chunk.Span;
         // The count is capped by both the record list and the whole records the raw chunk holds,
         // so neither a short chunk nor extra trailing bytes is read past.

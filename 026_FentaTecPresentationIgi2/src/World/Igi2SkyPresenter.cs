@@ -278,8 +278,8 @@ public sealed class Igi2SkyPresenter : ISkyPresenter, IDisposable
         }
 
         public SkyCloudLayerSample Describe(FlatSkyTask sky) => new(
-            LayerHeight: sky.LayerHeight * UnitsPerPosition,
-            Distance: sky.Distance * UnitsPerPosition,
+            PlaneHeightUnits: sky.LayerHeight * UnitsPerPosition,
+            DistanceUnits: sky.Distance * UnitsPerPosition,
             FogAmount: sky.FogAmount,
             UnitsPerPosition,
             task.Scale,

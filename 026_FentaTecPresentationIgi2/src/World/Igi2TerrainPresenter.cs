@@ -268,7 +268,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
         // The camera is converted to terrain units, because the tessellation works in the same
         // units as the stored heights.
         var view = Igi2TerrainView.FromCamera(
-            frame.Camera with { Position = WorldScene.ToUnits(frame.Camera.Position) },
+            new Camera3D(WorldScene.ToUnits(frame.Camera.Position), frame.Camera.Orientation),
             frame.VerticalFieldOfView,
             frame.AspectRatio);
 

@@ -3,6 +3,7 @@ namespace FentaTec.Presentation.Igi2.World;
 using System.Linq;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Engine.Resources;
+using FentaTec.Formats.Textures;
 using FentaTec.Game.Igi2.World;
 using FentaTec.Rendering;
 
@@ -58,6 +59,39 @@ public sealed partial class Igi2TextureLoader
         var handle = Upload(name);
         _byName[name] = handle;
         return handle;
+    }
+
+    /// <summary>
+    /// Reads the texture a name refers to, decodes it and puts it on the device, repeating across
+    /// its edges. No handle when the registry does not hold it, it is no image this loader reads,
+    /// or it will not decode or upload; each is reported under <see cref="LogCategory"/>.
+    /// </summary>
+    private TextureHandle Upload(string name)
+    {
+        var resource = ResourceNameFor(name);
+        if (!_resources.TryLoad(resource, out var data))
+        {
+            _logger.Warning(LogCategory, $"Texture '{resource}' is not among the loaded resources.");
+            return TextureHandle.None;
+        }
+
+        try
+        {
+            if (!ImageSniffer.TryDecode(data.Span, out var image))
+            {
+                _logger.Warning(LogCategory, $"Texture '{resource}' is not an image this loader reads.");
+                return TextureHandle.None;
+            }
+
+            return _device.CreateTexture(
+                new TextureDescription(image.Width, image.Height, image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat),
+                image.Pixels);
+        }
+        catch (Exception exception) when (exception is TextureFormatException or InvalidDataException or ArgumentException or GraphicsDeviceException)
+        {
+            _logger.Warning(LogCategory, $"Texture '{resource}' did not upload: {exception.Message}");
+            return TextureHandle.None;
+        }
     }
 
     /// <inheritdoc />
