@@ -17,6 +17,35 @@ public sealed class Igi2LevelFlowTask : LevelFlowTask
     public const int Frequency = 30;
 
     /// <summary>
+    /// The IGI-2 level flow's parameters: the base flow's, with the orientation and the start time
+    /// after the position.
+    /// </summary>
+    private static readonly TaskParameter[] Igi2ScriptParameters =
+    [
+        new("Position", ScriptParamType.Real64x3),
+        new("Orientation", ScriptParamType.Real32x3),
+        new("Start time", ScriptParamType.Real32),
+        new("Complete", ScriptParamType.LevelExpression),
+        new("Failed", ScriptParamType.LevelExpression),
+        new("Interface timer enabled", ScriptParamType.Bool8),
+        new("Max level play time", ScriptParamType.Real32),
+    ];
+
+    /// <summary>The flow's orientation, as the level stores it.</summary>
+    [ScriptParam(ScriptParamType.Real32x3, "Orientation")]
+    public Vector3f Orientation { get; set; }
+
+    /// <summary>The time of day the level starts at, in hours.</summary>
+    [ScriptParam(ScriptParamType.Real32, "Start time")]
+    public float StartTime { get; set; }
+
+    /// <summary>Whether the mission is complete.</summary>
+    public bool IsComplete => Complete != 0;
+
+    /// <summary>Whether the mission has failed.</summary>
+    public bool IsFailed => Failed != 0;
+
+    /// <summary>
     /// The time of day in <see cref="Frequency"/> ticks.
     /// </summary>
     public int TimeOfDayTick { get; private set; }
@@ -64,6 +93,54 @@ public sealed class Igi2LevelFlowTask : LevelFlowTask
         variables.BindInt(this, "nTimeOfDayTick",
             () => TimeOfDayTick,
             value => TimeOfDayTick = value, sizeof(int));
+    }
+
+    protected override IReadOnlyList<TaskParameter> ScriptParameters => Igi2ScriptParameters;
+
+    protected override void BindScriptParameters(ScriptArgumentReader reader)
+    {
+        ArgumentNullException.ThrowIfNull(reader);
+        // Read in the order of Igi2ScriptParameters.
+        Position = reader.ReadReal64x3();
+        Orientation = reader.ReadReal32x3();
+        StartTime = reader.ReadReal32();
+        CompleteExpression = reader.ReadString();
+        FailedExpression = reader.ReadString();
+        InterfaceTimerEnabled = reader.ReadBool8();
+        MaxPlayTime = reader.ReadReal32();
+    }
+
+    public override bool TryGetScriptValue(string name, out object? value)
+    {
+        switch (name)
+        {
+            case "Orientation":
+                value = Orientation;
+                return true;
+            case "Start time":
+                value = StartTime;
+                return true;
+            default:
+                return base.TryGetScriptValue(name, out value);
+        }
+    }
+
+    public override bool TrySetScriptValue(string name, object? value)
+    {
+        switch (name)
+        {
+            case "Orientation" when value is Vector3f orientation:
+                Orientation = orientation;
+                return true;
+            case "Start time" when value is float hours:
+                StartTime = hours;
+                return true;
+            case "Orientation" or "Start time":
+                // A value of the wrong type is refused and the property stays unchanged.
+                return false;
+            default:
+                return base.TrySetScriptValue(name, value);
+        }
     }
 
     /// <summary>The level flow under <paramref name="task"/>.</summary>

@@ -31,16 +31,16 @@ public static class Igi2MissionScriptVocabulary
                 new NativeParameter("X", ScriptType.Real),
                 new NativeParameter("Y", ScriptType.Real)
             ],
-            description: "Sets how fast a conveyor belt runs each way."),
+            doc: "Sets how fast a conveyor belt runs each way."),
         MissionScriptVocabulary.Action("HumanPlayer_Activate",
             [new NativeParameter("Task", ScriptType.TaskRef)],
-            description: "Activates a task as though the player had used it."),
+            doc: "Activates a task as though the player had used it."),
         MissionScriptVocabulary.Action("HumanPlayer_LockActivate",
             [new NativeParameter("On", ScriptType.Bool)],
-            description: "Stops the player using things, or lets them again."),
+            doc: "Stops the player using things, or lets them again."),
         MissionScriptVocabulary.Action("HumanPlayer_DisableAllWeapons",
             [],
-            description: "Takes the player's weapons out of use."),
+            doc: "Takes the player's weapons out of use."),
         MissionScriptVocabulary.Pure("HumanPlayer_isInPlay", ScriptType.Bool,
             "Whether the player is in play."),
         MissionScriptVocabulary.Pure("HumanPlayer_isDead", ScriptType.Bool,
@@ -51,20 +51,20 @@ public static class Igi2MissionScriptVocabulary
             "The model of the player's primary weapon."),
         MissionScriptVocabulary.Action("Human_AddWeapon",
             [new NativeParameter("Weapon", ScriptType.Text)],
-            description: "Gives the human running the script a weapon."),
+            doc: "Gives the human running the script a weapon."),
         MissionScriptVocabulary.Action("Human_AddAmmo",
             [
                 new NativeParameter("Ammo", ScriptType.Text),
                 new NativeParameter("Count", ScriptType.Int)
             ],
-            description: "Gives the human running the script ammunition."),
+            doc: "Gives the human running the script ammunition."),
         MissionScriptVocabulary.Action("Human_AddAmmoForWeapon",
             [
                 new NativeParameter("Weapon", ScriptType.Text),
                 new NativeParameter("Count", ScriptType.Int),
                 new NativeParameter("Extra", ScriptType.Int)
             ],
-            description: "Gives ammunition for a weapon.") with { OptionalCount = 2 },
+            doc: "Gives ammunition for a weapon.") with { OptionalCount = 2 },
         MissionScriptVocabulary.Action("Human_PopPosition",
             [
                 new NativeParameter("Human", ScriptType.TaskRef),
@@ -72,34 +72,34 @@ public static class Igi2MissionScriptVocabulary
                 new NativeParameter("Y metres", ScriptType.Real),
                 new NativeParameter("Z metres", ScriptType.Real)
             ],
-            description: "Puts a human at a spot; the player goes back to its default states."),
+            doc: "Puts a human at a spot; the player goes back to its default states."),
         MissionScriptVocabulary.Pure("LaserDesignator_GetTicksHeldOnTask", ScriptType.Int,
             "How many ticks the laser dot has rested on a task.",
             new NativeParameter("Task", ScriptType.TaskRef)),
         MissionScriptVocabulary.Action("LaserDesignatorOverlay_SetLockedOnStatus",
             [new NativeParameter("On", ScriptType.Bool)],
-            description: "Shows the laser designator as locked on, or not."),
+            doc: "Shows the laser designator as locked on, or not."),
         MissionScriptVocabulary.Action("LevelFlow_SetTimeOfDay",
             [new NativeParameter("Hour", ScriptType.Real)],
-            description: "Sets the clock to an hour of the day."),
+            doc: "Sets the clock to an hour of the day."),
         MissionScriptVocabulary.Action("NetObjective_NotifyWhoDidIt",
             [
                 new NativeParameter("Objective", ScriptType.Int),
                 new NativeParameter("Team", ScriptType.Int)
             ],
-            description: "Tells the players which team completed an objective."),
+            doc: "Tells the players which team completed an objective."),
         MissionScriptVocabulary.Action("SequenceCommand_SetCommand",
             [new NativeParameter("Command", ScriptType.Int)],
-            description: "Picks the sequence's next command.") with { OptionalCount = 1 },
+            doc: "Picks the sequence's next command.") with { OptionalCount = 1 },
         MissionScriptVocabulary.Action("SoundGenerator_PlaySound",
             [new NativeParameter("Sound", ScriptType.Text)],
-            description: "Plays a sound definition at the generator."),
+            doc: "Plays a sound definition at the generator."),
         MissionScriptVocabulary.Action("SoundGenerator_StopSound",
-            [new NativeParameter("Sound", ScriptType.Text, Description: "Ignored: the generator stops whatever it plays.")],
-            description: "Stops the generator's sound.") with { OptionalCount = 1 },
+            [new NativeParameter("Sound", ScriptType.Text, Doc: "Ignored: the generator stops whatever it plays.")],
+            doc: "Stops the generator's sound.") with { OptionalCount = 1 },
         MissionScriptVocabulary.Action("SplinePathGuide_SetRunning",
             [new NativeParameter("On", ScriptType.Bool)],
-            description: "Starts or stops a spline path guide.") with { OptionalCount = 1 }
+            doc: "Starts or stops a spline path guide.") with { OptionalCount = 1 }
     ];
 
     /// <summary>

@@ -169,7 +169,7 @@ public sealed class Igi2PhysicsObject
         foreach (var contact in type.ContactPoints)
         {
             Vector3f p;
-            p = model is not null && model.TryGetMagicVertex(contact.MagicVertex, ref value) ? value : default;
+            p = model is not null && model.TryGetMagicVertex(contact.MagicVertex, out value) ? value : default;
             minX = Math.Min(minX, p.X);
             minY = Math.Min(minY, p.Y);
             minZ = Math.Min(minZ, p.Z);
@@ -193,7 +193,7 @@ public sealed class Igi2PhysicsObject
 
         var vertex = default(Vector3f);
         Vector3f value;
-        value = model.TryGetMagicVertex(index, ref vertex) ? vertex : default;
+        value = model.TryGetMagicVertex(index, out vertex) ? vertex : default;
         return new Vector3f(
             scale.X * value.X,
             scale.Y * value.Y,

@@ -101,7 +101,7 @@ namespace FentaTec.Game.Igi2.World
                 // `index` has not advanced.
                 if (!table.TryResolveMesh(modelName, out string mesh)
                     || !TryFind(packs, mesh, out LoadedPack? pack, out MefModel? model)
-                    || !table.TryGetInstance(modelName, out MtpInstance? instance))
+                    || !table.TryGetInstance(modelName, out MtpInstance instance))
                     return false;
 
                 Vector3d position = pose.Position;
@@ -226,8 +226,7 @@ namespace FentaTec.Game.Igi2.World
                         {
                             // The `with` copy keeps the parent key unchanged for the placement and
                             // for attachments that are not sectors.
-                            Igi2VisibilityKey room = key with { Kind = Igi2VisibilityKind.Room };
-                            room.Room = rooms++;
+                            Igi2VisibilityKey room = key with { Kind = Igi2VisibilityKind.Room, Room = rooms++ };
                             attachedKey = room;
                         }
                     }
@@ -268,7 +267,7 @@ namespace FentaTec.Game.Igi2.World
             if (string.Equals(placement.TypeName, "Building", StringComparison.Ordinal)
                 && placement.Geometry is null)
                 return new(Igi2VisibilityKind.Shell, placement.LevelId, placement.Model,
-                    pose.Position, InteriorRoom: -1, CentreWorld: pose.Position, ShellRadius: 0f);
+                    pose.Position, Room: -1, Centre: pose.Position, Radius: 0f);
             MefModel? model = models(placement.Model);
             // A model that does not resolve gets no key.
             if (model is null)
@@ -282,7 +281,7 @@ namespace FentaTec.Game.Igi2.World
                 pose.Position.Y + axes[3] * local.X + axes[4] * local.Y + axes[5] * local.Z,
                 pose.Position.Z + axes[6] * local.X + axes[7] * local.Y + axes[8] * local.Z);
             return new(Igi2VisibilityKind.Object, placement.LevelId, placement.Model, pose.Position,
-                InteriorRoom: -1, centre, model.RenderSphereRadius)
+                Room: -1, centre, model.RenderSphereRadius)
             {
                 RegistersInRooms = Igi2SectorInteriorTypes.RegistersInRooms(placement.TypeName),
                 SkipsRoomTest = Igi2SectorInteriorTypes.SkipsRoomTest(placement.TypeName)
@@ -312,7 +311,7 @@ namespace FentaTec.Game.Igi2.World
             if (modelName.Length > 0
                 && table.TryResolveMesh(modelName, out string mesh)
                 && TryFind(packs, mesh, out LoadedPack? pack, out MefModel? model)
-                && table.TryGetInstance(modelName, out MtpInstance? instance))
+                && table.TryGetInstance(modelName, out MtpInstance instance))
                 return new(instance, pack, model);
             return null;
         }

@@ -46,7 +46,7 @@ public readonly record struct Igi2FixedFunctionSun(Vector3f Ambient, Vector3f Co
         // A level with no dirlight task may still carry a raw directional light.
         DirectionalLightSettings directional = default;
         // This fallback is reached only when the tree has no dirlight task at all.
-        if (!DirectionalLightSettings.TryRead(levelRoot, ref directional))
+        if (!DirectionalLightSettings.TryRead(levelRoot, out directional))
             return false;
         sun = new Igi2FixedFunctionSun(ambient, directional.Colour, DirectionFrom(directional.Beta, directional.Gamma));
         return true;

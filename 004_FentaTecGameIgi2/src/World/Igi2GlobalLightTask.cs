@@ -127,8 +127,8 @@ public sealed class Igi2GlobalLightTask : Igi2Task
         }
 
         var span = Igi2KeyframeSpan.Bracket(Keyframes, static k => k.KeyTime, _time);
-        Igi2GlobalLightKeyframeTask? lower = span.Lower;
-        Igi2GlobalLightKeyframeTask? upper = span.Upper;
+        Igi2GlobalLightKeyframeTask? lower = span.Current;
+        Igi2GlobalLightKeyframeTask? upper = span.Forward;
         // A null lower bound is taken to mean the time falls before every keyframe, so upper is
         // assumed non-null here. That holds only if Bracket returns some keyframe whenever the
         // list is non-empty.

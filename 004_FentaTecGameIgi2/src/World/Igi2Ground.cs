@@ -69,6 +69,24 @@ public sealed partial class Igi2Ground(Igi2TerrainSurface surface) : IGroundHeig
         return true;
     }
 
+    /// <summary>
+    /// The ground under a world point: the tile height and normal there, in world units. A point
+    /// outside every tile, or inside a discard box, where the terrain is cut away, has none.
+    /// </summary>
+    private bool TrySample(double x, double y, out TerrainGround ground)
+    {
+        ground = default;
+        // Samples and discard boxes are both measured from the surface origin.
+        var localX = (float)(x - _origin.X);
+        var localY = (float)(y - _origin.Y);
+        if (!Igi2TerrainVertex.TrySample(_tiles, localX, localY, out var sample)
+            || Igi2DiscardBox.AnyContains(_discards, localX, localY))
+            return false;
+        ground = new TerrainGround(sample.RelativeZ + _origin.Z, sample.Normal.X, sample.Normal.Y,
+            sample.Normal.Z);
+        return true;
+    }
+
     /// <inheritdoc />
     public override string ToString()
         => $"I.G.I. 2 ground over {_tiles.Count} tile(s), {_discards.Length} discard(s)";

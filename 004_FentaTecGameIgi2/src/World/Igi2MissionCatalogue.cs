@@ -106,17 +106,17 @@ public sealed class Igi2MissionCatalogue : IMissionCatalogue<MissionDescriptor>
         var statusLine = call.GetString(12);
 
         var descriptor = new MissionDescriptor(
-            id: call.GetInt32(0),
-            name: call.GetString(5),
-            run: call.GetString(6),
-            level: call.GetString(7),
-            nextMissionId: -1,
-            commonDirectory: commonDirectory,
-            newDirectory: newDirectory,
-            levelDirectory: levelDirectory,
-            forestDirectory: forestDirectory,
-            statusLine: statusLine,
-            briefing: call.GetString(13))
+            Id: call.GetInt32(0),
+            Name: call.GetString(5),
+            Description: call.GetString(6),
+            Tag: call.GetString(7),
+            NextMissionId: -1,
+            MissionDirectory: levelDirectory,
+            CommonPackDirectory: commonDirectory,
+            LevelPackDirectory: levelDirectory,
+            CommonPackName: forestDirectory,
+            LevelPackName: statusLine,
+            BriefingSprite: call.GetString(13))
         {
             GameMode = ModeOf(call.GetString(1), call.GetString(2), call.GetString(3), call.GetString(4)),
             Packs =

@@ -374,6 +374,37 @@ public sealed partial class Igi2Pose
             ((toScale * (X87Single)to.W + fromScale * (X87Single)from.W) * inverseSin).F);
     }
 
+    /// <summary>
+    /// The unit quaternion of a row-major rotation, the inverse of <see cref="QuaternionRotation"/>:
+    /// taken from the trace when it is positive, otherwise from the largest diagonal term, so the
+    /// divisor never nears zero.
+    /// </summary>
+    public static Quaternion32 ToQuaternion(IReadOnlyList<float> m)
+    {
+        ArgumentNullException.ThrowIfNull(m);
+        float m00 = m[0], m01 = m[1], m02 = m[2];
+        float m10 = m[3], m11 = m[4], m12 = m[5];
+        float m20 = m[6], m21 = m[7], m22 = m[8];
+        float trace = m00 + m11 + m22;
+        if (trace > 0f)
+        {
+            float s = MathF.Sqrt(trace + 1f) * 2f;
+            return new Quaternion32((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
+        }
+        if (m00 > m11 && m00 > m22)
+        {
+            float s = MathF.Sqrt(1f + m00 - m11 - m22) * 2f;
+            return new Quaternion32(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
+        }
+        if (m11 > m22)
+        {
+            float s = MathF.Sqrt(1f + m11 - m00 - m22) * 2f;
+            return new Quaternion32((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
+        }
+        float t = MathF.Sqrt(1f + m22 - m00 - m11) * 2f;
+        return new Quaternion32((m02 + m20) / t, (m12 + m21) / t, 0.25f * t, (m10 - m01) / t);
+    }
+
     public static float[] FromQuaternion(Quaternion32 q)
     {
         Matrix3f m = QuaternionRotation(q);

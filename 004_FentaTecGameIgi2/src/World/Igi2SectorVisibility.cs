@@ -234,7 +234,7 @@ public sealed class Igi2SectorVisibility : IPlacementVisibility
         switch (key.Kind)
         {
             case Igi2VisibilityKind.Shell:
-            case Igi2VisibilityKind.Building:
+            case Igi2VisibilityKind.Room:
                 // Without this the -1 would index the reached array.
                 if (resolved.Sector < 0) return true;  // not in the graph
 

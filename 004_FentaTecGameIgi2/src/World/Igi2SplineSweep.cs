@@ -275,6 +275,34 @@ public sealed partial class Igi2SplineSweep : IIgi2PlacementGeometry
       }
    }
 
+   /// <summary>The straight stretch: each vertex's place along X is mapped linearly from the
+   /// model's extent onto the chord between the two end frames, and its Y and Z are turned by the
+   /// sweep's heading.</summary>
+   private void BuildStraight(MeshGeometry source, Vertex3D[] vertices, float low, float high)
+   {
+      var first = _frames[0];
+      var last = _frames[^1];
+      var extent = 1.0f / (high - low);
+      const float metresPerUnit = 0.00024414062f;
+      for (var i = 0; i < vertices.Length; i++)
+      {
+         var vertex = source.Vertices[i];
+         // A flipped sweep runs the model from its far end, so its high end lands on the start.
+         var along = _flipped ? (high - vertex.Position.X) * extent : (vertex.Position.X - low) * extent;
+         // Every frame of a straight sweep carries the same heading, so one rotation serves both ends.
+         var aside = RowsDot(first.Orientation, new Vector3f(0, vertex.Position.Y, vertex.Position.Z));
+         var near = Add(aside, first.Position, metresPerUnit);
+         var far = Add(aside, last.Position, metresPerUnit);
+         vertices[i] = new Vertex3D(
+            new(
+               (far.X - near.X) * along + near.X,
+               (far.Y - near.Y) * along + near.Y,
+               (far.Z - near.Z) * along + near.Z),
+            RowsDot(first.Orientation, vertex.Normal), vertex.DiffuseU, vertex.DiffuseV,
+            vertex.LightmapU, vertex.LightmapV, vertex.Colour);
+      }
+   }
+
    /// <summary>The matrix's rows dotted with the vector.</summary>
    private static Vector3f RowsDot(Matrix3f m, Vector3f v) =>
       new(

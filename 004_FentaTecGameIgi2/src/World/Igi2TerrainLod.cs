@@ -89,7 +89,7 @@ public sealed class Igi2TerrainLod
     public Igi2TerrainTessellation Tessellate(
         in Igi2TerrainView view,
         in Igi2TerrainLodSettings settings) =>
-        new Igi2TerrainTessellationBuilder(this, pooled: false).Run(in view, in settings);
+        new Igi2TerrainTessellationBuilder(this, reuseBuffers: false).Run(in view, in settings);
 
     /// <summary>Adapts the tile to <paramref name="view"/>, reusing this tile's own frame builder between calls.</summary>
     /// <param name="view">Where and towards what the terrain is seen from.</param>
@@ -97,7 +97,7 @@ public sealed class Igi2TerrainLod
     public Igi2TerrainTessellation TessellateFrame(
         in Igi2TerrainView view,
         in Igi2TerrainLodSettings settings) =>
-        (_frameBuilder ??= new Igi2TerrainTessellationBuilder(this, pooled: true)).Run(in view, in settings);
+        (_frameBuilder ??= new Igi2TerrainTessellationBuilder(this, reuseBuffers: true)).Run(in view, in settings);
 
     /// <summary>Describes the lod for logs and diagnostics.</summary>
     public override string ToString() =>
@@ -347,7 +347,7 @@ public sealed class Igi2TerrainMesh
                 {
                     // A superseded cell is skipped here and again in the ground loop, so drawn
                     // faces and collision stay in step.
-                    if (tile.IsSuperseded(x, y, lod: 1)) continue;
+                    if (tile.IsSuperseded(x, y, size: 1)) continue;
                     var a = y       * width + x;
                     var b = y       * width + x + 1;
                     var c = (y + 1) * width + x;
@@ -382,7 +382,7 @@ public sealed class Igi2TerrainMesh
         {
             for (var x = 0; x + 1 < width; x++)
             {
-                if (tile.IsSuperseded(x, y, lod: 1)) continue;
+                if (tile.IsSuperseded(x, y, size: 1)) continue;
                 var a = y       * width + x;
                 var b = y       * width + x + 1;
                 var c = (y + 1) * width + x;

@@ -50,20 +50,20 @@ public sealed class TerrainMapTask : Igi2Task
     /// <summary>
     /// The resource name of the height map.
     /// </summary>
-    public string HeightMapResource => ResourceNameFor(Igi2TerrainMapKind.HeightMap);
+    public string HeightMapResource => ResourceNameFor(Igi2TerrainMapKind.Height);
 
-    public string MaterialMapResource => ResourceNameFor(Igi2TerrainMapKind.MaterialMap);
+    public string MaterialMapResource => ResourceNameFor(Igi2TerrainMapKind.Material);
 
-    public string LightMapResource => ResourceNameFor(Igi2TerrainMapKind.LightMap);
+    public string LightMapResource => ResourceNameFor(Igi2TerrainMapKind.Light);
 
     /// <summary>
     /// The file extension of a map kind.
     /// </summary>
     public static string ExtensionOf(Igi2TerrainMapKind kind) => kind switch
     {
-        Igi2TerrainMapKind.HeightMap => ".thm",
-        Igi2TerrainMapKind.MaterialMap => ".tmm",
-        Igi2TerrainMapKind.LightMap => ".tlm",
+        Igi2TerrainMapKind.Height => ".thm",
+        Igi2TerrainMapKind.Material => ".tmm",
+        Igi2TerrainMapKind.Light => ".tlm",
         _ => throw new ArgumentOutOfRangeException(nameof(kind)),
     };
 

@@ -185,7 +185,7 @@ public sealed class Igi2TerrainSurface
             ReadOnlyMemory<byte> bytes = default;
             // A missing archive is not an error: the build goes ahead with no entries, and every
             // tile then logs that it has no height map.
-            var archive = resources.TryLoad(ArchiveResourceName, ref bytes)
+            var archive = resources.TryLoad(ArchiveResourceName, out bytes)
                 ? IresArchive.Read(bytes) : null;
             return Build(root, archive, logger);
         });

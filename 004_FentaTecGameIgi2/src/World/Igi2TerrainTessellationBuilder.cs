@@ -72,6 +72,88 @@ internal sealed class Igi2TerrainTessellationBuilder {
     }
 
     /// <summary>
+    /// Walks the tile's quadtree for one view. From the root square, a square is split into four
+    /// while it is larger than one cell and lies on a join, reaches past the tile, or has an edge
+    /// or its diagonal the view asks to split; the new edge and centre vertices take the morph of
+    /// the edge they halve. Every other square is drawn as two triangles. The walk's buffers and
+    /// counts start empty on every run.
+    /// </summary>
+    public Igi2TerrainTessellation Run(in Igi2TerrainView view, in Igi2TerrainLodSettings settings) {
+        _view = view;
+        _settings = settings;
+        Reset();
+        int root = _owner.RootSize;
+        int width = _owner.Tile.Width;
+        int height = _owner.Tile.Height;
+        Push(_stack, new Square(0, 0, root, Vertex(0, 0), Vertex(root, 0), Vertex(root, root), Vertex(0, root)));
+        var decisions = new EdgeDecision[5];
+        while (_stack.Count > 0) {
+            var square = _stack.Pop();
+            _visited++;
+            bool split = false;
+            if (square.Size > 1) {
+                // Every edge is decided, so the cache holds each shared edge's answer for the
+                // neighbour that reaches it later.
+                for (int edge = 0; edge < decisions.Length; edge++) {
+                    int a = square.Corner(EdgeFrom[edge]);
+                    int b = square.Corner(EdgeTo[edge]);
+                    decisions[edge] = Decide(square, edge, a, b);
+                    split |= decisions[edge].Split;
+                }
+                split |= IsOnJoin(square) || square.X + square.Size > width || square.Y + square.Size > height;
+            }
+            if (!split) {
+                EmitLeaf(square);
+                continue;
+            }
+            int half = square.Size / 2;
+            int Middle(int edge) {
+                var (x, y) = Midpoint(square, edge);
+                return SplitVertex(x, y, square.Corner(EdgeFrom[edge]), square.Corner(EdgeTo[edge]), decisions[edge].Morph);
+            }
+            int bottom = Middle(0);
+            int right = Middle(1);
+            int top = Middle(2);
+            int left = Middle(3);
+            int centre = Middle(4);
+            int x0 = square.X, y0 = square.Y, x1 = square.X + half, y1 = square.Y + half;
+            // A child wholly past the tile's last cell holds no terrain and is not walked.
+            void Child(Square child) {
+                if (child.X < width && child.Y < height) {
+                    Push(_stack, child);
+                }
+            }
+            Child(new Square(x0, y1, half, left, centre, top, square.V3));
+            Child(new Square(x1, y1, half, centre, right, square.V2, top));
+            Child(new Square(x1, y0, half, bottom, square.V1, right, centre));
+            Child(new Square(x0, y0, half, square.V0, bottom, centre, left));
+        }
+        var mesh = BuildMesh();
+        return new Igi2TerrainTessellation(mesh, _drawn, _culled, _visited, _covered, _superseded) {
+            LargestLeafOverSubmap = _largestOverSubmap,
+        };
+    }
+
+    /// <summary>Empties every buffer and count a run fills.</summary>
+    private void Reset() {
+        _stack.Clear();
+        _passes.Clear();
+        _positions.Clear();
+        _normals.Clear();
+        _trueZ.Clear();
+        _lights.Clear();
+        _discarded.Clear();
+        _weights.Clear();
+        _vertices.Clear();
+        _edges.Clear();
+        foreach (var list in _indices) list.Clear();
+        foreach (var list in _baseIndices) list.Clear();
+        _ground.Clear();
+        _culled = _visited = _drawn = _uncovered = _largestOverSubmap = 0;
+        _covered = _superseded = 0;
+    }
+
+    /// <summary>
     /// Orders the pair so both squares sharing an edge get the same key whatever direction they
     /// walk it; a and b must fit in 32 bits.
     /// </summary>

@@ -20,6 +20,7 @@ public sealed partial class Igi2Water
 	// `GAMEINT.DLL` @ +0x10095F78 [retail]
 	private const double BulletRippleSpacing = 37748736;
 
+	private readonly List<Igi2WaterBody> _bodies = [];
 	private Vector3d _lastMovement;
 	private int _lastMovementTick;
 	private int _lastMovementHalf;
@@ -28,7 +29,7 @@ public sealed partial class Igi2Water
 	private int _lastBulletHalf;
 
 	/// <summary>Gets the game's pseudo random generator, shared so runs match.</summary>
-	public IgiRandom Random { get; }
+	public IgiRandom Random { get; } = new IgiRandom(1u);
 
 	/// <summary>Water clock in seconds, driving the ripples and the wave patterns.</summary>
 	// `GAMEINT.DLL` @ +0x10061F30 / +0x10061FB0 [retail]

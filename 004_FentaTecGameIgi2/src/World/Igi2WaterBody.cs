@@ -16,6 +16,9 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 
 	private readonly List<Igi2WaterSplashDrop> _splashes = [];
 
+	/// <summary>How many water ticks a ripple lasts: two seconds at fifteen ticks a second.</summary>
+	private const int WaveDuration = 30;
+
 	/// <summary>
 	/// Up to four sine layers, each with precomputed angle sine and cosine so sampling needs no
 	/// trig on the angle.
@@ -65,6 +68,9 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 	public IReadOnlyList<Igi2WaterRipple> Waves => _waves;
 
 	public IReadOnlyList<Igi2WaterSplashDrop> Splashes => _splashes;
+
+	/// <summary>The water ticks run so far; ripples and drops are timed against it.</summary>
+	public int Tick { get; private set; }
 
 	/// <summary>
 	/// Size times 4096, the same half-extent TraceLines uses.

@@ -66,14 +66,14 @@ public sealed class Igi2WorldBuilder : ITitleWorldBuilder
             scene.UnresolvedCount,
             scene.LightmappedCount,
             ground.IsEmpty ? null : ground,
-            ObjectSpin: Igi2RotateAttachments.Build(request.LevelRoot, scene.Attachments),
-            Collisions: ObjectCollisionIndex.Build(
+            Spins: Igi2RotateAttachments.Build(request.LevelRoot, scene.Attachments),
+            Solids: ObjectCollisionIndex.Build(
                 scene.Scene.Placements,
                 AssetFormatProfile.Igi2.Collision,
                 name => mission.TryGetModel(name, out MefModel? collisionModel) ? collisionModel : null),
-            AnimateModel: (model, _) => Igi2ModelAnimator.For(model, clips.Value),
-            PreviewModel: file => Igi2ModelAnimator.PreviewFile(file, mission.PacksInLoadOrder, clips.Value),
-            BindModel: name => Igi2DrawableScene.Bind(table, packs, name));
+            Animators: (model, _) => Igi2ModelAnimator.For(model, clips.Value),
+            AnimationFiles: file => Igi2ModelAnimator.PreviewFile(file, mission.PacksInLoadOrder, clips.Value),
+            Models: name => Igi2DrawableScene.Bind(table, packs, name));
     }
 
     public override string ToString() => "I.G.I. 2 scene walk";

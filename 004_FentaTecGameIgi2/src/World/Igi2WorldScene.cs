@@ -104,7 +104,7 @@ public sealed class Igi2WorldScene
             // The segments come from the run read in the first pass, looked up by this task's own
             // id.
             if (string.Equals(child.Type.Name, "SplineObj", StringComparison.Ordinal)
-                && splines.TryGetValue(child.Id, out Igi2SplineRun? spline))
+                && splines.TryGetValue(child.Id, out Igi2SplineRun spline))
             {
                 into.AddRange(spline.Segments);
             }
@@ -113,7 +113,7 @@ public sealed class Igi2WorldScene
             if (models is not null
                 && child is Igi2TrainTask train
                 && !train.IsCarriage
-                && splines.TryGetValue(train.RailroadId, out Igi2SplineRun? alongRoad))
+                && splines.TryGetValue(train.RailroadId, out Igi2SplineRun alongRoad))
             {
                 into.AddRange(Igi2Train.Carriages(train, alongRoad.Path, models));
             }

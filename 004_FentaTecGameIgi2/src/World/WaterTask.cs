@@ -58,6 +58,9 @@ public sealed class WaterTask : Igi2Task
 
     public int EnvmapSlot { get; private set; }
 
+    /// <summary>The live water body the level made of this task; null until the level adds it.</summary>
+    public Igi2WaterBody? Body { get; set; }
+
     /// <summary>
     /// Runs the body, then updates EnvmapSlot from the index expression.
     /// </summary>
