@@ -317,12 +317,12 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
         // and AlarmRaised has no off counterpart.
         if (wasAlarm == 0 && _isAlarm != 0)
         {
-            AiEvents?.Invoke(new Igi2AiEvent(AlarmOnEvent));
+            AiEvents?.Invoke(new Igi2AiEvent(AlarmOnEvent, 0, 0, 0f, null, default, null));
             AlarmRaised?.Invoke();
         }
         else if (wasAlarm != 0 && _isAlarm == 0)
         {
-            AiEvents?.Invoke(new Igi2AiEvent(AlarmOffEvent));
+            AiEvents?.Invoke(new Igi2AiEvent(AlarmOffEvent, 0, 0, 0f, null, default, null));
         }
     }
 

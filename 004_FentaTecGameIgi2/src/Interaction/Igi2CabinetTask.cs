@@ -135,13 +135,13 @@ public sealed class Igi2CabinetTask : Igi2Task, IIgi2PlacedTask, IIgi2Cabinet, I
    /// <summary>
    /// Returns false for unknown names; Search Time and Activate Sound are not exposed here.
    /// </summary>
-   public bool TryGetValue(string name, out object? value) => value = name switch
+   public bool TryGetValue(string name, out object? value) => (value = name switch
    {
-      "Position" => Position,
+      "Position" => (object?)Position,
       "Orientation" => Gamma,
       "Model" => Model,
       _ => null,
-   } is not null;
+   }) is not null;
 
    protected override void OnExportVars(ScriptVarRegistry variables)
    {
@@ -173,7 +173,7 @@ public sealed class Igi2CabinetTask : Igi2Task, IIgi2PlacedTask, IIgi2Cabinet, I
    }
    public void WriteState(StateWriter writer)
    {
-      ArgumentNullException.ThrowIfNull(writer); Igi2ModelObjState.Write(writer, Position, _frame, renderingState: true);
+      ArgumentNullException.ThrowIfNull(writer); Igi2ModelObjState.Write(writer, Position, _frame, isInWorld: true);
       // Field order here must match ReadState exactly; the drawer offset itself is not saved.
       writer.Bool(_isOpening); writer.Bool(_isClosing); writer.Bool(_isInUse != 0);
       writer.Bool(_isLastInUse != 0); writer.Int(_lastInUseTick); writer.Bool(_isSearched != 0);

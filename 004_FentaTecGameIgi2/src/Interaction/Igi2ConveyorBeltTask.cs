@@ -48,7 +48,7 @@ public sealed class Igi2ConveyorBeltTask : Igi2Task, IIgi2PlacedTask, ISavedStat
          }
          // Always returns zero, whether or not a belt was updated.
          return QvmValue.Zero;
-      }, arity: 3);
+      }, argumentCount: 3);
    }
 
    /// <summary>The world velocity is the sum of the three frame-row dot products with
@@ -77,13 +77,13 @@ public sealed class Igi2ConveyorBeltTask : Igi2Task, IIgi2PlacedTask, ISavedStat
       ArgumentNullException.ThrowIfNull(level);
       level.RunChildren(this);
    }
-   public bool TryGetValue(string name, out object? value) => value = name switch
+   public bool TryGetValue(string name, out object? value) => (value = name switch
    {
-      "Position" => Position, "Orientation" => Orientation, "Model" => Model,
+      "Position" => (object?)Position, "Orientation" => Orientation, "Model" => Model,
       "RenderGroup" => RenderGroup, "Protect from shadows" => ProtectFromShadows,
       "Excluded from clipping against portals" => ExcludedFromPortalClipping,
       "X Speed" => XSpeed, "Y Speed" => YSpeed, _ => null,
-   } is not null;
+   }) is not null;
 
    /// <summary>
    /// The frame is built only once after parsing; later Orientation changes do not affect Push.

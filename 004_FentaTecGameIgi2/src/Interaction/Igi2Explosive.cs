@@ -185,7 +185,7 @@ public sealed class Igi2Explosive
     {
         ArgumentNullException.ThrowIfNull(writer);
         // The field order must match ReadState exactly: flags, then damage, then delay.
-        Igi2ModelObjState.Write(writer, _parameters.Position, _frame, testsExplode: true);
+        Igi2ModelObjState.Write(writer, _parameters.Position, _frame, isInWorld: true);
         writer.Bool(_isExploded != 0);
         writer.Bool(_isExplode != 0);
         writer.Real(_damage);

@@ -135,8 +135,8 @@ public sealed class Igi2FenceTask : Igi2Task, IIgi2PlacedTask, IIgi2Fence, IIgi2
         var model = Models?.Invoke(Model);
         var begin = new Vector3f();
         var end = new Vector3f();
-        model?.TryGetMagicVertex(0, ref begin);
-        model?.TryGetMagicVertex(1, ref end);
+        model?.TryGetMagicVertex(0, out begin);
+        model?.TryGetMagicVertex(1, out end);
         return (begin, end);
     }
 

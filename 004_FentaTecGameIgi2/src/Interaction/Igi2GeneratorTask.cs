@@ -71,21 +71,21 @@ public sealed class Igi2GeneratorTask : Igi2ExplodeObjectTask
 
         // The run sound only starts when a run sound name is set.
         var sounds = _power.SettleSounds(before, RunSound.Length > 0);
-        if (sounds.HasFlag(GeneratorSounds.Start))
+        if (sounds.HasFlag(GeneratorSounds.StartRun))
         {
-            _run = Sounds?.New(RunSound, Position, parent: null, loop: null);
+            _run = Sounds?.New(RunSound, Position, follow: null, looping: null);
             // Held only when a sound was actually made, so a missing sound service or an unknown
             // name does not count as playing.
             _power.IsRunSoundHeld = _run != null;
         }
-        if (sounds.HasFlag(GeneratorSounds.Stop))
+        if (sounds.HasFlag(GeneratorSounds.StopRun))
         {
             // Deleted and cleared together so a later Stop finds nothing left to delete.
             _run?.Delete();
             _run = null;
         }
         if (sounds.HasFlag(GeneratorSounds.Shutdown))
-            Sounds?.New(ShutdownSound, Position, parent: null, loop: null);
+            Sounds?.New(ShutdownSound, Position, follow: null, looping: null);
     }
 
     protected override void OnExportVars(ScriptVarRegistry variables)

@@ -53,9 +53,9 @@ public abstract class Igi2HostInteraction : IIgi2Activatable
         {
             InteractionActivateType.Door when interaction.Door is not null => new HostDoor(interaction, activated),
             InteractionActivateType.Switch => new HostSwitch(interaction, activated),
-            InteractionActivateType.Computer => new HostWork(interaction, activated, Igi2ActivateKind.Terminal, string.Empty),
-            InteractionActivateType.ScriptHackTimed => new HostWork(interaction, activated, Igi2ActivateKind.GenericTba, CodePadAnimation),
-            InteractionActivateType.ScriptDefuseTimed => new HostWork(interaction, activated, Igi2ActivateKind.GenericTba, PlantAnimation),
+            InteractionActivateType.Terminal => new HostWork(interaction, activated, Igi2ActivateKind.Terminal, string.Empty),
+            InteractionActivateType.Generic => new HostWork(interaction, activated, Igi2ActivateKind.GenericTba, CodePadAnimation),
+            InteractionActivateType.PlaceExplosive => new HostWork(interaction, activated, Igi2ActivateKind.GenericTba, PlantAnimation),
             InteractionActivateType.Cabinet => new HostCabinet(interaction, activated),
             InteractionActivateType.Fence => new HostFence(interaction, activated),
             InteractionActivateType.Wire when WireTransform.TryCreate(interaction.Anchor, interaction.End, null, out var cable) => new HostWire(interaction, activated, cable),
@@ -116,7 +116,7 @@ public abstract class Igi2HostInteraction : IIgi2Activatable
         public void Finish()
         {
             // A plant places its task at the anchor, facing the placement, when the activation finishes.
-            if (Interaction.Type == InteractionActivateType.ScriptDefuseTimed)
+            if (Interaction.Type == InteractionActivateType.PlaceExplosive)
                 Interaction.PlaceTask(Interaction.Anchor, Interaction.Facing);
             // The use is completed before the task id is reported, so the listener sees the
             // finished state.
@@ -212,7 +212,7 @@ public abstract class Igi2HostInteraction : IIgi2Activatable
         public IReadOnlyList<float> Frame => _frame;
 
         /// <summary>True when the strand's pitch lies past the sliding threshold.</summary>
-        public bool IsSliding => Math.Abs(Igi2Pose.Angles(_frame).Pitch) > 0.034906585f;
+        public bool IsSliding => Math.Abs(Igi2Pose.Angles(_frame).Y) > 0.034906585f;
 
         /// <summary>
         /// The local frame is centred here, halfway between the anchor and the end.

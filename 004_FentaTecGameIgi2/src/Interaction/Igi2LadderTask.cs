@@ -66,7 +66,7 @@ namespace FentaTec.Game.Igi2.Interaction
             {
                 MefModel model = Models == null ? null : Models(Model);
                 // A model without a marker bound yields 0, as does a missing store or model.
-                return model == null ? 0f : model.NativeMarkerBound ?? 0f;
+                return model == null ? 0f : model.NativeMarkerBound;
             }
         }
 
@@ -122,7 +122,7 @@ namespace FentaTec.Game.Igi2.Interaction
                 model.TryGetMagicVertex(2, out bottom);
                 model.TryGetMagicVertex(3, out top);
             }
-            float span = X87Single.Abs(bottom.Z - top.Z);
+            float span = X87Single.Abs(bottom.Z - top.Z).F;
             // The product is truncated toward zero; a span of 4096 units gives 3.33, so 3 steps.
             Steps = (int)(span * (float)StepsPerUnit);
         }

@@ -464,18 +464,18 @@ public sealed class Igi2LiftTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IAttac
             var slowed = speed * (X87Single)delta * (X87Single)10f;
             _speed = slowed.Value > LeastSpeed ? slowed.F : LeastSpeed;
         }
-        else if (speed > (X87Single)_speed)
+        else if (speed.Value > _speed)
         {
             // Outside the slowing zone, speed moves towards the full rate by at most SpeedInertia
             // a tick, in either direction, and never overshoots it. SpeedInertia is added directly
             // to a segment share.
             var raised = (X87Single)_speed + (X87Single)SpeedInertia;
-            _speed = raised <= speed ? raised.F : speed.F;
+            _speed = raised.Value <= speed.Value ? raised.F : speed.F;
         }
-        else if (speed < (X87Single)_speed)
+        else if (speed.Value < _speed)
         {
             var lowered = (X87Single)_speed - (X87Single)SpeedInertia;
-            _speed = lowered >= speed ? lowered.F : speed.F;
+            _speed = lowered.Value >= speed.Value ? lowered.F : speed.F;
         }
 
         var along = (X87Single)_speed + (X87Single)_along;
@@ -660,7 +660,7 @@ public sealed class Igi2LiftTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IAttac
         ArgumentNullException.ThrowIfNull(writer);
 
         // The read order in ReadState must match this write order field for field.
-        Igi2ModelObjState.Write(writer, _position, _orientation, visual: true);
+        Igi2ModelObjState.Write(writer, _position, _orientation, isInWorld: true);
         writer.TaskReference(_activeFloor);
         writer.Real64x3(_startPosition);
         writer.Real64x3(_stopPosition);

@@ -34,10 +34,10 @@ public sealed class Igi2MineFieldTask : MineFieldTask
         if (SnapToGround) at = Ground(at.Value, target);
         // Radius and falloff radius are scaled by 4096, converting them to world units, so a
         // radius of 2 becomes 8192.
-        Explosions?.New(at.Value, type: 1, delayTicks: X87Single.ToInt32((X87Single)Delay * (X87Single)30.0), damageScale: DamageScale,
-            radius: ((X87Single)Radius * (X87Single)4096.0).F, falloffRadius: ((X87Single)FalloffRadius * (X87Single)4096.0).F, effectRadius: 1536f * 4,
-            fragments: Fragments, fireballs: Fireballs, fireballFalloff: null, sparksSetName: "1009_01_1",
-            explosionSound: Sound, instigator: -1, source: 0, range: 307200f, null, null, Igi2ExplosionFalloff.Linear);
+        Explosions?.New(at.Value, count: 1, period: X87Single.ToInt32((X87Single)Delay * (X87Single)30.0), damage: DamageScale,
+            fullRange: ((X87Single)Radius * (X87Single)4096.0).F, falloffRange: ((X87Single)FalloffRadius * (X87Single)4096.0).F, burnRange: 1536f * 4,
+            fragmentCount: Fragments, fireballCount: Fireballs, ground: null, fragmentModel: "1009_01_1",
+            sound: Sound, aiEvent: -1, aiEventFlags: 0, aiEventRange: 307200f, null, null, Igi2ExplosionFalloff.Linear);
     }
 
     /// <summary>
@@ -61,7 +61,7 @@ public sealed class Igi2MineFieldTask : MineFieldTask
         // ground; with no hit, the unsnapped point is kept.
         foreach (var down in new[] { -1638400.0, 1638400.0 })
         {
-            trace.Starts[0] = at; Collision.NextZ(trace, [down]);
+            trace.Starts[0] = at; Collision.NextZ(trace, [down], Igi2CollisionWorld.TerrainGroup | Igi2CollisionWorld.EveryTypeGroup);
             // Only Z is replaced; X and Y stay at the target.
             if (trace.Intersections[0].IsHit) return new Vector3d(at.X, at.Y, trace.Intersections[0].Position.Z);
         }

@@ -55,7 +55,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task,
         {
             // Only the frame is restored from the model state; the saved position is read but not
             // applied.
-            _lens.Frame = Igi2ModelObjState.Read(reader).Frame;
+            _lens.Frame = Igi2ModelObjState.Read(reader).Orientation;
             _lens.Alpha = reader.Real();
             _lens.Gamma = reader.Real();
             _lens.IdealGamma = reader.Real();

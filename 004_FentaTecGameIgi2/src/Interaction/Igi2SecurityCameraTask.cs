@@ -426,7 +426,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
                 _destroyedEventTimer--;
                 return;
             }
-            AiEvents?.Invoke(new Igi2AiEvent(0x23, -1, 131, 40960f, _position));
+            AiEvents?.Invoke(new Igi2AiEvent(0x23, -1, 131, 40960f, _position, default, null));
             _destroyedEventTimer = DestroyedEventTicks;
             return;
         }
@@ -457,7 +457,7 @@ public sealed partial class Igi2SecurityCameraTask : Igi2Task, ISavedState, IIgi
             && (IsAlarmSounding?.Invoke() ?? false)
             && _lens.Target is { } detection)
         {
-            AiEvents?.Invoke(new Igi2AiEvent(0x2d, 1, 0, 0f, OrientationAsPosition(detection)));
+            AiEvents?.Invoke(new Igi2AiEvent(0x2d, 1, 0, 0f, OrientationAsPosition(detection), default, null));
         }
         // This must follow the check above, otherwise the rising edge could never be seen.
         _isLastDetection = _isDetection;

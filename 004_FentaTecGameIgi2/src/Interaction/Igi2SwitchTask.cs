@@ -289,14 +289,14 @@ public sealed class Igi2SwitchTask : Igi2Task, ISavedState, IIgi2Pressable, IIgi
         ArgumentNullException.ThrowIfNull(variables);
         // Script writes are cast to byte, so values outside 0–255 wrap around. The single-byte
         // checkpoint width holds only that byte; nClientID keeps the full int with four bytes.
-        variables.BindInt(this, "isActive", () => _isActive, value => _isActive = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isOn", () => _isOn, value => _isOn = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isLastOn", () => _isLastOn, value => _isLastOn = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isPressed", () => _isPressed, value => _isPressed = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isLastPressed", () => _isLastPressed, value => _isLastPressed = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isDestroyed", () => _isDestroyed, value => _isDestroyed = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "isLastDestroyed", () => _isLastDestroyed, value => _isLastDestroyed = (byte)value, CheckpointField.Write1);
-        variables.BindInt(this, "nClientID", () => _clientId, value => _clientId = value, CheckpointField.Write4);
+        variables.BindInt(this, "isActive", () => _isActive, value => _isActive = (byte)value, 1);
+        variables.BindInt(this, "isOn", () => _isOn, value => _isOn = (byte)value, 1);
+        variables.BindInt(this, "isLastOn", () => _isLastOn, value => _isLastOn = (byte)value, 1);
+        variables.BindInt(this, "isPressed", () => _isPressed, value => _isPressed = (byte)value, 1);
+        variables.BindInt(this, "isLastPressed", () => _isLastPressed, value => _isLastPressed = (byte)value, 1);
+        variables.BindInt(this, "isDestroyed", () => _isDestroyed, value => _isDestroyed = (byte)value, 1);
+        variables.BindInt(this, "isLastDestroyed", () => _isLastDestroyed, value => _isLastDestroyed = (byte)value, 1);
+        variables.BindInt(this, "nClientID", () => _clientId, value => _clientId = value, 4);
     }
 
     protected override void OnParsed()

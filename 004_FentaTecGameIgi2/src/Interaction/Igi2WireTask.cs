@@ -129,7 +129,7 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
     public Igi2ActivateKind Kind => Igi2ActivateKind.Wire;
 
     /// <inheritdoc />
-    public bool IsSliding => Igi2Pose.Angles(_frame).Pitch is var pitch && Math.Abs(pitch) > SlideTilt;
+    public bool IsSliding => Igi2Pose.Angles(_frame).Y is var pitch && Math.Abs(pitch) > SlideTilt;
 
     /// <summary>
     /// Resolves the placement once the native geometry is loaded (TASK-0324), orienting the frame
