@@ -236,6 +236,50 @@ public sealed class RetailWorldObjects : ILevelReset
 
     private static long CellOf(double value) => (long)Math.Floor(value / Cell);
 
+    /// <summary>
+    /// Casts each segment against the placed objects in the grid cells its top-down box touches, then
+    /// against <paramref name="vehicles"/>, keeping each slot's nearest hit. An object owned by
+    /// <paramref name="owner"/> (the caster itself) is passed over, as is one whose owner
+    /// <paramref name="present"/> says is not there.
+    /// </summary>
+    public void Cast(ReadOnlySpan<Vector3d> starts, ReadOnlySpan<Vector3d> ends, Span<RetailRayResult> results,
+        object? owner, IReadOnlyList<RetailRayModel>? vehicles, Func<object, bool>? present)
+    {
+        for (int i = 0; i < results.Length; i++)
+        {
+            Vector3d s = starts[i];
+            Vector3d e = ends[i];
+            _candidates.Clear();
+            _seen.Clear();
+            for (long cx = CellOf(Math.Min(s.X, e.X)); cx <= CellOf(Math.Max(s.X, e.X)); cx++)
+                for (long cy = CellOf(Math.Min(s.Y, e.Y)); cy <= CellOf(Math.Max(s.Y, e.Y)); cy++)
+                    if (_grid.TryGetValue((cx, cy), out List<int>? bucket))
+                        foreach (int index in bucket)
+                            // An object listed in several cells is cast once.
+                            if (_seen.Add(index))
+                                _candidates.Add(_objects[index]);
+            if (vehicles is not null)
+                foreach (RetailRayModel vehicle in vehicles)
+                    _candidates.Add(vehicle);
+
+            foreach (object candidate in _candidates)
+            {
+                switch (candidate)
+                {
+                    case RetailRayModel model when Present(model.Owner):
+                        RetailModelRay.Cast(model, s, e, ref results[i]);
+                        break;
+                    case RetailSplineSegment segment when Present(segment.Owner):
+                        segment.Cast(s, e, ref results[i]);
+                        break;
+                }
+            }
+        }
+
+        bool Present(object candidateOwner) =>
+            !ReferenceEquals(candidateOwner, owner) && (present?.Invoke(candidateOwner) ?? true);
+    }
+
     private void Add(object candidate, Vector3d centre, double radius)
     {
         int index = _objects.Count;
