@@ -33,8 +33,48 @@ public static class SmokePlume
 /// <summary>One live smoke emitter.</summary>
 public sealed class SmokePlumeEmitter<TFpu> where TFpu : struct, IX87<TFpu>
 {
+    /// <summary>The particles owed but not yet emitted: each tick adds a thirtieth of the generate
+    /// factor, and every whole one is let out.</summary>
     public float Count { get; set; }
 
     private static double Draw(IgiRandom random) => (ushort)random.NextRaw() * 0.0000152587890625;
+
+    /// <summary>
+    /// One tick of the plume: <paramref name="factor"/> particles a second are owed, and each whole
+    /// one owed leaves a random point within <paramref name="radius"/> metres of
+    /// <paramref name="position"/>, thrown into the cone of <paramref name="maxAngle"/> about
+    /// <paramref name="direction"/> at between <paramref name="minVelocity"/> and
+    /// <paramref name="maxVelocity"/> metres a second, spinning at a random rate between the two
+    /// rotation speeds. A full system takes no more, and the debt is dropped with it.
+    /// </summary>
+    public void Emit(Particle2DSystem system, IgiRandom random, double factor, Vector3d position, float radius,
+        Vector3f direction, float maxAngle, float minVelocity, float maxVelocity, float intensity,
+        float minRotation, float maxRotation, int lifeTicks, int fadeTicks)
+    {
+        ArgumentNullException.ThrowIfNull(system);
+        ArgumentNullException.ThrowIfNull(random);
+        // A factor of zero or below owes nothing and lets nothing out.
+        if (!(factor > 0d)) return;
+        Count = ((TFpu)Count + (TFpu)(factor / 30d)).F;
+        float reach = ((TFpu)radius * (TFpu)4096f).F;
+        float slowest = ((TFpu)minVelocity * (TFpu)(4096d / 30d)).F;
+        float fastest = ((TFpu)maxVelocity * (TFpu)(4096d / 30d)).F;
+        while (Count >= 1f)
+        {
+            Count -= 1f;
+            // Each offset axis spans -radius to +radius.
+            var at = new Vector3d(
+                position.X + (Draw(random) * 2d - 1d) * reach,
+                position.Y + (Draw(random) * 2d - 1d) * reach,
+                position.Z + (Draw(random) * 2d - 1d) * reach);
+            float spin = ((TFpu)minRotation + (TFpu)Draw(random) * ((TFpu)maxRotation - (TFpu)minRotation)).F;
+            if (!system.AddConeParticle(at, direction, maxAngle, slowest, fastest, intensity, spin, 0f, 1f,
+                    lifeTicks, fadeTicks))
+            {
+                Count = 0f;
+                return;
+            }
+        }
+    }
 
 }
