@@ -170,7 +170,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
             at,
             frame,
             speed,
-            target, random: _mission.MissileStream.Random);
+            target, targetTask: null, random: _mission.MissileStream.Random);
     }
 
     private void WirePlayer(PlayerCamera candidate, LoadedMission loaded)
@@ -376,7 +376,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         // candidate is. The calibre sent with the hit is the script id of the weapon in hand, read
         // when the shot is resolved.
         candidate.Humans = (Vector3d origin, Vector3d end, float damageFactor, WeaponCategory category, double stopDistance, bool alreadyHeard, out HumanHit hit) => _mission.Bodies.Shoot(origin, end, _mission.PlayerTask, stopDistance, alreadyHeard, struck =>
-            new Igi1WeaponHit(struck, origin, end, damageFactor, category, impactOverride: null, soldierDamages: true, game: candidate.Shots, ammunitionCalibre: candidate.Weapons?.InHand?.Weapon.ScriptId).ToShared(), out hit);
+            new Igi1WeaponHit(struck, origin, end, damageFactor, category, Shooter: null, FromPlayer: true, Credit: candidate.Shots, Weapon: candidate.Weapons?.InHand?.Weapon.ScriptId).ToShared(), out hit);
         candidate.HumanProbes = guards.Simulation.Probe();
         var soldierProximity = guards.Simulation.ProximityProbe();
         // Merges the player into the soldiers' proximity answer. The player wins only inside the

@@ -104,7 +104,7 @@ internal sealed class Igi1VehicleArming(
         // Attachments whose model cannot be resolved are reported through warn rather than thrown.
         var guns = VehicleGun.FromModel(
             modelName, ModelOf, magic, roster,
-            warn: (attachment, model) =>
+            unresolved: (attachment, model) =>
                 AiLog.VehicleGunUnknownModel(host.Logger, attachment, model));
         if (guns.Count == 0)
             return false;
@@ -288,6 +288,6 @@ internal sealed class Igi1VehicleArming(
         var missileWeapon = roster.TryGetByScriptId(shot.WeaponScriptId, out var weapon) ? weapon.WeaponId : 0;
         mission.VehicleMissiles.Spawn(
             shot.Origin, shot.Target, shot.MissileType, shot.MuzzleVelocityMetresPerSecond,
-            shot.Direction, shot.ModelName, owner: shot.Owner, weaponModelId: missileWeapon);
+            shot.Direction, shot.ModelName, collisionOwner: shot.Owner, sourceWeaponId: missileWeapon);
     }
 }

@@ -56,11 +56,11 @@ public sealed class Igi1WorldBuilder : ITitleWorldBuilder
 
         // Animated placements and clip counts are zero, and there is no height field or spin.
         return new WorldBuildResult(
-            scene, animatedPlacements: 0, animationClips: 0, heightField: null, spin: null,
-            collision: collision, visibility: visibility,
-            bindModel: mission.BindModel,
-            createAnimator: (model, name) => Igi1ModelAnimator.For(model, mission, name, rigs.Value),
-            previewAnimation: file => Igi1ModelAnimator.PreviewFile(file, mission, rigs.Value));
+            scene, UnresolvedCount: 0, LightmappedCount: 0, Ground: null, Spins: null,
+            Solids: collision, Visibility: visibility,
+            Models: mission.BindModel,
+            Animators: (model, name) => Igi1ModelAnimator.For(model, mission, name, rigs.Value),
+            AnimationFiles: file => Igi1ModelAnimator.PreviewFile(file, mission, rigs.Value));
     }
 
     /// <inheritdoc />

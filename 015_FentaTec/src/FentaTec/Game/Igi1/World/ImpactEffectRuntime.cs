@@ -259,21 +259,21 @@ public sealed class ImpactEffectRuntime
         // sixth of pi radians.
         Explosions.Throw(new Igi1ExplosionRequest(
             chips.Position,
-            ModelGroup: 1,
-            DamageOwnerId: 0,
-            DamageAmount: 0f,
-            DamageRadius: 2048f,
-            Force: 0f,
-            FragmentCount: chips.Count,
-            FragmentCountSourceWordIndex: 0,
-            FragmentGroupSound: string.Empty,
-            FragmentGroupPlay: null,
-            FragmentModelSelector: 90,
-            FragmentConeAngleRadians: (float)Math.PI / 6f,
-            ShowTimeMs: 340f,
-            MoveTimeMs: 680f,
-            StaticModelName: chips.Model,
-            CreateStatic: chips.Visible), chips.Direction, chips.Tumble);
+            Count: 1,
+            Period: 0,
+            Damage: 0f,
+            FullRange: 2048f,
+            FalloffRange: 0f,
+            Fragments: chips.Count,
+            Fireballs: 0,
+            Sound: string.Empty,
+            Blast: null,
+            SoundPriority: 90,
+            Cone: (float)Math.PI / 6f,
+            MinSpeed: 340f,
+            MaxSpeed: 680f,
+            Model: chips.Model,
+            ShowsFragments: chips.Visible), chips.Direction, chips.Tumble);
     }
 
     /// <summary>

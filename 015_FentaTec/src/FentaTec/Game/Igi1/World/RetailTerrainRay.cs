@@ -123,6 +123,51 @@ public sealed class RetailTerrainRay
     private static double Dist(Vector3d a, Vector3d b) => X87.SquareRoot(Dist2(a, b));
 
     /// <summary>
+    /// Casts each segment through the terrain. The walk starts at the deepest node whose cell holds the
+    /// segment's whole box (padded in Z as the child test is); a hit that no discard region holds and that
+    /// lies nearer than the slot's own replaces it, with the triangle's normal and the side struck. A
+    /// terrain hit names no struck object.
+    /// </summary>
+    public void Cast(ReadOnlySpan<Vector3d> starts, ReadOnlySpan<Vector3d> ends, Span<RetailRayResult> results)
+    {
+        for (var i = 0; i < results.Length; i++)
+        {
+            Vector3d s = starts[i];
+            Vector3d e = ends[i];
+            double minX = s.X, minY = s.Y, minZ = s.Z, maxX = s.X, maxY = s.Y, maxZ = s.Z;
+            Grow(e, ref minX, ref minY, ref minZ, ref maxX, ref maxY, ref maxZ);
+            var low = new Vector3i(Floor(minX), Floor(minY), Floor(minZ) - 16385);
+            var high = new Vector3i(Floor(maxX), Floor(maxY), Floor(maxZ) + 16385);
+            TerrainDescentCursor cursor = TerrainPointDescent.Descend(
+                Tree, low, TerrainPointDescent.DepthForBounds(low, high));
+            if (!Walk(in cursor, s, e, out Vector3d hit, out float nx, out float ny, out float nz, out bool front)
+                || Vetoed(hit))
+            {
+                continue;
+            }
+
+            double distance = Dist(s, hit);
+            if (results[i].Hit && !(distance < results[i].Distance))
+            {
+                continue;
+            }
+
+            results[i] = new RetailRayResult
+            {
+                Point = hit,
+                Hit = true,
+                Distance = distance,
+                NormalX = nx,
+                NormalY = ny,
+                NormalZ = nz,
+                HasFrontMaterial = front,
+                HasSurface = !front,
+                SurfaceForce = 0f,
+            };
+        }
+    }
+
+    /// <summary>
     /// Whether any discard region holds the point.
     /// </summary>
     private bool Vetoed(Vector3d p)
