@@ -1124,7 +1124,7 @@ internal sealed partial class EditorSession : IEditorSession
     }
 
     /// <summary>Opens the new-mission wizard, pre-filled by whoever is opening it.</summary>
-    private void OpenNewMission(MissionTarget target = MissionTarget.RetailCompatible, string name = "")
+    private void OpenNewMission(MissionTarget target = MissionTarget.Retail, string name = "")
     {
         Panels.NewMissionWizard.Open(_root, _host, CreateMission, target: target, name: name);
     }
@@ -1152,7 +1152,7 @@ internal sealed partial class EditorSession : IEditorSession
                 new OptionCard("FentaTec only", "May use what FentaTec adds, such as mountain areas; " +
                     "the original game cannot play it."),
             ],
-            SelectedIndex = now == MissionTarget.RetailCompatible ? 0 : 1,
+            SelectedIndex = now == MissionTarget.Retail ? 0 : 1,
         };
 
         Wizard wizard = new(_theme, [new WizardPage("Target", _workspace.MissionName ?? string.Empty,
@@ -1160,9 +1160,9 @@ internal sealed partial class EditorSession : IEditorSession
             "Apply", onFinish: () =>
         {
             // The second card is FentaTec only; the first, and anything else, is retail compatible.
-            MissionTarget changed = targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.RetailCompatible;
+            MissionTarget changed = targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.Retail;
             _workspace.Project.SetTarget(mission.Id, changed);
-            Notify(changed == MissionTarget.RetailCompatible
+            Notify(changed == MissionTarget.Retail
                 ? _workspace.MissionName + " is retail compatible: only what the original game loads is offered."
                 : _workspace.MissionName + " is FentaTec only: the original game cannot play it.");
             return true;
@@ -1756,7 +1756,7 @@ internal sealed partial class EditorSession : IEditorSession
 
                 // The new mission takes the number after the highest the title has.
                 int id = _host.Missions.Max(m => m.Id) + 1;
-                CreateMission(new NewMissionRequest(baseMission, title, id, Tutorial: true, MissionTarget.RetailCompatible));
+                CreateMission(new NewMissionRequest(baseMission, title, id, Tutorial: true, MissionTarget.Retail));
                 return true;
             });
             return "Making mission '" + title + "' from mission " + baseId + " once the editor is open.";
@@ -1778,7 +1778,7 @@ internal sealed partial class EditorSession : IEditorSession
         {
             // The third word chooses FentaTec only; anything else means retail compatible.
             MissionTarget target = arguments.Count > 2 && arguments[2].Equals("fentatec", StringComparison.OrdinalIgnoreCase)
-                ? MissionTarget.FentaTec : MissionTarget.RetailCompatible;
+                ? MissionTarget.FentaTec : MissionTarget.Retail;
             string named = string.Join(' ', arguments.Skip(3));
             _pendingSteps.Enqueue(() =>
             {

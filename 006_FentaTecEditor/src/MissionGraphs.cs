@@ -4,6 +4,7 @@ using FentaTec.Editor.Core.Commands;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Formats.Ai;
 using FentaTec.Game.World;
+using FentaTec.Host.Editor;
 using FentaTec.Scripting.Qsc;
 
 namespace FentaTec.Editor;

@@ -1,9 +1,7 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Editor.Core.Commands;
-using FentaTec.Editor.Core.Scene;
 using FentaTec.Editor.Terrain;
 using FentaTec.Editor.Viewport;
-using FentaTec.Formats.Igl;
 using FentaTec.UI.Editor;
 using FentaTec.UI.Kit;
 

@@ -1,6 +1,7 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Scripting.Qsc;
+using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
@@ -156,7 +157,7 @@ internal sealed class AnimDataEditor : EditorElement
         }
     }
 
-    protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
+    protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
     {
         // The wheel is left unhandled over the header and strip, or when every key fits, so the
         // enclosing inspector can scroll instead.
@@ -177,7 +178,7 @@ internal sealed class AnimDataEditor : EditorElement
         return true;
     }
 
-    protected override void OnPointerMove(in PointerEvent e)
+    protected internal override void OnPointerMove(in PointerEvent e)
     {
         int hovered = -1;
         for (int i = _first; i < Math.Min(_rows.Count, _first + VisibleKeys); i++)

@@ -129,7 +129,7 @@ internal sealed class ConfigPanel : EditorElement
             _messageIsError ? Theme.Error : Theme.TextMuted, cache: false);
     }
 
-    protected override bool OnKeyDown(in KeyEvent e)
+    protected internal override bool OnKeyDown(in KeyEvent e)
     {
         // Ctrl+S is consumed only when there is something to save. Otherwise the key passes on to
         // the base handler.

@@ -13,7 +13,6 @@ using FentaTec.Input;
 using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
-using FentaTec.UI.Editor.Text;
 using FentaTec.UI.Kit;
 using FentaTec.Audio;
 using FentaTec.Editor.Core.Configs;
@@ -332,7 +331,7 @@ internal sealed partial class ContentPanel : EditorElement
         }
     }
 
-    protected override bool OnPointerDown(in PointerEvent e)
+    protected internal override bool OnPointerDown(in PointerEvent e)
     {
         var at = e.Position;
         if (e.Button == MouseButton.Left)

@@ -8,18 +8,13 @@ using System.Text.Json;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Graphs.Exec;
-using FentaTec.Editor.Core.Graphs.ExecNodes;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Qvm;
 using FentaTec.Scripting.Vocabulary;
-using FentaTec.UI.Builders;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
-using FentaTec.UI.Rendering;
-using FentaTec.UI.Rendering.Commands;
 
 namespace FentaTec.Editor.Panels;
 

@@ -1,23 +1,17 @@
 using System.Globalization;
 using FentaTec.Core.Collections;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Editor.Core.Applications;
-using FentaTec.Editor.Core.Documents;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Host.Editor;
-using FentaTec.Scripting.Evaluation;
 using FentaTec.Scripting.Vocabulary;
+using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Editor.Context;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Text;
-using FentaTec.Game.Host;
-using FentaTec.Game.Scripting;
 
 namespace FentaTec.Editor.Panels;
 

@@ -6,13 +6,11 @@ using FentaTec.Editor.Core.Commands;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Host.Editor;
-using FentaTec.Scripting.Info;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Vocabulary;
 using FentaTec.UI;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 
 namespace FentaTec.Editor.Panels;

@@ -4,15 +4,12 @@ using System.Numerics;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Host.Editor;
-using FentaTec.Scripting.Dsl;
 using FentaTec.Scripting.Vocabulary;
 using FentaTec.UI.Editor.Widgets;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
-using FentaTec.UI.Input;
 using FentaTec.UI.Kit;
 using FentaTec.UI.Layout;
-using FentaTec.UI.Layout.Theme;
 using FentaTec.UI.Rhi;
 
 namespace FentaTec.Editor.Panels;

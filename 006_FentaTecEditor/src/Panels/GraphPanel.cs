@@ -5,15 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using FentaTec.Editor.Core.Graphs;
-using FentaTec.Editor.Core.Graphs.Ai;
 using FentaTec.Editor.Core.Graphs.Exec;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Host.Editor;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
-using Kind = FentaTec.Editor.Core.Graphs.Ai.AiNodeKind;
 using Exec = FentaTec.Editor.Core.Graphs.Exec.ExecNodeKind;
 
 namespace FentaTec.Editor.Panels;

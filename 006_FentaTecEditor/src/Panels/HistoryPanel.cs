@@ -91,7 +91,7 @@ internal sealed class HistoryPanel : EditorElement
 	protected override void ArrangeContent(LayoutContext context, UiRect contentRect) =>
 		_scroll.Measure(Count * Theme.RowHeight, contentRect.Height);
 
-	protected override bool OnPointerDown(in PointerEvent e)
+	protected internal override bool OnPointerDown(in PointerEvent e)
 	{
 		if (e.Button is not MouseButton.Left)
 		{
@@ -121,11 +121,11 @@ internal sealed class HistoryPanel : EditorElement
 		return true;
 	}
 
-	protected override void OnPointerMove(in PointerEvent e) =>
+	protected internal override void OnPointerMove(in PointerEvent e) =>
 		_scroll.FollowGrab(Theme, Bounds, e.Position);
 
-	protected override void OnPointerUp(in PointerEvent e) => _scroll.ReleaseGrab();
+	protected internal override void OnPointerUp(in PointerEvent e) => _scroll.ReleaseGrab();
 
-	protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers) =>
+	protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers) =>
 		_scroll.Wheel(notches, Theme.RowHeight * 3f);
 }

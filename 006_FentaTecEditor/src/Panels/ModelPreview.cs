@@ -5,6 +5,7 @@ using FentaTec.Editor.Viewport;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;
 using FentaTec.Host.Editor;
+using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
@@ -210,7 +211,7 @@ internal sealed partial class ModelPreview : EditorElement
         }
     }
 
-    protected override bool OnPointerDown(in PointerEvent e)
+    protected internal override bool OnPointerDown(in PointerEvent e)
     {
         if (e.Button != MouseButton.Left) return false;
 
@@ -226,7 +227,7 @@ internal sealed partial class ModelPreview : EditorElement
         return true;
     }
 
-    protected override void OnPointerMove(in PointerEvent e)
+    protected internal override void OnPointerMove(in PointerEvent e)
     {
         if (!IsCapturing) return;
 
@@ -242,9 +243,9 @@ internal sealed partial class ModelPreview : EditorElement
         }
     }
 
-    protected override void OnPointerUp(in PointerEvent e) => _scrubbing = false;
+    protected internal override void OnPointerUp(in PointerEvent e) => _scrubbing = false;
 
-    protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
+    protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
     {
         // Each notch scales by 1.15, so two notches in zoom by about 1.32; zoom stays between 0.2
         // and 20.

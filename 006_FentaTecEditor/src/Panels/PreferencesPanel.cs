@@ -1,11 +1,9 @@
-using FentaTec.Editor.Core.Settings;
 using FentaTec.Host.Editor;
 using FentaTec.Presentation.Cameras;
 using FentaTec.UI.Editor.Actions;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 
 namespace FentaTec.Editor.Panels;

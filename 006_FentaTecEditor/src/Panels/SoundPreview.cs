@@ -106,7 +106,7 @@ internal sealed class SoundPreview : EditorElement
         _play.Visibility = _peaks.Length > 0 ? Visibility.Visible : Visibility.Hidden;
     }
 
-    protected override bool OnPointerDown(in PointerEvent e)
+    protected internal override bool OnPointerDown(in PointerEvent e)
     {
         UiRect wave = WaveRect;
         if (e.Button != FentaTec.Input.MouseButton.Left || _peaks.Length == 0 || !wave.Contains(e.Position))

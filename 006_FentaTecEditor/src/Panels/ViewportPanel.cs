@@ -455,7 +455,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override bool OnPointerDown(in PointerEvent e)
+	protected internal override bool OnPointerDown(in PointerEvent e)
 	{
 		if (!ShowsWorld)
 		{
@@ -632,7 +632,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		return true;
 	}
 
-	protected override void OnPointerMove(in PointerEvent e)
+	protected internal override void OnPointerMove(in PointerEvent e)
 	{
 		if (!ShowsWorld)
 		{
@@ -793,7 +793,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnPointerOverChanged(bool over)
+	protected internal override void OnPointerOverChanged(bool over)
 	{
 		if (!over)
 		{
@@ -801,7 +801,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnPointerUp(in PointerEvent e)
+	protected internal override void OnPointerUp(in PointerEvent e)
 	{
 		// Ending the brush and the patrol drag unconditionally is done on every release, whichever
 		// gesture was under way.
@@ -819,7 +819,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnCaptureLost()
+	protected internal override void OnCaptureLost()
 	{
 		_terrain.Cancel();
 		if (_gizmo.IsDragging || _rotate.IsDragging || _box.IsDragging)
@@ -833,7 +833,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
+	protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
 	{
 		if (!ShowsWorld || _host.Camera is not { } camera)
 		{
@@ -854,7 +854,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		return true;
 	}
 
-	protected override bool OnKeyDown(in KeyEvent e)
+	protected internal override bool OnKeyDown(in KeyEvent e)
 	{
 		// Flight keys are only swallowed while a camera drag is held; otherwise they reach the app
 		// as usual.

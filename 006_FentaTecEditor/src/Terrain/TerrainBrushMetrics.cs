@@ -1,5 +1,4 @@
 using FentaTec.Editor.Panels;
-using FentaTec.Editor.Shell;
 
 namespace FentaTec.Editor.Terrain;
 

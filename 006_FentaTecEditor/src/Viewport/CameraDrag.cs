@@ -1,12 +1,8 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Editor.Core.Commands;
-using FentaTec.Editor.Core.Scene;
 using FentaTec.Editor.Panels;
 using FentaTec.UI;
 using FentaTec.UI.Editor;
-using NvGizmoMode = FentaTec.UI.Editor.GizmoMode;
-using NvVec3 = FentaTec.Core.Numerics.Vector3f;
-using NvVertex = FentaTec.UI.Editor.LineVertex;
 
 namespace FentaTec.Editor.Viewport;
 

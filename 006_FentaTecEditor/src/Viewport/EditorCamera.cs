@@ -4,9 +4,6 @@ using FentaTec.Presentation.Cameras;
 
 namespace FentaTec.Editor.Viewport;
 
-/// <summary>What a mouse drag does to the camera.</summary>
-internal enum CameraDrag { None, Look, Pan, Orbit }
-
 /// <summary>The viewport's camera — drives a free-flight <see cref="FreeCamera"/> while a
 /// mouse drag is held.</summary>
 /// <remarks>

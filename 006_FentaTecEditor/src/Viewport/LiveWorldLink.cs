@@ -1,4 +1,4 @@
-using BoxGizmo;
+using static FentaTec.Editor.Viewport.BoxGizmo;
 using FentaTec.Core.Numerics;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Game.World;

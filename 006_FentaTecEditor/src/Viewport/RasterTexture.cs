@@ -2,7 +2,6 @@ using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Engine;
 using FentaTec.Engine.Resources;
-using FentaTec.Engine.Scene;
 using FentaTec.Formats.Textures;
 using FentaTec.Formats.World;
 
