@@ -62,7 +62,7 @@ internal sealed class EditorFonts : IEditorFonts, IDisposable
 
     public UiFont Font(EditorFontFace face, float sizePx) => face switch
     {
-        EditorFontFace.UiStrong => _strong.At(sizePx),
+        EditorFontFace.InterfaceStrong => _strong.At(sizePx),
         EditorFontFace.Mono => _mono.At(sizePx),
         _ => _interface.At(sizePx),
     };

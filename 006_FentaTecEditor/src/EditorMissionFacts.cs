@@ -24,7 +24,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
     private const double LeadMetres = 0.3;
 
     public MissionTarget Target => workspace.Mission is { } mission
-        ? workspace.Project.TargetOf(mission.Id) : MissionTarget.GameUnmodified;
+        ? workspace.Project.TargetOf(mission.Id) : MissionTarget.Retail;
 
     public FentaTec.Scripting.Vocabulary.ScriptVocabulary? Vocabulary => host.Vocabulary;
 
@@ -59,7 +59,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
         // Captured now, so undo restores the target the mission had when the command was built.
         var before = project.TargetOf(mission.Id);
         return new DelegateCommand("Make Mission FentaTec Only",
-            () => project.SetTarget(mission.Id, MissionTarget.FentaTecOnly),
+            () => project.SetTarget(mission.Id, MissionTarget.FentaTec),
             () => project.SetTarget(mission.Id, before));
     }
 }

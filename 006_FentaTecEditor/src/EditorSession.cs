@@ -342,7 +342,7 @@ internal sealed partial class EditorSession : IEditorSession
         else if (layout is not null && !layout.Contains("preview", StringComparison.Ordinal))
         {
             // A layout saved before the previewer existed still has a viewport, but no Preview.
-            _dock.Show("preview", secondTo: "history");
+            _dock.Show("preview", beside: "history");
             // Showing Preview beside History leaves Preview on top; this brings History back to
             // the front, as the default has it.
             _dock.Show("history", null);
@@ -1204,7 +1204,7 @@ internal sealed partial class EditorSession : IEditorSession
             string did = string.Empty;
             // Stock ground is left as the level has it; any other choice needs terrain and a
             // command for it.
-            if (ground != BlankGround.Stock && _host.Terrain is { } terrain
+            if (ground != BlankGround.Keep && _host.Terrain is { } terrain
                 && BlankGroundCommand.Shape(terrain, document, ground, seed) is { } command)
             {
                 _workspace.Execute(command);
@@ -1212,7 +1212,7 @@ internal sealed partial class EditorSession : IEditorSession
                     ? FormattableString.Invariant($"Generated the ground from seed {seed}. ")
                     : "Flattened the ground. ";
             }
-            else if (ground != BlankGround.Stock)
+            else if (ground != BlankGround.Keep)
             {
                 Notify("The new mission's ground could not be shaped here; it keeps the level's own.", isError: true);
             }
@@ -1968,7 +1968,7 @@ internal sealed partial class EditorSession : IEditorSession
     private void RegisterShellActions(ActionTable actions)
     {
         actions.Add(new EditorAction("edit.preferences", "Preferences",
-            () => _dock.Show("preferences", secondTo: "inspector"))
+            () => _dock.Show("preferences", beside: "inspector"))
         { Category = "Edit", Icon = "Gear", Shortcut = KeyChord.Parse("Ctrl+Comma") });
 
         actions.Add(new EditorAction("view.palette", "Command Palette", () => OpenPalette(commands: true))

@@ -226,7 +226,7 @@ internal sealed class MissionWorkspace
         _taskCount = null;
         Logic.Invalidate();
 
-        if (change.Kind == MissionChangeKind.TaskRemoved)
+        if (change.Kind == MissionChangeKind.Removed)
         {
             // Only removals can leave selected tasks that are gone from the document, so the
             // selection is pruned only then.

@@ -47,7 +47,7 @@ internal sealed class AnimDataEditor : EditorElement
         _relayout = relayout;
         _add = new Button(theme, "Key", KitIcon.Plus)
         {
-            Style = ButtonStyle.Subtle,
+            Style = ButtonStyle.Flat,
             Tooltip = "Add a key at the end, on the first channel the target reads",
         };
         _add.Clicked += AddKey;
@@ -443,7 +443,7 @@ internal sealed class AnimDataEditor : EditorElement
 
             _remove = new Button(theme, string.Empty, KitIcon.Minus)
             {
-                Style = ButtonStyle.Subtle,
+                Style = ButtonStyle.Flat,
                 Tooltip = "Remove the key",
             };
             // Removal is by reference to this row's key. The rebuild that follows drops this row

@@ -48,7 +48,7 @@ internal sealed class ConditionEditor : EditorElement
 
         _modeButton = new Button(theme, "Code", KitIcon.None)
         {
-            Style = ButtonStyle.Toolbar, IsToggle = true,
+            Style = ButtonStyle.Flat, IsToggle = true,
             Tooltip = "Edit the condition as script code",
         };
         // Leaving code mode is refused while the text fails to parse: with an error set the flag
@@ -240,7 +240,7 @@ internal sealed class ConditionEditor : EditorElement
 
         var add = new Button(Theme, string.Empty, KitIcon.Plus)
         {
-            Style = ButtonStyle.Toolbar, Tooltip = "Add a test of a task's field",
+            Style = ButtonStyle.Flat, Tooltip = "Add a test of a task's field",
         };
         add.Clicked += () => PickSubject(subject => Change(() => group.Items.Add(new ConditionTerm
         {
@@ -249,7 +249,7 @@ internal sealed class ConditionEditor : EditorElement
         })));
         var nest = new Button(Theme, "( )", KitIcon.None)
         {
-            Style = ButtonStyle.Toolbar, Tooltip = "Add a group of tests joined their own way",
+            Style = ButtonStyle.Flat, Tooltip = "Add a group of tests joined their own way",
         };
         // A nested group starts with the opposite join to its parent, since the same join would
         // add nothing.
@@ -314,7 +314,7 @@ internal sealed class ConditionEditor : EditorElement
 
         var follow = new Button(Theme, string.Empty, KitIcon.ChevronRight)
         {
-            Style = ButtonStyle.Toolbar, Tooltip = $"Select {term.Subject}",
+            Style = ButtonStyle.Flat, Tooltip = $"Select {term.Subject}",
         };
         follow.Clicked += () => _goTo(term.Subject);
 
@@ -365,7 +365,7 @@ internal sealed class ConditionEditor : EditorElement
 
     Button RemoveButton(Action remove)
     {
-        var remove_ = new Button(Theme, string.Empty, KitIcon.Delete) { Style = ButtonStyle.Toolbar, Tooltip = "Remove" };
+        var remove_ = new Button(Theme, string.Empty, KitIcon.Delete) { Style = ButtonStyle.Flat, Tooltip = "Remove" };
         remove_.Clicked += () => Change(remove);
         return remove_;
     }

@@ -239,8 +239,8 @@ internal sealed class ConfigPanel : EditorElement
     /// </summary>
     private static ValueKind? ValuesOf(ConfigField field) => field switch
     {
-        { Values: ConfigValues.Models } => ValueKind.Model,
-        { Values: ConfigValues.Sounds } => ValueKind.Sound,
+        { Values: ConfigValues.Model } => ValueKind.Model,
+        { Values: ConfigValues.Sound } => ValueKind.Sound,
         { Kind: ConfigFieldKind.TextKey } => ValueKind.BracketedTextKey,
         _ => null,
     };

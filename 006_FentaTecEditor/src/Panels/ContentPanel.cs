@@ -155,7 +155,7 @@ internal sealed partial class ContentPanel : EditorElement
         {
             var button = new Button(theme, filter.ToString(), KitIcon.Filter)
             {
-                Style = ButtonStyle.Toolbar,
+                Style = ButtonStyle.Flat,
                 IsToggle = true,
                 IsChecked = filter == ContentFilter.All,
             };
@@ -175,7 +175,7 @@ internal sealed partial class ContentPanel : EditorElement
         };
         _openForm = new Button(theme, "Open in Editor", KitIcon.Document)
         {
-            Style = ButtonStyle.Accent,
+            Style = ButtonStyle.Primary,
             Visibility = Visibility.Collapsed,
         };
         _openForm.Clicked += () =>
@@ -425,7 +425,7 @@ internal sealed partial class ContentPanel : EditorElement
 
     private Button NavButton(KitIcon icon, string tooltip, Action click)
     {
-        var button = new Button(Theme, string.Empty, icon) { Style = ButtonStyle.Toolbar, Tooltip = tooltip };
+        var button = new Button(Theme, string.Empty, icon) { Style = ButtonStyle.Flat, Tooltip = tooltip };
         button.Clicked += click;
         return button;
     }

@@ -124,7 +124,7 @@ internal sealed class EventCanvasSource : INodeCanvasSource
     private static Bgra32 Header(GraphNode node, EventNodeView view)
         => node switch
         {
-            EventStatementNode { Kind: EventStatementKind.If } => Bgra32.FromRgb(47, 108, 181),
+            EventStatementNode { Kind: EventStatementKind.Branch } => Bgra32.FromRgb(47, 108, 181),
             EventStatementNode => Bgra32.FromRgb(90, 90, 102),
             EventValueNode { Kind: EventValueKind.ComponentMemory } => Bgra32.FromRgb(36, 126, 128),
             _ when view.IsPure => Bgra32.FromRgb(78, 122, 60),

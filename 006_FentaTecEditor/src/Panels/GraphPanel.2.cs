@@ -266,7 +266,7 @@ internal sealed partial class GraphPanel : EditorElement
         // Every native usable in an action graph, as an action or a query.
         foreach (NativeSignature native in _host.Vocabulary.Natives.Values.Where(n => n.Contexts.HasFlag(ScriptContexts.ActionGraph)).OrderBy(n => n.Name, StringComparer.Ordinal))
         {
-            string label = ExpressionNodeText.Humanise(native.Name).Name;
+            string label = ExpressionNodeText.Humanise(native.Name).Text;
             // Natives whose effect is Action become statement nodes; all others become value nodes
             // as queries.
             entries.Add(native.Effect is NativeEffect.Action

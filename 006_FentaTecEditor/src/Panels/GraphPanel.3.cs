@@ -69,7 +69,7 @@ internal sealed partial class GraphPanel : EditorElement
         _allPins = new Button(theme, "Show All Pins", KitIcon.None)
         {
             IsToggle = true,
-            Style = ButtonStyle.Ghost,
+            Style = ButtonStyle.Flat,
             Tooltip = "Draw every output, not only the ones something reads, to wire a new one",
         };
         _allPins.Clicked += () =>
@@ -79,15 +79,15 @@ internal sealed partial class GraphPanel : EditorElement
             _allPins.IsChecked = !_allPins.IsChecked;
             _stale = true;
         };
-        _frameAll = new Button(theme, "Frame All", KitIcon.Expand) { Style = ButtonStyle.Ghost, Tooltip = "Fit the whole graph in view (Home)" };
-        _backButton = new Button(theme, string.Empty, KitIcon.ArrowLeft) { Style = ButtonStyle.Ghost, Tooltip = "Back to the graph before (Alt+Left, mouse back)" };
-        _forwardButton = new Button(theme, string.Empty, KitIcon.ArrowRight) { Style = ButtonStyle.Ghost, Tooltip = "Forward again (Alt+Right, mouse forward)" };
+        _frameAll = new Button(theme, "Frame All", KitIcon.Expand) { Style = ButtonStyle.Flat, Tooltip = "Fit the whole graph in view (Home)" };
+        _backButton = new Button(theme, string.Empty, KitIcon.ArrowLeft) { Style = ButtonStyle.Flat, Tooltip = "Back to the graph before (Alt+Left, mouse back)" };
+        _forwardButton = new Button(theme, string.Empty, KitIcon.ArrowRight) { Style = ButtonStyle.Flat, Tooltip = "Forward again (Alt+Right, mouse forward)" };
         _backButton.Clicked += GoBack;
         _forwardButton.Clicked += GoForward;
-        _comment = new Button(theme, "Comment", KitIcon.None) { Style = ButtonStyle.Ghost, Tooltip = "Put a comment round the selected nodes" };
+        _comment = new Button(theme, "Comment", KitIcon.None) { Style = ButtonStyle.Flat, Tooltip = "Put a comment round the selected nodes" };
         _collapse = new Button(theme, "Collapse to Macro", KitIcon.None)
         {
-            Style = ButtonStyle.Ghost,
+            Style = ButtonStyle.Flat,
             Tooltip = "Make the selected action nodes a project macro, one node in their place (double-click it to expand)",
         };
         _collapse.Clicked += CollapseToMacro;

@@ -204,14 +204,11 @@ internal sealed partial class GraphPanel : EditorElement
         if (MissionCanvasSource.ActionIdOf(nodeId) is { } id)
         {
             // On an action node the link is the chain edge: drop just that connection.
-            var kept = layer.Wires.Where(w => w.From != id || w.FromPin != pinId).ToArray();
-            // A branch clears only the side whose stored value equals the pin, and leaves the
-            // other side set; any other kind loses its Next whichever pin was unwired.
-            var nodes = layer.Nodes.Select(n => n.Id == id ? n.Kind == Exec.Branch
-                ? n with { True = n.True == pinId ? null : n.True, False = n.False == pinId ? null : n.False }
-                : n with { Next = null } : n).ToArray();
+            var kept = layer.Wires.Where(w => w.From != id || w.Pin != pinId).ToArray();
+            // A node keeps no edges of its own (a branch's true and false sides are wires on its
+            // pins too), so dropping the wire is the whole edit.
             _workspace.Execute(new SetActionsCommand("Unwire action", _workspace.Logic.Layout, layer,
-                layer with { Nodes = nodes, Wires = kept }));
+                layer with { Wires = kept }));
             return true;
         }
         // Otherwise the pin is a condition input on a task, and any node driving it is let go.

@@ -421,7 +421,7 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
                 ? new UiVec2((float)point.X, (float)point.Y) : default;
             _nodes.Add(ActionNode(node, id, at, actions, theme));
             // A hold node is wired to the task input it drives, where that task is drawn here.
-            if (node is { Kind: ExecNodeKind.Counter, Target: { } target } && drawn.Contains(target))
+            if (node is { Kind: ExecNodeKind.Drive, Target: { } target } && drawn.Contains(target))
                 _wires.Add(new CanvasWire(id, DrivesPin, target.Value, node.TargetPin,
                     PinColour(ScriptType.Bool, theme)) { Via = ViaOf(layout, id, DrivesPin, target.Value, node.TargetPin) });
         }
@@ -460,11 +460,11 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     /// </summary>
     public static string TitleOf(ExecNodeKind kind) => kind switch
     {
-        ExecNodeKind.Latch => "On Becomes True",
+        ExecNodeKind.OnBecomesTrue => "On Becomes True",
         ExecNodeKind.Delay => "Delay",
         ExecNodeKind.Branch => "Branch",
         ExecNodeKind.Call => "Call",
-        ExecNodeKind.Counter => "Make Hold",
+        ExecNodeKind.Drive => "Make Hold",
         ExecNodeKind.Macro => "Macro",
         _ => kind.ToString(),
     };

@@ -80,10 +80,10 @@ internal sealed partial class ModelPreview : EditorElement
         // A new clip restarts at its first frame.
         _clip.SelectionChanged += _ => { _time = 0f; _dirty = true; };
 
-        _play = new Button(theme, string.Empty, KitIcon.Pause) { Style = ButtonStyle.Ghost, Tooltip = "Play or pause the clip" };
+        _play = new Button(theme, string.Empty, KitIcon.Pause) { Style = ButtonStyle.Flat, Tooltip = "Play or pause the clip" };
         _play.Clicked += () => { _playing = !_playing; _play.Icon = _playing ? KitIcon.Pause : KitIcon.Play; };
 
-        _wire = new Button(theme, "Wire", KitIcon.Cube) { IsToggle = true, Style = ButtonStyle.Ghost, Tooltip = "Draw the triangles' edges over the model" };
+        _wire = new Button(theme, "Wire", KitIcon.Cube) { IsToggle = true, Style = ButtonStyle.Flat, Tooltip = "Draw the triangles' edges over the model" };
         _wire.Clicked += () => _wire.IsChecked = !_wire.IsChecked;
 
         AddChild(_clip);

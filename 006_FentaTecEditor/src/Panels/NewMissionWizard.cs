@@ -138,11 +138,11 @@ internal static class NewMissionWizard
         // blank the card index maps 1 to Flat and 2 to Generated, and anything else, including -1
         // before the page was seen, to the level's ground. These indices must follow the card
         // order built when the Ground page is entered.
-        BlankGround BlankGround() => !Blank() ? FentaTec.Editor.Core.Missions.BlankGround.LevelGround : grounds.SelectedIndex switch
+        BlankGround BlankGround() => !Blank() ? FentaTec.Editor.Core.Missions.BlankGround.Flat : grounds.SelectedIndex switch
         {
             1 => FentaTec.Editor.Core.Missions.BlankGround.Flat,
-            2 => FentaTec.Editor.Core.Missions.BlankGround.Generated,
-            _ => FentaTec.Editor.Core.Missions.BlankGround.LevelGround,
+            2 => FentaTec.Editor.Core.Missions.BlankGround.Seeded,
+            _ => FentaTec.Editor.Core.Missions.BlankGround.Flat,
         };
 
         // The seed is only offered when the ground is generated from it.
@@ -313,7 +313,7 @@ internal static class NewMissionWizard
             : missions[levels.SelectedIndex];
 
         // Any selection other than 1, including -1, counts as Retail.
-        MissionTarget Target() => targets.SelectedIndex == 1 ? MissionTarget.Fentatec : MissionTarget.Retail;
+        MissionTarget Target() => targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.Retail;
 
         bool Create()
         {
@@ -340,7 +340,7 @@ internal static class NewMissionWizard
                 ("Ground", BlankGround() switch
                 {
                     FentaTec.Editor.Core.Missions.BlankGround.Flat => "Flat",
-                    FentaTec.Editor.Core.Missions.BlankGround.Generated => "Generated from seed " + (int)Math.Round(seedField.Value),
+                    FentaTec.Editor.Core.Missions.BlankGround.Seeded => "Generated from seed " + (int)Math.Round(seedField.Value),
                     _ => "The level's own",
                 }, false),
                 ("Folder", NewMission.DirectoryFor(chosen.MissionDirectory, (int)Math.Round(number.Value)), false),
@@ -355,7 +355,7 @@ internal static class NewMissionWizard
                 lines.Add(("Note", $"Numbers between {nextId - 1} and {(int)Math.Round(number.Value)} stay free.", true));
             }
 
-            if (Target() == MissionTarget.Fentatec)
+            if (Target() == MissionTarget.FentaTec)
             {
                 // An FentaTec-only mission is flagged here too, since the review is the last chance
                 // before anything is written.

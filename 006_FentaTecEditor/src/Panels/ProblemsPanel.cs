@@ -58,7 +58,7 @@ internal sealed class ProblemsPanel : EditorElement
         _warnings = ToggleBar("Warnings");
         _analyze = new Button(theme, "Analyze Again", KitIcon.Informations)
         {
-            Style = ButtonStyle.Quiet,
+            Style = ButtonStyle.Flat,
             Tooltip = "Run every check again, the ones that read the running level too",
         };
         _analyze.Clicked += () => _stale = true;
@@ -82,7 +82,7 @@ internal sealed class ProblemsPanel : EditorElement
             {
                 IsToggle = true,
                 IsChecked = true,
-                Style = ButtonStyle.Quiet,
+                Style = ButtonStyle.Flat,
             };
             button.Clicked += () =>
             {
@@ -264,7 +264,7 @@ internal sealed class ProblemsPanel : EditorElement
         {
             var button = new Button(Theme, fix.Label, KitIcon.Confirmations)
             {
-                Style = _fixes.Count == 0 ? ButtonStyle.Accent : ButtonStyle.Standard,
+                Style = _fixes.Count == 0 ? ButtonStyle.Primary : ButtonStyle.Standard,
             };
             button.Clicked += () => Apply(fix);
             AddChild(button);

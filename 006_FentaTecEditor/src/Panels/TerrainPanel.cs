@@ -326,7 +326,7 @@ internal sealed class TerrainPanel : EditorElement
         {
             if (heading)
             {
-                EditorDraw.Label(painter, Theme, label, new UiRect(x, labelY, width, Theme.RowHeight), Theme.Text, bold: true);
+                EditorDraw.Label(painter, Theme, label, new UiRect(x, labelY, width, Theme.RowHeight), Theme.Text, strong: true);
                 painter.FillRect(new UiRect(x, labelY + Theme.RowHeight + Theme.Px(2f), width, Theme.Hairline), Theme.Border, UiBlend.AlphaBlend);
                 continue;
             }

@@ -1113,7 +1113,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				painter.FillDiamond(projected, Theme.Px(12), Theme.Accent);
 				painter.FillDiamond(projected, Theme.Px(6), Bgra32.White);
 				var band = new UiRect(projected.X + Theme.Px(10), projected.Y - Theme.Px(22), Theme.Px(220), Theme.RowHeight);
-				EditorDraw.Label(painter, Theme, TaskPresentation.Name(task), band, Theme.Text, bold: true);
+				EditorDraw.Label(painter, Theme, TaskPresentation.Name(task), band, Theme.Text, strong: true);
 			}
 		}
 
@@ -1206,7 +1206,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		var list = StartList;
 		var heading = list.Y - Theme.Px(70);
 		EditorDraw.Label(painter, Theme, $"Open a {_host.Title.DisplayName} mission",
-			new UiRect(list.X, heading, list.Width, Theme.Px(30)), Theme.Text, bold: true);
+			new UiRect(list.X, heading, list.Width, Theme.Px(30)), Theme.Text, strong: true);
 		EditorDraw.Label(painter, Theme, "Edits are saved to a project of their own; the game's files are never changed.",
 			new UiRect(list.X, heading + Theme.Px(28), list.Width, Theme.RowHeight), Theme.TextMuted);
 		painter.PushClip(list);

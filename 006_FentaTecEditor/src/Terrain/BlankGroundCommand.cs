@@ -30,7 +30,7 @@ internal static class BlankGroundCommand
         ArgumentNullException.ThrowIfNull(terrain);
         ArgumentNullException.ThrowIfNull(document);
 
-        if (ground == BlankGround.None)
+        if (ground == BlankGround.Keep)
         {
             return null;
         }
@@ -150,7 +150,7 @@ internal static class BlankGroundCommand
             commands.Add(Lift(document, exit, gate, inland, terrain));
         }
 
-        var name = ground == BlankGround.Flatten
+        var name = ground == BlankGround.Flat
             ? "Flatten Ground"
             : $"Generate Ground (seed {seed})";
         return new CompositeCommand(name, commands);

@@ -241,7 +241,7 @@ internal sealed class LiveWorldLink
     {
         switch (change.Kind)
         {
-            case MissionChangeKind.ParameterChanged:
+            case MissionChangeKind.Parameter:
                 // A model change cannot be expressed as a pose, so the body is replaced. Every
                 // other parameter is treated as a possible move or turn.
                 if (change.Parameter == "Model")
@@ -254,7 +254,7 @@ internal sealed class LiveWorldLink
                 }
                 break;
 
-            case MissionChangeKind.TaskRemoved:
+            case MissionChangeKind.Removed:
                 // The placement stays, hidden, so undoing the removal can show it again.
                 foreach (var task in change.Task.SelfAndSubtree())
                 {
@@ -265,7 +265,7 @@ internal sealed class LiveWorldLink
                 }
                 break;
 
-            case MissionChangeKind.SubtreeAdded:
+            case MissionChangeKind.Added:
                 // A task linked before shows its placement again at its current pose;
                 // one that never was spawns a new placement.
                 foreach (var task in change.Task.SelfAndSubtree())

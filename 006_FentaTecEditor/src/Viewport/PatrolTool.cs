@@ -148,7 +148,7 @@ internal sealed class PatrolTool
             {
                 PatrolWaypoint edited = at with
                 {
-                    Actions = [.. at.Actions, new PatrolAction(PatrolPause.Look, nodeIndex)],
+                    Actions = [.. at.Actions, new PatrolAction(PatrolPause.LookAt, nodeIndex)],
                 };
                 looked = With(asked, asking, edited);
             }
@@ -215,7 +215,7 @@ internal sealed class PatrolTool
             {
                 Edit(With(route, index, stop with
                 {
-                    Actions = [.. stop.Actions.Where(a => a.Kind is PatrolPause.Loop or PatrolPause.Stop)],
+                    Actions = [.. stop.Actions.Where(a => a.Kind is PatrolPause.LoopMark or PatrolPause.Stop)],
                 }), "Clear waypoint");
             }),
             new("Remove Waypoint", () => RemoveWaypoint(index)),
@@ -243,7 +243,7 @@ internal sealed class PatrolTool
         // The removed waypoint's loop and stop actions pass to the waypoint before it, so the
         // route still ends the way it did.
         PatrolAction[] done = route.Waypoints[at].Actions
-            .Where(a => a.Kind is PatrolPause.Loop or PatrolPause.Stop).ToArray();
+            .Where(a => a.Kind is PatrolPause.LoopMark or PatrolPause.Stop).ToArray();
         List<PatrolWaypoint> kept = route.Waypoints.ToList();
         kept.RemoveAt(at);
         // At the first waypoint there is none before it, so its end actions are dropped with it.
@@ -341,7 +341,7 @@ internal sealed class PatrolTool
                 continue;
             }
 
-            foreach (PatrolAction glance in waypoint.Actions.Where(a => a.Kind == PatrolPause.Look))
+            foreach (PatrolAction glance in waypoint.Actions.Where(a => a.Kind == PatrolPause.LookAt))
             {
                 // A look action's value holds a node id, so it is drawn only when that node can be
                 // drawn.
@@ -378,9 +378,9 @@ internal sealed class PatrolTool
         action.Kind switch
         {
             PatrolPause.Wait => $"wait {action.Value.ToString("0.#", CultureInfo.InvariantCulture)}s",
-            PatrolPause.Look => "look",
+            PatrolPause.LookAt => "look",
             PatrolPause.Crouch => "crouch",
-            PatrolPause.Play => $"anim {action.Value.ToString("0", CultureInfo.InvariantCulture)}",
+            PatrolPause.Animation => $"anim {action.Value.ToString("0", CultureInfo.InvariantCulture)}",
             PatrolPause.Stop => "stop",
             _ => string.Empty,
         };
