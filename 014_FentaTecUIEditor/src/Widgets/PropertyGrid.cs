@@ -71,7 +71,7 @@ public sealed class PropertyGrid : EditorElement
     /// <param name="get">Reads the current value.</param>
     /// <param name="set">Receives each committed value; <c>null</c> disables the row.</param>
     /// <param name="tooltip">The editor's tooltip, unless it already has one of its own.</param>
-    public TextField Text(string label, Func<string> get, Action<string> set, string? tooltip = null)
+    public TextField Text(string label, Func<string> get, Action<string>? set = null, string? tooltip = null)
     {
         ArgumentNullException.ThrowIfNull(get);
         // The initial value is read once here; later reads come from the refresh callback.
