@@ -47,7 +47,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
         // Null when the level has no heightfield or nothing is found.
         return host.Ground?.TryDrop(pointMetres.X * cellMetres, pointMetres.Y * cellMetres,
             (pointMetres.Z + SearchUpMetres) * cellMetres, SearchUpMetres * cellMetres,
-            falling: false, out var cell) == true
+            upward: false, out var cell) == true
             ? cell.Height / cellMetres
             : null;
     }

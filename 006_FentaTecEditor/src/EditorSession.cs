@@ -230,7 +230,7 @@ internal sealed partial class EditorSession : IEditorSession
     {
         _host = host;
         _fonts = new EditorFonts(host.Device);
-        _surfaces = host.Device.Create();
+        _surfaces = RhiSurfaceExtensions.Create(host.Device);
         _theme = new EditorTheme(_fonts, _surfaces, host.UiScale);
 
         _root = new EditorRoot(_theme) { Clipboard = new HostClipboard(host) };
@@ -404,7 +404,7 @@ internal sealed partial class EditorSession : IEditorSession
         IsPlaying = false;
         // The level is reloaded from the saved files, so a playtest's changes to the world do not
         // linger in the editor.
-        _host.ReloadMission(restart: false);
+        _host.ReloadMission(play: false);
         Notify("Back to editing.");
     }
 
@@ -599,7 +599,7 @@ internal sealed partial class EditorSession : IEditorSession
             // unsaved work is not thrown away.
             if (!_workspace.History.IsDirty || Save())
             {
-                _host.ReloadMission(restart: false);
+                _host.ReloadMission(play: false);
             }
         })
         {
@@ -864,7 +864,7 @@ internal sealed partial class EditorSession : IEditorSession
         toolbar.Add(actions["edit.duplicate"], KitIcon.Duplicate);
         toolbar.Add(actions["edit.delete"], KitIcon.Trash);
         toolbar.AddSpring();
-        toolbar.Add(actions["file.close"], KitIcon.Close, warn: true);
+        toolbar.Add(actions["file.close"], KitIcon.Close);
         return toolbar;
     }
 
@@ -1015,7 +1015,7 @@ internal sealed partial class EditorSession : IEditorSession
         _root.SetFocus(null);
         IsPlaying = true;
         // Restarting the level starts the playtest from the mission's beginning.
-        _host.ReloadMission(restart: true);
+        _host.ReloadMission(play: true);
     }
 
     /// <summary>
@@ -1033,7 +1033,7 @@ internal sealed partial class EditorSession : IEditorSession
         EditorDraw.Shadow(painter, _theme, at);
         EditorDraw.Frame(painter, _theme, at, _theme.Popup.WithAlpha(230), _theme.Accent);
         EditorDraw.Label(painter, _theme, text, at.Deflate(new Thickness(_theme.Px(14), 0)),
-            _theme.Text, shrink: false);
+            _theme.Text, fit: false);
     }
 
     /// <summary>
@@ -1157,7 +1157,7 @@ internal sealed partial class EditorSession : IEditorSession
 
         Wizard wizard = new(_theme, [new WizardPage("Target", _workspace.MissionName ?? string.Empty,
             "What the mission is made to run in decides what the editor lets it use.", targets)],
-            "Apply", onFinish: () =>
+            "Apply", finish: () =>
         {
             // The second card is FentaTec only; the first, and anything else, is retail compatible.
             MissionTarget changed = targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.Retail;
@@ -1486,7 +1486,7 @@ internal sealed partial class EditorSession : IEditorSession
         toolbar.AddSeparator();
         toolbar.Add(actions["view.gizmos"], KitIcon.Visible);
         toolbar.AddSpring();
-        toolbar.Add(actions["play.start"], KitIcon.Play, warn: true);
+        toolbar.Add(actions["play.start"], KitIcon.Play);
         toolbar.AddSpring();
         toolbar.Add(actions["view.fullscreen"], KitIcon.Maximize);
         return toolbar;
@@ -1756,7 +1756,7 @@ internal sealed partial class EditorSession : IEditorSession
 
                 // The new mission takes the number after the highest the title has.
                 int id = _host.Missions.Max(m => m.Id) + 1;
-                CreateMission(new NewMissionRequest(baseMission, title, id, Tutorial: true, MissionTarget.Retail));
+                CreateMission(new NewMissionRequest(baseMission, title, id, JoinCampaign: true, MissionTarget.Retail));
                 return true;
             });
             return "Making mission '" + title + "' from mission " + baseId + " once the editor is open.";
@@ -1886,7 +1886,7 @@ internal sealed partial class EditorSession : IEditorSession
                 [command, .. ObjectCarry.Turn(document, ObjectCarry.Snapshot(carried), pivot, turned)]);
 
         _workspace.Execute(executed);
-        _host.Logger.Information("Editor", FormattableString.Invariant($"Turned {TaskPresentation.Name(task)} " +
+        _host.Logger.Information("Editor", string.Create(CultureInfo.InvariantCulture, $"Turned {TaskPresentation.Name(task)} " +
             $"{degrees}° with {carried.Count} carried: {parameter.Name} now {angles.X:0.###}, {angles.Y:0.###}, {angles.Z:0.###}."));
         return true;
     }

@@ -202,7 +202,7 @@ internal sealed partial class MissionGraphs
         GraphDocument before = entry.Document;
         // The position is stored task-local, so it moves with the anchor, and the new point's id
         // is returned through id.
-        GraphDocument after = before.WithNode(ToLocalUnits(task, worldMetres), links, ref id);
+        GraphDocument after = before.WithNode(ToLocalUnits(task, worldMetres), links, out id);
         return new SwapGraphCommand("Add Graph Node", entry, before, after);
     }
 
@@ -257,6 +257,28 @@ internal sealed partial class MissionGraphs
         }
 
         return written;
+    }
+
+    /// <summary>
+    /// Reads the graph in a slot from the mission's files — the project's copy where it has one,
+    /// the level's own otherwise. Null when the file is missing or is not one the editor can edit.
+    /// </summary>
+    private Entry? Load(MissionDescriptor mission, int graphId)
+    {
+        string gamePath = GamePath(mission, graphId);
+        if (!_host.TryReadFile("LOCAL:" + gamePath, out ReadOnlyMemory<byte> bytes))
+        {
+            return null;
+        }
+
+        try
+        {
+            return new Entry(gamePath, GraphDocument.Read(bytes));
+        }
+        catch (GraphFormatException)
+        {
+            return null;
+        }
     }
 
     /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Titles;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Missions;
@@ -37,7 +38,7 @@ internal sealed class MissionLogic
 
     /// <summary>The dialect a level's expressions are written in, which follows the game the editor is set up for.</summary>
     public LevelExpressionDialect Dialect
-        => Equals(_host.Title, GameTitle.Igi2) ? LevelExpressionDialect.Igi2Cpt : LevelExpressionDialect.Igi1Cpt;
+        => Equals(_host.Title, GameTitle.Igi2) ? LevelExpressionDialect.Igi2 : LevelExpressionDialect.Igi1;
 
     /// <summary>The scopes of the loaded graph, each with its two functions — or none while none is loaded.</summary>
     public IReadOnlyList<GraphScope> Scopes => Graph is null ? [] : _scopes;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Collections;
 using FentaTec.Editor.Core.Commands;
 using FentaTec.Editor.Core.Graphs;
@@ -206,7 +207,7 @@ internal sealed class MissionWorkspace
         // Clearing _loadedFor before the reload makes the mission load afresh, not count as
         // already loaded.
         Reload();
-        _host.ReloadMission(restart: false);
+        _host.ReloadMission(play: false);
         return true;
     }
 

@@ -56,7 +56,7 @@ internal static class NavGraphBuild
         int position = ((layout.Nodes.Count / SlotStep) + 1) * SlotStep;
 
         var wire = layout.Nodes
-            .Select(n => new GraphWriteNode(n.Ref, n.Position * 4096 - origin, 0, 0.5f, -1, ""))
+            .Select(n => new GraphWriteNode(n.Number, n.Position * 4096 - origin, 0, 0.5f, -1, ""))
             .ToArray();
         var edges = layout.Links
             .Select(l => new GraphLink(l.From, l.To, 1))

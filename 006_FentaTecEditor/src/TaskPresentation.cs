@@ -31,7 +31,7 @@ internal static class TaskPresentation
 
     /// <summary>Its <c>Position</c> parameter, whose three values are the point the task stands at.</summary>
     public static MissionParameter? Position(MissionTask task)
-        => task.FindParameter(ScriptParamType.Coord) ?? task.FindParameter("Position");
+        => task.FindParameter(ScriptParamType.ObjectPos) ?? task.FindParameter("Position");
 
     /// <summary>The position in the game's metres, or <see langword="null"/> when the task has none.</summary>
     public static Vector3d? PositionMetres(MissionTask task)
@@ -46,15 +46,15 @@ internal static class TaskPresentation
     /// <c>Orientation</c> when it is declared as <c>ptMatrix</c>.
     /// </summary>
     public static MissionParameter? Orientation(MissionTask task)
-        => task.FindParameter(ScriptParamType.Orientation)
-            ?? (task.FindParameter("Orientation") is { Declaration.Type: ScriptParamType.Matrix4 } matrix ? matrix : null);
+        => task.FindParameter(ScriptParamType.Quat32)
+            ?? (task.FindParameter("Orientation") is { Declaration.Type: ScriptParamType.Real32x9 } matrix ? matrix : null);
 
     /// <summary>
     /// Whether the task's pose is a rotation about its up axis. IGI 2 has no parameter that says so: the declaration
     /// is <c>ptMatrix</c>.
     /// </summary>
     public static bool TurnsAboutUpOnly(MissionTask task)
-        => Orientation(task) is { Declaration.Type: ScriptParamType.Matrix4 };
+        => Orientation(task) is { Declaration.Type: ScriptParamType.Real32x9 };
 
     /// <summary>
     /// The task's orientation as a rotation: three Euler angles, or a single angle taken as the third, or the identity

@@ -138,7 +138,7 @@ internal sealed class ValueCatalog(IEditorHost host)
             try
             {
                 foreach (var entry in IresArchive
-                    .Read(host.Files.ReadAllBytes(path)).Entries.Where(e => e.Kind == IresEntryKind.Text))
+                    .Read(host.Files.ReadAllBytes(path)).Entries.Where(e => e.Kind == IresEntryKind.ContextString))
                 {
                     // The text is cut at its terminator and shown as one line, at most 80 characters.
                     string text = entry.AsText().Split('\0')[0].ReplaceLineEndings(" ");
@@ -175,7 +175,7 @@ internal sealed class ValueCatalog(IEditorHost host)
         try
         {
             return [.. IresArchive.Read(host.Files.ReadAllBytes(archive))
-                .Entries.Where(e => e.Kind == IresEntryKind.Text).Select(e => e.Name)];
+                .Entries.Where(e => e.Kind == IresEntryKind.ContextString).Select(e => e.Name)];
         }
         catch (Exception e) when (e is IOException or IlffFormatException or InvalidDataException) { return []; }
     }

@@ -122,11 +122,11 @@ internal sealed class ConfigPanel : EditorElement
             ? "Config Editor"
             : _document.Title + "  •  " + Path.GetFileName(Path.GetDirectoryName(_path.Replace('/', Path.DirectorySeparatorChar))) + (IsDirty ? "  •  modified" : string.Empty);
         // The title's width ends where the leftmost button, Save, begins.
-        EditorDraw.Label(painter, Theme, title, new UiRect(Bounds.X + pad, Bounds.Y + pad, _save.Bounds.X - Bounds.X - pad * 2, Theme.ControlHeight));
+        EditorDraw.Label(painter, Theme, title, new UiRect(Bounds.X + pad, Bounds.Y + pad, _save.Bounds.X - Bounds.X - pad * 2, Theme.ControlHeight), Theme.Text);
         painter.FillRect(new UiRect(Bounds.X, _grid.Bounds.Y - Theme.Hairline, Bounds.Width, Theme.Hairline), Theme.Border);
 
         EditorDraw.Label(painter, Theme, _message, new UiRect(Bounds.X + pad, Bounds.Bottom - Theme.RowHeight - Theme.Px(2), Bounds.Width - pad * 2, Theme.RowHeight),
-            _messageIsError ? Theme.Error : Theme.TextMuted, cache: false);
+            _messageIsError ? Theme.Error : Theme.TextMuted);
     }
 
     protected internal override bool OnKeyDown(in KeyEvent e)
@@ -191,7 +191,7 @@ internal sealed class ConfigPanel : EditorElement
 
             // A real field accepts an integer or unary literal too. Saving it always writes a real
             // literal, so an untouched 5 stays as it is, but an edited one becomes 5.0.
-            case ConfigFieldKind.Real when value is QscRealLiteral or QscIntLiteral or QscUnary:
+            case ConfigFieldKind.Number when value is QscRealLiteral or QscIntLiteral or QscUnary:
             {
                 NumberField number = _grid.Number(field.Name, () => Number(document, call, index), (v, final) => SetIfFinal(document, call, index, (QscExpression)new QscRealLiteral((float)v), final), tip);
                 number.Decimals = 3;
@@ -200,18 +200,18 @@ internal sealed class ConfigPanel : EditorElement
             }
 
             // A model or a sound the game reads out of the mission's own files: the editor offers the names it knows.
-            case ConfigFieldKind.FileName or ConfigFieldKind.TextKey when value is QscStringLiteral && ValuesOf(field) is { } kind:
+            case ConfigFieldKind.Text or ConfigFieldKind.TextKey when value is QscStringLiteral && ValuesOf(field) is { } kind:
                 _grid.Combo(field.Name, () => ((QscStringLiteral)document.Calls[call].Values[index]).Value, text => document.Set(call, index, new QscStringLiteral(text)),
                     () => _workspace.Values.For(kind), tip);
                 break;
 
             // Exactly what the script wrote.
-            case ConfigFieldKind.FileName or ConfigFieldKind.TextKey when value is QscStringLiteral:
+            case ConfigFieldKind.Text or ConfigFieldKind.TextKey when value is QscStringLiteral:
                 _grid.Text(field.Name, () => ((QscStringLiteral)document.Calls[call].Values[index]).Value, text => document.Set(call, index, new QscStringLiteral(text)), tip);
                 break;
 
             // The game's own choice, named by the game. `ENUM_AGAIR_WEAPON_MISSILE`: "Missile".
-            case ConfigFieldKind.Enumerated when value is QscSymbol symbol && field.Choices.Contains(symbol.Name):
+            case ConfigFieldKind.Choice when value is QscSymbol symbol && field.Choices.Contains(symbol.Name):
                 _grid.Choice(field.Name, field.Choices.Select(Friendly).ToList(),
                     () => document.Calls[call].Values[index] is QscSymbol current ? IndexOf(field.Choices, current.Name) : -1,
                     choice => document.Set(call, index, new QscSymbol(field.Choices[choice])), tip);

@@ -635,7 +635,7 @@ internal sealed partial class ContentPanel : EditorElement
                 // become files, and each keeps the archive's path with the entry's file name as
                 // its name.
                 var iff = IresArchive.Read(_host.Files.ReadAllBytes(node.Path));
-                list.AddRange(iff.Entries.Where(e => e.Kind == IresEntryKind.Unnamed)
+                list.AddRange(iff.Entries.Where(e => e.Kind == IresEntryKind.Body)
                     .Select(e => new ContentNode(Path.GetFileName(e.Name.Replace('\\', '/')), node.Path, node, isFolder: false, entry: e)));
                 return list;
             }
@@ -1319,7 +1319,7 @@ internal sealed partial class ContentPanel : EditorElement
         var stem = Path.GetFileNameWithoutExtension(name);
         // Only rigid models named with "_2" to "_9" at the end count: "crate_3" is level 3, and
         // the full model is "crate_1".
-        if (model.Format != MefMeshFormat.Rigid || stem.Length <= 2 || stem[^2] != '_' || stem[^1] is < '2' or > '9')
+        if (model.Format == MefMeshFormat.Skinned || stem.Length <= 2 || stem[^2] != '_' || stem[^1] is < '2' or > '9')
         {
             return string.Empty;
         }
@@ -1358,6 +1358,45 @@ internal sealed partial class ContentPanel : EditorElement
     {
         _text.Text = text;
         _text.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// The bytes as a hex listing: an offset, sixteen bytes in hex, and the same bytes as
+    /// characters (a dot for anything unprintable). Only the first 64 KiB are listed; the rest is
+    /// counted on the last line.
+    /// </summary>
+    private static string HexDump(ReadOnlySpan<byte> bytes)
+    {
+        const int perLine = 16;
+        const int limit = 64 * 1024;
+        var shown = bytes[..Math.Min(bytes.Length, limit)];
+        var text = new StringBuilder((shown.Length / perLine + 2) * 78);
+        for (var offset = 0; offset < shown.Length; offset += perLine)
+        {
+            var line = shown.Slice(offset, Math.Min(perLine, shown.Length - offset));
+            text.Append(offset.ToString("X8", CultureInfo.InvariantCulture)).Append("  ");
+            for (var i = 0; i < perLine; i++)
+            {
+                text.Append(i < line.Length ? line[i].ToString("X2", CultureInfo.InvariantCulture) : "  ");
+                // A wider gap after the eighth byte splits the line in two halves.
+                text.Append(i == 7 ? "  " : " ");
+            }
+
+            text.Append(' ');
+            foreach (var b in line)
+            {
+                text.Append(b is >= 32 and < 127 ? (char)b : '.');
+            }
+
+            text.Append('\n');
+        }
+
+        if (bytes.Length > limit)
+        {
+            text.Append(CultureInfo.InvariantCulture, $"… {bytes.Length - limit} more bytes not shown");
+        }
+
+        return text.ToString();
     }
 
     /// <summary>Whether the first 512 bytes hold no control characters but tabs and line breaks.</summary>

@@ -71,7 +71,7 @@ internal static class ContentPictures
             // the reader to reject.
             var bitmap = BitmapImage.Read(data);
             // The spread copies the bitmap's pixels into a fresh array for the picture to own.
-            picture = TextureImage.FromPixels(bitmap.Width, bitmap.Height, [.. bitmap.Pixels.Span]);
+            picture = TextureImage.FromPixels(bitmap.Width, bitmap.Height, [.. bitmap.Pixels]);
             facts = "bitmap";
             return true;
         }

@@ -126,7 +126,7 @@ internal sealed class EventCanvasSource : INodeCanvasSource
         {
             EventStatementNode { Kind: EventStatementKind.Branch } => Bgra32.FromRgb(47, 108, 181),
             EventStatementNode => Bgra32.FromRgb(90, 90, 102),
-            EventValueNode { Kind: EventValueKind.ComponentMemory } => Bgra32.FromRgb(36, 126, 128),
+            EventValueNode { Kind: EventValueKind.Assignment } => Bgra32.FromRgb(36, 126, 128),
             _ when view.IsPure => Bgra32.FromRgb(78, 122, 60),
             _ => Bgra32.FromRgb(90, 90, 102),
         };

@@ -76,7 +76,7 @@ internal sealed partial class GraphPanel : EditorElement
         {
             // Files that cannot be read or lack the qvm header are skipped silently; only a
             // failure past this point is logged.
-            if (!_host.TryReadFile(path, ref bytes) || !QvmProgram.IsQvm(bytes.Span)) continue;
+            if (!_host.TryReadFile(path, out bytes) || !QvmProgram.IsQvm(bytes.Span)) continue;
             try
             {
                 QscScript read = QscDecompiler.Decompile(bytes);

@@ -24,7 +24,7 @@ internal sealed partial class GraphPanel : EditorElement
     void ValueEditor(PropertyGrid grid, string label, ScriptType type, Func<string> current, Action<string> set)
     {
         var text = current();
-        if (type.Kind == ScriptTypeKind.Boolean || text is "TRUE" or "FALSE")
+        if (type.Kind == ScriptTypeKind.Bool || text is "TRUE" or "FALSE")
         {
             // Whether the stored value uses names: TRUE, FALSE or an empty value is written back
             // as TRUE/FALSE, while a value stored as digits stays 1/0.
@@ -40,12 +40,12 @@ internal sealed partial class GraphPanel : EditorElement
             grid.Combo(label, current, set, () => options);
         }
         else
-        if (type.Kind is ScriptTypeKind.Integer or ScriptTypeKind.Decimal || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+        if (type.Kind is ScriptTypeKind.Int or ScriptTypeKind.Real || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             // A value is treated as whole when its type is Integer, or when its current text is
             // non-empty and has no '.'. So "3" stays whole, "2.5" keeps decimals, and an empty
             // Decimal value is not whole.
-            var whole = type.Kind == ScriptTypeKind.Integer || (text.Length > 0 && !text.Contains('.', StringComparison.Ordinal));
+            var whole = type.Kind == ScriptTypeKind.Int || (text.Length > 0 && !text.Contains('.', StringComparison.Ordinal));
             // Only the final value is written back; intermediate values are never set. Math.Round
             // rounds halves to even, so a whole 2.5 becomes "2". A decimal 2.34567 becomes
             // "2.346".
@@ -181,7 +181,7 @@ internal sealed partial class GraphPanel : EditorElement
 
         // A task-typed input on a task stores the referenced task's numeric id directly, instead
         // of a rewritten expression.
-        if (wants.Kind == ScriptTypeKind.Task && graph.Nodes[input.Node] is TaskGraphNode destination)
+        if (wants.Kind == ScriptTypeKind.TaskRef && graph.Nodes[input.Node] is TaskGraphNode destination)
         {
             var id = ((TaskGraphNode)graph.Nodes[output.Node]).Task.Id;
             _workspace.Execute(SetParameterCommand.Numbers(document, destination.Task, toPin, id));
@@ -210,7 +210,7 @@ internal sealed partial class GraphPanel : EditorElement
         // expression; any other wired input is rewritten without its wire.
         if (graph.Links.Any(l => l.To == pin))
         {
-            if (graph.Nodes[owner] is TaskGraphNode { Task: var task } && InputType(graph, pin) is { Kind: ScriptTypeKind.Task })
+            if (graph.Nodes[owner] is TaskGraphNode { Task: var task } && InputType(graph, pin) is { Kind: ScriptTypeKind.TaskRef })
             {
                 _workspace.Execute(SetParameterCommand.Numbers(document, task, pinId, -1));
                 return;

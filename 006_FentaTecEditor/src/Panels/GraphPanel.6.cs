@@ -239,8 +239,8 @@ internal sealed partial class GraphPanel : EditorElement
         };
         entries.AddRange(CommentColours.Select(c => new PaletteEntry("Colour: " + c.Label,
             () => _workspace.Execute(new SetCommentCommand(
-                layout, comment, comment with { Colour = c.Argb })))
-        { Detail = c.Argb == comment.Colour ? "current" : null }));
+                layout, comment, comment with { Colour = c.Colour })))
+        { Detail = c.Colour == comment.Colour ? "current" : null }));
         CommandPalette.Open(root, entries, comment.Text);
     }
 
@@ -353,8 +353,8 @@ internal sealed partial class GraphPanel : EditorElement
             return entries;
         }
 
-        foreach (var (label, text, accepts) in Operators.Where(o => o.Accepts == wanted.Kind ||
-            wanted.Kind is ScriptTypeKind.Any or ScriptTypeKind.Pad or ScriptTypeKind.Task))
+        foreach (var (label, text, accepts) in Operators.Where(o => o.Result == wanted.Kind ||
+            wanted.Kind is ScriptTypeKind.Any or ScriptTypeKind.TaskRef))
         {
             entries.Add(new PaletteEntry(label, () =>
                 MakeCall(owner, text))
@@ -377,12 +377,12 @@ internal sealed partial class GraphPanel : EditorElement
 
         var vocabulary = _host.Vocabulary;
         var booleanPin = wanted.Kind == ScriptTypeKind.Bool;
-        foreach (var call in vocabulary.CallableFrom(ScriptContexts.Condition))
+        foreach (var call in vocabulary.CallableFrom(ScriptContexts.Mission))
         {
             // A boolean pin takes only natives whose effect is a question, whatever they return;
             // other pins match on return type, and a native returning nothing never fits.
             var fits = booleanPin
-                ? call.Effect == NativeEffect.Question
+                ? call.Effect == NativeEffect.Pure
                 : call.Returns is { } returned && returned.ConnectsTo(wanted);
             if (!fits)
             {
@@ -394,11 +394,11 @@ internal sealed partial class GraphPanel : EditorElement
                 {
                     ScriptTypeKind.Bool => "on",
                     ScriptTypeKind.Int => "0",
-                    ScriptTypeKind.Float => "0.0",
-                    ScriptTypeKind.String => "\"\"",
-                    ScriptTypeKind.Vector => "(0.0, 0.0, 0.0)",
-                    ScriptTypeKind.Id => "#new",
-                    _ => p.Type.Name,
+                    ScriptTypeKind.Real => "0.0",
+                    ScriptTypeKind.Text => "\"\"",
+                    ScriptTypeKind.Vector3 => "(0.0, 0.0, 0.0)",
+                    ScriptTypeKind.TaskRef => "#new",
+                    _ => p.Type.ToString(),
                 }));
             entries.Add(new PaletteEntry(call.Name, () => MakeCall(owner, call.Name + "(" + arguments + ")"))
             { Detail = call.Doc ?? "Native", Icon = KitIcon.OpenFile });
@@ -412,7 +412,7 @@ internal sealed partial class GraphPanel : EditorElement
                 // Int, Float and String pins accept every enum constant, even from families whose
                 // type doesn't connect.
                 var accepts = type.ConnectsTo(wanted) || wanted.Kind is
-                    ScriptTypeKind.Int or ScriptTypeKind.Float or ScriptTypeKind.String;
+                    ScriptTypeKind.Int or ScriptTypeKind.Real or ScriptTypeKind.Text;
                 if (!accepts)
                 {
                     continue;

@@ -74,7 +74,7 @@ internal sealed partial class GraphPanel : EditorElement
         _workspace.Selection.Set([task]);
     }
     /// <summary>What the blueprint palette offers, in order: what flows, where it flows, then the world itself.</summary>
-    private static readonly ExecNodeKind[] Addable = [ExecNodeKind.Sequence, ExecNodeKind.Branch, ExecNodeKind.Comment, ExecNodeKind.Snippet, ExecNodeKind.ActionCall];
+    private static readonly ExecNodeKind[] Addable = [ExecNodeKind.OnBecomesTrue, ExecNodeKind.Delay, ExecNodeKind.Branch, ExecNodeKind.Call, ExecNodeKind.Drive];
 
     /// <summary>
     /// The indexer throws if this id was never copied, so callers may pass only ids recorded in
@@ -85,8 +85,8 @@ internal sealed partial class GraphPanel : EditorElement
     private static readonly (string Label, QscBinaryOperator Op)[] BinaryOperators =
     [
         ("Equal", QscBinaryOperator.Equal), ("Not Equal", QscBinaryOperator.NotEqual), ("Less", QscBinaryOperator.Less),
-        ("Less or Equal", QscBinaryOperator.LessEqual), ("Greater", QscBinaryOperator.Greater), ("Greater or Equal", QscBinaryOperator.GreaterEqual),
-        ("AND", QscBinaryOperator.And), ("OR", QscBinaryOperator.Or), ("Add", QscBinaryOperator.Add), ("Subtract", QscBinaryOperator.Subtract),
+        ("Less or Equal", QscBinaryOperator.LessOrEqual), ("Greater", QscBinaryOperator.Greater), ("Greater or Equal", QscBinaryOperator.GreaterOrEqual),
+        ("AND", QscBinaryOperator.LogicalAnd), ("OR", QscBinaryOperator.LogicalOr), ("Add", QscBinaryOperator.Add), ("Subtract", QscBinaryOperator.Subtract),
         ("Multiply", QscBinaryOperator.Multiply), ("Divide", QscBinaryOperator.Divide),
     ];
 
@@ -101,11 +101,11 @@ internal sealed partial class GraphPanel : EditorElement
     /// <summary>The few NVSL operators a level actually writes, each with a sample its parser accepts untouched.</summary>
     private static readonly (string Label, string Sample, ScriptTypeKind Result)[] Operators =
     [
-        ("And (&&)", "0 && 0", ScriptTypeKind.Boolean), ("Or (||)", "0 || 0", ScriptTypeKind.Boolean), ("Not (!)", "!0", ScriptTypeKind.Boolean),
-        ("Equals (==)", "0 == 0", ScriptTypeKind.Boolean), ("Not equal (!=)", "0 != 0", ScriptTypeKind.Boolean), ("Greater (>)", "0 > 0", ScriptTypeKind.Boolean),
-        ("Less (<)", "0 < 0", ScriptTypeKind.Boolean), ("Add (+)", "0 + 0", ScriptTypeKind.Number), ("Subtract (-)", "0 - 0", ScriptTypeKind.Number),
-        ("Multiply (*)", "0 * 0", ScriptTypeKind.Number), ("Seconds (n * GAME_FREQUENCY)", "1 * GAME_FREQUENCY", ScriptTypeKind.Integer),
-        ("Then (,)", "0, 0", ScriptTypeKind.List),
+        ("And (&&)", "0 && 0", ScriptTypeKind.Bool), ("Or (||)", "0 || 0", ScriptTypeKind.Bool), ("Not (!)", "!0", ScriptTypeKind.Bool),
+        ("Equals (==)", "0 == 0", ScriptTypeKind.Bool), ("Not equal (!=)", "0 != 0", ScriptTypeKind.Bool), ("Greater (>)", "0 > 0", ScriptTypeKind.Bool),
+        ("Less (<)", "0 < 0", ScriptTypeKind.Bool), ("Add (+)", "0 + 0", ScriptTypeKind.Real), ("Subtract (-)", "0 - 0", ScriptTypeKind.Real),
+        ("Multiply (*)", "0 * 0", ScriptTypeKind.Real), ("Seconds (n * GAME_FREQUENCY)", "1 * GAME_FREQUENCY", ScriptTypeKind.Int),
+        ("Then (,)", "0, 0", ScriptTypeKind.Any),
     ];
 
     /// <summary>Whether <paramref name="inner"/> lies wholly within <paramref name="outer"/>.</summary>

@@ -153,7 +153,7 @@ internal sealed class InspectorPanel : EditorElement
             _grid.Section($"{selected.Length} × {task.TypeName}");
             // Positions are skipped so that one typed value cannot move every selected task onto
             // the same spot.
-            foreach (var parameter in task.Parameters.Where(p => p.Declaration.Type != ScriptParamType.Position))
+            foreach (var parameter in task.Parameters.Where(p => p.Declaration.Type != ScriptParamType.ObjectPos))
             {
                 AddParameter(document, selected, parameter);
             }
@@ -182,7 +182,7 @@ internal sealed class InspectorPanel : EditorElement
         {
             _grid.Section("Values");
             _grid.Text("Arguments", () => string.Join(", ", unnamed.Select(QscPrinter.Print)),
-                explanation: "This task's type is not declared by the mission script, so its values are kept exactly as written.");
+                tooltip: "This task's type is not declared by the mission script, so its values are kept exactly as written.");
             return;
         }
 
@@ -267,7 +267,8 @@ internal sealed class InspectorPanel : EditorElement
     {
         var name = parameter.Name;
         var tooltip = parameter.Declaration.TypeName + " parameter '" + name + "'";
-        var type = parameter.Declaration.Type?.GetBaseType();
+        var type = parameter.Declaration.Type is { } declaredType and not ScriptParamType.None
+            ? ScriptParamTypeInfo.GetBaseType(declaredType) : (ScriptParamType?)null;
 
         // A value is only treated as numeric when it really is one: a script
         // symbol is not a number, and must stay an editable expression.
@@ -288,7 +289,7 @@ internal sealed class InspectorPanel : EditorElement
         {
             // A position is a Vector3 by base type, so this case must stay ahead of the general
             // vector case to get metre conversion.
-            case ScriptParamType.Vector3 when numeric && parameter.Declaration.Type == ScriptParamType.Position:
+            case ScriptParamType.Real64x3 when numeric && parameter.Declaration.Type == ScriptParamType.ObjectPos:
             {
                 // A position is stored in world units and edited in metres.
                 foreach (var axis in _grid.Vector(name,
@@ -302,7 +303,7 @@ internal sealed class InspectorPanel : EditorElement
                 }
                 return;
             }
-            case ScriptParamType.Rotation when numeric:
+            case ScriptParamType.Quat32 when numeric:
             {
                 // Euler angles, for which degrees are the only comprehensible
                 // unit, converted at this narrow point only.
@@ -317,12 +318,12 @@ internal sealed class InspectorPanel : EditorElement
                 }
                 return;
             }
-            case ScriptParamType.Vector when numeric:
-            case ScriptParamType.Vector3 when numeric:
-            case ScriptParamType.Vector4 when numeric:
+            case ScriptParamType.Real32x3 when numeric:
+            case ScriptParamType.Real64x3 when numeric:
+            case ScriptParamType.Real32x9 when numeric:
             {
                 // Colours get R, G and B labels and a finer step than other vectors.
-                var isColor = parameter.Declaration.Type == ScriptParamType.Color;
+                var isColor = parameter.Declaration.Type == ScriptParamType.Rgb;
                 foreach (var axis in _grid.Vector(name,
                     () => Numbers(parameter) ?? new double[3],
                     SetNumbers,
@@ -333,19 +334,19 @@ internal sealed class InspectorPanel : EditorElement
                 }
                 return;
             }
-            case ScriptParamType.Float when numeric:
+            case ScriptParamType.Real32 when numeric:
             case ScriptParamType.Angle when numeric:
                 _grid.Number(name, () => (Numbers(parameter) ?? [0])[0],
                     (value, final) => SetNumbers([value], final), tooltip);
                 return;
-            case ScriptParamType.Integer when numeric:
-            case ScriptParamType.DescriptiveInteger when numeric:
+            case ScriptParamType.Int32 when numeric:
+            case ScriptParamType.Int16 when numeric:
                 _grid.Number(name, () => (Numbers(parameter) ?? [0])[0],
                     (value, final) => SetNumbers([value], final), tooltip).Decimals = 0;
                 return;
             // Only a value that reads as a boolean gets a checkbox; it is written back as the
             // number 1 or 0.
-            case ScriptParamType.Bool when ScriptValues.TryGetBool(parameter.Arguments[0], out _):
+            case ScriptParamType.Bool8 when ScriptValues.TryGetBool(parameter.Arguments[0], out _):
                 _grid.Bool(name, () => ScriptValues.TryGetBool(parameter.Arguments[0], out var b) && b,
                     value => Execute(tasks, each =>
                         SetParameterCommand.Numbers(document, each, name, [value ? 1 : 0])), tooltip);
@@ -425,7 +426,7 @@ internal sealed class InspectorPanel : EditorElement
 
         // Anything not matched above is shown as its printed arguments, with no setter.
         _grid.Text(name, () => string.Join(", ", parameter.Arguments.Select(QscPrinter.Print)),
-            explanation: tooltip);
+            tooltip: tooltip);
     }
 
     private static readonly string[] ColorLabels = ["R", "G", "B"];

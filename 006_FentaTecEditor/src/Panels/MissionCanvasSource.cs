@@ -214,14 +214,14 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     public static Bgra32 PinColour(ScriptType type, EditorTheme theme) => type.Kind switch
     {
         ScriptTypeKind.Text => theme.Text,
-        ScriptTypeKind.Variable => Bgra32.FromRgb(200, 46, 46),
-        ScriptTypeKind.Region => Bgra32.FromRgb(31, 216, 170),
-        ScriptTypeKind.Sector => Bgra32.FromRgb(156, 229, 60),
-        ScriptTypeKind.Resource => Bgra32.FromRgb(236, 108, 208),
-        ScriptTypeKind.Location => Bgra32.FromRgb(244, 196, 48),
-        ScriptTypeKind.Location3 => Bgra32.FromRgb(160, 140, 240),
-        ScriptTypeKind.Task => Bgra32.FromRgb(46, 139, 245),
-        ScriptTypeKind.Camera or ScriptTypeKind.Kind => Bgra32.FromRgb(70, 210, 230),
+        ScriptTypeKind.Int => Bgra32.FromRgb(200, 46, 46),
+        ScriptTypeKind.Real => Bgra32.FromRgb(31, 216, 170),
+        ScriptTypeKind.NodeRef => Bgra32.FromRgb(156, 229, 60),
+        ScriptTypeKind.PathRef => Bgra32.FromRgb(236, 108, 208),
+        ScriptTypeKind.Vector3 => Bgra32.FromRgb(244, 196, 48),
+        ScriptTypeKind.Orientation => Bgra32.FromRgb(160, 140, 240),
+        ScriptTypeKind.TaskRef => Bgra32.FromRgb(46, 139, 245),
+        ScriptTypeKind.Enum => Bgra32.FromRgb(70, 210, 230),
         ScriptTypeKind.Bool => Bgra32.FromRgb(0, 138, 96),
         _ => theme.TextMuted,
     };
@@ -287,7 +287,7 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     /// A note for a subtitle where the vocabulary says a name exists only in FentaTec.
     /// </summary>
     private static string OnlyFentaTec(string name, ScriptVocabulary? vocabulary)
-        => vocabulary is not null && vocabulary.RuntimeOf(name) == ScriptRuntime.FentaTecOnly
+        => vocabulary is not null && vocabulary.RuntimeOf(name) == ScriptRuntime.FentaTec
             ? " · FentaTec only" : string.Empty;
 
     private static CanvasNode ExpressionNode(ExpressionGraphNode node, UiVec2 position, EditorTheme theme, ScriptVocabulary? vocabulary)
@@ -306,23 +306,23 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
         // native call with no native behind it is flagged by its text.
         string? problem = node.Kind switch
         {
-            ExpressionNodeKind.Unparsed or ExpressionNodeKind.Unknown or ExpressionNodeKind.Invalid
+            ExpressionNodeKind.Raw or ExpressionNodeKind.UnknownName or ExpressionNodeKind.UnresolvedField
                 => label.Doc,
-            ExpressionNodeKind.NativeCall when node.Native is null
+            ExpressionNodeKind.Call when node.Native is null
                 => node.Text + " is not a native the game has.",
             _ => null,
         };
         var kind = node.Kind;
         var colour = kind switch
         {
-            ExpressionNodeKind.NativeCall => Bgra32.FromRgb(47, 108, 181),
-            ExpressionNodeKind.CallbackRef or ExpressionNodeKind.VariableRef => Bgra32.FromRgb(78, 122, 60),
-            ExpressionNodeKind.StringLiteral or ExpressionNodeKind.NumberLiteral => Bgra32.FromRgb(36, 126, 128),
+            ExpressionNodeKind.Call => Bgra32.FromRgb(47, 108, 181),
+            ExpressionNodeKind.Constant or ExpressionNodeKind.Global => Bgra32.FromRgb(78, 122, 60),
+            ExpressionNodeKind.Text or ExpressionNodeKind.Number => Bgra32.FromRgb(36, 126, 128),
             _ => Bgra32.FromRgb(90, 90, 102),
         };
         return new CanvasNode(node.Key.Value, label.Title, position, colour, inputs, [output])
         {
-            Subtitle = label.Subtitle + ((kind == ExpressionNodeKind.StringLiteral || kind == ExpressionNodeKind.NativeCall)
+            Subtitle = label.Subtitle + ((kind == ExpressionNodeKind.Text || kind == ExpressionNodeKind.Call)
                 ? OnlyFentaTec(node.Native?.Name ?? node.Text, vocabulary)
                 : string.Empty),
             Problem = problem,
@@ -378,9 +378,9 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     private static string Describe(TaskPin pin) => pin.Role switch
     {
         TextRole.Condition => "A condition the task reads every tick",
-        TextRole.Calls => "Calls run when the task starts",
-        TextRole.Value => "A number the task reads every tick",
-        _ => pin.Type.Kind == ScriptTypeKind.Task ? "A task: " + (pin.Type.Family ?? "any type") : pin.Type.ToString(),
+        TextRole.Action => "Calls run when the task starts",
+        TextRole.Number => "A number the task reads every tick",
+        _ => pin.Type.Kind == ScriptTypeKind.TaskRef ? "A task: " + (pin.Type.Family ?? "any type") : pin.Type.ToString(),
     };
 
     internal static string Title(TaskGraphNode node) =>

@@ -448,7 +448,7 @@ internal static class NewMissionWizard
                 // move with the field, and collapsed sections get no label.
                 EditorDraw.Label(painter, Theme, label.ToUpperInvariant(),
                     new UiRect(field.Bounds.X, field.Bounds.Y - LabelHeight, field.Bounds.Width, Theme.RowHeight),
-                    Theme.TextDisabled, emphasised: true);
+                    Theme.TextDisabled, strong: true);
             }
         }
     }
@@ -498,7 +498,7 @@ internal static class NewMissionWizard
             {
                 EditorDraw.Label(painter, Theme, text,
                     new UiRect(Bounds.X, field.Bounds.Y, LabelWidth, Theme.ControlHeight),
-                    Theme.TextMuted, emphasised: false);
+                    Theme.TextMuted, strong: false);
             }
         }
     }
@@ -526,11 +526,11 @@ internal static class NewMissionWizard
                 // 12 px padding.
                 EditorDraw.Label(painter, Theme, term,
                     new UiRect(Bounds.X + pad, y, Theme.Px(100), Theme.RowHeight),
-                    Theme.TextMuted, emphasised: false);
+                    Theme.TextMuted, strong: false);
 
                 EditorDraw.Label(painter, Theme, detail,
                     new UiRect(Bounds.X + pad + Theme.Px(100), y, Bounds.Width - pad * 2 - Theme.Px(100), Theme.RowHeight),
-                    warning ? Theme.Warning : Theme.Text, emphasised: false);
+                    warning ? Theme.Warning : Theme.Text, strong: false);
 
                 y += Theme.RowHeight + Theme.Px(6);
             }

@@ -157,7 +157,7 @@ internal sealed class OutlinerPanel : EditorElement
                 // Dropping onto a task appends each moved task at the parent's current child
                 // count. Because the count is read again per task, the tasks stay in the order
                 // they were moved.
-                var location = position == TreeDropPosition.Onto
+                var location = position == TreeDropPosition.Inside
                     ? new TaskLocation(target, target.Children.Count)
                     : AtSibling(document, task, target, position == TreeDropPosition.After, offset++);
                 _workspace.Execute(new MoveTaskCommand(document, task, location));
@@ -165,7 +165,7 @@ internal sealed class OutlinerPanel : EditorElement
         }
         // Dropping onto a task expands it so the moved children are visible. Before and after
         // drops leave the target's expanded state as it was.
-        _tree.SetExpanded(target, position == TreeDropPosition.Onto || _tree.IsExpanded(target));
+        _tree.SetExpanded(target, position == TreeDropPosition.Inside || _tree.IsExpanded(target));
     }
 
     /// The location a task lands at when dropped before or after a sibling — several multi‑

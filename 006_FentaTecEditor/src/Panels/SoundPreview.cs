@@ -212,8 +212,7 @@ internal sealed class SoundPreview : EditorElement
         }
 
         _buffer = _device.CreateBuffer(_format, _pcm.AsSpan(from));
-        VoiceParameters parameters = VoiceParameters.Default;
-        parameters.Category = SoundCategory.Interface;
+        VoiceParameters parameters = VoiceParameters.Default with { Category = SoundCategory.Interface };
         _voice = _device.Play(_buffer.Value, ref parameters);
         _from = seconds;
         // The playhead is estimated from the update clock, not read from the device.

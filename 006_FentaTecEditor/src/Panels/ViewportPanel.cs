@@ -263,7 +263,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 			return;
 		}
 
-		var direction = ahead is { } target ? target - player : EditorCamera.Axes(camera.Yaw, 0f).forward;
+		var direction = ahead is { } target ? target - player : EditorCamera.Axes(camera.Yaw, 0f).Forward;
 		direction = new Vector3d(direction.X, direction.Y, 0);
 		// A direction with no horizontal length, as when looking straight down, falls back to +Y
 		// so the division never runs on zero.
@@ -351,7 +351,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		var point2 = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, ref point2))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point2))
 		{
 			nearest = Math.Min(nearest, (point2 - projector.Eye).Length);
 		}
@@ -376,7 +376,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		// The distance is capped at 60 m, so a far pivot does not put the placement point far
 		// away.
-		return camera.Position + EditorCamera.Axes(camera.Yaw, camera.Pitch).forward * Math.Min(_camera.PivotDistance, 60);
+		return camera.Position + EditorCamera.Axes(camera.Yaw, camera.Pitch).Forward * Math.Min(_camera.PivotDistance, 60);
 	}
 
 	/// <summary>
@@ -401,7 +401,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		var point = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, ref point))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point))
 		{
 			nearest = Math.Min(nearest, (point - projector.Eye).Length);
 		}
@@ -1073,7 +1073,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				WorldUnits.FromMetres(eye.Z),
 				WorldUnits.FromMetres(PickReachMetres),
 				false,
-				ref drop))
+				out drop))
 		{
 			metres = WorldUnits.ToMetres(drop.Height);
 		}
@@ -1383,7 +1383,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		// Cast straight down from above the point.
 		var hit = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, new Vector3d(x, y, nearZ + 200), new Vector3d(0, 0, -1), 400, ref hit))
+			&& TerrainHeightGrids.TryRaycast(ground, new Vector3d(x, y, nearZ + 200), new Vector3d(0, 0, -1), 400, out hit))
 		{
 			return hit.Z;
 		}

@@ -61,7 +61,7 @@ internal sealed class AddTerrainAreaCommand : IEditorCommand
     private static MissionTask NewTask(MissionDocument document, TerrainArea area,
         TaskDeclaration declaration)
     {
-        var task = new MissionTask(area.TaskType);
+        var task = new MissionTask(area.TaskType, string.Empty);
         // A throwaway declaration, so the task comes out with its declared parameters
         // rather than as an anonymous parameter list.
         var had = document.Declarations.ContainsKey(area.TaskType);

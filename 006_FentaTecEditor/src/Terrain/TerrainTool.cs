@@ -192,7 +192,7 @@ internal sealed class TerrainTool
         {
             // However many objects moved with the land, the break and the record are one decision
             // between moves, so undoing it once puts all of them back at once.
-            IReadOnlyList<IEditorCommand> carried = _brush.Objects == TerrainObjectMode.Follow
+            IReadOnlyList<IEditorCommand> carried = _brush.Objects == TerrainObjectMode.MoveWithGround
                 && _grounded is { } grounded && _workspace.Document is { } document && _painting is { } seated
                     ? grounded.Follow(document, _live, seated)
                     : [];

@@ -572,7 +572,7 @@ internal sealed class PatrolTool
         Vector3d hit = default;
         // The ray is cast out to 2000 m; a click with no terrain within that range lays nothing.
         return projector.TryRay(point, out Vector3d ray) && _host.Terrain is { } terrain
-            && TerrainHeightGrids.TryRaycast(terrain, projector.Eye, ray, 2000.0, ref hit)
+            && TerrainHeightGrids.TryRaycast(terrain, projector.Eye, ray, 2000.0, out hit)
                 ? hit
                 : null;
     }
@@ -590,14 +590,14 @@ internal sealed class PatrolTool
         // The topmost waypoint is the one drawn last, so it should win a press.
         for (int i = route.Waypoints.Count - 1; i >= 0; i--)
         {
-            GraphDocumentNode? node = graph.Nodes.FirstOrDefault(n => n.Id == route.Waypoints[i].Node);
-            if (node is null || node.PositionRecord < 0)
+            GraphDocumentNode? node = graph.Nodes.Cast<GraphDocumentNode?>().FirstOrDefault(n => n!.Value.Id == route.Waypoints[i].Node);
+            if (node is not { } found || found.PositionRecord < 0)
             {
                 continue;
             }
 
             // The same 0.15 m lift used in drawing, so the hit area matches the marker on screen.
-            if (projector.TryProject(MissionGraphs.ToWorldMetres(graphTask, node.Position) + new Vector3d(0, 0, 0.15),
+            if (projector.TryProject(MissionGraphs.ToWorldMetres(graphTask, found.Position) + new Vector3d(0, 0, 0.15),
                     out UiVec2 screen)
                 && MathF.Sqrt((screen.X - point.X) * (screen.X - point.X)
                     + (screen.Y - point.Y) * (screen.Y - point.Y)) <= reach)

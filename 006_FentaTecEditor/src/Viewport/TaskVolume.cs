@@ -21,7 +21,7 @@ internal readonly record struct TaskVolume(MissionParameter Parameter, bool Stor
         // Size is only taken as a box for an AmbientArea with a float-vector Size; any other Size
         // falls through to Dimensions.
         MissionParameter? size = task.FindParameter("Size");
-        if (size?.Declaration?.Type == ScriptParamType.FloatVector && task.TypeName.Equals("AmbientArea", StringComparison.OrdinalIgnoreCase))
+        if (size?.Declaration?.Type == ScriptParamType.Real32x3 && task.TypeName.Equals("AmbientArea", StringComparison.OrdinalIgnoreCase))
         {
             return new TaskVolume(size, StoresHalf: true, MetresPerStored: 1d);
         }
@@ -29,7 +29,7 @@ internal readonly record struct TaskVolume(MissionParameter Parameter, bool Stor
         // The correctly spelt name is tried first, so it wins if a task has both.
         MissionParameter? dimensions = task.FindParameter("Dimensions") ?? task.FindParameter("Dimentions");
 
-        return dimensions?.Declaration?.Type == ScriptParamType.Integer
+        return dimensions?.Declaration?.Type == ScriptParamType.Int32
             ? new TaskVolume(dimensions, StoresHalf: false, MetresPerStored: 1d / 4096d)
             : null;
     }
