@@ -16,6 +16,7 @@ using FentaTec.Editor.Viewport;
 using FentaTec.Game.World;
 using FentaTec.Host.Editor;
 using FentaTec.Scripting.Qsc;
+using FentaTec.Scripting.Qvm;
 using FentaTec.UI;
 using FentaTec.UI.Editor.Actions;
 using FentaTec.UI.Editor.Docking;
@@ -965,6 +966,24 @@ internal sealed partial class EditorSession : IEditorSession
     }
 
     /// <summary>
+    /// Writes the saved project out to <paramref name="folder"/> as the tree of files the game
+    /// reads, and says how many files went and where, or why none did.
+    /// </summary>
+    private void ExportTo(string folder)
+    {
+        try
+        {
+            IReadOnlyList<string> written = _workspace.Project.ExportTo(folder);
+            _host.Logger.Information("Editor", $"Exported {written.Count} file(s) to {folder}.");
+            Notify(FormattableString.Invariant($"Exported {written.Count} file(s) to {folder}. Copy them over the game's files to play."));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            Notify("Not exported: " + error.Message, isError: true);
+        }
+    }
+
+    /// <summary>
     /// Asks for the folder to export to. Null on hosts with no folder dialog, where the export goes
     /// to the editor's own exports folder.
     /// </summary>
@@ -1264,6 +1283,75 @@ internal sealed partial class EditorSession : IEditorSession
             : exit is not null && TaskPresentation.PositionMetres(exit) is { } reach
             ? (start + reach) * 0.5
             : start;
+    }
+
+    /// <summary>
+    /// Makes the mission the New Mission dialog asked for: the base level's files, re-aimed at the
+    /// new mission's own folder and number (and, for a blank one, stripped to the ground and the
+    /// player with an exit), written into the project, then opened. False, having said why, when
+    /// nothing could be made.
+    /// </summary>
+    private bool CreateMission(NewMissionRequest request)
+    {
+        string baseDirectory = request.From.MissionDirectory.Replace('\\', '/').TrimEnd('/');
+        if (!_host.TryReadFile(GameDevice + baseDirectory + "/" + NewMission.ScriptName, out ReadOnlyMemory<byte> baseScript))
+        {
+            Notify(_host.MissionName(request.From) + " has no " + NewMission.ScriptName + " to make a mission from.", isError: true);
+            return false;
+        }
+
+        // Joining the campaign re-aims its last mission's next-mission number at the new one.
+        (string Directory, ReadOnlyMemory<byte> Script)? previous = null;
+        if (request.JoinCampaign && LastInCampaign() is { } last)
+        {
+            string lastDirectory = last.MissionDirectory.Replace('\\', '/').TrimEnd('/');
+            if (_host.TryReadFile(GameDevice + lastDirectory + "/" + NewMission.ScriptName, out ReadOnlyMemory<byte> lastScript))
+            {
+                previous = (lastDirectory, lastScript);
+            }
+        }
+
+        try
+        {
+            IEnumerable<(string RelativePath, ReadOnlyMemory<byte> Bytes)> baseFiles = LevelFiles(GameDevice + baseDirectory);
+            if (request.Blank)
+            {
+                // A blank mission keeps the level's ground and player, and none of its logic, AI or
+                // graphs.
+                baseFiles = baseFiles.Where(file => BlankMission.Keeps(file.RelativePath))
+                    .Select(file => file.RelativePath.Equals("objects.qvm", StringComparison.OrdinalIgnoreCase)
+                        ? (file.RelativePath, (ReadOnlyMemory<byte>)BlankMission.Make(file.Bytes).ToImage())
+                        : file);
+            }
+
+            IReadOnlyList<(string RelativePath, byte[] Bytes)> files = NewMission.Build(baseDirectory, baseScript,
+                baseFiles.ToList(), request.Id, request.Name, previous);
+            foreach ((string path, byte[] bytes) in files)
+            {
+                _workspace.Project.Write(path, bytes);
+            }
+
+            _workspace.Project.SetTarget(request.Id, request.Target);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException
+            or QvmFormatException or QscDecompileException)
+        {
+            Notify("Could not make the mission: " + error.Message, isError: true);
+            return false;
+        }
+
+        // The project is mounted again, so the game lists the new mission and reads its files.
+        _host.MountContent(_workspace.Project.LayerId, _workspace.Project.Name, _workspace.Project.FilesDirectory);
+        _host.RescanMissions();
+        _host.Logger.Information("Editor", $"Made mission {request.Id}, {request.Name}, from {request.From.Id}.");
+        AfterSaving(() => _host.OpenMission(request.Id));
+        if (request.Blank)
+        {
+            ShapeBlankGround(request.Id, request.Ground, request.Seed);
+        }
+
+        Notify(FormattableString.Invariant($"Made mission {request.Id}, {request.Name}, in {_workspace.Project.Name}."));
+        return true;
     }
 
     /// <summary>The last mission of the campaign, a new mission's place in the game's order.</summary>

@@ -9,6 +9,8 @@ using FentaTec.Editor.Core.Missions;
 using FentaTec.Editor.Core.Projects;
 using FentaTec.Game.World;
 using FentaTec.Host.Editor;
+using FentaTec.Scripting.Qsc;
+using FentaTec.Scripting.Qvm;
 using FentaTec.UI.Editor.Widgets;
 
 namespace FentaTec.Editor;
@@ -18,6 +20,8 @@ internal sealed class MissionWorkspace
 {
     private readonly IEditorHost _host;
     private MissionDescriptor? _loadedFor;
+    /// <summary>The mission the document was read for; unlike <see cref="_loadedFor"/>, a reload leaves it set.</summary>
+    private MissionDescriptor? _readFor;
     private int? _taskCount;
     private string _missionName = string.Empty;
 
@@ -187,6 +191,82 @@ internal sealed class MissionWorkspace
         // The project is mounted again after each write, so the game reads the new file.
         _host.MountContent(Project.LayerId, Project.Name, Project.FilesDirectory);
         _host.Logger.Information("Editor", $"Saved {Project.PathFor(gamePath)}.");
+    }
+
+    /// <summary>
+    /// Catches up with the mission the game has open: reads its task tree when the game opened
+    /// another one, or the same one again after <see cref="Reload"/>, and forgets everything when
+    /// none is open. A mission read again keeps its selection, found by where each task stood.
+    /// </summary>
+    public void Sync()
+    {
+        MissionDescriptor? mission = _host.Mission;
+        if (Equals(mission, _loadedFor))
+        {
+            return;
+        }
+
+        // Paths rather than tasks: the tasks of the document about to be dropped are not those of
+        // the one read next.
+        int[][] kept = Document is { } previous && mission is not null && _readFor?.Id == mission.Id
+            ? [.. Selection.Items.Select(task => PathOf(previous, task))]
+            : [];
+        if (Document is { } old)
+        {
+            old.Changed -= OnDocumentChanged;
+        }
+
+        _loadedFor = mission;
+        _readFor = mission;
+        Document = null;
+        LoadError = null;
+        _taskCount = null;
+        Details = null;
+        Graphs.Clear();
+        History.Clear();
+
+        if (mission is not null)
+        {
+            _missionName = _host.MissionName(mission);
+            string gamePath = ObjectsGamePath(mission);
+            if (!_host.TryReadFile("LOCAL:" + gamePath, out ReadOnlyMemory<byte> image))
+            {
+                LoadError = gamePath + " is not in the game's files.";
+            }
+            else
+            {
+                try
+                {
+                    Document = MissionDocument.Read(image);
+                }
+                catch (Exception error) when (error is QvmFormatException or QscDecompileException
+                    or InvalidDataException or ArgumentException)
+                {
+                    LoadError = error.Message;
+                }
+            }
+
+            if (LoadError is not null)
+            {
+                _host.Logger.Warning("Editor", $"Could not read {gamePath}: {LoadError}");
+            }
+        }
+
+        if (Document is { } document)
+        {
+            document.Changed += OnDocumentChanged;
+            Logic.Load(Project, ObjectsGamePath(mission!), document);
+            Baseline.Capture(document);
+            Selection.Set([.. kept.Select(path => AtPath(document, path)).OfType<MissionTask>()]);
+        }
+        else
+        {
+            Logic.Clear();
+            Baseline.Capture(null);
+            Selection.Clear();
+        }
+
+        Changed?.Invoke();
     }
 
     /// <summary>Forgets the loaded mission, so the editor loads the mission over again.</summary>

@@ -436,6 +436,79 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
         }
     }
 
+    /// <summary>
+    /// An action drawn as a node: its exec input (an event and a macro's entry have none), the
+    /// values it holds as pins the designer edits — a condition, a delay's seconds, a call, a
+    /// macro's arguments — and its exec outputs, a branch's two sides or the one that runs next;
+    /// a hold node also has the pin it drives a task's input from.
+    /// </summary>
+    private static CanvasNode ActionNode(ExecNode node, string id, UiVec2 at, ExecLayer actions, EditorTheme theme)
+    {
+        var inputs = new List<CanvasPin>();
+        if (node.Kind is not (ExecNodeKind.OnBecomesTrue or ExecNodeKind.MacroEntry))
+        {
+            inputs.Add(new CanvasPin(ExecIn, string.Empty, ExecInk, IsExec: true)
+            {
+                IsConnected = actions.Wires.Any(w => w.To == node.Id),
+            });
+        }
+
+        CanvasPin Value(string pin, string label, string value, ScriptType type) =>
+            new(pin, label, PinColour(type, theme)) { Value = value, Tooltip = "Click to edit " + label.ToLowerInvariant() };
+
+        switch (node.Kind)
+        {
+            case ExecNodeKind.OnBecomesTrue:
+            case ExecNodeKind.Branch:
+                inputs.Add(Value(ConditionPin, "Condition", node.Condition, ScriptType.Bool));
+                break;
+            case ExecNodeKind.Delay:
+                inputs.Add(Value(SecondsPin, "Seconds", node.Seconds.ToString(CultureInfo.InvariantCulture), ScriptType.Real));
+                break;
+            case ExecNodeKind.Call:
+                inputs.Add(Value(CallPin, "Call", node.Call, ScriptType.Text));
+                break;
+            case ExecNodeKind.Macro:
+                // In name order, so a macro's pins keep their places however its arguments were stored.
+                foreach (var (name, value) in node.Arguments.OrderBy(a => a.Key, System.StringComparer.Ordinal))
+                {
+                    inputs.Add(Value(ArgumentPrefix + name, name, value, ScriptType.Text));
+                }
+
+                break;
+        }
+
+        CanvasPin Exec(string pin) => new(pin, pin == ExecNode.Then ? string.Empty : pin, ExecInk, IsExec: true)
+        {
+            IsConnected = actions.Wires.Any(w => w.From == node.Id && w.Pin == pin),
+        };
+
+        var outputs = node.Kind switch
+        {
+            ExecNodeKind.Branch => new List<CanvasPin> { Exec(ExecNode.True), Exec(ExecNode.False) },
+            ExecNodeKind.MacroExit => new List<CanvasPin>(),
+            _ => new List<CanvasPin> { Exec(ExecNode.Then) },
+        };
+        if (node.Kind == ExecNodeKind.Drive)
+        {
+            outputs.Add(new CanvasPin(DrivesPin, "Holds", PinColour(ScriptType.Bool, theme))
+            {
+                IsConnected = node.Target is not null,
+                Tooltip = "Wire to the task input this holds true",
+            });
+        }
+
+        var title = node.Kind == ExecNodeKind.Macro && node.Macro.Length > 0 ? node.Macro : TitleOf(node.Kind);
+        return new CanvasNode(id, title, at,
+            node.Kind == ExecNodeKind.OnBecomesTrue ? Bgra32.FromRgb(140, 46, 46) : Bgra32.FromRgb(106, 62, 156),
+            inputs, outputs)
+        {
+            Subtitle = node.Kind == ExecNodeKind.OnBecomesTrue ? "Event"
+                : node.Kind == ExecNodeKind.Macro ? "Macro" : "Action",
+            IsEvent = node.Kind == ExecNodeKind.OnBecomesTrue,
+        };
+    }
+
     /// <summary>The action id behind a canvas node, or null where it is not an action.</summary>
     public static string? ActionIdOf(string canvasId) =>
         canvasId.StartsWith(ActionPrefix, System.StringComparison.Ordinal)

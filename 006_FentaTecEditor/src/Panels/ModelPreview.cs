@@ -213,7 +213,7 @@ internal sealed partial class ModelPreview : EditorElement
 
     protected internal override bool OnPointerDown(in PointerEvent e)
     {
-        if (e.Button != MouseButton.Left) return false;
+        if (e.Button != PointerButton.Left) return false;
 
         // The hit area reaches 6 px past each edge of the thin bar, so it can be grabbed without
         // landing exactly on it.
@@ -292,6 +292,24 @@ internal sealed partial class ModelPreview : EditorElement
         painter.FillDot(new UiVec2(filled.Right, _scrub.Center.Y), Theme.Px(5f), Theme.Text, UiBlend.Solid);
         EditorDraw.Label(painter, Theme, string.Create(CultureInfo.InvariantCulture, $"{_time:0.00} / {length:0.00} s"),
             new UiRect(_view.X + Theme.Px(6f), _view.Bottom - Theme.RowHeight - Theme.Px(2f), Theme.Px(140f), Theme.RowHeight), Theme.TextMuted, false);
+    }
+
+    /// <summary>Centres the orbit on <paramref name="vertices"/> and sets its radius to reach all of them.</summary>
+    private void Frame(Vertex3D[] vertices)
+    {
+        if (vertices.Length == 0) return;
+
+        var minimum = new Vector3f(float.MaxValue, float.MaxValue, float.MaxValue);
+        var maximum = new Vector3f(float.MinValue, float.MinValue, float.MinValue);
+        foreach (var v in vertices)
+        {
+            minimum = new(MathF.Min(minimum.X, v.Position.X), MathF.Min(minimum.Y, v.Position.Y), MathF.Min(minimum.Z, v.Position.Z));
+            maximum = new(MathF.Max(maximum.X, v.Position.X), MathF.Max(maximum.Y, v.Position.Y), MathF.Max(maximum.Z, v.Position.Z));
+        }
+
+        _centre = (minimum + maximum) * 0.5f;
+        // The floor keeps a model that is a single point from putting the eye on it.
+        _radius = MathF.Max(0.001f, ((maximum - minimum) * 0.5f).Length);
     }
 
     /// <summary>The orbit camera for a drawing of the given size: its orientation, its eye and its focal length in pixels.</summary>

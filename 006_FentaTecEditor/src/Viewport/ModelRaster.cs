@@ -49,6 +49,95 @@ internal sealed class ModelRaster
         _depth.AsSpan(0, count).Fill(float.MaxValue);
     }
 
+    /// <summary>
+    /// Draws one draw record's triangles into the frame: each vertex turned by
+    /// <paramref name="view"/> and taken from <paramref name="eye"/> (y is the depth), clipped
+    /// at the near plane, projected with <paramref name="focal"/> pixels of focal length, and
+    /// shaded by how squarely the triangle faces the eye.
+    /// </summary>
+    public void Draw(Vertex3D[] vertices, IEnumerable<(int A, int B, int C)> triangles,
+        RasterTexture? texture, Matrix3f view, Vector3f eye, float focal)
+    {
+        ArgumentNullException.ThrowIfNull(vertices);
+        ArgumentNullException.ThrowIfNull(triangles);
+        Span<Vertex3D> polygon = stackalloc Vertex3D[4];
+        foreach (var (ia, ib, ic) in triangles)
+        {
+            // Indices past the vertex array (a damaged model) draw nothing rather than throw.
+            if ((uint)ia >= (uint)vertices.Length || (uint)ib >= (uint)vertices.Length || (uint)ic >= (uint)vertices.Length)
+            {
+                continue;
+            }
+
+            var a = ToView(vertices[ia], view, eye);
+            var b = ToView(vertices[ib], view, eye);
+            var c = ToView(vertices[ic], view, eye);
+
+            // One shade for the whole triangle: its facing towards the eye, either winding, over a
+            // floor so a grazing face stays visible.
+            var normal = Vector3f.Cross(b.Position - a.Position, c.Position - a.Position);
+            var middle = (a.Position + b.Position + c.Position) * (1f / 3f);
+            float normalLength = normal.Length;
+            float middleLength = middle.Length;
+            float facing = normalLength > 1e-12f && middleLength > 1e-12f
+                ? MathF.Abs(Vector3f.Dot(normal, middle)) / (normalLength * middleLength)
+                : 1f;
+            float shade = 0.35f + 0.65f * facing;
+
+            int count = ClipNear(a, b, c, polygon);
+            if (count < 3)
+            {
+                continue;
+            }
+
+            var first = Project(polygon[0].Position, focal);
+            // A clipped corner leaves a quad, drawn as a fan of two triangles.
+            for (int i = 1; i + 1 < count; i++)
+            {
+                Fill(first, Project(polygon[i].Position, focal), Project(polygon[i + 1].Position, focal),
+                    polygon[0], polygon[i], polygon[i + 1], texture, shade);
+            }
+        }
+    }
+
+    /// <summary>A vertex in the eye's frame, keeping its texture coordinate.</summary>
+    private static Vertex3D ToView(in Vertex3D vertex, Matrix3f view, Vector3f eye)
+        => new(view.Transform(vertex.Position) - eye, vertex.Normal, vertex.DiffuseU, vertex.DiffuseV);
+
+    /// <summary>
+    /// The part of a triangle in front of the near plane, as up to four corners written to
+    /// <paramref name="output"/>; returns how many.
+    /// </summary>
+    private static int ClipNear(in Vertex3D a, in Vertex3D b, in Vertex3D c, Span<Vertex3D> output)
+    {
+        int count = 0;
+        ReadOnlySpan<Vertex3D> corners = [a, b, c];
+        for (int i = 0; i < 3; i++)
+        {
+            var from = corners[i];
+            var to = corners[(i + 1) % 3];
+            bool fromIn = from.Position.Y >= Near;
+            bool toIn = to.Position.Y >= Near;
+            if (fromIn)
+            {
+                output[count++] = from;
+            }
+
+            // An edge crossing the plane contributes the point where it crosses.
+            if (fromIn != toIn)
+            {
+                float t = (Near - from.Position.Y) / (to.Position.Y - from.Position.Y);
+                output[count++] = new Vertex3D(
+                    from.Position + (to.Position - from.Position) * t,
+                    from.Normal,
+                    from.DiffuseU + (to.DiffuseU - from.DiffuseU) * t,
+                    from.DiffuseV + (to.DiffuseV - from.DiffuseV) * t);
+            }
+        }
+
+        return count;
+    }
+
     /// <summary>A world-space point to buffer positions: with y as depth, so z points up.</summary>
     private (float X, float Y, float InverseDepth) Project(Vector3f p, float focal)
         => (
