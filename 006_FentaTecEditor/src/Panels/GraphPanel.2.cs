@@ -251,26 +251,26 @@ internal sealed partial class GraphPanel : EditorElement
         Action changed = () => AiChanged(script);
         var entries = new List<PaletteEntry>(3)
         {
-            new("Branch", () => { AddAiNode(script, scope, new EventStatementNode(default, new NativeSignature("if", 1, ParameterModel.None, [new ScriptParameter("condition", ScriptType.Any, false)], ScriptType.Void, (ScriptContexts)0xF), 0, []), changed)?.Position = at; }) { Detail = "Flow · if, else" },
-            new("While", () => { AddAiNode(script, scope, new EventStatementNode(default, new NativeSignature("while", 1, ParameterModel.None, [new ScriptParameter("condition", ScriptType.Any, false)], ScriptType.Void, (ScriptContexts)0xF), 0, []), changed)?.Position = at; }) { Detail = "Flow · loop while a condition holds" },
-            new("NOT", () => { EventValueNode? node = AddAiValue(script, scope, new EventValueNode(default, EventValueKind.Unary, 1) { Operator = "!" }, changed); if (node is not null) node.Position = at; }) { Detail = "Logic · !value" },
+            new("Branch", () => { AddAiNode(script, scope, new EventStatementNode(default, EventStatementKind.Branch, "if"), changed)?.Position = at; }) { Detail = "Flow · if, else" },
+            new("While", () => { AddAiNode(script, scope, new EventStatementNode(default, EventStatementKind.Loop, "while"), changed)?.Position = at; }) { Detail = "Flow · loop while a condition holds" },
+            new("NOT", () => { AddAiValue(script, scope, new EventValueNode(default, EventValueKind.Unary, 1) { Unary = QscUnaryOperator.LogicalNot }, changed)?.Position = at; }) { Detail = "Logic · !value" },
         };
         foreach (var (name, op) in BinaryOperators)
         {
             // The node is built once per operator, outside the entry's action, so each palette
             // entry holds one node instance.
             EventValueNode value = new(default, EventValueKind.Binary, 2) { Binary = op };
-            entries.Add(new PaletteEntry(name, () => { EventValueNode? node = AddAiValue(script, scope, value, changed); if (node is not null) node.Position = at; }) { Detail = "Operator" });
+            entries.Add(new PaletteEntry(name, () => { AddAiValue(script, scope, value, changed)?.Position = at; }) { Detail = "Operator" });
         }
 
         // Every native usable in an action graph, as an action or a query.
-        foreach (NativeSignature native in _host.Vocabulary.Natives.Values.Where(n => n.Contexts.HasFlag(ScriptContexts.ActionGraph)).OrderBy(n => n.Name, StringComparer.Ordinal))
+        foreach (NativeSignature native in _host.Vocabulary.Natives.Values.Where(n => n.Contexts.HasFlag(ScriptContexts.Ai)).OrderBy(n => n.Name, StringComparer.Ordinal))
         {
             string label = ExpressionNodeText.Humanise(native.Name).Text;
             // Natives whose effect is Action become statement nodes; all others become value nodes
             // as queries.
             entries.Add(native.Effect is NativeEffect.Action
-                ? new PaletteEntry(label, () => AddAiNode(script, scope, new EventStatementNode(default, native, 0, []), changed)?.Position = at) { Detail = "Action · " + native.Name }
+                ? new PaletteEntry(label, () => AddAiNode(script, scope, new EventStatementNode(default, EventStatementKind.Call, native.Name) { Native = native }, changed)?.Position = at) { Detail = "Action · " + native.Name }
                 : new PaletteEntry(label, () => AddAiValue(script, scope, new EventValueNode(default, EventValueKind.Call, 0) { Native = native }, changed)?.Position = at) { Detail = "Query · " + native.Name });
         }
 
@@ -307,6 +307,65 @@ internal sealed partial class GraphPanel : EditorElement
         graph.Nodes.GetValueOrDefault(input.Node) is EventStatementNode { Native: { } n } s && int.TryParse(input.Pin, out int index) && index < n.Parameters.Count ? n.Parameters[index].Type
         : graph.Nodes.GetValueOrDefault(input.Node) is EventValueNode { Native: { } v } e && int.TryParse(input.Pin, out int valuePin) && valuePin < v.Parameters.Count ? v.Parameters[valuePin].Type
         : ScriptType.Any;
+
+    /// <summary>
+    /// Adds a statement to an AI scope as one undoable edit — an action call when it carries its
+    /// native, otherwise the branch or loop of its kind — and hands back where it goes on the canvas.
+    /// </summary>
+    private AiPlaced AddAiNode(AiScript script, EventScope scope, EventStatementNode node, Action changed)
+    {
+        (EventGraphEditCommand command, GraphNodeKey key) = node is { Kind: EventStatementKind.Call, Native: { } native }
+            ? EventGraphEdits.AddCall(script.Graph, native, scope, changed)
+            : EventGraphEdits.AddFlow(script.Graph, node.Kind, scope, changed);
+        _workspace.Execute(command);
+        return new AiPlaced(script, key);
+    }
+
+    /// <summary>
+    /// Adds a value — an operator or a query — to an AI scope as one undoable edit, its inputs
+    /// filled with zeros, and hands back where it goes on the canvas.
+    /// </summary>
+    private AiPlaced AddAiValue(AiScript script, EventScope scope, EventValueNode value, Action changed)
+    {
+        (EventGraphEditCommand command, GraphNodeKey key) = EventGraphEdits.AddValue(script.Graph, value, scope, changed);
+        _workspace.Execute(command);
+        return new AiPlaced(script, key);
+    }
+
+    /// <summary>Feeds an argument pin the value picked for it, as one undoable edit.</summary>
+    private void AiCommitValue(AiScript script, GraphPinRef input, string value)
+    {
+        if (EventGraphEdits.SetValue(script.Graph, input, value, () => AiChanged(script)) is { } command)
+        {
+            _workspace.Execute(command);
+        }
+    }
+
+    /// <summary>Feeds an argument pin the value typed for it, or says why the text is none.</summary>
+    private void AiValueTyped(AiScript script, GraphPinRef input, string text)
+    {
+        if (!EventGraphEdits.IsValue(text))
+        {
+            _notify("\"" + text.Trim() + "\" is not a value: type a number, \"text\" in quotes, or a name.", true);
+            return;
+        }
+
+        AiCommitValue(script, input, text);
+    }
+
+    /// <summary>Where a node just added to an AI script goes: setting <see cref="Position"/> lays it
+    /// there on the script's canvas.</summary>
+    private sealed class AiPlaced(AiScript script, GraphNodeKey key)
+    {
+        public UiVec2 Position
+        {
+            set
+            {
+                script.Layout.Positions[key] = new GraphPoint(value.X, value.Y);
+                script.IsLayoutDirty = true;
+            }
+        }
+    }
 
     /// <summary>Marks the script changed, re-reads its scopes and has the tree and the canvas rebuilt.</summary>
     private void AiChanged(AiScript script)

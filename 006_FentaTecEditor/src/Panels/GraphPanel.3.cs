@@ -48,7 +48,6 @@ internal sealed partial class GraphPanel : EditorElement
                 : row.Key == "ai" ? KitIcon.Folder
                 : row.Scope is { IsGated: true } ? KitIcon.Lock
                 : KitIcon.Graph,
-            Detail = row => row.Detail,
             Tint = row => (row.AiScope != null ? row.AiScope == _aiScope : _aiScope == null && row.Scope?.Key == _scopeKey)
                 ? theme.Accent
                 : null,

@@ -103,6 +103,62 @@ internal sealed partial class GraphPanel : EditorElement
         }
     }
 
+    /// <summary>
+    /// Brings the list and the canvas up to the mission as it now stands: the list is built again
+    /// when the scopes or the search changed, and the canvas when anything it draws did — the open
+    /// AI script's scope, or the open mission scope (the first one when none is open yet).
+    /// </summary>
+    private void Refresh()
+    {
+        IReadOnlyList<GraphScope> scopes = _workspace.Logic.Scopes;
+        if (!ReferenceEquals(scopes, _listedScopes))
+        {
+            _listedScopes = scopes;
+            BuildList(scopes);
+            AppendAiRows();
+            _stale = true;
+        }
+
+        if (!_stale)
+        {
+            return;
+        }
+
+        _stale = false;
+        if (_aiOpen is not null && RefreshAi())
+        {
+            return;
+        }
+
+        _ai = null;
+        if (Graph is not { } graph || scopes.Count == 0)
+        {
+            _source = null;
+            _canvas.Source = new EmptySource();
+            return;
+        }
+
+        // The first scope opens by itself, so a mission shows its logic without a pick.
+        if (_scopeKey is null || scopes.All(s => s.Key != _scopeKey))
+        {
+            Open(scopes[0].Key);
+            _stale = false;
+        }
+
+        GraphScope scope = scopes.First(s => s.Key == _scopeKey);
+        // The worst finding on each task is the one its node shows.
+        Dictionary<MissionTask, MissionIssue> problems = _issues()
+            .GroupBy(issue => issue.Task)
+            .ToDictionary(group => group.Key, group => group.MaxBy(issue => issue.Severity)!);
+        _source = new MissionCanvasSource(graph, _workspace.Logic.Layout, scope,
+            key => GraphScopes.HomeScope(scopes, key)?.Title, scopes[0].Key, _host.Vocabulary,
+            _host.MissionText, _allPins.IsChecked, Theme, problems);
+        _canvas.Source = _source;
+    }
+
+    /// <summary>The canvas's find key: the search over the list takes the typing.</summary>
+    private void OpenFind() => Root?.SetFocus(_find);
+
     private void BuildList(IReadOnlyList<GraphScope> scopes)
     {
         Dictionary<string, GraphRow> kept = new(StringComparer.Ordinal);

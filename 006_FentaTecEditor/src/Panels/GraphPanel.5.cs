@@ -89,8 +89,8 @@ internal sealed partial class GraphPanel : EditorElement
         // Integers, floats and true/false are offered as a number and inserted as typed. Anything
         // else is offered as text.
         palette.Typed = text => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out _) || float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) || bool.TryParse(text, out _)
-            ? new("Number", () => Insert(graph, real, owner, text), text)
-            : new("Text", () => Insert(graph, real, owner, text), Shared.TextOutput.Placeholder);
+            ? new("Number", () => Insert(graph, real, owner, text)) { Detail = text }
+            : new("Text", () => Insert(graph, real, owner, text)) { Detail = "\"" + text + "\"" };
         // The palette opens with the pin's current value already filled in, or empty when there is
         // none.
         palette.Query = pin.Value ?? "";
@@ -137,7 +137,7 @@ internal sealed partial class GraphPanel : EditorElement
         if (source.Frames.FirstOrDefault(f => f.Id == id) is not { } frame) return;
         // Only cards wholly inside the frame's bounds travel with it; a card that overlaps the
         // edge stays put.
-        var inside = source.Nodes.Where(n => Contains(frame.Bounds, NodeCanvas.SizeOf(n))).Select(n => n.Id).ToArray();
+        var inside = source.Nodes.Where(n => Encloses(frame.Bounds, NodeCanvas.SizeOf(n))).Select(n => n.Id).ToArray();
         if (inside.Length > 0) Move(inside, delta);
         // Only a comment frame has a layout entry to shift. A scope frame moves only through the
         // cards inside it.
@@ -154,9 +154,8 @@ internal sealed partial class GraphPanel : EditorElement
         var cards = _canvas.Source.Nodes.Where(n => _canvas.Selected.Contains(n.Id)).Select(NodeCanvas.SizeOf).ToArray();
         // Margins are 30 on the left, right and bottom and 50 on top. For one card at X 100, Y
         // 200, Right 300, Bottom 260, this gives X 70, Y 150, width 260 and height 140.
-        var bounds = new GraphRect(cards.Min(b => b.X) - 30, cards.Min(b => b.Y) - 50, 0, 0);
-        bounds.Width = cards.Max(b => b.Right) + 30 - bounds.X;
-        bounds.Height = cards.Max(b => b.Bottom) + 30 - bounds.Y;
+        double left = cards.Min(b => b.X) - 30, top = cards.Min(b => b.Y) - 50;
+        var bounds = new GraphRect(left, top, cards.Max(b => b.Right) + 30 - left, cards.Max(b => b.Bottom) + 30 - top);
         // Format "N" gives a 32-digit hex id with no hyphens.
         var comment = new GraphComment(Guid.NewGuid().ToString("N"), "Comment", bounds, 0x4A6FA5u) { Scope = scope };
         _workspace.Execute(new SetCommentCommand(OpenLayout, null, comment));

@@ -357,7 +357,7 @@ internal sealed partial class GraphPanel : EditorElement
             wanted.Kind is ScriptTypeKind.Any or ScriptTypeKind.TaskRef))
         {
             entries.Add(new PaletteEntry(label, () =>
-                MakeCall(owner, text))
+                Insert(graph, input, owner, text))
             {
                 Detail = "Operator", Icon = KitIcon.OpenFile,
             });
@@ -400,7 +400,7 @@ internal sealed partial class GraphPanel : EditorElement
                     ScriptTypeKind.TaskRef => "#new",
                     _ => p.Type.ToString(),
                 }));
-            entries.Add(new PaletteEntry(call.Name, () => MakeCall(owner, call.Name + "(" + arguments + ")"))
+            entries.Add(new PaletteEntry(call.Name, () => Insert(graph, input, owner, call.Name + "(" + arguments + ")"))
             { Detail = call.Doc ?? "Native", Icon = KitIcon.OpenFile });
         }
 
@@ -418,7 +418,7 @@ internal sealed partial class GraphPanel : EditorElement
                     continue;
                 }
 
-                entries.Add(new PaletteEntry(name, () => MakeConstant(owner, name))
+                entries.Add(new PaletteEntry(name, () => Insert(graph, input, owner, name))
                 { Detail = string.Create(CultureInfo.InvariantCulture, $"{family.Name} = {value}") });
             }
         }

@@ -154,6 +154,9 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
+	/// <summary>Whether the resize tool is what the pointer does: the selected task's volume is edited by its handles rather than moved.</summary>
+	private bool Resizing => Tool == ViewportTool.Scale && _graph.PickedNode is null;
+
 	private bool Rotating => Tool == ViewportTool.Rotate
 		&& _graph.PickedNode is null
 		&& _workspace.Selection.Primary is { } task

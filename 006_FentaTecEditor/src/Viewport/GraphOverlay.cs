@@ -45,6 +45,16 @@ internal sealed class GraphOverlay
     /// <summary>Picks the node <paramref name="id"/>.</summary>
     public void Pick(int id) => PickedNode = id;
 
+    /// <summary>Picks the node whose dot lies within <paramref name="radius"/> pixels of
+    /// <paramref name="point"/>; false, and the pick unchanged, when there is none.</summary>
+    public bool Pick(ViewportProjector projector, MissionTask task, GraphDocument graph, UiVec2 point, float radius)
+    {
+        if (NodeAt(projector, task, graph, point, radius) is not { } id)
+            return false;
+        PickedNode = id;
+        return true;
+    }
+
     /// <summary>The node whose dot lies within <paramref name="radius"/> pixels of
     /// <paramref name="point"/>, or null — Ctrl+click's hit test.</summary>
     public static int? NodeAt(ViewportProjector projector, MissionTask task,

@@ -398,6 +398,109 @@ internal sealed class LiveWorldLink
         }
     }
 
+    /// <summary>
+    /// The linked task whose drawn model a ray from <paramref name="from"/> along the unit
+    /// <paramref name="direction"/> meets first within <paramref name="reach"/> metres, and how
+    /// far along it that is — <see cref="double.MaxValue"/> when it meets none. Hidden tasks, those
+    /// an isolation leaves out, and <paramref name="ignore"/> with what it carries are passed
+    /// through.
+    /// </summary>
+    public MissionTask? Pick(Vector3d from, Vector3d direction, double reach, out double distance, MissionTask? ignore = null)
+    {
+        distance = double.MaxValue;
+        if (_boundPlacements is not { } placements)
+        {
+            return null;
+        }
+
+        HashSet<MissionTask>? ignored = ignore is null ? null : new(ignore.SelfAndSubtree(), ReferenceEqualityComparer.Instance);
+        MissionTask? nearest = null;
+        foreach (var placement in placements)
+        {
+            var key = PlacementKey.Of(placement);
+            if (placement.IsSuppressed
+                || !_tasksByKey.TryGetValue(key, out var task)
+                || _hidden.Contains(task)
+                || (_isolated is not null && !_isolated.Contains(task))
+                || ignored?.Contains(task) == true)
+            {
+                continue;
+            }
+
+            // The ray is taken back through the pose the body was moved by (the inverse of what
+            // Boxes applies), then into the model's own frame and units, where its triangles are.
+            var start = from;
+            var along = direction * reach;
+            if (_poses.TryGetValue(key, out var pose) && pose.Turn != default)
+            {
+                var back = pose.Turn.Transposed();
+                start = pose.Pivot + back.Transform(start - pose.Pivot - pose.Offset);
+                along = back.Transform(along);
+            }
+
+            var localStart = placement.Orientation.Transform(start - placement.Position) * 4096.0;
+            var localAlong = placement.Orientation.Transform(along) * 4096.0;
+            var model = placement.Model;
+            // The render sphere rules out most bodies before any triangle is looked at.
+            if (!MeetsSphere(localStart, localAlong, model.RenderSphereCentre, model.RenderSphereRadius))
+            {
+                continue;
+            }
+
+            var vertices = model.Vertices;
+            foreach (var (a, b, c) in model.Triangles())
+            {
+                if ((uint)a >= (uint)vertices.Length || (uint)b >= (uint)vertices.Length || (uint)c >= (uint)vertices.Length)
+                {
+                    continue;
+                }
+
+                if (SegmentMeetsTriangle(localStart, localAlong, At(vertices[a]), At(vertices[b]), At(vertices[c]), out var t)
+                    && t * reach < distance)
+                {
+                    distance = t * reach;
+                    nearest = task;
+                }
+            }
+        }
+
+        return nearest;
+    }
+
+    /// <summary>Where the segment from <paramref name="from"/> along <paramref name="along"/> meets
+    /// a triangle, from either side, as the fraction of the segment.</summary>
+    private static bool SegmentMeetsTriangle(Vector3d from, Vector3d along, Vector3d a, Vector3d b, Vector3d c, out double t)
+    {
+        t = 0;
+        var ab = b - a;
+        var ac = c - a;
+        var p = Vector3d.Cross(along, ac);
+        var determinant = Vector3d.Dot(ab, p);
+        // A segment parallel to the triangle's plane never meets it.
+        if (Math.Abs(determinant) < 1e-12)
+        {
+            return false;
+        }
+
+        var inverse = 1.0 / determinant;
+        var s = from - a;
+        var u = Vector3d.Dot(s, p) * inverse;
+        if (u < 0 || u > 1)
+        {
+            return false;
+        }
+
+        var q = Vector3d.Cross(s, ab);
+        var v = Vector3d.Dot(along, q) * inverse;
+        if (v < 0 || u + v > 1)
+        {
+            return false;
+        }
+
+        t = Vector3d.Dot(ac, q) * inverse;
+        return t >= 0 && t <= 1;
+    }
+
     /// <summary>The centre and half-size of a model’s geometry, computed once — the outline preview
     /// queries it every frame, and walking the whole mesh each time was the cost of drawing it.</summary>
     private (Vector3d centre, Vector3d halfSize) BoundsOf(MefModel model)

@@ -166,6 +166,33 @@ internal sealed class PatrolTool
         return true;
     }
 
+    /// <summary>
+    /// A drag on the viewport: the waypoint in hand goes where the pointer meets the ground, its
+    /// node moved in the soldier's graph. False when no waypoint is in hand.
+    /// </summary>
+    public bool Drag(ViewportProjector projector, UiVec2 point)
+    {
+        if (_dragged is not { } index || GraphTask() is not { } graphTask)
+        {
+            return false;
+        }
+
+        PatrolRoute route = Route;
+        // Off the ground, or a waypoint gone since the press, the node stays where it is; the drag
+        // is still this tool's.
+        if (index < route.Waypoints.Count
+            && Ground(projector, point) is { } place
+            && _workspace.Graphs.MoveNode(graphTask, route.Waypoints[index].Node,
+                MissionGraphs.ToLocalUnits(graphTask, place)) is { } command)
+        {
+            // The moves of one drag merge into one history step, which Release closes.
+            _workspace.Execute(command);
+            _routes = null;
+        }
+
+        return true;
+    }
+
     /// <summary>A release on the viewport.</summary>
     public void Release()
     {
