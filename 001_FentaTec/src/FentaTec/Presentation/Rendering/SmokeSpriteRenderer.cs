@@ -43,10 +43,7 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
     private readonly Vertex3D[] _vertices = new Vertex3D[MaximumVertices];
 
     /// <summary>One translucent unlit polygon, billboarded towards the camera.</summary>
-    private static readonly SurfaceMaterial GlowMaterial = new(
-        DiffuseScale: 1f, AmbientScale: 0f, OpacityScale: 1f,
-        DoubleSided: false, Unlighted: true, NoFaceLighting: false, GlassLighting: false,
-        AlwaysVisible: false);
+    private static readonly SurfaceMaterial GlowMaterial = new(Emissive: 1f, CastsOcclusion: false);
 
     private FentaTec.Rendering.MeshHandle _mesh = MeshHandle.None;
     private SpriteResource? _sprite;
@@ -179,12 +176,12 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
             // indices.
             _device.DrawMesh(
                 _mesh,
-                indexStart: 0,
+                indexOffset: 0,
                 indexCount: used / 4 * 6,
                 modelView: camera.CreateModelView(camera.Position),
-                baseTexture: _sprite.Textures[_frame.TextureIndex],
-                detailTexture: TextureHandle.None,
-                blendMode: BlendMode.AlphaBlend);
+                diffuse: _sprite.Textures[_frame.TextureIndex],
+                lightmap: TextureHandle.None,
+                blend: BlendMode.AlphaBlend);
         }
         catch (Exception ex) when (ex is GraphicsDeviceException or ArgumentException)
         {
@@ -215,6 +212,57 @@ public sealed partial class SmokeSpriteRenderer : IDisposable
         }
         _sprite?.Dispose();
         _sprite = null;
+    }
+
+    /// <summary>
+    /// Reads <see cref="SpriteName"/> out of the sprite archive and uploads it the first time it is
+    /// asked for, keeping its first drawable frame for the cards. A load that fails is logged and
+    /// not tried again; false until a load has succeeded.
+    /// </summary>
+    private bool EnsureLoaded()
+    {
+        if (_sprite is not null)
+            return true;
+        if (_loadTried)
+            return false;
+
+        _loadTried = true;
+        try
+        {
+            var entry = _fileSystem.Exists(_spriteArchive)
+                ? _fileSystem.ReadArchive(_spriteArchive).FindBody(SpriteName)
+                : null;
+            if (entry is null)
+            {
+                _logger.Warning("Smoke", $"{SpriteName} is not in {_spriteArchive}; smoke is not drawn.");
+                return false;
+            }
+
+            var asset = FentaTec.Formats.Sprites.SpriteLoader.Load(entry.Data, SpriteName);
+            foreach (var frame in asset.Frames)
+            {
+                if (!frame.IsEmpty && (uint)frame.TextureIndex < (uint)asset.Textures.Count)
+                {
+                    _frame = frame;
+                    break;
+                }
+            }
+
+            if (_frame.IsEmpty)
+            {
+                _logger.Warning("Smoke", $"{SpriteName} has no drawable frame; smoke is not drawn.");
+                return false;
+            }
+
+            _sprite = SpriteResource.Upload(_device, asset, TextureFilter.Linear);
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException
+            or FentaTec.Formats.World.PackFormatException or GraphicsDeviceException)
+        {
+            _logger.Warning("Smoke", $"{SpriteName} did not load: {ex.Message}");
+            return false;
+        }
     }
 
     private int AddCard(ref Puff p, in Vector3d eye, float alpha, int used)
