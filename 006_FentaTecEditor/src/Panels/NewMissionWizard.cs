@@ -138,11 +138,11 @@ internal static class NewMissionWizard
         // blank the card index maps 1 to Flat and 2 to Generated, and anything else, including -1
         // before the page was seen, to the level's ground. These indices must follow the card
         // order built when the Ground page is entered.
-        BlankGround BlankGround() => !Blank() ? FentaTec.Editor.Core.Missions.BlankGround.Flat : grounds.SelectedIndex switch
+        BlankGround BlankGround() => !Blank() ? FentaTec.Editor.Core.Missions.BlankGround.Keep : grounds.SelectedIndex switch
         {
             1 => FentaTec.Editor.Core.Missions.BlankGround.Flat,
             2 => FentaTec.Editor.Core.Missions.BlankGround.Seeded,
-            _ => FentaTec.Editor.Core.Missions.BlankGround.Flat,
+            _ => FentaTec.Editor.Core.Missions.BlankGround.Keep,
         };
 
         // The seed is only offered when the ground is generated from it.
