@@ -1,0 +1,74 @@
+using FentaTec.Core.Numerics;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Igi1.Ai;
+
+namespace FentaTec.Tests.Igi1;
+
+/// <summary>
+/// A guard's brain as the soldier simulation ticks it: it sweeps the player with its view cone,
+/// and one it sees it takes as its target and goes into the fight with.
+/// </summary>
+public sealed class GuardDetectionTests
+{
+    private const double Metre = 4096.0;
+
+    private static Igi1HumanAi Guard()
+    {
+        var guard = new Igi1HumanAi(graph: null, position: default, facing: 0f, phase: 0, seed: 7);
+        // A 90° wide, 60° tall cone reaching 40 m, as a guard script sets it.
+        guard.Vision.Primary = AiViewCone.DefaultPrimary
+            .WithAlphaInDegrees(45).WithGammaInDegrees(30).WithLengthInMetres(40);
+        return guard;
+    }
+
+    /// <summary>A point <paramref name="metres"/> along the guard's eye axis (negative: behind him).</summary>
+    private static Vector3d Along(Igi1HumanAi guard, double metres)
+    {
+        Vector3d eye = guard.EyePosition();
+        Matrix3f look = guard.CurrentEyeOrientation;
+        return new Vector3d(eye.X + look.M11 * metres * Metre, eye.Y + look.M21 * metres * Metre, eye.Z + look.M31 * metres * Metre);
+    }
+
+    private static void Run(Igi1HumanAi guard, Vector3d player, int ticks)
+    {
+        for (int tick = 1; tick <= ticks; tick++)
+            guard.Tick(tick, player, 0);
+    }
+
+    [Fact]
+    public void A_player_in_front_of_the_guard_is_seen_and_fought()
+    {
+        var guard = Guard();
+        Run(guard, Along(guard, 15), 12);
+
+        Assert.True(guard.SeesPlayer);
+        Assert.True(guard.HasCombatRecord);
+        Assert.Equal(AiSoldierActivity.Engaging, guard.Activity);
+        Assert.True(guard.TargetIsPlayer);
+    }
+
+    [Theory]
+    [InlineData(-15.0)] // behind him
+    [InlineData(60.0)]  // in front, past the cone's reach
+    public void A_player_outside_the_cone_goes_unseen(double metres)
+    {
+        var guard = Guard();
+        Run(guard, Along(guard, metres), 12);
+
+        Assert.False(guard.SeesPlayer);
+        Assert.False(guard.HasCombatRecord);
+        Assert.NotEqual(AiSoldierActivity.Engaging, guard.Activity);
+    }
+
+    [Fact]
+    public void A_wall_between_them_hides_the_player()
+    {
+        var guard = Guard();
+        // The sight line the soldier simulation hands in: every probe meets a wall.
+        guard.SetLineOfSight((_, _, _) => false);
+        Run(guard, Along(guard, 15), 12);
+
+        Assert.False(guard.SeesPlayer);
+        Assert.False(guard.HasCombatRecord);
+    }
+}
