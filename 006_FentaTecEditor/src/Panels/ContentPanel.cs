@@ -13,7 +13,6 @@ using FentaTec.Input;
 using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
-using FentaTec.UI.Editor.Text;
 using FentaTec.UI.Kit;
 using FentaTec.Audio;
 using FentaTec.Editor.Core.Configs;
@@ -156,7 +155,7 @@ internal sealed partial class ContentPanel : EditorElement
         {
             var button = new Button(theme, filter.ToString(), KitIcon.Filter)
             {
-                Style = ButtonStyle.Toolbar,
+                Style = ButtonStyle.Flat,
                 IsToggle = true,
                 IsChecked = filter == ContentFilter.All,
             };
@@ -176,7 +175,7 @@ internal sealed partial class ContentPanel : EditorElement
         };
         _openForm = new Button(theme, "Open in Editor", KitIcon.Document)
         {
-            Style = ButtonStyle.Accent,
+            Style = ButtonStyle.Primary,
             Visibility = Visibility.Collapsed,
         };
         _openForm.Clicked += () =>
@@ -332,7 +331,7 @@ internal sealed partial class ContentPanel : EditorElement
         }
     }
 
-    protected override bool OnPointerDown(in PointerEvent e)
+    protected internal override bool OnPointerDown(in PointerEvent e)
     {
         var at = e.Position;
         if (e.Button == MouseButton.Left)
@@ -426,7 +425,7 @@ internal sealed partial class ContentPanel : EditorElement
 
     private Button NavButton(KitIcon icon, string tooltip, Action click)
     {
-        var button = new Button(Theme, string.Empty, icon) { Style = ButtonStyle.Toolbar, Tooltip = tooltip };
+        var button = new Button(Theme, string.Empty, icon) { Style = ButtonStyle.Flat, Tooltip = tooltip };
         button.Clicked += click;
         return button;
     }
@@ -636,7 +635,7 @@ internal sealed partial class ContentPanel : EditorElement
                 // become files, and each keeps the archive's path with the entry's file name as
                 // its name.
                 var iff = IresArchive.Read(_host.Files.ReadAllBytes(node.Path));
-                list.AddRange(iff.Entries.Where(e => e.Kind == IresEntryKind.Unnamed)
+                list.AddRange(iff.Entries.Where(e => e.Kind == IresEntryKind.Body)
                     .Select(e => new ContentNode(Path.GetFileName(e.Name.Replace('\\', '/')), node.Path, node, isFolder: false, entry: e)));
                 return list;
             }
@@ -1320,7 +1319,7 @@ internal sealed partial class ContentPanel : EditorElement
         var stem = Path.GetFileNameWithoutExtension(name);
         // Only rigid models named with "_2" to "_9" at the end count: "crate_3" is level 3, and
         // the full model is "crate_1".
-        if (model.Format != MefMeshFormat.Rigid || stem.Length <= 2 || stem[^2] != '_' || stem[^1] is < '2' or > '9')
+        if (model.Format == MefMeshFormat.Skinned || stem.Length <= 2 || stem[^2] != '_' || stem[^1] is < '2' or > '9')
         {
             return string.Empty;
         }
@@ -1359,6 +1358,45 @@ internal sealed partial class ContentPanel : EditorElement
     {
         _text.Text = text;
         _text.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>
+    /// The bytes as a hex listing: an offset, sixteen bytes in hex, and the same bytes as
+    /// characters (a dot for anything unprintable). Only the first 64 KiB are listed; the rest is
+    /// counted on the last line.
+    /// </summary>
+    private static string HexDump(ReadOnlySpan<byte> bytes)
+    {
+        const int perLine = 16;
+        const int limit = 64 * 1024;
+        var shown = bytes[..Math.Min(bytes.Length, limit)];
+        var text = new StringBuilder((shown.Length / perLine + 2) * 78);
+        for (var offset = 0; offset < shown.Length; offset += perLine)
+        {
+            var line = shown.Slice(offset, Math.Min(perLine, shown.Length - offset));
+            text.Append(offset.ToString("X8", CultureInfo.InvariantCulture)).Append("  ");
+            for (var i = 0; i < perLine; i++)
+            {
+                text.Append(i < line.Length ? line[i].ToString("X2", CultureInfo.InvariantCulture) : "  ");
+                // A wider gap after the eighth byte splits the line in two halves.
+                text.Append(i == 7 ? "  " : " ");
+            }
+
+            text.Append(' ');
+            foreach (var b in line)
+            {
+                text.Append(b is >= 32 and < 127 ? (char)b : '.');
+            }
+
+            text.Append('\n');
+        }
+
+        if (bytes.Length > limit)
+        {
+            text.Append(CultureInfo.InvariantCulture, $"… {bytes.Length - limit} more bytes not shown");
+        }
+
+        return text.ToString();
     }
 
     /// <summary>Whether the first 512 bytes hold no control characters but tabs and line breaks.</summary>

@@ -6,13 +6,11 @@ using FentaTec.Editor.Core.Commands;
 using FentaTec.Editor.Core.Graphs;
 using FentaTec.Editor.Core.Missions;
 using FentaTec.Host.Editor;
-using FentaTec.Scripting.Info;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Vocabulary;
 using FentaTec.UI;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Widgets;
-using FentaTec.UI.Input;
 using FentaTec.UI.Layout;
 
 namespace FentaTec.Editor.Panels;
@@ -26,7 +24,7 @@ internal sealed partial class GraphPanel : EditorElement
     void ValueEditor(PropertyGrid grid, string label, ScriptType type, Func<string> current, Action<string> set)
     {
         var text = current();
-        if (type.Kind == ScriptTypeKind.Boolean || text is "TRUE" or "FALSE")
+        if (type.Kind == ScriptTypeKind.Bool || text is "TRUE" or "FALSE")
         {
             // Whether the stored value uses names: TRUE, FALSE or an empty value is written back
             // as TRUE/FALSE, while a value stored as digits stays 1/0.
@@ -42,12 +40,12 @@ internal sealed partial class GraphPanel : EditorElement
             grid.Combo(label, current, set, () => options);
         }
         else
-        if (type.Kind is ScriptTypeKind.Integer or ScriptTypeKind.Decimal || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+        if (type.Kind is ScriptTypeKind.Int or ScriptTypeKind.Real || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
         {
             // A value is treated as whole when its type is Integer, or when its current text is
             // non-empty and has no '.'. So "3" stays whole, "2.5" keeps decimals, and an empty
             // Decimal value is not whole.
-            var whole = type.Kind == ScriptTypeKind.Integer || (text.Length > 0 && !text.Contains('.', StringComparison.Ordinal));
+            var whole = type.Kind == ScriptTypeKind.Int || (text.Length > 0 && !text.Contains('.', StringComparison.Ordinal));
             // Only the final value is written back; intermediate values are never set. Math.Round
             // rounds halves to even, so a whole 2.5 becomes "2". A decimal 2.34567 becomes
             // "2.346".
@@ -91,8 +89,8 @@ internal sealed partial class GraphPanel : EditorElement
         // Integers, floats and true/false are offered as a number and inserted as typed. Anything
         // else is offered as text.
         palette.Typed = text => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out _) || float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _) || bool.TryParse(text, out _)
-            ? new("Number", () => Insert(graph, real, owner, text), text)
-            : new("Text", () => Insert(graph, real, owner, text), Shared.TextOutput.Placeholder);
+            ? new("Number", () => Insert(graph, real, owner, text)) { Detail = text }
+            : new("Text", () => Insert(graph, real, owner, text)) { Detail = "\"" + text + "\"" };
         // The palette opens with the pin's current value already filled in, or empty when there is
         // none.
         palette.Query = pin.Value ?? "";
@@ -139,7 +137,7 @@ internal sealed partial class GraphPanel : EditorElement
         if (source.Frames.FirstOrDefault(f => f.Id == id) is not { } frame) return;
         // Only cards wholly inside the frame's bounds travel with it; a card that overlaps the
         // edge stays put.
-        var inside = source.Nodes.Where(n => Contains(frame.Bounds, NodeCanvas.SizeOf(n))).Select(n => n.Id).ToArray();
+        var inside = source.Nodes.Where(n => Encloses(frame.Bounds, NodeCanvas.SizeOf(n))).Select(n => n.Id).ToArray();
         if (inside.Length > 0) Move(inside, delta);
         // Only a comment frame has a layout entry to shift. A scope frame moves only through the
         // cards inside it.
@@ -156,9 +154,8 @@ internal sealed partial class GraphPanel : EditorElement
         var cards = _canvas.Source.Nodes.Where(n => _canvas.Selected.Contains(n.Id)).Select(NodeCanvas.SizeOf).ToArray();
         // Margins are 30 on the left, right and bottom and 50 on top. For one card at X 100, Y
         // 200, Right 300, Bottom 260, this gives X 70, Y 150, width 260 and height 140.
-        var bounds = new GraphRect(cards.Min(b => b.X) - 30, cards.Min(b => b.Y) - 50, 0, 0);
-        bounds.Width = cards.Max(b => b.Right) + 30 - bounds.X;
-        bounds.Height = cards.Max(b => b.Bottom) + 30 - bounds.Y;
+        double left = cards.Min(b => b.X) - 30, top = cards.Min(b => b.Y) - 50;
+        var bounds = new GraphRect(left, top, cards.Max(b => b.Right) + 30 - left, cards.Max(b => b.Bottom) + 30 - top);
         // Format "N" gives a 32-digit hex id with no hyphens.
         var comment = new GraphComment(Guid.NewGuid().ToString("N"), "Comment", bounds, 0x4A6FA5u) { Scope = scope };
         _workspace.Execute(new SetCommentCommand(OpenLayout, null, comment));
@@ -183,7 +180,7 @@ internal sealed partial class GraphPanel : EditorElement
 
         // A task-typed input on a task stores the referenced task's numeric id directly, instead
         // of a rewritten expression.
-        if (wants.Kind == ScriptTypeKind.Task && graph.Nodes[input.Node] is TaskGraphNode destination)
+        if (wants.Kind == ScriptTypeKind.TaskRef && graph.Nodes[input.Node] is TaskGraphNode destination)
         {
             var id = ((TaskGraphNode)graph.Nodes[output.Node]).Task.Id;
             _workspace.Execute(SetParameterCommand.Numbers(document, destination.Task, toPin, id));
@@ -212,7 +209,7 @@ internal sealed partial class GraphPanel : EditorElement
         // expression; any other wired input is rewritten without its wire.
         if (graph.Links.Any(l => l.To == pin))
         {
-            if (graph.Nodes[owner] is TaskGraphNode { Task: var task } && InputType(graph, pin) is { Kind: ScriptTypeKind.Task })
+            if (graph.Nodes[owner] is TaskGraphNode { Task: var task } && InputType(graph, pin) is { Kind: ScriptTypeKind.TaskRef })
             {
                 _workspace.Execute(SetParameterCommand.Numbers(document, task, pinId, -1));
                 return;

@@ -148,7 +148,7 @@ internal sealed class PatrolTool
             {
                 PatrolWaypoint edited = at with
                 {
-                    Actions = [.. at.Actions, new PatrolAction(PatrolPause.Look, nodeIndex)],
+                    Actions = [.. at.Actions, new PatrolAction(PatrolPause.LookAt, nodeIndex)],
                 };
                 looked = With(asked, asking, edited);
             }
@@ -163,6 +163,33 @@ internal sealed class PatrolTool
         // The new waypoint's index is the count before the append, taken from the route read
         // before the edit.
         Selected = route.Waypoints.Count;
+        return true;
+    }
+
+    /// <summary>
+    /// A drag on the viewport: the waypoint in hand goes where the pointer meets the ground, its
+    /// node moved in the soldier's graph. False when no waypoint is in hand.
+    /// </summary>
+    public bool Drag(ViewportProjector projector, UiVec2 point)
+    {
+        if (_dragged is not { } index || GraphTask() is not { } graphTask)
+        {
+            return false;
+        }
+
+        PatrolRoute route = Route;
+        // Off the ground, or a waypoint gone since the press, the node stays where it is; the drag
+        // is still this tool's.
+        if (index < route.Waypoints.Count
+            && Ground(projector, point) is { } place
+            && _workspace.Graphs.MoveNode(graphTask, route.Waypoints[index].Node,
+                MissionGraphs.ToLocalUnits(graphTask, place)) is { } command)
+        {
+            // The moves of one drag merge into one history step, which Release closes.
+            _workspace.Execute(command);
+            _routes = null;
+        }
+
         return true;
     }
 
@@ -215,7 +242,7 @@ internal sealed class PatrolTool
             {
                 Edit(With(route, index, stop with
                 {
-                    Actions = [.. stop.Actions.Where(a => a.Kind is PatrolPause.Loop or PatrolPause.Stop)],
+                    Actions = [.. stop.Actions.Where(a => a.Kind is PatrolPause.LoopMark or PatrolPause.Stop)],
                 }), "Clear waypoint");
             }),
             new("Remove Waypoint", () => RemoveWaypoint(index)),
@@ -243,7 +270,7 @@ internal sealed class PatrolTool
         // The removed waypoint's loop and stop actions pass to the waypoint before it, so the
         // route still ends the way it did.
         PatrolAction[] done = route.Waypoints[at].Actions
-            .Where(a => a.Kind is PatrolPause.Loop or PatrolPause.Stop).ToArray();
+            .Where(a => a.Kind is PatrolPause.LoopMark or PatrolPause.Stop).ToArray();
         List<PatrolWaypoint> kept = route.Waypoints.ToList();
         kept.RemoveAt(at);
         // At the first waypoint there is none before it, so its end actions are dropped with it.
@@ -341,7 +368,7 @@ internal sealed class PatrolTool
                 continue;
             }
 
-            foreach (PatrolAction glance in waypoint.Actions.Where(a => a.Kind == PatrolPause.Look))
+            foreach (PatrolAction glance in waypoint.Actions.Where(a => a.Kind == PatrolPause.LookAt))
             {
                 // A look action's value holds a node id, so it is drawn only when that node can be
                 // drawn.
@@ -378,9 +405,9 @@ internal sealed class PatrolTool
         action.Kind switch
         {
             PatrolPause.Wait => $"wait {action.Value.ToString("0.#", CultureInfo.InvariantCulture)}s",
-            PatrolPause.Look => "look",
+            PatrolPause.LookAt => "look",
             PatrolPause.Crouch => "crouch",
-            PatrolPause.Play => $"anim {action.Value.ToString("0", CultureInfo.InvariantCulture)}",
+            PatrolPause.Animation => $"anim {action.Value.ToString("0", CultureInfo.InvariantCulture)}",
             PatrolPause.Stop => "stop",
             _ => string.Empty,
         };
@@ -572,7 +599,7 @@ internal sealed class PatrolTool
         Vector3d hit = default;
         // The ray is cast out to 2000 m; a click with no terrain within that range lays nothing.
         return projector.TryRay(point, out Vector3d ray) && _host.Terrain is { } terrain
-            && TerrainHeightGrids.TryRaycast(terrain, projector.Eye, ray, 2000.0, ref hit)
+            && TerrainHeightGrids.TryRaycast(terrain, projector.Eye, ray, 2000.0, out hit)
                 ? hit
                 : null;
     }
@@ -590,14 +617,14 @@ internal sealed class PatrolTool
         // The topmost waypoint is the one drawn last, so it should win a press.
         for (int i = route.Waypoints.Count - 1; i >= 0; i--)
         {
-            GraphDocumentNode? node = graph.Nodes.FirstOrDefault(n => n.Id == route.Waypoints[i].Node);
-            if (node is null || node.PositionRecord < 0)
+            GraphDocumentNode? node = graph.Nodes.Cast<GraphDocumentNode?>().FirstOrDefault(n => n!.Value.Id == route.Waypoints[i].Node);
+            if (node is not { } found || found.PositionRecord < 0)
             {
                 continue;
             }
 
             // The same 0.15 m lift used in drawing, so the hit area matches the marker on screen.
-            if (projector.TryProject(MissionGraphs.ToWorldMetres(graphTask, node.Position) + new Vector3d(0, 0, 0.15),
+            if (projector.TryProject(MissionGraphs.ToWorldMetres(graphTask, found.Position) + new Vector3d(0, 0, 0.15),
                     out UiVec2 screen)
                 && MathF.Sqrt((screen.X - point.X) * (screen.X - point.X)
                     + (screen.Y - point.Y) * (screen.Y - point.Y)) <= reach)

@@ -9,10 +9,7 @@ public class MissionSaves : ITitleSaveGames
     private readonly Func<SaveOwner> _owner;
     private readonly IMissionSaveSource _source;
 
-    /// <summary>
-    /// The saves a mission keeps in <paramref name="slots"/>, each under the player and difficulty
-    /// <paramref name="owner"/> names when asked, of the state <paramref name="source"/> holds.
-    /// </summary>
+    /// <summary>The saves of one mission run: its slot files, whose they are, and what a save takes from the run.</summary>
     public MissionSaves(SaveSlots slots, Func<SaveOwner> owner, IMissionSaveSource source)
     {
         _slots = slots ?? throw new ArgumentNullException(nameof(slots));

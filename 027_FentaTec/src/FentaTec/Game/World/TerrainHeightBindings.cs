@@ -91,7 +91,7 @@ public sealed class TerrainHeightBindings
                 Vector3d origin = new(position.X * 4096.0, position.Y * 4096.0, position.Z * 4096.0);
                 // A missing Level, Size or Bitmap ID reads as -1, and TryCreate rejects -1, so the
                 // cube is counted as skipped.
-                if (TryBind(terrain, origin, declared.IntStrict("Level", -1), declared.IntStrict("Size", -1), declared.IntStrict("Bitmap ID", -1), out Entry? entry))
+                if (TryBind(terrain, origin, DeclaredTaskValues.IntStrict(declared, "Level", -1), DeclaredTaskValues.IntStrict(declared, "Size", -1), DeclaredTaskValues.IntStrict(declared, "Bitmap ID", -1), out Entry? entry))
                 {
                     list.Add(entry);
                 }
@@ -183,13 +183,12 @@ public sealed class TerrainHeightBindings
             TerrainHeightGrid grid = default;
             // On a miss the entry is returned unchanged, so a stale grid survives a heightmap that
             // dropped its bitmap.
-            if (!heightmap.TryGetGrid(e.BitmapId, ref grid))
+            if (!heightmap.TryGetGrid(e.BitmapId, out grid))
             {
                 return e;
             }
 
-            TerrainHeightBinding binding = e.Binding;
-            binding.Grid = grid;
+            TerrainHeightBinding binding = e.Binding with { Grid = grid };
             return e with { Binding = binding };
         }).ToArray();
     }
@@ -290,7 +289,7 @@ public sealed class TerrainHeightBindings
         TerrainHeightGrid grid = default;
         // The grid's own size must match the declared size, so a mismatched bitmap is skipped
         // instead of stretched.
-        if (size is < 8 or > 256 || bitmapId < 0 || !heightmap.TryGetGrid(bitmapId, ref grid) || grid.Size != size)
+        if (size is < 8 or > 256 || bitmapId < 0 || !heightmap.TryGetGrid(bitmapId, out grid) || grid.Size != size)
         {
             return false;
         }
