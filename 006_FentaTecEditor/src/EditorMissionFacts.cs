@@ -24,7 +24,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
     private const double LeadMetres = 0.3;
 
     public MissionTarget Target => workspace.Mission is { } mission
-        ? workspace.Project.TargetOf(mission.Id) : MissionTarget.GameUnmodified;
+        ? workspace.Project.TargetOf(mission.Id) : MissionTarget.Retail;
 
     public FentaTec.Scripting.Vocabulary.ScriptVocabulary? Vocabulary => host.Vocabulary;
 
@@ -47,7 +47,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
         // Null when the level has no heightfield or nothing is found.
         return host.Ground?.TryDrop(pointMetres.X * cellMetres, pointMetres.Y * cellMetres,
             (pointMetres.Z + SearchUpMetres) * cellMetres, SearchUpMetres * cellMetres,
-            falling: false, out var cell) == true
+            upward: false, out var cell) == true
             ? cell.Height / cellMetres
             : null;
     }
@@ -59,7 +59,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
         // Captured now, so undo restores the target the mission had when the command was built.
         var before = project.TargetOf(mission.Id);
         return new DelegateCommand("Make Mission FentaTec Only",
-            () => project.SetTarget(mission.Id, MissionTarget.FentaTecOnly),
+            () => project.SetTarget(mission.Id, MissionTarget.FentaTec),
             () => project.SetTarget(mission.Id, before));
     }
 }

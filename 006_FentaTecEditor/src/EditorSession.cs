@@ -16,6 +16,7 @@ using FentaTec.Editor.Viewport;
 using FentaTec.Game.World;
 using FentaTec.Host.Editor;
 using FentaTec.Scripting.Qsc;
+using FentaTec.Scripting.Qvm;
 using FentaTec.UI;
 using FentaTec.UI.Editor.Actions;
 using FentaTec.UI.Editor.Docking;
@@ -230,7 +231,7 @@ internal sealed partial class EditorSession : IEditorSession
     {
         _host = host;
         _fonts = new EditorFonts(host.Device);
-        _surfaces = host.Device.Create();
+        _surfaces = RhiSurfaceExtensions.Create(host.Device);
         _theme = new EditorTheme(_fonts, _surfaces, host.UiScale);
 
         _root = new EditorRoot(_theme) { Clipboard = new HostClipboard(host) };
@@ -342,7 +343,7 @@ internal sealed partial class EditorSession : IEditorSession
         else if (layout is not null && !layout.Contains("preview", StringComparison.Ordinal))
         {
             // A layout saved before the previewer existed still has a viewport, but no Preview.
-            _dock.Show("preview", secondTo: "history");
+            _dock.Show("preview", beside: "history");
             // Showing Preview beside History leaves Preview on top; this brings History back to
             // the front, as the default has it.
             _dock.Show("history", null);
@@ -404,7 +405,7 @@ internal sealed partial class EditorSession : IEditorSession
         IsPlaying = false;
         // The level is reloaded from the saved files, so a playtest's changes to the world do not
         // linger in the editor.
-        _host.ReloadMission(restart: false);
+        _host.ReloadMission(play: false);
         Notify("Back to editing.");
     }
 
@@ -599,7 +600,7 @@ internal sealed partial class EditorSession : IEditorSession
             // unsaved work is not thrown away.
             if (!_workspace.History.IsDirty || Save())
             {
-                _host.ReloadMission(restart: false);
+                _host.ReloadMission(play: false);
             }
         })
         {
@@ -864,7 +865,7 @@ internal sealed partial class EditorSession : IEditorSession
         toolbar.Add(actions["edit.duplicate"], KitIcon.Duplicate);
         toolbar.Add(actions["edit.delete"], KitIcon.Trash);
         toolbar.AddSpring();
-        toolbar.Add(actions["file.close"], KitIcon.Close, warn: true);
+        toolbar.Add(actions["file.close"], KitIcon.Close);
         return toolbar;
     }
 
@@ -965,6 +966,24 @@ internal sealed partial class EditorSession : IEditorSession
     }
 
     /// <summary>
+    /// Writes the saved project out to <paramref name="folder"/> as the tree of files the game
+    /// reads, and says how many files went and where, or why none did.
+    /// </summary>
+    private void ExportTo(string folder)
+    {
+        try
+        {
+            IReadOnlyList<string> written = _workspace.Project.ExportTo(folder);
+            _host.Logger.Information("Editor", $"Exported {written.Count} file(s) to {folder}.");
+            Notify(FormattableString.Invariant($"Exported {written.Count} file(s) to {folder}. Copy them over the game's files to play."));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            Notify("Not exported: " + error.Message, isError: true);
+        }
+    }
+
+    /// <summary>
     /// Asks for the folder to export to. Null on hosts with no folder dialog, where the export goes
     /// to the editor's own exports folder.
     /// </summary>
@@ -1015,7 +1034,7 @@ internal sealed partial class EditorSession : IEditorSession
         _root.SetFocus(null);
         IsPlaying = true;
         // Restarting the level starts the playtest from the mission's beginning.
-        _host.ReloadMission(restart: true);
+        _host.ReloadMission(play: true);
     }
 
     /// <summary>
@@ -1033,7 +1052,7 @@ internal sealed partial class EditorSession : IEditorSession
         EditorDraw.Shadow(painter, _theme, at);
         EditorDraw.Frame(painter, _theme, at, _theme.Popup.WithAlpha(230), _theme.Accent);
         EditorDraw.Label(painter, _theme, text, at.Deflate(new Thickness(_theme.Px(14), 0)),
-            _theme.Text, shrink: false);
+            _theme.Text, fit: false);
     }
 
     /// <summary>
@@ -1124,7 +1143,7 @@ internal sealed partial class EditorSession : IEditorSession
     }
 
     /// <summary>Opens the new-mission wizard, pre-filled by whoever is opening it.</summary>
-    private void OpenNewMission(MissionTarget target = MissionTarget.RetailCompatible, string name = "")
+    private void OpenNewMission(MissionTarget target = MissionTarget.Retail, string name = "")
     {
         Panels.NewMissionWizard.Open(_root, _host, CreateMission, target: target, name: name);
     }
@@ -1152,17 +1171,17 @@ internal sealed partial class EditorSession : IEditorSession
                 new OptionCard("FentaTec only", "May use what FentaTec adds, such as mountain areas; " +
                     "the original game cannot play it."),
             ],
-            SelectedIndex = now == MissionTarget.RetailCompatible ? 0 : 1,
+            SelectedIndex = now == MissionTarget.Retail ? 0 : 1,
         };
 
         Wizard wizard = new(_theme, [new WizardPage("Target", _workspace.MissionName ?? string.Empty,
             "What the mission is made to run in decides what the editor lets it use.", targets)],
-            "Apply", onFinish: () =>
+            "Apply", finish: () =>
         {
             // The second card is FentaTec only; the first, and anything else, is retail compatible.
-            MissionTarget changed = targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.RetailCompatible;
+            MissionTarget changed = targets.SelectedIndex == 1 ? MissionTarget.FentaTec : MissionTarget.Retail;
             _workspace.Project.SetTarget(mission.Id, changed);
-            Notify(changed == MissionTarget.RetailCompatible
+            Notify(changed == MissionTarget.Retail
                 ? _workspace.MissionName + " is retail compatible: only what the original game loads is offered."
                 : _workspace.MissionName + " is FentaTec only: the original game cannot play it.");
             return true;
@@ -1204,7 +1223,7 @@ internal sealed partial class EditorSession : IEditorSession
             string did = string.Empty;
             // Stock ground is left as the level has it; any other choice needs terrain and a
             // command for it.
-            if (ground != BlankGround.Stock && _host.Terrain is { } terrain
+            if (ground != BlankGround.Keep && _host.Terrain is { } terrain
                 && BlankGroundCommand.Shape(terrain, document, ground, seed) is { } command)
             {
                 _workspace.Execute(command);
@@ -1212,7 +1231,7 @@ internal sealed partial class EditorSession : IEditorSession
                     ? FormattableString.Invariant($"Generated the ground from seed {seed}. ")
                     : "Flattened the ground. ";
             }
-            else if (ground != BlankGround.Stock)
+            else if (ground != BlankGround.Keep)
             {
                 Notify("The new mission's ground could not be shaped here; it keeps the level's own.", isError: true);
             }
@@ -1264,6 +1283,75 @@ internal sealed partial class EditorSession : IEditorSession
             : exit is not null && TaskPresentation.PositionMetres(exit) is { } reach
             ? (start + reach) * 0.5
             : start;
+    }
+
+    /// <summary>
+    /// Makes the mission the New Mission dialog asked for: the base level's files, re-aimed at the
+    /// new mission's own folder and number (and, for a blank one, stripped to the ground and the
+    /// player with an exit), written into the project, then opened. False, having said why, when
+    /// nothing could be made.
+    /// </summary>
+    private bool CreateMission(NewMissionRequest request)
+    {
+        string baseDirectory = request.From.MissionDirectory.Replace('\\', '/').TrimEnd('/');
+        if (!_host.TryReadFile(GameDevice + baseDirectory + "/" + NewMission.ScriptName, out ReadOnlyMemory<byte> baseScript))
+        {
+            Notify(_host.MissionName(request.From) + " has no " + NewMission.ScriptName + " to make a mission from.", isError: true);
+            return false;
+        }
+
+        // Joining the campaign re-aims its last mission's next-mission number at the new one.
+        (string Directory, ReadOnlyMemory<byte> Script)? previous = null;
+        if (request.JoinCampaign && LastInCampaign() is { } last)
+        {
+            string lastDirectory = last.MissionDirectory.Replace('\\', '/').TrimEnd('/');
+            if (_host.TryReadFile(GameDevice + lastDirectory + "/" + NewMission.ScriptName, out ReadOnlyMemory<byte> lastScript))
+            {
+                previous = (lastDirectory, lastScript);
+            }
+        }
+
+        try
+        {
+            IEnumerable<(string RelativePath, ReadOnlyMemory<byte> Bytes)> baseFiles = LevelFiles(GameDevice + baseDirectory);
+            if (request.Blank)
+            {
+                // A blank mission keeps the level's ground and player, and none of its logic, AI or
+                // graphs.
+                baseFiles = baseFiles.Where(file => BlankMission.Keeps(file.RelativePath))
+                    .Select(file => file.RelativePath.Equals("objects.qvm", StringComparison.OrdinalIgnoreCase)
+                        ? (file.RelativePath, (ReadOnlyMemory<byte>)BlankMission.Make(file.Bytes).ToImage())
+                        : file);
+            }
+
+            IReadOnlyList<(string RelativePath, byte[] Bytes)> files = NewMission.Build(baseDirectory, baseScript,
+                baseFiles.ToList(), request.Id, request.Name, previous);
+            foreach ((string path, byte[] bytes) in files)
+            {
+                _workspace.Project.Write(path, bytes);
+            }
+
+            _workspace.Project.SetTarget(request.Id, request.Target);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException
+            or QvmFormatException or QscDecompileException)
+        {
+            Notify("Could not make the mission: " + error.Message, isError: true);
+            return false;
+        }
+
+        // The project is mounted again, so the game lists the new mission and reads its files.
+        _host.MountContent(_workspace.Project.LayerId, _workspace.Project.Name, _workspace.Project.FilesDirectory);
+        _host.RescanMissions();
+        _host.Logger.Information("Editor", $"Made mission {request.Id}, {request.Name}, from {request.From.Id}.");
+        AfterSaving(() => _host.OpenMission(request.Id));
+        if (request.Blank)
+        {
+            ShapeBlankGround(request.Id, request.Ground, request.Seed);
+        }
+
+        Notify(FormattableString.Invariant($"Made mission {request.Id}, {request.Name}, in {_workspace.Project.Name}."));
+        return true;
     }
 
     /// <summary>The last mission of the campaign, a new mission's place in the game's order.</summary>
@@ -1486,7 +1574,7 @@ internal sealed partial class EditorSession : IEditorSession
         toolbar.AddSeparator();
         toolbar.Add(actions["view.gizmos"], KitIcon.Visible);
         toolbar.AddSpring();
-        toolbar.Add(actions["play.start"], KitIcon.Play, warn: true);
+        toolbar.Add(actions["play.start"], KitIcon.Play);
         toolbar.AddSpring();
         toolbar.Add(actions["view.fullscreen"], KitIcon.Maximize);
         return toolbar;
@@ -1756,7 +1844,7 @@ internal sealed partial class EditorSession : IEditorSession
 
                 // The new mission takes the number after the highest the title has.
                 int id = _host.Missions.Max(m => m.Id) + 1;
-                CreateMission(new NewMissionRequest(baseMission, title, id, Tutorial: true, MissionTarget.RetailCompatible));
+                CreateMission(new NewMissionRequest(baseMission, title, id, JoinCampaign: true, MissionTarget.Retail));
                 return true;
             });
             return "Making mission '" + title + "' from mission " + baseId + " once the editor is open.";
@@ -1778,7 +1866,7 @@ internal sealed partial class EditorSession : IEditorSession
         {
             // The third word chooses FentaTec only; anything else means retail compatible.
             MissionTarget target = arguments.Count > 2 && arguments[2].Equals("fentatec", StringComparison.OrdinalIgnoreCase)
-                ? MissionTarget.FentaTec : MissionTarget.RetailCompatible;
+                ? MissionTarget.FentaTec : MissionTarget.Retail;
             string named = string.Join(' ', arguments.Skip(3));
             _pendingSteps.Enqueue(() =>
             {
@@ -1886,7 +1974,7 @@ internal sealed partial class EditorSession : IEditorSession
                 [command, .. ObjectCarry.Turn(document, ObjectCarry.Snapshot(carried), pivot, turned)]);
 
         _workspace.Execute(executed);
-        _host.Logger.Information("Editor", FormattableString.Invariant($"Turned {TaskPresentation.Name(task)} " +
+        _host.Logger.Information("Editor", string.Create(CultureInfo.InvariantCulture, $"Turned {TaskPresentation.Name(task)} " +
             $"{degrees}° with {carried.Count} carried: {parameter.Name} now {angles.X:0.###}, {angles.Y:0.###}, {angles.Z:0.###}."));
         return true;
     }
@@ -1968,7 +2056,7 @@ internal sealed partial class EditorSession : IEditorSession
     private void RegisterShellActions(ActionTable actions)
     {
         actions.Add(new EditorAction("edit.preferences", "Preferences",
-            () => _dock.Show("preferences", secondTo: "inspector"))
+            () => _dock.Show("preferences", beside: "inspector"))
         { Category = "Edit", Icon = "Gear", Shortcut = KeyChord.Parse("Ctrl+Comma") });
 
         actions.Add(new EditorAction("view.palette", "Command Palette", () => OpenPalette(commands: true))
