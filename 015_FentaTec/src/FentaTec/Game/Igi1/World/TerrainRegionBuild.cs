@@ -22,7 +22,7 @@ public sealed record TerrainRegionResult(
             TerrainOctree.Read(Ctr),
             TerrainCommands.Read(Cmd),
             level.Visibility,
-            Heightmap: null,
+            heightmap: null,
             level.Lightmaps,
             level.Tiles,
             level.Materials,
@@ -153,9 +153,8 @@ public static class TerrainRegionBuild
                 : Reshape(generator, place, block),
             (place, octant) => columns.TryGetValue(place.CentreZ, out TerrainGeneratedNode[] column) &&
                                Holds(place, octant, minX, minY)
-                ? !column[octant].IsEmpty
-                    ? new TerrainChildReplacement(column[octant].Octree.CloneArray(),
-                        column[octant].Commands.CloneArray())
+                ? !IsEmpty(column[octant])
+                    ? new TerrainChildReplacement(column[octant])
                     : null
                 : null);
 
@@ -163,6 +162,15 @@ public static class TerrainRegionBuild
             ? null
             : new TerrainRegionResult(result.ctr, result.cmd, nodes, clamped);
     }
+
+    /// <summary>
+    ///     A generated node with no triangles: its block too short to hold the counts, or the two
+    ///     counts at offsets 4 and 6 summing to zero. The map keeps its own child in its place.
+    /// </summary>
+    private static bool IsEmpty(TerrainGeneratedNode node) =>
+        node.Block.Length < 8 ||
+        System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(node.Block.AsSpan(4)) +
+        System.Buffers.Binary.BinaryPrimitives.ReadInt16LittleEndian(node.Block.AsSpan(6)) == 0;
 
     /// <summary>
     ///     The surface height the draw geometry has at <c>(<paramref name="x" />, <paramref name="y" />)</c>,

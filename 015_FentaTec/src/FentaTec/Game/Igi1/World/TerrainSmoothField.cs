@@ -206,6 +206,95 @@ public sealed partial class TerrainSmoothField
         return (limit * Math.Tanh(delta / limit), blend);
     }
 
+    /// <summary>
+    ///     The smoothed surface's height at <c>(<paramref name="x" />, <paramref name="y" />)</c> and
+    ///     its slopes, from the four-by-four lattice points around the point's cell: the monotone
+    ///     bicubic through them, relaxed by <see cref="Relax" /> toward the cubic B-spline over them.
+    ///     The window is focused afresh when it does not hold those points; false when one of them
+    ///     has no ground, even filled.
+    /// </summary>
+    private bool TryEvaluate(double x, double y, double referenceZ, out double smooth, out double slopeX,
+        out double slopeY)
+    {
+        smooth = 0;
+        slopeX = 0;
+        slopeY = 0;
+
+        double size = 1L << LatticeShift;
+        double u = x / size;
+        double v = y / size;
+        long cellX = (long)Math.Floor(u);
+        long cellY = (long)Math.Floor(v);
+        if (_windowX == long.MinValue
+            || cellX - 1 < _windowX || cellX + 2 >= _windowX + WindowSide
+            || cellY - 1 < _windowY || cellY + 2 >= _windowY + WindowSide)
+        {
+            Focus(x, y, referenceZ);
+        }
+
+        var originX = (int)(cellX - 1 - _windowX);
+        var originY = (int)(cellY - 1 - _windowY);
+        Span<double> points = stackalloc double[16];
+        for (var row = 0; row < 4; row++)
+        {
+            for (var column = 0; column < 4; column++)
+            {
+                double point = _window[((originY + row) * WindowSide) + originX + column];
+                if (double.IsNaN(point))
+                {
+                    return false;
+                }
+
+                points[(row * 4) + column] = point;
+            }
+        }
+
+        double tx = u - cellX;
+        double ty = v - cellY;
+
+        // The monotone bicubic: each row along X, then the rows along Y; the X slope is the rows'
+        // slopes carried along Y the same way, without the limiter.
+        Span<double> rows = stackalloc double[4];
+        Span<double> rowSlopes = stackalloc double[4];
+        for (var row = 0; row < 4; row++)
+        {
+            (rows[row], rowSlopes[row]) = Monotone(points[row * 4], points[(row * 4) + 1],
+                points[(row * 4) + 2], points[(row * 4) + 3], tx);
+        }
+
+        (double monotone, double monotoneY) = Monotone(rows[0], rows[1], rows[2], rows[3], ty);
+        (double monotoneX, _) = Monotone(rowSlopes[0], rowSlopes[1], rowSlopes[2], rowSlopes[3], ty,
+            limited: false);
+
+        // The cubic B-spline over the same points, which smooths rather than interpolates.
+        Span<double> weightsX = stackalloc double[4];
+        Span<double> slopesX = stackalloc double[4];
+        Span<double> weightsY = stackalloc double[4];
+        Span<double> slopesY = stackalloc double[4];
+        BSplineWeights(tx, weightsX, slopesX);
+        BSplineWeights(ty, weightsY, slopesY);
+        double spline = 0;
+        double splineX = 0;
+        double splineY = 0;
+        for (var row = 0; row < 4; row++)
+        {
+            for (var column = 0; column < 4; column++)
+            {
+                double point = points[(row * 4) + column];
+                spline += weightsY[row] * weightsX[column] * point;
+                splineX += weightsY[row] * slopesX[column] * point;
+                splineY += slopesY[row] * weightsX[column] * point;
+            }
+        }
+
+        double relax = Relax;
+        smooth = monotone + (relax * (spline - monotone));
+        // The slopes come per lattice cell; one cell spans size units.
+        slopeX = (monotoneX + (relax * (splineX - monotoneX))) / size;
+        slopeY = (monotoneY + (relax * (splineY - monotoneY))) / size;
+        return true;
+    }
+
     private double Sample(long i, long j, double referenceZ)
     {
         double ground = Ground(i, j, referenceZ);
