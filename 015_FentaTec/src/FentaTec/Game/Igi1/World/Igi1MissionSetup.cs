@@ -328,6 +328,105 @@ public sealed class Igi1MissionSetup : IMissionSetup
         Scene.GuardRounds.AttachGunShotWorld();
     }
 
+    /// <summary>
+    /// The level's walked runtime: its cut-scenes, timers, animations, conditional sounds and the vehicles
+    /// they drive, over the mission's one walk and the game's variables. Scripts reach the host's natives;
+    /// clearing the status messages reaches the objectives once they are made. Models give the traffic its
+    /// lengths and pivots, and a moving car is stopped by the solids it would drive into until a door it
+    /// met opens.
+    /// </summary>
+    /// <returns>The mission's text: its own string resources first, then the menu table's.</returns>
+    public MissionStringResolver BuildCutscenes(LoadedMission loaded, LevelTask levelRoot, LevelUpdateWalker walker,
+        Func<MissionObjectiveRuntime?> objectives)
+    {
+        ArgumentNullException.ThrowIfNull(loaded);
+        ArgumentNullException.ThrowIfNull(levelRoot);
+        ArgumentNullException.ThrowIfNull(walker);
+        ArgumentNullException.ThrowIfNull(objectives);
+
+        Scene.Cutscenes = new CutsceneRuntime(
+            levelRoot,
+            host.Game.Variables,
+            native: (name, arguments) =>
+            {
+                if (string.Equals(name, "StatusMessageScreen_ClearMessages", StringComparison.Ordinal))
+                {
+                    objectives()?.ClearMessages();
+                    return QvmValue.FromInt32(1);
+                }
+
+                return host.HostNative(name, arguments);
+            },
+            soundChanged: host.CutsceneSound,
+            modelLength: name => CutsceneModelLength(loaded, name),
+            modelPivot: name => CutsceneModelPivot(loaded, name),
+            vehiclePhysics: Scene.VehiclePhysics,
+            vehicleObstacleHit: VehicleObstacle,
+            vehicleObstacleReleased: door => Scene.Doors?.Doors
+                .FirstOrDefault(placed => ReferenceEquals(placed.Task, door))?.State.IsFullyOpen == true,
+            terrain: loaded.Terrain is { IsUsable: true } terrain ? terrain : null,
+            logger: host.Logger,
+            walker: walker);
+        host.EndStage("building the level's cut-scenes");
+        return new MissionStringResolver(host.Resources, new MenuStringTable(host.Resources));
+    }
+
+    /// <summary>
+    /// The level's objectives, status messages, area activations and level flow over the walk the
+    /// cut-scenes run, their texts read through <paramref name="missionText"/> and their scripts through the
+    /// cut-scenes' own expressions. Areas count the live vehicles, soldiers and the player as
+    /// <paramref name="player"/> poses them. <paramref name="made"/> is handed the runtime once it is the
+    /// mission's.
+    /// </summary>
+    public void BuildObjectives(LevelTask levelRoot, MissionStringResolver missionText, Func<AreaPlayer> player,
+        Action<MissionObjectiveRuntime> made)
+    {
+        ArgumentNullException.ThrowIfNull(levelRoot);
+        ArgumentNullException.ThrowIfNull(missionText);
+        ArgumentNullException.ThrowIfNull(player);
+        ArgumentNullException.ThrowIfNull(made);
+
+        var cutscenes = Scene.Cutscenes;
+        var objectives = new MissionObjectiveRuntime(
+            levelRoot,
+            host.Game.Variables,
+            resolveText: missionText.Get,
+            native: host.HostNative,
+            difficulty: host.ScriptDifficulty,
+            isKeyDown: host.IsKeyDown,
+            expressions: cutscenes?.Expressions)
+        {
+            MessageSound = audio.PlayTransmissionSound,
+        };
+        // Without cut-scenes the objectives keep a walk of their own.
+        if (cutscenes is not null)
+        {
+            objectives.AttachTo(cutscenes.Walker,
+                () => cutscenes.Vehicles.VehicleOccupants(),
+                () => Scene.Soldiers?.LiveOccupants() ?? [],
+                () => player());
+        }
+
+        Scene.Objectives = objectives;
+        made(objectives);
+        host.EndStage("building the level's objectives");
+    }
+
+    // What a car moving from one point to the next would drive into: the first solid other than
+    // itself, by its owning task, the hit, and the solid's label.
+    private (GameTask Task, WorldRayHit Hit, string World)? VehicleObstacle(GameTask vehicle, Vector3d from, Vector3d to)
+    {
+        if (Scene.Solids is not { } solids
+            || !solids.TryTrace(new WorldTraceRequest(from, to,
+                WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects, IgnoredOwner: vehicle), out WorldTraceHit hit)
+            || hit.Owner is not { } owner)
+        {
+            return null;
+        }
+
+        return (owner, hit.RayHit, hit.Label);
+    }
+
     /// <summary>The vehicles: the car and train routes, the retail car world, the parts, the destructibles.</summary>
     /// <param name="loaded">The loaded mission</param>
     /// <param name="levelRoot">The placed level root</param>

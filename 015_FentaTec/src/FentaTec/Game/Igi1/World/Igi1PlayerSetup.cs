@@ -86,6 +86,27 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         => Begin(loaded, levelRoot, solids, missionText);
 
     /// <summary>
+    /// Makes the mission's player: the rig stands on the level's solids, terrain and ladders, takes the
+    /// mission's weapon and ammunition tables, has its projectiles, interactions and pickups wired, and
+    /// announces its pickups through the mission's text. The mission state is kept, so extras made later
+    /// join the same level.
+    /// </summary>
+    public void Begin(LoadedMission loaded, LevelTask levelRoot, ObjectCollisionIndex solids, MissionStringResolver missionText)
+    {
+        ArgumentNullException.ThrowIfNull(loaded);
+        ArgumentNullException.ThrowIfNull(levelRoot);
+        ArgumentNullException.ThrowIfNull(solids);
+        ArgumentNullException.ThrowIfNull(missionText);
+        _bringUp = (loaded, levelRoot, solids, missionText);
+        Weapons = _mission.WeaponTypes;
+        Ammunition = _mission.AmmoTypes;
+        var candidate = Igi1PlayerRig.Build(Igi1PlayerWorld.Of(solids, _host.Terrain, _host.Scene?.Ladders ?? []), _animations.Body, _host.Logger);
+        WirePlayer(candidate, loaded);
+        WirePickups(candidate, missionText);
+        Candidate = candidate;
+    }
+
+    /// <summary>
     /// Assumes Begin has set Weapons and Candidate; the forgiving operators turn a missing value
     /// into a failure inside the callee.
     /// </summary>
