@@ -167,6 +167,82 @@ public sealed class RetailPlaneBody : RetailRigidBody
         FollowParts();
     }
 
+    /// <summary>
+    /// One tick of flight. The thrust steps toward its target (the record's high step from
+    /// <see cref="HighThrust"/> up, its low step below), the controls ease toward their targets by the
+    /// record's per-axis retention, and the gear, hatch and canopy follow their flags. While awake the
+    /// engine closes part of the gap between the airspeed along the nose and the speed the thrust holds
+    /// (boost adds <see cref="BoostScale"/> of it), the controls turn the airframe with an authority that
+    /// grows with airspeed up to <see cref="AeroSpeed"/>, the lowered gear takes the ground, the wings
+    /// take the air, and the body steps under gravity.
+    /// </summary>
+    public void Tick(IRetailCarWorld world)
+    {
+        ArgumentNullException.ThrowIfNull(world);
+        PushedForces.Clear();
+        float[] record = Definition.Record;
+        float mass = TypeMass;
+
+        float step = Thrust < HighThrust ? record[9] : record[8];
+        float demand = ThrustTarget;
+        X87 thrust = Thrust;
+        // A step of zero or less jumps straight to the target, as the cut-scene flight does.
+        if (step <= 0F)
+            thrust = demand;
+        else if (thrust.Value < demand)
+        {
+            thrust += step;
+            if (thrust.Value > demand) thrust = demand;
+        }
+        else if (thrust.Value > demand)
+        {
+            thrust -= step;
+            if (thrust.Value < demand) thrust = demand;
+        }
+        Thrust = thrust.F;
+
+        // Slots 2, 3 and 4 of the record are the pitch, roll and yaw retention.
+        for (int axis = 0; axis < 3; axis++)
+        {
+            float keep = record[2 + axis];
+            Controls[axis] = (((X87)1F - keep) * Targets[axis] + (X87)keep * Controls[axis]).F;
+        }
+
+        foreach (RetailPlaneGear gear in Gears)
+            gear.Seat(GearDown != 0);
+        Hatch?.Seat(GearDown != 0);
+        Shield?.Update(Canopy != 0);
+
+        if (!IsAsleep())
+        {
+            float[] m = M;
+            // The speed the thrust holds is the one a spawn launches at: the record's first slot
+            // times the thrust, in units a tick.
+            X87 held = (X87)record[0] * Thrust * 30.34074F;
+            if (Boost) held *= (X87)1F + BoostScale;
+            X87 along = (X87)Velocity[0] * m[1] + (X87)Velocity[1] * m[4] + (X87)Velocity[2] * m[7];
+            // A force of mass times a speed change moves the body by that change in one tick.
+            Push(Force(0F, ((held - along) * ((X87)1F - DecayBase) * mass).F, 0F, 0F, 0F, 0F));
+
+            float authority = Math.Clamp(Speed / AeroSpeed, 0F, 1F);
+            if (authority > 0F)
+            {
+                // The elevator pushes the tail, the ailerons the wing tip, the rudder the fin.
+                Push(Force(0F, 0F, ((X87)Controls[0] * mass * authority).F, 0F, (float)-YawScale, 0F));
+                Push(Force(0F, 0F, ((X87)Controls[1] * mass * authority).F, (float)YawScale, 0F, 0F));
+                Push(Force(((X87)Controls[2] * mass * authority).F, 0F, 0F, 0F, (float)-YawScale, 0F));
+            }
+
+            if (GearDown != 0)
+                Wheels(world);
+            if (AeroSurfaces.Length > 0)
+                ApplyAero(-Velocity[0], -Velocity[1], -Velocity[2]);
+            Step(world, Gravity, LinearRetention, AngularRetention);
+        }
+
+        FollowParts();
+    }
+
     /// <summary>Builds a rotation from Euler angles as Z, then Y, then X factors.</summary>
     internal static void Euler(Span<float> r, float ax, float ay, float az)
     {
