@@ -29,7 +29,7 @@ public sealed partial record Igi1PlayerAnimations(BoneAnimationSet Body, BoneAni
 		string path = Path.Combine(gameRoot, "common", "anims", name);
 		try
 		{
-			return BoneAnimationSet.Read(File.ReadAllBytes(path));
+			return AnimationSetExtensions.Extend(FentaTec.Formats.AssetFormatProfile.Igi1, BoneAnimationSet.Read(File.ReadAllBytes(path)));
 		}
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or FentaTec.Formats.Iff.IffFormatException)
 		{
