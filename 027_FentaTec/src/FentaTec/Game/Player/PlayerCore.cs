@@ -117,5 +117,11 @@ public enum CrosshairShape
     Sniper = 6,
     Launcher = 7,
     Grenade = 8,
-    Melee = 9
+    Melee = 9,
+    // The remastered HUD's own marks (HudCrosshairState, HudCrosshair): the circle shown before
+    // any weapon is read, the ring, the dot, and the runway ticks with the scope's diagonals.
+    Circle = 10,
+    CircleDot = 11,
+    Dot = 12,
+    Scope = 13
 }
