@@ -104,7 +104,7 @@ public sealed class ModSet
       // name apart.
       postPasses.AddRange(mod.Manifest.PostPasses.Select(p => new TitlePostPass(
         Name: $"{mod.Manifest.Id}.{p.Name}",
-        ShaderDirectory: shaders,
+        ShadersDirectory: shaders,
         Module: p.Module,
         Toggle: p.Toggle,
         Parameters: p.Parameters,

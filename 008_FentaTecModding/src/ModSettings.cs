@@ -7,7 +7,7 @@ namespace FentaTec.Modding;
 /// <summary>The settings one mod declares; every name comes out under the mod's own prefix.</summary>
 /// <remarks>
 /// <para>
-/// The prefix is the whole point of going through this rather than <see cref="CVar"/> directly: settings are flat and case-insensitive, so a mod that declared <c>dof</c> would either fail the game's registration with a duplicate or silently re-configure a built-in. Everything this hands back is declared with the <see cref="CVarOptions.ArchiveWrite"/> flag, which is what makes the engine save it between runs: a mod's toggles are exactly the kind of thing a player expects to remember.
+/// The prefix is the whole point of going through this rather than <see cref="CVar"/> directly: settings are flat and case-insensitive, so a mod that declared <c>dof</c> would either fail the game's registration with a duplicate or silently re-configure a built-in. Everything this hands back is declared with the <see cref="CVarOptions.Archive"/> flag, which is what makes the engine save it between runs: a mod's toggles are exactly the kind of thing a player expects to remember.
 /// </para>
 /// <para>
 /// Declaring the same setting twice is a mod asking twice, and hands back the first declaration rather than failing. That is what makes a configure callback safe to re-run.
@@ -28,17 +28,17 @@ public sealed class ModSettings
   /// <summary>A BOOLEAN setting, saved between runs, under the mod's prefix.</summary>
   public BoolCVar Bool(string name, bool defaultValue, string description)
     => Declare(name, full => CVar.Bool(full, defaultValue,
-      CVarOptions.ArchiveWrite, description, _registry));
+      CVarOptions.Archive, description, _registry));
 
   /// <summary>A <see cref="int"/> setting over '<paramref name="minimum"/>'..'<paramref name="maximum"/>', saved between runs.</summary>
   public NumericCVar<int> Int(string name, int defaultValue, int minimum, int maximum, string description)
     => Declare(name, full => CVar.Int(full, defaultValue, minimum, maximum,
-      CVarOptions.ArchiveWrite, description, _registry));
+      CVarOptions.Archive, description, _registry));
 
   /// <summary>A <see cref="float"/> setting over '<paramref name="minimum"/>'..'<paramref name="maximum"/>', saved between runs.</summary>
   public NumericCVar<float> Float(string name, float defaultValue, float minimum, float maximum, string description)
     => Declare(name, full => CVar.Float(full, defaultValue, minimum, maximum,
-      CVarOptions.ArchiveWrite, description, _registry));
+      CVarOptions.Archive, description, _registry));
 
   /// <summary>The name a setting called '<paramref name="name"/>' is declared under.</summary>
   /// <remarks>
