@@ -325,17 +325,17 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
             Human.Channels[Igi2HumanChannel.LookX],
             Human.Channels[Igi2HumanChannel.LookY],
             Human.InvertMouse,
-            (held & TitleRawKeys.MoveLeft) != 0,
-            (held & TitleRawKeys.MoveRight) != 0,
-            (held & TitleRawKeys.MoveForwards) != 0,
-            (held & TitleRawKeys.MoveBackwards) != 0,
-            (held & TitleRawKeys.Fire) != 0,
-            (held & TitleRawKeys.Activate) != 0,
-            (held & TitleRawKeys.Jump) != 0,
-            (held & TitleRawKeys.Crouch) != 0,
-            (held & TitleRawKeys.PageUp) != 0,
-            (held & TitleRawKeys.PageDown) != 0,
-            (held & TitleRawKeys.PauseBreak) != 0),
+            (held & TitleRawKeys.MouseLeft) != 0,
+            (held & TitleRawKeys.MouseRight) != 0,
+            (held & TitleRawKeys.WheelUp) != 0,
+            (held & TitleRawKeys.WheelDown) != 0,
+            (held & TitleRawKeys.Up) != 0,
+            (held & TitleRawKeys.Down) != 0,
+            (held & TitleRawKeys.Left) != 0,
+            (held & TitleRawKeys.Right) != 0,
+            (held & TitleRawKeys.Enter) != 0,
+            (held & TitleRawKeys.Home) != 0,
+            (held & TitleRawKeys.Control) != 0),
             _mapWorld, Human.Random);
     }
 
@@ -572,17 +572,17 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
         ArgumentNullException.ThrowIfNull(weapon);
         // A machine gun's own reticle over whatever it claims otherwise.
         if (weapon.WeaponType == 3)
-            return CrosshairShape.BulletHole;
+            return CrosshairShape.Melee;
         return weapon.SightDisplayType switch
         {
-            1 => CrosshairShape.Cross,
-            2 => CrosshairShape.Circle,
-            3 => CrosshairShape.Square,
-            4 => CrosshairShape.Uzi,
+            1 => CrosshairShape.Pistol,
+            2 => CrosshairShape.Shotgun,
+            3 => CrosshairShape.Smg,
+            4 => CrosshairShape.Rifle,
             5 => CrosshairShape.Shotgun,
             6 => CrosshairShape.Rifle,
-            7 => CrosshairShape.Throw,
-            8 => CrosshairShape.Az2000,
+            7 => CrosshairShape.Grenade,
+            8 => CrosshairShape.Sniper,
             _ => CrosshairShape.None
         };
     }
@@ -608,7 +608,7 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
         CrosshairShape shape = ShapeOf(item.WeaponType);
         // Shapes with no spread ring report 0. Spread is the two precisions in degrees converted
         // to radians.
-        float spread = shape is CrosshairShape.None or CrosshairShape.BulletHole or CrosshairShape.Throw
+        float spread = shape is CrosshairShape.None or CrosshairShape.Melee or CrosshairShape.Grenade
             ? 0f
             : (Human.ActualWeaponPrecision + Human.ActualModifiedPrecision) * DegreesToRadians;
         return PlayerAimFeedback.Of(shape, spread, shape != CrosshairShape.None && EnemyUnderAim(),
@@ -967,10 +967,10 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
 
     /// <summary>How the mission stands, from the level flow.</summary>
     public TitleMissionOutcome Outcome =>
-        Level?.LevelFlow is not { } flow ? TitleMissionOutcome.InProgress
-        : flow.IsFailed ? TitleMissionOutcome.Failed
-        : flow.IsComplete ? TitleMissionOutcome.Complete
-        : TitleMissionOutcome.InProgress;
+        Level?.LevelFlow is not { } flow ? TitleMissionOutcome.Running
+        : flow.Failed != 0 ? TitleMissionOutcome.Failed
+        : flow.Complete != 0 ? TitleMissionOutcome.Completed
+        : TitleMissionOutcome.Running;
 
     public void MissionCompleted(int nextMissionId)
     {
@@ -1518,9 +1518,9 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
                 // The pulse falls from 1 to 0 over the first 250 ms after a body is first marked.
                 // The scale 1 + 10 * pulse starts at 11 and settles at 1.
                 float pulse = Math.Clamp(1f - (now - mark.FirstSeen) / PulseMilliseconds, 0f, 1f);
-                BinocularMarkerColor colour = mark.Body.IsDead ? BinocularMarkerColor.Dead
-                    : mark.IsFriendly ? BinocularMarkerColor.Friendly
-                    : BinocularMarkerColor.Enemy;
+                BinocularMarkerColor colour = mark.Body.IsDead ? BinocularMarkerColor.Disabled
+                    : mark.IsFriendly ? BinocularMarkerColor.Team
+                    : BinocularMarkerColor.Hostile;
                 Vector3d at = mark.Body.Position;
                 // Raising the contact by ContactMiddle and giving it ContactHalfHeight centres the
                 // box on a standing man's body rather than on his feet.
@@ -1730,10 +1730,10 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
                 continue;
             if (soldier.Mind is not Igi2HumanAi mind || ReferenceEquals(human, Human))
                 continue;
-            // Alarmed is raised here but can be replaced below by any higher status that detection
+            // Searching (an alarmed soldier) is raised here but can be replaced below by any higher status that detection
             // reports.
-            if (mind.IsAlarmed && status < PlayerAlertStatus.Alarmed)
-                status = PlayerAlertStatus.Alarmed;
+            if (mind.IsAlarmed && status < PlayerAlertStatus.Searching)
+                status = PlayerAlertStatus.Searching;
             Igi2AiDetection detection;
             try
             {
@@ -1748,10 +1748,10 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
                 if (ReferenceEquals(item.Target, Human) && IsOnto(item))
                 {
                     // The status rises in order: not fully visible is Suspicious, then
-                    // Identifying, then Spotted. Only the highest across all soldiers is kept.
+                    // Alarm (identifying), then Detected (spotted). Only the highest across all soldiers is kept.
                     PlayerAlertStatus level = !item.IsFullVisible ? PlayerAlertStatus.Suspicious
-                        : item.IsIdentifying ? PlayerAlertStatus.Identifying
-                        : PlayerAlertStatus.Spotted;
+                        : item.IsIdentifying ? PlayerAlertStatus.Alarm
+                        : PlayerAlertStatus.Detected;
                     if (level > status)
                         status = level;
                 }
@@ -1836,8 +1836,8 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
     [
         (PlayerAction.MoveLeft, Igi2PlayerAction.MoveLeft),
         (PlayerAction.MoveRight, Igi2PlayerAction.MoveRight),
-        (PlayerAction.MoveForwards, Igi2PlayerAction.MoveForwards),
-        (PlayerAction.MoveBackwards, Igi2PlayerAction.MoveBackwards),
+        (PlayerAction.MoveUp, Igi2PlayerAction.MoveForwards),
+        (PlayerAction.MoveDown, Igi2PlayerAction.MoveBackwards),
         (PlayerAction.Fire, Igi2PlayerAction.Fire),
         (PlayerAction.AlternateFire, Igi2PlayerAction.AlternateFire),
         (PlayerAction.Reload, Igi2PlayerAction.Reload),
@@ -1848,10 +1848,10 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
         (PlayerAction.ZoomIn, Igi2PlayerAction.ZoomIn),
         (PlayerAction.ZoomOut, Igi2PlayerAction.ZoomOut),
         (PlayerAction.NextWeapon, Igi2PlayerAction.NextWeapon),
-        (PlayerAction.PrevWeapon, Igi2PlayerAction.PrevWeapon),
+        (PlayerAction.PreviousWeapon, Igi2PlayerAction.PrevWeapon),
         (PlayerAction.ToggleWalkRun, Igi2PlayerAction.ToggleWalkRun),
         (PlayerAction.Binoculars, Igi2PlayerAction.Binoculars),
-        (PlayerAction.ComputerMap, Igi2PlayerAction.ComputerMap),
+        (PlayerAction.MapComputer, Igi2PlayerAction.ComputerMap),
     ];
 
     /// <inheritdoc cref="ITitlePlayer.Tick"/>
