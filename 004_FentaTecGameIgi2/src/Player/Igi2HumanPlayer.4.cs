@@ -302,7 +302,7 @@ namespace FentaTec.Game.Igi2.Player
             else if ((signal & (Igi2PlayerSignal.Forward | Igi2PlayerSignal.Backward)) != 0 && (signal & Igi2PlayerSignal.Walking) == 0)
             {
                 // Non-walking climb input raises an AI sound event every frame.
-                Surroundings.SendAiEvent(new Igi2AiEvent(Igi2AiEvent.Ladder,
+                Surroundings.SendAiEvent(new Igi2AiEvent(Igi2AiEventType.SoundEntity,
                     Team, 1090, 81920f, Position, default, this, this, null));
             }
             // New input is read only when no rung move is in progress, so a rung is never
