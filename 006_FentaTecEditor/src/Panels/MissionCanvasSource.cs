@@ -214,14 +214,14 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     public static Bgra32 PinColour(ScriptType type, EditorTheme theme) => type.Kind switch
     {
         ScriptTypeKind.Text => theme.Text,
-        ScriptTypeKind.Variable => Bgra32.FromRgb(200, 46, 46),
-        ScriptTypeKind.Region => Bgra32.FromRgb(31, 216, 170),
-        ScriptTypeKind.Sector => Bgra32.FromRgb(156, 229, 60),
-        ScriptTypeKind.Resource => Bgra32.FromRgb(236, 108, 208),
-        ScriptTypeKind.Location => Bgra32.FromRgb(244, 196, 48),
-        ScriptTypeKind.Location3 => Bgra32.FromRgb(160, 140, 240),
-        ScriptTypeKind.Task => Bgra32.FromRgb(46, 139, 245),
-        ScriptTypeKind.Camera or ScriptTypeKind.Kind => Bgra32.FromRgb(70, 210, 230),
+        ScriptTypeKind.Int => Bgra32.FromRgb(200, 46, 46),
+        ScriptTypeKind.Real => Bgra32.FromRgb(31, 216, 170),
+        ScriptTypeKind.NodeRef => Bgra32.FromRgb(156, 229, 60),
+        ScriptTypeKind.PathRef => Bgra32.FromRgb(236, 108, 208),
+        ScriptTypeKind.Vector3 => Bgra32.FromRgb(244, 196, 48),
+        ScriptTypeKind.Orientation => Bgra32.FromRgb(160, 140, 240),
+        ScriptTypeKind.TaskRef => Bgra32.FromRgb(46, 139, 245),
+        ScriptTypeKind.Enum => Bgra32.FromRgb(70, 210, 230),
         ScriptTypeKind.Bool => Bgra32.FromRgb(0, 138, 96),
         _ => theme.TextMuted,
     };
@@ -287,7 +287,7 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     /// A note for a subtitle where the vocabulary says a name exists only in FentaTec.
     /// </summary>
     private static string OnlyFentaTec(string name, ScriptVocabulary? vocabulary)
-        => vocabulary is not null && vocabulary.RuntimeOf(name) == ScriptRuntime.FentaTecOnly
+        => vocabulary is not null && vocabulary.RuntimeOf(name) == ScriptRuntime.FentaTec
             ? " · FentaTec only" : string.Empty;
 
     private static CanvasNode ExpressionNode(ExpressionGraphNode node, UiVec2 position, EditorTheme theme, ScriptVocabulary? vocabulary)
@@ -306,23 +306,23 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
         // native call with no native behind it is flagged by its text.
         string? problem = node.Kind switch
         {
-            ExpressionNodeKind.Unparsed or ExpressionNodeKind.Unknown or ExpressionNodeKind.Invalid
+            ExpressionNodeKind.Raw or ExpressionNodeKind.UnknownName or ExpressionNodeKind.UnresolvedField
                 => label.Doc,
-            ExpressionNodeKind.NativeCall when node.Native is null
+            ExpressionNodeKind.Call when node.Native is null
                 => node.Text + " is not a native the game has.",
             _ => null,
         };
         var kind = node.Kind;
         var colour = kind switch
         {
-            ExpressionNodeKind.NativeCall => Bgra32.FromRgb(47, 108, 181),
-            ExpressionNodeKind.CallbackRef or ExpressionNodeKind.VariableRef => Bgra32.FromRgb(78, 122, 60),
-            ExpressionNodeKind.StringLiteral or ExpressionNodeKind.NumberLiteral => Bgra32.FromRgb(36, 126, 128),
+            ExpressionNodeKind.Call => Bgra32.FromRgb(47, 108, 181),
+            ExpressionNodeKind.Constant or ExpressionNodeKind.Global => Bgra32.FromRgb(78, 122, 60),
+            ExpressionNodeKind.Text or ExpressionNodeKind.Number => Bgra32.FromRgb(36, 126, 128),
             _ => Bgra32.FromRgb(90, 90, 102),
         };
         return new CanvasNode(node.Key.Value, label.Title, position, colour, inputs, [output])
         {
-            Subtitle = label.Subtitle + ((kind == ExpressionNodeKind.StringLiteral || kind == ExpressionNodeKind.NativeCall)
+            Subtitle = label.Subtitle + ((kind == ExpressionNodeKind.Text || kind == ExpressionNodeKind.Call)
                 ? OnlyFentaTec(node.Native?.Name ?? node.Text, vocabulary)
                 : string.Empty),
             Problem = problem,
@@ -378,9 +378,9 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     private static string Describe(TaskPin pin) => pin.Role switch
     {
         TextRole.Condition => "A condition the task reads every tick",
-        TextRole.Calls => "Calls run when the task starts",
-        TextRole.Value => "A number the task reads every tick",
-        _ => pin.Type.Kind == ScriptTypeKind.Task ? "A task: " + (pin.Type.Family ?? "any type") : pin.Type.ToString(),
+        TextRole.Action => "Calls run when the task starts",
+        TextRole.Number => "A number the task reads every tick",
+        _ => pin.Type.Kind == ScriptTypeKind.TaskRef ? "A task: " + (pin.Type.Family ?? "any type") : pin.Type.ToString(),
     };
 
     internal static string Title(TaskGraphNode node) =>
@@ -421,7 +421,7 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
                 ? new UiVec2((float)point.X, (float)point.Y) : default;
             _nodes.Add(ActionNode(node, id, at, actions, theme));
             // A hold node is wired to the task input it drives, where that task is drawn here.
-            if (node is { Kind: ExecNodeKind.Counter, Target: { } target } && drawn.Contains(target))
+            if (node is { Kind: ExecNodeKind.Drive, Target: { } target } && drawn.Contains(target))
                 _wires.Add(new CanvasWire(id, DrivesPin, target.Value, node.TargetPin,
                     PinColour(ScriptType.Bool, theme)) { Via = ViaOf(layout, id, DrivesPin, target.Value, node.TargetPin) });
         }
@@ -434,6 +434,79 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
             var to = CanvasIdOf(wire.To);
             _wires.Add(new CanvasWire(from, wire.Pin, to, ExecIn, ExecInk) { IsExec = true, Via = ViaOf(layout, from, wire.Pin, to, ExecIn) });
         }
+    }
+
+    /// <summary>
+    /// An action drawn as a node: its exec input (an event and a macro's entry have none), the
+    /// values it holds as pins the designer edits — a condition, a delay's seconds, a call, a
+    /// macro's arguments — and its exec outputs, a branch's two sides or the one that runs next;
+    /// a hold node also has the pin it drives a task's input from.
+    /// </summary>
+    private static CanvasNode ActionNode(ExecNode node, string id, UiVec2 at, ExecLayer actions, EditorTheme theme)
+    {
+        var inputs = new List<CanvasPin>();
+        if (node.Kind is not (ExecNodeKind.OnBecomesTrue or ExecNodeKind.MacroEntry))
+        {
+            inputs.Add(new CanvasPin(ExecIn, string.Empty, ExecInk, IsExec: true)
+            {
+                IsConnected = actions.Wires.Any(w => w.To == node.Id),
+            });
+        }
+
+        CanvasPin Value(string pin, string label, string value, ScriptType type) =>
+            new(pin, label, PinColour(type, theme)) { Value = value, Tooltip = "Click to edit " + label.ToLowerInvariant() };
+
+        switch (node.Kind)
+        {
+            case ExecNodeKind.OnBecomesTrue:
+            case ExecNodeKind.Branch:
+                inputs.Add(Value(ConditionPin, "Condition", node.Condition, ScriptType.Bool));
+                break;
+            case ExecNodeKind.Delay:
+                inputs.Add(Value(SecondsPin, "Seconds", node.Seconds.ToString(CultureInfo.InvariantCulture), ScriptType.Real));
+                break;
+            case ExecNodeKind.Call:
+                inputs.Add(Value(CallPin, "Call", node.Call, ScriptType.Text));
+                break;
+            case ExecNodeKind.Macro:
+                // In name order, so a macro's pins keep their places however its arguments were stored.
+                foreach (var (name, value) in node.Arguments.OrderBy(a => a.Key, System.StringComparer.Ordinal))
+                {
+                    inputs.Add(Value(ArgumentPrefix + name, name, value, ScriptType.Text));
+                }
+
+                break;
+        }
+
+        CanvasPin Exec(string pin) => new(pin, pin == ExecNode.Then ? string.Empty : pin, ExecInk, IsExec: true)
+        {
+            IsConnected = actions.Wires.Any(w => w.From == node.Id && w.Pin == pin),
+        };
+
+        var outputs = node.Kind switch
+        {
+            ExecNodeKind.Branch => new List<CanvasPin> { Exec(ExecNode.True), Exec(ExecNode.False) },
+            ExecNodeKind.MacroExit => new List<CanvasPin>(),
+            _ => new List<CanvasPin> { Exec(ExecNode.Then) },
+        };
+        if (node.Kind == ExecNodeKind.Drive)
+        {
+            outputs.Add(new CanvasPin(DrivesPin, "Holds", PinColour(ScriptType.Bool, theme))
+            {
+                IsConnected = node.Target is not null,
+                Tooltip = "Wire to the task input this holds true",
+            });
+        }
+
+        var title = node.Kind == ExecNodeKind.Macro && node.Macro.Length > 0 ? node.Macro : TitleOf(node.Kind);
+        return new CanvasNode(id, title, at,
+            node.Kind == ExecNodeKind.OnBecomesTrue ? Bgra32.FromRgb(140, 46, 46) : Bgra32.FromRgb(106, 62, 156),
+            inputs, outputs)
+        {
+            Subtitle = node.Kind == ExecNodeKind.OnBecomesTrue ? "Event"
+                : node.Kind == ExecNodeKind.Macro ? "Macro" : "Action",
+            IsEvent = node.Kind == ExecNodeKind.OnBecomesTrue,
+        };
     }
 
     /// <summary>The action id behind a canvas node, or null where it is not an action.</summary>
@@ -460,11 +533,11 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     /// </summary>
     public static string TitleOf(ExecNodeKind kind) => kind switch
     {
-        ExecNodeKind.Latch => "On Becomes True",
+        ExecNodeKind.OnBecomesTrue => "On Becomes True",
         ExecNodeKind.Delay => "Delay",
         ExecNodeKind.Branch => "Branch",
         ExecNodeKind.Call => "Call",
-        ExecNodeKind.Counter => "Make Hold",
+        ExecNodeKind.Drive => "Make Hold",
         ExecNodeKind.Macro => "Macro",
         _ => kind.ToString(),
     };

@@ -154,6 +154,9 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
+	/// <summary>Whether the resize tool is what the pointer does: the selected task's volume is edited by its handles rather than moved.</summary>
+	private bool Resizing => Tool == ViewportTool.Scale && _graph.PickedNode is null;
+
 	private bool Rotating => Tool == ViewportTool.Rotate
 		&& _graph.PickedNode is null
 		&& _workspace.Selection.Primary is { } task
@@ -263,7 +266,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 			return;
 		}
 
-		var direction = ahead is { } target ? target - player : EditorCamera.Axes(camera.Yaw, 0f).forward;
+		var direction = ahead is { } target ? target - player : EditorCamera.Axes(camera.Yaw, 0f).Forward;
 		direction = new Vector3d(direction.X, direction.Y, 0);
 		// A direction with no horizontal length, as when looking straight down, falls back to +Y
 		// so the division never runs on zero.
@@ -351,7 +354,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		var point2 = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, ref point2))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point2))
 		{
 			nearest = Math.Min(nearest, (point2 - projector.Eye).Length);
 		}
@@ -376,7 +379,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		// The distance is capped at 60 m, so a far pivot does not put the placement point far
 		// away.
-		return camera.Position + EditorCamera.Axes(camera.Yaw, camera.Pitch).forward * Math.Min(_camera.PivotDistance, 60);
+		return camera.Position + EditorCamera.Axes(camera.Yaw, camera.Pitch).Forward * Math.Min(_camera.PivotDistance, 60);
 	}
 
 	/// <summary>
@@ -401,7 +404,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 
 		var point = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, ref point))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point))
 		{
 			nearest = Math.Min(nearest, (point - projector.Eye).Length);
 		}
@@ -455,7 +458,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override bool OnPointerDown(in PointerEvent e)
+	protected internal override bool OnPointerDown(in PointerEvent e)
 	{
 		if (!ShowsWorld)
 		{
@@ -632,7 +635,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		return true;
 	}
 
-	protected override void OnPointerMove(in PointerEvent e)
+	protected internal override void OnPointerMove(in PointerEvent e)
 	{
 		if (!ShowsWorld)
 		{
@@ -793,7 +796,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnPointerOverChanged(bool over)
+	protected internal override void OnPointerOverChanged(bool over)
 	{
 		if (!over)
 		{
@@ -801,7 +804,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnPointerUp(in PointerEvent e)
+	protected internal override void OnPointerUp(in PointerEvent e)
 	{
 		// Ending the brush and the patrol drag unconditionally is done on every release, whichever
 		// gesture was under way.
@@ -819,7 +822,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override void OnCaptureLost()
+	protected internal override void OnCaptureLost()
 	{
 		_terrain.Cancel();
 		if (_gizmo.IsDragging || _rotate.IsDragging || _box.IsDragging)
@@ -833,7 +836,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		}
 	}
 
-	protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
+	protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
 	{
 		if (!ShowsWorld || _host.Camera is not { } camera)
 		{
@@ -854,7 +857,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		return true;
 	}
 
-	protected override bool OnKeyDown(in KeyEvent e)
+	protected internal override bool OnKeyDown(in KeyEvent e)
 	{
 		// Flight keys are only swallowed while a camera drag is held; otherwise they reach the app
 		// as usual.
@@ -1073,7 +1076,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				WorldUnits.FromMetres(eye.Z),
 				WorldUnits.FromMetres(PickReachMetres),
 				false,
-				ref drop))
+				out drop))
 		{
 			metres = WorldUnits.ToMetres(drop.Height);
 		}
@@ -1113,7 +1116,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				painter.FillDiamond(projected, Theme.Px(12), Theme.Accent);
 				painter.FillDiamond(projected, Theme.Px(6), Bgra32.White);
 				var band = new UiRect(projected.X + Theme.Px(10), projected.Y - Theme.Px(22), Theme.Px(220), Theme.RowHeight);
-				EditorDraw.Label(painter, Theme, TaskPresentation.Name(task), band, Theme.Text, bold: true);
+				EditorDraw.Label(painter, Theme, TaskPresentation.Name(task), band, Theme.Text, strong: true);
 			}
 		}
 
@@ -1206,7 +1209,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		var list = StartList;
 		var heading = list.Y - Theme.Px(70);
 		EditorDraw.Label(painter, Theme, $"Open a {_host.Title.DisplayName} mission",
-			new UiRect(list.X, heading, list.Width, Theme.Px(30)), Theme.Text, bold: true);
+			new UiRect(list.X, heading, list.Width, Theme.Px(30)), Theme.Text, strong: true);
 		EditorDraw.Label(painter, Theme, "Edits are saved to a project of their own; the game's files are never changed.",
 			new UiRect(list.X, heading + Theme.Px(28), list.Width, Theme.RowHeight), Theme.TextMuted);
 		painter.PushClip(list);
@@ -1383,7 +1386,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 		// Cast straight down from above the point.
 		var hit = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, new Vector3d(x, y, nearZ + 200), new Vector3d(0, 0, -1), 400, ref hit))
+			&& TerrainHeightGrids.TryRaycast(ground, new Vector3d(x, y, nearZ + 200), new Vector3d(0, 0, -1), 400, out hit))
 		{
 			return hit.Z;
 		}
