@@ -452,7 +452,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
 
         // The strike is made with a value of 100 through the simulation's normal path, so the
         // death and its ragdoll are real rather than staged.
-        simulation.StrikeWithRound(struck, raycast, from2, to2, weapon, 100);
+        simulation.StrikeWithRound(struck, raycast, from2, to2, weapon, 100, null);
         string message = $"ragdoll_test: {category} round into soldier {struck.Soldier.Id}, zone {raycast.Zone}, bone {raycast.Bone}.";
         context.Print(message);
         logger.Warning("Impact", message);
@@ -654,7 +654,7 @@ public sealed class Igi1ImpactEffects : IMissionImpacts
 
         // Soldiers are in the mask, so a mark can cling to a body as well as to geometry or a
         // prop.
-        var request = new WorldTraceRequest(from, to, WorldTraceMask.Geometry | WorldTraceMask.Props | WorldTraceMask.Soldiers);
+        var request = new WorldTraceRequest(from, to, WorldTraceMask.Terrain | WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects | WorldTraceMask.Humans);
         WorldTraceHit surface = default;
         if (!trace.Invoke(ref request, out surface))
         {

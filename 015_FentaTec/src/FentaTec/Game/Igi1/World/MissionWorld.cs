@@ -155,7 +155,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
     public override bool IsPlayerDead { get => PlayerLife.IsDead; set => PlayerLife.IsDead = value; }
 
     /// <summary>The soldier the player's aim snaps to, supplied by the host.</summary>
-    public Func<SoldierEnemy?>? CurrentEnemy { get; set; }
+    public Func<SoldierEnemy>? CurrentEnemy { get; set; }
 
     /// <summary>The level's posted guards' shared rounds, supplied by the host that ticks them.</summary>
     public GuardRounds? GuardRounds { get; set; }
@@ -363,7 +363,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
                     var request = new WorldTraceRequest(
                         from, to, WorldTraceMask.All, null, null, false, false, null, false);
                     // Effect walls carry no owner or name, so the hit is reported as a plain wall.
-                    hit = WorldTraceHit.FromRayHit(ref request, ref rayHit, WorldTraceHitKind.Wall, null, "", null);
+                    hit = WorldTraceHit.FromRayHit(ref request, ref rayHit, WorldTraceHitKind.StaticObject, null, "", null);
                 }
                 else
                 {
