@@ -15,6 +15,17 @@ public sealed class Igi2HostPlayerVisibility : IHumanAiEventTarget
     private Vector3d? lastFeet;
     private int ignoreLightTicks;
 
+    /// <summary>The host's player, whose visibility factor this keeps.</summary>
+    /// <param name="player">The player measured.</param>
+    /// <param name="tuning">The factor's weights and the light used where no baked light answers.</param>
+    /// <param name="light">The baked light samples, asked in order at the player's feet.</param>
+    public Igi2HostPlayerVisibility(HumanPlayerTask player, Igi2VisibilityTuning tuning, IReadOnlyList<IBakedLight> light)
+    {
+        Player = player ?? throw new ArgumentNullException(nameof(player));
+        this.tuning = tuning ?? throw new ArgumentNullException(nameof(tuning));
+        this.light = light ?? throw new ArgumentNullException(nameof(light));
+    }
+
     public HumanPlayerTask Player { get; }
 
     public float Light { get; private set; }

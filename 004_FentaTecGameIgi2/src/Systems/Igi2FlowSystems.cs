@@ -265,7 +265,7 @@ public sealed class Igi2GuestContent
         ArgumentNullException.ThrowIfNull(models);
 
         IFentaTecLogger logs = logger ?? NullLogger.Instance;
-        GuestTitle guest = GuestTitle.Start(new Igi2Runtime(), dataRoot, logs, LanguageCVars.Directory, null);
+        GuestTitle guest = GuestTitle.Start(new Igi2Runtime(), dataRoot, logs, LanguageCVars.Directory);
         // The common packs go first, so the later lookups over the pack list see common content
         // before any location's.
         List<LoadedPack> packs = [

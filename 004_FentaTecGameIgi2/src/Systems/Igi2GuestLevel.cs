@@ -369,8 +369,8 @@ public sealed class Igi2GuestLevel
         var gunCasings = new Igi2GunCasings(_content.Models);
         var soldiers = Igi2Gameplay.SpawnSoldiers(Root, services, start.World, _content.Clips, _content.Models,
             services.TryGet(out Igi2PlayerTuning? allTuning) ? allTuning : null, _sounds, start.Random,
-            start.Difficulty, pickups, grenades, loop.Natives, functions, gunCasings: gunCasings);
-        var bodies = soldiers.Bodies.ToList();
+            start.Difficulty, pickups, grenades, loop.Natives, functions, casings: gunCasings);
+        var bodies = soldiers.Bodies.ToList<Igi2Human>();
         // The player comes first among the level's humans (game/igi2/igi2.cpp:2093,SpawnPlayer).
         if (_player is { } first)
         {
@@ -458,7 +458,7 @@ public sealed class Igi2GuestLevel
             graph.UpdateCover(start.World);
             return graph;
         }));
-        var aiSetup = new Igi2LevelAiSetup(Root, _guest.Resources, loop.Natives, functions, _player?.Human ?? start.Player,
+        var aiSetup = new Igi2LevelAiSetup(Root, _guest.Resources, loop.Natives, functions, (IAiPlayer?)_player?.Human ?? start.Player,
             [.. soldiers.Bodies], start.Random, ticks)
         {
             Detection = detection,

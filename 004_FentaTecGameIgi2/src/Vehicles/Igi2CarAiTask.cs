@@ -408,7 +408,7 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 			{
 				var detected = _detected;
 				if (detected is not null
-					&& _graph!.ClosestNode(detected.Position, off: false, out var closest) != 0
+					&& _graph!.ClosestNode(detected.Position, allowVehicleNodes: false, out var closest) != 0
 					&& closest is not null)
 				{
 					_targetNode = closest;
@@ -584,7 +584,7 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 		if (sourceNode == -1)
 		{
 			// Not on an edge of a course yet, so the search starts from the closest node.
-			graph.ClosestNode(car.CurrentPosition, off: false, out var closest);
+			graph.ClosestNode(car.CurrentPosition, allowVehicleNodes: false, out var closest);
 			sourceNode = closest?.Id ?? -1;
 		}
 

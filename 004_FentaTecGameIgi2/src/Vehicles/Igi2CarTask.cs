@@ -560,7 +560,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
         var weapon = hit.WeaponType;
         // Only rocket weapons whose id contains RPG7 or RPG18 count. Any other weapon, or a hit
         // with no weapon type, is ignored.
-        if (weapon?.WeaponType != Igi2WeaponType.Rocket
+        if (weapon is null
             || (!weapon.WeaponId.Contains("WEAPON_ID_RPG7", StringComparison.Ordinal)
                 && !weapon.WeaponId.Contains("WEAPON_ID_RPG18", StringComparison.Ordinal)))
         {
@@ -910,7 +910,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
             }
 
             View.IsSecondaryViewUsed = false;
-            _detection?.Run(View, humanObject: null, 1);
+            _detection?.Run(View, source: null, 1);
             return;
         }
 

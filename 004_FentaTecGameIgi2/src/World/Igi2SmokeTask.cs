@@ -125,7 +125,7 @@ public sealed class Igi2SmokeTask : Igi2Task, IIgi2Carried, IIgi2Attached
 			0,
             SizeDelta * .033333335f,
 			0f,
-			MaxParticles);
+			MaxParticles, null);
 		// The view cutoff is converted with the same 4096 scale, so the default of 100 gives a
 		// range of 409600.
 		_system.Look = _system.Look with { Range = ViewCutoff * 4096f };
