@@ -25,8 +25,9 @@ public sealed class GuardDetectionTests
     private static Vector3d Along(Igi1HumanAi guard, double metres)
     {
         Vector3d eye = guard.EyePosition();
-        Matrix3f look = guard.CurrentEyeOrientation;
-        return new Vector3d(eye.X + look.M11 * metres * Metre, eye.Y + look.M21 * metres * Metre, eye.Z + look.M31 * metres * Metre);
+        // The eye axis is the orientation's second column (+Y at zero yaw), as the vision sweep reads it.
+        Vector3f axis = guard.CurrentEyeOrientation.Column2;
+        return new Vector3d(eye.X + axis.X * metres * Metre, eye.Y + axis.Y * metres * Metre, eye.Z + axis.Z * metres * Metre);
     }
 
     private static void Run(Igi1HumanAi guard, Vector3d player, int ticks)
