@@ -22,7 +22,8 @@ public sealed class Igi2MenuListTests
 
     public Igi2MenuListTests()
     {
-        var root = new Level();
+        // The level's root stands in a task tree, as the program builds every level.
+        var root = new TaskTree(new TaskTypeRegistry(null), new Level()).Root;
         _list = new Igi2ScrollListBoxTask
         {
             Menu = _menu,
