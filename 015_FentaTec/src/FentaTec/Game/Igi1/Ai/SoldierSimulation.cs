@@ -334,10 +334,7 @@ namespace FentaTec.Game.Igi1.Ai
                 ? null
                 : WorldTrace.AsRayCast(
                     sight,
-                    WorldTraceMask.Solids |
-                    WorldTraceMask.RawTerrain |
-                    WorldTraceMask.TerrainObjects,
-                    includeTriggers: false);
+                    WorldTraceMask.World);
             _context.SightTrace = sight;
             _sight.SightTraceForTesting = sight;
             // Every per-level table is cleared before BindBrains runs, so nothing from the
@@ -345,7 +342,7 @@ namespace FentaTec.Game.Igi1.Ai
             // below.
             Brains.Clear();
             _rounds.Clear();
-            _damage.ClearPendingDeaths();
+            _damage.ClearForLevel();
             BrainsByRuntimeId.Clear();
             _generators.GuardGenerators.Clear();
             _generators.GuardExpressions = variables == null
@@ -354,8 +351,8 @@ namespace FentaTec.Game.Igi1.Ai
             ScriptVariables = variables;
             // -1 means no shout yet, so the first detection of the level can shout at once.
             LastDetectionShoutTick = -1;
-            _context.Combat.Clear();
-            Health.Clear();
+            _context.ForgetCombat();
+            _context.ForgetHealth();
             _brains.ClearActivations();
             _context.PlayerTarget =
                 new AiCombatTarget("HumanPlayer");
@@ -364,7 +361,7 @@ namespace FentaTec.Game.Igi1.Ai
             // With no level root, the phase map is empty and nothing gets a vision phase.
             IReadOnlyDictionary<GameTask, int> phases = levelRoot == null
                 ? new Dictionary<GameTask, int>()
-                : AiVisionPhases.Assign(levelRoot).Assignments;
+                : AiVisionPhases.Assign(levelRoot).Phases;
             _context.PlayerTeam = levelRoot != null &&
                 PlayerSpawn.TryFindGameplay(levelRoot, out PlayerSpawnPoint playerSpawn)
                 ? playerSpawn.Team : 0;
@@ -434,25 +431,25 @@ namespace FentaTec.Game.Igi1.Ai
             _walker = walker;
             // Several brains can share one soldier task. Distinct binds each task once, and
             // TickSoldierTask then runs every brain on it.
-            foreach (GameTask task in Brains.Keys
+            foreach (HumanTask task in Brains.Keys
                 .Select(view => view.Soldier)
                 .Distinct(ReferenceEqualityComparer.Instance)
-                .Cast<GameTask>())
+                .Cast<HumanTask>())
             {
-                walker.Bind(task, soldierTask =>
+                task.Runner = new WalkedTask<HumanTask>((soldierTask, level) =>
                 {
                     // The soldier ticks before its children, so a task nested under a soldier sees
                     // him already moved for this frame.
                     TickSoldierTask(soldierTask);
-                    walker.RunChildren(soldierTask);
+                    level.RunChildren(soldierTask);
                 });
             }
             /*  A placed generator ticks where the walk reaches it.  */
             foreach (GuardGeneratorTask generator in _generators.AllGenerators)
-                walker.Bind(generator, task =>
+                generator.Runner = new WalkedTask<GuardGeneratorTask>((task, level) =>
                 {
-                    _generators.TickGuardGenerator((GuardGeneratorTask)task);
-                    walker.RunChildren(task);
+                    _generators.TickGuardGenerator(task);
+                    level.RunChildren(task);
                 });
             Doors?.AttachTo(walker, DoorTicked);
             AlarmControls?.AttachTo(walker, () => TickCount,
@@ -748,7 +745,8 @@ namespace FentaTec.Game.Igi1.Ai
                 _fire.ThrowAiGrenade(
                     brain,
                     origin + offset,
-                    grenades);
+                    grenades,
+                    view.Orientation);
             }
             else if (key == 9 &&
                 clip.CrossedEvent(CloseCombatHitEvent))
@@ -840,7 +838,7 @@ namespace FentaTec.Game.Igi1.Ai
                     view,
                     brain.Position,
                     member.Position * WorldUnits.MetreSize,
-                    WorldTraceMask.TerrainObjects,
+                    WorldTraceMask.World,
                     false);
                 Vector3f carried = view.RootMotion();
                 // When the cutscene drives the attached actor, its pivot (in metres, scaled to
@@ -1100,11 +1098,11 @@ namespace FentaTec.Game.Igi1.Ai
                 // The first hostile that sees the player returns Seen at once. Otherwise the alarm
                 // comes before a merely alerted hostile.
                 if (view.IsDead || !brain.PlayerIsEnemy) continue;
-                if (brain.SeesPlayer) return PlayerAlertStatus.Seen;
+                if (brain.SeesPlayer) return PlayerAlertStatus.Detected;
                 alerted |= brain.Alerted;
             }
             if (AnyAlarmOn) return PlayerAlertStatus.Alarm;
-            return alerted ? PlayerAlertStatus.Alerted : PlayerAlertStatus.Quiet;
+            return alerted ? PlayerAlertStatus.Suspicious : PlayerAlertStatus.None;
         }
 
         /// <summary>
@@ -1208,11 +1206,6 @@ namespace FentaTec.Game.Igi1.Ai
         public bool IsPlayerBodyFollowing => _playerBody.Following;
         internal List<SoldierModelGroup> Roster => _context.Roster;
 
-        internal Dictionary<SoldierView, HumanHealth> Health => _context.Health;
-
-        internal Dictionary<SoldierView, float> DetectorMarkerScaleMetres =>
-            _context.DetectorMarkerScaleMetres;
-
         internal Dictionary<SoldierView, Igi1HumanAi> Brains => _context.Brains;
 
         internal Dictionary<int, Igi1HumanAi> BrainsByRuntimeId =>
@@ -1256,11 +1249,11 @@ namespace FentaTec.Game.Igi1.Ai
         }
 
         internal Func<
-            GuardGeneratorTask,
+            string,
             SoldierModelGroup,
             SoldierAgent,
             SoldierAgent,
-            bool> SpawnedBody
+            bool>? SpawnedBody
         {
             get => _generators.SpawnedBody;
             set => _generators.SpawnedBody = value;
@@ -1292,7 +1285,7 @@ namespace FentaTec.Game.Igi1.Ai
             set => _binoculars.VisibilityTick = value;
         }
 
-        internal Dictionary<BoneAnimationSet, RagdollSkeleton> RagdollRigs =>
+        internal Dictionary<(BoneAnimationSet Set, MefModel Model), RagdollSkeleton?> RagdollRigs =>
             _ragdolls.RagdollRigs;
 
         internal RagdollWorld RagdollWorld
@@ -1334,11 +1327,6 @@ namespace FentaTec.Game.Igi1.Ai
         {
             get => _playerBody.SuppressRootHeight;
             set => _playerBody.SuppressRootHeight = value;
-        }
-        internal double PlayerBodyVisualLift
-        {
-            get => _playerBody.VisualLift;
-            set => _playerBody.VisualLift = value;
         }
         internal double PlayerBodyRootHeightAtStart
         {
@@ -1505,10 +1493,10 @@ namespace FentaTec.Game.Igi1.Ai
                 standsAside);
         }
 
-        /// <summary>The humans for the map, as (task, team, feet, facing,
-        /// aligned).</summary>
-        public IReadOnlyList<(GameTask Task, int Team, Vector3d Feet, float Facing,
-            bool Aligned)> MapHumans() => _bodies.MapHumans();
+        /// <summary>The humans for the map, as (task, team, position, yaw,
+        /// live).</summary>
+        public IReadOnlyList<(GameTask Task, int Team, Vector3d Position, float Yaw,
+            bool Live)> MapHumans() => _bodies.MapHumans();
 
         /// <summary>The contacts shown on the map.</summary>
         public IReadOnlyList<Vector3d> MapContacts() =>
@@ -1770,6 +1758,27 @@ namespace FentaTec.Game.Igi1.Ai
                 playerYaw,
                 out crossings);
 
+        /// <summary>
+        /// Every body volume of a partner the segment crosses: the soldier body that stands in
+        /// for the player, cast at the partner's feet and yaw. False when there is no body to cast.
+        /// </summary>
+        public bool TryCastPartnerBody(
+            object partner,
+            Vector3d origin,
+            Vector3d end,
+            Vector3d partnerFeetUnits,
+            float partnerYaw,
+            out IReadOnlyList<HumanBodyCrossing> crossings)
+        {
+            ArgumentNullException.ThrowIfNull(partner);
+            return _playerBody.TryCastPartnerBody(
+                origin,
+                end,
+                partnerFeetUnits,
+                partnerYaw,
+                out crossings);
+        }
+
         internal static bool HasLineOfSight(WorldRayCast cast, Vector3d from,
             Vector3d to) => SoldierSightQueries.HasLineOfSight(cast, from, to);
 
@@ -1863,16 +1872,153 @@ namespace FentaTec.Game.Igi1.Ai
             bool loops,
             bool backwards,
             bool paused,
-            bool suppressRootHeight,
-            double visualLift) =>
+            bool suppressRootHeight) =>
             _playerBody.StartTraversalAnimation(
                 view,
                 animation,
                 loops,
                 backwards,
                 paused,
-                suppressRootHeight,
-                visualLift);
+                suppressRootHeight);
+
+        /// <summary>Every soldier body paired with a brain.</summary>
+        public IEnumerable<SoldierView> SoldierViews => Brains.Keys;
+
+        /// <summary>The engine task id of a soldier's brain, or -1 for a body without one.</summary>
+        public int RuntimeIdOf(SoldierView view) =>
+            Brains.TryGetValue(view, out Igi1HumanAi brain) ? brain.RuntimeId : -1;
+
+        /// <summary>The body whose brain carries <paramref name="runtimeId"/>, or
+        /// <see langword="null"/>.</summary>
+        public SoldierView SoldierByRuntimeId(int runtimeId)
+        {
+            if (!BrainsByRuntimeId.TryGetValue(runtimeId, out Igi1HumanAi brain)) return null;
+            foreach (var (view, paired) in Brains)
+                if (ReferenceEquals(paired, brain))
+                    return view;
+            return null;
+        }
+
+        /// <summary>The roster agent that draws a soldier, or <see langword="null"/>.</summary>
+        public SoldierAgent AgentOf(SoldierView view) => _context.FindAgent(view);
+
+        /// <summary>The id of the guard generator whose life the soldier is, or
+        /// <see langword="null"/> for an authored soldier.</summary>
+        public int? GeneratorIdOf(SoldierView view)
+        {
+            foreach (var (generator, life) in _generators.GuardGenerators)
+                if (ReferenceEquals(life, view))
+                    return generator.Id;
+            return null;
+        }
+
+        /// <summary>Makes one generator's soldier afresh with the runtime id the server gave it.</summary>
+        public SoldierView ReplaceAsServerDid(int generatorId, int runtimeId) =>
+            _generators.ReplaceAsServerDid(generatorId, runtimeId);
+
+        /// <summary>Makes every guard afresh from its own body, as a loaded save puts them back.</summary>
+        public void RemakeForLoad() => _generators.RemakeAll();
+
+        /// <summary>The scale on every soldier's maximum health.</summary>
+        public float HealthScale
+        {
+            get => _context.HealthScale;
+            set => _context.HealthScale = value;
+        }
+
+        /// <summary>While set the soldiers only show what a server sends (see <see cref="Puppet"/>)
+        /// and take no harm of their own.</summary>
+        public bool PuppetsOnly
+        {
+            get => _context.PuppetsOnly;
+            set => _context.PuppetsOnly = value;
+        }
+
+        /// <summary>Set while the lag compensation holds the living soldiers where a shooter saw
+        /// them, until it puts them back.</summary>
+        public bool Rewound { get; set; }
+
+        private readonly Dictionary<SoldierView, byte> _puppetShotsSeen = new();
+        private readonly List<(SoldierView View, WeaponType Held, float Yaw, float Pitch)> _puppetShots = new();
+
+        /// <summary>Shows a soldier as the server has him: place, heading, the whole-body and upper-body
+        /// animations, look pitch and life. A change in his shot count from the last one shown files a
+        /// shot for <see cref="TakePuppetShots"/>.</summary>
+        public void Puppet(SoldierView view, SoldierPuppet puppet)
+        {
+            if (puppet.Alive && view.IsDead) view.Respawn();
+            view.PlaceAt(puppet.Position, Matrix3f.RotationZ(puppet.Facing));
+            if (!puppet.Alive)
+            {
+                view.Kill(puppet.Animation);
+            }
+            else
+            {
+                if (puppet.Animation >= 0) view.PlayStateAnimation(puppet.Animation, true);
+                if (puppet.UpperBody >= 0) view.PlayUpperBodyAnimation(puppet.UpperBody, true);
+                else view.StopUpperBodyAnimation();
+                view.LookAlong(puppet.LookPitch);
+            }
+
+            // The first sight of a soldier only learns his count.
+            if (_puppetShotsSeen.TryGetValue(view, out byte seen) && seen != puppet.Shots && puppet.Alive)
+            {
+                SoldierAgent agent = _context.FindAgent(view);
+                _puppetShots.Add((view, agent?.WeaponType ?? agent?.CarriedWeaponType, puppet.Facing, puppet.LookPitch));
+            }
+            _puppetShotsSeen[view] = puppet.Shots;
+        }
+
+        /// <summary>The shots the shown soldiers fired since the last call: who, with what, his heading
+        /// and look pitch.</summary>
+        public IReadOnlyList<(SoldierView View, WeaponType Held, float Yaw, float Pitch)> TakePuppetShots()
+        {
+            var shots = _puppetShots.ToArray();
+            _puppetShots.Clear();
+            return shots;
+        }
+
+        /// <summary>Where the soldier now ticking stands, or the origin between soldier ticks.</summary>
+        public Vector3d TickingSoldierPosition
+        {
+            get
+            {
+                foreach (SoldierView view in Brains.Keys)
+                    if (view.Soldier.Id == TickingSoldierId)
+                        return view.Position;
+                return default;
+            }
+        }
+
+        /// <summary>Adds the sight subjects the soldiers offer (see <see cref="SoldierSightQueries.AddDetectables"/>).</summary>
+        public void AddDetectables(List<AiDetectable> into) => _sight.AddDetectables(into);
+
+        /// <summary>Adds every active soldier still in the world, with his model's radius.</summary>
+        public void AddHumanPlaces(List<HumanPlace> into) => _bodies.AddPlaces(into);
+
+        /// <summary>The radius others keep from the player's body: its model's, or the default.</summary>
+        public float PlayerHumanRadius => PlayerBodyModel?.HumanRadius ?? 2252.8f;
+
+        /// <summary>The time into the player's body clip (the ladder clip while climbing), or
+        /// <see langword="null"/> with no player body.</summary>
+        public float? PlayerLadderClipTime => PlayerBodyView?.LadderClipTime;
+
+        /// <summary>Files a tracer report drawn for its life.</summary>
+        public void FileTracer(GunShotTracer tracer) => _rounds.FileTracer(tracer);
+
+        /// <summary>Marches the rounds anchored under a dynamic child whose walk order lies from
+        /// <paramref name="from"/> up to, not including, <paramref name="before"/>.</summary>
+        public void MarchRoundsMadeUnder(GameTask anchor, int from, int before) =>
+            _rounds.MarchUnder(anchor, from, before);
+
+        /// <summary>The soldiers' dynamic tail: the rounds under no anchor march in firing order, each
+        /// after the dropped weapons made before it have fallen.</summary>
+        public void RunDynamicTail() =>
+            _rounds.MarchTail(made =>
+            {
+                if (DroppedWeaponPickups is { } pickups)
+                    pickups.RunMadeBefore(RagdollWorldForCorpses(), made);
+            });
 
         /// <summary>Marks every soldier of the roster as in view.</summary>
         internal void ObserveAllForTesting()
@@ -1888,7 +2034,7 @@ namespace FentaTec.Game.Igi1.Ai
 
         /// <summary>The damage the soldier has taken.</summary>
         internal float DamageForTesting(SoldierView soldier) =>
-            Health.TryGetValue(soldier, out HumanHealth health) ? health.Damage : 0f;
+            soldier.Health?.Damage ?? 0f;
 
         /// <summary>Describes the sight line between two points.</summary>
         internal string DescribeSightForTesting(Vector3d from, Vector3d to) =>
@@ -1903,5 +2049,12 @@ namespace FentaTec.Game.Igi1.Ai
             float hitProbability,
             WeaponType weapon,
             SoldierView shooter);
+
+        /// <summary>Runs a task the level walk reaches through the soldiers' own step for it.</summary>
+        private sealed class WalkedTask<T>(Action<T, LevelRun> run) : ITaskRun<T>
+            where T : GameTask
+        {
+            public void Run(T task, LevelRun level) => run(task, level);
+        }
     }
 }

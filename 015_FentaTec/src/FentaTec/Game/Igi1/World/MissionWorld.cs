@@ -232,6 +232,12 @@ public sealed class MissionWorld : MissionState, IInspectableMission
     public HumanPlayerTask? PlayerTask { get; set; }
 
     /// <summary>
+    /// The player's own events: the rounds and harm that reach him, which a standing-in player
+    /// with no task takes here. Set by the gameplay once the harm is made.
+    /// </summary>
+    public Igi1PlayerEvents? PlayerEvents { get; set; }
+
+    /// <summary>
     /// Who's running the confrontation's randoms. A named stream per player is how every watcher
     /// reruns the same shots on their own tick.
     /// </summary>
@@ -389,7 +395,7 @@ public sealed class MissionWorld : MissionState, IInspectableMission
                 }
                 // Facing from yaw: yaw 0 faces +Y, and a quarter turn faces -X.
                 var facing = new Vector3f(-MathF.Sin(player.Body.Yaw), MathF.Cos(player.Body.Yaw), 0f);
-                return HumanHitTest.TryCast(from, to, player.Body.Position, facing, null, ref hit, 0d);
+                return HumanHitTest.TryCast(from, to, player.Body.Position, facing, null, out hit, 0d);
             });
     }
 
