@@ -6,7 +6,7 @@ using FentaTec.Game.Ai;
 using FentaTec.Game.Igi1.Ai;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Player;
-using FentaTec.Game.Time;
+using FentaTec.Formats.World;
 using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 using FentaTec.Rendering;

@@ -22,7 +22,7 @@ public sealed class Igi1TitleViewModel : ITitleViewModelPresenter, IDisposable
     private readonly LoadedMission? _own;
     private LoadedMission? _mission;
 
-    public ObjectShading Shading { get; set; } = ObjectShading.Default;
+    public ObjectShading? Shading { get; set; } = ObjectShading.Default;
 
     public Igi1TitleViewModel(IGraphicsDevice device, ResourceRegistry resources,
         MagicObjectRegistry magic, Func<Igi1TitlePlayer?> player, FentaTec.Core.Diagnostics.IFentaTecLogger logger,
@@ -62,7 +62,7 @@ public sealed class Igi1TitleViewModel : ITitleViewModelPresenter, IDisposable
             Interpolate: view.PoseInterpolation < 1f,
             PoseInterpolation: view.PoseInterpolation,
             Aspect: 0f,
-            World: null, ViewModel: _arms, Held: _held, Mission: _mission, Sun: Shading.Sun,
+            World: null, ViewModel: _arms, Held: _held, Mission: _mission, Sun: Shading?.Sun,
             HorizontalScale: 4f / 3f, Projection: projection));
     }
 

@@ -18,7 +18,7 @@ public sealed class SoldierBodySoldier
     private readonly SoldierGroup _group;
     private readonly SoldierMember _member;
 
-    internal SoldierBodySoldier(SoldierGroup group, SoldierMember member, SoldierSimulation simulation, Rendering.IGraphicsDevice device)
+    internal SoldierBodySoldier(SoldierGroup group, SoldierMember member, SoldierSimulation simulation, FentaTec.Rendering.IGraphicsDevice device)
     {
         _group = group;
         _member = member;
@@ -32,7 +32,7 @@ public sealed class SoldierBodySoldier
     /// </summary>
     public Igi1HumanAi Brain => Simulation.BrainOf(_member.Agent.View);
     public SoldierSimulation Simulation { get; }
-    public Rendering.IGraphicsDevice Device { get; }
+    public FentaTec.Rendering.IGraphicsDevice Device { get; }
 
     public float LowestVertexZ => _group.Body.LowestVertexZ;
 
@@ -64,7 +64,7 @@ internal sealed class SoldierGroup
     private readonly List<SoldierMember> _soldiers;
 
     public SoldierGroup(
-        SoldierModelGroup roster, MeshGeometry geometry, Rendering.MeshHandle mesh,
+        SoldierModelGroup roster, MeshGeometry geometry, FentaTec.Rendering.MeshHandle mesh,
         Formats.World.MtpInstance? instance, LoadedPack pack)
     {
         Roster = roster;
@@ -82,7 +82,7 @@ internal sealed class SoldierGroup
     public SoldierModelGroup Roster { get; }
     public SoldierBodyModel Body => Roster.Body;
     public MeshGeometry Geometry { get; }
-    public Rendering.MeshHandle Mesh { get; set; }
+    public FentaTec.Rendering.MeshHandle Mesh { get; set; }
     public Formats.World.MtpInstance? Instance { get; }
     public LoadedPack Pack { get; }
     public IReadOnlyList<SoldierLevel> Lower { get; set; }
@@ -110,7 +110,7 @@ internal sealed class SoldierHeldWeapon
     private Vector3f? _magicMuzzle;
 
     public SoldierHeldWeapon(
-        MeshGeometry geometry, Rendering.MeshHandle mesh, Formats.World.MtpInstance? instance,
+        MeshGeometry geometry, FentaTec.Rendering.MeshHandle mesh, Formats.World.MtpInstance? instance,
         LoadedPack pack, IHeldWeaponPresenter presentation, Vector3f? magicMuzzle = null)
     {
         _magicMuzzle = magicMuzzle;
@@ -122,7 +122,7 @@ internal sealed class SoldierHeldWeapon
     }
 
     public MeshGeometry Geometry { get; }
-    public Rendering.MeshHandle Mesh { get; }
+    public FentaTec.Rendering.MeshHandle Mesh { get; }
     public Formats.World.MtpInstance? Instance { get; }
     public LoadedPack Pack { get; }
     public IHeldWeaponPresenter Presentation { get; }

@@ -20,7 +20,7 @@ using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
+using static FentaTec.Rendering.FrustumCulling;
 using System.Runtime.InteropServices;
 using Igi1HumanAi = FentaTec.Game.Igi1.Ai.Igi1HumanAi;
 using SoldierPlayerBody = FentaTec.Game.Igi1.Ai.SoldierPlayerBody;
@@ -1273,7 +1273,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
             if (!_partnerGuns.TryGetValue(key, out var held) || !held.Fired) continue;
             if (held.Weapon?.Presentation is not { } presentation
                 || renderer.HandAttachment() is not { } hand) continue;
-            presentation.Draw(hand, camera, projection, true, held.Round, WeaponDrawParts.Flash, null, null);
+            presentation.Draw(hand, camera, projection, true, held.Round, WeaponDrawParts.FlameOnly, null, null);
         }
     }
 

@@ -8,7 +8,7 @@ using FentaTec.Formats.World;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.World;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
+using static FentaTec.Rendering.FrustumCulling;
 
 namespace FentaTec.Presentation.Igi1;
 

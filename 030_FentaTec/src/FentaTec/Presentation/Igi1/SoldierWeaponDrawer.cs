@@ -11,7 +11,7 @@ using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
+using static FentaTec.Rendering.FrustumCulling;
 using FentaTec.Presentation;
 using FentaTec.Presentation.Rendering;
 
@@ -327,7 +327,7 @@ internal sealed class SoldierWeaponDrawer
                 // Presenters take the gun position as stored, while the rigid fallback divides it
                 // by 4096 to get metres.
                 presentation.Draw(new BoneAttachment(gun.GunPosition, gun.GunOrientation), in camera,
-                    in projection, drawParts: WeaponDrawParts.Body);
+                    in projection, parts: WeaponDrawParts.BodyOnly);
             }
             else
             {
@@ -362,7 +362,7 @@ internal sealed class SoldierWeaponDrawer
             if (loaded.Presentation is { } presentation)
             {
                 presentation.Draw(new BoneAttachment(visual.PositionUnits, visual.Orientation), in camera,
-                    in projection, drawParts: WeaponDrawParts.Body);
+                    in projection, parts: WeaponDrawParts.BodyOnly);
             }
             else
             {
@@ -402,7 +402,7 @@ internal sealed class SoldierWeaponDrawer
                     presentation.Draw(new BoneAttachment(
                             member.DrawnWeaponOrigin * 4096d,
                             member.DrawnWeaponRotation), in camera, in projection,
-                        drawFlash: true, member.Agent.ShotSequence, WeaponDrawParts.Effects);
+                        firedThisTick: true, member.Agent.ShotSequence, WeaponDrawParts.FlameOnly);
                 }
             }
         }
@@ -417,8 +417,8 @@ internal sealed class SoldierWeaponDrawer
             if (loaded?.Presentation is { } presentation)
             {
                 presentation.Draw(new BoneAttachment(gun.GunPosition, gun.GunOrientation), in camera,
-                    in projection, drawFlash: true, gun.ShotSequence,
-                    WeaponDrawParts.Effects);
+                    in projection, firedThisTick: true, gun.ShotSequence,
+                    WeaponDrawParts.FlameOnly);
             }
         }
 
@@ -435,7 +435,7 @@ internal sealed class SoldierWeaponDrawer
                 if (loaded?.Presentation is { } presentation)
                 {
                     presentation.Draw(new BoneAttachment(visual.PositionUnits, visual.Orientation), in camera,
-                        in projection, drawFlash: true, visual.ShotSequence, WeaponDrawParts.Effects);
+                        in projection, firedThisTick: true, visual.ShotSequence, WeaponDrawParts.FlameOnly);
                 }
             }
         }
@@ -465,7 +465,7 @@ internal sealed class SoldierWeaponDrawer
             presentation.Draw(new BoneAttachment(
                     member.DrawnWeaponOrigin * 4096d,
                     member.DrawnWeaponRotation), in camera, in projection,
-                drawFlash: false, member.Agent.ShotSequence, WeaponDrawParts.Body);
+                firedThisTick: false, member.Agent.ShotSequence, WeaponDrawParts.BodyOnly);
             return;
         }
 
@@ -484,8 +484,8 @@ internal sealed class SoldierWeaponDrawer
         if (weapon.Presentation is { } presentation)
         {
             presentation.Sun = Sun?.Invoke();
-            presentation.Draw(hand, in camera, in projection, drawFlash: false, shotSequence,
-                WeaponDrawParts.Body);
+            presentation.Draw(hand, in camera, in projection, firedThisTick: false, shotSequence,
+                WeaponDrawParts.BodyOnly);
             return;
         }
 

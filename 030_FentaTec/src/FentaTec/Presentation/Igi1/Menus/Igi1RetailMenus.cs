@@ -1,6 +1,5 @@
 using System;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Engine.IO;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Menus;
 using FentaTec.Game.Igi1.Config;
@@ -29,7 +28,7 @@ internal sealed class Igi1RetailMenus : IRetailMenus, System.IDisposable
             request.FileSystem,
             menu.Manager.ResourcePath,
             request.Strings() ?? throw new InvalidOperationException("The language's text is loaded before the menus start."),
-            new VfsPath("LOCAL:menusystem/missionsprites.res"),
+            ["LOCAL:menusystem/missionsprites.res"],
             request.Input,
             request.Batch,
             request.ScreenWidth,

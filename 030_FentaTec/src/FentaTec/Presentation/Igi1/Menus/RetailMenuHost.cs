@@ -1,6 +1,5 @@
 namespace FentaTec.Presentation.Igi1.Menus;
 
-using FentaTec.Game.Igi1.Menus;
 using FentaTec.Game.Menus;
 using FentaTec.Rendering;
 

@@ -208,7 +208,7 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
     in Matrix4f projection,
     bool firedThisTick,
     int shotSequence,
-    WeaponDrawParts parts = WeaponDrawParts.None,
+    WeaponDrawParts parts = WeaponDrawParts.All,
     BoneAttachment? magazineAttachment = null,
     BoneAttachment? movingPartAttachment = null)
   {
@@ -246,10 +246,10 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
       {
         // The flame draws only on the tick a shot is fired, and a strength of zero or below hides
         // it without touching its mesh.
-        if (!firedThisTick || parts == WeaponDrawParts.OmitFlame || flameStrength <= 0f)
+        if (!firedThisTick || parts == WeaponDrawParts.BodyOnly || flameStrength <= 0f)
           continue;
       }
-      else if (parts == WeaponDrawParts.OmitGun)
+      else if (parts == WeaponDrawParts.FlameOnly)
         continue;
 
       // A flame mesh uploaded at another strength is re-uploaded with the current one.

@@ -131,7 +131,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         _ => UiPalette.TextBright,
     };
 
-    public System.Collections.Generic.IReadOnlyList<(int index, float x, float y, float width, float height)> MapVoteCards => _voteCards;
+    public System.Collections.Generic.IReadOnlyList<(int Index, float X, float Y, float W, float H)> MapVoteCards => _voteCards;
 
     /// <summary>
     /// The window for choosing the next map, drawn at intermission. A grid of map

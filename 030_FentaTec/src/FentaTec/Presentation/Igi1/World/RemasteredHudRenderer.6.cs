@@ -212,5 +212,5 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
 
         // Scoreboard remove-button rectangles, by player ordinal.
-        public IReadOnlyList<(int Ordinal, float X, float Y, float W, float H)> ScoreboardRemoveButtons => _removeButtons;
+        public IReadOnlyList<(int Index, float X, float Y, float W, float H)> ScoreboardRemoveButtons => _removeButtons;
     }

@@ -5,17 +5,13 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.Rendering;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
-using FentaTec.Input.Serialization;
 using FentaTec.Presentation.Hud;
-using FentaTec.Presentation.Presenters;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
-using FentaTec.Rendering.Text;
 using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Layout;
@@ -37,7 +33,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
 
     private static readonly Bgra32 WarningInk = Bgra32.FromRgb(232, 170, 60);
 
-    public IReadOnlyList<(int Team, float X, float Y, float Width, float Height)> TeamMenuCards => _teamCards;
+    public IReadOnlyList<(int Index, float X, float Y, float W, float H)> TeamMenuCards => _teamCards;
 
     public void DrawTeamMenu(
         SpriteBatch batch,

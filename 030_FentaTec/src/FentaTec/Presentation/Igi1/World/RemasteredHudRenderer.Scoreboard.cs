@@ -16,6 +16,16 @@ namespace FentaTec.Presentation.Igi1.World;
 /// </summary>
 internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, IDisposable
 {
+    // The board's running layout, written by DrawScoreboard and read by its row drawing: the next
+    // row's top, the rows' left edge, width and height, and the right edges of the three columns.
+    private float _y;
+    private float _rowX;
+    private float _rowWidth;
+    private float _rowHeight;
+    private float _killsRight;
+    private float _deathsRight;
+    private float _pingRight;
+
     /// <inheritdoc />
     public void DrawScoreboard(SpriteBatch batch, Scoreboard board, int? localEntity,
         string? roomCode, string place, int screenWidth, int screenHeight, ScoreboardControls? controls = null,
@@ -57,7 +67,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         float totalContentHeight = Nb(BoardHeader) + Nb(46f) + Nb(14f) + Nb(BoardFooter) + sectionsHeight;
         // Beside the vote panel the card takes the free area on the left of the screen instead of
         // being centred, and its rows shrink to fit that area.
-        Nullable<UiRect> freeLeft = besideVote ? IntermissionAreas(context).Left : null;
+        Nullable<UiRect> freeLeft = besideVote ? IntermissionAreas(context).board : null;
         // Beside the vote panel the free height left after fixed content is shared among the rows,
         // clamped between 46 and BoardRow; for example, 300 spare over 5 rows gives 60 minus the 7
         // gap, so 53 per row. With no rows the default height is used, avoiding a divide by zero.
@@ -223,6 +233,24 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         if (controls is not null)
         {
             UiCursor.Draw(painter, new UiVec2(controls.PointerX, controls.PointerY));
+        }
+
+        float Nb(float units) => context.Px(units);
+        // One player card per line down the card from _y, each followed by the 7-unit gap counted
+        // in matchH; a host's removable squads get the remove button left of the kills column.
+        void DrawRows(ScoreboardLine[] rows)
+        {
+            foreach (var line in rows)
+            {
+                var row = new UiRect(_rowX, _y, _rowWidth, _rowHeight);
+                bool own = localEntity is { } self && line.Entity == self;
+                DrawPlayerCard(painter, _theme, context, row, line, own, teamed, _killsRight, _deathsRight, _pingRight);
+                if (controls is not null && !own && controls.Removable.Contains(line.Entity))
+                {
+                    DrawRemove(painter, _theme, context, row, _killsRight - Nb(90f), line.Entity, controls);
+                }
+                _y += _rowHeight + Nb(7f);
+            }
         }
     }
 

@@ -77,7 +77,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
     private const int TeamCardNames = 8;
 
     /// <summary>Where each visible row sits: (index, x, y, width, height). The menu owns the view.</summary>
-    public IReadOnlyList<(int Index, float X, float Y, float Width, float Height)> BuyMenuRows => _buyRows;
+    public IReadOnlyList<(int Index, float X, float Y, float W, float H)> BuyMenuRows => _buyRows;
 
     /// <summary>
     /// Draws the buy screen: numbered rows with each item's name and price, green when affordable,

@@ -1,13 +1,13 @@
-using GarnoVik.Core.Diagnostics;
-using GarnoVik.Core.Graphics;
-using GarnoVik.Core.Numerics;
-using GarnoVik.Engine.Resources;
-using GarnoVik.Game.Physics;
-using GarnoVik.Game.Player;
-using GarnoVik.Game.World;
-using GarnoVik.Rendering;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine.Resources;
+using FentaTec.Game.Physics;
+using FentaTec.Game.Player;
+using FentaTec.Game.World;
+using FentaTec.Rendering;
 
-namespace GarnoVik.Presentation.Igi1.World;
+namespace FentaTec.Presentation.Igi1.World;
 
 /// <summary>IGI-1 gun pickup renderer: draws the weapon model of every pickup that has not been collected.</summary>
 internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
@@ -15,14 +15,14 @@ internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
     private readonly IGraphicsDevice _device;
     private readonly ResourceRegistry _resources;
     private readonly MagicObjectRegistry _magic;
-    private readonly IGarnoVikLogger _logger;
+    private readonly IFentaTecLogger _logger;
     private readonly List<Entry> _entries = [];
     private bool _disposed;
 
     /// <summary>Mission material cache handed to each weapon renderer.</summary>
-    public MaterialLibrary Materials { get; set; } = MaterialLibrary.Empty;
+    public MaterialLibrary? Materials { get; set; } = MaterialLibrary.Empty;
 
-    public GunPickupRenderer(IGraphicsDevice device, ResourceRegistry resources, MagicObjectRegistry magic, IGarnoVikLogger? logger = null)
+    public GunPickupRenderer(IGraphicsDevice device, ResourceRegistry resources, MagicObjectRegistry magic, IFentaTecLogger? logger = null)
     {
         _device = device ?? throw new ArgumentNullException(nameof(device));
         _resources = resources ?? throw new ArgumentNullException(nameof(resources));
@@ -30,13 +30,18 @@ internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
         _logger = logger ?? NullLogger.Instance;
     }
 
-    /// <summary>Loads every authored pickup; pickups whose model fails to load are skipped.</summary>
-    public void Load(LoadedMission mission, GunPickupRegistry pickups)
+    /// <summary>
+    /// Replaces the drawn set with every authored pickup; pickups whose model fails to load are
+    /// skipped.
+    /// </summary>
+    public void Load(LoadedMission mission, IReadOnlyList<GunPickup> pickups)
     {
         ArgumentNullException.ThrowIfNull(mission);
         ArgumentNullException.ThrowIfNull(pickups);
         ObjectDisposedException.ThrowIf(_disposed, this);
-        foreach (var pickup in pickups.Items)
+        foreach (var entry in _entries) entry.Renderer.Dispose();
+        _entries.Clear();
+        foreach (var pickup in pickups)
             Add(mission, pickup);
     }
 
@@ -48,7 +53,7 @@ internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
 
         // Materials is copied when the entry is made, so setting Materials later affects only
         // pickups added afterwards.
-        var weapon = new HeldWeaponRenderer(_device, _resources, _magic, _logger) { Materials = Materials };
+        var weapon = new HeldWeaponRenderer(_device, _resources, _magic, _logger) { Materials = Materials ?? MaterialLibrary.Empty };
         if (!weapon.Load(mission, pickup.Weapon.GunModel))
         {
             // A renderer whose model fails to load is disposed at once and never listed, so Draw
@@ -67,6 +72,17 @@ internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
         }
 
         _entries.Add(new Entry(pickup, weapon));
+    }
+
+    /// <summary>Takes one pickup out of the draw and releases its weapon model.</summary>
+    public void Remove(GunPickup pickup)
+    {
+        ArgumentNullException.ThrowIfNull(pickup);
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        var index = _entries.FindIndex(entry => ReferenceEquals(entry.Pickup, pickup));
+        if (index < 0) return;
+        _entries[index].Renderer.Dispose();
+        _entries.RemoveAt(index);
     }
 
     public void BeginFrame(float tickFraction, bool smooth)

@@ -1,17 +1,16 @@
-using GarnoVik.Core.Numerics;
-using GarnoVik.Engine.Tasks;
-using GarnoVik.Formats;
-using GarnoVik.Game.Ai;
-using GarnoVik.Game.Igi1.World;
-using GarnoVik.Game.World;
-using GarnoVik.Presentation.Igi1.Menus;
-using GarnoVik.Presentation.Igi1.World;
-using GarnoVik.Presentation.Rendering;
-using GarnoVik.Rendering;
-using GarnoVik.Presentation.Lighting;
-using GarnoVik.Presentation.Scenes;
+using FentaTec.Core.Numerics;
+using FentaTec.Engine.Tasks;
+using FentaTec.Formats;
+using FentaTec.Game.Ai;
+using FentaTec.Game.Igi1.World;
+using FentaTec.Game.World;
+using FentaTec.Presentation.Igi1.Menus;
+using FentaTec.Presentation.Igi1.World;
+using FentaTec.Presentation.Rendering;
+using FentaTec.Rendering;
+using FentaTec.Presentation.Lighting;
 
-namespace GarnoVik.Presentation.Igi1;
+namespace FentaTec.Presentation.Igi1;
 
 /// <summary>
 /// The presentation layer's contribution to Project I.G.I. 1: its presenters, and the night lighting,
@@ -192,8 +191,8 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
             : null;
     }
 
-    public GarnoVik.Presentation.Rendering.ModelLodPolicy? ReadModelLod(
-        GameTask levelRoot, GarnoVik.Engine.Resources.ResourceRegistry resources, GarnoVik.Engine.Titles.IServiceCatalog? services = null)
+    public FentaTec.Presentation.Rendering.ModelLodPolicy? ReadModelLod(
+        GameTask levelRoot, FentaTec.Engine.Resources.ResourceRegistry resources, FentaTec.Engine.Titles.IServiceCatalog? services = null)
     {
         ArgumentNullException.ThrowIfNull(levelRoot);
         ArgumentNullException.ThrowIfNull(resources);
@@ -227,7 +226,7 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
         };
         // Skinned settings copy the rigid radius terms and override only the switch and cutoff
         // distances with the bone-object values.
-        return new GarnoVik.Presentation.Rendering.ModelLodPolicy(in rigid, Igi1ModelLodTable.Read(resources),
+        return new FentaTec.Presentation.Rendering.ModelLodPolicy(in rigid, Igi1ModelLodTable.Read(resources),
             1f, Skinned: skinned);
     }
 }
