@@ -92,6 +92,16 @@ public readonly partial struct WorldCanvas
         _up = new Vector3d(0, 0, 1);
     }
 
+    /// <summary>How far the anchor stands from the eye, in metres.</summary>
+    public double DistanceMetres
+    {
+        get
+        {
+            Vector3d offset = _anchor - _eyePosition;
+            return Math.Sqrt((offset.X * offset.X) + (offset.Y * offset.Y) + (offset.Z * offset.Z));
+        }
+    }
+
     public void Draw(
         SpriteBatch batch,
         TextureHandle texture,
@@ -424,7 +434,7 @@ public readonly partial struct WorldCanvas
     /// and Y down its face, <see cref="_metres"/> metres a unit. False for a point at or behind the
     /// eye, which has no place on the screen.
     /// </summary>
-    private bool TryProject(float x, float y, out float screenX, out float screenY)
+    public bool TryProject(float x, float y, out float screenX, out float screenY)
     {
         Vector3d world = _anchor + (_right * (x * _metres)) + (_up * (-y * _metres));
         Vector3f view = _worldToView.Transform((Vector3f)(world - _eyePosition));
