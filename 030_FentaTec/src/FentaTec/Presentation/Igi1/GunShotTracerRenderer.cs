@@ -191,7 +191,7 @@ public sealed class GunShotTracerRenderer : IDisposable
         _device.SetCullMode(CullMode.None);
 
         // A strip tests depth but does not write it, so it never masks what lies behind it.
-        _device.SetDepthState(DepthState.SelfOcclusionOnly);
+        _device.SetDepthState(DepthState.TestOnly);
 
         // The model-view uses the camera position with no extra rotation because every vertex is
         // already eye-relative and in metres.
@@ -224,7 +224,7 @@ public sealed class GunShotTracerRenderer : IDisposable
         {
             // Restoring the depth state in finally keeps later draws writing depth even when the
             // tracer draw fails.
-            _device.SetDepthState(DepthState.ReadWrite);
+            _device.SetDepthState(DepthState.TestAndWrite);
         }
     }
 

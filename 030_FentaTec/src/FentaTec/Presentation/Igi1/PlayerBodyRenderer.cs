@@ -660,7 +660,7 @@ internal sealed class PlayerBodyRenderer
         // Culling is off because the body is drawn two-sided, as the material's two-side lighting
         // row expects.
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.Normal);
+        _device.SetDepthState(DepthState.TestAndWrite);
         Matrix4f modelView = camera.CreateModelView(_member.DrawnWhere, _member.DrawnOrientation);
         // The death fall renders between ticks like an NPC's corpse.
         _device.SetPoseInterpolation(_member.PoseBlend, _member.PreviousPoseBlend);

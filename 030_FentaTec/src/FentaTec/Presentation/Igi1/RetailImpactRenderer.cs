@@ -137,7 +137,7 @@ public sealed class RetailImpactRenderer : IImpactEffectPresenter, IDisposable
             // debris are drawn.
             _device.SetProjection(in projection);
             _device.SetCullMode(CullMode.None);
-            _device.SetDepthState(DepthState.ReadWrite);
+            _device.SetDepthState(DepthState.TestAndWrite);
             foreach (ExplosionFragments group in effects.Explosions.FragmentGroups)
             {
                 if (group.Flying.Count == 0 || !_fragmentModels.TryGetValue(group.Model, out FragmentModel? resources))

@@ -96,7 +96,7 @@ internal sealed class SoldierWeaponDrawer
         // Culling and depth are set once for the whole pass; every body and weapon below draws
         // under them.
         _device.SetCullMode(CullMode.None);
-        _device.SetDepthState(DepthState.Alpha);
+        _device.SetDepthState(DepthState.TestAndWrite);
 
         DrawStationaryGuns(in camera, in projection);
         DrawVehicleGuns(in camera, in projection);

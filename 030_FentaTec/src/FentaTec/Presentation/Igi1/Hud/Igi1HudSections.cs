@@ -68,7 +68,7 @@ internal static class Igi1HudSections
                 new Vertex2D(width, 0, 1, 0, colour(life.DamageFlash.TopRight)),
                 new Vertex2D(width, height, 1, 1, colour(life.DamageFlash.BottomRight)),
                 new Vertex2D(0, height, 0, 1, colour(life.DamageFlash.BottomLeft)),
-                BlendMode.Alpha);
+                BlendMode.AlphaBlend);
         }
 
         if (life.FlashbangFlash.IsActive)
@@ -83,7 +83,7 @@ internal static class Igi1HudSections
                 new Vertex2D(width, 0, 1, 0, white),
                 new Vertex2D(width, height, 1, 1, white),
                 new Vertex2D(0, height, 0, 1, white),
-                BlendMode.Alpha);
+                BlendMode.AlphaBlend);
         }
     }
 }

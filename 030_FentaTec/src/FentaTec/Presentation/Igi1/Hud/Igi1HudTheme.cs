@@ -13,22 +13,22 @@ namespace FentaTec.Presentation.Igi1.Hud;
 /// </summary>
 public static class Igi1HudTheme
 {
-    static readonly Bgra32 Phosphor = Bgra32.FromRgba(78, 255, 120);
+    static readonly Bgra32 Phosphor = Bgra32.FromRgb(78, 255, 120);
 
     public static HudTheme Theme { get; } = new(
-        Title: "Project I.G.I.",
-        Width: 640,
-        Height: 480,
+        Name: "Project I.G.I.",
+        AuthoredWidth: 640,
+        AuthoredHeight: 480,
         new HudPalette(
             Phosphor,
             Bgra32.FromRgba(26, 120, 52, 210),
-            Bgra32.FromRgba(205, 255, 214),
-            Bgra32.FromRgba(255, 182, 64),
-            Bgra32.FromRgba(255, 62, 48),
+            Bgra32.FromRgb(205, 255, 214),
+            Bgra32.FromRgb(255, 182, 64),
+            Bgra32.FromRgb(255, 62, 48),
             Bgra32.FromRgba(4, 30, 12, 70),
             Health,
             _ => Phosphor),
-        new HudMotifs(HudCorner.TopLeft, 8, 1, 8, false, false),
+        new HudMotifs(HudCorner.Cut, 8, 1, 8, false, false),
         new HudFxSettings
         {
             Intensity = 1,
@@ -41,11 +41,11 @@ public static class Igi1HudTheme
         },
         new Dictionary<HudElement, HudAnchor>
         {
-            [HudElement.Status] = new(HudEdgeX.Left, 10, HudEdgeY.Bottom, 10),
-            [HudElement.Enemies] = new(HudEdgeX.Right, 10, HudEdgeY.Bottom, 10),
+            [HudElement.Vitals] = new(HudEdgeX.Left, 10, HudEdgeY.Bottom, 10),
+            [HudElement.Visibility] = new(HudEdgeX.Right, 10, HudEdgeY.Bottom, 10),
             [HudElement.Weapon] = new(HudEdgeX.Centre, 0, HudEdgeY.Bottom, 72),
             [HudElement.Ammo] = new(HudEdgeX.Centre, 0, HudEdgeY.Bottom, 92),
-            [HudElement.Wheel] = new(HudEdgeX.Centre, 0, HudEdgeY.Top, 36),
+            [HudElement.Inventory] = new(HudEdgeX.Centre, 0, HudEdgeY.Top, 36),
         });
 
     /// <summary>
@@ -101,7 +101,7 @@ public static class Igi1HudTheme
         }
 
         model.Show = HudParts.Status | HudParts.Compass | HudParts.Weapon
-            | HudParts.Ammo | HudParts.Aim | messageParts;
+            | HudParts.Crosshair | messageParts;
         model.Health = health;
         model.HeadingRadians = player.Yaw;
         model.PitchRadians = player.Pitch;
@@ -140,15 +140,15 @@ public static class Igi1HudTheme
             var weapon = held.Weapon;
             // Binoculars count as counted even without an ammo display, so their reserve shows
             // while clip fields stay hidden.
-            var counted = weapon.AmmoDisplay != AmmoDisplayType.None || weapon.Category == WeaponCategory.Binoculars;
+            var counted = weapon.AmmoDisplay != AmmoDisplayType.None || weapon.Category == WeaponCategory.Binocular;
             // A clip of -2 marks a weapon with no clip to show; such a weapon gets only the
             // reserve count.
-            var flat = counted && weapon.Category != WeaponCategory.Binoculars && held.Gun.RoundsInClip != -2;
+            var flat = counted && weapon.Category != WeaponCategory.Binocular && held.Gun.RoundsInClip != -2;
             var gauge = weapons.State switch
             {
                 HumanWeaponState.Reloading => HudWeaponState.Reloading,
-                HumanWeaponState.Chambering => HudWeaponState.Chambering,
-                _ => flat && held.Gun.RoundsInClip == 0 ? HudWeaponState.Empty : HudWeaponState.Idle,
+                HumanWeaponState.ChangingWeapon => HudWeaponState.Switching,
+                _ => flat && held.Gun.RoundsInClip == 0 ? HudWeaponState.Empty : HudWeaponState.Ready,
             };
             model.Weapon = new HudWeaponView(
                 weapon.ScriptId,
@@ -159,7 +159,7 @@ public static class Igi1HudTheme
                 flat ? weapon.RoundsPerClip : 0,
                 counted ? held.Gun.Reserve(weapons.Ammunition) : null,
                 null,
-                flat ? HudGauge.FromRounds : HudGauge.None,
+                flat ? HudGauge.Clip : HudGauge.None,
                 gauge);
         }
 
@@ -181,7 +181,7 @@ public static class Igi1HudTheme
         // The scope draws its own reticle, so the crosshair is dropped while scoped.
         if (player.IsSniperScoped)
         {
-            model.Show &= ~HudParts.Aim;
+            model.Show &= ~HudParts.Crosshair;
         }
 
         if (objectives is not null)
@@ -189,7 +189,7 @@ public static class Igi1HudTheme
             // Only the first current objective with a position is used; later ones are ignored.
             foreach (var objective in objectives)
             {
-                if (objective.State == FentaTec.Game.World.MissionObjectiveState.Current && objective.Position is { } target)
+                if (objective.State == FentaTec.Game.World.MissionObjectiveState.Incomplete && objective.Position is { } target)
                 {
                     model.Objective = objective.Text;
                     model.ObjectivePosition = target;
@@ -245,8 +245,8 @@ public static class Igi1HudTheme
             }
 
             var choice = stood.Weapon;
-            var counted = choice.AmmoDisplay != AmmoDisplayType.None || choice.Category == WeaponCategory.Binoculars;
-            var flat = counted && choice.Category != WeaponCategory.Binoculars && stood.Gun.RoundsInClip != -2;
+            var counted = choice.AmmoDisplay != AmmoDisplayType.None || choice.Category == WeaponCategory.Binocular;
+            var flat = counted && choice.Category != WeaponCategory.Binocular && stood.Gun.RoundsInClip != -2;
             var sheets = stood.Gun.Reserve(weapons.Ammunition);
             // Uncounted weapons show nothing, clipless or binocular ones show the reserve alone,
             // others "clip/reserve".

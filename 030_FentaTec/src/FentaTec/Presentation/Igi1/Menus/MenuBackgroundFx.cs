@@ -180,6 +180,6 @@ internal static class MenuBackgroundFx
             ref v1,
             ref v2,
             ref v3,
-            BlendMode.Alpha);
+            BlendMode.AlphaBlend);
     }
 }

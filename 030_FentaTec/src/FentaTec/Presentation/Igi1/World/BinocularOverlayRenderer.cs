@@ -114,8 +114,8 @@ internal sealed class BinocularOverlayRenderer
     /// </summary>
     private static Bgra32 MarkerColour(BinocularMarkerColor marker) => marker switch
     {
-        BinocularMarkerColor.Green => Bgra32.FromRgb(0, 255, 0),
-        BinocularMarkerColor.Blue => Bgra32.FromRgb(0, 0, 255),
+        BinocularMarkerColor.Team => Bgra32.FromRgb(0, 255, 0),
+        BinocularMarkerColor.Disabled => Bgra32.FromRgb(0, 0, 255),
         _ => Bgra32.FromRgb(128, 0, 0)
     };
 
@@ -200,8 +200,8 @@ internal sealed class BinocularOverlayRenderer
             if (cardinal >= 0)
             {
                 ReadOnlySpan<char> label = CompassCardinals[cardinal];
-                font.DrawCentered(batch, label, preciseX, top - lineHeight - 2f * scale, colour, scale, scale, BlendMode.Alpha);
-                font.DrawCentered(batch, label, preciseX, bottom + 2f * scale, colour, scale, scale, BlendMode.Alpha);
+                font.DrawCentered(batch, label, preciseX, top - lineHeight - 2f * scale, colour, scale, scale, BlendMode.AlphaBlend);
+                font.DrawCentered(batch, label, preciseX, bottom + 2f * scale, colour, scale, scale, BlendMode.AlphaBlend);
             }
         }
 
@@ -258,8 +258,8 @@ internal sealed class BinocularOverlayRenderer
         float leftScale = (screenWidth * 0.5f + fill) / frame.Width;
         float scaleY = (screenHeight + (fill * 2f)) / frame.Height;
         Bgra32 colour = BitmapTextRenderer.NeutralColor;
-        sprite.DrawFrame(batch, ref frame, -fill, -fill, leftScale, scaleY, colour, BlendMode.Alpha);
-        sprite.DrawFrame(batch, ref frame, screenWidth + fill, -fill, -leftScale, scaleY, colour, BlendMode.Alpha);
+        sprite.DrawFrame(batch, ref frame, -fill, -fill, leftScale, scaleY, colour, BlendMode.AlphaBlend);
+        sprite.DrawFrame(batch, ref frame, screenWidth + fill, -fill, -leftScale, scaleY, colour, BlendMode.AlphaBlend);
     }
 
     /// <summary>
@@ -384,7 +384,7 @@ internal sealed class BinocularOverlayRenderer
             BitmapTextRenderer.NeutralColor,
             scale,
             scale,
-            BlendMode.Alpha);
+            BlendMode.AlphaBlend);
     }
 
     /// <summary>

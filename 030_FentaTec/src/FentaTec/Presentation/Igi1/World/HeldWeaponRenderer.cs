@@ -221,7 +221,7 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
 
     // The held weapon draws without culling and tests depth at less-or-equal.
     _device.SetCullMode(CullMode.None);
-    _device.SetDepthState(DepthState.LessEqual);
+    _device.SetDepthState(DepthState.TestAndWrite);
 
     // The roll turns over once per new shot and holds between shots, so the flame
     // tumbles per round.
@@ -334,7 +334,7 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
         : Vector3f.Zero);
 
       // The muzzle flame draws only where it is strictly nearer than the buffer's depth.
-      _device.SetDepthState(part.IsGunFlame ? DepthState.Less : DepthState.LessEqual);
+      _device.SetDepthState(part.IsGunFlame ? DepthState.TestAndWrite : DepthState.TestAndWrite);
       var (textures, materials) = Resolve(part);
       for (var i = 0; i < part.Geometry.Subsets.Length; i++)
       {
@@ -355,7 +355,7 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
 
     // Puts back the depth test set before the loop, because the last part may have left it at
     // strict less for the flame.
-    _device.SetDepthState(DepthState.LessEqual);
+    _device.SetDepthState(DepthState.TestAndWrite);
 
     // Reset the per-draw material and sun so later draws this frame start from the defaults.
     _device.SetMaterialOverride(SurfaceMaterial.Default);
@@ -364,7 +364,7 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
 
   private TexTextureCache Textures =>
     _textureCache ??= new TexTextureCache(_device, _resources, _logger, LogCategory,
-      TextureAddressMode.Wrap, null);
+      TextureAddressMode.Repeat, null);
 
   private (TextureHandle[] Textures, SurfaceMaterial[] Materials) Resolve(Part part)
   {

@@ -245,8 +245,8 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	public void DrawMissionFailed(SpriteBatch batch, int screenWidth, int screenHeight)
 	{
 		ArgumentNullException.ThrowIfNull(batch);
-		Bgra32 red = Bgra32.FromRgba(220, 45, 35);
-		Bgra32 green = Bgra32.FromRgba(64, 225, 33);
+		Bgra32 red = Bgra32.FromRgb(220, 45, 35);
+		Bgra32 green = Bgra32.FromRgb(64, 225, 33);
 		batch.FillRect(
 			new RectF(0, 0, screenWidth, screenHeight),
 			Bgra32.FromRgba(0, 0, 0, 205));
@@ -258,14 +258,14 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 		float left = (screenWidth - dialogWidth) / 2;
 		float top = (screenHeight - dialogHeight) / 2;
 		batch.FillRect(new RectF(left, top, dialogWidth, dialogHeight),
-			Bgra32.FromRgba(21, 29, 15));
+			Bgra32.FromRgb(21, 29, 15));
 		BitmapTextRenderer? fail = Font("font3.fnt");
 		fail?.Draw(batch, "MISSION FAILED", left + 105f, top + 28,
-			red, 1f, 1f, BlendMode.Alpha);
+			red, 1f, 1f, BlendMode.AlphaBlend);
 		fail?.Draw(batch, "ENTER: RESTART MISSION", left + 78f, top + 82f,
-			green, 0.65f, 0.65f, BlendMode.Alpha);
+			green, 0.65f, 0.65f, BlendMode.AlphaBlend);
 		fail?.Draw(batch, "ESC: END MISSION", left + 110f, top + 112f,
-			green, 0.65f, 0.65f, BlendMode.Alpha);
+			green, 0.65f, 0.65f, BlendMode.AlphaBlend);
 	}
 
 	// -------------------------------------------------------------- IDisposable
@@ -320,7 +320,7 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 		}
 		foreach ((int x, int y) in page.Rules)
 			Line(batch, x, y, x + 100, y,
-				Bgra32.FromRgba(95, 191, 95), Bgra32.FromRgba(0, 31, 0));
+				Bgra32.FromRgb(95, 191, 95), Bgra32.FromRgb(0, 31, 0));
 	}
 
 	/// <summary>
@@ -389,7 +389,7 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	/// Draws a sprite frame at the computer's scale.
 	/// </summary>
 	private void DrawFrame(SpriteBatch batch, SpriteFrameRef frame, float x, float y, Bgra32 colour) =>
-		frame.Resource.DrawFrame(batch, frame.Frame, x * _scale, y * _scale, _scale, _scale, colour, BlendMode.Alpha);
+		frame.Resource.DrawFrame(batch, frame.Frame, x * _scale, y * _scale, _scale, _scale, colour, BlendMode.AlphaBlend);
 
 	/// <summary>
 	/// No per-frame colour modulation in the game.
@@ -437,8 +437,8 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 
 		var projection = new Projection(
 			map.CameraPosition, MapLens(map, computer), computer.Width, computer.Height, computer.PixelAspect);
-		Bgra32 door = Bgra32.FromRgba(255, 255, 255);
-		Bgra32 outline = Bgra32.FromRgba(127, 127, 127);
+		Bgra32 door = Bgra32.FromRgb(255, 255, 255);
+		Bgra32 outline = Bgra32.FromRgb(127, 127, 127);
 		foreach (WorldPlacement placement in scene.Placements)
 		{
 			// Outlines need magic vertices 10 and 11, so a model with ten or fewer magic vertices

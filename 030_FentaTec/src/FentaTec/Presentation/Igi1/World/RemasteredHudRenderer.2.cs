@@ -266,7 +266,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 // is the room left for the action text.
                 float room = cursor - x - Dy(8);
                 string action = Fit(theme.Body, entry.Action, bodySize, room);
-                painter.DrawLabel(theme.Body, action.AsSpan(), new FentaTec.UI.Layout.UiVec2(x, UiRowStyle.CapsCenterY(theme.Body, bodySize, row)), bodySize, UiPalette.TextBright);
+                painter.DrawLabel(theme.Body, action.AsSpan(), new FentaTec.UI.Layout.UiVec2(x, UiRowStyle.CapsCenterY(theme.Body, bodySize, row)), bodySize, UiPalette.TextBright, 0f);
                 y += Dy(40);
             }
         }

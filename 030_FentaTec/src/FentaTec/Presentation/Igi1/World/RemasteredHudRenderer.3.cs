@@ -313,7 +313,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
 
         var context = new LayoutContext(Math.Max(1, screenWidth), Math.Max(1, screenHeight));
-        var painter = UiPainter.Create(batch, context);
+        var painter = batch.Create(context);
         // The bar is 430 px at the layout scale but no wider than 52% of the safe area, and it is
         // centred horizontally.
         float width = MathF.Min(context.Px(430f), context.SafeRect.Width * 0.52f);

@@ -54,7 +54,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         UiRect plate = new(x, y, width, Px(36f));
         NineSlice rounded = _surfaces?.Rounded ?? default;
         painter.FillRoundedRect(plate, ref rounded, BoardFace, Px(18f));
-        painter.DrawLabel(theme.Heading, heading, new UiVec2(x + Px(20f), y + Px(8f)), titleSize, UiPalette.TextBright, letterSpacingEm: 0.04f);
+        painter.DrawLabel(theme.Heading, heading, new UiVec2(x + Px(20f), y + Px(8f)), titleSize, UiPalette.TextBright, letterSpacing: 0.04f);
         if (banner.Headline is { } line)
         {
             var headlineSize = Px(44f);
@@ -63,13 +63,13 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             float w = theme.Heading.MeasureWidth(line, headlineSize) * 1.06f;
             float headlineY = y + Px(60f);
             painter.DrawLabel(theme.Heading, line, new UiVec2(context.SafeRect.X + (context.SafeRect.Width - w) * 0.5f, headlineY),
-                headlineSize, Accent, letterSpacingEm: 0.06f);
+                headlineSize, Accent, letterSpacing: 0.06f);
         }
         if (warning is not null)
         {
             var warningSize = Px(30f);
             float w = theme.Heading.MeasureWidth(warning, warningSize) * 1.06f;
-            painter.DrawLabel(theme.Heading, warning, new UiVec2(context.SafeRect.X + (context.SafeRect.Width - w) * 0.5f, context.SafeRect.Y + context.SafeRect.Height * 0.30f), warningSize, Bad, letterSpacingEm: 0.06f);
+            painter.DrawLabel(theme.Heading, warning, new UiVec2(context.SafeRect.X + (context.SafeRect.Width - w) * 0.5f, context.SafeRect.Y + context.SafeRect.Height * 0.30f), warningSize, Bad, letterSpacing: 0.06f);
         }
 
         float Px(float value) => context.Px(value);
@@ -111,7 +111,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             float x = plate.X + gap;
             foreach ((var text, FentaTec.Core.Graphics.Bgra32 colour) in runs)
             {
-                painter.DrawLabel(theme.Body, text, new UiVec2(x, top + Px(5f)), size, colour);
+                painter.DrawLabel(theme.Body, text, new UiVec2(x, top + Px(5f)), size, colour, 0f);
                 x += theme.Body.MeasureWidth(text, size) + gap;
             }
             top += Px(32f);
@@ -212,7 +212,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
 
         float header = top - Px(34f);
         painter.DrawLabel(theme.Mono, "VOTE FOR THE NEXT MAP".AsSpan(),
-                          new UiVec2(left, header), Px(13f), VoteAccent, letterSpacingEm: 0.30f);
+                          new UiVec2(left, header), Px(13f), VoteAccent, letterSpacing: 0.30f);
 
         // The denominator is lifted to at least the pick count, so the readout never claims more
         // votes than voters, as in "3 OF 2".
@@ -226,7 +226,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // The readout is right-aligned to the card block. The width is measured with the same 0.20
         // em spacing it is drawn with, so its right edge lines up with the last card.
         painter.DrawLabel(theme.Mono, readout.AsSpan(), new UiVec2(left + blockWidth - UiPainter.MeasureLabel(theme.Mono, readout.AsSpan(), readoutSize, 0.20f), header),
-                          readoutSize, UiPalette.TextSecondary, letterSpacingEm: 0.20f);
+                          readoutSize, UiPalette.TextSecondary, letterSpacing: 0.20f);
 
         painter.FillRect(new UiRect(left, top - Px(12f), blockWidth, Px(1f)), FentaTec.Core.Graphics.Bgra32.FromRgba(255, 255, 255, 30));
 
@@ -321,7 +321,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         var numberSize = Px(72f);
         painter.DrawLabel(type.Display, number.AsSpan(),
                           new UiVec2(frame.Right - Px(8f) - UiPainter.MeasureLabel(type.Display, number.AsSpan(), numberSize, 0f), frame.Y - Px(4f)),
-                          numberSize, FentaTec.Core.Graphics.Bgra32.FromRgba(255, 255, 255, own ? (byte)46 : (byte)28));
+                          numberSize, FentaTec.Core.Graphics.Bgra32.FromRgba(255, 255, 255, own ? (byte)46 : (byte)28), 0f);
         painter.PopClip();
 
         // The pick number: what you press on the keyboard, what you click, and the
@@ -340,7 +340,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
         Centred(painter, type.Mono, pick, chip.X + chip.Width * 0.5f,
                 chip.Y + (chip.Height - pickSize) * 0.5f, pickSize,
-                own ? FentaTec.Core.Graphics.Bgra32.FromRgb(16, 14, 10) : UiPalette.TextBright);
+                own ? FentaTec.Core.Graphics.Bgra32.FromRgb(16, 14, 10) : UiPalette.TextBright, 0f);
 
         if (choice.Again)
         {
@@ -351,7 +351,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             painter.FillRect(bar, FentaTec.Core.Graphics.Bgra32.FromRgba(0, 0, 0, 150));
             painter.StrokeRect(bar, Px(1f), FentaTec.Core.Graphics.Bgra32.FromRgba(255, 255, 255, 60));
             painter.DrawLabel(type.Mono, label.AsSpan(), new UiVec2(bar.X + Px(6f), bar.Y + Px(4f)),
-                              badgeSize, UiPalette.TextSecondary, letterSpacingEm: 0.20f);
+                              badgeSize, UiPalette.TextSecondary, letterSpacing: 0.20f);
         }
 
         float left = card.X + Px(14f);
@@ -361,12 +361,12 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         string shown = name.ToUpperInvariant();
         var titleSize = Px(21f);
         painter.DrawLabel(type.Heading, Clip(type.Heading, shown, titleSize, faceWidth).AsSpan(), new UiVec2(left, frame.Bottom + Px(12f)),
-                          titleSize, UiPalette.TextBright, letterSpacingEm: 0.06f);
+                          titleSize, UiPalette.TextBright, letterSpacing: 0.06f);
 
         string subtitle = GameModes.Title(choice.Mode);
         var subSize = Px(12f);
         painter.DrawLabel(type.Mono, subtitle.AsSpan(), new UiVec2(left, frame.Bottom + Px(42f)),
-                          subSize, own ? VoteAccent : UiPalette.TextSecondary, letterSpacingEm: 0.22f);
+                          subSize, own ? VoteAccent : UiPalette.TextSecondary, letterSpacing: 0.22f);
 
         float barTop = card.Bottom - Px(22f);
         // The fill share is clamped to 0–1 and is zero while there are no voters. This avoids
@@ -385,11 +385,11 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         var countSize = Px(11f);
         painter.DrawLabel(type.Mono, countText.AsSpan(),
             new UiVec2(card.Right - Px(14f) - UiPainter.MeasureLabel(type.Mono, countText.AsSpan(), countSize, 0.12f), barTop - Px(5f)),
-            countSize, lead ? VoteAccent : UiPalette.TextMuted, letterSpacingEm: 0.12f);
+            countSize, lead ? VoteAccent : UiPalette.TextMuted, letterSpacing: 0.12f);
         if (lead)
         {
             painter.DrawLabel(type.Mono, "LEADING".AsSpan(), new UiVec2(left, barTop - Px(18f)),
-                              Px(10f), VoteAccent, letterSpacingEm: 0.25f);
+                              Px(10f), VoteAccent, letterSpacing: 0.25f);
         }
 
         if (own)
@@ -406,7 +406,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             UiRect flag = new(card.Right - markWidth, card.Y, markWidth, Px(20f));
             painter.FillRect(flag, VoteAccent);
             painter.DrawLabel(type.Mono, mark.AsSpan(), new UiVec2(flag.X + Px(7f), flag.Y + Px(5f)),
-                              Px(markSize), FentaTec.Core.Graphics.Bgra32.FromRgb(16, 14, 10), letterSpacingEm: 0.2f);
+                              Px(markSize), FentaTec.Core.Graphics.Bgra32.FromRgb(16, 14, 10), letterSpacing: 0.2f);
         }
         else
         {

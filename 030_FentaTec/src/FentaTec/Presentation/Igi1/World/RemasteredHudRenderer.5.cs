@@ -121,7 +121,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         {
             // The verdict is told whether the match has ended and whether a map vote is shown,
             // which changes what the band lays out.
-            ResultBand(painter, type, verdict, hud.Phase == MatchPhase.Ended, centreX, safe, Px, hud.MapVote is not null);
+            ResultBand(painter, type, verdict, hud.Phase == MatchPhase.Final, centreX, safe, Px, hud.MapVote is not null);
         }
 
         if (warning is not null)

@@ -42,8 +42,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             painter.DrawLabel(type.Heading, label.AsSpan(), new UiVec2(barX, y - Px(2)), Px(13), UiPalette.TextBright, .16f);
             // Truncated, not rounded, so 0.999 reads 99% and only a full strip reads 100%.
             string percent = $"{(int)(Math.Clamp(progress, 0f, 1f) * 100f)}%";
-            float percentWidth = UiPainter.MeasureLabel(type.Mono, percent.AsSpan(), Px(13));
-            painter.DrawLabel(type.Mono, percent.AsSpan(), new UiVec2(barX + barWidth - percentWidth, y - Px(2)), Px(13), colour);
+            float percentWidth = UiPainter.MeasureLabel(type.Mono, percent.AsSpan(), Px(13), 0f);
+            painter.DrawLabel(type.Mono, percent.AsSpan(), new UiVec2(barX + barWidth - percentWidth, y - Px(2)), Px(13), colour, 0f);
 
             // A hairline well, then the same rectangle with an authored end-cap.
             var track = new UiRect(barX, y + Px(22), barWidth, Px(8));
@@ -59,12 +59,12 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         private void Hint(UiPainter painter, UiTheme type, ModeHint hint, string key, float centre, float y, Func<float, float> Px)
         {
             float small = Px(15); // desktop floor number 1
-            float verbWidth = UiPainter.MeasureLabel(type.Heading, hint.Verb, small, tracking: .12f);
-            float keyTextWidth = hint.Keyed ? UiPainter.MeasureLabel(type.Heading, key, small) : 0;
+            float verbWidth = UiPainter.MeasureLabel(type.Heading, hint.Verb, small, letterSpacing: .12f);
+            float keyTextWidth = hint.Keyed ? UiPainter.MeasureLabel(type.Heading, key, small, 0f) : 0;
             // The cap is never narrower than KeyCapHeight, and it widens with 7 px of padding on
             // each side for a longer key name.
             float cap = hint.Keyed ? Math.Max(Px(KeyCapHeight), keyTextWidth + Px(14)) : 0;
-            float actionWidth = UiPainter.MeasureLabel(type.Heading, hint.Action, small, tracking: .12f);
+            float actionWidth = UiPainter.MeasureLabel(type.Heading, hint.Action, small, letterSpacing: .12f);
             float gap = Px(10);
             // A keyed hint has two gaps around the cap; an unkeyed one has a single gap between
             // verb and action.
@@ -81,7 +81,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 var roundedSlice = _surfaces?.Rounded ?? default;
                 painter.FillRoundedRect(capRect, ref roundedSlice, UiPalette.TextBright, Px(5));
                 // The key text is centred within the cap, whose width may be larger than the text.
-                painter.DrawLabel(type.Heading, key.AsSpan(), new UiVec2(capRect.X + (cap - keyTextWidth) * .5f, y + Px(3)), small, Bgra32.FromRgb(10, 12, 16));
+                painter.DrawLabel(type.Heading, key.AsSpan(), new UiVec2(capRect.X + (cap - keyTextWidth) * .5f, y + Px(3)), small, Bgra32.FromRgb(10, 12, 16), 0f);
                 x += cap + gap;
             }
             painter.DrawLabel(type.Heading, hint.Action.AsSpan(), new UiVec2(x, y + Px(3)), small, UiPalette.TextBright, .12f);

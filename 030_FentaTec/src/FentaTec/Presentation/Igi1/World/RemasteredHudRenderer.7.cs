@@ -47,7 +47,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         string initial = line.Name.Length > 0 ? char.ToUpperInvariant(line.Name[0]).ToString() : "?";
         float initialSize = context.Px(22f);
         float initialWidth = type.Heading.MeasureWidth(initial.AsSpan(), initialSize);
-        painter.DrawLabel(type.Heading, initial.AsSpan(), new UiVec2(badge.X + (badge.Width - initialWidth) * 0.5f, UiRowStyle.CapsCenterY(type.Heading, initialSize, badge)), initialSize, Bgra32.FromRgb(14, 16, 20));
+        painter.DrawLabel(type.Heading, initial.AsSpan(), new UiVec2(badge.X + (badge.Width - initialWidth) * 0.5f, UiRowStyle.CapsCenterY(type.Heading, initialSize, badge)), initialSize, Bgra32.FromRgb(14, 16, 20), 0f);
 
         float textLeft = badge.Right + context.Px(16f);
         float nameSize = context.Px(24f);
@@ -126,7 +126,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             float badgeWidth = MathF.Max(context.Px(34f), winWidth + context.Px(18f));
             var badge = new UiRect(nameRight, bar.Y + context.Px(8f), badgeWidth, bar.Height - context.Px(16f));
             painter.FillRect(badge, tone);
-            painter.DrawLabel(type.Heading, wins.AsSpan(), new UiVec2(badge.X + (badge.Width - winWidth) * 0.5f, UiRowStyle.CapsCenterY(type.Heading, winSize, badge)), winSize, Bgra32.FromRgb(14, 16, 20));
+            painter.DrawLabel(type.Heading, wins.AsSpan(), new UiVec2(badge.X + (badge.Width - winWidth) * 0.5f, UiRowStyle.CapsCenterY(type.Heading, winSize, badge)), winSize, Bgra32.FromRgb(14, 16, 20), 0f);
             nameRight = badge.Right + context.Px(18f);
         }
 

@@ -167,7 +167,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             number.ToString(CultureInfo.InvariantCulture).AsSpan(),
             new UiVec2(card.X + pad, bottom + Px(4f)),
             Px(15f),
-            open ? VoteAccent : FentaTec.UI.Widgets.UiPalette.TextMuted);
+            open ? VoteAccent : FentaTec.UI.Widgets.UiPalette.TextMuted, 0f);
         painter.DrawLabel(
             type.Heading,
             MatchState.TeamName(team).ToUpperInvariant().AsSpan(),
@@ -199,7 +199,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // An empty roster gets a placeholder instead of a bare divider.
         if (roster.Count == 0)
         {
-            painter.DrawLabel(type.Body, "Nobody yet".AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextMuted);
+            painter.DrawLabel(type.Body, "Nobody yet".AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextMuted, 0f);
         }
         // At most eight rows fit the card height.
         for (int i = 0; i < roster.Count && i < 8; i++)
@@ -208,7 +208,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             // seven names are shown, then "+4 more" (10 - 8 + 1 = 3 hidden... no: 10 - 7 = 3), so
             // the row reads "+3 more".
             string entry = i == 7 && roster.Count > 8 ? $"+{roster.Count - 8 + 1} more" : roster[i];
-            painter.DrawLabel(type.Body, entry.AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextBright);
+            painter.DrawLabel(type.Body, entry.AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextBright, 0f);
             bottom += Px(24f);
         }
 
@@ -237,15 +237,15 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
         float pad = Px(16f);
         float bottom = card.Y + Px(18f);
-        painter.DrawLabel(type.Mono, "3".AsSpan(), new UiVec2(card.X + pad, bottom + Px(4f)), Px(15f), VoteAccent);
+        painter.DrawLabel(type.Mono, "3".AsSpan(), new UiVec2(card.X + pad, bottom + Px(4f)), Px(15f), VoteAccent, 0f);
         painter.DrawLabel(type.Heading, "AUTO".AsSpan(), new UiVec2(card.X + pad + Px(24f), bottom), Px(24f), FentaTec.UI.Widgets.UiPalette.TextBright, 0.10f);
         bottom += Px(40f);
         painter.DrawLabel(type.Mono, "FEWER PLAYERS".AsSpan(), new UiVec2(card.X + pad, bottom), Px(12f), FentaTec.UI.Widgets.UiPalette.TextSecondary, 0.20f);
         bottom += Px(24f);
         painter.FillRect(new UiRect(card.X + pad, bottom, card.Width - pad * 2f, Px(1f)), CardEdge, UiBlend.AlphaBlend);
         bottom += Px(12f);
-        painter.DrawLabel(type.Body, "Joins the side".AsSpan(), new UiVec2(card.X + pad, bottom), Px(15f), FentaTec.UI.Widgets.UiPalette.TextMuted);
-        painter.DrawLabel(type.Body, "that needs you".AsSpan(), new UiVec2(card.X + pad, bottom + Px(24f)), Px(15f), FentaTec.UI.Widgets.UiPalette.TextMuted);
+        painter.DrawLabel(type.Body, "Joins the side".AsSpan(), new UiVec2(card.X + pad, bottom), Px(15f), FentaTec.UI.Widgets.UiPalette.TextMuted, 0f);
+        painter.DrawLabel(type.Body, "that needs you".AsSpan(), new UiVec2(card.X + pad, bottom + Px(24f)), Px(15f), FentaTec.UI.Widgets.UiPalette.TextMuted, 0f);
         painter.StrokeRect(card, Px(1f), over ? Bgra32.FromRgba(255, 255, 255, 120) : CardEdge, UiBlend.AlphaBlend);
     }
 

@@ -174,7 +174,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 type.Mono,
                 price.AsSpan(),
                 new UiVec2(
-                    row.Right - Px(10) - UiPainter.MeasureLabel(type.Mono, price.AsSpan(), numberSize),
+                    row.Right - Px(10) - UiPainter.MeasureLabel(type.Mono, price.AsSpan(), numberSize, 0f),
                     textY),
                 numberSize,
                 buyable ? Victory : Enemy.WithAlpha(200),
@@ -287,7 +287,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 "No messages yet.".AsSpan(),
                 new UiVec2(textLeft, logArea.Bottom - rowHeight + (rowHeight - size) * 0.5f),
                 size,
-                Muted.WithAlpha(150));
+                Muted.WithAlpha(150), 0f);
         }
 
         var field = new UiRect(textLeft, logArea.Bottom + Px(14), textWidth, fieldTop);
@@ -385,7 +385,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
 
             for (int wrapped = 0; wrapped < rowsOf.Count; wrapped++)
             {
-                painter.DrawLabel(type.Body, rowsOf[wrapped].AsSpan(), new UiVec2(wrapped == 0 ? x : area.X, rowTop + wrapped * rowHeight), size, Fade(Text));
+                painter.DrawLabel(type.Body, rowsOf[wrapped].AsSpan(), new UiVec2(wrapped == 0 ? x : area.X, rowTop + wrapped * rowHeight), size, Fade(Text), 0f);
             }
         }
 
@@ -431,16 +431,16 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         var textArea = new UiRect(field.X, textY - Px(2), field.Width, size + Px(6));
         if (entry.Text.Length == 0)
         {
-            painter.DrawLabel(type.Body, (entry.Team ? "Say to your team" : "Say to everyone").AsSpan(), new UiVec2(field.X, textY), size, Muted.WithAlpha(130));
+            painter.DrawLabel(type.Body, (entry.Team ? "Say to your team" : "Say to everyone").AsSpan(), new UiVec2(field.X, textY), size, Muted.WithAlpha(130), 0f);
         }
 
         // A message that outgrows the field scrolls to keep the caret in view.
-        float caret = UiPainter.MeasureLabel(type.Body, entry.Text.AsSpan(0, entry.Caret), size);
+        float caret = UiPainter.MeasureLabel(type.Body, entry.Text.AsSpan(0, entry.Caret), size, 0f);
         // The view moves only once the caret passes 16 units short of the right edge. Short text
         // keeps a scroll of 0.
         float scroll = Math.Max(0, caret - (textArea.Width - Px(16)));
         painter.PushClip(textArea);
-        painter.DrawLabel(type.Body, entry.Text.AsSpan(), new UiVec2(field.X - scroll, textY), size, Text);
+        painter.DrawLabel(type.Body, entry.Text.AsSpan(), new UiVec2(field.X - scroll, textY), size, Text, 0f);
         if (entry.CaretOn)
         {
             painter.FillRect(new UiRect(field.X - scroll + caret + Px(1), textY - size * 0.04f, Math.Max(1, Px(2)), size * 1.08f), Accent);

@@ -257,7 +257,7 @@ namespace FentaTec.Presentation.Igi1.World
             // built from the metre camera further down.
             var cameraUnits = new Camera3D(WorldScene.ToUnits(camera.Position), camera.Orientation);
             _device.SetProjection(in projection);
-            _device.SetCullMode(CullMode.Back);
+            _device.SetCullMode(CullMode.Clockwise);
             _device.SetAlphaReference(0);
             var terrain = TerrainView.FromPerspective(in cameraUnits,
                 verticalFieldOfView, aspectRatio, viewDistance > 0 ? viewDistance : null);
@@ -366,7 +366,7 @@ namespace FentaTec.Presentation.Igi1.World
                     var modelView = camera.CreateModelView(page.OriginMetres);
                     if (page.QueryRequested)
                     {
-                        _device.SetDepthState(DepthState.WriteTest);
+                        _device.SetDepthState(DepthState.TestAndWrite);
                         // The query box is drawn with depth write and test on, ahead of the page
                         // it stands for.
                         _device.IssueOcclusionQuery(page.OcclusionQuery, in modelView, page.Bounds);
@@ -387,7 +387,7 @@ namespace FentaTec.Presentation.Igi1.World
                 // A page queued to draw has had its query issued above.
                 if (!page.HasVisibleRanges)
                 {
-                    _device.SetDepthState(DepthState.WriteTest);
+                    _device.SetDepthState(DepthState.TestAndWrite);
                     var modelView = camera.CreateModelView(page.OriginMetres);
                     _device.IssueOcclusionQuery(page.OcclusionQuery, in modelView, page.Bounds);
                     queriesIssued++;
@@ -523,17 +523,17 @@ namespace FentaTec.Presentation.Igi1.World
                     _device.SetDetailFadeUnweighted(1f, fadeOffset, fadeSlope);
                     _device.SetDepthState(DepthState.TestOnly);
                     // The multiply takes the light pass's fog, not the scene's.
-                    _device.SetFogTarget(FogTarget.LightPass);
+                    _device.SetFogTarget(FogTarget.White);
                     // The light multiply only tests depth and does not write it, so it must come
                     // after the base buckets.
-                    _device.DrawTerrainBucket(bucket, LightPage(tile), BlendMode.Multiply);
+                    _device.DrawTerrainBucket(bucket, LightPage(tile), BlendMode.Modulate);
                     _device.SetFogTarget(FogTarget.Scene);
                     continue;
                 }
 
                 var baseLayer = pass == ArenaBase;
                 _device.SetDetailFade(1f, fadeOffset, fadeSlope, (bucket & ArenaDetailBit) != 0);
-                _device.SetDepthState(baseLayer ? DepthState.WriteTest : DepthState.TestOnly);
+                _device.SetDepthState(baseLayer ? DepthState.TestAndWrite : DepthState.TestOnly);
                 _device.DrawTerrainBucket(bucket, _tiles[tile], baseLayer ? BlendMode.Opaque : BlendMode.AlphaBlend);
             }
 
@@ -658,7 +658,7 @@ namespace FentaTec.Presentation.Igi1.World
                 // The fade is set per layer because the detail flag can differ from one layer to
                 // the next.
                 _device.SetDetailFade((float)(1536d / (1 << (25 - chunk.LodExponent))), fadeOffset, fadeSlope, layer.IsDetail);
-                _device.SetDepthState(layer.IsBase ? DepthState.WriteTest : DepthState.TestOnly);
+                _device.SetDepthState(layer.IsBase ? DepthState.TestAndWrite : DepthState.TestOnly);
                 _device.DrawMesh(entry.DirectMesh, layer.IndexOffset, layer.IndexCount,
                     modelView, _tiles[layer.TileIndex], TextureHandle.None,
                     layer.IsBase ? BlendMode.Opaque : BlendMode.AlphaBlend);
@@ -671,9 +671,9 @@ namespace FentaTec.Presentation.Igi1.World
                 _device.SetDetailFadeUnweighted((float)(1536d / (1 << (25 - chunk.LodExponent))), fadeOffset, fadeSlope);
                 _device.SetDepthState(DepthState.TestOnly);
                 // The multiply takes the light pass's fog, not the scene's.
-                _device.SetFogTarget(FogTarget.LightPass);
+                _device.SetFogTarget(FogTarget.White);
                 _device.DrawMesh(entry.DirectMesh, light.IndexOffset, light.IndexCount,
-                    modelView, page, TextureHandle.None, BlendMode.Multiply);
+                    modelView, page, TextureHandle.None, BlendMode.Modulate);
                 _device.SetFogTarget(FogTarget.Scene);
                 triangles += light.TriangleCount;
                 passes++;
@@ -708,7 +708,7 @@ namespace FentaTec.Presentation.Igi1.World
 
                 try
                 {
-                    handle = _device.CreateTexture(new TextureDescription(page.Size, page.Size, 1, TextureFilter.Linear, TextureAddressMode.Wrap), converted);
+                    handle = _device.CreateTexture(new TextureDescription(page.Size, page.Size, 1, TextureFilter.Linear, TextureAddressMode.Repeat), converted);
                 }
                 catch (Exception exception) when (exception is ArgumentException or GraphicsDeviceException)
                 {
@@ -763,7 +763,7 @@ namespace FentaTec.Presentation.Igi1.World
             // The fade scale follows the page's LOD in the same way as a chunk's: 1536 / 2^(25 -
             // LodExponent).
             _device.SetDetailFade((float)(1536d / (1 << (25 - page.Key.LodExponent))), fadeOffset, fadeSlope, page.Key.IsDetail);
-            _device.SetDepthState(page.Key.IsBase ? DepthState.WriteTest : DepthState.TestOnly);
+            _device.SetDepthState(page.Key.IsBase ? DepthState.TestAndWrite : DepthState.TestOnly);
             _device.DrawMeshRanges(page.Mesh, page.VisibleRanges,
                 modelView, _tiles[page.Key.TileIndex], TextureHandle.None,
                 page.Key.IsBase ? BlendMode.Opaque : BlendMode.AlphaBlend);

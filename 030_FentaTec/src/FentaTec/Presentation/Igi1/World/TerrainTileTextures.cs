@@ -62,7 +62,7 @@ internal sealed class TerrainTileTextures
             {
                 // Wrap + linear with mips.
                 handles[i] = _device.CreateTexture(
-                    new TextureDescription(tile.Width, tile.Height, tile.MipLevels, TextureFilter.Linear, TextureAddressMode.Wrap),
+                    new TextureDescription(tile.Width, tile.Height, tile.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat),
                     tile.Pixels);
                 // The detail layer rides this same upload : the supplied packed page where there is one,
                 // otherwise one derived from the tile's base level.
