@@ -367,7 +367,7 @@ public sealed partial class GameHost : IDisposable
         int missionId = _session.Mission?.Id ?? _menuBackdrop.MissionId ?? _options.StartMission;
         var fogTitle = _titleRuntime.Title.Id;
         // The mission's colour look; none on the lowest graphics preset.
-        _missionLook = GraphicsPresetRegistry.Default.Current == GraphicsPreset.Low
+        _missionLook = GraphicsPresetRegistry.Default.Current == GraphicsPreset.Vanilla
             ? MissionLook.Empty
             : state.FogPresets.LookFor(missionId, fogTitle);
         // The mission's exposure corrections, by day and by night; zero where the look

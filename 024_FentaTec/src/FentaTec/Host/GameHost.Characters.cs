@@ -197,7 +197,7 @@ public sealed partial class GameHost
             ref projection,
             captured ? resolution.RenderHeight : _window.Height,
             Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current ==
-            Core.Configuration.Presets.GraphicsPreset.Retail);
+            Core.Configuration.Presets.GraphicsPreset.Vanilla);
         DrawModePoints(in eye, in projection);
         // Without a mission's soldiers the menu backdrop's soldiers flash.
         (_soldiers ?? _menuBackdrop.Soldiers)?.DrawMuzzleFlashes(ref eye, ref projection);
@@ -247,7 +247,7 @@ public sealed partial class GameHost
             // The retail preset draws its own weather; otherwise the rain
             // draws when no storm is enabled.
             if (Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current ==
-                Core.Configuration.Presets.GraphicsPreset.Retail &&
+                Core.Configuration.Presets.GraphicsPreset.Vanilla &&
                 _retailWeather is { } retailWeather)
             {
                 // Only one weather source draws: the storm, the retail weather, or the rain. The
@@ -265,7 +265,7 @@ public sealed partial class GameHost
         // Snow is skipped only when the retail preset draws its own weather.
         if (_snow is { IsWeatherEnabled: true } snow &&
             (Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current !=
-             Core.Configuration.Presets.GraphicsPreset.Retail || _retailWeather is null))
+             Core.Configuration.Presets.GraphicsPreset.Vanilla || _retailWeather is null))
         {
             snow.Indoors = cameraIndoors;
             snow.Draw(ref eye, ref projection, _loop.TimeSource.Milliseconds / 1000f);

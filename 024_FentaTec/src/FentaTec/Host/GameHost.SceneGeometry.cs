@@ -43,9 +43,9 @@ public sealed partial class GameHost
         {
             worldForLod.Lod = ActiveModelLod();
             worldForLod.FaceGroupBlending =
-                Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current == Core.Configuration.Presets.GraphicsPreset.Retail;
+                Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current == Core.Configuration.Presets.GraphicsPreset.Vanilla;
             worldForLod.CollectGlows =
-                Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current == Core.Configuration.Presets.GraphicsPreset.Retail;
+                Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current == Core.Configuration.Presets.GraphicsPreset.Vanilla;
         }
 
         // The retail fog applies only while the computer map is not clear. Every later fog switch
@@ -81,7 +81,7 @@ public sealed partial class GameHost
             // The retail preset draws the sky without the retail fog.
             bool stockFogOff = retailAir &&
                                Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current ==
-                               Core.Configuration.Presets.GraphicsPreset.Retail;
+                               Core.Configuration.Presets.GraphicsPreset.Vanilla;
             // Fog is turned off only around the sky draw. It is put back straight afterwards, so
             // the world objects still draw fogged.
             if (stockFogOff)
@@ -153,7 +153,7 @@ public sealed partial class GameHost
         if (outsideVisible)
         {
             bool stockDraw = Core.Configuration.Presets.GraphicsPresetRegistry.Default.Current ==
-                              Core.Configuration.Presets.GraphicsPreset.Retail;
+                              Core.Configuration.Presets.GraphicsPreset.Vanilla;
             if (stockDraw && retailAir && _forest is not null)
             {
                 // The forest takes the object fog at a thinner share of the

@@ -104,7 +104,7 @@ public sealed class HostConsole : IDisposable
         VirtualFileSystem fileSystem,
         IReadOnlyList<string>? startupCommands = null,
         bool useSavedSettings = true,
-        GraphicsPreset firstRunPreset = GraphicsPreset.Normal,
+        GraphicsPreset firstRunPreset = GraphicsPreset.High,
         GraphicsPreset? lockedPreset = null)
     {
         ArgumentNullException.ThrowIfNull(fileSystem);
