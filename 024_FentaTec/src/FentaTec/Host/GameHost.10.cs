@@ -287,7 +287,7 @@ public sealed partial class GameHost : IDisposable
         else
         {
             // No offscreen target bound: the scene stage is still timed.
-            _device.BeginStageTiming(RenderStage.Scene);
+            _device.BeginStageTiming(RenderStage.Geometry);
         }
 
         if (mapScene is { } map)

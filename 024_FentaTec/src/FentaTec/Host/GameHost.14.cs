@@ -54,7 +54,7 @@ public sealed partial class GameHost : IDisposable
         if (hud is { } && (hud.BuyClock != null || hud.FreeLoadout))
             options |= TouchMatchButtons.Buy; // Alive in a buy clock, or free to rearm.
 
-        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Ended)
+        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Final)
             options |= TouchMatchButtons.Team;
 
         if (TickObserver is ISessionMode named && ArenaLevel.IsVersus(named.Mode))

@@ -289,8 +289,8 @@ public sealed partial class GameHost : IDisposable
         if (mode.Width != width || mode.Height != height)
         {
             DisplayMode replacement = mode;
-            replacement.Width = width;
-            replacement.Height = height;
+            replacement = replacement with { Width = width };
+            replacement = replacement with { Height = height };
             this._device.SetMode(in replacement);
         }
 
@@ -358,7 +358,7 @@ public sealed partial class GameHost : IDisposable
             // With no sound output the cue is skipped instead of failing.
             if (this.host._audioOut.Sounds is { } sounds)
             {
-                sounds.Play(name, VoiceParameters.Default with { Category = SoundCategory.MakeNew, Priority = 100 });
+                sounds.Play(name, VoiceParameters.Default with { Category = SoundCategory.Interface, Priority = 100 });
             }
         }
     }

@@ -618,7 +618,7 @@ public sealed partial class GameHost : IDisposable
             return;
         }
 
-        _device.BeginStageTiming(RenderStage.Overlay);
+        _device.BeginStageTiming(RenderStage.UserInterface);
         _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         // Each size is at least 1, so a minimised window never gives a zero-sized layout.
         UiPainter painter = state.Batch.Create(new LayoutContext(

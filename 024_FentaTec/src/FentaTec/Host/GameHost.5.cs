@@ -395,24 +395,24 @@ public sealed partial class GameHost : IDisposable
             // in place.
             if (_atmosphere is { } fogAtmosphere && fogAtmosphere.FogColour.LengthSquared > 0f)
             {
-                fog.Albedo = fogAtmosphere.FogColour;
+                fog = fog with { Albedo = fogAtmosphere.FogColour };
             }
             // The console settings override the medium's own axes where they are set.
             if (FogCVars.FogDensity.Value > 0f)
             {
-                fog.Density = FogCVars.FogDensity.Value;
+                fog = fog with { Density = FogCVars.FogDensity.Value };
             }
             if (!FogCVars.FogHeightFalloff.IsDefault)
             {
-                fog.HeightFalloff = FogCVars.FogHeightFalloff.Value;
+                fog = fog with { HeightFalloff = FogCVars.FogHeightFalloff.Value };
             }
             if (!FogCVars.FogAnisotropy.IsDefault)
             {
-                fog.Anisotropy = FogCVars.FogAnisotropy.Value;
+                fog = fog with { Anisotropy = FogCVars.FogAnisotropy.Value };
             }
             if (!FogCVars.FogDistance.IsDefault)
             {
-                fog.Distance = FogCVars.FogDistance.Value;
+                fog = fog with { Distance = FogCVars.FogDistance.Value };
             }
             // The mission's night fog brightening, eased in with the nightfall.
             if (_missionLook.NightFog is { } nightFog)
@@ -420,14 +420,14 @@ public sealed partial class GameHost : IDisposable
                 // The factor eases from 1 at day to the look's value at full night. With a night
                 // fog of 1.4 and a nightfall of 0.5, the factor is 1.2.
                 float bloom = 1f + (nightFog - 1f) * Math.Clamp(_timeOfDay.DayNight.Nightfall, 0f, 1f);
-                fog.SunIntensity *= bloom;
-                fog.AmbientIntensity *= bloom;
+                fog = fog with { SunIntensity = fog.SunIntensity * bloom };
+                fog = fog with { AmbientIntensity = fog.AmbientIntensity * bloom };
             }
             // …and the night halo, eased in the same way.
             if (_missionLook.NightHalo is { } nightHalo)
             {
                 float bloom = 1f + (nightHalo - 1f) * Math.Clamp(_timeOfDay.DayNight.Nightfall, 0f, 1f);
-                fog.Anisotropy *= bloom;
+                fog = fog with { Anisotropy = fog.Anisotropy * bloom };
             }
         }
         // The resolved fog is recorded even when it is off, so the stored values match what this

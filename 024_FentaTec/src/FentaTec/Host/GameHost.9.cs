@@ -572,7 +572,7 @@ public sealed partial class GameHost : IDisposable
     {
         // With no backend chosen at launch there is nothing to compare the resolved setting
         // against, so Settings changes do not trigger a switch.
-        if (_options.Renderer == RendererBackend.Unspecified)
+        if (_options.Renderer == RendererBackend.Auto)
         {
             return;
         }

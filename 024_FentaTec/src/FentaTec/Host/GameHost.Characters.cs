@@ -133,7 +133,7 @@ public sealed partial class GameHost
             _world.Draw(_scene, eye, projection, new WorldDrawOptions(
                 0f, false, false, true, true));
             _device.EndPass();
-            _device.BeginPass(ScenePass.ForwardFirstPersonOccluded);
+            _device.BeginPass(ScenePass.Forward);
         }
 
         // The computer map's own viewport, scaled to the capture's size.

@@ -201,10 +201,10 @@ public sealed partial class GameHost
         System.Collections.Generic.IReadOnlyList<FentaTec.Game.Multiplayer.ScoreboardLine> lines)
     {
         var speaker = lines.FirstOrDefault(l => l.Entity == line.Entity);
-        string name = line.Kind == FentaTec.Game.Multiplayer.ChatKind.Console
+        string name = line.Kind == FentaTec.Game.Multiplayer.ChatKind.Server
             ? string.Empty : speaker.Name is { Length: > 0 } known ? known : "Player";
         _coopChat.Add(new ChatHeard(name, line.Text, line.Kind, speaker.Team,
-            line.Kind != FentaTec.Game.Multiplayer.ChatKind.Console && speaker.Name is { Length: > 0 } && !speaker.IsAlive,
+            line.Kind != FentaTec.Game.Multiplayer.ChatKind.Server && speaker.Name is { Length: > 0 } && !speaker.IsAlive,
             _loop.TimeSource.Milliseconds));
         if (_coopChat.Count > ChatHistoryLines) _coopChat.RemoveAt(0);
         // Being paged back through, what arrived goes on being underneath you and not at
@@ -232,7 +232,7 @@ public sealed partial class GameHost
             float alpha = reading ? 1f
                 : System.Math.Clamp((ChatLineMilliseconds - (now - heard.At)) / 1500f, 0f, 1f);
             if (alpha <= 0) continue;
-            bool ours = heard.Kind != FentaTec.Game.Multiplayer.ChatKind.Console && team >= 0
+            bool ours = heard.Kind != FentaTec.Game.Multiplayer.ChatKind.Server && team >= 0
                 && (!teams || heard.Team != team) && heard.Name != mine.GetValueOrDefault().Name;
             shown.Add(new FentaTec.Presentation.HudChatLine(heard.Name, heard.Text, alpha, heard.Kind, ours, heard.Dead));
         }

@@ -136,7 +136,7 @@ public sealed partial class GameHost
         var width = Math.Max(1, (int)Math.Ceiling((right - left) / unitsPerPixel));
         var height = Math.Max(1, (int)Math.Ceiling((far - near) / unitsPerPixel));
         WorldRayCast? overGround = _mission.Collision.Terrain is { } terrain
-            ? WorldTrace.AsRayCast(TerrainRayTrace.Caster(terrain), WorldTraceMask.BillboardAlphaMatch | WorldTraceMask.SlopeSolid | WorldTraceMask.Unknown, false)
+            ? WorldTrace.AsRayCast(TerrainRayTrace.Caster(terrain), WorldTraceMask.Terrain, false)
             : null;
         var heights = new double[width * height];
         var stopping = new double[width * height];

@@ -80,14 +80,14 @@ public sealed partial class GameHost
         var support = _device.ReconstructionSupport;
         // An empty reason means the feature is available.
         var dlss = support.GetValueOrDefault(ReconstructionKind.Dlss, string.Empty);
-        var ray = support.GetValueOrDefault(ReconstructionKind.Ray, string.Empty);
+        var ray = support.GetValueOrDefault(ReconstructionKind.RayReconstruction, string.Empty);
         return variable switch {
             // Ray reconstruction needs DLSS, so DLSS's reason comes first.
             "r_ray_reconstruction" => dlss.Length == 0 ? ray : dlss,
             "r_dlss_quality" => dlss,
             "r_frame_generation" => _device.FrameGenerationUnavailable,
             "r_low_latency" => _device.LowLatencyUnavailable,
-            "r_scale" when _reconstructionActive != ReconstructionKind.Off =>
+            "r_scale" when _reconstructionActive != ReconstructionKind.Engine =>
                 "DLSS chooses the render size while it runs; set it with the DLSS setting",
             _ => DisplaySettingUnavailable(variable),
         };

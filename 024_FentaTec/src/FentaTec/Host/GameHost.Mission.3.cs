@@ -457,7 +457,7 @@ public sealed partial class GameHost
             ScreenAspect: height > 0f ? width / height : 1.777f,
             Reveal: _loadSequence.Sweep);
 
-        _device.BeginStageTiming(FentaTec.Rendering.RenderStage.UiOverlay);
+        _device.BeginStageTiming(FentaTec.Rendering.RenderStage.UserInterface);
         _device.DrawLoadingBackdrop(_menuFlow.HeldFrame, ref settings);
 
         var card = _loadSequence.Card;

@@ -161,7 +161,7 @@ public sealed partial class GameHost
                 var forestFog = RetailAir(_globalLight.ObjectFog);
                 // The forest density is 0.8 times the terrain fog density. For example, a terrain
                 // density of 0.01 per metre gives the forest 0.008.
-                forestFog.DensityPerMetre = RetailAir(_globalLight.TerrainFog).DensityPerMetre * 0.8f;
+                forestFog = forestFog with { DensityPerMetre = RetailAir(_globalLight.TerrainFog).DensityPerMetre * 0.8f };
                 _device.SetFog(forestFog);
             }
             // The frustum half-extents are passed as tangents. With a 60 degree vertical field of

@@ -497,7 +497,7 @@ public sealed partial class GameHost : IDisposable
             _audioOut.Device.Listener.Position,
             _shelterField,
             trace is not null
-                ? WorldTrace.AsRayCast(trace, WorldTraceMask.Terrain | WorldTraceMask.Statics | WorldTraceMask.Dynamics, false)
+                ? WorldTrace.AsRayCast(trace, WorldTraceMask.Terrain | WorldTraceMask.StaticObjects | WorldTraceMask.DynamicObjects, false)
                 : null,
             TitleUnitsPerMetre,
             intensity,

@@ -73,7 +73,7 @@ internal sealed class VehicleEngineSound
     /// </summary>
     private static void Collect(SoundDefinition definition, List<Member> into)
     {
-        if (definition.Kind == SoundDefinitionKind.Container)
+        if (definition.Kind == SoundDefinitionKind.Group)
         {
             foreach (var child in definition.Children)
             {
@@ -104,7 +104,7 @@ internal sealed class VehicleEngineSound
                 case SoundDefinitionKind.Graph:
                     TickGraph(sounds, parameters, positionUnits, inRange);
                     break;
-                case SoundDefinitionKind.Trigger:
+                case SoundDefinitionKind.TriggerOnce:
                     TickTrigger(sounds, parameters, positionUnits, inRange);
                     break;
                 default:
@@ -239,11 +239,11 @@ internal sealed class VehicleEngineSound
         private VoiceParameters Parameters(Vector3d positionUnits, float gain, float pitch, bool loop)
         {
             var parameters = VoiceParameters.Default;
-            parameters.Gain = gain;
+            parameters = parameters with { Gain = gain };
             // Pitch is kept within 0.5 to 2, so a curve plus an added driver of 3 plays at 2.
-            parameters.Pitch = Math.Clamp(pitch, 0.5f, 2);
-            parameters.Looping = loop;
-            parameters.Priority = Priority;
+            parameters = parameters with { Pitch = Math.Clamp(pitch, 0.5f, 2) };
+            parameters = parameters with { Looping = loop };
+            parameters = parameters with { Priority = Priority };
             return parameters.At(SoundSystem.ToMetres(positionUnits + definition.Offset),
                 definition.MinimumDistanceMetres, definition.MaximumDistanceMetres);
         }

@@ -25,8 +25,8 @@ public sealed class ConsoleBody : UiElement
     /// </summary>
     private static readonly ConsoleSeverity[] FilterableSeverities =
     {
-        ConsoleSeverity.Info,
-        ConsoleSeverity.Debug,
+        ConsoleSeverity.Output,
+        ConsoleSeverity.Notice,
         ConsoleSeverity.Warning,
         ConsoleSeverity.Error,
     };
@@ -752,7 +752,7 @@ public sealed class ConsoleBody : UiElement
 
     private static string Label(ConsoleSeverity severity) => severity switch
     {
-        ConsoleSeverity.Debug => "note",
+        ConsoleSeverity.Notice => "note",
         ConsoleSeverity.Warning => "warn",
         ConsoleSeverity.Error => "error",
         _ => "info",

@@ -106,8 +106,8 @@ public sealed class DevConsoleTheme
     /// <summary>The color for a console record severity.</summary>
     public Bgra32 ColorFor(ConsoleSeverity severity) => severity switch
     {
-        ConsoleSeverity.Command => Ui.Accent,
-        ConsoleSeverity.Input => Ui.Info,
+        ConsoleSeverity.Echo => Ui.Accent,
+        ConsoleSeverity.Notice => Ui.Info,
         ConsoleSeverity.Warning => Ui.Warning,
         ConsoleSeverity.Error => Ui.Danger,
         _ => Ui.Text

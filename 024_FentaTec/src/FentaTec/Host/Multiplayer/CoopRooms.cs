@@ -107,19 +107,19 @@ internal sealed class CoopRooms : ICoopRooms, IDisposable
     /// </summary>
     public CoopStatus Status => _session switch
     {
-        HostedSession hosted => hosted.RoomCode is { } code ? new(CoopPhase.Hosting, code, true) : new(CoopPhase.Connecting, null, true),
+        HostedSession hosted => hosted.RoomCode is { } code ? new(CoopPhase.Playing, code, true) : new(CoopPhase.Connecting, null, true),
         SessionClient client => client.Ended switch
         {
             { } error => new(CoopPhase.Failed, client.RoomCode, false, error),
             null when !client.FilesReady => new(CoopPhase.Connecting, client.RoomCode, false),
             null when client.IsRejoining => new(CoopPhase.Connecting, client.RoomCode, false),
-            null when client.Room is null => new(CoopPhase.Hosting, null, false),
+            null when client.Room is null => new(CoopPhase.Playing, null, false),
             null => client.Room is { } room ? room.Status switch
             {
                 RoomStatus.Closed => new(CoopPhase.Failed, room.Code, false, room.Error),
-                RoomStatus.Open => new(CoopPhase.Hosting, room.Code, false),
+                RoomStatus.Open => new(CoopPhase.Playing, room.Code, false),
                 _ => new(CoopPhase.Connecting, room.Code, false),
-            } : new(CoopPhase.Hosting, null, false),
+            } : new(CoopPhase.Playing, null, false),
         },
         _ when _finding is not null => new(CoopPhase.Connecting, _findingCode, false),
         _ when _waitingFor is not null => new(CoopPhase.Connecting, null, false),

@@ -118,7 +118,7 @@ public sealed class HostedSession : IHostTickObserver, ISessionScoreboard, ISess
     public bool IsMapOver => _session?.Mode.IsMapOver ?? false;
 
     /// <summary>True when the match has been decided and the map is over.</summary>
-    public bool IsMatchDecided => _session is { } session && session.Mode.Flow.Phase == MatchPhase.MapOver;
+    public bool IsMatchDecided => _session is { } session && session.Mode.Flow.Phase == MatchPhase.Final;
 
     /// <summary>The maps the players may vote on for the next match.</summary>
     public void OfferMaps(IReadOnlyList<MapChoice> choices)
@@ -605,7 +605,7 @@ public sealed class HostedSession : IHostTickObserver, ISessionScoreboard, ISess
         MatchState match = session.CurrentMatch(_world.CurrentTick);
         MatchHud? hud = FentaTec.Game.Multiplayer.Modes.MatchHud.Of(match, 0, CurrentScoreboard, LocalEntity, ownPosition, Layout, null, _world.HoldsBomb(1000));
         // The map vote is shown only once the map is over.
-        return hud is { } ? hud with { MapVote = hud.Phase == MatchPhase.MapOver ? session.MapVote : null } : null;
+        return hud is { } ? hud with { MapVote = hud.Phase == MatchPhase.Final ? session.MapVote : null } : null;
     }
 
     /// <summary>The mode's own round state, as of the current tick.</summary>

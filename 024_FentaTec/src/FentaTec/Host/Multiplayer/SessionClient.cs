@@ -718,7 +718,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
             : null;
         return hud is null ? null : hud with
         {
-            MapVote = hud.Phase == Modes.MatchPhase.MapVote ? _session!.MapVote : null,
+            MapVote = hud.Phase == Modes.MatchPhase.Final ? _session!.MapVote : null,
         };
     }
 

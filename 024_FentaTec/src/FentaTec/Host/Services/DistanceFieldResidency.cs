@@ -121,7 +121,7 @@ internal sealed class DistanceFieldResidency : IDisposable
         {
             // Without the ray-query path the field is shown at a coarser resolution.
             GlobalDistanceFieldSettings settings = GlobalDistanceFieldSettings.Default;
-            settings.Resolution = 128;
+            settings = settings with { Resolution = 128 };
             return settings;
         }
 

@@ -89,7 +89,7 @@ internal sealed class SceneLightingAssembler
                 // The currently open stage timing is closed before the distance-field stage opens,
                 // and closed again after the gather, so stages don't overlap.
                 _device.EndStageTiming();
-                _device.BeginStageTiming(FentaTec.Rendering.RenderStage.DistanceFieldLighting);
+                _device.BeginStageTiming(FentaTec.Rendering.RenderStage.GlobalIllumination);
                 // The per-pixel texture is recreated only when the scene size changes. The old
                 // handle is destroyed first when valid.
                 if (state.ScreenGi.PixelsWidth != sceneTarget.Width || state.ScreenGi.PixelsHeight != sceneTarget.Height)
@@ -121,7 +121,7 @@ internal sealed class SceneLightingAssembler
             if (screenField != null && screenCards != null)
             {
                 _device.EndStageTiming();
-                _device.BeginStageTiming(FentaTec.Rendering.RenderStage.DistanceFieldLighting);
+                _device.BeginStageTiming(FentaTec.Rendering.RenderStage.GlobalIllumination);
                 int width = sceneTarget.Width;
                 int height = sceneTarget.Height;
                 // Cells are 8x8 pixels, rounded up so edge pixels are covered. For example, a
@@ -260,7 +260,7 @@ internal sealed class SceneLightingAssembler
         if (field != null)
         {
             // Stage timing opens and closes only when a distance field exists.
-            _device.BeginStageTiming(FentaTec.Rendering.RenderStage.DistanceFieldLighting);
+            _device.BeginStageTiming(FentaTec.Rendering.RenderStage.GlobalIllumination);
             int changedLeaves = field.Update(eye.Position);
             SceneDistanceField? reference = _fields.DistanceFieldScene;
             // Validation runs at most once, because the flag is set before comparing each level.
