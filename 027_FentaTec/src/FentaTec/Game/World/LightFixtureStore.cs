@@ -16,6 +16,80 @@ public static partial class LightFixtureStore
     public const int Version = 9;
 
     /// <summary>
+    /// Reads a stored proposal. True only for a document of the current <see cref="Version"/>
+    /// with its fixtures; <paramref name="fixtures"/> and <paramref name="lamps"/> are set only
+    /// then. A gzip stream (by its magic bytes) is read through the decompressor, a plain one as is.
+    /// </summary>
+    public static bool TryLoad(string path, ref IReadOnlyList<LightFixture> fixtures, ref LampDetector.Lamps lamps, IFentaTecLogger logger)
+    {
+        if (!File.Exists(path))
+        {
+            return false;
+        }
+
+        Document? document;
+        try
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            if (bytes.Length >= 2 && bytes[0] == 0x1f && bytes[1] == 0x8b)
+            {
+                using var compressed = new GZipStream(new MemoryStream(bytes), CompressionMode.Decompress);
+                document = JsonSerializer.Deserialize(compressed, LightFixtureJsonContext.Default.Document);
+            }
+            else
+            {
+                document = JsonSerializer.Deserialize(bytes, LightFixtureJsonContext.Default.Document);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or JsonException or InvalidDataException)
+        {
+            logger.Warning(LogCategory, $"Stored fixtures in {path} could not be read; detecting again.", exception);
+            return false;
+        }
+
+        if (document is null || document.Version != Version || document.Fixtures is null)
+        {
+            logger.Information(LogCategory, $"Stored fixtures in {path} are of another version; detecting again.");
+            return false;
+        }
+
+        fixtures = document.Fixtures.Select(static record => record.ToFixture()).ToArray();
+        lamps = new LampDetector.Lamps(
+            new HashSet<string>(document.Textures ?? [], StringComparer.OrdinalIgnoreCase),
+            new Dictionary<string, float>(document.SubMeshes ?? [], StringComparer.OrdinalIgnoreCase));
+        return true;
+    }
+
+    /// <summary>
+    /// Writes a proposal for <see cref="TryLoad"/> to read back, creating the folder; a failed
+    /// write is logged and the proposal simply stays unstored.
+    /// </summary>
+    public static void Save(string path, IReadOnlyList<LightFixture> fixtures, LampDetector.Lamps lamps, IFentaTecLogger logger)
+    {
+        var document = new Document
+        {
+            Version = Version,
+            Textures = lamps.Textures?.ToArray() ?? [],
+            SubMeshes = lamps.SubMeshes is null ? [] : new Dictionary<string, float>(lamps.SubMeshes, StringComparer.OrdinalIgnoreCase),
+            Fixtures = fixtures.Select(Record.From).ToArray(),
+        };
+
+        try
+        {
+            if (Path.GetDirectoryName(path) is { Length: > 0 } folder)
+            {
+                Directory.CreateDirectory(folder);
+            }
+
+            File.WriteAllBytes(path, JsonSerializer.SerializeToUtf8Bytes(document, LightFixtureJsonContext.Default.Document));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            logger.Warning(LogCategory, $"Fixtures could not be stored in {path}.", exception);
+        }
+    }
+
+    /// <summary>
     /// Textures, SubMeshes and Fixtures are nullable because a cache document written without them
     /// still deserializes, so readers must handle null.
     /// </summary>
