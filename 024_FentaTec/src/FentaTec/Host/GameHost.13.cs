@@ -444,7 +444,7 @@ public sealed partial class GameHost : IDisposable
         if (keyboard.IsDown(KeyCode.Home))
         {
             // Home is reported under the Keypad7 flag.
-            keys |= TitleRawKeys.Keypad7;
+            keys |= TitleRawKeys.Home;
         }
 
         if (keyboard.IsDown(KeyCode.LeftControl) || keyboard.IsDown(KeyCode.RightControl))
@@ -782,7 +782,7 @@ public sealed partial class GameHost : IDisposable
         TouchButton.DropWeapon => nameof(PlayerAction.DropWeapon),
         TouchButton.Flashlight => nameof(PlayerAction.Flashlight),
         TouchButton.ToggleWalkRun => nameof(PlayerAction.ToggleWalkRun),
-        TouchButton.PreviousWeapon => nameof(PlayerAction.PrevWeapon),
+        TouchButton.PreviousWeapon => nameof(PlayerAction.PreviousWeapon),
         TouchButton.WeaponWheel => nameof(PlayerAction.WeaponWheel),
         _ => null,
     };

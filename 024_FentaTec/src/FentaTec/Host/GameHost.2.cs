@@ -273,10 +273,10 @@ public sealed partial class GameHost : IDisposable
         var movement = new List<ControlsLine>();
         string[] moveKeys =
         [
-            ActionKey(PlayerAction.MoveForward, null, binds, profile),
-            ActionKey(PlayerAction.StrafeLeft, null, binds, profile),
-            ActionKey(PlayerAction.MoveBackward, null, binds, profile),
-            ActionKey(PlayerAction.StrafeRight, null, binds, profile),
+            ActionKey(PlayerAction.MoveUp, null, binds, profile),
+            ActionKey(PlayerAction.MoveLeft, null, binds, profile),
+            ActionKey(PlayerAction.MoveDown, null, binds, profile),
+            ActionKey(PlayerAction.MoveRight, null, binds, profile),
         ];
         // The Move line is shown only when all four directions are bound, so it never has a gap in
         // it.
@@ -284,8 +284,8 @@ public sealed partial class GameHost : IDisposable
             movement.Add(new ControlsLine([.. moveKeys.OfType<string>()], "Move"));
         AddControl(movement, ActionKey(PlayerAction.Jump, null, binds, profile), "Jump");
         AddControl(movement, ActionKey(PlayerAction.Crouch, null, binds, profile), "Crouch");
-        AddControl(movement, ActionKey(PlayerAction.Lean, null, binds, profile), "Lean out");
-        AddControl(movement, ActionKey(PlayerAction.Walk, null, binds, profile), "Walk / run");
+        AddControl(movement, ActionKey(PlayerAction.Peek, null, binds, profile), "Lean out");
+        AddControl(movement, ActionKey(PlayerAction.ToggleWalkRun, null, binds, profile), "Walk / run");
         AddControl(movement, CommandKey("toggle g_thirdperson", binds, profile), "Third-person view");
         AddControl(movement, ActionKey(PlayerAction.Binoculars, null, binds, profile), "Binoculars");
         if (ActionKey(PlayerAction.ZoomIn, null, binds, profile) is { } zoomIn
@@ -294,15 +294,15 @@ public sealed partial class GameHost : IDisposable
 
         var combat = new List<ControlsLine>();
         AddControl(combat, ActionKey(PlayerAction.Fire, null, binds, profile), "Fire");
-        AddControl(combat, ActionKey(PlayerAction.Aim, null, binds, profile), "Aim / second fire");
+        AddControl(combat, ActionKey(PlayerAction.AlternateFire, null, binds, profile), "Aim / second fire");
         AddControl(combat, ActionKey(PlayerAction.Reload, null, binds, profile), "Reload");
         AddControl(combat, ActionKey(PlayerAction.NextWeapon, null, binds, profile), "Next weapon");
         AddControl(combat, ActionKey(PlayerAction.PreviousWeapon, null, binds, profile), "Previous weapon");
         AddControl(combat, ActionKey(PlayerAction.WeaponWheel, null, binds, profile), "Weapon wheel (hold)");
-        if (ActionKey(PlayerAction.WeaponSlot1, null, binds, profile) is { } firstSlot
-            && ActionKey(PlayerAction.WeaponSlot9, null, binds, profile) is { } lastSlot)
+        if (ActionKey(PlayerAction.WeaponCategory1, null, binds, profile) is { } firstSlot
+            && ActionKey(PlayerAction.WeaponCategory9, null, binds, profile) is { } lastSlot)
             combat.Add(new ControlsLine([firstSlot + "–" + lastSlot], "Weapon by slot"));
-        AddControl(combat, ActionKey(PlayerAction.Use, null, binds, profile), "Use: doors, switches, ladders");
+        AddControl(combat, ActionKey(PlayerAction.Activate, null, binds, profile), "Use: doors, switches, ladders");
         AddControl(combat, ActionKey(PlayerAction.Flashlight, null, binds, profile), "Flashlight");
 
         var match = new List<ControlsLine>();

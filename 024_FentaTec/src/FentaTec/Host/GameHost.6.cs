@@ -354,10 +354,10 @@ public sealed partial class GameHost : IDisposable
         if (_options.DeferredCommands.Count > 0)
         {
             for (var i = 0; i < _options.DeferredCommands.Count; i++)
-                if (!_deferredCommandsFired.Contains(i) && _loop.Clock.FrameCount >= _options.DeferredCommands[i].AtFrame)
+                if (!_deferredCommandsFired.Contains(i) && _loop.Clock.FrameCount >= _options.DeferredCommands[i].Frame)
                 {
                     _deferredCommandsFired.Add(i);
-                    _logger.Information("Console", $"-runat {_options.DeferredCommands[i].AtFrame}: {_options.DeferredCommands[i].Command}");
+                    _logger.Information("Console", $"-runat {_options.DeferredCommands[i].Frame}: {_options.DeferredCommands[i].Command}");
                     state.Console.System.Execute(_options.DeferredCommands[i].Command, true);
                 }
         }

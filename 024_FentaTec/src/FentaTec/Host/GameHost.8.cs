@@ -24,6 +24,7 @@ using System.Linq;
 using FentaTec.Game;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Multiplayer;
+using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Scripting;
 using Action = System.Action;
 using FentaTec.Game.Level;

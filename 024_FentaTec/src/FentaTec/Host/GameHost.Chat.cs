@@ -367,7 +367,7 @@ public sealed partial class GameHost
     private Vector3d? ComputerBodyUnits => ComputerSubject()?.BodyUnits;
     private bool ComputerKeyPressed() =>
         FentaTec.Game.Config.PlayerProfileInputBindings.WasPressed(_configuration.Active, _window.Input,
-            FentaTec.Game.Player.PlayerInputBindings.ConfigName(FentaTec.Game.Player.PlayerAction.Computer));
+            FentaTec.Game.Player.PlayerInputBindings.ConfigName(FentaTec.Game.Player.PlayerAction.MapComputer));
     private void UpdatePlayerDevices(FrameLoopState state)
     {
         UpdateFlashlightSwitch(_menuFlow.MenuMode, state.Console.IsOpen);

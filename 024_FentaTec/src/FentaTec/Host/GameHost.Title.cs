@@ -237,10 +237,10 @@ public sealed partial class GameHost
 	{
 		// A game that installs its own player reads its flashlight control from the same bindings; this handler
 		// would toggle the torch on the same press.
-		bool handlesFlashlight = Gameplay is { } gameplay && (TitleInputBindings.ReplacedActions(gameplay.InputBindings) & PlayerAction.FlashlightToggle) != 0;
+		bool handlesFlashlight = Gameplay is { } gameplay && (TitleInputBindings.ReplacedActions(gameplay.InputBindings) & PlayerAction.Flashlight) != 0;
 		// The binding is read last, so a press while the switch is blocked or the player is down
 		// is never consumed.
-		bool pressed = _flashlight.CanSwitch(menuMode, consoleOpen, _mission.IsPlayerDead) && PlayerStands && !handlesFlashlight && PlayerProfileInputBindings.WasPressed(_configuration.Active, _window.Input, PlayerInputBindings.ConfigName(PlayerAction.FlashlightToggle));
+		bool pressed = _flashlight.CanSwitch(menuMode, consoleOpen, _mission.IsPlayerDead) && PlayerStands && !handlesFlashlight && PlayerProfileInputBindings.WasPressed(_configuration.Active, _window.Input, PlayerInputBindings.ConfigName(PlayerAction.Flashlight));
 		if (!pressed)
 		{
 			return;

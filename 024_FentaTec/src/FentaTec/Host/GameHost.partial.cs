@@ -151,7 +151,7 @@ public sealed partial class GameHost : IDisposable
             // An unbound close key is shown as an empty label rather than null.
             ComputerFrame frame = new ComputerFrame(_window.Width, _window.Height, _options.UiScale, _computerFlight.ChromeOpacity, _computerFlight.Display, subjectYaw)
             {
-                CloseKey = PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.CloseMapComputer)) ?? string.Empty,
+                CloseKey = PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.MapComputer)) ?? string.Empty,
                 PixelDensity = _window.PixelDensity,
                 Touch = _window.Input.Touch.InUse,
             };
@@ -167,7 +167,7 @@ public sealed partial class GameHost : IDisposable
             // The prompt anchor is in title units and the view takes metres, hence the division by
             // TitleUnitsPerMetre.
             InteractionPromptView promptView = new InteractionPromptView(prompt.AnchorUnits / TitleUnitsPerMetre, _interactionPrompt.Opacity, _interactionPrompt.Pop,
-                InteractionPromptPresentation.BadgeLabel(PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.Interact))),
+                InteractionPromptPresentation.BadgeLabel(PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.Activate))),
                 InteractionPromptPresentation.Title(ref prompt), InteractionPromptPresentation.Detail(ref prompt),
                 InteractionPromptPresentation.RingProgress(ref prompt));
             worldPresenter.DrawInteractionPrompt(state.Batch, ref promptView, ref eye, horizontalTangent, aspectRatio, SafeWindowWidth, SafeWindowHeight);
@@ -235,7 +235,7 @@ public sealed partial class GameHost : IDisposable
             if (band is MatchHud mp)
             {
                 // "E" is the label used when Interact has no bound key.
-                hudId.DrawMatchHud(state.Batch, mp, boundsWarning, PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.Interact)) ?? "E", SafeWindowWidth, SafeWindowHeight, BuyKeyName());
+                hudId.DrawMatchHud(state.Batch, mp, boundsWarning, PlayerProfileInputBindings.BoundKeyName(_configuration.Active, PlayerInputBindings.ConfigName(PlayerAction.Activate)) ?? "E", SafeWindowWidth, SafeWindowHeight, BuyKeyName());
                 if (mp.MapVote is { } vote)
                 {
                     hudId.DrawMapVote(state.Batch, vote, mp.Clock, (_window.Input.Mouse.X, _window.Input.Mouse.Y), SafeWindowWidth, SafeWindowHeight, voteBeside);

@@ -343,7 +343,7 @@ internal sealed class WorldInspector : IWorldInspector
                 "elevator",
                 name,
                 elevator.DrawPosition,
-                elevator.State.IsMoving ? "moving" : $"floor {elevator.State.CurrentFloorIndex}",
+                elevator.State.TargetFloorIndex.HasValue ? "moving" : $"floor {elevator.State.CurrentFloorIndex}",
                 Vector3d.Distance(eye, elevator.DrawPosition)));
         }
     }
@@ -575,7 +575,7 @@ internal sealed class WorldInspector : IWorldInspector
 
         var elevator = elevators[index];
         into.Add(Position(elevator.DrawPosition));
-        into.Add(Line($"floor {elevator.State.CurrentFloorIndex} of {elevator.State.FloorCount}   moving {(elevator.State.IsMoving ? "yes" : "no")}"));
+        into.Add(Line($"floor {elevator.State.CurrentFloorIndex} of {elevator.State.FloorCount}   moving {(elevator.State.TargetFloorIndex.HasValue ? "yes" : "no")}"));
         into.Add(Line($"model {elevator.Model}   sounding {(elevator.IsSounding ? "yes" : "no")}"));
     }
 
