@@ -271,7 +271,7 @@ public sealed partial class GameHost : IDisposable
     {
         KeyCode key = default;
         MouseButton? button = default;
-        if (PlayerProfileInputBindings.TryBoundControl(profile, action, ref key, ref button))
+        if (PlayerProfileInputBindings.TryBoundControl(profile, action, out key, out button))
         {
             if (button is { } pressed) _touchButtonsWanted.Add(pressed); else _touchKeysWanted.Add(key);
             return;

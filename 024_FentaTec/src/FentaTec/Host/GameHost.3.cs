@@ -479,7 +479,7 @@ public sealed partial class GameHost : IDisposable
         KeyCode key = default;
         // With executeBinds false, the queue is still drained and the presses are discarded, so
         // stale presses do not fire on a later frame.
-        while (_window.Input.Keyboard.TryDequeuePress(ref key))
+        while (_window.Input.Keyboard.TryDequeuePress(out key))
         {
             if (executeBinds)
                 state.Console.System.ExecuteBind(BindKeyNames.NameOf(key));

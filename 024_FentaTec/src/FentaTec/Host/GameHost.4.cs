@@ -225,7 +225,7 @@ public sealed partial class GameHost : IDisposable
     /// </summary>
     private IReadOnlyList<(int Width, int Height)> DisplayResolutions() =>
         _window.GetDisplayModes()
-            .Select(mode => (mode.width, mode.height))
+            .Select(mode => (Width: mode.width, Height: mode.height))
             .Distinct()
             .OrderByDescending(size => (long)size.Width * size.Height)
             .ThenByDescending(size => size.Width)

@@ -473,7 +473,7 @@ public sealed partial class GameHost : IDisposable
                 _menuFlow.MenuMode,
                 _loop.TimeSource.Milliseconds,
                 ThirdPersonWalls());
-            eye = mounted.ComposeEye(ref frame, ref baseCamera);
+            eye = mounted.ComposeEye(ref frame, out baseCamera);
         }
         else
         {

@@ -238,7 +238,7 @@ public partial class GameHost
         Vector3d to = from + direction * 300.0 * 4096.0;
         WorldRayCast? ray = _mission.Collision.EffectWalls;
         WorldRayHit wall = default;
-        if (ray is null || !ray(from, to, ref wall))
+        if (ray is null || !ray(from, to, out wall))
         {
             return eye.Position + direction * 100.0;
         }
@@ -426,7 +426,7 @@ public partial class GameHost
         WorldRayHit hit = default;
         // With no wall caster, nothing counts as blocked.
         return ray is not null
-            && ray(fromMetres * unitsPerMetre, toMetres * unitsPerMetre, ref hit)
+            && ray(fromMetres * unitsPerMetre, toMetres * unitsPerMetre, out hit)
             && hit.Distance < Vector3d.Distance(fromMetres, toMetres) * unitsPerMetre * 0.98;
     }
 

@@ -30,7 +30,7 @@ public sealed partial class GameHost
         var data = new ReadOnlyMemory<byte>();
         try
         {
-            if (_resources.TryLoad(LoadedPack.TextureResourceName(name), ref data) &&
+            if (_resources.TryLoad(LoadedPack.TextureResourceName(name), out data) &&
                 ImageSniffer.TryDecode(data.Span, out var image) && image is not null)
             {
                 var (width, height) = image.GetLevelSize(0);

@@ -48,12 +48,12 @@ public sealed partial class GameHost
         {
             // A promoted level has already been walked as a backdrop, so no mirrored switches are
             // made for it; the log line below says as much.
-            ArenaGates.Report gates = ArenaGates.Prepare(levelRoot, openingTheLevel: !promoted);
+            ArenaGates.Report gates = ArenaGates.Prepare(levelRoot, mirror: !promoted);
 
             _logger.Information("Session",
                 $"An arena's gates: {gates.Toggles} door(s) now shut to their switches; " +
                 $"{gates.Mirrored.Count} switch(es) made on a gate's far side" +
-                $"{string.Concat(gates.Mirrored.Select(m => $" ({m.Switch} -> {m.Behind})"))}" +
+                $"{string.Concat(gates.Mirrored.Select(m => $" ({m.From} -> {m.To})"))}" +
                 $"{(promoted ? "; none made, the level was already walked." : ".")}");
 
             // What the scripted systems *do* rather than have: vehicles, alarms on timers,
@@ -448,7 +448,7 @@ public sealed partial class GameHost
         // The sun — the level's own when it has one and none is set yet.
         var itemsSun = new DirectionalLightSettings();
         // An existing sun is kept; the level's sun is read only when none is set yet.
-        if (_timeOfDay.Sun is null && DirectionalLightSettings.TryRead(levelRoot, ref itemsSun))
+        if (_timeOfDay.Sun is null && DirectionalLightSettings.TryRead(levelRoot, out itemsSun))
             _timeOfDay.Sun = itemsSun;
 
         // The bakes run only when global illumination or baked lightmaps are on.

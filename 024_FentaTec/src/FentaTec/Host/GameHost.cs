@@ -369,11 +369,11 @@ public sealed partial class GameHost : IDisposable
     private int _titleMeasuredTicks;
     private bool _titleLastLiveLook;
     private bool _titleLastCameraMatches;
-    private (bool, bool, bool, bool) _touchStickHeld;
+    private (bool Up, bool Down, bool Left, bool Right) _touchStickHeld;
     private TouchIconAtlas? _touchIcons;
     private bool _touchSaveHeld;
     private bool _touchLoadHeld;
-    private (int, string)? _touchLayoutRead;
+    private (int Slot, string Text)? _touchLayoutRead;
     private bool _touchEmulatedDown;
     private const int EmulatedFinger = 1 << 20;
     public const float WheelTimeScale = 0.2f;

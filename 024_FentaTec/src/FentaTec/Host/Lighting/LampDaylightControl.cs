@@ -153,7 +153,7 @@ internal sealed class LampDaylightControl
         // transparent the line counts as clear.
         for (int pass = 0; pass < 8; pass++)
         {
-            if (!walls(start, end, ref hit))
+            if (!walls(start, end, out hit))
             {
                 return false;
             }

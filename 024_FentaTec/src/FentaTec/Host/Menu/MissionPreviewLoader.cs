@@ -181,7 +181,7 @@ public sealed class MissionPreviewLoader(
             ? library
             : MissionShowcasePoints.Extract(scene, levelTask, ShowcasePointCount, cameras.For(missionId, context.TitleId), logger);
         DirectionalLightSettings read = default;
-        DirectionalLightSettings? settings = DirectionalLightSettings.TryRead(levelTask, ref read) ? read : null;
+        DirectionalLightSettings? settings = DirectionalLightSettings.TryRead(levelTask, out read) ? read : null;
         // A sun below the horizon, or no light settings, leaves the direction at zero for the
         // probe-field lookup.
         Vector3f sun = settings is { IsBelowHorizon: false } lit

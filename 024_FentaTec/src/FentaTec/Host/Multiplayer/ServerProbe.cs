@@ -31,7 +31,7 @@ public static class ServerProbe
             }
 
             query.Update(now);
-            while (query.TryReceive(ref reply))
+            while (query.TryReceive(out reply))
             {
                 // Replies for another title are ignored and waiting goes on until a matching one
                 // or the timeout.

@@ -288,7 +288,7 @@ internal sealed class LevelLamps : IHostService, IDisposable
         LightFixture fixture = _host.Gi.LightFixtures[index];
         // Lamps the photocells do not follow are reported as kept on by day.
         string cell = _lampDaylight.Photocells is { } cells && cells.Follows(index)
-            ? string.Create(CultureInfo.InvariantCulture, $"dusk circuit {cells.CircuitOf(index)} on below {cells.ThresholdsOf(index).Lit:0.000}")
+            ? string.Create(CultureInfo.InvariantCulture, $"dusk circuit {cells.CircuitOf(index)} on below {cells.ThresholdsOf(index).On:0.000}")
             : "kept on by day";
         return string.Create(CultureInfo.InvariantCulture, $"lamp: #{index} {Describe(board, index)} at {board.LevelOf(index) * 100f:F0}%, {distance:F1}m, {fixture.Texture}, {board.CharacterOf(index)}, {cell}");
     }
