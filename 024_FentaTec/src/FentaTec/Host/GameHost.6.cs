@@ -246,7 +246,7 @@ public sealed partial class GameHost : IDisposable
             }
             // The shot never covers the loading of the mission it arrives at: it is ready only once
             // it is fading, nothing is warming up and the load sequence has finished.
-            if (_entry.Phase == MissionEntryPhase.Fading && !IsWarmingUp && !_loadSequence.IsActive)
+            if (_entry.Phase == MissionEntryPhase.Hold && !IsWarmingUp && !_loadSequence.IsActive)
                 _entry.NotifyReady();
             // The mouse is the shot's while its camera is active, held still as the first-person camera is.
             if (_entry.IsCameraActive && !state.Console.IsOpen)
@@ -260,7 +260,7 @@ public sealed partial class GameHost : IDisposable
                     soldiers.HidePlayerBody();
             }
             ApplyEntryMotionBlur();
-            if (_entry.Phase == MissionEntryPhase.Finished)
+            if (_entry.Phase == MissionEntryPhase.Done)
             {
                 // Reset comes first, so IsRunning is false from the next frame and this hand-over
                 // runs only once per shot.

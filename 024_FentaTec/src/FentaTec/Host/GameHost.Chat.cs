@@ -424,7 +424,7 @@ public sealed partial class GameHost
                     computer.Update(_window.Input, elapsed, subject.BodyUnits, _window.Width, _window.Height);
                 // The flight is reset only once it reaches Closed, and the open state is cleared
                 // with it.
-                if (_computerFlight.Phase == MapComputerPhase.Closed)
+                if (_computerFlight.Phase == MapComputerPhase.Done)
                 {
                     _computerOpen = false;
                     _computerFlight.Reset();

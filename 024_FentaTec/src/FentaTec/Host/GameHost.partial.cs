@@ -396,7 +396,7 @@ public sealed partial class GameHost : IDisposable
 
         foreach (MpPoint point in layout.Points)
         {
-            if (point.Kind == MpPointKind.Site)
+            if (point.Kind == MpPointKind.BombSite)
             {
                 Vector3d pointMetres = new Vector3d(point.Position[0], point.Position[1], point.Position[2]) / TitleUnitsPerMetre;
                 // Sites are lifted 2.5 m, so they stay above a bomb mark on the same spot.

@@ -119,7 +119,7 @@ public sealed class DevConsoleTheme
         ConsoleSuggestionKind.Command => SyntaxCommand,
         ConsoleSuggestionKind.Variable => SyntaxVariable,
         ConsoleSuggestionKind.Alias => SyntaxAlias,
-        ConsoleSuggestionKind.Number => SyntaxNumber,
+        ConsoleSuggestionKind.Value => SyntaxNumber,
         _ => Ui.TextMuted
     };
 

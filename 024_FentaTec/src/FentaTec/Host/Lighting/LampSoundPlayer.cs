@@ -33,7 +33,7 @@ internal sealed class LampSoundPlayer
             if ((uint)lampEvent.Index >= (uint)fixtures.Count)
                 continue;
             // Switch clicks skip the range check and the budget, and pass no position.
-            if (lampEvent.Sound == LampSound.ToggleClick)
+            if (lampEvent.Sound == LampSound.Switch)
             {
                 sounds.PlayExternal(
                     "remaster.lamp.switch", null, gain: .55f, priority: 60,
@@ -60,17 +60,17 @@ internal sealed class LampSoundPlayer
     {
         switch (lampEvent.Sound)
         {
-            case LampSound.Ignite:
+            case LampSound.Starter:
                 // Alternates between two starter sounds on each ignite, counted across all lamps.
                 return ((_lampStarterCount++ & 1) == 0 ? "remaster.lamp.starter" : "remaster.lamp.starter.alt",
                     .55f, 24f, .07f);
-            case LampSound.Strike:
+            case LampSound.Ignitor:
                 return ("remaster.lamp.ignitor", .5f, 30f, .05f);
-            case LampSound.Hum:
-                return character == LampCharacter.DischargeTube
+            case LampSound.Arc:
+                return character == LampCharacter.Discharge
                     ? ("remaster.lamp.hum.discharge", .26f, 34f, .012f)
                     : ("remaster.lamp.hum.tube", .18f, 20f, .012f);
-            case LampSound.Flicker:
+            case LampSound.Filament:
                 return ("remaster.lamp.filament", .25f, 10f, .08f);
             case LampSound.Extinguish:
                 return ("remaster.lamp.off", .25f, 16f, .03f);

@@ -15,7 +15,7 @@ public static class NetDiagnostics
         // route is reported.
         var room = transport as RoomTransport ?? (transport as MultiTransport)?.Part<RoomTransport>();
         // Only virtual addresses go through rooms; any other address is described as plain UDP.
-        return room is { } r && address.Kind == NetAddressKind.Virtual
+        return room is { } r && address.Kind == NetAddressKind.Peer
             ? $"route {r.Route(address)} dropped {r.Dropped(address)}"
             : $"udp {address}";
     }
