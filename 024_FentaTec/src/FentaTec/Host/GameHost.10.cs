@@ -280,7 +280,7 @@ public sealed partial class GameHost : IDisposable
                 _timeOfDay.Sunless ? GlobalIlluminationCVars.SunlessLightmapShare.Value
                     : (GlobalIlluminationCVars.NightLightmapShare.Value >= 0f ? GlobalIlluminationCVars.NightLightmapShare.Value
                         : _missionLook.NightBake ?? 0f) * _timeOfDay.DayNight.Nightfall);
-            _device.SetLighting(in _dumpLighting);
+            _device.SetLighting(_dumpLighting.Value);
             _device.BeginPass(ScenePass.White);
             _device.SetMaterialOverride(SurfaceMaterial.Sky);
         }

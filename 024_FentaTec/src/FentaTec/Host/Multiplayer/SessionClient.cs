@@ -216,7 +216,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
             ? "-"
             : (sent - _session.LastRunCommandTick).ToString(System.Globalization.CultureInfo.InvariantCulture);
 
-        _logger.Information("NetDiag", FormattableString.Invariant(
+        _logger.Information("NetDiag", string.Create(System.Globalization.CultureInfo.InvariantCulture, 
             $"client ({_request.PlayerName}): {_ticksSinceDiagnosed / elapsed:F1} ticks/s {_pumpsSinceDiagnosed / elapsed:F1} pumps/s | " +
             $"rtt {statistics?.RoundTripTime * 1000:F0} ms jitter {statistics?.RoundTripJitter * 1000:F0} ms loss {statistics?.PacketLoss * 100:F1}% " +
             $"resends {statistics?.ReliableResends} unacked {connection?.PendingReliableCount} backlog {connection?.Backlog} B | " +

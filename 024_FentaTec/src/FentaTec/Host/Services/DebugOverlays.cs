@@ -180,7 +180,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
                 bestDistance = hitMetres.Distance;
                 string material = identifiedObject != null && RenderSurfaceProbe.TryFindTexture(identifiedObject, units,
                     new Vector3d(end.X - units.X, end.Y - units.Y, end.Z - units.Z), out string hitTexture, out _) ? hitTexture : "?";
-                target = FormattableString.Invariant($"target: OBJECT {objectAtCrosshair} @ {hitMetres.Distance / UnitsPerMetre:F1}m " +
+                target = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"target: OBJECT {objectAtCrosshair} @ {hitMetres.Distance / UnitsPerMetre:F1}m " +
                                                      $"({hitMetres.Position.X:F0}, {hitMetres.Position.Y:F0}, {hitMetres.Position.Z:F0}) mat={hitMetres.Material} tex={material}");
             }
 
@@ -205,7 +205,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
                 }
 
                 string soldierName = ModelNameRegistry.DescribeModel(soldierMesh);
-                target = FormattableString.Invariant($"target: SOLDIER {soldierName} zone={HumanDamage.ZoneName(zone)} " +
+                target = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"target: SOLDIER {soldierName} zone={HumanDamage.ZoneName(zone)} " +
                                                      $"feetZ={soldierFeet.Z:F0} floorZ={floor}");
             }
 
