@@ -185,7 +185,7 @@ public sealed partial class GameHost : IDisposable
         // The look preview is drawn only when the scene went straight to the window.
         if (!captured)
         {
-            DrawLookPreview(frame.Eye, frame.Projection);
+            DrawLookPreview(frame.Eye, frame.Projection, foregroundLayer: false);
         }
 
         DumpScreenGatherOnce(state, captured, frame.Eye, frame.UnjitteredProjection);
@@ -312,7 +312,7 @@ public sealed partial class GameHost : IDisposable
         // Saves asked for through the computer run first, whether or not a key was pressed this
         // frame.
         RunComputerSaves();
-        var bound = TitleInputBindings.Sample(_configuration.Active, ViewInput, SaveBindings);
+        var bound = TitleInputBindings.Sample(_configuration.Active, ViewInput, SaveBindings, pressed: true);
         var save = (bound & QuickSaveBit) != 0;
         // Nothing bound fires, or a menu is open: inside a menu, saving is always refused, and
         // loading goes through only from the failed-mission menu.

@@ -267,7 +267,7 @@ public sealed partial class GameHost : IDisposable
 
         if (Gameplay is { } gameplay)
         {
-            _titleExtraPressed |= TitleInputBindings.Sample(_configuration.Active, TitleInput, gameplay.InputBindings, includeAux: true);
+            _titleExtraPressed |= TitleInputBindings.Sample(_configuration.Active, TitleInput, gameplay.InputBindings, pressed: true);
         }
     }
 
@@ -354,7 +354,7 @@ public sealed partial class GameHost : IDisposable
             Interpolate: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
             GameFlags: wheelHeld || gameplay is null
                 ? 0ul
-                : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, includeAux: false),
+                : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, pressed: false),
             ExtraFlags: _titleExtraPressed,
             RawKeys: SampleRawKeys());
 

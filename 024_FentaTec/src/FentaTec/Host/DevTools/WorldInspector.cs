@@ -203,7 +203,7 @@ internal sealed class WorldInspector : IWorldInspector
         {
             // Objects are outlined through the world renderer and need both world and scene;
             // without them nothing is drawn, and the method returns before the soldier check.
-            rt.World.DrawOutline(rt.Scene, camera, index, SelectionGlow, SelectionGlowRadius);
+            rt.World.DrawOutline(rt.Scene, camera, index, SelectionGlow, SelectionGlowRadius, throughWalls: true);
             return;
         }
 
@@ -211,7 +211,7 @@ internal sealed class WorldInspector : IWorldInspector
         {
             // The soldier index comes from the last snapshot, so it relies on Describe having run
             // since the soldier list last changed.
-            rt.Soldiers?.DrawOutline(index, ref camera, SelectionGlow, SelectionGlowRadius);
+            rt.Soldiers?.DrawOutline(index, ref camera, SelectionGlow, SelectionGlowRadius, throughWalls: true);
         }
     }
 
