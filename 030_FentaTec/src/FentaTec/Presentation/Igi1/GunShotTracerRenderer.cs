@@ -164,7 +164,7 @@ public sealed class GunShotTracerRenderer : IDisposable
         // Forgetting tracers no longer passed in keeps the seen set bounded and lets a reused
         // instance start a new streak later.
         _seen.IntersectWith(_live);
-        if (style == TracerStyle.Modern)
+        if (style == TracerStyle.Remastered)
         {
             AddStreaks(eye, forward, now);
         }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Formats.Animation;
 using FentaTec.Game.Ai;
@@ -116,8 +118,8 @@ internal sealed class SoldierMeshBuilder
                 name,
                 out LoadedPack? pack,
                 out MtpInstance instance,
-                allowCache: false,
-                useAntiScaled: false))
+                modelled: false,
+                commonFirst: false))
         {
             return (null, null);
         }

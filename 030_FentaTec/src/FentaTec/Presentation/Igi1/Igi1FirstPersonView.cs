@@ -54,7 +54,7 @@ internal sealed class Igi1FirstPersonView(
 
             // A hit with a non-finite distance is treated as no reading, so the range stays null
             // rather than showing infinity.
-            if (pick(new WorldTraceRequest(origin, end, WorldTraceMask.Solid | WorldTraceMask.Terrain), out WorldTraceHit hit) && double.IsFinite(hit.Distance))
+            if (pick(new WorldTraceRequest(origin, end, WorldTraceMask.World), out WorldTraceHit hit) && double.IsFinite(hit.Distance))
             {
                 // Converted back to camera units by the same 4096 factor; 8192 world units reads
                 // as 2.
@@ -155,7 +155,7 @@ internal sealed class Igi1FirstPersonView(
         if (rig.Player.Weapons?.HideFirstPersonWeapon != true && !rig.Player.HandsOnBomb && !rig.Player.HoldsBomb && drawnWeapon is { } weaponAttachment && held is { IsReady: true })
         {
             // Keyed by the weapon, so a swap reloads the subject rather than redrawing the outgoing mesh.
-            held.Draw(weaponAttachment, in eye, in projection, rig.Player.FiredThisTick && !rig.Player.M203LaunchedThisTick, rig.Player.ShotSequence, drawnSecondary: drawnSecondary, drawnTertiary: drawnTertiary);
+            held.Draw(weaponAttachment, in eye, in projection, rig.Player.FiredThisTick && !rig.Player.M203LaunchedThisTick, rig.Player.ShotSequence, magazineAttachment: drawnSecondary, movingPartAttachment: drawnTertiary);
         }
 
         // In the right hand, after the weapon; the offset rides the smoothed weapon.

@@ -57,13 +57,14 @@ public sealed class Igi1TitleViewModel : ITitleViewModelPresenter, IDisposable
         // Pose interpolation below 1 means the frame lies between ticks, so blending is enabled
         // only then.
         _view.Draw(camera, new FirstPersonFrame(
-            DrawHands: true,
-            FieldOfViewDegrees: view.ObjectFieldOfView,
-            Interpolate: view.PoseInterpolation < 1f,
-            PoseInterpolation: view.PoseInterpolation,
-            Aspect: 0f,
-            World: null, ViewModel: _arms, Held: _held, Mission: _mission, Sun: Shading?.Sun,
-            HorizontalScale: 4f / 3f, Projection: projection));
+            ShowViewModel: true,
+            ViewModelTanX: view.ObjectFieldOfView,
+            Smooth: view.PoseInterpolation < 1f,
+            TickBlend: view.PoseInterpolation,
+            // The projection is given, so no far plane is needed to build one.
+            FarPlane: 0f,
+            Terrain: null, Arms: _arms, Held: _held, LoadedForWeapon: _mission, Sun: Shading?.Sun,
+            AspectRatio: 4f / 3f, Projection: projection));
     }
 
     public void Dispose()

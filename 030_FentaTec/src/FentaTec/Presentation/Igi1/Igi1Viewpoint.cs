@@ -5,6 +5,7 @@ using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Game;
 using FentaTec.Game.Igi1.Player;
+using FentaTec.Game.Igi1.Rendering;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.Player;
 using FentaTec.Game.World;
@@ -148,7 +149,7 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
             return null;
         // A prompt offered by the world has no target entity (-1) and only its anchor and title
         // are meaningful.
-        return new InteractionPromptTarget(-1, default(InteractionActivateType), null, offered.AnchorUnits, 0, false, false)
+        return new InteractionPromptTarget(-1, default(InteractionActivateType), null, offered.AnchorUnits, 0, false, false, null)
         {
             Title = offered.Title
         };
@@ -190,7 +191,7 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
         Vector3d origin, float facing, WorldRayCast? walls)
     {
         _interactionOrigin = origin;
-        _interaction.Begin(EyeOverOrigin(origin), origin, facing, walls, swingMouse: false);
+        _interaction.Begin(EyeOverOrigin(origin), origin, facing, walls, death: false);
     }
 
     /// <summary>Track the spot the interaction view is centred on.</summary>
@@ -206,7 +207,7 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
     {
         ArgumentNullException.ThrowIfNull(walls);
         _deathWalls = walls;
-        _death.Begin(EyeOver(position), OriginOver(position), facing, walls, swingMouse: true);
+        _death.Begin(EyeOver(position), OriginOver(position), facing, walls, death: true);
     }
 
     /// <summary>Track the dead body's centre: the eye rides over the feet found
@@ -360,10 +361,10 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
         if (take is null)
             return null;
         // The script's eye runs contained, so an exception is logged rather than thrown.
-        if (Contained.Run(logger, "Mods", "A view takeover's eye",
+        if (Contained.Run<(Func<float, Camera3D?> Eye, float Blend), Camera3D?>(logger, "Mods", "A view takeover's eye",
             (Eye: take.Eye, Blend: blend),
             static request => request.Eye(request.Blend),
-            out Camera3D eye))
+            out Camera3D? eye))
             return eye;
         mission.ViewTakeover = null;   // a faulting script is removed, not retried
         return null;

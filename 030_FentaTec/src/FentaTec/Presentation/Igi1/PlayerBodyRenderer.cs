@@ -666,7 +666,7 @@ internal sealed class PlayerBodyRenderer
         _device.SetPoseInterpolation(_member.PoseBlend, _member.PreviousPoseBlend);
         // Alpha testing is turned off on the first frame without history; the material is reset to
         // the default right after the draw.
-        _device.SetMaterialOverride(new SurfaceMaterial(0.6f, 0f, 0f, TwoSideLightingRow: true, AlphaTestDisabled: _member.NoHistoryThisFrame, Blend: false, LinearFiltering: true));	// flicker fix
+        _device.SetMaterialOverride(new SurfaceMaterial(0.6f, 0f, 0f, NoHistory: _member.NoHistoryThisFrame));	// flicker fix
         _owner.DrawSubsets(_group, _member, in modelView);
         _device.SetMaterialOverride(SurfaceMaterial.Default);
         _device.ClearPoseInterpolation();
@@ -713,8 +713,7 @@ internal sealed class PlayerBodyRenderer
                 subset.IndexOffset,
                 subset.IndexCount,
                 in modelView,
-                texture,
-                drawBackFaces: true);
+                texture);
         }
         // The summary is logged once per renderer, on the first traced submission.
         if (!_tracedReported)

@@ -182,7 +182,7 @@ public sealed class RetailImpactRenderer : IImpactEffectPresenter, IDisposable
             // Empty subsets are skipped rather than sent to the device.
             if (subset.IndexCount != 0)
             {
-                _device.DrawMesh(model.Mesh, subset.IndexOffset, subset.IndexCount, in worldView, model.Texture);
+                _device.DrawMesh(model.Mesh, subset.IndexOffset, subset.IndexCount, in worldView, model.Texture, TextureHandle.None, BlendMode.Opaque);
             }
         }
     }

@@ -947,7 +947,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
         // The tracer renderer is made on first draw and freed in Dispose.
         _gunShotTracers ??= new GunShotTracerRenderer(_device);
         _gunShotTracers.Draw(GunShotTracers, camera, projection, renderHeight,
-            retailLine ? TracerStyle.RetailLine : TracerStyle.Bead, MuzzleOf);
+            retailLine ? TracerStyle.Retail : TracerStyle.Remastered, MuzzleOf);
     }
 
     /// <summary>Ticks an owned simulation on its own against the given enemy, then ends the

@@ -327,7 +327,7 @@ internal sealed class SoldierWeaponDrawer
                 // Presenters take the gun position as stored, while the rigid fallback divides it
                 // by 4096 to get metres.
                 presentation.Draw(new BoneAttachment(gun.GunPosition, gun.GunOrientation), in camera,
-                    in projection, parts: WeaponDrawParts.BodyOnly);
+                    in projection, firedThisTick: false, shotSequence: 0, parts: WeaponDrawParts.BodyOnly);
             }
             else
             {
@@ -362,7 +362,7 @@ internal sealed class SoldierWeaponDrawer
             if (loaded.Presentation is { } presentation)
             {
                 presentation.Draw(new BoneAttachment(visual.PositionUnits, visual.Orientation), in camera,
-                    in projection, parts: WeaponDrawParts.BodyOnly);
+                    in projection, firedThisTick: false, shotSequence: 0, parts: WeaponDrawParts.BodyOnly);
             }
             else
             {
@@ -516,7 +516,7 @@ internal sealed class SoldierWeaponDrawer
             }
 
             TextureHandle texture = subsets[index];
-            _device.DrawMesh(weapon.Mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture);
+            _device.DrawMesh(weapon.Mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture, TextureHandle.None, BlendMode.Opaque);
         }
         // The vertex sun is cleared so later draws do not inherit this weapon's lighting.
         _device.SetVertexSun(Vector3f.Zero);
@@ -548,7 +548,7 @@ internal sealed class SoldierWeaponDrawer
             }
 
             TextureHandle texture = subsets[index];
-            _device.DrawMesh(mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture);
+            _device.DrawMesh(mesh, subset.IndexOffset, subset.IndexCount, in modelView, texture, TextureHandle.None, BlendMode.Opaque);
         }
     }
 }

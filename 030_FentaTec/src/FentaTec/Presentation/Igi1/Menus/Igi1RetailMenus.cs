@@ -35,7 +35,7 @@ internal sealed class Igi1RetailMenus : IRetailMenus, System.IDisposable
             request.ScreenHeight,
             request.Scale,
             request.Sounds,
-            leaving => leave(leaving == MenuManagerState.PlayingMission),
+            leaving => leave(leaving == MenuManagerState.StartGame),
             request.Logger));
         // Zero or less keeps the screen the menu system loaded with.
         if (request.StartScreen > 0)

@@ -1,5 +1,6 @@
 namespace FentaTec.Presentation.Igi1.Menus;
 
+using FentaTec.Core.Diagnostics;
 using FentaTec.Game.Menus;
 using FentaTec.Rendering;
 
@@ -117,8 +118,8 @@ public sealed class RetailMenuHost : IRetailMenuPresenter
     /// </summary>
     private static MenuInputEvent? Map(FentaTec.Input.KeyCode key) => key switch
     {
-        FentaTec.Input.KeyCode.Down or FentaTec.Input.KeyCode.NumpadDown => MenuInputEvent.Down,
-        FentaTec.Input.KeyCode.Up or FentaTec.Input.KeyCode.NumpadUp => MenuInputEvent.Up,
+        FentaTec.Input.KeyCode.Down or FentaTec.Input.KeyCode.NumpadDown => MenuInputEvent.Next,
+        FentaTec.Input.KeyCode.Up or FentaTec.Input.KeyCode.NumpadUp => MenuInputEvent.Previous,
         FentaTec.Input.KeyCode.Left or FentaTec.Input.KeyCode.NumpadLeft => MenuInputEvent.Left,
         FentaTec.Input.KeyCode.Right or FentaTec.Input.KeyCode.NumpadRight => MenuInputEvent.Right,
         FentaTec.Input.KeyCode.Enter or FentaTec.Input.KeyCode.NumpadEnter => MenuInputEvent.Enter,
@@ -174,7 +175,7 @@ public sealed class RetailMenuHost : IRetailMenuPresenter
             name,
             FentaTec.Audio.VoiceParameters.Default with
             {
-                Category = FentaTec.Audio.SoundCategory.Ui,
+                Category = FentaTec.Audio.SoundCategory.Interface,
                 Priority = 100,
             });
     }

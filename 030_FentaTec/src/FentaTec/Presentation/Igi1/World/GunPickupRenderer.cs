@@ -106,7 +106,7 @@ internal sealed class GunPickupRenderer : IGunPickupPresenter, IDisposable
             // effect without reloading entries.
             entry.Renderer.Sun = Sun;
             entry.Renderer.Draw(new BoneAttachment(entry.Pickup.DrawPosition, entry.Pickup.DrawOrientation),
-                in camera, in projection, false);
+                in camera, in projection, false, 0);
         }
     }
 

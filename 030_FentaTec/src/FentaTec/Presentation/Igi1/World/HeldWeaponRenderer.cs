@@ -55,14 +55,10 @@ internal sealed class HeldWeaponRenderer : IHeldWeaponPresenter, IDisposable
   /// The muzzle flame's surface: self-lit, without specular and without depth writes.
   /// </summary>
   private static readonly SurfaceMaterial GunFlameMaterial = new(
-    Diffuse: 1f,
-    Specular: 0f,
-    AverageAlpha: 1f,
-    DepthWrite: false,
-    SelfLuminous: true,
-    TwoSided: false,
-    AddSpecular: false,
-    DoubleSubstance: false);
+    Roughness: 1f,
+    Metallic: 0f,
+    Emissive: 1f,
+    CastsOcclusion: false);
   private readonly IGraphicsDevice _device;
   private readonly ResourceRegistry _resources;
   private readonly MagicObjectRegistry _magic;

@@ -414,6 +414,16 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	private readonly partial struct Projection(
 		Vector3d centre, float zoom, float width, float height, float aspect)
 	{
+		/// <summary>
+		/// A world point in the map camera's view space: its offset from the camera carried back
+		/// through the map's viewing axes, so Z runs along the view and X, Y across the screen.
+		/// </summary>
+		public Vector3f ToView(Vector3d world)
+		{
+			Vector3d view = ComputerMap.View.Transform(world - centre);
+			return new Vector3f((float)view.X, (float)view.Y, (float)view.Z);
+		}
+
 		public (float X, float Y) Project(Vector3f v)
 		{
 			// This is a perspective divide, so the sign and size of Z decide the result. For
@@ -496,13 +506,13 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 
 			switch (mark.Kind)
 			{
-				case ComputerMarkKind.Vector:
+				case ComputerMarkKind.Marker:
 					// A culled mark is skipped when its bounding sphere lies
 					// outside the eye.
 					if (mark.Culled && OutsideEye(v, mark.Size, computer)) break;
 					DrawMarker(batch, computer, mark, x, y, v.Z);
 					break;
-				case ComputerMarkKind.Image:
+				case ComputerMarkKind.Sprite:
 					// An image mark whose sprite does not resolve is skipped silently.
 					if (Frame(mark.Text, mark.Frame) is not { } frame) break;
 					// Centred on the mark by its frame 0, nudged 10 pixels left
