@@ -49,6 +49,41 @@ public sealed class ModelLodPolicy
     /// <summary>How far the levels reach, as a multiple of their own distances; 1 keeps them as declared.</summary>
     public float Reach { get; set; } = 1f;
 
+    /// <summary>The detail settings for skinned (bone) models, or null where the level declares none.</summary>
+    public ModelLodSettings? Skinned { get; init; }
+
+    /// <summary>Whether skinned models have detail settings of their own, so their level can be chosen.</summary>
+    public bool HasBoneSettings => Skinned is not null;
+
+    /// <summary>
+    /// The level a skinned model named <paramref name="name"/>, standing at <paramref name="position"/>
+    /// (metres), is drawn at from <paramref name="camera"/>: 0 for full detail, a higher level from
+    /// its <paramref name="triangles"/> (one count a level, level 0 first), or -1 where it is too far
+    /// to draw. Without <see cref="Skinned"/> settings it is always 0.
+    /// </summary>
+    public int SelectBone(string name, MefModel model, int[]? triangles, Vector3d position, in Camera3D camera, float fieldOfView)
+    {
+        ArgumentNullException.ThrowIfNull(name);
+        ArgumentNullException.ThrowIfNull(model);
+        if (Skinned is not { } skinned)
+        {
+            return 0;
+        }
+
+        // A skinned body turns about the vertical, so its bounding sphere's centre is taken
+        // unturned: the offset that matters is its height above the feet.
+        Vector3f centre = model.BoundingSphereCentre;
+        var middle = new Vector3d(
+            position.X + (centre.X / UnitsPerMetre),
+            position.Y + (centre.Y / UnitsPerMetre),
+            position.Z + (centre.Z / UnitsPerMetre));
+        double depth = Vector3d.Distance(middle, camera.Position) * UnitsPerMetre / Math.Max(Reach, 0.01f);
+        float lens = MathF.Min(fieldOfView / MathF.Max(_screenResolution, 0.01f), _rules.FieldOfViewCeiling);
+        ReadOnlySpan<float> distances = _distances.TryGetValue(name, out float[]? declared) ? declared : [];
+        ReadOnlySpan<int> counts = triangles ?? [model.TriangleCount];
+        return ModelLodSelector.Select(depth, model.BoundingSphereRadius, 1d, lens, in skinned, counts, distances);
+    }
+
     /// <summary>
     /// The level <paramref name="placement"/>, standing at <paramref name="position"/> (metres),
     /// is drawn at from <paramref name="camera"/> with the projection's <paramref name="fieldOfView"/>
