@@ -63,7 +63,7 @@ public sealed partial class GameHost : IDisposable
             "Pauses the demo being played, or plays it on.",
             context =>
             {
-                if (Demo() is { } demo)
+                if (ObservedPlayback() is { } demo)
                 {
                     demo.Paused = !demo.Paused;
                     context.Print(demo.Paused ? "Paused." : "Playing.");
@@ -76,7 +76,7 @@ public sealed partial class GameHost : IDisposable
             "Watches the demo's players over their shoulder (fire for the next, the other button to walk as a ghost): next, off, or a player's name.",
             context =>
             {
-                if (Demo() is null)
+                if (ObservedPlayback() is null)
                 {
                     return;
                 }
@@ -107,7 +107,7 @@ public sealed partial class GameHost : IDisposable
             "Sets how fast the demo being played runs: 1 as it was recorded, 0.25 to 8.",
             context =>
             {
-                if (Demo() is not { } demo)
+                if (ObservedPlayback() is not { } demo)
                 {
                     return;
                 }

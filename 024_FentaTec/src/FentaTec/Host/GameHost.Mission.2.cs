@@ -100,7 +100,7 @@ public sealed partial class GameHost
                 // gives 0.
                 _scheduler.ClearColour = new Bgra32((byte)Math.Clamp((int)(sk.FogColour.Z * 255), 0, 255),
                                                     (byte)Math.Clamp((int)(sk.FogColour.Y * 255), 0, 255),
-                                                    (byte)Math.Clamp((int)(sk.FogColour.X * 255), 0, 255));
+                                                    (byte)Math.Clamp((int)(sk.FogColour.X * 255), 0, 255), 255);
             }
 
             ApplyColourLookup(m);

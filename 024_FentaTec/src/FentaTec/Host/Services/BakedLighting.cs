@@ -153,13 +153,13 @@ internal sealed class BakedLighting(
                 missionId, sunDirection, bakeSun, bakeSky);
             if (cached is not null)
             {
-                world.SetBakedLightmaps(cached, bakedGi: lightmapsWanted);
+                world.SetBakedLightmaps(cached, discardRetail: lightmapsWanted);
             }
             else
             {
                 // The world is cleared before the bake starts, so the previous mission's lightmaps
                 // are never shown while this one bakes.
-                world.SetBakedLightmaps(null, bakedGi: lightmapsWanted);
+                world.SetBakedLightmaps(null, discardRetail: lightmapsWanted);
                 var targets = LightmapBaker.EnumerateTargets(scene);
                 var triangles = LightmapBaker.BuildTriangles(scene, targets, resources);
                 var lightmapBvh = LightmapBvh.Build(triangles);
@@ -173,7 +173,7 @@ internal sealed class BakedLighting(
                     var finished = this._lightmapBake.WaitForResult();
                     if (finished is not null)
                     {
-                        world.SetBakedLightmaps(finished, bakedGi: lightmapsWanted);
+                        world.SetBakedLightmaps(finished, discardRetail: lightmapsWanted);
                         lightmapCache.Save(missionId, sunDirection, bakeSun, bakeSky, finished);
                         // A lockstep bake that returned null stays in the field, and Step collects
                         // it later.
@@ -185,7 +185,7 @@ internal sealed class BakedLighting(
         else
         {
             // Lightmaps off: remove the previous mission's.
-            world?.SetBakedLightmaps(null, bakedGi: false);
+            world?.SetBakedLightmaps(null, discardRetail: false);
         }
 
         if (!GlobalIlluminationCVars.GlobalIllumination.Value)
@@ -279,7 +279,7 @@ internal sealed class BakedLighting(
             if (lightmaps is not null)
             {
                 // bakedGi is read from the CVar as it is now, not as it was when the bake started.
-                world?.SetBakedLightmaps(lightmaps, bakedGi: GlobalIlluminationCVars.BakedLightmaps.Value >= 2);
+                world?.SetBakedLightmaps(lightmaps, discardRetail: GlobalIlluminationCVars.BakedLightmaps.Value >= 2);
                 lightmapCache.Save(this._lightmapBakeMission, this._lightmapBakeSun, this._lightmapBakeSunColour, this._lightmapBakeSky, lightmaps);
             }
         }
