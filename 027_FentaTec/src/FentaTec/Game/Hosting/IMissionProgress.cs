@@ -12,6 +12,9 @@ public interface IMissionProgress
     /// <summary>Whether the mission has failed.</summary>
     bool IsFailed { get; }
 
+    /// <summary>Whether the mission's objectives are all met, which the host reads to close it as won.</summary>
+    bool IsComplete { get; }
+
     /// <summary>Publishes what the level tick just computed and advances the mission clock.</summary>
     void TickAfterLevelState();
 }
