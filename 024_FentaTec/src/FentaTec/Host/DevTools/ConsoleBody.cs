@@ -186,7 +186,7 @@ public sealed class ConsoleBody : UiElement
 
         // The column count is the last row's composed length, so the selection ends at the final
         // glyph of that row.
-        int columns = Compose(in _model.Lines[visible[^1]], _rowScratch);
+        int columns = Compose(_model.Lines[visible[^1]], _rowScratch);
         _selection.SelectAll(visible.Count, columns);
     }
 
@@ -207,7 +207,7 @@ public sealed class ConsoleBody : UiElement
         // after the selection was made.
         for (int row = _selection.FirstRow; row <= _selection.LastRow && row < visible.Count; row++)
         {
-            int length = Compose(in _model.Lines[visible[row]], _rowScratch);
+            int length = Compose(_model.Lines[visible[row]], _rowScratch);
             if (_selection.TryRangeFor(row, length, out int from, out int to))
             {
                 sb.Append(_rowScratch, from, to - from);
@@ -230,7 +230,7 @@ public sealed class ConsoleBody : UiElement
         var sb = new System.Text.StringBuilder();
         foreach (int index in _model.VisibleLineIndices)
         {
-            int length = Compose(in _model.Lines[index], _rowScratch);
+            int length = Compose(_model.Lines[index], _rowScratch);
             sb.AppendLine(new string(_rowScratch, 0, length));
         }
 
