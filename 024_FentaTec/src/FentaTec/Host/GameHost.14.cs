@@ -221,7 +221,7 @@ public sealed partial class GameHost : IDisposable
     {
         // No motion, gyro aim off, or aim-only gyro while not sighted.
         GyroAim source = TouchCVars.Gyro.Value;
-        if ((motion.Yaw == 0 && motion.Pitch == 0) || source == GyroAim.Off || (source == GyroAim.While && !Sighted())) return;
+        if ((motion.Yaw == 0 && motion.Pitch == 0) || source == GyroAim.Off || (source == GyroAim.Scope && !Sighted())) return;
 
         // The gyro's sensitivity is expressed in radians and divided by the mouse's radians per
         // count, so a turn of the phone arrives as mouse counts the look code converts back at the
