@@ -125,6 +125,58 @@ internal sealed class SoldierMeshBuilder
         }
         return (pack, instance);
     }
+    /// <summary>
+    /// A soldier's weapon model, <paramref name="gunModel"/>: its mesh in metres, for the rigid
+    /// draw, and a held-weapon presenter loaded with it for the draw on the hand. Null when the
+    /// mission's packs hold no such model or it does not upload; a presenter that cannot load
+    /// the model is dropped, so the weapon draws rigidly.
+    /// </summary>
+    public SoldierHeldWeapon? BuildWeapon(LoadedMission mission, string gunModel)
+    {
+        ArgumentNullException.ThrowIfNull(mission);
+        if (string.IsNullOrEmpty(gunModel))
+        {
+            return null;
+        }
+
+        (LoadedPack? pack, MtpInstance? instance) = FindInstance(mission, gunModel);
+        if (pack is null || instance is not { } placed
+            || !pack.TryGetModel(placed, out MefModel? model) || model is null)
+        {
+            _logger.Warning("Soldier", $"The mission's packs do not hold the weapon model '{gunModel}'.");
+            return null;
+        }
+
+        // The 1/4096 scale turns the model's units into metres, the rigid draw's units.
+        MeshGeometry? geometry = MefMeshBuilder.Build(model, 1f / 4096f);
+        if (geometry is null)
+        {
+            return null;
+        }
+
+        MeshHandle mesh;
+        try
+        {
+            mesh = _device.CreateMesh(geometry.Vertices, geometry.Indices);
+        }
+        catch (Exception e) when (e is ArgumentException || e is GraphicsDeviceException)
+        {
+            _logger.Warning("Soldier", $"Weapon '{gunModel}' did not upload: {e.Message}");
+            return null;
+        }
+
+        IHeldWeaponPresenter? presentation = _heldWeapons();
+        if (presentation is not null && !presentation.Load(mission, gunModel))
+        {
+            presentation.Dispose();
+            presentation = null;
+        }
+
+        SoldierHeldWeapon held = new(geometry, mesh, instance, pack, presentation!);
+        _weapons.Add(held);
+        return held;
+    }
+
     public void ReleaseWeapons()
     {
         // Each held weapon's presentation is disposed before its mesh is destroyed, and invalid

@@ -19,8 +19,8 @@ namespace FentaTec.Presentation.Igi1;
 public sealed class Igi1PresentationProvider : ITitlePresentationProvider
 {
     public PresenterRegistry Presenters { get; } = new PresenterRegistry()
-        .Add<RetailMenusRequest, IRetailMenus>(static request => new Igi1RetailMenus(in request))
-        .Add<MissionEffectsRequest, IMissionImpactView>(static request =>
+        .Add<RetailMenusRequest, IRetailMenus>(static (in request) => new Igi1RetailMenus(in request))
+        .Add<MissionEffectsRequest, IMissionImpactView>(static (in request) =>
         {
             // Mission presenters return null when the gameplay is not Igi1Gameplay, so this
             // provider supplies nothing for another title's gameplay.
@@ -31,15 +31,15 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
                 new RetailExplosionEffects(request.Device, request.Resources),
                 gameplay);
         })
-        .Add<MissionPresentationRequest, IMissionHudOverlay>(static request =>
+        .Add<MissionPresentationRequest, IMissionHudOverlay>(static (in request) =>
             request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1HudOverlay(request.Device, gameplay))
-        .Add<MissionPresentationRequest, IMissionFirstPersonView>(static request =>
-            request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1FirstPersonView(request.Device, gameplay, request.Logger))
-        .Add<MissionPresentationRequest, IMissionWorldView>(static request =>
+        .Add<MissionPresentationRequest, IMissionFirstPersonView>(static (in request) =>
+            request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1FirstPersonView(request.Device, () => gameplay.World.Player, () => gameplay.World.Solids, request.Logger))
+        .Add<MissionPresentationRequest, IMissionWorldView>(static (in request) =>
             request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1WorldView(gameplay))
-        .Add<MissionPresentationRequest, IMissionViewpoint>(static request =>
-            request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1Viewpoint(gameplay))
-        .Add<SoldierPresentationRequest, ISoldierBodies>(static request => new SoldierRenderer(
+        .Add<MissionPresentationRequest, IMissionViewpoint>(static (in request) =>
+            request.Gameplay is not Igi1Gameplay gameplay ? null : new Igi1Viewpoint(gameplay, request.Logger))
+        .Add<SoldierPresentationRequest, ISoldierBodies>(static (in request) => new SoldierRenderer(
             request.Device, request.Resources, request.Logger, request.Magic)
         {
             DetailMaps = request.DetailMaps,
@@ -72,7 +72,7 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
 
         // The precipitation style is always snow here, even though the settings come from the rain
         // effect.
-        var style = PrecipitationStyle.Snow;
+        var style = PrecipitationStyle.Igi1;
         var settings = RetailWeather.ReadIgi1(rain);
 
         // Texture candidates are listed in order, the local common snow texture first and then the
@@ -84,25 +84,25 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
     /// <summary>
     /// World geometry uses the Igi1 asset profile with Modulate2X blending.
     /// </summary>
-    private IWorldPresenter CreateWorld(in WorldPresentationRequest request) =>
+    private static IWorldPresenter CreateWorld(in WorldPresentationRequest request) =>
         new WorldRenderer(request.Device, request.Resources, AssetFormatProfile.Igi1, request.Logger, BlendMode.Modulate2X);
 
-    private ISkyPresenter CreateSky(in SkyPresentationRequest request) =>
+    private static ISkyPresenter CreateSky(in SkyPresentationRequest request) =>
         new SkyRenderer(request.Device, request.FileSystem, request.LevelRoot, request.FarPlane, request.Logger);
 
-    private IViewModelPresenter CreateViewModel(in ViewModelPresentationRequest request) =>
+    private static IViewModelPresenter CreateViewModel(in ViewModelPresentationRequest request) =>
         new ViewModelRenderer(request.Device, request.Resources, request.Logger);
 
-    private IHeldWeaponPresenter CreateHeldWeapon(in ViewModelPresentationRequest request) =>
+    private static IHeldWeaponPresenter CreateHeldWeapon(in ViewModelPresentationRequest request) =>
         new HeldWeaponRenderer(request.Device, request.Resources, MagicOf(in request), request.Logger);
 
-    private IGrenadePresenter CreateGrenades(in ViewModelPresentationRequest request) =>
+    private static IGrenadePresenter CreateGrenades(in ViewModelPresentationRequest request) =>
         new GrenadeRenderer(request.Device, request.Resources, MagicOf(in request), request.Logger);
 
-    private IMissilePresenter CreateMissiles(in ViewModelPresentationRequest request) =>
+    private static IMissilePresenter CreateMissiles(in ViewModelPresentationRequest request) =>
         new MissileRenderer(request.Device, request.Resources, MagicOf(in request), request.Logger);
 
-    private IGunPickupPresenter CreateGunPickups(in ViewModelPresentationRequest request) =>
+    private static IGunPickupPresenter CreateGunPickups(in ViewModelPresentationRequest request) =>
         new GunPickupRenderer(request.Device, request.Resources, MagicOf(in request), request.Logger);
 
     /// <summary>
@@ -114,28 +114,28 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
         request.Magic ?? throw new InvalidOperationException(
             "Project I.G.I.'s view model needs its magic-object table, and the request carries none.");
 
-    private IBulletMarkPresenter CreateBulletMarks(in EffectsPresentationRequest request) =>
+    private static IBulletMarkPresenter CreateBulletMarks(in EffectsPresentationRequest request) =>
         new BulletMarkRenderer(request.Device, request.Resources, request.Logger);
 
-    private ICameraStatusLightPresenter CreateCameraStatusLights(in EffectsPresentationRequest request) =>
+    private static ICameraStatusLightPresenter CreateCameraStatusLights(in EffectsPresentationRequest request) =>
         new CameraStatusLightRenderer(request.Device, request.Logger);
 
-    private IHudPresenter CreateHud(in HudPresentationRequest request) =>
+    private static IHudPresenter CreateHud(in HudPresentationRequest request) =>
         new StatusScreenRenderer(request.Device, request.Logger);
 
-    private IRemasteredHudPresenter CreateRemasteredHud(in HudPresentationRequest request) =>
+    private static IRemasteredHudPresenter CreateRemasteredHud(in HudPresentationRequest request) =>
         new RemasteredHudRenderer(request.Device, request.Logger);
 
-    private IMapComputerPresenter CreateMapComputer(in MapComputerPresentationRequest request) =>
+    private static IMapComputerPresenter CreateMapComputer(in MapComputerPresentationRequest request) =>
         new MapComputerRenderer(request.Device, request.Logger, request.Gameplay);
 
-    private ITacticalComputerPresenter CreateTacticalComputer(in MapComputerPresentationRequest request) =>
+    private static ITacticalComputerPresenter CreateTacticalComputer(in MapComputerPresentationRequest request) =>
         new TacticalComputerRenderer(request.Device, request.Resources, request.Logger, request.ResolveText);
 
-    private IComputerHighlightCatalogue CreateComputerHighlights(in ComputerHighlightRequest request) =>
+    private static IComputerHighlightCatalogue CreateComputerHighlights(in ComputerHighlightRequest request) =>
         new ComputerHighlightCatalog(request.LevelRoot, request.Variables);
 
-    private ITerrainPresenter CreateTerrain(in TerrainPresentationRequest request) =>
+    private static ITerrainPresenter CreateTerrain(in TerrainPresentationRequest request) =>
         new TerrainRenderer(request.Device, request.Surface, request.Logger, request.DetailMaps, request.DerivedDetail);
 
     /// <summary>A sky dome whose mean luminance is at or below this marks a night level.</summary>
@@ -163,9 +163,11 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
         // Night levels pair the level's object ambient with the fixed daylight colour and ambient,
         // anchored at NightReferenceHour, and drop exposure by NightExposureDrop.
         return new DeferredLighting(
-            GameplayConstants: GlobalLightSettings.Read(levelRoot).ObjectAmbient,
+            Ambient: GlobalLightSettings.Read(levelRoot).ObjectAmbient,
+            // Only a night level gets here, so the night is complete.
+            Nightfall: 1f,
             Night: new AuthoredNight(NightReferenceHour, DaylightColour, DaylightAmbient),
-            ExposureDrop: NightExposureDrop);
+            NightExposureDrop: NightExposureDrop);
     }
 
     /// <summary>
@@ -226,7 +228,7 @@ public sealed class Igi1PresentationProvider : ITitlePresentationProvider
         };
         // Skinned settings copy the rigid radius terms and override only the switch and cutoff
         // distances with the bone-object values.
-        return new FentaTec.Presentation.Rendering.ModelLodPolicy(in rigid, Igi1ModelLodTable.Read(resources),
-            1f, Skinned: skinned);
+        return new FentaTec.Presentation.Rendering.ModelLodPolicy(rigid, Igi1ModelLodTable.Read(resources),
+            1f, fogLod: rigid, rules: ModelLodRules.Igi1) { Skinned = skinned };
     }
 }

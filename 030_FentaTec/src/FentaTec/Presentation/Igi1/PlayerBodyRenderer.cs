@@ -58,7 +58,7 @@ internal sealed class PlayerBodyRenderer
         _active = true;
         // The ragdoll is seeded at the pelvis height, feet plus the clip's root sample Z, in the
         // orientation PlaceAt just set, so PlaceAt must run before it.
-        _ragdoll = _owner.SeedRagdoll(_state.View, new Vector3d(feet.X, feet.Y, feet.Z + _state.View.RootSample.Z), _state.View.Orientation, bone, travel, category, velocity, _group?.Body.Model);
+        _ragdoll = _owner.SeedRagdoll(_state.View, new Vector3d(feet.X, feet.Y, feet.Z + _state.View.RootSample.Z), _state.View.Orientation, bone, travel, category, velocity, _group?.Body.Model, _member?.CarriedWeapon);
         // Snapping makes the previous and current tick placement equal, so the first interpolated
         // frame of the fall does not slide from the old standing spot.
         CaptureTickState(snap: true);

@@ -172,10 +172,10 @@ internal sealed class RetailUiResources : IDisposable
             => archive is null
                 ? null
                 : _options.MatchStem
-                    ? archive.Entries.FirstOrDefault(e => e.Kind == IresEntryKind.File &&
+                    ? archive.Entries.FirstOrDefault(e => e.Kind == IresEntryKind.Body &&
                         Path.GetFileNameWithoutExtension(e.Name).Equals(
                             Path.GetFileNameWithoutExtension(assetName), StringComparison.OrdinalIgnoreCase))
-                    : archive.Entries.FirstOrDefault(e => e.Kind == IresEntryKind.File &&
+                    : archive.Entries.FirstOrDefault(e => e.Kind == IresEntryKind.Body &&
                         Path.GetFileName(e.Name).Equals(assetName, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -231,7 +231,7 @@ internal sealed class SoldierFrameInterpolator
             var attachWhere = default(Vector3d);
             var attachRotation = default(Matrix3f);
             if (_sim.Cutscenes?.TryGetAttachedDrawTransform(member.Agent.View.Soldier,
-                ref attachWhere, ref attachRotation) == true)
+                out attachWhere, out attachRotation) == true)
                 return (attachWhere, attachRotation);
 
             // An actor without gameplay movement who stands on his mind's graph keeps the
@@ -378,7 +378,7 @@ internal sealed class SoldierFrameInterpolator
         body.AddVelocity(carriedVelocity);
         // Swung weapons push the body rigidly and without a struck point; everything else
         // pushes at the point it struck.
-        var swung = category == WeaponCategory.Melee || category == WeaponCategory.Work;
+        var swung = category == WeaponCategory.Knife;
         RagdollImpulse.Apply(body, bone, travel, RagdollImpulse.MomentumOf(skeleton, category, GameplayCVars.RagdollForce.Value), swung, swung ? null : struck);
         return body;
     }

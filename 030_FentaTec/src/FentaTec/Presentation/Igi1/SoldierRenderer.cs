@@ -1212,7 +1212,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
         // The player's animations are moved onto the other skeleton only when its bone count and
         // parent chain match exactly; otherwise the player's own set is used.
         if (set is null || set.Skeleton.BoneCount != player.Skeleton.BoneCount
-            || !set.Skeleton.Parents.AsSpan().SequenceEqual(player.Skeleton.Parents.AsSpan()))
+            || !set.Skeleton.Parents.SequenceEqual(player.Skeleton.Parents))
             return player;
         // Built once per skeleton id and cached for later partners and previews.
         cached = BoneAnimationSet.Create(set.Skeleton, player.Animations.ToArray());

@@ -1095,7 +1095,7 @@ namespace FentaTec.Presentation.Igi1.World
             float yRange = (float)((max.Y - min.Y) * 0.55 / (eye.Z - min.Z));
             var looking = new TerrainView(
                 new Camera3D(eye, Camera3D.LookRotation(0f, -(float)Math.PI / 2)),
-                xRange, yRange, (1 << 29) - 1);
+                xRange, yRange, (1 << 29) - 1, TerrainView.DefaultFloorZ);
             var visited = new List<TerrainChunk>();
             // The visible list is capped at 262,144 chunks, independent of CacheLimit.
             TerrainTraversal.Collect(_terrain.Octree, in looking, visited, _surface.Discards, 64 * 4096);

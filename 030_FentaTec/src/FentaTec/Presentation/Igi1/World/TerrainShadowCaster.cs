@@ -289,6 +289,55 @@ internal sealed partial class TerrainShadowCaster : IDisposable
             for (var atChunk = from; atChunk < to; atChunk++)
                 FillOne(in _pending[atChunk]);
         }
+
+        /// <summary>
+        /// Writes one chunk's vertices and indices into its own block: each vertex pushed out along
+        /// its normal by how far it stands from the camera, stored relative to the frame's origin,
+        /// and each index rebased onto the chunk's first vertex in its run.
+        /// </summary>
+        private void FillOne(in Pending chunk)
+        {
+            var geometry = chunk.Geometry;
+            // Chunk positions are divided by 4096 into the same space as vertex positions and the
+            // camera.
+            var ox = chunk.Position.X / 4096.0;
+            var oy = chunk.Position.Y / 4096.0;
+            var oz = chunk.Position.Z / 4096.0;
+            // LodExponent must be at most 25 or the shift goes negative; at 25 the factor is 1536,
+            // at 24 it is 768.
+            var scaleUp = 1536d / (1 << (25 - chunk.LodExponent));
+            for (var i = 0; i < chunk.VertexCount; i++)
+            {
+                var v = geometry.Vertices[i];
+                double x = ox + v.Position.X, y = oy + v.Position.Y, z = oz + v.Position.Z;
+
+                // Largest-axis distance from the camera to the point one normal out.
+                double sx = x + v.Normal.X - _camera.X, sy = y + v.Normal.Y - _camera.Y, sz = z + v.Normal.Z - _camera.Z;
+                var backface = Math.Max(Math.Abs(sx), Math.Max(Math.Abs(sy), Math.Abs(sz)));
+                // Zero up to the fade offset, then rising linearly with the slope until capped at
+                // one full normal length.
+                var watertight = Math.Clamp((backface * scaleUp - _offset) * _slope, 0d, 1d);
+                x += v.Normal.X * watertight;
+                y += v.Normal.Y * watertight;
+                z += v.Normal.Z * watertight;
+
+                // Stored relative to the cell-aligned origin so the float vertices keep precision
+                // far from the world origin.
+                _vertices[chunk.VertexAt + i] = new Vertex3D(
+                    new Vector3f((float)(x - _origin.X), (float)(y - _origin.Y), (float)(z - _origin.Z)),
+                    v.Normal, v.DiffuseU, v.DiffuseV, v.LightmapU, v.LightmapV, v.Colour, v.SurfaceNormal);
+            }
+
+            // The coarse grid's own indices, or the render grid of layer 0.
+            ReadOnlySpan<ushort> source = chunk.CoarseIndices is { } coarse
+                ? coarse.AsSpan(0, chunk.IndexCount)
+                : geometry.Indices.AsSpan(geometry.Layers[0].IndexOffset, chunk.IndexCount);
+            for (var i = 0; i < source.Length; i++)
+            {
+                // Stays below 65536 because Add keeps a run within VertexCapacity.
+                _indices[chunk.IndexAt + i] = (ushort)(source[i] + chunk.BaseVertex);
+            }
+        }
     }
 
     private void Fill()
