@@ -45,6 +45,69 @@ internal sealed class PlayerBodyRenderer
         _captureTick = -1;
         _skinTick = -1;
     }
+    /// <summary>
+    /// Loads the body: a view of <paramref name="model"/> posed by <paramref name="animations"/>,
+    /// its skinned mesh, standing at <paramref name="position"/> (units) and facing
+    /// <paramref name="gamma"/>. The view and model go into the body's state, where the
+    /// simulation climbs, follows and hit-tests it. False when the model cannot be found, posed
+    /// or uploaded; each case has been logged and no body is drawn.
+    /// </summary>
+    public bool Load(LoadedMission mission, string model, BoneAnimationSet animations, Vector3d position, float gamma)
+    {
+        ArgumentNullException.ThrowIfNull(mission);
+        ArgumentException.ThrowIfNullOrEmpty(model);
+        ArgumentNullException.ThrowIfNull(animations);
+        ObjectDisposedException.ThrowIf(_owner.IsDisposed, _owner);
+        // The previous body's meshes go first, so a failed load leaves nothing to draw.
+        Release();
+
+        SoldierView view;
+        try
+        {
+            view = new SoldierView(new HumanSoldierTask
+            {
+                SoldierModel = model,
+                SpawnPosition = position,
+                SpawnGamma = gamma,
+                BoneHierarchy = animations.Skeleton.Id,
+            }, animations);
+        }
+        catch (ArgumentException e)
+        {
+            _logger.Warning("Soldier", $"The player body '{model}' could not take its animations: {e.Message}");
+            return false;
+        }
+
+        if (!SoldierBodyModel.TryPose(mission, model, view, _logger, out SoldierBodyModel? body,
+                out MeshGeometry? geometry, out Vertex3D[]? standSkin))
+        {
+            return false;
+        }
+
+        MeshHandle groupMesh;
+        MeshHandle memberMesh;
+        try
+        {
+            groupMesh = _device.CreateMesh(standSkin, geometry.Indices);
+            memberMesh = _device.CreateAnimatedMesh(standSkin, geometry.Indices);
+        }
+        catch (Exception e) when (e is ArgumentException || e is GraphicsDeviceException)
+        {
+            _logger.Warning("Soldier", $"The player body '{model}' did not upload: {e.Message}");
+            return false;
+        }
+
+        (LoadedPack? pack, MtpInstance? instance) = SoldierMeshBuilder.FindInstance(mission, model);
+        _group = new SoldierGroup(new SoldierModelGroup(body), geometry, groupMesh, instance, pack!);
+        _member = new SoldierMember(new SoldierAgent(view, position), memberMesh);
+        _group.AddDrawn(_member);
+        _state.View = view;
+        _state.Model = body;
+        _facing = gamma;
+        FeetUnits = position;
+        view.PlaceAt(position, Matrix3f.FromEngineEulerAngles(0f, 0f, gamma));
+        return true;
+    }
     public void Kill(int deathAnimation, Vector3d feet, float gamma, int bone = -1, Vector3d travel = default, WeaponCategory category = default, Vector3d velocity = default)
     {
         if (_state.View is null)
