@@ -1,7 +1,6 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
-using FentaTec.Engine.World;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;
 using FentaTec.Game.Igi2.World;
@@ -183,7 +182,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
         // direct call to that overload uses the last frame's values.
         _retailLook = frame.RetailLook;
         _towardsSun = frame.TowardsSun;
-        Draw(in frame.Camera, frame.HorizontalHalfTangent, frame.VerticalHalfTangent);
+        Draw(frame.Camera, frame.HorizontalHalfTangent, frame.VerticalHalfTangent);
     }
 
     /// <inheritdoc />
@@ -249,7 +248,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
             // Without the high-quality path the foliage is drawn unsorted.
             if (HighQualityForests?.Invoke() != true)
             {
-                Issue(in camera, s => s.Foliage, BlendMode.None, doubled: true);
+                Issue(in camera, s => s.Foliage, BlendMode.Opaque, doubled: true);
                 // The alpha reference is returned to 0x80 once the foliage is drawn.
                 _device.SetAlphaReference(0x80);
 
@@ -259,19 +258,19 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
             // Sorted by depth, the farthest drawn first.
             _visible.Sort((a, b) => b.Depth.CompareTo(a.Depth));
             _device.SetAlphaReference(RetailBlendedAlphaReference);
-            Issue(in camera, s => s.Foliage, BlendMode.Add, doubled: true);
+            Issue(in camera, s => s.Foliage, BlendMode.Additive, doubled: true);
             _device.SetAlphaReference(0x80);
 
             return;
         }
 
         // Without the retail look the lightmaps modulate the trunks and the foliage alike.
-        Issue(in camera, s => s.Trunk, BlendMode.None, doubled: false);
+        Issue(in camera, s => s.Trunk, BlendMode.Opaque, doubled: false);
 
         if (!SortedFoliage)
         {
             _device.SetAlphaReference(FoliageAlphaReference);
-            Issue(in camera, s => s.Foliage, BlendMode.None, doubled: true);
+            Issue(in camera, s => s.Foliage, BlendMode.Opaque, doubled: true);
             _device.SetAlphaReference(0x80);
 
             return;
@@ -279,7 +278,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
 
         // This is the same far-to-near order as the retail sorted pass, for the additive foliage.
         _visible.Sort((a, b) => b.Depth.CompareTo(a.Depth));
-        Issue(in camera, s => s.Foliage, BlendMode.Add, doubled: true);
+        Issue(in camera, s => s.Foliage, BlendMode.Additive, doubled: true);
     }
 
     /// <summary>
@@ -298,6 +297,36 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
     /// The index, among a model's groups, of the first one flagged as foliage — -1 when none is
     /// flagged.
     /// </summary>
+    /// <summary>
+    /// The model's bounds as the forest culls and measures its trees: the centre of the box its
+    /// vertices span, the furthest a vertex reaches from the model's origin along either
+    /// horizontal axis, and the height its highest vertex stands above that origin, all in the
+    /// model's own units. A model without vertices has zero bounds.
+    /// </summary>
+    private static (Vector3f Centre, float Radius, float Height) BoundsOf(MefModel model)
+    {
+        var vertices = model.Vertices;
+        if (vertices.IsEmpty)
+        {
+            return (Vector3f.Zero, 0f, 0f);
+        }
+
+        var min = vertices[0].Position;
+        var max = min;
+        foreach (var vertex in vertices)
+        {
+            var p = vertex.Position;
+            min = new Vector3f(MathF.Min(min.X, p.X), MathF.Min(min.Y, p.Y), MathF.Min(min.Z, p.Z));
+            max = new Vector3f(MathF.Max(max.X, p.X), MathF.Max(max.Y, p.Y), MathF.Max(max.Z, p.Z));
+        }
+
+        var radius = MathF.Max(
+            MathF.Max(MathF.Abs(min.X), MathF.Abs(max.X)),
+            MathF.Max(MathF.Abs(min.Y), MathF.Abs(max.Y)));
+        // The trees stand upward from their positions, so the height is measured from the origin.
+        return ((min + max) * 0.5f, radius, MathF.Max(max.Z, 0f));
+    }
+
     public static int FoliageFaceGroupOf(MefModel model)
     {
         ArgumentNullException.ThrowIfNull(model);
@@ -309,7 +338,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
         }
 
         // Records are 28 bytes in the deferred format and 32 otherwise.
-        var stride = model.Format == MefMeshFormat.Deferred ? 28 : 32;
+        var stride = model.Format == MefMeshFormat.Lightmapped ? 28 : 32;
         var bytes = chunk.Span;
         // The count is capped by both the record list and the whole records the raw chunk holds,
         // so neither a short chunk nor extra trailing bytes is read past.
@@ -438,7 +467,7 @@ public sealed partial class Igi2ForestPresenter : IForestPresenter
 
             foreach (var part in stand.Trunk)
             {
-                _device.DrawMesh(stand.Mesh, part.Subset.IndexOffset, part.Subset.IndexCount, in modelView, part.Texture);
+                _device.DrawMesh(stand.Mesh, part.Subset.IndexOffset, part.Subset.IndexCount, in modelView, part.Texture, TextureHandle.None, BlendMode.Opaque);
             }
         }
 

@@ -54,7 +54,7 @@ public sealed partial class GameHost : IDisposable
         if (hud is { } && (hud.BuyClock != null || hud.FreeLoadout))
             options |= TouchMatchButtons.Buy; // Alive in a buy clock, or free to rearm.
 
-        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Ended)
+        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Final)
             options |= TouchMatchButtons.Team;
 
         if (TickObserver is ISessionMode named && ArenaLevel.IsVersus(named.Mode))
@@ -221,7 +221,7 @@ public sealed partial class GameHost : IDisposable
     {
         // No motion, gyro aim off, or aim-only gyro while not sighted.
         GyroAim source = TouchCVars.Gyro.Value;
-        if ((motion.Yaw == 0 && motion.Pitch == 0) || source == GyroAim.Off || (source == GyroAim.While && !Sighted())) return;
+        if ((motion.Yaw == 0 && motion.Pitch == 0) || source == GyroAim.Off || (source == GyroAim.Scope && !Sighted())) return;
 
         // The gyro's sensitivity is expressed in radians and divided by the mouse's radians per
         // count, so a turn of the phone arrives as mouse counts the look code converts back at the
@@ -271,7 +271,7 @@ public sealed partial class GameHost : IDisposable
     {
         KeyCode key = default;
         MouseButton? button = default;
-        if (PlayerProfileInputBindings.TryBoundControl(profile, action, ref key, ref button))
+        if (PlayerProfileInputBindings.TryBoundControl(profile, action, out key, out button))
         {
             if (button is { } pressed) _touchButtonsWanted.Add(pressed); else _touchKeysWanted.Add(key);
             return;

@@ -203,7 +203,7 @@ internal sealed class WorldInspector : IWorldInspector
         {
             // Objects are outlined through the world renderer and need both world and scene;
             // without them nothing is drawn, and the method returns before the soldier check.
-            rt.World.DrawOutline(rt.Scene, camera, index, SelectionGlow, SelectionGlowRadius);
+            rt.World.DrawOutline(rt.Scene, camera, index, SelectionGlow, SelectionGlowRadius, throughWalls: true);
             return;
         }
 
@@ -211,7 +211,7 @@ internal sealed class WorldInspector : IWorldInspector
         {
             // The soldier index comes from the last snapshot, so it relies on Describe having run
             // since the soldier list last changed.
-            rt.Soldiers?.DrawOutline(index, ref camera, SelectionGlow, SelectionGlowRadius);
+            rt.Soldiers?.DrawOutline(index, ref camera, SelectionGlow, SelectionGlowRadius, throughWalls: true);
         }
     }
 
@@ -343,7 +343,7 @@ internal sealed class WorldInspector : IWorldInspector
                 "elevator",
                 name,
                 elevator.DrawPosition,
-                elevator.State.IsMoving ? "moving" : $"floor {elevator.State.CurrentFloorIndex}",
+                elevator.State.TargetFloorIndex.HasValue ? "moving" : $"floor {elevator.State.CurrentFloorIndex}",
                 Vector3d.Distance(eye, elevator.DrawPosition)));
         }
     }
@@ -575,7 +575,7 @@ internal sealed class WorldInspector : IWorldInspector
 
         var elevator = elevators[index];
         into.Add(Position(elevator.DrawPosition));
-        into.Add(Line($"floor {elevator.State.CurrentFloorIndex} of {elevator.State.FloorCount}   moving {(elevator.State.IsMoving ? "yes" : "no")}"));
+        into.Add(Line($"floor {elevator.State.CurrentFloorIndex} of {elevator.State.FloorCount}   moving {(elevator.State.TargetFloorIndex.HasValue ? "yes" : "no")}"));
         into.Add(Line($"model {elevator.Model}   sounding {(elevator.IsSounding ? "yes" : "no")}"));
     }
 

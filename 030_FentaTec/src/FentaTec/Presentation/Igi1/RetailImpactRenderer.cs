@@ -137,7 +137,7 @@ public sealed class RetailImpactRenderer : IImpactEffectPresenter, IDisposable
             // debris are drawn.
             _device.SetProjection(in projection);
             _device.SetCullMode(CullMode.None);
-            _device.SetDepthState(DepthState.ReadWrite);
+            _device.SetDepthState(DepthState.TestAndWrite);
             foreach (ExplosionFragments group in effects.Explosions.FragmentGroups)
             {
                 if (group.Flying.Count == 0 || !_fragmentModels.TryGetValue(group.Model, out FragmentModel? resources))
@@ -182,7 +182,7 @@ public sealed class RetailImpactRenderer : IImpactEffectPresenter, IDisposable
             // Empty subsets are skipped rather than sent to the device.
             if (subset.IndexCount != 0)
             {
-                _device.DrawMesh(model.Mesh, subset.IndexOffset, subset.IndexCount, in worldView, model.Texture);
+                _device.DrawMesh(model.Mesh, subset.IndexOffset, subset.IndexCount, in worldView, model.Texture, TextureHandle.None, BlendMode.Opaque);
             }
         }
     }

@@ -20,7 +20,7 @@ using FentaTec.Game.Weapons;
 using FentaTec.Game.World;
 using FentaTec.Presentation.Rendering;
 using FentaTec.Rendering;
-using FentaTec.Rendering.FrustumCulling;
+using static FentaTec.Rendering.FrustumCulling;
 using System.Runtime.InteropServices;
 using Igi1HumanAi = FentaTec.Game.Igi1.Ai.Igi1HumanAi;
 using SoldierPlayerBody = FentaTec.Game.Igi1.Ai.SoldierPlayerBody;
@@ -947,7 +947,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
         // The tracer renderer is made on first draw and freed in Dispose.
         _gunShotTracers ??= new GunShotTracerRenderer(_device);
         _gunShotTracers.Draw(GunShotTracers, camera, projection, renderHeight,
-            retailLine ? TracerStyle.RetailLine : TracerStyle.Bead, MuzzleOf);
+            retailLine ? TracerStyle.Retail : TracerStyle.Remastered, MuzzleOf);
     }
 
     /// <summary>Ticks an owned simulation on its own against the given enemy, then ends the
@@ -1212,7 +1212,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
         // The player's animations are moved onto the other skeleton only when its bone count and
         // parent chain match exactly; otherwise the player's own set is used.
         if (set is null || set.Skeleton.BoneCount != player.Skeleton.BoneCount
-            || !set.Skeleton.Parents.AsSpan().SequenceEqual(player.Skeleton.Parents.AsSpan()))
+            || !set.Skeleton.Parents.SequenceEqual(player.Skeleton.Parents))
             return player;
         // Built once per skeleton id and cached for later partners and previews.
         cached = BoneAnimationSet.Create(set.Skeleton, player.Animations.ToArray());
@@ -1273,7 +1273,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
             if (!_partnerGuns.TryGetValue(key, out var held) || !held.Fired) continue;
             if (held.Weapon?.Presentation is not { } presentation
                 || renderer.HandAttachment() is not { } hand) continue;
-            presentation.Draw(hand, camera, projection, true, held.Round, WeaponDrawParts.Flash, null, null);
+            presentation.Draw(hand, camera, projection, true, held.Round, WeaponDrawParts.FlameOnly, null, null);
         }
     }
 

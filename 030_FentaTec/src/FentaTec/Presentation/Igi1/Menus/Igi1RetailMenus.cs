@@ -1,6 +1,5 @@
 using System;
 using FentaTec.Core.Diagnostics;
-using FentaTec.Engine.IO;
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Menus;
 using FentaTec.Game.Igi1.Config;
@@ -29,14 +28,14 @@ internal sealed class Igi1RetailMenus : IRetailMenus, System.IDisposable
             request.FileSystem,
             menu.Manager.ResourcePath,
             request.Strings() ?? throw new InvalidOperationException("The language's text is loaded before the menus start."),
-            new VfsPath("LOCAL:menusystem/missionsprites.res"),
+            ["LOCAL:menusystem/missionsprites.res"],
             request.Input,
             request.Batch,
             request.ScreenWidth,
             request.ScreenHeight,
             request.Scale,
             request.Sounds,
-            leaving => leave(leaving == MenuManagerState.PlayingMission),
+            leaving => leave(leaving == MenuManagerState.StartGame),
             request.Logger));
         // Zero or less keeps the screen the menu system loaded with.
         if (request.StartScreen > 0)

@@ -245,8 +245,8 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	public void DrawMissionFailed(SpriteBatch batch, int screenWidth, int screenHeight)
 	{
 		ArgumentNullException.ThrowIfNull(batch);
-		Bgra32 red = Bgra32.FromRgba(220, 45, 35);
-		Bgra32 green = Bgra32.FromRgba(64, 225, 33);
+		Bgra32 red = Bgra32.FromRgb(220, 45, 35);
+		Bgra32 green = Bgra32.FromRgb(64, 225, 33);
 		batch.FillRect(
 			new RectF(0, 0, screenWidth, screenHeight),
 			Bgra32.FromRgba(0, 0, 0, 205));
@@ -258,14 +258,14 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 		float left = (screenWidth - dialogWidth) / 2;
 		float top = (screenHeight - dialogHeight) / 2;
 		batch.FillRect(new RectF(left, top, dialogWidth, dialogHeight),
-			Bgra32.FromRgba(21, 29, 15));
+			Bgra32.FromRgb(21, 29, 15));
 		BitmapTextRenderer? fail = Font("font3.fnt");
 		fail?.Draw(batch, "MISSION FAILED", left + 105f, top + 28,
-			red, 1f, 1f, BlendMode.Alpha);
+			red, 1f, 1f, BlendMode.AlphaBlend);
 		fail?.Draw(batch, "ENTER: RESTART MISSION", left + 78f, top + 82f,
-			green, 0.65f, 0.65f, BlendMode.Alpha);
+			green, 0.65f, 0.65f, BlendMode.AlphaBlend);
 		fail?.Draw(batch, "ESC: END MISSION", left + 110f, top + 112f,
-			green, 0.65f, 0.65f, BlendMode.Alpha);
+			green, 0.65f, 0.65f, BlendMode.AlphaBlend);
 	}
 
 	// -------------------------------------------------------------- IDisposable
@@ -320,7 +320,7 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 		}
 		foreach ((int x, int y) in page.Rules)
 			Line(batch, x, y, x + 100, y,
-				Bgra32.FromRgba(95, 191, 95), Bgra32.FromRgba(0, 31, 0));
+				Bgra32.FromRgb(95, 191, 95), Bgra32.FromRgb(0, 31, 0));
 	}
 
 	/// <summary>
@@ -389,7 +389,7 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	/// Draws a sprite frame at the computer's scale.
 	/// </summary>
 	private void DrawFrame(SpriteBatch batch, SpriteFrameRef frame, float x, float y, Bgra32 colour) =>
-		frame.Resource.DrawFrame(batch, frame.Frame, x * _scale, y * _scale, _scale, _scale, colour, BlendMode.Alpha);
+		frame.Resource.DrawFrame(batch, frame.Frame, x * _scale, y * _scale, _scale, _scale, colour, BlendMode.AlphaBlend);
 
 	/// <summary>
 	/// No per-frame colour modulation in the game.
@@ -414,6 +414,16 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 	private readonly partial struct Projection(
 		Vector3d centre, float zoom, float width, float height, float aspect)
 	{
+		/// <summary>
+		/// A world point in the map camera's view space: its offset from the camera carried back
+		/// through the map's viewing axes, so Z runs along the view and X, Y across the screen.
+		/// </summary>
+		public Vector3f ToView(Vector3d world)
+		{
+			Vector3d view = ComputerMap.View.Transform(world - centre);
+			return new Vector3f((float)view.X, (float)view.Y, (float)view.Z);
+		}
+
 		public (float X, float Y) Project(Vector3f v)
 		{
 			// This is a perspective divide, so the sign and size of Z decide the result. For
@@ -437,8 +447,8 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 
 		var projection = new Projection(
 			map.CameraPosition, MapLens(map, computer), computer.Width, computer.Height, computer.PixelAspect);
-		Bgra32 door = Bgra32.FromRgba(255, 255, 255);
-		Bgra32 outline = Bgra32.FromRgba(127, 127, 127);
+		Bgra32 door = Bgra32.FromRgb(255, 255, 255);
+		Bgra32 outline = Bgra32.FromRgb(127, 127, 127);
 		foreach (WorldPlacement placement in scene.Placements)
 		{
 			// Outlines need magic vertices 10 and 11, so a model with ten or fewer magic vertices
@@ -496,13 +506,13 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 
 			switch (mark.Kind)
 			{
-				case ComputerMarkKind.Vector:
+				case ComputerMarkKind.Marker:
 					// A culled mark is skipped when its bounding sphere lies
 					// outside the eye.
 					if (mark.Culled && OutsideEye(v, mark.Size, computer)) break;
 					DrawMarker(batch, computer, mark, x, y, v.Z);
 					break;
-				case ComputerMarkKind.Image:
+				case ComputerMarkKind.Sprite:
 					// An image mark whose sprite does not resolve is skipped silently.
 					if (Frame(mark.Text, mark.Frame) is not { } frame) break;
 					// Centred on the mark by its frame 0, nudged 10 pixels left
