@@ -23,9 +23,9 @@ internal static class RendererSwitchOrder
     public static RendererBackend Parse(string? value) => value?.Trim().ToUpperInvariant() switch
     {
         "WEBGPU" => RendererBackend.WebGpu,
-        "DX12" or "D3D12" or "DIRECT3D12" => RendererBackends.Resolve(RendererBackend.Direct3D12),
+        "DX12" or "D3D12" or "DIRECT3D12" => RendererBackends.Resolve(RendererBackend.D3D12),
         "VULKAN" or "RHI" => RendererBackend.Vulkan,
-        "OPENGL" or "GL" => RendererBackend.OpenGl,
+        "OPENGL" or "GL" => RendererBackend.OpenGL,
         _ => Default,
     };
 
@@ -45,17 +45,17 @@ internal static class RendererSwitchOrder
     /// </summary>
     public static RendererBackend Next(RendererBackend current, bool hasD3D12) => current switch
     {
-        RendererBackend.Direct3D12 => RendererBackend.Vulkan,
+        RendererBackend.D3D12 => RendererBackend.Vulkan,
         RendererBackend.Vulkan => RendererBackend.WebGpu,
-        _ => hasD3D12 ? RendererBackend.Direct3D12 : RendererBackend.Vulkan,
+        _ => hasD3D12 ? RendererBackend.D3D12 : RendererBackend.Vulkan,
     };
 
     /// <summary>The human name of a backend, for the switch's confirmation in the log.</summary>
     public static string Describe(RendererBackend backend) => backend switch
     {
         RendererBackend.WebGpu => "WebGPU",
-        RendererBackend.OpenGl => "OpenGL",
-        RendererBackend.Direct3D12 => "Direct3D 12",
+        RendererBackend.OpenGL => "OpenGL",
+        RendererBackend.D3D12 => "Direct3D 12",
         RendererBackend.Vulkan => "Vulkan",
         _ => Describe(Default),
     };

@@ -94,7 +94,7 @@ internal static class StreamlineLocator
         // later.
         return new StreamlineOptions(
             Path.GetFullPath(folder),
-            DeveloperMode: options.StreamlineDevelopment,
+            Development: options.StreamlineDevelopment,
             LogDirectory: logDirectory);
     }
 }

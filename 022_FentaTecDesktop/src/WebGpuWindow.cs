@@ -23,15 +23,15 @@ internal static class WebGpuWindow
 
         var handles = h.System switch
         {
-            DesktopWindowSystem.Windows => new WebGpuWindowHandles(WebGpuWindowSystem.Windows, h.Display, h.Window),
-            DesktopWindowSystem.X11 => new WebGpuWindowHandles(WebGpuWindowSystem.X11, h.Display, h.Window),
+            DesktopWindowSystem.Windows => new WebGpuWindowHandles(WebGpuWindowSystem.Win32, h.Display, h.Window),
+            DesktopWindowSystem.X11 => new WebGpuWindowHandles(WebGpuWindowSystem.Xlib, h.Display, h.Window),
             DesktopWindowSystem.Wayland => new WebGpuWindowHandles(WebGpuWindowSystem.Wayland, h.Display, h.Window),
             DesktopWindowSystem.Cocoa when OperatingSystem.IsMacOS() =>
-                new WebGpuWindowHandles(WebGpuWindowSystem.Cocoa, 0, CocoaMetalLayer.Attach(h.Window)),
+                new WebGpuWindowHandles(WebGpuWindowSystem.Metal, 0, CocoaMetalLayer.Attach(h.Window)),
             _ => throw new PlatformException($"WebGPU has no surface for a {h.System} window."),
         };
         // Work goes to the shared thread-pool scheduler, and the swap chain is told it cannot flip
         // Y on copy.
-        return WebGpuRhiDevice.CreateForWindow(handles, width, height, vsync, supportsCopyToSwapChainYFlip: false, workScheduler: ThreadPoolWorkScheduler.Instance);
+        return WebGpuRhiDevice.CreateForWindow(handles, width, height, vsync, lowPower: false, finishing: ThreadPoolWorkScheduler.Instance);
     }
 }

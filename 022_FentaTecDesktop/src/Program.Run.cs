@@ -1,0 +1,220 @@
+using System.Globalization;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using FentaTec.Audio;
+using FentaTec.Audio.OpenAL;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Core.Threading;
+using FentaTec.Core.Titles;
+using FentaTec.Editor;
+using FentaTec.Engine.Configuration;
+using FentaTec.Engine.Vfs;
+using FentaTec.Game.Multiplayer;
+using FentaTec.Host;
+using FentaTec.Host.Configuration;
+using FentaTec.Host.Infrastructure;
+using FentaTec.Host.Multiplayer;
+using FentaTec.Net.Udp;
+using FentaTec.Net.WebRtc;
+using FentaTec.Platform;
+using FentaTec.Platform.Desktop;
+using FentaTec.Rendering;
+using FentaTec.Rendering.D3D12.Rhi;
+using FentaTec.Rendering.OpenGL;
+using FentaTec.Rendering.Pipeline;
+using FentaTec.Rendering.Rhi;
+using FentaTec.Rendering.Vulkan.Rhi;
+
+namespace FentaTec.Desktop;
+
+internal partial class Program
+{
+    /// <summary>The line <c>-renderer</c> adds to the help text; the host options parser does not know it.</summary>
+    private const string RendererUsage = """
+          -renderer <api>  The graphics API: auto, vulkan, opengl, webgpu or d3d12 (Windows only).
+                           Defaults to the r_renderer setting.
+        """;
+
+    /// <summary>
+    /// Reads the command line, finds the game, and runs the host over a window and a device until it
+    /// exits; a renderer switch rebuilds window, device and host in the same place and goes on.
+    /// </summary>
+    internal static int Run(string[] args, IFentaTecLogger logger)
+    {
+        SessionArguments session;
+        HostOptions options;
+        string? rendererName;
+        try
+        {
+            // The multiplayer switches come out first; -renderer next; the rest are the host's.
+            session = SessionArguments.Parse(args, out string[] rest);
+            rendererName = TakeRenderer(ref rest);
+            if (rendererName is not null && !RendererSwitchOrder.IsKnown(rendererName))
+                throw new ArgumentException($"-renderer expects auto, vulkan, opengl, webgpu or d3d12, got '{rendererName}'.");
+            options = HostOptions.Parse(rest);
+        }
+        catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException)
+        {
+            return Fail(logger, $"{ex.Message}\n\n{HostOptions.Usage}\n{RendererUsage}\n{SessionArguments.Usage}");
+        }
+
+        // The title: -title or FENTATEC_TITLE names it, else the first one installed where it is looked for.
+        GameTitle[] titles = options.Title is { } id
+            ? [.. GameTitle.All.Where(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase))]
+            : [.. GameTitle.All];
+        if (titles.Length == 0)
+            return Fail(logger, $"There is no title '{options.Title}'; this build runs {string.Join(" and ", GameTitle.All.Select(t => t.Id))}.");
+        string? DataRootOf(GameTitle title) => GameProfileResolver.DiscoverDataRoot(
+            options.GamePath is { } named ? [named] : [
+                Environment.GetEnvironmentVariable(title.GamePathVariable) ?? string.Empty,
+                AppContext.BaseDirectory, Environment.CurrentDirectory, .. GameInstalls.Find(title)],
+            title);
+        GameTitle? startOn = titles.FirstOrDefault(t => DataRootOf(t) is not null);
+        if (startOn is null)
+            return Fail(logger, $"No installation of {string.Join(" or ", titles.Select(t => t.DisplayName))} was found"
+                + (options.GamePath is { } path ? $" in {path}." : ". Name its folder with -game <dir>."));
+        string gamePath = DataRootOf(startOn)!;
+        Dictionary<GameTitle, string?> roots = new() { [startOn] = gamePath };
+        DesktopTitleCatalog catalog = new(title => roots.TryGetValue(title, out string? root) ? root : roots[title] = DataRootOf(title));
+
+        RendererBackend backend = rendererName is not null
+            ? RendererSwitchOrder.Parse(rendererName)
+            : RendererBackends.Resolve(DisplayCVars.Renderer.Value);
+        string version = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "dev";
+        // Where no OpenAL library is installed the game runs silent through the null device.
+        IAudioDeviceFactory audio = NativeLibrary.TryLoad(
+            OperatingSystem.IsWindows() ? "OpenAL32.dll" : OperatingSystem.IsMacOS() ? "libopenal.dylib" : "libopenal.so.1", out _)
+            ? OpenAlAudioDeviceFactory.Instance
+            : NullAudioDeviceFactory.Instance;
+        DesktopPlatformHost platform = new();
+        IHostTickObserver? observer = null;
+        RendererSwitch? resume = null;
+        while (true)
+        {
+            HostOptions run = options with { GamePath = gamePath, Title = startOn.Id, Renderer = backend, Resume = resume };
+            using SilkGameWindow window = new(
+                new WindowSettings(startOn.DisplayName, run.Width, run.Height, run.Mode, CursorVisible: false, run.VSync),
+                GraphicsFor(backend));
+            DisplayReport.Report(window, run, logger);
+
+            IDisposable? owner = null;
+            IRhiDevice rhi;
+            try
+            {
+                rhi = CreateDevice(window, backend, run, logger, out owner);
+            }
+            catch (Exception ex)
+            {
+                return Fail(logger, $"{RendererSwitchOrder.Describe(backend)} could not be started: {ex.Message}", 3, ex);
+            }
+
+            int exitCode;
+            RendererSwitch? switched;
+            using (owner)
+            using (GraphicsDevice device = new(rhi, new DisplayMode(window.Width, window.Height, 32, window.RefreshRate), run.ScreenshotPath is not null, logger))
+            {
+                VirtualFileSystem files = new(logger);
+                files.RegisterDevice(new LocalFileDevice(gamePath, "LOCAL"));
+                catalog.TryResolve(startOn, out var binding);
+                FileSystemConfig.LoadOrDefault(Path.Combine(gamePath, FileSystemConfig.DefaultFileName), binding!.Runtime.Layout).ApplyTo(files);
+
+                using GameHost host = new(platform, window, device, audio,
+                    ThreadPoolWorkScheduler.Instance, new AlwaysReadyLoadGate(), catalog, startOn, files, run, gamePath, logger)
+                {
+                    RoomPeers = DataChannelPeerFactory.IsAvailable() ? new DataChannelPeerFactory(logger) : null,
+                    OpenUdp = port => UdpTransport.Open(port),
+                    EditorFactory = new EditorFactory(),
+                };
+                // The session begins with the first host and is carried across a renderer switch.
+                try
+                {
+                    host.TickObserver = observer ??= StartSession(session, startOn.Id, run.StartMission, version, host, logger);
+                }
+                catch (Exception ex) when (ex is ArgumentException or PlatformException or System.Net.Sockets.SocketException)
+                {
+                    return Fail(logger, $"The multiplayer session could not be started: {ex.Message}", 4, ex);
+                }
+
+                exitCode = host.Run();
+                switched = host.RendererSwitchRequest;
+                observer = host.TickObserver;
+            }
+
+            if (switched is null)
+            {
+                (observer as IDisposable)?.Dispose();
+                return exitCode;
+            }
+
+            // The next run wakes over the requested backend, the title and data root it was on.
+            logger.Information("Desktop", $"Switching renderer from {RendererSwitchOrder.Describe(backend)}.");
+            backend = switched.Target is { } target ? RendererBackends.Resolve(target) : RendererSwitchOrder.Next(backend);
+            startOn = switched.Title ?? startOn;
+            gamePath = switched.DataRoot ?? gamePath;
+            roots[startOn] = gamePath;
+            resume = switched;
+        }
+    }
+
+    /// <summary>Takes <c>-renderer &lt;api&gt;</c> out of the arguments and returns its value, or null when absent.</summary>
+    private static string? TakeRenderer(ref string[] args)
+    {
+        int at = Array.FindLastIndex(args, a => a.TrimStart('-', '/').Equals("renderer", StringComparison.OrdinalIgnoreCase));
+        if (at < 0)
+            return null;
+        if (at + 1 >= args.Length)
+            throw new ArgumentException("-renderer expects a value.");
+        string value = args[at + 1];
+        args = [.. args[..at], .. args[(at + 2)..]];
+        return value;
+    }
+
+    /// <summary>The device of <paramref name="backend"/> over the window; <paramref name="owner"/> is what must be disposed after it.</summary>
+    private static IRhiDevice CreateDevice(SilkGameWindow window, RendererBackend backend, HostOptions options, IFentaTecLogger logger, out IDisposable? owner)
+    {
+        (int width, int height) = window.FramebufferSize;
+        switch (backend)
+        {
+            case RendererBackend.OpenGL:
+                GlRhiDevice gl = GlRhiDevice.Create(new SilkGlSurface(window), width, height, options.VSync, logger, GlRhiDevice.ValidationFromEnvironment);
+                owner = gl as IDisposable;
+                return gl;
+            case RendererBackend.WebGpu:
+                var webGpu = WebGpuWindow.Create(window, width, height, options.VSync);
+                owner = webGpu as IDisposable;
+                return webGpu;
+            case RendererBackend.D3D12:
+                var d3d12 = D3D12Rhi.CreateForWindow(window.NativeHandles?.Window ?? 0, width, height, options.VSync, logger, streamline: StreamlineLocator.Locate(options));
+                owner = d3d12;
+                return d3d12.Device;
+            default:
+                var vulkan = VulkanRhi.CreateForSurface(
+                    new VulkanSurfaceProvider(window.VkSurface ?? throw new PlatformException("The window gives no Vulkan surface.")),
+                    width, height, options.VSync, logger, streamline: StreamlineLocator.Locate(options));
+                owner = vulkan;
+                return vulkan.Device;
+        }
+    }
+
+    /// <summary>
+    /// The multiplayer session the command line asks for: a room by code (-join, -host), a LAN
+    /// server (-listen) or a server by address (-connect); null for none.
+    /// </summary>
+    private static IHostTickObserver? StartSession(SessionArguments session, string titleId, int mission, string version, GameHost host, IFentaTecLogger logger)
+    {
+        if (session.Join is not null || session.Host)
+            return host.RoomPeers is { } peers
+                ? RoomSessions.Start(session, titleId, mission, version, peers, logger) as IHostTickObserver
+                : throw new PlatformException("Rooms need the WebRTC data channel library, which is not installed.");
+        if (session.Listen)
+            return new HostedSession(UdpTransport.Open(session.Port),
+                new HostedSessionOptions(session.ServerName, session.MaxPlayers, session.Password, session.Mode,
+                    mission.ToString(CultureInfo.InvariantCulture), version, IncludesHost: true, HostName: session.PlayerName, HostSkin: session.Skin),
+                titleId, 30, logger);
+        if (session.Connect is { } address)
+            return new SessionClient(UdpTransport.Open(0),
+                UdpTransport.Parse(address, session.Port) ?? throw new ArgumentException($"-connect: '{address}' is no address."),
+                new JoinRequest(session.PlayerName, version, session.Password, Skin: session.Skin), titleId, logger) { Mode = session.Mode };
+        return null;
+    }
+}
