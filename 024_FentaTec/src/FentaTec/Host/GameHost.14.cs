@@ -54,7 +54,7 @@ public sealed partial class GameHost : IDisposable
         if (hud is { } && (hud.BuyClock != null || hud.FreeLoadout))
             options |= TouchMatchButtons.Buy; // Alive in a buy clock, or free to rearm.
 
-        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Ended)
+        if (hud is { Teams: not null } && hud.Result == null && hud.Phase != MatchPhase.Final)
             options |= TouchMatchButtons.Team;
 
         if (TickObserver is ISessionMode named && ArenaLevel.IsVersus(named.Mode))
@@ -271,7 +271,7 @@ public sealed partial class GameHost : IDisposable
     {
         KeyCode key = default;
         MouseButton? button = default;
-        if (PlayerProfileInputBindings.TryBoundControl(profile, action, ref key, ref button))
+        if (PlayerProfileInputBindings.TryBoundControl(profile, action, out key, out button))
         {
             if (button is { } pressed) _touchButtonsWanted.Add(pressed); else _touchKeysWanted.Add(key);
             return;

@@ -225,7 +225,7 @@ public sealed partial class GameHost : IDisposable
     /// </summary>
     private IReadOnlyList<(int Width, int Height)> DisplayResolutions() =>
         _window.GetDisplayModes()
-            .Select(mode => (mode.width, mode.height))
+            .Select(mode => (Width: mode.width, Height: mode.height))
             .Distinct()
             .OrderByDescending(size => (long)size.Width * size.Height)
             .ThenByDescending(size => size.Width)
@@ -618,7 +618,7 @@ public sealed partial class GameHost : IDisposable
             return;
         }
 
-        _device.BeginStageTiming(RenderStage.Overlay);
+        _device.BeginStageTiming(RenderStage.UserInterface);
         _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         // Each size is at least 1, so a minimised window never gives a zero-sized layout.
         UiPainter painter = state.Batch.Create(new LayoutContext(
