@@ -58,4 +58,12 @@ internal static partial class CocoaMetalLayer
     /// <summary>Registers a selector by name.</summary>
     private static nint Selector(string name) => RegisterSelector(name);
 #pragma warning restore SYSLIB1054
+
+    /// <summary>An Objective-C class by name, or zero when none is loaded by that name.</summary>
+    [LibraryImport(ObjectiveC, EntryPoint = "objc_getClass", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint GetClass(string name);
+
+    /// <summary>The runtime's selector for a method name.</summary>
+    [LibraryImport(ObjectiveC, EntryPoint = "sel_registerName", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint RegisterSelector(string name);
 }

@@ -32,7 +32,7 @@ internal sealed class DesktopLogging : IDisposable
         LogRouter router = new(policy, replayCapacity: 1024);
         router.AddSink(new ConsoleSink(LogWire.IsRequested
             ? ConsoleSinkLayout.Wire
-            : ConsoleSinkLayout.Human));
+            : ConsoleSinkLayout.Text));
 
         // Stays null when the file cannot be opened, so LogPath null means console-only logging
         // this run.
