@@ -35,7 +35,10 @@ public sealed class DesktopProgramTests(XDisplay display)
                          "-window", "-size", "320x240", "-renderer", "opengl", "-nosave", "-screenshot", shot })
                 start.ArgumentList.Add(argument);
             start.Environment["DISPLAY"] = display.Name;
+            // Settings, caches and the log go into the test's folder, not the user's.
             start.Environment["HOME"] = folder;
+            start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, ".config");
+            start.Environment["XDG_DATA_HOME"] = Path.Combine(folder, ".local");
             using var program = Process.Start(start)!;
             var output = program.StandardOutput.ReadToEndAsync();
             var errors = program.StandardError.ReadToEndAsync();
