@@ -58,24 +58,26 @@ internal partial class Program
             return Fail(logger, $"{ex.Message}\n\n{HostOptions.Usage}\n{RendererUsage}\n{SessionArguments.Usage}");
         }
 
-        // The title: -title or FENTATEC_TITLE names it, else the first one installed where it is looked for.
-        GameTitle[] titles = options.Title is { } id
-            ? [.. GameTitle.All.Where(t => string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase))]
-            : [.. GameTitle.All];
-        if (titles.Length == 0)
-            return Fail(logger, $"There is no title '{options.Title}'; this build runs {string.Join(" and ", GameTitle.All.Select(t => t.Id))}.");
-        string? DataRootOf(GameTitle title) => GameProfileResolver.DiscoverDataRoot(
-            options.GamePath is { } named ? [named] : [
-                Environment.GetEnvironmentVariable(title.GamePathVariable) ?? string.Empty,
+        // Each title's data root: its variable, beside the program, the working directory, then its known installs.
+        Dictionary<GameTitle, string?> roots = [];
+        string? RootOf(GameTitle title) => roots.TryGetValue(title, out string? root) ? root : roots[title] = GameProfileResolver.DiscoverDataRoot(
+            [Environment.GetEnvironmentVariable(title.GamePathVariable) ?? string.Empty,
                 AppContext.BaseDirectory, Environment.CurrentDirectory, .. GameInstalls.Find(title)],
             title);
-        GameTitle? startOn = titles.FirstOrDefault(t => DataRootOf(t) is not null);
+        DesktopTitleCatalog catalog = new(RootOf);
+
+        // The title: -title or FENTATEC_TITLE names it, else the first one installed where it is
+        // looked for; -game names the folder it starts from.
+        GameTitle[] titles = [.. catalog.Titles.Where(t => options.Title is not { } id || string.Equals(t.Id, id, StringComparison.OrdinalIgnoreCase))];
+        if (titles.Length == 0)
+            return Fail(logger, $"There is no title '{options.Title}'; this build runs {string.Join(" and ", catalog.Titles.Select(t => t.Id))}.");
+        GameTitle? startOn = options.GamePath is { } named
+            ? GameProfileResolver.Discover([named], titles)?.Title
+            : titles.FirstOrDefault(t => RootOf(t) is not null);
         if (startOn is null)
             return Fail(logger, $"No installation of {string.Join(" or ", titles.Select(t => t.DisplayName))} was found"
                 + (options.GamePath is { } path ? $" in {path}." : ". Name its folder with -game <dir>."));
-        string gamePath = DataRootOf(startOn)!;
-        Dictionary<GameTitle, string?> roots = new() { [startOn] = gamePath };
-        DesktopTitleCatalog catalog = new(title => roots.TryGetValue(title, out string? root) ? root : roots[title] = DataRootOf(title));
+        string gamePath = roots[startOn] = options.GamePath ?? RootOf(startOn)!;
 
         RendererBackend backend = rendererName is not null
             ? RendererSwitchOrder.Parse(rendererName)
