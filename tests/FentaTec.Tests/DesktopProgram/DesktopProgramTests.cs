@@ -6,8 +6,7 @@ using FentaTec.Tests.Desktop;
 namespace FentaTec.Tests.DesktopProgram;
 
 /// <summary>
-/// The desktop program as it is started: the built program run on an X display over a small game
-/// folder, and its refusal of a command line it cannot follow.
+/// The built desktop program run on an X display over a small game folder.
 /// </summary>
 [Collection(XDisplayCollection.Name)]
 public sealed class DesktopProgramTests(XDisplay display)
@@ -76,6 +75,11 @@ public sealed class DesktopProgramTests(XDisplay display)
         throw new FileNotFoundException("The built program was not found.");
     }
 
+}
+
+/// <summary>The program's refusal of a start it cannot make, before any window opens.</summary>
+public sealed class DesktopProgramStartTests
+{
     [Theory]
     [InlineData("-bogus")]
     [InlineData("-renderer", "glide")]
