@@ -121,7 +121,7 @@ internal partial class Program
                 FileSystemConfig.LoadOrDefault(Path.Combine(gamePath, FileSystemConfig.DefaultFileName), binding!.Runtime.Layout).ApplyTo(files);
 
                 using GameHost host = new(platform, window, device, audio,
-                    ThreadPoolWorkScheduler.Instance, new AlwaysReadyLoadGate(), catalog, startOn, files, run, gamePath, logger)
+                    ThreadPoolWorkScheduler.Instance, AlwaysReadyLoadGate.Instance, catalog, startOn, files, run, gamePath, logger)
                 {
                     RoomPeers = DataChannelPeerFactory.IsAvailable() ? new DataChannelPeerFactory(logger) : null,
                     OpenUdp = port => UdpTransport.Open(port),
