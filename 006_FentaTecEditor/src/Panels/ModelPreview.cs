@@ -5,6 +5,7 @@ using FentaTec.Editor.Viewport;
 using FentaTec.Formats.World;
 using FentaTec.Game.World;
 using FentaTec.Host.Editor;
+using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Editor.Input;
 using FentaTec.UI.Editor.Theme;
@@ -79,10 +80,10 @@ internal sealed partial class ModelPreview : EditorElement
         // A new clip restarts at its first frame.
         _clip.SelectionChanged += _ => { _time = 0f; _dirty = true; };
 
-        _play = new Button(theme, string.Empty, KitIcon.Pause) { Style = ButtonStyle.Ghost, Tooltip = "Play or pause the clip" };
+        _play = new Button(theme, string.Empty, KitIcon.Pause) { Style = ButtonStyle.Flat, Tooltip = "Play or pause the clip" };
         _play.Clicked += () => { _playing = !_playing; _play.Icon = _playing ? KitIcon.Pause : KitIcon.Play; };
 
-        _wire = new Button(theme, "Wire", KitIcon.Cube) { IsToggle = true, Style = ButtonStyle.Ghost, Tooltip = "Draw the triangles' edges over the model" };
+        _wire = new Button(theme, "Wire", KitIcon.Cube) { IsToggle = true, Style = ButtonStyle.Flat, Tooltip = "Draw the triangles' edges over the model" };
         _wire.Clicked += () => _wire.IsChecked = !_wire.IsChecked;
 
         AddChild(_clip);
@@ -210,9 +211,9 @@ internal sealed partial class ModelPreview : EditorElement
         }
     }
 
-    protected override bool OnPointerDown(in PointerEvent e)
+    protected internal override bool OnPointerDown(in PointerEvent e)
     {
-        if (e.Button != MouseButton.Left) return false;
+        if (e.Button != PointerButton.Left) return false;
 
         // The hit area reaches 6 px past each edge of the thin bar, so it can be grabbed without
         // landing exactly on it.
@@ -226,7 +227,7 @@ internal sealed partial class ModelPreview : EditorElement
         return true;
     }
 
-    protected override void OnPointerMove(in PointerEvent e)
+    protected internal override void OnPointerMove(in PointerEvent e)
     {
         if (!IsCapturing) return;
 
@@ -242,9 +243,9 @@ internal sealed partial class ModelPreview : EditorElement
         }
     }
 
-    protected override void OnPointerUp(in PointerEvent e) => _scrubbing = false;
+    protected internal override void OnPointerUp(in PointerEvent e) => _scrubbing = false;
 
-    protected override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
+    protected internal override bool OnWheel(UiVec2 position, float notches, KeyModifiers modifiers)
     {
         // Each notch scales by 1.15, so two notches in zoom by about 1.32; zoom stays between 0.2
         // and 20.
@@ -291,6 +292,24 @@ internal sealed partial class ModelPreview : EditorElement
         painter.FillDot(new UiVec2(filled.Right, _scrub.Center.Y), Theme.Px(5f), Theme.Text, UiBlend.Solid);
         EditorDraw.Label(painter, Theme, string.Create(CultureInfo.InvariantCulture, $"{_time:0.00} / {length:0.00} s"),
             new UiRect(_view.X + Theme.Px(6f), _view.Bottom - Theme.RowHeight - Theme.Px(2f), Theme.Px(140f), Theme.RowHeight), Theme.TextMuted, false);
+    }
+
+    /// <summary>Centres the orbit on <paramref name="vertices"/> and sets its radius to reach all of them.</summary>
+    private void Frame(Vertex3D[] vertices)
+    {
+        if (vertices.Length == 0) return;
+
+        var minimum = new Vector3f(float.MaxValue, float.MaxValue, float.MaxValue);
+        var maximum = new Vector3f(float.MinValue, float.MinValue, float.MinValue);
+        foreach (var v in vertices)
+        {
+            minimum = new(MathF.Min(minimum.X, v.Position.X), MathF.Min(minimum.Y, v.Position.Y), MathF.Min(minimum.Z, v.Position.Z));
+            maximum = new(MathF.Max(maximum.X, v.Position.X), MathF.Max(maximum.Y, v.Position.Y), MathF.Max(maximum.Z, v.Position.Z));
+        }
+
+        _centre = (minimum + maximum) * 0.5f;
+        // The floor keeps a model that is a single point from putting the eye on it.
+        _radius = MathF.Max(0.001f, ((maximum - minimum) * 0.5f).Length);
     }
 
     /// <summary>The orbit camera for a drawing of the given size: its orientation, its eye and its focal length in pixels.</summary>

@@ -267,7 +267,7 @@ public sealed partial class GameHost : IDisposable
 
         if (Gameplay is { } gameplay)
         {
-            _titleExtraPressed |= TitleInputBindings.Sample(_configuration.Active, TitleInput, gameplay.InputBindings, includeAux: true);
+            _titleExtraPressed |= TitleInputBindings.Sample(_configuration.Active, TitleInput, gameplay.InputBindings, pressed: true);
         }
     }
 
@@ -354,7 +354,7 @@ public sealed partial class GameHost : IDisposable
             Interpolate: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
             GameFlags: wheelHeld || gameplay is null
                 ? 0ul
-                : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, includeAux: false),
+                : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, pressed: false),
             ExtraFlags: _titleExtraPressed,
             RawKeys: SampleRawKeys());
 
@@ -444,7 +444,7 @@ public sealed partial class GameHost : IDisposable
         if (keyboard.IsDown(KeyCode.Home))
         {
             // Home is reported under the Keypad7 flag.
-            keys |= TitleRawKeys.Keypad7;
+            keys |= TitleRawKeys.Home;
         }
 
         if (keyboard.IsDown(KeyCode.LeftControl) || keyboard.IsDown(KeyCode.RightControl))
@@ -782,7 +782,7 @@ public sealed partial class GameHost : IDisposable
         TouchButton.DropWeapon => nameof(PlayerAction.DropWeapon),
         TouchButton.Flashlight => nameof(PlayerAction.Flashlight),
         TouchButton.ToggleWalkRun => nameof(PlayerAction.ToggleWalkRun),
-        TouchButton.PreviousWeapon => nameof(PlayerAction.PrevWeapon),
+        TouchButton.PreviousWeapon => nameof(PlayerAction.PreviousWeapon),
         TouchButton.WeaponWheel => nameof(PlayerAction.WeaponWheel),
         _ => null,
     };

@@ -30,7 +30,7 @@ public sealed partial class GameHost
         var data = new ReadOnlyMemory<byte>();
         try
         {
-            if (_resources.TryLoad(LoadedPack.TextureResourceName(name), ref data) &&
+            if (_resources.TryLoad(LoadedPack.TextureResourceName(name), out data) &&
                 ImageSniffer.TryDecode(data.Span, out var image) && image is not null)
             {
                 var (width, height) = image.GetLevelSize(0);
@@ -136,7 +136,7 @@ public sealed partial class GameHost
         var width = Math.Max(1, (int)Math.Ceiling((right - left) / unitsPerPixel));
         var height = Math.Max(1, (int)Math.Ceiling((far - near) / unitsPerPixel));
         WorldRayCast? overGround = _mission.Collision.Terrain is { } terrain
-            ? WorldTrace.AsRayCast(TerrainRayTrace.Caster(terrain), WorldTraceMask.BillboardAlphaMatch | WorldTraceMask.SlopeSolid | WorldTraceMask.Unknown, false)
+            ? WorldTrace.AsRayCast(TerrainRayTrace.Caster(terrain), WorldTraceMask.Terrain, false)
             : null;
         var heights = new double[width * height];
         var stopping = new double[width * height];

@@ -86,6 +86,27 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         => Begin(loaded, levelRoot, solids, missionText);
 
     /// <summary>
+    /// Makes the mission's player: the rig stands on the level's solids, terrain and ladders, takes the
+    /// mission's weapon and ammunition tables, has its projectiles, interactions and pickups wired, and
+    /// announces its pickups through the mission's text. The mission state is kept, so extras made later
+    /// join the same level.
+    /// </summary>
+    public void Begin(LoadedMission loaded, LevelTask levelRoot, ObjectCollisionIndex solids, MissionStringResolver missionText)
+    {
+        ArgumentNullException.ThrowIfNull(loaded);
+        ArgumentNullException.ThrowIfNull(levelRoot);
+        ArgumentNullException.ThrowIfNull(solids);
+        ArgumentNullException.ThrowIfNull(missionText);
+        _bringUp = (loaded, levelRoot, solids, missionText);
+        Weapons = _mission.WeaponTypes;
+        Ammunition = _mission.AmmoTypes;
+        var candidate = Igi1PlayerRig.Build(Igi1PlayerWorld.Of(solids, _host.Terrain, _host.Scene?.Ladders ?? []), _animations.Body, _host.Logger);
+        WirePlayer(candidate, loaded);
+        WirePickups(candidate, missionText);
+        Candidate = candidate;
+    }
+
+    /// <summary>
     /// Assumes Begin has set Weapons and Candidate; the forgiving operators turn a missing value
     /// into a failure inside the callee.
     /// </summary>
@@ -170,7 +191,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
             at,
             frame,
             speed,
-            target, random: _mission.MissileStream.Random);
+            target, targetTask: null, random: _mission.MissileStream.Random);
     }
 
     private void WirePlayer(PlayerCamera candidate, LoadedMission loaded)
@@ -376,7 +397,7 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         // candidate is. The calibre sent with the hit is the script id of the weapon in hand, read
         // when the shot is resolved.
         candidate.Humans = (Vector3d origin, Vector3d end, float damageFactor, WeaponCategory category, double stopDistance, bool alreadyHeard, out HumanHit hit) => _mission.Bodies.Shoot(origin, end, _mission.PlayerTask, stopDistance, alreadyHeard, struck =>
-            new Igi1WeaponHit(struck, origin, end, damageFactor, category, impactOverride: null, soldierDamages: true, game: candidate.Shots, ammunitionCalibre: candidate.Weapons?.InHand?.Weapon.ScriptId).ToShared(), out hit);
+            new Igi1WeaponHit(struck, origin, end, damageFactor, category, Shooter: null, FromPlayer: true, Credit: candidate.Shots, Weapon: candidate.Weapons?.InHand?.Weapon.ScriptId).ToShared(), out hit);
         candidate.HumanProbes = guards.Simulation.Probe();
         var soldierProximity = guards.Simulation.ProximityProbe();
         // Merges the player into the soldiers' proximity answer. The player wins only inside the
