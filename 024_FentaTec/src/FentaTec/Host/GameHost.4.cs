@@ -63,7 +63,7 @@ public sealed partial class GameHost : IDisposable
             "Pauses the demo being played, or plays it on.",
             context =>
             {
-                if (Demo() is { } demo)
+                if (ObservedPlayback() is { } demo)
                 {
                     demo.Paused = !demo.Paused;
                     context.Print(demo.Paused ? "Paused." : "Playing.");
@@ -76,7 +76,7 @@ public sealed partial class GameHost : IDisposable
             "Watches the demo's players over their shoulder (fire for the next, the other button to walk as a ghost): next, off, or a player's name.",
             context =>
             {
-                if (Demo() is null)
+                if (ObservedPlayback() is null)
                 {
                     return;
                 }
@@ -107,7 +107,7 @@ public sealed partial class GameHost : IDisposable
             "Sets how fast the demo being played runs: 1 as it was recorded, 0.25 to 8.",
             context =>
             {
-                if (Demo() is not { } demo)
+                if (ObservedPlayback() is not { } demo)
                 {
                     return;
                 }
@@ -225,7 +225,7 @@ public sealed partial class GameHost : IDisposable
     /// </summary>
     private IReadOnlyList<(int Width, int Height)> DisplayResolutions() =>
         _window.GetDisplayModes()
-            .Select(mode => (mode.width, mode.height))
+            .Select(mode => (Width: mode.width, Height: mode.height))
             .Distinct()
             .OrderByDescending(size => (long)size.Width * size.Height)
             .ThenByDescending(size => size.Width)
@@ -618,7 +618,7 @@ public sealed partial class GameHost : IDisposable
             return;
         }
 
-        _device.BeginStageTiming(RenderStage.Overlay);
+        _device.BeginStageTiming(RenderStage.UserInterface);
         _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         // Each size is at least 1, so a minimised window never gives a zero-sized layout.
         UiPainter painter = state.Batch.Create(new LayoutContext(
