@@ -35,6 +35,8 @@ namespace FentaTec.Game.Igi1.Ai
         private const string LogCategory = "Soldier";
 
         private readonly SoldierPlayerBody _playerBody = new SoldierPlayerBody();
+        // The partners' own stand-in bodies, by partner; a partner without one casts the player's.
+        private readonly Dictionary<object, SoldierPlayerBody> _partnerBodies = new();
         private readonly IFentaTecLogger _logger;
         private bool _disposed;
         private bool _alarmWasOn;
@@ -1208,6 +1210,47 @@ namespace FentaTec.Game.Igi1.Ai
 
         public bool IsPlayerBodyClimbing => _playerBody.Climbing;
         public bool IsPlayerBodyFollowing => _playerBody.Following;
+
+        /// <summary>The soldier body that stands in for the player, which the player-body renderer dresses and poses.</summary>
+        internal SoldierPlayerBody PlayerBodyState => _playerBody;
+
+        /// <summary>The brain that drives <paramref name="view"/>.</summary>
+        public Igi1HumanAi BrainOf(SoldierView view) => Brains[view];
+
+        /// <summary>
+        /// Stands <paramref name="body"/> in for <paramref name="partner"/> in the partner casts;
+        /// null gives the partner back the player's own stand-in.
+        /// </summary>
+        internal void UsePartnerBody(object partner, SoldierPlayerBody? body)
+        {
+            ArgumentNullException.ThrowIfNull(partner);
+            if (body is null)
+                _partnerBodies.Remove(partner);
+            else
+                _partnerBodies[partner] = body;
+        }
+
+        /// <summary>
+        /// Raised once a tick, after the soldiers' finishing pass and before the bodies without a
+        /// brain move: where the corpses are stepped.
+        /// </summary>
+        public event Action? CorpsesMove;
+
+        /// <summary>Raised once the tick is closed, for whoever draws what it left.</summary>
+        public event Action? TickClosed;
+
+        /// <summary>
+        /// Closes a tick begun with <see cref="BeginTick"/> or run by TickStandalone: the finishing
+        /// pass, the corpses, the bodies without a brain, then <see cref="TickClosed"/>.
+        /// </summary>
+        public void EndTick()
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            FinishTick();
+            CorpsesMove?.Invoke();
+            TickAfterCorpses();
+            TickClosed?.Invoke();
+        }
         internal List<SoldierModelGroup> Roster => _context.Roster;
 
         internal Dictionary<SoldierView, Igi1HumanAi> Brains => _context.Brains;
@@ -1775,7 +1818,8 @@ namespace FentaTec.Game.Igi1.Ai
             out IReadOnlyList<HumanBodyCrossing> crossings)
         {
             ArgumentNullException.ThrowIfNull(partner);
-            return _playerBody.TryCastPartnerBody(
+            SoldierPlayerBody body = _partnerBodies.TryGetValue(partner, out SoldierPlayerBody? own) ? own : _playerBody;
+            return body.TryCastPartnerBody(
                 origin,
                 end,
                 partnerFeetUnits,
