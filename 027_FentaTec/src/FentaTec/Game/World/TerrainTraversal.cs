@@ -121,6 +121,39 @@ public static class TerrainTraversal
         public int Visited;
     }
 
+    /// <summary>
+    /// Walks the octree from its root for <paramref name="view"/>, filling <paramref name="chunks"/>
+    /// (emptied first) with the chunks to draw, at most <paramref name="maximumChunks"/> of them.
+    /// </summary>
+    public static TerrainTraversalResult Collect(FentaTec.Formats.World.TerrainOctree tree, in TerrainView view,
+        List<TerrainChunk> chunks, TerrainDiscardRegion[] discards, int maximumChunks = MaximumChunks)
+    {
+        ArgumentNullException.ThrowIfNull(tree);
+        ArgumentNullException.ThrowIfNull(chunks);
+        ArgumentNullException.ThrowIfNull(discards);
+        chunks.Clear();
+
+        // The eight children's centres from their parent's, at the root's scale: octant bit 0 is
+        // x, bit 1 y and bit 2 z, a clear bit the low half. Descend shifts them down to each level.
+        Span<Octant> octants = stackalloc Octant[8];
+        for (int i = 0; i < octants.Length; i++)
+        {
+            octants[i] = new Octant(
+                (i & 1) != 0 ? FentaTec.Formats.World.TerrainOctree.RootExtent : -FentaTec.Formats.World.TerrainOctree.RootExtent,
+                (i & 2) != 0 ? FentaTec.Formats.World.TerrainOctree.RootExtent : -FentaTec.Formats.World.TerrainOctree.RootExtent,
+                (i & 4) != 0 ? FentaTec.Formats.World.TerrainOctree.RootExtent : -FentaTec.Formats.World.TerrainOctree.RootExtent);
+        }
+
+        Vector3d eye = view.Camera.Position;
+        var camera = new Vector3i((int)Math.Round(eye.X), (int)Math.Round(eye.Y), (int)Math.Round(eye.Z));
+        var state = new State(tree, in view, chunks, discards, camera, octants, maximumChunks);
+        // The root cube is centred on the world origin, so its centre lies at minus the camera
+        // from the camera.
+        Descend(ref state, FentaTec.Formats.World.TerrainOctree.RootIndex, TerrainOrientation.Identity, 0,
+            new Vector3i(-camera.X, -camera.Y, -camera.Z), view.SlackX, view.SlackY);
+        return new TerrainTraversalResult(chunks.Count, state.Dropped, state.Visited);
+    }
+
     /// <summary>Descends each child whose cube passes the view, floor and discard tests, and
     /// emits a chunk where the descent stops.</summary>
     private static void Descend(ref State state, int index, int orientation,
