@@ -1356,6 +1356,91 @@ public sealed partial class RagdollBody
         return nearest;
     }
 
+    /// <summary>
+    /// Seeds a body from the figure's animated pose: each body placed and turned as the pose holds its
+    /// bone, each joint re-anchored where the pose puts it, and the carried item, when given, hung from
+    /// the hand bone (spec 22 §6.2, §6.3).
+    /// </summary>
+    /// <param name="rig">The bodies and joints the figure falls as.</param>
+    /// <param name="pose">The figure's pose about its origin, before its facing.</param>
+    /// <param name="origin">Where the figure stands, in units; <see cref="Pose"/> is read back about it.</param>
+    /// <param name="orientation">The figure's facing, which turns the pose into the world.</param>
+    /// <param name="carried">The carried item's body, or <see langword="null"/>.</param>
+    /// <param name="handBone">The bone the carried item hangs from.</param>
+    /// <exception cref="ArgumentException">The pose is not of the rig's skeleton, or the hand bone is not in it.</exception>
+    public static RagdollBody Seed(RagdollSkeleton rig, BonePose pose, Vector3d origin, Matrix3f orientation,
+        RagdollBone? carried, int handBone)
+    {
+        ArgumentNullException.ThrowIfNull(rig);
+        ArgumentNullException.ThrowIfNull(pose);
+        int bones = rig.BoneCount;
+        if (pose.BoneCount != bones)
+        {
+            throw new ArgumentException($"The pose has {pose.BoneCount} bones, the rig {bones}.", nameof(pose));
+        }
+
+        if (carried is not null)
+        {
+            ArgumentOutOfRangeException.ThrowIfNegative(handBone);
+            ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(handBone, bones);
+        }
+
+        // The pose turned into the world about the origin: every bone's rotation and pivot.
+        ReadOnlySpan<Matrix3f> rotations = pose.Rotations;
+        ReadOnlySpan<Vector3f> positions = pose.Positions;
+        ReadOnlySpan<int> parents = rig.Skeleton.Parents;
+        var turned = new Matrix3f[bones];
+        var placed = new Vector3f[bones];
+        var boneLocal = new Quaternion32[bones];
+        for (int bone = 0; bone < bones; bone++)
+        {
+            turned[bone] = orientation * rotations[bone];
+            placed[bone] = orientation.Rotate(positions[bone]);
+            // The facing cancels out of a bone's rotation under its parent.
+            int parent = parents[bone];
+            Matrix3f local = parent < 0 ? rotations[bone] : rotations[parent].Transposed() * rotations[bone];
+            boneLocal[bone] = RagdollPose.QuaternionOf(local).Normalized();
+        }
+
+        int total = rig.BodyCount + (carried is null ? 0 : 1);
+        var position = new Vector3d[total];
+        var turnedBodies = new Quaternion32[total];
+        for (int body = 0; body < rig.BodyCount; body++)
+        {
+            // A body's position is its capsule centre: its bone's pivot plus the turned centre.
+            int bone = rig.BoneOf(body);
+            position[body] = origin + (Vector3d)(placed[bone] + turned[bone].Rotate(rig.BodyAt(body).Centre));
+            turnedBodies[body] = RagdollPose.QuaternionOf(turned[bone]).Normalized();
+        }
+
+        int joints = rig.Joints.Count;
+        var links = new RagdollJoint[total > rig.BodyCount ? joints + 1 : joints];
+        var offsets = new Quaternion32[links.Length];
+        for (int link = 0; link < joints; link++)
+        {
+            // Each joint sits at its child bone's pivot, measured in the frame of the bone the child
+            // hangs from.
+            RagdollJoint joint = rig.Joints[link];
+            int child = rig.BoneOf(joint.Child);
+            int frame = parents[child] < 0 ? rig.BoneOf(joint.Parent) : parents[child];
+            (links[link], offsets[link]) = Anchor(rig, joint, joint.Parent, frame, placed[child], turned, placed);
+        }
+
+        if (carried is { } item)
+        {
+            // The item is the slot past the rig's bodies, held in the hand's frame at the hand's pivot
+            // through a joint of 30 degrees each way.
+            int slot = rig.BodyCount;
+            int host = rig.BodyOf(handBone);
+            position[slot] = origin + (Vector3d)(placed[handBone] + turned[handBone].Rotate(item.Centre));
+            turnedBodies[slot] = RagdollPose.QuaternionOf(turned[handBone]).Normalized();
+            var hang = new RagdollJoint(host, slot, default, -item.Centre, item.Aim, 0.5235988f, -0.5235988f, 0.5235988f);
+            (links[^1], offsets[^1]) = Anchor(rig, hang, host, handBone, placed[handBone], turned, placed);
+        }
+
+        return new RagdollBody(rig, origin, position, turnedBodies, boneLocal, links, offsets, carried);
+    }
+
     /// <summary>An attachment anchor recomputed in a body's capsule frame after that body has moved onto another's (spec 22 §4.6).</summary>
     private static (RagdollJoint Link, Quaternion32 Offset) Anchor(RagdollSkeleton rig, RagdollJoint joint,
         int parentBody, int frameBone, Vector3f at, Matrix3f[] turned, Vector3f[] placed)
