@@ -398,6 +398,153 @@ namespace FentaTec.Game.Igi1.Ai
             return Brains.Count;
         }
 
+        /// <summary>
+        /// Loads the mission's soldiers into the roster: every soldier under
+        /// <paramref name="levelRoot"/> gets a body posed by his skeleton's clips, in one group
+        /// per model he names, standing on the ground below his declared place. Returns the
+        /// groups, ready to draw. A soldier whose clips or model do not resolve is left out, and
+        /// logged.
+        /// </summary>
+        public IReadOnlyList<SoldierLoadedGroup> Load(
+            LoadedMission mission,
+            GameTask levelRoot,
+            IGroundHeightField terrain = null,
+            WorldRayCast cast = null)
+        {
+            ArgumentNullException.ThrowIfNull(mission);
+            ArgumentNullException.ThrowIfNull(levelRoot);
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            // A load replaces the soldiers of whatever mission was loaded before.
+            Clear();
+            _context.Terrain = terrain;
+            _context.Cast = cast;
+            _levelRoot = levelRoot;
+            var loaded = new List<SoldierLoadedGroup>();
+            var byModel = new Dictionary<string, SoldierLoadedGroup>(
+                StringComparer.OrdinalIgnoreCase);
+            // A model that could not be posed once is not tried again for the next soldier.
+            var unposed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            int skipped = 0;
+            foreach (HumanSoldierTask soldier in levelRoot.Descendants()
+                .OfType<HumanSoldierTask>())
+            {
+                string model = soldier.SoldierModel;
+                if (string.IsNullOrEmpty(model) || unposed.Contains(model))
+                {
+                    skipped++;
+                    continue;
+                }
+                if (!mission.TryGetAnimationSet(soldier.BoneHierarchy,
+                    out BoneAnimationSet set))
+                {
+                    _logger.Warning(LogCategory,
+                        $"'{soldier.Name}' names skeleton {soldier.BoneHierarchy}, which no pack animates.");
+                    skipped++;
+                    continue;
+                }
+                SoldierView view = new SoldierView(soldier, set);
+                // The group's first soldier poses the model; the others share its mesh.
+                if (!byModel.TryGetValue(model, out SoldierLoadedGroup group))
+                {
+                    if (!SoldierBodyModel.TryPose(mission, model, view, _logger,
+                        out SoldierBodyModel body, out MeshGeometry geometry,
+                        out Vertex3D[] standSkin))
+                    {
+                        unposed.Add(model);
+                        skipped++;
+                        continue;
+                    }
+                    group = new SoldierLoadedGroup(new SoldierModelGroup(body), model,
+                        view, geometry, standSkin);
+                    byModel[model] = group;
+                    loaded.Add(group);
+                    Roster.Add(group.Roster);
+                }
+                group.Roster.Add(new SoldierAgent(view,
+                    Stand(soldier, group.Roster, terrain, cast))
+                {
+                    IsCutsceneActor = CinematicActor.IsStaged(soldier)
+                });
+            }
+            _logger.Information(LogCategory,
+                $"{loaded.Sum(static g => g.Roster.Agents.Count)} soldier(s) loaded in {loaded.Count} group(s)"
+                + (skipped > 0 ? $", {skipped} left out." : "."));
+            return loaded;
+        }
+
+        /// <summary>
+        /// Puts each loaded soldier's weapon in his hand, with a full clip: the <c>Gun</c> of his
+        /// inventory in the lowest slot whose ID the roster knows. A soldier with none is left
+        /// unarmed. Returns how many soldiers were armed.
+        /// </summary>
+        public int Arm(LoadedMission mission, WeaponTypeRegistry roster)
+        {
+            ArgumentNullException.ThrowIfNull(mission);
+            ArgumentNullException.ThrowIfNull(roster);
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            int armed = 0;
+            foreach (SoldierModelGroup group in Roster)
+            {
+                foreach (SoldierAgent agent in group.Agents)
+                {
+                    WeaponType weapon = null;
+                    int lowest = int.MaxValue;
+                    foreach (GameTask child in agent.View.Soldier.Children)
+                    {
+                        if (child is not DeclaredTask gun
+                            || !string.Equals(gun.Type.Name, Igi1GunTask.TypeName, StringComparison.Ordinal)
+                            || !gun.TryGetValue("ID", out object id) || id is not string scriptId
+                            || !roster.TryGetByScriptId(scriptId, out WeaponType found))
+                            continue;
+                        // A gun without a slot counts as slot 0; the first of equal slots wins.
+                        int slot = gun.TryGetValue("Slot", out object declared) && declared is int n ? n : 0;
+                        if (slot < lowest)
+                        {
+                            weapon = found;
+                            lowest = slot;
+                        }
+                    }
+                    agent.WeaponType = weapon;
+                    agent.CarriedWeaponType = weapon;
+                    agent.AmmoInClip = weapon?.RoundsPerClip ?? 0;
+                    if (weapon != null) armed++;
+                }
+            }
+            _logger.Information(LogCategory, $"{armed} soldier(s) armed.");
+            return armed;
+        }
+
+        /// <summary>
+        /// Forgets the loaded soldiers and what is kept about them: the roster, the brains, the
+        /// bodies' state, the rounds and the per-level tables, so the next mission loads afresh.
+        /// A retired simulation may still be cleared.
+        /// </summary>
+        public void Clear()
+        {
+            _context.ForgetBodyState();
+            _context.ClearBrains();
+            _context.ViewsByTask.Clear();
+            _context.ForgetGroundSnaps();
+            Roster.Clear();
+            Humans.Clear();
+            Ticked.Clear();
+            _rounds.Clear();
+            _damage.ClearForLevel();
+            _footsteps.Clear();
+            _generators.GuardGenerators.Clear();
+            _brains.ClearActivations();
+            _ragdolls.ForgetRigs();
+            _combatClipMissing.Clear();
+            _unwalkedSoldiers.Clear();
+            _releasedThisEntry.Clear();
+            _releasedState.Clear();
+            _seenSince.Clear();
+            _threats.Clear();
+            _glints.Clear();
+            _puppetShotsSeen.Clear();
+            _puppetShots.Clear();
+        }
+
         public void LogAiSummary()
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
