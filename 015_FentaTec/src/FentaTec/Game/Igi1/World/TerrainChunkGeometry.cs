@@ -16,6 +16,19 @@ public sealed record TerrainChunkGeometry(
     public int TriangleCount => Indices.Length / 3;
 
     /// <summary>
+    /// How many vertices each pass holds: <c>Vertices</c> is one run of the chunk's vertices per
+    /// layer, then one for the light layer when there is one, each run the same length.
+    /// </summary>
+    public int VerticesPerPass
+    {
+        get
+        {
+            int passes = Layers.Length + (Light is null ? 0 : 1);
+            return passes == 0 ? 0 : Vertices.Length / passes;
+        }
+    }
+
+    /// <summary>
     /// How many leading vertices of <c>Vertices</c> the coarse mesh reaches: one past the
     /// largest index in <c>Coarse</c>, or 0 without a coarse mesh.
     /// </summary>

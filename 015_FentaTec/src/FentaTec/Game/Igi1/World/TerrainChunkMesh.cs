@@ -34,6 +34,323 @@ public static class TerrainChunkMesh
         public List<Source> sources;
     }
 
+    /// <summary>The most materials one chunk draws: the base and every layer the surface can stack.</summary>
+    private const int MaximumMaterials = TerrainSurface.MaximumActiveLayers + 1;
+
+    /// <summary>
+    /// Builds one chunk's mesh from its command block. The block's vertices are unpacked around the
+    /// chunk (heights and morphs included), refined and warped onto the smoothed ground when
+    /// <paramref name="smooth"/> has a field for the chunk's depth, and then written once per pass:
+    /// for each of the chunk's materials, nearest layer first, its own pass and a detail pass when its
+    /// band has a detail scale, then the light page's pass when <paramref name="lights"/> is bound.
+    /// The first material's pass is the opaque base and draws every triangle; every other pass draws
+    /// the triangles that touch its material, weighted by where it lies.
+    /// </summary>
+    /// <param name="scale">What one world unit is in the vertex positions (1/4096 gives metres).</param>
+    /// <param name="pool">Where the vertex and index arrays are rented, or null to allocate them.</param>
+    /// <returns>The geometry, or null when the block draws nothing.</returns>
+    public static TerrainChunkGeometry? Build(in TerrainChunk chunk, in TerrainCommandBlock block, TerrainSurface surface,
+        float scale, in TerrainHeightBinding heights, TerrainGeometryPool? pool = null, TerrainLightBinding lights = default,
+        TerrainSmoothing? smooth = null)
+    {
+        ArgumentNullException.ThrowIfNull(surface);
+        if (block.IsEmpty)
+        {
+            return null;
+        }
+
+        // Indices are bytes, so no triangle reaches past the first 256 vertices.
+        int count = Math.Min(block.VertexCount, MaximumVertices);
+        Vector3d[] offsets = ArrayPool<Vector3d>.Shared.Rent(count);
+        Vector3d[] morphs = ArrayPool<Vector3d>.Shared.Rent(count);
+        int[] materials = ArrayPool<int>.Shared.Rent(count);
+        ushort[] triangles = ArrayPool<ushort>.Shared.Rent(block.TriangleCount * 3);
+        try
+        {
+            Unpack(in chunk, in block, surface, in heights, offsets.AsSpan(0, count), morphs.AsSpan(0, count), materials.AsSpan(0, count));
+            int indexCount = ReadTriangles(in block, count, chunk.Orientation, triangles);
+            if (indexCount == 0)
+            {
+                return null;
+            }
+
+            int[] order = new int[MaximumMaterials];
+            int materialCount = OrderMaterials(surface, materials.AsSpan(0, count), order);
+            var passes = new List<(int Material, bool Detail)>(materialCount * 2);
+            for (int i = 0; i < materialCount; i++)
+            {
+                passes.Add((order[i], false));
+                if (surface.TryGetMaterial(order[i], out TerrainMaterial? material) && material != null
+                    && material.Band(Math.Clamp(chunk.LodExponent, 0, TerrainMaterial.BandCount - 1)).Scale1 > 0)
+                {
+                    passes.Add((order[i], true));
+                }
+            }
+
+            bool lit = lights.IsBound;
+            int passCount = passes.Count + (lit ? 1 : 0);
+
+            // Every pass repeats the refined vertices, and all of them must stay within 16-bit
+            // indices; a refinement that would not is dropped and the chunk drawn level.
+            int subdivisions = 1;
+            Refinement? refined = null;
+            if (smooth?.For(chunk.LodExponent) is { } field)
+            {
+                refined = Refine(in chunk, field, offsets, morphs, triangles, count, indexCount, (ushort.MaxValue + 1) / passCount);
+                if (refined != null)
+                {
+                    subdivisions = field.Subdivisions;
+                }
+            }
+
+            ushort[]? coarse = refined == null ? null : triangles.AsSpan(0, indexCount).ToArray();
+            refined ??= Identity(offsets, morphs, triangles, count, indexCount);
+
+            int perPass = refined.Sources.Length;
+            // Each source triangle stands for this many refined ones, in order.
+            int refinedIndices = subdivisions * subdivisions * 3;
+            int total = lit ? refined.Triangles.Length : 0;
+            for (int p = 0; p < passes.Count; p++)
+            {
+                for (int t = 0; t < indexCount; t += 3)
+                {
+                    if (Covers(passes[p].Material == order[0], passes[p].Material, materials, triangles, t))
+                    {
+                        total += refinedIndices;
+                    }
+                }
+            }
+
+            Vertex3D[] vertices = pool?.RentVertices(passCount * perPass) ?? new Vertex3D[passCount * perPass];
+            ushort[] indices = pool?.RentIndices(total) ?? new ushort[total];
+            var corners = new double[6 * count];
+            var layers = new TerrainChunkLayer[passes.Count];
+            int at = 0;
+            for (int p = 0; p < passes.Count; p++)
+            {
+                (int material, bool detail) = passes[p];
+                bool everywhere = material == order[0];
+                ChunkProjection projection = Project(in chunk, surface, material, detail);
+                for (int j = 0; j < count; j++)
+                {
+                    TerrainPackedVertex packed = block.Vertex(j);
+                    int axis = detail ? packed.DetailAxis : packed.BaseAxis;
+                    Vector3d target = offsets[j] + morphs[j];
+                    (double u, double v) = ProjectVertex(in projection, in offsets[j], axis, chunk.Orientation);
+                    (double mu, double mv) = ProjectVertex(in projection, in target, axis, chunk.Orientation);
+                    // A weighted pass shows where its material lies and fades out toward the rest.
+                    (double c0, double c1) = WeightCoefficients(everywhere || materials[j] == material ? (byte)0xff : (byte)0);
+                    StoreCorner(corners, count, j, u, v, mu, mv, c0, c1);
+                }
+
+                int vertexBase = p * perPass;
+                EmitRefined(vertices, vertexBase, refined, corners, count, scale, weighted: p != 0);
+                int start = at;
+                for (int t = 0; t < indexCount; t += 3)
+                {
+                    if (!Covers(everywhere, material, materials, triangles, t))
+                    {
+                        continue;
+                    }
+
+                    int first = t / 3 * refinedIndices;
+                    for (int i = first; i < first + refinedIndices; i++)
+                    {
+                        indices[at++] = (ushort)(vertexBase + refined.Triangles[i]);
+                    }
+                }
+
+                layers[p] = new TerrainChunkLayer(material, projection.Tile, start, at - start, p == 0, detail);
+            }
+
+            TerrainChunkLightLayer? light = null;
+            if (lit)
+            {
+                for (int j = 0; j < count; j++)
+                {
+                    double x = chunk.Position.X + offsets[j].X, y = chunk.Position.Y + offsets[j].Y;
+                    (double u, double v) = lights.Project(x, y);
+                    (double mu, double mv) = lights.Project(x + morphs[j].X, y + morphs[j].Y);
+                    StoreCorner(corners, count, j, u, v, mu, mv, 1, 0);
+                }
+
+                int vertexBase = passes.Count * perPass;
+                EmitRefined(vertices, vertexBase, refined, corners, count, scale, weighted: false);
+                int start = at;
+                foreach (ushort index in refined.Triangles)
+                {
+                    indices[at++] = (ushort)(vertexBase + index);
+                }
+
+                light = new TerrainChunkLightLayer(lights.Page, start, at - start);
+            }
+
+            WriteSurfaceNormals(vertices, refined, perPass);
+            for (int p = 1; p < passCount; p++)
+            {
+                CopySurfaceNormals(vertices, 0, p * perPass, perPass);
+            }
+
+            return new TerrainChunkGeometry(vertices, indices, layers, light, coarse);
+        }
+        finally
+        {
+            Return(offsets);
+            Return(morphs);
+            Return(materials);
+            Return(triangles);
+        }
+    }
+
+    /// <summary>Whether a pass draws the source triangle at <paramref name="t"/>: every one, or one with a corner of its material.</summary>
+    private static bool Covers(bool everywhere, int material, int[] materials, ushort[] triangles, int t)
+        => everywhere || materials[triangles[t]] == material || materials[triangles[t + 1]] == material
+            || materials[triangles[t + 2]] == material;
+
+    /// <summary>The chunk's own vertices and triangles, unrefined: each vertex its own source, nothing warped.</summary>
+    private static Refinement Identity(Vector3d[] offsets, Vector3d[] morphs, ushort[] triangles, int count, int indexCount)
+    {
+        var sources = new Source[count];
+        for (int j = 0; j < count; j++)
+        {
+            sources[j] = new Source(j, j, j, 1, 0, 0);
+        }
+
+        return new Refinement(sources, offsets.AsSpan(0, count).ToArray(), morphs.AsSpan(0, count).ToArray(),
+            new Vector3f[count], new float[count], triangles.AsSpan(0, indexCount).ToArray());
+    }
+
+    /// <summary>
+    /// Splits every triangle into <c>Subdivisions</c>² on a barycentric lattice, sharing the points
+    /// of an edge between the triangles beside it, and warps each point onto the smoothed ground.
+    /// The chunk's own vertices lead, so the unrefined triangles still index them. Null when more
+    /// than <paramref name="limit"/> vertices would result.
+    /// </summary>
+    private static Refinement? Refine(in TerrainChunk chunk, TerrainSmoothField field, Vector3d[] offsets, Vector3d[] morphs,
+        ushort[] triangles, int count, int indexCount, int limit)
+    {
+        int n = field.Subdivisions;
+        var state = new EdgeState { n = n, edges = new Dictionary<(int lo, int hi, int step), int>(), sources = new List<Source>(count) };
+        for (int j = 0; j < count; j++)
+        {
+            state.sources.Add(new Source(j, j, j, 1, 0, 0));
+        }
+
+        var refinedTriangles = new List<int>(indexCount * n * n);
+        int side = n + 1;
+        var lattice = new int[side * side];
+        for (int t = 0; t < indexCount; t += 3)
+        {
+            int a = triangles[t], b = triangles[t + 1], c = triangles[t + 2];
+            // Point (i, j) lies i steps from a toward b and j steps from a toward c.
+            for (int j = 0; j <= n; j++)
+            {
+                for (int i = 0; i + j <= n; i++)
+                {
+                    lattice[j * side + i] = (i, j) switch
+                    {
+                        (0, 0) => a,
+                        _ when i == n => b,
+                        _ when j == n => c,
+                        (_, 0) => EdgeVertex(a, b, i, ref state),
+                        (0, _) => EdgeVertex(a, c, j, ref state),
+                        _ when i + j == n => EdgeVertex(b, c, j, ref state),
+                        _ => Interior(a, b, c, i, j, ref state),
+                    };
+                }
+            }
+
+            // The upright and the inverted triangles of each lattice row keep the source's winding.
+            for (int j = 0; j < n; j++)
+            {
+                for (int i = 0; i + j < n; i++)
+                {
+                    refinedTriangles.Add(lattice[j * side + i]);
+                    refinedTriangles.Add(lattice[j * side + i + 1]);
+                    refinedTriangles.Add(lattice[(j + 1) * side + i]);
+                    if (i + j < n - 1)
+                    {
+                        refinedTriangles.Add(lattice[j * side + i + 1]);
+                        refinedTriangles.Add(lattice[(j + 1) * side + i + 1]);
+                        refinedTriangles.Add(lattice[(j + 1) * side + i]);
+                    }
+                }
+            }
+        }
+
+        int total = state.sources.Count;
+        if (total > limit)
+        {
+            return null;
+        }
+
+        Source[] sources = state.sources.ToArray();
+        var placed = new Vector3d[total];
+        var moved = new Vector3d[total];
+        var normals = new Vector3f[total];
+        var weights = new float[total];
+        for (int k = 0; k < total; k++)
+        {
+            Source s = sources[k];
+            Vector3d offset = offsets[s.A] * s.WA + offsets[s.B] * s.WB + offsets[s.C] * s.WC;
+            // The morph travels with the point, so the warp holds while the chunk morphs.
+            moved[k] = morphs[s.A] * s.WA + morphs[s.B] * s.WB + morphs[s.C] * s.WC;
+            double z = chunk.Position.Z + offset.Z;
+            (double displacement, double blend) = field.Displace(chunk.Position.X + offset.X, chunk.Position.Y + offset.Y,
+                z, z, out (double X, double Y, double Z) normal);
+            placed[k] = new Vector3d(offset.X, offset.Y, offset.Z + displacement * blend);
+            normals[k] = new Vector3f((float)normal.X, (float)normal.Y, (float)normal.Z);
+            weights[k] = (float)blend;
+        }
+
+        var refined = new ushort[refinedTriangles.Count];
+        for (int i = 0; i < refined.Length; i++)
+        {
+            refined[i] = (ushort)refinedTriangles[i];
+        }
+
+        return new Refinement(sources, placed, moved, normals, weights, refined);
+    }
+
+    /// <summary>A lattice point inside a triangle, which no other triangle shares.</summary>
+    private static int Interior(int a, int b, int c, int i, int j, ref EdgeState state)
+    {
+        double n = state.n;
+        state.sources.Add(new Source(a, b, c, (n - i - j) / n, i / n, j / n));
+        return state.sources.Count - 1;
+    }
+
+    /// <summary>
+    /// Packs each refined vertex's surface normal into the first pass: the mesh's own, from the
+    /// faces around it, turned toward the smoothed ground's as far as its warp applies.
+    /// </summary>
+    private static void WriteSurfaceNormals(Vertex3D[] vertices, Refinement refined, int count)
+    {
+        var sums = new Vector3d[count];
+        ushort[] triangles = refined.Triangles;
+        for (int t = 0; t + 2 < triangles.Length; t += 3)
+        {
+            int i0 = triangles[t], i1 = triangles[t + 1], i2 = triangles[t + 2];
+            Vector3d p0 = refined.Offsets[i0];
+            // Unnormalised, so a larger face counts for more.
+            Vector3d face = Vector3d.Cross(refined.Offsets[i1] - p0, refined.Offsets[i2] - p0);
+            sums[i0] += face;
+            sums[i1] += face;
+            sums[i2] += face;
+        }
+
+        for (int j = 0; j < count; j++)
+        {
+            double length = sums[j].Length;
+            Vector3d mesh = length > 0 ? sums[j] * (1 / length) : default;
+            double weight = refined.NormalWeights[j];
+            Vector3d blended = mesh * (1 - weight) + (Vector3d)refined.Normals[j] * weight;
+            Vertex3D v = vertices[j];
+            vertices[j] = new Vertex3D(v.Position, v.Normal, v.DiffuseU, v.DiffuseV, v.LightmapU, v.LightmapV, v.Colour,
+                Vertex3D.PackSurfaceNormal((Vector3f)blended));
+        }
+    }
+
     private static void CopySurfaceNormals(Vertex3D[] vertices, int fromBase, int toBase, int count)
     {
         for (int i = 0; i < count; i++)
