@@ -219,10 +219,18 @@ public sealed class HostedSession : IHostTickObserver, ISessionScoreboard, ISess
         return true;
     }
 
-    /// <summary>Polls the session's connections.</summary>
+    /// <summary>Polls the session's connections; before a level is up, the socket alone, so the
+    /// browser's queries are answered while the host has no session yet.</summary>
     public void Poll()
     {
-        _session?.Poll(_clock.Elapsed.TotalSeconds);
+        if (_session is { } session)
+        {
+            session.Poll(_clock.Elapsed.TotalSeconds);
+        }
+        else
+        {
+            _net.Update(_clock.Elapsed.TotalSeconds);
+        }
     }
 
     /// <summary>The configured mode, replaying its map unless the host rotates maps.</summary>
@@ -778,6 +786,13 @@ public sealed class HostedSession : IHostTickObserver, ISessionScoreboard, ISess
 
     NetAdmission Admit(NetConnectRequest request)
     {
+        // Only Poll reaches the socket before the level is up; a player let in then would wait on
+        // a session that does not exist yet.
+        if (_session == null)
+        {
+            return NetAdmission.Reject("the server has no level up yet");
+        }
+
         JoinRequest? join = JoinRequest.Decode(request.Payload);
         if (join == null)
         {
