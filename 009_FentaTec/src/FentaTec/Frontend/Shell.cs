@@ -103,6 +103,16 @@ public sealed class Shell
 		_context.InGame = false;
 	}
 
+	/// <summary>
+	/// Opens the shell on its main menu, out of any game - the way it comes up when a mission is
+	/// over and the flow hands back to the menus.
+	/// </summary>
+	public void Open()
+	{
+		_context.InGame = false;
+		Stack.Reset(new MainMenuScreen(_context), false);
+	}
+
 	//   _   _      _
 	//  | | | |_ __| |_ ___
 	//  | |_| | '_ \  _/ -_)
