@@ -167,4 +167,13 @@ public sealed class ShellHost : IShellHost
 
     /// <inheritdoc />
     public void OpenEditor() => _openEditor?.Invoke();
+
+    /// <summary>
+    /// Raised when the session reports that a mission load has begun, for whatever shows the menus
+    /// to make way for the loading screen.
+    /// </summary>
+    public event Action? LoadStarted;
+
+    /// <summary>Reports that a mission load, or the menu's own backdrop load, has begun.</summary>
+    public void ReportLoadStarted() => LoadStarted?.Invoke();
 }
