@@ -342,21 +342,20 @@ public sealed partial class GameHost : IDisposable
             state.ShowDebug = false;
             // Seeding from the mission just left varies shot randomness per exit while keeping it
             // reproducible.
-            _mission.ShotRandom = new Random(_menuFlow.ExitedMission);
-            _platform.Input?.UseBindings(BindingContext.None);
+            _mission.ShotRandom = new Random(_session.Mission?.Id ?? 0);
+            HoldPlayerStill();
 
             _menuFlow.MenuMode = true;
-            state.Diag?.ClearAspectStretch();
             _timeOfDay.Sun = null;
             _heldWeapon = null;
             _hud = null;
-            HostPlatform.RestoreMusicNatives(musicNatives);
-            _state.MusicLifecycle.Stop();
-            _menuFlow.OverFinished();
-            _menuFlow.CurrentShowcaseMissionId = state.CompletedMissionProgressId;
+            musicNatives?.Register(_loop.Natives);
+            _audioOut.Music?.Stop();
+            _menuFlow.PauseMenu = false;
+            _menuFlow.CurrentShowcaseMissionId = _configuration.Active?.ActiveMission ?? ShowcaseMissionId;
             state.Shell?.Open();
             state.ShellHost?.ReportLoadStarted();
-            RequestBackdrop(state.PreviewLoader, state.CompletedMissionProgressId);
+            RequestBackdrop(state.PreviewLoader, _menuFlow.CurrentShowcaseMissionId);
         };
 
     private void ResetFrontEndState(FrameLoopState state)
@@ -392,7 +391,7 @@ public sealed partial class GameHost : IDisposable
             // the new shell.
             if (_options.VanillaMenu && _options.StartMission <= 0)
             {
-                _loop.Flow.Request(FlowEvent.LoadMainMenu);
+                _loop.Flow.Request(FlowEvent.MainMenu);
             }
             else
             {
@@ -406,41 +405,34 @@ public sealed partial class GameHost : IDisposable
                 if (_coop == null) _coop = CreateCoop();
                 // Resume and restart both reload the current mission id; restart also clears the
                 // campaign flag so the level starts fresh.
-                _resumeMission = () => { state.ShellHost?.ReportLoadStarted(); RequestMission(_mission.MissionId); };
-                _restartMission = () => { state.ShellHost?.ReportLoadStarted(); _resumeCampaignLocation0 = false; RequestMission(_mission.MissionId); };
+                _resumeMission = () => { state.ShellHost?.ReportLoadStarted(); RequestMission(_session.Mission?.Id); };
+                _restartMission = () => { state.ShellHost?.ReportLoadStarted(); _resumeCampaignLocation0 = false; RequestMission(_session.Mission?.Id); };
                 ShellHost shellHost = state.ShellHost = new(
-                    ResumeConditions, ApplyCameraRoll,
+                    (missionId, difficulty) => { state.ShellHost?.ReportLoadStarted(); ResumeConditions(); StartNewMission(state, missionId, difficulty); },
+                    SetMissionConditions,
                     _resumeMission,
                     _restartMission,
-                    () => { state.ShellHost?.ReportLoadStarted(); ResumeConditions(); StartNewMission(); },
+                    () => ExitShellToMenu(state),
                     () => state.Running = false,
                     RequestTitle,
-                    onPreview: id => RequestMission(id, forZoomOut: false),
-                    onCatalogEnd: RequestEnd,
-                    onBack: ExitShellToMenu,
-                    captureThumbnail: CaptureThumbnail,
-                    unsupportedSetting: SettingUnavailable,
-                    saves: new TitleSaveGames(this),
-                    filterName: FilterName,
-                    applyGraphics: ApplyHardwareConfig,
-                    currentCommands: () => CurrentCommands(state),
-                    setCommand: (command, key) =>
+                    previewMission: id => RequestBackdrop(state.PreviewLoader, id ?? _menuFlow.CurrentShowcaseMissionId),
+                    saveSettings: () => state.Console.SaveSettings(),
+                    saveProfiles: SaveProfiles,
+                    captureThumbnail: CaptureSaveThumbnail,
+                    settingUnavailable: SettingUnavailable,
+                    missionSaves: () => MissionSaveGames,
+                    commandKeys: () => CurrentCommands(state),
+                    bindCommandKey: (command, key) =>
                     {
-                        _commands.SetBinding(command, key);
-                        // Rebinding makes the console system the active command set again so the
-                        // new key takes effect there.
-                        _commands.Active = state.Console.System;
+                        // Rebinding goes to the console system's binds, so the new key takes
+                        // effect there.
+                        DefaultBinds.Rebind(state.Console.System, command, DevTools.BindKeyNames.NameOf(key));
                     },
                     displayResolutions: DisplayResolutions,
-                    addOnEntries: AddOnEntries,
+                    playedMods: AddOnEntries,
                     coop: _coop,
-                    campaignWarmed: () => MissionPreviewLoader.Result is not null,
-                    refreshSessions: () => _coop?.NoteBrowsing(),
                     openEditor: EditorFactory is null ? null : RequestEditor,
-                    party: _coop is null ? null : new PartyPanel(this),
-                    rating: entryId => _missions.TryGet(entryId, out GameMissionProgressDescriptor entry) && entry.HasBestScore
-                        ? new MissionPerfectRating(entry.BestStarRating, entry.BestSpecialRatings)
-                        : null);
+                    party: _coop is null ? null : new PartyPanel(this));
                 state.ShellHostForEntryCam = shellHost;
                 if (_coop is not null) _coop.Shell = shellHost;
                 state.Shell = new Shell(BuildShellContext(shellHost, shellTheme, state.Saves));
