@@ -14,6 +14,9 @@ public interface IMissionCutscenes
     /// <summary>The ticks the playing cutscene has run; 0 when none is playing.</summary>
     int ActiveSceneTicks { get; }
 
+    /// <summary>Whether the playing cutscene would accept a break this instant; false when none plays.</summary>
+    bool CanBreak { get; }
+
     /// <summary>Asks the playing cutscene to break off, as skipping it does.</summary>
     void RequestBreak();
 }
