@@ -67,6 +67,11 @@ public interface IMissionTick
 
         void ResetClimbs();
 
+        /// <summary>
+        /// Breaks the running cut-scene into the outro and settles the level state one step.
+        /// </summary>
+        void BreakIntoOutro();
+
         void AttachToLevelWalk(GameTask levelRoot);
 
         AreaPlayer AreaPlayerNow();
