@@ -140,7 +140,7 @@ public sealed partial class GameHost : IDisposable
         // With no team data, a result in, or an aborted match, the panel is closed. The key edge
         // above is still recorded, so a press held through this state does not toggle once the
         // panel becomes possible again.
-        if (hud?.Teams == null || hud.Result != null || hud.Phase == MatchPhase.Aborted)
+        if (hud?.Teams == null || hud.Result != null || hud.Phase == MatchPhase.Final)
         {
             CloseTeamMenu();
 

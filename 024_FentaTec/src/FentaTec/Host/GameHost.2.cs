@@ -520,9 +520,10 @@ public sealed partial class GameHost : IDisposable
         // before the mission starts.
         void EnterMission()
         {
-            _game.Menu.StartMission(missionId);
-            state.MenuActive = false;
-            StopCinematics();
+            state.Shell?.ClosePauseMenu();
+            _menuFlow.MenuMode = false;
+            _menuFlow.PauseMenu = false;
+            ApplyGameplayMotionBlur();
             StartMissionWhenReadable(missionId);
         }
     }
@@ -643,5 +644,43 @@ public sealed partial class GameHost : IDisposable
         // forward.
         _previewElapsed = 0f;
         _previewTurn = 0f;
+        _previewBorrowed.Clear();
+    }
+
+    // The other levels a preview has borrowed looks from, by level number; a null entry is a level
+    // that could not be read, so it is not tried again for the same preview.
+    private readonly Dictionary<int, LoadedMission?> _previewBorrowed = new();
+
+    /// <summary>
+    /// The level a look that the previewed mission does not model is built against: the previewed
+    /// mission itself for its own number, else that level's packs, opened once through the
+    /// preview's resources; null for a level not in the list or whose packs cannot be read.
+    /// </summary>
+    private LoadedMission? Borrow(LoadedMission mission, FentaTec.Engine.Resources.ResourceRegistry resources, int level)
+    {
+        if (mission.Descriptor.Id == level)
+            return mission;
+        if (_previewBorrowed.TryGetValue(level, out LoadedMission? kept))
+            return kept;
+
+        LoadedMission? borrowed = null;
+        if (_missions.TryGet(level, out MissionDescriptor descriptor))
+        {
+            try
+            {
+                // Only the packs are wanted (the models and their animations), not the level's
+                // scene or terrain.
+                List<LoadedPack> packs = descriptor.PacksToOpen
+                    .Select(pack => LoadedPack.Open(pack.Directory, pack.Name, resources, _logger, _titleRuntime.Formats))
+                    .ToList();
+                borrowed = new LoadedMission(descriptor, packs[0], packs[^1], [], Packs: packs);
+            }
+            catch (EngineFatalException exception)
+            {
+                _logger.Warning("Menu", $"Level {level}'s looks could not be borrowed: {exception.Message}");
+            }
+        }
+        _previewBorrowed[level] = borrowed;
+        return borrowed;
     }
 }

@@ -456,7 +456,7 @@ public sealed partial class GameHost : IDisposable
         // This runs after the load and before the mission is brought up.
         new ConditionalContainerGate(_loop.Variables, _logger).Prepare(level);
 
-        BringMissionUp(loaded, level, id, skipOpeningMedia: false);
+        BringMissionUp(loaded, level, id, promoted: false);
     }
 
     private void ApplyLevelConstants(GameTask levelRoot)

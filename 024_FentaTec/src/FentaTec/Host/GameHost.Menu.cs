@@ -45,6 +45,13 @@ public sealed partial class GameHost
         _nextMap?.Tick();
     }
 
+    /// <summary>
+    /// The maps offered when the hosted match is decided: the current mission again, and in a
+    /// versus mode the missions around it among those with an arena, as the dedicated server offers.
+    /// </summary>
+    private IReadOnlyList<MapChoice> MapChoices => _nextMapFor is not { } hosted ? [] : Multiplayer.NextMapFlow.Around(
+        ArenaLevel.IsVersus(hosted.Mode) ? ArenaMissionList : MissionList, MissionOf(hosted), hosted.Mode, Random.Shared);
+
     /// <summary>Sets the mode and the mission the host goes on to.</summary>
     private string? GoOnTo(Multiplayer.HostedSession hosted, int mission, string? mode)
     {

@@ -5,6 +5,8 @@ using FentaTec.Core.Numerics;
 using FentaTec.Engine.Tasks;
 using FentaTec.Formats;
 using FentaTec.Formats.World;
+using FentaTec.Game.Hosting;
+using FentaTec.Game.Player;
 using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Game.World;
 using FentaTec.Host.Lighting;
@@ -147,6 +149,53 @@ public sealed partial class GameHost
         Viewpoint?.ResetDeathView();
         _flashlight.Reset();
         EndStage("the terrain, sky, sun, grade and camera");
+    }
+
+    /// <summary>
+    /// The player: the hosted mission's rig is made on the level's solids, tuned, given the level's
+    /// declared kit, tied to the soldiers and stood at the level's gameplay start; the title then makes
+    /// its player over it, and the host walks as that player unless asked to fly. The HUDs and the
+    /// first-person weapon are made for it. A level where no one stands is flown with the free camera.
+    /// </summary>
+    private void MissionPlayer(MissionBuild b)
+    {
+        LevelTask levelRoot = b.LevelRoot;
+        WorldScene scene = b.Scene ?? throw MissingSystem("Scene");
+        ObjectCollisionIndex solids = b.Solids ?? throw MissingSystem("Scene");
+
+        IPlayerBringUp bringUp = _hosted.NewPlayerSetup();
+        bringUp.Begin(b.Loaded, levelRoot, solids, b.MissionText ?? throw MissingSystem("Cutscenes"));
+        bringUp.ArmVehicles(b.Loaded, levelRoot);
+        bringUp.Configure();
+        bringUp.CarryDeclaredLoadout(levelRoot, out _);
+        // A round the player fires that comes off a surface sounds as the soldiers' do.
+        bringUp.ConnectSoldiers(_hosted.Sounds.PlayRicochet);
+        if (!bringUp.Stand(levelRoot, _mission.Ground, solids, null, 0f, out _))
+            _logger.Information("Player", "The level has no gameplay start of its own for the player.");
+
+        // The title's player is made over the world as the scene stage built it.
+        TitlePlayerRequest request = new(
+            new WorldBuildRequest(b.Loaded, levelRoot, _resources, _mission.MagicObjects, _logger, _mission.VehiclePhysics, _title.Services),
+            new WorldBuildResult(scene, 0, 0, _mission.Ground, _mission.Spins, solids, b.World?.Visibility, _mission.Models, _mission.Animators, _mission.AnimationFiles),
+            _title.Services,
+            EffectiveDifficulty(),
+            Natives: _loop.Natives);
+        ITitlePlayer? player = Gameplay?.CreatePlayer(request);
+        _titleFeatures = player is null ? null : new TitlePlayerFeatures(player);
+        _playerMode = player is not null && !_options.StartFlying;
+
+        _loadedMissionForWeapon = b.Loaded;
+        HudPresentationRequest hud = new(_device, _logger);
+        _hud ??= _presentation.Presenters.Create<HudPresentationRequest, IHudPresenter>(hud);
+        _remasteredHud ??= _presentation.Presenters.Create<HudPresentationRequest, IRemasteredHudPresenter>(hud);
+        _titleHud ??= _presentation.Presenters.Create<HudPresentationRequest, ITitleHudPresenter>(hud);
+        // As with the cheat's weapons, only a mission with a player of its own shows one in hand.
+        if (_mission.HasOwnPlayer)
+            _heldWeapon ??= CreateHeldWeapon();
+
+        _logger.Information("Player", player is null
+            ? "No player stands in the level; flying the free camera."
+            : _playerMode ? "Walking." : "Flying.");
     }
 
     /// <summary>

@@ -444,18 +444,18 @@ public sealed partial class GameHost
         var seconds = _loop.TimeSource.Milliseconds / 1000f;
 
         var settings = new FentaTec.Rendering.LoadingBackdropSettings(
-            Time: seconds,
+            TimeSeconds: seconds,
             Blur: _loadSequence.Blur,
             Desaturation: _loadSequence.Desaturation,
             Vignette: _loadSequence.Vignette,
             Zoom: _loadSequence.Zoom,
-            Dither: 35f / 1000f,
-            Grain: 50f / 1000f,
+            Grain: 35f / 1000f,
+            Scanlines: 50f / 1000f,
             Opacity: _loadSequence.Opacity,
             Letterbox: NearPlane * _loadSequence.Letterbox,
             HasPicture: _loadSequence.HasPicture && _menuFlow.HeldFrame.IsValid,
-            ScreenAspect: height > 0f ? width / height : 1.777f,
-            Reveal: _loadSequence.Sweep);
+            AspectRatio: height > 0f ? width / height : 1.777f,
+            Sweep: _loadSequence.Sweep);
 
         _device.BeginStageTiming(FentaTec.Rendering.RenderStage.UserInterface);
         _device.DrawLoadingBackdrop(_menuFlow.HeldFrame, ref settings);

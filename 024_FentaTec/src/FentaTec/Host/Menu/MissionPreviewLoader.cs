@@ -147,7 +147,7 @@ public sealed class MissionPreviewLoader(
         GameLoop gameLoop = new(context.TimeSource, context.Host, null, context.Scheduler, logger, context.StructuralTaskTypes);
         foreach (KeyValuePair<string, byte[]> archive in context.SessionArchives)
             resources.Register(archive.Key, archive.Value);
-        TitleSession.Start(context.TitleModules, gameLoop, files, resources, logger, services: context.TitleServices);
+        TitleSession.Start(context.TitleModules, gameLoop, files, resources, logger, inherited: context.TitleServices);
         missions.Register(gameLoop.Natives);
         context.MissionState.Register(gameLoop.Natives);
 

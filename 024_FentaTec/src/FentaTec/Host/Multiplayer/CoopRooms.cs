@@ -289,7 +289,9 @@ internal sealed class CoopRooms : ICoopRooms, IDisposable
         Leave();
         var server = DedicatedServerLaunch.FindServer(SettingsPaths.ExecutableDirectory);
         if (server is null) { _failure = "this build has no dedicated server beside it"; return; }
-        var launch = new DedicatedServerLaunch { Title = _titleId(), Name = $"{_playerName()}'s server", Mission = missionId, Mode = mode, Public = listed, GamePath = GamePath?.Invoke() };
+        // The port and the player cap are a fresh server configuration's own.
+        var defaults = new Dedicated.ServerConfig();
+        var launch = new DedicatedServerLaunch { Title = _titleId(), Name = $"{_playerName()}'s server", Port = defaults.Port, MaxPlayers = defaults.MaxPlayers, Mission = missionId, Mode = mode, Public = listed, GamePath = GamePath?.Invoke() };
         try { _server = launch.Start(server, ServerFolder(launch.Title)); _serverLaunch = launch; }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) { _failure = $"the server didn't start: {error.Message}"; return; }
         _logger.Information(LogCategory, $"Started a dedicated server ({server}) for mission {missionId}, {mode}, on port {launch.Port}.");
