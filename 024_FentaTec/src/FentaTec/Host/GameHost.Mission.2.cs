@@ -165,9 +165,13 @@ public sealed partial class GameHost
 
         IPlayerBringUp bringUp = _hosted.NewPlayerSetup();
         bringUp.Begin(b.Loaded, levelRoot, solids, b.MissionText ?? throw MissingSystem("Cutscenes"));
-        bringUp.ArmVehicles(b.Loaded, levelRoot);
+        // The vehicles' guns and the declared kit come from the mission's weapon table; a mission
+        // without one arms nothing.
+        if (bringUp.Weapons is not null)
+            bringUp.ArmVehicles(b.Loaded, levelRoot);
         bringUp.Configure();
-        bringUp.CarryDeclaredLoadout(levelRoot, out _);
+        if (bringUp.Weapons is not null)
+            bringUp.CarryDeclaredLoadout(levelRoot, out _);
         // A round the player fires that comes off a surface sounds as the soldiers' do.
         bringUp.ConnectSoldiers(_hosted.Sounds.PlayRicochet);
         if (!bringUp.Stand(levelRoot, _mission.Ground, solids, null, 0f, out _))
