@@ -384,7 +384,7 @@ public sealed class TouchControls
 			bool shown = id switch
 			{
 				TouchControlId.Talk => _talkShown,
-				TouchControlId.Chat => _chatShown,
+				TouchControlId.Chat => _chatShown || (_matchButtons & TouchMatchButtons.Chat) != 0,
 
 				TouchControlId.Scoreboard => (_matchButtons & TouchMatchButtons.Scoreboard) != 0,
 				TouchControlId.Buy => (_matchButtons & TouchMatchButtons.Buy) != 0,

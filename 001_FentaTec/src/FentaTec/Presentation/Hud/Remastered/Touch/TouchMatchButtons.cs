@@ -12,4 +12,6 @@ public enum TouchMatchButtons
     Buy = 2,
     Team = 4,
     Drop = 8,
+    /// <summary>The chat line's button, offered in versus matches.</summary>
+    Chat = 16,
 }
