@@ -66,18 +66,18 @@ public sealed partial class GameHost : IDisposable
     /// <summary>Which set of touch controls the current screen calls for.</summary>
     private TouchControlMode CurrentTouchMode()
     {
-        if (_touchEditor.IsOpen) return TouchControlMode.Editor;
+        if (_touchEditor.IsOpen) return TouchControlMode.Edit;
 
         // Listen is chosen ahead of menus, so a cutscene over an open menu still gets the
         // cutscene's controls.
         if (!_menuFlow.MenuMode && (_mission.Scenes?.IsPlaying == true || TitlePlayer?.IsCutscenePlaying == true))
-            return TouchControlMode.Listen; // A cutscene is playing: its controls read nothing.
+            return TouchControlMode.Cutscene; // A cutscene is playing: its controls read nothing.
 
         bool menu = _computerOpen || _buyMenuUp || _teamMenuUp;
         if (!_menuFlow.MenuMode && menu) return TouchControlMode.Pointer; // A computer, the buy menu or the team menu takes the pointer.
 
         return _playerMode && !_menuFlow.MenuMode && !_computerOpen && !_session.FailedMenu
-            ? TouchControlMode.Match : TouchControlMode.None;
+            ? TouchControlMode.Play : TouchControlMode.None;
     }
 
     /// <summary>Turns the cap's state into input this frame: joystick to the profile's movement bindings,
@@ -115,8 +115,8 @@ public sealed partial class GameHost : IDisposable
         PlayerProfile? profile = _configuration.Active;
 
         // Quick save and quick load fire on the press, not while held.
-        bool save = mode == TouchControlMode.Match && _touchControls.Held.Contains(TouchButton.Save);
-        bool load = mode == TouchControlMode.Match && _touchControls.Held.Contains(TouchButton.Load);
+        bool save = mode == TouchControlMode.Play && _touchControls.Held.Contains(TouchButton.QuickSave);
+        bool load = mode == TouchControlMode.Play && _touchControls.Held.Contains(TouchButton.QuickLoad);
         // The press edge decides which one fires: a fresh save press gives true, otherwise the
         // fresh press was load and gives false.
         if ((save && !_touchSaveHeld) || (load && !_touchLoadHeld))
@@ -131,20 +131,20 @@ public sealed partial class GameHost : IDisposable
             {
                 // With a computer open, Back goes through the profile's commands instead of
                 // Escape.
-                if (held == TouchButton.Back && !_computerOpen) _touchKeysWanted.Add(KeyCode.Escape);
+                if (held == TouchButton.Close && !_computerOpen) _touchKeysWanted.Add(KeyCode.Escape);
                 else if (TouchAction(held) is { } action) Want(profile, action);
             }
         }
         // The chat button opens the chat line once per press.
-        bool chat = mode == TouchControlMode.Match && _touchControls.Held.Contains(TouchButton.Chat);
+        bool chat = mode == TouchControlMode.Play && _touchControls.Held.Contains(TouchButton.Chat);
         if (chat && !_touchChatHeld && _chatEntry == null) OpenChat(false);
         _touchChatHeld = chat;
-        if (mode == TouchControlMode.Match)
+        if (mode == TouchControlMode.Play)
         {
             foreach (TouchButton held in _touchControls.Held)
             {
                 // Escape is the keyboard key whatever the profile's binds say.
-                if (held == TouchButton.Escape) _touchKeysWanted.Add(KeyCode.Escape);
+                if (held == TouchButton.Pause) _touchKeysWanted.Add(KeyCode.Escape);
                 // The team button sends the team menu's own key.
                 else if (held == TouchButton.Team
                     && DevTools.BindKeyNames.TryParse(TeamMenuCVars.Key.Value, out KeyCode teamKey))
@@ -304,7 +304,7 @@ public sealed partial class GameHost : IDisposable
             return;
         }
 
-        if (!_window.Input.Touch.InUse || _touchControls.Mode is not (TouchControlMode.Match or TouchControlMode.Pointer)) return;
+        if (!_window.Input.Touch.InUse || _touchControls.Mode is not (TouchControlMode.Play or TouchControlMode.Pointer)) return;
 
         ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         state.Batch.Begin();

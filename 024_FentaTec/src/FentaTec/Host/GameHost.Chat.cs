@@ -189,7 +189,7 @@ public sealed partial class GameHost
         _window.SetTextLine(_chatEntry is not null ? _chatSeed ?? string.Empty : null);
         FentaTec.Presentation.Hud.Remastered.Touch.TouchButtonSpot? text =
             (_touchControls.ChatShown && _window.Input.Touch.InUse) && !_touchEditor.IsOpen
-                ? _touchControls.Layout.FirstOrDefault(s => s.Button == TouchButton.Text)
+                ? _touchControls.Layout.FirstOrDefault(s => s.Button == TouchButton.Chat)
                 : null;
         // The trigger is the square that bounds the round Text button. A hidden or zero-radius
         // button gives no trigger.
