@@ -344,19 +344,19 @@ public sealed partial class GameHost : IDisposable
         observer?.BeforeTitleTick(player);
 
         var playerInput = new TitlePlayerInput(
-            MouseXDelta: _titleMouseX,
-            MouseYDelta: _titleMouseY,
-            CommandFlags: inputCommands & ~replacedActions,
-            CommandsPressedFlags: _titlePressed & ~replacedActions,
+            MouseX: _titleMouseX,
+            MouseY: _titleMouseY,
+            Held: inputCommands & ~replacedActions,
+            Pressed: _titlePressed & ~replacedActions,
             MouseSensitivity: profile?.MouseSensitivity ?? VoiceWallGain,
             InvertMouse: profile?.InvertMouse ?? false,
-            BreakRequested: TitleBreakKey(),
-            Interpolate: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
-            GameFlags: wheelHeld || gameplay is null
+            BreakCutscene: TitleBreakKey(),
+            UnfilteredMouse: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
+            TitleHeld: wheelHeld || gameplay is null
                 ? 0ul
                 : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, pressed: false),
-            ExtraFlags: _titleExtraPressed,
-            RawKeys: SampleRawKeys());
+            TitlePressed: _titleExtraPressed,
+            Raw: SampleRawKeys());
 
         player.Tick(playerInput);
 

@@ -70,7 +70,7 @@ public sealed partial class GameHost : IDisposable
         // pressed.
         if (!InputBindingKeyNames.TryParseKeyboardKey(
                 PlayerProfileInputBindings.BoundKeyName(_configuration.Active,
-                    PlayerInputBindings.ConfigName(PlayerAction.ThermalVision)),
+                    PlayerInputBindings.ConfigName(PlayerAction.MapComputer)),
                 out KeyCode key))
             return;
         // One input state is reused across frames; BeginFrame starts a fresh frame on it before
