@@ -74,6 +74,16 @@ public interface ITitlePlayerComputer
     bool ComputerMapAvailable { get; }
 
     IComputerObjectives ComputerObjectives { get; }
+
+    /// <summary>
+    /// Where the living men of other teams stand, for the computer map's contact dots.
+    /// </summary>
+    IReadOnlyList<Vector3d> ComputerMapContacts { get; }
+
+    /// <summary>
+    /// The lit highlights the computer map marks, each at the place it stands.
+    /// </summary>
+    IReadOnlyList<ComputerMapHighlight> ComputerMapHighlights { get; }
 }
 
 public interface ITitleSoundSet
