@@ -590,7 +590,7 @@ public sealed partial class GameHost : IDisposable
 
         try
         {
-            editor.Frame(seconds, receiveInput: !state.Console.IsOpen);
+            editor.Frame(seconds, hasInput: !state.Console.IsOpen);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
@@ -624,7 +624,7 @@ public sealed partial class GameHost : IDisposable
         UiPainter painter = state.Batch.Create(new LayoutContext(
             Math.Max(1f, _window.Width),
             Math.Max(1f, _window.Height),
-            Viewport: new UiVec2(Math.Max(1f, _window.Width), Math.Max(1f, _window.Height))));
+            reference: new UiVec2(Math.Max(1f, _window.Width), Math.Max(1f, _window.Height))));
         state.Batch.Begin();
         try
         {

@@ -179,7 +179,7 @@ public sealed partial class GameHost : IDisposable
         state.Console.Start(
             _fileSystem,
             _options.StartupCommands,
-            openOnLaunch: !_options.Lockstep,
+            useSavedSettings: !_options.Lockstep,
             firstRunPreset: _options.FirstRunPreset,
             lockedPreset: _options.LockedPreset);
         _contentLayers.Report(_overrideScan);

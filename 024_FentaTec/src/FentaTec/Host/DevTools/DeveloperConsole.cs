@@ -225,7 +225,7 @@ public sealed class DeveloperConsole : IDisposable
         // The auto scale multiplies the user CVar. A 2160-high screen gives an auto scale of 2,
         // and with a CVar of 1.25 the final scale is 2.5.
         var scale = AutoScale(logicalHeight) * DevConsoleCVars.Scale.Value;
-        return new LayoutContext(logicalWidth, logicalHeight, new UiVec2(logicalWidth, logicalHeight), scale: scale);
+        return new LayoutContext(logicalWidth, logicalHeight, new UiVec2(logicalWidth, logicalHeight), userScale: scale);
     }
 
     /// <summary>Auto display scale: the height over 1080, clamped between one and three.</summary>
