@@ -71,7 +71,7 @@ public sealed class CommandPaletteBody : UiElement
 		foreach (ConsoleSuggestion suggestion in _console.Suggest(Query.Text, MaxRows))
 			if (suggestion.Kind is ConsoleSuggestionKind.Command
 				or ConsoleSuggestionKind.Variable
-				or ConsoleSuggestionKind.Message)
+				or ConsoleSuggestionKind.Alias)
 				_matches.Add(suggestion);
 		// The selection is clamped rather than wrapped, so a shorter list keeps the nearest row
 		// selected.

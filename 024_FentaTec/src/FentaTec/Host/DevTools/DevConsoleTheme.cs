@@ -50,9 +50,9 @@ public sealed class DevConsoleTheme
         // The shared widget theme is built at a fixed 14px. The console's own metrics come from
         // BodySize through Fonts, so these faces do not track Resize.
         Ui = new UiTheme(
-            title: fonts.At(14f),
+            heading: fonts.At(14f),
             body: fonts.At(14f),
-            button: fonts.At(14f));
+            bodyStrong: fonts.At(14f));
         // The palette is applied after Ui exists, because Apply writes straight into its color
         // slots.
         Apply(palette);

@@ -117,8 +117,8 @@ public sealed class DeveloperConsole : IDisposable
             return true;
         try
         {
-            _fonts = new SizedFontSet(_device);
-            _surfaces = _device.Create();
+            _fonts = new SizedFontSet(_device, UiFontLibrary.Mono);
+            _surfaces = RhiSurfaceExtensions.Create(_device);
             var theme = new DevConsoleTheme(_fonts, DevConsoleCVars.Palette.Value);
             var layer = new WindowLayer { SnapDistance = DevConsoleCVars.Snap.Value };
             _panels.Build(console, theme, _surfaces, layer);
