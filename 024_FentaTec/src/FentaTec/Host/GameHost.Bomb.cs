@@ -38,7 +38,10 @@ public sealed partial class GameHost
                     ? hud.FuseFraction * report.FuseSeconds
                     : report.FuseLeft;
                 _bombBlowsAt = now + fuse;
-                sounds?.PlayExternal(BombSounds.Plant, at, 1f, 150, 1f, 2f, 60f);
+                // Only a bomb that has just gone down is heard being planted, not one found
+                // planted on joining.
+                if (fuse >= report.FuseSeconds - 1)
+                    sounds?.PlayExternal(BombSounds.Plant, at, 1f, 150, 1f, 2f, 60f);
             }
 
             double left = Math.Max(0, _bombBlowsAt.Value - now);
@@ -53,7 +56,8 @@ public sealed partial class GameHost
             return;
         }
 
-        if (_bombLastAt is { } gone && _bombFuseHeard is { } last)
+        // Leaving the match with a bomb down sounds nothing; a report without it does.
+        if (report is not null && _bombLastAt is { } gone && _bombFuseHeard is { } last)
         {
             if (_bombDefusing && last > 0.5)
             {

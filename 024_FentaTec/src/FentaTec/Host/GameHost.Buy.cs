@@ -63,7 +63,7 @@ public sealed partial class GameHost
         IReadOnlyList<ArmouryItem> items = BuyItems;
         int? row = null;
         // With several number keys in one frame the highest wins, as on the team panel.
-        for (int pick = 0; pick < BuyNumberKeys.Length && pick < items.Count && _chatEntry is null; pick++)
+        for (int pick = 0; _chatEntry is null && pick < BuyNumberKeys.Length && pick < items.Count; pick++)
         {
             if (_window.Input.Keyboard.WasPressed(BuyNumberKeys[pick]))
                 row = pick;
