@@ -27,6 +27,9 @@ public sealed class TitlePlayerPresentation
 
     public void SetLookPreview(Matrix3f? orientation) => _previewLook = orientation;
 
+    /// <summary>Whether a previewed look is steering the view, so the blended eye is not the captured one.</summary>
+    public bool HasLookPreview => _previewLook is not null;
+
     /// <summary>
     /// Makes both frames the same, so the first blend after a reset cannot sweep in from stale
     /// data.
