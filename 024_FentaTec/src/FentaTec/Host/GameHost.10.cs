@@ -281,7 +281,7 @@ public sealed partial class GameHost : IDisposable
                     : (GlobalIlluminationCVars.NightLightmapShare.Value >= 0f ? GlobalIlluminationCVars.NightLightmapShare.Value
                         : _missionLook.NightBake ?? 0f) * _timeOfDay.DayNight.Nightfall);
             _device.SetLighting(_dumpLighting.Value);
-            _device.BeginPass(ScenePass.White);
+            _device.BeginPass(ScenePass.Geometry);
             _device.SetMaterialOverride(SurfaceMaterial.Sky);
         }
         else

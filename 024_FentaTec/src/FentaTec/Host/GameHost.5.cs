@@ -266,7 +266,7 @@ public sealed partial class GameHost : IDisposable
 
     SceneTargetDescription DescribeSceneTarget(RenderResolution resolution, bool wantsTemporal)
     {
-        GBufferLayout layout = _gi.EffectiveLighting == LightingModel.Deferred ? GBufferLayout.Full : GBufferLayout.Compact;
+        GBufferLayout layout = _gi.EffectiveLighting == LightingModel.Baked ? GBufferLayout.Full : GBufferLayout.Compact;
         // Motion vectors are also written for motion blur, because that effect needs them even
         // when temporal filtering is off.
         if (wantsTemporal || PostCVars.MotionBlur.Value > 0f)
@@ -293,7 +293,7 @@ public sealed partial class GameHost : IDisposable
         ExposureCVars.Nightfall.Value = _timeOfDay.DayNight.Nightfall;
         // The eased night for the exposure clamp, only while deferred lighting is in use.
         ExposureCVars.AuthoredNightfall.Value =
-            _deferredLighting is null || LightingCVars.Lighting.Value != LightingModel.Deferred
+            _deferredLighting is null || LightingCVars.Lighting.Value != LightingModel.Baked
                 ? 0f
                 : _timeOfDay.DayNight.Nightfall;
         // The mission's night exposure drop, or the default where it has none.

@@ -58,7 +58,7 @@ public sealed partial class GameHost : IDisposable
         // This is reset every frame. When lighting is off, the gain is zero, or nothing is
         // captured, no storm lamps from an earlier frame are counted.
         _stormLampCount = 0;
-        if (captured && gain > 0f && _gi.EffectiveLighting != LightingModel.Off && _gi.LightFixtures.Count > 0)
+        if (captured && gain > 0f && _gi.EffectiveLighting != LightingModel.Baked && _gi.LightFixtures.Count > 0)
         {
             // The transposed orientation turns world-space offsets and directions into the
             // deferred lights' frame. The storm lamps below keep the untransformed offset and

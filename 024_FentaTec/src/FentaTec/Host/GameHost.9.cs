@@ -379,19 +379,19 @@ public sealed partial class GameHost : IDisposable
 
         var snapshot = new RenderPerformanceSnapshot(
             Preset: preset,
-            WindowWidth: width,
-            WindowHeight: height,
-            VSyncEnabled: vsync,
+            Width: width,
+            Height: height,
+            VSync: vsync,
             FramesPerSecond: fps,
-            AverageMilliseconds: avgMs,
+            FrameMilliseconds: avgMs,
             OnePercentLowFramesPerSecond: lowFps,
-            P95Milliseconds: p95,
-            PeakMilliseconds: peak,
-            SampleCount: samples,
-            GpuAverageMilliseconds: gpuMs,
+            P95FrameMilliseconds: p95,
+            PeakFrameMilliseconds: peak,
+            FrameSampleCount: samples,
+            GpuTotalMilliseconds: gpuMs,
             GpuP95Milliseconds: gpuP95,
-            GpuQueryMilliseconds: gpuQuery.Milliseconds,
-            Stages: passes.ToArray());
+            GpuMeasuredMilliseconds: gpuQuery.Milliseconds,
+            GpuStages: passes.ToArray());
 
         // Takes the directory from the full path, so a bare file name resolves against the working
         // directory. Creating the folder first keeps WriteAllText from failing on a directory that

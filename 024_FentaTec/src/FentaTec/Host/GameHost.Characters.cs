@@ -62,7 +62,7 @@ public sealed partial class GameHost
                 if (attachmentSoldiers.PlayerBodyHandAttachment() is { } hand)
                 {
                     _heldWeapon.Draw(hand, ref eye, ref projection, worldMuzzle: false,
-                        weaponEntityHandle: heldHandle, WeaponDrawParts.Grip);
+                        weaponEntityHandle: heldHandle, WeaponDrawParts.BodyOnly);
                 }
             }
         }

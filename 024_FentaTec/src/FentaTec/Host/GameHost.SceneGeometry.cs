@@ -52,7 +52,7 @@ public sealed partial class GameHost
         // in this method checks this flag first.
         bool retailAir = FogCVars.RetailFog.Value && !ComputerMapClear;
         _device.SetFog(retailAir ? RetailAir(_globalLight.ObjectFog) : SceneFog.None);
-        _device.SetModelAmbient(_gi.EffectiveLighting == LightingModel.Retail ? _globalLight.ObjectAmbient : GlobalLightSettings.DefaultAmbient);
+        _device.SetModelAmbient(_gi.EffectiveLighting == LightingModel.Baked ? _globalLight.ObjectAmbient : GlobalLightSettings.DefaultAmbient);
         float paintedLayers;
         bool renderSkyPass;
         if (mapScene is null || _computerFlight.IsFlying)

@@ -458,7 +458,7 @@ internal sealed class LampShadowMaps
                 var (lens, projection) = LampMapView(fixtures[fixtureIndex]);
                 if (!pass.RenderLampMap(tone * CubeFaceAxes.Length + face, lens,
                         ShadowCascades.LightRotationFor(-CubeFaceAxes[face]), in projection, scene, world,
-                        characters: null, cache: true))
+                        characters: null, coarse: true))
                     return;   // device refused: nothing rendered, nothing counted
                 // The version is recorded only after a successful render, matching the version the
                 // device had for that render.

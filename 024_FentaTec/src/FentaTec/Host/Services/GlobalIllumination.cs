@@ -42,7 +42,7 @@ internal sealed class GlobalIllumination : IHostService, IDisposable
             LightingModel choice = LightingCVars.Lighting.Value;
             // Any choice other than Direct falls back to Direct until Ready, which needs both the
             // card lighting and the field. The setting itself is never changed here.
-            return choice != LightingModel.Direct && !Ready ? LightingModel.Direct : choice;
+            return choice != LightingModel.Baked && !Ready ? LightingModel.Baked : choice;
         }
     }
 
@@ -50,7 +50,7 @@ internal sealed class GlobalIllumination : IHostService, IDisposable
     public bool Ready => CardLighting != null && DistanceField != null && _device.Capabilities.SupportsCompute;
 
     /// <inheritdoc />
-    public bool Wanted => LightingCVars.Lighting.Value == LightingModel.GlobalIllumination && _device.Capabilities.SupportsCompute;
+    public bool Wanted => LightingCVars.Lighting.Value == LightingModel.Dynamic && _device.Capabilities.SupportsCompute;
 
     /// <inheritdoc />
     public bool Pending =>

@@ -136,7 +136,7 @@ internal sealed class MenuBackdrop : IHostService
         {
             // Every setting overridden here has its override cleared in the else branch; a setting
             // added to one list must be added to the other, or its override outlives the backdrop.
-            LightingCVars.Lighting.Override(LightingModel.Default);
+            LightingCVars.Lighting.Override(LightingModel.Baked);
             SurfaceCacheCVars.SurfaceCache.Override(false);
             RayTracingCVars.DistanceFields.Override(false);
             ShadowCVars.Shadows.Override(0);

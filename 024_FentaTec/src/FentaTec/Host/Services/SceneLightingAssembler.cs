@@ -33,6 +33,9 @@ internal sealed class SceneLightingAssembler
 
     private const float GiCutZoom = 0.1f;
 
+    /// <summary>The far plane the host's projection is built with, for unprojecting the scene depth.</summary>
+    private const float FarPlane = 100_000f;
+
     /// <summary>Consecutive frames seen without a GI change.</summary>
     private int _giStaticFrames;
 
@@ -101,7 +104,7 @@ internal sealed class SceneLightingAssembler
                 }
                 Vector3f rawCentre = new Vector3f((float)(eye.Position.X - rawCards.Origin.X), (float)(eye.Position.Y - rawCards.Origin.Y), (float)(eye.Position.Z - rawCards.Origin.Z));
                 // PixelFrame is post-incremented, so each raw gather gets a distinct frame index.
-                rawGiLive = rawCards.GatherPixels(rawField, _device.SceneDepth, _device.SceneNormal, DepthUnprojection.From(in unjitteredProjection, GiCutZoom), eye.Orientation.Transposed(), rawCentre, sceneTarget.Width, sceneTarget.Height, _host.SkyFillColour(), state.ScreenGi.PixelFrame++, state.ScreenGi.Pixels, _device.SceneColour, ScreenGatherCVars.ScreenGatherTrace.Value ? 32 : 0, 24f, 0.5f, state.ScreenGi.ResolvePrevWorldToView, state.ScreenGi.ResolvePrevCameraToCache);
+                rawGiLive = rawCards.GatherPixels(rawField, _device.SceneDepth, _device.SceneNormal, DepthUnprojection.From(in unjitteredProjection, GiCutZoom, FarPlane), eye.Orientation.Transposed(), rawCentre, sceneTarget.Width, sceneTarget.Height, _host.SkyFillColour(), state.ScreenGi.PixelFrame++, state.ScreenGi.Pixels, _device.SceneColour, ScreenGatherCVars.ScreenGatherTrace.Value ? 32 : 0, 24f, 0.5f, state.ScreenGi.ResolvePrevWorldToView, state.ScreenGi.ResolvePrevCameraToCache);
                 if (rawGiLive)
                 {
                     _device.SetScreenIndirect(state.ScreenGi.Pixels, screenGather);
@@ -149,7 +152,7 @@ internal sealed class SceneLightingAssembler
                     state.ScreenGi.HasHistory = false;
                 }
                 // Continuity: same cards + compatible projection + bounded movement.
-                DepthUnprojection unprojection = DepthUnprojection.From(in unjitteredProjection, GiCutZoom);
+                DepthUnprojection unprojection = DepthUnprojection.From(in unjitteredProjection, GiCutZoom, FarPlane);
                 // History survives only if the card cache object is the same and each unprojection
                 // scale changed by less than 10% of its last value. The eye must also have moved
                 // less than 2 units, compared squared to avoid a square root. For example, a last
@@ -179,7 +182,7 @@ internal sealed class SceneLightingAssembler
                 int prior = 1 - write;
                 if (recompute)
                 {
-                    screenCards.GatherScreenTemporal(screenField, _device.SceneDepth, _device.SceneNormal, DepthUnprojection.From(in unjitteredProjection, GiCutZoom), eye.Orientation.Transposed(), cacheCentre, width, sceneTarget.Height, 8, state.ScreenGi.Accum[write], state.ScreenGi.Position[write], state.ScreenGi.Accum[prior], state.ScreenGi.Position[prior], state.ScreenGi.PrevWorldToView, state.ScreenGi.PrevCameraToCache, state.ScreenGi.Frame, 10, state.ScreenGi.HasHistory, _device.SceneColour, ScreenGatherCVars.ScreenGatherTrace.Value ? 32 : 0, 24f, 0.5f, _host.SkyFillColour(), state.ScreenGi.ResolvePrevWorldToView, state.ScreenGi.ResolvePrevCameraToCache, state.ScreenGi.Raw, _device.SceneVelocity, state.ScreenGi.PrevUnprojection);
+                    screenCards.GatherScreenTemporal(screenField, _device.SceneDepth, _device.SceneNormal, DepthUnprojection.From(in unjitteredProjection, GiCutZoom, FarPlane), eye.Orientation.Transposed(), cacheCentre, width, sceneTarget.Height, 8, state.ScreenGi.Accum[write], state.ScreenGi.Position[write], state.ScreenGi.Accum[prior], state.ScreenGi.Position[prior], state.ScreenGi.PrevWorldToView, state.ScreenGi.PrevCameraToCache, state.ScreenGi.Frame, 10, state.ScreenGi.HasHistory, _device.SceneColour, ScreenGatherCVars.ScreenGatherTrace.Value ? 32 : 0, 24f, 0.5f, _host.SkyFillColour(), state.ScreenGi.ResolvePrevWorldToView, state.ScreenGi.ResolvePrevCameraToCache, state.ScreenGi.Raw, _device.SceneVelocity, state.ScreenGi.PrevUnprojection);
                     if (filter > 0) { screenCards.FilterScreen(state.ScreenGi.Accum[write], state.ScreenGi.Position[write], _device.SceneNormal, state.ScreenGi.Filtered, state.ScreenGi.IndirectWidth, state.ScreenGi.IndirectHeight, filter); }
                     state.ScreenGi.LastWrite = write;
                     state.ScreenGi.PrevWorldToView = eye.Orientation;
@@ -215,7 +218,7 @@ internal sealed class SceneLightingAssembler
                     displayed,
                     _device.SceneDepth,
                     _device.SceneNormal,
-                    DepthUnprojection.From(in unjitteredProjection, GiCutZoom),
+                    DepthUnprojection.From(in unjitteredProjection, GiCutZoom, FarPlane),
                     eye.Orientation.Transposed(),
                     cacheCentre,
                     state.ScreenGi.ResolvePrevWorldToView,
