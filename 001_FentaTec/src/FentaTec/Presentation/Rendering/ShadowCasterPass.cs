@@ -20,6 +20,54 @@ public sealed class ShadowCasterPass
     public int LastCascadeCount { get; private set; }
 
     /// <summary>
+    /// The sun's cascades: each of the first <paramref name="count"/> cascades that the device
+    /// opens gets the world, the characters and the terrain drawn from the eye along the
+    /// cascade's light rotation and through its projection. <see cref="LastCascadeCount"/> keeps
+    /// the count for the next frame.
+    /// </summary>
+    public void Render(
+        ShadowCascade[] cascades,
+        int count,
+        Camera3D eye,
+        WorldScene? scene,
+        IWorldPresenter? world,
+        ICharacterPresenter? characters,
+        ITerrainPresenter? terrain)
+    {
+        ArgumentNullException.ThrowIfNull(cascades);
+        count = Math.Min(count, cascades.Length);
+        for (int index = 0; index < count; index++)
+        {
+            // A cascade the device will not open is skipped and not ended.
+            if (!_device.BeginShadowCascade(index))
+            {
+                continue;
+            }
+
+            try
+            {
+                ShadowCascade cascade = cascades[index];
+                // The cascades are camera relative, so the light's camera stands at the eye.
+                Camera3D camera = new(eye.Position, cascade.LightRotation);
+                if (scene is not null && world is not null)
+                {
+                    world.Draw(scene, camera, cascade.Projection, new WorldDrawOptions(FromEye: true));
+                }
+
+                characters?.Draw(camera, cascade.Projection);
+                characters?.DrawPlayerBody(camera, cascade.Projection);
+                terrain?.DrawShadowCaster(camera);
+            }
+            finally
+            {
+                _device.EndShadowCascade();
+            }
+        }
+
+        LastCascadeCount = Math.Max(count, 0);
+    }
+
+    /// <summary>
     /// One lamp's view of the world into its shadow map layer. With <paramref name="staticCasters"/> only
     /// static geometry is drawn and characters are left out.
     /// </summary>
