@@ -77,6 +77,54 @@ public sealed class FogPresets
         _defaultLook = defaultLook;
     }
 
+    /// <summary>
+    /// Reads the presets file: one JSON object whose <c>"default"</c> entry is the global preset
+    /// and whose every other name is a mission (<c>"3"</c> or <c>"igi2:5"</c>) with its own preset.
+    /// Each entry holds the fog values, an optional <c>"look"</c> block and, for a mission, its
+    /// <c>"volumes"</c>. A missing file gives <see cref="Empty"/> quietly; an unreadable one gives
+    /// it with a warning; a name that is no mission is skipped with one.
+    /// </summary>
+    public static FogPresets Load(string path, IFentaTecLogger? logger = null)
+    {
+        if (!File.Exists(path)) return Empty;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true,
+            });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return Empty;
+            var defaults = root.TryGetProperty("default", out var global) ? global : default;
+            var presets = new FogPresets(FogPresetEntry.Read(defaults), LookOf(defaults));
+            foreach (var property in root.EnumerateObject())
+            {
+                if (property.NameEquals("default")) continue;
+                if (KeyOf(property.Name) is not { } key)
+                {
+                    logger?.Warning(LogCategory, $"Fog preset '{property.Name}' names no mission; skipped.");
+                    continue;
+                }
+                presets._missions[key] = FogPresetEntry.Read(property.Value);
+                if (property.Value.ValueKind != JsonValueKind.Object) continue;
+                if (property.Value.TryGetProperty("look", out var look)) presets._looks[key] = MissionLook.Read(look);
+                if (property.Value.TryGetProperty("volumes", out var volumes) && volumes.ValueKind == JsonValueKind.Array)
+                    presets._volumes[key] = ReadVolumes(volumes);
+            }
+            logger?.Information(LogCategory, $"Fog presets: {presets._missions.Count} mission(s) from {path}.");
+            return presets;
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException or FormatException)
+        {
+            logger?.Warning(LogCategory, $"Could not read the fog presets from {path}: {e.Message}");
+            return Empty;
+        }
+
+        static MissionLook LookOf(JsonElement entry) =>
+            entry.ValueKind == JsonValueKind.Object && entry.TryGetProperty("look", out var look) ? MissionLook.Read(look) : default;
+    }
+
     /// <summary>Realises <paramref name="mission"/>: only its preset's own values, else the derived and the global.</summary>
     public VolumetricFogSettings Resolve(int mission, float derivedDensity, float baseHeight, int steps, string title = DefaultTitle)
     {

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
+using FentaTec.Core.Diagnostics;
 
 namespace FentaTec.Rendering;
 
@@ -76,6 +77,50 @@ public sealed class MaterialLibrary
         foreach (var (suffix, material) in _bySuffix)
             if (textureName.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)) return material;
         return _default;
+    }
+
+    /// <summary>
+    /// Reads the library's file: a JSON object whose optional <c>"default"</c> row lays the
+    /// defaults over the renderer's own, and whose <c>"materials"</c> array lists the rows in the
+    /// order they are tried, each naming either one texture (<c>"name"</c>) or a family
+    /// (<c>"suffix"</c>) beside its finish. A row naming neither is skipped with a warning. A
+    /// missing file gives <see cref="Empty"/> quietly; an unreadable one gives it with a warning.
+    /// </summary>
+    public static MaterialLibrary Load(string path, IFentaTecLogger? logger = null)
+    {
+        if (!File.Exists(path)) return Empty;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true,
+            });
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return Empty;
+            var defaults = root.TryGetProperty("default", out var row) ? ReadMaterial(row, SurfaceMaterial.Default) : SurfaceMaterial.Default;
+            var library = new MaterialLibrary(defaults);
+            if (root.TryGetProperty("materials", out var rows) && rows.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var entry in rows.EnumerateArray())
+                {
+                    if (Text(entry, "name") is { } name) library._byName[name] = ReadMaterial(entry, defaults);
+                    else if (Text(entry, "suffix") is { } suffix) library._bySuffix.Add((suffix, ReadMaterial(entry, defaults)));
+                    else logger?.Warning(LogCategory, "A material row names neither a texture nor a suffix; skipped.");
+                }
+            }
+            logger?.Information(LogCategory, $"Materials: {library.NamedCount} named, {library.SuffixCount} famil(ies) from {path}.");
+            return library;
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
+        {
+            logger?.Warning(LogCategory, $"Could not read the materials from {path}: {e.Message}");
+            return Empty;
+        }
+
+        static string? Text(JsonElement element, string name)
+            => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value)
+                && value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } text ? text : null;
     }
 
     /// <summary>

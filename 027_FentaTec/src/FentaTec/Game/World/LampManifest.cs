@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using FentaTec.Core.Diagnostics;
 
 namespace FentaTec.Game.World;
 
@@ -52,6 +53,46 @@ public sealed class LampManifest
         }
 
         return list;
+    }
+
+    /// <summary>
+    /// Reads the manifest file: a JSON array of entries, kept in the file's order. An entry
+    /// without a model is skipped. A missing file gives <see cref="Empty"/> quietly; an
+    /// unreadable one gives it with a warning.
+    /// </summary>
+    public static LampManifest Load(string path, IFentaTecLogger? logger = null)
+    {
+        if (!File.Exists(path))
+            return Empty;
+
+        try
+        {
+            using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path), new JsonDocumentOptions
+            {
+                CommentHandling = JsonCommentHandling.Skip,
+                AllowTrailingCommas = true,
+            });
+            if (document.RootElement.ValueKind != JsonValueKind.Array)
+            {
+                logger?.Warning(LogCategory, $"The lamp manifest {path} is not a list of entries.");
+                return Empty;
+            }
+
+            LampManifest manifest = new();
+            foreach (JsonElement element in document.RootElement.EnumerateArray())
+            {
+                if (ReadEntry(element) is { } entry)
+                    manifest._entries.Add(entry);
+            }
+
+            logger?.Information(LogCategory, $"Lamp manifest: {manifest._entries.Count} entr(ies) from {path}.");
+            return manifest;
+        }
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException or FormatException)
+        {
+            logger?.Warning(LogCategory, $"Could not read the lamp manifest {path}: {e.Message}");
+            return Empty;
+        }
     }
 
     /// <summary>
