@@ -323,7 +323,7 @@ public sealed partial class GameHost : IDisposable
             PostCVars.Bloom.Value,
             PostCVars.BloomThreshold.Value,
             ExposureCVars.WhitePoint.Value,
-            ApplyWhiteBalance: _gi.EffectiveLighting != LightingModel.Baked,
+            SceneIsDisplayEncoded: _gi.EffectiveLighting != LightingModel.Dynamic,
             PostCVars.Contrast.Value * (1f - concussion.Stun * 0.18f),
             PostCVars.Saturation.Value * (1f - concussion.Stun * 0.75f),
             PostCVars.Vignette.Value + concussion.Stun * 0.9f,

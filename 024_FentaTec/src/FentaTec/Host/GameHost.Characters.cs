@@ -61,8 +61,8 @@ public sealed partial class GameHost
                 }
                 if (attachmentSoldiers.PlayerBodyHandAttachment() is { } hand)
                 {
-                    _heldWeapon.Draw(hand, ref eye, ref projection, worldMuzzle: false,
-                        weaponEntityHandle: heldHandle, WeaponDrawParts.BodyOnly);
+                    _heldWeapon.Draw(hand, ref eye, ref projection, firedThisTick: false,
+                        shotSequence: 0, WeaponDrawParts.BodyOnly);
                 }
             }
         }

@@ -35,6 +35,42 @@ public sealed partial class GameHost
     }
 
     /// <summary>
+    /// Hands the device the mod passes whose toggle setting is on (a pass with no toggle always
+    /// runs), only when that set changed since the last frame, and then each running pass's
+    /// parameters, read from the settings they name.
+    /// </summary>
+    private void UpdateModPostPasses()
+    {
+        List<PostPassModule> running = new(_modPasses.Count);
+        foreach (var (pass, module) in _modPasses)
+        {
+            if (string.IsNullOrEmpty(pass.Toggle) || SettingValue(pass.Toggle) != 0f)
+            {
+                running.Add(new PostPassModule(pass.Name, module, pass.Stage));
+            }
+        }
+        if (!running.SequenceEqual(_modPassesRunning))
+        {
+            _modPassesRunning.Clear();
+            _modPassesRunning.AddRange(running);
+            _device.SetPostPasses([.. running]);
+        }
+        foreach (var (pass, _) in _modPasses)
+        {
+            if (pass.Parameters.Count == 0 || !running.Any(module => module.Name == pass.Name))
+            {
+                continue;
+            }
+            float[] values = new float[pass.Parameters.Count];
+            for (int i = 0; i < values.Length; i++)
+            {
+                values[i] = SettingValue(pass.Parameters[i]);
+            }
+            _device.SetPostPassValues(pass.Name, values);
+        }
+    }
+
+    /// <summary>
     /// Reads a setting as a number: numeric text parses invariantly, "true" gives 1, and anything
     /// else or an unknown name gives 0.
     /// </summary>

@@ -32,6 +32,15 @@ internal sealed class RainAmbience : IDisposable
     private const float MasterFadeSeconds = 2.5f;
 
 
+    /// <summary>The cutoff of rain heard through a wall.</summary>
+    private const float WallCutoffHz = 700f;
+
+    /// <summary>How much of a closed facing's rain still comes through its walls.</summary>
+    private const float WallShare = 0.25f;
+
+    /// <summary>How loud a roof right overhead patters, against an open sky.</summary>
+    private const float PatterShare = 0.5f;
+
     /// <summary>The index of the upward facing in the probe's directions.</summary>
     private const int UpAxis = 4;
 
@@ -119,6 +128,62 @@ internal sealed class RainAmbience : IDisposable
         _logger.Information("Audio",
             $"Rain recording: {_pcm.Length / (float)format.SampleRate:0.0} s, {format.SampleRate} Hz mono.");
         return true;
+    }
+
+    /// <summary>
+    /// One frame of rain: the master gain eases toward <paramref name="intensity"/> times
+    /// <paramref name="volume"/> over <see cref="MasterFadeSeconds"/>, the probe measures the sky
+    /// around the listener, and each facing plays as loud as the sky is open that way, heard
+    /// muffled through the walls where it is not and pattering on a near roof overhead, from
+    /// <see cref="EmitterRadiusMetres"/> out along its facing. Once the fade reaches silence every
+    /// voice stops.
+    /// </summary>
+    public void Update(Vector3d listenerMetres, ShelterHeightField shelter, WorldRayCast? cast,
+        double unitsPerMetre, float intensity, float volume, float deltaSeconds)
+    {
+        ArgumentNullException.ThrowIfNull(shelter);
+        if (_disposed || !IsLoaded)
+        {
+            return;
+        }
+
+        float target = Math.Clamp(intensity, 0f, 1f) * Math.Clamp(volume, 0f, 1f);
+        float step = MasterFadeSeconds > 0f ? MathF.Max(deltaSeconds, 0f) / MasterFadeSeconds : 1f;
+        _masterGain = _masterGain < target
+            ? MathF.Min(_masterGain + step, target)
+            : MathF.Max(_masterGain - step, target);
+        if (_masterGain <= 0f)
+        {
+            Stop();
+            return;
+        }
+
+        _probe.Update(listenerMetres, shelter, cast!, unitsPerMetre, deltaSeconds);
+        ReadOnlySpan<float> open = _probe.DirectionalExposure;
+        for (var axis = 0; axis < _voices.Length; axis++)
+        {
+            float direct = open[axis];
+            // What the facing does not see of the sky is heard through the walls, faintly.
+            float wallPower = (1f - direct) * WallShare;
+            // Rain on a near roof patters overhead.
+            float patterPower = axis == UpAxis ? _probe.RoofNearness * PatterShare : 0f;
+            float power = direct + wallPower + patterPower;
+            float cutoff = MeanCutoff(direct, wallPower, patterPower, power, WallCutoffHz);
+            _gains[axis] = _masterGain * MathF.Min(power, 1f);
+            Vector3f facing = SkyExposureProbe.Directions[axis];
+            Vector3d position = listenerMetres + new Vector3d(facing.X, facing.Y, facing.Z) * EmitterRadiusMetres;
+            if (_gains[axis] > 0f)
+            {
+                EnsureVoice(axis, cutoff, position);
+            }
+
+            if (_taps[axis] is { } tap)
+            {
+                tap.CutoffHz = cutoff;
+            }
+
+            Place(axis, position);
+        }
     }
 
     /// <summary>Silence every voice and reset the probe.</summary>
