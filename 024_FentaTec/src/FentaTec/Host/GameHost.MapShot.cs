@@ -295,6 +295,99 @@ public sealed partial class GameHost
             Channel((152 + fraction * 30) * shade));
     }
 
+    /// <summary>
+    /// Writes the framed box as a mesh beside the picture, in the folder <c>&lt;path&gt;.mesh</c>
+    /// (<see cref="MapMeshWriter"/>): the ground as the terrain draws it where it can be exported,
+    /// else as a grid over the traced ground heights, then every object placed inside the box with
+    /// its own textures (kind 2). Returns why it could not be written, or null.
+    /// </summary>
+    private string? WriteMapMesh(string path, double left, double right, double near, double far,
+        double[] ground, int width, int height, double unitsPerPixel)
+    {
+        try
+        {
+            var folder = path + ".mesh";
+            Directory.CreateDirectory(Path.Combine(folder, "textures"));
+            var mesh = new MapMeshWriter(folder, left, near);
+            var known = ground.Where(h => !double.IsNaN(h)).ToArray();
+            var low = known.Length != 0 ? known.Min() : 0d;
+            var high = known.Length != 0 ? known.Max() : 0d;
+            var exported = false;
+            if (_terrain is { } terrain && _session.Mission is { } mission
+                && _resources.TryLoad(mission.TerrainBasePath + ".tex", out ReadOnlyMemory<byte> atlas))
+            {
+                exported = terrain.ExportOverhead(new Vector3d(left, near, low), new Vector3d(right, far, high), TexAtlasFile.Read(atlas), mesh);
+            }
+            if (!exported)
+            {
+                // Samples stand at pixel centres, rows from far to near; a cell with a hole at any
+                // corner is left open.
+                Vector3d At(int row, int column) => new(left + (column + 0.5) * unitsPerPixel, far - (row + 0.5) * unitsPerPixel, ground[row * width + column]);
+                for (var row = 0; row + 1 < height; row++)
+                {
+                    for (var column = 0; column + 1 < width; column++)
+                    {
+                        if (double.IsNaN(ground[row * width + column]) || double.IsNaN(ground[row * width + column + 1])
+                            || double.IsNaN(ground[(row + 1) * width + column]) || double.IsNaN(ground[(row + 1) * width + column + 1]))
+                        {
+                            continue;
+                        }
+                        Span<(int Row, int Column)> corners = [(row, column), (row + 1, column), (row, column + 1), (row, column + 1), (row + 1, column), (row + 1, column + 1)];
+                        foreach (var (r, c) in corners)
+                        {
+                            var at = At(r, c);
+                            mesh.Corner(0, -1, at, (float)c / width, (float)r / height, 1f, at.Z);
+                        }
+                    }
+                }
+            }
+            var textures = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var built = new Dictionary<FentaTec.Formats.World.MefModel, MeshGeometry?>();
+            foreach (var placement in _scene?.Placements ?? [])
+            {
+                var origin = WorldScene.ToUnits(placement.Position);
+                if (origin.X < left || origin.X > right || origin.Y < near || origin.Y > far || placement.IsSuppressed)
+                {
+                    continue;
+                }
+                var geometry = placement.BentGeometry;
+                if (geometry is null && !built.TryGetValue(placement.Model, out geometry))
+                {
+                    geometry = MefMeshBuilder.Build(placement.Model, 1f / 4096f);
+                    built[placement.Model] = geometry;
+                }
+                if (geometry is null)
+                {
+                    continue;
+                }
+                foreach (var subset in geometry.Subsets)
+                {
+                    var texture = MeshTextureOf(placement, subset.MaterialSlot, mesh, textures);
+                    var end = Math.Min(subset.IndexOffset + subset.IndexCount, geometry.Indices.Length) / 3 * 3;
+                    for (var i = Math.Max(subset.IndexOffset, 0); i < end; i++)
+                    {
+                        var vertex = geometry.Vertices[geometry.Indices[i]];
+                        var at = WorldScene.ToUnits(placement.Position + ToDouble(placement.Orientation.Transform(vertex.Position)));
+                        // Faces that look up are lit full; walls and undersides darker.
+                        var shade = 0.55f + 0.45f * Math.Clamp(placement.Orientation.Transform(vertex.Normal).Z, 0f, 1f);
+                        var column = Math.Clamp((int)((at.X - left) / unitsPerPixel), 0, width - 1);
+                        var row = Math.Clamp((int)((far - at.Y) / unitsPerPixel), 0, height - 1);
+                        var under = ground[row * width + column];
+                        mesh.Corner(2, texture, at, vertex.DiffuseU, vertex.DiffuseV, shade, double.IsNaN(under) ? at.Z : under);
+                    }
+                }
+            }
+            mesh.Finish();
+            return null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or TextureFormatException)
+        {
+            return $"The mesh could not be written: {exception.Message}";
+        }
+
+        static Vector3d ToDouble(Vector3f v) => new(v.X, v.Y, v.Z);
+    }
+
     private static void WriteCorner(BinaryWriter raw, Vector3d corner)
     {
         raw.Write((float)corner.X);
