@@ -344,19 +344,19 @@ public sealed partial class GameHost : IDisposable
         observer?.BeforeTitleTick(player);
 
         var playerInput = new TitlePlayerInput(
-            MouseXDelta: _titleMouseX,
-            MouseYDelta: _titleMouseY,
-            CommandFlags: inputCommands & ~replacedActions,
-            CommandsPressedFlags: _titlePressed & ~replacedActions,
+            MouseX: _titleMouseX,
+            MouseY: _titleMouseY,
+            Held: inputCommands & ~replacedActions,
+            Pressed: _titlePressed & ~replacedActions,
             MouseSensitivity: profile?.MouseSensitivity ?? VoiceWallGain,
             InvertMouse: profile?.InvertMouse ?? false,
-            BreakRequested: TitleBreakKey(),
-            Interpolate: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
-            GameFlags: wheelHeld || gameplay is null
+            BreakCutscene: TitleBreakKey(),
+            UnfilteredMouse: FrameCVars.SmoothPresentation.Value && !_options.Lockstep,
+            TitleHeld: wheelHeld || gameplay is null
                 ? 0ul
                 : TitleInputBindings.Sample(profile, TitleInput, gameplay.InputBindings, pressed: false),
-            ExtraFlags: _titleExtraPressed,
-            RawKeys: SampleRawKeys());
+            TitlePressed: _titleExtraPressed,
+            Raw: SampleRawKeys());
 
         player.Tick(playerInput);
 
@@ -765,23 +765,22 @@ public sealed partial class GameHost : IDisposable
     private static string? TouchAction(TouchButton button) => button switch
     {
         TouchButton.Fire => nameof(PlayerAction.Fire),
-        TouchButton.AlternateFire => nameof(PlayerAction.AlternateFire),
+        TouchButton.Scope => nameof(PlayerAction.AlternateFire),
         TouchButton.Reload => nameof(PlayerAction.Reload),
         TouchButton.Jump => nameof(PlayerAction.Jump),
         TouchButton.Crouch => nameof(PlayerAction.Crouch),
-        TouchButton.Interact => nameof(PlayerAction.Activate),
-        TouchButton.NextWeapon => nameof(PlayerAction.NextWeapon),
+        TouchButton.Use => nameof(PlayerAction.Activate),
+        TouchButton.Weapon => nameof(PlayerAction.NextWeapon),
         TouchButton.Peek => nameof(PlayerAction.Peek),
-        TouchButton.Computer => nameof(PlayerAction.MapComputer),
         TouchButton.Binoculars => nameof(PlayerAction.Binoculars),
         TouchButton.ZoomIn => nameof(PlayerAction.ZoomIn),
         TouchButton.ZoomOut => nameof(PlayerAction.ZoomOut),
         TouchButton.Map => nameof(PlayerAction.MapComputer),
-        TouchButton.PreviousPage => nameof(PlayerAction.Scoreboard),
-        TouchButton.NextPage => nameof(PlayerAction.BuyMenu),
-        TouchButton.DropWeapon => nameof(PlayerAction.DropWeapon),
+        TouchButton.Scoreboard => nameof(PlayerAction.Scoreboard),
+        TouchButton.Buy => nameof(PlayerAction.BuyMenu),
+        TouchButton.Drop => nameof(PlayerAction.DropWeapon),
         TouchButton.Flashlight => nameof(PlayerAction.Flashlight),
-        TouchButton.ToggleWalkRun => nameof(PlayerAction.ToggleWalkRun),
+        TouchButton.WalkRun => nameof(PlayerAction.ToggleWalkRun),
         TouchButton.PreviousWeapon => nameof(PlayerAction.PreviousWeapon),
         TouchButton.WeaponWheel => nameof(PlayerAction.WeaponWheel),
         _ => null,
