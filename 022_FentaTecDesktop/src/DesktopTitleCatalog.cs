@@ -5,6 +5,7 @@ using FentaTec.Game.Igi1;
 using FentaTec.Game.Igi1.World;
 using FentaTec.Game.World;
 using FentaTec.Host.Titles;
+using FentaTec.Modding;
 using FentaTec.Presentation.Igi1;
 
 namespace FentaTec.Desktop;
@@ -20,11 +21,15 @@ internal sealed partial class DesktopTitleCatalog : ITitleCatalog
 {
     private readonly TitleRegistry _registry = new();
     private readonly Func<GameTitle, string?> _dataRoot;
+    private readonly Func<GameTitle, ModSet> _mods;
+    private readonly HashSet<GameTitle> _modded = [];
 
     /// <param name="dataRoot">Where each title's data is; null or empty where it is not installed.</param>
-    public DesktopTitleCatalog(Func<GameTitle, string?> dataRoot)
+    /// <param name="mods">The mods each title runs with; none when not given.</param>
+    public DesktopTitleCatalog(Func<GameTitle, string?> dataRoot, Func<GameTitle, ModSet>? mods = null)
     {
         _dataRoot = dataRoot;
+        _mods = mods ?? (_ => ModSet.None);
         _registry.Register(new TitlePackage(
             new Igi1Runtime(),
             new Igi1PresentationProvider(),
@@ -37,6 +42,9 @@ internal sealed partial class DesktopTitleCatalog : ITitleCatalog
 
     public bool TryResolve(GameTitle title, [NotNullWhen(true)] out TitleBinding? binding)
     {
+        // The first time a title is resolved its runtime is grown by its mods, once, in its slot.
+        if (_registry.TryGet(title, out TitlePackage? bare) && _modded.Add(title))
+            _registry.Replace(bare with { Runtime = _mods(title).Extend(bare.Runtime) });
         binding = _registry.TryGet(title, out TitlePackage? package)
             ? package.Bind(_dataRoot(title) ?? string.Empty)
             : null;

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using FentaTec.Audio;
 using FentaTec.Audio.OpenAL;
+using FentaTec.Core.Content;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Threading;
 using FentaTec.Core.Titles;
@@ -14,6 +15,7 @@ using FentaTec.Host;
 using FentaTec.Host.Configuration;
 using FentaTec.Host.Infrastructure;
 using FentaTec.Host.Multiplayer;
+using FentaTec.Modding;
 using FentaTec.Net.Udp;
 using FentaTec.Net.WebRtc;
 using FentaTec.Platform;
@@ -64,7 +66,8 @@ internal partial class Program
             [Environment.GetEnvironmentVariable(title.GamePathVariable) ?? string.Empty,
                 AppContext.BaseDirectory, Environment.CurrentDirectory, .. GameInstalls.Find(title)],
             title);
-        DesktopTitleCatalog catalog = new(RootOf);
+        Dictionary<GameTitle, ModSet> mods = [];
+        DesktopTitleCatalog catalog = new(RootOf, title => mods.GetValueOrDefault(title, ModSet.None));
 
         // The title: -title or FENTATEC_TITLE names it, else the first one installed where it is
         // looked for; -game names the folder it starts from.
@@ -78,6 +81,22 @@ internal partial class Program
             return Fail(logger, $"No installation of {string.Join(" or ", titles.Select(t => t.DisplayName))} was found"
                 + (options.GamePath is { } path ? $" in {path}." : ". Name its folder with -game <dir>."));
         string gamePath = roots[startOn] = options.GamePath ?? RootOf(startOn)!;
+
+        // The launcher's selection of mods (FENTATEC_MOD_PROFILE), read for each title it names.
+        string? modProfile = Environment.GetEnvironmentVariable(ModProfile.EnvironmentVariable);
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(modProfile))
+            {
+                ModProfile profile = ModProfile.Read(modProfile);
+                foreach (GameTitle title in catalog.Titles)
+                    mods[title] = ReadMods(profile.For(title.Id), () => RootOf(title) ?? string.Empty, logger);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or ModLoadException)
+        {
+            return Fail(logger, $"The mods of {modProfile} could not be loaded: {ex.Message}");
+        }
 
         RendererBackend backend = rendererName is not null
             ? RendererSwitchOrder.Parse(rendererName)
@@ -156,6 +175,26 @@ internal partial class Program
             roots[startOn] = gamePath;
             resume = switched;
         }
+    }
+
+    /// <summary>
+    /// The mods a title's profile entries turn on, in their order, each read from the <c>mod.json</c>
+    /// of its folder; a folder named relatively lies under the title's game root.
+    /// </summary>
+    private static ModSet ReadMods(IReadOnlyList<ModProfileEntry> entries, Func<string> gameRoot, IFentaTecLogger logger)
+    {
+        List<InstalledMod> installed = [];
+        foreach (ModProfileEntry entry in entries.Where(e => e.Enabled))
+        {
+            string folder = Path.Combine(gameRoot(), entry.Path);
+            ModManifest manifest = ModManifest.Parse(File.ReadAllText(Path.Combine(folder, ModManifest.FileName)));
+            // This build loads no mod code: a mod naming an assembly brings its data, campaigns and passes.
+            if (manifest.RunsCode)
+                logger.Warning("Mods", $"The code of mod '{manifest.Id}' ({manifest.Assembly}) is not loaded.");
+            installed.Add(new InstalledMod(manifest, folder, null));
+        }
+
+        return installed.Count == 0 ? ModSet.None : new ModSet(installed);
     }
 
     /// <summary>Takes <c>-renderer &lt;api&gt;</c> out of the arguments and returns its value, or null when absent.</summary>

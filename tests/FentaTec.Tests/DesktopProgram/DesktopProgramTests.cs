@@ -60,7 +60,7 @@ public sealed class DesktopProgramTests(XDisplay display)
     /// The program as built: beside the tests when its runtime configuration was copied along,
     /// else the program project's own output for the same configuration.
     /// </summary>
-    private static string BuiltProgram()
+    internal static string BuiltProgram()
     {
         string beside = typeof(DesktopTitleCatalog).Assembly.Location;
         if (File.Exists(Path.ChangeExtension(beside, ".runtimeconfig.json")))
