@@ -7,6 +7,8 @@ using FentaTec.Host.Multiplayer;
 using FentaTec.Net;
 using FentaTec.Net.Browsing;
 using FentaTec.Net.Udp;
+using FentaTec.Scripting.Qsc;
+using FentaTec.Scripting.Qvm;
 
 namespace FentaTec.Tests.Server;
 
@@ -45,6 +47,43 @@ public class DedicatedServerProgramTests
             process.StandardInput.WriteLine("quit");
             Assert.True(process.WaitForExit(10_000), "quit did not stop the server");
             Assert.Equal(0, process.ExitCode);
+        }
+        finally
+        {
+            if (!process.HasExited)
+                process.Kill(true);
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void ChangesMapOnlyToAMissionOfItsGameFolder()
+    {
+        string folder = Directory.CreateTempSubdirectory("fentatec-server-").FullName;
+        string config = Path.Combine(folder, "server.cfg");
+        DedicatedServerLaunch launch = new() { Title = GameTitle.Igi1.Id, Name = "Test server", Port = FreeUdpPort(), MaxPlayers = 4, Mission = 1, Mode = "coop", Public = false };
+        File.WriteAllText(config, launch.ToConfig());
+        // A game folder whose one mission script declares mission 1.
+        string game = Path.Combine(folder, "game");
+        string level = Path.Combine(game, "missions", "location0", "level1");
+        Directory.CreateDirectory(level);
+        File.WriteAllBytes(Path.Combine(game, GameTitle.Igi1.SignatureFile), []);
+        File.WriteAllBytes(Path.Combine(level, "mission.qvm"), QscCompiler.Compile(QscParser.ParseScript(
+            """DefineMission(1, "Trainyard", "", "", -1, "LOCAL:missions/location0/level1/", "", "", "", "", "");""", QvmProgram.IgiVersion)));
+
+        using Process process = Start(folder, "-config", config, "-title", launch.Title, "-game", game);
+        BlockingCollection<string> output = [];
+        process.OutputDataReceived += (_, e) => { if (e.Data is { } line) output.Add(line); };
+        process.BeginOutputReadLine();
+        try
+        {
+            process.StandardInput.WriteLine("map 99");
+            Assert.True(Said(output, line => line == "This game has no mission 99."), "map 99 was not refused");
+            process.StandardInput.WriteLine("map 1");
+            Assert.True(Said(output, line => line == "Going on to mission 1 (coop)."), "map 1 was not taken");
+
+            process.StandardInput.WriteLine("quit");
+            Assert.True(process.WaitForExit(10_000), "quit did not stop the server");
         }
         finally
         {
