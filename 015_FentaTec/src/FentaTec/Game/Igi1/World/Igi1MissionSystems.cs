@@ -5,6 +5,7 @@ using FentaTec.Game.Events;
 using FentaTec.Game.Hosting;
 using FentaTec.Game.Igi1.Computer;
 using FentaTec.Game.Igi1.Saves;
+using FentaTec.Game.Igi1.Weapons;
 using FentaTec.Game.Level;
 using FentaTec.Game.World;
 using FentaTec.Engine.Events;
@@ -56,6 +57,11 @@ public static class Igi1MissionSystems
                         BringComputerUp(game, b, made, host);
                     });
             }))
+            .InsertBefore("Player", new LevelSystem<MissionLevelBuild>("Weapons", b =>
+                // The mission's weapon, ammunition and material tables, loaded on its own loop as
+                // LoadWeapons does, so the player is armed from them.
+                (game.World.WeaponTypes, game.World.AmmoTypes, game.World.Materials, _) =
+                    Igi1Arsenal.Load(host.Game, host.Resources.FileSystem, host.Resources, host.Logger)))
             .InsertBefore("SceneView", new LevelSystem<MissionLevelBuild>("Vehicles", b =>
                 game.Setup.BuildVehicles(b.Loaded, b.LevelRoot, b.Id,
                     b.Scene ?? throw Missing("Scene"),
