@@ -49,6 +49,12 @@ public sealed class DesktopProgramTests(XDisplay display)
             Assert.Equal((byte)'M', bitmap[1]);
             int pixels = BitConverter.ToInt32(bitmap, 10);
             Assert.True(bitmap.AsSpan(pixels).IndexOfAnyExcept(bitmap[pixels]) >= 0, "The screenshot is one flat colour.");
+            // The shell's main menu is light type and icons over a dark backdrop: without it no
+            // pixel has every channel above 0x80.
+            int light = 0;
+            for (int at = pixels; at + 2 < bitmap.Length; at += 4)
+                if (bitmap[at] > 0x80 && bitmap[at + 1] > 0x80 && bitmap[at + 2] > 0x80) light++;
+            Assert.True(light > (bitmap.Length - pixels) / 4 / 100, $"The main menu is not drawn: {light} light pixel(s).");
         }
         finally
         {

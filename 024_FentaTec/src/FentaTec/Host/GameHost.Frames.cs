@@ -75,6 +75,7 @@ public sealed partial class GameHost
             HandleEscape(state);
             HandleDeveloperKeys(state);
             HandleSaveKeys();
+            UpdateShell(state);
         }
         UpdateEntryShot(state);
         UpdatePlayerDevices(state);
@@ -97,5 +98,19 @@ public sealed partial class GameHost
         NoteFramePass(state.PassStartedAt);
         FlushWatchedFramePasses();
         FinishFrame(state);
+    }
+
+    /// <summary>
+    /// The shell's pass while it is on screen, in the menus or under the mission-entry shot: its
+    /// screens laid out for the window and advanced by the time since the last pass, on this
+    /// frame's input. The step is clamped to 0 to 0.25 s, as the console's is.
+    /// </summary>
+    private void UpdateShell(FrameLoopState state)
+    {
+        int now = _loop.TimeSource.Milliseconds;
+        float elapsed = Math.Clamp((now - state.LastShellMilliseconds) / 1000f, 0f, 0.25f);
+        state.LastShellMilliseconds = now;
+        if ((_menuFlow.MenuMode || _entry.IsRunning) && state.Shell is { } shell)
+            shell.Update(ShellLayout(), _window.Input, elapsed);
     }
 }
