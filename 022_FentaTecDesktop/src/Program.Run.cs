@@ -91,6 +91,7 @@ internal partial class Program
         DesktopPlatformHost platform = new();
         IHostTickObserver? observer = null;
         RendererSwitch? resume = null;
+        HashSet<RendererBackend> tried = [];
         while (true)
         {
             HostOptions run = options with { GamePath = gamePath, Title = startOn.Id, Renderer = backend, Resume = resume };
@@ -107,7 +108,13 @@ internal partial class Program
             }
             catch (Exception ex)
             {
-                return Fail(logger, $"{RendererSwitchOrder.Describe(backend)} could not be started: {ex.Message}", 3, ex);
+                // A backend that cannot start here gives way to the next in the rotation, each tried once.
+                tried.Add(backend);
+                if (tried.Contains(RendererSwitchOrder.Next(backend)))
+                    return Fail(logger, $"{RendererSwitchOrder.Describe(backend)} could not be started: {ex.Message}", 3, ex);
+                logger.Warning("Desktop", $"{RendererSwitchOrder.Describe(backend)} could not be started ({ex.Message.Split('\n')[0]}); trying {RendererSwitchOrder.Describe(RendererSwitchOrder.Next(backend))}.");
+                backend = RendererSwitchOrder.Next(backend);
+                continue;
             }
 
             int exitCode;
