@@ -21,7 +21,7 @@ public sealed class SoldierLoadTests
     /// <summary>
     /// A pack with every chunk a pack must have, each empty: it holds no model and animates no skeleton.
     /// </summary>
-    private static byte[] EmptyPack()
+    internal static byte[] EmptyPack()
     {
         var body = new List<byte>(Encoding.ASCII.GetBytes("MTP "));
         foreach (string tag in new[] { "VNAM", "GTT ", "MODS", "TEXF" })

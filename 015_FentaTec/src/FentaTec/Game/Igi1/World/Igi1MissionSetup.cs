@@ -126,6 +126,11 @@ public sealed class Igi1MissionSetup : IMissionSetup
         CutsceneRuntime? genericPickupCutscenes = Scene.Cutscenes;
         if (genericPickupCutscenes is not null)
             Scene.GenericPickups.AttachTo(genericPickupCutscenes.Walker);
+        // The guns lying in the level, from the mission's weapon table; a mission without one lays none.
+        Scene.GunPickups = Scene.WeaponTypes is { } weapons && Scene.AmmoTypes is { } ammunition
+            ? GunPickupRegistry.Build(levelRoot, weapons, ammunition, host.Game.Variables) : null;
+        if (genericPickupCutscenes is not null)
+            Scene.GunPickups?.AttachTo(genericPickupCutscenes.Walker);
 
         // Ambient areas are built here, over the level-root tree, and follow the ambience listener.
         Scene.Ambience = AmbientAreaRegistry.Build(levelRoot, Scene.SoundRandom);

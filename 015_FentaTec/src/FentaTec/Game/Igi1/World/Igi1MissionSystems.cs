@@ -8,7 +8,9 @@ using FentaTec.Game.Igi1.Saves;
 using FentaTec.Game.Igi1.Weapons;
 using FentaTec.Game.Level;
 using FentaTec.Game.World;
+using System.Runtime.CompilerServices;
 using FentaTec.Engine.Events;
+using FentaTec.Engine.Flow;
 using FentaTec.Engine.Tasks;
 
 namespace FentaTec.Game.Igi1.World;
@@ -20,6 +22,9 @@ namespace FentaTec.Game.Igi1.World;
 /// </summary>
 public static class Igi1MissionSystems
 {
+    /// <summary>The weapon and material tables loaded on each loop, so a loop loads them once.</summary>
+    private static readonly ConditionalWeakTable<GameLoop, Igi1Arsenal> Arsenals = new();
+
     /// <summary>
     /// Inserts each mission system relative to a named anchor system, so those anchors must already
     /// be in the list; each later system reads the build fields an earlier one filled and throws
@@ -57,11 +62,6 @@ public static class Igi1MissionSystems
                         BringComputerUp(game, b, made, host);
                     });
             }))
-            .InsertBefore("Player", new LevelSystem<MissionLevelBuild>("Weapons", b =>
-                // The mission's weapon, ammunition and material tables, loaded on its own loop as
-                // LoadWeapons does, so the player is armed from them.
-                (game.World.WeaponTypes, game.World.AmmoTypes, game.World.Materials, _) =
-                    Igi1Arsenal.Load(host.Game, host.Resources.FileSystem, host.Resources, host.Logger)))
             .InsertBefore("SceneView", new LevelSystem<MissionLevelBuild>("Vehicles", b =>
                 game.Setup.BuildVehicles(b.Loaded, b.LevelRoot, b.Id,
                     b.Scene ?? throw Missing("Scene"),
@@ -76,6 +76,16 @@ public static class Igi1MissionSystems
                     b.Solids ?? throw Missing("Scene"), b.Scene?.Placements);
 
                 game.Impacts.ConnectSoldiers();
+            }))
+            .InsertBefore("Interactions", new LevelSystem<MissionLevelBuild>("Weapons", b =>
+            {
+                // The mission's weapon, ammunition and material tables, loaded as LoadWeapons does
+                // once on the mission's loop (its weapon records stay on that loop's tree), so the
+                // guns lying in the level, the soldiers and the player are armed from them.
+                (game.World.WeaponTypes, game.World.AmmoTypes, game.World.Materials, _) = Arsenals.GetValue(host.Game,
+                    loop => Igi1Arsenal.Load(loop, host.Resources.FileSystem, host.Resources, host.Logger));
+                game.World.SoldierPresenter?.Arm(b.Loaded, game.World.WeaponTypes);
+                game.World.Soldiers?.UseMaterials(game.World.Materials);
             }))
             .InsertBefore("CamerasView", new LevelSystem<MissionLevelBuild>("Cameras", b =>
             {

@@ -196,6 +196,8 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
 
     private void WirePlayer(PlayerCamera candidate, LoadedMission loaded)
     {
+        if (_mission.Materials is { } materials)
+            candidate.UseMaterials(materials);
         candidate.MineSurfaceRefused = hit => RefusesMine(hit);
         candidate.Grenades.Solids = (owner, model) =>
         {
