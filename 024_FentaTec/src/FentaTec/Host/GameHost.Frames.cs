@@ -43,6 +43,12 @@ public sealed partial class GameHost
             yield return true;
         }
 
+        // The run winds down: an open editor closes as 'editor close' does, giving the player's
+        // preset back before the settings are written as writeconfig writes them, and the console
+        // lets go of the log.
+        CloseEditor(state);
+        if (_options.SavesUserFiles) state.Console.SaveSettings();
+        state.Console.Dispose();
         LogStageTimingsAtExit();
         WriteBenchmarkSnapshot(state);
     }
