@@ -107,6 +107,7 @@ public sealed partial class GameHost
         {
             var works = WorldObjects(lit);
             lamps.LoadLamps(ref works, _fileSystem);
+            lamps.LoadMarks(ref works);
             // The guns lying in the level (and the thrown rounds' models), before the level's sun lights them.
             lamps.LoadLooseObjects(ref works, _mission.LyingGuns ?? []);
         }

@@ -131,6 +131,8 @@ public sealed class Igi1MissionSetup : IMissionSetup
             ? GunPickupRegistry.Build(levelRoot, weapons, ammunition, host.Game.Variables) : null;
         if (genericPickupCutscenes is not null)
             Scene.GunPickups?.AttachTo(genericPickupCutscenes.Walker);
+        // A dropped gun sounds where it lands.
+        if (Scene.GunPickups is { } landing) landing.Landed = sounds.PlayWeaponDrop;
 
         // Ambient areas are built here, over the level-root tree, and follow the ambience listener.
         Scene.Ambience = AmbientAreaRegistry.Build(levelRoot, Scene.SoundRandom);
@@ -170,6 +172,18 @@ public sealed class Igi1MissionSetup : IMissionSetup
             soldiers.SetElevators(Scene.Elevators);
 
             soldiers.SetDeathSound(position => sounds.PlayDeath("ai_death_", 4, position));
+            // A dead soldier's gun becomes a pickup, which falls (as the bodies do) on the level's
+            // solids and terrain, traced through walls and ground, and settles with the soldiers' tick.
+            if (Scene.GunPickups is { } dropped)
+            {
+                soldiers.SetWeaponDropSink((weapon, at, turned, velocity) => dropped.Spawn(at, turned, weapon, velocity));
+                soldiers.UseDroppedWeaponPickups(dropped);
+            }
+            soldiers.SetDroppedWeaponWorld((low, high, into) =>
+            {
+                solids.CollectTriangles(low, high, into);
+                if (Scene.Terrain is { } terrain) TerrainRayTrace.CollectTriangles(terrain, low, high, into);
+            }, Scene.Collision.Cast);
             soldiers.SetHitSound((prefix, variants, position) => sounds.PlayHit(prefix, variants, position));
             soldiers.SetHitCooldown(() => HumanVariantSound.HitCooldownTicks(Scene.SoundRandom));
             // A melee strike with no struck player given falls on our own player.

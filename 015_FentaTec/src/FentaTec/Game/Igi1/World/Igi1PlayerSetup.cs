@@ -103,6 +103,12 @@ public sealed partial class Igi1PlayerSetup : IPlayerBringUp
         var candidate = Igi1PlayerRig.Build(Igi1PlayerWorld.Of(solids, _host.Terrain, _host.Scene?.Ladders ?? []), _animations.Body, _host.Logger);
         WirePlayer(candidate, loaded);
         WirePickups(candidate, missionText);
+        // A gun dropped or thrown in play is shown where it lies, and hidden when the level takes it back.
+        if (_mission.GunPickups is { } lying)
+        {
+            lying.Spawned += pickup => _host.WeaponDropped(loaded, pickup);
+            lying.Removed += _host.WeaponRemoved;
+        }
         Candidate = candidate;
     }
 
