@@ -95,6 +95,9 @@ public sealed partial class GameHost
             DrawPresentation(state);
             state.LastPassRendered = true;
         }
+        // The session's connections, once a frame after it was drawn, ticked or not (no level is a null title).
+        TickObserver?.Poll();
+        (TickObserver as Multiplayer.ISessionHold)?.Pump(_hosted!);
         NoteFramePass(state.PassStartedAt);
         FlushWatchedFramePasses();
         FinishFrame(state);
