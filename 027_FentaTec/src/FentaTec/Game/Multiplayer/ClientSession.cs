@@ -322,7 +322,7 @@ public sealed class ClientSession
         _net.Update(now);
         while (_net.TryReceive(out NetEvent e))
         {
-            if (e.Kind is NetEventKind.Disconnected)
+            if (e.Kind is NetEventKind.Disconnected or NetEventKind.Rejected)
             {
                 EndReason = e.Reason;
                 EntityId = null;
