@@ -113,7 +113,8 @@ internal partial class Program
         HashSet<RendererBackend> tried = [];
         while (true)
         {
-            HostOptions run = options with { GamePath = gamePath, Title = startOn.Id, Renderer = backend, Resume = resume };
+            // -runat statements run once, in the first run; a resumed run would repeat them (a switch, again and again).
+            HostOptions run = options with { GamePath = gamePath, Title = startOn.Id, Renderer = backend, Resume = resume, DeferredCommands = resume is null ? options.DeferredCommands : [] };
             using SilkGameWindow window = new(
                 new WindowSettings(startOn.DisplayName, run.Width, run.Height, run.Mode, CursorVisible: false, run.VSync),
                 GraphicsFor(backend));
