@@ -12,7 +12,7 @@ namespace Silk.NET.Input;
 
 /// <summary>
 /// The keyboard and mouse of one GLFW window, raised from GLFW's callbacks while the window polls
-/// its events.
+/// its events; a key or button pressed and let go within one poll is let go at the next.
 /// </summary>
 internal sealed unsafe class GlfwInputContext : IInputContext
 {
@@ -21,6 +21,8 @@ internal sealed unsafe class GlfwInputContext : IInputContext
     private readonly nint _window;
     private readonly GlfwKeyboard _keyboard;
     private readonly GlfwMouse _mouse;
+    private readonly TapSpreader<(Key Key, int Scancode)> _keys;
+    private readonly TapSpreader<MouseButton> _buttons;
 
     public GlfwInputContext(nint window)
     {
@@ -34,6 +36,9 @@ internal sealed unsafe class GlfwInputContext : IInputContext
         _mouse = new GlfwMouse(window);
         Keyboards = [_keyboard];
         Mice = [_mouse];
+        _keys = new((key, down) => _keyboard.RaiseKey(key.Key, key.Scancode, down));
+        _buttons = new(_mouse.RaiseButton);
+        Glfw.Polling += OnPolling;
 
         Contexts[window] = this;
         Glfw.glfwSetKeyCallback(window, &OnKey);
@@ -52,6 +57,7 @@ internal sealed unsafe class GlfwInputContext : IInputContext
     {
         if (Contexts.TryRemove(_window, out _))
         {
+            Glfw.Polling -= OnPolling;
             Glfw.glfwSetKeyCallback(_window, null);
             Glfw.glfwSetCharCallback(_window, null);
             Glfw.glfwSetMouseButtonCallback(_window, null);
@@ -59,6 +65,13 @@ internal sealed unsafe class GlfwInputContext : IInputContext
             Glfw.glfwSetScrollCallback(_window, null);
         }
     }
+
+    /// <summary>A new poll: the presses and releases held back from the last one go out first.</summary>
+    private void OnPolling() => Glfw.Guard(() =>
+    {
+        _keys.BeginPoll();
+        _buttons.BeginPoll();
+    });
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static void OnKey(nint window, int key, int scancode, int action, int mods)
@@ -69,7 +82,7 @@ internal sealed unsafe class GlfwInputContext : IInputContext
             return;
         }
 
-        Glfw.Guard(() => context._keyboard.RaiseKey((Key)key, scancode, action == Glfw.Press));
+        Glfw.Guard(() => context._keys.Raise(((Key)key, scancode), action == Glfw.Press));
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -98,7 +111,7 @@ internal sealed unsafe class GlfwInputContext : IInputContext
             return;
         }
 
-        Glfw.Guard(() => context._mouse.RaiseButton((MouseButton)button, action == Glfw.Press));
+        Glfw.Guard(() => context._buttons.Raise((MouseButton)button, action == Glfw.Press));
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
@@ -189,6 +202,46 @@ internal sealed class GlfwCursor(nint window) : ICursor
             {
                 Glfw.glfwSetInputMode(window, Glfw.RawMouseMotion, value == CursorMode.Raw ? Glfw.True : Glfw.False);
             }
+        }
+    }
+}
+
+/// <summary>
+/// Spreads a press and release of one key or button that arrive in the same poll over two polls: the
+/// program reads what is held once a poll, so a tap quicker than a frame would otherwise go unseen.
+/// Later events of that key or button wait behind it, so all keep their order.
+/// </summary>
+internal sealed class TapSpreader<T>(Action<T, bool> raise)
+    where T : struct
+{
+    private readonly HashSet<T> _wentDown = [];
+    private readonly List<(T Which, bool Down)> _waiting = [];
+
+    public void Raise(T which, bool down)
+    {
+        if ((!down && _wentDown.Contains(which)) || _waiting.Exists(waiting => waiting.Which.Equals(which)))
+        {
+            _waiting.Add((which, down));
+            return;
+        }
+
+        if (down)
+        {
+            _wentDown.Add(which);
+        }
+
+        raise(which, down);
+    }
+
+    /// <summary>Starts a poll by raising the events that waited, each key or button again changing once.</summary>
+    public void BeginPoll()
+    {
+        _wentDown.Clear();
+        (T Which, bool Down)[] waited = [.. _waiting];
+        _waiting.Clear();
+        foreach (var (which, down) in waited)
+        {
+            Raise(which, down);
         }
     }
 }

@@ -70,6 +70,9 @@ internal static unsafe partial class Glfw
     private static nint s_handle;
     private static int s_users;
 
+    /// <summary>Raised as a window starts to poll its events, before GLFW's callbacks run.</summary>
+    public static event Action? Polling;
+
     /// <summary>Exceptions thrown by handlers inside a GLFW callback, rethrown once GLFW returns.</summary>
     [ThreadStatic] private static List<ExceptionDispatchInfo>? t_pending;
 
@@ -141,6 +144,13 @@ internal static unsafe partial class Glfw
         }
     }
 
+    /// <summary>Polls GLFW's events, first telling <see cref="Polling"/>.</summary>
+    public static void PollEvents()
+    {
+        Polling?.Invoke();
+        glfwPollEvents();
+    }
+
     /// <summary>Rethrows the first exception a handler threw during the last event poll.</summary>
     public static void RethrowPending()
     {
@@ -159,7 +169,7 @@ internal static unsafe partial class Glfw
     [LibraryImport(Library)] private static partial int glfwInit();
     [LibraryImport(Library)] private static partial void glfwTerminate();
     [LibraryImport(Library)] private static partial int glfwGetError(byte** description);
-    [LibraryImport(Library)] public static partial void glfwPollEvents();
+    [LibraryImport(Library)] private static partial void glfwPollEvents();
 
     // Windows
     [LibraryImport(Library)] public static partial void glfwDefaultWindowHints();

@@ -267,7 +267,7 @@ internal sealed unsafe class GlfwWindow : IWindow
 
     public void DoEvents()
     {
-        Glfw.glfwPollEvents();
+        Glfw.PollEvents();
         Glfw.RethrowPending();
     }
 

@@ -118,6 +118,28 @@ public sealed unsafe partial class DesktopWindowTests(XDisplay display)
     }
 
     [Fact]
+    public void ATapWithinOnePollIsPressedThenReleased()
+    {
+        using var window = new DesktopPlatformHost().CreateWindow(Windowed(320, 240));
+        window.Show();
+        PumpUntil(window, () => window.Width == 320, "the window to map");
+        var id = ((SilkGameWindow)window).NativeHandles!.Value.Window;
+        var input = window.Input;
+        display.XDoTool($"mousemove --sync --window {id} 50 60");
+        PumpUntil(window, () => input.Mouse.X == 50f, "the pointer position");
+
+        // Both halves of each tap are queued before the window polls once.
+        display.XDoTool("click 1 key F8");
+        Thread.Sleep(100);
+        window.PumpEvents();
+        Assert.True(input.Mouse.WasPressed(MouseButton.Left));
+        Assert.True(input.Keyboard.WasPressed(KeyCode.F8));
+        window.PumpEvents();
+        Assert.True(input.Mouse.WasReleased(MouseButton.Left));
+        Assert.True(input.Keyboard.WasReleased(KeyCode.F8));
+    }
+
+    [Fact]
     public void OpenGLWindowCarriesACoreContext()
     {
         using var window = new SilkGameWindow(Windowed(64, 64), WindowGraphics.OpenGL);
