@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using FentaTec.Audio;
 using FentaTec.Audio.OpenAL;
+using FentaTec.Core.Configuration;
 using FentaTec.Core.Content;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Threading;
@@ -98,6 +99,9 @@ internal partial class Program
             return Fail(logger, $"The mods of {modProfile} could not be loaded: {ex.Message}");
         }
 
+        // The saved choice, read as the console's settings file will load it; a lockstep capture reads no settings.
+        if (rendererName is null && !options.Lockstep && SettingsFile.ReadAssignment(SettingsPaths.GetSettingsPath(), DisplayCVars.Renderer.Name) is { } saved)
+            DisplayCVars.Renderer.TrySetText(saved, out _);
         RendererBackend backend = rendererName is not null
             ? RendererSwitchOrder.Parse(rendererName)
             : RendererBackends.Resolve(DisplayCVars.Renderer.Value);

@@ -71,12 +71,14 @@ public sealed partial class GameHost
         ApplyEditorRequests(state);
         if (!UpdateEditor(state))
         {
-            DrainPressQueue(state, executeBinds: true);
+            // The retail menus take the queued keys themselves while they are up.
+            if (_retailMenus is null || !_menuFlow.MenuMode) DrainPressQueue(state, executeBinds: true);
             HandleEscape(state);
             HandleDeveloperKeys(state);
             HandleSaveKeys();
             UpdateShell(state);
         }
+        UpdateMenuBackdrop(state);
         UpdateEntryShot(state);
         UpdatePlayerDevices(state);
         UpdateFlyingView(state);
@@ -110,6 +112,9 @@ public sealed partial class GameHost
         int now = _loop.TimeSource.Milliseconds;
         float elapsed = Math.Clamp((now - state.LastShellMilliseconds) / 1000f, 0f, 0.25f);
         state.LastShellMilliseconds = now;
+        // A swapped backdrop's held frame dissolves off over the shell's own steps.
+        if (_menuFlow.DissolveRevealPending) { _menuFlow.DissolveRevealPending = false; _menuFlow.Dissolve.Retarget(0f); }
+        _menuFlow.Dissolve.Update(elapsed);
         if ((_menuFlow.MenuMode || _entry.IsRunning) && state.Shell is { } shell)
             shell.Update(ShellLayout(), _window.Input, elapsed);
     }

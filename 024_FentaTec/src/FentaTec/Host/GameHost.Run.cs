@@ -354,6 +354,8 @@ public sealed partial class GameHost : IDisposable
             _menuFlow.PauseMenu = false;
             _menuFlow.CurrentShowcaseMissionId = _configuration.Active?.ActiveMission ?? ShowcaseMissionId;
             state.Shell?.Open();
+            // Without the cinematic shell the main menu is the title's retail one.
+            if (state.Shell is null) _retailMenus ??= StartRetailMenus(state);
             state.ShellHost?.ReportLoadStarted();
             RequestBackdrop(state.PreviewLoader, _menuFlow.CurrentShowcaseMissionId);
         };
