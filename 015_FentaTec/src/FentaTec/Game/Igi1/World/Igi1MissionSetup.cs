@@ -360,7 +360,8 @@ public sealed class Igi1MissionSetup : IMissionSetup
                     return QvmValue.FromInt32(1);
                 }
 
-                return host.HostNative(name, arguments);
+                return host.HostNative(name, arguments)
+                    ?? AreaOccupancy.TryHandleCutsceneCleanupNative(name, Scene.ClearTransientProjectiles);
             },
             soundChanged: host.CutsceneSound,
             modelLength: name => CutsceneModelLength(loaded, name),
