@@ -126,6 +126,7 @@ namespace FentaTec.Game.Igi1.Ai
             _damage = new SoldierDamage(_context, _footsteps, scriptSound);
             _footsteps.LandSound = (sound, at) => scriptSound(sound, at, null);
             _rounds = new SoldierGunShotRounds(_context, _sight, _noise);
+            _rounds.PickupsMade = () => DroppedWeaponPickups?.MadeCount ?? 0L;
             _fire = new SoldierWeaponFire(_context, _rounds, _noise);
             _generators = new GuardGeneratorSpawner(_context, _sight, Enlist);
             _brains = new SoldierBrainBinder(_context, _sight, Enlist);
