@@ -5,7 +5,7 @@ using FentaTec.Scripting.Expressions;
 
 /// <summary>A scripted overlay switch (<c>TScnOverlayHolder::RunNotInEditor</c>): while its <c>Visible</c> expression is nonzero it keeps
 /// its <see cref="OverlayType"/> on the screen and follows the <c>Infrared</c> one, and the frame its expressions leave as zero takes it off.</summary>
-public sealed class Igi2OverlayHolderTask : Igi2Task
+public sealed partial class Igi2OverlayHolderTask : Igi2Task
 {
     public const string TypeName = "OverlayHolder";
 

@@ -8,7 +8,7 @@ using FentaTec.Scripting.Runtime;
 
 /// <summary>The command sequencer (<c>TCmdSequence</c>): its relevant children are <c>SequenceCommand</c> tasks, and the one it runs each tick is the current
 /// one, not every child in turn.</summary>
-public sealed class Igi2SequenceCommandTask : Igi2Task, ISavedState
+public sealed partial class Igi2SequenceCommandTask : Igi2Task, ISavedState
 {
     public const string TypeName = "SequenceCommand";
 

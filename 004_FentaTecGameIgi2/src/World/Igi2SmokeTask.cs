@@ -12,7 +12,7 @@ using FentaTec.Game.Igi2;
 
 namespace FentaTec.Game.Igi2.World;
 
-public sealed class Igi2SmokeTask : Igi2Task, IIgi2Carried, IIgi2Attached
+public sealed partial class Igi2SmokeTask : Igi2Task, IIgi2Carried, IIgi2Attached
 {
     public const string TypeName = "Smoke";
 
