@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Text;
 using FentaTec.Formats.Ilff;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Qvm;
@@ -9,7 +11,8 @@ namespace FentaTec.Tests.DesktopProgram;
 
 /// <summary>
 /// What the built program starts on its front end: the menu backdrop a mission's preview becomes,
-/// the retail menus of -vanillamenu, and the renderer the saved settings chose.
+/// the entry shot from it into the mission, the retail menus of -vanillamenu, and the renderer the
+/// saved settings chose.
 /// </summary>
 [Collection(XDisplayCollection.Name)]
 public sealed class FrontEndStartTests(XDisplay display)
@@ -27,6 +30,33 @@ public sealed class FrontEndStartTests(XDisplay display)
             File.WriteAllBytes(Path.Combine(mission, "test.mtp"), SoldierLoadTests.EmptyPack());
             File.WriteAllBytes(Path.Combine(mission, "objects.qvm"), Compile("""Task_New(-1, "Container", "Empty");"""));
         }, ["-frames", "40"], (output, _) => Assert.Contains("The backdrop is now mission 1", output));
+    }
+
+    [Fact]
+    public void Play_over_the_missions_backdrop_runs_the_entry_shot_into_it()
+    {
+        Run(folder =>
+        {
+            // The backdrop's mission with a player start for the shot to fly to.
+            string mission = Path.Combine(folder, "missions", "test");
+            Directory.CreateDirectory(mission);
+            File.WriteAllBytes(Path.Combine(mission, "mission.qvm"), Compile(
+                """DefineMission(1, "Test", "", "test", -1, "missions/test", "missions/test", "missions/test", "test", "test", "");"""));
+            File.WriteAllBytes(Path.Combine(mission, "test.mtp"), SoldierLoadTests.EmptyPack());
+            File.WriteAllBytes(Path.Combine(mission, "objects.qvm"), Compile(
+                """Task_New(-1, "Container", "Level", Task_New(0, "HumanPlayer", "Player", 409600, 0, 0, 0, "000_01_1", 0));"""));
+            Directory.CreateDirectory(Path.Combine(folder, "humanplayer"));
+            File.WriteAllBytes(Path.Combine(folder, "humanplayer", "humanplayer.qvm"), Compile("DefineHumanPlayerGeneral(0);"));
+            // The player's two animation sets: one bone, no animations.
+            Directory.CreateDirectory(Path.Combine(folder, "common", "anims"));
+            foreach (string set in new[] { "000.iff", "005.iff" })
+                File.WriteAllBytes(Path.Combine(folder, "common", "anims", set), OneBoneSet());
+        }, ["-entrycam", "1", "-lockstep", "-frames", "260"], (output, _) =>
+        {
+            Assert.Contains("-entrycam is pressing Play on mission 1", output);
+            Assert.Contains("Promoted the backdrop for mission 1", output);
+            Assert.Contains("The mission-entry shot has handed over.", output);
+        });
     }
 
     [Fact]
@@ -67,6 +97,22 @@ public sealed class FrontEndStartTests(XDisplay display)
             Directory.CreateDirectory(settings);
             File.WriteAllText(Path.Combine(settings, "settings.cfg"), "r_renderer \"opengl\"\n");
         }, ["-frames", "2"], (output, _) => Assert.Contains("up on RHI over OpenGL", output), renderer: null);
+    }
+
+    /// <summary>A bone animation set of one bone at the origin and no animations.</summary>
+    private static byte[] OneBoneSet()
+    {
+        return Form("BOBJ",
+            Form("BOBH", Chunk("BOSH", [1, 0, 0, 0, 1, 0, 0, 0]), Chunk("PLST", [0xFF, 0xFF, 0xFF, 0xFF]), Chunk("TLST", new byte[12])),
+            Form("BOAL", Chunk("BALH", new byte[8])));
+
+        static byte[] Form(string type, params byte[][] children) => Chunk("FORM", [.. Encoding.ASCII.GetBytes(type), .. children.SelectMany(c => c)]);
+        static byte[] Chunk(string tag, byte[] payload)
+        {
+            byte[] size = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(size, payload.Length);
+            return [.. Encoding.ASCII.GetBytes(tag), .. size, .. payload];
+        }
     }
 
     private static byte[] Compile(string source) => QscCompiler.Compile(QscParser.ParseScript(source, QvmProgram.IgiVersion));

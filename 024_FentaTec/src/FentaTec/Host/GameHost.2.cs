@@ -502,6 +502,17 @@ public sealed partial class GameHost : IDisposable
         if (_loadSequence.IsActive)
             return;
 
+        // Over this mission's own backdrop the entry shot carries the showcase camera to its player
+        // start; the backdrop is promoted into the mission on the way (UpdateEntryShot).
+        if (_menuFlow.OverShowcase && _menuBackdrop.Preview is { } shown && shown.MissionId == missionId
+            && _showcaseCamera is { } showcase && PlayerSpawn.TryFindGameplay(shown.LevelRoot, out var spawn))
+        {
+            _menuFlow.MenuMode = false;
+            state.LastEntryMilliseconds = _loop.TimeSource.Milliseconds;
+            _entry.Begin(Presentation.Cameras.CameraPose.FromCamera(showcase.Update(0f)), spawn.Position, shown.Scene.GroundHeight);
+            return;
+        }
+
         if (CinematicLoadAvailable && _menuFlow.MenuMode)
         {
             BeginCinematicLoad(missionId, EnterMission);
