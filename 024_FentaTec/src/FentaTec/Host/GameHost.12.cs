@@ -558,6 +558,9 @@ public sealed partial class GameHost : IDisposable
         // The new loop takes over the old clock's schedule, so scheduled work survives a title
         // switch. The old loop is null only on the first load.
         _loop = new GameLoop(_timeSource, _flowHost, null, _scheduler, _logger, _titleRuntime.Layout.StructuralTaskTypes);
+        // The host paces its own presentation (FrameRateCap, tick blending, the benchmark's four
+        // frames a tick), so the loop renders between ticks as often as it is stepped.
+        _loop.Clock.UncappedRenders = true;
         if (previousLoop != null)
         {
             _loop.Clock.AdoptScheduleFrom(previousLoop.Clock);

@@ -162,6 +162,7 @@ public sealed partial class GameHost
         // From here on, _loop is the preview's loop; the backdrop's loop is reachable only through
         // backdropLoop.
         _loop = preview.Loop;
+        _loop.Clock.UncappedRenders = backdropLoop.Clock.UncappedRenders;
 
         // The file system and resources are taken from the preview as well, so nothing later needs
         // to know which of the two the world came from.
