@@ -82,6 +82,9 @@ public abstract class ShellScreen : Screen
         var root = new Canvas();
         var narrow = Size == ShellSize.Compact;
 
+        // A switcher left over from an earlier build is dropped before the body builds, so one the
+        // compact Home body builds itself is the one Back closes.
+        _title = null;
         var content = BuildContent(context);
         // The body is inset by the chrome's fixed sizes: on compact sizes it clears only the rail
         // on the left, otherwise it clears the header above and the footer below.
@@ -95,10 +98,9 @@ public abstract class ShellScreen : Screen
         _chrome = new Canvas { IsHitTestTransparent = true };
         if (narrow)
         {
-            // The compact rail has no footer or switcher, so these are cleared. RefreshHints and
-            // Back then skip the switcher and hints left over from an earlier wide build.
+            // The compact rail has no footer, so the hints are cleared. RefreshHints then skips the
+            // hints left over from an earlier wide build.
             _hints = null;
-            _title = null;
             // A negative right inset on a zero-width anchor gives the rail exactly RailWidth.
             _chrome.Add(BuildRail(), new Anchor(UiVec2.Zero, new UiVec2(0f, 1f), new Thickness(0f, 0f, -RailWidth, 0f)));
         }
