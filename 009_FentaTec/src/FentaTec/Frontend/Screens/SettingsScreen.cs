@@ -319,7 +319,7 @@ public sealed class SettingsScreen : ShellScreen
             // again before capturing.
             if (!listening.IsListening)
                 _armingBindingRow = null;
-            // While a row listens, every key is swallowed here, so R, brackets, F10 and Escape
+            // While a row listens, every key is swallowed here, so R, brackets, F and Backspace
             // never reach the menu.
             return false;
         }
@@ -341,9 +341,9 @@ public sealed class SettingsScreen : ShellScreen
         }
         // Apply and Discard keys only act on staged tabs; on live tabs changes have already taken
         // effect.
-        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.F10))
+        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.F))
             _flow.Apply();
-        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.Escape))
+        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.Backspace))
             _flow.Discard();
         return base.HandleInput(nav, input);
     }
