@@ -33,7 +33,7 @@ internal static class CvarGroupBuilder
             var word = GroupWord(cvar.Name);
             // Example: "r_shadow_quality" and "r_shadow_size" share "shadow" and go under
             // "Shadow"; a lone "r_fog_density" goes under the fallback.
-            var heading = counts.GetValueOrDefault(word) >= 2 ? Humanize(word) : fallback;
+            var heading = word.Length > 0 && counts.GetValueOrDefault(word) >= 2 ? Humanize(word) : fallback;
 
             if (!byGroup.TryGetValue(heading, out var bucket))
             {
