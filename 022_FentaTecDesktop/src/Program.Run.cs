@@ -17,6 +17,7 @@ using FentaTec.Host.Configuration;
 using FentaTec.Host.Infrastructure;
 using FentaTec.Host.Multiplayer;
 using FentaTec.Modding;
+using FentaTec.Net;
 using FentaTec.Net.Udp;
 using FentaTec.Net.WebRtc;
 using FentaTec.Platform;
@@ -163,7 +164,7 @@ internal partial class Program
                 {
                     host.TickObserver = observer ??= StartSession(session, startOn.Id, run.StartMission, version, host, logger);
                 }
-                catch (Exception ex) when (ex is ArgumentException or PlatformException or System.Net.Sockets.SocketException)
+                catch (Exception ex) when (ex is ArgumentException or PlatformException or System.Net.Sockets.SocketException or IOException)
                 {
                     return Fail(logger, $"The multiplayer session could not be started: {ex.Message}", 4, ex);
                 }
@@ -264,6 +265,15 @@ internal partial class Program
                 new HostedSessionOptions(session.ServerName, session.MaxPlayers, session.Password, session.Mode,
                     mission.ToString(CultureInfo.InvariantCulture), version, IncludesHost: true, HostName: session.PlayerName, HostSkin: session.Skin),
                 titleId, 30, logger);
+        if (session.Demo is { } demo)
+        {
+            // A saved demo is joined as a server would be: its playback answers the join and
+            // hands on what was recorded (-playdemo).
+            using FileStream file = File.OpenRead(demo);
+            (DemoHeader header, IReadOnlyList<DemoMessage> messages) = DemoFile.Read(file);
+            return new SessionClient(new DemoPlayback(header, messages), NetAddress.Loopback(session.Port),
+                new JoinRequest(session.PlayerName, version, session.Password), header.Title, logger) { Mode = header.Mode };
+        }
         if (session.Connect is { } address)
             return new SessionClient(UdpTransport.Open(0),
                 UdpTransport.Parse(address, session.Port) ?? throw new ArgumentException($"-connect: '{address}' is no address."),
