@@ -1,0 +1,120 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using FentaTec.Core.Diagnostics;
+using FentaTec.Game.Multiplayer;
+using FentaTec.Net;
+using FentaTec.Tests.Desktop;
+
+namespace FentaTec.Tests.DesktopProgram;
+
+/// <summary>
+/// The LAN game between two built programs on one title-1 folder with a mission that loads: one
+/// started with <c>-listen</c>, the other with <c>-connect</c>; each run by its own console
+/// statements (<c>-runat</c>).
+/// </summary>
+[Collection(XDisplayCollection.Name)]
+public sealed class LanProgramTests(XDisplay display) : IDisposable
+{
+    private readonly ToolJobsProgramTests.GameFolder _game = new();
+
+    public void Dispose() => Directory.Delete(_game.Folder, recursive: true);
+
+    [Fact]
+    public void A_connecting_program_joins_the_listening_one_chats_both_ways_and_its_leaving_is_seen()
+    {
+        _game.AddMission();
+        int port = FreePort();
+        // The host says its line now and then, so it is heard while the client is in.
+        string[] hostSays = [.. Enumerable.Range(1, 20).SelectMany(n => new[] { "-runat", (n * 30).ToString(), "coop_say hello from A" })];
+        using var host = Start(display, _game.Folder, ["-listen", "-port", port.ToString(), "-mission", "1", "-name", "A", .. hostSays], out var hostLog);
+        try
+        {
+            WaitFor(host, hostLog, "players may join");
+            using var client = Start(display, _game.Folder, ["-connect", $"127.0.0.1:{port}", "-mission", "1", "-name", "B",
+                "-runat", "45", "coop_say hello from B", "-runat", "100", "demo_save b", "-runat", "101", "quit"], out var clientLog);
+            bool ended = client.WaitForExit(TimeSpan.FromMinutes(1));
+            if (ended)
+                client.WaitForExit();
+            Assert.True(ended && client.ExitCode == 0, $"The client did not end well:\n{clientLog}");
+            Assert.Contains($"Joined 127.0.0.1:{port}: map 1", clientLog.ToString());
+
+            // The host lists the player when it joins and sees it leave on quit.
+            WaitFor(host, hostLog, "The player in slot 1 left.");
+            Assert.Contains("B joined from 127.0.0.1", hostLog.ToString());
+
+            // What the client heard, as its demo holds it: the scoreboard of both players, its
+            // own line back from the host, and the host's line.
+            using FileStream file = File.OpenRead(Path.Combine(_game.Folder, ".config", "FentaTec", "demos", "b.oidemo"));
+            List<string> heard = [], listed = [];
+            foreach (DemoMessage message in DemoFile.Read(file).Messages)
+            {
+                var reader = new BitReader(message.Data);
+                switch ((SessionMessage)reader.ReadBits(8))
+                {
+                    case SessionMessage.Chat when SessionTalk.ReadChat(ref reader) is { } line:
+                        heard.Add(line.Text);
+                        break;
+                    case SessionMessage.Scoreboard when Scoreboard.Read(ref reader) is { } board:
+                        listed.AddRange(board.Lines.Select(l => l.Name));
+                        break;
+                }
+            }
+            Assert.Equal(["A", "B"], listed.Distinct().Order());
+            Assert.Contains("hello from B", heard);
+            Assert.Contains("hello from A", heard);
+        }
+        finally
+        {
+            if (!host.HasExited)
+                host.Kill(entireProcessTree: true);
+            host.WaitForExit();
+        }
+    }
+
+    /// <summary>A UDP port nothing holds now.</summary>
+    internal static int FreePort()
+    {
+        using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>Starts the program on the folder with these options; its output is gathered as it comes.</summary>
+    internal static Process Start(XDisplay display, string folder, string[] options, out StringBuilder log)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
+        foreach (string argument in new[] { DesktopProgramTests.BuiltProgram(), "-title", "igi1", "-game", folder,
+                     "-window", "-size", "320x240", "-renderer", "opengl", "-nosave" }.Concat(options))
+            start.ArgumentList.Add(argument);
+        start.Environment["DISPLAY"] = display.Name;
+        start.Environment["HOME"] = folder;
+        start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, ".config");
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(folder, ".local");
+        start.Environment[LogLevelPolicy.EnvironmentVariable] = "Information";
+        var program = new Process { StartInfo = start };
+        var gathered = log = new StringBuilder();
+        program.OutputDataReceived += (_, line) => { lock (gathered) gathered.AppendLine(line.Data); };
+        program.ErrorDataReceived += (_, line) => { lock (gathered) gathered.AppendLine(line.Data); };
+        program.Start();
+        program.BeginOutputReadLine();
+        program.BeginErrorReadLine();
+        return program;
+    }
+
+    /// <summary>Waits until the program has written the text, failing if it ends or takes a minute first.</summary>
+    private static void WaitFor(Process program, StringBuilder log, string text)
+    {
+        for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(50))
+        {
+            bool ended = program.HasExited;
+            lock (log)
+                if (log.ToString().Contains(text))
+                    return;
+            if (ended)
+                break;
+        }
+        lock (log)
+            Assert.Fail($"The program never wrote '{text}':\n{log}");
+    }
+}
