@@ -33,7 +33,7 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         {
             WaitFor(host, hostLog, "players may join");
             using var client = Start(display, _game.Folder, ["-connect", $"127.0.0.1:{port}", "-mission", "1", "-name", "B",
-                "-runat", "45", "coop_say hello from B", "-runat", "100", "demo_save b", "-runat", "101", "quit"], out var clientLog);
+                "-runat", "60", "coop_say hello from B", "-runat", "130", "demo_save b", "-runat", "131", "quit"], out var clientLog);
             bool ended = client.WaitForExit(TimeSpan.FromMinutes(1));
             if (ended)
                 client.WaitForExit();
