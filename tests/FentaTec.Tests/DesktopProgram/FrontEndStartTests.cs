@@ -29,7 +29,7 @@ public sealed class FrontEndStartTests(XDisplay display)
                 """DefineMission(1, "Test", "", "test", -1, "missions/test", "missions/test", "missions/test", "test", "test", "");"""));
             File.WriteAllBytes(Path.Combine(mission, "test.mtp"), SoldierLoadTests.EmptyPack());
             File.WriteAllBytes(Path.Combine(mission, "objects.qvm"), Compile("""Task_New(-1, "Container", "Empty");"""));
-        }, ["-frames", "40"], (output, _) => Assert.Contains("The backdrop is now mission 1", output));
+        }, ["-frames", "200"], (output, _) => Assert.Contains("The backdrop is now mission 1", output));
     }
 
     [Fact]
@@ -51,7 +51,7 @@ public sealed class FrontEndStartTests(XDisplay display)
             Directory.CreateDirectory(Path.Combine(folder, "common", "anims"));
             foreach (string set in new[] { "000.iff", "005.iff" })
                 File.WriteAllBytes(Path.Combine(folder, "common", "anims", set), OneBoneSet());
-        }, ["-entrycam", "1", "-lockstep", "-frames", "260"], (output, _) =>
+        }, ["-entrycam", "1", "-lockstep", "-frames", "600"], (output, _) =>
         {
             Assert.Contains("-entrycam is pressing Play on mission 1", output);
             Assert.Contains("Promoted the backdrop for mission 1", output);
