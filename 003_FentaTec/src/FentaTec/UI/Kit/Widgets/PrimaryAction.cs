@@ -89,6 +89,72 @@ public class PrimaryAction : Control
             context.Px(88f));
     }
 
+    /// <inheritdoc />
+    protected override void OnDraw(UiPainter painter)
+    {
+        var context = painter.Context;
+        var appear = Visual.Appear;
+        var hot = MathF.Max(Visual.Focus, IsPointerOver ? 1f : 0f);
+        Bgra32 ink;
+        if (Theme.Large)
+        {
+            // Flat fill: the accent plate, or a muted one for secondary actions.
+            var fill = !IsEnabled ? UiPalette.White(0.12f)
+                : Secondary ? Interpolate.Lerp(UiPalette.White(0.08f), UiPalette.White(0.16f), hot)
+                : Interpolate.Lerp(Theme.Accent, Theme.AccentHover, hot);
+            painter.FillRect(Bounds, UiPalette.Fade(fill, appear));
+            ink = !IsEnabled ? Theme.TextDisabled : Secondary ? Theme.Text : Theme.OnAccent;
+        }
+        else
+        {
+            // Outlined cut corner over a faint accent wash that warms with the highlight.
+            var cut = context.Px(ClassicCut);
+            painter.FillCutRect(Bounds, cut, UiCorners.BottomRight, UiPalette.Fade(Theme.Accent, (0.06f + 0.1f * hot) * appear));
+            painter.StrokeCutRect(Bounds, cut, UiCorners.BottomRight, context.Px(1f),
+                UiPalette.Fade(!IsEnabled ? UiPalette.White(0.12f) : Secondary ? Interpolate.Lerp(UiPalette.White(0.22f), Theme.Accent, hot) : Theme.Accent, appear));
+            ink = !IsEnabled ? Theme.TextDisabled : Interpolate.Lerp(Secondary ? Theme.Text : Theme.Accent, Theme.TextBright, hot);
+        }
+
+        // Title and subtitle stack as one block of cap bands, centred vertically at the side inset.
+        var left = Bounds.X + context.Px(SidePadding);
+        var titleSize = context.Px(Theme.Large ? TitleSize : ClassicTitle);
+        var subtitleSize = context.Px(SubtitleSize);
+        var gap = Subtitle.Length > 0 ? context.Px(6f) : 0f;
+        var block = titleSize * 0.75f + (Subtitle.Length > 0 ? gap + subtitleSize * 0.75f : 0f);
+        var titleBand = new UiRect(Bounds.X, Bounds.Center.Y - block * 0.5f, Bounds.Width, titleSize * 0.75f);
+        painter.DrawLabel(Theme.Display, Title.AsSpan(), new UiVec2(left, UiRowStyle.CapsCenterY(Theme.Display, titleSize, titleBand)),
+            titleSize, UiPalette.Fade(ink, appear), TitleTracking);
+        if (Subtitle.Length > 0)
+        {
+            var subtitleBand = new UiRect(Bounds.X, titleBand.Bottom + gap, Bounds.Width, subtitleSize * 0.75f);
+            painter.DrawLabel(Theme.Heading, Subtitle.AsSpan(), new UiVec2(left, UiRowStyle.CapsCenterY(Theme.Heading, subtitleSize, subtitleBand)),
+                subtitleSize, UiPalette.Fade(ink, 0.72f * appear), SubtitleTracking);
+        }
+
+        // The right block ends at the side inset: the icon first, then the key cap 12 px after it.
+        var right = Bounds.Right - context.Px(SidePadding);
+        var icon = new UiRect(right - RightWidth(context), Bounds.Center.Y - context.Px(IconSize) * 0.5f, context.Px(IconSize), context.Px(IconSize));
+        if (Icon != PrimaryActionIcon.None)
+        {
+            DrawIcon(painter, icon, Icon, UiPalette.Fade(ink, appear));
+        }
+        if (Key.Length > 0)
+        {
+            var cap = KitDraw.MeasureKeyCap(context, Theme, Key);
+            KitDraw.KeyCap(painter, Theme, Key, new UiVec2(right - cap.X, Bounds.Center.Y - cap.Y * 0.5f),
+                Theme.Large && !Secondary && IsEnabled ? KeyCapStyle.OnAccent : KeyCapStyle.Footer);
+        }
+
+        // The 30-percent progress: a breathed accent line along the bottom, its percent under the icon.
+        if (!Theme.Large && _progress.Value > 0.001f)
+        {
+            painter.FillRect(new UiRect(Bounds.X, Bounds.Bottom - context.Px(2f), Bounds.Width * _progress.Value, context.Px(2f)),
+                UiPalette.Fade(Theme.Accent, appear));
+            painter.DrawLabel(Theme.Mono, Percent(_progress.Value).AsSpan(), new UiVec2(icon.X, icon.Bottom + context.Px(4f)),
+                context.Px(11f), UiPalette.Fade(ink, appear), SubtitleTracking);
+        }
+    }
+
     // The theme profiles carry distinct defaults; an explicitly customised size still wins.
     private float ClassicTitle => TitleSize == 28f ? 40f : TitleSize;
     private float ClassicCut => CutCorner == 16f ? 22f : CutCorner;
