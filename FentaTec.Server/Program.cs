@@ -5,15 +5,14 @@ using System.Net.Sockets;
 using System.Reflection;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Titles;
+using FentaTec.Desktop;
 using FentaTec.Engine.Titles;
-using FentaTec.Game.Igi1;
-using FentaTec.Game.Igi2;
-using FentaTec.Game.Igi2.World;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Game.World;
 using FentaTec.Host.Dedicated;
 using FentaTec.Host.Multiplayer;
+using FentaTec.Host.Titles;
 using FentaTec.Net.Udp;
 
 namespace FentaTec.Server;
@@ -108,23 +107,25 @@ internal static class Program
             [Environment.GetEnvironmentVariable(title.GamePathVariable) ?? string.Empty,
                 AppContext.BaseDirectory, Environment.CurrentDirectory, .. GameInstalls.Find(title)],
             title);
-        IMissionCatalogue<MissionDescriptor> missions = ReadMissions(title, root, logger);
-
-        // As the game's GoToMission: a mission its catalogue does not hold is refused; one it holds
-        // is announced to the session's players, as the game's StartMission does. Its level is not
-        // loaded here: this process runs none of the title's levels.
-        bool GoToMission(int mission)
+        // The title as the desktop's catalogue packages it: its runtime, world builder, missions and gameplay.
+        DesktopTitleCatalog titles = new(_ => root);
+        if (!titles.TryResolve(title, out TitleBinding? binding))
         {
-            if (!missions.TryGet(mission, out MissionDescriptor? descriptor))
-                return false;
-            session.AnnounceGoing(mission.ToString(CultureInfo.InvariantCulture));
-            logger.Warning(LogCategory, $"Mission {mission} ({descriptor.Name}) is not loaded: this process holds the session of {title.DisplayName} but runs none of its levels (game files: {root}).");
-            return true;
+            Console.Error.WriteLine($"This build cannot run {title.DisplayName}.");
+            return 2;
         }
+
+        if (root is null)
+            logger.Warning(LogCategory, $"No game folder of {title.DisplayName} was found (name it with -game <dir>); no mission can be played.");
+        using ServerLevel? level = root is null ? null : ServerLevel.Start(titles, binding, root, session, logger);
+        IMissionCatalogue<MissionDescriptor> missions = level?.Missions ?? binding.Missions(logger);
+        // The rotation's first mission is played from the first pass.
+        if (level is not null && !level.GoToMission(first.Mission))
+            logger.Warning(LogCategory, $"The game folder has no mission {first.Mission}, so no level is up until another is asked for.");
 
         // The session goes after the server, whose heartbeat tells the master first.
         using (session)
-        using (DedicatedServer server = new(session, settings, bans, GoToMission, logger,
+        using (DedicatedServer server = new(session, settings, bans, mission => level?.GoToMission(mission) ?? false, logger,
             settings.Public ? new MasterHeartbeat(settings.Master, logger) : null,
             () => MasterHeartbeat.BodyOf(session, settings, title.Id, version, session.RoomCode ?? string.Empty),
             missions.Count > 0 ? () => [.. missions.Missions.Select(m => (m.Id, m.Name))] : null))
@@ -143,7 +144,10 @@ internal static class Program
             Stopwatch clock = Stopwatch.StartNew();
             while (!server.QuitAsked)
             {
-                session.Poll();
+                if (level is not null)
+                    level.Pass();
+                else
+                    session.Poll();
                 while (!server.QuitAsked && typed.TryDequeue(out string? line))
                 {
                     foreach (string answer in server.Console.Execute(line))
@@ -157,36 +161,5 @@ internal static class Program
 
         logger.Information(LogCategory, "Stopped.");
         return 0;
-    }
-
-    /// <summary>
-    /// The title's mission catalogue, as the desktop's title catalogue registers it (title 1 a
-    /// <see cref="MissionRegistry"/>, title 2 an <see cref="Igi2MissionCatalogue"/>), scanned as the game
-    /// scans it: the title started without a window on its game folder, the catalogue's natives
-    /// registered and the folder's mission scripts run. Empty without a game folder, or where the
-    /// scan fails.
-    /// </summary>
-    private static IMissionCatalogue<MissionDescriptor> ReadMissions(GameTitle title, string? root, IFentaTecLogger logger)
-    {
-        IGameTitleRuntime runtime = title == GameTitle.Igi2 ? new Igi2Runtime() : new Igi1Runtime();
-        IMissionCatalogue<MissionDescriptor> missions = title == GameTitle.Igi2 ? new Igi2MissionCatalogue(logger) : new MissionRegistry(logger);
-        if (root is null)
-        {
-            logger.Warning(LogCategory, $"No game folder of {title.DisplayName} was found (name it with -game <dir>); no mission can be changed to.");
-            return missions;
-        }
-
-        try
-        {
-            GuestTitle guest = GuestTitle.Start(runtime, root, logger);
-            missions.Register(guest.Loop.Natives);
-            missions.Scan(guest.FileSystem, guest.Resources, guest.Loop.Natives);
-        }
-        catch (EngineFatalException ex)
-        {
-            logger.Warning(LogCategory, $"The mission scan of {root} failed, so no mission can be changed to: {ex.Message}");
-        }
-
-        return missions;
     }
 }

@@ -1383,6 +1383,9 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
 
     public IReplicatedClientWorld CreateClientWorld() => new Igi2ClientWorld(this);
 
+    /// <summary>The session names its map by the running mission's number.</summary>
+    string IReplicatedTitle.Map => MissionId.ToString(CultureInfo.InvariantCulture);
+
     public ReadOnlySpan<float> LastFrame => _frame;
 
     public IEnumerable<GameTask> LevelTasks()

@@ -103,7 +103,7 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
     }
 
     /// <summary>Waits until the program has written the text, failing if it ends or takes a minute first.</summary>
-    private static void WaitFor(Process program, StringBuilder log, string text)
+    internal static void WaitFor(Process program, StringBuilder log, string text)
     {
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(50))
         {

@@ -2,22 +2,25 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using FentaTec.Core.Titles;
 using FentaTec.Host.Multiplayer;
 using FentaTec.Net;
 using FentaTec.Net.Browsing;
 using FentaTec.Net.Udp;
-using FentaTec.Scripting.Qsc;
-using FentaTec.Scripting.Qvm;
+using FentaTec.Tests.Desktop;
+using FentaTec.Tests.DesktopProgram;
 
 namespace FentaTec.Tests.Server;
 
 /// <summary>
 /// The dedicated server program as Multiplayer → "Dedicated server" runs it: found where
 /// <see cref="DedicatedServerLaunch"/> looks, started on the server.cfg the host form writes, asked by
-/// the browser, spoken to on its console and stopped with <c>quit</c>.
+/// the browser, spoken to on its console and stopped with <c>quit</c>; joined by the built desktop
+/// program, which the X display runs.
 /// </summary>
-public class DedicatedServerProgramTests
+[Collection(XDisplayCollection.Name)]
+public class DedicatedServerProgramTests(XDisplay display)
 {
     [Fact]
     public void AnswersTheBrowserAndItsConsoleAndLeavesOnQuit()
@@ -57,39 +60,54 @@ public class DedicatedServerProgramTests
     }
 
     [Fact]
-    public void ChangesMapOnlyToAMissionOfItsGameFolder()
+    public void RunsItsRotationsMissionForADesktopClientThatFollowsItToTheNextMap()
     {
-        string folder = Directory.CreateTempSubdirectory("fentatec-server-").FullName;
-        string config = Path.Combine(folder, "server.cfg");
-        DedicatedServerLaunch launch = new() { Title = GameTitle.Igi1.Id, Name = "Test server", Port = FreeUdpPort(), MaxPlayers = 4, Mission = 1, Mode = "coop", Public = false };
+        // A title-1 folder with two missions whose levels load; the rotation starts on mission 1.
+        ToolJobsProgramTests.GameFolder game = new();
+        game.AddMission();
+        game.AddMission(number: 2);
+        int port = FreeUdpPort();
+        DedicatedServerLaunch launch = new() { Title = GameTitle.Igi1.Id, Name = "Test server", Port = port, MaxPlayers = 4, Mission = 1, Mode = "coop", Public = false };
+        string config = Path.Combine(game.Folder, "server.cfg");
         File.WriteAllText(config, launch.ToConfig());
-        // A game folder whose one mission script declares mission 1.
-        string game = Path.Combine(folder, "game");
-        string level = Path.Combine(game, "missions", "location0", "level1");
-        Directory.CreateDirectory(level);
-        File.WriteAllBytes(Path.Combine(game, GameTitle.Igi1.SignatureFile), []);
-        File.WriteAllBytes(Path.Combine(level, "mission.qvm"), QscCompiler.Compile(QscParser.ParseScript(
-            """DefineMission(1, "Trainyard", "", "", -1, "LOCAL:missions/location0/level1/", "", "", "", "", "");""", QvmProgram.IgiVersion)));
 
-        using Process process = Start(folder, "-config", config, "-title", launch.Title, "-game", game);
+        using Process process = Start(game.Folder, "-config", config, "-title", launch.Title, "-game", game.Folder);
         BlockingCollection<string> output = [];
         process.OutputDataReceived += (_, e) => { if (e.Data is { } line) output.Add(line); };
         process.BeginOutputReadLine();
+        Process? client = null;
         try
         {
+            Assert.True(Said(output, line => line.Contains("The level is up", StringComparison.Ordinal)), "The server brought no level up.");
+            client = LanProgramTests.Start(display, game.Folder, ["-connect", $"127.0.0.1:{port}", "-mission", "1", "-name", "B"], out StringBuilder clientLog);
+            LanProgramTests.WaitFor(client, clientLog, $"Joined 127.0.0.1:{port}: map 1");
+
+            // status lists the client in its slot.
+            process.StandardInput.WriteLine("status");
+            Assert.True(Said(output, line => line.StartsWith("  #", StringComparison.Ordinal) && line.Contains(" B ", StringComparison.Ordinal)),
+                "status did not list the client");
+
+            // A mission the folder lacks is refused; the server goes on to mission 2 and the client
+            // goes with it; status then names it.
             process.StandardInput.WriteLine("map 99");
             Assert.True(Said(output, line => line == "This game has no mission 99."), "map 99 was not refused");
-            process.StandardInput.WriteLine("map 1");
-            Assert.True(Said(output, line => line == "Going on to mission 1 (coop)."), "map 1 was not taken");
+            process.StandardInput.WriteLine("map 2");
+            LanProgramTests.WaitFor(client, clientLog, "Following the room's host into mission 2.");
+            process.StandardInput.WriteLine("status");
+            Assert.True(Said(output, line => line == "Test server  ·  mission 2  ·  coop  ·  1/4 players"), "status did not name mission 2 with the client in it");
 
             process.StandardInput.WriteLine("quit");
             Assert.True(process.WaitForExit(10_000), "quit did not stop the server");
         }
         finally
         {
+            if (client is { HasExited: false })
+                client.Kill(true);
+            client?.Dispose();
             if (!process.HasExited)
                 process.Kill(true);
-            Directory.Delete(folder, true);
+            process.WaitForExit();
+            Directory.Delete(game.Folder, true);
         }
     }
 

@@ -2,7 +2,9 @@ using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
+using FentaTec.Engine.Resources;
 using FentaTec.Engine.Tasks;
+using FentaTec.Engine.Titles;
 using FentaTec.Formats;
 using FentaTec.Formats.World;
 using FentaTec.Game.Hosting;
@@ -162,20 +164,7 @@ public sealed partial class GameHost
         LevelTask levelRoot = b.LevelRoot;
         WorldScene scene = b.Scene ?? throw MissingSystem("Scene");
         ObjectCollisionIndex solids = b.Solids ?? throw MissingSystem("Scene");
-
-        IPlayerBringUp bringUp = _hosted.NewPlayerSetup();
-        bringUp.Begin(b.Loaded, levelRoot, solids, b.MissionText ?? throw MissingSystem("Cutscenes"));
-        // The vehicles' guns and the declared kit come from the mission's weapon table; a mission
-        // without one arms nothing.
-        if (bringUp.Weapons is not null)
-            bringUp.ArmVehicles(b.Loaded, levelRoot);
-        bringUp.Configure();
-        if (bringUp.Weapons is not null)
-            bringUp.CarryDeclaredLoadout(levelRoot, out _);
-        // A round the player fires that comes off a surface sounds as the soldiers' do.
-        bringUp.ConnectSoldiers(_hosted.Sounds.PlayRicochet);
-        if (!bringUp.Stand(levelRoot, _mission.Ground, solids, null, 0f, out _))
-            _logger.Information("Player", "The level has no gameplay start of its own for the player.");
+        BringPlayerUp(_hosted, b, _mission.Ground, _logger);
 
         // The title's player is made over the world as the scene stage built it.
         TitlePlayerRequest request = new(
@@ -200,6 +189,30 @@ public sealed partial class GameHost
         _logger.Information("Player", player is null
             ? "No player stands in the level; flying the free camera."
             : _playerMode ? "Walking." : "Flying.");
+    }
+
+    /// <summary>
+    /// The player stage's bring-up, which the dedicated server runs too: the hosted mission's rig made
+    /// on the level's solids, tuned, given the level's declared kit, tied to the soldiers and stood at
+    /// the level's gameplay start.
+    /// </summary>
+    internal static void BringPlayerUp(IHostedMission hosted, MissionLevelBuild b, IGroundHeightField? ground, IFentaTecLogger logger)
+    {
+        LevelTask levelRoot = b.LevelRoot;
+        ObjectCollisionIndex solids = b.Solids ?? throw MissingSystem("Scene");
+        IPlayerBringUp bringUp = hosted.NewPlayerSetup();
+        bringUp.Begin(b.Loaded, levelRoot, solids, b.MissionText ?? throw MissingSystem("Cutscenes"));
+        // The vehicles' guns and the declared kit come from the mission's weapon table; a mission
+        // without one arms nothing.
+        if (bringUp.Weapons is not null)
+            bringUp.ArmVehicles(b.Loaded, levelRoot);
+        bringUp.Configure();
+        if (bringUp.Weapons is not null)
+            bringUp.CarryDeclaredLoadout(levelRoot, out _);
+        // A round the player fires that comes off a surface sounds as the soldiers' do.
+        bringUp.ConnectSoldiers(hosted.Sounds.PlayRicochet);
+        if (!bringUp.Stand(levelRoot, ground, solids, null, 0f, out _))
+            logger.Information("Player", "The level has no gameplay start of its own for the player.");
     }
 
     /// <summary>
@@ -399,19 +412,9 @@ public sealed partial class GameHost
         }
         else
         {
-            WorldBuildResult built = _worldBuilder.Build(new WorldBuildRequest(d, mle, _resources, _mission.MagicObjects, _logger, _mission.VehiclePhysics, _title.Services));
+            WorldBuildResult built = BuildWorld(_worldBuilder, b, _mission, _resources, _title.Services, _logger);
             ws = built.Scene;
             _scene = ws;
-            _mission.Ground = built.Ground;
-            _mission.Spins = built.Spins;
-            _mission.Models = built.Models;
-            _mission.Animators = built.Animators;
-            _mission.AnimationFiles = built.AnimationFiles;
-
-            if (built.UnresolvedCount > 0 || built.LightmappedCount > 0)
-            {
-                _logger.Information("World", $"{ws.Placements.Count} placement(s), {built.LightmappedCount} lightmapped, {built.UnresolvedCount} unresolved.");
-            }
 
             modern = _presentation.Presenters.Create<WorldPresentationRequest, IWorldPresenter>(new WorldPresentationRequest(_device, _resources, _logger))
                      ?? throw new InvalidOperationException("The title supplies no world presenter, so it cannot load a mission yet.");
@@ -421,10 +424,7 @@ public sealed partial class GameHost
             modern.Spins = _mission.Spins;
             modern.Visibility = built.Visibility;
             _world = modern;
-            // With no collision index from the build, an empty one stands in, so later stages
-            // never see a null index.
-            solids = built.Solids ?? ObjectCollisionIndex.Build(Array.Empty<WorldPlacement>());
-            _mission.Solids = solids;
+            solids = _mission.Solids;
             // Only a fresh load ends this stage; a promoted mission reuses the backdrop's work and
             // ends none here.
             EndStage("the scene walk, the world renderer and the collision index");
@@ -435,6 +435,31 @@ public sealed partial class GameHost
         b.Scene = ws;
         b.Solids = solids;
         b.World = modern;
+    }
+
+    /// <summary>
+    /// The scene stage's build, which the dedicated server runs too: the title's world built over the
+    /// level, and the mission given its ground, spins, models and collision index.
+    /// </summary>
+    internal static WorldBuildResult BuildWorld(ITitleWorldBuilder builder, MissionLevelBuild b, MissionState mission, ResourceRegistry resources,
+        IServiceCatalog services, IFentaTecLogger logger)
+    {
+        WorldBuildResult built = builder.Build(new WorldBuildRequest(b.Loaded, b.LevelRoot, resources, mission.MagicObjects, logger, mission.VehiclePhysics, services));
+        mission.Ground = built.Ground;
+        mission.Spins = built.Spins;
+        mission.Models = built.Models;
+        mission.Animators = built.Animators;
+        mission.AnimationFiles = built.AnimationFiles;
+
+        if (built.UnresolvedCount > 0 || built.LightmappedCount > 0)
+        {
+            logger.Information("World", $"{built.Scene.Placements.Count} placement(s), {built.LightmappedCount} lightmapped, {built.UnresolvedCount} unresolved.");
+        }
+
+        // With no collision index from the build, an empty one stands in, so later stages never
+        // see a null index.
+        mission.Solids = built.Solids ?? ObjectCollisionIndex.Build(Array.Empty<WorldPlacement>());
+        return built;
     }
 
     /// <summary>

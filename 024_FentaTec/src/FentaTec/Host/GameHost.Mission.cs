@@ -285,25 +285,10 @@ public sealed partial class GameHost
         _titleArms = null;
         _playerMode = false;
         _scene = null;
-        _mission.Terrain = null;
-        _mission.Ground = null;
-        _mission.Models = null;
-        _mission.Animators = null;
-        _mission.AnimationFiles = null;
-
-        _mission.ReleaseWorld();
         _loadedMissionForWeapon = null;
         _vehicleSounds?.StopAll();
         _vehicleSounds = null;
-
-        // The level's tasks, and everything hung beneath them, go too: once the descriptor
-        // is forgotten, the next build must find none of this still running.
-        if (_session.LevelRoot is not null && !_session.LevelRoot.IsDeleted)
-        {
-            // Exports are removed before the tree is deleted, while its tasks can still be found.
-            _loop.Variables.UnexportTree(_session.LevelRoot);
-            _loop.Tasks.Delete(_session.LevelRoot);
-        }
+        ReleaseLevel(_mission, _loop, _session.LevelRoot);
 
         // Cleared in both cases, so the next build never sees a root that was already deleted.
         _session.LevelRoot = null;
@@ -311,6 +296,30 @@ public sealed partial class GameHost
         _audioOut.Sounds?.StopAll();
         // Once the mission is gone the menu music takes over.
         _audioOut.Music?.Play("menu_music");
+    }
+
+    /// <summary>
+    /// What a played level leaves in the simulation, let go (the dedicated server lets it go too):
+    /// the mission's terrain, ground and models, its world, and the level's tasks.
+    /// </summary>
+    internal static void ReleaseLevel(MissionState mission, GameLoop loop, LevelTask? levelRoot)
+    {
+        mission.Terrain = null;
+        mission.Ground = null;
+        mission.Models = null;
+        mission.Animators = null;
+        mission.AnimationFiles = null;
+
+        mission.ReleaseWorld();
+
+        // The level's tasks, and everything hung beneath them, go too: once the descriptor
+        // is forgotten, the next build must find none of this still running.
+        if (levelRoot is not null && !levelRoot.IsDeleted)
+        {
+            // Exports are removed before the tree is deleted, while its tasks can still be found.
+            loop.Variables.UnexportTree(levelRoot);
+            loop.Tasks.Delete(levelRoot);
+        }
     }
 
     private IHeldWeaponPresenter? CreateHeldWeapon()

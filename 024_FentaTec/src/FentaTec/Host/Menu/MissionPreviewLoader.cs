@@ -151,12 +151,7 @@ public sealed class MissionPreviewLoader(
         missions.Register(gameLoop.Natives);
         context.MissionState.Register(gameLoop.Natives);
 
-        LevelTask levelTask = (LevelTask)gameLoop.Tasks.New(gameLoop.Tasks.Root, gameLoop.Types.Get("Level"));
-        LevelLoader levelLoader = new(levelTask, gameLoop.TaskCommands, gameLoop.Natives, resources, logger);
-        TerrainLoader terrainLoader = new(resources, gameLoop.Natives, logger);
-        LoadedMission mission = new MissionLoader(missions, files, resources, levelLoader, logger, terrainLoader, formats: context.Formats).Load(missionId);
-        ConditionalContainerGate gate = new(gameLoop.Variables, logger);
-        gate.Prepare(levelTask);
+        LoadedMission mission = LoadLevel(gameLoop, missions, files, resources, context.Formats, missionId, logger, out LevelTask levelTask, out ConditionalContainerGate gate);
         // The returned action is handed to the preview, which owns releasing the opened areas.
         System.Action releaseEveryContainerArea = gate.OpenEveryArea(levelTask);
         // Off the render thread's critical path: the worker derives the fallback tile while the stream stands
@@ -219,6 +214,24 @@ public sealed class MissionPreviewLoader(
         catch (Exception exception) when (exception is not OperationCanceledException) { logger.Warning(LogCategory, $"The backdrop's textures did not all decode ahead: {exception.Message}"); }
         logger.Information(LogCategory, $"Built the backdrop for mission {missionId} in {stopwatch.ElapsedMilliseconds} ms off the render thread.");
         return new(missionId, mission, gameLoop, levelTask, scene, solids, ground, detailTiles, showcase, settings, volume, resources, files, proposal, distanceField, pendingDistanceField, fieldResolution, decodeCache, built.Ground, built.Spins, built.Visibility, releaseEveryContainerArea, built.Models);
+    }
+
+    /// <summary>
+    /// A mission's level on a loop with no screen, as the backdrop and the dedicated server load it:
+    /// its Level task under the loop's root, filled by the mission loader, and its conditional
+    /// containers gated.
+    /// </summary>
+    internal static LoadedMission LoadLevel(GameLoop loop, IMissionCatalogue<MissionDescriptor> missions, VirtualFileSystem files,
+        ResourceRegistry resources, FentaTec.Formats.AssetFormatProfile formats, int missionId, IFentaTecLogger logger,
+        out LevelTask level, out ConditionalContainerGate gate)
+    {
+        level = (LevelTask)loop.Tasks.New(loop.Tasks.Root, loop.Types.Get("Level"));
+        LevelLoader levelLoader = new(level, loop.TaskCommands, loop.Natives, resources, logger);
+        TerrainLoader terrainLoader = new(resources, loop.Natives, logger);
+        LoadedMission mission = new MissionLoader(missions, files, resources, levelLoader, logger, terrainLoader, formats: formats).Load(missionId);
+        gate = new(loop.Variables, logger);
+        gate.Prepare(level);
+        return mission;
     }
 
     internal static bool ShouldDeriveGroundDetail(float materialDetail) => materialDetail > 0.0f;
