@@ -164,6 +164,7 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
             LoadedMission loaded = MissionPreviewLoader.LoadLevel(loop, Missions, _guest.FileSystem, _guest.Resources, _binding.Runtime.Formats, id, _logger,
                 out _level, out _);
             LevelTask level = _level;
+            GameHost.PrepareArena(_session, level, false, _logger);
 
             MissionLevelBuild build = new(new LevelUpdateWalker(level), _guest.Session.Services, loaded, level, id, false, _hosted.World);
             LevelSystems<MissionLevelBuild> systems = MissionSystems();
@@ -227,6 +228,7 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
     private void MissionSoldiers(MissionLevelBuild b)
     {
         MissionState world = _hosted.World;
+        GameHost.TakeArenaSoldiers(_session, _guest.FileSystem, _binding.Runtime.Title.Id, b.Loaded, b.LevelRoot, _logger);
         _soldiers?.Dispose();
         SoldierPresentationRequest request = new(_device, _guest.Resources, _logger, world.MagicObjects);
         _soldiers = _binding.Presentation.Presenters.Create<SoldierPresentationRequest, ISoldierBodies>(in request);

@@ -535,14 +535,14 @@ public sealed partial class GameHost
     /// The arena layout of <paramref name="title"/> for <paramref name="map"/> (<see cref="MpLayout"/>), read from mounted
     /// content first and the assets folder after, or null where there is none or it can't be played: the level's own start.
     /// </summary>
-    private MpLayout? ArenaLayout(string title, string map)
+    private static MpLayout? ArenaLayout(FentaTec.Engine.Vfs.VirtualFileSystem files, string title, string map, IFentaTecLogger logger)
     {
         string vpath = MpLayout.ContentPath(title, map);
         string? text = null;
 
         // Mounted content wins; the assets folder is read only when nothing is mounted at that
         // path.
-        if (_fileSystem.TryOpenRead(vpath, out Stream? mounted))
+        if (files.TryOpenRead(vpath, out Stream? mounted))
         {
             using StreamReader reader = new(mounted);
             text = reader.ReadToEnd();
@@ -558,7 +558,7 @@ public sealed partial class GameHost
 
         if (text is null)
         {
-            _logger.Information("Session", $"No layout for {title} map {map}; the level's own start is used.");
+            logger.Information("Session", $"No layout for {title} map {map}; the level's own start is used.");
             return null;
         }
 
@@ -568,7 +568,7 @@ public sealed partial class GameHost
 
         if (layout is null)
         {
-            _logger.Warning("Session", $"The layout {vpath} can't be played: {why}.");
+            logger.Warning("Session", $"The layout {vpath} can't be played: {why}.");
         }
 
         return layout;

@@ -21,28 +21,7 @@ public sealed partial class GameHost
         var promoted = b.Promoted;
         var solids = b.Solids;
 
-        // Only a session mode whose mode is versus turns the level into an arena.
-        var arenaMode = TickObserver is Host.Multiplayer.ISessionMode arena
-                        && Game.Multiplayer.Modes.ArenaLevel.IsVersus(arena.Mode);
-        if (arenaMode)
-        {
-            // The removed soldiers' posts are remembered so a layout can be
-            // generated from them.
-            var posts = new List<Game.Multiplayer.Modes.ArenaLevel.Post>();
-            // RemoveSoldiers fills posts while it takes the soldiers out.
-            var removed = Game.Multiplayer.Modes.ArenaLevel.RemoveSoldiers(levelTask, posts);
-            _logger.Information("Session", $"An arena: {removed} of the level's soldiers and their generators taken out.");
-
-            if (TickObserver is Host.Multiplayer.ISessionMode mode)
-            {
-                var levelId = _titleRuntime.Title.Id;
-                var missionId = loaded.Descriptor.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                // The authored layout beats the generated one; the posts
-                // still drive the generation where nothing was authored.
-                mode.Layout = ArenaLayout(levelId, missionId)
-                              ?? Game.Multiplayer.Modes.ArenaLevel.Generated(levelId, missionId, posts);
-            }
-        }
+        var arenaMode = TakeArenaSoldiers(TickObserver, _fileSystem, _titleRuntime.Title.Id, loaded, levelTask, _logger);
 
         // The menu's soldiers are adopted only for a promoted presence, and
         // never in an arena.
@@ -79,6 +58,32 @@ public sealed partial class GameHost
 
         // Each build stage ends with EndStage, whichever path placed the soldiers.
         EndStage("the soldiers' meshes and textures");
+    }
+
+    /// <summary>
+    /// An arena's soldiers taken out, and its layout settled, for a session whose mode is versus
+    /// (the dedicated server does it too); whether the level is an arena.
+    /// </summary>
+    internal static bool TakeArenaSoldiers(IHostTickObserver? observer, FentaTec.Engine.Vfs.VirtualFileSystem files, string titleId,
+        LoadedMission loaded, Engine.Tasks.LevelTask levelTask, IFentaTecLogger logger)
+    {
+        // Only a session mode whose mode is versus turns the level into an arena.
+        if (observer is not Host.Multiplayer.ISessionMode mode || !Game.Multiplayer.Modes.ArenaLevel.IsVersus(mode.Mode))
+            return false;
+
+        // The removed soldiers' posts are remembered so a layout can be
+        // generated from them.
+        var posts = new List<Game.Multiplayer.Modes.ArenaLevel.Post>();
+        // RemoveSoldiers fills posts while it takes the soldiers out.
+        var removed = Game.Multiplayer.Modes.ArenaLevel.RemoveSoldiers(levelTask, posts);
+        logger.Information("Session", $"An arena: {removed} of the level's soldiers and their generators taken out.");
+
+        var missionId = loaded.Descriptor.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        // The authored layout beats the generated one; the posts
+        // still drive the generation where nothing was authored.
+        mode.Layout = ArenaLayout(files, titleId, missionId, logger)
+                      ?? Game.Multiplayer.Modes.ArenaLevel.Generated(titleId, missionId, posts);
+        return true;
     }
 
     /// <summary>

@@ -40,30 +40,7 @@ public sealed partial class GameHost
     private void BringMissionUp(LoadedMission loaded, LevelTask levelRoot, int id, bool promoted)
     {
         BeginStage();
-        // When the host is multiplayer and the level is an arena, the level's doors and switches
-        // are reworked: a switch elsewhere in the level no longer opens a door, and each player
-        // gets a switch of their own to open one with. Story-mode levels keep theirs.
-        if (TickObserver is ISessionMode session
-            && ArenaLevel.IsVersus(session.Mode))
-        {
-            // A promoted level has already been walked as a backdrop, so no mirrored switches are
-            // made for it; the log line below says as much.
-            ArenaGates.Report gates = ArenaGates.Prepare(levelRoot, mirror: !promoted);
-
-            _logger.Information("Session",
-                $"An arena's gates: {gates.Toggles} door(s) now shut to their switches; " +
-                $"{gates.Mirrored.Count} switch(es) made on a gate's far side" +
-                $"{string.Concat(gates.Mirrored.Select(m => $" ({m.From} -> {m.To})"))}" +
-                $"{(promoted ? "; none made, the level was already walked." : ".")}");
-
-            // What the scripted systems *do* rather than have: vehicles, alarms on timers,
-            // voices, messages across the screen.
-            int taken = ArenaLevel.RemoveScriptedActivity(levelRoot);
-
-            _logger.Information("Session",
-                $"An arena: {taken} of the level's scripted vehicles, timers, sounds and " +
-                "messages taken out.");
-        }
+        PrepareArena(TickObserver, levelRoot, promoted, _logger);
 
         var services = new MissionBuild(new LevelUpdateWalker(levelRoot), _title.Services,
             loaded, levelRoot, id, promoted, _mission);
@@ -78,6 +55,36 @@ public sealed partial class GameHost
         // The systems run in their list order, and each one uses what the earlier systems left
         // behind.
         systems.BuildAll(services);
+    }
+
+    /// <summary>
+    /// When the host is multiplayer and the level is an arena, the level's doors and switches are
+    /// reworked: a switch elsewhere in the level no longer opens a door, and each player gets a
+    /// switch of their own to open one with. Story-mode levels keep theirs. The dedicated server
+    /// prepares its levels so too.
+    /// </summary>
+    internal static void PrepareArena(IHostTickObserver? observer, LevelTask levelRoot, bool promoted, IFentaTecLogger logger)
+    {
+        if (observer is not ISessionMode session || !ArenaLevel.IsVersus(session.Mode))
+            return;
+
+        // A promoted level has already been walked as a backdrop, so no mirrored switches are
+        // made for it; the log line below says as much.
+        ArenaGates.Report gates = ArenaGates.Prepare(levelRoot, mirror: !promoted);
+
+        logger.Information("Session",
+            $"An arena's gates: {gates.Toggles} door(s) now shut to their switches; " +
+            $"{gates.Mirrored.Count} switch(es) made on a gate's far side" +
+            $"{string.Concat(gates.Mirrored.Select(m => $" ({m.From} -> {m.To})"))}" +
+            $"{(promoted ? "; none made, the level was already walked." : ".")}");
+
+        // What the scripted systems *do* rather than have: vehicles, alarms on timers,
+        // voices, messages across the screen.
+        int taken = ArenaLevel.RemoveScriptedActivity(levelRoot);
+
+        logger.Information("Session",
+            $"An arena: {taken} of the level's scripted vehicles, timers, sounds and " +
+            "messages taken out.");
     }
 
     /// <summary>
