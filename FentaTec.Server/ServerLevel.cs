@@ -117,9 +117,9 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
     }
 
     /// <summary>
-    /// One pass of the server's loop: the mission asked for brought up, one frame of the game loop
-    /// with the title's tick between the session's receiving and its snapshot, then the session's
-    /// connections.
+    /// One pass of the server's loop: the mission asked for brought up, the game loop's frames
+    /// until one does not tick (so the level keeps the loop's rate however long a pass takes),
+    /// then the session's connections.
     /// </summary>
     public void Pass()
     {
@@ -131,23 +131,35 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
         }
 
         ((ManualTimeSource)_guest.Loop.TimeSource).Milliseconds = (int)_clock.ElapsedMilliseconds;
-        bool tick = _guest.Loop.RunFrame() == FrameOutcome.Tick;
-        // Title 1 is replicated as its hosted mission, title 2 as its player.
-        object title = (object?)_player ?? _hosted;
-        if (_level is not null)
+        while (RunFrame())
         {
-            bool replicated = tick && title is IReplicatedTitle;
-            if (replicated)
-                _session.BeforeTitleTick(title);
-            _hosted.Tick.Run(tick);
-            if (tick)
-                _player?.Tick(default);
-            if (replicated)
-                _session.AfterTitleTick(title);
         }
 
         _session.Poll();
-        _session.Pump(title);
+        _session.Pump(Title);
+    }
+
+    /// <summary>Title 1 is replicated as its hosted mission, title 2 as its player.</summary>
+    private object Title => (object?)_player ?? _hosted;
+
+    /// <summary>
+    /// One frame of the game loop, as the game's TickMission and TickTitlePlayer run it: a ticking
+    /// frame's title tick between the session's receiving and its snapshot. Whether it ticked.
+    /// </summary>
+    private bool RunFrame()
+    {
+        bool tick = _guest.Loop.RunFrame() == FrameOutcome.Tick;
+        if (_level is null)
+            return tick;
+        bool replicated = tick && Title is IReplicatedTitle;
+        if (replicated)
+            _session.BeforeTitleTick(Title);
+        _hosted.Tick.Run(tick);
+        if (tick)
+            _player?.Tick(default);
+        if (replicated)
+            _session.AfterTitleTick(Title);
+        return tick;
     }
 
     /// <summary>As the game's StartMission: the players told, the level played before let go, this one loaded.</summary>
