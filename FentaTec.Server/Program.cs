@@ -19,8 +19,8 @@ namespace FentaTec.Server;
 
 /// <summary>
 /// The headless dedicated server that <see cref="DedicatedServerLaunch"/> starts: the title's hosted
-/// session on the UDP port of <c>server.cfg</c>, its bans, its master listing, and the server console
-/// read off standard input until <c>quit</c>.
+/// session on the UDP port of <c>server.cfg</c> over the level its rotation names (<see cref="ServerLevel"/>),
+/// its bans, its master listing, and the server console read off standard input until <c>quit</c>.
 /// </summary>
 internal static class Program
 {
