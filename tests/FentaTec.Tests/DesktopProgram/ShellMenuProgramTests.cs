@@ -1,11 +1,14 @@
 using System.Diagnostics;
+using FentaTec.Formats.Ilff;
+using FentaTec.Formats.Sound;
 using FentaTec.Tests.Desktop;
 
 namespace FentaTec.Tests.DesktopProgram;
 
 /// <summary>
 /// The built program's main menu driven as a player drives it: the pointer and keys go through
-/// the X server into the window, and what the menu changed is read back from settings.cfg.
+/// the X server into the window, and what the menu changed is read back from settings.cfg, what
+/// it played from OpenAL Soft's wave output.
 /// </summary>
 [Collection(XDisplayCollection.Name)]
 public sealed class ShellMenuProgramTests(XDisplay display)
@@ -79,6 +82,41 @@ public sealed class ShellMenuProgramTests(XDisplay display)
         finally
         {
             Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void The_focus_moving_in_the_menu_plays_its_sound_from_the_menus_sound_archive()
+    {
+        // The menu's cues packed in menusystem/sound/sounds.res, each a tone; OpenAL Soft writes
+        // what it plays to a wave file (its settings are read from XDG_CONFIG_HOME).
+        var game = new ToolJobsProgramTests.GameFolder();
+        try
+        {
+            byte[] tone = new byte[4410 * 2];
+            for (int at = 0; at < tone.Length; at += 2)
+                BitConverter.TryWriteBytes(tone.AsSpan(at), (short)(12000 * Math.Sin(at * Math.PI / 50)));
+            Directory.CreateDirectory(Path.Combine(game.Folder, "menusystem", "sound"));
+            File.WriteAllBytes(Path.Combine(game.Folder, "menusystem", "sound", "sounds.res"), IresWriter.Write(
+                [.. new[] { "menu_high", "menu_sel" }.Select(name => new IresWriter.Entry($"sounds/{name}.wav", IresEntryKind.Body, IlsfWriter.WritePcm(tone, 22050, 1, 16, streamed: false)))]));
+            string wave = Path.Combine(game.Folder, "out.wav");
+            Directory.CreateDirectory(Path.Combine(game.Folder, ".config"));
+            File.WriteAllText(Path.Combine(game.Folder, ".config", "alsoft.conf"), $"[general]\ndrivers=wave\n[wave]\nfile={wave}\n");
+
+            using var program = game.Start(display, "-frames", "300");
+            var output = program.StandardOutput.ReadToEndAsync();
+            string window = display.XDoTool($"search --sync --onlyvisible --pid {program.Id}").Split('\n')[0].Trim();
+            Thread.Sleep(1000);
+            display.XDoTool($"windowfocus --sync {window}");
+            display.XDoTool("key Down");
+            string log = ToolJobsProgramTests.GameFolder.End(program, output);
+
+            // Past its header the wave is all zero bytes while nothing sounds.
+            Assert.True(File.ReadAllBytes(wave).AsSpan(100).IndexOfAnyExcept((byte)0) >= 0, "The menu sound was not heard.\n" + log);
+        }
+        finally
+        {
+            Directory.Delete(game.Folder, recursive: true);
         }
     }
 }

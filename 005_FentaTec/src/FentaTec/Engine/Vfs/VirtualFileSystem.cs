@@ -310,7 +310,7 @@ public sealed class VirtualFileSystem
         // are replaced.
         return archive.WithBodies(entry => overlay.TryRead(OverridePath.For(resolved, entry.Name), out var body)
                                                ? body
-                                               : null);
+                                               : default(ReadOnlyMemory<byte>?));
     }
 
     /// <summary>Reads a whole stream into a fresh array, taking the held length where a seek is possible.</summary>
