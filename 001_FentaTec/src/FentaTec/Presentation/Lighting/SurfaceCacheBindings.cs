@@ -117,11 +117,18 @@ internal sealed class SurfaceCacheBindings
 
     /// <summary>
     /// Binds the distance-field clipmaps a gather marches its shadow rays through, with where each
-    /// level sits from the bindings' origin and how coarse its voxels are.
+    /// level sits from the bindings' origin and how coarse its voxels are. Without a field no level
+    /// is bound, which the shader reads as no shadow field.
     /// </summary>
-    internal void BindShadows(ComputeShaderHandle shader, GlobalDistanceField field)
+    internal void BindShadows(ComputeShaderHandle shader, GlobalDistanceField? field)
     {
-        ArgumentNullException.ThrowIfNull(field);
+        if (field is null)
+        {
+            _device.SetTexture(ShadowFieldUnit, TextureHandle.None);
+            _device.SetComputeUniform(shader, "uFieldLevels", 0);
+            return;
+        }
+
         GlobalDistanceFieldSettings settings = field.Settings;
         int levels = Math.Min(settings.Levels, field.Origins.Count);
         _device.SetTexture(ShadowFieldUnit, field.Clipmaps);
