@@ -89,6 +89,13 @@ public sealed class FrontEndStartTests(XDisplay display)
     }
 
     [Fact]
+    public void Vanillamenu_with_an_empty_menu_script_logs_why_and_runs_on()
+    {
+        Run(folder => File.WriteAllBytes(Path.Combine(folder, "menusystem", "mainmenu.qvm"), []), ["-vanillamenu"],
+            (output, _) => Assert.Contains("The retail menus could not be started: A QVM program needs at least", output));
+    }
+
+    [Fact]
     public void Without_renderer_the_saved_renderer_starts()
     {
         Run(folder =>

@@ -1,5 +1,6 @@
 using FentaTec.Core.Diagnostics;
 using FentaTec.Presentation;
+using FentaTec.Scripting.Qvm;
 
 namespace FentaTec.Host;
 
@@ -28,7 +29,7 @@ public sealed partial class GameHost
                 },
                 _logger));
         }
-        catch (Exception exception) when (exception is EngineFatalException or IOException or InvalidDataException)
+        catch (Exception exception) when (exception is EngineFatalException or IOException or InvalidDataException or QvmFormatException)
         {
             _logger.Warning("Menu", $"The retail menus could not be started: {exception.Message}");
             return null;
