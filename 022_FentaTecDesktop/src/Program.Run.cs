@@ -18,6 +18,7 @@ using FentaTec.Host.Infrastructure;
 using FentaTec.Host.Multiplayer;
 using FentaTec.Modding;
 using FentaTec.Net;
+using FentaTec.Net.Rooms;
 using FentaTec.Net.Udp;
 using FentaTec.Net.WebRtc;
 using FentaTec.Platform;
@@ -116,8 +117,22 @@ internal partial class Program
         IHostTickObserver? observer = null;
         RendererSwitch? resume = null;
         HashSet<RendererBackend> tried = [];
+        IRtcPeerFactory? peers = DataChannelPeerFactory.IsAvailable() ? new DataChannelPeerFactory(logger) : null;
         while (true)
         {
+            // The session begins before the first host and is carried across a renderer switch; a
+            // client's host starts the map its server or demo plays where -mission names none.
+            try
+            {
+                int mission = options.StartMission;
+                observer ??= StartSession(session, startOn.Id, ref mission, version, peers, logger);
+                options = options with { StartMission = mission };
+            }
+            catch (Exception ex) when (ex is ArgumentException or PlatformException or System.Net.Sockets.SocketException or IOException or InvalidDataException)
+            {
+                return Fail(logger, $"The multiplayer session could not be started: {ex.Message}", 4, ex);
+            }
+
             // -runat statements run once, in the first run; a resumed run would repeat them (a switch, again and again).
             HostOptions run = options with { GamePath = gamePath, Title = startOn.Id, Renderer = backend, Resume = resume, DeferredCommands = resume is null ? options.DeferredCommands : [] };
             using SilkGameWindow window = new(
@@ -155,20 +170,11 @@ internal partial class Program
                 using GameHost host = new(platform, window, device, audio,
                     ThreadPoolWorkScheduler.Instance, AlwaysReadyLoadGate.Instance, catalog, startOn, files, run, gamePath, logger)
                 {
-                    RoomPeers = DataChannelPeerFactory.IsAvailable() ? new DataChannelPeerFactory(logger) : null,
+                    RoomPeers = peers,
                     OpenUdp = port => UdpTransport.Open(port),
                     EditorFactory = new EditorFactory(),
+                    TickObserver = observer,
                 };
-                // The session begins with the first host and is carried across a renderer switch.
-                try
-                {
-                    host.TickObserver = observer ??= StartSession(session, startOn.Id, run.StartMission, version, host, logger);
-                }
-                catch (Exception ex) when (ex is ArgumentException or PlatformException or System.Net.Sockets.SocketException or IOException)
-                {
-                    return Fail(logger, $"The multiplayer session could not be started: {ex.Message}", 4, ex);
-                }
-
                 exitCode = host.Run();
                 switched = host.RendererSwitchRequest;
                 observer = host.TickObserver;
@@ -252,12 +258,14 @@ internal partial class Program
 
     /// <summary>
     /// The multiplayer session the command line asks for: a room by code (-join, -host), a LAN
-    /// server (-listen) or a server by address (-connect); null for none.
+    /// server (-listen) or a server by address (-connect); null for none. A client's
+    /// <paramref name="mission"/>, where -mission names none, becomes the map its demo recorded or
+    /// its server answers the browser's question with, as the menu's join starts it.
     /// </summary>
-    private static IHostTickObserver? StartSession(SessionArguments session, string titleId, int mission, string version, GameHost host, IFentaTecLogger logger)
+    private static IHostTickObserver? StartSession(SessionArguments session, string titleId, ref int mission, string version, IRtcPeerFactory? peers, IFentaTecLogger logger)
     {
         if (session.Join is not null || session.Host)
-            return host.RoomPeers is { } peers
+            return peers is not null
                 ? RoomSessions.Start(session, titleId, mission, version, peers, logger) as IHostTickObserver
                 : throw new PlatformException("Rooms need the WebRTC data channel library, which is not installed.");
         if (session.Listen)
@@ -271,13 +279,19 @@ internal partial class Program
             // hands on what was recorded (-playdemo).
             using FileStream file = File.OpenRead(demo);
             (DemoHeader header, IReadOnlyList<DemoMessage> messages) = DemoFile.Read(file);
+            if (mission <= 0 && int.TryParse(header.Map, NumberStyles.Integer, CultureInfo.InvariantCulture, out int map))
+                mission = map;
             return new SessionClient(new DemoPlayback(header, messages), NetAddress.Loopback(session.Port),
                 new JoinRequest(session.PlayerName, version, session.Password), header.Title, logger) { Mode = header.Mode };
         }
         if (session.Connect is { } address)
-            return new SessionClient(UdpTransport.Open(0),
-                UdpTransport.Parse(address, session.Port) ?? throw new ArgumentException($"-connect: '{address}' is no address."),
+        {
+            NetAddress server = UdpTransport.Parse(address, session.Port) ?? throw new ArgumentException($"-connect: '{address}' is no address.");
+            if (mission <= 0)
+                mission = ServerProbe.MissionOf(ServerProbe.Ask(UdpTransport.Open(0), server, titleId)) ?? 0;
+            return new SessionClient(UdpTransport.Open(0), server,
                 new JoinRequest(session.PlayerName, version, session.Password, Skin: session.Skin), titleId, logger) { Mode = session.Mode };
+        }
         return null;
     }
 }

@@ -32,7 +32,8 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         try
         {
             WaitFor(host, hostLog, "players may join");
-            using var client = Start(display, _game.Folder, ["-connect", $"127.0.0.1:{port}", "-mission", "1", "-name", "B",
+            // The client names no mission: it plays the map the host answers its question with.
+            using var client = Start(display, _game.Folder, ["-connect", $"127.0.0.1:{port}", "-name", "B",
                 "-runat", "60", "coop_say hello from B", "-runat", "130", "demo_save b", "-runat", "131", "quit"], out var clientLog);
             bool ended = client.WaitForExit(TimeSpan.FromMinutes(1));
             if (ended)
