@@ -5,18 +5,25 @@ using FentaTec.Tests.Desktop;
 namespace FentaTec.Tests.DesktopProgram;
 
 /// <summary>
-/// A mission played in the built program: mission 1 of a small title-1 folder, its player standing
-/// at the level's start, walked with the keyboard through the X server, and its quick save read
-/// back.
+/// A mission played in the built program: mission 1 of a small title-1 folder (and of a title-2
+/// one), its player standing at the level's start, walked with the keyboard through the X server,
+/// and its quick save read back.
 /// </summary>
 [Collection(XDisplayCollection.Name)]
 public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
 {
-    [Fact]
-    public void A_held_forward_key_walks_the_player_from_the_start()
+    [Theory]
+    [InlineData("igi1", "4,4,1.64")]
+    [InlineData("igi2", "4,4,1.69")]
+    public void A_held_forward_key_walks_the_player_from_the_start(string title, string start)
     {
-        _game.AddMission(player: true);
-        using var program = _game.Start(display, "-mission", "1", "-runat", "5", "campos", "-runat", "150", "campos", "-runat", "151", "quit");
+        // Title 2's mission is its own module's: the host hands it the tick, and its player runs
+        // the level.
+        if (title == "igi1")
+            _game.AddMission(player: true);
+        else
+            _game.AddTitle2Mission();
+        using var program = _game.Start(display, "-title", title, "-mission", "1", "-runat", "5", "campos", "-runat", "150", "campos", "-runat", "151", "quit");
         // Once the player's place is printed, W is held for a moment in the focused window.
         var output = PressOnceStanding(program, "w", held: 300);
 
@@ -25,7 +32,7 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
         Assert.Contains("Player: Walking.", log);
         string[] places = Places(log);
         Assert.True(places.Length == 2, log);
-        Assert.Equal("4,4,1.64", places[0]);
+        Assert.Equal(start, places[0]);
         Assert.NotEqual(places[0], places[1]);
     }
 

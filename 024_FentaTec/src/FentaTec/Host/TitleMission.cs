@@ -16,8 +16,9 @@ namespace FentaTec.Host;
 /// <summary>
 /// A module's own gameplay as the host's mission. The module makes its player and declares the
 /// input routed to it; it brings no level body of the host's kind, so the world is a bare
-/// <see cref="MissionState"/>, and the tick, soldiers, sounds, impacts and player bring-up have
-/// nothing of their own to do. The one system it adds gives the level its text.
+/// <see cref="MissionState"/>; the tick hands on to the module's player, which runs the level, and
+/// the soldiers, sounds, impacts and player bring-up have nothing of their own to do. The one
+/// system it adds gives the level its text.
 /// </summary>
 internal sealed class TitleMission(IMissionHostServices services, ITitleGameplay gameplay)
     : IHostedMission, IMissionGameplay, IMissionTick, IMissionSetup, IMissionAudio, IMissionCries, IMissionImpacts,
@@ -60,9 +61,16 @@ internal sealed class TitleMission(IMissionHostServices services, ITitleGameplay
             }));
     }
 
-    // The level body's tick: the module ticks its own level through the game loop.
+    // The level body's tick: the module's player ticks its own level, once a tick.
     public void Run(bool tick)
     {
+        if (!tick)
+        {
+            return;
+        }
+
+        World.PlayerTicked = false;
+        services.TickTitlePlayer();
     }
 
     public void ResetReports()
