@@ -155,8 +155,6 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
         if (replicated)
             _session.BeforeTitleTick(Title);
         _hosted.Tick.Run(tick);
-        if (tick)
-            _player?.Tick(default);
         if (replicated)
             _session.AfterTitleTick(Title);
         return tick;
@@ -299,7 +297,15 @@ internal sealed class ServerLevel : IMissionHostServices, IDisposable
     public bool ImpactEffectsWanted => false;
     public bool BloodWanted => false;
 
-    public bool TickTitlePlayer() => false;
+    /// <summary>Title 2's mission hands its tick on here: the player, who runs the level, takes it with no input.</summary>
+    public bool TickTitlePlayer()
+    {
+        if (_player is null)
+            return false;
+        _player.Tick(default);
+        return true;
+    }
+
     public ComputerPointerInput TakeComputerInput() => default;
     public QvmValue? HostNative(string name, ScriptArguments arguments) => null;
     public bool IsKeyDown(KeyCode key) => false;
