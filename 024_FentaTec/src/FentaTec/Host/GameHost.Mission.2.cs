@@ -187,6 +187,10 @@ public sealed partial class GameHost
         ITitlePlayer? player = Gameplay?.CreatePlayer(request);
         _titleFeatures = player is null ? null : new TitlePlayerFeatures(player);
         _playerMode = player is not null && !_options.StartFlying;
+        // Presentation starts from the standing player, as it does from a placed one, so frames
+        // drawn before its first tick (or while a scene holds its ticks) have an eye.
+        if (_titleFeatures is not null)
+            _titlePresentation.Reset(_titleFeatures);
 
         _loadedMissionForWeapon = b.Loaded;
         HudPresentationRequest hud = new(_device, _logger);
