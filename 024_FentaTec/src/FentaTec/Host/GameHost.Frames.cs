@@ -77,12 +77,13 @@ public sealed partial class GameHost
         ApplyEditorRequests(state);
         if (!UpdateEditor(state))
         {
-            // The retail menus take the queued keys themselves while they are up.
-            if (_retailMenus is null || !_menuFlow.MenuMode) DrainPressQueue(state, executeBinds: true);
             HandleEscape(state);
             HandleDeveloperKeys(state);
             HandleSaveKeys();
             UpdateShell(state);
+            // The shell takes the queued keys it waits for (a Controls row's new key) before their
+            // binds run; the retail menus take the queued keys themselves while they are up.
+            if (_retailMenus is null || !_menuFlow.MenuMode) DrainPressQueue(state, executeBinds: true);
         }
         UpdateMenuBackdrop(state);
         UpdateEntryShot(state);

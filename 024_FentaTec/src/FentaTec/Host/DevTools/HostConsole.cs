@@ -249,10 +249,12 @@ public sealed class HostConsole : IDisposable
         }
 
         // The view sees the raw input; gameplay sees a captured one, so
-        // typing into the console cannot also drive the game.
+        // typing into the console cannot also drive the game: the presses it
+        // took are dropped, not kept for the binds or the editor once it closes.
         var settingsChanged = _view.Update(input, elapsedSeconds);
         if (wasOpen)
         {
+            while (input.Keyboard.TryDequeuePress(out _)) { }
             input.Captured = true;
         }
 
