@@ -197,6 +197,10 @@ public sealed partial class GameHost
         _hud ??= _presentation.Presenters.Create<HudPresentationRequest, IHudPresenter>(hud);
         _remasteredHud ??= _presentation.Presenters.Create<HudPresentationRequest, IRemasteredHudPresenter>(hud);
         _titleHud ??= _presentation.Presenters.Create<HudPresentationRequest, ITitleHudPresenter>(hud);
+        // The debug and performance panels draw in the title's own bitmap font, the computer's.
+        _debugOverlay ??= TacticalComputerRenderer.ReadOwnFont(_device, _resources, _logger) is { IsFont: true } font
+            ? new DebugOverlayRenderer(new BitmapTextRenderer(font))
+            : null;
         // As with the cheat's weapons, only a mission with a player of its own shows one in hand.
         if (_mission.HasOwnPlayer)
             _heldWeapon ??= CreateHeldWeapon();

@@ -14,7 +14,7 @@ public sealed class DebugOverlayRenderer : IDisposable
 
     private BitmapTextRenderer? _font;
 
-    /// <summary>Draws with the given bitmap font.</summary>
+    /// <summary>Draws with the given bitmap font, whose sprite it owns.</summary>
     public DebugOverlayRenderer(BitmapTextRenderer font) => _font = font ?? throw new ArgumentNullException(nameof(font));
 
     /// <summary>True while the overlay has its font.</summary>
@@ -64,7 +64,11 @@ public sealed class DebugOverlayRenderer : IDisposable
         }
     }
 
-    public void Dispose() => _font = null;
+    public void Dispose()
+    {
+        _font?.Font.Dispose();
+        _font = null;
+    }
 
     private float DrawPanel(SpriteBatch batch, IReadOnlyList<string> lines, int width, int height, bool rightAligned, float top)
     {

@@ -485,30 +485,38 @@ public sealed class TacticalComputerRenderer : ITacticalComputerPresenter
         {
             // Tried once, so a missing archive is looked for and logged only once.
             _ownFontTried = true;
-            try
-            {
-                if (_resources.TryLoad(ComputerArchive, out var data))
-                {
-                    var archive = IresArchive.Read(data);
-                    foreach (var entry in archive.Entries)
-                    {
-                        if (string.Equals(Path.GetFileName(entry.Name.Replace('\\', '/')), ComputerFont, StringComparison.OrdinalIgnoreCase))
-                        {
-                            _ownFont = SpriteResource.Upload(_device, SpriteLoader.Load(entry.Data, entry.Name));
-                            _ownRenderer = _ownFont.IsFont ? new BitmapTextRenderer(_ownFont) : null;
-                            break;
-                        }
-                    }
-                }
-            }
-            catch (Exception exception) when (exception is IlffFormatException or InvalidDataException
-                or NotSupportedException or GraphicsDeviceException)
-            {
-                _logger.Warning(LogCategory, $"Could not read the computer's font: {exception.Message}");
-            }
+            _ownFont = ReadOwnFont(_device, _resources, _logger);
+            _ownRenderer = _ownFont is { IsFont: true } ? new BitmapTextRenderer(_ownFont) : null;
         }
 
         return _ownRenderer;
+    }
+
+    /// <summary>
+    /// <see cref="ComputerFont"/> from <see cref="ComputerArchive"/>, uploaded; null when the
+    /// archive or the entry is missing or cannot be read.
+    /// </summary>
+    public static SpriteResource? ReadOwnFont(IGraphicsDevice device, ResourceRegistry resources, IFentaTecLogger logger)
+    {
+        try
+        {
+            if (resources.TryLoad(ComputerArchive, out var data))
+            {
+                var archive = IresArchive.Read(data);
+                foreach (var entry in archive.Entries)
+                {
+                    if (string.Equals(Path.GetFileName(entry.Name.Replace('\\', '/')), ComputerFont, StringComparison.OrdinalIgnoreCase))
+                        return SpriteResource.Upload(device, SpriteLoader.Load(entry.Data, entry.Name));
+                }
+            }
+        }
+        catch (Exception exception) when (exception is IlffFormatException or InvalidDataException
+            or NotSupportedException or GraphicsDeviceException)
+        {
+            logger.Warning(LogCategory, $"Could not read the computer's font: {exception.Message}");
+        }
+
+        return null;
     }
 
     private static Viewport ViewportOf(UiRect rect) =>
