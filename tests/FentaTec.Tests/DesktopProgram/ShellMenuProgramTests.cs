@@ -42,18 +42,8 @@ public sealed class ShellMenuProgramTests(XDisplay display)
             {
                 string window = display.XDoTool($"search --sync --onlyvisible --pid {program.Id}").Split('\n')[0].Trim();
                 Thread.Sleep(500);
-                void Click(int x, int y)
-                {
-                    display.XDoTool($"mousemove --sync --window {window} {x} {y}");
-                    Thread.Sleep(150);
-                    display.XDoTool("click 1");
-                    Thread.Sleep(400);
-                }
-                void Key(string key)
-                {
-                    display.XDoTool($"key --window {window} {key}");
-                    Thread.Sleep(400);
-                }
+                void Click(int x, int y) => ShellMenuProgramTests.Click(display, window, x, y);
+                void Key(string key) => ShellMenuProgramTests.Key(display, window, key);
 
                 Click(40, 215);   // the rail's Settings: the Graphics tab opens
                 Click(744, 168);  // the preset's next arrow: High becomes Ultra, staged
@@ -80,5 +70,21 @@ public sealed class ShellMenuProgramTests(XDisplay display)
         {
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>Points at (x, y) in the window and clicks <paramref name="button"/>, giving the menu a moment to answer.</summary>
+    internal static void Click(XDisplay display, string window, int x, int y, int button = 1)
+    {
+        display.XDoTool($"mousemove --sync --window {window} {x} {y}");
+        Thread.Sleep(150);
+        display.XDoTool($"click {button}");
+        Thread.Sleep(400);
+    }
+
+    /// <summary>Presses a key in the window, giving the menu a moment to answer.</summary>
+    internal static void Key(XDisplay display, string window, string key)
+    {
+        display.XDoTool($"key --window {window} {key}");
+        Thread.Sleep(400);
     }
 }
