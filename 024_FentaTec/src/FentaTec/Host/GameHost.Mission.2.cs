@@ -176,12 +176,20 @@ public sealed partial class GameHost
         ITitlePlayer? player = Gameplay?.CreatePlayer(request);
         _titleFeatures = player is null ? null : new TitlePlayerFeatures(player);
         _playerMode = player is not null && !_options.StartFlying;
+        // Presentation starts from the standing player, as it does from a placed one, so frames
+        // drawn before its first tick (or while a scene holds its ticks) have an eye.
+        if (_titleFeatures is not null)
+            _titlePresentation.Reset(_titleFeatures);
 
         _loadedMissionForWeapon = b.Loaded;
         HudPresentationRequest hud = new(_device, _logger);
         _hud ??= _presentation.Presenters.Create<HudPresentationRequest, IHudPresenter>(hud);
         _remasteredHud ??= _presentation.Presenters.Create<HudPresentationRequest, IRemasteredHudPresenter>(hud);
         _titleHud ??= _presentation.Presenters.Create<HudPresentationRequest, ITitleHudPresenter>(hud);
+        // The debug and performance panels draw in the title's own bitmap font, the computer's.
+        _debugOverlay ??= TacticalComputerRenderer.ReadOwnFont(_device, _resources, _logger) is { IsFont: true } font
+            ? new DebugOverlayRenderer(new BitmapTextRenderer(font))
+            : null;
         // As with the cheat's weapons, only a mission with a player of its own shows one in hand.
         if (_mission.HasOwnPlayer)
             _heldWeapon ??= CreateHeldWeapon();
