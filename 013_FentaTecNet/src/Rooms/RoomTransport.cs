@@ -22,9 +22,12 @@ public sealed partial class RoomTransport : INetTransport, IDisposable
     public static readonly NetAddress HostAddress = NetAddress.Peer(0);
 
     /// <summary>
-    /// The master server used when no other is given.
+    /// The master server used when no other is given: the one <see cref="MasterVariable"/> names, where it is set.
     /// </summary>
-    public static readonly Uri DefaultMaster = new("https://master.rooms.example");
+    public static readonly Uri DefaultMaster = new(Environment.GetEnvironmentVariable(MasterVariable) is { Length: > 0 } master ? master : "https://master.rooms.example");
+
+    /// <summary>The environment variable that points the program at another master server.</summary>
+    public const string MasterVariable = "FENTATEC_MASTER";
 
     static readonly TimeSpan HostReturn = TimeSpan.FromSeconds(55);
     const string LogCategory = "Room";
