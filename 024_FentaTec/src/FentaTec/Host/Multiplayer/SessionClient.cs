@@ -252,11 +252,11 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
             return false;   // the tick clock would run over an empty file-getting stage and fake a timeout
         }
 
-        // A room that is no longer connecting is polled; one that timed out ends the
-        // join unless it can be joined again.
+        // A room not yet open is polled; one that timed out ends the join unless it can be
+        // joined again.
         if (_session is null
             && _transport is RoomTransport room
-            && room.Status != RoomStatus.Connecting)
+            && room.Status != RoomStatus.Open)
         {
             room.Poll();
             // A room timing out is checked for rejoin before it ends the join. _ended is set only
@@ -889,8 +889,9 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
             return;
         }
 
-        // A dead room is as dead for this connection as for the one below it.
-        if (_transport is RoomTransport room && room.Status != RoomStatus.Connecting)
+        // A room not yet open is waited for; a dead room is as dead for this connection as for
+        // the one below it.
+        if (_transport is RoomTransport room && room.Status != RoomStatus.Open)
         {
             room.Poll();
             if (room.Status == RoomStatus.Closed)
