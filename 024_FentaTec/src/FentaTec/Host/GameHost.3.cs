@@ -519,6 +519,10 @@ public sealed partial class GameHost : IDisposable
         ReleaseSettingHandlers();
         ReleaseSessionCheatLock();
         LeaveParty();
+        // A quit leaves the room and stops a dedicated server started here; a renderer switch
+        // carries the session on to the next host.
+        if (RendererSwitchRequest is null)
+            _coop?.Dispose();
         ((IDisposable?)_sky)?.Dispose();
         _rain?.Dispose();
         _storm?.Dispose();
