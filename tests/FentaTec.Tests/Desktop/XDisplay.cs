@@ -79,6 +79,44 @@ public sealed partial class XDisplay : IDisposable
         return output;
     }
 
+    /// <summary>
+    /// Asks a window to close as its close button would (WM_DELETE_WINDOW), which no window manager
+    /// runs here to send.
+    /// </summary>
+    public void CloseWindow(string window)
+    {
+        nint display = OpenDisplay(Name);
+        Assert.True(display != 0, $"The display {Name} did not open.");
+        try
+        {
+            ClientMessage message = new()
+            {
+                Type = 33, // ClientMessage
+                Window = nuint.Parse(window),
+                MessageType = InternAtom(display, "WM_PROTOCOLS", 0),
+                Format = 32,
+                Protocol = InternAtom(display, "WM_DELETE_WINDOW", 0),
+            };
+            Assert.True(SendEvent(display, message.Window, 0, 0, ref message) != 0, $"The close did not reach window {window}.");
+            Flush(display);
+        }
+        finally
+        {
+            CloseDisplay(display);
+        }
+    }
+
+    /// <summary>Xlib's XClientMessageEvent, in the 192 bytes of an XEvent.</summary>
+    [StructLayout(LayoutKind.Explicit, Size = 192)]
+    private struct ClientMessage
+    {
+        [FieldOffset(0)] public int Type;
+        [FieldOffset(32)] public nuint Window;
+        [FieldOffset(40)] public nuint MessageType;
+        [FieldOffset(48)] public int Format;
+        [FieldOffset(56)] public nuint Protocol;
+    }
+
     public void Dispose()
     {
         if (_server is { HasExited: false })
@@ -99,6 +137,21 @@ public sealed partial class XDisplay : IDisposable
 
     [LibraryImport("libc", EntryPoint = "kill")]
     private static partial int SendSignal(int pid, int signal);
+
+    [LibraryImport("libX11.so.6", EntryPoint = "XOpenDisplay", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nint OpenDisplay(string name);
+
+    [LibraryImport("libX11.so.6", EntryPoint = "XInternAtom", StringMarshalling = StringMarshalling.Utf8)]
+    private static partial nuint InternAtom(nint display, string name, int onlyIfExists);
+
+    [LibraryImport("libX11.so.6", EntryPoint = "XSendEvent")]
+    private static partial int SendEvent(nint display, nuint window, int propagate, nint mask, ref ClientMessage message);
+
+    [LibraryImport("libX11.so.6", EntryPoint = "XFlush")]
+    private static partial int Flush(nint display);
+
+    [LibraryImport("libX11.so.6", EntryPoint = "XCloseDisplay")]
+    private static partial int CloseDisplay(nint display);
 
     [LibraryImport("libc", EntryPoint = "setenv", StringMarshalling = StringMarshalling.Utf8)]
     private static partial int SetEnvironment(string name, string value, int overwrite);

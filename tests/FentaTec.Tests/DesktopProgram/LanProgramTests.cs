@@ -5,6 +5,7 @@ using System.Text;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Net;
+using FentaTec.Net.Rooms;
 using FentaTec.Tests.Desktop;
 
 namespace FentaTec.Tests.DesktopProgram;
@@ -46,21 +47,7 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
 
             // What the client heard, as its demo holds it: the scoreboard of both players, its
             // own line back from the host, and the host's line.
-            using FileStream file = File.OpenRead(Path.Combine(_game.Folder, ".config", "FentaTec", "demos", "b.oidemo"));
-            List<string> heard = [], listed = [];
-            foreach (DemoMessage message in DemoFile.Read(file).Messages)
-            {
-                var reader = new BitReader(message.Data);
-                switch ((SessionMessage)reader.ReadBits(8))
-                {
-                    case SessionMessage.Chat when SessionTalk.ReadChat(ref reader) is { } line:
-                        heard.Add(line.Text);
-                        break;
-                    case SessionMessage.Scoreboard when Scoreboard.Read(ref reader) is { } board:
-                        listed.AddRange(board.Lines.Select(l => l.Name));
-                        break;
-                }
-            }
+            (List<string> heard, List<string> listed) = Heard(Path.Combine(_game.Folder, ".config", "FentaTec", "demos", "b.oidemo"));
             Assert.Equal(["A", "B"], listed.Distinct().Order());
             Assert.Contains("hello from B", heard);
             Assert.Contains("hello from A", heard);
@@ -73,6 +60,27 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         }
     }
 
+    /// <summary>The chat lines and the scoreboard names a saved demo holds, in the order heard.</summary>
+    internal static (List<string> Chat, List<string> Listed) Heard(string demo)
+    {
+        using FileStream file = File.OpenRead(demo);
+        List<string> heard = [], listed = [];
+        foreach (DemoMessage message in DemoFile.Read(file).Messages)
+        {
+            var reader = new BitReader(message.Data);
+            switch ((SessionMessage)reader.ReadBits(8))
+            {
+                case SessionMessage.Chat when SessionTalk.ReadChat(ref reader) is { } line:
+                    heard.Add(line.Text);
+                    break;
+                case SessionMessage.Scoreboard when Scoreboard.Read(ref reader) is { } board:
+                    listed.AddRange(board.Lines.Select(l => l.Name));
+                    break;
+            }
+        }
+        return (heard, listed);
+    }
+
     /// <summary>A UDP port nothing holds now.</summary>
     internal static int FreePort()
     {
@@ -80,8 +88,11 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
     }
 
-    /// <summary>Starts the program on the folder with these options; its output is gathered as it comes.</summary>
-    internal static Process Start(XDisplay display, string folder, string[] options, out StringBuilder log)
+    /// <summary>
+    /// Starts the program on the folder with these options, pointed at the rooms master at
+    /// <paramref name="master"/> when one is given; its output is gathered as it comes.
+    /// </summary>
+    internal static Process Start(XDisplay display, string folder, string[] options, out StringBuilder log, string? master = null)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
         foreach (string argument in new[] { DesktopProgramTests.BuiltProgram(), "-title", "igi1", "-game", folder,
@@ -92,6 +103,8 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, ".config");
         start.Environment["XDG_DATA_HOME"] = Path.Combine(folder, ".local");
         start.Environment[LogLevelPolicy.EnvironmentVariable] = "Information";
+        if (master is not null)
+            start.Environment[RoomTransport.MasterVariable] = master;
         var program = new Process { StartInfo = start };
         var gathered = log = new StringBuilder();
         program.OutputDataReceived += (_, line) => { lock (gathered) gathered.AppendLine(line.Data); };
@@ -103,7 +116,7 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
     }
 
     /// <summary>Waits until the program has written the text, failing if it ends or takes a minute first.</summary>
-    private static void WaitFor(Process program, StringBuilder log, string text)
+    internal static void WaitFor(Process program, StringBuilder log, string text)
     {
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1); Thread.Sleep(50))
         {
