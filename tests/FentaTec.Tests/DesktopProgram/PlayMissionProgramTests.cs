@@ -95,15 +95,16 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
     {
         AddOpeningScene();
         using var program = _game.Start(display, "-runat", "2", "editor 1", "-runat", "5", "editor do play.start",
-            "-runat", "100", "campos", "-runat", "250", "quit");
-        // Once the scene is over and the player stands, Escape ends the play.
-        var output = PressOnceStanding(program, "keydown Escape sleep 0.2 keyup Escape");
+            "-runat", "100", "campos", "-runat", "600", "quit");
+        // Once the player stands and the quarter-second scene is surely over (frames can outrun it),
+        // Escape ends the play.
+        var output = PressOnceStanding(program, "sleep 0.5 keydown Escape sleep 0.2 keyup Escape");
 
         string log = ToolJobsProgramTests.GameFolder.End(program, output);
 
         Assert.Contains("Ran play.start.", log);
         // The editor's mission, the play and the level reloaded for editing.
-        Assert.Equal(3, Regex.Matches(log, "Mission: Starting").Count);
+        Assert.True(Regex.Matches(log, "Mission: Starting").Count == 3, log);
     }
 
     [Fact]
