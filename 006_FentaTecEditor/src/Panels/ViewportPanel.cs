@@ -33,7 +33,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 	/// <summary>Samples taken along each side of a dropped model's footprint.</summary>
 	private const int FootprintSamples = 5;
 
-	private static readonly KeyCode[] FlightKeys;
+	private static readonly KeyCode[] FlightKeys = [KeyCode.W, KeyCode.S, KeyCode.D, KeyCode.A, KeyCode.E, KeyCode.Q];
 
 	private readonly IEditorHost _host;
 	private readonly MissionWorkspace _workspace;

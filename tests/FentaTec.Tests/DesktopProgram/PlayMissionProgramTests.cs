@@ -11,7 +11,8 @@ namespace FentaTec.Tests.DesktopProgram;
 /// A mission played in the built program: mission 1 of a small title-1 folder (and of a title-2
 /// one), its player standing at the level's start, walked with the keyboard through the X server,
 /// and its quick save read back; a level that opens on a scene, played from the command line and
-/// from the editor; a key rebound in the menu, keys typed into the console, and the performance overlay.
+/// from the editor; the editor's camera flown; a key rebound in the menu, keys typed into the
+/// console, and the performance overlay.
 /// </summary>
 [Collection(XDisplayCollection.Name)]
 public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
@@ -105,6 +106,21 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
         Assert.Contains("Ran play.start.", log);
         // The editor's mission, the play and the level reloaded for editing.
         Assert.True(Regex.Matches(log, "Mission: Starting").Count == 3, log);
+    }
+
+    [Fact]
+    public void W_held_under_a_right_drag_in_the_editors_viewport_flies_its_camera_and_the_editor_stays_open()
+    {
+        // At 800x600 the viewport's middle is at (390, 270).
+        _game.AddMission();
+        using var program = _game.Start(display, "-size", "800x600", "-runat", "2", "editor 1", "-runat", "60", "campos", "-runat", "1000", "campos", "-runat", "1001", "quit");
+        var output = PressOnceStanding(program, "getwindowfocus mousemove --window %1 390 270 mousedown 3 keydown w sleep 0.5 keyup w mouseup 3");
+
+        string log = ToolJobsProgramTests.GameFolder.End(program, output);
+
+        Assert.DoesNotContain("The editor failed", log);
+        string[] places = Places(log);
+        Assert.True(places.Length == 2 && places[0] != places[1], log);
     }
 
     [Fact]
