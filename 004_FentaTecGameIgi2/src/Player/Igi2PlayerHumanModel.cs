@@ -233,7 +233,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
 
     private static readonly double[] ViewProbeDistances = [0.0, 0.4, 0.4];
 
-    public static readonly int[] WireDragOrder;
+    public static readonly int[] WireDragOrder = [0, 1];
 }
 
 public sealed class Igi2WhizzbyClock

@@ -20,8 +20,8 @@ public sealed class Igi2ExplosionTests
 {
     private sealed class Level : GameTask;
 
-    /// <summary>A level with no collision, sound or screen: every service answers that nothing is there.</summary>
-    private sealed class QuietSurroundings : IIgi2HumanSurroundings
+    /// <summary>A level with no collision, sound or screen: every service answers that nothing is there; the sounds started are kept.</summary>
+    internal sealed class QuietSurroundings : IIgi2HumanSurroundings
     {
         public bool IsOnElevator => false;
         public IIgi2CollisionQuery? Collision => null;
@@ -33,7 +33,8 @@ public sealed class Igi2ExplosionTests
         public string LandingSound(int material) => string.Empty;
         public void PlaySound(string name) { }
         public void ShowStatusMessage(string key) { }
-        public IIgi2SoundInstance? StartSound(string name) => null;
+        public List<string> Started { get; } = [];
+        public IIgi2SoundInstance? StartSound(string name) { Started.Add(name); return null; }
     }
 
     /// <summary>Soldiers spawned from their tasks at the given distances along X, each with ten hit points.</summary>
