@@ -589,9 +589,10 @@ internal sealed class CarAiDrivers
         return cos < 1.0 ? (cos <= -1.0 ? RetailPi : RetailAcos(cos)) : 0.0;
     }
 
-    private static readonly double RetailPi;
-    private static readonly double RetailInversePi;
-    private static readonly double Retail170Degrees;
-    private static readonly double RetailInverse170Degrees;
-    private static readonly double Retail10Degrees;
+    // The values CutsceneCarAi holds: π as Atan2(+0, -0) gives it, the angles through X87 as π / 180 * degrees.
+    private static readonly double RetailPi = Math.Atan2(0d, -0d);
+    private static readonly double RetailInversePi = 1d / RetailPi;
+    private static readonly double Retail170Degrees = ((X87)RetailPi / (X87)180d * (X87)170d).Value;
+    private static readonly double RetailInverse170Degrees = 1d / Retail170Degrees;
+    private static readonly double Retail10Degrees = ((X87)RetailPi / (X87)180d * (X87)10d).Value;
 }
