@@ -434,7 +434,8 @@ public sealed partial class GameHost : IDisposable
                     playedMods: AddOnEntries,
                     coop: _coop,
                     openEditor: EditorFactory is null ? null : RequestEditor,
-                    party: _coop is null ? null : new PartyPanel(this));
+                    party: _coop is null ? null : new PartyPanel(this),
+                    missionPicture: id => (_missionPictures ??= new MissionPictures(_device)).Get(ActiveTitle.Id, id));
                 state.ShellHostForEntryCam = shellHost;
                 if (_coop is not null) _coop.Shell = shellHost;
                 state.Shell = new Shell(BuildShellContext(shellHost, shellTheme, state.Saves));
