@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -17,7 +19,8 @@ namespace FentaTec.Tests.DesktopProgram;
 /// Multiplayer in the built program over the stand-ins of the WebRTC library (stubs/libdatachannel)
 /// and of the rooms master (stubs/RoomsMaster, started here on a free 127.0.0.1 port): the screen's
 /// LAN list and a row chosen from it, a room hosted from the screen and joined by its code, a
-/// dedicated server run from the screen, a public room in the browser, and a party. At 1024x640 the
+/// dedicated server run from the screen, a public room in the browser and its plate's mission
+/// picture, the browser's word that the master gave no answer, and a party. At 1024x640 the
 /// screen is laid out at its normal size, its Host button and the Runs on row where the clicks
 /// below land.
 /// </summary>
@@ -171,9 +174,70 @@ public sealed class MultiplayerProgramTests(XDisplay display) : IDisposable
         }
     }
 
+    [Fact]
+    public void With_the_master_unreachable_the_browse_list_says_it_got_no_answer()
+    {
+        // A port nothing listens on.
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        closed.Stop();
+
+        string shot = BrowseShot($"http://127.0.0.1:{((IPEndPoint)closed.LocalEndpoint).Port}");
+
+        // NO ANSWER is drawn in the danger colour (UiPalette.Danger), which nothing else on the page is.
+        Assert.True(PixelsNear(shot, 0xFF7A66) > 300, "The browse list does not say it got no answer.");
+    }
+
+    [Fact]
+    public void The_plate_of_a_room_on_mission_1_draws_the_missions_picture_from_beside_the_program()
+    {
+        _game.AddMission();
+        // An 8x8 magenta baseline JPEG.
+        string picture = Path.Combine(Path.GetDirectoryName(DesktopProgramTests.BuiltProgram())!, "Assets", "missions", GameTitle.Igi1.Id, "1.jpg");
+        Directory.CreateDirectory(Path.GetDirectoryName(picture)!);
+        File.WriteAllBytes(picture, Convert.FromBase64String("/9j/2wBDAAEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQEBAQH/"
+            + "wAARCAAIAAgDAREAAhEAAxEA/8QAHwAAAAAMAAAAAAAAAAAAAAAAAAECAwQFBgcICQoL/8QAFBABAAAAAAAAAAAAAAAAAAAAAP/aAAwDAQACAAMAAD8AhHVUCtYf/9k="));
+        using var host = Start(display, _game.Folder, ["-host", "-public", "-mission", "1", "-servername", "Public room"], out var hostLog, _master.Address);
+        try
+        {
+            WaitFor(host, hostLog, "friends join with it");
+            Until(() => _master.Listing().Count > 0, null, "the room was never listed");
+
+            // The room is the list's one row, picked, its plate beside the list.
+            string shot = BrowseShot(_master.Address);
+
+            Assert.True(PixelsNear(shot, 0xFF00FF) > 2000, "The room's plate does not show the mission's picture.");
+        }
+        finally
+        {
+            End(host);
+            File.Delete(picture);
+        }
+    }
+
     /// <summary>The program opened on a section of the Multiplayer screen, at the screen's normal size.</summary>
-    private Process Screen(string section, out StringBuilder log, string[]? options = null) =>
-        Start(display, _game.Folder, ["-size", "1024x640", "-shelltab", section, .. options ?? []], out log, _master.Address);
+    private Process Screen(string section, out StringBuilder log, string[]? options = null, string? master = null) =>
+        Start(display, _game.Folder, ["-size", "1024x640", "-shelltab", section, .. options ?? []], out log, master ?? _master.Address);
+
+    /// <summary>The Multiplayer screen's browse list with this master, as the program captures it on its 150th frame.</summary>
+    private string BrowseShot(string master)
+    {
+        string shot = Path.Combine(_game.Folder, "browse.bmp");
+        using var browser = Screen("coop", out var log, ["-screenshot", shot, "-frames", "150"], master);
+        Assert.True(browser.WaitForExit(TimeSpan.FromMinutes(2)) && File.Exists(shot), $"The browser wrote no capture:\n{Text(log)}");
+        return shot;
+    }
+
+    /// <summary>The pixels of a 32-bit bitmap within a little of the colour 0xRRGGBB.</summary>
+    private static int PixelsNear(string shot, int colour)
+    {
+        byte[] bitmap = File.ReadAllBytes(shot);
+        int near = 0;
+        for (int at = BitConverter.ToInt32(bitmap, 10); at + 2 < bitmap.Length; at += 4)
+            if (Math.Abs(bitmap[at + 2] - (colour >> 16)) + Math.Abs(bitmap[at + 1] - (colour >> 8 & 0xFF)) + Math.Abs(bitmap[at] - (colour & 0xFF)) < 60)
+                near++;
+        return near;
+    }
 
     /// <summary>The program's window, once its first frame is up and it takes input.</summary>
     private string Window(Process program, StringBuilder log)

@@ -50,6 +50,7 @@ public sealed class MultiplayerScreen : ShellScreen
     private bool _searching;
     private CoopStatus _shown;
     private IReadOnlyList<CoopRoomInfo>? _shownListing;
+    private string? _shownError;
     private float _sinceListed;
     private string? _keptFocus;
     private int _tab;
@@ -141,10 +142,11 @@ public sealed class MultiplayerScreen : ShellScreen
             return column;
         }
 
-        // Snapshots of what this build showed. OnUpdate compares the live status, listing and
-        // party key against them and rebuilds only when one has moved.
+        // Snapshots of what this build showed. OnUpdate compares the live status, listing, listing
+        // error and party key against them and rebuilds only when one has moved.
         _shown = coop.Status;
         _shownListing = coop.Listing;
+        _shownError = coop.ListingError;
         // Stored here and again in BuildPartyCluster, so a party change seen during the build does
         // not set off a second rebuild at once.
         _shownParty = PartyKey;
@@ -234,7 +236,7 @@ public sealed class MultiplayerScreen : ShellScreen
 
         // The listing is compared by reference, not by content. Any new list object from the rooms
         // service causes a rebuild, even one with the same games in it.
-        if (coop.Status != _shown || !ReferenceEquals(coop.Listing, _shownListing) || PartyKey != _shownParty)
+        if (coop.Status != _shown || !ReferenceEquals(coop.Listing, _shownListing) || coop.ListingError != _shownError || PartyKey != _shownParty)
         {
             Invalidate();
         }
