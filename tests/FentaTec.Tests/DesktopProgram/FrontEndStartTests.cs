@@ -1,6 +1,4 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Text;
 using FentaTec.Formats.Ilff;
 using FentaTec.Scripting.Qsc;
 using FentaTec.Scripting.Qvm;
@@ -47,10 +45,10 @@ public sealed class FrontEndStartTests(XDisplay display)
                 """Task_New(-1, "Container", "Level", Task_New(0, "HumanPlayer", "Player", 409600, 0, 0, 0, "000_01_1", 0));"""));
             Directory.CreateDirectory(Path.Combine(folder, "humanplayer"));
             File.WriteAllBytes(Path.Combine(folder, "humanplayer", "humanplayer.qvm"), Compile("DefineHumanPlayerGeneral(0);"));
-            // The player's two animation sets: one bone, no animations.
+            // The player's two animation sets, with no animations: the body's of one bone, and the view rig.
             Directory.CreateDirectory(Path.Combine(folder, "common", "anims"));
-            foreach (string set in new[] { "000.iff", "005.iff" })
-                File.WriteAllBytes(Path.Combine(folder, "common", "anims", set), OneBoneSet());
+            File.WriteAllBytes(Path.Combine(folder, "common", "anims", "000.iff"), ToolJobsProgramTests.GameFolder.BoneSet(1, 1));
+            File.WriteAllBytes(Path.Combine(folder, "common", "anims", "005.iff"), ToolJobsProgramTests.GameFolder.BoneSet(5, 56));
         }, ["-entrycam", "1", "-lockstep", "-frames", "600"], (output, _) =>
         {
             Assert.Contains("-entrycam is pressing Play on mission 1", output);
@@ -104,22 +102,6 @@ public sealed class FrontEndStartTests(XDisplay display)
             Directory.CreateDirectory(settings);
             File.WriteAllText(Path.Combine(settings, "settings.cfg"), "r_renderer \"opengl\"\n");
         }, ["-frames", "2"], (output, _) => Assert.Contains("up on RHI over OpenGL", output), renderer: null);
-    }
-
-    /// <summary>A bone animation set of one bone at the origin and no animations.</summary>
-    private static byte[] OneBoneSet()
-    {
-        return Form("BOBJ",
-            Form("BOBH", Chunk("BOSH", [1, 0, 0, 0, 1, 0, 0, 0]), Chunk("PLST", [0xFF, 0xFF, 0xFF, 0xFF]), Chunk("TLST", new byte[12])),
-            Form("BOAL", Chunk("BALH", new byte[8])));
-
-        static byte[] Form(string type, params byte[][] children) => Chunk("FORM", [.. Encoding.ASCII.GetBytes(type), .. children.SelectMany(c => c)]);
-        static byte[] Chunk(string tag, byte[] payload)
-        {
-            byte[] size = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(size, payload.Length);
-            return [.. Encoding.ASCII.GetBytes(tag), .. size, .. payload];
-        }
     }
 
     private static byte[] Compile(string source) => QscCompiler.Compile(QscParser.ParseScript(source, QvmProgram.IgiVersion));

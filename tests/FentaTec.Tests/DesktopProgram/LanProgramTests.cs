@@ -61,6 +61,32 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
         }
     }
 
+    [Fact]
+    public void Tab_held_in_a_listening_program_draws_the_scoreboard_over_the_dark_level()
+    {
+        _game.AddMission();
+        string shot = Path.Combine(_game.Folder, "shot.bmp");
+        using var host = Start(display, _game.Folder, ["-listen", "-port", FreePort().ToString(), "-mission", "1", "-name", "A",
+            "-screenshot", shot, "-frames", "300"], out var hostLog);
+        try
+        {
+            // Once the level is up, Tab is held down in its window until the frame is captured.
+            WaitFor(host, hostLog, "players may join");
+            string window = display.XDoTool($"search --sync --onlyvisible --pid {host.Id}").Split('\n')[0].Trim();
+            display.XDoTool($"windowfocus --sync {window} keydown Tab");
+            Assert.True(host.WaitForExit(60_000), $"The program did not end by itself:\n{hostLog}");
+        }
+        finally
+        {
+            display.XDoTool("keyup Tab");
+            if (!host.HasExited)
+                host.Kill(entireProcessTree: true);
+        }
+
+        int lit = PlayMissionProgramTests.LitPixels(shot, 0);
+        Assert.True(lit > 320 * 240 / 40, $"The scoreboard is not drawn: {lit} lit pixel(s).\n{hostLog}");
+    }
+
     /// <summary>The chat lines and the scoreboard names a saved demo holds, in the order heard.</summary>
     internal static (List<string> Chat, List<string> Listed) Heard(string demo)
     {

@@ -167,6 +167,42 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
         Assert.True(lit > 160 * 120 / 20, $"The performance panel is not drawn: {lit} lit pixel(s) at the top right.\n{log}");
     }
 
+    [Theory]
+    [InlineData("0")]
+    [InlineData("1")]
+    public void A_mission_draws_the_retail_status_HUD_or_the_remastered_cockpit(string remastered)
+    {
+        // The status archive's sprites are white blocks: the retail HUD draws its crosshair and its
+        // health bar's two in them; the remastered cockpit draws its green HP panel.
+        _game.AddMission(player: true);
+        Directory.CreateDirectory(Path.Combine(_game.Folder, "screens", "game", "status"));
+        File.WriteAllBytes(Path.Combine(_game.Folder, "screens", "game", "status", "status.res"), IresWriter.Write(
+            [.. new[] { "cross.spr", "powerbarbackground.spr", "powerbar.spr" }.Select(name => new IresWriter.Entry(name, IresEntryKind.Body, BlockFont()))]));
+        string shot = Path.Combine(_game.Folder, "shot.bmp");
+
+        string log = _game.Run(display, "+r_remastered_hud", remastered, "-mission", "1", "-screenshot", shot, "-frames", "60");
+
+        int drawn = remastered == "0" ? LitPixels(shot, 0, (r, g, b) => r > 200 && g > 200 && b > 200) : LitPixels(shot, 0, (r, g, b) => g > 2 * r && g > 2 * b);
+        Assert.True(drawn > 100, $"The HUD is not drawn: {drawn} pixel(s) of its colour.\n{log}");
+    }
+
+    [Theory]
+    [InlineData("igi1", "Weapon: Holding WEAPON_ID_GUN ('hut') on view bone 3.")]
+    [InlineData("igi2", "Model 'gun' is in none of the 4 pack(s).")]
+    public void The_players_view_draws_the_titles_weapon(string title, string drawn)
+    {
+        // Title 1's player holds its gun in the first-person view; title 2's level has a gun lying
+        // in it, whose model the view's presenter looks for in the mission's packs when drawing it.
+        if (title == "igi1")
+            _game.AddMission(player: true, model: true, gun: true);
+        else
+            _game.AddTitle2Mission(gun: true);
+
+        string log = _game.Run(display, "-title", title, "-mission", "1", "-frames", "60");
+
+        Assert.Contains(drawn, log);
+    }
+
     /// <summary>
     /// Mission 1 with the player, its level running a scene from its start (Initial run 1), one
     /// quarter-second shot long, so the player's first ticks fall inside it.
@@ -234,13 +270,16 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
     private static string[] Places(string log) =>
         [.. Regex.Matches(log, @"Camera: -campos (\S+)").Select(match => match.Groups[1].Value)];
 
-    /// <summary>The pixels of a 32-bit 320x240 bitmap, right of <paramref name="fromX"/>, that are not near black.</summary>
-    private static int LitPixels(string shot, int fromX)
+    /// <summary>
+    /// The pixels of a 32-bit 320x240 bitmap, right of <paramref name="fromX"/>, that are not near
+    /// black, or that are of the <paramref name="colour"/> (red, green, blue) asked.
+    /// </summary>
+    internal static int LitPixels(string shot, int fromX, Func<byte, byte, byte, bool>? colour = null)
     {
         byte[] bitmap = File.ReadAllBytes(shot);
         int lit = 0, pixels = BitConverter.ToInt32(bitmap, 10);
         for (int at = pixels; at + 2 < bitmap.Length; at += 4)
-            if ((at - pixels) / 4 % 320 >= fromX && (bitmap[at] > 40 || bitmap[at + 1] > 40 || bitmap[at + 2] > 40)) lit++;
+            if ((at - pixels) / 4 % 320 >= fromX && (colour?.Invoke(bitmap[at + 2], bitmap[at + 1], bitmap[at]) ?? (bitmap[at] > 40 || bitmap[at + 1] > 40 || bitmap[at + 2] > 40))) lit++;
         return lit;
     }
 

@@ -156,8 +156,9 @@ public sealed partial class GameHost
     /// <summary>
     /// The player: the hosted mission's rig is made on the level's solids, tuned, given the level's
     /// declared kit, tied to the soldiers and stood at the level's gameplay start; the title then makes
-    /// its player over it, and the host walks as that player unless asked to fly. The HUDs and the
-    /// first-person weapon are made for it. A level where no one stands is flown with the free camera.
+    /// its player over it, and the host walks as that player unless asked to fly. The HUDs, the
+    /// first-person weapon and the arms are made and loaded for it. A level where no one stands is
+    /// flown with the free camera.
     /// </summary>
     private void MissionPlayer(MissionBuild b)
     {
@@ -183,20 +184,39 @@ public sealed partial class GameHost
 
         _loadedMissionForWeapon = b.Loaded;
         HudPresentationRequest hud = new(_device, _logger);
-        _hud ??= _presentation.Presenters.Create<HudPresentationRequest, IHudPresenter>(hud);
-        _remasteredHud ??= _presentation.Presenters.Create<HudPresentationRequest, IRemasteredHudPresenter>(hud);
-        _titleHud ??= _presentation.Presenters.Create<HudPresentationRequest, ITitleHudPresenter>(hud);
+        _hud ??= Loaded(_presentation.Presenters.Create<HudPresentationRequest, IHudPresenter>(hud), h => h.Load(_fileSystem));
+        _remasteredHud ??= Loaded(_presentation.Presenters.Create<HudPresentationRequest, IRemasteredHudPresenter>(hud), h => h.Load());
+        _titleHud ??= Loaded(_presentation.Presenters.Create<HudPresentationRequest, ITitleHudPresenter>(hud), h => { h.Load(_fileSystem); return true; });
         // The debug and performance panels draw in the title's own bitmap font, the computer's.
         _debugOverlay ??= TacticalComputerRenderer.ReadOwnFont(_device, _resources, _logger) is { IsFont: true } font
             ? new DebugOverlayRenderer(new BitmapTextRenderer(font))
             : null;
-        // As with the cheat's weapons, only a mission with a player of its own shows one in hand.
+        // The arms are the title's own: title 1's for a player of the mission's own, title 2's
+        // for its module's player. As with the cheat's weapons, only a mission with a player of
+        // its own shows one in hand.
+        ViewModelPresentationRequest arms = ViewModelRequest();
         if (_mission.HasOwnPlayer)
+        {
             _heldWeapon ??= CreateHeldWeapon();
+            _arms ??= Loaded(_presentation.Presenters.Create<ViewModelPresentationRequest, IViewModelPresenter>(arms), a => a.Load(b.Loaded));
+        }
+        _titleArms ??= Loaded(_presentation.Presenters.Create<ViewModelPresentationRequest, ITitleViewModelPresenter>(arms), a => a.Load(b.Loaded));
 
         _logger.Information("Player", player is null
             ? "No player stands in the level; flying the free camera."
             : _playerMode ? "Walking." : "Flying.");
+    }
+
+    /// <summary>
+    /// The presenter, loaded; as with the map computer, one that fails to load is disposed and
+    /// dropped, so later code sees only null or a loaded one.
+    /// </summary>
+    private static T? Loaded<T>(T? presenter, Func<T, bool> load) where T : class, IDisposable
+    {
+        if (presenter is null || load(presenter))
+            return presenter;
+        presenter.Dispose();
+        return null;
     }
 
     /// <summary>
@@ -215,6 +235,7 @@ public sealed partial class GameHost
         if (bringUp.Weapons is not null)
             bringUp.ArmVehicles(b.Loaded, levelRoot);
         bringUp.Configure();
+        bringUp.UseViewRig();
         if (bringUp.Weapons is not null)
             bringUp.CarryDeclaredLoadout(levelRoot, out _);
         // A round the player fires that comes off a surface sounds as the soldiers' do.

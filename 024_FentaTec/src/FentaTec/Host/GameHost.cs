@@ -160,7 +160,7 @@ public sealed partial class GameHost : IDisposable
     private const int MarkMilliseconds = 8_000;
     private const double MarkReachMetres = 300.0;
     private const double MarkOpenMetres = 100.0;
-    private string _chatEntry = "";
+    private string? _chatEntry;
     private bool _chatJustOpened;
     private const int VoiceRate = 48_000;
     private const int VoiceFrame = 960;

@@ -180,6 +180,8 @@ internal sealed class TitleMission(IMissionHostServices services, ITitleGameplay
     {
     }
 
+    public bool UseViewRig() => false;
+
     public bool CarryDeclaredLoadout(LevelTask levelRoot, out bool carried)
     {
         carried = false;

@@ -172,6 +172,9 @@ public interface IPlayerBringUp
 
         void Configure();
 
+        /// <summary>Gives the player its first-person view rig; false where there is none to give.</summary>
+        bool UseViewRig();
+
         /// <summary>
         /// The return value and the out flag are separate results, so callers must check both.
         /// </summary>
