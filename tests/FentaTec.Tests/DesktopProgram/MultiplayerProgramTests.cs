@@ -229,15 +229,8 @@ public sealed class MultiplayerProgramTests(XDisplay display) : IDisposable
     }
 
     /// <summary>The pixels of a 32-bit bitmap within a little of the colour 0xRRGGBB.</summary>
-    private static int PixelsNear(string shot, int colour)
-    {
-        byte[] bitmap = File.ReadAllBytes(shot);
-        int near = 0;
-        for (int at = BitConverter.ToInt32(bitmap, 10); at + 2 < bitmap.Length; at += 4)
-            if (Math.Abs(bitmap[at + 2] - (colour >> 16)) + Math.Abs(bitmap[at + 1] - (colour >> 8 & 0xFF)) + Math.Abs(bitmap[at] - (colour & 0xFF)) < 60)
-                near++;
-        return near;
-    }
+    private static int PixelsNear(string shot, int colour) => PlayMissionProgramTests.LitPixels(shot, 0,
+        (r, g, b) => Math.Abs(r - (colour >> 16)) + Math.Abs(g - (colour >> 8 & 0xFF)) + Math.Abs(b - (colour & 0xFF)) < 60);
 
     /// <summary>The program's window, once its first frame is up and it takes input.</summary>
     private string Window(Process program, StringBuilder log)
