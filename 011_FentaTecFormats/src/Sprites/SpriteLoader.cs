@@ -70,7 +70,7 @@ public static class SpriteLoader
 
             frames[i] = new SpriteFrame(
                 i, frame.LogicalWidth, frame.LogicalHeight,
-                frame.OffsetX, frame.OffsetY, frame.Advance);
+                frame.OffsetX, frame.OffsetY, frame.Advance, U1: 1f, V1: 1f);
         }
 
         // A grid is kept only when both counts are positive; a zero in either leaves the asset
@@ -269,7 +269,7 @@ public static class SpriteLoader
 
         TextureDescriptor descriptor = TextureDescriptor.Create(paletteFlags, width, height, textureDepth, 0, 0u);
         TextureImage texture = TextureDecoder.Decode(in descriptor, data[28..], palette);
-        SpriteFrame[] frames = [new SpriteFrame(0, width, height, 0, 0, 0)];
+        SpriteFrame[] frames = [new SpriteFrame(0, width, height, 0, 0, 0, U1: 1f, V1: 1f)];
         // A version 1 sprite is always one frame covering the whole image, with fixed advance
         // 65536.
         return new SpriteAsset(name, SpriteKind.Loop1, [texture], frames, width, height, 0, 65536, palette, null, null);
@@ -356,7 +356,7 @@ public static class SpriteLoader
 
             TextureDescriptor descriptor = TextureDescriptor.Create(frameFlags, width, height, textureDepth, textureFlags, frameProgram);
             textures[i] = TextureDecoder.Decode(in descriptor, data[imageOffset..], palette);
-            frames[i] = new SpriteFrame(i, width, height, offsetX, offsetY, advance, frameProgram);
+            frames[i] = new SpriteFrame(i, width, height, offsetX, offsetY, advance, frameProgram, U1: 1f, V1: 1f);
         }
 
         // A zero grid offset means the asset has no tile grid.

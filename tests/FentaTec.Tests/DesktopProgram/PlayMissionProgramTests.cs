@@ -184,16 +184,18 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
     }
 
     [Theory]
-    [InlineData("0")]
-    [InlineData("1")]
-    public void A_mission_draws_the_retail_status_HUD_or_the_remastered_cockpit(string remastered)
+    [InlineData("0", 10)]
+    [InlineData("0", 1)]
+    [InlineData("1", 10)]
+    public void A_mission_draws_the_retail_status_HUD_or_the_remastered_cockpit(string remastered, int version)
     {
-        // The status archive's sprites are white blocks: the retail HUD draws its crosshair and its
-        // health bar's two in them; the remastered cockpit draws its green HP panel.
+        // The status archive's sprites are white blocks, fonts ('LOOP' version 10) or pictures
+        // (version 1): the retail HUD draws its crosshair and its health bar's two in them; the
+        // remastered cockpit draws its green HP panel.
         _game.AddMission(player: true);
         Directory.CreateDirectory(Path.Combine(_game.Folder, "screens", "game", "status"));
         File.WriteAllBytes(Path.Combine(_game.Folder, "screens", "game", "status", "status.res"), IresWriter.Write(
-            [.. new[] { "cross.spr", "powerbarbackground.spr", "powerbar.spr" }.Select(name => new IresWriter.Entry(name, IresEntryKind.Body, BlockFont()))]));
+            [.. new[] { "cross.spr", "powerbarbackground.spr", "powerbar.spr" }.Select(name => new IresWriter.Entry(name, IresEntryKind.Body, version == 1 ? BlockPicture() : BlockFont()))]));
         string shot = Path.Combine(_game.Folder, "shot.bmp");
 
         string log = _game.Run(display, "+r_remastered_hud", remastered, "-mission", "1", "-screenshot", shot, "-frames", "60");
@@ -321,6 +323,16 @@ public sealed class PlayMissionProgramTests(XDisplay display) : IDisposable
             BitConverter.TryWriteBytes(font.AsSpan(table + 0x14 + field * 2), glyph[field]);
         font.AsSpan(pixels).Fill(0xFF);
         return font;
+    }
+
+    /// <summary>A 'LOOP' version 1 picture with no palette: a 16x16 white block, 16-bit A1R5G5B5, 32 bytes a row.</summary>
+    private static byte[] BlockPicture()
+    {
+        byte[] picture = new byte[28 + 16 * 32];
+        "LOOP"u8.CopyTo(picture);
+        (picture[4], picture[22], picture[24], picture[26]) = (1, 32, 16, 16);
+        picture.AsSpan(28).Fill(0xFF);
+        return picture;
     }
 
     private readonly ToolJobsProgramTests.GameFolder _game = new();
