@@ -95,23 +95,7 @@ public sealed class LanListenTests(XDisplay display)
             "igi1", 30, NullLogger.Instance);
         var client = new SessionClient(UdpTransport.Open(0), UdpTransport.Parse("127.0.0.1", host.LocalAddress.Port)!.Value,
             new JoinRequest("Jones", "test", string.Empty), "igi1", NullLogger.Instance) { Mode = "objective" };
-        // One frame of each side as GameHost runs it: the tick bracketed by the observer, then Poll and Pump.
-        void Frame(bool withClient = true)
-        {
-            host.BeforeTitleTick(hostTitle);
-            hostTitle.World.CurrentTick++;
-            host.AfterTitleTick(hostTitle);
-            host.Poll();
-            host.Pump(hostTitle);
-            if (withClient)
-            {
-                client.BeforeTitleTick(clientTitle);
-                client.AfterTitleTick(clientTitle);
-                client.Poll();
-                client.Pump(clientTitle);
-            }
-            Thread.Sleep(5);
-        }
+        void Frame(bool withClient = true) => Step(host, hostTitle, withClient ? client : null, clientTitle);
 
         for (int frame = 0; frame < 400 && client.CurrentScoreboard is not { Lines.Length: 2 }; frame++)
             Frame();
@@ -137,6 +121,64 @@ public sealed class LanListenTests(XDisplay display)
         Assert.Empty(host.Players);
     }
 
+    [Fact]
+    public void A_tdm_match_decided_by_its_time_limit_keeps_its_winner_and_offers_the_clients_the_next_map()
+    {
+        var hostTitle = new Level();
+        var clientTitle = new Level();
+        using var host = new HostedSession(UdpTransport.Open(0),
+            new HostedSessionOptions("LAN test", 32, string.Empty, "tdm", "1", "test", IncludesHost: true, HostName: "Anya", HostSkin: string.Empty),
+            "igi1", 30, NullLogger.Instance);
+        using var client = new SessionClient(UdpTransport.Open(0), UdpTransport.Parse("127.0.0.1", host.LocalAddress.Port)!.Value,
+            new JoinRequest("Jones", "test", string.Empty), "igi1", NullLogger.Instance) { Mode = "tdm" };
+        // The flow the desktop host ticks each frame, offering the current map again.
+        var next = new NextMapFlow(host, () => [new MapChoice(1, "tdm", "Yard", Again: true)], _ => { });
+        void Frame(int ticks = 1)
+        {
+            Step(host, hostTitle, client, clientTitle, ticks);
+            next.Tick();
+        }
+
+        for (int frame = 0; frame < 400 && client.CurrentScoreboard is not { Lines.Length: 2 }; frame++)
+            Frame();
+        // Past the warmup the host's side kills the client's, then the mode's ten minutes run out.
+        for (int frame = 0; frame < 40 && host.MatchHud(null)?.Phase != MatchPhase.Live; frame++)
+            Frame(30);
+        hostTitle.World.Deaths.Add(new WorldDeath(client.LocalEntity!.Value, ServerSession.HostEntity));
+        Frame();
+        Frame(10 * 60 * 30);
+        Assert.True(host.IsMatchDecided);
+
+        MatchHud? seen = null;
+        for (int frame = 0; frame < 400 && seen?.MapVote is null; frame++)
+        {
+            Frame();
+            seen = client.MatchHud(null);
+        }
+        Assert.Equal(("DEFEAT", 1), (seen?.Result?.Title, seen?.MapVote?.Choices.Count));
+    }
+
+    /// <summary>
+    /// One frame of each side as GameHost runs it, the host's world moved on by <paramref name="ticks"/>: the tick
+    /// bracketed by the observer, then Poll and Pump.
+    /// </summary>
+    private static void Step(HostedSession host, Level hostTitle, SessionClient? client, Level clientTitle, int ticks = 1)
+    {
+        host.BeforeTitleTick(hostTitle);
+        hostTitle.World.CurrentTick += ticks;
+        host.AfterTitleTick(hostTitle);
+        host.Poll();
+        host.Pump(hostTitle);
+        if (client is not null)
+        {
+            client.BeforeTitleTick(clientTitle);
+            client.AfterTitleTick(clientTitle);
+            client.Poll();
+            client.Pump(clientTitle);
+        }
+        Thread.Sleep(5);
+    }
+
     /// <summary>A level reduced to what the session asks of it: a body per player and no state.</summary>
     private sealed class Level : IReplicatedTitle
     {
@@ -160,7 +202,8 @@ public sealed class LanListenTests(XDisplay display)
         public Snapshot Capture(long tick) => new(tick, [], [], [], [], [], [], [], [], []);
         public int TeamOf(int slot) => 0;
         public void Respawn(int slot) { }
-        public IReadOnlyList<WorldDeath> TakeDeaths() => [];
+        public List<WorldDeath> Deaths { get; } = [];
+        public IReadOnlyList<WorldDeath> TakeDeaths() { WorldDeath[] taken = [.. Deaths]; Deaths.Clear(); return taken; }
     }
 
     private sealed class View : IReplicatedClientWorld

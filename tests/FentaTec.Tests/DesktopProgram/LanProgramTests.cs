@@ -4,8 +4,10 @@ using System.Net.Sockets;
 using System.Text;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Game.Multiplayer;
+using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Net;
 using FentaTec.Net.Rooms;
+using FentaTec.Net.Udp;
 using FentaTec.Tests.Desktop;
 
 namespace FentaTec.Tests.DesktopProgram;
@@ -85,6 +87,45 @@ public sealed class LanProgramTests(XDisplay display) : IDisposable
 
         int lit = PlayMissionProgramTests.LitPixels(shot, 0);
         Assert.True(lit > 320 * 240 / 40, $"The scoreboard is not drawn: {lit} lit pixel(s).\n{hostLog}");
+    }
+
+    [Fact]
+    public void A_listening_tdm_program_whose_map_ends_with_no_map_picked_plays_it_again_until_it_is_quit()
+    {
+        _game.AddMission();
+        int port = FreePort();
+        using var host = Start(display, _game.Folder, ["-listen", "-port", port.ToString(), "-mode", "tdm", "-mission", "1", "-name", "A",
+            "+mp_timelimit", "0.01"], out var hostLog);
+        try
+        {
+            WaitFor(host, hostLog, "players may join");
+            // A player joins and watches the match through to its end, picking no map: once the
+            // intermission is over the map starts again with its warmup.
+            using var line = new NetClient(UdpTransport.Open(0), MultiplayerProtocol.IdFor("igi1"), 21);
+            var watcher = new ClientSession(line, 4, null, MultiplayerProtocol.IdFor("igi1"));
+            watcher.Connect(UdpTransport.Parse("127.0.0.1", port)!.Value, new JoinRequest("Jones", "test", string.Empty), 0);
+            List<MatchPhase> seen = [];
+            for (var clock = Stopwatch.StartNew(); seen.Count < 4 && clock.Elapsed < TimeSpan.FromMinutes(1) && !host.HasExited; Thread.Sleep(10))
+            {
+                watcher.Poll(clock.Elapsed.TotalSeconds);
+                watcher.Receive(clock.Elapsed.TotalSeconds);
+                watcher.Flush(clock.Elapsed.TotalSeconds);
+                if (watcher.MatchState?.Phase is { } phase && (seen.Count == 0 || seen[^1] != phase))
+                    seen.Add(phase);
+            }
+            Assert.True(seen.SequenceEqual([MatchPhase.Warmup, MatchPhase.Live, MatchPhase.Final, MatchPhase.Warmup]),
+                $"The match went {string.Join(", ", seen)}:\n{hostLog}");
+
+            string window = display.XDoTool($"search --sync --onlyvisible --pid {host.Id}").Split('\n')[0].Trim();
+            display.XDoTool($"windowfocus --sync {window} keydown grave sleep 0.2 keyup grave key --delay 60 q u i t Return");
+            Assert.True(host.WaitForExit(60_000) && host.ExitCode == 0, $"The program did not quit well:\n{hostLog}");
+        }
+        finally
+        {
+            if (!host.HasExited)
+                host.Kill(entireProcessTree: true);
+            host.WaitForExit();
+        }
     }
 
     /// <summary>The chat lines and the scoreboard names a saved demo holds, in the order heard.</summary>

@@ -40,7 +40,9 @@ public sealed partial class GameHost
             _nextMapFor = hosted;
             hosted.RotatesMaps = ArenaLevel.IsVersus(hosted.Mode);
             hosted.ChangeMap = (mission, mode) => GoOnTo(hosted, mission, mode);
-            _nextMap = new Multiplayer.NextMapFlow(hosted, () => MapChoices, choice => _voteMission = choice.Mission);
+            // No pick plays the current map again in the current mode, as the dedicated server does without a rotation.
+            _nextMap = new Multiplayer.NextMapFlow(hosted, () => MapChoices,
+                choice => { if (choice is null) hosted.PlayAgain(); else _voteMission = choice.Mission; });
         }
         _nextMap?.Tick();
     }
