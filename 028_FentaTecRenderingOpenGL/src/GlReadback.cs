@@ -10,25 +10,17 @@ using Silk.NET.OpenGL;
 /// fills, not a memory the provider owns. So they are copied out once the fence behind
 /// it has signalled, the GPU thread reading them back itself.
 /// </remarks>
-internal sealed class GlReadback : GlFence, Rhi.IRhiReadback
+internal sealed class GlReadback(GlRhiDevice device, GlBuffer buffer, ulong offset, ulong size) : GlFence(device), Rhi.IRhiReadback
 {
-    private readonly GlBuffer _buffer;
-    private readonly ulong _offset;
+    // Set before the base constructor hands the fence to the GPU thread, which may signal it at once.
+    private readonly GlBuffer _buffer = buffer;
+    private readonly ulong _offset = offset;
     private byte[] _data = Array.Empty<byte>();
 
-    public GlReadback(GlRhiDevice device, GlBuffer buffer, ulong offset, ulong size)
-        : base(device)
-    {
-        _buffer = buffer;
-        _offset = offset;
-        SizeInBytes = size;
-        Device = device;
-    }
-
     /// <inheritdoc />
-    public ulong SizeInBytes { get; }
+    public ulong SizeInBytes { get; } = size;
 
-    private GlRhiDevice Device { get; }
+    private GlRhiDevice Device { get; } = device;
 
     /// <inheritdoc />
     public ReadOnlySpan<byte> GetData()
