@@ -199,7 +199,7 @@ public sealed class MissionEntryCamera
         MissionEntryPhase.Reveal => 0f,
         MissionEntryPhase.Ascend => PeakMotionBlur * Easing.Evaluate(Ease.EaseInOutQuad,
             Math.Clamp(_phaseElapsed / AscendSeconds, 0f, 1f)),
-        MissionEntryPhase.Travel => HoldSeconds,
+        MissionEntryPhase.Travel => PeakMotionBlur,
         MissionEntryPhase.Hold => 0.06f,
         MissionEntryPhase.Descend => PeakMotionBlur * (1f - Easing.Evaluate(Ease.EaseInOutCubic,
             Math.Clamp(_phaseElapsed / (0.86f + 0.22f), 0f, 1f))),
