@@ -18,4 +18,15 @@ public sealed class TouchMatchButtonsTests
 
         Assert.Equal(laidOut, controls.Layout.Any(spot => spot.Button == TouchButton.Chat));
     }
+
+    [Fact]
+    public void PlayLaysOutTheFireButtonAndRestsTheStickOnItsOwnSlot()
+    {
+        var controls = new TouchControls();
+
+        controls.Arrange(new LayoutContext(1920, 1080));
+
+        Assert.Contains(controls.Layout, spot => spot.Id == TouchControlId.Fire);
+        Assert.True(controls.StickRest.X < 960f);
+    }
 }

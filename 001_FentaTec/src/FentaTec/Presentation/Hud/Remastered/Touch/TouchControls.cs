@@ -423,10 +423,10 @@ public sealed class TouchControls
 			var centre = TouchLayout.CentreOf(placement, context);
 			var radius = context.Px(TouchLayout.DesignRadius(id) * placement.Scale);
 
-			// The Fire slot holds the stick's placement: it sets the rest, reach and opacity and
+			// The Stick slot holds the stick's placement: it sets the rest, reach and opacity and
 			// is not added as a button. StickReachPixels comes from here, so the stick has no
 			// reach until a layout has run.
-			if (id == TouchControlId.Fire)
+			if (id == TouchControlId.Stick)
 			{
 				StickRest = centre;
 				StickReachPixels = radius;
