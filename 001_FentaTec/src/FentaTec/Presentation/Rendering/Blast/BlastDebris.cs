@@ -338,6 +338,19 @@ public sealed class BlastDebris : IDisposable
             return;
         }
 
+        // A job still on the pool is finished and applied first, so a second blast does not
+        // replace it before its breaches, debris and mounds reach the scene.
+        Pending? previous = _pending;
+        if (previous is not null)
+        {
+            _pending = null;
+            ((IAsyncResult)previous.Work).AsyncWaitHandle.WaitOne();
+            if (previous.Generation == _generation && previous.Work.Status == TaskStatus.RanToCompletion)
+            {
+                Apply(previous.Blast, previous.Work.Result);
+            }
+        }
+
         _world = world;
         _budget = ShatterBudget.For(quality);
 
