@@ -215,7 +215,7 @@ internal static class PrecipitationSpriteSheets
         int mipCount = 1;
         // Mips stop once the halved cell width would drop below 8, so a 32-wide cell allows at
         // most three levels (32, 16, 8) and columns never bleed into each other at small sizes.
-        while (cellWidth >= 8 && mipCount < LinearMipChain.LevelCount(width, height))
+        while ((cellWidth >> 1) >= 8 && mipCount < LinearMipChain.LevelCount(width, height))
         {
             mipCount++;
             cellWidth >>= 1;
