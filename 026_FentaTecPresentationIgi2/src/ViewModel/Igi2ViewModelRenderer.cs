@@ -581,9 +581,7 @@ public sealed class Igi2ViewModelRenderer : ITitleViewModelPresenter, ITitleWorl
 
             ReleaseFireballFrames();
             _fireballFrames = frames;
-            // An additive fireball is drawn modulated, as the retail effects draw it.
-            var blend = RetailExplosionEffects.BlendOf(mef);
-            _explosions.UseFireBall(geometry, frames, blend == BlendMode.Additive ? BlendMode.Modulate : blend);
+            _explosions.UseFireBall(geometry, frames, RetailExplosionEffects.BlendOf(mef));
         }
     }
 

@@ -54,9 +54,8 @@ public sealed partial class RetailExplosionEffects
                     ReleaseRetailFireballModel();
                     _retailFireballGeometry = geometry;
                     _retailFireballFrameTextures = frames;
-                    // An additive draw record maps to Modulate here; alpha and opaque records keep
-                    // their own mode.
-                    _retailFireballBlend = BlendOf(mefData) == BlendMode.Additive ? BlendMode.Modulate : BlendOf(mefData);
+                    // Additive, alpha and opaque draw records each keep their own mode.
+                    _retailFireballBlend = BlendOf(mefData);
                 }
             }
         }
