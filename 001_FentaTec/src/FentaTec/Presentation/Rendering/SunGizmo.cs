@@ -68,6 +68,7 @@ public sealed class SunGizmo
     /// the change since then.
     /// </summary>
     private float _dragAngle;
+    private bool _wasDown;
 
     /// <summary>Whether the handle is showing and accepting drags.</summary>
     public bool Active { get; private set; }
@@ -119,6 +120,8 @@ public sealed class SunGizmo
         // Checked before the inactive return, so a null callback fails even while the handle is
         // hidden.
         ArgumentNullException.ThrowIfNull(rotate);
+        var pressed = mouseDown && !_wasDown;
+        _wasDown = mouseDown;
 
         // Inactive frames clear the geometry so Draw shows nothing stale if the handle is
         // reactivated before the next Update.
@@ -171,7 +174,7 @@ public sealed class SunGizmo
             _hoverAxis = NearestRing(mouseX, mouseY);
             // A press only starts a drag on a hovered ring; a press elsewhere leaves the camera to
             // the editor.
-            if (mouseDown && _hoverAxis >= 0)
+            if (pressed && _hoverAxis >= 0)
             {
                 _dragAxis = _hoverAxis;
                 _dragAngle = AngleAboutCentre(mouseX, mouseY);

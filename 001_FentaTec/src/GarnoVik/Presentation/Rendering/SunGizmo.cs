@@ -29,6 +29,7 @@ public sealed class SunGizmo
     private int _dragAxis = -1;
     private int _hoverAxis = -1;
     private float _dragAngle;
+    private bool _wasDown;
 
     public bool Active { get; private set; }
 
@@ -58,6 +59,8 @@ public sealed class SunGizmo
     public void Update(Camera3D eye, in DepthUnprojection unproject, Vector3f sunDirection, int width, int height, float mouseX, float mouseY, bool mouseDown, Action<int, float> rotate)
     {
         ArgumentNullException.ThrowIfNull(rotate);
+        bool pressed = mouseDown && !_wasDown;
+        _wasDown = mouseDown;
         if (!Active)
         {
             _haveGeometry = false;
@@ -101,7 +104,7 @@ public sealed class SunGizmo
         if (_dragAxis < 0)
         {
             _hoverAxis = NearestRing(mouseX, mouseY);
-            if (mouseDown && _hoverAxis >= 0)
+            if (pressed && _hoverAxis >= 0)
             {
                 _dragAxis = _hoverAxis;
                 _dragAngle = AngleAboutCentre(mouseX, mouseY);
