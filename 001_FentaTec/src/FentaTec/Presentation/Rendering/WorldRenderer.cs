@@ -37,6 +37,7 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
     private readonly List<int> _glassOrder = [];
     private readonly List<MeshDrawRange> _outlineRanges = [];
     private readonly List<int> _queryQueue = [];
+    private readonly List<ResolvedWorldModel> _queryModels = [];
     private readonly OcclusionSettle _occlusionSettle = new(false);
     private ModelLodPolicy? _lod;
     private PlacementPose? _drawPoses;
@@ -233,6 +234,7 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
         // Without usable settled verdicts every object counts as visible this frame.
         var verdictsStale = !occlusionCulling || !_occlusionSettle.VerdictsUsable(in camera);
         _queryQueue.Clear();
+        _queryModels.Clear();
 
         var frustum = Frustum.FromProjection(in projection);
         // Only the full opaque pass hands culled casters to the tracer.
@@ -360,6 +362,7 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
                         % VisibleRetestInterval == 0)
                     {
                         _queryQueue.Add(i);
+                        _queryModels.Add(model);
                     }
                     if (!visible)
                     {
@@ -491,15 +494,16 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (_queryQueue.Count == 0) return;
         _device.SetDepthState(DepthState.TestAndWrite);
-        foreach (var i in _queryQueue)
+        for (var q = 0; q < _queryQueue.Count; q++)
         {
-            ref var entry = ref _frameState.Entries[i];
-            var model = entry.Model;
+            ref var entry = ref _frameState.Entries[_queryQueue[q]];
+            var model = _queryModels[q];
             var modelView = camera.CreateModelView(entry.Position, entry.Orientation);
             var bounds = model.QueryBounds;
             _device.IssueOcclusionQuery(model.Query, in modelView, in bounds);
         }
         _queryQueue.Clear();
+        _queryModels.Clear();
     }
 
     internal IEnumerable<string> DescribeFrameForTesting(GameTask owner)
