@@ -50,6 +50,8 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable
 
 	private readonly List<int> _queryQueue = new List<int>();
 
+	private readonly List<ResolvedWorldModel> _queryModels = new List<ResolvedWorldModel>();
+
 	private readonly OcclusionSettle _occlusionSettle = new OcclusionSettle(false);
 
 	private readonly BlendMode _additiveFaceGroups;
@@ -328,7 +330,12 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable
 		// says its verdicts are not usable. When true, every object counts as visible without
 		// reading its query.
 		bool settledVerdictsUsable = !occlusionCulling || !_occlusionSettle.VerdictsUsable(in camera);
-		_queryQueue.Clear();
+		if (!rotorsOnly && !glassOnly && !blendedOnly)
+		{
+			_queryQueue.Clear();
+			_queryModels.Clear();
+		}
+
 		Frustum frustum = Frustum.FromProjection(in projection);
 		bool traceAccumulating = !glassOnly && !rotorsOnly && !blendedOnly && RayTracingCVars.TracedWorldRadius.Value > 0f;
 		ReadOnlySpan<int> indices = order;
@@ -464,6 +471,7 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable
 					if (!flag || (_frameState.FrameNumber + (long)(ulong)model2.Query.Id) % 16 == 0L)
 					{
 						_queryQueue.Add(num);
+						_queryModels.Add(model2);
 					}
 
 					if (!flag)
@@ -666,16 +674,17 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable
 		}
 
 		_device.SetDepthState(DepthState.WriteAndTest);
-		foreach (int queryIndex in _queryQueue)
+		for (int q = 0; q < _queryQueue.Count; q++)
 		{
-			ref WorldFrameEntry reference = ref _frameState.Entries[queryIndex];
-			ResolvedWorldModel model = reference.Model;
+			ref WorldFrameEntry reference = ref _frameState.Entries[_queryQueue[q]];
+			ResolvedWorldModel model = _queryModels[q];
 			Matrix4f modelView = camera.CreateModelView(reference.Position, reference.Orientation);
 			OcclusionBounds queryBounds = model.QueryBounds;
 			_device.IssueOcclusionQuery(model.Query, in modelView, in queryBounds);
 		}
 
 		_queryQueue.Clear();
+		_queryModels.Clear();
 	}
 
 	internal IEnumerable<string> DescribeFrameForTesting(GameTask owner)
