@@ -32,6 +32,7 @@ public static class PopupLayout
         {
             PopupPlacement.Right => (anchor.Right, anchor.Y),
             PopupPlacement.At => (anchor.X, anchor.Y),
+            PopupPlacement.Above => (anchor.X, anchor.Y - height),
             _ => (anchor.X, anchor.Bottom),
         };
 
