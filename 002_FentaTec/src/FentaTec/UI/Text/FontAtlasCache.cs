@@ -239,7 +239,7 @@ public static class FontAtlasCache
                 sdfPadding, sdfOnEdge, sdfPixelDistScale, emHeight);
             return true;
         }
-        catch (Exception ex) when (ex is IOException || ex is ArgumentException)
+        catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is UnauthorizedAccessException)
         {
             // Any read failure (truncation, magic corruption, etc.)
             // is treated as a cache miss; the caller will rebuild
