@@ -281,7 +281,8 @@ public abstract class UiElement
             return null;
         }
         // Children are tried last to first, the reverse of draw order, so the topmost one wins.
-        for (int i = children.Count - 1; i >= 0; i--)
+        // A point outside this element's clip cannot reach any child, as none is drawn there.
+        for (int i = ClipsChildren && !ClipRect.Contains(point) ? -1 : children.Count - 1; i >= 0; i--)
         {
             UiElement hit = children[i].HitTest(point);
             if (hit != null)
