@@ -41,6 +41,7 @@ public class UiPainterTests
 
         renderer.Quads.Clear();
         painter.FillPolygon([new UiVec2(10f, 10f), new UiVec2(90f, 10f), new UiVec2(10f, 90f)], Bgra32.White, filtered: false);
+        painter.FillTriangle(new UiVec2(10f, 10f), new UiVec2(90f, 10f), new UiVec2(10f, 90f), Bgra32.White);
         Assert.NotEmpty(renderer.Quads);
         Assert.All(renderer.Quads.SelectMany(q => q), v => Assert.True(v.X <= 50f && v.Y <= 50f));
     }

@@ -440,7 +440,8 @@ public sealed partial class UiPainter
 	public void FillTriangle(UiVec2 a, UiVec2 b, UiVec2 c, Bgra32 color)
 	{
 		var faded = Fade(color);
-		Renderer.DrawQuad(UiImage.None, Vertex(a.X, a.Y, faded), Vertex(b.X, b.Y, faded), Vertex(c.X, c.Y, faded), Vertex(c.X, c.Y, faded));
+		Span<UiVertex> triangle = [Vertex(a.X, a.Y, faded), Vertex(b.X, b.Y, faded), Vertex(c.X, c.Y, faded), Vertex(c.X, c.Y, faded)];
+		EmitPolygon(triangle, UiImage.None, UiBlend.AlphaBlend);
 	}
 
 	/// <summary>
@@ -449,7 +450,8 @@ public sealed partial class UiPainter
 	public void FillQuad(UiVec2 a, UiVec2 b, UiVec2 c, UiVec2 d, Bgra32 color)
 	{
 		var faded = Fade(color);
-		Renderer.DrawQuad(UiImage.None, Vertex(a.X, a.Y, 0, 0, faded), Vertex(b.X, b.Y, 1, 0, faded), Vertex(c.X, c.Y, 1, 1, faded), Vertex(d.X, d.Y, 0, 1, faded));
+		Span<UiVertex> quad = [Vertex(a.X, a.Y, 0, 0, faded), Vertex(b.X, b.Y, 1, 0, faded), Vertex(c.X, c.Y, 1, 1, faded), Vertex(d.X, d.Y, 0, 1, faded)];
+		EmitPolygon(quad, UiImage.None, UiBlend.AlphaBlend);
 	}
 
 	/// <summary>
@@ -599,17 +601,17 @@ public sealed partial class UiPainter
 				FillRect(band, color, blend);
 		}
 
-		// Where a ray from the centre at this angle leaves the ellipse's bounding box.
+		// Where a ray from the centre through the rim point at this angle leaves the ellipse's bounding box.
 		UiVec2 ToBox(float angle)
 		{
 			var cos = MathF.Cos(angle);
 			var sin = MathF.Sin(angle);
 			// Near an axis, one of cos or sin is close to zero. That side is given an unbounded
 			// reach so the other side decides and there is no division by zero.
-			var reachX = MathF.Abs(cos) < 1e-6f ? float.MaxValue : radius.X / MathF.Abs(cos);
-			var reachY = MathF.Abs(sin) < 1e-6f ? float.MaxValue : radius.Y / MathF.Abs(sin);
+			var reachX = MathF.Abs(cos) < 1e-6f ? float.MaxValue : 1f / MathF.Abs(cos);
+			var reachY = MathF.Abs(sin) < 1e-6f ? float.MaxValue : 1f / MathF.Abs(sin);
 			var reach = MathF.Min(reachX, reachY);
-			return new UiVec2(center.X + cos * reach, center.Y + sin * reach);
+			return new UiVec2(center.X + cos * radius.X * reach, center.Y + sin * radius.Y * reach);
 		}
 	}
 
