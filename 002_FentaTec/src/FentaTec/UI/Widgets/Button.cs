@@ -282,6 +282,8 @@ public class Button : Control
         Thickness padding = context.Px(Padding);
         // Pressing moves the whole caption block down by up to 1px, scaled by the press animation.
         float pressOffset = context.Px(1f) * Visual.Press;
+        // The band the caption line centres in: the whole row, or the cap band above a second line.
+        UiRect captionBand = Bounds;
         if (SubCaption.Length > 0)
         {
             // The caption and the second line form one block centred
@@ -289,14 +291,10 @@ public class Button : Control
             float subSize = context.Px(SubtitleSize);
             float blockHeight = (captionSize * 0.75f) + context.Px(6f) + Theme.Mono.LineHeight(subSize);
             float blockTop = Bounds.Y + ((Bounds.Height - blockHeight) * 0.5f) + pressOffset;
-            painter.DrawLabel(Face, ShownText.AsSpan(),
-                new UiVec2(Bounds.X + padding.Left, UiRowStyle.CapsCenterY(Face, captionSize,
-                    new UiRect(Bounds.X, blockTop, Bounds.Width, captionSize * 0.75f))),
-                captionSize, UiPalette.Fade(color, appear), CaptionTracking);
+            captionBand = new UiRect(Bounds.X, blockTop - pressOffset, Bounds.Width, captionSize * 0.75f);
             painter.DrawLabel(Theme.Mono, SubCaption.AsSpan(),
                 new UiVec2(Bounds.X + padding.Left, blockTop + (captionSize * 0.75f) + context.Px(6f)),
                 subSize, UiPalette.Fade(Theme.TextMuted, appear), 0.04f);
-            return;
         }
         // An empty caption is not measured, so glyphs and the key pack together without a caption
         // gap.
@@ -304,18 +302,19 @@ public class Button : Control
             UiPainter.MeasureLabel(Face, ShownText.AsSpan(), captionSize, CaptionTracking);
         float total = width + KeyWidth(context) + GlyphsWidth(context);
 
-        // These styles sit at the left padding; the others centre their captions.
-        float left = Accent is ButtonAccent.Solid or ButtonAccent.Link
+        // These styles, and any caption with a second line, sit at the left padding; the others
+        // centre their captions.
+        float left = Accent is ButtonAccent.Solid or ButtonAccent.Link || SubCaption.Length > 0
             ? Bounds.X + padding.Left
             : Bounds.X + ((Bounds.Width - total) * 0.5f);
-        float y = UiRowStyle.CapsCenterY(Face, captionSize, Bounds) + pressOffset;
+        float y = UiRowStyle.CapsCenterY(Face, captionSize, captionBand) + pressOffset;
         Bgra32 ink = UiPalette.Fade(color, appear);
         float glyph = context.Px(GlyphSize);
         float gap = context.Px(GlyphGap);
 
         if (LeadingGlyph is { } leading)
         {
-            leading(painter, new UiVec2(left + (glyph * 0.5f), Bounds.Center.Y + pressOffset), glyph, ink);
+            leading(painter, new UiVec2(left + (glyph * 0.5f), captionBand.Center.Y + pressOffset), glyph, ink);
             // The gap after the leading glyph is added only when a caption follows it.
             left += glyph + (width > 0f ? gap : 0f);
         }
@@ -330,7 +329,7 @@ public class Button : Control
             // The trailing gap is added only when something (caption or leading glyph) precedes
             // it, mirroring GlyphsWidth.
             right += width > 0f || LeadingGlyph != null ? gap : 0f;
-            trailing(painter, new UiVec2(right + (glyph * 0.5f), Bounds.Center.Y + pressOffset), glyph, ink);
+            trailing(painter, new UiVec2(right + (glyph * 0.5f), captionBand.Center.Y + pressOffset), glyph, ink);
             right += glyph;
         }
 
@@ -351,7 +350,7 @@ public class Button : Control
             // a 26px holder, a 20px key 32px.
             float holderWidth = MathF.Max(context.Px(26f), capWidth + context.Px(12f));
             float holderHeight = context.Px(24f);
-            UiRect holderBounds = new UiRect(right + keyGap, Bounds.Center.Y - (holderHeight * 0.5f) + pressOffset,
+            UiRect holderBounds = new UiRect(right + keyGap, captionBand.Center.Y - (holderHeight * 0.5f) + pressOffset,
                 holderWidth, holderHeight);
             painter.FillRect(holderBounds, UiPalette.Fade(onPlate ? UiPalette.InkAt(0.08f) : UiPalette.White(0.07f), appear),
                 UiBlend.AlphaBlend);
@@ -368,7 +367,7 @@ public class Button : Control
         float keyWidth = Theme.Mono.MeasureWidth(Key.AsSpan(), keySize) + context.Px(8f);
         float holderHeightSmall = Theme.Mono.LineHeight(keySize) + context.Px(2f);
         UiRect small = new UiRect(right + keyGap,
-            Bounds.Center.Y - (holderHeightSmall * 0.5f) + pressOffset, keyWidth, holderHeightSmall);
+            captionBand.Center.Y - (holderHeightSmall * 0.5f) + pressOffset, keyWidth, holderHeightSmall);
         painter.StrokeRect(small, context.Px(1f), ink, UiBlend.AlphaBlend);
         painter.DrawText(Theme.Mono, Key.AsSpan(),
             new UiVec2(small.X + context.Px(4f), UiRowStyle.CenterY(Theme.Mono, keySize, small)),
