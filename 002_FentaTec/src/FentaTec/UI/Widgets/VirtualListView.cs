@@ -109,7 +109,7 @@ public class VirtualListView : UiElement, IWheelScrollable
         float top = row * RowHeight;
         float bottom = top + RowHeight;
         // Scrolls only as far as needed: up to align the row's top, or down to align its bottom.
-        if (top < ScrollOffset) ScrollOffset = top;
+        if (top < ScrollOffset) { ScrollOffset = top; StickToEnd = false; }
         else if (bottom > ScrollOffset + Bounds.Height) ScrollOffset = bottom - Bounds.Height;
     }
 
@@ -177,6 +177,7 @@ public class VirtualListView : UiElement, IWheelScrollable
         // scroll 0.
         float normalized = Math.Clamp((y - Bounds.Y - thumbHeight * 0.5f) / travel, 0f, 1f);
         SnapTo(MaxScroll * normalized);
+        StickToEnd = ScrollOffset >= MaxScroll - 0.5f;
     }
 
     /// <summary>
