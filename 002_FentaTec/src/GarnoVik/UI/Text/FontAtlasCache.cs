@@ -164,7 +164,7 @@ public static class FontAtlasCache
                 ascent, descent, lineGap, glyphs, sdfPadding, sdfOnEdge, sdfPixelDistScale);
             return true;
         }
-        catch (Exception ex) when (ex is IOException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {
             // A truncated or stale cache entry is just a miss; the caller rebakes.
             return false;
