@@ -166,7 +166,7 @@ public sealed class TextBox : Control
             float height = Theme.Body.LineHeight(textSize) * 0.78f;
             // With empty text the width measured is the placeholder's, so the caret sits at the
             // start and not after the hint.
-            float caretX = textX + (_text.Length == 0 ? 0f : width) + gap;
+            float caretX = textX + (_text.Length == 0 ? 0f : width);
             painter.FillRect(
                 new UiRect(caretX, Bounds.Y + ((Bounds.Height - height) * 0.5f), gap, height),
                 Theme.Accent);

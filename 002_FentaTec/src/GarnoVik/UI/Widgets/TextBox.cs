@@ -90,7 +90,7 @@ public sealed class TextBox : Control
             // A solid accent-coloured caret after the text.
             float caretHeight = Theme.Body.LineHeight(size) * .78f;
             // The caret follows the placeholder's start, not its end, when the value is empty.
-            float caretX = x + (_text.Length == 0 ? 0 : width) + caretPx;
+            float caretX = x + (_text.Length == 0 ? 0 : width);
             painter.FillRect(new(caretX, Bounds.Y + (Bounds.Height - caretHeight) * .5f, caretPx, caretHeight), Theme.Accent, UiBlend.AlphaBlend);
         }
         painter.PopClip();
