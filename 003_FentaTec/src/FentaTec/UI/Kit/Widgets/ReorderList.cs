@@ -241,11 +241,19 @@ public sealed class ReorderList : UiElement {
         var others = new System.Collections.Generic.List<UiElement>(_order);
         others.Remove(item);
         var heights = new System.Collections.Generic.List<float>();
-        foreach (var o in others) heights.Add(o.DesiredSize.Y);
-        var index = SlotFor(centre, heights, _spacing);
-        // Reordering here only changes targets; the other rows then slide via the settle in
-        // OnUpdate.
-        if (_order.IndexOf(item) != index) { _order.Remove(item); _order.Insert(index, item); }
+        var rows = new System.Collections.Generic.List<int>();
+        for (var i = 0; i < others.Count; i++) {
+            // Collapsed rows take no room in the layout, so they are left out of the slot search.
+            if (others[i].Visibility == Visibility.Collapsed) continue;
+            heights.Add(others[i].DesiredSize.Y); rows.Add(i);
+        }
+        var slot = SlotFor(centre, heights, _spacing);
+        var index = slot < rows.Count ? rows[slot] : others.Count;
+        // Any place between the slot's two shown neighbours is that slot, so the held item stays
+        // put beside collapsed rows. Reordering here only changes targets; the other rows then
+        // slide via the settle in OnUpdate.
+        var at = _order.IndexOf(item);
+        if (at < (slot > 0 ? rows[slot - 1] + 1 : 0) || at > index) { _order.Remove(item); _order.Insert(index, item); }
     }
 
     /// <summary>
