@@ -380,7 +380,7 @@ public static class KitDraw
             new(0.5f, UiPalette.AccentAt(0.22f * opacity)),
             new(1f, UiPalette.AccentAt(0f)),
         ];
-        painter.FillGradient(new UiRect(bandLeft, screen.Y, bandWidth, screen.Height), bandStops);
+        painter.FillGradient(new UiRect(bandLeft, screen.Y, bandWidth, screen.Height), bandStops, UiGradientDirection.Horizontal);
         var glowWidth = context.Px(28f);
         ReadOnlySpan<UiGradientStop> glowStops =
         [

@@ -377,7 +377,7 @@ public static class KitDraw
         // The wash peaks in the band's middle at 22% of the opacity and fades to nothing at both
         // ends.
         Span<UiGradientStop> gradient = [new(0f, UiPalette.AccentAt(0f)), new(0.5f, UiPalette.AccentAt(0.22f * opacity)), new(1f, UiPalette.AccentAt(0f))];
-        painter.FillGradient(new UiRect(x, screen.Y, width, screen.Height), gradient);
+        painter.FillGradient(new UiRect(x, screen.Y, width, screen.Height), gradient, UiGradientDirection.Horizontal);
         var soft = context.Px(28f);
         // This 56 px core is blended additively, so it brightens whatever is already under it
         // instead of covering it.
