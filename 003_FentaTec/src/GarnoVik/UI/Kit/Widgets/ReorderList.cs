@@ -229,13 +229,18 @@ public sealed class ReorderList : UiElement {
         var centre = Target(carried) + carried.DesiredSize.Y * 0.5f;
         // Slots are computed among the other rows only, so the carried row's own height is not
         // counted twice.
-        var others = _order.Where(item => item != carried).ToList();
+        var others = _order.Where(item => item != carried && item.Visibility != Visibility.Collapsed).ToList();
         var heights = new List<float>();
         heights.AddRange(others.Select(item => item.DesiredSize.Y));
         var slot = SlotFor(centre, heights, _spacing);
-        if (_order.IndexOf(carried) != slot) {
+        var rest = _order.Where(item => item != carried).ToList();
+        var index = slot < others.Count ? rest.IndexOf(others[slot]) : rest.Count;
+        // Any place between the slot's two shown neighbours is that slot, so the carried row
+        // stays put beside collapsed rows.
+        var at = _order.IndexOf(carried);
+        if (at < (slot > 0 ? rest.IndexOf(others[slot - 1]) + 1 : 0) || at > index) {
             _order.Remove(carried);
-            _order.Insert(slot, carried);
+            _order.Insert(index, carried);
         }
     }
 
