@@ -343,13 +343,13 @@ public readonly record struct Igi2AiEvent(
 
         // A door event with a direction becomes a bullet-impact
         // event whose direction is reversed
-        if (shared.Type == Door &&
+        if (shared.Type == Door + 1 &&
             (direction.X != 0f ||
              direction.Y != 0f ||
              direction.Z != 0f))
         {
             // Ordinal 42 is AIEVENT_BULLETIMPACT, with a fixed radius of 40960 regardless of the
-            // shared radius. The check compares shared.Type with the IGI2 Door ordinal 11. A zero
+            // shared radius. The check compares shared.Type with shared type 12, one above the IGI2 Door ordinal 11. A zero
             // direction skips this case and falls through to TryFromShared.
             return
             [
