@@ -110,6 +110,10 @@ public sealed class Igi2AiPathSearch
 
         if (source == SourceNodeId && dest == DestNodeId && graph.Id == GraphId)
         {
+            if (_open.Count == 0)
+            {
+                return true;
+            }
             foreach (Igi2AiSearchNode node in _open)
             {
                 known[node.NodeId] = node;
