@@ -169,7 +169,7 @@ public sealed class Igi2AiSquad
         // handled later.
         int index = events.Count;
         events.Add(inserted);
-        while (index > 0 && inserted.Priority > events[index - 1].Priority)
+        while (index > 0 && inserted.Priority < events[index - 1].Priority)
         {
             events[index] = events[index - 1];
             events[index - 1] = inserted;
@@ -567,13 +567,13 @@ public sealed class Igi2AiSquad
                 World.Execute(script);
             RemoveLastEvent();
             // Flag 1 discards the rest of the queue after the current event and is then cleared.
-            if ((Flags & 1) != 0 && _events.Count > 0)
+            if ((Flags & 1) != 0)
             {
                 while (_events.Count > 0)
                 {
                     RemoveLastEvent();
-                    Flags &= ~1;
                 }
+                Flags &= ~1;
             }
         }
         World.CurrentSquad = null;
