@@ -121,6 +121,7 @@ public sealed class Igi2AiSquadMoveSearchInDirection : Igi2AiSquadAction
                         Position = _start,
                         Direction = _direction
                     });
+                    _stage = 2;
                 }
 
                 return true;
