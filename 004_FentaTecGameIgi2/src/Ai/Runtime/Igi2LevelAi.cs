@@ -95,9 +95,8 @@ public static class Igi2LevelAi
         {
             foreach (var node in graph.Nodes.Values)
             {
-                // Only nodes whose Terrain is the default value get a sector; any other terrain
-                // leaves the node with no sector at all.
-                node.Sector = node.Terrain != default ? null : sectorAt(node.Position);
+                // Every node gets the sector at its position, whatever its terrain.
+                node.Sector = sectorAt(node.Position);
             }
         }
     }
