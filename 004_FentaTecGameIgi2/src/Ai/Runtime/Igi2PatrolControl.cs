@@ -105,6 +105,7 @@ public sealed class Igi2PatrolControl
         // Landing exactly on an End steps past it, so the human starts on a real command.
         if (Current?.Command == Igi2PatrolCommand.End)
         {
+            LastEnd = Current;
             Current = Next;
         }
     }
@@ -162,14 +163,8 @@ public sealed class Igi2PatrolControl
 
         if (next.Command == Igi2PatrolCommand.End)
         {
-            // An End already finished does not get counted again.
-            if (ReferenceEquals(next, LastEnd))
-            {
-                // Meeting the same End again leaves the control where it is, so a path whose only
-                // way back is that End stays put instead of looping.
-                return;
-            }
-
+            // Meeting the same End again moves on past it too, so a path whose only way back is
+            // that End loops.
             LastEnd = next;
             Current = next;
 
