@@ -208,6 +208,7 @@ public sealed class Igi2AnimController : IIgi2PoseSource
 			return;
 
 		this.Clip = clip;
+		this.Flags &= ~Igi2AnimControllerBits.NoClip;
 
 		// AnimationData::SetLoop from the clip, then the type bookkeeping
 		// SetAnimation does with SetAnimationAndTime.
