@@ -258,20 +258,20 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       if ((head & 0x1) != 0) {
         // This finds where the segment crosses the left edge, x = minX, and checks whether that
         // crossing falls within the box's Y span.
-        ay = (((X87Single)by - (X87Single)ay) * ((X87Single)minX - (X87Single)ax) / ((X87Single)bx - (X87Single)ax) + (X87Single)ay).F;
-        if (ay > minY && ay < maxY) {
+        float leftY = (((X87Single)by - (X87Single)ay) * ((X87Single)minX - (X87Single)ax) / ((X87Single)bx - (X87Single)ax) + (X87Single)ay).F;
+        if (leftY > minY && leftY < maxY) {
           return false;
         }
       }
       if ((head & 0x2) != 0) {
-        ax = (((X87Single)minY - (X87Single)ay) * ((X87Single)bx - (X87Single)ax) / ((X87Single)by - (X87Single)ay) + (X87Single)ax).F;
-        if (ax > minX && ax < maxX) {
+        float bottomX = (((X87Single)minY - (X87Single)ay) * ((X87Single)bx - (X87Single)ax) / ((X87Single)by - (X87Single)ay) + (X87Single)ax).F;
+        if (bottomX > minX && bottomX < maxX) {
           return false;
         }
       }
       if ((head & 0x4) != 0) {
-        ay = (((X87Single)maxX - (X87Single)ax) * ((X87Single)by - (X87Single)ay) / ((X87Single)bx - (X87Single)ax) + (X87Single)ay).F;
-        if (ay > minY && ay < maxY) {
+        float rightY = (((X87Single)maxX - (X87Single)ax) * ((X87Single)by - (X87Single)ay) / ((X87Single)bx - (X87Single)ax) + (X87Single)ay).F;
+        if (rightY > minY && rightY < maxY) {
           return false;
         }
       }
@@ -339,8 +339,10 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
           // Back to the tile's own frame.
           intersection.LocalPosition = new(((X87Single)at.X + (X87Single)intersection.LocalPosition.X).F, ((X87Single)at.Y + (X87Single)intersection.LocalPosition.Y).F, ((X87Single)at.Z + (X87Single)intersection.LocalPosition.Z).F);
           intersection.HitObject = this;
+          if (!ReferenceEquals(trace.Intersections[j].HitObject, this)) {
+            struck++;
+          }
           trace.Intersections[j].CopyFrom(intersection);
-          struck++;
         }
         if (struck == trace.Count) {
           return true;
