@@ -36,9 +36,9 @@ internal static partial class Igi2TerrainLineTrace
             frame.Source.Centre.X - frame.HalfWidth;
         double worldY = (local.Y + HalfSample) / frame.ScaleY +
             frame.Source.Centre.Y - frame.HalfHeight;
-        // The terrain height is stored relative to the surface origin, so only Z adds the origin
+        // The hit Z is measured relative to the tile's base height, so only Z adds that base
         // directly.
-        double worldZ = local.Z + origin.Z;
+        double worldZ = local.Z + frame.Source.BaseHeight;
         float dx = (float)worldX - (float)start.X;
         float dy = (float)worldY - (float)start.Y;
         float dz = (float)worldZ - (float)start.Z;
