@@ -104,6 +104,11 @@ public sealed class Igi2ComputerMenuItems
                     // what stays active, since every pass clears the others.
                     if (item.Contains(_mouseX, _mouseY))
                     {
+                        foreach (var other in _items)
+                        {
+                            other.IsActivated = false;
+                        }
+
                         identifier = item.Id;
 
                         var con = new Igi2ComputerActivation(
@@ -175,7 +180,7 @@ public sealed class Igi2ComputerMenuItems
 
         if (previous is null)
         {
-            current = _items.Count > 0 ? _items[0] : null;
+            current = _items.Find(static i => !i.IsDisabled);
         }
         else
         {
