@@ -155,8 +155,8 @@ public sealed class Igi2AnimTask : Igi2Task, ISavedState
         // runs three.
         for (var replay = 0; replay <= tick; replay++)
         {
-            // Replayed commands all report tick 0 to the target, since the counter is set only
-            // after the loop.
+            // Each replayed command reports its own tick to the target.
+            _tick = replay;
             RunCommand();
         }
 

@@ -73,7 +73,7 @@ public sealed partial class Igi2AnimTask : Igi2Task, IIgi2Serialized
         }
         _program.Rewind();
         _tick = 0;
-        for (int i = 0; i <= tick; i++) RunCommand();
+        for (int i = 0; i <= tick; i++) { _tick = i; RunCommand(); }
     }
 
     protected override void OnExportVars(ScriptVarRegistry variables)
