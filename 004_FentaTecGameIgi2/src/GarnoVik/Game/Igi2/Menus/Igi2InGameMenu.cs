@@ -332,10 +332,11 @@ public sealed class Igi2InGameMenu
                 }
                 break;
             case MenuStep.Closed:
-                // Any leave state not matched above, including one the script passes that has no
-                // request of its own, is reported as a join request.
+                // Leaving to idle resumes the mission with no request; any other leave state not
+                // matched above is reported as a join request.
                 Request = Navigator.Left switch
                 {
+                    MenuManagerState.Idle => Igi2MenuRequest.None,
                     MenuManagerState.Quit => Igi2MenuRequest.Quit,
                     MenuManagerState.QuitToMainMenu => Igi2MenuRequest.QuitToMainMenu,
                     MenuManagerState.RestartLevel => Igi2MenuRequest.RestartLevel,
