@@ -137,10 +137,10 @@ internal static class Igi2VehicleSystems
             // need the physics types and materials.
             b.Services.TryGet(out Igi2HumanWeapons? weapons);
             Igi2DetectionWorld? detection = b.SessionAi?.Detection;
-            // The predicate is negated, so only owners that do not pass through block the cars'
+            // Owners that pass through are skipped, so only the others block the cars'
             // physics.
             Igi2PhysicsWorld physicsWorld = new(player.CollisionWorld, materials,
-                passesThrough: static owner => !Igi2ObjectCollision.PassesThrough(owner), checkpointCheck: null);
+                passesThrough: static owner => Igi2ObjectCollision.PassesThrough(owner), checkpointCheck: null);
             foreach (Igi2CarTask car in b.Root.Descendants().OfType<Igi2CarTask>())
             {
                 car.Magic = b.Magic;
