@@ -122,11 +122,17 @@ public sealed class Igi2RotatingObjectTask : Igi2Task, IIgi2PlacedTask, IIgi2Mov
         // it.
         if (!_on.IsEmpty && (byte)LevelExpression.Truncate(level.Evaluate(_on)) == 0 || IsDestroyed)
         {
-            // Targets are never restored from SpeedX to SpeedZ here, so once cleared they stay
-            // zero until OnParsed runs again.
+            // Targets are cleared while it is off and restored from SpeedX to SpeedZ once it is on
+            // again.
             _targetX = 0;
             _targetY = 0;
             _targetZ = 0;
+        }
+        else
+        {
+            _targetX = SpeedX;
+            _targetY = SpeedY;
+            _targetZ = SpeedZ;
         }
 
         // Speed steps first and the angle then advances by the new speed, so a change in target
@@ -251,7 +257,7 @@ public sealed class Igi2RotatingObjectTask : Igi2Task, IIgi2PlacedTask, IIgi2Mov
         // Reads go in argument order; moving one line shifts every field after it.
         ArgumentNullException.ThrowIfNull(reader);
         Position = reader.ReadReal64x3();
-        // Orientation is read as nine reals into a Vector3f.
+        // The Real32x9 orientation takes three reals, read into a Vector3f.
         Orientation = reader.ReadReal32x9();
         Model = reader.ReadString();
         RotateSound = reader.ReadString();
