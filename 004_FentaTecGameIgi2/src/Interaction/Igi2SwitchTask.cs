@@ -70,6 +70,7 @@ public sealed class Igi2SwitchTask : Igi2Task, ISavedState, IIgi2Pressable, IIgi
         _isLastPressed = reader.Bool() ? (byte)1 : (byte)0;
         _lastPressedTick = reader.Int();
         _isActive = reader.Bool() ? (byte)1 : (byte)0;
+        ModelSlot = SlotFor(IsOn, IsPressed, IsDestroyed);
     }
 
     [ScriptParam(ScriptParamType.Real64x3, "Position")]
