@@ -57,6 +57,7 @@ public static class Igi2MultiplayerNatives
         Column("NetManager_GetName", _ => Zero(() => menu.SetInputText(playerName)), 0);
         Column("NetManager_SetName", c => Zero(() => playerName = c.GetString(0)), 1);
         Column("NetManager_GetTeam", _ => QvmValue.FromInt32(team), 0);
+        Column("NetManager_SetTeam", c => Zero(() => team = c.GetInt32(0)), 1);
         // Reads and writes of this variable hit the same team field that NetManager_GetTeam
         // returns, so both stay in step.
         natives.RegisterVariable("NetManager_eTeam", new QvmIntegerVariable(() => team, value => team = value));
@@ -69,7 +70,7 @@ public static class Igi2MultiplayerNatives
         foreach (string name in new[]
         {
             "NetManager_CollectBodyPics", "NetManager_CollectFacePics", "NetManager_SetFace",
-            "NetManager_SetModel", "NetManager_SetTeam", "Netshop_Activate", "Netshop_SetInventoryText",
+            "NetManager_SetModel", "Netshop_Activate", "Netshop_SetInventoryText",
             "RadioCom_Activate", "SlotSelector_Deactivate", "SlotSelector_ItemClicked",
             "SlotSelector_SetActiveCategory", "SlotSelector_SetSlotCategoryName", "SlotSelector_SetSlotText",
         })
