@@ -57,9 +57,9 @@ public sealed class Igi2ReplicatedWorld : IReplicatedWorld
 
     /// <summary>The level's network objective tasks as round objectives.</summary>
     public IReadOnlyList<IRoundObjective> RoundObjectives
-        => _objectives ??= _level.Level is null
+        => _level.Level is null
             ? Array.Empty<IRoundObjective>()
-            : new List<IRoundObjective>(
+            : _objectives ??= new List<IRoundObjective>(
                 from task in _level.LevelTasks().OfType<Igi2NetworkObjectiveTask>()
                 select (IRoundObjective)new Igi2RoundObjective(task, _level.Level));
 
