@@ -232,12 +232,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
 
         if (channels.IsHeld(Igi2HumanChannel.AlternateFire))
         {
-            if (isZoomCategory)
-                channels[Igi2HumanChannel.AlternateFire] = 0f;
-            else
-                signal |= Igi2PlayerSignal.AlternateFire;
-
-            if (Weapon.ActiveIsZoom && !IsZoomedModeAllowed)
+            if (isZoomCategory || (Weapon.ActiveIsZoom && !IsZoomedModeAllowed))
                 channels[Igi2HumanChannel.AlternateFire] = 0f;
             else
                 signal |= Igi2PlayerSignal.AlternateFire;
