@@ -251,9 +251,10 @@ public sealed partial class Igi2HumanPlayer
                 if (ActivatingTarget is IIgi2Door door)
                     if (door.IsLocked)
                     {
-                        // A locked door that cannot be picked starts no action, yet IsActivating
-                        // stays true.
+                        // A locked door that cannot be picked starts no action, and the activation
+                        // ends at once.
                         if (door.IsPickable) Go(38);
+                        else EndActivate();
                     }
                     else
                     {
