@@ -907,7 +907,7 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
         Igi2WeaponItem held = HeldItem;
         // The machine waits for the put-away animation to end, unless there is no weapon in hand
         // or the held one is no longer active.
-        if ((ActionSignal & Igi2PlayerSignal.AnimationEnded) == 0 && (held == null || held.IsActive))
+        if ((ActionSignal & Igi2PlayerSignal.AnimationEnded) == 0 && held != null && held.IsActive)
         {
             return;
         }
