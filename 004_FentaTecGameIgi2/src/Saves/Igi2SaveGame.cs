@@ -353,9 +353,9 @@ public static class Igi2SaveGame
         string rootType = call.GetText(next++);
         int path = call.GetInt32(next++);
         GameTask task = byId.GetValueOrDefault(rootId);
-        if (task is null || task.Type?.Name != rootType)
+        if (task is not null && task.Type?.Name != rootType)
         {
-            return null;
+            task = null;
         }
 
         for (int index = 0; index < path; index++)
