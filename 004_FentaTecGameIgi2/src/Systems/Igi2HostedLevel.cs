@@ -37,6 +37,7 @@ public sealed class Igi2HostedLevel : ITaskRun<HumanTask> {
     private readonly HostedLevelHooks _hooks = new();
     private MissionState? _mission;
     private HumanTask? _hostPlayer;
+    private bool _bound;
 
     internal Igi2HostedLevel(TaskTree tasks, LevelTask root, Igi2LevelRun run, Igi2Sounds sounds,
         Igi2Soldiers soldiers, Igi2DetectionWorld detection, Igi2AiWorld ai, Igi2HostPlayerVisibility? visibility) {
@@ -181,6 +182,8 @@ public sealed class Igi2HostedLevel : ITaskRun<HumanTask> {
     private void Wear(HumanTask host, Igi2AiSquadTask squad, Igi2HumanSoldier body) {
         _squads[host] = squad;
         _standIns[host] = body;
+        if (_bound)
+            host.Runner = this;
         host.IsDead = false;
         bool inWorld = ConditionalContainerGate.IsTaskActive(host);
         _inWorld[host] = inWorld;
@@ -226,9 +229,10 @@ public sealed class Igi2HostedLevel : ITaskRun<HumanTask> {
     public void BindTo(LevelRun walk) {
         ArgumentNullException.ThrowIfNull(walk);
         // Only hosts given through StandFor before this call are routed here; hosts worn later by
-        // spare lives are not set here.
+        // spare lives are set when worn.
         foreach (var squad in _squads.Keys)
             squad.Runner = this;
+        _bound = true;
         walk.AddTickEnd(EndTick);
     }
 
