@@ -62,6 +62,7 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 	private byte _isDead;
 	private bool _isRouteStarted;
 	private bool _isDriving = true;
+	private bool _isCombat;
 	private int _time;
 	private int _detectionCountdown;
 	private int _commandDelay;
@@ -244,7 +245,7 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 			_isRouteStarted = true;
 		}
 
-		var isCombat = IsCombat();
+		var isCombat = _isCombat = IsCombat();
 		var car = _car;
 		// Without a vehicle or graph, or with no patrol path while out of combat, nothing is sent
 		// to the vehicle this step.
@@ -557,7 +558,7 @@ public sealed class Igi2CarAiTask : Igi2Task, IIgi2PlacedTask, ISavedState
 		var z = node.Position.Z - current.Z;
 		// In combat the test is a sphere of radius 12288; otherwise a box 24576 wide by 65536 long
 		// along the vehicle's axes, so a node ahead or behind registers sooner than one beside it.
-		if (IsCombat())
+		if (_isCombat)
 		{
 			return Math.Sqrt((double)x * x + (double)y * y + z * z) < 12288d;
 		}
