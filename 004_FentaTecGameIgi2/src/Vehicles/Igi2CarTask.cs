@@ -732,9 +732,9 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
             {
                 var contact = body.ContactPoints[cp];
                 var frame = contact.LocalPosition;
-                // The wheel centre sits one radius above the displaced contact, less the type's
+                // The wheel centre sits one radius above the displaced contact, plus the type's
                 // lowering, which cancels what AdjustWheelContactPoints removed.
-                double height = frame.Z + (double)contact.ZDisplacement + wheel.Radius - type.WheelContactLowering;
+                double height = frame.Z + (double)contact.ZDisplacement + wheel.Radius + type.WheelContactLowering;
                 var a = CurrentOrientation;
                 origin = new Vector3d(
                     CurrentPosition.X + (double)a[0] * frame.X + (double)a[1] * frame.Y + a[2] * height,
