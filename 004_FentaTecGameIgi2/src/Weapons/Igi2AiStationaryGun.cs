@@ -297,12 +297,14 @@ public sealed class Igi2AiStationaryGun : IIgi2WeaponOwner
             _rememberedTurn = targetTurn;
         }
 
-        // When the turn range exceeds a full circle, the target turn is lifted by 2π if it lies
-        // more than π from the current turn, so the gun can keep turning past the ±π seam instead
-        // of swinging back the long way.
+        // When the turn range exceeds a full circle, the target turn is moved by 2π toward the
+        // current turn if it lies more than π from it, so the gun can keep turning past the ±π
+        // seam instead of swinging back the long way.
         if (_maxGamma > 2f * MathF.PI && Math.Abs(targetTurn - _turn) > MathF.PI)
         {
-            targetTurn = ((X87Single)targetTurn + (X87Single)(2f * MathF.PI)).F;
+            targetTurn = targetTurn > _turn
+                ? ((X87Single)targetTurn - (X87Single)(2f * MathF.PI)).F
+                : ((X87Single)targetTurn + (X87Single)(2f * MathF.PI)).F;
         }
 
         // Each tick the tilt moves toward the target by at most _alphaSpeed. For example, 90°/s
