@@ -501,11 +501,12 @@ public sealed partial class Igi2Inventory
         }
         var held = reader.Int();
         // The held weapon is switched back through Activate, which also resets the in-hand state.
-        // Because no weapon is in hand until then, no spent weapon is dropped.
+        // The hands are emptied just before, so no spent weapon is dropped.
         if ((uint)held < _weapons.Length && _weapons[held].IsActive)
         {
             // Current and StatusDisplay are changed only here, so if the saved index is out of
             // range or that weapon is inactive, they keep their values from before the load.
+            Current = null;
             _ = Activate(_weapons[held]);
         }
     }
