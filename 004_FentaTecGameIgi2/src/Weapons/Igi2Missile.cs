@@ -443,7 +443,7 @@ public sealed partial class Igi2Missile : IDynamicTask
             _stream.NextRaw();
             _stream.NextRaw();
             // The lifetime is in 30-per-second frames, so it is scaled by 30 here.
-            int age = (int)(Type.SmokeLifeTime * 3d);
+            int age = (int)(Type.SmokeLifeTime * 30d);
             int colour = (int)(((ushort)_stream.NextRaw() * (1d / 65536d) * 0.3f + 0.6f) * Type.SmokeLifeTime * 30d);
             float yaw = (float)(ushort)_stream.NextRaw() * (1f / 65536f) * (float)(2d * Math.PI);
             float roll = ((float)0.5 - (float)(ushort)_stream.NextRaw() * (1f / 65536f)) * 0.037699115f;
