@@ -42,7 +42,7 @@ public sealed class Igi2MissionCatalogue : IMissionCatalogue<MissionDescriptor>
     public void Register(NativeRegistry natives)
     {
         ArgumentNullException.ThrowIfNull(natives);
-        natives.RegisterFunction("DefineMission", Define, 0, QvmValueKind.None);
+        natives.RegisterFunction("DefineMission", Define, ArgumentCount, QvmValueKind.None);
     }
 
     /// <summary>Runs every mission script under <c>LOCAL:missions</c> and registers what it defines.</summary>
