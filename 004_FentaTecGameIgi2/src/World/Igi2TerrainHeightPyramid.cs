@@ -25,11 +25,11 @@ public sealed class Igi2TerrainHeightPyramid
    /// </summary>
    public static Igi2TerrainHeightPyramid Build(Igi2TerrainTile tile)
    {
-      // Enough levels for the larger side to reach one cell; for example 65 gives 7 levels, 65 →
+      // Enough levels for the larger side to reach one cell; for example 65 gives 8 levels, 65 →
       // 33 → 17 → 9 → 5 → 3 → 2 → 1.
       var extent = Math.Max(tile.Width, tile.Height);
       var levels = 1;
-      while (1 << levels <= extent) levels++;
+      for (var side = extent; side > 1; side = (side + 1) / 2) levels++;
 
       var minimum = new float[levels][];
       var maximum = new float[levels][];
