@@ -43,7 +43,7 @@ public sealed class Igi2WaterWaveField
         for (var index = 0; index < count; index++)
         {
             var wave = sheet.Waves[index];
-            var angle = wave.Angle * MathF.PI / 180f;
+            var angle = wave.Angle * 2f * MathF.PI;
             trains[index] = new Igi2WaterWaveTrain(
                 MathF.Sin(angle),
                 MathF.Cos(angle),
