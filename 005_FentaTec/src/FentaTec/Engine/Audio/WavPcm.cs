@@ -33,7 +33,7 @@ public static class WavPcm
 			offset += 8;
 			// A negative size or one running past the end rejects the whole file rather than
 			// reading out of bounds.
-			if (size < 0 || offset + size > bytes.Length) return false;
+			if (size < 0 || size > bytes.Length - offset) return false;
 			if (chunk.SequenceEqual("fmt "u8) && size >= 16)
 			{
 				var tag = BinaryPrimitives.ReadUInt16LittleEndian(bytes.Slice(offset, 2));

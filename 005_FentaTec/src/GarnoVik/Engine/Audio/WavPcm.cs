@@ -28,7 +28,7 @@ public static class WavPcm
             offset += 8;
             // A size of 2^31 or more turns negative when cast to int, so both checks reject a
             // chunk running past the end.
-            if (size < 0 || offset + size > bytes.Length)
+            if (size < 0 || size > bytes.Length - offset)
             {
                 return false;
             }
