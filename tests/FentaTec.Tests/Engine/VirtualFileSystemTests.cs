@@ -43,6 +43,14 @@ public sealed class VirtualFileSystemTests : IDisposable
     }
 
     [Fact]
+    public void ASemicolonOpeningATokenEndsTheConfigLineAndOneInsideATargetStays()
+    {
+        FileSystemConfig config = FileSystemConfig.Parse("MISSION: = LOCAL:missions/level1/ ;the level being played\nSAVE: = LOCAL:save;1/\n");
+
+        Assert.Equal(["LOCAL:missions/level1/", "LOCAL:save;1/"], config.Aliases.Select(alias => alias.Value));
+    }
+
+    [Fact]
     public void AliasVariantsAreTriedInOrderUntilOneHoldsTheFile()
     {
         Write("missions/level1/objects.qvm", [7]);

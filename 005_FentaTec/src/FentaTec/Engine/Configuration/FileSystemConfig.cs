@@ -127,10 +127,15 @@ public sealed class FileSystemConfig
         // token start, blank-delimited (';' itself is not a delimiter). Path targets may contain
         // ';', so an inline ';' must stay.
         int semicolon = line.IndexOf(';', StringComparison.Ordinal);
-        // When ';' is the first non-blank character the whole line is a comment; any later ';' is
-        // kept in the text.
-        return semicolon >= 0 && line.AsSpan(0, semicolon).IsWhiteSpace()
-            ? string.Empty
-            : line;
+        // A ';' at the line start or after a blank ends the line; any other ';' is kept in the
+        // text.
+        while (semicolon >= 0)
+        {
+            if (semicolon == 0 || char.IsWhiteSpace(line[semicolon - 1]))
+                return line[..semicolon];
+            semicolon = line.IndexOf(';', semicolon + 1);
+        }
+
+        return line;
     }
 }
