@@ -51,6 +51,18 @@ public sealed class VirtualFileSystemTests : IDisposable
     }
 
     [Fact]
+    public void AnArchiveRegisteredAgainKeepsItsNewBytesThroughAReapply()
+    {
+        ResourceRegistry resources = new(new VirtualFileSystem());
+        resources.Register("LOCAL:textures.res", IresWriter.Write([new IresWriter.Entry("wall.tex", IresEntryKind.Body, new byte[] { 1 })]));
+        resources.Register("LOCAL:textures.res", IresWriter.Write([new IresWriter.Entry("wall.tex", IresEntryKind.Body, new byte[] { 2 })]), replaceExisting: true);
+
+        resources.ReapplyOverrides();
+
+        Assert.Equal([2], resources.Load("wall.tex").ToArray());
+    }
+
+    [Fact]
     public void AliasVariantsAreTriedInOrderUntilOneHoldsTheFile()
     {
         Write("missions/level1/objects.qvm", [7]);

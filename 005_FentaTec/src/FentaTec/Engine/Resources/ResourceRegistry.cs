@@ -139,7 +139,7 @@ public sealed class ResourceRegistry
             {
                 // Registered as a body with no parent, so ReapplyOverrides treats it as top-level
                 // and drops it when an override exists, and Free removes it alone.
-                Add(candidate, ResourceKind.Body, overridden, null, replaceExisting: true);
+                Add(ResourcePath.Normalize(candidate), ResourceKind.Body, overridden, null, replaceExisting: true);
                 MarkOverridden(ResourcePath.Normalize(candidate), stamp);
                 data = overridden;
                 return true;
@@ -224,7 +224,13 @@ public sealed class ResourceRegistry
     }
 
     /// <summary>Forgets everything registered.</summary>
-    public void Clear() => _entries.Clear();
+    public void Clear()
+    {
+        _entries.Clear();
+        _shipped.Clear();
+        _overridden.Clear();
+        _stamps.Clear();
+    }
 
     // --- Registration internals ----------------------------------------------------
 
@@ -249,6 +255,11 @@ public sealed class ResourceRegistry
         {
             // Children are registered under their own names, not prefixed with the archive's, so
             // two archives with the same entry name collide and the first wins unless replacing.
+            if (replaceExisting || !_entries.ContainsKey(child.Name))
+            {
+                _shipped.Remove(ResourcePath.Normalize(child.Name));
+            }
+
             Add(child.Name, ToResourceKind(child.Kind), Substitute(key, child.Name, child.Data), key, replaceExisting);
         }
 
@@ -273,6 +284,11 @@ public sealed class ResourceRegistry
 
         foreach (FlatResourceEntry child in archive.Entries)
         {
+            if (replaceExisting || !_entries.ContainsKey(child.Name))
+            {
+                _shipped.Remove(ResourcePath.Normalize(child.Name));
+            }
+
             Add(child.Name, ResourceKind.Body, Substitute(key, child.Name, child.Data), key, replaceExisting);
         }
 
@@ -352,8 +368,9 @@ public sealed class ResourceRegistry
             if (entry.Parent is null)
             {
                 // Dropping the entry makes the next TryLoad miss and reread it, which picks up the
-                // override's bytes; this check does not look at IsActive.
-                if (Overrides?.Has(OverridePath.For(entry.Name)) is true)
+                // override's bytes, or the shipped file's once the override is gone; this check
+                // does not look at IsActive.
+                if (IsOverridden(entry.Name) || Overrides?.Has(OverridePath.For(entry.Name)) is true)
                 {
                     _entries.Remove(entry.Name);
                     MarkShipped(entry.Name);
