@@ -152,7 +152,7 @@ public sealed class AnimDataProgram
         // For tick 0 or an earlier tick, state resets and Step runs tick+1 times, so tick 0 runs
         // one Step.
         Array.Clear(_channels);
-        Tick = 0;
+        Tick = tick;
 
         for (int index = 0; index <= tick; index++)
         {
