@@ -126,8 +126,16 @@ public sealed class ScriptVarRegistry
         _symbols.Unregister(symbol);
         _symbols.RegisterVariable(symbol, variable);
 
-        // Ownership is not moved: if another task already owned the symbol, that task's list still
-        // names it and its UnbindAll will unregister the new binding.
+        // Ownership moves with the binding: any other task that owned the symbol stops naming it,
+        // so its UnbindAll leaves the new binding alone.
+        foreach (GameTask other in _byTask.Keys.Where(t => !t.Equals(task)).ToList())
+        {
+            if (_byTask[other].Remove(symbol) && _byTask[other].Count == 0)
+            {
+                _byTask.Remove(other);
+            }
+        }
+
         if (!_byTask.TryGetValue(task, out List<string>? names))
         {
             names = new List<string>();
