@@ -67,6 +67,12 @@ public sealed class TaskTypeRegistry {
         // Read the script parameters off a scratch instance rather than asking for them on the
         // class.
         type.Parameters = ReadCompiledParameters(type);
+        // A class taking over a level data file's declaration is checked against what the file
+        // declared, and the type stays declared.
+        if (existing is { IsDeclared: true, TakesDeclaredParameters: false }) {
+            VerifyAgainstDeclaration(type, existing.Parameters);
+            type.IsDeclared = true;
+        }
         _types.Add(name, type);
         // Either appends a fresh id or overwrites the declaration-only entry in its existing slot;
         // the list never grows by more than one.
@@ -104,6 +110,11 @@ public sealed class TaskTypeRegistry {
 
         // Register would otherwise leave the scratch-read parameters in place; the three
         // assignments after it restore the declared list and flag.
+        // Marked so that Register adopts the declaration rather than checking the scratch read
+        // against it.
+        if (declared is { IsDeclarationOnly: true }) {
+            declared.TakesDeclaredParameters = true;
+        }
         TaskType type = Register(name, () => new T(), parent);
         // Set so that a later Declare adopts the file's parameters instead of verifying against
         // them.
