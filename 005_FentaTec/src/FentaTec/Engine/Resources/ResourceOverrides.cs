@@ -489,7 +489,7 @@ public sealed class ResourceOverrides : IFileOverlay
             var candidate = Path.Combine(root, relativePath);
             // The resolved path must stay under the root. A relative path with ".." that escapes
             // the layer's directory is not served from it.
-            if (File.Exists(candidate) && Path.GetFullPath(candidate).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (File.Exists(candidate) && IsWithin(root, Path.GetFullPath(candidate)))
             {
                 return candidate;
             }
@@ -497,6 +497,11 @@ public sealed class ResourceOverrides : IFileOverlay
 
         return null;
     }
+
+    /// <summary>Whether the full path is the root itself or lies beneath it.</summary>
+    static bool IsWithin(string root, string full)
+        => string.Equals(full, root, StringComparison.OrdinalIgnoreCase)
+            || full.StartsWith(Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Merges one directory's entries across the layers in force: any layer may add a file the game
@@ -511,7 +516,7 @@ public sealed class ResourceOverrides : IFileOverlay
             var directory = Path.Combine(root, relativeDirectory);
             // The same containment rule as for files applies to directories, so a listing never
             // walks outside a layer's root.
-            if (Directory.Exists(directory) && Path.GetFullPath(directory).StartsWith(root, StringComparison.OrdinalIgnoreCase))
+            if (Directory.Exists(directory) && IsWithin(root, Path.GetFullPath(directory)))
             {
                 foreach (var file in list(directory))
                 {

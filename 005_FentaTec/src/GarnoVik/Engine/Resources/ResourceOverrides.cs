@@ -357,11 +357,20 @@ public sealed class ResourceOverrides : IFileOverlay
             // The prefix test rejects relative paths containing ".." or rooted paths that leave
             // the root. Path.Combine discards the root entirely when relativePath is rooted, so
             // this test is what refuses it.
-            if (File.Exists(candidate) && Path.GetFullPath(candidate).StartsWith(root, StringComparison.OrdinalIgnoreCase)) {
+            if (File.Exists(candidate) && IsWithin(root, Path.GetFullPath(candidate))) {
                 return candidate;
             }
         }
         return null;
+    }
+
+    /// <summary>
+    /// Whether the full path is the root itself or lies beneath it.
+    /// </summary>
+    private static bool IsWithin(string root, string full) {
+        if (string.Equals(full, root, StringComparison.OrdinalIgnoreCase)) { return true; }
+        var prefix = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
+        return full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -373,7 +382,7 @@ public sealed class ResourceOverrides : IFileOverlay
             var directoryFull = Path.Combine(root, relativeDirectory);
             // This applies the same containment rule to directories. A directory that is missing
             // or lies outside the root is skipped for that layer.
-            if (!Directory.Exists(directoryFull) || !Path.GetFullPath(directoryFull).StartsWith(root, StringComparison.OrdinalIgnoreCase)) {
+            if (!Directory.Exists(directoryFull) || !IsWithin(root, Path.GetFullPath(directoryFull))) {
                 continue;
             }
             foreach (var path in list.Invoke(directoryFull)) {
