@@ -161,7 +161,7 @@ public sealed class ResourceRegistry
             {
                 // It registers as a root with no parent, so ReapplyOverrides later drops it if its
                 // override remains, and the next load reads it again.
-                Add(candidate, ResourceKind.Body, overridden, parent: null, replaceExisting: true);
+                Add(ResourcePath.Normalize(candidate), ResourceKind.Body, overridden, parent: null, replaceExisting: true);
                 MarkOverridden(ResourcePath.Normalize(candidate), stamp!);
                 data = overridden;
                 return true;
@@ -232,7 +232,13 @@ public sealed class ResourceRegistry
     }
 
     /// <summary>Clears every registered entry, for a full runtime shutdown.</summary>
-    public void Clear() => _entries.Clear();
+    public void Clear()
+    {
+        _entries.Clear();
+        _shipped.Clear();
+        _overridden.Clear();
+        _stamps.Clear();
+    }
 
     /// <summary>
     /// Registers an archive root, then every one of its entries, each substituted through the override overlay.
@@ -253,7 +259,11 @@ public sealed class ResourceRegistry
         var root = Add(key, ResourceKind.Container, data, parent: null, replaceExisting);
 
         foreach (var entry in archive.Entries)
+        {
+            if (replaceExisting || !_entries.ContainsKey(entry.Name))
+                _shipped.Remove(ResourcePath.Normalize(entry.Name));
             Add(entry.Name, ToResourceKind(entry.Kind), Substitute(key, entry.Name, entry.Data), parent: key, replaceExisting);
+        }
 
         _logger.Debug(LogCategory, $"Registered archive '{key}' with {archive.Entries.Count} entries.");
         return root;
@@ -278,7 +288,11 @@ public sealed class ResourceRegistry
         var root = Add(key, ResourceKind.Container, data, parent: null, replaceExisting);
 
         foreach (var entry in archive.Entries)
+        {
+            if (replaceExisting || !_entries.ContainsKey(entry.Name))
+                _shipped.Remove(ResourcePath.Normalize(entry.Name));
             Add(entry.Name, ResourceKind.Body, Substitute(key, entry.Name, entry.Data), parent: key, replaceExisting);
+        }
 
         _logger.Debug(LogCategory, $"Registered flat archive '{key}' with {archive.Entries.Count} entries.");
         return root;
@@ -317,8 +331,8 @@ public sealed class ResourceRegistry
     private ReadOnlyMemory<byte> Substitute(string archiveName, string entryName, ReadOnlyMemory<byte> shipped)
     {
         var key = ResourcePath.Normalize(entryName);
-        // TryAdd keeps the first shipped bytes seen, so registering an archive again never
-        // replaces the original with something else.
+        // TryAdd keeps the shipped bytes already remembered; registration forgets them first for
+        // an entry it replaces or registers anew.
         _shipped.TryAdd(key, shipped);
 
         var overlay = Overrides;
@@ -355,10 +369,10 @@ public sealed class ResourceRegistry
             {
                 // Unlike entries, roots are dropped without checking IsActive, so that the next
                 // TryLoad reads the root again through the overlay.
-                if (Overrides is { } rootOverlay && rootOverlay.Has(OverridePath.For(entry.Name)))
+                if (IsOverridden(entry.Name) || (Overrides is { } rootOverlay && rootOverlay.Has(OverridePath.For(entry.Name))))
                 {
                     _entries.Remove(entry.Name);
-                    MarkShipped(entry.Name);
+                    MarkShipped(ResourcePath.Normalize(entry.Name));
                     _lastReapplied.Add(entry.Name);
                     changed++;
                 }
