@@ -150,7 +150,7 @@ public sealed class AnimDataProgram
         }
 
         Array.Clear(_channels);
-        Tick = 0;
+        Tick = tick;
         // A rewind runs tick + 1 steps, one more than the forward path takes to move from 0 to the
         // same tick.
         for (int t = 0; t <= tick; t++)
