@@ -46,7 +46,7 @@ internal sealed class EditorMissionFacts(IEditorHost host, MissionWorkspace work
         const double cellMetres = 4096.0;
         // Null when the level has no heightfield or nothing is found.
         return host.Ground?.TryDrop(pointMetres.X * cellMetres, pointMetres.Y * cellMetres,
-            (pointMetres.Z + SearchUpMetres) * cellMetres, SearchUpMetres * cellMetres,
+            (pointMetres.Z + SearchUpMetres) * cellMetres, (SearchUpMetres + SearchDownMetres) * cellMetres,
             upward: false, out var cell) == true
             ? cell.Height / cellMetres
             : null;
