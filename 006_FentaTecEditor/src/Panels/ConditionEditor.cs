@@ -53,7 +53,17 @@ internal sealed class ConditionEditor : EditorElement
         };
         // Leaving code mode is refused while the text fails to parse: with an error set the flag
         // stays true, since the rows cannot be built from a bad condition.
-        _modeButton.Clicked += () => { _codeMode = !_codeMode || _error is not null; Rebuild(); _relayout(); };
+        _modeButton.Clicked += () =>
+        {
+            // Edits made with the rows are carried into the code box on entering code mode.
+            if (!_codeMode)
+            {
+                _code.Text = _shownText;
+            }
+            _codeMode = !_codeMode || _error is not null;
+            Rebuild();
+            _relayout();
+        };
         _code = new CodeEditor(theme) { Highlight = line => QscHighlighter.Line(theme, line) };
         _code.TextChanged += CommitCode;
 
@@ -73,7 +83,7 @@ internal sealed class ConditionEditor : EditorElement
     {
         var text = _get();
         // Nothing about this changed, so the rows stay as they are.
-        if (text == _shownText)
+        if (announce && text == _shownText)
         {
             return;
         }
