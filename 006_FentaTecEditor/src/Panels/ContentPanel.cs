@@ -815,7 +815,7 @@ internal sealed partial class ContentPanel : EditorElement
         // path point inside it.
         items.Add(MenuItem.Command("Copy Path", () => root.Clipboard.Text = node.Entry is null ? node.Path : node.Path + "/" + node.Name));
         // From Favourites, Recent or a search this is how the folder that holds it is reached.
-        var folder = node.Parent;
+        var folder = node.Parent is null ? null : FolderOf(node);
         // Offered only when the file is not already in the folder on screen.
         if (folder is not null && !ReferenceEquals(folder, _current))
         {
