@@ -19,6 +19,7 @@ internal sealed class InspectorPanel : EditorElement
     private readonly PropertyGrid _grid;
     private MissionTask? _shown;
     private int _shownRevision = -1;
+    private MissionTask[] _shownSelection = [];
     private string? _shownDetails;
     private const string ConditionParameter = "Condition";
 
@@ -80,10 +81,12 @@ internal sealed class InspectorPanel : EditorElement
         // parameters and 2 selected give 3*4096+2 = 12290; any change to either forces a rebuild.
         // No task gives -4096 plus the count.
         var revision = (primary?.Parameters.Count ?? -1) * 4096 + _workspace.Selection.Count;
-        if (!ReferenceEquals(primary, _shown) || revision != _shownRevision)
+        if (!ReferenceEquals(primary, _shown) || revision != _shownRevision
+            || !_workspace.Selection.Items.SequenceEqual(_shownSelection))
         {
             _shown = primary;
             _shownRevision = revision;
+            _shownSelection = _workspace.Selection.Items.ToArray();
             Rebuild();
         }
     }
