@@ -243,9 +243,8 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
             outputTypes[node.Key.Value + "|" + output.Name] = output.Type;
         }
 
-        // The null-forgiving operator means a null dictionary of problems throws here, even though
-        // the parameter is declared nullable.
-        problems!.TryGetValue(task, out var problem);
+        // A null dictionary of problems means the task has none.
+        var problem = problems?.GetValueOrDefault(task);
         return new CanvasNode(node.Key.Value, Title(node), position, Header(task.TypeName, theme),
             inputs, outputs)
         {
