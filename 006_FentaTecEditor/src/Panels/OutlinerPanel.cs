@@ -177,7 +177,7 @@ internal sealed class OutlinerPanel : EditorElement
         // Dropping after the target lands one slot past it. Each further task in the
         // multi-selection lands one more slot down, so a selection of three dropped after index 4
         // targets 5, 6 and 7.
-        var index = location.Index + (after ? 1 : 0) + offset;
+        var index = location.Index + (after ? 1 + offset : 0);
         var current = document.Locate(moving);
         // A task taken from above the target in the same parent frees its slot before it is
         // reinserted, so every later index shifts up by one. For example, moving index 2 to just
