@@ -87,7 +87,7 @@ internal sealed class OrientationGizmo
 			Bgra32.FromRgba(0, 0, 0, hovered ? (byte)110 : (byte)60));
 
 		// Sorting by depth along forward draws far dots first, so the nearer ones overlap them.
-		foreach (int dot in Enumerable.Range(0, 6).OrderBy(
+		foreach (int dot in Enumerable.Range(0, 6).OrderByDescending(
 			d => Place(area, yaw, pitch, d).Depth).ToArray())
 		{
 			(UiVec2 at, double depth) = Place(area, yaw, pitch, dot);
