@@ -144,7 +144,7 @@ internal sealed class PatrolTool
             PatrolRoute looked = asked;
             // The route is read again here, so when the asking waypoint has gone since the
             // request, nothing is added, but an edit is still recorded.
-            if (asked.Waypoints[asking] is { } at)
+            if (asking < asked.Waypoints.Count && asked.Waypoints[asking] is { } at)
             {
                 PatrolWaypoint edited = at with
                 {
