@@ -239,7 +239,7 @@ public sealed partial class SaveSlotStore
         // The list is written in full each time. A failed write leaves memory ahead of disk until
         // the next Flush succeeds.
         try { File.WriteAllText(path, JsonSerializer.Serialize(_slots.ToArray(), SaveSlotJsonContext.Default.SaveSlotArray)); }
-        catch (IOException) { /* A manifest that can't be written leaves the in-memory list as it is. */ }
+        catch (IOException) { /* A manifest that can't be written leaves the in-memory list as it is; the caller is told. */ throw; }
     }
 
     private static string ScreenshotFileName(int slot, string profileName)
