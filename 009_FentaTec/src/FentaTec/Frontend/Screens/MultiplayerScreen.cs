@@ -951,7 +951,7 @@ public sealed class MultiplayerScreen : ShellScreen
         {
             _tab = index;
             // A tab switch on the phone closes any open sheet.
-            _sheet = false;
+            CloseSheet();
             ShowContent();
             RequestLayout();
             Focus?.Validate();
