@@ -324,7 +324,7 @@ public sealed class SettingsScreen : ShellScreen
             return false;
         }
         _armingBindingRow = null;
-        if (input.Keyboard.WasPressed(KeyCode.R))
+        if (input.Keyboard.WasPressed(KeyCode.R) && !(Focus?.Focused is TextBox))
             ResetCurrentTab();
         // Bracket tab switching is skipped while a text box has focus, so typing brackets does not
         // change tabs.
@@ -341,9 +341,9 @@ public sealed class SettingsScreen : ShellScreen
         }
         // Apply and Discard keys only act on staged tabs; on live tabs changes have already taken
         // effect.
-        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.F))
+        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.F) && !(Focus?.Focused is TextBox))
             _flow.Apply();
-        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.Backspace))
+        if (IsStagedTab && input.Keyboard.WasPressed(KeyCode.Backspace) && !(Focus?.Focused is TextBox))
             _flow.Discard();
         return base.HandleInput(nav, input);
     }
