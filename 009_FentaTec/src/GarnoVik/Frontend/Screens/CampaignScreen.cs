@@ -102,8 +102,8 @@ public sealed class CampaignScreen : ShellScreen
             Width = 560f,
             Height = 280f
         };
-        // The preview is always seeded from the built-in list rather than the selected entry, so
-        // after a rebuild it can differ from the highlighted row until one is tapped.
+        // The preview starts on the built-in first mission and is re-seeded from the selected
+        // entry once the mission list is built.
         thumbFrame.SetMission(DefaultMissions[0].Id);
         leftPanel.AddChild(thumbFrame);
 
@@ -183,6 +183,15 @@ public sealed class CampaignScreen : ShellScreen
             };
             _rowWidgets.Add(row);
             listPanel.AddChild(row);
+        }
+
+        var selected = missions[_selectedIndex];
+        thumbFrame.SetMission(selected.Id);
+        if (_missionDescLabel is not null)
+        {
+            _missionDescLabel.Text = string.IsNullOrEmpty(selected.Description)
+                ? "Execute tactical espionage objectives."
+                : selected.Description;
         }
 
         _scroll.AddChild(listPanel);
