@@ -448,6 +448,7 @@ public sealed class ConsoleModel : IConsoleOutput
 		// Looks at the character just before the caret, so a caret right after a space starts a
 		// new empty token. Example: "set a|" with the caret at 5 finds the space at 3, giving
 		// start 4.
+		if (_edit.Caret == 0) return 0;
 		return Math.Min(text.LastIndexOfAny([' ', ';'], Math.Max(0, _edit.Caret - 1)) + 1, text.Length);
 	}
 
