@@ -135,7 +135,7 @@ public sealed class ConsoleSystem
 		if (!_kept.Remove(e.Variable.Name, out string? text)) return;
 
 		// A stale value the CVar no longer accepts is dropped silently.
-		e.Variable.TrySetText(text, out _);
+		if (MayAssign(e.Variable, out _)) e.Variable.TrySetText(text, out _);
 	}
 
 	public void AddOutput(IConsoleOutput output)
