@@ -28,7 +28,7 @@ public static class GraphicsPresetCommands
 		}
 
 		// Custom can be parsed but is refused, so it can only come from editing settings by hand.
-		if (!Enum.TryParse<GraphicsPreset>(context[0], ignoreCase: true, out var preset) || preset == GraphicsPreset.Custom)
+		if (!Enum.TryParse<GraphicsPreset>(context[0], ignoreCase: true, out var preset) || !Enum.IsDefined(preset) || preset == GraphicsPreset.Custom)
 		{
 			context.Error("'" + context[0] + "' is not a preset. Choose vanilla, enhanced, high or ultra.");
 			return;
