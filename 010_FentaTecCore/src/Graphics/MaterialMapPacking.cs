@@ -152,7 +152,7 @@ internal static class MaterialMapPacking
                 // The factors are not clamped before they are multiplied, so Quantise caps the
                 // result to 0..255. Alpha carries metallic here, not occlusion.
                 destination[y * width + x] = new Bgra32(
-                    Quantise(roughness),
+                    Quantise(roughness * 0.5f),
                     normalY,
                     normalX,
                     Quantise(metallic));
