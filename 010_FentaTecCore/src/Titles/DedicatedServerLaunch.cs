@@ -115,8 +115,8 @@ public sealed record DedicatedServerLaunch
         foreach (string candidate in new[]
         {
             Environment.GetEnvironmentVariable("FENTATEC_SERVER"),
-            Path.Combine(besides, file),
-            Path.Combine(besides, "server", file),
+            besides is null ? null : Path.Combine(besides, file),
+            besides is null ? null : Path.Combine(besides, "server", file),
         })
         {
             if (!string.IsNullOrEmpty(candidate) && File.Exists(candidate))
