@@ -189,7 +189,9 @@ public sealed class GraphStreamReader
                 Take(Take(1)[0]);
                 break;
             case GraphValueType.Blob:
-                // A negative length is rejected by Take's own check.
+                // The element-type byte and the framing byte come before the length. A negative
+                // length is rejected by Take's own check.
+                Take(2);
                 Take(BinaryPrimitives.ReadInt32LittleEndian(Take(4)));
                 break;
         }

@@ -33,4 +33,25 @@ public class GraphFileTests
         // The editor's document keeps the route table where it can rebuild it in place.
         Assert.True(GraphDocument.Read(bytes).RebuildRoutes());
     }
+
+    [Fact]
+    public void EveryFieldOfAWrittenGraphIsSkippedByItsOwnLength()
+    {
+        GraphWriteNode[] nodes = [new(0, new Vector3d(0, 0, 0)), new(1, new Vector3d(4096, 0, 0))];
+        byte[] bytes = GraphFileWriter.Write(2, nodes, [new(0, 1, GraphFileWriter.WalkLink)]);
+        var reader = new GraphStreamReader(bytes);
+        var skipped = new List<GraphValueType>();
+
+        // The walk a reader makes over fields it does not know: the hash, the type and the value.
+        reader.ReadRawUInt32();
+        while (!reader.IsAtEnd)
+        {
+            reader.ReadUInt32();
+            reader.SkipValue();
+            skipped.Add(reader.SkipValue());
+        }
+
+        Assert.Contains(GraphValueType.Blob, skipped);
+        Assert.Equal(bytes.Length, reader.Position);
+    }
 }
