@@ -183,8 +183,8 @@ public sealed class BoneClip
 
         if (!_eventIntervalWrapped)
         {
-            // The rate check keeps a frozen but armed clip reporting only its start events.
-            return Rate != 0f && TryFind(eventId, EventSpan.Interval, out time);
+            // A frozen but armed clip stored an empty interval, so it reports only its start events.
+            return TryFind(eventId, EventSpan.Interval, out time);
         }
 
         // A wrapped interval is split at the seam. One piece runs from the old head to the end of
