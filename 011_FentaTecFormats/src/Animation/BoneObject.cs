@@ -411,8 +411,8 @@ public sealed class BoneObject
                 rotation = BoneRotationSampler.Slerp(was, rotation, weight);
             }
 
-            // The bend multiplies on the left, so it is applied after the animated rotation.
-            _locals[bone] = _bends?[bone] is { } turn ? turn * rotation : rotation;
+            // The bend multiplies on the right, so it is taken in the bone's own frame.
+            _locals[bone] = _bends?[bone] is { } turn ? rotation * turn : rotation;
         }
 
         return BonePose.Evaluate(_set.Skeleton, _locals, rootPosition, rootRotation);
