@@ -164,6 +164,9 @@ public static class SpriteSheet
         if (frame.Width > 0 && frame.Height > 0)
             return (Math.Min(frame.Width, MaximumEdge), Math.Min(frame.Height, MaximumEdge));
         TextureImage texture = sprite.Textures[frame.TextureIndex];
+        // A window with zero width or height counts as none, so the whole image's size is used.
+        if (frame.U1 == frame.U0 || frame.V1 == frame.V0)
+            return (texture.Width, texture.Height);
         // The size is the UV window's span scaled to the texture: 0.25 of a 256-pixel texture is
         // 64.
         return ((int)Math.Round(Math.Abs(frame.U1 - frame.U0) * texture.Width),
@@ -198,7 +201,7 @@ public static class SpriteSheet
                 // Samples are taken at pixel centres and clamped, so a window reaching to 1.0
                 // never reads past the last row.
                 int sourceY = Math.Clamp(
-                    (int)(((window ? frame.V0 + (frame.V1 - frame.V0) * ((y + 0.5f) / height) : (y + 0.5f) / texture.Height) * texture.Height)),
+                    (int)(((window ? frame.V0 + (frame.V1 - frame.V0) * ((y + 0.5f) / height) : (y + 0.5f) / height) * texture.Height)),
                     0,
                     texture.Height - 1);
                 for (int x = 0; x < width; x++)
@@ -207,7 +210,7 @@ public static class SpriteSheet
                     if (destinationX < 0 || destinationX >= _width)
                         continue;
                     int sourceX = Math.Clamp(
-                        (int)(((window ? frame.U0 + (frame.U1 - frame.U0) * ((x + 0.5f) / width) : (x + 0.5f) / texture.Width) * texture.Width)),
+                        (int)(((window ? frame.U0 + (frame.U1 - frame.U0) * ((x + 0.5f) / width) : (x + 0.5f) / width) * texture.Width)),
                         0,
                         texture.Width - 1);
                     Bgra32 colour = source[(sourceY * texture.Width) + sourceX];
