@@ -69,6 +69,11 @@ public static class TgaImage
             }
 
             palette = ReadPalette(data.Slice(paletteOffset, paletteLength), colourMapLength, entrySize);
+            if (colourMapDepth == 15)
+            {
+                MakeOpaque(palette);
+            }
+
             paletteOffset += paletteLength;
         }
         else if (kind == 1)
@@ -98,6 +103,11 @@ public static class TgaImage
         else
         {
             DecodeRaw(body, pixels, bytesPerPixel, kind, palette);
+        }
+
+        if (pixelDepth == 15)
+        {
+            MakeOpaque(pixels);
         }
 
         // Bit 5 of the descriptor is set when the file already begins at the top: the exception,
@@ -268,6 +278,15 @@ public static class TgaImage
         (byte)(((value >> 5) & 0b11111) * 255 / 31),
         (byte)(((value >> 10) & 0b11111) * 255 / 31),
         (value & 0b1_00000_00000_00000) != 0 ? (byte)255 : (byte)0);
+
+    /// <summary>A 15-bit colour has no alpha bit: its top bit is unused, so it is opaque.</summary>
+    private static void MakeOpaque(Span<Bgra32> pixels)
+    {
+        foreach (ref Bgra32 pixel in pixels)
+        {
+            pixel = new Bgra32(pixel.B, pixel.G, pixel.R, 255);
+        }
+    }
 
     private static void FlipVertically(Span<Bgra32> pixels, int width, int height)
     {
