@@ -123,7 +123,8 @@ public sealed class MtpPack
 
         material = _materials[index];
         // A material that names a texture past the table is as unusable as one that names none.
-        return !material.Texture.IsNone && material.Texture.Index < TextureNames.Count;
+        return !material.Texture.IsNone
+            && (material.Texture.IsCommon || material.Texture.Index < TextureNames.Count);
     }
 
     /// <summary>Resolves an instance's material slot to the name of the texture drawn there.</summary>
