@@ -218,8 +218,8 @@ public static class TerrainOctreeRewriter
 
         private uint Place(byte[] block)
         {
-            // An empty block is exactly eight bytes with a zero first word; only these are shared.
-            var empty = BinaryPrimitives.ReadUInt16LittleEndian(block) == 0 && block.Length == 8;
+            // An empty block is exactly eight zero bytes; only these are shared.
+            var empty = block.Length == 8 && !block.AsSpan().ContainsAnyExcept((byte)0);
             if (empty && _emptyBlock >= 0) return (uint)_emptyBlock;
             // Node records hold command offsets as u32, so the stream may not grow past
             // uint.MaxValue.
