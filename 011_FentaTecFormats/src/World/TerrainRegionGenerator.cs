@@ -37,7 +37,7 @@ public sealed class TerrainRegionGenerator
     public TerrainRegionGenerator(int exponent, long minX, long minY, Func<long, long, double> height)
     {
         ArgumentNullException.ThrowIfNull(height);
-        ArgumentOutOfRangeException.ThrowIfLessThan(exponent, 1);
+        ArgumentOutOfRangeException.ThrowIfLessThan(exponent, 2);
         ArgumentOutOfRangeException.ThrowIfGreaterThan(exponent, LeafExponent);
 
         Exponent = exponent;
