@@ -169,6 +169,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (frameGenerationState.VsyncSupported != this._frameGenerationVsyncSupported)
         {
             this._frameGenerationVsyncSupported = frameGenerationState.VsyncSupported;
+            this._frameGenerationForcesVsyncOff = !this._frameGenerationVsyncSupported;
             this.ApplyEffectiveVSync();
         }
         this.ReportOnChange("Frame generation present", !this._frameGenerationEnabled ? "off" : (frameGenerationState.Ok ? $"on, up to {this._frameGenerationMax + 1}x on this GPU" : $"not presenting ({frameGenerationState.Status}; smallest side it accepts {frameGenerationState.MinWidthOrHeight})"));

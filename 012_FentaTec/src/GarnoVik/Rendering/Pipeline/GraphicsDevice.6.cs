@@ -152,6 +152,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (state.VsyncSupported != _frameGenerationVsyncSupported)
         {
             _frameGenerationVsyncSupported = state.VsyncSupported;
+            _frameGenerationForcesVsyncOff = !_frameGenerationVsyncSupported;
             ApplyEffectiveVSync();
         }
 
