@@ -17,6 +17,8 @@ internal sealed class RecordingRhiDevice(ShaderTarget target = ShaderTarget.Spir
 
     public List<(IRhiTexture Source, IRhiTexture Destination)> Copies { get; } = [];
 
+    public List<byte[]> TextureWrites { get; } = [];
+
     public IRhiTexture CreateTexture(in RhiTextureDescriptor descriptor)
     {
         var texture = new RecordedTexture(descriptor);
@@ -54,7 +56,7 @@ internal sealed class RecordingRhiDevice(ShaderTarget target = ShaderTarget.Spir
     public void Flush() { }
     public void WriteBuffer(IRhiBuffer buffer, ulong offset, ReadOnlySpan<byte> data) { }
     public void WriteTexture<T>(in RhiTextureRegion destination, ReadOnlySpan<T> data, int bytesPerRow, in RhiExtent3D size)
-        where T : unmanaged { }
+        where T : unmanaged => TextureWrites.Add(System.Runtime.InteropServices.MemoryMarshal.AsBytes(data).ToArray());
     public IRhiReadback ReadBuffer(IRhiBuffer buffer, ulong offset = 0, ulong sizeInBytes = 0) => throw new NotSupportedException();
     public bool BeginFrame(out RhiFrame frame) => throw new NotSupportedException();
     public bool EndFrame(in RhiFrame frame) => throw new NotSupportedException();

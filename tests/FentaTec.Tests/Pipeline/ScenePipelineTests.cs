@@ -108,5 +108,17 @@ public class ScenePipelineTests
         Assert.Equal(cutout, OpacityMasks.IsCutout(pixels, 10, 10));
     }
 
+    [Fact]
+    public void ATracedTextureIsStoredInTheBlueFirstOrderOfItsAtlas()
+    {
+        var device = new RecordingRhiDevice();
+        using var albedo = new TracedAlbedo(device, 32);
+        var red = Enumerable.Repeat(new Bgra32(0, 0, 255, 255), 64).ToArray();
+
+        Assert.Equal(0, albedo.Register(1, red, 8, 8));
+        Assert.Equal(RhiTextureFormat.Bgra8UnormSrgb, albedo.Texture.Format);
+        Assert.Equal([0, 0, 255, 255], device.TextureWrites.Single()[..4]);
+    }
+
     private static (int Width, int Height) Size(IRhiTexture texture) => (texture.Width, texture.Height);
 }

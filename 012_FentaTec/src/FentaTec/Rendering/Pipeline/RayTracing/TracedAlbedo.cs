@@ -215,10 +215,10 @@ internal sealed class TracedAlbedo : IDisposable
                 }
 
                 int t = (ty * resolution + tx) * 4;
-                // Written as R, G, B, A, not the source's B, G, R, A order.
-                texels[t] = (byte)(sumR / n);
+                // Written as B, G, R, A, the source's order, matching the atlas format.
+                texels[t] = (byte)(sumB / n);
                 texels[t + 1] = (byte)(sumG / n);
-                texels[t + 2] = (byte)(sumB / n);
+                texels[t + 2] = (byte)(sumR / n);
                 texels[t + 3] = (byte)(sumA / n);
             }
         }
