@@ -19,6 +19,8 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 	internal sealed class WorldScene : IDisposable {
 		// One instance per distinct world placement.
 		private const int MaxInstances = 16384;
+		// The instance capacity the scene was actually sized for.
+		private readonly int _capacity;
 		private readonly RayTracingScene _scene;
 		private readonly Dictionary<uint, WorldSceneGeometry> _geometries = new();
 		// The frame on which each static placement was last observed.
@@ -67,8 +69,8 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 			ArgumentNullException.ThrowIfNull(device);
 			ArgumentNullException.ThrowIfNull(structures);
 			ArgumentNullException.ThrowIfNull(logger);
-			_scene = new RayTracingScene(device, structures,
-					Math.Min(MaxInstances, structures.MaxInstances));
+			_capacity = Math.Min(MaxInstances, structures.MaxInstances);
+			_scene = new RayTracingScene(device, structures, _capacity);
 			_records = new HitRecordAllocator(device, logger);
 		}
 
@@ -167,7 +169,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 			}
 			// The cap is checked only after a known static placement has been refreshed, so a full
 			// scene still tracks which placements stay in view.
-			if (_instances.Count >= MaxInstances) return;
+			if (_instances.Count >= _capacity) return;
 			if (!_geometries.TryGetValue(meshId, out WorldSceneGeometry record)) {
 				// The geometry budget is per frame, so a burst of newly
 				// visible meshes is built over several frames.
@@ -347,7 +349,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing {
 			} else if (!existed) {
 				return;
 			}
-			if (_instances.Count >= MaxInstances) return;
+			if (_instances.Count >= _capacity) return;
 			// Unmasked: a caster shadows every light that can see it. It is
 			// bound as a moving instance, so it lives for this frame only.
 			const bool movingInstance = true;
