@@ -1,3 +1,5 @@
+using FentaTec.Rendering.Pipeline;
+using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.Rhi.Push;
 using FentaTec.Shaders;
 using FentaTec.Shaders.Glsl;
@@ -68,5 +70,12 @@ public class ShaderLibraryTests
         Assert.Null(unit.Sampler);
         Assert.Equal(display.Binding, unit.Unit);
         Assert.Contains("SPIRV_CROSS_CONSTANT_ID_65", GlslCatalog.Get(ShaderModuleId.Compose, ShaderVariant.Default, ShaderStage.Fragment));
+    }
+
+    [Fact]
+    public void The_fog_integration_binds_the_scattering_volume_it_only_reads_as_read_only()
+    {
+        var scattering = Assert.Single(ShaderCatalog.GetReflection(ShaderModuleId.FogIntegrate).Bindings, b => b.Name == "uScattering");
+        Assert.Equal(RhiStorageAccess.ReadOnly, ShaderBindingLayout.EntryFor(scattering, RhiShaderStages.Compute).StorageAccess);
     }
 }

@@ -122,7 +122,12 @@ public static class ShaderBindingLayout
 			? binding.StorageAccess
 			: binding.WgslStorageAccess;
 
-		return access == ShaderStorageAccess.ReadWrite ? RhiStorageAccess.ReadWrite : RhiStorageAccess.WriteOnly;
+		return access switch
+		{
+			ShaderStorageAccess.ReadWrite => RhiStorageAccess.ReadWrite,
+			ShaderStorageAccess.ReadOnly => RhiStorageAccess.ReadOnly,
+			_ => RhiStorageAccess.WriteOnly
+		};
 	}
 
     private static RhiTextureViewDimension Dimension(ShaderBinding binding) => (binding.Dimensions, binding.Arrayed) switch
