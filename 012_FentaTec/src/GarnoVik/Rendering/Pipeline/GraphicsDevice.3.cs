@@ -275,7 +275,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IMeshDevice, IDraw
         var padded = ReadBack(row * image.Height * slices, (encoder, staging) =>
             encoder.CopyTextureToBuffer(
                 new RhiTextureRegion(image),
-                new RhiBufferTextureCopy(staging, Offset: 0, (ulong)row, ulong.MaxValue),
+                new RhiBufferTextureCopy(staging, Offset: 0, (ulong)row, (ulong)image.Height),
                 new RhiExtent3D(image.Width, image.Height, slices)));
         // The staging rows are padded to the aligned pitch; only the first Width × bytes-per-texel
         // bytes of each are copied out, packed tightly. Example: a 30-wide Rgba8 image has
