@@ -146,7 +146,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // The floor keeps a zero previous scale from dividing by zero. The ratio is tested against
         // both bounds, so zooming in and zooming out both reset.
         float zoomRatio = _unprojection.YScale / MathF.Max(_previousUnprojection.YScale, 1e-6f);
-        if (zoomRatio > DiscontinuityZoom || zoomRatio < RainSkyGather)
+        if (zoomRatio > DiscontinuityZoom || zoomRatio < 1f / DiscontinuityZoom)
         {
             reasons |= HistoryResetReason.ZoomChange;
         }
