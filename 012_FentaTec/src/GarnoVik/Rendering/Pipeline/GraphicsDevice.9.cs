@@ -467,7 +467,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         Vector3f sunColour = _lighting.SunColour * _lighting.Scale;
         data[56] = sunColour.X; data[57] = sunColour.Y; data[58] = sunColour.Z;
         data[60] = _lighting.AmbientColour.X; data[61] = _lighting.AmbientColour.Y; data[62] = _lighting.AmbientColour.Z;
-        data[LampBounceMapSize] = field.Levels;
+        data[64] = field.Levels;
         data[65] = field.Resolution;
         // At most four levels fit the block; extra levels are dropped and missing ones stay zero.
         for (int level = 0; level < 4 && level < field.Levels; level++)
