@@ -426,7 +426,7 @@ public sealed unsafe partial class GraphicsDevice
                 new RhiColorTargetState(RhiTextureFormat.Rgba16Float, null, RhiColorWrite.All),
                 new RhiColorTargetState(RhiTextureFormat.Rgba16Float, null, RhiColorWrite.All),
             ],
-            DepthStencil: Mesh3DPipelineCache.DepthStateFor(DepthState.WriteOnly, SceneTargetSet.FormatOf(SceneTargetId.Depth)),
+            DepthStencil: Mesh3DPipelineCache.DepthStateFor(DepthState.ReadWrite, SceneTargetSet.FormatOf(SceneTargetId.Depth)),
             Primitive: new RhiPrimitiveState(RhiPrimitiveTopology.TriangleList, Mesh3DPipelineCache.CullFor(cull)),
             Label: $"RigGuides-{cull}-{alphaReference}"));
         _rigGuidePipelines[(cull, alphaReference)] = pipeline;
