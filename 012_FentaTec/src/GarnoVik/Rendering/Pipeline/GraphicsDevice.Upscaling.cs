@@ -41,7 +41,7 @@ public sealed partial class GraphicsDevice
         var texture = _device.CreateTexture(new RhiTextureDescriptor(
             edge,
             edge,
-            RhiTextureFormat.Rgba8UnormSrgb,
+            RhiTextureFormat.Bgra8UnormSrgb,
             RhiTextureUsage.TextureBinding | RhiTextureUsage.CopyDst,
             6,
             1,
