@@ -162,9 +162,11 @@ public sealed class Party : IDisposable
 	public void Dispose()
 	{
 		var s = State;
+		Task? leave = null;
 		if (s is not null && Failure == null)
-			Send(HttpMethod.Post, "/v1/parties/" + s.Code + "/leave", new JsonObject { ["member"] = Member, ["token"] = Token });
-		_cancel.Cancel();
+			leave = Send(HttpMethod.Post, "/v1/parties/" + s.Code + "/leave", new JsonObject { ["member"] = Member, ["token"] = Token });
+		if (leave is null) _cancel.Cancel();
+		else leave.ContinueWith(_ => _cancel.Cancel(), TaskScheduler.Default);
 		Failure ??= "left";
 	}
 
