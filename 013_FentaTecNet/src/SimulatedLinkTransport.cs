@@ -49,9 +49,11 @@ public sealed class SimulatedLinkTransport : INetTransport
     readonly Func<double> _clock;
     readonly Random _random;
     readonly byte[] _scratch;
-    readonly PriorityQueue<Pending, double> _outgoing = new();
-    readonly PriorityQueue<Pending, double> _incoming = new();
+    readonly PriorityQueue<Pending, (double Arrives, long Order)> _outgoing = new();
+    readonly PriorityQueue<Pending, (double Arrives, long Order)> _incoming = new();
     readonly Dictionary<NetAddress, Wire> _wires = new();
+    readonly Dictionary<NetAddress, Wire> _receiveWires = new();
+    long _order;
 
     public SimulatedLinkTransport(INetTransport inner, Func<double> clock, int seed = 1)
     {
@@ -121,8 +123,17 @@ public sealed class SimulatedLinkTransport : INetTransport
     {
         FlushOutgoing();
         while (_inner.TryReceive(_scratch, out var from, out var size))
-            Schedule(_incoming, Receive, from, _scratch.AsSpan(0, size), _clock());
-        if (_incoming.TryPeek(out var pending, out var arrives) && arrives <= _clock())
+        {
+            var leaves = _clock();
+            if (Receive.Bandwidth > 0)
+            {
+                if (!_receiveWires.TryGetValue(from, out var wire)) _receiveWires[from] = wire = new Wire();
+                wire.FreeAt = Math.Max(wire.FreeAt, leaves) + size / Receive.Bandwidth;
+                leaves = wire.FreeAt;
+            }
+            Schedule(_incoming, Receive, from, _scratch.AsSpan(0, size), leaves);
+        }
+        if (_incoming.TryPeek(out var pending, out var arrives) && arrives.Arrives <= _clock())
         {
             _incoming.Dequeue();
             // CopyTo throws if buffer is shorter than the datagram; the caller must size it for
@@ -142,7 +153,7 @@ public sealed class SimulatedLinkTransport : INetTransport
     /// <summary>Runs a datagram through a line's conditions and leaves it queued on the way there.
     /// A lost one never arrives and a duplicate arrives twice, each copy drawing its own
     /// jitter.</summary>
-    void Schedule(PriorityQueue<Pending, double> queue, SimulatedLinkSettings line,
+    void Schedule(PriorityQueue<Pending, (double Arrives, long Order)> queue, SimulatedLinkSettings line,
         NetAddress address, ReadOnlySpan<byte> datagram, double leaves)
     {
         // Loss is drawn once per datagram, before duplication, so a lost datagram is never
@@ -154,14 +165,14 @@ public sealed class SimulatedLinkTransport : INetTransport
             var arrives = leaves + line.Latency + line.Jitter * _random.NextDouble();
             // ToArray copies because the span may be the shared scratch buffer, which the next
             // receive overwrites.
-            queue.Enqueue(new Pending(address, datagram.ToArray()), arrives);
+            queue.Enqueue(new Pending(address, datagram.ToArray()), (arrives, _order++));
         }
     }
 
     void FlushOutgoing()
     {
         var now = _clock();
-        while (_outgoing.TryPeek(out var next, out var arrives) && arrives <= now)
+        while (_outgoing.TryPeek(out var next, out var arrives) && arrives.Arrives <= now)
         {
             _outgoing.Dequeue();
             // Queued sends reach the wrapped transport only when Send or TryReceive runs, so the
