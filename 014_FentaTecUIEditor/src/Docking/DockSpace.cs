@@ -330,10 +330,10 @@ public sealed class DockSpace : EditorElement
             // 40-pixel drag moves 0.025. The Max(1, ...) keeps a zero-size pair from dividing by
             // zero.
             float delta = ((vertical ? e.Position.Y : e.Position.X) - press) / MathF.Max(1, pixelsPerRatio);
-            float min = Theme.Px(80) / MathF.Max(1, pixelsPerRatio); // no panel squashes past usefulness
+            float min = MathF.Min(Theme.Px(80) / MathF.Max(1, pixelsPerRatio), (before + after) * 0.5f); // no panel squashes past usefulness
             // The pair keeps the sum it had when the drag began, so the split's other ratios never
-            // change. Each side stays at least 80 scaled pixels, measured against the span at the
-            // moment of this move.
+            // change. Each side stays at least 80 scaled pixels (or half the pair when the pair is
+            // narrower), measured against the span at the moment of this move.
             float first = Math.Clamp(before + delta, min, before + after - min);
             split.Ratios[index] = first;
             split.Ratios[index + 1] = before + after - first;

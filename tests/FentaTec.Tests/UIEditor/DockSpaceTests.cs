@@ -29,6 +29,27 @@ public class DockSpaceTests
     }
 
     [Fact]
+    public void ADividerBetweenTwoNarrowPanelsCanBeDragged()
+    {
+        var dock = new DockSpace(EditorTestRoot.Theme);
+        var narrow = new Canvas();
+        dock.Register(new DockPanel("wide", "W", new Canvas()));
+        dock.Register(new DockPanel("narrow", "N", narrow));
+        dock.Register(new DockPanel("last", "L", new Canvas()));
+        Assert.True(dock.LoadLayout("H(0.9:T(wide*),0.05:T(narrow*),0.05:T(last*))"));
+        string layout = dock.SaveLayout();
+        var host = new EditorTestRoot(dock);
+
+        // The pair beside the seam is narrower than the 80 pixels each side keeps, so it stays put.
+        var seam = new UiVec2(narrow.Bounds.Right + 1, 300);
+        host.Frame(seam, down: true);
+        host.Frame(new(seam.X - 10, 300), down: true);
+        host.Frame(new(seam.X - 10, 300), down: false);
+
+        Assert.Equal(layout, dock.SaveLayout());
+    }
+
+    [Fact]
     public void ShowingAPanelStacksItInTheGroupItIsAskedBeside()
     {
         var dock = new DockSpace(EditorTestRoot.Theme);
