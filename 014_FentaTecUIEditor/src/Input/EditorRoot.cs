@@ -560,6 +560,8 @@ public sealed class EditorRoot : EditorElement
         // Escape cancels a capture in progress.
         if (e.Key == Input.KeyCode.Escape && _captured is { } captured)
         {
+            _drag = null;
+            _dropTarget = null;
             EndCapture();
             captured.OnCaptureLost();
             return;
