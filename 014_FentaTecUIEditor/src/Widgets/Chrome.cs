@@ -308,7 +308,7 @@ public sealed class Slider : EditorElement
             ? Minimum * Math.Pow(Maximum / Minimum, fraction)
             : Minimum + (Maximum - Minimum) * fraction;
         // Clamping also covers rounding in Math.Pow landing just outside the range.
-        _value = Math.Clamp(raw, Minimum, Maximum);
+        _value = Math.Clamp(raw, Minimum, Math.Max(Minimum, Maximum));
         ValueChanged?.Invoke(_value, final);
     }
 }
