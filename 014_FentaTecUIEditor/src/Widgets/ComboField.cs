@@ -26,6 +26,10 @@ public sealed class ComboField : EditorElement
     /// popup nor commit a second time.</summary>
     private bool _picking;
 
+    /// <summary>Set when the popup closed itself while the pointer was on the arrow, so the press that
+    /// dismissed it does not reopen it on reaching the arrow.</summary>
+    private bool _closedOnArrow;
+
     public ComboField(EditorTheme theme) : base(theme)
     {
         _text = new TextField(theme);
@@ -109,7 +113,11 @@ public sealed class ComboField : EditorElement
 
             // The popup can close itself on an outside press; clearing the field here lets the
             // next Open build and show a fresh one instead of updating a closed one.
-            _popup.Closed += _ => _popup = null;
+            _popup.Closed += _ =>
+            {
+                _popup = null;
+                _closedOnArrow = ArrowRect.Contains(Root?.PointerPosition ?? default);
+            };
             root.ShowPopup(_popup);
         }
 
@@ -153,7 +161,12 @@ public sealed class ComboField : EditorElement
     /// the text focused. Every other press is left to the text.</summary>
     protected internal override bool OnPointerDown(in PointerEvent e)
     {
+        var closedOnArrow = _closedOnArrow;
+        _closedOnArrow = false;
+
         if (e.Button != PointerButton.Left || !ArrowRect.Contains(e.Position)) return false;
+
+        if (closedOnArrow) return true;
 
         if (_popup is not null)
         {
@@ -250,6 +263,7 @@ public sealed class ComboField : EditorElement
         // popup that doesn't.
         _popup?.Close();
         _popup = null;
+        _closedOnArrow = false;
     }
 
     /// <summary>The suggestion list itself.</summary>
