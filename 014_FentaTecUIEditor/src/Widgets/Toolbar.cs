@@ -22,6 +22,10 @@ public sealed class Toolbar : EditorElement
     /// A null entry is a separator.
     /// </summary>
     readonly List<UiElement?> _items = [];
+    /// <summary>
+    /// Width given to each spring by the last arrange pass.
+    /// </summary>
+    float _springWidth;
 
     public Toolbar(EditorTheme theme) : base(theme) { }
 
@@ -64,7 +68,7 @@ public sealed class Toolbar : EditorElement
         }
         // The space left is shared evenly among the springs and never goes below zero, so an
         // overfull toolbar overflows to the right.
-        float spring = springs > 0 ? MathF.Max(0, contentRect.Width - Theme.Padding * 2 - fixedWidth) / springs : 0;
+        float spring = _springWidth = springs > 0 ? MathF.Max(0, contentRect.Width - Theme.Padding * 2 - fixedWidth) / springs : 0;
         float x = contentRect.X + Theme.Padding, y = MathF.Round(contentRect.Y + (contentRect.Height - Theme.ControlHeight) * 0.5f);
         foreach (UiElement? item in _items)
         {
@@ -83,10 +87,10 @@ public sealed class Toolbar : EditorElement
         foreach (UiElement? item in _items)
         {
             // Repeats the arrange walk to place each separator line in the middle of its 13 DIP
-            // slot. Springs are skipped and add nothing here, so these lines line up with the
-            // arranged buttons only while the toolbar has no spring before them.
+            // slot. Springs add the width given to them by the last arrange, so these lines line
+            // up with the arranged buttons.
             if (item is null) { painter.FillRect(new UiRect(MathF.Round(x + Theme.Px(6)), Bounds.Y + Theme.Px(9), Theme.Hairline, Bounds.Height - Theme.Px(18)), Theme.Border); x += Theme.Px(13); continue; }
-            if (item != Spring) x += item.DesiredSize.X + gap;
+            x += item == Spring ? _springWidth : item.DesiredSize.X + gap;
         }
     }
 }
