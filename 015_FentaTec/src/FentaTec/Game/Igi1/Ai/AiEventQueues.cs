@@ -123,8 +123,9 @@ public sealed class AiEventQueues
         // RecordsOf or HeadOf.
         create.Add(AiEventRecord.Simple(Game.Ai.AiEvent.Create));
         bool interrupted = dispatch(Game.Ai.AiEvent.Create, -1);
-        // Cleared straight away without touching the pending count, since it never went through
-        // Post.
+        // Cleared straight away; only records that went through Post are taken off the pending
+        // count, since the broadcast record itself never went through Post.
+        _pending -= create.Count - 1;
         create.Clear();
         // Set after the broadcast, so posts made during dispatch still face the pre-initialisation
         // gate.
