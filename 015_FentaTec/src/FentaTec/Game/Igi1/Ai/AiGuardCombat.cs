@@ -326,7 +326,7 @@ public sealed class AiGuardCombat
 
         // The empty-clip branch no longer blocks further bursts once a burst starts here.
         _rpgState = 0;
-        return StartBurst(sense, primaryViewLengthInUnits, AiAimMode.None);
+        return StartBurst(sense, primaryViewLengthInUnits, AiAimMode.None, halveAccuracy: false);
     }
 
     /// <summary>
