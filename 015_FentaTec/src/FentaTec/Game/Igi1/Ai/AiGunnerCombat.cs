@@ -118,6 +118,7 @@ public sealed class AiGunnerCombat
             }
 
             _mounted = gun;
+            _coneTicks = ConeGraceTicks;
             // The mount channel carries the gun's task id; a dismount sends 1 on the same channel.
             return new AiGunnerCommand(MountChannelValue: (float)gun.TaskId, MountedThisTick: true);
         }
