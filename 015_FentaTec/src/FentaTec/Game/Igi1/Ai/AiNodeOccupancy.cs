@@ -195,9 +195,9 @@ public sealed class AiNodeOccupancy
         }
         var record = claim.Record;
         record.Occupants--;
-        // The dead variant removes the kernel at (row, row) instead of (row, col), so its weights
-        // come off a different cell than the one the claim stamped.
-        Stamp(claim.Record, claim.Row, rowForColumn ? claim.Row : claim.Col, -1);
+        // Both variants remove the kernel at (row, col), so its weights come off the same cell
+        // that the claim stamped.
+        Stamp(claim.Record, claim.Row, claim.Col, -1);
         if (claim.Record.Occupants <= 0)
         {
             // The grid is dropped with its last occupant, so the next claim on the node starts a
