@@ -79,7 +79,7 @@ public sealed class AiPatrolCombat
                         return AiPatrolAction.Follow;
                     }
                 }
-                if (WantsGrenade(sense, _parameters.GrenadeThrowWhenReloadingProbability))
+                if (WantsGrenade(sense, _parameters.GrenadeThrowProbability))
                 {
                     return AiPatrolAction.ThrowGrenade;
                 }
@@ -89,7 +89,7 @@ public sealed class AiPatrolCombat
                     ? AiPatrolAction.Fire : AiPatrolAction.LookForTarget;
             }
             // An empty clip gives a grenade throw a chance before the reload.
-            return WantsGrenade(sense, _parameters.GrenadeThrowProbability)
+            return WantsGrenade(sense, _parameters.GrenadeThrowWhenReloadingProbability)
                 ? AiPatrolAction.ThrowGrenade : AiPatrolAction.Reload;
         }
         _notVisibleTicks = notVisibleAtEntry + 1;
