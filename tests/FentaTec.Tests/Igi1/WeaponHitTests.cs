@@ -82,6 +82,25 @@ public sealed class WeaponHitTests
     }
 
     [Fact]
+    public void A_round_on_a_dead_soldier_kills_him_no_second_time()
+    {
+        var context = new SoldierContext(NullLogger.Instance);
+        var damage = new SoldierDamage(context, new SoldierFootsteps(context), (_, _, _) => { });
+        var soldier = SoldierAt(new Vector3d(0, 10 * Metre, 0));
+        var tally = new ShotTally();
+
+        // A fresh gun for each round, so no burst limit holds the trigger back.
+        for (int round = 0; round < 200 && soldier.Health?.IsDead != true; round++)
+            Assert.True(Shoot(new HeldGun(Rifle), Vector3f.UnitY, soldier, damage, tally));
+        Assert.True(soldier.Health!.IsDead);
+        int hits = tally.SoldierHits;
+
+        Assert.True(Shoot(new HeldGun(Rifle), Vector3f.UnitY, soldier, damage, tally));
+        Assert.Equal(1, tally.Kills);
+        Assert.Equal(hits, tally.SoldierHits);
+    }
+
+    [Fact]
     public void A_round_fired_past_the_soldier_leaves_him_unhurt()
     {
         var context = new SoldierContext(NullLogger.Instance);

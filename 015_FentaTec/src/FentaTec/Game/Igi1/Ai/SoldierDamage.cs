@@ -376,6 +376,8 @@ internal sealed class SoldierDamage
                 double length = travel.Length;
                 spray(struckView, hit.Position, length <= 1e-6 ? default : new Vector3f((float)(travel.X / length), (float)(travel.Y / length), (float)(travel.Z / length)));
             }
+            // A dead body still bleeds, but takes no further damage, credit or death.
+            if (body.IsDead) return;
             if (_context.PuppetsOnly)
             {
                 // Zone 16 is what the credit counts as a head hit.
