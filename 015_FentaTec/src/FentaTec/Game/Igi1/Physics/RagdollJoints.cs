@@ -195,8 +195,8 @@ namespace FentaTec.Game.Igi1.Physics
                             Vector3f.Dot( axisOf[ i ] , decomposed.Bend ) ,
                             -1f ,
                             1f ) );
-                        // This stray angle is kept in bend but is not used when the limits are
-                        // built below; the swing limit comes from swing.
+                        // This stray angle is kept in bend, and the swing limit built below
+                        // comes from it.
                         bend[ i ] = MathF.Max( bend[ i ] , strayed );
                     }
 
@@ -207,7 +207,7 @@ namespace FentaTec.Game.Igi1.Physics
                 limits[ i ] = new RagdollJointRange(
                     axisOf[ i ] ,
                     Math.Clamp(
-                        swing[ i ] * Margin ,
+                        bend[ i ] * Margin ,
                         MinimumSwing ,
                         MaximumSwing
                     ) ,
