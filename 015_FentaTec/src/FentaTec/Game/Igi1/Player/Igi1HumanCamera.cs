@@ -38,7 +38,7 @@ public sealed class Igi1HumanCamera
 	private float _presentedAlpha = 1f;
 	private double _distance = InitialDistanceInUnits;
 	private double _target = TargetDistanceInUnits;
-	private double _targetPrevTick = TargetDistanceInUnits;
+	private double _distancePrevTick = InitialDistanceInUnits;
 
 	private static readonly Vector3d[] BodyPoints = new Vector3d[] {
 		new(-716.8, 716.8, 0), new(716.8, 716.8, 0), new(-716.8, -716.8, 0), new(716.8, -716.8, 0),
@@ -51,11 +51,11 @@ public sealed class Igi1HumanCamera
 		_death = death; _facing = facing;
 		_pitch = 0; _yaw = 0;
 		_distance = InitialDistanceInUnits;
-		_target = TargetDistanceInUnits; _targetPrevTick = _target;
+		_target = TargetDistanceInUnits; _distancePrevTick = _distance;
 		_walls = walls; _look = look; _lookPrevTick = look; _feet = feet;
 		_hasTickPair = false; _presentedAlpha = 1f;
 		IsActive = true;
-		BuildCamera(_look, _target);
+		BuildCamera(_look, _distance);
 	}
 
 	/// <summary>Advances the eye one tick. <paramref name="look"/> is the body's eye.</summary>
@@ -65,14 +65,14 @@ public sealed class Igi1HumanCamera
 		// On the first tick after Begin or Reset the previous look is the current one, so Present
 		// has nothing stale to blend from.
 		_lookPrevTick = _hasTickPair ? _look : look; _look = look; _feet = feet;
-		_targetPrevTick = _target; _hasTickPair = true;
+		_distancePrevTick = _distance; _hasTickPair = true;
 		// The distance moves at most EaseInUnits per tick toward the target, so going from 1024 to
 		// 10240 takes 27 ticks.
 		_distance += Math.Clamp(_target - _distance, -EaseInUnits, EaseInUnits);
 		if (_death) Collide();
-		// The wall stop is kept as the new distance, so the next tick eases out from the wall and
-		// does not jump back to the target.
-		if (BuildCamera(_look, _target) is { } collided) _distance = collided;
+		// The eye's stop in front of the wall is kept as the new distance, so the next tick eases out
+		// from the wall and does not jump back to the target.
+		if (BuildCamera(_look, _distance) is { } collided) _distance = Math.Max(0, collided - KeepOffInUnits);
 	}
 
 	/// <summary>Moves the eye to <paramref name="alpha"/> between the last two ticks.</summary>
@@ -80,11 +80,11 @@ public sealed class Igi1HumanCamera
 	{
 		if (!IsActive) return;
 		_presentedAlpha = Math.Clamp(alpha, 0f, 1f);
-		if (!_hasTickPair) { BuildCamera(_look, _target); return; }
-		// The target is blended between ticks along with the look point, so a pull-in from Collide
-		// shows smoothly between frames.
+		if (!_hasTickPair) { BuildCamera(_look, _distance); return; }
+		// The distance is blended between ticks along with the look point, so the ease and a pull-in
+		// from Collide show smoothly between frames.
 		BuildCamera(Vector3d.Lerp(_lookPrevTick, _look, _presentedAlpha),
-			_targetPrevTick + (_target - _targetPrevTick) * _presentedAlpha);
+			_distancePrevTick + (_distance - _distancePrevTick) * _presentedAlpha);
 	}
 
 	/// <summary>Reads one game tick of mouse delta, then presents the same tick.</summary>
@@ -137,6 +137,7 @@ public sealed class Igi1HumanCamera
 		var centre = _look + backward * _distance;
 		var points = new Vector3d[] { centre - lateral * half, centre + lateral * half, centre + across * half, centre - across * half };
 		bool left = true, right = true;
+		double nearest = double.MaxValue;
 		for (int i = 0; i < points.Length; i++)
 		{
 			var back = points[i] - _look;
@@ -146,7 +147,8 @@ public sealed class Igi1HumanCamera
 			{
 				// The eye is pulled to 5% past the wall along the backward line and never nearer
 				// than 4096 units, which is one metre.
-				_distance = _target = Math.Max(DeathNearestInUnits, Vector3d.Dot(hit.Position - _look, backward) * DeathPull);
+				nearest = Math.Min(nearest, Math.Max(DeathNearestInUnits, Vector3d.Dot(hit.Position - _look, backward) * DeathPull));
+				_distance = _target = nearest;
 				// The first two points are the lateral pair and the last two are the across pair.
 				if (i < 2) left = false; else right = false;
 			}
