@@ -107,14 +107,12 @@ public sealed class Igi1Blasts(
     /// </summary>
     public void ResolveMissileDetonations()
     {
-        if (mission.Player == null)
+        if (mission.Player != null)
         {
-            return;
-        }
-
-        foreach (MissileDetonation blast in mission.Player.Missiles.Detonations)
-        {
-            ResolveMissileDetonation(blast);
+            foreach (MissileDetonation blast in mission.Player.Missiles.Detonations)
+            {
+                ResolveMissileDetonation(blast);
+            }
         }
 
         // A vehicle's missile is not recorded for the peers.
