@@ -7,7 +7,7 @@ namespace FentaTec.Game.Igi1.World;
 /// <summary>
 /// One terrain heightfield seen as line-trace ground.
 /// </summary>
-public sealed class Igi1GroundCollider : IWorldGroundCollider
+public sealed partial class Igi1GroundCollider : IWorldGroundCollider
 {
     private readonly TerrainData _terrain;
     private readonly int? _material;
