@@ -18,7 +18,7 @@ internal static class CutsceneCameraMath
     // degenerate Hermite intervals contribute no motion, so avoid propagating NaNs into
     // every later frame and keep the nearest authored camera matrix.
     internal static double Hermite(double time, double t0, double t1, double t2, double t3, double v0, double v1, double v2, double v3)
-    { double m1 = t2 == t0 ? 0 : 2 * (t1 - t0) / (t2 - t0) * ((v2 - v0) * .5), m2 = t3 == t1 ? 0 : 2 * (t2 - t1) / (t3 - t1) * ((v3 - v1) * .5), u = t2 == t1 ? 0 : (time - t1) / (t2 - t1); double a = 2 * v1 - 2 * v2 + m2 + m1, b = 3 * v2 - 3 * v1 - 2 * m1 - m2; return v1 + u * u * u * a + u * u * b + u * m1; }
+    { double m1 = t2 == t0 ? 0 : 2 * (t2 - t1) / (t2 - t0) * ((v2 - v0) * .5), m2 = t3 == t1 ? 0 : 2 * (t2 - t1) / (t3 - t1) * ((v3 - v1) * .5), u = t2 == t1 ? 0 : (time - t1) / (t2 - t1); double a = 2 * v1 - 2 * v2 + m2 + m1, b = 3 * v2 - 3 * v1 - 2 * m1 - m2; return v1 + u * u * u * a + u * u * b + u * m1; }
     /// <summary>
     /// Linear congruential step; the top 24 bits map to about -0.5..0.5.
     /// </summary>
