@@ -174,7 +174,8 @@ namespace FentaTec.Game.World
 
         /// <summary>Whether a level-owned rotating-object task already feeds this placement.</summary>
         public bool Claims(WorldPlacement placement)
-            => _byPlacement.ContainsKey(placement) || _byTask.ContainsKey(placement.Owner);
+            => _byPlacement.ContainsKey(placement)
+                || (_byTask.TryGetValue(placement.Owner, out PlacedRotatingObject? lifted) && lifted.IsRotatingObjectTask);
 
         /// <summary>
         /// Weapon hit on a set piece: the one registered for <paramref name="placement"/>,
