@@ -95,6 +95,7 @@ internal sealed class VehicleGroundSupport
             }
         }
         var deepTerrain = default(TerrainGround);
+        var hasNearSupport = hasSupport;
         // Deep recovery for terrain runs only when neither the near terrain nor the object query
         // found support, so it cannot override a nearer result.
         if (allowDeepRecovery && !hasSupport)
@@ -121,9 +122,9 @@ internal sealed class VehicleGroundSupport
                 }
             }
         }
-        // The deep object cast runs even after terrain support was found, and replaces it only if
-        // the object is higher.
-        if (allowDeepRecovery && !hasObject && _context.CollisionIndex is not null)
+        // The deep object cast runs only when neither near query found support, and replaces a
+        // deep terrain result only if the object is higher.
+        if (allowDeepRecovery && !hasNearSupport && _context.CollisionIndex is not null)
         {
             var deepOrigin = new Vector3d(position.X, position.Y, position.Z + 8192000d);
             var deepEnd = new Vector3d(position.X, position.Y, position.Z - 262144d);
