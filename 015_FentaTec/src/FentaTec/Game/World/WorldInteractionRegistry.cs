@@ -225,10 +225,18 @@ public sealed class WorldInteractionRegistry : IPlacementVariant, ILevelReset, F
     // the engine's scripting updates t times per game tick; at least one update per tick
     public void Tick()
     {
-        // A walked level drives items through WorldInteractionTask.Run, so running them here too
-        // would double their edges.
+        // A walked level drives adopted items through WorldInteractionTask.Run, so running them here
+        // too would double their edges. Openable doors are not adopted and still run here.
         if (_inWalk)
         {
+            var walkNow = Now;
+            foreach (var door in _items)
+            {
+                if (door.IsInWorld && door.Type == InteractionActivateType.Door)
+                {
+                    door.Run(walkNow);
+                }
+            }
             return;
         }
         _updates++;
