@@ -24,6 +24,8 @@ internal sealed class GuardGeneratorSpawner(
 
     private readonly List<GuardGeneratorTask> _drivenGenerators = [];
 
+    private readonly HashSet<SoldierView> _generatedViews = [];
+
     /// <summary>Every discovered generator, including scripted one-life instances.</summary>
     public IEnumerable<GuardGeneratorTask> AllGenerators => GuardGenerators.Keys.Concat(_drivenGenerators);
 
@@ -40,6 +42,7 @@ internal sealed class GuardGeneratorSpawner(
     {
         GuardGenerators.Clear();
         _drivenGenerators.Clear();
+        _generatedViews.Clear();
         if (levelRoot is null)
         {
             return;
@@ -127,12 +130,13 @@ internal sealed class GuardGeneratorSpawner(
                 // missing brain leaves the generator ready to try again next tick.
                 generator.Advance(true, true);
                 GuardGenerators[generator] = spawned;
+                _generatedViews.Add(spawned);
             }
         }
     }
 
     /// <summary>Reports whether the soldier was created by an authored generator rather than parsed from the level.</summary>
-    public bool IsGenerated(SoldierView view) => GuardGenerators.ContainsValue(view);
+    public bool IsGenerated(SoldierView view) => _generatedViews.Contains(view);
 
     /// <summary>
     /// A depth-first walk, so generators nested inside generators are found too, parents before
