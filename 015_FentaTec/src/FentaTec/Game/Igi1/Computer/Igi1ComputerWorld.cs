@@ -305,10 +305,11 @@ public sealed class Igi1ComputerWorld : IIgi1ComputerWorld
                 // The retail ray clears the entry wall before tracing again.
                 // Keep its outcome without emitting that internal glass edge.
                 var through = hit.Position - displayed;
+                if (through.X == 0 && through.Y == 0 && through.Z == 0) through = finish - displayed;
                 var travel = Math.Sqrt(through.X * through.X + through.Y * through.Y + through.Z * through.Z);
                 // Step past the glass by GlassStep units along the ray, so the next trace starts
-                // beyond the pane and does not strike it again. A zero-length hop keeps the hit
-                // point, which avoids dividing by zero.
+                // beyond the pane and does not strike it again. A hit at the start point steps
+                // along the ray toward its end instead.
                 displayed = travel > 0 ? hit.Position + through * (GlassStep / travel) : hit.Position;
             }
             outline[index] = finish;

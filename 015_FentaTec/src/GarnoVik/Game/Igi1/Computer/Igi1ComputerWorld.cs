@@ -343,10 +343,10 @@ public sealed class Igi1ComputerWorld : IIgi1ComputerWorld
                     break;
                 }
                 Vector3d run = hit.Position - from;
+                if (run.X == 0 && run.Y == 0 && run.Z == 0) run = to - from;
                 double length = Math.Sqrt((run.X * run.X) + (run.Y * run.Y) + (run.Z * run.Z));
-                // A hit at the start point has no direction to step along, so the next trace
-                // begins at the hit itself; otherwise it resumes GlassStep units past the surface,
-                // along the ray.
+                // A hit at the start point steps along the ray toward its end instead; the next
+                // trace resumes GlassStep units past the surface, along the ray.
                 from = length > 0 ? hit.Position + run * (GlassStep / length) : hit.Position;
             }
             points[i] = to;
