@@ -264,6 +264,8 @@ public sealed class ConfigNatives : IMenuConfiguration, IMenuInputBindings
         profile.Gamma = 0f;
         profile.Transparency = true;
         profile.PerformanceFlags = GraphicsPerformance.FlagsForLevel(0);
+        _host.SetResolution(profile.DisplayMode);
+        _host.SetGamma(profile.Gamma);
     }
 
     private PlayerProfile? ProfileAt(int index) =>
