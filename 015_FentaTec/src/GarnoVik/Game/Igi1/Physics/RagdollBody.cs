@@ -278,6 +278,11 @@ public sealed class RagdollBody
         _velocity[bone] += momentum * _inverseMass[bone];
         // Any impulse wakes the body and restarts the stillness count, so a sleeping body reacts
         // to a later hit.
+        if (IsAtRest)
+        {
+            _age = 0;
+        }
+
         IsAtRest = false;
         _stillTicks = 0;
     }
@@ -287,6 +292,11 @@ public sealed class RagdollBody
         for (int bone = 0; bone < _velocity.Length; bone++)
         {
             _velocity[bone] += velocityPerTick;
+        }
+
+        if (IsAtRest)
+        {
+            _age = 0;
         }
 
         IsAtRest = false;
