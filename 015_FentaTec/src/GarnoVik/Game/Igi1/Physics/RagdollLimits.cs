@@ -63,7 +63,7 @@ public sealed class RagdollLimits
     }
 
     /// <summary>
-    /// Measure: swing is the largest rotation angle seen for the bone; twist is relative axial spin about its rest twist axis.
+    /// Measure: swing is the largest angle seen between the bone's current and rest twist axes; twist is relative axial spin about its rest twist axis.
     /// </summary>
     /// <param name="set">Rag-doll animation set.</param>
     /// <returns>Fixed ragdoll limits.</returns>
@@ -105,10 +105,10 @@ public sealed class RagdollLimits
                     twistLow[b] = MathF.Min(twistLow[b], twist);
                     twistHigh[b] = MathF.Max(twistHigh[b], twist);
                     ++counts[b];
-                    // The absolute value of W selects the shorter of the two equivalent rotations,
-                    // so the angle stays in 0 to π. The clamp keeps Acos defined when rounding
-                    // pushes W slightly past 1.
-                    var unit = key.Rotation.Normalized(); var realPart = MathF.Abs(unit.W); var angle = 2f * MathF.Acos(Math.Clamp(realPart, -1f, 1f)); maximumSwing[b] = MathF.Max(maximumSwing[b], angle);
+                    // Swing is the angle between the current and rest twist axes, so it stays in 0
+                    // to π. The clamp keeps Acos defined when rounding pushes the dot product
+                    // slightly past ±1.
+                    var dot = current.X * axes[b].X + current.Y * axes[b].Y + current.Z * axes[b].Z; var angle = MathF.Acos(Math.Clamp(dot, -1f, 1f)); maximumSwing[b] = MathF.Max(maximumSwing[b], angle);
                 }
         }
 
