@@ -268,6 +268,8 @@ public sealed class MissionWorld : MissionState
             Bodies.Remove(SoldierPresenter);
         }
 
+        base.AdoptSoldiers(bodies);
+
         // A bodies object that is not a presenter leaves both the presenter and the simulation
         // null, so nothing joins.
         SoldierPresenter = bodies as ISoldierPresenter;
