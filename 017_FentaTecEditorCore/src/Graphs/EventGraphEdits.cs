@@ -135,7 +135,13 @@ public static class EventGraphEdits
       }
     }
 
-    // A splice whose either end is also being deleted is dropped, so deleting two adjacent
+    // A splice that lands on a statement also being deleted is carried on to where that one led,
+    // so a run of deleted statements is closed over as one.
+    for (var i = 0; i < spliced.Count; i++)
+      for (var hops = 0; hops <= doomed.Count && doomed.Contains(spliced[i].To.Node) && graph.Links.FirstOrDefault(l => l.From == new GraphPinRef(spliced[i].To.Node, "next")) is { } onward; hops++)
+        spliced[i] = new GraphLink(spliced[i].From, onward.To);
+
+    // A splice whose either end is still being deleted is dropped, so deleting two adjacent
     // statements leaves no wire to a removed node.
     spliced = [.. spliced.Where(l => !doomed.Contains(l.From.Node) && !doomed.Contains(l.To.Node))];
     // Passing no removed links means the deleted nodes' own links are expected to go with them
