@@ -72,6 +72,8 @@ public static class EventGraphWriter
         private readonly EventGraph graph;
         private readonly Dictionary<GraphPinRef, List<GraphNodeKey>> exec;
         private readonly Dictionary<GraphPinRef, GraphNodeKey> values;
+        // Value nodes currently being written, so a data chain that loops back is caught.
+        private readonly HashSet<GraphNodeKey> valuePath = [];
 
         public Writer(EventGraph graph, Dictionary<GraphPinRef, List<GraphNodeKey>> exec, Dictionary<GraphPinRef, GraphNodeKey> values)
         {
@@ -155,8 +157,19 @@ public static class EventGraphWriter
                 throw new EventGraphWriteException($"{graph.Nodes[node].Title} has nothing wired into {pin}.");
             }
             // Value nodes are recursed through their own inputs, so a data chain that loops back
-            // into itself has no guard here.
-            return Value((EventValueNode)graph.Nodes[value]);
+            // into itself is rejected before it recurses again.
+            if (!valuePath.Add(value))
+            {
+                throw new EventGraphWriteException($"{graph.Nodes[value].Title} loops back into its own inputs.");
+            }
+            try
+            {
+                return Value((EventValueNode)graph.Nodes[value]);
+            }
+            finally
+            {
+                valuePath.Remove(value);
+            }
         }
 
         private QscExpression Value(EventValueNode node)
