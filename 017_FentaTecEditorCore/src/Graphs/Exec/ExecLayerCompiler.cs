@@ -263,7 +263,7 @@ public static class ExecLayerCompiler
         {
             for (int id = MaxId; id > 0; id--)
             {
-                if (!_used.Contains(id))
+                if (!_used.Contains(id) && !_source.Generated.Values.Any(kept => kept.Contains(id)))
                 {
                     return id;
                 }
