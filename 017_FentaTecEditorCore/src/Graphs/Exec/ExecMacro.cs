@@ -72,8 +72,8 @@ public static class ExecMacroExpander
             ExecNode entry = body.Body.Nodes.SingleOrDefault(n => n.Kind == ExecNodeKind.MacroEntry) ?? throw new ExecLayerException($"The macro '{body.Name}' has no entry.");
             ExecNode? exit = body.Body.Nodes.SingleOrDefault(n => n.Kind == ExecNodeKind.MacroExit);
             doors[node.Id] = (
-                body.Body.Wires.Where(w => w.From == entry.Id).Select(w => inner + w.To).ToList(),
-                exit == null ? [] : body.Body.Wires.Where(w => w.To == exit.Id).Select(w => (inner + w.From, w.Pin)).ToList());
+                body.Body.Wires.Where(w => w.From == entry.Id).SelectMany(w => Into(body.Body, inner, w.To, macros)).ToList(),
+                exit == null ? [] : body.Body.Wires.Where(w => w.To == exit.Id).SelectMany(w => OutOf(body.Body, inner, w.From, w.Pin, macros)).ToList());
         }
 
         foreach (ExecWire wire in source.Wires)
@@ -93,6 +93,25 @@ public static class ExecMacroExpander
                 foreach (string inId in ins)
                     flat.Wires.Add(new ExecWire(outId, pin, inId));
         }
+    }
+
+    private static List<string> Into(ExecLayer body, string inner, string to, IReadOnlyDictionary<string, ExecMacro> macros)
+    {
+        ExecNode? n = body.Nodes.Find(x => x.Id == to);
+        if (n == null || n.Kind != ExecNodeKind.Macro || !macros.TryGetValue(n.Macro, out ExecMacro? m)) return [inner + to];
+        string next = inner + to + "/";
+        ExecNode entry = m.Body.Nodes.Single(x => x.Kind == ExecNodeKind.MacroEntry);
+        return m.Body.Wires.Where(w => w.From == entry.Id).SelectMany(w => Into(m.Body, next, w.To, macros)).ToList();
+    }
+
+    private static List<(string, string)> OutOf(ExecLayer body, string inner, string from, string pin, IReadOnlyDictionary<string, ExecMacro> macros)
+    {
+        ExecNode? n = body.Nodes.Find(x => x.Id == from);
+        if (n == null || n.Kind != ExecNodeKind.Macro || !macros.TryGetValue(n.Macro, out ExecMacro? m)) return [(inner + from, pin)];
+        string next = inner + from + "/";
+        ExecNode? exit = m.Body.Nodes.SingleOrDefault(x => x.Kind == ExecNodeKind.MacroExit);
+        if (exit == null) return [];
+        return m.Body.Wires.Where(w => w.To == exit.Id).SelectMany(w => OutOf(m.Body, next, w.From, w.Pin, macros)).ToList();
     }
 
     private static ExecNode Fill(ExecNode node, string id, IReadOnlyDictionary<string, string> arguments)
