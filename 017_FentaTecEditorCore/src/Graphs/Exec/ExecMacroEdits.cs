@@ -47,11 +47,12 @@ public static partial class ExecMacroEdits
         body.Wires.AddRange(layer.Wires.Where(w => inside.Contains(w.From) && inside.Contains(w.To)));
 
         // With no wire entering the selection, the entry links to the first selected node, in
-        // layer order, that no inner wire reaches. First throws when every selected node has an
-        // inner wire coming in.
+        // layer order, that no inner wire reaches. When every selected node has an inner wire
+        // coming in, the first selected node in layer order is used.
         var entries = into.Count > 0
             ? into.Select(w => w.To).Distinct()
-            : new[] { layer.Nodes.First(n => inside.Contains(n.Id) && !body.Wires.Any(w => w.To == n.Id)).Id };
+            : new[] { (layer.Nodes.FirstOrDefault(n => inside.Contains(n.Id) && !body.Wires.Any(w => w.To == n.Id))
+                ?? layer.Nodes.First(n => inside.Contains(n.Id))).Id };
         // Entry wires go at the front, so the body's wire list always starts with its entry links.
         body.Wires.InsertRange(0, entries.Select(to => new ExecWire(EntryId, "then", to)));
 
@@ -118,7 +119,7 @@ public static partial class ExecMacroEdits
         // references.
         var filled = macro.Parameters.ToDictionary(p => p, p => use.Arguments.GetValueOrDefault(p, string.Empty), StringComparer.Ordinal);
         string Substitute(string text) =>
-            filled.Aggregate(text, (t, p) => t.Replace("$" + p.Key, p.Value, StringComparison.Ordinal));
+            Parameter().Replace(text, m => filled.TryGetValue(m.Groups[1].Value, out var v) ? v : m.Value);
 
         var added = macro.Body.Nodes
             .Where(n => n.Kind is not (ExecNodeKind.MacroEntry or ExecNodeKind.MacroExit))
