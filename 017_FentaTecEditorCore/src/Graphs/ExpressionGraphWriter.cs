@@ -10,7 +10,7 @@ namespace FentaTec.Editor.Core.Graphs;
 /// <remarks>
 /// <para>Operands are parenthesised by precedence, so the text it produces parses back into the same tree.</para>
 /// <para>A conditional is not a <see cref="ScriptOperator"/>, so <see cref="ScriptOperatorInfo.GetPrecedence(ScriptOperator)"/>
-/// does not cover it: it takes the level of the logical-or. A call argument takes the level of the comma.</para>
+/// does not cover it: it sits one level looser than the logical-or. A call argument takes the level of the comma.</para>
 /// </remarks>
 public static class ExpressionGraphWriter
 {
@@ -158,7 +158,7 @@ public static class ExpressionGraphWriter
     private static int PrecedenceOf(MissionGraph graph, GraphPinRef output) => graph.Nodes[output.Node] switch
     {
         ExpressionGraphNode { Kind: ExpressionNodeKind.Operator } node => ScriptOperatorInfo.GetPrecedence(node.Operator),
-        ExpressionGraphNode { Kind: ExpressionNodeKind.Conditional } => ScriptOperatorInfo.GetPrecedence(ScriptOperator.LogicalOr),
+        ExpressionGraphNode { Kind: ExpressionNodeKind.Conditional } => ScriptOperatorInfo.GetPrecedence(ScriptOperator.LogicalOr) + 1,
         _ => Atom,
     };
 }
