@@ -205,6 +205,8 @@ public static class ConditionModel
 
             case ConditionTerm term:
                 into.Add(term.Symbol);
+                if (term.Value is { } value)
+                    CollectExpression(value, into);
                 break;
 
             case ConditionCode code:
