@@ -429,17 +429,7 @@ public sealed class MissionDocument
         QscScript script = QscParser.ParseScript(text, Version);
         var tasks = new List<MissionTask>();
         var rejected = new List<string>();
-        var foreign = new HashSet<string>(StringComparer.Ordinal);
-
-        // Declarations are collected in a pass of their own, so a type counts as foreign wherever
-        // its declaration sits in the text.
-        foreach (QscStatement statement in script.Statements)
-            if (statement is QscExpressionStatement { Expression: QscCall call }
-                && call.Name == DeclareFunction
-                && call.Arguments.Count > 0
-                && ScriptValues.TryGetString(call.Arguments[0], out string? type)
-                && !Declarations.ContainsKey(type))
-                foreign.Add(type);
+        HashSet<string> foreign = ForeignTypes(script);
 
         foreach (QscStatement statement in script.Statements)
             if (statement is QscExpressionStatement { Expression: QscCall call }
@@ -458,6 +448,22 @@ public sealed class MissionDocument
         return new PastedTasks(tasks, rejected);
     }
 
+    /// <summary>The types the script declares that this document does not. Declarations are
+    /// collected in a pass of their own, so a type counts as foreign wherever its declaration sits
+    /// in the text.</summary>
+    private HashSet<string> ForeignTypes(QscScript script)
+    {
+        var foreign = new HashSet<string>(StringComparer.Ordinal);
+        foreach (QscStatement statement in script.Statements)
+            if (statement is QscExpressionStatement { Expression: QscCall call }
+                && call.Name == DeclareFunction
+                && call.Arguments.Count > 0
+                && ScriptValues.TryGetString(call.Arguments[0], out string? type)
+                && !Declarations.ContainsKey(type))
+                foreign.Add(type);
+        return foreign;
+    }
+
     /// <summary>Reads the tasks out of script text and gives every one with an id a new id
     /// no task of this document has, rewriting references among them to match.
     /// <paramref name="original"/> maps each new id to the one it replaced.</summary>
@@ -466,12 +472,16 @@ public sealed class MissionDocument
         PastedTasks pasted = ReadTasks(text);
         // The text is read a second time to get uncloned tasks whose ids are the ones written in
         // the text. They serve as the sources the copies are paired with.
+        // Trees using a type the text declares but this document does not are left out here too,
+        // as they are from the paste.
         QscScript script = QscParser.ParseScript(text, Version);
+        HashSet<string> foreign = ForeignTypes(script);
         var read = new List<MissionTask>();
         foreach (QscStatement statement in script.Statements)
             if (statement is QscExpressionStatement { Expression: QscCall call }
                 && call.Name == NewFunction
-                && TryReadTask(call, out MissionTask? task))
+                && TryReadTask(call, out MissionTask? task)
+                && !task.SelfAndSubtree().Any(t => foreign.Contains(t.TypeName)))
                 read.Add(task);
 
         var renumbered = new Dictionary<int, int>();
@@ -481,22 +491,12 @@ public sealed class MissionDocument
         var next = 1;
         var pairs = new List<(MissionTask Copy, MissionTask Source)>();
 
-        // The pasted tasks lack those left out, so pair each with the next read task of its type.
-        var index = 0;
-        foreach (MissionTask copy in pasted.Tasks)
-        {
-            // Rejected trees have no copy, so read tasks are skipped until the type matches the
-            // next copy.
-            while (index < read.Count && read[index].TypeName != copy.TypeName)
-                index++;
-            if (index < read.Count)
-            {
-                // Zip pairs the two trees node by node in the same depth-first order, which relies
-                // on the copy having the same shape as its source.
-                pairs.AddRange(copy.SelfAndSubtree().Zip(read[index].SelfAndSubtree()));
-                index++;
-            }
-        }
+        // The read tasks are the pasted ones before cloning, in the same order, so each copy pairs
+        // with the read task at its place.
+        foreach ((MissionTask copy, MissionTask source) in pasted.Tasks.Zip(read))
+            // Zip pairs the two trees node by node in the same depth-first order, which relies
+            // on the copy having the same shape as its source.
+            pairs.AddRange(copy.SelfAndSubtree().Zip(source.SelfAndSubtree()));
 
         foreach ((MissionTask copy, MissionTask source) in pairs.Where(p => p.Source.Id >= 0))
         {
