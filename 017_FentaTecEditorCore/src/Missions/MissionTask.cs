@@ -191,7 +191,7 @@ public sealed class MissionTask
     {
         // The new task has no parent, so the copied subtree can be attached anywhere through
         // AddChild.
-        var clone = new MissionTask(TypeName, Label) { Declaration = Declaration };
+        var clone = new MissionTask(TypeName, Label) { Declaration = Declaration, IdExpression = IdExpression };
         // Each parameter gets its own argument list, so editing the copy's arguments leaves this
         // task's lists unchanged.
         clone.Parameters.AddRange(Parameters.Select(p => p.Clone()));
