@@ -313,9 +313,11 @@ public sealed class EditorProject
         ArgumentException.ThrowIfNullOrWhiteSpace(target);
         string full = Path.GetFullPath(target);
         string projectFull = Path.GetFullPath(Root) + Path.DirectorySeparatorChar;
-        // The separator is appended so a target equal to Root also fails. Otherwise the recursive
-        // delete below would remove the project itself.
-        if ((full + Path.DirectorySeparatorChar).StartsWith(projectFull, StringComparison.OrdinalIgnoreCase))
+        string fullDir = Path.EndsInDirectorySeparator(full) ? full : full + Path.DirectorySeparatorChar;
+        // The separator is appended so a target equal to Root also fails, and a target holding
+        // the project fails too. Otherwise the recursive delete below would remove the project.
+        if ((full + Path.DirectorySeparatorChar).StartsWith(projectFull, StringComparison.OrdinalIgnoreCase)
+            || projectFull.StartsWith(fullDir, StringComparison.OrdinalIgnoreCase))
         {
             throw new ArgumentException("An export cannot be written inside its own project.",
                 nameof(target));
