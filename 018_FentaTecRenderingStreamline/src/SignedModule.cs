@@ -212,7 +212,11 @@ internal static partial class SignedModule
             using var certificate = X509Certificate.CreateFromSignedFile(path);
 
             // The leaf's Subject names the signer; a file without a readable certificate is refused.
-            return certificate.Subject.Contains(publisher, StringComparison.Ordinal);
+            string organisation = publisher["O=".Length..];
+            return new X500DistinguishedName(certificate.Subject).EnumerateRelativeDistinguishedNames()
+                .Any(rdn => !rdn.HasMultipleElements
+                    && rdn.GetSingleElementType().Value == "2.5.4.10"
+                    && string.Equals(rdn.GetSingleElementValue(), organisation, StringComparison.Ordinal));
         }
         catch (CryptographicException)
         {
