@@ -237,8 +237,10 @@ public sealed record HitSoundFolder(
         {
             string id = System.Text.Encoding.ASCII.GetString(bytes, at, 4);
             int size = BitConverter.ToInt32(bytes, at + 4);
+            if (size < 0) return null;
             if (id == "fmt ")
             {
+                if (size < 16 || size > bytes.Length - at - 8) return null;
                 short channels = BitConverter.ToInt16(bytes, at + 10);
                 int rate = BitConverter.ToInt32(bytes, at + 12);
                 short bits = BitConverter.ToInt16(bytes, at + 22);
@@ -247,8 +249,9 @@ public sealed record HitSoundFolder(
                 format = new AudioFormat(rate, channels, bits);
             }
             else if (id == "data" && format is not null)
-                return (format.Value, bytes[(at + 8)..Math.Min(bytes.Length, at + 8 + size)]);
+                return (format.Value, bytes[(at + 8)..(at + 8 + Math.Min(size, bytes.Length - at - 8))]);
 
+            if (size > bytes.Length - at - 8) break;
             // RIFF chunks are padded to an even length, so an odd size skips one extra byte.
             at += 8 + size + (size & 1);
         }
