@@ -209,7 +209,7 @@ internal sealed class VehicleEngineSound
                     }
                     else if (_voice != AudioVoiceHandle.None)
                     {
-                        Move(sounds, positionUnits, Math.Clamp(definition.Volume, 0, 1), 1, definition.Loop);
+                        Move(sounds, positionUnits, (definition.VolumeParameterIndex >= 0 ? Parameter(parameters, definition.VolumeParameterIndex) : 1) * Math.Clamp(definition.Volume, 0, 1), 1, definition.Loop);
                     }
 
                     break;
