@@ -44,8 +44,8 @@ internal static class SelectionMarkerRenderer
             && marker.Y >= inset && marker.Y <= viewport.Y - inset;
         // The clamped position is where the arrow sits; for a target that is in bounds, the clamp
         // leaves it unchanged.
-        float x = Math.Clamp(marker.X, inset, viewport.X - inset);
-        float y = Math.Clamp(marker.Y, inset, viewport.Y - inset);
+        float x = Math.Clamp(marker.X, inset, MathF.Max(inset, viewport.X - inset));
+        float y = Math.Clamp(marker.Y, inset, MathF.Max(inset, viewport.Y - inset));
         if (inBounds)
         {
             DrawBracket(painter, theme, x, y, marker.DistanceMetres, in selected);

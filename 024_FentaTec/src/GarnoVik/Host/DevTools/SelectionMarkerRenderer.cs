@@ -35,8 +35,8 @@ internal static class SelectionMarkerRenderer
         // The arrow sits on the clamped point inside the margin, but its direction comes from the
         // unclamped marker.
         var anchored = new UiVec2(
-            Math.Clamp(marker.X, margin, viewport.X - margin),
-            Math.Clamp(marker.Y, margin, viewport.Y - margin));
+            Math.Clamp(marker.X, margin, MathF.Max(margin, viewport.X - margin)),
+            Math.Clamp(marker.Y, margin, MathF.Max(margin, viewport.Y - margin)));
         if (inside) DrawBracket(painter, theme, anchored.X, anchored.Y, marker.DistanceMetres, entity);
         else DrawEdgeArrow(painter, theme, anchored.X, anchored.Y, viewport, marker, entity);
     }
