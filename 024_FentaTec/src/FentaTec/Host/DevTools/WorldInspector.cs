@@ -724,6 +724,46 @@ internal sealed class WorldInspector : IWorldInspector
 
                 break;
 
+            case KindWeaponPickup:
+                var guns = rt.Mission?.GunPickups;
+                if (guns is not null && index >= 0 && index < guns.Count)
+                {
+                    position = Metres(guns[index].Position);
+                    return true;
+                }
+
+                break;
+
+            case KindPickup:
+                var generic = rt.Mission?.GenericPickups;
+                if (generic is not null && index >= 0 && index < generic.Count)
+                {
+                    position = Metres(generic[index].Position);
+                    return true;
+                }
+
+                break;
+
+            case KindCamera:
+                var cameras = rt.Mission?.SecurityCameras;
+                if (cameras is not null && index >= 0 && index < cameras.Count)
+                {
+                    position = cameras[index].HeadPositionUnits / 4096d;
+                    return true;
+                }
+
+                break;
+
+            case KindSpeaker:
+                var speakers = rt.Mission?.AlarmSpeakers;
+                if (speakers is not null && index >= 0 && index < speakers.Count)
+                {
+                    position = speakers[index].PositionUnits / 4096d;
+                    return true;
+                }
+
+                break;
+
             case KindLadder:
                 var ladders = rt.Scene?.Ladders;
                 if (ladders is not null && index >= 0 && index < ladders.Count)

@@ -747,8 +747,7 @@ internal sealed class WorldInspector : IWorldInspector
     /// <summary>Resolves an entity's position from its id, or fails when it has none.</summary>
     private bool TryResolvePosition(int id, out Vector3d position)
     {
-        // Only the player, soldiers, placements, doors, elevators, interactions and ladders
-        // resolve here. Pickups, cameras, speakers and terrain return false, so they cannot be
+        // Every listed kind but terrain resolves here. Terrain returns false, so it cannot be
         // teleported to or projected.
         int kind = id / KindStride;
         int index = id % KindStride;
@@ -819,6 +818,50 @@ internal sealed class WorldInspector : IWorldInspector
                 if (interactions is not null && index >= 0 && index < interactions.Items.Count)
                 {
                     position = Metres(interactions.Items[index].Anchor);
+                    return true;
+                }
+
+                break;
+
+            case KindWeaponPickup:
+                IReadOnlyList<GunPickup>? guns = kg.Mission.GunPickups?.Items;
+
+                if (guns is not null && index >= 0 && index < guns.Count)
+                {
+                    position = Metres(guns[index].Position);
+                    return true;
+                }
+
+                break;
+
+            case KindPickup:
+                IReadOnlyList<GenericPickup>? pickups = kg.Mission.GenericPickups?.Items;
+
+                if (pickups is not null && index >= 0 && index < pickups.Count)
+                {
+                    position = Metres(pickups[index].Position);
+                    return true;
+                }
+
+                break;
+
+            case KindCamera:
+                IReadOnlyList<SecurityCamera>? cameras = kg.Mission.SecurityCameras?.Cameras;
+
+                if (cameras is not null && index >= 0 && index < cameras.Count)
+                {
+                    position = cameras[index].HeadPositionUnits / 4096.0;
+                    return true;
+                }
+
+                break;
+
+            case KindSpeaker:
+                IReadOnlyList<AlarmSpeaker>? speakers = kg.Mission.AlarmSpeakers?.Speakers;
+
+                if (speakers is not null && index >= 0 && index < speakers.Count)
+                {
+                    position = speakers[index].PositionUnits / 4096.0;
                     return true;
                 }
 
