@@ -100,8 +100,8 @@ public sealed class PresentationPacingProbe
 	}
 
 	/// <summary>
-	/// These counters, along with the gate and block counters, are not cleared by Reset, so they
-	/// keep accumulating across windows.
+	/// The frame and smoothing counters, along with the gate and block counters, are not cleared
+	/// by Reset, so they keep accumulating across windows. The saturated count is cleared with the window.
 	/// </summary>
 	private int _totalFrames, _saturated, _smoothFrames;
 
@@ -217,10 +217,11 @@ public sealed class PresentationPacingProbe
 
 	public void Reset()
 	{
-		// This clears only the ratio, frame and blend window and the previous-frame anchor.
+		// This clears only the ratio, frame and blend window (saturated count included) and the previous-frame anchor.
 		// Without clearing the anchor, the first frame of the new window would be measured against
 		// the old one.
 		_count = 0;
+		_saturated = 0;
 		_hasPrevious = false;
 	}
 }
