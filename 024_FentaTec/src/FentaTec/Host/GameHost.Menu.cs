@@ -59,6 +59,10 @@ public sealed partial class GameHost
     {
         // An empty mode keeps the current one, and an unknown mode stops the change before
         // anything else is altered.
+        if (mission != MissionOf(hosted) && (_missions is null || !_missions.TryGet(mission, out _)))
+        {
+            return $"this game has no mission {mission}";
+        }
         if (mode is { Length: > 0 } && !hosted.UseMode(mode))
         {
             return $"'{mode}' is not a mode";
@@ -71,10 +75,6 @@ public sealed partial class GameHost
             // played again.
             hosted.PlayAgain();
             return null;
-        }
-        if (_missions is null || !_missions.TryGet(mission, out _))
-        {
-            return $"this game has no mission {mission}";
         }
         _voteMission = mission;
         return null;

@@ -94,12 +94,16 @@ public sealed class DedicatedServer : IServerControl, IDisposable
 	/// </summary>
 	public string? ChangeMap(int mission, string? mode)
 	{
-		// The mode is set before the mission is checked, so a bad mission number still leaves the
-		// new mode in place.
+		// The mode is set before the mission is checked, so a bad mission number puts the old
+		// mode back and the refused change leaves nothing altered.
+		var before = _session.Mode;
 		if (mode is not null && !_session.UseMode(mode))
 			return $"'{mode}' is not a mode: {string.Join(", ", GameModes.All)}.";
 		if (!_goToMission(mission))
+		{
+			_session.UseMode(before);
 			return $"This game has no mission {mission}.";
+		}
 		_logger.Information(LogCategory, $"Going on to mission {mission} ({_session.Mode}).");
 		return null;
 	}
