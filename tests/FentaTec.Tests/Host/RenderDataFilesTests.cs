@@ -1,4 +1,7 @@
+using FentaTec.Core.Graphics;
+using FentaTec.Core.Numerics;
 using FentaTec.Game.World;
+using FentaTec.Host.Lighting;
 using FentaTec.Rendering;
 
 namespace FentaTec.Tests.Host;
@@ -78,5 +81,21 @@ public sealed class RenderDataFilesTests : IDisposable
         Assert.Equal(["lamp_b", "lamp_a"], manifest.Entries.Select(entry => entry.Model));
         Assert.Equal(5f, Assert.Single(manifest.For("igi1")).Radiance);
         Assert.Same(LampManifest.Empty, LampManifest.Load(Write("object.json", """{ "model": "x" }""")));
+    }
+
+    [Fact]
+    public void ABakedProbeFieldSavedToTheCacheLoadsBackProbeForProbe()
+    {
+        IrradianceVolume baked = new(new Vector3f(1f, 2f, 3f), 2f, 2, 1, 1);
+        baked.SetProbe(0, Enumerable.Range(0, 12).Select(i => (float)i).ToArray(), 5f, 25f);
+        baked.SetProbe(1, Enumerable.Range(100, 12).Select(i => (float)i).ToArray(), 7f, 49f);
+        GiBakeCache cache = new(_root.FullName, [_root.FullName]);
+
+        cache.Save(4, 2f, new Vector3f(0f, 0f, 1f), baked);
+        IrradianceVolume? loaded = cache.TryLoad(4, 2f, new Vector3f(0f, 0f, 1f));
+
+        Assert.NotNull(loaded);
+        Assert.Equal(baked.Coefficients.ToArray(), loaded.Coefficients.ToArray());
+        Assert.Equal(baked.Distances.ToArray(), loaded.Distances.ToArray());
     }
 }

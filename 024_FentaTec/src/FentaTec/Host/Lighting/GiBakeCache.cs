@@ -162,19 +162,19 @@ public sealed class GiBakeCache
 
             IrradianceVolume result = new(origin, cachedSpacing, countX, countY, countZ);
             int probes = result.ProbeCount;
-            // Each probe holds 12 coefficients followed by its average distance and average
-            // squared distance, so a probe takes 14 floats in the read.
-            Span<float> latitudeLongitude = stackalloc float[12];
+            // As WriteFile lays them out: the 12 coefficients of every probe first, then each
+            // probe's average distance and average squared distance.
+            float[] latitudeLongitude = new float[probes * 12];
+            for (int field = 0; field < latitudeLongitude.Length; field++)
+            {
+                latitudeLongitude[field] = reader.ReadSingle();
+            }
+
             for (int index = 0; index < probes; index++)
             {
-                for (int field = 0; field < 12; field++)
-                {
-                    latitudeLongitude[field] = reader.ReadSingle();
-                }
-
                 float averageDistance = reader.ReadSingle();
                 float averageDistanceSquared = reader.ReadSingle();
-                result.SetProbe(index, latitudeLongitude, averageDistance, averageDistanceSquared);
+                result.SetProbe(index, latitudeLongitude.AsSpan(index * 12, 12), averageDistance, averageDistanceSquared);
             }
 
             volume = result;
@@ -209,8 +209,8 @@ public sealed class GiBakeCache
         writer.Write(volume.CountX);
         writer.Write(volume.CountY);
         writer.Write(volume.CountZ);
-        // All coefficients are written before all distances, one block after the other, while the
-        // reader takes them per probe; the two agree only as long as this layout is kept.
+        // All coefficients are written before all distances, one block after the other, and the
+        // reader takes them in the same order.
         foreach (float value in volume.Coefficients)
         {
             writer.Write(value);

@@ -90,16 +90,15 @@ public sealed class GiBakeCache
             // The stored spacing is used, and it is within 1e-4 of the requested one.
             IrradianceVolume loaded = new(origin, storedSpacing, countX, countY, countZ);
             int probeCount = loaded.ProbeCount;
-            // One 12-float buffer is reused for every probe.
-            Span<float> coefficients = stackalloc float[12];
+            // WriteFile puts the 12 coefficients of every probe first, then each probe's two
+            // distances, so all the coefficients are read before any distance.
+            float[] coefficients = new float[probeCount * 12];
+            for (int i = 0; i < coefficients.Length; i++) coefficients[i] = reader.ReadSingle();
             for (int probe = 0; probe < probeCount; probe++)
             {
-                for (int i = 0; i < coefficients.Length; i++) coefficients[i] = reader.ReadSingle();
-                // Each probe record is 14 floats: 12 coefficients, the brightest value and the
-                // distance.
                 float brightest = reader.ReadSingle();
                 float distance = reader.ReadSingle();
-                loaded.SetProbe(probe, coefficients, brightest, distance);
+                loaded.SetProbe(probe, coefficients.AsSpan(probe * 12, 12), brightest, distance);
             }
 
             volume = loaded;
