@@ -154,7 +154,8 @@ internal sealed class LampShadowMaps
                 _lampMapReach[start + face] = reach;
             }
         }
-        for (int i = 0; i < lightCount; i++)
+        int reported = Math.Min(lightCount, _lampMapSlotPerLight.Length);
+        for (int i = 0; i < reported; i++)
         {
             int light = order[i];
             int slot = Array.IndexOf(_lampMapFixture, light, 0, slots);
@@ -169,7 +170,7 @@ internal sealed class LampShadowMaps
             _lampMapSlotPerLight[i] = ready ? slot | LampMapCubeBit : -1;
         }
         // The spread copies the prefix into a new array before it goes to the device.
-        _device.SetLampShadowMapSlots([.. _lampMapSlotPerLight.AsSpan(0, lightCount)]);
+        _device.SetLampShadowMapSlots([.. _lampMapSlotPerLight.AsSpan(0, reported)]);
     }
 
     /// <summary>
