@@ -34,6 +34,9 @@ internal sealed class AudioOutput(
     /// </summary>
     public void Open()
     {
+        // The old sound system is disposed first, while its device still exists.
+        this.Sounds?.Dispose();
+
         // The old device is released before the new one is created, so the two
         // never hold the output together.
         this.Device.Dispose();
@@ -48,10 +51,9 @@ internal sealed class AudioOutput(
         // fills it.
         this.Bank = new SoundBank(fileSystem, logger);
 
-        // The old sound system is disposed before the new one is built over the new device and
-        // bank.
-        this.Sounds?.Dispose();
+        // The new sound system is built over the new device and bank.
         this.Sounds = new SoundSystem(this.Device, this.Bank, fileSystem, logger);
+        this.Sounds.Definitions = this._definitions;
         // The built-in cues are registered again after every reopen, because each new SoundSystem
         // starts without them.
         this.Sounds.RegisterExternal("remaster.flashlight.on", FlashlightClick.Format, FlashlightClick.OnPcm);
