@@ -200,6 +200,7 @@ internal sealed class BakedLighting(
         this._probeBakeMission = missionId;
         this._probeBakeSpacing = spacing;
         this._probeBakeSun = sunDirection;
+        this._probeTarget = null;
 
         var cachedField = this.ProbeCache.TryLoad(missionId, spacing, sunDirection);
         if (cachedField is not null)
