@@ -211,7 +211,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
 
             // Detection info for the soldier under the crosshair, judged from the viewpoint's eye in player mode and from the camera
             // otherwise.
-            Vector3d eyeForAudibility = _host.PlayerMode && _host.Viewpoint?.EyeUnits is { } viewpointEyeUnits ? viewpointEyeUnits : camera.Position;
+            Vector3d eyeForAudibility = _host.PlayerMode && _host.Viewpoint?.EyeUnits is { } viewpointEyeUnits ? viewpointEyeUnits : camera.Position * UnitsPerMetre;
             if (soldiers != null && soldiers.TryDetectionInfo(units, forward, 300 * UnitsPerMetre, eyeForAudibility, out string detectionLine))
             {
                 mesh = detectionLine;
