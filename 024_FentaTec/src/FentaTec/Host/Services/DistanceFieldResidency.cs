@@ -247,6 +247,7 @@ internal sealed class DistanceFieldResidency : IDisposable
         DistanceFieldScene = null;
         DistanceField = null;
         FieldValidated = false;
+        _attemptedFieldResolution = 0;
     }
 
     /// <summary>
