@@ -289,8 +289,11 @@ internal sealed class SceneLightingAssembler
                 || MathF.Abs(light.Colour.X - _lastGiSunColour.X) > 0.0001f
                 || MathF.Abs(light.Colour.Y - _lastGiSunColour.Y) > 0.0001f
                 || MathF.Abs(light.Colour.Z - _lastGiSunColour.Z) > 0.0001f;
-            _lastGiSunDirection = light.Direction;
-            _lastGiSunColour = light.Colour;
+            if (sunMoved)
+            {
+                _lastGiSunDirection = light.Direction;
+                _lastGiSunColour = light.Colour;
+            }
             _giSunValid = true;
             bool dirtyGi = gatherFallback || changedLeaves > 0 || sunMoved;
             // The settle window grows with the amortize and temporal settings so card lighting
