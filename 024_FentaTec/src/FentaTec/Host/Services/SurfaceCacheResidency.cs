@@ -696,9 +696,14 @@ internal sealed class SurfaceCacheResidency : IDisposable
     /// </summary>
     public void Forget()
     {
-        // These are dropped without being disposed; only the far refresh state is reset, and the
-        // converged flag and density are left as they are.
+        // These are disposed and dropped; the far refresh state, the converged flag and the
+        // attempted density are reset so the next build captures and converges again.
+        _giConverged = false;
+        _giConvergence = null;
+        _attemptedCardDensity = float.NaN;
+        CardLighting?.Dispose();
         CardLighting = null;
+        _cardLookup?.Dispose();
         _cardLookup = null;
         CardBounceFrame = 0;
         _capturedCards = null;
