@@ -170,8 +170,10 @@ public sealed partial class GameHost : IDisposable
         {
             string candidate = current.Length == 0 ? word : current + " " + word;
             // A first word that is wider than maxWidth on its own is still taken whole, so a line
-            // never comes back empty; such a line may overflow.
-            if (font.MeasureWidth(candidate, size) <= maxWidth || current.Length == 0)
+            // never comes back empty; such a line may overflow. Once maxLines - 1 lines are full,
+            // every word joins the leftover text, the last line below, where it can be cut and
+            // given an ellipsis. With maxLines 3, every word after two full lines joins it.
+            if (font.MeasureWidth(candidate, size) <= maxWidth || current.Length == 0 || lines.Count == maxLines - 1)
             {
                 current.Clear().Append(candidate);
                 continue;
@@ -179,12 +181,6 @@ public sealed partial class GameHost : IDisposable
 
             lines.Add(current.ToString());
             current.Clear().Append(word);
-            // Stops one line short so the leftover text becomes the last line below, where it can
-            // be cut and given an ellipsis. With maxLines 3, the loop stops after two full lines.
-            if (lines.Count == maxLines - 1)
-            {
-                break;
-            }
         }
 
         if (current.Length > 0 && lines.Count < maxLines)
