@@ -509,7 +509,7 @@ public sealed partial class GameHost
         _baked.Show();
 
         // Coloured after the model set is built.
-        ApplyColourLookup(_options.StartMission);
+        ApplyColourLookup(id);
         // Closes the stage opened by BeginStage in BringMissionUp.
         EndStage("starting the light bakes");
     }

@@ -159,7 +159,7 @@ public sealed partial class GameHost : IDisposable
         }
 
         _baked.Show();
-        ApplyColourLookup(_options.StartMission);
+        ApplyColourLookup(id);
         EndStage("starting the light bakes");
     }
 
