@@ -458,7 +458,7 @@ public sealed partial class GameHost
             return;
         }
 
-        float contentY = modalY + 56f * scale;
+        float contentY = modalY + 58f * scale + (62f - 40f) * 0.5f * scale;
         float rowH = 62f * scale;
         float btnW = 110f * scale;
         float btnH = 40f * scale;
