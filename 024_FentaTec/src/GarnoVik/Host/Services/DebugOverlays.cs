@@ -145,7 +145,7 @@ internal sealed class DebugOverlays : IHostService, IDisposable
                 var ears = _host.PlayerMode ? _host.Viewpoint?.EyeUnits : null;
                 // The detection check listens from the player's eye in player mode. With no
                 // viewpoint, or in free cam, it falls back to the camera position.
-                var hearer = ears ?? ps.Position;
+                var hearer = ears ?? new Vector3d(ps.Position.X * 4096d, ps.Position.Y * 4096d, ps.Position.Z * 4096d);
                 if (soldiers is not null && soldiers.TryDetectionInfo(eye3, aimDir, 300.0 * 4096, hearer, out var heard))
                 {
                     detect = heard;
