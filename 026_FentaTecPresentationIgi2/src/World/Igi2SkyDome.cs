@@ -49,10 +49,10 @@ public static class Igi2SkyDome
         // entries of a pair are the second colour, so that band has one flat colour.
         ArgumentNullException.ThrowIfNull(sky);
 
-        var middle1 = sky.MiddleColour2;
-        var middle2 = sky.SnapColours ? sky.MiddleColour2 : sky.MiddleColour1;
-        var bottom1 = sky.BottomColour2;
-        var bottom2 = sky.SnapColours ? sky.BottomColour2 : sky.BottomColour1;
+        var middle1 = sky.SnapColours ? sky.MiddleColour2 : sky.MiddleColour1;
+        var middle2 = sky.MiddleColour2;
+        var bottom1 = sky.SnapColours ? sky.BottomColour2 : sky.BottomColour1;
+        var bottom2 = sky.BottomColour2;
         // The top colour appears twice so every band, including the top one, is a pair of entries,
         // six in all.
         return [sky.TopColour, sky.TopColour, middle1, middle2, bottom1, bottom2];
