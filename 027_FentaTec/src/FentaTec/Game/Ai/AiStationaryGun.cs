@@ -279,7 +279,7 @@ public sealed class AiStationaryGun
         // uses the same convention, which keeps the arcs and the aim consistent.
         Vector3d local = -Orientation.Transform(target - Position);
         double horizontal = SignedAngleFromPositiveY(local.Y, local.X, negateWhenSecondNegative: false);
-        double vertical = SignedAngleFromPositiveY(local.Y, local.Z, negateWhenSecondNegative: true);
+        double vertical = SignedAngleFromPositiveY(local.Y, local.Z, negateWhenSecondNegative: false);
 
         // The bounds are strict: a target exactly on an arc limit counts as outside. The test uses
         // the placed orientation, not the current swing.
