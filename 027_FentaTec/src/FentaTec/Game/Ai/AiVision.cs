@@ -78,7 +78,7 @@ public sealed class AiVision
         double azimuth = Math.Abs(AngleFromForward(up, forward));
 
         return InCone(Primary, distance, elevation, azimuth, alerted)
-               || InCone(Secondary, distance, elevation, azimuth, alerted);
+               || (SecondaryEnabled && InCone(Secondary, distance, elevation, azimuth, alerted));
     }
 
     /// <summary>
