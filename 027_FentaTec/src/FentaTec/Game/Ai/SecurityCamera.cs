@@ -314,7 +314,7 @@ public sealed class SecurityCamera : IExchangedState, ISavedState
             {
                 // Body pass: only dead subjects on the cameras' side. Live pass: only living
                 // subjects not on that side. The camera's own task is always skipped.
-                if ((bodyTarget
+                if (target is not null || (bodyTarget
                         ? !subject.CamerasSide || subject.Alive
                         : subject.CamerasSide || !subject.Alive) ||
                     ReferenceEquals(subject.Task, Task) || !view.IsVisible(subject.Mark) ||

@@ -234,9 +234,8 @@ public sealed class SecurityCamera
             default,
             false);
         // Pass 0 looks for dead bodies on the camera's side, pass 1 for live soldiers on the other
-        // side. The inner break only ends one pass, so a live hit in pass 1 overrides a body found
-        // in pass 0.
-        for (int pass = 0; pass < 2; pass++)
+        // side. A body found in pass 0 ends the search, so it wins over a live soldier in view.
+        for (int pass = 0; pass < 2 && target is null; pass++)
         {
             bool bodies = pass == 0;
             foreach (SecurityCameraSubject candidate in subjects)
