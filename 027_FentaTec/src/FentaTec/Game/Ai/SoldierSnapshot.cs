@@ -153,7 +153,7 @@ public sealed class VehicleGunTurret
         }
 
         // An unlimited yaw wraps so the barrel does not spin the wrong way over.
-        if (_yawLimit > MathF.PI * 2f && MathF.Abs(yaw - Yaw) > MathF.PI)
+        if (_yawLimit >= MathF.PI * 2f && MathF.Abs(yaw - Yaw) > MathF.PI)
         {
             yaw = yaw > Yaw ? yaw - MathF.PI * 2f : yaw + MathF.PI * 2f;
         }
