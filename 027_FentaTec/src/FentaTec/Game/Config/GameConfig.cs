@@ -154,9 +154,9 @@ public sealed class GameConfig
         }
 
         _profiles.RemoveAt(index);
-        // Deleting a profile before the active one does not shift the index, so Active can end up
-        // on the next profile; deleting the last one moves the index down by one.
-        _activeIndex = _profiles.Count == 0 ? 0 : Math.Clamp(_activeIndex, 0, _profiles.Count - 1);
+        // Deleting a profile before the active one shifts the index down, so Active stays on the
+        // same profile; deleting the last one moves the index down by one.
+        _activeIndex = _profiles.Count == 0 ? 0 : Math.Clamp(index < _activeIndex ? _activeIndex - 1 : _activeIndex, 0, _profiles.Count - 1);
         return true;
     }
 
