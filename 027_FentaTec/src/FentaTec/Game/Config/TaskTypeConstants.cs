@@ -33,8 +33,9 @@ public sealed class TaskTypeConstants
         ArgumentNullException.ThrowIfNull(natives);
 
         QvmSymbol symbol = default;
-        // Symbols are taken in program order, so a constant not yet placed takes the next free id
-        // at the moment it is reached.
+        // Host-placed symbols are read first; constants not yet placed take free ids after all of
+        // them, in program order.
+        List<string> pending = [];
         foreach (string? name in program.SymbolNames)
         {
             if (name is null || !name.StartsWith(Prefix, StringComparison.Ordinal))
@@ -52,12 +53,17 @@ public sealed class TaskTypeConstants
             }
             else
             {
-                // A name not placed by the host gets the next free id and is registered, so the
-                // script reads the same value this table records.
-                natives.RegisterConstant(name, _next);
-                _names[_next] = name;
-                _next++;
+                pending.Add(name);
             }
+        }
+
+        foreach (string name in pending)
+        {
+            // A name not placed by the host gets the next free id and is registered, so the
+            // script reads the same value this table records.
+            natives.RegisterConstant(name, _next);
+            _names[_next] = name;
+            _next++;
         }
     }
 
