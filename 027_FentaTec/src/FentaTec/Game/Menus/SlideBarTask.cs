@@ -125,8 +125,10 @@ public class SlideBarTask : MenuWindowTask
 		}
 		else if (TryDrag(left, top, out double dragged))
 		{
+			double before = Value;
 			Value = dragged;
-			changed = true;
+			Quantise();
+			changed = Value != before;
 		}
 		// Runs every update, not just on change, so a value written through vValue by a script is
 		// also snapped, clamped and reflected in nValue.
