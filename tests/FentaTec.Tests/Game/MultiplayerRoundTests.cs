@@ -102,4 +102,29 @@ public class MultiplayerRoundTests
         Assert.Equal((MatchPhase.RoundOver, winner), (told.Phase, told.Winner));
         Assert.Equal(RoundEnd.Eliminated, Assert.IsType<ModeReport>(told.Report).Reason);
     }
+
+    [Fact]
+    public void AClientThatJoinsANewServerTakesItsSnapshotsThoughItsTicksStartLower()
+    {
+        var network = new LoopbackNetwork();
+        var client = new ClientSession(new NetClient(network.Open(), Protocol), 4, protocolId: Protocol);
+
+        // The first server has run for an hour when the client takes its state.
+        using var first = new NetServer(network.Open(Port), new NetServerOptions { ProtocolId = Protocol, MaxClients = 4 });
+        var old = new ServerSession(first, new Arena(), TickRate, "1", hostName: "host", protocolId: Protocol);
+        client.Connect(NetAddress.Loopback(Port), new JoinRequest("ana", "test", ""), 0);
+        Pump(old, client, 0, 0);
+        old.Send(1, 108_000);
+        Pump(old, client, 1, 108_000);
+        Assert.Equal(108_000, client.Latest?.Tick);
+
+        // The same session then joins a server that has just started.
+        using var second = new NetServer(network.Open(Port + 1), new NetServerOptions { ProtocolId = Protocol, MaxClients = 4 });
+        var fresh = new ServerSession(second, new Arena(), TickRate, "1", hostName: "host", protocolId: Protocol);
+        client.Connect(NetAddress.Loopback(Port + 1), new JoinRequest("ana", "test", ""), 2);
+        Pump(fresh, client, 2, 0);
+        fresh.Send(3, 30);
+        Pump(fresh, client, 3, 30);
+        Assert.Equal(30, client.Latest?.Tick);
+    }
 }

@@ -566,6 +566,10 @@ public sealed class ClientSession
                 // The event cursors are reset along with the clock. Otherwise a new server's
                 // sequences, which may start low, would be treated as already taken.
                 ForgetEvents();
+                _sent.Clear();
+                _lastSentTick = null;
+                _parts.Clear();
+                _newestReceived = -1;
                 Clock = new TickClockSync(Math.Max(1, TickRate));
                 break;
             case SessionMessage.Chat:
