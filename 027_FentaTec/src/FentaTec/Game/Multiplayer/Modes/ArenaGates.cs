@@ -238,6 +238,7 @@ public static partial class ArenaGates
         // A switch riding a moving platform close by gets a reflected copy of that
         // platform to ride; otherwise the copy stays under the original's parent.
         GameTask anchor = parent;
+        DeclaredTask? platform = null;
         if (parent is DeclaredTask { Type.Name: "EditRigidObj" } train
             && train.Parent is { } home
             && Position(train, "Position") is { } table
@@ -250,12 +251,16 @@ public static partial class ArenaGates
             if (Place(copied, train, origin, normal))
             {
                 anchor = copied;
+                platform = copied;
             }
         }
 
         // The platform copy is made first, so the switch copy can be put under it.
         DeclaredTask copy = original.CopyUnder(anchor, id);
-        return Place(copy, original, origin, normal) ? copy : null;
+        if (Place(copy, original, origin, normal)) return copy;
+        // Without the switch copy to ride it, the platform copy is taken back out too.
+        if (platform != null) platform.Tree.Delete(platform);
+        return null;
     }
 
     /// <summary>
