@@ -22,10 +22,11 @@ public sealed class DroppedGunMeshBody
     private Vector3d _spin;
     private int _quietContactTicks;
     /// <summary>
-    /// Memoizes ground queries by cell, cleared each Step: consecutive substeps of a settling body
-    /// query the same cells.
+    /// Memoizes ground queries by cell, cleared each Step: a cached height is reused only for the
+    /// very point it was queried at.
     /// </summary>
     private readonly Dictionary<long, (bool Hit, double Z)> _groundMemo = new();
+    private readonly Dictionary<long, (double X, double Y, double Z)> _groundMemoPoints = new();
 
     internal DroppedGunMeshBody(
         DroppedGunCollider collider, Vector3d origin, Matrix3f orientation,
@@ -51,6 +52,7 @@ public sealed class DroppedGunMeshBody
         // The ground memo is cleared each Step, so cached heights last only across the substeps
         // and passes of one tick.
         _groundMemo.Clear();
+        _groundMemoPoints.Clear();
         world = MemoizedWorld(world);
         // Each substep covers 1/substeps of a tick; with the default 4, gravity and motion apply a
         // quarter tick at a time. A zero or negative count runs no substeps.
@@ -158,26 +160,28 @@ public sealed class DroppedGunMeshBody
             : new RagdollWorld(world.Cast, (double x, double y, double z, out double groundZ) =>
             {
                 long key = MemoKey(x, y, z);
-                if (_groundMemo.TryGetValue(key, out var cached))
+                if (_groundMemo.TryGetValue(key, out var cached) &&
+                    _groundMemoPoints.TryGetValue(key, out var point) && point == (x, y, z))
                 {
                     groundZ = cached.Z;
                     return cached.Hit;
                 }
                 bool hit = ground(x, y, z, out groundZ);
                 _groundMemo[key] = (hit, groundZ);
+                _groundMemoPoints[key] = (x, y, z);
                 return hit;
             });
         return _memoWorld;
     }
 
-    /// <summary>One cell of <see cref="GroundMemoCellUnits"/> per axis: nearby contact probes reuse one query.</summary>
+    /// <summary>One cell of <see cref="GroundMemoCellUnits"/> per axis: a cell caches the last probe point queried in it.</summary>
     private static long MemoKey(double x, double y, double z)
     {
         long cx = (long)Math.Floor(x / GroundMemoCellUnits);
         long cy = (long)Math.Floor(y / GroundMemoCellUnits);
         long cz = (long)Math.Floor(z / GroundMemoCellUnits);
         // Each cell coordinate keeps its low 21 bits, so cells 2^21 apart on an axis share a key
-        // and read each other's cached height.
+        // and replace each other's cached query.
         return ((cx & 0x1FFFFF) << 42) | ((cy & 0x1FFFFF) << 21) | (cz & 0x1FFFFF);
     }
 }
