@@ -139,7 +139,7 @@ public sealed class FlashlightRig
             (MathF.PI / 180f) * MathF.Sin(_breathPhase * .7f);
         float yaw = lateral + .08f * MathF.Max(swayScale, 0f) *
             (MathF.PI / 180f) * MathF.Sin(_breathPhase);
-        Vector3f swayed = (target + right * MathF.Tan(pitch) + up * MathF.Tan(yaw))
+        Vector3f swayed = (target + right * MathF.Tan(yaw) + up * MathF.Tan(pitch))
             .ReciprocalNormalizedOr(target, 1e-6f);
         // Compares the new direction against cos 60° = 0.5. If the angle is larger, or no aim
         // exists yet, the aim snaps instead of smoothing.
