@@ -177,8 +177,8 @@ public static class HumanBodyStateMachine
         if (jumpPressed)
             return Jump;
 
-        // In the walking branch the sideways exits 13 and 14 lead to the running strafe 7 and
-        // walking strafe 15, and crouching from 13 and 14 enters 23, not 24 or 25.
+        // In the walking branch the sideways exit 13 leads to the running strafe 7, and crouching
+        // from 13 enters 23, not 24.
         return state switch
         {
             1 => input.HasFlag(Strafe40) ? 2 : input.HasFlag(Strafe20) ? 3
@@ -211,7 +211,7 @@ public static class HumanBodyStateMachine
             13 => input.HasFlag(Back) ? input.HasFlag(Strafe40)
                     ? input.HasFlag(CrouchKey) ? 23 : 13 : 12 : 7,
             14 => input.HasFlag(Back) ? input.HasFlag(Strafe20)
-                    ? input.HasFlag(CrouchKey) ? 23 : 14 : 12 : 15,
+                    ? input.HasFlag(CrouchKey) ? 25 : 14 : 12 : 16,
             15 => input.HasFlag(Strafe40) ? input.HasFlag(Forward) ? 10
                     : input.HasFlag(Back) ? 13 : input.HasFlag(CrouchKey) ? 26 : 15 : 0,
             _ => input.HasFlag(Strafe20) ? input.HasFlag(Forward) ? 11
