@@ -385,9 +385,37 @@ public static class HumanHitTest
         }
 
         // Sorting by parameter orders the crossings nearest first. Entry and exit are then judged
-        // against the nearest crossing's normal sign, not against any absolute outward direction.
+        // against the normal sign of the first surface met by a trace started outside the whole
+        // body, not against any absolute outward direction.
         crossings.Sort(static (x, y) => x.ArcLength.CompareTo(y.ArcLength));
         bool firstIsEntry = crossings[0].Normal > 0.0;
+        double behind = 0.0;
+        foreach (Vector3d point in world)
+        {
+            behind = Math.Max(behind, Vector3d.Distance(point, origin));
+        }
+
+        behind += 1.0;
+        Vector3d traced = new(
+            origin.X - (direction.X / length * behind),
+            origin.Y - (direction.Y / length * behind),
+            origin.Z - (direction.Z / length * behind));
+        Vector3d tracedDelta = new(origin.X - traced.X, origin.Y - traced.Y, origin.Z - traced.Z);
+        double firstArc = double.PositiveInfinity;
+        foreach (FentaTec.Formats.World.MefCollisionFace face in mesh.Faces)
+        {
+            Vector3d a = world[face.I0];
+            Vector3d b = world[face.I1];
+            Vector3d c = world[face.I2];
+            if (!Game.World.RayTriangle.Intersect(traced, tracedDelta, a, b, c, out double arc) || arc >= firstArc)
+            {
+                continue;
+            }
+
+            Vector3d normal = Game.World.RayTriangle.Normal(a, b, c);
+            firstArc = arc;
+            firstIsEntry = (normal.X * direction.X) + (normal.Y * direction.Y) + (normal.Z * direction.Z) > 0.0;
+        }
         HumanBodyCrossing[] result = new HumanBodyCrossing[crossings.Count];
         for (int index = 0; index < crossings.Count; index++)
         {
