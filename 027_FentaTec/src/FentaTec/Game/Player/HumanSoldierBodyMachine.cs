@@ -131,9 +131,9 @@ public sealed class HumanSoldierBodyMachine : HumanBodyMachine
     /// </summary>
     public void EnterUseObject()
     {
-        // Clearing the held flag here lets a press already down when the state is entered count as
-        // a fresh start on the next step, so state 36 can leave at once.
-        _useObjectHeld = false;
+        // Setting the held flag here keeps a press already down when the state is entered from
+        // counting as a fresh start, so state 36 waits for a new press.
+        _useObjectHeld = true;
         Advance(36);
     }
 
@@ -266,7 +266,7 @@ public sealed class HumanSoldierBodyMachine : HumanBodyMachine
                   ?? (Has(s, Signal.LieDown)
                       ? ProneDeathAnimation
                       : !IsKneelHeld(s)
-                          ? 0
+                          ? 14
                           : Has(s, Signal.Fire)
                               ? KneelDeathAnimation
                               : Has(s, Signal.Reload)
