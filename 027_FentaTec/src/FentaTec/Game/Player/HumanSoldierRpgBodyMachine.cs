@@ -98,7 +98,7 @@ public sealed class HumanSoldierRpgBodyMachine : HumanBodyMachine
         HumanSoldierRpgStates.AimState =>
             s.FireHeld ? HumanSoldierRpgStates.AimToFireState
                 : s.Reload ? HumanSoldierRpgStates.ReloadState
-                : !s.Aim ? HumanSoldierRpgStates.StandState : HumanSoldierRpgStates.AimState,
+                : !s.Aim ? HumanSoldierRpgStates.ShoulderLowerState : HumanSoldierRpgStates.AimState,
         HumanSoldierRpgStates.AimedFiringState =>
             s.AnimationDone && !s.FireHeld ? HumanSoldierRpgStates.AimState : HumanSoldierRpgStates.AimedFiringState,
         HumanSoldierRpgStates.ReloadState =>
