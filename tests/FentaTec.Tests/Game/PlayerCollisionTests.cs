@@ -65,4 +65,23 @@ public class PlayerCollisionTests
         Assert.True(blocked.IsGrounded);
         Assert.Equal(0, blocked.Position.Z, 3);
     }
+
+    [Fact]
+    public void AJumpAfterGettingOffALadderKeepsRising()
+    {
+        var body = new PlayerBody { Position = default };
+        body.ComeToRest();
+        var floor = new Floor();
+        var stand = new PlayerCommand(0f, 0f, 0f, 0f, Run: false, Crouch: false, Jump: false);
+        body.BeginLadderTraversal();
+        body.EndLadderTraversal();
+        // The handoff tick lands the body on the floor; the jump then leaves it.
+        body.Tick(stand, floor, default);
+        Assert.True(body.IsGrounded);
+        body.Tick(stand with { Jump = true }, floor, default);
+        double takeOff = body.Position.Z;
+        body.Tick(stand, floor, default);
+
+        Assert.True(body.Position.Z > takeOff, $"after take-off at {takeOff}: {body.Position}");
+    }
 }

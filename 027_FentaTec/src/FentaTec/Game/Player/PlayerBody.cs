@@ -402,8 +402,9 @@ public sealed class PlayerBody
         // animation's final lateral root delta and suppress exactly this handoff's ground
         // ray: retail falls only once the subsequent +Z sweep lifts the body airborne.
         TouchedWall = false;
-        // A zero carry still counts as pending. If no later tick is airborne, it stays stored.
-        _pendingWalkOffVelocity = FentaTec.Core.Numerics.Vector3f.Zero;
+        // No carry is left pending, so no later airborne tick replaces a jump's or a fall's
+        // velocity with zero, nor skips gravity a second time.
+        _pendingWalkOffVelocity = null;
         // This makes the next airborne Tick skip gravity once, and uses the case checked first in
         // Tick.
         _ladderReleaseTick = true;
