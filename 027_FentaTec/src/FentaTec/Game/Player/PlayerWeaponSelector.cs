@@ -388,10 +388,12 @@ internal sealed class PlayerWeaponSelector
         // branch forward-only either way (CTBWPNS.CPP:7239-7298), and the
         // shared panel aggregate holds the non-open states at ceil(0.8),
         // so under both rules the paint is the retail frame-presence gate.
-        if (_cycleIndex == -1 || input.IsRisingEdge(PlayerInputSlot.NextWeapon))
+        if ((_cycleIndex == -1 && _categoryPick == -1 && ChosenWeaponId == -1)
+            || input.IsRisingEdge(PlayerInputSlot.NextWeapon))
         {
-            // An unset cycle index forces a forward step, so the first press from nothing always
-            // walks forward.
+            // An unset cycle index forces a forward step only into an empty hand with nothing
+            // picked or pending, so a fresh loadout draws its first weapon; a press from it lands
+            // on entry 0.
             direction = +1;
         }
 
@@ -548,7 +550,7 @@ internal sealed class PlayerWeaponSelector
         if (heldRemoved)
         {
             // Removing the held weapon empties the hand and unsets the cycle index, so the next
-            // cycle press walks forward.
+            // tick draws the cycle's first carried weapon.
             _heldIndex = -1;
             _cycleIndex = -1;
         }

@@ -539,9 +539,10 @@ internal sealed class PlayerWeaponSelector
     internal void CycleWeapons(PlayerInputState input)
     {
         // Next/previous weapon keys advance the cycle; the very first pass
-        // always advances to the start of the cycle.
+        // advances to the start of the cycle when the hand is empty and nothing is picked.
         int step = 0;
-        if (_cycleIndex == -1 || input.IsRisingEdge(PlayerInputSlot.NextWeapon)) step = 1;
+        if ((_cycleIndex == -1 && _categoryPick == -1 && _pendingWeaponId == -1 && InHand is null)
+            || input.IsRisingEdge(PlayerInputSlot.NextWeapon)) step = 1;
         // When next and previous rise together, previous wins.
         if (input.IsRisingEdge(PlayerInputSlot.PreviousWeapon)) step = -1;
         int current = InHand?.Weapon.WeaponId ?? -1;  // -1 = nothing in hand
