@@ -486,8 +486,13 @@ internal sealed class PlayerWeaponStateMachine
         // The view snaps 35 degrees down and 20 degrees aside, then rises back while recovery
         // waits for it to settle.
         _owner.Sway.SnapTo(-35f * MathF.PI / 180f, -20f * MathF.PI / 180f);
-        _owner.Sway.Raise();
-        return TakeNextRound(HumanWeaponState.Throwing);
+        HumanWeaponState next = TakeNextRound(HumanWeaponState.Throwing);
+        if (_recovering)
+        {
+            _owner.Sway.Raise();
+        }
+
+        return next;
     }
 
     /// <summary>
