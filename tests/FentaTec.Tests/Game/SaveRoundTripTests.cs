@@ -72,4 +72,45 @@ public sealed class SaveRoundTripTests : IDisposable
         Assert.False(slots.Load(owner, 0, new Level(), current).IsValid);
         Assert.Empty(grenades.Mines);
     }
+
+    /// <summary>A saved number, standing as a task's part or as a task of its own.</summary>
+    private sealed class Count : ISavedState
+    {
+        public int Value { get; set; }
+        public void WriteState(StateWriter writer) => writer.Int(Value);
+        public void ReadState(StateReader reader) => Value = reader.Int();
+    }
+
+    private sealed class Carrier : GameTask, ISavedState
+    {
+        public Count Weapon { get; } = new();
+        public IReadOnlyList<SavedPart> SavedParts => [new SavedPart("Weapon", Weapon)];
+        public void WriteState(StateWriter writer) { }
+        public void ReadState(StateReader reader) { }
+    }
+
+    private sealed class Weapon : GameTask, ISavedState
+    {
+        public Count Count { get; } = new();
+        public void WriteState(StateWriter writer) => Count.WriteState(writer);
+        public void ReadState(StateReader reader) => Count.ReadState(reader);
+    }
+
+    [Fact]
+    public void APartWrittenAloneLoadsBackIntoThePartNotIntoAChildOfItsType()
+    {
+        var types = new TaskTypeRegistry(null);
+        var tree = new TaskTree(types, new LevelTask());
+        var carrier = (Carrier)tree.New(tree.Root, types.Register<Carrier>("Carrier"));
+        var child = (Weapon)tree.New(carrier, types.Register<Weapon>("Weapon"));
+        tree.TryBindId(1, carrier);
+        carrier.Weapon.Value = 7;
+        var context = new SaveContext { Version = 3 };
+        string script = SaveScript.CreatePart(carrier, "Weapon", new SaveInfo(3, 1, 0, true), context)!;
+
+        carrier.Weapon.Value = 0;
+        SaveScript.Load(script, tree.Root, context);
+
+        Assert.Equal((7, 0), (carrier.Weapon.Value, child.Count.Value));
+    }
 }

@@ -67,9 +67,9 @@ public static class SaveScript
 
         var stream = new StringBuilder();
         stream.Append(Header(info));
-        // A single part written alone always uses place 0, whatever its position among the owner's
-        // parts.
-        new Writer(context.States, byId, stream).WritePart(owner, owner, part, 0);
+        // A single part written alone is the first of its type, so its place follows the owner's
+        // present children of that type.
+        new Writer(context.States, byId, stream).WritePart(owner, owner, part, ChildrenOfType(owner, partType, context.States).Count());
         return stream.ToString();
     }
 
