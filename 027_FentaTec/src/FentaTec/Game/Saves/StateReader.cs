@@ -127,9 +127,13 @@ public sealed class StateReader
             return null;
         }
 
-        // Without a reference callback Next does not move, so the next read gets this same
-        // argument.
-        return _taskReference?.Invoke(this);
+        // Without a reference callback the argument is passed over and no task is given.
+        if (_taskReference is null)
+        {
+            Next++;
+            return null;
+        }
+        return _taskReference(this);
     }
 
     /// <summary>A counted list: the count, then each element read through its own calls.</summary>
