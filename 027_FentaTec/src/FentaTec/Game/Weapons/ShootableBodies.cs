@@ -109,9 +109,12 @@ public sealed class LevelBodies
         var test = new WeaponCollisionQuery(shooter, null, 1.0f);
         foreach (IShootableBodies source in sources)
         {
-            // Every source hears the cast before any body is tested, even if nothing is hit in the
-            // end.
-            source.RoundCast(origin, target, shooter);
+            // Every source hears the cast of a round not already heard before any body is tested,
+            // even if nothing is hit in the end.
+            if (!alreadyHeard)
+            {
+                source.RoundCast(origin, target, shooter);
+            }
         }
 
         foreach (IShootableBodies source in sources)
