@@ -95,7 +95,9 @@ public static class CarDynamics
         // Mass cancels, so the threshold is always 4 times gravity per tick, about 178.4 units per
         // tick.
         double slideThreshold = 4d * gravityLoad / mass;
-        double bodySpeed = motion.Velocity.Length;
+        // The body speed is signed by travel along the heading, so a reverse drive falls off while
+        // the body backs up, as a forward drive does while it moves forward.
+        double bodySpeed = Math.Sign(Vector3d.Dot(motion.Velocity, forward)) * motion.Velocity.Length;
         Vector3d linearForce = default;
         double torque = 0d;
         for (int i = 0; i < wheels.Count; i++)
