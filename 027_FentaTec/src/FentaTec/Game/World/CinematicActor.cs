@@ -9,7 +9,6 @@ public static partial class CinematicActor
 {
     [GeneratedRegex(@"(?:^|[(&|])\s*CutScene_[0-9]+\.(?:isRun|nTick)\b|!\s*CutScene_[0-9]+\.isFinished\b",
         RegexOptions.CultureInvariant)]
-    [GeneratedCode("System.Text.RegularExpressions.Generator", "10.0.14.42308")]
     private static partial Regex ActiveCutsceneCondition();
 
     public static bool IsStaged(GameTask task)
