@@ -194,8 +194,8 @@ internal sealed class CutsceneAttachments
         // applied to the child.
         position = parentPosition + parentOrientation.Transposed().Transform(
             attachment.RelativePosition);
-        orientation = parentOrientation * attachment.Orientation *
-            attachment.ParentOriginOrientation.Transposed();
+        orientation = parentOrientation * attachment.ParentOriginOrientation.Transposed() *
+            attachment.Orientation;
         // Evaluating an attachment also writes the result into the child's transform state, if one
         // exists.
         if (_context.TaskTransforms.TryGetValue(task, out var state))

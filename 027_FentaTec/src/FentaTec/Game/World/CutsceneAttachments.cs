@@ -166,7 +166,7 @@ internal sealed class CutsceneAttachments
         position = parentPosition + parentOrientation.Transposed().Transform(attachment.RelativePosition);
         // The capture-time parent orientation is removed and the current one applied, so the rider
         // turns only by the parent's rotation since capture.
-        orientation = parentOrientation * attachment.Orientation * attachment.ParentOriginOrientation.Transposed();
+        orientation = parentOrientation * attachment.ParentOriginOrientation.Transposed() * attachment.Orientation;
         // The evaluated pose is written back so later readers of the transform see the ridden
         // pose.
         if (_context.TaskTransforms.TryGetValue(task, out CutsceneTransformState? state))
