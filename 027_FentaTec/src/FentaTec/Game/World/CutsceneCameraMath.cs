@@ -30,7 +30,7 @@ internal static class CutsceneCameraMath
     {
         // Tangents are scaled by interval ratios; equal key times give a zero tangent rather than
         // a division by zero.
-        double m1 = t2 == t0 ? 0 : 2 * (t1 - t0) / (t2 - t0) * ((v2 - v0) / 2);
+        double m1 = t2 == t0 ? 0 : 2 * (t2 - t1) / (t2 - t0) * ((v2 - v0) / 2);
         double m2 = t3 == t1 ? 0 : 2 * (t2 - t1) / (t3 - t1) * ((v3 - v1) / 2);
         // Equal start times give x = 0, so the result is v1.
         double x = t2 == t1 ? 0 : (time - t1) / (t2 - t1);
