@@ -472,7 +472,7 @@ internal sealed class CarAiDrivers
         if (destination.Id != target.Id)
         {
             var hop = NearestNode(state.Graph, destination.Position) is { } nearest
-                ? CarAiNextHop(state, position, nearest.Id)
+                ? CarAiNextHop(state, targetPosition, nearest.Id)
                 : null;
             if (hop is null)
             {

@@ -453,7 +453,7 @@ internal sealed class CutsceneCarAi
         if (stepNode.Id != node.Id)
         {
             if (NearestNode(state.Graph, stepNode.Position) is not { } beyond
-                || CarAiNextHop(state, from, beyond.Id) is not { } beyondNext)
+                || CarAiNextHop(state, node.Position, beyond.Id) is not { } beyondNext)
             {
                 return command;
             }
