@@ -123,12 +123,14 @@ internal sealed class VehicleGroundSupport
             }
         }
         // The deep object cast runs only when neither near query found support, and replaces a
-        // deep terrain result only if the object is higher.
+        // deep terrain result only if the object is higher. As above, object hits more than 16 m
+        // above the position are rejected as overhead structure.
         if (allowDeepRecovery && !hasNearSupport && _context.CollisionIndex is not null)
         {
             var deepOrigin = new Vector3d(position.X, position.Y, position.Z + 8192000d);
             var deepEnd = new Vector3d(position.X, position.Y, position.Z - 262144d);
             if (TryCastObjectsIgnoringOwner(deepOrigin, deepEnd, ignoredOwner, out var deepHit)
+                && deepHit.Position.Z <= position.Z + 65536d
                 && deepHit.Position.Z > best)
             {
                 best = deepHit.Position.Z;

@@ -199,6 +199,7 @@ internal sealed class CutsceneGroundSupport
                 position.X, position.Y, position.Z - 262144.0);
             if (TryCastObjectsIgnoringOwner(
                     high, twoMetresBelow, ignoredOwner, out WorldRayHit objectHit)
+                && objectHit.Position.Z <= position.Z + 65536.0
                 && objectHit.Position.Z > best)
             {
                 best = objectHit.Position.Z;
