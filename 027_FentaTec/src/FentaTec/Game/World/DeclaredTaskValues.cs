@@ -214,9 +214,21 @@ public static class DeclaredTaskValues
     /// <paramref name="fallback"/>.
     /// </summary>
     public static float RealConverted(DeclaredTask task, string name, float fallback)
-        => task.TryGetValue(name, out object? v) && v is IConvertible c
-            ? c.ToSingle(CultureInfo.InvariantCulture)
-            : fallback;
+    {
+        if (!task.TryGetValue(name, out object? v) || v is not IConvertible c)
+        {
+            return fallback;
+        }
+
+        try
+        {
+            return c.ToSingle(CultureInfo.InvariantCulture);
+        }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
+        {
+            return fallback;
+        }
+    }
 
     /// <summary>
     /// The task's value read from its numeric payload as a <see cref="double"/>,

@@ -223,11 +223,20 @@ internal static class DeclaredTaskValues
     internal static float RealConverted(DeclaredTask task, string name, float fallback)
     {
         // Any IConvertible is accepted, including strings, so "1.5" parses with invariant culture.
-        // An unparsable string or a non-numeric type such as DateTime throws instead of returning
-        // the fallback.
-        return task.TryGetValue(name, out object? value) && value is IConvertible convertible
-            ? convertible.ToSingle(CultureInfo.InvariantCulture)
-            : fallback;
+        // An unparsable string or a non-numeric type such as DateTime gives the fallback.
+        if (!task.TryGetValue(name, out object? value) || value is not IConvertible convertible)
+        {
+            return fallback;
+        }
+
+        try
+        {
+            return convertible.ToSingle(CultureInfo.InvariantCulture);
+        }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException)
+        {
+            return fallback;
+        }
     }
 
     /// <summary>Double parameter, or an <see langword="int"/>/<see langword="float"/> value converted to double, or <paramref name="fallback"/>.</summary>
