@@ -84,4 +84,21 @@ public sealed class DoorRegistryTests
         Tick(doors, 1);
         Assert.True(door.State.IsFullyClosed);
     }
+
+    [Fact]
+    public void A_lift_sent_back_between_floors_returns_to_the_floor_it_left()
+    {
+        // Two floors ten metres apart; the car climbs at one metre a second.
+        ElevatorState lift = new(Vector3d.Zero, [new(1, Vector3d.Zero), new(2, new Vector3d(0, 0, 40960))], 4096, 4096);
+        lift.Tick(true, floorUp: true, floorDown: false);
+        lift.Tick(true, floorUp: false, floorDown: false);
+        Assert.True(lift.Position.Z > 0);
+
+        lift.Tick(true, floorUp: false, floorDown: true);
+        for (int tick = 0; tick < 60; tick++)
+            lift.Tick(true, floorUp: false, floorDown: false);
+        Assert.Equal(Vector3d.Zero, lift.Position);
+        Assert.Equal(0, lift.CurrentFloorIndex);
+        Assert.Null(lift.TargetFloorIndex);
+    }
 }

@@ -348,11 +348,17 @@ public sealed class ElevatorState : FentaTec.Game.Saves.IExchangedState, FentaTe
         }
 
         _pendingDirection = 0;
-        if (TargetFloorIndex is not null)
+        if (TargetFloorIndex is int moving)
         {
+            // Between floors, the floor being approached becomes the current floor so that the
+            // car can travel back to the floor it just left.
+            if (floorIndex == CurrentFloorIndex && moving != CurrentFloorIndex
+                && Position != _floors[floorIndex].Position)
+            {
+                CurrentFloorIndex += moving > CurrentFloorIndex ? 1 : -1;
+            }
             // Retargeting while moving cancels the trip only if the car already sits exactly on
-            // the requested floor. Otherwise the car heads back, even to its own CurrentFloorIndex
-            // if it is between floors.
+            // the requested floor. Otherwise the car heads for it.
             TargetFloorIndex = floorIndex == CurrentFloorIndex && Position == _floors[floorIndex].Position
                 ? null
                 : floorIndex;
