@@ -58,7 +58,7 @@ public sealed class ExplosionSmoke : IDynamicTask
             float sizeDelta = ((X87Single)1f / (X87Single)(double)total).F;
             float intensity = ((Draw() + (X87Single)1f) * (X87Single)0.1f).F;
 
-            ExplosionSmokePuff puff = Puff(0x01000008, sizeDelta, fadetime, lifetime, intensity);
+            ExplosionSmokePuff puff = Puff(0x01000008, sizeDelta, lifetime, fadetime, intensity);
             _puffs.Add(puff);
             Emit?.Invoke(puff);
         }
