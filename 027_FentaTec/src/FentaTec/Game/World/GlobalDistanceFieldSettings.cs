@@ -3,7 +3,7 @@ using System;
 namespace FentaTec.Game.World;
 
 // Geometry of the global distance field.
-public readonly record struct GlobalDistanceFieldSettings(int Levels = 4, int Resolution = 64, float NearExtent = 64f, int CellsPerAxis = 8)
+public readonly record struct GlobalDistanceFieldSettings(int Levels = 4, int Resolution = 64, float NearExtent = 16f, int CellsPerAxis = 8)
 {
     // 4 levels @ 64^3, near half-extent 16, 8 cells per axis.
     public static GlobalDistanceFieldSettings Default { get; } = new(4, 64, 16f, 8);

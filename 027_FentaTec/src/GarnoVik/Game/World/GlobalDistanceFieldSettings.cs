@@ -11,7 +11,7 @@ namespace GarnoVik.Game.World;
 public readonly record struct GlobalDistanceFieldSettings(
     int Levels = 4,
     int Resolution = 64,
-    float NearExtent = 64f,
+    float NearExtent = 16f,
     int CellsPerAxis = 8)
 {
     /// <summary>
