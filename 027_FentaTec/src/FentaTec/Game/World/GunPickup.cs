@@ -117,6 +117,10 @@ public sealed partial class GunPickup {
     /// orientation; otherwise the item drops straight, lying flat.</summary>
     public void StartFalling(bool realistic, Vector3d velocity) {
         _realistic = realistic;
+        _position = Position;
+        _orientation = Orientation;
+        _retail = null;
+        _rigid = null;
         Matrix3f orientation = realistic ? _orientation : RetailGunDrop.LyingOrientation(_orientation);
         // A non-realistic drop starts with zero velocity whatever velocity is passed in.
         _motion = new DroppedGunState(_position, orientation, realistic ? velocity : default, false);

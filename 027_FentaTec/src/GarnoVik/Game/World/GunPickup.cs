@@ -49,6 +49,8 @@ public sealed partial class GunPickup
         // Recorded before any collider is attached so UseCollider can decide whether to build the
         // mesh body.
         _realistic = realistic;
+        _retail = null;
+        _rigid = null;
         var orientation = realistic ? _orientation : RetailGunDrop.LyingOrientation(_orientation);
         // Both frames start equal so the first Present draws no motion from a stale pose.
         _motion = new DroppedGunState(_position, orientation, realistic ? velocity : default, false);
