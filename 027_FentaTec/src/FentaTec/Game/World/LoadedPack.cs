@@ -132,7 +132,7 @@ public sealed class LoadedPack
 
     // A missing models archive is not fatal: the pack opens with no models and every listed name
     // lands in MissingModels.
-    var modelsRes = TryRegisterArchive(root + "models/" + name + ".res", resources, log);
+    var modelsRes = TryRegisterArchive(root + "models/" + name + ".res", resources, log, replaceExisting: true);
     if (modelsRes is not null)
     {
       foreach (var entry in modelsRes.Entries)
