@@ -101,4 +101,43 @@ public sealed class DoorRegistryTests
         Assert.Equal(0, lift.CurrentFloorIndex);
         Assert.Null(lift.TargetFloorIndex);
     }
+
+    [Fact]
+    public void A_door_hung_off_a_moving_door_keeps_its_own_swing()
+    {
+        GameLoop loop = new(new ManualTimeSource());
+        Igi1LevelTaskTypes.RegisterFlow(loop.Types);
+        TaskType type = loop.Types.Declare(DoorTask.TypeName, [
+            new TaskParameter("Position start", ScriptParamType.Real64x3),
+            new TaskParameter("Max angle", ScriptParamType.Real32),
+            new TaskParameter("Open time", ScriptParamType.Real32),
+            new TaskParameter("Model", ScriptParamType.VarString),
+        ]);
+        GameTask level = loop.Tasks.New(loop.Flow, loop.Types.Get(EngineTaskTypes.Level));
+        GameTask frame = loop.Tasks.New(level, type, new Dictionary<string, object>
+        {
+            ["Position start"] = new Vector3d(8192, 4096, 0),
+            ["Max angle"] = 90f,
+            ["Open time"] = 1f,
+            ["Model"] = "frame",
+        });
+        loop.Tasks.New(frame, type, new Dictionary<string, object>
+        {
+            ["Position start"] = new Vector3d(8192, 8192, 0),
+            ["Max angle"] = 90f,
+            ["Open time"] = 1f,
+        });
+        DoorRegistry doors = DoorRegistry.Build(level);
+        PlacedDoor parent = doors.Doors[0], child = doors.Doors[1];
+        Assert.Same(parent, child.Parent);
+
+        child.State.CommandOpen();
+        Tick(doors, 30);
+        parent.State.CommandOpen();
+        Tick(doors, 10);
+
+        // The hung door stays a quarter turn from the door it hangs off while that one swings.
+        Matrix3f a = parent.DrawOrientation, b = child.DrawOrientation;
+        Assert.Equal(0f, a.M11 * b.M11 + a.M12 * b.M12 + a.M13 * b.M13, 3);
+    }
 }

@@ -312,6 +312,8 @@ public sealed record PlacedDoor(
         // does not build up in the orientation.
         Orthonormalise(_base);
         Array.Copy(_base, _m, 9);
+        _poseAngle = 0;
+        if (State.AngleDegrees != 0) Swing();
         // Following recurses, so a whole chain of hung doors moves in one call, each after its
         // parent.
         MoveChildren();
