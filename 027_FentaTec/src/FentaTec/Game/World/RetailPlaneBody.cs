@@ -443,8 +443,8 @@ public sealed class RetailPlaneBody : RetailRigidBody
                 _gearPoints[3 * wheel + 0], _gearPoints[3 * wheel + 1], _gearPoints[3 * wheel + 2]));
             // Braking is applied once per touching wheel, so four wheels on the ground compound
             // the horizontal decay four times.
-            Velocity[0] = ((X87)Velocity[0] * Thrust * RollBrake).F;
-            Velocity[1] = ((X87)Velocity[1] * Thrust * RollBrake).F;
+            Velocity[0] = ((X87)Velocity[0] * RollBrake).F;
+            Velocity[1] = ((X87)Velocity[1] * RollBrake).F;
             Momentum[0] = ((X87)Momentum[0] * SpinDamping).F;
             Momentum[1] = ((X87)Momentum[1] * SpinDamping).F;
             Momentum[2] = ((X87)Momentum[2] * SpinDamping).F;
