@@ -49,13 +49,13 @@ public sealed class RetailPlaneGear : RetailPlanePart
     }
 
     /// <summary>
-    /// This returns 1 when the angle magnitude is below Home, 0 when it is within 0.1 of the full
+    /// This returns 1 when the angle magnitude is below Home's magnitude in degrees, 0 when it is within 0.1 of the full
     /// fold, and -1 while in transit.
     /// </summary>
     internal static sbyte PartState(X87 full, float angle)
     {
         float value = Math.Abs(angle);
-        if (value < Home) return 1;
+        if (value < -Home * DegreesToRadians) return 1;
         return X87.Abs(full - value).Value < 0.1 ? (sbyte)0 : (sbyte)-1;
     }
 
