@@ -274,7 +274,7 @@ public sealed class RetailSplineSegment
     {
         for (int i = 0; i < results.Length; i++)
         {
-            if (!Broad(starts[i], ends[i])) return;
+            if (!Broad(starts[i], ends[i])) continue;
             Narrow(starts[i], ends[i], ref results[i]);
         }
     }
