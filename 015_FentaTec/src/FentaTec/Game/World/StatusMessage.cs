@@ -30,6 +30,7 @@ internal sealed class StatusMessage : IExchangedState
         SentTick = -100000;
         FinishedDisplayTick = -1;
         DisplayText = string.Empty;
+        MarkLevelStart();
     }
 
     public GameTask Task { get; }

@@ -14,8 +14,8 @@ namespace FentaTec.Game.World;
 internal sealed class StatusMessage
 {
     /// <summary>
-    /// Snapshot taken by MarkLevelStart; until then it is all defaults, so a reset without a prior
-    /// mark clears the display state.
+    /// Snapshot taken by MarkLevelStart; the constructor takes the first one, so a reset without a
+    /// later mark restores the initial display state.
     /// </summary>
     private (bool, int, int, bool, int, int, bool, (string, int, int, int)) _start;
 
@@ -40,6 +40,7 @@ internal sealed class StatusMessage
         // -1 marks that the display has not finished.
         FinishedDisplayTick = -1;
         DisplayText = string.Empty;
+        MarkLevelStart();
     }
 
     public DeclaredTask Task { get; }
