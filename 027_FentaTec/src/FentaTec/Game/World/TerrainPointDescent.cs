@@ -115,7 +115,7 @@ public static class TerrainPointDescent
         // Example: when only bit 27 differs, the descent can take 30 - 27 = 3 levels before the
         // corners separate.
         int highestSetBit = 31 - System.Numerics.BitOperations.LeadingZeroCount((uint)differential);
-        return Math.Min(RootShift - highestSetBit, MaximumDepth);
+        return Math.Clamp(RootShift - highestSetBit, 0, MaximumDepth);
     }
 }
 
