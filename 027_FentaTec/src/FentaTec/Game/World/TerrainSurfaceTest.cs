@@ -52,7 +52,7 @@ public static class TerrainSurfaceTest
         double mirror = (leaf.Cursor.Orientation & 0x4) != 0 ? -1 : 1;
         // The sentinel starts the search beyond any reachable height, so the first valid triangle
         // always replaces it.
-        double best = downward ? NoHitSentinel : -NoHitSentinel;
+        double best = downward ? -NoHitSentinel : NoHitSentinel;
         bool found = false;
         for (int triangleIndex = 0; triangleIndex < block.TriangleCount; triangleIndex++)
         {
@@ -74,7 +74,7 @@ public static class TerrainSurfaceTest
                 continue;
             }
             // Only heights within the limit count; one exactly at the limit does.
-            if ((downward && height <= best && height >= limitZ) || (!downward && height >= best && height <= limitZ))
+            if ((downward && height >= best && height >= limitZ) || (!downward && height <= best && height <= limitZ))
             {
                 best = height;
                 found = true;
