@@ -1,3 +1,4 @@
+using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
 using FentaTec.Formats.World;
 using FentaTec.Game.Igi1.World;
@@ -90,5 +91,27 @@ public sealed class TerrainChunkMeshTests
         Assert.Equal(6, geometry.VerticesPerPass);
         Assert.Equal(new ushort[] { 0, 1, 2 }, geometry.Coarse);
         Assert.Equal(3, geometry.CoarseVertexCount);
+    }
+
+    /// <summary>The chunks the renderer builds meshes for are the ones the octree walk collects.</summary>
+    [Fact]
+    public void A_leaf_within_the_view_distance_above_the_deepest_level_is_collected()
+    {
+        // Records 1 to 7 each hold one child in slot 0, the next record; record 8 is a leaf at level 7.
+        var records = new byte[9 * TerrainNode.Stride];
+        for (int node = 1; node < 8; node++)
+        {
+            BitConverter.TryWriteBytes(records.AsSpan(node * TerrainNode.Stride), (ushort)(node + 1));
+            records[node * TerrainNode.Stride + 24] = 1;
+        }
+        // The eye sits at the leaf's centre, in the low octant at every level.
+        double centre = -((1 << 30) - (1 << 23));
+        var camera = new Camera3D(new Vector3d(centre, centre, centre), Camera3D.LookRotation(0f, 0f));
+        var view = new TerrainView(camera, 1f, 1f, TerrainView.DefaultViewDistance, long.MinValue) { Panoramic = true };
+        var chunks = new List<TerrainChunk>();
+
+        TerrainTraversal.Collect(TerrainOctree.Read(records), in view, chunks, []);
+
+        Assert.Equal(TerrainTraversal.MinimumExponent, Assert.Single(chunks).LodExponent);
     }
 }

@@ -268,7 +268,7 @@ public static class TerrainTraversal
             {
                 // At the deepest level the child is emitted instead of descended into, even when
                 // it is still inside the view distance or overlaps a discard region.
-                if (childLevel < MaximumExponent)
+                if (childLevel < MaximumExponent && !state.Tree[(int)address].IsLeaf)
                 {
                     Descend(ref state, address, subdata, childLevel,
                             octant2, slackX, slackY);
