@@ -163,8 +163,8 @@ internal static class WorldAttachmentWalker
     /// <summary>Rotates a model-local offset by the orientation and adds it to the origin.</summary>
     private static Vector3d ToWorldUnits(Vector3d originUnits, Matrix3f orientation, Vector3f local)
     {
-        // Uses the draw orientation directly, not its transpose as in the placement step above.
-        var rotated = orientation.Transform(local);
+        // Uses the transpose of the draw orientation, as in the placement step above.
+        var rotated = orientation.Transposed().Transform(local);
         return new(originUnits.X + rotated.X, originUnits.Y + rotated.Y, originUnits.Z + rotated.Z);
     }
 }
