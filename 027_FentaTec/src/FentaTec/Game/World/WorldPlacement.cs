@@ -103,9 +103,6 @@ public sealed record WorldPlacement(
     public bool HasLightmap => LightmapEntry.Length > 0 ||
         (LightmapIndex >= 0 && LightmapSet.Length > 0);
 
-    /// <summary>Cached join of the lightmap request.</summary>
-    private string? _lightmapEntryName;
-
     /// <summary>
     /// The pack-entry key for the lightmap request, or the empty string when none is declared.
     /// The explicit entry is used when present; otherwise the key is built from the set and
@@ -114,14 +111,13 @@ public sealed record WorldPlacement(
     public string LightmapEntryName() => LightmapEntry.Length > 0
         ? LightmapEntry
         : HasLightmap
-            ? _lightmapEntryName ??= $"{LightmapSet}_{LightmapIndex:D5}.olm"
+            ? $"{LightmapSet}_{LightmapIndex:D5}.olm"
             : string.Empty;
 
     /// <summary>
     /// Prints only the instance name and position, so two placements that differ in model, pack,
     /// level or any init property look the same here. Log or compare the fields themselves when
-    /// telling placements apart, since the record's generated equality does compare all of them,
-    /// including the cached lightmap name.
+    /// telling placements apart, since the record's generated equality does compare all of them.
     /// </summary>
     public override string ToString() => $"{Instance.Name} at {Position}";
 }
