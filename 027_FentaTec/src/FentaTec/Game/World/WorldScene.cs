@@ -797,15 +797,16 @@ public sealed class WorldScene
             for (int i = 0; i < objects.Count; i++)
             {
                 WorldObject? textured = objects[i];
-                // A name that builds no object is skipped, which shifts later bindings for that
-                // task down by one position.
-                if (textured is null)
-                {
-                    continue;
-                }
                 if (!bound.TryGetValue(hosts[i], out List<(string Set, WorldObject Object)>? list))
                 {
                     bound[hosts[i]] = list = new List<(string Set, WorldObject Object)>();
+                }
+                // A name that builds no object keeps its position with an empty binding, so later
+                // bindings for that task stay at their own positions.
+                if (textured is null)
+                {
+                    list.Add(default);
+                    continue;
                 }
                 list.Add((set, textured));
             }
