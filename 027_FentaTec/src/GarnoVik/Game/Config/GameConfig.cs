@@ -91,8 +91,9 @@ public sealed class GameConfig
     {
         if (index < 0 || index >= _profiles.Count) return false;
         _profiles.RemoveAt(index);
-        // Deleting a slot before the active one does not decrement the index, so the active
-        // profile can shift to the next entry. Deleting the last entry clamps the index to the new
+        if (index < _activeIndex) _activeIndex--;
+        // Deleting a slot before the active one decrements the index, so the active
+        // profile stays the same. Deleting the last entry clamps the index to the new
         // end.
         _activeIndex = _profiles.Count == 0 ? 0 : Math.Clamp(_activeIndex, 0, _profiles.Count - 1);
         return true;
