@@ -239,9 +239,9 @@ public sealed class PlayerBody
         HitShove = default;
         _previousStep = default;
         TouchedWall = false;
-        // A zero walk-off together with the release flag makes the next Tick start a fall from
-        // rest without integrating gravity.
-        _pendingWalkOffVelocity = Vector3f.Zero;
+        // The release flag makes the next Tick start a fall from rest without integrating
+        // gravity.
+        _pendingWalkOffVelocity = null;
         _ladderReleaseTick = true;
     }
 
