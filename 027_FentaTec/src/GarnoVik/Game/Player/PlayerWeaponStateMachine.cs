@@ -178,8 +178,7 @@ internal sealed class PlayerWeaponStateMachine
         State = HumanWeaponState.Suspended;
         // Keep map/weapon state alive. Clearing those flags makes IGI 2 reload the
         // old level's map, even though IGIA latches the rides off permanently.
-        Flags = (Flags & ~(HumanWeaponFlagWord.Ride1 | HumanWeaponFlagWord.Ride2)) |
-            HumanWeaponFlagWord.Dead | HumanWeaponFlagWord.Dying;
+        Flags |= HumanWeaponFlagWord.Dead | HumanWeaponFlagWord.Dying;
         _wantFire = false;
         _wantAlternateFire = false;
         _throwReleased = false;
