@@ -412,7 +412,7 @@ public sealed class WorldInteraction
     public (Vector3d Origin, float Facing) BodyPose(Vector3d from) => Type switch
     {
         InteractionActivateType.Door =>
-            Orientation.Transform(from - Anchor).X >= 0
+            Orientation.Transform(from - Anchor).Y >= 0
                 ? Pose(new(-409.6, 2949.12, 0), Facing + float.Pi)
                 : Pose(new(-409.6, -2949.12, 0), Facing),
         InteractionActivateType.Cabinet => Pose(new(778.24, 2457.6, 0), Facing + float.Pi),
