@@ -704,12 +704,12 @@ public sealed class WorldScene
             for (int i = 0; i < objects.Count; i++)
             {
                 WorldObject? lit = objects[i];
-                if (lit is null) continue;
+                // An unbuilt name keeps its slot as an empty entry so later parts still pair by index.
                 if (!bound.TryGetValue(candidates[i], out List<(string Set, WorldObject Object)>? sets))
                 {
                     bound[candidates[i]] = sets = new List<(string Set, WorldObject Object)>();
                 }
-                sets.Add((set, lit));
+                sets.Add(lit is null ? default((string Set, WorldObject Object)) : (set, lit));
             }
         }
     }
