@@ -163,8 +163,11 @@ public sealed class GlRhiDevice : IRhiDevice
         Thread.TryInvoke(() =>
         {
             _pushes?.Dispose();
-            foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Dispose();
-            _instancePushes.Clear();
+            lock (_instancePushes)
+            {
+                foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Dispose();
+                _instancePushes.Clear();
+            }
             Executor.Dispose();
             ReleaseSurface();
             // Finish makes sure the deletes have reached the driver before the thread and its
@@ -180,14 +183,17 @@ public sealed class GlRhiDevice : IRhiDevice
 
     internal RhiInstancePushRing InstancePushRing(int blockBytes)
     {
-        if (!_instancePushes.TryGetValue(blockBytes, out RhiInstancePushRing? ring))
+        lock (_instancePushes)
         {
-            ring = new(this, CreateInstancePushGroup, blockBytes, 16384);
-            // Keyed on the size the backend asks for; a dictionary, which is fine at a call per instanced draw and would not be
-            // fine at a call per instance.
-            _instancePushes.Add(blockBytes, ring);
+            if (!_instancePushes.TryGetValue(blockBytes, out RhiInstancePushRing? ring))
+            {
+                ring = new(this, CreateInstancePushGroup, blockBytes, 16384);
+                // Keyed on the size the backend asks for; a dictionary, which is fine at a call per instanced draw and would not be
+                // fine at a call per instance.
+                _instancePushes.Add(blockBytes, ring);
+            }
+            return ring;
         }
-        return ring;
     }
 
     /// <summary>Command lists are recorded on any thread and shipped once, so a pass costs no allocation once its lists have been used: a frame's set comes back with the batch that carried them and serves the next frame.</summary>
@@ -313,7 +319,8 @@ public sealed class GlRhiDevice : IRhiDevice
 
         // What was pushed while recording has to reach its buffers before the lists that read it run.
         _pushes?.Flush();
-        foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Flush();
+        lock (_instancePushes)
+            foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Flush();
 
         GlCommandList[] lists = new GlCommandList[commands.Length];
         // Take hands each list's contents over, so the command buffer can be recorded into again
@@ -402,7 +409,8 @@ public sealed class GlRhiDevice : IRhiDevice
         // Rings are rewound only after the frame is queued, so the next frame writes into the
         // other half while this one is shown.
         _pushes?.Reset();
-        foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Reset();
+        lock (_instancePushes)
+            foreach (RhiInstancePushRing ring in _instancePushes.Values) ring.Reset();
         _frameIndex++;
 
         // A window that no longer matches the frame tells the caller to configure the surface again.
