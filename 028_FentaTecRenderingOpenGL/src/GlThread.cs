@@ -167,8 +167,16 @@ internal sealed class GlThread : IDisposable
                 done.Set();
             }
         });
-        // The wait has no timeout; it returns only after the posted work has run.
-        done.Wait();
+        // The wait has no timeout; it returns only after the posted work has run, and throws if the
+        // thread has exited without running it.
+        while (!done.Wait(IdlePoll))
+        {
+            if (!thread.IsAlive && !done.IsSet)
+            {
+                throw new InvalidOperationException(
+                    "The OpenGL thread stopped before the posted work could run.");
+            }
+        }
         // The failure is thrown on the caller's thread, with its original stack kept.
         error?.Throw();
         return result;

@@ -86,4 +86,23 @@ public class GlBackendTests
 
         Assert.Equal((storage, upload, compressed), (gl.Internal, gl.Format, gl.Compressed));
     }
+
+    [Fact]
+    public void Asking_a_stopping_OpenGL_thread_fails_instead_of_waiting_forever()
+    {
+        using var gl = new GlThread();
+        using var stopped = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        gl.Start(() => { }, () => { }, () => false);
+        // Stopped from its own last work, the thread is still alive while another thread asks it.
+        gl.Run(() => { gl.Dispose(); stopped.Set(); release.Wait(); });
+        stopped.Wait();
+        Task<int> asking = Task.Factory.StartNew(() => gl.Invoke(() => 1), TaskCreationOptions.LongRunning);
+        Thread.Sleep(200);
+        release.Set();
+
+        Exception? failure = Record.Exception(() => asking.Wait(TimeSpan.FromSeconds(30)));
+
+        Assert.IsType<InvalidOperationException>((failure as AggregateException)?.InnerException);
+    }
 }
