@@ -699,9 +699,8 @@ public sealed class MenuRenderer : IDisposable
         (int originX, int originY) = MenuLayout.ToScreen(frame.LayoutX, frame.LayoutY, screenWidth, screenHeight, _scale);
         foreach (MenuBorderPlacement placement in MenuBorderLayout.Compute(frame.LayoutWidth, frame.LayoutHeight, sizes))
         {
-            // Placement offsets are added to the already-scaled origin without being scaled
-            // themselves.
-            this.Draw(batch, pieces[(int)placement.Piece], originX + placement.X, originY + placement.Y);
+            // Placement offsets are scaled before being added to the already-scaled origin.
+            this.Draw(batch, pieces[(int)placement.Piece], originX + placement.X * _scale, originY + placement.Y * _scale);
         }
     }
 
