@@ -50,8 +50,8 @@ internal sealed class BinocularOverlayRenderer
 
             // Phase ramps 0 → 1 (black → green).
             var scanColour = Bgra32.FromRgb(
+                0,
                 (byte)Math.Clamp(MathF.Round(column.Phase * 128f), 0f, 128f),
-                128,
                 0);
 
             batch.FillRect(new(
