@@ -64,7 +64,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         _badge?.Draw(ref canvas, batch, 0f, 0f, halfWidth, radius, Bgra32.FromRgba(255, 255, 255, alpha));
         canvas.DrawText(batch, display, view.KeyLabel.AsSpan(), -keyWidth * 0.5f,
             -InkCentre(display, view.KeyLabel.AsSpan(), tagCap) - display.Ascent(tagCap), tagCap,
-            Text.WithAlpha(alpha), OutlineOnly(display, 120, 0.1f), display.Kind == FontAtlasKind.StemDarkened);
+            Text.WithAlpha(alpha), OutlineOnly(display, (byte)(120f * alpha / 255f), 0.1f), display.Kind == FontAtlasKind.StemDarkened);
         DrawPromptLabel(in canvas, batch, body, in view, halfWidth, alpha, screenWidth, screenHeight);
     }
 
