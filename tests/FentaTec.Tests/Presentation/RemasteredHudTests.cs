@@ -1,8 +1,12 @@
+using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
+using FentaTec.Game.Multiplayer;
+using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Game.Player;
 using FentaTec.Presentation.Hud.Remastered;
 using FentaTec.Presentation.Hud.Remastered.Touch;
 using FentaTec.Presentation.Hud.Remastered.Widgets;
+using FentaTec.Presentation.Igi1.World;
 using FentaTec.Rendering;
 using FentaTec.Rendering.Headless;
 using FentaTec.UI.Layout;
@@ -98,5 +102,21 @@ public sealed class RemasteredHudTests
         state.Update(Aim(5, 1), 2f, 0.1f);
         state.Update(Aim(5, 2), 2.1f, 0.1f);
         Assert.Equal((false, true), (state.HitShowing, state.KillShowing));
+    }
+
+    /// <summary>A free-for-all board before anyone joins has no leader to name, and still draws.</summary>
+    [Fact]
+    public void AnEmptyFreeForAllScoreboardDrawsWithoutALeader()
+    {
+        var device = new RecordingGraphicsDevice();
+        using var hud = new RemasteredHudRenderer(device, NullLogger.Instance);
+        Assert.True(hud.Load());
+        var batch = new SpriteBatch(device);
+
+        batch.Begin();
+        hud.DrawScoreboard(batch, new Scoreboard(1, 0, 0, []), null, null, "", 1280, 720, mode: GameModes.FreeForAll);
+        batch.End();
+
+        Assert.NotEmpty(device.Draws);
     }
 }

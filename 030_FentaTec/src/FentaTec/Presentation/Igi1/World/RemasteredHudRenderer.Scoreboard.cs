@@ -129,9 +129,9 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         {
             x = Stat(painter, _theme, context, x, header, "ALIVE", $"{alive}/{lines.Length}",
                 alive == 0 ? Bad : Alive);
-            // MaxBy returns null on an empty sequence, and this branch does not check for an empty
-            // board.
-            var top = lines.MaxBy(l => l.Kills);
+            // MaxBy throws on an empty sequence of lines, so an empty board takes the default
+            // line, whose zero kills skip the leader stat.
+            var top = lines.Length == 0 ? default : lines.MaxBy(l => l.Kills);
             if (top.Kills > 0)
             {
                 Stat(painter, _theme, context, x - Nb(TeamBar), header, "LEADER", top.Name.ToUpperInvariant(), Accent);
