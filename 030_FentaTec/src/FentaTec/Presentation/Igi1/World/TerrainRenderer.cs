@@ -270,8 +270,8 @@ namespace FentaTec.Presentation.Igi1.World
             // frame for Trim.
             _frame++;
             _buildsThisFrame = 0;
-            // The unbatched paths issue no occlusion queries and never feed the shadow caster.
-            // Their occlusion counts are reported as zero.
+            // The unbatched paths issue no occlusion queries; their occlusion counts are reported
+            // as zero. They still feed the shadow caster, as the batched path does.
             if (!batching)
             {
                 if (!DrawArena(in camera, fadeOffset, fadeSlope))
@@ -283,6 +283,14 @@ namespace FentaTec.Presentation.Igi1.World
                 // Drawing runs with an alpha reference of 0, and 128 is restored on both exit
                 // paths.
                 _device.SetAlphaReference(128);
+                if (_device.AcceptsShadowCasters || _castsIntoCascades)
+                {
+                    SubmitShadowCaster(in camera, in terrain, fadeOffset, fadeSlope);
+                }
+                else
+                {
+                    LastCasterTriangleCount = 0;
+                }
                 _batcher.Trim(_frame, CacheLimit);
                 return;
             }
@@ -1136,8 +1144,8 @@ namespace FentaTec.Presentation.Igi1.World
                         // Alpha 213 or more gives full shade, 43 to 212 gives half, and below 43
                         // gives none.
                         float scale = weight >= 213 ? 1f : weight >= 43 ? 0.5f : 0f;
-                        // Detail and ordinary layers are both halved alike.
-                        var shade = scale * (layer.IsDetail ? 0.5f : 0.5f);
+                        // Detail layers are halved, while ordinary layers keep their full shade.
+                        var shade = scale * (layer.IsDetail ? OverheadFade : 1f);
                         vertices.Add(new OverheadVertex(
                             chunk.Position.X + vertex.Position.X, chunk.Position.Y + vertex.Position.Y,
                             chunk.Position.Z + vertex.Position.Z, vertex.DiffuseU, vertex.DiffuseV, shade));
