@@ -97,6 +97,7 @@ public static class Igi1HudTheme
         // With no player only the messages part is shown; every other field keeps its reset value.
         if (player is null)
         {
+            model.Show = messageParts;
             return;
         }
 

@@ -50,7 +50,7 @@ public static class Igi1HudTheme
             ? HudParts.OverlayMessage
             : HudParts.None;
         PlayerCamera? player = mission.Player;
-        if (player is null) return;
+        if (player is null) { model.Show = additions; return; }
         model.Show = HudParts.PlayerStatus | HudParts.Indicators | HudParts.WeaponPanel | HudParts.Crosshair | additions;
         model.Health = mission.PlayerHealth.RemainingFraction;
         model.HeadingRadians = player.Yaw;
