@@ -245,7 +245,7 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
 
         // Smoothing replaces the pick above only for a live player walking freely, so the death,
         // interaction and title eyes are never overwritten by the player's blended camera.
-        if (frame.Smooth && frame.PlayerMode && !world.IsPlayerDead && world.Player is { HasViewTickPair: true, IsOnLadder: false, IsInWorldInteraction: false })
+        if (frame.Smooth && frame.PlayerMode && frame.TitleEye is null && !world.IsPlayerDead && world.Player is { HasViewTickPair: true, IsOnLadder: false, IsInWorldInteraction: false })
         {
             walking = world.Player.SmoothedCamera(frame.TickBlend);
         }
