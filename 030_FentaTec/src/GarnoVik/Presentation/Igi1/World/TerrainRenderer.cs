@@ -184,6 +184,14 @@ public sealed class TerrainRenderer : ITerrainPresenter, IDisposable
         {
             DrawDirect(camera, in result, fadeOffset, fadeSlope);
             _device.SetAlphaReference(128);
+            if (_device.AcceptsShadowCasters || _castsIntoCascades)
+            {
+                SubmitShadowCaster(camera, view, fadeOffset, fadeSlope);
+            }
+            else
+            {
+                LastCasterTriangleCount = 0;
+            }
             _batcher.Trim(_frame, CacheLimit);
             return;
         }
