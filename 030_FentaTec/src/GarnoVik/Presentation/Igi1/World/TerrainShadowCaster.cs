@@ -99,7 +99,8 @@ internal sealed class TerrainShadowCaster : IDisposable
         (int Vertex, int Index) current = _runs[^1];
         // A placement is never split across runs, so its indices stay relative to a single run's
         // first vertex.
-        if (_vertices.Count - current.Vertex + perPass > VertexCapacity)
+        if (_vertices.Count - current.Vertex + perPass > VertexCapacity ||
+            _indices.Count - current.Index + bottom.IndexCount > IndexCapacity)
         {
             current = (_vertices.Count, _indices.Count);
             _runs.Add(current);
