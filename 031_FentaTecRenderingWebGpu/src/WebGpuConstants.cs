@@ -2,14 +2,13 @@ using System;
 using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.WebGpu.Native;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace FentaTec.Rendering.WebGpu;
 
 /// <summary>
 /// A stage's specialization constants as wgpu-native wants them: entries keyed by the constant's
-/// id written out as a string.
+/// WGSL name.
 /// <para>
 /// An <c>override</c> the stage does not override keeps its initialiser.
 /// </para>
@@ -55,12 +54,10 @@ internal sealed class WebGpuConstants : IDisposable
 
             foreach ((int id, RhiConstant constant) in overrides)
             {
-                // Its result is unused; only the call itself is made.
-                module.ConstantName(id);
-
+                // The constant is keyed by its WGSL name, the only key this backend can supply.
                 // Keys must outlive the pipeline creation that reads them, so they are kept and
                 // freed only on Dispose.
-                var key = new WebGpuString(id.ToString(CultureInfo.InvariantCulture));
+                var key = new WebGpuString(module.ConstantName(id));
 
                 _keys.Add(key);
 
