@@ -109,7 +109,7 @@ public sealed class ColourLookupTable
             // A file's name without its extension becomes the table's name in every later warning.
             return Parse(Path.GetFileNameWithoutExtension(path), File.ReadAllLines(path), log);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             log.Warning(LogCategory, $"Could not read the colour table '{path}': {ex.Message}");
 
