@@ -38,5 +38,5 @@ public static class ForwardDrawMarker
     public static bool IsStudioRig(float marker) => marker == LitFirstPerson;
 
     /// <summary>The alpha a vertex should carry, so the shader can read the path back out.</summary>
-    public static float AlphaFor(float marker) => marker == UnlitFirstPerson ? 0f : marker;
+    public static float AlphaFor(float marker) => marker;
 }
