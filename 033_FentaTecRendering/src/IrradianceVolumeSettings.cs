@@ -12,7 +12,7 @@ public readonly record struct IrradianceVolumeSettings
     /// <summary>
     /// All defaults: Enabled false, Intensity 1, Blend 1, no sky colour.
     /// </summary>
-    public static IrradianceVolumeSettings Off { get; } = new();
+    public static IrradianceVolumeSettings Off { get; } = new(Enabled: false);
 
     /// <summary>
     /// A custom constructor keeps the default values, which a positional record struct would also
