@@ -163,7 +163,7 @@ public static class PostCVars
     public static readonly StringCVar ColourLookupTable = CVar.Text(
         "r_lut_table",
         string.Empty,
-        CVarOptions.ReadOnly,
+        CVarOptions.Archive,
         "Load Assets/luts/<name>.cube instead of the mission's own grade. Empty uses the mission's.");
 
     /// <summary>
