@@ -89,11 +89,12 @@ public static class ShadowCascades
         var tanX = tanY * aspectRatio;
         // The first slice's near is floored at 0.01 so the logarithmic split never divides by zero
         // or raises a zero base.
-        var currentNear = MathF.Max(near, 0.01f);
+        var cameraNear = MathF.Max(near, 0.01f);
+        var currentNear = cameraNear;
 
         for (var index = 0; index < count; index++)
         {
-            var currentFar = SplitDistance(index + 1, count, currentNear, settings.Distance, settings.SplitBlend);
+            var currentFar = SplitDistance(index + 1, count, cameraNear, settings.Distance, settings.SplitBlend);
             cascades[index] = FitSlice(camera, lightRotation, tanX, tanY, currentNear, currentFar, settings.Resolution);
             // Each slice starts where the previous one ended, so the bands tile the range with no
             // gap or overlap.

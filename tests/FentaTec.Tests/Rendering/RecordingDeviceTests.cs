@@ -71,6 +71,18 @@ public class RecordingDeviceTests
         Assert.Equal([2, 2, 1], device.Draws.Select(draw => draw.QuadCount));
     }
 
+    [Fact]
+    public void ShadowCascadesSplitTheRangeFromTheCameraNearPlane()
+    {
+        var cascades = new ShadowCascade[3];
+
+        int count = ShadowCascades.Fit(Camera3D.Default, new Vector3f(0, 0, -1), new ShadowSettings(CascadeCount: 3), 1f, 1.5f, 0.1f, cascades);
+
+        // Three cascades over 0.1 to 220 at a 0.75 blend end near 19.3, 49.4 and 220.
+        Assert.Equal(3, count);
+        Assert.Equal([19.33f, 49.36f, 220f], cascades.Select(cascade => MathF.Round(cascade.SplitDistance, 2)));
+    }
+
     [Theory]
     [InlineData(RendererBackend.Auto, RendererBackend.D3D12, RendererBackend.Vulkan)]
     [InlineData(RendererBackend.D3D12, RendererBackend.D3D12, RendererBackend.Vulkan)]
