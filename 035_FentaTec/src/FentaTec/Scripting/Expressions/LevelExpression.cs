@@ -68,9 +68,12 @@ public sealed class LevelExpression
         int position = 0;
         while (position < source.Length)
         {
+            int skipped = position;
             SkipWhitespace(source, ref position);
             if (position >= source.Length)
                 break;
+            if (position > skipped && output.Length > 0)
+                output.Append(' ');
             if (TryWord(source, ref position, igi1, out string word))
             {
                 int targetId = TargetId(word);
