@@ -33,6 +33,7 @@ public class ScriptExpressionTests
     [InlineData("health > 30 ? Twice(health) : 0", 80)]
     [InlineData("7 / -2", -3)]
     [InlineData("hits = health - 15", 25)]
+    [InlineData("hits = hits + 5", 5)]
     public void ExpressionEvaluatesAgainstItsContext(string source, int expected)
     {
         ScriptExpressionEvaluator evaluator = new(new Context());

@@ -12,6 +12,7 @@ namespace FentaTec.Scripting.Expressions;
 public sealed class ScriptExpressionEvaluator
 {
     private readonly IScriptExpressionContext _context;
+    private QvmValue _assigned = QvmValue.FromInt32(0);
 
     public ScriptExpressionEvaluator(IScriptExpressionContext context)
     {
@@ -102,16 +103,16 @@ public sealed class ScriptExpressionEvaluator
                 EvalInt(node.Left);
                 return EvalInt(node.Right);
             case ScriptOperator.Assign:
-                // If the assignment fails, the result is 0 and the right side is not evaluated a
-                // second time. If it succeeds, the right side is evaluated again for the result,
-                // so any calls in it run twice.
-                return Assign(node) ? EvalInt(node.Right) : 0;
+                // If the assignment fails, the result is 0. If it succeeds, the result is the
+                // value that was stored, so the right side runs only once.
+                return Assign(node) ? _assigned.ToInt32() : 0;
             case ScriptOperator.Divide:
             {
                 // The divisor is evaluated before the dividend. Division truncates toward zero, so
-                // 7 / -2 gives -3.
+                // 7 / -2 gives -3. Dividing by -1 negates, so the lowest integer wraps to itself.
                 var divisor = EvalInt(node.Right);
-                return divisor == 0 ? FailInt("Division by zero in expression") : EvalInt(node.Left) / divisor;
+                return divisor == 0 ? FailInt("Division by zero in expression")
+                    : divisor == -1 ? unchecked(-EvalInt(node.Left)) : EvalInt(node.Left) / divisor;
             }
         }
 
@@ -171,7 +172,7 @@ public sealed class ScriptExpressionEvaluator
                 EvalInt(node.Left);
                 return EvalInt(node.Right);
             case ScriptOperator.Assign:
-                return Assign(node) ? EvalReal(node.Right) : 0;
+                return Assign(node) ? _assigned.ToDouble() : 0;
             case ScriptOperator.Subtract:
                 return EvalReal(node.Left) - EvalReal(node.Right);
             case ScriptOperator.Divide:
@@ -211,7 +212,7 @@ public sealed class ScriptExpressionEvaluator
         ScriptExpressionKind.Constant or ScriptExpressionKind.Number => FailText($"Numeric member in string expression. Line {node.Line}."),
         ScriptExpressionKind.Operator when node.Operator == ScriptOperator.Add => EvalText(node.Left) + EvalText(node.Right),
         ScriptExpressionKind.Operator when node.Operator == ScriptOperator.Comma => EvaluateTextComma(node),
-        ScriptExpressionKind.Operator when node.Operator == ScriptOperator.Assign => Assign(node) ? EvalText(node.Right) : string.Empty,
+        ScriptExpressionKind.Operator when node.Operator == ScriptOperator.Assign => Assign(node) ? _assigned.ToText() : string.Empty,
         _ => FailText($"Syntax error in string expression, line {node.Line}")
     };
 
@@ -260,6 +261,7 @@ public sealed class ScriptExpressionEvaluator
         };
         if (_context.TrySetValue(target.Text, value))
         {
+            _assigned = value;
             return true;
         }
 
