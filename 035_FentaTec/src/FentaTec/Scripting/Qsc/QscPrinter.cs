@@ -283,7 +283,7 @@ public static class QscPrinter
                 text.Append(Symbol(unary.Operator));
                 // A required value of 14 is above every precedence, so a nested prefix is always
                 // wrapped: Minus over Minus prints as "-(-x)" and not "--x".
-                PrintExpression(text, unary.Operand, unary.Operand is QscUnary ? PrimaryPrecedence + 1 : UnaryPrecedence, depth);
+                PrintExpression(text, unary.Operand, PrecedenceOf(unary.Operand) == UnaryPrecedence ? PrimaryPrecedence + 1 : UnaryPrecedence, depth);
                 break;
             case QscBinary binary:
                 {
