@@ -51,6 +51,19 @@ public class QscQvmTests
     }
 
     [Fact]
+    public void DividingTheLowestIntegerByMinusOneWrapsInsteadOfThrowing()
+    {
+        int x = int.MinValue;
+        NativeRegistry natives = new();
+        natives.RegisterVariable("x", new QvmIntegerVariable(() => x, v => x = v));
+
+        QvmInterpreter vm = Load("x = x / -1;", natives);
+
+        Assert.Equal(QvmError.None, vm.Run());
+        Assert.Equal(int.MinValue, x);
+    }
+
+    [Fact]
     public void UnregisteredNameFaultsTheRun()
     {
         QvmInterpreter vm = Load("Missing(1);", new NativeRegistry());

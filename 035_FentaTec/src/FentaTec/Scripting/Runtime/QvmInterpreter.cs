@@ -479,7 +479,7 @@ public sealed class QvmInterpreter
                     Fail(QvmError.InternalError);
                     return;
                 }
-                Push(QvmValue.FromInt32(left / right));
+                Push(QvmValue.FromInt32(right == -1 ? unchecked(-left) : left / right));
                 break;
             case QvmOpcode.Shl:
                 // The C# shift operators use only the low five bits of the count, so a shift by 33
@@ -723,8 +723,8 @@ public sealed class QvmInterpreter
             return true;
         }
         value = default;
-        // A readable symbol whose value is not a number fails this pop but stays consumed; callers
-        // then fault, and Fail restores the depth.
+        // A readable symbol whose value is not a number fails this pop and is put back, so a text
+        // fallback still sees it.
         if (!TryPopSymbol(out var symbol) || !symbol.IsReadable)
         {
             return false;
@@ -732,6 +732,7 @@ public sealed class QvmInterpreter
         var read = symbol.Read();
         if (!read.IsNumber)
         {
+            _depth++;
             return false;
         }
         value = read;
