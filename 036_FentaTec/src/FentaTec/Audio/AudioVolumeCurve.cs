@@ -65,7 +65,7 @@ public static class AudioVolumeCurve
         // This is the attenuation of the far channel. For example, a pan of 0.5 gives
         // ToMillibels(0.5), about -1000, on the left.
         int level = ToMillibels(1f - Math.Abs(pan));
-        return side * (reverseStereo ? -1 : 1) * level;
+        return side * (reverseStereo ? -1 : 1) * -level;
     }
 
     /// <summary>
