@@ -75,11 +75,12 @@ public class VoiceSlot
             if (read > 0)
             {
                 filled += read;
+                restarted = false;
                 continue;
             }
 
-            // Only one restart is allowed per fill. If the source is still empty after restarting,
-            // it is latched as drained instead of looping forever.
+            // Only one restart is allowed between reads that return data. If the source is still
+            // empty after restarting, it is latched as drained instead of looping forever.
             if (Parameters.Looping && source.CanRestart && !restarted)
             {
                 restarted = true;
@@ -106,7 +107,8 @@ public class VoiceSlot
         Buffer = AudioBufferHandle.None;
         IsActive = false;
         // The generation is bumped last so that handles issued before the reset no longer match.
-        // Above 65 535 the bits wrap through the shift, which can make an old handle match again.
-        Generation++;
+        // It wraps at 32 768, so the shifted handle stays positive and still resolves; a handle
+        // that many resets old can match again.
+        Generation = (Generation + 1) & 0x7FFF;
     }
 }
