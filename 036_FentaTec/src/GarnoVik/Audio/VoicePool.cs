@@ -253,7 +253,7 @@ public class VoiceSlot
     /// <summary>
     /// Fills a destination from the held source until the destination is full
     /// or the source has nothing more to give. A looping, restartable source is
-    /// rewound at most once per call.
+    /// rewound at most once between reads that return data.
     /// </summary>
     /// <returns>The samples written.</returns>
     public int FillFromStream(Span<short> destination)
@@ -275,11 +275,12 @@ public class VoiceSlot
             {
                 written += frames;
                 // A partial read is followed by another read into the remainder.
+                restarted = false;
                 continue;
             }
 
             // A zero read just after a rewind means the source is empty even from its start;
-            // rewinding once per call keeps this loop from spinning.
+            // rewinding once between reads that return data keeps this loop from spinning.
             if (!Parameters.Looping || !stream.CanRestart || restarted)
             {
                 // The stream has delivered all it will.
@@ -305,6 +306,6 @@ public class VoiceSlot
         IsActive = false;
 
         // Invalidate handles held by callers.
-        Generation++;
+        Generation = (Generation + 1) & 0x7FFF;
     }
 }
