@@ -378,7 +378,7 @@ internal sealed class D3D12BarrierTracker
             var sync = WriteSync | ReadSync;
             access = WriteAccess | ReadAccess;
             // A barrier with sync None must pair with NoAccess, so both are set together.
-            if (sync == BarrierSync.None || access == 0)
+            if (sync == BarrierSync.None)
             {
                 access = BarrierAccess.NoAccess;
                 return BarrierSync.None;
