@@ -180,7 +180,7 @@ internal sealed class VulkanBuffer : IDisposable
         void* mapping = null;
         // The map offset is relative to the start of the memory object, not the allocation.
         VkCheck.Ok(
-            _vk.MapMemory(_device, _memory, byteOffset, byteCount, 0, ref mapping),
+            _vk.MapMemory(_device, _memory, _allocation.Offset + byteOffset, byteCount, 0, ref mapping),
             "vkMapMemory");
 
         try
@@ -218,7 +218,7 @@ internal sealed class VulkanBuffer : IDisposable
 
         void* mapping = null;
         VkCheck.Ok(
-            _vk.MapMemory(_device, _memory, 0, byteCount, 0, ref mapping),
+            _vk.MapMemory(_device, _memory, _allocation.Offset, byteCount, 0, ref mapping),
             "vkMapMemory");
 
         try
