@@ -82,6 +82,34 @@ public class VulkanOffscreenTests
     }
 
     [Fact]
+    public void Every_layer_of_an_array_texture_is_copied_in_and_read_back()
+    {
+        using VulkanRhi rhi = VulkanRhi.CreateOffscreen(Width, Height, RhiTextureFormat.Rgba8Unorm);
+        IRhiDevice device = rhi.Device;
+        var layers = new RhiTextureDescriptor(Width, Height, RhiTextureFormat.Rgba8Unorm,
+            RhiTextureUsage.Sampled | RhiTextureUsage.CopySource | RhiTextureUsage.CopyDestination, DepthOrArrayLayers: 2,
+            Dimension: RhiTextureViewDimension.Texture2DArray);
+        using IRhiTexture written = device.CreateTexture(layers);
+        using IRhiTexture copied = device.CreateTexture(layers);
+        using IRhiBuffer readback = device.CreateBuffer(new RhiBufferDescriptor(2 * Width * 4 * Height,
+            RhiBufferUsage.CopyDestination | RhiBufferUsage.MapRead));
+        byte[] data = Enumerable.Range(0, 2 * Width * 4 * Height).Select(i => (byte)(i / 512 * 100 + i % 7)).ToArray();
+
+        device.WriteTexture(new RhiTextureRegion(written), data, Width * 4, new RhiExtent3D(Width, Height, 2));
+        using (IRhiCommandEncoder encoder = device.CreateCommandEncoder("layers"))
+        {
+            encoder.CopyTextureToTexture(new RhiTextureRegion(written), new RhiTextureRegion(copied), new RhiExtent3D(Width, Height, 2));
+            encoder.CopyTextureToBuffer(new RhiTextureRegion(copied), new RhiBufferTextureCopy(readback, 0, Width * 4),
+                new RhiExtent3D(Width, Height, 2));
+            device.Submit([encoder.Finish()]);
+        }
+
+        using IRhiReadback read = device.ReadBuffer(readback);
+        Assert.True(read.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal(data, read.GetData().ToArray());
+    }
+
+    [Fact]
     public void Frames_must_alternate_begin_and_end()
     {
         using VulkanRhi rhi = VulkanRhi.CreateOffscreen(Width, Height, RhiTextureFormat.Rgba8Unorm);

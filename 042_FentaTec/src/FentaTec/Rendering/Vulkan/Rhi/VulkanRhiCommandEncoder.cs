@@ -209,20 +209,27 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 		Barrier();
 		VulkanRhiTexture sourceTexture = (VulkanRhiTexture)source.Texture;
 		VulkanRhiTexture destinationTexture = (VulkanRhiTexture)destination.Texture;
-		// Both transitions come before the copy; with the same texture on both sides the second
-		// layout wins.
-		_device.Transition(_command, sourceTexture, ImageLayout.TransferSrcOptimal);
-		_device.Transition(_command, destinationTexture, ImageLayout.TransferDstOptimal);
+		// Both transitions come before the copy; with the same texture on both sides it uses the
+		// general layout for both.
+		bool same = ReferenceEquals(sourceTexture, destinationTexture);
+		ImageLayout sourceLayout = same ? ImageLayout.General : ImageLayout.TransferSrcOptimal;
+		ImageLayout destinationLayout = same ? ImageLayout.General : ImageLayout.TransferDstOptimal;
+		_device.Transition(_command, sourceTexture, sourceLayout);
+		_device.Transition(_command, destinationTexture, destinationLayout);
 		ImageCopy region = new()
 		{
-			SrcSubresource = Layers(sourceTexture, in source),
+			SrcSubresource = Layers(sourceTexture, in source, in size),
 			SrcOffset = new Offset3D(source.Origin.X, source.Origin.Y, 0),
-			DstSubresource = Layers(destinationTexture, in destination),
+			DstSubresource = Layers(destinationTexture, in destination, in size),
 			DstOffset = new Offset3D(destination.Origin.X, destination.Origin.Y, 0),
-			Extent = new Extent3D((uint)size.Width, (uint)size.Height, (uint)size.DepthOrArrayLayers),
+			Extent = new Extent3D((uint)size.Width, (uint)size.Height,
+				(uint)(sourceTexture.Dimension == RhiTextureViewDimension.Texture3D
+					|| destinationTexture.Dimension == RhiTextureViewDimension.Texture3D
+					? size.DepthOrArrayLayers
+					: 1)),
 		};
-		_vk.CmdCopyImage(_command, sourceTexture.Image, ImageLayout.TransferSrcOptimal,
-			destinationTexture.Image, ImageLayout.TransferDstOptimal, 1, &region);
+		_vk.CmdCopyImage(_command, sourceTexture.Image, sourceLayout,
+			destinationTexture.Image, destinationLayout, 1, &region);
 		_device.Transition(_command, sourceTexture, ImageLayout.General);
 		_device.Transition(_command, destinationTexture, ImageLayout.General);
 	}
@@ -334,7 +341,7 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 			BufferOffset = buffer.Offset,
 			BufferRowLength = rowLength,
 			BufferImageHeight = 0, // tightly packed along depth too
-			ImageSubresource = Layers(texture, in region),
+			ImageSubresource = Layers(texture, in region, in size),
 			ImageOffset = new Offset3D(region.Origin.X, region.Origin.Y, 0),
 			ImageExtent = new Extent3D((uint)size.Width, (uint)size.Height,
 				(uint)(texture.Dimension == RhiTextureViewDimension.Texture3D
@@ -352,6 +359,17 @@ internal sealed class VulkanRhiCommandEncoder : IRhiCommandEncoder
 			: (uint)region.Origin.Z,
 		LayerCount = 1,
 	};
+
+	private static ImageSubresourceLayers Layers(VulkanRhiTexture texture, in RhiTextureRegion region,
+		in RhiExtent3D size)
+	{
+		ImageSubresourceLayers layers = Layers(texture, in region);
+		if (texture.Dimension != RhiTextureViewDimension.Texture3D)
+		{
+			layers.LayerCount = (uint)size.DepthOrArrayLayers;
+		}
+		return layers;
+	}
 
 	private void ThrowIfFinished()
 	{

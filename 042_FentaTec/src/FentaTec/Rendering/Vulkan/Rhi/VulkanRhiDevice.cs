@@ -840,7 +840,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
                 AspectMask = vulkan.Aspects,
                 MipLevel = (uint)region.MipLevel,
                 BaseArrayLayer = (uint)region.Origin.Z,
-                LayerCount = 1,
+                LayerCount = vulkan.Dimension == RhiTextureViewDimension.Texture3D ? 1 : (uint)size.DepthOrArrayLayers,
             },
             ImageOffset = new Offset3D(region.Origin.X, region.Origin.Y, 0),
             ImageExtent = new Extent3D((uint)size.Width, (uint)size.Height,
