@@ -139,10 +139,10 @@ internal sealed class VulkanRhiComputePassEncoder : IRhiComputePassEncoder
 		{
 			SType = StructureType.MemoryBarrier,
 			SrcAccessMask = AccessFlags.AccessShaderWriteBit,
-			DstAccessMask = AccessFlags.AccessShaderReadBit | AccessFlags.AccessShaderWriteBit,
+			DstAccessMask = AccessFlags.AccessShaderReadBit | AccessFlags.AccessShaderWriteBit | AccessFlags.AccessIndirectCommandReadBit,
 		};
 		_vk.CmdPipelineBarrier(_command, PipelineStageFlags.ComputeShaderBit,
-			PipelineStageFlags.ComputeShaderBit,
+			PipelineStageFlags.ComputeShaderBit | PipelineStageFlags.DrawIndirectBit,
 			0, 1, &barrier, 0, null, 0, null);
 	}
 
