@@ -726,7 +726,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         {
             Owner = this,
         };
-        // The transition is recorded into the pending upload, so the texture reaches shader-read
+        // The transition is recorded into the pending upload, so the texture reaches the general
         // layout only when that upload is submitted.
         QueueInitialTransition(texture);
         return texture;
@@ -1144,6 +1144,16 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
     {
         // Two frames may be in flight; every per-slot array is sized from this.
         const int InFlight = 2;
+        if (_inFlight.Length != 0)
+        {
+            // The earlier set is released once nothing in flight still uses it.
+            _vk.DeviceWaitIdle(_device.Device);
+            for (var i = 0; i < _slotCommands.Length; i++)
+            {
+                ReleaseSlot(i);
+            }
+            DestroyFrameSync();
+        }
         _acquired = new Semaphore[InFlight];
         _inFlight = new Fence[InFlight];
         // Per-frame targets, declared before anything takes one.
@@ -1468,7 +1478,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         Transition(_upload, texture, ImageLayout.TransferDstOptimal);
         _vk.CmdCopyBufferToImage(_upload, staging.Handle, texture.Image,
             ImageLayout.TransferDstOptimal, 1, &copy);
-        Transition(_upload, texture, ImageLayout.ShaderReadOnlyOptimal);
+        Transition(_upload, texture, ImageLayout.General);
         // Same 16-byte rounding as the buffer path: (used + size + 15) & ~15, so 0 used plus 10
         // bytes leaves the cursor at 16.
         _uploadChunkUsed = _uploadChunkUsed + size + 15 & ~(ulong)15;
@@ -1480,14 +1490,14 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
     }
 
     /// <summary>
-    /// A new texture starts in the shader-read image layout, so the first sample
-    /// does not meet an undefined layout.
+    /// A new texture starts in the general image layout, the one its descriptors name, so the
+    /// first sample does not meet an undefined layout.
     /// </summary>
     private void QueueInitialTransition(VulkanRhiTexture texture)
     {
         OpenUpload();
         _uploadImages.Add(texture.Image.Handle);
-        Transition(_upload, texture, ImageLayout.ShaderReadOnlyOptimal);
+        Transition(_upload, texture, ImageLayout.General);
     }
 
     /// <summary>
