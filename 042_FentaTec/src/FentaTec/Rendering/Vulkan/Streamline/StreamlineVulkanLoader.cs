@@ -40,9 +40,9 @@ internal static class StreamlineVulkanLoader
                 return IntPtr.Zero;
             }
 
-            // With no current device or instance the default handle is passed, so the lookup still
-            // resolves global functions before either exists.
-            IntPtr extension = (IntPtr)vk.GetDeviceProcAddr(vk.CurrentDevice ?? default, name);
+            // With no current device the device lookup is skipped; with no current instance the default
+            // handle is passed, so the lookup still resolves global functions before either exists.
+            IntPtr extension = vk.CurrentDevice.HasValue ? (IntPtr)vk.GetDeviceProcAddr(vk.CurrentDevice.Value, name) : IntPtr.Zero;
             return extension != IntPtr.Zero ? extension : (IntPtr)vk.GetInstanceProcAddr(vk.CurrentInstance ?? default, name);
         });
 
