@@ -245,9 +245,15 @@ internal sealed unsafe partial class VulkanDevice : IDisposable
     Device CreateDevice(PhysicalDeviceSelection selection)
     {
         var queueCounts = selection.Queues.QueueCounts;
-        // Every queue of every family points at this one local, so all queues get priority 1.0; it
+        // Every family points at this one stack array, so all queues get priority 1.0; it
         // must outlive vkCreateDevice, which it does within this method.
-        var priority = 1.0f;
+        var maxCount = 1;
+        foreach (var (_, familyCount) in queueCounts)
+        {
+            maxCount = Math.Max(maxCount, (int)familyCount);
+        }
+        var priorities = stackalloc float[maxCount];
+        new Span<float>(priorities, maxCount).Fill(1.0f);
         var queueInfos = new DeviceQueueCreateInfo[queueCounts.Count];
         var queueInfoCount = 0;
         foreach (var (family, count) in queueCounts)
@@ -257,7 +263,7 @@ internal sealed unsafe partial class VulkanDevice : IDisposable
                 SType = StructureType.DeviceQueueCreateInfo,
                 QueueFamilyIndex = family,
                 QueueCount = count,
-                PQueuePriorities = &priority,
+                PQueuePriorities = priorities,
             };
         }
 
