@@ -40,9 +40,11 @@ internal static class StreamlineVulkanLoader
                 return nint.Zero;
             }
 
-            // Device-level lookup comes first for device entry points; a null device yields zero,
-            // which falls through to the instance-level lookup.
-            nint procedure = (nint)vk.GetDeviceProcAddr(vk.CurrentDevice ?? default, name);
+            // Device-level lookup comes first for device entry points; without a current device it
+            // is skipped and yields zero, which falls through to the instance-level lookup.
+            nint procedure = vk.CurrentDevice.HasValue
+                ? (nint)vk.GetDeviceProcAddr(vk.CurrentDevice.Value, name)
+                : nint.Zero;
             return procedure == nint.Zero
                 ? (nint)vk.GetInstanceProcAddr(vk.CurrentInstance ?? default, name)
                 : procedure;
