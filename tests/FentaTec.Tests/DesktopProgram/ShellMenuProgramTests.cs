@@ -93,12 +93,16 @@ public sealed class ShellMenuProgramTests(XDisplay display)
             Directory.CreateDirectory(Path.Combine(game.Folder, ".config"));
             File.WriteAllText(Path.Combine(game.Folder, ".config", "alsoft.conf"), $"[general]\ndrivers=wave\n[wave]\nfile={wave}\n");
 
-            using var program = game.Start(display, "-frames", "300");
+            // No frame limit, which a fast machine would run through before the key: the window is
+            // closed once the sound has had a moment to play.
+            using var program = game.Start(display);
             var output = program.StandardOutput.ReadToEndAsync();
             string window = display.XDoTool($"search --sync --onlyvisible --pid {program.Id}").Split('\n')[0].Trim();
             Thread.Sleep(1000);
             display.XDoTool($"windowfocus --sync {window}");
             display.XDoTool("key Down");
+            Thread.Sleep(1000);
+            display.CloseWindow(window);
             string log = ToolJobsProgramTests.GameFolder.End(program, output);
 
             // Past its header the wave is all zero bytes while nothing sounds.
