@@ -5,7 +5,7 @@ using FentaTec.Scripting.Expressions;
 namespace FentaTec.Game.World;
 
 /// <summary>
-/// The destructible-object registry (step 13): the live state of regular TaskObjects.
+/// The destructible-object registry: the live state of regular TaskObjects.
 /// Construction turns every regular-TaskObject definition carrying a damage scale and
 /// either a "Destroyed model" or an ExplodeObject-family type into a
 /// <see cref="DestructibleObject"/>, adds every car definition as a vehicle, and adds
@@ -287,7 +287,7 @@ public sealed class DestructibleObjectRegistry : ILevelReset, FentaTec.Game.Save
         }
     }
     /// <summary>
-    /// One pass over the registry (step 13): every object not attached to the walk
+    /// One pass over the registry: every object not attached to the walk
     /// (<see cref="AttachToWalk"/>) takes its tick, then the vehicle blasts advance.
     /// The fresh explosions accumulate for the host's
     /// <see cref="ConsumeReadyExplosions"/> pass.
