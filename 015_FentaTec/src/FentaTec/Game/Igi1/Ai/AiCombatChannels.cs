@@ -68,13 +68,14 @@ public static class AiCombatChannels
     // The creature input slots the rows below name: the class bodies read 21 and up (the soldier's
     // kneel 21, lie-down 22, scripted animation 23, use-object 24, tense run 26, fire pose 27,
     // grenade 29, close combat 30; the female's scripted animation 21, use-object 22, weapon-drawn 23).
-    private const int GunElevationUp = 20, GunElevationDown = 21, StrafeLeft = 22, AimUp = 23, AimDown = 24;
-    private const int WeaponAimUpBurst = 26, BodyTurnLeft = 27, BodyTurnRight = 28, StrafeBackward = 29, StrafeForward = 30;
+    private const int StandSlot = 20, KneelSlot = 21, LieDownSlot = 22, ScriptedAnimationSlot = 23, UseObjectSlot = 24;
+    private const int TenseRunSlot = 26, FirePoseSlot = 27, UnreadSlot = 28, GrenadeSlot = 29, CloseCombatSlot = 30;
 
     // The body-state ids the stance rows name, from the class state tables: stand 0, the rocket
     // man's aim 7 and scripted animation 14, the female's scripted animation 11, the soldier's
     // kneeling 19, prone 26, scripted animation 35 and use-object 36.
-    private const int Stand = 0, Kneel = 7, Walk = 11, Crouch = 14, Sprint = 19, Roll = 26, WeaponBurst = 35, Snuggle = 36;
+    private const int Stand = 0, RocketManAim = 7, FemaleScriptedAnimation = 11, RocketManScriptedAnimation = 14;
+    private const int SoldierKneeling = 19, SoldierProne = 26, SoldierScriptedAnimation = 35, SoldierUseObject = 36;
 
     private static int RowOf(FentaTec.Game.Ai.AiType type)
     {
@@ -90,16 +91,16 @@ public static class AiCombatChannels
     /// </summary>
     private static readonly int[][] InputRows =
     [
-        [(int)GunElevationUp, (int)GunElevationDown, None, (int)StrafeLeft, None, None, (int)AimUp, None, None, None],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, (int)GunElevationDown, None, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, (int)GunElevationDown, None, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, None, None, (int)GunElevationDown, (int)StrafeLeft, None, (int)AimUp, (int)AimDown, None, None],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, None],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
-        [(int)GunElevationUp, (int)GunElevationDown, (int)StrafeLeft, (int)AimUp, (int)AimDown, (int)WeaponAimUpBurst, (int)BodyTurnLeft, (int)BodyTurnRight, (int)StrafeBackward, (int)StrafeForward],
+        [StandSlot, KneelSlot, None, LieDownSlot, None, None, ScriptedAnimationSlot, None, None, None],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, KneelSlot, None, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, KneelSlot, None, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, None, None, KneelSlot, LieDownSlot, None, ScriptedAnimationSlot, UseObjectSlot, None, None],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, None],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
+        [StandSlot, KneelSlot, LieDownSlot, ScriptedAnimationSlot, UseObjectSlot, TenseRunSlot, FirePoseSlot, UnreadSlot, GrenadeSlot, CloseCombatSlot],
     ];
 
     /// <summary>
@@ -108,16 +109,16 @@ public static class AiCombatChannels
     /// </summary>
     private static readonly int[][] StanceRows =
     [
-        [(int)Stand, (int)Kneel, None, (int)Crouch, None],
-        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
-        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
-        [(int)Stand, (int)Sprint, None, (int)WeaponBurst, (int)Snuggle],
-        [(int)Stand, (int)Sprint, None, (int)WeaponBurst, None],
-        [(int)Stand, None, None, (int)Walk, None],
-        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
-        [(int)Stand, None, None, (int)WeaponBurst, None],
-        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, (int)Snuggle],
-        [(int)Stand, (int)Sprint, (int)Roll, (int)WeaponBurst, None],
+        [Stand, RocketManAim, None, RocketManScriptedAnimation, None],
+        [Stand, SoldierKneeling, SoldierProne, SoldierScriptedAnimation, None],
+        [Stand, SoldierKneeling, SoldierProne, SoldierScriptedAnimation, None],
+        [Stand, SoldierKneeling, None, SoldierScriptedAnimation, SoldierUseObject],
+        [Stand, SoldierKneeling, None, SoldierScriptedAnimation, None],
+        [Stand, None, None, FemaleScriptedAnimation, None],
+        [Stand, SoldierKneeling, SoldierProne, SoldierScriptedAnimation, None],
+        [Stand, None, None, SoldierScriptedAnimation, None],
+        [Stand, SoldierKneeling, SoldierProne, SoldierScriptedAnimation, SoldierUseObject],
+        [Stand, SoldierKneeling, SoldierProne, SoldierScriptedAnimation, None],
     ];
 
     /// <summary>
