@@ -102,7 +102,7 @@ namespace FentaTec.Game.Igi1.Computer
             }
 
             // Zoom indexes ZoomAngles, so it has to stay between 0 and 3.
-            FieldOfView = Tan(ZoomAngles[(int)computer.Zoom]);
+            FieldOfView = Tan(ZoomAngles[computer.Zoom]);
             // The drawn camera starts at the stored position, which LookAtTask may just have
             // moved.
             CameraPosition = computer.MapPosition;
@@ -396,7 +396,7 @@ namespace FentaTec.Game.Igi1.Computer
 
             // Runs on every button callback. SetFieldOfView does nothing unless the zoom has
             // actually changed.
-            SetFieldOfView(Tan(ZoomAngles[(int)_computer.Zoom]));
+            SetFieldOfView(Tan(ZoomAngles[_computer.Zoom]));
 
             if (id == 9)
             {
@@ -611,7 +611,7 @@ namespace FentaTec.Game.Igi1.Computer
 
         private void Draw(ComputerObject o, Query q)
         {
-            int zoom = (int)_computer.Zoom;
+            int zoom = _computer.Zoom;
 
             switch (o.Kind)
             {
@@ -748,7 +748,7 @@ namespace FentaTec.Game.Igi1.Computer
 
         private void Label(Query q)
         {
-            int zoom = (int)_computer.Zoom;
+            int zoom = _computer.Zoom;
             // Zoom 1 uses the first text and zooms 2 and 3 use the second. Zoom 0 shows no label.
             string text = zoom == 1 ? q.Text
                 : zoom > 1 ? q.Text2
@@ -840,7 +840,7 @@ namespace FentaTec.Game.Igi1.Computer
                     if (_computer.Zoom < 3)
                     {
                         _computer.Zoom++;
-                        SetFieldOfView(Tan(ZoomAngles[(int)_computer.Zoom]));
+                        SetFieldOfView(Tan(ZoomAngles[_computer.Zoom]));
                         Startup.Start();
                     }
                 }
@@ -850,7 +850,7 @@ namespace FentaTec.Game.Igi1.Computer
                     if (_computer.Zoom != 0)
                     {
                         _computer.Zoom--;
-                        SetFieldOfView(Tan(ZoomAngles[(int)_computer.Zoom]));
+                        SetFieldOfView(Tan(ZoomAngles[_computer.Zoom]));
                         Startup.Start();
                     }
                 }
