@@ -1146,9 +1146,8 @@ public sealed class ProfilesScreen : ShellScreen
                 break;
             }
         }
-        string progress = System.FormattableString.Invariant(
+        return System.FormattableString.Invariant(
             $"CAMPAIGN PROGRESS  ·  {active + 1}/{Context.Missions.Count} UNLOCKED");
-        return progress;
     }
 
     /// <summary>

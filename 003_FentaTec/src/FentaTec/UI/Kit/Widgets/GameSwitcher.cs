@@ -135,9 +135,8 @@ public class GameSwitcher : DropdownButton
     private float TextBlockWidth(LayoutContext context)
     {
         float titleSize = context.Px(TitleSize);
-        float width = MathF.Max(
+        return MathF.Max(
             UiPainter.MeasureLabel(Theme.Display, UpperTitle.AsSpan(), titleSize, TitleTracking),
             UiPainter.MeasureLabel(Theme.Mono, Subtitle.AsSpan(), context.Px(11f), 0.3f));
-        return width;
     }
 }

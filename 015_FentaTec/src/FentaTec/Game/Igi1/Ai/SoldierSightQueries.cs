@@ -242,8 +242,7 @@ internal sealed class SoldierSightQueries
                 }
                 // Falls back to the rest offset placed at binding when no agent exists or no posed
                 // offset has been built yet.
-                Vector3d head = SoldierContext.OccupantOrigin(view) + (agent?.EyeOffset ?? placedEyeOffset);
-                return head;
+                return SoldierContext.OccupantOrigin(view) + (agent?.EyeOffset ?? placedEyeOffset);
             },
             () =>
             {

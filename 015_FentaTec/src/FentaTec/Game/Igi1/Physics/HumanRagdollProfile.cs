@@ -73,7 +73,7 @@ public static class HumanRagdollProfile
         // A ball at the hip with its own side swing. Its flex range follows the bend of the coupled knee.
         static RagdollJointSpec Hip(int shin)
         {
-            var spec = Ball(65f, 25f) with
+            return Ball(65f, 25f) with
             {
                 SwingSide = Radians(20f),
                 Tone = 0.35f,
@@ -83,7 +83,6 @@ public static class HumanRagdollProfile
                 FlexStraight = Radians(75f),
                 FlexBent = Radians(115f),
             };
-            return spec;
         }
 
         Vector3f backward = new(0f, -1f, 0f);
