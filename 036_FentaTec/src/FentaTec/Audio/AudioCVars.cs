@@ -82,7 +82,7 @@ public static class AudioCVars
     /// Limited to 60 to 24000 Hz, which matches the loop source's minimum and open cutoffs.
     /// </summary>
     public static readonly NumericCVar<float> RainWallCutoffHz =
-        CVar.Float("snd_rain_wall_cutoff", 900f, 60f, 24000f, CVarOptions.Cheat | CVarOptions.Hidden, "The cutoff rain through a wall is heard through, in hertz. Lower is a thicker wall.");
+        CVar.Float("snd_rain_wall_cutoff", 900f, FilteredLoopSource.MinimumCutoffHz, FilteredLoopSource.OpenCutoffHz, CVarOptions.Cheat | CVarOptions.Hidden, "The cutoff rain through a wall is heard through, in hertz. Lower is a thicker wall.");
 
     /// <summary>
     /// An amplitude between 0 and 1, applied when a roof is overhead.
