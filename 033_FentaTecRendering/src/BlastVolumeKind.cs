@@ -12,7 +12,7 @@ namespace FentaTec.Rendering;
 /// The distinction matters because it decides whether the volume is a solid body you can see your
 /// way through or a haze that obscures whatever is behind it. A fireball that relaxed as fast as
 /// dust would be semi-transparent within the first second instead of holding its shape; a dust
-/// cloud that never decayed would hang forever. See BLAST_VOLUME_PLAN.md section 8.
+/// cloud that never decayed would hang forever.
 ///
 /// The two fields also differ spatially. A fireball is a sphere whose turbulence scales off its
 /// own size. Dust is a rising, expanding deposit: a low base ellipsoid that widens as it climbs

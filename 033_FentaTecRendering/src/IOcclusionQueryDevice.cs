@@ -1,7 +1,7 @@
 namespace FentaTec.Rendering;
 
 /// <summary>
-/// Conditional-draw substrate (OCCLUSION_QUERY_PLAN). A backend that returns null from
+/// Conditional-draw substrate. A backend that returns null from
 /// CreateConditionalRenderDevice simply does not offer this path - no alternative occluder geometry
 /// is invented for it.
 /// </summary>

@@ -4,11 +4,10 @@ using FentaTec.Core.Numerics;
 namespace FentaTec.Rendering;
 
 /// <summary>
-/// The renderer's terrain arena, one substrate two products read (see RENDERING_PLAN.md Phases 2
-/// and 8, and GPU_DRIVEN_PIPELINE_PLAN.md Phase 2): the hardware backends' continuous-terrain
+/// The renderer's terrain arena, one substrate two products read: the hardware backends' continuous-terrain
 /// residency is one device arena of fixed bands, and the card transfer reads the same
 /// acceptance into the push set and the PBRT emitter. The canonical shadow caster set
-/// (CRATER_ANALYTIC_OCCLUSION_PLAN.md Phase 3) is derived from this arena's chunk residency
+/// is derived from this arena's chunk residency
 /// rather than maintained as a separate long-lived list: each band is laid out
 /// sun-direction-sorted under one immutable content generation id (its road range a PIN),
 /// eligibility and silhouette tiers both read acceptance here, and the device publishes one
@@ -55,7 +54,7 @@ public partial interface ITerrainArenaDevice
 
     /// <summary>
     /// Draws one blend family of the whole populated arena as one record, bands in submission
-    /// order (LOW-LEVEL INVARIANT 10): one buffer and acceleration structure binding for the
+    /// order: one buffer and acceleration structure binding for the
     /// pass. The device reorders its internal record arrays only when the sorted generation id
     /// changes.
     /// </summary>
