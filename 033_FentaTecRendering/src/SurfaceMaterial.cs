@@ -71,8 +71,7 @@ public readonly record struct SurfaceMaterial(float Roughness = 0.6f, float Meta
             // still writes its packed emission, never 0.25.
             if (Emissive > 0f)
             {
-                float byteValue = PackEmissive(Emissive);
-                return byteValue;
+                return PackEmissive(Emissive);
             }
 
             // 0.25 is about 63.75/255, below the emissive range that starts at 129/255, so the two
