@@ -25,13 +25,13 @@ public static class QuadIndices
 
         // At the 16384 cap this is 98304 entries, and the highest index written is 65535, the last
         // a ushort can hold.
-        var indices = new ushort[quads * 6];
+        var indices = new ushort[quads * IndicesPerQuad];
         for (var quad = 0; quad < quads; quad++)
         {
             // Vertices are emitted 0:(0,0) 1:(1,0) 2:(1,1) 3:(0,1), and
             // wound so both triangles face the same way as the quad.
-            var vertex = quad * 4;
-            var slot = quad * 6;
+            var vertex = quad * VerticesPerQuad;
+            var slot = quad * IndicesPerQuad;
             indices[slot + 0] = (ushort)vertex;
             indices[slot + 1] = (ushort)(vertex + 1);
             indices[slot + 2] = (ushort)(vertex + 2);

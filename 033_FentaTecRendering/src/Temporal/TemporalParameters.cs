@@ -167,7 +167,7 @@ public static class TemporalParameters
 
         WriteSize(block, state.Width, state.Height);
         // The history size and its inverse fill the second vec4, lanes 4 to 7.
-        WriteSize(block.Slice(4), historyWidth, historyHeight);
+        WriteSize(block.Slice(SizeFloats), historyWidth, historyHeight);
         block[8] = settings.Enabled ? 1f : 0f;
         block[9] = settings.MaxSamples;
         block[10] = settings.EffectiveHistoryScale;
@@ -188,7 +188,7 @@ public static class TemporalParameters
     public static void WriteResolveHistory(Span<float> block, in TemporalResolveSettings settings, int historyWidth, int historyHeight, int outputWidth, int outputHeight)
     {
         WriteSize(block, outputWidth, outputHeight);
-        WriteSize(block.Slice(4), historyWidth, historyHeight);
+        WriteSize(block.Slice(SizeFloats), historyWidth, historyHeight);
         // Both ratios guard the output size with Math.Max(1, ...) so a zero output size cannot
         // divide by zero.
         block[8] = (float)historyWidth / Math.Max(1, outputWidth);
