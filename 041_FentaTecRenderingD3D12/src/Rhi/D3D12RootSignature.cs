@@ -92,8 +92,8 @@ internal sealed partial class D3D12RootSignature : IDisposable
 		for (var g = 0; g < layout.Groups.Count; g += 1)
 		{
 			var group = layout.Groups[g];
-			var cBv = new List<DescriptorRange1>();
-			var uav = new List<DescriptorRange1>();
+			var resourceRanges = new List<DescriptorRange1>();
+			var samplerRanges = new List<DescriptorRange1>();
 
 			// Dynamic buffers become root descriptors of their own, added after the group's
 			// tables; here only their kind is decided.
@@ -139,27 +139,27 @@ internal sealed partial class D3D12RootSignature : IDisposable
 					Flags = RangeFlags(register.Class),
 					OffsetInDescriptorsFromTableStart = (uint)slot.Table,
 				};
-				(register.Class is ShaderHlslClass.Sampler ? uav : cBv).Add(range);
+				(register.Class is ShaderHlslClass.Sampler ? samplerRanges : resourceRanges).Add(range);
 			}
 
 			// A table only where the group has ranges for it; samplers need a table of their own.
 			var table = -1;
-			if (cBv.Count > 0)
+			if (resourceRanges.Count > 0)
 			{
 				table = parameters.Count;
 				// Ranges are appended in the same order as their table parameters. The pinning
 				// loop below relies on this to pair the n-th table with ranges[n].
-				ranges.Add(cBv.ToArray());
+				ranges.Add(resourceRanges.ToArray());
 				parameters.Add(new RootParameter1 { ParameterType = RootParameterType.TypeDescriptorTable });
 				// A descriptor table costs one word.
 				words++;
 			}
 
 			var sampler = -1;
-			if (uav.Count > 0)
+			if (samplerRanges.Count > 0)
 			{
 				sampler = parameters.Count;
-				ranges.Add(uav.ToArray());
+				ranges.Add(samplerRanges.ToArray());
 				parameters.Add(new RootParameter1 { ParameterType = RootParameterType.TypeDescriptorTable });
 				words++;
 			}
