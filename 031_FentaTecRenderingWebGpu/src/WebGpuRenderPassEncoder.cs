@@ -87,14 +87,14 @@ public sealed class WebGpuRenderPassEncoder : IRhiRenderPassEncoder
         // The pipeline decides where its block comes from, so the ring is the pipeline's. Switching
         // re-pushes what was last pushed: a block written in the other ring would not be where the
         // new pipeline reads from.
-        var per = (pipeline.Layout as WebGpuPipelineLayout)?.PushDataPerInstance == true
+        var instanceRing = (pipeline.Layout as WebGpuPipelineLayout)?.PushDataPerInstance == true
             ? ((WebGpuPipelineLayout)pipeline.Layout!).InstanceRing
                 ?? (((WebGpuPipelineLayout)pipeline.Layout!).InstanceRing = _device.InstancePushRing(((WebGpuPipelineLayout)pipeline.Layout!).PushDataBytes))
             : null;
 
-        if (per != _instanceRing)
+        if (instanceRing != _instanceRing)
         {
-            _instanceRing = per;
+            _instanceRing = instanceRing;
             // A slot in the previous ring means nothing in the new one.
             _instanceSlot = -1;
             if (_lastPushLength >= 0)
@@ -169,9 +169,9 @@ public sealed class WebGpuRenderPassEncoder : IRhiRenderPassEncoder
 
     private void Push(ReadOnlySpan<byte> data)
     {
-        if (_instanceRing is { } per)
+        if (_instanceRing is { } ring)
         {
-            var push = per.Write(data);
+            var push = ring.Write(data);
             // Bound without an offset; IsBound relies on that to tell an instance-ring binding
             // apart from a slice binding.
             SetBindGroup(_pushGroup, push.Group, default);
