@@ -62,7 +62,7 @@ internal static class D3D12DeviceRemoved
                     // below BreadcrumbCount.
                     if (completed < node->BreadcrumbCount)
                     {
-                        message.Append(CultureInfo.InvariantCulture, $", next {(AutoBreadcrumbOp)node->PCommandHistory[completed]}");
+                        message.Append(CultureInfo.InvariantCulture, $", next {node->PCommandHistory[completed]}");
                     }
 
                     message.Append('.');

@@ -25,11 +25,11 @@ public sealed class D3D12Rhi : IDisposable
     /// </summary>
     private static readonly uint[] StreamlineFeatures =
     [
-        (uint)SlFeature.Dlss,
-        (uint)SlFeature.DlssRr,
-        (uint)SlFeature.DlssG,
-        (uint)SlFeature.Reflex,
-        (uint)SlFeature.Pcl,
+        SlFeature.Dlss,
+        SlFeature.DlssRr,
+        SlFeature.DlssG,
+        SlFeature.Reflex,
+        SlFeature.Pcl,
     ];
 
     private readonly D3D12RhiDevice _rhi;
@@ -181,9 +181,9 @@ public sealed class D3D12Rhi : IDisposable
                 SlAdapterInfo fgAdapter = slAdapter.Adapter;
                 // Unloading is only attempted where the adapter reports frame generation as
                 // supported; elsewhere it is left as loaded.
-                if (slRuntime.IsFeatureSupported((uint)SlFeature.DlssG, ref fgAdapter) is SlResult.Ok)
+                if (slRuntime.IsFeatureSupported(SlFeature.DlssG, ref fgAdapter) is SlResult.Ok)
                 {
-                    slRuntime.SetFeatureLoaded((uint)SlFeature.DlssG, false);
+                    slRuntime.SetFeatureLoaded(SlFeature.DlssG, false);
                 }
             }
 

@@ -776,7 +776,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
                     if (slot.Dynamic >= 0)
                     {
                         // Written with each command's offset, not here.
-                        address[slot.Dynamic] = buffer.GpuAddress + (ulong)entry.Offset;
+                        address[slot.Dynamic] = buffer.GpuAddress + entry.Offset;
                     }
                     else
                     {
@@ -996,14 +996,14 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         if (destination.Mapped != null && destination.Heap != HeapType.Readback)
         {
             data.CopyTo(new
-            Span<byte>((byte*)destination.Mapped + offset, data.Length));
+            Span<byte>(destination.Mapped + offset, data.Length));
             return;
         }
 
         // Staged copies start on a 16-byte boundary within the chunk.
         var (staging, staged) = Stage((ulong)data.Length, 16);
         data.CopyTo(new
-        Span<byte>((byte*)staging.Mapped + staged, data.Length));
+        Span<byte>(staging.Mapped + staged, data.Length));
         var encoder = OpenUpload();
         // The destination is moved to copy-dest within the upload list, ahead of every copy
         // recorded since the last submission.

@@ -42,7 +42,7 @@ internal sealed unsafe class D3D12RhiReadback : IRhiReadback
 
         // Reads straight from the buffer's persistent mapping at the recorded offset; the span
         // stays valid only while that mapping and buffer live.
-        byte* source = (byte*)_buffer.Mapped + _offset;
+        byte* source = _buffer.Mapped + _offset;
         // The cast to int limits a single readback to int.MaxValue bytes; a larger size would
         // overflow the length.
         return new ReadOnlySpan<byte>(source, (int)SizeInBytes);
