@@ -568,7 +568,7 @@ internal sealed class GlExecutor : IDisposable
                 BindIndirectPush(pipeline, c.I2, (int)c.I3);
                 _gl.BindBuffer(GLEnum.DrawIndirectBuffer, ((GlBuffer)c.A!).Name);
                 _gl.MultiDrawElementsIndirect(topology, _indexType,
-                    (void*)(nuint)c.I0, (uint)c.I1, 20);
+                    (void*)(nuint)c.I0, (uint)c.I1, RhiDrawIndexedArguments.Size);
                 break;
         }
         // Writes are only noted after the call, so the barrier they need is issued lazily by

@@ -102,7 +102,7 @@ internal sealed unsafe partial class D3D12RhiDevice : IRhiDevice
         DsvHeap = new D3D12AttachmentDescriptors(Native, DescriptorHeapType.Dsv, 1024, "depth targets");
 
         _draw = CreateSignature(IndirectArgumentType.Draw, 16, "draw indirect");
-        _drawIndexed = CreateSignature(IndirectArgumentType.DrawIndexed, 20, "draw indexed indirect");
+        _drawIndexed = CreateSignature(IndirectArgumentType.DrawIndexed, RhiDrawIndexedArguments.Size, "draw indexed indirect");
         _dispatch = CreateSignature(IndirectArgumentType.Dispatch, 12, "dispatch indirect");
 
         Features = new RhiFeatures(
