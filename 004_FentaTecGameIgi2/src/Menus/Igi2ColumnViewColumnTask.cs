@@ -69,21 +69,21 @@ public sealed class Igi2ColumnViewColumnTask : Igi2MenuWindowTask
         switch (name)
         {
             case "Width":
-                if (value is not int _v0)
+                if (value is not int width)
                 {
                     return false;
                 }
-                Width = _v0;
+                Width = width;
 
                 return true;
 
             case "Column data type":
                 // Only a boxed int is taken, so enum values must arrive as int.
-                if (value is not int _v1)
+                if (value is not int dataType)
                 {
                     return false;
                 }
-                DataType = _v1;
+                DataType = dataType;
 
                 return true;
 

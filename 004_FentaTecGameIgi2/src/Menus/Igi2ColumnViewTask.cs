@@ -267,93 +267,93 @@ public sealed class Igi2ColumnViewTask : Igi2MenuWindowTask
         switch (name)
         {
             case "Font Resource":
-                if (value is not string _v0)
+                if (value is not string font)
                 {
                     return false;
                 }
-                Font = _v0;
+                Font = font;
 
                 return true;
 
             case "Collect Items Script":
-                if (value is not string _v1)
+                if (value is not string collectScript)
                 {
                     return false;
                 }
-                CollectScript = _v1;
+                CollectScript = collectScript;
 
                 return true;
 
             case "Get Data Script":
-                if (value is not string _v2)
+                if (value is not string getDataScript)
                 {
                     return false;
                 }
-                GetDataScript = _v2;
+                GetDataScript = getDataScript;
 
                 return true;
 
             case "Set Data Script":
-                if (value is not string _v3)
+                if (value is not string setDataScript)
                 {
                     return false;
                 }
-                SetDataScript = _v3;
+                SetDataScript = setDataScript;
 
                 return true;
 
             case "Width":
                 // A boxed integer of another type such as long is refused; only int is taken.
-                if (value is not int _v4)
+                if (value is not int width)
                 {
                     return false;
                 }
-                Width = _v4;
+                Width = width;
 
                 return true;
 
             case "Height":
-                if (value is not int _v5)
+                if (value is not int height)
                 {
                     return false;
                 }
-                Height = _v5;
+                Height = height;
 
                 return true;
 
             case "On Select Item":
-                if (value is not string _v6)
+                if (value is not string onSelectItem)
                 {
                     return false;
                 }
-                OnSelectItem = _v6;
+                OnSelectItem = onSelectItem;
 
                 return true;
 
             case "On Run":
-                if (value is not string _v7)
+                if (value is not string onRun)
                 {
                     return false;
                 }
-                OnRun = _v7;
+                OnRun = onRun;
 
                 return true;
 
             case "On Focus":
-                if (value is not string _v8)
+                if (value is not string onFocus)
                 {
                     return false;
                 }
-                OnFocus = _v8;
+                OnFocus = onFocus;
 
                 return true;
 
             case "Is Enabled":
-                if (value is not string _v9)
+                if (value is not string enabledExpression)
                 {
                     return false;
                 }
-                EnabledExpression = _v9;
+                EnabledExpression = enabledExpression;
 
                 return true;
 

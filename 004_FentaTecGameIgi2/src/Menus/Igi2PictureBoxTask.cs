@@ -145,29 +145,29 @@ public sealed class Igi2PictureBoxTask : PictureBoxTask, IIgi2MenuData, IIgi2Men
         {
             case "Get RGBA":
                 // A value that is not a string is refused and the stored script stays.
-                if (value is not string _v1)
+                if (value is not string rgbaScript)
                 {
                     return false;
                 }
-                RgbaScript = _v1;
+                RgbaScript = rgbaScript;
 
                 return true;
 
             case "On Click Script":
-                if (value is not string _v2)
+                if (value is not string onClickScript)
                 {
                     return false;
                 }
-                OnClickScript = _v2;
+                OnClickScript = onClickScript;
 
                 return true;
 
             case "Click Sound Resource":
-                if (value is not string _v3)
+                if (value is not string clickSoundResource)
                 {
                     return false;
                 }
-                ClickSoundResource = _v3;
+                ClickSoundResource = clickSoundResource;
 
                 return true;
 
