@@ -88,9 +88,7 @@ public sealed class ForestTask : Igi2Task
 
             // Invariant culture keeps the number free of culture-specific formatting, so Id 42
             // always gives "MISSION:forest_42.dat".
-            var invariant = CultureInfo.InvariantCulture;
-            var text = string.Create(invariant, $"MISSION:forest_{Id}.dat");
-            return text;
+            return string.Create(CultureInfo.InvariantCulture, $"MISSION:forest_{Id}.dat");
         }
     }
 
