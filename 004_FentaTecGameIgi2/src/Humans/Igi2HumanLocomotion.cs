@@ -82,7 +82,7 @@ public abstract partial class Igi2Human
     /// </summary>
     private const int MaxSweepLines = 28;
 
-    private readonly WorldLineTrace _turnRoom = new(72)
+    private readonly WorldLineTrace _turnRoom = new(MaxTurnRoomLines)
     {
         Mesh = 1,
         Includes = owner => !IsSweptThrough(owner),

@@ -496,7 +496,7 @@ public sealed class Igi2PhysicsObject
                 (azX + (X87Single)body.X).Value,
                 (azY + (X87Single)body.Y).Value,
                 ((X87Single)azZ + (X87Single)body.Z + (X87Single)IntersectionReach).Value);
-            _groundDistances[queued] = -2048.0;
+            _groundDistances[queued] = -IntersectionReach;
             queued++;
         }
 

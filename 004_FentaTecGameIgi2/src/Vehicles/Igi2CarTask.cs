@@ -1281,7 +1281,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
                 // + StackForce(0) + AddForce: the multiply-add chain reads back as the
                 // engine's thrust direction — the wheel's contact normal crossed with the
                 // three body matrix rows.
-                var thrust = (float)((double)type.Vehicle.MaxThrust * RealThrust * 44.600887f / _engineWheels);
+                var thrust = (float)((double)type.Vehicle.MaxThrust * RealThrust * Gravity / _engineWheels);
                 var normal = runningWheel.ContactNormal;
                 float r00 = orientation[1];
                 float r10 = orientation[4];
@@ -1342,7 +1342,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
         float mass = body.Body.Mass;
         // The normal load is only the weight's share along the contact normal's Z; the X and Y
         // terms are multiplied by zero.
-        float supported = ((n.Y + n.X) * 0f + mass * 44.600887f * n.Z);
+        float supported = ((n.Y + n.X) * 0f + mass * Gravity * n.Z);
 
         var moment = new Vector3f((float)(o[0] * (double)point.X + point.Y * o[1] + (double)point.Z * o[2]),
             (float)(o[5] * (double)point.Z + o[3] * (double)point.X + o[4] * (double)point.Y),
@@ -1430,7 +1430,7 @@ public sealed class Igi2CarTask : Igi2Task, IIgi2PlacedTask, IIgi2Mover, IIgi2Pa
         float speed = Igi2RigidBody.FastLength(bodyWind).F;
         // The dynamic pressure is speed² · WingCoefficient. Example: speed 1000 gives 327. Zero
         // wind returns before the normalise.
-        float dynamic = (float)(speed * speed * 0.000327f);
+        float dynamic = (float)(speed * speed * WingCoefficient);
         if (dynamic <= 0f)
             return;
 

@@ -90,8 +90,8 @@ public sealed class Igi2GameMaterials : IWorldMaterialTransparency
     /// Both arrays have Rows entries; every index is checked as an unsigned value below Rows before
     /// use, so negative rows are rejected too.
     /// </summary>
-    private readonly Igi2GameMaterial?[] _rows = new Igi2GameMaterial?[64];
-    private readonly Igi2QMaterial[] _qMaterials = new Igi2QMaterial[64];
+    private readonly Igi2GameMaterial?[] _rows = new Igi2GameMaterial?[Rows];
+    private readonly Igi2QMaterial[] _qMaterials = new Igi2QMaterial[Rows];
 
     /// <summary>The material table's script.</summary>
     public const string Script = "LOCAL:material/material.qvm";

@@ -3009,7 +3009,7 @@ public sealed class Igi2HumanAi : IIgi2SoldierMind, IIgi2GraphFooting
             sweep.AlphaFactor = SweepTilt;
             rest = true;
         }
-        else if (alphaFactor.Value < -0.1745329350233078)
+        else if (alphaFactor.Value < -FacingAhead)
         {
             sweep.AlphaFactor = -SweepTilt;
             rest = true;
