@@ -103,11 +103,11 @@ public sealed class Igi2EditableTerrain : IEditableTerrain
 
     public event Action<int, int, int, int, int>? Painted;
 
-    private IReadOnlyList<TerrainPaintLayer>? pt;
+    private IReadOnlyList<TerrainPaintLayer>? _paintLayers;
     /// <summary>
     /// The layers are built once, on first use, and cached after that.
     /// </summary>
-    public IReadOnlyList<TerrainPaintLayer> PaintLayers => pt ??= Layers();
+    public IReadOnlyList<TerrainPaintLayer> PaintLayers => _paintLayers ??= Layers();
 
     /// <summary>Paints in a disc. With <paramref name="lay"/> set it lays the layer's material over the whole disc; otherwise it restores the loaded material where the cell holds the layer's material.</summary>
     public void Paint(int layer, double xMetres, double yMetres, double radiusMetres, bool lay,

@@ -212,15 +212,15 @@ public sealed partial class Igi2Pose
             r0 = ((X87Single)mY * (X87Single)r4 - (X87Single)mZ * (X87Single)r3).F;
             r2 = (-((X87Single)mX * (X87Single)r4 - (X87Single)mZ * (X87Single)r1)).F;
             r7 = ((X87Single)mX * (X87Single)r3 - (X87Single)mY * (X87Single)r1).F;
-            // sw normalises the third axis in place. It is a no-op when all three values are zero.
-            sw(ref r0, ref r2, ref r7);
+            // Normalises the third axis in place. It is a no-op when all three values are zero.
+            Normalise(ref r0, ref r2, ref r7);
         }
         else
         {
             r0 = ((X87Single)mY - r21).F;
             r2 = (-((X87Single)mX - r21)).F;
             r7 = ((X87Single)mX * (X87Single)0d - (X87Single)mY * (X87Single)0d).F;
-            sw(ref r0, ref r2, ref r7);
+            Normalise(ref r0, ref r2, ref r7);
 
             r1 = ((X87Single)mZ * (X87Single)r2 - (X87Single)mY * (X87Single)r7).F;
             r3 = (-((X87Single)mZ * (X87Single)r0 - (X87Single)mX * (X87Single)r7)).F;
@@ -440,7 +440,7 @@ public sealed partial class Igi2Pose
     /// the array in place.</summary>
     public float[] ToArray() => Orientation.ToArray();
 
-    internal static void sw(ref float x, ref float y, ref float z)
+    internal static void Normalise(ref float x, ref float y, ref float z)
     {
         // A zero vector is left untouched instead of dividing by a zero length.
         if (x == 0.0f && y == 0.0f && z == 0.0f)
