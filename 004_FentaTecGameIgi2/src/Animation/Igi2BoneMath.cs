@@ -124,10 +124,10 @@ public static class Igi2BoneMath
         // not pass an all-zero orientation.
         X87Single scale = (X87Single)1.0 / X87Single.Sqrt(m);
         return new Quaternion32(
-            ((X87Single)((X87Single)q.X * scale)).F,
-            ((X87Single)((X87Single)q.Y * scale)).F,
-            ((X87Single)((X87Single)q.Z * scale)).F,
-            ((X87Single)((X87Single)q.W * scale)).F);
+            ((X87Single)q.X * scale).F,
+            ((X87Single)q.Y * scale).F,
+            ((X87Single)q.Z * scale).F,
+            ((X87Single)q.W * scale).F);
     }
 
     /// <summary>

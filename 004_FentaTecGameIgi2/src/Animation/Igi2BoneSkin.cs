@@ -157,12 +157,12 @@ public sealed partial class Igi2BoneSkin
                 Matrix3f zt = r[bone];
                 Vector3f xt = t[bone];
                 // The pose's transform of (vertex - bind), then the translation.
-                float px = ((X87Single)dz * (X87Single)zt.M13 + (X87Single)dy * (X87Single)zt.M12
-                    + (X87Single)dx * (X87Single)zt.M11).F;
-                float py = ((X87Single)dz * (X87Single)zt.M23 + (X87Single)dy * (X87Single)zt.M22
-                    + (X87Single)dx * (X87Single)zt.M21).F;
-                float pz = ((X87Single)dz * (X87Single)zt.M33 + (X87Single)dy * (X87Single)zt.M32
-                    + (X87Single)dx * (X87Single)zt.M31).F;
+                float px = (dz * (X87Single)zt.M13 + dy * (X87Single)zt.M12
+                    + dx * (X87Single)zt.M11).F;
+                float py = (dz * (X87Single)zt.M23 + dy * (X87Single)zt.M22
+                    + dx * (X87Single)zt.M21).F;
+                float pz = (dz * (X87Single)zt.M33 + dy * (X87Single)zt.M32
+                    + dx * (X87Single)zt.M31).F;
                 x += ((X87Single)px + (X87Single)xt.X) * w;
                 y += ((X87Single)py + (X87Single)xt.Y) * w;
                 z += ((X87Single)pz + (X87Single)xt.Z) * w;

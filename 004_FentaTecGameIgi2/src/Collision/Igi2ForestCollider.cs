@@ -123,7 +123,7 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       float py = ((X87Single)trace.Starts[0].Y - (X87Single)Position.Y).F;
       // Region takes its bounds in the order MaxX, MinX, MaxY, MinY, so this is the whole tile
       // square.
-      Region region = new((float)_halfExtent, (float)-_halfExtent, (float)_halfExtent, (float)-_halfExtent);
+      Region region = new(_halfExtent, -_halfExtent, _halfExtent, -_halfExtent);
       Ground(trace, _index.Root, 0, region, px, py);
     }
 
@@ -172,7 +172,7 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       Rectangle lines = new(rminX, rminY, rmaxX, rmaxY);
       float px = ((X87Single)trace.Starts[0].X - (X87Single)Position.X).F;
       float py = ((X87Single)trace.Starts[0].Y - (X87Single)Position.Y).F;
-      Region region = new((float)_halfExtent, (float)-_halfExtent, (float)_halfExtent, (float)-_halfExtent);
+      Region region = new(_halfExtent, -_halfExtent, _halfExtent, -_halfExtent);
       int struck = 0;
       // struck counts line hits, and the walk stops once it equals the line count.
       Lines(trace, _index.Root, 0, region, px, py, lines, ref struck);
@@ -188,7 +188,7 @@ public sealed partial class Igi2ForestCollider : IWorldCollider
       }
       float px = ((X87Single)sight.Start.X - (X87Single)Position.X).F;
       float py = ((X87Single)sight.Start.Y - (X87Single)Position.Y).F;
-      Region region = new((float)_halfExtent, (float)-_halfExtent, (float)_halfExtent, (float)-_halfExtent);
+      Region region = new(_halfExtent, -_halfExtent, _halfExtent, -_halfExtent);
       Sight(sight, _index.Root, 0, region, px, py);
     }
 

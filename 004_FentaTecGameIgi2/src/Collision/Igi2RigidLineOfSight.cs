@@ -58,12 +58,12 @@ public static class Igi2RigidLineOfSight
         X87Single differenceZ = (X87Single)sight.Start.Z - (X87Single)model.Position.Z;
         // Multiplies by the transpose of the row-major orientation, that is its inverse for a pure
         // rotation, taking world into mesh axes.
-        float start0 = ((X87Single)differenceZ * (X87Single)o[6] + (X87Single)differenceX * (X87Single)o[0]
-            + (X87Single)differenceY * (X87Single)o[3]).F;
-        float start1 = ((X87Single)differenceZ * (X87Single)o[7] + (X87Single)differenceX * (X87Single)o[1]
-            + (X87Single)differenceY * (X87Single)o[4]).F;
-        float start2 = ((X87Single)differenceZ * (X87Single)o[8] + (X87Single)differenceX * (X87Single)o[2]
-            + (X87Single)differenceY * (X87Single)o[5]).F;
+        float start0 = (differenceZ * (X87Single)o[6] + differenceX * (X87Single)o[0]
+            + differenceY * (X87Single)o[3]).F;
+        float start1 = (differenceZ * (X87Single)o[7] + differenceX * (X87Single)o[1]
+            + differenceY * (X87Single)o[4]).F;
+        float start2 = (differenceZ * (X87Single)o[8] + differenceX * (X87Single)o[2]
+            + differenceY * (X87Single)o[5]).F;
         // Scale applied after the rotation.
         float inverseScaleX = ((X87Single)1f / (X87Single)scale.X).F;
         float inverseScaleY = ((X87Single)1f / (X87Single)scale.Y).F;
@@ -73,12 +73,12 @@ public static class Igi2RigidLineOfSight
         X87Single differenceX2 = (X87Single)sight.End.X - (X87Single)model.Position.X;
         X87Single differenceY2 = (X87Single)sight.End.Y - (X87Single)model.Position.Y;
         X87Single differenceZ2 = (X87Single)sight.End.Z - (X87Single)model.Position.Z;
-        float end0 = ((X87Single)differenceZ2 * (X87Single)o[6] + (X87Single)differenceX2 * (X87Single)o[0]
-            + (X87Single)differenceY2 * (X87Single)o[3]).F;
-        float end1 = ((X87Single)differenceY2 * (X87Single)o[4] + (X87Single)differenceZ2 * (X87Single)o[7]
-            + (X87Single)differenceX2 * (X87Single)o[1]).F;
-        float end2 = ((X87Single)differenceZ2 * (X87Single)o[8] + (X87Single)differenceX2 * (X87Single)o[2]
-            + (X87Single)differenceY2 * (X87Single)o[5]).F;
+        float end0 = (differenceZ2 * (X87Single)o[6] + differenceX2 * (X87Single)o[0]
+            + differenceY2 * (X87Single)o[3]).F;
+        float end1 = (differenceY2 * (X87Single)o[4] + differenceZ2 * (X87Single)o[7]
+            + differenceX2 * (X87Single)o[1]).F;
+        float end2 = (differenceZ2 * (X87Single)o[8] + differenceX2 * (X87Single)o[2]
+            + differenceY2 * (X87Single)o[5]).F;
         var end = new Vector3f(((X87Single)inverseScaleX * end0).F, ((X87Single)inverseScaleY * end1).F,
             ((X87Single)inverseScaleZ * end2).F);
 

@@ -136,7 +136,7 @@ internal sealed class Igi2MovementCamera
     {
         // The search reaches one probe length past the ideal distance, so a fully clear line
         // settles exactly at the ideal after Settle subtracts the probe.
-        float reach = (float)IdealDistance + (float)Probe;
+        float reach = IdealDistance + (float)Probe;
         double clear = 0.0;
         float pitch = 0f, heading = -MathF.PI;
 

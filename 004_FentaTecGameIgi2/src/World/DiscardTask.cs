@@ -73,7 +73,7 @@ public sealed class DiscardTask : Igi2Task
                 // with Position unchanged.
                 if (value is Vector3d position)
                 {
-                    (Position) = ((Vector3d)position); return true;
+                    Position = position; return true;
                 }
                 break;
 
@@ -82,7 +82,7 @@ public sealed class DiscardTask : Igi2Task
                 // rather than converted.
                 if (value is float width)
                 {
-                    Width = (float)(width); return true;
+                    Width = width; return true;
                 }
 
                 break;
@@ -90,7 +90,7 @@ public sealed class DiscardTask : Igi2Task
             case "Height":
                 if (value is float height)
                 {
-                    Height = (float)(height); return true;
+                    Height = height; return true;
                 }
 
                 break;
