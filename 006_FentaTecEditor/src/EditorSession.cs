@@ -940,21 +940,21 @@ internal sealed partial class EditorSession : IEditorSession
         }
 
         // Without a folder dialog the export goes under the user's editor folder, one per title and project.
-        string offeredTmp = Path.Combine(SettingsPaths.GetUserDirectory(), "editor", "exports",
+        string fallbackFolder = Path.Combine(SettingsPaths.GetUserDirectory(), "editor", "exports",
             _host.Title.Id, Path.GetFileName(_workspace.Project.Root));
 
         if (PickFolder is null)
         {
-            ExportTo(offeredTmp);
+            ExportTo(fallbackFolder);
             return;
         }
 
         // The folder the designer last exported to is offered again, and the pick is taken on a
         // later frame, once the answer lands.
-        string? chosenTmp = EditorCVars.ExportFolder.Value;
+        string? lastFolder = EditorCVars.ExportFolder.Value;
         // The last export folder is offered only while it still exists.
-        string? offeredChosen = chosenTmp is { Length: > 0 } chosen && Directory.Exists(chosen) ? chosen : null;
-        PickFolder("Export " + _workspace.MissionName + " for the retail game to", offeredChosen ?? offeredTmp)
+        string? offeredChosen = lastFolder is { Length: > 0 } chosen && Directory.Exists(chosen) ? chosen : null;
+        PickFolder("Export " + _workspace.MissionName + " for the retail game to", offeredChosen ?? fallbackFolder)
             .ContinueWith(answer =>
             {
                 // A cancelled, failed or empty answer exports nothing.
@@ -1668,15 +1668,15 @@ internal sealed partial class EditorSession : IEditorSession
             return "Opening the " + graphName + " graph once the mission is open.";
         }
         // "find" runs at once, with no mission needed.
-        if (arguments is [var verb2, ..] && verb2 is not null && verb2.Equals("find", StringComparison.OrdinalIgnoreCase)
+        if (arguments is [var findVerb, ..] && findVerb is not null && findVerb.Equals("find", StringComparison.OrdinalIgnoreCase)
             && arguments.Count >= 2)
         {
             string query = string.Join(' ', arguments.Skip(1));
             _dock.Show("content");
             return _content.Find(query) ? "Found '" + query + "': " + _content.PreviewFacts : "No file name contains '" + query + "'.";
         }
-        if (arguments is [var verb5, var wanted] && verb5 is not null && wanted is not null
-            && verb5.Equals("config", StringComparison.OrdinalIgnoreCase))
+        if (arguments is [var configVerb, var wanted] && configVerb is not null && wanted is not null
+            && configVerb.Equals("config", StringComparison.OrdinalIgnoreCase))
         {
             // A path without a device prefix is read from the game's files.
             string path = wanted.Contains(':', StringComparison.Ordinal) ? wanted : GameDevice + wanted;
@@ -1732,9 +1732,9 @@ internal sealed partial class EditorSession : IEditorSession
             return FormattableString.Invariant(
                 $"{(drop ? "Dropping" : "Dragging")} '{dragged}' at {fx}, {fy} of the view once it is up.");
         }
-        if (arguments is [var verb3, var xText, var yText, var zText] &&
-            verb3 is not null && xText is not null && yText is not null && zText is not null &&
-            verb3.Equals("move", StringComparison.OrdinalIgnoreCase))
+        if (arguments is [var moveVerb, var xText, var yText, var zText] &&
+            moveVerb is not null && xText is not null && yText is not null && zText is not null &&
+            moveVerb.Equals("move", StringComparison.OrdinalIgnoreCase))
         {
             if (!double.TryParse(xText, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ||
                 !double.TryParse(yText, NumberStyles.Float, CultureInfo.InvariantCulture, out double y) ||
@@ -1750,8 +1750,8 @@ internal sealed partial class EditorSession : IEditorSession
             return "Moving the selection once something is picked.";
         }
 
-        if (arguments is [var verb4, var degreesText] &&
-            verb4 is not null && verb4.Equals("turn", StringComparison.OrdinalIgnoreCase) &&
+        if (arguments is [var turnVerb, var degreesText] &&
+            turnVerb is not null && turnVerb.Equals("turn", StringComparison.OrdinalIgnoreCase) &&
             degreesText is not null &&
             double.TryParse(degreesText, NumberStyles.Float, CultureInfo.InvariantCulture, out double degrees))
         {

@@ -145,9 +145,6 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
         for (var i = 0; i < _nodes.Count; i++)
         {
             var node = _nodes[i];
-            // The node as it stood before this rebuild. The pin selector reads its id from this
-            // copy, not from the slot the rebuild is writing.
-            var node2 = node;
             var key = new GraphNodeKey(node.Id);
             // Each input is rebuilt here because a wire's colour is known only after every
             // expression has been added. A wired pin takes the wire's colour only while its own
@@ -158,7 +155,7 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
                 Inputs = [.. node.Inputs.Select(p =>
                     wiredInputs.TryGetValue(new GraphPinRef(key, p.Id), out var colour)
                         ? p with { IsConnected = true, Colour = p.Colour == PinColour(ScriptType.Any, theme) ? colour : p.Colour }
-                        : scope.Inline.TryGetValue(GraphScope.Resolve(node2.Id, p.Id), out var inline)
+                        : scope.Inline.TryGetValue(GraphScope.Resolve(node.Id, p.Id), out var inline)
                             // Typed in, then: the value the folded expression reads.
                             ? p with
                             {
@@ -293,12 +290,11 @@ internal sealed partial class MissionCanvasSource : INodeCanvasSource
     {
         // What the node and its pins are called, as the vocabulary names them.
         var label = ExpressionNodeText.Describe(node, vocabulary);
-        var label2 = label;
         var inputs = node.Inputs.Select((p, i) =>
                 Pin(i.ToString(CultureInfo.InvariantCulture), p.Type, theme,
-                    $"{label2.Inputs.ElementAtOrDefault(i)}: {p.Type}" +
+                    $"{label.Inputs.ElementAtOrDefault(i)}: {p.Type}" +
                     (p.Doc is { Length: > 0 } doc ? " — " + doc : string.Empty))
-                with { Label = label2.Inputs.ElementAtOrDefault(i) ?? string.Empty, })
+                with { Label = label.Inputs.ElementAtOrDefault(i) ?? string.Empty, })
             .ToList();
         CanvasPin output = Pin("out", node.OutputType, theme, $"{label.Output}: {node.OutputType}") with { Label = label.Output };
         // Unparsed, unknown and invalid expressions show the vocabulary's text as their problem. A

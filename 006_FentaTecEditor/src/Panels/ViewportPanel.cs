@@ -352,11 +352,11 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 			nearest = hit;
 		}
 
-		var point2 = default(Vector3d);
+		var groundPoint = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point2))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out groundPoint))
 		{
-			nearest = Math.Min(nearest, (point2 - projector.Eye).Length);
+			nearest = Math.Min(nearest, (groundPoint - projector.Eye).Length);
 		}
 
 		// Both the model hit and the terrain hit are distances along the same ray, so the smaller

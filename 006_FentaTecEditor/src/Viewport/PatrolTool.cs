@@ -312,7 +312,7 @@ internal sealed class PatrolTool
         // The soldier's own position is the start of the first leg, so the path is drawn
         // from where it stands.
         Vector3d? from = TaskPresentation.PositionMetres(Soldier);
-        int? at0 = null;
+        int? lastNode = null;
         for (int leg = 0; leg < route.Waypoints.Count; leg++)
         {
             PatrolWaypoint waypoint = route.Waypoints[leg];
@@ -324,7 +324,7 @@ internal sealed class PatrolTool
             }
 
             // The first leg runs straight from the soldier; later ones follow the graph's routes.
-            IEnumerable<Vector3d> pieces = at0 is not { } previous
+            IEnumerable<Vector3d> pieces = lastNode is not { } previous
                 ? [to]
                 : Leg(graph, nodes, previous, waypoint.Node);
 
@@ -339,11 +339,11 @@ internal sealed class PatrolTool
                 from = piece;
             }
 
-            at0 = waypoint.Node;
+            lastNode = waypoint.Node;
         }
 
         // The way a looping patrol walks back to where it began.
-        if (!route.Stops && route.Waypoints.Count > 1 && at0 is { } home
+        if (!route.Stops && route.Waypoints.Count > 1 && lastNode is { } home
             && nodes.ContainsKey(route.Waypoints[0].Node))
         {
             Vector3d? back = null;

@@ -674,12 +674,12 @@ public sealed class NodeCanvas : EditorElement
         painter.StrokeRect(rect, Theme.Hairline, frame.Colour.WithAlpha(170));
         var title = new UiRect(rect.X, rect.Y, rect.Width, MathF.Min(rect.Height, FrameTitle * Zoom));
         painter.FillRect(title, frame.Colour.WithAlpha(110));
-        var size2 = TextSize(Theme.TextSize);
-        if (size2 > 4f)
+        var titleSize = TextSize(Theme.TextSize);
+        if (titleSize > 4f)
         {
-            painter.DrawText(Theme.StrongFont, Fit(Theme.StrongFont, frame.Title, size2, title.Width - 8f * Zoom).AsSpan(),
-                new UiVec2(MathF.Round(title.X + 6f * Zoom), MathF.Round(title.Y + (title.Height - Theme.StrongFont.LineHeight(size2)) * 0.5f)),
-                size2, Theme.Text);
+            painter.DrawText(Theme.StrongFont, Fit(Theme.StrongFont, frame.Title, titleSize, title.Width - 8f * Zoom).AsSpan(),
+                new UiVec2(MathF.Round(title.X + 6f * Zoom), MathF.Round(title.Y + (title.Height - Theme.StrongFont.LineHeight(titleSize)) * 0.5f)),
+                titleSize, Theme.Text);
         }
 
         // The corner grip.

@@ -329,10 +329,10 @@ public static class GraphScopes
         var title = scope.Title;
         scope.Members.Clear();
         scope.Members.UnionWith(pages[0]);
-        var i2 = order.IndexOf(scope);
+        var index = order.IndexOf(scope);
         // The list gets a copy carrying the numbered title. The local scope and the later pages go
         // on using the unnumbered title.
-        order[i2] = scope with { Title = title + " 1" };
+        order[index] = scope with { Title = title + " 1" };
 
         for (var p = 1; p < pages.Count; p++)
         {
@@ -354,7 +354,7 @@ public static class GraphScopes
             // Inlined conditions move with the consumer they are held on.
             foreach (var (pin, named) in scope.Inline.Where(p2 => next.Members.Contains(p2.Key.Node)))
                 next.Inline[pin] = named;
-            order.Insert(i2 + p, next);
+            order.Insert(index + p, next);
         }
     }
 

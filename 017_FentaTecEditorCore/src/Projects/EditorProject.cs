@@ -102,16 +102,16 @@ public sealed class EditorProject
         // kind makes GetInt32 or GetString throw.
         if (!manifest.TryGetProperty("schema", out JsonElement schema) || schema.GetInt32() != Schema
             || !manifest.TryGetProperty("title", out JsonElement title)
-            || title.GetString() is not { } titleId2)
+            || title.GetString() is not { } storedTitleId)
         {
             throw new InvalidDataException($"'{manifestPath}' is not an editor project manifest.");
         }
         // Titles match case-insensitively, but the project keeps the casing stored in the
         // manifest.
-        if (!string.Equals(titleId2, titleId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(storedTitleId, titleId, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException(
-                $"'{root}' is a project for '{titleId2}', not '{titleId}'.");
+                $"'{root}' is a project for '{storedTitleId}', not '{titleId}'.");
         }
 
         // A stored non-empty name wins over the caller's; the argument is only a fallback.
@@ -119,7 +119,7 @@ public sealed class EditorProject
             && n.GetString() is { Length: > 0 } stored ? stored : name;
         // Recreated when the user removed it, so FilesDirectory always exists after opening.
         Directory.CreateDirectory(Path.Combine(root, FilesFolder));
-        var project = new EditorProject(root, loadedName, titleId2);
+        var project = new EditorProject(root, loadedName, storedTitleId);
         if (manifest.TryGetProperty("missions", out JsonElement missions)
             && missions.ValueKind == JsonValueKind.Object)
         {
