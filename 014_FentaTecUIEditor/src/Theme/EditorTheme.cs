@@ -17,7 +17,7 @@ public sealed class EditorTheme
     /// <summary>
     /// Backing field for Scale, always inside 0.5 to 4 because the setter clamps it.
     /// </summary>
-    private float fc = 1F;
+    private float _scale = 1F;
 
     /// <summary>
     /// A null surfaces argument means plain vector chrome. The scale passes through the Scale
@@ -55,10 +55,10 @@ public sealed class EditorTheme
     /// </summary>
     public float Scale
     {
-        get => fc;
+        get => _scale;
         // Clamping keeps Px and Hairline within range. For example, a ratio of 6 is drawn as 4,
         // and 0.25 as 0.5.
-        set => fc = Math.Clamp(value, 0.5F, 4F);
+        set => _scale = Math.Clamp(value, 0.5F, 4F);
     }
 
     /// <summary>The toolkit kit theme the widgets draw through, rebuilt to the same tokens as the chrome.</summary>
