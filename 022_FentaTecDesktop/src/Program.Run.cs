@@ -237,11 +237,11 @@ internal partial class Program
         {
             case RendererBackend.OpenGL:
                 GlRhiDevice gl = GlRhiDevice.Create(new SilkGlSurface(window), width, height, options.VSync, logger, GlRhiDevice.ValidationFromEnvironment);
-                owner = gl as IDisposable;
+                owner = gl;
                 return gl;
             case RendererBackend.WebGpu:
                 var webGpu = WebGpuWindow.Create(window, width, height, options.VSync);
-                owner = webGpu as IDisposable;
+                owner = webGpu;
                 return webGpu;
             case RendererBackend.D3D12:
                 var d3d12 = D3D12Rhi.CreateForWindow(window.NativeHandles?.Window ?? 0, width, height, options.VSync, logger, streamline: StreamlineLocator.Locate(options));

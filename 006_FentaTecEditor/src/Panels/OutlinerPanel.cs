@@ -103,11 +103,11 @@ internal sealed class OutlinerPanel : EditorElement
     {
         var pad = Theme.Px(6);
         var search = new UiRect(contentRect.X + pad, contentRect.Y + pad, contentRect.Width - pad * 2, Theme.ControlHeight);
-        ((UiElement)_search).Place(context, search);
+        _search.Place(context, search);
         // The tree fills the width edge to edge below the search field, while the search field is
         // inset by the padding on both sides.
         var tree = UiRect.FromEdges(contentRect.X, search.Bottom + pad, contentRect.Right, contentRect.Bottom);
-        ((UiElement)_tree).Place(context, tree);
+        _tree.Place(context, tree);
     }
 
     protected override void OnDraw(UiPainter painter)

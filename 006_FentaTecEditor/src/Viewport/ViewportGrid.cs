@@ -83,7 +83,7 @@ internal static class ViewportGrid
                 if (alpha > 2)
                 {
                     painter.StrokeLine(from, to, theme.Hairline,
-                        Bgra32.FromRgba(255, 255, 255, (byte)alpha));
+                        Bgra32.FromRgba(255, 255, 255, alpha));
                 }
             }
             previous = current;
