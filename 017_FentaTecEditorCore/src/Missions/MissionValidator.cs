@@ -50,17 +50,14 @@ public static class MissionValidator
 		foreach (MissionTask task in document.EnumerateTasks())
 		{
 			int id = task.Id;
-			if (id >= 4096)
+			if (id >= MissionDocument.MaximumTaskId)
 			{
-				// The lambda runs later, from the fix, so it captures this local copy of the task
-				// rather than the loop variable.
-				MissionTask moving = task;
 				issues.Add(new MissionIssue(IssueSeverity.Error, task,
 					string.Create(CultureInfo.InvariantCulture, $"Id {id} is past the game's 4096-slot id table; scripts cannot find this object."))
 				{
 					Check = IdsCheck,
 					Fixes = [new("Give It a Free Id", () =>
-						FreeId(used) is { } free ? Claim(used, free, new SetIdentityCommand(document, moving, moving.Label, free)) : null)],
+						FreeId(used) is { } free ? Claim(used, free, new SetIdentityCommand(document, task, task.Label, free)) : null)],
 				});
 				// An id of 4096 or more is reported only as out of range. It never goes into
 				// owners, so it cannot also be reported as a duplicate.
@@ -76,13 +73,12 @@ public static class MissionValidator
 			}
 
 			MissionTask owner = owners[id];
-			MissionTask duplicate = task;
 			issues.Add(new MissionIssue(IssueSeverity.Error, task,
 				string.Create(CultureInfo.InvariantCulture, $"Id {id} is already used by '{owner.Label}'; the game creates this one without an id."))
 				{
 					Check = IdsCheck,
 					Fixes = [new("Give It a Free Id", () => FreeId(used) is { } free
-						? Claim(used, free, new SetIdentityCommand(document, duplicate, duplicate.Label, free))
+						? Claim(used, free, new SetIdentityCommand(document, task, task.Label, free))
 						: null)],
 				});
 		}
@@ -93,7 +89,7 @@ public static class MissionValidator
 	{
 		// Starts at 1 because the reference check below treats 0 and negative numbers as no
 		// reference. If 4095 ids are taken, the method returns null and the fix does nothing.
-		for (int id = 1; id < 4096; id++)
+		for (int id = 1; id < MissionDocument.MaximumTaskId; id++)
 		{
 			if (!used.Contains(id))
 			{
@@ -180,7 +176,6 @@ public static class MissionValidator
 				continue;
 			}
 
-			MissionTask standing = task;
 			issues.Add(new MissionIssue(IssueSeverity.Warning, task,
 				above > 0
 					? string.Create(CultureInfo.InvariantCulture, $"It stands {above:0.#} m above the ground: it drops when the level starts.")
@@ -188,7 +183,7 @@ public static class MissionValidator
 			{
 				Check = GroundCheck,
 				Fixes = [new("Drop to Ground", () =>
-					SetParameterCommand.Numbers(document, standing, "Position", x, y, WorldUnits.FromMetres(ground)))],
+					SetParameterCommand.Numbers(document, task, "Position", x, y, WorldUnits.FromMetres(ground)))],
 			});
 		}
 	}
