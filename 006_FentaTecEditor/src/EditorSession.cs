@@ -781,11 +781,9 @@ internal sealed partial class EditorSession : IEditorSession
         List<MenuItem> games = _host.Missions.Select(m =>
             MenuItem.Command(FormattableString.Invariant($"{m.Id}. {_host.MissionName(m)}"), () => AfterSaving(() => _host.OpenMission(m.Id)))).ToList();
 
-        IReadOnlyList<MenuItem> others = games;
-
         return new MenuBar(_theme)
-            .Add("File", (IReadOnlyList<MenuItem>)[
-                MenuItem.Submenu("Open Mission", others),
+            .Add("File", [
+                MenuItem.Submenu("Open Mission", games),
                 MenuItem.Separator,
                 MenuItem.For(actions["file.newmission"]),
                 MenuItem.For(actions["file.missionsettings"]),
@@ -797,7 +795,7 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.Separator,
                 MenuItem.For(actions["file.closemission"]),
                 MenuItem.For(actions["file.close"])])
-            .Add("Edit", (IReadOnlyList<MenuItem>)[
+            .Add("Edit", [
                 MenuItem.For(actions["edit.undo"]),
                 MenuItem.For(actions["edit.redo"]),
                 MenuItem.Separator,
@@ -816,13 +814,13 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.For(actions["edit.isolate"]),
                 MenuItem.Separator,
                 MenuItem.For(actions["edit.preferences"])])
-            .Add("Tools", (IReadOnlyList<MenuItem>)[
+            .Add("Tools", [
                 MenuItem.For(actions["tool.move"]),
                 MenuItem.For(actions["tool.rotate"]),
                 MenuItem.For(actions["tool.scale"]),
                 MenuItem.For(actions["tool.terrain"]),
             ])
-            .Add("View", (IReadOnlyList<MenuItem>)[
+            .Add("View", [
                 MenuItem.For(actions["view.palette"]),
                 MenuItem.For(actions["view.goto"]),
                 MenuItem.Separator,
@@ -838,8 +836,8 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.For(actions["view.light"]),
                 MenuItem.For(actions["view.reset-layout"]),
             ])
-            .Add("Play", (IReadOnlyList<MenuItem>)[MenuItem.For(actions["play.start"])])
-            .Add("Window", (IReadOnlyList<MenuItem>)[
+            .Add("Play", [MenuItem.For(actions["play.start"])])
+            .Add("Window", [
                 MenuItem.For(actions["window.outliner"]), MenuItem.For(actions["window.inspector"]),
                 MenuItem.For(actions["window.history"]), MenuItem.For(actions["window.script"]),
                 MenuItem.For(actions["window.content"]), MenuItem.For(actions["window.problems"]),
@@ -897,7 +895,7 @@ internal sealed partial class EditorSession : IEditorSession
                     position.TryGetNumbers(out double[]? v) && v.Length == 3)
                 {
                     // Set the copy off along x, so it does not sit exactly on the original.
-                    position.SetNumbers([v[0] + 4096.0, v[1], v[2]]);
+                    position.SetNumbers([v[0] + WorldUnits.MetreSize, v[1], v[2]]);
                 }
 
                 TaskLocation at = document.Locate(original);
@@ -2230,7 +2228,7 @@ internal sealed partial class EditorSession : IEditorSession
 
         MissionTask guard = New(document, "HumanSoldier", "Guard", free());
         // The spot is in metres and is multiplied by 4096 into the position's units.
-        guard.FindParameter("Position")?.SetNumbers([spot.X * 4096, spot.Y * 4096, spot.Z * 4096]);
+        guard.FindParameter("Position")?.SetNumbers([spot.X * WorldUnits.MetreSize, spot.Y * WorldUnits.MetreSize, spot.Z * WorldUnits.MetreSize]);
         Text(guard, "Model", mesh);
         guard.FindParameter("Team")?.SetNumbers([1]);
         guard.FindParameter("Bone Heirachy")?.SetNumbers([1]);

@@ -81,14 +81,14 @@ internal sealed partial class MissionGraphs
         }
         // Map units are 4096 to the metre, so 8192 local units along X with no anchor or frame
         // come out as 2 metres.
-        return world / 4096.0;
+        return world / WorldUnits.MetreSize;
     }
 
     /// <summary>World metres back to task-local units, held against the anchor.</summary>
     public static Vector3d ToLocalUnits(MissionTask task, Vector3d worldMetres)
     {
         (Vector3d origin, (Vector3d Position, Matrix3f Rotation)? frame) = Frame(task);
-        Vector3d world = worldMetres * 4096.0;
+        Vector3d world = worldMetres * WorldUnits.MetreSize;
         if (frame is { } f)
         {
             // The transpose undoes the rotation, since a pure rotation matrix's inverse is its
@@ -298,7 +298,7 @@ internal sealed partial class MissionGraphs
     private static (Vector3d Origin, (Vector3d Position, Matrix3f Rotation)? Frame) Frame(MissionTask task)
     {
         // A task with no position anchors at the map origin rather than failing.
-        Vector3d origin = TaskPresentation.PositionMetres(task) is { } p ? p * 4096.0 : Vector3d.Zero;
+        Vector3d origin = TaskPresentation.PositionMetres(task) is { } p ? p * WorldUnits.MetreSize : Vector3d.Zero;
 
         // A parent with a model and an orientation carries its own pose; a train's comes from where
         // the game placed it.
@@ -306,10 +306,10 @@ internal sealed partial class MissionGraphs
             && parent.FindParameter("Model") is not null
             && TaskPresentation.PositionMetres(parent) is { } placed
             && TaskPresentation.Orientation(parent) is not null
-                ? (placed * 4096.0, TaskPresentation.OrientationMatrix(parent))
+                ? (placed * WorldUnits.MetreSize, TaskPresentation.OrientationMatrix(parent))
                 : task.Parent is { TypeName: "Train" } train
                   && PlacedFrame?.Invoke(train) is { } railed
-                      ? (railed.Position * 4096.0, railed.Rotation)
+                      ? (railed.Position * WorldUnits.MetreSize, railed.Rotation)
                       : null;
 
         MissionParameter? relative = task.FindParameter(RelativeParameter);

@@ -50,13 +50,13 @@ internal static class NavGraphBuild
 
         // Node coordinates are relative to the first node, which anchors the graph; the block
         // position is the node count rounded up to the next whole slot.
-        var origin = layout.Nodes[0].Position * 4096;
+        var origin = layout.Nodes[0].Position * WorldUnits.MetreSize;
         // The block position always lands past the count, never on it: 37 nodes give 100, 100
         // nodes give 200, 250 nodes give 300.
         int position = ((layout.Nodes.Count / SlotStep) + 1) * SlotStep;
 
         var wire = layout.Nodes
-            .Select(n => new GraphWriteNode(n.Number, n.Position * 4096 - origin, 0, 0.5f, -1, ""))
+            .Select(n => new GraphWriteNode(n.Number, n.Position * WorldUnits.MetreSize - origin, 0, 0.5f, -1, ""))
             .ToArray();
         var edges = layout.Links
             .Select(l => new GraphLink(l.From, l.To, 1))

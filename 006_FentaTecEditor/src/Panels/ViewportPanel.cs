@@ -764,7 +764,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				if (MissionGraphs.IsGraph(task))
 				{
 					// A graph's position is stored as the offset that puts its origin there.
-					next = MissionGraphs.OffsetForOrigin(task, next) / 4096.0;
+					next = MissionGraphs.OffsetForOrigin(task, next) / WorldUnits.MetreSize;
 				}
 
 				moves.Add(SetParameterCommand.Numbers(

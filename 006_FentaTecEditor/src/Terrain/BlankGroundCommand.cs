@@ -165,9 +165,9 @@ internal static class BlankGroundCommand
         var after = terrain.TryGetHeight(at.X, at.Y, out var height) ? height : groundBefore;
 
         // The centre is raised or lowered by however much the ground under it moved, in file units.
-        var lifted = (at.Z + (after - groundBefore)) * 4096d;
+        var lifted = (at.Z + (after - groundBefore)) * WorldUnits.MetreSize;
         return SetParameterCommand.Numbers(document, task, "Position",
-            at.X * 4096d, at.Y * 4096d, lifted);
+            at.X * WorldUnits.MetreSize, at.Y * WorldUnits.MetreSize, lifted);
     }
 
     private static Vector3d? Metres(MissionTask task)
@@ -176,9 +176,9 @@ internal static class BlankGroundCommand
         // Position is stored in file units of 4096 per metre, so 8192 reads as 2 m. A position
         // with fewer than three numbers gives null.
         return position is not null && position.TryGetNumbers(out var xyz) && xyz.Length >= 3
-            ? new Vector3d(xyz[0] / 4096d,
-                           xyz[1] / 4096d,
-                           xyz[2] / 4096d)
+            ? new Vector3d(xyz[0] / WorldUnits.MetreSize,
+                           xyz[1] / WorldUnits.MetreSize,
+                           xyz[2] / WorldUnits.MetreSize)
             : null;
     }
 
