@@ -53,7 +53,7 @@ internal sealed class AnimDataEditor : EditorElement
         _add.Clicked += AddKey;
         _length = new NumberField(theme)
         {
-            Step = 1.0 / 30,
+            Step = 1.0 / AnimTimeline.TicksPerSecond,
             Decimals = 2,
             Minimum = 0,
             Tooltip = "When the programme ends, in seconds; never before its last key",
@@ -204,7 +204,7 @@ internal sealed class AnimDataEditor : EditorElement
         UiRect lanes = UiRect.FromEdges(_strip.X + labels, _strip.Y + Theme.Px(4), _strip.Right - Theme.Px(8), _strip.Bottom - Theme.Px(12));
 
         // Grid lines on whole seconds, spaced so there are about twelve at most.
-        int interval = 30 * Math.Max(1, (int)MathF.Ceiling(length / 30f / 12f));
+        int interval = AnimTimeline.TicksPerSecond * Math.Max(1, (int)MathF.Ceiling(length / (float)AnimTimeline.TicksPerSecond / 12f));
         float x(int tick) => lanes.X + lanes.Width * tick / length;
         for (int tick = 0; tick <= length; tick += interval)
         {
@@ -321,7 +321,7 @@ internal sealed class AnimDataEditor : EditorElement
         _first = Math.Clamp(_first, 0, Math.Max(0, _rows.Count - VisibleKeys));
         // The field shows at least the last key's time, matching the rule the length edit
         // enforces.
-        _length.Value = Math.Max(_timeline.Length, _timeline.LastKeyTick) / 30.0;
+        _length.Value = Math.Max(_timeline.Length, _timeline.LastKeyTick) / (double)AnimTimeline.TicksPerSecond;
     }
 
     /// <summary>
@@ -374,7 +374,7 @@ internal sealed class AnimDataEditor : EditorElement
     /// <summary>
     /// Time is stored at 30 ticks per second: 1.5 s becomes 45 ticks, and 0.02 s rounds to 1 tick.
     /// </summary>
-    private static int Ticks(double seconds) => (int)Math.Round(seconds * 30);
+    private static int Ticks(double seconds) => (int)Math.Round(seconds * AnimTimeline.TicksPerSecond);
 
     /// <summary>
     /// One key's row: its time in seconds, the channel it sets, the value, hold (the channel
@@ -393,12 +393,12 @@ internal sealed class AnimDataEditor : EditorElement
             EditorTheme theme = owner.Theme;
             _time = new NumberField(theme)
             {
-                Step = 1.0 / 30,
+                Step = 1.0 / AnimTimeline.TicksPerSecond,
                 Decimals = 2,
                 Minimum = 0,
                 Tooltip = "When the value is set, in seconds",
             };
-            _time.Value = key.Tick / 30.0;
+            _time.Value = key.Tick / (double)AnimTimeline.TicksPerSecond;
             _time.ValueChanged += (seconds, final) =>
             {
                 if (final)
