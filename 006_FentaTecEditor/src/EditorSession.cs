@@ -781,11 +781,9 @@ internal sealed partial class EditorSession : IEditorSession
         List<MenuItem> games = _host.Missions.Select(m =>
             MenuItem.Command(FormattableString.Invariant($"{m.Id}. {_host.MissionName(m)}"), () => AfterSaving(() => _host.OpenMission(m.Id)))).ToList();
 
-        IReadOnlyList<MenuItem> others = games;
-
         return new MenuBar(_theme)
-            .Add("File", (IReadOnlyList<MenuItem>)[
-                MenuItem.Submenu("Open Mission", others),
+            .Add("File", [
+                MenuItem.Submenu("Open Mission", games),
                 MenuItem.Separator,
                 MenuItem.For(actions["file.newmission"]),
                 MenuItem.For(actions["file.missionsettings"]),
@@ -797,7 +795,7 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.Separator,
                 MenuItem.For(actions["file.closemission"]),
                 MenuItem.For(actions["file.close"])])
-            .Add("Edit", (IReadOnlyList<MenuItem>)[
+            .Add("Edit", [
                 MenuItem.For(actions["edit.undo"]),
                 MenuItem.For(actions["edit.redo"]),
                 MenuItem.Separator,
@@ -816,13 +814,13 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.For(actions["edit.isolate"]),
                 MenuItem.Separator,
                 MenuItem.For(actions["edit.preferences"])])
-            .Add("Tools", (IReadOnlyList<MenuItem>)[
+            .Add("Tools", [
                 MenuItem.For(actions["tool.move"]),
                 MenuItem.For(actions["tool.rotate"]),
                 MenuItem.For(actions["tool.scale"]),
                 MenuItem.For(actions["tool.terrain"]),
             ])
-            .Add("View", (IReadOnlyList<MenuItem>)[
+            .Add("View", [
                 MenuItem.For(actions["view.palette"]),
                 MenuItem.For(actions["view.goto"]),
                 MenuItem.Separator,
@@ -838,8 +836,8 @@ internal sealed partial class EditorSession : IEditorSession
                 MenuItem.For(actions["view.light"]),
                 MenuItem.For(actions["view.reset-layout"]),
             ])
-            .Add("Play", (IReadOnlyList<MenuItem>)[MenuItem.For(actions["play.start"])])
-            .Add("Window", (IReadOnlyList<MenuItem>)[
+            .Add("Play", [MenuItem.For(actions["play.start"])])
+            .Add("Window", [
                 MenuItem.For(actions["window.outliner"]), MenuItem.For(actions["window.inspector"]),
                 MenuItem.For(actions["window.history"]), MenuItem.For(actions["window.script"]),
                 MenuItem.For(actions["window.content"]), MenuItem.For(actions["window.problems"]),
@@ -897,7 +895,7 @@ internal sealed partial class EditorSession : IEditorSession
                     position.TryGetNumbers(out double[]? v) && v.Length == 3)
                 {
                     // Set the copy off along x, so it does not sit exactly on the original.
-                    position.SetNumbers([v[0] + 4096.0, v[1], v[2]]);
+                    position.SetNumbers([v[0] + WorldUnits.MetreSize, v[1], v[2]]);
                 }
 
                 TaskLocation at = document.Locate(original);
@@ -940,21 +938,21 @@ internal sealed partial class EditorSession : IEditorSession
         }
 
         // Without a folder dialog the export goes under the user's editor folder, one per title and project.
-        string offeredTmp = Path.Combine(SettingsPaths.GetUserDirectory(), "editor", "exports",
+        string fallbackFolder = Path.Combine(SettingsPaths.GetUserDirectory(), "editor", "exports",
             _host.Title.Id, Path.GetFileName(_workspace.Project.Root));
 
         if (PickFolder is null)
         {
-            ExportTo(offeredTmp);
+            ExportTo(fallbackFolder);
             return;
         }
 
         // The folder the designer last exported to is offered again, and the pick is taken on a
         // later frame, once the answer lands.
-        string? chosenTmp = EditorCVars.ExportFolder.Value;
+        string? lastFolder = EditorCVars.ExportFolder.Value;
         // The last export folder is offered only while it still exists.
-        string? offeredChosen = chosenTmp is { Length: > 0 } chosen && Directory.Exists(chosen) ? chosen : null;
-        PickFolder("Export " + _workspace.MissionName + " for the retail game to", offeredChosen ?? offeredTmp)
+        string? offeredChosen = lastFolder is { Length: > 0 } chosen && Directory.Exists(chosen) ? chosen : null;
+        PickFolder("Export " + _workspace.MissionName + " for the retail game to", offeredChosen ?? fallbackFolder)
             .ContinueWith(answer =>
             {
                 // A cancelled, failed or empty answer exports nothing.
@@ -1668,15 +1666,15 @@ internal sealed partial class EditorSession : IEditorSession
             return "Opening the " + graphName + " graph once the mission is open.";
         }
         // "find" runs at once, with no mission needed.
-        if (arguments is [var verb2, ..] && verb2 is not null && verb2.Equals("find", StringComparison.OrdinalIgnoreCase)
+        if (arguments is [var findVerb, ..] && findVerb is not null && findVerb.Equals("find", StringComparison.OrdinalIgnoreCase)
             && arguments.Count >= 2)
         {
             string query = string.Join(' ', arguments.Skip(1));
             _dock.Show("content");
             return _content.Find(query) ? "Found '" + query + "': " + _content.PreviewFacts : "No file name contains '" + query + "'.";
         }
-        if (arguments is [var verb5, var wanted] && verb5 is not null && wanted is not null
-            && verb5.Equals("config", StringComparison.OrdinalIgnoreCase))
+        if (arguments is [var configVerb, var wanted] && configVerb is not null && wanted is not null
+            && configVerb.Equals("config", StringComparison.OrdinalIgnoreCase))
         {
             // A path without a device prefix is read from the game's files.
             string path = wanted.Contains(':', StringComparison.Ordinal) ? wanted : GameDevice + wanted;
@@ -1732,9 +1730,9 @@ internal sealed partial class EditorSession : IEditorSession
             return FormattableString.Invariant(
                 $"{(drop ? "Dropping" : "Dragging")} '{dragged}' at {fx}, {fy} of the view once it is up.");
         }
-        if (arguments is [var verb3, var xText, var yText, var zText] &&
-            verb3 is not null && xText is not null && yText is not null && zText is not null &&
-            verb3.Equals("move", StringComparison.OrdinalIgnoreCase))
+        if (arguments is [var moveVerb, var xText, var yText, var zText] &&
+            moveVerb is not null && xText is not null && yText is not null && zText is not null &&
+            moveVerb.Equals("move", StringComparison.OrdinalIgnoreCase))
         {
             if (!double.TryParse(xText, NumberStyles.Float, CultureInfo.InvariantCulture, out double x) ||
                 !double.TryParse(yText, NumberStyles.Float, CultureInfo.InvariantCulture, out double y) ||
@@ -1750,8 +1748,8 @@ internal sealed partial class EditorSession : IEditorSession
             return "Moving the selection once something is picked.";
         }
 
-        if (arguments is [var verb4, var degreesText] &&
-            verb4 is not null && verb4.Equals("turn", StringComparison.OrdinalIgnoreCase) &&
+        if (arguments is [var turnVerb, var degreesText] &&
+            turnVerb is not null && turnVerb.Equals("turn", StringComparison.OrdinalIgnoreCase) &&
             degreesText is not null &&
             double.TryParse(degreesText, NumberStyles.Float, CultureInfo.InvariantCulture, out double degrees))
         {
@@ -2230,7 +2228,7 @@ internal sealed partial class EditorSession : IEditorSession
 
         MissionTask guard = New(document, "HumanSoldier", "Guard", free());
         // The spot is in metres and is multiplied by 4096 into the position's units.
-        guard.FindParameter("Position")?.SetNumbers([spot.X * 4096, spot.Y * 4096, spot.Z * 4096]);
+        guard.FindParameter("Position")?.SetNumbers([spot.X * WorldUnits.MetreSize, spot.Y * WorldUnits.MetreSize, spot.Z * WorldUnits.MetreSize]);
         Text(guard, "Model", mesh);
         guard.FindParameter("Team")?.SetNumbers([1]);
         guard.FindParameter("Bone Heirachy")?.SetNumbers([1]);

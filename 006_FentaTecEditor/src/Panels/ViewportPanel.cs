@@ -352,11 +352,11 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 			nearest = hit;
 		}
 
-		var point2 = default(Vector3d);
+		var groundPoint = default(Vector3d);
 		if (_host.Terrain is { } ground
-			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out point2))
+			&& TerrainHeightGrids.TryRaycast(ground, projector.Eye, direction, PickReachMetres, out groundPoint))
 		{
-			nearest = Math.Min(nearest, (point2 - projector.Eye).Length);
+			nearest = Math.Min(nearest, (groundPoint - projector.Eye).Length);
 		}
 
 		// Both the model hit and the terrain hit are distances along the same ray, so the smaller
@@ -764,7 +764,7 @@ internal sealed partial class ViewportPanel : EditorElement, IDropTarget
 				if (MissionGraphs.IsGraph(task))
 				{
 					// A graph's position is stored as the offset that puts its origin there.
-					next = MissionGraphs.OffsetForOrigin(task, next) / 4096.0;
+					next = MissionGraphs.OffsetForOrigin(task, next) / WorldUnits.MetreSize;
 				}
 
 				moves.Add(SetParameterCommand.Numbers(
