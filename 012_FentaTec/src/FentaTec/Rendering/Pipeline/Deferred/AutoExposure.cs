@@ -9,7 +9,7 @@ namespace FentaTec.Rendering.Pipeline.Deferred;
 
 /// <summary>
 /// Builds the environment's scene-luminance histogram on the GPU, reads it back without stalling,
-/// and adapts the displayed exposure toward its log-average (IGI-108).
+/// and adapts the displayed exposure toward its log-average.
 /// </summary>
 /// <remarks>
 /// Thread affinity: render thread only.

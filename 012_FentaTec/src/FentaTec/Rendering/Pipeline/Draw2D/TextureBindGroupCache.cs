@@ -7,8 +7,8 @@ namespace FentaTec.Rendering.Pipeline.Draw2D;
 /// per-frame draw list never allocates a native group for a texture the renderer has already seen.
 /// </summary>
 /// <remarks>
-/// Thread affinity: IGI-124. Retired groups flow into the shared <see cref="RetiredResources"/>
-/// ledger (IGI-117) exactly as the textured 3D path's do — with none wired they dispose inline.
+/// Retired groups flow into the shared <see cref="RetiredResources"/>
+/// ledger exactly as the textured 3D path's do — with none wired they dispose inline.
 /// </remarks>
 public sealed class TextureBindGroupCache : IDisposable
 {
