@@ -20,7 +20,6 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 {
     private DeferredLightingState WithFog(in DeferredLightingState state)
     {
-        DeferredLightingState state1 = state;
         FogSliceDistribution fogSliceDistribution;
         // Fog slices are only meaningful after the fog pass ran this frame; otherwise lighting
         // must see no fog rather than stale slices.
@@ -30,11 +29,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
         else
         {
-            FogSliceDistribution none = FogSliceDistribution.None;
-            fogSliceDistribution = none;
+            fogSliceDistribution = FogSliceDistribution.None;
         }
-        state1 = state1 with { Fog = fogSliceDistribution };
-        return state1;
+        return state with { Fog = fogSliceDistribution };
     }
 
     private void BindFog()
@@ -47,7 +44,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private void DisposeFog()
     {
         this._volumetricFog?.Dispose();
-        this._volumetricFog = (VolumetricFog)null;
+        this._volumetricFog = null;
     }
 
     public string FrameGenerationUnavailable
@@ -80,41 +77,36 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // Unloading is deferred when mid-frame; _frameGenerationEnabled is cleared first so
             // nothing presents generated frames in the meantime.
             this.UnloadFrameGenerationWhenIdle();
-            FrameGenerationStatus status = new FrameGenerationStatus(mode, false, 1, string.Empty);
-            return this.Report(in status);
+            return this.Report(new FrameGenerationStatus(mode, false, 1, string.Empty));
         }
         string frameGenerationUnavailable = this.FrameGenerationUnavailable;
-        if (frameGenerationUnavailable.Length > 0 || !(this._device.Streamline is IRhiStreamline rhiStreamline1))
+        if (frameGenerationUnavailable.Length > 0 || !(this._device.Streamline is IRhiStreamline streamline))
         {
-            FrameGenerationStatus status = new FrameGenerationStatus(mode, false, 1, frameGenerationUnavailable);
-            return this.Report(in status);
+            return this.Report(new FrameGenerationStatus(mode, false, 1, frameGenerationUnavailable));
         }
-        IRhiStreamline rhiStreamline2;
-        if (!rhiStreamline1.FrameGenerationLoaded)
+        IRhiStreamline loaded;
+        if (!streamline.FrameGenerationLoaded)
         {
             // Loading the plugin changes vsync and swap state, so it is refused while a frame is
             // being recorded; the caller sees "loading" and must ask again later.
             if (this._inFrame)
             {
-                FrameGenerationStatus status = new FrameGenerationStatus(mode, false, 1, "loading");
-                return this.Report(in status);
+                return this.Report(new FrameGenerationStatus(mode, false, 1, "loading"));
             }
-            rhiStreamline2 = this.LoadFrameGeneration(rhiStreamline1, true) ? rhiStreamline1 : (IRhiStreamline)null;
-            if (rhiStreamline2 == null)
+            loaded = this.LoadFrameGeneration(streamline, true) ? streamline : null;
+            if (loaded == null)
             {
-                FrameGenerationStatus status = new FrameGenerationStatus(mode, false, 1, "the plugin did not load");
-                return this.Report(in status);
+                return this.Report(new FrameGenerationStatus(mode, false, 1, "the plugin did not load"));
             }
         }
         // Mode N asks for N+1 presented frames per rendered one; clamp to at least 2x and at most
         // the GPU's generate limit plus one. Example: mode 3 with _frameGenerationMax 1 gives 2,
         // reported as clamped to 2x.
-        int num = Math.Clamp((int)mode + 1, 2, this._frameGenerationMax + 1);
+        int multiplier = Math.Clamp((int)mode + 1, 2, this._frameGenerationMax + 1);
         // Generation is only enabled during gameplay; outside play the status carries the
         // stand-down reason and multiplier is still computed so the UI can show what play would
         // use.
-        FrameGenerationStatus status1 = new FrameGenerationStatus(mode, gameplay && this._frameGenerationEnabled, num, gameplay ? (num < (int)mode + 1 ? $"clamped to {num}x, the most this GPU generates" : string.Empty) : "standing down outside play (menus, loading, cuts)");
-        return this.Report(in status1);
+        return this.Report(new FrameGenerationStatus(mode, gameplay && this._frameGenerationEnabled, multiplier, gameplay ? (multiplier < (int)mode + 1 ? $"clamped to {multiplier}x, the most this GPU generates" : string.Empty) : "standing down outside play (menus, loading, cuts)"));
     }
 
     private void EnsureFrameConstants(IRhiStreamline streamline)
@@ -123,17 +115,16 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // frame are no-ops.
         if (this._constantsSentFrame == streamline.FrameIndex)
             return;
-        RhiStreamlineConstants rhiStreamlineConstants;
+        RhiStreamlineConstants constants;
         // Prefer constants captured earlier in the frame so later camera changes do not leak in;
         // build fresh only when none were captured.
         if (!this._frameConstants.HasValue)
         {
-            ReconstructionFrame reconstructionFrame = this.ReconstructionFrameState();
-            rhiStreamlineConstants = ReconstructionCamera.Build(in reconstructionFrame);
+            constants = ReconstructionCamera.Build(this.ReconstructionFrameState());
         }
         else
-            rhiStreamlineConstants = this._frameConstants.GetValueOrDefault();
-        streamline.SetConstants(0, ref rhiStreamlineConstants);
+            constants = this._frameConstants.GetValueOrDefault();
+        streamline.SetConstants(0, ref constants);
         this._constantsSentFrame = streamline.FrameIndex;
     }
 
@@ -143,18 +134,16 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     /// </summary>
     private void CaptureFrameConstants()
     {
-        GraphicsDevice graphicsDevice = this;
         RhiStreamlineConstants? frameConstants;
         if (this._device.Streamline == null)
         {
-            frameConstants = new RhiStreamlineConstants?();
+            frameConstants = null;
         }
         else
         {
-            ReconstructionFrame reconstructionFrame = this.ReconstructionFrameState();
-            frameConstants = new RhiStreamlineConstants?(ReconstructionCamera.Build(in reconstructionFrame));
+            frameConstants = ReconstructionCamera.Build(this.ReconstructionFrameState());
         }
-        graphicsDevice._frameConstants = frameConstants;
+        this._frameConstants = frameConstants;
     }
 
     private void ReadFrameGenerationState()
@@ -177,12 +166,12 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private bool LoadFrameGeneration(IRhiStreamline streamline, bool load)
     {
-        bool flag = streamline.SetFrameGenerationLoaded(load);
+        bool loaded = streamline.SetFrameGenerationLoaded(load);
         // When the loaded plugin cannot run with vsync, vsync is forced off; this must be
         // recomputed on every load or unload and before ApplyEffectiveVSync reads it.
         this._frameGenerationForcesVsyncOff = streamline.FrameGenerationLoaded && !this._frameGenerationVsyncSupported;
         this.ApplyEffectiveVSync();
-        return flag;
+        return loaded;
     }
 
     private void UnloadFrameGenerationWhenIdle()
@@ -211,14 +200,14 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         }
 
         ShaderReflection reflection = ShaderCatalog.GetReflection(ShaderModuleId.Glass);
-        this._glassLayout = this._device.CreateBindGroupLayout(new RhiBindGroupLayoutDescriptor((IReadOnlyList<RhiBindGroupLayoutEntry>)ShaderBindingLayout.EntriesFor(reflection, RhiShaderStages.Vertex | RhiShaderStages.Fragment, 1), "glass"));
+        this._glassLayout = this._device.CreateBindGroupLayout(new RhiBindGroupLayoutDescriptor(ShaderBindingLayout.EntriesFor(reflection, RhiShaderStages.Vertex | RhiShaderStages.Fragment, 1), "glass"));
         // Two caches share one layout: one draws into the lit target, the other into the separate
         // glass layer with its own depth.
         this._glassPipelines = new GlassPipelineCache(this._device, this._materialLayout, this._glassLayout, SceneTargetSet.FormatOf(SceneTargetId.Lit), SceneTargetSet.FormatOf(SceneTargetId.Depth), false);
         this._glassLayerPipelines = new GlassPipelineCache(this._device, this._materialLayout, this._glassLayout, SceneTargetSet.FormatOf(SceneTargetId.GlassLayer), SceneTargetSet.FormatOf(SceneTargetId.GlassDepth), true);
         this._glassBindings = new ShaderBindings(this._device, reflection, [this._materialLayout, this._glassLayout], RhiShaderStages.Vertex | RhiShaderStages.Fragment, "glass");
         this._glassStandIns = new StandInTextures(this._device, "glass.standin");
-        this._glassParameters = new ComputeParameters(this._device, 16, 2, "glass");
+        this._glassParameters = new ComputeParameters(this._device, 16, FramesInFlight, "glass");
     }
 
     private void PrepareGlazing() => this._glassGroup = this.GlassGroup(null);
@@ -232,7 +221,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Resume keeps panes already drawn into the layer; a fresh pass clears colour to
         // transparent and depth to 0.
         RhiLoadOp load = resume ? RhiLoadOp.Load : RhiLoadOp.Clear;
-        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor((IReadOnlyList<RhiColorAttachment>)new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment?(new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f)), Label: "glazing.layer"));
+        this._scenePass = this.Encoder().BeginRenderPass(new RhiRenderPassDescriptor(new RhiColorAttachment[1]{ new RhiColorAttachment(scene.View(SceneTargetId.GlassLayer), load, RhiStoreOp.Store, RhiClearColor.Transparent) }, new RhiDepthAttachment(scene.View(SceneTargetId.GlassDepth), load, RhiStoreOp.Store, 0.0f), Label: "glazing.layer"));
         this.ApplySceneViewport(this._scenePass);
     }
 
@@ -240,25 +229,25 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     {
         ShaderBindings glassBindings = this._glassBindings;
         if (glassBindings == null)
-            return (IRhiBindGroup)null;
+            return null;
         StandInTextures glassStandIns = this._glassStandIns;
         if (glassStandIns == null)
-            return (IRhiBindGroup)null;
+            return null;
         ComputeParameters glassParameters = this._glassParameters;
         if (glassParameters == null)
-            return (IRhiBindGroup)null;
+            return null;
         // Four floats: fog colour for alpha blending in xyz and fog density per metre in w.
-        Vector3f vector3f = this._fog.ColourFor(BlendMode.AlphaBlend);
+        Vector3f fogColour = this._fog.ColourFor(BlendMode.AlphaBlend);
         Span<float> span =
         [
-            vector3f.X,
-            vector3f.Y,
-            vector3f.Z,
+            fogColour.X,
+            fogColour.Y,
+            fogColour.Z,
             this._fog.DensityPerMetre
         ];
-        ShaderBinding shaderBinding = this._glassLayerPipelines.Reflection.Bindings.First<ShaderBinding>((Func<ShaderBinding, bool>)(binding => string.Equals(binding.Name, "uSceneDepth", StringComparison.Ordinal)));
-        glassBindings.Bind("p", glassParameters.Write<float>(FrameSlot, (ReadOnlySpan<float>)span), 0UL, 0UL);
-        glassBindings.Bind("uSceneDepth", sceneDepth ?? glassStandIns.For(shaderBinding));
+        ShaderBinding depthBinding = this._glassLayerPipelines.Reflection.Bindings.First(binding => string.Equals(binding.Name, "uSceneDepth", StringComparison.Ordinal));
+        glassBindings.Bind("p", glassParameters.Write<float>(FrameSlot, span), 0UL, 0UL);
+        glassBindings.Bind("uSceneDepth", sceneDepth ?? glassStandIns.For(depthBinding));
         return glassBindings.GroupFor(1);
     }
 
@@ -299,7 +288,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         ++this._glassPanes;
         Span<float> push = stackalloc float[32];
         this.WriteGlassPush(push, in modelView);
-        this.DrawGlassWith(scenePass, layerPipelines.ForCull(this._cullMode), glassGroup, in call, ranges, (ReadOnlySpan<float>)push);
+        this.DrawGlassWith(scenePass, layerPipelines.ForCull(this._cullMode), glassGroup, in call, ranges, push);
     }
 
     private void DrawGlassWith(
@@ -324,16 +313,16 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Upper 3x3 of modelView, combined with view-to-world rotation to give model rotation in
         // world space.
         Matrix3f modelRotation = new Matrix3f(modelView.M11, modelView.M12, modelView.M13, modelView.M21, modelView.M22, modelView.M23, modelView.M31, modelView.M32, modelView.M33);
-        Matrix3f matrix3f = this._viewToWorld * modelRotation;
-        push[16] = matrix3f.M11;
-        push[17] = matrix3f.M21;
-        push[18] = matrix3f.M31;
-        push[20] = matrix3f.M12;
-        push[21] = matrix3f.M22;
-        push[22] = matrix3f.M32;
-        push[24] = matrix3f.M13;
-        push[25] = matrix3f.M23;
-        push[26] = matrix3f.M33;
+        Matrix3f worldRotation = this._viewToWorld * modelRotation;
+        push[16] = worldRotation.M11;
+        push[17] = worldRotation.M21;
+        push[18] = worldRotation.M31;
+        push[20] = worldRotation.M12;
+        push[21] = worldRotation.M22;
+        push[22] = worldRotation.M32;
+        push[24] = worldRotation.M13;
+        push[25] = worldRotation.M23;
+        push[26] = worldRotation.M33;
         // Translation in view space, rotated into world space into the fourth column of each row
         // (19, 23, 27); view-to-world translation itself is not added.
         float m14 = modelView.M14;
@@ -346,36 +335,36 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private void DisposeGlazing()
     {
-        this._glassGroup = (IRhiBindGroup)null;
+        this._glassGroup = null;
         this._glassParameters?.Dispose();
-        this._glassParameters = (ComputeParameters)null;
+        this._glassParameters = null;
         this._glassStandIns?.Dispose();
-        this._glassStandIns = (StandInTextures)null;
+        this._glassStandIns = null;
         this._glassBindings?.Dispose();
-        this._glassBindings = (ShaderBindings)null;
+        this._glassBindings = null;
         this._glassPipelines?.Dispose();
-        this._glassPipelines = (GlassPipelineCache)null;
+        this._glassPipelines = null;
         this._glassLayerPipelines?.Dispose();
-        this._glassLayerPipelines = (GlassPipelineCache)null;
-        ((IDisposable)this._glassLayout)?.Dispose();
-        this._glassLayout = (IRhiBindGroupLayout)null;
+        this._glassLayerPipelines = null;
+        this._glassLayout?.Dispose();
+        this._glassLayout = null;
     }
 
     /// <summary>
     /// A live probe volume overrides a baked one while set; clearing it falls back to the baked
     /// field.
     /// </summary>
-    private GraphicsDevice.ProbeField? ActiveProbeField => this._realtimeProbe ?? this._bakedProbe;
+    private ProbeField? ActiveProbeField => this._realtimeProbe ?? this._bakedProbe;
 
     public static bool GiRunsOn(IRhiDevice device)
     {
-        ArgumentNullException.ThrowIfNull((object)device, nameof(device));
-        return GraphicsDevice.GiModules.All<(ShaderModuleId, ShaderVariant)>((Func<(ShaderModuleId, ShaderVariant), bool>)(entry => ShaderCatalog.Compiles(entry.Item1, entry.Item2, device.ShaderTarget)));
+        ArgumentNullException.ThrowIfNull(device, nameof(device));
+        return GiModules.All(entry => ShaderCatalog.Compiles(entry.Item1, entry.Item2, device.ShaderTarget));
     }
 
-    public TextureHandle SceneDepth => this.Alias(ref this._sceneDepthAlias, (Func<IRhiTextureView>)(() => this._scene?.View(SceneTargetId.Depth)));
+    public TextureHandle SceneDepth => this.Alias(ref this._sceneDepthAlias, () => this._scene?.View(SceneTargetId.Depth));
 
-    public TextureHandle SceneNormal => this.Alias(ref this._sceneNormalAlias, (Func<IRhiTextureView>)(() => this._scene?.View(SceneTargetId.Normal)));
+    public TextureHandle SceneNormal => this.Alias(ref this._sceneNormalAlias, () => this._scene?.View(SceneTargetId.Normal));
 
     public TextureHandle SceneVelocity
     {
@@ -388,19 +377,19 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             this.RecordVelocityBeforeShading(scene);
             // Velocity is only exposed during capture and after it has been recorded; otherwise
             // the handle is None rather than an alias to unwritten data.
-            return !this._velocityRecorded ? TextureHandle.None : this.Alias(ref this._sceneVelocityAlias, (Func<IRhiTextureView>)(() => this._scene?.View(SceneTargetId.Velocity)));
+            return !this._velocityRecorded ? TextureHandle.None : this.Alias(ref this._sceneVelocityAlias, () => this._scene?.View(SceneTargetId.Velocity));
         }
     }
 
-    public TextureHandle SceneColour => this.Alias(ref this._sceneColourAlias, (Func<IRhiTextureView>)(() => this._scene?.View(SceneTargetId.Lit)));
+    public TextureHandle SceneColour => this.Alias(ref this._sceneColourAlias, () => this._scene?.View(SceneTargetId.Lit));
 
-    public TextureHandle CardAlbedo => this.Alias(ref this._cardAlbedoAlias, (Func<IRhiTextureView>)(() => this._cardAtlas?.Albedo.View));
+    public TextureHandle CardAlbedo => this.Alias(ref this._cardAlbedoAlias, () => this._cardAtlas?.Albedo.View);
 
-    public TextureHandle CardNormal => this.Alias(ref this._cardNormalAlias, (Func<IRhiTextureView>)(() => this._cardAtlas?.Normal.View));
+    public TextureHandle CardNormal => this.Alias(ref this._cardNormalAlias, () => this._cardAtlas?.Normal.View);
 
-    public TextureHandle CardMaterial => this.Alias(ref this._cardMaterialAlias, (Func<IRhiTextureView>)(() => this._cardAtlas?.Material.View));
+    public TextureHandle CardMaterial => this.Alias(ref this._cardMaterialAlias, () => this._cardAtlas?.Material.View);
 
-    public TextureHandle CardDepth => this.Alias(ref this._cardDepthAlias, (Func<IRhiTextureView>)(() => this._cardAtlas?.Depth.View));
+    public TextureHandle CardDepth => this.Alias(ref this._cardDepthAlias, () => this._cardAtlas?.Depth.View);
 
     public void SetScreenIndirect(TextureHandle indirect, float strength, bool fullResolution = false)
     {
@@ -424,13 +413,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         this.ThrowIfDisposed();
         // Any invalid handle, non-positive count or spacing clears the live field instead of
         // storing a partial one.
-        this._realtimeProbe = !red.IsValid || !green.IsValid || !blue.IsValid || !distance.IsValid || countX <= 0 || countY <= 0 || countZ <= 0 || (double)spacing <= 0.0 ? new GraphicsDevice.ProbeField?() : new GraphicsDevice.ProbeField?(new GraphicsDevice.ProbeField(red, green, blue, distance, origin, spacing, countX, countY, countZ));
+        this._realtimeProbe = !red.IsValid || !green.IsValid || !blue.IsValid || !distance.IsValid || countX <= 0 || countY <= 0 || countZ <= 0 || spacing <= 0.0 ? null : new ProbeField(red, green, blue, distance, origin, spacing, countX, countY, countZ);
     }
 
     public void ClearRealtimeProbeVolume()
     {
         this.ThrowIfDisposed();
-        this._realtimeProbe = new GraphicsDevice.ProbeField?();
+        this._realtimeProbe = null;
     }
 
     public void SetIrradianceVolume(IrradianceVolume volume)
@@ -442,10 +431,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         if (volume == null || volume.ProbeCount == 0)
             return;
         int probeCount = volume.ProbeCount;
-        Half[] texels1 = new Half[probeCount * 4];
-        Half[] texels2 = new Half[probeCount * 4];
-        Half[] texels3 = new Half[probeCount * 4];
-        Half[] texels4 = new Half[probeCount * 4];
+        Half[] redTexels = new Half[probeCount * 4];
+        Half[] greenTexels = new Half[probeCount * 4];
+        Half[] blueTexels = new Half[probeCount * 4];
+        Half[] distanceTexels = new Half[probeCount * 4];
         ReadOnlySpan<float> coefficients = volume.Coefficients;
         ReadOnlySpan<float> distances = volume.Distances;
         for (int index = 0; index < probeCount; ++index)
@@ -453,19 +442,19 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             // Source layout is 12 coefficients per probe (4 each for red, green, blue) and 2
             // distances; each output texel holds 4 halves. Example: probe 2 reads coefficients
             // 24..35 and distances 4..5, writing texels 8..11.
-            int num1 = index * 12;
-            int num2 = index * 4;
-            for (int index1 = 0; index1 < 4; ++index1)
+            int coefficient = index * 12;
+            int texel = index * 4;
+            for (int channel = 0; channel < 4; ++channel)
             {
-                texels1[num2 + index1] = (Half)coefficients[num1 + index1];
-                texels2[num2 + index1] = (Half)coefficients[num1 + 4 + index1];
-                texels3[num2 + index1] = (Half)coefficients[num1 + 8 + index1];
+                redTexels[texel + channel] = (Half)coefficients[coefficient + channel];
+                greenTexels[texel + channel] = (Half)coefficients[coefficient + 4 + channel];
+                blueTexels[texel + channel] = (Half)coefficients[coefficient + 8 + channel];
             }
             // Only two distance channels are filled; the other two stay zero.
-            texels4[num2] = (Half)distances[index * 2];
-            texels4[num2 + 1] = (Half)distances[index * 2 + 1];
+            distanceTexels[texel] = (Half)distances[index * 2];
+            distanceTexels[texel + 1] = (Half)distances[index * 2 + 1];
         }
-        this._bakedProbe = new GraphicsDevice.ProbeField?(new GraphicsDevice.ProbeField(this.BakedVolume(volume, (ReadOnlySpan<Half>)texels1, "probe.red"), this.BakedVolume(volume, (ReadOnlySpan<Half>)texels2, "probe.green"), this.BakedVolume(volume, (ReadOnlySpan<Half>)texels3, "probe.blue"), this.BakedVolume(volume, (ReadOnlySpan<Half>)texels4, "probe.distance"), volume.Origin, volume.Spacing, volume.CountX, volume.CountY, volume.CountZ));
+        this._bakedProbe = new ProbeField(this.BakedVolume(volume, redTexels, "probe.red"), this.BakedVolume(volume, greenTexels, "probe.green"), this.BakedVolume(volume, blueTexels, "probe.blue"), this.BakedVolume(volume, distanceTexels, "probe.distance"), volume.Origin, volume.Spacing, volume.CountX, volume.CountY, volume.CountZ);
     }
 
     private TextureHandle BakedVolume(IrradianceVolume volume, ReadOnlySpan<Half> texels, string name)
@@ -477,13 +466,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private void ReleaseBakedProbe()
     {
-        GraphicsDevice.ProbeField? bakedProbe = this._bakedProbe;
+        ProbeField? bakedProbe = this._bakedProbe;
         if (!bakedProbe.HasValue)
             return;
         // The field is cleared before destroying textures so nothing can resolve handles being
         // destroyed.
-        GraphicsDevice.ProbeField probeField = bakedProbe.GetValueOrDefault();
-        this._bakedProbe = new GraphicsDevice.ProbeField?();
+        ProbeField probeField = bakedProbe.GetValueOrDefault();
+        this._bakedProbe = null;
         this.DestroyTexture(probeField.Red);
         this.DestroyTexture(probeField.Green);
         this.DestroyTexture(probeField.Blue);
@@ -498,44 +487,41 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     private DeferredLightingState WithGlobalIllumination(in DeferredLightingState state)
     {
-        GraphicsDevice.ProbeField? activeProbeField = this.ActiveProbeField;
+        ProbeField? activeProbeField = this.ActiveProbeField;
         // Screen indirect counts only with positive strength and a valid handle; otherwise its
         // strength is sent as 0.
-        bool flag = (double)this._screenIndirectStrength > 0.0 && this._screenIndirect.IsValid;
-        DeferredLightingState state1 = state;
-        state1 = state1 with { ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue };
-        Vector3f vector3f1;
-        Vector3f vector3f2;
+        bool screenOn = this._screenIndirectStrength > 0.0 && this._screenIndirect.IsValid;
+        DeferredLightingState lighting = state;
+        lighting = lighting with { ProbeEnabled = this._volumeSettings.Enabled && activeProbeField.HasValue };
+        Vector3f origin;
         if (!activeProbeField.HasValue)
         {
-            Vector3f vector3f3 = new Vector3f();
-            vector3f2 = vector3f1 = vector3f3;
+            origin = new Vector3f();
         }
         else
-            vector3f2 = activeProbeField.GetValueOrDefault().Origin;
-        state1 = state1 with { ProbeOrigin = vector3f2 };
-        Vector3f vector3f4;
+            origin = activeProbeField.GetValueOrDefault().Origin;
+        lighting = lighting with { ProbeOrigin = origin };
+        Vector3f inverseCount;
         if (activeProbeField.HasValue)
         {
-            GraphicsDevice.ProbeField probeField = activeProbeField.GetValueOrDefault();
+            ProbeField probeField = activeProbeField.GetValueOrDefault();
             // Reciprocal counts let shaders map positions to normalized texture coordinates; with
             // no field they are zero.
-            vector3f4 = new Vector3f(1f / (float)probeField.CountX, 1f / (float)probeField.CountY, 1f / (float)probeField.CountZ);
+            inverseCount = new Vector3f(1f / probeField.CountX, 1f / probeField.CountY, 1f / probeField.CountZ);
         }
         else
         {
-            Vector3f vector3f5 = new Vector3f();
-            vector3f4 = vector3f1 = vector3f5;
+            inverseCount = new Vector3f();
         }
-        state1 = state1 with { ProbeInverseCount = vector3f4 };
-        state1 = state1 with { ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f };
-        state1 = state1 with { ProbeBlend = this._volumeSettings.Blend };
-        state1 = state1 with { SkyColour = this._volumeSettings.SkyColour };
+        lighting = lighting with { ProbeInverseCount = inverseCount };
+        lighting = lighting with { ProbeSpacing = activeProbeField.HasValue ? activeProbeField.GetValueOrDefault().Spacing : 0.0f };
+        lighting = lighting with { ProbeBlend = this._volumeSettings.Blend };
+        lighting = lighting with { SkyColour = this._volumeSettings.SkyColour };
         // Negative intensity is clamped to 0 so the sky never subtracts light.
-        state1 = state1 with { SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f) };
-        state1 = state1 with { ScreenGiStrength = flag ? this._screenIndirectStrength : 0.0f };
-        state1 = state1 with { ScreenGiFullResolution = this._screenIndirectFullResolution };
-        return state1;
+        lighting = lighting with { SkyIntensity = MathF.Max(this._volumeSettings.Intensity, 0.0f) };
+        lighting = lighting with { ScreenGiStrength = screenOn ? this._screenIndirectStrength : 0.0f };
+        lighting = lighting with { ScreenGiFullResolution = this._screenIndirectFullResolution };
+        return lighting;
     }
 
     private void BindGlobalIllumination()
@@ -543,28 +529,28 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         DeferredLighting shading = this._shading;
         if (shading == null)
             return;
-        GraphicsDevice.ProbeField? activeProbeField = this.ActiveProbeField;
-        shading.BindIndirect(this._screenIndirectStrength > 0.0 ? this.ViewOf(this._screenIndirect) : (IRhiTextureView)null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Red) : (IRhiTextureView)null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Green) : (IRhiTextureView)null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Blue) : (IRhiTextureView)null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Distance) : (IRhiTextureView)null);
+        ProbeField? activeProbeField = this.ActiveProbeField;
+        shading.BindIndirect(this._screenIndirectStrength > 0.0 ? this.ViewOf(this._screenIndirect) : null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Red) : null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Green) : null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Blue) : null, activeProbeField.HasValue ? this.ViewOf(activeProbeField.Value.Distance) : null);
     }
 
     private IRhiTextureView ViewOf(TextureHandle handle)
     {
         if (!handle.IsValid)
-            return (IRhiTextureView)null;
-        Func<IRhiTextureView> func;
-        if (this._aliases.TryGetValue(handle.Id, out func))
-            return func();
+            return null;
+        Func<IRhiTextureView> resolve;
+        if (this._aliases.TryGetValue(handle.Id, out resolve))
+            return resolve();
         // Find is checked before Resolve so an unknown or destroyed handle yields null instead of
         // failing.
-        return this._textures.Find(handle) != null ? this._textures.Resolve(handle).View : (IRhiTextureView)null;
+        return this._textures.Find(handle) != null ? this._textures.Resolve(handle).View : null;
     }
 
     private bool TryResolveAlias(TextureHandle handle, out RhiTextureBinding binding)
     {
-        Func<IRhiTextureView> func;
-        if (handle.IsValid && this._aliases.TryGetValue(handle.Id, out func))
+        Func<IRhiTextureView> resolve;
+        if (handle.IsValid && this._aliases.TryGetValue(handle.Id, out resolve))
         {
-            IRhiTextureView view = func();
+            IRhiTextureView view = resolve();
             if (view != null)
             {
                 binding = new RhiTextureBinding(handle.Id, view, this.ComputeSampler());
