@@ -532,7 +532,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         if (_autoExposure == null)
         {
-            _autoExposure = new Deferred.AutoExposure(_device, 2, _logger);
+            _autoExposure = new Deferred.AutoExposure(_device, FramesInFlight, _logger);
         }
 
         var exposure = _autoExposure.Adapt(FrameSlot, post.ExposureDeltaSeconds);
@@ -575,7 +575,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         if (_flashlightShadow == null)
         {
-            _flashlightShadow = new TracedFlashlightShadow(_device, 2, _retired);
+            _flashlightShadow = new TracedFlashlightShadow(_device, FramesInFlight, _retired);
         }
 
         _flashlightShadow.Ensure(scene.Width, scene.Height);
@@ -701,7 +701,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         if (_volumetricFog == null)
         {
-            _volumetricFog = new Deferred.VolumetricFog(_device, 2, _retired);
+            _volumetricFog = new Deferred.VolumetricFog(_device, FramesInFlight, _retired);
         }
 
         _volumetricFog.Ensure(scene.Width, scene.Height, _fogSettings.Steps);

@@ -44,7 +44,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
 
 
     private readonly List<RecordedWorkMarker> _unarmedMarkers = new();
-    private readonly RetiredResources _retired = new(framesInFlight: 2);
+    private readonly RetiredResources _retired = new(framesInFlight: FramesInFlight);
     private readonly List<IRhiCommandBuffer> _sealed = new();
 
     private bool VSync = true;
@@ -172,7 +172,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     /// Alternates 0 and 1 with the frame counter, matching the two frame resources used by the
     /// retirement list, sprites, profiler and occlusion queries.
     /// </summary>
-    private int FrameSlot => (int)(_frameCounter % 2);
+    private int FrameSlot => (int)(_frameCounter % FramesInFlight);
 
     /// <summary>
     /// Creates the frame encoder on demand, opening the frame first if needed, so any recording
@@ -304,11 +304,11 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
         // keeps its default path.
         if (device.Features.MultiDrawIndirect)
         {
-            _multiDraw = new IndirectDrawRing(device, 2);
+            _multiDraw = new IndirectDrawRing(device, FramesInFlight);
             _meshes.UseMultiDraw(_multiDraw);
         }
-        _profiler = new StageProfiler(device, 2);
-        _occlusion = new OcclusionQueries(device, 2,
+        _profiler = new StageProfiler(device, FramesInFlight);
+        _occlusion = new OcclusionQueries(device, FramesInFlight,
             [.. GBufferTargets.Select(SceneTargetSet.FormatOf)], SceneTargetSet.FormatOf(SceneTargetId.Depth));
         (_cube, _cubeGroup) = CreateCube(device);
     }

@@ -240,7 +240,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
         BuildHudFx();
 
-        _hudGlow ??= new Draw2D.BackdropBlurPass(_device, 2, _retired);
+        _hudGlow ??= new Draw2D.BackdropBlurPass(_device, FramesInFlight, _retired);
 
         var encoder = Encoder();
 

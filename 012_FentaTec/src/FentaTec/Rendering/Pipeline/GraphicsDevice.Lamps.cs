@@ -157,7 +157,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
     /// <summary>The frame's grid, or its empty table where none was built this frame.</summary>
     private IRhiBuffer LampGridBuffer =>
-        _lampGridBuilt ? _lampGrid.Buffer : (_lampGrid ??= new LampGrid(_device, 2, _retired)).Empty;
+        _lampGridBuilt ? _lampGrid.Buffer : (_lampGrid ??= new LampGrid(_device, FramesInFlight, _retired)).Empty;
 
     /// <summary>Builds this frame's lamp grid over the scene; nothing is built without local lights.</summary>
     private void RecordLampGrid(SceneTargetSet scene)
@@ -167,7 +167,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _lampGridBuilt = false;
         if (_localLightCount <= 0)
             return;
-        _lampGrid ??= new LampGrid(_device, 2, _retired);
+        _lampGrid ??= new LampGrid(_device, FramesInFlight, _retired);
         DeferredLampState state = LampState();
         DeferredLampBlock.Write(_lampBlock.AsSpan(), ref state, LocalLights);
         IRhiCommandEncoder encoder = Encoder();
@@ -249,7 +249,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             EnsureLampMaps();
         if (_localLightCount <= 0 || !traced && !marched)
             return;
-        _tracedLamps ??= new TracedLampShadow(_device, 2, _retired);
+        _tracedLamps ??= new TracedLampShadow(_device, FramesInFlight, _retired);
         _tracedLamps.Ensure(scene.Width, scene.Height);
         _tracedLamps.ClearNew(Encoder());
         DeferredLampState state = LampState();

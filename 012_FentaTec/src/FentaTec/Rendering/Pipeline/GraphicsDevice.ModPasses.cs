@@ -279,13 +279,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // Set, so an empty list clears the passes given earlier.
         if (before.Length > 0 || _modPasses is not null)
         {
-            _modPasses ??= new ModPostChain(_device, 2, _retired,
+            _modPasses ??= new ModPostChain(_device, FramesInFlight, _retired,
                 _logger ?? NullLogger.Instance, "mods");
             _modPasses.Set(before);
         }
         if (after.Length > 0 || _modDisplayPasses is not null)
         {
-            _modDisplayPasses ??= new ModPostChain(_device, 2,
+            _modDisplayPasses ??= new ModPostChain(_device, FramesInFlight,
                 _retired, _logger ?? NullLogger.Instance, "mods.display");
             _modDisplayPasses.Set(after);
         }
@@ -444,7 +444,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         {
             return null;
         }
-        _motionBlur ??= new MotionBlur(_device, 2, _retired);
+        _motionBlur ??= new MotionBlur(_device, FramesInFlight, _retired);
         IRhiComputePassEncoder pass = Encoder().BeginComputePass(
             new RhiComputePassDescriptor(_profiler.Time(RenderStage.CameraEffects, "motion-blur"), Label: "motionblur"));
         try

@@ -129,7 +129,7 @@ public sealed partial class GraphicsDevice
       // result is returned.
       if (shafts > 0f && bright is not null && SunOnScreen(out (float U, float V) uv, out float visible))
       {
-        _sunShafts ??= new SunShaftPass(_device, 2, _retired);
+        _sunShafts ??= new SunShaftPass(_device, FramesInFlight, _retired);
         _sunShafts.Record(
           pass, colour, width, height,
           scene.View(SceneTargetId.Depth), scene.Width, scene.Height,

@@ -220,7 +220,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
             Targets.SceneTargetSet.FormatOf(Targets.SceneTargetId.Depth));
         _rainBindings = new ShaderBindings(_device, reflection,
             new[] { _materialLayout, _rainLayout }, RhiShaderStages.Vertex | RhiShaderStages.Fragment, "rain");
-        _rainParameters = new ComputeParameters(_device, 48, 2, "rain");
+        _rainParameters = new ComputeParameters(_device, 48, FramesInFlight, "rain");
         // Linear, since the refraction offsets at texel centres and the glass sits in
         // front of geometry presented at sub-pixel positions.
         _rainSampler = _device.CreateSampler(new RhiSamplerDescriptor(
@@ -367,7 +367,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         EnsureGuides(scene.Width, scene.Height);
         // The guide pass and its parameters are created on first use and then kept.
         _guides ??= new ComputePass(_device, ShaderModuleId.ReconstructionGuides, "reconstruction-guides");
-        _guideParameters ??= new ComputeParameters(_device, 96, 2, "reconstruction-guides");
+        _guideParameters ??= new ComputeParameters(_device, 96, FramesInFlight, "reconstruction-guides");
         // The depth unprojection rows carry the perspective's reciprocal rows; the rest is
         // the camera transform and the target size the textures are written over.
         Span<float> parameters = stackalloc float[24];

@@ -712,7 +712,7 @@ public sealed partial class GraphicsDevice : IDisposable
             SceneTargetSet.FormatOf(SceneTargetId.Depth));
         // The shading pipeline is told whether a traced world exists when it is built. A traced
         // world that appears later is not picked up by a resize alone.
-        _shading = new(_device, 2, SceneTargetSet.FormatOf(SceneTargetId.Lit),
+        _shading = new(_device, FramesInFlight, SceneTargetSet.FormatOf(SceneTargetId.Lit),
             TracedWorld is not null);
         _forwardPipelines = new(_device, _materialLayout, _cubeLayout, SceneTargetSet.FormatOf(SceneTargetId.Lit),
             SceneTargetSet.FormatOf(SceneTargetId.Depth), _retired);
@@ -721,7 +721,7 @@ public sealed partial class GraphicsDevice : IDisposable
         EnsureTemporal();
         EnsureGlazing();
         EnsureRain();
-        _bloom = new(_device, 2, _retired);
+        _bloom = new(_device, FramesInFlight, _retired);
 
         // The rebuilt lighting is bound to the shadow map and the sky tables.
         if (_shadowArray is { } shadows)
@@ -731,7 +731,7 @@ public sealed partial class GraphicsDevice : IDisposable
             _shading.BindShadowMap(shadows);
         }
 
-        _sky = new(_device, 2);
+        _sky = new(_device, FramesInFlight);
         _shading.BindSky(_sky.SkyViewTable, _sky.TransmittanceTable,
             _sky.IrradianceTable, _sky.Sampler);
 

@@ -243,7 +243,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         {
             return;
         }
-        _tracedSun ??= new TracedSunShadow(_device, 2, _retired);
+        _tracedSun ??= new TracedSunShadow(_device, FramesInFlight, _retired);
         _tracedSun.Ensure(scene.Width, scene.Height);
         _tracedSun.ClearNew(Encoder());
         var frame = TemporalState(scene);
@@ -286,13 +286,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private void EnsureTemporal()
     {
         // These two run everywhere (they are plain compute); the resolve itself may not.
-        _screenPasses ??= new ScreenSpacePasses(_device, 2);
+        _screenPasses ??= new ScreenSpacePasses(_device, FramesInFlight);
         _copyDepth ??= new ComputePass(_device, ShaderModuleId.CopyDepthHistory, "copy-depth");
         // The resolve is created only where it can run. Without it, RecordTemporal resolves only
         // if reconstruction succeeds, and otherwise falls back to the lit target.
         if (TemporalResolve.RunsOn(_device))
         {
-            _temporal ??= new TemporalResolve(_device, 2);
+            _temporal ??= new TemporalResolve(_device, FramesInFlight);
         }
     }
 

@@ -526,7 +526,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _blastBindings = new ShaderBindings(_device, reflection, [_materialLayout, _blastLayout],
             RhiShaderStages.Vertex | RhiShaderStages.Fragment, "blast");
         // The 432 bytes match the 108-float block that WriteBlastParameters produces.
-        _blastParameters = new ComputeParameters(_device, 432, 2, "blast");
+        _blastParameters = new ComputeParameters(_device, 432, FramesInFlight, "blast");
         // Clamp-to-edge on all axes keeps backdrop lookups near the screen border from wrapping to
         // the opposite edge.
         var sampler = new RhiSamplerDescriptor(RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
