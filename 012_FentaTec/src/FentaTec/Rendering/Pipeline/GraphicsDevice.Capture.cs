@@ -37,7 +37,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         target.Fill(Bgra32.Black);
         // Each request resets this to 3, and each copy into a capture buffer counts it down by
         // one, stopping at zero.
-        _captureCountdown = 3;
+        _captureCountdown = CaptureFrames;
 
         if (_inFrame)
         {

@@ -90,20 +90,20 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     private IrradianceVolumeSettings _volumeSettings = IrradianceVolumeSettings.Off;
 
     private IRhiTextureView[] _lampBounceMapLayers = Array.Empty<IRhiTextureView>();
-    private readonly Vector3d[] _lampBouncePositions = new Vector3d[1020];
-    private readonly Matrix3f[] _lampBounceRotations = new Matrix3f[1020];
-    private readonly Matrix4f[] _lampBounceProjections = new Matrix4f[1020];
-    private readonly bool[] _lampBounceDrawn = new bool[1020];
+    private readonly Vector3d[] _lampBouncePositions = new Vector3d[LampBounceMapSlotCount];
+    private readonly Matrix3f[] _lampBounceRotations = new Matrix3f[LampBounceMapSlotCount];
+    private readonly Matrix4f[] _lampBounceProjections = new Matrix4f[LampBounceMapSlotCount];
+    private readonly bool[] _lampBounceDrawn = new bool[LampBounceMapSlotCount];
 
     private readonly int[] _lampCoarseOf = CreateNone(160);
     private readonly float[] _lampCoarseBlock = new float[15360];
 
     private IRhiTextureView[] _lampStaticLayers = Array.Empty<IRhiTextureView>();
     private IRhiTextureView[] _lampMapLayers = Array.Empty<IRhiTextureView>();
-    private readonly Vector3d[] _lampMapPositions = new Vector3d[240];
-    private readonly Matrix3f[] _lampMapRotations = new Matrix3f[240];
-    private readonly Matrix4f[] _lampMapProjections = new Matrix4f[240];
-    private readonly bool[] _lampMapDrawn = new bool[240];
+    private readonly Vector3d[] _lampMapPositions = new Vector3d[LampMapSlotCount];
+    private readonly Matrix3f[] _lampMapRotations = new Matrix3f[LampMapSlotCount];
+    private readonly Matrix4f[] _lampMapProjections = new Matrix4f[LampMapSlotCount];
+    private readonly bool[] _lampMapDrawn = new bool[LampMapSlotCount];
     private readonly int[] _lampMapSlotOf = new int[160];
     private readonly DeferredLocalLight[] _localLights = new DeferredLocalLight[160];
     private readonly float[] _lampBlock = new float[2568];
@@ -513,15 +513,15 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     {
         var texture = device.CreateTexture(new RhiTextureDescriptor(1, 1,
             RhiTextureFormat.Rgba8UnormSrgb, RhiTextureUsage.CopyDestination | RhiTextureUsage.Sampled,
-            6, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, Label: "environment"));
-        for (var face = 0; face < 6; face++)
+            CubeFaces, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, Label: "environment"));
+        for (var face = 0; face < CubeFaces; face++)
         {
             // Each face takes one texel of four bytes; the row pitch is 4.
             device.WriteTexture<byte>(new RhiTextureRegion(texture, 0, new RhiOrigin3D(0, 0, face)), [255, 255, 255, 255], 4, new RhiExtent3D(1, 1, 1));
         }
         _cubeSampler = device.CreateSampler(new RhiSamplerDescriptor(Label: "environment"));
         var view = texture.CreateView(new RhiTextureViewDescriptor(
-            Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: 6,
+            Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: CubeFaces,
             RhiTextureViewDimension.Cube, Label: "environment"));
         var group = device.CreateBindGroup(new RhiBindGroupDescriptor(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], "environment"));

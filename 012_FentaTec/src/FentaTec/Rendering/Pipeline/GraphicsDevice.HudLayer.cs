@@ -132,7 +132,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
         // 625 is 25 squared, so a camera move of more than 25 units between frames counts as a
         // jump. Comparing squared lengths avoids a square root.
-        if ((dx * dx) + (dy * dy) + (dz * dz) > 625d)
+        if ((dx * dx) + (dy * dy) + (dz * dz) > DiscontinuityMetres * DiscontinuityMetres)
         {
             result |= HistoryResetReason.Discontinuity;
         }
@@ -149,10 +149,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         }
 
         // The 1e-06 floor keeps a zero previous scale from dividing by zero. The ratio above
-        // DiscontinuityZoom or below RainSkyGather flags only cloud history, not surfaces.
+        // DiscontinuityZoom or below its reciprocal flags only cloud history, not surfaces.
         var ratio = _unprojection.YScale / MathF.Max(_previousUnprojection.YScale, 1e-06f);
 
-        if (ratio > DiscontinuityZoom || ratio < RainSkyGather)
+        if (ratio > DiscontinuityZoom || ratio < 1f / DiscontinuityZoom)
         {
             result |= HistoryResetReason.ProjectionChanged;
         }
@@ -356,7 +356,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
     // What is actually allocated rather than what was asked for, capped by the device's array layer limit.
     private int LampBounceLayers =>
-        Math.Min(LampBounceMapSlotCount, _device.Limits.MaxTextureArrayLayers / 6 * 6);
+        Math.Min(LampBounceMapSlotCount, _device.Limits.MaxTextureArrayLayers / CubeFaces * CubeFaces);
 
     public TextureHandle LampBounceMapArray => Alias(ref _lampBounceMapHandle, () =>
     {
@@ -366,7 +366,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
     public int LampBounceMapVersion => _lampBounceMapVersion;
 
-    public void NoteLampLevelsChanged() => _lampLevelChangeFrames = 6;
+    public void NoteLampLevelsChanged() => _lampLevelChangeFrames = LampLevelChangeHoldFrames;
 
     public bool BeginLampBounceMap(
         int slot,
@@ -385,7 +385,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _shadowPipelines ??= new ShadowPipelineCache(
             _device,
             _materialLayout,
-            RhiTextureFormat.Depth32Float);
+            ShadowFormat);
 
         // All open passes are closed before the depth layer opens, since only one pass records at
         // a time.
@@ -430,7 +430,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             var s = firstSlotPerLight[i];
             // A light's first slot must leave room for six consecutive layers. Anything else is
             // stored as -1.
-            _lampCoarseOf[i] = s >= 0 && s + 6 <= LampBounceLayers ? s : -1;
+            _lampCoarseOf[i] = s >= 0 && s + CubeFaces <= LampBounceLayers ? s : -1;
         }
     }
 
@@ -459,7 +459,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                 continue;
             }
 
-            for (var axis = 0; axis < 6; axis++)
+            for (var axis = 0; axis < CubeFaces; axis++)
             {
                 var map = slot + axis;
                 if (!_lampBounceDrawn[map])
@@ -467,7 +467,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
                     continue;
                 }
 
-                var span = destination.Slice(((i * 6) + axis) * 16, 16);
+                var span = destination.Slice(((i * CubeFaces) + axis) * 16, 16);
                 var vp = LampMapMatrix(
                     _lampBouncePositions[map],
                     _lampBounceRotations[map],
@@ -530,7 +530,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _lampBounceMaps = _device.CreateTexture(new RhiTextureDescriptor(
             LampBounceMapSize,
             LampBounceMapSize,
-            RhiTextureFormat.Depth32Float,
+            ShadowFormat,
             RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             LampBounceLayers,
             Label: "lamp-bounce-maps"));
@@ -626,7 +626,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             // The low 8 bits hold the slot, and bit 256 marks a six-face group. A negative word,
             // or a group that runs past LampMapSlotCount, becomes -1.
             var slot = word & 255;
-            var size = (word & 256) != 0 ? 6 : 1;
+            var size = (word & LampMapCubeBit) != 0 ? CubeFaces : 1;
             _lampMapSlotOf[i] = word >= 0 && slot + size <= LampMapSlotCount ? word : -1;
         }
     }
@@ -648,7 +648,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         _shadowPipelines ??= new ShadowPipelineCache(
             _device,
             _materialLayout,
-            RhiTextureFormat.Depth32Float);
+            ShadowFormat);
 
         ClosePass();
         CloseScenePass();
@@ -661,7 +661,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
 
         // Shadow map layers are always 256 texels square, unlike the bounce maps, which use
         // LampBounceMapSize.
-        OpenShadowLayer(_lampMapLayers[slot], 256, $"lampmap{slot}", rotation, false);
+        OpenShadowLayer(_lampMapLayers[slot], LampMapSize, $"lampmap{slot}", rotation, false);
         return true;
     }
 

@@ -38,7 +38,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         if (slot < 0 || slot >= LampMapSlotCount)
             return false;
         EnsureLampMaps();
-        _shadowPipelines ??= new ShadowPipelineCache(_device, _materialLayout, RhiTextureFormat.Depth32Float);
+        _shadowPipelines ??= new ShadowPipelineCache(_device, _materialLayout, ShadowFormat);
         // Any open pass is closed first, because the copy below and the new shadow layer each need
         // the encoder free of an active render pass.
         ClosePass();
@@ -49,7 +49,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             // The static pass records no position, rotation or projection and does not mark the
             // slot as drawn. Only the dynamic pass that follows makes the slot visible to the
             // shaders.
-            OpenShadowLayer(_lampStaticLayers[slot], 256, $"lampmap{slot}.static", rotation, false);
+            OpenShadowLayer(_lampStaticLayers[slot], LampMapSize, $"lampmap{slot}.static", rotation, false);
             return true;
         }
         IRhiCommandEncoder encoder = Encoder();
@@ -57,13 +57,13 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
         // draw over them. If the layer were opened first, the copy would overwrite its depth.
         RhiTextureRegion source = new(_lampStatic, 0, new RhiOrigin3D(0, 0, slot));
         RhiTextureRegion destination = new(_lampMaps, 0, new RhiOrigin3D(0, 0, slot));
-        RhiExtent3D extent = new(256, 256, 1);
+        RhiExtent3D extent = new(LampMapSize, LampMapSize, 1);
         encoder.CopyTextureToTexture(ref source, ref destination, ref extent);
         _lampMapPositions[slot] = position;
         _lampMapRotations[slot] = rotation;
         _lampMapProjections[slot] = projection;
         _lampMapDrawn[slot] = true;
-        OpenShadowLayer(_lampMapLayers[slot], 256, $"lampmap{slot}", rotation, true);
+        OpenShadowLayer(_lampMapLayers[slot], LampMapSize, $"lampmap{slot}", rotation, true);
         return true;
     }
 
@@ -75,11 +75,11 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
     private void EnsureLampMaps()
     {
         if (_lampMaps != null) return;
-        RhiTextureDescriptor maps = new(256, 256, RhiTextureFormat.Depth32Float,
+        RhiTextureDescriptor maps = new(LampMapSize, LampMapSize, ShadowFormat,
             RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
             LampMapSlotCount, 1, 1, RhiTextureViewDimension.Texture2D, "lamp-maps");
         _lampMaps = _device.CreateTexture(ref maps);
-        RhiTextureDescriptor statics = new(256, 256, RhiTextureFormat.Depth32Float,
+        RhiTextureDescriptor statics = new(LampMapSize, LampMapSize, ShadowFormat,
             RhiTextureUsage.RenderTarget | RhiTextureUsage.CopySource, LampMapSlotCount, 1, 1,
             RhiTextureViewDimension.Texture2D, "lamp-maps.static");
         _lampStatic = _device.CreateTexture(ref statics);
@@ -115,7 +115,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice
             (_lampMapDrawn[i]
                 ? LampMapMatrix(_lampMapPositions[i], _lampMapRotations[i], _lampMapProjections[i],
                     new Vector3d(_cameraPosition.X, _cameraPosition.Y, _cameraPosition.Z))
-                : Matrix4f.Identity).CopyColumnMajorTo(block.AsSpan(24 + i * 16, 16));
+                : Matrix4f.Identity).CopyColumnMajorTo(block.AsSpan(LampMapMatricesAt + i * 16, 16));
         for (int i = 0; i < LampMapSlotCount; i++)
         {
             block[LampMapDepthAt + i * 2] = _lampMapProjections[i].M33;

@@ -370,7 +370,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _guideParameters ??= new ComputeParameters(_device, 96, FramesInFlight, "reconstruction-guides");
         // The depth unprojection rows carry the perspective's reciprocal rows; the rest is
         // the camera transform and the target size the textures are written over.
-        Span<float> parameters = stackalloc float[24];
+        Span<float> parameters = stackalloc float[GuideFloats];
         TemporalParameters.WriteRotation(parameters, 0, ref _viewToWorld);
         parameters[16] = _unprojection.XScale;
         parameters[17] = _unprojection.YScale;

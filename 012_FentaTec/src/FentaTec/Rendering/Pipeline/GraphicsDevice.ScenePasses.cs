@@ -43,17 +43,17 @@ public sealed partial class GraphicsDevice : IDisposable
         IRhiDevice device = _device;
         IRhiTexture texture = device.CreateTexture(new(
             edge, edge, RhiTextureFormat.Bgra8Unorm, RhiTextureUsage.Sampled | RhiTextureUsage.CopyDestination,
-            6, 1, 1, RhiTextureViewDimension.Cube, name));
+            CubeFaces, 1, 1, RhiTextureViewDimension.Cube, name));
 
         // Every face starts cleared to zero.
         Bgra32[] flat = new Bgra32[edge * edge];
-        for (int face = 0; face < 6; face++)
+        for (int face = 0; face < CubeFaces; face++)
         {
             WriteCubeFace(texture, face, flat);
         }
 
         IRhiTextureView view = texture.CreateView(new(
-            default, 0, 0, 0, 6, RhiTextureViewDimension.Cube, name));
+            default, 0, 0, 0, CubeFaces, RhiTextureViewDimension.Cube, name));
         IRhiBindGroup group = _device.CreateBindGroup(new(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], name));
 
@@ -71,7 +71,7 @@ public sealed partial class GraphicsDevice : IDisposable
         }
 
         ArgumentOutOfRangeException.ThrowIfNegative(face);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(face, 6);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(face, CubeFaces);
         // Longer spans are accepted and trimmed to edge² texels. Only a span that is too short is
         // rejected.
         if (pixels.Length < found.Edge * found.Edge)
@@ -754,7 +754,7 @@ public sealed partial class GraphicsDevice : IDisposable
         }
 
         // The detail amount at float 0 and the floor gloss at float 1.
-        Span<float> values = stackalloc float[4];
+        Span<float> values = stackalloc float[SurfaceBlockFloats];
         values[0] = _materialDetail;
         values[1] = _floorGloss;
         RhiDeviceWrites.WriteBuffer(_device, buffer, 0, values);

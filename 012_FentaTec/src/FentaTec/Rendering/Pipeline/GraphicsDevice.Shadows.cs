@@ -81,9 +81,9 @@ public sealed partial class GraphicsDevice
         // RawLighting keeps the low 24 bits of the frame counter (a frame counter of 0x1000005
         // gives 5); otherwise the counter cycles through 0..63, so frame 130 gives 2.
         int frameCounter = RawLighting ? (int)(_frameCounter & 0xFFFFFFul) : (int)(_frameCounter % 64ul);
-        float marchDistance = 1000f;
+        float marchDistance = ReflectionReachMetres;
         bool traceLit = traced;
-        float traceDistance = 1000f;
+        float traceDistance = TracedReflectionReachMetres;
         float traceClamp = ReflectionCVars.TracedReflectionClamp.Value;
         float traceCeiling = ReflectionCVars.TracedReflectionMaxRoughness.Value;
         ReflectionCacheLookup cacheLookup = tracing
@@ -178,9 +178,9 @@ public sealed partial class GraphicsDevice
             pass.SetScissor(0, 0, width, height);
             // Glints go in batches of seven per push block; eleven glints give two draws, of seven
             // and of four.
-            for (int at = 0; at < glints.Length; at += 7)
+            for (int at = 0; at < glints.Length; at += GlintsPerDraw)
             {
-                GlintPush instance = GlintPush.From(glints.Slice(at, Math.Min(glints.Length, at + 7) - at), width, height, seconds);
+                GlintPush instance = GlintPush.From(glints.Slice(at, Math.Min(glints.Length, at + GlintsPerDraw) - at), width, height, seconds);
                 _glint.Draw(pass, _glintBindings.GroupFor(0), MemoryMarshal.AsBytes(new ReadOnlySpan<GlintPush>(in instance)));
             }
             pass.EndPass();
@@ -470,7 +470,7 @@ public sealed partial class GraphicsDevice
         _shadowMap = _device.CreateTexture(new RhiTextureDescriptor(
             resolution,
             resolution,
-            RhiTextureFormat.Depth32Float,
+            ShadowFormat,
             RhiTextureUsage.RenderTarget | RhiTextureUsage.Sampled,
             4,
             1,
@@ -498,7 +498,7 @@ public sealed partial class GraphicsDevice
                 Label: $"shadow-map.{layer}"));
         }
 
-        _shadowPipelines ??= new ShadowPipelineCache(_device, _materialLayout, RhiTextureFormat.Depth32Float);
+        _shadowPipelines ??= new ShadowPipelineCache(_device, _materialLayout, ShadowFormat);
 
         // The shading pass is rebound to the new array view, since it would otherwise keep the
         // released one.
