@@ -211,7 +211,7 @@ public static class MipChainBuilder
             code--;
         }
 
-        return (byte)code;
+        return code;
     }
 
     internal static byte EncodeExactly(float linear)

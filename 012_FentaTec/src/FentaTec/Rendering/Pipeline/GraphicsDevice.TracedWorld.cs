@@ -1,7 +1,6 @@
 using System;
 using System.Buffers;
 using System.Numerics;
-using FentaTec.Core.Configuration;
 using FentaTec.Core.Diagnostics;
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
@@ -68,9 +67,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         var subject = "Traced reflections";
         var state = TracedWorld is not { } world
             ? "off: this adapter cannot trace"
-            : !((CVar<bool>)RayTracingCVars.HardwareRayTracing).Value
+            : !RayTracingCVars.HardwareRayTracing.Value
                 ? "off: r_rt is 0"
-                : !((CVar<bool>)RayTracingCVars.TracedReflections).Value
+                : !RayTracingCVars.TracedReflections.Value
                     ? "off: r_rt_reflections is 0"
                     : !_surfaceCacheBinding.IsPresent
                         ? "off: no lit surface cache (SetSurfaceCache handed over nothing)"
@@ -251,9 +250,9 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _tracedSun.Record(pass, FrameSlot, scene.View(SceneTargetId.Depth),
             scene.View(SceneTargetId.Normal), new TracedSunShadowFrame(
                 sceneStructure, world.CutoutMasks, world.HitRecordHandle, _cameraPosition, _lighting.WorldSunDirection(in _viewToWorld),
-                ((CVar<float>)ShadowCVars.SunAngle).Value,
+                ShadowCVars.SunAngle.Value,
                 RawLighting ? (float)(_frameCounter & 0xFFFFFF) : (float)(_frameCounter % 64),
-                ((CVar<float>)ShadowCVars.ShadowAccumulate).Value,
+                ShadowCVars.ShadowAccumulate.Value,
                 RawLighting),
             in frame, _velocityRecorded ? scene.View(SceneTargetId.Velocity) : null);
         // Shading reads this flag through WithTracedSun and BindSunShadow to choose the traced
