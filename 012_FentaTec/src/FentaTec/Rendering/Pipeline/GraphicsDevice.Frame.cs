@@ -47,7 +47,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     private readonly RetiredResources _retired = new(framesInFlight: FramesInFlight);
     private readonly List<IRhiCommandBuffer> _sealed = new();
 
-    private bool VSync = true;
+    private bool _vsyncEnabled = true;
     private readonly Dictionary<uint, EnvironmentCube> _cubes = new();
     private float _paintedSkyWeight = 1.0f;
     private bool _paintedSkyFogged = true;
@@ -325,17 +325,17 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
 
     public bool VSyncEnabled
     {
-        get => VSync;
+        get => _vsyncEnabled;
         // Changes during a frame only mark the surface stale; the surface is reconfigured after
         // present in SwapBuffers, so the surface never changes under a frame in flight.
         set
         {
-            if (VSync == value)
+            if (_vsyncEnabled == value)
             {
                 return;
             }
 
-            VSync = value;
+            _vsyncEnabled = value;
             if (_inFrame)
             {
                 _surfaceStale = true;
