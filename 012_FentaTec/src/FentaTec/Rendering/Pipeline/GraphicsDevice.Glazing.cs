@@ -209,7 +209,7 @@ public sealed partial class GraphicsDevice
       new ShaderVariant("software"));
     // A 448-byte block holds 112 floats, which covers the highest slot WriteReflectBlock writes,
     // 109.
-    _glassReflectBlock = new ComputeParameters(_device, sizeInBytes: 448, framesInFlight: FramesInFlight, "glazing.reflect");
+    _glassReflectBlock = new ComputeParameters(_device, sizeInBytes: ReflectFloats * sizeof(float), framesInFlight: FramesInFlight, "glazing.reflect");
     _reflectStandIns = new StandInTextures(_device, "glazing.standin");
     _standInRecords = _device.CreateBuffer(new RhiBufferDescriptor(
       SurfaceBlockBytes, RhiBufferUsage.Storage, "glazing.records"));

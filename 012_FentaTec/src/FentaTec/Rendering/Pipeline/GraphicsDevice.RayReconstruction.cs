@@ -367,7 +367,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         EnsureGuides(scene.Width, scene.Height);
         // The guide pass and its parameters are created on first use and then kept.
         _guides ??= new ComputePass(_device, ShaderModuleId.ReconstructionGuides, "reconstruction-guides");
-        _guideParameters ??= new ComputeParameters(_device, 96, FramesInFlight, "reconstruction-guides");
+        _guideParameters ??= new ComputeParameters(_device, GuideFloats * sizeof(float), FramesInFlight, "reconstruction-guides");
         // The depth unprojection rows carry the perspective's reciprocal rows; the rest is
         // the camera transform and the target size the textures are written over.
         Span<float> parameters = stackalloc float[GuideFloats];

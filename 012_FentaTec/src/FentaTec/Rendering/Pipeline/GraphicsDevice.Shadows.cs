@@ -28,7 +28,7 @@ public sealed partial class GraphicsDevice
             return;
         }
         EnsureGlazingReflection();
-        _sceneReflectBlock ??= new ComputeParameters(_device, 448, FramesInFlight, "reflect");
+        _sceneReflectBlock ??= new ComputeParameters(_device, ReflectFloats * sizeof(float), FramesInFlight, "reflect");
 
         // Two sweeps: a ray-query one when the traced world is available, and a software march otherwise.
         bool traced = WillTraceReflections();

@@ -450,7 +450,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         // The array is kept between calls. Each call rewrites the shared header and only its own
         // slot's record, so records written earlier for other slots stay in the block that is
         // copied out.
-        _blastBlock ??= new float[108];
+        _blastBlock ??= new float[BlastVolumePipelineCache.ParameterFloats];
         float[] parameters = _blastBlock;
         // Column-major so the 16 floats can be read as a matrix without transposing.
         _projection.CopyColumnMajorTo(parameters.AsSpan(0, 16));
@@ -478,7 +478,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
         // Skips past the earlier slots' records. For example, slot 1 starts at 48 + 20 = 68. A
         // slot above 2 would run past the end of the 108-float array and throw.
-        at += slot * 20;
+        at += slot * BlastVolumePipelineCache.SlotFloats;
         float halfSize = look.BoxHalfSize;
         Row(parameters, ref at, look.CentreView.X, look.CentreView.Y, look.CentreView.Z, halfSize);
         // The seed is reduced modulo 65521 so it stays below 2^24, where every integer converts to
@@ -526,7 +526,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _blastBindings = new ShaderBindings(_device, reflection, [_materialLayout, _blastLayout],
             RhiShaderStages.Vertex | RhiShaderStages.Fragment, "blast");
         // The 432 bytes match the 108-float block that WriteBlastParameters produces.
-        _blastParameters = new ComputeParameters(_device, 432, FramesInFlight, "blast");
+        _blastParameters = new ComputeParameters(_device, BlastVolumePipelineCache.ParameterFloats * sizeof(float), FramesInFlight, "blast");
         // Clamp-to-edge on all axes keeps backdrop lookups near the screen border from wrapping to
         // the opposite edge.
         var sampler = new RhiSamplerDescriptor(RhiFilter.Linear, RhiFilter.Linear, RhiFilter.Linear,
