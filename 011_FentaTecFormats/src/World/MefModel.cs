@@ -499,7 +499,7 @@ public sealed class MefModel
     /// The number of 16-byte records in the legacy vertex chunk, or zero when there is none.
     /// </summary>
     public int MagicVertexCount =>
-        TryGetRawChunk(MefTags.LegacyVertices, out ReadOnlyMemory<byte> payload) ? payload.Length / 16 : 0;
+        TryGetRawChunk(MefTags.LegacyVertices, out ReadOnlyMemory<byte> payload) ? payload.Length / MagicVertexStride : 0;
 
     /// <summary>
     /// Reads the position held in the first twelve bytes of one legacy vertex record.
@@ -515,7 +515,7 @@ public sealed class MefModel
         ReadOnlySpan<byte> data = payload.Span;
         // The end is checked without overflow guarding. A very large index makes the product wrap
         // negative and pass this check.
-        int record = index * 16;
+        int record = index * MagicVertexStride;
         if (record + 12 > data.Length)
         {
             return false;
@@ -540,7 +540,7 @@ public sealed class MefModel
         }
 
         // The bone occupies bytes 12 to 15 of the 16-byte record, right after the position.
-        int offset = index * 16 + 12;
+        int offset = index * MagicVertexStride + 12;
         if (offset + 4 > payload.Length)
         {
             return false;
