@@ -44,10 +44,10 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
 
 
     private readonly List<RecordedWorkMarker> _unarmedMarkers = new();
-    private readonly RetiredResources _retired = new(framesInFlight: 2);
+    private readonly RetiredResources _retired = new(framesInFlight: FramesInFlight);
     private readonly List<IRhiCommandBuffer> _sealed = new();
 
-    private bool VSync = true;
+    private bool _vsyncEnabled = true;
     private readonly Dictionary<uint, EnvironmentCube> _cubes = new();
     private float _paintedSkyWeight = 1.0f;
     private bool _paintedSkyFogged = true;
@@ -90,20 +90,20 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     private IrradianceVolumeSettings _volumeSettings = IrradianceVolumeSettings.Off;
 
     private IRhiTextureView[] _lampBounceMapLayers = Array.Empty<IRhiTextureView>();
-    private readonly Vector3d[] _lampBouncePositions = new Vector3d[1020];
-    private readonly Matrix3f[] _lampBounceRotations = new Matrix3f[1020];
-    private readonly Matrix4f[] _lampBounceProjections = new Matrix4f[1020];
-    private readonly bool[] _lampBounceDrawn = new bool[1020];
+    private readonly Vector3d[] _lampBouncePositions = new Vector3d[LampBounceMapSlotCount];
+    private readonly Matrix3f[] _lampBounceRotations = new Matrix3f[LampBounceMapSlotCount];
+    private readonly Matrix4f[] _lampBounceProjections = new Matrix4f[LampBounceMapSlotCount];
+    private readonly bool[] _lampBounceDrawn = new bool[LampBounceMapSlotCount];
 
     private readonly int[] _lampCoarseOf = CreateNone(160);
     private readonly float[] _lampCoarseBlock = new float[15360];
 
     private IRhiTextureView[] _lampStaticLayers = Array.Empty<IRhiTextureView>();
     private IRhiTextureView[] _lampMapLayers = Array.Empty<IRhiTextureView>();
-    private readonly Vector3d[] _lampMapPositions = new Vector3d[240];
-    private readonly Matrix3f[] _lampMapRotations = new Matrix3f[240];
-    private readonly Matrix4f[] _lampMapProjections = new Matrix4f[240];
-    private readonly bool[] _lampMapDrawn = new bool[240];
+    private readonly Vector3d[] _lampMapPositions = new Vector3d[LampMapSlotCount];
+    private readonly Matrix3f[] _lampMapRotations = new Matrix3f[LampMapSlotCount];
+    private readonly Matrix4f[] _lampMapProjections = new Matrix4f[LampMapSlotCount];
+    private readonly bool[] _lampMapDrawn = new bool[LampMapSlotCount];
     private readonly int[] _lampMapSlotOf = new int[160];
     private readonly DeferredLocalLight[] _localLights = new DeferredLocalLight[160];
     private readonly float[] _lampBlock = new float[2568];
@@ -172,7 +172,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     /// Alternates 0 and 1 with the frame counter, matching the two frame resources used by the
     /// retirement list, sprites, profiler and occlusion queries.
     /// </summary>
-    private int FrameSlot => (int)(_frameCounter % 2);
+    private int FrameSlot => (int)(_frameCounter % FramesInFlight);
 
     /// <summary>
     /// Creates the frame encoder on demand, opening the frame first if needed, so any recording
@@ -304,11 +304,11 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
         // keeps its default path.
         if (device.Features.MultiDrawIndirect)
         {
-            _multiDraw = new IndirectDrawRing(device, 2);
+            _multiDraw = new IndirectDrawRing(device, FramesInFlight);
             _meshes.UseMultiDraw(_multiDraw);
         }
-        _profiler = new StageProfiler(device, 2);
-        _occlusion = new OcclusionQueries(device, 2,
+        _profiler = new StageProfiler(device, FramesInFlight);
+        _occlusion = new OcclusionQueries(device, FramesInFlight,
             [.. GBufferTargets.Select(SceneTargetSet.FormatOf)], SceneTargetSet.FormatOf(SceneTargetId.Depth));
         (_cube, _cubeGroup) = CreateCube(device);
     }
@@ -325,17 +325,17 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
 
     public bool VSyncEnabled
     {
-        get => VSync;
+        get => _vsyncEnabled;
         // Changes during a frame only mark the surface stale; the surface is reconfigured after
         // present in SwapBuffers, so the surface never changes under a frame in flight.
         set
         {
-            if (VSync == value)
+            if (_vsyncEnabled == value)
             {
                 return;
             }
 
-            VSync = value;
+            _vsyncEnabled = value;
             if (_inFrame)
             {
                 _surfaceStale = true;
@@ -513,15 +513,15 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice,
     {
         var texture = device.CreateTexture(new RhiTextureDescriptor(1, 1,
             RhiTextureFormat.Rgba8UnormSrgb, RhiTextureUsage.CopyDestination | RhiTextureUsage.Sampled,
-            6, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, Label: "environment"));
-        for (var face = 0; face < 6; face++)
+            CubeFaces, MipLevelCount: 1, SampleCount: 1, RhiTextureViewDimension.Cube, Label: "environment"));
+        for (var face = 0; face < CubeFaces; face++)
         {
             // Each face takes one texel of four bytes; the row pitch is 4.
             device.WriteTexture<byte>(new RhiTextureRegion(texture, 0, new RhiOrigin3D(0, 0, face)), [255, 255, 255, 255], 4, new RhiExtent3D(1, 1, 1));
         }
         _cubeSampler = device.CreateSampler(new RhiSamplerDescriptor(Label: "environment"));
         var view = texture.CreateView(new RhiTextureViewDescriptor(
-            Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: 6,
+            Format: RhiTextureFormat.Undefined, BaseMipLevel: 0, MipLevelCount: 0, BaseArrayLayer: 0, ArrayLayerCount: CubeFaces,
             RhiTextureViewDimension.Cube, Label: "environment"));
         var group = device.CreateBindGroup(new RhiBindGroupDescriptor(_cubeLayout,
             [RhiBindGroupEntry.Of(0, view), RhiBindGroupEntry.Of(1, _cubeSampler)], "environment"));
