@@ -9,9 +9,9 @@ using FentaTec.Rendering;
 namespace FentaTec.Presentation;
 
 /// <summary>One frame's view parameters for drawing the terrain. A value, not a class — terrain
-/// draws a single batch (#17), so there is nothing to construct per frame and nothing to dispose.</summary>
-/// <param name="Batching">Combines the level's static draws into the fewest possible submissions
-/// (TASK_0005). It changes how often bindings change, never what is drawn — see
+/// draws a single batch, so there is nothing to construct per frame and nothing to dispose.</summary>
+/// <param name="Batching">Combines the level's static draws into the fewest possible submissions.
+/// It changes how often bindings change, never what is drawn — see
 /// <see cref="IBatchedDrawList"/> for the exceptions.</param>
 public readonly record struct TerrainFrame(
     Camera3D Camera,
@@ -46,17 +46,17 @@ public interface ITerrainPresenter : IDisposable
     void Describe(ICollection<string> into);
 
     /// <summary>The shadow pass: adds the terrain's cross strip to the frame already being built,
-    /// so it falls into every cascade (TASK_0019). The default draws nothing.</summary>
+    /// so it falls into every cascade. The default draws nothing.</summary>
     void DrawShadowCaster(in Camera3D lightCamera) { }
-    /// <summary>Points the revealed-country overlay at <paramref name="tiles"/> (TASK_0018).
+    /// <summary>Points the revealed-country overlay at <paramref name="tiles"/>.
     /// The default does nothing.</summary>
     void ReloadTiles(TexAtlasFile tiles) { }
-    /// <summary>Bakes the level's country colour tile for the overhead pictures (TASK_0025).
+    /// <summary>Bakes the level's country colour tile for the overhead pictures.
     /// Returns false when the terrain or its surface is absent — callers render without the
     /// country layer.</summary>
     bool ExportOverhead(Vector3d min, Vector3d max, TexAtlasFile tiles, IOverheadSink sink) => false;
 
-    /// <summary>The level's editable heightfield (TASK_0028), so the editor can paint it.
+    /// <summary>The level's editable heightfield, so the editor can paint it.
     /// Null when the title has no terrain. Callers that get a non-null value must not retain
     /// it past the level's lifetime.</summary>
     IEditableTerrain? Editable => null;
@@ -65,7 +65,7 @@ public interface ITerrainPresenter : IDisposable
 /// <summary>The inputs the terrain presenter needs. GL-free and decision-free: the device, the
 /// parsed surface, the logger, the derived detail maps and an optional work scheduler. The
 /// session does the work of preparing them. The device is the binding-set executor; the terrain
-/// no longer builds or caches a MaterialProgram (TASK_0010/0030).</summary>
+/// no longer builds or caches a MaterialProgram.</summary>
 public readonly record struct TerrainPresentationRequest(
     IGraphicsDevice Device,
     TerrainSurface Surface,

@@ -69,7 +69,7 @@ public interface IWorldPresenter : IDisposable
     /// </summary>
     LampDetector.Lamps Lamps { get; set; }
 
-    /// <summary>§15.1 live-lamp control; null where no lamps are wired.</summary>
+    /// <summary>Live-lamp control; null where no lamps are wired.</summary>
     FentaTec.Game.World.LampSwitchboard? Switchboard { get; set; }
 
     /// <summary>

@@ -100,13 +100,13 @@ public sealed partial class GameHost : IDisposable
     /// each keeps its own map, so the pool's worst case is sixteen; disposed with 16.</summary>
     private readonly Dictionary<(LoadedMission Shell, int Map), LoadedMission> _borrowed = [];
 
-    /// <summary>Named marks a client sets in the world, shown to every session player
-    /// (plan 14.1 §7.7). Purely a host-local annotation: the host keeps the points
+    /// <summary>Named marks a client sets in the world, shown to every session player.
+    /// Purely a host-local annotation: the host keeps the points
     /// behind the names so a snapshot can carry them, but neither gameplay nor the
     /// scene graph ever sees a host-owned point.</summary>
     private readonly List<(string Name, Vector3d Point, int Time)> _coopMarks = [];
 
-    /// <summary>Password for the dev RCON console (plan 11.7): shared with remote tools,
+    /// <summary>Password for the dev RCON console: shared with remote tools,
     /// independent of the operator password. Empty disables RCON. Comes from the
     /// <c>rcon_password</c> setting or the <c>--rcon-password</c> flag.</summary>
     private string _rconPassword = string.Empty;
@@ -141,20 +141,20 @@ public sealed partial class GameHost : IDisposable
     private readonly Dictionary<string, byte[]> _sessionArchives = [];
 
     /// <summary>Whether the engine carries the retail mods (title config and resource
-    /// overrides, ADR-21), captured once every source that may set it has been read.</summary>
+    /// overrides), captured once every source that may set it has been read.</summary>
     private bool _overridesApplied = true;
 
     /// <summary>Parsed lamp manifest for the staged retail archive; empty until a
     /// retail archive is staged.</summary>
     private LampManifest _lampManifest = LampManifest.Empty;
 
-    /// <summary>World-time lighting for the current mission's sun (plan 17.9 /
-    /// ADR-39): the visible fog and the per-light environment modulation. None keeps
+    /// <summary>World-time lighting for the current mission's sun:
+    /// the visible fog and the per-light environment modulation. None keeps
     /// the constant fog of the staged default Environment; the host recomputes per
-    /// second and applies to the draw device only (§17.4 boundary).</summary>
+    /// second and applies to the draw device only.</summary>
     private GlobalLightSettings _globalLight = GlobalLightSettings.None;
 
-    /// <summary>Mission entry camera (plan 17.8): a timed spawn dip over the first
+    /// <summary>Mission entry camera: a timed spawn dip over the first
     /// seconds of a level, guarded against the solid world — the level can start
     /// beside scenery and nobody is through the gate yet, so the camera must not
     /// dive a metre into it.</summary>
@@ -164,17 +164,17 @@ public sealed partial class GameHost : IDisposable
     /// declared lights. OID supplies one sun direction per level and a single global
     /// clear-day exponential fog (reverse engineering § Lighting and Weather); everything
     /// else moves only on scripted weather. Re-derived by the mission load from the
-    /// mapdesc; the gizmo overrides the sun while lit (plan 20.7 / ADR-39).</summary>
+    /// mapdesc; the gizmo overrides the sun while lit.</summary>
     private MissionConditions _conditions = MissionConditions.Default;
 
-    /// <summary>Host-local lighting tuning over a disc mission's declared conditions
-    /// (plan 20.7 §7.3 F10): the sun being aimed this session. An override, never the
+    /// <summary>Host-local lighting tuning over a disc mission's declared conditions:
+    /// the sun being aimed this session. An override, never the
     /// staged file — the player may aim it (override-settings-flag).</summary>
     private readonly SunGizmo _sunGizmo = new();
 
     private readonly HashSet<int> _deferredCommandsFired = [];
 
-    /// <summary>Camera views the main menu's 3D backdrop flies through (plan 20.3.1):
+    /// <summary>Camera views the main menu's 3D backdrop flies through:
     /// authored AOT keyframes over the staged world's own geometry, one of which is
     /// solved per booted mission. Empty until a retail archive is staged.</summary>
     private MenuCameraLibrary _menuCameras = MenuCameraLibrary.Empty;
@@ -205,7 +205,7 @@ public sealed partial class GameHost : IDisposable
     /// co-operative server; only the focused one drives the world and the HUD.</summary>
     private readonly Dictionary<ITitleGameplay, IHostedMission> _titleMissions = new(ReferenceEqualityComparer.Instance);
 
-    // Screen apertures the electronic sight is projected through (plan 19.8): refreshed
+    // Screen apertures the electronic sight is projected through: refreshed
     // each frame from the viewport and the eye velocity, read by the next frame's overlay.
     private Camera3D _inspectorEye = Camera3D.Default;
     /// <summary>
@@ -214,31 +214,29 @@ public sealed partial class GameHost : IDisposable
     private float _inspectorTangent = 1f;
     private float _inspectorAspect = 16f / 9f;
 
-    /// <summary>Local-light scratch the indoor lamps are distilled into each frame
-    /// (plan 17.7).</summary>
+    /// <summary>Local-light scratch the indoor lamps are distilled into each frame.</summary>
     private readonly DeferredLocalLight[] _localLightScratch = new DeferredLocalLight[160];
 
     /// <summary>The same per-frame distillation, plus what drawing each lamp's geometry
-    /// needs: its size and its Light<c>n</c> (plan 20.9.3). <see cref="DeferredLocalLight"/>
+    /// needs: its size and its Light<c>n</c>. <see cref="DeferredLocalLight"/>
     /// carries neither.</summary>
     private readonly StormLamp[] _stormLamps = new StormLamp[160];
 
-    /// <summary>The four light-field manifolds the world's point lamps occupy (plan 20.9):
+    /// <summary>The four light-field manifolds the world's point lamps occupy:
     /// the manifold's cell width, and each node's reach. A manifold of free space is 0 cells
     /// (<see cref="GiLightManifold"/>), which the view's gate admits unconditionally.</summary>
     private readonly float[] _lampFieldVoxels = new float[4];
     private readonly float[] _lampFieldRanges = new float[4];
 
-    /// <summary>In-world widgets the mouse HUD asked this frame to draw over the 3D view
-    /// (plan 16.6); cleared at the top of each frame's HUD step.</summary>
+    /// <summary>In-world widgets the mouse HUD asked this frame to draw over the 3D view;
+    /// cleared at the top of each frame's HUD step.</summary>
     private readonly List<ITaskPresenter> _taskPresenters = [];
     private readonly List<IHudOverlay> _hudOverlays = [];
 
-    /// <summary>Mission failure-screen writes that target the loaded archive
-    /// (plan 18.2).</summary>
+    /// <summary>Mission failure-screen writes that target the loaded archive.</summary>
     private List<(string Mission, string Data)> _testOutroTickWrites = [];
 
-    /// <summary>The mission warm-up gate (plan 20.8.2): fresh on every mission
+    /// <summary>The mission warm-up gate: fresh on every mission
     /// start, carrying the frame the world came up and the target it must sit
     /// stable for.</summary>
     private MissionWarmUpGate _warmUp = new(0);
@@ -247,7 +245,7 @@ public sealed partial class GameHost : IDisposable
     private readonly BombPickupWatch _bombPickup = new();
 
     /// <summary>Retail post-pass shaders the mod engine has added or retargeted, keyed by
-    /// the target stage (ADR-22): name, target and source declared in the title config,
+    /// the target stage: name, target and source declared in the title config,
     /// opened through the same VFS as the staged retail shaders and cached against
     /// <see cref="_renderRetailModules"/>.</summary>
     private readonly List<(TitlePostPass Pass, ShaderModuleId Module)> _modPasses = [];
@@ -289,7 +287,7 @@ public sealed partial class GameHost : IDisposable
     private ShelterMapTransform _giRoofTransform = ShelterMapTransform.None;
 
     /// <summary>The mission's title-sequence camera and the eased blend of its part of the
-    /// staked view (plan 20.13). Both retail missions run this camera; the menu's timed loop
+    /// staked view. Both retail missions run this camera; the menu's timed loop
     /// is the short window around kick-in before the controller takes the staked position.
     /// The presentation is the NO-INTERACTION camera of
     /// <c>ControlPresentation.cs:257-298</c>, which is only half the answer: how much of it
@@ -300,13 +298,13 @@ public sealed partial class GameHost : IDisposable
     private readonly TitlePlayerPresentation _titlePresentation = new();
 
     /// <summary>The share of the title view actually shown: 1 for the whole title view while
-    /// no key is down, eased out to the player's own view once one has been (plan 20.13.5). A
+    /// no key is down, eased out to the player's own view once one has been. A
     /// held key keeps it at 1 - the retail camera stays fastened - so the air held is flown
     /// from the staked position; the next sim tick hands the position over.</summary>
     private float _titlePresentationBlend = 1f;
 
     /// <summary>The on-screen buttons that stand for the keyboard keys the game asks for,
-    /// for a screen with no keyboard (plan 20.13.4). Drawn over the view by
+    /// for a screen with no keyboard. Drawn over the view by
     /// <see cref="DrawTitleHud()"/>; hidden the moment a real mouse moves, since the
     /// machine may then be played by either.</summary>
     private readonly TouchControls _touchControls = new();
@@ -325,25 +323,25 @@ public sealed partial class GameHost : IDisposable
     private readonly HashSet<int> _touchWheels = [];
     private readonly HashSet<int> _touchWheelsWanted = [];
 
-    /// <summary>The editor at the title screen's own mouse (plan 20.13.4).</summary>
+    /// <summary>The editor at the title screen's own mouse.</summary>
     private readonly TouchLayoutEditor _touchEditor = new();
 
     /// <summary>Where the player's edits to the on-screen mouse are kept: the live layout
     /// above, the file it lives in, and the Quit/Reset a row gets - in this, the back button's
-    /// meaning, which is ESC is (plan 20.13.4).</summary>
+    /// meaning, which is ESC is.</summary>
     private readonly HudLayoutOverrides _touchHudLayout = new(new TouchLayout());
 
-    /// <summary>A canned mouse for a process told to demonstrate it (plan 20.13.4): presses
+    /// <summary>A canned mouse for a process told to demonstrate it: presses
     /// scheduled for given frames, since exercising a screen held to probe for one steals those
     /// frames back. From <c>--touch-demo</c>.</summary>
     private readonly Queue<(string Button, float X, float Y, int Frame)> _touchScript = [];
 
-    /// <summary>The release path's occlusion field stood up once per mission (plan 20.9.10):
+    /// <summary>The release path's occlusion field stood up once per mission:
     /// 16×16 m columns behind the engine's 17.4 m test margin. Empty until the mission builds.</summary>
     private ShelterHeightField _shelterField = ShelterHeightField.Empty;
 
-    /// <summary>The full mission page 18x18, which must have been filed by every host
-    /// (ADR-33): a side that never shot it saves zeros over the real Sarge this one filed.</summary>
+    /// <summary>The full mission page 18x18, which must have been filed by every host:
+    /// a side that never shot it saves zeros over the real Sarge this one filed.</summary>
     private TextureHandle _shelterMap = TextureHandle.None;
 
     public GameHost(

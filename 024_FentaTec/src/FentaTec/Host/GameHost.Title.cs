@@ -105,7 +105,7 @@ public sealed partial class GameHost
 
 	/// <summary>
 	/// Remounts the menu and mission text on a language cvar change; they read the archive once at startup, so changing the cvar
-	/// showed mixed English and French (#170). Polled, not subscribed (#179): the change only sets a flag, which the game loop reads.
+	/// showed mixed English and French. Polled, not subscribed: the change only sets a flag, which the game loop reads.
 	/// </summary>
 	private void WatchLanguage()
 	{
@@ -165,8 +165,8 @@ public sealed partial class GameHost
 	}
 
 	/// <summary>
-	/// Remounts text and rebuilds the preview once a language change has been flagged (#172), so the cvar takes effect without a restart
-	/// and the scenes rebuild against the new table (#170). See <see cref="WatchLanguage"/>.
+	/// Remounts text and rebuilds the preview once a language change has been flagged, so the cvar takes effect without a restart
+	/// and the scenes rebuild against the new table. See <see cref="WatchLanguage"/>.
 	/// </summary>
 	private void ApplyLanguageIfDue(FrameLoopState state)
 	{

@@ -5,13 +5,12 @@ using FentaTec.Rendering;
 namespace FentaTec.Presentation.Lighting;
 
 /// <summary>
-/// The level's global light settings: the fog and ambient its keyframes define
-/// (ART-268, ART-270).
+/// The level's global light settings: the fog and ambient its keyframes define.
 /// </summary>
 /// <remarks>
 /// <para>
-/// The lowest-<c>Time</c> keyframe anywhere in the task tree supplies the values
-/// (ART-270 fix 3), rather than one found among a root's direct children.
+/// The lowest-<c>Time</c> keyframe anywhere in the task tree supplies the values,
+/// rather than one found among a root's direct children.
 /// </para>
 /// <para>
 /// Two fog bands (terrain and object) and the object ambient are decoded, along
@@ -44,7 +43,7 @@ public readonly record struct GlobalLightSettings(
         0.0f);
 
     /// <summary>
-    /// The terrain patch's own ambient (ART-270). Zero where the keyframe
+    /// The terrain patch's own ambient. Zero where the keyframe
     /// defines none.
     /// </summary>
     public Vector3f TerrainAmbient { get; init; }
@@ -53,7 +52,7 @@ public readonly record struct GlobalLightSettings(
     /// Reads the planet's global light from the level's tasks: the fog and its
     /// colour multipliers, and the object ambient, from whichever
     /// <see cref="KeyframeType"/> keyframe comes first by time, walked through
-    /// the whole task tree (ART-270 fix 3) rather than a root's direct children.
+    /// the whole task tree rather than a root's direct children.
     /// </summary>
     public static GlobalLightSettings Read(GameTask levelRoot)
     {
