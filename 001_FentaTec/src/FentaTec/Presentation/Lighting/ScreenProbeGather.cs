@@ -96,9 +96,9 @@ internal sealed class ScreenProbeGather
         _device.SetComputeUniform(_screenGather, "uAtlasSize", new Vector3f((float)_width, (float)_height, 0f));
         // The lookup bucket count and the cell size of 8 must match the values the surface-cache
         // lookup was built with. The same constants appear in every gather.
-        _device.SetComputeUniform(_screenGather, "uLookupBuckets", 2097152);
+        _device.SetComputeUniform(_screenGather, "uLookupBuckets", SurfaceCacheLookup.Buckets);
         _device.SetComputeUniform(_screenGather, "uLookupMin", _bindings.Lookup.Minimum);
-        _device.SetComputeUniform(_screenGather, "uLookupCell", 8f);
+        _device.SetComputeUniform(_screenGather, "uLookupCell", SurfaceCacheLookup.CellMetres);
         _device.SetComputeUniform(_screenGather, "uUnproject", unproject.XScale, unproject.YScale, unproject.Near, unproject.Far);
         _device.SetComputeUniform(_screenGather, "uViewToWorld0", viewToWorld.Column1);
         _device.SetComputeUniform(_screenGather, "uViewToWorld1", viewToWorld.Column2);
@@ -176,9 +176,9 @@ internal sealed class ScreenProbeGather
         _bindings.BindTerrainHeights(_pixelGather);
         _bindings.WriteSkyHarmonics(_pixelGather);
         _device.SetComputeUniform(_pixelGather, "uAtlasSize", new Vector3f((float)_width, (float)_height, 0f));
-        _device.SetComputeUniform(_pixelGather, "uLookupBuckets", 2097152);
+        _device.SetComputeUniform(_pixelGather, "uLookupBuckets", SurfaceCacheLookup.Buckets);
         _device.SetComputeUniform(_pixelGather, "uLookupMin", _bindings.Lookup.Minimum);
-        _device.SetComputeUniform(_pixelGather, "uLookupCell", 8f);
+        _device.SetComputeUniform(_pixelGather, "uLookupCell", SurfaceCacheLookup.CellMetres);
         _device.SetComputeUniform(_pixelGather, "uUnproject", unproject.XScale, unproject.YScale, unproject.Near, unproject.Far);
         _device.SetComputeUniform(_pixelGather, "uViewToWorld0", viewToWorld.Column1);
         _device.SetComputeUniform(_pixelGather, "uViewToWorld1", viewToWorld.Column2);
@@ -281,9 +281,9 @@ internal sealed class ScreenProbeGather
             _bindings.BindTerrainHeights(shader);
             _bindings.WriteSkyHarmonics(shader);
             _device.SetComputeUniform(shader, "uAtlasSize", new Vector3f((float)_width, (float)_height, 0f));
-            _device.SetComputeUniform(shader, "uLookupBuckets", 2097152);
+            _device.SetComputeUniform(shader, "uLookupBuckets", SurfaceCacheLookup.Buckets);
             _device.SetComputeUniform(shader, "uLookupMin", _bindings.Lookup.Minimum);
-            _device.SetComputeUniform(shader, "uLookupCell", 8f);
+            _device.SetComputeUniform(shader, "uLookupCell", SurfaceCacheLookup.CellMetres);
             _device.SetComputeUniform(shader, "uUnproject", unproject.XScale, unproject.YScale, unproject.Near, unproject.Far);
             // Without a previous unprojection, the current one is reused, so reprojection treats
             // the projection as unchanged since last frame.

@@ -245,8 +245,8 @@ public sealed class SurfaceCacheLighting : IDisposable
         // constants passed here are fixed, and are not derived from the layout.
         return lookup == null ? SurfaceCacheBinding.None : new SurfaceCacheBinding(
             _pages, lookup.Cells, lookup.Pages, _device.CardAlbedo, _device.CardDepth,
-            FinalLighting, Width, Height, 2097152, lookup.Minimum,
-            8f, cameraToCache, bounceScale);
+            FinalLighting, Width, Height, SurfaceCacheLookup.Buckets, lookup.Minimum,
+            SurfaceCacheLookup.CellMetres, cameraToCache, bounceScale);
     }
 
     /// <summary>

@@ -139,10 +139,10 @@ internal sealed class SurfaceCacheRadianceVolume
         var atlasSize = new Vector3f(_width, _height, 0f);
         _device.SetComputeUniform(_cacheUpdate, "uAtlasSize", ref atlasSize);
         // These lookup constants must match how the lookup cells were built.
-        _device.SetComputeUniform(_cacheUpdate, "uLookupBuckets", 2097152);
+        _device.SetComputeUniform(_cacheUpdate, "uLookupBuckets", SurfaceCacheLookup.Buckets);
         Vector3f lookupMinimum = _bindings.Lookup.Minimum;
         _device.SetComputeUniform(_cacheUpdate, "uLookupMin", ref lookupMinimum);
-        _device.SetComputeUniform(_cacheUpdate, "uLookupCell", 8f);
+        _device.SetComputeUniform(_cacheUpdate, "uLookupCell", SurfaceCacheLookup.CellMetres);
 
         _device.SetComputeUniform(_cacheUpdate, "uCacheOrigin", ref _cacheOriginRelative);
         _device.SetComputeUniform(_cacheUpdate, "uCacheSpacing", _cacheSpacing);
