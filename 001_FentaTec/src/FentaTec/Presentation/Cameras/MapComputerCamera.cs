@@ -198,13 +198,12 @@ public sealed class MapComputerCamera
     {
         get
         {
-            float raw = Phase switch
+            return Phase switch
             {
                 MapComputerPhase.Ascend => 0.55f * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / AscendSeconds, 0f, 1f)),
                 MapComputerPhase.Descend => 0.55f * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / DescendSeconds, 0f, 1f)),
                 _ => 0f,
             };
-            return raw;
         }
     }
 

@@ -117,13 +117,12 @@ internal sealed class LevelLamps : IHostService, IDisposable
     /// </summary>
     private static string Describe(LampSwitchboard board, int index)
     {
-        string mode = board.ModeOf(index) switch
+        return board.ModeOf(index) switch
         {
             LampMode.Off => board.IsFaulty(index) ? "off, with a faulty tube" : "off",
             LampMode.Broken => board.IsSupplied(index) ? "broken, and flickering" : "broken, and dark until dusk",
             _ => board.IsSupplied(index) ? "on" : "on, and dark until dusk",
         };
-        return mode;
     }
 
     /// <summary>
