@@ -408,7 +408,7 @@ public sealed partial class GameHost : IDisposable
                 // Resume and restart both reload the current mission id; restart also clears the
                 // campaign flag so the level starts fresh.
                 _resumeMission = () => { state.ShellHost?.ReportLoadStarted(); RequestMission(_session.Mission?.Id); };
-                _restartMission = () => { state.ShellHost?.ReportLoadStarted(); _resumeCampaignLocation0 = false; RequestMission(_session.Mission?.Id); };
+                _restartMission = () => { state.ShellHost?.ReportLoadStarted(); _resumeCampaignLocation = false; RequestMission(_session.Mission?.Id); };
                 ShellHost shellHost = state.ShellHost = new(
                     (missionId, difficulty) => { state.ShellHost?.ReportLoadStarted(); ResumeConditions(); StartNewMission(state, missionId, difficulty); },
                     SetMissionConditions,

@@ -23,18 +23,18 @@ public sealed partial class GameHost
     /// Whether the next ask for the running mission resumes it where the campaign stands rather
     /// than loading it afresh. A restart clears it for that one ask; every ask sets it again.
     /// </summary>
-    private bool _resumeCampaignLocation0 = true;
+    private bool _resumeCampaignLocation = true;
 
     /// <summary>
     /// Asks for mission <paramref name="id"/> from the menus over it. The running mission is
-    /// resumed where it stands while <see cref="_resumeCampaignLocation0"/> holds: the menus close
+    /// resumed where it stands while <see cref="_resumeCampaignLocation"/> holds: the menus close
     /// over it. Any other mission, or the running one after a restart cleared the flag, is loaded
     /// afresh. Without a mission there is nothing to ask for.
     /// </summary>
     private void RequestMission(int? id)
     {
-        bool resume = _resumeCampaignLocation0;
-        _resumeCampaignLocation0 = true;
+        bool resume = _resumeCampaignLocation;
+        _resumeCampaignLocation = true;
         if (id is not { } missionId)
         {
             return;
@@ -61,7 +61,7 @@ public sealed partial class GameHost
     private void StartNewMission(FrameLoopState state, int missionId, int difficulty)
     {
         _mission.ResetPlayerLife((int?)_options.Difficulty ?? Math.Clamp(difficulty, 0, 2));
-        _resumeCampaignLocation0 = true;
+        _resumeCampaignLocation = true;
         GoIntoMission(state, missionId);
     }
 

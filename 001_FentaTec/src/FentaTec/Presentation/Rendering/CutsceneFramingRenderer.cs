@@ -75,12 +75,12 @@ public static class CutsceneFramingRenderer
             hud?.DrawHandicamTimecode(batch, frame, viewportWidth, viewportHeight);
         }
         // The factor is clamped to [0,1]. A value of 1 means no letterbox.
-        float height128 = Math.Clamp(frame.ViewportHeightFactor, 0f, 1f);
-        if (height128 < 1f)
+        float heightFactor = Math.Clamp(frame.ViewportHeightFactor, 0f, 1f);
+        if (heightFactor < 1f)
         {
             // Each bar covers half the unused height plus 1px. For factor 0.5 and height 600:
             // 0.5*601*0.5+1 = 151.25px per bar.
-            float bar = ((1f - height128) * (height + 1f) * 0.5f) + 1f;
+            float bar = ((1f - heightFactor) * (height + 1f) * 0.5f) + 1f;
             var black = Bgra32.FromRgb(0, 0, 0);
             DrawQuad(batch, 0f, 0f, width, bar, black);
             DrawQuad(batch, 0f, height - bar, width, height, black);

@@ -375,11 +375,11 @@ public sealed class WorldRenderer : IWorldPresenter, IDisposable, IShatterableWo
             if (!ApplyClip(entry, fromEye, ref clipApplied)) continue;
             if (collectGlows) GatherGlows(displayed, in entry);
             var subsets = model.Subsets ?? _subsets.ResolveSubsets(scene, model, displayed);
-            var cull2 = cullBackfaces && model.CanCull ? CullMode.Clockwise : CullMode.None;
-            if (cull2 != applied)
+            var cullMode = cullBackfaces && model.CanCull ? CullMode.Clockwise : CullMode.None;
+            if (cullMode != applied)
             {
-                _device.SetCullMode(cull2);
-                applied = cull2;
+                _device.SetCullMode(cullMode);
+                applied = cullMode;
             }
             if (entry.Moving)
             {

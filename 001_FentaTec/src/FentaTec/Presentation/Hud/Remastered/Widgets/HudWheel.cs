@@ -339,10 +339,10 @@ public static partial class HudWheel
         if (hovered.Count.Length > 0)
         {
             // BlurSigma is reused here purely as the count's text size in units.
-            float tick2 = BlurSigma * unit;
-            float countWidth = UiPainter.MeasureLabel(context.Fonts.Value, hovered.Count, tick2, 0.04f);
+            float countSize = BlurSigma * unit;
+            float countWidth = UiPainter.MeasureLabel(context.Fonts.Value, hovered.Count, countSize, 0.04f);
             context.Painter.DrawLabel(context.Fonts.Value, hovered.Count, new UiVec2(centre.X - countWidth * 0.5f, centre.Y + size + 8f * unit),
-                tick2, HudDrawContext.Fade(palette.Primary, open), 0.04f);
+                countSize, HudDrawContext.Fade(palette.Primary, open), 0.04f);
         }
     }
 
