@@ -213,25 +213,25 @@ public sealed partial class GameHost
             task.DrawParticles(ref eye, ref projection, smoothPresentation ? tickBlend : 1f);
         }
         _stormEyeMetres = eye.Position;
-        if (_storm is { } torm)
+        if (_storm is { } storm)
         {
-            torm.Indoors = cameraIndoors;
-            if (Viewpoint?.BodyPositionUnits is { Z: var torZ })
+            storm.Indoors = cameraIndoors;
+            if (Viewpoint?.BodyPositionUnits is { Z: var bodyZ })
             {
                 // The body height arrives in title units and is divided by TitleUnitsPerMetre to
                 // give metres for the storm.
-                torm.GroundHeightMetres = torZ / TitleUnitsPerMetre;
-                torm.Ground = Viewpoint.GroundTrace;
-                torm.UnitsPerMetre = TitleUnitsPerMetre;
+                storm.GroundHeightMetres = bodyZ / TitleUnitsPerMetre;
+                storm.Ground = Viewpoint.GroundTrace;
+                storm.UnitsPerMetre = TitleUnitsPerMetre;
             }
         }
-        if (_storm is { IsActive: true } tormFx)
+        if (_storm is { IsActive: true } activeStorm)
         {
             var sun = _timeOfDay.EffectiveSun.GetValueOrDefault();
             var stormSunColour = sun.Colour * LightingCVars.SunScale.Value * LightingCVars.LightScale.Value;
             // The last argument scales inversely with scene exposure. The floor of 0.001 keeps it
             // finite, at no more than 5000.
-            tormFx.Draw(
+            activeStorm.Draw(
                 in eye,
                 in projection,
                 smoothPresentation ? tickBlend : 1f,

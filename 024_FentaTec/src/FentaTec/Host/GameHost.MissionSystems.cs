@@ -424,7 +424,7 @@ public sealed partial class GameHost
         }
 
         LoadedMission d = b.Loaded;
-        LevelTask mle = b.LevelRoot;
+        LevelTask levelRoot = b.LevelRoot;
         ObjectCollisionIndex solids;
         IWorldPresenter modern;
         WorldScene ws;
@@ -498,7 +498,7 @@ public sealed partial class GameHost
     private void MissionSceneView(MissionBuild b)
     {
         LoadedMission d = b.Loaded;
-        LevelTask mle = b.LevelRoot;
+        LevelTask levelRoot = b.LevelRoot;
 
         // The presenter's placement list follows the mission's placements.
         WorldScene sceneWalk = b.Scene ?? throw MissingSystem("Scene");
@@ -508,10 +508,10 @@ public sealed partial class GameHost
         _rain?.Dispose();
         // 1200 and 900 are the particle counts given to the rain and snow renderers.
         _rain = new RainRenderer(_device, _logger, 1200);
-        _rain.ReadParams(mle);
+        _rain.ReadParams(levelRoot);
         _snow?.Dispose();
         _snow = new SnowRenderer(_device, _logger, 900);
-        _snow.ReadParams(mle);
+        _snow.ReadParams(levelRoot);
 
         _storm?.Dispose();
         _storm = new StormRenderer(_device, _logger);

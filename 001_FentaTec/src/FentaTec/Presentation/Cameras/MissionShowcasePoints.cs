@@ -376,7 +376,7 @@ public static class MissionShowcasePoints
                     // between zero and one. Shortlist keeps the first of each cell rather than the
                     // best, so the shortlist may lack this best candidate.
                     var headline = ranked[i].Score / best * (ranked[j].Score / best) * (ranked[k].Score / best);
-                    var franchise =
+                    var repeatsFamily =
                         ranked[i].Family == ranked[j].Family
                         || ranked[j].Family == ranked[k].Family
                         || ranked[k].Family == ranked[i].Family;
@@ -387,7 +387,7 @@ public static class MissionShowcasePoints
                     var score = Math.Sqrt(shortest * (perimeter / 3.0))
                         * (0.35 + (0.65 * triangleness))
                         * (0.45 + (0.55 * Math.Cbrt(headline)))
-                        * (franchise ? FamilyRepeatPenalty : 1.0);
+                        * (repeatsFamily ? FamilyRepeatPenalty : 1.0);
                     if (score > bestScore)
                     {
                         bestScore = score;

@@ -146,7 +146,7 @@ public sealed class HudReactiveState
             return 1f;
         }
 
-        (float since, bool insign, float resting) = part switch
+        (float since, bool attended, float resting) = part switch
         {
             HudParts.Status => (
                 this._statusAt,
@@ -161,7 +161,7 @@ public sealed class HudReactiveState
                 density == HudDensity.Minimal ? 0f : 0.4f),
             _ => (this.Seconds, true, 1f),
         };
-        if (insign)
+        if (attended)
         {
             // Active, low on ammo, reloading or empty: always attended so the low-round warning stays present.
             return 1f;
