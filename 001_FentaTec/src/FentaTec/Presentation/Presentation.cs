@@ -9,7 +9,6 @@ using FentaTec.Core.Numerics;
 using FentaTec.Input;
 using FentaTec.Rendering;
 using FentaTec.UI.Kit;
-using RHI = FentaTec.UI.Rhi;
 
 /// <summary>Per-frame inputs for the first-person presentation pass.</summary>
 public readonly record struct FirstPersonFrame(

@@ -16,7 +16,6 @@ using FentaTec.Rendering;
 using FentaTec.UI;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Screens;
-using SysMatrix4x4 = System.Numerics.Matrix4x4;
 
 namespace FentaTec.Host;
 

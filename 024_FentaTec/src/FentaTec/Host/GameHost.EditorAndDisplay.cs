@@ -18,7 +18,6 @@ using FentaTec.UI;
 using FentaTec.UI.Drawing;
 using FentaTec.UI.Layout;
 using FentaTec.UI.Rhi;
-using UiVector2 = System.Numerics.Vector2;
 
 namespace FentaTec.Host;
 

@@ -26,7 +26,6 @@ using FentaTec.Game.Ai;
 using FentaTec.Game.Multiplayer;
 using FentaTec.Game.Multiplayer.Modes;
 using FentaTec.Scripting;
-using Action = System.Action;
 using FentaTec.Game.Level;
 using FentaTec.Host.Audio;
 using FentaTec.Host.Multiplayer;
@@ -34,9 +33,6 @@ using FentaTec.Presentation.Cameras;
 using FentaTec.Presentation.Hud;
 using FentaTec.Presentation.Lighting;
 using FentaTec.Presentation.Rendering;
-using MaterialMissionLoader = FentaTec.Game.World.MissionLoader;
-using SceneMissionLoader = FentaTec.Game.World.MissionLoader;
-using ServerTransport = System.Net.IPEndPoint;
 
 using Color = FentaTec.Core.Graphics.Bgra32;
 
