@@ -31,9 +31,7 @@ public static class DayNightBinding
         {
             // The copy is a struct value, so setting Ambient leaves the caller's authored settings
             // unchanged.
-            var outdoors = authored;
-            outdoors = outdoors with { Ambient = l.Ambient };
-            return outdoors;
+            return authored with { Ambient = l.Ambient };
         }
         // Direction is reversed, so a light authored pointing down (0,-1,0) becomes (0,1,0) under
         // an authored night.

@@ -120,9 +120,7 @@ internal sealed class DistanceFieldResidency : IDisposable
         if (!_device.Capabilities.SupportsRayQuery || !RayTracingCVars.HardwareRayTracing.Value)
         {
             // Without the ray-query path the field is shown at a coarser resolution.
-            GlobalDistanceFieldSettings settings = GlobalDistanceFieldSettings.Default;
-            settings = settings with { Resolution = 128 };
-            return settings;
+            return GlobalDistanceFieldSettings.Default with { Resolution = 128 };
         }
 
         return GlobalDistanceFieldSettings.Default;
