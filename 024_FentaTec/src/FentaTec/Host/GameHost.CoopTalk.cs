@@ -135,7 +135,7 @@ public partial class GameHost
                 return;
             }
 
-            talk.Mark(Int3.From(AimedPoint() * 4096.0));
+            talk.Mark(Int3.From(AimedPoint() * TitleUnitsPerMetre));
         });
 
         console.Commands.Add("coop_kick", "Puts a player out of the co-op room this game hosts, by its name.", context =>
@@ -186,7 +186,7 @@ public partial class GameHost
         {
             // Marks arrive in world units and are kept in metres, like the eye position they are
             // drawn against.
-            Vector3d at = mark.Position.ToVector() / 4096.0;
+            Vector3d at = mark.Position.ToVector() / TitleUnitsPerMetre;
             _coopMarks.Add((Abbreviate(mark.Entity), at, now));
             _audioOut.Sounds?.PlayDefinition("pickup");
         }
@@ -232,10 +232,10 @@ public partial class GameHost
         var eye = _inspectorEye;
         Vector3f f = eye.Orientation.Row3;  // The forward row of the pose.
         var direction = new Vector3d(f.X, f.Y, f.Z);
-        Vector3d from = eye.Position * 4096.0;
+        Vector3d from = eye.Position * TitleUnitsPerMetre;
         // The ray reaches 300 m ahead. When nothing is hit within that range, or the level has no
         // wall caster, the mark goes 100 m in front of the eye.
-        Vector3d to = from + direction * 300.0 * 4096.0;
+        Vector3d to = from + direction * 300.0 * TitleUnitsPerMetre;
         WorldRayCast? ray = _mission.Collision.EffectWalls;
         WorldRayHit wall = default;
         if (ray is null || !ray(from, to, out wall))
@@ -244,7 +244,7 @@ public partial class GameHost
         }
 
         // A wall hit comes back in world units, so it is divided back into metres.
-        return wall.Position / 4096.0;
+        return wall.Position / TitleUnitsPerMetre;
     }
 
     /// <summary>

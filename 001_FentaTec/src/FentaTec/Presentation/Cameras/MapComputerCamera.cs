@@ -200,8 +200,8 @@ public sealed class MapComputerCamera
         {
             return Phase switch
             {
-                MapComputerPhase.Ascend => 0.55f * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / AscendSeconds, 0f, 1f)),
-                MapComputerPhase.Descend => 0.55f * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / DescendSeconds, 0f, 1f)),
+                MapComputerPhase.Ascend => PeakMotionBlur * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / AscendSeconds, 0f, 1f)),
+                MapComputerPhase.Descend => PeakMotionBlur * MathF.Sin(MathF.PI * Math.Clamp(_phaseElapsed / DescendSeconds, 0f, 1f)),
                 _ => 0f,
             };
         }

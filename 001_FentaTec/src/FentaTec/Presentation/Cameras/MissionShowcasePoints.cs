@@ -635,8 +635,8 @@ public static class MissionShowcasePoints
             // ShowcasePoint is written back whole, because the list's indexer returns a copy.
             var point = points[i];
             var pulled = orbit;
-            pulled.Radius = Math.Max(20.0 / 1.0, orbit.Radius * factor);
-            pulled.Height = Math.Max(8.0 * 1.0, orbit.Height * factor);
+            pulled.Radius = Math.Max(Structure.ClosestOrbitMetres, orbit.Radius * factor);
+            pulled.Height = Math.Max(Structure.LowestOrbitMetres, orbit.Height * factor);
             point.Orbit = pulled;
             points[i] = point;
         }
