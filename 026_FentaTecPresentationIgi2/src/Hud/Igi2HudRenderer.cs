@@ -1003,11 +1003,11 @@ private void MeasureComputer(Igi2TitlePlayer title, int screenWidth, int screenH
 {
     // For example, a 1080-high screen gives a scale of 2.25. A 1920-wide screen then lays out
     // 853.3 units across.
-    _computerScale = screenHeight / (float)ComputerLines;
+    _computerScale = screenHeight / ComputerLines;
     Igi2ComputerDisplay? display = title.ComputerDisplay;
     if (display is not null)
     {
-        display.Width = screenWidth / (float)_computerScale;
+        display.Width = screenWidth / _computerScale;
         display.Height = ComputerLines;
         display.Fonts = this;
     }
