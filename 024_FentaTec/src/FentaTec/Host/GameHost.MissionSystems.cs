@@ -35,7 +35,7 @@ public sealed partial class GameHost
             throw MissingSystem("Scene");
         }
 
-        LoadedMission d = b.Loaded;
+        LoadedMission loaded = b.Loaded;
         LevelTask levelRoot = b.LevelRoot;
         int m = b.Id;
         bool promoted = b.Promoted;
@@ -50,7 +50,7 @@ public sealed partial class GameHost
             // The ground presenter is tried first; only when it yields nothing does a usable
             // terrain fall back to the terrain presenter, and with neither the level has no
             // terrain and later runs sunless.
-            _terrain ??= d.Terrain is { IsUsable: true } td
+            _terrain ??= loaded.Terrain is { IsUsable: true } td
                 ? _presentation.Presenters.Create<TerrainPresentationRequest, ITerrainPresenter>(new TerrainPresentationRequest(_device,
                                                                                  TerrainSurface.Build(td, levelRoot, _logger),
                                                                                  _logger,
@@ -251,13 +251,13 @@ public sealed partial class GameHost
     private void MissionAdornments(MissionBuild b)
     {
         bool promoted = b.Promoted;
-        LoadedMission d = b.Loaded;
+        LoadedMission loaded = b.Loaded;
         LevelTask le = b.LevelRoot;
         // One request feeds the forest, water and weather presenters, so model and texture lookups
         // go through the same loaded mission for all three.
         ScenePresentationRequest sceneRequest = new(_device, le, _resources,
-                                                    n => d.TryGetModel(n, out var m) ? m : null,
-                                                    (n, s) => d.TryGetTextureName(n, s, out var t) ? t : null,
+                                                    n => loaded.TryGetModel(n, out var m) ? m : null,
+                                                    (n, s) => loaded.TryGetTextureName(n, s, out var t) ? t : null,
                                                     _logger, _title?.Services);
 
         _forest?.Dispose();
@@ -272,7 +272,7 @@ public sealed partial class GameHost
         _arming = null;
         NotifyMissionBuilt();
 
-        _logger.Information("Mission", $"{(promoted ? "Promoted" : "Loaded")} {d}.");
+        _logger.Information("Mission", $"{(promoted ? "Promoted" : "Loaded")} {loaded}.");
     }
 
     /// <summary>Clears out the last level's task presenters, ahead of building a new level's ones.</summary>
@@ -335,9 +335,9 @@ public sealed partial class GameHost
     /// </summary>
     private void MissionSounds(MissionBuild b)
     {
-        LoadedMission d = b.Loaded;
+        LoadedMission loaded = b.Loaded;
         bool promoted = b.Promoted;
-        _mission.Terrain = d.Terrain is { IsUsable: true } td ? td : null;
+        _mission.Terrain = loaded.Terrain is { IsUsable: true } td ? td : null;
 
         // A promoted level already had its sounds; they are reset so mounting below does not add
         // them a second time.
@@ -346,7 +346,7 @@ public sealed partial class GameHost
             ResetSoundsForMission();
         }
 
-        MountMissionSounds(d);
+        MountMissionSounds(loaded);
         _audioOut.Music?.Play("game_music");
     }
 
@@ -423,8 +423,6 @@ public sealed partial class GameHost
             throw MissingSystem("Cutscenes");
         }
 
-        LoadedMission d = b.Loaded;
-        LevelTask levelRoot = b.LevelRoot;
         ObjectCollisionIndex solids;
         IWorldPresenter modern;
         WorldScene ws;
@@ -497,7 +495,7 @@ public sealed partial class GameHost
     /// </summary>
     private void MissionSceneView(MissionBuild b)
     {
-        LoadedMission d = b.Loaded;
+        LoadedMission loaded = b.Loaded;
         LevelTask levelRoot = b.LevelRoot;
 
         // The presenter's placement list follows the mission's placements.
@@ -518,7 +516,7 @@ public sealed partial class GameHost
 
         // The shelter field is built before it is handed to the storm, which takes whatever
         // _shelterField holds at that point.
-        BuildShelterField(sceneWalk, d);
+        BuildShelterField(sceneWalk, loaded);
         StartTerrainRaster();
         _storm.SetShelter(_shelterField);
         ApplyWeatherSettings();
