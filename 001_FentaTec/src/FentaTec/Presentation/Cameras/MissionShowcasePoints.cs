@@ -376,7 +376,7 @@ public static class MissionShowcasePoints
                     // between zero and one. Shortlist keeps the first of each cell rather than the
                     // best, so the shortlist may lack this best candidate.
                     var headline = ranked[i].Score / best * (ranked[j].Score / best) * (ranked[k].Score / best);
-                    var franchise =
+                    var repeatsFamily =
                         ranked[i].Family == ranked[j].Family
                         || ranked[j].Family == ranked[k].Family
                         || ranked[k].Family == ranked[i].Family;
@@ -387,7 +387,7 @@ public static class MissionShowcasePoints
                     var score = Math.Sqrt(shortest * (perimeter / 3.0))
                         * (0.35 + (0.65 * triangleness))
                         * (0.45 + (0.55 * Math.Cbrt(headline)))
-                        * (franchise ? FamilyRepeatPenalty : 1.0);
+                        * (repeatsFamily ? FamilyRepeatPenalty : 1.0);
                     if (score > bestScore)
                     {
                         bestScore = score;
@@ -635,8 +635,8 @@ public static class MissionShowcasePoints
             // ShowcasePoint is written back whole, because the list's indexer returns a copy.
             var point = points[i];
             var pulled = orbit;
-            pulled.Radius = Math.Max(20.0 / 1.0, orbit.Radius * factor);
-            pulled.Height = Math.Max(8.0 * 1.0, orbit.Height * factor);
+            pulled.Radius = Math.Max(Structure.ClosestOrbitMetres, orbit.Radius * factor);
+            pulled.Height = Math.Max(Structure.LowestOrbitMetres, orbit.Height * factor);
             point.Orbit = pulled;
             points[i] = point;
         }
