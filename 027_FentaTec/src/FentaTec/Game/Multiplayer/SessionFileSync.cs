@@ -155,7 +155,7 @@ public sealed class SessionFileSync
         {
             _logger.Information(LogCategory,
                 $"{wanted.Count} of the {list.Files.Count} files map {list.Map} plays from differ here; " +
-                $"fetching {(long)list.Files.Where((_, i) => _incoming.ContainsKey(i)).Sum(f => f.Size) / 1024} KiB from the server: " +
+                $"fetching {list.Files.Where((_, i) => _incoming.ContainsKey(i)).Sum(f => f.Size) / 1024} KiB from the server: " +
                 $"{string.Join(", ", wanted.Take(6).Select(i => list.Files[i].Path))}{(wanted.Count > 6 ? ", ..." : string.Empty)}.");
             // Only called when something is wanted. With an empty list, or when every file
             // matched, Settled is true straight away.

@@ -82,7 +82,7 @@ public static class AmmoPickupCatalog
 
         // Only an AmmoPickup reads Ammo as a count; on other tasks Ammo serves only as a row name
         // in TryResolve.
-        if (string.Equals(((GameTask)pickup.Task).Type.Name, "AmmoPickup", StringComparison.Ordinal)
+        if (string.Equals(pickup.Task.Type.Name, "AmmoPickup", StringComparison.Ordinal)
             && pickup.Task.TryGetValue("Ammo", out object? shapedAmount))
         {
             // The value may arrive boxed as any of several numeric types; anything

@@ -34,9 +34,7 @@ public static class DeclaredTaskValues
     /// </summary>
     public static string FirstTextNamed(DeclaredTask task, string fragment)
     {
-        // The cast assumes every DeclaredTask handed in is a GameTask; any other implementation
-        // throws InvalidCastException here.
-        IReadOnlyList<TaskParameter> declared = ((GameTask)task).Type.Parameters;
+        IReadOnlyList<TaskParameter> declared = task.Type.Parameters;
         // Parameter index i doubles as the value slot for GetValue, so the declared list and the
         // stored values must line up by position.
         for (int i = 0; i < declared.Count; i++)
@@ -62,7 +60,7 @@ public static class DeclaredTaskValues
     /// </summary>
     public static string FirstNonBlankTextNamed(DeclaredTask task, string fragment)
     {
-        IReadOnlyList<TaskParameter> declared = ((GameTask)task).Type.Parameters;
+        IReadOnlyList<TaskParameter> declared = task.Type.Parameters;
         for (int i = 0; i < declared.Count; i++)
         {
             // A name match whose value is "", " " or any other whitespace is passed over, and the
@@ -147,7 +145,7 @@ public static class DeclaredTaskValues
         // Spaces are stripped from both sides, so "max speed" finds a declared "MaxSpeed" or "max
         // speed".
         string compact = compactName.Replace(" ", string.Empty, StringComparison.Ordinal);
-        IReadOnlyList<TaskParameter> declared = ((GameTask)task).Type.Parameters;
+        IReadOnlyList<TaskParameter> declared = task.Type.Parameters;
         for (int i = 0; i < declared.Count; i++)
         {
             // A name match whose payload is not a float is skipped rather than ending the search,

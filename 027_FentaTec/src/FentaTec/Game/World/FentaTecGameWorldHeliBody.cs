@@ -299,7 +299,7 @@ public sealed class RetailHeliBody : RetailRigidBody
             X87 heading = (X87)1d / X87.Sqrt((X87)m[0] * m[0] + (X87)m[3] * m[3]);
             float nx = ((X87)m[0] * heading).F;
             X87 ny = (X87)m[3] * heading;
-            X87 tilt = 0.0f * (X87)m[8] + (X87)ny * m[5] + (X87)nx * m[2];
+            X87 tilt = 0.0f * (X87)m[8] + ny * m[5] + (X87)nx * m[2];
             // The sign flips when the body is upside down (m[8] ≤ 0), so the correction always
             // turns toward level.
             amount = m[8] > 0f ? tilt * -0.7f : tilt * 0.7f;

@@ -171,9 +171,9 @@ public sealed record PlacedDoor(
         // was never initialised still places itself before it is read.
         if (!_placed)
         {
-            float[] b = { (float)Orientation.M11, (float)Orientation.M12, (float)Orientation.M13,
-                          (float)Orientation.M21, (float)Orientation.M22, (float)Orientation.M23,
-                          (float)Orientation.M31, (float)Orientation.M32, (float)Orientation.M33 };
+            float[] b = { Orientation.M11, Orientation.M12, Orientation.M13,
+                          Orientation.M21, Orientation.M22, Orientation.M23,
+                          Orientation.M31, Orientation.M32, Orientation.M33 };
             PlaceAtStart(b);
         }
         // Place and Swing are re-run only when the state's slide or angle differs from the one

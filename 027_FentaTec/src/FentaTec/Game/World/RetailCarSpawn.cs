@@ -192,10 +192,9 @@ public static class RetailCarSpawn {
 
         object? VA(string compact) {
             var wanted = compact.Replace(" ", string.Empty, StringComparison.Ordinal);
-            // The first matching parameter wins, and the task must be a GameTask or the cast
-            // throws.
-            for (var i = 0; i < ((GameTask)task).Type.Parameters.Count; i++) {
-                var name = ((GameTask)task).Type.Parameters[i];
+            // The first matching parameter wins.
+            for (var i = 0; i < task.Type.Parameters.Count; i++) {
+                var name = task.Type.Parameters[i];
                 if (name.Name.Replace(" ", string.Empty, StringComparison.Ordinal).Equals(wanted, StringComparison.OrdinalIgnoreCase))
                     return task.GetValue(i);
             }

@@ -254,7 +254,7 @@ public static class RetailPlaneSpawn
         // Only spaces are removed, so "Original thrust" matches "OriginalThrust" in any letter
         // case. Tabs and other whitespace still count.
         string wanted = compact.Replace(" ", string.Empty, StringComparison.Ordinal);
-        var parameters = ((FentaTec.Engine.Tasks.GameTask)task).Type.Parameters;
+        var parameters = task.Type.Parameters;
         for (int index = 0; index < parameters.Count; ++index)
             if (parameters[index].Name.Replace(" ", string.Empty, StringComparison.Ordinal)
                 .Equals(wanted, StringComparison.OrdinalIgnoreCase))

@@ -310,8 +310,8 @@ public abstract class RetailRigidBody
         // The axes are paired as inverse slot 0 from izz, b and c; slot 1 from iyy, c and a; slot
         // 2 from ixx, b and a. For mass 12 and extents 1, 2, 3, izz = 13, giving 1/13.
         FentaTec.Core.Numerics.X87 halfFootSquared = (FentaTec.Core.Numerics.X87)a * (FentaTec.Core.Numerics.X87)a;
-        float ixx = (((FentaTec.Core.Numerics.X87)b2 + (FentaTec.Core.Numerics.X87)halfFootSquared) * (FentaTec.Core.Numerics.X87)mass * (FentaTec.Core.Numerics.X87)(1.0f / 12.0f)).F;
-        float iyy = (((FentaTec.Core.Numerics.X87)c2 + (FentaTec.Core.Numerics.X87)halfFootSquared) * (FentaTec.Core.Numerics.X87)mass * (FentaTec.Core.Numerics.X87)(1.0f / 12.0f)).F;
+        float ixx = (((FentaTec.Core.Numerics.X87)b2 + halfFootSquared) * (FentaTec.Core.Numerics.X87)mass * (FentaTec.Core.Numerics.X87)(1.0f / 12.0f)).F;
+        float iyy = (((FentaTec.Core.Numerics.X87)c2 + halfFootSquared) * (FentaTec.Core.Numerics.X87)mass * (FentaTec.Core.Numerics.X87)(1.0f / 12.0f)).F;
         float izz = (((FentaTec.Core.Numerics.X87)c2 + (FentaTec.Core.Numerics.X87)b2) * (FentaTec.Core.Numerics.X87)mass * (FentaTec.Core.Numerics.X87)(1.0f / 12.0f)).F;
         Mass = mass;
         InverseInertia[0] = ((FentaTec.Core.Numerics.X87)1.0f / (FentaTec.Core.Numerics.X87)izz).F;
