@@ -54,8 +54,7 @@ public sealed class LagCompensation
         // The fraction is kept within one tick. The result never lies after the command tick or
         // more than MaxUnlag seconds before it. For example, at 60 ticks with a 0.2 s cap, command
         // 1000 and view 900 gives 988.
-        double watched = Math.Clamp(viewTick + Math.Clamp((double)fraction, 0d, 1d), commandTick - MaxUnlag * TickRate, commandTick);
-        return watched;
+        return Math.Clamp(viewTick + Math.Clamp((double)fraction, 0d, 1d), commandTick - MaxUnlag * TickRate, commandTick);
     }
 
     /// <summary>

@@ -171,11 +171,10 @@ public static class ArenaLevel
         // spawns give 45.
         var pair = theirs.SelectMany((x, i) => theirs.Skip(i + 1).Select(y => (x, y))).MaxBy(pair => Vector3d.Distance(ToVector(pair.x), ToVector(pair.y)));
         var (first, second) = pair;
-        var sites = new[] {
+        return new[] {
             new MpPoint("A", MpPointKind.BombSite, first.Position, SiteRadius, (int)MpTeam.T),
             new MpPoint("B", MpPointKind.BombSite, second.Position, SiteRadius, (int)MpTeam.T),
         };
-        return sites;
     }
 
     /// <summary>
