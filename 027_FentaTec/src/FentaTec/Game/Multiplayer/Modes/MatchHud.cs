@@ -1,6 +1,7 @@
 namespace FentaTec.Game.Multiplayer.Modes;
 
 using FentaTec.Core.Numerics;
+using FentaTec.Game.World;
 
 /// <summary>
 /// The screen of an online match, read off the match state and the scoreboard for the
@@ -358,7 +359,7 @@ public sealed record MatchHud
         // The defuse reach is in metres while positions are on the world grid, counted as 4096
         // units to the metre; the bomb's position alone decides the hint, with no layout needed.
         return report is { BombAt: { } bomb } && team != report.Attackers
-            && Vector3d.Distance(bomb, where) <= new BombSettings().DefuseMetres * 4096
+            && Vector3d.Distance(bomb, where) <= new BombSettings().DefuseMetres * WorldScene.UnitsPerMetre
             ? new ModeHint("HOLD", "TO DEFUSE THE BOMB", true)
             : null;
     }

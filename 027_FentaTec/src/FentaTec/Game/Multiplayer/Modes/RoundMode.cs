@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FentaTec.Core.Numerics;
+using FentaTec.Game.World;
 
 namespace FentaTec.Game.Multiplayer.Modes;
 
@@ -160,7 +161,7 @@ public abstract partial class RoundMode : IGameMode
         // start passes.
         return zones.Length == 0
             ? (!_startedAt.TryGetValue(slot, out var begun) ||
-                Vector3d.Distance(begun, from) <= Settings.BuyMetres * 4096d)
+                Vector3d.Distance(begun, from) <= Settings.BuyMetres * WorldScene.UnitsPerMetre)
             : zones.Any(z => Vector3d.Distance(new Vector3d(z.Position[0], z.Position[1], z.Position[2]), from)
                 <= z.Radius);
     }

@@ -223,7 +223,7 @@ public sealed class SearchAndDestroyMode : RoundMode
         if (_wave is { IsReady: true } wave) return wave.EffectiveMetres(head);
 
         var from = bomb + new Vector3d(0, 0, 1638.4);
-        return (head - from).Length / 4096;
+        return (head - from).Length / WorldScene.UnitsPerMetre;
     }
 
     /// <summary>How far one pane of glass is from the bomb; a straight line that is blocked well short of
@@ -233,7 +233,7 @@ public sealed class SearchAndDestroyMode : RoundMode
         if (_wave is { IsReady: true } wave) return wave.EffectiveMetres(pane);
 
         var from = bomb + new Vector3d(0, 0, 1638.4);
-        var metres = (pane - from).Length / 4096;
+        var metres = (pane - from).Length / WorldScene.UnitsPerMetre;
         if (host.World.Collision is not { } ray) return metres;
         if (!ray(from, pane, out var hit)) return metres;
         // A hit within 1433.6 units (0.35 metres) of the pane is taken to be the pane itself or
@@ -325,7 +325,7 @@ public sealed class SearchAndDestroyMode : RoundMode
             // Once the fuse has run out it blows; until then the defenders near it can defuse it.
             if (tick >= BlowsAt) { Blow(host, bomb, tick); return; }
             // The defuse range is in metres, scaled to world units.
-            Work(host, Defenders, at => Vector3d.Distance(at, bomb) <= Bomb.DefuseMetres * 4096,
+            Work(host, Defenders, at => Vector3d.Distance(at, bomb) <= Bomb.DefuseMetres * WorldScene.UnitsPerMetre,
                 Bomb.DefuseSeconds, (_, _) =>
                 {
                     Defused = true;
@@ -416,7 +416,7 @@ public sealed class SearchAndDestroyMode : RoundMode
             // from where it is now.
             if (BombFlies && host.World.ThrownBombAt is { } thrown)
                 DroppedAt = resting = thrown;
-            var pickUp = Bomb.PickUpMetres * 4096;
+            var pickUp = Bomb.PickUpMetres * WorldScene.UnitsPerMetre;
             // Players are checked in slot order so the lowest eligible slot picks it up when
             // several stand within reach.
             foreach (var (slot, player) in host.Match.Players.OrderBy(p => p.Key))
@@ -466,7 +466,7 @@ public sealed class SearchAndDestroyMode : RoundMode
         // When the world cannot throw it, it rests at the carrier's feet, or DropAheadMetres ahead
         // along the yaw for an asked-for drop.
         BombFlies = false;
-        var ahead = far ? Bomb.DropAheadMetres * 4096 : 0;
+        var ahead = far ? Bomb.DropAheadMetres * WorldScene.UnitsPerMetre : 0;
         DroppedAt = new Vector3d(stood.X + Math.Sin(BombYaw) * ahead, stood.Y + Math.Cos(BombYaw) * ahead, stood.Z);
     }
 
@@ -527,7 +527,7 @@ public sealed class SearchAndDestroyMode : RoundMode
         // The wave's field is finished at once, whatever it costs.
         _wave?.Advance(TimeSpan.MaxValue);
         // Players are left out here because the wave hurts them as it reaches them, in TickWave.
-        host.World.BlastSparingPlayers(bomb, Bomb.BlastMetres * 4096);
+        host.World.BlastSparingPlayers(bomb, Bomb.BlastMetres * WorldScene.UnitsPerMetre);
         _waveFrom = tick;
 
         _waveYetToReach.Clear();
@@ -536,7 +536,7 @@ public sealed class SearchAndDestroyMode : RoundMode
 
         _glassYetToReach.Clear();
         _glassYetToReach.AddRange(host.World.GlassNear(bomb,
-            Bomb.BlastMetres * GlassReachShare * 4096));
+            Bomb.BlastMetres * GlassReachShare * WorldScene.UnitsPerMetre));
 
         // The wave takes its first step on the tick the bomb goes off.
         TickWave(host, tick);

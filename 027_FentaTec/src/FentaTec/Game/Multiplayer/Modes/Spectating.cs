@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FentaTec.Core.Numerics;
+using FentaTec.Game.World;
 
 namespace FentaTec.Game.Multiplayer.Modes;
 
@@ -38,7 +39,7 @@ public static class Spectating
             // A killer missing from the scoreboard still gets a target, named "?".
             string name = board.Lines.Where(l => l.Entity == killer).Select(l => l.Name).FirstOrDefault() ?? "?";
             return new SpectateTarget(killer, name, at, true,
-                fellAt is { } f ? (float)(Vector3d.Distance(f, at) / 4096.0) : 0f);
+                fellAt is { } f ? (float)(Vector3d.Distance(f, at) / WorldScene.UnitsPerMetre) : 0f);
         }
 
         // Choice 0 was the kill cam, so the live players start at choice 1; Math.Max keeps a
