@@ -150,7 +150,7 @@ public sealed class PlayerBody
 
     /// <summary>
     /// Adopts the player's <see cref="HumanHealth"/> record — the same object the HUD and
-    /// saved game read, with the whole-level attack arming (C15k, 3b0f3f) wired in.
+    /// saved game read, with the whole-level attack arming (3b0f3f) wired in.
     /// The activation has already scaled the maximum; cheats scale the current record, so the
     /// two multiply exactly as retail's separate nodes do.
     /// </summary>
@@ -289,8 +289,8 @@ public sealed class PlayerBody
         Position.X, Position.Y, Position.Z + _rootHeight);
 
     /// <summary>
-    /// Restores the player while a SAVED.CHR ladder state drives the drawn figure (C15v,
-    /// 9B7F4D). <see cref="Origin"/> is the retail <c>fp_unit_pos</c> — the
+    /// Restores the player while a SAVED.CHR ladder state drives the drawn figure
+    /// (9B7F4D). <see cref="Origin"/> is the retail <c>fp_unit_pos</c> — the
     /// body-placement transaction table handler: it links the player, assigns the requested
     /// factored matrix (the ladder pose root), marks the unit for collision + gravity, and
     /// sets the bit-2 refresh request consumed by saved_game_execute_phase's update-unit.
@@ -339,7 +339,7 @@ public sealed class PlayerBody
     }
 
     /// <summary>
-    /// Slides an ordinary player downward after a User object descends away (C15v, KERNAL.DLL
+    /// Slides an ordinary player downward after a User object descends away (KERNAL.DLL
     /// sat_func_24:003F1AB0 registered from SLID_CHR_ja_echelle, Ghidra
     /// 3b195479; the shorter MIH_CHR companion is 3b1ca4e9). The ladder
     /// transition re-enters the shared body control under an unchanged state once per fixed FPS
@@ -635,7 +635,7 @@ public sealed class PlayerBody
     /// <summary>
     /// Advances one update_unit tick with the SHARED body trees that own the model: the validated
     /// transaction matrix selects Idle1/Walk1/No_Run1/No_Move1/Crouch_*, and the same evaluated
-    /// root delta and box height drive retail segmented250's root and collision. C15c.8 (9B7B25,
+    /// root delta and box height drive retail segmented250's root and collision. (9B7B25,
     /// 062022, 0D9054, 0CB12B): a state change is installed via the body-animation
     /// writer and advances one frame per fixed 62.5 FPS tick.
     /// </summary>
@@ -652,7 +652,7 @@ public sealed class PlayerBody
         // relation recomputes only the stored rate. A same-tree no-op is therefore always
         // equal, so it cannot install a phase reset (retail int equality is
         // exact, and SetMatrix is always called with exact int-converted words).
-        // The first ticks fix a spawn/restore state that is not M00 (the C15v, 3B06F1
+        // The first ticks fix a spawn/restore state that is not M00 (the 3B06F1
         // carrier recipe: opcode 1204 spawn_car_double, then 1207 switch_car_double) —
         // on their own fresh phase like the same-tree install above.
         if (next != current || !animator.HasStarted)

@@ -625,7 +625,7 @@ public sealed class PlayerWeapons
 
     /// <summary>
     /// Refunds the carry this tick's triggered burst drew for rounds the
-    /// active game's trace queue rejected (EX2 HID 1792: the play loop spawns no
+    /// active game's trace queue rejected (HID 1792: the play loop spawns no
     /// bullet, the gun stays unchanged). The clip decrement lives on the exchange-hand
     /// gun alone, so
     /// the order's rejection falls back to its carry refund

@@ -985,7 +985,7 @@ public sealed class CutsceneRuntime
         => _attachments.TryAttachActorToTask(task, parent, position, orientation);
 
     /// <summary>
-    /// Carries one attached collider with its moving owner (NEXT24 SC4.13): a
+    /// Carries one attached collider with its moving owner: a
     /// thruster, door or moving platform is written back into its body before
     /// its own resting places are sampled.
     /// </summary>

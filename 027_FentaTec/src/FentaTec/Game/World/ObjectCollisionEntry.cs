@@ -100,10 +100,10 @@ internal sealed class ObjectCollisionEntry
 
     public (Vector3d Min, Vector3d Max) ClosedBounds { get; }
 
-    /// <summary>AP3 retail trainer flag: CPlayer::ProcessBullet skips placed objects with LODSET_PLAYER_SET.</summary>
+    /// <summary>Retail trainer flag: CPlayer::ProcessBullet skips placed objects with LODSET_PLAYER_SET.</summary>
     public bool IsPlayerSet { get; init; }
 
-    /// <summary>AP3 retail ray exemption: CEngine::ProcessImpactBullet skips active LODSET_DESTROYED models.</summary>
+    /// <summary>Retail ray exemption: CEngine::ProcessImpactBullet skips active LODSET_DESTROYED models.</summary>
     public bool IsDestroyedModel { get; init; }
 
     /// <summary>Retail exempts authored environment from traveller/noise tracing once moved or consumed.</summary>
@@ -114,7 +114,7 @@ internal sealed class ObjectCollisionEntry
     /// </summary>
     public bool SupportsRetailRay => Placement.BentGeometry == null && Mesh.Faces.Length > 0;
 
-    /// <summary>AP3 retail traversal: projected bent-local box followed by FUN_00485550-style mesh tracing.</summary>
+    /// <summary>Retail traversal: projected bent-local box followed by FUN_00485550-style mesh tracing.</summary>
     public bool TryCastRetail(Vector3d origin, Vector3d end, ref double nearest, out WorldRayHit hit)
     {
         hit = default;
