@@ -266,8 +266,8 @@ public sealed class PlayerBody
 
     public double EyeHeight { get; private set; } = StandingEyeHeight;
 
-    private double _rootHeight = 3877.2;
-    private double _previousRootHeight = 3877.2;
+    private double _rootHeight = StandingOriginHeight;
+    private double _previousRootHeight = StandingOriginHeight;
     private float? _pendingLandingVelocityZ;
     private bool _stateDriven;
     private bool _jumpEntered;
