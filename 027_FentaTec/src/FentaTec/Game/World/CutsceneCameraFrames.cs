@@ -131,9 +131,9 @@ internal sealed class CutsceneCameraFrames
         // A zero or negative fade length means no fade, so the factor stays 1.
         float fadeIn = scene.ViewportFadeIn > 0 ? Math.Clamp((float)(time / scene.ViewportFadeIn), 0, 1) : 1;
         float fadeOut = scene.ViewportFadeOut > 0 ? Math.Clamp((float)((total - time) / scene.ViewportFadeOut), 0, 1) : 1;
-        float ammount = Math.Min(fadeIn, fadeOut);
+        float amount = Math.Min(fadeIn, fadeOut);
         // At amount 0 the height is full (1); at amount 1 it equals ViewportHeightFactor.
-        float height = 1 + (scene.ViewportHeightFactor - 1) * ammount;
+        float height = 1 + (scene.ViewportHeightFactor - 1) * amount;
         // The colour blend runs across the current shot toward the next; with equal start times it
         // stays on the current colour.
         float letter = start2 > start1 ? Math.Clamp((float)((time - start1) / (start2 - start1)), 0, 1) : 0;
