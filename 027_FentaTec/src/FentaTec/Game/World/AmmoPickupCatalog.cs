@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using FentaTec.Engine.Tasks;
 using FentaTec.Game.Weapons;
 
 namespace FentaTec.Game.World;
