@@ -74,13 +74,13 @@ public sealed class HumanPlayerParameters
         // 379.3.
         JumpHorizontalSpeed = _raw[1] * UnitsPerTickPerKilometrePerHour;
         JumpVerticalSpeed = _raw[2] * UnitsPerTickPerKilometrePerHour;
-        Speed3 = _raw[3] * UnitsPerTickPerKilometrePerHour;
+        AirControlSpeed = _raw[3] * UnitsPerTickPerKilometrePerHour;
         // Example: 2 metres become 8192 world units. The multiply is done in double and then
         // narrowed to float.
-        Distance4 = (float)(_raw[4] * UnitsPerMetre);
-        Distance5 = (float)(_raw[5] * UnitsPerMetre);
+        SidewaysOffsetRange = (float)(_raw[4] * UnitsPerMetre);
+        ForwardOffsetRange = (float)(_raw[5] * UnitsPerMetre);
         // Example: 1.5 seconds become 45 ticks. Truncation means 1.51 seconds also gives 45.
-        Duration6Ticks = FentaTec.Core.Numerics.IgiMath.TruncToInt32(_raw[6] * TicksPerSecond);
+        OffsetEaseTicks = FentaTec.Core.Numerics.IgiMath.TruncToInt32(_raw[6] * TicksPerSecond);
         // Health and the fence dose are stored unconverted.
         MaximumHealth = _raw[7];
         ElectricFenceDose = _raw[8];
@@ -108,18 +108,18 @@ public sealed class HumanPlayerParameters
     public float JumpVerticalSpeed { get; }
 
     /// <summary>Argument four — a speed, in units per tick.</summary>
-    public float Speed3 { get; }
+    public float AirControlSpeed { get; }
 
     /// <summary>Argument five — a distance, in world units.</summary>
-    public float Distance4 { get; }
+    public float SidewaysOffsetRange { get; }
 
     /// <summary>Argument six — a distance, in world units.</summary>
-    public float Distance5 { get; }
+    public float ForwardOffsetRange { get; }
 
     /// <summary>
     /// Argument seven — a duration, in ticks.
     /// </summary>
-    public int Duration6Ticks { get; }
+    public int OffsetEaseTicks { get; }
 
     /// <summary>Argument eight — the starting health.</summary>
     public float MaximumHealth { get; }

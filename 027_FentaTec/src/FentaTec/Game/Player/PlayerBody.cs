@@ -200,7 +200,7 @@ public sealed class PlayerBody
     public double JumpSpeed => (Parameters?.JumpVerticalSpeed ?? 1024.0) * Cheats.JumpMultiplier;
 
     /// <summary>Effective airborne air-control speed (shipped value times the godmode multiplier).</summary>
-    public double AirControlSpeed => (Parameters?.Speed3 ?? 0.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;
+    public double AirControlSpeed => (Parameters?.AirControlSpeed ?? 0.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;
 
     /// <summary>Effective forward-launch horizontal speed (shipped value times the godmode multiplier).</summary>
     public double JumpHorizontalSpeed => (Parameters?.JumpHorizontalSpeed ?? 17.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;

@@ -108,7 +108,7 @@ public sealed class PlayerBody
         (Parameters?.JumpVerticalSpeed ?? 1024d) * Cheats.JumpMultiplier;
 
     public double AirControlSpeed =>
-        (Parameters?.Speed3 ?? 0.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;
+        (Parameters?.AirControlSpeed ?? 0.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;
 
     public double JumpHorizontalSpeed =>
         (Parameters?.JumpHorizontalSpeed ?? 17.5 * HumanPlayerParameters.UnitsPerTickPerKilometrePerHour) * Cheats.SpeedMultiplier;

@@ -47,8 +47,8 @@ public readonly record struct HumanBodyOffsets(float Sideways, float Forward);
 
 /// <summary>
 /// Retail LinearizedOffset update used by the set_pos_plus family. The sideways step eases toward
-/// the requested side by distance4 per duration6, and only while crouching does the forward step
-/// ease toward distance5 while the forward request is held.
+/// the requested side by SidewaysOffsetRange per OffsetEaseTicks, and only while crouching does
+/// the forward step ease toward ForwardOffsetRange while the forward request is held.
 /// </summary>
 public static class HumanBodyOffset
 {
@@ -88,13 +88,13 @@ public static class HumanBodyOffset
         bool forward, bool crouching, HumanPlayerParameters parameters)
     {
         ArgumentNullException.ThrowIfNull(parameters);
-        float sideways = Ease(offset.Sideways, SidewaysTarget(left, right, parameters.Distance4),
-            Rate(parameters.Distance4, parameters.Duration6Ticks));
+        float sideways = Ease(offset.Sideways, SidewaysTarget(left, right, parameters.SidewaysOffsetRange),
+            Rate(parameters.SidewaysOffsetRange, parameters.OffsetEaseTicks));
         // Standing up freezes the forward offset at its current value rather than easing it back.
         if (!crouching)
             return new HumanBodyOffsets(sideways, offset.Forward);
-        float backward = Ease(offset.Forward, ForwardTarget(forward, crouching, parameters.Distance5),
-            Rate(parameters.Distance5, parameters.Duration6Ticks));
+        float backward = Ease(offset.Forward, ForwardTarget(forward, crouching, parameters.ForwardOffsetRange),
+            Rate(parameters.ForwardOffsetRange, parameters.OffsetEaseTicks));
         return new HumanBodyOffsets(sideways, backward);
     }
 }
