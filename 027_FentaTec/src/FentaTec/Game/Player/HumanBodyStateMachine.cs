@@ -36,10 +36,10 @@ public static class HumanBodyStateMachine
     private const HumanMotionState Ground = HumanMotionState.OnGround;
 
     /// <summary>Strafe to the right.</summary>
-    private const HumanMotionState Strafe40 = HumanMotionState.MoveRight;
+    private const HumanMotionState StrafeRight = HumanMotionState.MoveRight;
 
     /// <summary>Strafe to the left.</summary>
-    private const HumanMotionState Strafe20 = HumanMotionState.MoveLeft;
+    private const HumanMotionState StrafeLeft = HumanMotionState.MoveLeft;
 
     /// <summary>The forward key.</summary>
     private const HumanMotionState Forward = HumanMotionState.MoveForward;
@@ -82,8 +82,8 @@ public static class HumanBodyStateMachine
         // A strafe key wins over forward or back here, and leaving the crouch needs both the roof
         // and crouch bits clear, which stands the body up to 0.
         if (state == Crouch)
-            return input.HasFlag(Strafe40) ? 26
-                : input.HasFlag(Strafe20) ? 27
+            return input.HasFlag(StrafeRight) ? 26
+                : input.HasFlag(StrafeLeft) ? 27
                 : (input & StaysDown) != 0
                     ? input.HasFlag(Forward) ? 20
                     : input.HasFlag(Back) ? 23 : Crouch
@@ -158,8 +158,8 @@ public static class HumanBodyStateMachine
     private static int FromStand(HumanMotionState input, bool jumpPressed) =>
         input.HasFlag(Forward) ? input.HasFlag(Walking) ? 9 : 1
             : input.HasFlag(Back) ? input.HasFlag(Walking) ? 12 : 4
-                : input.HasFlag(Strafe40) ? input.HasFlag(Walking) ? 15 : 7
-                    : input.HasFlag(Strafe20) ? input.HasFlag(Walking) ? 16 : 8
+                : input.HasFlag(StrafeRight) ? input.HasFlag(Walking) ? 15 : 7
+                    : input.HasFlag(StrafeLeft) ? input.HasFlag(Walking) ? 16 : 8
                         : jumpPressed ? Jump
                             : input.HasFlag(CrouchKey) ? Crouch : 0;
 
@@ -181,40 +181,40 @@ public static class HumanBodyStateMachine
         // from 13 enters 23, not 24.
         return state switch
         {
-            1 => input.HasFlag(Strafe40) ? 2 : input.HasFlag(Strafe20) ? 3
+            1 => input.HasFlag(StrafeRight) ? 2 : input.HasFlag(StrafeLeft) ? 3
                 : input.HasFlag(Forward) ? input.HasFlag(CrouchKey) ? 20 : 1 : 0,
-            2 => input.HasFlag(Forward) ? input.HasFlag(Strafe40)
+            2 => input.HasFlag(Forward) ? input.HasFlag(StrafeRight)
                     ? input.HasFlag(CrouchKey) ? 21 : 2 : 1 : 7,
-            3 => input.HasFlag(Forward) ? input.HasFlag(Strafe20)
+            3 => input.HasFlag(Forward) ? input.HasFlag(StrafeLeft)
                     ? input.HasFlag(CrouchKey) ? 22 : 3 : 1 : 8,
-            4 => input.HasFlag(Strafe40) ? 5 : input.HasFlag(Strafe20) ? 6
+            4 => input.HasFlag(StrafeRight) ? 5 : input.HasFlag(StrafeLeft) ? 6
                 : input.HasFlag(Back) ? input.HasFlag(CrouchKey) ? 23 : 4 : 0,
-            5 => input.HasFlag(Back) ? input.HasFlag(Strafe40)
+            5 => input.HasFlag(Back) ? input.HasFlag(StrafeRight)
                     ? input.HasFlag(CrouchKey) ? 24 : 5 : 4 : 7,
-            6 => input.HasFlag(Back) ? input.HasFlag(Strafe20)
+            6 => input.HasFlag(Back) ? input.HasFlag(StrafeLeft)
                     ? input.HasFlag(CrouchKey) ? 25 : 6 : 4 : 8,
             // The forward bit is tested before the back one, which these loops do
             // not reach while it is set.
-            7 => input.HasFlag(Strafe40) ? input.HasFlag(Forward) ? 2
+            7 => input.HasFlag(StrafeRight) ? input.HasFlag(Forward) ? 2
                     : input.HasFlag(Back) ? 5 : input.HasFlag(CrouchKey) ? 26 : 7 : 0,
-            8 => input.HasFlag(Strafe20) ? input.HasFlag(Forward) ? 3
+            8 => input.HasFlag(StrafeLeft) ? input.HasFlag(Forward) ? 3
                     : input.HasFlag(Back) ? 6 : input.HasFlag(CrouchKey) ? 27 : 8 : 0,
 
-            9 => input.HasFlag(Strafe40) ? 2 : input.HasFlag(Strafe20) ? 3
+            9 => input.HasFlag(StrafeRight) ? 2 : input.HasFlag(StrafeLeft) ? 3
                 : input.HasFlag(Forward) ? input.HasFlag(CrouchKey) ? 20 : 9 : 0,
-            10 => input.HasFlag(Forward) ? input.HasFlag(Strafe40)
+            10 => input.HasFlag(Forward) ? input.HasFlag(StrafeRight)
                     ? input.HasFlag(CrouchKey) ? 21 : 10 : 9 : 15,
-            11 => input.HasFlag(Forward) ? input.HasFlag(Strafe20)
+            11 => input.HasFlag(Forward) ? input.HasFlag(StrafeLeft)
                     ? input.HasFlag(CrouchKey) ? 22 : 11 : 9 : 16,
-            12 => input.HasFlag(Strafe40) ? 13 : input.HasFlag(Strafe20) ? 14
+            12 => input.HasFlag(StrafeRight) ? 13 : input.HasFlag(StrafeLeft) ? 14
                 : input.HasFlag(Back) ? input.HasFlag(CrouchKey) ? 23 : 12 : 0,
-            13 => input.HasFlag(Back) ? input.HasFlag(Strafe40)
+            13 => input.HasFlag(Back) ? input.HasFlag(StrafeRight)
                     ? input.HasFlag(CrouchKey) ? 23 : 13 : 12 : 7,
-            14 => input.HasFlag(Back) ? input.HasFlag(Strafe20)
+            14 => input.HasFlag(Back) ? input.HasFlag(StrafeLeft)
                     ? input.HasFlag(CrouchKey) ? 25 : 14 : 12 : 16,
-            15 => input.HasFlag(Strafe40) ? input.HasFlag(Forward) ? 10
+            15 => input.HasFlag(StrafeRight) ? input.HasFlag(Forward) ? 10
                     : input.HasFlag(Back) ? 13 : input.HasFlag(CrouchKey) ? 26 : 15 : 0,
-            _ => input.HasFlag(Strafe20) ? input.HasFlag(Forward) ? 11
+            _ => input.HasFlag(StrafeLeft) ? input.HasFlag(Forward) ? 11
                     : input.HasFlag(Back) ? 14 : input.HasFlag(CrouchKey) ? 27 : 16 : 0,
         };
     }
@@ -234,17 +234,17 @@ public static class HumanBodyStateMachine
         // persists.
         return state switch
         {
-            20 => input.HasFlag(Strafe40) ? 21 : input.HasFlag(Strafe20) ? 22
+            20 => input.HasFlag(StrafeRight) ? 21 : input.HasFlag(StrafeLeft) ? 22
                 : input.HasFlag(Forward) ? up(1) : Crouch,
-            21 => input.HasFlag(Strafe40) ? input.HasFlag(Forward) ? up(2) : 26 : 20,
-            22 => input.HasFlag(Strafe20) ? input.HasFlag(Forward) ? up(3) : 27 : 20,
-            23 => input.HasFlag(Strafe40) ? 24 : input.HasFlag(Strafe20) ? 25
+            21 => input.HasFlag(StrafeRight) ? input.HasFlag(Forward) ? up(2) : 26 : 20,
+            22 => input.HasFlag(StrafeLeft) ? input.HasFlag(Forward) ? up(3) : 27 : 20,
+            23 => input.HasFlag(StrafeRight) ? 24 : input.HasFlag(StrafeLeft) ? 25
                 : input.HasFlag(Back) ? up(4) : Crouch,
-            24 => input.HasFlag(Back) ? input.HasFlag(Strafe40) ? up(5) : 23 : 26,
-            25 => input.HasFlag(Back) ? input.HasFlag(Strafe20) ? up(6) : 23 : 27,
-            26 => input.HasFlag(Strafe40) ? input.HasFlag(Forward) ? 21
+            24 => input.HasFlag(Back) ? input.HasFlag(StrafeRight) ? up(5) : 23 : 26,
+            25 => input.HasFlag(Back) ? input.HasFlag(StrafeLeft) ? up(6) : 23 : 27,
+            26 => input.HasFlag(StrafeRight) ? input.HasFlag(Forward) ? 21
                 : input.HasFlag(Back) ? 24 : up(7) : Crouch,
-            _ => input.HasFlag(Strafe20) ? input.HasFlag(Forward) ? 22
+            _ => input.HasFlag(StrafeLeft) ? input.HasFlag(Forward) ? 22
                 : input.HasFlag(Back) ? 25 : up(8) : Crouch,
         };
     }
@@ -255,6 +255,6 @@ public static class HumanBodyStateMachine
     private static int Landing(HumanMotionState input) =>
         input.HasFlag(Forward) ? input.HasFlag(Walking) ? 9 : 1
             : input.HasFlag(Back) ? input.HasFlag(Walking) ? 12 : 4
-                : input.HasFlag(Strafe40) ? input.HasFlag(Walking) ? 15 : 7
-                    : input.HasFlag(Strafe20) ? input.HasFlag(Walking) ? 16 : 8 : 0;
+                : input.HasFlag(StrafeRight) ? input.HasFlag(Walking) ? 15 : 7
+                    : input.HasFlag(StrafeLeft) ? input.HasFlag(Walking) ? 16 : 8 : 0;
 }
