@@ -123,7 +123,7 @@ public static class FootstepSounds {
     {
         ArgumentNullException.ThrowIfNull(material);
         // A material whose fifth value is 2 metres gives 2 * 4096 = 8192 world units.
-        return material.Value5 * UnitsPerMetre;
+        return material.HearingRadiusMetres * UnitsPerMetre;
     }
 
     /// <summary>The landing sound a material names.</summary>

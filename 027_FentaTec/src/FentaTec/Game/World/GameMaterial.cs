@@ -77,7 +77,7 @@ public sealed class GameMaterial
     public bool Flag4 { get; init; }
 
     /// <summary>A radius in metres.</summary>
-    public float Value5 { get; init; }
+    public float HearingRadiusMetres { get; init; }
 
     /// <summary>The footsteps on this material, one per walk slot.</summary>
     public IReadOnlyList<string> WalkSounds { get; init; } = Array.Empty<string>();

@@ -185,7 +185,7 @@ public sealed class GameMaterialRegistry
             RicochetAngleDegrees = call.GetSingle(2),
             Value3 = call.GetSingle(3),
             Flag4 = call.GetInt32(4) != 0,
-            Value5 = call.GetSingle(5),
+            HearingRadiusMetres = call.GetSingle(5),
 
             WalkSounds = walkSounds,
             LandSound = landSound,
