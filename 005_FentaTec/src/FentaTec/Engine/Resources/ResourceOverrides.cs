@@ -42,7 +42,7 @@ public sealed class ResourceOverrides : IFileOverlay
     readonly IFentaTecLogger _logger;
     readonly Lock _gate = new();
 
-    // Order is precedence: earlier layers win, and a mounted layer goes first (issue #160 — the last
+    // Order is precedence: earlier layers win, and a mounted layer goes first (the last
     // mod mounted wins). The array is replaced rather than edited so that a read which has taken it
     // keeps a consistent view.
     Layer[] _layers;
@@ -108,7 +108,7 @@ public sealed class ResourceOverrides : IFileOverlay
 
     /// <summary>
     /// Whether a named file is on the packer's exclude list, so it is served from the install even
-    /// though a mod supplies one (issue #124).
+    /// though a mod supplies one.
     /// </summary>
     /// <remarks>
     /// Pushed here rather than asked by <see cref="TryRead"/>, because the engine sits beside the packing
@@ -424,7 +424,7 @@ public sealed class ResourceOverrides : IFileOverlay
     /// than merely being one of the paths one supplies.
     /// </summary>
     /// <remarks>
-    /// The distinction follows the packer's exclude list (issue #124): a file it withholds is served
+    /// The distinction follows the packer's exclude list: a file it withholds is served
     /// from the install, so a mod supplies it only speculatively.
     /// </remarks>
     public bool Supplies(string relativePath)
@@ -478,7 +478,7 @@ public sealed class ResourceOverrides : IFileOverlay
     string? LayerFile(string relativePath)
     {
         // A withheld file is not served from a layer either: the packer excluded it because the executable
-        // always reads it from the install (issue #124).
+        // always reads it from the install.
         if (relativePath.Length == 0 || IsWithheld(relativePath))
         {
             return null;
@@ -525,8 +525,7 @@ public sealed class ResourceOverrides : IFileOverlay
             }
         }
 
-        var all = entries.ToList();
-        return all;
+        return entries.ToList();
     }
 
     /// <summary>
@@ -699,7 +698,7 @@ public sealed class ResourceOverrides : IFileOverlay
     }
 
     /// <summary>
-    /// Indexes an archive's data entries, serving each by its derived resource path (issue #160).
+    /// Indexes an archive's data entries, serving each by its derived resource path.
     /// </summary>
     void IndexArchive(Dictionary<string, Candidate> index, int layer, string archive, string path)
     {
