@@ -391,8 +391,8 @@ public sealed partial class UiPainter
 			return;
 		// The shadow grows by spread on every side, is shifted by offset, and uses spread as its
 		// corner radius. Example: a 100x40 rect with spread 8 becomes 116x56.
-		var spread2 = new UiRect(rect.X - spread + offset.X, rect.Y - spread + offset.Y, rect.Width + (2f * spread), rect.Height + (2f * spread));
-		FillRoundedRect(spread2, slice, color, spread);
+		var shadow = new UiRect(rect.X - spread + offset.X, rect.Y - spread + offset.Y, rect.Width + (2f * spread), rect.Height + (2f * spread));
+		FillRoundedRect(shadow, slice, color, spread);
 	}
 
 	public UiVec2 DrawTextTracked(UiFont font, ReadOnlySpan<char> text, UiVec2 topLeft, float sizePx, Bgra32 color, float tracking, UiBlend blend = UiBlend.AlphaBlend)

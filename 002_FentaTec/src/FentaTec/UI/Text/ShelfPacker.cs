@@ -65,7 +65,6 @@ public static class ShelfPacker
 
     // The final shelf's height plus bottom padding; with no rectangles this comes to twice the
     // padding.
-    int height2 = cursorY + shelfHeight + padding;
-    return new Result(placements, height2);
+    return new Result(placements, cursorY + shelfHeight + padding);
   }
 }

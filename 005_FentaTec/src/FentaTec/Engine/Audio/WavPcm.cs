@@ -24,7 +24,7 @@ public static class WavPcm
 		var channels = 0;
 		var sampleRate = 0;
 		var bitsPerSample = 0;
-		var format_supported = false;
+		var formatSupported = false;
 		var offset = 12;
 		while (offset + 8 <= bytes.Length)
 		{
@@ -42,13 +42,13 @@ public static class WavPcm
 				bitsPerSample = BinaryPrimitives.ReadUInt16LittleEndian(bytes.Slice(offset + 14, 2));
 				// A later fmt chunk overwrites these values; the data chunk is checked against
 				// whichever came last.
-				format_supported = tag == 1 || tag == 0xFFFE;  // PCM, or its extensible wrapper
+				formatSupported = tag == 1 || tag == 0xFFFE;  // PCM, or its extensible wrapper
 			}
 			else if (chunk.SequenceEqual("data"u8))
 			{
 				// A data chunk ahead of any fmt chunk fails here, since the format is still
 				// unsupported.
-				if (!format_supported || channels <= 0 || sampleRate <= 0 ||
+				if (!formatSupported || channels <= 0 || sampleRate <= 0 ||
 					bitsPerSample is not (8 or 16)) return false;
 				format = new AudioFormat(sampleRate, channels, bitsPerSample);
 				pcm = bytes.Slice(offset, size).ToArray();

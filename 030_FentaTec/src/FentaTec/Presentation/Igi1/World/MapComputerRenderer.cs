@@ -717,18 +717,18 @@ internal sealed partial class MapComputerRenderer : IMapComputerPresenter, IDisp
 		for (int i = 0; i + 1 < shape.Length; i++)
 		{
 			// Turned by the mark's yaw.
-			float ax = lateralUnits * shape[i].X, ymA = verticalUnits * shape[i].Y;
-			float bx = lateralUnits * shape[i + 1].X, ymB = verticalUnits * shape[i + 1].Y;
+			float ax = lateralUnits * shape[i].X, ay = verticalUnits * shape[i].Y;
+			float bx = lateralUnits * shape[i + 1].X, by = verticalUnits * shape[i + 1].Y;
 			if (angle != 0f)
 			{
-				float rx = ax * cos - ymA * sin;
-				ymA = ax * sin + ymA * cos;
+				float rx = ax * cos - ay * sin;
+				ay = ax * sin + ay * cos;
 				ax = rx;
-				float ux = bx * cos - ymB * sin;
-				ymB = bx * sin + ymB * cos;
+				float ux = bx * cos - by * sin;
+				by = bx * sin + by * cos;
 				bx = ux;
 			}
-			Line(batch, ax + x, ymA + y, bx + x, ymB + y, color, color);
+			Line(batch, ax + x, ay + y, bx + x, by + y, color, color);
 		}
 	}
 

@@ -467,8 +467,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         float y = context.SafeRect.Bottom - context.Px(118f);
 
         float zoneW = context.Px(380f);
-        float right15 = right - context.Px(26f);
-        float labelLeft = right15 - context.Px(176f);
+        float labelRight = right - context.Px(26f);
+        float labelLeft = labelRight - context.Px(176f);
 
         painter.DrawLabel(type.Mono, RemasteredHudPresentation.WeaponClass(weapon).ToUpperInvariant().AsSpan(),
             new UiVec2(right - zoneW, y), context.Px(11f), Muted, 0.28f);
