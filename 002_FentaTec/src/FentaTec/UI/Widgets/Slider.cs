@@ -161,12 +161,12 @@ public class Slider : Control
         // capped at 330 units and never under 90.
         float trackWidth = Theme.Large
             ? MathF.Max(context.Px(90f), MathF.Min(context.Px(330f), contentRect.Width * 0.48f)
-                - readout - context.Px(16f))
+                - readout - context.Px(LargeReadoutGapUnits))
             : context.Px(TrackUnits);
         // The track ends at the readout column's left edge plus the gap, so it shares the
         // right-hand layout that OnDraw uses for the readout.
         float right = contentRect.Right - context.Px(Theme.RowInset) - readout
-            - context.Px(Theme.Large ? 16f : ReadoutGapUnits);
+            - context.Px(Theme.Large ? LargeReadoutGapUnits : ReadoutGapUnits);
         float thumbHeight = context.Px(Theme.Large ? LargeThumbHeightUnits : ThumbHeightUnits);
         _track = new UiRect(
             right - trackWidth,
