@@ -195,7 +195,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         width = MathF.Min(width, safe.Width * 0.94f);
         // The height is the header, the section heading band, one 40-unit row per line, a gap and
         // the footer.
-        float height = Dy(ControlsHeader) + Dy(40) + (rows * Dy(40)) + Dy(24) + Dy(ControlsFooter);
+        float height = Dy(ControlsHeader) + Dy(ControlsSectionHead) + (rows * Dy(ControlsRow)) + Dy(24) + Dy(ControlsFooter);
         float left = context.SafeRect.X + (context.SafeRect.Width - width) * 0.5f;
         // The board is placed 40% of the way down the leftover space, above centre, but never
         // closer than 20 units to the top.
@@ -235,7 +235,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             ControlsSection section = help.Sections[column];
             float x = left + edge + column * (colWidth + cell);
             float colRight = x + colWidth;
-            var sectionArea = new UiRect(x, head.Bottom + Dy(8), colWidth, Dy(40));
+            var sectionArea = new UiRect(x, head.Bottom + Dy(8), colWidth, Dy(ControlsSectionHead));
             float headerY = UiRowStyle.CapsCenterY(theme.Heading, labelSize, sectionArea);
             painter.DrawLabel(theme.Heading, section.Title.AsSpan(), new FentaTec.UI.Layout.UiVec2(x, headerY), labelSize, Accent, 0.14f);
             painter.FillRect(new UiRect(x, sectionArea.Bottom - Dy(4), colWidth, 1), Hairline, UiBlend.Premultiplied);
@@ -244,7 +244,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             float y = sectionArea.Bottom;
             for (int line2 = 0; line2 < section.Lines.Count; line2++) {
                 ControlsLine entry = section.Lines[line2];
-                var row = new UiRect(x - Dy(8), y, colWidth + Dy(16), Dy(40));
+                var row = new UiRect(x - Dy(8), y, colWidth + Dy(16), Dy(ControlsRow));
                 // Even rows, counting from zero, get the faint face, so the first row of each
                 // column is always shaded.
                 if (line2 % 2 == 0) {
@@ -267,7 +267,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 float room = cursor - x - Dy(8);
                 string action = Fit(theme.Body, entry.Action, bodySize, room);
                 painter.DrawLabel(theme.Body, action.AsSpan(), new FentaTec.UI.Layout.UiVec2(x, UiRowStyle.CapsCenterY(theme.Body, bodySize, row)), bodySize, UiPalette.TextBright, 0f);
-                y += Dy(40);
+                y += Dy(ControlsRow);
             }
         }
 

@@ -133,10 +133,9 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // This counts over the whole roster. The tally turns the bad colour only when the side has
         // members and none of them is alive, so an empty side stays muted.
         int alive = team.Count(line => line.IsAlive);
-        float left2 = nameRight;
         float tallySize = context.Px(14f);
         string tally = string.Create(CultureInfo.InvariantCulture, $"{alive}/{team.Length} ALIVE");
-        painter.DrawLabel(type.Heading, tally.AsSpan(), new UiVec2(left2, UiRowStyle.CapsCenterY(type.Heading, tallySize, bar)), tallySize,
+        painter.DrawLabel(type.Heading, tally.AsSpan(), new UiVec2(nameRight, UiRowStyle.CapsCenterY(type.Heading, tallySize, bar)), tallySize,
             team.Length > 0 && alive == 0 ? Bad : UiPalette.TextMuted, 0.12f);
 
         float cellSize = context.Px(22f);
@@ -290,7 +289,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // A null or empty notice draws nothing and uses no space.
         if (warning is not null && warning.Length > 0)
         {
-            float size = context.Px(14f);
+            float size = context.Px(LabelText);
             float height = size * 1.8f;
             // The warning's box is the text width plus 0.8 of the font size on each side. The text
             // starts at that same inset.
@@ -307,9 +306,9 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 Text, 0.02f);
         }
 
-        float textSize = context.Px(16f);
+        float textSize = context.Px(ChatSize);
         float chipHeight = textSize * 1.7f;
-        float chipLeft = context.SafeRect.X + context.Px(34f);
+        float chipLeft = context.SafeRect.X + context.Px(ChatLeft);
         float chipBottom = context.SafeRect.Bottom - context.Px(ChatBottom);
 
         // The talking list sits in its own chips above the chat body.

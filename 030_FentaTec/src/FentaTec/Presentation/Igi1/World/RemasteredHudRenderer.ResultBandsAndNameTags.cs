@@ -177,8 +177,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 if (distance > NameTagReachMetres || !canvas.TryProject(0f, 0f, out float x, out float y)) continue;
                 // Size falls off gently with distance, and the plate is sized to its text
                 // so a long name is never cut.
-                double reach = Math.Clamp((distance - 8d) / (NameTagReachMetres - 8d), 0d, 1d);
-                float size = NameTagSize * (1f - (1f - 0.78f) * (float)reach);
+                double reach = Math.Clamp((distance - NameTagNearMetres) / (NameTagReachMetres - NameTagNearMetres), 0d, 1d);
+                float size = NameTagSize * (1f - (1f - NameTagFarScale) * (float)reach);
                 // Opacity stays full until the tag is within NameTagFadeMetres of the reach limit,
                 // then falls linearly to 0 at the limit. Every alpha below is scaled by it, e.g. a
                 // shadow at 110 × 0.5 = 55.

@@ -202,12 +202,12 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             painter.DrawLabel(type.Body, "Nobody yet".AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextMuted, 0f);
         }
         // At most eight rows fit the card height.
-        for (int i = 0; i < roster.Count && i < 8; i++)
+        for (int i = 0; i < roster.Count && i < TeamCardNames; i++)
         {
             // With more than eight players, the eighth row summarises the rest. For 10 players,
-            // seven names are shown, then "+4 more" (10 - 8 + 1 = 3 hidden... no: 10 - 7 = 3), so
+            // seven names are shown, then 10 - 8 + 1 = 3 are counted, so
             // the row reads "+3 more".
-            string entry = i == 7 && roster.Count > 8 ? $"+{roster.Count - 8 + 1} more" : roster[i];
+            string entry = i == 7 && roster.Count > TeamCardNames ? $"+{roster.Count - TeamCardNames + 1} more" : roster[i];
             painter.DrawLabel(type.Body, entry.AsSpan(), new UiVec2(card.X + pad, bottom), lineSize, FentaTec.UI.Widgets.UiPalette.TextBright, 0f);
             bottom += Px(24f);
         }
@@ -328,7 +328,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
 
         byte alpha = (byte)(255f * Math.Clamp(mark.Opacity, 0f, 1f));
-        float argumentSize = context.Px(9f);
+        float argumentSize = context.Px(MarkSize);
         // Draws a diamond from one-pixel rows mirrored about y. Each row is one pixel narrower
         // than the last, so the half-width falls from argumentSize to zero.
         for (float step = 0f; step <= argumentSize; step += 1f)
@@ -342,7 +342,7 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // whole metres.
         string caption = string.Create(
             CultureInfo.InvariantCulture, $"{mark.Name}  {canvas.DistanceMetres:0} m");
-        float size = context.Px(14f);
+        float size = context.Px(MarkLabelSize);
         float height = size * 1.6f;
         float width = font.MeasureWidth(caption.AsSpan(), size) + size * 1.2f;
         // Keeps the tag horizontally on screen even when the mark is pinned at an edge.
