@@ -63,8 +63,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         int emptyTeams = teamsDrawn.Count(side => lines.All(line => line.Team != side));
         // Every gap below a bar or card is 7 units, matching the increments of _y in the drawing
         // loop.
-        float sectionsHeight = teamsDrawn.Length * (Nb(TeamBar) + Nb(7f)) + emptyTeams * (Nb(46f) + Nb(7f));
-        float totalContentHeight = Nb(BoardHeader) + Nb(46f) + Nb(14f) + Nb(BoardFooter) + sectionsHeight;
+        float sectionsHeight = teamsDrawn.Length * (Px(TeamBar) + Px(BoardRowGap)) + emptyTeams * (Px(46f) + Px(BoardRowGap));
+        float totalContentHeight = Px(BoardHeader) + Px(BoardColumns) + Px(14f) + Px(BoardFooter) + sectionsHeight;
         // Beside the vote panel the card takes the free area on the left of the screen instead of
         // being centred, and its rows shrink to fit that area.
         Nullable<UiRect> freeLeft = besideVote ? IntermissionAreas(context).board : null;
@@ -72,47 +72,46 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         // clamped between 46 and BoardRow; for example, 300 spare over 5 rows gives 60 minus the 7
         // gap, so 53 per row. With no rows the default height is used, avoiding a divide by zero.
         _rowHeight = freeLeft is {} region && lines.Length != 0
-            ? Math.Clamp((region.Height - totalContentHeight) / lines.Length - Nb(7f), Nb(46f), Nb(BoardRow))
-            : Nb(BoardRow);
-        float matchH = lines.Length * (_rowHeight + Nb(7f));
+            ? Math.Clamp((region.Height - totalContentHeight) / lines.Length - Px(BoardRowGap), Px(BoardRowCompact), Px(BoardRow))
+            : Px(BoardRow);
+        float matchH = lines.Length * (_rowHeight + Px(BoardRowGap));
         float boardH = totalContentHeight + matchH;
         // The centred card is capped at 94% of the safe width so narrow screens keep a margin.
         float boardW = freeLeft is {} leftRegion ? leftRegion.Width
-            : MathF.Min(Nb(BoardWidth), context.SafeRect.Width * 0.94f);
+            : MathF.Min(Px(BoardWidth), context.SafeRect.Width * 0.94f);
         float boardX = freeLeft is {} leftSide ? leftSide.X : context.SafeRect.X + (context.SafeRect.Width - boardW) * 0.5f;
         float boardT = freeLeft is {} leftTop ? leftTop.Y
-            : context.SafeRect.Y + MathF.Max(Nb(20f), (context.SafeRect.Height - boardH) * 0.35f);
-        float boardX0 = boardX;
-        float barInset = Nb(34f), right = boardX0 + boardW - barInset;
+            : context.SafeRect.Y + MathF.Max(Px(20f), (context.SafeRect.Height - boardH) * 0.35f);
+        float barInset = Px(BoardPad), right = boardX + boardW - barInset;
         var rect = new UiRect(boardX, boardT, boardW, boardH);
         // The card: an edge-coloured rounded rect with the face drawn just inside it.
-        float edge = MathF.Max(1f, Nb(1f));
+        float edge = MathF.Max(1f, Px(1f));
         NineSlice rounded = _surfaces?.Rounded ?? default;
-        painter.FillRoundedRect(rect, ref rounded, BoardEdge, Nb(10f));
+        painter.FillRoundedRect(rect, ref rounded, BoardEdge, Px(10f));
         // The nine-slice is passed by ref and may be changed by the first fill, so it is reloaded
         // before the second.
         rounded = _surfaces?.Rounded ?? default;
         // The face is inset by one edge width on every side and its corner radius shrinks by the
         // same amount, so the border stays even around the curves.
         painter.FillRoundedRect(new UiRect(rect.X + edge, rect.Y + edge, rect.Width - (edge * 2f),
-            rect.Height - (edge * 2f)), ref rounded, BoardFace, Nb(10f) - edge);
-        var header = new UiRect(boardX0, boardT, boardW, Nb(92f));
+            rect.Height - (edge * 2f)), ref rounded, BoardFace, Px(10f) - edge);
+        var header = new UiRect(boardX, boardT, boardW, Px(BoardHeader));
         bool showsBears = GameModes.IsVersus(mode) || mode == "objective";
         string secondaryTitle = showsBears ? GameModes.Title(mode)
             : teamed ? "TEAM" : "CO-OP";
-        float titleSize = Nb(16f);
-        float badgeW = UiPainter.MeasureLabel(_theme.Heading, secondaryTitle.AsSpan(), titleSize, 0.1f) + Nb(24f);
+        float titleSize = Px(16f);
+        float badgeW = UiPainter.MeasureLabel(_theme.Heading, secondaryTitle.AsSpan(), titleSize, 0.1f) + Px(24f);
         // The mode badge: a rust pill at the header's left, with the room or server block to its right.
-        var badge = new UiRect(boardX0 + barInset, header.Y + (header.Height - Nb(36f)) * 0.5f,
-            badgeW, Nb(36f));
+        var badge = new UiRect(boardX + barInset, header.Y + (header.Height - Px(36f)) * 0.5f,
+            badgeW, Px(36f));
         painter.FillRect(badge, Accent);
         painter.DrawLabel(_theme.Heading, secondaryTitle.AsSpan(),
-            new UiVec2(badge.X + Nb(12f), UiRowStyle.CapsCenterY(_theme.Heading, titleSize, badge)), titleSize,
+            new UiVec2(badge.X + Px(12f), UiRowStyle.CapsCenterY(_theme.Heading, titleSize, badge)), titleSize,
             Bgra32.FromRgb(20, 16, 10), 0.1f);
-        float statLeft = badge.Right + Nb(22f);
+        float statLeft = badge.Right + Px(22f);
         string left = roomCode is null ? "SERVER" : "ROOM";
         string right2 = roomCode ?? place;
-        Stat(painter, _theme, context, statLeft, header, left, right2, Text, true, Nb(30f));
+        Stat(painter, _theme, context, statLeft, header, left, right2, Text, true, Px(30f));
         float x = right;
         int alive = lines.Count(l => l.IsAlive);
         if (teamed)
@@ -122,8 +121,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             // Stats walk leftwards from the right edge: blue score first, then green, then the
             // round, each one bar width further left.
             x = Stat(painter, _theme, context, x, header, blueName, board.BadScore.ToString(CultureInfo.InvariantCulture), Accent);
-            x = Stat(painter, _theme, context, x - Nb(TeamBar), header, greenName, board.GoodScore.ToString(CultureInfo.InvariantCulture), UiPalette.Info);
-            Stat(painter, _theme, context, x - Nb(TeamBar), header, "ROUND", board.Round.ToString(CultureInfo.InvariantCulture), Text);
+            x = Stat(painter, _theme, context, x - Px(TeamBar), header, greenName, board.GoodScore.ToString(CultureInfo.InvariantCulture), UiPalette.Info);
+            Stat(painter, _theme, context, x - Px(TeamBar), header, "ROUND", board.Round.ToString(CultureInfo.InvariantCulture), Text);
         }
         else if (showsBears)
         {
@@ -134,18 +133,18 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             var top = lines.Length == 0 ? default : lines.MaxBy(l => l.Kills);
             if (top.Kills > 0)
             {
-                Stat(painter, _theme, context, x - Nb(TeamBar), header, "LEADER", top.Name.ToUpperInvariant(), Accent);
+                Stat(painter, _theme, context, x - Px(TeamBar), header, "LEADER", top.Name.ToUpperInvariant(), Accent);
             }
         }
         else
         {
             x = Stat(painter, _theme, context, x, header, "ALIVE", $"{alive}/{lines.Length}",
                 alive == 0 ? Bad : Alive);
-            x = Stat(painter, _theme, context, x - Nb(TeamBar), header, "SQUAD KILLS",
+            x = Stat(painter, _theme, context, x - Px(TeamBar), header, "SQUAD KILLS",
                 lines.Sum(l => l.Kills).ToString(CultureInfo.InvariantCulture), Text);
             if (roomCode is not null)
             {
-                x = Stat(painter, _theme, context, x - Nb(TeamBar), header, "LINK",
+                x = Stat(painter, _theme, context, x - Px(TeamBar), header, "LINK",
                     relayed ? "RELAYED" : "DIRECT", relayed ? Down : Alive);
             }
             // The mission stat shows only for a room with a known place, and the "Mission " prefix
@@ -154,29 +153,29 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             {
                 string mission = place.StartsWith("Mission ", StringComparison.Ordinal)
                     ? place["Mission ".Length..] : place;
-                Stat(painter, _theme, context, x - Nb(TeamBar), header, "MISSION", mission, Accent);
+                Stat(painter, _theme, context, x - Px(TeamBar), header, "MISSION", mission, Accent);
             }
         }
-        painter.FillRect(new UiRect(boardX0, header.Bottom, boardW, 1f), Hairline);
+        painter.FillRect(new UiRect(boardX, header.Bottom, boardW, 1f), Hairline);
         // The column edges are kept in fields so row drawing right-aligns its numbers under these
         // headings; ping sits 10 units inside the bar inset, deaths 150 further left and kills 120
         // left of that.
-        _pingRight = right - Nb(10f);
-        _deathsRight = _pingRight - Nb(150f);
-        _killsRight = _deathsRight - Nb(120f);
-        var column = new UiRect(boardX0, header.Bottom, boardW, Nb(46f));
+        _pingRight = right - Px(10f);
+        _deathsRight = _pingRight - Px(150f);
+        _killsRight = _deathsRight - Px(120f);
+        var column = new UiRect(boardX, header.Bottom, boardW, Px(BoardColumns));
         const float columnFont = 14f;
-        float columnY = UiRowStyle.CapsCenterY(_theme.Heading, Nb(columnFont), column) + Nb(4f);
+        float columnY = UiRowStyle.CapsCenterY(_theme.Heading, Px(columnFont), column) + Px(4f);
         string nameHeading = "OPERATIVE";
-        painter.DrawLabel(_theme.Heading, nameHeading.AsSpan(), new UiVec2(boardX0 + barInset + Nb(4f), columnY),
-            Nb(columnFont), UiPalette.TextMuted, 0.12f);
-        RightLabel(painter, _theme.Heading, "KILLS", _killsRight, columnY, Nb(columnFont), UiPalette.TextMuted);
-        RightLabel(painter, _theme.Heading, "DEATHS", _deathsRight, columnY, Nb(columnFont), UiPalette.TextMuted);
-        RightLabel(painter, _theme.Heading, "PING", _pingRight, columnY, Nb(columnFont), UiPalette.TextMuted);
-        _y = column.Bottom + Nb(4f);
+        painter.DrawLabel(_theme.Heading, nameHeading.AsSpan(), new UiVec2(boardX + barInset + Px(4f), columnY),
+            Px(columnFont), UiPalette.TextMuted, 0.12f);
+        RightLabel(painter, _theme.Heading, "KILLS", _killsRight, columnY, Px(columnFont), UiPalette.TextMuted);
+        RightLabel(painter, _theme.Heading, "DEATHS", _deathsRight, columnY, Px(columnFont), UiPalette.TextMuted);
+        RightLabel(painter, _theme.Heading, "PING", _pingRight, columnY, Px(columnFont), UiPalette.TextMuted);
+        _y = column.Bottom + Px(4f);
         // The rows start a little left of the header's inset and run a little wider than it.
-        _rowX = boardX0 + barInset - Nb(14f);
-        _rowWidth = boardW - barInset * 2f + Nb(28f);
+        _rowX = boardX + barInset - Px(14f);
+        _rowWidth = boardW - barInset * 2f + Px(28f);
         // A flat board draws its rows here. teamsDrawn is empty when untimed, so the loop below
         // adds nothing.
         if (!teamed)
@@ -189,31 +188,31 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             var teamLines = lines.Where(l => l.Team == side).ToArray();
             // Only teams 0 and 1 have a board score; any other team shows zero.
             int sideScore = side == 0 ? board.GoodScore : side == 1 ? board.BadScore : 0;
-            DrawTeamBar(painter, _theme, context, new UiRect(_rowX, _y, _rowWidth, Nb(TeamBar)), side,
+            DrawTeamBar(painter, _theme, context, new UiRect(_rowX, _y, _rowWidth, Px(TeamBar)), side,
                 teamLines, sideScore, _killsRight, _deathsRight, _pingRight);
             // _y advances by exactly the amounts counted in sectionsHeight, so the drawn content
             // fills the card height computed up front.
-            _y += Nb(TeamBar) + Nb(7f);
+            _y += Px(TeamBar) + Px(BoardRowGap);
             if (teamLines.Length == 0)
             {
-                var emptyCard = new UiRect(_rowX, _y, _rowWidth, Nb(46f));
+                var emptyCard = new UiRect(_rowX, _y, _rowWidth, Px(46f));
                 rounded = _surfaces?.Rounded ?? default;
-                painter.FillRoundedRect(emptyCard, ref rounded, RowFace.WithAlpha(6), Nb(6f));
-                float emptySize = Nb(14f);
+                painter.FillRoundedRect(emptyCard, ref rounded, RowFace.WithAlpha(6), Px(6f));
+                float emptySize = Px(14f);
                 painter.DrawLabel(_theme.Heading, "NO PLAYERS".AsSpan(),
-                    new UiVec2(emptyCard.X + Nb(18f), UiRowStyle.CapsCenterY(_theme.Heading, emptySize, emptyCard)),
+                    new UiVec2(emptyCard.X + Px(18f), UiRowStyle.CapsCenterY(_theme.Heading, emptySize, emptyCard)),
                     emptySize, UiPalette.TextMuted, 0.12f);
-                _y += Nb(46f) + Nb(7f);
+                _y += Px(46f) + Px(BoardRowGap);
             }
             DrawRows(teamLines);
         }
         // Footer: a rule, the wordmark on the left and the hold-TAB hint on the right.
-        float footerY = boardT + boardH - Nb(52f);
-        painter.FillRect(new UiRect(boardX0, footerY, boardW, 1f), Hairline);
-        var footer = new UiRect(boardX0, footerY, boardW, Nb(52f));
+        float footerY = boardT + boardH - Px(BoardFooter);
+        painter.FillRect(new UiRect(boardX, footerY, boardW, 1f), Hairline);
+        var footer = new UiRect(boardX, footerY, boardW, Px(BoardFooter));
         const float footerFont = 14f;
-        float footerTextY = UiRowStyle.CapsCenterY(_theme.Heading, Nb(footerFont), footer);
-        painter.DrawLabel(_theme.Heading, "FENTATEC".AsSpan(), new UiVec2(boardX0 + barInset, footerTextY), Nb(footerFont),
+        float footerTextY = UiRowStyle.CapsCenterY(_theme.Heading, Px(footerFont), footer);
+        painter.DrawLabel(_theme.Heading, "FENTATEC".AsSpan(), new UiVec2(boardX + barInset, footerTextY), Px(footerFont),
             UiPalette.TextMuted, 0.14f);
         // Beside the vote panel without a pointer the key hint is left off.
         if (besideVote && controls is null)
@@ -222,20 +221,20 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         }
         // The key width is padded by 14% plus a fixed margin, matching the letter spacing used
         // when measuring other labels.
-        float keyWidth = _theme.Heading.MeasureWidth("TAB".AsSpan(), Nb(footerFont)) * 1.14f + Nb(22f);
-        var keyCap = new UiRect(right - keyWidth, footer.Y + (footer.Height - Nb(28f)) * 0.5f,
-            keyWidth, Nb(28f));
-        Outline(painter, keyCap, UiPalette.TextMuted.WithAlpha(160), MathF.Max(1f, Nb(1.5f)));
+        float keyWidth = _theme.Heading.MeasureWidth("TAB".AsSpan(), Px(footerFont)) * 1.14f + Px(22f);
+        var keyCap = new UiRect(right - keyWidth, footer.Y + (footer.Height - Px(KeyCapHeight)) * 0.5f,
+            keyWidth, Px(KeyCapHeight));
+        Outline(painter, keyCap, UiPalette.TextMuted.WithAlpha(160), MathF.Max(1f, Px(1.5f)));
         painter.DrawLabel(_theme.Heading, "TAB".AsSpan(),
-            new UiVec2(keyCap.X + Nb(11f), UiRowStyle.CapsCenterY(_theme.Heading, Nb(footerFont), keyCap)), Nb(footerFont), Text, 0.12f);
-        RightLabel(painter, _theme.Heading, "HOLD", keyCap.X - Nb(12f), footerTextY, Nb(footerFont), UiPalette.TextMuted);
+            new UiVec2(keyCap.X + Px(11f), UiRowStyle.CapsCenterY(_theme.Heading, Px(footerFont), keyCap)), Px(footerFont), Text, 0.12f);
+        RightLabel(painter, _theme.Heading, "HOLD", keyCap.X - Px(12f), footerTextY, Px(footerFont), UiPalette.TextMuted);
         // The pointer is drawn last so it sits over the board.
         if (controls is not null)
         {
             UiCursor.Draw(painter, new UiVec2(controls.PointerX, controls.PointerY));
         }
 
-        float Nb(float units) => context.Px(units);
+        float Px(float units) => context.Px(units);
         // One player card per line down the card from _y, each followed by the 7-unit gap counted
         // in matchH; a host's removable squads get the remove button left of the kills column.
         void DrawRows(ScoreboardLine[] rows)
@@ -247,9 +246,9 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
                 DrawPlayerCard(painter, _theme, context, row, line, own, teamed, _killsRight, _deathsRight, _pingRight);
                 if (controls is not null && !own && controls.Removable.Contains(line.Entity))
                 {
-                    DrawRemove(painter, _theme, context, row, _killsRight - Nb(90f), line.Entity, controls);
+                    DrawRemove(painter, _theme, context, row, _killsRight - Px(90f), line.Entity, controls);
                 }
-                _y += _rowHeight + Nb(7f);
+                _y += _rowHeight + Px(BoardRowGap);
             }
         }
     }
