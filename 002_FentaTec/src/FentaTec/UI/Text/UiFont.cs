@@ -45,7 +45,7 @@ public sealed class UiFont : IDisposable
       _glyphs.ContainsKey('?') ? '?'
       : _glyphs.ContainsKey(' ') ? ' '
       : atlas.Glyphs.Count > 0 ? atlas.Glyphs[0].Codepoint
-      : (int)' ';
+      : ' ';
   }
 
   /// <summary>The baked atlas this font renders from.</summary>

@@ -225,7 +225,7 @@ internal sealed class Igi1WorldView : IMissionWorldView, IDisposable
         {
             missiles.Draw(player.Missiles, in eye, in projection, tickBlend);
             // Missile-launcher vehicles fly their own missiles.
-            missiles.Draw(((MissionState)world).VehicleMissiles, in eye, in projection, tickBlend);
+            missiles.Draw(world.VehicleMissiles, in eye, in projection, tickBlend);
             // The player's under-barrel M203 grenade. A player-only launcher, so
             // unlike the shared projectile pools above it is not mirrored per
             // network player below.
@@ -246,7 +246,7 @@ internal sealed class Igi1WorldView : IMissionWorldView, IDisposable
         {
             // Only the missile presenter draws shown projectiles, so with no missile presenter
             // they are skipped. The count check skips this draw when the list is empty.
-            missiles?.Draw((IReadOnlyList<ShownProjectile>)world.ShownProjectiles, in eye, in projection, tickBlend);
+            missiles?.Draw(world.ShownProjectiles, in eye, in projection, tickBlend);
         }
     }
 

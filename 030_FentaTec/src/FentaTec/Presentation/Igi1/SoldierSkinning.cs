@@ -39,7 +39,7 @@ internal static class SoldierSkinning
         if (skin is null)
         {
             skin = new Vertex3D[geometry.Vertices.Length];
-            geometry.Vertices.CopyTo((Array)skin, 0);
+            geometry.Vertices.CopyTo(skin, 0);
             member.SkinScratch = skin;
         }
 

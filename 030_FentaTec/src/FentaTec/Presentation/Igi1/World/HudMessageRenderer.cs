@@ -173,7 +173,7 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
         // frames (15 minutes at 24 per second), and 30 ticks map to 24 frames. Example: Ticks 60
         // adds 48 frames, that is 2 seconds.
         var total = (int)(((uint)frame.Scene.Id * 1103515245u + 12345u) % 21600u)
-            + (int)(frame.Scene.Ticks * 24 / 30);
+            + frame.Scene.Ticks * 24 / 30;
         var quarters = total % 24;
         var seconds = total / 24 % 60;
         var minutes = total / 24 / 60 % 60;

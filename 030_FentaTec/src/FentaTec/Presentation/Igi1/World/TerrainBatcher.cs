@@ -317,12 +317,12 @@ internal sealed class TerrainBatcher
 
             if (entry.DirectMesh.IsValid)
             {
-                ((IMeshDevice)_device).DestroyMesh(entry.DirectMesh);
+                _device.DestroyMesh(entry.DirectMesh);
             }
 
             if (entry.ArenaSlot >= 0)
             {
-                ((ITerrainArenaDevice)_device).RemoveTerrainChunk(entry.ArenaSlot);
+                _device.RemoveTerrainChunk(entry.ArenaSlot);
                 // This marks the arena slot as free on the entry as well, so a later eviction of
                 // the same entry object does not remove that slot a second time.
                 entry.ArenaSlot = -1;

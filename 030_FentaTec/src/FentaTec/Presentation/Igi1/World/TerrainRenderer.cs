@@ -328,7 +328,7 @@ namespace FentaTec.Presentation.Igi1.World
                 // re-queried only on their staggered frame, offset by query id so their queries
                 // spread across frames.
                 var issueQuery = !pageVisible
-                    || ((_frame + (long)entry.OcclusionPage.OcclusionQuery.Id) % querySpacing) == 0;
+                    || ((_frame + entry.OcclusionPage.OcclusionQuery.Id) % querySpacing) == 0;
                 // RequestQuery appears to admit each page once, so a page shared by many chunks
                 // reaches the query list once.
                 if (occlusionCulling && !containsCamera && issueQuery && entry.OcclusionPage.RequestQuery(distanceMetres))

@@ -1471,7 +1471,7 @@ internal sealed partial class VulkanRhiDevice : IRhiDevice
         // given only when the caller's row pitch differs from width times bytes per texel. For
         // example, a 100-texel-wide RGBA8 region with a 512-byte pitch gets a row length of 128.
         // Formats reporting zero bytes per texel always take the packed form.
-        copy.BufferRowLength = bytesPerTexel > 0 && bytesPerRow != (long)copy.ImageExtent.Width * bytesPerTexel
+        copy.BufferRowLength = bytesPerTexel > 0 && bytesPerRow != copy.ImageExtent.Width * bytesPerTexel
             ? (uint)(bytesPerRow / bytesPerTexel)
             : 0;
         copy.BufferImageHeight = 0;

@@ -26,7 +26,7 @@ internal static class StreamlineVulkanLoader
         // The fallback slot is filled once the API exists, since the fallback queries through it.
         MultiNativeContext context = new(new INativeContext[2] { new DefaultNativeContext(interposerPath), null! });
 
-        Vk vk = new((INativeContext)context);
+        Vk vk = new(context);
 
         // The closure captures vk, so a lookup uses whichever device and instance are current when
         // it runs.

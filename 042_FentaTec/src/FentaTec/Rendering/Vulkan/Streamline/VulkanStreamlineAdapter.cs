@@ -17,7 +17,7 @@ internal sealed class VulkanStreamlineAdapter : IStreamlineGraphicsAdapter
     {
         ArgumentNullException.ThrowIfNull(device);
         _device = device;
-        Adapter = SlAdapterInfo.ForVulkan((nint)physicalDevice.Handle);
+        Adapter = SlAdapterInfo.ForVulkan(physicalDevice.Handle);
     }
 
     /// <inheritdoc />
