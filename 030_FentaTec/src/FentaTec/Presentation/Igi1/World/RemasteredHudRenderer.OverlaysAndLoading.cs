@@ -242,12 +242,12 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
 
             // Every other row gets a faint face so a long list keeps its seams.
             float y = sectionArea.Bottom;
-            for (int line2 = 0; line2 < section.Lines.Count; line2++) {
-                ControlsLine entry = section.Lines[line2];
+            for (int lineIndex = 0; lineIndex < section.Lines.Count; lineIndex++) {
+                ControlsLine entry = section.Lines[lineIndex];
                 var row = new UiRect(x - Dy(8), y, colWidth + Dy(16), Dy(ControlsRow));
                 // Even rows, counting from zero, get the faint face, so the first row of each
                 // column is always shaded.
-                if (line2 % 2 == 0) {
+                if (lineIndex % 2 == 0) {
                     painter.FillRoundedRect(row, _surfaces?.Rounded ?? default, RowFace.WithAlpha(8), Dy(4), UiBlend.Premultiplied);
                 }
 

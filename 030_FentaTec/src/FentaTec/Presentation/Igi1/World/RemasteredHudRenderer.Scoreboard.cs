@@ -109,9 +109,8 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
             new UiVec2(badge.X + Px(12f), UiRowStyle.CapsCenterY(_theme.Heading, titleSize, badge)), titleSize,
             Bgra32.FromRgb(20, 16, 10), 0.1f);
         float statLeft = badge.Right + Px(22f);
-        string left = roomCode is null ? "SERVER" : "ROOM";
-        string right2 = roomCode ?? place;
-        Stat(painter, _theme, context, statLeft, header, left, right2, Text, true, Px(30f));
+        string roomLabel = roomCode is null ? "SERVER" : "ROOM";
+        Stat(painter, _theme, context, statLeft, header, roomLabel, roomCode ?? place, Text, true, Px(30f));
         float x = right;
         int alive = lines.Count(l => l.IsAlive);
         if (teamed)
@@ -259,9 +258,9 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         string value, Bgra32 colour, bool leftAligned = false, float? valueSize = null)
     {
         float labelSize = context.Px(13f);
-        float valueSize2 = valueSize ?? context.Px(30f);
+        float resolvedValueSize = valueSize ?? context.Px(30f);
         float labelW = type.Heading.MeasureWidth(label.AsSpan(), labelSize) * 1.14f;
-        float valueW = type.Heading.MeasureWidth(value.AsSpan(), valueSize2);
+        float valueW = type.Heading.MeasureWidth(value.AsSpan(), resolvedValueSize);
         float width = MathF.Max(labelW, valueW);
         // Left-aligned stats grow rightwards from the edge and return that edge unchanged;
         // right-aligned ones return their new left edge.
@@ -271,14 +270,14 @@ internal sealed partial class RemasteredHudRenderer : IRemasteredHudPresenter, I
         if (leftAligned)
         {
             painter.DrawLabel(type.Heading, label.AsSpan(), new UiVec2(left, labelY), labelSize, UiPalette.TextMuted, 0.12f);
-            painter.DrawLabel(type.Heading, value.AsSpan(), new UiVec2(left, valueY), valueSize2, colour, 0.02f);
+            painter.DrawLabel(type.Heading, value.AsSpan(), new UiVec2(left, valueY), resolvedValueSize, colour, 0.02f);
         }
         else
         {
             // Label and value are each right-aligned on their own, so the narrower of the two ends
             // flush with the wider.
             painter.DrawLabel(type.Heading, label.AsSpan(), new UiVec2(edge - labelW, labelY), labelSize, UiPalette.TextMuted, 0.12f);
-            painter.DrawLabel(type.Heading, value.AsSpan(), new UiVec2(edge - valueW, valueY), valueSize2, colour, 0.02f);
+            painter.DrawLabel(type.Heading, value.AsSpan(), new UiVec2(edge - valueW, valueY), resolvedValueSize, colour, 0.02f);
         }
         return left;
     }
