@@ -7,7 +7,7 @@ namespace FentaTec.Scripting.Qvm;
 public sealed class QvmWriter
 {
     /// <summary>Writer for QVM version 5.</summary>
-    public QvmWriter() : this(5) { }
+    public QvmWriter() : this(QvmProgram.IgiVersion) { }
 
     private readonly List<string> _symbols = new();
     private readonly List<string> _strings = new();
@@ -15,7 +15,7 @@ public sealed class QvmWriter
     /// <summary>
     /// Interpreter configuration written to the header. Defaults to 8.
     /// </summary>
-    public int InstructionSetId { get; set; } = 8;
+    public int InstructionSetId { get; set; } = QvmProgram.RequiredInstructionSetId;
 
     /// <summary>Writer for the given QVM version — opcode encoding and header size.</summary>
     public QvmWriter(int version)
@@ -78,7 +78,7 @@ public sealed class QvmWriter
         int codeEnd = codeStart + code.Length;
         // Only version 7 and later carry FileInfo and the offset field at 60; for older versions
         // any FileInfo set on the writer is dropped.
-        bool modern = Version >= 7;
+        bool modern = Version >= QvmProgram.FirstVersionWithFileInfo;
         var fileInfo = modern ? FileInfo.Span : ReadOnlySpan<byte>.Empty;
         // An offset of 0 marks that there is no FileInfo block, since no section can start inside
         // the header.
