@@ -47,13 +47,13 @@ internal sealed class Igi1Viewpoint : IMissionViewpoint
     private WorldRayCast? _followWalls;
 
     /// <summary>The held body's eye height above the feet.</summary>
-    private static Vector3d EyeOver(Vector3d feet) => new(feet.X, feet.Y, feet.Z + 6703.44);
+    private static Vector3d EyeOver(Vector3d feet) => new(feet.X, feet.Y, feet.Z + PlayerBody.StandingEyeHeight);
 
     /// <summary>The held body's eye height above a body-space origin.</summary>
-    private static Vector3d EyeOverOrigin(Vector3d origin) => new(origin.X, origin.Y, origin.Z + 2826.24);
+    private static Vector3d EyeOverOrigin(Vector3d origin) => new(origin.X, origin.Y, origin.Z + PlayerBody.StandingEyeOverOrigin);
 
     /// <summary>The held body's rotation centre above the feet.</summary>
-    private static Vector3d OriginOver(Vector3d feet) => new(feet.X, feet.Y, feet.Z + 3877.2);
+    private static Vector3d OriginOver(Vector3d feet) => new(feet.X, feet.Y, feet.Z + PlayerBody.StandingOriginHeight);
 
     /// <summary>The held body's feet under a rotation centre.</summary>
     private static Vector3d FeetUnder(Vector3d centre) => new(centre.X, centre.Y, centre.Z - 3351.72);
