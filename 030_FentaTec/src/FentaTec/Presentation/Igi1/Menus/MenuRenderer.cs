@@ -348,7 +348,7 @@ public sealed class MenuRenderer : IDisposable
         // Rows shown run from Offset up to ten further slots, but never past slot 27, so an Offset
         // of 20 draws slots 20 to 26, seven rows. Offset itself is not capped here; slots past the
         // end of the list rely on this bound alone.
-        int rows = Math.Min(controls.Offset + 10, 27);
+        int rows = Math.Min(controls.Offset + ControlsMenuTask.VisibleRows, ControlsMenuTask.RowCount);
         int drawn = 0;
         // A negative Offset starts at slot 0, while 'drawn' counts from zero so the first visible
         // row always sits at the box top whatever the offset.
@@ -357,9 +357,9 @@ public sealed class MenuRenderer : IDisposable
             // Even slots take the brighter pair of greens, so the banding follows the absolute
             // slot rather than the on-screen row and stays put as the list scrolls.
             bool alt = (slot & 1) == 0;
-            int rowY = action0Y + drawn * 20;
-            batch.FillRect(this.Centred(action0X, rowY, 210, 20, screenWidth, screenHeight), Shade(0f, alt ? 32f : 16f, 0f, factor * 0.5f));
-            batch.FillRect(this.Centred(action0X + 210, rowY, 150, 20, screenWidth, screenHeight), Shade(0f, alt ? 48f : 32f, 0f, factor * 0.5f));
+            int rowY = action0Y + drawn * ControlsMenuTask.RowHeight;
+            batch.FillRect(this.Centred(action0X, rowY, ControlsMenuTask.LabelWidth, ControlsMenuTask.RowHeight, screenWidth, screenHeight), Shade(0f, alt ? 32f : 16f, 0f, factor * 0.5f));
+            batch.FillRect(this.Centred(action0X + ControlsMenuTask.LabelWidth, rowY, ControlsMenuTask.KeyWidth, ControlsMenuTask.RowHeight, screenWidth, screenHeight), Shade(0f, alt ? 48f : 32f, 0f, factor * 0.5f));
         }
 
         // The outline and column splitter, (0, 128, 0) at the factor.
@@ -370,9 +370,9 @@ public sealed class MenuRenderer : IDisposable
         }
         // The splitter sits one unit inside the outline at column 210 and runs LayoutHeight - 1
         // tall, just inside the outline's left edge.
-        batch.FillRect(this.Centred(action0X + 1 + 210, action0Y + 1, 1, controls.LayoutHeight - 1, screenWidth, screenHeight), line);
+        batch.FillRect(this.Centred(action0X + 1 + ControlsMenuTask.LabelWidth, action0Y + 1, 1, controls.LayoutHeight - 1, screenWidth, screenHeight), line);
 
-        BitmapTextRenderer? font = this.TryGetFont("font1.fnt");
+        BitmapTextRenderer? font = this.TryGetFont(ControlsMenuTask.FontResource);
         if (font is null)
         {
             return;
@@ -384,13 +384,13 @@ public sealed class MenuRenderer : IDisposable
         for (int slot = Math.Max(0, controls.Offset); slot < rows; slot++, row++)
         {
             // The 5-unit drop puts the text inside each 20-unit row fill.
-            int rowY = action0Y + row * 20 + 5;
+            int rowY = action0Y + row * ControlsMenuTask.RowHeight + 5;
             this.Draw(batch, font, this._strings.Get(ControlsMenuTask.Actions[slot]), action0X + 4, rowY, action, screenWidth, screenHeight);
             string keyKey = controls.KeyTextOf(slot);
             // Actions without a bound key get an empty key cell instead of a looked-up string.
             if (keyKey != null && keyKey.Length > 0)
             {
-                this.Draw(batch, font, this._strings.Get(keyKey), action0X + 210 + 4, rowY, key, screenWidth, screenHeight);
+                this.Draw(batch, font, this._strings.Get(keyKey), action0X + ControlsMenuTask.LabelWidth + 4, rowY, key, screenWidth, screenHeight);
             }
         }
     }
