@@ -97,11 +97,11 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
             portrait.DrawFrame(batch, in faceFrame, x, y, scale, scale,
                 BitmapTextRenderer.NeutralColor);
         }
-        var centreX = x + 117.5f * scale;
+        var centreX = x + StatusScreenLayout.MessagePanelHalfWidth * scale;
         // Without a portrait frame the panel assumes a height of 37, centred on the message's
         // top-left origin plus half the 235-unit panel width.
         var centreY = y + (frame?.Height ?? 37) / 2f * scale;
-        var halfWidth = 117.5f * scale *
+        var halfWidth = StatusScreenLayout.MessagePanelHalfWidth * scale *
                         StatusScreenLayout.MessageWidthScale(message.DisplayFrame);
         var halfHeight = (frame?.Height ?? 37) / 2f * scale *
                          StatusScreenLayout.MessageHeightScale(message.DisplayFrame);
@@ -116,9 +116,9 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
         // AsSpan needs RevealedCharacters to be no more than the text length, otherwise it throws.
         if (message.RevealedCharacters <= 0) return;
         DrawWrapped(batch, font, message.Text.AsSpan(0, message.RevealedCharacters),
-            x + ((frame?.Width ?? 0) + 3f) * scale,
-            y + 2f * scale,
-            229f * scale, scale, false);
+            x + ((frame?.Width ?? 0) + StatusScreenLayout.MessageTextInset) * scale,
+            y + StatusScreenLayout.MessageTextDrop * scale,
+            StatusScreenLayout.MessageWrapWidth * scale, scale, false);
     }
 
     private static void DrawPanel(SpriteBatch batch, float x0, float y0, float x1, float y1,
