@@ -96,7 +96,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
     // Counts simulation ticks, so a shadow ground is probed once per tick.
     private long _shadowTick;
     private readonly List<TitleGroundDecal> _shadowDecals = [];
-    private readonly HumanShadow _shadow = new(4.096e+06f);
+    private readonly HumanShadow _shadow = new(HumanShadow.Igi1MaxDistance);
 
     public SoldierRenderer(
         IGraphicsDevice device,
@@ -1136,7 +1136,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
             else _partnerBombs.Remove(record.Key);
             // Weapon id 200 marks the bomb held in the hand; any other weapon means a carried bomb
             // rides on the back.
-            if (record.Weapon?.WeaponId == 200) _partnerHolding.Add(record.Key);
+            if (record.Weapon?.WeaponId == Igi1BombWeapon.Id) _partnerHolding.Add(record.Key);
             else _partnerHolding.Remove(record.Key);
             var firedSoFar = _partnerGuns.TryGetValue(record.Key, out var prior) ? prior.Round : 0;
             var weapon = record.Weapon?.GunModel is { Length: > 0 } gun
@@ -1253,7 +1253,7 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
             {
                 // In the hand, where the bomb-holding animation puts it.
                 if (renderer.TryGetPosedFrame(out var pose, out var frameWhere, out var frameOrientation))
-                    foreach (var piece in Igi1BombAnimations.InHand(pose, 905, 0.0f))
+                    foreach (var piece in Igi1BombAnimations.InHand(pose, Igi1BombAnimations.Hold, 0.0f))
                         _carriedBombs.DrawModel(piece.Model, PlayerBodyRenderer.InFrame(frameWhere, frameOrientation, piece.Position, piece.Orientation),
                             camera, projection);
             }
@@ -1420,8 +1420,8 @@ public sealed class SoldierRenderer : ISoldierPresenter, ISoldierBodies, IDispos
         // Strength is scaled to 90% of full and clamped into a byte; for example a strength of 1
         // gives 0.9 * 255 = 229.5, cast to 229, and a strength of 0.5 gives 114.
         var shade = (byte)Math.Clamp((int)(0.9f * _shadow.Strength * 255.0f), 0, 255);
-        _shadowDecals.Add(new TitleGroundDecal("shadow1.tex", _shadow.Position, _shadow.Normal,
-            1843.2f, 10f, Bgra32.FromRgba(shade, shade, shade, 255)));
+        _shadowDecals.Add(new TitleGroundDecal(HumanShadow.ShadowTexture, _shadow.Position, _shadow.Normal,
+            HumanShadow.Radius, HumanShadow.Hover, Bgra32.FromRgba(shade, shade, shade, 255)));
     }
 
     /// <summary>
