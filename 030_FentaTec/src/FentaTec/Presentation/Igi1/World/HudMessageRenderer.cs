@@ -97,11 +97,11 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
             portrait.DrawFrame(batch, in faceFrame, x, y, scale, scale,
                 BitmapTextRenderer.NeutralColor);
         }
-        var centreX = x + 117.5f * scale;
+        var centreX = x + StatusScreenLayout.MessagePanelHalfWidth * scale;
         // Without a portrait frame the panel assumes a height of 37, centred on the message's
         // top-left origin plus half the 235-unit panel width.
         var centreY = y + (frame?.Height ?? 37) / 2f * scale;
-        var halfWidth = 117.5f * scale *
+        var halfWidth = StatusScreenLayout.MessagePanelHalfWidth * scale *
                         StatusScreenLayout.MessageWidthScale(message.DisplayFrame);
         var halfHeight = (frame?.Height ?? 37) / 2f * scale *
                          StatusScreenLayout.MessageHeightScale(message.DisplayFrame);
@@ -116,9 +116,9 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
         // AsSpan needs RevealedCharacters to be no more than the text length, otherwise it throws.
         if (message.RevealedCharacters <= 0) return;
         DrawWrapped(batch, font, message.Text.AsSpan(0, message.RevealedCharacters),
-            x + ((frame?.Width ?? 0) + 3f) * scale,
-            y + 2f * scale,
-            229f * scale, scale, false);
+            x + ((frame?.Width ?? 0) + StatusScreenLayout.MessageTextInset) * scale,
+            y + StatusScreenLayout.MessageTextDrop * scale,
+            StatusScreenLayout.MessageWrapWidth * scale, scale, false);
     }
 
     private static void DrawPanel(SpriteBatch batch, float x0, float y0, float x1, float y1,
@@ -173,7 +173,7 @@ internal sealed class HudMessageRenderer(Func<BitmapTextRenderer?> font, Func<Bi
         // frames (15 minutes at 24 per second), and 30 ticks map to 24 frames. Example: Ticks 60
         // adds 48 frames, that is 2 seconds.
         var total = (int)(((uint)frame.Scene.Id * 1103515245u + 12345u) % 21600u)
-            + (int)(frame.Scene.Ticks * 24 / 30);
+            + frame.Scene.Ticks * 24 / 30;
         var quarters = total % 24;
         var seconds = total / 24 % 60;
         var minutes = total / 24 / 60 % 60;
