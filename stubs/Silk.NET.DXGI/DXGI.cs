@@ -1,5 +1,5 @@
 // Stand-in for the Silk.NET.DXGI package (DXGI, the Windows graphics infrastructure), which NuGet
-// does not serve here. It holds only what the Direct3D 12 backend (041) calls. DXGI is a Windows
+// does not serve here. It holds only what the Direct3D 12 backend (FentaTec.Rendering.D3D12) calls. DXGI is a Windows
 // device: CreateDXGIFactory2 fails, so no factory, adapter or swapchain is ever handed out and the
 // backend reports Direct3D 12 unavailable.
 

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.DXGI package: the enumerations the Direct3D 12 backend (041) names,
+// Stand-in for the Silk.NET.DXGI package: the enumerations the Direct3D 12 backend (FentaTec.Rendering.D3D12) names,
 // with the values of the DXGI headers.
 
 namespace Silk.NET.DXGI;

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.DXGI package: the COM interfaces the Direct3D 12 backend (041) calls.
+// Stand-in for the Silk.NET.DXGI package: the COM interfaces the Direct3D 12 backend (FentaTec.Rendering.D3D12) calls.
 // No instance of any of them can be had here (CreateDXGIFactory2 fails), so each member throws.
 
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.DXGI package: the structures the Direct3D 12 backend (041) fills or
+// Stand-in for the Silk.NET.DXGI package: the structures the Direct3D 12 backend (FentaTec.Rendering.D3D12) fills or
 // reads, with the fields it names.
 
 using Silk.NET.Core.Native;

@@ -1,5 +1,5 @@
 // Stand-in for the Silk.NET.Direct3D12 package (Direct3D 12), which NuGet does not serve here. It
-// holds only what the Direct3D 12 backend (041) calls. Direct3D 12 is a Windows device: the entry
+// holds only what the Direct3D 12 backend (FentaTec.Rendering.D3D12) calls. Direct3D 12 is a Windows device: the entry
 // points fail (DXGI_ERROR_UNSUPPORTED), so no device or object is ever handed out and the backend
 // reports itself unavailable.
 

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.Direct3D12 package: the enumerations the Direct3D 12 backend (041)
+// Stand-in for the Silk.NET.Direct3D12 package: the enumerations the Direct3D 12 backend (FentaTec.Rendering.D3D12)
 // names, with the values of the Direct3D 12 headers.
 
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.Direct3D12 package: the COM interfaces the Direct3D 12 backend (041)
+// Stand-in for the Silk.NET.Direct3D12 package: the COM interfaces the Direct3D 12 backend (FentaTec.Rendering.D3D12)
 // calls. No instance of any of them can be had here (the entry points fail), so each member throws.
 
 using System;

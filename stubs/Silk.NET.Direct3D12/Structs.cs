@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.Direct3D12 package: the structures the Direct3D 12 backend (041) fills
+// Stand-in for the Silk.NET.Direct3D12 package: the structures the Direct3D 12 backend (FentaTec.Rendering.D3D12) fills
 // or reads, with the fields it names. Unions of the headers stand as one field per arm.
 
 using System.Runtime.CompilerServices;

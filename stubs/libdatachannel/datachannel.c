@@ -1,6 +1,6 @@
 /*
  * Stands in for libdatachannel (the native "datachannel" library), which no package source here
- * serves: only the rtc* functions 025_FentaTecNetWebRtc calls (DataChannelPeer.Setup.cs,
+ * serves: only the rtc* functions FentaTec.Net.WebRtc calls (DataChannelPeer.Setup.cs,
  * DataChannelPeerFactory.cs), with their C signatures and structures.
  *
  * A peer connection binds one UDP socket on this machine. Its local description (an SDP naming the
