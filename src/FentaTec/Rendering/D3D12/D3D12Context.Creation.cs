@@ -11,7 +11,7 @@ namespace FentaTec.Rendering.D3D12;
 /// <summary>Building the context: the factories, the adapter and its device, the message callback.</summary>
 internal sealed unsafe partial class D3D12Context
 {
-    /// <summary>The Agility SDK version the runtime is asked for (plan 7).</summary>
+    /// <summary>The Agility SDK version the runtime is asked for.</summary>
     private const uint AgilitySdkVersion = 614;
 
     /// <summary>Where the Agility SDK's runtime sits, beside the program.</summary>
@@ -83,7 +83,7 @@ internal sealed unsafe partial class D3D12Context
             }
         }
 
-        // Breadcrumbs and page-fault records, so a lost device can say where it was (plan 31).
+        // Breadcrumbs and page-fault records, so a lost device can say where it was.
         ID3D12DeviceRemovedExtendedDataSettings1* dred = null;
         clsid = D3D12Classes.DeviceRemovedExtendedData;
         iid = ID3D12DeviceRemovedExtendedDataSettings1.Guid;
@@ -163,7 +163,7 @@ internal sealed unsafe partial class D3D12Context
     }
 
     /// <summary>
-    /// Routes the validation layer's messages to the log through <see cref="OnMessage"/> (plan 31).
+    /// Routes the validation layer's messages to the log through <see cref="OnMessage"/>.
     /// A runtime without message callbacks leaves the messages to the debugger.
     /// </summary>
     private void AttachInfoQueue()

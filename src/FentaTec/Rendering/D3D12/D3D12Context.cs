@@ -12,17 +12,17 @@ namespace FentaTec.Rendering.D3D12;
 
 /// <summary>
 /// The Direct3D 12 context: a DXGI factory, an adapter, an <see cref="ID3D12Device10"/>,
-/// a direct queue, and a fence with its event. Everything the backend holds lives here (plan 6).
+/// a direct queue, and a fence with its event. Everything the backend holds lives here.
 /// </summary>
 /// <remarks>
-/// Message callbacks (plan 31) run on the validation layer's threads, therefore a static logger.
+/// Message callbacks run on the validation layer's threads, therefore a static logger.
 /// </remarks>
 internal sealed unsafe partial class D3D12Context : IDisposable
 {
     /// <summary>The category the validation layer's messages travel under.</summary>
     private const string LogCategory = "D3D12";
 
-    /// <summary>The Direct3D 12 SDK version in use (plan 7).</summary>
+    /// <summary>The Direct3D 12 SDK version in use.</summary>
     public static uint SdkVersion { get; private set; }
 
     /// <summary>The adapter's description.</summary>
@@ -45,7 +45,7 @@ internal sealed unsafe partial class D3D12Context : IDisposable
             this.CreateFactory(validation);
             this.CreateAdapterAndDevice(validation);
             this.CreateQueue();
-            // Reports a lost device's reason to the log (plan 31).
+            // Reports a lost device's reason to the log.
             D3D12Check.DeviceLost = () =>
             {
                 // Dispose nulls the device, so a late call after teardown does nothing.
@@ -68,19 +68,19 @@ internal sealed unsafe partial class D3D12Context : IDisposable
         }
     }
 
-    /// <summary>The device (plan 6).</summary>
+    /// <summary>The device.</summary>
     public ID3D12Device10* Device => this._device;
 
-    /// <summary>The direct queue singletons submit to (plan 13).</summary>
+    /// <summary>The direct queue singletons submit to.</summary>
     public ID3D12CommandQueue* Queue => this._queue;
 
-    /// <summary>The DXGI factory (plan 6).</summary>
+    /// <summary>The DXGI factory.</summary>
     public IDXGIFactory6* Dxgi => this._dxgi;
 
-    /// <summary>The adapter's locally unique identifier, the one key GPU timing accepts (plan 29).</summary>
+    /// <summary>The adapter's locally unique identifier, the one key GPU timing accepts.</summary>
     public Luid AdapterLuid { get; private set; }
 
-    /// <summary>What the device can do (plan 8).</summary>
+    /// <summary>What the device can do.</summary>
     public D3D12Capabilities Capabilities { get; private set; }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal sealed unsafe partial class D3D12Context : IDisposable
         this._fenceEvent = Kernel32.CreateEventW(0, 0, 0, 0);
     }
 
-    /// <summary>The fence the GPU signals as it completes each submission; frame N may proceed when this reaches N − depth (plan 13).</summary>
+    /// <summary>The fence the GPU signals as it completes each submission; frame N may proceed when this reaches N − depth.</summary>
     public ID3D12Fence* Fence => this._fence;
 
     /// <summary>Increments the value the next submission will signal and signals it on the queue.</summary>
