@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace FentaTec.Game.Igi2.Interaction;
 
-/// <summary>IGI-2 radio task, the shortwave chatter emitter (TASK-0327).</summary>
+/// <summary>IGI-2 radio task, the shortwave chatter emitter.</summary>
 public sealed class Igi2RadioTask : Igi2ExplodeObjectTask
 {
     /// <summary>The registered level-file task type name.</summary>

@@ -132,7 +132,7 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
     public bool IsSliding => Igi2Pose.Angles(_frame).Y is var pitch && Math.Abs(pitch) > SlideTilt;
 
     /// <summary>
-    /// Resolves the placement once the native geometry is loaded (TASK-0324), orienting the frame
+    /// Resolves the placement once the native geometry is loaded, orienting the frame
     /// along the descent, so an unresolved model leaves the identity pose.
     /// </summary>
     public void Prepare()
@@ -157,7 +157,7 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
 
     /// <summary>
     /// The wire's local-space magic vertex, the endpoints along local Y, matching the engine's
-    /// per-call vertex query (TASK-0324).
+    /// per-call vertex query.
     /// </summary>
     /// <param name="index">The magic vertex index (0 top, 1 bottom).</param>
     /// <returns>The local position, or the origin when the native model is absent.</returns>
@@ -218,7 +218,7 @@ public sealed class Igi2WireTask : Igi2Task, ISavedState, IIgi2PlacedTask, IIgi2
     }
 
     /// <summary>
-    /// Resolves the slide point the agent-grab probe reports at the viewer (TASK-0324): the
+    /// Resolves the slide point the agent-grab probe reports at the viewer: the
     /// native's grab-feet range (magic vertices 0/1) clamps the eye along the wire's length axis,
     /// and the result maps back to world space. A non-empty useable expression that evaluates to
     /// zero suppresses the grab. Run() stores the current level so the probe can sample expressions.
