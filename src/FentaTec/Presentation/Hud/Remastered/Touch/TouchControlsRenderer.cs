@@ -20,7 +20,7 @@ public static partial class TouchControlsRenderer
     /// <summary>How visible a hidden button still is — enough to find it again.</summary>
     private const float HiddenOpacity = 0.28f;
 
-    /// <summary>The action icon atlas (M11.19) — the raster drawn in place of a button's painted glyph
+    /// <summary>The action icon atlas — the raster drawn in place of a button's painted glyph
     /// when one is shipped; <c>null</c> keeps the painted glyphs entirely. Read each frame, so a
     /// swap takes effect at once.</summary>
     public static TouchIconAtlas? Icons { get; set; }
@@ -72,7 +72,7 @@ public static partial class TouchControlsRenderer
     // ---- The joystick ------------------------------------------------------------------------
 
     /// <summary>A painted glass disc: a drop shade, the translucent fill, and a hairline
-    /// ring — the panel language shared with the map, weapon and hint cards (M11.18).</summary>
+    /// ring — the panel language shared with the map, weapon and hint cards.</summary>
     private static void Disc(UiPainter painter, UiVec2 centre, float radius,
         Bgra32 fill, Bgra32 edge, float thickness)
     {
@@ -131,7 +131,7 @@ public static partial class TouchControlsRenderer
         DrawGlyph(painter, spot.Button, spot.Centre, size, spot.Radius > context.Px(80f) ? rim * 1.3f : rim, ink);
     }
 
-    /// <summary>The weapon-named button's screen face, in the shape of the HUD's corner card (M12.6):
+    /// <summary>The weapon-named button's screen face, in the shape of the HUD's corner card:
     /// the weapon's picture above its mag/reserve ("mag / reserve") at the card's foot. The face
     /// always shows, the picture centres in the space above the numerals, and the bare glyph
     /// stands in when there is no picture to draw.</summary>
@@ -148,7 +148,7 @@ public static partial class TouchControlsRenderer
         painter.FillCutRect(r, cut, UiCorners.TopRight | UiCorners.BottomLeft, held ? GlassHeld : Glass);
         painter.StrokeCutRect(r, cut, UiCorners.TopRight | UiCorners.BottomLeft, rim, Rim);
 
-        // the corner mark in the card's corner — the HUD card's idiom (M12.9)
+        // the corner mark in the card's corner — the HUD card's idiom
         float mark = r.Height * 0.16f;
         var cutCentre = new UiVec2(r.X + mark * 1.6f, r.Y + mark * 1.5f);
         DrawGlyph(painter, TouchButton.Weapon, cutCentre, mark, stroke * 0.7f, InkFaint);
@@ -221,7 +221,7 @@ public static partial class TouchControlsRenderer
         }
         void Dot(float x, float y, float u) => painter.FillDot(P(x, y), u * size, ink);
 
-        // A shipped icon (M11.19) replaces the painted glyph — raster art wins where it exists;
+        // A shipped icon replaces the painted glyph — raster art wins where it exists;
         // a miss falls through to the path-drawn glyphs below.
         var icons = Icons;
         // An atlas icon replaces the glyph; the 2.9 factor sizes the square tile to the span the
@@ -291,7 +291,7 @@ public static partial class TouchControlsRenderer
                 Line(-0.3f, -0.82f, -0.3f, 0.62f);
                 Line(0.3f, -0.62f, 0.3f, 0.82f);
                 break;
-            case TouchButton.Talk: // the radio (M11.20)
+            case TouchButton.Talk: // the radio
                 KitIcons.Draw(painter, KitIcon.Radio, c, size * 1.5f, ink);
                 break;
             case TouchButton.Chat: // a speech bubble
@@ -318,7 +318,7 @@ public static partial class TouchControlsRenderer
             case TouchButton.ZoomOut:
                 Line(-0.6f, 0f, 0.6f, 0f);
                 break;
-            case TouchButton.Close: // the full map's ✕ (M12.4)
+            case TouchButton.Close: // the full map's ✕
                 Line(-0.6f, -0.6f, 0.6f, 0.6f);
                 Line(-0.6f, 0.6f, 0.6f, -0.6f);
                 break;
@@ -330,7 +330,7 @@ public static partial class TouchControlsRenderer
                     Line(-0.3f, y, 0.72f, y);
                 }
                 break;
-            case TouchButton.Buy: // a shopping bag with its handle (M12.1)
+            case TouchButton.Buy: // a shopping bag with its handle
                 var tag = new[] { P(-0.7f, -0.25f), P(0.7f, -0.25f), P(0.58f, 0.85f), P(-0.58f, 0.85f) };
                 painter.StrokePolygon(tag, stroke, ink);
                 painter.FillArc(P(0f, -0.25f), size * 0.36f, size * 0.36f + stroke, MathF.PI, MathF.PI * 2f, ink);
@@ -388,7 +388,7 @@ public static partial class TouchControlsRenderer
         }
     }
 
-    // Painted frosted glass for the touch buttons (M11.18): the translucent-panel screen language.
+    // Painted frosted glass for the touch buttons: the translucent-panel screen language.
     // One button, one colour — it glows while the finger is down and is otherwise still.
     private static readonly Bgra32 Glass = Bgra32.FromRgba(16, 18, 20, 105);
     private static readonly Bgra32 GlassHeld = Bgra32.FromRgba(255, 255, 255, 70);

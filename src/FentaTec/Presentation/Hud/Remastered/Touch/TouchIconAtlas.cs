@@ -13,11 +13,11 @@ using FentaTec.UI.Rhi;
 #nullable enable
 namespace FentaTec.Presentation.Hud.Remastered.Touch;
 
-/// <summary>The action buttons' raster icons (M11.19): <c>touch-icons.bin</c>, embedded in the
+/// <summary>The action buttons' raster icons: <c>touch-icons.bin</c>, embedded in the
 /// binary as one coverage atlas — each button's icon a square tile of it, named after its button.
 /// A button with an icon draws the atlas tile instead of its painted glyph; one without keeps the
 /// glyph — the miss is silent. A small draw uses the half-resolution atlas, whose texels hold each
-/// 4-texel block's average — the mipmaps the shipped icons never carried (M12.8).</summary>
+/// 4-texel block's average — the mipmaps the shipped icons never carried.</summary>
 public sealed class TouchIconAtlas : IDisposable
 {
     private const string Resource = "FentaTec.Presentation.touch-icons.bin";
