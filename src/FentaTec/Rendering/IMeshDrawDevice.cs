@@ -13,7 +13,7 @@ public interface IMeshDrawDevice
     /// </param>
     /// <param name="lightmap">
     /// The AMB atlas bound for this submesh, or null for unlit geometry. Once per submesh;
-    /// pairs with <see cref="IMapRenderDevice.SetMapAmbience"/> (invariant 34).
+    /// pairs with <see cref="IMapRenderDevice.SetMapAmbience"/>.
     /// </param>
     void DrawMesh(
         MeshHandle mesh,

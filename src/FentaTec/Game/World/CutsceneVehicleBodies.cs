@@ -129,7 +129,7 @@ internal sealed class CutsceneVehicleBodies
         _retailMagic = magic;
 
         // Bodies a dispose graph (SoC normal-torus descent) reset before the engine was wired: no frame exists
-        // yet, so the reset is deferred to first retail use (review finding r3210) rather than lost.
+        // yet, so the reset is deferred to first retail use rather than lost.
         foreach (var (target, transform) in _context.TaskTransforms)
         {
             if (transform.RetailResetPending)

@@ -7,7 +7,7 @@ using FentaTec.Shaders;
 
 namespace FentaTec.Presentation.Lighting;
 
-/// <summary>Nested distance-field clipmaps for the level (0.6.7 Step 4).</summary>
+/// <summary>Nested distance-field clipmaps for the level.</summary>
 /// <remarks>
 /// <para>
 /// Each level is a cube of <see cref="GlobalDistanceFieldSettings.Resolution"/>
