@@ -1,8 +1,8 @@
 namespace FentaTec.Rendering;
 
 /// <summary>
-/// Required substrate for the renderer's shader-owned GPU pipeline (see the shader-owned
-/// render pipeline plan). Every shipping backend implements working compute dispatches,
+/// Required substrate for the renderer's shader-owned GPU pipeline.
+/// Every shipping backend implements working compute dispatches,
 /// storage buffers, image load/store, and resource barriers; there is no
 /// "supported but inert" mode.
 /// </summary>

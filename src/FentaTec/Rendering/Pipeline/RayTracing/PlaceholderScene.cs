@@ -7,7 +7,7 @@ namespace FentaTec.Rendering.Pipeline.RayTracing;
 /// The scene held in advance of the publishers: one instance whose only triangle is
 /// moved out to infinity, so <em>every</em> ray misses and every shadow ray is
 /// unoccluded. The acceleration structure is real; the scene contributes nothing
-/// until M3 replaces it with the world's BLASes.
+/// until it is replaced with the world's BLASes.
 /// </summary>
 internal sealed class PlaceholderScene : IDisposable
 {
