@@ -184,7 +184,7 @@ public sealed partial class GameHost : IDisposable
             // Anchor is divided by TitleUnitsPerMetre to turn source units into metres. If that
             // constant were 100, an anchor of 250 units would become 2.5 metres.
             var promptView = new InteractionPromptView(
-                // Invariant K2: the prompt's actor is game state (source units);
+                // Invariant: the prompt's actor is game state (source units);
                 // the hud metre-native presenter gets metres.
                 Anchor: prompt.AnchorUnits / TitleUnitsPerMetre,
                 Opacity: _interactionPrompt.Opacity,

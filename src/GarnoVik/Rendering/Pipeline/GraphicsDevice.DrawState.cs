@@ -110,8 +110,8 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
 
     /// <summary>
     /// Creates a block-compressed texture (RHI_DESIGN.md §13). Its chain is uploaded verbatim – the
-    /// very blocks the game shipped – and its full size is what binding allocates; residency and
-    /// streaming are BRIDGE.md slice 8. The proxy, when given, is what the material registry measures.
+    /// very blocks the game shipped – and its full size is what binding allocates.
+    /// The proxy, when given, is what the material registry measures.
     /// </summary>
     public TextureHandle CreateCompressedTexture(in TextureDescription description, BlockFormat format,
         ReadOnlySpan<byte> chain, ReadOnlySpan<Bgra32> proxy, int proxyWidth, int proxyHeight)
@@ -323,7 +323,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
     private bool RigJittered => Capturing && _taa.Accumulates
         && _reconstructionPlan.Active != ReconstructionKind.None && _scene is not null;
 
-    // ── History-consistent first person (docs/WEAPON_RENDERING_PLAN.md, M6) ──────────────────
+    // ── History-consistent first person ──────────────────
     //
     // The weapon is not SSAA-rendered: it is written straight into the scene target, inside the same TAA sample as the world, so its dithered-alpha edges cannot shimmer. Its projection carries the same sub-pixel jitter a temporal upscaler would give the scene, and every pass that writes weapon colour also writes motion vectors – so those two passes need no change at all.
     //
@@ -680,7 +680,7 @@ public sealed partial class GraphicsDevice : IGraphicsDevice, IDisplayDevice, IT
         _flashlightShadow = null;
     }
 
-    // ── Frame-generation pacing (BRIDGE_SLICE_5.md §17) ────────────────────────────────────────
+    // ── Frame-generation pacing ────────────────────────────────────────
 
     /// <summary>Why frame generation cannot run here; empty when it can - "runs on" is the engine's own report.</summary>
     public string FrameGenerationUnavailable

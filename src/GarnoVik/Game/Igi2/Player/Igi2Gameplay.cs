@@ -436,8 +436,8 @@ public sealed class Igi2Gameplay : ITitleGameplay
             return null;
         }
 
-        // The slots live in the user's own directory — `<UserDirectory>/igi2` (INIT_PLAN.md
-        // §1.3) — reaching the device the local root mounts at `LOCAL:`; a
+        // The slots live in the user's own directory — `<UserDirectory>/igi2` —
+        // reaching the device the local root mounts at `LOCAL:`; a
         // pool opened any other way falls back to that same directory.
         string root = request.World.Resources.FileSystem.TryGetDevice("LOCAL", out IFileDevice? local)
             && local is LocalFileDevice localFiles
