@@ -85,29 +85,29 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 	{
 		_scaledFadeOut = ((X87Single)_task.FadeOut * (X87Single)0.000244140625).F;
 		_offset = ((X87Single)_task.Size * (X87Single)8192d).F;
-		List<(float Frequency, float Amplitude, float Speed, float AngleSine, float AngleCosine)> list = [];
-		X87Single val = (X87Single)0d;
+		List<(float Frequency, float Amplitude, float Speed, float AngleSine, float AngleCosine)> layers = [];
+		X87Single frequencySum = (X87Single)0d;
 		foreach (GameTask item in ((GameTask)_task).Children)
 		{
 			// Children past the fourth layer, or other kinds, are ignored.
-			if (item is WaterLayerTask { Angle: var num, Frequency: var frequency, Amplitude: var amplitude, Speed: var speed } && list.Count < 4)
+			if (item is WaterLayerTask { Angle: var angle, Frequency: var frequency, Amplitude: var amplitude, Speed: var speed } && layers.Count < 4)
 			{
 				// Degrees to radians.
-				X87Single val2 = (X87Single)num * (X87Single)0.01745329238474369;
-				float angleSine = X87Single.Sin(val2).F;
-				float angleCosine = X87Single.Cos(val2).F;
+				X87Single radians = (X87Single)angle * (X87Single)0.01745329238474369;
+				float angleSine = X87Single.Sin(radians).F;
+				float angleCosine = X87Single.Cos(radians).F;
 				// Turns a wavelength into angular frequency: frequency 1 gives 2π/4096 ≈ 0.00153
 				// per unit.
-				float frequency2 = ((X87Single)6.2831854820251465 / ((X87Single)frequency * (X87Single)4096d)).F;
-				float amplitude2 = ((X87Single)amplitude * (X87Single)4096d).F;
-				list.Add((frequency2, amplitude2, speed, angleSine, angleCosine));
-				val += (X87Single)frequency;
+				float angularFrequency = ((X87Single)6.2831854820251465 / ((X87Single)frequency * (X87Single)4096d)).F;
+				float scaledAmplitude = ((X87Single)amplitude * (X87Single)4096d).F;
+				layers.Add((angularFrequency, scaledAmplitude, speed, angleSine, angleCosine));
+				frequencySum += (X87Single)frequency;
 			}
 		}
-		_layers = list.ToArray();
+		_layers = layers.ToArray();
 		// Sample step is the mean layer frequency times 40.96; e.g. frequencies 1 and 3 give 2 ×
 		// 40.96 = 81.92. With no layers this divides by zero.
-		_sampleScale = (val / (X87Single)(double)_layers.Length * (X87Single)40.959999084472656).F;
+		_sampleScale = (frequencySum / (X87Single)(double)_layers.Length * (X87Single)40.959999084472656).F;
 	}
 
 	/// <summary>
@@ -117,81 +117,81 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 	{
 		// Waves damp with distance: a factor at or below 1 keeps full amplitude, above it
 		// amplitude is divided by that factor.
-		X87Single val = (X87Single)distance * (X87Single)_scaledFadeOut;
-		if (val.Value <= 1d)
+		X87Single fadeFactor = (X87Single)distance * (X87Single)_scaledFadeOut;
+		if (fadeFactor.Value <= 1d)
 		{
-			val = (X87Single)1d;
+			fadeFactor = (X87Single)1d;
 		}
-		float num = ((X87Single)1d / val).F;
+		float fadeScale = ((X87Single)1d / fadeFactor).F;
 		float time = _module.Time;
 		float scale = _sampleScale;
-		X87Single val2 = (X87Single)0d;
-		X87Single val3 = (X87Single)0d;
-		X87Single val4 = (X87Single)0d;
-		(float freq, float ampLayer, float speed, float sin, float cos)[] array = _layers;
-		for (int i = 0; i < array.Length; i++)
+		X87Single height = (X87Single)0d;
+		X87Single heightAlongX = (X87Single)0d;
+		X87Single heightAlongY = (X87Single)0d;
+		(float freq, float ampLayer, float speed, float sin, float cos)[] layers = _layers;
+		for (int i = 0; i < layers.Length; i++)
 		{
-			var (frequency, amplitude, speed, val6, val5) = array[i];
-			X87Single val7 = (X87Single)x * (X87Single)val6;
-			X87Single val8 = (X87Single)y * (X87Single)val5;
-			float num2 = ((X87Single)time * (X87Single)speed).F;
+			var (frequency, amplitude, speed, angleSine, angleCosine) = layers[i];
+			X87Single xSine = (X87Single)x * (X87Single)angleSine;
+			X87Single yCosine = (X87Single)y * (X87Single)angleCosine;
+			float phase = ((X87Single)time * (X87Single)speed).F;
             // Three samples: at (x, y), one step along x and one step along y; the differences
             // give the slope.
-            val2 += X87Single.Sin(
-                (val8 + val7 + (X87Single)_offset) * (X87Single)frequency
-                + (X87Single)num2
+            height += X87Single.Sin(
+                (yCosine + xSine + (X87Single)_offset) * (X87Single)frequency
+                + (X87Single)phase
             )
             * (X87Single)amplitude
-            * (X87Single)num;
-            val3 += X87Single.Sin(
-                (val8 + ((X87Single)scale + (X87Single)x) * (X87Single)val6 + (X87Single)_offset) * (X87Single)frequency
-                + (X87Single)num2
+            * (X87Single)fadeScale;
+            heightAlongX += X87Single.Sin(
+                (yCosine + ((X87Single)scale + (X87Single)x) * (X87Single)angleSine + (X87Single)_offset) * (X87Single)frequency
+                + (X87Single)phase
             )
             * (X87Single)amplitude
-            * (X87Single)num;
-			float num3 = ((X87Single)scale + (X87Single)y).F;
-			val4 += X87Single.Sin(
-                (val7 + (X87Single)num3 * (X87Single)val5 + (X87Single)_offset) * (X87Single)frequency
-                + (X87Single)num2
+            * (X87Single)fadeScale;
+			float farY = ((X87Single)scale + (X87Single)y).F;
+			heightAlongY += X87Single.Sin(
+                (xSine + (X87Single)farY * (X87Single)angleCosine + (X87Single)_offset) * (X87Single)frequency
+                + (X87Single)phase
             )
             * (X87Single)amplitude
-            * (X87Single)num;
+            * (X87Single)fadeScale;
         }
 		// Ripple pass is skipped when the whole sample square lies outside the union of ripple
 		// bounds.
 		if (_waves.Count != 0 && x >= _minX)
 		{
-			float num4 = ((X87Single)scale + (X87Single)x).F;
-			if (!(num4 > _maxX) && !(y < _minY))
+			float farX = ((X87Single)scale + (X87Single)x).F;
+			if (!(farX > _maxX) && !(y < _minY))
 			{
-				float num5 = ((X87Single)scale + (X87Single)y).F;
-				if (!(num5 > _maxY))
+				float farY = ((X87Single)scale + (X87Single)y).F;
+				if (!(farY > _maxY))
 				{
 					foreach (Igi2WaterRipple wave in _waves)
 					{
 						float outer = wave.Outer;
-						float num7;
-						X87Single val9;
-						float num10;
-						float num11;
-						X87Single val10;
+						float dx;
+						X87Single dy;
+						float farDx;
+						float dyF;
+						X87Single farDy;
 						// Only ripples whose outer square covers the sample square are added.
-						if (((X87Single)wave.Local.X - (X87Single)outer).Value <= x && ((X87Single)outer + (X87Single)wave.Local.X).Value >= num4 && ((X87Single)wave.Local.Y - (X87Single)outer).Value <= y && ((X87Single)outer + (X87Single)wave.Local.Y).Value >= num5)
+						if (((X87Single)wave.Local.X - (X87Single)outer).Value <= x && ((X87Single)outer + (X87Single)wave.Local.X).Value >= farX && ((X87Single)wave.Local.Y - (X87Single)outer).Value <= y && ((X87Single)outer + (X87Single)wave.Local.Y).Value >= farY)
 						{
-							num7 = ((X87Single)x - (X87Single)wave.Local.X).F;
-							val9 = (X87Single)y - (X87Single)wave.Local.Y;
-							val2 += Ring(wave, X87Single.Sqrt((X87Single)num7 * (X87Single)num7 + val9 * val9).F);
-							num10 = ((X87Single)num4 - (X87Single)wave.Local.X).F;
-							num11 = val9.F;
-                            val3 += Ring(
-                                wave, X87Single.Sqrt((X87Single)num10 * (X87Single)num10
-                                + (X87Single)num11 * (X87Single)num11
+							dx = ((X87Single)x - (X87Single)wave.Local.X).F;
+							dy = (X87Single)y - (X87Single)wave.Local.Y;
+							height += Ring(wave, X87Single.Sqrt((X87Single)dx * (X87Single)dx + dy * dy).F);
+							farDx = ((X87Single)farX - (X87Single)wave.Local.X).F;
+							dyF = dy.F;
+                            heightAlongX += Ring(
+                                wave, X87Single.Sqrt((X87Single)farDx * (X87Single)farDx
+                                + (X87Single)dyF * (X87Single)dyF
                             )
                             .F);
-							val10 = (X87Single)num5 - (X87Single)wave.Local.Y;
-                            val4 += Ring(
-                                wave, X87Single.Sqrt((X87Single)num7 * (X87Single)num7
-                                + val10 * val10
+							farDy = (X87Single)farY - (X87Single)wave.Local.Y;
+                            heightAlongY += Ring(
+                                wave, X87Single.Sqrt((X87Single)dx * (X87Single)dx
+                                + farDy * farDy
                             )
                             .F);
 						}
@@ -199,25 +199,24 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 				}
 			}
 		}
-		// num is reused here as the x height difference; the fade factor is no longer needed.
-		num = (val3 - val2).F;
-		float num12 = (val4 - val2).F;
+		float deltaX = (heightAlongX - height).F;
+		float deltaY = (heightAlongY - height).F;
 		// Normal of the plane through the three samples: (-s·dx, -s·dy, s²) before normalising.
-		float num13 = (-((X87Single)scale * (X87Single)num)).F;
-		float num14 = (-((X87Single)scale * (X87Single)num12)).F;
-		float num15 = ((X87Single)scale * (X87Single)scale).F;
+		float normalX = (-((X87Single)scale * (X87Single)deltaX)).F;
+		float normalY = (-((X87Single)scale * (X87Single)deltaY)).F;
+		float normalZ = ((X87Single)scale * (X87Single)scale).F;
 		// Normalising is skipped only for an all-zero vector, avoiding division by zero.
-		if (num13 != 0f || num14 != 0f || num15 != 0f)
+		if (normalX != 0f || normalY != 0f || normalZ != 0f)
 		{
-			X87Single val11 = (X87Single)1d / X87Single.Sqrt((X87Single)num13 * (X87Single)num13
-				+ (X87Single)num14 * (X87Single)num14
-				+ (X87Single)num15 * (X87Single)num15);
-			num13 = ((X87Single)num13 * val11).F;
-			num14 = ((X87Single)num14 * val11).F;
-			num15 = ((X87Single)num15 * val11).F;
+			X87Single inverseLength = (X87Single)1d / X87Single.Sqrt((X87Single)normalX * (X87Single)normalX
+				+ (X87Single)normalY * (X87Single)normalY
+				+ (X87Single)normalZ * (X87Single)normalZ);
+			normalX = ((X87Single)normalX * inverseLength).F;
+			normalY = ((X87Single)normalY * inverseLength).F;
+			normalZ = ((X87Single)normalZ * inverseLength).F;
 		}
-		normal = new Vector3f(num13, num14, num15);
-		return (val2 - (X87Single)z).F;
+		normal = new Vector3f(normalX, normalY, normalZ);
+		return (height - (X87Single)z).F;
 	}
 
 	/// <summary>
@@ -232,8 +231,8 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 			return (X87Single)0d;
 		}
 		// Ring width is 2·HalfWidth, so the phase spans a full 2π across it.
-		X87Single val = ((X87Single)distance - (X87Single)wave.Inner) * (X87Single)6.2831854820251465 / ((X87Single)wave.HalfWidth + (X87Single)wave.HalfWidth);
-		return ((X87Single)1d - X87Single.Cos(val)) * (X87Single)wave.Height;
+		X87Single phase = ((X87Single)distance - (X87Single)wave.Inner) * (X87Single)6.2831854820251465 / ((X87Single)wave.HalfWidth + (X87Single)wave.HalfWidth);
+		return ((X87Single)1d - X87Single.Cos(phase)) * (X87Single)wave.Height;
 	}
 
 	/// <summary>
@@ -245,64 +244,58 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 		// five.
 		if (_waves.Count == 5)
 		{
-			Igi2WaterRipple igi2WaterRipple = _waves[0];
+			Igi2WaterRipple oldest = _waves[0];
 			for (int i = 1; i < _waves.Count; i++)
 			{
-				if (_waves[i].StartTick < igi2WaterRipple.StartTick)
+				if (_waves[i].StartTick < oldest.StartTick)
 				{
-					igi2WaterRipple = _waves[i];
+					oldest = _waves[i];
 				}
 			}
-			_waves.Remove(igi2WaterRipple);
+			_waves.Remove(oldest);
 			UpdateWaveBounds();
 		}
-		Vector3d position2 = _task.Position;
-		Igi2WaterRipple igi2WaterRipple2 = new Igi2WaterRipple
+		Vector3d waterPosition = _task.Position;
+		Igi2WaterRipple ripple = new Igi2WaterRipple
 		{
 			StartTick = Tick,
 			Duration = WaveDuration,
 			Position = position
 		};
 		// Ring half width is 20% of reach; e.g. reach 100 gives half width 20 and ring width 40.
-		X87Single val = (X87Single)reach * (X87Single)0.20000000298023224;
-		igi2WaterRipple2.HalfWidth = val.F;
-		igi2WaterRipple2.StartHeight = height;
-		igi2WaterRipple2.Reach = reach;
-		igi2WaterRipple2.Dead = dead;
-		val = (X87Single)position.X - (X87Single)position2.X;
-		Igi2WaterRipple igi2WaterRipple3 = igi2WaterRipple2;
-        float num = val.F;
-        val = (X87Single)position.Y - (X87Single)position2.Y;
-        float num2 = val.F;
-		val = (X87Single)position.Z - (X87Single)position2.Z;
+		X87Single scratch = (X87Single)reach * (X87Single)0.20000000298023224;
+		ripple.HalfWidth = scratch.F;
+		ripple.StartHeight = height;
+		ripple.Reach = reach;
+		ripple.Dead = dead;
+		scratch = (X87Single)position.X - (X87Single)waterPosition.X;
+        float localX = scratch.F;
+        scratch = (X87Single)position.Y - (X87Single)waterPosition.Y;
+        float localY = scratch.F;
+		scratch = (X87Single)position.Z - (X87Single)waterPosition.Z;
 		// Ripples are stored relative to the water position, matching the local x and y passed to
 		// Height.
-		igi2WaterRipple3.Local = new Vector3f(num, num2, val.F);
-		Igi2WaterRipple igi2WaterRipple4 = igi2WaterRipple2;
-		_waves.Add(igi2WaterRipple4);
+		ripple.Local = new Vector3f(localX, localY, scratch.F);
+		_waves.Add(ripple);
 		// Sets Height, Inner and Outer for the current tick before the ripple is sampled.
-		UpdateWave(igi2WaterRipple4);
-		Igi2WaterBody igi2WaterBody = this;
+		UpdateWave(ripple);
 		// Bounds are grown by reach only, so no full recompute is needed on add.
-		val = (X87Single)igi2WaterRipple4.Reach + (X87Single)igi2WaterRipple4.Local.X;
-        igi2WaterBody._maxX = Math.Max(val.F, _maxX);
-        Igi2WaterBody igi2WaterBody2 = this;
-        val = (X87Single)igi2WaterRipple4.Local.X - (X87Single)igi2WaterRipple4.Reach;
-        igi2WaterBody2._minX = Math.Min(val.F, _minX);
-        Igi2WaterBody igi2WaterBody3 = this;
-        val = (X87Single)igi2WaterRipple4.Reach + (X87Single)igi2WaterRipple4.Local.Y;
-        igi2WaterBody3._maxY = Math.Max(val.F, _maxY);
-        Igi2WaterBody igi2WaterBody4 = this;
-        val = (X87Single)igi2WaterRipple4.Local.Y - (X87Single)igi2WaterRipple4.Reach;
-        igi2WaterBody4._minY = Math.Min(val.F, _minY);
-		return igi2WaterRipple4.Duration;
+		scratch = (X87Single)ripple.Reach + (X87Single)ripple.Local.X;
+        _maxX = Math.Max(scratch.F, _maxX);
+        scratch = (X87Single)ripple.Local.X - (X87Single)ripple.Reach;
+        _minX = Math.Min(scratch.F, _minX);
+        scratch = (X87Single)ripple.Reach + (X87Single)ripple.Local.Y;
+        _maxY = Math.Max(scratch.F, _maxY);
+        scratch = (X87Single)ripple.Local.Y - (X87Single)ripple.Reach;
+        _minY = Math.Min(scratch.F, _minY);
+		return ripple.Duration;
 	}
 
 	internal Igi2WaterSplashDrop AddSplash()
 	{
-		Igi2WaterSplashDrop igi2WaterSplashDrop = new Igi2WaterSplashDrop();
-		_splashes.Add(igi2WaterSplashDrop);
-		return igi2WaterSplashDrop;
+		Igi2WaterSplashDrop drop = new Igi2WaterSplashDrop();
+		_splashes.Add(drop);
+		return drop;
 	}
 
 	/// <summary>
@@ -310,55 +303,55 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 	/// </summary>
 	public void Run()
 	{
-		int num;
+		int index;
 		// UpdateWave may remove the current ripple, which shifts later ones down and skips one
 		// this pass.
 		for (int i = 0; i < _waves.Count; i++)
 		{
 			UpdateWave(_waves[i]);
 		}
-		num = 0;
-		while (num < _splashes.Count)
+		index = 0;
+		while (index < _splashes.Count)
 		{
-			Igi2WaterSplashDrop igi2WaterSplashDrop = _splashes[num];
+			Igi2WaterSplashDrop drop = _splashes[index];
 			// Ticks to seconds at 15 ticks per second; drops whose start lies ahead are left
 			// untouched.
-			float num2 = ((X87Single)(double)(Tick - igi2WaterSplashDrop.StartTick) * (X87Single)0.06666666666666667).F;
-			X87Single val;
-			if (!(num2 > 0f))
+			float seconds = ((X87Single)(double)(Tick - drop.StartTick) * (X87Single)0.06666666666666667).F;
+			X87Single up;
+			if (!(seconds > 0f))
 			{
-				num++;
+				index++;
 				continue;
 			}
-			igi2WaterSplashDrop.CurrentAcross = ((X87Single)num2 * (X87Single)igi2WaterSplashDrop.SpeedAcross + (X87Single)igi2WaterSplashDrop.StartAcross).F;
+			drop.CurrentAcross = ((X87Single)seconds * (X87Single)drop.SpeedAcross + (X87Single)drop.StartAcross).F;
             // Ballistic height with g = 9.81: up = v·t − 4.905·t² + start.
-            val = (X87Single)num2 * (X87Single)igi2WaterSplashDrop.SpeedUp
-                    - (X87Single)num2 * (X87Single)num2 * (X87Single)4.90500020980835
-                    + (X87Single)igi2WaterSplashDrop.StartUp;
-            igi2WaterSplashDrop.CurrentUp = val.F;
-			if (igi2WaterSplashDrop.IsSpray)
+            up = (X87Single)seconds * (X87Single)drop.SpeedUp
+                    - (X87Single)seconds * (X87Single)seconds * (X87Single)4.90500020980835
+                    + (X87Single)drop.StartUp;
+            drop.CurrentUp = up.F;
+			if (drop.IsSpray)
 			{
 				// Time to apex, v / 9.81.
-				float num3 = ((X87Single)igi2WaterSplashDrop.SpeedUp * (X87Single)0.10193679481744766).F;
-				X87Single val2 = (X87Single)num2 - (X87Single)num3;
-				X87Single val3 = ((val2.Value <= 0d) ? ((X87Single)0d) : val2);
-				X87Single val4 = (X87Single)1d / (X87Single)num3;
+				float apexTime = ((X87Single)drop.SpeedUp * (X87Single)0.10193679481744766).F;
+				X87Single sinceApex = (X87Single)seconds - (X87Single)apexTime;
+				X87Single pastApex = ((sinceApex.Value <= 0d) ? ((X87Single)0d) : sinceApex);
+				X87Single inverseApexTime = (X87Single)1d / (X87Single)apexTime;
                 // Spray fades only after the apex, reaching zero two thirds of the rise time
                 // later.
-                igi2WaterSplashDrop.Alpha = ((X87Single)1d - val4 * val3
+                drop.Alpha = ((X87Single)1d - inverseApexTime * pastApex
                 * (X87Single)1.5)
                 .Value <= 0d
                     ? 0f
-                    : ((X87Single)1d - val3 * val4 * (X87Single)1.5).F;
+                    : ((X87Single)1d - pastApex * inverseApexTime * (X87Single)1.5).F;
 			}
 			// Drops are removed once below their start plane; the index advances only when kept.
-			if (val.Value < 0d)
+			if (up.Value < 0d)
 			{
-				_splashes.RemoveAt(num);
+				_splashes.RemoveAt(index);
 			}
 			else
 			{
-				num++;
+				index++;
 			}
 		}
 		Tick++;
@@ -376,12 +369,12 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 			UpdateWaveBounds();
 		}
 		// Progress 0→1 over the ripple's life: height falls linearly to zero.
-		X87Single val = (X87Single)(double)(Tick - wave.StartTick) / (X87Single)(double)wave.Duration;
-		wave.Height = (((X87Single)1d - val) * (X87Single)wave.StartHeight).F;
+		X87Single progress = (X87Single)(double)(Tick - wave.StartTick) / (X87Single)(double)wave.Duration;
+		wave.Height = (((X87Single)1d - progress) * (X87Single)wave.StartHeight).F;
 		// Outer grows from HalfWidth to Reach; Inner is always 2·HalfWidth behind it.
-		X87Single val2 = val * ((X87Single)wave.Reach - (X87Single)wave.HalfWidth) + (X87Single)wave.HalfWidth;
-		wave.Outer = val2.F;
-		wave.Inner = (val2 - ((X87Single)wave.HalfWidth + (X87Single)wave.HalfWidth)).F;
+		X87Single outer = progress * ((X87Single)wave.Reach - (X87Single)wave.HalfWidth) + (X87Single)wave.HalfWidth;
+		wave.Outer = outer.F;
+		wave.Inner = (outer - ((X87Single)wave.HalfWidth + (X87Single)wave.HalfWidth)).F;
 	}
 
 	/// <summary>
@@ -395,14 +388,14 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 		_minY = float.MaxValue;
 		foreach (Igi2WaterRipple wave in _waves)
 		{
-			var val = (X87Single)wave.Local.X + (X87Single)wave.Reach;
-			_maxX = Math.Max(val.F, _maxX);
-			var val2 = (X87Single)wave.Local.X - (X87Single)wave.Reach;
-			_minX = Math.Min(val2.F, _minX);
-			var val3 = (X87Single)wave.Reach + (X87Single)wave.Local.Y;
-			_maxY = Math.Max(val3.F, _maxY);
-			var val4 = (X87Single)wave.Local.Y - (X87Single)wave.Reach;
-			_minY = Math.Min(val4.F, _minY);
+			var maxX = (X87Single)wave.Local.X + (X87Single)wave.Reach;
+			_maxX = Math.Max(maxX.F, _maxX);
+			var minX = (X87Single)wave.Local.X - (X87Single)wave.Reach;
+			_minX = Math.Min(minX.F, _minX);
+			var maxY = (X87Single)wave.Reach + (X87Single)wave.Local.Y;
+			_maxY = Math.Max(maxY.F, _maxY);
+			var minY = (X87Single)wave.Local.Y - (X87Single)wave.Reach;
+			_minY = Math.Min(minY.F, _minY);
 		}
 	}
 
@@ -414,51 +407,51 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 	{
 		ArgumentNullException.ThrowIfNull(trace, "trace");
 		Vector3d position = _task.Position;
-		double value = position.Z;
-		X87Single val = (X87Single)_task.Size * (X87Single)4096d;
+		double planeZ = position.Z;
+		X87Single halfExtent = (X87Single)_task.Size * (X87Single)4096d;
 		for (int i = 0; i < trace.Count; i++)
 		{
-			Vector3d vector3d = trace.Starts[i];
-			Vector3d vector3d2 = trace.Ends[i];
+			Vector3d start = trace.Starts[i];
+			Vector3d end = trace.Ends[i];
 			// Segments entirely above or below the plane are skipped.
-			if (vector3d.Z >= value || vector3d2.Z >= value)
+			if (start.Z >= planeZ || end.Z >= planeZ)
 			{
-				if (vector3d.Z <= value || vector3d2.Z <= value)
+				if (start.Z <= planeZ || end.Z <= planeZ)
 				{
 					// Segments lying in the plane are skipped, avoiding division by zero.
-					if (vector3d.Z != vector3d2.Z)
+					if (start.Z != end.Z)
 					{
-						X87Single val2 = (X87Single)vector3d2.Z - (X87Single)vector3d.Z;
-						X87Single val3 = ((X87Single)value - (X87Single)vector3d.Z) / val2;
-                        Vector3d vector3d3 = new Vector3d((
-                            ((X87Single)vector3d2.X - (X87Single)vector3d.X)
-                                * val3
-                                + (X87Single)vector3d.X).Value,
-                            (((X87Single)vector3d2.Y - (X87Single)vector3d.Y)
-                            * val3
-                            + (X87Single)vector3d.Y).Value,
-                        (val3 * val2 + (X87Single)vector3d.Z).Value);
-                        if ((val + (X87Single)position.X).Value >= vector3d3.X
-                        && ((X87Single)position.X - val).Value <= vector3d3.X
-                        && (val + (X87Single)position.Y).Value >= vector3d3.Y
-                        && ((X87Single)position.Y - val).Value <= vector3d3.Y)
+						X87Single deltaZ = (X87Single)end.Z - (X87Single)start.Z;
+						X87Single fraction = ((X87Single)planeZ - (X87Single)start.Z) / deltaZ;
+                        Vector3d hit = new Vector3d((
+                            ((X87Single)end.X - (X87Single)start.X)
+                                * fraction
+                                + (X87Single)start.X).Value,
+                            (((X87Single)end.Y - (X87Single)start.Y)
+                            * fraction
+                            + (X87Single)start.Y).Value,
+                        (fraction * deltaZ + (X87Single)start.Z).Value);
+                        if ((halfExtent + (X87Single)position.X).Value >= hit.X
+                        && ((X87Single)position.X - halfExtent).Value <= hit.X
+                        && (halfExtent + (X87Single)position.Y).Value >= hit.Y
+                        && ((X87Single)position.Y - halfExtent).Value <= hit.Y)
                         {
-                            X87Single val4 = (X87Single)vector3d3.Z - (X87Single)vector3d.Z;
-                            X87Single val5 = (X87Single)vector3d3.Y - (X87Single)vector3d.Y;
-                            X87Single val6 = (X87Single)vector3d3.X - (X87Single)vector3d.X;
-                            double value2 = X87Single.Sqrt(
-                                val4 * val4
-                                + val5 * val5
-                                + val6 * val6
+                            X87Single dz = (X87Single)hit.Z - (X87Single)start.Z;
+                            X87Single dy = (X87Single)hit.Y - (X87Single)start.Y;
+                            X87Single dx = (X87Single)hit.X - (X87Single)start.X;
+                            double distance = X87Single.Sqrt(
+                                dz * dz
+                                + dy * dy
+                                + dx * dx
                             )
                             .Value;
                             WorldIntersection worldIntersection = trace.Intersections[i];
                             // Only the nearest hit is kept: an existing closer hit is left as is.
-                            if (!worldIntersection.IsHit || value2 < worldIntersection.Distance)
+                            if (!worldIntersection.IsHit || distance < worldIntersection.Distance)
                             {
                                 worldIntersection.HitObject = this;
-                                worldIntersection.Distance = value2;
-                                worldIntersection.Position = vector3d3;
+                                worldIntersection.Distance = distance;
+                                worldIntersection.Position = hit;
                                 worldIntersection.IsDoubleFace = false;
                                 worldIntersection.IsHit = true;
                                 // Material code 2 and an upward normal mark the hit as this water
