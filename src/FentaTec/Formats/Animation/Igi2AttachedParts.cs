@@ -85,53 +85,53 @@ public static class Igi2AttachedParts
     {
         // The operand order in each sum follows the engine's and must stay as written: x87
         // rounding makes a reordered sum differ in the last bits.
-        X87Single local = (X87Single)bone.M12 * (X87Single)relative.Y + (X87Single)relative.X * (X87Single)bone.M11 + (X87Single)relative.Z * (X87Single)bone.M13;
-        X87Single local1 = (X87Single)bone.M22 * (X87Single)relative.Y + (X87Single)bone.M21 * (X87Single)relative.X + (X87Single)bone.M23 * (X87Single)relative.Z;
-        X87Single local2 = (X87Single)relative.X * (X87Single)bone.M31 + (X87Single)relative.Z * (X87Single)bone.M33 + (X87Single)bone.M32 * (X87Single)relative.Y;
+        X87Single turnedX = (X87Single)bone.M12 * (X87Single)relative.Y + (X87Single)relative.X * (X87Single)bone.M11 + (X87Single)relative.Z * (X87Single)bone.M13;
+        X87Single turnedY = (X87Single)bone.M22 * (X87Single)relative.Y + (X87Single)bone.M21 * (X87Single)relative.X + (X87Single)bone.M23 * (X87Single)relative.Z;
+        X87Single turnedZ = (X87Single)relative.X * (X87Single)bone.M31 + (X87Single)relative.Z * (X87Single)bone.M33 + (X87Single)bone.M32 * (X87Single)relative.Y;
 
         // The relative offset turned by the bone matrix is moved to the bone position before the
         // parent turn is applied.
-        X87Single step = (X87Single)local.F + (X87Single)bonePosition.X;
-        X87Single step1 = (X87Single)local1.F + (X87Single)bonePosition.Y;
-        X87Single step2 = (X87Single)local2.F + (X87Single)bonePosition.Z;
+        X87Single boneSpaceX = (X87Single)turnedX.F + (X87Single)bonePosition.X;
+        X87Single boneSpaceY = (X87Single)turnedY.F + (X87Single)bonePosition.Y;
+        X87Single boneSpaceZ = (X87Single)turnedZ.F + (X87Single)bonePosition.Z;
 
         // Each parent-space term is rounded to single precision here, before the parent position
         // is added.
-        float term = (step2 * (X87Single)parent.M13 + step1 * (X87Single)parent.M12 + step * (X87Single)parent.M11).F;
-        float term1 = (step * (X87Single)parent.M21 + step2 * (X87Single)parent.M23 + step1 * (X87Single)parent.M22).F;
-        float term2 = (step * (X87Single)parent.M31 + step2 * (X87Single)parent.M33 + step1 * (X87Single)parent.M32).F;
+        float parentSpaceX = (boneSpaceZ * (X87Single)parent.M13 + boneSpaceY * (X87Single)parent.M12 + boneSpaceX * (X87Single)parent.M11).F;
+        float parentSpaceY = (boneSpaceX * (X87Single)parent.M21 + boneSpaceZ * (X87Single)parent.M23 + boneSpaceY * (X87Single)parent.M22).F;
+        float parentSpaceZ = (boneSpaceX * (X87Single)parent.M31 + boneSpaceZ * (X87Single)parent.M33 + boneSpaceY * (X87Single)parent.M32).F;
 
         // The position is kept in double from this last sum, so only the final addition sets its
         // precision.
-        var level = ((X87Single)term + (X87Single)parentPosition.X).Value;
-        var reach = ((X87Single)term1 + (X87Single)parentPosition.Y).Value;
-        var radius = ((X87Single)term2 + (X87Single)parentPosition.Z).Value;
-        var position = new Vector3d(level, reach, radius);
+        var x = ((X87Single)parentSpaceX + (X87Single)parentPosition.X).Value;
+        var y = ((X87Single)parentSpaceY + (X87Single)parentPosition.Y).Value;
+        var z = ((X87Single)parentSpaceZ + (X87Single)parentPosition.Z).Value;
+        var position = new Vector3d(x, y, z);
 
         // These nine values are parent times bone, each summed in the engine's order; they are
         // then multiplied by the relative orientation.
-        X87Single side = (X87Single)bone.M11 * (X87Single)parent.M11 + (X87Single)parent.M13 * (X87Single)bone.M31 + (X87Single)bone.M21 * (X87Single)parent.M12;
-        X87Single beam = (X87Single)bone.M12 * (X87Single)parent.M11 + (X87Single)parent.M13 * (X87Single)bone.M32 + (X87Single)parent.M12 * (X87Single)bone.M22;
-        X87Single bore = (X87Single)parent.M13 * (X87Single)bone.M33 + (X87Single)parent.M12 * (X87Single)bone.M23 + (X87Single)parent.M11 * (X87Single)bone.M13;
-        X87Single barrel = (X87Single)bone.M21 * (X87Single)parent.M22 + (X87Single)bone.M31 * (X87Single)parent.M23 + (X87Single)bone.M11 * (X87Single)parent.M21;
-        X87Single sight = (X87Single)bone.M22 * (X87Single)parent.M22 + (X87Single)bone.M12 * (X87Single)parent.M21 + (X87Single)bone.M32 * (X87Single)parent.M23;
-        X87Single aim = (X87Single)bone.M23 * (X87Single)parent.M22 + (X87Single)parent.M21 * (X87Single)bone.M13 + (X87Single)bone.M33 * (X87Single)parent.M23;
-        X87Single bearing = (X87Single)parent.M31 * (X87Single)bone.M11 + (X87Single)bone.M21 * (X87Single)parent.M32 + (X87Single)parent.M33 * (X87Single)bone.M31;
-        X87Single turn = (X87Single)parent.M32 * (X87Single)bone.M22 + (X87Single)parent.M33 * (X87Single)bone.M32 + (X87Single)parent.M31 * (X87Single)bone.M12;
-        X87Single tip = (X87Single)parent.M31 * (X87Single)bone.M13 + (X87Single)parent.M32 * (X87Single)bone.M23 + (X87Single)parent.M33 * (X87Single)bone.M33;
+        X87Single m11 = (X87Single)bone.M11 * (X87Single)parent.M11 + (X87Single)parent.M13 * (X87Single)bone.M31 + (X87Single)bone.M21 * (X87Single)parent.M12;
+        X87Single m12 = (X87Single)bone.M12 * (X87Single)parent.M11 + (X87Single)parent.M13 * (X87Single)bone.M32 + (X87Single)parent.M12 * (X87Single)bone.M22;
+        X87Single m13 = (X87Single)parent.M13 * (X87Single)bone.M33 + (X87Single)parent.M12 * (X87Single)bone.M23 + (X87Single)parent.M11 * (X87Single)bone.M13;
+        X87Single m21 = (X87Single)bone.M21 * (X87Single)parent.M22 + (X87Single)bone.M31 * (X87Single)parent.M23 + (X87Single)bone.M11 * (X87Single)parent.M21;
+        X87Single m22 = (X87Single)bone.M22 * (X87Single)parent.M22 + (X87Single)bone.M12 * (X87Single)parent.M21 + (X87Single)bone.M32 * (X87Single)parent.M23;
+        X87Single m23 = (X87Single)bone.M23 * (X87Single)parent.M22 + (X87Single)parent.M21 * (X87Single)bone.M13 + (X87Single)bone.M33 * (X87Single)parent.M23;
+        X87Single m31 = (X87Single)parent.M31 * (X87Single)bone.M11 + (X87Single)bone.M21 * (X87Single)parent.M32 + (X87Single)parent.M33 * (X87Single)bone.M31;
+        X87Single m32 = (X87Single)parent.M32 * (X87Single)bone.M22 + (X87Single)parent.M33 * (X87Single)bone.M32 + (X87Single)parent.M31 * (X87Single)bone.M12;
+        X87Single m33 = (X87Single)parent.M31 * (X87Single)bone.M13 + (X87Single)parent.M32 * (X87Single)bone.M23 + (X87Single)parent.M33 * (X87Single)bone.M33;
 
         // The bottom row lists its terms in a different order from the rows above; that order is
         // deliberate and must be kept.
         var orientation = new Matrix3f(
-            (side * (X87Single)relativeOrientation.M11 + bore * (X87Single)relativeOrientation.M31 + beam * (X87Single)relativeOrientation.M21).F,
-            (side * (X87Single)relativeOrientation.M12 + bore * (X87Single)relativeOrientation.M32 + beam * (X87Single)relativeOrientation.M22).F,
-            (side * (X87Single)relativeOrientation.M13 + bore * (X87Single)relativeOrientation.M33 + beam * (X87Single)relativeOrientation.M23).F,
-            (barrel * (X87Single)relativeOrientation.M11 + aim * (X87Single)relativeOrientation.M31 + sight * (X87Single)relativeOrientation.M21).F,
-            (barrel * (X87Single)relativeOrientation.M12 + aim * (X87Single)relativeOrientation.M32 + sight * (X87Single)relativeOrientation.M22).F,
-            (barrel * (X87Single)relativeOrientation.M13 + aim * (X87Single)relativeOrientation.M33 + sight * (X87Single)relativeOrientation.M23).F,
-            (tip * (X87Single)relativeOrientation.M31 + turn * (X87Single)relativeOrientation.M21 + bearing * (X87Single)relativeOrientation.M11).F,
-            (bearing * (X87Single)relativeOrientation.M12 + tip * (X87Single)relativeOrientation.M32 + turn * (X87Single)relativeOrientation.M22).F,
-            (bearing * (X87Single)relativeOrientation.M13 + tip * (X87Single)relativeOrientation.M33 + turn * (X87Single)relativeOrientation.M23).F);
+            (m11 * (X87Single)relativeOrientation.M11 + m13 * (X87Single)relativeOrientation.M31 + m12 * (X87Single)relativeOrientation.M21).F,
+            (m11 * (X87Single)relativeOrientation.M12 + m13 * (X87Single)relativeOrientation.M32 + m12 * (X87Single)relativeOrientation.M22).F,
+            (m11 * (X87Single)relativeOrientation.M13 + m13 * (X87Single)relativeOrientation.M33 + m12 * (X87Single)relativeOrientation.M23).F,
+            (m21 * (X87Single)relativeOrientation.M11 + m23 * (X87Single)relativeOrientation.M31 + m22 * (X87Single)relativeOrientation.M21).F,
+            (m21 * (X87Single)relativeOrientation.M12 + m23 * (X87Single)relativeOrientation.M32 + m22 * (X87Single)relativeOrientation.M22).F,
+            (m21 * (X87Single)relativeOrientation.M13 + m23 * (X87Single)relativeOrientation.M33 + m22 * (X87Single)relativeOrientation.M23).F,
+            (m33 * (X87Single)relativeOrientation.M31 + m32 * (X87Single)relativeOrientation.M21 + m31 * (X87Single)relativeOrientation.M11).F,
+            (m31 * (X87Single)relativeOrientation.M12 + m33 * (X87Single)relativeOrientation.M32 + m32 * (X87Single)relativeOrientation.M22).F,
+            (m31 * (X87Single)relativeOrientation.M13 + m33 * (X87Single)relativeOrientation.M33 + m32 * (X87Single)relativeOrientation.M23).F);
         return (position, orientation);
     }
 
@@ -141,21 +141,21 @@ public static class Igi2AttachedParts
     /// </summary>
     public static Matrix3f RelativeOrientation(Matrix3f record)
     {
-        X87Single toward = (X87Single)record.M11;
-        X87Single swing = (X87Single)record.M21;
-        X87Single up = (X87Single)record.M31;
-        X87Single right = (X87Single)record.M12;
-        X87Single beyond = (X87Single)record.M22;
-        X87Single over = (X87Single)record.M32;
+        X87Single firstX = (X87Single)record.M11;
+        X87Single firstY = (X87Single)record.M21;
+        X87Single firstZ = (X87Single)record.M31;
+        X87Single secondX = (X87Single)record.M12;
+        X87Single secondY = (X87Single)record.M22;
+        X87Single secondZ = (X87Single)record.M32;
 
         // The third row is the cross product of the two rows built above, so any third row stored
         // in the record is never read.
-        X87Single flatX = over * swing - beyond * up;
+        X87Single thirdX = secondZ * firstY - secondY * firstZ;
         // The negation is applied to the whole difference after it is rounded, which is not always
-        // the same as computing right * up - over * toward.
-        X87Single flatY = -(over * toward - right * up);
-        X87Single flatZ = beyond * toward - right * swing;
-        return new Matrix3f(toward.F, swing.F, up.F, right.F, beyond.F, over.F, flatX.F, flatY.F, flatZ.F);
+        // the same as computing secondX * firstZ - secondZ * firstX.
+        X87Single thirdY = -(secondZ * firstX - secondX * firstZ);
+        X87Single thirdZ = secondY * firstX - secondX * firstY;
+        return new Matrix3f(firstX.F, firstY.F, firstZ.F, secondX.F, secondY.F, secondZ.F, thirdX.F, thirdY.F, thirdZ.F);
     }
 
     private static (int Bone, Vector3f Position, Matrix3f Orientation) Resolve(Igi2AnimationClip clip, int index, int time)
