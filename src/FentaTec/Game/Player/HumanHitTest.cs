@@ -292,14 +292,14 @@ public static class HumanHitTest
         }
 
         FentaTec.Formats.World.MefCollisionFace hitFace = faces[best];
-        int i0 = mesh.VertexBones[hitFace.I0];
-        int i1 = mesh.VertexBones[hitFace.I1];
+        int firstBone = mesh.VertexBones[hitFace.I0];
+        int secondBone = mesh.VertexBones[hitFace.I1];
         double length = Math.Sqrt((geometric.X * geometric.X) + (geometric.Y * geometric.Y) + (geometric.Z * geometric.Z));
         Vector3d contact = new(origin.X + (scale.X * inSegment), origin.Y + (scale.Y * inSegment), origin.Z + (scale.Z * inSegment));
         double distance = inSegment;
         // The bone is the one shared by the second and third vertices when those two agree and
         // differ from the first. In every other case the first vertex's bone is used.
-        int bone = i1 != i0 && i1 == mesh.VertexBones[hitFace.I2] ? i1 : i0;
+        int bone = secondBone != firstBone && secondBone == mesh.VertexBones[hitFace.I2] ? secondBone : firstBone;
         int material = mesh.GlobalMaterial(hitFace.Material);
         // The hit is an exit when its orientation differs from the first surface the extended
         // trace met.
@@ -371,11 +371,11 @@ public static class HumanHitTest
 
             Vector3d normal = Game.World.RayTriangle.Normal(a, b, c);
             double along = (normal.X * direction.X) + (normal.Y * direction.Y) + (normal.Z * direction.Z);
-            int local = mesh.VertexBones[face.I0];
-            int local1 = mesh.VertexBones[face.I1];
+            int firstBone = mesh.VertexBones[face.I0];
+            int secondBone = mesh.VertexBones[face.I1];
             // This uses the same bone choice as the nearest-crossing path, so both paths agree on
             // which bone a face belongs to.
-            int bone = local1 != local && local1 == mesh.VertexBones[face.I2] ? local1 : local;
+            int bone = secondBone != firstBone && secondBone == mesh.VertexBones[face.I2] ? secondBone : firstBone;
             crossings.Add((arc, along, bone, mesh.GlobalMaterial(face.Material)));
         }
 

@@ -303,13 +303,13 @@ internal sealed class TrainPlacementBuilder
 
             // Only Y and Z become cross-section offsets, scaled by 1/4096. X has already been used
             // up as the parameter.
-            double local1 = vertex.Position.Y / 4096d;
-            double local2 = vertex.Position.Z / 4096d;
+            double offsetRight = vertex.Position.Y / 4096d;
+            double offsetUp = vertex.Position.Z / 4096d;
             transformed[index] = new Vertex3D(
                 new Vector3f(
-                    (float)(px + (rightX * local1) + (upX * local2)),
-                    (float)(py + (rightY * local1) + (upY * local2)),
-                    (float)(pz + (upZ * local2))),
+                    (float)(px + (rightX * offsetRight) + (upX * offsetUp)),
+                    (float)(py + (rightY * offsetRight) + (upY * offsetUp)),
+                    (float)(pz + (upZ * offsetUp))),
                 new Vector3f(
                     (float)((forwardX * vertex.Normal.X) + (rightX * vertex.Normal.Y) + (upX * vertex.Normal.Z)),
                     (float)((forwardY * vertex.Normal.X) + (rightY * vertex.Normal.Y) + (upY * vertex.Normal.Z)),
