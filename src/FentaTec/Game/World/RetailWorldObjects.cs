@@ -156,12 +156,12 @@ public sealed class RetailWorldObjects : ILevelReset
             double cx = X87.Add(((X87)m[1] * (X87)ay + (X87)m[2] * (X87)az + (X87)m[0] * (X87)ax).Value, position[0]);
             double cy = X87.Add(((X87)m[4] * (X87)ay + (X87)m[5] * (X87)az + (X87)m[3] * (X87)ax).Value, position[1]);
             double cz = X87.Add(((X87)m[7] * (X87)ay + (X87)m[8] * (X87)az + (X87)m[6] * (X87)ax).Value, position[2]);
-            float[] l = RetailPlaneSpawn.AttachmentBasis(attachment.Orientation), mo = m;
+            float[] basis = RetailPlaneSpawn.AttachmentBasis(attachment.Orientation);
             // X87: the running product must round the same on every host.
-            float[] n = Orthonormalise([
-                ((X87)l[3] * (X87)mo[1] + (X87)l[6] * (X87)mo[2] + (X87)l[0] * (X87)mo[0]).F, ((X87)l[4] * (X87)mo[1] + (X87)l[7] * (X87)mo[2] + (X87)l[1] * (X87)mo[0]).F, ((X87)l[5] * (X87)mo[1] + (X87)l[8] * (X87)mo[2] + (X87)l[2] * (X87)mo[0]).F,
-                ((X87)l[3] * (X87)mo[4] + (X87)l[6] * (X87)mo[5] + (X87)l[0] * (X87)mo[3]).F, ((X87)l[4] * (X87)mo[4] + (X87)l[7] * (X87)mo[5] + (X87)l[1] * (X87)mo[3]).F, ((X87)l[5] * (X87)mo[4] + (X87)l[8] * (X87)mo[5] + (X87)l[2] * (X87)mo[3]).F,
-                ((X87)l[3] * (X87)mo[7] + (X87)l[6] * (X87)mo[8] + (X87)l[0] * (X87)mo[6]).F, ((X87)l[4] * (X87)mo[7] + (X87)l[7] * (X87)mo[8] + (X87)l[1] * (X87)mo[6]).F, ((X87)l[5] * (X87)mo[7] + (X87)l[8] * (X87)mo[8] + (X87)l[2] * (X87)mo[6]).F]);
+            float[] childOrientation = Orthonormalise([
+                ((X87)basis[3] * (X87)m[1] + (X87)basis[6] * (X87)m[2] + (X87)basis[0] * (X87)m[0]).F, ((X87)basis[4] * (X87)m[1] + (X87)basis[7] * (X87)m[2] + (X87)basis[1] * (X87)m[0]).F, ((X87)basis[5] * (X87)m[1] + (X87)basis[8] * (X87)m[2] + (X87)basis[2] * (X87)m[0]).F,
+                ((X87)basis[3] * (X87)m[4] + (X87)basis[6] * (X87)m[5] + (X87)basis[0] * (X87)m[3]).F, ((X87)basis[4] * (X87)m[4] + (X87)basis[7] * (X87)m[5] + (X87)basis[1] * (X87)m[3]).F, ((X87)basis[5] * (X87)m[4] + (X87)basis[8] * (X87)m[5] + (X87)basis[2] * (X87)m[3]).F,
+                ((X87)basis[3] * (X87)m[7] + (X87)basis[6] * (X87)m[8] + (X87)basis[0] * (X87)m[6]).F, ((X87)basis[4] * (X87)m[7] + (X87)basis[7] * (X87)m[8] + (X87)basis[1] * (X87)m[6]).F, ((X87)basis[5] * (X87)m[7] + (X87)basis[8] * (X87)m[8] + (X87)basis[2] * (X87)m[6]).F]);
             if (!meshes.TryGetValue(def.Model, out (RetailRayMesh Mesh, float Clear)? mesh))
             {
                 mesh = MefCollisionMesh.TryRead(child.Container, 0, out MefCollisionMesh? geometry)
@@ -172,7 +172,7 @@ public sealed class RetailWorldObjects : ILevelReset
             }
             // The child position is kept even when the attachment has no mesh, so that the
             // attachments it carries are still placed relative to it.
-            double[] position2 = [cx, cy, cz];
+            double[] childPosition = [cx, cy, cz];
             if (mesh.HasValue)
             {
                 // A glass model's instance is a RetailGlassPane carrying its own break state, not the owning task.
@@ -181,12 +181,12 @@ public sealed class RetailWorldObjects : ILevelReset
                 candidate.Position[0] = cx;
                 candidate.Position[1] = cy;
                 candidate.Position[2] = cz;
-                n.CopyTo(candidate.M, 0);
+                childOrientation.CopyTo(candidate.M, 0);
                 Add(candidate, new Vector3d(cx, cy, cz), mesh.Value.Clear * 1f);
             }
             // isGlass is not passed on, so attachments nested below the first level are never made
             // into glass panes.
-            AddAttachments(owner, child, position2, n, models, magic, meshes, depth + 1);
+            AddAttachments(owner, child, childPosition, childOrientation, models, magic, meshes, depth + 1);
         }
     }
 
