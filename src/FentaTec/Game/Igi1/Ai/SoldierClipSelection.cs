@@ -98,11 +98,11 @@ internal static class SoldierClipSelection
         }
         // Reached only when no earlier branch returned, so a combat state never overrides flinch,
         // request, movement or mount.
-        if (combatState is { } state2)
+        if (combatState is { } activeCombatState)
         {
             // A combat activity with no brain-set animation plays its combat clip.
             int clip = brain.Body.CurrentAnimation;
-            if (clip >= 0 && view.PlayStateAnimation(clip, soldierClass.States.Loops(state2)))
+            if (clip >= 0 && view.PlayStateAnimation(clip, soldierClass.States.Loops(activeCombatState)))
             {
                 // A clip that plays again clears an earlier missing mark for this view.
                 combatClipMissing.Remove(view);

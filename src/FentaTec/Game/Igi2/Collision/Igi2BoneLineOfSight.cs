@@ -207,17 +207,17 @@ public static class Igi2BoneLineOfSight
             return false;
         }
 
-        // num is where the segment meets the triangle's plane. Below 0 or above 1, the plane is
+        // fraction is where the segment meets the triangle's plane. Below 0 or above 1, the plane is
         // crossed beyond one end.
-        float num = (((((X87Single)ax - (X87Single)s.X) * (X87Single)ux) + (((X87Single)ay - (X87Single)s.Y) * (X87Single)uz) + (((X87Single)az - (X87Single)s.Z) * (X87Single)vz)) / (X87Single)den).F;
-        if (num < 0f || num > 1f)
+        float fraction = (((((X87Single)ax - (X87Single)s.X) * (X87Single)ux) + (((X87Single)ay - (X87Single)s.Y) * (X87Single)uz) + (((X87Single)az - (X87Single)s.Z) * (X87Single)vz)) / (X87Single)den).F;
+        if (fraction < 0f || fraction > 1f)
         {
             return false;
         }
 
-        float hx = (((X87Single)num * (X87Single)d.X) + (X87Single)s.X).F;
-        float hy = (((X87Single)num * (X87Single)d.Y) + (X87Single)s.Y).F;
-        float hz = (((X87Single)num * (X87Single)d.Z) + (X87Single)s.Z).F;
+        float hx = (((X87Single)fraction * (X87Single)d.X) + (X87Single)s.X).F;
+        float hy = (((X87Single)fraction * (X87Single)d.Y) + (X87Single)s.Y).F;
+        float hz = (((X87Single)fraction * (X87Single)d.Z) + (X87Single)s.Z).F;
         float la = MathF.Abs(ux);
         float lo = MathF.Abs(uz);
         float ln = MathF.Abs(vz);

@@ -334,12 +334,12 @@ public sealed class Igi2DefineComputerObjectiveTask : DefineComputerObjectiveTas
             case "Objectives Valid":
                 // A null value fails this pattern, so a string parameter can never be set to null
                 // through this path.
-                if (value is not string viValue)
+                if (value is not string validExpression)
                 {
                     return false;
                 }
 
-                ValidExpression = viValue;
+                ValidExpression = validExpression;
                 return true;
             case "Objective 1 Text Resource":
                 if (value is not string text1)

@@ -544,9 +544,9 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
   private void RunThrowGrenade()
   {
     var signal = ActionSignal;
-    var flag = false;
+    var explodedInHand = false;
 
-    var obj = View.ObjectAnimation;
+    var objectAnimation = View.ObjectAnimation;
 
     // The grenade is armed on the eighth tick of the throw action, using fire type 1.
     if (GrenadeTickTime++ == 7)
@@ -579,26 +579,26 @@ public sealed partial class Igi2HumanPlayer : Igi2Human, IIgi2BoneCallbacks, IIg
       if (Channels[Igi2HumanChannel.Fire] == 0f)
       {
         Surroundings.PlaySound(GrenadeThrowSound);
-        obj.TimeStep = 160;
+        objectAnimation.TimeStep = 160;
         Animation.UpperBodyTimeStep = 160;
         ActionSignal &= (Igi2PlayerSignal)0xffefffff;
       }
       else
       {
-        obj.TimeStep = 0;
+        objectAnimation.TimeStep = 0;
         Animation.UpperBodyTimeStep = 0;
 
         GrenadeHeld++;
         if (Weapon.Inventory?.Status == Igi2WeaponStatus.ExplodedInHand)
         {
-          flag = true;
+          explodedInHand = true;
         }
       }
     }
 
     // Switch weapon when the grenade went off in hand, or after the throw point when no grenades
     // remain.
-    if (flag || (obj.Time > ThrowChangeTime && Weapon.Inventory is { } inventory
+    if (explodedInHand || (objectAnimation.Time > ThrowChangeTime && Weapon.Inventory is { } inventory
       && inventory.Current is { } item
       && inventory.FireTypeRounds(item, 0) is var rounds && rounds.Available == 0))
     {
