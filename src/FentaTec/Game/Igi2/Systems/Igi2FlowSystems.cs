@@ -161,7 +161,7 @@ internal static class Igi2FlowSystems
             area.Humans = humans;
             area.Players.Set(stand_in_slot ?? player.Human);
             player.AreaRosters.Add(area.Players);
-            area.CameraPosition = () => new FentaTec.Core.Numerics.Vector3d?(player.EyePosition);
+            area.CameraPosition = () => player.EyePosition;
             // The positions are read from the cached cars each time the callback is called, so
             // they follow the cars as they move.
             area.VehiclePositions = () => level_cars.Select(car => car.Position);
