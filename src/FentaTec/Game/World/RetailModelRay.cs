@@ -184,15 +184,15 @@ public static class RetailModelRay
         var dz = (X87)p.Z - (X87)o.Position[2];
         if (fromStart)
         {
-            x = ((X87)dz * (X87)m[6] + (X87)dx * (X87)m[0] + (X87)dy * (X87)m[3]).F;
-            y = ((X87)dz * (X87)m[7] + (X87)dx * (X87)m[1] + (X87)dy * (X87)m[4]).F;
-            z = ((X87)dz * (X87)m[8] + (X87)dx * (X87)m[2] + (X87)dy * (X87)m[5]).F;
+            x = (dz * (X87)m[6] + dx * (X87)m[0] + dy * (X87)m[3]).F;
+            y = (dz * (X87)m[7] + dx * (X87)m[1] + dy * (X87)m[4]).F;
+            z = (dz * (X87)m[8] + dx * (X87)m[2] + dy * (X87)m[5]).F;
         }
         else
         {
-            x = ((X87)dy * (X87)m[3] + (X87)dz * (X87)m[6] + (X87)dx * (X87)m[0]).F;
-            y = ((X87)dz * (X87)m[7] + (X87)dx * (X87)m[1] + (X87)dy * (X87)m[4]).F;
-            z = ((X87)dy * (X87)m[5] + (X87)dz * (X87)m[8] + (X87)dx * (X87)m[2]).F;
+            x = (dy * (X87)m[3] + dz * (X87)m[6] + dx * (X87)m[0]).F;
+            y = (dz * (X87)m[7] + dx * (X87)m[1] + dy * (X87)m[4]).F;
+            z = (dy * (X87)m[5] + dz * (X87)m[8] + dx * (X87)m[2]).F;
         }
     }
 
@@ -235,11 +235,11 @@ public static class RetailModelRay
         var dbz = (X87)p[3 * b + 2] - (X87)z;
         // The cross product of edges a to b and a to c gives an unnormalised normal whose length
         // is twice the face area.
-        nx = ((X87)dbz * (X87)dcy - (X87)dby * (X87)dcz).F;
-        ny = (-((X87)dbz * (X87)dcx
-            - (X87)dbx * (X87)dcz)).F;
-        nz = ((X87)dby * (X87)dcx
-            - (X87)dbx * (X87)dcy).F;
+        nx = (dbz * dcy - (X87)dby * dcz).F;
+        ny = (-(dbz * dcx
+            - (X87)dbx * dcz)).F;
+        nz = ((X87)dby * dcx
+            - (X87)dbx * dcy).F;
         // Mirroring flips the normal so faces keep their facing under a reflected transform.
         if (mirror)
         {
