@@ -22,9 +22,9 @@ public readonly struct FourCc : IEquatable<FourCc>
     /// <param name="a">The first letter of the tag, stored in the byte with the smallest weight.</param>
     public FourCc(char a, char b, char c, char d)
         => _value = ToByte(a, nameof(a))
-            | (uint)ToByte(b, nameof(b)) << 8
-            | (uint)ToByte(c, nameof(c)) << 16
-            | (uint)ToByte(d, nameof(d)) << 24;
+            | ToByte(b, nameof(b)) << 8
+            | ToByte(c, nameof(c)) << 16
+            | ToByte(d, nameof(d)) << 24;
 
     public uint Value => _value;
 

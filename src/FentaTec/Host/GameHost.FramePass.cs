@@ -187,7 +187,7 @@ public sealed partial class GameHost : IDisposable
         {
             state.LockstepClock.Milliseconds = _options.IsBenchmark
                 ? BenchmarkSchedule.MillisecondsForFrame(_loop.Clock.FrameCount)
-                : (int)((_loop.Clock.FrameCount + 1) * 1000 / (_options.CaptureRate ?? 30));
+                : (_loop.Clock.FrameCount + 1) * 1000 / (_options.CaptureRate ?? 30);
             // Freeze the host's sampling once too, before the world systems tick — so the mouse axes and the
             // keyboard reads this frame return the same for every consumer (menus, head, console, mouselook).
             _window.Input.Captured = true;

@@ -66,7 +66,7 @@ public sealed partial class GameHost : IDisposable
         {
             // Cached because the computer asks for every slot on every frame it is open.
             if (slot == 0 || _listed is null)
-                _listed = (IReadOnlyList<TitleSaveSlot>)host.MissionSaveGames?.Slots ?? [];
+                _listed = host.MissionSaveGames?.Slots ?? [];
 
             // Only a used slot counts. A listed but unused entry with the same number falls
             // through to the empty answer, and the first used match wins.

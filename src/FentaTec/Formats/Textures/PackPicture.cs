@@ -120,9 +120,9 @@ public static class PackPicture
 
         // The grid sits right after the frame table. Example: 3 frames give 48 + 3 * 32 = 144.
         int gridOffset = HeaderSize + (FrameSize * frames.Count);
-        uint flags = (uint)(compressed
+        uint flags = compressed
             ? BlockCompressedFlag
-            : PngFlag | (buildMips ? MipChainFlag : 0));
+            : PngFlag | (buildMips ? MipChainFlag : 0);
         // Every size is summed as a long. That way a set of frames too large for the int offsets
         // is rejected before the array is allocated.
         long total = gridOffset + cells + payloads.Sum(static payload => (long)payload.Length) + surfaces.Sum(static surface => (long)(surface?.Length ?? 0));

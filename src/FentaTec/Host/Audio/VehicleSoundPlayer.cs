@@ -56,7 +56,7 @@ internal sealed class VehicleSoundPlayer
             }
 
             // The vehicle's Key names its engine when present; otherwise the vehicle itself does.
-            var key = (object?)vehicle.Key ?? vehicle.Vehicle;
+            var key = vehicle.Key ?? vehicle.Vehicle;
             if (!_engines.TryGetValue(key, out var engine))
             {
                 engine = VehicleEngineSound.Create(_sounds, vehicle.SoundSet);

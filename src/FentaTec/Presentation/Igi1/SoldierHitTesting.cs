@@ -211,7 +211,7 @@ internal sealed class SoldierHitTesting(
             && SoldierRenderer.RunStyled(
                 _logger, member, "A mod's soldier body's TryMeetRound",
                 (styled, origin, rayEnd),
-                met => ((bool?)met.styled.TryMeetRound(met.origin, met.rayEnd, out HumanHit hit), hit),
+                met => (met.styled.TryMeetRound(met.origin, met.rayEnd, out HumanHit hit), hit),
                 out (bool? Handled, HumanHit Hit) styledResult))
         {
             // A null Handled means the mod left the decision open; only then does the built-in

@@ -171,7 +171,7 @@ public sealed partial class Igi1ReplicatedWorld : IReplicatedWorld
 		var humans = _bySlot.Select(p => (Name: p.Value.Name, Rig: p.Value.Player, Harmed: (IHarmedPlayer)p.Value)).ToList();
 		if (IncludesHost && _game.World.Player is { } h)
 		{
-			if (_game.Harm.Own is { } ownHarmed) humans.Add(("host", h, (IHarmedPlayer)ownHarmed));
+			if (_game.Harm.Own is { } ownHarmed) humans.Add(("host", h, ownHarmed));
 		}
 		(string, PlayerCamera, IHarmedPlayer)? passed = humans
 			.Where(e => Vector3d.Distance(e.Rig.Body.Eye, origin) < 6144)
