@@ -86,7 +86,7 @@ public sealed partial class GameHost
             // fall back to 1x to avoid a huge or infinite value.
             style = new RemasteredBinocularView(TitlePlayer?.Heading ?? 0f, (tanX > 0.0001f) ? (1f / tanX) : 1f, _binocularContacts, _binocularOptics.Seconds, rangeMetres);
         }
-        ((IDraw2DDevice)_device).Set2DProjection(_window.Width, _window.Height);
+        _device.Set2DProjection(_window.Width, _window.Height);
         state.Batch.Begin();
         hud.Draw(state.Batch, in style, _window.Width, _window.Height);
         state.Batch.End();
@@ -113,7 +113,7 @@ public sealed partial class GameHost
             double centreZ = contact.Centre.Z - eye.Z;
             // The distance is in world units, converted to metres by dividing by
             // TitleUnitsPerMetre.
-            float range = (float)(Math.Sqrt(centreX * centreX + centreY * centreY + centreZ * centreZ) / (double)TitleUnitsPerMetre);
+            float range = (float)(Math.Sqrt(centreX * centreX + centreY * centreY + centreZ * centreZ) / TitleUnitsPerMetre);
             // Min and Max order the box edges in case the projected top lies below the bottom.
             _binocularContacts.Add(new EnemyOverlayBox(contact.Id, top.X - halfWidth, MathF.Min(top.Y, bottom.Y), top.X + halfWidth, MathF.Max(top.Y, bottom.Y), range, contact.Alpha, 0f, contact.PulseScale, contact.Marker));
         }

@@ -241,7 +241,7 @@ public sealed partial class GameHost : IDisposable
         var holdKey = KeyLabel(ControlsHelpCVars.Key.Value) ?? "H";
         if (_controlsUp)
         {
-            ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
+            _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
             state.Batch.Begin();
             hud.DrawControls(state.Batch, CurrentControlsHelp(state.Console.System.Binds, holdKey),
                 SafeWindowWidth, SafeWindowHeight);
@@ -257,7 +257,7 @@ public sealed partial class GameHost : IDisposable
         // 0.55 after that.
         var brightness = _loop.TimeSource.Milliseconds / 1000d - _controlsHintSince.GetValueOrDefault()
                          < ControlsHintBrightSeconds ? 1f : 0.55f;
-        ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
+        _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         state.Batch.Begin();
         hud.DrawControlsHint(state.Batch, holdKey, brightness, SafeWindowWidth, SafeWindowHeight);
         state.Batch.End();
@@ -608,8 +608,8 @@ public sealed partial class GameHost : IDisposable
                     new SoldierPresentationRequest(
                         _device, preview.Resources, _logger, _mission.MagicObjects, _detailMaps));
             _previewBodies?.Load(preview.Mission, preview.LevelRoot,
-                (preview.Mission.Terrain is { IsUsable: true } terrain ? terrain : null)
-                as IGroundHeightField, preview.Solids.Caster());
+                preview.Mission.Terrain is { IsUsable: true } terrain ? terrain : null,
+                preview.Solids.Caster());
             if (_previewBodies != null)
                 _previewBodies.BorrowLevel = level => Borrow(preview.Mission, preview.Resources, level);
         }

@@ -486,7 +486,7 @@ public sealed partial class GameHost : IDisposable
 
     private void WarnAboutSettingsTheBackendIgnores()
     {
-        IReadOnlyList<string> unimplemented = ((IDisplayDevice)_device).Capabilities.UnimplementedSettings;
+        IReadOnlyList<string> unimplemented = _device.Capabilities.UnimplementedSettings;
         if (unimplemented.Count == 0)
             return;
 
@@ -497,7 +497,7 @@ public sealed partial class GameHost : IDisposable
             if (!CVarRegistry.Default.TryGet(name, out var setting) || setting.IsDefault)
                 continue;
             _logger.Warning("Render",
-                $"{name} is {setting.ValueText}, but {((IDisplayDevice)_device).Capabilities.Renderer} does not implement it yet — the value is kept and does nothing until that pass lands (default {setting.DefaultText}).");
+                $"{name} is {setting.ValueText}, but {_device.Capabilities.Renderer} does not implement it yet — the value is kept and does nothing until that pass lands (default {setting.DefaultText}).");
         }
     }
 
@@ -619,7 +619,7 @@ public sealed partial class GameHost : IDisposable
         if (_cutsceneSkip.Opacity <= 0f || _shellType is not { } typography)
             return;
 
-        ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
+        _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         state.Batch.Begin();
 
         // Touch input doubles the layout scale, so the ring and label stay large enough to reach

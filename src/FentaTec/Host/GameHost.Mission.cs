@@ -251,7 +251,7 @@ public sealed partial class GameHost
         _timeOfDay.BoundSun = null;
 
         // The level's world on the device goes too.
-        ((ITracedWorldDevice)_device).ReleaseWorld();
+        _device.ReleaseWorld();
         _arming = null;
 
         ((IDisposable?)_sky)?.Dispose();

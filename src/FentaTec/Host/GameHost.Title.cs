@@ -225,7 +225,7 @@ public sealed partial class GameHost
 			_logger?.Warning("Grade", $"No colour table called '{table}' in Assets/luts; the frame is ungraded.");
 		}
 
-		((ISceneEnvironmentDevice)_device).SetColourLookup(lut);
+		_device.SetColourLookup(lut);
 	}
 
 	/// <summary>

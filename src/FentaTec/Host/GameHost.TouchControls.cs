@@ -306,7 +306,7 @@ public sealed partial class GameHost : IDisposable
 
         if (!_window.Input.Touch.InUse || _touchControls.Mode is not (TouchControlMode.Play or TouchControlMode.Pointer)) return;
 
-        ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
+        _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         state.Batch.Begin();
 
         TouchControlsRenderer.Draw(state.Batch, new LayoutContext(_window.Width, _window.Height),
@@ -444,7 +444,7 @@ public sealed partial class GameHost : IDisposable
     private void DrawTouchLayoutEditor(FrameLoopState state, ITouchHudSource? source)
     {
         var context = new LayoutContext(_window.Width, _window.Height);
-        ((IDraw2DDevice)_device).Set2DProjection(SafeWindowWidth, SafeWindowHeight);
+        _device.Set2DProjection(SafeWindowWidth, SafeWindowHeight);
         state.Batch.Begin();
 
         TouchLayoutEditorRenderer.DrawBackdrop(state.Batch, context);

@@ -81,12 +81,12 @@ public sealed class BombRenderer : IDisposable
         if (_details.Length == 0)
             return;
 
-        ((IDrawStateDevice)_device).SetProjection(in projection);
-        ((IDrawStateDevice)_device).SetCullMode(CullMode.None);
-        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
+        _device.SetProjection(in projection);
+        _device.SetCullMode(CullMode.None);
+        _device.SetDepthState(DepthState.TestAndWrite);
 
         // No tint — a bomb takes its chassis's own colours
-        ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
+        _device.SetMaterialOverride(SurfaceMaterial.Default);
 
         foreach ((Vector3d metres, float radius) in bombs)
         {
@@ -148,10 +148,10 @@ public sealed class BombRenderer : IDisposable
         if (drawn is null || Vector3d.Distance(metres, camera.Position) > DetailMetres[^1])
             return;
 
-        ((IDrawStateDevice)_device).SetProjection(in projection);
-        ((IDrawStateDevice)_device).SetCullMode(CullMode.None);
-        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
-        ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
+        _device.SetProjection(in projection);
+        _device.SetCullMode(CullMode.None);
+        _device.SetDepthState(DepthState.TestAndWrite);
+        _device.SetMaterialOverride(SurfaceMaterial.Default);
         DrawDetail(drawn, metres, at.Rotation, camera);
         _device.SetVertexSun(Vector3f.Zero);
     }
@@ -168,14 +168,14 @@ public sealed class BombRenderer : IDisposable
         uploaded.AddRange(_loose.Values.OfType<Detail>());
         foreach (Detail detail in uploaded.ToArray())
         {
-            ((IMeshDevice)_device).DestroyMesh(detail.Mesh);
+            _device.DestroyMesh(detail.Mesh);
         }
         foreach (TextureHandle texture in _textures.Values)
         {
             // Failed loads are cached as TextureHandle.None, which is never passed to
             // DestroyTexture.
             if (texture.IsValid)
-                ((ITextureDevice)_device).DestroyTexture(texture);
+                _device.DestroyTexture(texture);
         }
 
         _details = null;
@@ -204,7 +204,7 @@ public sealed class BombRenderer : IDisposable
                 && BombKit.TextureOf(drawn.Model, g.MaterialSlot) is { } name
                     ? Texture(name)
                     : TextureHandle.None;
-            ((IMeshDrawDevice)_device).DrawMesh(drawn.Mesh, g.IndexOffset, g.IndexCount, in model,
+            _device.DrawMesh(drawn.Mesh, g.IndexOffset, g.IndexCount, in model,
                 texture, TextureHandle.None, BlendMode.Opaque);
         }
     }
@@ -233,7 +233,7 @@ public sealed class BombRenderer : IDisposable
                 // A missing file or empty geometry is skipped without a warning.
                 if (geo is null)
                     continue;
-                built.Add(new(name, geo, ((IMeshDevice)_device).CreateMesh(geo.Vertices, geo.Indices)));
+                built.Add(new(name, geo, _device.CreateMesh(geo.Vertices, geo.Indices)));
             }
             catch (Exception x) when (x is FormatException or ArgumentException
                 or GraphicsDeviceException or InvalidDataException)
@@ -257,7 +257,7 @@ public sealed class BombRenderer : IDisposable
             if (file is not null)
             {
                 var image = TexFile.Load(file);
-                handle = ((ITextureDevice)_device).CreateTexture(
+                handle = _device.CreateTexture(
                     new TextureDescription(image.Width, image.Height,
                         image.MipLevels, TextureFilter.Linear, TextureAddressMode.Repeat), image.Pixels);
             }

@@ -178,26 +178,26 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
 
         if (quads is 0) return;
         if (!_mesh.IsValid)
-            _mesh = ((IMeshDevice)_device).CreateAnimatedMesh(_vertices, _indices);
-        ((IDrawStateDevice)_device).ClearPoseInterpolation();
+            _mesh = _device.CreateAnimatedMesh(_vertices, _indices);
+        _device.ClearPoseInterpolation();
         _device.UpdateAnimatedMesh(_mesh, _vertices.AsSpan(0, quads * 4));
 
-        ((IDrawStateDevice)_device).SetProjection(projection);
-        ((IDrawStateDevice)_device).SetCullMode(CullMode.None);
-        ((IDrawStateDevice)_device).SetDepthState(DepthState.TestOnly);
-        ((IDrawStateDevice)_device).SetMaterialOverride(Unlit);
+        _device.SetProjection(projection);
+        _device.SetCullMode(CullMode.None);
+        _device.SetDepthState(DepthState.TestOnly);
+        _device.SetMaterialOverride(Unlit);
         // The finally restores the default material and depth writes even if drawing throws, so
         // later draws are not left unlit or without depth writes.
         try
         {
             var texture = (int)_style is 0 && !weather.IsSnow ? TextureHandle.None : Texture;
-            ((IMeshDrawDevice)_device).DrawMesh(_mesh, 0, quads * 6, camera.CreateModelView(camera.Position), texture,
+            _device.DrawMesh(_mesh, 0, quads * 6, camera.CreateModelView(camera.Position), texture,
                 TextureHandle.None, BlendMode.AlphaBlend);
         }
         finally
         {
-            ((IDrawStateDevice)_device).SetMaterialOverride(SurfaceMaterial.Default);
-            ((IDrawStateDevice)_device).SetDepthState(DepthState.TestAndWrite);
+            _device.SetMaterialOverride(SurfaceMaterial.Default);
+            _device.SetDepthState(DepthState.TestAndWrite);
         }
     }
 
@@ -207,7 +207,7 @@ public sealed partial class RetailPrecipitationRenderer : IDisposable
         _disposed = true;
         if (_mesh.IsValid)
         {
-            ((IMeshDevice)_device).DestroyMesh(_mesh);
+            _device.DestroyMesh(_mesh);
             _mesh = MeshHandle.None;
         }
     }
