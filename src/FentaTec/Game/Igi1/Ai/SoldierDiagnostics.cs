@@ -89,11 +89,11 @@ internal sealed class SoldierDiagnostics
         foreach (KeyValuePair<SoldierView, Igi1HumanAi> entry in _context.Brains)
         {
             HumanSoldierTask soldier = entry.Key.Soldier;
-            int mindId = ((GameTask)soldier).Children.OfType<HumanAiTask>().FirstOrDefault()?.Id ?? -1;
+            int mindId = soldier.Children.OfType<HumanAiTask>().FirstOrDefault()?.Id ?? -1;
             // A soldier counts as friendly by its own task id or by the id of its first
             // HumanAiTask child; mindId is -1 when there is no such child, which matches none of
             // the ranges.
-            bool friendly = ((GameTask)soldier).Id is >= 400 and <= 405 or 428 || mindId is >= 540 and <= 544 or >= 1234 and <= 1238 || ((GameTask)soldier).Id == 666;
+            bool friendly = soldier.Id is >= 400 and <= 405 or 428 || mindId is >= 540 and <= 544 or >= 1234 and <= 1238 || soldier.Id == 666;
             if (!friendly && !dumpGateDetail)
             {
                 continue;
@@ -116,7 +116,7 @@ internal sealed class SoldierDiagnostics
             // Positions are in engine units at 4096 per metre, so a Z 2048 units above the snapped
             // ground prints gap=0.500m.
             double gap = (entry.Key.Position.Z - ground) / 4096.0;
-            _context.Logger.Debug(TraceLogCategory, $"{label} soldier {((GameTask)soldier).Id} mind {mindId} {brain.Activity} {route} " +
+            _context.Logger.Debug(TraceLogCategory, $"{label} soldier {soldier.Id} mind {mindId} {brain.Activity} {route} " +
                 $"evt={lastEvent} last={lastActions} pending=[{pending}] lastTick={brain.LastTick} " +
                 $"anim={entry.Key.CurrentAnimation} rm={Math.Abs(entry.Key.RootMotion().Y):0.0} " +
                 $"pos=({entry.Key.Position.X / 4096.0:0.0},{entry.Key.Position.Y / 4096.0:0.0}) " +
@@ -143,8 +143,8 @@ internal sealed class SoldierDiagnostics
                 // ignored.
                 if (metres < 3.0)
                 {
-                    _context.Logger.Debug(TraceLogCategory, $"{label}   near s{((GameTask)soldier).Id}: s{((GameTask)other.Key.Soldier).Id} " +
-                        $"m{((GameTask)other.Key.Soldier).Children.OfType<HumanAiTask>().FirstOrDefault()?.Id} " +
+                    _context.Logger.Debug(TraceLogCategory, $"{label}   near s{soldier.Id}: s{other.Key.Soldier.Id} " +
+                        $"m{other.Key.Soldier.Children.OfType<HumanAiTask>().FirstOrDefault()?.Id} " +
                         $"{metres:0.000} m {other.Value.Activity}");
                 }
             }

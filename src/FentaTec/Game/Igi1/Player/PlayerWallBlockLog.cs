@@ -126,7 +126,7 @@ internal sealed class PlayerWallBlockLog(IFentaTecLogger logger, PlayerBody body
 
             _logger.Information(
                 "Player.Fence",
-                $"wall contact task={(electrified is null ? "-" : ((GameTask)electrified.Task).Id.ToString(CultureInfo.InvariantCulture))} powered={(electrified?.IsElectrified == true ? "true" : "false")} contact={(electrified is null ? "miss" : "candidate")} player=({_body.Position.X:F0},{_body.Position.Y:F0},{_body.Position.Z:F0})");
+                $"wall contact task={(electrified is null ? "-" : electrified.Task.Id.ToString(CultureInfo.InvariantCulture))} powered={(electrified?.IsElectrified == true ? "true" : "false")} contact={(electrified is null ? "miss" : "candidate")} player=({_body.Position.X:F0},{_body.Position.Y:F0},{_body.Position.Z:F0})");
         }
     }
 }

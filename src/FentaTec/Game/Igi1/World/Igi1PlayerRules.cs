@@ -269,12 +269,12 @@ public sealed class Igi1PlayerRules
 
         Vector3d at = rig.Body.Position;
         _surroundings.Logger.Information("Player.Fence",
-            $"contact task={((GameTask)fence.Task).Id} powered={(fence.IsElectrified ? "true" : "false")} healthBefore={target.Health.RemainingFraction:P0} position=({at.X:F0},{at.Y:F0},{at.Z:F0})");
+            $"contact task={fence.Task.Id} powered={(fence.IsElectrified ? "true" : "false")} healthBefore={target.Health.RemainingFraction:P0} position=({at.X:F0},{at.Y:F0},{at.Z:F0})");
         ElectricFenceShock shock = ElectricFenceContact.Shock(target.Health, dose);
         if (shock.Damage <= 0)
         {
             _surroundings.Logger.Warning("Player.Fence",
-                $"contact produced no damage task={((GameTask)fence.Task).Id} health={target.Health.RemainingFraction:P0} hits={target.Health.Hits}.");
+                $"contact produced no damage task={fence.Task.Id} health={target.Health.RemainingFraction:P0} hits={target.Health.Hits}.");
             return;
         }
 

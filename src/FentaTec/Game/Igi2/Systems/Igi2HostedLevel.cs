@@ -205,10 +205,10 @@ public sealed class Igi2HostedLevel : ITaskRun<HumanTask> {
         // The squads' eyes also see the host level's humans.
         Ai.OtherHumans = [.. levelRoot.DescendantsAndSelf().OfType<IHumanAiEventTarget>()];
         mission.Bodies.Add(new Igi2ShootableSoldiers(
-            ((GameTask)Root).Descendants().OfType<Igi2HumanSoldierTask>()) { DamageScale = damageScale });
+            Root.Descendants().OfType<Igi2HumanSoldierTask>()) { DamageScale = damageScale });
         mission.Joined.ExplosionDamageScale = damageScale;
         // A soldier is hit by explosions only while its body is in the world.
-        foreach (var soldier in ((GameTask)Root).Descendants().OfType<Igi2HumanSoldierTask>()) {
+        foreach (var soldier in Root.Descendants().OfType<Igi2HumanSoldierTask>()) {
             mission.Joined.JoinExplosions(new InWorld(soldier));
             mission.Joined.JoinHumans(soldier);
         }

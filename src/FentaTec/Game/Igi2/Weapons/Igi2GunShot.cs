@@ -121,7 +121,7 @@ namespace FentaTec.Game.Igi2.Weapons
             // shooter or to Ignore. Any other type is always hit.
             return !CarriedEvaluators.Contains(solid.TypeName) || (!IsTask(query.Shooter, solid.LevelId) && !IsTask(query.Ignore, solid.LevelId));
         }
-        static bool IsTask(object? task, int levelId) => task is Igi2Task weaponTask && ((GameTask)weaponTask).Id == levelId;
+        static bool IsTask(object? task, int levelId) => task is Igi2Task weaponTask && weaponTask.Id == levelId;
 
         /// <summary>
         /// Finds active-bullet terminal points that are within the hearing threshold of a target.

@@ -34,7 +34,7 @@ public static class Igi2Train
         List<Igi2TrainTask> carriages = [lead];
         // Only the lead's direct children that are train tasks count, and they keep the order of
         // the child list.
-        carriages.AddRange(((GameTask)lead).Children.OfType<Igi2TrainTask>());
+        carriages.AddRange(lead.Children.OfType<Igi2TrainTask>());
 
         // Each carriage's length, read from its own model, and signed by the lead's
         // direction along the path.
@@ -59,7 +59,7 @@ public static class Igi2Train
             // path between them.
             Matrix3f rotation = Facing(points[i], points[i + 1]);
             placements.Add(new Igi2Placement(
-                ((GameTask)carriages[i]).Id, TrainType, carriages[i].Model,
+                carriages[i].Id, TrainType, carriages[i].Model,
                 Offset(points[i], rotation, carriages[i].DisplacementX, carriages[i].DisplacementZ),
                 default, 0, 0, string.Empty, default, rotation, null, "", "", null));
         }

@@ -87,7 +87,7 @@ public sealed partial class Igi2WaterBody : IWorldCollider
 		_offset = ((X87Single)_task.Size * (X87Single)8192d).F;
 		List<(float Frequency, float Amplitude, float Speed, float AngleSine, float AngleCosine)> list = [];
 		X87Single val = (X87Single)0d;
-		foreach (GameTask item in ((GameTask)_task).Children)
+		foreach (GameTask item in _task.Children)
 		{
 			// Children past the fourth layer, or other kinds, are ignored.
 			if (item is WaterLayerTask { Angle: var num, Frequency: var frequency, Amplitude: var amplitude, Speed: var speed } && list.Count < 4)
