@@ -320,18 +320,18 @@ public sealed partial class GameHost
     /// <summary>
     /// The mission viewpoint, created on first use.
     /// </summary>
-    private IMissionViewpoint? Viewpoint => _viewpoint ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionViewpoint>(new(_device, (IMissionGameplay)_hosted, _logger));
+    private IMissionViewpoint? Viewpoint => _viewpoint ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionViewpoint>(new(_device, _hosted, _logger));
 
     /// <summary>
     /// The loaded-mission world visuals (lying weapons, projectiles, marks,
     /// glows), created on first use.
     /// </summary>
-    private IMissionWorldView? WorldView => _worldView ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionWorldView>(new(_device, (IMissionGameplay)_hosted, _logger));
+    private IMissionWorldView? WorldView => _worldView ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionWorldView>(new(_device, _hosted, _logger));
 
     /// <summary>
     /// The first-person visuals, created on first use.
     /// </summary>
-    private IMissionFirstPersonView? FirstPersonView => _firstPerson ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionFirstPersonView>(new(_device, (IMissionGameplay)_hosted, _logger));
+    private IMissionFirstPersonView? FirstPersonView => _firstPerson ??= _presentation.Presenters.Create<MissionPresentationRequest, IMissionFirstPersonView>(new(_device, _hosted, _logger));
 
     /// <summary>
     /// Draws the first-person rig and returns the binocular range in metres. If there is no view,

@@ -282,7 +282,7 @@ public sealed partial class GameHost
         return at;
     }
     private FentaTec.Presentation.ITacticalComputerPresenter? TacticalComputer =>
-        ((CVar<bool>)FentaTec.Rendering.HudCVars.TacticalComputer).Value && _tacticalComputer is { IsReady: true } computer
+        FentaTec.Rendering.HudCVars.TacticalComputer.Value && _tacticalComputer is { IsReady: true } computer
             ? computer : null;
     private bool ComputerMapClear =>
         _computerOpen && !_computerFlight.IsFlying && TacticalComputer is { MapAvailable: true };
@@ -311,7 +311,7 @@ public sealed partial class GameHost
         // a loaded one.
         if (_mapComputer is not null && !_mapComputer.Load(_fileSystem))
         {
-            ((System.IDisposable)_mapComputer).Dispose();
+            _mapComputer.Dispose();
             _mapComputer = null;
         }
         _mapComputerDevice = new FentaTec.Presentation.Rendering.MapComputerDeviceRenderer(_device, _resources, _logger);
@@ -325,7 +325,7 @@ public sealed partial class GameHost
             FentaTec.Presentation.ITacticalComputerPresenter>(ref map);
         if (_tacticalComputer is not null && !_tacticalComputer.Load())
         {
-            ((System.IDisposable)_tacticalComputer).Dispose();
+            _tacticalComputer.Dispose();
             _tacticalComputer = null;
         }
         if (_tacticalComputer is not null)

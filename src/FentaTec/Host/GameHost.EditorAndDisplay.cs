@@ -191,7 +191,7 @@ public sealed partial class GameHost : IDisposable
     private void ApplyWindowSettings()
     {
         // Any value other than Windowed or Fullscreen falls back to Borderless.
-        WindowMode mode = ((CVar<DisplayWindowMode>)DisplayCVars.Window).Value switch
+        WindowMode mode = DisplayCVars.Window.Value switch
         {
             DisplayWindowMode.Windowed => WindowMode.Windowed,
             DisplayWindowMode.Fullscreen => WindowMode.ExclusiveFullscreen,
@@ -207,7 +207,7 @@ public sealed partial class GameHost : IDisposable
 
         // Under Windowed an unreadable resolution leaves the window at its current size; only
         // Fullscreen falls back to a display mode.
-        if (ResolutionText.TryParse(((CVar<string>)DisplayCVars.Resolution).Value, out int width, out int height))
+        if (ResolutionText.TryParse(DisplayCVars.Resolution.Value, out int width, out int height))
         {
             _window.Resize(width, height);
         }
@@ -262,7 +262,7 @@ public sealed partial class GameHost : IDisposable
     private static string DisplaySettingUnavailable(string variable)
     {
         if (variable == "r_resolution"
-            && ((CVar<DisplayWindowMode>)DisplayCVars.Window).Value == DisplayWindowMode.Borderless)
+            && DisplayCVars.Window.Value == DisplayWindowMode.Borderless)
         {
             return "borderless covers the desktop at its own resolution; choose Windowed or Fullscreen, or lower Upscaling to render fewer pixels";
         }

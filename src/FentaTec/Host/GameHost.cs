@@ -483,13 +483,13 @@ public sealed partial class GameHost : IDisposable
             return;
         // Rain is heard only when the rain setting is on, the player stands in the world, and the
         // rain renderer has weather enabled; a missing renderer counts as no rain.
-        bool raining = ((CVar<bool>)AudioCVars.Rain).Value && PlayerStands && (_rain?.IsWeatherEnabled ?? false);
+        bool raining = AudioCVars.Rain.Value && PlayerStands && (_rain?.IsWeatherEnabled ?? false);
         // Intensity is 0 when not raining, the storm intensity setting while a storm is enabled,
         // and otherwise a steady 1. Update still runs at 0, so the ambience is always fed a level
         // and can fade rather than being left playing at its last one.
         float intensity = !raining
             ? 0f
-            : _storm is { Enabled: true } ? ((CVar<float>)WeatherCVars.StormIntensity).Value : 1f;
+            : _storm is { Enabled: true } ? WeatherCVars.StormIntensity.Value : 1f;
         // The trace may be null, in which case no ray cast is passed and sheltering relies on the
         // shelter field alone. The cast covers terrain, statics and dynamics.
         var trace = _mission!.Trace;
@@ -501,11 +501,11 @@ public sealed partial class GameHost : IDisposable
                 : null,
             TitleUnitsPerMetre,
             intensity,
-            ((CVar<float>)AudioCVars.RainVolume).Value,
+            AudioCVars.RainVolume.Value,
             delta);
         // Debug logging needs both the rain debug setting and an audible ambience, so a silent
         // loop writes nothing.
-        if (!((CVar<bool>)AudioCVars.RainDebug).Value || !ambience.IsSounding)
+        if (!AudioCVars.RainDebug.Value || !ambience.IsSounding)
             return;
         long now = Stopwatch.GetTimestamp();
         // A zero timestamp means nothing has been logged yet, so the first line is written at

@@ -767,7 +767,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
         }
         else
         {
-            ((IDisposable)_transport).Dispose();
+            _transport.Dispose();
         }
         _netClient = null;
         // Clearing the session makes Attach build a fresh world and session on the new transport
@@ -845,7 +845,7 @@ public sealed partial class SessionClient : IHostTickObserver, ISessionScoreboar
         }
         else
         {
-            ((IDisposable)_transport).Dispose();
+            _transport.Dispose();
         }
     }
     // ----- Shared files on the server, fetched before joining over a connection of
