@@ -193,7 +193,7 @@ internal sealed class ConfigPanel : EditorElement
             // literal, so an untouched 5 stays as it is, but an edited one becomes 5.0.
             case ConfigFieldKind.Number when value is QscRealLiteral or QscIntLiteral or QscUnary:
             {
-                NumberField number = _grid.Number(field.Name, () => Number(document, call, index), (v, final) => SetIfFinal(document, call, index, (QscExpression)new QscRealLiteral((float)v), final), tip);
+                NumberField number = _grid.Number(field.Name, () => Number(document, call, index), (v, final) => SetIfFinal(document, call, index, new QscRealLiteral((float)v), final), tip);
                 number.Decimals = 3;
                 number.Step = 0.01;
                 break;

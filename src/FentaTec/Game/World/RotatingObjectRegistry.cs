@@ -203,7 +203,7 @@ namespace FentaTec.Game.World
             foreach (PlacedRotatingObject obj in _objects)
             {
                 // Only bind rotating-object tasks actually run by this walker.
-                if (obj.IsRotatingObjectTask && LevelTaskClass.TryAs<RotatingObjectTask>(obj.Owner, (LevelRun)walker, out RotatingObjectTask? roto))
+                if (obj.IsRotatingObjectTask && LevelTaskClass.TryAs<RotatingObjectTask>(obj.Owner, walker, out RotatingObjectTask? roto))
                 {
                     _walked.Add(obj);
                     roto.Rotators = this;

@@ -207,7 +207,7 @@ public sealed partial class Igi1HumanAi
         SetTarget(null);
         _pendingActions.Clear();
         ReleaseActivateClaims();
-        _occupancy?.Release((object)this);
+        _occupancy?.Release(this);
         _occupancy?.ReleaseDead(this);
     }
 

@@ -225,7 +225,7 @@ public sealed partial class Igi1HumanAi
         if (!exchange.IsReading)
             return;
         // Occupancy claims are dropped before the state is rebuilt.
-        _occupancy?.Release((object)this);
+        _occupancy?.Release(this);
         // Death collapses the whole script state, as it does when it happens in play.
         if (dead)
         {

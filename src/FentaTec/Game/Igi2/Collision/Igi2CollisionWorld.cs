@@ -429,7 +429,7 @@ public sealed partial class Igi2CollisionWorld: IIgi2CollisionQuery, IIgi2SightQ
                     Igi2BoneLineOfSight.Meet(body, sight);
             foreach (var other in _others)
                 if ((actors & (other.Group | EveryTypeGroup)) != 0
-                    && (sight.Includes?.Invoke(((IWorldCollider)other).Owner) ?? true))
+                    && (sight.Includes?.Invoke(other.Owner) ?? true))
                     other.LineOfSight(sight);
         }
         // A still transparent sight is checked against the heightfield.
@@ -546,7 +546,7 @@ public sealed partial class Igi2CollisionWorld: IIgi2CollisionQuery, IIgi2SightQ
                     body.TraceLines(trace);
             foreach (var other in _others)
                 if ((groups & (other.Group | EveryTypeGroup)) != 0
-                    && (trace.Includes?.Invoke(((IWorldCollider)other).Owner) ?? true))
+                    && (trace.Includes?.Invoke(other.Owner) ?? true))
                     other.TraceLines(trace);
         }
     }

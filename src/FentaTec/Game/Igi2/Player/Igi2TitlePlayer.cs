@@ -1416,7 +1416,7 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
         (MapHumans as List<Igi2Human>)?.Add(human);
         (Ai?.Detection ?? _surroundings.Detection)?.Register(human);
         Explosions?.AddTarget(human);
-        Ai?.Players.Add((IAiPlayer)human);
+        Ai?.Players.Add(human);
         foreach (PlayerRoster<IIgi2AreaOccupant> roster in AreaRosters)
             roster.Add(human);
         foreach (PlayerRoster<Igi2HumanPlayer> roster in SmokeRosters)
@@ -1434,7 +1434,7 @@ public sealed class Igi2TitlePlayer : ITitlePlayerComputer, ITitlePlayer, ITitle
         (MapHumans as List<Igi2Human>)?.Remove(human);
         (Ai?.Detection ?? _surroundings.Detection)?.Remove(human);
         Explosions?.RemoveTarget(human);
-        Ai?.Players.Remove((IAiPlayer)human);
+        Ai?.Players.Remove(human);
         foreach (PlayerRoster<IIgi2AreaOccupant> roster in AreaRosters)
             roster.Remove(human);
         foreach (PlayerRoster<Igi2HumanPlayer> roster in SmokeRosters)

@@ -162,7 +162,7 @@ internal static class Igi2ScriptSystems
             b.PlacedById.TryAdd(task.Id, task is Igi2HumanSoldierTask soldier
                 ? (object)soldier.Body ?? (object)soldier.StandIn ?? task
                 : task is Igi2HumanPlayerTask
-                    ? (object)(b.Player.StandIn ?? (IAiPlayer)b.Player.Human)
+                    ? (object)(b.Player.StandIn ?? b.Player.Human)
                     : task);
         }
     }
@@ -228,7 +228,7 @@ internal static class Igi2ScriptSystems
         // The tick delegate reads LevelFlow each time it is called rather than once here, so it
         // gives 0 until a level flow exists.
         player.Ai = Igi2LevelAi.Build(new Igi2LevelAiSetup(b.Root, b.Request.World.Resources, b.Natives, b.Functions,
-            player.StandIn ?? (IAiPlayer)player.Human, humans, player.Human.Random,
+            player.StandIn ?? player.Human, humans, player.Human.Random,
             () => level.LevelFlow?.Tick ?? 0)
             { Detection = b.Sight, FireTaskTypes = weaponSetup?.FireTaskTypes,
               Config = aiConfig, Difficulty = (int)player.Human.Difficulty,

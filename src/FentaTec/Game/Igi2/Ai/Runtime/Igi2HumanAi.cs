@@ -2605,13 +2605,13 @@ public sealed class Igi2HumanAi : IIgi2SoldierMind, IIgi2GraphFooting
             if (_movementQueue.Count > 1
                 && World.Players.Nearest(p =>
                 {
-                    float d = Igi2AiMath.Distance(((IAiHuman)p).Position, Soldier.Position);
+                    float d = Igi2AiMath.Distance(p.Position, Soldier.Position);
                     return d < 12288f ? d : null;
                 }) is { } player)
             {
                 var walking = new Igi2AiEvent(
                     39,
-                    ((IAiHuman)player).Team,
+                    player.Team,
                     0,
                     614400f,
                     _movementQueue[1].Position,
