@@ -2028,6 +2028,7 @@ public static class Igi2AiContent
                 context.Direction.Z + context.Position.Z);
         Igi2AiCoverItem? cover = null;
         float range = 0f;
+        context.Sector = 0;
         if (ai.Graph is { } graph)
         {
             foreach (var candidate in graph.Cover)
@@ -2038,7 +2039,6 @@ public static class Igi2AiContent
                     // after it are never considered.
                     break; // a cover entry without a node ends the scan
                 }
-                context.Sector = 0;
                 var position = node.Position;
                 double distance = Math.Sqrt(
                     (own.X - position.X) * (own.X - position.X)
