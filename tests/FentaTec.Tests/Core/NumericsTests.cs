@@ -1,5 +1,6 @@
 using FentaTec.Core.Graphics;
 using FentaTec.Core.Numerics;
+using FentaTec.Game.Igi2.Physics;
 
 namespace FentaTec.Tests.Core;
 
@@ -98,5 +99,13 @@ public class NumericsTests
         Assert.Equal(1f, projection.TransformPoint(new Vector3f(0f, 0f, 100f)).Z, Tolerance);
         // A point at the edge of the 90-degree view lands on the edge of clip space.
         Assert.Equal(1f, (projection * view).TransformPoint(new Vector3f(110f, 190f, 10f)).X, Tolerance);
+    }
+
+    [Fact]
+    public void TheRigidBodysApproximateLengthWeighsInTheSmallerComponents()
+    {
+        // Equal components hit the approximation's exact cases: √2 in a plane, √3 in space.
+        Assert.Equal(MathF.Sqrt(2f), Igi2RigidBody.FastLength(new Vector3f(1f, 0f, 1f)).F, Tolerance);
+        Assert.Equal(MathF.Sqrt(3f), Igi2RigidBody.FastLength(new Vector3f(1f, -1f, 1f)).F, Tolerance);
     }
 }

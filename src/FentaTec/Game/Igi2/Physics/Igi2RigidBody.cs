@@ -12,8 +12,8 @@ public sealed class Igi2RigidBody
 {
     private readonly List<PointForce> _forces = [];
 
-    private static readonly float MiddleWeight;
-    private static readonly float SmallestWeight;
+    private static readonly float MiddleWeight = 0.41421357f;
+    private static readonly float SmallestWeight = 0.31783724f;
     /// <summary>
     /// Computed once at single precision, so every box inertia uses the same rounded 1/12.
     /// </summary>
