@@ -1,5 +1,6 @@
 using FentaTec.Engine.Tasks;
 using FentaTec.Game.Igi2.Flow;
+using FentaTec.Game.Igi2.Interaction;
 using FentaTec.Game.Igi2.Scripting;
 using FentaTec.Scripting.Runtime;
 
@@ -62,5 +63,27 @@ public sealed class Igi2LevelFlowTests
 
         Assert.True(flow.IsFailed);
         Assert.False(flow.IsComplete);
+    }
+
+    [Fact]
+    public void AnAlarmAScriptRaisesBetweenTicksIsRaisedOnTheNextTick()
+    {
+        var types = new TaskTypeRegistry(null);
+        var tree = new TaskTree(types, new LevelTask());
+        var alarm = (Igi2AlarmControlTask)tree.New(tree.Root, types.Register<Igi2AlarmControlTask>(Igi2AlarmControlTask.TypeName));
+        tree.TryBindId(1, alarm);
+        var natives = new NativeRegistry();
+        var variables = new ScriptVarRegistry(natives);
+        variables.Export(alarm);
+        var run = new Igi2LevelRun(tree.Root, natives, new Igi2ScriptFunctions());
+        int raised = 0;
+        alarm.AlarmRaised = () => raised++;
+        run.Tick();
+
+        // With no alarm expression the alarm is the scripts' to set.
+        Assert.True(variables.TryWrite("AlarmControl_1.isAlarm", QvmValue.FromInt32(1)));
+        run.Tick();
+
+        Assert.Equal(1, raised);
     }
 }

@@ -264,23 +264,23 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
     }
 
     /// <summary>
-    /// Runs once per tick after the terminal has run. It copies the previous alarm into the
-    /// last-alarm slot before anything else, so IsLastAlarm always reflects the value from the
-    /// prior tick, even when the early exit below clears the state.
+    /// Runs once per tick after the terminal has run. The last-alarm slot holds the alarm this
+    /// method left on its previous run, so the edge is measured against it, and it takes the new
+    /// alarm on either way out.
     /// </summary>
     private void RunAlarm(Igi2LevelRun level)
     {
-        // The previous value is captured before any re-evaluation so the on/off edge below is
-        // measured against last tick, not against a value already overwritten this tick.
-        int wasAlarm = _isAlarm;
-        _isLastAlarm = wasAlarm;
+        // The previous value is the one last tick left, not the current one, which a script may
+        // already have overwritten through the exported "isAlarm" variable.
+        int wasAlarm = _isLastAlarm;
         // An exploded or inactive console forces trigger and alarm to zero and returns without
         // raising AlarmOffEvent. A running alarm therefore goes silent here with no off event to
-        // the AI, while IsLastAlarm still reads true for this tick.
+        // the AI.
         if (Explosive.IsExploded || !Terminal.IsActive)
         {
             _isTrigger = 0;
             _isAlarm = 0;
+            _isLastAlarm = 0;
             return;
         }
 
@@ -311,6 +311,7 @@ public sealed class Igi2AlarmControlTask : Igi2Task, IIgi2PlacedTask, IIgi2Explo
             // so the alarm can be driven purely through the exported "isAlarm" variable.
             _isAlarm = (sbyte)LevelExpression.Truncate(level.Evaluate(_alarmExpression));
         }
+        _isLastAlarm = _isAlarm;
 
         // Events fire only on a change between ticks. A script that sets isAlarm from 0 to 1
         // between ticks produces an on event on the next tick. The AI is told before AlarmRaised,
