@@ -46,4 +46,17 @@ public class UiLayoutTests
         Assert.Equal(410f, two.Bounds.Right, 3);
         Assert.Equal(310f * 2f / 3f, two.Bounds.Width, 3);
     }
+
+    [Fact]
+    public void CanvasPointAnchorPlacesChildAtItsDesiredSize()
+    {
+        var canvas = new Canvas();
+        var centred = canvas.Add(new Panel { Width = 100f, Height = 40f }, Anchor.Point(0.5f, 0.5f));
+        var corner = canvas.Add(new Panel { Width = 100f, Height = 40f }, Anchor.Point(1f, 1f));
+
+        canvas.Place(Context, new UiRect(0f, 0f, 400f, 200f));
+
+        Assert.Equal(new UiRect(150f, 80f, 100f, 40f), centred.Bounds);
+        Assert.Equal(new UiRect(300f, 160f, 100f, 40f), corner.Bounds);
+    }
 }

@@ -47,6 +47,15 @@ public class Canvas : UiElement
             float right = contentRect.X + anchor.Max.X * contentRect.Width - margin.Right;
             float top = contentRect.Y + anchor.Min.Y * contentRect.Height + margin.Top;
             float bottom = contentRect.Y + anchor.Max.Y * contentRect.Height - margin.Bottom;
+            // A point anchor spans nothing, so the child takes its desired size, placed so the same
+            // fraction of it sits on the point: centred on the middle, flush in a corner.
+            if (anchor.Min == anchor.Max)
+            {
+                left -= anchor.Min.X * child.DesiredSize.X;
+                right += (1f - anchor.Max.X) * child.DesiredSize.X;
+                top -= anchor.Min.Y * child.DesiredSize.Y;
+                bottom += (1f - anchor.Max.Y) * child.DesiredSize.Y;
+            }
 
             // Clamped so margins larger than the span give an empty rect, never a negative size.
             child.Arrange(UiRect.FromEdges(left, top, MathF.Max(left, right), MathF.Max(top, bottom)));
