@@ -74,10 +74,11 @@ public sealed class InputState
             // Keyboard.Release both copies current to previous and clears it, so it stands in for
             // BeginFrame; calling BeginFrame as well would erase the release edges.
             Keyboard.Release();
-            // The button state is copied before Reset clears everything, yet Reset also wipes the
-            // previous buttons, so a mouse release raises no edge.
+            // BeginFrame copies the held buttons to previous and clears movement; only the current
+            // buttons are then let go, so every held mouse button reports a release edge.
             Mouse.BeginFrame();
-            Mouse.Reset();
+            foreach (MouseButton button in Enum.GetValues<MouseButton>())
+                Mouse.SetButton(button, false);
             // BeginFrame has to run before Release, because Release overwrites previous with the
             // buttons that were held.
             Gamepad.BeginFrame();

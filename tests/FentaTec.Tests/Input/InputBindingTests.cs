@@ -41,6 +41,19 @@ public class InputBindingTests
     }
 
     [Fact]
+    public void SuppressionReleasesAHeldMouseButtonWithAnEdge()
+    {
+        var input = new InputState();
+        input.Mouse.SetButton(MouseButton.Left, true);
+
+        input.Suppressed = true;
+        input.BeginFrame();
+
+        Assert.False(input.Mouse.IsDown(MouseButton.Left));
+        Assert.True(input.Mouse.WasReleased(MouseButton.Left));
+    }
+
+    [Fact]
     public void NavigationPressIsTakenFirstAndOtherPressesStayInOrder()
     {
         var keyboard = new KeyboardState();
