@@ -47,6 +47,33 @@ public class GraphicsDeviceVulkanTests
     }
 
     [Fact]
+    public void A_blurred_backdrop_keeps_the_colour_of_the_frame_behind_it()
+    {
+        const int Width = 32, Height = 16;
+        using VulkanRhi rhi = VulkanRhi.CreateOffscreen(Width, Height, RhiTextureFormat.Rgba8Unorm);
+        using var device = new GraphicsDevice(rhi.Device, new DisplayMode(Width, Height, 32, 60), captureFrames: true);
+
+        // A green frame, blurred, then its sharpest level drawn over the whole frame as a glass pane draws it.
+        var white = new Bgra32(255, 255, 255, 255);
+        TextureHandle texture = device.CreateTexture(new TextureDescription(2, 2), [white, white, white, white]);
+        device.Set2DProjection(Width, Height);
+        Vertex2D[] Quad(Bgra32 tint) =>
+        [
+            new(0, 0, 0, 0, tint), new(Width, 0, 1, 0, tint),
+            new(0, Height, 0, 1, tint), new(Width, Height, 1, 1, tint),
+        ];
+        device.DrawTriangles2D(Quad(new Bgra32(0, 255, 0, 255)), [0, 1, 2, 2, 1, 3], texture, BlendMode.Opaque);
+        TextureHandle level = device.BlurFrameForBackdrop().Levels[0].Texture;
+        device.DrawTriangles2D(Quad(white), [0, 1, 2, 2, 1, 3], level, BlendMode.Opaque);
+        device.SwapBuffers();
+        var frame = new Bgra32[Width * Height];
+        device.CaptureFrame(Width, Height, frame);
+
+        Bgra32 centre = frame[(Height / 2) * Width + Width / 2];
+        Assert.Equal((0, 255, 0), (centre.R, centre.G, centre.B));
+    }
+
+    [Fact]
     public void A_deferred_frame_shows_a_lit_quad_against_the_sky()
     {
         const int Width = 32, Height = 16;

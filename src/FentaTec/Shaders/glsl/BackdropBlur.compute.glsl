@@ -5,7 +5,7 @@ layout(local_size_x = 8, local_size_y = 8) in;
 
 layout(set = 0, binding = 0) uniform texture2D uSource;
 layout(set = 0, binding = 1) uniform sampler uSourceSampler;
-layout(set = 0, binding = 2, r8) uniform writeonly image2D uTarget;
+layout(set = 0, binding = 2, rgba16f) uniform writeonly image2D uTarget;
 layout(set = 0, binding = 3, std140) uniform p
 {
     vec4 Size;   // width, height, 1 / width, 1 / height

@@ -5,7 +5,7 @@ layout(local_size_x = 8, local_size_y = 8) in;
 
 layout(set = 0, binding = 0) uniform texture2D uSource;
 layout(set = 0, binding = 1) uniform sampler uSourceSampler;
-layout(set = 0, binding = 2, r8) uniform writeonly image2D uTarget;
+layout(set = 0, binding = 2, rgba16f) uniform writeonly image2D uTarget;
 layout(set = 0, binding = 3, std140) uniform p
 {
     vec4 Size;   // width, height, 1 / width, 1 / height of the target level
@@ -18,5 +18,5 @@ void main()
     if (any(greaterThanEqual(pixel, ivec2(params.Size.xy)))) return;
     vec2 uv = (vec2(pixel) + 0.5) * params.Size.zw;
     vec4 colour = texture(sampler2D(uSource, uSourceSampler), uv);
-    imageStore(uTarget, pixel, vec4(dot(colour.rgb, vec3(0.299, 0.587, 0.114))));
+    imageStore(uTarget, pixel, vec4(colour.rgb, 1.0));
 }

@@ -40,8 +40,8 @@ void main()
     }
     vec3 scene = texture(sampler2D(uScene, uSceneSampler), uv).rgb;
     float sharp = dot(scene, vec3(0.299, 0.587, 0.114));
-    float soft = texture(sampler2D(uSceneSoft, uSceneSampler), uv).r;
-    float wide = texture(sampler2D(uSceneWide, uSceneSampler), uv).r;
+    float soft = dot(texture(sampler2D(uSceneSoft, uSceneSampler), uv).rgb, vec3(0.299, 0.587, 0.114));
+    float wide = dot(texture(sampler2D(uSceneWide, uSceneSampler), uv).rgb, vec3(0.299, 0.587, 0.114));
     float value = clamp(mix(sharp, soft, 0.35) + (sharp - wide) * 0.5, 0.0, 1.0);
     value *= 1.0 - push.Look.x;
     vec3 ramp = value < 0.5 ? mix(push.Shadow.rgb, push.Body.rgb, value * 2.0) : mix(push.Body.rgb, push.Highlight.rgb, value * 2.0 - 1.0);

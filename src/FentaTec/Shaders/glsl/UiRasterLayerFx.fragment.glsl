@@ -51,7 +51,7 @@ void main()
     {
         // Behind the HUD's panels the frame shows blurred.
         vec3 scene = SampledToDisplay(texture(sampler2D(uScene, uHudSampler), uv)).rgb;
-        vec3 blurred = texture(sampler2D(uSceneBlur, uHudSampler), uv).rrr;
+        vec3 blurred = texture(sampler2D(uSceneBlur, uHudSampler), uv).rgb;
         colour += mix(scene, blurred, 0.75) * 0.15 * hud.a * intensity;
     }
 

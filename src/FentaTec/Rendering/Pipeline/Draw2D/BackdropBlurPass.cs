@@ -14,7 +14,7 @@ namespace FentaTec.Rendering.Pipeline.Draw2D;
 public sealed class BackdropBlurPass : IDisposable
 {
     public const int Levels = 5;
-    private const RhiTextureFormat Format = RhiTextureFormat.R8Unorm;
+    private const RhiTextureFormat Format = RhiTextureFormat.Rgba16Float;
     /// <summary>
     /// The block holds width, height and their reciprocals in slots 0 to 3. Slots 4 and 5 are the
     /// per-pass flags.
