@@ -59,6 +59,7 @@ public class GlBackendTests
         { "1u", RhiConstant.Of(7u), "7u" },
         { "true", RhiConstant.Of(0), "false" },
         { "1.0", RhiConstant.Of(2f), "2.0" },
+        { "1.0", RhiConstant.Of(BitConverter.SingleToInt32Bits(0.5f)), "0.5" },
         { "3", RhiConstant.Of(-1), "-1" },
     };
 

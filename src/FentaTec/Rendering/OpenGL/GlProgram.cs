@@ -150,9 +150,9 @@ internal static class GlProgram
         // match here too.
         if (declared.Contains('.', StringComparison.Ordinal) || declared.Contains('e', StringComparison.OrdinalIgnoreCase))
         {
-            // An unsigned constant's bits are read as a float; other kinds are converted from
-            // their number.
-            var real = value.Kind == RhiConstantKind.UInt ? BitConverter.UInt32BitsToSingle(value.Bits) : (float)value.Number;
+            // A float constant is written as its number and any other kind's bits are read as a
+            // float.
+            var real = value.Kind == RhiConstantKind.Float ? (float)value.Number : BitConverter.UInt32BitsToSingle(value.Bits);
             var text = real.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
             // Round-trip formatting can drop the point, 2 for 2.0f, and GLSL would read that as an
             // int, so ".0" is appended.
