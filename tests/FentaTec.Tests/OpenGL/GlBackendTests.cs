@@ -61,6 +61,7 @@ public class GlBackendTests
         { "1.0", RhiConstant.Of(2f), "2.0" },
         { "1.0", RhiConstant.Of(BitConverter.SingleToInt32Bits(0.5f)), "0.5" },
         { "3", RhiConstant.Of(-1), "-1" },
+        { "3", RhiConstant.Of(uint.MaxValue), "-1" },
     };
 
     [Theory]

@@ -160,7 +160,7 @@ internal static class GlProgram
         }
         // Anything else is an int: an unsigned constant's number is cast with unchecked wrap, and
         // any other kind gives its bits.
-        var integer = value.Kind == RhiConstantKind.UInt ? (int)value.Number : (int)value.Bits;
+        var integer = value.Kind == RhiConstantKind.UInt ? (int)(uint)value.Number : (int)value.Bits;
         return integer.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
