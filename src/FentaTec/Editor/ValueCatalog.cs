@@ -175,7 +175,7 @@ internal sealed class ValueCatalog(IEditorHost host)
         try
         {
             return [.. IresArchive.Read(host.Files.ReadAllBytes(archive))
-                .Entries.Where(e => e.Kind == IresEntryKind.ContextString).Select(e => e.Name)];
+                .Entries.Where(e => e.Kind == IresEntryKind.Body).Select(e => e.Name)];
         }
         catch (Exception e) when (e is IOException or IlffFormatException or InvalidDataException) { return []; }
     }

@@ -1,3 +1,8 @@
+using FentaTec.Editor;
+using FentaTec.Engine.Vfs;
+using FentaTec.Formats.Ilff;
+using FentaTec.Host.Editor;
+using FentaTec.Tests.Igi1;
 using FentaTec.UI.Editor.Actions;
 using FentaTec.UI.Editor.Widgets;
 using FentaTec.UI.Kit;
@@ -43,6 +48,25 @@ public class EditorWidgetTests
 
         Assert.Equal("CRITERIA_HUMAN1", criteria);
         Assert.Empty(host.Root.Popups);
+    }
+
+    [Fact]
+    public void AModelInsideASharedResourceArchiveIsSuggested()
+    {
+        DirectoryInfo root = Directory.CreateTempSubdirectory("fentatec-catalog-");
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(root.FullName, "common"));
+            File.WriteAllBytes(Path.Combine(root.FullName, "common", "models.res"),
+                IresWriter.Write([new IresWriter.Entry("LOCAL:common/crate.mef", IresEntryKind.Body, new byte[] { 1 })]));
+            VirtualFileSystem files = new();
+            files.RegisterDevice(new LocalFileDevice(root.FullName));
+            var (editor, fake) = MissionWeaponsTests.Fake.Of<IEditorHost>();
+            fake.Answers["get_Files"] = () => files;
+
+            Assert.Equal([new ComboItem("crate", "models.res")], new ValueCatalog(editor).For(ValueKind.Model));
+        }
+        finally { root.Delete(recursive: true); }
     }
 
     [Fact]
