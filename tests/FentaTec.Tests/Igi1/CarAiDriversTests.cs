@@ -47,4 +47,15 @@ public sealed class CarAiDriversTests
         Assert.Equal(1, state.TargetNode?.Id);
         Assert.Equal(50f, state.DesiredSpeedKmh, 3);
     }
+
+    [Fact]
+    public void A_route_past_its_last_command_repeats_the_commands_after_its_End()
+    {
+        var path = new AiPatrolPath(3, [new(AiPatrolCommandKind.Walk, 1), new(AiPatrolCommandKind.End, 0),
+            new(AiPatrolCommandKind.Walk, 2), new(AiPatrolCommandKind.Walk, 3)]);
+        AiPatrolRoute route = AiPatrolRoute.Start(path)!;
+
+        Assert.Equal([true, true, true, true], new[] { route.Advance(), route.Advance(), route.Advance(), route.Advance() });
+        Assert.Equal(3, route.Current?.Operand);
+    }
 }

@@ -124,13 +124,8 @@ public sealed class AiPatrolRoute
         var kind = Path.Commands[index].Kind;
         if (kind == AiPatrolCommandKind.End)
         {
-            // Reaching the End already passed means the loop has come round with nothing new, so
-            // the route stops.
-            if (index == EndIndex)
-            {
-                HasStopped = true;
-                return false;
-            }
+            // An End reached, new or wrapped back to, becomes the wrap target and the route steps
+            // past it, so the commands after it repeat.
             var end = index;
             CurrentIndex = index;
             EndIndex = index;

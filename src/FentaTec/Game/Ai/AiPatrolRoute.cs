@@ -102,16 +102,10 @@ public sealed class AiPatrolRoute
             return false;
         }
         AiPatrolCommandKind kind = Path.Commands[next].Kind;
-        // Reaching a new Loop makes it the wrap target; the command after it is taken in the same
-        // call.
+        // Reaching a Loop, new or wrapped back to, makes it the wrap target; the command after it is
+        // taken in the same call.
         if (kind == AiPatrolCommandKind.End)
         {
-            if (next == EndIndex)
-            {
-                HasStopped = true;
-                return false;
-            }
-
             int pairStart = next;
             CurrentIndex = next;
             EndIndex = next;

@@ -171,15 +171,8 @@ public sealed class AiPatrolRoute
         var kind = this.Path.Commands[next].Kind;
         if (kind == AiPatrolCommandKind.End)
         {
-            // Coming back to the End the route already wraps to means a whole loop has passed, so
-            // the route stops there rather than looping again.
-            if (next == this.EndIndex)
-            {
-                this.HasStopped = true;
-                return false;
-            }
-
-            // The End ahead becomes the point the path wraps around to, and the route steps past it.
+            // The End ahead, new or the one the route wraps back to, becomes the point the path
+            // wraps around to, and the route steps past it, so the commands after it repeat.
             var previous = next;
             this.CurrentIndex = next;
             this.EndIndex = next;
