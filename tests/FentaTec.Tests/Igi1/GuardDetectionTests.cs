@@ -1,6 +1,7 @@
 using FentaTec.Core.Numerics;
 using FentaTec.Game.Ai;
 using FentaTec.Game.Igi1.Ai;
+using FentaTec.Game.World;
 
 namespace FentaTec.Tests.Igi1;
 
@@ -71,5 +72,18 @@ public sealed class GuardDetectionTests
 
         Assert.False(guard.SeesPlayer);
         Assert.False(guard.HasCombatRecord);
+    }
+
+    [Fact]
+    public void A_see_through_surface_between_them_leaves_the_sight_clear()
+    {
+        // One surface of global material 2, which does not block sight, stands 5 m along a 10 m line.
+        bool Cast(Vector3d from, Vector3d to, out WorldRayHit hit)
+        {
+            hit = new WorldRayHit(new Vector3d(0, 5 * Metre, 0), new Vector3f(0, -1, 0), 5 * Metre - from.Y, Material: 2);
+            return from.Y < 5 * Metre;
+        }
+
+        Assert.True(SoldierSightQueries.HasLineOfSight(Cast, default, new Vector3d(0, 10 * Metre, 0)));
     }
 }

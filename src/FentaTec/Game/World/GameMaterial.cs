@@ -48,7 +48,7 @@ public sealed class GameMaterial
     public static double SightVisibility(int globalMaterial) => globalMaterial switch
     {
         18 => 0.80,
-        14 or 22 or 23 => 1.0,
+        2 or 14 or 22 or 23 => 1.0,
         _ => 0.0,
     };
 
