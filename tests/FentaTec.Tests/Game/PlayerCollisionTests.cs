@@ -84,4 +84,13 @@ public class PlayerCollisionTests
 
         Assert.True(body.Position.Z > takeOff, $"after take-off at {takeOff}: {body.Position}");
     }
+
+    [Fact]
+    public void A_charge_planted_straight_along_Y_faces_as_one_planted_just_off_that_axis()
+    {
+        var charge = new WorldInteraction(null!, InteractionActivateType.PlaceExplosive, default, default, Matrix3f.Identity, 0f, 0, "",
+            null!, false, null!, default, default, false, default, default);
+
+        Assert.Equal(charge.PlantPose(new Vector3d(1, 4096, 0), null).Facing, charge.PlantPose(new Vector3d(0, 4096, 0), null).Facing, 3);
+    }
 }

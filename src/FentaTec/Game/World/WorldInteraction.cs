@@ -445,9 +445,9 @@ public sealed class WorldInteraction : IExchangedState, ISavedState
             }
         }
 
-        // A normal with zero X gets facing pi/2 without calling Atan2. Otherwise the facing is the
-        // normal's heading plus a quarter turn.
-        float facing = normal.X == 0d ? MathF.PI / 2f : (float)Math.Atan2(normal.Y, normal.X) + MathF.PI / 2f;
+        // A normal with zero X takes the heading +-pi/2 by the sign of its Y (0 when Y is zero too)
+        // without calling Atan2. The facing is the normal's heading plus a quarter turn.
+        float facing = (normal.X == 0d ? Math.Sign(normal.Y) * MathF.PI / 2f : (float)Math.Atan2(normal.Y, normal.X)) + MathF.PI / 2f;
         // The body stands 2048 units back from the contact toward the eye. If the eye sits on the
         // anchor, there is no offset.
         Vector3d back = toTarget.LengthSquared > 0d ? toTarget.Normalized() * 2048d : default;

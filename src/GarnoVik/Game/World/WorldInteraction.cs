@@ -451,9 +451,9 @@ public sealed class WorldInteraction
             contact = hit.Position;
             normal = new(hit.Normal.X, hit.Normal.Y, hit.Normal.Z);
         }
-        // A normal with zero X takes pi/2 directly; otherwise the facing is the normal's heading
-        // rotated a quarter turn.
-        float facing = normal.X == 0 ? float.Pi / 2 : (float)Math.Atan2(normal.Y, normal.X) +
+        // A normal with zero X takes the heading +-pi/2 by the sign of its Y (0 when Y is zero too)
+        // directly; the facing is the normal's heading rotated a quarter turn.
+        float facing = (normal.X == 0 ? Math.Sign(normal.Y) * float.Pi / 2 : (float)Math.Atan2(normal.Y, normal.X)) +
             float.Pi / 2;
         // When the eye and anchor coincide there is no ray direction, so no backing-off is
         // applied.
