@@ -727,7 +727,7 @@ public sealed partial class GameHost : IDisposable
                     : GBufferLayout.EstimatedNormals)
                 | (wantsTemporal || PostCVars.MotionBlur.Value > 0f
                     ? GBufferLayout.Velocity
-                    : GBufferLayout.Full));
+                    : default));
 
     /// <summary>
     /// The day-night cycle over this tick's clock, then the frame sun: sets
