@@ -1,3 +1,4 @@
+using FentaTec.Rendering.Rhi;
 using FentaTec.Rendering.WebGpu;
 using FentaTec.Rendering.WebGpu.Native;
 
@@ -27,5 +28,14 @@ public class WebGpuBackendTests
         Assert.Equal(6, text.ByteCount);
         Assert.Equal("héllo", WebGpuString.Read(text.View));
         Assert.Equal(string.Empty, WebGpuString.Read(empty.View));
+    }
+
+    [Fact]
+    public void Widening_an_unsigned_integer_texel_keeps_its_value()
+    {
+        var widened = WebGpuTexelWidening.Widen(BitConverter.GetBytes(7u), RhiTextureFormat.R32Uint,
+            RhiTextureFormat.Rg32Float, new RhiExtent3D(1, 1), 4, out _);
+
+        Assert.Equal(7.0f, BitConverter.ToSingle(widened, 0));
     }
 }

@@ -48,7 +48,7 @@ public static class WebGpuTexelWidening
         byte[] widened = new byte[ widenedBytesPerRow * rows ];
         // One scratch texel serves every pixel, which relies on Read resetting all four slots each
         // time.
-        Span<float> texel = stackalloc float[ 4 ];
+        Span<double> texel = stackalloc double[ 4 ];
 
         for ( int row = 0; row < rows; ++row )
         {
@@ -82,9 +82,10 @@ public static class WebGpuTexelWidening
     }
 
     /// <summary>
-    /// Reads one texel into floats. Absent channels read as zero, with alpha one.
+    /// Reads one texel into doubles, which hold every 32-bit integer exactly. Absent channels read as
+    /// zero, with alpha one.
     /// </summary>
-    private static void Read( ReadOnlySpan<byte> source, RhiTextureFormat format, Span<float> texel )
+    private static void Read( ReadOnlySpan<byte> source, RhiTextureFormat format, Span<double> texel )
     {
         // These defaults must be set on every call because the buffer is reused. Colour channels
         // the source lacks read as zero and a missing alpha reads as opaque.
@@ -106,6 +107,7 @@ public static class WebGpuTexelWidening
             {
                 1 => component[ 0 ] / 255.0f,
                 2 => (float) BinaryPrimitives.ReadHalfLittleEndian( component ),
+                4 when format is RhiTextureFormat.R32Uint or RhiTextureFormat.Rg32Uint => (double) BinaryPrimitives.ReadUInt32LittleEndian( component ),
                 _ => BinaryPrimitives.ReadSingleLittleEndian( component )
             };
         }
@@ -114,7 +116,7 @@ public static class WebGpuTexelWidening
     /// <summary>
     /// Writes one texel, dropping any channel the target does not carry.
     /// </summary>
-    private static void Write( ReadOnlySpan<float> texel, RhiTextureFormat format, Span<byte> target )
+    private static void Write( ReadOnlySpan<double> texel, RhiTextureFormat format, Span<byte> target )
     {
         int channels = Channels( format );
         int bytes = format.BytesPerTexel() / channels;
@@ -128,13 +130,16 @@ public static class WebGpuTexelWidening
                 case 1:
                     // Values are rounded before clamping so that out-of-range floats saturate. For
                     // example, 0.5 × 255 = 127.5 rounds to 128, and 1.2 clamps to 255.
-                    component[ 0 ] = (byte) Math.Clamp( MathF.Round( texel[ channel ] * 255.0f ), 0.0f, 255.0f );
+                    component[ 0 ] = (byte) Math.Clamp( Math.Round( texel[ channel ] * 255.0 ), 0.0, 255.0 );
                     break;
                 case 2:
                     BinaryPrimitives.WriteHalfLittleEndian( component, (Half) texel[ channel ] );
                     break;
+                case 4 when format is RhiTextureFormat.R32Uint or RhiTextureFormat.Rg32Uint:
+                    BinaryPrimitives.WriteUInt32LittleEndian( component, (uint) Math.Clamp( Math.Round( texel[ channel ] ), 0.0, uint.MaxValue ) );
+                    break;
                 default:
-                    BinaryPrimitives.WriteSingleLittleEndian( component, texel[ channel ] );
+                    BinaryPrimitives.WriteSingleLittleEndian( component, (float) texel[ channel ] );
                     break;
             }
         }

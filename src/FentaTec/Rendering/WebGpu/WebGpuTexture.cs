@@ -87,5 +87,5 @@ public sealed class WebGpuTexture : WebGpuResource<WGPUTexture>, IRhiTexture
         Native.WebGpu.wgpuTextureRelease(handle);
     }
 
-    private int Layers() => Dimension == RhiTextureViewDimension.Texture2D ? 1 : DepthOrArrayLayers;
+    private int Layers() => Dimension is RhiTextureViewDimension.Texture2D or RhiTextureViewDimension.Texture3D ? 1 : DepthOrArrayLayers;
 }
