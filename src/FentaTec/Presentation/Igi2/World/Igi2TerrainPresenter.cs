@@ -48,6 +48,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
     private readonly bool _tessellates;
     private readonly List<Chunk> _chunks = [];
     private readonly List<Tile> _tiles = [];
+    private readonly List<TextureHandle> _lightmaps = [];
     private readonly Igi2EditableTerrain? _editable;
 
     private readonly List<MeshHandle>[] _pools =
@@ -98,6 +99,7 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
                 // A tile without a lightmap gets no lightmap chunks, so its ground is drawn
                 // without one.
                 UploadLightmap(mesh, tile, lightmap);
+                _lightmaps.Add(lightmap);
             }
         }
 
@@ -410,6 +412,16 @@ public sealed class Igi2TerrainPresenter : ITerrainPresenter
             pool.Clear();
         }
 
+        // The lightmaps either constructor created per tile belong to this presenter alone.
+        foreach (var lightmap in _lightmaps.Concat(_tiles.Select(t => t.Lightmap)))
+        {
+            if (lightmap.IsValid)
+            {
+                _device.DestroyTexture(lightmap);
+            }
+        }
+
+        _lightmaps.Clear();
         _chunks.Clear();
         _tiles.Clear();
     }
