@@ -106,4 +106,19 @@ public class MissionGraphCompileTests
         Assert.Contains("LevelTimer", error.Message);
         Assert.Empty(document.RootTasks.Single().Children);
     }
+
+    [Fact]
+    public void AMacroBindsItsParameterInTheArgumentsOfANodeInItsBody()
+    {
+        ExecLayer body = new();
+        body.Nodes.Add(new ExecNode("entry", ExecNodeKind.MacroEntry));
+        body.Nodes.Add(new ExecNode("call", ExecNodeKind.Call) { Call = "Shout()", Arguments = new Dictionary<string, string> { ["text"] = "$line" } });
+        body.Wires.Add(new ExecWire("entry", ExecNode.Then, "call"));
+        ExecLayer layer = new();
+        layer.Nodes.Add(new ExecNode("use", ExecNodeKind.Macro) { Macro = "greet", Arguments = new Dictionary<string, string> { ["line"] = "\"hi\"" } });
+
+        ExecLayer expanded = ExecMacroExpander.Expand(layer, new Dictionary<string, ExecMacro> { ["greet"] = new("greet", ["line"], body) });
+
+        Assert.Equal("\"hi\"", Assert.Single(expanded.Nodes).Arguments["text"]);
+    }
 }

@@ -2,6 +2,7 @@ using FentaTec.Editor;
 using FentaTec.Engine.Vfs;
 using FentaTec.Formats.Ilff;
 using FentaTec.Host.Editor;
+using FentaTec.Input;
 using FentaTec.Tests.Igi1;
 using FentaTec.UI.Editor.Actions;
 using FentaTec.UI.Editor.Widgets;
@@ -48,6 +49,31 @@ public class EditorWidgetTests
 
         Assert.Equal("CRITERIA_HUMAN1", criteria);
         Assert.Empty(host.Root.Popups);
+    }
+
+    [Fact]
+    public void EnterCommitsTypedComboTextThatOnlyPartlyMatchesTheList()
+    {
+        var criteria = "CRITERIA_HUMAN0";
+        var grid = new PropertyGrid(EditorTestRoot.Theme);
+        var combo = grid.Combo("Criteria", () => criteria, value => criteria = value,
+            () => [new ComboItem("CRITERIA_HUMAN0", "the player"), new ComboItem("CRITERIA_HUMAN1", "any human")]);
+        var host = new EditorTestRoot(grid);
+        var at = new UiVec2(combo.Bounds.Right - EditorTestRoot.Theme.Px(30f), combo.Bounds.Center.Y);
+        host.Click(at);
+
+        // Backspace leaves "CRITERIA_HUMAN", which both entries only start with; Enter then commits it.
+        var input = new InputState();
+        input.Mouse.SetPosition(at.X, at.Y);
+        foreach (var key in new[] { KeyCode.Backspace, KeyCode.Return })
+        {
+            input.BeginFrame();
+            input.Keyboard.SetKey(key, true);
+            host.Root.Frame(input, EditorTestRoot.Width, EditorTestRoot.Height, 1f / 60f);
+            input.Keyboard.SetKey(key, false);
+        }
+
+        Assert.Equal("CRITERIA_HUMAN", criteria);
     }
 
     [Fact]

@@ -392,13 +392,14 @@ internal sealed partial class GraphPanel : EditorElement
             try
             {
                 QscScript text = EventGraphWriter.Write(script.Graph);
-                GraphLayout layout = script.Layout;
+                // The graph in memory keeps the keys it was edited under, so every save, a layout-only one too,
+                // lays the layout on the keys the saved script reads back with.
+                byte[] compiled = QscCompiler.Compile(text);
+                EventGraph reread = EventGraph.Read(QscDecompiler.Decompile(compiled), _host.Vocabulary);
+                (GraphLayout layout, int discarded) = Remapped(script, reread);
                 if (script.IsDirty)
                 {
-                    byte[] compiled = QscCompiler.Compile(text);
                     _workspace.WriteToProject(gamePath, compiled);
-                    EventGraph reread = EventGraph.Read(QscDecompiler.Decompile(compiled), _host.Vocabulary);
-                    (layout, int discarded) = Remapped(script, reread);
                     if (discarded > 0) _notify($"{script.Name}: {discarded} node{(discarded == 1 ? string.Empty : "s")} nothing runs (not wired into an event) were left out.", false);
                     // Dirty flags are cleared only after each write succeeds, so a failed save
                     // leaves the script marked for the next attempt.

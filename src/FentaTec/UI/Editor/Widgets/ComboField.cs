@@ -292,7 +292,7 @@ public sealed class ComboField : EditorElement
         public IReadOnlyList<ComboItem> Items => _items;
 
         /// <summary>
-        /// Null while the list is empty, because Show leaves the highlight at 0 even with no rows.
+        /// Null while no row is highlighted: the list is empty, or the text names none of its rows.
         /// </summary>
         public ComboItem? Highlighted => _highlight >= 0 && _highlight < _items.Length ? _items[_highlight] : null;
 
@@ -306,8 +306,9 @@ public sealed class ComboField : EditorElement
         {
             _items = items;
 
-            // Highlight the current entry if it's there, matched case-insensitively; otherwise the first row.
-            _highlight = Math.Max(0, IndexOf(items, current));
+            // Highlight the current entry if it's there, matched case-insensitively; otherwise none, so
+            // Enter or Tab commits the typed text.
+            _highlight = IndexOf(items, current);
             // Centres the highlight where possible, e.g. 30 items with highlight 20 gives top 14,
             // clamped to 0..18.
             _top = Math.Clamp(_highlight - VisibleRows / 2, 0, Math.Max(0, items.Length - VisibleRows));

@@ -121,6 +121,7 @@ public static class ExecMacroExpander
             Condition = Fill(node.Condition, arguments),
             Call = Fill(node.Call, arguments),
             TargetPin = Fill(node.TargetPin, arguments),
+            Arguments = node.Arguments.ToDictionary(a => a.Key, a => Fill(a.Value, arguments), StringComparer.Ordinal),
             Target = node.Target is GraphNodeKey t ? new GraphNodeKey(Fill(t.Value, arguments)) : null,
         };
 

@@ -129,7 +129,8 @@ public static partial class ExecMacroEdits
                 Scope = use.Scope,
                 Condition = Substitute(n.Condition),
                 Call = Substitute(n.Call),
-                TargetPin = Substitute(n.TargetPin)
+                TargetPin = Substitute(n.TargetPin),
+                Arguments = n.Arguments.ToDictionary(a => a.Key, a => Substitute(a.Value), StringComparer.Ordinal)
             })
             .ToArray();
         var entries = macro.Body.Wires.Where(w => w.From == EntryId).Select(w => prefix + w.To).ToArray();
