@@ -58,4 +58,49 @@ public sealed class CarAiDriversTests
         Assert.Equal([true, true, true, true], new[] { route.Advance(), route.Advance(), route.Advance(), route.Advance() });
         Assert.Equal(3, route.Current?.Operand);
     }
+
+    [Fact]
+    public void A_route_started_on_its_End_wraps_back_to_that_End()
+    {
+        var path = new AiPatrolPath(3, [new(AiPatrolCommandKind.Walk, 1), new(AiPatrolCommandKind.End, 0),
+            new(AiPatrolCommandKind.Walk, 2), new(AiPatrolCommandKind.Walk, 3)]);
+        AiPatrolRoute route = AiPatrolRoute.Start(path, 1)!;
+
+        Assert.Equal([true, true], new[] { route.Advance(), route.Advance() });
+        Assert.Equal(2, route.Current?.Operand);
+    }
+
+    [Fact]
+    public void A_car_reaching_a_wait_after_travelling_cuts_its_throttle_and_brakes()
+    {
+        GameLoop loop = new(new ManualTimeSource());
+        Igi1LevelTaskTypes.RegisterFlow(loop.Types);
+        TaskType car = loop.Types.Declare(CarTask.TypeName, [new TaskParameter("Position", ScriptParamType.Real64x3)]);
+        TaskType driver = loop.Types.Declare(CarAiTask.TypeName, [new TaskParameter("Car ID", ScriptParamType.Int32),
+            new TaskParameter("Graph ID", ScriptParamType.Int32), new TaskParameter("Route ID", ScriptParamType.Int32)]);
+        TaskType command = loop.Types.Declare("PatrolPathCommand", [new TaskParameter(AiPatrolCommand.KindParameter, ScriptParamType.Int32),
+            new TaskParameter(AiPatrolCommand.OperandParameter, ScriptParamType.Int32)]);
+        GameTask level = loop.Tasks.New(loop.Flow, loop.Types.Get(EngineTaskTypes.Level));
+        loop.Tasks.TryBindId(1, loop.Tasks.New(level, car, new Dictionary<string, object> { ["Position"] = Vector3d.Zero }));
+        loop.Tasks.New(level, driver, new Dictionary<string, object> { ["Car ID"] = 1, ["Graph ID"] = 2, ["Route ID"] = 3 });
+        // Keep 50 km/h, drive to node 1, then wait there.
+        GameTask route = loop.Tasks.New(level, loop.Types.Declare("PatrolPath", []));
+        loop.Tasks.TryBindId(3, route);
+        foreach ((AiPatrolCommandKind kind, int operand) in new[] { (AiPatrolCommandKind.SetSpeed, 50), (AiPatrolCommandKind.Walk, 1), (AiPatrolCommandKind.Wait, 100) })
+            loop.Tasks.New(route, command, new Dictionary<string, object> { [AiPatrolCommand.KindParameter] = (int)kind, [AiPatrolCommand.OperandParameter] = operand });
+        GraphFile graph = GraphFile.Read(GraphFileWriter.Write(2, [new(0, Vector3d.Zero), new(1, new Vector3d(0, 81920, 0))],
+            [new(0, 1, GraphFileWriter.WalkLink)]));
+        var runtime = new CutsceneRuntime(level, new ScriptVarRegistry(new NativeRegistry()));
+        runtime.Vehicles.ConfigureCarAi(new Dictionary<int, GraphFile> { [2] = graph });
+        CarAiState state = Assert.Single(runtime.Vehicles.CarAisForTesting);
+        runtime.Vehicles.RunCarAi(state);
+        runtime.Vehicles.RunCarAi(state);
+
+        // Put at node 1: the walk is done, and the next packet runs the wait.
+        state.Transform.Position = new Vector3d(0, 81920, 0);
+        runtime.Vehicles.RunCarAi(state);
+        runtime.Vehicles.RunCarAi(state);
+
+        Assert.Equal((0f, 1f), (state.Throttle, state.Brake));
+    }
 }

@@ -95,12 +95,13 @@ public sealed class AiPatrolRoute
         if (index >= path.Commands.Count)
             return null;
         route.CurrentIndex = index;
-        // Spawning on an End resumes at the command Peek picks after it, so the route never rests
-        // on an End.
+        // Spawning on an End makes it the wrap target and resumes at the command Peek picks after
+        // it, so the route never rests on an End.
         if (path.Commands[index].Kind == AiPatrolCommandKind.End)
         {
+            route.EndIndex = index;
             var resumed = route.Peek();
-            if (resumed == NoCommand)
+            if (resumed == NoCommand || resumed == index)
                 return null;
             route.CurrentIndex = resumed;
         }

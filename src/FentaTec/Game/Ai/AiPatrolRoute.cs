@@ -77,11 +77,12 @@ public sealed class AiPatrolRoute
         }
 
         route.CurrentIndex = index;
-        // A path can start on the splice; resolve it immediately.
+        // A path can start on the splice; it becomes the wrap target and is resolved immediately.
         if (path.Commands[index].Kind == AiPatrolCommandKind.End)
         {
+            route.EndIndex = index;
             int next = route.Peek();
-            if (next == NoCommand)
+            if (next == NoCommand || next == index)
             {
                 return null;
             }

@@ -53,6 +53,7 @@ public static class AiScriptVocabulary
         {
             AiNativeReturn.Int => ScriptType.Int,
             AiNativeReturn.Real => ScriptType.Real,
+            AiNativeReturn.Actor => ScriptType.TaskRef,
             _ => null,
         },
     };

@@ -160,6 +160,8 @@ internal sealed class CarAiDrivers
                 case AiPatrolCommandKind.Wait:
                     state.CommandSpeedKmh = 0f;
                     state.Halt = 1f;
+                    state.Throttle = 0f;
+                    state.Brake = 1f;
                     // Post-increment compares the old count, so a wait of N holds for N + 2
                     // packets before advancing.
                     if (state.WaitTicks++ > command.Operand)

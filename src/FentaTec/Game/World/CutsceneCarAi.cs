@@ -168,6 +168,8 @@ internal sealed class CutsceneCarAi
                 case AiPatrolCommandKind.Delay:
                     state.CommandSpeedKmh = 0f;
                     state.Halt = 1f;
+                    state.Throttle = 0f;
+                    state.Brake = 1f;
                     // Post-increment compares the old count, so a delay of N holds for N + 2 ticks
                     // before advancing.
                     if (state.WaitTicks++ > command.Operand)

@@ -130,13 +130,14 @@ public sealed class AiPatrolRoute
 
         route.CurrentIndex = slot;
 
-        // A start on an End begins at the command after it.
+        // A start on an End makes it the wrap target and begins at the command after it.
         if (path.Commands[slot].Kind == AiPatrolCommandKind.End)
         {
             // Peek runs after CurrentIndex has been set to the End, so it looks from the End
-            // itself. The wrap target is still only an End that came before it.
+            // itself; an End in the last slot would lead back to itself, so there is no route.
+            route.EndIndex = slot;
             var next = route.Peek();
-            if (next == NoCommand)
+            if (next == NoCommand || next == slot)
             {
                 return null;
             }
