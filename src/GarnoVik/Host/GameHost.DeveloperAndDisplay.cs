@@ -106,7 +106,7 @@ public sealed partial class GameHost : IDisposable
         }
 
         // Recompute the level's baked lighting.
-        if (_window.Input.Keyboard.WasPressed(KeyCode.W)
+        if (_window.Input.Keyboard.WasPressed(KeyCode.F9)
             && GlobalIlluminationCVars.GlobalIllumination.Value
             && _scene is not null && _baked.CanRebake)
         {
@@ -466,7 +466,7 @@ public sealed partial class GameHost : IDisposable
             float dtSeconds = Math.Clamp(
                 (now - state.LastCameraMilliseconds) / 1000.0f,
                 0.0f,
-                NearPlane);
+                0.1f);
 
             state.LastCameraMilliseconds = now;
 
@@ -654,7 +654,7 @@ public sealed partial class GameHost : IDisposable
         float time = frame / 60.0f;
         float amplitude = degrees * (MathF.PI / 180.0f);
         float yaw = amplitude * (
-            WheelAudioPitch * MathF.Sin(2.3247786f * time + 0.0f) +
+            0.6f * MathF.Sin(2.3247786f * time + 0.0f) +
             0.28f * MathF.Sin(5.717699f * time + 1.7f) +
             0.12f * MathF.Sin(45.867256f * time + 4.2f));
         // The pitch weights sum to 1.0, so pitch stays within plus or minus the amplitude. At 2

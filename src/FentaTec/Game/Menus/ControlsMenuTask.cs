@@ -206,14 +206,13 @@ public class ControlsMenuTask : MenuWindowTask
             return;
         }
 
-        // Unbound actions are skipped rather than written, so whatever the configuration already
-        // holds for them stays.
+        // Unbound actions are written with the unbound key, so a key a capture took from one does
+        // not stay bound to it in the configuration.
         for (var i = 0; i < RowCount; i++)
         {
-            if (KeyOf(i) is { } key)
-            {
-                bindings.Bind(new InputBinding(Actions[i], key.Device, key.Name));
-            }
+            var key = KeyOf(i);
+            bindings.Bind(new InputBinding(Actions[i], key?.Device ?? InputBindingKeyNames.KeyboardDevice,
+                key?.Name ?? PlayerProfile.UnboundKey));
         }
     }
 
