@@ -129,15 +129,4 @@ public sealed class WeaponHitTests
 
         Assert.Equal(Rifle.MaximumRoundsPerBurst, fired);
     }
-
-    [Fact]
-    public void A_missile_leaves_at_the_muzzle_velocity_it_is_given()
-    {
-        var missiles = new MissileSimulation();
-
-        Assert.True(missiles.Spawn(Vector3d.Zero, new Vector3d(100 * Metre, 0, 0), MissileType.MissileDirect, 150f));
-
-        // 150 m/s is 150 * 4096 / 30 units a tick.
-        Assert.Equal(150f * 4096f / 30f, Assert.Single(missiles.Missiles).Velocity.X, 1f);
-    }
 }

@@ -206,13 +206,19 @@ public class ControlsMenuTask : MenuWindowTask
             return;
         }
 
-        // Unbound actions are written with the unbound key, so a key a capture took from one does
-        // not stay bound to it in the configuration.
+        // Unbound actions are skipped rather than written, so whatever the configuration holds
+        // for them stays, unless it holds a key this menu lists: a capture took that key, so the
+        // action is written unbound.
         for (var i = 0; i < RowCount; i++)
         {
-            var key = KeyOf(i);
-            bindings.Bind(new InputBinding(Actions[i], key?.Device ?? InputBindingKeyNames.KeyboardDevice,
-                key?.Name ?? PlayerProfile.UnboundKey));
+            if (KeyOf(i) is { } key)
+            {
+                bindings.Bind(new InputBinding(Actions[i], key.Device, key.Name));
+            }
+            else if (bindings.Find(Actions[i]) is { } stored && RetailInputKeys.IndexOf(stored.Device, stored.Key) >= 0)
+            {
+                bindings.Bind(stored with { Key = PlayerProfile.UnboundKey });
+            }
         }
     }
 

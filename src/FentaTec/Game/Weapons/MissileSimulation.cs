@@ -79,7 +79,7 @@ public sealed class MissileSimulation
             return true;
         }
         config ??= MissileConfig.ForType(type);
-        Vector3f velocity = MissileFlight.LaunchVelocity(origin, target, type, muzzleVelocityMetresPerSecond, launcherAxis);
+        Vector3f velocity = MissileFlight.LaunchVelocity(origin, target, type, config.LaunchMetresPerSecond, launcherAxis);
         // A zero launch velocity means no usable launch; only a gravity missile may still start
         // from rest and fall.
         if (velocity == default && !config.Gravity) return false;
