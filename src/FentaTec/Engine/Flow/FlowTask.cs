@@ -132,8 +132,8 @@ public sealed class FlowTask : GameTask
         _renderer.Flush();
         _renderer.Reset();
 
-        // A cutscene frame reports Quiet because nothing was rendered here; pause and load report
-        // Suspended because they still rendered.
+        // A cutscene frame reports SuspendedWithoutRender because nothing was rendered here; pause
+        // and load report Suspended because they still rendered.
         LastOutcome = renders ? FrameOutcome.Suspended : FrameOutcome.SuspendedWithoutRender;
     }
 

@@ -71,8 +71,8 @@ public sealed class Igi2SpawnAreaTask : Igi2Task
         => GeneratedScriptParameters;
 
     /// <summary>
-    /// Orientation reads nine floats for a 3x3 tuple. The cursor therefore moves past nine values
-    /// before Dimensions is read.
+    /// Orientation, a Real32x9, takes three values, the argument count the type table gives it,
+    /// so the cursor moves past three values before Dimensions is read.
     /// </summary>
     protected override void BindScriptParameters(ScriptArgumentReader reader)
     {

@@ -1303,8 +1303,9 @@ public static class Igi2AiContent
                     ai, context, 0, IsLooking(top) ? top!.Delay : order.Delay, order.Timer, LookAtEventInit);
                 ai.Actions.Clear(ai);
                 float factor = ai.World.Random.NextSingle();
-                // Look time is 15 s scaled by a random 0.8 to 1.0, so 12 to 15 s. StartTime 0
-                // re-arms the conversion to 360 to 450 ticks in LookAtEventRun.
+                // Look time is 15 s scaled by a random 0.8 to 1.0, so 12 to 15 s. The StartTime of 0
+                // does not last: LookAtEventInit, run when the item is pushed, sets it back to -1,
+                // so LookAtEventRun converts the look time to 360 to 450 ticks.
                 context.SecondsToLook = (((X87Single)factor * (X87Single)0.20000000298023224
                     + (X87Single)0.800000011920929) * (X87Single)15.0).F;
                 context.StartTime = 0;
