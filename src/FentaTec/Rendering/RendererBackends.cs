@@ -1,6 +1,6 @@
 namespace FentaTec.Rendering;
 
-/// <summary>Resolving <see cref="RendererBackend.Default"/> into a real choice.</summary>
+/// <summary>Resolving <see cref="RendererBackend.Auto"/> into a real choice.</summary>
 public static class RendererBackends
 {
     /// <summary>Direct3D 12 on Windows, Vulkan elsewhere.</summary>

@@ -176,18 +176,18 @@ public sealed class AiPatrolRoute
             return false;
         switch (command.Kind)
         {
-            case AiPatrolCommandKind.WalkTo:
+            case AiPatrolCommandKind.Walk:
                 IsCrouching = false;
                 IsWalking = true;
                 return false;
-            case AiPatrolCommandKind.RunTo:
+            case AiPatrolCommandKind.Run:
                 IsCrouching = false;
                 IsWalking = false;
                 return false;
             case AiPatrolCommandKind.Crouch:
                 IsCrouching = true;
                 return true;
-            case AiPatrolCommandKind.Delay:
+            case AiPatrolCommandKind.Wait:
                 // The deadline is set once, so repeated Begin calls on one delay do not push it
                 // back.
                 if (Deadline == NoDeadline)
